@@ -1,0 +1,379 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace BrivoVel.Application.AccountingAudit;
+
+public sealed partial class MuhasebeDenetimMotoru
+{
+    private readonly Dictionary<string, DenetimGrupOzet> _gruplar = new();
+    private readonly List<DenetimBulgu> _bulgular = new();
+    private readonly HashSet<string> _hataliKayit = new();
+    private readonly HashSet<string> _uyariliKayit = new();
+    private readonly Dictionary<string, string> _denetimNotlari = new();
+    private readonly Dictionary<int, string> _cariAdlari = new();
+
+    private sealed partial class avy
+    {
+        public string sirket;
+
+        public DateTime bas;
+
+        public DateTime bit;
+
+        public AccountingAuditSnapshot erp;
+
+        public HashSet<int> aylar;
+
+        /// <summary>
+        /// Both range ends are inclusive. A slip with no date, or with another company code, is
+        /// excluded.
+        /// </summary>
+        internal bool TarihAraligindaMi(CekSenetBordrolari b)
+        {
+            if (b.SirketKodu == this.sirket)
+            {
+                DateTime? tarih = b.Tarih;
+                if (tarih.HasValue)
+                {
+                    if (tarih.GetValueOrDefault() >= this.bas)
+                    {
+                        return tarih.GetValueOrDefault() <= this.bit;
+                    }
+                }
+            }
+            return false;
+        }
+
+        internal bool GorunurMu(CekSenetBordrolari x)
+        {
+            return this.erp.Visible("CekSenetBordrolari", x.ID);
+        }
+
+        internal bool AyUygunMu(CekSenetBordrolari b)
+        {
+            return MuhasebeDenetimMotoru.AyUygun(b.Tarih, this.aylar);
+        }
+    }
+
+    private sealed class HareketOzet
+    {
+        public int Adet;
+
+        public decimal Tutar;
+
+        public decimal Borc;
+
+        public decimal Alacak;
+
+        public int? CariId;
+
+        public int VirmanSatir;
+    }
+
+    private sealed class DetayOzet
+    {
+        public int Adet;
+
+        public decimal Net;
+
+        public decimal Kdv;
+
+        public decimal Genel;
+
+        public decimal EkVergi;
+
+        public decimal Tevkifat;
+
+        public decimal IhracKdv;
+    }
+
+    private sealed class CekSenetKartTutar
+    {
+        public decimal Tutar;
+
+        public decimal DovizTutari;
+
+        public int DovizTuru;
+
+        public decimal DovizKuru;
+    }
+
+    private sealed class DekontSatirOzet
+    {
+        public int? KalemTuru;
+
+        public int? CariId;
+
+        public int? KasaId;
+
+        public int? BankaId;
+
+        public int? PersonelId;
+
+        public decimal Borc;
+
+        public decimal Alacak;
+
+        public decimal TryTutar;
+
+        public decimal DovizKuru;
+    }
+
+    private static readonly decimal TutarTolerans = 0.05m;
+
+    private static readonly short[] FaturaTurleri = new short[] { 1, 2, 3, 4, 5, 6, 7, 8, 9, 10 };
+
+    private static readonly short[] SatisFaturaTurleri = new short[] { 3, 7, 8, 9, 10 };
+
+    private static readonly short[] SatisBorcTurleri = new short[] { 6, 7, 8, 9 };
+
+    private void CekSenetBordrolariDenetle(AccountingAuditSnapshot erp, string sirket, DateTime bas, DateTime bit, HashSet<int> aylar, DenetimFiltre filtre)
+    {
+        avy f = new avy();
+        f.sirket = sirket;
+        f.bas = bas;
+        f.bit = bit;
+        f.erp = erp;
+        f.aylar = aylar;
+        this.Ilerle("Çek senet bordroları okunuyor...");
+        // Date and company filtering runs first, so the per-record visibility check only sees
+        // slips inside the range.
+        List<CekSenetBordrolari> list = f.erp.CekSenetBordrolari.Where(f.TarihAraligindaMi).ToList().Where(f.GorunurMu).ToList();
+        list = list.Where(f.AyUygunMu).ToList();
+        if (!filtre.IptalKayitlariniDaKontrolEt)
+        {
+            // A null Durumu counts as 0, so slips with no status stay in the list as active ones.
+            list = list.Where(b => b.Durumu.GetValueOrDefault() == 0).ToList();
+        }
+        var list2 = f.erp.CekSenetHareketleri.Where(f.uyf).Select(h => new { h.BordroId, h.CekSenetId, h.Cek, h.Senet, h.Tutar }).ToList();
+        // Only slips that passed every filter above are mapped. A line whose slip was filtered out
+        // gets no type here and falls through to the "unknown" handling below.
+        Dictionary<int, short?> dictionary = new Dictionary<int, short?>();
+        foreach (CekSenetBordrolari item in list)
+        {
+            dictionary[item.ID] = item.Turu;
+        }
+        HashSet<int> hashSet = new HashSet<int>();
+        HashSet<int> hashSet2 = new HashSet<int>();
+        foreach (var item2 in list2)
+        {
+            int cekSenetId = item2.CekSenetId.GetValueOrDefault();
+            // Lines without a positive card id are not looked up. The second pass below still
+            // records their amounts, with no card.
+            if (cekSenetId <= 0)
+            {
+                continue;
+            }
+            bool senetMi = item2.Senet.GetValueOrDefault();
+            bool cekMi = item2.Cek.GetValueOrDefault();
+            // When a line sets neither flag, the slip type decides. 11–14 is read as a note and
+            // 1–4 as a cheque. Any other type, or a missing slip, leaves the line undetermined.
+            if (!senetMi && !cekMi)
+            {
+                short? bordroTuru = null;
+                if (item2.BordroId.HasValue)
+                {
+                    dictionary.TryGetValue(item2.BordroId.Value, out bordroTuru);
+                }
+                int tur = bordroTuru.GetValueOrDefault();
+                if (tur >= 11 && tur <= 14)
+                {
+                    senetMi = true;
+                }
+                else if (tur >= 1 && tur <= 4)
+                {
+                    cekMi = true;
+                }
+            }
+            if (senetMi)
+            {
+                hashSet2.Add(cekSenetId);
+            }
+            else if (cekMi)
+            {
+                hashSet.Add(cekSenetId);
+            }
+            else
+            {
+                hashSet.Add(cekSenetId);
+                hashSet2.Add(cekSenetId);
+            }
+        }
+        Dictionary<int, CekSenetKartTutar> dictionary2 = new Dictionary<int, CekSenetKartTutar>();
+        if (hashSet.Count > 0)
+        {
+            avz cekFiltre = new avz();
+            cekFiltre.ids = hashSet.ToList();
+            foreach (var item3 in f.erp.Cekler.Where(cekFiltre.uyh).Select(c => new { c.Id, c.Tutar, c.DovizTutari, c.DovizTuru, c.DovizKuru }).ToList())
+            {
+                dictionary2[item3.Id] = new CekSenetKartTutar
+                {
+                    Tutar = D(item3.Tutar),
+                    DovizTutari = D(item3.DovizTutari),
+                    DovizTuru = item3.DovizTuru.GetValueOrDefault(1),
+                    DovizKuru = D(item3.DovizKuru)
+                };
+            }
+        }
+        Dictionary<int, CekSenetKartTutar> dictionary3 = new Dictionary<int, CekSenetKartTutar>();
+        if (hashSet2.Count > 0)
+        {
+            awa senetFiltre = new awa();
+            senetFiltre.ids = hashSet2.ToList();
+            foreach (var item4 in f.erp.Senetler.Where(senetFiltre.uyi).Select(s => new { s.Id, s.Tutar, s.DovizTutari, s.DovizTuru, s.DovizKuru }).ToList())
+            {
+                dictionary3[item4.Id] = new CekSenetKartTutar
+                {
+                    Tutar = D(item4.Tutar),
+                    DovizTutari = D(item4.DovizTutari),
+                    DovizTuru = item4.DovizTuru.GetValueOrDefault(1),
+                    DovizKuru = D(item4.DovizKuru)
+                };
+            }
+        }
+        Dictionary<int, HareketOzet> dictionary4 = new Dictionary<int, HareketOzet>();
+        foreach (var item5 in list2)
+        {
+            int cekSenetId = item5.CekSenetId.GetValueOrDefault();
+            bool senetMi = item5.Senet.GetValueOrDefault();
+            bool cekMi = item5.Cek.GetValueOrDefault();
+            // This classification must stay identical to the first pass. Otherwise a line could
+            // look for its card in a table that was never loaded for it.
+            if (!senetMi && !cekMi)
+            {
+                short? bordroTuru = null;
+                if (item5.BordroId.HasValue)
+                {
+                    dictionary.TryGetValue(item5.BordroId.Value, out bordroTuru);
+                }
+                int tur = bordroTuru.GetValueOrDefault();
+                if (tur >= 11 && tur <= 14)
+                {
+                    senetMi = true;
+                }
+                else if (tur >= 1 && tur <= 4)
+                {
+                    cekMi = true;
+                }
+            }
+            CekSenetKartTutar cekSenetKartTutar = null;
+            if (senetMi)
+            {
+                dictionary3.TryGetValue(cekSenetId, out cekSenetKartTutar);
+            }
+            else if (cekMi)
+            {
+                dictionary2.TryGetValue(cekSenetId, out cekSenetKartTutar);
+            }
+            else if (!dictionary3.TryGetValue(cekSenetId, out cekSenetKartTutar))
+            {
+                dictionary2.TryGetValue(cekSenetId, out cekSenetKartTutar);
+            }
+            // The card may be null here, for example when no card row exists or the id is not
+            // positive. The line's amount is still summed per slip through CekSenetTryTutar.
+            this.HareketEkle(dictionary4, item5.BordroId, CekSenetTryTutar(D(item5.Tutar), cekSenetKartTutar), decimal.Zero, decimal.Zero, null, false);
+        }
+        var list3 = f.erp.CariHareketleri.Where(f.uyg).Select(h => new { h.HareketBelgeId, h.Tutar, h.Borc, h.Alacak, h.CariId }).ToList();
+        Dictionary<int, HareketOzet> dictionary6 = new Dictionary<int, HareketOzet>();
+        foreach (var item6 in list3)
+        {
+            this.HareketEkle(dictionary6, item6.HareketBelgeId, D(item6.Tutar), D(item6.Borc), D(item6.Alacak), item6.CariId, false);
+        }
+        DenetimGrupOzet denetimGrupOzet = this.GrupAl("CEKSENET", "Çek Senet Bordroları");
+        this.Ilerle("Çek senet bordroları denetleniyor (" + list.Count + " kayıt)...");
+        foreach (CekSenetBordrolari item7 in list)
+        {
+            this.NotKaydet("CEKSENET", item7.ID, item7.DenetimNotu);
+            string text = AccountingAuditNames.CekSenetBordro_Turu_SozelGetir(item7.Turu.GetValueOrDefault());
+            if (string.IsNullOrEmpty(text))
+            {
+                text = "Tür " + item7.Turu.GetValueOrDefault();
+            }
+            // A null slip type is grouped as type 0, under key "CS0".
+            DenetimTurOzet denetimTurOzet = this.TurAl(denetimGrupOzet, "CS" + item7.Turu.GetValueOrDefault(), item7.Turu.GetValueOrDefault() + " - " + text, (int?)item7.Turu);
+            int hataSayisi = 0;
+            int uyariSayisi = 0;
+            decimal tutar = D(item7.Tutar);
+            // Any non-zero Durumu marks the slip as cancelled. A null Durumu is treated as active.
+            bool iptal = item7.Durumu.GetValueOrDefault() != 0;
+            string cariAdi = this.CariAdi(item7.CariId);
+            HareketOzet kalemOzet = HareketGetir(dictionary4, item7.ID);
+            HareketOzet cariOzet = HareketGetir(dictionary6, item7.ID);
+            // A cancelled slip skips the line and total checks. Any customer ledger entry still
+            // attached to it is an error.
+            if (iptal)
+            {
+                if (cariOzet != null && cariOzet.Adet > 0)
+                {
+                    hataSayisi++;
+                    this.BulguEkle(denetimGrupOzet, denetimTurOzet, "CARI", "Cari hareket", DenetimSeviye.Hata, item7.Tarih, item7.No, item7.BelgeNo, cariAdi, tutar, cariOzet.Tutar, "İptal bordronun cari hareketi duruyor.", item7.ID, 6, "CEKSENET", (int?)item7.Turu, true, false, false);
+                }
+                this.KayitSay(denetimGrupOzet, denetimTurOzet, tutar, hataSayisi, uyariSayisi);
+            }
+            else
+            {
+                int detaySorun = 0;
+                // A missing summary and a summary with zero lines are treated alike as "no lines".
+                if (kalemOzet == null || kalemOzet.Adet == 0)
+                {
+                    detaySorun++;
+                    denetimTurOzet.DetaySorun++;
+                    this.BulguEkle(denetimGrupOzet, denetimTurOzet, "DETAY", "Bordro kalemleri", DenetimSeviye.Hata, item7.Tarih, item7.No, item7.BelgeNo, cariAdi, tutar, decimal.Zero, "Bordronun çek/senet kalemi yok.", item7.ID, 6, "CEKSENET", (int?)item7.Turu, false, false, false);
+                }
+                else
+                {
+                    denetimTurOzet.DetayBagli++;
+                    // The line total is compared only when the slip total is positive. A zero or
+                    // negative slip total with lines is never flagged.
+                    if (tutar > decimal.Zero && !TutarUyumlu(kalemOzet.Tutar, tutar))
+                    {
+                        detaySorun++;
+                        denetimTurOzet.DetaySorun++;
+                        string aciklama = "Kalem toplamı bordro tutarı ile uyuşmuyor. Kalem: " + kalemOzet.Tutar.ToString("N2") + " (" + kalemOzet.Adet + " adet)";
+                        this.BulguEkle(denetimGrupOzet, denetimTurOzet, "DETAY", "Bordro kalemleri", DenetimSeviye.Hata, item7.Tarih, item7.No, item7.BelgeNo, cariAdi, tutar, kalemOzet.Tutar, aciklama, item7.ID, 6, "CEKSENET", (int?)item7.Turu, false, false, false);
+                    }
+                }
+                // detaySorun is at most 1, because the missing-lines and mismatch findings are
+                // mutually exclusive.
+                hataSayisi += detaySorun;
+                // The result is recorded even when detaySorun is 0, so every checked slip counts
+                // toward this control.
+                this.KontrolSonuc(denetimTurOzet, "DETAY", "Bordro kalemleri", true, detaySorun, 0);
+                // The ledger check applies only to slips with a positive customer id that are not
+                // collateral (Teminat). Others get no CARI result at all.
+                if (item7.CariId.GetValueOrDefault() > 0 && !item7.Teminat.GetValueOrDefault())
+                {
+                    denetimTurOzet.CariBagli++;
+                    int cariSorun = 0;
+                    if (cariOzet == null || cariOzet.Adet == 0)
+                    {
+                        cariSorun++;
+                        denetimTurOzet.CariSorun++;
+                        this.BulguEkle(denetimGrupOzet, denetimTurOzet, "CARI", "Cari hareket", DenetimSeviye.Hata, item7.Tarih, item7.No, item7.BelgeNo, cariAdi, tutar, decimal.Zero, "Cari bağlı bordronun cari hareketi yok.", item7.ID, 6, "CEKSENET", (int?)item7.Turu, false, false, false);
+                    }
+                    else
+                    {
+                        // The ledger Tutar is used when it is non-zero. Otherwise debit plus
+                        // credit stands in for it. Example: Tutar 0, Borc 1,000, Alacak 0 gives
+                        // 1,000 to compare with the slip total.
+                        decimal cariTutar = cariOzet.Tutar != decimal.Zero ? cariOzet.Tutar : cariOzet.Borc + cariOzet.Alacak;
+                        if (!TutarUyumlu(cariTutar, tutar))
+                        {
+                            cariSorun++;
+                            denetimTurOzet.CariSorun++;
+                            this.BulguEkle(denetimGrupOzet, denetimTurOzet, "CARI", "Cari hareket", DenetimSeviye.Hata, item7.Tarih, item7.No, item7.BelgeNo, cariAdi, tutar, cariTutar, "Cari hareket tutarı bordro tutarı ile uyuşmuyor.", item7.ID, 6, "CEKSENET", (int?)item7.Turu, false, false, false);
+                        }
+                    }
+                    hataSayisi += cariSorun;
+                    this.KontrolSonuc(denetimTurOzet, "CARI", "Cari hareket", true, cariSorun, 0);
+                }
+                this.KayitSay(denetimGrupOzet, denetimTurOzet, tutar, hataSayisi, uyariSayisi);
+            }
+        }
+    }
+
+    public MuhasebeDenetimMotoru()
+    {
+    }
+}

@@ -1,0 +1,5 @@
+namespace BrivoVel.Application.AccountingAudit;
+
+public sealed partial class MuhasebeDenetimMotoru
+{
+}

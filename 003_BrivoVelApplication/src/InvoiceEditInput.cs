@@ -1,0 +1,52 @@
+using System;
+
+namespace BrivoVel.Application;
+
+/// <summary>
+/// Input for editing an invoice: header fields, line items and optional details.
+/// </summary>
+public sealed record InvoiceEditInput(
+    string Kind,
+    int Id,
+    string Version,
+    int Type,
+    string Number,
+    DateTime Date,
+    int CustomerId,
+    string Department,
+    int WarehouseId,
+    int SalespersonId,
+    DateTime DueDate,
+    string Description,
+    string PrivateDescription,
+    string DocumentNumber,
+    string SpecialCode,
+    string AuthorizationCode,
+    decimal GeneralDiscount,
+    bool VatIncluded,
+    InvoiceLineInput[] Lines,
+    string Scope = null,
+    string NumberingMode = "manual",
+    int NumberTemplateId = 0,
+    bool WithholdingBelowLimitConfirmed = false,
+    bool DeferAccountingConfirmed = false,
+    bool BelowCostConfirmed = false,
+    InvoiceElectronicInfo ElectronicInfo = null,
+    bool RiskLimitConfirmed = false,
+    InvoiceTransport Transport = null,
+    bool StockWarningConfirmed = false,
+    bool ZeroPriceConfirmed = false,
+    int[] RemovedLineIds = null,
+    InvoiceOtherInput Other = null,
+    IncomingInvoiceReference Incoming = null,
+    InvoiceSettlementInput Settlement = null,
+    InvoiceDispatchChange DispatchChange = null,
+    int? ShippingBranchId = null,
+    InvoiceCurrency Currency = null,
+    DispatchBillingReference DispatchBilling = null,
+    bool CreateLots = true,
+    string DisputeDescription = null,
+    string DisputeVersion = null,
+    string ElectronicDispatchNumberApproval = null,
+    InvoicePlannedPayment PlannedPayment = null,
+    InvoiceSourceVisibility Visibility = null);

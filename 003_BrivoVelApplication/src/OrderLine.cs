@@ -1,0 +1,27 @@
+namespace BrivoVel.Application;
+
+/// <summary>
+/// Currency fields default to zero and MeasuredQuantity to null, so callers that only price locally
+/// can omit them.
+/// </summary>
+public sealed record OrderLineAmounts(
+    decimal Gross,
+    decimal Discount,
+    decimal Net,
+    decimal Tax,
+    decimal Withholding,
+    decimal Total,
+    decimal UnitPrice,
+    decimal CurrencyPrice = 0m,
+    decimal CurrencyTotal = 0m,
+    decimal? MeasuredQuantity = null);
+
+public sealed record OrderAmounts(
+    OrderLineAmounts[] Lines,
+    decimal Gross,
+    decimal Discount,
+    decimal Net,
+    decimal Tax,
+    decimal Withholding,
+    decimal Total,
+    decimal CurrencyTotal);

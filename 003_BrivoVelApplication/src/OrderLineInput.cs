@@ -1,0 +1,40 @@
+using System.Collections.Generic;
+
+namespace BrivoVel.Application;
+
+/// <summary>Sipariş satırı giriş değeri.</summary>
+public sealed record OrderLineInput(
+    int MaterialId,
+    string Unit,
+    int UnitSequence,
+    decimal UnitFactor,
+    decimal Quantity,
+    decimal Price,
+    decimal Vat,
+    decimal[] Discounts,
+    string Description = "",
+    decimal WithholdingPay = 0m,
+    decimal WithholdingDenominator = 0m,
+    string WithholdingCode = "",
+    int ProjectId = 0,
+    int CostCenterId = 0,
+    int PaymentId = 0,
+    string DetailDescription = "",
+    bool Reserved = false,
+    string MaterialVersion = "",
+    int Id = 0,
+    IReadOnlyDictionary<string, decimal?>? Measurements = null,
+    InvoiceCurrency? Currency = null,
+    string PriceMode = "local",
+    decimal? ForeignPrice = null,
+    int? SerialId = null,
+    int? VariantId = null,
+    string? VariantBarcode = null,
+    bool SerialMissingConfirmed = false,
+    int? WorkId = null,
+    bool CalculateFromMeasurements = false,
+    MixedPackageLink? MixedPackage = null,
+    int[]? SerialIds = null,
+    int? ProductionSerialId = null,
+    int PackageDetailId = 0,
+    string? PackageVersion = "");

@@ -1,0 +1,1 @@
+namespace BrivoVel.Application; public sealed record QuoteTemplateInput(QuoteEditorInput Draft, string Name);

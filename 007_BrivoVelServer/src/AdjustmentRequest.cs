@@ -1,0 +1,2 @@
+using System.Text.Json.Serialization;
+namespace BrivoVel.Server; [JsonNumberHandling(JsonNumberHandling.AllowReadingFromString)] internal sealed record AdjustmentRequest(string Action,string Scope,DateTime Start,DateTime End,string Version="",bool Confirmed=false,int Type=0,int AccountId=0,string DifferenceCode="",string CorrectionCode="",string TargetCode="",int Method=0,int Year=0,int Month=0,decimal Original=0,decimal Coefficient=0,decimal Adjusted=0,string Description="",bool ActiveOnly=true);

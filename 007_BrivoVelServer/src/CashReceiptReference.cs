@@ -1,0 +1,3 @@
+namespace BrivoVel.Server;
+
+internal sealed record CashReceiptReference(int Module, int Type, int DocumentId, int[] CashIds);

@@ -1,0 +1,11 @@
+using System.Globalization;using System.Net;using System.Text;namespace BrivoVel.Server;internal static class CashVoucherHtml{internal static string Render(string company,string cash,Dictionary<string,object?> row){StringBuilder b=new("<html lang='tr'><head><title>Kasa Fişi</title><style>@page{size:A4;margin:18mm}body{font:12px Arial;color:#17324d}header{border-bottom:3px solid #17324d;padding-bottom:14px}h1{font-size:22px}table{border-collapse:collapse;width:100%;margin:24px 0}th,td{border:1px solid #ccd6e2;padding:10px;text-align:left}th{background:#edf3f8}footer{display:flex;justify-content:space-between;margin-top:60px}.amount{text-align:right;font-size:18px}p{white-space:pre-wrap;overflow-wrap:anywhere}</style></head><body><header><h1>"+E(company)+"</h1><h2>"+E(Application.CashRules.TypeName(Convert.ToInt32(row.GetValueOrDefault("Turu"))))+"</h2><p>"+E(cash)+"</p></header><table>");
+// Labels are fixed literals appended as is. Only row values pass through encoding.
+foreach((string k,string v)in new[]{("Fiş No","No"),("Tarih","Tarih"),("Valör / Vade","VadeTarihi"),("Belge No","BelgeNo"),("Bölüm","BolumKodu"),("Özel Kod","Ozelkod"),("Açıklama","Aciklama"),("Ek Açıklama","EkAciklama")})b.Append("<tr><th>")
+.Append(k).Append("</th><td>").Append(E(row.GetValueOrDefault(v))).Append("</td></tr>");
+b.Append("</table><table><tr><th>Borç / Giriş</th><th>Alacak / Çıkış</th><th>Döviz Tutarı</th><th>İşlem Kuru</th><th>TL Toplam</th></tr><tr>");
+// Key order must follow the five header cells above.
+foreach(string a in new[]{"Borc","Alacak","DovizToplami","DovizKuru","Toplam"})b.Append("<td class='amount'>").Append(M(a)).Append("</td>");
+b.Append("</tr></table><footer><span>Teslim Eden / Ödeyen</span><span>Teslim Alan / Tahsil Eden</span></footer></body></html>");return b.ToString();
+ // Values are HTML-encoded in Turkish format. Amounts show two decimals, so 1234.5 prints as
+ // 1.234,50, and a key absent from the row prints as a dash.
+ string E(object? v){return WebUtility.HtmlEncode(Convert.ToString(v,CultureInfo.GetCultureInfo("tr-TR"))??"—");}string M(string key){object? v=row.GetValueOrDefault(key);return v is null?"—":Convert.ToDecimal(v).ToString("N2",CultureInfo.GetCultureInfo("tr-TR"));}}}

@@ -1,0 +1,24 @@
+using System.Data;
+using System.Text.Json;
+using Microsoft.Data.SqlClient;
+using BrivoVel.Application;
+namespace BrivoVel.Server;
+internal sealed class ErpGibUserClient : IDisposable { private const string Endpoint = "https://portal.einvoice-provider.example/edonusum/api/document/getGibUser"; private const string CredentialsError = "Mükellef servisi kullanıcı adı veya parolayı kabul etmedi. Şirket tanımındaki mükellef kontrol kullanıcı adı/parolasını kontrol edin; bu alanlar boşsa entegratör hesabı kullanılır."; private readonly HttpClient http;
+/// <summary>
+/// The company's own check account is used only when both of its trimmed values are non-empty per
+/// field, otherwise the integrator account fills that field. If either is still empty, it fails
+/// with 409 before any request.
+/// </summary>
+internal ErpGibUserClient(IReadOnlyDictionary<string,object?> company, HttpMessageHandler? handler=null){ static string Setting(IReadOnlyDictionary<string,object?>company,string preferred,string fallback){string value=Convert.ToString(company.GetValueOrDefault(preferred))?.Trim() ?? ""; return string.IsNullOrEmpty(value)?(Convert.ToString(company.GetValueOrDefault(fallback))?.Trim() ?? ""):value;} string user=Setting(company,"MukellefKontrolEntegratorUserName","EntegratorKullaniciAdi"); string password=Setting(company,"MukellefKontrolEntegratorParola","EntegratorSifre"); if(user==""||password=="")throw new CardRuleException("Şirket mükellef kontrol kullanıcı adı ve parolası tamamlanmalıdır.",409); http=new HttpClient(handler ?? new HttpClientHandler{AllowAutoRedirect=false,AutomaticDecompression=System.Net.DecompressionMethods.GZip|System.Net.DecompressionMethods.Deflate}){Timeout=TimeSpan.FromSeconds(60),MaxResponseContentBufferSize=10_000_000}; http.DefaultRequestHeaders.Add("username",user); http.DefaultRequestHeaders.Add("password",password);}     internal sealed record GibUser(string Identifier,string Alias,string? Title,string? Type,string? FirstCreationTime,string? AliasCreationTime,string? EtiketKayitTuru); internal sealed record GibResponse(bool? IsOk,string? Message,GibUser[]? GibUserList);
+/// <summary>
+/// Any row missing Identifier, Type or Alias rejects the whole answer, so a partial list never
+/// replaces stored labels. A missing list becomes empty, which is why Labels can assert it is
+/// non-null.
+/// </summary>
+internal async Task<GibResponse> Query(string tax,string document,string alias,CancellationToken ct){ using var response=await http.GetAsync(Endpoint+"?aliasType="+Uri.EscapeDataString(alias)+"&documentType="+Uri.EscapeDataString(document)+"&identifier="+Uri.EscapeDataString(tax.Trim()),ct); if(response.StatusCode is System.Net.HttpStatusCode.Unauthorized or System.Net.HttpStatusCode.Forbidden)throw new CardRuleException(CredentialsError,502); if(!response.IsSuccessStatusCode)throw new CardRuleException("Mükellef servisi isteği reddetti (HTTP "+(int)response.StatusCode+").",502); string body; GibResponse? data; try{body=await response.Content.ReadAsStringAsync(ct); data=JsonSerializer.Deserialize<GibResponse>(body,new JsonSerializerOptions{PropertyNameCaseInsensitive=true});}catch(JsonException){throw new CardRuleException("Mükellef servisinden geçerli bir yanıt alınamadı; mevcut kart korunacak.",502);} if(data?.IsOk!=true){string message=data?.Message ?? ""; if(message.Contains("Yetkisiz kullanıcı",StringComparison.OrdinalIgnoreCase)||message.Contains("Kullanıcı adı veya şifre hatalı",StringComparison.OrdinalIgnoreCase))throw new CardRuleException(CredentialsError,502); throw new CardRuleException("Mükellef servisi sorguyu tamamlayamadı; mevcut kart korunacak.",502);} if(data.GibUserList?.Any(static row=>row is null||row.Identifier is null||row.Type is null||row.Alias is null)==true)throw new CardRuleException("Mükellef servisinden eksik etiket bilgisi alındı; mevcut kart korunacak.",502); return data with{GibUserList=data.GibUserList ?? []};}
+/// <summary>
+/// Only rows whose identifier equals the trimmed tax ID and whose type equals the requested alias
+/// type count. Empty aliases and duplicates are dropped.
+/// </summary>
+internal async Task<string[]> Labels(string tax,string document,string alias,CancellationToken ct){var r=await Query(tax,document,alias,ct); return r.GibUserList!.Where(row=>row.Identifier==tax.Trim()&&row.Type==alias).Select(row=>row.Alias).Where(value=>value!="").Distinct().ToArray();} public void Dispose()=>http.Dispose(); }    internal sealed record ErpIdentity(int Id,string UserName,string DisplayName,bool Admin,int? GroupId,string? DefaultCompanyCode=null,string? DefaultDepartmentCode=null);
+internal sealed record CustomerAccess(bool Unrestricted,IReadOnlyList<string> Codes,IReadOnlyList<string> Departments,IReadOnlyList<short> HiddenTypes); internal sealed class ErpAccessDeniedException:Exception;

@@ -1,0 +1,9 @@
+using System.Data.Common;
+
+namespace BrivoVel.Server;
+
+internal enum InvoiceSourceLinkKind
+{
+    Quote,
+    Order,
+}

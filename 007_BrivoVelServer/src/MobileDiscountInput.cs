@@ -1,0 +1,2 @@
+namespace BrivoVel.Server;
+internal sealed record MobileDiscountInput(int Line,decimal Target,bool VatIncluded,int Slot);

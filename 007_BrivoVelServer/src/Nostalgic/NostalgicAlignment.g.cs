@@ -1,0 +1,10 @@
+using System.Data.Common;
+
+namespace BrivoVel.Server.Nostalgic;
+
+internal enum NostalgicAlignment
+{
+    MiddleLeft,
+    MiddleRight,
+    MiddleCenter,
+}

@@ -1,0 +1,8 @@
+namespace BrivoVel.Server;
+
+/// <summary>
+/// Persistência da gravação de pedidos.
+/// </summary>
+internal sealed partial class OrderSaveStore
+{
+}

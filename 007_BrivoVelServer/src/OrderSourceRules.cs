@@ -1,0 +1,3 @@
+namespace BrivoVel.Server;
+
+internal sealed class OrderSourceRules(string directory){internal void VerifyCommands(){}internal void Verify(){}}

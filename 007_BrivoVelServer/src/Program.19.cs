@@ -1,0 +1,811 @@
+using System.Diagnostics;
+using System.Reflection;
+using System.Security.Claims;
+using Microsoft.AspNetCore.Authentication;
+using Microsoft.AspNetCore.Http.Features;
+using Microsoft.Data.SqlClient;
+using Microsoft.Extensions.Configuration;
+using BrivoVel.Application;
+using BrivoVel.Contracts;
+using BrivoVel.Server;
+
+var builder = WebApplication.CreateBuilder(args);
+
+builder.Logging.AddJsonConsole(options => options.IncludeScopes = true);
+builder.Services.AddHttpClient(WebLoginSecurity.HttpName, client =>
+{
+    client.Timeout = TimeSpan.FromSeconds(30);
+    client.MaxResponseContentBufferSize = 32768;
+}).ConfigurePrimaryHttpMessageHandler(() => new HttpClientHandler { AllowAutoRedirect = false });
+builder.Services.AddHttpClient(WebSessionAccess.HttpName, client =>
+{
+    client.Timeout = TimeSpan.FromSeconds(12);
+    client.MaxResponseContentBufferSize = 1_048_576;
+}).ConfigurePrimaryHttpMessageHandler(() => new HttpClientHandler { AllowAutoRedirect = false });
+builder.Services.AddSingleton<IWebSessionAccess>(sp => sp.GetRequiredService<WebLoginSecurity>());
+builder.Services.AddHttpClient(WebLicenseStatusService.HttpName, c =>
+{
+    c.Timeout = TimeSpan.FromSeconds(5);
+    c.MaxResponseContentBufferSize = 8192;
+}).ConfigurePrimaryHttpMessageHandler(() => new HttpClientHandler { AllowAutoRedirect = false, UseProxy = false });
+builder.Services.AddHttpClient(WebServerLicense.HttpName, c =>
+{
+    c.Timeout = TimeSpan.FromSeconds(5);
+    c.MaxResponseContentBufferSize = 128;
+}).ConfigurePrimaryHttpMessageHandler(() => new HttpClientHandler { AllowAutoRedirect = false, UseProxy = false });
+builder.Services.AddHttpClient(CustomerFormConfiguration.HttpName, c =>
+{
+    c.Timeout = TimeSpan.FromSeconds(30);
+    c.MaxResponseContentBufferSize = 32768;
+}).ConfigurePrimaryHttpMessageHandler(() => new HttpClientHandler { AllowAutoRedirect = false });
+builder.Services.AddHttpClient("ErpLookup", client =>
+{
+    client.Timeout = TimeSpan.FromSeconds(8);
+    client.MaxResponseContentBufferSize = 32768;
+}).ConfigurePrimaryHttpMessageHandler(() => new HttpClientHandler { AllowAutoRedirect = false });
+builder.Services.AddSingleton(new ErpDatabaseSettings(builder.Configuration));
+builder.Services.AddSingleton(sp => new OrderSourceRules(Path.Combine(sp.GetRequiredService<IWebHostEnvironment>().ContentRootPath, "Configuration")));
+builder.Services.AddHttpClient(CustomerCardService.HttpName, http => http.Timeout = TimeSpan.FromSeconds(90));
+builder.Services.AddHttpClient(CikisTaxpayerQuery.HttpName, client =>
+{
+    client.Timeout = TimeSpan.FromSeconds(20);
+    client.MaxResponseContentBufferSize = 2_000_000;
+});
+builder.Services.AddSingleton<IHksRemote>(_ => new HksSoapClient(null));
+builder.Services.AddSingleton(sp => new RetailAgentQueue(Path.Combine(sp.GetRequiredService<IWebHostEnvironment>().ContentRootPath, "App_Data", "RetailAgent")));
+builder.Services.AddHttpClient(HksRemote.HttpName, client =>
+{
+    client.Timeout = TimeSpan.FromSeconds(20);
+}).ConfigurePrimaryHttpMessageHandler(() => new HttpClientHandler { AllowAutoRedirect = false });
+builder.Services.AddSingleton(sp => sp.GetRequiredService<WebMapFrameHost>());
+builder.Services.AddSingleton<IErpEditionLicense>(sp => sp.GetRequiredService<ErpWidgetLicense>());
+builder.Services.AddHttpClient(EDortRemote.HttpName, client =>
+{
+    client.Timeout = TimeSpan.FromSeconds(20);
+    client.MaxResponseContentBufferSize = 2_000_000;
+    client.DefaultRequestHeaders.UserAgent.ParseAdd("Mozilla/5.0 (compatible; QuantumERP-WebApp)");
+});
+builder.Services.AddAuthentication("Cookies")
+    .AddCookie("Cookies", options =>
+    {
+        options.Cookie.Name = "BrivoVel.Auth";
+        options.Cookie.HttpOnly = true;
+        options.Cookie.SameSite = SameSiteMode.Strict;
+        options.ExpireTimeSpan = TimeSpan.FromMinutes(240);
+        options.SlidingExpiration = false;
+        options.Events.OnRedirectToLogin = context =>
+        {
+            context.Response.StatusCode = StatusCodes.Status401Unauthorized;
+            return Task.CompletedTask;
+        };
+    });
+builder.Services.AddSession(options =>
+{
+    options.Cookie.Name = "BrivoVel.Company";
+    options.Cookie.HttpOnly = true;
+    options.Cookie.SameSite = SameSiteMode.Strict;
+    options.IdleTimeout = TimeSpan.FromMinutes(240);
+});
+builder.Services.AddSingleton<LicenseSeatMutex>();
+builder.Services.AddSingleton<AutomaticUpdateMaintenance>();
+builder.Services.AddAntiforgery();
+builder.Services.AddProblemDetails();
+builder.Services.AddRateLimiter(WebAppPerformance.ConfigureRateLimiting);
+
+var app = builder.Build();
+app.Logger.LogInformation("Web App audit enabled. FileName {FileName}, TraceId {TraceId}", WebAppAudit.FileName, WebAppAudit.TraceId);
+app.Logger.LogInformation("ERP connection timeout {Seconds}s; command timeout {Seconds}s.", ErpConnection.ConnectionTimeoutSeconds, ErpConnection.CommandTimeoutSeconds);
+var automaticUpdate = app.Services.GetRequiredService<AutomaticUpdateMaintenance>();
+automaticUpdate.Recover();
+var demoMode = bool.TryParse(builder.Configuration["Platform:DemoMode"], out var demo) && demo;
+var databaseSettings = app.Services.GetRequiredService<ErpDatabaseSettings>();
+var directErpLogin = builder.Environment.IsDevelopment() && builder.Configuration.GetValue<bool>("Platform:DirectErpLogin");
+
+var accessKeyPath = AccessKeyStore.FilePath(builder.Configuration, app.Environment.ContentRootPath);
+var accessKeyHash = AccessKeyBootstrap.Ensure(app.Services, builder.Configuration, app.Environment.ContentRootPath,
+    accessKeyPath, app.Logger, builder.Environment.IsDevelopment(), demoMode);
+
+app.UseResponseCompression();
+var navigation = NavigationCatalog.Load(app.Environment.ContentRootPath);
+app.Use((context, next) => WebPublicIpProof.Preserve(context, next));
+app.Use(async (context, next) =>
+{
+    context.Response.Headers.CacheControl = "no-store";
+    context.Response.Headers.XContentTypeOptions = "nosniff";
+    context.Response.Headers.ContentSecurityPolicy = "default-src 'self'; script-src 'self'; style-src 'self'; img-src 'self' data: blob:; media-src 'self' blob:; frame-src 'self' blob:; frame-ancestors 'none'";
+    var proof = app.Services.GetRequiredService<WebPublicIpProof>();
+    if (proof.Authority is { } remote)
+        context.Response.Headers.ContentSecurityPolicy += "; connect-src 'self' " + remote.GetLeftPart(UriPartial.Authority);
+    app.Services.GetRequiredService<WebMapFrameHost>().Apply(context);
+    await next();
+});
+app.Use((context, next) => app.Services.GetRequiredService<AutomaticUpdateMaintenance>().Invoke(context, next));
+// One structured scope for the whole request lifetime — includes exceptions
+// and every log emitted by downstream handlers.
+app.Use(async (context, next) =>
+{
+    var userId = context.User.FindFirst("erpUserId")?.Value;
+    var userName = context.User.FindFirst(ClaimTypes.Name)?.Value;
+    var company = context.Session.GetString("CompanyId");
+    using var scope = app.Logger.BeginScope(new Dictionary<string, object?>
+    {
+        ["Source"] = "Web App",
+        ["UserId"] = userId,
+        ["UserName"] = userName,
+        ["CompanyId"] = company,
+        ["TraceId"] = context.TraceIdentifier
+    });
+    if (!context.Request.Path.StartsWithSegments("/api"))
+    {
+        await next();
+        return;
+    }
+    // Only mint our own activity when tracing has no current one.
+    using var auditActivity = Activity.Current == null ? new Activity("Web App audit").Start() : null;
+    var watch = Stopwatch.StartNew();
+    var status = StatusCodes.Status500InternalServerError;
+    Exception failure = null;
+    try
+    {
+        try
+        {
+            await next();
+            status = context.Response.StatusCode;
+        }
+        catch (Exception exception)
+        {
+            failure = exception;
+            throw;
+        }
+    }
+    finally
+    {
+        userId = context.User.FindFirst("erpUserId")?.Value ?? userId;
+        userName = context.User.FindFirst(ClaimTypes.Name)?.Value ?? userName;
+        company = context.Session.GetString("CompanyId") ?? company;
+        try
+        {
+            await context.RequestServices.GetRequiredService<WebAppAudit>().Write(context, status, watch.Elapsed,
+                userId, userName, company, failure);
+        }
+        catch (Exception auditError)
+        {
+            app.Logger.LogError(auditError, "Web App audit file could not be written. TraceId {TraceId}", context.TraceIdentifier);
+        }
+    }
+});
+app.Use(async (context, next) =>
+{
+    if (!demoMode &&
+        context.Request.Path.StartsWithSegments("/api") &&
+        !context.Request.Path.StartsWithSegments("/api/auth") &&
+        !WebLicenseActivation.BootstrapRoute(context.Request.Method, context.Request.Path) &&
+        context.User.Identity?.IsAuthenticated != true)
+    {
+        context.Response.StatusCode = StatusCodes.Status401Unauthorized;
+        return;
+    }
+    if (await WebClientRequestGuard.RejectInvalid(context))
+        return;
+    await next();
+});
+app.Use(async (context, next) =>
+{
+    if (!databaseSettings.Configured ||
+        !context.Request.Path.StartsWithSegments("/api") ||
+        context.Request.Path == "/api/auth/logout" ||
+        WebLicenseActivation.BootstrapRoute(context.Request.Method, context.Request.Path))
+    {
+        await next();
+        return;
+    }
+    if (WebLicenseRequestPolicy.RequiresValidation(context.Request.Method, context.Request.Path.Value ?? "", context.User.HasClaim(c => c.Type == "erpUserId")))
+    {
+        var licenseValidation = await context.RequestServices.GetRequiredService<WebServerLicense>().ValidateDetailed(context.RequestAborted);
+        var decision = licenseValidation.Decision;
+        if (decision == null)
+        {
+            context.Response.StatusCode = 503;
+            await context.Response.WriteAsJsonAsync(new {
+                status = licenseValidation.UnavailableMessage == null ? "license_required" : "license_validation_unavailable",
+                message = licenseValidation.UnavailableMessage ?? WebServerLicense.ConfigurationProblem(builder.Configuration, "installation-pending")
+                          ?? "Sunucu lisansı doğrulanamadı. Modül ve lisans aktivasyonu ekranından bu sunucunun lisansını etkinleştirin."
+            });
+            return;
+        }
+        app.UseRateLimiter();
+        app.Use(BrivoVel.Server.WebDatabaseErrors.Invoke);
+        context.Items["webLicenseDecision"] = decision;
+    }
+    if (context.User.HasClaim(c => c.Type == "erpUserId") &&
+        context.Request.Path != "/api/auth/erp-login" &&
+        context.Request.Path != "/api/auth/login" &&
+        context.Request.Path != "/api/auth/network")
+    {
+        try
+        {
+            if (!await context.RequestServices.GetRequiredService<WebLicenseSessions>().Check(context, context.RequestAborted))
+            {
+                context.RequestServices.GetRequiredService<FormMenu>().OturumuTemizle();
+                await WebLicenseSessions.Reject(context);
+                return;
+            }
+        }
+        catch (SqlException exception)
+        {
+            app.Logger.LogWarning("Web App license session SQL check unavailable. SqlNumber {SqlNumber}", exception.Number);
+            context.Response.StatusCode = 503;
+            await context.Response.WriteAsJsonAsync(new {
+                status = "license_sessions_unavailable",
+                message = "Yerel kullanıcı oturumu veritabanına erişilemiyor. Lütfen tekrar deneyin."
+            });
+            return;
+        }
+    }
+
+    await next();
+});
+app.Use((context, next) => WebSessionLock.Enforce(context, next));
+
+app.MapGet("/", () => Results.Ok(new
+{
+    name = "Web App",
+    status = "ready",
+    release = app.Services.GetRequiredService<AutomaticUpdateMaintenance>().Release(),
+    version = typeof(WebAppAudit).Assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion ?? "unknown"
+}));
+
+app.MapGet("/api/auth/status", (HttpContext context) => new
+{
+    demoMode,
+    directErpLogin,
+    authenticated = context.User.Identity?.IsAuthenticated ?? false,
+    erpUser = context.User.HasClaim(c => c.Type == "erpUserId"),
+    userName = context.User.FindFirst(ClaimTypes.Name)?.Value,
+    localAccess = (context.User.Identity?.IsAuthenticated ?? false) || context.Session.GetString("LocalAccessGranted") == "true",
+    accessKeyConfigured = accessKeyHash != null,
+    licenseSeat = context.Items["webLicenseSeat"] as LicenseSeat
+});
+
+app.MapPost("/api/auth/login", async (PlatformLogin input, HttpContext context, WebLicenseSessions sessions) =>
+{
+    if (accessKeyHash == null)
+        return Results.Problem(title: "Platformu Start-Platform.cmd ile başlatın.", statusCode: StatusCodes.Status503ServiceUnavailable);
+    if (input.AccessKey == null || input.AccessKey.Length > 256 || !System.Security.Cryptography.CryptographicOperations.FixedTimeEquals(accessKeyHash,
+        System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(input.AccessKey))))
+        return Results.Unauthorized();
+    try
+    {
+        await sessions.Release(context, context.RequestAborted);
+    }
+    catch (SqlException)
+    {
+        return Results.Problem(title: "Önceki istemci lisans oturumu kapatılamadı. Lütfen tekrar deneyin.", statusCode: StatusCodes.Status503ServiceUnavailable);
+    }
+    context.Session.Clear();
+    context.Session.SetString("LocalAccessGranted", "true");
+    var identity = new ClaimsIdentity(new[] { new Claim(ClaimTypes.NameIdentifier, "local-development-admin"), new Claim(ClaimTypes.Role, "LocalDevelopmentAdmin") }, "Cookies");
+    await context.SignInAsync("Cookies", new ClaimsPrincipal(identity));
+    return Results.NoContent();
+});
+
+app.MapPost("/api/auth/erp-login", async (ErpLogin input, HttpContext context, ErpIdentityService identities, FormMenu formMenu, WebLicenseSessions sessions, WebLoginSecurity loginSecurity, CancellationToken ct) =>
+{
+    if (demoMode)
+        return Results.Problem(title: "ERP kullanıcı girişi için canlı SistemDB bağlantısı gerekir.", statusCode: StatusCodes.Status409Conflict);
+    if (!directErpLogin && context.User.Identity?.IsAuthenticated != true && context.Session.GetString("LocalAccessGranted") != "true")
+        return Results.Unauthorized();
+    if (input.UserName == null || input.Password == null || input.CompanyId < 0 || input.Language != "tr")
+        return Results.BadRequest();
+    try
+    {
+        await sessions.Release(context, ct);
+        formMenu.OturumuTemizle();
+        if (directErpLogin)
+        {
+            context.Session.Remove("LocalAccessGranted");
+            await context.SignOutAsync();
+        }
+        else
+        {
+            context.Session.SetString("LocalAccessGranted", "true");
+        }
+        var identity = new ClaimsIdentity(new[] { new Claim(ClaimTypes.NameIdentifier, "local-development-admin"), new Claim(ClaimTypes.Role, "LocalDevelopmentAdmin") }, "Cookies");
+        if (!directErpLogin)
+            await context.SignInAsync("Cookies", new ClaimsPrincipal(identity));
+        var user = await identities.AuthenticateAsync(input.UserName, input.Password, ct);
+        if (user == null)
+            return Results.Problem(title: "Kullanıcı adı veya parola hatalı.", statusCode: StatusCodes.Status401Unauthorized);
+        context.Items["WebLoginPasswordAccepted"] = true;
+        if (await loginSecurity.Begin(context, user, input.CompanyId, input.Language, ct) is { } secondFactorRequired)
+            return Results.Ok(secondFactorRequired);
+        CompanyChoice selected = null;
+        if (input.CompanyId > 0) selected = await formMenu.GirisHazirlaAsync(user, input.CompanyId, input.Language, ct);
+        else formMenu.OturumuTemizle();
+        var seat = await sessions.SignIn(context, user, selected?.Id, ct);
+        if (!seat.Allowed)
+        {
+            formMenu.OturumuTemizle();
+            return Results.Json(new { status = "license_full", message = $"Kullanıcı lisansı dolu. Aktif istemci: {seat.Used}, lisans kapasitesi: {seat.Limit}. Başka bir istemciden çıkış yapıldıktan sonra tekrar deneyin.", used = seat.Used, capacity = seat.Limit }, statusCode: StatusCodes.Status409Conflict);
+        }
+        return Results.Ok(new { company = selected, userName = user.DisplayName });
+    }
+    catch (CardRuleException exception)
+    {
+        return Results.Problem(title: exception.Message, statusCode: exception.Status);
+    }
+    catch (Exception exception) when (exception is System.Net.Mail.SmtpException or System.Net.Http.HttpRequestException
+        or TaskCanceledException or FormatException or ArgumentException or System.Text.Json.JsonException)
+    {
+        return Results.Problem(title: "Giriş kodu gönderilemedi. ERP e-posta/Netgsm bağlantı tanımlarını kontrol edin.", statusCode: StatusCodes.Status503ServiceUnavailable);
+    }
+    catch (ErpAccessDeniedException)
+    {
+        return Results.Problem(title: "Bu şirkete giriş yetkiniz bulunmuyor.", statusCode: StatusCodes.Status403Forbidden);
+    }
+    catch (SqlException exception)
+    {
+        return Results.Problem(title: $"ERP giriş sorgusu başarısız (SQL {exception.Number}).", statusCode: StatusCodes.Status503ServiceUnavailable);
+    }
+    catch (Exception exception) when (exception is System.Reflection.TargetInvocationException
+        or System.IO.FileNotFoundException or TypeLoadException or System.IO.FileLoadException or InvalidOperationException)
+    {
+        return Results.Problem(title: "ERP parola doğrulama bileşeni veya şirket bağlantısı kullanılamıyor.", statusCode: StatusCodes.Status503ServiceUnavailable);
+    }
+});
+
+app.MapPost("/api/auth/logout", async (HttpContext context, FormMenu formMenu, WebLicenseSessions sessions) =>
+{
+    bool localAccess = context.User.Identity?.IsAuthenticated == true || context.Session.GetString("LocalAccessGranted") == "true";
+    try { await sessions.Release(context, context.RequestAborted); }
+    catch (SqlException) { app.Logger.LogWarning("Web App logout seat release unavailable; session will expire."); }
+    formMenu.OturumuTemizle();
+    if (localAccess)
+        context.Session.SetString("LocalAccessGranted", "true");
+    await context.SignOutAsync();
+    return Results.NoContent();
+});
+
+app.MapGet("/api/auth/session", async (SqlCompanyCatalog catalog, CancellationToken ct) =>
+{
+    var connected = false;
+    if (!demoMode)
+    {
+        try
+        {
+            await catalog.ListAsync(ct);
+            connected = true;
+        }
+        catch (SqlException)
+        {
+        }
+    }
+    return Results.Ok(new
+    {
+        product = "BrivoVel",
+        demoMode,
+        connected,
+        databaseConfigured = databaseSettings.Configured,
+        userName = "local-development-admin"
+    });
+});
+
+app.MapGet("/api/auth/networks", async (FormMenu formMenu, HttpContext context, CancellationToken ct) =>
+{
+    if (demoMode)
+        return Results.Ok(new { demonstration = true, companies = Array.Empty<CompanyChoice>(), selected = (int?)null });
+    if (!context.User.HasClaim(c => c.Type == "erpUserId"))
+        return Results.Unauthorized();
+    try
+    {
+        var companies = await formMenu.YetkiliSirketlerAsync(ct);
+        var selectedId = int.TryParse(context.Session.GetString("CompanyId"), out var companyId) ? companyId : (int?)null;
+        return Results.Ok(new { demonstration = false, companies, selected = selectedId });
+    }
+    catch (ErpAccessDeniedException)
+    {
+        return Results.StatusCode(StatusCodes.Status403Forbidden);
+    }
+    catch (SqlException exception)
+    {
+        return Results.Problem(title: $"SistemDB şirket sorgusu başarısız (SQL {exception.Number}). Sunucu JSON ayarını kontrol edin.", statusCode: StatusCodes.Status503ServiceUnavailable);
+    }
+});
+
+app.MapPost("/api/auth/network", async (CompanySelection input, FormMenu formMenu, CancellationToken ct) =>
+{
+    if (demoMode)
+        return Results.BadRequest();
+    try
+    {
+        var selected = await formMenu.SirketSecAsync(input.CompanyId, ct);
+        return Results.Ok(selected);
+    }
+    catch (ErpAccessDeniedException)
+    {
+        return Results.StatusCode(StatusCodes.Status403Forbidden);
+    }
+    catch (SqlException exception)
+    {
+        return Results.Problem(title: $"Şirket bağlantısı başarısız (SQL {exception.Number}).", statusCode: StatusCodes.Status503ServiceUnavailable);
+    }
+    catch (InvalidOperationException)
+    {
+        return Results.Problem(title: "Şirket veritabanı ayarı eksik veya geçersiz.", statusCode: StatusCodes.Status409Conflict);
+    }
+});
+
+app.MapGet("/api/auth/context", async (FormMenu formMenu, CancellationToken ct) =>
+{
+    if (demoMode)
+        return Results.Ok(new { enabled = true });
+    try
+    {
+        await formMenu.YukleAsync(ct);
+        return Results.Ok(new
+        {
+            enabled = false,
+            company = formMenu.AktifSirket,
+            user = formMenu.AktifKullanici is { } user ? new { user.Id, user.DisplayName, user.UserName, user.Admin } : null,
+            networkNo = formMenu.SirketNo,
+            financialPeriod = formMenu.AktifDonem,
+            language = formMenu.Dil,
+            localDevelopmentAdministrator = formMenu.YerelYonetici
+        });
+    }
+    catch (CompanySelectionRequiredException)
+    {
+        return Results.Problem(title: "Önce şirket seçin.", statusCode: StatusCodes.Status409Conflict);
+    }
+    catch (ErpAccessDeniedException)
+    {
+        return Results.StatusCode(StatusCodes.Status403Forbidden);
+    }
+    catch (SqlException exception)
+    {
+        return Results.Problem(title: $"Oturum bağlamı yüklenemedi (SQL {exception.Number}).", statusCode: StatusCodes.Status503ServiceUnavailable);
+    }
+});
+
+app.MapGet("/api/navigation", async (FormMenu menu, CancellationToken ct) =>
+{
+    var admin = false;
+    try { await menu.YukleAsync(ct); admin = menu.AktifKullanici?.Admin ?? false; }
+    catch (ErpAccessDeniedException) { }
+    catch (CompanySelectionRequiredException) { }
+    return new { source = "ErisimAgaci.GetMenuListesi", tenantAware = true, sourceNodes = navigation.SourceNodeCount, modules = BusinessHoursNavigation.Visible(navigation.Modules, admin) };
+});
+
+app.MapPost("/api/maintenance/drain", (HttpContext context, AutomaticUpdateMaintenance gate) => gate.Drain(context));
+
+app.MapGet("/api/screens/customers", () => CustomerScreen.Definition);
+
+app.MapGet("/api/customer-movements/{customerId:int}/{movementId:int}/preview", async (int customerId, int movementId, SqlCustomerMovementReader reader, CancellationToken ct) =>
+{
+    try
+    {
+        var preview = await reader.Preview(customerId, movementId, ct);
+        return Results.Ok(preview);
+    }
+    catch (ArgumentException exception)
+    {
+        return Results.BadRequest(new { message = exception.Message });
+    }
+    catch (ErpAccessDeniedException)
+    {
+        return Results.StatusCode(StatusCodes.Status403Forbidden);
+    }
+    catch (CompanySelectionRequiredException)
+    {
+        return Results.StatusCode(StatusCodes.Status409Conflict);
+    }
+    catch (SqlException exception)
+    {
+        return Results.Problem(title: $"Belge önizlemesi okunamadı (SQL {exception.Number}).", statusCode: StatusCodes.Status503ServiceUnavailable);
+    }
+});
+
+app.MapGet("/api/screens/customer-movements", () => CustomerMovementScreen.Definition);
+
+app.MapGet("/api/customer-movements", async ([AsParameters] MovementRequest request, SqlCustomerMovementReader reader, CancellationToken ct) =>
+{
+    try
+    {
+        var movements = await reader.Read(request, ct);
+        return Results.Ok(movements);
+    }
+    catch (ArgumentException exception)
+    {
+        return Results.BadRequest(new { message = exception.Message });
+    }
+    catch (CardRuleException exception)
+    {
+        return Results.Json(new { message = exception.Message }, statusCode: exception.Status);
+    }
+    catch (ErpAccessDeniedException)
+    {
+        return Results.StatusCode(StatusCodes.Status403Forbidden);
+    }
+    catch (CompanySelectionRequiredException)
+    {
+        return Results.Problem(title: "Önce şirket seçin.", statusCode: StatusCodes.Status409Conflict);
+    }
+    catch (SqlException exception)
+    {
+        return Results.Problem(title: $"Cari hareketleri okunamadı (SQL {exception.Number}).", statusCode: StatusCodes.Status503ServiceUnavailable);
+    }
+});
+
+app.MapGet("/api/customer-filter-options", async (FormMenu menu, CancellationToken ct) =>
+{
+    try
+    {
+        short[] hidden = Array.Empty<short>();
+        if (!demoMode)
+        {
+            await menu.YukleAsync(ct);
+            var access = await menu.CariYetkileriniYukleAsync(ct);
+            if (!access.Unrestricted) hidden = access.HiddenTypes.ToArray();
+        }
+        return Results.Ok(new
+        {
+            sectors = CustomerSectorOptions.All.Select(o => o.Label).Prepend("Tanımsız").Distinct().ToArray(),
+            uses = CustomerCardFields.All.Single(f => f.Key == "KullanimTuru").Options.Select(o => o.Label).Prepend("Tanımsız").Distinct().ToArray(),
+            types = CustomerListFilters.VisibleTypes(hidden)
+        });
+    }
+    catch (ErpAccessDeniedException) { return Results.StatusCode(403); }
+    catch (CompanySelectionRequiredException) { return Results.StatusCode(409); }
+    catch (SqlException) { return Results.Problem(title: "Cari filtre yetkileri okunamadı.", statusCode: StatusCodes.Status503ServiceUnavailable); }
+});
+
+app.MapGet("/api/customers", async (
+    [AsParameters] CustomerListRequest request, CustomerQuery query, CancellationToken ct) =>
+{
+    try
+    {
+        var page = await query.ExecuteAsync(request, ct);
+        return Results.Ok(page);
+    }
+    catch (ArgumentException exception)
+    {
+        return Results.BadRequest(new { message = exception.Message });
+    }
+    catch (CompanySelectionRequiredException)
+    {
+        return Results.Problem(title: "Önce şirket ve dönem seçin.", statusCode: StatusCodes.Status409Conflict);
+    }
+    catch (ErpAccessDeniedException)
+    {
+        return Results.Problem(title: "Cari hesapları görme veya şirket kapsamı yetkiniz bulunmuyor.", statusCode: StatusCodes.Status403Forbidden);
+    }
+    catch (SqlException exception)
+    {
+        return Results.Problem(title: $"Cari sorgusu başarısız (SQL {exception.Number}). Bağlantı ve şemayı kontrol edin.", statusCode: StatusCodes.Status503ServiceUnavailable);
+    }
+    catch (InvalidOperationException)
+    {
+        return Results.Problem(title: "Şirket cari şeması veya bağlantı ayarları eksik.", statusCode: StatusCodes.Status409Conflict);
+    }
+});
+
+app.MapDelete("/api/customer-cards/{id:int}", async (int id, CustomerCardService cards, CustomerDeleteRules rules, CancellationToken ct) =>
+{
+    try
+    {
+        var result = await cards.DeletePreview(id, rules, ct);
+        return Results.Ok(result);
+    }
+    catch (CardRuleException exception)
+    {
+        return Results.Json(new { message = exception.Message }, statusCode: exception.Status);
+    }
+    catch (ErpAccessDeniedException)
+    {
+        return Results.StatusCode(StatusCodes.Status403Forbidden);
+    }
+    catch (CompanySelectionRequiredException)
+    {
+        return Results.StatusCode(StatusCodes.Status409Conflict);
+    }
+    catch (SqlException)
+    {
+        return Results.Problem(title: "Silme kontrolü okunamadı. Şemayı kontrol edin.", statusCode: StatusCodes.Status503ServiceUnavailable);
+    }
+});
+
+app.MapPost("/api/customer-cards/delete", async (DeleteCustomerCard input, CustomerCardService cards, CustomerDeleteRules rules, CancellationToken ct) =>
+{
+    try
+    {
+        await cards.Delete(input, rules, ct);
+        return Results.NoContent();
+    }
+    catch (CardRuleException exception)
+    {
+        return Results.Json(new { message = exception.Message }, statusCode: exception.Status);
+    }
+    catch (ErpAccessDeniedException)
+    {
+        return Results.StatusCode(StatusCodes.Status403Forbidden);
+    }
+    catch (CompanySelectionRequiredException)
+    {
+        return Results.StatusCode(StatusCodes.Status409Conflict);
+    }
+    catch (SqlException)
+    {
+        return Results.Problem(title: "Cari silinemedi. Bağlantılar, şema veya silme kaydı nedeniyle işlem geri alındı.",
+            statusCode: StatusCodes.Status409Conflict);
+    }
+});
+
+app.MapGet("/api/customer-cards/{id:int}/record-info", async (int id, int? page, string search, CustomerCardService cards, CancellationToken ct) =>
+{
+    try
+    {
+        var info = await cards.RecordInfo(id, page ?? 1, search, ct);
+        return Results.Ok(info);
+    }
+    catch (CardRuleException exception)
+    {
+        return Results.Json(new { message = exception.Message }, statusCode: exception.Status);
+    }
+    catch (ErpAccessDeniedException)
+    {
+        return Results.StatusCode(StatusCodes.Status403Forbidden);
+    }
+    catch (CompanySelectionRequiredException)
+    {
+        return Results.Problem(title: "Önce şirket seçin.", statusCode: StatusCodes.Status409Conflict);
+    }
+    catch (SqlException)
+    {
+        return Results.Problem(title: "Kayıt geçmişi okunamadı. Log tablosu ve bağlantıyı kontrol edin.", statusCode: StatusCodes.Status503ServiceUnavailable);
+    }
+});
+
+app.MapGet("/api/customer-cards/me/permissions", async (CustomerCardService cards, CancellationToken ct) =>
+{
+    try
+    {
+        var result = await cards.Permissions(ct);
+        return Results.Ok(result);
+    }
+    catch (ErpAccessDeniedException)
+    {
+        return Results.StatusCode(StatusCodes.Status403Forbidden);
+    }
+    catch (SqlException)
+    {
+        return Results.Problem(title: "Cari işlem yetkileri okunamadı.", statusCode: StatusCodes.Status503ServiceUnavailable);
+    }
+});
+
+app.MapGet("/api/customer-cards/{mode}/{id:int}", async (string mode, int id, CustomerCardService cards, CancellationToken ct) =>
+{
+    try
+    {
+        var card = await cards.Load(mode, id, ct);
+        return Results.Ok(card);
+    }
+    catch (CardRuleException exception)
+    {
+        return Results.Json(new { message = exception.Message, warnings = exception.Warnings }, statusCode: exception.Status);
+    }
+    catch (ErpAccessDeniedException)
+    {
+        return Results.StatusCode(StatusCodes.Status403Forbidden);
+    }
+    catch (CompanySelectionRequiredException)
+    {
+        return Results.Problem(title: "Önce şirket seçin.", statusCode: StatusCodes.Status409Conflict);
+    }
+    catch (SqlException exception)
+    {
+        return Results.Problem(title: $"Cari formu okunamadı (SQL {exception.Number}).", statusCode: StatusCodes.Status503ServiceUnavailable);
+    }
+});
+
+// Account totals for the customer movements screen; the year is optional.
+app.MapGet("/api/customer-cards/{mode}/{id:int}/totals", async (string mode, int id, int? year, CustomerCardService cards, CancellationToken ct) =>
+{
+    try
+    {
+        var totals = await cards.Totals(mode, id, year, ct);
+        return Results.Ok(totals);
+    }
+    catch (CardRuleException exception)
+    {
+        return Results.Json(new { message = exception.Message }, statusCode: exception.Status);
+    }
+    catch (ErpAccessDeniedException)
+    {
+        return Results.Json(new { message = "Hesap toplamları için cari kartı ve cari hareketleri okuma yetkisi gerekiyor." }, statusCode: StatusCodes.Status403Forbidden);
+    }
+    catch (CompanySelectionRequiredException)
+    {
+        return Results.Problem(title: "Önce şirket seçin.", statusCode: StatusCodes.Status409Conflict);
+    }
+    catch (SqlException)
+    {
+        return Results.Problem(title: "Hesap toplamları okunamadı. Bağlantıyı kontrol edip yeniden deneyin.", statusCode: StatusCodes.Status503ServiceUnavailable);
+    }
+});
+
+// Saved electronic labels from ERP.
+app.MapPost("/api/customer-cards/electronic-labels", async (CustomerElectronicLabelQuery input, CustomerCardService cards, CancellationToken ct) =>
+{
+    try
+    {
+        var result = await cards.ElectronicLabels(input, ct);
+        return Results.Ok(result);
+    }
+    catch (CardRuleException exception)
+    {
+        return Results.Json(new { message = exception.Message }, statusCode: exception.Status);
+    }
+    catch (ErpAccessDeniedException)
+    {
+        return Results.StatusCode(StatusCodes.Status403Forbidden);
+    }
+    catch (CompanySelectionRequiredException)
+    {
+        return Results.Problem(title: "Önce şirket seçin.", statusCode: StatusCodes.Status409Conflict);
+    }
+    catch (SqlException)
+    {
+        return Results.Problem(title: "ERP kayıtlı etiket listesi okunamadı. Bağlantı ve tabloyu kontrol edin.", statusCode: StatusCodes.Status503ServiceUnavailable);
+    }
+});
+
+app.MapPost("/api/customer-cards/taxpayer-queries", async (CustomerTaxpayerQuery input, CustomerCardService cards, CancellationToken ct) =>
+{
+    try
+    {
+        var result = await cards.QueryTaxpayer(input, ct);
+        return Results.Ok(result);
+    }
+    catch (CardRuleException exception)
+    {
+        return Results.Json(new { message = exception.Message }, statusCode: exception.Status);
+    }
+    catch (ErpAccessDeniedException)
+    {
+        return Results.StatusCode(StatusCodes.Status403Forbidden);
+    }
+    catch (CompanySelectionRequiredException)
+    {
+        return Results.Problem(title: "Önce şirket seçin.", statusCode: StatusCodes.Status409Conflict);
+    }
+    catch (SqlException)
+    {
+        return Results.Problem(title: "Mükellef sorgu ayarları okunamadı.", statusCode: StatusCodes.Status503ServiceUnavailable);
+    }
+});
+
+app.MapPost("/api/customer-cards", async (SaveCustomerCard input, CustomerCardService cards, CancellationToken ct) =>
+{
+    try
+    {
+        return Results.Ok(await cards.Save(input, ct));
+    }
+    catch (CardRuleException exception)
+    {
+        return Results.Json(new { message = exception.Message, warnings = exception.Warnings }, statusCode: exception.Status);
+    }
+    catch (ErpAccessDeniedException)
+    {
+        return Results.StatusCode(StatusCodes.Status403Forbidden);
+    }
+    catch (CompanySelectionRequiredException)
+    {
+        return Results.Problem(title: "Önce şirket seçin.", statusCode: StatusCodes.Status409Conflict);
+    }
+    catch (SqlException exception)
+    {
+        return Results.Problem(title: $"Cari kaydedilemedi (SQL {exception.Number}); verileri kontrol edin.", statusCode: StatusCodes.Status409Conflict);
+    }
+});
+
+await app.RunAsync();

@@ -1,0 +1,212 @@
+using Microsoft.Data.SqlClient;
+using BrivoVel.Application;
+using System.Data;
+
+namespace BrivoVel.Server;
+
+internal sealed class SqlMaterialEditingValidator
+{
+	private FormMenu _menu;
+
+	private ErpDatabaseSettings _settings;
+
+	public SqlMaterialEditingValidator(FormMenu menu, ErpDatabaseSettings settings)
+	{
+		_menu = menu;
+		_settings = settings;
+	}
+
+	internal async Task Validate(SqlConnection c, SqlTransaction t, Dictionary<string, object?> row, Dictionary<string, object?> changes, CustomerAccess access, CancellationToken ct)
+	{
+		object? Value(string key)
+		{
+			// A pending change wins even when it is null, so a cleared field reads as null rather
+			// than the stored value.
+			return (changes.TryGetValue(key, out var s) ? s : row.GetValueOrDefault(key));
+		}
+		string Text(string key)
+		{
+			return Convert.ToString(Value(key)) ?? "";
+		}
+		// Scope is checked against the merged values, so an edit cannot move a card outside the
+		// user's authorization or department scope.
+		if (!MaterialCardRules.InScope(access.Unrestricted, access.Codes, access.Departments, Text("YetkiKodu"), Text("BolumKodu")))
+		{
+			throw new ErpAccessDeniedException();
+		}
+		if (changes.ContainsKey("BolumKodu") && string.IsNullOrWhiteSpace(Text("BolumKodu")))
+		{
+			throw new CardRuleException("Şb/Bölüm seçimi zorunludur.");
+		}
+		if (changes.ContainsKey("Turu"))
+		{
+			int num = Convert.ToInt32(Value("Turu") ?? ((object)(-1)));
+			// A card stored as a service type may not switch to a non-service type, and the new
+			// index must fall inside MaterialCatalog.Types.
+			if (num < 0 || num >= MaterialCatalog.Types.Length || (MaterialPresentation.IsService(Convert.ToInt32(row["Turu"] ?? ((object)0))) && !MaterialPresentation.IsService(num)))
+			{
+				throw new CardRuleException("Kart modu için uygun ERP malzeme türünü seçin.");
+			}
+			// HOLDLOCK holds the range until the transaction ends, so no child card can be
+			// inserted between this check and the save.
+			if (MaterialCardEditing.RequiresChildTypeCheck(Convert.ToInt32(row["MalzemeId"]), num) && (await SqlRowReader.Read(c, t, "SELECT TOP(1) MalzemeId FROM dbo.Malzemeler WITH(HOLDLOCK) WHERE SirketKodu=@company AND MalzemeSinifId=@id", _settings.CommandTimeoutSeconds, ct, ("@company", _menu.SirketNo), ("@id", row["MalzemeId"]))).Count > 0)
+			{
+				throw new CardRuleException("Alt kartları bulunan malzeme sınıfının türü değiştirilemez.");
+			}
+		}
+		if (changes.ContainsKey("TasinmazTipi") && Convert.ToInt32(Value("TasinmazTipi") ?? ((object)0)) > 0)
+		{
+			object obj = (await SqlRowReader.Read(c, t, "SELECT KdvOrani FROM dbo.TasinmazTipi WITH(HOLDLOCK) WHERE Id=@id", _settings.CommandTimeoutSeconds, ct, ("@id", Value("TasinmazTipi")))).Single()["KdvOrani"];
+			if (obj != null)
+			{
+				string[] array = new string[2] { "Kdv", "AlisKdv" };
+				foreach (string text2 in array)
+				{
+					if (!changes.ContainsKey(text2))
+					{
+						// Fills the sale and purchase VAT only when the caller did not send them;
+						// a null rate changes neither.
+						changes[text2] = Convert.ToDecimal(obj);
+					}
+				}
+			}
+		}
+		// Exactly one joined row proves the unit belongs to the chosen kind; a unit of zero or
+		// null skips the check.
+		if ((changes.ContainsKey("HksUrunCinsId") || changes.ContainsKey("HksUrunMiktarBrm1Id")) && Convert.ToInt32(Value("HksUrunMiktarBrm1Id") ?? ((object)0)) > 0 && (await SqlRowReader.Read(c, t, "SELECT u.HksId FROM dbo.HksUrunMiktarBirimleri u WITH(HOLDLOCK) JOIN dbo.HksUrunCinsleri k WITH(HOLDLOCK) ON k.UrunId=u.UrunId WHERE u.HksId=@unit AND k.HksId=@kind", _settings.CommandTimeoutSeconds, ct, ("@unit", Convert.ToInt32(Value("HksUrunMiktarBrm1Id"))), ("@kind", Value("HksUrunCinsId")))).Count != 1)
+		{
+			throw new CardRuleException("HKS miktar birimi seçilen ürün cinsine ait olmalı.");
+		}
+		string[] array2 = new string[2] { "MalzemeSinifId", "DepozitoBaglantiId" };
+		foreach (string text in array2)
+		{
+			// Class and deposit links are rechecked when Turu changes, because the required target
+			// type depends on the card's service flag.
+			if (changes.ContainsKey(text) || changes.ContainsKey("Turu"))
+			{
+				if (Convert.ToInt32(Value(text) ?? ((object)0)) <= 0)
+				{
+					continue;
+				}
+				int i = Convert.ToInt32(Value(text));
+				int num2 = Convert.ToInt32(row["MalzemeId"]);
+				// The card's own id is seeded, so any chain leading back to this card fails as a
+				// loop; the 1000 cap stops runaway chains.
+				HashSet<int> visited = new HashSet<int> { num2 };
+				int num3 = ((!(text == "DepozitoBaglantiId")) ? (MaterialPresentation.IsService(Convert.ToInt32(Value("Turu") ?? ((object)0))) ? 6 : 5) : 7);
+				bool first = true;
+				while (i > 0)
+				{
+					if (!visited.Add(i) || visited.Count > 1000)
+					{
+						throw new CardRuleException("Malzeme sınıfı/bağlantısı döngü oluşturamaz.");
+					}
+					using SqlCommand sqlCommand = new SqlCommand
+					{
+						Connection = c,
+						Transaction = t,
+						CommandTimeout = _settings.CommandTimeoutSeconds
+					};
+					// The access filter makes a card the user cannot see fail the same way as a
+					// missing one.
+					string text3 = MaterialService.Scope(sqlCommand, access, "m");
+					sqlCommand.Parameters.AddWithValue("@company", _menu.SirketNo);
+					sqlCommand.Parameters.AddWithValue("@id", i);
+					sqlCommand.CommandText = "SELECT m.Turu,m.Aktif,m.MalzemeSinifId FROM dbo.Malzemeler m WITH(HOLDLOCK) WHERE m.MalzemeId=@id AND m.SirketKodu=@company AND " + text3;
+					List<Dictionary<string, object?>> list = await MaterialService.Read(sqlCommand, ct);
+					Dictionary<string, object?> dictionary = list.SingleOrDefault();
+					// Only the first hop must have the expected type and be active; later
+					// ancestors only need to exist and be in scope.
+					if (dictionary == null || (first && (Convert.ToInt32(dictionary["Turu"] ?? ((object)(-1))) != num3 || !(dictionary["Aktif"] is bool && (bool)dictionary["Aktif"]!))))
+					{
+						throw new CardRuleException("Uygun türde, aktif ve erişilebilir malzeme seçin.");
+					}
+					first = false;
+					// A deposit link is checked one hop deep.
+					if (text == "DepozitoBaglantiId")
+					{
+						break;
+					}
+					i = Convert.ToInt32(dictionary["MalzemeSinifId"] ?? ((object)0));
+				}
+			}
+		}
+		Dictionary<string, string> required = new Dictionary<string, string>
+		{
+			["MalzemeKategoriZorunlu"] = "Kategorikodu",
+			["MalzemeAltKategoriZorunlu"] = "AltKategorikodu",
+			["MalzemeGrubuZorunlu"] = "GrupKodu",
+			["MalzemeKod1Zorunlu"] = "Ozelkod1",
+			["MalzemeKod2Zorunlu"] = "Ozelkod2",
+			["MalzemeKod3Zorunlu"] = "Ozelkod3",
+			["MalzemeOdemeKoduZorunlu"] = "OdemeKodu"
+		};
+		// Company flags are read on the system connection, outside the transaction.
+		using (SqlConnection sqlConnection = _menu.SistemBaglantisiOlustur())
+		{
+			await sqlConnection.OpenAsync(ct);
+			List<Dictionary<string, object?>> list2 = await SqlRowReader.Read(sqlConnection, null, "SELECT name FROM sys.columns WHERE object_id=OBJECT_ID(N'dbo.Sirketler')", _settings.CommandTimeoutSeconds, ct);
+			HashSet<string> columns = list2.Select((Dictionary<string, object?> x) => Convert.ToString(x["name"])).ToHashSet<string>();
+			// Only flags whose column exists on dbo.Sirketler are enforced.
+			string[] array3 = required.Keys.Where(columns.Contains).ToArray();
+			if (array3.Length != 0)
+			{
+				Dictionary<string, object?> dictionary2 = (await SqlRowReader.Read(sqlConnection, null, "SELECT " + string.Join(',', array3.Select((string k) => "[" + k + "]")) + " FROM dbo.Sirketler WHERE ID=@id", _settings.CommandTimeoutSeconds, ct, ("@id", _menu.AktifSirket.Id))).Single();
+				foreach (string item in array3)
+				{
+					// Only a true flag makes the field required; null or false does not.
+					if (dictionary2[item] is bool && (bool)dictionary2[item]! && string.IsNullOrWhiteSpace(Text(required[item])))
+					{
+						throw new CardRuleException(required[item] + " şirket ayarlarına göre zorunludur.");
+					}
+				}
+			}
+		}
+		object? obj2 = changes.GetValueOrDefault("TevfikatVar");
+		// An explicit false clears the code and all four ratios, overriding any values sent.
+		if (obj2 is bool && !(bool)obj2)
+		{
+			changes["TevkifatKodu"] = "";
+			string[] array4 = new string[4] { "TevfikatAlisPay", "TevfikatAlisPayda", "TevfikatSatisPay", "TevfikatSatisPayda" };
+			foreach (string key in array4)
+			{
+				changes[key] = decimal.Zero;
+			}
+		}
+		else
+		{
+			if (changes.TryGetValue("TevkifatKodu", out var value3) && !string.IsNullOrWhiteSpace(Convert.ToString(value3)))
+			{
+				Dictionary<string, object?> config = (await SqlRowReader.Read(c, t, "SELECT Pay,Payda FROM dbo.TevkifatKodlari WITH(HOLDLOCK) WHERE Kodu=@code", _settings.CommandTimeoutSeconds, ct, ("@code", value3))).Single();
+				changes["TevfikatVar"] = true;
+				string[] array5 = new string[2] { "TevfikatAlis", "TevfikatSatis" };
+				foreach (string prefix in array5)
+				{
+					string[] array6 = new string[2] { "Pay", "Payda" };
+					foreach (string suffix in array6)
+					{
+						// Ratios sent by the caller are kept; only missing ones come from the
+						// code.
+						if (!changes.ContainsKey(prefix + suffix))
+						{
+							changes[prefix + suffix] = config[suffix];
+						}
+					}
+				}
+			}
+			// Uses merged values so stored ratios are validated too; a missing ratio reads as
+			// zero.
+			object? obj3 = Value("TevfikatVar");
+			if (obj3 is bool && (bool)obj3)
+			{
+				array2 = new string[2] { "TevfikatAlis", "TevfikatSatis" };
+				foreach (string text4 in array2)
+				{
+					decimal num4 = Convert.ToDecimal(Value(text4 + "Pay") ?? ((object)0));
+					decimal den = Convert.ToDecimal(Value(text4 + "Payda") ?? ((object)0));
+					MaterialCardEditing.ValidateWithholding(num4, den);
+				}
+			}
+		}
+	}
+}

@@ -1,0 +1,5 @@
+namespace BrivoVel.Server;
+
+internal sealed partial class MaterialVoucherStore
+{
+}
