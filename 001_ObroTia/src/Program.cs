@@ -512,9 +512,9 @@ public static class ElectronicBridge
   // Any DeliveryType other than "ELEKTRONIK", including null, becomes Manuel.
   if(input.Archive){archiveInfo=new ObroTia.Uyumsoft.EArchiveInvoiceInformation{DeliveryType=input.DeliveryType=="ELEKTRONIK"?ObroTia.Uyumsoft.InvoiceDeliveryType.Electronic:ObroTia.Uyumsoft.InvoiceDeliveryType.Manuel};
     if(!string.IsNullOrEmpty(input.InternetInfo)){archiveInfo.InternetSalesInfo=Json.Deserialize<ObroTia.Uyumsoft.InternetSalesInformation>(input.InternetInfo);}}
-  var response=client.SendInvoice(new[]{new ObroTia.Uyumsoft.InvoiceInfo{Invoice=invoice,TargetCustomer=new ObroTia.Uyumsoft.CustomerInfo{Alias=input.Receiver},Scenario=ObroTia.Uyumsoft.InvoiceScenarioChoosen.Automated,LocalDocumentId="",EArchiveInvoiceInfo=archiveInfo}});
-  if(response==null||!response.IsSucceded||response.Value==null||response.Value.Length!=1)throw new InvalidOperationException();
-  var result=response.Value[0];
+  var response2=client.SendInvoice(new[]{new ObroTia.Uyumsoft.InvoiceInfo{Invoice=invoice,TargetCustomer=new ObroTia.Uyumsoft.CustomerInfo{Alias=input.Receiver},Scenario=ObroTia.Uyumsoft.InvoiceScenarioChoosen.Automated,LocalDocumentId="",EArchiveInvoiceInfo=archiveInfo}});
+  if(response2==null||!response2.IsSucceded||response2.Value==null||response2.Value.Length!=1)throw new InvalidOperationException();
+  var result=response2.Value[0];
   // An empty returned Id is accepted, but a non-empty Id must equal the sent UUID.
   if(Str(Get(result,"Id"))!=""&&Str(Get(result,"Id"))!=input.Uuid)throw new InvalidOperationException();
   return new{accepted=true,invoiceId=input.Uuid,number=input.Number};
