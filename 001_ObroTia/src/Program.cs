@@ -356,7 +356,7 @@ public static class ElectronicBridge
   var response=xml.SelectSingleNode("//*[local-name()='LineResponse']/*[local-name()='Response']")??xml.SelectSingleNode("//*[local-name()='DocumentResponse']/*[local-name()='Response']")??xml.SelectSingleNode("//*[local-name()='Response']");
   var code=response==null?null:response.SelectSingleNode("*[local-name()='ResponseCode']");
   var description=response==null?null:response.SelectSingleNode("*[local-name()='Description']");
-  return new{responseCode=code==null?"":code.InnerText,responseDescription=description==null?"":description.InnerText};
+  return new{code=code==null?"":code.InnerText,description=description==null?"":description.InnerText};
  }
  private static Exception UnconfirmedStatus()
  {
@@ -397,7 +397,7 @@ public static class ElectronicBridge
     if(input.Operation=="users"){var result=client.QueryUsers("2000-01-01",DateTime.Now.ToString("yyyy-MM-dd"),input.ReceiverTaxId);
      // A null user list is accepted only when queryState is 0.
      if(result==null||(result.queryState!=0&&result.users==null))throw new InvalidOperationException();
-     return new{partLimitReached=result.users!=null&&result.users.Length>0,hasMore=result.users!=null,users=(result.users??new ObroTia.QueryDocumentWS.ResponseUser[0]).Select(u=>Header(u,"etiket","vkn_tckn","tip")).ToArray()};}
+     return new{eInvoiceRegistered=result.users!=null&&result.users.Length>0,partLimitReached=result.users!=null&&result.users.Length>0,hasMore=result.users!=null,users=(result.users??new ObroTia.QueryDocumentWS.ResponseUser[0]).Select(u=>Header(u,"etiket","vkn_tckn","tip")).ToArray()};}
     var response=client.QueryOutboxDocument("Document_UUID",input.Uuid,"NONE");if(response==null)throw new InvalidOperationException();
     if(response.documents==null||response.documents.Length!=1)throw UnconfirmedStatus();
      return Header(response.documents[0],"document_uuid","document_id","response_code","response_status_description","envelope_uuid","document_profile");
@@ -488,7 +488,7 @@ public static class ElectronicBridge
   {
    var aliases=client.GetUserAliasses(input.ReceiverTaxId);
    if(aliases==null||!aliases.IsSucceded||aliases.Value==null)throw new InvalidOperationException();
-   return new{receiverboxAliases=aliases.Value.ReceiverboxAliases,senderboxAliases=aliases.Value.SenderboxAliases,despatchReceiverboxAliases=aliases.Value.DespatchReceiverboxAliases,despatchSenderboxAliases=aliases.Value.DespatchSenderboxAliases};
+   return new{pk=aliases.Value.ReceiverboxAliases,gb=aliases.Value.SenderboxAliases,dispatchPk=aliases.Value.DespatchReceiverboxAliases,dispatchGb=aliases.Value.DespatchSenderboxAliases};
   }
   if(input.Operation=="users")
   {
@@ -584,7 +584,7 @@ public static class ElectronicBridge
   {
    var client=new ObroTia.GibCanliEfaturaServisi.EFaturaPortTypeClient(Binding(input.Endpoint,false,true),new EndpointAddress(input.Endpoint));
    // The application response is returned as raw text without parsing.
-   try{var response=client.getApplicationResponse(new ObroTia.GibCanliEfaturaServisi.getAppRespRequestType{instanceIdentifier=input.Uuid});if(response==null||string.IsNullOrWhiteSpace(response.applicationResponse))throw new InvalidOperationException();return new{responseDocument=response.applicationResponse};}finally{client.Abort();}
+   try{var response=client.getApplicationResponse(new ObroTia.GibCanliEfaturaServisi.getAppRespRequestType{instanceIdentifier=input.Uuid});if(response==null||string.IsNullOrWhiteSpace(response.applicationResponse))throw new InvalidOperationException();return new{applicationResponse=response.applicationResponse};}finally{client.Abort();}
   }
   throw new ArgumentException();
  }

@@ -256,7 +256,7 @@ internal sealed partial class IncomingInvoiceService
                 try
                 {
                     var number = provider.Provider == "smart" ? header.GetProperty("document_id").GetString()
-                        : provider.Provider == "edm" ? header.GetProperty("number").GetString() : header.GetProperty("InvoiceId").GetString();
+                        : provider.Provider == "edm" ? header.GetProperty("id").GetString() : header.GetProperty("InvoiceId").GetString();
                     var packet = await Transport.Execute(provider with
                     {
                         Operation = "download", Uuid = uuid, Number = number ?? "", Date = date.ToString("yyyy-MM-dd")

@@ -46,10 +46,10 @@ internal sealed partial class OutgoingInvoiceService
             }
             break;
             default:
-            // The reply must carry a "registered" boolean that is true for e-invoices and false
+            // The reply must carry an "eInvoiceRegistered" boolean that is true for e-invoices and false
             // for archive. A missing property also fails.
             var users=await Transport.Execute(DeliveryInput(work,provider,work.Xml) with{Operation="users",Content=""},ct);
-            if (!users.TryGetProperty("registered",out var registered) || registered.GetBoolean()!=(work.Kind!="archive"))
+            if (!users.TryGetProperty("eInvoiceRegistered",out var registered) || registered.GetBoolean()!=(work.Kind!="archive"))
             {
                 throw new CardRuleException("Mükellefin e-fatura kaydı seçilen belge türüyle uyuşmuyor.",409);
             }

@@ -19,7 +19,6 @@ namespace ObroTia.Uyumsoft {
     [XmlType(Namespace="http://tempuri.org/")]
     public partial class UserAlias {
         public string Alias { get; set; }
-        public DateTime CreationTime { get; set; }
     }
     [XmlType(Namespace="http://tempuri.org/")]
     public partial class UserAliasses {
