@@ -34,7 +34,7 @@ public sealed partial class ProviderStore
             {
                 var request = Soap.Read<GetInvoiceStatusRequest>(body); var user = User(request.REQUEST_HEADER);
                 var document = documents.FirstOrDefault(d => d.Uuid == request.INVOICE?.UUID && (d.Sender == user || d.Receiver == user)) ?? throw new ProviderFault("Fatura bulunamadı: " + request.INVOICE?.UUID);
-                return Soap.Write(new GetInvoiceStatusResponse { INVOICE_STATUS = new GetInvoiceStatusResponseINVOICE_STATUS { UUID = document.Uuid, ID = document.Number, STATUS = "SUCCEED", STATUS_DESCRIPTION = "Alıcıya iletildi",
+                return Soap.Write(new GetInvoiceStatusResponse { INVOICE_STATUS = new GetInvoiceStatusResponseINVOICE_STATUS { STATUS = "SUCCEED", STATUS_DESCRIPTION = "Alıcıya iletildi",
                     GIB_STATUS_CODE = "1300", GIB_STATUS_DESCRIPTION = "BAŞARIYLA TAMAMLANDI", RESPONSE_CODE = document.Response, RESPONSE_DESCRIPTION = document.Explanation } }, reply);
             }
             case "SendInvoiceRequest":
@@ -43,7 +43,7 @@ public sealed partial class ProviderStore
                 foreach (var invoice in request.INVOICE ?? [])
                     Keep(new Document { Uuid = invoice.UUID ?? "", Number = invoice.ID ?? "", Sender = request.SENDER?.alias ?? user, SenderTaxId = request.SENDER?.vkn ?? "",
                         Receiver = request.RECEIVER?.alias ?? "", ReceiverTaxId = request.RECEIVER?.vkn ?? "", Content = invoice.CONTENT?.Value ?? [] });
-                return Soap.Write(new SendInvoiceResponse { REQUEST_RETURN = new REQUEST_RETURNType { RETURN_CODE = 0, INTL_TXN_ID = Guid.NewGuid().ToString() } }, reply);
+                return Soap.Write(new SendInvoiceResponse { REQUEST_RETURN = new REQUEST_RETURNType { RETURN_CODE = 0 } }, reply);
             }
             case "SendInvoiceResponseWithServerSignRequest":
             {
@@ -68,7 +68,7 @@ public sealed partial class ProviderStore
                     .Select(d => new INVOICE { UUID = d.Uuid, ID = d.Number, CONTENT = request.HEADER_ONLY == "Y" ? null : new base64Binary { Value = d.Content },
                         HEADER = new INVOICEHEADER { SENDER = d.SenderTaxId, FROM = d.Sender, RECEIVER = d.ReceiverTaxId, TO = d.Receiver, SUPPLIER = d.SenderTaxId, CUSTOMER = d.ReceiverTaxId,
                             PROFILEID = d.Ubl("ProfileID"), INVOICE_TYPE = d.Ubl("InvoiceTypeCode"), ISSUE_DATE = d.Ubl("IssueDate"), CURRENCY = d.Ubl("DocumentCurrencyCode"),
-                            PAYABLE_AMOUNT = d.Ubl("PayableAmount"), EARCHIVE = "N", CDATE = d.Received.ToString("s"), ENVELOPE_IDENTIFIER = d.Envelope, DIRECTION = key.DIRECTION } }).ToArray();
+                            PAYABLE_AMOUNT = d.Ubl("PayableAmount"), EARCHIVE = "N", CDATE = d.Received.ToString("s"), ENVELOPE_IDENTIFIER = d.Envelope } }).ToArray();
                 return Soap.Write(new EDM_GetInvoiceResponse { INVOICE = found }, reply);
             }
         }

@@ -21,7 +21,7 @@ public sealed partial class ProviderStore
                 if (string.IsNullOrWhiteSpace(document.fileName) || data.Length == 0) throw new ProviderFault("Zarf adı veya içeriği boş.");
                 var hash = Convert.ToHexString(MD5.HashData(data)).ToLowerInvariant();
                 envelopes[Path.GetFileNameWithoutExtension(document.fileName)] = (data, hash);
-                return Soap.Write(new documentReturnType { msg = "Zarf alındı.", hash = hash }, XName.Get("documentResponse", Gib));
+                return Soap.Write(new documentReturnType { hash = hash }, XName.Get("documentResponse", Gib));
             }
             case "getAppRespRequest":
             {

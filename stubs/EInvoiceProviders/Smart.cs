@@ -99,7 +99,7 @@ public sealed partial class ProviderStore
                 ["document_uuid"] = d.Uuid, ["document_id"] = d.Number, ["envelope_uuid"] = d.Envelope, ["document_issue_date"] = DocumentDay(d),
                 ["document_type_code"] = d.Ubl("InvoiceTypeCode"), ["document_profile"] = d.Ubl("ProfileID"), ["currency_code"] = d.Ubl("DocumentCurrencyCode"),
                 ["invoice_total"] = d.Ubl("PayableAmount"), ["taxExlusiveAmount"] = d.Ubl("TaxExclusiveAmount"), ["taxInclusiveAmount"] = d.Ubl("TaxInclusiveAmount"),
-                ["source_id"] = d.SenderTaxId, ["source_urn"] = d.Sender, ["destination_urn"] = d.Receiver, ["system_creation_time"] = d.Received.ToString("s"),
+                ["source_id"] = d.SenderTaxId, ["source_urn"] = d.Sender, ["destination_title"] = d.Receiver, ["system_creation_time"] = d.Received.ToString("s"),
                 ["state_code"] = "1300", ["state_explanation"] = "Başarıyla tamamlandı", ["response_code"] = d.Response, ["response_validation_state"] = d.Response == "" ? "0" : "1",
                 ["response_status_description"] = d.Explanation, ["cancelled"] = d.Cancelled ? "1" : "0",
             };

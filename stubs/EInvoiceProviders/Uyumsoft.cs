@@ -21,8 +21,8 @@ public sealed partial class ProviderStore
         string Text(string name) => Part(name).Value;
         string[] Ids() => [.. Part("invoiceIds").Elements().Select(e => e.Value)];
         InvoiceStatusWithLog Log(Document d) => new() { InvoiceId = d.Uuid, Status = d.Response == "" ? "Alıcıya iletildi" : d.Response, StatusCode = "1300", Message = d.Explanation, EnvelopeStatusCode = "1300" };
-        InvoiceDataResponse Data(Document? d, bool pdf) => d == null ? new() { IsSucceded = false, Message = "Fatura bulunamadı." }
-            : pdf ? new() { IsSucceded = false, Message = "Bu servis yalnız XML içerik verir." } : new() { IsSucceded = true, Value = new InvoiceData { Data = d.Content } };
+        // A document not held, or a PDF view (only XML is kept), answers IsSucceded false.
+        InvoiceDataResponse Data(Document? d, bool pdf) => d == null || pdf ? new() { IsSucceded = false } : new() { IsSucceded = true, Value = new InvoiceData { Data = d.Content } };
         switch (op)
         {
             case "IsEInvoiceUser":
@@ -47,7 +47,7 @@ public sealed partial class ProviderStore
                     DocumentCurrencyCode = d.Ubl("DocumentCurrencyCode"), PayableAmount = Amount(d.Ubl("PayableAmount")), TaxExclusiveAmount = Amount(d.Ubl("TaxExclusiveAmount")),
                     TaxTotal = Amount(d.Ubl("TaxAmount")), ExchangeRate = 1, Message = d.Response, CreateDateUtc = d.Received.ToUniversalTime(),
                 }).ToArray();
-                return Reply(new InboxInvoiceListResponse { IsSucceded = true, Value = new InboxInvoiceList { Items = items, PageIndex = query.PageIndex, TotalCount = found.Length, TotalPages = (found.Length + size - 1) / size } });
+                return Reply(new InboxInvoiceListResponse { IsSucceded = true, Value = new InboxInvoiceList { Items = items, TotalPages = (found.Length + size - 1) / size } });
             }
             case "GetInboxInvoiceData": case "GetInboxInvoicePdf":
                 return Reply(Data(Inbox(user).FirstOrDefault(d => d.Uuid == Text("invoiceId")), op.EndsWith("Pdf")));
@@ -73,7 +73,7 @@ public sealed partial class ProviderStore
             {
                 var responses = Part("responses").Elements().Select(Soap.Read<DocumentResponseInfo>).ToArray();
                 var held = responses.Select(r => Inbox(user).FirstOrDefault(d => d.Uuid == r.InvoiceId)).ToArray();
-                if (held.Any(d => d == null)) return Reply(new FlagResponse { IsSucceded = false, Message = "Fatura gelen kutusunda yok." });
+                if (held.Any(d => d == null)) return Reply(new FlagResponse { IsSucceded = false });
                 for (var i = 0; i < held.Length; i++) { held[i]!.Response = responses[i].ResponseStatus == DocumentResponseStatus.Approved ? "KABUL" : "RED"; held[i]!.Explanation = responses[i].Reason ?? ""; }
                 return Reply(new FlagResponse { IsSucceded = true, Value = true });
             }
@@ -90,7 +90,7 @@ public sealed partial class ProviderStore
                         SenderTaxId = PartyTaxId(xml, "AccountingSupplierParty"), ReceiverTaxId = PartyTaxId(xml, "AccountingCustomerParty") };
                     document.Uuid = document.Ubl("UUID"); document.Number = document.Ubl("ID"); document.Date = document.Ubl("IssueDate");
                     Keep(document);
-                    sent.Add(new InvoiceIdentity { Id = document.Uuid, Number = document.Number });
+                    sent.Add(new InvoiceIdentity { Id = document.Uuid });
                 }
                 return Reply(new InvoiceIdentitiesResponse { IsSucceded = true, Value = [.. sent] });
             }

@@ -18,15 +18,13 @@ namespace ObroTia.DespatchQueryWS {
     [XmlType(Namespace="http://querydespatchservice.entegrator.com/")]
     public partial class UserQueryResponse {
         [XmlElement(Form=XmlSchemaForm.Unqualified,Order=0)] public int queryState { get; set; }
-        [XmlElement(Form=XmlSchemaForm.Unqualified,Order=1)] public string stateExplanation { get; set; }
-        [XmlElement(Form=XmlSchemaForm.Unqualified,Order=2)] public ResponseUser[] users { get; set; }
+        [XmlElement(Form=XmlSchemaForm.Unqualified,Order=1)] public ResponseUser[] users { get; set; }
     }
     [XmlType(Namespace="http://querydespatchservice.entegrator.com/")]
     public partial class ResponseUser {
         [XmlElement(Form=XmlSchemaForm.Unqualified,Order=0)] public string etiket { get; set; }
         [XmlElement(Form=XmlSchemaForm.Unqualified,Order=1)] public string vkn_tckn { get; set; }
         [XmlElement(Form=XmlSchemaForm.Unqualified,Order=2)] public string tip { get; set; }
-        [XmlElement(Form=XmlSchemaForm.Unqualified,Order=3)] public string unvan { get; set; }
     }
     public partial class QueryDespatchWSClient : ClientBase<QueryDespatchWS> {
         public QueryDespatchWSClient(Binding binding, EndpointAddress remoteAddress) : base(binding, remoteAddress) { }

@@ -68,9 +68,8 @@ namespace ObroTia.EArchiveInvoiceWS {
     [XmlType(Namespace="http://earchiveinvoiceservice.entegrator.com/")]
     public partial class DocumentQueryResponse {
         [XmlElement(Form=XmlSchemaForm.Unqualified,Order=0)] public int queryState { get; set; }
-        [XmlElement(Form=XmlSchemaForm.Unqualified,Order=1)] public string stateExplanation { get; set; }
-        [XmlElement(Form=XmlSchemaForm.Unqualified,Order=2)] public int documentsCount { get; set; }
-        [XmlElement(Form=XmlSchemaForm.Unqualified,Order=3)] public ResponseDocument[] documents { get; set; }
+        [XmlElement(Form=XmlSchemaForm.Unqualified,Order=1)] public int documentsCount { get; set; }
+        [XmlElement(Form=XmlSchemaForm.Unqualified,Order=2)] public ResponseDocument[] documents { get; set; }
     }
     [XmlType(Namespace="http://earchiveinvoiceservice.entegrator.com/")]
     public partial class ResponseDocument {
@@ -88,16 +87,15 @@ namespace ObroTia.EArchiveInvoiceWS {
         [XmlElement(Form=XmlSchemaForm.Unqualified,Order=11)] public string source_title { get; set; }
         [XmlElement(Form=XmlSchemaForm.Unqualified,Order=12)] public string source_urn { get; set; }
         [XmlElement(Form=XmlSchemaForm.Unqualified,Order=13)] public string destination_title { get; set; }
-        [XmlElement(Form=XmlSchemaForm.Unqualified,Order=14)] public string destination_urn { get; set; }
-        [XmlElement(Form=XmlSchemaForm.Unqualified,Order=15)] public string system_creation_time { get; set; }
-        [XmlElement(Form=XmlSchemaForm.Unqualified,Order=16)] public string state_code { get; set; }
-        [XmlElement(Form=XmlSchemaForm.Unqualified,Order=17)] public string state_explanation { get; set; }
-        [XmlElement(Form=XmlSchemaForm.Unqualified,Order=18)] public string response_code { get; set; }
-        [XmlElement(Form=XmlSchemaForm.Unqualified,Order=19)] public string response_validation_state { get; set; }
-        [XmlElement(Form=XmlSchemaForm.Unqualified,Order=20)] public string response_status_description { get; set; }
-        [XmlElement(Form=XmlSchemaForm.Unqualified,Order=21)] public string response_document_uuid { get; set; }
-        [XmlElement(Form=XmlSchemaForm.Unqualified,Order=22)] public string cancelled { get; set; }
-        [XmlElement(Form=XmlSchemaForm.Unqualified,Order=23)] public byte[] document_content { get; set; }
+        [XmlElement(Form=XmlSchemaForm.Unqualified,Order=14)] public string system_creation_time { get; set; }
+        [XmlElement(Form=XmlSchemaForm.Unqualified,Order=15)] public string state_code { get; set; }
+        [XmlElement(Form=XmlSchemaForm.Unqualified,Order=16)] public string state_explanation { get; set; }
+        [XmlElement(Form=XmlSchemaForm.Unqualified,Order=17)] public string response_code { get; set; }
+        [XmlElement(Form=XmlSchemaForm.Unqualified,Order=18)] public string response_validation_state { get; set; }
+        [XmlElement(Form=XmlSchemaForm.Unqualified,Order=19)] public string response_status_description { get; set; }
+        [XmlElement(Form=XmlSchemaForm.Unqualified,Order=20)] public string response_document_uuid { get; set; }
+        [XmlElement(Form=XmlSchemaForm.Unqualified,Order=21)] public string cancelled { get; set; }
+        [XmlElement(Form=XmlSchemaForm.Unqualified,Order=22)] public byte[] document_content { get; set; }
     }
     [XmlType(Namespace="http://earchiveinvoiceservice.entegrator.com/")]
     public partial class UserQueryResponse {
@@ -109,7 +107,6 @@ namespace ObroTia.EArchiveInvoiceWS {
         [XmlElement(Form=XmlSchemaForm.Unqualified,Order=0)] public string etiket { get; set; }
         [XmlElement(Form=XmlSchemaForm.Unqualified,Order=1)] public string vkn_tckn { get; set; }
         [XmlElement(Form=XmlSchemaForm.Unqualified,Order=2)] public string tip { get; set; }
-        [XmlElement(Form=XmlSchemaForm.Unqualified,Order=3)] public string unvan { get; set; }
     }
     public partial class EArchiveInvoiceWSClient : ClientBase<EArchiveInvoiceWS> {
         public EArchiveInvoiceWSClient(Binding binding, EndpointAddress remoteAddress) : base(binding, remoteAddress) { }

@@ -18,15 +18,9 @@ namespace ObroTia.GibCanliEfaturaServisi {
         [XmlElement(Form=System.Xml.Schema.XmlSchemaForm.Unqualified,Order=2)] public string hash { get; set; }
     }
     [XmlType(Namespace="http://gib.gov.tr/vedop3/eFatura")][XmlRoot("documentResponse",Namespace="http://gib.gov.tr/vedop3/eFatura")]
-    public partial class documentReturnType {
-        [XmlElement(Form=System.Xml.Schema.XmlSchemaForm.Unqualified,Order=0)] public string msg { get; set; }
-        [XmlElement(Form=System.Xml.Schema.XmlSchemaForm.Unqualified,Order=1)] public string hash { get; set; }
-    }
+    public partial class documentReturnType { [XmlElement(Form=System.Xml.Schema.XmlSchemaForm.Unqualified,Order=0)] public string hash { get; set; } }
     [XmlType(Namespace="http://gib.gov.tr/vedop3/eFatura")][XmlRoot("EFaturaFault",Namespace="http://gib.gov.tr/vedop3/eFatura")]
-    public partial class EFaturaFaultType {
-        [XmlElement(Form=System.Xml.Schema.XmlSchemaForm.Unqualified,Order=0)] public string code { get; set; }
-        [XmlElement(Form=System.Xml.Schema.XmlSchemaForm.Unqualified,Order=1)] public string msg { get; set; }
-    }
+    public partial class EFaturaFaultType { }
     [MessageContract(IsWrapped=false)]
     public partial class getApplicationResponse { [MessageBodyMember(Namespace="http://gib.gov.tr/vedop3/eFatura",Order=0)] public getAppRespRequestType getAppRespRequest; }
     [MessageContract(IsWrapped=false)]

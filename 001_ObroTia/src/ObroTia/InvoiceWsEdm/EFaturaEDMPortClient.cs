@@ -22,7 +22,6 @@ namespace ObroTia.InvoiceWsEdm {
     [XmlType(Namespace="http://tempuri.org/")]
     public partial class REQUEST_RETURNType {
         [XmlElement(Form=XmlSchemaForm.Unqualified,Order=0)] public int RETURN_CODE { get; set; }
-        [XmlElement(Form=XmlSchemaForm.Unqualified,Order=1)] public string INTL_TXN_ID { get; set; }
     }
     [XmlType(Namespace="http://tempuri.org/")][XmlRoot("LoginRequest",Namespace="http://tempuri.org/")]
     public partial class LoginRequest {
@@ -67,13 +66,6 @@ namespace ObroTia.InvoiceWsEdm {
         [XmlElement(Form=XmlSchemaForm.Unqualified,Order=11)] public string EARCHIVE { get; set; }
         [XmlElement(Form=XmlSchemaForm.Unqualified,Order=12)] public string CDATE { get; set; }
         [XmlElement(Form=XmlSchemaForm.Unqualified,Order=13)] public string ENVELOPE_IDENTIFIER { get; set; }
-        [XmlElement(Form=XmlSchemaForm.Unqualified,Order=14)] public string STATUS { get; set; }
-        [XmlElement(Form=XmlSchemaForm.Unqualified,Order=15)] public string STATUS_DESCRIPTION { get; set; }
-        [XmlElement(Form=XmlSchemaForm.Unqualified,Order=16)] public string GIB_STATUS_CODE { get; set; }
-        [XmlElement(Form=XmlSchemaForm.Unqualified,Order=17)] public string GIB_STATUS_DESCRIPTION { get; set; }
-        [XmlElement(Form=XmlSchemaForm.Unqualified,Order=18)] public string RESPONSE_CODE { get; set; }
-        [XmlElement(Form=XmlSchemaForm.Unqualified,Order=19)] public string RESPONSE_DESCRIPTION { get; set; }
-        [XmlElement(Form=XmlSchemaForm.Unqualified,Order=20)] public string DIRECTION { get; set; }
     }
     [XmlType(Namespace="http://tempuri.org/")]
     public partial class INVOICE {
@@ -89,14 +81,12 @@ namespace ObroTia.InvoiceWsEdm {
     }
     [XmlType(Namespace="http://tempuri.org/")]
     public partial class GetInvoiceStatusResponseINVOICE_STATUS {
-        [XmlElement(Form=XmlSchemaForm.Unqualified,Order=0)] public string UUID { get; set; }
-        [XmlElement(Form=XmlSchemaForm.Unqualified,Order=1)] public string ID { get; set; }
-        [XmlElement(Form=XmlSchemaForm.Unqualified,Order=2)] public string STATUS { get; set; }
-        [XmlElement(Form=XmlSchemaForm.Unqualified,Order=3)] public string STATUS_DESCRIPTION { get; set; }
-        [XmlElement(Form=XmlSchemaForm.Unqualified,Order=4)] public string GIB_STATUS_CODE { get; set; }
-        [XmlElement(Form=XmlSchemaForm.Unqualified,Order=5)] public string GIB_STATUS_DESCRIPTION { get; set; }
-        [XmlElement(Form=XmlSchemaForm.Unqualified,Order=6)] public string RESPONSE_CODE { get; set; }
-        [XmlElement(Form=XmlSchemaForm.Unqualified,Order=7)] public string RESPONSE_DESCRIPTION { get; set; }
+        [XmlElement(Form=XmlSchemaForm.Unqualified,Order=0)] public string STATUS { get; set; }
+        [XmlElement(Form=XmlSchemaForm.Unqualified,Order=1)] public string STATUS_DESCRIPTION { get; set; }
+        [XmlElement(Form=XmlSchemaForm.Unqualified,Order=2)] public string GIB_STATUS_CODE { get; set; }
+        [XmlElement(Form=XmlSchemaForm.Unqualified,Order=3)] public string GIB_STATUS_DESCRIPTION { get; set; }
+        [XmlElement(Form=XmlSchemaForm.Unqualified,Order=4)] public string RESPONSE_CODE { get; set; }
+        [XmlElement(Form=XmlSchemaForm.Unqualified,Order=5)] public string RESPONSE_DESCRIPTION { get; set; }
     }
     [XmlType(Namespace="http://tempuri.org/")][XmlRoot("GetInvoiceStatusResponse",Namespace="http://tempuri.org/")]
     public partial class GetInvoiceStatusResponse {
@@ -158,9 +148,6 @@ namespace ObroTia.InvoiceWsEdm {
     }
     [XmlType(Namespace="http://tempuri.org/")][XmlRoot("REQUEST_ERROR",Namespace="http://tempuri.org/")]
     public partial class REQUEST_ERRORType {
-        [XmlElement(Form=XmlSchemaForm.Unqualified,Order=0)] public int ERROR_CODE { get; set; }
-        [XmlElement(Form=XmlSchemaForm.Unqualified,Order=1)] public string ERROR_SHORT_DES { get; set; }
-        [XmlElement(Form=XmlSchemaForm.Unqualified,Order=2)] public string ERROR_LONG_DES { get; set; }
     }
     [MessageContract(IsWrapped=false)]
     public partial class EDM_LoginRequestMessage { [MessageBodyMember(Namespace="http://tempuri.org/",Order=0)] public LoginRequest LoginRequest; }

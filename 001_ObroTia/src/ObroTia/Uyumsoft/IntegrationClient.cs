@@ -10,7 +10,6 @@ namespace ObroTia.Uyumsoft {
     [XmlType(Namespace="http://tempuri.org/")]
     public partial class Response {
         public bool IsSucceded { get; set; }
-        public string Message { get; set; }
     }
     [XmlType(Namespace="http://tempuri.org/")]
     public partial class FlagResponse : Response {
@@ -65,7 +64,6 @@ namespace ObroTia.Uyumsoft {
     [XmlType(Namespace="http://tempuri.org/")]
     public partial class InvoiceIdentity {
         public string Id { get; set; }
-        public string Number { get; set; }
     }
     [XmlType(Namespace="http://tempuri.org/")]
     public partial class InvoiceIdentitiesResponse : Response {
@@ -105,8 +103,6 @@ namespace ObroTia.Uyumsoft {
     [XmlType(Namespace="http://tempuri.org/")]
     public partial class InboxInvoiceList {
         public InboxInvoiceListItem[] Items { get; set; }
-        public int PageIndex { get; set; }
-        public int TotalCount { get; set; }
         public int TotalPages { get; set; }
     }
     [XmlType(Namespace="http://tempuri.org/")]
