@@ -3,7 +3,6 @@ using System.Data;
 using System.Linq;
 using BrivoVel.Contracts;
 
-using BrivoVel.Infrastructure;
 
 namespace BrivoVel.Application
 {

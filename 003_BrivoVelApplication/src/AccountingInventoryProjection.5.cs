@@ -1,4 +1,3 @@
-using Contracts;
 using System;
 using System.Collections.Generic;
 using System.Collections.Immutable;

@@ -4,7 +4,7 @@ namespace BrivoVel.Application
 
     public sealed partial class AccountingInventoryProjection
     {
-        public sealed class BelgeDetaylari
+        public sealed partial class BelgeDetaylari
         {
 
             /// <summary>

@@ -1,5 +1,4 @@
 using BrivoVel.Application;
-using BrivoVel.Contracts.AccountingVat;
 
 namespace BrivoVel.Application;
 

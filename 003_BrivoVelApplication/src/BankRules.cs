@@ -1,4 +1,3 @@
-using BrivoVel.Domain;
 
 namespace BrivoVel.Application;
 

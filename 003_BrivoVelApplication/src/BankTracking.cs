@@ -17,4 +17,4 @@ public sealed record BankTrackingMode(
     string Id,
     string Form,
     string Title,
-    BankTrackingField[] Fields);
+    params BankTrackingField[] Fields);

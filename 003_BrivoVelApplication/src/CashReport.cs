@@ -27,7 +27,7 @@ public sealed record CashReportAccount(
     int Currency,
     string CurrencyName);
 
-public sealed record ReportDataColumn(string Name, string Type);
+public sealed record ReportDataColumn(string Name, string Type = "string");
 
 public sealed record ReportDataTable(
     string Name,

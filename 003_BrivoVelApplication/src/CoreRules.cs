@@ -1,4 +1,4 @@
-using BrivoVel.Contracts;using BrivoVel.Domain;namespace BrivoVel.Application;
+using BrivoVel.Contracts;namespace BrivoVel.Application;
 public static class NumberTemplateRules{
 public static string Table(string mode)=>mode switch{"standard"=>"NumaraSablonu","dynamic"=>"NumaraSablonuDinamik",_=>throw new ArgumentException("Şablon türü geçersiz.")};
 /// <summary>

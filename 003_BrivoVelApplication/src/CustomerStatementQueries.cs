@@ -1,9 +1,3 @@
-using Contracts.DesktopSetting;
-using Contracts.Inventory;
-using Contracts.Ledger;
-using Contracts.Notes;
-using BrivoVel.Application.Configuration;
-using BrivoVel.Application.Ledger;
 namespace BrivoVel.Application;
 
 /// <summary>

@@ -1,13 +1,5 @@
 using System.Text.Json;
 using System.Reflection;
-using Contracts.DDMRT;
-using Contracts.Identity;
-using Contracts.Inventory;
-using Contracts.Ledger;
-using Contracts.Notes;
-using Contracts.Reporting;
-using BrivoVel.Application.Configuration;
-using BrivoVel.Application.Ledger;
 namespace BrivoVel.Application;
 
 public static class CustomerStatementReportRules

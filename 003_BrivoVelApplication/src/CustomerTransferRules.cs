@@ -1,4 +1,3 @@
-using Contracts.CariHesap;
 
 namespace BrivoVel.Application;
 

@@ -1,4 +1,3 @@
-using BrivoVel.Storage;
 
 using System;
 using System.Collections.Generic;

@@ -1,7 +1,4 @@
-using Quantum.Contracts;
-using Quantum.Contracts.Abstractions;
 using BrivoVel.Application;
-using BrivoVel.Domain;
 using System.Buffers;
 using System.Globalization;
 using System.Linq.Expressions;

@@ -1,8 +1,3 @@
-using BrivoVel.Contracts.Dispatches;
-using BrivoVel.Contracts.Security;
-using BrivoVel.Domain.Dispatches;
-using BrivoVel.Domain.Invoices;
-using BrivoVel.Persistence;
 
 namespace BrivoVel.Application;
 

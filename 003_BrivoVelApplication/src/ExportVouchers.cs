@@ -1,5 +1,4 @@
 using System.Text.Json;
-using Contracts;
 
 namespace BrivoVel.Application
 {

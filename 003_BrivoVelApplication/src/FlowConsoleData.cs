@@ -1,4 +1,3 @@
-using Contracts.Domain;
 
 namespace BrivoVel.Application;
 

@@ -1,6 +1,5 @@
 namespace BrivoVel.Application;
 
-using ExtensionMethods;
 
 /// <summary>   Common rules for Invoices. </summary>
 public static class InvoiceDocumentTypes

@@ -1,4 +1,3 @@
-using Contract.Step;
 
 namespace BrivoVel.Application;
 

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using BrivoVel.Models;
 
 namespace BrivoVel.Application;
 

@@ -18,7 +18,9 @@ public sealed record MaterialRelatedMode(
     MaterialRelatedField[] Fields,
     bool CompanyScoped = false,
     bool CanDelete = true,
-    string? CompanyColumn = null)
+    string? CompanyColumn = null,
+    bool IndividualKey = false,
+    bool NumberedRows = false)
 {
     /// <summary>
     /// An explicit CompanyColumn wins. CompanyScoped alone falls back to SirketKodu.

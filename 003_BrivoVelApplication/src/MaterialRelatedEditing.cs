@@ -13,7 +13,7 @@ public static class MaterialRelatedEditing {
     new("packages","MalzemeKarmaKoliDetaylari","Karma Koli Detayı",[new("KarmaKoliMalzemeId","Koli Malzemesi",true,"integer","package-materials",null),new("Miktar","Miktar",true,"number",null,null),new("Brm","Birim",false,"text",null,null),new("Aciklama","Açıklama",false,"text",null,null)],NumberedRows:true,IndividualKey:true),
     new("accessories","MalzemeAksesuarSarfEkMalzemeler","Aksesuar / Sarf",[new("AksesuarMalzemeId","Aksesuar / Sarf Malzemesi",true,"integer","accessory-materials",null),new("Miktar","Miktar",true,"number",null,null),new("Brm","Birim",false,"text",null,null),new("Aciklama","Açıklama",false,"text",null,null)],NumberedRows:true,IndividualKey:true),
     new("quick-restaurant","RestaurantHizliSatisButonlari","Restaurant Hızlı Satış Düğmesi",[new("ButonNo","Buton No",true,"integer",null,null,100),new("ResimGoster","Resim Göster",true,"boolean",null,null),new("YaziGoster","Ürün İsmi Göster",true,"boolean",null,null)],IndividualKey:true),
-    new("quick-market","MarketHizliSatisButonlari","Market Hızlı Satış Düğmesi",[new("ButonNo","Buton No",true,"integer",null,null,100),new("ResimGoster","Resim Göster",true,"boolean",null,null),new("YaziGoster","Ürün İsmi Göster",true,"boolean",null,null)],IndividualKey:true,ScopeKey:"SirlketNo")};
+    new("quick-market","MarketHizliSatisButonlari","Market Hızlı Satış Düğmesi",[new("ButonNo","Buton No",true,"integer",null,null,100),new("ResimGoster","Resim Göster",true,"boolean",null,null),new("YaziGoster","Ürün İsmi Göster",true,"boolean",null,null)],IndividualKey:true,CompanyColumn:"SirlketNo")};
   /// <summary>
   /// Unknown keys fail with 409. SingleOrDefault also throws if two modes ever share a key, so keys
   /// in Modes must stay unique.

@@ -115,15 +115,3 @@ public static class MaterialVoucherRules
         if (feedConsumptionId > 0) throw new CardRuleException("Yem düşümüne bağlı malzeme fişini yem düşüm modülünden silin.", 409);
     }
 }
-
-/// <summary>Malzeme fişinin ağırlık ve hacim hesabı için satırı.</summary>
-public sealed record MaterialVoucherWeight(decimal Quantity, decimal UnitFactor, decimal GrossWeight, decimal NetWeight, decimal Volume);
-
-/// <summary>Ambar miktar/fiyat satırı hesabı için girdi.</summary>
-public sealed record MaterialVoucherLineAmount(decimal Quantity, decimal UnitFactor, decimal UnitPrice, bool FromCurrency, decimal CurrencyPrice, decimal ExchangeRate);
-
-/// <summary>Seçili malzeme fişi türünün kart-ilişkili ambar davranış kuralı.</summary>
-public sealed record MaterialVoucherMode(int Type, string Name, int Direction, bool Transfer);
-
-/// <summary>Normalize edilmiş, HTTP ve DataTable bilgisi olmayan ambar kuralı sonucu.</summary>
-public sealed record MaterialVoucherAmount(decimal Quantity, decimal UnitPrice, decimal GrossAmount, decimal UnitPriceCurrency, decimal GrossAmountCurrency, decimal ExchangeRate);

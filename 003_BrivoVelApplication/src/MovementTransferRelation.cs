@@ -1,6 +1,5 @@
 namespace BrivoVel.Application;
 
-using BrivoVel.Support;
 
 /// <summary>
 /// Names one root record, its child records, and the optional parent record

@@ -1,7 +1,6 @@
 namespace BrivoVel.Application;
 
 using BrivoVel;
-using BrivoVel.Support;
 
 /// <summary>
 /// One import line with its resolved references attached.

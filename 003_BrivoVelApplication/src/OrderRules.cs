@@ -1,6 +1,3 @@
-using Contracts.Constants.invoice;
-using Contracts.Internal.arp;
-using Contracts.Internal.inv_;
 
 namespace BrivoVel.Application;
 public sealed record OrderSaveReceipt(int Id, string Number, bool Replayed);

@@ -1,4 +1,3 @@
-using Contracts;
 using System.Collections;
 using System.Text.Json;
 

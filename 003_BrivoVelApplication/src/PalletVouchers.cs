@@ -1,4 +1,3 @@
-using Contracts;
 using System.Security.Cryptography;
 
 namespace BrivoVel.Application;

@@ -1,6 +1,4 @@
 using System;
-using Contracts.Core;
-using BrivoVel.Contracts.Personnel;
 namespace BrivoVel.Application
 {
 	/// <summary>

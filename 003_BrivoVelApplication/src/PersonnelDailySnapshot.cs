@@ -1,9 +1,7 @@
 using System;
 using System.Diagnostics.CodeAnalysis;
-using Contracts.Core;
-using static BrivoVel.Application.PersonnelDailyModel;
-using static BrivoVel.Application.PersonnelModel;
-using static BrivoVel.Application.PersonnelPayrollModel;
+using BrivoVel.Application.PersonnelDailyModel;
+using BrivoVel.Application.PersonnelPayrollModel;
 namespace BrivoVel.Application
 {
 	/// <summary>

@@ -1,9 +1,4 @@
 using System;
-using Contracts.Application;
-using Contracts.Application.Boundaries;
-using Contracts.Domain.Enums;
-using Contracts.Domain.Repositories;
-using Infrastructure.Application;
 
 namespace BrivoVel.Application
 {

@@ -1,9 +1,4 @@
-using BrivoVel.Application.Finance;
-using BrivoVel.Application.Invoicing;
 using BrivoVel.Application.PreAccounting;
-using BrivoVel.Domain.Customers;
-using BrivoVel.Domain.Invoicing;
-using BrivoVel.Domain.Reporting;
 
 namespace BrivoVel.Application
 {

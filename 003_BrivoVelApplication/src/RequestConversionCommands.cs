@@ -1,5 +1,4 @@
 using System.Text.Json;
-using BrivoVel.Contracts.Foundation;
 
 namespace BrivoVel.Application;
 

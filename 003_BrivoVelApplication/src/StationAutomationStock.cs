@@ -1,7 +1,5 @@
 namespace BrivoVel.Application;
 
-using Control;
-using Engine.Road;
 
 public static class StationAutomationStock
 {

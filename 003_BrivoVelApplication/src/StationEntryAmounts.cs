@@ -1,7 +1,6 @@
 namespace BrivoVel.Application;
 
 using System.Globalization;
-using Browser.Platform;
 
 public sealed record StationEntryCalculation(string Target, decimal Value, string? Error = null);
 

@@ -1,6 +1,5 @@
 namespace BrivoVel.Application;
 
-using Browser.Platform;
 
 public sealed record StationPumpCounter(decimal Opening, decimal Closing, decimal Difference);
 

@@ -1,7 +1,6 @@
 namespace BrivoVel.Application;
 
 using System.Text.Json.Nodes;
-using BrivoVel.Persistence;
 
 /// <summary>
 /// Record equality compares these arrays by reference, so filters holding equal contents in

@@ -1,5 +1,3 @@
-using Quantum.Contracts;
-using Quantum.Contracts.Tenant;
 using System;
 using System.Collections.Generic;
 using System.Linq;

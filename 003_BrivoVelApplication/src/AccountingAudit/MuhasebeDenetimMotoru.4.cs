@@ -1,6 +1,3 @@
-using Framework.Core.Options;
-using Framework.Core.Primitives;
-using Framework.ERP.Iskrambil;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,5 +1,4 @@
 using System.Security.Cryptography;
-using BrivoVel.Contracts.AccountingAudit;
 
 namespace BrivoVel.Application.AccountingAudit;
 

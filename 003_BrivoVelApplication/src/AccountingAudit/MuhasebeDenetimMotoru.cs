@@ -1,6 +1,3 @@
-using BrivoVel.Contracts.AccountingAudit;
-using BrivoVel.Contracts.Models;
-using BrivoVel.Contracts.Primitives;
 
 namespace BrivoVel.Application.AccountingAudit;
 

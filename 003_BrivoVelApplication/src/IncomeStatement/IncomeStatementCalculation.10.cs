@@ -1,15 +1,7 @@
-using BrivoVel.Domain.IncomeStatement;
-using Contracts.Services;
 
 namespace BrivoVel.Application.IncomeStatement;
 public sealed partial class IncomeStatementCalculation
 {
-    private readonly IncomeSnapshot erp;
-    private readonly IncomeStatementFilter filter;
-    private readonly string[] kategoriler;
-    private readonly Dictionary<int, BelgeDetaylari[]> movements;
-    private readonly CancellationToken cancellationToken;
-
     /// <summary>
     /// Cancellation checkpoint: throws OperationCanceledException once the token is cancelled.
     /// </summary>

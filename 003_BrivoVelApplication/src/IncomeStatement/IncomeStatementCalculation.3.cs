@@ -5,10 +5,6 @@ namespace BrivoVel.Application.IncomeStatement
 {
     public sealed partial class IncomeStatementCalculation
     {
-        private readonly IncomeSnapshot erp;
-
-
-        private readonly string[] kategoriler;
 
         /// <summary>
         /// Writes deger into the month slot sira, so sira 3 sets Ay03. Any sira outside 1 to 12

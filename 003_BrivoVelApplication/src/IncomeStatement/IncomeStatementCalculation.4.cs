@@ -1,6 +1,3 @@
-using Accounting.Core.Dtos.Dijital;
-using Accounting.ErpFirebird.Dtos.Digital;
-using Accounting.JsonModel;
 using System;
 using System.Linq;
 
@@ -10,14 +7,8 @@ namespace BrivoVel.Application.IncomeStatement
     /// Computes the expense figure of one period for the income statement, using the allocation
     /// method and monthly rates in filter.
     /// </summary>
-    public sealed class IncomeStatementCalculation
+    public sealed partial class IncomeStatementCalculation
     {
-        private readonly IncomeSnapshot erp;
-
-        private readonly IncomeStatementFilter filter;
-
-        private readonly string[] kategoriler;
-
         /// <summary>
         /// Both period dates are inclusive. Only lines of erp.Company with a nonzero GirisCikisKodu
         /// are counted. Any Method value other than 0 to 4 returns 0.

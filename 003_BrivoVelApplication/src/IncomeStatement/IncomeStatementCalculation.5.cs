@@ -7,20 +7,6 @@ namespace BrivoVel.Application.IncomeStatement;
 public sealed partial class IncomeStatementCalculation
 {
     /// <summary>
-    /// Source rows for the calculation; every query below also keeps only rows whose SirketKodu
-    /// equals its Company.
-    /// </summary>
-    private readonly IncomeSnapshot erp;
-
-    private readonly IncomeStatementFilter filter;
-
-    /// <summary>
-    /// Codes matched against material Kategorikodu in methods 0 and 1, and against project Kodu or
-    /// Ozelkod in method 4.
-    /// </summary>
-    private readonly string[] kategoriler;
-
-    /// <summary>
     /// Service ("Hizmet") voucher total for baslangic to bitis, both ends inclusive. Methods 0–4
     /// split lines into a full-value part and a part scaled by the month's percentage; any other
     /// Method returns 0.

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using BrivoVel.Domain.IncomeStatement;
 
 namespace BrivoVel.Application.IncomeStatement
 {
@@ -8,12 +7,8 @@ namespace BrivoVel.Application.IncomeStatement
     /// Income statement calculation engine — calculates expenses
     /// for income statement filter parameters.
     /// </summary>
-    public sealed class IncomeStatementCalculation
+    public sealed partial class IncomeStatementCalculation
     {
-        private readonly IncomeSnapshot erp;
-        private readonly IncomeStatementFilter filter;
-        private readonly string[] kategoriler;
-
         /// <summary>
         /// Get expense from accounting data.
         /// </summary>

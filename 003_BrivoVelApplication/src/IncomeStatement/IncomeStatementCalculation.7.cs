@@ -1,17 +1,12 @@
 using Microsoft.VisualBasic;
-using Quantum.DataProviders;
 using System;
 using System.Data;
 using System.Linq;
 
 namespace BrivoVel.Application.IncomeStatement
 {
-    public sealed class IncomeStatementCalculation
+    public sealed partial class IncomeStatementCalculation
     {
-        private readonly IncomeSnapshot erp;
-        private readonly IncomeStatementFilter filter;
-        private readonly string[] kategoriler;
-
         /// <summary>
         /// Returns one expense type's total for the date range, with both ends inclusive. Methods 0
         /// and 1 split by material category, 3 by cost centre and 4 by project. Method 2 scales

@@ -1,21 +1,10 @@
 using System;
 using System.Linq;
-using BrivoVel.Application.BalanceSheet;
-using BrivoVel.Application.FinanceReport;
-using BrivoVel.Contracts.Snapshot;
 
 namespace BrivoVel.Application.IncomeStatement;
 
-public sealed partial class IncomeStatementCalculation(IncomeSnapshot erp, IncomeStatementFilter filter)
+public sealed partial class IncomeStatementCalculation
 {
-    private readonly IncomeSnapshot erp = erp;
-    private readonly IncomeStatementFilter filter = filter;
-    /// <summary>
-    /// These codes are matched against material category codes in Methods 0 and 1, and against cost
-    /// centre or project codes in Methods 3 and 4.
-    /// </summary>
-    private readonly string[] kategoriler = ["20.10.01.01", "20.10.02.01", "6"];
-
     /// <summary>
     /// Sums Net of document lines dated from baslangic to bitis, both ends included, for
     /// erp.Company, where Turu is 4, GirisCikisKodu is non-zero and the material matches Tur and

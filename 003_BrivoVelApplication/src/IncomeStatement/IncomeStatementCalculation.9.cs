@@ -2,12 +2,6 @@ namespace BrivoVel.Application.IncomeStatement;
 
 public sealed partial class IncomeStatementCalculation
 {
-    private readonly IncomeSnapshot erp;
-    private readonly IncomeStatementFilter filter;
-    private readonly string[] kategoriler;
-    private readonly Dictionary<int, BelgeDetaylari[]> movements;
-    private readonly CancellationToken cancellationToken;
-
     private decimal StokDegeriGetir(DateTime SonTarih)
     {
         // When SonTarih is the last day of a year, the cutoff moves to midnight of the next 1

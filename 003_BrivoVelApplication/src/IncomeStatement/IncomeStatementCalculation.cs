@@ -1,4 +1,3 @@
-using BrivoVel.Contracts.Finance;
 using System;
 using System.Collections.Generic;
 using System.Threading;

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using BrivoVel.Domain.Contracts.Trade.Input;
-using BrivoVel.Infrastructure.Context.ERP.Models;
 
 namespace BrivoVel.Application.InvoiceFlow
 {

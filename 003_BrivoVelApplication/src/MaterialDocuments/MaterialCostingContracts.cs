@@ -1,8 +1,3 @@
-using Quantum.Application.Abstractions;
-using Quantum.Modules.MRP_ERP.Domain.Documents;
-using Quantum.Modules.MRP_ERP.Domain.Movements;
-using QuantumApp.Modules.MRP_ERP.Application.Services.MaterialDocuments;
-using static Quantum.QuantumShared;
 
 namespace BrivoVel.Application.MaterialDocuments;
 

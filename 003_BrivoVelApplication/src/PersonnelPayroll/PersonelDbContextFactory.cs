@@ -1,4 +1,3 @@
-using BrivoVel.Application.Context;
 using BrivoVel.Application.PersonnelPayrollModel;
 
 namespace BrivoVel.Application.PersonnelPayroll

@@ -1,4 +1,3 @@
-using BrivoVel.Application.ErpModel;
 using System;
 using System.Collections.Generic;
 using System.Data;

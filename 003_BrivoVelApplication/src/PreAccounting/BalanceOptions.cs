@@ -1,5 +1,3 @@
-using BrivoVel.Application.Common;
-using BrivoVel.Domain;
 
 namespace BrivoVel.Application.PreAccounting;
 

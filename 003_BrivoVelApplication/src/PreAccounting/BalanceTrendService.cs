@@ -1,6 +1,4 @@
-using BrivoVel.Application.Common;
 using BrivoVel.Application.PreAccounting;
-using BrivoVel.Domain;
 using System.Data;
 
 namespace BrivoVel.Application.PreAccounting;

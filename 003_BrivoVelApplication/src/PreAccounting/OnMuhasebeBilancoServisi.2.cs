@@ -1,7 +1,3 @@
-using Microsoft.EntityFrameworkCore;
-using BrivoVel.Domain.Entities;
-using BrivoVel.Domain.Enums.PreAccounting;
-using BrivoVel.Domain.PreAccounting.ValueObjects;
 
 namespace BrivoVel.Application.PreAccounting;
 

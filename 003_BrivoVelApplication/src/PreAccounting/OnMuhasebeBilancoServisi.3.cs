@@ -1,9 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Contracts.Structs.Platform.Application;
-using BrivoVel.Application.Compare;
-using BrivoVel.Application.Urun;
 
 namespace BrivoVel.Application.PreAccounting;
 

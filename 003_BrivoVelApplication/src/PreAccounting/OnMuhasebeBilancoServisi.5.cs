@@ -1,9 +1,3 @@
-using Microsoft.EntityFrameworkCore;
-using BrivoVel.Domain.Abstracts;
-using BrivoVel.Infrastructure.EntityFramework.Contexts;
-using BrivoVel.Shared.Attributes;
-using BrivoVel.Shared.Results.Concretes;
-using BrivoVel.Shared.Results.Contracts;
 using System.Linq;
 
 namespace BrivoVel.Application.PreAccounting;

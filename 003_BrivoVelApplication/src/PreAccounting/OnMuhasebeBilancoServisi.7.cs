@@ -1,4 +1,3 @@
-using Quantum.Application.Contracts.PreAccounting;
 
 namespace BrivoVel.Application.PreAccounting;
 

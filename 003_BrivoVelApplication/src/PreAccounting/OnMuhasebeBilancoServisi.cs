@@ -1,4 +1,3 @@
-using BrivoVel.Contracts.ModelDTO;
 using System;
 using System.Collections.Generic;
 using System.Data;
