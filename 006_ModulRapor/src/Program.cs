@@ -62,7 +62,7 @@ public static class Program
             else throw new ArgumentException();
             // 60,000,000 bytes encode to at most 80,000,000 base64 characters.
             if (result.Length > 60000000) throw new ArgumentException();
-            Console.Write(JsonConvert.SerializeObject(new { Ok = true, Data = Convert.ToBase64String(result) }));
+            Console.Write(JsonConvert.SerializeObject(new { ok = true, content = Convert.ToBase64String(result) }));
             return 0;
         }
         catch (Exception ex)

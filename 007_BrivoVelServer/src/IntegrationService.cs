@@ -423,7 +423,7 @@ internal sealed class IntegrationService
             throw new ArgumentException("Elektra Excel dosyası geçersiz.");
         }
         var result = await OrderImportBridge.Run(new { mode = "sheet", content = input.Content,
-            extension = Path.GetExtension(input.Name).ToLowerInvariant(), maximumRows = 20001, columnCount = 13 }, ct);
+            extension = Path.GetExtension(input.Name).ToLowerInvariant(), maxRows = 20001, maxColumns = 13 }, ct);
         var rows = System.Text.Json.JsonSerializer.Deserialize<string[][]>(result.GetProperty("rows")) ?? [];
         // The header is skipped, and reading stops at the first row whose first cell is blank, so
         // rows after a gap are ignored. At most 20000 rows of 13 cells are returned.

@@ -126,7 +126,7 @@ sealed partial class OrderImportService
             var extension = Path.GetExtension(file.Name).ToLowerInvariant();
             // The byte limit applies per file and to the running total of all files.
             if ((extension is not ".xls" and not ".xlsx") || file.Content.Length > 22000000 || (total += file.Content.Length) > 22000000) throw new ArgumentException("Yalnız XLS/XLSX dosyaları yükleyin; toplam 16 MB sınırı vardır.");
-            var result = await OrderImportBridge.Run(new { op = "sheet", bytes = file.Content, extension }, ct);
+            var result = await OrderImportBridge.Run(new { mode = "sheet", content = file.Content, extension }, ct);
             // The current row count is passed so numbering continues across files.
             rows.AddRange(OrderImportRules.GalreliaRows(JsonSerializer.Deserialize<string[][]>(result.GetProperty("rows"))!, fileIndex, rows.Count));
             // The limit is checked after each file, so one file that passes 10,000 rows fails the

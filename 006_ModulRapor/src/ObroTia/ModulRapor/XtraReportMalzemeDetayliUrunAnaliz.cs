@@ -83,8 +83,7 @@ namespace ObroTia.ModulRapor
         {
             if (sayfalar == null || sayfalar.Count == 0)
                 throw new InvalidOperationException("Raporlanacak malzeme yok.");
-            // Any exception from setting the licence is ignored, so the export carries on.
-            try { ExcelPackage.License.SetNonCommercialOrganization("EvroRel"); } catch { }
+            // EPPlus 4.5 (LGPL) takes no licence setting.
 
             // Case-insensitive, because Excel treats sheet names that differ only by case as the
             // same name.
@@ -112,7 +111,7 @@ namespace ObroTia.ModulRapor
                             {
                                 if (tmp.Workbook.Worksheets.Count > 0)
                                 {
-                                    excel.Workbook.Worksheets.Add(opt.SheetName, tmp.Workbook.Worksheets[0]);
+                                    excel.Workbook.Worksheets.Add(opt.SheetName, tmp.Workbook.Worksheets.First());
                                 }
                             }
                         }
