@@ -140,14 +140,14 @@ namespace Quantum.ReportRuntime
                 // the output about 4/3 as large, so 60,000,000 bytes becomes about 80,000,000
                 // characters.
                 if (bytes.Length > 60000000) throw new ArgumentException();
-                Console.Write(JsonConvert.SerializeObject(new { ok = true, data = Convert.ToBase64String(bytes) }));
+                Console.Write(JsonConvert.SerializeObject(new { ok = true, content = Convert.ToBase64String(bytes) }));
                 return 0;
             }
             catch (Exception ex)
             {
                 // Only ArgumentException messages reach the caller. Every other failure gets the
                 // fixed message, though its type name is still sent. Exit code 1 marks failure.
-                Console.Write(JsonConvert.SerializeObject(new { ok = false, message = ex is ArgumentException ? ex.Message : "ERP rapor çıktısı oluşturulamadı.", type = ex.GetType().Name }));
+                Console.Write(JsonConvert.SerializeObject(new { ok = false, error = ex is ArgumentException ? ex.Message : "ERP rapor çıktısı oluşturulamadı.", type = ex.GetType().Name }));
                 return 1;
             }
         }

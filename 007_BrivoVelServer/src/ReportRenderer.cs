@@ -22,13 +22,13 @@ internal sealed class ReportRenderer : IReportRenderer
     /// template call always get the generic message instead.
     /// </summary>
     public Task<byte[]> PivotChart(PivotChartRequest chart, CancellationToken ct) =>
-        Execute(new {operation="pivot-chart", chart}, ct, true);
+        Execute(new {format="pivot-chart", chart}, ct, true);
 
     public Task<byte[]> ConvertWorkbook(byte[] workbook, CancellationToken ct) =>
-        Execute(new {operation="convert-xls", workbook}, ct, true);
+        Execute(new {format="convert-xls", layout=workbook}, ct, true);
 
     public Task<byte[]> PrepareWorkbook(byte[] workbook, CancellationToken ct) =>
-        Execute(new {operation="workbook-xlsx", workbook}, ct, true);
+        Execute(new {format="workbook-xlsx", layout=workbook}, ct, true);
 
     /// <summary>
     /// Only a layout whose text starts with the "/// &lt;XRTypeInfo&gt;" marker goes to the
@@ -38,10 +38,10 @@ internal sealed class ReportRenderer : IReportRenderer
     public Task<byte[]> NormalizeLayout(byte[] layout, CancellationToken ct) =>
         !Encoding.UTF8.GetString(layout).TrimStart('\uFEFF',' ','\r','\n','\t').StartsWith("/// <XRTypeInfo>", StringComparison.Ordinal)
             ? Task.FromResult(layout)
-            : Execute(new {operation="normalize-legacy", workbook=layout}, ct, true);
+            : Execute(new {format="normalize-legacy", layout}, ct, true);
 
     public Task<byte[]> Render(byte[] layout, ReportDataSnapshot data, string format, int copies, CancellationToken ct) =>
-        Execute(new {format, xml=layout, data, copies}, ct);
+        Execute(new {format, layout, snapshot=data, copies}, ct);
 
     /// <summary>
     /// Known classes come from built-in builders or from .repx files under Configuration/Templates,
@@ -73,7 +73,7 @@ internal sealed class ReportRenderer : IReportRenderer
             : reportClass == "XtraReportRiskOnayFormu" ? File.ReadAllBytesAsync(Path.Combine(AppContext.BaseDirectory, "Configuration", "Templates", "risk-approval.repx"), ct)
             : reportClass == "XtraReportBosSerbestRapor" ? Task.FromResult(CompanyCreditCardReportTemplate.Bytes())
             : reportClass == "XtraReportMuhasebeFisi" ? File.ReadAllBytesAsync(Path.Combine(AppContext.BaseDirectory, "Configuration", "Templates", "accounting-voucher.repx"), ct)
-            : Execute(new {operation="template", reportClass, legacyExecutablePath=_configuration["Erp:LegacyExecutablePath"]??@"D:\Belgeler\Visual Studio 2017\Projects\Quantum Erp\Quantum Erp\bin\Debug\Quantum Erp.exe"}, ct);
+            : Execute(new {format="template", reportClass, legacyExecutable=_configuration["Erp:LegacyExecutablePath"]??@"D:\Belgeler\Visual Studio 2017\Projects\Quantum Erp\Quantum Erp\bin\Debug\Quantum Erp.exe"}, ct);
 
     /// <summary>
     /// Exchange: one JSON object goes in on stdin. The reply on stdout has "ok", a base64 "content"

@@ -119,8 +119,12 @@ namespace DevExpress.XtraReports.UI
     public class DetailBand : Band { }
     public class TopMarginBand : Band { }
     public class BottomMarginBand : Band { }
-    /// <summary>Any other band kind a layout names (report, page or group header and footer).</summary>
-    public class SubBand : Band { internal string Kind; }
+    public class ReportHeaderBand : Band { }
+    public class ReportFooterBand : Band { }
+    public class PageHeaderBand : Band { }
+    public class PageFooterBand : Band { }
+    public class GroupHeaderBand : Band { }
+    public class GroupFooterBand : Band { }
 
     public class DetailReportBand : Band
     {
@@ -383,24 +387,12 @@ namespace DevExpress.XtraReports.UI
         static XRControl Control(XElement item)
         {
             var type = ((string)item.Attribute("ControlType") ?? "").Split(',')[0].Split('.').Last();
-            XRControl control;
-            switch (type)
-            {
-                case "DetailBand": control = new DetailBand(); break;
-                case "TopMarginBand": control = new TopMarginBand(); break;
-                case "BottomMarginBand": control = new BottomMarginBand(); break;
-                case "DetailReportBand": var detailReport = new DetailReportBand { DataMember = (string)item.Attribute("DataMember") }; detailReport.Bands.AddRange(Items(item, "Bands").Select(b => (Band)Control(b))); control = detailReport; break;
-                case "XRLabel": control = new XRLabel(); break;
-                case "XRPageInfo": control = new XRPageInfo { Format = (string)item.Attribute("TextFormatString") }; break;
-                case "XRTable": var table = new XRTable(); table.Rows.AddRange(Items(item, "Rows").Select(r => (XRTableRow)Control(r))); control = table; break;
-                case "XRTableRow": var tableRow = new XRTableRow(); tableRow.Cells.AddRange(Items(item, "Cells").Select(c => (XRTableCell)Control(c))); control = tableRow; break;
-                case "XRTableCell": control = new XRTableCell(); break;
-                case "XRPanel": control = new XRPanel(); break;
-                case "XRPictureBox": control = new XRPictureBox(); break;
-                case "XRChart": control = new XRChart(); break;
-                case "XRPivotGrid": control = new XRPivotGrid(); break;
-                default: control = type.EndsWith("Band") ? new SubBand { Kind = type } : (XRControl)new XRPanel(); break;
-            }
+            var known = typeof(XtraReport).Assembly.GetType("DevExpress.XtraReports.UI." + type);
+            var control = known != null && typeof(XRControl).IsAssignableFrom(known) && !known.IsAbstract ? (XRControl)Activator.CreateInstance(known) : new XRPanel();
+            if (control is DetailReportBand) { ((DetailReportBand)control).DataMember = (string)item.Attribute("DataMember"); ((DetailReportBand)control).Bands.AddRange(Items(item, "Bands").Select(b => (Band)Control(b))); }
+            if (control is XRTable) ((XRTable)control).Rows.AddRange(Items(item, "Rows").Select(r => (XRTableRow)Control(r)));
+            if (control is XRTableRow) ((XRTableRow)control).Cells.AddRange(Items(item, "Cells").Select(c => (XRTableCell)Control(c)));
+            if (control is XRPageInfo) ((XRPageInfo)control).Format = (string)item.Attribute("TextFormatString");
             control.Name = (string)item.Attribute("Name");
             control.Text = (string)item.Attribute("Text");
             var location = Numbers((string)item.Attribute("LocationFloat"));
@@ -430,7 +422,7 @@ namespace DevExpress.XtraReports.UI
             Func<string, XRControl, XElement> write = null;
             write = (name, control) =>
             {
-                var element = new XElement(name, new XAttribute("ControlType", control is SubBand ? ((SubBand)control).Kind : control.GetType().Name));
+                var element = new XElement(name, new XAttribute("ControlType", control.GetType().Name));
                 if (control.Name != null) element.Add(new XAttribute("Name", control.Name));
                 if (control.Text != null) element.Add(new XAttribute("Text", control.Text));
                 if (control is Band) element.Add(new XAttribute("HeightF", control.HeightF.ToString(CultureInfo.InvariantCulture)));
