@@ -1,4 +1,3 @@
-using DevExpress.DashboardWeb.Native;
 using System;
 using System.Collections.Generic;
 using System.IO;
