@@ -6,9 +6,6 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Data.SqlClient;
 using BrivoVel.Application;
-using BrivoVel.Aspect;
-using BrivoVel.Core;
-using BrivoVel.Domain;
 using BrivoVel.Server;
 namespace BrivoVel.Server;
 

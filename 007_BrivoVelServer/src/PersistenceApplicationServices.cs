@@ -1,27 +1,7 @@
 using System.Security.Claims;
 using Microsoft.Data.SqlClient;
 using BrivoVel.Application;
-using BrivoVel.Application.ErpRequests;
-using BrivoVel.Application.ErpRequests.Values;
-using BrivoVel.Application.ExchangeRates;
-using BrivoVel.Application.ErpRecords;
-using BrivoVel.Application.ErpRecords.Values;
-using BrivoVel.Application.ErpTransactions;
-using BrivoVel.Application.ErpTransactions.Values;
-using BrivoVel.Application.BusinessStatus;
-using BrivoVel.Application.Documents;
-using BrivoVel.Application.CheckPromissory;
-using BrivoVel.Application.ContractStock;
-using BrivoVel.Contracts.ErpResources;
-using BrivoVel.Application.ErpResources;
-using BrivoVel.Application.ErpResources.Values;
-using BrivoVel.Application.Masters;
-using BrivoVel.Application.Menu;
-using BrivoVel.Application.RemoteData;
-using BrivoVel.Application.StockTransfer;
-using BrivoVel.Application.Summaries;
 using BrivoVel.Application.TransactionSummary;
-using BrivoVel.Application.Visit;
 
 namespace BrivoVel.Server;
 

@@ -7,7 +7,6 @@ using Microsoft.AspNetCore.RateLimiting; using System.Threading.RateLimiting;usi
 using Microsoft.AspNetCore.Hosting;using Microsoft.Extensions.Configuration;using Microsoft.Extensions.Options;using Microsoft.Extensions.Hosting;
 namespace BrivoVel.Server;
 
-using static ErpSupport;
 
 internal sealed record ExchangeRateStartupResult(bool enabled, int saved, string message);
 

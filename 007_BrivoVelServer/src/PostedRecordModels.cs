@@ -1,4 +1,3 @@
-using static Quantum.Contracts.ServerResponse;
 
 namespace BrivoVel.Server;
 

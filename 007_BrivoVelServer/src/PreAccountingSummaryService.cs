@@ -3,11 +3,6 @@ using BrivoVel.Application.TransactionSummary;
 
 namespace BrivoVel.Server;
 
-/// <summary>
-/// Hidden must be 0 to 2, and 2 also requires the secret-document right.
-/// </summary>
-internal sealed record SummaryFilter(DateOnly From,DateOnly To,int Hidden,bool Carry,bool Documents);
-
 internal sealed class PreAccountingSummaryService(FormMenu menu, ErpIdentityService identities, ErpDatabaseSettings settings, Microsoft.Extensions.Configuration.IConfiguration config, PreAccountingSummaryStore store, ILogger<PreAccountingSummaryService> logger)
 {
     /// <summary>

@@ -1,4 +1,3 @@
-using Contracts;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Http.Features;
 using Microsoft.Data.SqlClient;

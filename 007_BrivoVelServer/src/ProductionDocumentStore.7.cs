@@ -3,19 +3,6 @@ using BrivoVel.Application;
 namespace BrivoVel.Server;
 internal sealed partial class ProductionDocumentStore
 {
-    /// <summary>
-    /// Unlike the other snapshots, this one exposes no Version stamp.
-    /// </summary>
-    internal sealed record Snapshot(
-        Dictionary<string, object> Header,
-        List<Dictionary<string, object>> Lines,
-        List<Dictionary<string, object>> Quality,
-        List<Dictionary<string, object>> Vouchers,
-        List<Dictionary<string, object>> Movements,
-        List<Dictionary<string, object>> Lots,
-        List<Dictionary<string, object>> LotMoves,
-        List<Dictionary<string, object>> QualityResults,
-        List<Dictionary<string, object>> QualityResultDetails);
     private sealed record OperationalSnapshot(
         Dictionary<string, object> Record,
         Dictionary<string, object> Operation,

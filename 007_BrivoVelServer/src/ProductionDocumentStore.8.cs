@@ -1,4 +1,3 @@
-using Contracts;
 using Microsoft.Data.SqlClient;
 using BrivoVel.Application;
 namespace BrivoVel.Server;

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using Application;
 
 namespace BrivoVel.Server;
 

@@ -2,8 +2,6 @@ using System.Security.Claims;
 using System.Text.Json;
 using Microsoft.Data.SqlClient;
 using BrivoVel.Application;
-using static BrivoVel.Application.CardText;
-using static BrivoVel.Application.ModuleCardSupport;
 
 namespace BrivoVel.Server;
 

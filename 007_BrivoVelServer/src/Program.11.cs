@@ -13,9 +13,7 @@ using Microsoft.Data.SqlClient;
 using Microsoft.SqlServer.TransactSql.ScriptDom;
 using Newtonsoft.Json;
 using BrivoVel.Application;
-using BrivoVel.Server.Middleware;
 using BrivoVel.Server.Nostalgic;
-using BrivoVel.Server.Runtime;
 
 namespace BrivoVel.Server;
 internal sealed class NostalgicReportStore

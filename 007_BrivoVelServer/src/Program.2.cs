@@ -1,8 +1,3 @@
-using Contracts;
-using Allevik.App.Platform.INFRA.Exceptions;
-using BrivoVel.Application.Documents.Bank.Commands;
-using BrivoVel.Application.Documents.Bank.Queries;
-using BrivoVel.Domain.Financial.BankVoucher;
 using System;
 using System.Collections.Generic;
 

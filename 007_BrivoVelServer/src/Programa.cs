@@ -1,6 +1,4 @@
 using System;
-using Application;
-using Contracts;
 
 #nullable disable
 

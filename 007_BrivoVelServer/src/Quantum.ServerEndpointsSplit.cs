@@ -1,8 +1,3 @@
-using Contracts;
-using Contracts.Calendar;
-using Contracts.Cari;
-using Contracts.Dual;
-using Contracts.Stock;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Data.SqlClient;

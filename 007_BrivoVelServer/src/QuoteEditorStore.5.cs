@@ -4,8 +4,6 @@ using System.Data;
 using System.Globalization;
 using System.Reflection;
 using System.Text;
-using static BrivoVel.Application.LiveJsonReportDataSource;
-using static BrivoVel.Server.AppServices;
 
 namespace BrivoVel.Server;
 

@@ -187,16 +187,4 @@ internal sealed partial class QuoteEditorStore
     {
         foreach (var name in fields.Split(',')) set(index++, Field(r, name));
     }
-
-    private sealed partial record Prepared
-    {
-        public Prepared(QuoteEditorInput Input, QuoteEditorGraph? Original, OrderAmounts Amounts, List<Dictionary<string, object?>> Details, Dictionary<string, object?> Header)
-        {
-            this.Input = Input;
-            this.Original = Original;
-            this.Amounts = Amounts;
-            this.Details = Details;
-            this.Header = Header;
-        }
-    }
 }

@@ -7,5 +7,5 @@ internal sealed partial class QuoteEditorStore
     /// <summary>
     /// Details and Header stay mutable; record equality compares them by reference.
     /// </summary>
-    private sealed record Prepared(QuoteEditorInput Input, QuoteEditorGraph Original, OrderAmounts Amounts, List<Dictionary<string, object>> Details, Dictionary<string, object> Header);
+    internal sealed record Prepared(QuoteEditorInput Input, QuoteEditorGraph? Original, OrderAmounts Amounts, List<Dictionary<string, object>> Details, Dictionary<string, object> Header);
 }

@@ -1,4 +1,3 @@
-using Contracts.Commands;
 
 namespace BrivoVel.Server
 {

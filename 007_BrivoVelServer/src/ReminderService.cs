@@ -1,6 +1,4 @@
 using BrivoVel.Application;
-using BrivoVel.Shared.Data;
-using BrivoVel.Shared.Security;
 namespace BrivoVel.Server;
 
 /// <summary>

@@ -1,12 +1,8 @@
 using ExcelDataReader;
-using BrivoVel.Reporting;
-using BrivoVel.Reporting.Flows;
 using BrivoVel.Server;
 using Microsoft.Data.SqlClient;
 using Newtonsoft.Json;
 using BrivoVel.Application;
-using StatsContracts = Contracts.Stats;
-using StatsInfrastructure = BrivoVel.Server.Stats;
 
 namespace BrivoVel.Server;
 

@@ -1,5 +1,3 @@
-using Application.Models;
-using Application.Services;
 
 namespace BrivoVel.Server
 {

@@ -2,7 +2,6 @@ using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Authentication.Cookies;
 using Microsoft.AspNetCore.Http.Features;
 using Microsoft.Data.SqlClient;
-using Server.Models;
 using System.Security.Claims;
 using System.Web;
 using System.Xml.Schema;

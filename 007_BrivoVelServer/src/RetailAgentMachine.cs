@@ -7,7 +7,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading.Channels;
 
-using Contracts;
 
 using ExcelDataReader;
 
@@ -25,7 +24,6 @@ using Microsoft.Net.Http.Headers;
 
 using Microsoft.SqlServer.TransactSql.ScriptDom;
 
-using BrivoVel.Server.Skeleton;
 
 namespace BrivoVel.Server;
 

@@ -1,7 +1,6 @@
 using Microsoft.AspNetCore.Http;
 using Microsoft.Data.SqlClient;
 using BrivoVel.Application;
-using BrivoVel.Application.PurchaseOrders;
 
 namespace BrivoVel.Server;
 

@@ -2,7 +2,6 @@ using System.Buffers;
 using System.Collections.Concurrent;
 using System.Net.Http.Json;
 using Microsoft.Data.SqlClient;
-using BrivoVel.Contracts.Erp;
 namespace BrivoVel.Server;
 /// <summary>
 /// Numeric fields also accept quoted JSON numbers, so "1500.50" binds to Minimum as 1500.50.
