@@ -11,6 +11,12 @@ using NPOI.HSSF.UserModel;
 using NPOI.SS.UserModel;
 using NPOI.SS.Util;
 using NPOI.XSSF.UserModel;
+using NPOI.SS.Formula;
+using NPOI.SS.Formula.Eval;
+using NPOI.SS.Formula.Functions;
+using NPOI.SS.Formula.UDF;
+using DevExpress.Spreadsheet.Functions;
+using DevExpress.XtraSpreadsheet.Import;
 
 namespace DevExpress.Spreadsheet
 {
@@ -18,23 +24,156 @@ namespace DevExpress.Spreadsheet
     public enum BorderLineStyle { None, Thin, Medium, Thick }
     public enum SpreadsheetVerticalAlignment { Top, Center, Bottom }
     public enum SpreadsheetHorizontalAlignment { General, Left, Center, Right }
+    public enum PageOrientation { Default, Portrait, Landscape }
+    public enum WorkbookCalculationMode { Automatic, AutomaticExceptTables, Manual }
+    public enum CalculationMode { Automatic, AutomaticExceptTables, Manual }
 
-    public interface IWorkbook : IDisposable
+    public interface ISpreadsheetComponent
+    {
+        byte[] SaveDocument(DocumentFormat format);
+        void SaveDocument(Stream stream, DocumentFormat format);
+    }
+    public class WorkbookOptions { public WorkbookCalculationMode CalculationMode { get; set; } }
+    public class CalculationOptions
+    {
+        public CalculationMode Mode { get; set; }
+        public bool FullCalculationOnLoad { get; set; }
+        public bool RecalculateBeforeSaving { get; set; }
+        public bool EnableMultiThreading { get; set; }
+    }
+    public class DocumentSettings { public CalculationOptions Calculation { get; } = new CalculationOptions(); }
+    public class SpreadsheetBeforeImportEventArgs : EventArgs
+    {
+        public SpreadsheetBeforeImportEventArgs(DocumentImporterOptions options) { Options = options; }
+        public DocumentImporterOptions Options { get; }
+    }
+
+    public interface IWorkbook : IDisposable, ISpreadsheetComponent
     {
         WorksheetCollection Worksheets { get; }
         void LoadDocument(Stream stream, DocumentFormat format);
-        void SaveDocument(Stream stream, DocumentFormat format);
+        WorkbookOptions Options { get; }
+        DocumentSettings DocumentSettings { get; }
+        CustomFunctionCollection CustomFunctions { get; }
+        object GetService(Type serviceType);
+        void BeginUpdate();
+        void EndUpdate();
+        void CalculateFullRebuild();
+        object MailMergeDataSource { get; set; }
+        string MailMergeDataMember { get; set; }
+        IList<IWorkbook> GenerateMailMergeDocuments();
+        void ExportToPdf(Stream stream);
     }
 
     public class Workbook : IWorkbook
     {
-        internal NPOI.SS.UserModel.IWorkbook Book = new XSSFWorkbook();
+        public event EventHandler<SpreadsheetBeforeImportEventArgs> BeforeImport;
+        public WorkbookOptions Options { get; } = new WorkbookOptions();
+        public DocumentSettings DocumentSettings { get; } = new DocumentSettings();
+        public CustomFunctionCollection CustomFunctions { get; } = new CustomFunctionCollection();
+        public object MailMergeDataSource { get; set; }
+        public string MailMergeDataMember { get; set; }
+        /// <summary>No document service is offered.</summary>
+        public object GetService(Type serviceType) { return null; }
+        public void BeginUpdate() { }
+        public void EndUpdate() { }
+        public void LoadDocument(byte[] bytes, DocumentFormat format) { using (var stream = new MemoryStream(bytes)) LoadDocument(stream, format); }
+        public void LoadDocument(string path, DocumentFormat format) { using (var stream = File.OpenRead(path)) LoadDocument(stream, format); }
+        public byte[] SaveDocument(DocumentFormat format) { using (var stream = new MemoryStream()) { SaveDocument(stream, format); return stream.ToArray(); } }
+
+        /// <summary>The registered custom functions, as NPOI user functions for parsing and evaluating formulas.</summary>
+        internal void RegisterFunctions()
+        {
+            if (CustomFunctions.Count > 0) Book.AddToolPack(new DefaultUDFFinder(CustomFunctions.Select(f => f.Name).ToArray(), CustomFunctions.Select(f => (FreeRefFunction)new SpreadsheetFunction(this, f)).ToArray()));
+        }
+
+        /// <summary>Evaluates every formula of every sheet; a formula that fails keeps its cached value.</summary>
+        public void CalculateFullRebuild()
+        {
+            RegisterFunctions();
+            var evaluator = Book.GetCreationHelper().CreateFormulaEvaluator();
+            evaluator.ClearAllCachedResultValues();
+            for (int s = 0; s < Book.NumberOfSheets; s++)
+                foreach (IRow row in Book.GetSheetAt(s))
+                    foreach (var cell in row.Cells)
+                        if (cell.CellType == CellType.Formula) try { evaluator.EvaluateFormulaCell(cell); } catch (Exception) { }
+        }
+
+        /// <summary>One workbook per data row: FIELD("name") formulas take the row's value of that column.</summary>
+        public IList<IWorkbook> GenerateMailMergeDocuments()
+        {
+            var data = MailMergeDataSource as System.Data.DataSet;
+            var table = data != null ? (string.IsNullOrEmpty(MailMergeDataMember) ? data.Tables[0] : data.Tables[MailMergeDataMember]) : MailMergeDataSource as System.Data.DataTable ?? (MailMergeDataSource as System.Data.DataView)?.ToTable();
+            var result = new List<IWorkbook>();
+            if (table == null) return result;
+            byte[] template = SaveDocument(DocumentFormat.Xlsx);
+            foreach (System.Data.DataRow record in table.Rows)
+            {
+                var copy = new Workbook(); copy.LoadDocument(template, DocumentFormat.Xlsx);
+                for (int s = 0; s < copy.Book.NumberOfSheets; s++)
+                    foreach (IRow row in copy.Book.GetSheetAt(s))
+                        foreach (var cell in row.Cells)
+                        {
+                            if (cell.CellType != CellType.Formula) continue;
+                            var field = System.Text.RegularExpressions.Regex.Match(cell.CellFormula, @"^\s*FIELD\(\s*""([^""]*)""\s*\)\s*$", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                            if (!field.Success || !table.Columns.Contains(field.Groups[1].Value)) continue;
+                            var value = record[field.Groups[1].Value];
+                            cell.SetCellType(CellType.Blank);
+                            if (value is DateTime) cell.SetCellValue((DateTime)value);
+                            else if (value is decimal || value is double || value is float || value is int || value is long || value is short) cell.SetCellValue(Convert.ToDouble(value));
+                            else if (value != null && value != DBNull.Value) cell.SetCellValue(Convert.ToString(value));
+                        }
+                result.Add(copy);
+            }
+            return result;
+        }
+
+        /// <summary>Each sheet's used range as a table of its displayed texts.</summary>
+        public void ExportToPdf(Stream stream)
+        {
+            var document = new iTextSharp.text.Document(iTextSharp.text.PageSize.A4.Rotate(), 20, 20, 20, 20);
+            var writer = iTextSharp.text.pdf.PdfWriter.GetInstance(document, stream);
+            writer.CloseStream = false;
+            document.Open();
+            var font = iTextSharp.text.FontFactory.GetFont(iTextSharp.text.FontFactory.HELVETICA, "Cp1254", 8);
+            foreach (var sheet in Worksheets)
+            {
+                var used = sheet.GetUsedRange();
+                var table = new iTextSharp.text.pdf.PdfPTable(used.ColumnCount) { WidthPercentage = 100 };
+                for (int r = 0; r < used.RowCount; r++)
+                    for (int c = 0; c < used.ColumnCount; c++) table.AddCell(new iTextSharp.text.Phrase(used[r, c].DisplayText, font));
+                document.Add(table);
+                document.NewPage();
+            }
+            document.Close();
+        }
+
+        /// <summary>The sheet's used range as an HTML table of its displayed texts.</summary>
+        public void ExportToHtml(Stream stream, Worksheet sheet)
+        {
+            var writer = new StreamWriter(stream, new System.Text.UTF8Encoding(false));
+            var used = sheet.GetUsedRange();
+            writer.Write("<!DOCTYPE html><html><head><meta charset=\"utf-8\"><title>" + System.Net.WebUtility.HtmlEncode(sheet.Name) + "</title></head><body><table>");
+            for (int r = 0; r < used.RowCount; r++)
+            {
+                writer.Write("<tr>");
+                for (int c = 0; c < used.ColumnCount; c++) writer.Write("<td>" + System.Net.WebUtility.HtmlEncode(used[r, c].DisplayText) + "</td>");
+                writer.Write("</tr>");
+            }
+            writer.Write("</table></body></html>");
+            writer.Flush();
+        }
+
+        internal NPOI.SS.UserModel.IWorkbook Book = NewBook();
+        static XSSFWorkbook NewBook() { var book = new XSSFWorkbook(); book.CreateSheet("Sheet1"); return book; }
         WorksheetCollection worksheets;
         public WorksheetCollection Worksheets { get { return worksheets ?? (worksheets = new WorksheetCollection(this)); } }
 
         public void LoadDocument(Stream stream, DocumentFormat format)
         {
             worksheets = null;
+            var options = format == DocumentFormat.Xls ? new XlsDocumentImporterOptions() : format == DocumentFormat.Xlsb ? new XlsbDocumentImporterOptions() : (DocumentImporterOptions)new OpenXmlDocumentImporterOptions();
+            BeforeImport?.Invoke(this, new SpreadsheetBeforeImportEventArgs(options));
             switch (format)
             {
                 case DocumentFormat.Xls: Book = new HSSFWorkbook(stream); break;
@@ -88,14 +227,51 @@ namespace DevExpress.Spreadsheet
         public Worksheet this[int index] { get { return new Worksheet(workbook, workbook.Book.GetSheetAt(index)); } }
         public IEnumerator<Worksheet> GetEnumerator() { for (int i = 0; i < Count; i++) yield return this[i]; }
         IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
+        public Worksheet ActiveWorksheet { get { return this[workbook.Book.ActiveSheetIndex]; } set { workbook.Book.SetActiveSheet(workbook.Book.GetSheetIndex(value.Sheet)); } }
     }
+
+    public class WorksheetView { readonly Worksheet sheet; internal WorksheetView(Worksheet sheet) { this.sheet = sheet; } public PageOrientation Orientation { get { return sheet.Sheet.PrintSetup.Landscape ? PageOrientation.Landscape : PageOrientation.Portrait; } set { sheet.Sheet.PrintSetup.Landscape = value == PageOrientation.Landscape; } } }
+    public class WorksheetPrintOptions
+    {
+        readonly Worksheet sheet;
+        internal WorksheetPrintOptions(Worksheet sheet) { this.sheet = sheet; }
+        public bool FitToPage { get { return sheet.Sheet.FitToPage; } set { sheet.Sheet.FitToPage = value; } }
+        public int FitToWidth { get { return sheet.Sheet.PrintSetup.FitWidth; } set { sheet.Sheet.PrintSetup.FitWidth = (short)value; } }
+        public int FitToHeight { get { return sheet.Sheet.PrintSetup.FitHeight; } set { sheet.Sheet.PrintSetup.FitHeight = (short)value; } }
+    }
+    public class ColumnCollection { readonly Worksheet sheet; internal ColumnCollection(Worksheet sheet) { this.sheet = sheet; } public Column this[int index] { get { return new Column(sheet, index); } } }
+    public class Column
+    {
+        readonly Worksheet sheet; readonly int index;
+        internal Column(Worksheet sheet, int index) { this.sheet = sheet; this.index = index; }
+        public double WidthInCharacters { get { return sheet.Sheet.GetColumnWidth(index) / 256.0; } set { sheet.Sheet.SetColumnWidth(index, (int)Math.Min(255 * 256, value * 256)); } }
+        public bool Visible { get { return !sheet.Sheet.IsColumnHidden(index); } set { sheet.Sheet.SetColumnHidden(index, !value); } }
+    }
+    public class Protection { readonly Cell cell; internal Protection(Cell cell) { this.cell = cell; } public bool Locked { get { return cell.Native.CellStyle.IsLocked; } set { cell.Style("locked" + value, (s, f) => s.IsLocked = value); } } }
 
     public class Worksheet
     {
         internal readonly Workbook Workbook;
         internal readonly ISheet Sheet;
         internal Worksheet(Workbook workbook, ISheet sheet) { Workbook = workbook; Sheet = sheet; }
-        public string Name { get { return Sheet.SheetName; } }
+        public string Name { get { return Sheet.SheetName; } set { Workbook.Book.SetSheetName(Workbook.Book.GetSheetIndex(Sheet), value); } }
+        public ColumnCollection Columns { get { return new ColumnCollection(this); } }
+        public WorksheetView ActiveView { get { return new WorksheetView(this); } }
+        public WorksheetPrintOptions PrintOptions { get { return new WorksheetPrintOptions(this); } }
+        public bool IsProtected { get { return Sheet.Protect; } }
+        /// <summary>The sheet's active cell.</summary>
+        public Cell SelectedCell
+        {
+            get { var address = Sheet.ActiveCell; return address == null ? Cells[0, 0] : Cells[address.Row, address.Column]; }
+            set { Sheet.ActiveCell = new CellAddress(value.TopRowIndex, value.LeftColumnIndex); }
+        }
+        /// <summary>Writes the table from (firstRow, firstColumn), its column names first when asked.</summary>
+        public void Import(System.Data.DataTable table, bool addHeader, int firstRow, int firstColumn)
+        {
+            int row = firstRow;
+            if (addHeader) { for (int c = 0; c < table.Columns.Count; c++) Cells[row, firstColumn + c].SetValue(table.Columns[c].ColumnName); row++; }
+            foreach (System.Data.DataRow record in table.Rows) { for (int c = 0; c < table.Columns.Count; c++) Cells[row, firstColumn + c].SetValue(record[c]); row++; }
+        }
         public CellCollection Cells { get { return new CellCollection(this); } }
         public RowCollection Rows { get { return new RowCollection(this); } }
         public RangeProvider Range { get { return new RangeProvider(this); } }
@@ -128,6 +304,8 @@ namespace DevExpress.Spreadsheet
         readonly Worksheet sheet;
         internal CellCollection(Worksheet sheet) { this.sheet = sheet; }
         public Cell this[int row, int column] { get { return new Cell(sheet, row, column); } }
+        /// <summary>The number format of every cell the sheet holds, and the default style's for cells made later.</summary>
+        public string NumberFormat { set { var book = sheet.Workbook.Book; var style = book.GetCellStyleAt(0); style.DataFormat = book.CreateDataFormat().GetFormat(value); } }
     }
 
     public class RowCollection
@@ -206,7 +384,26 @@ namespace DevExpress.Spreadsheet
     public class Cell : CellRange
     {
         internal Cell(Worksheet sheet, int row, int column) : base(sheet, column, row, column, row) { }
-        ICell Native { get { return Sheet.Cell(TopRowIndex, LeftColumnIndex); } }
+        internal ICell Native { get { return Sheet.Cell(TopRowIndex, LeftColumnIndex); } }
+        public Protection Protection { get { return new Protection(this); } }
+        public string NumberFormat { get { return Native.CellStyle.GetDataFormatString(); } set { var book = Sheet.Workbook.Book; Style("format" + value, (s, f) => s.DataFormat = book.CreateDataFormat().GetFormat(value)); } }
+        /// <summary>Numbers, dates, booleans and texts keep their type; null clears the cell.</summary>
+        public void SetValue(object value)
+        {
+            var cell = Native;
+            if (value == null || value == DBNull.Value) cell.SetBlank();
+            else if (value is DateTime) { cell.SetCellValue((DateTime)value); if (!DateUtil.IsCellDateFormatted(cell)) NumberFormat = "dd.mm.yyyy"; }
+            else if (value is bool) cell.SetCellValue((bool)value);
+            else if (value is decimal || value is double || value is float || value is int || value is long || value is short || value is byte) cell.SetCellValue(Convert.ToDouble(value));
+            else cell.SetCellValue(Convert.ToString(value));
+        }
+        /// <summary>The formula in invariant (English) form, with the leading "=".</summary>
+        public string FormulaInvariant
+        {
+            get { return Native.CellType == CellType.Formula ? "=" + Native.CellFormula : null; }
+            set { Sheet.Workbook.RegisterFunctions(); Native.SetCellFormula(value.TrimStart('=')); }
+        }
+        public void Calculate() { Sheet.Workbook.RegisterFunctions(); Sheet.Workbook.Book.GetCreationHelper().CreateFormulaEvaluator().EvaluateFormulaCell(Native); }
 
         public CellValue Value
         {
@@ -307,6 +504,38 @@ namespace DevExpress.Spreadsheet
                 int lines = Math.Max(1, (int)Math.Ceiling(text.Length * (font.FontHeightInPoints / 11.0) / Math.Max(1, width)));
                 sheet.GetRow(r).HeightInPoints = (float)(lines * font.FontHeightInPoints * 1.4);
             }
+        }
+    }
+
+    /// <summary>Runs a custom function for NPOI: arguments become parameter values (references become ranges), the result a value or #VALUE!.</summary>
+    sealed class SpreadsheetFunction : FreeRefFunction
+    {
+        readonly Workbook workbook; readonly ICustomFunction function;
+        internal SpreadsheetFunction(Workbook workbook, ICustomFunction function) { this.workbook = workbook; this.function = function; }
+        public ValueEval Evaluate(ValueEval[] args, OperationEvaluationContext ec)
+        {
+            var values = new List<ParameterValue>();
+            foreach (var arg in args)
+            {
+                var reference = arg as RefEval;
+                var area = arg as AreaEval;
+                if (reference != null || area != null)
+                {
+                    var sheet = workbook.Worksheets[reference != null ? reference.FirstSheetIndex : area is NPOI.SS.Formula.ISheetRange ? ((NPOI.SS.Formula.ISheetRange)area).FirstSheetIndex : ec.SheetIndex];
+                    values.Add(reference != null ? ParameterValue.FromRange(sheet.Range.FromLTRB(reference.Column, reference.Row, reference.Column, reference.Row)) : ParameterValue.FromRange(sheet.Range.FromLTRB(area.FirstColumn, area.FirstRow, area.LastColumn, area.LastRow)));
+                }
+                else if (arg is NumberEval) values.Add(((NumberEval)arg).NumberValue);
+                else if (arg is StringEval) values.Add(((StringEval)arg).StringValue);
+                else if (arg is BoolEval) values.Add(((BoolEval)arg).BooleanValue);
+                else if (arg is ErrorEval) values.Add(ParameterValue.ErrorInvalidValueInFunction);
+                else values.Add(null);
+            }
+            var result = function.Evaluate(values, new EvaluationContext());
+            if (result == null || result.IsEmpty) return BlankEval.instance;
+            if (result.IsError) return ErrorEval.VALUE_INVALID;
+            if (result.IsNumeric) return new NumberEval(result.NumericValue);
+            if (result.IsBoolean) return BoolEval.ValueOf(result.BooleanValue);
+            return new StringEval(result.TextValue ?? "");
         }
     }
 

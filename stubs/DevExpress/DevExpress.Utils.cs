@@ -16,4 +16,6 @@ namespace DevExpress.Utils
         public FormatType FormatType { get; set; }
         public string FormatString { get; set; }
     }
+
+    public class OptionsLayoutBase { public static readonly OptionsLayoutBase FullLayout = new OptionsLayoutBase(); }
 }

@@ -10,6 +10,7 @@ using DevExpress.Web;
 using DevExpress.XtraGrid;
 using DevExpress.XtraGrid.Columns;
 using DevExpress.XtraGrid.Views.Grid;
+using GridView = DevExpress.XtraGrid.Views.Grid.GridView;
 
 namespace Quantum.ReportDesigner {
     /// <summary>

@@ -14,7 +14,6 @@ using DevExpress.DashboardWeb;
 using DevExpress.DashboardCommon;
 using DevExpress.XtraGrid;
 using DevExpress.Spreadsheet;
-using DevExpress.Spreadsheet.Export;
 using DevExpress.Web;
 using DevExpress.Web.ASPxPivotGrid;
 using DevExpress.Web.ASPxSpreadsheet;

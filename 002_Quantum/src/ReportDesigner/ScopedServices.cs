@@ -12,7 +12,6 @@ using DevExpress.XtraReports.Web;
 using DevExpress.XtraReports.Web.Extensions;
 using DevExpress.XtraReports.Web.WebDocumentViewer;
 using DevExpress.XtraReports.Web.ReportDesigner.Services;
-using DevExpress.XtraReports.Web.ClientControls;
 using System.ServiceModel;
 using Newtonsoft.Json;
 using System.Xml;

@@ -1,0 +1,13 @@
+// Stand-in for DevExpress.PivotGrid.Printing (not served by any registry): only the members 002 calls.
+using System.Drawing;
+using DevExpress.Drawing;
+
+namespace DevExpress.PivotGrid.Printing
+{
+    public class WebPrintAppearanceObject
+    {
+        public Color BackColor { get; set; }
+        public Color ForeColor { get; set; }
+        public DXFont Font { get; set; }
+    }
+}

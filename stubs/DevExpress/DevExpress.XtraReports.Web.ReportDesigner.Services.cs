@@ -1,0 +1,14 @@
+// Stand-in for DevExpress.XtraReports.Web.ReportDesigner.Services (not served by any registry): the designer error hook 002 overrides.
+using System;
+using System.ServiceModel;
+
+namespace DevExpress.XtraReports.Web.ReportDesigner.Services
+{
+    /// <summary>Messages shown to the designer's client: the error's own message.</summary>
+    public class ReportDesignerExceptionHandler
+    {
+        public virtual string GetUnknownExceptionMessage(Exception error) { return error.Message; }
+        public virtual string GetFaultExceptionMessage(FaultException error) { return error.Message; }
+        public virtual string GetExceptionMessage(Exception error) { return error.Message; }
+    }
+}
