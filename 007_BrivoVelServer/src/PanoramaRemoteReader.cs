@@ -37,10 +37,10 @@ internal static class PanoramaRemoteReader{
  internal static async Task<List<PanoramaRow>> Read(PanoramaRow p,PanoramaQuery q,CancellationToken ct){
   // Invoice dates cover whole days in ISO style 126, e.g. Start 2024-03-01 and End 2024-03-31 give
   // '2024-03-01T00:00:00.000' to '2024-03-31T23:59:59.999'. Any other kind throws.
-  var (view,criteria,entity)=q.Kind switch{PanoramaisVerileriSegment.İş=>("VIEWBILGIGENERIC","","clsBilgiGeneric"),PanoramaisVerileriSegment.Alan=>("VIEWISALANGENERIC","",""),PanoramaisVerileriSegment.Siparis=>("VIEWSIPARISGENERIC","","clsSiparisGeneric"),PanoramaisVerileriSegment.Müşteri=>("VIEWMUSTERIGENERIC","LNGDISTKOD="+p.Number("DistKodu"),"clsMusteriGeneric"),PanoramaisVerileriSegment.Fatura=>("VIEWFATURAGENERIC"," AND TRHISLEMTARIHI>=CONVERT(DATETIME, '"+q.Start.ToString("yyyy-MM-dd")+"T00:00:00.000', 126) AND TRHISLEMTARIHI<=CONVERT(DATETIME, '"+q.End.ToString("yyyy-MM-dd")+"T23:59:59.999', 126) ","clsFaturaGeneric"),_=>throw new CardRuleException("Bilinmeyen Panorama listesi.")};
+  var (view,entity,criteria)=q.Mode==8?("","",""):PanoramaIncomingRules.Packet(q,(int)p.Number("DistKodu"));
   // For invoices a multi-table packet is sent first; a refused or unreadable reply to it throws,
   // so the invoice list request is never sent.
-  if (q.Kind == PanoramaisVerileriSegment.Fatura) await PanoramaRemoteReader.GenericTest(p, q, ct);
+  if (q.Mode == 8 || PanoramaIncomingRules.InvoiceMode(q.Mode)) { await PanoramaRemoteReader.GenericTest(p, q, ct); if (q.Mode == 8) return []; }
   using var session=new PanoramaSoapSession();return Parse(await session.Post(p,"IntegrationGetEntitySetWithPacketLogin",Request(p,view,criteria),ct),entity);}
  internal static async Task GenericTest(PanoramaRow p,PanoramaQuery q,CancellationToken ct){
   var dist=(int)p.Number("DistKodu");

@@ -11,7 +11,7 @@ internal static class ProductionRecipePreferences
         var cfg = Path.Combine(directory!, "settings.cfg");
         if (!File.Exists(cfg))
             return false;
-        var settings = await ErpLegacySettings.Read(cfg, new("Uretim/GelismisReceteModu"), ct);
+        var settings = await ErpLegacySettings.Read(cfg, ["Uretim/GelismisReceteModu"], ct);
         var encrypted = settings.Get("Uretim", "GelismisReceteModu");
         // A missing file or an empty value both mean the advanced mode is off.
         if (encrypted == "")

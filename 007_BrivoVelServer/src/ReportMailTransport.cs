@@ -55,11 +55,11 @@ namespace BrivoVel.Server;
                 Subject = subject,
                 SubjectEncoding = Encoding.UTF8,
                 BodyEncoding = Encoding.UTF8,
-                Body = Server.QuantumMailTemplate.Plain(subject, body, origin, https)
+                Body = AllevikMailTemplate.Plain(subject, body, origin, https)
             }; message.To.Add(recipient);
             if (!string.IsNullOrWhiteSpace(settings.Bcc)) foreach (var address in Parse(settings.Bcc)) message.Bcc.Add(address);
             message.AlternateViews.Add(AlternateView.CreateAlternateViewFromString(
-                Server.QuantumMailTemplate.Render(subject, body, origin, https), Encoding.UTF8, "text/html"));
+                AllevikMailTemplate.Render(subject, body, origin, https), Encoding.UTF8, "text/html"));
             await Deliver(settings, message, ct);
         }
         public async Task Send(ReportSmtpSettings settings, string[] recipients, string subject, string body, byte[] content, string format, CancellationToken ct)
@@ -116,9 +116,9 @@ namespace BrivoVel.Server;
             // attachment. Other formats keep the body text and attach the content as
             // Rapor.<format>.
             var html = format == "html"; var text = html ? Encoding.UTF8.GetString(content) : body;
-            message.Body = Server.QuantumMailTemplate.Plain(subject, text, origin, https, html);
+            message.Body = AllevikMailTemplate.Plain(subject, text, origin, https, html);
             message.AlternateViews.Add(AlternateView.CreateAlternateViewFromString(
-                Server.QuantumMailTemplate.Render(subject, text, origin, https, html ? null : "Rapor." + format, html),
+                AllevikMailTemplate.Render(subject, text, origin, https, html ? null : "Rapor." + format, html),
                 Encoding.UTF8, "text/html"));
             if (format != "html")
                 message.Attachments.Add(new(new MemoryStream(content), "Rapor." + format,

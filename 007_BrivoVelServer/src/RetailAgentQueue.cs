@@ -9,6 +9,7 @@ internal sealed partial class RetailAgentQueue {
     private readonly ConcurrentDictionary<string, RetailAgentMachine> machines = new();
     internal RetailAgentQueue(string root) { this.root = Path.GetFullPath(root); Directory.CreateDirectory(this.root); }
     private string Folder(RetailAgentScope scope) => Path.Combine(root, scope.Key);
+    private static string NewClaim() => Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(16));
     private static void CheckMachine(string machine) { if (string.IsNullOrWhiteSpace(machine) || machine.Length > 255 || machine.Any(char.IsControl)) throw new ArgumentException("Kasa bilgisayarı adı geçersiz."); }
     /// <summary>
     /// Holds queue.lock open with FileShare.None as a per-scope mutex until the caller disposes the
@@ -94,7 +95,7 @@ internal sealed partial class RetailAgentQueue {
     internal async Task<RetailAgentJob> Poll(RetailAgentScope scope, RetailAgentPoll input, Func<RetailAgentJob, Task> validate, CancellationToken ct) {
         RetailAgentQueue.CheckMachine(input.Machine);
         using var gate = await Gate(scope, ct);
-        machines[scope.Key + ":" + input.Machine] = new RetailAgentMachine(input.Machine, DateTime.UtcNow);
+        machines[scope.Key + ":" + input.Machine] = new RetailAgentMachine(input.Machine, input.Printers, DateTime.UtcNow, input.RestaurantPrinting, input.NcrTransfer);
         // An already-claimed job is handed out again first, so a machine that lost a poll response
         // resumes the same job.
         var claimed = (await Jobs(scope, ct)).FirstOrDefault(x => x.Machine.Equals(input.Machine, StringComparison.OrdinalIgnoreCase) && x.State == "claimed");

@@ -95,5 +95,5 @@ internal sealed class RetailWorkspaceService(FormMenu menu, ErpIdentityService i
     /// Only access denial (403), rule errors carrying 409 and cancellation (499) become responses
     /// here; any other exception leaves this method unhandled.
     /// </summary>
-    private static async Task<IResult> Result(Func<Task<object>> action) { try { return Results.Ok(new { ok = true, result = await action() }); } catch (ErpAccessDeniedException e) { return Results.Json(new { ok = false, message = e.Message }, statusCode: 403); } catch (CardRuleException e) when (e.StatusCode == 409) { return Results.Json(new { ok = false, message = e.Message }, statusCode: 409); } catch (OperationCanceledException) { return Results.StatusCode(499); } }
+    private static async Task<IResult> Result(Func<Task<object>> action) { try { return Results.Ok(new { ok = true, result = await action() }); } catch (ErpAccessDeniedException e) { return Results.Json(new { ok = false, message = e.Message }, statusCode: 403); } catch (CardRuleException e) when (e.Status == 409) { return Results.Json(new { ok = false, message = e.Message }, statusCode: 409); } catch (OperationCanceledException) { return Results.StatusCode(499); } }
 }
