@@ -2,7 +2,7 @@ using System.Linq.Expressions;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Xml.Serialization;
-using Contracts;
+using BrivoVel.Contracts;
 using Microsoft.AspNetCore.Http.Features;
 
 namespace BrivoVel.Server;

@@ -4,7 +4,6 @@ using Microsoft.Extensions.Configuration;
 using System.Collections.Concurrent;
 using System.Text.Json;
 using BrivoVel.Application;
-using static BrivoVel.Server.ReportSupport;
 
 namespace BrivoVel.Server;
 

@@ -1,4 +1,4 @@
-using Contracts; using Microsoft.Data.SqlClient;using BrivoVel.Application; using System.Globalization;using System.Security.Cryptography; using System.Text;
+using BrivoVel.Contracts; using Microsoft.Data.SqlClient;using BrivoVel.Application; using System.Globalization;using System.Security.Cryptography; using System.Text;
 namespace BrivoVel.Server;
 internal sealed partial class MaterialService{public async Task<object> Snapshot(int id,string mode,int? year,CancellationToken ct){if(id<=0||mode is not("status" or "variants" or "locations" or "warehouses")||year is<1753 or>9998)throw new ArgumentException("Malzeme durum raporu seçimi geçersiz.");if(Demo)throw new CardRuleException("Malzeme durum raporları gerçek şirket bağlantısı gerektirir.",409);var access=await Access(ct);
 if(mode=="warehouses"&&!await CanEditRelated("warehouses",ct))throw new ErpAccessDeniedException();

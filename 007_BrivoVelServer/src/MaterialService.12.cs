@@ -1,5 +1,5 @@
 using System.Data;
-using Contracts;
+using BrivoVel.Contracts;
 using Microsoft.Data.SqlClient;
 using Newtonsoft.Json;
 using BrivoVel.Application;

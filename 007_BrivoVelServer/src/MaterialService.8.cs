@@ -469,17 +469,5 @@ internal sealed partial class MaterialService
 
     internal sealed partial record Column
     {
-        /// <summary>
-        /// Scale defaults to 0 and Nullable defaults to true when they are not given.
-        /// </summary>
-        public Column(string Name, string Type, int Length, bool Computed, int Scale = 0, bool Nullable = true)
-        {
-            this.Name = Name;
-            this.Type = Type;
-            this.Length = Length;
-            this.Computed = Computed;
-            this.Scale = Scale;
-            this.Nullable = Nullable;
-        }
     }
 }

@@ -3,8 +3,9 @@ using BrivoVel.Application;
 
 namespace BrivoVel.Server;
 
-internal sealed partial class MaterialService(FormMenu forms, ErpIdentityService erpIdentity, ErpDatabaseSettings defaults, MaterialCatalog catalog, IConfiguration configuration, SqlMaterialListReader listReader)
+internal sealed partial class MaterialService
 {
+    FormMenu forms => menu; ErpIdentityService erpIdentity => identities; ErpDatabaseSettings defaults => settings; IConfiguration configuration => config;
     internal async Task<object> BarcodeGuide(string barcode, CancellationToken ct)
     {
         // Null is allowed; longer than 4000 characters or any control character is rejected.

@@ -1,4 +1,4 @@
-using Contracts;
+using BrivoVel.Contracts;
 using System.Text.Json;
 namespace BrivoVel.Server;
 

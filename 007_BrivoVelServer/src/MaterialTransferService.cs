@@ -1,4 +1,4 @@
-using Contracts;
+using BrivoVel.Contracts;
 using BrivoVel.Application;
 using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.Configuration;

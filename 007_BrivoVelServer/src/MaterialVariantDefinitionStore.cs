@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using System.Data;
-using Contracts;
-using Contracts.Kaynak.Varyantlar;
+using BrivoVel.Contracts;
 using Microsoft.Data.SqlClient;
 using BrivoVel.Application;
 

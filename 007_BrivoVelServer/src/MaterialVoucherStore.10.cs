@@ -5,8 +5,9 @@ using System.Text.Json;
 using BrivoVel.Application;
 using Microsoft.Data.SqlClient;
 namespace BrivoVel.Server;
-sealed partial class MaterialVoucherStore(SqlConnection connection, ErpAccessGate gate, HttpClient http, IReadOnlyDictionary<string, object?> configuration, DateTime? today = null)
+sealed partial class MaterialVoucherStore
 {
+ MaterialVoucherContext gate => context; IReadOnlyDictionary<string, object?> configuration => policy; DateTime? today => workingDate;
  internal async Task<object> View(int id,int type,bool inspect,bool copy,CancellationToken ct)
  { MaterialVoucherRules.Mode(type);
   // Zero opens a new slip. Copy and inspect both need an existing slip, and negative ids are never
@@ -100,7 +101,7 @@ units=units
 });
    }
    var headerFields="Id,Turu,Tarih,No,BelgeNo,Ozelkod,Aciklama,GizliAciklama,BolumKodu,AmbarId,HedefAmbarId,Durumu,GizliBelge,CariId,PersonelId,MakineId,AntrepoTransferi,AntrepoTransferTakipId,Eirsaliye,TasiyiciFirmaId,TasiciPersonelId,DinamikNumaraSablonuId,UretimId,MaliyetHesaplandıKapandi,YemDusumId,Muhasebelesti,MuhasebeFisId,Tutar,MiktarBrutKg,MiktarNetKg,MiktarHacimDs".Split(',');
-   var currency=await DocumentCurrencyDefaults.Read(this.connection,transaction,gate.Company,configuration,"purchases",Convert.ToDateTime(header["Tarih"]),http,ct,null);
+   var currency=await DocumentCurrencyDefaults.Read(this.connection,transaction,gate.Company,configuration,"purchases",Convert.ToDateTime(header["Tarih"]),timeout,ct,null);
    var currencies=await Rows(transaction,"SELECT DovizTuru id,MerkezBankasıKodu name FROM dbo.Dovizturleri ORDER BY DovizTuru",ct);
    object serializedHeader;
    await transaction.CommitAsync(ct);

@@ -1,6 +1,6 @@
 using System.Data;
 using System.Data.Common;
-using Contracts;
+using BrivoVel.Contracts;
 using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;

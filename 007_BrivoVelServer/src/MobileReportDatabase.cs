@@ -1,4 +1,3 @@
-using Contracts.Terminal;
 
 namespace BrivoVel.Server;
 

@@ -8,7 +8,7 @@ using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.DataProtection;
 using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.Configuration;
-using Contracts;
+using BrivoVel.Contracts;
 
 namespace BrivoVel.Server {
     /// <summary>

@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using Contracts.Terminal;
 using BrivoVel.Application;
 
 namespace BrivoVel.Server;

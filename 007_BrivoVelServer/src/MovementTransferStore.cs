@@ -3,8 +3,8 @@ namespace BrivoVel.Server;
 internal sealed class MovementTransferStore
 {
     private readonly Microsoft.Data.SqlClient.SqlConnection connection; string company, userName; private readonly int companyId, userId, timeout;
-    private readonly BrivoVel.Application.MovementTransferDefinition definition; private readonly CustomerAccess? access;
-    public MovementTransferStore(Microsoft.Data.SqlClient.SqlConnection connection, string company, int companyId, int userId, string userName, int timeout, BrivoVel.Application.MovementTransferDefinition definition,CustomerAccess? access=null) { this.connection=connection;this.company=company;this.companyId=companyId;this.userId=userId;this.userName=userName;this.timeout=timeout;this.definition=definition;this.access=access; }
+    private readonly MovementTransferDefinition definition; private readonly CustomerAccess? access;
+    public MovementTransferStore(Microsoft.Data.SqlClient.SqlConnection connection, string company, int companyId, int userId, string userName, int timeout, MovementTransferDefinition definition,CustomerAccess? access=null) { this.connection=connection;this.company=company;this.companyId=companyId;this.userId=userId;this.userName=userName;this.timeout=timeout;this.definition=definition;this.access=access; }
     private string Scope => $"{userId}:{companyId}:{company}";
     internal async Task<object> Run(MovementTransferRequest input, bool execute, CancellationToken ct)
     {

@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Data.SqlClient;
 using BrivoVel.Application;
-using BrivoVel.Server.Integration;
 using BrivoVel.Server.Online;
 
 namespace BrivoVel.Server;

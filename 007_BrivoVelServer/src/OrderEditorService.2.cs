@@ -115,13 +115,7 @@ internal sealed partial class OrderEditorService {
         return request with { Document = input with { Number = option.Preview } };
     }
 
-    public OrderEditorService(FormMenu menu, ErpIdentityService identities, ErpDatabaseSettings settings, IConfiguration configuration, OrderSourceRules? sourceRules = null) {
-        aiup = menu;
-        aiuq = identities;
-        aiur = settings;
-        aius = configuration;
-        aiut = sourceRules!;
-    }
+    readonly FormMenu aiup = menu; readonly ErpIdentityService aiuq = erpIdentity; readonly ErpDatabaseSettings aiur = erpSettings; readonly IConfiguration aius = configuration; readonly OrderSourceRules aiut = sourceRules;
 
     internal Task<string> BrowserMapKey(CancellationToken ct) => Demo ? Task.FromResult(string.Empty) : ErpMapCompanySettings.Read(aiup, aiur, ct);
     /// <summary>

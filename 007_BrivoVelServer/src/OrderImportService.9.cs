@@ -7,8 +7,6 @@ using BrivoVel.Application;
 
 sealed partial class OrderImportService
 {
-    internal string RsMode{get;set;}=RsPlanningRules.Mode;
-
     internal async Task<int> Write(SqlConnection c,SqlTransaction t,string table,string key,int id,Dictionary<string,object?> values,CancellationToken ct)
     {
         var schema=await SqlRecordSchema.Read(c,t,table,andi.CommandTimeoutSeconds,ct);

@@ -1,9 +1,9 @@
-using Contracts;
+using BrivoVel.Contracts;
 using BrivoVel.Application;
 using System.Security.Cryptography;
 using System.Text.Json;
-using ErpIdentity = BrivoVel.Application.ErpIdentity;
-using FormMenu = BrivoVel.Application.FormMenu;
+using ErpIdentity = BrivoVel.Server.ErpIdentity;
+using FormMenu = BrivoVel.Server.FormMenu;
 
 namespace BrivoVel.Server;
 
@@ -16,6 +16,7 @@ internal sealed partial class OrderImportService(FormMenu menu, ErpIdentityServi
     const string LantekMode = "lantek"; const string LantekDepotMode = "lantek-depot"; const string LantekTrackingMode = "lantek-tracking";
     const string RsProductionMode = "rsproduction";
     internal string RsMode { get; set; } = "rs";
+    FormMenu andg => menu; ErpIdentityService andh => identities; ErpDatabaseSettings andi => settings; Microsoft.Extensions.Configuration.IConfiguration andj => configuration; OrderEditorService andk => orders; Microsoft.AspNetCore.DataProtection.IDataProtectionProvider andl => protection; Microsoft.Extensions.Logging.ILogger<OrderImportService> andm => logger; WebPreferencesStore? andn => preferences; ReportLayoutStore? ando => importLayouts; IReportRenderer? andp => importRenderer; ReportDataCatalog? andq => importReportData;
     static readonly JsonSerializerOptions Json = new() { PropertyNamingPolicy = JsonNamingPolicy.CamelCase };
     /// <summary>
     /// Check rejects input whose scope differs from this value, so a preview made for one user and

@@ -1,5 +1,4 @@
 using Application.Services.Erp;
-using Contracts.Erp;
 using ExcelDataReader;
 using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.Logging;

@@ -120,7 +120,6 @@ internal sealed partial class OrderSaveStore
         }
         catch { await Rollback(transaction); throw; }
     }
-    private sealed record MaintenanceOrder(OrderGraph Graph, List<Dictionary<string, object?>> Links, List<OrderMaintenanceLine> Lines, int? Status);
     private async Task UpdateOrderPackages(SqlTransaction t, OrderSaveInput input, CancellationToken ct)
     {
         // A package detail referenced by several lines is updated once.

@@ -1,4 +1,4 @@
-using Contracts;
+using BrivoVel.Contracts;
 using Microsoft.AspNetCore.Http.Json;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.ResponseCompression;

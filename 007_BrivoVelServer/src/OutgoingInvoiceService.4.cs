@@ -7,8 +7,6 @@ using Microsoft.Data.SqlClient;
 using BrivoVel.Application;
 using BrivoVel.Contracts;
 using BrivoVel.Server;
-using static BrivoVel.Application.PlatformJson;
-using static BrivoVel.Server.PlatformText;
 
 namespace BrivoVel.Server;
 

@@ -1,6 +1,5 @@
 using System;
 using System.Text;
-using Contracts.Nostalgic;
 using Microsoft.Data.SqlClient;
 
 namespace BrivoVel.Server.Nostalgic
