@@ -1,4 +1,3 @@
-using Manager = Application.Service.ServiceRepository;
 
 namespace BrivoVel.Server
 {

@@ -1,4 +1,3 @@
-using Application.Services.Erp;
 using ExcelDataReader;
 using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.Logging;
