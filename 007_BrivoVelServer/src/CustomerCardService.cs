@@ -12,6 +12,7 @@ namespace BrivoVel.Server;
 
 internal sealed class CustomerCardService(FormMenu formMenu, ErpIdentityService identities, ErpDatabaseSettings settings, SqlCustomerReader scopeReader, IConfiguration config, ErpElectronicModuleLicense electronicLicense)
 {
+    internal const string HttpName = "customer-cards";
     /// <summary>
     /// Each entry is a list field, its source table, and the value and label columns; it drives
     /// both option loading and save-time validation.
@@ -597,7 +598,7 @@ internal sealed class CustomerCardService(FormMenu formMenu, ErpIdentityService 
         CustomerElectronicRules.Table(input.Kind, input.Type);
         var tax = CustomerElectronicRules.Tax(input.VergiNo, input.TckNo);
         // Demo mode treats both electronic modules as licensed.
-        var license = Demo ? (true, true) : electronicLicense.Read();
+        var license = Demo ? (Invoice: true, Dispatch: true) : electronicLicense.Read();
         CustomerElectronicRules.Demand([input.Kind == "invoice" ? "Efatura" : "EIrsaliye"], license.Invoice, license.Dispatch);
         if (Demo) return new { labels = new[] { new { mail = $"urn:mail:demo-{input.Kind}-{input.Type.ToLowerInvariant()}@example.test" } }, named = true };
         await using var connection = formMenu.SirketBaglantisiOlustur();

@@ -107,7 +107,7 @@ internal static class CustomerFinancialReader
         var scope = DepartmentScope(command, departments);
         command.CommandText =
             "SELECT MONTH(h.Tarih) Month,CAST(ISNULL(h.Turu,0) AS int) Type," +
-            $"{HistoryTypeSql.Sql} TypeName,COUNT_BIG(*) Count,SUM(ISNULL(h.Borc,0)) Debit,SUM(ISNULL(h.Alacak,0)) Credit " +
+            $"{CustomerMovementTypes.Sql} TypeName,COUNT_BIG(*) Count,SUM(ISNULL(h.Borc,0)) Debit,SUM(ISNULL(h.Alacak,0)) Credit " +
             "FROM dbo.CariHareketleri h WHERE h.SirketKodu=@company AND h.CariId=@customer " +
             "AND h.Tarih>=@from AND h.Tarih<@to " + scope +
             " GROUP BY MONTH(h.Tarih),h.Turu ORDER BY Month,Type";
@@ -174,7 +174,7 @@ internal static class CustomerFinancialReader
     internal static async Task<CustomerFinancialMovement[]> Movements(
         SqlConnection c, string company, int customer, int timeout, CancellationToken ct) =>
         (await SqlRowReader.Read(c, null, $"""
-        SELECT TOP(50001) h.ID,h.Tarih,h.Vade,h.Borc,h.Alacak,h.Tutar,h.AcikTutar,h.DovizTutar,h.DovizKuru,h.GirisCikisKodu,h.No,h.Aciklama,h.Turu,{HistoryTypeSql.Sql} TypeName,COALESCE(d.MerkezBankasıKodu,CASE WHEN ISNULL(h.DovizTuru,0)<=1 THEN 'TRY' ELSE CONCAT('Döviz #',h.DovizTuru) END) Currency
+        SELECT TOP(50001) h.ID,h.Tarih,h.Vade,h.Borc,h.Alacak,h.Tutar,h.AcikTutar,h.DovizTutar,h.DovizKuru,h.GirisCikisKodu,h.No,h.Aciklama,h.Turu,{CustomerMovementTypes.Sql} TypeName,COALESCE(d.MerkezBankasıKodu,CASE WHEN ISNULL(h.DovizTuru,0)<=1 THEN 'TRY' ELSE CONCAT('Döviz #',h.DovizTuru) END) Currency
         FROM dbo.CariHareketleri h LEFT JOIN dbo.Dovizturleri d ON d.DovizTuru=h.DovizTuru WHERE h.SirketKodu=@company AND h.CariId=@customer ORDER BY h.ID
         """, timeout, ct, ("@company", company), ("@customer", customer))) is var rows
         && rows.Count > 50_000 ? throw new CardRuleException("50.000 hareket üzerindeki cari için bu özet yerine ERP raporunu kullanın; kısmi hesap gösterilmedi.", 409) : rows.Select(r => new CustomerFinancialMovement((int)D(r, "ID"), r.GetValueOrDefault("Tarih") as DateTime?, r.GetValueOrDefault("Vade") as DateTime?, D(r, "Borc"), D(r, "Alacak"), D(r, "Tutar"), D(r, "AcikTutar"), D(r, "DovizTutar"), D(r, "DovizKuru"), (int)D(r, "GirisCikisKodu"), S(r, "Currency"), S(r, "No"), S(r, "Aciklama"), (int)D(r, "Turu"), S(r, "TypeName"))).ToArray();

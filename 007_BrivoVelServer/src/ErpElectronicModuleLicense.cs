@@ -5,7 +5,7 @@ using BrivoVel.Application;
 namespace BrivoVel.Server;
 internal sealed class ErpElectronicModuleLicense(IConfiguration config) {
     readonly IConfiguration _config = config;
-    internal (bool, bool) Read() {
+    internal (bool Invoice, bool Dispatch) Read() {
         var modules = ReadModules();
         return (modules.Contains("E-Fatura"), modules.Contains("E-İrsaliye"));
     }

@@ -34,8 +34,8 @@ internal static async Task<string> BankAccountNames(SqlConnection connection,Sql
  return names.Count==0?null:string.Join(", ",names);
 }
 internal static async Task Write(SqlConnection connection,SqlTransaction transaction,int timeout,string company,int userId,string userName,int module,int program,
-int recordId,string description,bool added,CancellationToken ct,bool deleted=false,byte[] previousHtml=null,string details=null,string logDatabase=null)
-{var table=logDatabase is null?"dbo.Log":"["+logDatabase.Replace("]","]]")+"].dbo.Log";
+int recordId,string description,bool added,CancellationToken ct,bool deleted=false,byte[] previousHtml=null,string details=null,string logDatabase=null,string card=null)
+{details??=card;var table=logDatabase is null?"dbo.Log":"["+logDatabase.Replace("]","]]")+"].dbo.Log";
 using var cmd=new SqlCommand("INSERT "+table+"(Tarih,Header,Details,KullaniciId,KullaniciAdiSoyadi,ModuleNo,ProgramNo,KayitId,SirketKodu,Ekleme,Degistirme,Silme)"
 +" VALUES(@date,@header,@details,@user,@name,@module,@program,@id,@company,@add,@edit,@delete)",connection,transaction){CommandTimeout=timeout};
 if(previousHtml is not null)

@@ -6,6 +6,7 @@ namespace BrivoVel.Server;
 
 internal static class ErpTaxpayerClient
 {
+    internal const string HttpName = "taxpayer-query";
     /// <summary>
     /// Reads an INI-style file and returns the first non-empty Key in the [Lisans] section. A
     /// missing file or missing key ends in a 409.

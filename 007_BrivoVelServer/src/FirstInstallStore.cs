@@ -205,11 +205,11 @@ internal sealed class FirstInstallStore
         foreach (var company in await companies.ListAsync(ct))
         {
             var resolved = await companies.ResolveAsync(company.Id, ct);
-            var builder = new SqlConnectionStringBuilder(resolved.Connection);
+            var builder = new SqlConnectionStringBuilder(resolved.ConnectionString);
             // Server plus database, compared case-insensitively, is the dedupe key, so companies
             // that share a database are updated once.
             var key = builder.DataSource + "\n" + builder.InitialCatalog;
-            if (visited.Add(key)) targets.Add((resolved.Connection, $"Şirket {company.Id} ({company.Code})", false));
+            if (visited.Add(key)) targets.Add((resolved.ConnectionString, $"Şirket {company.Id} ({company.Code})", false));
         }
         var failures = new List<object>();
         var reachable = new List<(string Connection, string Scope, bool Primary)>();

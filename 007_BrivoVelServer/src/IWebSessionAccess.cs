@@ -11,6 +11,7 @@ namespace BrivoVel.Server
     /// </summary>
     internal interface IWebSessionAccess
     {
+        internal const string HttpName = "session-access";
         Task Admission(HttpContext context, int user, int? company, CancellationToken ct);
         Task SignedIn(HttpContext context, ClaimsIdentity identity, int user, int? company, Guid session, CancellationToken ct);
         Task<bool> Check(HttpContext context, int user, int? company, CancellationToken ct);

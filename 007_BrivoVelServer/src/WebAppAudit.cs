@@ -14,6 +14,8 @@ internal sealed class WebAppAudit
 {
    private readonly IWebHostEnvironment environment;
    internal const string Source = "Web App";
+   // Where Write appends (one file a day under App_Data/Logs) and the field that ties a line to the request log.
+   internal const string FileName = "web-app-{yyyy-MM-dd}.jsonl", TraceId = "TraceId";
    private const string FailureKey = "Quantum.WebApp.Failure";
    private const string DocumentWarningsKey = "Quantum.WebApp.DocumentWarnings";
    private const string DispatchNumberWarningsKey = "Quantum.WebApp.DispatchNumberWarnings";

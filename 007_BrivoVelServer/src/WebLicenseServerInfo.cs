@@ -16,7 +16,7 @@ sealed class WebLicenseServerInfo(WebServerLicenseStore store, SqlCompanyCatalog
     /// Id is the SHA-256 hex of machine name, MachineGuid and SQL binding, so changing any of them
     /// changes the id. Off Windows the GUID part is empty.
     /// </summary>
-    internal async Task<(string Id, string Sql)> Identity(CancellationToken ct)
+    internal async Task<(string Server, string Sql)> Identity(CancellationToken ct)
     {
         var sql = await store.Binding(ct);
         var machine = "";

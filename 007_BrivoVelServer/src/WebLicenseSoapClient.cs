@@ -17,6 +17,7 @@ namespace BrivoVel.Server;
 /// </summary>
 internal sealed class WebLicenseSoapClient(IConfiguration configuration,IHttpClientFactory clients)
 { internal const string Method="WebPlatformLisansKontrol";
+  internal const string HttpName="licensing";
   internal const string ActivationMethod="WebPlatformLisansAktiveEt";
   internal const string DefaultNamespace="http://tempuri.org/";
   internal sealed record LicenseInformation(string? CustomerName,string? VersionUpdateEnd);

@@ -2,6 +2,7 @@ using System.Security.Claims;
 using System.Security.Cryptography;
 using System.Text.Json;
 using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.DataProtection;
 
 namespace BrivoVel.Server;
 
@@ -13,6 +14,7 @@ internal sealed class WebLoginSecurity(WebLoginSecurityStore store, IWebLoginNet
     /// </summary>
     private readonly Microsoft.AspNetCore.DataProtection.IDataProtector protector = protection.CreateProtector("Web App login challenge v1");
     private const string BindingKey = "Web App login binding";
+    internal const string HttpName = "login-security";
 
     /// <summary>
     /// Inside == null (network unknown) counts as outside. SkipCode exempts only when true. A user

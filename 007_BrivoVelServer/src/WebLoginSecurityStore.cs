@@ -79,7 +79,7 @@ IF NOT EXISTS(SELECT 1 FROM dbo.WebLoginNetworkAudit WHERE Id=@last AND ISNULL(C
         var r=rows[0];return new WebLoginUser(r["SirketDisindanErisimKapali"]is bool b&&b,r["SirketDisindaTwoAuthKapali"]as bool?,Convert.ToString(r["Email"])?.Trim()??"",Convert.ToString(r["CepTel"])?.Trim()??"",Convert.ToHexString(Hash(Convert.ToString(r["ParolaKey"])??"")));
     },ct);
 
-    internal async Task Audit(int user,int? company,WebLoginNetworkInfo network,string outcome,Guid? session,CancellationToken ct)=>await Connection(async c=>
+    internal async Task Audit(int user,int? company,WebLoginNetworkInfo network,string outcome,Guid? session=null,CancellationToken ct=default)=>await Connection(async c=>
     {
         using var q=new SqlCommand("INSERT dbo.WebLoginNetworkAudit(CreatedAt,UserId,CompanyId,ClientIp,ClientPublicIp,ServerPublicIp,Inside,Outcome,SessionId,Source) VALUES(SYSUTCDATETIME(),@user,@company,@ip,@public,@server,@inside,@outcome,@session,N'Web App')",c){CommandTimeout=databaseSettings.CommandTimeoutSeconds};
         foreach(var(name,value) in new[]{("@user",(object)user),("@company",company),("@ip",network.ClientIp),("@public",network.ClientPublicIp),("@server",network.ServerPublicIp),("@inside",network.Inside),("@outcome",outcome),("@session",session)})q.Parameters.AddWithValue(name,value??DBNull.Value);

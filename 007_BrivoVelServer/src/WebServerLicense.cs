@@ -8,6 +8,7 @@ internal sealed record WebLicenseValidation(ServerLicenseDecision? Decision, str
 
 internal sealed class WebServerLicense
 {
+    internal const string HttpName = "server-license";
     private readonly Microsoft.Extensions.Configuration.IConfiguration Config; 
     private readonly ErpDatabaseSettings Erp; 
     private readonly WebServerLicenseStore Store; 

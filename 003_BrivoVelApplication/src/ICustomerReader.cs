@@ -1,0 +1,6 @@
+using BrivoVel.Contracts;
+namespace BrivoVel.Application;
+public interface ICustomerReader
+{
+    Task<CustomerPage> ReadAsync(CustomerListRequest request,CancellationToken cancellation);
+}

@@ -1,0 +1,3 @@
+namespace BrivoVel.Server;
+
+internal sealed record WebLoginSmsInput(Guid ChallengeId);

@@ -1,0 +1,6 @@
+namespace BrivoVel.Server;
+
+/// <summary>
+/// The { status, message } answer body.
+/// </summary>
+internal sealed record bdj<T1, T2>(T1 status, T2 message);
