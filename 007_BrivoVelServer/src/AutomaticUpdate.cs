@@ -96,7 +96,7 @@ internal class AutomaticUpdateHost
             !Path.GetFullPath(Environment.ExpandEnvironmentVariables(path)).TrimEnd(Path.DirectorySeparatorChar).Equals(instanceSetting.SiteRoot.TrimEnd(Path.DirectorySeparatorChar), StringComparison.OrdinalIgnoreCase))
             throw new ArgumentException("IIS fiziksel klasörü veya havuz paylaşımı değişti. Kurulum iptal edildi.");
     }
-    internal virtual async Task Pool(bool start, CancellationToken ct)
+    internal virtual async Task Pool(bool start, CancellationToken ct = default)
     {
         if (OperatingSystem.IsWindows() is false) throw new PlatformNotSupportedException("Otomatik kurulum Windows/IIS gerektirir.");
         // IIS is validated only before stopping the pool, not before starting it.
@@ -169,7 +169,7 @@ internal class AutomaticUpdateHost
         // This runs the new release's Server.dll, which is already in place under the live root.
         await Process("dotnet", [Path.Combine(instanceSetting.SiteRoot, "Server.dll"), "--contentRoot", instanceSetting.SiteRoot, "--automatic-update-migrate", run.ToString(), "--update-host", hostFile], instanceSetting.SiteRoot, ct);
     }
-    internal virtual async Task Health(Guid run, string version, CancellationToken ct)
+    internal virtual async Task Health(Guid run, string version, CancellationToken ct = default)
     {
         using HttpClient client = new(new HttpClientHandler { AllowAutoRedirect = false }) { Timeout = TimeSpan.FromSeconds(5) };
         // There are up to 60 attempts, each with a 5 s timeout plus a 1 s pause, so about six
@@ -244,6 +244,15 @@ internal sealed class AutomaticUpdateMaintenance(Microsoft.AspNetCore.Hosting.IW
         // gives 403.
         if (!Guid.TryParse(context.Request.Headers["X-Quantum-Update"], out Guid run) || document.RootElement.GetProperty("runId").GetGuid() != run) return Microsoft.AspNetCore.Http.Results.StatusCode(StatusCodes.Status403Forbidden);
         lock (sync) return Microsoft.AspNetCore.Http.Results.Ok(new { owner = "Web App", active, runId = run });
+    }
+    /// <summary>
+    /// At start no request is in flight, so a marker left by an update that stopped before taking
+    /// the site offline would only keep every request out: it is dropped. While app_offline.htm
+    /// stands the update still holds the site and the marker stays.
+    /// </summary>
+    internal void Recover()
+    {
+        lock (sync) if (File.Exists(Marker) && !File.Exists(Path.Combine(hostEnvironment.ContentRootPath, "app_offline.htm"))) File.Delete(Marker);
     }
     internal object? Release()
     {

@@ -15,7 +15,7 @@ internal sealed class AutomaticUpdateStore
     /// it lasts only while the returned connection stays open. The caller owns that connection and
     /// must keep it for the whole update. Returns null when another session holds the lock.
     /// </summary>
-    internal async Task<SqlConnection?> Lease(CancellationToken ct)
+    internal async Task<SqlConnection?> Lease(CancellationToken ct=default)
     {
         var c = new SqlConnection(settings.SystemConnectionString);
         try
@@ -82,7 +82,7 @@ NextCheckAt=NULL WHERE Id=1
     /// null backups argument keeps the stored BackupInfo. JSON_QUERY makes the step append as an
     /// object rather than an escaped string.
     /// </summary>
-    internal async Task State(Guid run,string status,string message,CancellationToken ct,string? backups=null)
+    internal async Task State(Guid run,string status,string message,CancellationToken ct=default,string? backups=null)
     => await Execute("""
 UPDATE dbo.WebUpdateRun SET Status=@status,Message=@message,UpdatedAt=SYSUTCDATETIME(),
 BackupInfo=COALESCE(@backups,BackupInfo),
@@ -90,7 +90,7 @@ StepLog=JSON_MODIFY(StepLog,'append $',JSON_QUERY(@step)),
 FinishedAt=CASE WHEN @status IN('Succeeded','Failed','NeedsAttention','Recovered','Blocked') THEN SYSUTCDATETIME() ELSE NULL END WHERE Id=@id
 """,ct,("@id",run),("@status",status),("@message",message),("@backups",backups),
  ("@step",JsonSerializer.Serialize(new{at=DateTimeOffset.UtcNow,action=status,detail=message,level=status is "Failed" or "NeedsAttention"?"error":status=="Blocked"?"warning":status=="Succeeded"?"success":"info"},Json)));
-    internal async Task ControlFailure(string message,CancellationToken ct)
+    internal async Task ControlFailure(string message,CancellationToken ct=default)
     {
         // The same failed check within the last 15 minutes is skipped, so a repeating error adds
         // one run, and therefore one mail batch, per window.
@@ -115,7 +115,7 @@ FinishedAt=CASE WHEN @status IN('Succeeded','Failed','NeedsAttention','Recovered
                 settings.CommandTimeoutSeconds,ct,("@run",run),("@email",e),("@subject",subject),("@body",body));
         await tx.CommitAsync(ct);
     }
-    internal async Task QueueCompleted(CancellationToken ct)
+    internal async Task QueueCompleted(CancellationToken ct=default)
     {
         // Runs that already have mail rows are skipped. Queue always adds the fixed recipient, so
         // each run is queued once. Blocked runs never get mail. The loop handles at most 20 runs

@@ -43,7 +43,7 @@ internal sealed class ErpIdentityService(ErpDatabaseSettings settings, LegacyPas
         return new(reader.GetInt32(0), login, reader.IsDBNull(2) ? login : reader.GetString(2), !reader.IsDBNull(3) && reader.GetBoolean(3), reader.IsDBNull(4) ? null : reader.GetInt32(4), null, null);
     }
 
-    internal async Task<ErpIdentity?> FindAsync(int id, CancellationToken ct)
+    internal async Task<ErpIdentity?> FindAsync(int id, CancellationToken ct = default)
     {
         using var connection = new SqlConnection(settings.SystemConnectionString);
         await connection.OpenAsync(ct);

@@ -7,6 +7,7 @@ sealed class NavigationCatalog
 {
     internal IReadOnlyList<NavigationModule> Modules { get; }
     internal int SourceNodeCount { get; }
+    internal static NavigationCatalog Load(string contentRoot) => new(Path.Combine(contentRoot, "Configuration", "navigation.xml"));
     internal NavigationCatalog(string path)
     {
         var settings = new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null, MaxCharactersInDocument = 4000000 };

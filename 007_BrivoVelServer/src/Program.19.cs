@@ -2,12 +2,21 @@ using System.Diagnostics;
 using System.Reflection;
 using System.Security.Claims;
 using Microsoft.AspNetCore.Authentication;
+using Microsoft.AspNetCore.DataProtection;
 using Microsoft.AspNetCore.Http.Features;
 using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.Configuration;
 using BrivoVel.Application;
 using BrivoVel.Contracts;
 using BrivoVel.Server;
+
+// The updater starts `dotnet Server.dll --contentRoot <site> --automatic-update-migrate <run> --update-host <file>` (or --automatic-update-tick).
+if (args.Contains("--automatic-update-migrate") || args.Contains("--automatic-update-tick"))
+{
+    var jobConfiguration = AutomaticUpdateConfiguration.Load(args);
+    Environment.ExitCode = await AutomaticUpdateCommand.Run(args, jobConfiguration, new ErpDatabaseSettings(jobConfiguration));
+    return;
+}
 
 var builder = WebApplication.CreateBuilder(args);
 
@@ -17,13 +26,13 @@ builder.Services.AddHttpClient(WebLoginSecurity.HttpName, client =>
     client.Timeout = TimeSpan.FromSeconds(30);
     client.MaxResponseContentBufferSize = 32768;
 }).ConfigurePrimaryHttpMessageHandler(() => new HttpClientHandler { AllowAutoRedirect = false });
-builder.Services.AddHttpClient(WebSessionAccess.HttpName, client =>
+builder.Services.AddHttpClient(IWebSessionAccess.HttpName, client =>
 {
     client.Timeout = TimeSpan.FromSeconds(12);
     client.MaxResponseContentBufferSize = 1_048_576;
 }).ConfigurePrimaryHttpMessageHandler(() => new HttpClientHandler { AllowAutoRedirect = false });
 builder.Services.AddSingleton<IWebSessionAccess>(sp => sp.GetRequiredService<WebLoginSecurity>());
-builder.Services.AddHttpClient(WebLicenseStatusService.HttpName, c =>
+builder.Services.AddHttpClient(WebLicenseSoapClient.HttpName, c =>
 {
     c.Timeout = TimeSpan.FromSeconds(5);
     c.MaxResponseContentBufferSize = 8192;
@@ -46,18 +55,19 @@ builder.Services.AddHttpClient("ErpLookup", client =>
 builder.Services.AddSingleton(new ErpDatabaseSettings(builder.Configuration));
 builder.Services.AddSingleton(sp => new OrderSourceRules(Path.Combine(sp.GetRequiredService<IWebHostEnvironment>().ContentRootPath, "Configuration")));
 builder.Services.AddHttpClient(CustomerCardService.HttpName, http => http.Timeout = TimeSpan.FromSeconds(90));
-builder.Services.AddHttpClient(CikisTaxpayerQuery.HttpName, client =>
+builder.Services.AddHttpClient(ErpTaxpayerClient.HttpName, client =>
 {
     client.Timeout = TimeSpan.FromSeconds(20);
     client.MaxResponseContentBufferSize = 2_000_000;
 });
 builder.Services.AddSingleton<IHksRemote>(_ => new HksSoapClient(null));
 builder.Services.AddSingleton(sp => new RetailAgentQueue(Path.Combine(sp.GetRequiredService<IWebHostEnvironment>().ContentRootPath, "App_Data", "RetailAgent")));
-builder.Services.AddHttpClient(HksRemote.HttpName, client =>
+builder.Services.AddHttpClient(HksSoapClient.HttpName, client =>
 {
     client.Timeout = TimeSpan.FromSeconds(20);
 }).ConfigurePrimaryHttpMessageHandler(() => new HttpClientHandler { AllowAutoRedirect = false });
-builder.Services.AddSingleton(sp => sp.GetRequiredService<WebMapFrameHost>());
+builder.Services.AddSingleton<WebMapFrameHost>();
+builder.Services.AddHostedService(sp => sp.GetRequiredService<WebMapFrameHost>());
 builder.Services.AddSingleton<IErpEditionLicense>(sp => sp.GetRequiredService<ErpWidgetLicense>());
 builder.Services.AddHttpClient(EDortRemote.HttpName, client =>
 {
@@ -86,19 +96,72 @@ builder.Services.AddSession(options =>
     options.Cookie.SameSite = SameSiteMode.Strict;
     options.IdleTimeout = TimeSpan.FromMinutes(240);
 });
-builder.Services.AddSingleton<LicenseSeatMutex>();
+builder.Services.AddSingleton<WebLicenseSessionStore>();
 builder.Services.AddSingleton<AutomaticUpdateMaintenance>();
 builder.Services.AddAntiforgery();
 builder.Services.AddProblemDetails();
 builder.Services.AddRateLimiter(WebAppPerformance.ConfigureRateLimiting);
+builder.Services.AddResponseCompression();
+builder.Services.AddDistributedMemoryCache();
+builder.Services.AddMemoryCache();
+builder.Services.AddHttpContextAccessor();
+builder.Services.AddDataProtection().SetApplicationName("BrivoVel.WebApp")
+    .PersistKeysToFileSystem(new DirectoryInfo(Path.Combine(builder.Environment.ContentRootPath, "App_Data", "DataProtectionKeys")));
+builder.Services.AddHostedService<WebLicenseRefreshWorker>();
+builder.Services.AddSingleton<WebAppAudit>();
+builder.Services.AddSingleton<ErpWidgetLicense>();
+builder.Services.AddSingleton<CustomerDeleteRules>();
+builder.Services.AddSingleton<LegacyPasswordVerifier>();
+builder.Services.AddSingleton<ErpElectronicModuleLicense>();
+builder.Services.AddSingleton<IBulkMessageTransport, BulkMessageTransport>();
+builder.Services.AddScoped<IWebLoginCodeTransport, WebLoginCodeTransport>();
+builder.Services.AddScoped<IWebLoginNetwork, WebLoginNetwork>();
+builder.Services.AddScoped<ErpIdentityService>();
+builder.Services.AddScoped<SqlCompanyCatalog>();
+builder.Services.AddScoped<FormMenu>();
+builder.Services.AddScoped<WebLoginSecurityStore>();
+builder.Services.AddScoped<WebLoginSecurity>();
+builder.Services.AddScoped<WebLicenseSessions>();
+builder.Services.AddScoped<WebLicenseServerInfo>();
+builder.Services.AddScoped<WebServerLicenseStore>();
+builder.Services.AddScoped<WebSoapLicenseStore>();
+builder.Services.AddScoped<WebLicenseSoapClient>();
+builder.Services.AddScoped<WebServerLicense>();
+builder.Services.AddScoped<WebPublicIpProof>();
+builder.Services.AddScoped<SqlCustomerReader>();
+builder.Services.AddScoped<ICustomerReader>(sp => sp.GetRequiredService<SqlCustomerReader>());
+builder.Services.AddScoped<CustomerQuery>();
+builder.Services.AddScoped<SqlCustomerMovementReader>();
+builder.Services.AddScoped<CustomerCardService>();
+// Services the parts' handlers take, one a line.
+builder.Services.AddScoped<AccountingControlService>();
+builder.Services.AddScoped<BusinessHoursService>();
+builder.Services.AddScoped<CrmAccess>();
+builder.Services.AddScoped<CrmMeetingCompanyService>();
+builder.Services.AddScoped<JournalNumberingService>();
+builder.Services.AddScoped<PalletCardService>();
+builder.Services.AddScoped<PalletVoucherService>();
+builder.Services.AddScoped<PasswordChangeService>();
+builder.Services.AddScoped<PasswordChangeStore>();
+builder.Services.AddScoped<RetailWorkspaceService>();
+builder.Services.AddScoped<SalesCampaignService>();
+builder.Services.AddScoped<SalesComparisonService>();
+builder.Services.AddScoped<SalespersonService>();
+builder.Services.AddScoped<ShippingPlanningService>();
+builder.Services.AddScoped<TransportDirectoryService>();
+builder.Services.AddScoped<UserAccountService>();
+builder.Services.AddScoped<UserAccountStore>();
+builder.Services.AddScoped<UserManagementStore>();
+builder.Services.AddScoped<WebGridLayoutStore>();
+builder.Services.AddScoped<WebWidgetLayoutStore>();
 
 var app = builder.Build();
 app.Logger.LogInformation("Web App audit enabled. FileName {FileName}, TraceId {TraceId}", WebAppAudit.FileName, WebAppAudit.TraceId);
-app.Logger.LogInformation("ERP connection timeout {Seconds}s; command timeout {Seconds}s.", ErpConnection.ConnectionTimeoutSeconds, ErpConnection.CommandTimeoutSeconds);
+var databaseSettings = app.Services.GetRequiredService<ErpDatabaseSettings>();
+app.Logger.LogInformation("ERP connection timeout {Seconds}s; command timeout {Seconds}s.", new SqlConnectionStringBuilder(databaseSettings.SystemConnectionString ?? "").ConnectTimeout, databaseSettings.CommandTimeoutSeconds);
 var automaticUpdate = app.Services.GetRequiredService<AutomaticUpdateMaintenance>();
 automaticUpdate.Recover();
 var demoMode = bool.TryParse(builder.Configuration["Platform:DemoMode"], out var demo) && demo;
-var databaseSettings = app.Services.GetRequiredService<ErpDatabaseSettings>();
 var directErpLogin = builder.Environment.IsDevelopment() && builder.Configuration.GetValue<bool>("Platform:DirectErpLogin");
 
 var accessKeyPath = AccessKeyStore.FilePath(builder.Configuration, app.Environment.ContentRootPath);
@@ -106,6 +169,9 @@ var accessKeyHash = AccessKeyBootstrap.Ensure(app.Services, builder.Configuratio
     accessKeyPath, app.Logger, builder.Environment.IsDevelopment(), demoMode);
 
 app.UseResponseCompression();
+app.UseSession();
+app.UseRateLimiter();
+app.Use(BrivoVel.Server.WebDatabaseErrors.Invoke);
 var navigation = NavigationCatalog.Load(app.Environment.ContentRootPath);
 app.Use((context, next) => WebPublicIpProof.Preserve(context, next));
 app.Use(async (context, next) =>
@@ -113,7 +179,7 @@ app.Use(async (context, next) =>
     context.Response.Headers.CacheControl = "no-store";
     context.Response.Headers.XContentTypeOptions = "nosniff";
     context.Response.Headers.ContentSecurityPolicy = "default-src 'self'; script-src 'self'; style-src 'self'; img-src 'self' data: blob:; media-src 'self' blob:; frame-src 'self' blob:; frame-ancestors 'none'";
-    var proof = app.Services.GetRequiredService<WebPublicIpProof>();
+    var proof = context.RequestServices.GetRequiredService<WebPublicIpProof>();
     if (proof.Authority is { } remote)
         context.Response.Headers.ContentSecurityPolicy += "; connect-src 'self' " + remote.GetLeftPart(UriPartial.Authority);
     app.Services.GetRequiredService<WebMapFrameHost>().Apply(context);
@@ -213,8 +279,6 @@ app.Use(async (context, next) =>
             });
             return;
         }
-        app.UseRateLimiter();
-        app.Use(BrivoVel.Server.WebDatabaseErrors.Invoke);
         context.Items["webLicenseDecision"] = decision;
     }
     if (context.User.HasClaim(c => c.Type == "erpUserId") &&
@@ -247,13 +311,15 @@ app.Use(async (context, next) =>
 });
 app.Use((context, next) => WebSessionLock.Enforce(context, next));
 
-app.MapGet("/", () => Results.Ok(new
+Func<IResult> readiness = () => Results.Ok(new
 {
     name = "Web App",
     status = "ready",
     release = app.Services.GetRequiredService<AutomaticUpdateMaintenance>().Release(),
     version = typeof(WebAppAudit).Assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion ?? "unknown"
-}));
+});
+app.MapGet("/", readiness);
+app.MapGet("/health/ready", readiness);
 
 app.MapGet("/api/auth/status", (HttpContext context) => new
 {
@@ -351,6 +417,59 @@ app.MapPost("/api/auth/erp-login", async (ErpLogin input, HttpContext context, E
         or System.IO.FileNotFoundException or TypeLoadException or System.IO.FileLoadException or InvalidOperationException)
     {
         return Results.Problem(title: "ERP parola doğrulama bileşeni veya şirket bağlantısı kullanılamıyor.", statusCode: StatusCodes.Status503ServiceUnavailable);
+    }
+});
+
+// The second step of a login that Begin answered with a code: the code is checked on this session's
+// challenge, then the company and the seat are taken as erp-login does.
+app.MapPost("/api/auth/verify-code", async (WebLoginCodeInput input, HttpContext context, FormMenu formMenu, WebLicenseSessions sessions, WebLoginSecurity loginSecurity, CancellationToken ct) =>
+{
+    try
+    {
+        var (user, requestedCompany, language) = await loginSecurity.Verify(context, input, ct);
+        CompanyChoice selected = null;
+        if (requestedCompany > 0) selected = await formMenu.GirisHazirlaAsync(user, requestedCompany, language, ct);
+        else formMenu.OturumuTemizle();
+        var seat = await sessions.SignIn(context, user, selected?.Id, ct);
+        if (!seat.Allowed)
+        {
+            formMenu.OturumuTemizle();
+            return Results.Json(new { status = "license_full", message = $"Kullanıcı lisansı dolu. Aktif istemci: {seat.Used}, lisans kapasitesi: {seat.Limit}. Başka bir istemciden çıkış yapıldıktan sonra tekrar deneyin.", used = seat.Used, capacity = seat.Limit }, statusCode: StatusCodes.Status409Conflict);
+        }
+        return Results.Ok(new { company = selected, userName = user.DisplayName });
+    }
+    catch (CardRuleException exception)
+    {
+        return Results.Problem(title: exception.Message, statusCode: exception.Status);
+    }
+    catch (ErpAccessDeniedException)
+    {
+        return Results.Problem(title: "Bu şirkete giriş yetkiniz bulunmuyor.", statusCode: StatusCodes.Status403Forbidden);
+    }
+    catch (SqlException exception)
+    {
+        return Results.Problem(title: $"ERP giriş sorgusu başarısız (SQL {exception.Number}).", statusCode: StatusCodes.Status503ServiceUnavailable);
+    }
+});
+
+// Sends the pending login code again by SMS instead of e-mail.
+app.MapPost("/api/auth/send-sms-code", async (WebLoginSmsInput input, HttpContext context, WebLoginSecurity loginSecurity, CancellationToken ct) =>
+{
+    try
+    {
+        return Results.Ok(await loginSecurity.SendSms(context, input, ct));
+    }
+    catch (CardRuleException exception)
+    {
+        return Results.Problem(title: exception.Message, statusCode: exception.Status);
+    }
+    catch (Exception exception) when (exception is System.Net.Http.HttpRequestException or TaskCanceledException or FormatException or System.Text.Json.JsonException)
+    {
+        return Results.Problem(title: "Giriş kodu gönderilemedi. ERP Netgsm bağlantı tanımlarını kontrol edin.", statusCode: StatusCodes.Status503ServiceUnavailable);
+    }
+    catch (SqlException exception)
+    {
+        return Results.Problem(title: $"ERP giriş sorgusu başarısız (SQL {exception.Number}).", statusCode: StatusCodes.Status503ServiceUnavailable);
     }
 });
 
@@ -476,7 +595,7 @@ app.MapGet("/api/navigation", async (FormMenu menu, CancellationToken ct) =>
     return new { source = "ErisimAgaci.GetMenuListesi", tenantAware = true, sourceNodes = navigation.SourceNodeCount, modules = BusinessHoursNavigation.Visible(navigation.Modules, admin) };
 });
 
-app.MapPost("/api/maintenance/drain", (HttpContext context, AutomaticUpdateMaintenance gate) => gate.Drain(context));
+app.MapGet("/health/update-drain", (HttpContext context, AutomaticUpdateMaintenance gate) => gate.Drain(context));
 
 app.MapGet("/api/screens/customers", () => CustomerScreen.Definition);
 
@@ -807,5 +926,25 @@ app.MapPost("/api/customer-cards", async (SaveCustomerCard input, CustomerCardSe
         return Results.Problem(title: $"Cari kaydedilemedi (SQL {exception.Number}); verileri kontrol edin.", statusCode: StatusCodes.Status409Conflict);
     }
 });
+
+// The parts' routes, one call a line.
+AccountingControlService.Map(app);
+ApplicationBuildInfo.Map(app);
+BusinessHoursService.Map(app);
+CrmMeetingCompanyService.Map(app);
+ErpFlowEndpoints.Map(app);
+JournalNumberingService.Map(app);
+PalletCardEndpoints.Map(app);
+PalletVoucherEndpoints.Map(app);
+PasswordChangeEndpoints.Map(app);
+RetailWorkspaceService.Map(app);
+SalesCampaignEndpoints.Map(app);
+SalesComparisonEndpoints.Map(app);
+SalespersonEndpoints.Map(app);
+ShippingPlanningEndpoints.Map(app);
+TransportEndpoints.Map(app);
+UserAccountEndpoints.Map(app);
+WebGridLayoutStore.Map(app);
+WebWidgetLayoutStore.Map(app);
 
 await app.RunAsync();
