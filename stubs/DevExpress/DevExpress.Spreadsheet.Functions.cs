@@ -23,7 +23,7 @@ namespace DevExpress.Spreadsheet.Functions
     {
         object value; string error; CellRange range;
         public static readonly ParameterValue ErrorInvalidValueInFunction = new ParameterValue { error = "#VALUE!" };
-        public static ParameterValue FromRange(CellRange range) { return new ParameterValue { range = range }; }
+        internal static ParameterValue FromRange(CellRange range) { return new ParameterValue { range = range }; }
         public bool IsEmpty { get { return value == null && error == null && range == null; } }
         public bool IsError { get { return error != null; } }
         public bool IsRange { get { return range != null; } }

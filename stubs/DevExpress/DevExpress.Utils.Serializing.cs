@@ -34,7 +34,13 @@ namespace DevExpress.Utils.Serializing
                 {
                     var list = new XElement("property", new XAttribute("name", p.Name), new XAttribute("iskey", "true"));
                     int index = 0;
-                    foreach (object item in items) { var element = new XElement("property", new XAttribute("name", "Item" + ++index), new XAttribute("isnull", "true"), new XAttribute("iskey", "true")); Write(element, item, depth + 1); list.Add(element); }
+                    foreach (object item in items)
+                    {
+                        index++;
+                        // Simple values (filter values) are written with their type, as the project's readers take them.
+                        if (item != null && Simple(item.GetType())) { list.Add(new XElement("property", new XAttribute("name", "Value"), new XAttribute("type", item.GetType().FullName), Convert.ToString(item, CultureInfo.InvariantCulture))); continue; }
+                        var element = new XElement("property", new XAttribute("name", "Item" + index), new XAttribute("isnull", "true"), new XAttribute("iskey", "true")); Write(element, item, depth + 1); list.Add(element);
+                    }
                     list.Add(new XAttribute("value", index));
                     parent.Add(list);
                 }

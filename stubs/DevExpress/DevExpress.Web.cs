@@ -95,7 +95,6 @@ namespace DevExpress.Web
         /// <summary>The client layout text is kept as given; the stand-in has no client to apply it.</summary>
         public void LoadClientLayout(string layout) { ClientLayout = layout; }
         internal string ClientLayout;
-        public override void DataBind() { base.DataBind(); }
     }
 
     /// <summary>The stand-in has no export engine.</summary>

@@ -16,9 +16,9 @@ namespace DevExpress.XtraPivotGrid
     public class ExpressionDataBinding : DataBindingBase { [XtraSerializable] public string Expression { get; set; } }
     public class PivotGridFieldFilterValues
     {
-        public PivotFilterType FilterType { get; set; }
-        public object[] ValuesIncluded { get; set; } = new object[0];
-        public object[] ValuesExcluded { get; set; } = new object[0];
+        [XtraSerializable] public PivotFilterType FilterType { get; set; }
+        [XtraSerializable] public object[] ValuesIncluded { get; set; } = new object[0];
+        [XtraSerializable] public object[] ValuesExcluded { get; set; } = new object[0];
     }
     /// <summary>A desktop pivot field; the layout serializer writes the properties marked XtraSerializable.</summary>
     public class PivotGridField
