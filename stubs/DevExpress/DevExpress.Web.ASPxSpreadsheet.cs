@@ -23,14 +23,13 @@ namespace DevExpress.Web.ASPxSpreadsheet
         public SpreadsheetSettings Settings { get; } = new SpreadsheetSettings();
         public List<RibbonTab> RibbonTabs { get; } = new List<RibbonTab>();
         public IWorkbook Document { get { return document ?? (document = new Workbook()); } }
-        /// <summary>Opens the workbook the factory returns; the document id names it for the client.</summary>
+        /// <summary>Opens the workbook the factory returns (the stand-in keeps no workbook between requests, so the id is not used).</summary>
         public void Open(string documentId, DocumentFormat format, Func<byte[]> contentAccessor)
         {
             var opened = new Workbook();
             using (var stream = new MemoryStream(contentAccessor())) opened.LoadDocument(stream, format);
-            document?.Dispose(); document = opened; DocumentId = documentId;
+            document?.Dispose(); document = opened;
         }
-        public string DocumentId { get; private set; }
         public byte[] SaveCopy(DocumentFormat format) { using (var stream = new MemoryStream()) { Document.SaveDocument(stream, format); return stream.ToArray(); } }
         public void CreateDefaultRibbonTabs(bool clearExistingTabs) { if (clearExistingTabs) RibbonTabs.Clear(); RibbonTabs.Add(new SRFormulasTab()); }
         public override void Dispose() { document?.Dispose(); base.Dispose(); }

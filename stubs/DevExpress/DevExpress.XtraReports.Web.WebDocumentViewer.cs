@@ -7,7 +7,7 @@ namespace DevExpress.XtraReports.Web.WebDocumentViewer
 {
     public class DocumentCreationException : Exception { public DocumentCreationException(string message, Exception inner) : base(message, inner) { } }
     public class ReportBuildProperties { }
-    public class ExportedDocument { public ExportedDocument(byte[] bytes, string contentType, string fileName) { Bytes = bytes; ContentType = contentType; FileName = fileName; } public byte[] Bytes { get; } public string ContentType { get; } public string FileName { get; } }
+    public class ExportedDocument { }
 
     /// <summary>Messages shown to the viewer's client: the error's own message.</summary>
     public class WebDocumentViewerExceptionHandler
