@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using BrivoVel.Application.AccountingCodes;
 
 namespace BrivoVel.Application.AccountingAudit;
 

@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using BrivoVel.Application.AccountingCodes;
+using Akreditifler = BrivoVel.Application.AccountingControl.Akreditifler;
+using AkreditifOdemePlani = BrivoVel.Application.AccountingControl.AkreditifOdemePlani;
 
 namespace BrivoVel.Application.PreAccounting;
 

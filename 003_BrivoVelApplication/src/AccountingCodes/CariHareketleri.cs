@@ -1,0 +1,5 @@
+namespace BrivoVel.Application.AccountingCodes;
+
+public sealed class CariHareketleri
+{
+}

@@ -1,0 +1,5 @@
+namespace BrivoVel.Application.MaterialDocuments;
+
+public sealed class MalzemeFisleri
+{
+}

@@ -1,0 +1,5 @@
+namespace BrivoVel.Application.PreAccounting;
+
+public sealed class KrediKartHarcamaDetay
+{
+}
