@@ -238,7 +238,7 @@ namespace BrivoVel.Application
     public DataTable PeriodTrial()
     {
       Snapshot erp = this.data;
-      DataTable dataTable = this.PeriodTable();
+      DataTable dataTable = PeriodTable();
 
       DataRow row;
       var hesaplar3 = erp.MuhasebeHesapPlani.Where(muhasebe => muhasebe.Kod != null).DefaultIfEmpty().OrderBy(muhasebe => muhasebe.Kod)

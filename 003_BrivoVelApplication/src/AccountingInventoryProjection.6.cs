@@ -221,6 +221,11 @@ namespace BrivoVel.Application
             public string Kategori { get; set; }
             public string OzelKodu { get; set; }
             public string NameEnglish { get; set; }
+            public int? HesapTuru { get; set; }
+            public string HesapTuruAdi { get; set; }
+            public int? CariHesapTipi { get; set; }
+            public string CariHesapTipiAdi { get; set; }
+            public string AnaHesapAdi { get; set; }
         }
 
         public sealed class MuhasebeFisDetaylari

@@ -61,7 +61,7 @@ public static class InvoiceCalculations
         // Stopaj flag.
         return new(due, Round(amounts.Sum(a => a.Gross)), Round(amounts.Sum(a => a.Discount - a.GeneralDiscount)), Round(amounts.Sum(a => a.GeneralDiscount)),
             Round(amounts.Sum(a => a.Net)), Round(amounts.Sum(a => a.Tax)), Round(amounts.Sum(a => a.Total)), vatGroups, Round(amounts.Sum(a => a.Withholding)), Round(amounts.Where((_, i) => input.Lines[i].ExtraTax?.Stopaj != true).Sum(a => a.ExtraTax)),
-            ExtraTax: null, AccountBalanceBefore: null, Round(amounts.Where((_, i) => input.Lines[i].ExtraTax?.Stopaj == true).Sum(a => a.ExtraTax)), RevisionDate: null);
+            Cost: null, Profit: null, Round(amounts.Where((_, i) => input.Lines[i].ExtraTax?.Stopaj == true).Sum(a => a.ExtraTax)), AverageDueDate: null);
     }
     internal static decimal Round(decimal value) => decimal.Round(value, 2, MidpointRounding.AwayFromZero);
 }

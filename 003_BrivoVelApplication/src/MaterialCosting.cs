@@ -21,7 +21,7 @@ public static class MaterialMovementCalculations
 			(r.IncomeUnit ?? (r.Income ?? 0) / quantity);
 	}
 
-	public static MaterialStockSummary Calculate(IEnumerable<MaterialCostMovement> source, DateTime now, string warehouse)
+	public static MaterialStockSummary Calculate(IEnumerable<MaterialCostMovement> source, DateTime now, string warehouse = "")
 	{
 		// Date then Id gives same-day movements a fixed order, which the FIFO walk and the last
 		// purchase depend on.

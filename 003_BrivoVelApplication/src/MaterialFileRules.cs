@@ -9,7 +9,7 @@ public static class MaterialFileRules
     /// </summary>
     public static readonly string[] Kinds = { "documents", "gallery", "main", "property-image", "catalog" };
 
-    public static byte[] Decode(string kind, string base64, string name)
+    public static byte[] Decode(string kind, string base64, string? name = null)
     {
         if (!Kinds.Contains(kind)) throw new CardRuleException("Dosya türü desteklenmiyor.");
         int limit = kind is "documents" or "catalog" ? DocumentLimit : ImageLimit;

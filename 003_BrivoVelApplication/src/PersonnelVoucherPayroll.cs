@@ -20,13 +20,13 @@ namespace BrivoVel.Application
                 // With no rate row for this company, month and year, only AgiTutari is filled.
                 if(setting == null) return acc.result;
                 // Grosses up the net Tutar, less AGI, into the base for every rate below.
-                var total=PuantajHesaplayici.NettenBrutTutarGetir(Into("Tutar",ref acc) - gross,month,year,person);
+                var total=PuantajHesaplayici.NettenBrutTutarGetir(Into("Tutar",ref acc) - gross,month,year,person,0);
                 // If any one rate is null, the sum is null and SgkTutar is not filled.
                 Into("SgkTutar",total / 100 * ((setting.SigortaPrimOranGenelSaglikIsci + setting.SigortaPrimOranIssizlikSigortaIsci + setting.SigortaPrimOranMalYaslilikVeOlumIsci) ?? default(decimal?)),ref acc);
                 // Reads back the SgkTutar set just above, so employee social security must be
                 // filled before income tax. With total 10,000 and employee rates summing to 15,
                 // SgkTutar is 1,500 and tax applies to 8,500.
-                Into("GelirVergisiTutar",(total - Into("SgkTutar",ref acc)) / 100 * PuantajHesaplayici.GelirVergisiOraniGetir(month,year,person),ref acc);
+                Into("GelirVergisiTutar",(total - Into("SgkTutar",ref acc)) / 100 * PuantajHesaplayici.GelirVergisiOraniGetir(year,month,person,0),ref acc);
                 Into("DamgaVergisiTutar",total / 100 * setting.DamgaVerOran,ref acc);
                 Into("SgkIsverenTutar",total / 100 * ((setting.SigortaPrimOranGenelSaglikIsveren + setting.SigortaPrimOranMalYaslilikVeOlumIsveren + setting.SigortaPrimOranSosyalGuvenlikDestekIsveren) ?? default(decimal?)),ref acc);
                 Into("SgkIssizlikIsveren",total / 100 * setting.SigortaPrimOranIssizlikSigortaIsveren,ref acc);

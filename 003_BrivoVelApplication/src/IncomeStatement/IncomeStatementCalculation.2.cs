@@ -698,7 +698,7 @@ public sealed partial class IncomeStatementCalculation
             decimal tutar = 0;
 
             //Veri Kaynaklarına Göre Tutar Hesaplama - Gelir Gider Yönetim
-            if (filter.Connection == va.ConnectionTypes.general)
+            if (filter.Connection == 0)
             {
 
                 // Each source call sits in its own empty catch. If one fails, its amount is left
@@ -728,7 +728,7 @@ public sealed partial class IncomeStatementCalculation
                     catch { }
                 }
             }
-            else if (filter.Connection == va.ConnectionTypes.advanced) // Genel Muhasebe
+            else if (filter.Connection == 1) // Genel Muhasebe
             {
                 try
                 {
