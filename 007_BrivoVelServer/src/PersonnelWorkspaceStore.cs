@@ -1,6 +1,7 @@
 using System.Data;
 using System.Text.Json;
 using BrivoVel.Application;
+using PersonnelPayrollModel = BrivoVel.Application.PersonnelPayrollModel;
 using Microsoft.Data.SqlClient;
 
 namespace BrivoVel.Server;

@@ -6,7 +6,7 @@ using Microsoft.Data.SqlClient;
 namespace BrivoVel.Server;
 internal sealed partial class ProductionRecipeStore
 {
-    async Task<Plan> PlanAsync(string kind,ProductionRecipeWrite input,RecipeSnapshot?previous,SqlTransaction tx,CancellationToken ct,bool persist)
+    async Task<Plan> PlanAsync(string kind,RecipeWrite input,RecipeSnapshot?previous,SqlTransaction tx,CancellationToken ct,bool persist)
     {
         if(input.Header is null)throw new ArgumentException("Reçete başlık bilgisi geçersiz.");
         // Cost kinds are always advanced. Otherwise an explicit mode wins, and a null mode falls

@@ -2,7 +2,7 @@ using Microsoft.Data.SqlClient;
 using BrivoVel.Application;
 namespace BrivoVel.Server;
 internal sealed partial class ProductionDocumentStore {
-    public async Task<object> SaveAsync(ProductionDocumentSave input, bool save, CancellationToken ct) {
+    public async Task<object> CalculateOrSave(ProductionDocumentWrite input, bool save, CancellationToken ct) {
         Scope(input.Scope);
         if (input.Id < 0 || input.Header == null || input.Lines == null || input.Quality == null || input.Quality.Any(r => r == null) ||
             input.Lines.Length > 10000 || input.Lines.Any(r => r == null || r.Id < 0 || r.Values == null) ||

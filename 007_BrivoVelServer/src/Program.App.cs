@@ -1,5 +1,7 @@
 using Microsoft.Data.SqlClient;
 using BrivoVel.Application;
+using PersonnelPayroll = BrivoVel.Application.PersonnelPayroll;
+using PersonnelPayrollModel = BrivoVel.Application.PersonnelPayrollModel;
 namespace BrivoVel.Server;
 
 internal sealed class PersonnelStore(SqlConnection c, string company, int timeout)

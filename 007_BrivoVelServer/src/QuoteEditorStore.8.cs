@@ -11,7 +11,7 @@ internal sealed partial class QuoteEditorStore
     /// All lookups use HOLDLOCK inside t, so checked rows stay locked until the transaction ends.
     /// 409 marks stale state, and 400 marks a rule failure.
     /// </summary>
-    public async Task<Prepared> Prepare(ErpQuoteDocument input, bool saving, SqlTransaction t, CancellationToken ct)
+    public async Task<Prepared> Prepare(QuoteEditorInput input, SqlTransaction t, bool saving, CancellationToken ct)
     {
         QuoteEditorRules.Validate(input, saving);
         if (input.Kind != definition.Kind || input.Scope != Scope) throw new CardRuleException("Kullanıcı/şirket oturumu değişti. Teklifi yeniden açın.", 409);
