@@ -1,10 +1,8 @@
-using Contracts;
 using BrivoVel.Application;
 using Microsoft.Data.SqlClient;
 using System.Security.Cryptography;
 using System.Text.Json;
 namespace BrivoVel.Server;
-internal sealed record SectoralDefinitionDelete(string Scope,int Id,string Version);
 internal sealed class SectoralDefinitionStore
 {
  private SqlConnection connection;private SectoralDefinitionContext context;private int timeout;
