@@ -13,7 +13,6 @@ using Microsoft.AspNetCore.DataProtection;
 using Microsoft.Data.SqlClient;
 using Microsoft.AspNetCore.RateLimiting;
 using Microsoft.Extensions.Primitives;
-using Contracts;
 using ExcelDataReader;
 using Microsoft.AspNetCore.Mvc;
 using BrivoVel.Application;
@@ -32,7 +31,7 @@ internal sealed record ErpPriceQuote(decimal Price,
     decimal UnitFactor)
 {
     internal bool HasCurrencySource { get; init; }
-    public InvoiceCurrency DefaultCurrency { get; init; }
+    public InvoiceCurrency DefaultCurrency { get; set; }
     public string PriceText => Price.ToString(CultureInfo.InvariantCulture);
     internal string CustomerMaterialCode { get; init; } = "";
     internal IReadOnlyDictionary<string, object> Measurements { get; init; }

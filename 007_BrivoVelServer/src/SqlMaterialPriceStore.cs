@@ -77,7 +77,7 @@ internal sealed class SqlMaterialPriceStore(ErpDatabaseSettings settings, string
             // missing and a duplicated reference.
             if (Convert.ToInt32(rows.Single()["total"]) != 1)
                 throw new CardRuleException("Fiyat için geçerli ve tekil bir ERP referansı seçin.",
-                    statusCode: 400);
+                    status: 400);
         }
         if (New("DovizTuru"))
             await One("SELECT COUNT(*) AS total FROM dbo.Dovizturleri WITH(HOLDLOCK) WHERE DovizTuru=@value",
@@ -85,7 +85,7 @@ internal sealed class SqlMaterialPriceStore(ErpDatabaseSettings settings, string
         // The migration-preserved zero means genel/tüm.
         foreach (var key in new[] { "OdemeId", "VaryantTablosuId" })
             if (New(key) && Convert.ToInt32(values.GetValueOrDefault(key) ?? 0) < 0)
-                throw new CardRuleException(key + " geçersiz.", statusCode: 400);
+                throw new CardRuleException(key + " geçersiz.", status: 400);
         // Zero or absent means every variant, so only positive IDs are looked up. The variant must
         // belong to this material and company.
         if (New("VaryantTablosuId") && Convert.ToInt32(values.GetValueOrDefault("VaryantTablosuId") ?? 0) > 0)
@@ -125,7 +125,7 @@ internal sealed class SqlMaterialPriceStore(ErpDatabaseSettings settings, string
         if ((await SqlRowReader.Read(c, t,
             "SELECT TOP(1) ID FROM dbo.Fiyatlar WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@company AND No=@no AND Turu=@type AND ID<>@id",
             settings.CommandTimeoutSeconds, ct, ("@company", company), ("@no", values["No"]), ("@type", values["Turu"]), ("@id", id))).Count > 0)
-            throw new CardRuleException("Bu kod ve türde fiyat kartı zaten kayıtlı.", statusCode: 409);
+            throw new CardRuleException("Bu kod ve türde fiyat kartı zaten kayıtlı.", status: 409);
 
         // Company and material always come from the server side, overriding whatever the caller
         // sent.
@@ -142,15 +142,15 @@ internal sealed class SqlMaterialPriceStore(ErpDatabaseSettings settings, string
             // Every key must be a real, non-computed column, so one unknown field rejects the
             // whole save.
             var col = metadata.SingleOrDefault(r => Equals(r["name"], pair.Key))
-                ?? throw new CardRuleException("ERP fiyat alanı desteklenmiyor: " + pair.Key, statusCode: 409);
+                ?? throw new CardRuleException("ERP fiyat alanı desteklenmiyor: " + pair.Key, status: 409);
             if (col["is_computed"] is true)
-                throw new CardRuleException("ERP fiyat alanı desteklenmiyor: " + pair.Key, statusCode: 409);
+                throw new CardRuleException("ERP fiyat alanı desteklenmiyor: " + pair.Key, status: 409);
             var type = Convert.ToString(col["type"])!; var length = Convert.ToInt32(col["max_length"]);
             // max_length is in bytes and is -1 for MAX types, which are skipped. Types starting
             // with n take two bytes per character, so nvarchar(50) reports 100 and allows 50
             // characters.
             if (pair.Value is string s && length >= 0 && type is not ("text" or "ntext") && s.Length > length / (type.StartsWith('n') ? 2 : 1))
-                throw new CardRuleException(pair.Key + " ERP alan uzunluğunu aşıyor.", statusCode: 400);
+                throw new CardRuleException(pair.Key + " ERP alan uzunluğunu aşıyor.", status: 400);
         }
         return await SqlRecordWriter.Write(c, t, "Fiyatlar", "ID", id, values, settings.CommandTimeoutSeconds, ct);
     }
@@ -164,6 +164,6 @@ internal sealed class SqlMaterialPriceStore(ErpDatabaseSettings settings, string
         // Zero rows means the price is gone or belongs to another material or company, so the
         // client must reload.
         if (await cmd.ExecuteNonQueryAsync(ct) != 1)
-            throw new CardRuleException("Fiyat değişti; listeyi yeniden açın.", statusCode: 409);
+            throw new CardRuleException("Fiyat değişti; listeyi yeniden açın.", status: 409);
     }
 }
