@@ -3,7 +3,6 @@ namespace BrivoVel.Server;
 using System.Text.Json;
 using Microsoft.Data.SqlClient;
 using Microsoft.SqlServer.TransactSql.ScriptDom;
-using BrivoVel.Application.Accounting;
 
 /// <summary>
 /// Every parameter after Quality has a default, so omitted fields mean manual numbering, current

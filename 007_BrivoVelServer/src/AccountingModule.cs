@@ -1,5 +1,3 @@
-using Contracts.Abstractions;
-using Contracts.Accounting;
 using System;
 using System.Linq;
 

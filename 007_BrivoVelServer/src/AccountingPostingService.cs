@@ -6,11 +6,6 @@ using BrivoVel.Application;
 
 namespace BrivoVel.Server;
 
-internal sealed record AccountingPostingFilter(DateOnly From, DateOnly To, string[] Types);
-internal sealed record AccountingPostingSave(string Version, string[] EnabledTypes, AccountingPostingDescription[] Descriptions);
-internal sealed record AccountingPostingRun(AccountingPostingFilter Filter, AccountingPostingItem[] Items, string SettingsVersion, string Scope);
-internal sealed record AccountingPostingItem(string Type, int Id, string Number, string Kind, string Scope, string Version);
-internal sealed record AccountingPostingSnapshot(string Version, string Company, AccountingPostingOptions Options);
 
 /// <summary>Previews and executes accounting posting for the enabled document types.</summary>
 internal sealed class AccountingPostingService(
@@ -71,7 +66,7 @@ internal sealed class AccountingPostingService(
         bool save = false;
         // Demo mode skips Access, which would throw, and returns default options under the version
         // "demo".
-        if (Demo) { snapshot = new("demo", "", AccountingPostingOptions.Default()); }
+        if (Demo) { snapshot = new("", "demo", AccountingPostingOptions.Default()); }
         else
         {
             context = await Access(false, ct);

@@ -2,7 +2,7 @@ extern alias Platform;
 using System.Text.Json;
 using Microsoft.Data.SqlClient;
 using Platform::BrivoVel.Application;
-using Platform::Quantum.Shared;
+using Quantum.Shared;
 
 namespace BrivoVel.Server;
 

@@ -7,7 +7,7 @@ using Microsoft.AspNetCore.Authentication.Cookies;
 using Microsoft.Data.SqlClient;
 using ExcelDataReader;
 using Platform::BrivoVel.Application;
-using Platform::Quantum.Shared;
+using Quantum.Shared;
 
 namespace BrivoVel.Server;
 

@@ -4,13 +4,12 @@ using ExcelDataReader;
 using System.IO.Compression;
 using System.Xml.Serialization;
 using System.Security.Cryptography;
-using Contracts;
 
 namespace BrivoVel.Server;
 
 internal sealed partial class AccountingVoucherStore
 {
-    public async Task<object> Copy(int[] ids, TransferTarget target, CancellationToken ct)
+    public async Task<object> Copy(int[] ids, AccountingTransferTarget target, CancellationToken ct)
     {
         // Rejects an empty list, more than 100 ids, non-positive ids and repeats, so [5, 5] fails.
         if (ids == null || ids.Length < 1 || ids.Length > 100 || ids.Any(id => id <= 0) || ids.Distinct().Count() != ids.Length)

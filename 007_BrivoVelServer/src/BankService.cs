@@ -1,4 +1,3 @@
-using Contracts;
 using BrivoVel.Application;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Data.SqlClient;

@@ -2,7 +2,6 @@ using System.Data;
 using System.Data.Common;
 using System.Net.Http.Json;
 using System.Text.Json;
-using Contracts;
 using Microsoft.Data.SqlClient;
 using BrivoVel.Application;
 namespace BrivoVel.Server;

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using Contracts.Cash;
 using Microsoft.Data.SqlClient;
 
 #pragma warning disable CA1062

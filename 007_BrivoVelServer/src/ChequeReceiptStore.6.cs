@@ -1,5 +1,3 @@
-using Application;
-using Contracts;
 using BrivoVel.Application;
 using BrivoVel.Server;
 using System.Globalization;

@@ -1,4 +1,3 @@
-using Contracts;
 
 namespace BrivoVel.Server;
 

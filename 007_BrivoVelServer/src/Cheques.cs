@@ -1,8 +1,3 @@
-using Quantum.Application;
-using Quantum.Application.Commands;
-using Quantum.Application.Queries;
-using Quantum.Contracts.Cheques;
-
 namespace BrivoVel.Server
 {
     /// <summary>Single-document grid edit.</summary>

@@ -2,7 +2,6 @@ using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.Configuration;
 using BrivoVel.Application;
 using BrivoVel.Contracts;
-using BrivoVel.Security;
 
 namespace BrivoVel.Server;
 

@@ -2,6 +2,7 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Data.SqlClient;
 using BrivoVel.Application;
+using BrivoVel.Contracts;
 
 namespace BrivoVel.Server;
 

@@ -2,7 +2,6 @@ using System.Data;
 using System.Globalization;
 using Microsoft.Data.SqlClient;
 using BrivoVel.Application;
-using BrivoVel.Cards;
 namespace BrivoVel.Server;
 internal sealed class CrmLocalStore {
     SqlConnection _connection; string _company; int _timeout;CustomerAccess _customerAccess;

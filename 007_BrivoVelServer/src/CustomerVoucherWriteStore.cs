@@ -409,6 +409,3 @@ return source?await SqlRecordWriter.WriteSourceReceipt(conn,transaction,table,ke
  private static Dictionary<string,object?> Exact(Dictionary<string,object?> r)=>r.ToDictionary(p=>p.Key,p=>p.Value is decimal v?v.ToString(CultureInfo.InvariantCulture):p.Value);
  internal static string Amount(decimal v)=>v.ToString(CultureInfo.InvariantCulture);
 }
-internal sealed record CustomerVoucherNextNumber(int Id,int Type,string Department,string Scope,string Version);
-internal sealed record CustomerVoucherAccountingCode(int MovementId,int CustomerAccountId,int AccountId);
-internal sealed record CustomerVoucherAccountingSave(int Id,List<CustomerVoucherAccountingCode> Lines,string Scope,string Version);

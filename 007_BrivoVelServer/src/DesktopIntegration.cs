@@ -1,4 +1,3 @@
-using Contracts;
 using ExcelDataReader;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Authentication.Cookies;

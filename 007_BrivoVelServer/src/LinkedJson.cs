@@ -1,5 +1,4 @@
 using System;
-using Contracts.Services;
 using Newtonsoft.Json;
 using System.Collections.Concurrent;
 using System.Security.Cryptography.X509Certificates;

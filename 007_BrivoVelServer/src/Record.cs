@@ -1,5 +1,4 @@
 using System.Text.Json.Serialization;
-using Contracts;
 namespace BrivoVel.Server {
   internal sealed record CollateralContext(BankContext Bank, string Department, bool AccountingRound, int RoundMethod, string RoundDebit, bool TriState = false) {
     internal string Scope => $"{ Bank.UserId }:{ Bank.Company }:{ Bank.CompanyId }:{ Department }";

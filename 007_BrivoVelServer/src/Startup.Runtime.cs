@@ -1,8 +1,5 @@
 // Startup.Runtime.cs
 
-using Quantum.Client;
-using Quantum.Contracts.Messages;
-using Quantum.Contracts.Modules.Debtor;
 
 namespace BrivoVel.Server;
 

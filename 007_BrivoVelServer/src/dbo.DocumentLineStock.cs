@@ -1,6 +1,5 @@
 using System.Data;
 using System.Globalization;
-using Contracts;
 using Microsoft.Data.SqlClient;
 using BrivoVel.Application;
 

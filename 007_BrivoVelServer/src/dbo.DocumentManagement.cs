@@ -1,5 +1,4 @@
 using System.Data;
-using Contracts;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Data.SqlClient;
 using BrivoVel.Application;

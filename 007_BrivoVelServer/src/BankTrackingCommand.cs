@@ -1,0 +1,3 @@
+namespace BrivoVel.Server;
+
+internal sealed record BankTrackingCommand(int Id, string Scope, string Version);
