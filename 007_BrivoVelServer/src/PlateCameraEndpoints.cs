@@ -125,9 +125,8 @@ internal static class PlateCameraEndpoints
         async Task ReadCamera(Dictionary<string, object?> camera)
         {
             var id = Convert.ToInt32(camera["id"]);
-            var client = new PlateCameraClient(camera);
-            await client.EnsureInitialized(token);
-            await foreach (var capture in client.Read(token))
+            using var client = new PlateCameraClient(camera);
+            await foreach (var capture in client.Listen(token))
             {
                 object? airSave = null;
                 if (capture.Plate is not null)
@@ -135,22 +134,19 @@ internal static class PlateCameraEndpoints
                     // Plaka kaydedilemezse akış kapanmaz; hata olay olarak bildirilir.
                     await using (var serviceScope = scopes.CreateAsyncScope())
                     {
-                        var soft = serviceScope.ServiceProvider.GetRequiredService<FileSoftService>();
-                        try { airSave = await soft.SavePlate(capture.Plate); }
+                        var plates = serviceScope.ServiceProvider.GetRequiredService<PlateService>();
+                        try { airSave = await plates.Capture(id, capture, scope, token); }
                         catch (Exception exception) when (exception is not OutOfMemoryException)
                         { airSave = new { code = "Failed", message = exception.Message }; }
                     }
                 }
                 await channel.Writer.WriteAsync(new
                 {
-                    eventName = "plate", camera_id = id, capture.Source,
-                    camera_name = camera["_name"], plate = capture.Plate, image = capture.Image,
-                    direction = capture.Direction, detected_at = capture.DetectedAt, break_window = capture.BreakWindow,
+                    eventName = "plate", camera_id = id,
+                    camera_name = camera["_name"], plate = capture.Plate, confidence = capture.Confidence,
+                    direction = capture.Direction, detected_at = capture.Time,
                     air = airSave
                 }, token);
-                // Runs after the event is queued and uses no token, so a client disconnect cannot
-                // cut a gate action off halfway.
-                await PlateEndpoints.ApplyGateAction(camera, capture, scopes, CancellationToken.None);
             }
         }
     }

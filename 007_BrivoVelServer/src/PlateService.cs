@@ -98,7 +98,7 @@ internal sealed class PlateService
         var store = Store(c); var config = await store.Settings(ImageDirectory, ct: ct);
         // Low-confidence or invalid plates return before any transaction, so nothing is stored for
         // them.
-        if (!PlateRules.ValidReading(new() { ["Plaka"] = capture.Plate, ["GuvenOrani"] = capture.Confidence }, PlateRules.Threshold(config)))
+        if (!PlateRules.ValidReading(new Dictionary<string, object>() { ["Plaka"] = capture.Plate, ["GuvenOrani"] = capture.Confidence }, PlateRules.Threshold(config)))
             return new { status = "ignored", plate = capture.Plate, confidence = capture.Confidence, message = "Minimum güven eşiği / plaka geçerliliği nedeniyle kayıt yapılmadı." };
         // The permission re-check, camera lookup, insert, passage and audit all share one
         // serializable transaction.
@@ -267,7 +267,7 @@ internal sealed class PlateService
                             Subject = subject, Body = body
                         };
                         foreach (var address in to)
-                            foreach (var recipient in address!.Split([',', ';'], StringSplitOptions.RemoveEmptyEntries))
+                            foreach (var recipient in address!.Split(new[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries))
                                 message.To.Add(recipient.Trim());
                         var bcc = PlateRules.Text(mail, "MailBccAdresi");
                         if (bcc.Length > 0)
@@ -377,7 +377,7 @@ internal sealed class PlateService
     {
         if (mode is not ("vehicles" or "cameras" or "readings" or "live" or "reports" or "statistics")) throw new ArgumentException("Bu form liste sorgusu desteklemiyor.");
         await Demand(mode, "Oku", ct); CheckScope(input.Scope);
-        if (Demo) return new { rows = Array.Empty<object>(), summary = (object)PlateRules.Statistics([]) };
+        if (Demo) return new { rows = Array.Empty<object>(), summary = (object)PlateRules.Statistics([], 0) };
         await using var c = aody.SistemBaglantisiOlustur(); await c.OpenAsync(ct);
         return await Store(c).List(mode, input, Now, ct);
     }

@@ -31,7 +31,7 @@ internal sealed class PlateStore
     /// so hidden columns still count toward staleness.
     /// </summary>
     internal Dictionary<string,object> Public(string mode,Dictionary<string,object> row){var d=new Dictionary<string,object>(row,StringComparer.Ordinal);d["id"]=row["Id"];d["version"]=Version(mode,row);foreach(var k in new[]{"Sifre","RTSPUrl","EventStreamUrl","SnapshotUrl","ResimBinary","EventData","ResimYolu"})d.Remove(k);if(mode=="cameras")d["hasPassword"]=!string.IsNullOrEmpty(PlateRules.Text(row,"Sifre"));if(mode is "readings"or"manual"or"live"){d["hasImage"]=row.GetValueOrDefault("ResimBinary")is byte[] b&&b.Length>0||!string.IsNullOrWhiteSpace(PlateRules.Text(row,"ResimYolu"));d["imageName"]=System.IO.Path.GetFileName(PlateRules.Text(row,"ResimYolu"));d["Notlar"]=PlateRules.UserNotes(PlateRules.Text(row,"Notlar"));}return d;}
-    internal async Task<Dictionary<string,string>> Settings(string imageDirectory,SqlTransaction tx,CancellationToken ct,bool forEditing=false){
+    internal async Task<Dictionary<string,string>> Settings(string imageDirectory,SqlTransaction? tx=null,CancellationToken ct=default,bool forEditing=false){
         // Unknown keys are ignored. When reading, the first row per key wins, since rows come in
         // Id order, and blank values keep the default. When editing, every row overwrites, so the
         // last one wins and blanks are kept.

@@ -26,7 +26,7 @@ internal sealed class PriceRecordService(FormMenu menu, ErpIdentityService ident
         if (!user.Admin)
         {
             var permissions = await SqlMaterialPriceStore.Permissions(system, user.Id, settings.CommandTimeoutSeconds, ct);
-            MaterialPriceRules.Authorize(type, permissions.New, permissions.Edit);
+            MaterialPriceRules.Authorize(type, permissions.Sale, permissions.Purchase);
         }
         // Single() throws when the user row is missing or duplicated.
         var personnel = (await SqlRowReader.Read(system, null, "SELECT AktifBolum FROM dbo.Kullanicilar WHERE ID=@id", settings.CommandTimeoutSeconds, ct, ("@id", user.Id))).Single();
