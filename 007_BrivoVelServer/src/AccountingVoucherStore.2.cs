@@ -9,6 +9,11 @@ namespace BrivoVel.Server;
 
 internal sealed partial class AccountingVoucherStore
 {
+    private readonly SqlConnection afjn;
+    private readonly AccountingVoucherContext afjo;
+    private readonly int afjp;
+    private readonly Action afjq;
+    internal SqlTransaction? transaction;
     public AccountingVoucherStore(SqlConnection connection, AccountingVoucherContext context, int timeout, Action verifySource)
     {
         afjn = connection;

@@ -51,7 +51,7 @@ internal sealed class AutomaticUpdateService
       // A calendar counts only if it is active, valid today and has at least one hour row, either
       // directly or through an exception that is not closed.
       var rows = await SqlRowReader.Read(connection, null, "SELECT TOP(1) t.Id FROM dbo.IsletmeCalismaTakvimi t WHERE t.SirketKodu=@company AND t.Aktif=1 AND t.GecerlilikBaslangici<=@today AND (t.GecerlilikBitisi IS NULL OR t.GecerlilikBitisi>=@today) AND (EXISTS(SELECT 1 FROM dbo.IsletmeCalismaTakvimiSaat s WHERE s.TakvimId=t.Id) OR EXISTS(SELECT 1 FROM dbo.IsletmeCalismaTakvimiIstisna e JOIN dbo.IsletmeCalismaTakvimiIstisnaSaat s ON s.IstisnaId=e.Id WHERE e.TakvimId=t.Id AND e.Kapali=0))",
-        settings.CommandTimeoutSeconds, ct, ("@company", resolved.ConnectionCompanyCode), ("@today", today));
+        settings.CommandTimeoutSeconds, ct, ("@company", resolved.SectorCode), ("@today", today));
       // A company is scheduled when at least one calendar qualifies.
       if (rows.Count > 0) ids.Add(item.Id);
     }
@@ -69,7 +69,7 @@ internal sealed class AutomaticUpdateService
       // hasHours repeats the validity and hours test from Scheduled but leaves out Aktif, so
       // inactive calendars are listed too. Keep both queries in step.
       var calendars = await SqlRowReader.Read(connection, null, "SELECT t.Id id,t.Kod code,t.Ad name,t.Aktif active,CAST(CASE WHEN t.GecerlilikBaslangici<=@today AND (t.GecerlilikBitisi IS NULL OR t.GecerlilikBitisi>=@today) AND (EXISTS(SELECT 1 FROM dbo.IsletmeCalismaTakvimiSaat s WHERE s.TakvimId=t.Id) OR EXISTS(SELECT 1 FROM dbo.IsletmeCalismaTakvimiIstisna e JOIN dbo.IsletmeCalismaTakvimiIstisnaSaat es ON es.IstisnaId=e.Id WHERE e.TakvimId=t.Id AND e.Kapali=0)) THEN 1 ELSE 0 END AS bit) hasHours FROM dbo.IsletmeCalismaTakvimi t WHERE t.SirketKodu=@company ORDER BY t.Kod",
-        settings.CommandTimeoutSeconds, ct, ("@company", resolved.ConnectionCompanyCode), ("@today", TimeZoneInfo.ConvertTimeBySystemTimeZoneId(DateTimeOffset.UtcNow, "Europe/Istanbul").Date));
+        settings.CommandTimeoutSeconds, ct, ("@company", resolved.SectorCode), ("@today", TimeZoneInfo.ConvertTimeBySystemTimeZoneId(DateTimeOffset.UtcNow, "Europe/Istanbul").Date));
       result.Add(new { id = item.Id, code = item.Code, name = item.Name, year = item.Year, calendars });
     }
     return result.ToArray();
@@ -79,7 +79,7 @@ internal sealed class AutomaticUpdateService
   {
     await Demand(ct);
     var p = await store.Policy(ct);
-    var scope = Scope; var policy = p.Policy; var signature = p.Signature; var companyChoices = await Choices(ct);
+    var scope = Scope; var policy = p.Policy; var signature = p.Version; var companyChoices = await Choices(ct);
     var scheduled = await Scheduled(settings, companies, ct);
     var warnings = await MailWarnings(ct);
     var policyState = await store.Read("SELECT LastAgentAt,LastCheckedAt,NextCheckAt,LastAgentError FROM dbo.WebUpdatePolicy WHERE Id=1", ct);
@@ -152,7 +152,7 @@ internal sealed class AutomaticUpdateService
       var resolved = await companies.ResolveAsync(binding.CompanyId, ct);
       using var connection = new SqlConnection(resolved.ConnectionString);
       await connection.OpenAsync(ct);
-      var calendar = await new BusinessHoursStore(connection, settings.CommandTimeoutSeconds, resolved.ConnectionCompanyCode).Open(binding.CalendarId, null, ct);
+      var calendar = await new BusinessHoursStore(connection, settings.CommandTimeoutSeconds, resolved.SectorCode).Open(binding.CalendarId, null, ct);
       // Hours for today are required only when the policy is enabled. A disabled policy can be
       // saved with empty calendars.
       if (input.Policy.Enabled && !AutomaticUpdateSchedule.HasHours(calendar.Item1, DateOnly.FromDateTime(TimeZoneInfo.ConvertTimeBySystemTimeZoneId(DateTimeOffset.UtcNow, "Europe/Istanbul").Date))) throw new CardRuleException("Güncelleme için bütün şirketlerin etkin takvimleri seçilmelidir.");

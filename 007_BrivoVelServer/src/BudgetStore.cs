@@ -72,7 +72,7 @@ internal sealed class BudgetStore(SqlConnection connection, BudgetContext contex
     {
         // The schema is read within the same transaction and the values are validated against it
         // before anything is written.
-        SqlRecordSchema.Validate(await SqlRecordSchema.Read(_connection, tx, table, _timeout, ct), values);
+        SqlRecordSchema.Validate(await SqlRecordSchema.Read(_connection, tx, table, _timeout, ct), values, false);
         return await SqlRecordWriter.Write(_connection, tx, table, key, id, values, _timeout, ct);
     }
     internal async Task Exec(SqlTransaction? tx, string sql, CancellationToken ct, params (string Name, object? Value)[] args)

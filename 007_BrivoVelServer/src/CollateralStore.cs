@@ -38,7 +38,7 @@ return await SqlRecordWriter.Write(connection,transaction,table,key,id,values,ti
 /// transaction rolls everything back, including consumed numbers and log rows. Serializable plus
 /// the HOLDLOCK hints keep read rows and ranges locked until commit.
 /// </summary>
-internal async Task<T> Atomic<T>(Func<Task<T>> work,CancellationToken ct){using var outerTransaction=await connection.BeginTransactionAsync(IsolationLevel.Serializable,ct);var current=(SqlTransaction)outerTransaction;try{transaction=current;var value=await work();await current.CommitAsync(ct);return value;}finally{transaction=null;}}
+internal async Task<T> Atomic<T>(Func<Task<T>> work,CancellationToken ct=default){using var outerTransaction=await connection.BeginTransactionAsync(IsolationLevel.Serializable,ct);var current=(SqlTransaction)outerTransaction;try{transaction=current;var value=await work();await current.CommitAsync(ct);return value;}finally{transaction=null;}}
 /// <summary>
 /// Optimistic concurrency. The client returns the Scope and Version it got from Open, and the graph
 /// is re-read under lock before comparing. Any change since then, in the card or in its linked
@@ -524,7 +524,7 @@ internal async Task<int> Save(string mode,CollateralSave input,CancellationToken
   if(changes.ContainsKey("DovizTutari")||changes.ContainsKey("DovizKuru")||changes.ContainsKey("DovizTuru"))changes["Tutar"]=CollateralRules.LocalAmount(N(h,"DovizTutari"),N(h,"DovizKuru")==0?1:N(h,"DovizKuru"),currency);
   if(new[]{"KomisyonOrani","KomisyonTaksitSayisi","KomisyonTaksit"}.Any(changes.ContainsKey)){
    var c=CollateralRules.Commission(changes.TryGetValue("Tutar",out var a)?Convert.ToDecimal(a):N(h,"Tutar"),N(h,"KomisyonOrani"),I(h,"KomisyonTaksitSayisi"));
-   changes["KomisyonTutari"]=c.Amount;changes["KomisyonTaksit"]=c.Installment;}
+   changes["KomisyonTutari"]=c.Total;changes["KomisyonTaksit"]=c.Installment;}
   // Numbers are consumed only for new cards not numbered manually.
   if(input.Id==0&&input.NumberMode!="manual")await ErpNumbering.Consume(connection,transaction,new ErpNumberScope(Bank.Company,Bank.UserId,context.Department,13,shape),input.NumberMode,input.NumberTemplateId,S(h,"No"),ct);
  }else{

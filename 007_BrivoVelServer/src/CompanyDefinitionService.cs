@@ -108,8 +108,8 @@ internal sealed class CompanyDefinitionService(FormMenu menu, CompanyDefinitionS
         await c.OpenAsync(ct);
         return new()
         {
-            ["customers"] = await store.Read(c, null, "SELECT CariId id,Kodu+N' - '+COALESCE(Adi,N'') label FROM dbo.Cariler WHERE SirketKodu=@company AND Aktif=1 ORDER BY Kodu,CariId", ct, ("@company", resolved.Code)),
-            ["accounts"] = await store.Read(c, null, "SELECT a.Kod id,a.Kod+N' - '+COALESCE(a.Adi,N'') label FROM dbo.MuhasebeHesapPlani a WHERE a.SirketKodu=@company AND " + SqlCardCodeLookup.AccountingLeaf("a") + " ORDER BY a.Kod,a.Id", ct, ("@company", resolved.Code))
+            ["customers"] = await store.Read(c, null, "SELECT CariId id,Kodu+N' - '+COALESCE(Adi,N'') label FROM dbo.Cariler WHERE SirketKodu=@company AND Aktif=1 ORDER BY Kodu,CariId", ct, ("@company", resolved.SectorCode)),
+            ["accounts"] = await store.Read(c, null, "SELECT a.Kod id,a.Kod+N' - '+COALESCE(a.Adi,N'') label FROM dbo.MuhasebeHesapPlani a WHERE a.SirketKodu=@company AND " + SqlCardCodeLookup.AccountingLeaf("a") + " ORDER BY a.Kod,a.Id", ct, ("@company", resolved.SectorCode))
         };
     }
 

@@ -15,7 +15,7 @@ internal static class CooperativeCompanyTransferCatalog {
     /// tables use "4-2-4". The default comparer is case-sensitive, so table names must match
     /// exactly.
     /// </summary>
-    internal static readonly Dictionary<string, (string Key, string Code)> Tables = new(){
+    internal static readonly Dictionary<string, (string Key, string Permission)> Tables = new(){
         ["SicilKartlari"]=("Id","39-001"),["SicilKartlariAile"]=("Id","39-001"),["SicilKartResimleri"]=("Id","39-001"),["SicilKartHareketleri"]=("Id","39-002"),
         ["SicilKartTopluFisler"]=("Id","39-010"),["SicilKartTopluFisDetaylari"]=("Id","39-010"),
         ["CekParcalama"]=("Id","4-2-4"),["SenetParcalama"]=("Id","4-2-4"),["ParcaliSenetTahsilati"]=("Id","4-2-4"),["CekSenetBordroDokumanBelge"]=("Id","4-2-4"),

@@ -251,7 +251,7 @@ internal sealed class CustomerMapStore
 					values[kv.Key] = kv.Value;
 				}
 			}
-			SqlRecordSchema.Validate(schema, values, allowPartial: false);
+			SqlRecordSchema.Validate(schema, values, insert: false);
 			await SqlRecordWriter.Write(connection, tx, text, (input.BranchId > 0) ? "CariSubeId" : "CariId", (input.BranchId > 0) ? input.BranchId : input.CustomerId, values, timeout, ct);
 			// The business log is written in the same transaction, so it commits or rolls back
 			// together with the coordinates.

@@ -224,7 +224,7 @@ await Log(id,"Cari hesap fişi · tür "+input.Type+(input.Id==0?" eklendi":" d�
  /// The hidden default is true when hiding is the default, and null (left open) for tri-state on
  /// types other than 85. It is false otherwise, and always false without hidden permission.
  /// </summary>
- private object EditorOptions(int type)=>new{advisories=c.ProjectRequired&&type!=85,salespersonAdvisories=(c.SalespersonRequired&&type!=85),hidden=c.CanHidden?c.HiddenDefault?true:c.TriState&&type!=85?null:false:false,copyDynamicDisabled=c.CopyDynamicDisabled};
+ private object EditorOptions(int type)=>new{advisories=c.ProjectRequired&&type!=85,salespersonAdvisories=(c.SalespersonRequired&&type!=85),hidden=c.CanHidden?c.HiddenDefault?true:c.TriState&&type!=85?(bool?)null:false:false,copyDynamicDisabled=c.CopyDynamicDisabled};
  /// <summary>
  /// Notes are read before GuardExisting and hashed with the state, the same shape Delete checks.
  /// </summary>

@@ -1,4 +1,3 @@
-using Contracts;
 using Microsoft.Data.SqlClient;
 using System.Data;
 using System.Xml.Linq;

@@ -1,4 +1,3 @@
-using Contracts;
 using Microsoft.Data.SqlClient;
 
 namespace BrivoVel.Server;

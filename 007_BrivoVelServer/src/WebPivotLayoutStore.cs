@@ -75,7 +75,7 @@ internal sealed class WebPivotLayoutStore(SqlConnection connection, int timeout,
     {
     foreach (var row in rows)
     {
-        var layout = JsonSerializer.Deserialize<PivotLayout>(Convert.ToString(row["LayoutJson"])!, new(JsonSerializerDefaults.Web)) ?? throw new CardRuleException("Pivot düzeni okunamadı.", 400);
+        var layout = JsonSerializer.Deserialize<PivotLayout>(Convert.ToString(row["LayoutJson"])!, new JsonSerializerOptions(JsonSerializerDefaults.Web)) ?? throw new CardRuleException("Pivot düzeni okunamadı.", 400);
         var desired = Convert.ToInt32(row["Id"]) == selectedId;
         if (layout.IsDefault != desired)
         {
