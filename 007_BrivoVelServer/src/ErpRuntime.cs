@@ -31,7 +31,7 @@ internal sealed record ErpPriceQuote(decimal Price,
     decimal UnitFactor)
 {
     internal bool HasCurrencySource { get; init; }
-    public InvoiceCurrency DefaultCurrency { get; init; }
+    public InvoiceCurrency DefaultCurrency { get; set; }
     public string PriceText => Price.ToString(CultureInfo.InvariantCulture);
     internal string CustomerMaterialCode { get; init; } = "";
     internal IReadOnlyDictionary<string, object> Measurements { get; init; }
