@@ -7,7 +7,7 @@ using BrivoVel.Contracts;
 namespace BrivoVel.Server;
 internal sealed partial class MaterialService
 {
-    public async Task<object> Create(MaterialCreateInput input,CancellationToken ct)
+    public async Task<object> Create(MaterialCreate input,CancellationToken ct)
     {
         MaterialCreationRules.Validate(input.Services,input.Values);
         if(input.SourceId<0||input.Scope?.Length!=64||input.NumberMode is not("manual"or"standard"or"dynamic")) throw new CardRuleException("Yeni kart kayıt isteği geçersiz.",400);
