@@ -1,4 +1,4 @@
-using Contracts;
+using BrivoVel.Contracts;
 using ExcelDataReader;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Authentication.Cookies;

@@ -1,6 +1,5 @@
 using Microsoft.Data.SqlClient;
 using BrivoVel.Application;
-using static BrivoVel.Contracts.DiaSqlParameters;
 
 namespace BrivoVel.Server;
 

@@ -2,7 +2,6 @@ using System.Globalization;
 using Microsoft.Data.SqlClient;
 using BrivoVel.Application;
 using BrivoVel.Contracts;
-using static BrivoVel.Contracts.DiaSqlParameters;
 
 namespace BrivoVel.Server;
 

@@ -1,5 +1,4 @@
-using Application;
-using Application.ErpCore;
+using BrivoVel.Application;
 using Microsoft.Data.SqlClient;
 using Microsoft.AspNetCore.Http;
 using System.Security.Cryptography;
@@ -8,7 +7,7 @@ using System.Collections.Concurrent;
 using System.Security.Claims;
 using System.Net.Http.Headers;
 using ExcelDataReader;
-using Contracts;
+using BrivoVel.Contracts;
 using Microsoft.AspNetCore.Authentication;
 
 namespace BrivoVel.Server;

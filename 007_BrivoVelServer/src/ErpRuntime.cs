@@ -13,7 +13,7 @@ using Microsoft.AspNetCore.DataProtection;
 using Microsoft.Data.SqlClient;
 using Microsoft.AspNetCore.RateLimiting;
 using Microsoft.Extensions.Primitives;
-using Contracts;
+using BrivoVel.Contracts;
 using ExcelDataReader;
 using Microsoft.AspNetCore.Mvc;
 using BrivoVel.Application;

@@ -3,11 +3,6 @@ using System.IO;
 using System.Text.Json;
 using System.Security.Claims;
 using System.Threading.Channels;
-using Application.Quantum;
-using Application.Factories;
-using Application.Core.EventBus;
-using Application.DataAccess.Extensions;
-using Application.Logging;
 
 namespace BrivoVel.Server;
 

@@ -1,11 +1,3 @@
-using Application.API;
-using Application.API.Services;
-using Application.Integration.Excel;
-using Application.IO.Compression;
-using Application.Persistence;
-using Contracts.API;
-using Contracts.API.DataProfiling.Finances;
-using Contracts.DataProfiling.API;
 using ExcelDataReader;
 
 namespace BrivoVel.Server;

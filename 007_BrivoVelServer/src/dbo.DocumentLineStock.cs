@@ -1,6 +1,6 @@
 using System.Data;
 using System.Globalization;
-using Contracts;
+using BrivoVel.Contracts;
 using Microsoft.Data.SqlClient;
 using BrivoVel.Application;
 

@@ -1,5 +1,5 @@
 using System.Data;
-using Contracts;
+using BrivoVel.Contracts;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Data.SqlClient;
 using BrivoVel.Application;
