@@ -1,0 +1,86 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Text.Json;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.AspNetCore.Routing;
+using Microsoft.Extensions.DependencyInjection;
+using Xunit;
+
+namespace BrivoVel.Tests;
+
+// The server's start (Program.19.cs) as appsettings.json sets it: no SystemDb, an access key given in Platform:AccessKey.
+public sealed class ServerStartTests(ServerStartTests.Server server) : IClassFixture<ServerStartTests.Server>
+{
+    public sealed class Server : WebApplicationFactory<Program>
+    {
+        protected override void ConfigureWebHost(IWebHostBuilder builder)
+        {
+            builder.UseSetting("Platform:AccessKey", "test-access-key");
+            builder.UseSetting("Platform:AccessKeyFile", Path.Combine(Path.GetTempPath(), "brivovel-" + Guid.NewGuid().ToString("N"), "key.sha256"));
+        }
+    }
+
+    HttpClient Client()
+    {
+        var client = server.CreateClient(new WebApplicationFactoryClientOptions { HandleCookies = true });
+        client.DefaultRequestHeaders.Add("X-Quantum-Client", "local-web");
+        return client;
+    }
+
+    [Fact]
+    public async Task Status_and_auth_status_answer()
+    {
+        using var client = Client();
+        var status = await client.GetFromJsonAsync<JsonElement>("/");
+        Assert.Equal("ready", status.GetProperty("status").GetString());
+        var auth = await client.GetFromJsonAsync<JsonElement>("/api/auth/status");
+        Assert.False(auth.GetProperty("authenticated").GetBoolean());
+        Assert.True(auth.GetProperty("accessKeyConfigured").GetBoolean());
+    }
+
+    [Fact]
+    public async Task Access_key_login_refuses_a_wrong_key_and_an_empty_body()
+    {
+        using var client = Client();
+        Assert.Equal(HttpStatusCode.Unauthorized, (await client.PostAsJsonAsync("/api/auth/login", new { accessKey = "wrong" })).StatusCode);
+        var empty = await client.PostAsync("/api/auth/login", new StringContent("", System.Text.Encoding.UTF8, "application/json"));
+        Assert.Equal(4, (int)empty.StatusCode / 100);
+    }
+
+    [Fact]
+    public async Task Erp_login_needs_the_access_key_then_the_database()
+    {
+        using var client = Client();
+        var login = new { userName = "admin", password = "x", companyId = 0, language = "tr" };
+        Assert.Equal(HttpStatusCode.Unauthorized, (await client.PostAsJsonAsync("/api/auth/erp-login", login)).StatusCode);
+        Assert.Equal(HttpStatusCode.NoContent, (await client.PostAsJsonAsync("/api/auth/login", new { accessKey = "test-access-key" })).StatusCode);
+        Assert.Equal(HttpStatusCode.ServiceUnavailable, (await client.PostAsJsonAsync("/api/auth/erp-login", login)).StatusCode);
+    }
+
+    [Fact]
+    public async Task Licence_activation_answers_as_its_code_says()
+    {
+        using var client = Client();
+        Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsJsonAsync("/api/licensing/activate", new { })).StatusCode);
+        var legacy = await client.PostAsJsonAsync("/api/licensing/activate", new { licenseId = "L-1", userName = "admin", password = "x" });
+        Assert.Equal(HttpStatusCode.Conflict, legacy.StatusCode);
+        Assert.False((await legacy.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("activated").GetBoolean());
+    }
+
+    [Fact]
+    public void Every_part_is_mapped()
+    {
+        var routes = server.Services.GetRequiredService<EndpointDataSource>().Endpoints.OfType<RouteEndpoint>().Select(e => "/" + e.RoutePattern.RawText?.TrimStart('/')).ToHashSet();
+        foreach (var route in new[]
+        {
+            "/api/auth/verify-code", "/api/auth/send-sms-code", "/health/update-drain", "/api/customers",
+            "/api/accounting-control", "/health/application-build", "/api/business-hours", "/api/crm/meeting-company",
+            "/api/erp-flow/open", "/api/journal-numbering", "/api/pallet-cards", "/api/pallet-vouchers",
+            "/api/account/password", "/api/retail/{kind}", "/api/sales-campaigns", "/api/sales-comparison/options",
+            "/api/salespersons/delete", "/api/shipping-planning", "/api/transport/{kind}", "/api/account/photo",
+            "/api/grid-layout", "/api/widget-layout", "/api/licensing/status", "/api/licensing/agreements",
+        })
+            Assert.Contains(route, routes);
+    }
+}
