@@ -346,7 +346,7 @@ namespace BrivoVel.Application
         {
           try
           {
-            SacKumeSayisi = this.AccountLevel(muplan.Kod);
+            SacKumeSayisi = AccountLevel(muplan.Kod);
           }
           catch (Exception)
           {

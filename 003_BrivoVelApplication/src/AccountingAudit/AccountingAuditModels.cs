@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using BrivoVel.Application.AccountingCodes;
+using KasaFisi = BrivoVel.Application.AccountingControl.KasaFisi;
 
 namespace BrivoVel.Application.AccountingAudit;
 
@@ -290,6 +291,9 @@ public sealed class BelgeDetaylari
     public decimal? SgkPrimKesintisiTutari { get; set; }
     public decimal? BorsaTescilUcretTutari { get; set; }
     public int? DekontId { get; set; }
+    public string AmbarKodu { get; set; }
+    public decimal? AnaMiktari { get; set; }
+    public short? GirisCikisKodu { get; set; }
 }
 
 public sealed class Belgeler
@@ -375,6 +379,7 @@ public sealed class CariHareketleri
     public string BelgeNo { get; set; }
     public bool? GizliBelge { get; set; }
     public decimal? YuvarlamaTutari { get; set; }
+    public decimal? DovizTutar { get; set; }
 }
 
 /// <summary>
@@ -392,6 +397,8 @@ public sealed class Cari
     public int? DovizTuru { get; set; }
     public string YetkiKodu { get; set; }
     public string BolumKodu { get; set; }
+    public bool? OnMuhasebeBilancoHesabindanMuaf { get; set; }
+    public string Kodu { get; set; }
 }
 
 public sealed class CekSenetBordrolari
@@ -428,6 +435,7 @@ public sealed class CekSenetHareketleri
     public decimal? Tutar { get; set; }
     public decimal? DovizTutari { get; set; }
     public int? DovizTuru { get; set; }
+    public short? SonrakiDurumu { get; set; }
 }
 
 public sealed class Cekler
@@ -443,6 +451,10 @@ public sealed class Cekler
     public string SirketKodu { get; set; }
     public decimal? DovizKuru { get; set; }
     public bool? GizliBelge { get; set; }
+    public string BorcluAdi { get; set; }
+    public DateTime? SabitGirisTarihi { get; set; }
+    public DateTime? SabitCikisTarihi { get; set; }
+    public short? Tur { get; set; }
 }
 
 public sealed class DekontFisleri

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using KasaFisi = BrivoVel.Application.AccountingControl.KasaFisi;
 
 namespace BrivoVel.Application.AccountingAudit
 {

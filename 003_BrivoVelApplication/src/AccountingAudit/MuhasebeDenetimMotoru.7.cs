@@ -146,7 +146,7 @@ public sealed partial class MuhasebeDenetimMotoru
             // A null Durumu counts as 0, so slips with no status stay in the list as active ones.
             list = list.Where(b => b.Durumu.GetValueOrDefault() == 0).ToList();
         }
-        var list2 = f.erp.CekSenetHareketleri.Where(f.uyf).Select(h => new { h.BordroId, h.CekSenetId, h.Cek, h.Senet, h.Tutar }).ToList();
+        var list2 = f.erp.CekSenetHareketleri.Where(h => h.SirketKodu == f.sirket).Select(h => new { h.BordroId, h.CekSenetId, h.Cek, h.Senet, h.Tutar }).ToList();
         // Only slips that passed every filter above are mapped. A line whose slip was filtered out
         // gets no type here and falls through to the "unknown" handling below.
         Dictionary<int, short?> dictionary = new Dictionary<int, short?>();
@@ -203,9 +203,7 @@ public sealed partial class MuhasebeDenetimMotoru
         Dictionary<int, CekSenetKartTutar> dictionary2 = new Dictionary<int, CekSenetKartTutar>();
         if (hashSet.Count > 0)
         {
-            avz cekFiltre = new avz();
-            cekFiltre.ids = hashSet.ToList();
-            foreach (var item3 in f.erp.Cekler.Where(cekFiltre.uyh).Select(c => new { c.Id, c.Tutar, c.DovizTutari, c.DovizTuru, c.DovizKuru }).ToList())
+            foreach (var item3 in f.erp.Cekler.Where(c => hashSet.Contains(c.Id)).Select(c => new { c.Id, c.Tutar, c.DovizTutari, c.DovizTuru, c.DovizKuru }).ToList())
             {
                 dictionary2[item3.Id] = new CekSenetKartTutar
                 {
@@ -219,9 +217,7 @@ public sealed partial class MuhasebeDenetimMotoru
         Dictionary<int, CekSenetKartTutar> dictionary3 = new Dictionary<int, CekSenetKartTutar>();
         if (hashSet2.Count > 0)
         {
-            awa senetFiltre = new awa();
-            senetFiltre.ids = hashSet2.ToList();
-            foreach (var item4 in f.erp.Senetler.Where(senetFiltre.uyi).Select(s => new { s.Id, s.Tutar, s.DovizTutari, s.DovizTuru, s.DovizKuru }).ToList())
+            foreach (var item4 in f.erp.Senetler.Where(s => hashSet2.Contains(s.Id)).Select(s => new { s.Id, s.Tutar, s.DovizTutari, s.DovizTuru, s.DovizKuru }).ToList())
             {
                 dictionary3[item4.Id] = new CekSenetKartTutar
                 {
@@ -272,13 +268,13 @@ public sealed partial class MuhasebeDenetimMotoru
             }
             // The card may be null here, for example when no card row exists or the id is not
             // positive. The line's amount is still summed per slip through CekSenetTryTutar.
-            this.HareketEkle(dictionary4, item5.BordroId, CekSenetTryTutar(D(item5.Tutar), cekSenetKartTutar), decimal.Zero, decimal.Zero, null, false);
+            HareketEkle(dictionary4, item5.BordroId, CekSenetTryTutar(D(item5.Tutar), cekSenetKartTutar), decimal.Zero, decimal.Zero, null, false);
         }
-        var list3 = f.erp.CariHareketleri.Where(f.uyg).Select(h => new { h.HareketBelgeId, h.Tutar, h.Borc, h.Alacak, h.CariId }).ToList();
+        var list3 = f.erp.CariHareketleri.Where(h => h.SirketKodu == f.sirket && h.HareketModul == 6 && h.Tarih >= f.bas && h.Tarih <= f.bit).Select(h => new { h.HareketBelgeId, h.Tutar, h.Borc, h.Alacak, h.CariId }).ToList();
         Dictionary<int, HareketOzet> dictionary6 = new Dictionary<int, HareketOzet>();
         foreach (var item6 in list3)
         {
-            this.HareketEkle(dictionary6, item6.HareketBelgeId, D(item6.Tutar), D(item6.Borc), D(item6.Alacak), item6.CariId, false);
+            HareketEkle(dictionary6, item6.HareketBelgeId, D(item6.Tutar), D(item6.Borc), D(item6.Alacak), item6.CariId, false);
         }
         DenetimGrupOzet denetimGrupOzet = this.GrupAl("CEKSENET", "Çek Senet Bordroları");
         this.Ilerle("Çek senet bordroları denetleniyor (" + list.Count + " kayıt)...");

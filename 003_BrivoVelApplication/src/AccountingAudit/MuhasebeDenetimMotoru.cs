@@ -250,7 +250,7 @@ public sealed partial class MuhasebeDenetimMotoru
         Ilerle("Cari kartları okunuyor...");
         // A blank company code loads all accounts. For repeated account ids the first name is
         // kept.
-        foreach (var c in erp.Cariler.Where(a => string.IsNullOrWhiteSpace(sirket) || (a.Sirketkodu ?? "") == sirket).Select(a => new { a.CariId, Adi = a.Adi ?? "" }).ToList())
+        foreach (var c in erp.Cariler.Where(a => string.IsNullOrWhiteSpace(sirket) || (a.SirketKodu ?? "") == sirket).Select(a => new { a.CariId, Adi = a.Adi ?? "" }).ToList())
         {
             if (c.CariId > 0 && !_cariAdlari.ContainsKey(c.CariId)) _cariAdlari[c.CariId] = c.Adi ?? "";
         }
@@ -311,7 +311,7 @@ public sealed partial class MuhasebeDenetimMotoru
         else kontrol.Tamam++;
     }
 
-    private void BulguEkle(DenetimGrupOzet grup, DenetimTurOzet tur, string kontrolKodu, string kontrolAdi, DenetimSeviye seviye, DateTime? tarih, string fisNo, string belgeNo, string cariAdi, decimal belgeTutar, decimal hareketTutar, string aciklama, int kaynakId, int modulNo, string modulKodu, int? turu, bool iptal, bool ihrac, bool tevkifat)
+    private void BulguEkle(DenetimGrupOzet grup, DenetimTurOzet tur, string kontrolKodu, string kontrolAdi, DenetimSeviye seviye, DateTime? tarih, string fisNo, string belgeNo, string cariAdi, decimal belgeTutar, decimal hareketTutar, string aciklama, int kaynakId, int modulNo, string modulKodu, int? turu, bool iptal = false, bool ihrac = false, bool tevkifat = false)
     {
         var key = modulKodu + "|" + kaynakId.ToString();
         if (seviye == DenetimSeviye.Hata) _hataliKayit.Add(key);
@@ -330,7 +330,7 @@ public sealed partial class MuhasebeDenetimMotoru
         return sozluk != null && sozluk.TryGetValue(id, out var har) ? har : null;
     }
 
-    private static void HareketEkle(Dictionary<int, HareketOzet> sozluk, int? id, decimal tutar, decimal borc, decimal alacak, int? cariId, bool virmanSatir = false)
+    private static void HareketEkle(Dictionary<int, HareketOzet> sozluk, int? id, decimal tutar, decimal borc, decimal alacak, int? cariId = null, bool virmanSatir = false)
     {
         // Movements without a positive id are dropped. The last positive account id seen is kept.
         if (!id.HasValue || id.Value <= 0) return;

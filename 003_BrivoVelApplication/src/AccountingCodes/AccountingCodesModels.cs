@@ -85,6 +85,7 @@ public sealed class MalzemeAmbarlari
     public string? AmbarKodu { get; set; }
     public string? Adi { get; set; }
     public string? SirketKodu { get; set; }
+    public int? RehberSira { get; set; }
 }
 
 public sealed class Malzeme
@@ -132,6 +133,9 @@ public sealed class Malzeme
     public string? YetkiKodu { get; set; }
     public string? MuhasebeKKEGHesabiKdv { get; set; }
     public string? MuhasebeHesapAlisTevkifatli { get; set; }
+    public decimal? FiyatM1 { get; set; }
+    public decimal? FiyatDovizliMaliyet1 { get; set; }
+    public int? FiyatDovizliMaliyet1DovizTuru { get; set; }
 }
 
 /// <summary>
@@ -246,6 +250,7 @@ public sealed class PersonelHareketleri
     public decimal? Borc { get; set; }
     public decimal? Alacak { get; set; }
     public string? Aciklama { get; set; }
+    public int? DekontId { get; set; }
 }
 
 public sealed class Senetler
@@ -270,6 +275,10 @@ public sealed class Senetler
     public DateTime? DuzeltmeZamani { get; set; }
     public decimal? DovizKuru { get; set; }
     public bool? GizliBelge { get; set; }
+    public string? BorcluAdi { get; set; }
+    public DateTime? SabitGirisTarihi { get; set; }
+    public DateTime? SabitCikisTarihi { get; set; }
+    public short? Tur { get; set; }
 }
 
 public sealed class TevkifatKodlari

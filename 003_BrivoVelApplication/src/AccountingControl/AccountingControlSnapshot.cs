@@ -48,6 +48,8 @@ public sealed class AkreditifOdemePlani
     public int? DovizTuru { get; set; }
     public bool? OdemeMuhasebelesti { get; set; }
     public int? OdemeMuhasebeFisId { get; set; }
+    public DateTime? Vade { get; set; }
+    public decimal? TaksitTutari { get; set; }
 }
 
 public sealed class Akreditifler
@@ -74,6 +76,9 @@ public sealed class Akreditifler
     public int? MuhasebeFisIdIlkAcilis { get; set; }
     public bool? MuhasebelestiKesinlesme { get; set; }
     public int? MuhasebeFisIdKesinlesme { get; set; }
+    public decimal? DovizTutari { get; set; }
+    public decimal? OnayDovizKuru { get; set; }
+    public decimal? CariHesapYansKuru { get; set; }
 }
 
 public sealed class BankaFisleri
@@ -264,6 +269,9 @@ public sealed class KasaFisi
     public int? MuhasebeFisId { get; set; }
     public bool? GizliBelge { get; set; }
     public decimal? DovizKuru { get; set; }
+    public int? DekontId { get; set; }
+    public string? DenetimNotu { get; set; }
+    public int? BankaHesapId { get; set; }
 }
 
 /// <summary>

@@ -1,9 +1,19 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BrivoVel.Application.AccountingCodes;
+using Cari = BrivoVel.Application.AccountingAudit.Cari;
+using CariHareketleri = BrivoVel.Application.AccountingAudit.CariHareketleri;
+using Cekler = BrivoVel.Application.AccountingAudit.Cekler;
+using CekSenetHareketleri = BrivoVel.Application.AccountingAudit.CekSenetHareketleri;
+using BelgeDetaylari = BrivoVel.Application.AccountingAudit.BelgeDetaylari;
+using Senetler = BrivoVel.Application.AccountingCodes.Senetler;
+using Malzeme = BrivoVel.Application.AccountingCodes.Malzeme;
+using MalzemeAmbarlari = BrivoVel.Application.AccountingCodes.MalzemeAmbarlari;
+using KrediKartlari = BrivoVel.Application.AccountingCodes.KrediKartlari;
+using Demirbaslar = BrivoVel.Application.AccountingCodes.Demirbaslar;
 using Akreditifler = BrivoVel.Application.AccountingControl.Akreditifler;
 using AkreditifOdemePlani = BrivoVel.Application.AccountingControl.AkreditifOdemePlani;
+using Dovizturleri = BrivoVel.Application.TransactionSummary.Dovizturleri;
 
 namespace BrivoVel.Application.PreAccounting;
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
+using Dovizturleri = BrivoVel.Application.TransactionSummary.Dovizturleri;
 
 namespace BrivoVel.Application.PreAccounting
 {

@@ -263,6 +263,8 @@ public sealed class Dovizturleri
     public int DovizTuru { get; set; }
 
     public string MerkezBankasıKodu { get; set; }
+    public int? KurDovizTuru { get; set; }
+    public string Adi { get; set; }
 }
 
 /// <summary>

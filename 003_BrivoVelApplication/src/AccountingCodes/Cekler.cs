@@ -1,5 +1,0 @@
-namespace BrivoVel.Application.AccountingCodes;
-
-public sealed class Cekler
-{
-}
