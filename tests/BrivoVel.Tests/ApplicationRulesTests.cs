@@ -1,0 +1,88 @@
+using System.Data;
+using BrivoVel.Application;
+using BrivoVel.Application.AccountingAudit;
+using BrivoVel.Application.IncomeStatement;
+using BrivoVel.Application.InvoiceFlow;
+using BrivoVel.Application.PreAccounting;
+using Xunit;
+using IncomeLine = BrivoVel.Application.IncomeStatement.BelgeDetaylari;
+using AuditMovement = BrivoVel.Application.AccountingAudit.CariHareketleri;
+using CashVoucher = BrivoVel.Application.AccountingControl.KasaFisi;
+using Belgeler = BrivoVel.Application.InvoiceFlow.Belgeler;
+using BankaHareketleri = BrivoVel.Application.PreAccounting.BankaHareketleri;
+
+namespace BrivoVel.Tests;
+
+public class ApplicationRulesTests
+{
+    static StockStatusMovement Move(int id, int day, int direction, int type, decimal quantity) =>
+        new(new MaterialCostMovement(id, new DateTime(2025, 3, day), direction, type, quantity, quantity * 10, null, null, null, null, null, null, null, null, "A"), false);
+
+    [Fact]
+    public void StockOpeningSplitsPeriodMovementsByDocumentType()
+    {
+        var row = StockOpeningRules.Calculate(new StockStatusFilter(new DateOnly(2025, 3, 10), new DateOnly(2025, 3, 31), ["A"], []),
+            new Dictionary<string, object>(), [Move(1, 1, 1, 11, 10), Move(2, 12, 1, 13, 2), Move(3, 13, -1, 16, 1), Move(4, 14, -1, 18, 3), Move(5, 15, 1, 1, 4)],
+            [], new StockStatusRates(0, 0), false, null, null);
+        Assert.Equal(10m, row["Devir Miktarı"]);
+        Assert.Equal(2m, row["Iade Miktarı"]);
+        Assert.Equal(1m, row["Alım Iade Miktarı"]);
+        Assert.Equal(3m, row["Satis Miktarı"]);
+        Assert.Equal(4m, row["Alim Miktarı"]);
+    }
+
+    [Fact]
+    public void IncomeStatementRatesAreTheSelectedCategoriesShareOfSales()
+    {
+        var march = new DateTime(2025, 3, 5);
+        var snapshot = new IncomeSnapshot
+        {
+            Company = "01",
+            Malzemeler = [new Malzemeler { MalzemeId = 1, Kategorikodu = "C1" }, new Malzemeler { MalzemeId = 2, Kategorikodu = "C2" }],
+            BelgeDetaylari = [new IncomeLine { ID = 1, MalzemeId = 1, Turu = 8, GirisCikisKodu = -1, Brut = 250, Tarih = march, SirketKodu = "01" },
+                new IncomeLine { ID = 2, MalzemeId = 2, Turu = 8, GirisCikisKodu = -1, Brut = 750, Tarih = march, SirketKodu = "01" }]
+        };
+        var rates = new IncomeStatementCalculation(snapshot, new IncomeStatementFilter(2025, ["C1"], ["A"], 0, 0, 0, false, new decimal[12])).CalculateRates();
+        Assert.Equal(25m, rates[2]);
+        Assert.Equal(0m, rates[3]);
+    }
+
+    [Fact]
+    public void InvoiceFlowWithoutPostingsHasOnlyTheInvoiceNodeAndNoPayment()
+    {
+        var data = new InvoiceFlowData { Belgeler = new[] { new Belgeler { BelgeId = 7, Turu = 8, No = "F7", GenelToplam = 100, SirketKodu = "01" } }.AsQueryable() };
+        var model = new InvoiceFlowRules(data).Getir(7);
+        Assert.Null(model.Hata);
+        Assert.Equal(FaturaAkisAsama.Fatura, Assert.Single(model.Dugumler, d => d.Id == "FATURA:7").Asama);
+        Assert.Equal(FaturaAkisOdemeDurumu.Yok, model.OdemeDurumu);
+    }
+
+    [Fact]
+    public void PreAccountingBalanceCountsCurrentBankAccountNetOfTransferCommission()
+    {
+        var erp = new BalanceSnapshot
+        {
+            Company = "01",
+            BankaHesaplari = new[] { new BankaHesaplari { ID = 3, SirketKodu = "01", HesapTuru = BalanceBankAccountType.Vadesiz, HesapKodu = "B1", HesapAdi = "Ana", DovizTuru = 1 } }.AsQueryable(),
+            BankaHareketleri = new[] {
+                new BankaHareketleri { ID = 1, SirketKodu = "01", BankaId = 3, Turu = 1, Borc = 1000, Tarih = new DateTime(2025, 1, 2) },
+                new BankaHareketleri { ID = 2, SirketKodu = "01", BankaId = 3, Turu = 3, Alacak = 200, Komisyon = 10, Tarih = new DateTime(2025, 1, 3) } }.AsQueryable()
+        };
+        var result = OnMuhasebeBilancoServisi.Hesapla(erp, new DateTime(2025, 1, 31), new OnMuhasebeBilancoKurlar(), 0, new OnMuhasebeBilancoSecenekler { StoklarDahil = false, DemirbasDahil = false });
+        var bank = result.AlacaklarOzet.Rows.Cast<DataRow>().Single(r => ((string)r["KalemAdi"]).Trim() == "Banka");
+        Assert.Equal(790m, (decimal)bank["TutarTRY"]);
+    }
+
+    [Fact]
+    public void AuditFlagsCashVoucherWhoseCustomerMovementDiffers()
+    {
+        var day = new DateTime(2025, 4, 2);
+        var erp = new AccountingAuditSnapshot();
+        erp.KasaFisleri.Add(new CashVoucher { ID = 11, SirketKodu = "01", Turu = 1, CariId = 5, KasaId = 1, Toplam = 150, Tarih = day, No = "K11" });
+        erp.CariHareketleri.Add(new AuditMovement { SirketKodu = "01", HareketModul = 4, HareketBelgeId = 11, CariId = 5, Tutar = 100, Tarih = day });
+        var result = new MuhasebeDenetimMotoru().Calistir(erp, new DenetimFiltre { Yil = 2025, Aylar = [4], SirketKodu = "01" });
+        var finding = Assert.Single(result.Bulgular, b => b.KontrolKodu == "CARI");
+        Assert.Equal(DenetimSeviye.Sorun, finding.Seviye);
+        Assert.Contains("uyuşmuyor", finding.Aciklama);
+    }
+}
