@@ -3,6 +3,8 @@ using BrivoVel.Application;
 using BrivoVel.Application.AccountingAudit;
 using BrivoVel.Application.IncomeStatement;
 using BrivoVel.Application.InvoiceFlow;
+using BrivoVel.Application.PersonnelPayroll;
+using BrivoVel.Application.PersonnelPayrollModel;
 using BrivoVel.Application.PreAccounting;
 using Xunit;
 using IncomeLine = BrivoVel.Application.IncomeStatement.BelgeDetaylari;
@@ -84,5 +86,21 @@ public class ApplicationRulesTests
         var finding = Assert.Single(result.Bulgular, b => b.KontrolKodu == "CARI");
         Assert.Equal(DenetimSeviye.Sorun, finding.Seviye);
         Assert.Contains("uyuşmuyor", finding.Aciklama);
+    }
+
+    [Fact]
+    public void PayrollBreakdownTaxesTheGrossedUpAmountAtTheMonthsBracket()
+    {
+        var snapshot = new Erp_EntitiyEntities
+        {
+            Company = "01",
+            Personel = [new Personel { PersonelId = 9, SirketKodu = "01" }],
+            PersonelBordroSabitleri = [new PersonelBordroSabitleri { SirketKodu = "01", Yil = 2025, Ay = 3, SigortaPrimOranMalYaslilikVeOlumIsci = 9, SigortaPrimOranGenelSaglikIsci = 5, SigortaPrimOranIssizlikSigortaIsci = 1, DamgaVerOran = 1, GelirVergi1DilimOran = 20 }]
+        };
+        var values = PersonnelVoucherPayroll.Breakdown(snapshot, 9, 3, 2025, new Dictionary<string, decimal> { ["Tutar"] = 10000 });
+        var gross = values["DamgaVergisiTutar"] * 100;
+        Assert.True(gross > 10000);
+        Assert.Equal(gross * 15 / 100, values["SgkTutar"]);
+        Assert.Equal((gross - values["SgkTutar"]) * 20 / 100, values["GelirVergisiTutar"]);
     }
 }
