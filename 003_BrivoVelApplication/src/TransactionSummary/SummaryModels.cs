@@ -264,7 +264,6 @@ public sealed class Dovizturleri
 
     public string MerkezBankasıKodu { get; set; }
     public int? KurDovizTuru { get; set; }
-    public string Adi { get; set; }
 }
 
 /// <summary>
