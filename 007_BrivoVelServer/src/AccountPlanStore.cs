@@ -30,7 +30,7 @@ internal async Task<object>CorrectTypes(AccountPlanTypes input,CancellationToken
 {if(input.Scope!=context.Scope)throw new ErpAccessDeniedException();await using var tx=(SqlTransaction)await connection.BeginTransactionAsync(System.Data.IsolationLevel.Serializable,ct);var rows=await TypeRows(tx,ct);if(input.Version!=TypesVersion(rows))throw new CardRuleException("Hesap planı değişti. Düzeltme önizlemesini yeniden açın.",409);
  // Each change is written and logged inside the same transaction, so a failure leaves no type
  // corrected.
- var changes=TypeChanges(rows);foreach(var change in changes){var(row,type)=change;var id=I(row,"Id");await SqlRecordWriter.Write(connection,tx,Table,"Id",id,new(){["HesapTuru"]=type},timeout,ct);await ErpBusinessLog.Write(connection,tx,timeout,context.Company,context.UserId,context.UserName,11,1,id,"Muhasebe hesap türü düzeltme",false,ct);}await tx.CommitAsync(ct);return new{corrected=changes.Count};}
+ var changes=TypeChanges(rows);foreach(var change in changes){var(row,type)=change;var id=I(row,"Id");await SqlRecordWriter.Write(connection,tx,Table,"Id",id,new Dictionary<string,object?>{["HesapTuru"]=type},timeout,ct);await ErpBusinessLog.Write(connection,tx,timeout,context.Company,context.UserId,context.UserName,11,1,id,"Muhasebe hesap türü düzeltme",false,ct);}await tx.CommitAsync(ct);return new{corrected=changes.Count};}
 internal async Task<object>CreateStandard(AccountPlanStandard input,CancellationToken ct)
 {if(!context.Admin||input.Scope!=context.Scope)throw new ErpAccessDeniedException();
  await using var tx=(SqlTransaction)await connection.BeginTransactionAsync(System.Data.IsolationLevel.Serializable,ct);

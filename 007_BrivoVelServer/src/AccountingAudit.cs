@@ -18,7 +18,7 @@ internal sealed class AccountingAuditService(FormMenu menu, ErpIdentityService i
     /// </summary>
     internal bool Demo => !settings.Configured || configuration.GetValue<bool>("Platform:ForceDemo");
 
-    internal async Task<(BankContext Context, bool AmountVisible)> Access(string program, CancellationToken ct, bool requireAmounts = true)
+    internal async Task<(BankContext Context, bool Hidden)> Access(string program, CancellationToken ct, bool requireAmounts = true)
     {
         if (Demo) throw new CardRuleException("Örnek ortamda gerçek rapor işlemleri kapalıdır.",409);
         await menu.YukleAsync(ct);

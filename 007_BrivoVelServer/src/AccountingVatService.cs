@@ -18,14 +18,14 @@ internal sealed class AccountingVatService(FormMenu menu, ErpDatabaseSettings se
     internal async Task<object> Options(CancellationToken ct)
     {
         if (access.Demo) return new { source = "demo", demo = true, company = "Örnek ortam" };
-        var b = await access.Access("13-3-4", ct, true);
+        (BankContext context, bool hidden) b = await access.Access("13-3-4", ct, true);
         return new { source = AccountingAuditService.Scope(b.context), demo = false, company = b.context.Company };
     }
 
     internal async Task<object> Read(AccountingVatFilter f, CancellationToken ct)
     {
         AccountingVatRules.Validate(f);
-        var b = await access.Access("13-3-4", ct, true);
+        (BankContext context, bool hidden) b = await access.Access("13-3-4", ct, true);
         using var connection = menu.SirketBaglantisiOlustur();
         await connection.OpenAsync(ct);
         // Serializable isolation keeps the invoice read and the dekont read on one consistent

@@ -179,7 +179,7 @@ internal sealed class BankLiveStore
         SqlRecordSchema.Validate(await SqlRecordSchema.Read(cn, t, "BankaHareketCanliTempOb", timeout, ct), values, false);
         await SqlRecordWriter.Write(cn, t, "BankaHareketCanliTempOb", "Id", I(live, "Id"), values, timeout, ct);
         // Undo clears the target's back link to null rather than 0.
-        await SqlRecordWriter.Write(cn, t, "BankaHareketleri", "ID", I(target, "ID"), new() { ["CanliHareketId"] = undo ? null : I(live, "Id") }, timeout, ct);
+        await SqlRecordWriter.Write(cn, t, "BankaHareketleri", "ID", I(target, "ID"), new Dictionary<string, object?> { ["CanliHareketId"] = undo ? null : I(live, "Id") }, timeout, ct);
         await ErpBusinessLog.Write(cn, t, timeout, ctx.Company, ctx.UserId, ctx.UserName, 7, 0, I(live, "Id"), undo ? "Canlı banka eşleştirmesi geri alındı" : "Canlı banka hareketi eşleştirildi", false, ct);
     }
     /// <summary>

@@ -99,8 +99,8 @@ internal sealed class BankReadStore(SqlConnection connection, BankContext contex
                 {
                     var b = N(r, "Borc"); var a = N(r, "Alacak");
                     var foreign = BankRules.ForeignAmounts(b, a, Convert.ToInt32(r["DovizTuru"] ?? 0), N(r, "DovizTutar"));
-                    var calc = BankRules.Balance(b, a, N(r, "Komisyon"), Convert.ToInt32(r["Turu"] ?? 0), foreign.Debit, foreign.Credit, N(r, "DovizKuru"));
-                    local += calc.Local; balance += calc.Balance; debit += b; credit += a; fd += foreign.Debit; fc += foreign.Credit;
+                    var calc = BankRules.Balance(b, a, N(r, "Komisyon"), Convert.ToInt32(r["Turu"] ?? 0), foreign.Foreign, foreign.ForeignCredit, N(r, "DovizKuru"));
+                    local += calc.Local; balance += calc.Foreign; debit += b; credit += a; fd += foreign.Foreign; fc += foreign.ForeignCredit;
                 }
                 return (local, balance, debit, credit, fd, fc);
             });

@@ -614,7 +614,7 @@ internal sealed class BankService(FormMenu menu, ErpIdentityService identities, 
         ErpCurrencyRate rate;
         // In demo mode currency 1 gets a rate of 1. Every other currency gets 0 and so reports the
         // missing-rate error.
-        if (Demo) rate = new(currency == 1 ? 1 : 0);
+        if (Demo) rate = new(currency == 1 ? 1 : 0, null);
         else {
             var context = await Access("4-2-3", ct); using var c = menu.SirketBaglantisiOlustur(); await c.OpenAsync(ct);
             rate = dbs ? await BankVoucherStore.DbsRate(c, null, context.Company, currency, date.Date, settings.CommandTimeoutSeconds, ct)

@@ -977,7 +977,7 @@ sealed class BankVoucherStore(SqlConnection connection, BankVoucherContext conte
                 throw new CardRuleException("Taksit başka ödemeye/faturaya bağlı veya onaylı.");
             if (type == 10 && line.CreateExpenseInvoice) {
                 var split = BankServiceInvoiceRules.LoanExpense(allocation.Amount, N(row, "TaksitTutari"), N(row, "FaizTutari"), N(row, "VergiTutari"), line.Rate);
-                interest += split.Interest; tax += split.Tax;
+                interest += split.Net; tax += split.Tax;
             }
             // OdemeBankaHareketId receives the voucher header id, not a movement id. PaymentRows
             // and the BankaFisleri reference guard look it up by that voucher id.

@@ -233,7 +233,7 @@ internal sealed class CashService(FormMenu menu,ErpIdentityService identities,Er
         // Currency ids of 1 or below get rate 1 with the requested date, without a lookup.
         if(currency<=1)return new{rate=1m,sourceDate=date.Date};
         var value=await new ErpPricingService(connection,menu.SirketNo,settings.CommandTimeoutSeconds).Rate(currency,date,selling,ct);
-        return new{rate=value.Rate,sourceDate=value.Source};
+        return new{rate=value.Rate,sourceDate=value.Date};
     }
     internal async Task<object> PrintCashVoucher(int cashId,int id,CashSourceRules sources,CancellationToken ct)
     {

@@ -173,7 +173,7 @@ internal async Task<decimal> Rate(int currency,DateTime date,CancellationToken c
 if(currency<=1)return 1;
 var rate=await ErpCurrencyRateReader.Read(connection,transaction,Bank.Company,currency,date,false,days,timeout,ct);
 if(rate.Value<=0)throw new CardRuleException("Satış döviz kuru bulunamadı. ERP döviz kurlarını güncelleyin.");return rate.Value;}
-internal Task<object> Posting(int id,int stage,int planId,CollateralPostingSave? input,CancellationToken ct)=>Atomic(async()=>{
+internal Task<object> Posting(int id,int stage,int planId,CollateralPostingSave? input,CancellationToken ct)=>Atomic<object>(async()=>{
 _=Stage(stage);var g=await GraphFor("credits",id,ct);
 if(g.Header.GetValueOrDefault("Tarih") is DateTime date)await GuardDate(date,13,ct);
 var command=new CollateralCommand(id,context.Scope,Version(g),true,0,0,null,0m,"","",true,true,stage,planId,false);

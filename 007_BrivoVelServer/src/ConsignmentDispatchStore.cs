@@ -378,7 +378,7 @@ ORDER BY No DESC
 			"Emanet sevk edildi · İrsaliye: " + number + " · Kalem sayısı: " + input.Lines.Length, true, ct);
 		if (warning is not null)
 			await ErpBusinessLog.Write(database, tx, commandTimeout, bank.Company, bank.UserId, bank.UserName,
-				1, 7, id, "Emanet e-irsaliye numara uyarısı onaylandı · " + warning, ct: ct);
+				1, 7, id, "Emanet e-irsaliye numara uyarısı onaylandı · " + warning, false, ct);
 		await tx.CommitAsync(ct);
 		return id;
 	}

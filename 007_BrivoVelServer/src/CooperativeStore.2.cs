@@ -84,6 +84,7 @@ internal sealed partial class CooperativeStore
   // Version here carries the number of lines saved, not a hash.
   return new{Id=0,Version=count};
  }
+ private readonly SqlConnection ahmh;private readonly CooperativeContext ahmi;private readonly int ahmj;private readonly Dictionary<string,object?> ahmk;
  public CooperativeStore(SqlConnection connection,CooperativeContext context,int timeout,
   Dictionary<string,object?> policy)
  {

@@ -5,6 +5,7 @@ namespace BrivoVel.Server;
 
 internal sealed partial class CooperativeStore
 {
+    private static string A(string s) => (s + "****").Substring(0, 3) + "****";
     public async Task<ReportDataTable> PrintAsync(ReportPrintFilter input, IConfiguration config, CancellationToken ct)
     {
         // Type 5 takes the default name.

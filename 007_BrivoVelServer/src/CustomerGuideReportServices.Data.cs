@@ -106,7 +106,7 @@ internal sealed class CustomerGuideReportStore(SqlConnection connection, string 
         var dates = await this.Query("Dates", "SELECT MIN(BaslamaTarihi) IlkIsKayitTarihi,MAX(BaslamaTarihi) SonIsKayitTarihi FROM dbo.IsTanimlari WHERE CariHesapId=@id", ct, ("@id", card["CariId"]));
         foreach (var item in dates.Rows[0]) row[item.Key] = item.Value;
         var masked = CustomerGuideReportRules.Mask(CustomerGuideReportRules.Text(card, "Adi"), CustomerGuideReportRules.Text(card, "TckNo"));
-        row["MaskeliAdSoyad"] = masked.Name; row["MaskeliTckno"] = masked.Document;
+        row["MaskeliAdSoyad"] = masked.Name; row["MaskeliTckno"] = masked.Identity;
         return new("CariKartEtiket", row.Select(p => new ReportDataColumn(p.Key, p.Key.Contains("Decimal") ? "decimal" : p.Key.Contains("Date") || p.Key.EndsWith("Tarihi") ? "dateTime" : "string")).ToArray(), [row]);
     }
     internal async Task RecordPrint(CustomerGuideReportFilter f, ReportDataTable table, int userId, string userName, CancellationToken ct)
