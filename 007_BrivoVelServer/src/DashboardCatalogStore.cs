@@ -188,5 +188,5 @@ internal sealed class DashboardCatalogStore
     internal Task<object> SaveLayout(int id,int? folder,string name,string version,byte[] xml,CancellationToken ct,bool ownedNewSession=false)=>Atomic(async()=>{var added=id==0;if(added){await Folder(folder,ct);var newId=await Write("DasboardLayout",0,new(){["Adi"]=DashboardCatalogEditing.Name(name),["KlasorId"]=folder,["KayitTarihi"]=DateTime.Now,["DuzenlemeTarihi"]=DateTime.Now,["YuklemeYolu"]=name+".xml",["GenelDashboard"]=true,["Silindi"]=false,["Report"]=xml},ct);id=newId;}else{var row=await Record(id,false,ct,true,ownedNewSession);Version(row,version);await Write("DasboardLayout",id,new(){["Report"]=xml,["DuzenlemeTarihi"]=DateTime.Now},ct);}
         // The row is re-read to return the new version the client must send on its next save. New
         // rows skip Allowed here.
-        var saved=await Record(id,false,ct,false,added||ownedNewSession);return new{id,version=S(saved,"version"),saved=true};});
+        var saved=await Record(id,false,ct,false,added||ownedNewSession);return new{id,version=S(saved,"version"),saved=true};},ct);
 }

@@ -263,7 +263,7 @@ internal sealed class DataTransferExcelStore
             }
             // The log entry is written in the same transaction, so it commits or rolls back
             // together with the inserts.
-            await ErpBusinessLog.Write(aiky, transaction, aikz, aila, ailc, aild, 98, 1, 0, $"Excel aktarımı: {plan.Count} kayıt eklendi, {skip} mevcut hesap atlandı.", success: true, ct);
+            await ErpBusinessLog.Write(aiky, transaction, aikz, aila, ailc, aild, 98, 1, 0, $"Excel aktarımı: {plan.Count} kayıt eklendi, {skip} mevcut hesap atlandı.", added: true, ct);
             await transaction.CommitAsync(ct);
             return new
             {

@@ -105,7 +105,7 @@ internal sealed class DataTransferXmlExportStore(
                 timeout);
 
             string invoiceWhere =
-                await scope.Where("Belgeler", "b", ct, includeDates: false);
+                await scope.Where("Belgeler", "b", ct);
 
             // The scope filter reads its lists through OPENJSON. Here those calls are rewritten to
             // read the SqlXmlList-serialized values passed in these parameters.

@@ -119,16 +119,16 @@ internal static class DocumentMixedPackageStore
         foreach (var (parent, children) in groups)
         {
             // New parents (Id 0 or less) never match, which leaves Parent null.
-            var prior = oldGroups.FirstOrDefault(g => parent.Id > 0 && g.Parent.Id == parent.Id && g.Parent.MaterialId == parent.MaterialId);
+            var prior = oldGroups.FirstOrDefault(g => parent.Id > 0 && g.Main.Id == parent.Id && g.Main.MaterialId == parent.MaterialId);
             // Only a new group needs the parent card to be a package type; saved groups are
             // checked against their stored contents.
-            if (prior.Parent == null && I(cards[parent.MaterialId], "Turu") != 11)
+            if (prior.Main == null && I(cards[parent.MaterialId], "Turu") != 11)
                 throw new ArgumentException("Ana malzeme karma koli türünde değil.");
             (int material, int seq, decimal unit)[] expected;
             // Ratios come from the saved group: a parent of 2 with a child of 6 gives 3, so a
             // parent of 5 needs 15.
-            if (prior.Parent is { Quantity: > 0 })
-                expected = [.. prior.Children.Select(r => (r.MaterialId, r.UnitSequence, r.Quantity / prior.Parent.Quantity))];
+            if (prior.Main is { Quantity: > 0 })
+                expected = [.. prior.Components.Select(r => (r.MaterialId, r.UnitSequence, r.Quantity / prior.Main.Quantity))];
             else
             {
                 var defaults = await Definition(c, t, company, parent.MaterialId, timeout, ct);

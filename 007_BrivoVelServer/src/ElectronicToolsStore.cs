@@ -122,7 +122,7 @@ internal sealed class ElectronicToolsStore(FormMenu menu, ErpDatabaseSettings se
         // The log detail is read from the locked row before the delete removes it.
         var detail=kind=="notes"?ErpBusinessLog.Fields(("Kod",old.GetValueOrDefault("OzelKod")),("Ad",mode.Title),("Fatura açıklaması",old.GetValueOrDefault("EfaturaAciklama")),("İrsaliye açıklaması",old.GetValueOrDefault("EirsaliyeAciklama"))):ErpBusinessLog.Card(old.GetValueOrDefault("IDStr"),old.GetValueOrDefault("DocumentType"),old.GetValueOrDefault("DocumentDescription"));
         await SqlRowReader.Read(c, t, "DELETE FROM dbo.[" + mode.Table + "] WHERE Id=@id" + (mode.CompanyScoped ? " AND SirketKodu=@company" : ""), databaseSettings.CommandTimeoutSeconds, ct, ("@id", input.Id), ("@company", formMenu.SirketNo));
-        await ErpBusinessLog.Write(c,t,databaseSettings.CommandTimeoutSeconds,formMenu.SirketNo,formMenu.AktifKullanici.Id,formMenu.AktifKullanici.DisplayName,16,5,input.Id,mode.Title+" · Tanım silindi",false,ct,true,detail:detail);
+        await ErpBusinessLog.Write(c,t,databaseSettings.CommandTimeoutSeconds,formMenu.SirketNo,formMenu.AktifKullanici.Id,formMenu.AktifKullanici.DisplayName,16,5,input.Id,mode.Title+" · Tanım silindi",false,ct,true,details:detail);
         await t!.CommitAsync(ct); return new { Deleted = true };
     }
     internal async Task<bool> CanSend(CancellationToken ct)

@@ -40,7 +40,7 @@ internal static class ErpImportedCardStore
         // Insert passes 0 where Update passes the existing id; the returned value is the new row's
         // key.
         int id = await SqlRecordWriter.Write(connection, transaction, table, key, 0, values, timeout, ct);
-        await ErpBusinessLog.Write(connection, transaction, timeout, company, user, username, table == "Cariler" ? 4 : 1, 0, id, "Aktarım kartı eklendi", true, ct, card: ErpBusinessLog.Card(id, Convert.ToString(values.GetValueOrDefault("Kodu")), Convert.ToString(values.GetValueOrDefault("Adi"))));
+        await ErpBusinessLog.Write(connection, transaction, timeout, company, user, username, table == "Cariler" ? 4 : 1, 0, id, "Aktarım kartı eklendi", true, ct, details: ErpBusinessLog.Card(id, Convert.ToString(values.GetValueOrDefault("Kodu")), Convert.ToString(values.GetValueOrDefault("Adi"))));
         return id;
     }
 }

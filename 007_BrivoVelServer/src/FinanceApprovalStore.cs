@@ -156,7 +156,7 @@ internal sealed class FinanceApprovalStore
                     if(q.Currency>1)
                     {
                         var amounts=BankRules.ForeignAmounts(N(r,"Borc"),N(r,"Alacak"),q.Currency,N(r,"DovizTutar"));
-                        value["Borc"]=amounts.Borc;value["Alacak"]=amounts.Alacak;
+                        value["Borc"]=amounts.Foreign;value["Alacak"]=amounts.ForeignCredit;
                     }
                 }
             }
@@ -240,7 +240,7 @@ internal sealed class FinanceApprovalStore
                     var description=$"{marker} | No:{S(row,"No")} | {S(account,"code")} - {S(account,"name")} | {S(row,"Aciklama")}";
                     if(description.Length>500)description=description[..500];
                     var debit=N(row,"Borc");var credit=N(row,"Alacak");
-                    if(mode=="bank"&&q.Currency>1){var foreign=BankRules.ForeignAmounts(debit,credit,q.Currency,N(row,"DovizTutar"));debit=foreign.Borc;credit=foreign.Alacak;}
+                    if(mode=="bank"&&q.Currency>1){var foreign=BankRules.ForeignAmounts(debit,credit,q.Currency,N(row,"DovizTutar"));debit=foreign.Foreign;credit=foreign.ForeignCredit;}
                     var now=DateTime.Now;
                     // count briefly holds the new custody Id for the log entry, then is reset to
                     // 1.

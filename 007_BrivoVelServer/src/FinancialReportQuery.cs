@@ -31,7 +31,7 @@ internal sealed class FinancialReportQuery(
             "TeminatKomisyonlari" => ("Teminatlar", "TeminatId", "Id"),
             _ => default,
         };
-        var predicate = await scope.Where(table, "h", ct, qualify: parent.Item1 is not null);
+        var predicate = await scope.Where(table, "h", ct, parentCompany: parent.Item1 is not null);
         if (parent.Item1 is not null)
         {
             var parentTable = parent.Item1;

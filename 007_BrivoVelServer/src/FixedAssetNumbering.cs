@@ -19,7 +19,7 @@ internal static class FixedAssetNumbering
         var scope = invoicing
             ? basis with { Module = 16, Operation = invoiceCustomer ? 1 : 2 }
             : basis;
-        var list = await ErpNumbering.Read(c, tx, scope, ct, locked: true);
+        var list = await ErpNumbering.Read(c, tx, scope, ct, lockTemplates: true);
         // Faturalı aralıkta kullanıcıya ait dinamik numara varsa o döner.
         if (invoicing)
         {

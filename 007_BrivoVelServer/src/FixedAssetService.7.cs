@@ -11,7 +11,7 @@ using Microsoft.Extensions.Primitives;
 
 namespace BrivoVel.Server;
 
-internal sealed class FixedAssetService
+internal sealed partial class FixedAssetService
 {
     /// <summary>
     /// Several menu keys share one screen, so a screen name does not identify a single key.

@@ -22,7 +22,7 @@ internal sealed partial class FixedAssetService(
     AccountingVoucherService accounting,
     ErpWorkingDate workingDate)
 {
-    private string Scope => FixedAssetRules.CurrentScope(menu.SirketNo, settings.TenantId, settings.DatabaseName);
+    FormMenu akdb => menu; ErpIdentityService akdc => identities; ErpDatabaseSettings akdd => settings; IConfiguration akde => config; IWebHostEnvironment akdf => env; AccountingVoucherService akdg => accounting; ErpWorkingDate akdh => workingDate;
 
     internal async Task<object> Depreciation(FixedAssetPeriod input, bool save, bool undo, CancellationToken ct)
     {

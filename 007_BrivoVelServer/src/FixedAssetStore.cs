@@ -16,18 +16,18 @@ sealed class FixedAssetStore
     /// </summary>
     static readonly ErpField[] FeatureFields =
     [
-        new("Ozellik", "Özellik"),
-        new("OzellikDeger", "Özellik Değeri"),
-        new("Aciklama", "Açıklama"),
-        new("Resim", "Resim", Type: "image")
+        new("Ozellik", "Özellik", "", "text"),
+        new("OzellikDeger", "Özellik Değeri", "", "text"),
+        new("Aciklama", "Açıklama", "", "text"),
+        new("Resim", "Resim", "", "image")
     ];
     /// <summary>
     /// Schema for the one picture row per card. Only img1 and img2 are taken from input.
     /// </summary>
     static readonly ErpField[] PictureFields =
     [
-        new("img1", "Resim 1", Type: "image"),
-        new("img2", "Resim 2", Type: "image")
+        new("img1", "Resim 1", "", "image"),
+        new("img2", "Resim 2", "", "image")
     ];
 
     internal async Task<string> FeatureCommand(FixedAssetFeatureCommand input, bool copy, int user, string name,
@@ -536,7 +536,7 @@ ORDER BY p.Kodu,z.Id", null, ct, ("@asset", asset), ("@returned", includeReturne
                 FixedAssetDocumentRules.Weight(p.Line, p.Card)), false);
             header["MiktarBrutKg"] = weight.Gross;
             header["MiktarNetKg"] = weight.Net;
-            header["MiktarHacimDs"] = weight.Displacement;
+            header["MiktarHacimDs"] = weight.Volume;
             // The old graph is removed only after every check and amount is resolved. Source lines
             // were already read into memory.
             if (old != null) await RemoveDocumentGraph(old, tx, ct);

@@ -15,7 +15,7 @@ internal sealed class FixedPriceStore(SqlConnection c, ErpDatabaseSettings setti
     /// <summary>
     /// Changes when the company or user context changes, and Save then answers 409.
     /// </summary>
-    internal string Scope => CardRecordValues.Version(new Dictionary<string, object?> { ["context"] = context.Scope(), ["program"] = "1-2-13" });
+    internal string Scope => CardRecordValues.Version(new Dictionary<string, object?> { ["context"] = context.Scope(0), ["program"] = "1-2-13" });
     internal async Task<List<Dictionary<string, object?>>> List(CancellationToken ct, SqlTransaction? transaction = null, int? id = null)
     {
         using var q = new SqlCommand { Connection = c, Transaction = transaction, CommandTimeout = settings.CommandTimeoutSeconds };

@@ -8,7 +8,7 @@ internal sealed class ForeignTradeStore(SqlConnection connection, string company
     private int akhy = timeout;
     private Task<List<Dictionary<string, object?>>> Read(SqlTransaction? t, string sql, CancellationToken ct, params (string Name, object? Value)[] args) => SqlRowReader.Read(akhw, t, sql, akhy, ct, args);
     private static string Columns(ForeignTradeMode m) => "Id id," + string.Join(',', m.Fields.Select(f => f.Kind == "number" ? $"CONVERT(nvarchar(100),[{f.Key}]) [{f.Key}]" : $"[{f.Key}]")) + (m.Kind == "gtip" ? ",OtomatikOlusan" : "");
-    internal async Task<List<Dictionary<string, object?>>> List(string kind, SqlTransaction? t, CancellationToken ct) {
+    internal async Task<List<Dictionary<string, object?>>> List(string kind, SqlTransaction? t = null, CancellationToken ct = default) {
         var m = ForeignTrade.Mode(kind);
         // Inside a transaction the reads take update and range locks. These hold until commit, so
         // the rows checked against client versions cannot change before the writes.

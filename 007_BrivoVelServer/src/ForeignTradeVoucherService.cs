@@ -115,7 +115,9 @@ internal class ForeignTradeVoucherService
         // Single throws if the active company row is missing or duplicated.
         var settingsRow = (await SqlRowReader.Read(system, null, "SELECT * FROM dbo.Sirketler WHERE ID=@id", settings.CommandTimeoutSeconds, ct, ("@id", menu.AktifSirket.Id))).Single();
         // Only a stored boolean true enables the flag; null or DBNull counts as false.
-        var load = ExportVouchers.Load(lines, settingsRow.GetValueOrDefault("BirimHacimAgirlikBilgileriniAnaBrmGoreHesapla_BasitDuzen") is true);
+        // The load is measured against the vehicle chosen on the header; with none the capacity is 0.
+        var vehicle = ((List<Dictionary<string, object?>>)refs["vehicles"]!).FirstOrDefault(v => Equals(v["id"], header.GetValueOrDefault("AracId")));
+        var load = ExportVouchers.Load(lines, settingsRow.GetValueOrDefault("BirimHacimAgirlikBilgileriniAnaBrmGoreHesapla_BasitDuzen") is true, Convert.ToDecimal(vehicle?.GetValueOrDefault("Metrekup") ?? 0m), Convert.ToDecimal(vehicle?.GetValueOrDefault("Agirlik") ?? 0m));
         return new { id, header, version, sales = ForeignTradeStore.Snapshot(lines), fields = ExportVouchers.Fields, refs, lines, expenses, extras, documents, load, scope = Scope, save = await identities.CustomerPermission(user, id == 0 ? "Ekle" : "Duzenle", ct, Program) };
     }
 

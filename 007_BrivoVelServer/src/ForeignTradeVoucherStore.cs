@@ -30,7 +30,7 @@ internal class ForeignTradeVoucherStore(SqlConnection connection, string company
 
     internal static string S(Dictionary<string, object?> r, string f) => Convert.ToString(r.GetValueOrDefault(f)) ?? "";
 
-    internal async Task<Dictionary<string, object?>> Header(int id, SqlTransaction? t, CancellationToken ct)
+    internal async Task<Dictionary<string, object?>> Header(int id, SqlTransaction? t = null, CancellationToken ct = default)
     {
         // Inside a transaction the header row stays locked until commit. A missing row, or a row
         // of another company, gives 404.

@@ -7,6 +7,9 @@ namespace BrivoVel.Server;
 
 internal static class SqlRecordWriter
 {
+    /// <summary>Callers build the values inline as new() { [column] = value }.</summary>
+    internal static Task<int> Write(SqlConnection c, SqlTransaction t, string table, string key, int id, Dictionary<string, object?> values, int timeout, CancellationToken ct,
+        byte? decimalScale = null, byte? decimalPrecision = null) => Write(c, t, table, key, id, (IReadOnlyDictionary<string, object?>)values, timeout, ct, decimalScale, decimalPrecision);
     internal static async Task<int> Write(SqlConnection c, SqlTransaction t, string table, string key, int id,
         IReadOnlyDictionary<string, object?> values, int timeout, CancellationToken ct,
         byte? decimalScale = null, byte? decimalPrecision = null)

@@ -21,7 +21,7 @@ public sealed record ScreenDefinition(
     string Id,
     string Title,
     string Endpoint,
-    IReadOnlyList<ScreenColumn> Columns);
+    params IReadOnlyList<ScreenColumn> Columns);
 
 // ---------------------------------------------------------------------------
 // Statik kart tasarımı — panel/form alanları + sekmeler
