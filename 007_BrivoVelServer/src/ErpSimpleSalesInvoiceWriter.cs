@@ -136,7 +136,7 @@ internal sealed class ErpSimpleSalesInvoiceWriter(SqlConnection db, SimpleInvoic
             var quantity = line.Quantity;
             // An explicit unit sequence wins. Otherwise a blank unit or the material's Brm1 maps
             // to 1, and any other unit to 0. Example: 3 boxes with factor 12 store AnaMiktari 36.
-            var unit = InvoiceUnits.Resolve(m, new InvoiceLineInput(unitSequence: line.UnitSequence > 0 ? line.UnitSequence : string.IsNullOrWhiteSpace(line.Unit) || line.Unit == S(m, "Brm1") ? 1 : 0, unitFactor: line.UnitFactor, customUnit: line.Unit, materialId: I(m, "MalzemeId"), quantity: quantity, price: line.Price, vat: line.Vat, discounts: line.Discounts));
+            var unit = InvoiceUnits.Resolve(m, new InvoiceLineInput(UnitSequence: line.UnitSequence > 0 ? line.UnitSequence : string.IsNullOrWhiteSpace(line.Unit) || line.Unit == S(m, "Brm1") ? 1 : 0, UnitFactor: line.UnitFactor, Unit: line.Unit, MaterialId: I(m, "MalzemeId"), Quantity: quantity, Price: line.Price, Vat: line.Vat, Discounts: line.Discounts, Id: 0));
             var amounts = ErpSimpleInvoiceRules.Amounts(line);
             // Amounts are in local currency, and foreign values divide by the rate. Example: price
             // 350 at rate 35 stores DovizBirimFiyat 10.
