@@ -1,4 +1,3 @@
-using Allevik.Domain;
 
 namespace BrivoVel.Server;
 

@@ -1,7 +1,6 @@
 using System.Globalization;
 using System.Text.Json;
-using Contracts;
-using Contracts.ErpSales;
+using BrivoVel.Contracts;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.Primitives;

@@ -9,7 +9,7 @@ using ImageMagick;
 using Microsoft.Data.SqlClient;
 using BrivoVel.Application;
 using BrivoVel.Application.SalesReports;
-using BrivoVel.Application.SalesReports.SerialSalesRules;
+using static BrivoVel.Application.SalesReports.SerialSalesRules;
 
 namespace BrivoVel.Server;
 

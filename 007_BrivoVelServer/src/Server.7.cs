@@ -8,7 +8,6 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Primitives;
 using Newtonsoft.Json.Linq;
 using BrivoVel.Server;
-using BrivoVel.Server.Auth;
 using BrivoVel.Shared;
 
 namespace BrivoVel.Server;

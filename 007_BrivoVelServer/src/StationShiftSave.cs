@@ -1,7 +1,4 @@
-using Application.Common;
-using Application.Configuration;
-using Application.Sales;
-using Application.Services;
+using BrivoVel.Application;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Web;

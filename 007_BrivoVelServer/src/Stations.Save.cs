@@ -1,4 +1,4 @@
-using Application;
+using BrivoVel.Application;
 
 namespace BrivoVel.Server;
 

@@ -8,9 +8,8 @@ using Microsoft.AspNetCore.Server.Kestrel.Core;
 using Microsoft.AspNetCore.StaticFiles;
 using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.FileProviders;
-using Contracts;
+using BrivoVel.Contracts;
 using BrivoVel.Application;
-using BrivoVel.Infrastructure;
 
 namespace BrivoVel.Server;
 
