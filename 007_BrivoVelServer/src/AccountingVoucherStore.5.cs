@@ -41,7 +41,7 @@ internal sealed partial class AccountingVoucherStore
             transaction = tx;
             var rows = await RoundingRows(request.Filter, ct);
             var headers = rows.Headers;
-            var details = rows.Details;
+            var details = rows.Lines;
             var version = Version(new
             {
                 filter = request.Filter,
@@ -410,6 +410,52 @@ internal sealed partial class AccountingVoucherStore
         // The returned snapshot holds both rows so that the transfer version reflects the mapping
         // too.
         return (I(dst[0], "Id"), new { table, source = src[0], target = dst[0] });
+    }
+
+    /// <summary>
+    /// Id of the company's account with this code, or 0 when there is none.
+    /// </summary>
+    private async Task<int> AccountId(string code, CancellationToken ct) =>
+        I((await Rows("SELECT Id FROM dbo.MuhasebeHesapPlani WITH(HOLDLOCK) WHERE SirketKodu=@company AND Kod=@code", ct, ("@company", afjo.Company), ("@code", code))).FirstOrDefault() ?? [], "Id");
+
+    /// <summary>
+    /// Everything a transfer of these vouchers reads, in ascending id order: each header and its
+    /// lines, the source accounts the lines use with the target rows of the same code, and the
+    /// project and cost-centre mappings. TransferPreview hashes it and Transfer checks the hash
+    /// again inside its own transaction.
+    /// </summary>
+    private async Task<object> TransferState(int[] ids, AccountingTransferTarget target, CancellationToken ct)
+    {
+        // Rejects an empty list, more than 100 ids, non-positive ids and repeats.
+        if (ids == null || ids.Length < 1 || ids.Length > 100 || ids.Any(id => id <= 0) || ids.Distinct().Count() != ids.Length)
+            throw new ArgumentException("1–100 farklı fiş seçin.");
+        // The same database with a different company is allowed.
+        if (target.Database == afjn.Database && target.Context.Company == afjo.Company)
+            throw new ArgumentException("Kaynak ve hedef şirket aynı olamaz.");
+        var sourceDb = afjn.Database;
+        var vouchers = new List<object>();
+        foreach (var id in ids.Order())
+        {
+            var header = await Header(id, ct);
+            if (header.GetValueOrDefault("SirketAktarildi") is bool transferred && transferred) throw new CardRuleException($"Seçilen fiş daha önce aktarılmış: {S(header, "No")}", 409);
+            var lines = await Details(id, ct);
+            var accounts = new List<object>();
+            foreach (var accountId in lines.SelectMany(l => new[] { I(l, "HesapId"), I(l, "KarsiHesap") }).Where(i => i > 0).Distinct())
+            {
+                var source = (await Rows("SELECT * FROM dbo.MuhasebeHesapPlani WITH(HOLDLOCK) WHERE Id=@id AND SirketKodu=@company", ct, ("@id", accountId), ("@company", afjo.Company))).Single();
+                var found = await Rows($"SELECT * FROM {Quote(target.Database)}.dbo.MuhasebeHesapPlani WITH(HOLDLOCK) WHERE SirketKodu=@company AND Kod=@code", ct, ("@company", target.Context.Company), ("@code", source["Kod"]));
+                if (found.Count > 1 || found.Count == 0 && !target.CreateAccounts) throw new CardRuleException($"Hedef hesap bulunamadı veya birden fazla: {S(source, "Kod")}", 409);
+                accounts.Add(new { source, target = found });
+            }
+            var references = new List<object>();
+            foreach (var line in lines)
+            {
+                references.Add((await TransferReference("ProjeKodlari", I(line, "ProjeKoduId"), sourceDb, target, ct)).Value);
+                references.Add((await TransferReference("MasrafMerkezleri", I(line, "MasrafMerkeziId"), sourceDb, target, ct)).Value);
+            }
+            vouchers.Add(new { header, lines, accounts, references });
+        }
+        return new { target.Id, target.Database, target.Context.Scope, target.CreateAccounts, vouchers };
     }
 
     internal async Task<object> TransferPreview(
