@@ -1,4 +1,4 @@
-using Contracts;
+using BrivoVel.Contracts;
 using Microsoft.Data.SqlClient;
 using System.Data;
 using System.Xml.Linq;
