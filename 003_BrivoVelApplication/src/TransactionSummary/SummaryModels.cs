@@ -263,6 +263,7 @@ public sealed class Dovizturleri
     public int DovizTuru { get; set; }
 
     public string MerkezBankasıKodu { get; set; }
+    public int? KurDovizTuru { get; set; }
 }
 
 /// <summary>
