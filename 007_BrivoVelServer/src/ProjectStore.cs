@@ -26,7 +26,7 @@ internal sealed class ProjectStore(FormMenu menu,ErpDatabaseSettings settings,IR
   var customer=await Read(c,null,$@"SELECT h.ID id,h.Aciklama,h.Alacak,h.BolumKodu,h.Borc,(h.Borc-h.Alacak) Bakiye,h.CariId,
 h.DovizKuru,h.DovizTuru,CASE WHEN h.DovizTuru=1 OR h.DovizTuru IS NULL THEN h.Tutar ELSE h.DovizTutar END DovizTutar,
 h.GirisCikisKodu,h.HareketBelgeId,h.HareketModul,h.KayitTarihi,h.No,h.PlasiyerId,h.SirketKodu,h.Tarih,h.Turu,h.Tutar,h.AcikTutar,
-{CustomerMovementSqlPresentation.DocumentType}TuruSozel,{CustomerMovementSqlPresentation.Module}HareketModulSozel,
+{CustomerMovementTypes.Sql}TuruSozel,{CustomerMovementSqlPresentation.Module}HareketModulSozel,
 {CustomerMovementSqlPresentation.Foreign("Borc","DovizTuru","DovizTutar")} DovizBorc,{CustomerMovementSqlPresentation.Foreign("Alacak","DovizTuru","DovizTutar")} DovizAlacak,
 h.OdemePlanlandi,h.OdemePlanlananTarih,c.Kodu CariKodu,c.Adi CariAdi,c.GrupKodu,
 p.Kodu PKodu,p.Adi PAdi,COALESCE(d.[MerkezBankasıKodu],N'TRY') DovizTuruYazi
