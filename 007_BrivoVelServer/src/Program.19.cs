@@ -109,6 +109,7 @@ builder.Services.AddDataProtection().SetApplicationName("BrivoVel.WebApp")
     .PersistKeysToFileSystem(new DirectoryInfo(Path.Combine(builder.Environment.ContentRootPath, "App_Data", "DataProtectionKeys")));
 builder.Services.AddHostedService<WebLicenseRefreshWorker>();
 builder.Services.AddSingleton<WebAppAudit>();
+builder.Services.AddSingleton<WebDatabaseErrors>();
 builder.Services.AddSingleton<ErpWidgetLicense>();
 builder.Services.AddSingleton<CustomerDeleteRules>();
 builder.Services.AddSingleton<LegacyPasswordVerifier>();
@@ -166,6 +167,7 @@ var app = builder.Build();
 app.Logger.LogInformation("Web App audit enabled. FileName {FileName}, TraceId {TraceId}", WebAppAudit.FileName, WebAppAudit.TraceId);
 var databaseSettings = app.Services.GetRequiredService<ErpDatabaseSettings>();
 app.Logger.LogInformation("ERP connection timeout {Seconds}s; command timeout {Seconds}s.", new SqlConnectionStringBuilder(databaseSettings.SystemConnectionString ?? "").ConnectTimeout, databaseSettings.CommandTimeoutSeconds);
+app.Services.GetRequiredService<WebDatabaseErrors>().Start();
 var automaticUpdate = app.Services.GetRequiredService<AutomaticUpdateMaintenance>();
 automaticUpdate.Recover();
 var demoMode = bool.TryParse(builder.Configuration["Platform:DemoMode"], out var demo) && demo;
@@ -495,7 +497,7 @@ app.MapPost("/api/auth/logout", async (HttpContext context, FormMenu formMenu, W
 app.MapGet("/api/auth/session", async (SqlCompanyCatalog catalog, CancellationToken ct) =>
 {
     var connected = false;
-    if (!demoMode)
+    if (!demoMode && databaseSettings.Configured)
     {
         try
         {
