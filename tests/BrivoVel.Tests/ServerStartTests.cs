@@ -80,6 +80,12 @@ public sealed class ServerStartTests(ServerStartTests.Server server) : IClassFix
             "/api/account/password", "/api/retail/{kind}", "/api/sales-campaigns", "/api/sales-comparison/options",
             "/api/salespersons/delete", "/api/shipping-planning", "/api/transport/{kind}", "/api/account/photo",
             "/api/grid-layout", "/api/widget-layout", "/api/licensing/status", "/api/licensing/agreements",
+            "/api/geography/{kind}", "/api/collateral/{mode}", "/api/payment-planning", "/api/work-planning/machines/{id:int}/image",
+            "/api/service-interest/{mode}", "/api/data-transfer/companies", "/api/document-management", "/api/workflow/types",
+            "/api/customer-exchange-difference/options", "/api/logistics-plate/{mode}/options", "/api/balance-plan",
+            "/api/sectoral/construction/manufacturing", "/api/sectoral/construction/quick-create", "/api/currency-types",
+            "/api/customer-transfer/preview", "/api/material-transfer/preview", "/api/foreign-trade/document-modes/{kind}",
+            "/api/foreign-trade/{kind}", "/api/cash-flow/report", "/api/sectoral/definitions/{kind}",
         })
             Assert.Contains(route, routes);
     }
