@@ -159,7 +159,7 @@ internal sealed class DashboardCatalogStore
         // identical to the one in Links. The linked dashboard must still be visible, or deletion
         // is denied.
         if(input.Action is "tv-delete" or "shortcut-delete"){var tv=input.Action=="tv-delete";var table=tv?"TvPanel":"Kisayollar";var record=await Rows("SELECT p.*,CONVERT(varchar(64),HASHBYTES('SHA2_256',(SELECT p.* FOR JSON PATH,WITHOUT_ARRAY_WRAPPER,INCLUDE_NULL_VALUES)),2) version FROM dbo."+table+" p WITH(UPDLOCK,HOLDLOCK) WHERE p.Id=@id"+(tv?"":" AND p.Dasboard=1 AND (p.KullaniciId=@user OR p.KullaniciId=-1 )"),ct,("@id",id));var old=record.SingleOrDefault()??throw new ErpAccessDeniedException();Version(old,input.Version);var path=S(old,tv?"DosyaYolu":"DosyaKonumu");var target=await Rows("SELECT TOP(1) d.ID FROM dbo.DasboardLayout d WHERE ISNULL(d.Silindi,0)=0 AND (d.YuklemeYolu=@path OR d.Adi=@path) AND "+Allowed,ct,("@path",path));if(target.Count!=1)throw new ErpAccessDeniedException();await Execute("DELETE FROM dbo."+table+" WHERE Id=@id",ct,("@id",id));}
-        return new{id,ok=true};});
+        return new{id,ok=true};},ct);
     private async Task<object> ImportTree(DashboardCatalogChange input,CancellationToken ct)
     {
         await Folder(input.FolderId,ct);int folderCount=0,imported=0,skipped=0;var ids=new List<int>();
@@ -185,7 +185,7 @@ internal sealed class DashboardCatalogStore
     /// An id of 0 creates a new dashboard. Otherwise the row is locked, its version checked, and
     /// only Report and the modified time are written.
     /// </summary>
-    internal Task<object> SaveLayout(int id,int? folder,string name,string version,byte[] xml,CancellationToken ct,bool ownedNewSession=false)=>Atomic(async()=>{var added=id==0;if(added){await Folder(folder,ct);var newId=await Write("DasboardLayout",0,new(){["Adi"]=DashboardCatalogEditing.Name(name),["KlasorId"]=folder,["KayitTarihi"]=DateTime.Now,["DuzenlemeTarihi"]=DateTime.Now,["YuklemeYolu"]=name+".xml",["GenelDashboard"]=true,["Silindi"]=false,["Report"]=xml},ct);id=newId;}else{var row=await Record(id,false,ct,true,ownedNewSession);Version(row,version);await Write("DasboardLayout",id,new(){["Report"]=xml,["DuzenlemeTarihi"]=DateTime.Now},ct);}
+    internal Task<object> SaveLayout(int id,int? folder,string name,string version,byte[] xml,CancellationToken ct,bool ownedNewSession=false)=>Atomic<object>(async()=>{var added=id==0;if(added){await Folder(folder,ct);var newId=await Write("DasboardLayout",0,new(){["Adi"]=DashboardCatalogEditing.Name(name),["KlasorId"]=folder,["KayitTarihi"]=DateTime.Now,["DuzenlemeTarihi"]=DateTime.Now,["YuklemeYolu"]=name+".xml",["GenelDashboard"]=true,["Silindi"]=false,["Report"]=xml},ct);id=newId;}else{var row=await Record(id,false,ct,true,ownedNewSession);Version(row,version);await Write("DasboardLayout",id,new(){["Report"]=xml,["DuzenlemeTarihi"]=DateTime.Now},ct);}
         // The row is re-read to return the new version the client must send on its next save. New
         // rows skip Allowed here.
         var saved=await Record(id,false,ct,false,added||ownedNewSession);return new{id,version=S(saved,"version"),saved=true};},ct);

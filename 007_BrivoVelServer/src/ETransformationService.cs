@@ -102,7 +102,7 @@ internal sealed class ETransformationService(
     if (!Demo) {
       var company = await Store.Company(ct);
       invoice = company.GetValueOrDefault("EfaturaKullanicisi") is bool f && f;
-      dispatch = licenses.Read().DispatchActive;
+      dispatch = licenses.Read().Dispatch;
       canAdd = await identities.CustomerPermission(menu.AktifKullanici, "Ekle", ct, "16-3-1");
       canUpdate = await identities.CustomerPermission(menu.AktifKullanici, "Duzenle", ct, "16-4-1");
       if (kind == "responses") {
@@ -307,8 +307,8 @@ internal sealed class ETransformationService(
       catch (FormatException) { throw new CardRuleException("Güvenlik kodu görseli geçersiz.", 502); }
       // The image type comes from the decoded leading bytes (PNG, JPEG and GIF signatures), not
       // from any declared type.
-      var type = bytes.AsSpan().StartsWith([137, 80, 78, 71]) ? "image/png"
-        : bytes.AsSpan().StartsWith([255, 216, 255]) ? "image/jpeg"
+      var type = bytes.AsSpan().StartsWith(new byte[] { 137, 80, 78, 71 }) ? "image/png"
+        : bytes.AsSpan().StartsWith(new byte[] { 255, 216, 255 }) ? "image/jpeg"
         : bytes.AsSpan().StartsWith(Encoding.ASCII.GetBytes("GIF8")) ? "image/gif" : "";
       if (type == "") throw new CardRuleException("Güvenlik kodu görsel biçimi desteklenmiyor.", 502);
       return $"data:{type};base64,{encoded}";
