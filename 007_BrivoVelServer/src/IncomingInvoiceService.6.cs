@@ -5,7 +5,7 @@ using BrivoVel.Application;
 
 namespace BrivoVel.Server;
 
-internal sealed partial class IncomingInvoiceService(SqlServiceOptions o, IUserAccessService access)
+internal sealed partial class IncomingInvoiceService
 {
     private async Task<IncomingReturnResult> ReturnAnalysis(SqlConnection c, SqlTransaction t, IncomingReturnInput input, CancellationToken ct)
     {

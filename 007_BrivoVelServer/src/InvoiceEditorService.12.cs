@@ -3,9 +3,9 @@ using BrivoVel.Application;
 
 namespace BrivoVel.Server;
 
-internal sealed class InvoiceEditorService(FormMenu menu, ErpIdentityService identity, ErpDatabaseSettings settings)
+internal sealed partial class InvoiceEditorService
 {
-    private FormMenu _menu=menu;private ErpIdentityService _identity=identity;private ErpDatabaseSettings _settings=settings;
+    private FormMenu _menu=>aitp;private ErpIdentityService _identity=>aitq;private ErpDatabaseSettings _settings=>aits;
     /// <summary>
     /// Only these four tables are accepted. Any other name throws, so an unexpected table never
     /// reaches the generated DELETE or check SQL.

@@ -1,4 +1,4 @@
-using Contracts;
+using BrivoVel.Contracts;
 using Microsoft.Data.SqlClient;
 using BrivoVel.Application;
 using BrivoVel.Server;
@@ -6,11 +6,10 @@ using System.Xml.Linq;
 
 namespace BrivoVel.Server;
 
-internal sealed class InvoiceEditorService
+internal sealed partial class InvoiceEditorService
 {
     private FormMenu aitp;
     private ErpDatabaseSettings aits;
-    private bool Demo { get; }
 
     internal async Task<object> DispatchOpen(string kind, int id, int type, bool inspect, bool copy, CancellationToken ct, int convertType = 0)
     {

@@ -80,7 +80,7 @@ internal async Task<InvoiceAmounts> DispatchCalculate(DispatchEditInput request,
         }
 
 internal async Task<object> DispatchSave(DispatchEditInput request, CancellationToken ct, bool rollbackOnly = false, SqlConnection? batchConnection = null, SqlTransaction? batchTransaction = null, string? importProgram = null) =>
-            await WithWarningLog(() => DispatchSaveCore(request, ct, rollbackOnly, batchConnection, batchTransaction, importProgram), rollbackOnly, "İrsaliye", request.Document.Id + ":" + request.Document.Number);
+            await WithWarningLog(() => SaveAsync(request, ct, importProgram, batchConnection, batchTransaction, rollbackOnly), rollbackOnly, "İrsaliye", request.Document.Id + ":" + request.Document.Number);
 
 private async Task<InvoiceEditInput> DispatchPayments(SqlConnection c, SqlTransaction? t, InvoiceEditInput input, List<Dictionary<string, object?>> oldLines, InvoiceAmounts amounts, CancellationToken ct)
         {

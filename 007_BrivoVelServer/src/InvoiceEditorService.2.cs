@@ -16,7 +16,7 @@ using Newtonsoft.Json;
 using Microsoft.Win32;
 using ExcelDataReader;
 using Microsoft.SqlServer.TransactSql.ScriptDom;
-using Contracts;
+using BrivoVel.Contracts;
 using BrivoVel.Application;
 
 namespace BrivoVel.Server;

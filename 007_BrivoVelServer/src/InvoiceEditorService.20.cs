@@ -5,7 +5,7 @@ using Microsoft.Data.SqlClient;
 using BrivoVel.Application;
 using BrivoVel.Application.InvoiceFlow;
 using BrivoVel.Contracts;
-using ErpIdentity = BrivoVel.Contracts.ErpIdentity;
+using ErpIdentity = BrivoVel.Server.ErpIdentity;
 
 namespace BrivoVel.Server;
 

@@ -37,7 +37,7 @@ sealed partial class InvoiceEditorService
     {
         // Arithmetic overflow in price calculation is reported as an input error rather than a
         // server failure.
-        try{return await ExecuteLineCommand(input,ct);}
+        try{return await RunAsync(input,ct);}
         catch(OverflowException){throw new ArgumentException("Fatura fiyat hesabı sayısal sınırı aşıyor.");}
     }
     internal async Task<object> LineCommandContext(string kind,int materialId,string action,CancellationToken ct,OrderEditorService? orders=null)

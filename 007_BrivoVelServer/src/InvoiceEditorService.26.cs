@@ -3,7 +3,7 @@ using System.Text.Json;
 using System.Security.Cryptography;
 using System.Linq.Expressions;
 using Microsoft.Data.SqlClient;
-using Allevik.Contracts;
+using BrivoVel.Contracts;
 using BrivoVel.Application;
 
 namespace BrivoVel.Server;

@@ -1,6 +1,6 @@
 using Microsoft.Data.SqlClient;
 using BrivoVel.Application;
-using Quantum.Contracts;
+using BrivoVel.Contracts;
 
 namespace BrivoVel.Server;
 

@@ -1,6 +1,6 @@
 using System.Collections.Concurrent;
 using System.Data;
-using Contracts;
+using BrivoVel.Contracts;
 using Microsoft.Data.SqlClient;
 using BrivoVel.Application;
 

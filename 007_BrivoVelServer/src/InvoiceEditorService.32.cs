@@ -137,9 +137,9 @@ namespace BrivoVel.Server;
             bool? loadingHidden = null, int[]? importedWarehouses = null,
             string? importProgram = null, bool generatedSales = false,
             InvoiceSourceVisibility? sourceVisibility = null)
-            => await WithWarningLog(() => SaveCore(input, ct, rollbackOnly,
-                partialDispatch, batchConnection, batchTransaction, loadingHidden,
-                importedWarehouses, importProgram, generatedSales, sourceVisibility),
+            => await WithWarningLog(async () => await Save(input, partialDispatch,
+                importedWarehouses, sourceVisibility, loadingHidden,
+                importProgram, generatedSales, rollbackOnly, batchConnection, batchTransaction, ct),
                 rollbackOnly, "Fatura", input.Id + ":" + input.Number);
 
         private static string InvoiceAuditDescription(

@@ -5,6 +5,7 @@ using ExcelDataReader;
 using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.Configuration;
 using BrivoVel.Application;
+using Row = System.Collections.Generic.Dictionary<string, object?>;
 namespace BrivoVel.Server;
 internal sealed partial class InvoiceEditorService
 {

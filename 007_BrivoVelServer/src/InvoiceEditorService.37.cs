@@ -67,6 +67,10 @@ internal sealed partial class InvoiceEditorService
     /// </summary>
     internal static string RowFingerprint(Dictionary<string,object?> row)=>JsonSerializer.Serialize(row.Where(p=>p.Key!="CariHareketId").OrderBy(p=>p.Key,StringComparer.Ordinal));
     sealed record ElectronicCheckDecision(int Id,Dictionary<string,object?> Customer,bool? Electronic,string Alias,bool ChangeInvoice);
+    /// <summary>The access a record check runs under.</summary>
+    struct fxz{public CustomerAccess access;}
+    /// <summary>What SaveSettlement shares with its settlement rows: the edit mode, the old settlement, the input and the document's GizliBelge.</summary>
+    struct gbe{public bool same;public InvoiceSettlementState old;public InvoiceEditInput input;public object? documentVisibility;}
     static void EnsureRecordAccess(Dictionary<string,object?> row,ref fxz a,bool customer=false)
     {
         // The hidden-type check runs only for customer rows, and unrestricted access skips it. The

@@ -7,7 +7,7 @@ namespace BrivoVel.Server;
 internal sealed partial class InvoiceEditorService
 {
     public async Task<object> SaveAsync(
-        InvoiceWriteInput request,
+        DispatchEditInput request,
         CancellationToken ct,
         string? importProgram = null,
         SqlConnection? batchConnection = null,
@@ -531,7 +531,7 @@ internal sealed partial class InvoiceEditorService
                 document.Type, DispatchCalculations.Direction(document.Type), i + 1, previous, ct);
         }
         if (request.Supplement is not null)
-            await DispatchSaveSupplement(connection, transaction, id, document, request.Supplement, ct);
+            await DispatchSave(connection, transaction, id, request.Supplement, document, ct);
         // A new document logs its own header in place of a previous state.
         await DispatchLog(connection, transaction, id, action, before ?? h, beforeLines, ct);
         if (dispatchApprovalNumber is not null)

@@ -12,7 +12,7 @@ internal sealed partial class InvoiceEditorService
     {
         var (files, weighings) = await DispatchChildren(c, null, id, ct);
         // A missing or non-bool NakliyeBedelsiz is treated as free.
-        var freight = new Platform.Application.DispatchFreightInput(
+        var freight = new DispatchFreightInput(
             h.GetValueOrDefault("NakliyeBedelsiz") is not bool free || free,
             N(h, "NakliyeMiktari"), N(h, "NakliyeBrmFiyati"),
             N(h, "NakliyeTutari"), "price");
@@ -37,7 +37,7 @@ internal sealed partial class InvoiceEditorService
         };
     }
 
-    private async Task DispatchSave(SqlConnection c, SqlTransaction t, int id, Platform.Application.DispatchSupplementInput supplement, InvoiceEditInput input, CancellationToken ct)
+    private async Task DispatchSave(SqlConnection c, SqlTransaction t, int id, DispatchSupplementInput supplement, InvoiceEditInput input, CancellationToken ct)
     {
         var (files, weighings) = await DispatchChildren(c, t, id, ct);
         // The version is recomputed inside the transaction, so a form opened before another save

@@ -11,7 +11,7 @@ internal sealed partial class InvoiceEditorService
     /// <summary>
     /// Applies one invoice editor command and returns the recalculated document.
     /// </summary>
-    public async Task<object> RunAsync(AppInvokeInvoiceEditorInput input, CancellationToken ct)
+    public async Task<object> RunAsync(InvoiceLineCommandInput input, CancellationToken ct)
     {
         InvoiceEditInput draft = input.Draft ?? throw new ArgumentException("Fatura taslağı gereklidir.");
         await Authorize(draft.Kind, draft.Id > 0, ct);
@@ -137,7 +137,7 @@ internal sealed partial class InvoiceEditorService
                     {
                         InvoiceUnit[] units = InvoiceUnits.Read(material);
                         // A sequence matching more than one unit also throws.
-                        InvoiceUnit selected = units.SingleOrDefault(x => x.Sequence == input.Unit) ?? throw new ArgumentException("Geçerli bir malzeme birimi seçin.");
+                        InvoiceUnit selected = units.SingleOrDefault(x => x.Sequence == input.UnitSequence) ?? throw new ArgumentException("Geçerli bir malzeme birimi seçin.");
                         decimal price;
                         // Rescales the entered price from the current unit to the chosen one. For
                         // example, 120 per box of factor 12 becomes 120 / 12 * 1 = 10 for a unit

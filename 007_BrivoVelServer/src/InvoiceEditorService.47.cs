@@ -8,7 +8,7 @@ namespace BrivoVel.Server;
 
 internal sealed partial class InvoiceEditorService
 {
-    async Task<InvoiceSaveReceipt> Save(InvoiceEditInput input, InvoicePartialDispatch? partialDispatch, IReadOnlyList<int>? importedWarehouses, InvoiceSourceVisibility? sourceVisibility, bool? loadingHidden, string? importProgram, bool generatedSales, bool rollbackOnly, SqlConnection? batchConnection, SqlTransaction? batchTransaction, CancellationToken ct)
+    async Task<InvoiceSaveReceipt> Save(InvoiceEditInput input, PartialDispatchPlan? partialDispatch, IReadOnlyList<int>? importedWarehouses, InvoiceSourceVisibility? sourceVisibility, bool? loadingHidden, string? importProgram, bool generatedSales, bool rollbackOnly, SqlConnection? batchConnection, SqlTransaction? batchTransaction, CancellationToken ct)
     {
         // Generated sales documents must be new, run inside the caller's transaction, have no
         // partial dispatch and come from one of GeneratedSalesPrograms.

@@ -4,7 +4,6 @@ using BrivoVel.Application;
 using System.Data.Common;
 using System.IO.Compression;
 using System.Security.Cryptography;
-using static BrivoVel.Server.ErpLineCalculations;
 using GroupKey = System.ValueTuple<int, int>;
 
 namespace BrivoVel.Server;

@@ -29,6 +29,8 @@ internal sealed partial class InvoiceEditorService
         aitu = accounting;
         aitv = fixedAssets;
     }
+    private readonly ErpIdentityService aitq; private readonly SqlInvoiceReader aitr; private readonly IConfiguration aitt; private readonly DocumentAccountingCodeService? aitu; private readonly FixedAssetService? aitv;
+    private FormMenu session => aitp; private ErpIdentityService identity => aitq; private ErpDatabaseSettings settings => aits;
 
     /// <summary>
     /// Demo mode applies when the database is not configured or ForceDemo is set.

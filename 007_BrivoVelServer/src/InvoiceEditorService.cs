@@ -1,4 +1,4 @@
-using Contracts;
+using BrivoVel.Contracts;
 using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.Configuration;
 using System.Data;
@@ -8,15 +8,11 @@ using BrivoVel.Application;
 
 namespace BrivoVel.Server;
 
-internal sealed partial class InvoiceEditorService(
-    FormMenu session, ErpIdentityService identity, SqlInvoiceReader reader,
-    ErpDatabaseSettings settings, Microsoft.Extensions.Configuration.IConfiguration config,
-    DocumentAccountingCodeService accountingCodes, FixedAssetService fixedAssets)
+internal sealed partial class InvoiceEditorService
 {
     private const string CancellationPostingTag = " · Web App CancellationPosting:v1:";
     private const string PartialDispatchProgram = "2-2-15";
     private const string SettlementHeaderFields = "Pesin,PesinKasaId,KasaHareketId,PesinKart,PesinFirmaKKartId,PesinKartHarcamaId,PesinVisaPos,PesinPosId,PesinPosFisId";
-    private bool Demo { get; } = config.GetValue<bool>("Demo:Enabled");
     internal async Task<object> DocumentLinePrice(DocumentLinePriceInput input, bool dispatch, CancellationToken ct)
     {
         if (Demo) throw new ArgumentException("Örnek ortamda ERP fiyat verisi bulunmuyor.");

@@ -2,6 +2,7 @@ using Microsoft.Data.SqlClient;
 using BrivoVel.Application;
 using static BrivoVel.Server.LotStore;
 
+using Row = System.Collections.Generic.Dictionary<string, object?>;
 namespace BrivoVel.Server;
 
 sealed class LotDocumentGraphStore(
