@@ -5,7 +5,7 @@ using System.Linq;
 
 namespace BrivoVel.Application;
 
-public sealed record PersonnelField(string Key, string Label, string Group, string Kind, string[]? Options = null, string? Control = null, bool ReadOnly = false);
+public sealed record PersonnelField(string Key, string Label, string Group = "", string Kind = "text", string[]? Options = null, string? Control = null, bool ReadOnly = false);
 
 public sealed record PersonnelSave(int Id, string Scope, string Version, Dictionary<string, string> Values, Dictionary<string, string>[] Family, PersonnelPendingDocument[]? Documents = null);
 

@@ -207,7 +207,7 @@ internal sealed class PersonnelStore(SqlConnection c, string company, int timeou
         if (manual.Count > 0)
         {
             var normalized = await SqlRecordSchema.Read(connection, tx, "HarcirahHCetveliYurtIci", commandTimeout, ct);
-            if (normalized.Count > 0) calculatedDaily = PersonnelAllowanceRules.Daily(row, await Read("SELECT * FROM dbo.HarcirahHCetveliYurtIci WHERE Yil=@year AND Aktif=1", tx, ct, ("@year", year)));
+            if (normalized.Count > 0) calculatedDaily = PersonnelAllowanceRules.Daily(row, await Read("SELECT * FROM dbo.HarcirahHCetveliYurtIci WHERE Yil=@year AND Aktif=1", tx, ct, ("@year", year)), 0m);
             if (calculatedDaily <= 0) calculatedDaily = settings.FirstOrDefault(s => s.Ay == month && s.Yil == year)?.HarcirahYurtIciGunlukLimit ?? 0;
         }
         // Persisted totals use stored amounts (rate 0, no recalculation). Recalculated totals
