@@ -159,7 +159,7 @@ internal sealed class SalesConditionStore(SqlConnection c, string company, int a
                     // A removed material, or a line without detail, keeps only the delete above
                     // and so leaves no row.
                     if (line is null || !SalesConditionRules.HasDetail(line)) continue;
-                    var detail = SalesConditionRules.Discounts(line.Discounts);
+                    var detail = SalesConditionRules.Discounts(line.Discounts, true);
                     // A zero minimum is stored as null, which reads back as 0 in the comparison
                     // above.
                     detail["KOSULID"] = id; detail["FIRMANR"] = company; detail["DONEMNR"] = department; detail["URUNLOGREF"] = line.MaterialId; detail["URUNKODU"] = line.Code; detail["ALTSINIR"] = line.Minimum == 0 ? null : line.Minimum;

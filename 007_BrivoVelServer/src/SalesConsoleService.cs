@@ -74,7 +74,7 @@ internal sealed class SalesConsoleService(FormMenu menu, ErpIdentityService iden
             && (input.Filter.SaleType == "all" || (input.Filter.SaleType == "services") == (l.Type == 9))
             && (input.Dimension == "regions" && input.Key is "" or "<null>"
                 ? (l.Region ?? "") == "" : SalesConsoleRules.Key(l, input.Dimension) == input.Key));
-        var rows = SalesConsoleRules.Group(selected, input.Target, [], Sectors, showMoney: true);
+        var rows = SalesConsoleRules.Group(selected, input.Target, [], Sectors, detail: true);
         return new { Rows = rows, Message = "Detay, seçili satış kapsamını ve emanet sevkiyat seçimini kullanır. Tutarlar TL olarak gösterilir." };
     }
 }

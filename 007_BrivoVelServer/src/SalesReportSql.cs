@@ -40,9 +40,9 @@ AND (COALESCE({h}.CariId,0)<=0 OR EXISTS(SELECT 1 FROM dbo.Cariler c WHERE c.Car
 
     internal static string Source(SqlCommand command, CustomerAccess access, bool allowHidden, string? projection = null)
     {
-        string material = SqlAccessScope.Material(command, access);
+        string material = SqlAccessScope.Material(command, access, "m");
         string header = SqlAccessScope.Material(command, access, "b");
-        string customer = SqlAccessScope.Customer(command, access);
+        string customer = SqlAccessScope.Customer(command, access, "c");
         // An empty department list matches nothing. Header and line must both fall in the list,
         // and the command must carry @dept0 to @deptN-1.
         string department = access.Unrestricted ? "1=1" : access.Departments.Count == 0 ? "1=0" :

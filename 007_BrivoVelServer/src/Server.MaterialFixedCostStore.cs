@@ -89,7 +89,7 @@ internal sealed class MaterialFixedCostStore(FormMenu menu, ErpDatabaseSettings 
         }
         // The log entry is written only when cards changed, inside the same transaction, so it
         // commits together with the updates.
-        if (cards.Count > 0) await ErpBusinessLog.Write(connection, tx, settings.CommandTimeoutSeconds, menu.SirketNo, user.Id, user.DisplayName, 1, 8, 0, "Malzeme Sabit Maliyet Ataması", false, ct, fields: ErpBusinessLog.Fields(("Kart sayısı", cards.Count), ("Maliyet alanı", input.Target + 1), ("Yöntem", MaterialFixedCostRules.Methods[input.Method]), ("Stok son tarihi", input.Date.ToDateTime(TimeOnly.MinValue))));
+        if (cards.Count > 0) await ErpBusinessLog.Write(connection, tx, settings.CommandTimeoutSeconds, menu.SirketNo, user.Id, user.DisplayName, 1, 8, 0, "Malzeme Sabit Maliyet Ataması", false, ct, details: ErpBusinessLog.Fields(("Kart sayısı", cards.Count), ("Maliyet alanı", input.Target + 1), ("Yöntem", MaterialFixedCostRules.Methods[input.Method]), ("Stok son tarihi", input.Date.ToDateTime(TimeOnly.MinValue))));
         await tx.CommitAsync(ct);
         return cards.Count;
     }

@@ -68,7 +68,7 @@ internal sealed class SqlMaterialContextStatusStore(ErpDatabaseSettings settings
         var movements=await MaterialService.Read(q,ct);Limit(movements);
         var movementRows=movements.Select(SqlMaterialStockReader.Cost).ToArray();
         var parameters=await SqlRowReader.Read(c,null,"SELECT AmbarId,NegatifSeviyeDurumu,GuvenliStokDurum,GuvenliStok FROM dbo.MalzemeAmbarParametreleri WHERE MalzemeId=@material ORDER BY Id",erp.CommandTimeoutSeconds,ct,("@material",material),("@company",company));
-        var rows=new List<Dictionary<string,object?>>();
+        var list=new List<Dictionary<string,object?>>();
         foreach(var warehouse in warehouses)
         {
             // Stock counts only movements dated up to today, even when @end lies later in the
@@ -76,17 +76,17 @@ internal sealed class SqlMaterialContextStatusStore(ErpDatabaseSettings settings
             var code=Convert.ToString(warehouse["AmbarKodu"])??"";var m=movementRows.Where(r=>r.Date<=today&&r.Warehouse==code).ToArray();var v=MaterialContextStatusRules.Warehouse(m);
             // A warehouse with an empty code gets the stock of all movements, whatever their
             // warehouse.
-            var row=new Dictionary<string,object?>(warehouse){{"id",warehouse["ID"]},{"Stok",string.IsNullOrEmpty(code)?movementRows.Where(r=>r.Date<=today).Sum(r=>(r.Quantity??0)*r.Direction):v.Stock}};
+            var row=new Dictionary<string,object?>(warehouse){{"id",warehouse["ID"]},{"Stok",string.IsNullOrEmpty(code)?movementRows.Where(r=>r.Date<=today).Sum(r=>(r.Quantity??0)*r.Direction):v.Quantity}};
             // Without a parameter row, these three fields are null.
             var p=parameters.FirstOrDefault(x=>Equals(x["AmbarId"],warehouse["ID"]));foreach(var f in new[]{"NegatifSeviyeDurumu","GuvenliStokDurum","GuvenliStok"})row[f]=p?.GetValueOrDefault(f);
-            if(!hidePrices){row["StokDegeri1"]=v.Cost1;row["StokDegeri2"]=v.Cost2;row["StokDegeri3"]=v.Cost3;}
-            rows.Add(row);
+            if(!hidePrices){row["StokDegeri1"]=v.Sale;row["StokDegeri2"]=v.Fifo;row["StokDegeri3"]=v.Average;}
+            list.Add(row);
         }
         // With hidePrices, amounts are removed from both rows and columns, so the values never
         // reach the client.
         var monthly=MaterialContextStatusRules.Monthly(movementRows,year);if(hidePrices)foreach(var r in monthly){r.Remove("AlisTutari");r.Remove("SatisTutari");}
         return[
-            new("warehouses","Ambar Toplamları","FormMalzemeDurumu","gridView1",[Text("Adi","Adı",240),Number("Stok","Stok"),.. hidePrices ? [] : new[]{Number("StokDegeri1","Stok Değeri Alış Fiyatlı"),Number("StokDegeri2","Stok Değeri FIFO"),Number("StokDegeri3","Stok Son Giriş Fiyatlı")}],rows),
+            new("warehouses","Ambar Toplamları","FormMalzemeDurumu","gridView1",[Text("Adi","Adı",240),Number("Stok","Stok"),.. hidePrices ? [] : new[]{Number("StokDegeri1","Stok Değeri Alış Fiyatlı"),Number("StokDegeri2","Stok Değeri FIFO"),Number("StokDegeri3","Stok Son Giriş Fiyatlı")}],list),
             new("monthly","Aylık Toplamlar","FormMalzemeDurumu","gridView2",[Text("Ay","Ay"),Number("AlisMiktar","Alım Miktarı"),.. hidePrices ? [] : new[]{Number("AlisTutari","Alım Tutarı")},Number("SatisMiktar","Satış Miktarı"),.. hidePrices ? [] : new[]{Number("SatisTutari","Satış Tutarı")},Number("FarkMiktar","Alım-Satış Farkı Miktar")],monthly)];
     }
     private static string VariantScope(SqlCommand q,CustomerAccess access)=>MaterialService.MovementScope(q,access);

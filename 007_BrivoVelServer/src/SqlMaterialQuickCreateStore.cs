@@ -64,7 +64,7 @@ internal sealed class SqlMaterialQuickCreateStore(ErpDatabaseSettings settings, 
         var source = await Source(c, t, access, input.SourceId, ct);
         // A version that differs from the one the client saw means the base changed after
         // selection, and the save returns 409.
-        if (SqlMaterialCreationStore.Version(source) != input.SourceVersion)
+        if (SqlMaterialCreationStore.Version([source]) != input.SourceVersion)
             throw new CardRuleException("Baz malzeme değişti. Yeniden seçip kontrol edin.", 409);
         var schema = await SqlRecordSchema.Read(c, t, "Malzemeler", settings.CommandTimeoutSeconds, ct);
         var barcodeSchema = await SqlRecordSchema.Read(c, t, "MalzemeBarkodlari", settings.CommandTimeoutSeconds, ct);
@@ -82,18 +82,18 @@ internal sealed class SqlMaterialQuickCreateStore(ErpDatabaseSettings settings, 
             if ((await store.Codes(c, t, code, ct)).Count > 0) { skipped.Add(new { row = row.Row, code, reason = "Kod başka bir kartta kullanılıyor" }); continue; }
             var values = MaterialQuickCreate.Values(source, row);
             values["SirketKodu"] = company; values["EkleyenKullaniciId"] = user; values["EkleyenKullaniciAdiSoyadi"] = $"{name} · Web App · Hızlı Kayıt Modülü"; values["EklemeZamani"] = DateTime.Now;
-            SqlRecordSchema.Validate(schema, values);
+            SqlRecordSchema.Validate(schema, values, true);
             // The image is decoded before the material insert, so a bad image fails before that
             // row is written.
             byte[]? image = row.Image is null ? null : MaterialFileRules.Decode("main", row.Image);
             var id = await store.Insert(c, t, values, ct);
             var barcode = new Dictionary<string, object?> { ["MalzemeId"] = id, ["SirketKodu"] = company, ["Barkod"] = row.Values.GetValueOrDefault("Barkod1") ?? "", ["BirimSira"] = 1 };
-            SqlRecordSchema.Validate(barcodeSchema, barcode);
+            SqlRecordSchema.Validate(barcodeSchema, barcode, true);
             await SqlRecordWriter.Write(c, t, "MalzemeBarkodlari", "ID", 0, barcode, settings.CommandTimeoutSeconds, ct);
             if (image != null)
             {
                 var picture = new Dictionary<string, object?> { ["MalzemeId"] = id, ["SirketKodu"] = company, ["img1"] = image };
-                SqlRecordSchema.Validate(pictureSchema, picture);
+                SqlRecordSchema.Validate(pictureSchema, picture, true);
                 await SqlRecordWriter.Write(c, t, "MalzemeResimleri", "ID", 0, picture, settings.CommandTimeoutSeconds, ct);
             }
             await Audit(c, t, id, user, name, "Hızlı malzeme oluşturdu", $"Kod: {code} · Adı: {values["Adi"]}", ct);

@@ -38,7 +38,7 @@ internal sealed class PackagePrintQueueStore(Microsoft.Data.SqlClient.SqlConnect
             return (row, package.Item3, Convert.ToString(package.Item1["PaketKodu"]) ?? "");
         }
         // A detail without a package is versioned from its own row, and its code stays empty.
-        return (row, SqlMaterialCreationStore.Version(new { row }), "");
+        return (row, SqlMaterialCreationStore.Version([row]), "");
     }
 
     /// <summary>

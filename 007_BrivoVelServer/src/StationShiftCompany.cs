@@ -119,7 +119,7 @@ internal sealed class StationShiftOwnership(Microsoft.Data.SqlClient.SqlConnecti
             if (remove) { await Mapping.Demand(id, tx, ct); await Mapping.Remove(id, tx, ct); } else { if (row["CompanyCode"] is not null) throw new BrivoVel.Application.CardRuleException("Vardiya zaten şirkete eşlenmiş.", 409); await Mapping.Ensure(id, user, tx, ct); }
             // The log entry shares the transaction, so a rollback discards it together with the
             // change.
-            await ErpBusinessLog.Write(connection, tx, timeout, company, user, name, 41, 1, id, "İstasyon vardiyası şirket eşlemesi " + (remove ? "kaldırıldı" : "yapıldı"), false, ct, fields: ErpBusinessLog.Fields(("Vardiya No", id), ("Açılış", row["AcilisTarihi"]), ("Açıklama", row["Aciklama"]), ("Şirket", company)));
+            await ErpBusinessLog.Write(connection, tx, timeout, company, user, name, 41, 1, id, "İstasyon vardiyası şirket eşlemesi " + (remove ? "kaldırıldı" : "yapıldı"), false, ct, details: ErpBusinessLog.Fields(("Vardiya No", id), ("Açılış", row["AcilisTarihi"]), ("Açıklama", row["Aciklama"]), ("Şirket", company)));
             await demand(ct); await tx.CommitAsync(ct);
         }
         finally { tx.Dispose(); }

@@ -27,7 +27,7 @@ internal sealed class StockExpiryService(FormMenu menu, ErpIdentityService ident
         if (access.Codes.Count > 500 || access.Departments.Count > 500) throw new CardRuleException("SKT raporu yetki kapsamı sınırını aşıyor.", 409);
         return access;
     }
-    private static object[] Columns() => StockExpiryRules.Columns.Select(c => new { key = c.Value, label = c.Name, type = c.Kind == "integer" ? "number" : c.Kind, width = c.Value is "MalzemeAdi" or "Cari" ? 270 : 155, sortable = true, filterable = true }).ToArray();
+    private static object[] Columns() => StockExpiryRules.Columns.Select(c => new { key = c.Key, label = c.Label, type = c.Kind == "integer" ? "number" : c.Kind, width = c.Key is "MalzemeAdi" or "Cari" ? 270 : 155, sortable = true, filterable = true }).ToArray();
     /// <summary>
     /// Demo mode returns empty lookups without touching the database.
     /// </summary>

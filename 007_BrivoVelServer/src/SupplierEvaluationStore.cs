@@ -98,7 +98,7 @@ internal sealed class SupplierEvaluationStore(
                 SupplierRules.Document(line.Table).Item1, line.Id, values, timeout, ct);
             await ErpBusinessLog.Write(connection, tx, timeout, company, user, actor, 3, 3, line.Id,
                 "Tedarikçi değerlendirmesi kaydedildi", false, ct,
-                fields: ErpBusinessLog.Fields(("Belge", old["BelgeNo"]), ("Tür", old["BelgeTuru"]), ("Cari", input.CustomerId)));
+                details: ErpBusinessLog.Fields(("Belge", old["BelgeNo"]), ("Tür", old["BelgeTuru"]), ("Cari", input.CustomerId)));
         }
         // Reauthorisation runs after every write but before the commit, so if it fails, all lines
         // roll back.

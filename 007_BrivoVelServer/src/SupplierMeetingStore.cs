@@ -9,7 +9,7 @@ namespace BrivoVel.Server;
 internal sealed class SupplierMeetingStore(SqlConnection connection,string company,int timeout,CustomerAccess access)
 {
     private const string Meetings="TedarikciGorusme";private const string Actions="TedarikciGorusmeAksiyon";private const string Files="TedarikciGorusmeDokumanBelge";
-    private CrmMeetingCompanyStore Ownership=>new(connection,company,timeout,local:true,statuses:false);
+    private CrmMeetingCompanyStore Ownership=>new(connection,company,timeout,supplier:true,support:false);
     /// <summary>
     /// Rows are keyed ordinally, so any casing of "Id" is renamed to exactly "Id" for later
     /// lookups.

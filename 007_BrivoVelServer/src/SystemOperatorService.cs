@@ -54,7 +54,7 @@ internal sealed class SystemOperatorService(FormMenu menu, ErpDatabaseSettings s
     {
         var codes = Codes(mode); var modules = SystemOperatorRules.Modules.Select(m => new { id = m.Id, name = m.Name }); var dates = SystemOperatorRules.PreviousMonth(DateTime.Today);
         // Demo answers without opening a connection, and every permission is false.
-        if (Demo) return new { demoMode = true, rows = Array.Empty<object>(), scope = "demo", modules, defaultRange = new { from = dates.Start.ToString("yyyy-MM-dd"), to = dates.End.ToString("yyyy-MM-dd") }, permissions = new { add = false, edit = false, delete = false }, reason = "Örnek ortamda sistem tanımları değiştirilemez." };
+        if (Demo) return new { demoMode = true, rows = Array.Empty<object>(), scope = "demo", modules, defaultRange = new { from = dates.From.ToString("yyyy-MM-dd"), to = dates.To.ToString("yyyy-MM-dd") }, permissions = new { add = false, edit = false, delete = false }, reason = "Örnek ortamda sistem tanımları değiştirilemez." };
         await Ready(ct); using var c = Connection(codes); await c.OpenAsync(ct); using var tx = c.BeginTransaction(IsolationLevel.Serializable);
         await Demand(c, tx, codes, "Oku", ct); var rows = await Store(c).List(codes, tx, ct);
         foreach (var row in rows) { row["version"] = CardRecordValues.Version(row); if (!codes) row["moduleName"] = SystemOperatorRules.ModuleName(row["KitlenenModul"] is null ? null : Convert.ToInt32(row["KitlenenModul"])); }
@@ -63,7 +63,7 @@ internal sealed class SystemOperatorService(FormMenu menu, ErpDatabaseSettings s
         async Task<bool> D(string f) { try { await Demand(c, tx, codes, f, ct); return true; } catch (ErpAccessDeniedException) { return false; } }
         // Locks are only added or deleted, never edited, so edit is always false for them.
         var add = await D("Ekle"); var edit = codes ? await D("Duzenle") : false; var delete = await D("Cikar");
-        await tx.CommitAsync(ct); return new { demoMode = false, rows, scope = Scope(mode), modules, defaultRange = new { from = dates.Start.ToString("yyyy-MM-dd"), to = dates.End.ToString("yyyy-MM-dd") }, permissions = new { add, edit, delete } };
+        await tx.CommitAsync(ct); return new { demoMode = false, rows, scope = Scope(mode), modules, defaultRange = new { from = dates.From.ToString("yyyy-MM-dd"), to = dates.To.ToString("yyyy-MM-dd") }, permissions = new { add, edit, delete } };
     }
     /// <summary>
     /// The scope from List, e.g. "7:3:codes" (user 7, company 3), must still match. Otherwise a

@@ -7,7 +7,6 @@ using Microsoft.AspNetCore.DataProtection;
 using Microsoft.Data.SqlClient;
 
 namespace BrivoVel.Server;
-internal sealed record TorvafenSnapshot(TorvafenDocument Document, TorvafenOptions Options, string State, string Scope, long Expiry);
 internal sealed class TorvafenStore(SqlConnection db, BankContext context, int timeout, IDataProtector protector) {
  /// <summary>
  /// Tickets and versions are bound to this user and company. A value issued to another user or

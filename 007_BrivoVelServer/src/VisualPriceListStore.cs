@@ -16,7 +16,7 @@ ORDER BY h.YururluktenKalkmaZamani DESC,h.Id DESC",ct,("@id",id));var version=Ve
 /// A past revision is matched through its parent row, so a revision id from another company returns
 /// 404. Null or zero-length content also returns 404.
 /// </summary>
-internal async Task<(byte[] content,string extension)>File(int id,int?revision,CancellationToken ct){var rows=revision.HasValue?
+internal async Task<(byte[] Bytes,string Extension)>File(int id,int?revision,CancellationToken ct){var rows=revision.HasValue?
 await Read(null,@"SELECT h.Dosya bytes,h.DosyaUzantisi extension
 FROM dbo.FiyatListesiGorselGecmisi h JOIN dbo.FiyatListesiGorsel p ON p.Id=h.FiyatListesiId
 WHERE p.Id=@id AND p.SirketKodu=@company AND h.Id=@revision",ct,("@id",id),("@revision",revision.Value)):

@@ -110,9 +110,9 @@ internal sealed class WarehouseOperationsStore(Microsoft.Data.SqlClient.SqlConne
             if (input.Id > 0)
             {
                 var current = await Packages.Read(c, t, context.Access, input.Id, ct);
-                if (current.version != input.Version) throw new CardRuleException("Paket değişti. Yeniden açın.", 409);
+                if (current.Version != input.Version) throw new CardRuleException("Paket değişti. Yeniden açın.", 409);
                 // When editing, the duplicate check runs only if the code changed.
-                add = System.Convert.ToString(current.header["PaketKodu"]) != code;
+                add = System.Convert.ToString(current.Head["PaketKodu"]) != code;
             }
             // Kod eklenirken boş bırakılabilir; sistem aynı numaralayıcıyla üretir ve kendi insert'ini de kapsar.
             if (add && code != "" && (await Read(t, "SELECT Id FROM dbo.PaketlemeListesi WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@company AND PaketKodu=@code AND Id<>@id", ct, ("@code", code), ("@id", input.Id))).Count > 0)
@@ -143,8 +143,8 @@ internal sealed class WarehouseOperationsStore(Microsoft.Data.SqlClient.SqlConne
             if (kind == "packages")
             {
                 var current = await Packages.Read(c, t, context.Access, input.Id, ct);
-                if (current.version != input.Version) throw new CardRuleException("Paket değişti. Yeniden açın.", 409);
-                details = $"Paket Kodu: {current.header["PaketKodu"]} · Açıklama: {current.header["Aciklama"]} · Kalem: {current.details.Count}"; table = "PaketlemeListesi"; children = "PaketlemeDetaylari"; foreign = "PaketId";
+                if (current.Version != input.Version) throw new CardRuleException("Paket değişti. Yeniden açın.", 409);
+                details = $"Paket Kodu: {current.Head["PaketKodu"]} · Açıklama: {current.Head["Aciklama"]} · Kalem: {current.Rows.Count}"; table = "PaketlemeListesi"; children = "PaketlemeDetaylari"; foreign = "PaketId";
             }
             else
             {

@@ -540,7 +540,7 @@ internal sealed class WorkOrderStore
         var material=await Material(I(h,"MalzemeId"),tx,ct);
         // The flag after the action name is true for inserts, and deleted is set for "Sil". The
         // amount is formatted with Turkish culture and two decimals.
-        await ErpBusinessLog.Write(connection,tx,timeout,context.Company,context.UserId,context.Name,9,2,id,"Üretim İş Emri · "+action,action=="Ekle",ct,fields:ErpBusinessLog.Fields(("Fiş Tarihi",h.GetValueOrDefault("Tarih") is DateTime d?d.ToString("dd.MM.yyyy HH:mm"):""),("No",S(h,"No")),("Tür","Üretim İş Emri"),("Malzeme",S(material,"Kodu")+" · "+S(material,"Adi")),("Tutar",N(h,"ToplamTutar").ToString("N2",CultureInfo.GetCultureInfo("tr-TR"))+" TL"),("Açıklama",S(h,"Aciklama"))),deleted:action=="Sil");
+        await ErpBusinessLog.Write(connection,tx,timeout,context.Company,context.UserId,context.Name,9,2,id,"Üretim İş Emri · "+action,action=="Ekle",ct,details:ErpBusinessLog.Fields(("Fiş Tarihi",h.GetValueOrDefault("Tarih") is DateTime d?d.ToString("dd.MM.yyyy HH:mm"):""),("No",S(h,"No")),("Tür","Üretim İş Emri"),("Malzeme",S(material,"Kodu")+" · "+S(material,"Adi")),("Tutar",N(h,"ToplamTutar").ToString("N2",CultureInfo.GetCultureInfo("tr-TR"))+" TL"),("Açıklama",S(h,"Aciklama"))),deleted:action=="Sil");
     }
 
     internal async Task<object> Command(WorkOrderCommand input,CancellationToken ct)

@@ -53,7 +53,7 @@ sealed class YiUfeStore(SqlConnection connection, YiUfeContext context, int time
         var values=new Dictionary<string,object?>{["YiUfe"]=value};
         // Year and month are written only on insert. Existing rows only get a new rate.
         if(id==0){values["Yil"]=year;values["Ay"]=month;}
-        SqlRecordSchema.Validate(await SqlRecordSchema.Read(connection,transaction,"EnflasyonYiUfeTablosu",timeout,ct),values);
+        SqlRecordSchema.Validate(await SqlRecordSchema.Read(connection,transaction,"EnflasyonYiUfeTablosu",timeout,ct),values,id==0);
         int result=await SqlRecordWriter.Write(connection,transaction,"EnflasyonYiUfeTablosu","Id",id,values,timeout,ct);
         await ErpBusinessLog.Write(connection,transaction,timeout,context.Company,context.UserId,context.UserName,13,7,result,"Yi-Üfe Oranları",id==0,ct);return result;
     }

@@ -1,0 +1,3 @@
+namespace BrivoVel.Server;
+
+internal sealed record ServiceMaintenanceAssetBytes(byte[] Bytes, string Name, string Mime);
