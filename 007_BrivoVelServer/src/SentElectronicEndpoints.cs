@@ -68,7 +68,7 @@ internal static class SentElectronicEndpoints
             // unchanged. Plain values are wrapped in a 200.
             return value as IResult ?? Results.Ok(value);
         }
-        catch (ArgumentException ex) { return Results.BadRequest(new TextMessage(ex.Message)); }
+        catch (ArgumentException ex) { return Results.BadRequest(new ApiMessage(ex.Message)); }
         catch (CardRuleException ex) { return Results.Problem(title: ex.Message, statusCode: ex.Status); }
         catch (ErpAccessDeniedException) { return Results.Problem(title: "E-belge, birim veya şirket yetkiniz bulunmuyor.", statusCode: 403); }
         catch (CompanySelectionRequiredException) { return Results.Problem(title: "Önce şirket seçin.", statusCode: 409); }
