@@ -161,6 +161,22 @@ sealed class DalberaStore
  /// since listing makes the ticket unusable.
  /// </summary>
  private string Stamp(DalberaState state,Dictionary<string,object?> parameters)=>Hash(new{state,parameters,context.Access});
+ /// <summary>
+ /// Resolves one listed document against the ERP and issues the ticket Execute takes. The ticket
+ /// is bound to the stamp of the resolved rows and expires two hours after preview; version is
+ /// the hash of the definition the list was read with.
+ /// </summary>
+ internal async Task<object> Preview(AppErp.DalberaDocument d,DalberaOptions o,CancellationToken ct,string version)
+ {
+  AppErp.DalberaRules.Validate(d);
+  using var tx=db.BeginTransaction(IsolationLevel.Serializable);
+  var p=await Parameters(tx,ct);
+  if(p is null||Hash(p)!=version)throw new AppErp.CardRuleException("Dalbera bağlantı tanımı değişti. Yeniden listeleyin.",409);
+  var s=await State(d,o,p,tx,ct);
+  var ticket=protector.Protect(JsonSerializer.Serialize(new DalberaSnapshot(d,o,Stamp(s,p),Scope,DateTimeOffset.UtcNow.AddHours(2).ToUnixTimeSeconds())));
+  await tx.CommitAsync(ct);
+  return new{d.Mode,d.Number,d.Reference,d.Date,CustomerName=S(s.Customer,"Adi"),CustomerFound=s.Customer is not null,SalespersonName=S(s.Sales,"Adi"),AlreadySaved=s.Existing is not null,Ticket=ticket};
+ }
  internal async Task<object> Execute(DalberaExecute input,InvoiceEditorService invoices,OrderEditorService orders,Func<CancellationToken,Task> reauthorize,CancellationToken ct)
  {
   if(string.IsNullOrWhiteSpace(input.Ticket))throw new ArgumentException("Dalbera liste kaydı gereklidir.");

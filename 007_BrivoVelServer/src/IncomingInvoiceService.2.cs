@@ -51,6 +51,7 @@ internal sealed partial class IncomingInvoiceService
         var xml = await RawXml(id, ct);
         return (xml, IncomingInvoiceViewer.Render(xml, standard));
     }
+    internal async Task<byte[]> Pdf(int id, CancellationToken ct, bool standard = false) => await HtmlPdfRenderer.Render((await View(id, ct, standard)).Html, _configuration, ct);
 
     internal async Task<byte[]> RawXml(int id, CancellationToken ct)
     {

@@ -7,7 +7,7 @@ internal sealed partial class IncomingInvoiceService
     /// <summary>
     /// Only reads status; nothing is resent.
     /// </summary>
-    async Task<object> Exchange(int id, CancellationToken ct)
+    internal async Task<object> ResponseStatus(int id, CancellationToken ct)
     {
         await Authorize(ct);
         using var c = companyContext.SirketBaglantisiOlustur();

@@ -12,7 +12,7 @@ internal sealed partial class InvoiceEditorService
     /// new record opened from another program's context, or normal editing under the kind's own
     /// permission.
     /// </summary>
-    public async Task<object> LoadAsync(string kind, int type, int id, string? contextProgram, CancellationToken ct, bool inspect = false)
+    internal async Task<object> Open(string kind, int id, int type, CancellationToken ct, bool inspect = false, string? contextProgram = null)
     {
         if (inspect)
         {

@@ -5,7 +5,7 @@ namespace BrivoVel.Server;
 
 internal sealed partial class InvoiceEditorService
 {
-    public async Task<object> ReferenceAsync(string kind,int sequence,int materialId,int customerId,string pricingKind,DateTime date,string contextProgram,CancellationToken ct,ErpPricePurpose purpose=ErpPricePurpose.Sales)
+    internal async Task<object> Price(string kind,int materialId,int customerId,DateTime date,int sequence,CancellationToken ct,string? contextProgram=null,string? pricingKind=null,ErpPricePurpose purpose=ErpPricePurpose.Sales)
     {
         // Access is checked before any validation.
         await AuthorizeLookup(kind,ct,contextProgram);

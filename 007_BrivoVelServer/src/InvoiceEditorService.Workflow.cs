@@ -31,10 +31,25 @@ sealed partial class InvoiceEditorService
             ct.ThrowIfCancellationRequested();
             try
             {
-                var request=await AutoIncomingInput(item,input,ct);var document=await Save(request,ct);items.Add(new{item.Id,Saved=true,Document=document});
+                var request=await BuildIncomingInput(item,input,ct);var document=await Save(request,ct);items.Add(new{item.Id,Saved=true,Document=document});
             }
             catch(Exception error) when(error is CardRuleException or ArgumentException or ErpAccessDeniedException or SqlException)
             {items.Add(new{item.Id,Saved=false,Error=error is ErpAccessDeniedException ? "Kayıt yetkisi yok." : error is SqlException ? "SQL kayıt hatası; bu faturanın işlemi geri alındı." : error.Message});}
+        }
+        return new{Items=items};
+    }
+    /// <summary>
+    /// Runs each item as SaveIncomingBatch would, up to the calculated totals, without saving.
+    /// </summary>
+    internal async Task<object> PreviewIncomingBatch(IncomingBatchInput input,CancellationToken ct)
+    {
+        ValidateIncomingBatch(input);await Authorize("purchases",false,ct);var items=new List<object>();
+        foreach(var item in input.Items)
+        {
+            ct.ThrowIfCancellationRequested();
+            try{var request=await BuildIncomingInput(item,input,ct);items.Add(new{item.Id,Ready=true,request.Number,request.Date,request.CustomerId,Amounts=await Calculate(request,ct)});}
+            catch(Exception error) when(error is CardRuleException or ArgumentException or ErpAccessDeniedException or SqlException)
+            {items.Add(new{item.Id,Ready=false,Error=error is ErpAccessDeniedException ? "Kayıt yetkisi yok." : error is SqlException ? "SQL okuma hatası." : error.Message});}
         }
         return new{Items=items};
     }

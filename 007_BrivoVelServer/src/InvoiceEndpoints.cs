@@ -155,7 +155,7 @@ internal static class InvoiceEndpoints
                 var voucher = await editor.RelatedAccountingVoucher(kind, id, ct);
                 // The voucher is opened read-only and inactive. Only its id is returned, so the
                 // client opens it by id.
-                await accounting.Open(voucher, readOnly: true, active: false, ct);
+                await accounting.Open(voucher, inspect: true, copy: false, ct);
                 return new { voucherId = voucher };
             }));
         app.MapGet("/api/invoice-editor/{kind}/permissions", async (string kind, InvoiceEditorService editor, CancellationToken ct) => await Result(() => editor.Permissions(kind, ct)));

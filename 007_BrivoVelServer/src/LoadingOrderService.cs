@@ -363,4 +363,35 @@ internal sealed class LoadingOrderService
         }
         return new { items = output };
     }
+
+    /// <summary>
+    /// Saves the invoices BillingPreview prepared, one order at a time. Each item must be a
+    /// prepared invoice of an order of this loading order; the conversion checks that order's
+    /// membership again inside its own transaction. Failures are kept per order as in the preview.
+    /// </summary>
+    internal async Task<object> BillingSave(int id, LoadingBillingSave input, OrderEditorService orders,
+        InvoiceEditorService invoices, CancellationToken ct)
+    {
+        await Access("Duzenle", ct);
+        Scoped(input.Scope);
+        if (!input.Confirmed || input.Items is null || input.Items.Any(item => item?.Source is null || item.Document is null))
+            throw new ArgumentException("Önizlemeyi kontrol edip faturalamayı onaylayın.");
+        var output = new List<object>();
+        foreach (var item in input.Items)
+        {
+            ct.ThrowIfCancellationRequested();
+            try
+            {
+                Scoped(input.Scope);
+                if (item.Source.LoadingOrderId != id || item.Source.Target != "prepared-invoice") throw new ErpAccessDeniedException();
+                output.Add(new { orderId = item.Source.Id, saved = true, result = await orders.ApplyConversion("sales", item, invoices, ct, true) });
+            }
+            catch (Exception ex) when (ex is CardRuleException or ArgumentException or ErpAccessDeniedException)
+            {
+                output.Add(new { orderId = item.Source.Id, saved = false, error = ex is ErpAccessDeniedException
+                    ? "Sipariş veya hedef belge için yetkiniz bulunmuyor." : ex.Message });
+            }
+        }
+        return new { items = output };
+    }
 }

@@ -82,6 +82,33 @@ internal sealed class LogWorkspaceStore
         // substring of the normalized plate.
         return rows.Where(r => (string.IsNullOrWhiteSpace(type) || string.Equals(Convert.ToString(r["IslemTipi"]), type, StringComparison.OrdinalIgnoreCase)) && LogWorkspaceRules.Plate(Convert.ToString(r["Plaka"])).Contains(LogWorkspaceRules.Plate(plate), StringComparison.Ordinal)).ToList();
     }
+    /// <summary>
+    /// Records of the ERP tables in LogWorkspaceRules.Sources (or only the named one) added or
+    /// changed in [from, until). A table or column this company's database lacks puts the source
+    /// in the unavailable list instead of failing the read. Names come from the fixed source list.
+    /// </summary>
+    internal async Task<(List<Dictionary<string, object?>>, List<string>)> Records(DateTime from, DateTime until, string source, bool add, bool edit, CancellationToken ct)
+    {
+        var sources = source == "" ? LogWorkspaceRules.Sources : LogWorkspaceRules.Sources.Where(s => s.Name == source).ToArray();
+        if (sources.Length == 0) throw new ArgumentException("Geçersiz kayıt kaynağı.");
+        if (!add && !edit) add = edit = true;
+        var rows = new List<Dictionary<string, object?>>(); var unavailable = new List<string>();
+        foreach (var s in sources)
+        {
+            var fields = new[] { s.Key, s.Amount, s.Customer, s.Document, s.Created, s.Modified, s.CreatedId, s.ModifiedId, s.CreatedName, s.ModifiedName, "Tarih", "SirketKodu" }.Where(f => f is not null).ToArray();
+            var present = (await Read("SELECT name FROM sys.columns WHERE object_id=OBJECT_ID(@table)", ct, ("@table", "dbo." + s.Table))).Select(r => Convert.ToString(r["name"])).ToHashSet(StringComparer.OrdinalIgnoreCase);
+            if (fields.Any(f => !present.Contains(f))) { unavailable.Add(s.Name); continue; }
+            var created = ColumnReference(s.Created); var modified = ColumnReference(s.Modified);
+            var found = await Read($"SELECT {ColumnReference(s.Key)} Id,r.Tarih,{ColumnReference(s.Document)} BelgeNo,{ColumnReference(s.Customer)} CariId,{ColumnReference(s.Amount)} Tutar,{created} EklemeZamani,{modified} DuzeltmeZamani,{ColumnReference(s.CreatedId)} EkleyenKullaniciId,{ColumnReference(s.ModifiedId)} DuzeltenKullaniciId,{ColumnReference(s.CreatedName)} EkleyenKullanici,{ColumnReference(s.ModifiedName)} DuzeltenKullanici FROM dbo.[{s.Table}] r WHERE r.SirketKodu=@company AND ((@add=1 AND {created}>=@from AND {created}<@until) OR (@edit=1 AND {modified}>=@from AND {modified}<@until))", ct, ("@company", company), ("@from", from), ("@until", until), ("@add", add), ("@edit", edit));
+            foreach (var row in found)
+            {
+                var createdAt = row["EklemeZamani"] as DateTime?; var (days, description) = LogWorkspaceRules.Backdated(createdAt, row["Tarih"] as DateTime?);
+                row["Kaynak"] = s.Name; row["Islem"] = LogWorkspaceRules.Operation(createdAt, row["DuzeltmeZamani"] as DateTime?, from, until, add, edit); row["GunFarki"] = days; row["GeriTarihAciklama"] = description;
+                rows.Add(row);
+            }
+        }
+        return (rows.OrderByDescending(r => (r["DuzeltmeZamani"] as DateTime?) > (r["EklemeZamani"] as DateTime?) ? r["DuzeltmeZamani"] : r["EklemeZamani"]).ToList(), unavailable);
+    }
     internal Task<List<Dictionary<string, object?>>> Reading(int id, CancellationToken ct) => Read("SELECT Id,Plaka,OkumaTarihi,GuvenOrani,AracTipi,AracRengi,KameraIp,Yon,Hiz,IslemDurumu,KayitTarihi,Notlar FROM dbo.PlakaOkumalar WHERE Id=@id", ct, ("@id", id));
     internal async Task<byte[]?> Previous(int id, CancellationToken ct)
     {

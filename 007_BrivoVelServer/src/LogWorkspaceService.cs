@@ -126,7 +126,7 @@ internal sealed class LogWorkspaceService(FormMenu menu, ErpIdentityService iden
 
     internal async Task<object> List(string mode, LogWorkspaceQuery input, CancellationToken ct)
     {
-        var period = LogWorkspaceRules.Period(mode, input.From, input.To);
+        (DateTime Start, DateTime End) period = LogWorkspaceRules.Period(mode, input.From, input.To);
         // Filters are validated before the demo shortcut, so demo requests reject bad input too.
         if (input.UserId < 0 || input.Plate?.Length > 100 || input.Type?.Length > 200) throw new ArgumentException("Log filtresini kontrol edin.");
         if (Demo) return new { rows = Array.Empty<object>(), users = Array.Empty<object>(), unavailableSources = Array.Empty<string>(), demo = true };

@@ -289,7 +289,7 @@ internal sealed class LotService
       var values = slot == "image" ? new Dictionary<string, object?> { ["Resim"] = bytes } : new Dictionary<string, object?> { ["Dokuman"] = bytes, ["DosyaAdi"] = bytes == null ? null : MaterialFileRules.FileName(input.Name), ["DosyaTuru"] = bytes == null ? null : MaterialFileRules.StoredMime(input.Name) };
       await store.Write("TBL_DEPO_LOTURUNYERI", id, values, ct); await Log(cnn, (SqlTransaction)tx, id, "Lot " + slot + " · " + input.Action, false, false, ct);
       LotSourceRules.Verify(); await tx.CommitAsync(ct); return new { id }; }
-    internal async Task<(byte[] bytes, string mime, string name)> File(string kind, int id, string slot, CancellationToken ct)
+    internal async Task<(byte[] Content, string ContentType, string Name)> File(string kind, int id, string slot, CancellationToken ct)
     { var access = await Authorize(kind, "Oku", ct); if (Demo) throw new ArgumentException("Örnek ortamda lot dosyası bulunmuyor.");
       if (slot is not ("image" or "document")) throw new ArgumentException("Lot dosya alanı geçersiz.");
       using var cnn = menu.SirketBaglantisiOlustur(); await cnn.OpenAsync(ct);
