@@ -18,7 +18,7 @@ internal sealed class PropertyTypeStore(FormMenu menu, ErpDatabaseSettings setti
     /// The version covers the row plus photo and document metadata, so any file change also
     /// invalidates a card the client holds open.
     /// </summary>
-    private async Task<string> Version(SqlConnection c, SqlTransaction? t, Dictionary<string, object?> row, int id, CancellationToken ct) { var (photos, documents) = await Files(c, t).Metadata(id, ct); return SectoralDefinitionStore.Version(new(row, photos, documents)); }
+    private async Task<string> Version(SqlConnection c, SqlTransaction? t, Dictionary<string, object?> row, int id, CancellationToken ct) { var (photos, documents) = await Files(c, t).Metadata(id, ct); return SectoralDefinitionStore.Version(new { row, photos, documents }); }
 
     internal async Task<object> List(CancellationToken ct)
     {
@@ -40,7 +40,7 @@ internal sealed class PropertyTypeStore(FormMenu menu, ErpDatabaseSettings setti
         // Removed only from the response; the version above was computed with it included.
         row.Remove("Plani");
         if (row["DetayliHtmlNot"] is byte[] raw) row["DetayliHtmlNot"] = ProjectCards.Html(raw);
-        return new { row, version, photos=files.Photos, documents=files.Documents };
+        return new { row, version, photos=files.images, documents=files.documents };
     }
 
     internal async Task<(int Id, string Version)> Save(PropertyTypeWrite input, CancellationToken ct)
@@ -101,7 +101,7 @@ internal sealed class PropertyTypeStore(FormMenu menu, ErpDatabaseSettings setti
         var files = await Files(c, null).Metadata(id, ct);
         // Group names come from every property type, not just this card.
         var groups = (await Rows(c, null, "SELECT DISTINCT GrupAdi FROM dbo.TasinmazResimleri ORDER BY GrupAdi", ct)).Select(r => Convert.ToString(r["GrupAdi"]) ?? string.Empty);
-        return new { photos=files.Photos, documents=files.Documents, photoGroups=groups };
+        return new { photos=files.images, documents=files.documents, photoGroups=groups };
     }
 
     internal async Task<(byte[] Bytes, string Name)> File(int id, int file, bool image, CancellationToken ct)

@@ -80,6 +80,19 @@ internal sealed partial class PurchaseConsoleService
         foreach (var row in data["Sektor"]) row["Sektor"] = labels.GetValueOrDefault(Convert.ToString(row["SektorKodu"]) ?? "", "Tanımsız");
         return new { Data = data, Filter = f, GeneratedAt = DateTimeOffset.UtcNow };
     }
+    /// <summary>
+    /// The warehouses the user may choose, the selection saved by SaveWarehouses and whether
+    /// analysis is allowed. A missing or unreadable saved selection counts as none.
+    /// </summary>
+    internal async Task<object> Options(CancellationToken ct)
+    {
+        if (Demo) return new { Demo = true, Warehouses = Array.Empty<object>(), Selected = Array.Empty<string>(), Ai = false, ActiveWarehouse = "", Scope = "" };
+        var (access, ai, warehouse) = await Access(ct);
+        var snapshot = await _preferences.Read(ct);
+        string[] selected = snapshot.Available && snapshot.Values.ReportFilterMemory?.GetValueOrDefault(MemoryKey) is { ValueKind: JsonValueKind.Object } saved
+            && saved.TryGetProperty("Warehouses", out var list) && list.ValueKind == JsonValueKind.Array ? list.EnumerateArray().Select(w => w.GetString() ?? "").ToArray() : [];
+        return new { Demo = false, Warehouses = await _store.Warehouses(access, ct), Selected = selected, Ai = ai, ActiveWarehouse = warehouse, Scope };
+    }
     internal async Task<object> SaveWarehouses(PurchaseConsoleWarehouses input, CancellationToken ct)
     {
         PurchaseConsoleRules.ValidateWarehouses(input.Warehouses);
