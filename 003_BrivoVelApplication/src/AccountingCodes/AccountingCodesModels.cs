@@ -74,6 +74,7 @@ public sealed class KrediKartlari
     public int? BankaHesapId { get; set; }
     public string? SirketKodu { get; set; }
     public string? YetkiKodu { get; set; }
+    public string? MuhasebeKodu { get; set; }
 }
 
 /// <summary>
@@ -136,6 +137,17 @@ public sealed class Malzeme
     public decimal? FiyatM1 { get; set; }
     public decimal? FiyatDovizliMaliyet1 { get; set; }
     public int? FiyatDovizliMaliyet1DovizTuru { get; set; }
+    public string? AlisHesapKodu { get; set; }
+    public string? AlisIadeHesapKodu { get; set; }
+    public string? AmbarKodu { get; set; }
+    public string? BinekAracHesapKodu { get; set; }
+    public int? GelirHesabi { get; set; }
+    public int? GiderHesabi { get; set; }
+    public string? SatisHesapKodu { get; set; }
+    public string? SatisIadeHesapKodu { get; set; }
+    public string? TevkifatAlisHesapKodu { get; set; }
+    public string? TevkifatSatisHesapKodu { get; set; }
+    public int? YabanciMalzemeAlis { get; set; }
 }
 
 /// <summary>
@@ -305,6 +317,7 @@ public sealed class VisaPoslar
     public string? BolumKodu { get; set; }
     public bool? Aktif { get; set; }
     public string? YetkiKodu { get; set; }
+    public string? MuhasebeHesapKodu { get; set; }
 }
 
 /// <summary>
@@ -358,4 +371,7 @@ public sealed class Sirketler
     /// mapping, must use those exact characters.
     /// </summary>
     public bool? KapalıFaturadaKrediKartıOtomatikMuhasebelesmesin { get; set; }
+    public string? CariMusteriHesapTuru { get; set; }
+    public string? CariTedarikciHesapTuru { get; set; }
+    public string? TevkifatKdvTevkifatKarsilık { get; set; }
 }

@@ -157,6 +157,7 @@ public sealed class DemirbasBelgeDetaylari
     public decimal? TevfikatTutar { get; set; }
     public string? TevkifatKodu { get; set; }
     public string? KdvMuafiyetKodu { get; set; }
+    public int? MalzemeId { get; set; }
 }
 
 /// <summary>
@@ -235,6 +236,7 @@ public sealed class Demirbaslar
     public decimal? ReelOlmayanFinansmanMaliyeti { get; set; }
     public bool? BinekArac { get; set; }
     public string? MuhasebeKKEGAmortismanHesabi { get; set; }
+    public int? MalzemeId { get; set; }
 }
 
 /// <summary>

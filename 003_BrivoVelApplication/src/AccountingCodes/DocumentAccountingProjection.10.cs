@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BrivoVel.Domain.Entities;
 
 namespace BrivoVel.Application.AccountingCodes
 {

@@ -1,17 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BrivoVel.Domain.Accounting;
-using BrivoVel.Domain.Models.Commercial;
-using BrivoVel.Domain.Models.Invoice;
-using BrivoVel.Domain.Models.Cash;
-using BrivoVel.Domain.Models.Banks;
-using BrivoVel.Domain.Models.Personal;
-using BrivoVel.Domain.Models.Kantar;
-using BrivoVel.Domain.Models.Costing;
-using BrivoVel.Domain.Models.Purchasing;
-using BrivoVel.Domain.Models.Crm;
-using BrivoVel.Domain.Models.Management;
 
 namespace BrivoVel.Application.AccountingCodes
 {
@@ -60,7 +49,7 @@ namespace BrivoVel.Application.AccountingCodes
             var BankaHesaplari = kyn.BankaHesaplari.Where(x => x.Id == belgem.BankaHesapId).FirstOrDefault();
             // The personnel record is looked up with the document's CariId, the same key as the
             // counterparty.
-            var Personel = kyn.Personel.Where(x => x.Id == belgem.CariId).FirstOrDefault();
+            var Personel = kyn.Personel.Where(x => x.PersonelId == belgem.CariId).FirstOrDefault();
             var Dovizturleri = kyn.Dovizturleri.Where(x => x.Id == belgem.DovizTuruId).FirstOrDefault();
             #endregion
 
@@ -78,7 +67,7 @@ namespace BrivoVel.Application.AccountingCodes
                                      where belgedetay.BelgeId == belgem.BelgeId
                                      from malzeme in kyn.Malzemeler
 
-                                     where malzeme.ID == belgedetay.MalzemeID
+                                     where malzeme.MalzemeId == belgedetay.MalzemeID
 
                                      select new
                                      {
@@ -912,7 +901,7 @@ namespace BrivoVel.Application.AccountingCodes
                 else if (belgem.PesinVisaPos == true)
                 {
                     Tipi = "Visa Pos";
-                    var VisaPoslar = kyn.VisaPoslar.Where(x => x.Id == belgem.VisaPosId).FirstOrDefault();
+                    var VisaPoslar = kyn.VisaPoslar.Where(x => x.PosId == belgem.VisaPosId).FirstOrDefault();
                     if (VisaPoslar != null)
                     {
                         var BankaBilgi = kyn.BankaHesaplari.Where(b => b.ID == VisaPoslar.BankaHesapId).FirstOrDefault();

@@ -1,47 +1,16 @@
 namespace BrivoVel.Application.AccountingCodes;
-using Quantum.AccountingCodes.Platform.Context.Models;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Quantum.AccountingCodes.Platform.Context;
 using System.Security.Cryptography;
-using BrivoVel.Common;
-using Quantum.AccountingCodes.Platform.Context.AboneModel;
 using static System.Net.Mime.MediaTypeNames;
-using Npgsql;
-using static Quantum.AccountingCodes.Platform.Context.ModelApp.EntityFramework.BrivoVelAccountingCodesContext;
-using Quantum.AccountingCodes.Platform.Context.ModelApp.AccountingCods;
-using Quantum.AccountingCodes.Platform.Context.ModelApp.Banks;
-using Quantum.AccountingCodes.Platform.Context.ModelApp.Accounts;
 using System.Data;
-using Quantum.AccountingCodes.Platform.Context.ModelApp.Invoice;
-using Quantum.AccountingCodes.Platform.Context.ModelApp.HumanResource;
-using Quantum.AccountingCodes.Platform.Context.ModelApp.Materials;
-using Quantum.UpdateManager.Platform.Context.Model;
-using Microsoft.EntityFrameworkCore;
-using Quantum.AccountingCodes.Platform.Context.ModelApp;
-using Quantum.Accounting.Platform.Synchronizer.Entegrate.Models;
-using Quantum.Accounting.Platform.Synchronizer.Entegrate;
 using Microsoft.VisualBasic;
-using System.Windows.Forms;
-using BrivoVel.Common.Utils;
-using Microsoft.EntityFrameworkCore.Query.Internal;
-using Quantum.AccountingCodes.Platform.Context.ModelApp.MachineSpareParts;
 using System.Text.Json;
-using ClosedXML.Excel;
-using Org.BouncyCastle.Asn1.X509;
-using System.Windows.Interop;
-using iTextSharp.text;
-using iTextSharp.text.pdf;
 
 using System.Xml.Serialization;
-using Quantum.Accounting.Platform.IdentityAndAccessManagement.Context.Models.ModelApp.Authentication;
 using System.Runtime.ConstrainedExecution;
-using BrivoVel.Common.Model;
-using BrivoVel.Common.Enum;
 using System.Data.Common;
-using Contracts = BrivoVel.Common.Model.Contracts;
-using BrivoVel.Application.Export;
 
 public sealed partial class DocumentAccountingProjection
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BrivoVel.Data.DataSources;
 
 namespace BrivoVel.Application.AccountingCodes
 {

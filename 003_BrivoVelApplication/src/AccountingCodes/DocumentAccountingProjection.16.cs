@@ -1,17 +1,6 @@
-using Contracts.Abstractions;
-using Quantum.Application.Common;
-using Quantum.Application.DTOs;
-using Quantum.Application.MappingTables;
-using Quantum.Application.Queries;
-using Quantum.Infrastructure.Entities;
-using Quantum.Infrastructure.Entities.Base;
-using BrivoVel.Application.DataManagement.Models.Entities.StockManagement;
-using Quantum.Type;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using static Quantum.Application.GlobalVariables;
-using static BrivoVel.Base.Localization.LocalizationManager;
 
 namespace BrivoVel.Application.AccountingCodes
 {

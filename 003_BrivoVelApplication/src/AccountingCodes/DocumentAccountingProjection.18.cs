@@ -622,6 +622,9 @@ namespace BrivoVel.Application.AccountingCodes
         {
             public bool Checked;
             public int SelectedIndex;
+            public string? Text;
+
+            public PostingOption(string? text = null, bool isChecked = false) { Text = text; Checked = isChecked; }
         }
     }
 }

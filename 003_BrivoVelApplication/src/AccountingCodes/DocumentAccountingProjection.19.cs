@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using BrivoVel.Application.Helpers;
 
 namespace BrivoVel.Application.AccountingCodes;
 
@@ -12,7 +11,7 @@ public sealed partial class DocumentAccountingProjection
     /// directly.
     /// </summary>
     public IReadOnlyList<(int ID, int? MuhasebeHesapId, int? MuhasebeHesapKdvId, int? MuhasebeHesapTevkifatId, int? MuhasebeHesapEkVergiId, int? MuhasebeHesapKKEGId, decimal? Net, decimal? Kdv, decimal? GenelTutar, decimal? EkVergiTutari, string EkVergiKodu, string MuhasebeHesabi, string MuhasebeHesapAdi, string EkVergiMuhasebeHesabi, string EkVergiMuhasebeHesapAdi, string MalzemeKodu, string MalzemeAdi, string KKEGMuhasebeHesabi, string KKEGMuhasebeHesapAdi, short? Turu, decimal? KdvOran, int? MalzemeId, string MuhasebeHesapAlimIade, string MuhasebeHesapAlis, string MuhasebeHesapAlisTevkifatli, string MuhasebeHesapAlisKdv, string MuhasebeHesapDiger, string MuhasebeHesapFire, string MuhasebeHesapSatis, string MuhasebeHesapSatisIade, string MuhasebeHesapSatisKdv, string MuhasebeHesapUretimdenGiris, string MuhasebeHesapSatisIhracKayitli, string MuhasebeHesapSatisYurtDisi, string MuhasebeHesapAlimIadeKdv, string MuhasebeHesapSatisIadeKdv, string MuhasebeKKEGHesabi, string MerkezBankasiKodu, decimal? BorcTutari, int? MasrafMerkeziId, int? ProjeId, string AmbarKodu, decimal? AlacakTutari, decimal? TevfikatTutar, bool? BinekAracGiderleri, bool? BinekAracKiralama, decimal? KurTutari)> BelgemdenBelgedetayGuncelle(
-        IEnumerable<(BrivoVel.Domain.Entities.KasaInventory.BelgeDetaylari belgedetay, BrivoVel.Domain.Entities.KasaInventory.Malzeme malzeme)> belgedetayMalzemeler)
+        IEnumerable<(BelgeDetaylari belgedetay, Malzeme malzeme)> belgedetayMalzemeler)
     {
         // The collection expression builds the list immediately, so every lookup runs once per
         // call rather than on each enumeration.

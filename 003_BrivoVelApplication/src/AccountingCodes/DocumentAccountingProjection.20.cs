@@ -1,7 +1,3 @@
-using Quantum.Contracts.DTO.Muhasebe;
-using Quantum.Contracts.WebApi;
-using Quantum.Core.DataAccess;
-using BrivoVel.Core.DataAccess;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -35,14 +31,14 @@ namespace BrivoVel.Application.AccountingCodes
                 // The null-forgiving lookup assumes the CariId exists. An id with no row throws on
                 // Koddurumu. A Koddurumu other than "M" or "T" leaves the type as it was.
                 Cari cari = this.kyn.Cariler.Where(cari => cari.CariId == belgem.CariId).FirstOrDefault()!;
-                if (StringEqual(cari.Koddurumu, "M")) hesapturu = this.kyo.CariMusteriHesapTuru;
-                else if (StringEqual(cari.Koddurumu, "T")) hesapturu = this.kyo.CariTedarikciHesapTuru;
+                if (StringEqual(cari.Koddurumu, "M", "Koddurumu")) hesapturu = this.kyo.CariMusteriHesapTuru;
+                else if (StringEqual(cari.Koddurumu, "T", "Koddurumu")) hesapturu = this.kyo.CariTedarikciHesapTuru;
             }
             if (belgem.ResmiFaturaCariId != null)
             {
                 Cari cari = this.kyn.Cariler.Where(c => c.CariId == belgem.ResmiFaturaCariId).FirstOrDefault()!;
-                if (StringEqual(cari.Koddurumu, "M")) hesapturu = this.kyo.CariMusteriHesapTuru;
-                else if (StringEqual(cari.Koddurumu, "T")) hesapturu = this.kyo.CariTedarikciHesapTuru;
+                if (StringEqual(cari.Koddurumu, "M", "Koddurumu")) hesapturu = this.kyo.CariMusteriHesapTuru;
+                else if (StringEqual(cari.Koddurumu, "T", "Koddurumu")) hesapturu = this.kyo.CariTedarikciHesapTuru;
             }
             // Only the presence of the id matters here. The type becomes "S" whether or not the
             // bank row is found.
@@ -148,7 +144,7 @@ namespace BrivoVel.Application.AccountingCodes
                     string muhkodpesin = this.kyn.MuhasebeHesapPlani.Where(p => p.Id == belgem.MuhasebeHesapId && StringEqual(p.SirketKodu, this.kyo.SirketKodu, "SirketKodu")).FirstOrDefault()?.Kod;
                     if (belgem.PesinKasaId > 0)
                     {
-                        KasaKarti kasa = this.kyn.KasaKarti.Where(k => k.ID == belgem.PesinKasaId).FirstOrDefault();
+                        KasaKarti kasa = this.kyn.KasaKartlari.Where(k => k.ID == belgem.PesinKasaId).FirstOrDefault();
                         if (kasa != null)
                         {
                             muhkodpesin = kasa.MuhasebeHesapKodu;
@@ -164,7 +160,7 @@ namespace BrivoVel.Application.AccountingCodes
                     }
                     if (belgem.PesinPosId > 0)
                     {
-                        VisaPoslar pos = this.kyn.VisaPoslari.Where(v => v.PosId == belgem.PesinPosId).FirstOrDefault();
+                        VisaPoslar pos = this.kyn.VisaPoslar.Where(v => v.PosId == belgem.PesinPosId).FirstOrDefault();
                         if (pos != null)
                         {
                             muhkodpesin = pos.MuhasebeHesapKodu;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BrivoVel.Application.Approvals;
 namespace BrivoVel.Application.AccountingCodes
 {
     public sealed partial class DocumentAccountingProjection
@@ -225,7 +224,7 @@ namespace BrivoVel.Application.AccountingCodes
 
             return kind switch
             {
-                DocumentAccountingKind.Invoice => this.Invoice(id),
+                DocumentAccountingKind.Document => this.Invoice(id),
                 DocumentAccountingKind.Cash => this.Cash(id),
                 DocumentAccountingKind.Bank => this.Bank(id),
                 DocumentAccountingKind.Customer => this.Customer(id),

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using Contracts.Application.AccountingCodes;
 
 namespace BrivoVel.Application.AccountingCodes
 {
@@ -40,7 +39,7 @@ namespace BrivoVel.Application.AccountingCodes
                 .FirstOrDefault();
 
             Personel? personel = kyn.Personel
-                .Where(Belge => Belge.PersonelID == belgem.PersonelId)
+                .Where(Belge => Belge.PersonelId == belgem.PersonelId)
                 .FirstOrDefault();
 
             if (belgem != null)
@@ -50,7 +49,7 @@ namespace BrivoVel.Application.AccountingCodes
                 var belgeDetaylari = kyn.BelgeDetaylari.Where(Belge => Belge.BelgeId == Gelenbelgeıd)
                     .SelectMany(Belge => kyn.Malzemeler,
                       (belgeDetaylari, malzeme) => new { belgeDetaylari, malzeme })
-                      .Where(x => x.belgeDetaylari.ErpMalzemeId == x.malzeme.Id).Select(detay =>
+                      .Where(x => x.belgeDetaylari.ErpMalzemeId == x.malzeme.MalzemeId).Select(detay =>
                       new
                       {
                           detay.belgeDetaylari.ID,
@@ -853,13 +852,13 @@ namespace BrivoVel.Application.AccountingCodes
                     {
                         muhasebeTuru = "Kredi Kartı";
 
-                        KrediKartlari kartlari = kyn.KrediKartlari.Where(Belge => Belge.ID == belgem.KrediKartID).FirstOrDefault();
+                        KrediKartlari kartlari = kyn.KrediKartlari.Where(Belge => Belge.Id == belgem.KrediKartID).FirstOrDefault();
                         if (kartlari != null)
                         {
 
                             // A credit card is posted through the cash account of the bank account
                             // it is linked to.
-                            var visa = kyn.BankaHesaplari.Where(Belge => Belge.ID == kartlari.KrediKartKartBankaHesapID).FirstOrDefault();
+                            var visa = kyn.BankaHesaplari.Where(Belge => Belge.ID == kartlari.BankaHesapId).FirstOrDefault();
                             if (visa != null)
                             {
                                 Muhasebekodu = visa.MuhasebeKoduNakit;
@@ -870,7 +869,7 @@ namespace BrivoVel.Application.AccountingCodes
                     else if (belgem.PesinVisaPos == true)
                     {
                         muhasebeTuru = "Visa Pos";
-                        var visa = kyn.VisaPoslar.Where(Belge => Belge.Id == belgem.VisaPosId).FirstOrDefault();
+                        var visa = kyn.VisaPoslar.Where(Belge => Belge.PosId == belgem.VisaPosId).FirstOrDefault();
                         if (visa != null)
                         {
 

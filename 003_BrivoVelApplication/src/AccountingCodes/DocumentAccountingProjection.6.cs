@@ -2,10 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
-using Quantum.MuhasebeTanimlama.Contracts.Muhasebekodlari.Request;
-using Quantum.MuhasebeTanimlama.Contracts.Muhasebekodlari.Response;
-using Quantum.Shared.Contracts.BelgeTarti.Request;
-using Quantum.Shared.Contracts.BelgeTarti.Response;
 
 namespace BrivoVel.Application.AccountingCodes;
 

@@ -2,7 +2,6 @@ using Microsoft.VisualBasic.CompilerServices;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
-using static Application.GlobalData;
 
 namespace BrivoVel.Application.AccountingCodes
 {

@@ -1,9 +1,6 @@
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
-using Application.AccountingCodes.Models;
-using Allevik.Framework.Data;
-using Application.AccountingCodes.Queries;
 
 namespace BrivoVel.Application.AccountingCodes
 {

@@ -1,16 +1,14 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Contracts;
-using BrivoVel.Application.Cmgnt;
 
 namespace BrivoVel.Application.AccountingCodes;
 
 public sealed partial class DocumentAccountingProjection
 {
-    private AccountingCodeSnapshot snapshot;
+    private AccountingCodeSnapshot kyn;
 
-    private Sirketler sirket;
+    private Sirketler kyo;
 
     private readonly List<FinancePostingPlan> financePlans = new List<FinancePostingPlan>();
 
@@ -69,13 +67,13 @@ public sealed partial class DocumentAccountingProjection
     {
         foreach (var line in lines)
         {
-            if (!snapshot.MuhasebeHesapPlani.Any((MuhasebeHesapPlani a) => a.Id == line.HesapId && StringEqual(a.SirketKodu, sirket.SirketKodu, "SirketKodu")))
+            if (!kyn.MuhasebeHesapPlani.Any((MuhasebeHesapPlani a) => a.Id == line.HesapId && StringEqual(a.SirketKodu, kyo.SirketKodu, "SirketKodu")))
             {
                 throw new ArgumentException("Kasa fişi muhasebe hesabı eksik.");
             }
             // A counter account is checked only when its id is above zero; lines with zero or
             // negative ids skip this check.
-            if (line.KarsiHesapId > 0 && !snapshot.MuhasebeHesapPlani.Any((MuhasebeHesapPlani a) => a.Id == line.KarsiHesapId && StringEqual(a.SirketKodu, sirket.SirketKodu, "SirketKodu")))
+            if (line.KarsiHesapId > 0 && !kyn.MuhasebeHesapPlani.Any((MuhasebeHesapPlani a) => a.Id == line.KarsiHesapId && StringEqual(a.SirketKodu, kyo.SirketKodu, "SirketKodu")))
             {
                 throw new ArgumentException("Karşı hesap şirkete ait değil.");
             }
@@ -102,7 +100,7 @@ public sealed partial class DocumentAccountingProjection
         }
 
         // Single throws unless exactly one slip has this id.
-        KasaFisi kasaFisi = snapshot.KasaFisleri.Single((KasaFisi h) => h.ID == id);
+        KasaFisi kasaFisi = kyn.KasaFisleri.Single((KasaFisi h) => h.ID == id);
         string text = kasaFisi.No + "," + kasaFisi.Aciklama + "," + description;
         postingPlan = new InvoicePostingPlan(
             text.Length > 500 ? text[..500] : text,

@@ -1,10 +1,4 @@
 using System;
-using Quantum.Contracts.Accounting;
-using Quantum.Contracts.Accounting.Results;
-using Quantum.Contracts.Models;
-using Quantum.Contracts.Repositories;
-using Quantum.Contracts.UnitOfWork;
-using Quantum.Contracts.Accounting.Requests;
 namespace BrivoVel.Application.AccountingCodes;
 
 public enum DocumentAccountingKind
@@ -177,8 +171,29 @@ public sealed class DocumentAccountingRow
 
 public sealed partial class DocumentAccountingProjection
 {
+    private sealed class aqx
+    {
+        public aqx thk;
+
+        public DocumentAccountingProjection tfx;
+    }
+
+    /// <summary>
+    /// One detail line with its material's posting account codes.
+    /// </summary>
+    private sealed class da
+    {
+        public int? MuhasebeHesapId, MuhasebeHesapKdvId, MuhasebeHesapTevkifatId, MuhasebeHesapEkVergiId, MuhasebeHesapKKEGId;
+
+        public string? EkVergiKodu, MuhasebeHesapAlis, MuhasebeHesapAlisKdv, MuhasebeHesapAlisTevkifatli, MuhasebeHesapSatis, MuhasebeHesapSatisIade, MuhasebeHesapSatisKdv, MuhasebeKKEGHesabi, MuhasebeKKEGHesabiKdv;
+    }
+
     private sealed partial class aro
     {
+        public aqx tln;
+
+        public da detay;
+
         /// <summary>
         /// EkVergiKodlari is matched on Kodu alone, with no company condition.
         /// </summary>
@@ -221,7 +236,7 @@ public sealed partial class DocumentAccountingProjection
 
     private sealed class arq
     {
-        public da<decimal?, decimal?, decimal?, decimal?, string?, decimal?, int?, int?, int?, decimal?, string?, string?, string?, string?, string?, string?, string?, string?, string?, string?, string?, string?, string?, string?, string?, decimal?, short?, decimal?, decimal?, decimal?, decimal?, decimal?, decimal?, decimal?, decimal?, decimal?, string?, string?, int?, int?, int?, int?, decimal?, int?, string?, string?, bool?, bool?> detay;
+        public da detay;
 
         public DocumentAccountingProjection.aqx tma;
 
@@ -265,7 +280,7 @@ public sealed partial class DocumentAccountingProjection
 
     private sealed class ars
     {
-        public da<decimal?, decimal?, decimal?, decimal?, string?, decimal?, int?, int?, int?, decimal?, string?, string?, string?, string?, string?, string?, string?, string?, string?, string?, string?, string?, string?, string?, string?, decimal?, short?, decimal?, decimal?, decimal?, decimal?, decimal?, decimal?, decimal?, decimal?, decimal?, string?, string?, int?, int?, int?, int?, decimal?, int?, string?, string?, bool?, bool?> detay;
+        public da detay;
 
         public DocumentAccountingProjection.aqx tmg;
 
@@ -398,7 +413,7 @@ public sealed partial class DocumentAccountingProjection
 
     private sealed class arv
     {
-        public da<decimal?, decimal?, decimal?, decimal?, string?, decimal?, int?, int?, int?, decimal?, string?, string?, string?, string?, string?, string?, string?, string?, string?, string?, string?, string?, string?, string?, string?, decimal?, short?, decimal?, decimal?, decimal?, decimal?, decimal?, decimal?, decimal?, decimal?, decimal?, string?, string?, int?, int?, int?, int?, decimal?, int?, string?, string?, bool?, bool?> detay;
+        public da detay;
 
         public DocumentAccountingProjection.aqx tnc;
 
@@ -425,7 +440,7 @@ public sealed partial class DocumentAccountingProjection
 
     private sealed class arw
     {
-        public da<decimal?, decimal?, decimal?, decimal?, string?, decimal?, int?, int?, int?, decimal?, string?, string?, string?, string?, string?, string?, string?, string?, string?, string?, string?, string?, string?, string?, string?, decimal?, short?, decimal?, decimal?, decimal?, decimal?, decimal?, decimal?, decimal?, decimal?, decimal?, string?, string?, int?, int?, int?, int?, decimal?, int?, string?, string?, bool?, bool?> detay;
+        public da detay;
 
         public DocumentAccountingProjection.aqx tnh;
 

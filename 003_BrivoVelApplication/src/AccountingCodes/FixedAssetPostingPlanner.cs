@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
-using BrivoVel.Abstractions.Dependency;
 using BrivoVel.Application.AccountingCodes;
-using BrivoVel.Application.Assets;
 
 namespace BrivoVel.Application.AccountingCodes;
 

@@ -1,0 +1,16 @@
+using System;
+
+namespace BrivoVel.Application.AccountingCodes;
+
+public sealed class CekSenetBordrolari
+{
+    public string? Aciklama { get; set; }
+    public int? BankaId { get; set; }
+    public bool? GizliBelge { get; set; }
+    public int ID { get; set; }
+    public short? IslemBordroTuru { get; set; }
+    public bool? Muhasebelesti { get; set; }
+    public string? No { get; set; }
+    public DateTime? Tarih { get; set; }
+    public short? Turu { get; set; }
+}
