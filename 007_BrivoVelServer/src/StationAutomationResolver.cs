@@ -37,14 +37,14 @@ internal sealed class StationAutomationResolver
                 // and fall through to the settings below.
                 var customer = await Lookup("cari", row.CustomerCode, row.CustomerCode.StartsWith("C", System.StringComparison.Ordinal));
                 int? person = null;
-                var kind = StationAutomationSaleKind.Ordinary;
+                var kind = StationAutomationSaleKind.Customer;
                 if (row.CustomerCode.StartsWith("C", System.StringComparison.Ordinal))
                 {
                     if (row.CustomerCode == "C0000")
                     {
                         var p = await Lookup("personel", row.Plate, true);
                         person = System.Convert.ToInt32(p!["id"]);
-                        kind = StationAutomationSaleKind.DriverFallback;
+                        kind = StationAutomationSaleKind.Employee;
                     }
                 }
                 else
@@ -63,7 +63,7 @@ internal sealed class StationAutomationResolver
                             || row.Fleet.Contains("Tanker", System.StringComparison.Ordinal)))
                         kind = StationAutomationSaleKind.Tanker;
                     else if (fleet) kind = StationAutomationSaleKind.Fleet;
-                    else if (retail) kind = StationAutomationSaleKind.Retail;
+                    else if (retail) kind = StationAutomationSaleKind.Customer;
                     else
                     {
                         // With no match, the line is charged to the customer found by the fleet
@@ -118,6 +118,6 @@ internal sealed class StationAutomationResolver
     }
 }
 
-internal sealed record StationAutomationIdentity(int Line, int DetailId, int? CreditId, int? LedgerId);
+internal sealed record StationAutomationIdentity(int Line, int DetailId, int? CreditId = null, int? LedgerId = null);
 internal sealed record StationAutomationContext(string Company, string Department, int UserId,
     string UserName, CustomerAccess Access);

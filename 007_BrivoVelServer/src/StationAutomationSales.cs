@@ -64,9 +64,9 @@ internal sealed class StationAutomationSales {
         }, ct);
         // Sales that create no credit return the detail id only, with no credit or ledger ids.
         if (!StationAutomationRules.CreatesCredit(sale)) return new(row.Line, detail);
-        // Only Debit sales whose fleet passes the Transfer rule are approved at once and marked as
+        // Only fleet sales whose fleet passes the Transfer rule are approved at once and marked as
         // approved by "TRANSFER OTOMATIK".
-        var transfer = sale.Kind == StationAutomationSaleKind.Debit && StationAutomationRules.Transfer(row.Fleet);
+        var transfer = sale.Kind == StationAutomationSaleKind.Fleet && StationAutomationRules.Transfer(row.Fleet);
         var credit = new Dictionary<string, object?> { ["VardiyaId"] = shift, ["VardiyaDetayId"] = detail, ["Tarih"] = row.Date, ["CariId"] = sale.CustomerId, ["MalzemeId"] = sale.MaterialId, ["Personeld"] = sale.PersonnelId, ["Plaka"] = row.Plate, ["Fiyat"] = row.Price, ["Miktar"] = row.Quantity, ["Tutar"] = row.Amount, ["Aciklama"] = StationAutomationRules.CreditDescription(sale), ["Onaylandi"] = transfer, ["Onaylayan"] = transfer ? "TRANSFER OTOMATIK" : string.Empty, ["Faturalandi"] = false, ["FaturaId"] = 0, ["CariHareketId"] = null };
         var person = StationAutomationRules.Personnel(sale);
         // The ledger entry is a plain debit at a rate of 1. Borc, Tutar, DovizTutar and AcikTutar
