@@ -109,18 +109,19 @@ builder.Services.AddDataProtection().SetApplicationName("BrivoVel.WebApp")
     .PersistKeysToFileSystem(new DirectoryInfo(Path.Combine(builder.Environment.ContentRootPath, "App_Data", "DataProtectionKeys")));
 builder.Services.AddHostedService<WebLicenseRefreshWorker>();
 builder.Services.AddSingleton<WebAppAudit>();
+builder.Services.AddSingleton<WebDatabaseErrors>();
 builder.Services.AddSingleton<ErpWidgetLicense>();
 builder.Services.AddSingleton<CustomerDeleteRules>();
 builder.Services.AddSingleton<LegacyPasswordVerifier>();
 builder.Services.AddSingleton<ErpElectronicModuleLicense>();
 builder.Services.AddSingleton<IBulkMessageTransport, BulkMessageTransport>();
-builder.Services.AddScoped<IWebLoginCodeTransport, WebLoginCodeTransport>();
-builder.Services.AddScoped<IWebLoginNetwork, WebLoginNetwork>();
-builder.Services.AddScoped<ErpIdentityService>();
-builder.Services.AddScoped<SqlCompanyCatalog>();
+builder.Services.AddSingleton<IWebLoginCodeTransport, WebLoginCodeTransport>();
+builder.Services.AddSingleton<IWebLoginNetwork, WebLoginNetwork>();
+builder.Services.AddSingleton<ErpIdentityService>();
+builder.Services.AddSingleton<SqlCompanyCatalog>();
 builder.Services.AddScoped<FormMenu>();
-builder.Services.AddScoped<WebLoginSecurityStore>();
-builder.Services.AddScoped<WebLoginSecurity>();
+builder.Services.AddSingleton<WebLoginSecurityStore>();
+builder.Services.AddSingleton<WebLoginSecurity>();
 builder.Services.AddScoped<WebLicenseSessions>();
 builder.Services.AddScoped<WebLicenseServerInfo>();
 builder.Services.AddScoped<WebServerLicenseStore>();
@@ -133,6 +134,13 @@ builder.Services.AddScoped<ICustomerReader>(sp => sp.GetRequiredService<SqlCusto
 builder.Services.AddScoped<CustomerQuery>();
 builder.Services.AddScoped<SqlCustomerMovementReader>();
 builder.Services.AddScoped<CustomerCardService>();
+builder.Services.AddSingleton<WebLoginAttemptStore>();
+builder.Services.AddSingleton<WebLicenseAgreementCatalog>();
+builder.Services.AddSingleton<WebLicenseRegistrationTickets>();
+builder.Services.AddScoped<WebLicenseActivation>();
+builder.Services.AddScoped<WebLicenseManagement>();
+builder.Services.AddScoped<WebLicenseRegistrationStore>();
+builder.Services.AddScoped<WebLicenseRegistrationService>();
 // Services the parts' handlers take, one a line.
 builder.Services.AddScoped<AccountingControlService>();
 builder.Services.AddScoped<BusinessHoursService>();
@@ -154,11 +162,33 @@ builder.Services.AddScoped<UserAccountStore>();
 builder.Services.AddScoped<UserManagementStore>();
 builder.Services.AddScoped<WebGridLayoutStore>();
 builder.Services.AddScoped<WebWidgetLayoutStore>();
+builder.Services.AddScoped<BalancePlanService>();
+builder.Services.AddScoped<CashFlowService>();
+builder.Services.AddScoped<CashFlowStore>();
+builder.Services.AddScoped<CollateralService>();
+builder.Services.AddScoped<ConstructionManufacturingService>();
+builder.Services.AddScoped<ConstructionQuickCreateService>();
+builder.Services.AddScoped<CurrencyTypeService>();
+builder.Services.AddScoped<CustomerExchangeDifferenceService>();
+builder.Services.AddScoped<CustomerTransferService>();
+builder.Services.AddScoped<DataTransferService>();
+builder.Services.AddScoped<DocumentManagementService>();
+builder.Services.AddScoped<ForeignTradeAccess>();
+builder.Services.AddScoped<ForeignTradeService>();
+builder.Services.AddScoped<GeographyService>();
+builder.Services.AddScoped<MaterialTransferService>();
+builder.Services.AddScoped<PaymentPlanningService>();
+builder.Services.AddScoped<PlateService>();
+builder.Services.AddScoped<SectoralDefinitionService>();
+builder.Services.AddScoped<ServiceInterestService>();
+builder.Services.AddScoped<WorkPlanningService>();
+builder.Services.AddScoped<WorkTypeService>();
 
 var app = builder.Build();
 app.Logger.LogInformation("Web App audit enabled. FileName {FileName}, TraceId {TraceId}", WebAppAudit.FileName, WebAppAudit.TraceId);
 var databaseSettings = app.Services.GetRequiredService<ErpDatabaseSettings>();
 app.Logger.LogInformation("ERP connection timeout {Seconds}s; command timeout {Seconds}s.", new SqlConnectionStringBuilder(databaseSettings.SystemConnectionString ?? "").ConnectTimeout, databaseSettings.CommandTimeoutSeconds);
+app.Services.GetRequiredService<WebDatabaseErrors>().Start();
 var automaticUpdate = app.Services.GetRequiredService<AutomaticUpdateMaintenance>();
 automaticUpdate.Recover();
 var demoMode = bool.TryParse(builder.Configuration["Platform:DemoMode"], out var demo) && demo;
@@ -488,7 +518,7 @@ app.MapPost("/api/auth/logout", async (HttpContext context, FormMenu formMenu, W
 app.MapGet("/api/auth/session", async (SqlCompanyCatalog catalog, CancellationToken ct) =>
 {
     var connected = false;
-    if (!demoMode)
+    if (!demoMode && databaseSettings.Configured)
     {
         try
         {
@@ -945,6 +975,28 @@ ShippingPlanningEndpoints.Map(app);
 TransportEndpoints.Map(app);
 UserAccountEndpoints.Map(app);
 WebGridLayoutStore.Map(app);
+WebLicenseActivation.Map(app);
+WebLicenseRegistrationService.Map(app);
+GeographyEndpoints.Map(app);
+CollateralEndpoints.Map(app);
+PaymentPlanningEndpoints.Map(app);
+WorkPlanningEndpoints.Map(app);
+ServiceInterestEndpoints.Map(app);
+DataTransferEndpoints.Map(app);
+DocumentManagementEndpoints.Map(app);
+WorkTypeService.Map(app);
+CustomerExchangeDifferenceEndpoints.Map(app);
+PlateEndpoints.Map(app);
+BalancePlanService.Map(app);
+ConstructionManufacturingService.Map(app);
+ConstructionQuickCreateService.Map(app);
+CurrencyTypeEndpoints.Map(app);
+CustomerTransferEndpoints.Map(app);
+MaterialTransferEndpoints.Map(app);
+ForeignTradeDocumentEndpoints.Map(app);
+ForeignTradeEndpoints.Map(app);
+CashFlowEndpoints.Map(app);
+SectoralDefinitionEndpoints.Map(app);
 WebWidgetLayoutStore.Map(app);
 
 await app.RunAsync();
