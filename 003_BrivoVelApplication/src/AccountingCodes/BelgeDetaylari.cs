@@ -7,7 +7,7 @@ public sealed class BelgeDetaylari
     public string? AmbarKodu { get; set; }
     public int? BelgeId { get; set; }
     public decimal? DovizKuru { get; set; }
-    public string? DovizTuru { get; set; }
+    public short? DovizTuru { get; set; }
     public string? EkVergiKodu { get; set; }
     public decimal? EkVergiTutari { get; set; }
     public decimal? GenelTutar { get; set; }
@@ -46,13 +46,13 @@ public sealed class BelgeDetaylari
     public int? MuhasebeHesabi { get; set; }
     public string? MuhasebeHesapAlimIadeKdv { get; set; }
     public int? MuhasebeHesapAlis { get; set; }
-    public int? MuhasebeHesapAlisKdv { get; set; }
+    public string? MuhasebeHesapAlisKdv { get; set; }
     public int? MuhasebeHesapEkVergi { get; set; }
     public int? MuhasebeHesapKabulEdilmeyen { get; set; }
     public decimal? MuhasebeHesapKdv { get; set; }
     public int? MuhasebeHesapSatisIade { get; set; }
     public string? MuhasebeHesapSatisIadeKdv { get; set; }
-    public int? MuhasebeHesapSatisKdv { get; set; }
+    public string? MuhasebeHesapSatisKdv { get; set; }
     public int? PersonelId { get; set; }
     public string? ProjeKodu { get; set; }
     public string? TarifeKodu { get; set; }

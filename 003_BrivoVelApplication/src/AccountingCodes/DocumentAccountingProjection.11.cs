@@ -82,7 +82,7 @@ namespace BrivoVel.Application.AccountingCodes
                                          belgedetay.DovizTutar,
                                          belgedetay.DovizTutarKdv,
                                          MalzemeAdi = malzeme.Adi,
-                                         belgedetay.DovizTuru,
+                                         DovizTuru = Convert.ToString(belgedetay.DovizTuru),
                                          belgedetay.MuhasebeHesapAlisKdv,
                                          belgedetay.MuhasebeHesapSatisKdv,
                                          belgedetay.MuhasebeHesapSatisIadeKdv,

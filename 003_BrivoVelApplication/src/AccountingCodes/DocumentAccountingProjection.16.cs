@@ -74,7 +74,7 @@ namespace BrivoVel.Application.AccountingCodes
                     foreach (var detay in detaygecici)
                     {
                         var muhasebefisdetay = new MuhasebeFisDetayi();
-                        var ana = kyn.MuhasebeHesapPlani.Where(x => x.Id == detay.MuhasebeHesabi).FirstOrDefault();
+                        var ana = kyn.MuhasebeHesapPlani.Where(x => x.Kod == detay.MuhasebeHesabi).FirstOrDefault();
                         // A missing main asset account on any row stops the whole document, not
                         // just that row. Nothing has been saved yet, because the save comes after
                         // the loop.
@@ -137,10 +137,10 @@ namespace BrivoVel.Application.AccountingCodes
                             var muhasebefisdetay2 = new MuhasebeFisDetayi();
                             // The extra tax goes to the asset's other-tax account. When that
                             // account is not found, it falls back to the asset's main account.
-                            var hesapvergi = kyn.MuhasebeHesapPlani.Where(x => x.Id == detay.MuhasebeHesapDiger).FirstOrDefault();
+                            var hesapvergi = kyn.MuhasebeHesapPlani.Where(x => x.Kod == detay.MuhasebeHesapDiger).FirstOrDefault();
                             if (hesapvergi == null)
                             {
-                                hesapvergi = kyn.MuhasebeHesapPlani.Where(x => x.Id == detay.MuhasebeHesabi).FirstOrDefault();
+                                hesapvergi = kyn.MuhasebeHesapPlani.Where(x => x.Kod == detay.MuhasebeHesabi).FirstOrDefault();
                             }
                             muhasebefisdetay2.Borc = ekvergitutari;
                             muhasebefisdetay2.Alacak = 0;
@@ -181,7 +181,7 @@ namespace BrivoVel.Application.AccountingCodes
                         // The VAT line is required for every row. A missing purchase VAT account
                         // stops the document. A null Kdv is not guarded here, so it throws and the
                         // outer catch reports it.
-                        var hesapkdv = kyn.MuhasebeHesapPlani.Where(x => x.Id == detay.MuhasebeHesapAlisKdv).FirstOrDefault();
+                        var hesapkdv = kyn.MuhasebeHesapPlani.Where(x => x.Kod == detay.MuhasebeHesapAlisKdv).FirstOrDefault();
                         if (hesapkdv != null)
                         {
                             muhasebefisdetay1.Borc = detay.Kdv.Value;
@@ -282,7 +282,7 @@ namespace BrivoVel.Application.AccountingCodes
                     foreach (var detay in detaygecici)
                     {
                         var muhasebefisdetay = new MuhasebeFisDetayi();
-                        var ana = kyn.MuhasebeHesapPlani.Where(x => x.Id == detay.MuhasebeHesapSatisKdv).FirstOrDefault();
+                        var ana = kyn.MuhasebeHesapPlani.Where(x => x.Kod == detay.MuhasebeHesapSatisKdv).FirstOrDefault();
                         if (ana != null)
                         {
                             muhasebefisdetay.Borc = 0;
@@ -326,7 +326,7 @@ namespace BrivoVel.Application.AccountingCodes
                         var muhasebefisdetay1 = new MuhasebeFisDetayi();
                         // A missing VAT account stops the sale document, in the same way as a
                         // missing main account.
-                        var hesapkdv = kyn.MuhasebeHesapPlani.Where(x => x.Id == detay.MuhasebeHesapAlisKdv).FirstOrDefault();
+                        var hesapkdv = kyn.MuhasebeHesapPlani.Where(x => x.Kod == detay.MuhasebeHesapAlisKdv).FirstOrDefault();
                         if (hesapkdv != null)
                         {
                             muhasebefisdetay1.Borc = 0;

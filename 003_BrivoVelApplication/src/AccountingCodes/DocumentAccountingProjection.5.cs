@@ -61,7 +61,7 @@ namespace BrivoVel.Application.AccountingCodes
                           detay.belgeDetaylari.Iskonto,
                           detay.belgeDetaylari.DovizKuru,
                           detay.belgeDetaylari.DovizTutar,
-                          detay.belgeDetaylari.DovizTuru,
+                          DovizTuru = Convert.ToString(detay.belgeDetaylari.DovizTuru),
                           detay.belgeDetaylari.MalzemeKodu,
                           detay.belgeDetaylari.MalzemeAdi,
                           detay.belgeDetaylari.MalzemeGrupKodu,
