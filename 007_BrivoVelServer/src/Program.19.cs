@@ -1049,5 +1049,17 @@ FinanceExchangeDifferenceEndpoints.Map(app);
 AccountingAuditService.Map(app);
 PreAccountingSummaryService.Map(app);
 WebWidgetLayoutStore.Map(app);
+DynamicSalesEndpoints.Map(app);
+ErpCalendarService.Map(app);
+LogWorkspaceEndpoints.Map(app);
+MessagingEndpoints.Map(app);
+NumberTemplateEndpoints.Map(app);
+PostalCodeEndpoints.Map(app);
+PurchaseConsoleEndpoints.Map(app);
+SalesConsoleEndpoints.Map(app);
+StationPumpService.Map(app);
+PropertyTypeService.Map(app);
+StationShiftCompanyService.Map(app);
+WebPreferencesStore.Map(app);
 
 await app.RunAsync();
