@@ -7,11 +7,11 @@ sealed record DocumentAccountingDefinition(DocumentAccountingKind Kind, string T
     /// </summary>
     internal string Title => Kind switch
     {
-        DocumentAccountingKind.Belgeler => "Belge Muhasebe Kodları",
-        DocumentAccountingKind.KasaFisleri => "Kasa Fişi Muhasebe Kodları",
-        DocumentAccountingKind.BankaFisleri => "Banka Fişi Muhasebe Kodları",
-        DocumentAccountingKind.CariHareketFisleri => "Cari Hesap Fişi Muhasebe Kodları",
-        DocumentAccountingKind.CekSenetBordrolari => "Çek Senet Bordrosu Muhasebe Kodları",
+        DocumentAccountingKind.Invoice => "Belge Muhasebe Kodları",
+        DocumentAccountingKind.Cash => "Kasa Fişi Muhasebe Kodları",
+        DocumentAccountingKind.Bank => "Banka Fişi Muhasebe Kodları",
+        DocumentAccountingKind.Customer => "Cari Hesap Fişi Muhasebe Kodları",
+        DocumentAccountingKind.Cheque => "Çek Senet Bordrosu Muhasebe Kodları",
         _ => "Firma Kredi Kartı Fişi Muhasebe Kodları"
     };
     /// <summary>
@@ -20,13 +20,13 @@ sealed record DocumentAccountingDefinition(DocumentAccountingKind Kind, string T
     /// </summary>
     internal static DocumentAccountingDefinition Get(DocumentAccountingKind kind, int type = 0) => kind switch
     {
-        DocumentAccountingKind.Belgeler => new(kind, "Belgeler", "BelgeId", "BelgeDetaylari", "BelgeId", 3,
+        DocumentAccountingKind.Invoice => new(kind, "Belgeler", "BelgeId", "BelgeDetaylari", "BelgeId", 3,
             type is >= 6 and <= 9 ? "2-2-1" : type is 10 ? "2-2-6" : type is 2 ? "3-2-5" : type is 5 ? "3-2-6" : "3-2-1"),
-        DocumentAccountingKind.KasaFisleri => new(kind, "KasaFisleri", "ID", null, null, 4, "4-2-2"),
-        DocumentAccountingKind.BankaFisleri => new(kind, "BankaFisleri", "ID", "BankaHareketleri", "BankaFisId", 7, "4-2-3"),
-        DocumentAccountingKind.CariHareketFisleri => new(kind, "CariHareketFisleri", "ID", "CariHareketleri", "HareketBelgeId", 2, "4-2-1"),
-        DocumentAccountingKind.CekSenetBordrolari => new(kind, "CekSenetBordrolari", "ID", "CekSenetHareketleri", "BordroId", 6, "4-2-4"),
-        DocumentAccountingKind.FirmaKrediKartlari => new(kind, "KrediKartHarcama", "HarcamaId", "CariHareketleri", "HareketBelgeId", 8, "4-2-11"),
+        DocumentAccountingKind.Cash => new(kind, "KasaFisleri", "ID", null, null, 4, "4-2-2"),
+        DocumentAccountingKind.Bank => new(kind, "BankaFisleri", "ID", "BankaHareketleri", "BankaFisId", 7, "4-2-3"),
+        DocumentAccountingKind.Customer => new(kind, "CariHareketFisleri", "ID", "CariHareketleri", "HareketBelgeId", 2, "4-2-1"),
+        DocumentAccountingKind.Cheque => new(kind, "CekSenetBordrolari", "ID", "CekSenetHareketleri", "BordroId", 6, "4-2-4"),
+        DocumentAccountingKind.CompanyCard => new(kind, "KrediKartHarcama", "HarcamaId", "CariHareketleri", "HareketBelgeId", 8, "4-2-11"),
         _ => throw new ArgumentException("Muhasebe kodu belge türü geçersiz.")
     };
 }

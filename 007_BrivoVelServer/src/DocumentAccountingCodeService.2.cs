@@ -25,7 +25,7 @@ sealed partial class DocumentAccountingCodeService
         DocumentPostingOrigin? origin = null)
     {
         origin?.Validate();
-        var (mode, context) = await Access(DocumentAccountingKind.KasaFisi, id, origin is null, ct, useCaseProgram: origin?.Program);
+        var (mode, context) = await Access(DocumentAccountingKind.Cash, id, origin is null, ct, useCaseProgram: origin?.Program);
         Sirketler company = await Company(ct);
         await using SqlConnection c = menu.SirketBaglantisiOlustur();
         await c.OpenAsync(ct);
@@ -34,7 +34,7 @@ sealed partial class DocumentAccountingCodeService
         {
             if (origin is not null) await origin.Demand(c, t, id, ct);
             var store = new DocumentAccountingCodeStore(c, t, context, settings.CommandTimeoutSeconds);
-            var state = await store.Load(mode, id, company, ct, allowPostedReceipt: true);
+            var state = await store.Load(mode, id, company, ct, posting: true);
             var plan = await store.CashPosting(state, id, ct);
             await using SqlConnection system = menu.SistemBaglantisiOlustur();
             await system.OpenAsync(ct);
@@ -96,7 +96,7 @@ sealed partial class DocumentAccountingCodeService
     /// </summary>
     internal async Task<object> PostCheque(int id, ChequePostingSave? input, CancellationToken ct)
     {
-        var (mode, context) = await Access(DocumentAccountingKind.CekSenet, id, true, ct);
+        var (mode, context) = await Access(DocumentAccountingKind.Cheque, id, true, ct);
         Sirketler company = await Company(ct);
         await using SqlConnection c = menu.SirketBaglantisiOlustur();
         await c.OpenAsync(ct);
@@ -104,7 +104,7 @@ sealed partial class DocumentAccountingCodeService
         try
         {
             var store = new DocumentAccountingCodeStore(c, t, context, settings.CommandTimeoutSeconds);
-            var state = await store.Load(mode, id, company, ct, allowPostedReceipt: true);
+            var state = await store.Load(mode, id, company, ct, posting: true);
             var plan = await store.ChequePosting(state, id, ct);
             await using SqlConnection system = menu.SistemBaglantisiOlustur();
             await system.OpenAsync(ct);

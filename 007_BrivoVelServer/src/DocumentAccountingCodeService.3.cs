@@ -24,11 +24,11 @@ sealed partial class DocumentAccountingCodeService
         DocumentPostingOrigin? origin = null)
     {
         DocumentAccountingKind type = Kind(kind);
-        if (type is not (DocumentAccountingKind.Fatura or DocumentAccountingKind.BankaFisi or
-            DocumentAccountingKind.CariFisi or DocumentAccountingKind.FirmaKrediKarti))
+        if (type is not (DocumentAccountingKind.Invoice or DocumentAccountingKind.Bank or
+            DocumentAccountingKind.Customer or DocumentAccountingKind.CompanyCard))
             throw new ArgumentException("Fatura, banka, cari hesap veya firma kredi kartı belgesi seçin.");
         origin?.Validate();
-        if (origin is not null && type != DocumentAccountingKind.BankaFisi) throw new ErpAccessDeniedException();
+        if (origin is not null && type != DocumentAccountingKind.Bank) throw new ErpAccessDeniedException();
         var (mode, context) = await Access(type, id, origin is null, ct, useCaseProgram: origin?.Program);
         Sirketler company = await Company(ct);
         await using SqlConnection c = menu.SirketBaglantisiOlustur();
@@ -38,7 +38,7 @@ sealed partial class DocumentAccountingCodeService
         {
             if (origin is not null) await origin.Demand(c, t, id, ct);
             var store = new DocumentAccountingCodeStore(c, t, context, settings.CommandTimeoutSeconds);
-            var state = await store.Load(mode, id, company, ct, allowPostedReceipt: true);
+            var state = await store.Load(mode, id, company, ct, posting: true);
             // Hidden documents need admin rights or the user's hidden-document flag. A missing
             // user row also denies.
             if (DocumentAccountingCodeStore.Value(state.Header, "GizliBelge") is true && !menu.AktifKullanici!.Admin)
@@ -53,15 +53,15 @@ sealed partial class DocumentAccountingCodeService
             }
             // An invoice yields one plan and one voucher. The other kinds may yield several plans,
             // one voucher each.
-            InvoicePostingPlan? invoicePlan = type == DocumentAccountingKind.Fatura ? await store.Posting(state, id, ct) : null;
-            IReadOnlyList<FinancePostingPlan> plans = type == DocumentAccountingKind.Fatura
+            InvoicePostingPlan? invoicePlan = type == DocumentAccountingKind.Invoice ? await store.Posting(state, id, ct) : null;
+            IReadOnlyList<FinancePostingPlan> plans = type == DocumentAccountingKind.Invoice
                 ? Array.Empty<FinancePostingPlan>() : await store.FinancePosting(type, state, id, ct);
             IReadOnlyList<DocumentAccountingProjection.MuhasebeFisDetayi> lines =
                 invoicePlan?.Lines ?? plans.SelectMany(p => p.Lines).ToArray();
             // For invoices the department check uses the header's BolumKodu. The session
             // department is still the one hashed into the version.
             string department = menu.BolumNo ?? menu.AktifKullanici!.DefaultDepartmentCode ?? "";
-            await DemandPostingDepartment(type != DocumentAccountingKind.Fatura ? department
+            await DemandPostingDepartment(type != DocumentAccountingKind.Invoice ? department
                 : Convert.ToString(DocumentAccountingCodeStore.Value(state.Header, "BolumKodu")) ?? "", ct);
             string version = Convert.ToHexString(SHA256.HashData(JsonSerializer.SerializeToUtf8Bytes(
                 new { state.Version, department, invoicePlan, plans })));
@@ -118,8 +118,8 @@ sealed partial class DocumentAccountingCodeService
             settings.CommandTimeoutSeconds, ct, ("@id", id), ("@company", context.Company));
         var row = rows.SingleOrDefault() ?? throw new ErpAccessDeniedException();
         var store = new DocumentAccountingCodeStore(c, t, context, settings.CommandTimeoutSeconds);
-        var state = await store.Load(DocumentAccountingDefinition.Get(DocumentAccountingKind.Fatura, Convert.ToInt32(row["Turu"])),
-            id, company, ct, allowPostedReceipt: true);
+        var state = await store.Load(DocumentAccountingDefinition.Get(DocumentAccountingKind.Invoice, Convert.ToInt32(row["Turu"])),
+            id, company, ct, posting: true);
         var plan = await store.Posting(state, id, ct);
         return await new DocumentPostingWriter(c, t, context, settings.CommandTimeoutSeconds).Invoice(id, state, plan, ct);
     }

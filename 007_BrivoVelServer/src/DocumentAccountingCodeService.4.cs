@@ -49,7 +49,7 @@ sealed partial class DocumentAccountingCodeService
             SqlConnection c = source ?? owned!;
             if (owned is not null) await c.OpenAsync(ct);
             // Company card documents are read with a fixed type in place of a Turu column.
-            string turu = kind == DocumentAccountingKind.FirmaKrediKarti ? "CAST(11 AS int) Turu" : "Turu";
+            string turu = kind == DocumentAccountingKind.CompanyCard ? "CAST(11 AS int) Turu" : "Turu";
             var rows = await SqlRowReader.Read(c, transaction,
                 $"SELECT {turu} FROM dbo.[{mode.Table}] WHERE [{mode.Key}]=@id AND SirketKodu=@company",
                 settings.CommandTimeoutSeconds, ct, ("@id", id), ("@company", menu.SirketNo));
@@ -65,7 +65,7 @@ sealed partial class DocumentAccountingCodeService
             await system.OpenAsync(ct);
             // Non-admins are refused when their price and amount fields are closed or their row is
             // missing. Cheque documents skip this check.
-            if (!user.Admin && kind != DocumentAccountingKind.CekSenet)
+            if (!user.Admin && kind != DocumentAccountingKind.Cheque)
             {
                 var flags = await SqlRowReader.Read(system, null,
                     "SELECT DigerYetkiFiyatTutarsalAlanlarKapali FROM dbo.Kullanicilar WHERE ID=@id",

@@ -47,7 +47,7 @@ sealed partial class DocumentAccountingCodeService
                 try { _ = await store.Load(boundMode, id, company, ct, false, true); }
                 catch (DocumentAccountingRedirectException target)
                 {
-                    (_, _) = await Access(DocumentAccountingKind.Fatura, target.Id, false, ct, c, t);
+                    (_, _) = await Access(DocumentAccountingKind.Invoice, target.Id, false, ct, c, t);
                 }
                 items.Add(new { id, no = row["No"], date = row["Tarih"] });
             }

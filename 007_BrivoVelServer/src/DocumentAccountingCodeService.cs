@@ -60,7 +60,7 @@ sealed partial class DocumentAccountingCodeService(FormMenu menu, ErpIdentitySer
             int id = Convert.ToInt32(row["BelgeId"]);
             // Every document is checked on this connection and transaction. One denial throws and
             // aborts the whole batch.
-            var (mode, context) = await Access(DocumentAccountingKind.Fatura, id, save, ct, c, t, "13-2-7");
+            var (mode, context) = await Access(DocumentAccountingKind.Invoice, id, save, ct, c, t, "13-2-7");
             var store = new DocumentAccountingCodeStore(c, t, context, settings.CommandTimeoutSeconds);
             var state = await store.Load(mode, id, company, ct, true);
             states.Add((mode, id, store, state));
@@ -142,7 +142,7 @@ sealed partial class DocumentAccountingCodeService(FormMenu menu, ErpIdentitySer
                 // Missing accounts are not guessed and existing codes are not cleared. The index
                 // is the row's position in state.Rows.
                 List<DocumentAccountingChange> changes = state.Rows.Select((row, index) => (row, index))
-                    .Where(x => x.row.HesapId > 0 && DocumentAccountingBindings.Resolve(DocumentAccountingKind.Fatura, x.row) is not null)
+                    .Where(x => x.row.HesapId > 0 && DocumentAccountingBindings.Resolve(DocumentAccountingKind.Invoice, x.row) is not null)
                     .Select(x => new DocumentAccountingChange(x.index, x.row.HesapId)).ToList();
                 // The store gets its own current scope and version, so its per-document check
                 // passes. Staleness was already covered by the bulk version.
@@ -202,7 +202,7 @@ sealed partial class DocumentAccountingCodeService(FormMenu menu, ErpIdentitySer
         {
             // State is null on this path and must not be read; the method returns here.
             await t.RollbackAsync(ct);
-            await Access(DocumentAccountingKind.Fatura, target.Id, false, ct);
+            await Access(DocumentAccountingKind.Invoice, target.Id, false, ct);
             return new { redirect = "Invoice", id = target.Id };
         }
         // Edit right is checked against the resolved document's own program, not 13-2-7.
@@ -214,7 +214,7 @@ sealed partial class DocumentAccountingCodeService(FormMenu menu, ErpIdentitySer
             id,
             kind = mode.Kind.ToString(),
             title = mode.Title,
-            form = mode.Kind == DocumentAccountingKind.Fatura ? "FormBelgeMuhasebeKodlari" : mode.Kind == DocumentAccountingKind.KasaFisi ? "FormMuhasebeKodlariKasaFisi" : mode.Kind == DocumentAccountingKind.BankaFisi ? "FormMuhasebeKodlariBankaFisi" : mode.Kind == DocumentAccountingKind.CariFisi ? "FormMuhasebeKodlariCariFisi" : mode.Kind == DocumentAccountingKind.CekSenet ? "FormMuhasebeKodlariCekSenet" : "FormMuhasebeKodlariFirmaKrediKarti",
+            form = mode.Kind == DocumentAccountingKind.Invoice ? "FormBelgeMuhasebeKodlari" : mode.Kind == DocumentAccountingKind.Cash ? "FormMuhasebeKodlariKasaFisi" : mode.Kind == DocumentAccountingKind.Bank ? "FormMuhasebeKodlariBankaFisi" : mode.Kind == DocumentAccountingKind.Customer ? "FormMuhasebeKodlariCariFisi" : mode.Kind == DocumentAccountingKind.Cheque ? "FormMuhasebeKodlariCekSenet" : "FormMuhasebeKodlariFirmaKrediKarti",
             no = Convert.ToString(DocumentAccountingCodeStore.Value(state.Header, "No"))!,
             date = DocumentAccountingCodeStore.Value(state.Header, "Tarih"),
             scope = store.Scope(mode, id),

@@ -203,7 +203,7 @@ internal sealed class DocumentAccountingCodeStore
             ("@id", Number(header, "KasaId")), ("@company", context.Company), ("@date", date)) is { Count: > 0 };
         if (kasaLock) throw new CardRuleException("Kasa geçmişi kilitli; muhasebe kodları değiştirilemez.");
         // A card spend linked to a document or a dekont fişi must be edited from that record.
-        if (mode.Kind == DocumentAccountingKind.CardSpend)
+        if (mode.Kind == DocumentAccountingKind.CompanyCard)
         {
             if (await SqlRowReader.Read(connection, transaction,
                 "SELECT TOP(1) BelgeId FROM dbo.Belgeler WITH(HOLDLOCK) WHERE PesinKartHarcamaId=@id AND SirketKodu=@company",
@@ -239,7 +239,7 @@ internal sealed class DocumentAccountingCodeStore
         bool posted = Value(header, "Muhasebelesti") is true || Number(header, "MuhasebeFisId") > 0;
         if (mode.Detail != null)
         {
-            var extra = mode.Kind == DocumentAccountingKind.PosClosing ? " AND h.HareketModul=2" : mode.Kind == DocumentAccountingKind.CardSpend ? " AND h.HareketModul=8 AND h.Turu=11" : "";
+            var extra = mode.Kind == DocumentAccountingKind.Customer ? " AND h.HareketModul=2" : mode.Kind == DocumentAccountingKind.CompanyCard ? " AND h.HareketModul=8 AND h.Turu=11" : "";
             // This uses the same filter as the detail read below. Detail rows of another company,
             // or with a NULL company, reject the request rather than vanishing from the snapshot.
             var denied = await SqlRowReader.Read(connection, transaction,
@@ -304,7 +304,7 @@ internal sealed class DocumentAccountingCodeStore
 
         // The redirect for a linked sales invoice is checked before the posted check, so it wins
         // even when the document is marked posted.
-        if (mode.Kind == DocumentAccountingKind.SalesInvoice && Value(header, "FaturaModulu") is true && Number(header, "BagliBelgeFaturaId") > 0)
+        if (mode.Kind == DocumentAccountingKind.Invoice && Value(header, "FaturaModulu") is true && Number(header, "BagliBelgeFaturaId") > 0)
             throw new DocumentAccountingRedirectException(Number(header, "BagliBelgeFaturaId"));
         if (posted)
         {

@@ -292,7 +292,7 @@ internal sealed class DocumentPostingWriter(SqlConnection connection, SqlTransac
             var hidden = plan.Hidden ?? (state.Company.GizliBelgeYapisiFiiliGercekSeklindeOlsun == true ? (bool?)null : false);
             var id = await SourcePostingWrite("MuhasebeFisleri", "Id", 0, new() { ["No"] = number.Preview, ["Turu"] = (short)1, ["SirketKodu"] = bank.Company, ["BolumKodu"] = department, ["Tarih"] = plan.Date,
                 ["Aciklama"] = description,
-                ["Aciklama2"] = Clip(HeaderText("Aciklama")), ["Aciklama3"] = kind, ["Aciklama4"] = HeaderText("No"), ["Aciklama5"] = mode.Kind == BrivoVel.Application.AccountingCodes.DocumentAccountingKind.CheckCancel ? "" : HeaderText("BelgeNo"),
+                ["Aciklama2"] = Clip(HeaderText("Aciklama")), ["Aciklama3"] = kind, ["Aciklama4"] = HeaderText("No"), ["Aciklama5"] = mode.Kind == BrivoVel.Application.AccountingCodes.DocumentAccountingKind.Cheque ? "" : HeaderText("BelgeNo"),
                 ["FormBaBs"] = false, ["EdefterBelgeNo"] = HeaderText("No"), ["EdefterBelgeTarihi"] = HeaderValue("Tarih"), ["EDefterBelgeTuru"] = 6, ["EDefterBelgeTuruYazi"] = "Makbuz", ["EdefterBelgeYok"] = false,
                 ["EdefterOdemeKaydiDegil"] = false, ["EdefterOdemeTuru"] = mode.Kind == BrivoVel.Application.AccountingCodes.DocumentAccountingKind.Bank ? 4 : 2, ["EdefterOdemeTuruYazi"] = mode.Kind == BrivoVel.Application.AccountingCodes.DocumentAccountingKind.Bank ? "Banka" : "Cari Vadeli", ["GizliBelge"] = hidden,
                 ["Kaydeden"] = actor, ["KayitTarihi"] = now, ["EkleyenKullaniciId"] = bank.UserId, ["EkleyenKullaniciAdiSoyadi"] = actor, ["EklemeZamani"] = now,

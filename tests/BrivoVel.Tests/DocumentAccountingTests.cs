@@ -17,7 +17,7 @@ public class DocumentAccountingTests
         snapshot.Belgeler.Add(new Belgeler { BelgeId = 10, Turu = 8, CariId = 7, MuhasebeHesabi = 3, GenelToplam = 1200m });
         snapshot.BelgeDetaylari.Add(new BelgeDetaylari { ID = 11, BelgeId = 10, ErpMalzemeId = 5, MalzemeId = 5, MalzemeAdi = "Sandalye", Net = 1000m, Kdv = 200m, KdvOran = 20m, MuhasebeHesabi = 1, KdvMuhasebeHesabi = 2 });
 
-        var rows = new DocumentAccountingProjection(snapshot, new Sirketler { SirketKodu = "01" }).Project(DocumentAccountingKind.Document, 10);
+        var rows = new DocumentAccountingProjection(snapshot, new Sirketler { SirketKodu = "01" }).Project(DocumentAccountingKind.Invoice, 10);
 
         Assert.Equal(3, rows.Count);
         Assert.Contains(rows, r => r.HesapKodu == "600.01" && r.Alacak == 1000m);

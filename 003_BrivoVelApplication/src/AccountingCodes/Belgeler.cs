@@ -49,4 +49,14 @@ public sealed class Belgeler
     public int? KasaId { get; set; }
     public int? KrediKartiId { get; set; }
     public string? No { get; set; }
+    public DateTime? Tarih { get; set; }
+    public string? BolumKodu { get; set; }
+    public string? AmbarKodu { get; set; }
+    public string? Aciklama { get; set; }
+    public string? BelgeNo { get; set; }
+    public bool? GizliBelge { get; set; }
+    public string? EkleyenKullaniciAdiSoyadi { get; set; }
+    public DateTime? EklemeZamani { get; set; }
+    public string? DuzeltenKullaniciAdiSoyadi { get; set; }
+    public DateTime? DuzeltmeZamani { get; set; }
 }

@@ -13,4 +13,9 @@ public sealed class CekSenetBordrolari
     public string? No { get; set; }
     public DateTime? Tarih { get; set; }
     public short? Turu { get; set; }
+    public string? BelgeNo { get; set; }
+    public string? EkleyenKullaniciAdiSoyadi { get; set; }
+    public DateTime? EklemeZamani { get; set; }
+    public string? DuzeltenKullaniciAdiSoyadi { get; set; }
+    public DateTime? DuzeltmeZamani { get; set; }
 }

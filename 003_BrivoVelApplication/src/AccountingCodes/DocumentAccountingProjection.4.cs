@@ -224,7 +224,7 @@ namespace BrivoVel.Application.AccountingCodes
 
             return kind switch
             {
-                DocumentAccountingKind.Document => this.Invoice(id),
+                DocumentAccountingKind.Invoice => this.Invoice(id),
                 DocumentAccountingKind.Cash => this.Cash(id),
                 DocumentAccountingKind.Bank => this.Bank(id),
                 DocumentAccountingKind.Customer => this.Customer(id),

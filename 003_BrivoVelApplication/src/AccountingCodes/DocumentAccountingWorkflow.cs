@@ -3,7 +3,7 @@ namespace BrivoVel.Application.AccountingCodes;
 
 public enum DocumentAccountingKind
 {
-    Document,
+    Invoice,
     Cash,
     Bank,
     Customer,
@@ -31,7 +31,7 @@ public static class DocumentAccountingBindings
         // any table is picked.
         if (row.Id <= 0) return null;
 
-        if (kind == DocumentAccountingKind.Document)
+        if (kind == DocumentAccountingKind.Invoice)
             return ResolveDocument(row);
 
         if (kind == DocumentAccountingKind.CompanyCard)
