@@ -2,11 +2,10 @@ using System.Linq;
 using System.Text.Json;
 using Microsoft.Data.SqlClient;
 using BrivoVel.Contracts;
-using static BrivoVel.Server.ErpDb;
 
 namespace BrivoVel.Server;
 
-internal sealed partial class ChequeReceiptStore(ErpDb db)
+internal sealed partial class ChequeReceiptStore
 {
     public async Task<object> Bootstrap(BrivoVel.Application.ChequeReceiptInput input,
                                         System.Threading.CancellationToken ct)

@@ -7,7 +7,7 @@ namespace BrivoVel.Server;
 
 internal sealed partial class ChequeReceiptStore
 {
-    public async Task<int> Save(ChequeReceiptSaveRequest input, CancellationToken ct)
+    public async Task<int> Save(ChequeReceiptInput input, CancellationToken ct)
     {
         DemandType(input.Type);
         afterAccessCheck();

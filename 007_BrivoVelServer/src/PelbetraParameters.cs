@@ -45,7 +45,7 @@ internal sealed class PelbetraParameters(SqlConnection db,BankContext context,in
   if(row!=null)foreach(var key in values.Keys.ToArray())if(row.GetValueOrDefault(key)==null&&(values[key] is ""||(values[key] is bool y&&y)))values.Remove(key);
   SqlRecordSchema.Validate(await SqlRecordSchema.Read(db,tx,"PelbetraParametre",timeout,ct),values,row==null);
   var id=await SqlRecordWriter.Write(db,tx,"PelbetraParametre","Id",row==null?0:Convert.ToInt32(row["Id"]),values,timeout,ct);
-  await ErpBusinessLog.Write(db,tx,timeout,context.Company,context.UserId,context.UserName,0,0,id,"Pelbetra parametreleri",row==null,ct,auditDatabase:auditDatabase);
+  await ErpBusinessLog.Write(db,tx,timeout,context.Company,context.UserId,context.UserName,0,0,id,"Pelbetra parametreleri",row==null,ct,logDatabase:auditDatabase);
   // If reauthorize throws, the transaction is disposed without commit, so the write and the audit
   // entry roll back together.
   await reauthorize(ct);await tx.CommitAsync(ct);
