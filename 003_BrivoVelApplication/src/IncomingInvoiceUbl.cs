@@ -142,6 +142,35 @@ public static class IncomingInvoiceUbl
         // surplus is cut after being flagged above.
         return [.. values.Take(6).Concat(Enumerable.Repeat(0m, 6)).Take(6)];
     }
+    public static IncomingInvoiceDocument Parse(byte[] xml)
+    {
+        var roots = Load(xml).Descendants(XName.Get("Invoice", "urn:oasis:names:specification:ubl:schema:xsd:Invoice-2")).Take(2).ToArray();
+        if (roots.Length != 1) throw new ArgumentException("UBL içinde tek fatura belgesi bekleniyor.");
+        var root = roots[0]; List<string> blockers = [];
+        if (!DateTime.TryParseExact(Text(root, Cbc + "IssueDate"), "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var date)) throw new ArgumentException("UBL fatura tarihi geçersiz.");
+        XElement? Party(string name) => root.Element(Cac + name)?.Element(Cac + "Party");
+        string TaxId(XElement? party) => party?.Elements(Cac + "PartyIdentification").Select(p => p.Element(Cbc + "ID")).FirstOrDefault(p => p?.Attribute("schemeID")?.Value is "VKN" or "TCKN")?.Value.Trim() ?? "";
+        string Name(XElement? party) { var a = Text(party?.Element(Cac + "PartyName"), Cbc + "Name"); if (a.Length == 0) a = Text(party?.Element(Cac + "PartyLegalEntity"), Cbc + "RegistrationName"); var person = party?.Element(Cac + "Person"); return a.Length > 0 ? a : $"{Text(person, Cbc + "FirstName")} {Text(person, Cbc + "FamilyName")}".Trim(); }
+        XElement[] Subtotals(XElement node, string total) => node.Elements(Cac + total).SelectMany(t => t.Elements(Cac + "TaxSubtotal")).ToArray();
+        var currency = Text(root, Cbc + "DocumentCurrencyCode"); if (currency == "TL") currency = "TRY";
+        var rawLines = root.Elements(Cac + "InvoiceLine").ToArray();
+        if (rawLines.Length == 0) throw new ArgumentException("UBL faturasında kalem bulunamadı.");
+        var lines = rawLines.Select(l =>
+        {
+            var item = l.Element(Cac + "Item"); var parts = Subtotals(l, "TaxTotal"); var vat = parts.FirstOrDefault(p => IncomingInvoiceTaxes.Code(p) == "0015"); var withholding = Subtotals(l, "WithholdingTaxTotal").FirstOrDefault();
+            return new IncomingInvoiceLine(Text(l, Cbc + "ID"), Text(item?.Element(Cac + "SellersItemIdentification"), Cbc + "ID"), Text(item, Cbc + "Name"), l.Element(Cbc + "InvoicedQuantity")?.Attribute("unitCode")?.Value ?? "", Number(l, Cbc + "InvoicedQuantity"), Number(l.Element(Cac + "Price"), Cbc + "PriceAmount"),
+                Number(vat, Cbc + "Percent"), Number(l, Cbc + "LineExtensionAmount"), Number(vat, Cbc + "TaxAmount"), Discounts(l, blockers), Text(item, Cbc + "Description"), Text(vat?.Element(Cac + "TaxCategory"), Cbc + "TaxExemptionReasonCode"),
+                withholding?.Element(Cac + "TaxCategory")?.Element(Cac + "TaxScheme")?.Element(Cbc + "TaxTypeCode")?.Value.Trim() ?? "", Number(withholding, Cbc + "Percent"), Number(withholding, Cbc + "TaxAmount"),
+                Text(item?.Element(Cac + "ManufacturersItemIdentification"), Cbc + "ID"), Text(item?.Element(Cac + "BuyersItemIdentification"), Cbc + "ID"), IncomingInvoiceTaxes.LineTax(parts, blockers));
+        }).ToArray();
+        var header = Subtotals(root, "TaxTotal");
+        lines = IncomingInvoiceTaxes.Resolve(lines, rawLines, header, currency, blockers);
+        var totals = root.Element(Cac + "LegalMonetaryTotal");
+        var rate = currency is "TRY" or "" ? 1 : Number(root.Element(Cac + "PricingExchangeRate"), Cbc + "CalculationRate", 1);
+        return new IncomingInvoiceDocument(Text(root, Cbc + "ID"), Text(root, Cbc + "UUID"), date, currency, Text(root, Cbc + "InvoiceTypeCode"), Text(root, Cbc + "ProfileID"), TaxId(Party("AccountingSupplierParty")), Name(Party("AccountingSupplierParty")),
+            Number(totals, Cbc + "TaxExclusiveAmount"), header.Where(p => IncomingInvoiceTaxes.Code(p) == "0015").Sum(p => Number(p, Cbc + "TaxAmount")), Number(totals, Cbc + "PayableAmount"), lines, [.. blockers],
+            TaxId(Party("AccountingCustomerParty")), Name(Party("AccountingCustomerParty")), rate, header.Where(p => IncomingInvoiceTaxes.Code(p) != "0015").Sum(p => Number(p, Cbc + "TaxAmount")), root.Elements(Cac + "WithholdingTaxTotal").Sum(t => Number(t, Cbc + "TaxAmount")));
+    }
     public static void ValidateTransfer(IncomingInvoiceDocument source, InvoiceEditInput input, InvoiceAmounts amounts)
     {
         // Lines allow a 0.02 gap for rounding. The totals further down must match exactly after

@@ -35,7 +35,7 @@ internal sealed partial class IncomingInvoiceService
         CancellationToken ct, string? envelope = null)
     {
         var identifiers = await CompanyIdentifiers(ct);
-        var provider = await PostboxConnection(ct, transaction: null);
+        var provider = await PostboxConnection(ct);
         using var archive = new SqlConnection(provider);
         await archive.OpenAsync(ct);
         using var select = new SqlCommand("", archive) { CommandTimeout = aknj.CommandTimeoutSeconds };

@@ -37,6 +37,8 @@ internal sealed partial class IncomingInvoiceService {
         using var inputXml = IncomingInvoiceUbl.Reader(inner);
         // Single throws when the header is missing or repeated.
         var header = XDocument.Load(inputXml).Descendants().Single(e => e.Name.LocalName == "StandardBusinessDocumentHeader");
+        IncomingApplicationResponseUbl.UblPartiBilgisi Party(string name) { var p = document.Element(cac + name); var a = p?.Element(cac + "PostalAddress"); var country = a?.Element(cac + "Country"); var person = p?.Element(cac + "Person"); return new() { VknoTckn = Field(p?.Element(cac + "PartyIdentification"), "ID"), Unvan = Field(p?.Element(cac + "PartyName"), "Name"), Website = Field(p, "WebsiteURI"), Sokak = Field(a, "StreetName"), BinaNo = Field(a, "BuildingNumber"), Ilce = Field(a, "CitySubdivisionName"), Il = Field(a, "CityName"), PostaKodu = Field(a, "PostalZone"), UlkeKodu = Field(country, "IdentificationCode"), UlkeAdi = Field(country, "Name"), VergiDairesi = Field(p?.Element(cac + "PartyTaxScheme")?.Element(cac + "TaxScheme"), "Name"), Ad = Field(person, "FirstName"), Soyad = Field(person, "FamilyName") }; }
+        string Label(string name) => header.Elements().FirstOrDefault(e => e.Name.LocalName == name)?.Elements().FirstOrDefault(e => e.Name.LocalName == "Identifier")?.Value.Trim() ?? "";
         return new DirectResponseWork {
             Number = Text(queued, "ResponseNumber"), Uuid = Text(queued, "ResponseUuid"), EnvelopeUuid = Text(queued, "EnvelopeUuid"), InvoiceUuid = Text(queued, "InvoiceUuid"),
             InvoiceNumber = Text(source, "FaturaNo"), SourceEnvelope = Text(source, "EnvelopeUUID"), Response = Text(queued, "ResponseCode"), Explanation = Text(queued, "Explanation"),
@@ -169,6 +171,9 @@ internal sealed partial class IncomingInvoiceService {
     /// </summary>
     private static decimal Amount(Dictionary<string, object?> row, string field) => row.GetValueOrDefault(field) is null or DBNull ? 0 : Convert.ToDecimal(row[field]);
     private static string Text(Dictionary<string, object?> row, string field) => Convert.ToString(row.GetValueOrDefault(field)) ?? "";
+    private static string Field(XElement? node, string name) => node?.Element(IncomingInvoiceUbl.Cbc + name)?.Value.Trim() ?? "";
+    private static string Text(XElement? node, string name) => Field(node, name);
+    private static string V(XElement? node, string name) => Field(node, name);
     /// <summary>
     /// An empty department or code places no restriction on that dimension. Hidden types apply only
     /// when customer is true.

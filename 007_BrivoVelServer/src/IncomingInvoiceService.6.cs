@@ -160,11 +160,13 @@ internal sealed partial class IncomingInvoiceService
             appRow.FiyatFarkYuzde = appRow.SonSatisNetFiyat == 0 ? 0 : appRow.FiyatFarki / appRow.SonSatisNetFiyat * 100;
             IncomingReturnAnalysisRules.Evaluate(appRow, customerId); rows.Add(appRow);
         }
-        var categories = await ReturnCategories(c, t, customerId, customers, rows.ToArray(), byId, ct);
+        var categories = await CategorySummary(customers, c, t, ct, customerId, rows.ToArray(), byId!);
         // Rows are hashed without EslesmeSekli, so the same materials and figures give the same
         // checksum whichever rule matched them. The source bytes are hashed first and included as
         // their own hash.
         string context = Convert.ToHexString(SHA256.HashData(JsonSerializer.SerializeToUtf8Bytes(new { sourceChecksum = Convert.ToHexString(SHA256.HashData(Bytes(source))), company = Context.SirketNo, customer = customerId, categories, rows = rows.Select(r => JsonSerializer.SerializeToElement(r).EnumerateObject().Where(p => p.Name != "EslesmeSekli").ToDictionary(p => p.Name, p => p.Value)) })));
         return new(input.Id, Version(source), customerId, Text(customer, "Kodu"), Text(customer, "Adi"), doc.Number, rows.ToArray(), IncomingReturnAnalysisRules.Difference(rows), context, previousCode != "", Text(source, "IadeAnalizNotlari"), [.. materialIds], categories);
     }
+    // A sale's net unit price; 0 when there is no such sale.
+    private static decimal PriceLineNet(Dictionary<string, object?>? sale) => sale is null || Amount(sale, "AnaMiktari") == 0 ? 0 : Amount(sale, "Net") / Amount(sale, "AnaMiktari");
 }

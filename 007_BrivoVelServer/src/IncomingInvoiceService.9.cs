@@ -22,7 +22,7 @@ internal sealed partial class IncomingInvoiceService
    if (!groups.TryGetValue(kod, out var g)) groups[kod] = g = new IncomingReturnAnalysisRules.KategoriOzetSatiri { KategoriKodu = kod };
    return g;
   }
-  foreach (var r in lines.Where(r => access.CategoryAllowed(Text(r, "BolumKodu"), Text(r, "YetkiKodu"))))
+  foreach (var r in lines.Where(r => Allowed(access, r)))
   {
     var g = Group(Text(r, "Kategorikodu"));
     var tur = (int)Amount(r, "Turu");

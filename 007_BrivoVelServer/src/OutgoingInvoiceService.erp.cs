@@ -5,7 +5,7 @@ using BrivoVel.Application;
 namespace BrivoVel.Server;
 sealed partial class OutgoingInvoiceService
 {
-    private async Task<Work> BuildAsync(SqlConnection connection, SqlTransaction transaction, string kind, int id, bool asset, EDocumentAccess access, UbiOptions options, CancellationToken ct)
+    private async Task<Work> Snapshot(SqlConnection connection, SqlTransaction transaction, string kind, int id, bool asset, OutgoingOptions options, CustomerAccess access, CancellationToken ct)
     {
         var (sh,cariRows,cari)=await AuthorizedDocument(connection,transaction,kind,id,asset,access,ct);
         using var con=db.SistemBaglantisiOlustur(); await con.OpenAsync(ct);
