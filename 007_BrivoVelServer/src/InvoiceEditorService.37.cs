@@ -67,15 +67,11 @@ internal sealed partial class InvoiceEditorService
     /// </summary>
     internal static string RowFingerprint(Dictionary<string,object?> row)=>JsonSerializer.Serialize(row.Where(p=>p.Key!="CariHareketId").OrderBy(p=>p.Key,StringComparer.Ordinal));
     sealed record ElectronicCheckDecision(int Id,Dictionary<string,object?> Customer,bool? Electronic,string Alias,bool ChangeInvoice);
-    /// <summary>The access a record check runs under.</summary>
-    struct fxz{public CustomerAccess access;}
-    /// <summary>What SaveSettlement shares with its settlement rows: the edit mode, the old settlement, the input and the document's GizliBelge.</summary>
-    struct gbe{public bool same;public InvoiceSettlementState old;public InvoiceEditInput input;public object? documentVisibility;}
-    static void EnsureRecordAccess(Dictionary<string,object?> row,ref fxz a,bool customer=false)
+    static void EnsureRecordAccess(Dictionary<string,object?> row,CustomerAccess access,bool customer=false)
     {
         // The hidden-type check runs only for customer rows, and unrestricted access skips it. The
         // record scope check always applies.
-        if(!RecordInScope(a.access,row)||(customer&&!a.access.Unrestricted&& a.access.HiddenTypes.Contains((short)N(row,"Turu"))))throw new ErpAccessDeniedException();
+        if(!RecordInScope(access,row)||(customer&&!access.Unrestricted&& access.HiddenTypes.Contains((short)N(row,"Turu"))))throw new ErpAccessDeniedException();
         // Only a stored boolean false blocks access. A missing or null Aktif value lets the row
         // through.
         var active=row.GetValueOrDefault("Aktif");if(active is false)throw new ErpAccessDeniedException();
@@ -102,11 +98,11 @@ internal sealed partial class InvoiceEditorService
     /// is 0. SingleOrDefault throws if the old rows hold more than one entry for the same table.
     /// KrediKartHarcama rows keep their key in HarcamaId; every other table uses ID.
     /// </summary>
-    private int ExistingSettlementId(string table, ref gbe a) => a.same ? (int)N(a.old.Rows.SingleOrDefault(r => r.Table == table)?.Data ?? new(), table == "KrediKartHarcama" ? "HarcamaId" : "ID") : 0;
+    private int ExistingId(InvoiceSettlementState old, bool same, string table) => same ? (int)N(old.Rows.SingleOrDefault(r => r.Table == table)?.Data ?? new(), table == "KrediKartHarcama" ? "HarcamaId" : "ID") : 0;
     /// <summary>
     /// Each call builds a new dictionary, so callers can add table-specific columns without
     /// affecting other settlement rows.
     /// </summary>
-    private Dictionary<string, object?> SettlementBase(ref gbe a) => new() { ["SirketKodu"] = aitp.SirketNo, ["BolumKodu"] = a.input.Department, ["CariId"] = a.input.CustomerId, ["Tarih"] = a.input.Date, ["GizliBelge"] = a.documentVisibility };
+    private Dictionary<string, object?> NewRow(InvoiceEditInput input, object? documentVisibility) => new() { ["SirketKodu"] = aitp.SirketNo, ["BolumKodu"] = input.Department, ["CariId"] = input.CustomerId, ["Tarih"] = input.Date, ["GizliBelge"] = documentVisibility };
     internal static string AuditValue(Dictionary<string,object?> row,string key)=>RecordAuditHtml.Value(row.GetValueOrDefault(key));
 }

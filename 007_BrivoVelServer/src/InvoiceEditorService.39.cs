@@ -48,10 +48,9 @@ internal sealed partial class InvoiceEditorService
     if (settlement.Mode == "cash" && Math.Max(1, (int)N(account, "DovizTuru")) != input.Currency.Type)
       throw new CardRuleException("Kasa ve faturanın para birimi aynı olmalıdır; çapraz dövizli kapalı ödeme desteklenmiyor.", 409, null);
 
-    // With the same mode, the old rows are updated in place through ExistingSettlementId, even if the
+    // With the same mode, the old rows are updated in place through ExistingId, even if the
     // account changed. Only a mode change deletes them and inserts new ones.
     var same = settlement.Mode == old.Input.Mode;
-    var a = new gbe { same = same, old = old, input = input, documentVisibility = documentVisibility };
     if (!same)
     {
       await SqlOwnedRecordGraph.DemandRemovable(c, t,
@@ -86,8 +85,8 @@ internal sealed partial class InvoiceEditorService
       var user = _session.AktifKullanici;
       var actor = user.DisplayName + " · Web App";
       var table = mode == "cash" ? "KasaFisleri" : mode == "card" ? "KrediKartHarcama" : "CariHareketFisleri";
-      var id = ExistingSettlementId(table, ref a);
-      var record = SettlementBase(ref a);
+      var id = ExistingId(old, same, table);
+      var record = NewRow(input, documentVisibility);
 
       // An existing entry keeps its number. Card entries use "KF" plus the invoice number, e.g.
       // "A12" gives "KFA12". Other modes draw a new number.
@@ -158,7 +157,7 @@ internal sealed partial class InvoiceEditorService
       var module = mode == "cash" ? 4 : mode == "card" ? 8 : 2;
       // Card payments and cash purchases are outgoing. Cash sales and POS receipts are incoming.
       var outgoing = mode == "card" || mode == "cash" && !sales;
-      var movement = SettlementBase(ref a);
+      var movement = NewRow(input, documentVisibility);
       movement["HareketModul"] = module;
       movement["HareketBelgeId"] = id;
       movement["Turu"] = mode == "cash" ? sales ? 1 : 10 : mode == "card" ? 11 : 2;
@@ -178,7 +177,7 @@ internal sealed partial class InvoiceEditorService
       movement["DegistirmeTarihi"] = now;
       movement["DegistirenKullanici"] = actor;
       // The creation stamp is set only on insert, so an update keeps the original one.
-      if (ExistingSettlementId("CariHareketleri", ref a) == 0)
+      if (ExistingId(old, same, "CariHareketleri") == 0)
       {
         movement["KayitTarihi"] = now;
         movement["KaydedenKullanici"] = actor;
@@ -203,11 +202,11 @@ internal sealed partial class InvoiceEditorService
         movement["DovizTutar"] = InvoiceCurrencyRules.Foreign(total, input.Currency, 5);
       }
 
-      var movementId = await Write(c, t, "CariHareketleri", "ID", ExistingSettlementId("CariHareketleri", ref a), movement, ct);
+      var movementId = await Write(c, t, "CariHareketleri", "ID", ExistingId(old, same, "CariHareketleri"), movement, ct);
 
       if (mode != "cash")
       {
-        var bank = SettlementBase(ref a);
+        var bank = NewRow(input, documentVisibility);
         bank["BankaId"] = (int)N(account, "BankaHesapId");
         bank["HareketModul"] = module;
         bank["HareketBelgeId"] = id;
@@ -225,14 +224,14 @@ internal sealed partial class InvoiceEditorService
         bank["Komisyon"] = mode == "pos" ? total * N(account, "KomisyonOrani") / 100m : 0m;
         bank["PlasiyerId"] = input.SalespersonId;
         bank["ProjeId"] = input.Lines[0].Extra?.ProjectId ?? 0;
-        if (ExistingSettlementId("BankaHareketleri", ref a) == 0)
+        if (ExistingId(old, same, "BankaHareketleri") == 0)
           bank["KayitTarihi"] = now;
         if (mode == "card")
           bank["KrediKartiHarcamaFisId"] = id;
         else
           bank["VisaPosId"] = settlement.AccountId;
 
-        var bankId = await Write(c, t, "BankaHareketleri", "ID", ExistingSettlementId("BankaHareketleri", ref a), bank, ct);
+        var bankId = await Write(c, t, "BankaHareketleri", "ID", ExistingId(old, same, "BankaHareketleri"), bank, ct);
 
         // The card header is written before the movement and bank ids exist, so it is patched with
         // them afterwards.
@@ -243,7 +242,7 @@ internal sealed partial class InvoiceEditorService
             ["CariFisId"] = movementId,
             ["BankaHareketId"] = bankId
           }, ct);
-          await Write(c, t, "KrediKartHarcamaDetay", "ID", ExistingSettlementId("KrediKartHarcamaDetay", ref a), new Dictionary<string, object>
+          await Write(c, t, "KrediKartHarcamaDetay", "ID", ExistingId(old, same, "KrediKartHarcamaDetay"), new Dictionary<string, object>
           {
             ["HarcamaId"] = id,
             ["KrediKartId"] = settlement.AccountId,

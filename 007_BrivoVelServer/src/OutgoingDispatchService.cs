@@ -10,7 +10,7 @@ internal sealed class OutgoingDispatchService(FormMenu menu, ElectronicDispatchS
     internal IOutgoingUblBuilder Builder { get; init; } = new ErpOutgoingUblBuilder("QuantumDispatchUbl.exe");
     internal IErpElectronicTransport Transport { get; init; } = new ErpElectronicBridge(configuration);
     internal IErpElectronicSendLicense License { get; init; } = new ErpElectronicSendLicense(configuration, 7);
-    internal Func<bool> ModuleActive { get; init; } = () => new ErpElectronicModuleLicense(configuration).Read().Active;
+    internal Func<bool> ModuleActive { get; init; } = () => new ErpElectronicModuleLicense(configuration).Read().Dispatch;
     /// <summary>
     /// Null becomes an empty string, and the result is always trimmed.
     /// </summary>

@@ -89,6 +89,7 @@ internal sealed partial class OutgoingInvoiceService
         // an empty code.
         if (!access.Unrestricted && customers.Any(card => !access.Codes.Contains(S(card, "YetkiKodu")))) throw new ErpAccessDeniedException();
         return (header, customers, customer);
+        Task<List<Dictionary<string, object>>> ErpRows(string sql, params (string, object)[] parameters) => SqlRowReader.Read(c, t, sql, anoa.CommandTimeoutSeconds, ct, parameters);
     }
     private static void ValidateUbl(Work work, byte[] xml)
     {

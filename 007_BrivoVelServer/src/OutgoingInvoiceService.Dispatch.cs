@@ -16,7 +16,7 @@ namespace BrivoVel.Server;
 
 internal sealed partial class OutgoingInvoiceService
 {
-    public async Task<object> GonderAsync(string kind, OutgoingInvoiceRequest input, CancellationToken ct)
+    public async Task<object> Send(string kind, OutgoingSendInput input, CancellationToken ct)
     {
         var access = await Authorize(kind, ct);
         await AuthorizeSend(ct);

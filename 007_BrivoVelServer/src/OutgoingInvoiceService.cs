@@ -14,7 +14,7 @@ internal sealed partial class OutgoingInvoiceService(FormMenu menu, ErpIdentityS
     private IOutgoingUblBuilder? ublBuilder = ublBuilder;
     private IErpElectronicTransport? transport = transport;
     private IErpUblSigner? signer = signer;
-    private FormMenu anny=>menu;private ErpIdentityService annz=>identities;private ErpDatabaseSettings anoa=>settings;private IConfiguration anob=>configuration;private IOutgoingUblBuilder? anoc=>ublBuilder;private FormMenu db=>menu;private ErpDatabaseSettings opt=>settings;
+    private FormMenu anny=>menu;private ErpIdentityService annz=>identities;private ErpDatabaseSettings anoa=>settings;private IConfiguration anob=>configuration;private IOutgoingUblBuilder? anoc=>ublBuilder;private FormMenu db=>menu;private ErpDatabaseSettings opt=>settings;private FormMenu sirket=>menu;private ErpDatabaseSettings ayarlar=>settings;private IConfiguration oturum=>configuration;private IErpUblSigner? oturumImzalayici=>signer;
 
     internal bool Demo => !settings.Configured || configuration.GetValue<bool>("Platform:ForceDemo");
 
@@ -202,6 +202,24 @@ internal sealed partial class OutgoingInvoiceService(FormMenu menu, ErpIdentityS
         // command.
         var unified = Source("Belgeler", false) + " UNION ALL " + Source("DemirbasBelgeleri", true);
         return (unified, unavailable.ToArray());
+        // Each value goes in as its own parameter; an empty list matches nothing.
+        string Filter(IReadOnlyList<string> values, string prefix) { if (values.Count == 0) return "(NULL)"; for (int i = 0; i < values.Count; i++) q.Parameters.AddWithValue("@" + prefix + i, values[i]); return "(" + string.Join(",", values.Select((_, i) => "@" + prefix + i)) + ")"; }
+        // One list row per eligible document (OutgoingInvoiceRules.Eligible written as SQL); a screen column the table lacks reads NULL and is reported unavailable.
+        string Source(string table, bool asset)
+        {
+            var present = schema.Where(r => Equals(r["table"], table)).Select(r => Convert.ToString(r["column"])!).ToHashSet(StringComparer.OrdinalIgnoreCase);
+            string Column(string field) => field switch
+            {
+                "CariKodu" => "c.Kodu [CariKodu]", "CariAdi" => "c.Adi [CariAdi]", "TckNo" => "c.TckNo [TckNo]", "VergiNo" => "c.VergiNo [VergiNo]",
+                "DurumKodu" => "b.Durumu [DurumKodu]", "DemirbasBelge" => $"CAST({(asset ? 1 : 0)} AS bit) [DemirbasBelge]",
+                _ when present.Contains(field) => $"b.[{field}]",
+                _ => $"NULL [{field}]"
+            };
+            foreach (var field in OutgoingInvoiceScreen.Columns.Select(col => col.Field).Where(f => Column(f).StartsWith("NULL"))) unavailable.Add(field);
+            var scope = access.Unrestricted ? "" : $" AND b.BolumKodu IN {departments} AND (ISNULL(b.YetkiKodu,N'')=N'' OR b.YetkiKodu IN {codes})";
+            return $"SELECT '{(asset ? "A:" : "B:")}'+CAST(b.BelgeId AS nvarchar(20)) id,{string.Join(",", OutgoingInvoiceScreen.Columns.Select(col => Column(col.Field)))},CAST(ISNULL(b.GibeGonderildi,0) AS bit) GibeGonderildi FROM dbo.[{table}] b LEFT JOIN dbo.Cariler c ON c.CariId=b.CariId AND c.SirketKodu=b.SirketKodu "
+                + $"WHERE b.SirketKodu=@company AND b.Turu{(asset ? "=5" : " IN(6,7,8,9)")} AND b.Durumu=0 AND ISNULL(b.GizliBelge,0)=0 AND ((@archiveMode=1 AND b.Earsivfatura=1) OR (@archiveMode=0 AND b.Efatura=1)){(includeSent ? "" : " AND ISNULL(b.GibeGonderildi,0)=0")}{scope}";
+        }
     }
 
     private static async Task<List<Dictionary<string, object?>>> Rows(SqlDataReader r, CancellationToken ct)

@@ -1,0 +1,41 @@
+using System.Text;
+using BrivoVel.Application;
+using Xunit;
+
+namespace BrivoVel.Tests;
+
+public class InvoiceTests
+{
+    const string Ns = "xmlns=\"urn:oasis:names:specification:ubl:schema:xsd:Invoice-2\" xmlns:cac=\"urn:oasis:names:specification:ubl:schema:xsd:CommonAggregateComponents-2\" xmlns:cbc=\"urn:oasis:names:specification:ubl:schema:xsd:CommonBasicComponents-2\"";
+    static byte[] Invoice(string lineTax, string headerTax, string extra = "") => Encoding.UTF8.GetBytes($"""
+        <Invoice {Ns}><cbc:ProfileID>TICARIFATURA</cbc:ProfileID><cbc:ID>ABC2025000000001</cbc:ID><cbc:UUID>u-1</cbc:UUID><cbc:IssueDate>2025-03-10</cbc:IssueDate><cbc:InvoiceTypeCode>SATIS</cbc:InvoiceTypeCode><cbc:DocumentCurrencyCode>TRY</cbc:DocumentCurrencyCode>
+        <cac:AccountingSupplierParty><cac:Party><cac:PartyIdentification><cbc:ID schemeID="VKN">1234567890</cbc:ID></cac:PartyIdentification><cac:PartyName><cbc:Name>Tedarikçi A.Ş.</cbc:Name></cac:PartyName></cac:Party></cac:AccountingSupplierParty>
+        {headerTax}{extra}<cac:LegalMonetaryTotal><cbc:TaxExclusiveAmount currencyID="TRY">90</cbc:TaxExclusiveAmount><cbc:PayableAmount currencyID="TRY">108</cbc:PayableAmount></cac:LegalMonetaryTotal>
+        <cac:InvoiceLine><cbc:ID>1</cbc:ID><cbc:InvoicedQuantity unitCode="C62">2</cbc:InvoicedQuantity><cbc:LineExtensionAmount currencyID="TRY">90</cbc:LineExtensionAmount>
+        <cac:AllowanceCharge><cbc:ChargeIndicator>false</cbc:ChargeIndicator><cbc:MultiplierFactorNumeric>0.1</cbc:MultiplierFactorNumeric><cbc:Amount currencyID="TRY">10</cbc:Amount><cbc:BaseAmount currencyID="TRY">100</cbc:BaseAmount></cac:AllowanceCharge>
+        {lineTax}<cac:Item><cbc:Name>Vida</cbc:Name><cac:SellersItemIdentification><cbc:ID>V-1</cbc:ID></cac:SellersItemIdentification></cac:Item><cac:Price><cbc:PriceAmount currencyID="TRY">50</cbc:PriceAmount></cac:Price></cac:InvoiceLine></Invoice>
+        """);
+    const string Vat = """<cac:TaxTotal><cbc:TaxAmount currencyID="TRY">18</cbc:TaxAmount><cac:TaxSubtotal><cbc:TaxableAmount currencyID="TRY">90</cbc:TaxableAmount><cbc:TaxAmount currencyID="TRY">18</cbc:TaxAmount><cbc:Percent>20</cbc:Percent><cac:TaxCategory><cac:TaxScheme><cbc:TaxTypeCode>0015</cbc:TaxTypeCode></cac:TaxScheme></cac:TaxCategory></cac:TaxSubtotal></cac:TaxTotal>""";
+
+    [Fact]
+    public void IncomingUblReadsHeaderLinesDiscountsAndVat()
+    {
+        var document = IncomingInvoiceUbl.Parse(Invoice(Vat, Vat));
+        Assert.Equal(("ABC2025000000001", "u-1", new DateTime(2025, 3, 10), "SATIS", "1234567890", "Tedarikçi A.Ş."), (document.Number, document.Uuid, document.Date, document.Type, document.SupplierTaxId, document.SupplierName));
+        Assert.Equal((90m, 18m, 108m, 1m), (document.Net, document.Tax, document.Total, document.ExchangeRate));
+        var line = Assert.Single(document.Lines);
+        Assert.Equal(("V-1", "Vida", "C62", 2m, 50m, 20m, 90m, 18m), (line.Code, line.Name, line.Unit, line.Quantity, line.Price, line.Vat, line.Net, line.Tax));
+        Assert.Equal(new decimal[] { 10, 0, 0, 0, 0, 0 }, line.Discounts);
+        Assert.Empty(document.Blockers);
+    }
+
+    [Fact]
+    public void IncomingUblTakesLineVatFromTheDocumentRateAndBlocksUnsupportedTax()
+    {
+        var document = IncomingInvoiceUbl.Parse(Invoice("", Vat));
+        Assert.Equal((20m, 18m), (document.Lines[0].Vat, document.Lines[0].Tax));
+        var withholding = """<cac:TaxTotal><cac:TaxSubtotal><cbc:TaxableAmount>90</cbc:TaxableAmount><cbc:TaxAmount>5</cbc:TaxAmount><cbc:Percent>5</cbc:Percent><cac:TaxCategory><cac:TaxScheme><cbc:TaxTypeCode>9015</cbc:TaxTypeCode></cac:TaxScheme></cac:TaxCategory></cac:TaxSubtotal></cac:TaxTotal>""";
+        Assert.NotEmpty(IncomingInvoiceUbl.Parse(Invoice(Vat, Vat, withholding)).Blockers);
+        Assert.Throws<ArgumentException>(() => IncomingInvoiceUbl.Parse(Encoding.UTF8.GetBytes($"<Invoice {Ns}><cbc:IssueDate>10.03.2025</cbc:IssueDate></Invoice>")));
+    }
+}
