@@ -39,9 +39,9 @@ internal sealed partial class OrderSaveStore
  internal async Task<object> Location(string kind,int id,OrderLocationInput? input,CancellationToken ct,Func<Task> reauthorize){
   using var tx=(Microsoft.Data.SqlClient.SqlTransaction)await anlf.BeginTransactionAsync(System.Data.IsolationLevel.Serializable,ct);try{
   var graph=await LoadGraph(tx,kind,id,ct);var h=graph.Header;var version=Version(graph);
-  var latitude=anln(h.GetValueOrDefault("KonumLat"));var longitude=anln(h.GetValueOrDefault("KonumLan"));
+  var latitude=BrivoVel.Application.CrmMeetingMap.Read(h.GetValueOrDefault("KonumLat"));var longitude=BrivoVel.Application.CrmMeetingMap.Read(h.GetValueOrDefault("KonumLan"));
   // The second coordinate pair is used only when both primary values are zero.
-  if(latitude==0&&longitude==0){latitude=anln(h.GetValueOrDefault("Latide"));longitude=anln(h.GetValueOrDefault("Longutude"));}
+  if(latitude==0&&longitude==0){latitude=BrivoVel.Application.CrmMeetingMap.Read(h.GetValueOrDefault("Latide"));longitude=BrivoVel.Application.CrmMeetingMap.Read(h.GetValueOrDefault("Longutude"));}
   // A null input only reads the location and writes nothing.
   if(input==null){
   var customerRows=await Rows(tx,"SELECT Adi,Adres,Il,Ilce FROM dbo.Cariler WHERE CariId=@id AND SirketKodu=@company",ct,("@id",(int)N(h,"CariId")),("@company",anlg.Company));var c=customerRows.SingleOrDefault();
@@ -51,8 +51,8 @@ internal sealed partial class OrderSaveStore
  // Differences under 1e-6 count as unchanged, so no update or log row is written.
  if(!input.Confirmed||input.Version!=version)throw new BrivoVel.Application.CardRuleException("Sipariş konumu veya kayıt değişti. Konumu yeniden açın.",409);BrivoVel.Application.CustomerMapRules.Coordinates(input.Latitude,input.Longitude);if(Math.Abs(latitude-input.Latitude)<1e-6m&&Math.Abs(longitude-input.Longitude)<1e-6m){await tx.CommitAsync(ct);return new{changed=false};}
    // Both coordinate column pairs get the same value, so either reader sees the new location.
-   var user=anlg.UserName+" · Web App";await Write(tx,"Siparisler","SiparisId",new(){["KonumLat"]=anlo(input.Latitude),["KonumLan"]=anlo(input.Longitude),["Latide"]=anlo(input.Latitude),["Longutude"]=anlo(input.Longitude),["DuzeltenKullaniciId"]=anlg.UserId,["DuzeltenKullaniciAdiSoyadi"]=user,["DuzeltmeZamani"]=DateTime.Now},ct,false,id);
-    await Write(tx,"Log","Id",new(){["Tarih"]=DateTime.Now,["Header"]="Web App · Sipariş harita konumu güncellendi",["Details"]="Web App · Sipariş No: "+S(h,"No")+" · Önce: "+anlo(latitude)+", "+anlo(longitude)+" · Sonra: "+anlo(input.Latitude)+", "+anlo(input.Longitude),["KullaniciId"]=anlg.UserId,["KullaniciAdiSoyadi"]=user,["ModuleNo"]=3,["ProgramNo"]=2,["KayitId"]=id,["SirketKodu"]=anlg.Company,["Ekleme"]=false,["Degistirme"]=true,["Silme"]=false},ct,false,0);anli();
+   var user=anlg.UserName+" · Web App";await Write(tx,"Siparisler","SiparisId",new(){["KonumLat"]=BrivoVel.Application.CrmMeetingMap.Write(input.Latitude),["KonumLan"]=BrivoVel.Application.CrmMeetingMap.Write(input.Longitude),["Latide"]=BrivoVel.Application.CrmMeetingMap.Write(input.Latitude),["Longutude"]=BrivoVel.Application.CrmMeetingMap.Write(input.Longitude),["DuzeltenKullaniciId"]=anlg.UserId,["DuzeltenKullaniciAdiSoyadi"]=user,["DuzeltmeZamani"]=DateTime.Now},ct,false,id);
+    await Write(tx,"Log","Id",new(){["Tarih"]=DateTime.Now,["Header"]="Web App · Sipariş harita konumu güncellendi",["Details"]="Web App · Sipariş No: "+S(h,"No")+" · Önce: "+BrivoVel.Application.CrmMeetingMap.Write(latitude)+", "+BrivoVel.Application.CrmMeetingMap.Write(longitude)+" · Sonra: "+BrivoVel.Application.CrmMeetingMap.Write(input.Latitude)+", "+BrivoVel.Application.CrmMeetingMap.Write(input.Longitude),["KullaniciId"]=anlg.UserId,["KullaniciAdiSoyadi"]=user,["ModuleNo"]=3,["ProgramNo"]=2,["KayitId"]=id,["SirketKodu"]=anlg.Company,["Ekleme"]=false,["Degistirme"]=true,["Silme"]=false},ct,false,0);anli();
    await reauthorize();await tx.CommitAsync(ct);return new{changed=true};
   }catch{await Rollback(tx);throw;}
  }

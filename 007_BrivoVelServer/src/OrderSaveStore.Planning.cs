@@ -71,7 +71,7 @@ internal sealed partial class OrderSaveStore
             anli(); schemas.Clear();
             // TOP(1001) detects more than 1000 orders without reading them all. The locks hold the
             // range until commit, so a confirmed run applies to the same set the preview covered.
-            var rows = await Rows(transaction, "SELECT TOP(1001) SiparisId,Turu FROM dbo.Siparisler WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@company AND Tarih>=@from AND Tarih<=@to ORDER BY Tarih,No,SiparisId", ct, ("@company", anlg.Company), ("@from", range.from), ("@to", range.to));
+            var rows = await Rows(transaction, "SELECT TOP(1001) SiparisId,Turu FROM dbo.Siparisler WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@company AND Tarih>=@from AND Tarih<=@to ORDER BY Tarih,No,SiparisId", ct, ("@company", anlg.Company), ("@from", range.From), ("@to", range.To));
             // The whole run is rejected. No order is partly maintained.
             if (rows.Count > 1000) throw new CardRuleException("Bakım aralığı 1.000 siparişi aşıyor. Tarih aralığını daraltın; kısmi işlem uygulanmadı.");
             var orders = new List<MaintenanceOrder>();
@@ -93,7 +93,7 @@ internal sealed partial class OrderSaveStore
                     var delivered = OrderMaintenanceRules.Delivered(relations.Sum(b => N(b, "AnaMiktari")), line.GetValueOrDefault("BrmCarpani") is null ? null : N(line, "BrmCarpani"));
                     lines.Add(new OrderMaintenanceLine((int)N(line, "ID"), N(line, "AnaMiktari"), N(line, "GerceklesenAnaMiktar"), N(line, "GerceklesenMiktar"), delivered.Base, delivered.Quantity));
                 }
-                orders.Add(new MaintenanceOrder(graph, links, lines, OrderMaintenanceRules.Status(graph.Header.GetValueOrDefault("Durumu"), graph.Header.GetValueOrDefault("GerceklesmeDurumu"), lines)));
+                orders.Add(new MaintenanceOrder(graph, links, lines, OrderMaintenanceRules.Status(graph.Header.GetValueOrDefault("Durumu") is null or DBNull ? null : (int)N(graph.Header, "Durumu"), graph.Header.GetValueOrDefault("GerceklesmeDurumu") is null or DBNull ? null : (int)N(graph.Header, "GerceklesmeDurumu"), lines)));
             }
             // The version covers scope, range, access rights and the computed lines and statuses.
             // A confirm must match the preview exactly.

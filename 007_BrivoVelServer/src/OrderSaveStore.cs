@@ -6,12 +6,12 @@ using BrivoVel.Application;
 
 namespace BrivoVel.Server;
 
-internal sealed partial class OrderSaveStore(SqlConnection connection, OrderWriteContext context, int timeout, Action verifySource, Func<OrderDraft, OrderAmounts>? amountCalculator = null, bool sourceImport = false)
+internal sealed partial class OrderSaveStore(SqlConnection anlf, OrderWriteContext anlg, int anlh, Action anli, Func<OrderDraft, OrderAmounts>? amountCalculator = null, bool sourceImport = false)
 {
-    private readonly SqlConnection connection = connection;
-    private readonly OrderWriteContext context = context;
-    private readonly int timeout = timeout;
-    private readonly Action verifySource = verifySource;
+    private readonly SqlConnection connection = anlf;
+    private readonly OrderWriteContext context = anlg;
+    private readonly int timeout = anlh;
+    private readonly Action verifySource = anli;
     private readonly Func<OrderDraft, OrderAmounts>? amountCalculator = amountCalculator;
     private readonly bool sourceImport = sourceImport;
     private readonly Dictionary<string, List<Dictionary<string, object?>>> schemas = new();
@@ -183,7 +183,7 @@ internal sealed partial class OrderSaveStore(SqlConnection connection, OrderWrit
         }
         return cost;
     }
-    private async Task<int> Write(SqlTransaction t, string table, string key, Dictionary<string, object?> values, CancellationToken ct, bool detail, int id = 0)
+    private async Task<int> Write(SqlTransaction t, string table, string key, Dictionary<string, object?> values, CancellationToken ct, bool detail = false, int id = 0)
     {
         var schema = await Schema(t, table, ct); var columns = schema.ToDictionary(r => S(r, "name"), StringComparer.OrdinalIgnoreCase);
         foreach (var item in values.ToArray())

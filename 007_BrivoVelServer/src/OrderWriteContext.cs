@@ -13,4 +13,6 @@ internal sealed record OrderWriteContext(
     /// Colon keeps the pair unambiguous; UserId 7 with CompanyId 42 gives "7:42".
     /// </summary>
     internal string Scope => $"{UserId}:{CompanyId}";
+    /// <summary>Warehouse window database for the FIFO cost lookup; nothing sets it yet, so it goes as NULL.</summary>
+    internal string? WarehouseWindowDatabase { get; init; }
 }

@@ -97,7 +97,7 @@ internal sealed partial class OrderSaveStore
             {
                 // Children are removed before their parents: quote links, documents, then serials
                 // and lines, and the header last.
-                await ApplyQuoteChanges(t,graph,null,ct);
+                await ApplyQuote(t,graph,null,ct);
                 foreach(var d in graph.Documents)await DeleteOwned(t,"SiparisDokuman","Id",(int)N(d,"Id"),ct);
                 foreach(var line in graph.Lines){await RemoveOrderSerials(t,line,ct);await DeleteOwned(t,"SiparisDetaylari","ID",(int)N(line,"ID"),ct);}await DeleteOwned(t,"Siparisler","SiparisId",id,ct);
             }else

@@ -72,7 +72,7 @@ sealed class PurchaseAnalysisStore(SqlConnection c,string company,int timeout,Cu
                 var label=new Dictionary<string,object?>{{"MalzemeId",line.Id},{"Basildi",false},{"SirketNo",company},{"EklemeTarihi",DateTime.Now},{"BolumNo",department}};SqlRecordSchema.Validate(await SqlRecordSchema.Read(c,tx,"PerakendeMalzemeOtoEtiketBasim",timeout,ct),label,true);
                 await SqlRecordWriter.Write(c,tx,"PerakendeMalzemeOtoEtiketBasim","Id",0,label,timeout,ct);
             }
-            await ErpBusinessLog.Write(c,tx,timeout,company,user,actor,3,4,id,$"Satınalma analizinden {(sales?"satış":"alış")} fiyatı aktarıldı",true,ct,fields:ErpBusinessLog.Fields(("Malzeme",ErpBusinessLog.RecordName(material["Kodu"],material["Adi"])),("Fiyat (TL)",values["Fiyat"]),("KDV dahil",vatIncluded)));
+            await ErpBusinessLog.Write(c,tx,timeout,company,user,actor,3,4,id,$"Satınalma analizinden {(sales?"satış":"alış")} fiyatı aktarıldı",true,ct,details:ErpBusinessLog.Fields(("Malzeme",ErpBusinessLog.RecordName(material["Kodu"],material["Adi"])),("Fiyat (TL)",values["Fiyat"]),("KDV dahil",vatIncluded)));
             }
         }
         // A reauthorization failure throws before commit, which discards every write.
@@ -108,7 +108,7 @@ OUTER APPLY(SELECT SUM(p.GuvenliStok) Amount FROM dbo.MalzemeAmbarParametreleri 
 WHERE m.SirketKodu=@company AND m.Aktif=1 AND m.Turu NOT IN(4,6) AND {materialScope}
  AND (@codeFrom='' OR m.Kodu>=@codeFrom) AND (@codeTo='' OR m.Kodu<=@codeTo)
 ORDER BY m.Kodu,m.MalzemeId
-""";foreach(var(name,value)in new(string,object)[]{("@company",company),("@from",filter.From.ToDateTime(TimeOnly.MinValue)),("@to",filter.To.ToDateTime(new(23,59,59,99))),("@now",DateTime.Now),("@orderFrom",DateTime.Now.AddDays(-filter.OrderPastDays)),("@warehouses",SqlXmlList.Serialize<string>(filter.Warehouses)),("@orderDepartments",SqlXmlList.Serialize<string>(access.Departments)),("@codeFrom",filter.CodeFrom??""),("@codeTo",filter.CodeTo??"")}){if(value is SqlXmlList.Parameter xml){q.Parameters.Add(name,System.Data.SqlDbType.Xml).Value=xml.Xml;q.CommandText=SqlXmlList.Materialize(name)+q.CommandText;}else q.Parameters.AddWithValue(name,value);}q.Parameters["@orderFrom"].SqlDbType=System.Data.SqlDbType.DateTime2;
+""";foreach(var(name,value)in new(string,object)[]{("@company",company),("@from",filter.From.ToDateTime(TimeOnly.MinValue)),("@to",filter.To.ToDateTime(new(23,59,59,99))),("@now",DateTime.Now),("@orderFrom",DateTime.Now.AddDays(-(double)filter.OrderPastDays)),("@warehouses",SqlXmlList.Serialize<string>(filter.Warehouses)),("@orderDepartments",SqlXmlList.Serialize<string>(access.Departments)),("@codeFrom",filter.CodeFrom??""),("@codeTo",filter.CodeTo??"")}){if(value is SqlXmlList.Parameter xml){q.Parameters.Add(name,System.Data.SqlDbType.Xml).Value=xml.Xml;q.CommandText=SqlXmlList.Materialize(name)+q.CommandText;}else q.Parameters.AddWithValue(name,value);}q.Parameters["@orderFrom"].SqlDbType=System.Data.SqlDbType.DateTime2;
         // The column list rebuilds a plain material row, so the version matches Transfer's SELECT
         // * row despite the extra report columns.
         var rows=await SqlRowReader.Read(q,ct);var result=new List<Dictionary<string,object?>>();var materialFields=(await SqlRecordSchema.Read(c,null,"Malzemeler",timeout,ct)).Select(f=>Convert.ToString(f["name"])!).ToArray();

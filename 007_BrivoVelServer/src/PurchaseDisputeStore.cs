@@ -81,7 +81,7 @@ internal sealed class PurchaseDisputeStore(SqlConnection connection, BankContext
         return result;
     }
     private async Task<int> Write(SqlTransaction tx, string table, int id, Dictionary<string, object?> values, CancellationToken ct)
-    { var columns = await SqlRecordSchema.Read(connection, tx, table, timeout, ct); foreach (var k in values.Keys.ToArray()) if (values[k] is decimal value) values[k] = BrivoVel.Application.SqlErpDecimalConversion.Column(columns, k, value); SqlRecordSchema.Validate(columns, values, id == 0); return await SqlRecordWriter.Write(connection, tx, table, "Id", id, values, timeout, ct); }
+    { var columns = await SqlRecordSchema.Read(connection, tx, table, timeout, ct); foreach (var k in values.Keys.ToArray()) if (values[k] is decimal value) values[k] = SqlErpDecimalConversion.Column(columns, k, value); SqlRecordSchema.Validate(columns, values, id == 0); return await SqlRecordWriter.Write(connection, tx, table, "Id", id, values, timeout, ct); }
     private async Task History(SqlTransaction tx, int uid, string action, int? old, int? status, string description, CancellationToken ct) => await Write(tx, "AlisFaturaUyusmazlikGecmis", 0, new() { ["UyusmazlikId"] = uid, ["Tarih"] = DateTime.Now, ["Islem"] = action, ["OncekiDurum"] = old, ["YeniDurum"] = status, ["Aciklama"] = Cut(description, 500), ["KullaniciId"] = context.UserId, ["KullaniciAdi"] = Cut(context.UserName + " · Web App", 150) }, ct);
     /// <summary>
     /// Null becomes empty. The text is trimmed before it is truncated.
@@ -217,7 +217,7 @@ internal sealed class PurchaseDisputeStore(SqlConnection connection, BankContext
         var fields = ErpBusinessLog.Fields(("Fatura No", s.Invoice.GetValueOrDefault("No")), ("Fatura Tarihi", s.Invoice.GetValueOrDefault("Tarih")), ("Cari", s.Invoice.GetValueOrDefault("CariAdi")), ("Genel Toplam (TL)", N(s.Invoice, "GenelToplam")), ("Sonuç", outcome?.Message ?? actionText), ("Açıklama", description), ("Sorumlu Kullanıcı ID", input.Action == "responsible" ? input.ResponsibleId : null), ("Bekleme (gün)", input.Action == "responsible" ? input.Days : null));
         // The audit log is written in the same transaction, so it commits or rolls back with the
         // change.
-        await ErpBusinessLog.Write(connection, tx, timeout, context.Company, context.UserId, context.UserName, 3, 0, input.Id, "Satın alma faturası · " + actionText, false, ct, fields: fields);
+        await ErpBusinessLog.Write(connection, tx, timeout, context.Company, context.UserId, context.UserName, 3, 0, input.Id, "Satın alma faturası · " + actionText, false, ct, details: fields);
         return outcome;
     }
     internal static decimal OrderPrice(Dictionary<string, object?> row) => PurchaseDisputeRules.NetPrice(N(row, "Net"), N(row, "AnaMiktari"), N(row, "BrmFiyati"));

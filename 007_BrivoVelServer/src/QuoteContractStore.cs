@@ -108,7 +108,7 @@ ORDER BY h.Tarih DESC,h.TeklifId DESC
             if(S(l,"SirketKodu")!=context.Company||N(l,"Turu")!=2)
                 throw new ErpAccessDeniedException();
             await Cards.Reference(
-                false,(int)N(l,"MalzemeId"),t,lockCard:false,ct);
+                false,(int)N(l,"MalzemeId"),t,selecting:false,ct);
         }
         // The version combines the header version with every line version in ID order, so any
         // single line change alters it.
@@ -130,7 +130,7 @@ ORDER BY h.Tarih DESC,h.TeklifId DESC
         var names=new List<object?>();
         foreach(var line in graph.Lines){
             var r=await Cards.Reference(
-                false,(int)N(line,"MalzemeId"),t,lockCard:false,ct);
+                false,(int)N(line,"MalzemeId"),t,selecting:false,ct);
             names.Add(new{
                 ID=line["ID"],Kodu=r["Kodu"],Adi=r["Adi"],
                 Miktar=line["Miktar"],Brm=line["Brm"],
@@ -292,7 +292,7 @@ ORDER BY h.Tarih DESC,h.TeklifId DESC
                 "SELECT DovizTuru FROM dbo.Dovizturleri WITH(HOLDLOCK) WHERE DovizTuru=@currency",
                 ct,("@currency",cur))).Count!=1)
                 throw new CardRuleException("Teklif döviz türü bulunamadı.");
-        var selectedRows=await Cards.Selection(input.CustomerId,input.Date,ct: ct,t: t);
+        var selectedRows=await Cards.Selection(input.CustomerId,input.Date,"",ct,t);
         await PriceContractSelectionReader.Enrich(
             selectedRows,c,t,context.Company,
             N(context.CompanyOptions,"SatisFaturalariKurTipi")!=0,
@@ -317,7 +317,7 @@ ORDER BY h.Tarih DESC,h.TeklifId DESC
                 throw new CardRuleException(
                     "Sözleşmede fiyat boş. Bu satır için teklif fiyatı belirlenemedi.");
             var rec=await Cards.Reference(
-                false,(int)N(row,"MalzemeId"),t,lockCard:false,ct);
+                false,(int)N(row,"MalzemeId"),t,selecting:false,ct);
             // Materials needing serial, lot, special measure or mixed-box records, and material
             // types 5 and 11, are refused with 409.
             if(rec.GetValueOrDefault("TeknikServisTakipli")is true
@@ -408,7 +408,7 @@ ORDER BY h.Tarih DESC,h.TeklifId DESC
             // checked here.
             foreach(var name in new[]{"Miktar","BrmCarpani","KdvOran","DovizKuru"})
                 SqlRecordSchema.Validate(
-                    activeSchema,new(){[name]=values[name]});
+                    activeSchema,new(){[name]=values[name]},false);
             details.Add(values);
             var s=rec;
             // Weight and volume columns are chosen by unit sequence, for example Brm2NetKg when
@@ -481,8 +481,8 @@ ORDER BY h.Tarih DESC,h.TeklifId DESC
     internal async Task<object> Preview(
         QuoteContractInput input,CancellationToken ct)
     {
-        // Preview validates without create rules; Save uses create:true.
-        QuoteContractRules.Validate(input,create:false);
+        // Preview validates without save rules; Save uses saving:true.
+        QuoteContractRules.Validate(input,saving:false);
         if(input.Scope!=context.Scope)
             throw new CardRuleException(
                 "Kullanıcı/şirket değişti. Teklifi yeniden açın.",409);
@@ -502,7 +502,7 @@ ORDER BY h.Tarih DESC,h.TeklifId DESC
         Func<Task>? reauthorize=null
     )
     {
-        QuoteContractRules.Validate(input,create:true);
+        QuoteContractRules.Validate(input,saving:true);
         if(input.Scope!=context.Scope)
             throw new CardRuleException(
                 "Kullanıcı/şirket değişti. Teklifi yeniden açın.",409);
@@ -586,7 +586,7 @@ ORDER BY h.Tarih DESC,h.TeklifId DESC
             // A manual number equal to a live standard preview is consumed as that standard
             // option, so the series advances.
             if(mode=="manual"&&(await ErpNumbering.Read(c,t,scope,ct,
-                live:true)).FirstOrDefault(o=>o.Mode=="standard"&&
+                lockTemplates:true)).FirstOrDefault(o=>o.Mode=="standard"&&
                 o.Preview==input.Number) is{} option)
             {
                 mode=option.Mode;id=option.Id;
@@ -616,7 +616,7 @@ ORDER BY h.Tarih DESC,h.TeklifId DESC
             3,3,idSaved,
             $"Teklife sözleşme kalemi {(input.Id==0?"ekledi":"ilave etti")} · {token} · Özet:{digest}",
             input.Id==0,ct,
-            detail:prep.Old is null?null:
+            previousHtml:prep.Old is null?null:
                 RecordAuditHtml.Create("Verilen Teklif",
                     prep.Old.Header,prep.Old.Lines,
                     context.Company,actor));
@@ -641,7 +641,7 @@ ORDER BY h.Tarih DESC,h.TeklifId DESC
                 schema,column.Key,(decimal)column.Value!);
         }
         // Create rules apply only when id is 0.
-        SqlRecordSchema.Validate(schema,values,create:id==0);
+        SqlRecordSchema.Validate(schema,values,insert:id==0);
         return await SqlRecordWriter.Write(
             c,t,table,key,id,values,timeout,ct);
     }

@@ -10,9 +10,9 @@ using System.Threading.Tasks;
 
 namespace BrivoVel.Server;
 
-sealed partial class QuoteEditorStore(SqlConnection c, int timeout, QuoteContractContext context, QuoteMode mode)
+sealed partial class QuoteEditorStore(SqlConnection aivc, int aivd, QuoteContractContext aive, QuoteMode aivf)
 {
-    SqlConnection db = c; int timeout = timeout; QuoteContractContext context = context; QuoteMode mode = mode;
+    SqlConnection db = aivc; int timeout = aivd; QuoteContractContext context = aive; QuoteMode mode = aivf;
     static string S(IReadOnlyDictionary<string, object?> r, string k) => Convert.ToString(r.GetValueOrDefault(k), System.Globalization.CultureInfo.InvariantCulture) ?? "";
     /// <summary>
     /// A missing key or a DBNull value reads as 0.

@@ -373,6 +373,36 @@ internal sealed partial class SalesReportsStore(FormMenu menu, ErpDatabaseSettin
             (r.YansiyanFiyatFarkiHizmetBedeliGelirleri ?? 0) / q;
     }
 
+    /// <summary>
+    /// Sales of the chosen categories with their serial, last-entry or 1/90 purchase cost. Movements
+    /// are read through the end of To, because costs come from entries dated before the sale.
+    /// </summary>
+    private async Task<object> Serial(SqlConnection c, SqlTransaction tx, SalesReportFilter f, CancellationToken ct)
+    {
+        await using var q = Command(c, tx);
+        q.Parameters.AddWithValue("@company", Company);
+        q.Parameters.AddWithValue("@until", f.To.Date.AddDays(1));
+        async Task<IQueryable<T>> Load<T>(string table, string where) where T : new()
+        {
+            q.CommandText = $"SELECT {string.Join(',', typeof(T).GetProperties().Select(p => "x.[" + p.Name + "]"))} FROM dbo.[{table}] x WHERE {where}";
+            return Models<T>(await this.Read(q, ct)).ToArray().AsQueryable();
+        }
+        using var data = new SerialSnapshot
+        {
+            BelgeDetaylari = await Load<BelgeDetaylari>("BelgeDetaylari", "x.SirketKodu=@company AND x.Tarih<@until AND " + SqlAccessScope.Department(q, access, "x")),
+            Malzemeler = await Load<Malzemeler>("Malzemeler", "x.SirketKodu=@company AND " + SqlAccessScope.Material(q, access, "x")),
+            Cariler = await Load<Cariler>("Cariler", "x.SirketKodu=@company AND " + this.CustomerScope(q, "x")),
+            Personel = await Load<Personel>("Personel", "x.SirketKodu=@company"),
+            Dovizturleri = await Load<Dovizturleri>("Dovizturleri", "1=1")
+        };
+        var rows = new SerialSalesRules(data, Company, (id, date) => SerialLastEntry(data, id, date))
+            .Calculate(f.From.Date, f.To.Date.AddDays(1).AddTicks(-1), f.Categories!, f.LastEntryFallback);
+        return new
+        {
+            rows = rows.Select((r, i) => typeof(KarlilikSeriSatir).GetProperties().ToDictionary(p => p.Name, p => p.GetValue(r)).Append(new("id", i + 1)).ToDictionary())
+        };
+    }
+
     internal async Task<object> Lookup(string kind, string? search, CancellationToken ct)
     {
         await using var c = menu.SirketBaglantisiOlustur();

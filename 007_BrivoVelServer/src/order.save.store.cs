@@ -4,21 +4,22 @@ using BrivoVel.Application;
 
 namespace BrivoVel.Server;
 
-internal sealed partial class OrderSaveStore(SqlConnection cn, CustomerScope scope, int timeout)
+internal sealed partial class OrderSaveStore
 {
-    public async Task<object> SaveAsync(OrderSaveInput input, bool execute, Func<Task> reauthorize, CancellationToken ct)
+    private OrderWriteContext scope => context;
+    internal async Task<object> AutoLink(OrderAutoLinkInput input, bool execute, CancellationToken ct, Func<Task> reauthorize)
     {
         OrderAutoLinkRules.Validate(input);
         // A preview runs the same reads and commits without writing anything.
         if (execute && (!input.Confirmed || string.IsNullOrEmpty(input.Version))) throw new ArgumentException("Güncel önizleme ve bağlama onayı gerekli.");
 
-        using SqlTransaction transaction = (SqlTransaction)await cn.BeginTransactionAsync(IsolationLevel.Serializable, ct);
+        using SqlTransaction transaction = (SqlTransaction)await connection.BeginTransactionAsync(IsolationLevel.Serializable, ct);
         try
         {
             schemas.Clear();
             // The lock is keyed per company and owned by the transaction, so it is released on
             // commit or rollback. A second run for the same company waits up to 15 seconds.
-            using (SqlCommand applock = new("DECLARE @r int; EXEC @r=sys.sp_getapplock @Resource=@key,@LockMode='Exclusive',@LockOwner='Transaction',@LockTimeout=15000; SELECT @r;", cn, transaction) { CommandTimeout = timeout })
+            using (SqlCommand applock = new("DECLARE @r int; EXEC @r=sys.sp_getapplock @Resource=@key,@LockMode='Exclusive',@LockOwner='Transaction',@LockTimeout=15000; SELECT @r;", connection, transaction) { CommandTimeout = timeout })
             {
                 applock.Parameters.AddWithValue("@key", "Quantum.OrderAutoLink:" + scope.Company);
                 // sp_getapplock returns a negative code when the lock is not granted.
@@ -64,9 +65,9 @@ internal sealed partial class OrderSaveStore(SqlConnection cn, CustomerScope sco
                 // runs in memory below.
                 List<Dictionary<string, object?>> eligible = await Rows(transaction, "SELECT * FROM dbo.BelgeDetaylari WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@company AND Turu IN(7,8,18) AND GirisCikisKodu<>0 AND (SiparisId IS NULL OR SiparisId=0) AND Tarih>=@from AND AnaMiktari>0 ORDER BY ID", ct, ("@company", scope.Company), ("@from", orders.Min(o => o.Date)));
                 // A document line must match the order's product, customer and warehouse, and its
-                // date must not be earlier than the order date. When ErpId is null, the latest
-                // allowed date is today plus 20 days. Otherwise it is the order date itself.
-                foreach (var line in eligible.Where(r => AutoLinkVisible(r, false) && orders.Any(o => N(r, "MalzemeId") == o.ProductId && N(r, "CariHesapId") == o.CustomerId && S(r, "AmbarKodu") == o.Warehouse && S(r, "AmbarKodu").Length >= 3 && (DateTime)r["Tarih"]! >= o.Date && (DateTime)r["Tarih"]! <= (o.ErpId is null ? DateTime.Now.Date.AddDays(20) : o.Date))))
+                // date must not be earlier than the order date. The latest allowed date is today
+                // plus 20 days.
+                foreach (var line in eligible.Where(r => AutoLinkVisible(r, false) && orders.Any(o => N(r, "MalzemeId") == o.MaterialId && N(r, "CariHesapId") == o.CustomerId && S(r, "AmbarKodu") == o.Warehouse && S(r, "AmbarKodu").Length >= 3 && (DateTime)r["Tarih"]! >= o.Date && (DateTime)r["Tarih"]! <= DateTime.Now.Date.AddDays(20))))
                 {
                     string key = S(line, "BelgeId") + ":" + S(line, "Turu");
                     if (!heads.TryGetValue(key, out var head))
@@ -83,7 +84,7 @@ internal sealed partial class OrderSaveStore(SqlConnection cn, CustomerScope sco
             // confirmation yields a different stamp. Execute rebuilds it the same way and then
             // compares.
             string version = AccountingVoucherStore.Version(new { scope.Scope, scope.Company, scope.Access, scope.Admin, scope.CompanyOptions, scope.UserOptions, input.From, input.To, accepted, headers, materialCards, cards, documents, heads });
-            var changes = matches.Select(m => new { m.DocumentLineId, m.OrderLineId, m.OrderId, m.CustomerName, m.ProductCode, m.WarehouseCode, m.BaseQuantity, m.Quantity, m.DocumentNo }).ToArray();
+            var changes = matches.Select(m => (m, d: documents.First(x => (int)N(x, "ID") == m.DocumentLineId))).Select(x => new { x.m.DocumentLineId, x.m.OrderLineId, x.m.OrderId, CustomerName = S(cards[(int)N(headers[x.m.OrderId], "CariId")], "Adi"), ProductCode = S(materialCards[(int)N(x.d, "MalzemeId")], "Kodu"), WarehouseCode = S(x.d, "AmbarKodu"), x.m.BaseQuantity, x.m.Quantity, DocumentNo = S(heads[S(x.d, "BelgeId") + ":" + S(x.d, "Turu")]!, "No") }).ToArray();
             if (execute)
             {
                 // A mismatched stamp rejects the run with 409 before anything is written.
