@@ -13,7 +13,7 @@ namespace BrivoVel.Server;
 
 internal sealed partial class OrderImportService
 {
-    public async Task<object> Lantek(string action, LantekRequest input, CancellationToken ct)
+    public async Task<object> LantekBatch(string action, LantekBatchCommand input, CancellationToken ct)
     {
         if (action is not ("customer" or "job" or "unlink" or "layout" or "order" or "bending" or "subcontract" or "not-returned" or "returned" or "edit" or "delete-order")) throw new ArgumentException("Lantek komutu geçersiz.");
         // Delete needs Cikar, order and layout need Ekle, and everything else needs Duzenle.

@@ -9,7 +9,7 @@ namespace BrivoVel.Server;
 internal sealed partial class OrderImportService
 {
     [SuppressMessage("AOT", "IL3050:RequiresDynamicCode", Justification = "WriteContract is closed.")]
-    async Task<object> RsProduction(long id, string action, RsProductionRequest input, string RsProductionMode, CancellationToken ct)
+    internal async Task<object> RsProductionAction(long id, string action, RsProductionCommand input, CancellationToken ct)
     {
         // Demand reads RsMode, so this must be set before the checks at the start and the end.
         RsMode = RsProductionMode;

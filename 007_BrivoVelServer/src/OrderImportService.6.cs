@@ -6,7 +6,6 @@ using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.Configuration;
 using BrivoVel.Application;
 namespace BrivoVel.Server;
-using static ErpFeatureStore;
 internal sealed partial class OrderImportService {
 internal async Task<object> LantekLayoutCalculate(int id,LantekLayoutCommand input,bool save,CancellationToken ct,string mode="lantek-depot") {
  var access=await LantekVoucherAccess(save?"Duzenle":"Oku",ct,mode); if(access.Item2["HidePrices"] is true || input.Scope!=Scope) throw new ErpAccessDeniedException(); if(input.Costs==null) throw new ArgumentException("Maliyet girdileri eksik.");
