@@ -170,5 +170,5 @@ internal sealed class OperationDefinitionStore(SqlConnection connection, Sectora
         finally { tx.Dispose(); }
     }
     private Task Audit(SqlTransaction tx, int id, IReadOnlyDictionary<string, object> row, string action, CancellationToken ct) =>
-        ErpBusinessLog.Write(connection, tx, timeout, context.Company, context.UserId, context.UserName, 9, 8, id, "Operasyon Tanımları · " + action, action == "Ekle", ct, action == "Sil", data: ErpBusinessLog.Card(row.GetValueOrDefault("No"), row.GetValueOrDefault("Adi"), row.GetValueOrDefault("Aciklama")));
+        ErpBusinessLog.Write(connection, tx, timeout, context.Company, context.UserId, context.UserName, 9, 8, id, "Operasyon Tanımları · " + action, action == "Ekle", ct, action == "Sil", details: ErpBusinessLog.Card(row.GetValueOrDefault("No"), row.GetValueOrDefault("Adi"), row.GetValueOrDefault("Aciklama")));
 }

@@ -71,7 +71,7 @@ internal sealed partial class ProductTreeStore
   q.Parameters.AddWithValue("@id",I(m,"MalzemeId"));q.Parameters.AddWithValue("@c",aovd.Company);q.Parameters.AddWithValue("@now",DateTime.Now.Date.AddDays(1).AddSeconds(-1));
   var rows=await MaterialService.Read(q,ct);
   if(rows.Count>250000)throw new CardRuleException("Üretim fiyatı hareket sınırını aşıyor.",409);
-  var moves=rows.Select(r=>new MaterialCostMovement((long)I(r,"ID"),Convert.ToDateTime(r["Tarih"]),I(r,"GirisCikisKodu"),I(r,"Turu"),aovg(r,"AnaMiktari"),aovg(r,"Net"),aovg(r,"YansiyanAntrepoMasraflariNet"),aovg(r,"YansiyanAntrepoMasraflariFiyat"),aovg(r,"YansiyanGiderlerNet"),aovg(r,"YansiyanGiderlerNetFiyat"),aovg(r,"YansiyanDisTicaretMasraflari"),aovg(r,"YansiyanDisTicaretMasraflariFiyat"),aovg(r,"YansiyanFiyatFarkiHizmetBedeliGelirleri"),aovg(r,"YansiyanFiyatFarkiHizmetBedeliGelirleriFiyat"),S(r,"AmbarKodu"))).ToArray();
+  var moves=rows.Select(r=>new MaterialCostMovement((long)I(r,"ID"),Convert.ToDateTime(r["Tarih"]),I(r,"GirisCikisKodu"),I(r,"Turu"),N(r,"AnaMiktari"),N(r,"Net"),N(r,"YansiyanAntrepoMasraflariNet"),N(r,"YansiyanAntrepoMasraflariFiyat"),N(r,"YansiyanGiderlerNet"),N(r,"YansiyanGiderlerNetFiyat"),N(r,"YansiyanDisTicaretMasraflari"),N(r,"YansiyanDisTicaretMasraflariFiyat"),N(r,"YansiyanFiyatFarkiHizmetBedeliGelirleri"),N(r,"YansiyanFiyatFarkiHizmetBedeliGelirleriFiyat"),S(r,"AmbarKodu"))).ToArray();
   var summary=MaterialMovementCalculations.Calculate(moves,DateTime.Now,warehouse);
   // FIFO uses only the department's movements, or all of them when department is empty; summary
   // always uses every row.

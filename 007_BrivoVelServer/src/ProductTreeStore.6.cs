@@ -86,7 +86,7 @@ internal sealed partial class ProductTreeStore
 					["EkDosyaAdi"]="",
 					["Aciklama"]="",
 					["Miktar"]=qty,
-					["BrmId"]=unit.Order,
+					["BrmId"]=unit.Sequence,
 					["Fiyat"]=price,
 					["KdvOrani"]=0,
 					["KdvliFiyat"]=price,
@@ -94,7 +94,7 @@ internal sealed partial class ProductTreeStore
 					["IndirimTutari"]=0,
 					["Tutar"]=sign*value,
 					["ProjeId"]=I(h,"ProjeId"),
-					["BrmPrs"]=unit.Order==N(material,"BrmSira")?0:1,
+					["BrmPrs"]=unit.Sequence==N(material,"BrmSira")?0:1,
 					["BolumKodu"]=S(h,"BolumKodu"),
 					["SeriNo"]="",
 					["KalanMal"]=qty*sign*unit.Factor,
@@ -149,7 +149,7 @@ internal sealed partial class ProductTreeStore
 			{
 				// path holds operation ids on the current branch only. They are removed after
 				// recursion, so an operation may repeat across siblings but not beneath itself.
-				if(!path.Add(I(r,"OperasyonId")))throw new KeyException("Dairesel İlişki");
+				if(!path.Add(I(r,"OperasyonId")))throw new CardRuleException("Dairesel İlişki");
 				string child=string.IsNullOrWhiteSpace(number)?$"{I(r,"Sira")}":number+"."+I(r,"Sira");
 				string root=(kind=="operations"&&structuredRoot.Length==0?S(r,"OperasyonKodu"):structuredRoot);
 				// In the operations view a top-level row's code is its own operation code. Deeper
@@ -159,7 +159,7 @@ internal sealed partial class ProductTreeStore
 				// For the tree view, numbering of details under an operation continues after the
 				// count c, so two details consuming the operation at "1.3" get "1.3.3" and
 				// "1.3.4". The operations view adds no detail rows here.
-				int c=(kind=="tree"?s.Details:s.Materials).Count(m=>r.TryGetValue("OperasyonId",out var m1)&&(kind=="tree"?(int?)m["TuketimOperasyonId"]:(int?)m["OperasyonId"])==Convert.ToInt32(m1));foreach(var m in s.Details.Where(r1=>kind=="tree"&&I(r1,"TuketimOperasyonId")==I(r,"OperasyonId"))){string code=child+"."+(++c);result.Add(new Dictionary<string,object?>(m){["IliskiKodu"]=code,["YapilandirilmisIliskiKodu"]=kind=="operations"?(structuredRoot.Length==0?root:root+"."+S(r,"OperasyonKodu")):null});}
+				int c=(kind=="tree"?s.Lines:s.Operations).Count(m=>r.TryGetValue("OperasyonId",out var m1)&&(kind=="tree"?(int?)m["TuketimOperasyonId"]:(int?)m["OperasyonId"])==Convert.ToInt32(m1));foreach(var m in s.Lines.Where(r1=>kind=="tree"&&I(r1,"TuketimOperasyonId")==I(r,"OperasyonId"))){string code=child+"."+(++c);result.Add(new Dictionary<string,object?>(m){["IliskiKodu"]=code,["YapilandirilmisIliskiKodu"]=kind=="operations"?(structuredRoot.Length==0?root:root+"."+S(r,"OperasyonKodu")):null});}
 				await Walk(s,I(r,"OperasyonId"),path,child,root);path.Remove(I(r,"OperasyonId"));}
 		}
 	}

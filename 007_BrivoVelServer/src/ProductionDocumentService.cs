@@ -123,7 +123,7 @@ namespace BrivoVel.Server
         /// permission. A new record or a copy needs add permission, e.g. id 12 with copy set is
         /// checked as "Ekle".
         /// </summary>
-        internal Task<object> Open(int id, bool component, bool copy, bool inspect, CancellationToken ct) => With(inspect ? "Oku" : id > 0 && !copy ? "Duzenle" : "Ekle", s => s.Open(id, component, copy, inspect, ct), ct);
+        internal Task<object> Open(int id, bool component, bool copy, bool inspect, CancellationToken ct) => With(inspect ? "Oku" : id > 0 && !copy ? "Duzenle" : "Ekle", s => s.Copy(id, ct, inspect, component, copy), ct);
         internal async Task<object> Save(ProductionDocumentWrite input, bool apply, CancellationToken ct)
         {
             // Panel completion data also requires read permission on program 5-2-6, on top of the
@@ -156,7 +156,7 @@ namespace BrivoVel.Server
             app.MapGet("/api/production/documents", (ProductionDocumentService s, CancellationToken ct) => ProductionResults.Run(() => s.Definition(ct)));
             app.MapGet("/api/production/documents/open", (int? id, bool? component, bool? copy, bool? inspect, ProductionDocumentService s, CancellationToken ct) => ProductionResults.Run(() => s.Open(id ?? 0, component == true, copy == true, inspect == true, ct)));
             app.MapGet("/api/production/documents/numbers", (string? department, ProductionDocumentService s, CancellationToken ct) => ProductionResults.Run(() => s.With("Oku", x => x.Numbers(department ?? "", ct), ct)));
-            app.MapGet("/api/production/documents/lookup/{kind}", (string kind, string? search, int? product, int? page, ProductionDocumentService s, CancellationToken ct) => ProductionResults.Run(() => s.With("Oku", x => x.Lookup(kind, search ?? "", product ?? 0, page ?? 0, ct), ct)));
+            app.MapGet("/api/production/documents/lookup/{kind}", (string kind, string? search, int? product, int? page, ProductionDocumentService s, CancellationToken ct) => ProductionResults.Run(() => s.With("Oku", x => x.RawSelectRows(kind, search ?? "", product ?? 0, page ?? 0, ct), ct)));
             app.MapGet("/api/production/documents/source/{kind}/{id:int}", (string kind, int id, ProductionDocumentService s, CancellationToken ct) => ProductionResults.Run(() => s.With("Oku", x => x.Source(kind, id, ct), ct)));
             app.MapPost("/api/production/documents/calculate", (ProductionDocumentWrite input, ProductionDocumentService s, CancellationToken ct) => ProductionResults.Run(() => s.Save(input, false, ct)));
             app.MapPost("/api/production/documents/save", (ProductionDocumentWrite input, ProductionDocumentService s, CancellationToken ct) => ProductionResults.Run(() => s.Save(input, true, ct)));

@@ -42,8 +42,8 @@ internal sealed partial class ProductionDocumentStore
         {
             ["KontrolZamani"] = DateTime.Now, ["KontrolEdenKullaniciAdiSoyadi"] = aolp.Name + " · Web App", ["DetayliNot"] = input.Note, ["KaliteKontrolGecti"] = passed
         }, ct);
-        await ErpBusinessLog.Write(aolo, transaction, aolq, aolp.Company, aolp.UserId, aolp.Name, 9, 1, production, "Üretim Seri/Lot Kalite Kontrol", cancellation: ct,
-            fields: ErpBusinessLog.Fields(("Seri/Lot", S(q.Serial, "SeriLotNo")), ("Sonuç", passed ? "Başarılı" : "Başarısız")));
+        await ErpBusinessLog.Write(aolo, transaction, aolq, aolp.Company, aolp.UserId, aolp.Name, 9, 1, production, "Üretim Seri/Lot Kalite Kontrol", ct: ct,
+            details: ErpBusinessLog.Fields(("Seri/Lot", S(q.Serial, "SeriLotNo")), ("Sonuç", passed ? "Başarılı" : "Başarısız")));
         await transaction.CommitAsync(ct);
         return new { passed };
     }

@@ -552,7 +552,7 @@ internal sealed class StationShiftService {
         // and the loop goes on. Rows already posted stay posted. For "approve", and for
         // missing-schema SQL errors, the exception leaves the loop and Result maps it.
         foreach (var row in input.Rows) try {
-            results.Add(await store.PostSale(input, row, department, async token => {
+            results.Add(await store.ApproveSale(input, row, department, async token => {
                 var fresh = await Access(null, token);
                 if (input.Scope != Scope || Stamp(fresh) != Stamp(access) ||
                     department != (aqzi.BolumNo ?? "") ||

@@ -120,6 +120,7 @@ internal sealed partial class StationShiftStore
 
     private sealed partial record CreditDeletion
     {
+        private StationShiftSnapshot eiuf; private Dictionary<string, object> eiug, eiuh; private List<Dictionary<string, object>> eiui; private string eiuj;
         public StationShiftSnapshot Parent { get => eiuf; init => eiuf = value; }
         public Dictionary<string, object> Credit { get => eiug; init => eiug = value; }
         public Dictionary<string, object> Ledger { get => eiuh; init => eiuh = value; }

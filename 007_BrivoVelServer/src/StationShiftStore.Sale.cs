@@ -124,7 +124,7 @@ internal sealed partial class StationShiftStore {
  internal async Task<Dictionary<string,object?>> SaleCustomer(int? id,SqlTransaction? tx,CancellationToken ct){
   // A null id, or one of 0 or less, is rejected before any query runs.
   if(id is null or <=0)throw new ArgumentException("Cari seçin.");
-  using var q=Query(transaction:tx);q.Parameters.AddWithValue("@id",id);
+  using var q=Query(tx:tx);q.Parameters.AddWithValue("@id",id);
   // HOLDLOCK is added only inside a transaction, where it keeps the customer row stable until
   // commit.
   q.CommandText="SELECT c.CariId,c.Kodu FROM dbo.Cariler c"+(tx==null?"":" WITH(HOLDLOCK)")+" WHERE c.CariId=@id AND c.SirketKodu=@company AND "+SqlAccessScope.Customer(q,aqzu.Access,"c");
@@ -136,7 +136,7 @@ internal sealed partial class StationShiftStore {
  private static string SaleVersion(Dictionary<string,object?> row)=>Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(
   JsonSerializer.SerializeToUtf8Bytes(row)));
  private async Task<List<Dictionary<string,object?>>> SaleRows(int id,SqlTransaction? tx,CancellationToken ct,int? detail=null){
-  using var q=Query(transaction:tx);q.Parameters.AddWithValue("@id",id);if(detail.HasValue)q.Parameters.AddWithValue("@detail",detail);
+  using var q=Query(tx:tx);q.Parameters.AddWithValue("@id",id);if(detail.HasValue)q.Parameters.AddWithValue("@detail",detail);
   // UPDLOCK and HOLDLOCK hold the detail rows only for the life of the given transaction.
   q.CommandText="SELECT d.*,sc.Adi __CustomerName,sm.Adi __MaterialName FROM dbo.IstasyonVardiyaDetay d WITH(UPDLOCK,HOLDLOCK) "+
    "LEFT JOIN dbo.Cariler sc ON d.CariId>0 AND sc.CariId=d.CariId AND sc.SirketKodu=@company LEFT JOIN dbo.Malzemeler sm ON sm.MalzemeId=d.MalzemeId AND sm.SirketKodu=@company "+
