@@ -11,6 +11,22 @@ public static class MobileFieldSales
  public static readonly string[] Days=["Pazartesi","Salı","Çarşamba","Perşembe","Cuma","Cumartesi","Pazar"];
  public static string Program(string kind)=>kind switch{"bans"=>"2-1-11","routes"=>"2-1-6","approvals"=>"2-2-5","reports" or "queries"=>"33-001","collections"=>"4-2-9",_=>throw new ArgumentException("Mobil modül geçersiz.")};
  /// <summary>
+ /// The name column read by the selection lists unless a list names its own.
+ /// </summary>
+ public const string ReadName="Adi";
+ /// <summary>
+ /// Volume and gross kilograms of one order line. Volume is the unit volume, else height x width x length, times the
+ /// quantity. Weight is the quantity itself for a KG unit, else the first unit's gross weight times the quantity, else
+ /// the second unit's gross weight per factor. A missing value counts as 0.
+ /// </summary>
+ public static (decimal Volume,decimal Kg) Measure(MobileOrderMeasure m)
+ {
+  var q=m.Quantity??0m;
+  var volume=(m.Volume??0m)>0m?q*m.Volume!.Value:q*(m.Height??0m)*(m.Width??0m)*(m.Length??0m);
+  var kg=string.Equals(m.Unit?.Trim(),"KG",StringComparison.OrdinalIgnoreCase)?q:(m.GrossWeight1??0m)>0m?q*m.GrossWeight1!.Value:(m.Factor??0m)>0m?q/m.Factor!.Value*(m.GrossWeight2??0m):0m;
+  return (volume,kg);
+ }
+ /// <summary>
  /// A null branch becomes empty, so a point without a branch passes validation.
  /// </summary>
  public static string Branch(string? value)=>value?.Trim()??"";

@@ -183,7 +183,7 @@ var changes=new List<(int Index,int Length,string Text)>();if(ctes.Count>0)chang
 // Join and derived-table nodes are skipped, because the table references inside them are visited
 // as their own nodes.
 foreach(var reference in nodes.OfType<TableReference>()){if(reference is JoinTableReference or JoinParenthesisTableReference or QueryDerivedTable or InlineDerivedTable)continue;
-if(reference is SchemaObjectFunctionTableReference function){var source=await Source(function.SchemaObject.Identifiers,ct);var functionSql=await source.Function(function.SchemaObject.BaseIdentifier.Value,await Arguments(function.Parameters,ct,stack,depth),ct,stack,depth+1,true);
+if(reference is SchemaObjectFunctionTableReference function){var functionSource=await Source(function.SchemaObject.Identifiers,ct);var functionSql=await functionSource.Function(function.SchemaObject.BaseIdentifier.Value,await Arguments(function.Parameters,ct,stack,depth),ct,stack,depth+1,true);
 changes.Add((function.StartOffset,function.FragmentLength,$"({functionSql}) AS {Quote(function.Alias?.Value??function.SchemaObject.BaseIdentifier.Value)}"));continue;}
 if(reference is not NamedTableReference table)throw new CardRuleException("Raporun bu veri kaynağı henüz kapsamlı okunamıyor.");var schemaObject=table.SchemaObject;
 // Every CTE is prepended so the body can still refer to sibling CTEs. The cycle key includes a
