@@ -18,7 +18,7 @@ internal sealed class CustomerConsoleLayoutStore(SqlConnection connection, int u
         q.Parameters.Add("@mode", SqlDbType.VarChar, 12).Value = mode;
         return q;
     }
-    internal async Task<(byte[]? Xml, long Revision)> Read(string mode, CancellationToken ct)
+    internal async Task<(byte[]? Content, long Version)> Read(string mode, CancellationToken ct)
     {
         await using var q = Command(mode);
         // When the table does not exist, no row comes back, so Read gives (null, 0), the same as

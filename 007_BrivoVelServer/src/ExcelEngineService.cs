@@ -131,7 +131,7 @@ internal sealed class ExcelEngineService
         // record before the draft query runs.
         if (input.Id > 0) await Store(connection, actor).Read(input.Id, null, ct);
         var result = await ExcelFunctionQuery.Run(connection, menu.SirketNo, access, settings.CommandTimeoutSeconds,
-            sql, draft.Parameters ?? [], input.Query == 1, await CanReadHidden(actor, ct), ct, max: 50000);
+            sql, draft.Parameters ?? [], input.Query == 1, await CanReadHidden(actor, ct), ct, maxRows: 50000);
         logger.LogInformation("Web App | Excel veri önizleme | Kullanıcı {UserId} | Şirket {CompanyId} | Sorgu {Query}",
             actor.Id, menu.AktifSirket.Id, input.Query);
         return result;
@@ -540,7 +540,7 @@ internal sealed class ExcelEngineService
             p["Type"] as string, i < args.Length && (!input.List || !string.IsNullOrEmpty(args[i])) ? args[i] : input.List ? p["Deger"] as string : "",
             p["Zorunlu"] as bool?, p["SqlIcParametre"] as bool?, null)).ToArray();
         var query = await ExcelFunctionQuery.Run(connection, menu.SirketNo, access, settings.CommandTimeoutSeconds,
-            fields["Sorgu"] as string, parameters, true, hidden, ct, max: 50000);
+            fields["Sorgu"] as string, parameters, true, hidden, ct, maxRows: 50000);
         if (input.List) return new { columns = query.Columns, rows = query.Rows };
         var type = fields["VeriTipi"] as string;
         var first = query.Rows.FirstOrDefault()?.FirstOrDefault();

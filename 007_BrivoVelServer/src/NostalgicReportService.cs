@@ -47,7 +47,7 @@ internal sealed class NostalgicReportService(
     {
         // Demo uses an unrestricted empty scope with price and memory both off, without reading
         // any user row.
-        var access=Demo?(new CustomerAccess(true,Array.Empty<string>(),Array.Empty<string>(),Array.Empty<short>()),false,false):await Access(ct);
+        var access=Demo?(Scope:new CustomerAccess(true,Array.Empty<string>(),Array.Empty<string>(),Array.Empty<short>()),Price:false,Memory:false):await Access(ct);
         var saved=new Dictionary<string,JsonElement>();
         // Saved filters are best effort. JSON, rule or SQL failures leave the list empty instead
         // of failing the options call, but other exceptions still propagate.
