@@ -96,7 +96,7 @@ sealed partial class ChequeReceiptStore{
   await DeleteFinancial(g,ct);
   await Execute("DELETE dbo.CekSenetBordroDokumanBelge WHERE BelgeId=@id",ct,("@id",input.Id));
   await Execute("DELETE dbo.CekSenetBordrolari WHERE ID=@id AND SirketKodu=@company",ct,("@id",input.Id),("@company",context.Bank.Company));
-  await ErpBusinessLog.Write(connection,tx,timeout,context.Bank.Company,context.Bank.UserId,context.Bank.UserName,6,2,input.Id,"Çek/senet bordrosu silindi · No: "+S(g.Header,"No"),false,ct,details:PreviousHtml(g));
+  await ErpBusinessLog.Write(connection,tx,timeout,context.Bank.Company,context.Bank.UserId,context.Bank.UserName,6,2,input.Id,"Çek/senet bordrosu silindi · No: "+S(g.Header,"No"),false,ct,previousHtml:PreviousHtml(g));
   admin.Invoke();return new{Id=input.Id};},ct);
  /// <summary>
  /// Toggles the posted flag. A linked ledger voucher blocks it, and a hidden document can be

@@ -94,7 +94,7 @@ sealed class CompanyCreditCardService(
   var accounts=await q("SELECT TOP(101) a.Id id,a.Kod code,a.Adi name FROM dbo.MuhasebeHesapPlani a WHERE a.SirketKodu=@company AND "+SqlCardCodeLookup.AccountingLeaf("a")+" AND (@search=N'' OR CHARINDEX(@search,a.Kod)>0 OR CHARINDEX(@search,a.Adi)>0) ORDER BY a.Kod");
   var currencies=await q("SELECT DovizTuru id,MerkezBankasıKodu name FROM dbo.Dovizturleri ORDER BY DovizTuru");
   var projects=await q("SELECT Id id,Kodu code,Adi name FROM dbo.ProjeKodlari WHERE SirketKodu=@company AND Durumu=0 ORDER BY Kodu");
-  var customers=await CustomerLookupReader.Read(connection,ctx.Bank.Company,ctx.Bank.Access,search,databaseSettings.CommandTimeoutSeconds,ct,logoActiveOnly:false,allowMissing:true);
+  var customers=await CustomerLookupReader.Read(connection,ctx.Bank.Company,ctx.Bank.Access,search,databaseSettings.CommandTimeoutSeconds,ct,includeUntypedCustomers:true,requireExplicitActive:false);
   var allowedDepartments=departments.Where(d=>ctx.Department(d["code"])).ToArray();
   // An empty department defaults to the first permitted one, and stays empty when none is
   // permitted.

@@ -51,7 +51,7 @@ internal sealed class CustomerStatementService(
             null,
             null,
             System.Text.Json.JsonSerializer.Serialize(
-                new[] { new Condition("id", "eq", id.ToString()) }),
+                new[] { new GridFilter("id", "eq", id.ToString()) }),
             null,
             null),
             ct);
@@ -201,7 +201,7 @@ internal sealed class CustomerStatementService(
             await menu.FiiliGercekBelgeYapisiAsync(ct),
             settings.CommandTimeoutSeconds,
             ct,
-            report: true);
+            allDates: true);
         var result = CustomerStatementRules.Calculate(filter, movements);
         // Single throws when the customer has no row for this company.
         var header = (await SqlRowReader.Read(

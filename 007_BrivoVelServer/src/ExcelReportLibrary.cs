@@ -140,7 +140,7 @@ internal sealed class ExcelReportLibrary(SqlConnection connection,int companyId,
         // The item is read back so the log holds the stored, normalized name. The deleted flag
         // finds the row after archiving.
         var item=await Item(id,ct,deleted);
-        await ErpBusinessLog.Write(connection,transaction,timeout,company,actor.Id,actor.DisplayName,ErpBusinessLog.Table.ExcelReportLibrary,1,id,"Excel rapor kitaplığı · "+action,added,ct,deleted,null,ErpBusinessLog.Fields(
+        await ErpBusinessLog.Write(connection,transaction,timeout,company,actor.Id,actor.DisplayName,37,1,id,"Excel rapor kitaplığı · "+action,added,ct,deleted,null,ErpBusinessLog.Fields(
             (item.Folder?"Klasör":"Dosya",item.Name),("Tablo Sayısı",item.TableCount),("Sonuç",deleted?"Öğe arşivlendi.":"İşlem tamamlandı.")));
     }
     /// <summary>
