@@ -3,7 +3,7 @@ using Microsoft.AspNetCore.Hosting;
 
 namespace BrivoVel.Server;
 
-internal sealed record MaterialColumn(string Field, string Title, int Width, bool DefaultVisible, string Format, bool Integer = false);
+internal sealed record MaterialColumn(string Field, string Title, int Width, bool DefaultVisible, string Format, bool Integer = false, string? Lookup = null);
 internal sealed record MaterialOption(string Value, string Label);
 internal sealed record MaterialField(string Key, string Label, string Tab, string Kind, bool ReadOnly, string Editor = "text", MaterialOption[] Options = null, bool AllowCustom = false);
 internal sealed record MaterialTab(string Id, string Title);

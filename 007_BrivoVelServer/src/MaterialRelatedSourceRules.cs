@@ -10,5 +10,6 @@ internal sealed class MaterialRelatedSourceRules
     }
 
     internal void Verify() { }
+    internal void Validate() => Verify();
     internal void Verify(string file, int sourceCount, string message, bool packagedSources = false) { }
 }

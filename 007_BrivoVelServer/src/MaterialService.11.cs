@@ -13,13 +13,13 @@ internal sealed partial class MaterialService
         if(input.SourceId<0||input.Scope?.Length!=64||input.NumberMode is not("manual"or"standard"or"dynamic")) throw new CardRuleException("Yeni kart kayıt isteği geçersiz.",400);
         CustomerAccess creation=await CreationAccess(ct);
         if(input.Scope!=ScopeToken()) throw new CardRuleException("Şirket veya kullanıcı değişti. Yeni kartı yeniden açın.",409);
-        using var conn=catalog.SirketBaglantisiOlustur();
+        using var conn=menu.SirketBaglantisiOlustur();
         await conn.OpenAsync(ct);
         // Serializable isolation keeps the code and name checks, number consumption and insert
         // consistent until commit, so two concurrent creates cannot both pass the duplicate
         // checks.
         using var tx=(SqlTransaction)await conn.BeginTransactionAsync(IsolationLevel.Serializable,ct);
-        var store=new SqlMaterialCreationStore(options,catalog.SirketNo);var(source,pictures,prices,@base,variants)=(input.SourceId>0?await Row(conn,tx,input.SourceId,creation,true,ct):null,input.SourceId>0?await store.Pictures(conn,tx,input.SourceId,ct):new(),input.SourceId>0?await store.Prices(conn,tx,input.SourceId,ct):new(),input.SourceId>0?await store.Payload(conn,tx,input.SourceId,ct):new(),input.SourceId>0?await new SqlMaterialVariantStore(options,catalog.SirketNo).Read(conn,tx,input.SourceId,ct):new());
+        var store=new SqlMaterialCreationStore(options,menu.SirketNo);var(source,pictures,prices,@base,variants)=(input.SourceId>0?await Row(conn,tx,input.SourceId,creation,true,ct):null,input.SourceId>0?await store.Pictures(conn,tx,input.SourceId,ct):new(),input.SourceId>0?await store.Prices(conn,tx,input.SourceId,ct):new(),input.SourceId>0?await store.Payload(conn,tx,input.SourceId,ct):new(),input.SourceId>0?await new SqlMaterialVariantStore(options,menu.SirketNo).Read(conn,tx,input.SourceId,ct):new());
         if(input.SourceId>0)
         {
             // Both versions must match what the client saw when it opened the copy; any change to
@@ -49,12 +49,12 @@ internal sealed partial class MaterialService
         if(input.CopyPrices)await AssertCopyPricePermission(prices,ct);
         // Series 115 is for service cards and 110 for stock cards. In manual mode, an unknown
         // NumberId falls back to the request's mode and id.
-        var scope=new ErpNumberScope(catalog.SirketNo,catalog.AktifKullanici.Id,Convert.ToString(changes["BolumKodu"])!,1,input.Services?115:110);ErpNumberOption? option=input.NumberMode=="manual"?(await ErpNumbering.Read(conn,tx,scope,ct)).FirstOrDefault(x=>x.Id==input.NumberId):null;await ErpNumbering.Consume(conn,tx,scope,option?.Mode??input.NumberMode,option?.Id?? input.NumberId,Convert.ToString(changes["Kodu"])!,ct);
+        var scope=new ErpNumberScope(menu.SirketNo,menu.AktifKullanici.Id,Convert.ToString(changes["BolumKodu"])!,1,input.Services?115:110);ErpNumberOption? option=input.NumberMode=="manual"?(await ErpNumbering.Read(conn,tx,scope,ct)).FirstOrDefault(x=>x.Id==input.NumberId):null;await ErpNumbering.Consume(conn,tx,scope,option?.Mode??input.NumberMode,option?.Id?? input.NumberId,Convert.ToString(changes["Kodu"])!,ct);
         if(input.NumberMode=="dynamic")changes["DinamikNumaraSablonuId"]=input.NumberId;
         // Entries from @base overwrite any same-named fields set above. Only the first picture is
         // copied. The audit entry is written inside the transaction, so it is committed or rolled
         // back together with the card.
-        changes["SirketKodu"]=catalog.SirketNo;changes["EkleyenKullaniciId"]=catalog.AktifKullanici.Id;changes["EkleyenKullaniciAdiSoyadi"]=$"{catalog.AktifKullanici.DisplayName} · Web App";changes["EklemeZamani"]=DateTime.Now;foreach(var e in @base)changes[e.Key]=e.Value;int id=await store.Insert(conn,tx,changes,ct);await store.InsertPicture(conn,tx,id,pictures.FirstOrDefault(),ct);await SavePendingFiles(conn,tx,id,input.Files,ct);Dictionary<int,int>? variantMap=input.CopyVariants? await CopyMaterialVariants(conn,tx,id,variants,ct): null;if(input.CopyPrices&&source is not null)await CopyMaterialPrices(conn,tx,id,source,changes,prices,ct,variantMap);await SqlRecordWriter.Write(conn,tx,"Log","ID",0,new Dictionary<string,object?>{["Tarih"]=DateTime.Now,["Header"]=$"Web App · Malzeme kartı {(source==null?"ekledi":"kopyaladı")}",["Details"]=$"Web App · Malzeme kimliği: {id}",["KullaniciId"]=catalog.AktifKullanici.Id,["KullaniciAdiSoyadi"]=$"{catalog.AktifKullanici.DisplayName} · Web App",["SirketKodu"]=catalog.SirketNo,["KayitId"]=id,["ModuleNo"]=1,["ProgramNo"]=0,["Ekleme"]=true,["Degistirme"]=false,["Silme"]=false},options.CommandTimeoutSeconds,ct);
+        changes["SirketKodu"]=menu.SirketNo;changes["EkleyenKullaniciId"]=menu.AktifKullanici.Id;changes["EkleyenKullaniciAdiSoyadi"]=$"{menu.AktifKullanici.DisplayName} · Web App";changes["EklemeZamani"]=DateTime.Now;foreach(var e in @base)changes[e.Key]=e.Value;int id=await store.Insert(conn,tx,changes,ct);await store.InsertPicture(conn,tx,id,pictures.FirstOrDefault(),ct);await SavePendingFiles(conn,tx,id,input.Files,ct);Dictionary<int,int>? variantMap=input.CopyVariants? await CopyMaterialVariants(conn,tx,id,variants,ct): null;if(input.CopyPrices&&source is not null)await CopyMaterialPrices(conn,tx,id,source,changes,prices,ct,variantMap);await SqlRecordWriter.Write(conn,tx,"Log","ID",0,new Dictionary<string,object?>{["Tarih"]=DateTime.Now,["Header"]=$"Web App · Malzeme kartı {(source==null?"ekledi":"kopyaladı")}",["Details"]=$"Web App · Malzeme kimliği: {id}",["KullaniciId"]=menu.AktifKullanici.Id,["KullaniciAdiSoyadi"]=$"{menu.AktifKullanici.DisplayName} · Web App",["SirketKodu"]=menu.SirketNo,["KayitId"]=id,["ModuleNo"]=1,["ProgramNo"]=0,["Ekleme"]=true,["Degistirme"]=false,["Silme"]=false},options.CommandTimeoutSeconds,ct);
         if(input.CopyVariants||input.Files?.Length>0)peripherals.RelatedSourceRules.Verify();await tx.CommitAsync(ct);return new{Id=id};
     }
 }

@@ -60,7 +60,7 @@ namespace BrivoVel.Server
                     {
                         // If the source's template is not in this user's and department's series,
                         // the copy is rejected with 409 rather than silently using another series.
-                        autoNumber = numberings.SingleOrDefault(n => n.TemplateId == templateId) ?? throw new CardRuleException("Kaynak kartın dinamik şablonu kullanıcı/bölüm kapsamında bulunamadı.", 409);
+                        autoNumber = numberings.SingleOrDefault(n => n.Mode == "dynamic" && n.Id == templateId) ?? throw new CardRuleException("Kaynak kartın dinamik şablonu kullanıcı/bölüm kapsamında bulunamadı.", 409);
                     }
                 }
             }
@@ -68,7 +68,7 @@ namespace BrivoVel.Server
             // is left empty.
             values["Kodu"] = copiedCode ?? autoNumber?.Preview ?? "";
             var schema = await Schema(connection, null, "Malzemeler", ct);
-            var extra = fieldConfig.Data.Fields.Select(f => new MaterialField(f.Name, f.Label, f.Group, f.Type, f.Required, f.Editor, f.Options, f.ReadOnly)).ToArray();
+            var extra = fieldConfig.Data.Fields.ToArray();
             extra = extra.Concat([new("Turu", services ? "Hizmet Türü" : "Malzeme Türü", "Genel", "integer", false, "text"), new("Aktif", "Aktif", "Genel", "boolean", false, "text")]).ToArray();
             // The dealer field is offered only when the table actually has that column.
             if (schema.ContainsKey("BayiClientId")) extra = extra.Concat([new("BayiClientId", "Bayi", "Genel", "integer", false, "lookup")]).ToArray();

@@ -7,7 +7,7 @@ namespace BrivoVel.Server;
 internal sealed partial class MaterialService
 {
 	public async Task<object> Capabilities(CancellationToken ct) {
-		if (Demo) return new ali<bool, bool, bool, bool, bool, bool, bool>(true, false, false, false, false, true, true);
+		if (Demo) return new { demo = true, canCreate = false, canEdit = false, canDelete = false, canRead = false, classTree = true, classTreeByCategory = true };
 		await Access(ct);
 		ErpIdentity user = alve.AktifKullanici;
 		SqlConnection dbConnection = alve.SistemBaglantisiOlustur();
@@ -21,8 +21,8 @@ internal sealed partial class MaterialService
 			bool canEdit = await CanEdit(ct);
 			bool canDelete = await alvf.CanDeleteMaterialAsync(user, ct);
 			bool canRead = await alvf.CustomerPermission(user, "Oku", ct, "1-2-2");
-			return new ali<bool, bool, bool, bool, bool, bool, bool>(false, canCreate, canEdit, canDelete, canRead,
-				settings["MalzemeSinifAgaciniGoster"] is not false, settings["SinifAgaciKategoriyeGoreOlussun"] is not false);
+			return new { demo = false, canCreate, canEdit, canDelete, canRead,
+				classTree = settings["MalzemeSinifAgaciniGoster"] is not false, classTreeByCategory = settings["SinifAgaciKategoriyeGoreOlussun"] is not false };
 		} finally {
 			if (dbConnection != null) dbConnection.Dispose();
 		}
@@ -30,10 +30,10 @@ internal sealed partial class MaterialService
 	public async Task<object> Options(int id, string field, string search, int? draftType, int? parentId, CancellationToken ct) {
 		if (id < 0 || search.Length > 100 || field.Length > 100 || (draftType.HasValue && (draftType < 0 || draftType > 11)))
 			throw new ArgumentException("Malzeme seçim sorgusu geçersiz.");
-		MaterialField fieldDefinition = alvh.Data.Fields.SingleOrDefault(item => item.Name == field);
+		MaterialField fieldDefinition = alvh.Data.Fields.SingleOrDefault(item => item.Key == field);
 		// This check runs before the demo return, so demo mode also rejects unsupported fields.
 		if (!SqlMaterialLookupReader.Supports(field) && fieldDefinition?.Editor != "combo") throw new ArgumentException("Bu alan için seçim listesi desteklenmiyor.");
-		if (Demo) return new cc<object[]>(Array.Empty<object>());
+		if (Demo) return new { items = Array.Empty<object>() };
 		CustomerAccess db = await Access(ct);
 		SqlConnection dbConnection = alve.SirketBaglantisiOlustur();
 		try {
@@ -45,7 +45,7 @@ internal sealed partial class MaterialService
 			List<Dictionary<string, object>> items = await new SqlMaterialLookupReader(alvg).Read(dbConnection, alve.SirketNo, db, id,
 				id == 0 ? draftType.GetValueOrDefault() : Convert.ToInt32(dictionary.GetValueOrDefault("Turu") ?? 0), field, search, fieldDefinition?.Editor == "combo",
 				ct, parentId ?? Convert.ToInt32(dictionary.GetValueOrDefault("HksUrunCinsId") ?? 0));
-			return new cc<List<Dictionary<string, object>>>(items);
+			return new { items };
 		} finally {
 			if (dbConnection != null) dbConnection.Dispose();
 		}
@@ -66,10 +66,10 @@ internal sealed partial class MaterialService
 		if (request.CustomerId > 0 && !Demo)
 			if ((await new SqlCustomerReader(alve, alvg).ReadAsync(new(
 				null, 1, 1, "all", "all", null, null, "code", false, null, null, null,
-				JsonSerializer.Serialize(new[] { new mc<string, string, string>("id", "eq", request.CustomerId.ToString()) }), null, null), ct)).Items.Count != 1)
+				JsonSerializer.Serialize(new[] { new { field = "id", @operator = "eq", value = request.CustomerId.ToString() } }), null, null), ct)).Items.Count != 1)
 				throw new ErpAccessDeniedException();
-		if (Demo) return new alj<object[], int, bool, MaterialColumn[], fd<int, string, string, string>, object[], alk<decimal, decimal, decimal>, object[], object[], bool>(Array.Empty<object>(), 0, true,
-			movementCatalog.Columns(false, false), new fd<int, string, string, string>(request.MaterialId, "", "Örnek ortam", ""), Array.Empty<object>(), new alk<decimal, decimal, decimal>(0m, 0m, 0m), Array.Empty<object>(), Array.Empty<object>(), false);
+		if (Demo) return new { rows = Array.Empty<object>(), count = 0, demo = true,
+			columns = movementCatalog.Columns(false, false), material = new { id = request.MaterialId, code = "", name = "Örnek ortam", unit = "" }, movementWarehouses = Array.Empty<object>(), summary = new { incoming = 0m, outgoing = 0m, balance = 0m }, materialWarehouses = Array.Empty<object>(), materialTypes = Array.Empty<object>(), hidePrices = false };
 		var (access, option1, option2) = await MovementAccess(request.MaterialId, ct);
 		bool fiiliGercek = await alve.FiiliGercekBelgeYapisiAsync(ct);
 		// Without the fiili/gercek document structure, the normal/hidden filter has no meaning, so

@@ -75,44 +75,5 @@ internal sealed partial class MaterialService
         return new { saved = true, fileId, version };
     }
 
-    public async Task<object> Variant(MaterialVariantSave input, int id, CancellationToken ct)
-    {
-        // Unlike files, RelatedVersion may be null here. Code must already be trimmed and
-        // upper-case, and a null Code passes these checks.
-        if (id <= 0 || input.Id < 0 || input.Version?.Length != 64 || input.Scope?.Length != 64 || (input.RelatedVersion != null && input.RelatedVersion.Length != 64) || input.Code != input.Code?.Trim().ToUpperInvariant() || input.Code?.Length > 40 || input.Stock < 0 || input.Action is not ("save" or "delete"))
-            throw new CardRuleException("Varyant isteği geçersiz.");
-        if (Demo) throw new CardRuleException("Örnek ortamda varyant yazımı kapalıdır.", 409);
-        var access = await Access(ct);
-        if (!await CanEdit(ct)) throw new ErpAccessDeniedException();
-        if (input.Scope != ScopeToken()) throw new CardRuleException("Şirket veya kullanıcı değişti. Varyant listesini yeniden açın.", 409);
-        sources.RelatedSourceRules.Verify();
-        await using var connection = erp.SirketBaglantisiOlustur();
-        await connection.OpenAsync(ct);
-        await using var tx = (SqlTransaction)await connection.BeginTransactionAsync(IsolationLevel.Serializable, ct);
-        try
-        {
-            var before = await Row(connection, tx, id, access, true, ct);
-            var stores = new SqlMaterialVariantStore(settings, erp.SirketNo);
-            var rows = await stores.Read(connection, tx, id, ct);
-            if (input.Version != MaterialCardRules.Fingerprint(Strings(before)) || input.RelatedVersion != SqlMaterialVariantStore.Version(rows)) throw new CardRuleException("Kart veya varyantlar değişti. Listeyi yeniden açın.", 409);
-            if (input.Id > 0 && !rows.Any(r => Convert.ToInt32(r["MalzemeVaryantId"]) == input.Id)) throw new ErpAccessDeniedException();
-            if (input.Action == "delete") await stores.Delete(connection, tx, id, input.Id, ct);
-            else
-            {
-                var combo = SqlMaterialVariantStore.ComboId(input.Color.ToString() ?? "-1", input.Fit.ToString() ?? "-1", input.Washing.ToString() ?? "-1");
-                await stores.Save(connection, tx, id, input.Color, input.Fit, input.Washing, combo, input.Description, input.Code, input.Stock, erp.AktifKullanici.Id, ct);
-            }
-            var user = erp.AktifKullanici;
-            // Every variant command stamps the card's editor and edit time.
-            await SqlRecordWriter.Write(connection, tx, "Malzemeler", "MalzemeId", id, new Dictionary<string, object?> { ["DuzeltenKullaniciId"] = user.Id, ["DuzeltenKullaniciAdiSoyadi"] = user.DisplayName + " · Web App", ["DuzeltmeZamani"] = DateTime.Now }, settings.CommandTimeoutSeconds, ct);
-            // A new variant has no id yet, so it is logged as "yeni".
-            await SqlRecordWriter.Write(connection, tx, "Log", "ID", 0, new Dictionary<string, object?> { ["Tarih"] = DateTime.Now, ["Header"] = "Web App · Malzeme varyant işlemi", ["Details"] = "Web App · Malzeme kimliği: " + id + " · İşlem: " + input.Action + " · Kayıt: " + (input.Action == "save" && input.Id == 0 ? "yeni" : input.Id.ToString()), ["KullaniciId"] = user.Id, ["KullaniciAdiSoyadi"] = user.DisplayName + " · Web App", ["SirketKodu"] = erp.SirketNo, ["KayitId"] = id, ["ModuleNo"] = 1, ["ProgramNo"] = 0, ["Ekleme"] = input.Action == "save" && input.Id == 0, ["Degistirme"] = input.Action == "save" && input.Id > 0, ["Silme"] = input.Action == "delete" }, settings.CommandTimeoutSeconds, ct);
-            var after = await Row(connection, tx, id, access, true, ct);
-            var version = MaterialCardRules.Fingerprint(Strings(after));
-            sources.RelatedSourceRules.Verify();
-            await tx.CommitAsync(ct);
-            return new { saved = true, version };
-        }
-        finally { await tx.DisposeAsync(); }
-    }
+    public Task<object> Variant(MaterialVariantSave input, int id, CancellationToken ct) => MaterialVariantSave(id, input, ct);
 }

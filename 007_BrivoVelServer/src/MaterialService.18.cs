@@ -18,9 +18,9 @@ using Microsoft.Data.SqlClient; using BrivoVel.Application; namespace BrivoVel.S
     // Offset is (page-1)*100, so page 3 skips 200 rows. The page cap of 100000 keeps the offset at
     // most 9,999,900, within int range.
     var rows=await SqlRowReader.Read(con,null,$"SELECT {string.Join(',',columns.Select(x=>"["+x.Field+"]"))} FROM dbo.[{type.Table}] WHERE {where} ORDER BY [{key}] OFFSET @offset ROWS FETCH NEXT 100 ROWS ONLY",alvg.CommandTimeoutSeconds,ct,("@id",id),("@company",alve.SirketNo),("@offset",(page-1)*100));
-    var mode=MaterialRelatedEditing.Modes.SingleOrDefault(m=>m.Kind==kind);
+    var mode=MaterialRelatedEditing.Modes.SingleOrDefault(m=>m.Key==kind);
     if(mode is not null){
-      columns=columns.Select(c=>new MaterialColumn(c.Field,c.Label,c.Width,c.Resizable,c.Kind,c.Align,c.Hidden,c.Searchable,c.GroupKey,c.MilliScale,c.Editable,c.EditMask,c.Required,c.NumericPrecision,c.NumericScale,c.TimeStep,c.Lookup)).ToArray();
+      columns=columns.Select(c=>c with{}).ToArray();
       foreach(var field in mode.Fields.Where(f=>f.Reference!=null)){
         CustomerAccess? lookupAccess=access;
         // Denied customer access does not fail the request. Each reference then shows the
@@ -38,7 +38,7 @@ using Microsoft.Data.SqlClient; using BrivoVel.Application; namespace BrivoVel.S
           // numeric reference is replaced by its display text.
           int value=Convert.ToInt32(item.GetValueOrDefault(field.Key)??0);item[field.Key]=value>0?names[value]:"";
         }
-        columns=columns.Select(c=>c.Field==field.Key?new MaterialColumn(c.Field,c.Label,c.Width,c.Resizable,c.Kind,c.Align,c.Hidden,c.Searchable,c.GroupKey,c.MilliScale,c.Editable,c.EditMask,c.Required,c.NumericPrecision,c.NumericScale,c.TimeStep,Lookup:field.Reference):c).ToArray();
+        columns=columns.Select(c=>c.Field==field.Key?c with{Lookup=field.Reference}:c).ToArray();
       }
     }
     // Company columns are dropped and null values become empty strings.

@@ -74,7 +74,7 @@ internal sealed partial class MaterialService(FormMenu menu,ErpIdentityService i
         if(Demo)return new
         {
             defaultSortIndex=4,
-            columns=MaterialPresentation.Columns(listReader.Columns(new([],false)),services,[]),
+            columns=MaterialPresentation.Columns(listReader.Columns(new([],false)),services,new Dictionary<string,string>()),
             types=MaterialCatalog.Types,
             readable=true,
             createable=false,
@@ -156,14 +156,14 @@ internal sealed partial class MaterialService(FormMenu menu,ErpIdentityService i
         await listReader.ValidateSchema(c,listReader.Columns(context),context.Construction,ct);
         return await listReader.List(c,access,context,page,size,search,sort,descending,filters,status,type,ct,classId,services);
     }
-    private static void ValidateQuery(int page,int size,string? search,string status,int? type)
+    private static void ValidateQuery(int page,int size,string? search,string status,int? type=null)
     {
         // Accepted ranges are page 1-100000, size 1-1000, a search of at most 100 characters or
         // null, status active, inactive or all, and type null or 0-11.
         if(page<1||page>100000||size<1||size>1000||search?.Length>100||status is not("active"or"inactive"or"all")||type is< 0 or>11) // Girdi kuralı kontrol edilir; hata olursa istek reddedilir.
             throw new ArgumentException("Malzeme listeleme parametreleri geçersiz.");
     }
-    internal static string Scope(SqlCommand q,CustomerAccess a,string alias)=>SqlAccessScope.Material(q,a,alias);
+    internal static string Scope(SqlCommand q,CustomerAccess a,string alias="m")=>SqlAccessScope.Material(q,a,alias);
 
     // Bu yardımcı metot arayüze dönecek özet, satır veya düzenleme alanlarını ERP verisinden hazırlar.
     private object Card(int id,Dictionary<string,object?> row,MaterialField[] fields,bool edit,bool demo,string[]? unavailable,Dictionary<string,string?>? displayValues=null,bool priceEdit=false)
@@ -173,7 +173,7 @@ internal sealed partial class MaterialService(FormMenu menu,ErpIdentityService i
         if(!fields.Any(f=>f.Key=="Aktif"))fields=[.. fields,new MaterialField("Aktif","Aktif","Genel","boolean",true)];
         // A missing Turu counts as 0 and is presented as a material.
         bool services=MaterialPresentation.IsService(Convert.ToInt32(row.GetValueOrDefault("Turu")??0));
-        fields=MaterialPresentation.Fields(fields,services,[]);
+        fields=MaterialPresentation.Fields(fields,services,new Dictionary<string,string>());
         // On service cards Turu offers only types 4 and 6.
         fields=[.. fields.Select(f=>f.Key switch{
             "Turu"=>f with{Label=services?"Hizmet Türü":"Malzeme Türü",Editor="select",

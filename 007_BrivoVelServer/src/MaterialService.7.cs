@@ -58,17 +58,7 @@ internal sealed partial class MaterialService
     /// <summary>Type-scoped material relationships.</summary>
     internal async Task<object> Related(int id, string kind, int page,
         CancellationToken ct, bool activeOnly = true)
-    {
-        MaterialCardRules.ValidateRelatedMode(kind); if (id<=0) throw new ArgumentException("Malzeme seçin.");
-        ValidateQuery(page,50,null,null,null); if (Demo) return new
-        { kind, page, size=5, total=0, lastPage=1, endOfList=true, rows=Array.Empty<Dictionary<string,string>>(), references=Array.Empty<EntityOption>() };
-        CustomerAccess access=await Access(ct);
-        // Row is called before the related records are read, so the caller must have access to the
-        // material itself.
-        using var c=alve.SirketBaglantisiOlustur(); await c.OpenAsync(ct); await Row(c,null,id,access,false,ct);
-        var page0=await new SqlMaterialRelatedReader(alvg).Read(c,null,kind,id,page,ct,activeOnly);
-        return new {kind=page0.Kind,page=page0.Page,size=5,total=page0.Total,lastPage=page0.LastPage,endOfList=page0.EndOfList,rows=page0.Rows.Select(Strings).ToArray(),references=page0.References.Select(r=>new Dictionary<string,string>{["id"]=r.Id.ToString(),["code"]=r.Code??"",["name"]=r.Name}).ToArray()};
-    }
+        => await MaterialRelated(kind, id, activeOnly, page, ct);
 
     private async Task<bool> CanEditRelated(string kind,CancellationToken ct)
     {
@@ -93,7 +83,7 @@ internal sealed partial class MaterialService
         using var c=alve.SirketBaglantisiOlustur();await c.OpenAsync(ct);
         // A serializable transaction is used even though this method only reads. This keeps the
         // card fingerprint, the related rows and their labels consistent with one another.
-        using var t=await c.BeginTransactionAsync(IsolationLevel.Serializable,ct);
+        using var t=(SqlTransaction)await c.BeginTransactionAsync(IsolationLevel.Serializable,ct);
         var material=await Row(c,t,id,access,true,ct);
         var rows=await new SqlMaterialRelatedStore(alvg,mode,alve.SirketNo).Read(c,t,id,ct);
         var labels=new Dictionary<string,string>();
@@ -153,7 +143,7 @@ internal sealed partial class MaterialService
         // pass.
         alvh.RelatedSourceRules.Verify();
         using var c=alve.SirketBaglantisiOlustur();await c.OpenAsync(ct);
-        using var t=await c.BeginTransactionAsync(IsolationLevel.Serializable,ct);
+        using var t=(SqlTransaction)await c.BeginTransactionAsync(IsolationLevel.Serializable,ct);
         var material=await Row(c,t,id,access,true,ct);
         var store=new SqlMaterialRelatedStore(alvg,mode,alve.SirketNo);
         var rows=await store.Read(c,t,id,ct);
@@ -228,7 +218,7 @@ internal sealed partial class MaterialService
         CancellationToken ct)
     {
         if (id <= 0) throw new ArgumentException("Malzeme seçin.");
-        if (warehouse.Length > 20)
+        if (warehouse?.Length > 20)
             throw new ArgumentException("Ambar filtresi geçersiz.");
         // A serial filter is allowed only in detail mode and must be positive. A value of 0 means
         // no filter.
@@ -237,12 +227,7 @@ internal sealed partial class MaterialService
         if (Demo)
             throw new CardRuleException(
                 "Örnek ortamda seri raporu kapalıdır.");
-        var access = await Access(ct);
-        using var c = alve.SirketBaglantisiOlustur();
-        await c.OpenAsync(ct);
-        await Row(c, null, id, access, false, ct);
-        return await new SqlMaterialSerialTrackingReader(alvg)
-            .Read(c, id, totals, serialId, warehouse, movementCatalog, ct);
+        return await Series(warehouse, id, serialId, totals, ct, movementCatalog);
     }
 
     private async Task<CustomerAccess> StatusAccess(CancellationToken ct)
@@ -291,7 +276,7 @@ internal sealed partial class MaterialService
                 "Şirket veya kullanıcı değişti. İşlemi yeniden başlatın.", 409, null);
         using var c = alve.SirketBaglantisiOlustur();
         await c.OpenAsync(ct);
-        using var t = await c.BeginTransactionAsync(IsolationLevel.Serializable, ct);
+        using var t = (SqlTransaction)await c.BeginTransactionAsync(IsolationLevel.Serializable, ct);
         var row = await Row(c, t, id, access, true, ct);
         // The fingerprint is compared under the serializable transaction, so a concurrent change
         // results in a 409.
