@@ -109,7 +109,7 @@ internal static class MaterialEndpoints
         app.MapGet("/api/materials/{id:int}/status-preview", async (int id, MaterialService s, CancellationToken ct)
             => await Result(() => s.StatusPreview(id, ct)));
         app.MapGet("/api/materials/{id:int}/context-status/{mode}", async (int id, string mode, [FromQuery] int? year, MaterialService s, CancellationToken ct)
-            => await Result(() => s.ContextStatus(id, mode, year, ct)));
+            => await Result(() => s.Snapshot(id, mode, year, ct)));
         app.MapPost("/api/materials/{id:int}/status", async (int id, MaterialStatusChange input, MaterialService s, CancellationToken ct)
             => await Result(() => s.SetStatus(id, input, ct)));
         // Defaults are page 1, 50 rows, status "active" and ascending order. type and classId stay
@@ -125,7 +125,7 @@ internal static class MaterialEndpoints
             => await Result(() => s.Tree(status ?? "active", ct, services ?? false)));
         // sourceId 0 means no source card was given.
         app.MapGet("/api/materials/draft", async ([FromQuery] bool? services, [FromQuery] int? sourceId, MaterialService s, CancellationToken ct)
-            => await Result(() => s.Draft(services ?? false, sourceId ?? 0, ct)));
+            => await Result(() => s.Create(sourceId ?? 0, services ?? false, ct)));
         // An omitted department reaches the service as an empty string, not null.
         app.MapGet("/api/materials/numbers", async ([FromQuery] bool? services, [FromQuery] string? department, MaterialService s, CancellationToken ct)
             => await Result(() => s.CreationNumbers(services ?? false, department ?? "", ct)));
@@ -154,7 +154,7 @@ internal static class MaterialEndpoints
         // Search defaults to an empty string. parentId and type stay null when absent.
         app.MapGet("/api/materials/{id:int}/lookup/{field}", async (int id, string field, [FromQuery] string? search, [FromQuery] int? parentId,
             [FromQuery] int? type, MaterialService s, CancellationToken ct) =>
-            await Result(() => s.Lookup(id, field, search ?? "", ct, parentId, type)));
+            await Result(() => s.Options(id, field, search ?? "", type, parentId, ct)));
         // Record history is read fresh on every request, so it is never cached.
         app.MapGet("/api/materials/{id:int}/record-info", async (int id, [FromQuery] int? page, [FromQuery] string? search, MaterialService s,
             HttpResponse response, CancellationToken ct) =>
@@ -168,7 +168,7 @@ internal static class MaterialEndpoints
             return await Result(() => s.RecordDetail(id, logId, ct));
         });
         app.MapGet("/api/materials/{id:int}", async (int id, MaterialService s, CancellationToken ct)
-            => await Result(() => s.Open(id, ct)));
+            => await Result(() => s.Get(id, ct)));
         // activeOnly defaults to true here, while the other boolean flags in this file default to
         // false.
         app.MapGet("/api/materials/{id:int}/related/{kind}", async (
@@ -193,7 +193,7 @@ internal static class MaterialEndpoints
         app.MapGet("/api/materials/{id:int}/variants/edit", async (int id, MaterialService s, CancellationToken ct)
             => await Result(() => s.VariantContext(id, ct)));
         app.MapPost("/api/materials/{id:int}/variants", async (int id, MaterialVariantSave input, MaterialService s, CancellationToken ct)
-            => await Result(() => s.SaveVariants(id, input, ct)));
+            => await Result(() => s.MaterialVariantSave(id, input, ct)));
         app.MapGet("/api/materials/central-images/{mode}", async (
             string mode,
             MaterialService s,

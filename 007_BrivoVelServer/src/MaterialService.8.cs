@@ -7,7 +7,7 @@ namespace BrivoVel.Server;
 
 internal sealed partial class MaterialService
 {
-    internal async Task<(byte[] Content, string Type)?> Picture(int id, CancellationToken ct)
+    internal async Task<(byte[] Bytes, string Content)?> Picture(int id, CancellationToken ct)
     {
         // Invalid ids are rejected before the demo check, so demo mode gives the same error for
         // them.

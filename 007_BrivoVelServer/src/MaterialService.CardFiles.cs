@@ -104,7 +104,7 @@ partial class MaterialService
         return result;
     }
 
-    internal async Task<(byte[] Data, string Name, string Type)> FileContent(int id, string kind, int file, int slot, CancellationToken ct)
+    internal async Task<(byte[] Bytes, string FileName, string Content)> FileContent(int id, string kind, int file, int slot, CancellationToken ct)
     {
         FileKind(kind);
         // Slot rules match those in SavePendingFiles: slot 1 or 2, and slot 2 only for "main".
@@ -189,7 +189,7 @@ partial class MaterialService
         };
     }
 
-    internal async Task<(byte[] Data, string Type)?> GalleryPicture(int id, CancellationToken ct)
+    internal async Task<(byte[] Bytes, string Content)?> GalleryPicture(int id, CancellationToken ct)
     {
         if (id <= 0) throw new ArgumentException("Malzeme kimliği geçersiz.");
         if (Demo) return null;

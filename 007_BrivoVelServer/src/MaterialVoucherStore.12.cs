@@ -39,7 +39,7 @@ internal sealed partial class MaterialVoucherStore
     /// one unit of work. When a caller passes a transaction, the caller commits it; linkedSave runs
     /// inside the same transaction before any commit.
     /// </summary>
-    public async Task<SaveResult<int, string>> Save(MaterialVoucherSaveInput input, CancellationToken ct, Func<int, Task>? linkedSave = null, SqlTransaction? externalTransaction = null)
+    private async Task<object> SaveCore(MaterialVoucherEdit input, CancellationToken ct, SqlTransaction? externalTransaction = null, Func<int, Task>? linkedSave = null)
     {
         MaterialVoucherEditing.Validate(input);
         if (input.Scope != session.Scope) throw new ErpAccessDeniedException();
@@ -278,7 +278,7 @@ internal sealed partial class MaterialVoucherStore
             // Disposing an uncommitted own transaction in the finally block rolls it back, so any
             // exception up to here, including one from linkedSave, undoes every write.
             if (ownTransaction is not null) await ownTransaction.CommitAsync(ct);
-            return new(id, input.Number);
+            return new { id, number = input.Number };
         }
         finally { if (ownTransaction is not null) ownTransaction.Dispose(); }
     }

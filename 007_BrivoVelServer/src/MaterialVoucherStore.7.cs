@@ -1,5 +1,6 @@
 using Microsoft.Data.SqlClient;
 using BrivoVel.Application;
+using MaterialDocuments = BrivoVel.Application.MaterialDocuments;
 namespace BrivoVel.Server;
 
 internal sealed partial class MaterialVoucherStore
