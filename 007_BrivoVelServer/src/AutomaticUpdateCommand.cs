@@ -62,7 +62,7 @@ internal static class AutomaticUpdateCommand
                     .FindAsync(Convert.ToInt32(rows[0]["AuthorizedBy"]));
                 if (identity?.Admin != true) throw new ErpAccessDeniedException();
                 var service = new FirstInstallStore(settings, new FirstInstallCatalog(), NullLogger<FirstInstallStore>.Instance);
-                var migration = await service.Update(identity, companies,
+                var migration = await service.Update(identity, companies, CancellationToken.None,
                     progress: progress =>
                     {
                         Console.WriteLine("Web App: " + progress.Message);

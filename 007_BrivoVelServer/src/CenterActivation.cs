@@ -116,7 +116,7 @@ sealed class WebLicenseCenterActivation(IConfiguration configuration, WebLicense
             stage = "registration";
             var saved = Current(await registration.Read(identity.Server, account, ct)); if (saved is null) return new(false, 409, "Bu müşteri ve hesap için üç güncel sözleşme onayı kaydedilmelidir.");
             stage = "company_metadata";
-            var pending = await info.Request("activation-pending", identity.Server, identity.Sql, true, cancellationToken: ct);
+            var pending = await info.Request("activation-pending", identity.Server, identity.Sql, true, null, ct);
             request = new()
             {
                 IstekNo = pending.IstekNo, Kullanici = account.UserName, Parola = input.Password, MusteriId = account.Customer.Id,

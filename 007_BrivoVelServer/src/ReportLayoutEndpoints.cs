@@ -3,7 +3,6 @@ using BrivoVel.Application;
 
 namespace BrivoVel.Server;
 
-internal sealed record ReportLayoutCreate(int Module,int Type,string Name,int Copies=1,int ErpId=0,string? Xml=null);
 internal sealed record ReportLayoutChange(string Version,string? Name=null,int Copies=1);
 
 internal static class ReportLayoutEndpoints
