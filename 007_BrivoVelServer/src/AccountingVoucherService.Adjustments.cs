@@ -71,7 +71,7 @@ internal sealed partial class AccountingVoucherService
         await connection.OpenAsync(ct);
         // allowVoucher does not block the request here; it is only passed on to the store.
         bool allowVoucher = await erpIdentity.CustomerPermission(erpForm.AktifKullanici, "Ekle", ct, "13-1-1");
-        return await Store(connection, ctx).AdjustmentRun(inflation, input, execute, erpForm.BolumNo ?? "", allowVoucher, ct);
+        return await Store(connection, ctx).Adjustment(input, inflation, execute, allowVoucher, erpForm.BolumNo ?? "", ct);
     }
 
     internal async Task<object> ReflectionSave(ReflectionBatch input, CancellationToken ct)

@@ -104,7 +104,7 @@ internal sealed partial class AccountingVoucherStore
         try{
             // An empty bound leaves that side of the code range open.
             var e=await Rows("SELECT Id,Kod,Adi,NameEnglish,AnaHesap,OzelKodu,CASE WHEN (@from=N'' OR Kod>=@from) AND (@to=N'' OR Kod<=@to) THEN 1 ELSE 0 END Selected FROM dbo.MuhasebeHesapPlani WHERE SirketKodu=@company ORDER BY Kod,Id",ct,("@from",f.CodeFrom),("@to",f.CodeTo),("@company",afjo.Company));
-            var accounts=e.Select(r=>new AccountingReportAccount(I(r,"Id"),S(r,"Kod"),S(r,"Adi"),S(r,"NameEnglish"),B(r,"AnaHesap"),I(r,"OzelKodu"),I(r,"Selected")!=0)).ToArray();
+            var accounts=e.Select(r=>new AccountingReportAccount(I(r,"Id"),S(r,"Kod"),S(r,"Adi"),S(r,"NameEnglish"),S(r,"AnaHesap"),S(r,"OzelKodu"),I(r,"Selected")!=0)).ToArray();
             // One row more than the limit is fetched, so an overflow can be detected without
             // counting.
             var g=await Rows($"""
@@ -117,13 +117,11 @@ ORDER BY d.HesapId,d.Id
 """,ct,("@company",afjo.Company),("@all",afjo.Access.Unrestricted),("@departments",SqlXmlList.Serialize(afjo.Access.Departments)),("@hidden",afjo.CanHidden));
             // The report fails instead of showing totals built from a truncated set.
             if(g.Count>200000)throw new CardRuleException("Genel Mizan 200.000 hareket sınırını aşıyor; kısmi toplam gösterilmedi.",409);
-            // With a Line filter, both the detail and the header department must match. Under
-            // form9626, an empty header department also matches.
-            g=[.. g.Where(r=>(I(r,"HesapId")<f.AccountFrom||I(r,"HesapId")>f.AccountTo)&&(f.Function==0||(f.Function==1)==(I(r,"Turu")>2)))
-               .Where(r=>{var body=f.Line==0||S(r,"BolumKodu")==f.Line;var head=f.Line==0||S(r,"FisBolumKodu")==f.Line||(f.Visibility=="form9626"&&S(r,"FisBolumKodu")=="");return body&&head;})
-               .Where(r=>f.Invoice==0||(S(r,"BolumKodu")!=""&&S(r,"FisBolumKodu")!="")==(f.Invoice==1))
-               .Where(r=>f.Visibility switch{"corporate"=>B(r,"GizliBelge")==false&&B(r,"FisGizliBelge")==false,"hidden"=>B(r,"GizliBelge")==true||B(r,"FisGizliBelge")==true,_=>true})];
-            var rows=g.Select(r=>new AccountingReportMovement(I(r,"Id"),I(r,"HesapId"),I(r,"Turu"),X(r,"Borc"),X(r,"Alacak"),S(r,"BolumKodu"),S(r,"FisBolumKodu"),B(r,"GizliBelge"),B(r,"FisGizliBelge")));
+            // Visibility "normal" keeps the rows whose detail and header are both not hidden;
+            // "hidden" keeps the rows where either is hidden.
+            g=[.. g
+               .Where(r=>f.Visibility switch{"normal"=>!(r.GetValueOrDefault("GizliBelge") is true)&&!(r.GetValueOrDefault("FisGizliBelge") is true),"hidden"=>r.GetValueOrDefault("GizliBelge") is true||r.GetValueOrDefault("FisGizliBelge") is true,_=>true})];
+            var rows=g.Select(r=>new AccountingReportMovement(I(r,"Id"),I(r,"HesapId"),default,I(r,"Turu"),0,N(r,"Borc"),N(r,"Alacak"),0,0,"",0,"","","","","",0));
             var result=GeneralTrialRules.Calculate(accounts,rows,f);
             await tx.CommitAsync(ct);
             return new{values=result.Select(Exact),scope=afjo.Scope};

@@ -12,11 +12,10 @@ using System.Threading.RateLimiting;
 using ImageMagick;
 
 sealed partial class AccountingVoucherStore {
- SqlConnection connection;
- AccountingVoucherContext access;
- int type;
- Action check;
- SqlTransaction? transaction;
+ SqlConnection connection => afjn;
+ AccountingVoucherContext access => afjo;
+ int type => afjp;
+ Action check => afjq;
  /// <summary>
  /// Joins a transaction the caller already holds. Otherwise it runs its own serializable one,
  /// commits it and clears the field, so later calls start without one.
