@@ -156,7 +156,7 @@ internal sealed partial class AccountingVoucherService
         await tx.CommitAsync(ct);
         // The snapshot is built after the commit, from the table already read.
         var snapshot = TransferSnapshot(table, input.Filter, input.RowIds);
-        var session = await host.Create(ctx.UserId, ctx.CompanyId, ctx.Company, TransferPrefix + mode, "", [], snapshot, ct, scope: TransferRuntimeScope(ctx));
+        var session = await host.Create(ctx.UserId, ctx.CompanyId, ctx.Company, TransferPrefix + mode, "", [], snapshot, ct, reportScope: TransferRuntimeScope(ctx));
         if (input.LegacyLayoutId > 0)
         {
             // If the legacy layout is missing, empty or invalid, the new session is closed before

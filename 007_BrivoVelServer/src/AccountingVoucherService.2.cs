@@ -156,7 +156,7 @@ internal sealed partial class AccountingVoucherService
             ["title"] = input.Filter.Mode == "ledger" ? "Muavin Raporu (Güncel Tablo)" : input.Filter.Mode == "trial" ? "Mizan Raporu (Güncel Tablo - Yeni)" : "Mizan Analitik Rapor(Pivot)",
             ["columns"] = WorkspaceColumns(input.Filter)
         };
-        var session = await host.Create(ctx.UserId, ctx.CompanyId, ctx.Company, "accounting-" + input.Filter.Mode, "", [], snapshot, ct, scope: WorkspaceScope(ctx));
+        var session = await host.Create(ctx.UserId, ctx.CompanyId, ctx.Company, "accounting-" + input.Filter.Mode, "", [], snapshot, ct, reportScope: WorkspaceScope(ctx));
         // The draft file is written only when an ERP layout was loaded.
         if (layout.Length != 0) await File.WriteAllBytesAsync(Path.Combine(session.Directory, "pivot-draft.xml"), layout, ct);
         return new { id = session.Id, url = "/api/accounting/reports/runtime/" + session.Id + "/Accounting.aspx", expiresAt = session.ExpiresAt };
