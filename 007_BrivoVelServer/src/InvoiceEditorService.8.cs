@@ -179,6 +179,11 @@ internal sealed partial class InvoiceEditorService
 
     private static decimal N(Dictionary<string, object?> row, string key) => row.TryGetValue(key, out var v) && v is not null ? Convert.ToDecimal(v, CultureInfo.InvariantCulture) : 0m;
     private static string S(Dictionary<string, object?> row, string key) => Convert.ToString(row.GetValueOrDefault(key), CultureInfo.InvariantCulture) ?? "";
+    private static string Text(Dictionary<string, object?> row, string key) => S(row, key);
+    private static string Str(Dictionary<string, object?> row, string key) => S(row, key);
+    // The first non-empty of two columns, e.g. FirmaCariKodu and the older FirmaKodu.
+    private static string Key(Dictionary<string, object?> row, string key, string fallback) => S(row, key) is { Length: > 0 } value ? value : S(row, fallback);
+    private static InvoiceAmounts Calculate(InvoiceEditInput input) => InvoiceCalculations.Calculate(input);
     /// <summary>
     /// Unrestricted access passes everything. Otherwise an empty department or authority code
     /// passes, and a filled one must be in the caller's list.
