@@ -7,8 +7,8 @@ namespace BrivoVel.Server;
 /// <summary>Validated, transactional fatura işlemleri.</summary>
 internal sealed partial class InvoiceEditorService
 {
-  private async Task SaveSettlement(SqlConnection c, SqlTransaction t, int invoiceId, InvoiceEditInput input, InvoiceSettlementState old,
-    InvoiceAmounts amounts, CancellationToken ct)
+  private async Task ApplySettlement(SqlConnection c, SqlTransaction t, InvoiceEditInput input, InvoiceAmounts amounts, InvoiceSettlementState old,
+    int invoiceId, CancellationToken ct)
   {
     // HOLDLOCK keeps the lock on the invoice row until the transaction ends, so two settlement
     // edits on one invoice run one after the other. Single() throws if the invoice is not in the

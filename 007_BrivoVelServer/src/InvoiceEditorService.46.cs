@@ -26,7 +26,7 @@ internal sealed partial class InvoiceEditorService
 
 {
 
-    public async Task<InvoiceCancellationState> LoadForCancellation(SqlConnection c,SqlTransaction t,int id,CancellationToken ct, bool financialLifecycle=true)
+    public async Task<InvoiceCancellationState> ReadCancellation(SqlConnection c,SqlTransaction t,int id,CancellationToken ct, bool financialLifecycle=true)
 
     {
 

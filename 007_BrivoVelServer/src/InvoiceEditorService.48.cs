@@ -10,7 +10,7 @@ namespace BrivoVel.Server;
 
 internal sealed partial class InvoiceEditorService
 {
-    private async Task<InvoiceSaveReceipt> SaveXmlInvoice(InvoiceEditInput input, SqlConnection c, SqlTransaction tx, string program, CancellationToken ct, int[] warehouses)
+    internal async Task<InvoiceSaveReceipt> SaveIntegrationInvoice(InvoiceEditInput input, SqlConnection c, SqlTransaction tx, string program, CancellationToken ct, int[]? warehouses = null)
     {
         input = input with { Kind = await DocumentListKind(input.Type, ct) };
         if (string.IsNullOrEmpty(input.Number))
