@@ -144,7 +144,7 @@ internal sealed partial class InvoiceEditorService
             var plan = plans.SingleOrDefault();
             // Single() throws unless the snapshot still holds exactly one plan, which a positive
             // RetainedPlan implies.
-            if (plan is null || aiug(plan) != aiug(state.Plans.Single())) throw new CardRuleException("Korunan eski ödeme planı işlem sırasında değişti. Geri alma iptal edildi.");
+            if (plan is null || RowFingerprint(plan) != RowFingerprint(state.Plans.Single())) throw new CardRuleException("Korunan eski ödeme planı işlem sırasında değişti. Geri alma iptal edildi.");
             // The movement type is the invoice type plus 20. For example, invoice type 7 needs a
             // movement of type 27. So the retained plan must point at the movement recreated for
             // this same invoice.

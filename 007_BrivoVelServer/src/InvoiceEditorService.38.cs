@@ -1,5 +1,6 @@
 // Invoice create/edit lookups, validation and persistence.
 
+using BrivoVel.Application;
 namespace BrivoVel.Server;
 
 sealed partial class InvoiceEditorService

@@ -30,7 +30,7 @@ internal sealed partial class InvoiceEditorService
         aitv = fixedAssets;
     }
     private readonly ErpIdentityService aitq; private readonly SqlInvoiceReader aitr; private readonly IConfiguration aitt; private readonly DocumentAccountingCodeService? aitu; private readonly FixedAssetService? aitv;
-    private FormMenu session => aitp; private ErpIdentityService identity => aitq; private ErpDatabaseSettings settings => aits; private FormMenu context => aitp; private FormMenu formlar => aitp; private FormMenu erpContext => aitp; private FormMenu env => aitp; private FormMenu _session => aitp; private ErpDatabaseSettings ayar => aits;
+    private FormMenu session => aitp; private ErpIdentityService identity => aitq; private ErpDatabaseSettings settings => aits; private FormMenu context => aitp; private FormMenu formlar => aitp; private FormMenu erpContext => aitp; private FormMenu env => aitp; private FormMenu _session => aitp; private ErpDatabaseSettings ayar => aits; private ErpIdentityService kimlik => aitq; private ErpIdentityService customerAccessService => aitq; private ErpIdentityService core => aitq; private ErpDatabaseSettings _options => aits;
 
     /// <summary>
     /// Demo mode applies when the database is not configured or ForceDemo is set.
