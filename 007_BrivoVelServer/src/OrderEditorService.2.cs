@@ -116,6 +116,7 @@ internal sealed partial class OrderEditorService {
     }
 
     readonly FormMenu aiup = menu; readonly ErpIdentityService aiuq = erpIdentity; readonly ErpDatabaseSettings aiur = erpSettings; readonly IConfiguration aius = configuration; readonly OrderSourceRules aiut = sourceRules;
+    FormMenu formMenu => menu; ErpIdentityService identity => erpIdentity; ErpDatabaseSettings settings => erpSettings; OrderSourceRules rules => sourceRules;
 
     internal Task<string> BrowserMapKey(CancellationToken ct) => Demo ? Task.FromResult(string.Empty) : ErpMapCompanySettings.Read(aiup, aiur, ct);
     /// <summary>
