@@ -65,11 +65,11 @@ internal sealed partial class CooperativeStore
     var snapshot=await Snapshot("movements",line.Id,ct);
     // Optimistic concurrency: any change since the client read the row gives 409.
     if(SnapshotVersion(snapshot)!=line.Version)throw new CardRuleException("Tahsilat kalemi değişmiş. Yeniden açın.",409);
-    if(I(snapshot.Receipt,"TopluOdemeFisId")>0)
+    if(I(snapshot.Header,"TopluOdemeFisId")>0)
      throw new CardRuleException("Bordroya bağlı satırı kendi bordrosundan açın.",409);
     // The stored date is checked against period locks, not the new one. Linked records are removed
     // before the write so CreateLinked can rebuild them from the saved row.
-    await GuardDate(D(snapshot.Receipt,"Tarih")??DateTime.MinValue,ct);await RemoveLinked(snapshot.Receipt,ct);
+    await GuardDate(D(snapshot.Header,"Tarih")??DateTime.MinValue,ct);await RemoveLinked(snapshot.Header,ct);
    }
    Stamp(movement,line.Id==0);var changed=await Write("SicilKartHareketleri",line.Id,movement,ct);
    // The new Id is set after the write so linked records and the audit entry point at the saved
@@ -188,7 +188,7 @@ internal sealed partial class CooperativeStore
   {var account=await Ref(table,key,I(r,field),ct);
    detail+=" · "+ErpBusinessLog.Fields((field,ErpBusinessLog.RecordName(S(account,code),S(account,name))));}
   await ErpBusinessLog.Write(ahmh,transaction,ahmj,ahmi.Company,ahmi.UserId,ahmi.UserName,39,
-   mode=="cards"?1:2,id,"Kooperatif · "+action,action=="Ekle",ct,action=="Sil",detail:detail);
+   mode=="cards"?1:2,id,"Kooperatif · "+action,action=="Ekle",ct,action=="Sil",details:detail);
  }
  private async Task<List<Dictionary<string,object?>>> Movements(CooperativeFilter f,CancellationToken ct)
  {

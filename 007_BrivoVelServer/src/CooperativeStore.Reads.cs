@@ -95,7 +95,7 @@ internal sealed partial class CooperativeStore
         var depts = await Rows("SELECT BolumKodu code,Adi name FROM dbo.Bolumler WHERE SirketKodu=@company ORDER BY BolumKodu",ct,("@company",ahmi.Company));
         if(!ahmi.Access.Unrestricted)depts=depts.Where(r=>ahmi.Access.Departments.Contains(S(r,"code"))).ToList();
         var groups = await Rows("SELECT GrupKodu code,Adi name FROM dbo.SicilKartGruplari WHERE SirketKodu=@company ORDER BY GrupKodu",ct,("@company",ahmi.Company));
-        var numbers = await ErpNumbering.Read(ahmh,null,new(ahmi.Company,ahmi.UserId,ahmi.Department,ErpNumberModule.CurrentAccounts,mode=="cards"?ErpNumberScreen.MaterialCard:mode=="debt"?ErpNumberScreen.StockEntry:ErpNumberScreen.StockExit),ct,false);
+        var numbers = await ErpNumbering.Read(ahmh,null,new(ahmi.Company,ahmi.UserId,ahmi.Department,39,mode=="cards"?1:mode=="debt"?2:3),ct,false);
         return new{Groups=groups,Departments=depts,Numbers=numbers.Where(n=>n.Mode=="standard"),ShowHidden=ahmi.CanHidden,HiddenTruth=B(ahmk,"GizliBelgeYapisiFiiliGercekSeklindeOlsun"),HiddenDefault=ahmi.HiddenDefault,Department=ahmi.Department,MonthlyInterestRate=N(ahmk,"AylikValorFaizOrani"),CardFields=Enumerable.Range(1,5).ToDictionary(i=>"Ozelkod"+i,i=>S(ahmk,"SicilOzelKod"+i+"Adi"))};
     }
     internal async Task<object> Lookup(string field,string search,CancellationToken ct)

@@ -16,10 +16,10 @@ internal sealed partial class CooperativeStore
     /// existing postings from PostingRows, MarkPostings and GuardPosting.
     /// </summary>
     const string PostingMarker = "Web App - Kooperatif Toplu Sicil Fisi";
-    SqlConnection Db;
-    CooperativeContext Current;
-    int ProgramId;
-    Dictionary<string, object?> Cache;
+    SqlConnection Db => ahmh;
+    CooperativeContext Current => ahmi;
+    int ProgramId => ahmj;
+    Dictionary<string, object?> Cache => ahmk;
     SqlTransaction? transaction;
     const string CardFields = "Kodu Adi Soyadi BabaAdi AnneAdi DogumYeri DogumTarihi Il IlKodu Ilce IlceId GirisTarihi CikisTarihi Koy Tel1 CepTel1 CepTel2 Bucak MahalleId Adres TckNo VergiNo BagNo Aktif Aciklama Ozelkod1 Ozelkod2 Ozelkod3 Ozelkod4 Ozelkod5 KapsamDisi GrupKodu DevirTarihi DevirBilgisi BasvuruTarihi BasvuruNo KapiNo DevirBilgisiKullanici";
     const string DocumentFields = "SicilId Tarih No Aciklama BelgeNo EkAciklama BolumKodu PlasiyerId ProjeId Tutar GizliBelge IslemFisiMuhasebeHesapId OdemeTipi Ozelkod Durumu BankaHesapId KasaId PosId OdemeSekliTuru CekNo CekBorclu CekVade CekOdemeYeri SenetNo SenetBorclu SenetVade SenetOdemeYeri EvrakNo EvrakAsilBorclu Vade OdemeYeri FaizOrani";
@@ -103,7 +103,7 @@ internal sealed partial class CooperativeStore
                 alreadyPosted = rows.Count > 0,
                 rows,
                 lines,
-                version = await PostingVersion(id, CooperativeRules.Version(source), ct),
+                version = await PostingVersion(id, SnapshotVersion(await Snapshot("collections", id, ct)), ct),
                 department = S(source, "BolumKodu"),
                 hidden = B(source, "GizliBelge"),
                 amount = N(source, "Tutar"),
@@ -212,8 +212,8 @@ internal sealed partial class CooperativeStore
         {
             // A debt counts only if its Borc flag is set, its amount is positive and AktifBelgeId
             // is empty. A missing Tarih is taken as now.
-            var debts = rows.Where(r => I(r, "SicilId") == I(card, "Id") && B(r, "Borc") && N(r, "Borc") > 0 && S(r, "AktifBelgeId") == "")
-                .Select(r => new CooperativeDebt(I(r, "Id"), N(r, "Borc"), D(r, "Tarih") ?? now, D(r, "Vade"), D(r, "GecikmeTarihi"))).ToArray();
+            var debts = rows.Where(r => I(r, "SicilId") == I(card, "Id") && S(r, "AktifBelgeId") == "")
+                .Select(r => new CooperativeDebt(I(r, "Id"), D(r, "Tarih") ?? now, N(r, "Borc"), N(r, "Alacak"), N(r, "FaizTutari"), r.GetValueOrDefault("FaizOrani") is null ? null : N(r, "FaizOrani"))).ToArray();
             list.AddRange(CooperativeRules.Interest(debts, rate, replace, now, now));
         }
         return list.ToArray();

@@ -227,7 +227,7 @@ sealed class HksStore
             "HKS · " + operation,
             false,
             ct,
-            fields: ErpBusinessLog.Fields(
+            details: ErpBusinessLog.Fields(
                 ("Eklenen", inserted),
                 ("Güncellenen", updated)));
 }

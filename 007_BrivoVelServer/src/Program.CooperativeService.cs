@@ -380,7 +380,7 @@ internal sealed class CooperativeService
         await Demand(permission, "Oku", ct);
         if (Demo) throw new CardRuleException("Örnek ortamda ERP dizayn çıktısı hazırlanmaz.");
         using var c = menu.SirketBaglantisiOlustur(); await c.OpenAsync(ct);
-        var table = await (await Store(c, ct)).PrintTable(input, config, ct);
+        var table = await (await Store(c, ct)).PrintAsync(input, config, ct);
         using var systemDb = menu.SistemBaglantisiOlustur(); await systemDb.OpenAsync(ct);
         var company = await SqlReportTable.Read(systemDb, null,
             "Sirket",
