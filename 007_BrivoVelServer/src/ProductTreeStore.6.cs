@@ -234,7 +234,7 @@ internal sealed partial class ProductTreeStore
 			await ErpBusinessLog.Write(aovc,t,aove,aovd.Company,aovd.UserId,aovd.Name,3,1,tree,
 			"Ürün Ağacı Operasyonu Sil",card:ErpBusinessLog.Card(header.GetValueOrDefault("No"),header.GetValueOrDefault("Adi"),
 			ErpBusinessLog.Fields(("Operasyon Kodu",op?.GetValueOrDefault("No")),
-			("Operasyon Adı",op?.GetValueOrDefault("Adi")),("Açıklama",operation.GetValueOrDefault("Aciklama")))),ct:ct,partOfBulk:true);
+			("Operasyon Adı",op?.GetValueOrDefault("Adi")),("Açıklama",operation.GetValueOrDefault("Aciklama")))),added:false,ct:ct,deleted:true);
 			// Images and documents are deleted before the operation row they point to.
 			await Execute(t,"DELETE dbo.UrunAgaciOperasyonResimleri WHERE UrunAgacOperasyonId=@id; DELETE dbo.UrunAgaciOperasyonDokumanBelge WHERE UrunAgacOperasyonId=@id; DELETE dbo.UrunAgacOperasyonlari WHERE Id=@id AND [Agacıd]=@tree",ct,("@id",id),("@tree",tree));}
 		// Consumption links are cleared only when no remaining row in the tree still uses that

@@ -42,7 +42,7 @@ internal sealed partial class ProductionDocumentStore
         {
             ["KontrolZamani"] = DateTime.Now, ["KontrolEdenKullaniciAdiSoyadi"] = aolp.Name + " · Web App", ["DetayliNot"] = input.Note, ["KaliteKontrolGecti"] = passed
         }, ct);
-        await ErpBusinessLog.Write(aolo, transaction, aolq, aolp.Company, aolp.UserId, aolp.Name, 9, 1, production, "Üretim Seri/Lot Kalite Kontrol", ct: ct,
+        await ErpBusinessLog.Write(aolo, transaction, aolq, aolp.Company, aolp.UserId, aolp.Name, 9, 1, production, "Üretim Seri/Lot Kalite Kontrol", false, ct,
             details: ErpBusinessLog.Fields(("Seri/Lot", S(q.Serial, "SeriLotNo")), ("Sonuç", passed ? "Başarılı" : "Başarısız")));
         await transaction.CommitAsync(ct);
         return new { passed };

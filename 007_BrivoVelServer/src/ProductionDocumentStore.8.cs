@@ -180,7 +180,7 @@ internal sealed partial class ProductionDocumentStore {
                                  (I(m, "Turu") is not (2 or 3) && (I(m, "Turu") != 0 || aolp.Policy!.GetValueOrDefault("TicariMalzemelerdeUretilebilsin") is not true))))
                 throw new ArgumentException("Üretilecek ürünün türü veya kullanım durumu uygun değil.");
             // Stock is checked only when completing.
-            if (state == 2) await CheckStock(tx, planned2, old, input.StockWarningConfirmed, ct);
+            if (state == 2) await CheckStock(tx, planned2, ct, input.StockWarningConfirmed, old);
             // UPDLOCK,HOLDLOCK make concurrent saves with the same number wait on each other. The
             // record's own id is excluded.
             var dup = await Rows(tx, "SELECT UretimId FROM dbo.Uretimler WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@c AND No=@no AND UretimId<>@id", ct, ("@c", aolp.Company), ("@no", S(header, "No")), ("@id", input.Id));

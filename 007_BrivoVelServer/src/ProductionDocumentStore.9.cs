@@ -34,7 +34,7 @@ internal sealed partial class ProductionDocumentStore
         if (issues.Any(i => i.Blocking) || (issues.Count > 0 && !confirmed))
             throw new CardRuleException("Stok kontrolü: " + (issues.Any(i => i.Blocking) ? "Kayıt durduruldu." : "Onay gerekiyor.") + "\n" + string.Join("\n", issues.Select(i => i.Message)), 409, null);
     }
-    async Task<object?> RawSelectRows(string kind, string search, int product, int page, CancellationToken ct)
+    internal async Task<object?> RawSelectRows(string kind, string search, int product, int page, CancellationToken ct)
     {
         if (page < 0 || search.Length > 200) throw new ArgumentException("Seçim filtresi geçersiz.");
         // checked makes an oversized page throw instead of wrapping to a negative offset.

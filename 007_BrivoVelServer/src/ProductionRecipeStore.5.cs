@@ -232,7 +232,7 @@ internal sealed partial class ProductionRecipeStore
     {
         await StageOwner(kind, recipe, stage, null, ct);
         var data = await StageFiles(null).Metadata(stage, ct);
-        return new { images = data.Images, documents = data.Documents, centers = data.Images.Select(r => S(r, "GrupAdi")).Distinct() };
+        return new { images = data.images, documents = data.documents, centers = data.images.Select(r => S(r, "GrupAdi")).Distinct() };
     }
 
     internal async Task<object> StageFile(string kind, int recipe, int stage, int file, bool image, CancellationToken ct)

@@ -35,7 +35,7 @@ internal sealed partial class ProductionRecipeStore
             {
                 var rows = await Rows(tx,
                     "SELECT MalzemeId FROM dbo.Malzemeler WHERE SirketKodu=@company AND Kodu=@value",
-                    ct, new("@company", aoqu.Company), new("@value", value.Trim()));
+                    ct, ("@company", aoqu.Company), ("@value", value.Trim()));
                 foreach (var card in rows)
                 {
                     try { var material = await Material(I(card, "MalzemeId"), tx, ct); if (material.GetValueOrDefault("Aktif") is not false && I(material, "Turu") != 5) candidates.Add(new() { ["materialId"] = I(card, "MalzemeId"), ["sequence"] = 1 }); }
@@ -113,8 +113,8 @@ internal sealed partial class ProductionRecipeStore
                 "Aktif=1 AND " +
                 "Arsivlendi=0 ORDER BY " +
                 "ReceteId", ct,
-                new("@company", aoqu.Company),
-                new("@type", cost ? 2 : 1)))
+                ("@company", aoqu.Company),
+                ("@type", cost ? 2 : 1)))
             .Where(HeaderAllowed)
             .ToArray();
 
@@ -130,7 +130,7 @@ internal sealed partial class ProductionRecipeStore
                     $"SELECT * FROM dbo.[{table}] {(tx is null ? "" : "WITH(HOLDLOCK)")} WHERE " +
                         "ReceteId=@id ORDER BY " +
                         "ID",
-                    ct, new("@id", I(recipe, "ReceteId"))));
+                    ct, ("@id", I(recipe, "ReceteId"))));
             }
         }
 
@@ -148,7 +148,7 @@ internal sealed partial class ProductionRecipeStore
         var prices = (await Rows(tx,
                 "SELECT * FROM dbo.Fiyatlar " + (tx is null ? "" : "WITH(UPDLOCK,HOLDLOCK)") + " WHERE " +
                 "SirketKodu=@company AND Turu=1 ORDER BY ID", ct,
-                new("@company", aoqu.Company)))
+                ("@company", aoqu.Company)))
             .Where(r => ids.Contains(I(r, "MalzemeId")))
             .ToArray();
 
@@ -157,7 +157,7 @@ internal sealed partial class ProductionRecipeStore
         var rates = (await Rows(tx,
                 "SELECT * FROM dbo.DovizKurlari " + (tx is null ? "" : "WITH(UPDLOCK,HOLDLOCK)") +
                 " WHERE SirketKodu=@company AND Tarih=@today AND MerkezBankasiKodu IN('USD','EUR') ORDER BY ID", ct,
-                new("@company", aoqu.Company), new("@today", DateTime.Today)))
+                ("@company", aoqu.Company), ("@today", DateTime.Today)))
             .ToArray();
         return new(recipes, prices, [.. materials], rates, [.. lines], [.. packaging]);
     }

@@ -227,7 +227,7 @@ internal sealed partial class StationShiftStore
         }
         await new StationImportVoucherLinks(aqzt, aqzu.Company, aqzv).Remove(state.Link, tx, ct);
         await ErpBusinessLog.Write(aqzt, tx, aqzv, aqzu.Company, aqzu.UserId, aqzu.UserName, 41, 1, input.Id, "Vardiya otomasyonu geri alındı", false, ct,
-            fields: ErpBusinessLog.Fields(("Vardiya No", input.Id), ("Satış", state.Fuel.Count), ("Veresiye", state.Credit.Count), ("Sarf Fişi", state.Link.MaterialVoucherId)));
+            details: ErpBusinessLog.Fields(("Vardiya No", input.Id), ("Satış", state.Fuel.Count), ("Veresiye", state.Credit.Count), ("Sarf Fişi", state.Link.MaterialVoucherId)));
         await demand(ct);
         await tx.CommitAsync(ct);
         return new { undone = true, shiftId = input.Id, fuel = state.Fuel.Count, credit = state.Credit.Count };
