@@ -408,7 +408,7 @@ internal sealed class ProductionRecipeService
         {
             // The scope is checked inside With, so permission and demo checks come first.
             CheckScope(input.Recipe.Scope);
-            return s.RefreshPrices(kind, input, ct);
+            return s.UpdatePrices(kind, input, ct);
         }, ct);
 
     internal Task<object> Calculate(string kind, RecipeWrite input, CancellationToken ct)

@@ -279,49 +279,9 @@ internal sealed partial class ProductionRecipeStore
         var overrides = new Dictionary<string, System.Text.Json.JsonElement>();
         if (currencyRate > 0)
             overrides["DovizKuru"] = System.Text.Json.JsonSerializer.SerializeToElement(currencyRate, ErpDecimalJson.Api);
-        async Task<RecipeRowWrite[]> Rows(IEnumerable<Dictionary<string, object?>> values, bool packaging)
-        {
-            var policy = aoqu.Policy ?? new Dictionary<string, object?> { ["SirketKodu"] = aoqu.Company, ["AlisFiyatListesiTipi"] = 1 };
-            var pricing = new ErpPricingService(aoqt, aoqu.Company, aoqv);
-            var rows = values.OrderBy(r => I(r, "Satirsirasi")).Select(row =>
-            {
-                var material = string.Equals(S(row, "Stokdurum"), "M", StringComparison.OrdinalIgnoreCase)
-                    ? Material(I(row, "MalzemeId"), tx, ct).GetAwaiter().GetResult()
-                    : null;
-                var unit = S(row, "ReceteBrm");
-                if (string.IsNullOrWhiteSpace(unit))
-                    unit = S(material, "Brm1");
-                var factor = 1m;
-                if (!string.IsNullOrWhiteSpace(unit) && material != null)
-                    factor = InvoiceUnits.Read(material).SingleOrDefault(u => string.Equals(u.Name, unit, StringComparison.OrdinalIgnoreCase))?.Factor ?? 1m;
-                if (packaging)
-                    unit = S(row, "AmbalajBrm");
-                return (row, material, factor, unit);
-            }).ToArray();
-            var priceResults = await pricing.RequestPurchasePrices(rows.Select(item => (
-                    item.material!,
-                    policy,
-                    advanced ? DateTime.Today : Date(snapshot.Header, "Tarih").Date,
-                    item.factor,
-                    advanced ? 9 : 3,
-                    true)).ToArray(), ct);
-            return rows.Select((item, index) =>
-            {
-                var unit = item.unit;
-                var findeks = packaging ? N(item.row, "AmbalajFindeks") : N(item.row, "Findeks");
-                return new RecipeRowWrite(
-                    S(item.row, "Stokdurum"), I(item.row, "MalzemeId"), S(item.row, "Kodu"), S(item.row, "Adi"),
-                    unit, findeks <= 0?1:findeks, priceResults[index] ?? N(item.row, "BirimMaliyet"),
-                    packaging ? S(item.row, "AmbalajAciklama") : S(item.row, "SatirAciklama"),
-                    I(item.row, "BolumId"), packaging ? I(item.row, "AmbalajBolumId") : I(item.row, "SatirBolumId"),
-                    linked ? false : packaging ? B(item.row, "AmbalajIndirimde") : B(item.row, "IndirimdeKullan"),
-                    packaging ? N(item.row, "AmbalajDirekMaliyet") : N(item.row, "DirektMaliyet"),
-                    packaging ? N(item.row, "AmbalajGenelMaliyet") : N(item.row, "GenelMaliyet"));
-            }).ToArray();
-        }
         var id = I(snapshot.Header, "ReceteId");
         return new RecipeWrite(aoqu.Scope, id, SectoralDefinitionStore.Version(snapshot), overrides,
-            await Rows(snapshot.Lines, false), advanced ? await Rows(snapshot.Packaging, true) : null,
+            await prices(snapshot.Lines, false, snapshot, tx, advanced, linked, ct), advanced ? await prices(snapshot.Packaging, true, snapshot, tx, advanced, linked, ct) : null,
             null, null, null, "manual", 0, null, advanced ? "advanced" : "standard", null, null, null, true);
     }
 }

@@ -82,7 +82,7 @@ internal sealed partial class ProductionRecipeStore
             text.Add("Genel Fire Oranı: "+N(header,"FireOrani").ToString("N2",CultureInfo.GetCultureInfo("tr-TR"))+" · İşçilik Masraf Oranı: "+N(header,"IscilikMasrafOrani").ToString("N2",CultureInfo.GetCultureInfo("tr-TR")));
             master["OrtakReceteAciklama"]=string.Join(Environment.NewLine,text);
         }
-        var result=new ReportDataSnapshot("DataSetUretim","UretimReceteDetayi","XtraReportUretimRecete1",[catalog.Table("DataSetUretim","UretimRecetesi",new[]{master}),catalog.Table("DataSetUretim","UretimReceteDetayi",await ToPrint(snapshot.Lines,"lines")),catalog.Table("DataSetUretim","UretimReceteGiderleri",await ToPrint(snapshot.Expenses,"expenses")),catalog.Table("DataSetUretim","UretimReceteAmbalajlari",await ToPrint(snapshot.Packaging,"packaging"))]);
+        var result=new ReportDataSnapshot("DataSetUretim","UretimReceteDetayi","XtraReportUretimRecete1",[catalog.Table("DataSetUretim","UretimRecetesi",new[]{master}),catalog.Table("DataSetUretim","UretimReceteDetayi",await ToPrint(snapshot.Lines,"lines",common,tx,ct)),catalog.Table("DataSetUretim","UretimReceteGiderleri",await ToPrint(snapshot.Expenses,"expenses",common,tx,ct)),catalog.Table("DataSetUretim","UretimReceteAmbalajlari",await ToPrint(snapshot.Packaging,"packaging",common,tx,ct))]);
         await tx.CommitAsync(ct); return result;
     }
     private async Task<ReportDataSnapshot> PrintList(string kind, CancellationToken ct)
