@@ -171,6 +171,20 @@ internal sealed partial class ProductionDocumentStore
         // posted.
         foreach (var (type, id) in headers) await Write(t, "MalzemeFisleri", "Id", id, new() { ["Tutar"] = amounts[type] }, ct);
         if (input.CreateLot) await new MaterialVoucherStore(aolo, new(aolp.Company, aolp.CompanyId, aolp.UserId, aolp.Name, aolp.Admin, aolp.Access), aolq, aolp.Policy).ProductionLot(t, output.Id, output.Line, product, Convert.ToDateTime(h["SktTarihi"]), I(h, "IsEmriId"), S(h, "PartiNo"), ct, serialNumber);
+        // Voucher numbers and dates follow the tree production vouchers: the output voucher has no
+        // batch suffix and takes the end date unless OutputAtVoucherDate is set.
+        string VoucherSerial(int type) => "Uretim" + S(h, "No") + (type == 26 ? "" : $" Parti : {S(h, "PartiNo")}");
+        object? VoucherDate(int type) => type == 26 && !input.OutputAtVoucherDate ? h.GetValueOrDefault("BitisTarihi") : h.GetValueOrDefault("Tarih");
+        // One stock movement on the type's voucher. Output (26) enters stock (+1), consumption and
+        // scrap leave it (-1); AnaMiktari is in the base unit, e.g. 2 of factor 12 gives 24. The
+        // output voucher already holds the document total, the others add up their lines.
+        async Task<(int Id, Dictionary<string, object?> Line)> Movement(int type, Dictionary<string, object?> material, decimal quantity, InvoiceUnit unit, decimal price, Dictionary<string, object?> stock)
+        {
+            var net = Math.Round(quantity * price, 2);
+            var line = new Dictionary<string, object?> { ["BelgeId"] = headers[type], ["IrsaliyeId"] = headers[type], ["MalzemeId"] = I(material, "MalzemeId"), ["Tarih"] = VoucherDate(type), ["No"] = VoucherSerial(type), ["Turu"] = type, ["SirketKodu"] = aolp.Company, ["BolumKodu"] = S(h, "BolumKodu"), ["AmbarKodu"] = S(stock, "AmbarKodu"), ["Miktar"] = quantity, ["AnaMiktari"] = quantity * unit.Factor, ["Brm"] = unit.Name, ["BrmCarpani"] = unit.Factor, ["BrmSira"] = unit.Sequence, ["GirisCikisKodu"] = type == 26 ? 1 : -1, ["BrmFiyati"] = price, ["Net"] = net, ["UretimId"] = production, ["Aciklama"] = S(h, "No"), ["GizliBelge"] = false, ["DovizTuru"] = 1, ["DovizKuru"] = 1m };
+            if (type != 26) amounts[type] += net;
+            return (await Write(t, "BelgeDetaylari", "ID", 0, line, ct), line);
+        }
     }
 
     private async Task RemoveVouchers(SqlTransaction t, Snapshot s, CancellationToken ct)

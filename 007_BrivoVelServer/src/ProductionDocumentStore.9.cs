@@ -22,7 +22,7 @@ internal sealed partial class ProductionDocumentStore
             // The document's own earlier production movements are taken out so an edited document
             // does not count against itself; stock 20 with a prior movement of 5 and code -1 gives
             // 20 - (-5) = 25.
-            var stock = await Stock.ProductionStock(t, g.Key.Item1, S(first.Warehouse, "AmbarKodu"), S(first.Values, "BolumKodu"), ct) - (before == null ? 0 : before.Movements.Where(r => _catalog.Classification(r) == "Production").Sum(r => N(r, "AnaMiktari") * I(r, "GirisCikisKodu")));
+            var stock = await Stock.ProductionStock(t, g.Key.Item1, S(first.Warehouse, "AmbarKodu"), S(first.Values, "BolumKodu"), ct) - (before == null ? 0 : before.Movements.Where(r => I(r, "Turu") is 25 or 26 or 27).Sum(r => N(r, "AnaMiktari") * I(r, "GirisCikisKodu")));
             // Scrap counts as consumption and is converted by the unit factor: 4 plus 1 scrap at
             // factor 12 gives 60. Unit must be set.
             var quantity = g.Sum(r => (N(r.Values, "Miktar") + N(r.Values, "FireMiktar")) * r.Unit!.Factor);
