@@ -212,6 +212,10 @@ builder.Services.AddScoped<WarehouseDefinitionService>();
 builder.Services.AddScoped<WarehouseTradeService>();
 builder.Services.AddScoped<WebPreferencesStore>();
 builder.Services.AddScoped<YiUfeService>();
+builder.Services.AddScoped<WebLicenseCenterAccount>();
+builder.Services.AddScoped<WebLicenseCenterActivation>();
+builder.Services.AddScoped<DashboardCatalogService>();
+builder.Services.AddSingleton<WebReportDesignerHost>();
 
 var app = builder.Build();
 app.Logger.LogInformation("Web App audit enabled. FileName {FileName}, TraceId {TraceId}", WebAppAudit.FileName, WebAppAudit.TraceId);
@@ -1063,5 +1067,11 @@ StationPumpService.Map(app);
 PropertyTypeService.Map(app);
 StationShiftCompanyService.Map(app);
 WebPreferencesStore.Map(app);
+WebLicenseCenterAccount.Map(app);
+WebLicenseCenterActivation.Map(app);
+WebLicenseManagement.Map(app);
+WebTrustedLoginIps.Map(app);
+WebSessionLock.Map(app);
+DashboardCatalogService.Map(app);
 
 await app.RunAsync();

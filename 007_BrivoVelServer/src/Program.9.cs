@@ -18,7 +18,7 @@ using Microsoft.Extensions.Options;
 using Microsoft.SqlServer.TransactSql.ScriptDom;
 using BrivoVel.Application;
 using BrivoVel.Contracts;
-using RateLimiterOptions = System.Threading.RateLimiting.RateLimiterOptions;
+using RateLimiterOptions = Microsoft.AspNetCore.RateLimiting.RateLimiterOptions;
 
 namespace BrivoVel.Server;
 
