@@ -30,7 +30,7 @@ internal sealed partial class InvoiceEditorService
         aitv = fixedAssets;
     }
     private readonly ErpIdentityService aitq; private readonly SqlInvoiceReader aitr; private readonly IConfiguration aitt; private readonly DocumentAccountingCodeService? aitu; private readonly FixedAssetService? aitv;
-    private FormMenu session => aitp; private ErpIdentityService identity => aitq; private ErpDatabaseSettings settings => aits; private FormMenu context => aitp; private FormMenu formlar => aitp; private FormMenu erpContext => aitp; private FormMenu env => aitp; private FormMenu _session => aitp; private ErpDatabaseSettings ayar => aits; private ErpIdentityService kimlik => aitq; private ErpIdentityService customerAccessService => aitq; private ErpIdentityService core => aitq; private ErpDatabaseSettings _options => aits;
+    private FormMenu session => aitp; private ErpIdentityService identity => aitq; private ErpDatabaseSettings settings => aits; private FormMenu context => aitp; private FormMenu formlar => aitp; private FormMenu erpContext => aitp; private FormMenu env => aitp; private FormMenu _session => aitp; private ErpDatabaseSettings ayar => aits; private ErpIdentityService kimlik => aitq; private ErpIdentityService customerAccessService => aitq; private ErpIdentityService core => aitq; private ErpDatabaseSettings _options => aits; private ErpDatabaseSettings options => aits;
 
     /// <summary>
     /// Demo mode applies when the database is not configured or ForceDemo is set.
@@ -184,6 +184,7 @@ internal sealed partial class InvoiceEditorService
     // The first non-empty of two columns, e.g. FirmaCariKodu and the older FirmaKodu.
     private static string Key(Dictionary<string, object?> row, string key, string fallback) => S(row, key) is { Length: > 0 } value ? value : S(row, fallback);
     private static InvoiceAmounts Calculate(InvoiceEditInput input) => InvoiceCalculations.Calculate(input);
+    private static InvoiceAmounts Amounts(DispatchEditInput input) => DispatchCalculations.Calculate(input);
     /// <summary>
     /// Unrestricted access passes everything. Otherwise an empty department or authority code
     /// passes, and a filled one must be in the caller's list.
