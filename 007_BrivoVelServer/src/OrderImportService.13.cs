@@ -9,7 +9,7 @@ namespace BrivoVel.Server;
 internal sealed partial class OrderImportService
 {
     [SuppressMessage("AOT", "IL3050:RequiresDynamicCode", Justification = "WriteContract is closed.")]
-    internal async Task<object> RsProductionAction(long id, string action, RsProductionCommand input, CancellationToken ct)
+    internal async Task<object> RsProductionAction(int id, string action, RsProductionCommand input, CancellationToken ct)
     {
         // Demand reads RsMode, so this must be set before the checks at the start and the end.
         RsMode = RsProductionMode;
@@ -115,5 +115,29 @@ internal sealed partial class OrderImportService
         await Demand(RsMode, action == "delete" ? "Cikar" : action == "start" ? "Ekle" : "Duzenle", ct);
         await transaction.CommitAsync(ct);
         return new ErpResult<string>("RS üretim işlemi tamamlandı.");
+    }
+    /// <summary>
+    /// The stages view of a production project: its positions, production steps and staff, the
+    /// active operations to choose from, and the version RsProductionAction checks.
+    /// </summary>
+    internal async Task<object> RsProductionDetails(int id, CancellationToken ct)
+    {
+        RsMode = RsProductionMode;
+        var caller = await Demand(RsMode, "Oku", ct);
+        var customer = await users.CustomerScopeAsync(caller, auth.SirketNo, ct);
+        await using var connection = auth.SirketBaglantisiOlustur();
+        await connection.OpenAsync(ct); await using var transaction = (SqlTransaction)await connection.BeginTransactionAsync(IsolationLevel.Serializable, ct);
+        var project = await RsRow(connection, transaction, id, customer, ct);
+        var positions = await Read(connection, transaction, "SELECT * FROM dbo.RsPos WHERE prj_Ref=@ref ORDER BY Id", ct, ("@ref", Int(project, "prj_Ref")));
+        var operations = await Read(connection, transaction, "SELECT * FROM dbo.RsPosUretimler WHERE Rsprj_Ref=@ref ORDER BY Id", ct, ("@ref", Int(project, "prj_Ref")));
+        var people = await Read(connection, transaction, "SELECT p.* FROM dbo.RsPosUretimPersonel p JOIN dbo.RsPosUretimler u ON u.Id=p.RsPosUretimId WHERE u.Rsprj_Ref=@ref ORDER BY p.Id", ct, ("@ref", Int(project, "prj_Ref")));
+        foreach (var item in positions.Where(x => Int(x, "MalzemeId") > 0))
+        {
+            var material = (await Read(connection, transaction, "SELECT * FROM dbo.Malzemeler WHERE MalzemeId=@id AND SirketKodu=@company", ct, ("@id", Int(item, "MalzemeId")), ("@company", auth.SirketNo))).SingleOrDefault();
+            if (material is null || Allowed(material, customer, false) is false) throw new ErpAccessDeniedException();
+        }
+        var stages = await Read(connection, transaction, "SELECT * FROM dbo.UretimOperasyonlari WHERE SirketKodu=@company AND Aktif=1 ORDER BY Id", ct, ("@company", auth.SirketNo));
+        await transaction.CommitAsync(ct);
+        return new { version = Hash(new { Scope, project, positions, operations, people }), project = RsView(project, await RsMoney(caller, ct)), positions, operations, people, stages };
     }
 }
