@@ -180,6 +180,21 @@ internal sealed partial class CooperativeStore
             }
             return new { deleted = rows.Count };
         }, ct);
+    /// <summary>
+    /// A collection without a member card cannot be posted.
+    /// </summary>
+    static void RequireCard(Dictionary<string, object?> row)
+    {
+        if (I(row, "SicilId") <= 0) throw new ArgumentException("Önce sicil hesabı seçin.");
+    }
+    /// <summary>
+    /// The permission codes answered from the selected row rather than from the user's rights.
+    /// </summary>
+    static IReadOnlySet<int> SelectionOnlyPermissions(params int[] codes) => codes.ToHashSet();
+    /// <summary>
+    /// A value that is not a string-keyed dictionary reads as an empty one.
+    /// </summary>
+    static IReadOnlyDictionary<string, object?> Dict(object? value) => value as IReadOnlyDictionary<string, object?> ?? new Dictionary<string, object?>();
     // Bu fiş muhasebeye gönderilmiş, kaynak kart değiştirilip silinemez.
     async Task GuardPosting(int id, CancellationToken ct)
     {

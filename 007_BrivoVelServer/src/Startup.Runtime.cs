@@ -9,6 +9,10 @@ internal sealed record AccountingVoucherContext(string Company, int CompanyId, i
     /// Scope differs for each user and company pair.
     /// </summary>
     internal string Scope => $"{UserId}:{Company}:{CompanyId}";
+    /// <summary>
+    /// The date account balances are shown at: today.
+    /// </summary>
+    internal DateTime AccountingDate => DateTime.Today;
     internal bool Department(object value) => Access.Unrestricted || Access.Departments.Contains(System.Convert.ToString(value));
     /// <summary>
     /// A row is hidden only when GizliBelge is a bool true; a missing or non-bool value counts as

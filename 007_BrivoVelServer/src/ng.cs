@@ -1,0 +1,6 @@
+namespace BrivoVel.Server;
+
+/// <summary>
+/// The { deleted } answer body: how many records were removed.
+/// </summary>
+internal sealed record ng<T>(T deleted);
