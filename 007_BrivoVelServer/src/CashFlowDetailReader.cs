@@ -69,7 +69,7 @@ internal static class CashFlowDetailReader
                 bool income = Decimal(h, "Borc") > 0;
                 decimal m = ErpCalendarRules.PlannedAmount(Decimal(h, "Tutar"), h["AcikTutar"] as decimal?, income ? 1 : 0, Decimal(h, "Balance"));
                 if (m <= 0) continue;
-                string invoice = AccountingCodes.DocumentAccountingProjection.InvoicePostingTitle((short)(Int(h, "Turu") - 20));
+                string invoice = BrivoVel.Application.AccountingCodes.DocumentAccountingProjection.InvoicePostingTitle((short)(Int(h, "Turu") - 20));
                 add(income ? "Planlı Fatura Tahsilatı" : "Planlı Fatura Ödemesi", (DateTime)h["OdemePlanlananTarih"]!,
                     income ? 0 : m, income ? m : 0, invoice, "", Str("CustomerName") + " " + Str("No") + " " + invoice,
                     Str("CustomerCode"), Str("ProjectCode"), Str("ProjectName"), income ? 0 : Decimal(h, "DovizTutar"),
