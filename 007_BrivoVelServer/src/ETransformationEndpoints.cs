@@ -33,7 +33,7 @@ internal static class ETransformationEndpoints
         {
             var file = await service.ArchiveDownload(id, xml == true, ct);
             // A missing xml query value counts as false, so the ZIP is returned.
-            return Results.File(file.Content, xml == true ? "application/xml" : "application/zip", file.Name);
+            return Results.File(file.Bytes, xml == true ? "application/xml" : "application/zip", file.Name);
         }));
         app.MapGet("/api/e-transformation/ledger-archive/{id:int}/view", async (int id, HttpResponse response, ETransformationService service, CancellationToken ct) => await Result(async () =>
         {
@@ -47,7 +47,7 @@ internal static class ETransformationEndpoints
         {
             response.Headers.CacheControl = "no-store";
             var file = await service.ArchivePdf(id, ct);
-            return Results.File(file.Content, "application/pdf", file.Name);
+            return Results.File(file.Bytes, "application/pdf", file.Name);
         }));
         // Literal routes such as ledger-archive take precedence over this {kind} parameter route
         // in ASP.NET Core routing.
@@ -58,12 +58,12 @@ internal static class ETransformationEndpoints
         app.MapPost("/api/e-transformation/ledgers/csv", (LedgerGenerate input, ETransformationService service, CancellationToken ct) => Result(async () =>
         {
             var file = await service.GenerateLedger(input, ct);
-            return Results.File(file.Content, "text/csv; charset=utf-8", file.Name);
+            return Results.File(file.Bytes, "text/csv; charset=utf-8", file.Name);
         }));
         app.MapGet("/api/e-transformation/ledgers/{id:int}/csv", (int id, ETransformationService service, CancellationToken ct) => Result(async () =>
         {
             var file = await service.LedgerFile(id, ct);
-            return Results.File(file.Content, "text/csv; charset=utf-8", file.Name);
+            return Results.File(file.Bytes, "text/csv; charset=utf-8", file.Name);
         }));
         app.MapPost("/api/e-transformation/responses/status", (ResponseStatusInput input, ETransformationService service, CancellationToken ct) => Result(() => service.ResponseStatus(input, ct)));
         app.MapGet("/api/e-transformation/responses/{id:int}/view", async (int id, HttpResponse response, ETransformationService service, CancellationToken ct) => await Result(async () =>

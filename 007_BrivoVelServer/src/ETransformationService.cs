@@ -286,6 +286,40 @@ internal sealed class ETransformationService(
   }
   internal async Task<string[]> InvoiceTaxpayerLabels(Dictionary<string, object> company, string tax, CancellationToken ct)
     => (await TaxpayerLabels(company, tax, true, false, ct)).Basic;
+  /// <summary>
+  /// Looks up the e-invoice (and, when asked, e-dispatch) labels of the customers in scope and keeps
+  /// the proposed values under a token that SaveTaxpayers takes. Export customers and invalid tax
+  /// numbers are not queried; their rows appear only with ShowErrors.
+  /// </summary>
+  internal async Task<object> CheckTaxpayers(TaxpayerCheck input, CancellationToken ct) {
+    var access = await Authorize("taxpayers", "Oku", ct);
+    if (Demo) return new { Token = "", Items = Array.Empty<object>(), Columns = ETransformationScreen.Taxpayers };
+    var company = await Store.Company(ct);
+    var proposals = new Dictionary<int, TaxpayerProposal>();
+    var items = new List<Dictionary<string, object?>>();
+    foreach (var row in await Store.Taxpayers(input, access, ct)) {
+      var tax = ETransformationRules.TaxpayerTax(row.GetValueOrDefault("SirketTuru") is null ? null : I(row, "SirketTuru"), S(row, "VergiNo"), S(row, "TckNo")).Trim();
+      var export = ETransformationRules.ExportCustomer(S(row, "Ulke"), tax);
+      var item = new Dictionary<string, object?> { ["id"] = I(row, "CariId"), ["Kodu"] = S(row, "Kodu"), ["Adi"] = S(row, "Adi"), ["Vkn"] = tax };
+      try {
+        if (export || tax.Length is not (10 or 11)) throw new CardRuleException(export ? "Yurt dışı cari; e-mükellef sorgusu yapılmadı." : "Vergi/TC kimlik numarası geçersiz.", 409);
+        var labels = await TaxpayerLabels(company!, tax, true, input.Dispatch, ct);
+        var invoice = ETransformationRules.Labels(row.GetValueOrDefault("Efatura") is true, S(row, "EfaturaPkEtiketi"), S(row, "EfaturaGbEtiketi"), labels.Basic, labels.Commercial, "E-Fatura");
+        var values = new Dictionary<string, object?> { ["Efatura"] = invoice.Registered, ["Etiket"] = invoice.Pk ?? "", ["EtiketGb"] = invoice.Gb ?? "" };
+        var description = invoice.Description;
+        if (input.Dispatch) {
+          var dispatch = ETransformationRules.Labels(row.GetValueOrDefault("EIrsaliye") is true, S(row, "EIrsaliyePkEtiketi"), S(row, "EIrsaliyeGbEtiketi"), labels.DispatchBasic, labels.DispatchCommercial, "E-İrsaliye");
+          values["EIrsaliye"] = dispatch.Registered; values["EirsaliyeEtiket"] = dispatch.Pk ?? ""; values["EirsaliyeEtiketGb"] = dispatch.Gb ?? "";
+          description += " · " + dispatch.Description;
+        }
+        if (input.OnlyMatched && !invoice.Registered) continue;
+        proposals[I(row, "CariId")] = new(row, values, labels.Basic, labels.Commercial, labels.DispatchBasic, labels.DispatchCommercial, input.Dispatch, export);
+        foreach (var value in values) item[value.Key] = value.Value;
+        item["Aciklama"] = description; items.Add(item);
+      } catch (CardRuleException ex) when (input.ShowErrors) { item["Aciklama"] = ex.Message; items.Add(item); }
+    }
+    return new { Token = sessions.Save(Owner, proposals), Items = items, Columns = ETransformationScreen.Taxpayers };
+  }
   internal async Task<object> SaveTaxpayers(TaxpayerSave input, CancellationToken ct) {
     await Authorize("taxpayers", "Duzenle", ct);
     var access = await menu.CariYetkileriniYukleAsync(ct);
