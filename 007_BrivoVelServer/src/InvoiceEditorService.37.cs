@@ -35,7 +35,7 @@ internal sealed partial class InvoiceEditorService
     static readonly HashSet<string> InvoicePlanFields=new("ID,BelgeId,CariId,DovizTuru,DovizTutari,IslemTarihi,SirketKodu,Tutar,Vade,OdemeId,ModulNo,CariHareketId,KarsiIslemId,KarsiIslemCariHareketId".Split(','),StringComparer.OrdinalIgnoreCase);
     static readonly string[] DispatchGroupingFields=["CariId","Turu","BolumKodu","AmbarId","CariSubeId","DovizTuru","DovizKuru","GenelIsk1"];
     static readonly HashSet<string> DisplayLineFields=new("Aciklama,Aciklama2,Aciklama3,Aciklama4,Aciklama5,AmbarKodu,AnaBrmFiyati,Barkod,BedenId,BorsaTescilUcretOrani,BorsaTescilUcretTutari,Brm,BrmCarpani,BrmFiyati,BrmSira,Brut,ButceId,DepoAdresUrunYeriId,DetayAciklama,DovizBirimFiyat,DovizGenelTutar,DovizKuru,DovizTuru,DovizTuruYazi,DovizliNavlunTutari,DovizliSigortaTutari,EkVergiKodu,EkVergiOrani,EkVergiTutari,FiyatKdvDahileDondu,GenelIsk1,GenelIskTutar1,GenelTutar,GtipKodu,GvStopajKodu,GvStopajOrani,GvStopajTutari,ID,IrsaliyeId,IsTanimId,Isk1,Isk2,Isk3,Isk4,Isk5,Isk6,IskTutari,KapCinsi,KarmaKoliId,KarmaKoliKalemi,Kdv,KdvMuafiyetKodu,KdvOran,Kodu,KunyeNumarasi,LotHareketId,LotId,LotYeniOlustu,MalzemeId,MalzemeSeriGuid,MasrafMerkeziId,MeraFonuOrani,MeraFonuTutari,Miktar,MuhasebeHesapId,MusteridenSonAlisFiyati,MusteridenSonAlisFiyatiBrut,MusteriyeSonSatisFiyati,MusteriyeSonSatisFiyatiBrut,MusteriyeSonSatisFiyatiGecenYil,MusteriyeSonSatisFiyatiGecenYilBrut,Net,OdemeId,OlcuCuttToler,OlcuIInnDim,OlcuL,OlcuOuthDim,OlcuPiech,OlcuRoll,OlcuScrapRate,OlcuTh,OlcuW,ProjeId,RenkId,SgkPrimKesintisiOrani,SgkPrimKesintisiTutari,SiparisId,SiparisNo,SiparisTarihi,SktTarihi,SonAlisFiyati,SonAlisFiyatiBrut,SonSatisFiyati,SonSatisFiyatiBrut,SonStok,StokOnceki,Stopajli,TedarikciLotNo,TeklifId,TeknikServisMalzemeId,TevfikatPay,TevfikatPayda,TevfikatTutar,TevkifatKodu,ToplamBirimMiktar,VaryantMalzemeBarkodu,VaryantMalzemeTabloId,YuklemeZamani,YuklenenAnaMiktar,YukleyenKullaniciAdiSoyadi".Split(','));
-    static readonly(string Field,string Table,bool Activity)[] ExtraTables=[("ProjectId","ProjeKodlari",true),("JobId","IsTanimlari",true),("BudgetId","ButceTanimlari",false),("CostCenterId","MasrafMerkezleri",false)];
+    static readonly(string Key,string Table,bool OnlyActive)[] ExtraTables=[("ProjectId","ProjeKodlari",true),("JobId","IsTanimlari",true),("BudgetId","ButceTanimlari",false),("CostCenterId","MasrafMerkezleri",false)];
     /// <summary>
     /// Lookups ignore case. The preserved annotation fields are added so linked dispatches can also
     /// carry them.
@@ -80,6 +80,8 @@ internal sealed partial class InvoiceEditorService
     /// Same bracket quoting as QuoteIdentifier: "x]y" becomes "[x]]y]".
     /// </summary>
     internal static string QuoteName(string value) => "[" + value.Replace("]", "]]") + "]";
+    private static string Q(string value) => QuoteName(value);
+    private static string Identifier(string value) => QuoteName(value);
     internal static object ElectronicOptions(IEnumerable<object?> exemptions, IEnumerable<object?> specialBases, IEnumerable<object?> exportRegistered) => new
     {
         specialBases = specialBases,
