@@ -23,9 +23,9 @@ internal sealed partial class InvoiceEditorService
         var hidden=saved is not null&&Present(saved.GetValueOrDefault("GizliBelge"));
         var reader=new OrderCommandReadStore(c,aitp.SirketNo,access,aits.CommandTimeoutSeconds);
         // Customer id 0 means none, so prices and conditions are read without a customer.
-        Dictionary<string,object>? customer=null;if(draft.CustomerId>0){customer=await reader.Customer(draft.CustomerId,ct);access.Allow(customer,true);}
+        Dictionary<string,object>? customer=null;if(draft.CustomerId>0){customer=await reader.Customer(draft.CustomerId,ct);EnsureRecordAccess(customer,access,true);}
         var cards=new Dictionary<int,Dictionary<string,object>>();
-        foreach(var id in draft.Lines.Select(l=>l.MaterialId).Distinct()){var card=await reader.Material(id,ct);access.Allow(card,false);cards[id]=card;}
+        foreach(var id in draft.Lines.Select(l=>l.MaterialId).Distinct()){var card=await reader.Material(id,ct);EnsureRecordAccess(card,access,false);cards[id]=card;}
         var warehouse=await store.Warehouse(draft.WarehouseId,ct)??throw new ErpAccessDeniedException();
         using var system=aitp.SistemBaglantisiOlustur();await system.OpenAsync(ct);var company=await store.Company(system,aitp.AktifSirket.Id,ct)??throw new ErpAccessDeniedException();
         // The system company record must belong to the company database in use.
