@@ -12,6 +12,7 @@ internal sealed partial class MaterialVoucherStore(
     Dictionary<string, object?> policy,
     DateTime? workingDate = null)
 {
+    MaterialVoucherContext aiwa => context; MaterialVoucherContext session => context; MaterialVoucherContext erpContext => context; SqlConnection aivz => connection; SqlConnection db => connection; int aiwb => timeout; int axisToken => timeout; Dictionary<string, object?> aiwc => policy; Dictionary<string, object?> settings => policy;
     internal async Task<object> DocumentLinePrice(DocumentLinePriceInput input, ErpDatabaseSettings settings, CancellationToken ct)
     {
         // Only the "stock-facts" action is exempt from the HidePrices policy; every other action
