@@ -408,7 +408,7 @@ ORDER BY h.Tarih DESC,h.TeklifId DESC
             // checked here.
             foreach(var name in new[]{"Miktar","BrmCarpani","KdvOran","DovizKuru"})
                 SqlRecordSchema.Validate(
-                    activeSchema,new(){[name]=values[name]},false);
+                    activeSchema,new Dictionary<string,object?>{[name]=values[name]},false);
             details.Add(values);
             var s=rec;
             // Weight and volume columns are chosen by unit sequence, for example Brm2NetKg when
@@ -419,7 +419,7 @@ ORDER BY h.Tarih DESC,h.TeklifId DESC
             // Only this first cost is rounded to 3 decimals. The two fallbacks below run only when
             // it is zero and the user option MaliyetleriHesaplama is not true.
             var cost=decimal.Round(await ErpStockCost.Last(
-                c,t,context.Company,(int)N(row,"MalzemeId"),true,
+                c,t,context.Company,(int)N(row,"MalzemeId"),true,null,
                 timeout:timeout,ct:ct),3,MidpointRounding.AwayFromZero);
             if(cost==0&&
                 context.UserOptions.GetValueOrDefault("MaliyetleriHesaplama")is not true)
@@ -430,7 +430,7 @@ ORDER BY h.Tarih DESC,h.TeklifId DESC
                 context.UserOptions.GetValueOrDefault("MaliyetleriHesaplama")is not true)
                 cost=await ErpStockCost.Last(
                     c,t,context.Company,(int)N(row,"MalzemeId"),
-                    false,timeout:timeout,ct:ct);
+                    false,null,timeout:timeout,ct:ct);
             // Cost is per base unit. For example, cost 2.5 × factor 12 × quantity 3 adds 90.
             added+=cost*unit.Factor*l.Quantity;
         }
