@@ -202,7 +202,7 @@ internal sealed class ProducerReceiptStore(
     internal Task<object> RenewNumber(
         string department, bool electronic,
         CancellationToken ct, int id = 0) =>
-        Atomic(async () =>
+        Atomic<object>(async () =>
         {
             // verify runs before and after the work. A throw from the second call still rolls back
             // the consumed number.
@@ -231,7 +231,7 @@ internal sealed class ProducerReceiptStore(
                 current.Preview, ct);
             // Re-read after consuming to get the preview the template now offers.
             var numbers = await ErpNumbering.Read(
-                connection, tx, scope, ct, Lock: false);
+                connection, tx, scope, ct, lockTemplates: false);
             var selected = numbers.Single(o =>
                 o.Id == current.Id && o.Mode == current.Mode);
             await ErpBusinessLog.Write(
@@ -252,7 +252,7 @@ internal sealed class ProducerReceiptStore(
     /// </summary>
     internal Task<object> RecordPrint(
         int id, ReceiptCommand input, CancellationToken ct) =>
-        Atomic(async () =>
+        Atomic<object>(async () =>
         {
             verify();
             var graph = await Read(id, ct);
@@ -408,7 +408,7 @@ internal sealed class ProducerReceiptStore(
 
     internal Task<object> RecordInfo(
         int id, int page, string search, CancellationToken ct) =>
-        Atomic(async () =>
+        Atomic<object>(async () =>
         {
             if (page is < 1 or > 100000 || search.Length > 100)
                 throw new ArgumentException("Kayıt bilgisi sorgusu geçersiz.");
@@ -441,7 +441,7 @@ internal sealed class ProducerReceiptStore(
 
     internal Task<object> RecordDetail(
         int id, int logId, CancellationToken ct) =>
-        Atomic(async () =>
+        Atomic<object>(async () =>
         {
             // Read serves only as the access check. The log entry must also belong to this
             // receipt, and anything else reports access denied.
@@ -466,7 +466,7 @@ internal sealed class ProducerReceiptStore(
         }, ct);
 
     internal Task<object> Electronic(int id, CancellationToken ct) =>
-        Atomic(async () =>
+        Atomic<object>(async () =>
         {
             var graph = await Read(id, ct);
             var h = graph.Header;
@@ -520,7 +520,7 @@ internal sealed class ProducerReceiptStore(
 
     internal Task<object> RelatedAccounting(
         int id, CancellationToken ct) =>
-        Atomic(async () =>
+        Atomic<object>(async () =>
         {
             var graph = await Read(id, ct);
             int voucher = I(graph.Header, "MuhasebeFisId");
@@ -601,7 +601,7 @@ internal sealed class ProducerReceiptStore(
     /// Runs every delete check without deleting, and returns the version Delete must echo back.
     /// </summary>
     internal Task<object> DeletePreview(int id, CancellationToken ct) =>
-        Atomic(async () =>
+        Atomic<object>(async () =>
         {
             var graph = await Read(id, ct);
             await Deletable(graph, ct);
@@ -616,7 +616,7 @@ internal sealed class ProducerReceiptStore(
 
     internal Task<object> Delete(
         int id, ReceiptCommand input, CancellationToken ct) =>
-        Atomic(async () =>
+        Atomic<object>(async () =>
         {
             if (!input.Confirmed)
                 throw new ArgumentException("Açık silme onayı gerekir.");
@@ -662,12 +662,12 @@ internal sealed class ProducerReceiptStore(
                 (context.Professional
                     ? "Serbest meslek makbuzu silindi · "
                     : "Müstahsil makbuzu silindi · ") +
-                S(graph.Header, "No"), false, ct, Html: true,
-                HtmlAudit: RecordAuditHtml.Create(
+                S(graph.Header, "No"), false, ct, deleted: true,
+                previousHtml: RecordAuditHtml.Create(
                     "Makbuz silme öncesi", graph.Header, graph.Lines,
                     context.Bank.Company,
                     WebAppAudit.UserLabel(context.Bank.UserName)),
-                Detail: detail);
+                details: detail);
             verify();
             return new { id, deleted = true };
         }, ct);
@@ -679,7 +679,7 @@ internal sealed class ProducerReceiptStore(
     internal Task<object> Post(
         int id, ReceiptCommand input,
         Func<SqlTransaction, Task<int>> post, CancellationToken ct) =>
-        Atomic(async () =>
+        Atomic<object>(async () =>
         {
             if (!input.Confirmed)
                 throw new ArgumentException("Açık muhasebeleştirme onayı gerekir.");
@@ -904,7 +904,7 @@ internal sealed class ProducerReceiptStore(
         {
             var customerRows = await CustomerLookupReader.Read(
                 connection, context.Bank.Company, context.Bank.Access, search, timeout,
-                ct, issue: false);
+                ct);
             return new { rows = customerRows };
         }
         if (kind is not ("materials" or "barcode" or "code"))
@@ -943,7 +943,7 @@ internal sealed class ProducerReceiptStore(
         var options = await ErpNumbering.Read(connection, null,
             new ErpNumberScope(context.Bank.Company, context.Bank.UserId, department,
                 context.Electronic ? 16 : 3,
-                context.Electronic ? 12 : context.DocumentType), ct, Lock: false);
+                context.Electronic ? 12 : context.DocumentType), ct, lockTemplates: false);
         return new { rows = options };
     }
 
@@ -1098,7 +1098,7 @@ internal sealed class ProducerReceiptStore(
             "Makbuz", timeout, ct);
 
     internal Task<object> Save(ProducerReceiptInput input, CancellationToken ct) =>
-        Atomic(async () =>
+        Atomic<object>(async () =>
         {
             // Units are normalized before totals are computed, and again inside Prepare.
             input = ProducerReceiptRules.NormalizeUnits(input);
@@ -1127,7 +1127,7 @@ internal sealed class ProducerReceiptStore(
             // The new date is checked here. For an edit the stored date is checked too, so a
             // receipt can neither move into nor out of a locked period.
             await Date(input.Date, ct);
-            if (input.DueDate is < new DateTime(1753, 1, 1) or { Year: >= 9999 })
+            if (input.DueDate is { Year: < 1753 or >= 9999 })
                 throw new ArgumentException("Makbuz vade tarihi geçersiz.");
             if (graph is not null)
             {
@@ -1262,7 +1262,7 @@ internal sealed class ProducerReceiptStore(
                 timeout, ct);
             // Rate and foreign total are validated against their column types before the header is
             // written.
-            SqlRecordSchema.Validate(schema, new()
+            SqlRecordSchema.Validate(schema, new Dictionary<string, object?>()
             {
                 ["DovizKuru"] = input.Rate, ["DovizGenelToplam"] = input.ForeignPayable
             }, false);
@@ -1270,7 +1270,7 @@ internal sealed class ProducerReceiptStore(
                 connection, tx, "BelgeDetaylari", timeout, ct);
             // Every line is validated before the first one is written.
             foreach (var l in input.Lines)
-                SqlRecordSchema.Validate(detailSchema, new()
+                SqlRecordSchema.Validate(detailSchema, new Dictionary<string, object?>()
                 {
                     ["Miktar"] = l.Quantity, ["BrmFiyati"] = l.Price,
                     ["BrmCarpani"] = l.UnitFactor, ["KdvOran"] = l.VatRate,
@@ -1399,8 +1399,8 @@ internal sealed class ProducerReceiptStore(
                 context.Bank.UserId, context.Bank.UserName, 3, 5, id,
                 (context.Professional ? "Serbest meslek makbuzu " : "Müstahsil makbuzu ") +
                     (input.Id == 0 ? "eklendi" : "düzenlendi"), input.Id == 0, ct,
-                Html: false,
-                HtmlAudit: graph is null ? null : RecordAuditHtml.Create(
+                deleted: false,
+                previousHtml: graph is null ? null : RecordAuditHtml.Create(
                     "Makbuz düzenleme öncesi", graph.Header, graph.Lines,
                     context.Bank.Company, userLabel));
             verify();
