@@ -88,7 +88,7 @@ internal sealed class NostalgicReportStore
     {
         // Serializable keeps the report rows and the FIFO movements read later in this transaction
         // consistent with each other.
-        using var tx=(SqlTransaction)await c.BeginTransactionAsync(IsolationLevel.Serializable,ct);
+        using var tx=(SqlTransaction)await c.BeginTransactionAsync(System.Data.IsolationLevel.Serializable,ct);
         using var q=Command(f,company);q.Connection=c;q.Transaction=tx;q.CommandTimeout=timeout;Scope(q,access);
         var table=await Table(q,ct);
         if(f.RaporKodu is "STOK_DURUM" or "SATIS_HAREKETSIZ_MALZEME" or "MALZEME_DEGER")

@@ -216,6 +216,16 @@ builder.Services.AddScoped<WebLicenseCenterAccount>();
 builder.Services.AddScoped<WebLicenseCenterActivation>();
 builder.Services.AddScoped<DashboardCatalogService>();
 builder.Services.AddSingleton<WebReportDesignerHost>();
+builder.Services.AddScoped<ErpCalendarService>();
+builder.Services.AddScoped<LogWorkspaceService>();
+builder.Services.AddScoped<NumberTemplateService>();
+builder.Services.AddScoped<PostalCodeService>();
+builder.Services.AddScoped<PropertyTypeService>();
+builder.Services.AddScoped<PurchaseConsoleService>();
+builder.Services.AddScoped<SalesConsoleService>();
+builder.Services.AddScoped<StationPumpService>();
+builder.Services.AddScoped<StationShiftCompanyService>();
+builder.Services.AddScoped<DynamicSalesService>();
 
 var app = builder.Build();
 app.Logger.LogInformation("Web App audit enabled. FileName {FileName}, TraceId {TraceId}", WebAppAudit.FileName, WebAppAudit.TraceId);
