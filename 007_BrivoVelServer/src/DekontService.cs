@@ -111,7 +111,7 @@ internal sealed class DekontService(FormMenu menu,ErpIdentityService identities,
  // The company row must still carry the context's company code, so a company switch between steps
  // is refused.
  var company=await SqlRowReader.Read(system,null,"SELECT * FROM dbo.Sirketler WHERE ID=@id",settings.CommandTimeoutSeconds,ct,("@id",context.CompanyId));if(company.Count!=1||Convert.ToString(company[0]["SirketKodu"])!=context.Company)throw new ErpAccessDeniedException();
- var record=CardRecordValues.Materialize<AccountingCodes.Sirketler>(company[0]);using var connection=menu.SirketBaglantisiOlustur();await connection.OpenAsync(ct);return await Store(connection,context).PostAccounting(id,input,ledger,record,menu.BolumNo??string.Empty,ct);
+ var record=CardRecordValues.Materialize<BrivoVel.Application.AccountingCodes.Sirketler>(company[0]);using var connection=menu.SirketBaglantisiOlustur();await connection.OpenAsync(ct);return await Store(connection,context).PostAccounting(id,input,ledger,record,menu.BolumNo??string.Empty,ct);
  }
  /// <summary>
  /// Invariant culture keeps the decimal point, for example 1234.5m becomes "1234.5" in every
