@@ -12,7 +12,7 @@ internal sealed partial class MaterialVoucherStore(
     Dictionary<string, object?> policy,
     DateTime? workingDate = null)
 {
-    MaterialVoucherContext aiwa => context; MaterialVoucherContext session => context; MaterialVoucherContext erpContext => context; SqlConnection aivz => connection; SqlConnection db => connection; int aiwb => timeout; int axisToken => timeout; Dictionary<string, object?> aiwc => policy; Dictionary<string, object?> settings => policy;
+    MaterialVoucherContext aiwa => context; MaterialVoucherContext session => context; MaterialVoucherContext erpContext => context; SqlConnection aivz => connection; SqlConnection db => connection; int aiwb => timeout; int axisToken => timeout; Dictionary<string, object?> aiwc => policy; Dictionary<string, object?> settings => policy; Dictionary<string, object?> permissions => policy;
     internal async Task<object> DocumentLinePrice(DocumentLinePriceInput input, ErpDatabaseSettings settings, CancellationToken ct)
     {
         // Only the "stock-facts" action is exempt from the HidePrices policy; every other action
@@ -188,5 +188,18 @@ internal sealed partial class MaterialVoucherStore(
     /// </summary>
     internal static bool B(Dictionary<string, object?> r, string k) => r.GetValueOrDefault(k) is bool value && value || NBool(r.GetValueOrDefault(k));
     private static bool NBool(object? v) => v is not null and not DBNull and not string && Convert.ToDecimal(v, CultureInfo.InvariantCulture) != 0;
+    private static int Int(Dictionary<string, object?> r, string k) => I(r, k);
+    private static int? IntMaybe(Dictionary<string, object?> r, string k) => r.GetValueOrDefault(k) is not null and not DBNull ? I(r, k) : null;
+    private static decimal Number(Dictionary<string, object?> r, string k) => N(r, k);
+    private static string? TextMaybe(Dictionary<string, object?> r, string k) => r.GetValueOrDefault(k) is not null and not DBNull ? S(r, k) : null;
+    private static bool Flag(Dictionary<string, object?> r, string k) => B(r, k);
+    /// <summary>
+    /// Clips an accounting description to the 500 characters its column holds.
+    /// </summary>
+    private static string aiwf(string text) => text.Length <= 500 ? text : text[..500];
+    /// <summary>
+    /// Copies the comma-separated columns of a row to consecutive report columns, starting at offset.
+    /// </summary>
+    private static void aiwg(Dictionary<string, object?> row, string columns, int offset, Action<int, object?> set) { var names = columns.Split(','); for (var i = 0; i < names.Length; i++) set(offset + i, row.GetValueOrDefault(names[i])); }
     private string MovementScope(string alias = "") => context.Access.Unrestricted ? "1=1" : context.Access.Departments.Count == 0 ? "1=0" : (alias == "" ? "" : alias + ".") + "BolumKodu IN(" + string.Join(',', context.Access.Departments.Select((_, i) => "@scopeDepartment" + i)) + ")";
 }

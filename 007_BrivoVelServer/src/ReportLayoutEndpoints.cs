@@ -3,7 +3,6 @@ using BrivoVel.Application;
 
 namespace BrivoVel.Server;
 
-internal sealed record ReportLayoutChange(string Version,string? Name=null,int Copies=1);
 
 internal static class ReportLayoutEndpoints
 {

@@ -1,0 +1,3 @@
+namespace BrivoVel.Server;
+
+internal sealed record ReportLayoutChange(string Version,string? Name=null,int Copies=1);
