@@ -47,7 +47,7 @@ internal sealed partial class MaterialVoucherStore
         // Serializable isolation keeps the duplicate-number, reference and stock reads locked
         // until commit, so a concurrent save cannot slip in between check and write.
         var ownTransaction = externalTransaction is null
-            ? (SqlTransaction)await connection.BeginTransactionAsync(IsolationLevel.Serializable, ct) : null;
+            ? (SqlTransaction)await connection.BeginTransactionAsync(System.Data.IsolationLevel.Serializable, ct) : null;
         try
         {
             var tx = externalTransaction ?? ownTransaction;

@@ -12,6 +12,7 @@ internal sealed partial class MaterialVoucherStore(
     Dictionary<string, object?> policy,
     DateTime? workingDate = null)
 {
+    private MaterialVoucherContext context { get; } = context; private SqlConnection connection { get; } = connection;
     MaterialVoucherContext aiwa => context; MaterialVoucherContext session => context; MaterialVoucherContext erpContext => context; SqlConnection aivz => connection; SqlConnection db => connection; int aiwb => timeout; int axisToken => timeout; Dictionary<string, object?> aiwc => policy; Dictionary<string, object?> settings => policy; Dictionary<string, object?> permissions => policy;
     internal async Task<object> DocumentLinePrice(DocumentLinePriceInput input, ErpDatabaseSettings settings, CancellationToken ct)
     {
@@ -81,7 +82,7 @@ internal sealed partial class MaterialVoucherStore(
         if (lines.Count == 0 || lines.Any(l => l.Quantity <= 0 || l.Price < 0)) throw new ArgumentException("Sarf kalemlerinin miktar ve fiyatları geçersiz.");
         if (!context.Access.Unrestricted && !context.Access.Departments.Contains(department)) throw new ErpAccessDeniedException();
         var warehouse = await Lookup(tx, "MalzemeAmbarlari", "ID", warehouseId, ct, true);
-        var materials = new Dictionary<int, Dictionary<string, object?>>(); foreach (var id in lines.Select(l => l.MaterialId).Distinct()) materials[id] = await Material(id, tx, ct);
+        var materials = new Dictionary<int, Dictionary<string, object?>>(); foreach (var materialId in lines.Select(l => l.MaterialId).Distinct()) materials[materialId] = await Material(materialId, tx, ct);
         var number = await ErpAutomaticNumbering.Next(connection, tx, new(context.Company, context.UserId, department, 1, 25), timeout, ct);
         // Example: 2 × 10 + 3 × 1.5 gives 24.5.
         var total = lines.Sum(l => l.Quantity * l.Price);
