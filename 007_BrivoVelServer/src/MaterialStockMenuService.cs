@@ -340,7 +340,7 @@ internal sealed class MaterialStockMenuService
             // a 400. Bytes are checked by PivotXmlPolicy before they reach the session directory.
             if (layouts.Count == 1 && layouts[0]["Desing"] is byte[] bytes)
             {
-                Allevik.Shared.PivotXmlPolicy.Validate(bytes);
+                Quantum.Shared.PivotXmlPolicy.Validate(bytes);
                 await File.WriteAllBytesAsync(Path.Combine(session.Directory, "pivot-draft.xml"), bytes, ct);
             }
             else if (input.LegacyLayoutId > 0) throw new ArgumentException("ERP pivot düzeni bulunamadı veya boş.");
@@ -404,7 +404,7 @@ internal sealed class MaterialStockMenuService
             var bytes = await File.ReadAllBytesAsync(path, ct);
             // The draft is checked again because the workspace may have rewritten it since it was
             // opened.
-            Allevik.Shared.PivotXmlPolicy.Validate(bytes);
+            Quantum.Shared.PivotXmlPolicy.Validate(bytes);
             using var connection = Menu.SirketBaglantisiOlustur();
             await connection.OpenAsync(ct);
             var id = await Legacy(connection, context).Save(input with { Scope = context.Scope }, bytes, ct);

@@ -12,7 +12,8 @@ internal sealed partial class MaterialVoucherStore(
     Dictionary<string, object?> policy,
     DateTime? workingDate = null)
 {
-    MaterialVoucherContext aiwa => context; MaterialVoucherContext session => context; MaterialVoucherContext erpContext => context; SqlConnection aivz => connection; SqlConnection db => connection; int aiwb => timeout; int axisToken => timeout; Dictionary<string, object?> aiwc => policy; Dictionary<string, object?> settings => policy;
+    private MaterialVoucherContext context { get; } = context; private SqlConnection connection { get; } = connection;
+    MaterialVoucherContext aiwa => context; MaterialVoucherContext session => context; MaterialVoucherContext erpContext => context; SqlConnection aivz => connection; SqlConnection db => connection; int aiwb => timeout; int axisToken => timeout; Dictionary<string, object?> aiwc => policy; Dictionary<string, object?> settings => policy; Dictionary<string, object?> permissions => policy;
     internal async Task<object> DocumentLinePrice(DocumentLinePriceInput input, ErpDatabaseSettings settings, CancellationToken ct)
     {
         // Only the "stock-facts" action is exempt from the HidePrices policy; every other action
@@ -81,7 +82,7 @@ internal sealed partial class MaterialVoucherStore(
         if (lines.Count == 0 || lines.Any(l => l.Quantity <= 0 || l.Price < 0)) throw new ArgumentException("Sarf kalemlerinin miktar ve fiyatları geçersiz.");
         if (!context.Access.Unrestricted && !context.Access.Departments.Contains(department)) throw new ErpAccessDeniedException();
         var warehouse = await Lookup(tx, "MalzemeAmbarlari", "ID", warehouseId, ct, true);
-        var materials = new Dictionary<int, Dictionary<string, object?>>(); foreach (var id in lines.Select(l => l.MaterialId).Distinct()) materials[id] = await Material(id, tx, ct);
+        var materials = new Dictionary<int, Dictionary<string, object?>>(); foreach (var materialId in lines.Select(l => l.MaterialId).Distinct()) materials[materialId] = await Material(materialId, tx, ct);
         var number = await ErpAutomaticNumbering.Next(connection, tx, new(context.Company, context.UserId, department, 1, 25), timeout, ct);
         // Example: 2 × 10 + 3 × 1.5 gives 24.5.
         var total = lines.Sum(l => l.Quantity * l.Price);
@@ -188,5 +189,18 @@ internal sealed partial class MaterialVoucherStore(
     /// </summary>
     internal static bool B(Dictionary<string, object?> r, string k) => r.GetValueOrDefault(k) is bool value && value || NBool(r.GetValueOrDefault(k));
     private static bool NBool(object? v) => v is not null and not DBNull and not string && Convert.ToDecimal(v, CultureInfo.InvariantCulture) != 0;
+    private static int Int(Dictionary<string, object?> r, string k) => I(r, k);
+    private static int? IntMaybe(Dictionary<string, object?> r, string k) => r.GetValueOrDefault(k) is not null and not DBNull ? I(r, k) : null;
+    private static decimal Number(Dictionary<string, object?> r, string k) => N(r, k);
+    private static string? TextMaybe(Dictionary<string, object?> r, string k) => r.GetValueOrDefault(k) is not null and not DBNull ? S(r, k) : null;
+    private static bool Flag(Dictionary<string, object?> r, string k) => B(r, k);
+    /// <summary>
+    /// Clips an accounting description to the 500 characters its column holds.
+    /// </summary>
+    private static string aiwf(string text) => text.Length <= 500 ? text : text[..500];
+    /// <summary>
+    /// Copies the comma-separated columns of a row to consecutive report columns, starting at offset.
+    /// </summary>
+    private static void aiwg(Dictionary<string, object?> row, string columns, int offset, Action<int, object?> set) { var names = columns.Split(','); for (var i = 0; i < names.Length; i++) set(offset + i, row.GetValueOrDefault(names[i])); }
     private string MovementScope(string alias = "") => context.Access.Unrestricted ? "1=1" : context.Access.Departments.Count == 0 ? "1=0" : (alias == "" ? "" : alias + ".") + "BolumKodu IN(" + string.Join(',', context.Access.Departments.Select((_, i) => "@scopeDepartment" + i)) + ")";
 }

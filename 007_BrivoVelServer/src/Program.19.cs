@@ -229,6 +229,12 @@ builder.Services.AddScoped<SalesConsoleService>();
 builder.Services.AddScoped<StationPumpService>();
 builder.Services.AddScoped<StationShiftCompanyService>();
 builder.Services.AddScoped<DynamicSalesService>();
+builder.Services.AddScoped<MapSalesConsoleService>();
+builder.Services.AddScoped<MaterialStockMenuService>();
+builder.Services.AddScoped<MaterialStockMenuStore>();
+builder.Services.AddScoped<MaterialClassicMenuStore>();
+builder.Services.AddScoped<StockStatusService>();
+builder.Services.AddScoped<StockStatusStore>();
 
 var app = builder.Build();
 app.Logger.LogInformation("Web App audit enabled. FileName {FileName}, TraceId {TraceId}", WebAppAudit.FileName, WebAppAudit.TraceId);
@@ -1089,5 +1095,7 @@ WebLicenseManagement.Map(app);
 WebTrustedLoginIps.Map(app);
 WebSessionLock.Map(app);
 DashboardCatalogService.Map(app);
+MapSalesConsoleEndpoints.Map(app);
+MaterialStockMenuService.Map(app);
 
 await app.RunAsync();
