@@ -228,6 +228,9 @@ builder.Services.AddScoped<SalesConsoleService>();
 builder.Services.AddScoped<StationPumpService>();
 builder.Services.AddScoped<StationShiftCompanyService>();
 builder.Services.AddScoped<DynamicSalesService>();
+builder.Services.AddScoped<PurchaseConsoleStore>();
+builder.Services.AddScoped<SalesConsoleStore>();
+builder.Services.AddSingleton<IReportRenderer, ReportRenderer>();
 
 var app = builder.Build();
 app.Logger.LogInformation("Web App audit enabled. FileName {FileName}, TraceId {TraceId}", WebAppAudit.FileName, WebAppAudit.TraceId);
@@ -1072,7 +1075,7 @@ LogWorkspaceEndpoints.Map(app);
 MessagingEndpoints.Map(app);
 NumberTemplateEndpoints.Map(app);
 PostalCodeEndpoints.Map(app);
-OrderAnalysisService.Map(app);
+OrderAnalysisEndpoints.Map(app);
 PriceContractEndpoints.Map(app);
 PurchaseConsoleEndpoints.Map(app);
 SalesConsoleEndpoints.Map(app);
