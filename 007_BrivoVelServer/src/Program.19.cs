@@ -235,6 +235,9 @@ builder.Services.AddScoped<MaterialStockMenuStore>();
 builder.Services.AddScoped<MaterialClassicMenuStore>();
 builder.Services.AddScoped<StockStatusService>();
 builder.Services.AddScoped<StockStatusStore>();
+builder.Services.AddScoped<PurchaseConsoleStore>();
+builder.Services.AddScoped<SalesConsoleStore>();
+builder.Services.AddSingleton<IReportRenderer, ReportRenderer>();
 
 var app = builder.Build();
 app.Logger.LogInformation("Web App audit enabled. FileName {FileName}, TraceId {TraceId}", WebAppAudit.FileName, WebAppAudit.TraceId);
@@ -1080,7 +1083,7 @@ MessagingEndpoints.Map(app);
 NumberTemplateEndpoints.Map(app);
 PostalCodeEndpoints.Map(app);
 PostedRecordEndpoints.Map(app);
-OrderAnalysisService.Map(app);
+OrderAnalysisEndpoints.Map(app);
 PriceContractEndpoints.Map(app);
 PurchaseConsoleEndpoints.Map(app);
 SalesConsoleEndpoints.Map(app);
