@@ -180,6 +180,8 @@ builder.Services.AddScoped<MaterialTransferService>();
 builder.Services.AddScoped<PaymentPlanningService>();
 builder.Services.AddScoped<PlateService>();
 builder.Services.AddScoped<PostedRecordService>();
+builder.Services.AddScoped<AccountingVoucherService>();
+builder.Services.AddScoped<AccountingVoucherSourceRules>();
 builder.Services.AddScoped<SectoralDefinitionService>();
 builder.Services.AddScoped<ServiceInterestService>();
 builder.Services.AddScoped<WorkPlanningService>();
