@@ -86,6 +86,9 @@ public sealed class ServerStartTests(ServerStartTests.Server server) : IClassFix
             "/api/sectoral/construction/manufacturing", "/api/sectoral/construction/quick-create", "/api/currency-types",
             "/api/customer-transfer/preview", "/api/material-transfer/preview", "/api/foreign-trade/document-modes/{kind}",
             "/api/foreign-trade/{kind}", "/api/cash-flow/report", "/api/sectoral/definitions/{kind}",
+            "/api/bank/mappings", "/api/cash/limit-cancel", "/api/document-accounting-codes/Cash/{id:int}/posting", "/api/e-transformation/ledger-archive",
+            "/api/mrp/{mode}", "/api/lots/{kind}/definition", "/api/accounting/vouchers", "/api/installation/status",
+            "/api/cooperative/company-transfer/companies", "/api/customer-statements/options",
         })
             Assert.Contains(route, routes);
     }
