@@ -1,3 +1,5 @@
+using System.Globalization;
+using System.Text.Json;
 using System.Data;
 using Microsoft.Data.SqlClient;
 using BrivoVel.Application;
@@ -125,6 +127,34 @@ internal sealed class CompanyDefinitionService(FormMenu menu, CompanyDefinitionS
         var length = Convert.ToInt32(column["length"]!);
         var type = Convert.ToString(column["type"])!;
         return type is "nvarchar" or "nchar" ? length / 2 : length;
+    }
+
+    /// <summary>
+    /// A client value typed by its column's SQL type; null stays null. Text longer than the column
+    /// and a value of the wrong kind are refused with 400.
+    /// </summary>
+    private static object? ConvertValue(CompanyDefinitionField f, JsonElement value, Dictionary<string, object?> column)
+    {
+        if (value.ValueKind is JsonValueKind.Null or JsonValueKind.Undefined) return null;
+        var type = Convert.ToString(column["type"])!;
+        try
+        {
+            switch (type)
+            {
+                case "bit": return value.ValueKind is JsonValueKind.True or JsonValueKind.False ? value.GetBoolean() : value.GetInt32() != 0;
+                case "tinyint" or "smallint" or "int": return value.ValueKind == JsonValueKind.String ? int.Parse(value.GetString()!, CultureInfo.InvariantCulture) : value.GetInt32();
+                case "bigint": return value.ValueKind == JsonValueKind.String ? long.Parse(value.GetString()!, CultureInfo.InvariantCulture) : value.GetInt64();
+                case "decimal" or "numeric" or "money" or "smallmoney" or "float" or "real": return value.ValueKind == JsonValueKind.String ? decimal.Parse(value.GetString()!, CultureInfo.InvariantCulture) : value.GetDecimal();
+                case "date" or "datetime" or "datetime2" or "smalldatetime": return value.GetDateTime();
+            }
+        }
+        catch (Exception e) when (e is FormatException or InvalidOperationException or OverflowException) { throw new CardRuleException($"{f.Label} değeri geçersiz.", 400); }
+        if (value.ValueKind != JsonValueKind.String) throw new CardRuleException($"{f.Label} değeri geçersiz.", 400);
+        var text = value.GetString()!;
+        var length = Convert.ToInt32(column["length"]!);
+        if (type is "nvarchar" or "nchar") length /= 2;
+        if (length > 0 && type is not ("text" or "ntext") && text.Length > length) throw new CardRuleException($"{f.Label} en fazla {length} karakter olabilir.", 400);
+        return text;
     }
 
     internal async Task<object> Save(CompanyDefinitionSave input, CancellationToken ct)

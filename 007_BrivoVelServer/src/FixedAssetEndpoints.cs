@@ -124,7 +124,7 @@ internal static class FixedAssetEndpoints
         // true.
         app.MapGet("/api/fixed-assets", (string? program, DateTime? to, int? asset,
             bool? includeReturned, FixedAssetService s, CancellationToken ct) =>
-            Result(() => s.List(program, to, asset ?? 0, ct, includeReturned ?? false)));
+            Result(() => s.List(program, to, asset ?? 0, includeReturned ?? false, ct)));
         app.MapGet("/api/fixed-assets/cards/{id:int}",
             (int id, bool? copy, FixedAssetService s, CancellationToken ct) =>
                 Result(() => s.OpenCard(id, copy ?? false, ct)));

@@ -89,7 +89,7 @@ internal sealed partial class FixedAssetService
     /// later on the same transaction, before the caller commits. Rows without a voucher id are
     /// skipped.
     /// </summary>
-    private async Task<(object[] Previews, Func<CancellationToken, Task> Remove)> DepreciationUndoPostings(
+    private async Task<(object[] ids, Func<CancellationToken, Task> delete)> DepreciationUndoPostings(
         Microsoft.Data.SqlClient.SqlConnection c, Microsoft.Data.SqlClient.SqlTransaction tx,
         List<Dictionary<string, object?>> remove,
         CancellationToken ct)
@@ -191,14 +191,14 @@ internal sealed partial class FixedAssetService
         var model = CardRecordValues.Materialize<BrivoVel.Application.AccountingCodes.Sirketler>(company);
         var compare = await DocumentAccountingTextPolicy.Create(c,
             tx,
-            new("MuhasebeHesapPlani"),
+            ["MuhasebeHesapPlani"],
             snapshot.MuhasebeHesapPlani.Cast<object>()
                 .Concat(assets.Demirbaslar.Cast<object>())
                 .Append(model)
                 .ToArray(),
             akdd.CommandTimeoutSeconds,
             ct,
-            new("Kod", "SirketKodu"));
+            ["Kod", "SirketKodu"]);
         var plan = new BrivoVel.Application.AccountingCodes
                 .DocumentAccountingProjection(snapshot, model)
                 { AssetSource = assets, CompareText = compare }

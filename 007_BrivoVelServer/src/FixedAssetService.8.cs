@@ -6,7 +6,7 @@ namespace BrivoVel.Server;
 /// <summary>Duran Varlıklar belge kaydetme kuralları.</summary>
 internal sealed partial class FixedAssetService
 {
-    public async Task<object> Save(FixedAssetDocumentSave input, CancellationToken ct)
+    public async Task<object> CalculateDocument(FixedAssetDocumentSave input, CancellationToken ct)
     {
         await Demand(input.Program, "Oku", ct);
         CheckScope(input.Scope);
@@ -42,7 +42,7 @@ internal sealed partial class FixedAssetService
             // A state Id shared by two stored lines makes SingleOrDefault throw. A missing match
             // leaves old null.
             var old = state?.Id > 0 ? current?.Lines.SingleOrDefault(r => N(r, "Id") == state.Id) : null;
-            var asset = await store.Card(N(l, "DemirbasId"), ct: ct);
+            var asset = await store.Card(N(l, "DemirbasId"), null, ct);
             kgWeights.Add(FixedAssetDocumentRules.Weight(l, asset));
             // Program "12-2-1" takes the card's "Kdv" rate and the others take "AlisKdv". A line
             // without a state is resolved in "local" mode.

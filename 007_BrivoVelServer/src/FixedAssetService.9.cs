@@ -9,7 +9,7 @@ namespace BrivoVel.Server;
 internal sealed partial class FixedAssetService
 {
     [Operation]
-    public async Task<object> Reports(string program, DateTime? to, int asset = 0, bool includeReturned = false, CancellationToken ct = default)
+    public async Task<object> List(string program, DateTime? to, int asset = 0, bool includeReturned = false, CancellationToken ct = default)
     {
         // An unknown menu throws before the demo check, so demo mode also rejects it.
         if (!Forms.TryGetValue(program, out var form)) throw new ArgumentException("Demirbaş menüsü geçersiz.");

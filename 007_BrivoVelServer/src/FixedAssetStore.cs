@@ -275,13 +275,13 @@ JOIN dbo.Demirbaslar d ON d.Id=a.DemirBasId AND d.SirketKodu=@company WHERE (@id
     /// <summary>
     /// Null and DBNull read as "" or 0. A missing key behaves like a null column.
     /// </summary>
-    static string S(IReadOnlyDictionary<string,object?> row, string key) => Convert.ToString(row.GetValueOrDefault(key)) ?? "";
-    static int N(IReadOnlyDictionary<string,object?> row, string key) => row.GetValueOrDefault(key) is null or DBNull ? 0 : Convert.ToInt32(row[key]);
-    static decimal D(IReadOnlyDictionary<string,object?> row, string key) => row.GetValueOrDefault(key) is null or DBNull ? 0 : Convert.ToDecimal(row[key]);
+    internal static string S(IReadOnlyDictionary<string,object?> row, string key) => Convert.ToString(row.GetValueOrDefault(key)) ?? "";
+    internal static int N(IReadOnlyDictionary<string,object?> row, string key) => row.GetValueOrDefault(key) is null or DBNull ? 0 : Convert.ToInt32(row[key]);
+    internal static decimal D(IReadOnlyDictionary<string,object?> row, string key) => row.GetValueOrDefault(key) is null or DBNull ? 0 : Convert.ToDecimal(row[key]);
     /// <summary>
     /// Only a real DateTime is accepted. A null or string date stops the save with 409.
     /// </summary>
-    static DateTime Date(IReadOnlyDictionary<string,object?> row, string key) => row.GetValueOrDefault(key) is DateTime d
+    internal static DateTime Date(IReadOnlyDictionary<string,object?> row, string key) => row.GetValueOrDefault(key) is DateTime d
         ? d : throw new CardRuleException("Demirbaş tarihi eksik: " + key, 409);
 
     /// <summary>

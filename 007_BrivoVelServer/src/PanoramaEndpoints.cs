@@ -27,7 +27,7 @@ internal static class PanoramaEndpoints
             (PanoramaParameterSave input, PanoramaService service, CancellationToken ct) => Result(() => service.SaveParameter(input, ct)));
         app.MapGet("/api/integrations/panorama/context", (PanoramaService service, CancellationToken ct) => Result(() => service.Context(ct)));
         app.MapPost("/api/integrations/panorama/list", (PanoramaQuery input, PanoramaService service, CancellationToken ct) => Result(() => service.List(input, ct)));
-        app.MapPost("/api/integrations/panorama/execute", (PanoramaExecute input, PanoramaService service, CancellationToken ct) => Result(() => service.Execute(input, ct)));
+        app.MapPost("/api/integrations/panorama/execute", (PanoramaExecute input, PanoramaService service, CancellationToken ct) => Result(() => service.IncomingExecute(input, ct)));
     }
 
     /// <summary>

@@ -62,7 +62,7 @@ internal sealed class PanoramaService(FormMenu menu, ErpIdentityService identiti
             }
             return new { scope = Scope(context), rows, invoice = false, columns = new[] { new { name = "distributorName", title = "Dağıtıcı Adı", type = "string" }, new { name = "distributorCode", title = "Dağıtıcı Kodu", type = "string" }, new { name = "remoteCustomerCode", title = "Panorama Müşteri Kodu", type = "string" }, new { name = "erpCode", title = "Panorama ERP Kodu", type = "string" }, new { name = "remoteName", title = "Panorama ERP Adı", type = "string" }, new { name = "customerCode", title = "Cari Kodu", type = "string" }, new { name = "customerName", title = "Cari Adı", type = "string" }, new { name = "erpBalance", title = "ERP Bakiye", type = "number" }, new { name = "remoteBalance", title = "Panorama Bakiye", type = "number" }, new { name = "remoteRiskBalance", title = "Panorama Risk Bakiye", type = "number" }, new { name = "difference", title = "Fark", type = "number" }, new { name = "controlStatus", title = "Kontrol Durumu", type = "string" } } };
         }
-        var packet = PanoramaIncomingRules.Packet(query, (int)p.Number("DistKodu")).Type;
+        var packet = PanoramaIncomingRules.Packet(query, (int)p.Number("DistKodu")).Object;
         var version = (int)p.Number("ServisVersiyonu");
         // Throws KeyNotFoundException when no field list exists for this packet type and service
         // version.

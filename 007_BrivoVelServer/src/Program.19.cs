@@ -324,6 +324,10 @@ builder.Services.AddScoped<StockStatusStore>();
 builder.Services.AddScoped<PurchaseConsoleStore>();
 builder.Services.AddScoped<SalesConsoleStore>();
 builder.Services.AddSingleton<IReportRenderer, ReportRenderer>();
+builder.Services.AddScoped<FixedAssetService>();
+builder.Services.AddScoped<PanoramaService>();
+builder.Services.AddScoped<CompanyDefinitionStore>();
+builder.Services.AddScoped<CompanyDefinitionService>();
 
 var app = builder.Build();
 app.Logger.LogInformation("Web App audit enabled. FileName {FileName}, TraceId {TraceId}", WebAppAudit.FileName, WebAppAudit.TraceId);
@@ -1248,5 +1252,8 @@ BudgetService.Map(app);
 DashboardService.Map(app);
 ExcelEngineEndpoints.Map(app);
 ServiceReportService.Map(app);
+FixedAssetEndpoints.Map(app);
+PanoramaEndpoints.Map(app);
+CompanyDefinitionEndpoints.Map(app);
 
 await app.RunAsync();
