@@ -7,7 +7,7 @@ namespace BrivoVel.Server;
 
 internal sealed partial class ChequeReceiptStore
 {
-    public async Task<object> Bootstrap(BrivoVel.Application.ChequeReceiptInput input,
+    public async Task<object> Calculate(BrivoVel.Application.ChequeReceiptInput input,
                                         System.Threading.CancellationToken ct)
     {
         DemandType(input.Type);

@@ -7,7 +7,7 @@ namespace BrivoVel.Server;
 
 internal sealed partial class ChequeReceiptStore
 {
-    public async Task<int> Save(ChequeReceiptInput input, CancellationToken ct)
+    public Task<object> Save(ChequeReceiptInput input, CancellationToken ct) => Atomic<object>(async () =>
     {
         DemandType(input.Type);
         afterAccessCheck();
@@ -179,5 +179,5 @@ internal sealed partial class ChequeReceiptStore
         await ErpBusinessLog.Write(connection,tx,cache,context.Bank.Company,context.Bank.UserId,context.Bank.UserName,6,2,id,$"{(mode.Note ? "Senet bordrosu " : "Çek bordrosu ")}{(input.Id == 0 ? "eklendi" : "düzenlendi")}",input.Id==0,ct,false,old is null?null:PreviousHtml(old));
         afterAccessCheck();
         return SaveReceipt(id,input,total,average);
-    }
+    }, ct);
 }

@@ -16,7 +16,7 @@ internal sealed partial class ChequeReceiptStore
     /// history, customer postings, attachments, numbering and the log. The beforeCommit callback
     /// runs last, on the same transaction, and receives the saved slip id.
     /// </summary>
-    private async Task<object> SaveOperation(ChequeReceiptInput input, ChequeBankSettlement? settlement, CancellationToken ct, Func<SqlTransaction, int, CancellationToken, Task>? beforeCommit)
+    internal Task<object> SaveOperation(ChequeReceiptInput input, CancellationToken ct, Func<SqlTransaction, int, CancellationToken, Task>? beforeCommit = null, ChequeBankSettlement? settlement = null) => Atomic<object>(async () =>
     {
         DemandType(input.Type);
         agrx();
@@ -440,5 +440,5 @@ internal sealed partial class ChequeReceiptStore
         }
         agrx();
         return SaveReceipt(receiptId, input, total, averageDue);
-    }
+    }, ct);
 }

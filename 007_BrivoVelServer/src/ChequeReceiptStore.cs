@@ -11,8 +11,8 @@ sealed partial class ChequeReceiptStore{
  int timeout;
  Action admin;
  SqlTransaction? tx;
- // The other parts name these agru/agrv/agr/agrw/agrx/afterAccessCheck.
- SqlConnection agru=>connection;ChequeReceiptContext agrv=>context;ChequeReceiptContext agr=>context;int agrw=>timeout;void agrx()=>admin();void afterAccessCheck()=>admin();
+ // The other parts name these agru/agrv/agr/agrw/cache/schemas/agrx/afterAccessCheck.
+ SqlConnection agru=>connection;ChequeReceiptContext agrv=>context;ChequeReceiptContext agr=>context;int agrw=>timeout;int cache=>timeout;int schemas=>timeout;void agrx()=>admin();void afterAccessCheck()=>admin();
  public ChequeReceiptStore(SqlConnection connection,ChequeReceiptContext context,int timeout,Action verify){this.connection=connection;this.context=context;this.timeout=timeout;admin=verify;}
  static int I(Dictionary<string,object?> r,string k)=>Convert.ToInt32(r.GetValueOrDefault(k)??0);
  static decimal N(Dictionary<string,object?> r,string k)=>Convert.ToDecimal(r.GetValueOrDefault(k)??0,CultureInfo.InvariantCulture);
@@ -39,6 +39,10 @@ sealed partial class ChequeReceiptStore{
  /// as open to everyone.
  /// </summary>
  bool Scoped(Dictionary<string,object?> r)=>context.Bank.Access.Unrestricted||(S(r,"BolumKodu")==""||context.Bank.Access.Departments.Contains(S(r,"BolumKodu")))&&(S(r,"YetkiKodu")==""||context.Bank.Access.Codes.Contains(S(r,"YetkiKodu")));
+ /// <summary>
+ /// A row reads as locked when its lock column (the joined Lock_Version, or the named flag) holds a value other than false.
+ /// </summary>
+ bool Access(Dictionary<string,object?> r,string key="locked")=>r.GetValueOrDefault(key) is not (null or DBNull or false);
  async Task<Dictionary<string,object?>> Customer(int id,CancellationToken ct){
   // A missing customer raises the same access error as an out-of-scope one, so the caller cannot
   // tell the two cases apart.

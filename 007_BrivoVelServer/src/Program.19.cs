@@ -328,6 +328,7 @@ builder.Services.AddScoped<FixedAssetService>();
 builder.Services.AddScoped<PanoramaService>();
 builder.Services.AddScoped<CompanyDefinitionStore>();
 builder.Services.AddScoped<CompanyDefinitionService>();
+builder.Services.AddScoped<ChequeWorkspaceService>();
 
 var app = builder.Build();
 app.Logger.LogInformation("Web App audit enabled. FileName {FileName}, TraceId {TraceId}", WebAppAudit.FileName, WebAppAudit.TraceId);
@@ -1255,5 +1256,7 @@ ServiceReportService.Map(app);
 FixedAssetEndpoints.Map(app);
 PanoramaEndpoints.Map(app);
 CompanyDefinitionEndpoints.Map(app);
+ChequeWorkspaceEndpoints.Map(app);
+ChequeTrackingEndpoints.Map(app);
 
 await app.RunAsync();

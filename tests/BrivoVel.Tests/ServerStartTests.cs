@@ -89,7 +89,8 @@ public sealed class ServerStartTests(ServerStartTests.Server server) : IClassFix
             "/api/bank/mappings", "/api/cash/limit-cancel", "/api/document-accounting-codes/Cash/{id:int}/posting", "/api/e-transformation/ledger-archive",
             "/api/mrp/{mode}", "/api/lots/{kind}/definition", "/api/accounting/vouchers", "/api/installation/status",
             "/api/cooperative/company-transfer/companies", "/api/customer-statements/options",
-            "/api/fixed-assets", "/api/integrations/panorama/context", "/api/company-definitions",
+            "/api/fixed-assets", "/api/integrations/panorama/context", "/api/company-definitions", "/api/cheque-workspace/{mode}",
+            "/api/cheque-tracking/{mode}",
         })
             Assert.Contains(route, routes);
     }
