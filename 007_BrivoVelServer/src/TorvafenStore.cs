@@ -76,7 +76,7 @@ internal sealed class TorvafenStore(SqlConnection db, BankContext context, int t
   await tx.CommitAsync(ct);return new { id };
  }
  internal async Task<TorvafenState> State(TorvafenDocument d, TorvafenOptions o, SqlTransaction tx, CancellationToken ct) {
-  var customer = await Code("Cariler", "Kodu", d.Customer, tx, ct), sourceCustomer = customer;
+  var customer = await Code("Cariler", "Kodu", d.Customer, tx, ct); var sourceCustomer = customer;
   // Invoices for customer Z001 are booked to EFES. If EFES is not found, customer becomes null.
   // sourceCustomer keeps the original row.
   if (customer != null && !d.Collection && d.Customer == "Z001") customer = await Code("Cariler", "Kodu", "EFES", tx, ct);

@@ -23,7 +23,7 @@ sealed class VisionPlusStore(SqlConnection db,FourIntegrationContext context,int
         if(customer!=null&&(!Visible(customer)||(!context.Access.Unrestricted&&context.Access.HiddenTypes.Contains(Convert.ToInt16(customer.GetValueOrDefault("Turu")??0))))||branch!=null&&!Visible(branch))throw new ErpAccessDeniedException();
         // A customer not found yet is checked as type 0, so users with type 0 hidden cannot import
         // it.
-        if(customer==null&&!context.Access.Unrestricted&&context.Access.HiddenTypes.Contains(0))throw new ErpAccessDeniedException();
+        if(customer==null&&!context.Access.Unrestricted&&context.Access.HiddenTypes.Contains((short)0))throw new ErpAccessDeniedException();
         var sales=await Code("Plasiyer","Kodu",document.Salesperson,tx,ct);if(sales!=null&&!Visible(sales))throw new ErpAccessDeniedException();
         var materials=new Dictionary<string,Dictionary<string,object?>?>();
         // Each material code is looked up once. Missing codes are stored as null so they still
