@@ -324,6 +324,9 @@ builder.Services.AddScoped<StockStatusStore>();
 builder.Services.AddScoped<PurchaseConsoleStore>();
 builder.Services.AddScoped<SalesConsoleStore>();
 builder.Services.AddSingleton<IReportRenderer, ReportRenderer>();
+builder.Services.AddScoped<StockCostService>();
+builder.Services.AddScoped<StockCostStore>();
+builder.Services.AddSingleton<MaterialMovementCatalog>();
 
 var app = builder.Build();
 app.Logger.LogInformation("Web App audit enabled. FileName {FileName}, TraceId {TraceId}", WebAppAudit.FileName, WebAppAudit.TraceId);
@@ -1248,5 +1251,6 @@ BudgetService.Map(app);
 DashboardService.Map(app);
 ExcelEngineEndpoints.Map(app);
 ServiceReportService.Map(app);
+StockCostEndpoints.Map(app);
 
 await app.RunAsync();
