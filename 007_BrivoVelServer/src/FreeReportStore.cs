@@ -15,7 +15,7 @@ internal sealed class FreeReportStore(SqlConnection connection, BankContext cont
  /// Exactly one query must match the GUID. None or several gives a 409.
  /// </summary>
  internal async Task<int> QueryGuid(string guid,SqlTransaction? tx,CancellationToken ct){var rows=await SqlRowReader.Read(connection,tx,"SELECT Id FROM dbo.SerbestRaporSorgulari WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@company AND GuidName=@guid",timeout,ct,("@company",ctx.Company),("@guid",guid));if(rows.Count!=1)throw new CardRuleException("Raporun sorgu GUID eşlemesi bulunamadı veya birden fazla. Önce sorguları aktarın.",409);return Convert.ToInt32(rows[0]["Id"]);}
- internal async Task<(Dictionary<string,object?>?Row,List<Dictionary<string,object?>> Parameters,string Version)> Read(bool query,int id,SqlTransaction? tx,CancellationToken ct){
+ internal async Task<(Dictionary<string,object?>?Row,List<Dictionary<string,object?>> Parameters,string Version)> Read(bool query,int id,SqlTransaction? tx=null,CancellationToken ct=default){
   // Rows are locked only inside a transaction, so they cannot change between the version check and
   // the write.
   var table=Table(query);var rows=await SqlRowReader.Read(connection,tx,"SELECT * FROM dbo."+table+(tx==null?"":" WITH(UPDLOCK,HOLDLOCK)")+" WHERE Id=@id AND SirketKodu=@company",timeout,ct,("@id",id),("@company",ctx.Company));

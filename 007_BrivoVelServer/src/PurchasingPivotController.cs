@@ -176,7 +176,7 @@ internal sealed class PurchasingPivotWorkspace(
         };
         var session = await host.Create(access.Context.UserId, access.Context.CompanyId,
             access.Context.Company, "accounting-purchase-" + code, "", [],
-            layoutDefinition, ct, scope: access.Scope);
+            layoutDefinition, ct, reportScope: access.Scope);
         try
         {
             var kind = LayoutKind(code);

@@ -91,7 +91,7 @@ sealed partial class ReportLayoutService(FormMenu menu, ErpIdentityService ident
         var data = await store.Read(id, ct);
         // The revision bytes are passed as an uppercase hex string, e.g. 0x0A 0xFF becomes "0AFF".
         var session = await host.Create(menu.AktifKullanici.Id, menu.AktifSirket.Id, menu.SirketNo, "layout",
-            Convert.ToHexString((byte[])data["revision"]), (byte[])data["layout"], ct: ct, layoutId: id);
+            Convert.ToHexString((byte[])data["revision"]), (byte[])data["layout"], null, ct, layoutId: id);
         return new { id = session.Id, url = "/api/report-designer/" + session.Id + "/Default.aspx", expiresAt = session.ExpiresAt };
     }
 

@@ -292,12 +292,12 @@ internal sealed class ReportOutputService(
             "layout",
             filter.Version ?? "",
             bytes,
-            cancellationToken: ct,
+            null, ct,
             layoutId: filter.LayoutId,
-            defaultData: data,
-            defaultDataFilter: filter,
-            defaultDataScope: await snapshots.ScopeKey(filter, ct),
-            pendingCreate: pending,
+            reportData: data,
+            reportFilter: filter,
+            reportScope: await snapshots.ScopeKey(filter, ct),
+            pendingLayout: pending,
             erpLayout: filter.Erp);
         return new { session = session.Id, url = "/api/report-designer/" + session.Id + "/Default.aspx", session.ExpiresAt };
     }
@@ -306,7 +306,7 @@ internal sealed class ReportOutputService(
         await Demand(request.Filter, ct);
         // A "pdf" action uses the preview path, so mailing never records a print. Any other action
         // sends the Excel bytes.
-        var pdf = request.Action == "pdf"
+        var pdf = request.Format == "pdf"
             ? await Pdf(new(request.Filter, "preview"), ct)
             : await Excel(request.Filter, ct);
         var data = request.Filter.Module == 30
@@ -318,22 +318,20 @@ internal sealed class ReportOutputService(
         {
             Subject = request.Subject.Length > 0
                 ? request.Subject
-                : $"{(request.Filter.Module == 2 ? "Ekstre" : "Rapor")} · {data!.Value.CompanyCode}",
+                : $"{(request.Filter.Module == 2 ? "Ekstre" : "Rapor")} · {menu.SirketNo}",
             Body = request.Body.Length > 0
                 ? request.Body
-                : $"{data!.Value.CompanyName} tarafından paylaşılan {(slaughterWhole ? "BakanlıkKesimKayıt" : mode.Title)} dosyası ekte gönderilmiştir."
+                : $"{menu.AktifSirket.Name} tarafından paylaşılan {(slaughterWhole ? "BakanlıkKesimKayıt" : mode.Title)} dosyası ekte gönderilmiştir."
         };
-        var extension = request.Action == "pdf" ? "pdf" : "xlsx";
+        var extension = request.Format == "pdf" ? "pdf" : "xlsx";
         var contentType = extension == "pdf" ? "application/pdf"
             : "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet";
         // The name has the form Title_CompanyCode_yyyyMMdd_yyyyMMdd, built from the snapshot's
         // start and end dates.
-        var file = (slaughterWhole
-            ? GeneralSlaughterSupport.Unique(GeneralSlaughterSupport.Export(data!.Value, "Kayıt", "BakanlıkKesimKayıt"))
-            : $"{mode.Title}_{data!.Value.CompanyCode}_{data.Value.Start:yyyyMMdd}_{data.Value.End:yyyyMMdd}.{extension}");
+        var file = $"{(slaughterWhole ? "BakanlıkKesimKayıt" : mode.Title)}_{menu.SirketNo}_{request.Filter.From:yyyyMMdd}_{request.Filter.To:yyyyMMdd}.{extension}";
         var sender = await Smtp(ct);
-        var to = ReportMailTransport.Parse(request.To); var cc = ReportMailTransport.Parse(request.Cc);
-        await mail.Send(sender, to, cc, request.Subject, request.Body, [(file, pdf, contentType)], ct);
+        var to = ReportMailTransport.Parse(request.Recipients);
+        await mail.SendAttachments(sender, to, request.Subject, request.Body, [new(file, pdf, extension)], ct);
         return new { ok = true, size = pdf.LongLength };
     }
     /// <summary>

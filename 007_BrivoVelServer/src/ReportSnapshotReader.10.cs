@@ -5,8 +5,46 @@ namespace BrivoVel.Server;
 
 internal sealed partial class ReportSnapshotReader
 {
+    // Row values and lookups the invoice, order and dispatch prints share.
+    static object? Value(Dictionary<string, object?> row, string key) => row.GetValueOrDefault(key) is DBNull ? null : row.GetValueOrDefault(key);
+    static int Integer(Dictionary<string, object?> row, string key) => Value(row, key) is { } v ? Convert.ToInt32(v, System.Globalization.CultureInfo.InvariantCulture) : 0;
+    static decimal Decimal(Dictionary<string, object?> row, string key) => Value(row, key) is { } v ? Convert.ToDecimal(v, System.Globalization.CultureInfo.InvariantCulture) : 0;
+    static string Text(Dictionary<string, object?> row, string key) => Convert.ToString(Value(row, key), System.Globalization.CultureInfo.InvariantCulture) ?? "";
+    /// <summary>An empty row of the named data table; ReportDataCatalog.Table checks its keys.</summary>
+    static Dictionary<string, object?> Row(string table) => new(StringComparer.Ordinal);
+    /// <summary>Writes the comma-separated fields in order from position start.</summary>
+    static void Copy(Dictionary<string, object?> row, string fields, int start, Action<int, object?> set)
+    {
+        var names = fields.Split(',');
+        for (int i = 0; i < names.Length; i++) set(start + i, Value(row, names[i]));
+    }
+    /// <summary>Looks up a static method on wordsType that takes one decimal. A missing method throws before any invoke.</summary>
+    static string Words(Type wordsType, string method, decimal value) =>
+        (string)(wordsType.GetMethod(method, [typeof(decimal)]) ?? throw new InvalidOperationException("ERP tutar yazı dönüşümü bulunamadı."))
+            .Invoke(null, [value])!;
+    /// <summary>SingleOrDefault throws if two currency rows share the id. An unknown id gives "".</summary>
+    static string Currency(List<Dictionary<string, object?>> currencies, int id) =>
+        currencies.Where(r => Integer(r, "DovizTuru") == id).Select(r => Text(r, "MerkezBankasıKodu")).SingleOrDefault() ?? "";
+    /// <summary>
+    /// A non-positive id means no linked record and gives an empty row without a query. Otherwise exactly one
+    /// match is required: zero or several rows fail with 409 instead of printing from a guessed record.
+    /// </summary>
+    async Task<Dictionary<string, object?>> One(SqlConnection c, SqlTransaction? t, string table, string key, int id, bool company, string document, CancellationToken ct)
+    {
+        if (id <= 0) return new Dictionary<string, object?>(StringComparer.OrdinalIgnoreCase);
+        var rows = await SqlRowReader.Read(c, t,
+            $"SELECT * FROM dbo.[{table.Replace("]", "]]")}] WHERE [{key.Replace("]", "]]")}]=@id" + (company ? " AND SirketKodu=@company" : ""),
+            settings.CommandTimeoutSeconds, ct, ("@id", id), ("@company", db.SirketNo));
+        if (rows.Count != 1) throw new CardRuleException(document + " baskısının bağlı kaydı bulunamadı veya belirsiz: " + table, 409);
+        return rows[0];
+    }
+
     private sealed partial class hzc
     {
+        public ReportSnapshotReader cgsv = null!; public Dictionary<string, object?> header = null!; public IReadOnlyList<ReportDataColumn> headerColumns = null!, detailColumns = null!;
+        public Type wordsType = null!; public List<Dictionary<string, object?>> currencies = null!;
+        public SqlConnection c = null!; public SqlTransaction t = null!; public CancellationToken ct;
+        internal async Task<List<Dictionary<string, object?>>> Query(string sql, (string, object)[] args) => await SqlRowReader.Read(c, t, sql, cgsv.Config.CommandTimeoutSeconds, ct, args);
         internal async Task<Dictionary<string, object?>> ById(string table, string key, int id, bool company = true)
         {
             // A non-positive id means no linked record, so this returns an empty case-insensitive
@@ -40,8 +78,8 @@ internal sealed partial class ReportSnapshotReader
         /// SingleOrDefault throws if two currency rows share the id. An unknown id gives "".
         /// </summary>
         internal string CentralBankCode(int id) =>
-            currencies.Where(r => InvoiceInt(r, "DovizTuru") == id)
-                .Select(r => InvoiceText(r, "MerkezBankasıKodu")).SingleOrDefault() ?? "";
+            currencies.Where(r => Integer(r, "DovizTuru") == id)
+                .Select(r => Text(r, "MerkezBankasıKodu")).SingleOrDefault() ?? "";
     }
 
     private sealed class InvoiceDetailRow
@@ -58,7 +96,7 @@ internal sealed partial class ReportSnapshotReader
         public int j;
         public InvoiceDetailRow Owner = null!;
 
-        internal bool Matches(Dictionary<string, object?> r) => InvoiceText(r, "UlkeKodu") == Owner.codes[j];
+        internal bool Matches(Dictionary<string, object?> r) => Text(r, "UlkeKodu") == Owner.codes[j];
     }
 
     private sealed class OrderScope
@@ -98,11 +136,11 @@ internal sealed partial class ReportSnapshotReader
                 .Invoke(null, new object[] { value })!;
 
         internal string CentralBankCode(int id) =>
-            currencies.Where(r => OrderInt(r, "DovizTuru") == id)
-                .Select(r => OrderText(r, "MerkezBankasıKodu")).SingleOrDefault() ?? "";
+            currencies.Where(r => Integer(r, "DovizTuru") == id)
+                .Select(r => Text(r, "MerkezBankasıKodu")).SingleOrDefault() ?? "";
 
         internal bool IsOpen(Dictionary<string, object?> r) =>
-            !input.PendingOnly || OrderDecimal(r, "Miktar") > OrderDecimal(r, "GerceklesenMiktar");
+            !input.PendingOnly || Decimal(r, "Miktar") > Decimal(r, "GerceklesenMiktar");
     }
 
     private sealed class OrderDetailRow
@@ -119,7 +157,7 @@ internal sealed partial class ReportSnapshotReader
         public int j;
         public OrderDetailRow Owner = null!;
 
-        internal bool Matches(Dictionary<string, object?> r) => OrderText(r, "UlkeKodu") == Owner.codes[j];
+        internal bool Matches(Dictionary<string, object?> r) => Text(r, "UlkeKodu") == Owner.codes[j];
     }
 
     private sealed class SnapshotScope

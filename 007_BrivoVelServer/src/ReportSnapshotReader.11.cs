@@ -65,7 +65,7 @@ internal sealed partial class ReportSnapshotReader
                 .ToDictionary(r=>Convert.ToInt32(r["id"]));
             // One row the user may not see refuses the whole print, and this check runs before the
             // company name is read.
-            if (p.Item2.Any(r=>!PackageAuthorization.Visible(r,materials))) throw new ErpAccessDeniedException();            using var sc=_session.SistemBaglantisiOlustur();
+            if (p.Item2.Any(new SnapshotScope { materials = materials }.IsUnlisted)) throw new ErpAccessDeniedException();            using var sc=_session.SistemBaglantisiOlustur();
             await sc.OpenAsync(ct);
             // The company name comes from the system database, not the company one; Single throws
             // if that row is missing.
@@ -88,8 +88,7 @@ internal sealed partial class ReportSnapshotReader
             // Rows without BirimSira sort as 0; Id breaks ties, so the order is always the same.
             var details = p.Item2
                 .OrderBy(r=>Convert.ToInt32(r.GetValueOrDefault("BirimSira")??0)).ThenBy(r=>Convert.ToInt32(r["Id"]))
-                .Select(WarehousePackageReports.BlankUsageRow)
-                .Select(WarehousePackageReports.SanitizeDetailRow).ToArray();
+                .Select(new SnapshotScope { materials = materials, detailColumns = detailColumns }.WithMaterial).ToArray();
             if (input.Type == 102) {
                 // Single throws unless the printed line is among the package's rows.
                 var source=details.Single(r=>Convert.ToInt32(r["Id"])==input.DocumentId);

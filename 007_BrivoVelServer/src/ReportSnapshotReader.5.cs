@@ -121,5 +121,6 @@ sealed partial class ReportSnapshotReader
         ajxz.VerifyCustomerVoucherSources();
         return new ReportDataSnapshot("CariHareketFisi", "CariHareketKalemleri",
             "XtraReportBosSerbestRapor", [company, details, actor, header]);
+        Task<ReportDataTable> Table(SqlConnection c, SqlTransaction? t, string name, string sql, params (string, object?)[] args) => SqlReportTable.Read(c, t, name, sql, ajxy.CommandTimeoutSeconds, ct, args);
     }
 }

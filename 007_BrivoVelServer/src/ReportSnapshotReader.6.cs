@@ -24,7 +24,7 @@ internal sealed partial class ReportSnapshotReader
         var (header, rows) = await ajyj.DispatchPrintRecord(
             connection, transaction, await DispatchKind(input, ct), input.DocumentId, ct);
         var customer = await SingleTransaction(connection, transaction, "Cariler",
-                                                 "CariId", Int(header, "CariId"), true, ct);
+                                                 "CariId", Integer(header, "CariId"), true, ct);
         CustomerAccess customerAccess = await ajxx.CustomersAsync(
             ajxw.AktifKullanici, ajxw.SirketNo, ct, mode.Program);
         // The balance read below covers all of the customer's movements with no department filter,
@@ -32,7 +32,7 @@ internal sealed partial class ReportSnapshotReader
         if (!customerAccess.Unrestricted)
             throw new CardRuleException("ERP irsaliye dizaynı cari ve stok genel bakiyesi içerir. " +
                                         "Sınırlı bölüm/yetki kodu kapsamında bu mali çıktı açılamaz.", 409);
-        var headerRow = Values("DataTableIrsaliyeBaslik");
+        var headerRow = Row("DataTableIrsaliyeBaslik");
         var headerColumns = ajxz.Table(mode.DataSet, "DataTableIrsaliyeBaslik", [])
                                       .Columns;
         void SetHeader(int index, object? value) => headerRow[headerColumns[index].Name] = value;
@@ -46,24 +46,24 @@ internal sealed partial class ReportSnapshotReader
         var legacyPath = ajyg?["Erp:LegacyLibraryPath"] ?? Path.Combine(AppContext.BaseDirectory, "Configuration", "ElectronicBridge", "Kutuphanem.dll");
         var wordsType = Assembly.LoadFrom(legacyPath)
                                   .GetType("Kutuphanem.stringislem", true);
-        decimal total = Dec(header, "GenelToplam");
-        SetHeader(25, Spell(wordsType, "YaziyaCevirYeni", total));
-        SetHeader(26, Any(header, "Ozelkod"));
-        SetHeader(27, Any(header, "DovizKuru"));
+        decimal total = Decimal(header, "GenelToplam");
+        SetHeader(25, Words(wordsType, "YaziyaCevirYeni", total));
+        SetHeader(26, Value(header, "Ozelkod"));
+        SetHeader(27, Value(header, "DovizKuru"));
         var currencies = await Read(connection, transaction,
             "SELECT DovizTuru,MerkezBankasıKodu FROM dbo.Dovizturleri");
-        string currency = Currency(currencies, Int(header, "DovizTuru"));
+        string currency = Currency(currencies, Integer(header, "DovizTuru"));
         SetHeader(28, currency);
-        SetHeader(29, Any(header, "DovizGenelToplam"));
+        SetHeader(29, Value(header, "DovizGenelToplam"));
         // CariSube id can be a legacy zero; reader returns an empty dictionary.
         var branch = await SingleTransaction(connection, transaction, "CariSube",
-                                               "CariSubeId", Int(header, "CariSubeId"),
+                                               "CariSubeId", Integer(header, "CariSubeId"),
                                                false, ct);
         if (branch.Count > 0)
         {
             // A branch belonging to another customer is treated as an access failure rather than
             // printed.
-            if (Int(branch, "CariId") != Int(header, "CariId"))
+            if (Integer(branch, "CariId") != Integer(header, "CariId"))
                 throw new ErpAccessDeniedException();
             Copy(branch, "Adi,Adres,Ilce,Il", 30, SetHeader);
         }
@@ -71,62 +71,62 @@ internal sealed partial class ReportSnapshotReader
             """
 SELECT SUM(Borc-Alacak) Balance FROM dbo.CariHareketleri
 WHERE SirketKodu=@company AND CariId=@id
-""", ("@company", ajxw.SirketNo), ("@id", Int(header, "CariId")));
+""", ("@company", ajxw.SirketNo), ("@id", Integer(header, "CariId")));
         // An aggregate without GROUP BY always returns exactly one row, so Single does not throw
         // even when there are no movements.
         var stockBalance = balance.Single();
-        SetHeader(35, Dec(stockBalance, "Balance"));
+        SetHeader(35, Decimal(stockBalance, "Balance"));
         // Column 35 holds the customer's net balance. Column 34 adds this document's total when
         // Turu is 15 or less and subtracts it above 15. Example: balance 1000 and total 200 give
         // 1200, or 800 when Turu is 16.
-        SetHeader(34, Dec(stockBalance, "Balance") + (Int(header, "Turu") > 15 ? -total : total));
+        SetHeader(34, Decimal(stockBalance, "Balance") + (Integer(header, "Turu") > 15 ? -total : total));
         // Fills 36–39. When a carrier person row exists, column 39 is replaced by that person's
         // full name.
         Copy(header, "TasiyiciPlaka,TasiyiciVkno,TasiyiciAdi,SoforAdi", 36, SetHeader);
         var person = await SingleTransaction(connection, transaction, "TasiyiciPersoneller",
-                                               "Id", Int(header, "TasiciPersonelId"),
+                                               "Id", Integer(header, "TasiciPersonelId"),
                                                true, ct);
         if (person.Count > 0)
         {
             SetHeader(39, Text(person, "Adi") + " " + Text(person, "Soyadi"));
-            SetHeader(40, Any(person, "Tel"));
+            SetHeader(40, Value(person, "Tel"));
         }
         var scale = await SingleTransaction(connection, transaction, "KantarTartim",
-                                               "Id", Int(header, "KantarTartimId"),
+                                               "Id", Integer(header, "KantarTartimId"),
                                                true, ct);
         if (scale.Count > 0)
         {
             // The weighing must belong to this very document id and type.
-            if (Int(scale, "IrsaliyeId") != input.DocumentId ||
-                Int(scale, "IrsaliyeTuru") != Int(header, "Turu"))
+            if (Integer(scale, "IrsaliyeId") != input.DocumentId ||
+                Integer(scale, "IrsaliyeTuru") != Integer(header, "Turu"))
                 throw new ErpAccessDeniedException();
-            SetHeader(41, Any(scale, "IlkTartimKg"));
-            SetHeader(42, Any(scale, "SonTartimKg"));
+            SetHeader(41, Value(scale, "IlkTartimKg"));
+            SetHeader(42, Value(scale, "SonTartimKg"));
             // Net weight, e.g. 15000 last minus 5000 first gives 10000 kg.
-            SetHeader(43, Dec(scale, "SonTartimKg") - Dec(scale, "IlkTartimKg"));
+            SetHeader(43, Decimal(scale, "SonTartimKg") - Decimal(scale, "IlkTartimKg"));
             var gate = await SingleTransaction(connection, transaction, "Kantarlar",
-                                                 "Id", Int(scale, "KantarId"), false, ct);
-            SetHeader(44, Any(gate, "KantarAdi"));
+                                                 "Id", Integer(scale, "KantarId"), false, ct);
+            SetHeader(44, Value(gate, "KantarAdi"));
         }
-        SetHeader(45, Spell(wordsType, "YaziyaCevirYeniTRY", total));
-        SetHeader(46, Spell(wordsType, "YaziyaCevirYeniKRS", total));
+        SetHeader(45, Words(wordsType, "YaziyaCevirYeniTRY", total));
+        SetHeader(46, Words(wordsType, "YaziyaCevirYeniKRS", total));
         // F2 with the invariant culture always gives two decimals after a '.' separator, so both
         // parts parse back. Example: 1234.5 becomes "1234.50" and is stored as 1234 and 50; -12.34
         // gives -12 and 34.
         var whole = total.ToString("F2", CultureInfo.InvariantCulture).Split('.');
         SetHeader(47, decimal.Parse(whole[0], CultureInfo.InvariantCulture));
         SetHeader(48, decimal.Parse(whole[1], CultureInfo.InvariantCulture));
-        SetHeader(49, Any(customer, "SahisAdi"));
-        SetHeader(50, Any(customer, "SahisSoyadi"));
-        SetHeader(51, Any(header, "OdemePlanlananTarih"));
+        SetHeader(49, Value(customer, "SahisAdi"));
+        SetHeader(50, Value(customer, "SahisSoyadi"));
+        SetHeader(51, Value(header, "OdemePlanlananTarih"));
         // This is the word for the fractional part: CENT for USD and EUR, FENIK for GBP, ".." for
         // any other code.
         var fractionalCount = currency is "USD" or "EUR" ? " CENT" :
             currency == "GBP" ? " FENIK" : " ..";
         SetHeader(52, "Yalnız (Alone) : " +
-                  Spell(wordsType, "YaziyaCevirYeniVirguldenOnce", Dec(header, "DovizGenelToplam")) + " " +
+                  Words(wordsType, "YaziyaCevirYeniVirguldenOnce", Decimal(header, "DovizGenelToplam")) + " " +
                   currency +
-                  Spell(wordsType, "YaziyaCevirYeniVirguldenSonra", Dec(header, "DovizGenelToplam")) +
+                  Words(wordsType, "YaziyaCevirYeniVirguldenSonra", Decimal(header, "DovizGenelToplam")) +
                   fractionalCount);
         // Detail values are set by column position, and the Copy runs fill consecutive indexes
         // (1–2, 3–22, 28–31, 49–52, 54–58, 64–87, 88–96). Adding a field to any list shifts every
@@ -140,16 +140,16 @@ WHERE SirketKodu=@company AND CariId=@id
         // and stock are still read per line.
         var materialCache = new Dictionary<int, Dictionary<string, object?>>();
         // Lines print in ascending ID order.
-        foreach (var detail in rows.OrderBy(r => Int(r, "ID")))
+        foreach (var detail in rows.OrderBy(r => Integer(r, "ID")))
         {
-            int materialId = Int(detail, "MalzemeId");
+            int materialId = Integer(detail, "MalzemeId");
             if (!materialCache.TryGetValue(materialId, out var material))
             {
                 material = await SingleTransaction(connection, transaction,
                     "Malzemeler", "MalzemeId", materialId, true, ct);
                 materialCache[materialId] = material;
             }
-            var row = Values(mode.Member);
+            var row = Row(mode.Member);
             void SetDetail(int index, object? value) => row[detailColumns[index].Name] = value;
             SetDetail(0, materialId);
             Copy(material, "Kodu,Adi", 1, SetDetail);
@@ -157,21 +157,21 @@ WHERE SirketKodu=@company AND CariId=@id
                 "Miktar,Brm,BrmFiyati,Brut,Isk1,Isk2,Isk3,Isk4,Isk5,Isk6,IskTutari," +
                 "Net,Kdv,Masraf,GenelTutar,Aciklama,DetayAciklama,DovizKuru,DovizBirimFiyat,DovizGenelTutar",
                 3, SetDetail);
-            SetDetail(23, Currency(currencies, Int(detail, "DovizTuru")));
-            SetDetail(24, Any(detail, "KdvOran"));
+            SetDetail(23, Currency(currencies, Integer(detail, "DovizTuru")));
+            SetDetail(24, Value(detail, "KdvOran"));
             var paymentType = await SingleTransaction(connection, transaction,
-                "OdemeTipleri", "ID", Int(detail, "OdemeId"), true, ct);
-            SetDetail(25, Any(paymentType, "OdemeKodu"));
-            SetDetail(26, Any(material, "Aciklama1"));
-            SetDetail(27, Any(detail, "AmbarKodu"));
+                "OdemeTipleri", "ID", Integer(detail, "OdemeId"), true, ct);
+            SetDetail(25, Value(paymentType, "OdemeKodu"));
+            SetDetail(26, Value(material, "Aciklama1"));
+            SetDetail(27, Value(detail, "AmbarKodu"));
             Copy(material, "Aciklama2,Brm1,Brm2,Brm3", 28, SetDetail);
-            SetDetail(32, Any(detail, "AnaMiktari"));
+            SetDetail(32, Value(detail, "AnaMiktari"));
             // Zero multipliers are skipped to avoid division by zero, which leaves the column
             // unset. Example: AnaMiktari 120 with Brm2Carpan 12 gives 10.
-            if (Dec(material, "Brm2Carpan") != 0)
-                SetDetail(33, Dec(detail, "AnaMiktari") / Dec(material, "Brm2Carpan"));
-            if (Dec(material, "Brm3Carpan") != 0)
-                SetDetail(34, Dec(detail, "AnaMiktari") / Dec(material, "Brm3Carpan"));
+            if (Decimal(material, "Brm2Carpan") != 0)
+                SetDetail(33, Decimal(detail, "AnaMiktari") / Decimal(material, "Brm2Carpan"));
+            if (Decimal(material, "Brm3Carpan") != 0)
+                SetDetail(34, Decimal(detail, "AnaMiktari") / Decimal(material, "Brm3Carpan"));
             var pictures = await new SqlMaterialCreationStore(ajxy, ajxw.SirketNo)
                 .Pictures(connection, transaction, materialId, ct);
             // Only the first picture row is used. A missing or non-binary image is stored as null
@@ -195,7 +195,7 @@ WHERE SirketKodu=@company AND Module=1 AND Turu=1 AND SourceId=@id ORDER BY ID
             for (int j = 0; j < codes.Length; j++)
             {
                 var translation = translationRows.FirstOrDefault(r => Text(r, "UlkeKodu") == codes[j]);
-                byte[]? binary = translation is null ? null : Any(translation, "CevirTxtDat") as byte[];
+                byte[]? binary = translation is null ? null : Value(translation, "CevirTxtDat") as byte[];
                 string translated = translation is null ? "" :
                     binary is null ? Text(translation, "Ceviri") : Encoding.UTF8.GetString(binary);
                 payload += translated.Length * 2L;
@@ -204,7 +204,7 @@ WHERE SirketKodu=@company AND Module=1 AND Turu=1 AND SourceId=@id ORDER BY ID
             if (payload > 20L * 1024 * 1024)
                 throw new CardRuleException("İrsaliye baskısının görsel/çeviri boyutu 20 MB sınırını aşıyor.", 409);
             Copy(material, "Kategorikodu,AltKategorikodu,GrupKodu,Brm2Carpan", 49, SetDetail);
-            SetDetail(53, Any(detail, "BrmCarpani"));
+            SetDetail(53, Value(detail, "BrmCarpani"));
             Copy(material, "Ozelkod1,Ozelkod2,Ozelkod3,Ozelkod4,Ozelkod5", 54, SetDetail);
             // Stock is summed up to the end of today. When the detail's AmbarKodu is empty, the
             // warehouse condition matches every row.
@@ -216,13 +216,13 @@ WHERE SirketKodu=@company AND Module=1 AND Turu=1 AND SourceId=@id ORDER BY ID
                 ("@until", DateTime.Today.AddHours(23).AddMinutes(59).AddSeconds(59)),
                 ("@warehouse", Text(detail, "AmbarKodu")));
             var stockSum = stock.Single();
-            SetDetail(59, Dec(stockSum, "Stock"));
-            SetDetail(60, Any(customer, "Kodu"));
-            SetDetail(61, Any(customer, "CariId"));
+            SetDetail(59, Decimal(stockSum, "Stock"));
+            SetDetail(60, Value(customer, "Kodu"));
+            SetDetail(61, Value(customer, "CariId"));
             SetDetail(62, materialId);
-            SetDetail(63, Any(detail, "TeknikServisMalzemeId"));
+            SetDetail(63, Value(detail, "TeknikServisMalzemeId"));
             var technical = await SingleTransaction(connection, transaction,
-                "TeknikServisMalzemeler", "Id", Int(detail, "TeknikServisMalzemeId"),
+                "TeknikServisMalzemeler", "Id", Integer(detail, "TeknikServisMalzemeId"),
                 true, ct);
             if (technical.Count > 0)
                 Copy(technical,
@@ -237,8 +237,8 @@ WHERE SirketKodu=@company AND Module=1 AND Turu=1 AND SourceId=@id ORDER BY ID
         }
         // GroupBy keeps first-appearance order, so unit pairs follow the first line that uses each
         // unit.
-        var singleUnits = rows.OrderBy(r => Int(r, "ID")).GroupBy(r => Text(r, "Brm")).ToArray();
-        var groupedRates = rows.OrderBy(r => Int(r, "ID")).GroupBy(r => Dec(r, "KdvOran")).ToArray();
+        var singleUnits = rows.OrderBy(r => Integer(r, "ID")).GroupBy(r => Text(r, "Brm")).ToArray();
+        var groupedRates = rows.OrderBy(r => Integer(r, "ID")).GroupBy(r => Decimal(r, "KdvOran")).ToArray();
         // Unit pairs fill columns 0–11, so at most six units fit. Other VAT rates fill slots 9, 12
         // and 15, so at most three fit. A larger document is refused rather than printed with
         // missing totals.
@@ -246,15 +246,15 @@ WHERE SirketKodu=@company AND Module=1 AND Turu=1 AND SourceId=@id ORDER BY ID
                 g.Key is not (1 or 8 or 18)) > 3)
             throw new CardRuleException("ERP irsaliye dizaynının birim/KDV matrah alanları bu belgeyi tam " +
                                         "karşılamıyor; eksik toplamlı baskı hazırlanmadı.", 409);
-        var unitRow = Values("DataTableBirimToplamlari");
+        var unitRow = Row("DataTableBirimToplamlari");
         var unitColumns = ajxz.Table(mode.DataSet, "DataTableBirimToplamlari", [])
                                      .Columns;
         for (int i = 0; i < singleUnits.Length; i++)
         {
             unitRow[unitColumns[i * 2].Name] = singleUnits[i].Key;
-            unitRow[unitColumns[i * 2 + 1].Name] = singleUnits[i].Sum(r => Dec(r, "Miktar"));
+            unitRow[unitColumns[i * 2 + 1].Name] = singleUnits[i].Sum(r => Decimal(r, "Miktar"));
         }
-        var taxRow = Values("DataTableKdvMatrah");
+        var taxRow = Row("DataTableKdvMatrah");
         var taxColumns = ajxz.Table(mode.DataSet, "DataTableKdvMatrah", [])
                                     .Columns;
         int nextTax = 9;
@@ -266,8 +266,8 @@ WHERE SirketKodu=@company AND Module=1 AND Turu=1 AND SourceId=@id ORDER BY ID
             int index = g.Key switch { 1 => 0, 8 => 3, 18 => 6, _ => nextTax };
             if (index == nextTax) nextTax += 3;
             taxRow[taxColumns[index].Name] = g.Key;
-            taxRow[taxColumns[index + 1].Name] = g.Sum(r => Dec(r, "Net"));
-            taxRow[taxColumns[index + 2].Name] = g.Sum(r => Dec(r, "Kdv"));
+            taxRow[taxColumns[index + 1].Name] = g.Sum(r => Decimal(r, "Net"));
+            taxRow[taxColumns[index + 2].Name] = g.Sum(r => Decimal(r, "Kdv"));
         }
         VerifyDispatchPrint();
         return new ReportDataSnapshot(
@@ -280,6 +280,8 @@ WHERE SirketKodu=@company AND Module=1 AND Turu=1 AND SourceId=@id ORDER BY ID
                 ajxz.Table(mode.DataSet, "DataTableBirimToplamlari", [unitRow]),
                 ajxz.Table(mode.DataSet, "DataTableKdvMatrah", [taxRow])
             ]);
+        Task<Dictionary<string, object?>> SingleTransaction(SqlConnection c, SqlTransaction t, string table, string key, int id, bool company, CancellationToken token) => One(c, t, table, key, id, company, "İrsaliye", token);
+        Task<List<Dictionary<string, object?>>> Read(SqlConnection c, SqlTransaction t, string sql, params (string Name, object? Value)[] args) => SqlRowReader.Read(c, t, sql, ajxy.CommandTimeoutSeconds, ct, args);
     }
 
     private async Task<ReportDataSnapshot> ExportPrint(ReportPrintFilter input,

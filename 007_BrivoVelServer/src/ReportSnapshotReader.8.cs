@@ -31,7 +31,7 @@ internal sealed partial class ReportSnapshotReader
         // GetType with true throws when the type is missing rather than returning null.
         Type wordsType = Assembly.LoadFrom(path).GetType("Kutuphanem.stringislem", true)!;
         decimal total = Decimal(h, "GenelToplam"); header[headerColumns[25].Name] = Words(wordsType, "YaziyaCevirYeni", total); header[headerColumns[26].Name] = Value(h, "Ozelkod"); header[headerColumns[27].Name] = Value(h, "DovizKuru");
-        List<Dictionary<string, object?>> currencies = await Rows(connection, transaction, "SELECT DovizTuru,MerkezBankasıKodu FROM dbo.Dovizturleri"); currencyMap = currencies; string currency = Currency(Integer(h, "DovizTuru")); header[headerColumns[28].Name] = currency; header[headerColumns[29].Name] = Value(h, "DovizGenelToplam");
+        List<Dictionary<string, object?>> currencies = await Rows(connection, transaction, "SELECT DovizTuru,MerkezBankasıKodu FROM dbo.Dovizturleri"); var currencyMap = currencies; string currency = Currency(Integer(h, "DovizTuru")); header[headerColumns[28].Name] = currency; header[headerColumns[29].Name] = Value(h, "DovizGenelToplam");
         // The branch must belong to the order's customer. Its name and address fill columns 30–33.
         Dictionary<string, object?> payTarget = await One("CariSube", "CariSubeId", Integer(h, "CariSubeId"), false); Dictionary<string, object?> pay = payTarget; if (pay.Count > 0) { if (Integer(pay, "CariId") != Integer(h, "CariId")) throw new ErpAccessDeniedException(); Copy(pay, "Adi,Adres,Ilce,Il", 30, (i, v) => header[headerColumns[i].Name] = v); }
         // Single throws unless exactly one exposure row comes back.
@@ -168,6 +168,9 @@ internal sealed partial class ReportSnapshotReader
         // The same check runs again after all reads, before the snapshot is returned.
         VerifyOrderPrint();
         return new(mode.DataSet, mode.Member, mode.ReportClass, [_reportData.Table(mode.DataSet, "DataTableSiparisBaslik", [header]), _reportData.Table(mode.DataSet, mode.Member, details), _reportData.Table(mode.DataSet, "DataTableBirimToplamlari", [totals]), _reportData.Table(mode.DataSet, "DataTableKdvMatrah", [taxMatrix])]);
+        Task<Dictionary<string, object?>> One(string table, string key, int id, bool company) => this.One(connection, transaction, table, key, id, company, "Sipariş", ct);
+        Task<List<Dictionary<string, object?>>> Rows(SqlConnection c, SqlTransaction t, string sql, params (string Name, object? Value)[] args) => SqlRowReader.Read(c, t, sql, _database.CommandTimeoutSeconds, ct, args);
+        string Currency(int id) => ReportSnapshotReader.Currency(currencyMap, id);
     }
 
     private PreAccountingBalanceService BalanceService() => new(_menu, _erp, _database, _configuration ?? throw new InvalidOperationException("Bilanço yapılandırması bulunamadı."), new WebPreferencesStore(_menu, _database, _configuration));

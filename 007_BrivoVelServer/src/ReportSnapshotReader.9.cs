@@ -97,7 +97,7 @@ internal sealed partial class ReportSnapshotReader
         }
         await using var business = ajxw.SirketBaglantisiOlustur();
         await business.OpenAsync(ct);
-        return await new WarehouseDocumentStore(business, ajxw.SirketNo, ajxy.CommandTimeoutSeconds, access).Print(input.DocumentId, ct);
+        return await Read(input, access, ct);
     }
 
     private Task<ReportDataSnapshot> WeighbridgePrint(ReportPrintFilter input, CancellationToken ct)

@@ -33,6 +33,12 @@ internal sealed partial class ReportSnapshotReader
     readonly ServiceMaintenanceService? maintenance;
     readonly ProductionRecipeService? production;
     readonly ProductionDocumentService? productions;
+    // The other parts of this class name the fields as below.
+    FormMenu ajxw => db; ErpIdentityService ajxx => identities; ErpDatabaseSettings ajxy => settings; ReportDataCatalog ajxz => catalog; InvoiceEditorService? ajyb => invoicePrint; IConfiguration? ajyc => invoicePrintConfiguration;
+    CustomerStatementService? ajyd => statements; CustomerGuideReportService? ajye => guideReports; OrderEditorService? ajyf => orders; IConfiguration? ajyg => configuration; RiskAnalysisService? ajyh => riskAnalysis; BankService? ajyi => bankVouchers;
+    InvoiceEditorService? ajyj => dispatches; QuoteContractService? ajyk => quotes; PersonnelService? ajyl => personnel; FixedAssetService? ajym => fixedAssets; RestaurantService? ajyo => restaurant; ServiceMaintenanceService? ajyp => maintenance; ProductionRecipeService? ajyq => production; ProductionDocumentService? ajyr => productions;
+    FormMenu _menu => db; FormMenu _session => db; FormMenu Tenant => db; ErpIdentityService _erp => identities; ErpDatabaseSettings _database => settings; ErpDatabaseSettings _options => settings; ErpDatabaseSettings Config => settings;
+    ReportDataCatalog _reportData => catalog; IConfiguration? _configuration => configuration; OrderEditorService? _orderEditor => orders;
 
     /// <summary>
     /// Optional services may be null, and a method that needs a missing one throws
@@ -168,6 +174,8 @@ internal sealed partial class ReportSnapshotReader
             D(r, "MevcutDonem"), D(r, "OncekiDonem"),
             T(r, "MevcutDonemTarihleri"), T(r, "OncekiDonemTarihleri")
         )).ToArray());
+        static string? T(Dictionary<string, object?> r, string key) => r.GetValueOrDefault(key) is null or DBNull ? null : Convert.ToString(r[key]);
+        static decimal? D(Dictionary<string, object?> r, string key) => r.GetValueOrDefault(key) is null or DBNull ? null : Convert.ToDecimal(r[key]);
     }
 
     /// <summary>
@@ -220,8 +228,8 @@ internal sealed partial class ReportSnapshotReader
             settings.CommandTimeoutSeconds, ct, ("@id", db.AktifSirket!.Id))).Single();
         // Admins always get hidden documents. Otherwise the flag counts only when it is exactly
         // true, so null or DBNull means no access. Missing text columns become empty strings.
-        return (db.AktifKullanici.Admin || identity["GizliBelgeKullanimi"] as bool == true,
-            company["GizliBelgeYapisiFiiliGercekSeklindeOlsun"] as bool == true,
+        return (db.AktifKullanici.Admin || identity["GizliBelgeKullanimi"] as bool? == true,
+            company["GizliBelgeYapisiFiiliGercekSeklindeOlsun"] as bool? == true,
             Convert.ToString(company["Adi"]) ?? "", Convert.ToString(company["TicariUnvani"]) ?? "",
             Convert.ToString(company["VNo"]) ?? "");
     }
@@ -326,12 +334,12 @@ internal sealed partial class ReportSnapshotReader
         await connection.OpenAsync(ct);
         var store = new CompanyCreditCardReadStore(
             connection, new(db.SirketNo, db.AktifSirket.Id, user.Id, user.DisplayName, access),
-            settings.CommandTimeoutSeconds, user.Admin || identity["GizliBelgeKullanimi"] as bool == true);
+            settings.CommandTimeoutSeconds, user.Admin || identity["GizliBelgeKullanimi"] as bool? == true);
         // From and To must already be set, because Value throws on null. Both bounds become
         // midnight of their day.
         var rows = await store.TotalStatement(input.DocumentId, input.From!.Value.ToDateTime(TimeOnly.MinValue),
             input.To!.Value.ToDateTime(TimeOnly.MinValue), input.Visibility,
-            company["GizliBelgeYapisiFiiliGercekSeklindeOlsun"] as bool == true,
+            company["GizliBelgeYapisiFiiliGercekSeklindeOlsun"] as bool? == true,
             Convert.ToString(company["Adi"]) ?? "", Convert.ToString(company["TicariUnvani"]) ?? "", ct);
         catalog.VerifyCompanyCardSources();
         return new("KrediKartiToplamExtre", "KrediKartiToplamExtre", "XtraReportBosSerbestRapor",

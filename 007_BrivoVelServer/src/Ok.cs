@@ -1,0 +1,6 @@
+namespace BrivoVel.Server;
+
+/// <summary>
+/// The { ok } answer body.
+/// </summary>
+internal sealed record Ok<T>(T ok);
