@@ -89,6 +89,7 @@ builder.Services.AddAuthentication("Cookies")
             return Task.CompletedTask;
         };
     });
+builder.Services.AddAuthorization();
 builder.Services.AddSession(options =>
 {
     options.Cookie.Name = "BrivoVel.Company";
@@ -324,6 +325,12 @@ builder.Services.AddScoped<StockStatusStore>();
 builder.Services.AddScoped<PurchaseConsoleStore>();
 builder.Services.AddScoped<SalesConsoleStore>();
 builder.Services.AddSingleton<IReportRenderer, ReportRenderer>();
+builder.Services.AddScoped<FinanceApprovalService>();
+builder.Services.AddScoped<CrmFinanceService>();
+builder.Services.AddScoped<CustomerMapService>();
+builder.Services.AddScoped<ProjectService>();
+builder.Services.AddScoped<CashConsoleService>();
+builder.Services.AddScoped<PalletReportService>();
 
 var app = builder.Build();
 app.Logger.LogInformation("Web App audit enabled. FileName {FileName}, TraceId {TraceId}", WebAppAudit.FileName, WebAppAudit.TraceId);
@@ -1248,5 +1255,11 @@ BudgetService.Map(app);
 DashboardService.Map(app);
 ExcelEngineEndpoints.Map(app);
 ServiceReportService.Map(app);
+FinanceApprovalEndpoints.Map(app);
+CrmEndpoints.Map(app);
+CustomerMapEndpoints.Map(app);
+ProjectEndpoints.Map(app);
+CashConsoleService.Map(app);
+PalletReportEndpoints.Map(app);
 
 await app.RunAsync();

@@ -69,6 +69,16 @@ public sealed class ServerStartTests(ServerStartTests.Server server) : IClassFix
     }
 
     [Fact]
+    public async Task Routes_that_require_authorization_answer_after_sign_in()
+    {
+        using var client = Client();
+        Assert.Equal(HttpStatusCode.Unauthorized, (await client.GetAsync("/api/reminders")).StatusCode);
+        Assert.Equal(HttpStatusCode.NoContent, (await client.PostAsJsonAsync("/api/auth/login", new { accessKey = "test-access-key" })).StatusCode);
+        var reminders = await client.GetAsync("/api/reminders");
+        Assert.True((int)reminders.StatusCode < 500 || reminders.StatusCode == HttpStatusCode.ServiceUnavailable, reminders.StatusCode + " " + await reminders.Content.ReadAsStringAsync());
+    }
+
+    [Fact]
     public void Every_part_is_mapped()
     {
         var routes = server.Services.GetRequiredService<EndpointDataSource>().Endpoints.OfType<RouteEndpoint>().Select(e => "/" + e.RoutePattern.RawText?.TrimStart('/')).ToHashSet();
@@ -89,6 +99,8 @@ public sealed class ServerStartTests(ServerStartTests.Server server) : IClassFix
             "/api/bank/mappings", "/api/cash/limit-cancel", "/api/document-accounting-codes/Cash/{id:int}/posting", "/api/e-transformation/ledger-archive",
             "/api/mrp/{mode}", "/api/lots/{kind}/definition", "/api/accounting/vouchers", "/api/installation/status",
             "/api/cooperative/company-transfer/companies", "/api/customer-statements/options",
+            "/api/finance-approvals/{mode}", "/api/crm/finance", "/api/customer-map", "/api/projects",
+            "/api/cash-console/report", "/api/pallet-reports/{kind}",
         })
             Assert.Contains(route, routes);
     }
