@@ -331,6 +331,9 @@ builder.Services.AddScoped<CustomerMapService>();
 builder.Services.AddScoped<ProjectService>();
 builder.Services.AddScoped<CashConsoleService>();
 builder.Services.AddScoped<PalletReportService>();
+builder.Services.AddScoped<StockCostService>();
+builder.Services.AddScoped<StockCostStore>();
+builder.Services.AddSingleton<MaterialMovementCatalog>();
 
 var app = builder.Build();
 app.Logger.LogInformation("Web App audit enabled. FileName {FileName}, TraceId {TraceId}", WebAppAudit.FileName, WebAppAudit.TraceId);
@@ -1261,5 +1264,6 @@ CustomerMapEndpoints.Map(app);
 ProjectEndpoints.Map(app);
 CashConsoleService.Map(app);
 PalletReportEndpoints.Map(app);
+StockCostEndpoints.Map(app);
 
 await app.RunAsync();
