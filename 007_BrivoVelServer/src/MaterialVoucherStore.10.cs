@@ -7,7 +7,8 @@ using Microsoft.Data.SqlClient;
 namespace BrivoVel.Server;
 sealed partial class MaterialVoucherStore
 {
- MaterialVoucherContext gate => context; IReadOnlyDictionary<string, object?> configuration => policy; DateTime? today => workingDate;
+ static readonly HashSet<string> HiddenPriceColumns=["BrmFiyati","Brut","DovizBirimFiyat","DovizGenelTutar"];
+ MaterialVoucherContext gate => context; Dictionary<string, object?> configuration => policy; DateTime? today => workingDate;
  internal async Task<object> View(int id,int type,bool inspect,bool copy,CancellationToken ct)
  { MaterialVoucherRules.Mode(type);
   // Zero opens a new slip. Copy and inspect both need an existing slip, and negative ids are never
@@ -45,16 +46,16 @@ sealed partial class MaterialVoucherStore
    }
    // Labels are cached per table and id, so a project or location shared by many lines is looked
    // up once.
-   var lines=new List<object>();var labelCache=new Dictionary<(string,int),string>();
+   var lines=new List<object>();this.transaction=transaction;
    var fields=new List<object>();
-   foreach(var (key,accessor,table,field) in MaterialVoucherLookups.Header){var value=I(header,accessor);string? raw=await labelCache.Read(this,table,value,ct);fields.Add(new{key,field,table,value,label=raw,visible=MaterialVoucherRules.Mode(type).Transfer||key is not("CustomerId"or"CarrierId"or"DriverId")});}
+   foreach(var (key,accessor,table,field) in MaterialVoucherLookups.Header){var value=I(header,accessor);string? raw=await Label(table,value,ct);fields.Add(new{key,field,table,value,label=raw,visible=MaterialVoucherRules.Mode(type).Transfer||key is not("CustomerId"or"CarrierId"or"DriverId")});}
    // Sub-lines are left out of the editable list.
    foreach(var row in item?.Lines.Where(l=>!B(l,"AmbarFisAltSatiri"))??[])
    { var material=await this.Material(I(row,"MalzemeId"),transaction,ct);var lot=item!.Lots.SingleOrDefault(l=>I(l,"ID")==I(row,"LotId"));string serial="";
  // Each serial reads as code and serial number joined by " · ", with empty parts left out, for
  // example "A1 · S9, A2".
  if(!copy&&item.Serials.Any(s=>I(s,"BelgeDetayId")==I(row,"ID")))serial=string.Join(", ",(await Rows(transaction,"SELECT s.Kodu,s.SeriNo FROM dbo.TeknikServisMalzemeler s WHERE s.SirketKodu=@company AND s.MalzemeId=@material AND EXISTS(SELECT 1 FROM dbo.BelgeDetaySeriler b WHERE b.BelgeDetayId=@detail AND b.BelgeId=@document AND b.Turu=@type AND b.MalzemeSeriId=s.Id AND b.SirketKodu=@company) ORDER BY s.Id",ct,("@company",gate.Company),("@material",I(row,"MalzemeId")),("@detail",I(row,"ID")),("@document",id),("@type",I(row,"Turu")))).Select(s=>string.Join(" · ",new[]{S(s,"Kodu"),S(s,"SeriNo")}.Where(v=>v!=""))));
-   var dimensions=new Dictionary<string,string?>{{"ProjeId",await labelCache.Read(this,"projects",I(row,"ProjeId"),ct)},{"IthalatFisiId",await labelCache.Read(this,"imports",I(row,"IthalatFisiId"),ct)},{"DepoAdresUrunYeriId",await labelCache.Read(this,"locations",I(row,"DepoAdresUrunYeriId"),ct)},{"DepoAdresUrunYeriIdKarsi",await labelCache.Read(this,"locations",I(row,"DepoAdresUrunYeriIdKarsi"),ct)}};
+   var dimensions=new Dictionary<string,string?>{{"ProjeId",await Label("projects",I(row,"ProjeId"),ct)},{"IthalatFisiId",await Label("imports",I(row,"IthalatFisiId"),ct)},{"DepoAdresUrunYeriId",await Label("locations",I(row,"DepoAdresUrunYeriId"),ct)},{"DepoAdresUrunYeriIdKarsi",await Label("locations",I(row,"DepoAdresUrunYeriIdKarsi"),ct)}};
  // A copy of a type 21, 26 or 90 slip carries no lot, and lotId is set to 0 to match.
  dimensions.Add("LotId",lot==null||(copy&&type is 21 or 26 or 90)?"":S(lot,"LOTNO"));
         dimensions.Add("TeknikServisMalzemeId",serial);
@@ -108,6 +109,6 @@ units=units
    // With HidePrices set, each line goes through JSON so that its four price members can be
    // removed.
    var hidden=B(configuration,"HidePrices");serializedHeader=hidden?lines.Select(l=>JsonSerializer.SerializeToElement(l).EnumerateObject().Where(p=>p.Name is not("unitPrice"or"currencyPrice"or"gross"or"currencyTotal")).ToDictionary(p=>p.Name,p=>(object?)p.Value)).ToArray():lines;
-   return new{id=copy?0:id,type,scope=gate.Scope,number=item==null?"":S(item.Header,"No"),fields,version=copy?"":item?.Version??"",header=header.Where(p=>headerFields.Contains(p.Key)).ToDictionary(p=>p.Key,p=>p.Value is decimal d?DecimalText(d):p.Value),lines=serializedHeader,departments,warehouses,currencies,currency,numbering=number,showPrices=!hidden,columns=MaterialVoucherCatalog.lines.Where(c=>!hidden||!HiddenPriceColumns.Contains(c.Member)),hiddenDocuments=gate.Admin||B(configuration,"GizliBelgeKullanimi"),hiddenDocumentsActual=B(configuration,"GizliBelgeYapisiFiiliGercekSeklindeOlsun"),production=I(header,"UretimId")>0&&!copy,inspect,copy,locked=false};
+   return new{id=copy?0:id,type,scope=gate.Scope,number=item==null?"":S(item.Header,"No"),fields,version=copy?"":item?.Version??"",header=header.Where(p=>headerFields.Contains(p.Key)).ToDictionary(p=>p.Key,p=>p.Value is decimal d?DecimalText(d):p.Value),lines=serializedHeader,departments,warehouses,currencies,currency,numbering=number,showPrices=!hidden,columns=MaterialVoucherCatalog.lines.Where(c=>!hidden||!HiddenPriceColumns.Contains(c.field)),hiddenDocuments=gate.Admin||B(configuration,"GizliBelgeKullanimi"),hiddenDocumentsActual=B(configuration,"GizliBelgeYapisiFiiliGercekSeklindeOlsun"),production=I(header,"UretimId")>0&&!copy,inspect,copy,locked=false};
  }
 }

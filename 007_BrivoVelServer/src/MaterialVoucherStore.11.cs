@@ -16,7 +16,7 @@ internal sealed partial class MaterialVoucherStore
         CancellationToken ct)
     {
         // Users barred from seeing prices are refused before any material or price data is read.
-        if (Has(user, "HidePrices"))
+        if (B(policy, "HidePrices"))
         {
             throw new ErpAccessDeniedException();
         }
@@ -44,13 +44,13 @@ internal sealed partial class MaterialVoucherStore
         {
             ErpPriceQuote quote = await new ErpPricingService(
                     connection,
-                    config.Company,
-                    httpClient,
+                    context.Company,
+                    timeout,
                     null)
                 .Quote(
                     material,
                     null,
-                    user,
+                    policy,
                     kind,
                     date,
                     unit.Factor,
@@ -88,7 +88,7 @@ internal sealed partial class MaterialVoucherStore
                         : "GirisCikisKodu=-1 AND Turu IN(7,8,9,17,18)")
                     + " ORDER BY Tarih DESC,ID DESC",
                 ct,
-                ("@company", config.Company), ("@id", materialId));
+                ("@company", context.Company), ("@id", materialId));
             // A material with no matching movement gets price 0.
             price = last.Count == 0 ? 0 : N(last[0], "Price");
         }

@@ -71,7 +71,7 @@ internal sealed partial class MaterialVoucherStore
                 ct, ("@company", session.Company), ("@type", input.Type), ("@no", input.Number), ("@id", input.Id));
             if (duplicates.Count > 0) throw new CardRuleException("Bu tür ve numarada kayıtlı malzeme fişi var. Numarayı yenileyin.", 409, null);
             string[]? electronicDispatchWarnings = input.Electronic
-                ? await ErpElectronicDispatchNumberRules.Warnings(connection, tx, session.Company, input.Number, input.Date, input.Id, logger, ct, true)
+                ? await ErpElectronicDispatchNumberRules.Warnings(connection, tx, session.Company, input.Number, input.Date, input.Id, timeout, ct, true)
                 : null;
             var electronicDispatchWarningToken = input.Electronic
                 ? ErpElectronicDispatchNumberRules.RequireConfirmation(
@@ -145,7 +145,7 @@ internal sealed partial class MaterialVoucherStore
                 var exchangeRate = line.ExchangeRate;
                 // A rate of zero means "not given" and is read for the voucher date; the resolved
                 // rate is stored back on the line below.
-                if (exchangeRate == 0m) exchangeRate = (await ErpCurrencyRateReader.Read(connection, tx, session.Company, line.CurrencyId, input.Date, I(settings, "AlisFaturalariKurTipi") == 0, 1, logger, ct)).Value;
+                if (exchangeRate == 0m) exchangeRate = (await ErpCurrencyRateReader.Read(connection, tx, session.Company, line.CurrencyId, input.Date, I(settings, "AlisFaturalariKurTipi") == 0, 1, timeout, ct)).Value;
                 if ((await Rows(tx, "SELECT DovizTuru FROM dbo.Dovizturleri WHERE DovizTuru=@id", ct, ("@id", line.CurrencyId))).Count != 1) throw new ArgumentException("Döviz türü bulunamadı.");
                 var erp = MaterialVoucherRules.Amount(new MaterialVoucherLineAmount(line.Quantity, unit.Factor, line.UnitPrice, exchangeRate, line.CurrencyPrice, line.PriceBasis == "currency"));
                 // Each value is checked against the scale of its BelgeDetaylari column before
@@ -157,7 +157,7 @@ internal sealed partial class MaterialVoucherStore
             }
             // Stock is checked once over all kept lines, with the stored voucher passed in for
             // comparison.
-            await CheckStock(tx, input, S(warehouseRow, "AmbarKodu"), stockLines, materialMap, before, ct);
+            await ValidateWarehouseNegativeLevelsAsync(tx, input, S(warehouseRow, "AmbarKodu"), materialMap, stockLines, before, ct);
             var header = new Dictionary<string, object?>
             {
                 ["Turu"] = input.Type, ["Tarih"] = input.Date, ["No"] = input.Number, ["BelgeNo"] = input.DocumentNumber,
@@ -178,10 +178,10 @@ internal sealed partial class MaterialVoucherStore
                 : before.Header.GetValueOrDefault("GizliBelge") as bool?,
                 session.Admin || B(settings, "GizliBelgeKullanimi"),
                 B(settings, "GizliBelgeYapisiFiiliGercekSeklindeOlsun"));
-            var weights = MaterialVoucherRules.Weights(stockLines.Select(x => x.erp),
+            var weights = MaterialVoucherRules.Weights(stockLines.Select(x => new MaterialVoucherWeight(x.line.Quantity, x.unit.Factor, N(materialMap[x.line.MaterialId], "Brm1BrutKg"), N(materialMap[x.line.MaterialId], "Brm1NetKg"), N(materialMap[x.line.MaterialId], "Brm1Hacim"))),
                 B(settings, "BirimHacimAgirlikBilgileriniAnaBrmGoreHesapla_BasitDuzen"));
             header["Tutar"] = MaterialVoucherRules.HeaderTotal(stockLines.Select(x => x.erp.Gross), I(settings, "Bicim_GenelToplamlarVirguldenSonrakiBasamak"));
-            header["MiktarBrutKg"] = weights.Gross; header["MiktarNetKg"] = weights.Actual; header["MiktarHacimDs"] = weights.Calculated;
+            header["MiktarBrutKg"] = weights.Gross; header["MiktarNetKg"] = weights.Net; header["MiktarHacimDs"] = weights.Volume;
             if (input.Electronic)
             {
                 header["EirsaliyeTipi"] = 0; header["EirsaliyeTipiText"] = "SEVK";
@@ -240,11 +240,11 @@ internal sealed partial class MaterialVoucherStore
                 await SaveSerials(tx, input, line, lineId, S(warehouseRow, "AmbarKodu"), false, sira, ct);
                 await SaveLot(tx, input, line, lineId, materialMap[line.MaterialId], row, before, ct);
                 // A transfer writes a second line for the target warehouse that points to the
-                // source line. It reuses the stored line found by SourceLineId, or inserts a new
-                // one when none is found.
+                // source line. It reuses the stored sub-line whose AmbarFisiUstSatirId is this
+                // line, or inserts a new one when none is found.
                 if (input.Type == 20)
                 {
-                    var transferred = before?.Lines.SingleOrDefault(r => I(r, "ID") == line.SourceLineId);
+                    var transferred = before?.Lines.SingleOrDefault(r => B(r, "AmbarFisAltSatiri") && I(r, "AmbarFisiUstSatirId") == lineId);
                     var target = new Dictionary<string, object?>(row);
                     // Currency, import, expiry and supplier-lot columns are removed, so the target
                     // line does not copy them.
@@ -272,7 +272,7 @@ internal sealed partial class MaterialVoucherStore
             // A token exists only when the electronic dispatch number warnings were confirmed, and
             // it is logged with the voucher.
             if (electronicDispatchWarningToken is not null)
-                await ErpBusinessLog.Write(connection, tx, logger, session.Company, session.UserId, session.UserName,
+                await ErpBusinessLog.Write(connection, tx, timeout, session.Company, session.UserId, session.UserName,
                     3, 0, id, electronicDispatchWarningToken, false, ct);
             if (linkedSave is not null) await linkedSave(id);
             // Disposing an uncommitted own transaction in the finally block rolls it back, so any

@@ -14,9 +14,9 @@ internal sealed partial class MaterialVoucherStore
     /// Links one voucher line to a lot. Any movement from the previous save is removed first, then
     /// the line either loses its lot link or gets a new movement on a created or chosen lot.
     /// </summary>
-    private async Task LotInput(SqlTransaction t, MaterialVoucherEdit input, Dictionary<string, object> material,
-        MaterialVoucherLine line, int detail, Dictionary<string, object> values, MaterialVoucherSnapshot before,
-        bool forceProductionLot, string productionLotNumber, CancellationToken ct)
+    private async Task SaveLot(SqlTransaction t, MaterialVoucherEdit input, MaterialVoucherLine line, int detail,
+        Dictionary<string, object> material, Dictionary<string, object> values, MaterialVoucherSnapshot before,
+        CancellationToken ct, string productionLotNumber = null, bool forceProductionLot = false)
     {
         // Null for a new document or a new line, so oldLot and oldMovement fall back to 0.
         var old = before?.Lines.SingleOrDefault(x => (int)x["ID"] == detail);
@@ -176,7 +176,7 @@ internal sealed partial class MaterialVoucherStore
         var line = request?.Line ?? throw new ArgumentException("Stok satırı geçersiz.");
         var material = await Material(line.MaterialId, null, ct);
         var current = request.DocumentId > 0 ? await Snapshot(request.DocumentId, null, ct) : null;
-        var invoice = await ResolveUnit(line, material, current?.Lines.SingleOrDefault(n => (int)n["ID"] == line.Detail), null, ct);
+        var invoice = await ResolveUnit(line, material, current?.Lines.SingleOrDefault(n => (int)n["ID"] == line.Id), null, ct);
         var stock = await StockSnapshot(line.MaterialId, request.Date,
             request.WarehouseId, request.TargetWarehouseId, request.DocumentId, request.Type, ct, true);
         // Converted to base units, e.g. 3 units with factor 12 give 36.

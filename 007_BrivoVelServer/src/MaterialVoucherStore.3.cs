@@ -58,7 +58,7 @@ ORDER BY d.Tarih DESC,CASE WHEN d.Turu=1 THEN 0 ELSE 1 END,d.ID DESC
         int currency = I(detail, "DovizTuru");
         // A currency of 0 or 1 is replaced only if the import's central bank code maps to a
         // currency above 1.
-        if (currency <= 1) { var currencies = await Rows(null, "SELECT DovizTuru FROM dbo.Dovizturleri WHERE MerkezBankasıKodu=@code", ct, new("@code", S(import, "DovizTuru"))); var found = currencies.FirstOrDefault(); if (found is not null && I(found, "DovizTuru") > 1) currency = I(found, "DovizTuru"); }
+        if (currency <= 1) { var currencies = await Rows(null, "SELECT DovizTuru FROM dbo.Dovizturleri WHERE MerkezBankasıKodu=@code", ct, ("@code", S(import, "DovizTuru"))); var found = currencies.FirstOrDefault(); if (found is not null && I(found, "DovizTuru") > 1) currency = I(found, "DovizTuru"); }
         if (currency == 0) currency = 1;
         // The rate comes from the line, then the import, then 1, so the source amount is never
         // divided by zero.

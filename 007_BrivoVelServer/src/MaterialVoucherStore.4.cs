@@ -72,7 +72,7 @@ internal sealed partial class MaterialVoucherStore
                 throw new CardRuleException("Fişte fark veya eksik muhasebe hesabı var.");
             }
             ErpNumberScope scope = new ErpNumberScope(this.aiwa.Company, this.aiwa.UserId, S(h, "BolumKodu"), 11, 1);
-            ErpNumberOption numbering = (await ErpNumbering.Read(aivz, t, scope, ct, true)).FirstOrDefault(item => item.IsDefault && item.IsActive)
+            ErpNumberOption numbering = (await ErpNumbering.Read(aivz, t, scope, ct, true)).FirstOrDefault(item => item.Mode == "standard" && item.Preview != "")
                 ?? throw new CardRuleException("Muhasebe fişi için standart numara şablonu tanımlayın.");
             object optionVersion = numbering;
             // Outside batch mode the numbering option object feeds the version. In batch mode it

@@ -114,8 +114,31 @@ internal sealed partial class MaterialVoucherStore
         return new { id, confirmed = true };
     }
     private sealed record VoucherStockData(decimal Previous, decimal? TargetPrevious, IReadOnlyList<object?> Warehouses);
+    /// <summary>
+    /// Stock before the voucher, per material: the movements up to the voucher date in its warehouse,
+    /// and in the target warehouse when one is given, leaving out the voucher's own lines. With
+    /// includeRankedWarehouses the warehouses the guide ranks 1 to 5 (RehberSira) are listed too.
+    /// </summary>
+    private async Task<Dictionary<int, VoucherStockData>> StockSnapshots(MaterialVoucherStocksRequest input, CancellationToken ct, bool includeRankedWarehouses = false)
+    {
+        if (input.MaterialIds is null || input.MaterialIds.Length is 0 or > 500) throw new ArgumentException("Stok malzeme listesi geçersiz.");
+        var warehouse = S(await Lookup(null, "MalzemeAmbarlari", "ID", input.WarehouseId, ct), "AmbarKodu");
+        var target = input.TargetWarehouseId > 0 ? S(await Lookup(null, "MalzemeAmbarlari", "ID", input.TargetWarehouseId, ct), "AmbarKodu") : null;
+        var ranked = includeRankedWarehouses ? await Rows(null, "SELECT ID,RehberSira,AmbarKodu,Adi FROM dbo.MalzemeAmbarlari WHERE SirketKodu=@company AND RehberSira BETWEEN 1 AND 5 ORDER BY RehberSira,ID", ct, ("@company", aiwa.Company)) : [];
+        var result = new Dictionary<int, VoucherStockData>();
+        foreach (var id in input.MaterialIds.Distinct())
+        {
+            await Material(id, null, ct);
+            async Task<decimal> Balance(string code) => N((await Rows(null, "SELECT COALESCE(SUM(AnaMiktari*GirisCikisKodu),0) Stock FROM dbo.BelgeDetaylari WHERE SirketKodu=@company AND MalzemeId=@id AND AmbarKodu=@warehouse AND Tarih<=@date AND NOT(@document>0 AND BelgeId=@document AND (Turu=@type OR (@type IN(21,22) AND Turu IN(21,22)))) AND " + MovementScope(),
+                ct, ("@company", aiwa.Company), ("@id", id), ("@warehouse", code), ("@date", input.Date), ("@document", input.DocumentId), ("@type", input.Type))).Single(), "Stock");
+            var warehouses = new List<object?>();
+            foreach (var w in ranked) warehouses.Add(new { id = I(w, "ID"), rank = I(w, "RehberSira"), code = S(w, "AmbarKodu"), name = S(w, "Adi"), quantity = DecimalText(await Balance(S(w, "AmbarKodu"))) });
+            result[id] = new(await Balance(warehouse), target is null ? null : await Balance(target), warehouses);
+        }
+        return result;
+    }
 
-    internal static string AccountingStatus(string message) => message
+    internal static string PreviewMessage(string message) => message
         .Replace("güncellendi", "hesaplandı", StringComparison.Ordinal)
         .Replace("Güncellendi:", "Hesaplandı:", StringComparison.Ordinal)
         .Replace("Kayıtlar yazılıyor...", "Kayıt önizlemesi hazırlanıyor...", StringComparison.Ordinal)

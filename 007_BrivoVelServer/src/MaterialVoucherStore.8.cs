@@ -50,7 +50,7 @@ namespace BrivoVel.Server
             var types = MaterialPriceHistory.Types(price.Kind);
             var material = await Material(line.MaterialId, null, ct);
             MaterialVoucherSnapshot? before = price.DocumentId > 0 ? await Snapshot(price.DocumentId, null, ct) : null;
-            var unit = await ResolveUnit(line, material, before?.Lines.SingleOrDefault(l => IntMaybe(l, "ID") == price.DetailId), null, ct);
+            var unit = await ResolveUnit(line, material, before?.Lines.SingleOrDefault(l => IntMaybe(l, "ID") == line.Id), null, ct);
             var rows = await Rows(null, "SELECT h.* FROM dbo.BelgeDetaylari h JOIN dbo.Bolumler b ON b.SirketKodu=h.SirketKodu AND b.BolumKodu=h.BolumKodu WHERE h.ID=@id AND h.SirketKodu=@company AND h.MalzemeId=@material AND " + MovementScope("h"),
                 ct, ("@id", input.DetailId), ("@company", erpContext.Company), ("@material", line.MaterialId));
             // A row outside the company, material or movement scope is reported as access denied.

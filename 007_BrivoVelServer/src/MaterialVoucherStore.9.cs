@@ -14,7 +14,7 @@ var unit=scope.SingleOrDefault(x=>x.Sequence==sequence)??throw new ArgumentExcep
 var rows=(await ImportRows(materialId,0,ct)).Where(InScope).ToList();
 if(line is not null){
 var snapshot=documentId>0?await Snapshot(documentId,null,ct):null;
-unit=await ResolveUnit(line,material,snapshot?.Lines.SingleOrDefault(x=>Nullable.Equals(N(x,"SiraNo"),line.Sequence)),null,ct);
+unit=await ResolveUnit(line,material,snapshot?.Lines.SingleOrDefault(x=>I(x,"ID")==line.Id),null,ct);
 }
 if(fifo){
 var wh=await Lookup(null,"MalzemeAmbarlari","ID",warehouseId,ct,true);

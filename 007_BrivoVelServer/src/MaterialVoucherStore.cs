@@ -97,7 +97,7 @@ internal sealed partial class MaterialVoucherStore(
             for (var i=1;i<=6;i++) { row["Isk"+i] = 0m; row["Isk"+i+"Tutar"] = 0m; }
             await Write(tx, "BelgeDetaylari", "ID", 0, row, ct);
         }
-        await ErpBusinessLog.Write(connection, tx, timeout, context.Company, context.UserId, context.UserName, 1, 25, id, "Bağlı Sarf fişi eklendi", ct: ct, detail: ErpBusinessLog.Document(date, number, "Sarf Fişi", total, null, null, null, description, "Tutar (TL)") + " · " + ErpBusinessLog.Fields(("Ambar", S(warehouse,"AmbarKodu")+" "+S(warehouse,"Adi"))));
+        await ErpBusinessLog.Write(connection, tx, timeout, context.Company, context.UserId, context.UserName, 1, 25, id, "Bağlı Sarf fişi eklendi", true, ct, details: ErpBusinessLog.Document(date, number, "Sarf Fişi", total, null, null, null, description, "Tutar (TL)") + " · " + ErpBusinessLog.Fields(("Ambar", S(warehouse,"AmbarKodu")+" "+S(warehouse,"Adi"))));
         return id;
     }
     internal async Task<object> BulkCost(MaterialVoucherCostingRequest request, bool apply, CancellationToken ct)
