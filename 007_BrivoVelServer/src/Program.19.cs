@@ -334,6 +334,10 @@ builder.Services.AddScoped<PalletReportService>();
 builder.Services.AddScoped<StockCostService>();
 builder.Services.AddScoped<StockCostStore>();
 builder.Services.AddSingleton<MaterialMovementCatalog>();
+builder.Services.AddScoped<FixedAssetService>();
+builder.Services.AddScoped<PanoramaService>();
+builder.Services.AddScoped<CompanyDefinitionStore>();
+builder.Services.AddScoped<CompanyDefinitionService>();
 
 var app = builder.Build();
 app.Logger.LogInformation("Web App audit enabled. FileName {FileName}, TraceId {TraceId}", WebAppAudit.FileName, WebAppAudit.TraceId);
@@ -1265,5 +1269,8 @@ ProjectEndpoints.Map(app);
 CashConsoleService.Map(app);
 PalletReportEndpoints.Map(app);
 StockCostEndpoints.Map(app);
+FixedAssetEndpoints.Map(app);
+PanoramaEndpoints.Map(app);
+CompanyDefinitionEndpoints.Map(app);
 
 await app.RunAsync();

@@ -102,6 +102,7 @@ public sealed class ServerStartTests(ServerStartTests.Server server) : IClassFix
             "/api/finance-approvals/{mode}", "/api/crm/finance", "/api/customer-map", "/api/projects",
             "/api/cash-console/report", "/api/pallet-reports/{kind}",
             "/api/stock-cost/options",
+            "/api/fixed-assets", "/api/integrations/panorama/context", "/api/company-definitions",
         })
             Assert.Contains(route, routes);
     }
