@@ -69,6 +69,16 @@ public sealed class ServerStartTests(ServerStartTests.Server server) : IClassFix
     }
 
     [Fact]
+    public async Task Installation_status_and_licence_agreements_answer_without_the_database()
+    {
+        using var client = Client();
+        var status = await client.GetFromJsonAsync<JsonElement>("/api/installation/status");
+        Assert.False(status.GetProperty("required").GetBoolean());
+        var agreements = await client.GetFromJsonAsync<JsonElement>("/api/licensing/agreements");
+        Assert.Equal(["Gizlilik", "KVKK", "Lisans"], agreements.GetProperty("items").EnumerateArray().Select(x => x.GetProperty("type").GetString()).Order());
+    }
+
+    [Fact]
     public void Every_part_is_mapped()
     {
         var routes = server.Services.GetRequiredService<EndpointDataSource>().Endpoints.OfType<RouteEndpoint>().Select(e => "/" + e.RoutePattern.RawText?.TrimStart('/')).ToHashSet();
