@@ -1,0 +1,2 @@
+IF OBJECT_ID(N'dbo.WebWidgetLayout',N'U') IS NULL
+CREATE TABLE dbo.WebWidgetLayout(Id int IDENTITY(1,1) NOT NULL PRIMARY KEY,KullaniciId int NOT NULL,SirketId int NOT NULL,FormAdi varchar(100) NOT NULL,GridAdi varchar(100) NOT NULL,LayoutJson varchar(max) NOT NULL,Kaynak varchar(20) NOT NULL,EklenmeZamaniUtc datetime2 NOT NULL,GuncellenmeZamaniUtc datetime2 NOT NULL,DuzeltenKullaniciAdiSoyadi varchar(250) NULL);
