@@ -1,0 +1,8 @@
+IF OBJECT_ID(N'dbo.WebUpdatePolicy',N'U') IS NULL
+CREATE TABLE dbo.WebUpdatePolicy(Id int NOT NULL PRIMARY KEY CHECK(Id=1),Enabled bit NOT NULL,ManifestUrl nvarchar(2000) NOT NULL,PublicKeyPem nvarchar(max) NOT NULL,Calendars nvarchar(max) NOT NULL,NotificationCompanyId int NULL,AuthorizedBy int NOT NULL,UpdatedAt datetime2 NOT NULL,ConfigVersion uniqueidentifier NOT NULL,LastAgentAt datetime2 NULL,LastCheckedAt datetime2 NULL,NextCheckAt datetime2 NULL,LastAgentError nvarchar(max) NULL);
+IF NOT EXISTS(SELECT 1 FROM dbo.WebUpdatePolicy WHERE Id=1)
+INSERT dbo.WebUpdatePolicy(Id,Enabled,ManifestUrl,PublicKeyPem,Calendars,AuthorizedBy,UpdatedAt,ConfigVersion) VALUES(1,0,N'',N'',N'[]',0,SYSUTCDATETIME(),NEWID());
+IF OBJECT_ID(N'dbo.WebUpdateRun',N'U') IS NULL
+CREATE TABLE dbo.WebUpdateRun(Id uniqueidentifier NOT NULL PRIMARY KEY,Version nvarchar(100) NOT NULL,Status varchar(30) NOT NULL,StartedAt datetime2 NOT NULL,UpdatedAt datetime2 NOT NULL,FinishedAt datetime2 NULL,AuthorizedBy int NOT NULL,Message nvarchar(max) NULL,PolicySnapshot nvarchar(max) NOT NULL,BackupInfo nvarchar(max) NULL,StepLog nvarchar(max) NOT NULL DEFAULT N'[]',AdminAcknowledgements nvarchar(max) NOT NULL DEFAULT N'[]');
+IF OBJECT_ID(N'dbo.WebUpdateMail',N'U') IS NULL
+CREATE TABLE dbo.WebUpdateMail(Id int IDENTITY(1,1) NOT NULL PRIMARY KEY,RunId uniqueidentifier NOT NULL,Recipient nvarchar(320) NOT NULL,Subject nvarchar(500) NOT NULL,Body nvarchar(max) NOT NULL,Status varchar(20) NOT NULL DEFAULT 'Pending',Attempts int NOT NULL DEFAULT 0,NextAttemptAt datetime2 NOT NULL DEFAULT SYSUTCDATETIME(),LastAttemptAt datetime2 NULL,SentAt datetime2 NULL,LastError nvarchar(max) NULL);
