@@ -1,0 +1,2 @@
+IF OBJECT_ID(N'dbo.WebExcelReportLibrary',N'U') IS NULL
+CREATE TABLE dbo.WebExcelReportLibrary(Id int IDENTITY(1,1) NOT NULL PRIMARY KEY,CompanyId int NOT NULL,OwnerId int NOT NULL,ParentId int NULL,Name nvarchar(200) NOT NULL,IsFolder bit NOT NULL,Content varbinary(max) NULL,Tables nvarchar(max) NULL,TableCount int NULL,AccessScope char(64) NULL,Archived bit NOT NULL DEFAULT 0,CreatedAt datetime2 NOT NULL DEFAULT SYSUTCDATETIME(),CreatedBy nvarchar(250) NULL,ModifiedAt datetime2 NOT NULL DEFAULT SYSUTCDATETIME(),ModifiedBy nvarchar(250) NULL);

@@ -1,0 +1,2 @@
+IF OBJECT_ID(N'dbo.WebELedgerArchive',N'U') IS NULL
+CREATE TABLE dbo.WebELedgerArchive(Id int IDENTITY(1,1) NOT NULL PRIMARY KEY,SirketKodu nvarchar(50) NOT NULL,DocumentKey nvarchar(200) NOT NULL,TaxNumber nvarchar(20) NULL,Period nvarchar(20) NULL,Part nvarchar(20) NULL,Kind nvarchar(20) NULL,Approved bit NOT NULL,FileName nvarchar(260) NOT NULL,XmlName nvarchar(260) NULL,ContentHash nvarchar(128) NOT NULL,Content varbinary(max) NOT NULL,BolumKodu nvarchar(50) NULL,UploadedAt datetime2 NULL,UserId int NULL,UserName nvarchar(250) NULL,Source nvarchar(20) NULL);

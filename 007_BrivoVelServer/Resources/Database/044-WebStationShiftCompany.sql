@@ -1,0 +1,2 @@
+IF OBJECT_ID(N'dbo.WebStationShiftCompany',N'U') IS NULL
+CREATE TABLE dbo.WebStationShiftCompany(ShiftId int NOT NULL PRIMARY KEY,CompanyCode nvarchar(50) NOT NULL,Version uniqueidentifier NOT NULL,ChangedAt datetime2 NOT NULL,ChangedBy int NOT NULL);
