@@ -1,0 +1,1 @@
+-- e-mutabakat (online reconciliation) fields of the ERP tables: no file of the server names the objects this script adds, so it adds none.
