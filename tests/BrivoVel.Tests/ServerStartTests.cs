@@ -76,6 +76,13 @@ public sealed class ServerStartTests(ServerStartTests.Server server) : IClassFix
         Assert.Equal(HttpStatusCode.NoContent, (await client.PostAsJsonAsync("/api/auth/login", new { accessKey = "test-access-key" })).StatusCode);
         var reminders = await client.GetAsync("/api/reminders");
         Assert.True((int)reminders.StatusCode < 500 || reminders.StatusCode == HttpStatusCode.ServiceUnavailable, reminders.StatusCode + " " + await reminders.Content.ReadAsStringAsync());
+    public async Task Installation_status_and_licence_agreements_answer_without_the_database()
+    {
+        using var client = Client();
+        var status = await client.GetFromJsonAsync<JsonElement>("/api/installation/status");
+        Assert.False(status.GetProperty("required").GetBoolean());
+        var agreements = await client.GetFromJsonAsync<JsonElement>("/api/licensing/agreements");
+        Assert.Equal(["Gizlilik", "KVKK", "Lisans"], agreements.GetProperty("items").EnumerateArray().Select(x => x.GetProperty("type").GetString()).Order());
     }
 
     [Fact]
