@@ -7,6 +7,9 @@ namespace DevExpress.XtraReports.Web.Extensions
     /// <summary>By default no URL is valid and nothing can be stored.</summary>
     public abstract class ReportStorageWebExtension
     {
+        /// <summary>The storage the designer reads and writes reports through (Global.asax registers it).</summary>
+        public static ReportStorageWebExtension Current { get; private set; }
+        public static void RegisterExtensionGlobal(ReportStorageWebExtension extension) { Current = extension; }
         public virtual bool IsValidUrl(string url) { return false; }
         public virtual bool CanSetData(string url) { return false; }
         public virtual Dictionary<string, string> GetUrls() { return new Dictionary<string, string>(); }

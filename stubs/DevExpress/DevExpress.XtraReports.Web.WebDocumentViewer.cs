@@ -40,5 +40,12 @@ namespace DevExpress.XtraReports.Web.WebDocumentViewer
         bool CanReleaseDocument(string documentId);
         bool CanReleaseReport(string reportId);
     }
+    /// <summary>Which class serves each document viewer service (the stand-in has no viewer that asks for them).</summary>
+    public static class DefaultWebDocumentViewerContainer
+    {
+        static readonly System.Collections.Concurrent.ConcurrentDictionary<Type, Type> services = new System.Collections.Concurrent.ConcurrentDictionary<Type, Type>();
+        public static void Register<TService, TImplementation>() where TImplementation : TService { services[typeof(TService)] = typeof(TImplementation); }
+    }
+
     public interface IExportingAuthorizationService { bool CanReadExportedDocument(string exportDocumentId); }
 }
