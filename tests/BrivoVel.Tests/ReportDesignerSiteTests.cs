@@ -1,0 +1,60 @@
+using System.Net;
+using System.Text;
+using System.Xml.Linq;
+using BrivoVel.Server;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.FileProviders;
+using Xunit;
+
+namespace BrivoVel.Tests;
+
+/// <summary>
+/// The report designer site (002, built into the server's Configuration/ReportDesigner) started the way the server
+/// starts it: WebReportDesignerHost with Erp:IisExpressPath at the IIS Express stand-in (stubs/IisExpress), which runs
+/// the site under mono.
+/// </summary>
+public class ReportDesignerSiteTests
+{
+    sealed class Environment(string root) : IWebHostEnvironment
+    {
+        public string ContentRootPath { get; set; } = root; public IFileProvider ContentRootFileProvider { get; set; } = new NullFileProvider();
+        public string WebRootPath { get; set; } = root; public IFileProvider WebRootFileProvider { get; set; } = new NullFileProvider();
+        public string ApplicationName { get; set; } = "Server"; public string EnvironmentName { get; set; } = "Production";
+    }
+
+    [Fact]
+    public async Task Excel_engine_page_shows_the_session_workbook_and_a_request_without_the_gateway_secret_is_refused()
+    {
+        var dir = new DirectoryInfo(AppContext.BaseDirectory); var configuration = dir.Parent!.Name;
+        while (!File.Exists(Path.Combine(dir.FullName, "BrivoVel.slnx"))) dir = dir.Parent!;
+        var settings = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
+        {
+            ["Erp:IisExpressPath"] = Path.Combine(dir.FullName, "stubs", "IisExpress", "bin", configuration, "net48", "iisexpress"),
+            ["Erp:WebReportDesignerRoot"] = Path.Combine(dir.FullName, "007_BrivoVelServer", "bin", configuration, "net10.0", "Configuration", "ReportDesigner"),
+        }).Build();
+        var contentRoot = Directory.CreateTempSubdirectory("designer-").FullName;
+        try
+        {
+            using (var host = new WebReportDesignerHost(new Environment(contentRoot), settings))
+            {
+                // What ExcelEngineService.Open hands the host for a new blank workbook.
+                var session = await host.Create(7, 1, "001", "excel-engine", "", [], new Dictionary<string, object?> { ["name"] = "Bütçe 2026.xlsx", ["calculate"] = false, ["definitions"] = new List<object>(), ["allowSave"] = true }, CancellationToken.None);
+                var context = new DefaultHttpContext(); context.Request.Method = "GET"; context.Response.Body = new MemoryStream();
+                await host.Proxy(session, "", context, CancellationToken.None);
+                Assert.Equal(200, context.Response.StatusCode);
+                Assert.Contains("<strong>Bütçe 2026.xlsx</strong>", WebUtility.HtmlDecode(Encoding.UTF8.GetString(((MemoryStream)context.Response.Body).ToArray())));
+
+                // The site itself, asked for the same session without the gateway secret.
+                var config = Directory.GetFiles(Path.Combine(contentRoot, "App_Data"), "applicationhost.config", SearchOption.AllDirectories).Single();
+                var port = XDocument.Load(config).Descendants("binding").Single().Attribute("bindingInformation")!.Value.Split(':')[1];
+                using var client = new HttpClient();
+                using var bare = new HttpRequestMessage(HttpMethod.Get, $"http://127.0.0.1:{port}/ExcelEngine.aspx");
+                bare.Headers.Add("X-Quantum-Designer-Session", session.Id.ToString("N")); bare.Headers.Add("X-Quantum-Designer-Company", "001"); bare.Headers.Add("X-Quantum-Designer-User", "7");
+                Assert.Equal(HttpStatusCode.Forbidden, (await client.SendAsync(bare)).StatusCode);
+            }
+        }
+        finally { Directory.Delete(contentRoot, true); }
+    }
+}
