@@ -456,8 +456,8 @@ internal sealed class ExcelEngineService
             var (_, queries, _) = await store.Read(id, null, ct);
             definitions.Add(new
             {
-                id, adı = row["Adi"], açıklama = row["Aciklama"], listeleme = row["ListelemeFonksiyonu"] is true,
-                parametreler = queries.Select(p => new { ad = p["Name"], başlık = p["Caption"], tür = p["Type"], zorunlu = p["Zorunlu"] is true, yardım = p["YardimAciklamasi"], değer = p["Deger"] })
+                id, name = row["Adi"], description = row["Aciklama"], list = row["ListelemeFonksiyonu"] is true,
+                parameters = queries.Select(p => new { name = p["Name"], caption = p["Caption"], type = p["Type"], required = p["Zorunlu"] is true, help = p["YardimAciklamasi"], value = p["Deger"] })
             });
         }
         var protection = new Dictionary<string, object?>
