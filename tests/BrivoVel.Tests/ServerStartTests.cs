@@ -76,6 +76,9 @@ public sealed class ServerStartTests(ServerStartTests.Server server) : IClassFix
         Assert.Equal(HttpStatusCode.NoContent, (await client.PostAsJsonAsync("/api/auth/login", new { accessKey = "test-access-key" })).StatusCode);
         var reminders = await client.GetAsync("/api/reminders");
         Assert.True((int)reminders.StatusCode < 500 || reminders.StatusCode == HttpStatusCode.ServiceUnavailable, reminders.StatusCode + " " + await reminders.Content.ReadAsStringAsync());
+    }
+
+    [Fact]
     public async Task Installation_status_and_licence_agreements_answer_without_the_database()
     {
         using var client = Client();
