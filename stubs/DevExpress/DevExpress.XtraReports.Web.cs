@@ -8,6 +8,7 @@ using DevExpress.Web;
 using DevExpress.XtraReports.Web.Extensions;
 using DevExpress.XtraReports.Web.ReportDesigner;
 using DevExpress.XtraReports.Web.ReportDesigner.Services;
+
 namespace DevExpress.XtraReports.Web
 {
     /// <summary>A report held for the document viewer between requests.</summary>
