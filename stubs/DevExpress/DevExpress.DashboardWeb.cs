@@ -63,4 +63,3 @@ namespace DevExpress.DashboardWeb
         }
     }
 }
-
