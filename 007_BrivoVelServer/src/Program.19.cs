@@ -188,7 +188,7 @@ builder.Services.AddScoped<DashboardService>();
 builder.Services.AddScoped<ExcelEngineService>();
 builder.Services.AddScoped<ServiceReportService>();
 builder.Services.AddSingleton<ETransformationSessions>();
-builder.Services.AddScoped<FirstInstallCatalog>();
+builder.Services.AddSingleton<FirstInstallCatalog>();
 builder.Services.AddScoped<MaterialProductAnalysisRenderer>();
 builder.Services.AddScoped<BankSourceRules>();
 builder.Services.AddScoped<ClassicCashFlowStore>();
@@ -200,7 +200,7 @@ builder.Services.AddScoped<CustomerHealthStore>();
 builder.Services.AddScoped<CustomerVoucherSourceRules>();
 builder.Services.AddScoped<DailyCashFlowStore>();
 builder.Services.AddScoped<DekontSourceRules>();
-builder.Services.AddScoped<FirstInstallStore>();
+builder.Services.AddSingleton<FirstInstallStore>();
 builder.Services.AddScoped<IErpElectronicTransport, ErpElectronicBridge>();
 builder.Services.AddScoped<IncomeStatementStore>();
 builder.Services.AddScoped<MaterialFixedCostStore>();
@@ -338,6 +338,8 @@ var directErpLogin = builder.Environment.IsDevelopment() && builder.Configuratio
 var accessKeyPath = AccessKeyStore.FilePath(builder.Configuration, app.Environment.ContentRootPath);
 var accessKeyHash = AccessKeyBootstrap.Ensure(app.Services, builder.Configuration, app.Environment.ContentRootPath,
     accessKeyPath, app.Logger, builder.Environment.IsDevelopment(), demoMode);
+// First start: prepares SystemDb (first-install marker and administrator on an empty database) and sets whether setup is required.
+if (!demoMode && databaseSettings.Configured) { using var installScope = app.Services.CreateScope(); await installScope.ServiceProvider.GetRequiredService<FirstInstallService>().Initialize(CancellationToken.None); }
 
 app.UseResponseCompression();
 app.UseSession();
