@@ -69,6 +69,26 @@ public sealed class ServerStartTests(ServerStartTests.Server server) : IClassFix
     }
 
     [Fact]
+    public async Task Routes_that_require_authorization_answer_after_sign_in()
+    {
+        using var client = Client();
+        Assert.Equal(HttpStatusCode.Unauthorized, (await client.GetAsync("/api/reminders")).StatusCode);
+        Assert.Equal(HttpStatusCode.NoContent, (await client.PostAsJsonAsync("/api/auth/login", new { accessKey = "test-access-key" })).StatusCode);
+        var reminders = await client.GetAsync("/api/reminders");
+        Assert.True((int)reminders.StatusCode < 500 || reminders.StatusCode == HttpStatusCode.ServiceUnavailable, reminders.StatusCode + " " + await reminders.Content.ReadAsStringAsync());
+    }
+
+    [Fact]
+    public async Task Installation_status_and_licence_agreements_answer_without_the_database()
+    {
+        using var client = Client();
+        var status = await client.GetFromJsonAsync<JsonElement>("/api/installation/status");
+        Assert.False(status.GetProperty("required").GetBoolean());
+        var agreements = await client.GetFromJsonAsync<JsonElement>("/api/licensing/agreements");
+        Assert.Equal(["Gizlilik", "KVKK", "Lisans"], agreements.GetProperty("items").EnumerateArray().Select(x => x.GetProperty("type").GetString()).Order());
+    }
+
+    [Fact]
     public void Every_part_is_mapped()
     {
         var routes = server.Services.GetRequiredService<EndpointDataSource>().Endpoints.OfType<RouteEndpoint>().Select(e => "/" + e.RoutePattern.RawText?.TrimStart('/')).ToHashSet();
@@ -89,7 +109,10 @@ public sealed class ServerStartTests(ServerStartTests.Server server) : IClassFix
             "/api/bank/mappings", "/api/cash/limit-cancel", "/api/document-accounting-codes/Cash/{id:int}/posting", "/api/e-transformation/ledger-archive",
             "/api/mrp/{mode}", "/api/lots/{kind}/definition", "/api/accounting/vouchers", "/api/installation/status",
             "/api/cooperative/company-transfer/companies", "/api/customer-statements/options",
+            "/api/finance-approvals/{mode}", "/api/crm/finance", "/api/customer-map", "/api/projects",
+            "/api/cash-console/report", "/api/pallet-reports/{kind}",
             "/api/stock-cost/options",
+            "/api/fixed-assets", "/api/integrations/panorama/context", "/api/company-definitions",
         })
             Assert.Contains(route, routes);
     }
