@@ -111,7 +111,7 @@ public sealed class ServerStartTests(ServerStartTests.Server server) : IClassFix
             "/api/cooperative/company-transfer/companies", "/api/customer-statements/options",
             "/api/finance-approvals/{mode}", "/api/crm/finance", "/api/customer-map", "/api/projects",
             "/api/cash-console/report", "/api/pallet-reports/{kind}",
-            "/api/stock-cost/options",
+            "/api/stock-cost/options", "/api/free-reports/options",
             "/api/fixed-assets", "/api/integrations/panorama/context", "/api/company-definitions",
         })
             Assert.Contains(route, routes);
