@@ -37,4 +37,6 @@ public sealed record OrderLineInput(
     int[]? SerialIds = null,
     int? ProductionSerialId = null,
     int PackageDetailId = 0,
-    string? PackageVersion = "");
+    string? PackageVersion = "",
+    int ExporterReferenceId = 0,
+    int ImporterReferenceId = 0);

@@ -8,6 +8,8 @@ namespace BrivoVel.Application;
 
 public static class QuoteEditorRules
 {
+    /// <summary>The ID of a stored dbo.TeklifDetaylari row, 0 when it has none.</summary>
+    public static int LineId(IReadOnlyDictionary<string, object?> row) => row.GetValueOrDefault("ID") is null or DBNull ? 0 : Convert.ToInt32(row["ID"]);
     public static void Validate(QuoteEditorInput input, bool saving)
     {
         // Both calls are made only for any exception they raise; the result of QuoteMode.Get is

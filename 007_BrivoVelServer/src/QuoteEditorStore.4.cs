@@ -153,7 +153,7 @@ FROM sys.foreign_key_columns WHERE referenced_object_id=OBJECT_ID('dbo.TeklifDet
         {
             // Identifiers cannot be parameters, so the catalog names are quoted instead. HOLDLOCK
             // keeps a "no link" result true until commit.
-            string sql = $"SELECT TOP(1) 1 found FROM {QuoteIdentifier(S(column,"schemaName"))}.{QuoteIdentifier(S(column,"tableName"))} WITH(HOLDLOCK) WHERE {QuoteIdentifier(S(column,"columnName"))}=@id";
+            string sql = $"SELECT TOP(1) 1 found FROM {CashDocumentStore.SqlQuote(S(column,"schemaName"))}.{CashDocumentStore.SqlQuote(S(column,"tableName"))} WITH(HOLDLOCK) WHERE {CashDocumentStore.SqlQuote(S(column,"columnName"))}=@id";
             List<Dictionary<string,object?>> found=await Rows(t,sql,ct,("@id",line["ID"]));
             if (found.Count>0) return true;
         }

@@ -70,7 +70,7 @@ internal sealed partial class QuoteEditorStore
             if (customer.Count != 0)
             {
                 header[headerColumns[47].Name] = Value(customer, "OdemeKodu");
-                var payment = await Rows(t, "SELECT Gun FROM dbo.OdemeTipleri r" + WithTail(scopes.Scope("Cari", "r", out _)) + " AND r.OdemeKodu=@code ORDER BY r.OdemeKodu", ct, [.. scopes.Values, ("@code", S(customer, "OdemeKodu"))]);
+                var payment = await Rows(t, "SELECT Gun FROM dbo.OdemeTipleri r" + " WHERE " + await scopes.Where("OdemeTipleri", "r", ct) + " AND r.OdemeKodu=@code ORDER BY r.OdemeKodu", ct, ("@codes", System.Text.Json.JsonSerializer.Serialize(aive.Access.Codes)), ("@departments", System.Text.Json.JsonSerializer.Serialize(aive.Access.Departments)), ("@code", S(customer, "OdemeKodu")));
                 // An explicit Vade wins. Otherwise the due date is the quote date plus the payment
                 // type's Gun, so 30 days gives a date 30 days later. With no matching payment type
                 // it is the quote date itself.
@@ -172,6 +172,14 @@ internal sealed partial class QuoteEditorStore
         }
         finally { if (t is not null) t.Dispose(); }
     }
+
+    /// <summary>The row of table whose key column is id, or an empty row; shared tables (CariSube) carry no company column.</summary>
+    async Task<Dictionary<string, object>> One(SqlTransaction t, string table, string key, int id, bool shared, CancellationToken ct = default) =>
+        id <= 0 ? [] : (await Rows(t, $"SELECT TOP(1) * FROM dbo.[{table}] WHERE [{key}]=@id" + (shared ? "" : " AND SirketKodu=@company"), ct, ("@id", id))).FirstOrDefault()?.ToDictionary(p => p.Key, p => p.Value!) ?? [];
+    static int Int(IReadOnlyDictionary<string, object?> r, string k) => (int)N(r, k);
+    static object? Value(IReadOnlyDictionary<string, object?> r, string k) => r.GetValueOrDefault(k) is DBNull ? null : r.GetValueOrDefault(k);
+    /// <summary>Hands the named fields of r, in order, to set with the column index from offset on.</summary>
+    static void Put(IReadOnlyDictionary<string, object?> r, string fields, int offset, Action<int, object?> set) { foreach (var (f, i) in fields.Split(',').Select((f, i) => (f, i))) set(offset + i, Value(r, f)); }
 
     private async Task<string> SerialOptionHtml(int serial, int material, SqlTransaction t, CancellationToken ct)
     {

@@ -64,7 +64,7 @@ internal sealed partial class QuoteEditorStore
         // otherwise the throw leaves the transaction uncommitted and every write here is rolled
         // back.
         foreach (var old in p.Original?.Lines ?? []) if (!retained.Contains((int)N(old,"ID"))) { await DemandUnlinked(old,t,ct); await using var removed=new SqlCommand("DELETE dbo.TeklifDetaylari WHERE ID=@id AND TeklifId=@parent AND SirketKodu=@company",aivc,t){CommandTimeout=aivd}; removed.Parameters.AddWithValue("@id",old["ID"]); removed.Parameters.AddWithValue("@parent",id); removed.Parameters.AddWithValue("@company",aive.Company); if (await removed.ExecuteNonQueryAsync(ct)!=1) throw new CardRuleException("Teklif kalemi değişmiş; işlem geri alındı.",409); }
-        await UpdatePackages(input,t,ct); await SaveAttachments(id,input,p.Original,t,ct);
+        await UpdatePackages(input,t,ct); await Attachments(t,id,p.Original!,input,ct);
         var listed=input.CustomerId>0?await Cards.Reference(true,input.CustomerId,t,false,ct):null;
         // The trailing token and "SHA256:" digest are what the duplicate check above searches for.
         // Changing this format breaks replay detection.

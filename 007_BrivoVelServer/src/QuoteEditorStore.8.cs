@@ -206,10 +206,10 @@ internal sealed partial class QuoteEditorStore
             netKg += N(m, $"Brm{l.UnitSequence}NetKg") * l.Quantity; grossKg += N(m, $"Brm{l.UnitSequence}BrutKg") * l.Quantity; volume += N(m, $"Brm{l.UnitSequence}Hacim") * l.Quantity;
             // Only this first cost is rounded to three places. The fallbacks run only while the
             // cost is zero and MaliyetleriHesaplama is not set.
-            decimal current = await ErpStockCost.Last(connection, t, actor.Company, l.MaterialId, true, null, trigger, ct);
+            decimal current = await ErpStockCost.Last(connection, t, actor.Company, l.MaterialId, true, null, timeout, ct);
             decimal stock = decimal.Round(current, 3, MidpointRounding.AwayFromZero);
-            if (stock == 0 && actor.UserOptions.GetValueOrDefault("MaliyetleriHesaplama") is not true) stock = await ErpStockCost.Last(connection, t, actor.Company, l.MaterialId, true, input.Date.Date.AddDays(1), trigger, ct);
-            if (stock == 0 && actor.UserOptions.GetValueOrDefault("MaliyetleriHesaplama") is not true) stock = await ErpStockCost.Last(connection, t, actor.Company, l.MaterialId, false, null, trigger, ct);
+            if (stock == 0 && actor.UserOptions.GetValueOrDefault("MaliyetleriHesaplama") is not true) stock = await ErpStockCost.Last(connection, t, actor.Company, l.MaterialId, true, input.Date.Date.AddDays(1), timeout, ct);
+            if (stock == 0 && actor.UserOptions.GetValueOrDefault("MaliyetleriHesaplama") is not true) stock = await ErpStockCost.Last(connection, t, actor.Company, l.MaterialId, false, null, timeout, ct);
             // Cost is per base unit, for example 2.5 × 12 factor × 3 quantity = 90.
             cost += stock * l.UnitFactor * l.Quantity;
         }

@@ -84,7 +84,7 @@ sealed partial class QuoteEditorStore
         foreach (var d in old?.Documents ?? [])
         {
             if (input.Attachments.Any(a => a.Id == Convert.ToInt32(d["Id"]))) continue;
-            using var c = new SqlCommand("DELETE dbo.TeklifDokuman WHERE Id=@id AND BelgeId=@parent", Cx, t); c.CommandTimeout = Seconds;
+            using var c = new SqlCommand("DELETE dbo.TeklifDokuman WHERE Id=@id AND BelgeId=@parent", aivc, t); c.CommandTimeout = aivd;
             c.Parameters.AddWithValue("@id", d["Id"]); c.Parameters.AddWithValue("@parent", id);
             if (await c.ExecuteNonQueryAsync(ct) != 1) throw new CardRuleException("Doküman değişti; teklif kaydı geri alındı.", 409, null);
         }

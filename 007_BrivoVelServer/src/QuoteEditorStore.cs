@@ -12,7 +12,7 @@ namespace BrivoVel.Server;
 
 sealed partial class QuoteEditorStore(SqlConnection aivc, int aivd, QuoteContractContext aive, QuoteMode aivf)
 {
-    SqlConnection db = aivc; int timeout = aivd; QuoteContractContext context = aive; QuoteMode mode = aivf;
+    SqlConnection db = aivc, connection = aivc; int timeout = aivd; QuoteContractContext context = aive, actor = aive; QuoteMode mode = aivf, definition = aivf;
     static string S(IReadOnlyDictionary<string, object?> r, string k) => Convert.ToString(r.GetValueOrDefault(k), System.Globalization.CultureInfo.InvariantCulture) ?? "";
     /// <summary>
     /// A missing key or a DBNull value reads as 0.
@@ -95,7 +95,7 @@ sealed partial class QuoteEditorStore(SqlConnection aivc, int aivd, QuoteContrac
     internal async Task<object> Command(QuoteEditorCommand command, CancellationToken ct)
     {
         var input = command.Draft;
-        QuoteEditorRules.Validate(input);
+        QuoteEditorRules.Validate(input, false);
         // A draft for another scope or kind is rejected before anything is read.
         if (input.Scope != Scope || input.Kind != mode.Kind) throw new ErpAccessDeniedException();
         if (command.Action is "prices" or "conditions" or "vat")
@@ -202,7 +202,7 @@ sealed partial class QuoteEditorStore(SqlConnection aivc, int aivd, QuoteContrac
     internal async Task<object> SaveTemplate(QuoteTemplateInput request, CancellationToken ct, Func<Task>? reauthorize = null)
     {
         if (string.IsNullOrWhiteSpace(request.Name) || request.Name.Length > 100) throw new ArgumentException("Şablon adı girin (en fazla 100 karakter).");
-        QuoteEditorRules.Validate(request.Draft);
+        QuoteEditorRules.Validate(request.Draft, false);
         if (request.Draft.Kind != mode.Kind || request.Draft.Scope != Scope) throw new ErpAccessDeniedException();
         await using var tx = await db.BeginTransactionAsync(System.Data.IsolationLevel.Serializable, ct);
         var t = (SqlTransaction)tx;
@@ -217,7 +217,7 @@ sealed partial class QuoteEditorStore(SqlConnection aivc, int aivd, QuoteContrac
         // Each copied line must point at a line of the source quote that has the same material.
         if (request.Draft.CopyFromId > 0 && request.Draft.Lines.Any(r => r.CopyLineId > 0 && !parent!.Lines.Any(p => N(p, "ID") == r.CopyLineId && N(p, "MalzemeId") == r.Value.MaterialId)))
             throw new ErpAccessDeniedException();
-        var details = await TemplateDetails(request.Draft, parent, t, ct);
+        var details = await Lines(null!, parent!, request.Draft, t, ct);
         // UPDLOCK and HOLDLOCK inside the serializable transaction keep the name range locked
         // until commit, so two saves under one name cannot both pass.
         if ((await Rows(t, "SELECT TOP(1) ID FROM dbo.TeklifSablonDetaylari WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@company AND TeklifSablonAdi=@name", ct, ("@name", request.Name))).Count > 0)
