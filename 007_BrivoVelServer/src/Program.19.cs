@@ -339,6 +339,7 @@ builder.Services.AddScoped<FixedAssetService>();
 builder.Services.AddScoped<PanoramaService>();
 builder.Services.AddScoped<CompanyDefinitionStore>();
 builder.Services.AddScoped<CompanyDefinitionService>();
+builder.Services.AddScoped<ChequeWorkspaceService>();
 
 var app = builder.Build();
 app.Logger.LogInformation("Web App audit enabled. FileName {FileName}, TraceId {TraceId}", WebAppAudit.FileName, WebAppAudit.TraceId);
@@ -1276,5 +1277,7 @@ FreeReportService.Map(app);
 FixedAssetEndpoints.Map(app);
 PanoramaEndpoints.Map(app);
 CompanyDefinitionEndpoints.Map(app);
+ChequeWorkspaceEndpoints.Map(app);
+ChequeTrackingEndpoints.Map(app);
 
 await app.RunAsync();

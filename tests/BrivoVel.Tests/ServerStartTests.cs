@@ -113,6 +113,8 @@ public sealed class ServerStartTests(ServerStartTests.Server server) : IClassFix
             "/api/cash-console/report", "/api/pallet-reports/{kind}",
             "/api/stock-cost/options", "/api/free-reports/options",
             "/api/fixed-assets", "/api/integrations/panorama/context", "/api/company-definitions",
+            "/api/fixed-assets", "/api/integrations/panorama/context", "/api/company-definitions", "/api/cheque-workspace/{mode}",
+            "/api/cheque-tracking/{mode}",
         })
             Assert.Contains(route, routes);
     }
