@@ -1,11 +1,13 @@
 using System.Reflection;
+using BrivoVel.Application;
 using Microsoft.SqlServer.TransactSql.ScriptDom;
 using Xunit;
 
 namespace BrivoVel.Tests;
 
-// The database and licensing scripts the server embeds (WebDatabaseInstaller, WebServerLicenseStore, WebLicenseRegistrationStore).
-public sealed class BundledSqlTests
+// Resources the server embeds: the database and licensing scripts (WebDatabaseInstaller, WebServerLicenseStore,
+// WebLicenseRegistrationStore) and the customer console dashboards (CustomerConsoleService).
+public sealed class EmbeddedResourceTests
 {
     static readonly Assembly Server = typeof(Program).Assembly;
 
@@ -24,5 +26,18 @@ public sealed class BundledSqlTests
             new TSql160Parser(true).Parse(reader, out var errors);
             Assert.True(errors.Count == 0, name + ": " + string.Join("; ", errors.Select(e => $"{e.Line}:{e.Column} {e.Message}")));
         }
+    }
+
+    [Theory]
+    [InlineData("sales")]
+    [InlineData("purchases")]
+    public void Customer_console_template_is_scoped_to_the_customer_and_company(string mode)
+    {
+        using var stream = Server.GetManifestResourceStream($"Quantum.CustomerConsole.{mode}.xml")!;
+        using var copy = new MemoryStream();
+        stream.CopyTo(copy);
+        var layout = System.Text.Encoding.UTF8.GetString(CustomerConsoleRules.Layout(copy.ToArray(), new CustomerConsoleRequest(mode, new DateOnly(2026, 1, 1), new DateOnly(2026, 1, 31)), 7, "001", "C-7"));
+        Assert.Contains("Cariler.CariId=7 AND Cariler.SirketKodu=N'001'", layout.Replace("&apos;", "'"));
+        Assert.Contains("Value=\"C-7\"", layout);
     }
 }
