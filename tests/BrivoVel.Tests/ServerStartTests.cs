@@ -112,7 +112,6 @@ public sealed class ServerStartTests(ServerStartTests.Server server) : IClassFix
             "/api/finance-approvals/{mode}", "/api/crm/finance", "/api/customer-map", "/api/projects",
             "/api/cash-console/report", "/api/pallet-reports/{kind}",
             "/api/stock-cost/options", "/api/free-reports/options",
-            "/api/fixed-assets", "/api/integrations/panorama/context", "/api/company-definitions",
             "/api/fixed-assets", "/api/integrations/panorama/context", "/api/company-definitions", "/api/cheque-workspace/{mode}",
             "/api/cheque-tracking/{mode}",
         })
