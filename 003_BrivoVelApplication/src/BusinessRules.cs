@@ -18,7 +18,9 @@ public sealed record InvoiceLineExtra(
     int CostCenterId = 0,
     IReadOnlyDictionary<string, decimal?>? Measurements = null,
     bool CalculateFromMeasurements = false,
-    string? VatExemptionCode = null);
+    string? VatExemptionCode = null,
+    bool ExcludeFromDocumentTotals = false,
+    bool ReportOutsideDocument = false);
 
 public static class InvoiceLineExtraRules
 {

@@ -27,6 +27,11 @@ public sealed record InvoiceLineAmounts(
     /// Foreign-currency unit price text, when the line is charged in a foreign currency.
     /// </summary>
     public string? ForeignUnitPriceText { get; init; }
+
+    /// <summary>
+    /// The measurements a line's quantity was calculated from, when it was.
+    /// </summary>
+    public IReadOnlyDictionary<string, decimal?>? LineMeasurements { get; init; }
 }
 
 /// <summary>

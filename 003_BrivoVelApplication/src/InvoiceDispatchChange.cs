@@ -9,4 +9,11 @@ namespace BrivoVel.Application;
 /// <param name="Number">           Movement number. </param>
 /// <param name="DocumentNumber">   Movement document number. </param>
 /// <param name="Description">      Movement description. </param>
-public sealed record class InvoiceDispatchChange(string Action, int Id = 0, string Version = "", bool Confirmed = false, DateTime? Date = null, string Number = "", string DocumentNumber = "", string Description = "");
+public sealed record class InvoiceDispatchChange(string Action, int Id = 0, string Version = "", bool Confirmed = false, DateTime? Date = null, string Number = "", string DocumentNumber = "", string Description = "")
+{
+    /// <summary>
+    /// A stored invoice line is covered when it is linked to this change's dispatch.
+    /// </summary>
+    public bool Covers(IReadOnlyDictionary<string, object?> line) =>
+        Convert.ToInt32(line.GetValueOrDefault("IrsaliyeId") ?? 0, System.Globalization.CultureInfo.InvariantCulture) == Id;
+}

@@ -25,4 +25,5 @@ public sealed record InvoiceLineInput(
     int? PaymentId = null,
     ImportedManualAmounts? ImportedManual = null,
     MixedPackageLink? MixedPackage = null,
-    InvoiceOrderSource? OrderSource = null);
+    InvoiceOrderSource? OrderSource = null,
+    int RecordRef = 0);

@@ -21,7 +21,7 @@ internal static class DispatchEndpoints
             // The generic binary type plus nosniff makes the browser download the file under its
             // stored name rather than render it.
             return Result(() => service.DispatchAttachment(kind, id, fileId, ct), f => Results.File(
-                f.Bytes, "application/octet-stream", f.Name));
+                f.Bytes, "application/octet-stream", f.FileName));
         });
         app.MapGet("/api/dispatch-editor/{kind}/customer-header", (string kind, int customerId, bool? automatic,
             InvoiceEditorService service, CancellationToken ct) => Result(() => service.CustomerHeader(kind,

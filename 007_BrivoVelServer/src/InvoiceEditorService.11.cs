@@ -85,8 +85,8 @@ sealed partial class InvoiceEditorService
         if (unused.Count > 0 || extras.Count > 0)
         {
             // Plans go first because they point at movements through CariHareketId.
-            foreach (var p in extras) await DeleteCustomer(c, t, "OdemeHareketleri", (int)N(p, "ID"));
-            foreach (var m in unused) await DeleteCustomer(c, t, "CariHareketleri", (int)N(m, "ID"));
+            foreach (var p in extras) await DeleteCancellationRow(c, t, "OdemeHareketleri", (int)N(p, "ID"), ct);
+            foreach (var m in unused) await DeleteCancellationRow(c, t, "CariHareketleri", (int)N(m, "ID"), ct);
         }
     }
     internal async Task<InvoiceSaveReceipt> SaveDalbera(InvoiceEditInput input,

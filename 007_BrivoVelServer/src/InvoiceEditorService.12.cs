@@ -126,7 +126,7 @@ internal sealed partial class InvoiceEditorService
         var customer=await ValidateInvoiceSnapshotScope(c,t,kind,state.Header,ct);
         await ValidateInvoiceDeletion(c,t,state,input.StockWarningConfirmed,ct);
         var header=state.Header;
-        var details=ErpBusinessLog.Document(header.GetValueOrDefault("Tarih"),header.GetValueOrDefault("No"),InvoicePrintRules.TypeName((int)N(header,"Turu")),N(header,"GenelToplam"),customer,operation:null,paymentMethod:null,description:header.GetValueOrDefault("GizliBelge") is true?null:header.GetValueOrDefault("Aciklama"));
+        var details=ErpBusinessLog.Document(header.GetValueOrDefault("Tarih"),header.GetValueOrDefault("No"),InvoicePrintRules.TypeName((int)N(header,"Turu")),N(header,"GenelToplam"),customer,cash:null,bank:null,description:header.GetValueOrDefault("GizliBelge") is true?null:header.GetValueOrDefault("Aciklama"));
         details+=ContractInvoiceAudit(state);
         if(input.StockWarningConfirmed)details+=" · Stok uyarısı onaylandı";
         await ApplyContractInvoiceLifecycle(c,t,state,"delete",ct);
@@ -144,7 +144,7 @@ internal sealed partial class InvoiceEditorService
         }
         await RemoveCancellationSettlement(c,t,kind,state,ct);
         var removedLines=await PrepareInvoiceDeleteDispatches(c,t,state,input.DeleteDispatches,ct);
-        await new LotDocumentGraphStore(c,t,_menu.SirketNo,_settings.CommandTimeoutSeconds,3).Delete(removedLines,ct,restore:false);
+        await new LotDocumentGraphStore(c,t,_menu.SirketNo,_settings.CommandTimeoutSeconds,3).Delete(removedLines,ct,preserveCards:false);
         var serialStore=new DocumentSerialStore(c,t,_settings.CommandTimeoutSeconds,_menu.SirketNo);
         foreach(var line in removedLines)await serialStore.Remove(line,[],ct);
         // Child tables are deleted before Belgeler. Each deleted count must equal the count read
@@ -164,7 +164,7 @@ internal sealed partial class InvoiceEditorService
             var affected=await cmd.ExecuteScalarAsync(ct);if(Convert.ToInt32(affected)!=count)throw new CardRuleException("Silinecek kayıtlar değişti. İşlem geri alındı.",409);
         }
         var customers=await _identity.CustomersAsync(_menu.AktifKullanici,_menu.SirketNo,ct,Program(kind));
-        await new InvoiceSourceLinkStore(c,t,_settings.CommandTimeoutSeconds,_menu.SirketNo,customers,_menu.AktifKullanici.Id,_menu.AktifKullanici.DisplayName).Update(removedLines,id,InvoiceSourceLinkKind.Order,ct,@delete:true);
+        await new InvoiceSourceLinkStore(c,t,_settings.CommandTimeoutSeconds,_menu.SirketNo,customers,_menu.AktifKullanici.Id,_menu.AktifKullanici.DisplayName).Update(removedLines,id,InvoiceSourceLinkKind.Order,ct,deleting:true);
         var actor=_menu.AktifKullanici.DisplayName+" · Web App";
         // OncekiHaliHtml stores the header and lines as they were read before deletion.
         await Write(c,t,"Log","ID",0,new Dictionary<string,object?>{["Tarih"]=DateTime.Now,["Header"]="Web App · Fatura sildi",["Details"]="Web App · Fatura sildi · "+details+" · ID: "+id,["KullaniciId"]=_menu.AktifKullanici.Id,["KullaniciAdiSoyadi"]=actor,["ModuleNo"]=3,["ProgramNo"]=0,["KayitId"]=id,["SirketKodu"]=_menu.SirketNo,["Silme"]=true,["Ekleme"]=false,["Degistirme"]=false,["OncekiHaliHtml"]=RecordAuditHtml.Create("Fatura silme öncesi",header,state.Lines,_menu.SirketNo,actor)},ct);

@@ -162,7 +162,7 @@ internal sealed partial class InvoiceEditorService
         }
         await AttachLotNames(c, lines, ct);
         var priceScale = (int)await PriceScale(c, ct);
-        var sold = await DispatchSupplementView(c, id, header, pricesVisible, ct);
+        var sold = await DispatchSupplementPreview(c, id, header, pricesVisible, ct);
         return new { id, kind, canHidden, triStateHidden,
             externalDocumentsFlag = sold, priceScale, pricesVisible,
             autoSalesperson, policyToken = $"{aitp.AktifKullanici.Id}:{aitp.AktifSirket.Id}", version, demo = false,

@@ -33,7 +33,7 @@ internal sealed partial class InvoiceEditorService
     private Task LogDispatchNumber(SqlConnection c, SqlTransaction t, int id, string warning, CancellationToken ct)
     {
         var actor = aitp.AktifKullanici;
-        return ErpBusinessLog.Write(c, t, aits.CommandTimeoutSeconds, aitp.SirketNo, actor.Id, actor.DisplayName, 3, 0, id, warning, ct: ct);
+        return ErpBusinessLog.Write(c, t, aits.CommandTimeoutSeconds, aitp.SirketNo, actor.Id, actor.DisplayName, 3, 0, id, warning, false, ct);
     }
 
 internal async Task DispatchPrintAccess(string kind, int id, CancellationToken ct)

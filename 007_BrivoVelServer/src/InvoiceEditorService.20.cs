@@ -157,7 +157,7 @@ internal sealed partial class InvoiceEditorService
     /// <summary>
     /// Invariant culture keeps the id free of separators, so 1234 is written as "1234".
     /// </summary>
-    private static string Filter(int id) => JsonSerializer.Serialize(new QueryFilter[] { new("id", "eq", id.ToString(CultureInfo.InvariantCulture)) });
+    private static string Filter(int id) => JsonSerializer.Serialize(new GridFilter[] { new("id", "eq", id.ToString(CultureInfo.InvariantCulture)) });
 
     private async Task<Dictionary<string, object?>> TradeSnapshot(SqlConnection c, SqlTransaction t, InvoiceEditInput input, Dictionary<string, object?>? old, CustomerAccess access, CancellationToken ct)
     {
@@ -231,7 +231,7 @@ internal sealed partial class InvoiceEditorService
         // Missing confirmations count as all false.
         var confirmations = confirmed ?? new GeneratedSalesConfirmations(false, false, false, false, false);
         var input = new InvoiceEditInput("sales", 0, "", type, number.Preview, date, customerId, department, (int)N(warehouse, "ID"), 0, due, description, "", documentNumber, "", "", 0m, false, lines, $"{authority.User.Id}:{authority.CompanyId}", hidden ? "manual" : number.Mode, hidden ? 0 : number.Id, confirmations.WithholdingBelowLimit, false, confirmations.BelowCost, null, confirmations.RiskLimit, null, confirmations.StockWarning, confirmations.ZeroPrice, null, null, null, null, null, null, null, null, true, null, null, null, null, null);
-        return (InvoiceSaveReceipt)await Save(input, ct, false, connection: c, transaction: tx, hiddenInvoice: hidden, sourceProgram: sourceProgram, alreadyAuthorized: true);
+        return (InvoiceSaveReceipt)await Save(input, ct, false, batchConnection: c, batchTransaction: tx, importProgram: sourceProgram, generatedSales: true, sourceVisibility: new InvoiceSourceVisibility(hidden));
     }
 
     private async Task<Dictionary<int, Dictionary<string, object?>>> ImportWarehouses(SqlConnection c, SqlTransaction t, InvoiceEditInput input, int[]? ids, CancellationToken ct)

@@ -56,7 +56,7 @@ internal sealed partial class InvoiceEditorService
     {
         // The foreign amount is taken from the header's stored DovizGenelToplam, so the check
         // follows the recorded total.
-        var expected = CustomerMovement(header, id, DateTime.Now); expected["DovizTutar"] = N(header, "DovizGenelToplam");
+        var expected = CustomerMovement(header, id, DateTime.Now, ""); expected["DovizTutar"] = N(header, "DovizGenelToplam");
         var schema = await SqlRecordSchema.Read(c, t, "CariHareketleri", aits.CommandTimeoutSeconds, ct);
         // Decimals go through the column schema so they compare equal to the values SQL Server
         // stores. Values of other types are left as built.
@@ -131,7 +131,7 @@ internal sealed partial class InvoiceEditorService
             // The header fields that key the settlement are compared first, because ReadSettlement
             // reads through the fresh header.
             if (SettlementHeaderFields.Split(',').Any(f => N(header, f) != N(state.Header, f))) throw new CardRuleException("Mevcut " + (state.LegacyRetail is null ? "fatura" : "perakende") + " ödeme bağlantısı işlem sırasında değişti. Geri alma iptal edildi.");
-            var current = await ReadSettlement(c, t, header, ct, lockForUpdate: true);
+            var current = await ReadSettlement(c, t, header, ct, cancellation: true);
             // Recheck the full settlement and roll back the whole transaction
             // on any stale input/state.
             if (current.Issues.Count > 0 || JsonSerializer.Serialize(new { previous.Input, previous.Rows }) !=

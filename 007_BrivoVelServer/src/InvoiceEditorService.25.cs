@@ -50,7 +50,7 @@ internal sealed partial class InvoiceEditorService {
   }
  }
  async Task<List<Dictionary<string,object?>>> PrepareInvoiceDeleteDispatches(SqlConnection c,SqlTransaction t,InvoiceCancellationState state,bool deleteDispatches,CancellationToken ct){ if(deleteDispatches){await ValidateOwnedDispatchDeletion(c,t,state,ct);return state.Lines;}
-  var retained=new HashSet<int>();var graph=new LotDocumentGraphStore(c,t,aitp.SirketNo,aits.CommandTimeoutSeconds,ErpModule.Faturalar);
+  var retained=new HashSet<int>();var graph=new LotDocumentGraphStore(c,t,aitp.SirketNo,aits.CommandTimeoutSeconds,3);
   foreach(var dispatch in state.Linked.Where(d=>N(d,"FaturaId")==N(state.Header,"BelgeId"))){var id=(int)N(dispatch,"Id");var lines=state.Lines.Where(l=>N(l,"IrsaliyeId")==id).ToList();
    // The lot graph moves before the line is re-pointed at the dispatch. Adding 10 to Turu moves
    // the line into the dispatch type range that Lots treats as type >= 10. For example, type 2

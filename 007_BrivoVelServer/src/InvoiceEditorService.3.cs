@@ -290,4 +290,24 @@ internal sealed partial class InvoiceEditorService
             CancellationStoredAmounts(state.Header), state.Settlement ?? new(new("open", 0), [], []),
             (int)N(state.Header, "BelgeId"), ct);
     }
+    /// <summary>
+    /// The posting captured when the web app cancelled the invoice: the CancellationPosting tag of
+    /// the newest "Fatura iptal etti" log entry, decoded from base64 JSON. A bank/personnel invoice
+    /// cancelled outside the web app gets its legacy project mapping instead; anything else gives
+    /// null.
+    /// </summary>
+    private async Task<CancellationPosting?> ReadCancellationPosting(SqlConnection c, SqlTransaction t, InvoiceCancellationState state, CancellationToken ct, int? legacyPartyProjectId = null)
+    {
+        if (state.LegacyParty is not null) return LegacyPartyPosting(state, legacyPartyProjectId);
+        var log = await Rows(c, t, "SELECT TOP(1) Details FROM dbo.Log WITH(HOLDLOCK) WHERE SirketKodu=@company AND ModuleNo=3 AND ProgramNo=0 AND KayitId=@id AND Header=N'Web App · Fatura iptal etti' ORDER BY ID DESC", ct, ("@company", aitp.SirketNo), ("@id", (int)N(state.Header, "BelgeId")));
+        var details = log.Count == 1 ? S(log[0], "Details") : "";
+        var start = details.LastIndexOf(CancellationPostingTag, StringComparison.Ordinal);
+        if (start < 0) return null;
+        // The base64 text runs up to the next separator (the header graph marker follows it).
+        var payload = details[(start + CancellationPostingTag.Length)..];
+        var end = payload.IndexOf(' ');
+        if (end >= 0) payload = payload[..end];
+        try { return System.Text.Json.JsonSerializer.Deserialize<CancellationPosting>(Convert.FromBase64String(payload)); }
+        catch (Exception e) when (e is FormatException or System.Text.Json.JsonException) { throw new CardRuleException("İptal kaydındaki özgün hareket kanıtı okunamadı. Kayıt ilişkileri doğrulanmadan işlem yapılamaz.", 409); }
+    }
 }

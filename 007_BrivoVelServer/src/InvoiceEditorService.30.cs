@@ -20,7 +20,7 @@ var terms=new Dictionary<int,InvoicePaymentTerm>();
 var hint=t is null?"":" WITH(UPDLOCK,HOLDLOCK)";
 // Each distinct id is read once and limited to the active company. An id from another company
 // fails as access denied, not as not-found.
-foreach(var id in lines.Select(l=>l.PaymentId).Where(v=>v>0).Distinct()){var d=(await Rows(c,t,"SELECT * FROM dbo.OdemeTipleri"+hint+" WHERE ID=@id AND SirketKodu=@company",ct,("@id",id),("@company",aitp.SirketNo))).SingleOrDefault()??throw new ErpAccessDeniedException();terms.Add(id,new InvoicePaymentTerm(id,d.GetValueOrDefault("Gun") is null?null:(int)N(d,"Gun"),d.GetValueOrDefault("SabitGun") as DateTime?));terms[id].Due(input.Date);}
+foreach(var id in lines.Select(l=>l.PaymentId??0).Where(v=>v>0).Distinct()){var d=(await Rows(c,t,"SELECT * FROM dbo.OdemeTipleri"+hint+" WHERE ID=@id AND SirketKodu=@company",ct,("@id",id),("@company",aitp.SirketNo))).SingleOrDefault()??throw new ErpAccessDeniedException();terms.Add(id,new InvoicePaymentTerm(id,d.GetValueOrDefault("Gun") is null?null:(int)N(d,"Gun"),d.GetValueOrDefault("SabitGun") as DateTime?));terms[id].Due(input.Date);}
 return (input with{Lines=lines},terms);}
 static bool MatchesSplitPaymentPlans(Dictionary<string,object?> header,List<Dictionary<string,object?>> plans,InvoicePaymentTermState state){
 if(Present(header.GetValueOrDefault("OdemePlanlandi"))||plans.Count==0)return false;
@@ -57,7 +57,10 @@ customer=ErpBusinessLog.RecordName(access_customer["Kodu"],access_customer["Adi"
 // Details go first and only with Turu 4, the type already required of the header.
 await Exec(c,tx,"DELETE dbo.BelgeDetaylari WHERE BelgeId=@id AND SirketKodu=@company AND Turu=4; DELETE dbo.Belgeler WHERE BelgeId=@id AND SirketKodu=@company",ct,timeout,("@id",id),("@company",company));
 // The description is left out of the log for hidden documents.
-await ErpBusinessLog.Write(c,tx,timeout,company,user,name,3,4,id,"Personel fişine bağlı alınan hizmet faturası sil",false,ct,true,after:ErpBusinessLog.Document(h["Tarih"],h["No"],"Alınan Hizmet Faturası",N(h,"GenelToplam"),customer,null,null,Present(h.GetValueOrDefault("GizliBelge"))?null:h.GetValueOrDefault("Aciklama"),"Tutar (TL)"));
+await ErpBusinessLog.Write(c,tx,timeout,company,user,name,3,4,id,"Personel fişine bağlı alınan hizmet faturası sil",false,ct,true,details:ErpBusinessLog.Document(h["Tarih"],h["No"],"Alınan Hizmet Faturası",N(h,"GenelToplam"),customer,null,null,Present(h.GetValueOrDefault("GizliBelge"))?null:h.GetValueOrDefault("Aciklama"),"Tutar (TL)"));
+// This static method has no service settings, so its reads and deletes run with the timeout given.
+Task<List<Dictionary<string,object?>>> Rows(SqlConnection c,SqlTransaction tx,string sql,CancellationToken ct,params (string,object?)[] parameters)=>SqlRowReader.Read(c,tx,sql,timeout,ct,parameters);
+async Task Exec(SqlConnection c,SqlTransaction tx,string sql,CancellationToken ct,int timeout,params (string,object?)[] parameters){await using var command=new SqlCommand(sql,c,tx){CommandTimeout=timeout};foreach(var(key,value)in parameters)command.Parameters.AddWithValue(key,value??DBNull.Value);await command.ExecuteNonQueryAsync(ct);}
 }
 async Task<bool> CanPreservePosting(int type,CancellationToken ct){if(Demo)return false;await using var c=aitp.SistemBaglantisiOlustur();await c.OpenAsync(ct);var u=(await Rows(c,null,"SELECT MuhasebelesmisKayitlariDegistirebilsin FROM dbo.Kullanicilar WHERE ID=@id",ct,("@id",aitp.AktifKullanici.Id))).Single();return PostedInvoiceRules.CanPreserve(type,u.GetValueOrDefault("MuhasebelesmisKayitlariDegistirebilsin") is bool b&&b);}
 static bool HasPosting(Dictionary<string,object?> header)=>Present(header.GetValueOrDefault("Muhasebelesti"))||N(header,"MuhasebeFisId")>0;

@@ -32,7 +32,7 @@ internal sealed partial class InvoiceEditorService
         if(S(company,"SirketKodu")!=aitp.SirketNo)throw new ErpAccessDeniedException();
         var recorded=draft.Id>0?await store.RecordedLines(draft.Id,ct):new();
         var recordedPackages=recorded.Where(row=>Present(row.GetValueOrDefault("KarmaKoliKalemi"))).ToDictionary(row=>(int)N(row,"ID"));
-        draft=draft with{Lines=[.. draft.Lines.Select(line=>line with{Note=SqlInvoiceReadStore.DescriptionNote(line.Note)})]};
+        draft=draft with{Lines=[.. draft.Lines.Select(line=>line with{Description=SqlInvoiceReadStore.DescriptionNote(line.Description)})]};
         draft=(await ResolvePaymentInput(c,null,draft,recorded,ct)).Input;
         var sales=InvoiceReapplyRules.Sales(draft.Type);var kind=sales?"sales":"purchases";
         var scale=await PriceScale(c,ct);var pricing=new ErpPricingService(c,aitp.SirketNo,aits.CommandTimeoutSeconds);

@@ -122,7 +122,7 @@ WHERE SirketKodu=@c AND CariId=@id", ct,
                 electronic ? 16 : 3,
                 electronic ? 10 : input.Type);
             ErpNumberOption[] options = await ErpNumbering.Read(
-                db, tx, scope, ct, reserve: true);
+                db, tx, scope, ct, lockTemplates: true);
             ErpNumberOption number = options.FirstOrDefault(n =>
                 n.Mode == "standard" && n.Preview != "") ??
                 throw new CardRuleException(
@@ -486,7 +486,7 @@ SELECT Brm1 FROM dbo.Malzemeler WITH(HOLDLOCK) WHERE MalzemeId=@id AND SirketKod
         List<Dictionary<string, object?>> balanceRows =
             await CustomerFinancialReader.Exposure(
                 c, t, aitp.SirketNo, input.CustomerId,
-                includeOpenOrders: false,
+                false,
                 aits.CommandTimeoutSeconds, ct);
         Dictionary<string, object?> balance = balanceRows.Single();
         // The old total is offset only when the edited document stays on the same customer. After

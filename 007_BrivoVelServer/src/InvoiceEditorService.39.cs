@@ -291,4 +291,13 @@ internal sealed partial class InvoiceEditorService
       await Write(c, t, "Log", "ID", 0, log, ct);
     }
   }
+    /// <summary>
+    /// Creation fields are set only on insert, so an edit keeps the stored creator; the edit
+    /// fields are written on every save.
+    /// </summary>
+    private static void StampRecord(Dictionary<string, object?> record, bool added, ErpIdentity user, DateTime now, string actor)
+    {
+        if (added) { record["EklemeZamani"] = now; record["EkleyenKullaniciId"] = user.Id; record["EkleyenKullaniciAdiSoyadi"] = actor; }
+        record["DuzeltmeZamani"] = now; record["DuzeltenKullaniciId"] = user.Id; record["DuzeltenKullaniciAdiSoyadi"] = actor;
+    }
 }

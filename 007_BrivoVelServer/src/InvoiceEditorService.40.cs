@@ -200,7 +200,7 @@ internal sealed partial class InvoiceEditorService
         // The units array, amounts.Lines, dispatchSerials and proposedLots are all read by the
         // line's position in document.Lines, so the lines must not be reordered or filtered after
         // this point.
-        var units = document.Lines.Select(line => Unit(line, materials)).ToArray();
+        var units = document.Lines.Select(line => InvoiceUnits.Resolve(materials[line.MaterialId], line)).ToArray();
         for (var i = 0; i < units.Length; i++)
         {
             decimalColumns(units[i].Factor, "BrmCarpani");
@@ -555,4 +555,30 @@ internal sealed partial class InvoiceEditorService
 
         return new { Id = id, document.Number, RollbackOnly = rollbackOnly };
     }
+    /// <summary>
+    /// Document cost: each line's last purchase cost per base unit times its unit factor and
+    /// quantity, for example 2.5 × 12 × 3 = 90. While a cost is zero and the user's
+    /// MaliyetleriHesaplama flag is not set, the purchase cost up to the day after the date and
+    /// then the last inbound cost of any type are tried.
+    /// </summary>
+    private async Task<decimal> InvoiceCost(SqlConnection c, SqlTransaction t, InvoiceEditInput input, IReadOnlyList<InvoiceUnit> units, bool lastPurchaseOnly, CancellationToken ct)
+    {
+        decimal cost = 0m;
+        for (var i = 0; i < input.Lines.Length; i++)
+        {
+            var line = input.Lines[i];
+            if (line.MaterialId <= 0) continue;
+            var stock = decimal.Round(await ErpStockCost.Last(c, t, aitp.SirketNo, line.MaterialId, true, null, aits.CommandTimeoutSeconds, ct), 3, MidpointRounding.AwayFromZero);
+            if (stock == 0 && !lastPurchaseOnly) stock = await ErpStockCost.Last(c, t, aitp.SirketNo, line.MaterialId, true, input.Date.Date.AddDays(1), aits.CommandTimeoutSeconds, ct);
+            if (stock == 0 && !lastPurchaseOnly) stock = await ErpStockCost.Last(c, t, aitp.SirketNo, line.MaterialId, false, null, aits.CommandTimeoutSeconds, ct);
+            cost += stock * units[i].Factor * line.Quantity;
+        }
+        return cost;
+    }
+    /// <summary>
+    /// The mixed-package view of one input line, in the shape DocumentMixedPackageStore.Row
+    /// reads from a stored line.
+    /// </summary>
+    private static MixedPackageRow PackageRow(InvoiceLineInput line, InvoiceUnit unit) =>
+        new(line.Id, line.MaterialId, line.Quantity, unit.Sequence, line.Price, line.MixedPackage, line.Discounts);
 }

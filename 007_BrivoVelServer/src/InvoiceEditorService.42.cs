@@ -67,7 +67,7 @@ internal sealed partial class InvoiceEditorService
             if (draft.CustomerId > 0)
             {
                 customer = await read.Customer(draft.CustomerId, ct);
-                FinderColumns(customer, true, access);
+                EnsureRecordAccess(customer, access, true);
             }
             Dictionary<int, Dictionary<string, object?>> materials = new();
             Dictionary<int, decimal[]> conditions = new();
@@ -97,7 +97,7 @@ internal sealed partial class InvoiceEditorService
                 if (!materials.TryGetValue(line.MaterialId, out Dictionary<string, object?>? material))
                 {
                     material = await read.Material(line.MaterialId, ct);
-                    FinderColumns(material, false, access);
+                    EnsureRecordAccess(material, access, false);
                     materials.Add(line.MaterialId, material);
                 }
 
@@ -132,12 +132,12 @@ internal sealed partial class InvoiceEditorService
                 else if (input.Action == "vat") next = line with { Vat = N(material, conditionContext == "sales" ? "Kdv" : "AlisKdv") };
                 else
                 {
-                    InvoiceUnits.InvoiceUnitResult quantity = InvoiceUnits.Resolve(material, line);
+                    InvoiceUnit quantity = InvoiceUnits.Resolve(material, line);
                     if (unit)
                     {
-                        InvoiceUnit[] units = InvoiceUnits.Read(material);
+                        InvoiceUnit[] choices = InvoiceUnits.Read(material);
                         // A sequence matching more than one unit also throws.
-                        InvoiceUnit selected = units.SingleOrDefault(x => x.Sequence == input.UnitSequence) ?? throw new ArgumentException("Geçerli bir malzeme birimi seçin.");
+                        InvoiceUnit selected = choices.SingleOrDefault(x => x.Sequence == input.UnitSequence) ?? throw new ArgumentException("Geçerli bir malzeme birimi seçin.");
                         decimal price;
                         // Rescales the entered price from the current unit to the chosen one. For
                         // example, 120 per box of factor 12 becomes 120 / 12 * 1 = 10 for a unit

@@ -101,7 +101,7 @@ internal sealed partial class InvoiceEditorService
         // A context program replaces the kind's own program when customer access is resolved.
         var access = await customerAccessService.CustomersAsync(erpContext.AktifKullanici, erpContext.SirketNo, ct, contextProgram ?? Program(kind));
         var departments = await Rows(connection, null, "SELECT BolumKodu id,Adi name FROM dbo.Bolumler WHERE SirketKodu=@company ORDER BY BolumKodu", ct, ("@company", erpContext.SirketNo));
-        if (!access.Unrestricted) departments = departments.Where(x => access.DepartmentCodes.Contains(Text(x, "id"))).ToList();
+        if (!access.Unrestricted) departments = departments.Where(x => access.Departments.Contains(Text(x, "id"))).ToList();
         var warehouses = await Rows(connection, null, "SELECT ID id,AmbarKodu code,Adi name FROM dbo.MalzemeAmbarlari WHERE SirketKodu=@company ORDER BY AmbarKodu", ct, ("@company", erpContext.SirketNo));
         if (id > 0 && !inspect) await ReadSalesContractLink(connection, null, document, ct, access);
         // Inactive sellers are left out, except the one already on the document, so an existing
@@ -201,7 +201,7 @@ internal sealed partial class InvoiceEditorService
                 enabled = type == 7 && (N(document, "OdemeTipId") > 0 || settlement.Retail is { Headers.Count: > 0 })
             },
             lines = items.Select(InvoiceLineView),
-            materials = lotScope.Select(erpContext.DatabaseValue),
+            materials = lotScope.Select(m => MaterialView(m, priceScale)),
             priceScale,
             currency,
             currencies = await CurrencyOptions(connection, ct),

@@ -9,7 +9,7 @@ internal sealed partial class InvoiceEditorService {
     /// Returns the lot chosen for each input line, keyed by its index in input.Lines; 0 means the
     /// line carries no lot.
     /// </summary>
-    private async Task<Dictionary<int, int>> PrepareLotRows(SqlConnection c, SqlTransaction t, InvoiceEditInput input, Dictionary<int, Dictionary<string, object>> materials, List<Dictionary<string, object>> oldLines, CancellationToken ct) {
+    private async Task<Dictionary<int, int>> PrepareLots(SqlConnection c, SqlTransaction t, InvoiceEditInput input, List<Dictionary<string, object>> oldLines, Dictionary<int, Dictionary<string, object>> materials, CancellationToken ct) {
         var lotLines = oldLines.Where(l => N(l, "LotId") > 0 || N(l, "LotHareketId") > 0).ToArray();
         // Nothing to check or clean up when no old line had a lot and no new line picks one.
         if (lotLines.Length == 0 && !input.Lines.Any(x => x.Lot is not null)) return new();

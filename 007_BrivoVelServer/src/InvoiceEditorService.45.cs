@@ -20,10 +20,10 @@ internal sealed partial class InvoiceEditorService
         // A material that is missing, inactive, of Turu 5 or from another company raises an access
         // error, not a not-found.
         var material=(await Rows(c,null,"SELECT * FROM dbo.Malzemeler WHERE MalzemeId=@id AND SirketKodu=@company AND (Aktif IS NULL OR Aktif=1) AND Turu<>5",ct,("@id",materialId),("@company",aitp.SirketNo))).SingleOrDefault()??throw new ErpAccessDeniedException();
-        TextNormalization.Apply(access,material,false);
+        EnsureRecordAccess(material,access,false);
         var unit=InvoiceUnits.Read(material).SingleOrDefault(x=>x.Sequence==sequence)??throw new ArgumentException("Birim tanımı geçersiz.");
         Dictionary<string,object> customer=null;
-        if(customerId>0){customer=(await Rows(c,null,"SELECT * FROM dbo.Cariler WHERE CariId=@id AND SirketKodu=@company AND (Aktif IS NULL OR Aktif=1)",ct,("@id",customerId),("@company",aitp.SirketNo))).SingleOrDefault()??throw new ErpAccessDeniedException();TextNormalization.Apply(access,customer,true);}
+        if(customerId>0){customer=(await Rows(c,null,"SELECT * FROM dbo.Cariler WHERE CariId=@id AND SirketKodu=@company AND (Aktif IS NULL OR Aktif=1)",ct,("@id",customerId),("@company",aitp.SirketNo))).SingleOrDefault()??throw new ErpAccessDeniedException();EnsureRecordAccess(customer,access,true);}
         using var s=aitp.SistemBaglantisiOlustur();await s.OpenAsync(ct);
         var company=(await Rows(s,null,"SELECT * FROM dbo.Sirketler WHERE ID=@id",ct,("@id",aitp.AktifSirket.Id))).Single();
         var scale=await PriceScale(c,ct);

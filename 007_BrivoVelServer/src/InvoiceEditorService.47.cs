@@ -8,7 +8,7 @@ namespace BrivoVel.Server;
 
 internal sealed partial class InvoiceEditorService
 {
-    async Task<InvoiceSaveReceipt> Save(InvoiceEditInput input, PartialDispatchPlan? partialDispatch, IReadOnlyList<int>? importedWarehouses, InvoiceSourceVisibility? sourceVisibility, bool? loadingHidden, string? importProgram, bool generatedSales, bool rollbackOnly, SqlConnection? batchConnection, SqlTransaction? batchTransaction, CancellationToken ct)
+    async Task<InvoiceSaveReceipt> Save(InvoiceEditInput input, PartialDispatchPlan? partialDispatch, int[]? importedWarehouses, InvoiceSourceVisibility? sourceVisibility, bool? loadingHidden, string? importProgram, bool generatedSales, bool rollbackOnly, SqlConnection? batchConnection, SqlTransaction? batchTransaction, CancellationToken ct)
     {
         // Generated sales documents must be new, run inside the caller's transaction, have no
         // partial dispatch and come from one of GeneratedSalesPrograms.
@@ -88,7 +88,7 @@ internal sealed partial class InvoiceEditorService
                 // BelgeDetaylari column metadata drives the decimal precision checks and, later,
                 // the text length limits.
                 var columns = await Rows(connection, transaction, "SELECT c.name,c.scale,c.max_length,c.system_type_id FROM sys.columns c WHERE c.object_id=OBJECT_ID(N'dbo.BelgeDetaylari')", ct);
-                var check = SqlDecimalPrecision.Checker(columns); SqlDecimalPrecision.Validate(input, check, isInvoice: true);
+                var check = SqlDecimalPrecision.Checker(columns); SqlDecimalPrecision.Validate(input, check, generalDiscount: true);
                 if (partialDispatch is not null) foreach (var line in partialDispatch.Input.Lines) check(line.GeneralDiscount, "GenelIsk1");
                 if (partialDispatch is not null) await PreparePartialDispatch(connection, transaction, partialDispatch, ct);
                 if (partialDispatch is not null && input.DispatchBilling is not null) throw new ArgumentException("İki irsaliye faturalama modu birleştirilemez.");
@@ -154,7 +154,7 @@ internal sealed partial class InvoiceEditorService
                 // Only an explicit false blocks; a null Aktif passes.
                 if (c.GetValueOrDefault("Aktif") is bool active && !active) throw new CardRuleException("Pasif cariyle kayıt yapılamaz.");
                 if (!write.Unrestricted && ((!string.IsNullOrEmpty(S(c,"YetkiKodu")) && !write.Codes.Contains(S(c,"YetkiKodu"))) || (!string.IsNullOrEmpty(S(c,"BolumKodu")) && !write.Departments.Contains(S(c,"BolumKodu"))) || write.HiddenTypes.Contains((short)N(c,"Turu")))) throw new ErpAccessDeniedException();
-                var incoming = await ValidateIncoming(connection, transaction, input, amounts, c, ct, purchaseWrite: false);
+                var incoming = await ValidateIncoming(connection, transaction, input, amounts, c, ct, assets: false);
                 int incomingCurrencyType = incoming is null ? 1 : await IncomingCurrencyType(connection, transaction, incoming, ct);
                 // Electronic kind: an edited type 7 document keeps its stored flags. Sales types
                 // follow the customer's e-invoice flag first, then the company e-archive option.
@@ -265,6 +265,9 @@ internal sealed partial class InvoiceEditorService
                 if (importProgram == "98-014-12") foreach (int key in materials.Keys.ToArray()) materials[key] = DalberaRules.MaterialUnits(materials[key]);
                 await ValidateExtras(connection, transaction, input, ct, importProgram);
                 var consignmentSources = await ValidateConsignmentEntry(connection, transaction, input, consignment, old, oldLines, materials, ct);
+                // Lines sold from consignment sources move no stock, as their serials skip the
+                // stock effect; the rest follow the invoice's consignment rule.
+                int StockDirection(InvoiceLineInput line) => consignmentSources.ContainsKey(line.Id) ? 0 : consignment.Direction(input.Type);
                 // Stock is validated only when at least one line counts toward the document
                 // totals. The check itself receives the full input with a per-line filter.
                 var stockInput = input with { Lines = input.Lines.Where(line => line.Extra is null || !line.Extra.ExcludeFromDocumentTotals).ToArray() };
@@ -285,13 +288,12 @@ internal sealed partial class InvoiceEditorService
                 // Unit sequence outside 1..8 falls back to 1. For unit set 2 with sequence up to
                 // 4, the name comes from the fixed list instead of the material's Brm column.
                 // BrmSeti may come back as byte or sbyte and is read as a signed value. When the
-                // computed factor is zero or negative, 1 is used and the fourth value becomes
-                // quantity × UnitFactor, or the plain quantity when UnitFactor is null.
-                var units = input.Lines.Select(l => { int g = materials[l.MaterialId]["BrmSeti"] switch { sbyte s => s, byte b => unchecked((sbyte)b), _ => 0 }; string a = g==2&&l.UnitSequence<=4?new[]{"","","KUTU","KOLI","PALET"}[l.UnitSequence]:materials[l.MaterialId]["Brm"+ (l.UnitSequence is>=1 and <=8?l.UnitSequence:1)].ToString()!; decimal r = l.Quantity*N(materials[l.MaterialId],"Brm"+(l.UnitSequence is>=1 and <=8?l.UnitSequence:1)+"Cevrim"); return new InvoiceUnit(l.UnitSequence is>=1 and <=8?l.UnitSequence:1,a,r<=0?1:r,r>0?l.Quantity:l.Quantity*(l.UnitFactor??1)); }).ToArray();
+                // computed factor is zero or negative, 1 is used.
+                var units = input.Lines.Select(l => { int g = materials[l.MaterialId]["BrmSeti"] switch { sbyte s => s, byte b => unchecked((sbyte)b), _ => 0 }; string a = g==2&&l.UnitSequence<=4?new[]{"","","KUTU","KOLI","PALET"}[l.UnitSequence]:materials[l.MaterialId]["Brm"+ (l.UnitSequence is>=1 and <=8?l.UnitSequence:1)].ToString()!; decimal r = l.Quantity*N(materials[l.MaterialId],"Brm"+(l.UnitSequence is>=1 and <=8?l.UnitSequence:1)+"Cevrim"); return new InvoiceUnit(l.UnitSequence is>=1 and <=8?l.UnitSequence:1,a,r<=0?1:r); }).ToArray();
                 // Unit factor and base quantity are checked against column precision before any
                 // row is written, so an overflow fails before partial writes.
                 for (int i=0;i<input.Lines.Length;i++) { check(units[i].Factor,"BrmCarpani"); check(input.Lines[i].Quantity*units[i].Factor,"AnaMiktari"); }
-                await DocumentMixedPackageStore.Validate(connection, transaction, aitp.SirketNo, input.Lines.Select((l,i)=>new MixedPackageRow(i,l.Quantity,l.UnitFactor??1,l.MixedPackage)).ToArray(), materials, oldLines, aits.CommandTimeoutSeconds, ct);
+                await DocumentMixedPackageStore.Validate(connection, transaction, aitp.SirketNo, input.Lines.Select((l,i)=>PackageRow(l,units[i])).ToArray(), materials, oldLines, aits.CommandTimeoutSeconds, ct);
                 var serialStore = new DocumentSerialStore(connection, transaction, aits.CommandTimeoutSeconds, aitp.SirketNo);
                 var serials = new List<int[]>(); var variantBarcodes = new Dictionary<int, string>();
                 for (int i=0;i<input.Lines.Length;i++)
@@ -407,7 +409,7 @@ internal sealed partial class InvoiceEditorService
                 // totals computed above.
                 if (importProgram == "98-014-12") foreach (var column in new[] { "MiktarNetKg", "MiktarBrutKg", "MiktarHacimDs" }) fields[column] = 0m;
                 foreach (var pair in await TradeSnapshot(connection, transaction, input, old, write, ct)) fields[pair.Key] = pair.Value;
-                string? oldHtml = null;
+                byte[]? oldHtml = null;
                 if (ImportedElectronicDrafts.UsesSourceDraft(importProgram) && emittedElectronicKind == "efatura") fields["EfaturaSenaryoText"] = c.GetValueOrDefault("EfaturaSenaryoText");
                 int customerBranchId = await ShippingBranch(connection, transaction, input, old, ct);
                 fields["CariSubeId"] = customerBranchId;
@@ -431,7 +433,7 @@ internal sealed partial class InvoiceEditorService
                 {
                     var line=input.Lines[i]; var warehouseRow=warehouseSources[i]; var lineAmounts=amounts.Lines[i]; var material=materials[line.MaterialId];
                     // SiraNo is renumbered from input order on every save.
-                    var lineFields=new Dictionary<string,object?>{{"BelgeId",headerId},{"SirketKodu",aitp.SirketNo},{"BolumKodu",input.Department},{"Turu",input.Type},{"Tarih",input.Date},{"No",input.Number.Trim()},{"MalzemeId",line.MaterialId},{"CariHesapId",input.CustomerId},{"AmbarKodu",S(warehouseRow,"AmbarKodu")},{"PlasiyerId",input.SalespersonId},{"GirisCikisKodu",InvoiceStockDirection.Direction(line)},{"Brm",units[i].Name},{"BrmSira",units[i].Sequence},{"BrmCarpani",units[i].Factor},{"Miktar",line.Quantity},{"AnaMiktari",line.Quantity*units[i].Factor},{"BrmFiyati",line.Price},{"Brut",lineAmounts.Gross},{"IskTutari",lineAmounts.Discount},{"Net",lineAmounts.Net},{"KdvOran",line.Vat},{"Kdv",lineAmounts.Tax},{"GenelTutar",lineAmounts.Total},{"GenelIsk1",input.GeneralDiscount},{"GenelIskTutar1",lineAmounts.GeneralDiscount},{"DovizTuru",1},{"DovizKuru",1m},{"DovizBirimFiyat",line.Price},{"DovizGenelTutar",lineAmounts.Total},{"Aciklama",line.Description},{"SiraNo",i+1},{"DuzeltenKullaniciId",user.Id},{"DuzeltenKullaniciAdiSoyadi",userName},{"DuzeltmeZamani",now},{"GizliBelge",hidden},{"EmanetStoktanDusulsun",!consignment.Held},{"Emanet",consignment.Enabled}};
+                    var lineFields=new Dictionary<string,object?>{{"BelgeId",headerId},{"SirketKodu",aitp.SirketNo},{"BolumKodu",input.Department},{"Turu",input.Type},{"Tarih",input.Date},{"No",input.Number.Trim()},{"MalzemeId",line.MaterialId},{"CariHesapId",input.CustomerId},{"AmbarKodu",S(warehouseRow,"AmbarKodu")},{"PlasiyerId",input.SalespersonId},{"GirisCikisKodu",StockDirection(line)},{"Brm",units[i].Name},{"BrmSira",units[i].Sequence},{"BrmCarpani",units[i].Factor},{"Miktar",line.Quantity},{"AnaMiktari",line.Quantity*units[i].Factor},{"BrmFiyati",line.Price},{"Brut",lineAmounts.Gross},{"IskTutari",lineAmounts.Discount},{"Net",lineAmounts.Net},{"KdvOran",line.Vat},{"Kdv",lineAmounts.Tax},{"GenelTutar",lineAmounts.Total},{"GenelIsk1",input.GeneralDiscount},{"GenelIskTutar1",lineAmounts.GeneralDiscount},{"DovizTuru",1},{"DovizKuru",1m},{"DovizBirimFiyat",line.Price},{"DovizGenelTutar",lineAmounts.Total},{"Aciklama",line.Description},{"SiraNo",i+1},{"DuzeltenKullaniciId",user.Id},{"DuzeltenKullaniciAdiSoyadi",userName},{"DuzeltmeZamani",now},{"GizliBelge",hidden},{"EmanetStoktanDusulsun",!consignment.Held},{"Emanet",consignment.Enabled}};
                     // Lines sold from consignment keep the source's consignment flags instead of
                     // the header's.
                     if (consignmentSources.TryGetValue(line.Id, out var sold)) { lineFields["Emanet"]=sold.GetValueOrDefault("Emanet"); lineFields["EmanetStoktanDusulsun"]=sold.GetValueOrDefault("EmanetStoktanDusulsun"); }
@@ -465,7 +467,7 @@ internal sealed partial class InvoiceEditorService
                     // Serials are written for tracked materials and for lines that already had
                     // serial data, so that data is updated or cleared.
                     if (material.GetValueOrDefault("TeknikServisTakipli") is true || (oldLine is not null && (N(oldLine, "TeknikServisMalzemeId") > 0 || !string.IsNullOrEmpty(S(oldLine, "MalzemeSeriGuid")))))
-                        await serialStore.Write(serials[i], lineId, headerId, line.MaterialId, S(warehouseRow, "AmbarKodu"), input.Type, InvoiceStockDirection.Direction(line), i + 1, oldLine, ct);
+                        await serialStore.Write(serials[i], lineId, headerId, line.MaterialId, S(warehouseRow, "AmbarKodu"), input.Type, StockDirection(line), i + 1, oldLine, ct);
                     if (partialDispatch is not null || dispatchBilling is not null)
                     {
                         var sourceLine = partialDispatch is null ? dispatchBilling!.Sources.SelectMany(s => s.Lines).Single(row => N(row, "ID") == writeId) : partialDispatch.Sources[i].Line;

@@ -24,7 +24,7 @@ internal sealed partial class InvoiceEditorService
                 (efatura || Present(write.CompanyOptions.GetValueOrDefault("EarsivKullanicisi"))) &&
                 customer.GetValueOrDefault("VergiNo") is not null &&
                 customer.GetValueOrDefault("TckNo") is not null &&
-                (S(customer) != "" || S(customer, "EAddress") != "");
+                (S(customer, "Email") != "" || S(customer, "EAddress") != "");
             var scope = new ErpNumberScope(aitp.SirketNo, write.User.Id, input.Department, forceSeries ? 16 : 3,
                 forceSeries ? (efatura ? 1 : 2) : input.Type);
             var options = await ErpNumbering.Read(c, tx, scope, ct, true);

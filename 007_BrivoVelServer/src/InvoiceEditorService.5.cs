@@ -11,7 +11,7 @@ internal sealed partial class InvoiceEditorService
         await Scope(kind, id, ct);
         var targets = await aitp.YetkiliSirketlerAsync(ct);
         // The target must be one of the companies the user is authorised for.
-        var target = targets.SingleOrDefault(item => item.Id == input.CompanyId) ?? throw new ErpAccessDeniedException();
+        var target = targets.SingleOrDefault(item => item.Id == input.TargetCompanyId) ?? throw new ErpAccessDeniedException();
         var (targetConnection_, _) = await new SqlCompanyCatalog(aits).ResolveAsync(target.Id, ct);
         var targetDatabase = new SqlConnectionStringBuilder(targetConnection_).InitialCatalog;
         using var c = aitp.SirketBaglantisiOlustur();
@@ -177,5 +177,24 @@ internal sealed partial class InvoiceEditorService
         await ErpBusinessLog.Write(c, t, aits.CommandTimeoutSeconds, aitp.SirketNo, aitp.AktifKullanici.Id, aitp.AktifKullanici.DisplayName, 3, 0, id, $"Fatura aktarıldı · Hedef {target.Code} #{newId}" + lotAudit, false, ct);
         await t.CommitAsync(ct);
         return new { ok = true, id = newId, companyId = target.Id };
+        // A source reference is kept only while its row exists in the source database; the
+        // lookup is recorded in mappings so that a changed reference changes the version.
+        async Task<int> RowId(string table, string idName, object? value)
+        {
+            var rowId = value is null or DBNull ? 0 : Convert.ToInt32(value);
+            if (rowId <= 0) return 0;
+            var found = (await Rows(c, t, $"SELECT * FROM dbo.{table} WITH(UPDLOCK,HOLDLOCK) WHERE {idName}=@id", ct, ("@id", rowId))).SingleOrDefault();
+            mappings.Add(new Dictionary<string, object?> { ["Table"] = table, ["Id"] = rowId, ["Found"] = found is not null });
+            return found is null ? 0 : rowId;
+        }
+        // A reference written into the target must name a row the target database holds.
+        async Task EnsureTargetRow(string table, string idName, int rowId)
+        {
+            if (rowId <= 0) return;
+            var found = (await Rows(c, t, $"SELECT * FROM dbo.{table} WITH(UPDLOCK,HOLDLOCK) WHERE {idName}=@id", ct, ("@id", rowId))).SingleOrDefault()
+                ?? throw new BrivoVel.Application.CardRuleException($"Hedef şirkette {table} #{rowId} kaydı bulunamadı; aktarım yapılmadı.", 409);
+            targetRefs.Add(found);
+        }
+        Task SetDatabase(string database) => c.ChangeDatabaseAsync(database, ct);
     }
 }

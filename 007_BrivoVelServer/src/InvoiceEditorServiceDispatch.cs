@@ -41,7 +41,7 @@ internal sealed partial class InvoiceEditorService
   }else
   {
    var issues=await ConsignmentDispatchUndoIssues(conn,transaction,h,lines,action,access,ct);if(issues.Count>0)throw new CardRuleException(string.Join(" · ",issues));
-   await ValidateLineRemovalLinks(conn,transaction,lines.Select(l=>(int)N(l,"ID")).ToArray(),ct,checkSerialLinks:true,confirmPurchaseLotReduction:false,includeRelatedMovements:true);
+   await ValidateLineRemovalLinks(conn,transaction,lines.Select(l=>(int)N(l,"ID")).ToArray(),ct,allowLots:true);
    await new LotDocumentGraphStore(conn,transaction,aitp.SirketNo,aits.CommandTimeoutSeconds).Read(lines,ct);
    if(action=="delete")
    {
@@ -60,7 +60,7 @@ if((await Rows(conn,transaction,sql,ct,("@id",id),("@company",aitp.SirketNo),("@
     // Serials, then the lot graph, then details, then the header. Dependent rows are removed
     // before the rows they point to.
     var detailSerialStore=new DocumentSerialStore(conn,transaction,aits.CommandTimeoutSeconds,aitp.SirketNo);foreach(var detail in lines)await detailSerialStore.Remove(detail,[],ct);
-    await new LotDocumentGraphStore(conn,transaction,aitp.SirketNo,aits.CommandTimeoutSeconds).Delete(lines,ct,restore:false);
+    await new LotDocumentGraphStore(conn,transaction,aitp.SirketNo,aits.CommandTimeoutSeconds).Delete(lines,ct,preserveCards:false);
     // Returns 1 when exactly this row was deleted, -1 when the row survives (for example under
     // another company) and 0 when it was already gone. Anything but 1 aborts the whole
     // transaction.
@@ -113,4 +113,23 @@ if((await Rows(conn,transaction,sql,ct,("@id",id),("@company",aitp.SirketNo),("@
   var drafts=new List<object>();foreach(var group in headers.GroupBy(DispatchGroupKey))drafts.Add(await DispatchBillingDraft(kind,group.Select(h=>(int)N(h,"Id")).ToArray(),ct,true));
   return new{drafts,token=$"{aitp.AktifKullanici.Id}:{aitp.AktifSirket.Id}"};
  }
+    /// <summary>
+    /// Saves the invoice drafts DispatchBatchDraft prepared, each in its own save as
+    /// SaveIncomingBatch does: the listed exception types become a failed item and the loop goes
+    /// on; any other exception ends the batch.
+    /// </summary>
+    internal async Task<object> SaveDispatchBatch(DispatchBatchInput input, CancellationToken ct)
+    {
+        if (input?.Invoices is null || input.Invoices.Length is < 1 or > 100 || input.Invoices.Any(i => i is null || i.Id != 0 || i.DispatchBilling is null)) throw new ArgumentException("1–100 yeni irsaliye faturası taslağı gönderin.");
+        if (!input.Confirmed) throw new ArgumentException("Toplu irsaliye faturalama için onay gereklidir.");
+        var items = new List<object>();
+        for (var index = 0; index < input.Invoices.Length; index++)
+        {
+            ct.ThrowIfCancellationRequested();
+            try { items.Add(new { Index = index, Saved = true, Document = await Save(input.Invoices[index], ct) }); }
+            catch (Exception error) when (error is CardRuleException or ArgumentException or ErpAccessDeniedException or SqlException)
+            { items.Add(new { Index = index, Saved = false, Error = error is ErpAccessDeniedException ? "Kayıt yetkisi yok." : error is SqlException ? "SQL kayıt hatası; bu faturanın işlemi geri alındı." : error.Message }); }
+        }
+        return new { Items = items };
+    }
 }

@@ -324,6 +324,7 @@ builder.Services.AddScoped<StockStatusStore>();
 builder.Services.AddScoped<PurchaseConsoleStore>();
 builder.Services.AddScoped<SalesConsoleStore>();
 builder.Services.AddSingleton<IReportRenderer, ReportRenderer>();
+builder.Services.AddScoped<OutgoingInvoiceService>();
 
 var app = builder.Build();
 app.Logger.LogInformation("Web App audit enabled. FileName {FileName}, TraceId {TraceId}", WebAppAudit.FileName, WebAppAudit.TraceId);
@@ -1248,5 +1249,6 @@ BudgetService.Map(app);
 DashboardService.Map(app);
 ExcelEngineEndpoints.Map(app);
 ServiceReportService.Map(app);
+OutgoingInvoiceEndpoints.Map(app);
 
 await app.RunAsync();

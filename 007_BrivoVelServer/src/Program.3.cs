@@ -125,7 +125,7 @@ internal sealed partial class InvoiceEditorService
                 using (SqlConnection system = aitp.SistemBaglantisiOlustur())
                 {
                     await system.OpenAsync(cancellationToken);
-                    var company = (await Rows(system, null, "SELECT * FROM dbo.Sirketler WHERE ID=@id", cancellationToken, new("@id", aitp.AktifSirket.Id))).Single();
+                    var company = (await Rows(system, null, "SELECT * FROM dbo.Sirketler WHERE ID=@id", cancellationToken, ("@id", aitp.AktifSirket.Id))).Single();
                     bool byProject = Present(company.GetValueOrDefault("ProjeKodlariCariHareketlereDetayliAktarilsin"));
                     bool byCurrency = Present(company.GetValueOrDefault("BelgelerdeDovizliIslemlerCariHareketDetayliAktarilsin"));
                     if (byProject | byCurrency)

@@ -146,4 +146,14 @@ internal sealed partial class InvoiceEditorService
         var suggestion = InvoiceNumberSuggestions.Create(number, date.Value, latest?.Number, latest?.Date, erpToday);
         return new { Suggested = true, suggestion.Number, suggestion.Date };
     }
+    /// <summary>
+    /// One material card of the active company under the user's card access; a missing, service
+    /// (Turu 5) or hidden card is refused as access denied.
+    /// </summary>
+    private async Task<Dictionary<string, object?>> FetchRow(SqlConnection c, CustomerAccess access, int id, CancellationToken ct)
+    {
+        var row = (await Rows(c, null, "SELECT * FROM dbo.Malzemeler WHERE MalzemeId=@id AND SirketKodu=@company AND ISNULL(Turu,0)<>5", ct, ("@id", id), ("@company", aitp.SirketNo))).SingleOrDefault() ?? throw new ErpAccessDeniedException();
+        EnsureRecordAccess(row, access, false);
+        return row;
+    }
 }

@@ -39,7 +39,13 @@ internal sealed record DispatchBillingSnapshot(Dictionary<string,object?> Header
 /// <summary>
 /// Selections stays null unless given, which is distinct from an empty array.
 /// </summary>
-internal sealed record DispatchBillingPlan(DispatchBillingReference Reference, List<DispatchBillingSnapshot> Sources, InvoiceLineInput[]? Selections = null);
+internal sealed record DispatchBillingPlan(DispatchBillingReference Reference, List<DispatchBillingSnapshot> Sources, InvoiceLineInput[]? Selections = null)
+{
+    /// <summary>
+    /// The VAT exemption code of the dispatch line a billed line comes from; empty when none.
+    /// </summary>
+    internal string ExemptCode(InvoiceLineInput line) => Convert.ToString(Sources.SelectMany(s => s.Lines).FirstOrDefault(l => Convert.ToInt32(l.GetValueOrDefault("ID") ?? 0) == line.DispatchSourceId)?.GetValueOrDefault("KdvMuafiyetKodu")) ?? "";
+}
 internal sealed record DispatchCarrierInvoice(string Kind, Dictionary<string,object?> Header, List<Dictionary<string,object?>> Lines, List<Dictionary<string,object?>> Dispatches);
 internal sealed record DispatchCarrierGraph(List<DispatchBillingSnapshot> Dispatches, List<DispatchCarrierInvoice> Invoices);
 /// <summary>
