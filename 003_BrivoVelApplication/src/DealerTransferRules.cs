@@ -33,7 +33,7 @@ public static class DealerTransferRules
     /// Positive goes to debit with direction -1, negative to credit with direction 1; e.g. -0.004
     /// rounds to zero and gives (0, 0, 0).
     /// </summary>
-    public static (decimal Debit, decimal Credit, int Direction) Balance(decimal balance)
+    public static (decimal Borc, decimal Alacak, int Code) Balance(decimal balance)
     {
         balance = decimal.Round(balance, 2, MidpointRounding.AwayFromZero);
         return balance > 0 ? (balance, (decimal)0, -1)

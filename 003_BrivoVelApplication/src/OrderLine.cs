@@ -14,7 +14,9 @@ public sealed record OrderLineAmounts(
     decimal UnitPrice,
     decimal CurrencyPrice = 0m,
     decimal CurrencyTotal = 0m,
-    decimal? MeasuredQuantity = null);
+    decimal? MeasuredQuantity = null,
+    decimal LineLimitValue = 0m,
+    decimal RemainingLimitValue = 0m);
 
 public sealed record OrderAmounts(
     OrderLineAmounts[] Lines,

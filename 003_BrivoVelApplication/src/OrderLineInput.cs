@@ -39,4 +39,8 @@ public sealed record OrderLineInput(
     int PackageDetailId = 0,
     string? PackageVersion = "",
     int ExporterReferenceId = 0,
-    int ImporterReferenceId = 0);
+    int ImporterReferenceId = 0,
+    OrderMeasurement? WeightKg = null,
+    OrderMeasurement? VolumeM3 = null,
+    OrderMeasurement? GrossWeightKg = null,
+    OrderMeasurement? GrossVolumeM3 = null);

@@ -30,6 +30,10 @@ internal static class DocumentMeasurementReader
         return rows.ToDictionary(r => Convert.ToInt32(r["MalzemeId"]));
     }
 
+    /// <summary>The card's number under key; null when it is missing, and when it is zero unless zero counts.</summary>
+    internal static decimal? Value(IReadOnlyDictionary<string, object?> card, string key, bool zero)
+        => card.GetValueOrDefault(key) is null or DBNull ? null : Convert.ToDecimal(card[key], System.Globalization.CultureInfo.InvariantCulture) is var value && (zero || value != 0) ? value : null;
+
     internal static IReadOnlyDictionary<string, object?> Defaults(IReadOnlyDictionary<string, object?> material)
         => InvoiceLineMeasurements.Fields.ToDictionary(key => key, key => material.GetValueOrDefault(key));
 

@@ -77,7 +77,7 @@ internal sealed partial class OrderEditorService {
         VerifyListCommands(); await t.CommitAsync(ct); return result;
     }
 
-    internal async Task<object> ApplyConversion(string kind, OrderConversionInput request, InvoiceEditorService documents, CancellationToken ct, bool batch = false, Func<SqlConnection, SqlTransaction, CancellationToken, Task<string>>? numberOverride = null, bool batchHidden = false) => await new OrderConversionFlow(this, documents, ct).Apply(kind, request, batch, numberOverride, batchHidden);
+    internal async Task<object> ApplyConversion(string kind, OrderConversionInput request, InvoiceEditorService documents, CancellationToken ct, bool batch = false, Func<SqlConnection, SqlTransaction, CancellationToken, Task<string>>? numberOverride = null, bool batchHidden = false) => await CreateInvoicesFromOrders(request, kind, ct, batch, numberOverride, batchHidden, documents);
 
     private async Task DemandLoadingConversion(SqlConnection c, SqlTransaction t, CustomerAccess access, int loadingId, int orderId, string target, CancellationToken ct) {
         // Loading conversions may only produce a prepared invoice and need edit rights on program
@@ -116,7 +116,7 @@ internal sealed partial class OrderEditorService {
     }
 
     readonly FormMenu aiup = menu; readonly ErpIdentityService aiuq = erpIdentity; readonly ErpDatabaseSettings aiur = erpSettings; readonly IConfiguration aius = configuration; readonly OrderSourceRules aiut = sourceRules;
-    FormMenu formMenu => menu; ErpIdentityService identity => erpIdentity; ErpDatabaseSettings settings => erpSettings; OrderSourceRules rules => sourceRules;
+    FormMenu formMenu => menu; ErpIdentityService identity => erpIdentity; ErpDatabaseSettings settings => erpSettings; ErpDatabaseSettings database => erpSettings; OrderSourceRules rules => sourceRules;
 
     internal Task<string> BrowserMapKey(CancellationToken ct) => Demo ? Task.FromResult(string.Empty) : ErpMapCompanySettings.Read(aiup, aiur, ct);
     /// <summary>
@@ -124,6 +124,11 @@ internal sealed partial class OrderEditorService {
     /// </summary>
     bool Demo => !aiur.Configured || aius.GetValue<bool>("Platform:ForceDemo");
     static string S(Dictionary<string, object?> row, string key) => Convert.ToString(row.GetValueOrDefault(key), CultureInfo.InvariantCulture) ?? "";
+    // A batch conversion draft as the client sends it back: camel-case names, numbers as JSON numbers or invariant strings.
+    static readonly JsonSerializerOptions ConversionInputJson = new(JsonSerializerDefaults.Web);
+    static string S(JsonElement row, string key) => row.TryGetProperty(key, out var v) ? v.ValueKind switch { JsonValueKind.String => v.GetString()!, JsonValueKind.Null or JsonValueKind.Undefined => "", _ => v.GetRawText() } : "";
+    static decimal NV(JsonElement row, string key) => row.TryGetProperty(key, out var v) ? v.ValueKind switch { JsonValueKind.Number => v.GetDecimal(), JsonValueKind.String => decimal.TryParse(v.GetString(), NumberStyles.Number, CultureInfo.InvariantCulture, out var n) ? n : 0, JsonValueKind.True => 1, _ => 0 } : 0;
+    static InvoiceCurrency? Currency(JsonElement row) => NV(row, "DovizTuru") > 0 ? new((int)NV(row, "DovizTuru"), NV(row, "DovizKuru") > 0 ? NV(row, "DovizKuru") : 1) : null;
     /// <summary>
     /// Missing, null and DBNull values all read as 0.
     /// </summary>

@@ -90,14 +90,14 @@ internal sealed partial class OrderEditorService
         {
             var control = new OrderControlStore(c, context.Company, aiur.CommandTimeoutSeconds, context.Access, 3, 2, null);
             var company = new Dictionary<string, object?>(access.Company) { ["SirketKodu"] = context.Company };
-            await control.ControlOrder(id, company, context.UserId, aiup.AktifKullanici.DisplayName, ct, source.LockGraph, () => { VerifyListCommands(); return Task.CompletedTask; }, true);
+            await control.ControlOrder(id, company, context.UserId, aiup.AktifKullanici.DisplayName, ct, async t => (await source.LoadGraph(t, kind, id, ct)).Header, () => { VerifyListCommands(); return Task.CompletedTask; }, true);
             VerifyListCommands();
             // Only warnings that are not yet approved are counted and summarized.
             var warnings = control.CurrentWarnings.Where(w => w.GetValueOrDefault("UyariOnaylandi") is not true).ToArray();
             return new(id, true, warnings.Length, OrderControlStore.WarningSummary(warnings.Select(w => Convert.ToString(w.GetValueOrDefault("UyariDetay")))));
         }
         using DbTransaction tx = await c.BeginTransactionAsync(IsolationLevel.Serializable, ct);
-        await source.LockGraph((SqlTransaction)tx);
+        await source.LoadGraph((SqlTransaction)tx, kind, id, ct);
         await tx.CommitAsync(ct);
         return new(id, false, 0, "");
     }

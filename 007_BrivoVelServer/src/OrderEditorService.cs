@@ -50,8 +50,8 @@ internal sealed partial class OrderEditorService(FormMenu menu, ErpIdentityServi
     {
         // The first call requires permission 2-2-11 for reading. The context returned is the one
         // from the edit check.
-        await Authorize("sales", ct, "Oku", allowWrite:false, requiredPermission:"2-2-11");
-        return await Authorize("sales", ct, "Duzenle", allowWrite:false);
+        await Authorize("sales", ct, "Oku", program:"2-2-11");
+        return await Authorize("sales", ct, "Duzenle");
     }
     internal async Task<object> AutoLinkOptions(CancellationToken ct)
     {

@@ -94,7 +94,7 @@ int fileId=await Write(c,tx,"RsDokuman","Id",0,new(){["Aciklama"]=input.Descript
 /// <summary>
 /// No transaction is used here. RsRow still enforces customer access before any document is read.
 /// </summary>
-internal async Task<(byte[] Content,string Name)> RsDownload(int id,int file,CancellationToken ct){ErpIdentity user=await Demand(RsMode,"Oku",ct);CustomerAccess access=await andh.CustomerScopeAsync(user,andg.SirketNo,ct);await using var c=andg.SirketBaglantisiOlustur();await c.OpenAsync(ct);await RsRow(c,null,id,access,ct);
+internal async Task<(byte[] Content,string FileName)> RsDownload(int id,int file,CancellationToken ct){ErpIdentity user=await Demand(RsMode,"Oku",ct);CustomerAccess access=await andh.CustomerScopeAsync(user,andg.SirketNo,ct);await using var c=andg.SirketBaglantisiOlustur();await c.OpenAsync(ct);await RsRow(c,null,id,access,ct);
 // The file must belong to this project. The stored name is stripped of path parts again before it
 // is returned.
 var rows=await Read(c,null,"SELECT Belge,DosyaAdi FROM dbo.RsDokuman WHERE Id=@file AND RsId=@id",ct,("@file",file),("@id",id));var row=rows.SingleOrDefault()??throw new ErpAccessDeniedException();return((byte[])row["Belge"]!,Path.GetFileName(Text(row,"DosyaAdi").Replace('\\','/')));}

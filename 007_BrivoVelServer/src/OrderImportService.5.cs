@@ -126,7 +126,7 @@ internal sealed partial class OrderImportService
         return new { voucher, message = action == "cancel" ? "Depo teslimi iptal edildi; sarf fişi ve lot hareketi kaldırıldı." : "Depo teslimi ve lot hareketi kaydedildi." };
     }
 
-    internal async Task<(byte[] Body, string Type)> LantekImage(int id, CancellationToken ct)
+    internal async Task<(byte[] Content, string ContentType)> LantekImage(int id, CancellationToken ct)
     {
         var identity = await Demand(LantekMode, "Oku", ct);
         var access = await andh.CustomerScopeAsync(identity, andg.SirketNo, ct);

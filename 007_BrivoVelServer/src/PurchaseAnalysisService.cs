@@ -94,7 +94,7 @@ foreach(var line in sourceLines){var by=await Resolve(c,tx,access.Access,input.F
 if(Convert.ToInt32(by.Material["Turu"])==5)throw new CardRuleException("Malzeme sınıfı sipariş kalemi olamaz.",400);lines.Add(by.Line);}
 if(lines.Count==0)throw new CardRuleException("Sipariş miktarı girilmiş kalem bulunmuyor.",400);var numbers=(await ErpNumbering.Read(c,tx,new(menu.SirketNo,access.UserId,department,5,1),ct,true))
 .FirstOrDefault(n=>n.Mode=="standard")??throw new CardRuleException("ERP verilen sipariş numara şablonu bulunamadı.",409);var now=DateTime.Now;
-var save=new OrderSaveInput(input.RequestId,$"{access.UserId}:{access.CompanyId}","purchases",numbers.Preview,now,now,input.CustomerId,department,warehouse.GetProperty("id").GetInt32(),0,"","Analizden Sipariş","",input.Description??"","",false,[.. lines],false,numbers.Mode,numbers.Id,0,false,Amounts:new InvoiceCurrency(1,1));
+var save=new OrderSaveInput(input.RequestId,$"{access.UserId}:{access.CompanyId}","purchases",numbers.Preview,now,now,input.CustomerId,department,warehouse.GetProperty("id").GetInt32(),0,"","Analizden Sipariş","",input.Description??"","",false,[.. lines],false,numbers.Mode,numbers.Id,0,false,Currency:new InvoiceCurrency(1,1));
 // Throwing here leaves the transaction uncommitted, so the order is rolled back. The margin is
 // sales over purchase as a percentage above 100: sales 125 against price 100 gives 25. A zero
 // price gives 0.

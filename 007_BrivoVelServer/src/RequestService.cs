@@ -30,6 +30,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Primitives;
 using Microsoft.SqlServer.TransactSql.ScriptDom;
+using IsolationLevel = System.Data.IsolationLevel;
 using Microsoft.Net.Http.Headers;
 using System.Threading.RateLimiting;
 using Microsoft.AspNetCore.ResponseCompression;

@@ -131,7 +131,7 @@ internal sealed class SalesContractService(FormMenu menu, CrmAccess access, ErpD
         await DemandRecord(Store(connection, scope, options), context, ct);
         // The no-op callback means nothing runs after the check. A limit that needs confirmation
         // still surfaces as CashLimitConfirmationException, which becomes a 409.
-        await new CashDocumentStore(connection, cashContext, settings.CommandTimeoutSeconds, static () => { }).CheckLimits(new { input.Voucher }, true, ct);
+        await new CashDocumentStore(connection, cashContext, settings.CommandTimeoutSeconds, static () => { }).CheckLimits([input.Voucher], true, ct);
         return new { cancelled = true };
     }
     internal async Task<object> CashAdvanceNumbers(SalesContractContext context, string department, CancellationToken ct)
