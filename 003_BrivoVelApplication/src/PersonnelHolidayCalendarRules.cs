@@ -6,7 +6,7 @@ public sealed record PersonnelReligiousHoliday(int Year, DateTime Ramadan, DateT
 
 public sealed record PersonnelHolidayCalendar(PersonnelFixedHoliday[] Fixed, PersonnelReligiousHoliday[] Religious)
 {
-    public IReadOnlyList<(DateTime Date, string Name)> ForYear(int year)
+    public IReadOnlyList<(DateTime Date, string Description)> ForYear(int year)
     {
         // Only years 1753 to 9999 are accepted; anything else throws before any date is built.
         if (year < 1753 || year > 9999) throw new ArgumentException("Tatil yılı geçersiz.");

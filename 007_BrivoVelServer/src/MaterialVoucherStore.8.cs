@@ -42,7 +42,7 @@ namespace BrivoVel.Server
                     "\n" + string.Join("\n", issues.Select(w => w.Message)) + (issues.Any(w => w.Blocking) ? "" : "\nDevam etmek için stok uyarısını onaylayın."));
         }
 
-        public async Task<object?> MaterialPriceHistoryAsync(MaterialVoucherHistorySelection? input, CancellationToken ct)
+        public async Task<object?> ChooseHistory(MaterialVoucherHistorySelection? input, CancellationToken ct)
         {
             if (input?.Price?.Line is null) throw new ArgumentException("Fiyat satırı geçersiz.");
             if (Flag(permissions, "HidePrices")) throw new ErpAccessDeniedException();

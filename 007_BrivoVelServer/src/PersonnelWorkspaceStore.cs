@@ -2,6 +2,7 @@ using System.Data;
 using System.Text.Json;
 using BrivoVel.Application;
 using PersonnelPayrollModel = BrivoVel.Application.PersonnelPayrollModel;
+using PersonnelDailyModel = BrivoVel.Application.PersonnelDailyModel;
 using Microsoft.Data.SqlClient;
 
 namespace BrivoVel.Server;

@@ -324,6 +324,11 @@ builder.Services.AddScoped<StockStatusStore>();
 builder.Services.AddScoped<PurchaseConsoleStore>();
 builder.Services.AddScoped<SalesConsoleStore>();
 builder.Services.AddSingleton<IReportRenderer, ReportRenderer>();
+builder.Services.AddScoped<ImportVoucherService>();
+builder.Services.AddScoped<ExpenseConsoleService>();
+builder.Services.AddScoped<ExpenseConsoleStore>();
+builder.Services.AddScoped<PersonnelWorkspaceService>();
+builder.Services.AddSingleton<PersonnelWorkspaceCatalog>();
 
 var app = builder.Build();
 app.Logger.LogInformation("Web App audit enabled. FileName {FileName}, TraceId {TraceId}", WebAppAudit.FileName, WebAppAudit.TraceId);
@@ -1248,5 +1253,8 @@ BudgetService.Map(app);
 DashboardService.Map(app);
 ExcelEngineEndpoints.Map(app);
 ServiceReportService.Map(app);
+ImportVoucherEndpoints.Map(app);
+ExpenseConsoleService.Map(app);
+PersonnelWorkspaceEndpoints.Map(app);
 
 await app.RunAsync();

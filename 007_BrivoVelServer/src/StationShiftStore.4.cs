@@ -244,7 +244,7 @@ internal sealed partial class StationShiftStore
             ? (await Rows(tx, "SELECT Kodu,Adi FROM dbo.Cariler WITH(HOLDLOCK) WHERE CariId=@id AND SirketKodu=@company", ct, ("@id", row["CariId"]), ("@company", aqzu.Company))).SingleOrDefault()
             : null;
         await ErpBusinessLog.Write(aqzt, tx, aqzv, aqzu.Company, aqzu.UserId, aqzu.UserName, module, 1, UndoId(row, key), $"{type} geri alındı", false, ct, true,
-            fields: ErpBusinessLog.Document(row.GetValueOrDefault("Tarih"), row.GetValueOrDefault(module == 99 ? "No" : "FisNo") ?? row[key], type,
+            details: ErpBusinessLog.Document(row.GetValueOrDefault("Tarih"), row.GetValueOrDefault(module == 99 ? "No" : "FisNo") ?? row[key], type,
                 MaterialVoucherStore.N(row, "Tutar"),
                 customer is null ? null : ErpBusinessLog.RecordName(customer["Kodu"], customer["Adi"]),
                 description: row.GetValueOrDefault("GizliBelge") is bool hidden && hidden ? null : row.GetValueOrDefault("Aciklama")));

@@ -89,6 +89,7 @@ public sealed class ServerStartTests(ServerStartTests.Server server) : IClassFix
             "/api/bank/mappings", "/api/cash/limit-cancel", "/api/document-accounting-codes/Cash/{id:int}/posting", "/api/e-transformation/ledger-archive",
             "/api/mrp/{mode}", "/api/lots/{kind}/definition", "/api/accounting/vouchers", "/api/installation/status",
             "/api/cooperative/company-transfer/companies", "/api/customer-statements/options",
+            "/api/import-vouchers", "/api/expense-console", "/api/personnel-workspace",
         })
             Assert.Contains(route, routes);
     }
