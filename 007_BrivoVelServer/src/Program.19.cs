@@ -340,6 +340,7 @@ builder.Services.AddScoped<PanoramaService>();
 builder.Services.AddScoped<CompanyDefinitionStore>();
 builder.Services.AddScoped<CompanyDefinitionService>();
 builder.Services.AddScoped<ChequeWorkspaceService>();
+builder.Services.AddScoped<OutgoingInvoiceService>();
 
 var app = builder.Build();
 app.Logger.LogInformation("Web App audit enabled. FileName {FileName}, TraceId {TraceId}", WebAppAudit.FileName, WebAppAudit.TraceId);
@@ -1279,5 +1280,6 @@ PanoramaEndpoints.Map(app);
 CompanyDefinitionEndpoints.Map(app);
 ChequeWorkspaceEndpoints.Map(app);
 ChequeTrackingEndpoints.Map(app);
+OutgoingInvoiceEndpoints.Map(app);
 
 await app.RunAsync();
