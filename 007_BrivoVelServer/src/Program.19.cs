@@ -341,6 +341,11 @@ builder.Services.AddScoped<CompanyDefinitionStore>();
 builder.Services.AddScoped<CompanyDefinitionService>();
 builder.Services.AddScoped<ChequeWorkspaceService>();
 builder.Services.AddScoped<OutgoingInvoiceService>();
+builder.Services.AddScoped<ImportVoucherService>();
+builder.Services.AddScoped<ExpenseConsoleService>();
+builder.Services.AddScoped<ExpenseConsoleStore>();
+builder.Services.AddScoped<PersonnelWorkspaceService>();
+builder.Services.AddSingleton<PersonnelWorkspaceCatalog>();
 
 var app = builder.Build();
 app.Logger.LogInformation("Web App audit enabled. FileName {FileName}, TraceId {TraceId}", WebAppAudit.FileName, WebAppAudit.TraceId);
@@ -1281,5 +1286,8 @@ CompanyDefinitionEndpoints.Map(app);
 ChequeWorkspaceEndpoints.Map(app);
 ChequeTrackingEndpoints.Map(app);
 OutgoingInvoiceEndpoints.Map(app);
+ImportVoucherEndpoints.Map(app);
+ExpenseConsoleService.Map(app);
+PersonnelWorkspaceEndpoints.Map(app);
 
 await app.RunAsync();
