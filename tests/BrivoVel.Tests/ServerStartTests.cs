@@ -114,6 +114,8 @@ public sealed class ServerStartTests(ServerStartTests.Server server) : IClassFix
             "/api/stock-cost/options", "/api/free-reports/options",
             "/api/fixed-assets", "/api/integrations/panorama/context", "/api/company-definitions", "/api/cheque-workspace/{mode}",
             "/api/cheque-tracking/{mode}",
+            "/api/outgoing-invoices/{kind}/{id:int}/status",
+            "/api/import-vouchers", "/api/expense-console", "/api/personnel-workspace",
         })
             Assert.Contains(route, routes);
     }
