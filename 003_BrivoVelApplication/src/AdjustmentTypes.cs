@@ -17,6 +17,9 @@ namespace BrivoVel.Application;
 /// <param name="NonMonetary">Parasal olmayan</param>
 /// <param name="DifferenceCode">Fark hesabı kodu</param>
 /// <param name="Description">Açıklama</param>
+/// <param name="Debit">Hareketlerin borç toplamı</param>
+/// <param name="Credit">Hareketlerin alacak toplamı</param>
+/// <param name="LastCal">Son düzeltme tarihi</param>
 public sealed record AdjustmentAccount(
 	int Id,
 	string Code,
@@ -26,7 +29,20 @@ public sealed record AdjustmentAccount(
 	int? Type,
 	bool NonMonetary,
 	string DifferenceCode,
-	string Description = "");
+	string Description = "",
+	decimal Debit = 0,
+	decimal Credit = 0,
+	DateTime? LastCal = null)
+{
+	/// <summary>Pasif hesap kapalı sayılır.</summary>
+	public bool Closed => !Active;
+
+	/// <summary>Hesap grubu: kodun ilk üç karakteri, "153.01.001" için "153".</summary>
+	public string Group => Code[..Math.Min(3, Code.Length)];
+
+	/// <summary>Düzeltilmemiş bakiye (borç − alacak); düzeltme fişleri fark hesabına yazılır.</summary>
+	public decimal Original => Debit - Credit;
+}
 
 /// <summary>
 /// Yaratılacak fiş kalemi.
@@ -86,6 +102,16 @@ public static class AccountingAdjustments
 		}
 		return code.StartsWith("500", StringComparison.Ordinal) ? 3 : 0;
 	}
+
+	/// <summary>
+	/// Hesap türü girilmemiş hesap için kodundan tür: üç karakterlik ana hesap 0, diğerleri alt hesap 2.
+	/// </summary>
+	public static int DefaultType(string code) => code.Length <= 3 ? 0 : 2;
+
+	/// <summary>
+	/// Hesabın net bakiyesi (borç − alacak).
+	/// </summary>
+	public static decimal Net(AdjustmentAccount account) => account.Debit - account.Credit;
 
 	/// <summary>
 	/// Düzeltme farkının aktarılacağı hesap kodu.

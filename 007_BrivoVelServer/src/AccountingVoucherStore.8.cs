@@ -32,6 +32,23 @@ internal sealed partial class AccountingVoucherStore {
             Dictionary<string, int> created = [];
             List<object> proposed = [];
             int synthetic = -1;
+            // Debit minus credit of the account's movements up to the end day; with period true only
+            // those from the start day on count, e.g. the expenses a reflection moves.
+            decimal Balance(int id, bool period) => state.Movements.Where(m => I(m, "HesapId") == id && m.GetValueOrDefault("Tarih") is DateTime date && date < until && (!period || date >= start)).Sum(m => N(m, "Borc") - N(m, "Alacak"));
+            async Task<int> EnsureChild(string code, string name, string main) {
+                // An account that already exists is reused and never proposed. A code asked for twice
+                // in one call is proposed and written once. A preview hands out ids -1, -2, … and
+                // never reaches the create right.
+                AdjustmentAccount? existing = state.Accounts.FirstOrDefault(a => a.Code == code);
+                if (existing != null) return existing.Id;
+                if (created.TryGetValue(code, out int cached)) return cached;
+                proposed.Add(new { Code = code, Name = name, Main = main });
+                if (!execute) return created[code] = synthetic--;
+                if (!canCreate) throw new ErpAccessDeniedException();
+                int id = await AdjustmentWrite("MuhasebeHesapPlani", 0, new() { ["SirketKodu"] = access.Company, ["Kod"] = code, ["Adi"] = name, ["AnaHesap"] = main, ["OzelKodu"] = "", ["Aciklama"] = "", ["Birimi"] = "AD", ["Aktif"] = true, ["Kategori"] = "", ["HesapTuru"] = 2, ["ParasalOlmayanHesap"] = false }, ct);
+                await ErpBusinessLog.Write(connection, tx, type, access.Company, access.UserId, access.UserName, 13, 1, id, "Enflasyon hesabı · " + code, true, ct);
+                return created[code] = id;
+            }
             List<(string Description, AdjustmentLine[] Lines, bool Mutates)> vouchers = [];
             object? read = null;
             string description = input.Description ?? "";

@@ -1289,5 +1289,6 @@ OutgoingInvoiceEndpoints.Map(app);
 ImportVoucherEndpoints.Map(app);
 ExpenseConsoleService.Map(app);
 PersonnelWorkspaceEndpoints.Map(app);
+AccountingVoucherService.MapAdjustments(app);
 
 await app.RunAsync();

@@ -39,8 +39,9 @@ sealed partial class AccountingVoucherStore {
   var movements=all.Where(r=>access.Department(r.GetValueOrDefault("HeaderDepartment"))&&access.Department(r.GetValueOrDefault("BolumKodu"))&&!(r.GetValueOrDefault("GizliBelge") is true)&&!(r.GetValueOrDefault("HeaderHidden") is true)).ToList();
   var tracking=await Rows("SELECT t.* FROM dbo.MuhasebeEnflasyonDuzeltmeTakibi t WITH(HOLDLOCK) WHERE t.SirketKodu=@company ORDER BY t.Id",ct,("@company",access.Company));
   var evaluation=await Rows("SELECT * FROM dbo.EnflasyonYiUfeTablosu WITH(HOLDLOCK) ORDER BY Id",ct);
+  var byAccount=movements.ToLookup(m=>I(m,"HesapId"));
   return new(
-   accounts.Select(r=>new AdjustmentAccount(I(r,"Id"),S(r,"Kod"),S(r,"Adi"),S(r,"AnaHesap"),r.GetValueOrDefault("Aktif") is true,r.GetValueOrDefault("HesapTuru")==null?null:I(r,"HesapTuru"),r.GetValueOrDefault("ParasalOlmayanHesap") is true,S(r,"EnflasyonDuzeltmeFarkHesabi"),S(r,"Aciklama"))).ToArray(),
+   accounts.Select(r=>new AdjustmentAccount(I(r,"Id"),S(r,"Kod"),S(r,"Adi"),S(r,"AnaHesap"),r.GetValueOrDefault("Aktif") is true,r.GetValueOrDefault("HesapTuru")==null?null:I(r,"HesapTuru"),r.GetValueOrDefault("ParasalOlmayanHesap") is true,S(r,"EnflasyonDuzeltmeFarkHesabi"),S(r,"Aciklama"),byAccount[I(r,"Id")].Sum(m=>N(m,"Borc")),byAccount[I(r,"Id")].Sum(m=>N(m,"Alacak")),tracking.Where(t=>I(t,"HesapId")==I(r,"Id")).Max(t=>t.GetValueOrDefault("Tarih") as DateTime?))).ToArray(),
    definitions.Select(r=>new ReflectionDefinition(I(r,"Id"),I(r,"Turu"),S(r,"GiderBaslangicKodu"),S(r,"GiderBitisKodu"),S(r,"YansitmaHesapKodu1"),S(r,"YansitmaHesapKodu2"),N(r,"Oran1"),N(r,"Oran2"))).ToArray(),
    movements,tracking,evaluation,Version(new {access.Scope,access.Access,accounts,definitions,all,tracking,evaluation}));
  }

@@ -116,6 +116,7 @@ public sealed class ServerStartTests(ServerStartTests.Server server) : IClassFix
             "/api/cheque-tracking/{mode}",
             "/api/outgoing-invoices/{kind}/{id:int}/status",
             "/api/import-vouchers", "/api/expense-console", "/api/personnel-workspace",
+            "/api/accounting-adjustments/inflation/execute",
         })
             Assert.Contains(route, routes);
     }
