@@ -20,7 +20,7 @@ async Task FlushInvoiceGroup(List<FileInvoiceResolved> current,List<FileInvoiceG
 // holds when the group is written. The filter depends on mode and options: "vp" matches type 8 and
 // date, DuplicateDocument matches type only, the last group adds date and number, and other groups
 // match customer.
-var existing=await Read(c,t,"SELECT BelgeId FROM dbo.Belgeler WITH(HOLDLOCK) WHERE SirketKodu=@company AND BelgeNo=@document AND "+(mode=="vp"?"Turu=8 AND Tarih=@date":input.Options.DuplicateDocument?"Turu=@type":last?"Turu=@type AND Tarih=@date AND No=@number":"Turu=@type AND CariId=@customer"),ct,new (string,object)[]{("@company",dorletra.SirketNo),("@document",source.DocumentNumber),("@date",source.Date),("@type",input.Options.Type),("@number",number),("@customer",customer)});
+var existing=await Read(c,t,"SELECT BelgeId FROM dbo.Belgeler WITH(HOLDLOCK) WHERE SirketKodu=@company AND BelgeNo=@document AND "+(mode=="vp"?"Turu=8 AND Tarih=@date":input.Options.DuplicateDocument?"Turu=@type":last?"Turu=@type AND Tarih=@date AND No=@number":"Turu=@type AND CariId=@customer"),ct,new (string,object)[]{("@company",menu.SirketNo),("@document",source.DocumentNumber),("@date",source.Date),("@type",input.Options.Type),("@number",number),("@customer",customer)});
 proof.Add(existing);groups.Add(new FileInvoiceGroup(current.ToArray(),number,source.DocumentNumber,source.Date,source.DueDate,customer,resolved.BranchId,resolved.SalespersonId,existing.Count>0));current.Clear();}
 static string ExcelSetting(Dictionary<string,string> settings,string mode,string key,string fallback){var value=settings.GetValueOrDefault("Siparisparam"+OrderImportRules.ExcelMode(mode)+"/"+key);return string.IsNullOrEmpty(value)?fallback:value;}
 /// <summary>

@@ -160,7 +160,9 @@ internal sealed partial class OrderImportService
     /// <summary>
     /// The configured path takes precedence over the default library in the legacy directory.
     /// </summary>
+    private string LegacyDirectory => Path.GetDirectoryName(Path.GetFullPath(configuration["Erp:LegacyExecutablePath"] ?? @"D:\Belgeler\Visual Studio 2017\Projects\Quantum Erp\Quantum Erp\bin\Debug\Quantum Erp.exe")) ?? "";
     private string LantekLibrary => configuration["Erp:LegacyLibraryPath"] ?? Path.Combine(LegacyDirectory, "Kutuphanem.dll");
+    private Task<OrderImportIni> Ini(CancellationToken ct) => OrderImportIni.Load(Path.Combine(LegacyDirectory, "settings.cfg"), ct);
 
     internal async Task<object> LantekSettings(CancellationToken ct, string mode = "lantek")
     {

@@ -2,6 +2,7 @@ using BrivoVel.Contracts;
 using BrivoVel.Application;
 using System.Security.Cryptography;
 using System.Text.Json;
+using Microsoft.AspNetCore.DataProtection;
 using ErpIdentity = BrivoVel.Server.ErpIdentity;
 using FormMenu = BrivoVel.Server.FormMenu;
 
@@ -17,7 +18,7 @@ internal sealed partial class OrderImportService(FormMenu menu, ErpIdentityServi
     const string RsProductionMode = "rsproduction";
     internal string RsMode { get; set; } = "rs";
     FormMenu andg => menu; ErpIdentityService andh => identities; ErpDatabaseSettings andi => settings; Microsoft.Extensions.Configuration.IConfiguration andj => configuration; OrderEditorService andk => orders; Microsoft.AspNetCore.DataProtection.IDataProtectionProvider andl => protection; Microsoft.Extensions.Logging.ILogger<OrderImportService> andm => logger; WebPreferencesStore? andn => preferences; ReportLayoutStore? ando => importLayouts; IReportRenderer? andp => importRenderer; ReportDataCatalog? andq => importReportData;
-    FormMenu _menu => menu; FormMenu _config => menu; FormMenu auth => menu; ErpIdentityService _cards => identities; ErpIdentityService users => identities; ErpDatabaseSettings _settings => settings; ErpDatabaseSettings business => settings;
+    FormMenu _menu => menu; FormMenu _config => menu; FormMenu auth => menu; ErpIdentityService _cards => identities; ErpIdentityService users => identities; ErpDatabaseSettings _settings => settings; ErpDatabaseSettings business => settings; FormMenu forms => menu; ErpIdentityService identity => identities; ErpIdentityService _identity => identities; ErpDatabaseSettings database => settings; InvoiceEditorService? invoices => importInvoices;
     static readonly JsonSerializerOptions Json = new() { PropertyNamingPolicy = JsonNamingPolicy.CamelCase };
     /// <summary>
     /// Check rejects input whose scope differs from this value, so a preview made for one user and
@@ -183,7 +184,7 @@ internal sealed partial class OrderImportService(FormMenu menu, ErpIdentityServi
         }
         q.CommandText = $"SELECT TOP(100) MalzemeId id,Kodu code,Adi name,{MaterialLookupPresentation.Columns("Malzemeler")} FROM dbo.Malzemeler WHERE {filterBody} ORDER BY Kodu,MalzemeId";
         await using var reader = await q.ExecuteReaderAsync(ct);
-        var rows = await SqlInvoiceReader.Rows(reader, ct); return new { items = rows };
+        var found = await SqlInvoiceReader.Rows(reader, ct); return new { items = found };
     }
 
     internal async Task<object> Preview(string mode, OrderImportCommand input, CancellationToken ct)

@@ -144,7 +144,7 @@ internal sealed partial class OrderImportService
             }
             await Write(c, tx, "LantekIsListesi", "Id", target is null ? 0 : Int(target, "Id"), values, ct);
         }
-        await ErpBusinessLog.Write(c, tx, andi.CommandTimeoutSeconds, andg.SirketNo, user.Id, user.UserName, 40, 1, 0, "Lantek dış kayıt aktarımı", cancellationToken: ct, remarks: added + " yeni, " + (external.Count - added) + " güncelleme.");
+        await ErpBusinessLog.Write(c, tx, andi.CommandTimeoutSeconds, andg.SirketNo, user.Id, user.UserName, 40, 1, 0, "Lantek dış kayıt aktarımı", true, ct, details: added + " yeni, " + (external.Count - added) + " güncelleme.");
         // Rights are demanded again after the writes. A right revoked during a long run still
         // leaves the transaction uncommitted.
         if (added > 0) await Demand(LantekMode, "Ekle", ct);
