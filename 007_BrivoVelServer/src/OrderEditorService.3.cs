@@ -66,6 +66,18 @@ sealed partial class OrderEditorService
         // visible. When an allowed list is empty, only blank codes match.
         OrderDocumentTypes.Get(kind); if (search?.Length > 100 || target is not ("customers" or "materials")) throw new ArgumentException("Sipariş rehberi geçersiz."); if (Demo&&target=="customers")return new{Rows=CustomerLookupReader.Demo(),HasMore=true};if(Demo)return new{Rows=target=="customers"?new[]{new{id=1,code="DEMO-C001",name="Örnek cari"}}:new[]{new{id=1,code="DEMO-M001",name="Örnek malzeme"}},HasMore=true};var context=await Authorize(kind,ct,orderId>0?"Duzenle":"Ekle");using var c=aiup.SirketBaglantisiOlustur();await c.OpenAsync(ct);if(target=="customers") {var lookupRows=await CustomerLookupReader.Read(c,aiup.SirketNo,context.Access,search??"",aiur.CommandTimeoutSeconds,ct,true,true);return new{Rows=lookupRows,HasMore=false};} var table=target=="customers"?"Cariler":"Malzemeler";var key=target=="customers"?"CariId":"MalzemeId";using var q=new SqlCommand{Connection=c,CommandTimeout=aiur.CommandTimeoutSeconds};q.Parameters.AddWithValue("@company",aiup.SirketNo);q.Parameters.AddWithValue("@search",search??"");var where="SirketKodu=@company AND ISNULL(Aktif,1)=1";if(!string.IsNullOrWhiteSpace(search))where+=" AND CHARINDEX(@search,ISNULL(Kodu,N'')+N' '+ISNULL(Adi,N''))>0"; if(target=="materials")where+=" AND ISNULL(Turu,0)<>5"; if(!context.Access.Unrestricted){var codes=q.In(context.Access.Codes,"code");var dep=q.In(context.Access.Departments,"dep");where+=" AND (BolumKodu IS NULL OR BolumKodu=N''"+(dep.Length>0?" OR BolumKodu IN("+dep+")":"")+") AND (YetkiKodu IS NULL OR YetkiKodu=N''"+(codes.Length>0?" OR YetkiKodu IN("+codes+")":"")+")"; if(target=="customers"&&context.Access.HiddenTypes.Count>0)where+=" AND (Turu IS NULL OR Turu NOT IN("+string.Join(',',context.Access.HiddenTypes)+"))";} q.CommandText=$"SELECT TOP(101) {key} id,Kodu code,Adi name,{MaterialLookupPresentation.Columns(table)} FROM dbo.{table} WHERE {where} ORDER BY Kodu,{key}";using var reader=await q.ExecuteReaderAsync(ct);var rows=await SqlInvoiceReader.Rows(reader,ct);return new{Rows=rows,HasMore=false};
     }
+    /// <summary>The serials or variants a line of this material may take, as the invoice editor lists them.</summary>
+    internal async Task<object> SpecialLineLookup(string kind, string target, int material, string? search, int orderId, CancellationToken ct)
+    {
+        if (material <= 0 || target is not ("serials" or "variants") || search?.Length > 100) throw new ArgumentException("Seri/varyant seçim türü veya malzemesi geçersiz.");
+        if (Demo) return new { rows = Array.Empty<object>() };
+        var context = await Authorize(kind, ct, orderId > 0 ? "Duzenle" : "Ekle");
+        using var c = aiup.SirketBaglantisiOlustur(); await c.OpenAsync(ct);
+        // A material of another company is refused like one outside the user's scope.
+        var m = (await Rows(c, "SELECT * FROM dbo.Malzemeler WHERE MalzemeId=@id AND SirketKodu=@company", ct, ("@id", material), ("@company", aiup.SirketNo))).SingleOrDefault() ?? throw new ErpAccessDeniedException();
+        CheckCard(m, context.Access);
+        return new { rows = await MaterialSpecialReferenceReader.Read(c, null, aiur.CommandTimeoutSeconds, aiup.SirketNo, target, material, search ?? "", ct) };
+    }
     internal async Task<object> Material(string kind, int id, int customerId, DateTime date, CancellationToken ct, int orderId = 0)
     {
         // A customer id of 0 means pricing without a customer. Dates must fall in years 1900

@@ -89,6 +89,35 @@ internal sealed partial class OrderEditorService(FormMenu menu, ErpIdentityServi
         var ctx = await Authorize("sales", ct, "Duzenle");
         if ((await WriteContext(ctx, ct)).Scope != scope) throw new ErpAccessDeniedException();
     }
+    /// <summary>
+    /// One conversion draft per selected order, each in the form SaveBatchConversion takes back; an order that cannot be
+    /// converted is listed with its message and does not stop the others. With a numbering start every item takes the
+    /// batch-prefix numbering, whose numbers are given out only while saving.
+    /// </summary>
+    internal async Task<object> BatchConversionPreview(OrderBatchPreviewInput input, InvoiceEditorService documents, CancellationToken ct)
+    {
+        if (input == null) throw new ArgumentException("Toplu sevk/faturalama için farklı alınan siparişler seçin.");
+        ValidateBatch(input.Ids, input.Target);
+        if (input.Hidden && input.Target != "invoice") throw new ArgumentException("Gizli faturalama yalnız fatura hedefindedir.");
+        if (input.Numbering != null) _ = new OrderBatchNumbering(input.Numbering, Array.Empty<string>());
+        await DemandBatchScope(input.Scope, ct);
+        var items = new List<object>();
+        foreach (var id in input.Ids)
+        {
+            ct.ThrowIfCancellationRequested();
+            try
+            {
+                var draft = JsonSerializer.SerializeToElement(await ConversionDraft("sales", id, input.Target, documents, ct, true, 0, input.SkipInactive), ConversionInputJson);
+                var item = BatchConversionInput(draft, input.Target);
+                items.Add(new { id, ok = true, item = input.Numbering == null ? item : item with { Document = item.Document with { NumberingMode = "batch-prefix" } } });
+            }
+            catch (Exception x) when (x is CardRuleException or ArgumentException or ErpAccessDeniedException or SqlException)
+            {
+                items.Add(new { id, ok = false, error = x is ErpAccessDeniedException ? "Sipariş veya hedef belge için yetkiniz yok." : x is SqlException ? "Veritabanı okuma hatası." : x.Message });
+            }
+        }
+        return new { items };
+    }
     internal async Task<object> SaveBatchConversion(OrderBatchSaveInput input, InvoiceEditorService documents, CancellationToken ct)
     {
         if (input == null || input.Items == null || !input.Confirmed || input.Items.Any(item => item == null || item.Source == null || item.Document == null))
