@@ -163,13 +163,37 @@ internal sealed partial class OrderImportService
     private string LegacyDirectory => Path.GetDirectoryName(Path.GetFullPath(configuration["Erp:LegacyExecutablePath"] ?? @"D:\Belgeler\Visual Studio 2017\Projects\Quantum Erp\Quantum Erp\bin\Debug\Quantum Erp.exe")) ?? "";
     private string LantekLibrary => configuration["Erp:LegacyLibraryPath"] ?? Path.Combine(LegacyDirectory, "Kutuphanem.dll");
     private Task<OrderImportIni> Ini(CancellationToken ct) => OrderImportIni.Load(Path.Combine(LegacyDirectory, "settings.cfg"), ct);
+    /// <summary>
+    /// Writes a mode's import settings to the ERP's settings.cfg as LantekSaveSettings does, inside the same gate and version check;
+    /// the Lantek connection keys keep their own encrypted save.
+    /// </summary>
+    internal async Task<object> SaveSettings(string mode, OrderImportSettingsSave input, CancellationToken ct)
+    {
+        var user = await Demand(mode, "Duzenle", ct);
+        if (input is null || input.Scope != Scope) throw new ErpAccessDeniedException();
+        if (input.Values is null || input.Values.Keys.Any(k => k is null || k.StartsWith("DisProgramsqlLantek/", StringComparison.OrdinalIgnoreCase))) throw new ArgumentException("Aktarım ayar anahtarı veya değeri geçersiz.");
+        await OrderImportIni.Gate.WaitAsync(ct);
+        try
+        {
+            var ini = await Ini(ct);
+            if (ini.Version != input.Version) throw new CardRuleException("ERP ayarları değişti. Yenileyin.", 409);
+            // Rights and scope are checked again just before writing, after the awaits above.
+            await Demand(mode, "Duzenle", ct);
+            if (input.Scope != Scope) throw new ErpAccessDeniedException();
+            if (input.Values.Count > 0) await ini.Save(input.Values, ct);
+            andm.LogInformation("Web App | Sipariş aktarım ayarları güncellendi | Mod {Mode} | Kullanıcı {UserId} | Şirket {CompanyId}", mode, user.Id, andg.AktifSirket.Id);
+            return new { Version = (await Ini(ct)).Version };
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { throw new CardRuleException("ERP aktarım ayarı güncellenemedi. Ayarları yenileyip kontrol edin.", 409); }
+        finally { OrderImportIni.Gate.Release(); }
+    }
 
     internal async Task<object> LantekSettings(CancellationToken ct, string mode = "lantek")
     {
         var user = await Demand(mode, "Oku", ct);
         var ini = await Ini(ct); var unsupported = new List<string>();
-        // Every key read also records its unsupported entries.
-        string S(string key, string name) { unsupported.AddRange(ini.Unsupported(key)); return ini.Text(key, name); }
+        // Every key read also records its unsupported entries: a stored value the ERP library cannot decrypt reads as empty.
+        string S(string key, string name) { try { return LantekConnection.Crypt(LantekLibrary, ini.Get("DisProgramsqlLantek", key), false, "Lantek"); } catch (CardRuleException) { unsupported.Add(name); return ""; } }
         var server = S("ad", "server"); var db = S("veritaban", "database"); var user2 = S("kulad", "user");
         var headers = S(mode == "lantek-new" ? "ontanimlikod" : "stokkodu", "materialCode");
         // Only whether a password is set is returned, never its value.
