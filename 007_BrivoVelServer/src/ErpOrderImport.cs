@@ -2,7 +2,11 @@ using BrivoVel.Application;
 
 namespace BrivoVel.Server;
 
-internal sealed record OrderImportFile(string Name, string Content);
+internal sealed record OrderImportFile(string Name, string Content)
+{
+    /// <summary>The file's extension without the dot, lower case ("xlsx", "pdf").</summary>
+    internal string Kind => Path.GetExtension(Name ?? "").TrimStart('.').ToLowerInvariant();
+}
 internal sealed record OrderImportSettingsSave(string Scope, string Version, Dictionary<string, string> Values);
 internal sealed class OrderImportIni
 {

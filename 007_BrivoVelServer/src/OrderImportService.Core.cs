@@ -83,8 +83,8 @@ internal sealed partial class OrderImportService(FormMenu menu, ErpIdentityServi
         var preferred = OrderImportRules.Default(mode, defaults.DepartmentCode, defaults.WarehouseId);
         return new
         {
-            scope = Scope, user = new { menu.AktifKullanici.Id, menu.AktifKullanici.Adi },
-            company = new { company.Id, company.Kodu, company.Adi }, mode, group = OrderImportRules.Group(mode),
+            scope = Scope, user = new { menu.AktifKullanici.Id, Adi = menu.AktifKullanici.DisplayName },
+            company = new { company.Id, Kodu = company.Code, Adi = company.Name }, mode, group = OrderImportRules.Group(mode),
             screenCode = OrderImportRules.ScreenCode(mode), createDocumentNumbers = new CustomerScreenSettingsService(menu.SistemBaglantisiOlustur, identities, configuration)
                 .Get(OrderImportRules.ScreenCode(mode)).CreateDocumentNumbers,
             defaults = new
