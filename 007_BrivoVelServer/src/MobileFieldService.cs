@@ -35,7 +35,7 @@ sealed class MobileFieldService(FormMenu menu, ErpIdentityService identities, Er
         // The line must belong to this order. A missing line is reported as access denied, not as
         // not found.
         var line = (await SqlRowReader.Read(c, null, "SELECT * FROM dbo.SiparisDetaylari WHERE SiparisId=@order AND ID=@id",
-            settings.CommandTimeoutSeconds, ct, new("@order", id), new("@id", input.Line))).SingleOrDefault() ?? throw new ErpAccessDeniedException();
+            settings.CommandTimeoutSeconds, ct, ("@order", id), ("@id", input.Line))).SingleOrDefault() ?? throw new ErpAccessDeniedException();
         // A missing or null column counts as 0.
         decimal N(string key) => Convert.ToDecimal(line.GetValueOrDefault(key) ?? 0m);
         // Discount columns Isk1 to Isk6 are passed in order. The result is only returned, and
@@ -48,7 +48,7 @@ sealed class MobileFieldService(FormMenu menu, ErpIdentityService identities, Er
     {
         using var c = menu.SistemBaglantisiOlustur(); await c.OpenAsync(ct);
         var rows = await SqlRowReader.Read(c, null, "SELECT AlinanSiparisOnayYetkisi,VerilenSiparisOnayYetkisi,YetkiSatinalmaOnay,YetkiSatisOnay,DigerYetkiFiyatTutarsalAlanlarKapali,SiparisKontrolServisiAktif FROM dbo.Kullanicilar WHERE ID=@id",
-            settings.CommandTimeoutSeconds, ct, new("@id", menu.AktifKullanici.Id));
+            settings.CommandTimeoutSeconds, ct, ("@id", menu.AktifKullanici.Id));
         // A user without a row in Kullanicilar is denied.
         return rows.SingleOrDefault() ?? throw new ErpAccessDeniedException();
     }
@@ -59,7 +59,7 @@ sealed class MobileFieldService(FormMenu menu, ErpIdentityService identities, Er
         var access = await Demand("approvals", "Oku", ct); var user = await UserOptions(ct);
         await using var sys = menu.SistemBaglantisiOlustur(); await sys.OpenAsync(ct);
         // Single throws if the active company has no row.
-        var company = (await SqlRowReader.Read(sys, null, "SELECT TumAlinanSiparislerdeOnayGerekli,TumVerilenSiparislerdeOnayGerekli FROM dbo.Sirketler WHERE ID=@id", settings.CommandTimeoutSeconds, ct, new("@id", menu.AktifSirket.Id))).Single();
+        var company = (await SqlRowReader.Read(sys, null, "SELECT TumAlinanSiparislerdeOnayGerekli,TumVerilenSiparislerdeOnayGerekli FROM dbo.Sirketler WHERE ID=@id", settings.CommandTimeoutSeconds, ct, ("@id", menu.AktifSirket.Id))).Single();
         await using var c = menu.SirketBaglantisiOlustur(); await c.OpenAsync(ct);
         var close = !menu.AktifKullanici.Admin && user["DigerYetkiFiyatTutarsalAlanlarKapali"] is true;
         var scope = Scope;
@@ -97,7 +97,7 @@ sealed class MobileFieldService(FormMenu menu, ErpIdentityService identities, Er
             // database name is bracketed with any "]" doubled because it is spliced into the SQL
             // text rather than passed as a parameter.
             var rows = await SqlRowReader.Read(c, tx, $"SELECT [{(planningKind == "purchases" ? "VerilenSiparisOnayYetkisi" : "AlinanSiparisOnayYetkisi")}] flag FROM [{system.Database.Replace("]", "]]")}].dbo.Kullanicilar WITH(HOLDLOCK) WHERE ID=@id",
-                settings.CommandTimeoutSeconds, ct, new("@id", menu.AktifKullanici.Id));
+                settings.CommandTimeoutSeconds, ct, ("@id", menu.AktifKullanici.Id));
             if (rows.SingleOrDefault()?.GetValueOrDefault("flag") is not true) throw new ErpAccessDeniedException();
         });
         return new { Ok = true };
@@ -167,7 +167,7 @@ sealed class MobileFieldService(FormMenu menu, ErpIdentityService identities, Er
             !await identities.CustomerPermission(user, permission, ct, AccessProgram(kind))) throw new ErpAccessDeniedException();
         var access = await identities.CustomersAsync(user, menu.SirketNo, ct, AccessProgram(kind));
         using var system = menu.SistemBaglantisiOlustur(); await system.OpenAsync(ct);
-        var u = (await SqlRowReader.Read(system, null, "SELECT AktifBolum FROM dbo.Kullanicilar WHERE ID=@id", settings.CommandTimeoutSeconds, ct, new("@id", user.Id))).SingleOrDefault() ?? throw new ErpAccessDeniedException();
+        var u = (await SqlRowReader.Read(system, null, "SELECT AktifBolum FROM dbo.Kullanicilar WHERE ID=@id", settings.CommandTimeoutSeconds, ct, ("@id", user.Id))).SingleOrDefault() ?? throw new ErpAccessDeniedException();
         department = Convert.ToString(u.GetValueOrDefault("AktifBolum")) ?? "";
         // A restricted user whose stored department is not allowed falls back to the first allowed
         // department. With no allowed departments the call is denied. An unrestricted user keeps
@@ -226,12 +226,12 @@ sealed class MobileFieldService(FormMenu menu, ErpIdentityService identities, Er
         using var c = menu.SirketBaglantisiOlustur(); await c.OpenAsync(ct);
         return new { Ok = true, Id = await Store(c, access).SaveBan(input, menu.AktifKullanici.Id, menu.AktifKullanici.DisplayName, ct, delete) };
     }
-    internal async Task<object> ChangeRoute(MobileRouteChange input, bool remove, CancellationToken ct)
+    internal async Task<object> ChangeRoute(MobileRouteChange input, bool delete, CancellationToken ct)
     {
-        var access = await Demand("routes", remove ? "Cikar" : "Ekle", ct);
+        var access = await Demand("routes", delete ? "Cikar" : "Ekle", ct);
         if (input.Scope != Scope) throw new CardRuleException("Kullanıcı/şirket oturumu değişti. Yeniden listeleyin.", 409);
         using var c = menu.SirketBaglantisiOlustur(); await c.OpenAsync(ct);
-        return await Store(c, access).ChangeRoute(input, menu.AktifKullanici.Id, menu.AktifKullanici.DisplayName, ct, remove);
+        return await Store(c, access).ChangeRoute(input, menu.AktifKullanici.Id, menu.AktifKullanici.DisplayName, ct, delete);
     }
     internal async Task<object> Lookup(string kind, string target, int type, string? search, CancellationToken ct)
     {
@@ -256,7 +256,7 @@ sealed class MobileFieldService(FormMenu menu, ErpIdentityService identities, Er
             using var sys = menu.SistemBaglantisiOlustur(); await sys.OpenAsync(ct);
             // The whole company row is passed as control options. SirketKodu is then overwritten
             // with the active company number.
-            var options = (await SqlRowReader.Read(sys, null, "SELECT * FROM dbo.Sirketler WHERE ID=@id", settings.CommandTimeoutSeconds, ct, new("@id", menu.AktifSirket.Id))).Single();
+            var options = (await SqlRowReader.Read(sys, null, "SELECT * FROM dbo.Sirketler WHERE ID=@id", settings.CommandTimeoutSeconds, ct, ("@id", menu.AktifSirket.Id))).Single();
             options["SirketKodu"] = menu.SirketNo;
             using var c = menu.SirketBaglantisiOlustur(); await c.OpenAsync(ct);
             var store = Store(c, access); var ids = await store.ControlCandidates(ct); var warnings = 0; var processed = 0;
