@@ -5,7 +5,6 @@ using Microsoft.AspNetCore.HttpOverrides;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.RateLimiting;
 using Microsoft.Data.SqlClient;
-using Microsoft.SqlServer.TransactSql.ScriptDom;
 using System.Data;
 using System.Data.SqlTypes;
 using System.Security.Cryptography;
@@ -234,7 +233,7 @@ FROM dbo.Malzemeler m OUTER APPLY(
         string title,
         CancellationToken ct,
         bool deleted=false,
-        string? details=null)=>ErpBusinessLog.Write(c,t,timeout,context.Scope.Company,context.Scope.UserId,context.UserName,10,context.Program=="10-1-2"?2:10,id,title,ct:ct,deleted:deleted,details:details);
+        string? details=null)=>ErpBusinessLog.Write(c,t,timeout,context.Scope.Company,context.Scope.UserId,context.UserName,10,context.Program=="10-1-2"?2:10,id,title,false,ct,deleted:deleted,details:details);
     internal async Task RegisterPrinters(
         string[] printers,
         CancellationToken ct)
@@ -337,7 +336,7 @@ internal sealed partial class RetailPosService(
         var context=await Access("Oku",ct,cashiers);
         using var connection=menu.SirketBaglantisiOlustur();await connection.OpenAsync(ct);
         bool add=await identities.CustomerPermission(menu.AktifKullanici!,"Ekle",ct,program);
-        return new{source=context.Scope,items=await new RetailPosStore(connection,context,settings.CommandTimeoutSeconds).Read(ct:ct),demo=false,permissions=new{addDelete=add,edit=await identities.CustomerPermission(menu.AktifKullanici!,"Duzenle",ct,program),delete=await identities.CustomerPermission(menu.AktifKullanici!,"Cikar",ct,program)}};
+        return new{source=context.Scope,items=await new RetailPosStore(connection,context,settings.CommandTimeoutSeconds).Read(null,ct),demo=false,permissions=new{addDelete=add,edit=await identities.CustomerPermission(menu.AktifKullanici!,"Duzenle",ct,program),delete=await identities.CustomerPermission(menu.AktifKullanici!,"Cikar",ct,program)}};
     }
     internal async Task<object> Save(RetailPosBatch input,CancellationToken ct,bool cashiers=false)
     {
@@ -362,6 +361,17 @@ internal sealed partial class RetailPosService(
     /// user or company cannot be saved or deleted.
     /// </summary>
     private static void CheckScope(RetailPosContext context,string scope){if(context.Scope!=scope)throw new BrivoVel.Application.CardRuleException("Kullanıcı/şirket oturumu değişti. Listeyi yeniden açın.");}
+    /// <summary>
+    /// Access denial gives 403, a card rule its own status and an invalid input 400, each with its
+    /// message; anything else propagates.
+    /// </summary>
+    private static async Task<IResult> Result(Func<Task<object>> action)
+    {
+        try { return Results.Json(await action(), ErpDecimalJson.Api); }
+        catch (ErpAccessDeniedException) { return Results.Problem(statusCode: 403, title: "Perakende işlemi veya şirket için yetkiniz bulunmuyor."); }
+        catch (BrivoVel.Application.CardRuleException e) { return Results.Problem(statusCode: e.Status, title: e.Message); }
+        catch (ArgumentException e) { return Results.Problem(statusCode: 400, title: e.Message); }
+    }
     internal static void Map(WebApplication app)
     {
         app.MapGet("/api/retail-pos",(RetailPosService service,CancellationToken ct)=>Result(()=>service.Open(ct)));
