@@ -37,4 +37,10 @@ public sealed record OrderLineInput(
     int[]? SerialIds = null,
     int? ProductionSerialId = null,
     int PackageDetailId = 0,
-    string? PackageVersion = "");
+    string? PackageVersion = "",
+    int ExporterReferenceId = 0,
+    int ImporterReferenceId = 0,
+    OrderMeasurement? WeightKg = null,
+    OrderMeasurement? VolumeM3 = null,
+    OrderMeasurement? GrossWeightKg = null,
+    OrderMeasurement? GrossVolumeM3 = null);

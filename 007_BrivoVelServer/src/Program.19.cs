@@ -89,6 +89,7 @@ builder.Services.AddAuthentication("Cookies")
             return Task.CompletedTask;
         };
     });
+builder.Services.AddAuthorization();
 builder.Services.AddSession(options =>
 {
     options.Cookie.Name = "BrivoVel.Company";
@@ -188,7 +189,7 @@ builder.Services.AddScoped<DashboardService>();
 builder.Services.AddScoped<ExcelEngineService>();
 builder.Services.AddScoped<ServiceReportService>();
 builder.Services.AddSingleton<ETransformationSessions>();
-builder.Services.AddScoped<FirstInstallCatalog>();
+builder.Services.AddSingleton<FirstInstallCatalog>();
 builder.Services.AddScoped<MaterialProductAnalysisRenderer>();
 builder.Services.AddScoped<BankSourceRules>();
 builder.Services.AddScoped<ClassicCashFlowStore>();
@@ -200,7 +201,7 @@ builder.Services.AddScoped<CustomerHealthStore>();
 builder.Services.AddScoped<CustomerVoucherSourceRules>();
 builder.Services.AddScoped<DailyCashFlowStore>();
 builder.Services.AddScoped<DekontSourceRules>();
-builder.Services.AddScoped<FirstInstallStore>();
+builder.Services.AddSingleton<FirstInstallStore>();
 builder.Services.AddScoped<IErpElectronicTransport, ErpElectronicBridge>();
 builder.Services.AddScoped<IncomeStatementStore>();
 builder.Services.AddScoped<MaterialFixedCostStore>();
@@ -324,6 +325,22 @@ builder.Services.AddScoped<StockStatusStore>();
 builder.Services.AddScoped<PurchaseConsoleStore>();
 builder.Services.AddScoped<SalesConsoleStore>();
 builder.Services.AddSingleton<IReportRenderer, ReportRenderer>();
+builder.Services.AddScoped<FinanceApprovalService>();
+builder.Services.AddScoped<CrmFinanceService>();
+builder.Services.AddScoped<CustomerMapService>();
+builder.Services.AddScoped<ProjectService>();
+builder.Services.AddScoped<CashConsoleService>();
+builder.Services.AddScoped<PalletReportService>();
+builder.Services.AddScoped<StockCostService>();
+builder.Services.AddScoped<StockCostStore>();
+builder.Services.AddSingleton<MaterialMovementCatalog>();
+builder.Services.AddScoped<FreeReportService>();
+builder.Services.AddScoped<FixedAssetService>();
+builder.Services.AddScoped<PanoramaService>();
+builder.Services.AddScoped<CompanyDefinitionStore>();
+builder.Services.AddScoped<CompanyDefinitionService>();
+builder.Services.AddScoped<ChequeWorkspaceService>();
+builder.Services.AddScoped<OutgoingInvoiceService>();
 builder.Services.AddScoped<ImportVoucherService>();
 builder.Services.AddScoped<ExpenseConsoleService>();
 builder.Services.AddScoped<ExpenseConsoleStore>();
@@ -343,6 +360,8 @@ var directErpLogin = builder.Environment.IsDevelopment() && builder.Configuratio
 var accessKeyPath = AccessKeyStore.FilePath(builder.Configuration, app.Environment.ContentRootPath);
 var accessKeyHash = AccessKeyBootstrap.Ensure(app.Services, builder.Configuration, app.Environment.ContentRootPath,
     accessKeyPath, app.Logger, builder.Environment.IsDevelopment(), demoMode);
+// First start: prepares SystemDb (first-install marker and administrator on an empty database) and sets whether setup is required.
+if (!demoMode && databaseSettings.Configured) { using var installScope = app.Services.CreateScope(); await installScope.ServiceProvider.GetRequiredService<FirstInstallService>().Initialize(CancellationToken.None); }
 
 app.UseResponseCompression();
 app.UseSession();
@@ -1253,6 +1272,20 @@ BudgetService.Map(app);
 DashboardService.Map(app);
 ExcelEngineEndpoints.Map(app);
 ServiceReportService.Map(app);
+FinanceApprovalEndpoints.Map(app);
+CrmEndpoints.Map(app);
+CustomerMapEndpoints.Map(app);
+ProjectEndpoints.Map(app);
+CashConsoleService.Map(app);
+PalletReportEndpoints.Map(app);
+StockCostEndpoints.Map(app);
+FreeReportService.Map(app);
+FixedAssetEndpoints.Map(app);
+PanoramaEndpoints.Map(app);
+CompanyDefinitionEndpoints.Map(app);
+ChequeWorkspaceEndpoints.Map(app);
+ChequeTrackingEndpoints.Map(app);
+OutgoingInvoiceEndpoints.Map(app);
 ImportVoucherEndpoints.Map(app);
 ExpenseConsoleService.Map(app);
 PersonnelWorkspaceEndpoints.Map(app);
