@@ -346,6 +346,7 @@ builder.Services.AddScoped<ExpenseConsoleService>();
 builder.Services.AddScoped<ExpenseConsoleStore>();
 builder.Services.AddScoped<PersonnelWorkspaceService>();
 builder.Services.AddSingleton<PersonnelWorkspaceCatalog>();
+builder.Services.AddScoped<FinanceFiveService>();
 
 var app = builder.Build();
 app.Logger.LogInformation("Web App audit enabled. FileName {FileName}, TraceId {TraceId}", WebAppAudit.FileName, WebAppAudit.TraceId);
@@ -1289,5 +1290,6 @@ OutgoingInvoiceEndpoints.Map(app);
 ImportVoucherEndpoints.Map(app);
 ExpenseConsoleService.Map(app);
 PersonnelWorkspaceEndpoints.Map(app);
+FinanceFiveService.Map(app);
 
 await app.RunAsync();
