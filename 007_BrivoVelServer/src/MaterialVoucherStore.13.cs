@@ -168,6 +168,49 @@ internal sealed partial class MaterialVoucherStore
     }
 
     /// <summary>
+    /// Preview of a save's amounts, weights and total, worked out as SaveCore works them out;
+    /// it runs without a transaction and writes nothing. With HidePrices only quantities and
+    /// weights are returned.
+    /// </summary>
+    internal async Task<object> Calculate(MaterialVoucherEdit input, CancellationToken ct)
+    {
+        MaterialVoucherEditing.Validate(input);
+        var before = input.Id > 0 ? await Snapshot(input.Id, null, ct) : null;
+        bool hidden = B(policy, "HidePrices");
+        var lines = new List<object>(); var weights = new List<MaterialVoucherWeight>(); var gross = new List<decimal>();
+        foreach (var line in input.Lines)
+        {
+            var material = await Material(line.MaterialId, null, ct);
+            var unit = await ResolveUnit(line, material, before?.Lines.SingleOrDefault(l => I(l, "ID") == line.Id), null, ct);
+            var erp = MaterialVoucherRules.Amount(new MaterialVoucherLineAmount(line.Quantity, unit.Factor, line.UnitPrice, line.ExchangeRate, line.CurrencyPrice, line.PriceBasis == "currency"));
+            weights.Add(new MaterialVoucherWeight(line.Quantity, unit.Factor, N(material, "Brm1BrutKg"), N(material, "Brm1NetKg"), N(material, "Brm1Hacim")));
+            gross.Add(erp.Gross);
+            lines.Add(hidden ? new { id = line.Id, baseQuantity = DecimalText(erp.BaseQuantity) }
+                : new { id = line.Id, baseQuantity = DecimalText(erp.BaseQuantity), unitPrice = DecimalText(erp.UnitPrice), gross = DecimalText(erp.Gross), currencyPrice = DecimalText(erp.CurrencyPrice), currencyTotal = DecimalText(erp.CurrencyTotal) });
+        }
+        var total = MaterialVoucherRules.Weights(weights, B(policy, "BirimHacimAgirlikBilgileriniAnaBrmGoreHesapla_BasitDuzen"));
+        return new { lines, total = hidden ? null : DecimalText(MaterialVoucherRules.HeaderTotal(gross, I(policy, "Bicim_GenelToplamlarVirguldenSonrakiBasamak"))),
+            grossWeight = DecimalText(total.Gross), netWeight = DecimalText(total.Net), volume = DecimalText(total.Volume) };
+    }
+
+    /// <summary>
+    /// A line moved to another unit of its card keeps its main quantity: 2 boxes of 12 become 24
+    /// pieces, and the unit prices follow the factor. With HidePrices no price is returned.
+    /// </summary>
+    internal async Task<object> ChangeUnit(MaterialVoucherUnitRequest input, CancellationToken ct)
+    {
+        var line = input?.Line ?? throw new ArgumentException("Birim satırı geçersiz.");
+        var material = await Material(line.MaterialId, null, ct);
+        var before = input.DocumentId > 0 ? await Snapshot(input.DocumentId, null, ct) : null;
+        var old = await ResolveUnit(line, material, before?.Lines.SingleOrDefault(l => I(l, "ID") == line.Id), null, ct);
+        var unit = InvoiceUnits.Read(material).SingleOrDefault(u => u.Sequence == input.UnitSequence) ?? throw new ArgumentException("Malzeme birimi bulunamadı.");
+        var quantity = DecimalText(line.Quantity * old.Factor / unit.Factor);
+        if (B(policy, "HidePrices")) return new { unitSequence = unit.Sequence, unitName = unit.Name, factor = DecimalText(unit.Factor), quantity };
+        return new { unitSequence = unit.Sequence, unitName = unit.Name, factor = DecimalText(unit.Factor), quantity,
+            unitPrice = DecimalText(line.UnitPrice / old.Factor * unit.Factor), currencyPrice = DecimalText(line.CurrencyPrice / old.Factor * unit.Factor) };
+    }
+
+    /// <summary>
     /// Preview only: it runs without a transaction and writes nothing.
     /// </summary>
     public async Task<object> Stock(MaterialVoucherStockRequest request,
