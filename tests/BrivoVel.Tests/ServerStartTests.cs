@@ -115,7 +115,6 @@ public sealed class ServerStartTests(ServerStartTests.Server server) : IClassFix
             "/api/fixed-assets", "/api/integrations/panorama/context", "/api/company-definitions", "/api/cheque-workspace/{mode}",
             "/api/cheque-tracking/{mode}",
             "/api/outgoing-invoices/{kind}/{id:int}/status",
-            "/api/import-vouchers", "/api/expense-console", "/api/personnel-workspace",
             "/api/accounting-adjustments/inflation/execute",
             "/api/import-vouchers", "/api/expense-console", "/api/personnel-workspace", "/api/finance-five/options",
         })
