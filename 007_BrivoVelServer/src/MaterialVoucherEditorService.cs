@@ -106,7 +106,7 @@ internal sealed class MaterialVoucherEditorService(FormMenu menu, ErpIdentitySer
     /// existing voucher needs Duzenle.
     /// </summary>
     internal Task<object> Open(int id, int type, bool inspect, bool copy, CancellationToken ct) =>
-        With(inspect ? "Oku" : copy || id == 0 ? "Ekle" : "Duzenle", s => s.OpenEditor(id, type, inspect, copy, ct), ct);
+        With(inspect ? "Oku" : copy || id == 0 ? "Ekle" : "Duzenle", s => s.View(id, type, inspect, copy, ct), ct);
     internal Task<object> Numbers(int type, string? department, bool electronic, CancellationToken ct) =>
         With("Oku", s => s.Numbers(type, department, electronic, ct), ct);
     internal Task<object> Lookup(string kind, string search, int material, int warehouse, CancellationToken ct) =>
@@ -128,7 +128,7 @@ internal sealed class MaterialVoucherEditorService(FormMenu menu, ErpIdentitySer
         With("Oku", s => s.ImportPrice(input.Line.MaterialId, input.Line.UnitSequence, input.Date, input.WarehouseId, input.Kind == "fifo", ct, input.Line, input.DocumentId), ct);
     internal Task<object> Stock(int material, DateTime date, int warehouse, int target, int document, int type, CancellationToken ct) =>
         With("Oku", s => s.Stock(material, date, warehouse, target, document, type, ct), ct);
-    internal Task<object> StockDetail(MaterialVoucherStockRequest input, CancellationToken ct) => With("Oku", s => s.StockDetail(input, ct), ct);
+    internal Task<object> StockDetail(MaterialVoucherStockRequest input, CancellationToken ct) => With("Oku", s => s.Stock(input, ct), ct);
     internal Task<object> Stocks(MaterialVoucherStocksRequest input, CancellationToken ct) => With("Oku", s => s.Stocks(input, ct), ct);
     internal Task<object> LocationMaterials(string? search, int warehouse, CancellationToken ct) =>
         With("Oku", s => s.LocationMaterials(search, warehouse, ct), ct);
@@ -227,7 +227,7 @@ internal sealed class MaterialVoucherEditorService(FormMenu menu, ErpIdentitySer
         // Visibility is forced to "all", and hidden prices are not allowed through regardless of
         // the request.
         var result = await new SqlMaterialMovementReader(_settings, catalog).Read(connection, access.context.Company, access.context.Access, false, false,
-            request with { Visibility = "all" }, material, ct, allowHiddenPrices: false, types);
+            request with { Visibility = "all" }, material, ct, hiddenDocumentFilter: false, types);
         return new
         {
             result, isAdmin = access.context.Admin,
