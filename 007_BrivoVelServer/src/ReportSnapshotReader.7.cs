@@ -18,7 +18,7 @@ internal sealed partial class ReportSnapshotReader
         using var transaction = (SqlTransaction)await connection.BeginTransactionAsync(System.Data.IsolationLevel.RepeatableRead, ct);
         var value = await invoices.InvoicePrintRecord(connection, transaction, InvoiceKind(input), input.DocumentId, ct);
         // Property order and names fix the JSON bytes, so changing either changes every hash.
-        var json = JsonSerializer.SerializeToUtf8Bytes(new { shared.SirketNo, shared.AktifKullanici.Id, value.Header, value.Lines });
+        var json = JsonSerializer.SerializeToUtf8Bytes(new { shared.SirketNo, shared.AktifKullanici.Id, value.Header, Lines = value.Rows });
         return Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(json));
     }
 }

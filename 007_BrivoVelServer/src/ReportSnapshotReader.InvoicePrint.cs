@@ -79,7 +79,7 @@ internal sealed partial class ReportSnapshotReader
         // Materials are cached by id, so a material repeated on several lines is read once.
         var detailColumns=ajxz.Table(mode.DataSet,mode.Member,[]).Columns;var detailColumnsVar=detailColumns;var details=new List<Dictionary<string,object?>>();long payload=0;var materialCache=new Dictionary<int,Dictionary<string,object?>>();
         // Lines are taken in ID order, so the printed order follows entry order.
-        foreach(var record in graph.Details.OrderBy(r=>Integer(r,"ID"))){
+        foreach(var record in graph.Rows.OrderBy(r=>Integer(r,"ID"))){
             int mid=Integer(record,"MalzemeId");if(!materialCache.TryGetValue(mid,out var material)){material=await One("Malzemeler","MalzemeId",mid,true);materialCache[mid]=material;}
             var row=Row(mode.Member);
             row[detailColumnsVar[0].Name]=mid;
@@ -149,8 +149,8 @@ internal sealed partial class ReportSnapshotReader
                 (i,v)=>row[detailColumnsVar[i].Name]=v);
             details.Add(row);
         }
-        var groups=graph.Details.OrderBy(r=>Integer(r,"ID")).GroupBy(r=>Text(r,"Brm")).ToArray();
-        var vatGroups=graph.Details.OrderBy(r=>Integer(r,"ID")).GroupBy(r=>InvoicePrintRules.EffectiveVat(Decimal(r,"Net"),Decimal(r,"Kdv"))).ToArray();
+        var groups=graph.Rows.OrderBy(r=>Integer(r,"ID")).GroupBy(r=>Text(r,"Brm")).ToArray();
+        var vatGroups=graph.Rows.OrderBy(r=>Integer(r,"ID")).GroupBy(r=>InvoicePrintRules.EffectiveVat(Decimal(r,"Net"),Decimal(r,"Kdv"))).ToArray();
         // The totals layouts hold 6 units, the three rates 1, 8 and 18, and 3 other rates. A
         // document that does not fit is refused rather than printed with missing totals.
         if(groups.Length>6||vatGroups.Count(g=>g.Key is not(1 or 8 or 18))>3)throw new CardRuleException("ERP fatura dizaynının birim/KDV matrah alanları bu belgeyi tam karşılamıyor; eksik toplamlı baskı hazırlanmadı.",409);
