@@ -38,4 +38,15 @@ public class InvoiceTests
         Assert.NotEmpty(IncomingInvoiceUbl.Parse(Invoice(Vat, Vat, withholding)).Blockers);
         Assert.Throws<ArgumentException>(() => IncomingInvoiceUbl.Parse(Encoding.UTF8.GetBytes($"<Invoice {Ns}><cbc:IssueDate>10.03.2025</cbc:IssueDate></Invoice>")));
     }
+
+    [Fact]
+    public void InvoiceLineTakesItsDiscountBeforeVatAndALineWithoutMaterialIsRefused()
+    {
+        var line = new InvoiceLineInput(0, 7, "ADET", 2m, 50m, 20m, [10m, 0, 0, 0, 0, 0]);
+        var input = new InvoiceEditInput("sales", 0, "", 8, "A1", new DateTime(2025, 3, 10), 1, "MRK", 1, 0, new DateTime(2025, 3, 10), "", "", "", "", "", 0m, false, [line]);
+        var amounts = InvoiceCalculations.Calculate(input);
+        Assert.Equal((100m, 10m, 90m, 18m, 108m), (amounts.Gross, amounts.Discount, amounts.Net, amounts.Tax, amounts.Total));
+        var refused = Assert.Throws<ArgumentException>(() => InvoiceCalculations.Calculate(input with { Lines = [line with { MaterialId = 0 }] }));
+        Assert.Equal("Kalem miktarını, fiyatını, KDV ve altı iskonto oranını kontrol edin.", refused.Message);
+    }
 }
