@@ -5,15 +5,15 @@ namespace BrivoVel.Server;
 
 internal sealed partial class MaterialVoucherStore
 {
-    internal async Task<object> VoucherDetails(
-        int documentId,
-        string kind,
+    internal async Task<object> Price(
         int materialId,
+        int sequence,
         DateTime date,
         int warehouseId,
-        int sequence,
-        MaterialVoucherLine? line,
-        CancellationToken ct)
+        string kind,
+        CancellationToken ct,
+        MaterialVoucherLine? line = null,
+        int documentId = 0)
     {
         // Users barred from seeing prices are refused before any material or price data is read.
         if (B(policy, "HidePrices"))

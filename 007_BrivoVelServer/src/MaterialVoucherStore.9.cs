@@ -7,7 +7,7 @@ using BrivoVel.Application;
 namespace BrivoVel.Server;
 
 sealed partial class MaterialVoucherStore{
-async Task<object?> PurchaseImport(int materialId,int sequence,MaterialVoucherLine? line,int documentId,bool fifo,int warehouseId,DateTime date,CancellationToken ct){
+internal async Task<object?> ImportPrice(int materialId,int sequence,DateTime date,int warehouseId,bool fifo,CancellationToken ct,MaterialVoucherLine? line=null,int documentId=0){
 var material=await Material(materialId,null,ct);
 var scope=InvoiceUnits.Read(material);
 var unit=scope.SingleOrDefault(x=>x.Sequence==sequence)??throw new ArgumentException("Birim seçimi geçersiz.");
