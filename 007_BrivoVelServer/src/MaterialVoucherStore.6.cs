@@ -121,7 +121,6 @@ internal sealed partial class MaterialVoucherStore
     /// </summary>
     private async Task<Dictionary<int, VoucherStockData>> StockSnapshots(MaterialVoucherStocksRequest input, CancellationToken ct, bool includeRankedWarehouses = false)
     {
-        if (input.MaterialIds is null || input.MaterialIds.Length is 0 or > 500) throw new ArgumentException("Stok malzeme listesi geçersiz.");
         var warehouse = S(await Lookup(null, "MalzemeAmbarlari", "ID", input.WarehouseId, ct), "AmbarKodu");
         var target = input.TargetWarehouseId > 0 ? S(await Lookup(null, "MalzemeAmbarlari", "ID", input.TargetWarehouseId, ct), "AmbarKodu") : null;
         var ranked = includeRankedWarehouses ? await Rows(null, "SELECT ID,RehberSira,AmbarKodu,Adi FROM dbo.MalzemeAmbarlari WHERE SirketKodu=@company AND RehberSira BETWEEN 1 AND 5 ORDER BY RehberSira,ID", ct, ("@company", aiwa.Company)) : [];
