@@ -347,6 +347,10 @@ builder.Services.AddScoped<ExpenseConsoleStore>();
 builder.Services.AddScoped<PersonnelWorkspaceService>();
 builder.Services.AddSingleton<PersonnelWorkspaceCatalog>();
 builder.Services.AddScoped<FinanceFiveService>();
+builder.Services.AddScoped<TcmbRateClient>();
+builder.Services.AddScoped<ExchangeRateSourceRules>();
+builder.Services.AddScoped<ExchangeRateService>();
+builder.Services.AddScoped<ChequeReceiptService>();
 
 var app = builder.Build();
 app.Logger.LogInformation("Web App audit enabled. FileName {FileName}, TraceId {TraceId}", WebAppAudit.FileName, WebAppAudit.TraceId);
@@ -1292,5 +1296,7 @@ ExpenseConsoleService.Map(app);
 PersonnelWorkspaceEndpoints.Map(app);
 AccountingVoucherService.MapAdjustments(app);
 FinanceFiveService.Map(app);
+ExchangeRateEndpoints.Map(app);
+ChequeReceiptEndpoints.Map(app);
 
 await app.RunAsync();

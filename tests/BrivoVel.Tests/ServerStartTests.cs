@@ -117,6 +117,7 @@ public sealed class ServerStartTests(ServerStartTests.Server server) : IClassFix
             "/api/outgoing-invoices/{kind}/{id:int}/status",
             "/api/accounting-adjustments/inflation/execute",
             "/api/import-vouchers", "/api/expense-console", "/api/personnel-workspace", "/api/finance-five/options",
+            "/api/exchange-rates", "/api/cheque-receipts/save",
         })
             Assert.Contains(route, routes);
     }
