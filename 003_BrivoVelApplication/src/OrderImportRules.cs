@@ -8,6 +8,14 @@ public static class OrderImportRules {
         "lantek-new"=>"5-5-6", "lantek" or "lantek-layouts"=>"14-8-1","vp"=>"2-2-7-3","pansis"=>"2-2-7-4","lantek-depot"=>"14-8-3","lantek-tracking"=>"14-8-2","pool"=>"2-2-7-9","excel1"=>"2-2-7-5",
         "excel2"=>"2-2-7-7","excel3"=>"2-2-7-1","rs5"=>"5-5-4","rsproduction"=>"5-5-5","pano"=>"2-2-7-11","continuous"=>"2-2-7-12","excel4"=>"2-2-7-13","settings"=>"2-2-7-10","xml3"=>"2-2-10-2", "rs"=>"14-7-1",
         _=>throw new ArgumentException("Aktarım modu bulunamadı.")};
+    /// <summary>The screen a mode opens is named by its program code.</summary>
+    public static string ScreenCode(string mode) => Program(mode);
+    public static string Group(string mode) => IsExcel(mode) ? "excel" : mode.StartsWith("lantek") ? "lantek" : mode.StartsWith("rs") ? "rs" : mode is "vp" or "pansis" ? "invoice" : "order";
+    /// <summary>File invoices start as type 8 (FileInvoiceOptions' default); orders as sales orders.</summary>
+    public static object DefaultType(string mode) => mode is "vp" or "pansis" ? 8 : "sales";
+    public static string Normalize(string mode) => (mode ?? "").Trim().ToLowerInvariant();
+    /// <summary>The first warehouse and department stand for every mode.</summary>
+    public static (string Department, int Warehouse) Default(string mode, string department, int warehouse) => (department, warehouse);
 
     /// <summary>
     /// Parses with Turkish formatting, so "1.234,5" reads as 1234.5. Text that does not parse

@@ -114,7 +114,7 @@ internal sealed partial class OrderImportService
         // above.
         await Demand(RsMode, action == "delete" ? "Cikar" : action == "start" ? "Ekle" : "Duzenle", ct);
         await transaction.CommitAsync(ct);
-        return new ErpResult<string>("RS üretim işlemi tamamlandı.");
+        return new { message = "RS üretim işlemi tamamlandı." };
     }
     /// <summary>
     /// The stages view of a production project: its positions, production steps and staff, the

@@ -116,7 +116,7 @@ sealed partial class OrderImportService
         // When the customer has no document currency, the body uses the line currency.
         InvoiceCurrencyRules.Validate(line); InvoiceCurrencyRules.Validate(body); return (line, body);
     }
-    async Task<OrderImportRow[]> GalreliaRows(OrderImportCommand input, CancellationToken ct)
+    internal static async Task<OrderImportRow[]> GalreliaRows(OrderImportCommand input, CancellationToken ct)
     {
         // Between 1 and 100 files are accepted.
         if (input.Files == null || input.Files.Length is <= 0 or > 100) throw new ArgumentException("Excel dosyalarını seçin.");
@@ -131,6 +131,30 @@ sealed partial class OrderImportService
             rows.AddRange(OrderImportRules.GalreliaRows(JsonSerializer.Deserialize<string[][]>(result.GetProperty("rows"))!, fileIndex, rows.Count));
             // The limit is checked after each file, so one file that passes 10,000 rows fails the
             // whole import.
+            if (rows.Count > 10_000) throw new ArgumentException("Bir aktarımda en fazla 10.000 kalem olabilir.");
+        }
+        if (rows.Count == 0) throw new ArgumentException("Excel dosyasında aktarılacak kalem bulunamadı.");
+        return [.. rows];
+    }
+    /// <summary>
+    /// Excel modes 1, 2 and 4: the ini's Siparisparam section names the store, order and date cells
+    /// (A1 form), the first item row and the item columns (kalempar: code, quantity, price and the
+    /// discount columns, 1-based). Each file is one order; its rows end at the first empty code.
+    /// </summary>
+    async Task<OrderImportRow[]> ExcelRows(string mode, OrderImportCommand input, OrderImportIni ini, CancellationToken ct)
+    {
+        if (input.Files == null || input.Files.Length is <= 0 or > 100) throw new ArgumentException("Excel dosyalarını seçin.");
+        var rows = new List<OrderImportRow>(); long total = 0;
+        if (!int.TryParse(ExcelSetting(ini.Values, mode, "kalembaslangic", "2"), out var first) || first < 1 || ExcelSetting(ini.Values, mode, "kalempar", "1,2,3").Split(',') is not { Length: >= 3 and <= 9 } parts || parts.Any(p => !int.TryParse(p.Trim(), out var n) || n < 1)) throw new ArgumentException("Excel aktarım ayarlarında kalem başlangıcı ve sütunlarını kontrol edin.");
+        var cols = parts.Select(p => int.Parse(p.Trim()) - 1).ToArray();
+        foreach (var (file, fileIndex) in input.Files.Select((f, i) => (f, i)))
+        {
+            var extension = Path.GetExtension(file.Name).ToLowerInvariant();
+            if ((extension is not ".xls" and not ".xlsx") || file.Content.Length > 22000000 || (total += file.Content.Length) > 22000000) throw new ArgumentException("Yalnız XLS/XLSX dosyaları yükleyin; toplam 16 MB sınırı vardır.");
+            var sheet = JsonSerializer.Deserialize<string[][]>((await OrderImportBridge.Run(new { mode = "sheet", content = file.Content, extension }, ct)).GetProperty("rows"))!;
+            string branch = Cell(sheet, ExcelSetting(ini.Values, mode, "magaza", "A1")), order = Cell(sheet, ExcelSetting(ini.Values, mode, "siparisno", "B1")), date = Cell(sheet, ExcelSetting(ini.Values, mode, "tarih", "C1"));
+            for (var r = first - 1; r < sheet.Length && ColumnText(sheet, cols, r, 0).Trim().Length > 0; r++)
+                rows.Add(new(rows.Count + 1, fileIndex.ToString(System.Globalization.CultureInfo.InvariantCulture), order, branch, date, ColumnText(sheet, cols, r, 0).Trim(), ColumnNumber(sheet, cols, r, 1), ColumnNumber(sheet, cols, r, 2), [.. Enumerable.Range(3, 6).Select(n => n < cols.Length ? ColumnNumber(sheet, cols, r, n) : 0m)]));
             if (rows.Count > 10_000) throw new ArgumentException("Bir aktarımda en fazla 10.000 kalem olabilir.");
         }
         if (rows.Count == 0) throw new ArgumentException("Excel dosyasında aktarılacak kalem bulunamadı.");

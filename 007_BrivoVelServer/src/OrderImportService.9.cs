@@ -88,7 +88,7 @@ SELECT 1 FROM dbo.Cariler x WHERE x.Kodu=h.CariKodu AND x.SirketKodu<>@company) 
                 await using(var d=new SqlCommand("DELETE dbo.ExcelSiparisAktarimHavuzDetayi WHERE ExcelSiparisAktarimHavuzKaydiId=@id;DELETE dbo.ExcelSiparisAktarimHavuzKaydi WHERE Id=@id",c,t){CommandTimeout=andi.CommandTimeoutSeconds}){d.Parameters.AddWithValue("@id",selection.Id);await d.ExecuteNonQueryAsync(ct);}
                 // The logged amount is the sum of the line totals after the five discounts,
                 // excluding VAT.
-                await ErpBusinessLog.Write(c,t,andi.CommandTimeoutSeconds,andg.SirketNo,user.Id,user.UserName,QuantumLogModule.Orders,QuantumLogProcess.Delete,selection.Id,"Excel sipariş havuzu silindi",false,ct,true,null,ErpBusinessLog.Document(row.GetValueOrDefault("GununTarihi"),row.GetValueOrDefault("SiparisNolari"),"Excel Sipariş Havuzu",details.Sum(d=>OrderImportRules.Amounts(Num(d,"Miktar"),Num(d,"BrmFiyat"),0,Enumerable.Range(1,5).Select(n=>Num(d,$"Isk{n}"))).Total),ErpBusinessLog.RecordName(row.GetValueOrDefault("CariKodu"),row.GetValueOrDefault("CariAdi")),null,null,row.GetValueOrDefault("Aciklama"),"TL (KDV hariç)"),null);
+                await ErpBusinessLog.Write(c,t,andi.CommandTimeoutSeconds,andg.SirketNo,user.Id,user.UserName,5,2,selection.Id,"Excel sipariş havuzu silindi",false,ct,true,null,ErpBusinessLog.Document(row.GetValueOrDefault("GununTarihi"),row.GetValueOrDefault("SiparisNolari"),"Excel Sipariş Havuzu",details.Sum(d=>OrderImportRules.Amounts(Num(d,"Miktar"),Num(d,"BrmFiyat"),0,Enumerable.Range(1,5).Select(n=>Num(d,$"Isk{n}"))).Total),ErpBusinessLog.RecordName(row.GetValueOrDefault("CariKodu"),row.GetValueOrDefault("CariAdi")),null,null,row.GetValueOrDefault("Aciklama"),"TL (KDV hariç)"),null);
                 continue;
             }
             if(Int(row,"PlasiyerId")<=0)throw new CardRuleException("Havuz kaydının Satış Tems(Plasiyer) kodu ERP şirketinde bulunamadı: "+Text(row,"StKodu"),409);
@@ -117,8 +117,9 @@ SELECT 1 FROM dbo.Cariler x WHERE x.Kodu=h.CariKodu AND x.SirketKodu<>@company) 
                 // With id 42 and three chunks, the numbers are HVZ-E00000042-0, HVZ-E00000042-1
                 // and HVZ-E00000042.
                 var no=part==chunks.Length-1?baseNumber:$"{baseNumber}-{part}";
+                // The pool record is marked transferred below (Aktarildi, AktarilanNo); no other link to the order is written.
                 var input2=new OrderSaveInput(Guid.NewGuid(),Scope,"sales",number.Preview,date,date,Int(row,"CariId"),department,warehouse,Int(row,"PlasiyerId"),no,"HVZ-"+Text(row,"StKodu"),"",Text(row,"Sube")+" "+Text(row,"SiparisNolari"),"",false,lines.ToArray(),false,number.Mode,number.Id,0,false,null,0,"",0,"",null,0,new(1,1),false,null,null,null,null);
-                receipts.Add(await andk.SaveImported(OrderImportRules.Program("pool"),input2,context,c,t,(tx,orderId)=>SourceLinkRules.InsertSource(c,tx,8,selection.Id,"Excel Sipariş Havuzu",orderId,"excel-sipariş-havuzu",andi.CommandTimeoutSeconds,ct),ct,companyBound:true));
+                receipts.Add(await andk.SaveImported(OrderImportRules.Program("pool"),input2,context,c,t,null,ct));
             }
             // Once Aktarildi is set, PoolRows no longer returns the record.
             await Write(c,t,"ExcelSiparisAktarimHavuzKaydi","Id",selection.Id,new(){["Aktarildi"]=true,["AktarilanNo"]=baseNumber},ct);
@@ -131,6 +132,7 @@ SELECT 1 FROM dbo.Cariler x WHERE x.Kodu=h.CariKodu AND x.SirketKodu<>@company) 
     /// <summary>
     /// Amount fields are dropped unless the user may see prices.
     /// </summary>
+    static readonly HashSet<string> RsAmountFields=new(StringComparer.OrdinalIgnoreCase){"prj_CurrencyTotal","prj_Vat"};
     static Dictionary<string,object?> RsView(Dictionary<string,object?> row,bool money)=>money?row:row.Where(p=>!RsAmountFields.Contains(p.Key)).ToDictionary(p=>p.Key,p=>p.Value);
     async Task<bool> RsMoney(ErpIdentity user,CancellationToken ct)
     {

@@ -161,7 +161,7 @@ internal sealed partial class OrderImportService
     /// </summary>
     private static Dictionary<string, object?> LantekView(Dictionary<string, object?> row, bool hide) => row.Where(p => !hide || (!p.Key.Contains("Fiyat", StringComparison.OrdinalIgnoreCase) && !p.Key.Contains("Maliyet", StringComparison.OrdinalIgnoreCase) && !p.Key.StartsWith("DIS_Nest_Cost", StringComparison.OrdinalIgnoreCase))).ToDictionary(p => p.Key, p => p.Value);
 
-    private async Task<(MaterialVoucherContext Context, Dictionary<string, object?> Flags)> LantekVoucherAccess(string permission, CancellationToken ct, string mode = "lantek-depot")
+    private async Task<(MaterialVoucherContext Demand, Dictionary<string, object?> Flags)> LantekVoucherAccess(string permission, CancellationToken ct, string mode = "lantek-depot")
     {
         var user = await Demand(mode, permission, ct);
         var access = await andh.CustomersAsync(user, andg.SirketNo, ct, OrderImportRules.Program(mode));

@@ -46,7 +46,7 @@ internal sealed partial class OrderImportService
             // lines, Item2 to the header.
             var currencies=(new InvoiceCurrency(1,1),new InvoiceCurrency(1,1));
             if(mode=="excel3")
-            {var customer=(await Read(c,tx,"SELECT * FROM dbo.Cariler WITH(HOLDLOCK) WHERE SirketKodu=@company AND CariId=@id",ct,("@company",context.Company),("@id",input.Options.CustomerId))).Single();currencies=await TahtakaleCurrencies(c,tx,context,customer,input.Options.Date,ct);}
+            {var customer=(await Read(c,tx,"SELECT * FROM dbo.Cariler WITH(HOLDLOCK) WHERE SirketKodu=@company AND CariId=@id",ct,("@company",context.Company),("@id",input.Options.CustomerId))).Single();currencies=await GalreliaCurrencies(c,tx,context,customer,input.Options.Date,ct);}
             var receipts=new List<object>();
             foreach(var(g,index) in plan.Groups.Select((g,i)=>(g,i)))
             {
@@ -99,7 +99,7 @@ internal sealed partial class OrderImportService
  // Excel modes accept neither edits nor a reorder.
  if(OrderImportRules.IsExcel(mode)&&(edits.Length>0||input.RowOrder is not null))throw new ArgumentException("Aktarım 4 kaynak Excel dosyasını okur; kalem değişikliklerini dosyada yapıp yeniden yükleyin.");
  var changes=edits.ToDictionary(e=>e.Row);var source=rows.ToDictionary(r=>r.Row);var final=new List<OrderImportRow>();
- OrderImportRow Merge(OrderImportRow row,OrderImportEdit edit)=>new(row.Row,row.SourceStamp,edit.Order??row.Order,edit.Branch??row.Branch,edit.SourceDate??row.SourceDate,edit.BarcodeKind??row.BarcodeKind,edit.Quantity??row.Quantity,edit.Price??row.Price,(edit.Discounts??row.Discounts).ToArray(),edit.Description??row.Description,edit.Vat??row.Vat,edit.Unit??row.Unit,edit.Payment??row.Payment,edit.Barcode??row.Barcode);
+ OrderImportRow Merge(OrderImportRow row,OrderImportEdit edit)=>Apply(mode,row,edit);
  // Unedited rows keep source order, and removed rows are dropped.
  foreach(var row in rows)if(!changes.TryGetValue(row.Row,out var edit))final.Add(row);else if(!edit.Removed)final.Add(Merge(row,edit));
  // Edits without a source row are new rows, allowed only in pano or continuous and with a

@@ -351,6 +351,7 @@ builder.Services.AddScoped<TcmbRateClient>();
 builder.Services.AddScoped<ExchangeRateSourceRules>();
 builder.Services.AddScoped<ExchangeRateService>();
 builder.Services.AddScoped<ChequeReceiptService>();
+builder.Services.AddScoped<OrderImportService>();
 
 var app = builder.Build();
 app.Logger.LogInformation("Web App audit enabled. FileName {FileName}, TraceId {TraceId}", WebAppAudit.FileName, WebAppAudit.TraceId);
@@ -1298,5 +1299,6 @@ AccountingVoucherService.MapAdjustments(app);
 FinanceFiveService.Map(app);
 ExchangeRateEndpoints.Map(app);
 ChequeReceiptEndpoints.Map(app);
+OrderImportEndpoints.Map(app);
 
 await app.RunAsync();
