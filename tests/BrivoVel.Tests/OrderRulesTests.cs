@@ -19,4 +19,18 @@ public class OrderRulesTests
         Assert.Equal("B1 A Aktarım", groups[0].Description);
         Assert.Throws<ArgumentException>(() => OrderImportRules.Groups("continuous", [Line("A")], new OrderImportOptions(LineLimit: 501)));
     }
+
+    // The order write (OrderSaveStore.Save, as OrderEditorService.SaveCore calls it) refuses an input that is both an update and a copy,
+    // and one from another user/company scope, before it opens a transaction.
+    [Fact]
+    public async Task Order_save_refuses_an_update_that_is_also_a_copy_and_a_foreign_scope()
+    {
+        var context = new BrivoVel.Server.OrderWriteContext("01", 1, 7, "Ali", false, new BrivoVel.Server.CustomerAccess(true, [], [], []), [], []);
+        var store = new BrivoVel.Server.OrderSaveStore(new Microsoft.Data.SqlClient.SqlConnection(), context, 30, () => { });
+        OrderSaveInput Input(int id, int copy, string scope) => new(Guid.NewGuid(), scope, "sales", "S-1", DateTime.Today, DateTime.Today, 0, "MRK", 1, 0, "", "", "", "", "", null,
+            [new OrderLineInput(5, "AD", 1, 1, 2, 10, 20, new decimal[6], MaterialVersion: new string('a', 64))], Id: id, Version: "v", CopyFromId: copy, CopyVersion: "c");
+        var both = await Assert.ThrowsAsync<ArgumentException>(() => store.Save(Input(3, 4, context.Scope), default, () => Task.CompletedTask));
+        Assert.Equal("Sipariş işlemi ve güncel kayıt sürümü gereklidir.", both.Message);
+        await Assert.ThrowsAsync<BrivoVel.Server.ErpAccessDeniedException>(() => store.Save(Input(0, 0, "8:1"), default, () => Task.CompletedTask));
+    }
 }
