@@ -351,6 +351,8 @@ builder.Services.AddScoped<TcmbRateClient>();
 builder.Services.AddScoped<ExchangeRateSourceRules>();
 builder.Services.AddScoped<ExchangeRateService>();
 builder.Services.AddScoped<ChequeReceiptService>();
+builder.Services.AddScoped<ElectronicToolsService>();
+builder.Services.AddScoped<IReportMailTransport, ReportMailTransport>();
 
 var app = builder.Build();
 app.Logger.LogInformation("Web App audit enabled. FileName {FileName}, TraceId {TraceId}", WebAppAudit.FileName, WebAppAudit.TraceId);
@@ -1298,5 +1300,6 @@ AccountingVoucherService.MapAdjustments(app);
 FinanceFiveService.Map(app);
 ExchangeRateEndpoints.Map(app);
 ChequeReceiptEndpoints.Map(app);
+ElectronicToolsEndpoints.Map(app);
 
 await app.RunAsync();
