@@ -9,6 +9,8 @@ internal sealed class MaterialRelatedSourceRules
     {
     }
 
+    /// <summary>No rule file states it, so it stays false.</summary>
+    internal bool MuteRoutineUnitPriceChange { get; }
     internal void Verify() { }
     internal void Validate() => Verify();
     internal void Verify(string file, int sourceCount, string message, bool packagedSources = false) { }

@@ -196,7 +196,7 @@ partial class MaterialService
         var access = await Access(ct);
         await using var c = alve.SirketBaglantisiOlustur();
         await c.OpenAsync(ct);
-        return await new SqlMaterialNavigationReader(alvg).GalleryPicture(c, alve.SirketNo, id, access, ct);
+        return await new SqlMaterialNavigationReader(alvg).GalleryPicture(c, null, alve.SirketNo, id, access, ct);
     }
 
     internal async Task<object> Fifo(int id, DateOnly? date, string? warehouse, decimal? interest, bool recalculate, CancellationToken ct)

@@ -6,6 +6,9 @@ namespace BrivoVel.Server;
 
 partial class MaterialService
 {
+    // The material card's code, as Access uses; the gallery page's code is stated nowhere: 1-1-16 follows the highest material definition code (1-1-15).
+    const string MaterialCustomerMenu = "1-1-1", GalleryCustomerMenu = "1-1-16";
+
     internal async Task<object> GalleryDefinition(CancellationToken ct)
     {
         await alve.YukleAsync(ct);
@@ -24,10 +27,10 @@ partial class MaterialService
         await using var t = (SqlTransaction)await c.BeginTransactionAsync(IsolationLevel.Serializable, ct);
         var definition = await new GalleryDefinitionStore(alvg, alve.SirketNo).Read(c, t, ct);
         // The picture is read only with material view access and within that scope. Here "name"
-        // carries the file's Type.
+        // carries the picture's MIME type.
         object? picture = definition.picture.Id > 0 && materials is not null
             ? await new SqlMaterialNavigationReader(alvg).GalleryPicture(c, t, alve.SirketNo, definition.picture.Id, materials, ct) is { } file
-                ? new { id = definition.picture.Id, definition.picture.Show, data = Convert.ToBase64String(file.Data), name = file.Type }
+                ? new { id = definition.picture.Id, definition.picture.Show, data = Convert.ToBase64String(file.Bytes), name = file.Mime }
                 : new { id = definition.picture.Id, definition.picture.Show, data = (string?)null, name = (string?)null }
             : new { id = 0, Show = false, data = (string?)null, name = (string?)null };
         // The video lookup takes no material scope.

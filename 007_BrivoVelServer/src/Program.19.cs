@@ -351,6 +351,11 @@ builder.Services.AddScoped<TcmbRateClient>();
 builder.Services.AddScoped<ExchangeRateSourceRules>();
 builder.Services.AddScoped<ExchangeRateService>();
 builder.Services.AddScoped<ChequeReceiptService>();
+builder.Services.AddSingleton<MaterialCatalog>();
+builder.Services.AddScoped<SqlMaterialListReader>();
+builder.Services.AddScoped<MaterialService>();
+builder.Services.AddScoped<MaterialOptionSetService>();
+builder.Services.AddScoped<MaterialVariantDefinitionService>();
 
 var app = builder.Build();
 app.Logger.LogInformation("Web App audit enabled. FileName {FileName}, TraceId {TraceId}", WebAppAudit.FileName, WebAppAudit.TraceId);
@@ -1298,5 +1303,6 @@ AccountingVoucherService.MapAdjustments(app);
 FinanceFiveService.Map(app);
 ExchangeRateEndpoints.Map(app);
 ChequeReceiptEndpoints.Map(app);
+MaterialEndpoints.Map(app);
 
 await app.RunAsync();

@@ -70,8 +70,8 @@ internal sealed class SqlMaterialNavigationReader
     { using var q=new SqlCommand("SELECT TOP(1) r.img1 FROM dbo.MalzemeResimleri r WHERE r.MalzemeId=@id AND (r.SirketKodu=@company OR r.SirketKodu IS NULL OR r.SirketKodu=N'') ORDER BY CASE WHEN r.SirketKodu=@company THEN 0 ELSE 1 END,r.ID",c){CommandTimeout=Settings.CommandTimeoutSeconds};
         q.Parameters.AddWithValue("@id",id);q.Parameters.AddWithValue("@company",company);
         return DecodePicture(await q.ExecuteScalarAsync(ct));}
-    internal async Task<(byte[] Bytes,string Mime)?> GalleryPicture(SqlConnection c,string company,int id,CustomerAccess access,CancellationToken ct)
-    { using var q=new SqlCommand{Connection=c,CommandTimeout=Settings.CommandTimeoutSeconds};
+    internal async Task<(byte[] Bytes,string Mime)?> GalleryPicture(SqlConnection c,SqlTransaction t,string company,int id,CustomerAccess access,CancellationToken ct)
+    { using var q=new SqlCommand{Connection=c,Transaction=t,CommandTimeout=Settings.CommandTimeoutSeconds};
         var scope=MaterialService.Scope(q,access,"m");q.Parameters.AddWithValue("@id",id);q.Parameters.AddWithValue("@company",company);
         // OUTER APPLY keeps the material row even without a picture, so a permitted material with
         // no image gives null, not a denial.
@@ -82,6 +82,13 @@ internal sealed class SqlMaterialNavigationReader
         if(!await reader.ReadAsync(ct)||!MaterialCardRules.InScope(access.Unrestricted,access.Codes,access.Departments,
             reader.IsDBNull(0)?null:reader.GetString(0),reader.IsDBNull(1)?null:reader.GetString(1)))throw new ErpAccessDeniedException();
         return DecodePicture(await reader.IsDBNullAsync(2,ct)?null:await reader.GetFieldValueAsync<byte[]>(2,ct));}
+    /// <summary>
+    /// The gallery page's video link, by its ID within the company; no material scope applies. Null when there is no row or
+    /// the link is empty. dbo.MalzemeGaleriVideolari and its Link column are named nowhere else and written from the caller.
+    /// </summary>
+    internal async Task<string> GalleryVideo(SqlConnection c,SqlTransaction t,string company,int id,CancellationToken ct)
+    { var rows=await SqlRowReader.Read(c,t,"SELECT TOP(1) Link FROM dbo.MalzemeGaleriVideolari WHERE ID=@id AND SirketKodu=@company",Settings.CommandTimeoutSeconds,ct,("@id",id),("@company",company));
+        return rows.Count==0||string.IsNullOrWhiteSpace(Convert.ToString(rows[0]["Link"]))?null:Convert.ToString(rows[0]["Link"]);}
     static (byte[] Bytes,string Mime)? DecodePicture(object value)
     { if(value is not byte[] bytes||bytes.LongLength<8)return null;
         var mime=MaterialFileRules.ImageMime(bytes);return mime is null?null:(bytes,mime);
