@@ -356,6 +356,11 @@ builder.Services.AddScoped<SqlMaterialListReader>();
 builder.Services.AddScoped<MaterialService>();
 builder.Services.AddScoped<MaterialOptionSetService>();
 builder.Services.AddScoped<MaterialVariantDefinitionService>();
+builder.Services.AddScoped<MaterialDeleteRules>();
+builder.Services.AddScoped<IMaterialCentralImageClient, MaterialCentralImageClient>();
+builder.Services.AddScoped<MaterialCountService>();
+builder.Services.AddScoped<ReportLayoutStore>();
+builder.Services.AddScoped<MaterialVoucherEditorService>();
 
 var app = builder.Build();
 app.Logger.LogInformation("Web App audit enabled. FileName {FileName}, TraceId {TraceId}", WebAppAudit.FileName, WebAppAudit.TraceId);

@@ -118,6 +118,7 @@ public sealed class ServerStartTests(ServerStartTests.Server server) : IClassFix
             "/api/accounting-adjustments/inflation/execute",
             "/api/import-vouchers", "/api/expense-console", "/api/personnel-workspace", "/api/finance-five/options",
             "/api/exchange-rates", "/api/cheque-receipts/save",
+            "/api/material-gallery/definition", "/api/material-vouchers/definition", "/api/material-counts",
         })
             Assert.Contains(route, routes);
     }
