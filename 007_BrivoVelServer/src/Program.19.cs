@@ -353,6 +353,16 @@ builder.Services.AddScoped<ExchangeRateService>();
 builder.Services.AddScoped<ChequeReceiptService>();
 builder.Services.AddScoped<ElectronicToolsService>();
 builder.Services.AddScoped<IReportMailTransport, ReportMailTransport>();
+builder.Services.AddSingleton<MaterialCatalog>();
+builder.Services.AddScoped<SqlMaterialListReader>();
+builder.Services.AddScoped<MaterialService>();
+builder.Services.AddScoped<MaterialOptionSetService>();
+builder.Services.AddScoped<MaterialVariantDefinitionService>();
+builder.Services.AddScoped<MaterialDeleteRules>();
+builder.Services.AddScoped<IMaterialCentralImageClient, MaterialCentralImageClient>();
+builder.Services.AddScoped<MaterialCountService>();
+builder.Services.AddScoped<ReportLayoutStore>();
+builder.Services.AddScoped<MaterialVoucherEditorService>();
 
 var app = builder.Build();
 app.Logger.LogInformation("Web App audit enabled. FileName {FileName}, TraceId {TraceId}", WebAppAudit.FileName, WebAppAudit.TraceId);
@@ -1301,5 +1311,6 @@ FinanceFiveService.Map(app);
 ExchangeRateEndpoints.Map(app);
 ChequeReceiptEndpoints.Map(app);
 ElectronicToolsEndpoints.Map(app);
+MaterialEndpoints.Map(app);
 
 await app.RunAsync();

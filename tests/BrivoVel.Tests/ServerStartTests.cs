@@ -119,6 +119,7 @@ public sealed class ServerStartTests(ServerStartTests.Server server) : IClassFix
             "/api/import-vouchers", "/api/expense-console", "/api/personnel-workspace", "/api/finance-five/options",
             "/api/exchange-rates", "/api/cheque-receipts/save",
             "/api/electronic-tools/{kind}/send",
+            "/api/material-gallery/definition", "/api/material-vouchers/definition", "/api/material-counts",
         })
             Assert.Contains(route, routes);
     }
