@@ -41,7 +41,7 @@ internal sealed partial class InvoiceEditorService
         return (InvoiceSaveReceipt)await Save(input, ct, false, null, c, tx, null, warehouses, program);
     }
 
-    private async Task<InvoiceSaveReceipt> SaveDefaultProgramXmlInvoice(InvoiceEditInput input, SqlConnection db, SqlTransaction tx, CancellationToken ct, int[] warehouses)
+    internal async Task<InvoiceSaveReceipt> SaveMelrolia(InvoiceEditInput input, SqlConnection db, SqlTransaction tx, int[] warehouses, CancellationToken ct)
     {
         input = input with { Kind = await DocumentListKind(input.Type, ct) };
         return await SaveIntegrationInvoice(input, db, tx, "98-014-05", ct, warehouses);
