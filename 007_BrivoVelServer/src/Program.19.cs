@@ -351,6 +351,9 @@ builder.Services.AddScoped<TcmbRateClient>();
 builder.Services.AddScoped<ExchangeRateSourceRules>();
 builder.Services.AddScoped<ExchangeRateService>();
 builder.Services.AddScoped<ChequeReceiptService>();
+builder.Services.AddScoped<SqlInvoiceReader>();
+builder.Services.AddScoped<InvoiceEditorService>();
+builder.Services.AddScoped<OrderEditorService>();
 
 var app = builder.Build();
 app.Logger.LogInformation("Web App audit enabled. FileName {FileName}, TraceId {TraceId}", WebAppAudit.FileName, WebAppAudit.TraceId);
