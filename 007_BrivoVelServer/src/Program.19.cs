@@ -354,6 +354,8 @@ builder.Services.AddScoped<ChequeReceiptService>();
 builder.Services.AddScoped<SqlInvoiceReader>();
 builder.Services.AddScoped<InvoiceEditorService>();
 builder.Services.AddScoped<OrderEditorService>();
+builder.Services.AddScoped<MobileFieldService>();
+builder.Services.AddScoped<IntegrationService>();
 
 var app = builder.Build();
 app.Logger.LogInformation("Web App audit enabled. FileName {FileName}, TraceId {TraceId}", WebAppAudit.FileName, WebAppAudit.TraceId);
@@ -1301,5 +1303,8 @@ AccountingVoucherService.MapAdjustments(app);
 FinanceFiveService.Map(app);
 ExchangeRateEndpoints.Map(app);
 ChequeReceiptEndpoints.Map(app);
+MobileFieldEndpoints.Map(app);
+WorkApprovalEndpoints.Map(app);
+IntegrationEndpoints.Map(app);
 
 await app.RunAsync();

@@ -118,6 +118,7 @@ public sealed class ServerStartTests(ServerStartTests.Server server) : IClassFix
             "/api/accounting-adjustments/inflation/execute",
             "/api/import-vouchers", "/api/expense-console", "/api/personnel-workspace", "/api/finance-five/options",
             "/api/exchange-rates", "/api/cheque-receipts/save",
+            "/api/mobile/approvals/{id:int}/reject", "/api/work-approvals/{kind}/{id:int}/reject", "/api/integrations/melrolia/execute",
         })
             Assert.Contains(route, routes);
     }
