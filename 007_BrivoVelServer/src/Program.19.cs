@@ -363,6 +363,11 @@ builder.Services.AddScoped<IMaterialCentralImageClient, MaterialCentralImageClie
 builder.Services.AddScoped<MaterialCountService>();
 builder.Services.AddScoped<ReportLayoutStore>();
 builder.Services.AddScoped<MaterialVoucherEditorService>();
+builder.Services.AddScoped<SqlInvoiceReader>();
+builder.Services.AddScoped<InvoiceEditorService>();
+builder.Services.AddScoped<OrderEditorService>();
+builder.Services.AddScoped<MobileFieldService>();
+builder.Services.AddScoped<IntegrationService>();
 
 var app = builder.Build();
 app.Logger.LogInformation("Web App audit enabled. FileName {FileName}, TraceId {TraceId}", WebAppAudit.FileName, WebAppAudit.TraceId);
@@ -1312,5 +1317,8 @@ ExchangeRateEndpoints.Map(app);
 ChequeReceiptEndpoints.Map(app);
 ElectronicToolsEndpoints.Map(app);
 MaterialEndpoints.Map(app);
+MobileFieldEndpoints.Map(app);
+WorkApprovalEndpoints.Map(app);
+IntegrationEndpoints.Map(app);
 
 await app.RunAsync();

@@ -120,6 +120,7 @@ public sealed class ServerStartTests(ServerStartTests.Server server) : IClassFix
             "/api/exchange-rates", "/api/cheque-receipts/save",
             "/api/electronic-tools/{kind}/send",
             "/api/material-gallery/definition", "/api/material-vouchers/definition", "/api/material-counts",
+            "/api/mobile/approvals/{id:int}/reject", "/api/work-approvals/{kind}/{id:int}/reject", "/api/integrations/melrolia/execute",
         })
             Assert.Contains(route, routes);
     }
