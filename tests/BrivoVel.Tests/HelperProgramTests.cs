@@ -68,16 +68,18 @@ public class HelperProgramTests
         Assert.Equal("[[\"Kod\",\"Miktar\"],[\"A-1\",\"1234,5\"]]", reply.GetProperty("rows").GetRawText());
     }
 
-    // OrderImportService.GalreliaRows: each file goes to 005 as { mode = "sheet", content, extension }, and its rows to OrderImportRules.GalreliaRows.
+    // OrderImportService.GalreliaRows as the excel3 preview calls it: each file goes to 005 through OrderImportBridge
+    // (Configuration/ReportRuntime beside the running program, here linked to the server's), its rows to OrderImportRules.GalreliaRows.
     [Fact]
-    public void OrderImport_reads_a_galrelia_sheet_through_the_bridge_and_numbers_rows_across_files()
+    public async Task OrderImport_reads_galrelia_files_through_the_bridge_and_numbers_rows_across_files()
     {
+        var runtime = Path.Combine(AppContext.BaseDirectory, "Configuration", "ReportRuntime");
+        if (!Directory.Exists(runtime)) { Directory.CreateDirectory(Path.GetDirectoryName(runtime)!); Directory.CreateSymbolicLink(runtime, Path.GetDirectoryName(Runtime("QuantumOrderImportBridge"))!); }
         var row = (int r, string order, string code, object quantity) => $"<row r=\"{r}\">{Cell($"A{r}", "01.02.2026")}{Cell($"B{r}", "Şube 1")}{Cell($"C{r}", order)}{Cell($"D{r}", code)}{Cell($"E{r}", "Vida")}{Cell($"F{r}", "AD")}{Cell($"G{r}", quantity)}{Cell($"H{r}", 2.5)}{Cell($"I{r}", 10)}</row>";
-        var sheet = Xlsx(("Siparis", row(1, "S-1", "M-1", 1234.5) + row(2, "S-2", "M-2", 3) + $"<row r=\"4\">{Cell("C4", "sonrası okunmaz")}</row>" + row(5, "S-3", "M-3", 1)));
-        var (exit, reply) = Run("QuantumOrderImportBridge", JsonSerializer.Serialize(new { mode = "sheet", content = sheet, extension = ".xlsx" }));
-        Assert.Equal(0, exit);
-        var rows = BrivoVel.Application.OrderImportRules.GalreliaRows(JsonSerializer.Deserialize<string[][]>(reply.GetProperty("rows"))!, 1, 3);
-        Assert.Equal(new[] { (4, "1", "S-1", "Şube 1", "M-1", 1234.5m, 2.5m, "AD"), (5, "1", "S-2", "Şube 1", "M-2", 3m, 2.5m, "AD") }, rows.Select(r => (r.Row, r.Key, r.Order, r.Branch, r.Code, r.Quantity, r.Price, r.Unit)));
+        var first = Xlsx(("Siparis", row(1, "S-1", "M-1", 1234.5) + row(2, "S-2", "M-2", 3) + $"<row r=\"4\">{Cell("C4", "sonrası okunmaz")}</row>" + row(5, "S-3", "M-3", 1)));
+        var files = new[] { new BrivoVel.Server.OrderImportFile("a.xlsx", Convert.ToBase64String(first)), new("b.xlsx", Convert.ToBase64String(Xlsx(("Siparis", row(1, "S-9", "M-9", 7))))) };
+        var rows = await BrivoVel.Server.OrderImportService.GalreliaRows(new("", new BrivoVel.Application.OrderImportOptions(), Files: files), CancellationToken.None);
+        Assert.Equal(new[] { (1, "0", "S-1", "Şube 1", "M-1", 1234.5m, 2.5m, "AD"), (2, "0", "S-2", "Şube 1", "M-2", 3m, 2.5m, "AD"), (3, "1", "S-9", "Şube 1", "M-9", 7m, 2.5m, "AD") }, rows.Select(r => (r.Row, r.Key, r.Order, r.Branch, r.Code, r.Quantity, r.Price, r.Unit)));
         Assert.Equal(new[] { 10m, 0, 0, 0, 0, 0 }, rows[0].Discounts);
     }
 

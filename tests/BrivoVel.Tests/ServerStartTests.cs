@@ -121,6 +121,7 @@ public sealed class ServerStartTests(ServerStartTests.Server server) : IClassFix
             "/api/electronic-tools/{kind}/send",
             "/api/material-gallery/definition", "/api/material-vouchers/definition", "/api/material-counts",
             "/api/mobile/approvals/{id:int}/reject", "/api/work-approvals/{kind}/{id:int}/reject", "/api/integrations/melrolia/execute",
+            "/api/order-imports/{mode}/context",
         })
             Assert.Contains(route, routes);
     }
