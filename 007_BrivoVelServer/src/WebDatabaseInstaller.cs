@@ -57,7 +57,8 @@ internal sealed class WebDatabaseInstaller(ErpDatabaseSettings settings, ILogger
         "045-WebProductionQuality",
         "046-WebStationBankReceiptLink",
         "047-WebStationImportVoucherLink",
-        "052-BusinessHours" ];
+        "052-BusinessHours",
+        "054-MaterialGalleryDefinition" ];
 
     private static readonly string[] LoginScripts =
     [
