@@ -118,6 +118,7 @@ public sealed class ServerStartTests(ServerStartTests.Server server) : IClassFix
             "/api/accounting-adjustments/inflation/execute",
             "/api/import-vouchers", "/api/expense-console", "/api/personnel-workspace", "/api/finance-five/options",
             "/api/exchange-rates", "/api/cheque-receipts/save",
+            "/api/retail-labels/{mode}", "/api/restaurant/{mode}", "/api/retail-transfer/{mode}", "/api/ncr-pos", "/api/retail-agent/machines", "/api/retail-incoming/list",
         })
             Assert.Contains(route, routes);
     }
