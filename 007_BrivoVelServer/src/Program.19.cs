@@ -363,6 +363,8 @@ builder.Services.AddScoped<RetailTransferService>();
 builder.Services.AddScoped<NcrPosService>();
 builder.Services.AddScoped<RetailAgentService>();
 builder.Services.AddScoped<RetailIncomingService>();
+builder.Services.AddScoped<TaxCodeService>();
+builder.Services.AddScoped<TaxOfficeService>();
 
 var app = builder.Build();
 app.Logger.LogInformation("Web App audit enabled. FileName {FileName}, TraceId {TraceId}", WebAppAudit.FileName, WebAppAudit.TraceId);
@@ -1316,5 +1318,7 @@ RetailTransferService.Map(app);
 NcrPosService.Map(app);
 RetailAgentService.Map(app);
 RetailIncomingService.Map(app);
+TaxCodeEndpoints.Map(app);
+TaxOfficeEndpoints.Map(app);
 
 await app.RunAsync();

@@ -119,6 +119,7 @@ public sealed class ServerStartTests(ServerStartTests.Server server) : IClassFix
             "/api/import-vouchers", "/api/expense-console", "/api/personnel-workspace", "/api/finance-five/options",
             "/api/exchange-rates", "/api/cheque-receipts/save",
             "/api/retail-labels/{mode}", "/api/restaurant/{mode}", "/api/retail-transfer/{mode}", "/api/ncr-pos", "/api/retail-agent/machines", "/api/retail-incoming/list",
+            "/api/tax-codes/{mode}", "/api/tax-offices",
         })
             Assert.Contains(route, routes);
     }
