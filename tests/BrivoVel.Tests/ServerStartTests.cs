@@ -122,6 +122,8 @@ public sealed class ServerStartTests(ServerStartTests.Server server) : IClassFix
             "/api/material-gallery/definition", "/api/material-vouchers/definition", "/api/material-counts",
             "/api/mobile/approvals/{id:int}/reject", "/api/work-approvals/{kind}/{id:int}/reject", "/api/integrations/melrolia/execute",
             "/api/order-imports/{mode}/context",
+            "/api/retail-labels/{mode}", "/api/restaurant/{mode}", "/api/retail-transfer/{mode}", "/api/ncr-pos", "/api/retail-agent/machines", "/api/retail-incoming/list",
+            "/api/tax-codes/{mode}", "/api/tax-offices",
         })
             Assert.Contains(route, routes);
     }
