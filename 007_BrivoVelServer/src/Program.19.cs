@@ -370,7 +370,6 @@ builder.Services.AddScoped<MobileFieldService>();
 builder.Services.AddScoped<IntegrationService>();
 builder.Services.AddScoped<OrderImportService>();
 builder.Services.AddScoped<ReportSnapshotReader>();
-builder.Services.AddScoped<ReportLayoutStore>();
 builder.Services.AddScoped<ReportLayoutService>();
 builder.Services.AddScoped<ReportOutputStore>();
 builder.Services.AddScoped<ReportOutputService>();
