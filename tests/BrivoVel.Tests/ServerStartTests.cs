@@ -118,6 +118,15 @@ public sealed class ServerStartTests(ServerStartTests.Server server) : IClassFix
             "/api/accounting-adjustments/inflation/execute",
             "/api/import-vouchers", "/api/expense-console", "/api/personnel-workspace", "/api/finance-five/options",
             "/api/exchange-rates", "/api/cheque-receipts/save",
+            "/api/production/series", "/api/consignment/money", "/api/dispatches/{kind}", "/api/document-line-prices/{family}",
+            "/api/production/gantt-planning", "/api/incoming-invoices", "/api/invoices/{kind}", "/api/invoice-listing/read",
+            "/api/loading-orders", "/api/material-vouchers", "/api/production/operational-work-orders", "/api/orders/{kind}",
+            "/api/personnel-mobile", "/api/personnel-vouchers", "/api/production/tree-productions", "/api/production/operations",
+            "/api/production/documents", "/api/production/panel", "/api/retail-pos", "/api/purchase-adjustments/{mode}",
+            "/api/purchase-analysis/report", "/api/purchasing-pivot/{code}/workspace", "/api/quote-contracts", "/api/report-layouts",
+            "/api/report-output/pdf", "/api/requests", "/api/sales-contracts/card", "/api/sent-electronic/{kind}",
+            "/api/service-maintenance/{mode}", "/api/sectoral/station/shifts/{id:int}/editor", "/api/production/station-work-orders",
+            "/api/weighbridge/{mode}",
         })
             Assert.Contains(route, routes);
     }
