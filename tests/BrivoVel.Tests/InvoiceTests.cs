@@ -49,4 +49,12 @@ public class InvoiceTests
         var refused = Assert.Throws<ArgumentException>(() => InvoiceCalculations.Calculate(input with { Lines = [line with { MaterialId = 0 }] }));
         Assert.Equal("Kalem miktarını, fiyatını, KDV ve altı iskonto oranını kontrol edin.", refused.Message);
     }
+
+    // The check InvoiceEditorService runs before the web editor takes a stored invoice: what it cannot keep whole blocks editing, by name.
+    [Fact]
+    public void A_cancelled_e_invoice_with_a_special_scenario_is_kept_from_the_web_editor()
+    {
+        var header = new Dictionary<string, object?> { ["Turu"] = 8, ["Durumu"] = 1, ["Efatura"] = true, ["EfaturaSenaryo"] = 2 };
+        Assert.Equal(["Özel e-belge senaryosu/tipi", "İptal/geçersiz belge"], BrivoVel.Server.InvoiceEditorService.StandardBlockers(header, []));
+    }
 }

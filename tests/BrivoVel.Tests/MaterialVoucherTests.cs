@@ -25,4 +25,13 @@ public class MaterialVoucherTests
         var weights = MaterialVoucherRules.Weights([new MaterialVoucherWeight(5, 12, 0.5m, 0.4m, 0.01m)], true);
         Assert.Equal((30m, 24m, 0.6m), (weights.Gross, weights.Net, weights.Volume));
     }
+
+    // MaterialVoucherReadStore.Validate, run before every voucher list: with prices hidden a price column is no sort key.
+    [Fact]
+    public void A_voucher_list_sorted_by_amount_is_refused_when_prices_are_hidden()
+    {
+        BrivoVel.Server.MaterialVoucherReadStore.Validate(new BrivoVel.Server.MaterialVoucherQuery(Sort: "Tutar"), false);
+        var error = Assert.Throws<ArgumentException>(() => BrivoVel.Server.MaterialVoucherReadStore.Validate(new(Sort: "Tutar"), true));
+        Assert.Equal("Malzeme fişi sorgusu geçersiz.", error.Message);
+    }
 }

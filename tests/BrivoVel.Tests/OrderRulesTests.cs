@@ -19,4 +19,14 @@ public class OrderRulesTests
         Assert.Equal("B1 A Aktarım", groups[0].Description);
         Assert.Throws<ArgumentException>(() => OrderImportRules.Groups("continuous", [Line("A")], new OrderImportOptions(LineLimit: 501)));
     }
+
+    // OrderEditorService.BatchConversionInput: a batch draft is read into a sales document for the target it was made for, and refused for another.
+    [Fact]
+    public void A_batch_conversion_draft_is_taken_for_its_own_target_only()
+    {
+        var draft = System.Text.Json.JsonDocument.Parse("""{"scope":"s","header":{"Turu":8,"CariId":3,"Tarih":"2025-03-10T00:00:00","Vade":"2025-04-10T00:00:00"},"lines":[{"MalzemeId":7,"Brm":"ADET","Miktar":2,"BrmFiyati":50,"KdvOran":20}],"orderConversion":{"id":5,"version":"v","target":"invoice","lineIds":[1]}}""").RootElement;
+        var input = BrivoVel.Server.OrderEditorService.BatchConversionInput(draft, "invoice");
+        Assert.Equal(("sales", 8, 3, 2m, 5), (input.Document.Kind, input.Document.Type, input.Document.CustomerId, input.Document.Lines[0].Quantity, input.Source.Id));
+        Assert.Equal("Sipariş hedefi uyuşmuyor.", Assert.Throws<ArgumentException>(() => BrivoVel.Server.OrderEditorService.BatchConversionInput(draft, "dispatch")).Message);
+    }
 }
