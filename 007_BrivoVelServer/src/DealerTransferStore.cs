@@ -31,7 +31,7 @@ async Task<int> Save(string table,string key,int id,Dictionary<string,object?> v
  return await Write(table,key,id,values,ct);
 }
 Task Log(int id,string description,bool add,CancellationToken ct)=>ErpBusinessLog.Write(
-    c,tx,timeout,company,actor.Id,actor.DisplayName,(byte)ErpProgramKind.OutsideConnection,LogProcessType.List,
+    c,tx,timeout,company,actor.Id,actor.DisplayName,(byte)BusinessProgram.OutsideConnection,LogProcessType.List,
     id,$"Bayi Erp Entegrasyonu · {description}",add,ct);
 Task Demand(string program,string field,CancellationToken ct)=>ErpProgramAuthorization.Demand(
     c,tx,systemDatabase,actor.Id,company,program,field,timeout,ct);
@@ -377,7 +377,7 @@ async Task Sale(Dictionary<string,object?> row,HashSet<string> seen,Cancellation
   RiskLimitConfirmed=confirmation.RiskLimitConfirmed,BelowCostConfirmed=confirmation.BelowCostConfirmed
  };
  object receipt;
- try{receipt=await invoices.Save(input,ct,transaction:tx,connection:c,lineStockWarehouses:[.. lineWarehouses]);}
+ try{receipt=await invoices.Save(input,ct,batchConnection:c,batchTransaction:tx,importedWarehouses:[.. lineWarehouses]);}
  catch(CardRuleException ex){throw new DealerInvoiceWarningException(invoiceKey,ex.Message,ex.Status);}
  savedInvoices.Add((InvoiceSaveReceipt)receipt);
  await Save("Belgeler","BelgeId",((InvoiceSaveReceipt)receipt).id,new(){["BayiClientId"]=dealer},ct);
