@@ -628,6 +628,201 @@ internal sealed partial class OnlineReconciliationStore {
     }
 
     /// <summary>
+    /// The reconciliation and survey call settings stand in the Turu 2 row, which Record reads as
+    /// id 0, as the settings test does.
+    /// </summary>
+    private async Task<OnlineMutabakatParametreleri> Parameters(SqlTransaction? tx, CancellationToken ct) => Dto<OnlineMutabakatParametreleri>(await Record("settings", 0, tx, ct));
+
+    /// <summary>
+    /// mail-send mails the record from the settings' mail server: customer and Ba/Bs with the
+    /// reconciliation PDF, which is kept as the record's document, and the reply link unless the
+    /// record asks for a reply by mail. web-send puts the record on the web reconciliation service
+    /// and web-result reads its answer back. A failed send is noted in MailHatasi; one whose outcome
+    /// is unknown goes through Uncertain, and the next send of that record needs ConfirmUncertain.
+    /// </summary>
+    internal async Task<object> Send(string mode, OnlineCommand input, IReportRenderer renderer, Func<SqlTransaction, string, Task> authorize, CancellationToken ct) {
+        if (mode is not ("customer" or "babs" or "other")) throw new CardRuleException("Gönderim modu geçersiz.", 400);
+        if (input.Id <= 0) throw new CardRuleException("Kayıt kimliği geçersiz.", 400);
+        if (input.Scope != scope) throw new CardRuleException("Oturum değişti.", 409);
+        using var tx = connection.BeginTransaction(IsolationLevel.Serializable);
+        await authorize(tx, "Duzenle");
+        var row = await Record(mode, input.Id, tx, ct);
+        var details = await Details(mode, input.Id, tx, ct);
+        if (Version(new { row, details }) != input.Version) throw new CardRuleException("Kayıt değişti; yeniden açın.", 409);
+        if (Text(row, "MailHatasi").StartsWith("Gönderim sonucu belirsiz", StringComparison.Ordinal) && !input.ConfirmUncertain)
+            throw new CardRuleException("Önceki gönderimin sonucu belirsiz. Yeniden göndermek için ayrıca onaylayın.", 409);
+        var p = await Parameters(tx, ct);
+        var table = OnlineReconciliationCatalog.Mode(mode).Table;
+        // Only the columns the record's table holds are written, as the three tables differ.
+        var values = new Dictionary<string, object?>(); void Set(string key, object? value) { if (row.ContainsKey(key)) values[key] = value; }
+        var pdf = mode == "other" || input.Action == "web-result" ? null : await Pdf(mode, row, tx, renderer, ct);
+        try {
+            if (input.Action == "mail-send") {
+                if (string.IsNullOrWhiteSpace(p.MailServer) || !int.TryParse(p.MailPort, out var port) || string.IsNullOrWhiteSpace(p.MailAdresi))
+                    throw new CardRuleException("E-posta sunucusu, portu ve adresi parametrelerde tanımlı olmalı.", 400);
+                var recipients = ReportMailTransport.Parse(Text(row, "Email"));
+                var key = Text(row, "MutabakatMailKey"); if (key == "") key = Convert.ToHexString(RandomNumberGenerator.GetBytes(16));
+                var body = new StringBuilder((mode == "customer" ? p.MailYaziAna : mode == "babs" ? p.MailYaziAnaBaBs : p.MailYaziButce) ?? "");
+                body.AppendLine().AppendLine().AppendLine("Cari: " + Text(row, "CariKodu") + " - " + Text(row, "CariAdi"));
+                if (mode == "customer") body.AppendLine("Bakiye: " + Math.Abs(Number(row, "MutabakatBakiye")).ToString("N2", CultureInfo.GetCultureInfo("tr-TR")) + " TL " + (Number(row, "MutabakatBakiye") < 0 ? "Alacak" : "Borç"));
+                if (mode == "babs") body.AppendLine(Text(row, "BaBsAy") + " " + Text(row, "BaBsYil") + " · Ba: " + Number(row, "MutabakatBaAdet") + " adet " + Number(row, "MutabakatBaTutar").ToString("N2", CultureInfo.GetCultureInfo("tr-TR")) + " TL · Bs: " + Number(row, "MutabakatBsAdet") + " adet " + Number(row, "MutabakatBsTutar").ToString("N2", CultureInfo.GetCultureInfo("tr-TR")) + " TL");
+                if (Text(row, "EmailAciklama") != "") body.AppendLine(Text(row, "EmailAciklama"));
+                if (row.GetValueOrDefault("SonYanitlamaZamani") is DateTime last) body.AppendLine("Son yanıtlama tarihi: " + last.ToString("dd.MM.yyyy"));
+                if (row.GetValueOrDefault("MailIleMutabakatIste") is not true && !string.IsNullOrWhiteSpace(p.MutabakatAdresi))
+                    body.AppendLine("Mutabakat bağlantısı: " + p.MutabakatAdresi.Trim() + (p.MutabakatAdresi.Contains('?') ? "&" : "?") + "key=" + key);
+                var smtp = new ReportSmtpSettings { Host = p.MailServer.Trim(), Port = port, Ssl = p.MailSsl == true, From = p.MailAdresi.Trim(), User = p.MailKullaniciAdi ?? "",
+                    Password = p.MailParola ?? "", Bcc = p.MailBcc ?? "", DefaultCredentials = p.UseDefaultCreadential == true };
+                var subject = (string.IsNullOrWhiteSpace(p.FirmaUnvani) ? "" : p.FirmaUnvani.Trim() + " · ") + OnlineReconciliationCatalog.Mode(mode).Title.Replace(" Online", "");
+                var transport = new ReportMailTransport(null, null);
+                if (pdf != null) await transport.SendAttachments(smtp, recipients, subject, body.ToString(), [new ReportMailAttachment("Mutabakat.pdf", pdf, "pdf")], ct);
+                else foreach (var recipient in recipients) await transport.SendText(smtp, recipient, subject, body.ToString(), ct);
+                Set("MutabakatMailKey", key); Set("MailgonderimSayisi", (int)Number(row, "MailgonderimSayisi") + 1); Set("MutabakatGonderimTuru", "E-posta");
+            } else if (input.Action is "web-send" or "web-result") {
+                if (string.IsNullOrWhiteSpace(p.WebKullaniciAdi)) throw new CardRuleException("Web mutabakat kullanıcı bilgileri parametrelerde tanımlı olmalı.", 400);
+                if (input.Action == "web-send") {
+                    var payload = new Dictionary<string, object?>(row) { ["MutabakatDosya"] = pdf ?? row.GetValueOrDefault("MutabakatDosya"), ["FirmaUnvani"] = p.FirmaUnvani };
+                    var guid = (await OnlineMutabakatSoap.Send("MutabakatGonder", p.WebKullaniciAdi, p.WebParola ?? "", null, payload, ct)).Value.Trim();
+                    if (guid == "") throw new CardRuleException("Web mutabakat yanıtı okunamadı.", 502);
+                    Set("WebGlobalId", guid); Set("WebeGonderildi", true); Set("MutabakatGonderimTuru", "Web");
+                } else {
+                    if (Text(row, "WebGlobalId") == "") throw new CardRuleException("Kayıt web'e gönderilmemiş.", 400);
+                    var answer = await OnlineMutabakatSoap.Send("MutabakatSorgula", p.WebKullaniciAdi, p.WebParola ?? "", Text(row, "WebGlobalId"), null, ct);
+                    string? Field(string name) => answer.Element(OnlineMutabakatSoap.Ns + name) is { IsEmpty: false } e ? e.Value.Trim() : null;
+                    if (Field("OnayRedDurum") is { } status) Set("OnayRedDurum", short.Parse(status, CultureInfo.InvariantCulture));
+                    if (Field("OnayRedZamani") is { } answered) Set("OnayRedZamani", System.Xml.XmlConvert.ToDateTime(answered, System.Xml.XmlDateTimeSerializationMode.Local));
+                    if (Field("OnayRedAciklamasi") is { } note) Set("OnayRedAciklamasi", note);
+                    if (Field("LinkTiklandi") is { } clicked) Set("LinkTiklandi", System.Xml.XmlConvert.ToBoolean(clicked));
+                    if (Field("LinkTiklamaZamani") is { } clickedAt) Set("LinkTiklamaZamani", System.Xml.XmlConvert.ToDateTime(clickedAt, System.Xml.XmlDateTimeSerializationMode.Local));
+                }
+            } else throw new CardRuleException("Gönderim komutu geçersiz.", 400);
+        } catch (Exception ex) when (ex is System.Net.Mail.SmtpException || ex is CardRuleException { Status: 409 or 502 }) {
+            // The service refused or failed: nothing went out, so the error is kept on the record.
+            await Write(tx, table, input.Id, new() { ["MailHatasi"] = ex.Message }, ct);
+            await Log(tx, mode, input.Id, input.Action + " · " + ex.Message, false, false, null, ct); await tx.CommitAsync(ct);
+            throw new CardRuleException(ex.Message, 502);
+        } catch (Exception ex) when (ex is OperationCanceledException or HttpRequestException or IOException) {
+            await Uncertain(mode, input.Id, tx, ct); throw;
+        }
+        if (input.Action != "web-result") {
+            Set("GonderimZamani", DateTime.Now); Set("MailHatasi", "");
+            if (pdf != null) { Set("MutabakatDosya", pdf); Set("MutabakatDosyaAdi", "Mutabakat.pdf"); Set("MutabakatDosyaTuru", "application/pdf"); }
+        }
+        if (values.Count > 0) await Write(tx, table, input.Id, values, ct);
+        await Log(tx, mode, input.Id, input.Action, false, false, null, ct); await tx.CommitAsync(ct);
+        return new { ok = true, values = values.Where(v => OnlineReconciliationCatalog.Public(v.Key)).ToDictionary() };
+    }
+
+    /// <summary>
+    /// call-start queues the AI call (a reconciliation call for a customer record, a survey call for
+    /// a survey record), call-result reads its outcome, transcript and survey answers back, and
+    /// call-cancel and call-retry hand on to the service. The external reference keeps a repeated
+    /// start of one record a single call on the service side.
+    /// </summary>
+    internal async Task<object> Call(string mode, OnlineCommand input, string sourceSystem, Func<SqlTransaction, string, Task> authorize, CancellationToken ct) {
+        if (mode is not ("customer" or "survey")) throw new CardRuleException("Arama modu geçersiz.", 400);
+        if (input.Id <= 0) throw new CardRuleException("Kayıt kimliği geçersiz.", 400);
+        if (input.Scope != scope) throw new CardRuleException("Oturum değişti.", 409);
+        using var tx = connection.BeginTransaction(IsolationLevel.Serializable);
+        await authorize(tx, "Duzenle");
+        var row = await Record(mode, input.Id, tx, ct);
+        var details = await Details(mode, input.Id, tx, ct);
+        if (Version(new { row, details }) != input.Version) throw new CardRuleException("Kayıt değişti; yeniden açın.", 409);
+        var p = await Parameters(tx, ct);
+        var error = AramaMutabakatApiIstemcisi.ParametreHataMesaji(p);
+        if (error != null) throw new CardRuleException(error, 400);
+        var survey = mode == "survey"; var guid = Text(row, "AramaQueryGuid");
+        if (input.Action != "call-start" && guid == "") throw new CardRuleException("Kayıt için arama başlatılmamış.", 400);
+        var values = new Dictionary<string, object?>(); void Set(string key, object? value) { if (row.ContainsKey(key)) values[key] = value; }
+        using var api = new AramaMutabakatApiIstemcisi(p.AramaApiAdresi, p.AramaTenantId, p.AramaWriterKey);
+        try {
+            switch (input.Action) {
+                case "call-start": {
+                    if (survey && OnlineAnketSema.AramaSonucuBekliyor(Dto<OnlineAnketArama>(row))) throw new CardRuleException("Bu kaydın araması sürüyor; sonucu bekleyin.", 409);
+                    var phone = AramaMutabakatApiIstemcisi.TelefonaE164(survey ? Text(row, "Telefon") : Text(row, "MutabakatTelNo") != "" ? Text(row, "MutabakatTelNo") : Text(row, "Tel"));
+                    if (string.IsNullOrEmpty(phone)) throw new CardRuleException("Geçerli telefon girin.", 400);
+                    var call = new AramaMutabakatOlusturIstek { TenantId = p.AramaTenantId.Trim(), SourceSystem = sourceSystem, CallingCompanyName = p.FirmaUnvani.Trim(),
+                        CallPurpose = survey ? AramaMutabakatApiIstemcisi.CallPurposeSurvey : AramaMutabakatApiIstemcisi.CallPurposeReconciliation,
+                        ExternalReference = survey && Text(row, "ExternalReference") != "" ? Text(row, "ExternalReference")
+                            : survey ? AramaMutabakatApiIstemcisi.AnketExternalReferenceOlustur(company, input.Id) : AramaMutabakatApiIstemcisi.ExternalReferenceOlustur(company, input.Id),
+                        CustomerCode = Text(row, "CariKodu"), CustomerName = Text(row, "CariAdi"), PhoneNumber = phone };
+                    if (survey) call.SurveyQuestions = OnlineAnketSema.ApiSorularinaCevir(OnlineAnketSema.SorulariJsonDan(Text(row, "SorularJson")));
+                    else {
+                        // The fixed currency balance goes when the record holds one, else the TRY balance.
+                        var fx = row.GetValueOrDefault("GuncelBakiyeDovizli") != null && Text(row, "GuncelBakiyeDovizTuru").Trim().Length == 3;
+                        var balance = fx ? Number(row, "GuncelBakiyeDovizli") : Number(row, "MutabakatBakiye");
+                        call.ReconciliationDate = row.GetValueOrDefault("MutabakatTarihi") is DateTime date ? date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) : null;
+                        call.Balance = Math.Abs(balance); call.Currency = fx ? Text(row, "GuncelBakiyeDovizTuru").Trim().ToUpperInvariant() : "TRY"; call.BalanceDirection = balance < 0 ? "Credit" : "Debit";
+                    }
+                    var created = api.Olustur(call);
+                    var text = AramaMutabakatApiIstemcisi.GorevDurumuYazi(created.Status, null, created.AttemptCount, null, null, null);
+                    Set("AramaQueryGuid", created.QueryGuid.ToString()); Set("YzDurumu", text == "" ? "Kuyrukta" : text); Set("TaskStatus", created.Status);
+                    Set("AttemptCount", created.AttemptCount); Set("GonderimZamani", DateTime.Now); Set("MutabakatGonderimTuru", "Arama");
+                    break;
+                }
+                case "call-result": {
+                    var result = api.SonucGetir(guid);
+                    Set("YzDurumu", AramaMutabakatApiIstemcisi.GorevDurumuYazi(result)); Set("TaskStatus", result.TaskStatus); Set("DetailResult", result.DetailResult); Set("AttemptCount", result.AttemptCount);
+                    if (AramaMutabakatApiIstemcisi.TerminalGorev(result.TaskStatus)) {
+                        var transcript = AramaMutabakatApiIstemcisi.TranskriptMetni(api.Transkript(guid));
+                        Set("AramaTranskript", transcript);
+                        if (row.GetValueOrDefault("SonucZamani") == null) Set("SonucZamani", DateTime.Now);
+                        if (survey) {
+                            var questions = OnlineAnketSema.SorulariJsonDan(Text(row, "SorularJson"));
+                            await SaveAnswers(input.Id, OnlineAnketSema.CevaplariKaynaktanSec(result.SurveyAnswers, transcript, questions), questions, tx, ct);
+                        }
+                    }
+                    break;
+                }
+                case "call-cancel": api.Iptal(guid); Set("YzDurumu", "İptal"); Set("TaskStatus", "Cancelled"); break;
+                case "call-retry": api.TekrarDene(guid); Set("YzDurumu", "Tekrar zamanlandı"); Set("TaskStatus", "RetryScheduled"); break;
+                default: throw new CardRuleException("Arama komutu geçersiz.", 400);
+            }
+        } catch (InvalidOperationException ex) {
+            // The client's messages carry the service's status and text, with the key masked.
+            throw new CardRuleException(ex.Message, 502);
+        }
+        if (values.Count > 0) await Write(tx, OnlineReconciliationCatalog.Mode(mode).Table, input.Id, values, ct);
+        await Log(tx, mode, input.Id, input.Action, false, false, null, ct); await tx.CommitAsync(ct);
+        return new { ok = true, values };
+    }
+
+    /// <summary>
+    /// The transcript document of a customer or survey call. The service's parts, result and record
+    /// are read when the call settings are usable; when the service can't be read the document is
+    /// built from the transcript stored on the record, with a note saying so.
+    /// </summary>
+    internal async Task<object> Transcript(string mode, int id, CancellationToken ct, string sourceSystem) {
+        if (mode is not ("customer" or "survey")) throw new CardRuleException("Transkript modu geçersiz.", 400);
+        var row = await Record(mode, id, null, ct);
+        var p = await Parameters(null, ct);
+        var guid = Text(row, "AramaQueryGuid");
+        List<AramaMutabakatTranskriptParca>? parts = null; AramaMutabakatSonuc? result = null; AramaMutabakatKayit? record = null; string? note = null;
+        if (guid != "" && AramaMutabakatApiIstemcisi.ParametreHataMesaji(p) == null) {
+            using var api = new AramaMutabakatApiIstemcisi(p.AramaApiAdresi, p.AramaTenantId, p.AramaWriterKey);
+            try { record = api.KayitGetir(guid); result = api.SonucGetir(guid); parts = api.Transkript(guid); }
+            catch (Exception ex) when (ex is InvalidOperationException or HttpRequestException or TaskCanceledException) { note = "Arama servisi okunamadı; kayıtlı transkript gösteriliyor. " + ex.Message; }
+        }
+        var text = mode == "survey"
+            ? OnlineAnketSema.TranskriptBelgesiOlustur(Dto<OnlineAnketArama>(row), parts, result, record, p.AramaTenantId, p.AramaApiAdresi, p.FirmaUnvani, DateTimeOffset.Now, note, sourceSystem)
+            : AramaMutabakatApiIstemcisi.TranskriptBelgesiOlustur(Dto<OnlineCariHesapMutabakati>(row), parts, result, record, p.AramaTenantId, p.AramaApiAdresi, p.FirmaUnvani, DateTimeOffset.Now, note, sourceSystem);
+        return new { id, text };
+    }
+
+    /// <summary>
+    /// The call's recording, read with the admin (reader) key: the service refuses it to the writer key.
+    /// </summary>
+    internal async Task<byte[]> Recording(string mode, int id, CancellationToken ct) {
+        if (mode is not ("customer" or "survey")) throw new CardRuleException("Ses kaydı modu geçersiz.", 400);
+        var row = await Record(mode, id, null, ct);
+        if (Text(row, "AramaQueryGuid") == "") throw new CardRuleException("Kayıt için arama yapılmamış.", 404);
+        var p = await Parameters(null, ct);
+        if (string.IsNullOrWhiteSpace(p.AramaAdminKey)) throw new CardRuleException("Ses kaydı için parametrelerde Admin anahtarı tanımlı olmalı.", 400);
+        using var api = new AramaMutabakatApiIstemcisi(p.AramaApiAdresi, p.AramaTenantId, p.AramaAdminKey);
+        try { return api.SesKaydiIndir(Text(row, "AramaQueryGuid")); }
+        catch (InvalidOperationException ex) { throw new CardRuleException(ex.Message, 502); }
+    }
+
+    /// <summary>
     /// Uses CancellationToken.None so the error note, the log and the commit of the caller's
     /// transaction still go through after the request is cancelled.
     /// </summary>
