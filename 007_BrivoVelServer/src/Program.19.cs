@@ -351,6 +351,14 @@ builder.Services.AddScoped<TcmbRateClient>();
 builder.Services.AddScoped<ExchangeRateSourceRules>();
 builder.Services.AddScoped<ExchangeRateService>();
 builder.Services.AddScoped<ChequeReceiptService>();
+builder.Services.AddScoped<OnlineReconciliationService>();
+builder.Services.AddScoped<ProductionDocumentService>();
+builder.Services.AddSingleton<DealerCatalog>();
+builder.Services.AddScoped<SqlInvoiceReader>();
+builder.Services.AddScoped<InvoiceEditorService>();
+builder.Services.AddScoped<DealerService>();
+builder.Services.AddScoped<AccountingPostingService>();
+builder.Services.AddScoped<RiskAnalysisService>();
 
 var app = builder.Build();
 app.Logger.LogInformation("Web App audit enabled. FileName {FileName}, TraceId {TraceId}", WebAppAudit.FileName, WebAppAudit.TraceId);
@@ -1298,5 +1306,10 @@ AccountingVoucherService.MapAdjustments(app);
 FinanceFiveService.Map(app);
 ExchangeRateEndpoints.Map(app);
 ChequeReceiptEndpoints.Map(app);
+OnlineReconciliationEndpoints.Map(app);
+OperationalProductionEndpoints.Map(app);
+DealerEndpoints.Map(app);
+AccountingPostingService.Map(app);
+RiskAnalysisEndpoints.Map(app);
 
 await app.RunAsync();

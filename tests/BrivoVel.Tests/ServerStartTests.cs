@@ -118,6 +118,8 @@ public sealed class ServerStartTests(ServerStartTests.Server server) : IClassFix
             "/api/accounting-adjustments/inflation/execute",
             "/api/import-vouchers", "/api/expense-console", "/api/personnel-workspace", "/api/finance-five/options",
             "/api/exchange-rates", "/api/cheque-receipts/save",
+            "/api/online-reconciliation/{mode}/call", "/api/production/operational-productions", "/api/dealers/transfer",
+            "/api/accounting-posting/execute", "/api/risk-analysis/analyze",
         })
             Assert.Contains(route, routes);
     }
