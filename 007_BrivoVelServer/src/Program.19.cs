@@ -409,6 +409,14 @@ builder.Services.AddScoped<RetailAgentService>();
 builder.Services.AddScoped<RetailIncomingService>();
 builder.Services.AddScoped<TaxCodeService>();
 builder.Services.AddScoped<TaxOfficeService>();
+builder.Services.AddScoped<OnlineReconciliationService>();
+builder.Services.AddScoped<ProductionDocumentService>();
+builder.Services.AddSingleton<DealerCatalog>();
+builder.Services.AddScoped<SqlInvoiceReader>();
+builder.Services.AddScoped<InvoiceEditorService>();
+builder.Services.AddScoped<DealerService>();
+builder.Services.AddScoped<AccountingPostingService>();
+builder.Services.AddScoped<RiskAnalysisService>();
 
 var app = builder.Build();
 app.Logger.LogInformation("Web App audit enabled. FileName {FileName}, TraceId {TraceId}", WebAppAudit.FileName, WebAppAudit.TraceId);
@@ -1400,5 +1408,10 @@ ServiceMaintenanceEndpoints.Map(app);
 StationShiftService.Map(app);
 StationWorkOrderEndpoints.Map(app);
 WeighbridgeEndpoints.Map(app);
+OnlineReconciliationEndpoints.Map(app);
+OperationalProductionEndpoints.Map(app);
+DealerEndpoints.Map(app);
+AccountingPostingService.Map(app);
+RiskAnalysisEndpoints.Map(app);
 
 await app.RunAsync();

@@ -133,6 +133,8 @@ public sealed class ServerStartTests(ServerStartTests.Server server) : IClassFix
             "/api/report-output/pdf", "/api/requests", "/api/sales-contracts/card", "/api/sent-electronic/{kind}",
             "/api/service-maintenance/{mode}", "/api/sectoral/station/shifts/{id:int}/editor", "/api/production/station-work-orders",
             "/api/weighbridge/{mode}",
+            "/api/online-reconciliation/{mode}/call", "/api/production/operational-productions", "/api/dealers/transfer",
+            "/api/accounting-posting/execute", "/api/risk-analysis/analyze",
         })
             Assert.Contains(route, routes);
     }
