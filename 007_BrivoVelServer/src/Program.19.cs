@@ -410,13 +410,9 @@ builder.Services.AddScoped<RetailIncomingService>();
 builder.Services.AddScoped<TaxCodeService>();
 builder.Services.AddScoped<TaxOfficeService>();
 builder.Services.AddScoped<OnlineReconciliationService>();
-builder.Services.AddScoped<ProductionDocumentService>();
 builder.Services.AddSingleton<DealerCatalog>();
-builder.Services.AddScoped<SqlInvoiceReader>();
-builder.Services.AddScoped<InvoiceEditorService>();
 builder.Services.AddScoped<DealerService>();
 builder.Services.AddScoped<AccountingPostingService>();
-builder.Services.AddScoped<RiskAnalysisService>();
 
 var app = builder.Build();
 app.Logger.LogInformation("Web App audit enabled. FileName {FileName}, TraceId {TraceId}", WebAppAudit.FileName, WebAppAudit.TraceId);
