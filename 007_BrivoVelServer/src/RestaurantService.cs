@@ -9,7 +9,7 @@ namespace BrivoVel.Server;
 /// <summary>
 /// Her mutasyonda ilgili komut yetkisi tekrar sınanır.
 /// </summary>
-internal sealed partial class RestaurantService(
+internal sealed class RestaurantService(
     FormMenu menu,
     ErpIdentityService identities,
     ErpDatabaseSettings settings,
@@ -228,6 +228,21 @@ internal sealed partial class RestaurantService(
         await new RestaurantStore(factory, context, settings.CommandTimeoutSeconds).CompletePrint(job, ct);
     }
 
+    internal static void Map(WebApplication app)
+    {
+        app.MapGet("/api/restaurant/{mode}", async (string mode, RestaurantService s, CancellationToken ct) =>
+            await RetailAgentService.Result(() => s.Open(mode, ct)));
+        app.MapPost("/api/restaurant/{mode}/batch", async (string mode, RestaurantBatch input, RestaurantService s, CancellationToken ct) =>
+            await RetailAgentService.Result(() => s.Save(mode, input, ct)));
+        app.MapPost("/api/restaurant/{mode}/delete", async (string mode, RestaurantDelete input, RestaurantService s, CancellationToken ct) =>
+            await RetailAgentService.Result(() => s.Delete(mode, input, ct)));
+        app.MapPost("/api/restaurant/jobs/print", async (RestaurantPrintRequest input, RestaurantService s, ReportOutputService reports, CancellationToken ct) =>
+            await RetailAgentService.Result(() => s.Print(input, reports, ct)));
+        app.MapPost("/api/restaurant/production/preview", async (RestaurantProductionRequest input, RestaurantService s, CancellationToken ct) =>
+            await RetailAgentService.Result(() => s.Production(input, false, ct)));
+        app.MapPost("/api/restaurant/production/apply", async (RestaurantProductionRequest input, RestaurantService s, CancellationToken ct) =>
+            await RetailAgentService.Result(() => s.Production(input, true, ct)));
+    }
 }
 
 /// <summary>

@@ -4,7 +4,7 @@ using BrivoVel.Application;
 
 namespace BrivoVel.Server;
 
-internal sealed partial class RetailLabelService(FormMenu menu, ErpIdentityService identities, ErpDatabaseSettings settings, Microsoft.Extensions.Configuration.IConfiguration configuration, RetailAgentQueue queue, ReportOutputService reports)
+internal sealed class RetailLabelService(FormMenu menu, ErpIdentityService identities, ErpDatabaseSettings settings, Microsoft.Extensions.Configuration.IConfiguration configuration, RetailAgentQueue queue, ReportOutputService reports)
 {
     private bool Demo => !settings.Configured || configuration.GetValue<bool>("Platform:ForceDemo");
     private static string Program(string mode) => mode switch { "queue" => "10-1-2", "quick" => "10-2-10", _ => throw new ArgumentException("Etiket ekranı geçersiz.") };
@@ -172,6 +172,14 @@ internal sealed partial class RetailLabelService(FormMenu menu, ErpIdentityServi
         await using var connection = menu.SirketBaglantisiOlustur();
         await connection.OpenAsync(ct);
         await new RetailLabelStore(connection, context, settings.CommandTimeoutSeconds).Complete(job, ct);
+    }
+    internal static void Map(Microsoft.AspNetCore.Builder.WebApplication app)
+    {
+        app.MapGet("/api/retail-labels/{mode}", async (string mode, DateTime? from, DateTime? to, RetailLabelService service, CancellationToken ct) => await RetailAgentService.Result(() => service.Open(mode, from, to, ct)));
+        app.MapGet("/api/retail-labels/{mode}/designs", async (string mode, int materialId, RetailLabelService service, CancellationToken ct) => await RetailAgentService.Result(() => service.Designs(mode, materialId, ct)));
+        app.MapPost("/api/retail-labels/{mode}/delete", async (string mode, RetailLabelDelete input, RetailLabelService service, CancellationToken ct) => await RetailAgentService.Result(() => service.Delete(mode, input, ct)));
+        app.MapPost("/api/retail-labels/{mode}/print", async (string mode, RetailLabelPrint input, RetailLabelService service, CancellationToken ct) => await RetailAgentService.Result(() => service.Print(mode, input, ct)));
+        app.MapPost("/api/retail-labels/{mode}/printers", async (string mode, RetailLabelPrinters input, RetailLabelService service, CancellationToken ct) => await RetailAgentService.Result(() => service.RegisterPrinters(mode, input, ct)));
     }
 }
 
