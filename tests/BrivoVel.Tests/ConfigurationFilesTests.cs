@@ -42,6 +42,7 @@ public sealed class ConfigurationFilesTests(ServerStartTests.Server server) : IC
         ["dynamic-purchases"] = ["mode=purchases", "fields/*/field", "chartTypes", "sectors", "uses", "invoiceSelect", "dispatchSelect"],
         ["dynamic-sales"] = ["fields/*/field", "chartTypes", "sectors", "uses", "invoiceSelect", "dispatchSelect"],
         ["export-voucher-columns"] = [],
+        ["export-reports"] = ["type=1/sql", "type=2/sql", "type=3/sql", "type=4/sql"],
         ["fixed-assets"] = ["columns/FormDemirbaslar", "fields/key=Turu/options", "standards"],
         ["foreign-trade-operations"] = ["catalog/kind=warehouse", "catalog/kind=warehouse-costs", "catalog/kind=transit", "catalog/kind=import-costs", "catalog/kind=imports/columns", "packages/*/code", "packages/*/name"],
         ["foreign-trade-standards"] = ["delivery/*/code", "transport/*/code"],
