@@ -8,7 +8,7 @@ internal sealed partial class MaterialService{
         if(id<0)throw new ArgumentException("Malzeme kimliği geçersiz.");
         // Id 0 opens an empty card; any other id must match exactly one demo row or a 404 is
         // raised. Demo cards are never editable.
-        if(Demo) {var demoValues=id==0?new Dictionary<string,object?>():DemoRows().SingleOrDefault(row=>Convert.ToInt32(row["Kimlik"])==id)??throw new CardRuleException("Örnek kart bulunamadı.",404);return Card(id,demoValues,data.Data.Fields,false,true,[],null,false);}
+        if(Demo) {var demoValues=id==0?new Dictionary<string,object?>():DemoRows().SingleOrDefault(row=>Convert.ToInt32(row["id"])==id)??throw new CardRuleException("Örnek kart bulunamadı.",404);return Card(id,demoValues,data.Data.Fields,false,true,[],null,false);}
         var access=await Access(ct);using var connection=db.SirketBaglantisiOlustur();await connection.OpenAsync(ct);
         var schema=await Schema(connection,null,"Malzemeler",ct);
         var values=id==0?new Dictionary<string,object?>():await Row(connection,null,id,access,false,ct);

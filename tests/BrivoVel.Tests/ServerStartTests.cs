@@ -89,6 +89,19 @@ public sealed class ServerStartTests(ServerStartTests.Server server) : IClassFix
     }
 
     [Fact]
+    public async Task Sample_material_card_opens_and_an_unknown_one_is_not_found()
+    {
+        using var client = Client();
+        Assert.Equal(HttpStatusCode.NoContent, (await client.PostAsJsonAsync("/api/auth/login", new { accessKey = "test-access-key" })).StatusCode);
+        var card = await client.GetAsync("/api/materials/2");
+        Assert.Equal(HttpStatusCode.OK, card.StatusCode);
+        Assert.Contains("ÖRNEK-002", await card.Content.ReadAsStringAsync());
+        var missing = await client.GetAsync("/api/materials/99");
+        Assert.Equal(HttpStatusCode.NotFound, missing.StatusCode);
+        Assert.Contains("Örnek kart bulunamadı.", await missing.Content.ReadAsStringAsync());
+    }
+
+    [Fact]
     public void Every_part_is_mapped()
     {
         var routes = server.Services.GetRequiredService<EndpointDataSource>().Endpoints.OfType<RouteEndpoint>().Select(e => "/" + e.RoutePattern.RawText?.TrimStart('/')).ToHashSet();
@@ -134,7 +147,7 @@ public sealed class ServerStartTests(ServerStartTests.Server server) : IClassFix
             "/api/service-maintenance/{mode}", "/api/sectoral/station/shifts/{id:int}/editor", "/api/production/station-work-orders",
             "/api/weighbridge/{mode}",
             "/api/online-reconciliation/{mode}/call", "/api/production/operational-productions", "/api/dealers/transfer",
-            "/api/accounting-posting/execute", "/api/risk-analysis/analyze",
+            "/api/accounting-posting/execute", "/api/risk-analysis/analyze", "/api/purchase-disputes",
         })
             Assert.Contains(route, routes);
     }
