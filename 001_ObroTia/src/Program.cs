@@ -170,7 +170,8 @@ public static class ElectronicBridge
   {
    TransportBindingElement t12=u.Scheme==Uri.UriSchemeHttps?(TransportBindingElement)new HttpsTransportBindingElement():new HttpTransportBindingElement();
    t12.MaxReceivedMessageSize=30000000;
-   var b12=new CustomBinding(new BindingElement[]{new TextMessageEncodingBindingElement(MessageVersion.Soap12,Encoding.UTF8),t12});
+   var e12=new TextMessageEncodingBindingElement(MessageVersion.Soap12,Encoding.UTF8);e12.ReaderQuotas.MaxArrayLength=30000000;e12.ReaderQuotas.MaxStringContentLength=30000000;
+   var b12=new CustomBinding(new BindingElement[]{e12,t12});
    b12.OpenTimeout=t;b12.SendTimeout=t;b12.ReceiveTimeout=t;return b12;
   }
   var b=new BasicHttpBinding(u.Scheme==Uri.UriSchemeHttps?messageCredentials?BasicHttpSecurityMode.TransportWithMessageCredential:BasicHttpSecurityMode.Transport:BasicHttpSecurityMode.None)
