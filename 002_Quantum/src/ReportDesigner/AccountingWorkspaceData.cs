@@ -102,9 +102,9 @@ namespace Quantum.ReportDesigner
                     // Absent or null values leave the cell as DBNull.
                     if (token == null || token.Type == JTokenType.Null) continue;
                     if (column.DataType == typeof(decimal))
-                        target[column] = decimal.Parse(token.ToString(), CultureInfo.InvariantCulture);
+                        target[column] = decimal.Parse(((JValue)token).ToString(CultureInfo.InvariantCulture), CultureInfo.InvariantCulture);
                     else if (column.DataType == typeof(DateTime))
-                        target[column] = DateTime.Parse(token.ToString(), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
+                        target[column] = InvoiceTaxWorkbook.Date(token);
                     else if (column.DataType == typeof(int))
                     {
                         int value;
@@ -144,7 +144,7 @@ namespace Quantum.ReportDesigner
                             // A numeric column whose value does not parse with invariant culture
                             // falls back to text.
                             if (!header && (bool?)columns[columnIndex]["numeric"] == true
-                                && decimal.TryParse(token.ToString(), NumberStyles.Number,
+                                && decimal.TryParse((token as JValue)?.ToString(CultureInfo.InvariantCulture), NumberStyles.Number,
                                     CultureInfo.InvariantCulture, out number))
                             {
                                 target.SetValue(number);

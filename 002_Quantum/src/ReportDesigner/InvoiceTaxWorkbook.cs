@@ -31,7 +31,7 @@ namespace Quantum.ReportDesigner
                     JToken value = item[column.ColumnName];
                     // A missing or null value leaves DBNull. A non-numeric value in a decimal
                     // column throws.
-                    if (value != null && value.Type != JTokenType.Null) row[column] = column.DataType == typeof(decimal) ? decimal.Parse(value.ToString(), CultureInfo.InvariantCulture) : column.DataType == typeof(DateTime) ? Date(value) : value.ToString();
+                    if (value != null && value.Type != JTokenType.Null) row[column] = column.DataType == typeof(decimal) ? decimal.Parse(((JValue)value).ToString(CultureInfo.InvariantCulture), CultureInfo.InvariantCulture) : column.DataType == typeof(DateTime) ? Date(value) : value.ToString();
                 }
                 table.Rows.Add(row);
             }
@@ -70,7 +70,7 @@ namespace Quantum.ReportDesigner
                         JToken value = item[field];
                         Cell cell = sheet.Cells[row, col + 1];
                         if (value == null || value.Type == JTokenType.Null) cell.Value = CellValue.Empty;
-                        else if ((bool?)columns[col]["numeric"] == true && decimal.TryParse(value.ToString(), NumberStyles.Number, CultureInfo.InvariantCulture, out decimal number)) { cell.SetValue(number); cell.NumberFormat = "#,##0.00"; }
+                        else if ((bool?)columns[col]["numeric"] == true && decimal.TryParse((value as JValue)?.ToString(CultureInfo.InvariantCulture), NumberStyles.Number, CultureInfo.InvariantCulture, out decimal number)) { cell.SetValue(number); cell.NumberFormat = "#,##0.00"; }
                         else cell.SetValue(value.ToString());
                     }
                     row++;
