@@ -355,8 +355,8 @@ public class AccountingWorkspacePage : System.Web.UI.Page
         chart.DataSource = pivot;
         chart.SeriesTemplate.ChangeView((ViewType)Enum.Parse(typeof(ViewType), chartType.SelectedValue));
         chart.SeriesTemplate.ArgumentScaleType = ScaleType.Qualitative;
-        // When checked, the chart reads pivot columns as series instead of rows.
-        chart.PivotGridDataSourceOptions.RetrieveDataByColumns = rowsAsSeries.Checked;
+        // When checked, the chart reads pivot rows as series instead of columns.
+        chart.PivotGridDataSourceOptions.RetrieveDataByColumns = !rowsAsSeries.Checked;
         pivot.OptionsChartDataSource.ProvideRowGrandTotals = rowTotals.Checked;
         pivot.OptionsChartDataSource.ProvideColumnGrandTotals = columnTotals.Checked;
         chart.DataBind();
