@@ -384,7 +384,7 @@ namespace Quantum.ReportDesigner {
                     var arguments = coordinates.Skip(2).Take(2).Select(x => x.Replace("\"", "")).ToArray();
                     var result = ExcelWorkbookMailbox.Call((int)definition["id"], true, arguments, out error);
                     using(var table = Table(result)) {
-                        var target = book.Worksheets.ActiveWorksheet;
+                        var target = sheet;
                         if(table.Rows.Count > 0) {
                             // The header row takes row r, so the last data row has index r + count
                             // and must stay below 1048576. The columns c .. c+count-1 must stay
