@@ -96,7 +96,7 @@ namespace Quantum.ReportDesigner
                 {
                     PropertyName = col.ColumnName,
                     DisplayName = BrivoVel.Shared.DashboardXmlPolicy.Caption(col.ColumnName),
-                    ColumnType = col.DataType == typeof(DateTime) ? FilterControlColumnType.DateTime : col.DataType == typeof(decimal) ? FilterControlColumnType.Decimal : FilterControlColumnType.String
+                    ColumnType = col.DataType == typeof(DateTime) ? FilterControlColumnType.DateTime : Numeric(col) && Type.GetTypeCode(col.DataType) <= TypeCode.UInt64 ? FilterControlColumnType.Integer : Numeric(col) ? FilterControlColumnType.Decimal : FilterControlColumnType.String
                 });
                 form.Controls.Add(filter); form.Controls.Add(Action("Koşulu Uygula", delegate {
                     // An invalid expression throws before anything is written, so no bad filter is
