@@ -122,12 +122,12 @@ namespace Quantum.ReportDesigner
                 bool excelEngine = scope.ContainsKey("kind") && Convert.ToString(scope["kind"]) == "excel-engine";
                 // Excel-engine scopes may open no .aspx page other than ExcelEngine.aspx, and
                 // other scopes may not open it. Non-.aspx paths are not limited here.
-                if ((excelEngine && path.EndsWith(".aspx", StringComparison.OrdinalIgnoreCase) && path != "~/ExcelEngine.aspx") || (!excelEngine && path == "~/ExcelEngine.aspx")) { Deny(c); return; }
+                if ((excelEngine && path.EndsWith(".aspx", StringComparison.OrdinalIgnoreCase) && !string.Equals(path, "~/ExcelEngine.aspx", StringComparison.OrdinalIgnoreCase)) || (!excelEngine && string.Equals(path, "~/ExcelEngine.aspx", StringComparison.OrdinalIgnoreCase))) { Deny(c); return; }
                 bool accountingEngine = scope.ContainsKey("kind") && Convert.ToString(scope["kind"]).StartsWith("accounting-", StringComparison.Ordinal);
-                if ((accountingEngine && path.EndsWith(".aspx", StringComparison.OrdinalIgnoreCase) && path != "~/Accounting.aspx") || (!accountingEngine && path == "~/Accounting.aspx")) { Deny(c); return; }
+                if ((accountingEngine && path.EndsWith(".aspx", StringComparison.OrdinalIgnoreCase) && !string.Equals(path, "~/Accounting.aspx", StringComparison.OrdinalIgnoreCase)) || (!accountingEngine && string.Equals(path, "~/Accounting.aspx", StringComparison.OrdinalIgnoreCase))) { Deny(c); return; }
                 // Dashboard scopes are kept off the report designer page and handlers, and other
                 // scopes are kept off Dashboard.aspx.
-                if ((dashboardSession && (path == "~/Default.aspx" || path == "~/DXXRD.axd" || path == "~/DXXRDV.axd" || path == "~/DXQB.axd")) || (!dashboardSession && path == "~/Dashboard.aspx")) { Deny(c); return; }
+                if ((dashboardSession && (string.Equals(path, "~/Default.aspx", StringComparison.OrdinalIgnoreCase) || string.Equals(path, "~/DXXRD.axd", StringComparison.OrdinalIgnoreCase) || string.Equals(path, "~/DXXRDV.axd", StringComparison.OrdinalIgnoreCase) || string.Equals(path, "~/DXQB.axd", StringComparison.OrdinalIgnoreCase))) || (!dashboardSession && string.Equals(path, "~/Dashboard.aspx", StringComparison.OrdinalIgnoreCase))) { Deny(c); return; }
                 if (accountingEngine) { Thread.CurrentThread.CurrentCulture = CultureInfo.GetCultureInfo("tr-TR"); Thread.CurrentThread.CurrentUICulture = CultureInfo.GetCultureInfo("tr-TR"); }
                 c.Items["QuantumDesignerNativeIis"] = nativeIis;
                 c.Items["QuantumDesignerSession"] = session.ToString("N"); c.Items["QuantumDesignerDirectory"] = directory; c.Items["QuantumDesignerCompany"] = company; c.Items["QuantumDesignerUser"] = user.ToString();
