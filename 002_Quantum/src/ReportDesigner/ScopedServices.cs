@@ -60,7 +60,7 @@ namespace Quantum.ReportDesigner
                     builder.TryGetValue("Trust Server Certificate", out trust);
                 var parameters = new MsSqlConnectionParameters(
                     Convert.ToString(server), Convert.ToString(database), Convert.ToString(user), Convert.ToString(password),
-                    integrated != null && Convert.ToBoolean(integrated) ? MsSqlAuthorizationType.Windows : MsSqlAuthorizationType.SqlServer);
+                    integrated != null && (Convert.ToString(integrated).Trim().Equals("SSPI", StringComparison.OrdinalIgnoreCase) || Convert.ToBoolean(integrated)) ? MsSqlAuthorizationType.Windows : MsSqlAuthorizationType.SqlServer);
                 if (encrypt != null)
                 {
                     string mode = Convert.ToString(encrypt);
