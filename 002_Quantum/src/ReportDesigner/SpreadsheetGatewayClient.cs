@@ -40,7 +40,7 @@ namespace Quantum.ReportDesigner
                 var form=document.getElementById('__FORM__');
                 if(!form)return;
                 document.addEventListener('submit',function(event){
-                    if(event.target!==form)return;
+                    if(event.target!==form||event.defaultPrevented)return;
                     event.preventDefault();
                     send(event.submitter);
                 });
@@ -74,7 +74,7 @@ namespace Quantum.ReportDesigner
                         });
                         var body=new FormData(form);
                         if(button&&button.name)body.set(button.name,button.value);
-                        var response=await fetch(location.href,{method:'POST',headers:{'X-Quantum-Client':'local-web'},body:body});
+                        var response=await fetch(form.action,{method:'POST',headers:{'X-Quantum-Client':'local-web'},body:body});
                         if(!response.ok){
                             var problem=await response.json().catch(function(){return {};});
                             throw Error(problem.title||problem.error||'Çalışma tablosu isteği tamamlanamadı ('+response.status+').');
