@@ -45,7 +45,7 @@ public sealed partial class MuhasebeDenetimMotoru
             Aylar = filtre.Aylar.OrderBy(a => a).ToList(),
             Sure = DateTime.Now - basla,
             Gruplar = _gruplar.Values.ToList(),
-            Bulgular = _bulgular
+            Bulgular = _bulgular.ToList()
         };
 
         foreach (var grup in sonuc.Gruplar)
