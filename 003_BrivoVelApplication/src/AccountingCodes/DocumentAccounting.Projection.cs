@@ -35,12 +35,13 @@ public sealed partial class DocumentAccountingProjection
         Hesapid = 0; Hesapkodu = ""; Hesapadi = "";
         // The batch must have a kind; Turu.Value throws when it is null.
         var belgeAciklama = CekSenetBordro_Turu_SozelGetir(belgem.Turu.Value);
-        // Kinds 1 and 2 set this text afresh for each movement. The other kinds append to whatever
-        // it already holds.
+        // Kinds 1 and 2 set this text afresh for each movement. The other kinds append to it,
+        // starting from an empty text for each movement.
         var satirAciklama = "";
         // A movement whose kind or operation matches no branch contributes no rows.
         foreach (var bordrohareket in bordro)
         {
+            satirAciklama = "";
             var customer = kyn.Cariler.Where(cari => cari.CariId == bordrohareket.CariId).FirstOrDefault();
             var banka2 = kyn.BankaHesaplari.Where(bank => bank.ID == bordrohareket.BankaId).FirstOrDefault();
             Cekler cek = null;
@@ -344,7 +345,7 @@ public sealed partial class DocumentAccountingProjection
                     // fallbacks below use that bank rather than the movement's.
                     banka2 = kyn.BankaHesaplari.Where(bank => bank.ID == cek.TahsileCikilanBankaHesapId).FirstOrDefault();
                     var cekkodu = kyn.MuhasebeHesapPlani.Where(p => p.Id == bordrohareket.MuhasebeHesapId && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
-                    if (cekkodu == null)
+                    if (cekkodu == null && banka2 != null)
                         cekkodu = kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, banka2.MuhasebeKoduCek, "Kod") && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
                     var kartvesiraadi = "";
                     // banka2 may be null here; the catch then leaves the description empty.
@@ -354,7 +355,7 @@ public sealed partial class DocumentAccountingProjection
                     }
                     catch { }
                     var muhasebeid = kyn.MuhasebeHesapPlani.Where(p => p.Id == bordrohareket.MuhasebeHesapId2 && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
-                    if (muhasebeid == null)
+                    if (muhasebeid == null && banka2 != null)
                         muhasebeid = kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, banka2.MuhasebeKoduNakit, "Kod") && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
                     satirAciklama = satirAciklama + " " + kartvesiraadi;
 
@@ -820,13 +821,13 @@ public sealed partial class DocumentAccountingProjection
                 }
 
 
-                // Operation 4 works from the movement's bank. Its MuhasebeKoduSenet account is
-                // debited and, as the fallback for the second row, its MuhasebeKoduNakit account
+                // Operation 4 works from the movement's bank. Its MuhasebeKoduNakit account is
+                // debited and, as the fallback for the second row, its MuhasebeKoduSenet account
                 // is credited.
                 if (belgem.IslemBordroTuru == 4)
                 {
-                    var bankamuhasebe = banka2.MuhasebeKoduSenet;
-                    var bankatlhesabi = banka2.MuhasebeKoduNakit;
+                    var bankamuhasebe = banka2.MuhasebeKoduNakit;
+                    var bankatlhesabi = banka2.MuhasebeKoduSenet;
                     var kartvesiraadi = banka2.HesapAdi + ",Hesabına " + senet.No + " Senedin Bankada Tahsili ";
                     var muhasebeid = kyn.MuhasebeHesapPlani.Where(p => p.Id == bordrohareket.MuhasebeHesapId2 && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
                     if (muhasebeid == null)
