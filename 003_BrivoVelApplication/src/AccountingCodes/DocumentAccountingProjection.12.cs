@@ -25,7 +25,7 @@ public sealed partial class DocumentAccountingProjection
         if (cari1 != null)
             carigrupkodu = cari1.GrupKodu == null ? "" : cari1.GrupKodu;
         Malzeme malzeme = ((IEnumerable<Malzeme>) this.kyn.Malzemeler).Where<Malzeme>((Func<Malzeme, bool>) (m => m.MalzemeId == MalzemeId)).FirstOrDefault<Malzeme>();
-        string kategorikodu = malzeme.Kategorikodu == null ? "" : malzeme.Kategorikodu;
+        string kategorikodu = malzeme == null || malzeme.Kategorikodu == null ? "" : malzeme.Kategorikodu;
         // The first step matches every key: customer group, category, project, warehouse and VAT
         // rate. Moving a step higher in the chain changes which row wins whenever more than one
         // row could apply.
