@@ -364,6 +364,11 @@ public sealed partial class DocumentAccountingProjection
                             HataYaz(belgem.No + " Numaralı Banka Fişinde Muhasebe Kodu Eksik Satırları Var  Banka  Hesabı. Banka :" + banka.HesapAdi);
                             hatakont++;
                         }
+                        else if (bahkahareket.Komisyon > 0 && serbestmuhmasraf == null)
+                        {
+                            HataYaz(belgem.No + " Numaralı Banka Fişinde Muhasebe Kodu Eksik Satırları Var  Masraf  Hesabı. Banka :" + banka.HesapAdi);
+                            hatakont++;
+                        }
                     }
                     if (hatakont==0)
                     {
@@ -846,7 +851,7 @@ public sealed partial class DocumentAccountingProjection
                         kod.Alacak = bahkahareket.Alacak.Value;
                         kod.Borc = bahkahareket.Borc.Value;
                         // Commission goes on whichever side the movement carries. It is added to
-                        // Alacak when that is positive, otherwise to Borc. Example: Alacak 500
+                        // Alacak when that is positive, otherwise it is taken off Borc. Example: Alacak 500
                         // with commission 5 becomes a credit of 505.
                         if (kod.Alacak > 0)
                         {
@@ -854,7 +859,7 @@ public sealed partial class DocumentAccountingProjection
                         }
                         else
                         {
-                            kod.Borc = kod.Borc + komisyon;
+                            kod.Borc = kod.Borc - komisyon;
                         }
                         kod.Aciklama = bahkahareket.Aciklama;
                         kod.HesapId = serbestmuh.Id;
@@ -1171,8 +1176,8 @@ public sealed partial class DocumentAccountingProjection
                     aciklama = aciklama + banka.HesapAdi + "," + banka.HesapKodu + " Hesaptan Kredi Taksidi Ödeme ";
                     // The bank account is the outflow movement's MuhasebeHesapId within this
                     // company, or else the bank card code picked by HesapTuru. If neither
-                    // resolves, muhid stays 0 and the line is still added with HesapId 0. This
-                    // mode logs no missing-account error.
+                    // resolves, muhid stays 0, an error is logged after the three lines are built
+                    // and nothing is saved.
                     var serbestmuh = kyn.MuhasebeHesapPlani.Where(p => p.Id == serbestmuhasebeIdBanka && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
                     int muhid = 0;
                     if (serbestmuh == null)
@@ -1324,6 +1329,11 @@ public sealed partial class DocumentAccountingProjection
                         KarsiHesapId = karsihesapFaiz,
                         ProjeKoduId = fis
                     });
+                    if (har.Any(h => h.HesapId == 0))
+                    {
+                        hata = true;
+                        HataYaz(belgem.No + " Numaralı Banka Fişinde Muhasebe Kodu Eksik Satırları Var  Kredi Taksit Hesabı. Banka :" + banka.HesapAdi);
+                    }
                 }
                 else
                 {
