@@ -39,8 +39,8 @@ namespace BrivoVel.Application.AccountingCodes
                     }
 
                     var satir = new MuhasebeFisDetayi();
-                    var hesapbul = kyn.MuhasebeHesapPlani.Where(s => s.Kod == detay.MuhasebeAmortismanHesabi).FirstOrDefault();
-                    var hesapkarsibul = kyn.MuhasebeHesapPlani.Where(s => s.Kod == detay.MuhasebeAmortismanHesabiGideri).FirstOrDefault();
+                    var hesapbul = kyn.MuhasebeHesapPlani.Where(s => s.Kod == detay.MuhasebeAmortismanHesabi && StringEqual(s.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                    var hesapkarsibul = kyn.MuhasebeHesapPlani.Where(s => s.Kod == detay.MuhasebeAmortismanHesabiGideri && StringEqual(s.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
 
                     if (hesapbul != null)
                     {
