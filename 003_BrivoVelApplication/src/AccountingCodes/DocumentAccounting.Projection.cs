@@ -73,9 +73,9 @@ public sealed partial class DocumentAccountingProjection
                 hareketDovizKuru = senet.DovizKuru ?? 0M;
             }
 
-            // The movement's own positive currency number overrides the instrument's; with
-            // neither, currency 1 is used.
-            if (bordrohareket.DovizTuru != null && bordrohareket.DovizTuru > 0)
+            // The movement's own currency number overrides the instrument's when it is above 1;
+            // with neither, currency 1 is used.
+            if (bordrohareket.DovizTuru != null && bordrohareket.DovizTuru > 1)
                 dovizTurNo = bordrohareket.DovizTuru.Value;
             var dovizturu2 = kyn.Dovizturleri.Where(dov => dov.DovizTuru == dovizTurNo).FirstOrDefault();
             // A currency number with no Dovizturleri row still yields a code: "TRY" for 1,

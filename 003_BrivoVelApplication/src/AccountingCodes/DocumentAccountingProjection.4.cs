@@ -115,12 +115,12 @@ namespace BrivoVel.Application.AccountingCodes
 
                     var tutar = kalem.Tutar ?? decimal.Zero;
 
-                    // A positive currency amount or type on the movement overrides whatever was
-                    // taken from the cheque or note.
+                    // A positive currency amount or a set currency type (above 1) on the movement
+                    // overrides whatever was taken from the cheque or note.
                     if (kalem.DovizTutari.HasValue && kalem.DovizTutari.Value > decimal.Zero)
                         kaynak.DovizTutari = kalem.DovizTutari.Value;
 
-                    if (kalem.DovizTuru.HasValue && kalem.DovizTuru.Value > 0)
+                    if (kalem.DovizTuru.HasValue && kalem.DovizTuru.Value > 1)
                         kaynak.DovizTuru = kalem.DovizTuru.Value;
 
                     // The rate is derived from the local amount over the currency amount, e.g.
