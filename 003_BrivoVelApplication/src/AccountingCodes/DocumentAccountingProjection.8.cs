@@ -85,7 +85,7 @@ namespace BrivoVel.Application.AccountingCodes
                     // The counter account uses MuhasebeHesapId2 first. If that finds nothing, it
                     // falls back to the current account's MuhasebeKodu.
                     MuhasebeHesapPlani mhs242621 = kyn.MuhasebeHesapPlani.Where(p => p.Id == bahkahareket.MuhasebeHesapId2 && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
-                    if (mhs242621 == null)
+                    if (mhs242621 == null && carim != null)
                     {
                         mhs242621 = kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, carim.MuhasebeKodu, "Kod") && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
                     }
@@ -121,7 +121,7 @@ namespace BrivoVel.Application.AccountingCodes
                         Borc = vBorc,
                         Alacak = vAlacak,
                         DovizTutari = vdovizTutari,
-                        DovizTuru = (string)dovtur.MerkezBankasıKodu,
+                        DovizTuru = dovtur == null ? "TRY" : (string)dovtur.MerkezBankasıKodu,
                         Tipi = "Banka",
                         HesapId = HesapId,
                         KalemTuru = 0,
@@ -181,7 +181,7 @@ namespace BrivoVel.Application.AccountingCodes
                         Borc = vBorc,
                         Alacak = vAlacak,
                         DovizTutari = vdovizTutari,
-                        DovizTuru = (string)dovtur.MerkezBankasıKodu,
+                        DovizTuru = dovtur == null ? "TRY" : (string)dovtur.MerkezBankasıKodu,
                         Tipi = "Cari",
                         HesapId = HesapId,
                         KalemTuru = 1,
@@ -242,7 +242,7 @@ namespace BrivoVel.Application.AccountingCodes
                             Borc = vBorc,
                             Alacak = vAlacak,
                             DovizTutari = vKomisyonDoviz,
-                            DovizTuru = (string)dovtur.MerkezBankasıKodu,
+                            DovizTuru = dovtur == null ? "TRY" : (string)dovtur.MerkezBankasıKodu,
                             Tipi = "Komisyon Masraf",
                             HesapId = HesapId,
                             KalemTuru = 6,
@@ -445,7 +445,7 @@ namespace BrivoVel.Application.AccountingCodes
                         Borc = vBorc,
                         Alacak = vAlacak,
                         DovizTutari = vvvvt,
-                        DovizTuru = (string)dovtur.MerkezBankasıKodu,
+                        DovizTuru = dovtur == null ? "TRY" : (string)dovtur.MerkezBankasıKodu,
                         Tipi = "Banka",
                         HesapId = HesapId,
                         KalemTuru = 0,
@@ -483,8 +483,8 @@ namespace BrivoVel.Application.AccountingCodes
                                 Aciklama = vAciklam,
                                 Borc = (decimal)bahkahareket.Komisyon,
                                 Alacak = 0,
-                                DovizTutari = (decimal)bahkahareket.Komisyon / (decimal)bahkahareket.DovizKuru,
-                                DovizTuru = (string)dovtur.MerkezBankasıKodu,
+                                DovizTutari = bahkahareket.DovizKuru > 0 ? (decimal)bahkahareket.Komisyon / (decimal)bahkahareket.DovizKuru : 0m,
+                                DovizTuru = dovtur == null ? "TRY" : (string)dovtur.MerkezBankasıKodu,
                                 Tipi = "Komisyon Masraf",
                                 HesapId = HesapId,
                                 KalemTuru = 5,
@@ -623,7 +623,7 @@ namespace BrivoVel.Application.AccountingCodes
                         Borc = 0.0m,
                         Alacak = krediAlacak,
                         DovizTutari = krediAlacakDoviz,
-                        DovizTuru = (string)dovtur.MerkezBankasıKodu,
+                        DovizTuru = dovtur == null ? "TRY" : (string)dovtur.MerkezBankasıKodu,
                         Tipi = "Banka",
                         HesapId = HesapId,
                         KalemTuru = 0,
@@ -638,7 +638,7 @@ namespace BrivoVel.Application.AccountingCodes
                     HesapAdi = "";
                     // The fallback for the interest account comes from the loan's interest service
                     // card, through its MuhasebeHesapAlis code.
-                    Malzeme fizmt = kyn.Malzemeler.Where(bank => bank.MalzemeId == (int?)kredi.HizmetKartiIdFaiz).FirstOrDefault();
+                    Malzeme fizmt = kredi == null ? null : kyn.Malzemeler.Where(bank => bank.MalzemeId == (int?)kredi.HizmetKartiIdFaiz).FirstOrDefault();
                     banka47muhasebekodu = "";
                     try { banka47muhasebekodu = fizmt.MuhasebeHesapAlis; } catch { }
                     // From here on the description is replaced, not appended, so each of the last
@@ -666,7 +666,7 @@ namespace BrivoVel.Application.AccountingCodes
                         Borc = vborcfaiz,
                         Alacak = 0.0m,
                         DovizTutari = vborcfaizdoviz,
-                        DovizTuru = (string)dovtur.MerkezBankasıKodu,
+                        DovizTuru = dovtur == null ? "TRY" : (string)dovtur.MerkezBankasıKodu,
                         Tipi = "Komisyon Vergi",
                         HesapId = HesapId,
                         KalemTuru = 0,
@@ -725,7 +725,7 @@ namespace BrivoVel.Application.AccountingCodes
                         Borc = bankaBorc,
                         Alacak = 0.0m,
                         DovizTutari = bankaBorcDoviz,
-                        DovizTuru = (string)dovtur.MerkezBankasıKodu,
+                        DovizTuru = dovtur == null ? "TRY" : (string)dovtur.MerkezBankasıKodu,
                         Tipi = "Kredi",
                         HesapId = HesapId,
                         KalemTuru = 0,
@@ -799,7 +799,7 @@ namespace BrivoVel.Application.AccountingCodes
                             Borc = vBorc,
                             Alacak = vAlacak,
                             DovizTutari = vdovizTutari,
-                            DovizTuru = (string)dovtur.MerkezBankasıKodu,
+                            DovizTuru = dovtur == null ? "TRY" : (string)dovtur.MerkezBankasıKodu,
                             Tipi = "Banka",
                             HesapId = HesapId,
                             KalemTuru = 0,
@@ -879,7 +879,7 @@ namespace BrivoVel.Application.AccountingCodes
                         Borc = vBorc,
                         Alacak = vAlacak,
                         DovizTutari = vdovizTutari,
-                        DovizTuru = (string)dovtur.MerkezBankasıKodu,
+                        DovizTuru = dovtur == null ? "TRY" : (string)dovtur.MerkezBankasıKodu,
                         Tipi = "Banka",
                         HesapId = HesapId,
                         KalemTuru = 0,
@@ -915,7 +915,7 @@ namespace BrivoVel.Application.AccountingCodes
                         Borc = vAlacak,
                         Alacak = vBorc,
                         DovizTutari = vdovizTutari,
-                        DovizTuru = (string)dovtur.MerkezBankasıKodu,
+                        DovizTuru = dovtur == null ? "TRY" : (string)dovtur.MerkezBankasıKodu,
                         Tipi = "İşlem Fİşi",
                         HesapId = HesapId,
                         KalemTuru = 2,
@@ -999,7 +999,7 @@ namespace BrivoVel.Application.AccountingCodes
                             Borc = vBorc,
                             Alacak = vAlacak,
                             DovizTutari = vdovizTutari,
-                            DovizTuru = (string)dovtur.MerkezBankasıKodu,
+                            DovizTuru = dovtur == null ? "TRY" : (string)dovtur.MerkezBankasıKodu,
                             Tipi = "Banka",
                             HesapId = HesapId,
                             KalemTuru = 0,
