@@ -422,10 +422,10 @@ public sealed partial class DocumentAccountingProjection
             throw new ArgumentException("Finans belgesinin muhasebe borç/alacak toplamlarında fark var.");
         if (this.checkEditKalemBirlesitir.Checked)
             lines = this.DetaylariBirlestir(lines);
-        // Only lines with a positive debit or a positive credit survive. A line whose only amount
-        // is negative is dropped as well.
+        // Only lines with a non-zero debit or credit survive. A line whose only amount is
+        // negative is kept.
         if (this.checkEditSifirTutarliSatirlarAktarilmasin.Checked)
-            lines = lines.Where<DocumentAccountingProjection.MuhasebeFisDetayi>((Func<DocumentAccountingProjection.MuhasebeFisDetayi, bool>) (l => l.Borc > 0M || l.Alacak > 0M)).ToList<DocumentAccountingProjection.MuhasebeFisDetayi>();
+            lines = lines.Where<DocumentAccountingProjection.MuhasebeFisDetayi>((Func<DocumentAccountingProjection.MuhasebeFisDetayi, bool>) (l => l.Borc != 0M || l.Alacak != 0M)).ToList<DocumentAccountingProjection.MuhasebeFisDetayi>();
         // Empty input also ends here: the loop and the balance check pass with nothing to sum.
         if (lines.Count == 0)
             throw new ArgumentException("Belge için sıfırdan farklı muhasebe satırı bulunamadı.");

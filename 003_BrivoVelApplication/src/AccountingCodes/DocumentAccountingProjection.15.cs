@@ -474,9 +474,9 @@ public sealed partial class DocumentAccountingProjection
 
         if (checkEditSifirTutarliSatirlarAktarilmasin.Checked)
         {
-            // Only lines with a positive Borc or Alacak are kept. A line whose amounts are zero or
-            // negative on both sides is dropped.
-            lines = lines.Where(l => l.Borc > 0 || l.Alacak > 0).ToList();
+            // Only lines with a non-zero Borc or Alacak are kept. A line whose amounts are zero on
+            // both sides is dropped.
+            lines = lines.Where(l => l.Borc != 0 || l.Alacak != 0).ToList();
         }
 
         // The plan is the only output. Nothing is written to storage here.

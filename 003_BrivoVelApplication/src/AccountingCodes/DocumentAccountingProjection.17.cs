@@ -301,8 +301,8 @@ namespace BrivoVel.Application.AccountingCodes
             if (checkEditSifirTutarliSatirlarAktarilmasin.Checked)
             {
                 // This filter runs after rounding. An amount of 0.004 rounds to 0 and the line is
-                // dropped. A line whose amounts are both zero or negative is dropped too.
-                lines = lines.Where(l => l.Borc > 0 || l.Alacak > 0).ToList();
+                // dropped. A line with a negative amount is kept.
+                lines = lines.Where(l => l.Borc != 0 || l.Alacak != 0).ToList();
             }
 
             // The balance is checked on the rounded amounts. Two debits of 3.335 round to 3.34

@@ -231,7 +231,7 @@ public sealed partial class DocumentAccountingProjection
         if (checkEditSifirTutarliSatirlarAktarilmasin.Checked)
         {
             // Lines with no debit and no credit are removed only when that option is checked.
-            lines = lines.Where(l => l.Borc > 0m || l.Alacak > 0m).ToList();
+            lines = lines.Where(l => l.Borc != 0m || l.Alacak != 0m).ToList();
         }
         // Throws if the slip id matches no slip or more than one.
         CekSenetBordrolari bordroItem = kyn.CekSenetBordrolari.Single(h => h.ID == id);

@@ -94,9 +94,9 @@ public sealed partial class DocumentAccountingProjection
 
         if (checkEditSifirTutarliSatirlarAktarilmasin.Checked)
         {
-            // This keeps only lines with a positive debit or credit, so lines whose amounts are
-            // all negative are dropped too.
-            lines = lines.Where((MuhasebeFisDetayi l) => l.Borc > 0m || l.Alacak > 0m).ToList();
+            // This keeps only lines with a non-zero debit or credit, so lines with negative
+            // amounts are kept too.
+            lines = lines.Where((MuhasebeFisDetayi l) => l.Borc != 0m || l.Alacak != 0m).ToList();
         }
 
         // Single throws unless exactly one slip has this id.
