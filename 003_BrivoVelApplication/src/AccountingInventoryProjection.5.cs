@@ -241,7 +241,7 @@ namespace BrivoVel.Application
       DataTable dataTable = PeriodTable();
 
       DataRow row;
-      var hesaplar3 = erp.MuhasebeHesapPlani.Where(muhasebe => muhasebe.Kod != null).DefaultIfEmpty().OrderBy(muhasebe => muhasebe.Kod)
+      var hesaplar3 = erp.MuhasebeHesapPlani.Where(muhasebe => muhasebe.Kod != null).DefaultIfEmpty().Where(muhasebe => muhasebe != null).OrderBy(muhasebe => muhasebe.Kod)
                   .Select(muhasebe => new
                   {
                     Id = muhasebe.Id,
@@ -281,6 +281,7 @@ namespace BrivoVel.Application
       {
         hesaplar3 = hesaplar3.Where(muhasebe => muhasebe.Kod.CompareTo(ReportGelenMuhasebeKodBitis) <= 0);
       }
+      hesaplar3 = hesaplar3.GroupBy(muhasebe => muhasebe.Kod).Select(grup => grup.First());
 
       // Names are joined with a trailing comma, so ids 3 and 7 named A and B give "A,B,". An id
       // with no match still adds a bare comma. The same string is written on every row.
@@ -398,6 +399,11 @@ namespace BrivoVel.Application
             {
               Bakiyealacak = (Borc - Alacak) * -1;
               Bakiyeborc = 0;
+            }
+            else
+            {
+              Bakiyeborc = 0;
+              Bakiyealacak = 0;
             }
           }
 
