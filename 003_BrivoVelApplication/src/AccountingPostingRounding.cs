@@ -63,9 +63,9 @@ public static class AccountingPostingRounding
             foreach (var i in target)
             {
                 var current = debit ? rows[i].Debit : rows[i].Credit;
-                if (current - Math.Abs(before) >= 0)
+                if (current - remaining >= 0)
                 {
-                    rows[i] = debit ? rows[i] with { Debit = current - Math.Abs(before) } : rows[i] with { Credit = current - Math.Abs(before) };
+                    rows[i] = debit ? rows[i] with { Debit = current - remaining } : rows[i] with { Credit = current - remaining };
                     break;
                 }
             }
