@@ -227,7 +227,7 @@ public static class AccountingReportRules
             var carryMovements = children.SelectMany(c => valid[c.Id])
                 .Where(m => m.Date < f.From.Date && (f.ProjectId == 0 || m.ProjectId == f.ProjectId));
             var account = Amounts(carryMovements);
-            if (f.HideInactive && !HasAmount(account, f.Foreign)) continue;
+            if (f.HideInactive && !HasAmount(account, f.Foreign) && !HasAmount(Amounts(children.SelectMany(c => valid[c.Id]).Where(m => m.Date >= f.From.Date && (f.ProjectId == 0 || m.ProjectId == f.ProjectId))), f.Foreign)) continue;
             // The running balance starts from the carry-forward net. The date column shows the
             // account code on this row.
             var carryDebit = N(account, "Borc"); var carryCredit = N(account, "Alacak"); var running = carryDebit - carryCredit; Add("carry", a.Code, "Devir", a.Name, carryDebit, carryCredit, running);
