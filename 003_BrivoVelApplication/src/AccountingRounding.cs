@@ -107,11 +107,11 @@ public static class AccountingRoundingRules
                 var improper = debit ? after > decimal.Zero : after < decimal.Zero;
                 if (improper)
                 {
-                    // Removes the whole original gap from the first candidate that stays
+                    // Removes the remaining gap from the first candidate that stays
                     // non-negative; at most one line changes here.
                     foreach (var index in Candidates(lines, debit))
                     {
-                        var value = (debit ? lines[index].Debit : lines[index].Credit) - need;
+                        var value = (debit ? lines[index].Debit : lines[index].Credit) - Math.Abs(after);
                         if (value < decimal.Zero) continue;
                         lines[index] = debit ? lines[index] with { Debit = value } : lines[index] with { Credit = value };
                         break;
