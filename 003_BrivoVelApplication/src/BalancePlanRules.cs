@@ -9,22 +9,22 @@ public static class BalancePlanRules{public static decimal Parse(string value){t
 /// <summary>
 /// Only three-character account codes that start with code become roots, and each root is summed on
 /// its own. Code "10" picks 100 to 109, and code "1" picks every 1xx root. Eligible is checked on
-/// the roots only; the sub-accounts gathered on the next line are not run through it, so an
-/// excluded child under an eligible root still counts.
+/// the roots and on the sub-accounts gathered under them, so an excluded child under an eligible
+/// root does not count.
 /// </summary>
 public static decimal Calculate(string code,string name,IReadOnlyList<BalancePlanAccount> accounts,IReadOnlyList<BalancePlanMovement> movements,BalancePlanCalculation input,bool actual){input.Validate();var from=input.From.ToDateTime(TimeOnly.MinValue);var end=input.To.AddDays(1).ToDateTime(TimeOnly.MinValue);return Amount(name,accounts.Where(a=>a.Kod.Length==3&&a.Kod.StartsWith(code,StringComparison.Ordinal)&&Eligible(a,input.ExcludeInflation)).Select(root=>{
 // The set includes the root itself, because Descendant is true on equality. It is rebuilt from the
 // full account list for every root, so the cost grows with roots times accounts.
-var ids=accounts.Where(a=>Descendant(a.Kod,root.Kod)).Select(a=>a.Id).ToHashSet();
+var ids=accounts.Where(a=>Descendant(a.Kod,root.Kod)&&Eligible(a,input.ExcludeInflation)).Select(a=>a.Id).ToHashSet();
 // The range is half-open, from From at 00:00 up to but not including To+1 at 00:00. A movement
 // stamped 23:59 on the To day is therefore included, and one at 00:00 the next day is not.
 var rows=movements.Where(m=>ids.Contains(m.AccountId)&&m.Date>=from&&m.Date<end&&m.Type<99);
 // Under Hidden mode 2 with actual set, debit takes every row whose Hidden is not false, so rows
-// with a null Hidden count here. Credit on the next line never counts them in mode 2.
+// with a null Hidden count here. Credit on the next line applies the same rule.
 var debit=rows.Where(m=>input.Hidden switch{0=>true,1=>m.Hidden!=true,2=>actual?m.Hidden!=false:m.Hidden==true,_=>false}).Sum(m=>m.Debit);
-// Credit ignores actual. In mode 2 it takes only rows marked true, so the debit and credit sides
-// can cover different rows for the same root.
-var credit=rows.Where(m=>input.Hidden switch{0=>true,1=>m.Hidden!=true,2=>m.Hidden==true,_=>false}).Sum(m=>m.Credit);
+// Credit follows the same row selection as debit, so both sides cover the same rows for the
+// same root.
+var credit=rows.Where(m=>input.Hidden switch{0=>true,1=>m.Hidden!=true,2=>actual?m.Hidden!=false:m.Hidden==true,_=>false}).Sum(m=>m.Credit);
 // A positive result means the root's debits exceed its credits for the selected rows. A root with
 // no matching rows gives 0.
 return debit-credit;}));}
