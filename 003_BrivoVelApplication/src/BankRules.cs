@@ -20,8 +20,8 @@ public static class BankRules
     {
         if(currency<=1||fixedRate)return 1;
         // The time of day is dropped, so a quote must be dated at midnight to match. Only quotes
-        // from five days back onward are kept, newest first.
-        day=day.Date;var rows=quotes.Where(q=>q.Currency==currency&&q.Date>=day.AddDays(-5)).OrderByDescending(q=>q.Date).ToList();
+        // from five days back up to the day itself are kept, newest first.
+        day=day.Date;var rows=quotes.Where(q=>q.Currency==currency&&q.Date>=day.AddDays(-5)&&q.Date<=day).OrderByDescending(q=>q.Date).ToList();
         var quote=rows.FirstOrDefault(q=>q.Date==day);
         // Saturday and Sunday fall back only to the preceding Friday. Other days take the newest
         // quote in the window.
