@@ -84,6 +84,8 @@ public sealed class BrasarelInvoice : Dictionary<string, object?>
             ["Vat"] = (double)(Nullable(row, "Kdv") ?? 0m),
             ["SnCustNo"] = Text(row, "CariKodu"),
             ["SnCustName"] = Text(row, "CariAdi"),
+            // Derived from the line, so mapping the same line twice gives the same value.
+            ["Guid"] = new Guid(System.Security.Cryptography.MD5.HashData(System.Text.Encoding.UTF8.GetBytes(Text(row, "SirketKodu") + "/" + Text(row, "ID")))).ToString(),
             ["DocumentDescription"] = type is 7 or 8 ? "SATIS" : (type == 3 ? "AL.IADE " : "SAT.IADE ") + (defective ? "BOZUK" : "SAGLAM"),
             ["SoftwareName"] = "Quantum Erp",
         };
