@@ -21,7 +21,10 @@ public static class BudgetStatementRules
             throw new ArgumentException("Ekstre hareket seçimi geçersiz.");
         // Convert.ToInt32 throws on a non-numeric id, and a null id becomes 0.
         var result = rows.Where(row => selected.Contains(Convert.ToInt32(row[idField]))).ToArray();
-        if (result.Length != selected.Count)
+        if (
+            result.Length != selected.Count
+            || result.Select(row => Convert.ToInt32(row[idField])).Distinct().Count() != result.Length
+        )
             throw new ArgumentException("Ekstre hareket seçimi geçersiz.");
         return result;
     }
