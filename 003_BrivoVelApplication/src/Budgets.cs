@@ -79,10 +79,10 @@ public static class BudgetRules
         {
             var text = input.Values.GetValueOrDefault(field.Key) ?? "";
             // For select and group fields on an existing record, an empty submission keeps the
-            // stored value, but only when that value is also null or empty. Such a field then
+            // stored value, but only when that value is not null or empty. Such a field then
             // skips the required check below.
             var preserved = existing is not null && (field.Options is not null || field.Kind == "group") && string.IsNullOrEmpty(text)
-                && string.IsNullOrEmpty(Convert.ToString(existing.GetValueOrDefault(field.Key)));
+                && !string.IsNullOrEmpty(Convert.ToString(existing.GetValueOrDefault(field.Key)));
             if (field.Required && string.IsNullOrWhiteSpace(text) && !preserved) throw new ArgumentException(field.Label + " boş bırakılamaz.");
             if (preserved) { values[field.Key] = existing!.GetValueOrDefault(field.Key); continue; }
             values[field.Key] = field.Kind switch
