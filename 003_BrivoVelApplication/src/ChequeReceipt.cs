@@ -118,14 +118,14 @@ public static class ChequeReceiptRules
                 AverageDue(input))).ToArray();
         }
 
-        // Any non-TRY cheque line forces one posting per line. A split line posts each part to its
-        // own customer at rate 1, with the TRY share as both amounts.
-        if (detailed || input.Lines.Any(l => l.CurrencyId != 1))
+        // Any non-TRY or split cheque line forces one posting per line. A split line posts each part to its
+        // own customer in TRY at rate 1, with the TRY share as both amounts.
+        if (detailed || input.Lines.Any(l => l.CurrencyId != 1 || l.Splits is { Length: > 0 }))
             return input.Lines.SelectMany(l => l.Splits is { Length: > 0 }
                 ? l.Splits.Select(s => new ChequeReceiptPosting(
                     s.CustomerId,
                     s.ProjectId,
-                    l.CurrencyId,
+                    1,
                     s.ForeignAmount,
                     s.ForeignAmount,
                     1,
