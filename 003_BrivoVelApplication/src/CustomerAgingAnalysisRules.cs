@@ -158,7 +158,7 @@ public static class CustomerAgingAnalysisRules
                         ? (band.From is null || date.Value >= band.From) && (band.Until is null || date.Value < band.Until)
                         : days >= band.MinDays && days <= band.MaxDays;
                     if (f.Mode.EndsWith("months") && band.Field == "future")
-                        included = band.From is not null && date.Value > band.From;
+                        included = band.From is not null && date.Value.Date > band.From;
                     if (included)
                         amounts[i] += m.Debit.Value;
                 }
