@@ -77,7 +77,7 @@ public static class CustomerGuideReportProjection
             r["BaslangicTarihi"] = f.From.ToString("dd.MM.yyyy"); r["BitisTarihi"] = f.To.ToString("dd.MM.yyyy"); r["Devir"] = (decimal)carry;
             // GenelBakiyeSonuc sums all rows, including those after the range. For example, carry
             // 100, range +50 and a later +20 give GenelBakiye 150 and GenelBakiyeSonuc 170.
-            r["GenelBakiyeSonuc"] = (decimal)rows.Sum(r => N(r, "Borc") - N(r, "Alacak")); r["GenelBakiye"] = balance; r["GenelDovizBakiye"] = (decimal)rows.Sum(r => N(r, "DovizBorc") - N(r, "DovizAlacak"));
+            r["GenelBakiyeSonuc"] = (decimal)rows.Sum(r => N(r, "Borc") - N(r, "Alacak")); r["GenelBakiye"] = balance; r["GenelDovizBakiye"] = dovizCarry;
         }
         return new("CariDetayliExtre", DetailedColumns, limited);
     }
