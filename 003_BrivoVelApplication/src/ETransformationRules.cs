@@ -19,7 +19,7 @@ public static class ETransformationRules
         var reportDate = today.AddMonths(-3);
         // The period is the month after the date three months back, e.g. today 2024-05-10 gives
         // March 2024.
-        return Period(reportDate.Year, reportDate.Month == 12 ? 1 : reportDate.Month + 1);
+        return Period(reportDate.Month == 12 ? reportDate.Year + 1 : reportDate.Year, reportDate.Month == 12 ? 1 : reportDate.Month + 1);
     }
     /// <summary>
     /// Matches both the Turkish and the ASCII spelling of the failure word; a null code or
