@@ -13,9 +13,9 @@ public static class ErpLineAmounts
         var vat = (double)line.Vat;
         if (line.PriceMode == "currency")
         {
+            // The foreign price is net, as the currency command fills it from the net unit price,
+            // so a VAT-inclusive document changes nothing here.
             unit = (double)line.ForeignPrice!.Value * (double)currency.Rate;
-            if (vatIncluded)
-                unit += unit / 100 * vat;
         }
         else if (vatIncluded)
         {

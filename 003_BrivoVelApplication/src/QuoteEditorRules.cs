@@ -100,7 +100,7 @@ public static class QuoteEditorRules
         if (row.AmountEntry == "")
         {
             var unchanged = ErpLineAmounts.Calculate(l, vatIncluded, currency, profile == QuoteCalculationProfile.Printing);
-            return (unchanged, l.PriceMode == "currency" ? unchanged.UnitPrice : l.Price);
+            return (unchanged, l.PriceMode == "currency" ? unchanged.UnitPrice * (vatIncluded ? 1m + l.Vat / 100m : 1m) : l.Price);
         }
         // The unit price below divides by quantity.
         if (l.Quantity == 0) throw new CardRuleException("Tutar üzerinden fiyat hesaplamak için miktar sıfırdan farklı olmalıdır.");

@@ -112,7 +112,7 @@ internal sealed partial class QuoteEditorStore
     }
     private decimal DisplayUnitPrice(QuoteEditorLine row, OrderLineAmounts amounts)
     {
-        if (row.AmountEntry == "") return row.Value.PriceMode == "currency" ? amounts.UnitPrice : row.Value.Price;
+        if (row.AmountEntry == "") return row.Value.PriceMode == "currency" ? amounts.UnitPrice * (VatIncluded ? 1m + row.Value.Vat / 100m : 1m) : row.Value.Price;
         return QuoteEditorRules.CalculateLineDetails(row, VatIncluded, row.Value.Currency ?? new(1,1m),
             QuoteCalculationProfile.SalesOrder).Item2;
     }
