@@ -51,7 +51,7 @@ public static class ErpPricingRules
         if (amount < 0 || rate <= 0 || factor <= 0 || scale is < 0 or > 28)
             throw new ArgumentException("Fiyat, kur, birim çarpanı veya fiyat hassasiyeti geçersiz.");
         // Example: 10 × rate 30 × factor 12 gives 3600.
-        try { return amount * rate * factor; }
+        try { return Math.Round(amount * rate * factor, scale, MidpointRounding.AwayFromZero); }
         catch (OverflowException) { throw new ArgumentException("Dönüştürülen fiyat desteklenen tutar sınırını aşıyor."); }
     }
 
