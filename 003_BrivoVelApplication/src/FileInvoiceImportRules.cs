@@ -66,7 +66,8 @@ public static class FileInvoiceImportRules
 			}
 			bool old = line[10] == 'O';
 			var code = S(old ? 57 : 85, 7);
-			if (code == "" && line.Length < (old ? 64 : 92)) code = S(91, 8);
+			// Only the new layout has the alternate code field; the old one holds quantity and type there.
+			if (code == "" && !old) code = S(91, 8);
 			var quantity = D(old ? 84 : 112, 9, 1000m);
 			var unitPrice = D(old ? 95 : 132, old ? 17 : 9, 1000m);
 			var type = S(old ? 93 : 121, 2);
