@@ -50,9 +50,9 @@ public static class FixedAssetDocumentRules
  {
   if(mode is not("stored" or "local" or "foreign")) throw new ArgumentException("Kalem hesaplama modu geçersiz.");
   // Non-stored modes recalculate on a copy, filling Isk1-6 from the prior line when the row lacks
-  // them. Foreign mode passes vatIncluded as false, keeps the converted local price, and returns
-  // the caller's foreign unit price as it was.
-  if(mode!="stored"){var calcRow=new Dictionary<string,object?>(row);for(int discount=1;discount<=6;discount++)if(!calcRow.ContainsKey("Isk"+discount))calcRow["Isk"+discount]=prior?.GetValueOrDefault("Isk"+discount);if(mode=="foreign")ConvertPrice(calcRow,true,vatIncluded);var fresh=Calculate(calcRow,extraTaxVat,vatIncluded&&mode!="foreign");if(mode=="foreign"){fresh["BrmFiyati"]=calcRow["BrmFiyati"];fresh["DovizBirimFiyat"]=row.GetValueOrDefault("DovizBirimFiyat");}return fresh;}
+  // them. Foreign mode keeps the converted local price and returns the caller's foreign unit
+  // price as it was.
+  if(mode!="stored"){var calcRow=new Dictionary<string,object?>(row);for(int discount=1;discount<=6;discount++)if(!calcRow.ContainsKey("Isk"+discount))calcRow["Isk"+discount]=prior?.GetValueOrDefault("Isk"+discount);if(mode=="foreign")ConvertPrice(calcRow,true,vatIncluded);var fresh=Calculate(calcRow,extraTaxVat,vatIncluded);if(mode=="foreign"){fresh["BrmFiyati"]=calcRow["BrmFiyati"];fresh["DovizBirimFiyat"]=row.GetValueOrDefault("DovizBirimFiyat");}return fresh;}
   if(prior==null) throw new ArgumentException("Önceki belge kalemi bulunamadı.");
   // Stored mode reuses totals only while every financial input matches the prior line (null counts
   // as 0). KdvOran may differ only when it equals loadedVat.
