@@ -701,13 +701,13 @@ public sealed partial class IncomeStatementCalculation
             if (filter.Connection == 0)
             {
 
-                // Each source call sits in its own empty catch. If one fails, its amount is left
-                // out and the months and rows after it are still built.
+                // Each source call sits in its own catch. If one fails, the exception is passed
+                // on to the caller.
                 try
                 {
                     tutar = GiderGetir(ilkTarih, sonTarih);
                 }
-                catch { }
+                catch { throw; }
                 // Receipt amounts are added on top of GiderGetir only when the connection is
                 // general and IncludeReceipts is set. With the advanced connection they are never
                 // added.
@@ -718,14 +718,14 @@ public sealed partial class IncomeStatementCalculation
                         decimal tutarKasaTahsilatMakbuz = GiderGetirDekont(ilkTarih, sonTarih);
                         tutar = tutar + tutarKasaTahsilatMakbuz;
                     }
-                    catch { }
+                    catch { throw; }
 
                     try
                     {
                         decimal tutarKasaTahsilatMakbuzMuhasebeHesabi = GiderGetirDekontMuhasebeHesabi(ilkTarih, sonTarih);
                         tutar = tutar + tutarKasaTahsilatMakbuzMuhasebeHesabi;
                     }
-                    catch { }
+                    catch { throw; }
                 }
             }
             else if (filter.Connection == 1) // Genel Muhasebe
@@ -734,7 +734,7 @@ public sealed partial class IncomeStatementCalculation
                 {
                     tutar = GiderGetirGenelMuhasebe(ilkTarih, sonTarih);
                 }
-                catch { }
+                catch { throw; }
             }
 
             //Gelen değeri satır üzerindeki gelgili değere ata
@@ -745,8 +745,7 @@ public sealed partial class IncomeStatementCalculation
             catch { }
         }
 
-        // Topla() runs only after all twelve months are set, including months where a source
-        // failed and stayed at their starting value.
+        // Topla() runs only after all twelve months are set.
         raporVerisiRow_Giderleri.Toplam = raporVerisiRow_Giderleri.Topla(); ;
         raporVerisiGelirTablo.Add(raporVerisiRow_Giderleri);
         Raporyaz(raporVerisiGelirTablo[raporVerisiGelirTablo.Count - 1].VeriTuru + " Hazirlandı.");
