@@ -71,7 +71,7 @@ namespace BrivoVel.Application.IncomeStatement
                                  && bdet.Tarih <= bitis
                                  && bdet.Turu.HasValue && turler.Contains((int)bdet.Turu.Value)
                                  select new { bdet.Brut };
-            try { toplam = toplamsatislar.Sum(s => s.Brut ?? 0); } catch { }
+            try { toplam = toplamsatislar.Sum(s => s.Brut ?? 0); } catch { throw; }
             return toplam;
         }
 
@@ -94,7 +94,7 @@ namespace BrivoVel.Application.IncomeStatement
                              && bdet.Tarih <= bitis
                              && bdet.Turu.HasValue && turler.Contains((int)bdet.Turu.Value)
                              select new { bdet.Net };
-            try { toplam = dvsatislar.Sum(s => s.Net ?? 0); } catch { }
+            try { toplam = dvsatislar.Sum(s => s.Net ?? 0); } catch { throw; }
             return toplam;
         }
 
@@ -118,7 +118,7 @@ namespace BrivoVel.Application.IncomeStatement
                               && bdet.Tarih <= bitis
                               && bdet.Turu.HasValue && turler.Contains((int)bdet.Turu.Value)
                               select new { bdet.IskTutari };
-            try { toplam = iskSatislar.Sum(s => s.IskTutari ?? 0); } catch { }
+            try { toplam = iskSatislar.Sum(s => s.IskTutari ?? 0); } catch { throw; }
             return toplam;
         }
 
@@ -141,7 +141,7 @@ namespace BrivoVel.Application.IncomeStatement
                                && bdet.Tarih <= bitis
                                && bdet.Turu.HasValue && turler.Contains((int)bdet.Turu.Value)
                                select new { bdet.Net };
-            try { toplam = iadeSatislar.Sum(s => s.Net ?? 0); } catch { }
+            try { toplam = iadeSatislar.Sum(s => s.Net ?? 0); } catch { throw; }
             return toplam;
         }
 
@@ -164,7 +164,7 @@ namespace BrivoVel.Application.IncomeStatement
                           && bdet.Tarih <= bitis
                           && bdet.Turu.HasValue && turler.Contains((int)bdet.Turu.Value)
                           select new { bdet.Net };
-            try { toplam = alimlar.Sum(s => s.Net ?? 0); } catch { }
+            try { toplam = alimlar.Sum(s => s.Net ?? 0); } catch { throw; }
             return toplam;
         }
 
@@ -187,7 +187,7 @@ namespace BrivoVel.Application.IncomeStatement
                               && bdet.Tarih <= bitis
                               && bdet.Turu.HasValue && turler.Contains((int)bdet.Turu.Value)
                               select new { bdet.Net };
-            try { toplam = iadealimlar.Sum(s => s.Net ?? 0); } catch { }
+            try { toplam = iadealimlar.Sum(s => s.Net ?? 0); } catch { throw; }
             return toplam;
         }
     }
