@@ -117,7 +117,7 @@ public static class InvoiceTaxReportRules
             row["Aciklama"] = d.Description;
             // The Kkeg columns hold the difference between the document amounts and the reported
             // amounts.
-            if (d.Source == "invoice") { row["KkegKdv"] = d.Vat - vatName; row["KkegNet"] = d.Net - netName; row["ToplamKdv"] = d.Net; row["ToplamNet"] = d.Vat; }
+            if (d.Source == "invoice") { row["KkegKdv"] = d.Vat - vatName; row["KkegNet"] = d.Net - netName; row["ToplamKdv"] = d.Vat; row["ToplamNet"] = d.Net; }
         }
         return row.Where(p => columnKeys.Contains(p.Key)).ToDictionary(p => p.Key, p => p.Value);
     }
