@@ -31,7 +31,7 @@ public static class LoanScheduleRules
             balance += principal;
             var interestAmount = (amount - balance) * interest / 100m;
             var taxAmount = interestAmount * tax / 100m;
-            principal = installment - interestAmount - taxAmount;
+            principal = installment - interestAmount - taxAmount - interestAmount * kkdf / 100m;
             // Each date is offset from the start, so a 31st clamps without drifting: Jan 31 gives
             // Feb 28, then Mar 31.
             var when = date.AddMonths(i);
