@@ -42,9 +42,11 @@ namespace BrivoVel.Application.MaterialAccounting
         /// </summary>
         public void Project(int id)
         {
+            Lines = null;
+            Description = null;
             MalzemeFisiMuhasebelestirDetay(id);
 
-            // Lines is assigned only by MuhasebeFisiKaydetMalzemeFisi, which each type branch
+            // Lines is cleared above and then assigned only by MuhasebeFisiKaydetMalzemeFisi, which each type branch
             // calls once after building all its lines. It stays null for an already-posted voucher
             // or a type with no branch here. A voucher with no matching details still gets an
             // empty list and does not throw.
@@ -271,7 +273,7 @@ namespace BrivoVel.Application.MaterialAccounting
                             try { malisKalem.ProjeKoduId = detay.ProjeId.Value; } catch { }
                             try { malisKalem.DovizTuru = detay.DovizTuru == null ? (int?)null : (int)detay.DovizTuru; } catch { }
                             try { malisKalem.DovizKuru = detay.DovizKuru; } catch { }
-                            try { malisKalem.DovizTutari = detay.Kdv / detay.DovizKuru; } catch { }
+                            try { malisKalem.DovizTutari = detay.Net / detay.DovizKuru; } catch { }
                             malisKalem.Aciklama = detay.Adi + " ";
                             sarfKalemleri.Add(malisKalem);
                         }
@@ -340,7 +342,7 @@ namespace BrivoVel.Application.MaterialAccounting
                             try { malisKalem.ProjeKoduId = detay.ProjeId.Value; } catch { }
                             try { malisKalem.DovizTuru = detay.DovizTuru == null ? (int?)null : (int)detay.DovizTuru; } catch { }
                             try { malisKalem.DovizKuru = detay.DovizKuru; } catch { }
-                            try { malisKalem.DovizTutari = detay.Kdv / detay.DovizKuru; } catch { }
+                            try { malisKalem.DovizTutari = detay.Net / detay.DovizKuru; } catch { }
                             malisKalem.Aciklama = detay.Adi + " ";
                             girisKalemleri.Add(malisKalem);
                         }
@@ -405,7 +407,7 @@ namespace BrivoVel.Application.MaterialAccounting
                             try { malisKalem.ProjeKoduId = detay.ProjeId.Value; } catch { }
                             try { malisKalem.DovizTuru = detay.DovizTuru == null ? (int?)null : (int)detay.DovizTuru; } catch { }
                             try { malisKalem.DovizKuru = detay.DovizKuru; } catch { }
-                            try { malisKalem.DovizTutari = detay.Kdv / detay.DovizKuru; } catch { }
+                            try { malisKalem.DovizTutari = detay.Net / detay.DovizKuru; } catch { }
                             malisKalem.Aciklama = detay.Adi + " ";
                             fireKalemleri.Add(malisKalem);
                         }
@@ -470,7 +472,7 @@ namespace BrivoVel.Application.MaterialAccounting
                             try { malisKalem.ProjeKoduId = detay.ProjeId.Value; } catch { }
                             try { malisKalem.DovizTuru = detay.DovizTuru == null ? (int?)null : (int)detay.DovizTuru; } catch { }
                             try { malisKalem.DovizKuru = detay.DovizKuru; } catch { }
-                            try { malisKalem.DovizTutari = detay.Kdv / detay.DovizKuru; } catch { }
+                            try { malisKalem.DovizTutari = detay.Net / detay.DovizKuru; } catch { }
                             malisKalem.Aciklama = detay.Adi + " ";
                             cikiskalemleri.Add(malisKalem);
                         }
@@ -537,7 +539,7 @@ namespace BrivoVel.Application.MaterialAccounting
                             try { malisKalem.ProjeKoduId = detay.ProjeId.Value; } catch { }
                             try { malisKalem.DovizTuru = detay.DovizTuru == null ? (int?)null : (int)detay.DovizTuru; } catch { }
                             try { malisKalem.DovizKuru = detay.DovizKuru; } catch { }
-                            try { malisKalem.DovizTutari = detay.Kdv / detay.DovizKuru; } catch { }
+                            try { malisKalem.DovizTutari = detay.Net / detay.DovizKuru; } catch { }
                             malisKalem.Aciklama = detay.Adi + " ";
                             girisKalemleri.Add(malisKalem);
                         }
