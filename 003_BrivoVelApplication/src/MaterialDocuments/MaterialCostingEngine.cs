@@ -715,8 +715,8 @@ namespace BrivoVel.Application.MaterialDocuments
                 {
                     var cift = CiftGetirVeyaYukle(fis);
                     // A receipt waits while any consumption or scrap voucher of its group that is
-                    // in FisById is still uncosted. It also needs at least one consumption voucher
-                    // to take its cost from.
+                    // in this run's list and not skipped is still uncosted. It also needs at least
+                    // one consumption voucher to take its cost from.
                     if (cift != null && CiftSarfiVar(cift) && CiftBekleyenSarfVar(cift))
                     {
                         IlerlemeYaz(yuzde, "     Üretimden giriş sarf sonrası yazılacak: " + etiket, LogRenk.Uyari, true, false, false);
@@ -1001,7 +1001,8 @@ namespace BrivoVel.Application.MaterialDocuments
         }
 
         /// <summary>
-        /// Vouchers missing from FisById are ignored.
+        /// Vouchers outside this run's voucher list, and vouchers that FisAtlaNedeni skips, are
+        /// ignored.
         /// </summary>
         private bool CiftBekleyenSarfVar(UretimCifti cift)
         {
@@ -1012,7 +1013,8 @@ namespace BrivoVel.Application.MaterialDocuments
             {
                 var fis = bekleyenler[i];
                 if (fis == null) continue;
-                if (!_bag.FisById.ContainsKey((int)fis.Id)) continue;
+                if (!_bag.Fisler.Any(f => f.Id == fis.Id)) continue;
+                if (FisAtlaNedeni(fis, _bag.MuhasebeAtla) != null) continue;
                 if (_bag.MaliyetlenenIds.Contains((int)fis.Id)) continue;
                 return true;
             }
@@ -1152,6 +1154,12 @@ namespace BrivoVel.Application.MaterialDocuments
                 {
                     mh = new List<BelgeDetaylari>();
                     _bag.Hareketler[(int)satir.MalzemeId] = mh;
+                    foreach (var hareket in costingData.LoadMovements(new HashSet<int> { (int)satir.MalzemeId }, input.To.Date.AddDays(1)))
+                    {
+                        if (_bag.HareketById.ContainsKey(hareket.ID) || db.Any(x => x.ID == hareket.ID)) continue;
+                        _bag.HareketById[hareket.ID] = hareket;
+                        mh.Add(hareket);
+                    }
                 }
                 mh.Add(satir);
                 mh.Sort((a, b) =>
