@@ -16,8 +16,8 @@ public static class MesaiCarpanHesaplayici
         int aktifYil,
         string sirketKodu)
     {
-        // Any exception, including a failed database read, is swallowed and default rates are
-        // used, so callers cannot tell a configured result from a fallback.
+        // Any exception, including a failed database read, reaches the caller wrapped in an
+        // InvalidOperationException, so default rates are never paid in its place.
         try
         {
             using (var db = PersonelDbContextFactory.Create())
@@ -95,10 +95,10 @@ public static class MesaiCarpanHesaplayici
                 return saatUcreti * mesaiSaati * fazlaMesaiOrani;
             }
         }
-        catch (Exception)
+        catch (Exception ex)
         {
-            // Hata durumunda varsayılan değerleri kullan
-            return MesaiUcretiHesaplaVarsayilan(saatUcreti, mesaiSaati, mesaiTuru);
+            // Hata durumunda hatayı çağırana ilet
+            throw new InvalidOperationException("Mesai ücreti ayarları okunamadı.", ex);
         }
     }
 
