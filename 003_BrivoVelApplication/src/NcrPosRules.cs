@@ -58,7 +58,8 @@ public static class NcrPosRules
                         if (!ready) throw new ArgumentException("NCR ürün satırının S kaydı yok.");
                         // A flag of 1 at offset 14 means three implied decimals, so 001500 becomes
                         // 1.5. The total is in cents.
-                        items.Add(new NcrLine(Part(r, 49, 20).Trim(), taxId, N(r, 15, 6) / (N(r, 14, 1) == 1 ? 1000 : 1), N(r, 1, 13) / 100, tax, paid));
+                        var qty = N(r, 15, 6) / (N(r, 14, 1) == 1 ? 1000 : 1);
+                        items.Add(new NcrLine(Part(r, 49, 20).Trim(), taxId, qty, N(r, 1, 13) / 100 / (qty == 0 ? 1 : qty), tax, paid));
                         break;
                     case 'B': invoice = Part(r, 63, 10); break;
                     // Only the second R row supplies the customer tax id.
