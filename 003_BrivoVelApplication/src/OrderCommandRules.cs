@@ -129,7 +129,7 @@ public static class OrderCommandRules
             if (requested > stock || requested + other > order) throw new ArgumentException("Plan miktarı lot stok bakiyesini veya sipariş miktarını aşamaz.");
             // Pieces round up, so 1.00 / 0.16 gives 7. With no single weight, the given pieces are
             // kept.
-            return (requested, requested <= 0 ? 0 : singleKg > 0 ? decimal.Ceiling(requested / singleKg) : pieces);
+            return (requested, requested <= 0 ? 0 : fromPieces ? (pieces > 0 ? pieces : 1) : singleKg > 0 ? decimal.Ceiling(requested / singleKg) : pieces);
         }
         catch (OverflowException) { throw new ArgumentException("Ölçü hesabı decimal sınırını aşıyor."); }
     }
