@@ -41,7 +41,7 @@ public static class PaymentPlanningRules
         var detail=(request.Mode=="report"
             ?source.OrderBy(r=>r.Vade).ThenBy(r=>r.OdemeTuru,StringComparer.Create(new CultureInfo("tr-TR"),false)).ThenBy(r=>r.No,StringComparer.Create(new CultureInfo("tr-TR"),false))
             :source.OrderBy(r=>r.Vade).ThenBy(r=>r.FisId)).ToList();
-        if(request.Mode=="daily")return detail.GroupBy(r=>r.Vade).Select(g=>new PaymentReportRow(g.Key,"","",g.Count()+" ödeme kalemi","",g.Sum(r=>r.TryTutar),g.Sum(r=>r.DovizTutar),string.Join(", ",g.Select(r=>r.DovizTuruYazi).Distinct()),null,"Detay",0,"","",g.Count(),0)).ToList();
+        if(request.Mode=="daily")return detail.GroupBy(r=>r.Vade).Select(g=>new PaymentReportRow(g.Key,"","",g.Count()+" ödeme kalemi","",g.Sum(r=>r.TryTutar),g.Select(r=>r.DovizTuruYazi).Distinct().Count()==1?g.Sum(r=>r.DovizTutar):0,string.Join(", ",g.Select(r=>r.DovizTuruYazi).Distinct()),null,"Detay",0,"","",g.Count(),0)).ToList();
         if(request.Mode!="report") return detail;
 
         var rows=new List<PaymentReportRow>();
