@@ -409,7 +409,7 @@ namespace BrivoVel.Application
                 // days. A digit string too long for int fails TryParse and leaves the date
                 // unchanged.
                 var sayiStr = new string(odemeKodu.Where(char.IsDigit).ToArray());
-                if (int.TryParse(sayiStr, out int gun) && gun > 0)
+                if (int.TryParse(sayiStr, out int gun) && gun > 0 && gun <= (DateTime.MaxValue - tarih).TotalDays)
                     vade = tarih.AddDays(gun);
             }
 
@@ -489,7 +489,8 @@ namespace BrivoVel.Application
             // The invariant culture is tried first, and tr-TR only when that fails: "1.234,56"
             // fails invariant parsing and reads as 1234.56 under tr-TR. Text that neither accepts
             // gives 0.
-            if (decimal.TryParse(deger, NumberStyles.Any, CultureInfo.InvariantCulture, out var v))
+            var stil = deger.IndexOf('.') >= 0 ? NumberStyles.Any : NumberStyles.Any & ~NumberStyles.AllowThousands;
+            if (decimal.TryParse(deger, stil, CultureInfo.InvariantCulture, out var v))
                 return v;
             if (decimal.TryParse(deger, NumberStyles.Any, Tr, out v))
                 return v;
