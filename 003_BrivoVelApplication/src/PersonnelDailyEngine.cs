@@ -126,6 +126,10 @@ namespace BrivoVel.Application
                     // Mesai saatlerini al
                     var mesaiBaslangic = mesaiSonucu.MesaiBaslangic; // TimeSpan?
                     var mesaiBitis = mesaiSonucu.MesaiBitis; // TimeSpan?
+                    // Exits are measured from the start of the day, so an exit after midnight
+                    // stays after a day shift's end. A night shift, whose end is before its
+                    // start, keeps comparing the time of day.
+                    var geceVardiyasi = mesaiBitis < mesaiBaslangic;
 
                     // Giriş-çıkış hareketlerini eşleştir (giriş-çıkış sıralı olarak)
                     DateTime? oncekiCikis = null; // Önceki çıkış (sonraki girişe kadar geçen eksik süre için)
@@ -172,10 +176,10 @@ namespace BrivoVel.Application
                         // Sadece mesai bitişinden sonraki fazlalara bak
                         if (giris.HasValue && cikis.HasValue && mesaiBitis.HasValue)
                         {
-                            var cikisSaat = cikis.Value.TimeOfDay;
+                            var cikisSaat = geceVardiyasi ? cikis.Value.TimeOfDay : cikis.Value - baslangicTarih;
                             // Extra is counted only in rows that have both an entry and an exit.
-                            // It is measured by time of day past the shift end, for example exit
-                            // 18:10 with end 17:30 giving "00:40".
+                            // It is measured past the shift end, for example exit 18:10 with end
+                            // 17:30 giving "00:40", and exit 01:00 the next day giving "07:30".
                             if (cikisSaat > mesaiBitis.Value)
                             {
                                 var fark = cikisSaat - mesaiBitis.Value;
@@ -233,7 +237,7 @@ namespace BrivoVel.Application
                         // 2. Son çıkış mesai saatinden önce mi kontrol et - erken çıkış (eksik)
                         if (mesaiBitisKull.HasValue && cikisKaydi.CikisSaatiDt.HasValue)
                         {
-                            var cikisSaatTimeSpan = cikisKaydi.CikisSaatiDt.Value.TimeOfDay;
+                            var cikisSaatTimeSpan = geceVardiyasi ? cikisKaydi.CikisSaatiDt.Value.TimeOfDay : cikisKaydi.CikisSaatiDt.Value - baslangicTarih;
                             if (cikisSaatTimeSpan < mesaiBitisKull.Value)
                             {
                                 // Son çıkış mesai saatinden önce - eksik çalışma
@@ -266,7 +270,7 @@ namespace BrivoVel.Application
                         // Çıkış saatlerine göre fazla hesapla
                         foreach (var girisCikis in girisCikisListesi)
                         {
-                            var cikisTimeSpan = girisCikis.Item2.TimeOfDay;
+                            var cikisTimeSpan = geceVardiyasi ? girisCikis.Item2.TimeOfDay : girisCikis.Item2 - baslangicTarih;
 
                             // Fazla: Mesai bitiş saatinden sonraki çıkışlar
                             if (mesaiBitisKull.HasValue && cikisTimeSpan > mesaiBitisKull.Value)
