@@ -43,9 +43,9 @@ public static class ProducerReceiptRules
     /// <summary>Line unit price from a requested payable amount.</summary>
     public static decimal PriceFromPayable(ProducerReceiptLine line, decimal payable)
     {
-        decimal factor = 1m - (line.IncomeTaxRate + line.PastureRate + line.SocialSecurityRate + line.ExchangeRegistrationRate)
-            / 100m;
-        // The factor is zero when the rates sum to 100.
+        decimal factor = (1m - (line.IncomeTaxRate + line.PastureRate + line.SocialSecurityRate) / 100m)
+            * (1m - line.ExchangeRegistrationRate / 100m);
+        // The factor is zero when the first three rates sum to 100 or the exchange rate is 100.
         if (payable <= 0 || line.Quantity == 0 || factor == 0)
         {
             throw new ArgumentException(
