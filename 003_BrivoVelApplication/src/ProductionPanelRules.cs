@@ -8,7 +8,7 @@ public static class ProductionPanelRules
     /** İş emri durum filtresi. */
     public static bool MatchesOrder(int mode, decimal? produced, decimal planned) => mode switch
     {
-        0 => !produced.HasValue || produced <= planned,
+        0 => !produced.HasValue || produced < planned,
         1 => produced >= planned,
         2 => true,
         _ => throw new ArgumentException("İş emri filtresi geçersiz.")
