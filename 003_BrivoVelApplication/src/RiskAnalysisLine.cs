@@ -106,7 +106,7 @@ public static class RiskAnalysisRules
     {
       var r = balance[i];
       if ((total > 0 ? r.Debit ?? 0 : total < 0 ? r.Credit ?? 0 : 0) <= 0) continue;
-      var part = r.Debit.HasValue && r.Credit.HasValue ? r.Debit.Value + r.Credit.Value : 0;
+      var part = total > 0 ? r.Debit ?? 0 : r.Credit ?? 0;
       if (part <= 0) continue;
       part = Math.Min(part, remaining);
       remaining -= part;
