@@ -15,7 +15,7 @@ public static class SalesConsoleRules
         l.Direction != 0 && l.HasMaterial && !l.Hidden;
 
     public static int Sign(int type, int direction, bool legacyTop = false) =>
-        legacyTop && type == 9 ? -direction : -direction;
+        legacyTop && type == 9 ? direction : -direction;
 
     /// <summary>
     /// A stored CalculatedPending wins even when zero. Otherwise the unfulfilled share is prorated,
