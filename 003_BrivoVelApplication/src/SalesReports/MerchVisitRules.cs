@@ -293,10 +293,10 @@ namespace BrivoVel.Application.SalesReports
             // The first culture that parses wins, so a string valid in both takes its invariant
             // meaning. Output is always tr-TR with two decimals. For example, 1234.5 becomes
             // "1.234,50".
-            if (decimal.TryParse(deger, System.Globalization.NumberStyles.Any,
+            if (decimal.TryParse(deger, System.Globalization.NumberStyles.Any & ~System.Globalization.NumberStyles.AllowThousands,
                 System.Globalization.CultureInfo.InvariantCulture, out sayi)
                 || decimal.TryParse(deger, System.Globalization.NumberStyles.Any,
-                System.Globalization.CultureInfo.CurrentCulture, out sayi))
+                System.Globalization.CultureInfo.GetCultureInfo("tr-TR"), out sayi))
                 return sayi.ToString("N2", System.Globalization.CultureInfo.GetCultureInfo("tr-TR"));
             return deger;
         }
@@ -410,7 +410,7 @@ namespace BrivoVel.Application.SalesReports
         private static decimal ParseCoordinate(string value)
         {
             decimal sayi;
-            if (decimal.TryParse(value, System.Globalization.NumberStyles.Any,
+            if (decimal.TryParse(value, System.Globalization.NumberStyles.Any & ~System.Globalization.NumberStyles.AllowThousands,
                 System.Globalization.CultureInfo.InvariantCulture, out sayi)) return sayi;
             if (decimal.TryParse(value, System.Globalization.NumberStyles.Any,
                 System.Globalization.CultureInfo.GetCultureInfo("tr-TR"), out sayi)) return sayi;
