@@ -53,10 +53,10 @@ namespace BrivoVel.Application
                     values[field.Name] = number;
                 }
                 if (response.TryGetProperty("response_validation_state", out _))
-                    values["YanitGeldi"] = Raw("response_validation_state") is not ("" or "0");
+                    values["YanitGeldi"] = Raw("response_validation_state") is not ("" or "0" or "False");
                 var cancelled = Raw("cancelled");
-                // Only "1", "true" or "TRUE" set Iptal, and false is never written.
-                if (cancelled is "1" or "true" or "TRUE") values["Iptal"] = true;
+                // Only "1", "true", "True" or "TRUE" set Iptal, and false is never written.
+                if (cancelled is "1" or "true" or "True" or "TRUE") values["Iptal"] = true;
             }
             else if (provider == "edm")
             {
