@@ -65,7 +65,7 @@ public static class StationAutomationFile
                     Convert.ToDateTime(Value(0, 19), Turkish),
                     Value(19, 31),
                     Value(50, 7),
-                    Value(57, 13),
+                    Value(57, 12),
                     Value(69, 9),
                     Kurus(78, 7),
                     Kurus(85, 5),
