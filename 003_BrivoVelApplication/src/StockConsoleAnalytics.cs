@@ -81,17 +81,17 @@ public static class StockConsoleRules
             .Sum(x => x.Quantity ?? 0);
         var quantity = incoming - outgoing;
         var invoice = moves.Where(x => x.Type is 1 or 11 or 26 or 90).ToArray();
-        // Outgoing rows, and incoming rows with no positive quantity, count as 1 each, so any
-        // invoice row makes the divisor non-zero. For example, 10 units in for 500 plus one
-        // outgoing row gives 500 / 11 ≈ 45.45.
+        // Outgoing rows count as 0, and incoming rows with no positive quantity count as 1 each,
+        // so any incoming invoice row makes the divisor non-zero. For example, 10 units in for
+        // 500 plus one outgoing row gives 500 / 10 = 50.
         var invoiceQuantity = invoice.Sum(x =>
-            x.Direction != 1 ? 1 : x.Quantity is > 0 ? x.Quantity.Value : 1);
+            x.Direction != 1 ? 0 : x.Quantity is > 0 ? x.Quantity.Value : 1);
         var avg = Divide(
             invoice.Where(x => x.Direction == 1).Sum(x => x.Net ?? 0),
             invoiceQuantity) ?? 0;
-        // This takes the last invoice row in either direction. A missing or zero quantity gives a
+        // This takes the last incoming invoice row. A missing or zero quantity gives a
         // price of 0.
-        var last = invoice.LastOrDefault();
+        var last = invoice.LastOrDefault(x => x.Direction == 1);
         var lastPrice = last is null
             ? 0
             : Divide(last.Net ?? 0, last.Quantity ?? 0) ?? 0;
