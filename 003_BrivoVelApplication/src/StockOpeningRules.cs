@@ -50,7 +50,7 @@ public static class StockOpeningRules
         var period = costs.Where(r => r.Date >= start && r.Direction != 0).ToArray();
         // The opening quantity is signed by Direction. With no usable quantities it is 0, not
         // null.
-        result["Devir Miktarı"] = Sum(costs.Where(r => r.Date <= start), r => r.Quantity * r.Direction).GetValueOrDefault();
+        result["Devir Miktarı"] = Sum(costs.Where(r => r.Date < start), r => r.Quantity * r.Direction).GetValueOrDefault();
         // Period counts treat a zero quantity as one and skip null quantities. If no rows match,
         // null is stored.
         result["Iade Miktarı"] = Sum(period
