@@ -52,7 +52,7 @@ WHERE d.SirketKodu=@company AND d.Tarih<=@end AND (@ledger=1 OR d.Tarih>=@start)
   AND (@canHidden=1 OR ISNULL(d.GizliBelge,0)=0 AND ISNULL(f.GizliBelge,0)=0)
   AND (@visibility=N'all' OR @visibility=N'normal' AND ISNULL(d.GizliBelge,0)=0 OR @visibility=N'hidden' AND (d.GizliBelge=1 OR @actual=1 AND d.GizliBelge IS NULL))
   AND (@analytic=1 OR d.Durumu=0 AND (@excludeClosing=0 OR d.Turu IN(1,2,3,4,90)))
-  AND (@analytic=1 OR @project=0 OR @ledger=1 AND d.Tarih>=@start OR d.ProjeKoduId=@project)
+  AND (@analytic=1 OR @project=0 OR @ledger=1 AND d.Tarih<@start OR d.ProjeKoduId=@project)
 ORDER BY d.Tarih,f.No,d.Id", ct, ("@company", afjo.Company), ("@start", f.From.Date), ("@end", AccountingReportRules.End(f)),
            ("@ledger", f.Mode == "ledger"), ("@analytic", f.Mode == "analytic"), ("@accounts", accountCodes),
            ("@allDepartments", afjo.Access.Unrestricted), ("@departments", SqlXmlList.Serialize(afjo.Access.Departments)),
@@ -93,9 +93,9 @@ ORDER BY d.Tarih,f.No,d.Id", ct, ("@company", afjo.Company), ("@start", f.From.D
 
     async Task<(List<Dictionary<string, object?>> Headers, List<Dictionary<string, object?>> Lines)> RoundingRows(AccountingTransferFilter f, CancellationToken ct)
     {
-        // The upper bound is the end of the To day minus 901 ms, so the last time included on that
-        // day is 23:59:59.099.
-        var headers = await Rows("SELECT * FROM dbo.MuhasebeFisleri WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@company AND Tarih>=@from AND Tarih<=@to ORDER BY Tarih,Id", ct, ("@company", afjo.Company), ("@from", f.From.Date), ("@to", f.To.Date.AddDays(1).AddMilliseconds(-901)));
+        // The upper bound is the start of the day after To, excluded, so every time on the To day
+        // is included.
+        var headers = await Rows("SELECT * FROM dbo.MuhasebeFisleri WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@company AND Tarih>=@from AND Tarih<@to ORDER BY Tarih,Id", ct, ("@company", afjo.Company), ("@from", f.From.Date), ("@to", f.To.Date.AddDays(1)));
         headers = headers.Where(afjo.Visible).ToList();
         // The cap counts only vouchers that remain after the visibility filter.
         if (headers.Count > 10000) throw new CardRuleException("10.000 fiş sınırı aşıldı. Tarih aralığını daraltın.", 409);
