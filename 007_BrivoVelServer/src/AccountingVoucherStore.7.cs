@@ -6,7 +6,7 @@ internal sealed partial class AccountingVoucherStore
 {
     public async Task<object> MutateAsync(bool execute, bool canCreate, AdjustmentRequest input, bool inflation, string department, CancellationToken ct)
     {
-        var tx = execute ? await Database.BeginTransactionAsync(ct) : null;
+        await using var tx = execute ? await Database.BeginTransactionAsync(ct) : null;
         var state = await LoadAdjustmentStateAsync(ct);
         // Exclusive upper bound covering the whole end day, whatever its time: an End of 31 March
         // 14:00 gives 1 April 00:00.
@@ -55,9 +55,10 @@ internal sealed partial class AccountingVoucherStore
         foreach (var account in state.Accounts.Where(a => eligible.Contains(a.Id)))
         {
             var id = account.Id;
-            related[id] = state.Tracking.Where(t => I(t, "IlgiliFisId") == id && !(I(t, "HesapId") == input.AccountId)).ToList();
+            related[id] = state.Tracking.Where(t => I(t, "HesapId") == id && !(I(t, "HesapId") == input.AccountId)).ToList();
         }
         var value = new { ok = true, proposed, accounts, balances, levels, related };
+        if (tx is not null) await tx.CommitAsync(ct);
         return value;
     }
 
