@@ -200,7 +200,7 @@ internal sealed partial class AccountingVoucherStore {
                     }, ct);
                 }
             }
-            await tx.CommitAsync(ct);
+            if (execute) await tx.CommitAsync(ct);
             // Previews return an empty message. Executes report whether any voucher was posted.
             return new { Version = version, Read = read, Proposed = proposed, Results = results, Executed = execute, Vouchers = vouchers.Select(b => new { Description = b.Description, Lines = b.Lines.Select(l => new { Account = l.Account, Opposite = l.Opposite, Debit = l.Debit, Credit = l.Credit }), Debit = b.Lines.Sum(l => l.Debit), Credit = b.Lines.Sum(l => l.Credit) }), Message = execute ? vouchers.Count > 0 ? "Muhasebe fişleri kaydedildi." : "İşlem tamamlandı; oluşturulacak fiş bulunmuyor." : "" };
         } finally { transaction = null; }
