@@ -99,8 +99,8 @@ internal sealed class BalancePlanStore
                     // This runs only for new rows or changed codes. Excluding the row's own Id
                     // lets a row keep its code.
                     var duplicate = await SqlRowReader.Read(connection, t,
-                        "SELECT Id FROM dbo." + Table + " WITH(UPDLOCK,HOLDLOCK) WHERE Kod=@code AND Id<>@id", timeout, ct,
-                        ("@code", c.Kod), ("@id", c.Id));
+                        "SELECT Id FROM dbo." + Table + " WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@company AND Kod=@code AND Id<>@id", timeout, ct,
+                        ("@company", context.Company), ("@code", c.Kod), ("@id", c.Id));
                     // The batch comparison ignores case. Every check finishes before any write, so
                     // one rejected code leaves nothing saved.
                     if (duplicate.Count > 0 || changes.Where((_, n) => n != i).Any(x => string.Equals(x.Kod, c.Kod, StringComparison.OrdinalIgnoreCase)))
