@@ -515,7 +515,9 @@ internal sealed class BankService(FormMenu menu, ErpIdentityService identities, 
     internal async Task<object> VoucherClosing(int voucher, int customer, SpecialAccountClosingCommand? input, CancellationToken ct) {
         // Argument validation runs after the access check, so an unauthorised caller is denied
         // before receiving a validation error.
-        var context = await VoucherContext("Oku", ct); if (voucher <= 0 || customer <= 0) throw new ArgumentException("Fiş ve cari hesabı seçin.");
+        var context = await VoucherContext("Oku", ct);
+        if (input is not null && !await Permission("Ekle", "4-2-3", ct) && !await Permission("Duzenle", "4-2-3", ct)) throw new ErpAccessDeniedException();
+        if (voucher <= 0 || customer <= 0) throw new ArgumentException("Fiş ve cari hesabı seçin.");
         using (var system = menu.SistemBaglantisiOlustur()) {
             await system.OpenAsync(ct);
             var rows = await SqlRowReader.Read(system, null,
@@ -531,7 +533,7 @@ internal sealed class BankService(FormMenu menu, ErpIdentityService identities, 
         var vouchers = new BankVoucherStore(connection, context, settings.CommandTimeoutSeconds, sourceRules.VerifyVouchers,
             null, null);
         var store = new SpecialAccountClosingStore(connection, context.Bank, context.CanHidden,
-            settings.CommandTimeoutSeconds, () => { }, (c, tx, token) => vouchers.DemandClosingCustomer(voucher, customer, tx, token));
+            settings.CommandTimeoutSeconds, sourceRules.VerifyVouchers, (c, tx, token) => vouchers.DemandClosingCustomer(voucher, customer, tx, token));
         // Without a command, only the closing document is opened. With a command, the closing is
         // executed.
         return input is null
