@@ -246,7 +246,7 @@ internal sealed class BankTrackingStore(SqlConnection connection, BankContext co
                 var f = I(row, "DovizTuru") > 1 ? await Rows("SELECT TOP(1) AlisKuru FROM dbo.DovizKurlari WHERE DovizTuru=@currency ORDER BY Tarih DESC", ct, ("@currency", I(row, "DovizTuru"))) : [];
                 // Currency types up to 1 use rate 1. Otherwise the newest AlisKuru is used, and
                 // with no rate on file the TRY value is 0. For example, 500 × 32.5 = 16250.
-                row["KalanAnaParaTRY"] = N(row, "KalanTutar") * (I(row, "DovizTuru") <= 1 ? 1 : f.Count == 0 ? 0m : N(f[0], "AlisKuru"));
+                row["KalanAnaParaTRY"] = N(row, "KalanAnaPara") * (I(row, "DovizTuru") <= 1 ? 1 : f.Count == 0 ? 0m : N(f[0], "AlisKuru"));
             }
             if(kind is "loans" or "dbs-records")
             {
