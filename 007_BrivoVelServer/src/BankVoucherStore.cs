@@ -395,7 +395,7 @@ sealed class BankVoucherStore(SqlConnection connection, BankVoucherContext conte
             // new ones written. This lets the rewritten lines claim the same DBS record, plan rows
             // or POS movement again.
             if (input.Type is 51 or 52) await ReverseDbs(oldItems, ct);
-            if (input.Type is 10 or 13) await ReversePayments(input.Type, input.Id, ct);
+            if (input.Type is 10 or 13 && input.Id > 0) await ReversePayments(input.Type, input.Id, ct);
             if (input.Type == 7) await ReversePos(input.Id, ct);
             // Customer rows are read before Remove deletes those of dropped movements. Kept rows
             // are later updated in place by their ID, so they keep their identity across an edit.
