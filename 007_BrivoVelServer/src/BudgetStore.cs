@@ -285,6 +285,7 @@ internal sealed class BudgetStore(SqlConnection connection, BudgetContext contex
                 for (var i = 0; i < reader.FieldCount; i++) values[reader.GetName(i)] = reader.IsDBNull(i) ? null : reader.GetValue(i);
                 rows.Add(values);
             }
+            await reader.CloseAsync();
             await tx.CommitAsync(ct);
             return new { Rows = rows, Total = total, Scope = false };
         }
