@@ -132,10 +132,11 @@ internal sealed class CashDocumentStore(SqlConnection connection, CashWriteConte
         Dictionary<string, object?> asset = await this.Cheque(input.Type, input.ChequeId, ct);
         bool partial = input.Type == 34;
         decimal paid = partial ? N(asset, "ParcaliTahsilati") + input.Amount : N(asset, "ParcaliTahsilati");
-        // The status becomes 8 for a full movement, or when partial collections reach Tutar. For
+        // The status becomes 8 for a full movement, or when partial collections reach DovizTutari,
+        // or Tutar when that is zero. For
         // example, 300 already collected plus 700 now gives 1000, so the status is 8; 200 now
         // gives 500, so the status is kept.
-        int next = !partial || paid >= N(asset, "Tutar") ? 8 : I(asset, "Durumu");
+        int next = !partial || paid >= (N(asset, "DovizTutari") != 0 ? N(asset, "DovizTutari") : N(asset, "Tutar")) ? 8 : I(asset, "Durumu");
         Dictionary<string, object?> values = new()
         {
             ["Aciklama"] = CashRules.TypeName(input.Type), ["Banka"] = S(asset, "Banka"),
