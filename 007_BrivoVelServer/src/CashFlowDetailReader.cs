@@ -61,7 +61,7 @@ internal static class CashFlowDetailReader
         {
             var invoices = await reader.Read(
                 "SELECT TOP(250001) h.*,c.Adi CustomerName,c.Kodu CustomerCode,p.Kodu ProjectCode,p.Adi ProjectName,d.MerkezBankasıKodu CurrencyName,(SELECT SUM(b.Borc-b.Alacak) FROM CariHareketleri b WHERE b.CariId=h.CariId) Balance FROM CariHareketleri h LEFT JOIN Cariler c ON c.CariId=h.CariId LEFT JOIN ProjeKodlari p ON p.Id=h.ProjeId LEFT JOIN Dovizturleri d ON d.DovizTuru=h.DovizTuru WHERE h.OdemePlanlandi=1 AND (h.AcikTutar IS NULL OR h.AcikTutar>0) AND h.Turu<>92 AND h.OdemePlanlananTarih>=@TARIHBAS AND h.OdemePlanlananTarih<="
-                + (f.MidnightCutoff ? "@TARIHBAS" : "DATEADD(ms,98,@TARIHBIT)") + " AND NOT EXISTS(SELECT 1 FROM Belgeler b WHERE b.BelgeId=h.HareketBelgeId AND b.Odendi=1)");
+                + (f.MidnightCutoff ? "CONVERT(date,@TARIHBIT)" : "DATEADD(ms,98,@TARIHBIT)") + " AND NOT EXISTS(SELECT 1 FROM Belgeler b WHERE b.BelgeId=h.HareketBelgeId AND b.Odendi=1)");
             if (invoices.Count > 250_000) throw new CardRuleException("Planlı fatura kaynak sınırı aşıldı.");
             foreach (var h in invoices)
             {
