@@ -55,7 +55,7 @@ internal sealed class CashService(FormMenu menu,ErpIdentityService identities,Er
         await menu.YukleAsync(ct);var user=menu.AktifKullanici??throw new ErpAccessDeniedException();
         if(!await identities.CanUseCompanyAsync(user,menu.SirketNo,ct)) throw new ErpAccessDeniedException();
         var access=await identities.CustomersAsync(user,menu.SirketNo,ct,"4-1-4");
-        if(movements) await identities.CustomersAsync(user,menu.SirketNo,ct,"4-2-2");
+        if(movements) access=await identities.CustomersAsync(user,menu.SirketNo,ct,"4-2-2");
         return access;
     }
     /// <summary>
@@ -258,8 +258,10 @@ internal sealed class CashService(FormMenu menu,ErpIdentityService identities,Er
     }
     internal async Task<object> QuickClosing(int cashId,int customer,SpecialAccountClosingCommand? input,CashSourceRules sources,CancellationToken ct)
     {
-        // This needs read permission on movements and the movement-side customer access.
+        // Opening needs read permission on movements, executing needs add or edit permission, and
+        // both use the movement-side customer access.
         var context=await WriteContext("Oku",ct);var access=await Access(true,ct);
+        if(input!=null&&!await Permission("Ekle",true,ct)&&!await Permission("Duzenle",true,ct))throw new ErpAccessDeniedException();
         await using var connection=menu.SirketBaglantisiOlustur();
         await connection.OpenAsync(ct);
         // A blank document is opened only so the cash access checks run; its result is unused.
@@ -272,7 +274,7 @@ internal sealed class CashService(FormMenu menu,ErpIdentityService identities,Er
             throw new ErpAccessDeniedException();
         var bank=new BankContext(context.Company,context.CompanyId,context.UserId,context.UserName,access);
         // Hidden documents are allowed for admins or users flagged for them.
-        var store=new SpecialAccountClosingStore(connection,bank,context.Admin||user["GizliBelgeKullanimi"] is true,settings.CommandTimeoutSeconds,()=>{});
+        var store=new SpecialAccountClosingStore(connection,bank,context.Admin||user["GizliBelgeKullanimi"] is true,settings.CommandTimeoutSeconds,sources.Verify);
         // A null input returns the closing options; a non-null input executes the closing.
         return input is null?new{options=await store.Open(customer,ct),quick=true}:new{id=await store.Execute(input,ct)};
     }
