@@ -522,7 +522,7 @@ internal async Task<int> Save(string mode,CollateralSave input,CancellationToken
   // Numbers are unique per company and guarantee shape.
   if(input.Id==0||S(g.Header,"No")!=S(h,"No")){var duplicate=await Rows("SELECT Id FROM dbo.Teminatlar WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@company AND No=@no AND TeminatSekli=@shape AND Id<>@id",ct,("@no",S(h,"No")),("@shape",shape),("@id",input.Id));if(duplicate.Count>0)throw new ArgumentException("Bu numara başka bir teminat kartında kullanılmış.");}
   if(changes.ContainsKey("DovizTutari")||changes.ContainsKey("DovizKuru")||changes.ContainsKey("DovizTuru"))changes["Tutar"]=CollateralRules.LocalAmount(N(h,"DovizTutari"),N(h,"DovizKuru")==0?1:N(h,"DovizKuru"),currency);
-  if(new[]{"KomisyonOrani","KomisyonTaksitSayisi","KomisyonTaksit"}.Any(changes.ContainsKey)){
+  if(new[]{"KomisyonOrani","KomisyonTaksitSayisi","KomisyonTaksit"}.Any(changes.ContainsKey)||(changes.ContainsKey("Tutar")&&N(h,"KomisyonOrani")!=0)){
    var c=CollateralRules.Commission(changes.TryGetValue("Tutar",out var a)?Convert.ToDecimal(a):N(h,"Tutar"),N(h,"KomisyonOrani"),I(h,"KomisyonTaksitSayisi"));
    changes["KomisyonTutari"]=c.Total;changes["KomisyonTaksit"]=c.Installment;}
   // Numbers are consumed only for new cards not numbered manually.
