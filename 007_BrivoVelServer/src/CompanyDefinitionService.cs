@@ -70,7 +70,7 @@ internal sealed class CompanyDefinitionService(FormMenu menu, CompanyDefinitionS
         var values = catalog.Fields.Where(f => available.Contains(f.Key)).ToDictionary(f => f.Key, f => f.Secret ? (object?)null : row.GetValueOrDefault(f.Key) is decimal d ? d.ToString(System.Globalization.CultureInfo.InvariantCulture) : row.GetValueOrDefault(f.Key));
         if (id == 0)
             foreach (var f in catalog.Fields.Where(f => available.Contains(f.Key) && !f.Secret))
-                values[f.Key] = f.Kind == "boolean" ? f.Default.ValueKind == System.Text.Json.JsonValueKind.True : f.Kind == "date" ? new DateTime(DateTime.Today.Year, 1, 1) : f.Kind == "text" ? f.Default.ValueKind == System.Text.Json.JsonValueKind.String ? f.Default.GetString()! : "" : null;
+                values[f.Key] = f.Kind == "boolean" ? f.Default.ValueKind == System.Text.Json.JsonValueKind.True : f.Kind == "date" ? new DateTime(DateTime.Today.Year, 1, 1) : f.Kind == "text" ? HksRules.AddressFields.Contains(f.Key) && f.Default.ValueKind == System.Text.Json.JsonValueKind.String ? f.Default.GetString()! : "" : null;
         if (id == 0)
         {
             values["Yıl"] = DateTime.Today.Year;
