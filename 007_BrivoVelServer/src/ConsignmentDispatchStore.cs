@@ -430,7 +430,8 @@ ORDER BY No DESC
 		var source = first.Row;
 		// A rate of zero or below is treated as 1. Example: a total of 1000 at rate 20 gives a
 		// currency total of 50.
-		var rate = Math.Max(1, N(source, "DovizKuru"));
+		var rate = N(source, "DovizKuru");
+		if (rate <= 0) rate = 1;
 		var total = details.Sum(d => N(d, "GenelTutar"));
 		var header = new Dictionary<string, object>
 		{
