@@ -38,7 +38,7 @@ internal sealed partial class CooperativeStore
    movement["OdemeSekliTuru"]=line.Kind;movement["Aciklama"]=line.Description;movement["EvrakNo"]=line.DocumentNumber;
    movement["EvrakAsilBorclu"]=line.Debtor;movement["Vade"]=line.Due??line.Date;movement["OdemeYeri"]=line.Place;
    movement["CekNo"]=line.DocumentNumber;movement["SenetNo"]=line.DocumentNumber;movement["CekBorclu"]=line.Debtor;
-   movement["SenetBorclu"]=line.Debtor;movement["CekVade"]=line.Due??line.Date;movement["SenetVade"]=(line.Due??line.Date).ToString("O");
+   movement["SenetBorclu"]=line.Debtor;movement["CekVade"]=line.Due??line.Date;movement["SenetVade"]=line.Due??line.Date;
    movement["CekOdemeYeri"]=line.Place;movement["SenetOdemeYeri"]=line.Place;
    movement["KalemKodu"]=line.Kind switch{3=>"Çek Girişi",4=>"Senet Girişi",_=>line.Code};
    movement["KalemAciklamasi"]=line.Description;movement["TopluOdemeFisId"]=-1;
