@@ -85,7 +85,7 @@ internal sealed partial class CooperativeStore
             // Only status 0 with a positive amount can be posted.
             if (I(source, "Durumu") != 0 || N(source, "Tutar") <= 0) throw new ArgumentException("Önce geçerli bir tahakkuk seçin.");
             var rows = await PostingRows(id, ct);
-            var lines = await Rows("SELECT * FROM dbo.MuhasebeFisDetaylari WHERE FisId=@id ORDER BY Id", ct, ("@id", id));
+            var lines = await Rows("SELECT d.* FROM dbo.MuhasebeFisDetaylari d JOIN dbo.MuhasebeFisleri f ON f.Id=d.FisId AND f.SirketKodu=d.SirketKodu WHERE f.SirketKodu=@company AND f.KaynakTuru=39 AND f.Aciklama3=@marker AND d.KaynakBelgeTuru=39 AND d.KaynakBelgeReferans=@id ORDER BY d.Id", ct, ("@company", Current.Company), ("@marker", PostingMarker), ("@id", id));
             bool selected = accounting.Visible(source) && Allowed(source, true);
             var insights = new AccountingAccountInsightService(Db, transaction).AddBalances(
                 source, lines, "HesapId", accounting.AccountingDate);
@@ -166,7 +166,7 @@ internal sealed partial class CooperativeStore
             var rows = await PostingRows(input.Id, ct);
             foreach (var row in rows)
             {
-                var source = await Raw("collections", I(row, "Id"), ct);
+                var source = await Raw("collections", input.Id, ct);
                 // A posting whose Id is at or below the highest protected program record cannot be
                 // undone.
                 if (!accounting.Visible(source) || !Allowed(source, true) || !Allowed(row, true) || I(row, "Id") <= await LockProtection.HighestProgramRecord(Db, transaction, ProgramId, Current.Company, ct)) throw new ErpAccessDeniedException();
