@@ -52,9 +52,9 @@ internal sealed class CustomerConsoleService(FormMenu menu, ErpIdentityService i
             var privilege = await SqlRowReader.Read(system, null,
                 "SELECT DigerYetkiFiyatTutarsalAlanlarKapali hidden FROM dbo.Kullanicilar WHERE ID=@id", settings.CommandTimeoutSeconds, ct,
                 ("@id", menu.AktifKullanici.Id));
-            // Non-admins pass only when their user row sets the flag that hides price and amount
-            // fields to true. A missing row, NULL or false is refused.
-            if (privilege.Count != 1 || privilege[0].GetValueOrDefault("hidden") is not bool hidden || !hidden)
+            // Non-admins pass only when their user row does not set the flag that hides price and
+            // amount fields. A missing row or true is refused.
+            if (privilege.Count != 1 || privilege[0].GetValueOrDefault("hidden") is true)
                 throw new ErpAccessDeniedException();
         }
         await using var connection = menu.SirketBaglantisiOlustur();
