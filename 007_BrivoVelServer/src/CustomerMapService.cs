@@ -61,7 +61,7 @@ internal sealed class CustomerMapService(
         var access = await Access(false, ct);
         using var c = menu.SirketBaglantisiOlustur(); await c.OpenAsync(ct);
         var rows = await Store(c).List(access, search ?? "", customer, ct);
-        return new { rows, scope = Scope, summary = new { allMapped = rows.Count(r => r.ParentId == null), missingBranches = rows.Count(r => r.BranchId > 0), missingCards = rows.Count(r => !r.Group && CustomerMapRules.Located(r.Latitude, r.Longitude)) } };
+        return new { rows, scope = Scope, summary = new { allMapped = rows.Count(r => r.ParentId == null), missingBranches = rows.Count(r => r.BranchId > 0), missingCards = rows.Count(r => !r.Group && !CustomerMapRules.Located(r.Latitude, r.Longitude)) } };
     }
     internal async Task<object> Location(int customer, int branch, CancellationToken ct)
     {
