@@ -75,7 +75,7 @@ internal static class CustomerRiskReader
  (SELECT COALESCE(SUM(Borc),0)-COALESCE(SUM(Alacak),0) FROM dbo.CariHareketleri WHERE SirketKodu=@company AND CariId=@id) account,
  (SELECT COALESCE(SUM(CASE WHEN Tur=1 THEN Tutar ELSE -Tutar END),0) FROM dbo.Cekler WHERE SirketKodu=@company AND VerenCariId=@id AND Durumu IN(0,1,2,3,4,5)) checks,
  (SELECT COALESCE(SUM(CASE WHEN Tur=1 THEN Tutar ELSE -Tutar END),0) FROM dbo.Senetler WHERE SirketKodu=@company AND VerenCariId=@id AND Durumu IN(0,1,2,3,4,5,6,7)) notes,
- (SELECT COALESCE(SUM(GenelToplam),0) FROM dbo.MalzemeFisleri WHERE SirketKodu=@company AND CariId=@id AND Durumu=0 AND COALESCE(FaturaId,0)=0 AND Turu IN(13,17,18)) dispatches,
+ (SELECT COALESCE(SUM(GenelToplam),0) FROM dbo.MalzemeFisleri WHERE SirketKodu=@company AND CariId=@id AND Durumu=0 AND COALESCE(FaturaId,0)=0 AND Turu IN(16,17,18)) dispatches,
  (SELECT COALESCE(SUM(GenelToplam),0) FROM dbo.Siparisler WHERE SirketKodu=@company AND CariId=@id AND GerceklesmeDurumu=0 AND Turu=2) orders,
  (SELECT COALESCE(SUM(Tutar),0) FROM dbo.Teminatlar WHERE SirketKodu=@company AND VerenCariId=@id AND TeminatSekli=1 AND Durumu=1 AND Baslangic<=COALESCE(@today,CONVERT(date,GETDATE())) AND Bitis>=COALESCE(@today,CONVERT(date,GETDATE()))) received,
  (SELECT COALESCE(SUM(Tutar),0) FROM dbo.Teminatlar WHERE SirketKodu=@company AND VerilenCariId=@id AND TeminatSekli=2 AND Durumu=1 AND Baslangic<=COALESCE(@today,CONVERT(date,GETDATE())) AND Bitis>=COALESCE(@today,CONVERT(date,GETDATE()))) given,
