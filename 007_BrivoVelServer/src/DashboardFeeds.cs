@@ -203,8 +203,10 @@ internal sealed class DashboardFeeds(IHttpClientFactory clients)
             var published = Field(["pubDate", "haber_tarihi"]);
             // Bu biçimdeki tarih Türkiye saatiyle (UTC+3) yorumlanır.
             var turkishEpoch = published.Length > 5 ? published[5..] : published;
-            if (DateTime.TryParseExact(turkishEpoch, "yyyy-MM-dd HH:mm:ss",
-                    CultureInfo.InvariantCulture, DateTimeStyles.None, out var legacyTurkey))
+            if (DateTime.TryParseExact(published, "yyyy-MM-dd HH:mm:ss",
+                    CultureInfo.InvariantCulture, DateTimeStyles.None, out var legacyTurkey) ||
+                DateTime.TryParseExact(turkishEpoch, "yyyy-MM-dd HH:mm:ss",
+                    CultureInfo.InvariantCulture, DateTimeStyles.None, out legacyTurkey))
                 published = new DateTimeOffset(legacyTurkey, TimeSpan.FromHours(3)).ToString("O");
             rows.Add(new
             {
