@@ -196,7 +196,7 @@ SELECT
  ISNULL((SELECT SUM(Tutar) FROM dbo.Senetler WHERE SirketKodu=@sirket AND Tur=2 AND Durumu=1),0) debtNotes,
  ISNULL((SELECT SUM(AnaParaTutar) FROM dbo.KrediOdemePlani WHERE SirketKodu=@sirket AND OdenenTutar=0),0) credit,
  ISNULL((SELECT SUM(h.Tutar) FROM dbo.BankaHareketleri h INNER JOIN dbo.VisaPoslar p ON h.VisaPosId=p.PosId WHERE p.SirketKodu=@sirket AND p.Aktif=1 AND ISNULL(h.VisaPosCozuldu,0)=0),0) pos,
- ISNULL((SELECT SUM(a.spent-b.paid) FROM dbo.KrediKartlari k
+ ISNULL((SELECT SUM(a.spent-ISNULL(b.paid,0)) FROM dbo.KrediKartlari k
    OUTER APPLY(SELECT SUM(d.Tutar) spent FROM dbo.KrediKartHarcamaDetay d WHERE d.KrediKartId=k.Id) a
    OUTER APPLY(SELECT SUM(h.Tutar) paid FROM dbo.BankaHareketleri h WHERE h.KrediKartiId=k.Id AND h.Turu=13) b
    WHERE k.SirketKodu=@sirket),0) cards
