@@ -69,9 +69,9 @@ sealed class ETransformationStore(FormMenu menu, ErpDatabaseSettings settings)
   // @until is the day after "to" at midnight, used as an exclusive bound, so day D becomes D+1
   // 00:00 and all of D is included.
   q.Parameters.AddWithValue("@company",menu.SirketNo);q.Parameters.AddWithValue("@from",from.ToDateTime(TimeOnly.MinValue));q.Parameters.AddWithValue("@until",to.AddDays(1).ToDateTime(TimeOnly.MinValue));
-  if(kind=="responses")q.CommandText="SELECT Id id,"+string.Join(',',mode.Columns.Select(col=>col.Field=="XmlVar"?"CAST(CASE WHEN XmlUbl IS NULL THEN 0 ELSE 1 END AS bit) XmlVar":"["+col.Field+"]"))+" FROM dbo.EfaturaUygulamaYaniti WHERE SirketKodu=@company AND ISNULL(Silindi,0)=0 AND GibeGonderildi=1 AND TarihSaat>=@from AND TarihSaat<=@to"+(input.Errors?" AND HataAldi=1":"")+" ORDER BY TarihSaat,Id";
+  if(kind=="responses")q.CommandText="SELECT Id id,"+string.Join(',',mode.Columns.Select(col=>col.Field=="XmlVar"?"CAST(CASE WHEN XmlUbl IS NULL THEN 0 ELSE 1 END AS bit) XmlVar":"["+col.Field+"]"))+" FROM dbo.EfaturaUygulamaYaniti WHERE SirketKodu=@company AND ISNULL(Silindi,0)=0 AND GibeGonderildi=1 AND TarihSaat>=@from AND TarihSaat<@to"+(input.Errors?" AND HataAldi=1":"")+" ORDER BY TarihSaat,Id";
   // Only the responses query uses @to, so the parameter is added only for that kind.
-  if(kind=="responses")q.Parameters.AddWithValue("@to",to.ToDateTime(TimeOnly.MinValue));
+  if(kind=="responses")q.Parameters.AddWithValue("@to",to.AddDays(1).ToDateTime(TimeOnly.MinValue));
   if(kind=="ledgers")q.CommandText="SELECT b.*,b.Id id FROM dbo.Edefterler b WHERE b.SirketKodu=@company AND "+DepartmentScope(q,access)+" ORDER BY b.Yil,b.Ay,b.Id";
   // Rows with no Tarih are always listed. The commercial document lookup needs a non-empty
   // VknoTckNo matching the customer's tax or TC number and takes the newest BelgeId.
