@@ -162,7 +162,7 @@ internal sealed class ElectronicToolsStore(FormMenu menu, ErpDatabaseSettings se
         await SqlRecordWriter.Write(c,t,mode.Table,"Id",electronicId,values,databaseSettings.CommandTimeoutSeconds,CancellationToken.None);
         // The source document is flagged as sent only on acceptance. A rejection leaves it
         // listable for another attempt.
-        if(accepted)await SqlRowReader.Read(c,t,"UPDATE dbo.Belgeler SET GibeGonderildi=1 WHERE BelgeId=@id AND SirketKodu=@company AND No=@number",databaseSettings.CommandTimeoutSeconds,CancellationToken.None,("@id",work.DocumentId),("@company",formMenu.SirketNo),("@number",work.Number));
+        if(accepted)await SqlRowReader.Read(c,t,"UPDATE dbo.Belgeler SET GibeGonderildi=1 WHERE BelgeId=@id AND SirketKodu=@company AND No=@number",databaseSettings.CommandTimeoutSeconds,CancellationToken.None,("@id",work.DocumentId),("@company",formMenu.SirketNo),("@number",Text(work.Header,"No")));
         await Log(c,t,kind,electronicId,accepted?"E-belge gönderimi entegratör tarafından kabul edildi":"E-belge gönderimi entegratör tarafından reddedildi",false,false,CancellationToken.None);
     }
 
@@ -177,7 +177,7 @@ internal sealed class ElectronicToolsStore(FormMenu menu, ErpDatabaseSettings se
         return current;
     }
     internal async Task MarkReceiptSource(SqlConnection c,SqlTransaction? t,ReceiptWork work,CancellationToken ct)=>
-        await SqlRowReader.Read(c,t,"UPDATE dbo.Belgeler SET GibeGonderildi=1 WHERE BelgeId=@id AND SirketKodu=@company AND No=@number",databaseSettings.CommandTimeoutSeconds,ct,("@id",work.DocumentId),("@company",formMenu.SirketNo),("@number",work.Number));
+        await SqlRowReader.Read(c,t,"UPDATE dbo.Belgeler SET GibeGonderildi=1 WHERE BelgeId=@id AND SirketKodu=@company AND No=@number",databaseSettings.CommandTimeoutSeconds,ct,("@id",work.DocumentId),("@company",formMenu.SirketNo),("@number",Text(work.Header,"No")));
     internal async Task<ReceiptWork> ReceiptSnapshot(SqlConnection c, SqlTransaction? t, string kind, int id, CustomerAccess access, CancellationToken ct)
     {
         if (kind != "adisyon-send" && kind != "producer-send" || id <= 0) throw new ArgumentException("Gönderim belgesi seçin.");
@@ -224,7 +224,7 @@ internal sealed class ElectronicToolsStore(FormMenu menu, ErpDatabaseSettings se
         else templateText = Encoding.UTF8.GetString(template);
         snapshot["TemplateText"] = templateText;
         var fingerprint = Convert.ToHexString(SHA256.HashData(JsonSerializer.SerializeToUtf8Bytes(snapshot)));
-        var table=electronicReceipt?"EAdisyon":"EMustahsilMakbuzu"; var number=Text(h,"No"); var existing = await SqlRowReader.Read(c, t, "SELECT * FROM dbo.["+table+"] WITH(UPDLOCK,HOLDLOCK) WHERE (SirketKodu=@company OR SirketKodu IS NULL) AND No=@number AND ProfileID=N'EARSIVBELGE'", databaseSettings.CommandTimeoutSeconds, ct, ("@company",formMenu.SirketNo), ("@number",number));
+        var table=electronicReceipt?"EAdisyon":"EMustahsilMakbuzu"; var number=electronicReceipt&&Text(adsyon!,"EAdsiyonNo")!=""?Text(adsyon!,"EAdsiyonNo"):Text(h,"No"); var existing = await SqlRowReader.Read(c, t, "SELECT * FROM dbo.["+table+"] WITH(UPDLOCK,HOLDLOCK) WHERE (SirketKodu=@company OR SirketKodu IS NULL) AND No=@number AND ProfileID=N'EARSIVBELGE'", databaseSettings.CommandTimeoutSeconds, ct, ("@company",formMenu.SirketNo), ("@number",number));
         // Two e-documents on one number make the UUID choice ambiguous, so the send stops.
         if (existing.Count > 1) throw new CardRuleException("Belge numarasına bağlı birden fazla e-belge var. ERP ilişkisini düzeltin.", 409);
         // A number that already has an e-document keeps that row's UUID. Otherwise the UUID is
@@ -292,8 +292,9 @@ internal sealed class ElectronicToolsStore(FormMenu menu, ErpDatabaseSettings se
         // A send still awaiting the integrator's result cannot be marked by hand.
         if(Text(e,"DurumYazi").StartsWith("Web App · Gönderim sonucu bekleniyor",StringComparison.Ordinal))throw new CardRuleException("Gönderim sonucu belirsiz. Önce entegratör sonucunu sorgulayın.",409);
         await SqlRecordWriter.Write(c,t,mode.Table,"Id",Int(e,"Id"),new(){["GibeGonderildi"]=input.Sent},databaseSettings.CommandTimeoutSeconds,ct);
-        // The flag goes to the bill for restaurant bills and to the document for producer
-        // receipts.
+        // The flag goes to the bill and its closing document for restaurant bills and to the
+        // document for producer receipts.
+        if(kind=="adisyon-send")await SqlRecordWriter.Write(c,t,"Belgeler","BelgeId",Int(current,"BelgeId"),new(){["GibeGonderildi"]=input.Sent},databaseSettings.CommandTimeoutSeconds,ct);
         await SqlRecordWriter.Write(c,t,kind=="adisyon-send"?"RestaurantAdisyonlar":"Belgeler",kind=="adisyon-send"?"Id":"BelgeId",kind=="adisyon-send"?input.Id:Int(current,"BelgeId"),new(){["GibeGonderildi"]=input.Sent},databaseSettings.CommandTimeoutSeconds,ct); await Log(c,t,kind,input.Id,input.Sent?"ERP gönderildi işareti verildi":"ERP gönderilmedi işareti verildi",false,false,ct);
         await t!.CommitAsync(ct);return new{Marked=true};
     }
