@@ -21,16 +21,17 @@ internal static class ErpCurrencyRateReader
         {
             // The column name is only ever AlisKuru or SatisKuru. HOLDLOCK holds the read range
             // until the transaction ends.
-            await using var command=new SqlCommand($"SELECT TOP(1) Tarih,[{field}] FROM dbo.DovizKurlari WITH(HOLDLOCK) WHERE SirketKodu=@company AND DovizTuru=@id AND Tarih{(range?">=":"=")}@date ORDER BY {(range?"Tarih DESC,":"")}ID",connection,transaction){CommandTimeout=timeout};
+            await using var command=new SqlCommand($"SELECT TOP(1) Tarih,[{field}] FROM dbo.DovizKurlari WITH(HOLDLOCK) WHERE SirketKodu=@company AND DovizTuru=@id AND Tarih{(range?">=":"=")}@date{(range?" AND Tarih<=@upper":"")} ORDER BY {(range?"Tarih DESC,":"")}ID",connection,transaction){CommandTimeout=timeout};
             command.Parameters.AddWithValue("@company",company);command.Parameters.AddWithValue("@id",currency);command.Parameters.Add("@date",SqlDbType.DateTime2).Value=value;
+            command.Parameters.Add("@upper",SqlDbType.DateTime2).Value=date;
             await using var reader=await command.ExecuteReaderAsync(ct);
             return await reader.ReadAsync(ct)? new ErpCurrencyRate(reader.IsDBNull(1)?0:Convert.ToDecimal(reader[1]),reader.IsDBNull(0)?null:reader.GetDateTime(0)) : null;
         }
         var exact=await find(false,date.Date);if(exact!=null)return exact;
         // On weekends only Friday is tried (Saturday minus 1, Sunday minus 2). The look-back is
         // skipped.
-        if(date.DayOfWeek is DayOfWeek.Sunday or DayOfWeek.Saturday)return await find(false,date.AddDays(date.DayOfWeek==DayOfWeek.Saturday?-1:-2))?? new ErpCurrencyRate(0,null);
-        // The newest rate dated on or after the look-back start wins. For example, days=3 on the
+        if(date.DayOfWeek is DayOfWeek.Sunday or DayOfWeek.Saturday)return await find(false,date.Date.AddDays(date.DayOfWeek==DayOfWeek.Saturday?-1:-2))?? new ErpCurrencyRate(0,null);
+        // The newest rate dated on or after the look-back start, and not after the date, wins. For example, days=3 on the
         // 10th searches from the 7th.
         return await find(true,date.AddDays(-days))?? new ErpCurrencyRate(0,null);
     }
