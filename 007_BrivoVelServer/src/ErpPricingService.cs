@@ -272,12 +272,12 @@ internal sealed class ErpPricingService(
         var day = date.Date;
         var rateColumn = selling ? "SatisKuru" : "AlisKuru";
         // With utilitySource, a weekend date accepts only the exact day or the window start. A
-        // weekday accepts the day or any date from the start on. Otherwise the range is the day or
+        // weekday accepts the day or any date from the start up to the day. Otherwise the range is the day or
         // [start, end).
         string timePredicate = utilitySource
             ? (day.DayOfWeek is DayOfWeek.Sunday or DayOfWeek.Saturday
                 ? "(Tarih=@day OR Tarih=@start)"
-                : "(Tarih=@day OR Tarih>=@start)")
+                : "(Tarih=@day OR (Tarih>=@start AND Tarih<=@day))")
             : "(Tarih=@day OR (Tarih>=@start AND Tarih<@end))";
         // Utility lookups prefer an exact-day rate, then the latest date.
         var order = utilitySource
