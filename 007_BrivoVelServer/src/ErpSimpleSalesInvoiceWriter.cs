@@ -88,15 +88,15 @@ internal sealed class ErpSimpleSalesInvoiceWriter(SqlConnection db, SimpleInvoic
         var efatura = company.GetValueOrDefault("EfaturaKullanicisi") is true && c.GetValueOrDefault("Efatura") is true;
         if (string.IsNullOrEmpty(number))
         {
-            // Outgoing invoices use dynamic numbering for e-invoice customers. They also use it
+            // Outgoing invoices use dynamic numbering for e-invoices. They also use it
             // under e-archive when the customer has both tax fields present and at least one of
             // them filled.
             var dynamicAllowed = outgoing
-                && (c.GetValueOrDefault("Efatura") is true || company.GetValueOrDefault("EarsivKullanicisi") is true
+                && (efatura || company.GetValueOrDefault("EarsivKullanicisi") is true
                     && c.GetValueOrDefault("VergiNo") != null && c.GetValueOrDefault("TckNo") != null && (S(c, "VergiNo") != "" || S(c, "TckNo") != ""));
             // Dynamic numbering uses series 16, with subtype 1 for e-invoice and 2 for e-archive.
             // Otherwise series 3 is keyed by invoice type.
-            var scope = new ErpNumberScope(Context.Company, Context.UserId, Context.Department, dynamicAllowed ? 16 : 3, dynamicAllowed ? c.GetValueOrDefault("Efatura") is true ? 1 : 2 : f.Type);
+            var scope = new ErpNumberScope(Context.Company, Context.UserId, Context.Department, dynamicAllowed ? 16 : 3, dynamicAllowed ? efatura ? 1 : 2 : f.Type);
             var options = await ErpNumbering.Read(Db, t, scope, ct, true);
             // The user's own dynamic template wins over the standard one. With neither, no number
             // can be made.

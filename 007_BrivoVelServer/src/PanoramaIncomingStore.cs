@@ -134,11 +134,11 @@ await ErpBusinessLog.Write(_connection,tx,_timeout,_context.Company,_context.Use
         if(options.CustomerPaymentTerm){var term=await One("SELECT * FROM dbo.OdemeTipleri WITH(HOLDLOCK) WHERE SirketKodu=@company AND (OdemeKodu=@code OR (OdemeKodu IS NULL AND @code IS NULL))",tx,ct,("@company",_context.Company),("@code",customer.GetValueOrDefault("OdemeKodu")));if(term?.GetValueOrDefault("Gun") is not null)due=date.AddDays((int)term.Number("Gun"));}
         var type=PanoramaIncomingRules.InvoiceType((int)invoice.Number("Tur"));var sales=InvoiceDocumentTypes.Sales(type);var now=DateTime.Now;var name=_context.UserName+" · Web App";var number=invoice.Text("Matbuno");
         bool efatura=company?.GetValueOrDefault("EfaturaKullanicisi") is true&&customer.GetValueOrDefault("Efatura") is true;
-        // A number is allocated only when the source has no printed number. Sales to an e-invoice
-        // customer use scope 16/1. Sales to a customer with a non-empty tax or identity number,
+        // A number is allocated only when the source has no printed number. E-invoice sales use
+        // scope 16/1. Sales to a customer with a non-empty tax or identity number,
         // when the company uses e-archive, use 16/2. Everything else uses scope 3 with the invoice
         // type.
-        if(number==""){var einvoiceNo=sales&&(customer.GetValueOrDefault("Efatura") is true||(company?.GetValueOrDefault("EarsivKullanicisi") is true&&customer.GetValueOrDefault("VergiNo") is not null&&customer.GetValueOrDefault("TckNo") is not null&&(customer.Text("VergiNo")!=""||customer.Text("TckNo")!="")));var scope=new ErpNumberScope(_context.Company,_context.UserId,_department,einvoiceNo?16:3,einvoiceNo?(customer.GetValueOrDefault("Efatura") is true?1:2):type);
+        if(number==""){var einvoiceNo=sales&&(efatura||(company?.GetValueOrDefault("EarsivKullanicisi") is true&&customer.GetValueOrDefault("VergiNo") is not null&&customer.GetValueOrDefault("TckNo") is not null&&(customer.Text("VergiNo")!=""||customer.Text("TckNo")!="")));var scope=new ErpNumberScope(_context.Company,_context.UserId,_department,einvoiceNo?16:3,einvoiceNo?(efatura?1:2):type);
  // The user's own dynamic template wins over a standard one. Without either the invoice is
  // refused.
  var numbers=await ErpNumbering.Read(_connection,tx,scope,ct,true);var option=numbers.FirstOrDefault(x=>x.Mode=="dynamic"&&x.UserId==_context.UserId)??numbers.FirstOrDefault(x=>x.Mode=="standard")??throw new CardRuleException("Fatura numarası boş ve uygun ERP numara şablonu bulunamadı.",409);
