@@ -478,7 +478,7 @@ internal sealed class ExcelEngineService
         logger.LogInformation("Web App | Excel çalışma tablosu açıldı | Kullanıcı {UserId} | Şirket {CompanyId}", actor.Id, menu.AktifSirket.Id);
         return new
         {
-            kimlik = session.Id, adres = WorkbookRoute(session.Id) + "ExcelEngine.aspx", ad = name, tablo = Scope, kayıt = saved?.Item,
+            kimlik = session.Id, adres = WorkbookRoute(session.Id) + "ExcelEngine.aspx", ad = name, kapsam = Scope, kayıt = saved?.Item,
             klasör = saved == null ? input.FolderId : saved.Item.ParentId, yeni = canAdd, değiştirebilir = canEdit
         };
     }
