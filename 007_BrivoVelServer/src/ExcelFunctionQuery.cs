@@ -33,7 +33,7 @@ internal static partial class ExcelFunctionQuery
                 throw new ArgumentException("Fonksiyon parametre adı geçersiz veya yinelenmiş.");
             if (substitute && parameter.SqlIcParametre == true)
             {
-                sql = sql.Replace(parameter.Name, parameter.Deger ?? "", StringComparison.Ordinal);
+                sql = Regex.Replace(sql, Regex.Escape(parameter.Name) + @"(?![\p{L}\p{N}_])", _ => parameter.Deger ?? "");
                 continue;
             }
             SqlDbType type = parameter.Type switch
