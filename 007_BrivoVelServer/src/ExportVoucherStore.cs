@@ -214,7 +214,7 @@ JOIN dbo.Malzemeler m ON m.MalzemeId=d.MalzemeId AND m.SirketKodu=@company WHERE
             var packed = N(l, "PaketlenenMiktar") - (old is null ? 0 : N(old, "PalettekiBirimMiktari"));
             var remaining = N(l, "Miktar") - packed;
             if (old is not null && (int)N(old, "DetayId") != item.DetailId) throw new ArgumentException("Düzenlemede sipariş satırı değiştirilemez.");
-            if (old is null ? remaining > 0 && qty > remaining : packed + qty > N(l, "Miktar") + .0001m) throw new ArgumentException("Paket miktarı sipariş kalanını aşıyor.");
+            if (old is null ? qty > remaining : packed + qty > N(l, "Miktar") + .0001m) throw new ArgumentException("Paket miktarı sipariş kalanını aşıyor.");
             // Edits keep the unit weights already stored on the row. New rows take them from the
             // material card.
             var kg = old?.GetValueOrDefault("BrmNetAgirlik") ?? l.GetValueOrDefault("Brm1NetKg"); var brut = old?.GetValueOrDefault("BrmBrutAgirlik") ?? l.GetValueOrDefault("Brm1BrutKg");
