@@ -93,7 +93,7 @@ internal sealed class FinanceApprovalStore
             if(mode=="bank"&&query.AccountId==0)await ValidateGeneralCarries(ct);
             // Bank with no types selected gets no carries. General carries count only when a
             // closing-approval log for this company exists.
-            if(accounts.Count>0&&(mode!="bank"||types.Length>0))carries=await Rows($"SELECT d.* FROM dbo.{table} d{lockHint} WHERE d.{key}=@account {(mode=="bank"&&query.AccountId==0?"AND EXISTS(SELECT 1 FROM dbo.Log l WHERE l.KayitId=d.Id AND l.SirketKodu=@company AND l.ModuleNo=1 AND l.ProgramNo=1 AND l.Ekleme=1 AND l.Header LIKE N'%Banka Kapanış Devri Onaylandı%') "  : "")}ORDER BY d.Tarih,d.Id",ct,("@account",query.AccountId));
+            if((accounts.Count>0||(mode=="bank"&&query.AccountId==0))&&(mode!="bank"||types.Length>0))carries=await Rows($"SELECT d.* FROM dbo.{table} d{lockHint} WHERE d.{key}=@account {(mode=="bank"&&query.AccountId==0?"AND EXISTS(SELECT 1 FROM dbo.Log l WHERE l.KayitId=d.Id AND l.SirketKodu=@company AND l.ModuleNo=1 AND l.ProgramNo=1 AND l.Ekleme=1 AND l.Header LIKE N'%Banka Kapanış Devri Onaylandı%') "  : "")}ORDER BY d.Tarih,d.Id",ct,("@account",query.AccountId));
         }
         return new Snapshot(accounts,currencies,movements,carries,query,CompanyCreditCardStore.Version(new{ctx.Scope,mode,filter=query,accounts,movements,carries}));
     }
@@ -199,6 +199,7 @@ internal sealed class FinanceApprovalStore
             var from=q.From!.Value;var to=q.To!.Value;var count=0;
             if(input.Action=="closing")
             {
+                if(!ctx.Admin)throw new ErpAccessDeniedException();
                 // Closing takes no ids. Cash needs an account; bank needs at least one type, and
                 // account 0 records the general carry.
                 if(input.Ids.Length!=0||(mode=="cash"&&q.AccountId<=0)||(mode=="bank"&&q.Types.Length==0))throw new ArgumentException("Kapanış için hesap kapsamı seçin.");
