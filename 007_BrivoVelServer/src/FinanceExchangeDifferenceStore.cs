@@ -43,7 +43,7 @@ internal sealed class FinanceExchangeDifferenceStore(SqlConnection connection,Ba
    if(dekont&&input.Filter.UseFallback)Account(input.Filter.Fallback);
    // Every account is checked before a number is consumed or any row is written. An empty line
    // code with the fallback disabled resolves to "" and is rejected.
-   foreach(var l in lines)if(dekont){Account(l.Credit>0?gainCode:lossCode);Account((l.AccountingCode.Length>0?l.AccountingCode:input.Filter.UseFallback?input.Filter.Fallback:""));}
+   foreach(var l in lines)if(dekont){Account(l.Credit>0?lossCode:gainCode);Account((l.AccountingCode.Length>0?l.AccountingCode:input.Filter.UseFallback?input.Filter.Fallback:""));}
    var number=await Number(tx,module,type,input.Department,ct);if(dekont&&string.IsNullOrWhiteSpace(number))throw new CardRuleException("Dekont fiş numarası alınamadı.",409);
    // Locks the number range, so a concurrent save cannot insert the same dekont number before
    // commit.
@@ -60,10 +60,10 @@ internal sealed class FinanceExchangeDifferenceStore(SqlConnection connection,Ba
    var finalNumber=number;if(!dekont){finalNumber="KURFARKI"+id;await Write(tx,table,"ID",id,new Dictionary<string,object?>{["No"]=finalNumber},ct);}
    async Task AccountLine(Dictionary<string,object?>account,decimal debit,decimal credit,string description)=>await Write(tx,"DekontHareketleri","Id",0,new Dictionary<string,object?>{["DekontId"]=id,["TurAdi"]="Muhasebe Hesabı",["KalemTuru"]=3,["MuhasebeHesapId"]=I(account,"Id"),["KalemId"]=I(account,"Id"),["KalemKodu"]=S(account,"Kod"),["KalemAciklamasi"]=S(account,"Adi"),["HareketBelgeId"]=id,["GizliBelge"]=false,["HareketModul"]=38,["Tarih"]=input.Filter.Date,["No"]=finalNumber,["Turu"]=1,["SirketKodu"]=this.user.Company,["BolumKodu"]=input.Department,["Aciklama"]=description,["Borc"]=debit,["Alacak"]=credit,["DovizTuru"]=1,["DovizKuru"]=1m,["DovizTutar"]=debit+credit,["Tutar"]=debit+credit,["TryTutar"]=debit+credit,["Vade"]=input.Filter.Date},ct);
    foreach(var line in lines){var item=snapshot.Items.Single(r=>I(r,"documentId")==line.DocumentId);
-    // A credit line debits the gain account and credits the customer account. A debit line debits
-    // the customer account and credits the loss account. A line that is positive before rounding
+    // A credit line debits the loss account and credits the customer account. A debit line debits
+    // the customer account and credits the gain account. A line that is positive before rounding
     // but zero after it aborts the whole save.
-    if(dekont){var amount=FinanceExchangeDifferenceRules.Round(line.Debit+line.Credit);if(amount==0)throw new ArgumentException("Dekont satır tutarı kuruş hassasiyetinde sıfır.");var customerAccount=Account(line.AccountingCode.Length>0?line.AccountingCode:input.Filter.Fallback);var counter=Account(line.Credit>0?gainCode:lossCode);await AccountLine(line.Credit>0?counter:customerAccount,amount,0,line.Description);await AccountLine(line.Credit>0?customerAccount:counter,0,amount,line.Description);}
+    if(dekont){var amount=FinanceExchangeDifferenceRules.Round(line.Debit+line.Credit);if(amount==0)throw new ArgumentException("Dekont satır tutarı kuruş hassasiyetinde sıfır.");var customerAccount=Account(line.AccountingCode.Length>0?line.AccountingCode:input.Filter.Fallback);var counter=Account(line.Credit>0?lossCode:gainCode);await AccountLine(line.Credit>0?counter:customerAccount,amount,0,line.Description);await AccountLine(line.Credit>0?customerAccount:counter,0,amount,line.Description);}
     else await Write(tx,"CariHareketleri","ID",0,new Dictionary<string,object?>{["CariId"]=I(item,"customerId"),["HareketBelgeId"]=id,["GizliBelge"]=false,["HareketModul"]=2,["KayitTarihi"]=now,["Tarih"]=input.Filter.Date,["No"]=finalNumber,["Turu"]=85,["SirketKodu"]=this.user.Company,["BolumKodu"]=input.Department,["Aciklama"]=line.Description,["Borc"]=line.Debit,["Alacak"]=line.Credit,["AcikTutar"]=line.Debit+line.Credit,["DovizTuru"]=I(item,"currencyId"),["DovizKuru"]=0m,["DovizTutar"]=0m,["BelgeOzelKodu"]="Çek/Senet Kur Farkı",["BelgeNo"]=finalNumber,["AmbarId"]=-1,["Tutar"]=line.Debit+line.Credit,["Vade"]=input.Filter.Date,["GirisCikisKodu"]=line.Debit>0?-1:1,["KaydedenKullanici"]=user},ct);
     // Setting KurFarkiHesaplandi takes the document out of the ReadCheque query, so it cannot be
     // saved twice. The collection rate stored here is the one used for the amount.
