@@ -34,7 +34,7 @@ internal static class FinanceStatusReportTemplate
             expression ? (object)bindings(text) : new XAttribute("Text", text));
         XElement Band(string type, string name, int height, params XElement[] controls) => new("Item1", Id(),
             new XAttribute("ControlType", type), new XAttribute("Name", name), new XAttribute("HeightF", height),
-            controls.Length > 0 ? new XElement("Controls", controls) : null);
+            controls.Length > 0 ? new XElement("Controls", controls.Select((c, i) => { c.Name = "Item" + (i + 1); return c; })) : null);
         XElement Table(string member, bool header)
         {
             // Any member other than the summary, tills and bank tables gets the seven-column
