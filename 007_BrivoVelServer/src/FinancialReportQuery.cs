@@ -41,7 +41,7 @@ internal sealed class FinancialReportQuery(
         }
         // For restricted users, a card is hidden when its customer code exists but fails the
         // customer scope. Cards with no matching customer stay visible.
-        if (table == "KrediKartlari" && !access.Unrestricted)
+        if (string.Equals(table, "KrediKartlari", StringComparison.OrdinalIgnoreCase) && !access.Unrestricted)
             predicate += " AND NOT EXISTS(SELECT 1 FROM dbo.Cariler cardCustomer WHERE cardCustomer.SirketKodu=@company AND cardCustomer.Kodu=h.CariKodu AND NOT (" + await scope.Where("Cariler", "cardCustomer", ct) + "))";
         predicates[table] = predicate;
         return predicate;
@@ -57,7 +57,7 @@ internal sealed class FinancialReportQuery(
         foreach (var table in tables)
         {
             // Currency tables stay unfiltered.
-            if (table is "Dovizturleri" or "DovizKurlari")
+            if (string.Equals(table, "Dovizturleri", StringComparison.OrdinalIgnoreCase) || string.Equals(table, "DovizKurlari", StringComparison.OrdinalIgnoreCase))
                 continue;
             ctes.Add($"[{table}] AS (SELECT h.* FROM dbo.[{table}] h WHERE {await Predicate(table)})");
         }

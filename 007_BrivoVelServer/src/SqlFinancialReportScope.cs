@@ -45,7 +45,7 @@ sealed class SqlFinancialReportScope(SqlConnection connection, SqlTransaction? t
             // A null or 0 id means no linked customer and passes.
             clauses.Add($"({alias}.[{field}] IS NULL OR {alias}.[{field}]=0 OR EXISTS(SELECT 1 FROM dbo.Cariler {parent} WHERE {parent}.CariId={alias}.[{field}] AND {parentFilter}))");
         }
-        foreach (var (table_, id, owner) in new[] { ("KasaFisleri", "KasaId", "KasaKartlari"), ("BankaHareketleri", "BankaId", "BankaHesaplari"), ("KrediKartlari", "BankaHesapId", "BankaHesaplari") }.Where(l => l.Item1 == table && columns.Contains(l.Item2)))
+        foreach (var (table_, id, owner) in new[] { ("KasaFisleri", "KasaId", "KasaKartlari"), ("BankaHareketleri", "BankaId", "BankaHesaplari"), ("KrediKartlari", "BankaHesapId", "BankaHesaplari") }.Where(l => string.Equals(l.Item1, table, StringComparison.OrdinalIgnoreCase) && columns.Contains(l.Item2)))
         {
             var parent = "scopeAccount" + (++index);
             // The owning account table's own company and permission filter applies to each row.
