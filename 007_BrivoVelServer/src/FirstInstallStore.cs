@@ -279,7 +279,7 @@ internal sealed class FirstInstallStore
         }
         return new
         {
-            Success = failures.Count > 0,
+            Success = failures.Count == 0,
             Message = failures.Count == 0
                 ? "Veritabanı güncellemesi tamamlandı. Özel güncelleme gerektiren alanları sonuç listesinden kontrol edin."
                 : "Veritabanı güncellemesi kısmen tamamlandı. Erişilemeyen veritabanları güncellenmedi; hata listesini kontrol edin.",
