@@ -126,8 +126,9 @@ internal sealed partial class FixedAssetService(
             var basis=FixedAssetStore.D(asset,"NetDegeri");
             var date=FixedAssetStore.Date(asset,"AlimTarihi");
             var basisDate=date;
-            // Unlike Depreciation, this takes the latest revaluation regardless of date.
-            var influence=valuations.Where(r=>FixedAssetStore.N(r,"DemirBasId")==FixedAssetStore.N(asset,"Id")).OrderByDescending(r=>FixedAssetStore.Date(r,"Tarih")).FirstOrDefault();
+            // Unlike Depreciation, this takes the latest revaluation regardless of date, except the
+            // one on the same date that ReplaceSameDate replaces.
+            var influence=valuations.Where(r=>FixedAssetStore.N(r,"DemirBasId")==FixedAssetStore.N(asset,"Id")&&!(input.ReplaceSameDate&&FixedAssetStore.Date(r,"Tarih")==input.Date.Date)).OrderByDescending(r=>FixedAssetStore.Date(r,"Tarih")).FirstOrDefault();
             if(influence!=null){basis=FixedAssetStore.D(influence,"DegerSonrasi");basisDate=FixedAssetStore.Date(influence,"Tarih");}
             // In report mode, the caller's basis date replaces the acquisition or revaluation
             // date. It is required.
