@@ -15,7 +15,7 @@ internal sealed class ExportVoucherService : ForeignTradeVoucherService
 {
     public ExportVoucherService(FormMenu menu,ErpIdentityService identities,ErpDatabaseSettings settings,Microsoft.Extensions.Configuration.IConfiguration configuration,Microsoft.AspNetCore.Hosting.IWebHostEnvironment environment):base(menu,identities,settings,configuration,environment,false){}
     protected override ExportVoucherStore Store(SqlConnection c)=>new(c,menu.SirketNo,settings.CommandTimeoutSeconds);
-    internal async Task<object>Costs(int id,CancellationToken ct){await Demand("Oku",ct,null,false);await using var c=menu.SirketBaglantisiOlustur();await c.OpenAsync(ct);return await Store(c).Costs(id,ct);}
+    internal async Task<object>Costs(int id,CancellationToken ct){await Demand("Oku",ct,null,false);if(Demo)throw new ErpAccessDeniedException();await using var c=menu.SirketBaglantisiOlustur();await c.OpenAsync(ct);return await Store(c).Costs(id,ct);}
     /// <summary>
     /// A preview needs only read rights; saving the allocation needs edit rights.
     /// </summary>
@@ -37,7 +37,7 @@ internal sealed class ExportVoucherService : ForeignTradeVoucherService
     /// <summary>
     /// canStock only tells the client whether "22-2-1" is granted; nothing here enforces it.
     /// </summary>
-    internal async Task<object>Packing(int id,CancellationToken ct){var user=await Demand("Oku",ct,null,false);await using var c=menu.SirketBaglantisiOlustur();await c.OpenAsync(ct);return new{items=await Store(c).Packing(id,ct),scope=Scope,canStock=await identities.CustomerPermission(user,"Duzenle",ct,"22-2-1")};}
+    internal async Task<object>Packing(int id,CancellationToken ct){var user=await Demand("Oku",ct,null,false);if(Demo)throw new ErpAccessDeniedException();await using var c=menu.SirketBaglantisiOlustur();await c.OpenAsync(ct);return new{items=await Store(c).Packing(id,ct),scope=Scope,canStock=await identities.CustomerPermission(user,"Duzenle",ct,"22-2-1")};}
     internal async Task<object>SavePacking(int id,ExportPackingWrite input,CancellationToken ct){var user=await Demand("Duzenle",ct,input.Scope,true);await using var c=menu.SirketBaglantisiOlustur();await c.OpenAsync(ct);await Store(c).SavePacking(id,input,user.Id,user.DisplayName,ct);return new{ok=true};}
     internal async Task<object>DeletePacking(int id,int packingId,ExportVoucherCommand input,CancellationToken ct){var user=await Demand("Duzenle",ct,input.Scope,true);await using var c=menu.SirketBaglantisiOlustur();await c.OpenAsync(ct);await Store(c).DeletePacking(id,packingId,input,user.Id,user.DisplayName,ct);return new{deleted=true};}
     /// <summary>
@@ -46,7 +46,7 @@ internal sealed class ExportVoucherService : ForeignTradeVoucherService
     /// never from kind; an unknown kind gives 400. The permission code depends on kind and is
     /// checked for the active user.
     /// </summary>
-    internal async Task<object>Related(int id,string kind,CancellationToken ct){await Demand("Oku",ct,null,false);await using var c=menu.SirketBaglantisiOlustur();await c.OpenAsync(ct);await Store(c).Header(id,null,ct);var(table,key,type,code)=kind switch{"proforma"=>("Teklifler","TeklifId",2,"2-2-3"),"commercial"=>("Siparisler","SiparisId",2,"2-2-4"),"expense"=>("Belgeler","BelgeId",4,"3-2-1"),"einvoice"or"view-invoice"=>("Belgeler","BelgeId",8,"2-2-1"),_=>throw new ArgumentException("Bağlı kayıt türü geçersiz.")};var user=menu.AktifKullanici;if(!await identities.CustomerPermission(user,"Oku",ct,code))throw new ErpAccessDeniedException();return new{items=await SqlRowReader.Read(c,null,$"SELECT [{key}] id,No name FROM dbo.[{table}] WHERE IhracatId=@id AND SirketKodu=@company AND Turu=@type ORDER BY [{key}]",settings.CommandTimeoutSeconds,ct,("@id",id),("@company",menu.SirketNo),("@type",type))};}
+    internal async Task<object>Related(int id,string kind,CancellationToken ct){await Demand("Oku",ct,null,false);if(Demo)throw new ErpAccessDeniedException();await using var c=menu.SirketBaglantisiOlustur();await c.OpenAsync(ct);await Store(c).Header(id,null,ct);var(table,key,type,code)=kind switch{"proforma"=>("Teklifler","TeklifId",2,"2-2-3"),"commercial"=>("Siparisler","SiparisId",2,"2-2-4"),"expense"=>("Belgeler","BelgeId",4,"3-2-1"),"einvoice"or"view-invoice"=>("Belgeler","BelgeId",8,"2-2-1"),_=>throw new ArgumentException("Bağlı kayıt türü geçersiz.")};var user=menu.AktifKullanici;if(!await identities.CustomerPermission(user,"Oku",ct,code))throw new ErpAccessDeniedException();return new{items=await SqlRowReader.Read(c,null,$"SELECT [{key}] id,No name FROM dbo.[{table}] WHERE IhracatId=@id AND SirketKodu=@company AND Turu=@type ORDER BY [{key}]",settings.CommandTimeoutSeconds,ct,("@id",id),("@company",menu.SirketNo),("@type",type))};}
 }
 internal static class ExportVoucherEndpoints{
     internal static void Map(WebApplication app){

@@ -160,6 +160,7 @@ internal class ForeignTradeVoucherService
     {
         // Downloads check read rights only; no scope token is required.
         await Demand("Oku", ct);
+        if (Demo) throw new ErpAccessDeniedException();
         await using var c = menu.SirketBaglantisiOlustur(); await c.OpenAsync(ct);
         var file = await Store(c).Document(id, documentId, rtf, ct);
         return file is null ? Results.NotFound() : Results.File(file.Bytes, rtf ? "application/rtf" : "application/octet-stream", file.Name);
