@@ -104,9 +104,8 @@ WHERE s.SiparisId=@order AND s.SirketKodu=@company AND (d.SirketKodu=@company OR
             values["TeslimVergiNo"] = customer?.GetValueOrDefault("VergiNo");
             values["TeslimCariAdi"] = customer?.GetValueOrDefault("Adi");
             values["TeslimAdres"] = customer?.GetValueOrDefault("Adres");
-            // The delivery country comes from the stored header, not from the customer, so it is
-            // null on a new voucher.
-            values["TeslimUlke"] = old?.GetValueOrDefault("Ulke");
+            // The delivery country comes from the customer, like the other delivery fields.
+            values["TeslimUlke"] = customer?.GetValueOrDefault("Ulke");
             values["TeslimTelNo"] = customer?.GetValueOrDefault("Tel1");
         }
         foreach (var (field, table, key, label) in new[] { ("TeslimatSekli", "DisTicaretTeslimSekli", "Id", "Aciklama"), ("TasimaSekli", "DisTicaretTasimaTipi", "Id", "Aciklama"), ("AracId", "Araclar", "Id", "Adi"), ("PlasiyerId", "Plasiyer", "PlasiyerId", "Adi") })
