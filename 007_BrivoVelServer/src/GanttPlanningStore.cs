@@ -89,7 +89,7 @@ sealed class GanttPlanningStore(SqlConnection connection,ProductionDocumentConte
    var rows=data.Tasks.ToDictionary(r=>r.Id);
    foreach(var change in input.Changes){if(!rows.TryGetValue(change.Id,out var row))throw new ErpAccessDeniedException();if(row.Completed)throw new ArgumentException("Tamamlanmış operasyon planlanamaz.");Validate(change);rows[change.Id]=row with{Start=change.Start,StationId=change.StationId,MachineId=change.MachineId,Planned=true};}
    var all=rows.Values.Concat(data.Occupied).ToArray();
-   if(input.Action=="move"){var change=input.Move??throw new ArgumentException("Taşınacak görev gerekli.");Validate(change);if(!rows.ContainsKey(change.Id))throw new ErpAccessDeniedException();all=GanttPlanningRules.Move(all,change,input.Dependencies,input.Avoid);}
+   if(input.Action=="move"){var change=input.Move??throw new ArgumentException("Taşınacak görev gerekli.");Validate(change);if(!rows.TryGetValue(change.Id,out var moved))throw new ErpAccessDeniedException();if(moved.Completed)throw new ArgumentException("Tamamlanmış operasyon planlanamaz.");all=GanttPlanningRules.Move(all,change,input.Dependencies,input.Avoid);}
    else if(input.Action=="group"){
     var ids=(input.Selected??[]).ToHashSet();if(ids.Count==0||ids.Any(id=>!rows.ContainsKey(id)))throw new ErpAccessDeniedException();
     var selected=rows.Values.Where(r=>ids.Contains(r.Id)).ToArray();if(selected.Select(r=>r.OrderId).Distinct().Count()!=1||selected.Any(r=>r.Completed))throw new ArgumentException("Yalnız tamamlanmamış iş emri grubu taşınabilir.");
