@@ -65,5 +65,5 @@ internal sealed partial class InvoiceEditorService
  /// Withholding fields are filled only when Stopaj is set. Otherwise they are blank or zero.
  /// </summary>
  internal static void ExtraTaxLineValues(InvoiceLineInput line,InvoiceLineAmounts amount,Dictionary<string,object?> values)
-{ var x=line.ExtraTax; values["EkVergiKodu"]=x?.Code??""; values["EkVergiOrani"]=x?.Rate??0m; values["EkVergiTutari"]=amount.ExtraTax; values["EkVergiKdvOrani"]=0m; values["Stopajli"]=x?.Stopaj==true; values["GvStopajKodu"]=x?.Stopaj==true?x.Code:""; values["GvStopajOrani"]=x?.Stopaj==true?x.Rate:0m; values["GvStopajTutari"]=x?.Stopaj==true?amount.ExtraTax:0m; values["GenelTutar"]=amount.Total-InvoiceExtraTaxRules.SignedAmount(line,amount.ExtraTax); }
+{ var x=line.ExtraTax; values["EkVergiKodu"]=x?.Code??""; values["EkVergiOrani"]=x?.Rate??0m; values["EkVergiTutari"]=amount.ExtraTax; values["EkVergiKdvOrani"]=x?.VatRate??0m; values["Stopajli"]=x?.Stopaj==true; values["GvStopajKodu"]=x?.Stopaj==true?x.Code:""; values["GvStopajOrani"]=x?.Stopaj==true?x.Rate:0m; values["GvStopajTutari"]=x?.Stopaj==true?amount.ExtraTax:0m; values["GenelTutar"]=amount.Total-InvoiceExtraTaxRules.SignedAmount(line,amount.ExtraTax); }
 }
