@@ -11,8 +11,9 @@ internal sealed partial class InvoiceEditorService {
     /// </summary>
     private async Task<Dictionary<int, int>> PrepareLots(SqlConnection c, SqlTransaction t, InvoiceEditInput input, List<Dictionary<string, object>> oldLines, Dictionary<int, Dictionary<string, object>> materials, CancellationToken ct) {
         var lotLines = oldLines.Where(l => N(l, "LotId") > 0 || N(l, "LotHareketId") > 0).ToArray();
-        // Nothing to check or clean up when no old line had a lot and no new line picks one.
-        if (lotLines.Length == 0 && !input.Lines.Any(x => x.Lot is not null)) return new();
+        // Nothing to check or clean up when no old line had a lot, no new line picks one and no
+        // new line's material is lot-tracked.
+        if (lotLines.Length == 0 && !input.Lines.Any(x => x.Lot is not null || Present(materials[x.MaterialId].GetValueOrDefault("LotTakibi")))) return new();
         // Column scales come from the live schema, so a quantity with too many decimals is
         // rejected before anything is written.
         var locationScale = SqlDecimalPrecision.Checker(await Rows(c, t, "SELECT name,scale FROM sys.columns WHERE object_id=OBJECT_ID('dbo.TBL_DEPO_LOTURUNYERI')", ct).ConfigureAwait(false));
@@ -64,7 +65,7 @@ internal sealed partial class InvoiceEditorService {
         foreach (var x in delta.OrderBy(p => p.Key)) { var balance = await Rows(c, t, "SELECT ISNULL(SUM(ANAMIKTAR*TUR),0) balance FROM dbo.TBL_DEPO_LOTHAREKET WITH(UPDLOCK,HOLDLOCK) WHERE LOTURUNYERIID=@lot AND TARIH<=@date", ct, ("@lot", x.Key), ("@date", DateTime.Now)).ConfigureAwait(false); DocumentLotRules.CheckBalance(N(balance.Single(), "balance"), x.Value); }
         foreach (var move in oldSnapshots.Values)
         {
-            var source = oldLines.Single(l => N(l, "ID") == N(move, "ID"));
+            var source = oldLines.Single(l => N(l, "LotHareketId") == N(move, "ID"));
             // A movement with consignment aliases is kept, and only while its line keeps the same
             // lot and material.
             if (await oldGraph.HasConsignmentAliases(source, move, ct).ConfigureAwait(false))
