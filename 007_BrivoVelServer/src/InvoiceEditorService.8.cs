@@ -177,7 +177,7 @@ internal sealed partial class InvoiceEditorService
         _ => throw new ArgumentException("Fatura türü geçersiz.")
     };
 
-    private static decimal N(Dictionary<string, object?> row, string key) => row.TryGetValue(key, out var v) && v is not null ? Convert.ToDecimal(v, CultureInfo.InvariantCulture) : 0m;
+    private static decimal N(Dictionary<string, object?> row, string key) => row.TryGetValue(key, out var v) && v is not null and not DBNull ? Convert.ToDecimal(v, CultureInfo.InvariantCulture) : 0m;
     private static string S(Dictionary<string, object?> row, string key) => Convert.ToString(row.GetValueOrDefault(key), CultureInfo.InvariantCulture) ?? "";
     private static string Text(Dictionary<string, object?> row, string key) => S(row, key);
     private static string Str(Dictionary<string, object?> row, string key) => S(row, key);
@@ -208,7 +208,7 @@ internal sealed partial class InvoiceEditorService
     /// </summary>
     private static bool Present(object? value) => value switch
     {
-        null => false,
+        null or DBNull => false,
         bool b => b,
         string text => !string.IsNullOrWhiteSpace(text),
         DateTime d => d.Year > 1900,
