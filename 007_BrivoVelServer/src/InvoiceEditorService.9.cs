@@ -42,7 +42,7 @@ internal sealed partial class InvoiceEditorService
         // Export follows the same flag as edit. Edit and delete each also need a per-user flag
         // from the first query.
         bool edit = rows.Any(r => Present(r.GetValueOrDefault("Duzenle")));
-        return new { print = rows.Any(r => Present(r.GetValueOrDefault("Ekle"))), export = edit, add = rows.Any(r => Present(r.GetValueOrDefault("Cikar"))), edit = edit && Present(row.GetValueOrDefault("FaturaIptalYetkisiVar")), delete = edit && Present(row.GetValueOrDefault("FaturaTuccarPlasiyerYetkisi")), administration = false, cancel = user.UserName == "Allevik", wholesaleSeller = false };
+        return new { print = rows.Any(r => Present(r.GetValueOrDefault("Ekle"))), export = edit, add = rows.Any(r => Present(r.GetValueOrDefault("Ekle"))), edit = edit && Present(row.GetValueOrDefault("FaturaIptalYetkisiVar")), delete = edit && Present(row.GetValueOrDefault("FaturaTuccarPlasiyerYetkisi")), administration = false, cancel = user.UserName == "Allevik", wholesaleSeller = false };
     }
 
     private async Task Authorize(string kind, bool edit, CancellationToken ct)
