@@ -41,7 +41,7 @@ internal sealed partial class InvoiceEditorService
                 // of 10.
                 var currency = line.Currency ?? new(1, 1); var cost1 = basePrice / currency.Rate; var values = new Dictionary<string, object?>();
                 // Costs are only ever raised, never lowered.
-                if (N(material, "FiyatM1") < cost1) values["FiyatM1"] = cost1;
+                if (N(material, "FiyatM1") < basePrice) values["FiyatM1"] = basePrice;
                 // The currency cost is only set when it has no currency yet or already uses this
                 // line's currency, so costs in different currencies are never compared.
                 if ((material.GetValueOrDefault("FiyatDovizliMaliyet1DovizTuru") is null or DBNull || N(material, "FiyatDovizliMaliyet1DovizTuru") == currency.Type) && N(material, "FiyatDovizliMaliyet1") < cost1) { values["FiyatDovizliMaliyet1"] = cost1; values["FiyatDovizliMaliyet1DovizTuru"] = currency.Type; }
