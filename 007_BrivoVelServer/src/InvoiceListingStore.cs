@@ -55,8 +55,8 @@ internal sealed class InvoiceListingStore
   // no types the name reads "Tümü" and the type test passes every row.
   if(report){q.Parameters.AddWithValue("@types",JsonSerializer.Serialize(f.Types??[]));q.Parameters.AddWithValue("@typeNames",f.Types?.Length>0?string.Join(", ",f.Types.Select(InvoicePrintRules.TypeName)):"Tümü");}
   const string detail="CAR.CariId,CAR.Kodu CariKodu,CAR.Adi CariAdi,b.BelgeId,b.Tarih,b.No,b.Turu,b.Aciklama,b.Brut,b.Isk,b.Net,b.Kdv,b.GenelToplam,b.Vade";
-  // The report excludes invoices at exactly @from, while the listing includes them.
-  var start=report?">":">=";
+  // Both the report and the listing include invoices at exactly @from.
+  var start=">=";
   var documentVisible=report?" AND EXISTS(SELECT 1 FROM dbo.Bolumler bo WHERE bo.SirketKodu=b.SirketKodu AND bo.BolumKodu=b.BolumKodu) AND (NOT EXISTS(SELECT 1 FROM OPENJSON(@types)) OR b.Turu IN(SELECT value FROM OPENJSON(@types)))":"";
   // Report rows are also limited by the document's authority code.
   if(report)documentVisible+=" AND "+ReportSnapshotReader.CodeScope(q,"b.YetkiKodu",access,"invoiceReportCode");
