@@ -213,8 +213,8 @@ internal sealed class InvoiceReapplyReadStore(SqlConnection connection, string c
         var key = (material, unit);
         if (barcodes.TryGetValue(key, out var value)) return value;
         // With several barcodes for the unit, the lowest ID wins.
-        var row = (await Rows("SELECT TOP(1) Barkod FROM dbo.MalzemeBarkodlari WHERE MalzemeId=@material AND BirimSira=@unit ORDER BY ID", ct,
-            ("@material", material), ("@unit", unit))).FirstOrDefault();
+        var row = (await Rows("SELECT TOP(1) Barkod FROM dbo.MalzemeBarkodlari WHERE MalzemeId=@material AND BirimSira=@unit AND SirketKodu=@company ORDER BY ID", ct,
+            ("@material", material), ("@unit", unit), ("@company", company))).FirstOrDefault();
         value = Convert.ToString(row?.GetValueOrDefault("Barkod"), CultureInfo.InvariantCulture) ?? "";
         barcodes[key] = value;
         return value;
