@@ -57,17 +57,17 @@ internal sealed class InvoiceSourceLinkStore(SqlConnection c, SqlTransaction t, 
 
         var title = order ? "Sipariş" : "Teklif";
 
-        var links = previous.Where(r => N(r, foreign) > 0).GroupBy(r => (int)N(r, foreign)).OrderBy(g => g.Key).ToArray();
+        // On delete nothing is added back, so the sources only lose the prior quantities. The
+        // locks hold until the transaction ends.
+        var current = deleting ? [] : await Rows("SELECT * FROM dbo.BelgeDetaylari WITH(UPDLOCK,HOLDLOCK) WHERE BelgeId=@id AND SirketKodu=@company AND Turu<10", ct, ("@id", invoice));
+
+        var links = previous.Concat(current).Where(r => N(r, foreign) > 0).GroupBy(r => (int)N(r, foreign)).OrderBy(g => g.Key).ToArray();
 
         if (links.Length == 0) return;
 
         // This check comes after the empty return, so a quote-linked delete with no links still
         // passes.
         if (deleting && !order) throw new ArgumentException("Silme ilişkisi yalnız kaynak ERP sipariş akışında tanımlıdır.");
-
-        // On delete nothing is added back, so the sources only lose the prior quantities. The
-        // locks hold until the transaction ends.
-        var current = deleting ? [] : await Rows("SELECT * FROM dbo.BelgeDetaylari WITH(UPDLOCK,HOLDLOCK) WHERE BelgeId=@id AND SirketKodu=@company AND Turu<10", ct, ("@id", invoice));
 
         var affected = new HashSet<int>();
 
@@ -81,7 +81,9 @@ internal sealed class InvoiceSourceLinkStore(SqlConnection c, SqlTransaction t, 
 
             var previousForSource = current.Where(r => N(r, foreign) == group.Key).ToArray();
 
-            Dictionary<string, object> values = new() { ["GerceklesenMiktar"] = N(source, "GerceklesenMiktar") - group.Sum(r => N(r, "Miktar")) + previousForSource.Sum(r => N(r, "Miktar")), ["GerceklesenAnaMiktar"] = N(source, "GerceklesenAnaMiktar") - group.Sum(r => N(r, "AnaMiktari")) + previousForSource.Sum(r => N(r, "AnaMiktari")) };
+            var priorForSource = previous.Where(r => N(r, foreign) == group.Key).ToArray();
+
+            Dictionary<string, object> values = new() { ["GerceklesenMiktar"] = N(source, "GerceklesenMiktar") - priorForSource.Sum(r => N(r, "Miktar")) + previousForSource.Sum(r => N(r, "Miktar")), ["GerceklesenAnaMiktar"] = N(source, "GerceklesenAnaMiktar") - priorForSource.Sum(r => N(r, "AnaMiktari")) + previousForSource.Sum(r => N(r, "AnaMiktari")) };
 
             // Only deletion clamps negative results to zero.
             if (deleting)
