@@ -27,7 +27,7 @@ internal sealed class JournalNumberingStore
     /// different scope.
     /// </summary>
     private string Scope => $"{company}:{companyId}:{userId}:13-2-3";
-    internal static DateTime EndOfRange(DateTime end) => end.Date.AddHours(23).AddMinutes(59).AddSeconds(59).AddMilliseconds(99);
+    internal static DateTime EndOfRange(DateTime end) => end.Date.AddHours(23).AddMinutes(59).AddSeconds(59).AddMilliseconds(999);
     /// <summary>
     /// The sum is checked as long so it cannot wrap. For example, LastNumber int.MaxValue-2 with 3
     /// rows is rejected. 1753-01-01 is the lowest value SQL Server datetime accepts.
