@@ -101,7 +101,7 @@ internal sealed class LantekNewService
                                   SubCategory = Text(r, "AltKategorikodu"),
                                   Brand = Text(r, "Marka"),
                                   Vat = Num(r, "Kdv"),
-                                  SaleMargin = Num(r, "TevfikatSatisPayda") > 0 && Num(r, "TevfikatSatisPay") != 0 ? Num(r, "TevfikatSatisPayda") / Num(r, "TevfikatSatisPay") : 0
+                                  SaleMargin = Num(r, "TevfikatSatisPayda") > 0 && Num(r, "TevfikatSatisPay") != 0 ? Num(r, "TevfikatSatisPay") / Num(r, "TevfikatSatisPayda") : 0
                               })
         };
     }
