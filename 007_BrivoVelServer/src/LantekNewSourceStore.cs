@@ -66,8 +66,8 @@ internal static class LantekNewSourceStore
             "CASE WHEN ( select COUNT(PrdRefDst) from DIS_NEST_NEST_00000500 where NstRef =T1.NstRef AND PrdRefDst like '%_BSM_%'  )>0 THEN 'LK + B' ELSE 'LK' END   as Operasyon, " +
             " T1.MatRef AS 'Kalite', T1.SThickness AS 'Kalınlık', T1.SProfit, T1.SProfitS,  T1.SXMax, T1.SYMax, T1.CNC, T1.NOrder,  T1.ShtRef, T1.SLength AS 'Uzunluk',  " +
             "T1.SWidth AS 'Genişlik', T1.SWeight * T1.Quantity AS SWeight,  T1.SUWeight, T1.ETime,  (T1.Quantity * T1.SWeight) * (T1.SProfit / 100) AS TOPKULSAC,(T1.SWeight * T1.Quantity) - (T1.Quantity * T1.SWeight) * (T1.SProfit / 100) AS HURDA,   " +
-            " CONCAT( FLOOR((T1.ETime * T1.Quantity) / 3600), ':', RIGHT('0' + CAST(FLOOR(((T1.ETime * T1.Quantity) * 3600) / 60) AS VARCHAR), 2), ':', " +
-            " RIGHT('0' + CAST(((T1.ETime * T1.Quantity) * 60) AS VARCHAR), 2), ':',  RIGHT('000' + CAST(CAST(((T1.ETime * T1.Quantity) - FLOOR(T1.ETime * T1.Quantity)) " +
+            " CONCAT( FLOOR((T1.ETime * T1.Quantity) / 3600), ':', RIGHT('0' + CAST(FLOOR(((T1.ETime * T1.Quantity) - FLOOR((T1.ETime * T1.Quantity) / 3600) * 3600) / 60) AS VARCHAR), 2), ':', " +
+            " RIGHT('0' + CAST(FLOOR((T1.ETime * T1.Quantity) - FLOOR((T1.ETime * T1.Quantity) / 60) * 60) AS VARCHAR), 2), ':',  RIGHT('000' + CAST(CAST(((T1.ETime * T1.Quantity) - FLOOR(T1.ETime * T1.Quantity)) " +
             "* 1000 AS INT) AS VARCHAR), 3) ) AS SAAT,((T1.ETime / 60.0) / 60.0) * T1.Quantity AS TSure," +
             " CAST(CAST((T1.SWeight * T1.Quantity) AS numeric(28, 9)) * CAST(1 - ((CAST(T1.SXMax AS numeric(28, 0)) *" +
             " CAST(T1.SYMax AS numeric(28, 0))) / (T1.SLength * T1.SWidth)) AS numeric(28, 4)) AS numeric(28, 4)) AS ISKARTA," +
