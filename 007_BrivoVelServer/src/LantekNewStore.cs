@@ -249,6 +249,10 @@ internal sealed class LantekNewStore
             // On a request change, the customer always comes from the new request, overriding
             // whatever the header held.
             candidate["CariHesapId"]=values["CariHesapId"]=I(request,"IsteyenCariId");
+            var newCustomer=await Customer(t,I(request,"IsteyenCariId"),ct);
+            candidate["CariAdi"]=values["CariAdi"]=newCustomer is null?"":S(newCustomer,"Adi");
+            candidate["CariTel"]=values["CariTel"]=newCustomer is null?"":S(newCustomer,"Tel1");
+            candidate["CariEmail"]=values["CariEmail"]=newCustomer is null?"":S(newCustomer,"Email");
         }
         // An empty department is denied even for unrestricted users.
         if(S(candidate,"BolumKodu")==""||!C.Access.Unrestricted&&!C.Access.Departments.Contains(S(candidate,"BolumKodu")))throw new ErpAccessDeniedException();
