@@ -436,6 +436,7 @@ internal sealed class LoadingOrderStore(SqlConnection connection, BankContext co
             else
             {
                 var document=g.Documents.SingleOrDefault(d=>I(d,"Id")==id)??throw new ErpAccessDeniedException();
+                foreach(var table in new[]{"DepoYuklemeDetaylari","DepoYuklemeFis"}) await Execute("DELETE dbo.["+table+"] WHERE EmirId=@order AND BelgeId=@doc AND BelgeTuru=@type AND SirketKodu=@company",ct,("@order",I(g.Header,"Id")),("@doc",I(document,"BelgeId")),("@type",I(document,"BelgeTuru")),("@company",ctx.Company));
                 await Execute("DELETE dbo.YuklemeemirDetaylari WHERE EmirId=@order AND BelgeId=@doc AND BelgeTuru=@type AND SirketKodu=@company",ct,("@order",I(g.Header,"Id")),("@doc",I(document,"BelgeId")),("@type",I(document,"BelgeTuru")),("@company",ctx.Company));
                 await Execute("DELETE dbo.YuklemeemirBelgeleri WHERE Id=@id AND EmirId=@order",ct,("@id",id),("@order",I(g.Header,"Id")));
             }
