@@ -192,7 +192,7 @@ sealed class LotDocumentGraphStore(
         // Requires a positive line quantity and 0 < quantity <= remaining.
         if ((remaining = N(original, "AnaMiktari")) <= decimal.Zero || quantity <= decimal.Zero || quantity > remaining)
             throw new ArgumentException("Aktarılacak lot belge miktarı geçersiz.");
-        decimal ratio = quantity / remaining;
+        decimal documentQuantity = quantity;
         bool full = quantity == remaining;
         // Converts the document quantity into lot base units. With AnaMiktari 10, ANAMIKTAR 25 and
         // quantity 4, the moved amount is 4 * 25 / 10 = 10 and the ratio is 0.4.
@@ -217,7 +217,7 @@ sealed class LotDocumentGraphStore(
             {
                 // Pieces are split by the same ratio as the document quantity. For example, 5
                 // pieces * 0.4 = 2 move and 3 stay.
-                decimal movedPieces = N(move, "ParcaAdeti") * ratio;
+                decimal movedPieces = N(move, "ParcaAdeti") * documentQuantity / remaining;
                 exact(movedPieces, "ParcaAdeti");
                 fields["ParcaAdeti"] = movedPieces;
                 await SqlRecordWriter.Write(connection, transaction, "TBL_DEPO_LOTHAREKET", "ID",
