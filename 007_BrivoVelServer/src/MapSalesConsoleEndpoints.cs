@@ -130,7 +130,7 @@ ORDER BY h.ReportDate,c.CariId,h.CariHesapSubeId
                 sectorName,S("Kategorikodu"),S("CategoryName"),Convert.ToDateTime(reader["Tarih"]),I("Turu"),I("GirisCikisKodu"),
                 Dec("Net"),Dec("GenelTutar")));
         }
-        await tx.CommitAsync(ct);return result;
+        await reader.CloseAsync();await tx.CommitAsync(ct);return result;
         string S(string k)=>reader[k] is DBNull?"":Convert.ToString(reader[k])??"";
         int I(string k)=>reader[k] is DBNull?0:Convert.ToInt32(reader[k]);decimal Dec(string k)=>reader[k] is DBNull?0:Convert.ToDecimal(reader[k]);
         string Pick(string field,string other)=>string.IsNullOrWhiteSpace(S(field))?S(other):S(field);
