@@ -93,6 +93,7 @@ internal sealed partial class MaterialService
         // Download only fills an empty main image. When one already exists, it reports success
         // without contacting the central service.
         if (snapshot.HasMain) return new { Saved = true };
+        CentralSources();
         var barcode = CentralBarcode(snapshot, input.BarcodeId);
         var bytes = await client.Download(barcode, ct);
         var access = await Access(ct);
@@ -108,6 +109,7 @@ internal sealed partial class MaterialService
                 // overwritten here.
                 if (current.HasMain)
                     throw new CardRuleException("Ana görsel başka bir işlemde dolduruldu; mevcut resim korunuyor.", 409);
+                CentralSources();
             });
     }
 
