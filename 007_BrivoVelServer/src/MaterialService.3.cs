@@ -98,7 +98,7 @@ internal sealed partial class MaterialService(FormMenu menu,ErpIdentityService i
             defaultSortIndex=4,
             columns,
             types=MaterialCatalog.Types,
-            readable=false,
+            readable=true,
             createable=await identities.CustomerPermission(menu.AktifKullanici,"Ekle",ct,"1-1-1"),
             editable=await CanEdit(ct),
             warehouseEditable=await CanEditRelated("warehouses",ct),
