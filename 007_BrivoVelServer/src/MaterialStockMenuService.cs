@@ -94,7 +94,7 @@ internal sealed class MaterialStockMenuService
                     aggregatable = f != "Resim1" && f != "Resim2" && !f.StartsWith("MalzemeDil"),
                     width = f.Contains("Adi") || f.Contains("Adı") ? 240 : 150,
                     visible = true,
-                    frozen = true
+                    frozen = false
                 };
             })
             .ToArray();
