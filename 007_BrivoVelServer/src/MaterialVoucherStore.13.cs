@@ -228,7 +228,7 @@ internal sealed partial class MaterialVoucherStore
             currentQuantity = DecimalText(stock.Previous),
             requestedQuantity = DecimalText(movement),
             resultQuantity = DecimalText(MaterialVoucherEditing.StockDisplayAfter(stock.Previous, movement, request.Type)),
-            targetResultQuantity = stock.TargetPrevious == null ? null : DecimalText(stock.TargetPrevious.Value),
+            targetResultQuantity = stock.TargetPrevious == null ? null : DecimalText(stock.TargetPrevious.Value + movement),
             warehouses = stock.Warehouses };
     }
 }
