@@ -28,7 +28,7 @@ internal sealed partial class MaterialVoucherStore
         {
             // Materials the caller may not access are left out of the list rather than failing the
             // whole request. For example, material 12 at location 7 gives scopedId "12:7".
-            try { var material = await Material(I(row, "MalzemeId"), null, ct); items.Add(new { scopedId = $"{I(row, "MalzemeId")}:{I(row, "DepoAdresUrunYeriId")}", materialId = I(row, "MalzemeId"), code = S(row, "code"), name = S(row, "name"), quantity = DecimalText(N(row, "quantity")), locationId = I(row, "DepoAdresUrunYeriId"), warehouseId = 1, units = InvoiceUnits.Read(material) }); } catch (ErpAccessDeniedException) { }
+            try { var material = await Material(I(row, "MalzemeId"), null, ct); items.Add(new { scopedId = $"{I(row, "MalzemeId")}:{I(row, "DepoAdresUrunYeriId")}", materialId = I(row, "MalzemeId"), code = S(row, "code"), name = S(row, "name"), quantity = DecimalText(N(row, "quantity")), locationId = I(row, "DepoAdresUrunYeriId"), warehouseId = warehouseId, units = InvoiceUnits.Read(material) }); } catch (ErpAccessDeniedException) { }
         }
         return new { items };
     }
