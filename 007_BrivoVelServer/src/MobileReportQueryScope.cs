@@ -34,8 +34,8 @@ var select=(QuerySpecification)((SelectStatement)check.Batches[0].Statements[0])
 columns.Add(Generate(((SelectScalarExpression)select.SelectElements[0]).Expression)+" AS "+Quote(name));}
 return string.Join(',',columns);}
 private async Task<string> Condition(string table,CancellationToken ct,HashSet<string>? parents=null,string alias="s"){
-// Conditions are cached per table and alias for the life of this scope.
-var cacheKey=table+":"+alias;if(conditions.TryGetValue(cacheKey,out var cached))return cached;
+// Conditions are cached per table, alias and parent chain for the life of this scope.
+var cacheKey=table+":"+alias+":"+(parents==null?"":string.Join(",",parents.OrderBy(p=>p,StringComparer.OrdinalIgnoreCase)));if(conditions.TryGetValue(cacheKey,out var cached))return cached;
 // parents holds the tables on the current condition chain. Meeting one again is a cycle, and the
 // table is removed again on the way out.
 parents??=new(StringComparer.OrdinalIgnoreCase);if(!parents.Add(table))throw new ArgumentException("Rapor tablo kapsamı döngüsü var.");
