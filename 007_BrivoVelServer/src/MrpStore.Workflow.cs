@@ -59,12 +59,12 @@ internal sealed partial class MrpStore
     }
     /// <summary>
     /// Only a closed plan can be undone; otherwise nothing changes and 0 is returned. Only orders
-    /// with Durumu 0 and no production records are removed.
+    /// with Durumu 0 or 1 and no production records are removed.
     /// </summary>
     private async Task<int> UndoWork(Dictionary<string, object> plan, SqlTransaction t, CancellationToken ct)
     {
         if (plan.GetValueOrDefault("Kapandi") is not true) return 0;
-        var works = await Rows(t, "SELECT * FROM dbo.UrunAgacIsemirleri WITH(UPDLOCK,HOLDLOCK) WHERE PlanlamaId=@plan AND SirketKodu=@company AND Durumu=0 AND NOT EXISTS(SELECT 1 FROM dbo.UrunAgacIsemirleriOperasyonlariUretimleri p WHERE p.UrunAgaciIsEmriId=UrunAgacIsemirleri.Id)", ct, ("@plan", I(plan, "Id")), ("@company", context.Company));
+        var works = await Rows(t, "SELECT * FROM dbo.UrunAgacIsemirleri WITH(UPDLOCK,HOLDLOCK) WHERE PlanlamaId=@plan AND SirketKodu=@company AND Durumu IN(0,1) AND NOT EXISTS(SELECT 1 FROM dbo.UrunAgacIsemirleriOperasyonlariUretimleri p WHERE p.UrunAgaciIsEmriId=UrunAgacIsemirleri.Id)", ct, ("@plan", I(plan, "Id")), ("@company", context.Company));
         foreach (var work in works)
         {
             // Non-admins may remove only their own orders; orders without a creator pass.
