@@ -259,8 +259,9 @@ internal sealed partial class OnlineReconciliationStore {
         } else {
             // If the card still exists it must be permitted. If it is gone, the address falls back
             // to the values stored on the record.
-            var card = (await Rows(tx, "SELECT * FROM dbo.Cariler WHERE SirketKodu=@company AND Kodu=@code", ct,("@company", company),("@code", Text(row, "CariKodu")))).SingleOrDefault();
-            if (card != null && !CanCustomer(card)) throw new ErpAccessDeniedException();
+            var cards = await Rows(tx, "SELECT * FROM dbo.Cariler WHERE SirketKodu=@company AND Kodu=@code ORDER BY CariId", ct,("@company", company),("@code", Text(row, "CariKodu")));
+            if (!cards.All(CanCustomer)) throw new ErpAccessDeniedException();
+            var card = cards.FirstOrDefault();
             fields["CariKodu"] = Text(row,"CariKodu"); fields["CariAdi"] = Text(row,"CariAdi");
             fields["VNo"] = Text(row,"VergiNo"); fields["VDaire"] = Text(row,"VergiDairesi"); fields["TckNo"] = "";
             fields["Adres"] = card == null ? Text(row, "CariAdres") : Text(card, "Adres");
