@@ -73,6 +73,7 @@ internal sealed partial class OrderImportService
             case "complete":
                 if (current is null) throw new CardRuleException("Üretim başlatılmamış.", 409);
                 if (current.GetValueOrDefault("BaslamaZamani") is not DateTime start) throw new CardRuleException("Üretim başlatılmamış.", 409);
+                if (current.GetValueOrDefault("BitirmeZamani") is DateTime) throw new CardRuleException("Üretim zaten tamamlanmış.", 409);
                 if (position.GetValueOrDefault("UretimDuraklatildi") is true) throw new CardRuleException("Önce duraklatılmış üretime devam edin.", 409);
                 // Only admins may supply their own work or pause minutes. Others get times
                 // computed from the clock.
