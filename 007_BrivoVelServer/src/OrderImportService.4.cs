@@ -101,7 +101,7 @@ internal sealed partial class OrderImportService
         // discarded.
         await Demand(mode, "Ekle", ct);
         await transaction.CommitAsync(ct);
-        return new { ok = false, receipts, message = receipts.Count + " fatura aktarıldı. " + plan.Groups.Count(g => g.Existing) + " kayıtlı belge atlandı." };
+        return new { ok = true, receipts, message = receipts.Count + " fatura aktarıldı. " + plan.Groups.Count(g => g.Existing) + " kayıtlı belge atlandı." };
     }
 
     /// <summary>
