@@ -23,7 +23,7 @@ sealed partial class OutgoingInvoiceService
         // Tables already placed in ctx are skipped. Tables missing from the dbo schema get an
         // empty set instead of a failing query.
         using var manifestDoc=JsonDocument.Parse(erpJson); foreach(var table in manifestDoc.RootElement.GetProperty("tables").EnumerateArray()){var name=table.GetProperty("table").GetString()!; if(ctx.ContainsKey(name))continue; if(!schema.Any(r=>Equals(r["table"],name))){ctx[name]=System.Array.Empty<object>();continue;}
-            var excludedForAsset=asset && name is "Malzemeler" or "Siparisler" or "BelgeDetaySeriler" or "TeknikServisMalzemeler" or "MalzemeBarkodlari" or "MalzemeMusteriKodu" or "TBL_DEPO_LOTURUNYERI" or "MalzemeFisleri";
+            var excludedForAsset=(asset && name is "Malzemeler" or "Siparisler" or "BelgeDetaySeriler" or "TeknikServisMalzemeler" or "MalzemeBarkodlari" or "MalzemeMusteriKodu" or "TBL_DEPO_LOTURUNYERI" or "MalzemeFisleri")||(!asset && name is "Demirbaslar");
             if(excludedForAsset){ctx[name]=System.Array.Empty<object>();continue;}
             // A table with no filter entry is read in full, subject only to the row cap.
             var where=filters.GetValueOrDefault(name)??"1=1";
@@ -61,7 +61,7 @@ sealed partial class OutgoingInvoiceService
         // DemirbasBelgeId, and other documents match only rows without one.
         var existing=await Query("SELECT TOP(2) * FROM dbo.Efaturalar WITH(HOLDLOCK) WHERE SirketKodu=@company AND FaturaNo=@number AND ProfileID=@profile AND ISNULL(Silindi,0)=0 AND ((@asset=1 AND DemirbasBelgeId=@id) OR (@asset=0 AND ISNULL(DemirbasBelgeId,0)=0))",("@company",db.SirketNo),("@number",number),("@profile",scenario),("@asset",asset),("@id",id));
         if(existing.Count>1)throw OutgoingInvoiceRules.SourceValidation("Faturaya birden çok aktif e-belge bağlı. Önce ERP ilişkisini düzeltin.");
-        var taxBranch=((List<Dictionary<string,object>>)ctx["CariSube"]!).SingleOrDefault();
+        var taxBranch=(ctx["CariSube"] as List<Dictionary<string,object>>)?.SingleOrDefault();
         var electronicTag=kind=="archive"?S(cari,"Email"):scenario=="IHRACAT"?"urn:mail:ihracatpk@gtb.gov.tr":taxBranch is not null&&S(taxBranch,"EfaturaPkEtiketi")!=""?S(taxBranch,"EfaturaPkEtiketi"):S(cari,"EfaturaPkEtiketi");
         ctx["ElectronicIdentity"]=existing.Select(e=>new{Id=N(e,"Id"),UUID=S(e,"UUID"),Sent=B(e,"GibeGonderildi")}).ToArray();
         // This copy drops the print-tracking fields from the header row, so printing a document
