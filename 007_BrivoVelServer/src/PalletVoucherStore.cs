@@ -261,6 +261,10 @@ internal sealed class PalletVoucherStore(SqlConnection c, BankContext context, i
         if (old.Version != i.Version) throw new CardRuleException("Palet fişi değişti. Yeniden açın.", 409);
         if (i.Action == "convert")
         {
+            if ((await this.Read(t, "SELECT FisId FROM dbo.PaletFisleri WITH(UPDLOCK,HOLDLOCK)"
+                    + " WHERE SirketKodu=@company AND No=@no AND Turu=@type AND FisId<>@id", ct
+                    , ("@no", old.H["No"]), ("@type", i.Type), ("@id", i.Id))).Count > 0)
+                throw new CardRuleException("Bu numaralı palet fişi kayıtlı.", 409);
             await this.Write(t, "PaletFisleri", "FisId", i.Id, new Dictionary<string, object?>
             {
                 ["Turu"] = i.Type
@@ -271,7 +275,8 @@ internal sealed class PalletVoucherStore(SqlConnection c, BankContext context, i
                 await this.Write(t, "PaletHareket", "Id", Convert.ToInt32(r["Id"])
                     , new Dictionary<string, object?>
                     {
-                        ["Turu"] = i.Type, ["GirisCikisKodu"] = PalletVouchers.Direction(i.Type, 0)
+                        ["Turu"] = i.Type
+                        , ["GirisCikisKodu"] = PalletVouchers.Direction(i.Type, Convert.ToInt32(old.H["Durumu"] ?? 0))
                     }, ct);
         }
         else
