@@ -21,9 +21,9 @@ internal sealed class PreAccountingSummaryStore(FormMenu menu, ErpDatabaseSettin
             // Dovizturleri is read whole, BankaFisleri and CariHareketFisleri by company only, and
             // every other table by date.
             bool foreign=table.Name=="Dovizturleri"; bool direct=table.Name is "BankaFisleri" or "CariHareketFisleri"; string where=foreign?"1=1":direct?"h.SirketKodu=@company":"h.Tarih>=@from AND h.Tarih<@until";
-            // A NULL GizliBelge counts as not hidden. Without canHidden, a Hidden of 2 leaves only
-            // the NULL rows.
-            if (fields.Any(p=>p.Name=="GizliBelge")) { if(!canHidden)where+=" AND (h.GizliBelge IS NULL OR h.GizliBelge=0)"; if(filter.Hidden is 1 or 2) where+=" AND (h.GizliBelge IS NULL OR h.GizliBelge="+(filter.Hidden==2?"1":"0")+")"; }
+            // A NULL GizliBelge counts as not hidden. Without canHidden, a Hidden of 2 leaves no
+            // rows.
+            if (fields.Any(p=>p.Name=="GizliBelge")) { if(!canHidden)where+=" AND (h.GizliBelge IS NULL OR h.GizliBelge=0)"; if(filter.Hidden is 1 or 2) where+=filter.Hidden==2?" AND h.GizliBelge=1":" AND (h.GizliBelge IS NULL OR h.GizliBelge=0)"; }
             if(table.Name=="KrediKartHarcama") where+=" AND EXISTS(SELECT 1 FROM KrediKartlari k WHERE k.Id=h.KrediKartId)";
             string cmd=$"SELECT {string.Join(',',fields.Select(p=>"h.["+p.Name+"]"))} FROM {table.Name} h WHERE {where}";
             // Only BankaFisleri takes the @company parameter and a dbo-qualified name.
