@@ -213,7 +213,7 @@ internal sealed class PersonnelMobileStore
                             // after the service has already stored the shift. The catch handlers
                             // then report an unverifiable outcome instead of rethrowing.
                             remoteStarted=true;
-                            var response=await snapshot.Remote.Send(PersonnelMobileRules.PostPath(11),new CreateOrUpdatePersonelVardiyaRequest{Id=I(local,"Id"),Aciklama=S(local,"Aciklama").Trim(),BaslangicSaat=S(local,"BaslangicSaat"),BitisSaat=S(local,"BitisSaat"),Tcvkno=tenant},ct);
+                            var response=await snapshot.Remote.Send(PersonnelMobileRules.PostPath(11),new CreateOrUpdatePersonelVardiyaRequest{Id=0,Aciklama=S(local,"Aciklama").Trim(),BaslangicSaat=S(local,"BaslangicSaat"),BitisSaat=S(local,"BitisSaat"),Tcvkno=tenant},ct);
                             shiftId=PersonnelMobileConnection.Id(response);
                             shiftToCache=shiftId;
                             shiftName=S(local,"Aciklama").Trim();
@@ -231,9 +231,9 @@ internal sealed class PersonnelMobileStore
             {
                 var description=S(row,"Aciklama").Trim();if(description.Length==0)throw new CardRuleException("Vardiya açıklaması boş.",400);
                 var remote=snapshot.Shifts.FirstOrDefault(s=>string.Equals(s.Aciklama?.Trim(),description,StringComparison.OrdinalIgnoreCase));
-                // Reuses the remote shift with the same description if one exists, otherwise the
-                // local id.
-                payload=new CreateOrUpdatePersonelVardiyaRequest{Id=remote?.Id??id,Aciklama=description,BaslangicSaat=S(row,"BaslangicSaat"),BitisSaat=S(row,"BitisSaat"),Tcvkno=tenant};
+                // Reuses the remote shift with the same description if one exists, otherwise 0
+                // so a new one is created.
+                payload=new CreateOrUpdatePersonelVardiyaRequest{Id=remote?.Id??0,Aciklama=description,BaslangicSaat=S(row,"BaslangicSaat"),BitisSaat=S(row,"BitisSaat"),Tcvkno=tenant};
                 shiftName=description;
             }
             else if(mode==6)
