@@ -557,7 +557,7 @@ internal sealed class PersonnelVoucherStore
 
     /// <summary>
     /// Types 1 and 2 are receipts into the cash box and are debited. Every other type is credited.
-    /// Toplam takes the header total, while DovizToplami takes the line amount.
+    /// Toplam and DovizToplami both take the line amount.
     /// </summary>
     private async Task Cash(Dictionary<string, object?> h, Dictionary<string, object?> line, Dictionary<string, object?> person, int lineId, SqlTransaction tx, CancellationToken ct)
     {
@@ -578,7 +578,7 @@ internal sealed class PersonnelVoucherStore
             ["BolumKodu"] = h["BolumKodu"],
             ["BelgeNo"] = h.GetValueOrDefault("BelgeNo"),
             ["Tarih"] = h["Tarih"],
-            ["Toplam"] = h["Tutar"],
+            ["Toplam"] = amount,
             ["CariFisId"] = 0,
             ["CariId"] = 0,
             ["DovizToplami"] = amount,
