@@ -253,6 +253,9 @@ internal sealed class PersonnelWorkspaceStore(SqlConnection connection, string c
         }
     }
 
+    private static decimal Hours(Dictionary<string, object?>? row, string key) =>
+        row?.GetValueOrDefault(key) is { } value and not DBNull ? Convert.ToDecimal(value) : 0m;
+
     private static void KeepAvailable(List<Dictionary<string, object?>> schema, Dictionary<string, object?> values)
     {
         // Column matching here ignores case, while AuditFields matches exact names.
@@ -469,19 +472,21 @@ internal sealed class PersonnelWorkspaceStore(SqlConnection connection, string c
             // Each summary code must belong to a person in the snapshot. First throws otherwise.
             var person = snapshot.Personel.First(p => p.Kodu == code);
             var args = new (string, object?)[] { ("@header", id), ("@person", person.PersonelId), ("@year", year), ("@month", month), ("@day", day.Day) };
+            Dictionary<string, object?>? dayPrevious = null;
             foreach ((string table, bool summary) in new[] { ("PersonelGunlukPuantaj", false), ("PersonelGunlukPuantajOzeti", true) })
             {
                 // Detail rows are kept per day. The summary table keeps one row per person per
                 // month, so the day filter is left out for it.
                 var previousRows = await Read($"SELECT * FROM dbo.[{table}] WITH(UPDLOCK,HOLDLOCK) WHERE PersonelId=@person AND PuantajKaydiId=@header AND Yil=@year AND Ay=@month{(summary ? "" : " AND Gun=@day")} ORDER BY Id", tx, ct, args);
                 var previous = previousRows.FirstOrDefault(); var changes = new Dictionary<string, object?>();
+                if (!summary) dayPrevious = previous;
                 if (previous == null) { changes["PersonelId"] = person.PersonelId; changes["PuantajKaydiId"] = id; changes["Yil"] = year; changes["Ay"] = month; if (!summary) { changes["Gun"] = day.Day; changes["Tarih"] = date; changes["Ucretliizınli"] = false; changes["Ucretsizizinli"] = false; } }
                 foreach ((string source, string target) in new[] { ("CalismaSaati", summary ? "NormalSaat" : "Saat"), ("EksikSaat", "EksikSaat"), ("FazlaSaat", "FazlaSaat") })
                 {
                     // An "HH:mm" value becomes decimal hours, e.g. "07:30" → 7.5 and "08:45" →
                     // 8.75. "00:00" and "Gelmedi" leave the column untouched. A non-numeric part
                     // throws and rolls back the whole transfer.
-                    string value = Convert.ToString(row[source]) ?? "00:00"; if (value != "00:00" && value != "Gelmedi") { var v = value.Split(':'); if (v.Length >= 2) changes[target] = (decimal)(int.Parse(v[0]) + int.Parse(v[1]) / 60.0); }
+                    string value = Convert.ToString(row[source]) ?? "00:00"; if (value != "00:00" && value != "Gelmedi") { var v = value.Split(':'); if (v.Length >= 2) { decimal hours = (decimal)(int.Parse(v[0]) + int.Parse(v[1]) / 60.0); changes[target] = summary ? hours + Hours(previous, target) - Hours(dayPrevious, source == "CalismaSaati" ? "Saat" : target) : hours; } }
                 }
                 // An existing row whose source values were all "00:00" or "Gelmedi" gets no write.
                 if (changes.Count > 0) { SqlRecordSchema.Validate(await SqlRecordSchema.Read(connection, tx, table, timeout, ct), changes, previous == null); await SqlRecordWriter.Write(connection, tx, table, "Id", previous == null ? 0 : Convert.ToInt32(previous["Id"]), changes, timeout, ct); }
