@@ -276,7 +276,7 @@ internal sealed class PlateService
                         {
                             EnableSsl = PlateRules.Flag(mail,"MailSsl"),
                             UseDefaultCredentials = PlateRules.Flag(mail,"MailUseDefaultCredentials"),
-                            Credentials = new System.Net.NetworkCredential(PlateRules.Text(mail,"MailKullaniciAdi").Trim(), PlateRules.Text(mail,"MailParola").Trim())
+                            Credentials = PlateRules.Flag(mail,"MailUseDefaultCredentials") ? System.Net.CredentialCache.DefaultNetworkCredentials : new System.Net.NetworkCredential(PlateRules.Text(mail,"MailKullaniciAdi").Trim(), PlateRules.Text(mail,"MailParola").Trim())
                         };
                         await smtp.SendMailAsync(message, ct);
                         success = true;
@@ -533,8 +533,10 @@ internal sealed class PlateService
         await tx.CommitAsync(ct);
         var images = 0;
         foreach (var row in readings)
+        foreach (var file in new[] { PlateRules.Text(row, "ResimYolu") }.Concat(PlateRules.Text(row, "Notlar").Split('|').Select(x => x.Trim())
+            .Where(x => new[] { "Arac gorseli:", "Araç görseli:", "Tam gorseli:", "Tam görseli:" }.Any(p => x.StartsWith(p, StringComparison.OrdinalIgnoreCase)))
+            .Select(x => x[(x.IndexOf(':') + 1)..].Trim())).Distinct())
         {
-            var file = PlateRules.Text(row, "ResimYolu");
             // ReadImage is used as a gate. Only a file that resolves inside the image folder, has
             // an image extension, is at most 20 MB and has no links on its path gets deleted. A
             // failed delete is not counted.
