@@ -130,7 +130,7 @@ internal sealed class PreAccountingBalanceStore(SqlConnection connection,string 
   // Currencies whose KurDovizTuru is 1 return a rate of 1 without querying DovizKurlari.
   using(var kind=new SqlCommand("SELECT TOP(1) KurDovizTuru FROM dbo.Dovizturleri WHERE DovizTuru=@currency",connection,transaction){CommandTimeout=timeout}){kind.Parameters.AddWithValue("@currency",currency);object? kindValue=await kind.ExecuteScalarAsync(ct);if(kindValue is not null and not DBNull&&Convert.ToInt32(kindValue)==1)return 1m;}
   bool weekend=day.DayOfWeek is DayOfWeek.Sunday or DayOfWeek.Saturday;
-  using SqlCommand query=new("SELECT TOP(1) AlisKuru FROM dbo.DovizKurlari WHERE SirketKodu=@company AND DovizTuru=@currency AND (Tarih=@day OR "+(weekend?"Tarih=@start":"Tarih>=@start")+") ORDER BY CASE WHEN Tarih=@day THEN 0 ELSE 1 END,Tarih DESC",connection,transaction){CommandTimeout=timeout};
+  using SqlCommand query=new("SELECT TOP(1) AlisKuru FROM dbo.DovizKurlari WHERE SirketKodu=@company AND DovizTuru=@currency AND (Tarih=@day OR "+(weekend?"Tarih=@start":"(Tarih>=@start AND Tarih<=@day)")+") ORDER BY CASE WHEN Tarih=@day THEN 0 ELSE 1 END,Tarih DESC",connection,transaction){CommandTimeout=timeout};
   query.Parameters.AddWithValue("@company",company);query.Parameters.AddWithValue("@currency",currency);query.Parameters.AddWithValue("@day",day);query.Parameters.AddWithValue("@start",start);
   // When no rate row exists or the rate is null, the result is 0, not an exception.
   object? value=await query.ExecuteScalarAsync(ct);return value is null or DBNull?0:Convert.ToDecimal(value);
