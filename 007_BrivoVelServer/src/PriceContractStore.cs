@@ -128,6 +128,7 @@ internal sealed class PriceContractStore(
         var snap = await Snapshot(id, t, ct);
         foreach (var line in snap.Lines)
         {
+            if (line["MalzemeId"] is null) continue;
             var material = await Reference(false, Convert.ToInt32(line["MalzemeId"] ?? 0), t, false, ct);
             line["MalzemeKodu"] = material["Kodu"];
             line["MalzemeAdi"] = material["Adi"];
