@@ -48,7 +48,7 @@ internal sealed partial class ProductTreeStore
 		}
 		// The output price is ToplamTutar divided by Miktar, so a zero Miktar throws when the
 		// output line is posted.
-		var totals=new Dictionary<int,decimal>{[25]=0,[26]=N(h,"ToplamTutar"),[27]=0};
+		var totals=new Dictionary<int,decimal>{[25]=0,[26]=0,[27]=0};
 		foreach(var r in lines.Where(r=>!r.l.Expense))
 		{
 			// Consumption and waste are priced at quantity times unit factor. Expense lines post
