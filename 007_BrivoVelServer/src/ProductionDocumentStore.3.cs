@@ -62,10 +62,10 @@ WHERE e.SirketKodu=@c AND ISNULL(e.Kapatildi,0)=0 AND (@machine=0 OR EXISTS(
             try { await PanelOrder(I(row, "IsEmriId"), transaction, ct); }
             catch (ErpAccessDeniedException) { continue; }
             // Completion percentage, for example 30 produced of 120 gives 25. It is null when
-            // Miktar is zero, which avoids dividing by zero, or when nothing is produced.
-            row["TamamlanmaOrani"] = N(row, "Miktar") == 0 ||
+            // AnaMiktari is zero, which avoids dividing by zero, or when nothing is produced.
+            row["TamamlanmaOrani"] = N(row, "AnaMiktari") == 0 ||
                 row.GetValueOrDefault("GerceklesenMiktar") is null ? null
-                : N(row, "GerceklesenMiktar") / N(row, "Miktar") * 100;
+                : N(row, "GerceklesenMiktar") / N(row, "AnaMiktari") * 100;
             row["id"] = I(row, "IsEmriId"); row["DurumKodu"] = I(row, "Durumu");
             if (!aolp.CanPrices) HidePrices(row);
             // Status 0 is valid and 1 is cancelled. Any other code shows an empty text.
