@@ -309,6 +309,7 @@ internal sealed partial class ProductionDocumentStore
             // An auto check inserts a new header with quantity 1 on every save. A quality check
             // updates the result found by the read.
             int id = kind == "auto" ? await Write(t, "UretimOtoKontrolSonuc", "Id", 0, new() { ["AsamaId"] = I(snapshot.Panel.Stage, "AsamaId"), ["UretimId"] = 0, ["Miktar"] = 1m, ["IsEmriId"] = input.Order, ["UretimSeriLotId"] = input.Serial }, ct) : I(snapshot.Result, "Id");
+            if (kind != "auto") await Exec(t, "DELETE dbo.UretimKaliteKontrolSonucDetaylari WHERE KaliteKontrolSonucId=@id", ct, ("@id", id));
             bool passed = true;
             foreach (var d in snapshot.Definitions)
             {
