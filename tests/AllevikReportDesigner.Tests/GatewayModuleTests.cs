@@ -47,4 +47,23 @@ public class GatewayModuleTests
         }
         finally { Directory.Delete(root, true); }
     }
+
+    [Fact]
+    public void DashboardConnectionOpensWithIntegratedSecuritySspi()
+    {
+        string directory = Path.Combine(Path.GetTempPath(), "gw-" + Guid.NewGuid().ToString("N")), session = Guid.NewGuid().ToString("N");
+        Directory.CreateDirectory(directory);
+        AppDomain.CurrentDomain.SetData(".appVPath", "/"); AppDomain.CurrentDomain.SetData(".appPath", Path.GetTempPath());
+        // What the gateway leaves for a dashboard request, and the company connection as the server stores it.
+        var context = new HttpContext(new Request("Dashboard.aspx")) { User = new System.Security.Principal.GenericPrincipal(new System.Security.Principal.GenericIdentity("7"), new[] { "ScopedReportDesigner" }) };
+        context.Items["QuantumDesignerDirectory"] = directory; context.Items["QuantumDesignerSession"] = session;
+        File.WriteAllBytes(Path.Combine(directory, "dashboard-connection.bin"), System.Security.Cryptography.ProtectedData.Protect(System.Text.Encoding.UTF8.GetBytes("Data Source=db;Initial Catalog=ERP;Integrated Security=SSPI"), System.Text.Encoding.UTF8.GetBytes(session), System.Security.Cryptography.DataProtectionScope.CurrentUser));
+        HttpContext.Current = context;
+        try
+        {
+            var parameters = (DevExpress.DataAccess.ConnectionParameters.MsSqlConnectionParameters)new ScopedDashboardConnections().GetDataConnectionParameters("QuantumCompany");
+            Assert.Equal(DevExpress.DataAccess.ConnectionParameters.MsSqlAuthorizationType.Windows, parameters.AuthorizationType);
+        }
+        finally { HttpContext.Current = null; Directory.Delete(directory, true); }
+    }
 }
