@@ -89,6 +89,19 @@ public class ApplicationRulesTests
     }
 
     [Fact]
+    public void AuditResultKeepsItsFindingsWhenTheEngineRunsAgain()
+    {
+        var day = new DateTime(2025, 4, 2);
+        var erp = new AccountingAuditSnapshot();
+        erp.KasaFisleri.Add(new CashVoucher { ID = 11, SirketKodu = "01", Turu = 1, CariId = 5, KasaId = 1, Toplam = 150, Tarih = day, No = "K11" });
+        erp.CariHareketleri.Add(new AuditMovement { SirketKodu = "01", HareketModul = 4, HareketBelgeId = 11, CariId = 5, Tutar = 100, Tarih = day });
+        var engine = new MuhasebeDenetimMotoru();
+        var april = engine.Calistir(erp, new DenetimFiltre { Yil = 2025, Aylar = [4], SirketKodu = "01" });
+        engine.Calistir(erp, new DenetimFiltre { Yil = 2025, Aylar = [5], SirketKodu = "01" });
+        Assert.Single(april.Bulgular, b => b.KontrolKodu == "CARI");
+    }
+
+    [Fact]
     public void PayrollBreakdownTaxesTheGrossedUpAmountAtTheMonthsBracket()
     {
         var snapshot = new Erp_EntitiyEntities

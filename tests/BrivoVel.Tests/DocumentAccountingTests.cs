@@ -47,4 +47,56 @@ public class DocumentAccountingTests
         var projection = new DocumentAccountingProjection(new AccountingCodeSnapshot(), new Sirketler { SirketKodu = "01" });
         Assert.Throws<ArgumentException>(() => projection.PostInvoice(99));
     }
+
+    [Fact]
+    public void NoteCollectionAtTheBankDebitsCashAndDescribesEachMovementOnItsOwn()
+    {
+        var snapshot = new AccountingCodeSnapshot();
+        snapshot.MuhasebeHesapPlani.Add(new MuhasebeHesapPlani { Id = 1, Kod = "102.01", Adi = "Banka", SirketKodu = "01", Aktif = true });
+        snapshot.MuhasebeHesapPlani.Add(new MuhasebeHesapPlani { Id = 2, Kod = "121.02", Adi = "Tahsildeki Senetler", SirketKodu = "01", Aktif = true });
+        snapshot.BankaHesaplari.Add(new BankaHesaplari { ID = 1, HesapAdi = "Banka", MuhasebeKoduNakit = "102.01", MuhasebeKoduSenet = "121.02" });
+        snapshot.CekSenetBordrolari.Add(new CekSenetBordrolari { ID = 30, No = "S-1", Turu = 13, IslemBordroTuru = 4, Tarih = new DateTime(2026, 3, 1) });
+        snapshot.Senetler.Add(new Senetler { Id = 41, No = "N1", Tutar = 300m });
+        snapshot.Senetler.Add(new Senetler { Id = 42, No = "N2", Tutar = 200m });
+        snapshot.CekSenetHareketleri.Add(new CekSenetHareketleri { Id = 31, BordroId = 30, Cek = false, CekSenetId = 41, BankaId = 1, Tutar = 300m });
+        snapshot.CekSenetHareketleri.Add(new CekSenetHareketleri { Id = 32, BordroId = 30, Cek = false, CekSenetId = 42, BankaId = 1, Tutar = 200m });
+
+        var rows = new DocumentAccountingProjection(snapshot, new Sirketler { SirketKodu = "01" }).Project(DocumentAccountingKind.Cheque, 30);
+
+        Assert.Equal(500m, rows.Where(r => r.HesapKodu == "102.01").Sum(r => r.Borc));
+        Assert.Equal(500m, rows.Where(r => r.HesapKodu == "121.02").Sum(r => r.Alacak));
+        Assert.All(rows.Where(r => r.Id == 32), r => Assert.DoesNotContain("N1", r.Aciklama));
+    }
+
+    [Fact]
+    public void TransferWithCommissionOnTheIncomingBankGivesABalancedPlan()
+    {
+        var snapshot = new AccountingCodeSnapshot();
+        snapshot.MuhasebeHesapPlani.Add(new MuhasebeHesapPlani { Id = 1, Kod = "102.01", Adi = "Banka A", SirketKodu = "01", Aktif = true });
+        snapshot.MuhasebeHesapPlani.Add(new MuhasebeHesapPlani { Id = 2, Kod = "102.02", Adi = "Banka B", SirketKodu = "01", Aktif = true });
+        snapshot.MuhasebeHesapPlani.Add(new MuhasebeHesapPlani { Id = 3, Kod = "780.01", Adi = "Banka Masrafı", SirketKodu = "01", Aktif = true });
+        snapshot.BankaHesaplari.Add(new BankaHesaplari { ID = 1, HesapAdi = "A", HesapKodu = "A1", HesapTuru = 0, MuhasebeKoduNakit = "102.01" });
+        snapshot.BankaHesaplari.Add(new BankaHesaplari { ID = 2, HesapAdi = "B", HesapKodu = "B1", HesapTuru = 0, MuhasebeKoduNakit = "102.02", MuhasebeKoduMasraf = "780.01" });
+        snapshot.BankaFisleri.Add(new BankaFisleri { ID = 20, No = "V-1", Turu = 5, Tarih = new DateTime(2026, 3, 1) });
+        snapshot.BankaHareketleri.Add(new BankaHareketleri { ID = 21, BankaFisId = 20, BankaId = 1, Alacak = 500m, Borc = 0m });
+        snapshot.BankaHareketleri.Add(new BankaHareketleri { ID = 22, BankaFisId = 20, BankaId = 2, Alacak = 0m, Borc = 500m, Komisyon = 5m });
+
+        var plan = Assert.Single(new DocumentAccountingProjection(snapshot, new Sirketler { SirketKodu = "01" }).PostFinance(DocumentAccountingKind.Bank, 20));
+
+        Assert.Equal(495m, plan.Lines.Where(l => l.HesapId == 2).Sum(l => l.Borc));
+        Assert.Equal(5m, plan.Lines.Where(l => l.HesapId == 3).Sum(l => l.Borc));
+        Assert.Equal(plan.Lines.Sum(l => l.Borc), plan.Lines.Sum(l => l.Alacak));
+    }
+
+    [Fact]
+    public void SkippingZeroLinesKeepsANegativeCorrectionLine()
+    {
+        var snapshot = Invoice();
+        snapshot.MuhasebelestirmeAyar.Add(new MuhasebelestirmeAyar { SirketKodu = "01", SifirTutarliSatirlarFiseAktarma = true });
+        var lines = new DocumentAccountingProjection(snapshot, new Sirketler { SirketKodu = "01" }).PrepareFinanceLines([
+            new() { HesapId = 3, Borc = 120m }, new() { HesapId = 3, Borc = -20m }, new() { HesapId = 1, Alacak = 100m }, new() { HesapId = 2 }]);
+
+        Assert.Equal(3, lines.Count);
+        Assert.Equal(lines.Sum(l => l.Borc), lines.Sum(l => l.Alacak));
+    }
 }
