@@ -116,4 +116,41 @@ public class ApplicationRulesTests
         Assert.Equal(gross * 15 / 100, values["SgkTutar"]);
         Assert.Equal((gross - values["SgkTutar"]) * 20 / 100, values["GelirVergisiTutar"]);
     }
+
+    [Fact]
+    public void RoundingTrimsOnlyTheRemainderLeftAfterTheFractions()
+    {
+        // 0.03 over: 120.02 gives up its 0.02 and 100.00 has no fraction, so 0.01 is left for the fallback.
+        var posted = AccountingPostingRounding.Apply([new(1, 1, "153.01", 120.02m, 0), new(2, 2, "153.02", 100m, 0), new(3, 3, "320", 0, 219.99m)], 0, .1m);
+        Assert.Equal(0m, posted.Lines.Sum(l => l.Debit - l.Credit));
+        var plan = AccountingRoundingRules.Calculate([new(1, "153.01", 120.02m, 0), new(2, "153.02", 100m, 0), new(3, "320", 0, 219.99m)], 0, .1m);
+        Assert.Equal("Fark kapatılacak", plan.Status);
+        Assert.Equal(0m, plan.After);
+    }
+
+    [Fact]
+    public void VatInclusiveOrderSwitchedToCurrencyKeepsItsTotals()
+    {
+        var draft = new OrderDraft("sales", [new OrderLineInput(1, "AD", 1, 1, 2, 120, 20, new decimal[6])], VatIncluded: true, Currency: new InvoiceCurrency(2, 25));
+        var local = OrderCalculations.Calculate(draft);
+        var foreign = OrderCalculations.Calculate(OrderCommandRules.Apply(new OrderCommandInput(draft, "currency", Confirmed: true)));
+        Assert.Equal(200m, local.Net);
+        Assert.Equal(local.Net, foreign.Net);
+        Assert.Equal(local.Total, foreign.Total);
+    }
+
+    [Fact]
+    public void LoanPrincipalAddsUpToTheLoanWithKkdf()
+    {
+        var lines = LoanScheduleRules.Calculate(new DateTime(2025, 1, 15), 12000, 2, 5, 15, 12);
+        Assert.InRange(lines.Sum(l => l.AnaParaTutar), 11999.95m, 12000.05m);
+    }
+
+    [Fact]
+    public void AgingCountsTodaysMovementOnceOnTheMonthsLastDay()
+    {
+        var result = CustomerAgingAnalysisRules.Calculate(new CustomerAgingAnalysisFilter("transaction-months", false), new DateTime(2025, 6, 30),
+            [new AgingMovement(new DateTime(2025, 6, 30, 10, 30, 0), null, 100, 0, 1)]);
+        Assert.Equal(100m, result.Raw.Sum());
+    }
 }
