@@ -153,4 +153,36 @@ public class ApplicationRulesTests
             [new AgingMovement(new DateTime(2025, 6, 30, 10, 30, 0), null, 100, 0, 1)]);
         Assert.Equal(100m, result.Raw.Sum());
     }
+
+    [Fact]
+    public void StationAutomationLineKeepsPlateAndMaterialCodeApart()
+    {
+        var line = "05.03.2024 10:30:00" + "FILO".PadRight(31) + "C001".PadRight(7) + "34ABC123".PadRight(12) + "M0000001".PadRight(9)
+            + "0004000" + "04250" + "000017000" + "001" + "002" + "0000123";
+        var row = Assert.Single(StationAutomationFile.Parse(System.Text.Encoding.ASCII.GetBytes("baslik\r\nbaslik\r\n" + line)).Rows);
+        Assert.Equal(("34ABC123", "M0000001", 40m, 170m), (row.Plate, row.MaterialCode, row.Quantity, row.Amount));
+    }
+
+    [Fact]
+    public void PersonnelDailyCountsAnExitAfterMidnightAsExtraTime()
+    {
+        var snapshot = new PersonnelDailySnapshot
+        {
+            Company = "01",
+            Personel = [new Personel { PersonelId = 9, SirketKodu = "01", Kodu = "P9", Adi = "Ali", Soyad = "Veli" }],
+            PersonelDevamKontrolMerkezKayitlari = [new BrivoVel.Application.PersonnelDailyModel.PersonelDevamKontrolMerkezKayitlari { SirketKodu = "01", PersonelId = 9, GirisSaatiDt = new DateTime(2025, 3, 5, 9, 0, 0), CikisSaatiDt = new DateTime(2025, 3, 6, 1, 0, 0) }]
+        };
+        var result = PersonnelDailyEngine.Calculate(new DateTime(2025, 3, 5), snapshot);
+        var summary = result.Summary.Rows[0];
+        Assert.Equal(("00:00", "08:00"), ((string)summary["EksikSaat"], (string)summary["FazlaSaat"]));
+        Assert.Equal("08:00", result.Detail.Rows[0]["FazlaSaat"]);
+    }
+
+    [Fact]
+    public void PelbetraInvoiceAmountWithADecimalCommaIsReadAsWritten()
+    {
+        var xml = "<INVOICES><INVOICE><NUMBER>F1</NUMBER><DATE>05.03.2024</DATE><TOTAL_NET>12,50</TOTAL_NET><TRANSACTIONS><TRANSACTION><QUANTITY>2</QUANTITY><PRICE>6,25</PRICE></TRANSACTION></TRANSACTIONS></INVOICE></INVOICES>";
+        var invoice = Assert.Single(PelbetraXmlOkuyucu.FaturalariOku(Convert.ToBase64String(System.Text.Encoding.ASCII.GetBytes(xml))));
+        Assert.Equal((12.50m, 2m, 6.25m), (invoice.NetTutar, invoice.Kalemler.Single().Miktar, invoice.Kalemler.Single().Fiyat));
+    }
 }

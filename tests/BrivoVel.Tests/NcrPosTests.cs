@@ -1,4 +1,5 @@
 using System.Text;
+using BrivoVel.Application;
 using BrivoVel.Server;
 using Xunit;
 
@@ -23,5 +24,15 @@ public class NcrPosTests
         var movements = new NcrPosStore(null!, null!, 30).Parse(job, new() { ["LogEncoding"] = "" }, options);
         var movement = Assert.Single(movements);
         Assert.Equal((1, "P7117123", new DateTime(2024, 3, 5, 10, 30, 0), 120m, "M-1", 20m), (movement.Index, movement.Key(7), movement.Date, movement.Total, movement.Lines.Single().Code, movement.Lines.Single().Vat));
+    }
+
+    // An E row holds the line total in cents, so a quantity of 2 for 120.00 is a unit price of 60.
+    [Fact]
+    public void An_item_row_with_two_pieces_keeps_its_line_total()
+    {
+        var log = string.Join("\r\n", "H" + "00001" + "001" + "000123" + "00000007" + "01" + " " + "240305103000" + "0003" + "0000000012000" + "00000000",
+            "S".PadRight(8) + "8690000000001  2000".PadRight(47) + "0", ("E" + "0000000012000" + "0" + "000002").PadRight(49) + "M-1".PadRight(20));
+        var line = Assert.Single(Assert.Single(NcrPosRules.Parse(log, new DateTime(2024, 3, 5))).Lines);
+        Assert.Equal((2m, 60m, 120m, 120m), (line.Quantity, line.Price, line.Total, NcrPosRules.Amounts(line).Total));
     }
 }
