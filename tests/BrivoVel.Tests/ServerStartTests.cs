@@ -102,6 +102,17 @@ public sealed class ServerStartTests(ServerStartTests.Server server) : IClassFix
     }
 
     [Fact]
+    public async Task Sample_material_stock_report_leaves_its_columns_unfrozen()
+    {
+        using var client = Client();
+        Assert.Equal(HttpStatusCode.NoContent, (await client.PostAsJsonAsync("/api/auth/login", new { accessKey = "test-access-key" })).StatusCode);
+        var options = await client.GetFromJsonAsync<JsonElement>("/api/material-stock-menus/1-3-2/options");
+        var fields = options.GetProperty("fields").EnumerateArray().ToArray();
+        Assert.NotEmpty(fields);
+        Assert.All(fields, field => Assert.False(field.GetProperty("frozen").GetBoolean()));
+    }
+
+    [Fact]
     public void Every_part_is_mapped()
     {
         var routes = server.Services.GetRequiredService<EndpointDataSource>().Endpoints.OfType<RouteEndpoint>().Select(e => "/" + e.RoutePattern.RawText?.TrimStart('/')).ToHashSet();
