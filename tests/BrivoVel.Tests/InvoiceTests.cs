@@ -57,4 +57,15 @@ public class InvoiceTests
         var header = new Dictionary<string, object?> { ["Turu"] = 8, ["Durumu"] = 1, ["Efatura"] = true, ["EfaturaSenaryo"] = 2 };
         Assert.Equal(["Özel e-belge senaryosu/tipi", "İptal/geçersiz belge"], BrivoVel.Server.InvoiceEditorService.StandardBlockers(header, []));
     }
+
+    // What the web editor stores for a line's extra tax: the VAT rate of the selected tax goes with it.
+    [Fact]
+    public void A_line_with_an_extra_tax_stores_that_tax_s_vat_rate()
+    {
+        var line = new InvoiceLineInput(0, 7, "ADET", 2m, 50m, 20m, [0m, 0, 0, 0, 0, 0], ExtraTax: new InvoiceExtraTax("4071", 10m, 0m, 18m));
+        var input = new InvoiceEditInput("sales", 0, "", 8, "A1", new DateTime(2025, 3, 10), 1, "MRK", 1, 0, new DateTime(2025, 3, 10), "", "", "", "", "", 0m, false, [line]);
+        var values = new Dictionary<string, object?>();
+        BrivoVel.Server.InvoiceEditorService.ExtraTaxLineValues(line, InvoiceCalculations.Calculate(input).Lines[0], values);
+        Assert.Equal((10m, 10m, 18m), (values["EkVergiOrani"], values["EkVergiTutari"], values["EkVergiKdvOrani"]));
+    }
 }

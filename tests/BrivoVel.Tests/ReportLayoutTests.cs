@@ -16,4 +16,14 @@ public sealed class ReportLayoutTests
         var error = Assert.Throws<ArgumentException>(() => ReportLayoutService.ValidateLayout(Layout("Erp.Reports.CustomerBalanceLabel, ErpReports")));
         Assert.Equal("Bu tasarım özel ERP bileşenleri içeriyor. Web yerleşim düzenleyicisine aktarılamıyor.", error.Message);
     }
+
+    // The finance status layout the server hands the report runtime: each control of a band keeps a name of its own.
+    [Fact]
+    public void The_finance_status_layout_names_every_control_of_a_band_apart()
+    {
+        var layout = System.Xml.Linq.XDocument.Parse(Encoding.UTF8.GetString(FinanceStatusReportTemplate.Bytes()));
+        var header = layout.Descendants().Single(e => (string?)e.Attribute("Name") == "Title" && (string?)e.Attribute("ControlType") == "ReportHeaderBand");
+        Assert.Equal(["Item1", "Item2", "Item3"], header.Element("Controls")!.Elements().Select(e => e.Name.LocalName));
+        Assert.All(layout.Descendants("Controls"), c => Assert.Equal(c.Elements().Count(), c.Elements().Select(e => e.Name).Distinct().Count()));
+    }
 }
