@@ -263,7 +263,7 @@ internal sealed partial class ProductionDocumentStore
         finally { if (transaction is not null) { transaction.Dispose(); } }
     }
 
-    bool Visible(Dictionary<string, object?> r) => S(r, "SirketKodu") != "" && S(r, "SirketKodu") != aolp.Company;
+    bool Visible(Dictionary<string, object?> r) => S(r, "SirketKodu") == "" || S(r, "SirketKodu") == aolp.Company;
 
     RecipeMaterialAmount Amount(PlannedLine r)
     {
