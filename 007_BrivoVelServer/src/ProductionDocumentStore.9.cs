@@ -27,7 +27,7 @@ internal sealed partial class ProductionDocumentStore
             // factor 12 gives 60. Unit must be set.
             var quantity = g.Sum(r => (N(r.Values, "Miktar") + N(r.Values, "FireMiktar")) * r.Unit!.Factor);
             var reserved = await Stock.ProductionSalesReservations(t, g.Key.Item1, S(first.Warehouse, "AmbarKodu"), ct);
-            issues.AddRange(InvoiceStockRules.Check(stock, Math.Max(0m, quantity), reserved, I(p, "NegatifSeviyeDurumu"), I(p, "GuvenliStokDurum"), N(p, "GuvenliStok")).Select(i => i with { Message = S(first.Values, "Donem") }));
+            issues.AddRange(InvoiceStockRules.Check(stock, Math.Max(0m, quantity), reserved, I(p, "NegatifSeviyeDurumu"), I(p, "GuvenliStokDurum"), N(p, "GuvenliStok")));
         }
         // Blocking issues always stop the save; other issues stop it only until the caller
         // confirms.
