@@ -23,7 +23,7 @@ internal sealed partial class ProductionRecipeStore
             var current = await Raw(kind, record.Id, tx, ct);
             if (SectoralDefinitionStore.Version(current) != record.Version) throw new CardRuleException("Reçete değişti. Yeniden listeleyin: " + S(current.Header, "No"), 409);
             // These records are counted in skipped and do not fail the batch.
-            if (current.Header.GetValueOrDefault("Kullanimda") is not false || current.Header.GetValueOrDefault("Arsivlendi") is true || current.Header.GetValueOrDefault("OrtakRecete") is true) { skipped++; continue; }
+            if (current.Header.GetValueOrDefault("Kullanimda") is not true || current.Header.GetValueOrDefault("Arsivlendi") is true || current.Header.GetValueOrDefault("OrtakRecete") is true) { skipped++; continue; }
             // Cost recipes always allow advanced lines; other kinds need the aoqu's
             // AdvancedRecipes right.
             var allowAdvanced = Cost(kind) || aoqu.AdvancedRecipes;
