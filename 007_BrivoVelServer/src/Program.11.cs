@@ -29,7 +29,7 @@ internal sealed class NostalgicReportStore
     {
         if (kind == "customers") { var customers = await CustomerLookupReader.Read(c, company, access, search, timeout, ct); return new { data = customers }; }
         using var q = new SqlCommand { Connection = c, CommandTimeout = timeout };
-        q.Parameters.AddWithValue("@company", company); q.Parameters.AddWithValue("@search", search);
+        q.Parameters.AddWithValue("@company", company); q.Parameters.AddWithValue("@search", search ?? "");
         // An empty search matches everything. Ordering by code and then id keeps the TOP 100
         // selection stable.
         q.CommandText = "SELECT TOP(100) m.MalzemeId id,m.Kodu code,m.Adi name,"+MaterialLookupPresentation.Columns("m")+" FROM dbo.Malzemeler m WHERE m.SirketKodu=@company AND m.Turu IN(0,1,2,3) AND "+MaterialService.Scope(q,access,"m")+" AND (@search=N'' OR CHARINDEX(@search,m.Kodu)>0 OR CHARINDEX(@search,m.Adi)>0) ORDER BY m.Kodu,m.MalzemeId";
@@ -110,8 +110,8 @@ internal sealed class NostalgicReportStore
         var rows=Rows(table);var totals=NostalgicReportPresentation.AddTotals(rows,definition.Totals.Where(table.Columns.Contains),f.RaporKodu);
         var styles=NostalgicColumnStyles.Apply(f.RaporKodu,table.Columns.Cast<DataColumn>().Select(a=>a.ColumnName));
         // Every column name must have an entry in styles.
-        var columns=table.Columns.Cast<DataColumn>().Select(col=>new{name=col.ColumnName,title=NostalgicReportPresentation.Title(col.ColumnName),type=definition.Numeric.Contains(col.ColumnName)?"number":col.DataType==typeof(DateTime)?"date":"text",width=styles[col.ColumnName].Width,backColor=styles[col.ColumnName].DefaultCellStyle.BackColor,foreColor=styles[col.ColumnName].DefaultCellStyle.ForeColor,align=styles[col.ColumnName].DefaultCellStyle.Alignment==NostalgicAlignment.MiddleCenter?"center":definition.Numeric.Contains(col.ColumnName)?"right":"left",visible=false,edit=true}).ToArray();
-        await tx.CommitAsync(ct);return new{data=rows,columns,totals,readOnly=false,filters=f,retrievedAt=DateTimeOffset.UtcNow};
+        var columns=table.Columns.Cast<DataColumn>().Select(col=>new{name=col.ColumnName,title=NostalgicReportPresentation.Title(col.ColumnName),type=definition.Numeric.Contains(col.ColumnName)?"number":col.DataType==typeof(DateTime)?"date":"text",width=styles[col.ColumnName].Width,backColor=styles[col.ColumnName].DefaultCellStyle.BackColor,foreColor=styles[col.ColumnName].DefaultCellStyle.ForeColor,align=styles[col.ColumnName].DefaultCellStyle.Alignment==NostalgicAlignment.MiddleCenter?"center":definition.Numeric.Contains(col.ColumnName)?"right":"left",visible=true,edit=false}).ToArray();
+        await tx.CommitAsync(ct);return new{data=rows,columns,totals,readOnly=true,filters=f,retrievedAt=DateTimeOffset.UtcNow};
     }
     private static DataTable Valuation(DataTable source)
     {
