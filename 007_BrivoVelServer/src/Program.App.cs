@@ -131,9 +131,9 @@ internal sealed class PersonnelStore(SqlConnection c, string company, int timeou
             var fields = row.Where(p => p.Key is not "ID" and not "PersonelId").ToDictionary();
             var values = PersonnelRules.Parse(FamilyFields, fields);
             var code = Convert.ToString(values.GetValueOrDefault("TckNo")) ?? "";
-            // Empty TckNo values also count, so two members without a TckNo are rejected as
-            // duplicates.
-            if (!codes.Add(code)) throw new CardRuleException("Aynı TC Kimlik No ile birden fazla aile bireyi kaydedilemez.", 400);
+            // Empty TckNo values are not compared, so several members without a TckNo can be
+            // saved.
+            if (code != "" && !codes.Add(code)) throw new CardRuleException("Aynı TC Kimlik No ile birden fazla aile bireyi kaydedilemez.", 400);
             values["PersonelId"] = id;
             SqlRecordSchema.Validate(schema, values, key == 0);
             await SqlRecordWriter.Write(connection, tx, "PersonelAile", "ID", key, values, commandTimeout, ct);
