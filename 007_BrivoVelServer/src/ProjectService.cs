@@ -84,7 +84,7 @@ internal sealed class ProjectService(FormMenu menu, ErpIdentityService identitie
             demo = Demo,
             rights = new
             {
-                read = await Permission("Ekle", ct),
+                read = await Permission("Oku", ct),
                 write = await Permission("Duzenle", ct),
                 detail = await Permission("Ekle", ct),
                 delete = await Permission("Cikar", ct)
