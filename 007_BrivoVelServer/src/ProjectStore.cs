@@ -21,7 +21,7 @@ internal sealed class ProjectStore(FormMenu menu,ErpDatabaseSettings settings,IR
   var cash=await Read(c,null,$@"SELECT COALESCE(SUM(k.Alacak),0) amount FROM dbo.KasaFisleri k WHERE k.ProjeId=@id AND k.SirketKodu=@company AND {Department("k")} AND (k.Turu IN(5,80) OR (k.Turu=2 AND k.CariId=0))",ct,Args(id));
   // The LEFT JOIN keeps bank movements that have no slip. Their credit still counts when Turu is
   // 54.
-  financial["OdemeCikisKasa"]=cash[0]["amount"];var bank=await Read(c,null,$@"SELECT COALESCE(SUM(CASE WHEN h.Turu=54 THEN h.Alacak ELSE 0 END),0)+COALESCE(SUM(CASE WHEN b.BelgeNo LIKE N'Gider%' THEN h.Alacak ELSE 0 END),0) amount FROM dbo.BankaHareketleri h LEFT JOIN dbo.BankaFisleri b ON b.ID=h.BankaFisId WHERE h.ProjeId=@id AND h.SirketKodu=@company AND {Department("h")}",ct,Args(id));financial["OdemeCikisBanka"]=bank[0]["amount"];
+  financial["OdemeCikisKasa"]=cash[0]["amount"];var bank=await Read(c,null,$@"SELECT COALESCE(SUM(CASE WHEN h.Turu=54 OR b.BelgeNo LIKE N'Gider%' THEN h.Alacak ELSE 0 END),0) amount FROM dbo.BankaHareketleri h LEFT JOIN dbo.BankaFisleri b ON b.ID=h.BankaFisId WHERE h.ProjeId=@id AND h.SirketKodu=@company AND {Department("h")}",ct,Args(id));financial["OdemeCikisBanka"]=bank[0]["amount"];
   // DovizTutar falls back to Tutar when DovizTuru is 1 or null. The currency text defaults to TRY.
   var customer=await Read(c,null,$@"SELECT h.ID id,h.Aciklama,h.Alacak,h.BolumKodu,h.Borc,(h.Borc-h.Alacak) Bakiye,h.CariId,
 h.DovizKuru,h.DovizTuru,CASE WHEN h.DovizTuru=1 OR h.DovizTuru IS NULL THEN h.Tutar ELSE h.DovizTutar END DovizTutar,
