@@ -42,7 +42,7 @@ internal sealed class PropertyTypeService
         await Demand("Oku", ct);
         // Demo returns no records and the scope "demo", which CheckScope never accepts.
         return new { demo = Demo, scope = Demo ? "demo" : Scope, records = Demo ? Array.Empty<object>() : await Store.List(ct),
-            can = new { add = await Permission("Ekle", ct), edit = await Permission("Duzenle", ct), delete = await Permission("Ekle", ct) },
+            can = new { add = await Permission("Ekle", ct), edit = await Permission("Duzenle", ct), delete = await Permission("Cikar", ct) },
             statusCards = new { BrivoVel.Application.PropertyTypeCards.Types, BrivoVel.Application.PropertyTypeCards.Homes, BrivoVel.Application.PropertyTypeCards.Rooms } };
     }
     internal async Task<object> Card(int id, CancellationToken ct)
@@ -56,7 +56,7 @@ internal sealed class PropertyTypeService
     internal async Task<object> Save(PropertyTypeWrite input, CancellationToken ct)
     { await Demand("Oku", ct); CheckScope(input.Scope); await Demand(input.Id > 0 && !Creation.Matches(input.Id, input.CreationToken) ? "Duzenle" : "Ekle", ct); var (id, message) = await Store.Save(input, ct); return new { id, message, creationToken = input.Id == 0 ? Creation.Create(id) : input.CreationToken }; }
     internal async Task<object> Delete(PropertyTypeCommand input, CancellationToken ct)
-    { await Demand("Oku", ct); await Demand("Ekle", ct); CheckScope(input.Scope); return await Store.Delete(input, ct); }
+    { await Demand("Oku", ct); await Demand("Cikar", ct); CheckScope(input.Scope); return await Store.Delete(input, ct); }
     internal async Task<object> Files(int id, CancellationToken ct)
     { await Demand("Oku", ct); if (Demo) throw new ErpAccessDeniedException(); return await Store.FileMetadata(id, ct); }
     /// <summary>
