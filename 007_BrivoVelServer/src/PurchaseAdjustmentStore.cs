@@ -402,6 +402,7 @@ internal sealed class PurchaseAdjustmentStore
     private async Task<InvoiceSeed> InvoiceSeedState(int id, SqlTransaction t, CancellationToken ct)
     {
         var graph=await DifferenceGraph(id,t,ct);
+        if(N(graph.Header,"KesilenFiyatFarkiId")>0)throw new CardRuleException("Bu fiyat farkı için zaten hizmet faturası kesilmiş.",409);
         var parameters=await Read(t,"SELECT * FROM dbo.FiyatFarkiParametre WITH(HOLDLOCK) ORDER BY Id",ct);
         // Invoicing needs exactly one parameter row.
         if(parameters.Count!=1)throw new CardRuleException("Önce fiyat farkı hizmet kodlarını tanımlayın.",409);
