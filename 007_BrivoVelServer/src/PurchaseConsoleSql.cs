@@ -60,8 +60,8 @@ internal sealed class PurchaseConsoleSql(PurchaseConsoleFilter filter)
         // outflow of 300 over 30 days, that is 50/10 = 5. StokGunu is computed in a derived table
         // so the outer WHERE can filter on it. SatisKar rewrites the line filter onto the aliases
         // BD and B. Its Maliyet is net per unit, and it is 0 when the quantity sum is 0.
-        // AlisBelgeAdet, AlisNetToplam and the Talepler filter use parameters directly and do not
-        // depend on the rewrite.
+        // AlisBelgeAdet, AlisNetToplam and the Talepler filter use parameters directly; only the
+        // warehouse condition of the first two depends on the rewrite.
         var queries=new Dictionary<string,string>{
             ["SiparisAylik"]="SELECT [Ay]=MONTH(Belgeler.Tarih), [Adet]=COUNT(DISTINCT Belgeler.BelgeId) FROM Belgeler WHERE "+AlisBelgeFiltreSql(bas,bit)+" GROUP BY MONTH(Belgeler.Tarih) ORDER BY MONTH(Belgeler.Tarih)",
             ["SatisAylik"]="SELECT [Ay]=MONTH(Belgeler.Tarih), [Tutar]=SUM(ISNULL(Belgeler.Net,0)) FROM Belgeler WHERE "+AlisBelgeFiltreSql(bas,bit)+" GROUP BY MONTH(Belgeler.Tarih) ORDER BY MONTH(Belgeler.Tarih)",
@@ -88,8 +88,8 @@ internal sealed class PurchaseConsoleSql(PurchaseConsoleFilter filter)
             ["SatisUrunSayisi"]="SELECT COUNT(DISTINCT BelgeDetaylari.MalzemeId) FROM BelgeDetaylari INNER JOIN Belgeler ON BelgeDetaylari.BelgeId=Belgeler.BelgeId WHERE "+BelgeDetayAlisFiltreSql(bas,bit)+" AND BelgeDetaylari.MalzemeId IS NOT NULL",
             ["AlisNoktaSayisi"]="SELECT COUNT(DISTINCT Siparisler.CariId) FROM Siparisler WHERE "+SiparisFiltreSql(bas,bit)+" AND Siparisler.CariId IS NOT NULL",
             ["AlisUrunSayisi"]="SELECT COUNT(DISTINCT SD.MalzemeId) FROM SiparisDetaylari SD WHERE "+SiparisDetayFiltreSql(bas,bit)+" AND SD.MalzemeId IS NOT NULL",
-            ["AlisBelgeAdet"]="SELECT COUNT(*) FROM Siparisler WHERE SirketKodu=@company AND Turu=1 AND (Durumu IS NULL OR Durumu=0) AND Tarih>=@from AND Tarih<@until",
-            ["AlisNetToplam"]="SELECT SUM(ISNULL(Net,0)) FROM Siparisler WHERE SirketKodu=@company AND Turu=1 AND (Durumu IS NULL OR Durumu=0) AND Tarih>=@from AND Tarih<@until",
+            ["AlisBelgeAdet"]="SELECT COUNT(*) FROM Siparisler WHERE SirketKodu=@company AND Turu=1 AND (Durumu IS NULL OR Durumu=0) AND Tarih>=@from AND Tarih<@until"+SiparisAmbarExistsSql(),
+            ["AlisNetToplam"]="SELECT SUM(ISNULL(Net,0)) FROM Siparisler WHERE SirketKodu=@company AND Turu=1 AND (Durumu IS NULL OR Durumu=0) AND Tarih>=@from AND Tarih<@until"+SiparisAmbarExistsSql(),
             ["AktiviteCiro"]="SELECT YEAR(Tarih) Yil,MONTH(Tarih) Ay,SUM(ISNULL(Net,0)) Ciro FROM Belgeler WHERE "+AlisBelgeFiltreSql(bas,bit)+" GROUP BY YEAR(Tarih),MONTH(Tarih)"
         };
         (string Tarih,string Tablo,string Filtre)[] aktivite={
