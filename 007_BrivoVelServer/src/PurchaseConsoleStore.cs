@@ -189,7 +189,7 @@ internal sealed class PurchaseConsoleStore(FormMenu menu, ErpDatabaseSettings se
         ["Sales"] = "SELECT COUNT(*) Adet,COALESCE(SUM(Net),0) Net FROM Belgeler WHERE Turu IN(6,7,8,9) AND Tarih>=@today AND Tarih<@tomorrow",
         ["Purchases"] = "SELECT COUNT(*) Adet,COALESCE(SUM(Net),0) Net FROM Belgeler WHERE Turu IN(1,2,3,4) AND Tarih>=@today AND Tarih<@tomorrow",
         ["NewCustomers"] = "SELECT TOP 10 Kodu,Adi FROM Cariler WHERE EklemeZamani>=@today AND EklemeZamani<@tomorrow ORDER BY EklemeZamani DESC",
-        ["TopSales"] = "SELECT TOP 10 m.Kodu,m.Adi,SUM(ISNULL(d.Miktar,0)) Miktar,SUM(ISNULL(d.Net,0)) Tutar,COUNT(*) IslemSayisi FROM BelgeDetaylari d JOIN Belgeler b ON b.BelgeId=d.BelgeId JOIN Malzemeler m ON m.MalzemeId=d.MalzemeId WHERE d.Turu IN(7,8,3) AND b.Tarih>=@from AND b.Tarih<@until GROUP BY m.MalzemeId,m.Kodu,m.Adi ORDER BY SUM(ISNULL(d.Miktar,0)) DESC",
+        ["TopSales"] = "SELECT TOP 10 m.Kodu,m.Adi,SUM(ISNULL(d.Miktar,0)) Miktar,SUM(ISNULL(d.Net,0)) Tutar,COUNT(*) IslemSayisi FROM BelgeDetaylari d JOIN Belgeler b ON b.BelgeId=d.BelgeId JOIN Malzemeler m ON m.MalzemeId=d.MalzemeId WHERE d.Turu IN(7,8) AND b.Tarih>=@from AND b.Tarih<@until GROUP BY m.MalzemeId,m.Kodu,m.Adi ORDER BY SUM(ISNULL(d.Miktar,0)) DESC",
         ["NewMaterials"] = "SELECT TOP 10 Kodu,Adi FROM Malzemeler WHERE EklemeZamani>=@today AND EklemeZamani<@tomorrow ORDER BY EklemeZamani DESC"
     };
     internal sealed record UserCapabilities(bool FinancialAllowed, bool Ai, string ActiveWarehouse);
