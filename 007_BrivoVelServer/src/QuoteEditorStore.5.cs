@@ -75,7 +75,7 @@ internal sealed partial class QuoteEditorStore
                 // type's Gun, so 30 days gives a date 30 days later. With no matching payment type
                 // it is the quote date itself.
                 header[headerColumns[48].Name] = Value(h, "Vade") ?? (object)Convert.ToDateTime(h["Tarih"], CultureInfo.InvariantCulture).AddDays(payment.Count == 0 ? 0 : (double)N(payment[0], "Gun"));
-                if (employee.Count != 0) header[headerColumns[48].Name] = Value(employee, "Tel");
+                if (employee.Count != 0) header[headerColumns[49].Name] = Value(employee, "Tel");
             }
             var lira = stringType.GetMethod("YaziyaCevirYeniVirguldenOnce", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, [N(h, "DovizGenelToplam")])!;
             var usd = stringType.GetMethod("YaziyaCevirYeniVirguldenSonra", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, [N(h, "DovizGenelToplam")])!;
