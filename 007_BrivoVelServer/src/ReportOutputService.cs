@@ -122,7 +122,7 @@ internal sealed class ReportOutputService(
     private async Task<byte[]> Layout(Application.ReportPrintFilter input, CancellationToken ct)
     {
         bool fiscal = input.Module == 11 && input.Type == 2 || input.Module is 9 or 39
-            || input.Module == 24 && input.Type == 7 || input.Module == 27 && input.Type == 1
+            || input.Module == 24 && input.Type == 7 || input.Module == 27 && input.Type == 1 || input.Module == 18
             || input.Module == 10 && input.Type is 1 or 2 || input.Module == 14
             || input.Module == 3 && input.Type is 3 or 4
             || input.Module == 11 && input.Type is 7 or 10 or 12
