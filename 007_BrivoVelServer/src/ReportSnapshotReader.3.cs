@@ -174,8 +174,8 @@ internal sealed partial class ReportSnapshotReader
         // another company or falls outside the user's codes lowers the count and denies the whole
         // print.
         if(Convert.ToInt32(await command.ExecuteScalarAsync(ct))!=names.Length)throw new ErpAccessDeniedException();
-        // The key holds access data only, not the register ids. The lists are sorted so the same
-        // rights in any order give the same 64-character uppercase SHA-256 hex.
-        return Convert.ToHexString(SHA256.HashData(JsonSerializer.SerializeToUtf8Bytes(new{access.Unrestricted,Codes=access.Codes.Order(),Departments=access.Departments.Order(),HiddenTypes=access.HiddenTypes.Order()})));
+        // The key holds the company, the user, the distinct register ids and the access data. The lists are sorted so the same
+        // registers and rights in any order give the same 64-character uppercase SHA-256 hex.
+        return Convert.ToHexString(SHA256.HashData(JsonSerializer.SerializeToUtf8Bytes(new{ajxw.SirketNo,CompanyId=ajxw.AktifSirket.Id,UserId=ajxw.AktifKullanici.Id,CashIds=ids.Distinct().Order(),access.Unrestricted,Codes=access.Codes.Order(),Departments=access.Departments.Order(),HiddenTypes=access.HiddenTypes.Order()})));
     }
 }
