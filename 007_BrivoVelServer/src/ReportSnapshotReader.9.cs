@@ -118,7 +118,7 @@ internal sealed partial class ReportSnapshotReader
     /// A missing key or null value yields null. Any other value is parsed as text, so non-numeric
     /// text throws FormatException.
     /// </summary>
-    internal static decimal? KeyDecimalOrNull(Dictionary<string, object?> r, string key) => r.GetValueOrDefault(key) is null ? null : decimal.Parse(KeyText(r, key), CultureInfo.InvariantCulture);
+    internal static decimal? KeyDecimalOrNull(Dictionary<string, object?> r, string key) => r.GetValueOrDefault(key) is null ? null : decimal.Parse(Convert.ToString(r.GetValueOrDefault(key), CultureInfo.InvariantCulture) ?? "", CultureInfo.InvariantCulture);
     /// <summary>
     /// Key helpers treat a missing key or null as 0 and convert with the current culture. The Cell,
     /// Field and Column helpers use the invariant culture.
