@@ -103,9 +103,11 @@ internal sealed partial class RetailAgentQueue {
         var queued = (await Jobs(scope, ct)).FirstOrDefault(x => x.Machine.Equals(input.Machine, StringComparison.OrdinalIgnoreCase) && x.State == "queued");
         if (queued is null) return null;
         queued.State = "claimed"; queued.Claim = NewClaim();
-        // If validation throws, the claim is undone and written back before rethrowing, so the job
-        // stays available.
-        try { await validate(queued); } catch { queued.State = "queued"; queued.Claim = ""; await Write(queued, ct); throw; }
+        // If validation refuses the job (changed data, access or a bad job), the claim is undone and
+        // the job is moved to "attention" as failed before rethrowing, so later jobs for the machine
+        // are still handed out. Any other error (database, disk) puts it back in the queue for the
+        // next poll.
+        try { await validate(queued); } catch (Exception e) when (e is CardRuleException or ErpAccessDeniedException or ArgumentException) { queued.State = "attention"; queued.Outcome = "failed"; queued.Claim = ""; await Write(queued, ct); throw; } catch { queued.State = "queued"; queued.Claim = ""; await Write(queued, ct); throw; }
         await Write(queued, ct); return queued;
     }
     internal async Task<RetailAgentJob> Get(RetailAgentScope scope, Guid id, CancellationToken ct) {
