@@ -83,7 +83,7 @@ internal sealed class RetailLabelService(FormMenu menu, ErpIdentityService ident
     }
     internal async Task<object> Print(string mode, RetailLabelPrint input, CancellationToken ct)
     {
-        var context = await Access(mode, "Oku", ct);
+        var context = await Access(mode, "Ekle", ct);
         if (input.Scope != Scope(context)) throw new CardRuleException("Kullanıcı/şirket/bölüm oturumu değişti. Listeyi yenileyin.", 409);
         // A queue id of zero marks an item that is not tied to a queue row. Printer names must be
         // distinct (case-sensitive), and an empty name is allowed.
