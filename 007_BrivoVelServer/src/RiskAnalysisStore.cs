@@ -97,7 +97,7 @@ internal sealed class RiskAnalysisStore(SqlConnection connection, SqlTransaction
                 // are ordered by CariId to keep the order stable. Potential customers are
                 // excluded.
                 var debt=await Query("SELECT c.CariId,SUM(h.Borc-h.Alacak) Bakiye FROM dbo.Cariler c JOIN dbo.CariHareketleri h ON h.CariId=c.CariId AND h.SirketKodu=c.SirketKodu WHERE c.SirketKodu=@company AND (c.PotansiyelMusteri<>1 OR c.PotansiyelMusteri IS NULL) GROUP BY c.CariId HAVING SUM(h.Borc-h.Alacak)>=@minimum ORDER BY Bakiye DESC,c.CariId",ct,("@minimum",f.Method=="top"?0m:f.Minimum));
-                return debt.Take(f.Method=="top"?101:int.MaxValue).Select(r=>(I(r,"CariId"),f.Method=="top"?"Cari Borç Top 100 Analiz":"Cari Tutarsal Analiz",0m)).ToList();
+                return debt.Take(f.Method=="top"?100:int.MaxValue).Select(r=>(I(r,"CariId"),f.Method=="top"?"Cari Borç Top 100 Analiz":"Cari Tutarsal Analiz",0m)).ToList();
             case "invoices":
                 var docs=await Query("SELECT CariId,Tarih,No,BelgeNo,0 Dispatch FROM dbo.Belgeler WHERE SirketKodu=@company AND Turu IN(7,8,9) AND Durumu=0 AND CariId IS NOT NULL "
                     +"UNION ALL SELECT CariId,Tarih,No,BelgeNo,1 Dispatch FROM dbo.MalzemeFisleri WHERE @dispatch=1 AND SirketKodu=@company AND Turu IN(13,17,18) AND Durumu=0 AND COALESCE(FaturaId,0)=0 AND CariId IS NOT NULL",ct,("@dispatch",f.IncludeDispatch));
@@ -283,16 +283,17 @@ internal sealed class RiskAnalysisStore(SqlConnection connection, SqlTransaction
         int id=await Write("RiskAnalizTakibi",draft.Id,header,ct);
         // These properties are display or runtime fields and have no column in the detail table.
         var persisted=typeof(RiskAnalysisLine).GetProperties().Where(p=>!new[]{"Id","CariKodu","CariAdi","ProjeKodu","CariGrupKodu","CariGrupAdi","Durumu","CariAcilisZamani","MemberIds"}.Contains(p.Name)).ToArray();
+        var saved=new HashSet<int>();
         foreach(var row in draft.Lines)
         {
             var values=persisted.ToDictionary(p=>p.Name,p=>p.GetValue(row));values["RiskAnalizId"]=id;
             var existingDetails=await Query("SELECT Id FROM dbo.RiskAnalizDetayi WHERE RiskAnalizId=@id AND CariId=@customer ORDER BY Id",ct,("@id",id),("@customer",row.CariId));
-            // A line without an Id reuses the lowest existing detail for that customer. Otherwise
-            // a new row is inserted.
-            int detailId=row.Id>0?row.Id:(existingDetails.Count>0?I(existingDetails[0],"Id"):0);
+            // A line without an Id reuses the lowest existing detail for that customer that this
+            // save has not already written. Otherwise a new row is inserted.
+            int detailId=row.Id>0?row.Id:existingDetails.Select(r=>I(r,"Id")).FirstOrDefault(x=>!saved.Contains(x));
             // A detail id must belong to this header and this customer.
             if(detailId>0&&!existingDetails.Any(r=>I(r,"Id")==detailId))throw new ErpAccessDeniedException();
-            await Write("RiskAnalizDetayi",detailId,values,ct);
+            saved.Add(await Write("RiskAnalizDetayi",detailId,values,ct));
         }
         // The request tag and digest written here are what the lookup above matches on for later
         // retries.
