@@ -106,7 +106,7 @@ internal sealed class SalesCampaignStore(SqlConnection connection, string compan
         var tx=connection.BeginTransaction(System.Data.IsolationLevel.Serializable);try{await Check(tx,id,version,ct);
             // Unapprove clears the approver and the approval time. An unknown action throws 400
             // only after the version check has passed.
-            if(action=="delete")await Exec(tx,"DELETE dbo.ST_TABLO_KAMPANYADETAY WHERE KAMPANYAID=@id; DELETE dbo.ST_TABLO_KAMPANYA WHERE ID=@id;",id,ct);else if(action is "approve" or "unapprove")await Write(tx,Table,id,new(){["ONAY"]=(byte)(action=="approve"?1:0),["ONAYLAYAN"]=action=="approve"?actorName+" · Web App":"",["ONAYZAMANI"]=action=="approve"?DateTime.Now:null},ct);else throw new CardRuleException("Kampanya işlemi geçersiz.",400);
+            if(action=="delete")await Exec(tx,"DELETE dbo.ST_TABLO_KAMPANYAALTERNATIFKALEM WHERE KAMPANYAID=@id; DELETE dbo.ST_TABLO_KAMPANYACARILER WHERE KAMPANYAID=@id; DELETE dbo.ST_TABLO_KAMPANYAPLASIYERKOTA WHERE KAMPANYAID=@id; DELETE dbo.ST_TABLO_KAMPANYADETAY WHERE KAMPANYAID=@id; DELETE dbo.ST_TABLO_KAMPANYA WHERE ID=@id;",id,ct);else if(action is "approve" or "unapprove")await Write(tx,Table,id,new(){["ONAY"]=(byte)(action=="approve"?1:0),["ONAYLAYAN"]=action=="approve"?actorName+" · Web App":"",["ONAYZAMANI"]=action=="approve"?DateTime.Now:null},ct);else throw new CardRuleException("Kampanya işlemi geçersiz.",400);
             await Audit(tx,id,action,false,ct,action=="delete");await tx.CommitAsync(ct);}finally{await tx.DisposeAsync();}
     }
     internal async Task<List<Dictionary<string,object?>>> Cards(string kind,string search,int field,string group,CancellationToken ct)
