@@ -195,7 +195,7 @@ internal sealed class SalesConditionStore(SqlConnection c, string company, int a
         try
         {
             await Check(tx, id, version, ct);
-            if (action == "delete") await Exec(tx, $"DELETE dbo.{Table}DETAY WHERE KOSULID=@id; DELETE dbo.{Table} WHERE ID=@id;", id, ct);
+            if (action == "delete") await Exec(tx, $"DELETE dbo.{Table}DETAY WHERE KOSULID=@id; DELETE dbo.{Table}CARILER WHERE KOSULID=@id; DELETE dbo.{Table}HARICCARILER WHERE KOSULID=@id; DELETE dbo.{Table} WHERE ID=@id;", id, ct);
             else if (action is "approve" or "unapprove") await Write(tx, Table, id, new() { ["ONAY"] = (byte)(action == "approve" ? 1 : 0), ["ONAYLAYAN"] = action == "approve" ? actorName + " · Web App" : "", ["ONAYZAMANI"] = action == "approve" ? DateTime.Now : null }, ct);
             else throw new CardRuleException("Koşul işlemi geçersiz.");
             // The added flag is always false here, and the deleted flag is set only for delete.
