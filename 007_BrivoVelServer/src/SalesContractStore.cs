@@ -531,7 +531,9 @@ internal sealed class SalesContractStore
         if (input.Id<=0)throw new CardRuleException("Önce sözleşme kaydı oluşturulmalıdır.");
         if(input.Material<=0)throw new CardRuleException("Mal Hizmet Seçilmemiş");
         await using var tx = (SqlTransaction)await connection.BeginTransactionAsync(IsolationLevel.Serializable, ct);
-        await State(input.Id, input.Version, tx, ct, input.Origin, input.Parent);
+        var source = await State(input.Id, input.Version, tx, ct, input.Origin, input.Parent);
+        if(Convert.ToInt32(source.Header.GetValueOrDefault("Durumu"))==1)throw new CardRuleException("Kalemi düzenlemek için önce sözleşme onayını geri alın.");
+        if(Convert.ToInt32(source.Header.GetValueOrDefault("TeklifId"))>0)throw new CardRuleException("Bağlantılı teklif kullanan sözleşmede malzeme sekmesi kapalıdır. Önce teklif bağlantısını açıkça kaldırıp kaydedin.");
         var material = await LineMaterial(input.Material, tx, ct);
         var warnings = await LineWarnings(input.Material, sector, input.Amount, input.ConfirmReserved, input.ConfirmSold, input.ConfirmFree, material, tx, ct);
         // The transaction rolls back with nothing written, so the client can confirm and resend.
@@ -539,6 +541,9 @@ internal sealed class SalesContractStore
         // Quantity is fixed at 1, and the unit price equals the amount.
         Dictionary<string, object?> values = new() { ["SozlesmeId"]=input.Id, ["Miktar"]=1m, ["RezerveEdilsin"]=input.Reserve, ["MalzemeId"]=input.Material, ["DovizliTutar"]=input.Amount, ["DovizliFiyat"]=input.Amount, ["DovizTuru"]=input.Currency, ["DovizKuru"]=input.Rate, ["Tutar"]=SalesContractRules.LineAmount(input.Amount,input.Rate), ["FaturaId"]=0, ["Faturalandi"]=false };
         var id = await Write(LineTable, 0, values, tx, ct);
+        // The header total is recomputed from all lines after the write.
+        var all=await Lines(input.Id,tx,ct);var total=all.Sum(row=>Convert.ToDecimal(row.GetValueOrDefault("Tutar")??0m));
+        await Write(HeaderTable,input.Id,new(){["ToplamSozlesmeTutari"]=total,["Duzenleyen"]=userName+" · Web App",["DıuzenlemeTarihi"]=DateTime.Now},tx,ct);
         await Log(tx, input.Id, "Satış Sözleşmesi Kalemi Eklendi", true, ct,false,ErpBusinessLog.Fields(("Kalem ID",id),("Malzeme",material["Adi"]),("Sözleşme ID",input.Id)));
         await tx.CommitAsync(ct); return new { ok = true, id };
     }
