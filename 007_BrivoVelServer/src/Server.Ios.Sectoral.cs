@@ -59,7 +59,7 @@ internal sealed class SectoralDefinitionStore
     // only the columns that get written.
     var merged=previous is null?new Dictionary<string,object>():new Dictionary<string,object>(previous);
     foreach(var pair in values)merged[pair.Key]=pair.Value;
-    if(mode.Kind=="slaughter-species"&&(previous is null||Text(previous,"Adi")!=Text(merged,"Adi")))await Unique(mode,tx,"Kodu",Text(merged,"Kodu"),item.Id,ct);
+    if(mode.Kind=="slaughter-species"&&(previous is null||Text(previous,"Kodu")!=Text(merged,"Kodu")))await Unique(mode,tx,"Kodu",Text(merged,"Kodu"),item.Id,ct);
     if(mode.Kind=="dental-treatments"&&previous!=null&&Text(previous,"Name")!=Text(merged,"Name"))await Unique(mode,tx,"Name",Text(merged,"Name"),item.Id,ct);
     if(mode.Kind=="construction-types")
     {
