@@ -49,7 +49,7 @@ internal sealed class MaterialFixedCostStore(FormMenu menu, ErpDatabaseSettings 
         // TOP(10001) reads one row past the limit so an overflow shows without counting every row.
         // Status "all" adds no filter, "active" selects Aktif=1 and any other value selects
         // Aktif=0. An empty code means no code filter.
-        command.CommandText = lists + "SELECT TOP(10001) m.MalzemeId FROM dbo.Malzemeler m WITH(UPDLOCK,HOLDLOCK) WHERE m.SirketKodu=@company AND m.Turu IN(0,1,2,3,7,8,9,10) AND m.Kategorikodu IN(SELECT value FROM " + SqlXmlList.Rows("@categories") + ") AND " + MaterialService.Scope(command, access, "m") + (input.Status == "all" ? "" : " AND m.Aktif=" + (input.Status == "active" ? "1" : "0")) + (input.Code.Length == 0 ? "" : " AND m.Kodu=@code") + " ORDER BY m.MalzemeId";
+        command.CommandText = lists + "SELECT TOP(10001) m.MalzemeId FROM dbo.Malzemeler m WITH(UPDLOCK,HOLDLOCK) WHERE m.SirketKodu=@company AND m.Turu IN(0,1,2,3,7,8,9,10) AND COALESCE(m.Kategorikodu,N'') IN(SELECT COALESCE(value,N'') FROM " + SqlXmlList.Rows("@categories") + ") AND " + MaterialService.Scope(command, access, "m") + (input.Status == "all" ? "" : " AND m.Aktif=" + (input.Status == "active" ? "1" : "0")) + (input.Code.Length == 0 ? "" : " AND m.Kodu=@code") + " ORDER BY m.MalzemeId";
         var cards = await MaterialService.Read(command, ct);
         if (cards.Count > 10000) throw new CardRuleException("10.000 malzeme işlem sınırı aşıldı. Kategori veya tek malzeme kodu seçimini daraltın; hiçbir maliyet atanmadı.");
         // The selected ids go into a keyed temp table so the movement and price queries can join
