@@ -69,7 +69,7 @@ internal sealed class ServiceInterestService(
 
         return new
         {
-            ok = false,
+            ok = true,
             version = v,
             rows = ServiceInterestStore.PublicRows(mode, raw),
             fields = BrivoVel.Application.ServiceInterestRules.Fields,
