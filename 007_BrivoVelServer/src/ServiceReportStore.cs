@@ -241,6 +241,7 @@ WHERE d.SirketKodu=@company AND m.Turu=4 AND ISNULL(m.RaporlardaGizle,0)=0 AND d
         using SqlDataReader reader = await cmd.ExecuteReaderAsync(schemaOnly ? CommandBehavior.SchemaOnly : CommandBehavior.Default, ct);
         ReportDataColumn[] columns = [.. Enumerable.Range(0, reader.FieldCount).Select(i => new ReportDataColumn(reader.GetName(i), CustomerGuideReportStore.SqlType(reader.GetFieldType(i))))];
         while (await reader.ReadAsync(ct)) rows.Add(Enumerable.Range(0, reader.FieldCount).ToDictionary(reader.GetName, i => reader.IsDBNull(i) ? null : reader.GetValue(i)));
+        await reader.CloseAsync();
         await tx.CommitAsync(ct);
         return new("GenelRapor20", columns, rows);
     }
