@@ -153,7 +153,7 @@ internal sealed class SqlCustomerMovementReader {
                 ["kind"] = "dispatch"
             });
         }
-        return new { items, total, balanceAvailable = false, totals = new { debit = totalDebit, credit = totalCredit, balance = totalDebit - totalCredit }, limit = allowed?.Items[0].Balance, block = new { enabled = blockedEnabled }, extras, summaries=new{currencies,projects,types,reportCurrencies}, unavailableColumns=unavailable };
+        return new { items, total, balanceAvailable = !request.AllCustomers, totals = new { debit = totalDebit, credit = totalCredit, balance = totalDebit - totalCredit }, limit = allowed?.Items[0].Balance, block = new { enabled = blockedEnabled }, extras, summaries=new{currencies,projects,types,reportCurrencies}, unavailableColumns=unavailable };
     }
     /// <summary>
     /// Opens its own connection. Department parameters are added even when access is unrestricted,
