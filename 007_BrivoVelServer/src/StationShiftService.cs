@@ -526,7 +526,7 @@ internal sealed class StationShiftService {
         return new { rows };
     }
     internal async Task<object> PostSales(StationSalesCommand input, CancellationToken ct) {
-        var access = await Access(null, ct);
+        var access = await Access("edit", ct);
         if (input.Scope != Scope) throw new CardRuleException(
             "Kullanıcı/şirket oturumu değişti. Ekranı yeniden açın.", 409);
         // The action must be "approve" or "transfer", and the rows must be non-empty with
