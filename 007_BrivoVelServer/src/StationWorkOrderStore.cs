@@ -122,7 +122,7 @@ internal sealed class StationWorkOrderStore
                     // A definition with the operation's own sequence number sorts first; otherwise
                     // the lowest sequence number wins.
                     var defs = await Rows(tx, "SELECT * FROM dbo.UrunAgacOperasyonlari WHERE [Agacıd]=@tree AND OperasyonId=@op ORDER BY CASE WHEN SiraNo=@seq THEN 0 ELSE 1 END,SiraNo,Id",
-                        ct, ("@tree", I(o, "UrunAgaciId")),
+                        ct, ("@tree", I(o, "UrunAgaciId") > 0 ? I(o, "UrunAgaciId") : I(h, "UrunAgaciId")),
                    ("@op", I(o, "OperasyonId")),
                    ("@seq", I(o, "SiraNo")));
                     var def = defs.FirstOrDefault() ?? [];
@@ -196,7 +196,7 @@ internal sealed class StationWorkOrderStore
             // YE-14: seçili İş Emri varsa aynı filtreli liste yalnız onun operasyon
             // adımları olur. Aktif genel akış, önceki istasyon/tezgâh genel Gantt'ına düşmez.
             IEnumerable<StationTimelineInput> selected = order > 0
-                ? inputs.Where(r => r.OrderId == order)
+                ? inputs.Where(r => r.OrderId == order && visibleIds.Contains(r.Id))
                 : inputs.Where(r => visibleIds.Contains(r.Id));
             IEnumerable<StationTimelineInput> materialized = selected;
             var timeline = StationTimelineRules.Build(
