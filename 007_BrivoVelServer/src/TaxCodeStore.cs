@@ -55,7 +55,7 @@ internal sealed class TaxCodeStore(SqlConnection c, string company, int timeout,
                 if(row.Id>0 && old is null) throw new CardRuleException("Vergi kodu silinmiş veya şirket kapsamı dışında.",StatusCodes.Status409Conflict);
                 // The duplicate check runs only when a code is new or changed. It locks the
                 // matching range, so a concurrent insert of the same code waits.
-                if(!defaults && (old is null || Convert.ToString(old["Kodu"])!=(row.Kodu??""))){var duplicateTable=old is null?"KdvIstisnaKodlari":mode.Table;var duplicates=await SqlRowReader.Read(c,tx,"SELECT TOP(1) Id FROM dbo.["+duplicateTable+"] WITH(UPDLOCK,HOLDLOCK) WHERE Kodu=@code"+(old is null?"":" AND Id<>@id"),timeout,ct,("@code",row.Kodu??""),("@id",row.Id));if(duplicates.Count>0) throw new CardRuleException(row.Kodu+" Kodlu "+mode.Title+" Zaten Kayıtlı Lütfen Kodunu Değiştirin!",400);}
+                if(!defaults && (old is null || Convert.ToString(old["Kodu"])!=(row.Kodu??""))){var duplicateTable=mode.Table;var duplicates=await SqlRowReader.Read(c,tx,"SELECT TOP(1) Id FROM dbo.["+duplicateTable+"] WITH(UPDLOCK,HOLDLOCK) WHERE Kodu=@code"+(old is null?"":" AND Id<>@id"),timeout,ct,("@code",row.Kodu??""),("@id",row.Id));if(duplicates.Count>0) throw new CardRuleException(row.Kodu+" Kodlu "+mode.Title+" Zaten Kayıtlı Lütfen Kodunu Değiştirin!",400);}
                 // Values are validated against the live table schema before writing.
                 var values=TaxCodeRules.Values(mode,row,row.Id==0,company,defaults);SqlRecordSchema.Validate(schema,values,row.Id==0);
                 var id=await SqlRecordWriter.Write(c,tx,mode.Table,"Id",row.Id,values,timeout,ct);
