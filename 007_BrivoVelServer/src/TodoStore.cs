@@ -72,10 +72,11 @@ internal sealed class TodoStore(ErpDatabaseSettings settings)
         await c.OpenAsync(ct);
         // An empty search matches every row, and a null search is sent as empty. Otherwise the
         // term must occur in the code and name joined by a space.
-        var rows = await Rows(c, null, "SELECT * FROM (" + sql + ") list WHERE @search='' OR CHARINDEX(@search,ISNULL(code,'')+' '+ISNULL(name,''))>0 ORDER BY name,id", ct, ("@search", search ?? ""));
+        var rows = await Rows(c, null, "SELECT TOP (@top) * FROM (" + sql + ") list WHERE @search='' OR CHARINDEX(@search,ISNULL(code,'')+' '+ISNULL(name,''))>0 ORDER BY name,id", ct, ("@search", search ?? ""), ("@top", string.IsNullOrWhiteSpace(search) ? 101 : int.MaxValue));
         // Set only for a blank search that returned more than 100 rows.
         var limited = string.IsNullOrWhiteSpace(search) && rows.Count > 100;
-        return new { scope = actor.Scope, count = rows.Count, limited, items = rows.ToArray() };
+        var items = limited ? rows.Take(100).ToArray() : rows.ToArray();
+        return new { scope = actor.Scope, count = items.Length, limited, items };
     }
 
     internal async Task<object> Write(TodoActor actor, string operation, TodoCommand input, CancellationToken ct)
