@@ -510,7 +510,7 @@ internal sealed class WorkOrderStore
                 // 409.
                 if(I(row,"ReceteDetayId")>0&&(await Rows(tx,"SELECT ID FROM dbo.UretimReceteDetaylari WITH(HOLDLOCK) WHERE ID=@id AND ReceteId=@recipe AND MalzemeId=@material",ct,("@id",I(row,"ReceteDetayId")),("@recipe",I(recipe.Header,"ReceteId")),("@material",I(row,"MalzemeId")))).Count==0)throw new CardRuleException("Reçete detay bağlantısı değişmiş. Reçeteden güncelleyin.",409);
             }
-            await CalculateRows(h,lines,recipe,tx,input.GeneralWaste,true,true,ct);
+            await CalculateRows(h,lines,recipe,tx,input.GeneralWaste,true,false,ct);
             var ids=await Rows(tx,"SELECT Id FROM dbo.UretimReceteAsamalari WITH(HOLDLOCK) WHERE ReceteId=@id AND Aktif=1",ct,("@id",I(recipe.Header,"ReceteId")));
             // Every selected stage must be an active stage of the resolved recipe. If one is not,
             // the recipe changed and the save returns 409.
