@@ -30,8 +30,9 @@ internal static class DocumentLineStockFacts
         // sums into 0. An empty warehouse key counts every warehouse.
         q.CommandText = "SELECT k.MaterialId,k.Warehouse,COALESCE(SUM(CASE WHEN h.Tarih<=@date"
             + " AND (k.Warehouse=N'' OR h.AmbarKodu=k.Warehouse) THEN h.AnaMiktari*h.GirisCikisKodu"
-            + " ELSE 0 END),0) -COALESCE(SUM(CASE WHEN (@document>0 AND h.BelgeId=@document"
-            + " AND h.Turu=@type) OR (" + dispatch + " ) THEN h.AnaMiktari*h.GirisCikisKodu ELSE 0"
+            + " ELSE 0 END),0) -COALESCE(SUM(CASE WHEN h.Tarih<=@date"
+            + " AND (k.Warehouse=N'' OR h.AmbarKodu=k.Warehouse) AND ((@document>0 AND h.BelgeId=@document"
+            + " AND h.Turu=@type) OR (" + dispatch + " )) THEN h.AnaMiktari*h.GirisCikisKodu ELSE 0"
             + " END),0) StokOnceki FROM " + keys
             + " k LEFT JOIN dbo.BelgeDetaylari h ON h.MalzemeId=k.MaterialId AND"
             + " h.SirketKodu=@company AND " + MaterialService.MovementScope(q, access) + dispatchJoin
