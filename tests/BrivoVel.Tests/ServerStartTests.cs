@@ -113,6 +113,16 @@ public sealed class ServerStartTests(ServerStartTests.Server server) : IClassFix
     }
 
     [Fact]
+    public async Task Supplier_customer_lookup_answers_without_a_search()
+    {
+        using var client = Client();
+        Assert.Equal(HttpStatusCode.NoContent, (await client.PostAsJsonAsync("/api/auth/login", new { accessKey = "test-access-key" })).StatusCode);
+        var lookup = await client.GetAsync("/api/suppliers/customers?purpose=meeting");
+        Assert.Equal(HttpStatusCode.OK, lookup.StatusCode);
+        Assert.Equal(JsonValueKind.Array, (await lookup.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("customers").ValueKind);
+    }
+
+    [Fact]
     public void Every_part_is_mapped()
     {
         var routes = server.Services.GetRequiredService<EndpointDataSource>().Endpoints.OfType<RouteEndpoint>().Select(e => "/" + e.RoutePattern.RawText?.TrimStart('/')).ToHashSet();
