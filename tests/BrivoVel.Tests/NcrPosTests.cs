@@ -35,4 +35,21 @@ public class NcrPosTests
         var line = Assert.Single(Assert.Single(NcrPosRules.Parse(log, new DateTime(2024, 3, 5))).Lines);
         Assert.Equal((2m, 60m, 120m, 120m), (line.Quantity, line.Price, line.Total, NcrPosRules.Amounts(line).Total));
     }
+
+    // RetailAgentQueue.Poll: a job whose check refuses it leaves the queue as failed, so the machine's next job is handed out.
+    [Fact]
+    public async Task A_refused_job_does_not_hold_back_the_next_job_of_the_machine()
+    {
+        var root = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+        try
+        {
+            var queue = new RetailAgentQueue(root); var scope = new RetailAgentScope(1, 1, "01"); var poll = new RetailAgentPoll("PC", []);
+            RetailAgentJob Job(int minute) => new(Guid.NewGuid(), scope, "10-2-3", "ncr-read", "PC", "", "", [new RetailAgentFile("CON40305.log", [])]) { CreatedUtc = new DateTime(2024, 3, 5, 10, minute, 0, DateTimeKind.Utc) };
+            var first = await queue.Enqueue(Job(0), default); var second = await queue.Enqueue(Job(1), default);
+            await Assert.ThrowsAsync<CardRuleException>(() => queue.Poll(scope, poll, _ => throw new CardRuleException("Kasa log yolu değişti.", 409), default));
+            Assert.Equal(second.Id, (await queue.Poll(scope, poll, _ => Task.CompletedTask, default)).Id);
+            Assert.Equal(("attention", "failed"), ((await queue.Get(scope, first.Id, default)).State, (await queue.Get(scope, first.Id, default)).Outcome));
+        }
+        finally { Directory.Delete(root, true); }
+    }
 }
