@@ -1,4 +1,4 @@
-// Stand-in for the e-invoice providers' SOAP services that QuantumElectronicBridge (001_ObroTia) calls, on 127.0.0.1:
+// Stand-in for the e-invoice providers' SOAP services that QuantumElectronicBridge calls, on 127.0.0.1:
 // smart (QueryDocumentWS, InvoiceWS, EArchiveInvoiceWS, QueryDespatchWS; SOAP 1.2), EDM (EFaturaEDMPort; SOAP 1.1),
 // Uyumsoft (IIntegration; SOAP 1.1) and GİB (EFaturaPortType; SOAP 1.2). It is not the providers' service: it answers
 // only the operations the bridge calls, reads and writes them with the bridge's own proxy types, and keeps in memory what

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace BrivoVel.Tests;
 
-// The files under 007_BrivoVelServer/Configuration/ that the server's routes read.
+// The files under BrivoVel.Server/Configuration/ that the server's routes read.
 public sealed class ConfigurationFilesTests(ServerStartTests.Server server) : IClassFixture<ServerStartTests.Server>
 {
     // The server as ServerStartTests starts it (no SystemDb, so the demo branch): three catalogs read per request.
@@ -84,8 +84,8 @@ public sealed class ConfigurationFilesTests(ServerStartTests.Server server) : IC
     public void Each_json_file_holds_what_its_reader_looks_up()
     {
         var dir = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!Directory.Exists(Path.Combine(dir.FullName, "007_BrivoVelServer"))) dir = dir.Parent!;
-        var files = Directory.GetFiles(Path.Combine(dir.FullName, "007_BrivoVelServer", "Configuration"), "*.json").ToDictionary(f => Path.GetFileNameWithoutExtension(f));
+        while (!Directory.Exists(Path.Combine(dir.FullName, "BrivoVel.Server"))) dir = dir.Parent!;
+        var files = Directory.GetFiles(Path.Combine(dir.FullName, "BrivoVel.Server", "Configuration"), "*.json").ToDictionary(f => Path.GetFileNameWithoutExtension(f));
         Assert.Equal(Required.Keys.Order(), files.Keys.Order());
         foreach (var (name, paths) in Required)
         {

@@ -9,7 +9,7 @@ using Xunit;
 namespace BrivoVel.Tests;
 
 /// <summary>
-/// Runs the e-invoice bridge (001_ObroTia, net48 under mono) the way the server's ErpElectronicBridge does: the program
+/// Runs the e-invoice bridge (QuantumElectronicBridge, net48 under mono) the way the server's ErpElectronicBridge does: the program
 /// Erp:ElectronicBridgePath names (here the wrapper beside the exe), no arguments, the input record as JSON on stdin, and
 /// {"ok","data"|"error"} read from stdout. The providers are the stand-in stubs/EInvoiceProviders on a free loopback port.
 /// </summary>
@@ -34,7 +34,7 @@ public sealed class ElectronicBridgeTests : IClassFixture<ElectronicBridgeTests.
 
     static (int Exit, JsonElement Answer) Bridge(Input? input, params string[] args)
     {
-        var executable = Path.Combine(Root, "001_ObroTia", "bin", Configuration, "net48", "QuantumElectronicBridge.sh");
+        var executable = Path.Combine(Root, "QuantumElectronicBridge", "bin", Configuration, "net48", "QuantumElectronicBridge.sh");
         var start = new ProcessStartInfo(executable) { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
             StandardInputEncoding = new UTF8Encoding(false), StandardOutputEncoding = Encoding.UTF8, WorkingDirectory = Path.GetDirectoryName(executable)! };
         foreach (var arg in args) start.ArgumentList.Add(arg);

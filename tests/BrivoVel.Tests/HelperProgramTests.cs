@@ -19,7 +19,7 @@ public class HelperProgramTests
         var dir = new DirectoryInfo(AppContext.BaseDirectory);
         var configuration = dir.Parent!.Name;
         while (!File.Exists(Path.Combine(dir.FullName, "BrivoVel.slnx"))) dir = dir.Parent!;
-        return Path.Combine(dir.FullName, "007_BrivoVelServer", "bin", configuration, "net10.0", "Configuration", "ReportRuntime", name + ".exe");
+        return Path.Combine(dir.FullName, "BrivoVel.Server", "bin", configuration, "net10.0", "Configuration", "ReportRuntime", name + ".exe");
     }
 
     static (int Exit, JsonElement Reply) Run(string name, string json)

@@ -34,7 +34,7 @@ public sealed class ReportDesignerSiteTests : IDisposable
         host = new WebReportDesignerHost(new Environment(contentRoot), new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
         {
             ["Erp:IisExpressPath"] = Path.Combine(dir.FullName, "stubs", "IisExpress", "bin", configuration, "net48", "iisexpress"),
-            ["Erp:WebReportDesignerRoot"] = Path.Combine(dir.FullName, "007_BrivoVelServer", "bin", configuration, "net10.0", "Configuration", "ReportDesigner"),
+            ["Erp:WebReportDesignerRoot"] = Path.Combine(dir.FullName, "BrivoVel.Server", "bin", configuration, "net10.0", "Configuration", "ReportDesigner"),
         }).Build());
     }
 
