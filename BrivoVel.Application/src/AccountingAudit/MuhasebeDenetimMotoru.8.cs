@@ -1,5 +1,0 @@
-namespace BrivoVel.Application.AccountingAudit;
-
-public sealed partial class MuhasebeDenetimMotoru
-{
-}
