@@ -9,7 +9,7 @@ using Xunit;
 
 namespace BrivoVel.Tests;
 
-// The server's start (Program.19.cs) as appsettings.json sets it: no SystemDb, an access key given in Platform:AccessKey.
+// The server's start (Program.Startup.cs) as appsettings.json sets it: no SystemDb, an access key given in Platform:AccessKey.
 public sealed class ServerStartTests(ServerStartTests.Server server) : IClassFixture<ServerStartTests.Server>
 {
     public sealed class Server : WebApplicationFactory<Program>
