@@ -13,7 +13,7 @@ public sealed partial class MuhasebeDenetimMotoru
     private readonly Dictionary<string, string> _denetimNotlari = new();
     private readonly Dictionary<int, string> _cariAdlari = new();
 
-    private sealed partial class avy
+    private sealed partial class BordroKapsami
     {
         public string sirket;
 
@@ -130,51 +130,51 @@ public sealed partial class MuhasebeDenetimMotoru
 
     private void CekSenetBordrolariDenetle(AccountingAuditSnapshot erp, string sirket, DateTime bas, DateTime bit, HashSet<int> aylar, DenetimFiltre filtre)
     {
-        avy f = new avy();
-        f.sirket = sirket;
-        f.bas = bas;
-        f.bit = bit;
-        f.erp = erp;
-        f.aylar = aylar;
+        BordroKapsami kapsam = new BordroKapsami();
+        kapsam.sirket = sirket;
+        kapsam.bas = bas;
+        kapsam.bit = bit;
+        kapsam.erp = erp;
+        kapsam.aylar = aylar;
         this.Ilerle("Çek senet bordroları okunuyor...");
         // Date and company filtering runs first, so the per-record visibility check only sees
         // slips inside the range.
-        List<CekSenetBordrolari> list = f.erp.CekSenetBordrolari.Where(f.TarihAraligindaMi).ToList().Where(f.GorunurMu).ToList();
-        list = list.Where(f.AyUygunMu).ToList();
+        List<CekSenetBordrolari> bordrolar = kapsam.erp.CekSenetBordrolari.Where(kapsam.TarihAraligindaMi).ToList().Where(kapsam.GorunurMu).ToList();
+        bordrolar = bordrolar.Where(kapsam.AyUygunMu).ToList();
         if (!filtre.IptalKayitlariniDaKontrolEt)
         {
             // A null Durumu counts as 0, so slips with no status stay in the list as active ones.
-            list = list.Where(b => b.Durumu.GetValueOrDefault() == 0).ToList();
+            bordrolar = bordrolar.Where(b => b.Durumu.GetValueOrDefault() == 0).ToList();
         }
-        var list2 = f.erp.CekSenetHareketleri.Where(h => h.SirketKodu == f.sirket).Select(h => new { h.BordroId, h.CekSenetId, h.Cek, h.Senet, h.Tutar }).ToList();
+        var cekSenetHareketleri = kapsam.erp.CekSenetHareketleri.Where(h => h.SirketKodu == kapsam.sirket).Select(h => new { h.BordroId, h.CekSenetId, h.Cek, h.Senet, h.Tutar }).ToList();
         // Only slips that passed every filter above are mapped. A line whose slip was filtered out
         // gets no type here and falls through to the "unknown" handling below.
-        Dictionary<int, short?> dictionary = new Dictionary<int, short?>();
-        foreach (CekSenetBordrolari item in list)
+        Dictionary<int, short?> bordroTurleri = new Dictionary<int, short?>();
+        foreach (CekSenetBordrolari bordro in bordrolar)
         {
-            dictionary[item.ID] = item.Turu;
+            bordroTurleri[bordro.ID] = bordro.Turu;
         }
-        HashSet<int> hashSet = new HashSet<int>();
-        HashSet<int> hashSet2 = new HashSet<int>();
-        foreach (var item2 in list2)
+        HashSet<int> cekIdleri = new HashSet<int>();
+        HashSet<int> senetIdleri = new HashSet<int>();
+        foreach (var hareket in cekSenetHareketleri)
         {
-            int cekSenetId = item2.CekSenetId.GetValueOrDefault();
+            int cekSenetId = hareket.CekSenetId.GetValueOrDefault();
             // Lines without a positive card id are not looked up. The second pass below still
             // records their amounts, with no card.
             if (cekSenetId <= 0)
             {
                 continue;
             }
-            bool senetMi = item2.Senet.GetValueOrDefault();
-            bool cekMi = item2.Cek.GetValueOrDefault();
+            bool senetMi = hareket.Senet.GetValueOrDefault();
+            bool cekMi = hareket.Cek.GetValueOrDefault();
             // When a line sets neither flag, the slip type decides. 11–14 is read as a note and
             // 1–4 as a cheque. Any other type, or a missing slip, leaves the line undetermined.
             if (!senetMi && !cekMi)
             {
                 short? bordroTuru = null;
-                if (item2.BordroId.HasValue)
+                if (hareket.BordroId.HasValue)
                 {
-                    dictionary.TryGetValue(item2.BordroId.Value, out bordroTuru);
+                    bordroTurleri.TryGetValue(hareket.BordroId.Value, out bordroTuru);
                 }
                 int tur = bordroTuru.GetValueOrDefault();
                 if (tur >= 11 && tur <= 14)
@@ -188,60 +188,60 @@ public sealed partial class MuhasebeDenetimMotoru
             }
             if (senetMi)
             {
-                hashSet2.Add(cekSenetId);
+                senetIdleri.Add(cekSenetId);
             }
             else if (cekMi)
             {
-                hashSet.Add(cekSenetId);
+                cekIdleri.Add(cekSenetId);
             }
             else
             {
-                hashSet.Add(cekSenetId);
-                hashSet2.Add(cekSenetId);
+                cekIdleri.Add(cekSenetId);
+                senetIdleri.Add(cekSenetId);
             }
         }
-        Dictionary<int, CekSenetKartTutar> dictionary2 = new Dictionary<int, CekSenetKartTutar>();
-        if (hashSet.Count > 0)
+        Dictionary<int, CekSenetKartTutar> cekKartlari = new Dictionary<int, CekSenetKartTutar>();
+        if (cekIdleri.Count > 0)
         {
-            foreach (var item3 in f.erp.Cekler.Where(c => hashSet.Contains(c.Id)).Select(c => new { c.Id, c.Tutar, c.DovizTutari, c.DovizTuru, c.DovizKuru }).ToList())
+            foreach (var cek in kapsam.erp.Cekler.Where(c => cekIdleri.Contains(c.Id)).Select(c => new { c.Id, c.Tutar, c.DovizTutari, c.DovizTuru, c.DovizKuru }).ToList())
             {
-                dictionary2[item3.Id] = new CekSenetKartTutar
+                cekKartlari[cek.Id] = new CekSenetKartTutar
                 {
-                    Tutar = D(item3.Tutar),
-                    DovizTutari = D(item3.DovizTutari),
-                    DovizTuru = item3.DovizTuru.GetValueOrDefault(1),
-                    DovizKuru = D(item3.DovizKuru)
+                    Tutar = D(cek.Tutar),
+                    DovizTutari = D(cek.DovizTutari),
+                    DovizTuru = cek.DovizTuru.GetValueOrDefault(1),
+                    DovizKuru = D(cek.DovizKuru)
                 };
             }
         }
-        Dictionary<int, CekSenetKartTutar> dictionary3 = new Dictionary<int, CekSenetKartTutar>();
-        if (hashSet2.Count > 0)
+        Dictionary<int, CekSenetKartTutar> senetKartlari = new Dictionary<int, CekSenetKartTutar>();
+        if (senetIdleri.Count > 0)
         {
-            foreach (var item4 in f.erp.Senetler.Where(s => hashSet2.Contains(s.Id)).Select(s => new { s.Id, s.Tutar, s.DovizTutari, s.DovizTuru, s.DovizKuru }).ToList())
+            foreach (var senet in kapsam.erp.Senetler.Where(s => senetIdleri.Contains(s.Id)).Select(s => new { s.Id, s.Tutar, s.DovizTutari, s.DovizTuru, s.DovizKuru }).ToList())
             {
-                dictionary3[item4.Id] = new CekSenetKartTutar
+                senetKartlari[senet.Id] = new CekSenetKartTutar
                 {
-                    Tutar = D(item4.Tutar),
-                    DovizTutari = D(item4.DovizTutari),
-                    DovizTuru = item4.DovizTuru.GetValueOrDefault(1),
-                    DovizKuru = D(item4.DovizKuru)
+                    Tutar = D(senet.Tutar),
+                    DovizTutari = D(senet.DovizTutari),
+                    DovizTuru = senet.DovizTuru.GetValueOrDefault(1),
+                    DovizKuru = D(senet.DovizKuru)
                 };
             }
         }
-        Dictionary<int, HareketOzet> dictionary4 = new Dictionary<int, HareketOzet>();
-        foreach (var item5 in list2)
+        Dictionary<int, HareketOzet> kalemOzetleri = new Dictionary<int, HareketOzet>();
+        foreach (var hareket in cekSenetHareketleri)
         {
-            int cekSenetId = item5.CekSenetId.GetValueOrDefault();
-            bool senetMi = item5.Senet.GetValueOrDefault();
-            bool cekMi = item5.Cek.GetValueOrDefault();
+            int cekSenetId = hareket.CekSenetId.GetValueOrDefault();
+            bool senetMi = hareket.Senet.GetValueOrDefault();
+            bool cekMi = hareket.Cek.GetValueOrDefault();
             // This classification must stay identical to the first pass. Otherwise a line could
             // look for its card in a table that was never loaded for it.
             if (!senetMi && !cekMi)
             {
                 short? bordroTuru = null;
-                if (item5.BordroId.HasValue)
+                if (hareket.BordroId.HasValue)
                 {
-                    dictionary.TryGetValue(item5.BordroId.Value, out bordroTuru);
+                    bordroTurleri.TryGetValue(hareket.BordroId.Value, out bordroTuru);
                 }
                 int tur = bordroTuru.GetValueOrDefault();
                 if (tur >= 11 && tur <= 14)
@@ -256,46 +256,46 @@ public sealed partial class MuhasebeDenetimMotoru
             CekSenetKartTutar cekSenetKartTutar = null;
             if (senetMi)
             {
-                dictionary3.TryGetValue(cekSenetId, out cekSenetKartTutar);
+                senetKartlari.TryGetValue(cekSenetId, out cekSenetKartTutar);
             }
             else if (cekMi)
             {
-                dictionary2.TryGetValue(cekSenetId, out cekSenetKartTutar);
+                cekKartlari.TryGetValue(cekSenetId, out cekSenetKartTutar);
             }
-            else if (!dictionary3.TryGetValue(cekSenetId, out cekSenetKartTutar))
+            else if (!senetKartlari.TryGetValue(cekSenetId, out cekSenetKartTutar))
             {
-                dictionary2.TryGetValue(cekSenetId, out cekSenetKartTutar);
+                cekKartlari.TryGetValue(cekSenetId, out cekSenetKartTutar);
             }
             // The card may be null here, for example when no card row exists or the id is not
             // positive. The line's amount is still summed per slip through CekSenetTryTutar.
-            HareketEkle(dictionary4, item5.BordroId, CekSenetTryTutar(D(item5.Tutar), cekSenetKartTutar), decimal.Zero, decimal.Zero, null, false);
+            HareketEkle(kalemOzetleri, hareket.BordroId, CekSenetTryTutar(D(hareket.Tutar), cekSenetKartTutar), decimal.Zero, decimal.Zero, null, false);
         }
-        var list3 = f.erp.CariHareketleri.Where(h => h.SirketKodu == f.sirket && h.HareketModul == 6 && h.Tarih >= f.bas && h.Tarih <= f.bit).Select(h => new { h.HareketBelgeId, h.Tutar, h.Borc, h.Alacak, h.CariId }).ToList();
-        Dictionary<int, HareketOzet> dictionary6 = new Dictionary<int, HareketOzet>();
-        foreach (var item6 in list3)
+        var cariHareketHam = kapsam.erp.CariHareketleri.Where(h => h.SirketKodu == kapsam.sirket && h.HareketModul == 6 && h.Tarih >= kapsam.bas && h.Tarih <= kapsam.bit).Select(h => new { h.HareketBelgeId, h.Tutar, h.Borc, h.Alacak, h.CariId }).ToList();
+        Dictionary<int, HareketOzet> cariOzetleri = new Dictionary<int, HareketOzet>();
+        foreach (var cariHareket in cariHareketHam)
         {
-            HareketEkle(dictionary6, item6.HareketBelgeId, D(item6.Tutar), D(item6.Borc), D(item6.Alacak), item6.CariId, false);
+            HareketEkle(cariOzetleri, cariHareket.HareketBelgeId, D(cariHareket.Tutar), D(cariHareket.Borc), D(cariHareket.Alacak), cariHareket.CariId, false);
         }
         DenetimGrupOzet denetimGrupOzet = this.GrupAl("CEKSENET", "Çek Senet Bordroları");
-        this.Ilerle("Çek senet bordroları denetleniyor (" + list.Count + " kayıt)...");
-        foreach (CekSenetBordrolari item7 in list)
+        this.Ilerle("Çek senet bordroları denetleniyor (" + bordrolar.Count + " kayıt)...");
+        foreach (CekSenetBordrolari bordro in bordrolar)
         {
-            this.NotKaydet("CEKSENET", item7.ID, item7.DenetimNotu);
-            string text = AccountingAuditNames.CekSenetBordro_Turu_SozelGetir(item7.Turu.GetValueOrDefault());
-            if (string.IsNullOrEmpty(text))
+            this.NotKaydet("CEKSENET", bordro.ID, bordro.DenetimNotu);
+            string turAdi = AccountingAuditNames.CekSenetBordro_Turu_SozelGetir(bordro.Turu.GetValueOrDefault());
+            if (string.IsNullOrEmpty(turAdi))
             {
-                text = "Tür " + item7.Turu.GetValueOrDefault();
+                turAdi = "Tür " + bordro.Turu.GetValueOrDefault();
             }
             // A null slip type is grouped as type 0, under key "CS0".
-            DenetimTurOzet denetimTurOzet = this.TurAl(denetimGrupOzet, "CS" + item7.Turu.GetValueOrDefault(), item7.Turu.GetValueOrDefault() + " - " + text, (int?)item7.Turu);
+            DenetimTurOzet denetimTurOzet = this.TurAl(denetimGrupOzet, "CS" + bordro.Turu.GetValueOrDefault(), bordro.Turu.GetValueOrDefault() + " - " + turAdi, (int?)bordro.Turu);
             int hataSayisi = 0;
             int uyariSayisi = 0;
-            decimal tutar = D(item7.Tutar);
+            decimal tutar = D(bordro.Tutar);
             // Any non-zero Durumu marks the slip as cancelled. A null Durumu is treated as active.
-            bool iptal = item7.Durumu.GetValueOrDefault() != 0;
-            string cariAdi = this.CariAdi(item7.CariId);
-            HareketOzet kalemOzet = HareketGetir(dictionary4, item7.ID);
-            HareketOzet cariOzet = HareketGetir(dictionary6, item7.ID);
+            bool iptal = bordro.Durumu.GetValueOrDefault() != 0;
+            string cariAdi = this.CariAdi(bordro.CariId);
+            HareketOzet kalemOzet = HareketGetir(kalemOzetleri, bordro.ID);
+            HareketOzet cariOzet = HareketGetir(cariOzetleri, bordro.ID);
             // A cancelled slip skips the line and total checks. Any customer ledger entry still
             // attached to it is an error.
             if (iptal)
@@ -303,7 +303,7 @@ public sealed partial class MuhasebeDenetimMotoru
                 if (cariOzet != null && cariOzet.Adet > 0)
                 {
                     hataSayisi++;
-                    this.BulguEkle(denetimGrupOzet, denetimTurOzet, "CARI", "Cari hareket", DenetimSeviye.Hata, item7.Tarih, item7.No, item7.BelgeNo, cariAdi, tutar, cariOzet.Tutar, "İptal bordronun cari hareketi duruyor.", item7.ID, 6, "CEKSENET", (int?)item7.Turu, true, false, false);
+                    this.BulguEkle(denetimGrupOzet, denetimTurOzet, "CARI", "Cari hareket", DenetimSeviye.Hata, bordro.Tarih, bordro.No, bordro.BelgeNo, cariAdi, tutar, cariOzet.Tutar, "İptal bordronun cari hareketi duruyor.", bordro.ID, 6, "CEKSENET", (int?)bordro.Turu, true, false, false);
                 }
                 this.KayitSay(denetimGrupOzet, denetimTurOzet, tutar, hataSayisi, uyariSayisi);
             }
@@ -315,7 +315,7 @@ public sealed partial class MuhasebeDenetimMotoru
                 {
                     detaySorun++;
                     denetimTurOzet.DetaySorun++;
-                    this.BulguEkle(denetimGrupOzet, denetimTurOzet, "DETAY", "Bordro kalemleri", DenetimSeviye.Hata, item7.Tarih, item7.No, item7.BelgeNo, cariAdi, tutar, decimal.Zero, "Bordronun çek/senet kalemi yok.", item7.ID, 6, "CEKSENET", (int?)item7.Turu, false, false, false);
+                    this.BulguEkle(denetimGrupOzet, denetimTurOzet, "DETAY", "Bordro kalemleri", DenetimSeviye.Hata, bordro.Tarih, bordro.No, bordro.BelgeNo, cariAdi, tutar, decimal.Zero, "Bordronun çek/senet kalemi yok.", bordro.ID, 6, "CEKSENET", (int?)bordro.Turu, false, false, false);
                 }
                 else
                 {
@@ -327,7 +327,7 @@ public sealed partial class MuhasebeDenetimMotoru
                         detaySorun++;
                         denetimTurOzet.DetaySorun++;
                         string aciklama = "Kalem toplamı bordro tutarı ile uyuşmuyor. Kalem: " + kalemOzet.Tutar.ToString("N2") + " (" + kalemOzet.Adet + " adet)";
-                        this.BulguEkle(denetimGrupOzet, denetimTurOzet, "DETAY", "Bordro kalemleri", DenetimSeviye.Hata, item7.Tarih, item7.No, item7.BelgeNo, cariAdi, tutar, kalemOzet.Tutar, aciklama, item7.ID, 6, "CEKSENET", (int?)item7.Turu, false, false, false);
+                        this.BulguEkle(denetimGrupOzet, denetimTurOzet, "DETAY", "Bordro kalemleri", DenetimSeviye.Hata, bordro.Tarih, bordro.No, bordro.BelgeNo, cariAdi, tutar, kalemOzet.Tutar, aciklama, bordro.ID, 6, "CEKSENET", (int?)bordro.Turu, false, false, false);
                     }
                 }
                 // detaySorun is at most 1, because the missing-lines and mismatch findings are
@@ -338,7 +338,7 @@ public sealed partial class MuhasebeDenetimMotoru
                 this.KontrolSonuc(denetimTurOzet, "DETAY", "Bordro kalemleri", true, detaySorun, 0);
                 // The ledger check applies only to slips with a positive customer id that are not
                 // collateral (Teminat). Others get no CARI result at all.
-                if (item7.CariId.GetValueOrDefault() > 0 && !item7.Teminat.GetValueOrDefault())
+                if (bordro.CariId.GetValueOrDefault() > 0 && !bordro.Teminat.GetValueOrDefault())
                 {
                     denetimTurOzet.CariBagli++;
                     int cariSorun = 0;
@@ -346,7 +346,7 @@ public sealed partial class MuhasebeDenetimMotoru
                     {
                         cariSorun++;
                         denetimTurOzet.CariSorun++;
-                        this.BulguEkle(denetimGrupOzet, denetimTurOzet, "CARI", "Cari hareket", DenetimSeviye.Hata, item7.Tarih, item7.No, item7.BelgeNo, cariAdi, tutar, decimal.Zero, "Cari bağlı bordronun cari hareketi yok.", item7.ID, 6, "CEKSENET", (int?)item7.Turu, false, false, false);
+                        this.BulguEkle(denetimGrupOzet, denetimTurOzet, "CARI", "Cari hareket", DenetimSeviye.Hata, bordro.Tarih, bordro.No, bordro.BelgeNo, cariAdi, tutar, decimal.Zero, "Cari bağlı bordronun cari hareketi yok.", bordro.ID, 6, "CEKSENET", (int?)bordro.Turu, false, false, false);
                     }
                     else
                     {
@@ -358,7 +358,7 @@ public sealed partial class MuhasebeDenetimMotoru
                         {
                             cariSorun++;
                             denetimTurOzet.CariSorun++;
-                            this.BulguEkle(denetimGrupOzet, denetimTurOzet, "CARI", "Cari hareket", DenetimSeviye.Hata, item7.Tarih, item7.No, item7.BelgeNo, cariAdi, tutar, cariTutar, "Cari hareket tutarı bordro tutarı ile uyuşmuyor.", item7.ID, 6, "CEKSENET", (int?)item7.Turu, false, false, false);
+                            this.BulguEkle(denetimGrupOzet, denetimTurOzet, "CARI", "Cari hareket", DenetimSeviye.Hata, bordro.Tarih, bordro.No, bordro.BelgeNo, cariAdi, tutar, cariTutar, "Cari hareket tutarı bordro tutarı ile uyuşmuyor.", bordro.ID, 6, "CEKSENET", (int?)bordro.Turu, false, false, false);
                         }
                     }
                     hataSayisi += cariSorun;
