@@ -384,24 +384,23 @@ namespace Quantum.ReportDesigner {
                     var arguments = coordinates.Skip(2).Take(2).Select(x => x.Replace("\"", "")).ToArray();
                     var result = ExcelWorkbookMailbox.Call((int)definition["id"], true, arguments, out error);
                     using(var table = Table(result)) {
-                        var target = sheet;
                         if(table.Rows.Count > 0) {
                             // The header row takes row r, so the last data row has index r + count
                             // and must stay below 1048576. The columns c .. c+count-1 must stay
                             // within 16384.
                             if(r + table.Rows.Count >= 1048576 || c + table.Columns.Count > 16384)
                                 throw new ExcelFunctionException("Liste çalışma sayfasına sığmıyor.");
-                            target.Import(table, true, r, c);
+                            sheet.Import(table, true, r, c);
                         }
-                        string value3 = JsonConvert.SerializeObject(new { name, sheet = target.Name, row = r + 1, column = c + 1 });
+                        string tableJson = JsonConvert.SerializeObject(new { name, sheet = sheet.Name, row = r + 1, column = c + 1 });
                         // The bytes counter starts at 2 for the enclosing brackets. Each entry
                         // adds the UTF-8 size of its object and its output, plus 12 for the
                         // inserted ,"output": text and the separating comma. The counter keeps
                         // growing after the limit is passed, so a later entry can never slip back
                         // under it.
-                        bytes += Encoding.UTF8.GetByteCount(error) + Encoding.UTF8.GetByteCount(value3) + 12;
+                        bytes += Encoding.UTF8.GetByteCount(error) + Encoding.UTF8.GetByteCount(tableJson) + 12;
                         if(bytes <= SqlLibraryFileLimit)
-                            tables.Add(value3.Substring(0, value3.Length - 1) + ",\"output\":" + error + "}");
+                            tables.Add(tableJson.Substring(0, tableJson.Length - 1) + ",\"output\":" + error + "}");
                     }
                 }
                 catch(ExcelFunctionException ex) {
