@@ -1,5 +1,5 @@
 // Stand-in for DevExpress.DashboardWeb (not served by any registry): a plain dashboard control that shows the dashboard
-// XML its storage gives, the storage contract 002 implements and the configurator Global.asax registers services with.
+// XML its storage gives, the storage contract AllevikReportDesigner implements and the configurator Global.asax registers services with.
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,4 +1,4 @@
-// Stand-in for DevExpress.Data.Filtering (not served by any registry): only the members 002 calls.
+// Stand-in for DevExpress.Data.Filtering (not served by any registry): only the members AllevikReportDesigner calls.
 namespace DevExpress.Data.Filtering
 {
     /// <summary>Holds a criteria text as given; Parse of a blank text gives null.</summary>

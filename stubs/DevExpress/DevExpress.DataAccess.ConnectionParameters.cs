@@ -1,4 +1,4 @@
-// Stand-in for DevExpress.DataAccess.ConnectionParameters (not served by any registry): only the members 002 calls.
+// Stand-in for DevExpress.DataAccess.ConnectionParameters (not served by any registry): only the members AllevikReportDesigner calls.
 using DevExpress.Utils;
 
 namespace DevExpress.DataAccess.ConnectionParameters

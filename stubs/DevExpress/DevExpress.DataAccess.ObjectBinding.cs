@@ -1,4 +1,4 @@
-// Stand-in for DevExpress.DataAccess.ObjectBinding (not served by any registry): only the members 002 calls.
+// Stand-in for DevExpress.DataAccess.ObjectBinding (not served by any registry): only the members AllevikReportDesigner calls.
 namespace DevExpress.DataAccess.ObjectBinding
 {
     public class ObjectDataSource : System.ComponentModel.Component

@@ -1,4 +1,4 @@
-// Stand-in for DevExpress.DataAccess.Web (not served by any registry): the connection provider contract 002 implements.
+// Stand-in for DevExpress.DataAccess.Web (not served by any registry): the connection provider contract AllevikReportDesigner implements.
 using System.Collections.Generic;
 using DevExpress.DataAccess.ConnectionParameters;
 

@@ -1,4 +1,4 @@
-// Stand-in for DevExpress.PivotGrid.Printing (not served by any registry): only the members 002 calls.
+// Stand-in for DevExpress.PivotGrid.Printing (not served by any registry): only the members AllevikReportDesigner calls.
 using System.Drawing;
 using DevExpress.Drawing;
 

@@ -1,4 +1,4 @@
-// Stand-in for DevExpress.Spreadsheet.Functions (not served by any registry): custom worksheet functions as 002 declares them.
+// Stand-in for DevExpress.Spreadsheet.Functions (not served by any registry): custom worksheet functions as AllevikReportDesigner declares them.
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -1,4 +1,4 @@
-// Stand-in for DevExpress.Web (not served by any registry): plain WebForms controls holding the settings 002 sets.
+// Stand-in for DevExpress.Web (not served by any registry): plain WebForms controls holding the settings AllevikReportDesigner sets.
 using System;
 using System.Collections.Generic;
 using System.IO;

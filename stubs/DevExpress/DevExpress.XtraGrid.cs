@@ -1,4 +1,4 @@
-// Stand-in for DevExpress.XtraGrid (not served by any registry): the grid control 002 uses to build grid layouts.
+// Stand-in for DevExpress.XtraGrid (not served by any registry): the grid control AllevikReportDesigner uses to build grid layouts.
 using System.ComponentModel;
 using DevExpress.XtraGrid.Views.Grid;
 

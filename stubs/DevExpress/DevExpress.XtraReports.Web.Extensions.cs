@@ -1,4 +1,4 @@
-// Stand-in for DevExpress.XtraReports.Web.Extensions (not served by any registry): the report storage base 002 derives from.
+// Stand-in for DevExpress.XtraReports.Web.Extensions (not served by any registry): the report storage base AllevikReportDesigner derives from.
 using System.Collections.Generic;
 using DevExpress.XtraReports.UI;
 

@@ -1,4 +1,4 @@
-// Stand-in for DevExpress.XtraReports.Web.ReportDesigner.Services (not served by any registry): the designer error hook 002 overrides.
+// Stand-in for DevExpress.XtraReports.Web.ReportDesigner.Services (not served by any registry): the designer error hook AllevikReportDesigner overrides.
 using System;
 using System.ServiceModel;
 

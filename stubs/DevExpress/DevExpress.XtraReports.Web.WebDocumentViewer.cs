@@ -1,4 +1,4 @@
-// Stand-in for DevExpress.XtraReports.Web.WebDocumentViewer (not served by any registry): the viewer hooks 002 overrides.
+// Stand-in for DevExpress.XtraReports.Web.WebDocumentViewer (not served by any registry): the viewer hooks AllevikReportDesigner overrides.
 using System;
 using DevExpress.XtraPrinting;
 using DevExpress.XtraReports.UI;

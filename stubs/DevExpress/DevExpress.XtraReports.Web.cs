@@ -1,4 +1,4 @@
-// Stand-in for DevExpress.XtraReports.Web (not served by any registry): only the types 002 names, and a plain
+// Stand-in for DevExpress.XtraReports.Web (not served by any registry): only the types AllevikReportDesigner names, and a plain
 // report designer control that shows the layout the registered report storage gives for its URL.
 using System;
 using System.Text;

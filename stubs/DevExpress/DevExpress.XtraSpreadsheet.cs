@@ -1,4 +1,4 @@
-// Stand-in for DevExpress.XtraSpreadsheet (not served by any registry): only the members 002 calls.
+// Stand-in for DevExpress.XtraSpreadsheet (not served by any registry): only the members AllevikReportDesigner calls.
 namespace DevExpress.XtraSpreadsheet
 {
     public enum DocumentCapability { Default, Disabled, Enabled, Hidden }
