@@ -25,9 +25,9 @@ public static class CustomerGuideReportProjection
         var until = ReportPrintRules.End(f.To);
         var before = rows.Where(r => Date(r, "Tarih") < start).ToArray();
         var range = rows.Where(r => Date(r, "Tarih") >= start && Date(r, "Tarih") <= until).ToArray();
-        var carry = (decimal)before.Sum(r => N(r, "Borc") - N(r, "Alacak"));
+        var carry = before.Sum(r => N(r, "Borc") - N(r, "Alacak"));
         var balance = carry;
-        var dovizCarry = (decimal)before.Sum(r => N(r, "DovizBorc") - N(r, "DovizAlacak"));
+        var dovizCarry = before.Sum(r => N(r, "DovizBorc") - N(r, "DovizAlacak"));
         var limited = new List<Dictionary<string, object>>();
         var byBelg = details.GroupBy(r => N(r, "BelgeId")).ToDictionary(g => g.Key, g => g.ToArray());
         // A carry-forward row is written when the opening balance is nonzero, or when the period
@@ -74,10 +74,10 @@ public static class CustomerGuideReportProjection
         foreach (var r in limited)
         {
             // The same header and footer values are stamped on every row, detail rows included.
-            r["BaslangicTarihi"] = f.From.ToString("dd.MM.yyyy"); r["BitisTarihi"] = f.To.ToString("dd.MM.yyyy"); r["Devir"] = (decimal)carry;
+            r["BaslangicTarihi"] = f.From.ToString("dd.MM.yyyy"); r["BitisTarihi"] = f.To.ToString("dd.MM.yyyy"); r["Devir"] = carry;
             // GenelBakiyeSonuc sums all rows, including those after the range. For example, carry
             // 100, range +50 and a later +20 give GenelBakiye 150 and GenelBakiyeSonuc 170.
-            r["GenelBakiyeSonuc"] = (decimal)rows.Sum(r => N(r, "Borc") - N(r, "Alacak")); r["GenelBakiye"] = balance; r["GenelDovizBakiye"] = dovizCarry;
+            r["GenelBakiyeSonuc"] = rows.Sum(r => N(r, "Borc") - N(r, "Alacak")); r["GenelBakiye"] = balance; r["GenelDovizBakiye"] = dovizCarry;
         }
         return new("CariDetayliExtre", DetailedColumns, limited);
     }

@@ -49,7 +49,7 @@ namespace BrivoVel.Application.AccountingCodes
                         // depreciation account and a debit to the expense account. Every pair nets
                         // to zero, so the entry balances without any further adjustment.
                         satir.Borc = (decimal)0;
-                        satir.Alacak = (decimal)detay.Tutar.Value;
+                        satir.Alacak = detay.Tutar.Value;
                         satir.HesapId = hesapbul.Id;
                         satir.KarsiHesapId = hesapkarsibul != null ? hesapkarsibul.Id : 0;
                         satir.Aciklama = detay.Ay.ToString() + " Ayı ," + detay.Yil.ToString() + " Yılı" + demirbas.Adi + " Amortisman Kaydı";
@@ -97,7 +97,7 @@ namespace BrivoVel.Application.AccountingCodes
                         
                         try
                         {
-                            satir.DovizTutari = (decimal)detay.Tutar.Value;
+                            satir.DovizTutari = detay.Tutar.Value;
                         }
                         catch
                         {
@@ -121,7 +121,7 @@ namespace BrivoVel.Application.AccountingCodes
                     if (hesapkarsibul != null)
                     {
 
-                        satir1.Borc = (decimal)detay.Tutar.Value;
+                        satir1.Borc = detay.Tutar.Value;
                         satir1.Alacak = (decimal)0;
                         satir1.HesapId = hesapkarsibul.Id;
                         satir1.KarsiHesapId = hesapbul.Id;
@@ -167,7 +167,7 @@ namespace BrivoVel.Application.AccountingCodes
 
                         try
                         {
-                            satir1.DovizTutari = (decimal)detay.Tutar.Value;
+                            satir1.DovizTutari = detay.Tutar.Value;
                         }
                         catch
                         {

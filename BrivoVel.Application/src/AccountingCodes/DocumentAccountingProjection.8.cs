@@ -121,7 +121,7 @@ namespace BrivoVel.Application.AccountingCodes
                         Borc = vBorc,
                         Alacak = vAlacak,
                         DovizTutari = vdovizTutari,
-                        DovizTuru = dovtur == null ? "TRY" : (string)dovtur.MerkezBankasıKodu,
+                        DovizTuru = dovtur == null ? "TRY" : dovtur.MerkezBankasıKodu,
                         Tipi = "Banka",
                         HesapId = HesapId,
                         KalemTuru = 0,
@@ -181,7 +181,7 @@ namespace BrivoVel.Application.AccountingCodes
                         Borc = vBorc,
                         Alacak = vAlacak,
                         DovizTutari = vdovizTutari,
-                        DovizTuru = dovtur == null ? "TRY" : (string)dovtur.MerkezBankasıKodu,
+                        DovizTuru = dovtur == null ? "TRY" : dovtur.MerkezBankasıKodu,
                         Tipi = "Cari",
                         HesapId = HesapId,
                         KalemTuru = 1,
@@ -242,7 +242,7 @@ namespace BrivoVel.Application.AccountingCodes
                             Borc = vBorc,
                             Alacak = vAlacak,
                             DovizTutari = vKomisyonDoviz,
-                            DovizTuru = dovtur == null ? "TRY" : (string)dovtur.MerkezBankasıKodu,
+                            DovizTuru = dovtur == null ? "TRY" : dovtur.MerkezBankasıKodu,
                             Tipi = "Komisyon Masraf",
                             HesapId = HesapId,
                             KalemTuru = 6,
@@ -333,7 +333,7 @@ namespace BrivoVel.Application.AccountingCodes
                         Borc = vBorc,
                         Alacak = vAlacak,
                         DovizTutari = vdovizTutari,
-                        DovizTuru = dovtur == null ? "TRY" : (string)dovtur.MerkezBankasıKodu,
+                        DovizTuru = dovtur == null ? "TRY" : dovtur.MerkezBankasıKodu,
                         Tipi = "Banka",
                         HesapId = HesapId,
                         KalemTuru = 0,
@@ -445,7 +445,7 @@ namespace BrivoVel.Application.AccountingCodes
                         Borc = vBorc,
                         Alacak = vAlacak,
                         DovizTutari = vvvvt,
-                        DovizTuru = dovtur == null ? "TRY" : (string)dovtur.MerkezBankasıKodu,
+                        DovizTuru = dovtur == null ? "TRY" : dovtur.MerkezBankasıKodu,
                         Tipi = "Banka",
                         HesapId = HesapId,
                         KalemTuru = 0,
@@ -484,7 +484,7 @@ namespace BrivoVel.Application.AccountingCodes
                                 Borc = (decimal)bahkahareket.Komisyon,
                                 Alacak = 0,
                                 DovizTutari = bahkahareket.DovizKuru > 0 ? (decimal)bahkahareket.Komisyon / (decimal)bahkahareket.DovizKuru : 0m,
-                                DovizTuru = dovtur == null ? "TRY" : (string)dovtur.MerkezBankasıKodu,
+                                DovizTuru = dovtur == null ? "TRY" : dovtur.MerkezBankasıKodu,
                                 Tipi = "Komisyon Masraf",
                                 HesapId = HesapId,
                                 KalemTuru = 5,
@@ -536,7 +536,7 @@ namespace BrivoVel.Application.AccountingCodes
                             // Banka Hareket
 
                             try { projeid = (int)bahkahareket.ProjeId; } catch { }
-                            try { bankahareketidbanka = (int)bahkahareket.ID; } catch { }
+                            try { bankahareketidbanka = bahkahareket.ID; } catch { }
                             try { bankaid = (int)bahkahareket.BankaId; } catch { }
                             try { krediid = (int)bahkahareket.KrediId; } catch { }
                             try { serbestmuhasebeIdBanka = (int)bahkahareket.MuhasebeHesapId; } catch { }
@@ -550,7 +550,7 @@ namespace BrivoVel.Application.AccountingCodes
                             {
                                 try { vborcfaiz = (decimal)bahkahareket.Borc; } catch { }
                                 try { vborcfaizdoviz = (decimal)bahkahareket.DovizTutar; } catch { }
-                                try { bankahareketidfaiz = (int)bahkahareket.ID; } catch { }
+                                try { bankahareketidfaiz = bahkahareket.ID; } catch { }
                                 try { serbestmuhasebeIdFaiz = (int)bahkahareket.MuhasebeHesapId; } catch { }
                                 continue;
                             }
@@ -558,7 +558,7 @@ namespace BrivoVel.Application.AccountingCodes
                             {
 
                                 try { kredibankaid = (int)bahkahareket.BankaId; } catch { }
-                                try { bankahareketidkredi = (int)bahkahareket.ID; } catch { }
+                                try { bankahareketidkredi = bahkahareket.ID; } catch { }
                                 try { serbestmuhasebeIdKredi = (int)bahkahareket.MuhasebeHesapId; } catch { }
 
                             }
@@ -573,9 +573,9 @@ namespace BrivoVel.Application.AccountingCodes
                     bankaBorc = krediAlacak - vborcfaiz;
                     bankaBorcDoviz = krediAlacakDoviz - vborcfaizdoviz;
                     // All three rows use the currency of the bank outflow movement.
-                    Dovizturleri dovtur = kyn.Dovizturleri.Where(d => d.DovizTuru == (int)dovizturuid).FirstOrDefault();
-                    BankaHesaplari bank47 = kyn.BankaHesaplari.Where(bank => (int)bank.ID == (int)bankaid).FirstOrDefault();
-                    Kredi kredi = kyn.Kredi.Where(bank => (int)bank.Id == (int)krediid).FirstOrDefault();
+                    Dovizturleri dovtur = kyn.Dovizturleri.Where(d => d.DovizTuru == dovizturuid).FirstOrDefault();
+                    BankaHesaplari bank47 = kyn.BankaHesaplari.Where(bank => bank.ID == bankaid).FirstOrDefault();
+                    Kredi kredi = kyn.Kredi.Where(bank => bank.Id == krediid).FirstOrDefault();
 
                     string banka47muhasebekodu = "";
                     try
@@ -600,7 +600,7 @@ namespace BrivoVel.Application.AccountingCodes
                     }
                     catch { }
                     vAcikla = vAcikla + bank47.HesapAdi + "," + bank47.HesapKodu + " Hesaptan Kredi Taksidi Ödeme ";
-                    MuhasebeHesapPlani mhsip = kyn.MuhasebeHesapPlani.Where(p => p.Id == (int)serbestmuhasebeIdBanka && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                    MuhasebeHesapPlani mhsip = kyn.MuhasebeHesapPlani.Where(p => p.Id == serbestmuhasebeIdBanka && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
 
                     if (mhsip == null)
                     {
@@ -623,7 +623,7 @@ namespace BrivoVel.Application.AccountingCodes
                         Borc = 0.0m,
                         Alacak = krediAlacak,
                         DovizTutari = krediAlacakDoviz,
-                        DovizTuru = dovtur == null ? "TRY" : (string)dovtur.MerkezBankasıKodu,
+                        DovizTuru = dovtur == null ? "TRY" : dovtur.MerkezBankasıKodu,
                         Tipi = "Banka",
                         HesapId = HesapId,
                         KalemTuru = 0,
@@ -644,7 +644,7 @@ namespace BrivoVel.Application.AccountingCodes
                     // From here on the description is replaced, not appended, so each of the last
                     // two rows gets its own text.
                     vAcikla = bank47.HesapAdi + "," + bank47.HesapKodu + " Hesaptan Kredi Taksidi Ödeme Faiz Gider";
-                    mhsip = kyn.MuhasebeHesapPlani.Where(p => p.Id == (int)serbestmuhasebeIdFaiz && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                    mhsip = kyn.MuhasebeHesapPlani.Where(p => p.Id == serbestmuhasebeIdFaiz && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
                     if (mhsip == null)
                     {
                         mhsip = kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, banka47muhasebekodu, "Kod") && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
@@ -666,7 +666,7 @@ namespace BrivoVel.Application.AccountingCodes
                         Borc = vborcfaiz,
                         Alacak = 0.0m,
                         DovizTutari = vborcfaizdoviz,
-                        DovizTuru = dovtur == null ? "TRY" : (string)dovtur.MerkezBankasıKodu,
+                        DovizTuru = dovtur == null ? "TRY" : dovtur.MerkezBankasıKodu,
                         Tipi = "Komisyon Vergi",
                         HesapId = HesapId,
                         KalemTuru = 0,
@@ -679,7 +679,7 @@ namespace BrivoVel.Application.AccountingCodes
                     HesapAdi = "";
                     // The principal row uses the bank account of the principal movement, which can
                     // differ from the paying bank account used above.
-                    bank47 = kyn.BankaHesaplari.Where(bank => (int)bank.ID == (int)kredibankaid).FirstOrDefault();
+                    bank47 = kyn.BankaHesaplari.Where(bank => bank.ID == kredibankaid).FirstOrDefault();
                     banka47muhasebekodu = "";
                     try
                     {
@@ -703,7 +703,7 @@ namespace BrivoVel.Application.AccountingCodes
                     }
                     catch { }
                     vAcikla = bank47.HesapAdi + "," + bank47.HesapKodu + " Hesaptan Kredi Taksidi Ödeme Ana Para";
-                    mhsip = kyn.MuhasebeHesapPlani.Where(p => p.Id == (int)serbestmuhasebeIdKredi && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                    mhsip = kyn.MuhasebeHesapPlani.Where(p => p.Id == serbestmuhasebeIdKredi && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
                     if (mhsip == null)
                     {
                         mhsip = kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, banka47muhasebekodu, "Kod") && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
@@ -725,7 +725,7 @@ namespace BrivoVel.Application.AccountingCodes
                         Borc = bankaBorc,
                         Alacak = 0.0m,
                         DovizTutari = bankaBorcDoviz,
-                        DovizTuru = dovtur == null ? "TRY" : (string)dovtur.MerkezBankasıKodu,
+                        DovizTuru = dovtur == null ? "TRY" : dovtur.MerkezBankasıKodu,
                         Tipi = "Kredi",
                         HesapId = HesapId,
                         KalemTuru = 0,
@@ -799,7 +799,7 @@ namespace BrivoVel.Application.AccountingCodes
                             Borc = vBorc,
                             Alacak = vAlacak,
                             DovizTutari = vdovizTutari,
-                            DovizTuru = dovtur == null ? "TRY" : (string)dovtur.MerkezBankasıKodu,
+                            DovizTuru = dovtur == null ? "TRY" : dovtur.MerkezBankasıKodu,
                             Tipi = "Banka",
                             HesapId = HesapId,
                             KalemTuru = 0,
@@ -879,7 +879,7 @@ namespace BrivoVel.Application.AccountingCodes
                         Borc = vBorc,
                         Alacak = vAlacak,
                         DovizTutari = vdovizTutari,
-                        DovizTuru = dovtur == null ? "TRY" : (string)dovtur.MerkezBankasıKodu,
+                        DovizTuru = dovtur == null ? "TRY" : dovtur.MerkezBankasıKodu,
                         Tipi = "Banka",
                         HesapId = HesapId,
                         KalemTuru = 0,
@@ -915,7 +915,7 @@ namespace BrivoVel.Application.AccountingCodes
                         Borc = vAlacak,
                         Alacak = vBorc,
                         DovizTutari = vdovizTutari,
-                        DovizTuru = dovtur == null ? "TRY" : (string)dovtur.MerkezBankasıKodu,
+                        DovizTuru = dovtur == null ? "TRY" : dovtur.MerkezBankasıKodu,
                         Tipi = "İşlem Fİşi",
                         HesapId = HesapId,
                         KalemTuru = 2,
@@ -999,7 +999,7 @@ namespace BrivoVel.Application.AccountingCodes
                             Borc = vBorc,
                             Alacak = vAlacak,
                             DovizTutari = vdovizTutari,
-                            DovizTuru = dovtur == null ? "TRY" : (string)dovtur.MerkezBankasıKodu,
+                            DovizTuru = dovtur == null ? "TRY" : dovtur.MerkezBankasıKodu,
                             Tipi = "Banka",
                             HesapId = HesapId,
                             KalemTuru = 0,
