@@ -562,8 +562,7 @@ public static class ElectronicBridge
    client.ClientCredentials.UserName.UserName=input.Username;client.ClientCredentials.UserName.Password=input.Password;
    try
    {
-    // The cast gives both branches of the conditional the same type.
-    if(input.Operation=="sentDownload"){var data=input.Format=="PDF"?client.GetOutboxInvoicePdf(input.Uuid):(ObroTia.Uyumsoft.InvoiceDataResponse)client.GetOutboxInvoiceData(input.Uuid);if(data==null||!data.IsSucceded||data.Value==null)throw new InvalidOperationException();return new{content=Bytes(data.Value.Data)};}
+    if(input.Operation=="sentDownload"){var data=input.Format=="PDF"?client.GetOutboxInvoicePdf(input.Uuid):client.GetOutboxInvoiceData(input.Uuid);if(data==null||!data.IsSucceded||data.Value==null)throw new InvalidOperationException();return new{content=Bytes(data.Value.Data)};}
     var result=client.GetOutboxInvoiceStatusWithLogs(new[]{input.Uuid});if(result==null||!result.IsSucceded||result.Value==null||result.Value.Length!=1)throw new InvalidOperationException();
     return Header(result.Value[0],"Status","StatusCode","Message","InvoiceId","EnvelopeStatusCode");
    }finally{client.Abort();}
