@@ -21,8 +21,7 @@ public static class IncomingDispatchUbl
             var party = root[0].Element(cac + name)?.Element(cac + "Party"); if (party == null) return null;
             // Only a VKN or TCKN identifier counts. The first match wins, and null is returned
             // when none matches.
-            var n = party.Elements(cac + "PartyIdentification").Select(p => p.Element(cbc + "ID")).FirstOrDefault(p => p?.Attribute("schemeID")?.Value is "VKN" or "TCKN")?.Value.Trim();
-            return n;
+            return party.Elements(cac + "PartyIdentification").Select(p => p.Element(cbc + "ID")).FirstOrDefault(p => p?.Attribute("schemeID")?.Value is "VKN" or "TCKN")?.Value.Trim();
         }
         string Party(string name) { var p = root[0].Element(cac + name)?.Element(cac + "Party"); var a = Text(p?.Element(cac + "PartyName"), "Name"); return a.Length > 0 ? a : Text(p?.Element(cac + "PartyLegalEntity"), "RegistrationName"); }
         string number = Text(root[0], "ID"), uuid = Text(root[0], "UUID");
