@@ -92,7 +92,7 @@ public sealed partial class IncomeStatementCalculation
             {
                 // Inner join on material: voucher lines without a matching Malzemeler row are
                 // never counted by any query in this class.
-                var source = from a in erp.DekontHareketleri.Join(erp.Malzemeler, (DekontHareketleri bdet) => bdet.MalzemeId, (Malzemeler m) => (int?)m.MalzemeId, (DekontHareketleri bdet, Malzemeler m) => new
+                var kategoriliSatirlar = from a in erp.DekontHareketleri.Join(erp.Malzemeler, (DekontHareketleri bdet) => bdet.MalzemeId, (Malzemeler m) => (int?)m.MalzemeId, (DekontHareketleri bdet, Malzemeler m) => new
                     {
                         bdet,
                         m
@@ -103,7 +103,7 @@ public sealed partial class IncomeStatementCalculation
                 // If a sum throws, result keeps its earlier value and the calculation goes on.
                 try
                 {
-                    result = source.Sum(s => s.Tutar.GetValueOrDefault());
+                    result = kategoriliSatirlar.Sum(s => s.Tutar.GetValueOrDefault());
                 }
                 catch
                 {
@@ -113,7 +113,7 @@ public sealed partial class IncomeStatementCalculation
                 // rate; method 1 counts categorised lines only.
                 if (filter.Method == 0)
                 {
-                    var source2 = from a in erp.DekontHareketleri.Join(erp.Malzemeler, (DekontHareketleri bdet) => bdet.MalzemeId, (Malzemeler m) => (int?)m.MalzemeId, (DekontHareketleri bdet, Malzemeler m) => new
+                    var kategorisizSatirlar = from a in erp.DekontHareketleri.Join(erp.Malzemeler, (DekontHareketleri bdet) => bdet.MalzemeId, (Malzemeler m) => (int?)m.MalzemeId, (DekontHareketleri bdet, Malzemeler m) => new
                         {
                             bdet,
                             m
@@ -122,10 +122,10 @@ public sealed partial class IncomeStatementCalculation
                                   select new { a.bdet.Tutar };
                     try
                     {
-                        decimal num = source2.Sum(s => s.Tutar.GetValueOrDefault());
+                        decimal kategorisizToplam = kategorisizSatirlar.Sum(s => s.Tutar.GetValueOrDefault());
                         // Dividing by 100 first, then multiplying: 2,000 at rate 25 gives 2,000 /
                         // 100 * 25 = 500.
-                        result += num / 100m * kTLKoru;
+                        result += kategorisizToplam / 100m * kTLKoru;
                     }
                     catch
                     {
@@ -135,7 +135,7 @@ public sealed partial class IncomeStatementCalculation
             else if (filter.Method == 2)
             {
                 // Method 2 puts every service line through the rate, whatever its category.
-                var source3 = from a in erp.DekontHareketleri.Join(erp.Malzemeler, (DekontHareketleri bdet) => bdet.MalzemeId, (Malzemeler m) => (int?)m.MalzemeId, (DekontHareketleri bdet, Malzemeler m) => new
+                var hizmetSatirlari = from a in erp.DekontHareketleri.Join(erp.Malzemeler, (DekontHareketleri bdet) => bdet.MalzemeId, (Malzemeler m) => (int?)m.MalzemeId, (DekontHareketleri bdet, Malzemeler m) => new
                     {
                         bdet,
                         m
@@ -144,7 +144,7 @@ public sealed partial class IncomeStatementCalculation
                               select new { a.bdet.Tutar };
                 try
                 {
-                    result = source3.Sum(s => s.Tutar.GetValueOrDefault());
+                    result = hizmetSatirlari.Sum(s => s.Tutar.GetValueOrDefault());
                 }
                 catch
                 {
@@ -156,7 +156,7 @@ public sealed partial class IncomeStatementCalculation
             else if (filter.Method == 3)
             {
                 // Starts from a result of 0, so it yields the same figure as method 2.
-                var source4 = from a in erp.DekontHareketleri.Join(erp.Malzemeler, (DekontHareketleri bdet) => bdet.MalzemeId, (Malzemeler m) => (int?)m.MalzemeId, (DekontHareketleri bdet, Malzemeler m) => new
+                var hizmetSatirlari = from a in erp.DekontHareketleri.Join(erp.Malzemeler, (DekontHareketleri bdet) => bdet.MalzemeId, (Malzemeler m) => (int?)m.MalzemeId, (DekontHareketleri bdet, Malzemeler m) => new
                     {
                         bdet,
                         m
@@ -165,7 +165,7 @@ public sealed partial class IncomeStatementCalculation
                               select new { a.bdet.Tutar };
                 try
                 {
-                    result += source4.Sum(s => s.Tutar.GetValueOrDefault()) / 100m * kTLKoru;
+                    result += hizmetSatirlari.Sum(s => s.Tutar.GetValueOrDefault()) / 100m * kTLKoru;
                 }
                 catch
                 {
@@ -175,13 +175,13 @@ public sealed partial class IncomeStatementCalculation
             {
                 // A project qualifies through Kodu or Ozelkod. With an empty category list none
                 // qualify, and only the unassigned part below counts.
-                var enumerable = from m in erp.ProjeKodlari
+                var uygunProjeler = from m in erp.ProjeKodlari
                                  where (kategorikodlarsss.Contains(m.Kodu) && m.Kodu != "" || kategorikodlarsss.Contains(m.Ozelkod) && m.Ozelkod != null && m.Ozelkod != "") && m.SirketKodu == erp.Company
                                  select m;
-                foreach (ProjeKodlari mas in enumerable)
+                foreach (ProjeKodlari mas in uygunProjeler)
                 {
                     // Each qualifying project's lines are added at full value.
-                    var source5 = from a in erp.DekontHareketleri.Join(erp.Malzemeler, (DekontHareketleri bdet) => bdet.MalzemeId, (Malzemeler m) => (int?)m.MalzemeId, (DekontHareketleri bdet, Malzemeler m) => new
+                    var projeSatirlari = from a in erp.DekontHareketleri.Join(erp.Malzemeler, (DekontHareketleri bdet) => bdet.MalzemeId, (Malzemeler m) => (int?)m.MalzemeId, (DekontHareketleri bdet, Malzemeler m) => new
                         {
                             bdet,
                             m
@@ -191,7 +191,7 @@ public sealed partial class IncomeStatementCalculation
                                   select new { a.bdet.Tutar };
                     try
                     {
-                        result += source5.Sum(s => s.Tutar.GetValueOrDefault());
+                        result += projeSatirlari.Sum(s => s.Tutar.GetValueOrDefault());
                     }
                     catch
                     {
@@ -200,7 +200,7 @@ public sealed partial class IncomeStatementCalculation
 
                 // Lines with no project (ProjeId null or 0) are added at the rate. Lines on
                 // non-qualifying projects are not counted at all.
-                var source6 = from a in erp.DekontHareketleri.Join(erp.Malzemeler, (DekontHareketleri bdet) => bdet.MalzemeId, (Malzemeler m) => (int?)m.MalzemeId, (DekontHareketleri bdet, Malzemeler m) => new
+                var projesizSatirlar = from a in erp.DekontHareketleri.Join(erp.Malzemeler, (DekontHareketleri bdet) => bdet.MalzemeId, (Malzemeler m) => (int?)m.MalzemeId, (DekontHareketleri bdet, Malzemeler m) => new
                     {
                         bdet,
                         m
@@ -210,7 +210,7 @@ public sealed partial class IncomeStatementCalculation
                               select new { a.bdet.Tutar };
                 try
                 {
-                    result += source6.Sum(s => s.Tutar.GetValueOrDefault()) / 100m * kTLKoru;
+                    result += projesizSatirlar.Sum(s => s.Tutar.GetValueOrDefault()) / 100m * kTLKoru;
                 }
                 catch
                 {
@@ -302,12 +302,12 @@ public sealed partial class IncomeStatementCalculation
             // unassigned lines at the rate.
             if (filter.Method == 4)
             {
-                var enumerable = from m in erp.ProjeKodlari
+                var uygunProjeler = from m in erp.ProjeKodlari
                                  where (kategorikodlarsss.Contains(m.Kodu) && m.Kodu != "" || kategorikodlarsss.Contains(m.Ozelkod) && m.Ozelkod != null && m.Ozelkod != "") && m.SirketKodu == erp.Company
                                  select m;
-                foreach (ProjeKodlari mas in enumerable)
+                foreach (ProjeKodlari mas in uygunProjeler)
                 {
-                    var source = from a in erp.DekontHareketleri.Join(erp.Malzemeler, (DekontHareketleri bdet) => bdet.MalzemeId, (Malzemeler m) => (int?)m.MalzemeId, (DekontHareketleri bdet, Malzemeler m) => new
+                    var projeSatirlari = from a in erp.DekontHareketleri.Join(erp.Malzemeler, (DekontHareketleri bdet) => bdet.MalzemeId, (Malzemeler m) => (int?)m.MalzemeId, (DekontHareketleri bdet, Malzemeler m) => new
                         {
                             bdet,
                             m
@@ -318,14 +318,14 @@ public sealed partial class IncomeStatementCalculation
                                  select new { a.bdet.Tutar };
                     try
                     {
-                        result += source.Sum(s => s.Tutar.GetValueOrDefault());
+                        result += projeSatirlari.Sum(s => s.Tutar.GetValueOrDefault());
                     }
                     catch
                     {
                     }
                 }
 
-                var source2 = from a in erp.DekontHareketleri.Join(erp.Malzemeler, (DekontHareketleri bdet) => bdet.MalzemeId, (Malzemeler m) => (int?)m.MalzemeId, (DekontHareketleri bdet, Malzemeler m) => new
+                var projesizSatirlar = from a in erp.DekontHareketleri.Join(erp.Malzemeler, (DekontHareketleri bdet) => bdet.MalzemeId, (Malzemeler m) => (int?)m.MalzemeId, (DekontHareketleri bdet, Malzemeler m) => new
                     {
                         bdet,
                         m
@@ -336,7 +336,7 @@ public sealed partial class IncomeStatementCalculation
                               select new { a.bdet.Tutar };
                 try
                 {
-                    result += source2.Sum(s => s.Tutar.GetValueOrDefault()) / 100m * kTLKoru;
+                    result += projesizSatirlar.Sum(s => s.Tutar.GetValueOrDefault()) / 100m * kTLKoru;
                 }
                 catch
                 {
@@ -346,7 +346,7 @@ public sealed partial class IncomeStatementCalculation
             {
                 // Every method other than 4, including values not handled in GiderGetirDekont,
                 // scales all matching lines by the rate.
-                var source3 = from a in erp.DekontHareketleri.Join(erp.Malzemeler, (DekontHareketleri bdet) => bdet.MalzemeId, (Malzemeler m) => (int?)m.MalzemeId, (DekontHareketleri bdet, Malzemeler m) => new
+                var hesapSatirlari = from a in erp.DekontHareketleri.Join(erp.Malzemeler, (DekontHareketleri bdet) => bdet.MalzemeId, (Malzemeler m) => (int?)m.MalzemeId, (DekontHareketleri bdet, Malzemeler m) => new
                     {
                         bdet,
                         m
@@ -356,7 +356,7 @@ public sealed partial class IncomeStatementCalculation
                               select new { a.bdet.Tutar };
                 try
                 {
-                    result = source3.Sum(s => s.Tutar.GetValueOrDefault());
+                    result = hesapSatirlari.Sum(s => s.Tutar.GetValueOrDefault());
                 }
                 catch
                 {
