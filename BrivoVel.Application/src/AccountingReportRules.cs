@@ -134,14 +134,13 @@ public static class AccountingReportRules
         if (!f.HideMissingStandard)
         {
             var existing = result.Select(r => Normalize(S(r, "HesapKodu"))).ToHashSet(StringComparer.OrdinalIgnoreCase);
-            var source = result;
             // Longest codes go first, so two-digit groups are added before one-digit ones. Because
-            // source and result are the same list, a one-digit code such as "1" then sums the
+            // the groups are added to the list being searched, a one-digit code such as "1" then sums the
             // two-digit rows just added rather than the deeper accounts under them.
             foreach (var a in StandardAccounts.OrderByDescending(a => a.Code.Length))
             if (!existing.Contains(a.Code))
             {
-                var children = source.Where(r => Normalize(S(r, "HesapKodu")).Length > a.Code.Length && Normalize(S(r, "HesapKodu")).StartsWith(a.Code, StringComparison.Ordinal)).ToArray();
+                var children = result.Where(r => Normalize(S(r, "HesapKodu")).Length > a.Code.Length && Normalize(S(r, "HesapKodu")).StartsWith(a.Code, StringComparison.Ordinal)).ToArray();
                 // Only the shortest descendants are summed, so a parent and its sub-accounts are
                 // never counted twice. With 100, 100.01 and 102 under "10", the normalized codes
                 // are 100, 10001 and 102; the shortest length is 3, so 100 and 102 are summed.
