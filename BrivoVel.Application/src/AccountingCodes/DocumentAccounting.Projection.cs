@@ -10,7 +10,7 @@ public sealed partial class DocumentAccountingProjection
     /// </summary>
     internal List<DocumentAccountingRow> Cheque(int Gelenbelgeıd)
     {
-        var belgem = kyn.CekSenetBordrolari.Where(bordro => bordro.ID == Gelenbelgeıd).FirstOrDefault();
+        var belgem = erp.CekSenetBordrolari.Where(bordro => bordro.ID == Gelenbelgeıd).FirstOrDefault();
 
         // A batch already marked as posted yields an empty list, so it produces no second set of
         // entries.
@@ -21,10 +21,10 @@ public sealed partial class DocumentAccountingProjection
             return bosmuh;
         }
         // Deferred query, enumerated once by the loop below.
-        var bordro = kyn.CekSenetHareketleri.Where(b => b.BordroId == belgem.ID);
+        var bordro = erp.CekSenetHareketleri.Where(b => b.BordroId == belgem.ID);
         // Batch-level bank, used by operations that post to the batch's bank. banka2 below is the
         // movement's own bank.
-        var banka = kyn.BankaHesaplari.Where(bank => bank.ID == belgem.BankaId).FirstOrDefault();
+        var banka = erp.BankaHesaplari.Where(bank => bank.ID == belgem.BankaId).FirstOrDefault();
         var muhasebe = new List<DocumentAccountingRow>();
 
 
@@ -42,16 +42,16 @@ public sealed partial class DocumentAccountingProjection
         foreach (var bordrohareket in bordro)
         {
             satirAciklama = "";
-            var customer = kyn.Cariler.Where(cari => cari.CariId == bordrohareket.CariId).FirstOrDefault();
-            var banka2 = kyn.BankaHesaplari.Where(bank => bank.ID == bordrohareket.BankaId).FirstOrDefault();
+            var customer = erp.Cariler.Where(cari => cari.CariId == bordrohareket.CariId).FirstOrDefault();
+            var banka2 = erp.BankaHesaplari.Where(bank => bank.ID == bordrohareket.BankaId).FirstOrDefault();
             Cekler cek = null;
             Senetler senet = null;
             // CekSenetId points into Cekler when the Cek flag is true and into Senetler otherwise;
             // the other reference stays null.
             if (bordrohareket.Cek == true)
-                cek = kyn.Cekler.Where(c => c.Id == bordrohareket.CekSenetId).FirstOrDefault();
+                cek = erp.Cekler.Where(c => c.Id == bordrohareket.CekSenetId).FirstOrDefault();
             else
-                senet = kyn.Senetler.Where(c => c.Id == bordrohareket.CekSenetId).FirstOrDefault();
+                senet = erp.Senetler.Where(c => c.Id == bordrohareket.CekSenetId).FirstOrDefault();
 
             // Defaults used when the cheque or note row is missing: currency 1, no foreign amount,
             // no rate.
@@ -77,7 +77,7 @@ public sealed partial class DocumentAccountingProjection
             // with neither, currency 1 is used.
             if (bordrohareket.DovizTuru != null && bordrohareket.DovizTuru > 1)
                 dovizTurNo = bordrohareket.DovizTuru.Value;
-            var dovizturu2 = kyn.Dovizturleri.Where(dov => dov.DovizTuru == dovizTurNo).FirstOrDefault();
+            var dovizturu2 = erp.Dovizturleri.Where(dov => dov.DovizTuru == dovizTurNo).FirstOrDefault();
             // A currency number with no Dovizturleri row still yields a code: "TRY" for 1,
             // otherwise the number itself as text. This means dovizturu2 is never null below.
             if (dovizturu2 == null)
@@ -123,23 +123,23 @@ public sealed partial class DocumentAccountingProjection
                 var carimuhasebekodu = customer.MuhasebeKodu;
                 var kartvesiraadi = customer.Adi + "," + customer.Kodu;
                 // Customer account precedence is the movement's MuhasebeHesapId2, then the
-                // customer's MuhasebeKodu. Every chart lookup is restricted to kyo.SirketKodu.
-                var muhasebeid = kyn.MuhasebeHesapPlani.Where(p => p.Id == bordrohareket.MuhasebeHesapId2 && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                // customer's MuhasebeKodu. Every chart lookup is restricted to company.SirketKodu.
+                var muhasebeid = erp.MuhasebeHesapPlani.Where(p => p.Id == bordrohareket.MuhasebeHesapId2 && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                 if (muhasebeid == null)
-                    muhasebeid = kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, carimuhasebekodu, "Kod") && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                    muhasebeid = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, carimuhasebekodu, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                 // Cheque account precedence starts with the movement's MuhasebeHesapId. Each later
                 // step runs only while the account is still null.
-                var cekkodu = kyn.MuhasebeHesapPlani.Where(p => p.Id == bordrohareket.MuhasebeHesapId && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                var cekkodu = erp.MuhasebeHesapPlani.Where(p => p.Id == bordrohareket.MuhasebeHesapId && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                 if (belgem.Turu == 2)
                 {
                     // CekSenetTuru 2 within kind 2 uses the issued-cheque chain: the movement
                     // bank's MuhasebeKoduKesilenCek, then OzelBaglantiKoduGetirCekSenet with code
-                    // 3, then kyo.VerilenCeklerMuhasebeHesabi.
+                    // 3, then company.VerilenCeklerMuhasebeHesabi.
                     if (bordrohareket.CekSenetTuru == 2)
                     {
                         satirAciklama = "Borç Çeki Çıkış Bordrosu";
                         if (banka2 != null && cekkodu == null)
-                            cekkodu = kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, banka2.MuhasebeKoduKesilenCek, "Kod") && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                            cekkodu = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, banka2.MuhasebeKoduKesilenCek, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                         if (cekkodu == null)
                         {
                             var gelenkod = 3;
@@ -149,12 +149,12 @@ public sealed partial class DocumentAccountingProjection
                         }
 
                         if (cekkodu == null)
-                            cekkodu = kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, kyo.VerilenCeklerMuhasebeHesabi, "Kod") && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                            cekkodu = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, company.VerilenCeklerMuhasebeHesabi, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                     }
                     else
                     {
                         // Other cheques use OzelBaglantiKoduGetirCekSenet with code 1, then
-                        // kyo.AlinanCeklerMuhasebeHesabi; kind 1 below uses the same chain.
+                        // company.AlinanCeklerMuhasebeHesabi; kind 1 below uses the same chain.
                         satirAciklama = "Müşteri Çeki Ciro Çıkış (Borç) Bordrosu";
                         if (cekkodu == null)
                         {
@@ -162,7 +162,7 @@ public sealed partial class DocumentAccountingProjection
                             cekkodu = OzelBaglantiKoduGetirCekSenet(gelenkod, belgem.Tarih.Value, cek.DovizTuru ?? 1, cek.ProjeId ?? 0);
                         }
                         if (cekkodu == null)
-                            cekkodu = kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, kyo.AlinanCeklerMuhasebeHesabi, "Kod") && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                            cekkodu = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, company.AlinanCeklerMuhasebeHesabi, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                     }
                 }
                 else
@@ -174,7 +174,7 @@ public sealed partial class DocumentAccountingProjection
                         cekkodu = OzelBaglantiKoduGetirCekSenet(gelenkod, belgem.Tarih.Value, cek.DovizTuru ?? 1, cek.ProjeId ?? 0);
                     }
                     if (cekkodu == null)
-                        cekkodu = kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, kyo.AlinanCeklerMuhasebeHesabi, "Kod") && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                        cekkodu = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, company.AlinanCeklerMuhasebeHesabi, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                 }
                 satirAciklama = satirAciklama + " " + kartvesiraadi;
 
@@ -245,10 +245,10 @@ public sealed partial class DocumentAccountingProjection
                 {
                     var carimuhasebekodu = customer.MuhasebeKodu;
                     var kartvesiraadi = customer.Adi + "," + customer.Kodu + " Cari Hesabına " + cek.No + " Çekin İadesi ";
-                    var muhasebeid = kyn.MuhasebeHesapPlani.Where(p => p.Id == bordrohareket.MuhasebeHesapId2 && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                    var muhasebeid = erp.MuhasebeHesapPlani.Where(p => p.Id == bordrohareket.MuhasebeHesapId2 && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                     if (muhasebeid == null)
-                        muhasebeid = kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, carimuhasebekodu, "Kod") && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
-                    var cekkodu = kyn.MuhasebeHesapPlani.Where(p => p.Id == bordrohareket.MuhasebeHesapId && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                        muhasebeid = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, carimuhasebekodu, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
+                    var cekkodu = erp.MuhasebeHesapPlani.Where(p => p.Id == bordrohareket.MuhasebeHesapId && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                     if (cekkodu == null)
                     {
                         var gelenkod = 1;
@@ -256,7 +256,7 @@ public sealed partial class DocumentAccountingProjection
                     }
 
                     if (cekkodu == null)
-                        cekkodu = kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, kyo.AlinanCeklerMuhasebeHesabi, "Kod") && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                        cekkodu = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, company.AlinanCeklerMuhasebeHesabi, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                     satirAciklama = satirAciklama + " " + kartvesiraadi;
 
 
@@ -295,10 +295,10 @@ public sealed partial class DocumentAccountingProjection
                 {
                     var bankamuhasebe = banka.MuhasebeKoduCek;
                     var kartvesiraadi = banka.HesapAdi + ",Hesabına " + cek.No + " Çekin Tahsile Çıkışı ";
-                    var muhasebeid = kyn.MuhasebeHesapPlani.Where(p => p.Id == bordrohareket.MuhasebeHesapId2 && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                    var muhasebeid = erp.MuhasebeHesapPlani.Where(p => p.Id == bordrohareket.MuhasebeHesapId2 && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                     if (muhasebeid == null)
-                        muhasebeid = kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, bankamuhasebe, "Kod") && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
-                    var cekkodu = kyn.MuhasebeHesapPlani.Where(p => p.Id == bordrohareket.MuhasebeHesapId && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                        muhasebeid = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, bankamuhasebe, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
+                    var cekkodu = erp.MuhasebeHesapPlani.Where(p => p.Id == bordrohareket.MuhasebeHesapId && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                     if (cekkodu == null)
                     {
                         var gelenkod = 1;
@@ -306,7 +306,7 @@ public sealed partial class DocumentAccountingProjection
                     }
 
                     if (cekkodu == null)
-                        cekkodu = kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, kyo.AlinanCeklerMuhasebeHesabi, "Kod") && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                        cekkodu = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, company.AlinanCeklerMuhasebeHesabi, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                     satirAciklama = satirAciklama + " " + kartvesiraadi;
 
 
@@ -343,10 +343,10 @@ public sealed partial class DocumentAccountingProjection
                 {
                     // Replaces banka2 with the bank the cheque was sent to for collection, so both
                     // fallbacks below use that bank rather than the movement's.
-                    banka2 = kyn.BankaHesaplari.Where(bank => bank.ID == cek.TahsileCikilanBankaHesapId).FirstOrDefault();
-                    var cekkodu = kyn.MuhasebeHesapPlani.Where(p => p.Id == bordrohareket.MuhasebeHesapId && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                    banka2 = erp.BankaHesaplari.Where(bank => bank.ID == cek.TahsileCikilanBankaHesapId).FirstOrDefault();
+                    var cekkodu = erp.MuhasebeHesapPlani.Where(p => p.Id == bordrohareket.MuhasebeHesapId && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                     if (cekkodu == null && banka2 != null)
-                        cekkodu = kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, banka2.MuhasebeKoduCek, "Kod") && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                        cekkodu = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, banka2.MuhasebeKoduCek, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                     var kartvesiraadi = "";
                     // banka2 may be null here; the catch then leaves the description empty.
                     try
@@ -354,9 +354,9 @@ public sealed partial class DocumentAccountingProjection
                         kartvesiraadi = banka2.HesapAdi + ",Hesabına " + cek.No + " Çekin Bankada Tahsili ";
                     }
                     catch { }
-                    var muhasebeid = kyn.MuhasebeHesapPlani.Where(p => p.Id == bordrohareket.MuhasebeHesapId2 && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                    var muhasebeid = erp.MuhasebeHesapPlani.Where(p => p.Id == bordrohareket.MuhasebeHesapId2 && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                     if (muhasebeid == null && banka2 != null)
-                        muhasebeid = kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, banka2.MuhasebeKoduNakit, "Kod") && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                        muhasebeid = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, banka2.MuhasebeKoduNakit, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                     satirAciklama = satirAciklama + " " + kartvesiraadi;
 
 
@@ -415,10 +415,10 @@ public sealed partial class DocumentAccountingProjection
                         kartvesiraadi = banka2.HesapAdi + ",Hesabına " + cek.No + " Çekin Tahsile Çıkışı ";
                     }
                     catch { }
-                    var muhasebeid = kyn.MuhasebeHesapPlani.Where(p => p.Id == bordrohareket.MuhasebeHesapId2 && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                    var muhasebeid = erp.MuhasebeHesapPlani.Where(p => p.Id == bordrohareket.MuhasebeHesapId2 && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                     if (muhasebeid == null)
-                        muhasebeid = kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, bankamuhasebe, "Kod") && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
-                    var cekkodu = kyn.MuhasebeHesapPlani.Where(p => p.Id == bordrohareket.MuhasebeHesapId && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                        muhasebeid = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, bankamuhasebe, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
+                    var cekkodu = erp.MuhasebeHesapPlani.Where(p => p.Id == bordrohareket.MuhasebeHesapId && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                     if (cekkodu == null)
                     {
                         var gelenkod = 1;
@@ -426,7 +426,7 @@ public sealed partial class DocumentAccountingProjection
                     }
 
                     if (cekkodu == null)
-                        cekkodu = kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, kyo.AlinanCeklerMuhasebeHesabi, "Kod") && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                        cekkodu = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, company.AlinanCeklerMuhasebeHesabi, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                     satirAciklama = satirAciklama + " " + kartvesiraadi;
 
                     Hesapid = 0; Hesapkodu = ""; Hesapadi = "";
@@ -458,10 +458,10 @@ public sealed partial class DocumentAccountingProjection
                 {
                     var carimuhasebekodu = customer.MuhasebeKodu;
                     var kartvesiraadi = customer.Adi + "," + customer.Kodu + " Cari Hesabından " + cek.No + " Numaralı Ciro Çekin İadesi ";
-                    var muhasebeid = kyn.MuhasebeHesapPlani.Where(p => p.Id == bordrohareket.MuhasebeHesapId2 && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                    var muhasebeid = erp.MuhasebeHesapPlani.Where(p => p.Id == bordrohareket.MuhasebeHesapId2 && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                     if (muhasebeid == null)
-                        muhasebeid = kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, carimuhasebekodu, "Kod") && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
-                    var cekkodu = kyn.MuhasebeHesapPlani.Where(p => p.Id == bordrohareket.MuhasebeHesapId && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                        muhasebeid = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, carimuhasebekodu, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
+                    var cekkodu = erp.MuhasebeHesapPlani.Where(p => p.Id == bordrohareket.MuhasebeHesapId && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                     if (cekkodu == null)
                     {
                         var gelenkod = 1;
@@ -469,7 +469,7 @@ public sealed partial class DocumentAccountingProjection
                     }
 
                     if (cekkodu == null)
-                        cekkodu = kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, kyo.AlinanCeklerMuhasebeHesabi, "Kod") && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                        cekkodu = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, company.AlinanCeklerMuhasebeHesabi, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                     satirAciklama = satirAciklama + " " + kartvesiraadi;
 
                     Hesapid = 0; Hesapkodu = ""; Hesapadi = "";
@@ -516,10 +516,10 @@ public sealed partial class DocumentAccountingProjection
                     }
                     catch { }
                     var kartvesiraadi = banka.HesapAdi + ",Hesabından " + cek.No + " Çekin Ödenmesi ";
-                    var muhasebeid = kyn.MuhasebeHesapPlani.Where(p => p.Id == bordrohareket.MuhasebeHesapId2 && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                    var muhasebeid = erp.MuhasebeHesapPlani.Where(p => p.Id == bordrohareket.MuhasebeHesapId2 && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                     if (muhasebeid == null)
-                        muhasebeid = kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, bankamuhasebe, "Kod") && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
-                    var cekkodu = kyn.MuhasebeHesapPlani.Where(p => p.Id == bordrohareket.MuhasebeHesapId && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                        muhasebeid = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, bankamuhasebe, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
+                    var cekkodu = erp.MuhasebeHesapPlani.Where(p => p.Id == bordrohareket.MuhasebeHesapId && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                     if (cekkodu == null)
                     {
                         // Code 3, as for the issued cheques of kind 2.
@@ -533,17 +533,17 @@ public sealed partial class DocumentAccountingProjection
                     // wins over the default.
                     if (cekkodu == null)
                     {
-                        cekkodu = kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, kyo.VerilenCeklerMuhasebeHesabi, "Kod") && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                        cekkodu = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, company.VerilenCeklerMuhasebeHesabi, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                         if (cek.BankaId != null)
                         {
-                            var cekinbankasi = kyn.BankaHesaplari.Where(bank => bank.ID == cek.BankaId).FirstOrDefault();
+                            var cekinbankasi = erp.BankaHesaplari.Where(bank => bank.ID == cek.BankaId).FirstOrDefault();
                             if (cekinbankasi != null)
                             {
-                                cekkodu = kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, cekinbankasi.MuhasebeKoduKesilenCek, "Kod") && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                                cekkodu = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, cekinbankasi.MuhasebeKoduKesilenCek, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                             }
                         }
                         if (cekkodu == null)
-                            cekkodu = kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, kyo.VerilenCeklerMuhasebeHesabi, "Kod") && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                            cekkodu = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, company.VerilenCeklerMuhasebeHesabi, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                     }
                     satirAciklama = satirAciklama + " " + kartvesiraadi;
 
@@ -580,10 +580,10 @@ public sealed partial class DocumentAccountingProjection
                 {
                     var carimuhasebekodu = customer.MuhasebeKodu;
                     var kartvesiraadi = customer.Adi + "," + customer.Kodu + " Cari Hesabına " + cek.No + " Çekin İadesi ";
-                    var muhasebeid = kyn.MuhasebeHesapPlani.Where(p => p.Id == bordrohareket.MuhasebeHesapId2 && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                    var muhasebeid = erp.MuhasebeHesapPlani.Where(p => p.Id == bordrohareket.MuhasebeHesapId2 && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                     if (muhasebeid == null)
-                        muhasebeid = kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, carimuhasebekodu, "Kod") && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
-                    var cekkodu = kyn.MuhasebeHesapPlani.Where(p => p.Id == bordrohareket.MuhasebeHesapId && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                        muhasebeid = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, carimuhasebekodu, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
+                    var cekkodu = erp.MuhasebeHesapPlani.Where(p => p.Id == bordrohareket.MuhasebeHesapId && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                     if (cekkodu == null)
                     {
                         var gelenkod = 3;
@@ -592,17 +592,17 @@ public sealed partial class DocumentAccountingProjection
 
                     if (cekkodu == null)
                     {
-                        cekkodu = kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, kyo.VerilenCeklerMuhasebeHesabi, "Kod") && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                        cekkodu = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, company.VerilenCeklerMuhasebeHesabi, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                         if (cek.BankaId != null)
                         {
-                            var cekinbankasi = kyn.BankaHesaplari.Where(bank => bank.ID == cek.BankaId).FirstOrDefault();
+                            var cekinbankasi = erp.BankaHesaplari.Where(bank => bank.ID == cek.BankaId).FirstOrDefault();
                             if (cekinbankasi != null)
                             {
-                                cekkodu = kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, cekinbankasi.MuhasebeKoduKesilenCek, "Kod") && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                                cekkodu = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, cekinbankasi.MuhasebeKoduKesilenCek, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                             }
                         }
                         if (cekkodu == null)
-                            cekkodu = kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, kyo.VerilenCeklerMuhasebeHesabi, "Kod") && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                            cekkodu = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, company.VerilenCeklerMuhasebeHesabi, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                     }
                     satirAciklama = satirAciklama + " " + kartvesiraadi;
 
@@ -644,31 +644,31 @@ public sealed partial class DocumentAccountingProjection
 
                 var carimuhasebekodu = customer.MuhasebeKodu;
                 var kartvesiraadi = customer.Adi + "," + customer.Kodu;
-                var muhasebeid = kyn.MuhasebeHesapPlani.Where(p => p.Id == bordrohareket.MuhasebeHesapId2 && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                var muhasebeid = erp.MuhasebeHesapPlani.Where(p => p.Id == bordrohareket.MuhasebeHesapId2 && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                 if (muhasebeid == null)
-                    muhasebeid = kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, carimuhasebekodu, "Kod") && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
-                var senedinmuhaasebekodu = kyn.MuhasebeHesapPlani.Where(p => p.Id == bordrohareket.MuhasebeHesapId && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                    muhasebeid = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, carimuhasebekodu, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
+                var senedinmuhaasebekodu = erp.MuhasebeHesapPlani.Where(p => p.Id == bordrohareket.MuhasebeHesapId && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                 // Fallbacks apply only to kind 12. For kind 11 the note account comes from
                 // MuhasebeHesapId alone, and without it the note row is added with HesapId 0.
                 if (senedinmuhaasebekodu == null)
                 {
                     if (belgem.Turu == 12)
                     {
-                        // CekSenetTuru 2 uses code 4 and kyo.VerilenSenetlerMuhasebeHesabi; other
-                        // notes use code 2 and kyo.AlinanSenetlerMuhasebeHesabi.
+                        // CekSenetTuru 2 uses code 4 and company.VerilenSenetlerMuhasebeHesabi; other
+                        // notes use code 2 and company.AlinanSenetlerMuhasebeHesabi.
                         if (bordrohareket.CekSenetTuru == 2)
                         {
                             var gelenkod = 4;
                             senedinmuhaasebekodu = OzelBaglantiKoduGetirCekSenet(gelenkod, belgem.Tarih.Value, senet.DovizTuru ?? 1, senet.ProjeId ?? 0);
                             if (senedinmuhaasebekodu == null)
-                                senedinmuhaasebekodu = kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, kyo.VerilenSenetlerMuhasebeHesabi, "Kod") && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                                senedinmuhaasebekodu = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, company.VerilenSenetlerMuhasebeHesabi, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                         }
                         else
                         {
                             var gelenkod = 2;
                             senedinmuhaasebekodu = OzelBaglantiKoduGetirCekSenet(gelenkod, belgem.Tarih.Value, senet.DovizTuru ?? 1, senet.ProjeId ?? 0);
                             if (senedinmuhaasebekodu == null)
-                                senedinmuhaasebekodu = kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, kyo.AlinanSenetlerMuhasebeHesabi, "Kod") && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                                senedinmuhaasebekodu = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, company.AlinanSenetlerMuhasebeHesabi, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                         }
                     }
 
@@ -731,10 +731,10 @@ public sealed partial class DocumentAccountingProjection
                 {
                     var carimuhasebekodu = customer.MuhasebeKodu;
                     var kartvesiraadi = customer.Adi + "," + customer.Kodu + " Cari Hesabına " + senet.No + " Senedin İadesi ";
-                    var muhasebeid = kyn.MuhasebeHesapPlani.Where(p => p.Id == bordrohareket.MuhasebeHesapId2 && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                    var muhasebeid = erp.MuhasebeHesapPlani.Where(p => p.Id == bordrohareket.MuhasebeHesapId2 && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                     if (muhasebeid == null)
-                        muhasebeid = kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, carimuhasebekodu, "Kod") && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
-                    var senedinmuhaasebekodu = kyn.MuhasebeHesapPlani.Where(p => p.Id == bordrohareket.MuhasebeHesapId && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                        muhasebeid = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, carimuhasebekodu, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
+                    var senedinmuhaasebekodu = erp.MuhasebeHesapPlani.Where(p => p.Id == bordrohareket.MuhasebeHesapId && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                     if (senedinmuhaasebekodu == null)
                     {
                         var gelenkod = 2;
@@ -742,7 +742,7 @@ public sealed partial class DocumentAccountingProjection
                     }
 
                     if (senedinmuhaasebekodu == null)
-                        senedinmuhaasebekodu = kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, kyo.AlinanSenetlerMuhasebeHesabi, "Kod") && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                        senedinmuhaasebekodu = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, company.AlinanSenetlerMuhasebeHesabi, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                     satirAciklama = satirAciklama + " " + kartvesiraadi;
 
 
@@ -779,10 +779,10 @@ public sealed partial class DocumentAccountingProjection
                 {
                     var bankamuhasebe = banka.MuhasebeKoduSenet;
                     var kartvesiraadi = banka.HesapAdi + ",Hesabına " + senet.No + " Senedin Tahsile Çıkışı ";
-                    var muhasebeid = kyn.MuhasebeHesapPlani.Where(p => p.Id == bordrohareket.MuhasebeHesapId2 && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                    var muhasebeid = erp.MuhasebeHesapPlani.Where(p => p.Id == bordrohareket.MuhasebeHesapId2 && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                     if (muhasebeid == null)
-                        muhasebeid = kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, bankamuhasebe, "Kod") && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
-                    var senedinmuhaasebekodu = kyn.MuhasebeHesapPlani.Where(p => p.Id == bordrohareket.MuhasebeHesapId && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                        muhasebeid = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, bankamuhasebe, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
+                    var senedinmuhaasebekodu = erp.MuhasebeHesapPlani.Where(p => p.Id == bordrohareket.MuhasebeHesapId && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                     if (senedinmuhaasebekodu == null)
                     {
                         var gelenkod = 2;
@@ -790,7 +790,7 @@ public sealed partial class DocumentAccountingProjection
                     }
 
                     if (senedinmuhaasebekodu == null)
-                        senedinmuhaasebekodu = kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, kyo.AlinanSenetlerMuhasebeHesabi, "Kod") && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                        senedinmuhaasebekodu = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, company.AlinanSenetlerMuhasebeHesabi, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                     satirAciklama = satirAciklama + " " + kartvesiraadi;
 
 
@@ -829,12 +829,12 @@ public sealed partial class DocumentAccountingProjection
                     var bankamuhasebe = banka2.MuhasebeKoduNakit;
                     var bankatlhesabi = banka2.MuhasebeKoduSenet;
                     var kartvesiraadi = banka2.HesapAdi + ",Hesabına " + senet.No + " Senedin Bankada Tahsili ";
-                    var muhasebeid = kyn.MuhasebeHesapPlani.Where(p => p.Id == bordrohareket.MuhasebeHesapId2 && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                    var muhasebeid = erp.MuhasebeHesapPlani.Where(p => p.Id == bordrohareket.MuhasebeHesapId2 && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                     if (muhasebeid == null)
-                        muhasebeid = kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, bankamuhasebe, "Kod") && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
-                    var senedinmuhaasebekodu = kyn.MuhasebeHesapPlani.Where(p => p.Id == bordrohareket.MuhasebeHesapId && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                        muhasebeid = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, bankamuhasebe, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
+                    var senedinmuhaasebekodu = erp.MuhasebeHesapPlani.Where(p => p.Id == bordrohareket.MuhasebeHesapId && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                     if (senedinmuhaasebekodu == null)
-                        senedinmuhaasebekodu = kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, bankatlhesabi, "Kod") && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                        senedinmuhaasebekodu = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, bankatlhesabi, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                     satirAciklama = satirAciklama + " " + kartvesiraadi;
 
 
@@ -867,7 +867,7 @@ public sealed partial class DocumentAccountingProjection
                 }
 
                 // Operation 5 credits the bank row and debits the note row. The note row goes to
-                // kyo.KarsiliksizSenetlerMuhasebeHesabi unless the movement names an account.
+                // company.KarsiliksizSenetlerMuhasebeHesabi unless the movement names an account.
                 if (belgem.IslemBordroTuru == 5)
                 {
                     var bankamuhasebe = "";
@@ -885,23 +885,23 @@ public sealed partial class DocumentAccountingProjection
                     }
                     catch { }
 
-                    var muhasebeid = kyn.MuhasebeHesapPlani.Where(p => p.Id == bordrohareket.MuhasebeHesapId2 && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                    var muhasebeid = erp.MuhasebeHesapPlani.Where(p => p.Id == bordrohareket.MuhasebeHesapId2 && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                     if (muhasebeid == null)
-                        muhasebeid = kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, bankamuhasebe, "Kod") && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                        muhasebeid = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, bankamuhasebe, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                     // The last fallback for the bank row is the MuhasebeKoduSenet of the bank the
                     // note was sent to for collection.
                     if (muhasebeid == null)
                     {
-                        var bound = kyn.BankaHesaplari.Where(bnk => bnk.ID == senet.TahsileCikilanBankaHesapId).FirstOrDefault();
+                        var bound = erp.BankaHesaplari.Where(bnk => bnk.ID == senet.TahsileCikilanBankaHesapId).FirstOrDefault();
                         if (bound != null)
                         {
-                            muhasebeid = kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, bound.MuhasebeKoduSenet, "Kod") && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                            muhasebeid = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, bound.MuhasebeKoduSenet, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                         }
                     }
 
-                    var senedinmuhaasebekodu = kyn.MuhasebeHesapPlani.Where(p => p.Id == bordrohareket.MuhasebeHesapId && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                    var senedinmuhaasebekodu = erp.MuhasebeHesapPlani.Where(p => p.Id == bordrohareket.MuhasebeHesapId && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                     if (senedinmuhaasebekodu == null)
-                        senedinmuhaasebekodu = kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, kyo.KarsiliksizSenetlerMuhasebeHesabi, "Kod") && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                        senedinmuhaasebekodu = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, company.KarsiliksizSenetlerMuhasebeHesabi, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                     satirAciklama = satirAciklama + " " + kartvesiraadi;
 
 
@@ -933,7 +933,7 @@ public sealed partial class DocumentAccountingProjection
 
 
                 // Operation 6 credits the bank row and debits the note account through the
-                // received-notes chain: code 2, then kyo.AlinanSenetlerMuhasebeHesabi.
+                // received-notes chain: code 2, then company.AlinanSenetlerMuhasebeHesabi.
                 if (belgem.IslemBordroTuru == 6)
                 {
                     var bankamuhasebe = "";
@@ -949,10 +949,10 @@ public sealed partial class DocumentAccountingProjection
                     }
                     catch { }
 
-                    var muhasebeid = kyn.MuhasebeHesapPlani.Where(p => p.Id == bordrohareket.MuhasebeHesapId2 && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                    var muhasebeid = erp.MuhasebeHesapPlani.Where(p => p.Id == bordrohareket.MuhasebeHesapId2 && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                     if (muhasebeid == null)
-                        muhasebeid = kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, bankamuhasebe, "Kod") && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
-                    var senedinmuhaasebekodu = kyn.MuhasebeHesapPlani.Where(p => p.Id == bordrohareket.MuhasebeHesapId && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                        muhasebeid = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, bankamuhasebe, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
+                    var senedinmuhaasebekodu = erp.MuhasebeHesapPlani.Where(p => p.Id == bordrohareket.MuhasebeHesapId && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                     if (senedinmuhaasebekodu == null)
                     {
                         var gelenkod = 2;
@@ -960,7 +960,7 @@ public sealed partial class DocumentAccountingProjection
                     }
 
                     if (senedinmuhaasebekodu == null)
-                        senedinmuhaasebekodu = kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, kyo.AlinanSenetlerMuhasebeHesabi, "Kod") && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                        senedinmuhaasebekodu = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, company.AlinanSenetlerMuhasebeHesabi, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                     satirAciklama = satirAciklama + " " + kartvesiraadi;
 
                     Hesapid = 0; Hesapkodu = ""; Hesapadi = "";
@@ -991,10 +991,10 @@ public sealed partial class DocumentAccountingProjection
                 {
                     var carimuhasebekodu = customer.MuhasebeKodu;
                     var kartvesiraadi = customer.Adi + "," + customer.Kodu + " Cari Hesabından " + senet.No + " Numaralı Ciro Senedin İadesi ";
-                    var muhasebeid = kyn.MuhasebeHesapPlani.Where(p => p.Id == bordrohareket.MuhasebeHesapId2 && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                    var muhasebeid = erp.MuhasebeHesapPlani.Where(p => p.Id == bordrohareket.MuhasebeHesapId2 && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                     if (muhasebeid == null)
-                        muhasebeid = kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, carimuhasebekodu, "Kod") && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
-                    var senedinmuhaasebekodu = kyn.MuhasebeHesapPlani.Where(p => p.Id == bordrohareket.MuhasebeHesapId && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                        muhasebeid = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, carimuhasebekodu, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
+                    var senedinmuhaasebekodu = erp.MuhasebeHesapPlani.Where(p => p.Id == bordrohareket.MuhasebeHesapId && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                     if (senedinmuhaasebekodu == null)
                     {
                         var gelenkod = 2;
@@ -1002,7 +1002,7 @@ public sealed partial class DocumentAccountingProjection
                     }
 
                     if (senedinmuhaasebekodu == null)
-                        senedinmuhaasebekodu = kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, kyo.AlinanSenetlerMuhasebeHesabi, "Kod") && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                        senedinmuhaasebekodu = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, company.AlinanSenetlerMuhasebeHesabi, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                     satirAciklama = satirAciklama + " " + kartvesiraadi;
 
                     Hesapid = 0; Hesapkodu = ""; Hesapadi = "";
@@ -1038,24 +1038,24 @@ public sealed partial class DocumentAccountingProjection
                 {
                     var carimuhasebekodu = customer.MuhasebeKodu;
                     var kartvesiraadi = customer.Adi + "," + customer.Kodu + " Cari Hesabına " + senet.No + " Senedin İadesi ";
-                    var muhasebeid = kyn.MuhasebeHesapPlani.Where(p => p.Id == bordrohareket.MuhasebeHesapId2 && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                    var muhasebeid = erp.MuhasebeHesapPlani.Where(p => p.Id == bordrohareket.MuhasebeHesapId2 && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                     if (muhasebeid == null)
-                        muhasebeid = kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, carimuhasebekodu, "Kod") && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                        muhasebeid = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, carimuhasebekodu, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                     var bankamuhasebe = "";
                     try
                     {
                         bankamuhasebe = banka.MuhasebeKoduSenet;
                     }
                     catch { }
-                    var senedinmuhaasebekodu = kyn.MuhasebeHesapPlani.Where(p => p.Id == bordrohareket.MuhasebeHesapId && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                    var senedinmuhaasebekodu = erp.MuhasebeHesapPlani.Where(p => p.Id == bordrohareket.MuhasebeHesapId && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                     if (senedinmuhaasebekodu == null)
-                        senedinmuhaasebekodu = kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, bankamuhasebe, "Kod") && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                        senedinmuhaasebekodu = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, bankamuhasebe, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                     if (senedinmuhaasebekodu == null)
                     {
-                        var bound = kyn.BankaHesaplari.Where(bnk => bnk.ID == senet.TahsileCikilanBankaHesapId).FirstOrDefault();
+                        var bound = erp.BankaHesaplari.Where(bnk => bnk.ID == senet.TahsileCikilanBankaHesapId).FirstOrDefault();
                         if (bound != null)
                         {
-                            senedinmuhaasebekodu = kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, bound.MuhasebeKoduSenet, "Kod") && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                            senedinmuhaasebekodu = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, bound.MuhasebeKoduSenet, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                         }
                     }
                     satirAciklama = satirAciklama + " " + kartvesiraadi;

@@ -14,16 +14,16 @@ namespace BrivoVel.Application.AccountingCodes
                 return;
             }
 
-            var hareketler = kyn.BankaHareketleri
+            var hareketler = erp.BankaHareketleri
                 .Where(h => h.BankaFisId == belgem.ID)
                 .ToList();
-            var kurFarkiKariHesap = kyn.MuhasebeHesapPlani
-                .Where(p => StringEqual(p.Kod, kyo.KurFarkiKariMuhasebeHesabi, nameof(p.Kod)) &&
-                            StringEqual(p.SirketKodu, kyo.SirketKodu, nameof(p.SirketKodu)))
+            var kurFarkiKariHesap = erp.MuhasebeHesapPlani
+                .Where(p => StringEqual(p.Kod, company.KurFarkiKariMuhasebeHesabi, nameof(p.Kod)) &&
+                            StringEqual(p.SirketKodu, company.SirketKodu, nameof(p.SirketKodu)))
                 .FirstOrDefault();
-            var kurFarkiZarariHesap = kyn.MuhasebeHesapPlani
-                .Where(p => StringEqual(p.Kod, kyo.KurFarkiZarariMuhasebeHesabi, nameof(p.Kod)) &&
-                            StringEqual(p.SirketKodu, kyo.SirketKodu, nameof(p.SirketKodu)))
+            var kurFarkiZarariHesap = erp.MuhasebeHesapPlani
+                .Where(p => StringEqual(p.Kod, company.KurFarkiZarariMuhasebeHesabi, nameof(p.Kod)) &&
+                            StringEqual(p.SirketKodu, company.SirketKodu, nameof(p.SirketKodu)))
                 .FirstOrDefault();
             // Both accounts are required before any movement is read, even if only one direction
             // occurs.
@@ -44,21 +44,21 @@ namespace BrivoVel.Application.AccountingCodes
                     continue;
                 }
 
-                var banka = kyn.BankaHesaplari.FirstOrDefault(b => b.ID == hareket.BankaId);
+                var banka = erp.BankaHesaplari.FirstOrDefault(b => b.ID == hareket.BankaId);
                 MuhasebeHesapPlani planbanka = null;
                 // A positive account id on the movement takes priority. Otherwise the bank's cash
                 // code is matched within the same company.
                 if (hareket.MuhasebeHesapId.HasValue && hareket.MuhasebeHesapId.Value > 0)
                 {
                     int hesapId = hareket.MuhasebeHesapId.Value;
-                    planbanka = kyn.MuhasebeHesapPlani.FirstOrDefault(p => p.Id == hesapId);
+                    planbanka = erp.MuhasebeHesapPlani.FirstOrDefault(p => p.Id == hesapId);
                 }
                 if (planbanka == null && banka != null && !string.IsNullOrWhiteSpace(banka.MuhasebeKoduNakit))
                 {
                     string kod = banka.MuhasebeKoduNakit;
-                    planbanka = kyn.MuhasebeHesapPlani
+                    planbanka = erp.MuhasebeHesapPlani
                         .Where(p => StringEqual(p.Kod, kod, nameof(p.Kod)) &&
-                                    StringEqual(p.SirketKodu, kyo.SirketKodu, nameof(p.SirketKodu)))
+                                    StringEqual(p.SirketKodu, company.SirketKodu, nameof(p.SirketKodu)))
                         .FirstOrDefault();
                 }
                 // One unresolved bank account stops the whole voucher, and nothing is saved.

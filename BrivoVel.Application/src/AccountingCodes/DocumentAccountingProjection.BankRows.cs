@@ -13,7 +13,7 @@ namespace BrivoVel.Application.AccountingCodes
         /// </summary>
         internal List<DocumentAccountingRow> Bank(int Gelenbelgeıd)
         {
-            BankaFisleri belgem = kyn.BankaFisleri.Where(bankaislem => bankaislem.ID == Gelenbelgeıd).FirstOrDefault();
+            BankaFisleri belgem = erp.BankaFisleri.Where(bankaislem => bankaislem.ID == Gelenbelgeıd).FirstOrDefault();
             // A null posted flag counts as not posted.
             if ((belgem.Muhasebelesti ?? false))
             {
@@ -24,7 +24,7 @@ namespace BrivoVel.Application.AccountingCodes
 
             // The filter is deferred. Every foreach below, and the inner query for type 7, runs it
             // again. All branches therefore see the same movements of this voucher.
-            IEnumerable<BankaHareketleri> bankahareketleri5 = kyn.BankaHareketleri
+            IEnumerable<BankaHareketleri> bankahareketleri5 = erp.BankaHareketleri
             .Where(b => b.BankaFisId == belgem.ID);
 
             List<DocumentAccountingRow> vhareketler = new List<DocumentAccountingRow>();
@@ -41,9 +41,9 @@ namespace BrivoVel.Application.AccountingCodes
             foreach (BankaHareketleri bahkahareket in bankahareketleri5)
             {
 
-                Cari carim = kyn.Cariler.Where(cari => cari.CariId == bahkahareket.CariId).FirstOrDefault();
-                BankaHesaplari bank47 = kyn.BankaHesaplari.Where(bank => bank.ID == bahkahareket.BankaId).FirstOrDefault();
-                Dovizturleri dovtur = kyn.Dovizturleri.Where(dov => dov.DovizTuru == (int?)bahkahareket.DovizTuru).FirstOrDefault();
+                Cari carim = erp.Cariler.Where(cari => cari.CariId == bahkahareket.CariId).FirstOrDefault();
+                BankaHesaplari bank47 = erp.BankaHesaplari.Where(bank => bank.ID == bahkahareket.BankaId).FirstOrDefault();
+                Dovizturleri dovtur = erp.Dovizturleri.Where(dov => dov.DovizTuru == (int?)bahkahareket.DovizTuru).FirstOrDefault();
 
                 // These fields are declared outside the loop and reused by every row. They are
                 // cleared for each movement so that an account found for one movement never
@@ -77,17 +77,17 @@ namespace BrivoVel.Application.AccountingCodes
                     // The account is resolved in two steps. The movement's own MuhasebeHesapId
                     // comes first, and the bank's cash code is the fallback. Both lookups are
                     // limited to the current company's SirketKodu.
-                    MuhasebeHesapPlani mhsip = kyn.MuhasebeHesapPlani.Where(p => p.Id == bahkahareket.MuhasebeHesapId && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                    MuhasebeHesapPlani mhsip = erp.MuhasebeHesapPlani.Where(p => p.Id == bahkahareket.MuhasebeHesapId && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                     if (mhsip == null)
                     {
-                        mhsip = kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, banka47muhasebekodu, "Kod") && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                        mhsip = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, banka47muhasebekodu, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                     }
                     // The counter account uses MuhasebeHesapId2 first. If that finds nothing, it
                     // falls back to the current account's MuhasebeKodu.
-                    MuhasebeHesapPlani mhs242621 = kyn.MuhasebeHesapPlani.Where(p => p.Id == bahkahareket.MuhasebeHesapId2 && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                    MuhasebeHesapPlani mhs242621 = erp.MuhasebeHesapPlani.Where(p => p.Id == bahkahareket.MuhasebeHesapId2 && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                     if (mhs242621 == null && carim != null)
                     {
-                        mhs242621 = kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, carim.MuhasebeKodu, "Kod") && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                        mhs242621 = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, carim.MuhasebeKodu, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                     }
 
 
@@ -109,7 +109,7 @@ namespace BrivoVel.Application.AccountingCodes
                     }
                     // This reads the account again by the Id chosen above. When no account was
                     // found, the catch leaves the code and name empty.
-                    MuhasebeHesapPlani mhs2434 = kyn.MuhasebeHesapPlani.Where(p => p.Id == HesapId).FirstOrDefault();
+                    MuhasebeHesapPlani mhs2434 = erp.MuhasebeHesapPlani.Where(p => p.Id == HesapId).FirstOrDefault();
                     try { HesapKodu = mhs2434.Kod; HesapAdi = mhs2434.Adi; } catch { }
 
                     vhareketler.Add(new DocumentAccountingRow
@@ -198,11 +198,11 @@ namespace BrivoVel.Application.AccountingCodes
                         string bankamasrafmuhasebekodu = "";
                         try { bankamasrafmuhasebekodu = bank47.MuhasebeKoduMasraf; } catch { }
 
-                        MuhasebeHesapPlani masrafHesap = kyn.MuhasebeHesapPlani.Where(p => p.Id == bahkahareket.MuhasebeHesapId3 && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                        MuhasebeHesapPlani masrafHesap = erp.MuhasebeHesapPlani.Where(p => p.Id == bahkahareket.MuhasebeHesapId3 && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                         // The bank's expense code is tried only when the bank has one.
                         if (masrafHesap == null && !string.IsNullOrEmpty(bankamasrafmuhasebekodu))
                         {
-                            masrafHesap = kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, bankamasrafmuhasebekodu, "Kod") && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                            masrafHesap = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, bankamasrafmuhasebekodu, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                         }
 
                         HesapId = 0;
@@ -276,8 +276,8 @@ namespace BrivoVel.Application.AccountingCodes
                     decimal vBorc = 0.0m;
                     decimal vAlacak = 0.0m;
 
-                    BankaHesaplari bank47 = kyn.BankaHesaplari.Where(bank => bank.ID == bahkahareket.BankaId).FirstOrDefault();
-                    Dovizturleri dovtur = kyn.Dovizturleri.Where(dov => dov.DovizTuru == (int?)bahkahareket.DovizTuru).FirstOrDefault();
+                    BankaHesaplari bank47 = erp.BankaHesaplari.Where(bank => bank.ID == bahkahareket.BankaId).FirstOrDefault();
+                    Dovizturleri dovtur = erp.Dovizturleri.Where(dov => dov.DovizTuru == (int?)bahkahareket.DovizTuru).FirstOrDefault();
 
                     string banka47muhasebekodu = "";
 
@@ -307,10 +307,10 @@ namespace BrivoVel.Application.AccountingCodes
                     }
                     catch { }
                     vAciklamam = vAciklamam + bank47.HesapAdi + "," + bank47.HesapKodu + " Virmanı ";
-                    MuhasebeHesapPlani mhsip = kyn.MuhasebeHesapPlani.Where(p => p.Id == bahkahareket.MuhasebeHesapId && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                    MuhasebeHesapPlani mhsip = erp.MuhasebeHesapPlani.Where(p => p.Id == bahkahareket.MuhasebeHesapId && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                     if (mhsip == null)
                     {
-                        mhsip = kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, banka47muhasebekodu, "Kod") && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                        mhsip = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, banka47muhasebekodu, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                     }
                     HesapId = 0;
                     HesapKodu = "";
@@ -359,7 +359,7 @@ namespace BrivoVel.Application.AccountingCodes
                     decimal vBorc = 0.0m;
                     decimal vAlacak = 0.0m;
 
-                    BankaHesaplari bank47 = kyn.BankaHesaplari.Where(bank => bank.ID == bahkahareket.BankaId).FirstOrDefault();
+                    BankaHesaplari bank47 = erp.BankaHesaplari.Where(bank => bank.ID == bahkahareket.BankaId).FirstOrDefault();
 
 
 
@@ -388,12 +388,12 @@ namespace BrivoVel.Application.AccountingCodes
                     }
                     catch { }
                     vAciklam = vAciklam + bank47.HesapAdi + "," + bank47.HesapKodu + " Visa Bloke Çözümü ";
-                    MuhasebeHesapPlani mhsip = kyn.MuhasebeHesapPlani.Where(p => p.Id == bahkahareket.MuhasebeHesapId && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                    MuhasebeHesapPlani mhsip = erp.MuhasebeHesapPlani.Where(p => p.Id == bahkahareket.MuhasebeHesapId && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                     if (mhsip == null)
                     {
-                        mhsip = kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, banka47muhasebekodu, "Kod") && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                        mhsip = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, banka47muhasebekodu, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                     }
-                    Dovizturleri dovtur = kyn.Dovizturleri.Where(dov => dov.DovizTuru == (int?)bahkahareket.DovizTuru).FirstOrDefault();
+                    Dovizturleri dovtur = erp.Dovizturleri.Where(dov => dov.DovizTuru == (int?)bahkahareket.DovizTuru).FirstOrDefault();
                     HesapId = 0;
                     HesapKodu = "";
                     HesapAdi = "";
@@ -461,10 +461,10 @@ namespace BrivoVel.Application.AccountingCodes
                         {
                             // The commission account comes from MuhasebeHesapId2, with the bank's
                             // MuhasebeKoduMasraf as the fallback.
-                            MuhasebeHesapPlani msrhsip = kyn.MuhasebeHesapPlani.Where(p => p.Id == bahkahareket.MuhasebeHesapId2 && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                            MuhasebeHesapPlani msrhsip = erp.MuhasebeHesapPlani.Where(p => p.Id == bahkahareket.MuhasebeHesapId2 && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                             if (msrhsip == null)
                             {
-                                msrhsip = kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, banka47muhasebekodumasraf, "Kod") && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                                msrhsip = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, banka47muhasebekodumasraf, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                             }
                             HesapId = 0;
                             HesapKodu = "";
@@ -502,7 +502,7 @@ namespace BrivoVel.Application.AccountingCodes
             if (belgem.Turu == 10)
             {
                 string vAcikla = "";
-                if (kyo.KrediMuhasebelestirmesiBasitUsulolsun ?? false)
+                if (company.KrediMuhasebelestirmesiBasitUsulolsun ?? false)
                 {
                     decimal vborcfaiz = 0.0m;
                     decimal vborcfaizdoviz = 0.0m;
@@ -573,9 +573,9 @@ namespace BrivoVel.Application.AccountingCodes
                     bankaBorc = krediAlacak - vborcfaiz;
                     bankaBorcDoviz = krediAlacakDoviz - vborcfaizdoviz;
                     // All three rows use the currency of the bank outflow movement.
-                    Dovizturleri dovtur = kyn.Dovizturleri.Where(d => d.DovizTuru == dovizturuid).FirstOrDefault();
-                    BankaHesaplari bank47 = kyn.BankaHesaplari.Where(bank => bank.ID == bankaid).FirstOrDefault();
-                    Kredi kredi = kyn.Kredi.Where(bank => bank.Id == krediid).FirstOrDefault();
+                    Dovizturleri dovtur = erp.Dovizturleri.Where(d => d.DovizTuru == dovizturuid).FirstOrDefault();
+                    BankaHesaplari bank47 = erp.BankaHesaplari.Where(bank => bank.ID == bankaid).FirstOrDefault();
+                    Kredi kredi = erp.Kredi.Where(bank => bank.Id == krediid).FirstOrDefault();
 
                     string banka47muhasebekodu = "";
                     try
@@ -600,11 +600,11 @@ namespace BrivoVel.Application.AccountingCodes
                     }
                     catch { }
                     vAcikla = vAcikla + bank47.HesapAdi + "," + bank47.HesapKodu + " Hesaptan Kredi Taksidi Ödeme ";
-                    MuhasebeHesapPlani mhsip = kyn.MuhasebeHesapPlani.Where(p => p.Id == serbestmuhasebeIdBanka && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                    MuhasebeHesapPlani mhsip = erp.MuhasebeHesapPlani.Where(p => p.Id == serbestmuhasebeIdBanka && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
 
                     if (mhsip == null)
                     {
-                        mhsip = kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, banka47muhasebekodu, "Kod") && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                        mhsip = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, banka47muhasebekodu, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                     }
                     HesapId = 0;
                     HesapKodu = "";
@@ -638,16 +638,16 @@ namespace BrivoVel.Application.AccountingCodes
                     HesapAdi = "";
                     // The fallback for the interest account comes from the loan's interest service
                     // card, through its MuhasebeHesapAlis code.
-                    Malzeme fizmt = kredi == null ? null : kyn.Malzemeler.Where(bank => bank.MalzemeId == (int?)kredi.HizmetKartiIdFaiz).FirstOrDefault();
+                    Malzeme fizmt = kredi == null ? null : erp.Malzemeler.Where(bank => bank.MalzemeId == (int?)kredi.HizmetKartiIdFaiz).FirstOrDefault();
                     banka47muhasebekodu = "";
                     try { banka47muhasebekodu = fizmt.MuhasebeHesapAlis; } catch { }
                     // From here on the description is replaced, not appended, so each of the last
                     // two rows gets its own text.
                     vAcikla = bank47.HesapAdi + "," + bank47.HesapKodu + " Hesaptan Kredi Taksidi Ödeme Faiz Gider";
-                    mhsip = kyn.MuhasebeHesapPlani.Where(p => p.Id == serbestmuhasebeIdFaiz && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                    mhsip = erp.MuhasebeHesapPlani.Where(p => p.Id == serbestmuhasebeIdFaiz && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                     if (mhsip == null)
                     {
-                        mhsip = kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, banka47muhasebekodu, "Kod") && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                        mhsip = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, banka47muhasebekodu, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                     }
                     HesapId = 0;
                     HesapKodu = "";
@@ -679,7 +679,7 @@ namespace BrivoVel.Application.AccountingCodes
                     HesapAdi = "";
                     // The principal row uses the bank account of the principal movement, which can
                     // differ from the paying bank account used above.
-                    bank47 = kyn.BankaHesaplari.Where(bank => bank.ID == kredibankaid).FirstOrDefault();
+                    bank47 = erp.BankaHesaplari.Where(bank => bank.ID == kredibankaid).FirstOrDefault();
                     banka47muhasebekodu = "";
                     try
                     {
@@ -703,10 +703,10 @@ namespace BrivoVel.Application.AccountingCodes
                     }
                     catch { }
                     vAcikla = bank47.HesapAdi + "," + bank47.HesapKodu + " Hesaptan Kredi Taksidi Ödeme Ana Para";
-                    mhsip = kyn.MuhasebeHesapPlani.Where(p => p.Id == serbestmuhasebeIdKredi && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                    mhsip = erp.MuhasebeHesapPlani.Where(p => p.Id == serbestmuhasebeIdKredi && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                     if (mhsip == null)
                     {
-                        mhsip = kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, banka47muhasebekodu, "Kod") && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                        mhsip = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, banka47muhasebekodu, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                     }
                     HesapId = 0;
                     HesapKodu = "";
@@ -747,7 +747,7 @@ namespace BrivoVel.Application.AccountingCodes
                         HesapAdi = "";
                         decimal vBorc = 0.0m;
                         decimal vAlacak = 0.0m;
-                        BankaHesaplari bank47 = kyn.BankaHesaplari.Where(bank => bank.ID == bahkahareket.BankaId).FirstOrDefault();
+                        BankaHesaplari bank47 = erp.BankaHesaplari.Where(bank => bank.ID == bahkahareket.BankaId).FirstOrDefault();
                         string banka47muhasebekodu = "";
                         try
                         {
@@ -771,13 +771,13 @@ namespace BrivoVel.Application.AccountingCodes
                         }
                         catch { }
                         vAcikla = vAcikla + bank47.HesapAdi + "," + bank47.HesapKodu + " Hesaptan Kredi Taksidi Ödeme ";
-                        MuhasebeHesapPlani mhsip = kyn.MuhasebeHesapPlani.Where(p => p.Id == bahkahareket.MuhasebeHesapId && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                        MuhasebeHesapPlani mhsip = erp.MuhasebeHesapPlani.Where(p => p.Id == bahkahareket.MuhasebeHesapId && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                         if (mhsip == null)
                         {
-                            mhsip = kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, banka47muhasebekodu, "Kod") && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                            mhsip = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, banka47muhasebekodu, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                         }
 
-                        Dovizturleri dovtur = kyn.Dovizturleri.Where(dov => dov.DovizTuru == (int?)bahkahareket.DovizTuru).FirstOrDefault();
+                        Dovizturleri dovtur = erp.Dovizturleri.Where(dov => dov.DovizTuru == (int?)bahkahareket.DovizTuru).FirstOrDefault();
                         HesapId = 0;
                         HesapKodu = "";
                         HesapAdi = "";
@@ -828,7 +828,7 @@ namespace BrivoVel.Application.AccountingCodes
                     decimal vBorc = 0.0m;
                     decimal vAlacak = 0.0m;
 
-                    BankaHesaplari bank47 = kyn.BankaHesaplari.Where(bank => bank.ID == bahkahareket.BankaId).FirstOrDefault();
+                    BankaHesaplari bank47 = erp.BankaHesaplari.Where(bank => bank.ID == bahkahareket.BankaId).FirstOrDefault();
                     string banka47muhasebekodu = "";
                     try
                     {
@@ -852,12 +852,12 @@ namespace BrivoVel.Application.AccountingCodes
                     }
                     catch { }
                     vhak = vhak + bank47.HesapAdi + "," + bank47.HesapKodu + " İşlem Fişi ";
-                    MuhasebeHesapPlani mhsip = kyn.MuhasebeHesapPlani.Where(p => p.Id == bahkahareket.MuhasebeHesapId && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                    MuhasebeHesapPlani mhsip = erp.MuhasebeHesapPlani.Where(p => p.Id == bahkahareket.MuhasebeHesapId && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                     if (mhsip == null)
                     {
-                        mhsip = kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, banka47muhasebekodu, "Kod") && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                        mhsip = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, banka47muhasebekodu, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                     }
-                    Dovizturleri dovtur = kyn.Dovizturleri.Where(dov => dov.DovizTuru == (int?)bahkahareket.DovizTuru).FirstOrDefault();
+                    Dovizturleri dovtur = erp.Dovizturleri.Where(dov => dov.DovizTuru == (int?)bahkahareket.DovizTuru).FirstOrDefault();
                     HesapId = 0;
                     HesapKodu = "";
                     HesapAdi = "";
@@ -887,12 +887,12 @@ namespace BrivoVel.Application.AccountingCodes
                         ProjeKoduId = bahkahareket.ProjeId
                     });
 
-                    MuhasebeHesapPlani mhsip24622 = kyn.MuhasebeHesapPlani.Where(p => p.Id == bahkahareket.MuhasebeHesapId2 && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                    MuhasebeHesapPlani mhsip24622 = erp.MuhasebeHesapPlani.Where(p => p.Id == bahkahareket.MuhasebeHesapId2 && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                     if (mhsip24622 == null)
                     {
                         // The fallback reads IslemFisiMuhasebeHesapId by Id alone, without the
                         // company filter.
-                        mhsip24622 = kyn.MuhasebeHesapPlani.Where(p => p.Id == bahkahareket.IslemFisiMuhasebeHesapId).FirstOrDefault();
+                        mhsip24622 = erp.MuhasebeHesapPlani.Where(p => p.Id == bahkahareket.IslemFisiMuhasebeHesapId).FirstOrDefault();
                     }
                     HesapId = 0;
                     HesapKodu = "";
@@ -947,7 +947,7 @@ namespace BrivoVel.Application.AccountingCodes
                     BankaHesaplari bank47 = null; Dovizturleri dovtur = null; MuhasebeHesapPlani msrmerk = null;
                     if (bahkahareket.HareketModul == 7)
                     {
-                        bank47 = kyn.BankaHesaplari.Where(bank => bank.ID == bahkahareket.BankaId).FirstOrDefault();
+                        bank47 = erp.BankaHesaplari.Where(bank => bank.ID == bahkahareket.BankaId).FirstOrDefault();
                         string banka47muhasebekodu = "";
                         try
                         {
@@ -972,12 +972,12 @@ namespace BrivoVel.Application.AccountingCodes
                         catch { }
                         vfisaciklama = vfisaciklama + bank47.HesapAdi + "," + bank47.HesapKodu + " Hesaptan Kredi Kartı Ödeme ";
 
-                        msrmerk = kyn.MuhasebeHesapPlani.Where(p => p.Id == bahkahareket.MuhasebeHesapId && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                        msrmerk = erp.MuhasebeHesapPlani.Where(p => p.Id == bahkahareket.MuhasebeHesapId && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                         if (msrmerk == null)
                         {
-                            msrmerk = kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, banka47muhasebekodu, "Kod") && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                            msrmerk = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, banka47muhasebekodu, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                         }
-                        dovtur = kyn.Dovizturleri.Where(dov => dov.DovizTuru == (int?)bahkahareket.DovizTuru).FirstOrDefault();
+                        dovtur = erp.Dovizturleri.Where(dov => dov.DovizTuru == (int?)bahkahareket.DovizTuru).FirstOrDefault();
                         HesapId = 0;
                         HesapKodu = "";
                         HesapAdi = "";

@@ -25,7 +25,7 @@ public sealed partial class DocumentAccountingProjection
         try
         {
             
-            var belgem = kyn.BankaFisleri.Where(bankaislem => bankaislem.ID == BelgeId).FirstOrDefault();
+            var belgem = erp.BankaFisleri.Where(bankaislem => bankaislem.ID == BelgeId).FirstOrDefault();
             // A voucher already posted returns at once. A null Muhasebelesti counts as not posted.
             if (belgem.Muhasebelesti == true)
                 return;
@@ -42,7 +42,7 @@ public sealed partial class DocumentAccountingProjection
 
             // The sequence is deferred. Every foreach over harlar, and the Where on it in the Visa
             // branch, reads the movements again.
-            var harlar = kyn.BankaHareketleri.Where(b => b.BankaFisId == belgem.ID);
+            var harlar = erp.BankaHareketleri.Where(b => b.BankaFisId == belgem.ID);
 
             // These six types share one scheme: a bank line, a counterparty line and an optional
             // fee line per movement.
@@ -52,7 +52,7 @@ public sealed partial class DocumentAccountingProjection
                 // This is a company setting. When true, every movement goes into one journal entry
                 // under the voucher date. Otherwise each movement gets its own entry under its own
                 // date.
-                var tekmuh = kyo.BankaFisleriTekFisdeMuhasebelessin;
+                var tekmuh = company.BankaFisleriTekFisdeMuhasebelessin;
                 if (tekmuh == true)
                 {
                     List<MuhasebeFisDetayi> har = new List<MuhasebeFisDetayi>();
@@ -61,16 +61,16 @@ public sealed partial class DocumentAccountingProjection
                     bool hatali = false; ;
                     foreach (var bahkahareket in harlar)
                     {
-                        var carim = kyn.Cariler.Where(cari => cari.CariId == bahkahareket.CariId).FirstOrDefault();
-                        var banka = kyn.BankaHesaplari.Where(bank => bank.ID == bahkahareket.BankaId).FirstOrDefault();
-                        var bankages = kyn.BankaHesaplari.Where(bank => bank.ID == bahkahareket.GirisBankaId).FirstOrDefault();
-                        var pers = kyn.PersonelHareketleri.Where(pers => pers.PersonelId == bahkahareket.PersonelFisHareketId).FirstOrDefault();
+                        var carim = erp.Cariler.Where(cari => cari.CariId == bahkahareket.CariId).FirstOrDefault();
+                        var banka = erp.BankaHesaplari.Where(bank => bank.ID == bahkahareket.BankaId).FirstOrDefault();
+                        var bankages = erp.BankaHesaplari.Where(bank => bank.ID == bahkahareket.GirisBankaId).FirstOrDefault();
+                        var pers = erp.PersonelHareketleri.Where(pers => pers.PersonelId == bahkahareket.PersonelFisHareketId).FirstOrDefault();
                         if (pers != null)
                         {
-                            var peropm = kyn.Personel.Where(personel => personel.PersonelId == pers.PersonelId).FirstOrDefault();
+                            var peropm = erp.Personel.Where(personel => personel.PersonelId == pers.PersonelId).FirstOrDefault();
                         }
-                        var doviztur = kyn.Dovizturleri.Where(dov => dov.DovizTuru == bahkahareket.DovizTuru).FirstOrDefault();
-                        var kasa = kyn.KasaKartlari.Where(kasa => kasa.ID == bahkahareket.KasaId).FirstOrDefault();
+                        var doviztur = erp.Dovizturleri.Where(dov => dov.DovizTuru == bahkahareket.DovizTuru).FirstOrDefault();
+                        var kasa = erp.KasaKartlari.Where(kasa => kasa.ID == bahkahareket.KasaId).FirstOrDefault();
                         string bankamuhasebekodu = banka.MuhasebeKoduNakit;
                         string bankahesap = banka.HesapAdi + "," + banka.HesapKodu;
                         string bankamasrafmuhasebekodu = "";
@@ -84,25 +84,25 @@ public sealed partial class DocumentAccountingProjection
                         // The bank account is the movement's MuhasebeHesapId within this company,
                         // or else the bank card's cash code. HesapTuru is not consulted in this
                         // voucher group.
-                        var serbestmuh = kyn.MuhasebeHesapPlani.Where(p => p.Id == bahkahareket.MuhasebeHesapId && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                        var serbestmuh = erp.MuhasebeHesapPlani.Where(p => p.Id == bahkahareket.MuhasebeHesapId && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                         if (serbestmuh == null)
                         {
-                            serbestmuh = kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, bankamuhasebekodu, "Kod") && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                            serbestmuh = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, bankamuhasebekodu, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                         }
                         // The fee account is MuhasebeHesapId3, or else the bank card's
                         // MuhasebeKoduMasraf.
-                        var serbestmuhmasraf = kyn.MuhasebeHesapPlani.Where(p => p.Id == bahkahareket.MuhasebeHesapId3 && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                        var serbestmuhmasraf = erp.MuhasebeHesapPlani.Where(p => p.Id == bahkahareket.MuhasebeHesapId3 && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                         if (serbestmuhmasraf == null)
                         {
-                            serbestmuhmasraf = kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, bankamasrafmuhasebekodu, "Kod") && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                            serbestmuhmasraf = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, bankamasrafmuhasebekodu, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                         }
                         // The counterparty account is MuhasebeHesapId2, or else the current
                         // account card's MuhasebeKodu. carim is read without a guard, so the
                         // movement's CariId must resolve.
-                        var cari = kyn.MuhasebeHesapPlani.Where(p => p.Id == bahkahareket.MuhasebeHesapId2 && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                        var cari = erp.MuhasebeHesapPlani.Where(p => p.Id == bahkahareket.MuhasebeHesapId2 && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                         if (cari == null)
                         {
-                            cari = kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, carim.MuhasebeKodu, "Kod") && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                            cari = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, carim.MuhasebeKodu, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                         }
                         MuhasebeFisDetayi kod = new MuhasebeFisDetayi();
                         // The counterparty is checked before the bank account, so a movement
@@ -317,16 +317,16 @@ public sealed partial class DocumentAccountingProjection
                     int hatakont = 0;
                     foreach (var bahkahareket in harlar)
                     {
-                        var carim = kyn.Cariler.Where(cari => cari.CariId == bahkahareket.CariId).FirstOrDefault();
-                        var banka = kyn.BankaHesaplari.Where(bank => bank.ID == bahkahareket.BankaId).FirstOrDefault();
-                        var bankages = kyn.BankaHesaplari.Where(bank => bank.ID == bahkahareket.GirisBankaId).FirstOrDefault();
-                        var pers = kyn.PersonelHareketleri.Where(pers => pers.PersonelId == bahkahareket.PersonelFisHareketId).FirstOrDefault();
+                        var carim = erp.Cariler.Where(cari => cari.CariId == bahkahareket.CariId).FirstOrDefault();
+                        var banka = erp.BankaHesaplari.Where(bank => bank.ID == bahkahareket.BankaId).FirstOrDefault();
+                        var bankages = erp.BankaHesaplari.Where(bank => bank.ID == bahkahareket.GirisBankaId).FirstOrDefault();
+                        var pers = erp.PersonelHareketleri.Where(pers => pers.PersonelId == bahkahareket.PersonelFisHareketId).FirstOrDefault();
                         if (pers != null)
                         {
-                            var peropm = kyn.Personel.Where(personel => personel.PersonelId == pers.PersonelId).FirstOrDefault();
+                            var peropm = erp.Personel.Where(personel => personel.PersonelId == pers.PersonelId).FirstOrDefault();
                         }
-                        var doviztur = kyn.Dovizturleri.Where(dov => dov.DovizTuru == bahkahareket.DovizTuru).FirstOrDefault();
-                        var kasa = kyn.KasaKartlari.Where(kasa => kasa.ID == bahkahareket.KasaId).FirstOrDefault();
+                        var doviztur = erp.Dovizturleri.Where(dov => dov.DovizTuru == bahkahareket.DovizTuru).FirstOrDefault();
+                        var kasa = erp.KasaKartlari.Where(kasa => kasa.ID == bahkahareket.KasaId).FirstOrDefault();
                         string bankamuhasebekodu = banka.MuhasebeKoduNakit;
                         string bankahesap = banka.HesapAdi + "," + banka.HesapKodu;
                         string bankamasrafmuhasebekodu = "";
@@ -337,20 +337,20 @@ public sealed partial class DocumentAccountingProjection
                         catch
                         {
                         }
-                        var serbestmuh = kyn.MuhasebeHesapPlani.Where(p => p.Id == bahkahareket.MuhasebeHesapId && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                        var serbestmuh = erp.MuhasebeHesapPlani.Where(p => p.Id == bahkahareket.MuhasebeHesapId && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                         if (serbestmuh == null)
                         {
-                            serbestmuh = kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, bankamuhasebekodu, "Kod") && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                            serbestmuh = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, bankamuhasebekodu, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                         }
-                        var serbestmuhmasraf = kyn.MuhasebeHesapPlani.Where(p => p.Id == bahkahareket.MuhasebeHesapId3 && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                        var serbestmuhmasraf = erp.MuhasebeHesapPlani.Where(p => p.Id == bahkahareket.MuhasebeHesapId3 && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                         if (serbestmuhmasraf == null)
                         {
-                            serbestmuhmasraf = kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, bankamasrafmuhasebekodu, "Kod") && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                            serbestmuhmasraf = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, bankamasrafmuhasebekodu, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                         }
-                        var cari = kyn.MuhasebeHesapPlani.Where(p => p.Id == bahkahareket.MuhasebeHesapId2 && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                        var cari = erp.MuhasebeHesapPlani.Where(p => p.Id == bahkahareket.MuhasebeHesapId2 && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                         if (cari == null)
                         {
-                            cari = kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, carim.MuhasebeKodu, "Kod") && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                            cari = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, carim.MuhasebeKodu, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                         }
                         var har = new List<MuhasebeFisDetayi>();
                         var kod = new MuhasebeFisDetayi();
@@ -376,16 +376,16 @@ public sealed partial class DocumentAccountingProjection
                         // nothing.
                         foreach (var bahkahareket in harlar)
                         {
-                            var carim = kyn.Cariler.Where(cari => cari.CariId == bahkahareket.CariId).FirstOrDefault();
-                            var banka = kyn.BankaHesaplari.Where(bank => bank.ID == bahkahareket.BankaId).FirstOrDefault();
-                            var bankages = kyn.BankaHesaplari.Where(bank => bank.ID == bahkahareket.GirisBankaId).FirstOrDefault();
-                            var pers = kyn.PersonelHareketleri.Where(pers => pers.PersonelId == bahkahareket.PersonelFisHareketId).FirstOrDefault();
+                            var carim = erp.Cariler.Where(cari => cari.CariId == bahkahareket.CariId).FirstOrDefault();
+                            var banka = erp.BankaHesaplari.Where(bank => bank.ID == bahkahareket.BankaId).FirstOrDefault();
+                            var bankages = erp.BankaHesaplari.Where(bank => bank.ID == bahkahareket.GirisBankaId).FirstOrDefault();
+                            var pers = erp.PersonelHareketleri.Where(pers => pers.PersonelId == bahkahareket.PersonelFisHareketId).FirstOrDefault();
                             if (pers != null)
                             {
-                                var peropm = kyn.Personel.Where(personel => personel.PersonelId == pers.PersonelId).FirstOrDefault();
+                                var peropm = erp.Personel.Where(personel => personel.PersonelId == pers.PersonelId).FirstOrDefault();
                             }
-                            var doviztur = kyn.Dovizturleri.Where(dov => dov.DovizTuru == bahkahareket.DovizTuru).FirstOrDefault();
-                            var kasa = kyn.KasaKartlari.Where(kasa => kasa.ID == bahkahareket.KasaId).FirstOrDefault();
+                            var doviztur = erp.Dovizturleri.Where(dov => dov.DovizTuru == bahkahareket.DovizTuru).FirstOrDefault();
+                            var kasa = erp.KasaKartlari.Where(kasa => kasa.ID == bahkahareket.KasaId).FirstOrDefault();
                             string bankamuhasebekodu = banka.MuhasebeKoduNakit;
                             string bankahesap = banka.HesapAdi + "," + banka.HesapKodu;
                             string bankamasrafmuhasebekodu = "";
@@ -396,20 +396,20 @@ public sealed partial class DocumentAccountingProjection
                             catch
                             {
                             }
-                            var serbestmuh = kyn.MuhasebeHesapPlani.Where(p => p.Id == bahkahareket.MuhasebeHesapId && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                            var serbestmuh = erp.MuhasebeHesapPlani.Where(p => p.Id == bahkahareket.MuhasebeHesapId && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                             if (serbestmuh == null)
                             {
-                                serbestmuh = kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, bankamuhasebekodu, "Kod") && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                                serbestmuh = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, bankamuhasebekodu, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                             }
-                            var serbestmuhmasraf = kyn.MuhasebeHesapPlani.Where(p => p.Id == bahkahareket.MuhasebeHesapId3 && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                            var serbestmuhmasraf = erp.MuhasebeHesapPlani.Where(p => p.Id == bahkahareket.MuhasebeHesapId3 && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                             if (serbestmuhmasraf == null)
                             {
-                                serbestmuhmasraf = kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, bankamasrafmuhasebekodu, "Kod") && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                                serbestmuhmasraf = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, bankamasrafmuhasebekodu, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                             }
-                            var cari = kyn.MuhasebeHesapPlani.Where(p => p.Id == bahkahareket.MuhasebeHesapId2 && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                            var cari = erp.MuhasebeHesapPlani.Where(p => p.Id == bahkahareket.MuhasebeHesapId2 && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                             if (cari == null)
                             {
-                                cari = kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, carim.MuhasebeKodu, "Kod") && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                                cari = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, carim.MuhasebeKodu, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                             }
                             var har = new List<MuhasebeFisDetayi>();
                             var kod = new MuhasebeFisDetayi();
@@ -592,7 +592,7 @@ public sealed partial class DocumentAccountingProjection
                 bool hata = false;
                 foreach (var bahkahareket in harlar)
                 {
-                    var banka = kyn.BankaHesaplari.Where(bank => bank.ID == bahkahareket.BankaId).FirstOrDefault();
+                    var banka = erp.BankaHesaplari.Where(bank => bank.ID == bahkahareket.BankaId).FirstOrDefault();
                     string bankamuhasebekodu = banka.MuhasebeKoduNakit;
                     string bankamuhasebekoduMasraf = "";
                     // HesapTuru 0 uses the cash code, 1 and 2 the credit code, and 3 the Visa
@@ -623,10 +623,10 @@ public sealed partial class DocumentAccountingProjection
                     }
                     // The bank names of all movements are joined into one journal description.
                     fisaciklama = fisaciklama + banka.HesapAdi + "," + banka.HesapKodu + " Visa Bloke Çözümü ";
-                    var serbestmuh = kyn.MuhasebeHesapPlani.Where(p => p.Id == bahkahareket.MuhasebeHesapId && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                    var serbestmuh = erp.MuhasebeHesapPlani.Where(p => p.Id == bahkahareket.MuhasebeHesapId && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                     if (serbestmuh == null)
                     {
-                        serbestmuh = kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, bankamuhasebekodu, "Kod") && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                        serbestmuh = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, bankamuhasebekodu, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                     }
                     var kod = new MuhasebeFisDetayi();
                     if (serbestmuh != null)
@@ -718,10 +718,10 @@ public sealed partial class DocumentAccountingProjection
                             {
                                 if (bahkahareket.Komisyon > 0)
                                 {
-                                    var serbestmuhmasraf = kyn.MuhasebeHesapPlani.Where(p => p.Id == bahkahareket.MuhasebeHesapId2 && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                                    var serbestmuhmasraf = erp.MuhasebeHesapPlani.Where(p => p.Id == bahkahareket.MuhasebeHesapId2 && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                                     if (serbestmuhmasraf == null)
                                     {
-                                        serbestmuhmasraf = kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, bankamuhasebekoduMasraf, "Kod") && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                                        serbestmuhmasraf = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, bankamuhasebekoduMasraf, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                                     }
                                     var komkod = new MuhasebeFisDetayi();
                                     komkod.Alacak = 0;
@@ -796,7 +796,7 @@ public sealed partial class DocumentAccountingProjection
                 string bankahesap = "";
                 foreach (var bahkahareket in harlar)
                 {
-                    var bankadigerler = kyn.BankaHesaplari.Where(bank => bank.ID == bahkahareket.BankaId).FirstOrDefault();
+                    var bankadigerler = erp.BankaHesaplari.Where(bank => bank.ID == bahkahareket.BankaId).FirstOrDefault();
                     string bankamuhasebekodu = bankadigerler.MuhasebeKoduNakit;
                     // HesapTuru picks the bank card code the same way as in the Visa branch.
                     // Unknown values keep the cash code.
@@ -818,10 +818,10 @@ public sealed partial class DocumentAccountingProjection
                     }
                     // The descriptions of all movements are joined into one journal description.
                     bankahesap = bankahesap + bankadigerler.HesapAdi + "," + bankadigerler.HesapKodu + " Virmanı ";
-                    var serbestmuh = kyn.MuhasebeHesapPlani.Where(p => p.Id == bahkahareket.MuhasebeHesapId && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                    var serbestmuh = erp.MuhasebeHesapPlani.Where(p => p.Id == bahkahareket.MuhasebeHesapId && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                     if (serbestmuh == null)
                     {
-                        serbestmuh = kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, bankamuhasebekodu, "Kod") && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                        serbestmuh = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, bankamuhasebekodu, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                     }
                     string bankamasrafmuhasebekodu = "";
                     try
@@ -831,10 +831,10 @@ public sealed partial class DocumentAccountingProjection
                     catch
                     {
                     }
-                    var serbestmuhasebeIdmasraf = kyn.MuhasebeHesapPlani.Where(p => p.Id == bahkahareket.MuhasebeHesapId3 && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                    var serbestmuhasebeIdmasraf = erp.MuhasebeHesapPlani.Where(p => p.Id == bahkahareket.MuhasebeHesapId3 && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                     if (serbestmuhasebeIdmasraf == null)
                     {
-                        serbestmuhasebeIdmasraf = kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, bankamasrafmuhasebekodu, "Kod") && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                        serbestmuhasebeIdmasraf = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, bankamasrafmuhasebekodu, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                     }
 
                     var kod = new MuhasebeFisDetayi();
@@ -965,7 +965,7 @@ public sealed partial class DocumentAccountingProjection
                 bool hata = false;
                 var har = new List<MuhasebeFisDetayi>();
                 string aciklama = "";
-                var kredibanka = kyo.KrediMuhasebelestirmesiBasitUsulolsun;
+                var kredibanka = company.KrediMuhasebelestirmesiBasitUsulolsun;
                 // Simple mode always posts exactly three lines built from totals: a bank credit,
                 // an interest debit and a principal debit, whatever the number of movements. The
                 // other mode writes one line per movement with that movement's own amounts.
@@ -1141,9 +1141,9 @@ public sealed partial class DocumentAccountingProjection
                     }
                     // dovtur must resolve, because its DovizTuru is read unguarded when each of
                     // the three lines is built.
-                    var dovtur = kyn.Dovizturleri.Where(d => d.DovizTuru == dovizturuid).FirstOrDefault();
-                    var banka = kyn.BankaHesaplari.Where(bank => bank.ID == BankaId).FirstOrDefault();
-                    var kredibanka2 = kyn.Kredi.Where(bank => bank.Id == KrediId).FirstOrDefault();
+                    var dovtur = erp.Dovizturleri.Where(d => d.DovizTuru == dovizturuid).FirstOrDefault();
+                    var banka = erp.BankaHesaplari.Where(bank => bank.ID == BankaId).FirstOrDefault();
+                    var kredibanka2 = erp.Kredi.Where(bank => bank.Id == KrediId).FirstOrDefault();
                     string bankamuhasebekodu = "";
                     try
                     {
@@ -1178,11 +1178,11 @@ public sealed partial class DocumentAccountingProjection
                     // company, or else the bank card code picked by HesapTuru. If neither
                     // resolves, muhid stays 0, an error is logged after the three lines are built
                     // and nothing is saved.
-                    var serbestmuh = kyn.MuhasebeHesapPlani.Where(p => p.Id == serbestmuhasebeIdBanka && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                    var serbestmuh = erp.MuhasebeHesapPlani.Where(p => p.Id == serbestmuhasebeIdBanka && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                     int muhid = 0;
                     if (serbestmuh == null)
                     {
-                        serbestmuh = kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, bankamuhasebekodu, "Kod") && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                        serbestmuh = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, bankamuhasebekodu, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                     }
                     if (serbestmuh != null)
                     {
@@ -1220,7 +1220,7 @@ public sealed partial class DocumentAccountingProjection
                     // (HizmetKartiIdFaiz) to that material's MuhasebeHesapAlis code. A missing
                     // card is swallowed and leaves the code empty. kredibanka2 must exist, because
                     // it is read here without a guard.
-                    var hizmet = kyn.Malzemeler.Where(bank => bank.MalzemeId == kredibanka2.HizmetKartiIdFaiz).FirstOrDefault();
+                    var hizmet = erp.Malzemeler.Where(bank => bank.MalzemeId == kredibanka2.HizmetKartiIdFaiz).FirstOrDefault();
                     bankamuhasebekodu = "";
                     try
                     {
@@ -1231,11 +1231,11 @@ public sealed partial class DocumentAccountingProjection
 
                     }
                     aciklama = banka.HesapAdi + "," + banka.HesapKodu + " Hesaptan Kredi Taksidi Ödeme Faiz Gider";
-                    serbestmuh = kyn.MuhasebeHesapPlani.Where(p => p.Id == serbestmuhasebeIdFaiz && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                    serbestmuh = erp.MuhasebeHesapPlani.Where(p => p.Id == serbestmuhasebeIdFaiz && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                     muhid = 0;
                     if (serbestmuh == null)
                     {
-                        serbestmuh = kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, bankamuhasebekodu, "Kod") && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                        serbestmuh = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, bankamuhasebekodu, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                     }
                     if (serbestmuh != null)
                     {
@@ -1269,7 +1269,7 @@ public sealed partial class DocumentAccountingProjection
                     // The principal account falls back to the card of the bank on the loan-side
                     // movement, not the paying bank. The description below reads banka unguarded,
                     // so KrediBankaId must resolve.
-                    banka = kyn.BankaHesaplari.Where(bank => bank.ID == KrediBankaId).FirstOrDefault();
+                    banka = erp.BankaHesaplari.Where(bank => bank.ID == KrediBankaId).FirstOrDefault();
                     bankamuhasebekodu = "";
                     try
                     {
@@ -1295,11 +1295,11 @@ public sealed partial class DocumentAccountingProjection
                     {
                     }
                     aciklama = banka.HesapAdi + "," + banka.HesapKodu + " Hesaptan Kredi Taksidi Ödeme Ana Para";
-                    serbestmuh = kyn.MuhasebeHesapPlani.Where(p => p.Id == serbestmuhasebeIdKredi && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                    serbestmuh = erp.MuhasebeHesapPlani.Where(p => p.Id == serbestmuhasebeIdKredi && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                     muhid = 0;
                     if (serbestmuh == null)
                     {
-                        serbestmuh = kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, bankamuhasebekodu, "Kod") && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                        serbestmuh = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, bankamuhasebekodu, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                     }
                     if (serbestmuh != null)
                     {
@@ -1341,7 +1341,7 @@ public sealed partial class DocumentAccountingProjection
                     // Each movement whose bank account does not resolve logs its own error.
                     foreach (var bahkahareket in harlar)
                     {
-                        var banka = kyn.BankaHesaplari.Where(bank => bank.ID == bahkahareket.BankaId).FirstOrDefault();
+                        var banka = erp.BankaHesaplari.Where(bank => bank.ID == bahkahareket.BankaId).FirstOrDefault();
                         string bankamuhasebekodu = banka.MuhasebeKoduNakit;
                         if (banka.HesapTuru == 0)
                         {
@@ -1361,10 +1361,10 @@ public sealed partial class DocumentAccountingProjection
                         }
                         // aciklama grows with every movement and becomes the journal description.
                         aciklama = aciklama + banka.HesapAdi + "," + banka.HesapKodu + " Hesaptan Kredi Taksidi Ödeme ";
-                        var serbestmuh = kyn.MuhasebeHesapPlani.Where(p => p.Id == bahkahareket.MuhasebeHesapId && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                        var serbestmuh = erp.MuhasebeHesapPlani.Where(p => p.Id == bahkahareket.MuhasebeHesapId && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                         if (serbestmuh == null)
                         {
-                            serbestmuh = kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, bankamuhasebekodu, "Kod") && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                            serbestmuh = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, bankamuhasebekodu, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                         }
                         var kod = new MuhasebeFisDetayi();
                         if (serbestmuh != null)
@@ -1439,7 +1439,7 @@ public sealed partial class DocumentAccountingProjection
                 string aciklama = "";
                 foreach (var bahkahareket in harlar)
                 {
-                    var banka = kyn.BankaHesaplari.Where(bank => bank.ID == bahkahareket.BankaId).FirstOrDefault();
+                    var banka = erp.BankaHesaplari.Where(bank => bank.ID == bahkahareket.BankaId).FirstOrDefault();
                     string bankamuhasebekodu = banka.MuhasebeKoduNakit;
                     if (banka.HesapTuru == 0)
                     {
@@ -1458,10 +1458,10 @@ public sealed partial class DocumentAccountingProjection
                         bankamuhasebekodu = banka.MuhasebeKoduVisa;
                     }
                     aciklama = aciklama + banka.HesapAdi + "," + banka.HesapKodu + " İşlem Fişi ";
-                    var serbestmuh = kyn.MuhasebeHesapPlani.Where(p => p.Id == bahkahareket.MuhasebeHesapId && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                    var serbestmuh = erp.MuhasebeHesapPlani.Where(p => p.Id == bahkahareket.MuhasebeHesapId && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                     if (serbestmuh == null)
                     {
-                        serbestmuh = kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, bankamuhasebekodu, "Kod") && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                        serbestmuh = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, bankamuhasebekodu, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                     }
                     var kod = new MuhasebeFisDetayi();
                     if (serbestmuh != null)
@@ -1510,12 +1510,12 @@ public sealed partial class DocumentAccountingProjection
                     }
                     // The counterparty is looked up even when the bank account failed, so one
                     // movement can log both errors.
-                    var cari = kyn.MuhasebeHesapPlani.Where(p => p.Id == bahkahareket.MuhasebeHesapId2 && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                    var cari = erp.MuhasebeHesapPlani.Where(p => p.Id == bahkahareket.MuhasebeHesapId2 && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                     if (cari == null)
                     {
                         // This fallback matches IslemFisiMuhasebeHesapId by Id alone, without the
                         // company-code filter used elsewhere.
-                        cari = kyn.MuhasebeHesapPlani.Where(p => p.Id == bahkahareket.IslemFisiMuhasebeHesapId).FirstOrDefault();
+                        cari = erp.MuhasebeHesapPlani.Where(p => p.Id == bahkahareket.IslemFisiMuhasebeHesapId).FirstOrDefault();
                     }
                     var kod1 = new MuhasebeFisDetayi();
                     if (cari != null)
@@ -1588,7 +1588,7 @@ public sealed partial class DocumentAccountingProjection
                     // posted. All other movements on the voucher are ignored.
                     if (bahkahareket.HareketModul == (short)FisIslemTuru.VisaYatirmalarinda)
                     {
-                        var banka = kyn.BankaHesaplari.Where(bank => bank.ID == bahkahareket.BankaId).FirstOrDefault();
+                        var banka = erp.BankaHesaplari.Where(bank => bank.ID == bahkahareket.BankaId).FirstOrDefault();
                         string bankamuhasebekodu = banka.MuhasebeKoduNakit;
                         if (banka.HesapTuru == 0)
                         {
@@ -1607,10 +1607,10 @@ public sealed partial class DocumentAccountingProjection
                             bankamuhasebekodu = banka.MuhasebeKoduVisa;
                         }
                         aciklama = aciklama + banka.HesapAdi + "," + banka.HesapKodu + " Hesaptan Kredi Kartı Ödeme ";
-                        var serbestmuh = kyn.MuhasebeHesapPlani.Where(p => p.Id == bahkahareket.MuhasebeHesapId && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                        var serbestmuh = erp.MuhasebeHesapPlani.Where(p => p.Id == bahkahareket.MuhasebeHesapId && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                         if (serbestmuh == null)
                         {
-                            serbestmuh = kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, bankamuhasebekodu, "Kod") && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                            serbestmuh = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, bankamuhasebekodu, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                         }
                         var kod = new MuhasebeFisDetayi();
                         if (serbestmuh != null)

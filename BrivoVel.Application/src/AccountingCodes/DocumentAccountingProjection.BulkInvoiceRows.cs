@@ -25,7 +25,7 @@ namespace BrivoVel.Application.AccountingCodes
 
             #region Required Values
 
-            var belgem = kyn.Belgeler.Where(x => x.BelgeId == BelgeId).FirstOrDefault();
+            var belgem = erp.Belgeler.Where(x => x.BelgeId == BelgeId).FirstOrDefault();
 
             // Belgem may be null when the invoice id is unknown; mirror the legacy
             // "no rows" behaviour instead of crashing.
@@ -34,23 +34,23 @@ namespace BrivoVel.Application.AccountingCodes
                 return new List<DocumentAccountingRow>();
             }
 
-            var Cari = kyn.Cariler.Where(x => x.Id == belgem.CariId).FirstOrDefault();
+            var Cari = erp.Cariler.Where(x => x.Id == belgem.CariId).FirstOrDefault();
 
             // A different official counterparty replaces the first one only when both the flag is
             // true and the id is positive. If that id matches nothing, Cari becomes null and the
             // counterparty resolution falls through to the cash, card and POS branches.
             if (belgem.ResmiFaturaFarkli == true && belgem.ResmiFaturaCariId > 0)
             {
-                Cari = kyn.Cariler.Where(x => x.Id == belgem.ResmiFaturaCariId).FirstOrDefault();
+                Cari = erp.Cariler.Where(x => x.Id == belgem.ResmiFaturaCariId).FirstOrDefault();
             }
             #endregion
 
             #region Selection Settings
-            var BankaHesaplari = kyn.BankaHesaplari.Where(x => x.Id == belgem.BankaHesapId).FirstOrDefault();
+            var BankaHesaplari = erp.BankaHesaplari.Where(x => x.Id == belgem.BankaHesapId).FirstOrDefault();
             // The personnel record is looked up with the document's CariId, the same key as the
             // counterparty.
-            var Personel = kyn.Personel.Where(x => x.PersonelId == belgem.CariId).FirstOrDefault();
-            var Dovizturleri = kyn.Dovizturleri.Where(x => x.Id == belgem.DovizTuruId).FirstOrDefault();
+            var Personel = erp.Personel.Where(x => x.PersonelId == belgem.CariId).FirstOrDefault();
+            var Dovizturleri = erp.Dovizturleri.Where(x => x.Id == belgem.DovizTuruId).FirstOrDefault();
             #endregion
 
             #region Invoice Sentences
@@ -63,9 +63,9 @@ namespace BrivoVel.Application.AccountingCodes
             #region Invoice Detals
             // This is an inner join, so a detail whose MalzemeID has no Malzemeler row produces no
             // rows at all.
-            var EksportFaturaListe = from belgedetay in kyn.BelgeDetaylari
+            var EksportFaturaListe = from belgedetay in erp.BelgeDetaylari
                                      where belgedetay.BelgeId == belgem.BelgeId
-                                     from malzeme in kyn.Malzemeler
+                                     from malzeme in erp.Malzemeler
 
                                      where malzeme.MalzemeId == belgedetay.MalzemeID
 
@@ -154,14 +154,14 @@ namespace BrivoVel.Application.AccountingCodes
                 }
 
                 #region get Account
-                var Alis = kyn.MuhasebeHesapPlani.Where(x => x.Id == detay.MuhasebeHesapAlis).FirstOrDefault();
-                var KdvHesap = kyn.MuhasebeHesapPlani.Where(x => x.Id == detay.MuhasebeHesapKdv).FirstOrDefault();
-                var SatisIade = kyn.MuhasebeHesapPlani.Where(x => x.Id == detay.MuhasebeHesapSatisIade).FirstOrDefault();
-                var KabulEdilmeyen = kyn.MuhasebeHesapPlani.Where(x => x.Id == detay.MuhasebeHesapKabulEdilmeyen).FirstOrDefault();
+                var Alis = erp.MuhasebeHesapPlani.Where(x => x.Id == detay.MuhasebeHesapAlis).FirstOrDefault();
+                var KdvHesap = erp.MuhasebeHesapPlani.Where(x => x.Id == detay.MuhasebeHesapKdv).FirstOrDefault();
+                var SatisIade = erp.MuhasebeHesapPlani.Where(x => x.Id == detay.MuhasebeHesapSatisIade).FirstOrDefault();
+                var KabulEdilmeyen = erp.MuhasebeHesapPlani.Where(x => x.Id == detay.MuhasebeHesapKabulEdilmeyen).FirstOrDefault();
 
                 // Accounts are first taken from the ids on the line. Any that are not found stay
                 // null, and the type branch below may then fill them in by code.
-                var EkVergi = kyn.MuhasebeHesapPlani.Where(x => x.Id == detay.MuhasebeHesapEkVergi).FirstOrDefault();
+                var EkVergi = erp.MuhasebeHesapPlani.Where(x => x.Id == detay.MuhasebeHesapEkVergi).FirstOrDefault();
                 decimal TevfikatTutar = 0;
                 try
                 {
@@ -195,20 +195,20 @@ namespace BrivoVel.Application.AccountingCodes
 
                     if (Alis == null)
                     {
-                        Alis = kyn.MuhasebeHesapPlani.Where(x => x.Kod == "153.02.04.0001").FirstOrDefault();
+                        Alis = erp.MuhasebeHesapPlani.Where(x => x.Kod == "153.02.04.0001").FirstOrDefault();
                     }
 
                     if (KdvHesap == null)
                     {
-                        KdvHesap = kyn.MuhasebeHesapPlani.Where(x => x.Kod == "191.99.99.0001").FirstOrDefault();
+                        KdvHesap = erp.MuhasebeHesapPlani.Where(x => x.Kod == "191.99.99.0001").FirstOrDefault();
                     }
                     if (EkVergi == null)
                     {
-                        EkVergi = kyn.MuhasebeHesapPlani.Where(x => x.Kod == "153.03.03.0002").FirstOrDefault();
+                        EkVergi = erp.MuhasebeHesapPlani.Where(x => x.Kod == "153.03.03.0002").FirstOrDefault();
                     }
                     if (KabulEdilmeyen == null)
                     {
-                        KabulEdilmeyen = kyn.MuhasebeHesapPlani.Where(x => x.Kod == "770.06.20").FirstOrDefault();
+                        KabulEdilmeyen = erp.MuhasebeHesapPlani.Where(x => x.Kod == "770.06.20").FirstOrDefault();
                     }
                     Kdv_Tutar = detay.Kdv.Value + TevfikatTutar;
 
@@ -227,14 +227,14 @@ namespace BrivoVel.Application.AccountingCodes
 
                     if (SatisIade == null)
                     {
-                        SatisIade = kyn.MuhasebeHesapPlani.Where(x => x.Kod == "153.03.03.0002").FirstOrDefault();
+                        SatisIade = erp.MuhasebeHesapPlani.Where(x => x.Kod == "153.03.03.0002").FirstOrDefault();
                     }
                 }
                 else if (belgem.Turu == 2)
                 {
                     if (SatisIade == null)
                     {
-                        SatisIade = kyn.MuhasebeHesapPlani.Where(x => x.Kod == "320.02.01.0001").FirstOrDefault();
+                        SatisIade = erp.MuhasebeHesapPlani.Where(x => x.Kod == "320.02.01.0001").FirstOrDefault();
                     }
                 }
 
@@ -245,7 +245,7 @@ namespace BrivoVel.Application.AccountingCodes
 
                     if (Alis == null)
                     {
-                        Alis = kyn.MuhasebeHesapPlani.Where(x => x.Kod == "153.02.04.0001").FirstOrDefault();
+                        Alis = erp.MuhasebeHesapPlani.Where(x => x.Kod == "153.02.04.0001").FirstOrDefault();
                     }
 
                     Kdv_Hesap_Kodu = "";
@@ -266,12 +266,12 @@ namespace BrivoVel.Application.AccountingCodes
 
                     if (KdvHesap == null)
                     {
-                        KdvHesap = kyn.MuhasebeHesapPlani.Where(x => x.Kod == Kdv_Hesap_Kodu).FirstOrDefault();
+                        KdvHesap = erp.MuhasebeHesapPlani.Where(x => x.Kod == Kdv_Hesap_Kodu).FirstOrDefault();
                     }
 
                     if (EkVergi == null)
                     {
-                        EkVergi = kyn.MuhasebeHesapPlani.Where(x => x.Kod == detay.MuhasebeHesapSatisIadeKdv).FirstOrDefault();
+                        EkVergi = erp.MuhasebeHesapPlani.Where(x => x.Kod == detay.MuhasebeHesapSatisIadeKdv).FirstOrDefault();
                     }
                     try
                     {
@@ -287,7 +287,7 @@ namespace BrivoVel.Application.AccountingCodes
                     KanunenKabulEdilmeyen = TevfikatTutar;
                     if (SatisIade == null)
                     {
-                        SatisIade = kyn.MuhasebeHesapPlani.Where(x => x.Kod == "120.01.04.0002").FirstOrDefault();
+                        SatisIade = erp.MuhasebeHesapPlani.Where(x => x.Kod == "120.01.04.0002").FirstOrDefault();
                     }
                 }
 
@@ -298,15 +298,15 @@ namespace BrivoVel.Application.AccountingCodes
 
                     if (Alis == null)
                     {
-                        Alis = kyn.MuhasebeHesapPlani.Where(x => x.Kod == "153.99.99.0001").FirstOrDefault();
+                        Alis = erp.MuhasebeHesapPlani.Where(x => x.Kod == "153.99.99.0001").FirstOrDefault();
                     }
                     if (KdvHesap == null)
                     {
-                        KdvHesap = kyn.MuhasebeHesapPlani.Where(x => x.Kod == "191.99.99.0002").FirstOrDefault();
+                        KdvHesap = erp.MuhasebeHesapPlani.Where(x => x.Kod == "191.99.99.0002").FirstOrDefault();
                     }
                     if (EkVergi == null)
                     {
-                        EkVergi = kyn.MuhasebeHesapPlani.Where(x => x.Kod == "770.06.20").FirstOrDefault();
+                        EkVergi = erp.MuhasebeHesapPlani.Where(x => x.Kod == "770.06.20").FirstOrDefault();
                     }
                     try
                     {
@@ -322,14 +322,14 @@ namespace BrivoVel.Application.AccountingCodes
                     KanunenKabulEdilmeyen = TevfikatTutar;
                     if (SatisIade == null)
                     {
-                        SatisIade = kyn.MuhasebeHesapPlani.Where(x => x.Kod == "770.06.20").FirstOrDefault();
+                        SatisIade = erp.MuhasebeHesapPlani.Where(x => x.Kod == "770.06.20").FirstOrDefault();
                     }
                 }
                 else if (belgem.Turu == 5)
                 {
                     if (SatisIade == null)
                     {
-                        SatisIade = kyn.MuhasebeHesapPlani.Where(x => x.Kod == "651.10.10.0002").FirstOrDefault();
+                        SatisIade = erp.MuhasebeHesapPlani.Where(x => x.Kod == "651.10.10.0002").FirstOrDefault();
                     }
                 }
                 else if (belgem.Turu == 6)
@@ -341,7 +341,7 @@ namespace BrivoVel.Application.AccountingCodes
 
                     if (Alis == null)
                     {
-                        Alis = kyn.MuhasebeHesapPlani.Where(x => x.Kod == "120.01.04.0002").FirstOrDefault();
+                        Alis = erp.MuhasebeHesapPlani.Where(x => x.Kod == "120.01.04.0002").FirstOrDefault();
                     }
 
 
@@ -363,11 +363,11 @@ namespace BrivoVel.Application.AccountingCodes
                     }
                     if (KdvHesap == null)
                     {
-                        KdvHesap = kyn.MuhasebeHesapPlani.Where(x => x.Kod == Kdv_Hesap_Kodu).FirstOrDefault();
+                        KdvHesap = erp.MuhasebeHesapPlani.Where(x => x.Kod == Kdv_Hesap_Kodu).FirstOrDefault();
                     }
                     if (EkVergi == null)
                     {
-                        EkVergi = kyn.MuhasebeHesapPlani.Where(x => x.Kod == detay.MuhasebeHesapAlimIadeKdv).FirstOrDefault();
+                        EkVergi = erp.MuhasebeHesapPlani.Where(x => x.Kod == detay.MuhasebeHesapAlimIadeKdv).FirstOrDefault();
                     }
                     try
                     {
@@ -383,7 +383,7 @@ namespace BrivoVel.Application.AccountingCodes
                     KanunenKabulEdilmeyen = 0;
                     if (SatisIade == null)
                     {
-                        SatisIade = kyn.MuhasebeHesapPlani.Where(x => x.Kod == "770.06.20").FirstOrDefault();
+                        SatisIade = erp.MuhasebeHesapPlani.Where(x => x.Kod == "770.06.20").FirstOrDefault();
                     }
                 }
                 else if (belgem.Turu == 7)
@@ -393,15 +393,15 @@ namespace BrivoVel.Application.AccountingCodes
 
                     if (Alis == null)
                     {
-                        Alis = kyn.MuhasebeHesapPlani.Where(x => x.Kod == "601.10.10.0002").FirstOrDefault();
+                        Alis = erp.MuhasebeHesapPlani.Where(x => x.Kod == "601.10.10.0002").FirstOrDefault();
                     }
                     if (KdvHesap == null)
                     {
-                        KdvHesap = kyn.MuhasebeHesapPlani.Where(x => x.Kod == "391.10.99.0027").FirstOrDefault();
+                        KdvHesap = erp.MuhasebeHesapPlani.Where(x => x.Kod == "391.10.99.0027").FirstOrDefault();
                     }
                     if (EkVergi == null)
                     {
-                        EkVergi = kyn.MuhasebeHesapPlani.Where(x => x.Kod == "770.06.20").FirstOrDefault();
+                        EkVergi = erp.MuhasebeHesapPlani.Where(x => x.Kod == "770.06.20").FirstOrDefault();
                     }
 
                     try
@@ -419,7 +419,7 @@ namespace BrivoVel.Application.AccountingCodes
                     KanunenKabulEdilmeyen = 0;
                     if (SatisIade == null)
                     {
-                        SatisIade = kyn.MuhasebeHesapPlani.Where(x => x.Kod == "770.06.20").FirstOrDefault();
+                        SatisIade = erp.MuhasebeHesapPlani.Where(x => x.Kod == "770.06.20").FirstOrDefault();
                     }
                 }
 
@@ -435,7 +435,7 @@ namespace BrivoVel.Application.AccountingCodes
 
                         if (Alis == null)
                         {
-                            Alis = kyn.MuhasebeHesapPlani.Where(x => x.Kod == "730.01.02").FirstOrDefault();
+                            Alis = erp.MuhasebeHesapPlani.Where(x => x.Kod == "730.01.02").FirstOrDefault();
                         }
 
                     }
@@ -446,18 +446,18 @@ namespace BrivoVel.Application.AccountingCodes
 
                         if (Alis == null)
                         {
-                            Alis = kyn.MuhasebeHesapPlani.Where(x => x.Kod == "101.01.7").FirstOrDefault();
+                            Alis = erp.MuhasebeHesapPlani.Where(x => x.Kod == "101.01.7").FirstOrDefault();
                         }
                     }
 
 
                     if (KdvHesap == null)
                     {
-                        KdvHesap = kyn.MuhasebeHesapPlani.Where(x => x.Kod == "673.01.02").FirstOrDefault();
+                        KdvHesap = erp.MuhasebeHesapPlani.Where(x => x.Kod == "673.01.02").FirstOrDefault();
                     }
                     if (EkVergi == null)
                     {
-                        EkVergi = kyn.MuhasebeHesapPlani.Where(x => x.Kod == "120.01.04.0002").FirstOrDefault();
+                        EkVergi = erp.MuhasebeHesapPlani.Where(x => x.Kod == "120.01.04.0002").FirstOrDefault();
                     }
 
                     try
@@ -475,7 +475,7 @@ namespace BrivoVel.Application.AccountingCodes
                     KanunenKabulEdilmeyen = 0;
                     if (SatisIade == null)
                     {
-                        SatisIade = kyn.MuhasebeHesapPlani.Where(x => x.Kod == "770.06.20").FirstOrDefault();
+                        SatisIade = erp.MuhasebeHesapPlani.Where(x => x.Kod == "770.06.20").FirstOrDefault();
                     }
                 }
 
@@ -488,7 +488,7 @@ namespace BrivoVel.Application.AccountingCodes
 
                         if (Alis == null)
                         {
-                            Alis = kyn.MuhasebeHesapPlani.Where(x => x.Kod == "730.01.2").FirstOrDefault();
+                            Alis = erp.MuhasebeHesapPlani.Where(x => x.Kod == "730.01.2").FirstOrDefault();
                         }
 
                     }
@@ -499,18 +499,18 @@ namespace BrivoVel.Application.AccountingCodes
 
                         if (Alis == null)
                         {
-                            Alis = kyn.MuhasebeHesapPlani.Where(x => x.Kod == "153.02.04.0001").FirstOrDefault();
+                            Alis = erp.MuhasebeHesapPlani.Where(x => x.Kod == "153.02.04.0001").FirstOrDefault();
                         }
                     }
 
 
                     if (KdvHesap == null)
                     {
-                        KdvHesap = kyn.MuhasebeHesapPlani.Where(x => x.Kod == "673.01.02").FirstOrDefault();
+                        KdvHesap = erp.MuhasebeHesapPlani.Where(x => x.Kod == "673.01.02").FirstOrDefault();
                     }
                     if (EkVergi == null)
                     {
-                        EkVergi = kyn.MuhasebeHesapPlani.Where(x => x.Kod == "120.01.04.0002").FirstOrDefault();
+                        EkVergi = erp.MuhasebeHesapPlani.Where(x => x.Kod == "120.01.04.0002").FirstOrDefault();
                     }
 
                     try
@@ -527,7 +527,7 @@ namespace BrivoVel.Application.AccountingCodes
                     KanunenKabulEdilmeyen = 0;
                     if (SatisIade == null)
                     {
-                        SatisIade = kyn.MuhasebeHesapPlani.Where(x => x.Kod == "770.06.20").FirstOrDefault();
+                        SatisIade = erp.MuhasebeHesapPlani.Where(x => x.Kod == "770.06.20").FirstOrDefault();
                     }
                 }
                 #endregion
@@ -538,7 +538,7 @@ namespace BrivoVel.Application.AccountingCodes
                 {
                     HesapId = Alis.Id;
                 }
-                var mhp = kyn.MuhasebeHesapPlani.Where(x => x.Id == HesapId).FirstOrDefault();
+                var mhp = erp.MuhasebeHesapPlani.Where(x => x.Id == HesapId).FirstOrDefault();
                 try
                 {
                     HesapKodu = mhp.Kod;
@@ -609,7 +609,7 @@ namespace BrivoVel.Application.AccountingCodes
                         {
                             HesapId = SatisIade.Id;
                         }
-                        var olist = kyn.MuhasebeHesapPlani.Where(x => x.Id == HesapId).FirstOrDefault();
+                        var olist = erp.MuhasebeHesapPlani.Where(x => x.Id == HesapId).FirstOrDefault();
 
                         try
                         {
@@ -641,7 +641,7 @@ namespace BrivoVel.Application.AccountingCodes
                         {
                             HesapId = KdvHesap.Id;
                         }
-                        var mhp6 = kyn.MuhasebeHesapPlani.Where(x => x.Id == HesapId).FirstOrDefault();
+                        var mhp6 = erp.MuhasebeHesapPlani.Where(x => x.Id == HesapId).FirstOrDefault();
                         try
                         {
                             HesapKodu = KdvHesap.Kod;
@@ -674,7 +674,7 @@ namespace BrivoVel.Application.AccountingCodes
                     {
                         HesapId = KdvHesap.Id;
                     }
-                    var mhp6 = kyn.MuhasebeHesapPlani.Where(x => x.Id == HesapId).FirstOrDefault();
+                    var mhp6 = erp.MuhasebeHesapPlani.Where(x => x.Id == HesapId).FirstOrDefault();
                     try
                     {
                         HesapKodu = KdvHesap.Kod;
@@ -714,7 +714,7 @@ namespace BrivoVel.Application.AccountingCodes
                         HesapKodu = "";
                         HesapAdi = "";
 
-                        var o = kyn.MuhasebeHesapPlani.Where(x => x.Kod == "191.16.01.00006").FirstOrDefault();
+                        var o = erp.MuhasebeHesapPlani.Where(x => x.Kod == "191.16.01.00006").FirstOrDefault();
                         try
                         {
                             HesapKodu = o.Kod;
@@ -758,7 +758,7 @@ namespace BrivoVel.Application.AccountingCodes
                         HesapId = KabulEdilmeyen.Id;
                     }
 
-                    var mhp1 = kyn.MuhasebeHesapPlani.Where(x => x.Id == HesapId).FirstOrDefault();
+                    var mhp1 = erp.MuhasebeHesapPlani.Where(x => x.Id == HesapId).FirstOrDefault();
                     try
                     {
                         HesapKodu = mhp1.Kod;
@@ -799,7 +799,7 @@ namespace BrivoVel.Application.AccountingCodes
                         HesapId = EkVergi.Id;
                     }
 
-                    var mhp1 = kyn.MuhasebeHesapPlani.Where(x => x.Id == HesapId).FirstOrDefault();
+                    var mhp1 = erp.MuhasebeHesapPlani.Where(x => x.Id == HesapId).FirstOrDefault();
                     try
                     {
                         HesapKodu = mhp1.Kod;
@@ -846,7 +846,7 @@ namespace BrivoVel.Application.AccountingCodes
             // Hesap" and Aciklama stays empty. Otherwise the first match in this order wins: bank,
             // personnel, counterparty, cash, credit card, Visa POS. A resolved counterparty
             // therefore wins over the cash, card and POS flags.
-            var agentInfo = kyn.MuhasebeHesapPlani.Where(x => x.Id == belgem.AgentId).FirstOrDefault();
+            var agentInfo = erp.MuhasebeHesapPlani.Where(x => x.Id == belgem.AgentId).FirstOrDefault();
             string Tipi = "Cari Hesap";
             if (agentInfo == null)
             {
@@ -876,7 +876,7 @@ namespace BrivoVel.Application.AccountingCodes
                 else if (belgem.Pesin == true)
                 {
                     Tipi = "Kasa Hesabı";
-                    var KasaKarti = kyn.KasaKartlari.Where(x => x.Id == belgem.KasaId).FirstOrDefault();
+                    var KasaKarti = erp.KasaKartlari.Where(x => x.Id == belgem.KasaId).FirstOrDefault();
                     if (KasaKarti != null)
                     {
                         Muhasebekodu = KasaKarti.MuhasebeKodu;
@@ -886,10 +886,10 @@ namespace BrivoVel.Application.AccountingCodes
                 else if (belgem.PesinKart == true)
                 {
                     Tipi = "Kredi Kartı";
-                    var KrediKartlari = kyn.KrediKartlari.Where(x => x.Id == belgem.KrediKartiId).FirstOrDefault();
+                    var KrediKartlari = erp.KrediKartlari.Where(x => x.Id == belgem.KrediKartiId).FirstOrDefault();
                     if (KrediKartlari != null)
                     {
-                        var BankaBilgi = kyn.BankaHesaplari.Where(b => b.ID == KrediKartlari.BankaHesapId).FirstOrDefault();
+                        var BankaBilgi = erp.BankaHesaplari.Where(b => b.ID == KrediKartlari.BankaHesapId).FirstOrDefault();
                         if (BankaBilgi != null)
                         {
                             Muhasebekodu = BankaBilgi.MuhasebeKoduNakit;
@@ -901,10 +901,10 @@ namespace BrivoVel.Application.AccountingCodes
                 else if (belgem.PesinVisaPos == true)
                 {
                     Tipi = "Visa Pos";
-                    var VisaPoslar = kyn.VisaPoslar.Where(x => x.PosId == belgem.VisaPosId).FirstOrDefault();
+                    var VisaPoslar = erp.VisaPoslar.Where(x => x.PosId == belgem.VisaPosId).FirstOrDefault();
                     if (VisaPoslar != null)
                     {
-                        var BankaBilgi = kyn.BankaHesaplari.Where(b => b.ID == VisaPoslar.BankaHesapId).FirstOrDefault();
+                        var BankaBilgi = erp.BankaHesaplari.Where(b => b.ID == VisaPoslar.BankaHesapId).FirstOrDefault();
                         if (BankaBilgi != null)
                         {
                             Muhasebekodu = BankaBilgi.MuhasebeKoduNakit;
@@ -915,7 +915,7 @@ namespace BrivoVel.Application.AccountingCodes
                 // The account is found by code, so the bank, personnel, counterparty, cash or card
                 // record must carry a code that exists in the chart. Otherwise the row gets
                 // HesapId 0 and empty text.
-                agentInfo = kyn.MuhasebeHesapPlani.Where(x => x.Kod == Muhasebekodu).FirstOrDefault();
+                agentInfo = erp.MuhasebeHesapPlani.Where(x => x.Kod == Muhasebekodu).FirstOrDefault();
             }
 
             //--------------- Write Hareket Start
@@ -963,7 +963,7 @@ namespace BrivoVel.Application.AccountingCodes
 
             try
             {
-                d1 = kyn.Dovizturleri.Where(x => x.Id == belgem.DovizTuruId).FirstOrDefault().MerkezBankasıKodu;
+                d1 = erp.Dovizturleri.Where(x => x.Id == belgem.DovizTuruId).FirstOrDefault().MerkezBankasıKodu;
             }
             catch
             {
@@ -1008,11 +1008,11 @@ namespace BrivoVel.Application.AccountingCodes
             // not guarded. The second code is tried only when the first one is absent.
             if (belgem.IhracKayitli == true)
             {
-                var m2 = kyn.MuhasebeHesapPlani.Where(x => x.Kod == "195.01.01.0001").FirstOrDefault();
+                var m2 = erp.MuhasebeHesapPlani.Where(x => x.Kod == "195.01.01.0001").FirstOrDefault();
 
                 if (m2 == null)
                 {
-                    m2 = kyn.MuhasebeHesapPlani.Where(x => x.Kod == "195.01.01.0002").FirstOrDefault();
+                    m2 = erp.MuhasebeHesapPlani.Where(x => x.Kod == "195.01.01.0002").FirstOrDefault();
                 }
 
                 HesapId = 0;

@@ -15,7 +15,7 @@ public sealed partial class DocumentAccountingProjection
         try
         {
             KrediKartHarcama belgem = (
-                from bankaislem in kyn.KrediKartHarcama
+                from bankaislem in erp.KrediKartHarcama
                 where bankaislem.HarcamaId == BelgeId
                 select bankaislem).FirstOrDefault();
             if (belgem == null)
@@ -26,14 +26,14 @@ public sealed partial class DocumentAccountingProjection
             // A slip referenced by a document as its cash card spending is skipped here unless
             // this is the automatic call or the setting allows automatic posting. This keeps it
             // from being posted twice.
-            if (!kapaliFaturaOtomatikCagrisi && kyn.Belgeler.Any(b => b.PesinKartHarcamaId == belgem.HarcamaId) && !KapaliFaturadaKrediKartiOtomatikMuhasebelesmesinMi())
+            if (!kapaliFaturaOtomatikCagrisi && erp.Belgeler.Any(b => b.PesinKartHarcamaId == belgem.HarcamaId) && !KapaliFaturadaKrediKartiOtomatikMuhasebelesmesinMi())
             {
                 return;
             }
 
             // The slip counts as handled when a module 38 bank movement points to it, either by
             // its BankaHareketId or through KrediKartiHarcamaFisId.
-            if (kyn.BankaHareketleri.Any(bh => bh.HareketModul == 38 && (bh.ID == belgem.BankaHareketId || bh.KrediKartiHarcamaFisId == belgem.HarcamaId)))
+            if (erp.BankaHareketleri.Any(bh => bh.HareketModul == 38 && (bh.ID == belgem.BankaHareketId || bh.KrediKartiHarcamaFisId == belgem.HarcamaId)))
             {
                 return;
             }
@@ -43,7 +43,7 @@ public sealed partial class DocumentAccountingProjection
                 return;
             }
 
-            IEnumerable<CariHareketleri> cariHar = from b in kyn.CariHareketleri
+            IEnumerable<CariHareketleri> cariHar = from b in erp.CariHareketleri
                 where b.HareketBelgeId == belgem.HarcamaId && b.HareketModul == 8 && b.Turu == 11
                 select b;
 
@@ -57,10 +57,10 @@ public sealed partial class DocumentAccountingProjection
 
                 foreach (CariHareketleri carihar in cariHar)
                 {
-                    Cari carim = (from cari in kyn.Cariler
+                    Cari carim = (from cari in erp.Cariler
                         where cari.CariId == carihar.CariId
                         select cari).FirstOrDefault();
-                    KrediKartlari krediKart = (from p in kyn.KrediKartlari
+                    KrediKartlari krediKart = (from p in erp.KrediKartlari
                         where p.Id == carihar.KrediKartId
                         select p).FirstOrDefault();
 
@@ -75,10 +75,10 @@ public sealed partial class DocumentAccountingProjection
                     {
                     }
 
-                    BankaHesaplari bankaHesabi = (from bank in kyn.BankaHesaplari
+                    BankaHesaplari bankaHesabi = (from bank in erp.BankaHesaplari
                         where bank.ID == BankaKartId
                         select bank).FirstOrDefault();
-                    Dovizturleri dovuz = (from dov in kyn.Dovizturleri
+                    Dovizturleri dovuz = (from dov in erp.Dovizturleri
                         where dov.DovizTuru == carihar.DovizTuru
                         select dov).FirstOrDefault();
 
@@ -87,19 +87,19 @@ public sealed partial class DocumentAccountingProjection
 
                     // An account set on the movement itself wins. Otherwise the bank account's
                     // cash code is looked up, always within the current company.
-                    MuhasebeHesapPlani nakitMuhasebeHesabi = kyn.MuhasebeHesapPlani.FirstOrDefault(p => p.Id == carihar.MuhasebeHesapId && StringEqual(p.SirketKodu, kyo.SirketKodu, nameof(MuhasebeHesapPlani.SirketKodu)));
+                    MuhasebeHesapPlani nakitMuhasebeHesabi = erp.MuhasebeHesapPlani.FirstOrDefault(p => p.Id == carihar.MuhasebeHesapId && StringEqual(p.SirketKodu, company.SirketKodu, nameof(MuhasebeHesapPlani.SirketKodu)));
 
                     if (nakitMuhasebeHesabi == null)
                     {
-                        nakitMuhasebeHesabi = kyn.MuhasebeHesapPlani.FirstOrDefault(p => StringEqual(p.Kod, bankaMuhasebekodu, nameof(MuhasebeHesapPlani.Kod)) && StringEqual(p.SirketKodu, kyo.SirketKodu, nameof(MuhasebeHesapPlani.SirketKodu)));
+                        nakitMuhasebeHesabi = erp.MuhasebeHesapPlani.FirstOrDefault(p => StringEqual(p.Kod, bankaMuhasebekodu, nameof(MuhasebeHesapPlani.Kod)) && StringEqual(p.SirketKodu, company.SirketKodu, nameof(MuhasebeHesapPlani.SirketKodu)));
                     }
 
                     // The counter account comes from MuhasebeHesapId2 first, then from the
                     // customer's own accounting code.
-                    MuhasebeHesapPlani cariHesabi = kyn.MuhasebeHesapPlani.FirstOrDefault(p => p.Id == carihar.MuhasebeHesapId2 && StringEqual(p.SirketKodu, kyo.SirketKodu, nameof(MuhasebeHesapPlani.SirketKodu)));
+                    MuhasebeHesapPlani cariHesabi = erp.MuhasebeHesapPlani.FirstOrDefault(p => p.Id == carihar.MuhasebeHesapId2 && StringEqual(p.SirketKodu, company.SirketKodu, nameof(MuhasebeHesapPlani.SirketKodu)));
                     if (cariHesabi == null)
                     {
-                        cariHesabi = kyn.MuhasebeHesapPlani.FirstOrDefault(p => StringEqual(p.Kod, carim.MuhasebeKodu, nameof(MuhasebeHesapPlani.Kod)) && StringEqual(p.SirketKodu, kyo.SirketKodu, nameof(MuhasebeHesapPlani.SirketKodu)));
+                        cariHesabi = erp.MuhasebeHesapPlani.FirstOrDefault(p => StringEqual(p.Kod, carim.MuhasebeKodu, nameof(MuhasebeHesapPlani.Kod)) && StringEqual(p.SirketKodu, company.SirketKodu, nameof(MuhasebeHesapPlani.SirketKodu)));
                     }
 
                     List<MuhasebeFisDetayi> MuhasebeFisleriListesiNakit = new List<MuhasebeFisDetayi>();
@@ -232,7 +232,7 @@ public sealed partial class DocumentAccountingProjection
             }
             else if (belgem.IslemFisiMuhasebeHesapId > 0)
             {
-                KrediKartlari krediKart = (from p in kyn.KrediKartlari
+                KrediKartlari krediKart = (from p in erp.KrediKartlari
                     where p.Id == belgem.KrediKartId
                     select p).FirstOrDefault();
                 int BankaKartId = 0;
@@ -244,20 +244,20 @@ public sealed partial class DocumentAccountingProjection
                 {
                 }
 
-                BankaHesaplari bankaHesabi = (from bank in kyn.BankaHesaplari
+                BankaHesaplari bankaHesabi = (from bank in erp.BankaHesaplari
                     where bank.ID == BankaKartId
                     select bank).FirstOrDefault();
-                Dovizturleri dovuz = (from dov in kyn.Dovizturleri
+                Dovizturleri dovuz = (from dov in erp.Dovizturleri
                     where dov.DovizTuru == 1
                     select dov).FirstOrDefault();
 
                 string bankaMuhasebekodu = bankaHesabi.MuhasebeKoduNakit;
                 string AciklamaKey = bankaHesabi.HesapAdi + "," + bankaHesabi.HesapKodu;
 
-                MuhasebeHesapPlani nakitMuhasebeHesabi = kyn.MuhasebeHesapPlani.FirstOrDefault(p => p.Id == belgem.MuhasebeHesapId && StringEqual(p.SirketKodu, kyo.SirketKodu, nameof(MuhasebeHesapPlani.SirketKodu)));
+                MuhasebeHesapPlani nakitMuhasebeHesabi = erp.MuhasebeHesapPlani.FirstOrDefault(p => p.Id == belgem.MuhasebeHesapId && StringEqual(p.SirketKodu, company.SirketKodu, nameof(MuhasebeHesapPlani.SirketKodu)));
                 if (nakitMuhasebeHesabi == null)
                 {
-                    nakitMuhasebeHesabi = kyn.MuhasebeHesapPlani.FirstOrDefault(p => StringEqual(p.Kod, bankaMuhasebekodu, nameof(MuhasebeHesapPlani.Kod)) && StringEqual(p.SirketKodu, kyo.SirketKodu, nameof(MuhasebeHesapPlani.SirketKodu)));
+                    nakitMuhasebeHesabi = erp.MuhasebeHesapPlani.FirstOrDefault(p => StringEqual(p.Kod, bankaMuhasebekodu, nameof(MuhasebeHesapPlani.Kod)) && StringEqual(p.SirketKodu, company.SirketKodu, nameof(MuhasebeHesapPlani.SirketKodu)));
                 }
 
                 MuhasebeHesapPlani cariHesabi = null;
@@ -267,13 +267,13 @@ public sealed partial class DocumentAccountingProjection
                 {
                     if (belgem.MuhasebeHesapId2 > 0)
                     {
-                        cariHesabi = kyn.MuhasebeHesapPlani.FirstOrDefault(p => p.Id == belgem.MuhasebeHesapId2 && StringEqual(p.SirketKodu, kyo.SirketKodu, nameof(MuhasebeHesapPlani.SirketKodu)));
+                        cariHesabi = erp.MuhasebeHesapPlani.FirstOrDefault(p => p.Id == belgem.MuhasebeHesapId2 && StringEqual(p.SirketKodu, company.SirketKodu, nameof(MuhasebeHesapPlani.SirketKodu)));
                     }
                 }
 
                 if (cariHesabi == null)
                 {
-                    cariHesabi = kyn.MuhasebeHesapPlani.FirstOrDefault(p => p.Id == belgem.IslemFisiMuhasebeHesapId && StringEqual(p.SirketKodu, kyo.SirketKodu, nameof(MuhasebeHesapPlani.SirketKodu)));
+                    cariHesabi = erp.MuhasebeHesapPlani.FirstOrDefault(p => p.Id == belgem.IslemFisiMuhasebeHesapId && StringEqual(p.SirketKodu, company.SirketKodu, nameof(MuhasebeHesapPlani.SirketKodu)));
                 }
 
                 List<MuhasebeFisDetayi> MuhasebeFisleriListesiNakit = new List<MuhasebeFisDetayi>();
@@ -452,7 +452,7 @@ public sealed partial class DocumentAccountingProjection
         {
             // Every line must point to an account of the current company. One unknown account
             // rejects the whole slip.
-            if (!kyn.MuhasebeHesapPlani.Any(a => a.Id == line.HesapId && StringEqual(a.SirketKodu, kyo.SirketKodu, nameof(MuhasebeHesapPlani.SirketKodu))))
+            if (!erp.MuhasebeHesapPlani.Any(a => a.Id == line.HesapId && StringEqual(a.SirketKodu, company.SirketKodu, nameof(MuhasebeHesapPlani.SirketKodu))))
             {
                 throw new ArgumentException("Demirbaş muhasebe hesabı bulunamadı.");
             }

@@ -16,7 +16,7 @@ namespace BrivoVel.Application.AccountingCodes
             List<DocumentAccountingRow> result = new List<DocumentAccountingRow>();
 
             // 1.1 Belge/başlık yükle
-            KasaFisi belgem = kyn.KasaFisleri
+            KasaFisi belgem = erp.KasaFisleri
                 .FirstOrDefault(kasaislem => kasaislem.ID == Gelenbelgeıd);
 
             // 1.2 Muhasebe durumu kontrol (zaten muhasebelenmişse dur)
@@ -31,28 +31,28 @@ namespace BrivoVel.Application.AccountingCodes
             KasaFisi_Turu_SozelGetir(belgem.Turu.Value);
 
             // 1.4 Ana referanslar
-            Cari cariKart = kyn.Cariler.FirstOrDefault(c => c.CariId == belgem.CariId);
-            BankaHesaplari banka = kyn.BankaHesaplari.FirstOrDefault(b => b.ID == belgem.BankaHesapId);
+            Cari cariKart = erp.Cariler.FirstOrDefault(c => c.CariId == belgem.CariId);
+            BankaHesaplari banka = erp.BankaHesaplari.FirstOrDefault(b => b.ID == belgem.BankaHesapId);
             // perso stays null when no personnel movement matches; the miscellaneous slip branch
             // checks for that.
-            PersonelHareketleri presohar = kyn.PersonelHareketleri.FirstOrDefault(p => p.PersonelId == belgem.PersonelFisDetayId);
+            PersonelHareketleri presohar = erp.PersonelHareketleri.FirstOrDefault(p => p.PersonelId == belgem.PersonelFisDetayId);
             Personel perso = null;
             if (presohar is not null)
-                perso = kyn.Personel.FirstOrDefault(p => p.PersonelId == presohar.PersonelId);
+                perso = erp.Personel.FirstOrDefault(p => p.PersonelId == presohar.PersonelId);
             // Every row reads MerkezBankasıKodu from this match, so the voucher's currency must
             // exist in Dovizturleri once any row is built.
-            Dovizturleri dovizTuru = kyn.Dovizturleri.FirstOrDefault(d => d.DovizTuru == belgem.DovizTuru);
-            KasaKarti kasam = kyn.KasaKartlari.FirstOrDefault(k => k.ID == belgem.KasaId);
-            KrediKartlari kasmgetir = kyn.KrediKartlari.FirstOrDefault(k => k.Id == belgem.KrediKartId);
+            Dovizturleri dovizTuru = erp.Dovizturleri.FirstOrDefault(d => d.DovizTuru == belgem.DovizTuru);
+            KasaKarti kasam = erp.KasaKartlari.FirstOrDefault(k => k.ID == belgem.KasaId);
+            KrediKartlari kasmgetir = erp.KrediKartlari.FirstOrDefault(k => k.Id == belgem.KrediKartId);
 
             // 1.5 Kaynak tablolar ile join + projeksiyon
             var fichePack =
-                from kasaislem in kyn.KasaFisleri
-                where StringEqual(kasaislem.SirketKodu, kyo.SirketKodu, "SirketKodu")
-                from cari in kyn.Cariler.Where(cari => cari.CariId == kasaislem.CariId).DefaultIfEmpty(new Cari())
-                from kasa in kyn.KasaKartlari.Where(kasa => kasa.ID == kasaislem.KasaId).DefaultIfEmpty(new KasaKarti())
-                from doviz in kyn.Dovizturleri.Where(doviz => doviz.DovizTuru == kasaislem.DovizTuru).DefaultIfEmpty(new Dovizturleri())
-                from bol in kyn.Bolumler.DefaultIfEmpty(new Bolumler())
+                from kasaislem in erp.KasaFisleri
+                where StringEqual(kasaislem.SirketKodu, company.SirketKodu, "SirketKodu")
+                from cari in erp.Cariler.Where(cari => cari.CariId == kasaislem.CariId).DefaultIfEmpty(new Cari())
+                from kasa in erp.KasaKartlari.Where(kasa => kasa.ID == kasaislem.KasaId).DefaultIfEmpty(new KasaKarti())
+                from doviz in erp.Dovizturleri.Where(doviz => doviz.DovizTuru == kasaislem.DovizTuru).DefaultIfEmpty(new Dovizturleri())
+                from bol in erp.Bolumler.DefaultIfEmpty(new Bolumler())
                 where bol.BolumKodu == kasaislem.BolumKodu
                    && StringEqual(bol.SirketKodu, kasaislem.SirketKodu, "SirketKodu")
                    && kasaislem.ID == Gelenbelgeıd
@@ -122,18 +122,18 @@ namespace BrivoVel.Application.AccountingCodes
                 };
 
             // 1.6 Belge başlık hesabı (Kasa)
-            MuhasebeHesapPlani hessioz = kyn.MuhasebeHesapPlani
+            MuhasebeHesapPlani hessioz = erp.MuhasebeHesapPlani
                     .FirstOrDefault(p => p.Id == belgem.MuhasebeHesapId
-                                         && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu"));
+                                         && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu"));
             // When the header account id does not resolve in this company, the cash card's ledger
             // code is tried instead.
             if (hessioz == null)
             {
                 // kasam is dereferenced here, so the voucher's cash card must exist whenever
                 // MuhasebeHesapId does not resolve.
-                hessioz = kyn.MuhasebeHesapPlani
+                hessioz = erp.MuhasebeHesapPlani
                .FirstOrDefault(p => StringEqual(p.Kod, kasam.MuhasebeKodu, "Kod")
-                            && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu"));
+                            && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu"));
             }
 
             // 1.7 Banka hesabından çekme / banka hesabına yatırma
@@ -144,15 +144,15 @@ namespace BrivoVel.Application.AccountingCodes
                 string kasaMuhasebeKodu = banka.MuhasebeKoduNakit;
                 _ = banka.HesapAdi + "," + banka.HesapKodu;
                 // An explicit second account id wins over the code taken from the bank account.
-                MuhasebeHesapPlani hessioz2 = kyn.MuhasebeHesapPlani
-                                                .FirstOrDefault(p => p.Id == belgem.MuhasebeHesapId2 && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu"));
+                MuhasebeHesapPlani hessioz2 = erp.MuhasebeHesapPlani
+                                                .FirstOrDefault(p => p.Id == belgem.MuhasebeHesapId2 && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu"));
                 if (hessioz2 == null)
-                    hessioz2 = kyn.MuhasebeHesapPlani.FirstOrDefault(p =>
+                    hessioz2 = erp.MuhasebeHesapPlani.FirstOrDefault(p =>
                         StringEqual(p.Kod, kasaMuhasebeKodu, "Kod") &&
-                        StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu"));
+                        StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu"));
 
                 decimal dovizToplami = 0m;
-                // fichePack is a deferred query, so each loop in this method runs it against kyn
+                // fichePack is a deferred query, so each loop in this method runs it against erp
                 // again. Each resulting row produces one counter-account line and one cash line.
                 foreach (var satir in fichePack)
                 {
@@ -248,15 +248,15 @@ namespace BrivoVel.Application.AccountingCodes
             {
                 // kasmgetir is dereferenced, so a credit card with an existing bank account is
                 // required for types 72 and 73.
-                BankaHesaplari kartBankasi = kyn.BankaHesaplari.FirstOrDefault(b => b.ID == kasmgetir.BankaHesapId);
+                BankaHesaplari kartBankasi = erp.BankaHesaplari.FirstOrDefault(b => b.ID == kasmgetir.BankaHesapId);
                 string kartMuhasebeKodu = kartBankasi.MuhasebeKoduNakit;
                 _ = kartBankasi.HesapAdi + "," + kartBankasi.HesapKodu;
-                MuhasebeHesapPlani kartHesabi = kyn.MuhasebeHesapPlani
-                                                .FirstOrDefault(p => p.Id == belgem.MuhasebeHesapId2 && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu"));
+                MuhasebeHesapPlani kartHesabi = erp.MuhasebeHesapPlani
+                                                .FirstOrDefault(p => p.Id == belgem.MuhasebeHesapId2 && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu"));
                 if (kartHesabi == null)
-                    kartHesabi = kyn.MuhasebeHesapPlani.FirstOrDefault(p =>
+                    kartHesabi = erp.MuhasebeHesapPlani.FirstOrDefault(p =>
                         StringEqual(p.Kod, kartMuhasebeKodu, "Kod") &&
-                        StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu"));
+                        StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu"));
 
                 foreach (var fs in fichePack)
                 {
@@ -356,11 +356,11 @@ namespace BrivoVel.Application.AccountingCodes
                 catch
                 { /* geç */ }
 
-                MuhasebeHesapPlani detayhestopla = kyn.MuhasebeHesapPlani
-                    .FirstOrDefault(p => p.Id == belgem.MuhasebeHesapId2 && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu"));
+                MuhasebeHesapPlani detayhestopla = erp.MuhasebeHesapPlani
+                    .FirstOrDefault(p => p.Id == belgem.MuhasebeHesapId2 && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu"));
                 if (detayhestopla == null)
-                    detayhestopla = kyn.MuhasebeHesapPlani
-                        .FirstOrDefault(p => StringEqual(p.Kod, karSiMuhasebekodu, "Kod") && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu"));
+                    detayhestopla = erp.MuhasebeHesapPlani
+                        .FirstOrDefault(p => StringEqual(p.Kod, karSiMuhasebekodu, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu"));
                 foreach (var fs in fichePack)
                 {
                     decimal dovizTutari = 0m;
@@ -452,14 +452,14 @@ namespace BrivoVel.Application.AccountingCodes
                 // IslemFisiMuhasebeHesapId when it is above zero, and the personnel ledger code
                 // only when neither applies.
                 bool personelHesabiKullan = true;
-                MuhasebeHesapPlani islemHesabi = kyn.MuhasebeHesapPlani
-                    .FirstOrDefault(p => p.Id == belgem.MuhasebeHesapId2 && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu"));
+                MuhasebeHesapPlani islemHesabi = erp.MuhasebeHesapPlani
+                    .FirstOrDefault(p => p.Id == belgem.MuhasebeHesapId2 && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu"));
                 if (islemHesabi == null)
                 {
                     if (belgem.IslemFisiMuhasebeHesapId > 0)
                     {
                         personelHesabiKullan = false;
-                        islemHesabi = kyn.MuhasebeHesapPlani.FirstOrDefault(p => p.Id == belgem.IslemFisiMuhasebeHesapId);
+                        islemHesabi = erp.MuhasebeHesapPlani.FirstOrDefault(p => p.Id == belgem.IslemFisiMuhasebeHesapId);
                     }
                     // Without a second account, a slip account id or a matched person, islemHesabi
                     // stays null and the slip row carries HesapId 0.
@@ -467,8 +467,8 @@ namespace BrivoVel.Application.AccountingCodes
                     {
                         karSiMuhasebekodu = perso.MuhasebeKodu;
                         _ = perso.Adi + "," + perso.Kodu;
-                        islemHesabi = kyn.MuhasebeHesapPlani
-                            .FirstOrDefault(p => StringEqual(p.Kod, karSiMuhasebekodu, "Kod") && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu"));
+                        islemHesabi = erp.MuhasebeHesapPlani
+                            .FirstOrDefault(p => StringEqual(p.Kod, karSiMuhasebekodu, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu"));
                     }
                 }
                 foreach (var fs in fichePack)
@@ -560,20 +560,20 @@ namespace BrivoVel.Application.AccountingCodes
             {
                 // Collections use the company's received-cheques account. Payments use the
                 // given-cheques account unless the cheque is tied to a bank.
-                string detkarHesap = kyo.AlinanCeklerMuhasebeHesabi;
+                string detkarHesap = company.AlinanCeklerMuhasebeHesabi;
                 if (belgem.Turu == 31)  // Çek Ödeme
                 {
-                    detkarHesap = kyo.VerilenCeklerMuhasebeHesabi;
+                    detkarHesap = company.VerilenCeklerMuhasebeHesabi;
                     // For a cheque payment, the cheque must exist, and when it has a bank, that
                     // bank account must exist too; otherwise this throws.
-                    Cekler itemcek = kyn.Cekler.FirstOrDefault(c => c.Id == belgem.CekSenId);
+                    Cekler itemcek = erp.Cekler.FirstOrDefault(c => c.Id == belgem.CekSenId);
                     if (itemcek.BankaId > 0)
-                        detkarHesap = kyn.BankaHesaplari.FirstOrDefault(b => b.ID == itemcek.BankaId).MuhasebeKoduKesilenCek;
+                        detkarHesap = erp.BankaHesaplari.FirstOrDefault(b => b.ID == itemcek.BankaId).MuhasebeKoduKesilenCek;
                 }
-                MuhasebeHesapPlani detayhescek = kyn.MuhasebeHesapPlani
-                                                    .FirstOrDefault(p => p.Id == belgem.MuhasebeHesapId2 && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu"));
+                MuhasebeHesapPlani detayhescek = erp.MuhasebeHesapPlani
+                                                    .FirstOrDefault(p => p.Id == belgem.MuhasebeHesapId2 && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu"));
                 if (detayhescek == null)
-                    detayhescek = kyn.MuhasebeHesapPlani.FirstOrDefault(p => StringEqual(p.Kod, detkarHesap, "Kod") && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu"));
+                    detayhescek = erp.MuhasebeHesapPlani.FirstOrDefault(p => StringEqual(p.Kod, detkarHesap, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu"));
                 foreach (var fs in fichePack)
                 {
                     decimal dovizTutari = 0m;
@@ -658,14 +658,14 @@ namespace BrivoVel.Application.AccountingCodes
             {
                 // Types 32 and 34 use the received-notes account and 35 uses the given-notes
                 // account, unless MuhasebeHesapId2 resolves first.
-                string karSiMuhasebekodu = kyo.AlinanSenetlerMuhasebeHesabi;
+                string karSiMuhasebekodu = company.AlinanSenetlerMuhasebeHesabi;
                 if (belgem.Turu == 35)
-                    karSiMuhasebekodu = kyo.VerilenSenetlerMuhasebeHesabi;
+                    karSiMuhasebekodu = company.VerilenSenetlerMuhasebeHesabi;
 
-                MuhasebeHesapPlani detayhessenget = kyn.MuhasebeHesapPlani
-                                                    .FirstOrDefault(p => p.Id == belgem.MuhasebeHesapId2 && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu"));
+                MuhasebeHesapPlani detayhessenget = erp.MuhasebeHesapPlani
+                                                    .FirstOrDefault(p => p.Id == belgem.MuhasebeHesapId2 && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu"));
                 if (detayhessenget == null)
-                    detayhessenget = kyn.MuhasebeHesapPlani.FirstOrDefault(p => StringEqual(p.Kod, karSiMuhasebekodu, "Kod") && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu"));
+                    detayhessenget = erp.MuhasebeHesapPlani.FirstOrDefault(p => StringEqual(p.Kod, karSiMuhasebekodu, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu"));
 
                 foreach (var fs in fichePack)
                 {

@@ -20,7 +20,7 @@ namespace BrivoVel.Application.AccountingCodes
         {
             try
             {
-                KasaFisi belgem = kyn.KasaFisleri.Where(kasaislem => kasaislem.ID == BelgeId).FirstOrDefault();
+                KasaFisi belgem = erp.KasaFisleri.Where(kasaislem => kasaislem.ID == BelgeId).FirstOrDefault();
                 // A voucher already flagged as posted is skipped without a log message, so a
                 // repeated call adds no second entry.
                 if (belgem.Muhasebelesti == true)
@@ -41,20 +41,20 @@ namespace BrivoVel.Application.AccountingCodes
                     KasaKurFarkiMuhasebelestir(belgem);
                     return;
                 }
-                var carim = kyn.Cariler.Where(cari => cari.CariId == belgem.CariId).FirstOrDefault();
-                var bankaHesabim = kyn.BankaHesaplari.Where(bank => bank.ID == belgem.BankaHesapId).FirstOrDefault();
+                var carim = erp.Cariler.Where(cari => cari.CariId == belgem.CariId).FirstOrDefault();
+                var bankaHesabim = erp.BankaHesaplari.Where(bank => bank.ID == belgem.BankaHesapId).FirstOrDefault();
                 // The personnel record is loaded only when a personnel movement exists. It stays
                 // null otherwise, and only the miscellaneous branch reads it.
-                var personelhareketi = kyn.PersonelHareketleri.Where(pers => pers.ID == belgem.PersonelFisDetayId).FirstOrDefault();
+                var personelhareketi = erp.PersonelHareketleri.Where(pers => pers.ID == belgem.PersonelFisDetayId).FirstOrDefault();
                 Personel personel = null;
                 if (personelhareketi != null)
                 {
-                    personel = kyn.Personel.Where(pers => pers.PersonelId == personelhareketi.PersonelId).FirstOrDefault();
+                    personel = erp.Personel.Where(pers => pers.PersonelId == personelhareketi.PersonelId).FirstOrDefault();
                 }
-                var dovizt = kyn.Dovizturleri.Where(dov => dov.DovizTuru == belgem.DovizTuru).FirstOrDefault();
-                var kasam = kyn.KasaKartlari.Where(kasa => kasa.ID == belgem.KasaId).FirstOrDefault();
+                var dovizt = erp.Dovizturleri.Where(dov => dov.DovizTuru == belgem.DovizTuru).FirstOrDefault();
+                var kasam = erp.KasaKartlari.Where(kasa => kasa.ID == belgem.KasaId).FirstOrDefault();
 
-                var kkart = kyn.KrediKartlari.Where(bank => bank.Id == belgem.KrediKartId).FirstOrDefault();
+                var kkart = erp.KrediKartlari.Where(bank => bank.Id == belgem.KrediKartId).FirstOrDefault();
 
                 // A cash card without a ledger code is accepted only when the voucher carries its
                 // own MuhasebeHesapId above zero. The lookup further down tries that id first.
@@ -73,14 +73,14 @@ namespace BrivoVel.Application.AccountingCodes
                 // so it acts as an inner join. If no department row matches, the sequence is empty
                 // and no entry or log line is written. If several match, the voucher yields
                 // several rows.
-                var kasaislemmuh = kyn.KasaFisleri.Where(kasaislem => StringEqual(kasaislem.SirketKodu, kyo.SirketKodu, "SirketKodu"))
-                            .SelectMany(kasaislem => kyn.Cariler.Where(cari => cari.CariId == kasaislem.CariId).DefaultIfEmpty(new Cari()),
+                var kasaislemmuh = erp.KasaFisleri.Where(kasaislem => StringEqual(kasaislem.SirketKodu, company.SirketKodu, "SirketKodu"))
+                            .SelectMany(kasaislem => erp.Cariler.Where(cari => cari.CariId == kasaislem.CariId).DefaultIfEmpty(new Cari()),
                             (kasaislem, cari) => new { kasaislem, cari })
-                            .SelectMany(a => kyn.KasaKartlari.Where(cari => cari.ID == a.kasaislem.KasaId).DefaultIfEmpty(),
+                            .SelectMany(a => erp.KasaKartlari.Where(cari => cari.ID == a.kasaislem.KasaId).DefaultIfEmpty(),
                             (a, kasa) => new { a, kasa })
-                            .SelectMany(a => kyn.Dovizturleri.Where(doviz => doviz.DovizTuru == a.a.kasaislem.DovizTuru).DefaultIfEmpty<Dovizturleri>(new Dovizturleri()),
+                            .SelectMany(a => erp.Dovizturleri.Where(doviz => doviz.DovizTuru == a.a.kasaislem.DovizTuru).DefaultIfEmpty<Dovizturleri>(new Dovizturleri()),
                             (a, doviz) => new { a, doviz })
-                            .SelectMany(a => kyn.Bolumler.DefaultIfEmpty(),
+                            .SelectMany(a => erp.Bolumler.DefaultIfEmpty(),
                             (a, bol) => new { a, bol })
                             .Where(a => a.bol.BolumKodu == a.a.a.a.kasaislem.BolumKodu
                             && StringEqual(a.bol.SirketKodu, a.a.a.a.kasaislem.SirketKodu, "SirketKodu")
@@ -149,13 +149,13 @@ namespace BrivoVel.Application.AccountingCodes
 
 
                 // kasa muhasebelesme
-                var muhasebeHesapKasa = kyn.MuhasebeHesapPlani.Where(p => p.Id == belgem.MuhasebeHesapId && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                var muhasebeHesapKasa = erp.MuhasebeHesapPlani.Where(p => p.Id == belgem.MuhasebeHesapId && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                 // This falls back to the cash card's ledger code when the voucher's account id is
                 // null, unknown or belongs to another company.
                 if (muhasebeHesapKasa == null)
                 {
                     // id ile bulunamadı şimdi kasa kodu ile arayalım                 
-                    muhasebeHesapKasa = kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, kasam.MuhasebeKodu, "Kod") && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                    muhasebeHesapKasa = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, kasam.MuhasebeKodu, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                 }
                 // Every branch below uses this account for the cash-side line, so nothing can be
                 // posted without it.
@@ -172,7 +172,7 @@ namespace BrivoVel.Application.AccountingCodes
                     // posting.
                     var muhKodu = bankaHesabim.MuhasebeKoduNakit;
                     var aciklama = bankaHesabim.HesapAdi + "," + bankaHesabim.HesapKodu;
-                    var karsiMuhasebeHesabi = kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, muhKodu, "Kod") && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                    var karsiMuhasebeHesabi = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, muhKodu, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                     // The list is created outside the loop. Each save inside the loop therefore
                     // receives every line built so far. With two result rows, the second save
                     // carries four lines, not two.
@@ -256,10 +256,10 @@ namespace BrivoVel.Application.AccountingCodes
                     // For card vouchers, the bank is taken from the credit card's BankaHesapId,
                     // not from the voucher's BankaHesapId. Its cash ledger code becomes the offset
                     // account.
-                    var bank = kyn.BankaHesaplari.Where(b => b.ID == kkart.BankaHesapId).FirstOrDefault();
+                    var bank = erp.BankaHesaplari.Where(b => b.ID == kkart.BankaHesapId).FirstOrDefault();
                     var muhKodu = bank.MuhasebeKoduNakit;
                     var aciklama = bank.HesapAdi + "," + bank.HesapKodu;
-                    var karsiMuhasebeHesabi = kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, muhKodu, "Kod") && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                    var karsiMuhasebeHesabi = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, muhKodu, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                     List<MuhasebeFisDetayi> kyfisdetaylar = new List<MuhasebeFisDetayi>();
                     foreach (var kasaislemmuhselected in kasaislemmuh)
                     {
@@ -337,11 +337,11 @@ namespace BrivoVel.Application.AccountingCodes
                     }
                     // An explicit MuhasebeHesapId2 on the voucher takes priority over the
                     // customer's own ledger code.
-                    var karsiMuhasebeHesabi = kyn.MuhasebeHesapPlani.Where(p => p.Id == belgem.MuhasebeHesapId2 && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                    var karsiMuhasebeHesabi = erp.MuhasebeHesapPlani.Where(p => p.Id == belgem.MuhasebeHesapId2 && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
 
                     if (karsiMuhasebeHesabi == null && !string.IsNullOrEmpty(muhKodu)) // karsiMuhasebeHesabi boş ise bir alttan devam etmek için , karsi muhesabhesabi kodu boş ise hata verir
                     {
-                        karsiMuhasebeHesabi = kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, muhKodu, "Kod") && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                        karsiMuhasebeHesabi = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, muhKodu, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                     }
 
                     List<MuhasebeFisDetayi> kyfisdetaylar = new List<MuhasebeFisDetayi>();
@@ -426,13 +426,13 @@ namespace BrivoVel.Application.AccountingCodes
                         // The transaction-slip account is first found by id. If the personnel
                         // block does not take over, it is then looked up again by code within the
                         // current company.
-                        karsiMuhasebeHesabi = kyn.MuhasebeHesapPlani.Where(p => p.Id == belgem.IslemFisiMuhasebeHesapId).FirstOrDefault();
+                        karsiMuhasebeHesabi = erp.MuhasebeHesapPlani.Where(p => p.Id == belgem.IslemFisiMuhasebeHesapId).FirstOrDefault();
                         aciklama = "";
                     }
                     if (belgem.PersonelFisDetayId != null && belgem.PersonelFisDetayId > 0)
                     {
                         islemcarisi = true;
-                        karsiMuhasebeHesabi = kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, personel.MuhasebeKodu, "Kod") && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                        karsiMuhasebeHesabi = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, personel.MuhasebeKodu, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                         aciklama = personel.Kodu + " " + personel.Adi;
                     }
                     // This is reached only when no IslemFisiMuhasebeHesapId was given but the
@@ -442,7 +442,7 @@ namespace BrivoVel.Application.AccountingCodes
                     {
                         muhKodu = karsiMuhasebeHesabi.Kod;
                         aciklama = "İşlem Fişi";
-                        karsiMuhasebeHesabi = kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, muhKodu, "Kod") && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                        karsiMuhasebeHesabi = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, muhKodu, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
 
                     }
                     // This runs after the transaction-slip block, so for personnel vouchers the
@@ -452,7 +452,7 @@ namespace BrivoVel.Application.AccountingCodes
                     {
                         muhKodu = personel.MuhasebeKodu;
                         aciklama = "Personel Fişi";
-                        karsiMuhasebeHesabi = kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, muhKodu, "Kod") && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                        karsiMuhasebeHesabi = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, muhKodu, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                     }
                     List<MuhasebeFisDetayi> kyfisdetaylar = new List<MuhasebeFisDetayi>();
                     foreach (var kasaislemmuhselected in kasaislemmuh)
@@ -518,22 +518,22 @@ namespace BrivoVel.Application.AccountingCodes
                 // Cheque collection (30) and cheque payment (31).
                 if (belgem.Turu == 30 || belgem.Turu == 31)
                 {
-                    // The default offset code comes from the company settings in kyo: the
+                    // The default offset code comes from the company settings in company: the
                     // received-cheques account for type 30 and the issued-cheques account for type
                     // 31.
-                    string muhKodu = kyo.AlinanCeklerMuhasebeHesabi;
+                    string muhKodu = company.AlinanCeklerMuhasebeHesabi;
                     string aciklama = " Çek Tahsilatı";
                     Cekler cek = null;
                     // The cheque is loaded only when CekSenId is above zero. Without it, neither
                     // special link lookup runs.
                     if (belgem.CekSenId != null && belgem.CekSenId > 0)
                     {
-                        cek = kyn.Cekler.Where(c => c.Id == belgem.CekSenId).FirstOrDefault();
+                        cek = erp.Cekler.Where(c => c.Id == belgem.CekSenId).FirstOrDefault();
                     }
                     if (belgem.Turu == 31)
                     {
                         aciklama = " Çek Ödemesi";
-                        muhKodu = kyo.VerilenCeklerMuhasebeHesabi;
+                        muhKodu = company.VerilenCeklerMuhasebeHesabi;
                         if (cek != null)
                         {
                             // For a cheque payment, the code is chosen in priority order: the
@@ -548,7 +548,7 @@ namespace BrivoVel.Application.AccountingCodes
                             }
                             if (cek.BankaId > 0)
                             {
-                                var cekBankasi = kyn.BankaHesaplari.Where(b => b.ID == cek.BankaId).FirstOrDefault();
+                                var cekBankasi = erp.BankaHesaplari.Where(b => b.ID == cek.BankaId).FirstOrDefault();
                                 if (cekBankasi != null && !string.IsNullOrEmpty(cekBankasi.MuhasebeKoduKesilenCek))
                                 {
                                     muhKodu = cekBankasi.MuhasebeKoduKesilenCek;
@@ -560,14 +560,14 @@ namespace BrivoVel.Application.AccountingCodes
                     // first. For type 30 with a cheque, the special link account comes next. The
                     // resolved muhKodu is the last fallback. For type 31, muhKodu is used only
                     // when MuhasebeHesapId2 does not resolve.
-                    var karsiMuhasebeHesabi = kyn.MuhasebeHesapPlani.Where(p => p.Id == belgem.MuhasebeHesapId2 && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                    var karsiMuhasebeHesabi = erp.MuhasebeHesapPlani.Where(p => p.Id == belgem.MuhasebeHesapId2 && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                     if (karsiMuhasebeHesabi == null && belgem.Turu == 30 && cek != null)
                     {
                         karsiMuhasebeHesabi = OzelBaglantiKoduGetirCekSenet(1, belgem.Tarih.Value, cek.DovizTuru ?? 1, cek.ProjeId ?? 0);
                     }
                     if (karsiMuhasebeHesabi == null)
                     {
-                        karsiMuhasebeHesabi = kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, muhKodu, "Kod") && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                        karsiMuhasebeHesabi = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, muhKodu, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                     }
                     List<MuhasebeFisDetayi> kyfisdetaylar = new List<MuhasebeFisDetayi>();
                     foreach (var kasaislemmuhselected in kasaislemmuh)
@@ -638,19 +638,19 @@ namespace BrivoVel.Application.AccountingCodes
                 {
                     // Received-note and issued-note codes come from the company settings. Type 35
                     // is the note payment. Types 32 and 34 are both treated as collections.
-                    string muhKodu = kyo.AlinanSenetlerMuhasebeHesabi;
+                    string muhKodu = company.AlinanSenetlerMuhasebeHesabi;
                     string aciklama = " Senet Tahsilatı";
                     if (belgem.Turu == 35)
                     {
                         aciklama = " Senet Ödemesi";
-                        muhKodu = kyo.VerilenSenetlerMuhasebeHesabi;
+                        muhKodu = company.VerilenSenetlerMuhasebeHesabi;
                     }
                     // An explicit MuhasebeHesapId2 on the voucher wins. The settings code is used
                     // only when it does not resolve.
-                    var karsiMuhasebeHesabi = kyn.MuhasebeHesapPlani.Where(p => p.Id == belgem.MuhasebeHesapId2 && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                    var karsiMuhasebeHesabi = erp.MuhasebeHesapPlani.Where(p => p.Id == belgem.MuhasebeHesapId2 && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                     if (karsiMuhasebeHesabi == null)
                     {
-                        karsiMuhasebeHesabi = kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, muhKodu, "Kod") && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                        karsiMuhasebeHesabi = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, muhKodu, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                     }
                     List<MuhasebeFisDetayi> kyfisdetaylar = new List<MuhasebeFisDetayi>();
                     foreach (var kasaislemmuhselected in kasaislemmuh)
@@ -721,7 +721,7 @@ namespace BrivoVel.Application.AccountingCodes
                 if (belgem.Turu == 91)
                 {
                     string aciklama = "";
-                    var KarsiFis = kyn.KasaFisleri.Where(k => k.ID == belgem.KasaFisId).FirstOrDefault();
+                    var KarsiFis = erp.KasaFisleri.Where(k => k.ID == belgem.KasaFisId).FirstOrDefault();
                     // If the counterpart voucher is already posted, this voucher takes its
                     // MuhasebeFisId and is flagged as posted without writing new lines. One entry
                     // then covers both sides of the transfer, whichever side is processed first.
@@ -737,11 +737,11 @@ namespace BrivoVel.Application.AccountingCodes
                     if (KarsiFis != null)
                     {
                         aciklama = "Kasa Virman Fişi";
-                        var kasamkarsi = kyn.KasaKartlari.Where(kasa => kasa.ID == KarsiFis.KasaId).FirstOrDefault();
+                        var kasamkarsi = erp.KasaKartlari.Where(kasa => kasa.ID == KarsiFis.KasaId).FirstOrDefault();
                         // The offset account for a transfer is the counterpart cash card's ledger
                         // code within the current company. If it is missing, the method stops
                         // before any line is built.
-                        karsiMuhasebeHesabi = kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, kasamkarsi.MuhasebeKodu, "Kod") && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                        karsiMuhasebeHesabi = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, kasamkarsi.MuhasebeKodu, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                         if (karsiMuhasebeHesabi == null)
                         {
                             HataYaz(belgem.No + " Numaralı Kasa Fişinde Muhasebe Kodu Eksik Satırları Var . Karşı Kasa : " + kasamkarsi.KasaKodu);

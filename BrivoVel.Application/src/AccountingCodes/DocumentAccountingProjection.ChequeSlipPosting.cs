@@ -19,7 +19,7 @@ namespace BrivoVel.Application.AccountingCodes
             try
             {
 
-                CekSenetBordrolari belgem = kyn.CekSenetBordrolari.Where(bordro => bordro.ID == BelgeId).FirstOrDefault();
+                CekSenetBordrolari belgem = erp.CekSenetBordrolari.Where(bordro => bordro.ID == BelgeId).FirstOrDefault();
                 if (belgem == null)
                 {
                     HataYaz(BelgeId + " Id li Çek/Senet Bordrosu bulunamadı.");
@@ -40,8 +40,8 @@ namespace BrivoVel.Application.AccountingCodes
                 }
 
                 List<MuhasebeFisDetayi> MuhasebeFisDetaylari = new List<MuhasebeFisDetayi>();
-                BankaHesaplari BordroDefaultBanka = kyn.BankaHesaplari.Where(bank => bank.ID == belgem.BankaId).FirstOrDefault();
-                List<CekSenetHareketleri> BordroHareketler = kyn.CekSenetHareketleri.Where(b => b.BordroId == belgem.ID).ToList();
+                BankaHesaplari BordroDefaultBanka = erp.BankaHesaplari.Where(bank => bank.ID == belgem.BankaId).FirstOrDefault();
+                List<CekSenetHareketleri> BordroHareketler = erp.CekSenetHareketleri.Where(b => b.BordroId == belgem.ID).ToList();
                 // A payroll with no movements is rejected here instead of reaching the
                 // empty-voucher check further down. This keeps a separate message for that case.
                 if (BordroHareketler.Count == 0)
@@ -54,8 +54,8 @@ namespace BrivoVel.Application.AccountingCodes
                 {
                     // The counterparty is loaded for every row but checked only in the branches
                     // that need it. Bank-only operations run with a null Car.
-                    Cari Car = kyn.Cariler.Where(cari => cari.CariId == BordroHareketler[k].CariId).FirstOrDefault();
-                    BankaHesaplari BordroDefaultBanka2 = kyn.BankaHesaplari.Where(bank => bank.ID == BordroHareketler[k].BankaId).FirstOrDefault();
+                    Cari Car = erp.Cariler.Where(cari => cari.CariId == BordroHareketler[k].CariId).FirstOrDefault();
+                    BankaHesaplari BordroDefaultBanka2 = erp.BankaHesaplari.Where(bank => bank.ID == BordroHareketler[k].BankaId).FirstOrDefault();
 
                     // The movement's own bank overrides the payroll's bank. The payroll bank is
                     // the fallback, so BordroDefaultBanka2 is null only when neither is set or
@@ -69,7 +69,7 @@ namespace BrivoVel.Application.AccountingCodes
                     // branch, so a row with no flag must have a note card.
                     if (BordroHareketler[k].Cek == true)
                     {
-                        Cek = kyn.Cekler.Where(c => c.Id == BordroHareketler[k].CekSenetId).FirstOrDefault();
+                        Cek = erp.Cekler.Where(c => c.Id == BordroHareketler[k].CekSenetId).FirstOrDefault();
 
                         if (Cek == null)
                         {
@@ -79,18 +79,18 @@ namespace BrivoVel.Application.AccountingCodes
                             return;
                         }
 
-                        Dovizturleri DocumentCurrency = kyn.Dovizturleri.Where(dov => dov.DovizTuru == Cek.DovizTuru).FirstOrDefault();
+                        Dovizturleri DocumentCurrency = erp.Dovizturleri.Where(dov => dov.DovizTuru == Cek.DovizTuru).FirstOrDefault();
                     }
                     else
                     {
-                        Senet = kyn.Senetler.Where(c => c.Id == BordroHareketler[k].CekSenetId).FirstOrDefault();
+                        Senet = erp.Senetler.Where(c => c.Id == BordroHareketler[k].CekSenetId).FirstOrDefault();
 
                         if (Senet == null)
                         {
                             HataYaz(belgem.No + " Numaralı Senet Bordrosunda senet kartı bulunamadı. Hareket Id: " + BordroHareketler[k].Id + ", ÇekSenetId: " + (BordroHareketler[k].CekSenetId == null ? "boş" : BordroHareketler[k].CekSenetId.Value.ToString()));
                             return;
                         }
-                        Dovizturleri DocumentCurrency = kyn.Dovizturleri.Where(dov => dov.DovizTuru == Senet.DovizTuru).FirstOrDefault();
+                        Dovizturleri DocumentCurrency = erp.Dovizturleri.Where(dov => dov.DovizTuru == Senet.DovizTuru).FirstOrDefault();
                     }
                     decimal CekSenetTutar = Convert.ToDecimal(BordroHareketler[k].Tutar);
                     // A row added to the payroll later can carry a zero amount, so the card amount
@@ -103,7 +103,7 @@ namespace BrivoVel.Application.AccountingCodes
                     }
                     if (BordroHareketler[k].DovizTuru != null && BordroHareketler[k].DovizTuru > 0)
                     {
-                        Dovizturleri DocumentCurrency = kyn.Dovizturleri.Where(dov => dov.DovizTuru == BordroHareketler[k].DovizTuru).FirstOrDefault();
+                        Dovizturleri DocumentCurrency = erp.Dovizturleri.Where(dov => dov.DovizTuru == BordroHareketler[k].DovizTuru).FirstOrDefault();
                     }
 
                     MuhasebeHesapPlani PlanDocumentFirst1 = null;
@@ -121,27 +121,27 @@ namespace BrivoVel.Application.AccountingCodes
                         string CariciroAdi = Car.Adi + "," + Car.Kodu;
 
                         // The movement's explicit MuhasebeHesapId2 wins over the counterparty's
-                        // code. Every plan lookup also matches kyo.SirketKodu, so an ID that
+                        // code. Every plan lookup also matches company.SirketKodu, so an ID that
                         // belongs to another company's plan is ignored and the code-based fallback
                         // is used instead.
-                        PlanDocumentFirst1 = kyn.MuhasebeHesapPlani.Where(p =>
+                        PlanDocumentFirst1 = erp.MuhasebeHesapPlani.Where(p =>
                         p.Id == BordroHareketler[k].MuhasebeHesapId2 &&
-                        StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")
+                        StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                         ).FirstOrDefault();
                         if (PlanDocumentFirst1 == null)
                         {
-                            PlanDocumentFirst1 = kyn.MuhasebeHesapPlani.Where(p =>
+                            PlanDocumentFirst1 = erp.MuhasebeHesapPlani.Where(p =>
                             StringEqual(p.Kod, Cari_MuhasebeKodu, "Kod") &&
-                            StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")
+                            StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                             ).FirstOrDefault();
                         }
 
                         // MuhasebeHesapId is the portfolio-side account. It is checked first, and
                         // the defaults below are tried only when it does not resolve in this
                         // company's plan.
-                        MuhasebeHesapPlani PlanCurrenItem = kyn.MuhasebeHesapPlani.Where(p =>
+                        MuhasebeHesapPlani PlanCurrenItem = erp.MuhasebeHesapPlani.Where(p =>
                             p.Id == BordroHareketler[k].MuhasebeHesapId &&
-                            StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")
+                            StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                             ).FirstOrDefault();
 
                         if (belgem.Turu == 2)
@@ -157,10 +157,10 @@ namespace BrivoVel.Application.AccountingCodes
                                 {
                                     if (BordroDefaultBanka2 != null)
                                     {
-                                        PlanCurrenItem = kyn.MuhasebeHesapPlani.Where(p =>
+                                        PlanCurrenItem = erp.MuhasebeHesapPlani.Where(p =>
                                         StringEqual(p.Kod, BordroDefaultBanka2.MuhasebeKoduKesilenCek, "Kod")
                                         &&
-                                        StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")
+                                        StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                         ).FirstOrDefault();
                                     }
                                     if (PlanCurrenItem == null)
@@ -173,10 +173,10 @@ namespace BrivoVel.Application.AccountingCodes
                                     }
                                     if (PlanCurrenItem == null)
                                     {
-                                        PlanCurrenItem = kyn.MuhasebeHesapPlani.Where(p =>
-                                       StringEqual(p.Kod, kyo.VerilenCeklerMuhasebeHesabi, "Kod")
+                                        PlanCurrenItem = erp.MuhasebeHesapPlani.Where(p =>
+                                       StringEqual(p.Kod, company.VerilenCeklerMuhasebeHesabi, "Kod")
                                        &&
-                                       StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")
+                                       StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                        ).FirstOrDefault();
                                     }
                                 }
@@ -190,10 +190,10 @@ namespace BrivoVel.Application.AccountingCodes
                                 }
                                 if (PlanCurrenItem == null)
                                 {
-                                    PlanCurrenItem = kyn.MuhasebeHesapPlani.Where(p =>
-                                StringEqual(p.Kod, kyo.AlinanCeklerMuhasebeHesabi, "Kod")
+                                    PlanCurrenItem = erp.MuhasebeHesapPlani.Where(p =>
+                                StringEqual(p.Kod, company.AlinanCeklerMuhasebeHesabi, "Kod")
                                 &&
-                                StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")
+                                StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                 ).FirstOrDefault();
                                 }
                             }
@@ -206,10 +206,10 @@ namespace BrivoVel.Application.AccountingCodes
                             }
                             if (PlanCurrenItem == null)
                             {
-                                PlanCurrenItem = kyn.MuhasebeHesapPlani.Where(p =>
-                             StringEqual(p.Kod, kyo.AlinanCeklerMuhasebeHesabi, "Kod")
+                                PlanCurrenItem = erp.MuhasebeHesapPlani.Where(p =>
+                             StringEqual(p.Kod, company.AlinanCeklerMuhasebeHesabi, "Kod")
                              &&
-                             StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")
+                             StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                              ).FirstOrDefault();
                             }
                         }
@@ -298,22 +298,22 @@ namespace BrivoVel.Application.AccountingCodes
                             string CariMuhasebeKodu = Car.MuhasebeKodu;
                             string CariciroAdi = Car.Adi + "," + Car.Kodu + " Cari Hesabına " + Cek.No + " Çekin İadesi ";
 
-                            MuhasebeHesapPlani PlanDocumentFirst2 = kyn.MuhasebeHesapPlani.Where(p =>
+                            MuhasebeHesapPlani PlanDocumentFirst2 = erp.MuhasebeHesapPlani.Where(p =>
                                         p.Id == BordroHareketler[k].MuhasebeHesapId2 &&
-                                        StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")
+                                        StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                         ).FirstOrDefault();
 
                             if (PlanDocumentFirst2 == null)
                             {
-                                PlanDocumentFirst2 = kyn.MuhasebeHesapPlani.Where(p =>
+                                PlanDocumentFirst2 = erp.MuhasebeHesapPlani.Where(p =>
                                 StringEqual(p.Kod, CariMuhasebeKodu, "Kod") &&
-                                StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")
+                                StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                 ).FirstOrDefault();
                             }
 
-                            MuhasebeHesapPlani PlanCurrenItem2 = kyn.MuhasebeHesapPlani.Where(p =>
+                            MuhasebeHesapPlani PlanCurrenItem2 = erp.MuhasebeHesapPlani.Where(p =>
                               p.Id == BordroHareketler[k].MuhasebeHesapId &&
-                              StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")
+                              StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                              ).FirstOrDefault();
 
                             if (PlanCurrenItem2 == null)
@@ -323,10 +323,10 @@ namespace BrivoVel.Application.AccountingCodes
 
                             if (PlanCurrenItem2 == null)
                             {
-                                PlanCurrenItem2 = kyn.MuhasebeHesapPlani.Where(p =>
-                                        StringEqual(p.Kod, kyo.AlinanCeklerMuhasebeHesabi, "Kod")
+                                PlanCurrenItem2 = erp.MuhasebeHesapPlani.Where(p =>
+                                        StringEqual(p.Kod, company.AlinanCeklerMuhasebeHesabi, "Kod")
                                         &&
-                                        StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")
+                                        StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                         ).FirstOrDefault();
                             }
 
@@ -386,22 +386,22 @@ namespace BrivoVel.Application.AccountingCodes
                             // the movement has no MuhasebeHesapId2 in this company.
                             string BankaMuhasebe = BordroDefaultBanka2.MuhasebeKoduCek;
                             string BankaciroAdi = BordroDefaultBanka2.HesapAdi + ",Hesabına " + Cek.No + " Çekin Tahsile Çıkışı ";
-                            MuhasebeHesapPlani PlanDocumentFirst3 = kyn.MuhasebeHesapPlani.Where(p =>
+                            MuhasebeHesapPlani PlanDocumentFirst3 = erp.MuhasebeHesapPlani.Where(p =>
                                         p.Id == BordroHareketler[k].MuhasebeHesapId2 &&
-                                        StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")
+                                        StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                         ).FirstOrDefault();
                             if (PlanDocumentFirst3 == null)
                             {
-                                PlanDocumentFirst3 = kyn.MuhasebeHesapPlani.Where(p =>
+                                PlanDocumentFirst3 = erp.MuhasebeHesapPlani.Where(p =>
                                 StringEqual(p.Kod, BankaMuhasebe, "Kod") &&
-                                StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")
+                                StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                 ).FirstOrDefault();
                             }
 
-                            MuhasebeHesapPlani PlanCurrenItem3 = kyn.MuhasebeHesapPlani.Where(p =>
+                            MuhasebeHesapPlani PlanCurrenItem3 = erp.MuhasebeHesapPlani.Where(p =>
                               p.Id == BordroHareketler[k].MuhasebeHesapId
                               &&
-                              StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")
+                              StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                              ).FirstOrDefault();
 
                             if (PlanCurrenItem3 == null)
@@ -410,10 +410,10 @@ namespace BrivoVel.Application.AccountingCodes
                             }
                             if (PlanCurrenItem3 == null)
                             {
-                                PlanCurrenItem3 = kyn.MuhasebeHesapPlani.Where(p =>
-                                StringEqual(p.Kod, kyo.AlinanCeklerMuhasebeHesabi, "Kod")
+                                PlanCurrenItem3 = erp.MuhasebeHesapPlani.Where(p =>
+                                StringEqual(p.Kod, company.AlinanCeklerMuhasebeHesabi, "Kod")
                                 &&
-                                StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")
+                                StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                 ).FirstOrDefault();
                             }
 
@@ -463,7 +463,7 @@ namespace BrivoVel.Application.AccountingCodes
                             // The bank is resolved through CekSenetBordroBankaHesabiGetir, with
                             // the bank that the cheque was sent to for collection passed as a
                             // candidate. The bank picked at the top of the loop is replaced here.
-                            BordroDefaultBanka2 = CekSenetBordroBankaHesabiGetir(kyn, belgem, BordroHareketler[k], Cek == null ? null : Cek.TahsileCikilanBankaHesapId);
+                            BordroDefaultBanka2 = CekSenetBordroBankaHesabiGetir(erp, belgem, BordroHareketler[k], Cek == null ? null : Cek.TahsileCikilanBankaHesapId);
                             if (BordroDefaultBanka2 == null)
                             {
                                 HataYaz(belgem.No + " Numaralı Çek Bordrosu - " + CekSenetBordroSatirNoGetir(Cek, Senet) + " nolu çek için tahsil banka hesabı bulunamadı. Çekin tahsile çıkıldığı banka veya bordrodaki banka hesabını kontrol edin.");
@@ -478,22 +478,22 @@ namespace BrivoVel.Application.AccountingCodes
                             // The catch covers a null Cek. When it fires, the description stays
                             // empty and the account lookups still run.
                             try { BankaciroAdi = BordroDefaultBanka2.HesapAdi + ",Hesabına " + Cek.No + " Çekin Bankada Tahsili "; } catch { }
-                            MuhasebeHesapPlani PlanDocumentFirst4 = kyn.MuhasebeHesapPlani.Where(p => p.Id == BordroHareketler[k].MuhasebeHesapId2 && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                            MuhasebeHesapPlani PlanDocumentFirst4 = erp.MuhasebeHesapPlani.Where(p => p.Id == BordroHareketler[k].MuhasebeHesapId2 && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
 
                             if (PlanDocumentFirst4 == null)
                             {
-                                PlanDocumentFirst4 = kyn.MuhasebeHesapPlani.Where(p =>
+                                PlanDocumentFirst4 = erp.MuhasebeHesapPlani.Where(p =>
                                 StringEqual(p.Kod, BankaMuhasebe, "Kod") &&
-                                StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")
+                                StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                 ).FirstOrDefault();
                             }
 
-                            MuhasebeHesapPlani PlanCurrenItem4 = kyn.MuhasebeHesapPlani.Where(p => p.Id == BordroHareketler[k].MuhasebeHesapId && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                            MuhasebeHesapPlani PlanCurrenItem4 = erp.MuhasebeHesapPlani.Where(p => p.Id == BordroHareketler[k].MuhasebeHesapId && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                             if (PlanCurrenItem4 == null)
                             {
-                                PlanCurrenItem4 = kyn.MuhasebeHesapPlani.Where(p =>
+                                PlanCurrenItem4 = erp.MuhasebeHesapPlani.Where(p =>
                                 StringEqual(p.Kod, BankamCeki, "Kod") &&
-                                StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")
+                                StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                 ).FirstOrDefault();
                             }
 
@@ -553,12 +553,12 @@ namespace BrivoVel.Application.AccountingCodes
                             if (BordroDefaultBanka2 == null && Cek != null)
                             {
                                 // İlgili çekin portföyden tahsile çıkıldığı banka (satır satır tahsile çıkışta değiştirilmiş olabilir)
-                                var tahsilHareket = kyn.CekSenetHareketleri
+                                var tahsilHareket = erp.CekSenetHareketleri
                                     .Where(h => h.CekSenetId == Cek.Id && h.SonrakiDurumu == 3 && h.Cek == true)
                                     .OrderByDescending(h => h.Id)
                                     .FirstOrDefault();
                                 if (tahsilHareket != null && tahsilHareket.BankaId != null)
-                                    BordroDefaultBanka2 = kyn.BankaHesaplari.Where(bank => bank.ID == tahsilHareket.BankaId).FirstOrDefault();
+                                    BordroDefaultBanka2 = erp.BankaHesaplari.Where(bank => bank.ID == tahsilHareket.BankaId).FirstOrDefault();
                             }
                             string BankaMuhasebe = "";
                             // BordroDefaultBanka2 can still be null here. The catch keeps the
@@ -567,22 +567,22 @@ namespace BrivoVel.Application.AccountingCodes
                             try { BankaMuhasebe = BordroDefaultBanka2.MuhasebeKoduCek; } catch { }
                             string BankaciroAdi = "";
                             try { BankaciroAdi = BordroDefaultBanka2.HesapAdi + ",Hesabına " + Cek.No + " Çekin Tahsilden Portföye İadesi "; } catch { }
-                            MuhasebeHesapPlani PlanDocumentFirst6 = kyn.MuhasebeHesapPlani.Where(p =>
+                            MuhasebeHesapPlani PlanDocumentFirst6 = erp.MuhasebeHesapPlani.Where(p =>
                                         p.Id == BordroHareketler[k].MuhasebeHesapId2 &&
-                                        StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")
+                                        StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                         ).FirstOrDefault();
                             if (PlanDocumentFirst6 == null)
                             {
-                                PlanDocumentFirst6 = kyn.MuhasebeHesapPlani.Where(p =>
+                                PlanDocumentFirst6 = erp.MuhasebeHesapPlani.Where(p =>
                                 StringEqual(p.Kod, BankaMuhasebe, "Kod") &&
-                                StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")
+                                StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                 ).FirstOrDefault();
                             }
 
-                            MuhasebeHesapPlani PlanCurrenItem6 = kyn.MuhasebeHesapPlani.Where(p =>
+                            MuhasebeHesapPlani PlanCurrenItem6 = erp.MuhasebeHesapPlani.Where(p =>
                               p.Id == BordroHareketler[k].MuhasebeHesapId
                               &&
-                              StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")
+                              StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                              ).FirstOrDefault();
 
                             if (PlanCurrenItem6 == null)
@@ -591,10 +591,10 @@ namespace BrivoVel.Application.AccountingCodes
                             }
                             if (PlanCurrenItem6 == null)
                             {
-                                PlanCurrenItem6 = kyn.MuhasebeHesapPlani.Where(p =>
-                                StringEqual(p.Kod, kyo.AlinanCeklerMuhasebeHesabi, "Kod")
+                                PlanCurrenItem6 = erp.MuhasebeHesapPlani.Where(p =>
+                                StringEqual(p.Kod, company.AlinanCeklerMuhasebeHesabi, "Kod")
                                 &&
-                                StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")
+                                StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                 ).FirstOrDefault();
                             }
 
@@ -654,22 +654,22 @@ namespace BrivoVel.Application.AccountingCodes
                             string CariMuhasebeKodu = Car.MuhasebeKodu;
                             string CariciroAdi = Car.Adi + "," + Car.Kodu + " Cari Hesabından " + Cek.No + " Nolu Ciro Çekin İadesi ";
 
-                            MuhasebeHesapPlani PlanDocumentFirst7 = kyn.MuhasebeHesapPlani.Where(p =>
+                            MuhasebeHesapPlani PlanDocumentFirst7 = erp.MuhasebeHesapPlani.Where(p =>
                                         p.Id == BordroHareketler[k].MuhasebeHesapId2 &&
-                                        StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")
+                                        StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                         ).FirstOrDefault();
                             if (PlanDocumentFirst7 == null)
                             {
-                                PlanDocumentFirst7 = kyn.MuhasebeHesapPlani.Where(p =>
+                                PlanDocumentFirst7 = erp.MuhasebeHesapPlani.Where(p =>
                                 StringEqual(p.Kod, CariMuhasebeKodu, "Kod") &&
-                                StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")
+                                StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                 ).FirstOrDefault();
                             }
 
-                            MuhasebeHesapPlani PlanCurrenItem7 = kyn.MuhasebeHesapPlani.Where(p =>
+                            MuhasebeHesapPlani PlanCurrenItem7 = erp.MuhasebeHesapPlani.Where(p =>
                               p.Id == BordroHareketler[k].MuhasebeHesapId
                               &&
-                              StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")
+                              StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                              ).FirstOrDefault();
 
                             if (PlanCurrenItem7 == null)
@@ -678,10 +678,10 @@ namespace BrivoVel.Application.AccountingCodes
                             }
                             if (PlanCurrenItem7 == null)
                             {
-                                PlanCurrenItem7 = kyn.MuhasebeHesapPlani.Where(p =>
-                                StringEqual(p.Kod, kyo.AlinanCeklerMuhasebeHesabi, "Kod")
+                                PlanCurrenItem7 = erp.MuhasebeHesapPlani.Where(p =>
+                                StringEqual(p.Kod, company.AlinanCeklerMuhasebeHesabi, "Kod")
                                 &&
-                                StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")
+                                StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                 ).FirstOrDefault();
                             }
 
@@ -745,16 +745,16 @@ namespace BrivoVel.Application.AccountingCodes
                             // the per-row bank. The cash account is looked up by code only, with
                             // no MuhasebeHesapId2 override from the movement.
                             string BankaciroAdi = BordroDefaultBanka.HesapAdi + ",Hesabından " + Cek.No + " Çekin Ödenmesi ";
-                            MuhasebeHesapPlani PlanDocumentFirst10 = kyn.MuhasebeHesapPlani.Where(p =>
+                            MuhasebeHesapPlani PlanDocumentFirst10 = erp.MuhasebeHesapPlani.Where(p =>
                                         StringEqual(p.Kod, BankaMuhasebe, "Kod") &&
-                                        StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")
+                                        StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                         ).FirstOrDefault();
-                            MuhasebeHesapPlani PlanCurrenItem10 = kyn.MuhasebeHesapPlani.Where(p =>
-                             p.Id == BordroHareketler[k].MuhasebeHesapId && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                            MuhasebeHesapPlani PlanCurrenItem10 = erp.MuhasebeHesapPlani.Where(p =>
+                             p.Id == BordroHareketler[k].MuhasebeHesapId && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
 
                             // The cheque's BankaId is looked up directly, separately from the row
                             // and payroll banks chosen earlier.
-                            var cekinbankasi = kyn.BankaHesaplari.Where(bank => bank.ID == Cek.BankaId).FirstOrDefault();
+                            var cekinbankasi = erp.BankaHesaplari.Where(bank => bank.ID == Cek.BankaId).FirstOrDefault();
 
                             // The cheque's own bank takes precedence over the movement: whenever
                             // that bank exists, its issued-cheque code replaces PlanCurrenItem10
@@ -763,9 +763,9 @@ namespace BrivoVel.Application.AccountingCodes
                             // company-default fallbacks below take over.
                             if (cekinbankasi != null)
                             {
-                                PlanCurrenItem10 = kyn.MuhasebeHesapPlani.Where(p =>
+                                PlanCurrenItem10 = erp.MuhasebeHesapPlani.Where(p =>
                                         StringEqual(p.Kod, cekinbankasi.MuhasebeKoduKesilenCek, "Kod") &&
-                                            StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")
+                                            StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                         ).FirstOrDefault();
                             }
 
@@ -775,10 +775,10 @@ namespace BrivoVel.Application.AccountingCodes
                             }
                             if (PlanCurrenItem10 == null)
                             {
-                                PlanCurrenItem10 = kyn.MuhasebeHesapPlani.Where(p =>
-                                StringEqual(p.Kod, kyo.VerilenCeklerMuhasebeHesabi, "Kod")
+                                PlanCurrenItem10 = erp.MuhasebeHesapPlani.Where(p =>
+                                StringEqual(p.Kod, company.VerilenCeklerMuhasebeHesabi, "Kod")
                                 &&
-                                StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")
+                                StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                 ).FirstOrDefault();
                             }
 
@@ -840,35 +840,35 @@ namespace BrivoVel.Application.AccountingCodes
                                 string CariMuhasebeKodu = Car.MuhasebeKodu;
                                 string CariciroAdi = Car.Adi + "," + Car.Kodu + " Cari Hesabına " + Cek.No + " Çekin İadesi ";
 
-                                MuhasebeHesapPlani PlanDocumentFirst11 = kyn.MuhasebeHesapPlani.Where(p =>
+                                MuhasebeHesapPlani PlanDocumentFirst11 = erp.MuhasebeHesapPlani.Where(p =>
                                             p.Id == BordroHareketler[k].MuhasebeHesapId2 &&
-                                            StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")
+                                            StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                             ).FirstOrDefault();
 
                                 if (PlanDocumentFirst11 == null)
                                 {
-                                    PlanDocumentFirst11 = kyn.MuhasebeHesapPlani.Where(p =>
+                                    PlanDocumentFirst11 = erp.MuhasebeHesapPlani.Where(p =>
                                     StringEqual(p.Kod, CariMuhasebeKodu, "Kod") &&
-                                    StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")
+                                    StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                     ).FirstOrDefault();
                                 }
 
-                                MuhasebeHesapPlani PlanCurrenItem11 = kyn.MuhasebeHesapPlani.Where(p =>
+                                MuhasebeHesapPlani PlanCurrenItem11 = erp.MuhasebeHesapPlani.Where(p =>
                                   p.Id == BordroHareketler[k].MuhasebeHesapId
                                   &&
-                                  StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")
+                                  StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                  ).FirstOrDefault();
 
-                                var cekinbankası = kyn.BankaHesaplari.Where(bank => bank.ID == Cek.BankaId).FirstOrDefault();
+                                var cekinbankası = erp.BankaHesaplari.Where(bank => bank.ID == Cek.BankaId).FirstOrDefault();
                                 // Same precedence as in the paid branch: when the cheque's bank
                                 // exists, its issued-cheque code replaces the account taken from
                                 // MuhasebeHesapId, and a code missing from the plan leaves null
                                 // for the fallbacks below.
                                 if (cekinbankası != null)
                                 {
-                                    PlanCurrenItem11 = kyn.MuhasebeHesapPlani.Where(p =>
+                                    PlanCurrenItem11 = erp.MuhasebeHesapPlani.Where(p =>
                                      StringEqual(p.Kod, cekinbankası.MuhasebeKoduKesilenCek, "Kod") &&
-                                     StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")
+                                     StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                      ).FirstOrDefault();
                                 }
                                 if (PlanCurrenItem11 == null)
@@ -877,10 +877,10 @@ namespace BrivoVel.Application.AccountingCodes
                                 }
                                 if (PlanCurrenItem11 == null)
                                 {
-                                    PlanCurrenItem11 = kyn.MuhasebeHesapPlani.Where(p =>
-                                      StringEqual(p.Kod, kyo.VerilenCeklerMuhasebeHesabi, "Kod")
+                                    PlanCurrenItem11 = erp.MuhasebeHesapPlani.Where(p =>
+                                      StringEqual(p.Kod, company.VerilenCeklerMuhasebeHesabi, "Kod")
                                       &&
-                                      StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")
+                                      StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                       ).FirstOrDefault();
                                 }
 
@@ -939,21 +939,21 @@ namespace BrivoVel.Application.AccountingCodes
                         string CariMuhasebeKodu = Car.MuhasebeKodu;
                         string CariciroAdi = Car.Adi + "," + Car.Kodu;
 
-                        MuhasebeHesapPlani PlanDocumentFirst13 = kyn.MuhasebeHesapPlani.Where(p =>
+                        MuhasebeHesapPlani PlanDocumentFirst13 = erp.MuhasebeHesapPlani.Where(p =>
                                     p.Id == BordroHareketler[k].MuhasebeHesapId2 &&
-                                    StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")
+                                    StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                     ).FirstOrDefault();
                         if (PlanDocumentFirst13 == null)
                         {
-                            PlanDocumentFirst13 = kyn.MuhasebeHesapPlani.Where(p =>
+                            PlanDocumentFirst13 = erp.MuhasebeHesapPlani.Where(p =>
                             StringEqual(p.Kod, CariMuhasebeKodu, "Kod") &&
-                            StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")
+                            StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                             ).FirstOrDefault();
                         }
 
-                        MuhasebeHesapPlani PlanCurrenItem13 = kyn.MuhasebeHesapPlani.Where(p =>
+                        MuhasebeHesapPlani PlanCurrenItem13 = erp.MuhasebeHesapPlani.Where(p =>
                           p.Id == BordroHareketler[k].MuhasebeHesapId &&
-                          StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")
+                          StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                          ).FirstOrDefault();
 
                         // For notes, the whole fallback chain runs only when the movement's own
@@ -978,10 +978,10 @@ namespace BrivoVel.Application.AccountingCodes
                                     }
                                     if (PlanCurrenItem13 == null)
                                     {
-                                        PlanCurrenItem13 = kyn.MuhasebeHesapPlani.Where(p =>
-                                       StringEqual(p.Kod, kyo.VerilenSenetlerMuhasebeHesabi, "Kod")
+                                        PlanCurrenItem13 = erp.MuhasebeHesapPlani.Where(p =>
+                                       StringEqual(p.Kod, company.VerilenSenetlerMuhasebeHesabi, "Kod")
                                        &&
-                                       StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")
+                                       StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                        ).FirstOrDefault();
                                     }
                                 }
@@ -993,10 +993,10 @@ namespace BrivoVel.Application.AccountingCodes
                                     }
                                     if (PlanCurrenItem13 == null)
                                     {
-                                        PlanCurrenItem13 = kyn.MuhasebeHesapPlani.Where(p =>
-                                         StringEqual(p.Kod, kyo.AlinanSenetlerMuhasebeHesabi, "Kod")
+                                        PlanCurrenItem13 = erp.MuhasebeHesapPlani.Where(p =>
+                                         StringEqual(p.Kod, company.AlinanSenetlerMuhasebeHesabi, "Kod")
                                          &&
-                                         StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")
+                                         StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                          ).FirstOrDefault();
                                     }
                                 }
@@ -1009,10 +1009,10 @@ namespace BrivoVel.Application.AccountingCodes
                                 }
                                 if (PlanCurrenItem13 == null)
                                 {
-                                    PlanCurrenItem13 = kyn.MuhasebeHesapPlani.Where(p =>
-                                     StringEqual(p.Kod, kyo.AlinanSenetlerMuhasebeHesabi, "Kod")
+                                    PlanCurrenItem13 = erp.MuhasebeHesapPlani.Where(p =>
+                                     StringEqual(p.Kod, company.AlinanSenetlerMuhasebeHesabi, "Kod")
                                      &&
-                                     StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")
+                                     StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                      ).FirstOrDefault();
                                 }
                             }
@@ -1101,23 +1101,23 @@ namespace BrivoVel.Application.AccountingCodes
                             string CariMuhasebeKodu = Car.MuhasebeKodu;
                             string CariciroAdi = Car.Adi + "," + Car.Kodu + " Cari Hesabına " + Senet.No + " Senedin İadesi ";
 
-                            MuhasebeHesapPlani PlanDocumentFirst14 = kyn.MuhasebeHesapPlani.Where(p =>
+                            MuhasebeHesapPlani PlanDocumentFirst14 = erp.MuhasebeHesapPlani.Where(p =>
                                         p.Id == BordroHareketler[k].MuhasebeHesapId2 &&
-                                        StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")
+                                        StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                         ).FirstOrDefault();
 
                             if (PlanDocumentFirst14 == null)
                             {
-                                PlanDocumentFirst14 = kyn.MuhasebeHesapPlani.Where(p =>
+                                PlanDocumentFirst14 = erp.MuhasebeHesapPlani.Where(p =>
                                 StringEqual(p.Kod, CariMuhasebeKodu, "Kod") &&
-                                StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")
+                                StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                 ).FirstOrDefault();
                             }
 
-                            MuhasebeHesapPlani PlanCurrenItem14 = kyn.MuhasebeHesapPlani.Where(p =>
+                            MuhasebeHesapPlani PlanCurrenItem14 = erp.MuhasebeHesapPlani.Where(p =>
                               p.Id == BordroHareketler[k].MuhasebeHesapId
                               &&
-                              StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")
+                              StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                              ).FirstOrDefault();
 
                             if (PlanCurrenItem14 == null)
@@ -1126,10 +1126,10 @@ namespace BrivoVel.Application.AccountingCodes
                             }
                             if (PlanCurrenItem14 == null)
                             {
-                                PlanCurrenItem14 = kyn.MuhasebeHesapPlani.Where(p =>
-                                  StringEqual(p.Kod, kyo.AlinanSenetlerMuhasebeHesabi, "Kod")
+                                PlanCurrenItem14 = erp.MuhasebeHesapPlani.Where(p =>
+                                  StringEqual(p.Kod, company.AlinanSenetlerMuhasebeHesabi, "Kod")
                                   &&
-                                  StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")
+                                  StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                   ).FirstOrDefault();
                             }
 
@@ -1189,21 +1189,21 @@ namespace BrivoVel.Application.AccountingCodes
                             string BankaMuhasebe = BordroDefaultBanka.MuhasebeKoduSenet;
                             string BankaciroAdi = BordroDefaultBanka.HesapAdi + ",Hesabına " + Senet.No + " Senedin Tahsile Çıkışı ";
 
-                            MuhasebeHesapPlani PlanDocumentFirst14 = kyn.MuhasebeHesapPlani.Where(p =>
+                            MuhasebeHesapPlani PlanDocumentFirst14 = erp.MuhasebeHesapPlani.Where(p =>
                                         p.Id == BordroHareketler[k].MuhasebeHesapId2 &&
-                                        StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")
+                                        StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                         ).FirstOrDefault();
                             if (PlanDocumentFirst14 == null)
                             {
-                                PlanDocumentFirst14 = kyn.MuhasebeHesapPlani.Where(p =>
+                                PlanDocumentFirst14 = erp.MuhasebeHesapPlani.Where(p =>
                                 StringEqual(p.Kod, BankaMuhasebe, "Kod") &&
-                                StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")
+                                StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                 ).FirstOrDefault();
                             }
 
-                            MuhasebeHesapPlani PlanCurrenItem14 = kyn.MuhasebeHesapPlani.Where(p =>
+                            MuhasebeHesapPlani PlanCurrenItem14 = erp.MuhasebeHesapPlani.Where(p =>
                               p.Id == BordroHareketler[k].MuhasebeHesapId &&
-                              StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")
+                              StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                              ).FirstOrDefault();
 
 
@@ -1213,10 +1213,10 @@ namespace BrivoVel.Application.AccountingCodes
                             }
                             if (PlanCurrenItem14 == null)
                             {
-                                PlanCurrenItem14 = kyn.MuhasebeHesapPlani.Where(p =>
-                                StringEqual(p.Kod, kyo.AlinanSenetlerMuhasebeHesabi, "Kod")
+                                PlanCurrenItem14 = erp.MuhasebeHesapPlani.Where(p =>
+                                StringEqual(p.Kod, company.AlinanSenetlerMuhasebeHesabi, "Kod")
                                 &&
-                                StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")
+                                StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                 ).FirstOrDefault();
                             }
 
@@ -1269,7 +1269,7 @@ namespace BrivoVel.Application.AccountingCodes
                         // cheque collection.
                         if (belgem.IslemBordroTuru == 4)
                         {
-                            BordroDefaultBanka2 = CekSenetBordroBankaHesabiGetir(kyn, belgem, BordroHareketler[k], Senet == null ? null : Senet.TahsileCikilanBankaHesapId);
+                            BordroDefaultBanka2 = CekSenetBordroBankaHesabiGetir(erp, belgem, BordroHareketler[k], Senet == null ? null : Senet.TahsileCikilanBankaHesapId);
                             if (BordroDefaultBanka2 == null)
                             {
                                 HataYaz(belgem.No + " Numaralı Senet Bordrosu - " + CekSenetBordroSatirNoGetir(Cek, Senet) + " nolu senet için tahsil banka hesabı bulunamadı. Senedin tahsile çıkıldığı banka veya bordrodaki banka hesabını kontrol edin.");
@@ -1279,27 +1279,27 @@ namespace BrivoVel.Application.AccountingCodes
                             string BankaSenetHesabi = BordroDefaultBanka2.MuhasebeKoduSenet;
                             string BankaciroAdi = BordroDefaultBanka2.HesapAdi + ",Hesabına " + Senet.No + " Senedin Bankada Tahsili ";
 
-                            MuhasebeHesapPlani PlanDocumentFirst15 = kyn.MuhasebeHesapPlani.Where(p =>
+                            MuhasebeHesapPlani PlanDocumentFirst15 = erp.MuhasebeHesapPlani.Where(p =>
                                         p.Id == BordroHareketler[k].MuhasebeHesapId2 &&
-                                        StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")
+                                        StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                         ).FirstOrDefault();
                             if (PlanDocumentFirst15 == null)
                             {
-                                PlanDocumentFirst15 = kyn.MuhasebeHesapPlani.Where(p =>
+                                PlanDocumentFirst15 = erp.MuhasebeHesapPlani.Where(p =>
                                 StringEqual(p.Kod, BankaMuhasebe, "Kod") &&
-                                StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")
+                                StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                 ).FirstOrDefault();
                             }
 
-                            MuhasebeHesapPlani PlanCurrenItem15 = kyn.MuhasebeHesapPlani.Where(p =>
+                            MuhasebeHesapPlani PlanCurrenItem15 = erp.MuhasebeHesapPlani.Where(p =>
                               p.Id == BordroHareketler[k].MuhasebeHesapId &&
-                              StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")
+                              StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                              ).FirstOrDefault();
                             if (PlanCurrenItem15 == null)
                             {
-                                PlanCurrenItem15 = kyn.MuhasebeHesapPlani.Where(p =>
+                                PlanCurrenItem15 = erp.MuhasebeHesapPlani.Where(p =>
                                 StringEqual(p.Kod, BankaSenetHesabi, "Kod") &&
-                                StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")
+                                StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                 ).FirstOrDefault();
                             }
 
@@ -1361,15 +1361,15 @@ namespace BrivoVel.Application.AccountingCodes
                             // The bank name is prefixed only when a row or payroll bank exists.
                             // Otherwise the catch keeps the text without it.
                             try { BankaciroAdi = BordroDefaultBanka2.HesapAdi + ",Hesabına " + BankaciroAdi; } catch { }
-                            MuhasebeHesapPlani PlanDocumentFirst17 = kyn.MuhasebeHesapPlani.Where(p =>
+                            MuhasebeHesapPlani PlanDocumentFirst17 = erp.MuhasebeHesapPlani.Where(p =>
                                         p.Id == BordroHareketler[k].MuhasebeHesapId2 &&
-                                        StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")
+                                        StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                         ).FirstOrDefault();
                             if (PlanDocumentFirst17 == null)
                             {
-                                PlanDocumentFirst17 = kyn.MuhasebeHesapPlani.Where(p =>
+                                PlanDocumentFirst17 = erp.MuhasebeHesapPlani.Where(p =>
                                 StringEqual(p.Kod, BankaMuhasebe, "Kod") &&
-                                StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")
+                                StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                 ).FirstOrDefault();
                             }
 
@@ -1380,27 +1380,27 @@ namespace BrivoVel.Application.AccountingCodes
                             if (PlanDocumentFirst17 == null)
                             {
                                 // Hesap bulunamazsa senedin tahsile çıkıldığı banka kullanılır
-                                var bankaHesaplari = kyn.BankaHesaplari.Where(b => b.ID == Senet.TahsileCikilanBankaHesapId).FirstOrDefault();
+                                var bankaHesaplari = erp.BankaHesaplari.Where(b => b.ID == Senet.TahsileCikilanBankaHesapId).FirstOrDefault();
                                 if (bankaHesaplari != null)
-                                    PlanDocumentFirst17 = kyn.MuhasebeHesapPlani.Where(p =>
+                                    PlanDocumentFirst17 = erp.MuhasebeHesapPlani.Where(p =>
                                         StringEqual(p.Kod, bankaHesaplari.MuhasebeKoduSenet, "Kod")
-                                        && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")
+                                        && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                     ).FirstOrDefault();
                             }
 
-                            MuhasebeHesapPlani PlanCurrenItem17 = kyn.MuhasebeHesapPlani.Where(p =>
+                            MuhasebeHesapPlani PlanCurrenItem17 = erp.MuhasebeHesapPlani.Where(p =>
                               p.Id == BordroHareketler[k].MuhasebeHesapId &&
-                              StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")
+                              StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                              ).FirstOrDefault();
 
                             // The dishonoured-notes account is the only fallback here. Only
                             // PlanDocumentFirst17 is checked before the lines are built.
                             if (PlanCurrenItem17 == null)
                             {
-                                PlanCurrenItem17 = kyn.MuhasebeHesapPlani.Where(p =>
-                                StringEqual(p.Kod, kyo.KarsiliksizSenetlerMuhasebeHesabi, "Kod")
+                                PlanCurrenItem17 = erp.MuhasebeHesapPlani.Where(p =>
+                                StringEqual(p.Kod, company.KarsiliksizSenetlerMuhasebeHesabi, "Kod")
                                 &&
-                                StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")
+                                StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                 ).FirstOrDefault();
                             }
 
@@ -1458,12 +1458,12 @@ namespace BrivoVel.Application.AccountingCodes
                             if (BordroDefaultBanka2 == null && Senet != null)
                             {
                                 // Satırın bankası yoksa senedin tahsile çıkıldığı bankayı kullan (satır satır tahsile çıkışta değiştirilmiş olabilir)
-                                var tahsilHareket = kyn.CekSenetHareketleri
+                                var tahsilHareket = erp.CekSenetHareketleri
                                     .Where(h => h.CekSenetId == Senet.Id && h.SonrakiDurumu == 3 && h.Senet == true)
                                     .OrderByDescending(h => h.Id)
                                     .FirstOrDefault();
                                 if (tahsilHareket != null && tahsilHareket.BankaId != null)
-                                    BordroDefaultBanka2 = kyn.BankaHesaplari.Where(bank => bank.ID == tahsilHareket.BankaId).FirstOrDefault();
+                                    BordroDefaultBanka2 = erp.BankaHesaplari.Where(bank => bank.ID == tahsilHareket.BankaId).FirstOrDefault();
                             }
                             string BankaMuhasebe = "";
                             // The code is read from the payroll's bank, BordroDefaultBanka. The
@@ -1474,15 +1474,15 @@ namespace BrivoVel.Application.AccountingCodes
                             try { BankaMuhasebe = BordroDefaultBanka.MuhasebeKoduSenet; } catch { }
                             string BankaciroAdi = Senet.No + " Senedin Tahsilden Portföye İadesi ";
                             try { BankaciroAdi = BordroDefaultBanka2.HesapAdi + ",Hesabına " + BankaciroAdi; } catch { }
-                            MuhasebeHesapPlani PlanDocumentFirst14 = kyn.MuhasebeHesapPlani.Where(p =>
+                            MuhasebeHesapPlani PlanDocumentFirst14 = erp.MuhasebeHesapPlani.Where(p =>
                                         p.Id == BordroHareketler[k].MuhasebeHesapId2 &&
-                                        StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")
+                                        StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                         ).FirstOrDefault();
                             if (PlanDocumentFirst14 == null)
                             {
-                                PlanDocumentFirst14 = kyn.MuhasebeHesapPlani.Where(p =>
+                                PlanDocumentFirst14 = erp.MuhasebeHesapPlani.Where(p =>
                                 StringEqual(p.Kod, BankaMuhasebe, "Kod") &&
-                                StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")
+                                StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                 ).FirstOrDefault();
                             }
 
@@ -1490,17 +1490,17 @@ namespace BrivoVel.Application.AccountingCodes
                             // supplies the account when the payroll bank gives none.
                             if (PlanDocumentFirst14 == null)
                             {
-                                var bankaHesaplari = kyn.BankaHesaplari.Where(b => b.ID == Senet.TahsileCikilanBankaHesapId).FirstOrDefault();
+                                var bankaHesaplari = erp.BankaHesaplari.Where(b => b.ID == Senet.TahsileCikilanBankaHesapId).FirstOrDefault();
                                 if (bankaHesaplari != null)
-                                    PlanDocumentFirst14 = kyn.MuhasebeHesapPlani.Where(p =>
+                                    PlanDocumentFirst14 = erp.MuhasebeHesapPlani.Where(p =>
                                         StringEqual(p.Kod, bankaHesaplari.MuhasebeKoduSenet, "Kod")
-                                        && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")
+                                        && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                     ).FirstOrDefault();
                             }
 
-                            MuhasebeHesapPlani PlanCurrenItem14 = kyn.MuhasebeHesapPlani.Where(p =>
+                            MuhasebeHesapPlani PlanCurrenItem14 = erp.MuhasebeHesapPlani.Where(p =>
                               p.Id == BordroHareketler[k].MuhasebeHesapId &&
-                              StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")
+                              StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                              ).FirstOrDefault();
 
                             if (PlanCurrenItem14 == null)
@@ -1509,10 +1509,10 @@ namespace BrivoVel.Application.AccountingCodes
                             }
                             if (PlanCurrenItem14 == null)
                             {
-                                PlanCurrenItem14 = kyn.MuhasebeHesapPlani.Where(p =>
-                                StringEqual(p.Kod, kyo.AlinanSenetlerMuhasebeHesabi, "Kod")
+                                PlanCurrenItem14 = erp.MuhasebeHesapPlani.Where(p =>
+                                StringEqual(p.Kod, company.AlinanSenetlerMuhasebeHesabi, "Kod")
                                 &&
-                                StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")
+                                StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                 ).FirstOrDefault();
                             }
 
@@ -1571,21 +1571,21 @@ namespace BrivoVel.Application.AccountingCodes
                             string CariMuhasebeKodu = Car.MuhasebeKodu;
                             string CariciroAdi = Car.Adi + "," + Car.Kodu + " Cari Hesabından " + Senet.No + " Nolu Ciro Senedin İadesi ";
 
-                            MuhasebeHesapPlani PlanDocumentFirst7 = kyn.MuhasebeHesapPlani.Where(p =>
+                            MuhasebeHesapPlani PlanDocumentFirst7 = erp.MuhasebeHesapPlani.Where(p =>
                                         p.Id == BordroHareketler[k].MuhasebeHesapId2 &&
-                                        StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")
+                                        StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                         ).FirstOrDefault();
                             if (PlanDocumentFirst7 == null)
                             {
-                                PlanDocumentFirst7 = kyn.MuhasebeHesapPlani.Where(p =>
+                                PlanDocumentFirst7 = erp.MuhasebeHesapPlani.Where(p =>
                                 StringEqual(p.Kod, CariMuhasebeKodu, "Kod") &&
-                                StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")
+                                StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                 ).FirstOrDefault();
                             }
 
-                            MuhasebeHesapPlani PlanCurrenItem7 = kyn.MuhasebeHesapPlani.Where(p =>
+                            MuhasebeHesapPlani PlanCurrenItem7 = erp.MuhasebeHesapPlani.Where(p =>
                               p.Id == BordroHareketler[k].MuhasebeHesapId &&
-                              StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")
+                              StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                              ).FirstOrDefault();
 
                             if (PlanCurrenItem7 == null)
@@ -1594,10 +1594,10 @@ namespace BrivoVel.Application.AccountingCodes
                             }
                             if (PlanCurrenItem7 == null)
                             {
-                                PlanCurrenItem7 = kyn.MuhasebeHesapPlani.Where(p =>
-                                StringEqual(p.Kod, kyo.AlinanSenetlerMuhasebeHesabi, "Kod")
+                                PlanCurrenItem7 = erp.MuhasebeHesapPlani.Where(p =>
+                                StringEqual(p.Kod, company.AlinanSenetlerMuhasebeHesabi, "Kod")
                                 &&
-                                StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")
+                                StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                 ).FirstOrDefault();
                             }
 
@@ -1659,15 +1659,15 @@ namespace BrivoVel.Application.AccountingCodes
                             string CariciroAdi = Car.Adi + "," + Car.Kodu + " Cari Hesabına Ait  " + Senet.No + " Senedin Bankadan Protesto Edilmesi ";
 
 
-                            MuhasebeHesapPlani PlanDocumentFirst10 = kyn.MuhasebeHesapPlani.Where(p =>
+                            MuhasebeHesapPlani PlanDocumentFirst10 = erp.MuhasebeHesapPlani.Where(p =>
                                         p.Id == BordroHareketler[k].MuhasebeHesapId2 &&
-                                        StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")
+                                        StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                         ).FirstOrDefault();
                             if (PlanDocumentFirst10 == null)
                             {
-                                PlanDocumentFirst10 = kyn.MuhasebeHesapPlani.Where(p =>
+                                PlanDocumentFirst10 = erp.MuhasebeHesapPlani.Where(p =>
                                 StringEqual(p.Kod, CariMuhasebeKodu, "Kod") &&
-                                StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")
+                                StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                 ).FirstOrDefault();
                             }
                             string BankaMuhasebe = "";
@@ -1676,16 +1676,16 @@ namespace BrivoVel.Application.AccountingCodes
                             // chance.
                             try { BankaMuhasebe = BordroDefaultBanka.MuhasebeKoduSenet; } catch { }
 
-                            MuhasebeHesapPlani PlanCurrenItem10 = kyn.MuhasebeHesapPlani.Where(p =>
+                            MuhasebeHesapPlani PlanCurrenItem10 = erp.MuhasebeHesapPlani.Where(p =>
                               p.Id == BordroHareketler[k].MuhasebeHesapId &&
-                              StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")
+                              StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                              ).FirstOrDefault();
 
                             if (PlanCurrenItem10 == null)
                             {
-                                PlanCurrenItem10 = kyn.MuhasebeHesapPlani.Where(p =>
+                                PlanCurrenItem10 = erp.MuhasebeHesapPlani.Where(p =>
                                 StringEqual(p.Kod, BankaMuhasebe, "Kod") &&
-                                StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")
+                                StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                 ).FirstOrDefault();
                             }
 
@@ -1694,11 +1694,11 @@ namespace BrivoVel.Application.AccountingCodes
                             // PlanDocumentFirst10 is checked before the lines are built.
                             if (PlanCurrenItem10 == null)
                             {
-                                var bankaHesaplari = kyn.BankaHesaplari.Where(b => b.ID == Senet.TahsileCikilanBankaHesapId).FirstOrDefault();
+                                var bankaHesaplari = erp.BankaHesaplari.Where(b => b.ID == Senet.TahsileCikilanBankaHesapId).FirstOrDefault();
                                 if (bankaHesaplari != null)
-                                    PlanCurrenItem10 = kyn.MuhasebeHesapPlani.Where(p =>
+                                    PlanCurrenItem10 = erp.MuhasebeHesapPlani.Where(p =>
                                         StringEqual(p.Kod, bankaHesaplari.MuhasebeKoduSenet, "Kod")
-                                        && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")
+                                        && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                     ).FirstOrDefault();
                             }
                             List<MuhasebeFisDetayi> YList10 = new List<MuhasebeFisDetayi>();
@@ -1764,12 +1764,12 @@ namespace BrivoVel.Application.AccountingCodes
                             try { BankaMuhasebe = BordroDefaultBanka.MuhasebeKoduNakit; } catch { }
                             string BankaciroAdi = "";
                             try { BankaciroAdi = BordroDefaultBanka.HesapAdi + ",Hesabından " + Senet.No + " Senedin Ödenmesi "; } catch { }
-                            MuhasebeHesapPlani PlanDocumentFirst10 = kyn.MuhasebeHesapPlani.Where(p =>
+                            MuhasebeHesapPlani PlanDocumentFirst10 = erp.MuhasebeHesapPlani.Where(p =>
                                         StringEqual(p.Kod, BankaMuhasebe, "Kod") &&
-                                        StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")
+                                        StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                         ).FirstOrDefault();
-                            MuhasebeHesapPlani PlanCurrenItem10 = kyn.MuhasebeHesapPlani.Where(p =>
-                             p.Id == BordroHareketler[k].MuhasebeHesapId && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                            MuhasebeHesapPlani PlanCurrenItem10 = erp.MuhasebeHesapPlani.Where(p =>
+                             p.Id == BordroHareketler[k].MuhasebeHesapId && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
 
                             if (PlanCurrenItem10 == null)
                             {
@@ -1777,10 +1777,10 @@ namespace BrivoVel.Application.AccountingCodes
                             }
                             if (PlanCurrenItem10 == null)
                             {
-                                PlanCurrenItem10 = kyn.MuhasebeHesapPlani.Where(p =>
-                                StringEqual(p.Kod, kyo.VerilenSenetlerMuhasebeHesabi, "Kod")
+                                PlanCurrenItem10 = erp.MuhasebeHesapPlani.Where(p =>
+                                StringEqual(p.Kod, company.VerilenSenetlerMuhasebeHesabi, "Kod")
                                 &&
-                                StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")
+                                StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                 ).FirstOrDefault();
                             }
 
@@ -1839,23 +1839,23 @@ namespace BrivoVel.Application.AccountingCodes
                                 string CariMuhasebeKodu = Car.MuhasebeKodu;
                                 string CariciroAdi = Car.Adi + "," + Car.Kodu + " Cari Hesabına " + Senet.No + " Senedin İadesi ";
 
-                                MuhasebeHesapPlani PlanDocumentFirst10 = kyn.MuhasebeHesapPlani.Where(p =>
+                                MuhasebeHesapPlani PlanDocumentFirst10 = erp.MuhasebeHesapPlani.Where(p =>
                                             p.Id == BordroHareketler[k].MuhasebeHesapId2 &&
-                                            StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")
+                                            StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                             ).FirstOrDefault();
 
                                 if (PlanDocumentFirst10 == null)
                                 {
-                                    PlanDocumentFirst10 = kyn.MuhasebeHesapPlani.Where(p =>
+                                    PlanDocumentFirst10 = erp.MuhasebeHesapPlani.Where(p =>
                                     StringEqual(p.Kod, CariMuhasebeKodu, "Kod") &&
-                                    StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")
+                                    StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                     ).FirstOrDefault();
                                 }
 
-                                MuhasebeHesapPlani PlanCurrenItem10 = kyn.MuhasebeHesapPlani.Where(p =>
+                                MuhasebeHesapPlani PlanCurrenItem10 = erp.MuhasebeHesapPlani.Where(p =>
                                   p.Id == BordroHareketler[k].MuhasebeHesapId
                                   &&
-                                  StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")
+                                  StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                  ).FirstOrDefault();
 
                                 if (PlanCurrenItem10 == null)
@@ -1864,10 +1864,10 @@ namespace BrivoVel.Application.AccountingCodes
                                 }
                                 if (PlanCurrenItem10 == null)
                                 {
-                                    PlanCurrenItem10 = kyn.MuhasebeHesapPlani.Where(p =>
-                                      StringEqual(p.Kod, kyo.VerilenSenetlerMuhasebeHesabi, "Kod")
+                                    PlanCurrenItem10 = erp.MuhasebeHesapPlani.Where(p =>
+                                      StringEqual(p.Kod, company.VerilenSenetlerMuhasebeHesabi, "Kod")
                                       &&
-                                      StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")
+                                      StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                       ).FirstOrDefault();
                                 }
 

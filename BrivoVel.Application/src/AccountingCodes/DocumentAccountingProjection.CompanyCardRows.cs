@@ -20,14 +20,14 @@ namespace BrivoVel.Application.AccountingCodes
             KrediKartHarcama belgem;
 
             // Bu belge select edilirmi?
-            belgem = kyn.KrediKartHarcama.Where(f => f.HarcamaId == Gelenbelgeıd).FirstOrDefault();
+            belgem = erp.KrediKartHarcama.Where(f => f.HarcamaId == Gelenbelgeıd).FirstOrDefault();
             // A missing or already posted document yields an empty list. Only Muhasebelesti ==
             // true counts as posted, so a null flag is still projected.
             if (belgem == null || belgem.Muhasebelesti == true) return new List<DocumentAccountingRow>();
 
             var KKOdeme = "Kredi Kartı İle Ödeme";
 
-            var HareketBul = kyn.CariHareketleri.Where(b =>
+            var HareketBul = erp.CariHareketleri.Where(b =>
                                       b.HareketBelgeId == belgem.HarcamaId &&
                                       b.HareketModul == 8 &&
                                       b.Turu == 11);
@@ -38,9 +38,9 @@ namespace BrivoVel.Application.AccountingCodes
                 foreach (var carihar in HareketBul)
                 {
                     // This may be null; later steps check for that.
-                    Cari carim = kyn.Cariler.Where(cari => cari.CariId == carihar.CariId).FirstOrDefault();
+                    Cari carim = erp.Cariler.Where(cari => cari.CariId == carihar.CariId).FirstOrDefault();
 
-                    var BkKrd = kyn.KrediKartlari.Where(p => p.Id == carihar.KrediKartId).FirstOrDefault();
+                    var BkKrd = erp.KrediKartlari.Where(p => p.Id == carihar.KrediKartId).FirstOrDefault();
                     int BankaKartId = 0;
                     // If the card is not found or has no bank account, the exception is swallowed
                     // and BankaKartId stays 0.
@@ -52,9 +52,9 @@ namespace BrivoVel.Application.AccountingCodes
                     {
                     }
 
-                    var BankaKart = kyn.BankaHesaplari.Where(bank => bank.ID == BankaKartId).FirstOrDefault();
+                    var BankaKart = erp.BankaHesaplari.Where(bank => bank.ID == BankaKartId).FirstOrDefault();
 
-                    var doviz = kyn.Dovizturleri.Where(dov => dov.DovizTuru == carihar.DovizTuru).FirstOrDefault();
+                    var doviz = erp.Dovizturleri.Where(dov => dov.DovizTuru == carihar.DovizTuru).FirstOrDefault();
 
                     var dovkod = (doviz == null) ? "TRY" : doviz.MerkezBankasıKodu;
                     decimal DovizTutar = 0;
@@ -97,17 +97,17 @@ namespace BrivoVel.Application.AccountingCodes
                     // The account stored on the movement wins, but only within the current
                     // company's chart. Otherwise the bank account's cash accounting code is looked
                     // up in that chart.
-                    var HesPlan = kyn.MuhasebeHesapPlani.Where(p => p.Id == carihar.MuhasebeHesapId && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                    var HesPlan = erp.MuhasebeHesapPlani.Where(p => p.Id == carihar.MuhasebeHesapId && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                     if (HesPlan == null)
                     {
-                        HesPlan = kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, bankaMuhasebekodu, "Kod") && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                        HesPlan = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, bankaMuhasebekodu, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                     }
-                    var HesPlan2 = kyn.MuhasebeHesapPlani.Where(p => p.Id == carihar.MuhasebeHesapId2 && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                    var HesPlan2 = erp.MuhasebeHesapPlani.Where(p => p.Id == carihar.MuhasebeHesapId2 && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                     // The customer's accounting code is only tried as a fallback when the customer
                     // record exists.
                     if (HesPlan2 == null && carim != null)
                     {
-                        HesPlan2 = kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, carim.MuhasebeKodu, "Kod") && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                        HesPlan2 = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, carim.MuhasebeKodu, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                     }
                     try
                     {
@@ -157,7 +157,7 @@ namespace BrivoVel.Application.AccountingCodes
             else
             {
                 // Direkt kredi karti hesabindan.
-                var BkKrd = kyn.KrediKartlari.Where(p => p.Id == belgem.KrediKartId).FirstOrDefault();
+                var BkKrd = erp.KrediKartlari.Where(p => p.Id == belgem.KrediKartId).FirstOrDefault();
                 // Same card-to-bank resolution as above: a missing card or bank link leaves 0.
                 int BankaKartId = 0;
                 try
@@ -168,9 +168,9 @@ namespace BrivoVel.Application.AccountingCodes
                 {
                 }
 
-                var BankaKart = kyn.BankaHesaplari.Where(bank => bank.ID == BankaKartId).FirstOrDefault();
+                var BankaKart = erp.BankaHesaplari.Where(bank => bank.ID == BankaKartId).FirstOrDefault();
                 // A document with no currency type uses currency type 1 for the lookup.
-                var doviz = kyn.Dovizturleri.Where(dov => dov.DovizTuru == (belgem.DovizTuru ?? 1)).FirstOrDefault();
+                var doviz = erp.Dovizturleri.Where(dov => dov.DovizTuru == (belgem.DovizTuru ?? 1)).FirstOrDefault();
                 // When no currency record matches, the rows are labelled "TRY".
                 var dovkod = (doviz == null) ? "TRY" : doviz.MerkezBankasıKodu;
                 decimal Tutar = 0;
@@ -214,21 +214,21 @@ namespace BrivoVel.Application.AccountingCodes
                 }
                 // Same rule as for movements: the document's own account in the current company
                 // first, then the bank's cash code.
-                var bh = kyn.MuhasebeHesapPlani.Where(p => p.Id == belgem.MuhasebeHesapId && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                var bh = erp.MuhasebeHesapPlani.Where(p => p.Id == belgem.MuhasebeHesapId && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                 if (bh == null)
                 {
-                    bh = kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, bankaMuhasebekodu, "Kod") && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                    bh = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, bankaMuhasebekodu, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                 }
                 MuhasebeHesapPlani bh2 = null;
                 // The debit account comes from MuhasebeHesapId2 when it is positive. Otherwise it
                 // comes from IslemFisiMuhasebeHesapId when that is positive; if neither resolves
                 // for this company, bh2 stays null.
                 if (belgem.MuhasebeHesapId2 > 0)
-                    bh2 = kyn.MuhasebeHesapPlani.Where(p => p.Id == belgem.MuhasebeHesapId2 && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                    bh2 = erp.MuhasebeHesapPlani.Where(p => p.Id == belgem.MuhasebeHesapId2 && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                 if (bh2 == null)
                 {
                     if (belgem.IslemFisiMuhasebeHesapId > 0)
-                        bh2 = kyn.MuhasebeHesapPlani.Where(p => p.Id == belgem.IslemFisiMuhasebeHesapId && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                        bh2 = erp.MuhasebeHesapPlani.Where(p => p.Id == belgem.IslemFisiMuhasebeHesapId && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                 }
                 // Kredi Karti
                 atg.Add(new DocumentAccountingRow

@@ -34,7 +34,7 @@ public sealed partial class DocumentAccountingProjection
             var kod = hesapKodu.Trim();
             hesap = erp.MuhasebeHesapPlani
                            .Where(p => StringEqual(p.Kod, kod, nameof(p.Kod))
-                                    && StringEqual(p.SirketKodu, kyo.SirketKodu, nameof(p.SirketKodu)))
+                                    && StringEqual(p.SirketKodu, company.SirketKodu, nameof(p.SirketKodu)))
                            .FirstOrDefault();
         }
 

@@ -12,7 +12,7 @@ public sealed partial class DocumentAccountingProjection
     internal List<DocumentAccountingRow> Customer(int Gelenbelgeıd)
     {
             // Müşteri fişi - Müşteri cari hesap fişleridir
-            CariHareketFisleri belgem =  kyn.CariHareketFisleri.Where(f => f.ID == Gelenbelgeıd).FirstOrDefault();
+            CariHareketFisleri belgem =  erp.CariHareketFisleri.Where(f => f.ID == Gelenbelgeıd).FirstOrDefault();
             // A slip that is missing or already posted gives an empty list, so posting it twice
             // adds no rows.
             if (  belgem == null || belgem.Muhasebelesti.GetValueOrDefault()==true )
@@ -20,25 +20,25 @@ public sealed partial class DocumentAccountingProjection
                 return new List<DocumentAccountingRow>();
             }
             // Only movements from this slip with HareketModul 2 are turned into rows.
-            var carihlar =  kyn.CariHareketleri.Where(b => b.HareketBelgeId == belgem.ID && b.HareketModul == 2);
+            var carihlar =  erp.CariHareketleri.Where(b => b.HareketBelgeId == belgem.ID && b.HareketModul == 2);
 
             List<DocumentAccountingRow> tr = new List<DocumentAccountingRow>();
             // The slip type's text goes into every row's description.
             string islemify =  CariFisi_Turu_SozelGetir(belgem.Turu.Value);
             foreach (var carihar in carihlar)
             {
-                Cari carim =  kyn.Cariler.Where(cari => cari.CariId == carihar.CariId).FirstOrDefault();
-                VisaPoslar Pos =  kyn.VisaPoslar.Where(p => p.PosId == carihar.PosId).FirstOrDefault();
+                Cari carim =  erp.Cariler.Where(cari => cari.CariId == carihar.CariId).FirstOrDefault();
+                VisaPoslar Pos =  erp.VisaPoslar.Where(p => p.PosId == carihar.PosId).FirstOrDefault();
                 int BankaPosId = 0;
                 // With no POS, or a POS without a bank account, the id stays 0 and the POS
                 // accounting code stays empty.
                 try { BankaPosId = Pos.BankaHesapId.Value; } catch { }
-                BankaHesaplari bankaHesapPos =  kyn.BankaHesaplari.Where(bank => bank.ID == BankaPosId).FirstOrDefault();
-                KrediKartlari KParti =  kyn.KrediKartlari.Where(p => p.Id == carihar.KrediKartId).FirstOrDefault();
+                BankaHesaplari bankaHesapPos =  erp.BankaHesaplari.Where(bank => bank.ID == BankaPosId).FirstOrDefault();
+                KrediKartlari KParti =  erp.KrediKartlari.Where(p => p.Id == carihar.KrediKartId).FirstOrDefault();
                 int BankaKartId = 0;
                 try { BankaKartId = KParti.BankaHesapId.Value; } catch { }
-                BankaHesaplari bankaHesapKart =  kyn.BankaHesaplari.Where(bank => bank.ID == BankaKartId).FirstOrDefault();
-                Dovizturleri dv =  kyn.Dovizturleri.Where(dov => dov.DovizTuru == carihar.DovizTuru).FirstOrDefault();
+                BankaHesaplari bankaHesapKart =  erp.BankaHesaplari.Where(bank => bank.ID == BankaKartId).FirstOrDefault();
+                Dovizturleri dv =  erp.Dovizturleri.Where(dov => dov.DovizTuru == carihar.DovizTuru).FirstOrDefault();
                 // A movement whose currency has no record is treated as TRY.
                 string dovTuru = dv == null ? "TRY" : dv.MerkezBankasıKodu;
                 decimal dovTutari = 0;
@@ -58,10 +58,10 @@ public sealed partial class DocumentAccountingProjection
                 {
                     string bankaMuhasebekodu = "";
                     try { bankaMuhasebekodu = bankaHesapPos.MuhasebeKoduVisa; } catch { }
-                    MuhasebeHesapPlani hesap =  kyn.MuhasebeHesapPlani.Where(p => p.Id == carihar.MuhasebeHesapId && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
-                    if (hesap == null) hesap =  kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, bankaMuhasebekodu, "Kod") && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
-                    MuhasebeHesapPlani hesap2 =  kyn.MuhasebeHesapPlani.Where(p => p.Id == carihar.MuhasebeHesapId2 && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
-                    if (hesap2 == null && carim != null) hesap2 =  kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, carim.MuhasebeKodu, "Kod") && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                    MuhasebeHesapPlani hesap =  erp.MuhasebeHesapPlani.Where(p => p.Id == carihar.MuhasebeHesapId && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
+                    if (hesap == null) hesap =  erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, bankaMuhasebekodu, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
+                    MuhasebeHesapPlani hesap2 =  erp.MuhasebeHesapPlani.Where(p => p.Id == carihar.MuhasebeHesapId2 && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
+                    if (hesap2 == null && carim != null) hesap2 =  erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, carim.MuhasebeKodu, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
 
                     // Both rows of this movement share the bank-named description.
                     try { aciklama = (bankaHesapPos != null ? bankaHesapPos.HesapAdi + " ," : "") + islemify; } catch { }
@@ -107,10 +107,10 @@ public sealed partial class DocumentAccountingProjection
                 {
                     string bankaMuhasebekodu = "";
                     try { bankaMuhasebekodu = bankaHesapKart.MuhasebeKoduKredi; } catch { }
-                    MuhasebeHesapPlani hesap =  kyn.MuhasebeHesapPlani.Where(p => p.Id == carihar.MuhasebeHesapId && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
-                    if (hesap == null) hesap =  kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, bankaMuhasebekodu, "Kod") && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
-                    MuhasebeHesapPlani hesap2 =  kyn.MuhasebeHesapPlani.Where(p => p.Id == carihar.MuhasebeHesapId2 && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
-                    if (hesap2 == null && carim != null) hesap2 =  kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, carim.MuhasebeKodu, "Kod") && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                    MuhasebeHesapPlani hesap =  erp.MuhasebeHesapPlani.Where(p => p.Id == carihar.MuhasebeHesapId && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
+                    if (hesap == null) hesap =  erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, bankaMuhasebekodu, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
+                    MuhasebeHesapPlani hesap2 =  erp.MuhasebeHesapPlani.Where(p => p.Id == carihar.MuhasebeHesapId2 && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
+                    if (hesap2 == null && carim != null) hesap2 =  erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, carim.MuhasebeKodu, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
 
                     try { aciklama = (bankaHesapKart != null ? bankaHesapKart.HesapAdi + " ," : "") + islemify; } catch { }
                     tr.Add(new DocumentAccountingRow
@@ -150,10 +150,10 @@ public sealed partial class DocumentAccountingProjection
                 {
                     // The transaction-slip account is looked up by IslemFisiMuhasebeHesapId first.
                     // MuhasebeHesapId is tried only when it is positive.
-                    MuhasebeHesapPlani hesap =  kyn.MuhasebeHesapPlani.Where(p => p.Id == carihar.IslemFisiMuhasebeHesapId).FirstOrDefault();
-                    if (hesap == null && carihar.MuhasebeHesapId > 0) hesap =  kyn.MuhasebeHesapPlani.Where(p => p.Id == carihar.MuhasebeHesapId && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
-                    MuhasebeHesapPlani hesap2 =  kyn.MuhasebeHesapPlani.Where(p => p.Id == carihar.MuhasebeHesapId2 && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
-                    if (hesap2 == null && carim != null) hesap2 =  kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, carim.MuhasebeKodu, "Kod") && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                    MuhasebeHesapPlani hesap =  erp.MuhasebeHesapPlani.Where(p => p.Id == carihar.IslemFisiMuhasebeHesapId).FirstOrDefault();
+                    if (hesap == null && carihar.MuhasebeHesapId > 0) hesap =  erp.MuhasebeHesapPlani.Where(p => p.Id == carihar.MuhasebeHesapId && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
+                    MuhasebeHesapPlani hesap2 =  erp.MuhasebeHesapPlani.Where(p => p.Id == carihar.MuhasebeHesapId2 && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
+                    if (hesap2 == null && carim != null) hesap2 =  erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, carim.MuhasebeKodu, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
 
                     // Turu 6 debits the transaction-slip account and credits the customer account,
                     // and Turu 16 does the reverse. For example, with tutar 500 and Turu 6, the
@@ -201,9 +201,9 @@ public sealed partial class DocumentAccountingProjection
                 if (belgem.Turu == 91)
                 {
                     string cariMuhasebeKodu = carim == null ? "" : carim.MuhasebeKodu;
-                    MuhasebeHesapPlani hesap =  kyn.MuhasebeHesapPlani.Where(p => p.Id == carihar.MuhasebeHesapId2 && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
-                    if (hesap == null) hesap =  kyn.MuhasebeHesapPlani.Where(p => p.Id == carihar.MuhasebeHesapId && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
-                    if (hesap == null && !string.IsNullOrEmpty(cariMuhasebeKodu)) hesap =  kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, cariMuhasebeKodu, "Kod") && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                    MuhasebeHesapPlani hesap =  erp.MuhasebeHesapPlani.Where(p => p.Id == carihar.MuhasebeHesapId2 && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
+                    if (hesap == null) hesap =  erp.MuhasebeHesapPlani.Where(p => p.Id == carihar.MuhasebeHesapId && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
+                    if (hesap == null && !string.IsNullOrEmpty(cariMuhasebeKodu)) hesap =  erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, cariMuhasebeKodu, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                     decimal borc = 0;
                     decimal alacak = 0;
                     try { borc = carihar.Borc.Value; } catch { }

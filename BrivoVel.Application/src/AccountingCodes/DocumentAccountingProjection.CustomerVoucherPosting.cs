@@ -16,21 +16,21 @@ namespace BrivoVel.Application.AccountingCodes
         {
             try
             {
-                var belgem = kyn.CariHareketFisleri.Where(bankaislem => bankaislem.ID == BelgeId).FirstOrDefault();
+                var belgem = erp.CariHareketFisleri.Where(bankaislem => bankaislem.ID == BelgeId).FirstOrDefault();
                 // If no slip has this ID, belgem is null and this dereference throws. The outer
                 // catch then logs the failure by BelgeId.
                 if (belgem.Muhasebelesti == true) return;
                 // This query is deferred, so it runs again when the transfer branch enumerates it
                 // further down. Only lines from the CariOz module are posted.
-                var islemler = kyn.CariHareketleri.Where(b => b.HareketBelgeId == belgem.ID && b.HareketModul == (short)Moduller.CariOz);
+                var islemler = erp.CariHareketleri.Where(b => b.HareketBelgeId == belgem.ID && b.HareketModul == (short)Moduller.CariOz);
                 var hatalar = false;
                 // Each entry pairs a voucher description with its two lines. Every entry becomes a
                 // separate voucher when saved.
                 List<Tuple<string, List<MuhasebeFisDetayi>>> fisler = new List<Tuple<string, List<MuhasebeFisDetayi>>>();
                 foreach (var carihar in islemler)
                 {
-                    var carim = kyn.Cariler.Where(cari => cari.CariId == carihar.CariId).FirstOrDefault();
-                    var pos = kyn.VisaPoslar.Where(p => p.PosId == carihar.PosId).FirstOrDefault();
+                    var carim = erp.Cariler.Where(cari => cari.CariId == carihar.CariId).FirstOrDefault();
+                    var pos = erp.VisaPoslar.Where(p => p.PosId == carihar.PosId).FirstOrDefault();
                     // A line with no POS, or a POS with no bank account, makes the cast throw. The
                     // ID then stays 0, and the lookup below finds a bank account only if one has
                     // ID 0.
@@ -42,8 +42,8 @@ namespace BrivoVel.Application.AccountingCodes
                     catch
                     {
                     }
-                    var banka = kyn.BankaHesaplari.Where(bank => bank.ID == BankaPosId).FirstOrDefault();
-                    var kredikart = kyn.KrediKartlari.Where(p => p.Id == carihar.KrediKartId).FirstOrDefault();
+                    var banka = erp.BankaHesaplari.Where(bank => bank.ID == BankaPosId).FirstOrDefault();
+                    var kredikart = erp.KrediKartlari.Where(p => p.Id == carihar.KrediKartId).FirstOrDefault();
                     // Same fallback as the POS above: a missing card or card bank account leaves
                     // the ID at 0.
                     int BankaKartId = 0;
@@ -54,13 +54,13 @@ namespace BrivoVel.Application.AccountingCodes
                     catch
                     {
                     }
-                    var bankaKart = kyn.BankaHesaplari.Where(bank => bank.ID == BankaKartId).FirstOrDefault();
+                    var bankaKart = erp.BankaHesaplari.Where(bank => bank.ID == BankaKartId).FirstOrDefault();
 
-                    var valorek = kyn.Dovizturleri.Where(dov => dov.DovizTuru == (int?)carihar.DovizTuru).FirstOrDefault();
+                    var valorek = erp.Dovizturleri.Where(dov => dov.DovizTuru == (int?)carihar.DovizTuru).FirstOrDefault();
                     // Card collection: the bank's card account (ba1) is debited and the customer
                     // account (ba2) is credited. An account ID set on the line wins over the code
                     // lookup. Both lookups are limited to chart rows whose SirketKodu matches
-                    // kyo.SirketKodu.
+                    // company.SirketKodu.
                     if (belgem.Turu == (short)FisTurleri.CariTahsilat)
                     {
                         // banka is dereferenced with no null check. A line whose POS has no
@@ -68,16 +68,16 @@ namespace BrivoVel.Application.AccountingCodes
                         // slip.
                         var bankasekodu = banka.MuhasebeKoduVisa;
                         var bankaadi = banka.HesapAdi + "," + banka.HesapKodu;
-                        var ba1 = kyn.MuhasebeHesapPlani.Where(p => (p.Id == carihar.MuhasebeHesapId) && StringEqual(p.SirketKodu,kyo.SirketKodu,"SirketKodu")).FirstOrDefault();
+                        var ba1 = erp.MuhasebeHesapPlani.Where(p => (p.Id == carihar.MuhasebeHesapId) && StringEqual(p.SirketKodu,company.SirketKodu,"SirketKodu")).FirstOrDefault();
                         if (ba1 == null)
                         {
-                            ba1 = kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod,bankasekodu,"Kod") && StringEqual(p.SirketKodu,kyo.SirketKodu,"SirketKodu")).FirstOrDefault();
+                            ba1 = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod,bankasekodu,"Kod") && StringEqual(p.SirketKodu,company.SirketKodu,"SirketKodu")).FirstOrDefault();
                         }
 
-                        var ba2 = kyn.MuhasebeHesapPlani.Where(p => (p.Id == carihar.MuhasebeHesapId2) && StringEqual(p.SirketKodu,kyo.SirketKodu,"SirketKodu")).FirstOrDefault();
+                        var ba2 = erp.MuhasebeHesapPlani.Where(p => (p.Id == carihar.MuhasebeHesapId2) && StringEqual(p.SirketKodu,company.SirketKodu,"SirketKodu")).FirstOrDefault();
                         if (ba2 == null)
                         {
-                            ba2 = kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod,carim.MuhasebeKodu,"Kod") && StringEqual(p.SirketKodu,kyo.SirketKodu,"SirketKodu")).FirstOrDefault();
+                            ba2 = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod,carim.MuhasebeKodu,"Kod") && StringEqual(p.SirketKodu,company.SirketKodu,"SirketKodu")).FirstOrDefault();
                         }
 
 
@@ -191,16 +191,16 @@ namespace BrivoVel.Application.AccountingCodes
                         var bankasekodu = bankaKart.MuhasebeKoduKredi;
                         var bankaadi = bankaKart.HesapAdi + "," + bankaKart.HesapKodu;
 
-                        var ba1 = kyn.MuhasebeHesapPlani.Where(p => (p.Id == carihar.MuhasebeHesapId) && StringEqual(p.SirketKodu,kyo.SirketKodu,"SirketKodu")).FirstOrDefault();
+                        var ba1 = erp.MuhasebeHesapPlani.Where(p => (p.Id == carihar.MuhasebeHesapId) && StringEqual(p.SirketKodu,company.SirketKodu,"SirketKodu")).FirstOrDefault();
                         if (ba1 == null)
                         {
-                            ba1 = kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod,bankasekodu,"Kod") && StringEqual(p.SirketKodu,kyo.SirketKodu,"SirketKodu")).FirstOrDefault();
+                            ba1 = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod,bankasekodu,"Kod") && StringEqual(p.SirketKodu,company.SirketKodu,"SirketKodu")).FirstOrDefault();
                         }
 
-                        var ba2 = kyn.MuhasebeHesapPlani.Where(p => (p.Id == carihar.MuhasebeHesapId2) && StringEqual(p.SirketKodu,kyo.SirketKodu,"SirketKodu")).FirstOrDefault();
+                        var ba2 = erp.MuhasebeHesapPlani.Where(p => (p.Id == carihar.MuhasebeHesapId2) && StringEqual(p.SirketKodu,company.SirketKodu,"SirketKodu")).FirstOrDefault();
                         if (ba2 == null)
                         {
-                            ba2 = kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod,carim.MuhasebeKodu,"Kod") && StringEqual(p.SirketKodu,kyo.SirketKodu,"SirketKodu")).FirstOrDefault();
+                            ba2 = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod,carim.MuhasebeKodu,"Kod") && StringEqual(p.SirketKodu,company.SirketKodu,"SirketKodu")).FirstOrDefault();
                         }
 
 
@@ -304,17 +304,17 @@ namespace BrivoVel.Application.AccountingCodes
                         // This first lookup is by ID alone, with no SirketKodu condition. The
                         // fallback to MuhasebeHesapId runs only for a positive ID. There is no
                         // code-based fallback for ba1 here.
-                        var ba1 = kyn.MuhasebeHesapPlani.Where(p => (p.Id == carihar.IslemFisiMuhasebeHesapId)).FirstOrDefault();
+                        var ba1 = erp.MuhasebeHesapPlani.Where(p => (p.Id == carihar.IslemFisiMuhasebeHesapId)).FirstOrDefault();
                         if (ba1 == null)
                         {
                             if (carihar.MuhasebeHesapId > 0)
-                                ba1 = kyn.MuhasebeHesapPlani.Where(p => (p.Id == carihar.MuhasebeHesapId) && StringEqual(p.SirketKodu,kyo.SirketKodu,"SirketKodu")).FirstOrDefault();
+                                ba1 = erp.MuhasebeHesapPlani.Where(p => (p.Id == carihar.MuhasebeHesapId) && StringEqual(p.SirketKodu,company.SirketKodu,"SirketKodu")).FirstOrDefault();
                         }
 
-                        var ba2 = kyn.MuhasebeHesapPlani.Where(p => (p.Id == carihar.MuhasebeHesapId2) && StringEqual(p.SirketKodu,kyo.SirketKodu,"SirketKodu")).FirstOrDefault();
+                        var ba2 = erp.MuhasebeHesapPlani.Where(p => (p.Id == carihar.MuhasebeHesapId2) && StringEqual(p.SirketKodu,company.SirketKodu,"SirketKodu")).FirstOrDefault();
                         if (ba2 == null)
                         {
-                            ba2 = kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod,carim.MuhasebeKodu,"Kod") && StringEqual(p.SirketKodu,kyo.SirketKodu,"SirketKodu")).FirstOrDefault();
+                            ba2 = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod,carim.MuhasebeKodu,"Kod") && StringEqual(p.SirketKodu,company.SirketKodu,"SirketKodu")).FirstOrDefault();
                         }
 
 
@@ -425,13 +425,13 @@ namespace BrivoVel.Application.AccountingCodes
                         }
                     }
                     // The exchange-rate gain (ba1) and loss (ba2) accounts come from the settings
-                    // in kyo. The customer account (ba3) comes only from the customer's code,
+                    // in company. The customer account (ba3) comes only from the customer's code,
                     // never from an ID on the line.
                     if (belgem.Turu == (int)FisTurleri.KurFarkiFisi)
                     {
-                        var ba1 = kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod,kyo.KurFarkiKariMuhasebeHesabi,"Kod") && StringEqual(p.SirketKodu,kyo.SirketKodu,"SirketKodu")).FirstOrDefault();
-                        var ba2 = kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod,kyo.KurFarkiZarariMuhasebeHesabi,"Kod") && StringEqual(p.SirketKodu,kyo.SirketKodu,"SirketKodu")).FirstOrDefault();
-                        var ba3 = kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod,carim.MuhasebeKodu,"Kod") && StringEqual(p.SirketKodu,kyo.SirketKodu,"SirketKodu")).FirstOrDefault();
+                        var ba1 = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod,company.KurFarkiKariMuhasebeHesabi,"Kod") && StringEqual(p.SirketKodu,company.SirketKodu,"SirketKodu")).FirstOrDefault();
+                        var ba2 = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod,company.KurFarkiZarariMuhasebeHesabi,"Kod") && StringEqual(p.SirketKodu,company.SirketKodu,"SirketKodu")).FirstOrDefault();
+                        var ba3 = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod,carim.MuhasebeKodu,"Kod") && StringEqual(p.SirketKodu,company.SirketKodu,"SirketKodu")).FirstOrDefault();
                         List<MuhasebeFisDetayi> satirlar = new List<MuhasebeFisDetayi>();
 
                         MuhasebeFisDetayi cifte1 = new MuhasebeFisDetayi();
@@ -575,7 +575,7 @@ namespace BrivoVel.Application.AccountingCodes
                     {
                         // Despite the variable name, this looks up a customer record. The customer
                         // may be missing, which is why the null checks follow.
-                        var banka = kyn.Cariler.Where(bank => bank.CariId == carihar.CariId).FirstOrDefault();
+                        var banka = erp.Cariler.Where(bank => bank.CariId == carihar.CariId).FirstOrDefault();
                         // The description collects every resolved customer in order, e.g. "A,K1
                         // Virman Fişi B,K2 Virman Fişi ".
                         string CariMuhasebeKodu = banka?.MuhasebeKodu;
@@ -586,13 +586,13 @@ namespace BrivoVel.Application.AccountingCodes
                         // The order of preference here is MuhasebeHesapId2, then MuhasebeHesapId,
                         // then the customer's code. This is the reverse of the ID order the other
                         // branches use for the customer side.
-                        var ar1 = kyn.MuhasebeHesapPlani.Where(p => (p.Id == carihar.MuhasebeHesapId2) && StringEqual(p.SirketKodu,kyo.SirketKodu,"SirketKodu")).FirstOrDefault();
+                        var ar1 = erp.MuhasebeHesapPlani.Where(p => (p.Id == carihar.MuhasebeHesapId2) && StringEqual(p.SirketKodu,company.SirketKodu,"SirketKodu")).FirstOrDefault();
                         if (ar1 == null)
-                            ar1 = kyn.MuhasebeHesapPlani.Where(p => (p.Id == carihar.MuhasebeHesapId) && StringEqual(p.SirketKodu,kyo.SirketKodu,"SirketKodu")).FirstOrDefault();
+                            ar1 = erp.MuhasebeHesapPlani.Where(p => (p.Id == carihar.MuhasebeHesapId) && StringEqual(p.SirketKodu,company.SirketKodu,"SirketKodu")).FirstOrDefault();
                         // An empty customer code skips the code lookup. Without it, a lookup on an
                         // empty code could match an unrelated chart row.
                         if (ar1 == null && !string.IsNullOrEmpty(CariMuhasebeKodu))
-                            ar1 = kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod,CariMuhasebeKodu,"Kod") && StringEqual(p.SirketKodu,kyo.SirketKodu,"SirketKodu")).FirstOrDefault();
+                            ar1 = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod,CariMuhasebeKodu,"Kod") && StringEqual(p.SirketKodu,company.SirketKodu,"SirketKodu")).FirstOrDefault();
                         MuhasebeFisDetayi cifte1 = new MuhasebeFisDetayi();
                         if (ar1 != null)
                         {

@@ -39,8 +39,8 @@ namespace BrivoVel.Application.AccountingCodes
                     }
 
                     var satir = new MuhasebeFisDetayi();
-                    var hesapbul = kyn.MuhasebeHesapPlani.Where(s => s.Kod == detay.MuhasebeAmortismanHesabi && StringEqual(s.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
-                    var hesapkarsibul = kyn.MuhasebeHesapPlani.Where(s => s.Kod == detay.MuhasebeAmortismanHesabiGideri && StringEqual(s.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                    var hesapbul = erp.MuhasebeHesapPlani.Where(s => s.Kod == detay.MuhasebeAmortismanHesabi && StringEqual(s.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
+                    var hesapkarsibul = erp.MuhasebeHesapPlani.Where(s => s.Kod == detay.MuhasebeAmortismanHesabiGideri && StringEqual(s.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
 
                     if (hesapbul != null)
                     {
@@ -222,12 +222,12 @@ namespace BrivoVel.Application.AccountingCodes
         private MuhasebeHesapPlani PostingAccountByCode(AccountingCodeSnapshot snapshot, string code)
         {
             // SingleOrDefault throws if the company has more than one account with this code.
-            return snapshot.MuhasebeHesapPlani.SingleOrDefault(a => StringEqual(a.SirketKodu, kyo.SirketKodu, "SirketKodu") && StringEqual(a.Kod, code, "Kod"));
+            return snapshot.MuhasebeHesapPlani.SingleOrDefault(a => StringEqual(a.SirketKodu, company.SirketKodu, "SirketKodu") && StringEqual(a.Kod, code, "Kod"));
         }
 
         private MuhasebeHesapPlani PostingAccountById(AccountingCodeSnapshot snapshot, int? id)
         {
-            return snapshot.MuhasebeHesapPlani.SingleOrDefault(a => a.Id == id && StringEqual(a.SirketKodu, kyo.SirketKodu, "SirketKodu"));
+            return snapshot.MuhasebeHesapPlani.SingleOrDefault(a => a.Id == id && StringEqual(a.SirketKodu, company.SirketKodu, "SirketKodu"));
         }
         
         private bool MuhasebeFisiKaydet(DateTime date, int id, string description, List<MuhasebeFisDetayi> lines, string warehouse, bool? hidden)
@@ -253,14 +253,14 @@ namespace BrivoVel.Application.AccountingCodes
             {
                 // SingleOrDefault throws InvalidOperationException if two accounts in this company
                 // share the Id, rather than returning one of them.
-                if (kyn.MuhasebeHesapPlani.SingleOrDefault(a => a.Id == muhasebedetay.HesapId && StringEqual(a.SirketKodu, kyo.SirketKodu, "SirketKodu")) == null)
+                if (erp.MuhasebeHesapPlani.SingleOrDefault(a => a.Id == muhasebedetay.HesapId && StringEqual(a.SirketKodu, company.SirketKodu, "SirketKodu")) == null)
                 {
                     throw new ArgumentException("Muhasebe hesabı bulunamadı. Belge muhasebe kodlarını kontrol edin.");
                 }
 
                 // A KarsiHesapId of zero or less means there is no counter account. Only positive
                 // ids must belong to the company.
-                if (muhasebedetay.KarsiHesapId > 0 && !kyn.MuhasebeHesapPlani.Any(a => a.Id == muhasebedetay.KarsiHesapId && StringEqual(a.SirketKodu, kyo.SirketKodu, "SirketKodu")))
+                if (muhasebedetay.KarsiHesapId > 0 && !erp.MuhasebeHesapPlani.Any(a => a.Id == muhasebedetay.KarsiHesapId && StringEqual(a.SirketKodu, company.SirketKodu, "SirketKodu")))
                 {
                     throw new ArgumentException("Karşı muhasebe hesabı şirkete ait değil.");
                 }
@@ -278,7 +278,7 @@ namespace BrivoVel.Application.AccountingCodes
                     {
                         // Single throws if the Id matches no row or several rows. This lookup has
                         // no company filter.
-                        string kod = kyn.MuhasebeHesapPlani.Single(a => a.Id == muhasebedetay.HesapId).Kod;
+                        string kod = erp.MuhasebeHesapPlani.Single(a => a.Id == muhasebedetay.HesapId).Kod;
                         if (kod.StartsWith("191", StringComparison.Ordinal) || kod.StartsWith("391", StringComparison.Ordinal))
                         {
                             muhasebedetay.ProjeKoduId = 0;
@@ -329,7 +329,7 @@ namespace BrivoVel.Application.AccountingCodes
             {
                 // Any exception while reading the setting counts as "not set", so card lines are
                 // still added.
-                return kyo != null && kyo.KapalıFaturadaKrediKartıOtomatikMuhasebelesmesin == true;
+                return company != null && company.KapalıFaturadaKrediKartıOtomatikMuhasebelesmesin == true;
             }
             catch
             {
@@ -356,7 +356,7 @@ namespace BrivoVel.Application.AccountingCodes
                     return true;
                 }
 
-                var belgem = kyn.Belgeler.Where(b => b.BelgeId == BelgeId).FirstOrDefault();
+                var belgem = erp.Belgeler.Where(b => b.BelgeId == BelgeId).FirstOrDefault();
                 if (belgem == null)
                 {
                     return true;
@@ -367,12 +367,12 @@ namespace BrivoVel.Application.AccountingCodes
                     return true;
                 }
 
-                var carim = kyn.Cariler.Where(c => c.CariId == belgem.CariId).FirstOrDefault();
+                var carim = erp.Cariler.Where(c => c.CariId == belgem.CariId).FirstOrDefault();
                 // When the official invoice customer differs and has a positive id, that
                 // customer's account is debited instead of the document's customer.
                 if (belgem.ResmiFaturaFarkli == true && belgem.ResmiFaturaCariId.GetValueOrDefault() > 0)
                 {
-                    carim = kyn.Cariler.Where(c => c.CariId == belgem.ResmiFaturaCariId).FirstOrDefault();
+                    carim = erp.Cariler.Where(c => c.CariId == belgem.ResmiFaturaCariId).FirstOrDefault();
                 }
 
                 if (carim == null || String.IsNullOrWhiteSpace(carim.MuhasebeKodu))
@@ -380,7 +380,7 @@ namespace BrivoVel.Application.AccountingCodes
                     return true;
                 }
 
-                var cariHesap = kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, carim.MuhasebeKodu, "Kod") && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                var cariHesap = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, carim.MuhasebeKodu, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                 if (cariHesap == null)
                 {
                     HataYaz(belgem.No + " Numaralı kapalı faturada cari muhasebe kodu bulunamadı. Cari: " + carim.Adi);
@@ -394,7 +394,7 @@ namespace BrivoVel.Application.AccountingCodes
                 {
                     if (belgem.PesinKartHarcamaId.HasValue && belgem.PesinKartHarcamaId.GetValueOrDefault() > 0)
                     {
-                        var harcama = kyn.KrediKartHarcama.Where(h => h.HarcamaId == belgem.PesinKartHarcamaId).FirstOrDefault();
+                        var harcama = erp.KrediKartHarcama.Where(h => h.HarcamaId == belgem.PesinKartHarcamaId).FirstOrDefault();
                         if (harcama != null)
                         {
                             krediKartId = harcama.KrediKartId;
@@ -408,21 +408,21 @@ namespace BrivoVel.Application.AccountingCodes
                     return false;
                 }
 
-                var krediKart = kyn.KrediKartlari.Where(k => k.Id == krediKartId).FirstOrDefault();
+                var krediKart = erp.KrediKartlari.Where(k => k.Id == krediKartId).FirstOrDefault();
                 if (krediKart == null || !krediKart.BankaHesapId.HasValue || krediKart.BankaHesapId.GetValueOrDefault() <= 0)
                 {
                     HataYaz(belgem.No + " Numaralı kapalı faturada kredi kartı banka hesabı tanımlı değil.");
                     return false;
                 }
 
-                var bankaHesap = kyn.BankaHesaplari.Where(b => b.ID == krediKart.BankaHesapId).FirstOrDefault();
+                var bankaHesap = erp.BankaHesaplari.Where(b => b.ID == krediKart.BankaHesapId).FirstOrDefault();
                 if (bankaHesap == null || String.IsNullOrWhiteSpace(bankaHesap.MuhasebeKoduNakit))
                 {
                     HataYaz(belgem.No + " Numaralı kapalı faturada kredi kartı banka muhasebe kodu eksik. Banka: " + (bankaHesap != null ? bankaHesap.HesapAdi : ""));
                     return false;
                 }
 
-                var karsiHesap = kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, bankaHesap.MuhasebeKoduNakit, "Kod") && StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+                var karsiHesap = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, bankaHesap.MuhasebeKoduNakit, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                 if (karsiHesap == null)
                 {
                     HataYaz(belgem.No + " Numaralı kapalı faturada kredi kartı muhasebe hesabı planı bulunamadı. Kod: " + bankaHesap.MuhasebeKoduNakit);

@@ -33,16 +33,16 @@ public sealed partial class DocumentAccountingProjection
             // This code and name come from MuhasebeHesapKdvId, not MuhasebeHesapId. Each lookup
             // scans the account plan, takes the first match on duplicate ids, and yields null when
             // nothing matches.
-            string muhasebeHesabi10 = kyn.MuhasebeHesapPlani.Where(m => m.Id == belgedetay.MuhasebeHesapKdvId).FirstOrDefault()?.Kod;
-            string muhasebeHesapAdi = kyn.MuhasebeHesapPlani.Where(m => m.Id == belgedetay.MuhasebeHesapKdvId).FirstOrDefault()?.Adi;
-            string muhasebeHesabi10V4 = kyn.MuhasebeHesapPlani.Where(m => m.Id == belgedetay.MuhasebeHesapEkVergiId).FirstOrDefault()?.Kod;
-            string muhasebeHesapAdi9 = kyn.MuhasebeHesapPlani.Where(m => m.Id == belgedetay.MuhasebeHesapEkVergiId).FirstOrDefault()?.Adi;
-            // Code and name come from kyn.Malzemeler by the line's MalzemeId, not from the paired
+            string muhasebeHesabi10 = erp.MuhasebeHesapPlani.Where(m => m.Id == belgedetay.MuhasebeHesapKdvId).FirstOrDefault()?.Kod;
+            string muhasebeHesapAdi = erp.MuhasebeHesapPlani.Where(m => m.Id == belgedetay.MuhasebeHesapKdvId).FirstOrDefault()?.Adi;
+            string muhasebeHesabi10V4 = erp.MuhasebeHesapPlani.Where(m => m.Id == belgedetay.MuhasebeHesapEkVergiId).FirstOrDefault()?.Kod;
+            string muhasebeHesapAdi9 = erp.MuhasebeHesapPlani.Where(m => m.Id == belgedetay.MuhasebeHesapEkVergiId).FirstOrDefault()?.Adi;
+            // Code and name come from erp.Malzemeler by the line's MalzemeId, not from the paired
             // item, so they are null when that list has no match.
-            string malzemeKodu = kyn.Malzemeler.Where(mal => mal.MalzemeId == belgedetay.MalzemeId).FirstOrDefault()?.Kodu;
-            string malzemeAdi = kyn.Malzemeler.Where(mal => mal.MalzemeId == belgedetay.MalzemeId).FirstOrDefault()?.Adi;
-            string muhasebeHesabi11 = kyn.MuhasebeHesapPlani.Where(m => m.Id == belgedetay.MuhasebeHesapKKEGId).FirstOrDefault()?.Kod;
-            string muhasebeHesapAdi10 = kyn.MuhasebeHesapPlani.Where(m => m.Id == belgedetay.MuhasebeHesapKKEGId).FirstOrDefault()?.Adi;
+            string malzemeKodu = erp.Malzemeler.Where(mal => mal.MalzemeId == belgedetay.MalzemeId).FirstOrDefault()?.Kodu;
+            string malzemeAdi = erp.Malzemeler.Where(mal => mal.MalzemeId == belgedetay.MalzemeId).FirstOrDefault()?.Adi;
+            string muhasebeHesabi11 = erp.MuhasebeHesapPlani.Where(m => m.Id == belgedetay.MuhasebeHesapKKEGId).FirstOrDefault()?.Kod;
+            string muhasebeHesapAdi10 = erp.MuhasebeHesapPlani.Where(m => m.Id == belgedetay.MuhasebeHesapKKEGId).FirstOrDefault()?.Adi;
             short? turu = belgedetay.Turu;
             decimal? kdvOran11 = belgedetay.KdvOran;
             int? malzemeId = belgedetay.MalzemeId;
@@ -63,7 +63,7 @@ public sealed partial class DocumentAccountingProjection
             string mALZEMESATISIADEKDV = malzeme.MuhasebeHesapSatisIadeKdv;
             string mALZEMEMUHASEBEKKEGHESABI = malzeme.MuhasebeKKEGHesabi;
             // This is null when no currency entry matches the line's DovizTuru.
-            string merkezBankasiKodu = kyn.Dovizturleri.Where(d => d.DovizTuru == belgedetay.DovizTuru).FirstOrDefault()?.MerkezBankasıKodu;
+            string merkezBankasiKodu = erp.Dovizturleri.Where(d => d.DovizTuru == belgedetay.DovizTuru).FirstOrDefault()?.MerkezBankasıKodu;
             // A DovizTuru above 1 counts as foreign, and Net is divided by the rate: Net 3000 at
             // rate 30 gives 100. A null rate gives null, and a zero rate throws
             // DivideByZeroException. Null or lower currency types keep Net unchanged.

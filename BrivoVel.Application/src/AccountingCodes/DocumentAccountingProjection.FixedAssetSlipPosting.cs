@@ -21,10 +21,10 @@ namespace BrivoVel.Application.AccountingCodes
                 // builds a second voucher. If no document matches BelgeId, the null access throws
                 // and the outer catch reports it.
                 if (belgem.Muhasebelesti == true) return;
-                var carim = kyn.Cariler.Where(i => i.Id == belgem.CariId).FirstOrDefault();
+                var carim = erp.Cariler.Where(i => i.Id == belgem.CariId).FirstOrDefault();
                 var cariadi_str = "";
                 string Muhasebekodu = "";
-                var dovizturum = kyn.Dovizturleri.Where(i => i.Id == belgem.DovizTuru).FirstOrDefault();
+                var dovizturum = erp.Dovizturleri.Where(i => i.Id == belgem.DovizTuru).FirstOrDefault();
 
                 // This is an inner join of the document's rows to the asset records on MalzemeId.
                 // A row with no matching asset is dropped and gets no lines. The query is
@@ -69,12 +69,12 @@ namespace BrivoVel.Application.AccountingCodes
                     // The customer's account is the counter account on every line and the account
                     // of the closing total line. If it is not found, reading its Id throws and the
                     // outer catch reports it.
-                    var kasahesabim = kyn.MuhasebeHesapPlani.Where(x => x.Id == carim.HesapId).FirstOrDefault();
+                    var kasahesabim = erp.MuhasebeHesapPlani.Where(x => x.Id == carim.HesapId).FirstOrDefault();
                     var MuhasebeFisDetaylari = new List<MuhasebeFisDetayi>();
                     foreach (var detay in detaygecici)
                     {
                         var muhasebefisdetay = new MuhasebeFisDetayi();
-                        var ana = kyn.MuhasebeHesapPlani.Where(x => x.Kod == detay.MuhasebeHesabi).FirstOrDefault();
+                        var ana = erp.MuhasebeHesapPlani.Where(x => x.Kod == detay.MuhasebeHesabi).FirstOrDefault();
                         // A missing main asset account on any row stops the whole document, not
                         // just that row. Nothing has been saved yet, because the save comes after
                         // the loop.
@@ -137,10 +137,10 @@ namespace BrivoVel.Application.AccountingCodes
                             var muhasebefisdetay2 = new MuhasebeFisDetayi();
                             // The extra tax goes to the asset's other-tax account. When that
                             // account is not found, it falls back to the asset's main account.
-                            var hesapvergi = kyn.MuhasebeHesapPlani.Where(x => x.Kod == detay.MuhasebeHesapDiger).FirstOrDefault();
+                            var hesapvergi = erp.MuhasebeHesapPlani.Where(x => x.Kod == detay.MuhasebeHesapDiger).FirstOrDefault();
                             if (hesapvergi == null)
                             {
-                                hesapvergi = kyn.MuhasebeHesapPlani.Where(x => x.Kod == detay.MuhasebeHesabi).FirstOrDefault();
+                                hesapvergi = erp.MuhasebeHesapPlani.Where(x => x.Kod == detay.MuhasebeHesabi).FirstOrDefault();
                             }
                             muhasebefisdetay2.Borc = ekvergitutari;
                             muhasebefisdetay2.Alacak = 0;
@@ -181,7 +181,7 @@ namespace BrivoVel.Application.AccountingCodes
                         // The VAT line is required for every row. A missing purchase VAT account
                         // stops the document. A null Kdv is not guarded here, so it throws and the
                         // outer catch reports it.
-                        var hesapkdv = kyn.MuhasebeHesapPlani.Where(x => x.Kod == detay.MuhasebeHesapAlisKdv).FirstOrDefault();
+                        var hesapkdv = erp.MuhasebeHesapPlani.Where(x => x.Kod == detay.MuhasebeHesapAlisKdv).FirstOrDefault();
                         if (hesapkdv != null)
                         {
                             muhasebefisdetay1.Borc = detay.Kdv.Value;
@@ -277,12 +277,12 @@ namespace BrivoVel.Application.AccountingCodes
                 // for a sale.
                 if (belgem.Turu == 5)
                 {
-                    var kasahesabim = kyn.MuhasebeHesapPlani.Where(x => x.Id == carim.HesapId).FirstOrDefault();
+                    var kasahesabim = erp.MuhasebeHesapPlani.Where(x => x.Id == carim.HesapId).FirstOrDefault();
                     var MuhasebeFisDetaylari = new List<MuhasebeFisDetayi>();
                     foreach (var detay in detaygecici)
                     {
                         var muhasebefisdetay = new MuhasebeFisDetayi();
-                        var ana = kyn.MuhasebeHesapPlani.Where(x => x.Kod == detay.MuhasebeHesapSatisKdv).FirstOrDefault();
+                        var ana = erp.MuhasebeHesapPlani.Where(x => x.Kod == detay.MuhasebeHesapSatisKdv).FirstOrDefault();
                         if (ana != null)
                         {
                             muhasebefisdetay.Borc = 0;
@@ -326,7 +326,7 @@ namespace BrivoVel.Application.AccountingCodes
                         var muhasebefisdetay1 = new MuhasebeFisDetayi();
                         // A missing VAT account stops the sale document, in the same way as a
                         // missing main account.
-                        var hesapkdv = kyn.MuhasebeHesapPlani.Where(x => x.Kod == detay.MuhasebeHesapAlisKdv).FirstOrDefault();
+                        var hesapkdv = erp.MuhasebeHesapPlani.Where(x => x.Kod == detay.MuhasebeHesapAlisKdv).FirstOrDefault();
                         if (hesapkdv != null)
                         {
                             muhasebefisdetay1.Borc = 0;

@@ -15,14 +15,14 @@ namespace BrivoVel.Application.AccountingCodes
         {
             List<DocumentAccountingRow> hareketler = new List<DocumentAccountingRow>();
 
-            Belgeler? belgem = kyn.Belgeler
+            Belgeler? belgem = erp.Belgeler
                 .Where(x => x.BelgeId == Gelenbelgeıd)
                 .FirstOrDefault();
 
             if (belgem == null)
                 return hareketler;
 
-            Cari? cari = kyn.Cariler
+            Cari? cari = erp.Cariler
                  .Where(x => x.CariId == belgem.CariId)
                 .FirstOrDefault();
 
@@ -31,14 +31,14 @@ namespace BrivoVel.Application.AccountingCodes
             // account lookups.
             if (belgem.ResmiFaturaFarkli == true && belgem.ResmiFaturaCariId > 0)
             {
-                cari = kyn.Cariler.Where(x => x.CariId == belgem.ResmiFaturaCariId).FirstOrDefault();
+                cari = erp.Cariler.Where(x => x.CariId == belgem.ResmiFaturaCariId).FirstOrDefault();
             }
 
-            BankaHesaplari? bankaHesap = kyn.BankaHesaplari
+            BankaHesaplari? bankaHesap = erp.BankaHesaplari
                  .Where(x => x.BankHesapId == belgem.BankHesapId)
                 .FirstOrDefault();
 
-            Personel? personel = kyn.Personel
+            Personel? personel = erp.Personel
                 .Where(Belge => Belge.PersonelId == belgem.PersonelId)
                 .FirstOrDefault();
 
@@ -46,8 +46,8 @@ namespace BrivoVel.Application.AccountingCodes
             {
                 // This is an inner join on ErpMalzemeId, so a detail line with no matching
                 // material row produces no journal rows at all.
-                var belgeDetaylari = kyn.BelgeDetaylari.Where(Belge => Belge.BelgeId == Gelenbelgeıd)
-                    .SelectMany(Belge => kyn.Malzemeler,
+                var belgeDetaylari = erp.BelgeDetaylari.Where(Belge => Belge.BelgeId == Gelenbelgeıd)
+                    .SelectMany(Belge => erp.Malzemeler,
                       (belgeDetaylari, malzeme) => new { belgeDetaylari, malzeme })
                       .Where(x => x.belgeDetaylari.ErpMalzemeId == x.malzeme.MalzemeId).Select(detay =>
                       new
@@ -158,11 +158,11 @@ namespace BrivoVel.Application.AccountingCodes
 
                     // Accounts set directly on the detail line take precedence. Each document-type
                     // branch below only fills an account that is still null.
-                    malzemeHesabi = kyn.MuhasebeHesapPlani.Where(d => d.Id == detay.MuhasebeHesabi).FirstOrDefault();
-                    kdvHesabi = kyn.MuhasebeHesapPlani.Where(d => d.Id == detay.KdvMuhasebeHesabi).FirstOrDefault();
-                    tevfikatkdv = kyn.MuhasebeHesapPlani.Where(d => d.Id == detay.TevkifatHesapId).FirstOrDefault();
-                    binekAracKdvkar = kyn.MuhasebeHesapPlani.Where(d => d.Id == detay.BinekAracMuhasebeHesabi).FirstOrDefault();
-                    ekVergiHesabi = kyn.MuhasebeHesapPlani.Where(d => d.Id == detay.EkVergiMuhasebeHesabi).FirstOrDefault();
+                    malzemeHesabi = erp.MuhasebeHesapPlani.Where(d => d.Id == detay.MuhasebeHesabi).FirstOrDefault();
+                    kdvHesabi = erp.MuhasebeHesapPlani.Where(d => d.Id == detay.KdvMuhasebeHesabi).FirstOrDefault();
+                    tevfikatkdv = erp.MuhasebeHesapPlani.Where(d => d.Id == detay.TevkifatHesapId).FirstOrDefault();
+                    binekAracKdvkar = erp.MuhasebeHesapPlani.Where(d => d.Id == detay.BinekAracMuhasebeHesabi).FirstOrDefault();
+                    ekVergiHesabi = erp.MuhasebeHesapPlani.Where(d => d.Id == detay.EkVergiMuhasebeHesabi).FirstOrDefault();
 
                     TevkifatTutari = 0;
                     try { TevkifatTutari = detay.TevfikatTutar.Value; } catch { }
@@ -176,10 +176,10 @@ namespace BrivoVel.Application.AccountingCodes
                             // A null TevfikatTutar compares as false here, so only a positive
                             // amount selects the withholding sales code.
                             if (detay.TevfikatTutar > 0)
-                                malzemeHesabi = kyn.MuhasebeHesapPlani.Where(d => d.Kod == detay.TevkifatSatisHesapKodu).FirstOrDefault();
+                                malzemeHesabi = erp.MuhasebeHesapPlani.Where(d => d.Kod == detay.TevkifatSatisHesapKodu).FirstOrDefault();
                             if (malzemeHesabi == null)
                             {
-                                malzemeHesabi = kyn.MuhasebeHesapPlani.Where(d => d.Kod == detay.SatisHesapKodu).FirstOrDefault();
+                                malzemeHesabi = erp.MuhasebeHesapPlani.Where(d => d.Kod == detay.SatisHesapKodu).FirstOrDefault();
                                 // This is the last resort. The party and project arguments fall
                                 // back to 0 when missing; KdvOran and MalzemeId must have values
                                 // once this point is reached.
@@ -189,7 +189,7 @@ namespace BrivoVel.Application.AccountingCodes
                         }
                         if (kdvHesabi == null)
                         {
-                            kdvHesabi = kyn.MuhasebeHesapPlani.Where(d => d.Kod == detay.MuhasebeHesapSatisKdv).FirstOrDefault();
+                            kdvHesabi = erp.MuhasebeHesapPlani.Where(d => d.Kod == detay.MuhasebeHesapSatisKdv).FirstOrDefault();
                             if (kdvHesabi == null)
                             {
                                 kdvHesabi = OzelBaglantiKoduGetir(12, detay.KdvOran.Value, detay.AmbarKodu, detay.MalzemeId.Value, cari == null ? 0 : cari.CariId, detay.ProjeId.HasValue ? detay.ProjeId.Value : 0);
@@ -200,17 +200,17 @@ namespace BrivoVel.Application.AccountingCodes
                         // income account for this type.
                         if (ekVergiHesabi == null)
                         {
-                            var ekVergi = kyn.EkVergiKodlari.Where(d => d.Id == detay.EkVergiId).FirstOrDefault();
+                            var ekVergi = erp.EkVergiKodlari.Where(d => d.Id == detay.EkVergiId).FirstOrDefault();
                             if (ekVergi != null && ekVergi.MuhasebeHesabi != null)
                             {
-                                ekVergiHesabi = kyn.MuhasebeHesapPlani.Where(d => d.Kod == ekVergi.MuhasebeHesabi).FirstOrDefault();
+                                ekVergiHesabi = erp.MuhasebeHesapPlani.Where(d => d.Kod == ekVergi.MuhasebeHesabi).FirstOrDefault();
                             }
                         }
                         if (ekVergiHesabi == null)
-                            ekVergiHesabi = kyn.MuhasebeHesapPlani.Where(d => d.Id == detay.GelirHesabi).FirstOrDefault();
+                            ekVergiHesabi = erp.MuhasebeHesapPlani.Where(d => d.Id == detay.GelirHesabi).FirstOrDefault();
 
                         if (binekAracKdvkar == null)
-                            binekAracKdvkar = kyn.MuhasebeHesapPlani.Where(d => d.Kod == detay.BinekAracHesapKodu).FirstOrDefault();
+                            binekAracKdvkar = erp.MuhasebeHesapPlani.Where(d => d.Kod == detay.BinekAracHesapKodu).FirstOrDefault();
 
                         // The VAT row carries the VAT plus the withheld part, and the withholding
                         // row below credits that part back. For example, Kdv 90 with 90 withheld
@@ -226,7 +226,7 @@ namespace BrivoVel.Application.AccountingCodes
                         // If neither the line nor the branch gave a withholding VAT account, the
                         // document's own account id is used.
                         if (tevfikatkdv == null)
-                            tevfikatkdv = kyn.MuhasebeHesapPlani.Where(d => d.Id == belgem.AnlasmazlikKanunenKabulEdilmeyenKdvMuhasebeKoduId).FirstOrDefault();
+                            tevfikatkdv = erp.MuhasebeHesapPlani.Where(d => d.Id == belgem.AnlasmazlikKanunenKabulEdilmeyenKdvMuhasebeKoduId).FirstOrDefault();
                     }
                     else if (belgem.Turu == 2)
                     {
@@ -236,10 +236,10 @@ namespace BrivoVel.Application.AccountingCodes
                         if (malzemeHesabi == null)
                         {
                             if (detay.TevfikatTutar > 0)
-                                malzemeHesabi = kyn.MuhasebeHesapPlani.Where(d => d.Kod == detay.TevkifatAlisHesapKodu).FirstOrDefault();
+                                malzemeHesabi = erp.MuhasebeHesapPlani.Where(d => d.Kod == detay.TevkifatAlisHesapKodu).FirstOrDefault();
 
                             if (malzemeHesabi == null)
-                                malzemeHesabi = kyn.MuhasebeHesapPlani.Where(d => d.Kod == detay.AlisHesapKodu).FirstOrDefault();
+                                malzemeHesabi = erp.MuhasebeHesapPlani.Where(d => d.Kod == detay.AlisHesapKodu).FirstOrDefault();
                         }
 
                         // Turu 2 sets no VAT on either side, so its VAT row carries 0. Its
@@ -255,7 +255,7 @@ namespace BrivoVel.Application.AccountingCodes
 
                         if (malzemeHesabi == null)
                         {
-                            malzemeHesabi = kyn.MuhasebeHesapPlani.Where(d => d.Kod == detay.SatisIadeHesapKodu).FirstOrDefault();
+                            malzemeHesabi = erp.MuhasebeHesapPlani.Where(d => d.Kod == detay.SatisIadeHesapKodu).FirstOrDefault();
                             if (malzemeHesabi == null)
                                 malzemeHesabi = OzelBaglantiKoduGetir(3, detay.KdvOran.Value, detay.AmbarKodu, detay.MalzemeId.Value, cari == null ? 0 : cari.CariId, detay.ProjeId.HasValue ? detay.ProjeId.Value : 0);
                         }
@@ -275,20 +275,20 @@ namespace BrivoVel.Application.AccountingCodes
 
                         if (kdvHesabi == null)
                         {
-                            kdvHesabi = kyn.MuhasebeHesapPlani.Where(d => d.Kod == KdvHesapKodu).FirstOrDefault();
+                            kdvHesabi = erp.MuhasebeHesapPlani.Where(d => d.Kod == KdvHesapKodu).FirstOrDefault();
                             if (kdvHesabi == null)
                                 kdvHesabi = OzelBaglantiKoduGetir(13, detay.KdvOran.Value, detay.AmbarKodu, detay.MalzemeId.Value, cari == null ? 0 : cari.CariId, detay.ProjeId.HasValue ? detay.ProjeId.Value : 0);
                         }
                         if (ekVergiHesabi == null)
                         {
-                            var ekVergi = kyn.EkVergiKodlari.Where(d => d.Id == detay.EkVergiId).FirstOrDefault();
+                            var ekVergi = erp.EkVergiKodlari.Where(d => d.Id == detay.EkVergiId).FirstOrDefault();
                             if (ekVergi != null && ekVergi.MuhasebeHesabi != null)
                             {
-                                ekVergiHesabi = kyn.MuhasebeHesapPlani.Where(d => d.Kod == ekVergi.MuhasebeHesabi).FirstOrDefault();
+                                ekVergiHesabi = erp.MuhasebeHesapPlani.Where(d => d.Kod == ekVergi.MuhasebeHesabi).FirstOrDefault();
                             }
                         }
                         if (ekVergiHesabi == null)
-                            ekVergiHesabi = kyn.MuhasebeHesapPlani.Where(d => d.Id == detay.GelirHesabi).FirstOrDefault();
+                            ekVergiHesabi = erp.MuhasebeHesapPlani.Where(d => d.Id == detay.GelirHesabi).FirstOrDefault();
 
                         try
                         {
@@ -303,7 +303,7 @@ namespace BrivoVel.Application.AccountingCodes
                         TevkifatHesapltek = 0;
                         TevkifatHesaplatgelir = TevkifatTutari;
                         if (tevfikatkdv == null)
-                            tevfikatkdv = kyn.MuhasebeHesapPlani.Where(d => d.Id == belgem.AnlasmazlikKanunenKabulEdilmeyenKdvMuhasebeKoduId).FirstOrDefault();
+                            tevfikatkdv = erp.MuhasebeHesapPlani.Where(d => d.Id == belgem.AnlasmazlikKanunenKabulEdilmeyenKdvMuhasebeKoduId).FirstOrDefault();
                     }
                     else if (belgem.Turu == 4)
                     {
@@ -314,28 +314,28 @@ namespace BrivoVel.Application.AccountingCodes
                         // account when withholding is above 0. If the withholding code finds
                         // nothing, the account becomes null and the return code is tried next.
                         if (detay.TevfikatTutar > 0)
-                            malzemeHesabi = kyn.MuhasebeHesapPlani.Where(d => d.Kod == detay.TevkifatAlisHesapKodu).FirstOrDefault();
+                            malzemeHesabi = erp.MuhasebeHesapPlani.Where(d => d.Kod == detay.TevkifatAlisHesapKodu).FirstOrDefault();
 
                         if (malzemeHesabi == null)
-                            malzemeHesabi = kyn.MuhasebeHesapPlani.Where(d => d.Kod == detay.AlisIadeHesapKodu).FirstOrDefault();
+                            malzemeHesabi = erp.MuhasebeHesapPlani.Where(d => d.Kod == detay.AlisIadeHesapKodu).FirstOrDefault();
 
                         if (kdvHesabi == null)
-                            kdvHesabi = kyn.MuhasebeHesapPlani.Where(d => d.Kod == detay.MuhasebeHesapAlimIadeKdv).FirstOrDefault();
+                            kdvHesabi = erp.MuhasebeHesapPlani.Where(d => d.Kod == detay.MuhasebeHesapAlimIadeKdv).FirstOrDefault();
 
                         if (binekAracKdvkar == null)
-                            binekAracKdvkar = kyn.MuhasebeHesapPlani.Where(d => d.Kod == detay.BinekAracHesapKodu).FirstOrDefault();
+                            binekAracKdvkar = erp.MuhasebeHesapPlani.Where(d => d.Kod == detay.BinekAracHesapKodu).FirstOrDefault();
 
                         if (ekVergiHesabi == null)
                         {
-                            var ekVergi = kyn.EkVergiKodlari.Where(d => d.Id == detay.EkVergiId).FirstOrDefault();
+                            var ekVergi = erp.EkVergiKodlari.Where(d => d.Id == detay.EkVergiId).FirstOrDefault();
                             if (ekVergi != null && ekVergi.MuhasebeHesabi != null)
                             {
-                                ekVergiHesabi = kyn.MuhasebeHesapPlani.Where(d => d.Kod == ekVergi.MuhasebeHesabi).FirstOrDefault();
+                                ekVergiHesabi = erp.MuhasebeHesapPlani.Where(d => d.Kod == ekVergi.MuhasebeHesabi).FirstOrDefault();
                             }
                         }
 
                         if (ekVergiHesabi == null)
-                            ekVergiHesabi = kyn.MuhasebeHesapPlani.Where(d => d.Id == detay.GiderHesabi).FirstOrDefault();
+                            ekVergiHesabi = erp.MuhasebeHesapPlani.Where(d => d.Id == detay.GiderHesabi).FirstOrDefault();
 
                         try { EkVergiBorc = detay.EkVergiTutari.Value; } catch { }
                         EkVergiAlacak = 0;
@@ -344,7 +344,7 @@ namespace BrivoVel.Application.AccountingCodes
                         TevkifatHesapltek = 0;
                         TevkifatHesaplatgelir = TevkifatTutari;
                         if (tevfikatkdv == null)
-                            tevfikatkdv = kyn.MuhasebeHesapPlani.Where(d => d.Id == belgem.AnlasmazlikKanunenKabulEdilmeyenKdvMuhasebeKoduId).FirstOrDefault();
+                            tevfikatkdv = erp.MuhasebeHesapPlani.Where(d => d.Id == belgem.AnlasmazlikKanunenKabulEdilmeyenKdvMuhasebeKoduId).FirstOrDefault();
                     }
                     else if (belgem.Turu == 5)
                     {
@@ -354,10 +354,10 @@ namespace BrivoVel.Application.AccountingCodes
                         if (malzemeHesabi == null)
                         {
                             if (detay.TevfikatTutar > 0)
-                                malzemeHesabi = kyn.MuhasebeHesapPlani.Where(d => d.Kod == detay.TevkifatSatisHesapKodu).FirstOrDefault();
+                                malzemeHesabi = erp.MuhasebeHesapPlani.Where(d => d.Kod == detay.TevkifatSatisHesapKodu).FirstOrDefault();
 
                             if (malzemeHesabi == null)
-                                malzemeHesabi = kyn.MuhasebeHesapPlani.Where(d => d.Kod == detay.SatisHesapKodu).FirstOrDefault();
+                                malzemeHesabi = erp.MuhasebeHesapPlani.Where(d => d.Kod == detay.SatisHesapKodu).FirstOrDefault();
 
                             if (malzemeHesabi == null)
                                 malzemeHesabi = OzelBaglantiKoduGetir(2, detay.KdvOran.Value, detay.AmbarKodu, detay.MalzemeId.Value, cari == null ? 0 : cari.CariId, detay.ProjeId.HasValue ? detay.ProjeId.Value : 0);
@@ -365,7 +365,7 @@ namespace BrivoVel.Application.AccountingCodes
 
                         if (kdvHesabi == null)
                         {
-                            kdvHesabi = kyn.MuhasebeHesapPlani.Where(d => d.Kod == detay.MuhasebeHesapSatisKdv).FirstOrDefault();
+                            kdvHesabi = erp.MuhasebeHesapPlani.Where(d => d.Kod == detay.MuhasebeHesapSatisKdv).FirstOrDefault();
                             if (kdvHesabi == null)
                                 kdvHesabi = OzelBaglantiKoduGetir(12, detay.KdvOran.Value, detay.AmbarKodu, detay.MalzemeId.Value, cari == null ? 0 : cari.CariId, detay.ProjeId.HasValue ? detay.ProjeId.Value : 0);
                         }
@@ -384,7 +384,7 @@ namespace BrivoVel.Application.AccountingCodes
 
                         if (malzemeHesabi == null)
                         {
-                            malzemeHesabi = kyn.MuhasebeHesapPlani.Where(d => d.Kod == detay.AlisIadeHesapKodu).FirstOrDefault();
+                            malzemeHesabi = erp.MuhasebeHesapPlani.Where(d => d.Kod == detay.AlisIadeHesapKodu).FirstOrDefault();
                             if (malzemeHesabi == null)
                                 malzemeHesabi = OzelBaglantiKoduGetir(4, detay.KdvOran.Value, detay.AmbarKodu, detay.MalzemeId.Value, cari == null ? 0 : cari.CariId, detay.ProjeId.HasValue ? detay.ProjeId.Value : 0);
                         }
@@ -403,21 +403,21 @@ namespace BrivoVel.Application.AccountingCodes
 
                         if (kdvHesabi == null)
                         {
-                            kdvHesabi = kyn.MuhasebeHesapPlani.Where(d => d.Kod == KdvHesapKodu).FirstOrDefault();
+                            kdvHesabi = erp.MuhasebeHesapPlani.Where(d => d.Kod == KdvHesapKodu).FirstOrDefault();
                             if (kdvHesabi == null)
                                 kdvHesabi = OzelBaglantiKoduGetir(14, detay.KdvOran.Value, detay.AmbarKodu, detay.MalzemeId.Value, cari == null ? 0 : cari.CariId, detay.ProjeId.HasValue ? detay.ProjeId.Value : 0);
                         }
 
                         if (ekVergiHesabi == null)
                         {
-                            var ekVergi = kyn.EkVergiKodlari.Where(d => d.Id == detay.EkVergiId).FirstOrDefault();
+                            var ekVergi = erp.EkVergiKodlari.Where(d => d.Id == detay.EkVergiId).FirstOrDefault();
                             if (ekVergi != null && ekVergi.MuhasebeHesabi != null)
                             {
-                                ekVergiHesabi = kyn.MuhasebeHesapPlani.Where(d => d.Kod == ekVergi.MuhasebeHesabi).FirstOrDefault();
+                                ekVergiHesabi = erp.MuhasebeHesapPlani.Where(d => d.Kod == ekVergi.MuhasebeHesabi).FirstOrDefault();
                             }
                         }
                         if (ekVergiHesabi == null)
-                            ekVergiHesabi = kyn.MuhasebeHesapPlani.Where(d => d.Id == detay.GiderHesabi).FirstOrDefault();
+                            ekVergiHesabi = erp.MuhasebeHesapPlani.Where(d => d.Id == detay.GiderHesabi).FirstOrDefault();
 
                         try { EkVergiAlacak = detay.EkVergiTutari.Value; } catch { }
                         EkVergiBorc = 0;
@@ -426,7 +426,7 @@ namespace BrivoVel.Application.AccountingCodes
                         TevkifatHesapltek = TevkifatTutari;
                         TevkifatHesaplatgelir = 0;
                         if (tevfikatkdv == null)
-                            tevfikatkdv = kyn.MuhasebeHesapPlani.Where(d => d.Id == belgem.AnlasmazlikKanunenKabulEdilmeyenKdvMuhasebeKoduId).FirstOrDefault();
+                            tevfikatkdv = erp.MuhasebeHesapPlani.Where(d => d.Id == belgem.AnlasmazlikKanunenKabulEdilmeyenKdvMuhasebeKoduId).FirstOrDefault();
                     }
                     else if (belgem.Turu == 7)
                     {
@@ -435,7 +435,7 @@ namespace BrivoVel.Application.AccountingCodes
 
                         if (malzemeHesabi == null)
                         {
-                            malzemeHesabi = kyn.MuhasebeHesapPlani.Where(d => d.Kod == detay.AlisHesapKodu).FirstOrDefault();
+                            malzemeHesabi = erp.MuhasebeHesapPlani.Where(d => d.Kod == detay.AlisHesapKodu).FirstOrDefault();
                             if (malzemeHesabi == null)
                             {
                                 malzemeHesabi = OzelBaglantiKoduGetir(1, detay.KdvOran.Value, detay.AmbarKodu, detay.MalzemeId.Value, cari == null ? 0 : cari.CariId, detay.ProjeId.HasValue ? detay.ProjeId.Value : 0);
@@ -444,22 +444,22 @@ namespace BrivoVel.Application.AccountingCodes
 
                         if (kdvHesabi == null)
                         {
-                            kdvHesabi = kyn.MuhasebeHesapPlani.Where(d => d.Kod == detay.MuhasebeHesapAlisKdv).FirstOrDefault();
+                            kdvHesabi = erp.MuhasebeHesapPlani.Where(d => d.Kod == detay.MuhasebeHesapAlisKdv).FirstOrDefault();
                             if (kdvHesabi == null)
                                 kdvHesabi = OzelBaglantiKoduGetir(11, detay.KdvOran.Value, detay.AmbarKodu, detay.MalzemeId.Value, cari == null ? 0 : cari.CariId, detay.ProjeId.HasValue ? detay.ProjeId.Value : 0);
                         }
 
                         if (ekVergiHesabi == null)
                         {
-                            var ekVergi = kyn.EkVergiKodlari.Where(d => d.Id == detay.EkVergiId).FirstOrDefault();
+                            var ekVergi = erp.EkVergiKodlari.Where(d => d.Id == detay.EkVergiId).FirstOrDefault();
                             if (ekVergi != null && ekVergi.MuhasebeHesabi != null)
                             {
-                                ekVergiHesabi = kyn.MuhasebeHesapPlani.Where(d => d.Kod == ekVergi.MuhasebeHesabi).FirstOrDefault();
+                                ekVergiHesabi = erp.MuhasebeHesapPlani.Where(d => d.Kod == ekVergi.MuhasebeHesabi).FirstOrDefault();
                             }
                         }
 
                         if (ekVergiHesabi == null)
-                            ekVergiHesabi = kyn.MuhasebeHesapPlani.Where(d => d.Id == detay.GelirHesabi).FirstOrDefault();
+                            ekVergiHesabi = erp.MuhasebeHesapPlani.Where(d => d.Id == detay.GelirHesabi).FirstOrDefault();
 
                         try { EkVergiAlacak = detay.EkVergiTutari.Value; } catch { }
                         EkVergiBorc = 0;
@@ -468,7 +468,7 @@ namespace BrivoVel.Application.AccountingCodes
                         TevkifatHesapltek = TevkifatTutari;
                         TevkifatHesaplatgelir = 0;
                         if (tevfikatkdv == null)
-                            tevfikatkdv = kyn.MuhasebeHesapPlani.Where(d => d.Id == belgem.AnlasmazlikKanunenKabulEdilmeyenKdvMuhasebeKoduId).FirstOrDefault();
+                            tevfikatkdv = erp.MuhasebeHesapPlani.Where(d => d.Id == belgem.AnlasmazlikKanunenKabulEdilmeyenKdvMuhasebeKoduId).FirstOrDefault();
                     }
                     else if (belgem.Turu == 8)
                     {
@@ -480,13 +480,13 @@ namespace BrivoVel.Application.AccountingCodes
                         if (belgem.DisTicaret == true)
                         {
                             if (malzemeHesabi == null)
-                                malzemeHesabi = kyn.MuhasebeHesapPlani.Where(d => d.Id == detay.YabanciMalzemeAlis).FirstOrDefault();
+                                malzemeHesabi = erp.MuhasebeHesapPlani.Where(d => d.Id == detay.YabanciMalzemeAlis).FirstOrDefault();
                         }
                         else
                         {
                             if (malzemeHesabi == null)
                             {
-                                malzemeHesabi = kyn.MuhasebeHesapPlani.Where(d => d.Kod == detay.AlisHesapKodu).FirstOrDefault();
+                                malzemeHesabi = erp.MuhasebeHesapPlani.Where(d => d.Kod == detay.AlisHesapKodu).FirstOrDefault();
                                 if (malzemeHesabi == null)
                                 {
                                     malzemeHesabi = OzelBaglantiKoduGetir(1, detay.KdvOran.Value, detay.AmbarKodu, detay.MalzemeId.Value, cari == null ? 0 : cari.CariId, detay.ProjeId.HasValue ? detay.ProjeId.Value : 0);
@@ -496,22 +496,22 @@ namespace BrivoVel.Application.AccountingCodes
 
                         if (kdvHesabi == null)
                         {
-                            kdvHesabi = kyn.MuhasebeHesapPlani.Where(d => d.Kod == detay.MuhasebeHesapAlisKdv).FirstOrDefault();
+                            kdvHesabi = erp.MuhasebeHesapPlani.Where(d => d.Kod == detay.MuhasebeHesapAlisKdv).FirstOrDefault();
                             if (kdvHesabi == null)
                                 kdvHesabi = OzelBaglantiKoduGetir(11, detay.KdvOran.Value, detay.AmbarKodu, detay.MalzemeId.Value, cari == null ? 0 : cari.CariId, detay.ProjeId.HasValue ? detay.ProjeId.Value : 0);
                         }
 
                         if (ekVergiHesabi == null)
                         {
-                            var ekVergi = kyn.EkVergiKodlari.Where(d => d.Id == detay.EkVergiId).FirstOrDefault();
+                            var ekVergi = erp.EkVergiKodlari.Where(d => d.Id == detay.EkVergiId).FirstOrDefault();
                             if (ekVergi != null && ekVergi.MuhasebeHesabi != null)
                             {
-                                ekVergiHesabi = kyn.MuhasebeHesapPlani.Where(d => d.Kod == ekVergi.MuhasebeHesabi).FirstOrDefault();
+                                ekVergiHesabi = erp.MuhasebeHesapPlani.Where(d => d.Kod == ekVergi.MuhasebeHesabi).FirstOrDefault();
                             }
                         }
 
                         if (ekVergiHesabi == null)
-                            ekVergiHesabi = kyn.MuhasebeHesapPlani.Where(d => d.Id == detay.GiderHesabi).FirstOrDefault();
+                            ekVergiHesabi = erp.MuhasebeHesapPlani.Where(d => d.Id == detay.GiderHesabi).FirstOrDefault();
 
                         try { EkVergiAlacak = detay.EkVergiTutari.Value; } catch { }
                         EkVergiBorc = 0;
@@ -520,7 +520,7 @@ namespace BrivoVel.Application.AccountingCodes
                         TevkifatHesapltek = TevkifatTutari;
                         TevkifatHesaplatgelir = 0;
                         if (tevfikatkdv == null)
-                            tevfikatkdv = kyn.MuhasebeHesapPlani.Where(d => d.Id == belgem.AnlasmazlikKanunenKabulEdilmeyenKdvMuhasebeKoduId).FirstOrDefault();
+                            tevfikatkdv = erp.MuhasebeHesapPlani.Where(d => d.Id == belgem.AnlasmazlikKanunenKabulEdilmeyenKdvMuhasebeKoduId).FirstOrDefault();
                     }
                     else if (belgem.Turu == 9)
                     {
@@ -530,13 +530,13 @@ namespace BrivoVel.Application.AccountingCodes
                         if (belgem.DisTicaret == true)
                         {
                             if (malzemeHesabi == null)
-                                malzemeHesabi = kyn.MuhasebeHesapPlani.Where(d => d.Id == detay.YabanciMalzemeAlis).FirstOrDefault();
+                                malzemeHesabi = erp.MuhasebeHesapPlani.Where(d => d.Id == detay.YabanciMalzemeAlis).FirstOrDefault();
                         }
                         else
                         {
                             if (malzemeHesabi == null)
                             {
-                                malzemeHesabi = kyn.MuhasebeHesapPlani.Where(d => d.Kod == detay.AlisHesapKodu).FirstOrDefault();
+                                malzemeHesabi = erp.MuhasebeHesapPlani.Where(d => d.Kod == detay.AlisHesapKodu).FirstOrDefault();
                                 if (malzemeHesabi == null)
                                 {
                                     malzemeHesabi = OzelBaglantiKoduGetir(1, detay.KdvOran.Value, detay.AmbarKodu, detay.MalzemeId.Value, cari == null ? 0 : cari.CariId, detay.ProjeId.HasValue ? detay.ProjeId.Value : 0);
@@ -546,21 +546,21 @@ namespace BrivoVel.Application.AccountingCodes
 
                         if (kdvHesabi == null)
                         {
-                            kdvHesabi = kyn.MuhasebeHesapPlani.Where(d => d.Kod == detay.MuhasebeHesapAlisKdv).FirstOrDefault();
+                            kdvHesabi = erp.MuhasebeHesapPlani.Where(d => d.Kod == detay.MuhasebeHesapAlisKdv).FirstOrDefault();
                             if (kdvHesabi == null)
                                 kdvHesabi = OzelBaglantiKoduGetir(11, detay.KdvOran.Value, detay.AmbarKodu, detay.MalzemeId.Value, cari == null ? 0 : cari.CariId, detay.ProjeId.HasValue ? detay.ProjeId.Value : 0);
                         }
 
                         if (ekVergiHesabi == null)
                         {
-                            var ekVergi = kyn.EkVergiKodlari.Where(d => d.Id == detay.EkVergiId).FirstOrDefault();
+                            var ekVergi = erp.EkVergiKodlari.Where(d => d.Id == detay.EkVergiId).FirstOrDefault();
                             if (ekVergi != null && ekVergi.MuhasebeHesabi != null)
                             {
-                                ekVergiHesabi = kyn.MuhasebeHesapPlani.Where(d => d.Kod == ekVergi.MuhasebeHesabi).FirstOrDefault();
+                                ekVergiHesabi = erp.MuhasebeHesapPlani.Where(d => d.Kod == ekVergi.MuhasebeHesabi).FirstOrDefault();
                             }
                         }
                         if (ekVergiHesabi == null)
-                            ekVergiHesabi = kyn.MuhasebeHesapPlani.Where(d => d.Id == detay.GiderHesabi).FirstOrDefault();
+                            ekVergiHesabi = erp.MuhasebeHesapPlani.Where(d => d.Id == detay.GiderHesabi).FirstOrDefault();
 
                         try { EkVergiAlacak = detay.EkVergiTutari.Value; } catch { }
                         EkVergiBorc = 0;
@@ -569,7 +569,7 @@ namespace BrivoVel.Application.AccountingCodes
                         TevkifatHesapltek = TevkifatTutari;
                         TevkifatHesaplatgelir = 0;
                         if (tevfikatkdv == null)
-                            tevfikatkdv = kyn.MuhasebeHesapPlani.Where(d => d.Id == belgem.AnlasmazlikKanunenKabulEdilmeyenKdvMuhasebeKoduId).FirstOrDefault();
+                            tevfikatkdv = erp.MuhasebeHesapPlani.Where(d => d.Id == belgem.AnlasmazlikKanunenKabulEdilmeyenKdvMuhasebeKoduId).FirstOrDefault();
                     }
                     else if (belgem.Turu == 10)
                     {
@@ -578,7 +578,7 @@ namespace BrivoVel.Application.AccountingCodes
 
                         if (malzemeHesabi == null)
                         {
-                            malzemeHesabi = kyn.MuhasebeHesapPlani.Where(d => d.Kod == detay.AlisHesapKodu).FirstOrDefault();
+                            malzemeHesabi = erp.MuhasebeHesapPlani.Where(d => d.Kod == detay.AlisHesapKodu).FirstOrDefault();
                             if (malzemeHesabi == null)
                             {
                                 malzemeHesabi = OzelBaglantiKoduGetir(1, detay.KdvOran.Value, detay.AmbarKodu, detay.MalzemeId.Value, cari == null ? 0 : cari.CariId, detay.ProjeId.HasValue ? detay.ProjeId.Value : 0);
@@ -587,7 +587,7 @@ namespace BrivoVel.Application.AccountingCodes
 
                         if (kdvHesabi == null)
                         {
-                            kdvHesabi = kyn.MuhasebeHesapPlani.Where(d => d.Kod == detay.MuhasebeHesapAlisKdv).FirstOrDefault();
+                            kdvHesabi = erp.MuhasebeHesapPlani.Where(d => d.Kod == detay.MuhasebeHesapAlisKdv).FirstOrDefault();
                             if (kdvHesabi == null)
                                 kdvHesabi = OzelBaglantiKoduGetir(11, detay.KdvOran.Value, detay.AmbarKodu, detay.MalzemeId.Value, cari == null ? 0 : cari.CariId, detay.ProjeId.HasValue ? detay.ProjeId.Value : 0);
                         }
@@ -602,7 +602,7 @@ namespace BrivoVel.Application.AccountingCodes
                     // code and name.
                     if (malzemeHesabi != null)
                         HesapId = malzemeHesabi.Id;
-                    MuhasebeHesapPlani kabulEdilen2 = kyn.MuhasebeHesapPlani.Where(d => d.Id == HesapId).FirstOrDefault();
+                    MuhasebeHesapPlani kabulEdilen2 = erp.MuhasebeHesapPlani.Where(d => d.Id == HesapId).FirstOrDefault();
 
                     try
                     {
@@ -673,7 +673,7 @@ namespace BrivoVel.Application.AccountingCodes
                                 if (tevfikatkdv != null)
                                     HesapId = tevfikatkdv.Id;
 
-                                var tevkifatKdvHesabi = kyn.MuhasebeHesapPlani.Where(d => d.Id == HesapId).FirstOrDefault();
+                                var tevkifatKdvHesabi = erp.MuhasebeHesapPlani.Where(d => d.Id == HesapId).FirstOrDefault();
 
                                 try
                                 {
@@ -727,7 +727,7 @@ namespace BrivoVel.Application.AccountingCodes
                             HesapKodu = "";
                             HesapAdi = "";
 
-                            var tevfikathesapgelir = kyn.MuhasebeHesapPlani.Where(d => d.Id == belgem.TevkifatHesapId).FirstOrDefault();
+                            var tevfikathesapgelir = erp.MuhasebeHesapPlani.Where(d => d.Id == belgem.TevkifatHesapId).FirstOrDefault();
                             if (tevfikathesapgelir != null)
                             {
                                 HesapKodu = tevfikathesapgelir.Kod;
@@ -749,7 +749,7 @@ namespace BrivoVel.Application.AccountingCodes
                         if (binekAracKdvkar != null)
                             HesapId = binekAracKdvkar.Id;
 
-                        var PersonelBinekAracMuhasebeHesabi = kyn.MuhasebeHesapPlani.Where(d => d.Id == HesapId).FirstOrDefault();
+                        var PersonelBinekAracMuhasebeHesabi = erp.MuhasebeHesapPlani.Where(d => d.Id == HesapId).FirstOrDefault();
                         try
                         {
                             HesapKodu = PersonelBinekAracMuhasebeHesabi.Kod;
@@ -771,7 +771,7 @@ namespace BrivoVel.Application.AccountingCodes
                         if (ekVergiHesabi != null)
                             HesapId = ekVergiHesabi.Id;
 
-                        var kanEdileCek = kyn.MuhasebeHesapPlani.Where(d => d.Id == HesapId).FirstOrDefault();
+                        var kanEdileCek = erp.MuhasebeHesapPlani.Where(d => d.Id == HesapId).FirstOrDefault();
                         try
                         {
                             HesapKodu = kanEdileCek.Kod;
@@ -797,7 +797,7 @@ namespace BrivoVel.Application.AccountingCodes
                 // The document's own account comes first. Without it, the source is chosen in this
                 // order: bank, staff, party, cash, credit card, then POS. A known party wins over
                 // a cash flag and keeps the label "Cari Hesap".
-                var muhasebehesap = kyn.MuhasebeHesapPlani
+                var muhasebehesap = erp.MuhasebeHesapPlani
                     .Where(x => x.Id == belgem.MuhasebeHesabi)
                     .FirstOrDefault();
 
@@ -841,7 +841,7 @@ namespace BrivoVel.Application.AccountingCodes
                         muhasebeTuru = "Kasa Hesabı";
 
 
-                        KasaKarti kasakart = kyn.KasaKartlari.Where(Belge => Belge.Id == belgem.KasaKartId).FirstOrDefault();
+                        KasaKarti kasakart = erp.KasaKartlari.Where(Belge => Belge.Id == belgem.KasaKartId).FirstOrDefault();
                         if (kasakart != null)
                         {
                             Muhasebekodu = kasakart.MuhasebeKodu;
@@ -852,13 +852,13 @@ namespace BrivoVel.Application.AccountingCodes
                     {
                         muhasebeTuru = "Kredi Kartı";
 
-                        KrediKartlari kartlari = kyn.KrediKartlari.Where(Belge => Belge.Id == belgem.KrediKartID).FirstOrDefault();
+                        KrediKartlari kartlari = erp.KrediKartlari.Where(Belge => Belge.Id == belgem.KrediKartID).FirstOrDefault();
                         if (kartlari != null)
                         {
 
                             // A credit card is posted through the cash account of the bank account
                             // it is linked to.
-                            var visa = kyn.BankaHesaplari.Where(Belge => Belge.ID == kartlari.BankaHesapId).FirstOrDefault();
+                            var visa = erp.BankaHesaplari.Where(Belge => Belge.ID == kartlari.BankaHesapId).FirstOrDefault();
                             if (visa != null)
                             {
                                 Muhasebekodu = visa.MuhasebeKoduNakit;
@@ -869,11 +869,11 @@ namespace BrivoVel.Application.AccountingCodes
                     else if (belgem.PesinVisaPos == true)
                     {
                         muhasebeTuru = "Visa Pos";
-                        var visa = kyn.VisaPoslar.Where(Belge => Belge.PosId == belgem.VisaPosId).FirstOrDefault();
+                        var visa = erp.VisaPoslar.Where(Belge => Belge.PosId == belgem.VisaPosId).FirstOrDefault();
                         if (visa != null)
                         {
 
-                            var visaa = kyn.BankaHesaplari.Where(Belge => Belge.ID == visa.BankaHesapId).FirstOrDefault();
+                            var visaa = erp.BankaHesaplari.Where(Belge => Belge.ID == visa.BankaHesapId).FirstOrDefault();
                             if (visaa != null)
                             {
                                 Muhasebekodu = visaa.MuhasebeKoduNakit;
@@ -882,7 +882,7 @@ namespace BrivoVel.Application.AccountingCodes
                         }
                     }
 
-                    muhasebehesap = kyn.MuhasebeHesapPlani.Where(Muhasebe => Muhasebe.Kod == Muhasebekodu).FirstOrDefault();
+                    muhasebehesap = erp.MuhasebeHesapPlani.Where(Muhasebe => Muhasebe.Kod == Muhasebekodu).FirstOrDefault();
                 }
 
                 if (muhasebehesap != null)
@@ -944,7 +944,7 @@ namespace BrivoVel.Application.AccountingCodes
                 string currency = "TRY";
                 try
                 {
-                    currency = kyn.Dovizturleri
+                    currency = erp.Dovizturleri
                         .Where(d => d.DovizTuruId == belgem.DovizTuruId)
                         .FirstOrDefault().MerkezBankasıKodu;
                 }
@@ -970,21 +970,21 @@ namespace BrivoVel.Application.AccountingCodes
                 // Statutory deductions are added before the counter-party row and only when
                 // configuration is present. Turu 10 passes its withholding in the other amount
                 // position than Turu 2 and 5, so it lands on the opposite side.
-                if (kyo != null)
+                if (company != null)
                 { if (belgem.Turu == 2)
                     {
-                        SirketKesintiSatiriEkle(hareketler, kyn, belgem, "Gelir Vergisi Stopajı", kyo.MustahsilMakbuzuStopajHesapKodu, 0m, belgem.GvStopajTutari ?? 0m, currency);
-                        SirketKesintiSatiriEkle(hareketler, kyn, belgem, "Mera Fonu", kyo.MustahsilMakbuzuMeraFonuHesapKodu, 0m, belgem.MeraFonuTutari ?? 0m, currency);
-                        SirketKesintiSatiriEkle(hareketler, kyn, belgem, "Borsa Tescil", kyo.MustahsilMakbuzuBorsaTescilHesapKodu, 0m, belgem.BorsaTescilUcretTutari ?? 0m, currency);
-                        SirketKesintiSatiriEkle(hareketler, kyn, belgem, "SGK Prim Kesintisi", kyo.MustahsilMakbuzuSgkPrimHesapKodu, 0m, belgem.SgkPrimKesintisiTutari ?? 0m, currency);
+                        SirketKesintiSatiriEkle(hareketler, erp, belgem, "Gelir Vergisi Stopajı", company.MustahsilMakbuzuStopajHesapKodu, 0m, belgem.GvStopajTutari ?? 0m, currency);
+                        SirketKesintiSatiriEkle(hareketler, erp, belgem, "Mera Fonu", company.MustahsilMakbuzuMeraFonuHesapKodu, 0m, belgem.MeraFonuTutari ?? 0m, currency);
+                        SirketKesintiSatiriEkle(hareketler, erp, belgem, "Borsa Tescil", company.MustahsilMakbuzuBorsaTescilHesapKodu, 0m, belgem.BorsaTescilUcretTutari ?? 0m, currency);
+                        SirketKesintiSatiriEkle(hareketler, erp, belgem, "SGK Prim Kesintisi", company.MustahsilMakbuzuSgkPrimHesapKodu, 0m, belgem.SgkPrimKesintisiTutari ?? 0m, currency);
                     }
                     else if (belgem.Turu == 5)
                     {
-                        SirketKesintiSatiriEkle(hareketler, kyn, belgem, "Gelir Vergisi Stopajı", kyo.SerbestMeslekMakbuzuStopajHesapKodu, 0m, belgem.GvStopajTutari ?? 0m, currency);
+                        SirketKesintiSatiriEkle(hareketler, erp, belgem, "Gelir Vergisi Stopajı", company.SerbestMeslekMakbuzuStopajHesapKodu, 0m, belgem.GvStopajTutari ?? 0m, currency);
                     }
                     else if (belgem.Turu == 10)
                     {
-                        SirketKesintiSatiriEkle(hareketler, kyn, belgem, "Gelir Vergisi Stopajı", kyo.KesilenSerbestMeslekMakbuzuStopajHesapKodu, belgem.GvStopajTutari ?? 0m, 0m, currency);
+                        SirketKesintiSatiriEkle(hareketler, erp, belgem, "Gelir Vergisi Stopajı", company.KesilenSerbestMeslekMakbuzuStopajHesapKodu, belgem.GvStopajTutari ?? 0m, 0m, currency);
                     }
                 }
 
@@ -1012,7 +1012,7 @@ namespace BrivoVel.Application.AccountingCodes
                 var yuvarlamaAktif = true;
                 try
                 {
-                    if (kyo != null && kyo.YuvarlamaMuhasebelestirilsin == false)
+                    if (company != null && company.YuvarlamaMuhasebelestirilsin == false)
                     {
                         yuvarlamaAktif = false;
                     }
@@ -1059,8 +1059,8 @@ namespace BrivoVel.Application.AccountingCodes
                     string alacakFarkKodu = "";
                     try
                     {
-                        farkKodu = kyo.MuhasebelestirmeYuvarlamaFarkHesabiBorc;
-                        alacakFarkKodu = kyo.MuhasebelestirmeYuvarlamaFarkHesabiAlacak;
+                        farkKodu = company.MuhasebelestirmeYuvarlamaFarkHesabiBorc;
+                        alacakFarkKodu = company.MuhasebelestirmeYuvarlamaFarkHesabiAlacak;
                     }
                     catch
                     {
@@ -1081,13 +1081,13 @@ namespace BrivoVel.Application.AccountingCodes
                         yuvarlamaKodu = yuvarlamaKodu.Trim();
                     }
 
-                    MuhasebeHesapPlani farkHesabi = kyn.MuhasebeHesapPlani
+                    MuhasebeHesapPlani farkHesabi = erp.MuhasebeHesapPlani
                         .Where(x => x.Kod == yuvarlamaKodu)
                         .FirstOrDefault();
 
                     // An account that has child accounts is not used for posting. The row is still
                     // added, carrying the trimmed code text, an empty name and HesapId 0.
-                    if (farkHesabi != null && HasChildren(kyn, farkHesabi.Kod))
+                    if (farkHesabi != null && HasChildren(erp, farkHesabi.Kod))
                     {
                         farkHesabi = null;
                     }
@@ -1125,10 +1125,10 @@ namespace BrivoVel.Application.AccountingCodes
                 // a debit.
                 if (belgem.IhracKayitli == true)
                 {
-                    MuhasebeHesapPlani dektAlt = kyn.MuhasebeHesapPlani
+                    MuhasebeHesapPlani dektAlt = erp.MuhasebeHesapPlani
                          .Where(Belge => Belge.Id == belgem.IhracKayitliKdvMuhasebeKoduId).FirstOrDefault();
                     if (dektAlt == null)
-                        dektAlt = kyn.MuhasebeHesapPlani
+                        dektAlt = erp.MuhasebeHesapPlani
                          .Where(Belge => Belge.Id == belgem.IhracKayitliKdvMuhasebeKoduId).FirstOrDefault();
 
                     HesapId = 0;

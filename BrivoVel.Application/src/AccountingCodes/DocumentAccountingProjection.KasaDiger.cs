@@ -31,7 +31,7 @@ public sealed partial class DocumentAccountingProjection
 
         bool kazanc = (belgem.Toplam ?? 0m) > 0m;
 
-        KasaKarti? kasa = kyn.KasaKartlari
+        KasaKarti? kasa = erp.KasaKartlari
             .Where(kasa => kasa.ID == belgem.KasaId)
             .FirstOrDefault();
 
@@ -44,7 +44,7 @@ public sealed partial class DocumentAccountingProjection
         {
             int kasaHesapId = belgem.MuhasebeHesapId.Value;
 
-            kasaHesap = kyn.MuhasebeHesapPlani
+            kasaHesap = erp.MuhasebeHesapPlani
                 .Where(p => p.Id == kasaHesapId)
                 .FirstOrDefault();
         }
@@ -56,22 +56,22 @@ public sealed partial class DocumentAccountingProjection
         {
             string kasaMuhasebeKodu = kasa.MuhasebeKodu;
 
-            kasaHesap = kyn.MuhasebeHesapPlani
+            kasaHesap = erp.MuhasebeHesapPlani
                 .Where(p => StringEqual(p.Kod, kasaMuhasebeKodu, "Kod"))
-                .Where(p => StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu"))
+                .Where(p => StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu"))
                 .FirstOrDefault();
         }
 
         // Both the gain and the loss accounts must be configured, even though only one is used per
         // voucher.
-        MuhasebeHesapPlani? kurFarkiKariHesap = kyn.MuhasebeHesapPlani
-            .Where(p => StringEqual(p.Kod, kyo.KurFarkiKariMuhasebeHesabi, "Kod"))
-            .Where(p => StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu"))
+        MuhasebeHesapPlani? kurFarkiKariHesap = erp.MuhasebeHesapPlani
+            .Where(p => StringEqual(p.Kod, company.KurFarkiKariMuhasebeHesabi, "Kod"))
+            .Where(p => StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu"))
             .FirstOrDefault();
 
-        MuhasebeHesapPlani? kurFarkiZararHesap = kyn.MuhasebeHesapPlani
-            .Where(p => StringEqual(p.Kod, kyo.KurFarkiZarariMuhasebeHesabi, "Kod"))
-            .Where(p => StringEqual(p.SirketKodu, kyo.SirketKodu, "SirketKodu"))
+        MuhasebeHesapPlani? kurFarkiZararHesap = erp.MuhasebeHesapPlani
+            .Where(p => StringEqual(p.Kod, company.KurFarkiZarariMuhasebeHesabi, "Kod"))
+            .Where(p => StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu"))
             .FirstOrDefault();
 
         if (kasaHesap == null)
@@ -214,7 +214,7 @@ public sealed partial class DocumentAccountingProjection
         foreach (var line in lines)
         {
             // Every line must point to an account that exists within the current company.
-            if (!kyn.MuhasebeHesapPlani.Any(a => a.Id == line.HesapId && StringEqual(a.SirketKodu, kyo.SirketKodu, nameof(a.SirketKodu))))
+            if (!erp.MuhasebeHesapPlani.Any(a => a.Id == line.HesapId && StringEqual(a.SirketKodu, company.SirketKodu, nameof(a.SirketKodu))))
             {
                 throw new ArgumentException("Çek/senet muhasebe hesabı eksik.");
             }
@@ -234,7 +234,7 @@ public sealed partial class DocumentAccountingProjection
             lines = lines.Where(l => l.Borc != 0m || l.Alacak != 0m).ToList();
         }
         // Throws if the slip id matches no slip or more than one.
-        CekSenetBordrolari bordroItem = kyn.CekSenetBordrolari.Single(h => h.ID == id);
+        CekSenetBordrolari bordroItem = erp.CekSenetBordrolari.Single(h => h.ID == id);
         var fisAck = bordroItem.No + "," + ChequeWorkspaceRules.ReceiptType(bordroItem.Turu.GetValueOrDefault()) + "," + bordroItem.Aciklama + "," + description;
         // The description is cut to its first 500 characters.
         postingPlan = new InvoicePostingPlan(fisAck.Length > 500 ? fisAck.Substring(0, 500) : fisAck, "", lines);

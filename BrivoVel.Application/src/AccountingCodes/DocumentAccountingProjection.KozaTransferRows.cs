@@ -18,45 +18,45 @@ namespace BrivoVel.Application.AccountingCodes
             // is passed to Reloaded before its detail lines are read below.
             if (belgem.BelgeId != 0)
             {
-                var kayit = this.kyn.Belgeler.Where(b => b.BelgeId == BelgeId).FirstOrDefault();
-                if(kayit != null)  kyn.Entry(kayit).Reloaded();
+                var kayit = this.erp.Belgeler.Where(b => b.BelgeId == BelgeId).FirstOrDefault();
+                if(kayit != null)  erp.Entry(kayit).Reloaded();
             }
             // The account type starts as the customer type and is then overwritten in a fixed
             // order: current account, official invoice account, bank ("S"), staff ("P"). The last
             // one that applies wins, so a staff id beats a bank id, and a bank id beats either
             // account.
-            string hesapturu = this.kyo.CariMusteriHesapTuru;
+            string hesapturu = this.company.CariMusteriHesapTuru;
             if (belgem.CariId != null)
             {
                 // The null-forgiving lookup assumes the CariId exists. An id with no row throws on
                 // Koddurumu. A Koddurumu other than "M" or "T" leaves the type as it was.
-                Cari cari = this.kyn.Cariler.Where(cari => cari.CariId == belgem.CariId).FirstOrDefault()!;
-                if (StringEqual(cari.Koddurumu, "M", "Koddurumu")) hesapturu = this.kyo.CariMusteriHesapTuru;
-                else if (StringEqual(cari.Koddurumu, "T", "Koddurumu")) hesapturu = this.kyo.CariTedarikciHesapTuru;
+                Cari cari = this.erp.Cariler.Where(cari => cari.CariId == belgem.CariId).FirstOrDefault()!;
+                if (StringEqual(cari.Koddurumu, "M", "Koddurumu")) hesapturu = this.company.CariMusteriHesapTuru;
+                else if (StringEqual(cari.Koddurumu, "T", "Koddurumu")) hesapturu = this.company.CariTedarikciHesapTuru;
             }
             if (belgem.ResmiFaturaCariId != null)
             {
-                Cari cari = this.kyn.Cariler.Where(c => c.CariId == belgem.ResmiFaturaCariId).FirstOrDefault()!;
-                if (StringEqual(cari.Koddurumu, "M", "Koddurumu")) hesapturu = this.kyo.CariMusteriHesapTuru;
-                else if (StringEqual(cari.Koddurumu, "T", "Koddurumu")) hesapturu = this.kyo.CariTedarikciHesapTuru;
+                Cari cari = this.erp.Cariler.Where(c => c.CariId == belgem.ResmiFaturaCariId).FirstOrDefault()!;
+                if (StringEqual(cari.Koddurumu, "M", "Koddurumu")) hesapturu = this.company.CariMusteriHesapTuru;
+                else if (StringEqual(cari.Koddurumu, "T", "Koddurumu")) hesapturu = this.company.CariTedarikciHesapTuru;
             }
             // Only the presence of the id matters here. The type becomes "S" whether or not the
             // bank row is found.
             if (belgem.BankaId != null)
             {
-                BankaHesaplari bank = this.kyn.BankaHesaplari.Where(bank => bank.ID == belgem.BankaId).FirstOrDefault()!;
+                BankaHesaplari bank = this.erp.BankaHesaplari.Where(bank => bank.ID == belgem.BankaId).FirstOrDefault()!;
                 hesapturu = "S";
             }
             if (belgem.PersonelId != null)
             {
-                Personel pers = this.kyn.Personel.Where(pers => pers.PersonelId == belgem.PersonelId).FirstOrDefault()!;
+                Personel pers = this.erp.Personel.Where(pers => pers.PersonelId == belgem.PersonelId).FirstOrDefault()!;
                 hesapturu = "P";
             }
             // Stays "TL" when DovizTuru is null or has no matching currency row.
             string dovizkod = "TL";
             if (belgem.DovizTuru != null)
             {
-                Dovizturleri dov = this.kyn.Dovizturleri.Where(dov => dov.DovizTuru == belgem.DovizTuru).FirstOrDefault()!;
+                Dovizturleri dov = this.erp.Dovizturleri.Where(dov => dov.DovizTuru == belgem.DovizTuru).FirstOrDefault()!;
                 if (dov != null)
                 {
                     dovizkod = dov.MerkezBankasıKodu;
@@ -64,10 +64,10 @@ namespace BrivoVel.Application.AccountingCodes
             }
             // Detail lines must match the header's id and Turu and belong to the configured
             // company.
-            var belge = this.kyn.BelgeDetaylari.Where(belge => belge.BelgeId == belgem.BelgeId && StringEqual(belge.SirketKodu, this.kyo.SirketKodu, "SirketKodu") && belge.Turu == belgem.Turu);
+            var belge = this.erp.BelgeDetaylari.Where(belge => belge.BelgeId == belgem.BelgeId && StringEqual(belge.SirketKodu, this.company.SirketKodu, "SirketKodu") && belge.Turu == belgem.Turu);
             // SelectMany followed by the MalzemeId filter works as an inner join with the material
             // table. The query is deferred and runs when the loop below enumerates it.
-            var t = belge.SelectMany(belgedetay => this.kyn.Malzemeler, (belgedetay, malzeme) => new { belgedetay, malzeme })
+            var t = belge.SelectMany(belgedetay => this.erp.Malzemeler, (belgedetay, malzeme) => new { belgedetay, malzeme })
                 .Where(a => a.belgedetay.BelgeId == belgem.BelgeId && a.belgedetay.MalzemeId == a.malzeme.MalzemeId)
                 .Select(a =>
                 {
@@ -89,14 +89,14 @@ namespace BrivoVel.Application.AccountingCodes
                         HesapKdv = a.belgedetay.Kdv,
                         HesapTutar = a.belgedetay.GenelTutar,
                         EkVergiTutar = a.belgedetay.EkVergiTutari,
-                        MuhasebeHesapKdv = this.kyn.MuhasebeHesapPlani.Where(m => m.Id == a.belgedetay.MuhasebeHesapKdvId).FirstOrDefault()?.Kod,
-                        MuhasebeHesapKdvAdi = this.kyn.MuhasebeHesapPlani.Where(m => m.Id == a.belgedetay.MuhasebeHesapKdvId).FirstOrDefault()?.Adi,
-                        EkVergiKodu = this.kyn.MuhasebeHesapPlani.Where(m => m.Id == a.belgedetay.MuhasebeHesapEkVergiId).FirstOrDefault()?.Kod,
-                        EkVergiAdi = this.kyn.MuhasebeHesapPlani.Where(m => m.Id == a.belgedetay.MuhasebeHesapEkVergiId).FirstOrDefault()?.Adi,
-                        StokKodu = this.kyn.Malzemeler.Where(mal => mal.MalzemeId == a.belgedetay.MalzemeId).FirstOrDefault()?.Kodu,
-                        StokAdi = this.kyn.Malzemeler.Where(mal => mal.MalzemeId == a.belgedetay.MalzemeId).FirstOrDefault()?.Adi,
-                        MuhasebeHesapKKEG = this.kyn.MuhasebeHesapPlani.Where(m => m.Id == a.belgedetay.MuhasebeHesapKKEGId).FirstOrDefault()?.Kod,
-                        MuhasebeHesapKKEGAdi = this.kyn.MuhasebeHesapPlani.Where(m => m.Id == a.belgedetay.MuhasebeHesapKKEGId).FirstOrDefault()?.Adi,
+                        MuhasebeHesapKdv = this.erp.MuhasebeHesapPlani.Where(m => m.Id == a.belgedetay.MuhasebeHesapKdvId).FirstOrDefault()?.Kod,
+                        MuhasebeHesapKdvAdi = this.erp.MuhasebeHesapPlani.Where(m => m.Id == a.belgedetay.MuhasebeHesapKdvId).FirstOrDefault()?.Adi,
+                        EkVergiKodu = this.erp.MuhasebeHesapPlani.Where(m => m.Id == a.belgedetay.MuhasebeHesapEkVergiId).FirstOrDefault()?.Kod,
+                        EkVergiAdi = this.erp.MuhasebeHesapPlani.Where(m => m.Id == a.belgedetay.MuhasebeHesapEkVergiId).FirstOrDefault()?.Adi,
+                        StokKodu = this.erp.Malzemeler.Where(mal => mal.MalzemeId == a.belgedetay.MalzemeId).FirstOrDefault()?.Kodu,
+                        StokAdi = this.erp.Malzemeler.Where(mal => mal.MalzemeId == a.belgedetay.MalzemeId).FirstOrDefault()?.Adi,
+                        MuhasebeHesapKKEG = this.erp.MuhasebeHesapPlani.Where(m => m.Id == a.belgedetay.MuhasebeHesapKKEGId).FirstOrDefault()?.Kod,
+                        MuhasebeHesapKKEGAdi = this.erp.MuhasebeHesapPlani.Where(m => m.Id == a.belgedetay.MuhasebeHesapKKEGId).FirstOrDefault()?.Adi,
                         BelgeDetayTuru = a.belgedetay.Turu,
                         StokAlimIadeHesapKodu = a.malzeme.MuhasebeHesapAlimIade,
                         StokAlisHesapKodu = a.malzeme.MuhasebeHesapAlis,
@@ -112,7 +112,7 @@ namespace BrivoVel.Application.AccountingCodes
                         StokAlimIadeKdvHesapKodu = a.malzeme.MuhasebeHesapAlimIadeKdv,
                         StokSatisIadeKdvHesapKodu = a.malzeme.MuhasebeHesapSatisIadeKdv,
                         MuhasebeHesapKKEGAdiEskiYeni = a.malzeme.MuhasebeKKEGHesabi,
-                        DovizKodu = this.kyn.Dovizturleri.Where(d => d.DovizTuru == a.belgedetay.DovizTuru).FirstOrDefault()?.MerkezBankasıKodu,
+                        DovizKodu = this.erp.Dovizturleri.Where(d => d.DovizTuru == a.belgedetay.DovizTuru).FirstOrDefault()?.MerkezBankasıKodu,
                         DovizliTutar = a.belgedetay.DovizTuru > 1 ? a.belgedetay.Net / a.belgedetay.DovizKuru : a.belgedetay.Net,
                         MasrafMerkeziId = a.belgedetay.MasrafMerkeziId,
                         ProjeId = a.belgedetay.ProjeId,
@@ -123,15 +123,15 @@ namespace BrivoVel.Application.AccountingCodes
                         DovizKuru = a.belgedetay.DovizTuru > 1 ? a.belgedetay.DovizKuru : bas
                     };
                 });
-            var kdvTevkifatHesaplari = this.kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, this.kyo.TevkifatKdvTerkinKodu, "Kod") && StringEqual(p.SirketKodu, this.kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
-            var kdvTevkifatKarsiHesaplari = this.kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, this.kyo.TevkifatKdvTerkinKodu, "Kod") && StringEqual(p.SirketKodu, this.kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
-            var kdvHakEdilmeyenHesaplari = this.kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, this.kyo.TevkifatKdvTerkinKodu, "Kod") && StringEqual(p.SirketKodu, this.kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
-            var kdvHakEdilmeyenKarsiHesaplari = this.kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, this.kyo.TevkifatKdvTerkinKodu, "Kod") && StringEqual(p.SirketKodu, this.kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
-            var kdvStopaj = this.kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, this.kyo.TevkifatKdvTecilKodu, "Kod") && StringEqual(p.SirketKodu, this.kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
-            var kdvTevkifatTecilHesaplari = this.kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, this.kyo.TevkifatKdvTecilKodu, "Kod") && StringEqual(p.SirketKodu, this.kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
-            var kdvTevkifatTecilKarsiHesaplari = this.kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, this.kyo.TevkifatKdvTecilKodu, "Kod") && StringEqual(p.SirketKodu, this.kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
-            var kdvStopajKarsi = this.kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, this.kyo.TevkifatKdvTecilKodu, "Kod") && StringEqual(p.SirketKodu, this.kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
-            var hesap = this.kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, this.kyo.TevkifatOdenecekVergiFonHesabi, "Kod") && StringEqual(p.SirketKodu, this.kyo.SirketKodu, "SirketKodu")).FirstOrDefault();
+            var kdvTevkifatHesaplari = this.erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, this.company.TevkifatKdvTerkinKodu, "Kod") && StringEqual(p.SirketKodu, this.company.SirketKodu, "SirketKodu")).FirstOrDefault();
+            var kdvTevkifatKarsiHesaplari = this.erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, this.company.TevkifatKdvTerkinKodu, "Kod") && StringEqual(p.SirketKodu, this.company.SirketKodu, "SirketKodu")).FirstOrDefault();
+            var kdvHakEdilmeyenHesaplari = this.erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, this.company.TevkifatKdvTerkinKodu, "Kod") && StringEqual(p.SirketKodu, this.company.SirketKodu, "SirketKodu")).FirstOrDefault();
+            var kdvHakEdilmeyenKarsiHesaplari = this.erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, this.company.TevkifatKdvTerkinKodu, "Kod") && StringEqual(p.SirketKodu, this.company.SirketKodu, "SirketKodu")).FirstOrDefault();
+            var kdvStopaj = this.erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, this.company.TevkifatKdvTecilKodu, "Kod") && StringEqual(p.SirketKodu, this.company.SirketKodu, "SirketKodu")).FirstOrDefault();
+            var kdvTevkifatTecilHesaplari = this.erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, this.company.TevkifatKdvTecilKodu, "Kod") && StringEqual(p.SirketKodu, this.company.SirketKodu, "SirketKodu")).FirstOrDefault();
+            var kdvTevkifatTecilKarsiHesaplari = this.erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, this.company.TevkifatKdvTecilKodu, "Kod") && StringEqual(p.SirketKodu, this.company.SirketKodu, "SirketKodu")).FirstOrDefault();
+            var kdvStopajKarsi = this.erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, this.company.TevkifatKdvTecilKodu, "Kod") && StringEqual(p.SirketKodu, this.company.SirketKodu, "SirketKodu")).FirstOrDefault();
+            var hesap = this.erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, this.company.TevkifatOdenecekVergiFonHesabi, "Kod") && StringEqual(p.SirketKodu, this.company.SirketKodu, "SirketKodu")).FirstOrDefault();
 
 
             if (t != null)
@@ -141,10 +141,10 @@ namespace BrivoVel.Application.AccountingCodes
                     // The header's own account is the starting value. A cash box, then a company
                     // card, then a POS each replace it when their id is positive and the row
                     // exists, so the POS takes precedence when several are set.
-                    string muhkodpesin = this.kyn.MuhasebeHesapPlani.Where(p => p.Id == belgem.MuhasebeHesapId && StringEqual(p.SirketKodu, this.kyo.SirketKodu, "SirketKodu")).FirstOrDefault()?.Kod;
+                    string muhkodpesin = this.erp.MuhasebeHesapPlani.Where(p => p.Id == belgem.MuhasebeHesapId && StringEqual(p.SirketKodu, this.company.SirketKodu, "SirketKodu")).FirstOrDefault()?.Kod;
                     if (belgem.PesinKasaId > 0)
                     {
-                        KasaKarti kasa = this.kyn.KasaKartlari.Where(k => k.ID == belgem.PesinKasaId).FirstOrDefault();
+                        KasaKarti kasa = this.erp.KasaKartlari.Where(k => k.ID == belgem.PesinKasaId).FirstOrDefault();
                         if (kasa != null)
                         {
                             muhkodpesin = kasa.MuhasebeHesapKodu;
@@ -152,7 +152,7 @@ namespace BrivoVel.Application.AccountingCodes
                     }
                     if (belgem.PesinFirmaKKartId > 0)
                     {
-                        KrediKartlari kart = this.kyn.KrediKartlari.Where(k => k.Id == belgem.PesinFirmaKKartId).FirstOrDefault();
+                        KrediKartlari kart = this.erp.KrediKartlari.Where(k => k.Id == belgem.PesinFirmaKKartId).FirstOrDefault();
                         if (kart != null)
                         {
                             muhkodpesin = kart.MuhasebeKodu;
@@ -160,15 +160,15 @@ namespace BrivoVel.Application.AccountingCodes
                     }
                     if (belgem.PesinPosId > 0)
                     {
-                        VisaPoslar pos = this.kyn.VisaPoslar.Where(v => v.PosId == belgem.PesinPosId).FirstOrDefault();
+                        VisaPoslar pos = this.erp.VisaPoslar.Where(v => v.PosId == belgem.PesinPosId).FirstOrDefault();
                         if (pos != null)
                         {
                             muhkodpesin = pos.MuhasebeHesapKodu;
                         }
                     }
-                    string dovizkodpesin = this.kyn.Dovizturleri.Where(d => d.DovizTuru == belgem.DovizTuru).FirstOrDefault()?.MerkezBankasıKodu;
-                    string ihKaySonHesap = this.kyn.MuhasebeHesapPlani.Where(p => p.Id == belgem.MuhasebeHesapIhKayId && StringEqual(p.SirketKodu, this.kyo.SirketKodu, "SirketKodu")).FirstOrDefault()?.Kod;
-                    string ihKayTecilHesap = this.kyn.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, this.kyo.IhracKayitliKdvTecilHesapKodu, "Kod") && StringEqual(p.SirketKodu, this.kyo.SirketKodu, "SirketKodu")).FirstOrDefault()?.Kod;
+                    string dovizkodpesin = this.erp.Dovizturleri.Where(d => d.DovizTuru == belgem.DovizTuru).FirstOrDefault()?.MerkezBankasıKodu;
+                    string ihKaySonHesap = this.erp.MuhasebeHesapPlani.Where(p => p.Id == belgem.MuhasebeHesapIhKayId && StringEqual(p.SirketKodu, this.company.SirketKodu, "SirketKodu")).FirstOrDefault()?.Kod;
+                    string ihKayTecilHesap = this.erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, this.company.IhracKayitliKdvTecilHesapKodu, "Kod") && StringEqual(p.SirketKodu, this.company.SirketKodu, "SirketKodu")).FirstOrDefault()?.Kod;
                     string detaySatisKdv = null;
 
                     if (kdvTevkifatHesaplari != null)
@@ -181,8 +181,8 @@ namespace BrivoVel.Application.AccountingCodes
                     // the tecil karşı account, the fon account, then the configured karşılık code.
                     // hhesapkod takes the stopaj account over the fon account and stays null when
                     // neither is found.
-                    string ehesapkod = this.kyo.TevkifatOdenecekVergiFonHesabi;
-                    string dhesapkod = this.kyo.TevkifatKdvTevkifatKarsilık;
+                    string ehesapkod = this.company.TevkifatOdenecekVergiFonHesabi;
+                    string dhesapkod = this.company.TevkifatKdvTevkifatKarsilık;
                     string hhesapkod = null;
                     string thesapkod = null;
                     string khesapkod = null;

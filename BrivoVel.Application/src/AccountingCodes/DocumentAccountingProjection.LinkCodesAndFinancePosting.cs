@@ -19,46 +19,46 @@ public sealed partial class DocumentAccountingProjection
             return null;
         // An unknown customer or a null group code gives "". Then every step asking for the
         // customer group only matches rows whose group is blank.
-        Cari cari1 = ((IEnumerable<Cari>) this.kyn.Cariler).Where<Cari>((Func<Cari, bool>) (c => c.CariId == CariId)).FirstOrDefault<Cari>();
+        Cari cari1 = ((IEnumerable<Cari>) this.erp.Cariler).Where<Cari>((Func<Cari, bool>) (c => c.CariId == CariId)).FirstOrDefault<Cari>();
         int Id = 0;
         string carigrupkodu = "";
         if (cari1 != null)
             carigrupkodu = cari1.GrupKodu == null ? "" : cari1.GrupKodu;
-        Malzeme malzeme = ((IEnumerable<Malzeme>) this.kyn.Malzemeler).Where<Malzeme>((Func<Malzeme, bool>) (m => m.MalzemeId == MalzemeId)).FirstOrDefault<Malzeme>();
+        Malzeme malzeme = ((IEnumerable<Malzeme>) this.erp.Malzemeler).Where<Malzeme>((Func<Malzeme, bool>) (m => m.MalzemeId == MalzemeId)).FirstOrDefault<Malzeme>();
         string kategorikodu = malzeme == null || malzeme.Kategorikodu == null ? "" : malzeme.Kategorikodu;
         // The first step matches every key: customer group, category, project, warehouse and VAT
         // rate. Moving a step higher in the chain changes which row wins whenever more than one
         // row could apply.
-        MuhasebeBaglantiKodlari muhasebeBaglantiKodlari = ((IEnumerable<MuhasebeBaglantiKodlari>) this.kyn.MuhasebeBaglantiKodlari).Where<MuhasebeBaglantiKodlari>((Func<MuhasebeBaglantiKodlari, bool>) (mk => (int?) mk.TurKodu == (int?) Turu && this.StringEqual(mk.CariGrupKodu, carigrupkodu, "CariGrupKodu") && this.StringEqual(mk.MalzemeKategoriKodu, kategorikodu, "MalzemeKategoriKodu") && (int?) mk.ProjeId == (int?) (Nullable<int>) ProjeId && this.StringEqual(mk.AmbarKodu, Ambarkodu, "AmbarKodu") && (Decimal?) mk.KdvOrani == (Decimal?) (Nullable<Decimal>) Kdvorani)).FirstOrDefault<MuhasebeBaglantiKodlari>();
+        MuhasebeBaglantiKodlari muhasebeBaglantiKodlari = ((IEnumerable<MuhasebeBaglantiKodlari>) this.erp.MuhasebeBaglantiKodlari).Where<MuhasebeBaglantiKodlari>((Func<MuhasebeBaglantiKodlari, bool>) (mk => (int?) mk.TurKodu == (int?) Turu && this.StringEqual(mk.CariGrupKodu, carigrupkodu, "CariGrupKodu") && this.StringEqual(mk.MalzemeKategoriKodu, kategorikodu, "MalzemeKategoriKodu") && (int?) mk.ProjeId == (int?) (Nullable<int>) ProjeId && this.StringEqual(mk.AmbarKodu, Ambarkodu, "AmbarKodu") && (Decimal?) mk.KdvOrani == (Decimal?) (Nullable<Decimal>) Kdvorani)).FirstOrDefault<MuhasebeBaglantiKodlari>();
         // The next steps blank one key at a time, first the warehouse, then the customer group,
         // then the category. After that they blank two keys, then all three. So a row that is
         // specific on the warehouse loses to one that is specific on the customer group or
         // category.
         if (muhasebeBaglantiKodlari == null)
-            muhasebeBaglantiKodlari = ((IEnumerable<MuhasebeBaglantiKodlari>) this.kyn.MuhasebeBaglantiKodlari).Where<MuhasebeBaglantiKodlari>((Func<MuhasebeBaglantiKodlari, bool>) (mk => (int?) mk.TurKodu == (int?) Turu && this.StringEqual(mk.CariGrupKodu, carigrupkodu, "CariGrupKodu") && this.StringEqual(mk.MalzemeKategoriKodu, kategorikodu, "MalzemeKategoriKodu") && (int?) mk.ProjeId == (int?) (Nullable<int>) ProjeId && (Decimal?) mk.KdvOrani == (Decimal?) (Nullable<Decimal>) Kdvorani && this.StringEqual(mk.AmbarKodu, "", "AmbarKodu"))).FirstOrDefault<MuhasebeBaglantiKodlari>();
+            muhasebeBaglantiKodlari = ((IEnumerable<MuhasebeBaglantiKodlari>) this.erp.MuhasebeBaglantiKodlari).Where<MuhasebeBaglantiKodlari>((Func<MuhasebeBaglantiKodlari, bool>) (mk => (int?) mk.TurKodu == (int?) Turu && this.StringEqual(mk.CariGrupKodu, carigrupkodu, "CariGrupKodu") && this.StringEqual(mk.MalzemeKategoriKodu, kategorikodu, "MalzemeKategoriKodu") && (int?) mk.ProjeId == (int?) (Nullable<int>) ProjeId && (Decimal?) mk.KdvOrani == (Decimal?) (Nullable<Decimal>) Kdvorani && this.StringEqual(mk.AmbarKodu, "", "AmbarKodu"))).FirstOrDefault<MuhasebeBaglantiKodlari>();
         if (muhasebeBaglantiKodlari == null)
-            muhasebeBaglantiKodlari = ((IEnumerable<MuhasebeBaglantiKodlari>) this.kyn.MuhasebeBaglantiKodlari).Where<MuhasebeBaglantiKodlari>((Func<MuhasebeBaglantiKodlari, bool>) (mk => (int?) mk.TurKodu == (int?) Turu && this.StringEqual(mk.CariGrupKodu, "", "CariGrupKodu") && this.StringEqual(mk.MalzemeKategoriKodu, kategorikodu, "MalzemeKategoriKodu") && (int?) mk.ProjeId == (int?) (Nullable<int>) ProjeId && (Decimal?) mk.KdvOrani == (Decimal?) (Nullable<Decimal>) Kdvorani && this.StringEqual(mk.AmbarKodu, Ambarkodu, "AmbarKodu"))).FirstOrDefault<MuhasebeBaglantiKodlari>();
+            muhasebeBaglantiKodlari = ((IEnumerable<MuhasebeBaglantiKodlari>) this.erp.MuhasebeBaglantiKodlari).Where<MuhasebeBaglantiKodlari>((Func<MuhasebeBaglantiKodlari, bool>) (mk => (int?) mk.TurKodu == (int?) Turu && this.StringEqual(mk.CariGrupKodu, "", "CariGrupKodu") && this.StringEqual(mk.MalzemeKategoriKodu, kategorikodu, "MalzemeKategoriKodu") && (int?) mk.ProjeId == (int?) (Nullable<int>) ProjeId && (Decimal?) mk.KdvOrani == (Decimal?) (Nullable<Decimal>) Kdvorani && this.StringEqual(mk.AmbarKodu, Ambarkodu, "AmbarKodu"))).FirstOrDefault<MuhasebeBaglantiKodlari>();
         if (muhasebeBaglantiKodlari == null)
-            muhasebeBaglantiKodlari = ((IEnumerable<MuhasebeBaglantiKodlari>) this.kyn.MuhasebeBaglantiKodlari).Where<MuhasebeBaglantiKodlari>((Func<MuhasebeBaglantiKodlari, bool>) (mk => (int?) mk.TurKodu == (int?) Turu && this.StringEqual(mk.CariGrupKodu, carigrupkodu, "CariGrupKodu") && this.StringEqual(mk.MalzemeKategoriKodu, "", "MalzemeKategoriKodu") && (int?) mk.ProjeId == (int?) (Nullable<int>) ProjeId && (Decimal?) mk.KdvOrani == (Decimal?) (Nullable<Decimal>) Kdvorani && this.StringEqual(mk.AmbarKodu, Ambarkodu, "AmbarKodu"))).FirstOrDefault<MuhasebeBaglantiKodlari>();
+            muhasebeBaglantiKodlari = ((IEnumerable<MuhasebeBaglantiKodlari>) this.erp.MuhasebeBaglantiKodlari).Where<MuhasebeBaglantiKodlari>((Func<MuhasebeBaglantiKodlari, bool>) (mk => (int?) mk.TurKodu == (int?) Turu && this.StringEqual(mk.CariGrupKodu, carigrupkodu, "CariGrupKodu") && this.StringEqual(mk.MalzemeKategoriKodu, "", "MalzemeKategoriKodu") && (int?) mk.ProjeId == (int?) (Nullable<int>) ProjeId && (Decimal?) mk.KdvOrani == (Decimal?) (Nullable<Decimal>) Kdvorani && this.StringEqual(mk.AmbarKodu, Ambarkodu, "AmbarKodu"))).FirstOrDefault<MuhasebeBaglantiKodlari>();
         if (muhasebeBaglantiKodlari == null)
-            muhasebeBaglantiKodlari = ((IEnumerable<MuhasebeBaglantiKodlari>) this.kyn.MuhasebeBaglantiKodlari).Where<MuhasebeBaglantiKodlari>((Func<MuhasebeBaglantiKodlari, bool>) (mk => (int?) mk.TurKodu == (int?) Turu && this.StringEqual(mk.CariGrupKodu, carigrupkodu, "CariGrupKodu") && this.StringEqual(mk.MalzemeKategoriKodu, kategorikodu, "MalzemeKategoriKodu") && (int?) mk.ProjeId == (int?) (Nullable<int>) ProjeId && (Decimal?) mk.KdvOrani == (Decimal?) (Nullable<Decimal>) Kdvorani && this.StringEqual(mk.AmbarKodu, "", "AmbarKodu"))).FirstOrDefault<MuhasebeBaglantiKodlari>();
+            muhasebeBaglantiKodlari = ((IEnumerable<MuhasebeBaglantiKodlari>) this.erp.MuhasebeBaglantiKodlari).Where<MuhasebeBaglantiKodlari>((Func<MuhasebeBaglantiKodlari, bool>) (mk => (int?) mk.TurKodu == (int?) Turu && this.StringEqual(mk.CariGrupKodu, carigrupkodu, "CariGrupKodu") && this.StringEqual(mk.MalzemeKategoriKodu, kategorikodu, "MalzemeKategoriKodu") && (int?) mk.ProjeId == (int?) (Nullable<int>) ProjeId && (Decimal?) mk.KdvOrani == (Decimal?) (Nullable<Decimal>) Kdvorani && this.StringEqual(mk.AmbarKodu, "", "AmbarKodu"))).FirstOrDefault<MuhasebeBaglantiKodlari>();
         if (muhasebeBaglantiKodlari == null)
-            muhasebeBaglantiKodlari = ((IEnumerable<MuhasebeBaglantiKodlari>) this.kyn.MuhasebeBaglantiKodlari).Where<MuhasebeBaglantiKodlari>((Func<MuhasebeBaglantiKodlari, bool>) (mk => (int?) mk.TurKodu == (int?) Turu && this.StringEqual(mk.CariGrupKodu, "", "CariGrupKodu") && this.StringEqual(mk.MalzemeKategoriKodu, kategorikodu, "MalzemeKategoriKodu") && (int?) mk.ProjeId == (int?) (Nullable<int>) ProjeId && (Decimal?) mk.KdvOrani == (Decimal?) (Nullable<Decimal>) Kdvorani && this.StringEqual(mk.AmbarKodu, "", "AmbarKodu"))).FirstOrDefault<MuhasebeBaglantiKodlari>();
+            muhasebeBaglantiKodlari = ((IEnumerable<MuhasebeBaglantiKodlari>) this.erp.MuhasebeBaglantiKodlari).Where<MuhasebeBaglantiKodlari>((Func<MuhasebeBaglantiKodlari, bool>) (mk => (int?) mk.TurKodu == (int?) Turu && this.StringEqual(mk.CariGrupKodu, "", "CariGrupKodu") && this.StringEqual(mk.MalzemeKategoriKodu, kategorikodu, "MalzemeKategoriKodu") && (int?) mk.ProjeId == (int?) (Nullable<int>) ProjeId && (Decimal?) mk.KdvOrani == (Decimal?) (Nullable<Decimal>) Kdvorani && this.StringEqual(mk.AmbarKodu, "", "AmbarKodu"))).FirstOrDefault<MuhasebeBaglantiKodlari>();
         if (muhasebeBaglantiKodlari == null)
-            muhasebeBaglantiKodlari = ((IEnumerable<MuhasebeBaglantiKodlari>) this.kyn.MuhasebeBaglantiKodlari).Where<MuhasebeBaglantiKodlari>((Func<MuhasebeBaglantiKodlari, bool>) (mk => (int?) mk.TurKodu == (int?) Turu && this.StringEqual(mk.CariGrupKodu, carigrupkodu, "CariGrupKodu") && this.StringEqual(mk.MalzemeKategoriKodu, "", "MalzemeKategoriKodu") && (int?) mk.ProjeId == (int?) (Nullable<int>) ProjeId && (Decimal?) mk.KdvOrani == (Decimal?) (Nullable<Decimal>) Kdvorani && this.StringEqual(mk.AmbarKodu, "", "AmbarKodu"))).FirstOrDefault<MuhasebeBaglantiKodlari>();
+            muhasebeBaglantiKodlari = ((IEnumerable<MuhasebeBaglantiKodlari>) this.erp.MuhasebeBaglantiKodlari).Where<MuhasebeBaglantiKodlari>((Func<MuhasebeBaglantiKodlari, bool>) (mk => (int?) mk.TurKodu == (int?) Turu && this.StringEqual(mk.CariGrupKodu, carigrupkodu, "CariGrupKodu") && this.StringEqual(mk.MalzemeKategoriKodu, "", "MalzemeKategoriKodu") && (int?) mk.ProjeId == (int?) (Nullable<int>) ProjeId && (Decimal?) mk.KdvOrani == (Decimal?) (Nullable<Decimal>) Kdvorani && this.StringEqual(mk.AmbarKodu, "", "AmbarKodu"))).FirstOrDefault<MuhasebeBaglantiKodlari>();
         if (muhasebeBaglantiKodlari == null)
-            muhasebeBaglantiKodlari = ((IEnumerable<MuhasebeBaglantiKodlari>) this.kyn.MuhasebeBaglantiKodlari).Where<MuhasebeBaglantiKodlari>((Func<MuhasebeBaglantiKodlari, bool>) (mk => (int?) mk.TurKodu == (int?) Turu && this.StringEqual(mk.CariGrupKodu, "", "CariGrupKodu") && this.StringEqual(mk.MalzemeKategoriKodu, "", "MalzemeKategoriKodu") && (int?) mk.ProjeId == (int?) (Nullable<int>) ProjeId && (Decimal?) mk.KdvOrani == (Decimal?) (Nullable<Decimal>) Kdvorani && this.StringEqual(mk.AmbarKodu, Ambarkodu, "AmbarKodu"))).FirstOrDefault<MuhasebeBaglantiKodlari>();
+            muhasebeBaglantiKodlari = ((IEnumerable<MuhasebeBaglantiKodlari>) this.erp.MuhasebeBaglantiKodlari).Where<MuhasebeBaglantiKodlari>((Func<MuhasebeBaglantiKodlari, bool>) (mk => (int?) mk.TurKodu == (int?) Turu && this.StringEqual(mk.CariGrupKodu, "", "CariGrupKodu") && this.StringEqual(mk.MalzemeKategoriKodu, "", "MalzemeKategoriKodu") && (int?) mk.ProjeId == (int?) (Nullable<int>) ProjeId && (Decimal?) mk.KdvOrani == (Decimal?) (Nullable<Decimal>) Kdvorani && this.StringEqual(mk.AmbarKodu, Ambarkodu, "AmbarKodu"))).FirstOrDefault<MuhasebeBaglantiKodlari>();
         if (muhasebeBaglantiKodlari == null)
-            muhasebeBaglantiKodlari = ((IEnumerable<MuhasebeBaglantiKodlari>) this.kyn.MuhasebeBaglantiKodlari).Where<MuhasebeBaglantiKodlari>((Func<MuhasebeBaglantiKodlari, bool>) (mk => (int?) mk.TurKodu == (int?) Turu && this.StringEqual(mk.CariGrupKodu, "", "CariGrupKodu") && this.StringEqual(mk.MalzemeKategoriKodu, "", "MalzemeKategoriKodu") && (int?) mk.ProjeId == (int?) (Nullable<int>) ProjeId && (Decimal?) mk.KdvOrani == (Decimal?) (Nullable<Decimal>) Kdvorani && this.StringEqual(mk.AmbarKodu, "", "AmbarKodu"))).FirstOrDefault<MuhasebeBaglantiKodlari>();
+            muhasebeBaglantiKodlari = ((IEnumerable<MuhasebeBaglantiKodlari>) this.erp.MuhasebeBaglantiKodlari).Where<MuhasebeBaglantiKodlari>((Func<MuhasebeBaglantiKodlari, bool>) (mk => (int?) mk.TurKodu == (int?) Turu && this.StringEqual(mk.CariGrupKodu, "", "CariGrupKodu") && this.StringEqual(mk.MalzemeKategoriKodu, "", "MalzemeKategoriKodu") && (int?) mk.ProjeId == (int?) (Nullable<int>) ProjeId && (Decimal?) mk.KdvOrani == (Decimal?) (Nullable<Decimal>) Kdvorani && this.StringEqual(mk.AmbarKodu, "", "AmbarKodu"))).FirstOrDefault<MuhasebeBaglantiKodlari>();
         // Only this last step drops the project, matching rows saved with ProjeId 0. Every earlier
         // step needs the caller's project exactly.
         if (muhasebeBaglantiKodlari == null)
-            muhasebeBaglantiKodlari = ((IEnumerable<MuhasebeBaglantiKodlari>) this.kyn.MuhasebeBaglantiKodlari).Where<MuhasebeBaglantiKodlari>((Func<MuhasebeBaglantiKodlari, bool>) (mk => (int?) mk.TurKodu == (int?) Turu && this.StringEqual(mk.CariGrupKodu, "", "CariGrupKodu") && this.StringEqual(mk.MalzemeKategoriKodu, "", "MalzemeKategoriKodu") && (int?) mk.ProjeId == (int?) (Nullable<int>) 0 && (Decimal?) mk.KdvOrani == (Decimal?) (Nullable<Decimal>) Kdvorani && this.StringEqual(mk.AmbarKodu, "", "AmbarKodu"))).FirstOrDefault<MuhasebeBaglantiKodlari>();
+            muhasebeBaglantiKodlari = ((IEnumerable<MuhasebeBaglantiKodlari>) this.erp.MuhasebeBaglantiKodlari).Where<MuhasebeBaglantiKodlari>((Func<MuhasebeBaglantiKodlari, bool>) (mk => (int?) mk.TurKodu == (int?) Turu && this.StringEqual(mk.CariGrupKodu, "", "CariGrupKodu") && this.StringEqual(mk.MalzemeKategoriKodu, "", "MalzemeKategoriKodu") && (int?) mk.ProjeId == (int?) (Nullable<int>) 0 && (Decimal?) mk.KdvOrani == (Decimal?) (Nullable<Decimal>) Kdvorani && this.StringEqual(mk.AmbarKodu, "", "AmbarKodu"))).FirstOrDefault<MuhasebeBaglantiKodlari>();
         if (muhasebeBaglantiKodlari != null)
             Id = muhasebeBaglantiKodlari.HesapId.Value;
         // When no link row matched, Id stays 0. The result is then whichever account has Id 0, or
         // null if there is none.
-        return this.kyn.MuhasebeHesapPlani.Where<MuhasebeHesapPlani>((Func<MuhasebeHesapPlani, bool>) (p => p.Id == Id)).FirstOrDefault<MuhasebeHesapPlani>();
+        return this.erp.MuhasebeHesapPlani.Where<MuhasebeHesapPlani>((Func<MuhasebeHesapPlani, bool>) (p => p.Id == Id)).FirstOrDefault<MuhasebeHesapPlani>();
     }
 
     /// <summary>
@@ -78,16 +78,16 @@ public sealed partial class DocumentAccountingProjection
         // The order is currency and project both exact, then any currency with the exact project,
         // then the exact currency with no project (null or 0), then neither. An exact currency
         // match with no project loses to a project match with any currency.
-        MuhasebeBaglantiKodlariCekSenet codlariCekSenet = this.kyn.MuhasebeBaglantiKodlariCekSenet.Where<MuhasebeBaglantiKodlariCekSenet>((Func<MuhasebeBaglantiKodlariCekSenet, bool>) (mk => (int?) mk.TurKodu == (int?) Turu && mk.Baslangictarihi.HasValue && mk.Baslangictarihi.GetValueOrDefault() <= Tarih && mk.BitisTarihi.HasValue && mk.BitisTarihi.GetValueOrDefault() >= Tarih && (int?) mk.ProjeId == (int?) (Nullable<int>) ProjeId && (int?) mk.DovizTuru == (int?) (Nullable<int>) DovizTuru)).FirstOrDefault<MuhasebeBaglantiKodlariCekSenet>();
+        MuhasebeBaglantiKodlariCekSenet codlariCekSenet = this.erp.MuhasebeBaglantiKodlariCekSenet.Where<MuhasebeBaglantiKodlariCekSenet>((Func<MuhasebeBaglantiKodlariCekSenet, bool>) (mk => (int?) mk.TurKodu == (int?) Turu && mk.Baslangictarihi.HasValue && mk.Baslangictarihi.GetValueOrDefault() <= Tarih && mk.BitisTarihi.HasValue && mk.BitisTarihi.GetValueOrDefault() >= Tarih && (int?) mk.ProjeId == (int?) (Nullable<int>) ProjeId && (int?) mk.DovizTuru == (int?) (Nullable<int>) DovizTuru)).FirstOrDefault<MuhasebeBaglantiKodlariCekSenet>();
         if (codlariCekSenet == null)
-            codlariCekSenet = this.kyn.MuhasebeBaglantiKodlariCekSenet.Where<MuhasebeBaglantiKodlariCekSenet>((Func<MuhasebeBaglantiKodlariCekSenet, bool>) (mk => (int?) mk.TurKodu == (int?) Turu && mk.Baslangictarihi.HasValue && mk.Baslangictarihi.GetValueOrDefault() <= Tarih && mk.BitisTarihi.HasValue && mk.BitisTarihi.GetValueOrDefault() >= Tarih && !mk.DovizTuru.HasValue && (int?) mk.ProjeId == (int?) (Nullable<int>) ProjeId)).FirstOrDefault<MuhasebeBaglantiKodlariCekSenet>();
+            codlariCekSenet = this.erp.MuhasebeBaglantiKodlariCekSenet.Where<MuhasebeBaglantiKodlariCekSenet>((Func<MuhasebeBaglantiKodlariCekSenet, bool>) (mk => (int?) mk.TurKodu == (int?) Turu && mk.Baslangictarihi.HasValue && mk.Baslangictarihi.GetValueOrDefault() <= Tarih && mk.BitisTarihi.HasValue && mk.BitisTarihi.GetValueOrDefault() >= Tarih && !mk.DovizTuru.HasValue && (int?) mk.ProjeId == (int?) (Nullable<int>) ProjeId)).FirstOrDefault<MuhasebeBaglantiKodlariCekSenet>();
         if (codlariCekSenet == null)
-            codlariCekSenet = this.kyn.MuhasebeBaglantiKodlariCekSenet.Where<MuhasebeBaglantiKodlariCekSenet>((Func<MuhasebeBaglantiKodlariCekSenet, bool>) (mk => (int?) mk.TurKodu == (int?) Turu && mk.Baslangictarihi.HasValue && mk.Baslangictarihi.GetValueOrDefault() <= Tarih && mk.BitisTarihi.HasValue && mk.BitisTarihi.GetValueOrDefault() >= Tarih && (int?) mk.DovizTuru == (int?) (Nullable<int>) DovizTuru && (!mk.ProjeId.HasValue || (int?) mk.ProjeId == (int?) (Nullable<int>) 0))).FirstOrDefault<MuhasebeBaglantiKodlariCekSenet>();
+            codlariCekSenet = this.erp.MuhasebeBaglantiKodlariCekSenet.Where<MuhasebeBaglantiKodlariCekSenet>((Func<MuhasebeBaglantiKodlariCekSenet, bool>) (mk => (int?) mk.TurKodu == (int?) Turu && mk.Baslangictarihi.HasValue && mk.Baslangictarihi.GetValueOrDefault() <= Tarih && mk.BitisTarihi.HasValue && mk.BitisTarihi.GetValueOrDefault() >= Tarih && (int?) mk.DovizTuru == (int?) (Nullable<int>) DovizTuru && (!mk.ProjeId.HasValue || (int?) mk.ProjeId == (int?) (Nullable<int>) 0))).FirstOrDefault<MuhasebeBaglantiKodlariCekSenet>();
         if (codlariCekSenet == null)
-            codlariCekSenet = this.kyn.MuhasebeBaglantiKodlariCekSenet.Where<MuhasebeBaglantiKodlariCekSenet>((Func<MuhasebeBaglantiKodlariCekSenet, bool>) (mk => (int?) mk.TurKodu == (int?) Turu && mk.Baslangictarihi.HasValue && mk.Baslangictarihi.GetValueOrDefault() <= Tarih && mk.BitisTarihi.HasValue && mk.BitisTarihi.GetValueOrDefault() >= Tarih && !mk.DovizTuru.HasValue && (!mk.ProjeId.HasValue || (int?) mk.ProjeId == (int?) (Nullable<int>) 0))).FirstOrDefault<MuhasebeBaglantiKodlariCekSenet>();
+            codlariCekSenet = this.erp.MuhasebeBaglantiKodlariCekSenet.Where<MuhasebeBaglantiKodlariCekSenet>((Func<MuhasebeBaglantiKodlariCekSenet, bool>) (mk => (int?) mk.TurKodu == (int?) Turu && mk.Baslangictarihi.HasValue && mk.Baslangictarihi.GetValueOrDefault() <= Tarih && mk.BitisTarihi.HasValue && mk.BitisTarihi.GetValueOrDefault() >= Tarih && !mk.DovizTuru.HasValue && (!mk.ProjeId.HasValue || (int?) mk.ProjeId == (int?) (Nullable<int>) 0))).FirstOrDefault<MuhasebeBaglantiKodlariCekSenet>();
         if (codlariCekSenet != null)
             Id = codlariCekSenet.HesapId.Value;
-        return this.kyn.MuhasebeHesapPlani.Where<MuhasebeHesapPlani>((Func<MuhasebeHesapPlani, bool>) (p => p.Id == Id)).FirstOrDefault<MuhasebeHesapPlani>();
+        return this.erp.MuhasebeHesapPlani.Where<MuhasebeHesapPlani>((Func<MuhasebeHesapPlani, bool>) (p => p.Id == Id)).FirstOrDefault<MuhasebeHesapPlani>();
     }
 
     private static string Fatura_Turu_SozelGetir(short turu)
@@ -398,20 +398,20 @@ public sealed partial class DocumentAccountingProjection
         // is only checked when it is above 0, so 0 means "none".
         foreach (DocumentAccountingProjection.MuhasebeFisDetayi line in lines)
         {
-            if (!this.kyn.MuhasebeHesapPlani.Any<MuhasebeHesapPlani>((Func<MuhasebeHesapPlani, bool>) (a =>
+            if (!this.erp.MuhasebeHesapPlani.Any<MuhasebeHesapPlani>((Func<MuhasebeHesapPlani, bool>) (a =>
             {
                 int id = a.Id;
                 int index = line.HesapId;
                 if (id != index)
                     return false;
-                return this.StringEqual(a.SirketKodu, this.kyo.SirketKodu, "SirketKodu");
-            })) || line.KarsiHesapId > 0 && !this.kyn.MuhasebeHesapPlani.Any<MuhasebeHesapPlani>((Func<MuhasebeHesapPlani, bool>) (a =>
+                return this.StringEqual(a.SirketKodu, this.company.SirketKodu, "SirketKodu");
+            })) || line.KarsiHesapId > 0 && !this.erp.MuhasebeHesapPlani.Any<MuhasebeHesapPlani>((Func<MuhasebeHesapPlani, bool>) (a =>
             {
                 int id = a.Id;
                 int index = line.KarsiHesapId;
                 if (id != index)
                     return false;
-                return this.StringEqual(a.SirketKodu, this.kyo.SirketKodu, "SirketKodu");
+                return this.StringEqual(a.SirketKodu, this.company.SirketKodu, "SirketKodu");
             })))
                 throw new ArgumentException("Finans belgesinin muhasebe hesabı veya karşı hesabı şirkette bulunamadı.");
         }

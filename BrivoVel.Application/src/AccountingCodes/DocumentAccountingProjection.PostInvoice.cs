@@ -16,8 +16,8 @@ public sealed partial class DocumentAccountingProjection
         // The plan is cleared so a plan left from an earlier call is never returned.
         postingPlan = null;
         MuhasebelestirmeAyarlariniYukle();
-        Belgeler belgem = kyn.Belgeler.FirstOrDefault(b => b.BelgeId == id) ?? throw new ArgumentException("Fatura bulunamadı.");
-        Cari cari = kyn.Cariler.FirstOrDefault(c => c.CariId == (belgem.ResmiFaturaFarkli == true && belgem.ResmiFaturaCariId > 0 ? belgem.ResmiFaturaCariId : belgem.CariId));
+        Belgeler belgem = erp.Belgeler.FirstOrDefault(b => b.BelgeId == id) ?? throw new ArgumentException("Fatura bulunamadı.");
+        Cari cari = erp.Cariler.FirstOrDefault(c => c.CariId == (belgem.ResmiFaturaFarkli == true && belgem.ResmiFaturaCariId > 0 ? belgem.ResmiFaturaCariId : belgem.CariId));
         string description = belgem.No + "," + InvoicePostingTitle(belgem.Turu ?? 0) + "," + cari?.Adi;
         // Goods lines (KalemTuru 0) are the ones a remaining rounding difference may be put on.
         List<MuhasebeFisDetayi> lines = Invoice(id).Select(r => new MuhasebeFisDetayi

@@ -29,7 +29,7 @@ namespace BrivoVel.Application.AccountingCodes
             try
             {
                 // Ordering by Id keeps the slot order stable between runs.
-                var kalemler = this.kyn.CekSenetHareketleri.Where(h => h.BordroId == belgeId && (!cekSenetHareketId.HasValue || h.Id == cekSenetHareketId.Value)).OrderBy(h => h.Id).Select(h => new { h.Cek, CekSenetId = (int?)h.CekSenetId, DovizTuru = (int?)h.DovizTuru, DovizTutari = (decimal?)h.DovizTutari, Tutar = (decimal?)h.Tutar }).ToList();
+                var kalemler = this.erp.CekSenetHareketleri.Where(h => h.BordroId == belgeId && (!cekSenetHareketId.HasValue || h.Id == cekSenetHareketId.Value)).OrderBy(h => h.Id).Select(h => new { h.Cek, CekSenetId = (int?)h.CekSenetId, DovizTuru = (int?)h.DovizTuru, DovizTutari = (decimal?)h.DovizTutari, Tutar = (decimal?)h.Tutar }).ToList();
 
                 if (kalemler.Count == 0)
                     return;
@@ -43,7 +43,7 @@ namespace BrivoVel.Application.AccountingCodes
 
                 if (cekIdler.Count > 0)
                 {
-                    cekBilgileri = this.kyn.Cekler.Where(c => cekIdler.Contains(c.Id)).Select(c => new
+                    cekBilgileri = this.erp.Cekler.Where(c => cekIdler.Contains(c.Id)).Select(c => new
                     {
                         c.Id,
                         DovizTuru = (int?)c.DovizTuru,
@@ -59,7 +59,7 @@ namespace BrivoVel.Application.AccountingCodes
 
                 if (senetIdler.Count > 0)
                 {
-                    senetBilgileri = this.kyn.Senetler.Where(s => senetIdler.Contains(s.Id)).Select(s => new
+                    senetBilgileri = this.erp.Senetler.Where(s => senetIdler.Contains(s.Id)).Select(s => new
                     {
                         s.Id,
                         DovizTuru = (int?)s.DovizTuru,
@@ -239,7 +239,7 @@ namespace BrivoVel.Application.AccountingCodes
             // A sub-account is any account of this company whose code is longer than the trimmed
             // code, starts with it, and has a separator from ".,- ()*_" right after it. For
             // example, "120.01" is under "120" but "1201" is not.
-            return snapshot.MuhasebeHesapPlani.Any(h => this.StringEqual(h.SirketKodu, this.kyo.SirketKodu, "SirketKodu") && h.Kod is not null && !string.IsNullOrWhiteSpace(code) && h.Kod.Length > code.Trim().Length && this.StringEqual(h.Kod.Substring(0, code.Trim().Length), code.Trim(), "Kod") && ".,- ()*_".Contains(h.Kod[code.Trim().Length]));
+            return snapshot.MuhasebeHesapPlani.Any(h => this.StringEqual(h.SirketKodu, this.company.SirketKodu, "SirketKodu") && h.Kod is not null && !string.IsNullOrWhiteSpace(code) && h.Kod.Length > code.Trim().Length && this.StringEqual(h.Kod.Substring(0, code.Trim().Length), code.Trim(), "Kod") && ".,- ()*_".Contains(h.Kod[code.Trim().Length]));
         }
 
         public static bool IsChild(string? code, string? parent)
@@ -250,8 +250,8 @@ namespace BrivoVel.Application.AccountingCodes
 
         public DocumentAccountingProjection(AccountingCodeSnapshot erp, Sirketler company)
         {
-            this.kyn = erp;
-            this.kyo = company;
+            this.erp = erp;
+            this.company = company;
             // Every option starts with a default instance, so these members are never null after
             // construction.
             this.financePlans = new List<FinancePostingPlan>();

@@ -21,8 +21,8 @@ namespace BrivoVel.Application.AccountingCodes
             }
 
             muhasebelestirmeAyarlarYuklendi = true;
-            var ayar = kyn.MuhasebelestirmeAyar
-                .Where(a => StringEqual(a.SirketKodu, kyo.SirketKodu, nameof(a.SirketKodu)))
+            var ayar = erp.MuhasebelestirmeAyar
+                .Where(a => StringEqual(a.SirketKodu, company.SirketKodu, nameof(a.SirketKodu)))
                 .FirstOrDefault();
             if (ayar != null)
             {
@@ -81,7 +81,7 @@ namespace BrivoVel.Application.AccountingCodes
             }
 
             decimal belgeYuvarlamaTutari = 0;
-            try { belgeYuvarlamaTutari = kyn.Belgeler.Where(b => b.BelgeId == belgeId).Select(b => b.YuvarlamaTutari).FirstOrDefault() ?? 0; } catch { }
+            try { belgeYuvarlamaTutari = erp.Belgeler.Where(b => b.BelgeId == belgeId).Select(b => b.YuvarlamaTutari).FirstOrDefault() ?? 0; } catch { }
             decimal yuvarlamaTutari = decimal.Round(Math.Abs(belgeYuvarlamaTutari), 2, MidpointRounding.AwayFromZero);
             // Amounts of 0.01 or less after rounding the absolute value to cents count as no
             // rounding.
@@ -154,13 +154,13 @@ namespace BrivoVel.Application.AccountingCodes
             string hesapAdi = borcSatiri ? "Yuvarlama Fark Hesabı Kodu (Genel Borç)" : "Yuvarlama Fark Hesabı Kodu (Alacak)";
             string tutarMetni = tutar.ToString("N2");
 
-            if (kyo == null)
+            if (company == null)
             {
                 uyari = $"Faturada {tutarMetni} TL yuvarlama var. Şirket kartında {islemTuru} hesabı ({hesapAdi}) tanımlı değil. Muhasebeleştirilemez.";
                 return false;
             }
 
-            string hesapKodu = borcSatiri ? kyo.MuhasebelestirmeYuvarlamaFarkHesabiBorc : kyo.MuhasebelestirmeYuvarlamaFarkHesabiAlacak;
+            string hesapKodu = borcSatiri ? company.MuhasebelestirmeYuvarlamaFarkHesabiBorc : company.MuhasebelestirmeYuvarlamaFarkHesabiAlacak;
             if (string.IsNullOrWhiteSpace(hesapKodu))
             {
                 uyari = $"Faturada {tutarMetni} TL yuvarlama var. Şirket kartında {islemTuru} hesabı ({hesapAdi}) tanımlı değil. Muhasebeleştirilemez.";
@@ -168,14 +168,14 @@ namespace BrivoVel.Application.AccountingCodes
             }
 
             hesapKodu = hesapKodu.Trim();
-            plan = PostingAccountByCode(kyn, hesapKodu);
+            plan = PostingAccountByCode(erp, hesapKodu);
             if (plan == null)
             {
                 uyari = $"Faturada {tutarMetni} TL yuvarlama var. Şirket kartındaki {islemTuru} hesabı ({hesapKodu}) hesap planında bulunamadı. Muhasebeleştirilemez.";
                 return false;
             }
 
-            if (HasChildren(kyn, plan.Kod))
+            if (HasChildren(erp, plan.Kod))
             {
                 uyari = $"Faturada {tutarMetni} TL yuvarlama var. Şirket kartındaki {islemTuru} hesabı ({hesapKodu}) alt hesabı olan bir hesap. Alt hesap tanımlanmalıdır. Muhasebeleştirilemez.";
                 // Cleared so callers never receive a parent account.
@@ -197,9 +197,9 @@ namespace BrivoVel.Application.AccountingCodes
             int? metot = null;
             try
             {
-                if (kyo != null)
+                if (company != null)
                 {
-                    metot = kyo.MuhasebelestirmeYuvarlamaMetodu;
+                    metot = company.MuhasebelestirmeYuvarlamaMetodu;
                 }
             }
             catch
@@ -220,7 +220,7 @@ namespace BrivoVel.Application.AccountingCodes
             bool malSatirinaUygula = true;
             try
             {
-                if (kyo != null && kyo.YuvarlamaMuhasebelestirilsin == false)
+                if (company != null && company.YuvarlamaMuhasebelestirilsin == false)
                 {
                     malSatirinaUygula = false;
                 }
@@ -370,9 +370,9 @@ namespace BrivoVel.Application.AccountingCodes
             decimal tolerans = 1.00m;
             try
             {
-                if (kyo != null && kyo.MuhasebelestirmeYuvarlamaFarkTolerans.HasValue && kyo.MuhasebelestirmeYuvarlamaFarkTolerans.Value > tolerans)
+                if (company != null && company.MuhasebelestirmeYuvarlamaFarkTolerans.HasValue && company.MuhasebelestirmeYuvarlamaFarkTolerans.Value > tolerans)
                 {
-                    tolerans = kyo.MuhasebelestirmeYuvarlamaFarkTolerans.Value;
+                    tolerans = company.MuhasebelestirmeYuvarlamaFarkTolerans.Value;
                 }
             }
             catch
@@ -387,28 +387,28 @@ namespace BrivoVel.Application.AccountingCodes
         /// </summary>
         private MuhasebeHesapPlani FaturaYuvarlamaFarkHesabiGetir(bool borcSatiri)
         {
-            if (kyo == null)
+            if (company == null)
             {
                 return null;
             }
 
-            string borcHesapKodu = kyo.MuhasebelestirmeYuvarlamaFarkHesabiBorc;
-            string alacakHesapKodu = kyo.MuhasebelestirmeYuvarlamaFarkHesabiAlacak;
+            string borcHesapKodu = company.MuhasebelestirmeYuvarlamaFarkHesabiBorc;
+            string alacakHesapKodu = company.MuhasebelestirmeYuvarlamaFarkHesabiAlacak;
             MuhasebeHesapPlani plan = null;
             if (!borcSatiri)
             {
-                plan = PostingAccountByCode(kyn, alacakHesapKodu);
+                plan = PostingAccountByCode(erp, alacakHesapKodu);
                 if (plan == null)
                 {
-                    plan = PostingAccountByCode(kyn, borcHesapKodu);
+                    plan = PostingAccountByCode(erp, borcHesapKodu);
                 }
             }
             else
             {
-                plan = PostingAccountByCode(kyn, borcHesapKodu);
+                plan = PostingAccountByCode(erp, borcHesapKodu);
                 if (plan == null)
                 {
-                    plan = PostingAccountByCode(kyn, alacakHesapKodu);
+                    plan = PostingAccountByCode(erp, alacakHesapKodu);
                 }
             }
             return plan;

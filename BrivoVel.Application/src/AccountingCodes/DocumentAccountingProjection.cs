@@ -6,9 +6,9 @@ namespace BrivoVel.Application.AccountingCodes;
 
 public sealed partial class DocumentAccountingProjection
 {
-    private AccountingCodeSnapshot kyn;
+    private AccountingCodeSnapshot erp;
 
-    private Sirketler kyo;
+    private Sirketler company;
 
     private readonly List<FinancePostingPlan> financePlans = new List<FinancePostingPlan>();
 
@@ -67,13 +67,13 @@ public sealed partial class DocumentAccountingProjection
     {
         foreach (var line in lines)
         {
-            if (!kyn.MuhasebeHesapPlani.Any((MuhasebeHesapPlani a) => a.Id == line.HesapId && StringEqual(a.SirketKodu, kyo.SirketKodu, "SirketKodu")))
+            if (!erp.MuhasebeHesapPlani.Any((MuhasebeHesapPlani a) => a.Id == line.HesapId && StringEqual(a.SirketKodu, company.SirketKodu, "SirketKodu")))
             {
                 throw new ArgumentException("Kasa fişi muhasebe hesabı eksik.");
             }
             // A counter account is checked only when its id is above zero; lines with zero or
             // negative ids skip this check.
-            if (line.KarsiHesapId > 0 && !kyn.MuhasebeHesapPlani.Any((MuhasebeHesapPlani a) => a.Id == line.KarsiHesapId && StringEqual(a.SirketKodu, kyo.SirketKodu, "SirketKodu")))
+            if (line.KarsiHesapId > 0 && !erp.MuhasebeHesapPlani.Any((MuhasebeHesapPlani a) => a.Id == line.KarsiHesapId && StringEqual(a.SirketKodu, company.SirketKodu, "SirketKodu")))
             {
                 throw new ArgumentException("Karşı hesap şirkete ait değil.");
             }
@@ -100,7 +100,7 @@ public sealed partial class DocumentAccountingProjection
         }
 
         // Single throws unless exactly one slip has this id.
-        KasaFisi kasaFisi = kyn.KasaFisleri.Single((KasaFisi h) => h.ID == id);
+        KasaFisi kasaFisi = erp.KasaFisleri.Single((KasaFisi h) => h.ID == id);
         string text = kasaFisi.No + "," + kasaFisi.Aciklama + "," + description;
         postingPlan = new InvoicePostingPlan(
             text.Length > 500 ? text[..500] : text,

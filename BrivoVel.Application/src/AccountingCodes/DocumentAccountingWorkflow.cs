@@ -206,18 +206,18 @@ public sealed partial class DocumentAccountingProjection
         {
             // Account-plan lookups by Kod also require SirketKodu to equal the current company's,
             // so the same Kod in another company's plan never matches.
-            return tln.thk.tfx.StringEqual(p.Kod, detay.MuhasebeHesapSatis, "Kod") && tln.thk.tfx.StringEqual(p.SirketKodu, tln.thk.tfx.kyo.SirketKodu, "SirketKodu");
+            return tln.thk.tfx.StringEqual(p.Kod, detay.MuhasebeHesapSatis, "Kod") && tln.thk.tfx.StringEqual(p.SirketKodu, tln.thk.tfx.company.SirketKodu, "SirketKodu");
         }
 
         internal bool tlw(MuhasebeHesapPlani p)
         {
             // Matches by stored Id but is still limited to the current company.
-            return p.Id == detay.MuhasebeHesapKKEGId && tln.thk.tfx.StringEqual(p.SirketKodu, tln.thk.tfx.kyo.SirketKodu, "SirketKodu");
+            return p.Id == detay.MuhasebeHesapKKEGId && tln.thk.tfx.StringEqual(p.SirketKodu, tln.thk.tfx.company.SirketKodu, "SirketKodu");
         }
 
         internal bool tlx(MuhasebeHesapPlani p)
         {
-            return tln.thk.tfx.StringEqual(p.Kod, detay.MuhasebeKKEGHesabi, "Kod") && tln.thk.tfx.StringEqual(p.SirketKodu, tln.thk.tfx.kyo.SirketKodu, "SirketKodu");
+            return tln.thk.tfx.StringEqual(p.Kod, detay.MuhasebeKKEGHesabi, "Kod") && tln.thk.tfx.StringEqual(p.SirketKodu, tln.thk.tfx.company.SirketKodu, "SirketKodu");
         }
     }
 
@@ -230,7 +230,7 @@ public sealed partial class DocumentAccountingProjection
         internal bool tlz(MuhasebeHesapPlani p)
         {
             // ekVergi must be assigned before this runs, since its MuhasebeHesabi is read here.
-            return tly.tln.thk.tfx.StringEqual(p.Kod, ekVergi.MuhasebeHesabi, "Kod") && tly.tln.thk.tfx.StringEqual(p.SirketKodu, tly.tln.thk.tfx.kyo.SirketKodu, "SirketKodu");
+            return tly.tln.thk.tfx.StringEqual(p.Kod, ekVergi.MuhasebeHesabi, "Kod") && tly.tln.thk.tfx.StringEqual(p.SirketKodu, tly.tln.thk.tfx.company.SirketKodu, "SirketKodu");
         }
     }
 
@@ -242,7 +242,7 @@ public sealed partial class DocumentAccountingProjection
 
         internal bool tmb(MuhasebeHesapPlani p)
         {
-            return tma.thk.tfx.StringEqual(p.Kod, detay.MuhasebeHesapSatis, "Kod") && tma.thk.tfx.StringEqual(p.SirketKodu, tma.thk.tfx.kyo.SirketKodu, "SirketKodu");
+            return tma.thk.tfx.StringEqual(p.Kod, detay.MuhasebeHesapSatis, "Kod") && tma.thk.tfx.StringEqual(p.SirketKodu, tma.thk.tfx.company.SirketKodu, "SirketKodu");
         }
 
         /// <summary>
@@ -256,7 +256,7 @@ public sealed partial class DocumentAccountingProjection
 
         internal bool tmd(MuhasebeHesapPlani p)
         {
-            return tma.thk.tfx.StringEqual(p.Kod, detay.MuhasebeHesapSatisKdv, "Kod") && tma.thk.tfx.StringEqual(p.SirketKodu, tma.thk.tfx.kyo.SirketKodu, "SirketKodu");
+            return tma.thk.tfx.StringEqual(p.Kod, detay.MuhasebeHesapSatisKdv, "Kod") && tma.thk.tfx.StringEqual(p.SirketKodu, tma.thk.tfx.company.SirketKodu, "SirketKodu");
         }
 
         internal bool tme(MuhasebeHesapPlani d)
@@ -286,17 +286,17 @@ public sealed partial class DocumentAccountingProjection
 
         internal bool tmh(MuhasebeHesapPlani p)
         {
-            return tmg.thk.tfx.StringEqual(p.Kod, detay.MuhasebeHesapAlis, "Kod") && tmg.thk.tfx.StringEqual(p.SirketKodu, tmg.thk.tfx.kyo.SirketKodu, "SirketKodu");
+            return tmg.thk.tfx.StringEqual(p.Kod, detay.MuhasebeHesapAlis, "Kod") && tmg.thk.tfx.StringEqual(p.SirketKodu, tmg.thk.tfx.company.SirketKodu, "SirketKodu");
         }
 
         internal bool tmi(MuhasebeHesapPlani p)
         {
-            return tmg.thk.tfx.StringEqual(p.Kod, detay.MuhasebeHesapAlisTevkifatli, "Kod") && tmg.thk.tfx.StringEqual(p.SirketKodu, tmg.thk.tfx.kyo.SirketKodu, "SirketKodu");
+            return tmg.thk.tfx.StringEqual(p.Kod, detay.MuhasebeHesapAlisTevkifatli, "Kod") && tmg.thk.tfx.StringEqual(p.SirketKodu, tmg.thk.tfx.company.SirketKodu, "SirketKodu");
         }
 
         internal bool tmj(MuhasebeHesapPlani p)
         {
-            return tmg.thk.tfx.StringEqual(p.Kod, detay.MuhasebeHesapAlis, "Kod") && tmg.thk.tfx.StringEqual(p.SirketKodu, tmg.thk.tfx.kyo.SirketKodu, "SirketKodu");
+            return tmg.thk.tfx.StringEqual(p.Kod, detay.MuhasebeHesapAlis, "Kod") && tmg.thk.tfx.StringEqual(p.SirketKodu, tmg.thk.tfx.company.SirketKodu, "SirketKodu");
         }
 
         internal bool tmk(MuhasebeHesapPlani d)
@@ -306,7 +306,7 @@ public sealed partial class DocumentAccountingProjection
 
         internal bool tml(MuhasebeHesapPlani p)
         {
-            return tmg.thk.tfx.StringEqual(p.Kod, detay.MuhasebeHesapAlisKdv, "Kod") && tmg.thk.tfx.StringEqual(p.SirketKodu, tmg.thk.tfx.kyo.SirketKodu, "SirketKodu");
+            return tmg.thk.tfx.StringEqual(p.Kod, detay.MuhasebeHesapAlisKdv, "Kod") && tmg.thk.tfx.StringEqual(p.SirketKodu, tmg.thk.tfx.company.SirketKodu, "SirketKodu");
         }
 
         internal bool tmm(MuhasebeHesapPlani d)
@@ -316,17 +316,17 @@ public sealed partial class DocumentAccountingProjection
 
         internal bool tmn(MuhasebeHesapPlani p)
         {
-            return p.Id == detay.MuhasebeHesapTevkifatId && tmg.thk.tfx.StringEqual(p.SirketKodu, tmg.thk.tfx.kyo.SirketKodu, "SirketKodu");
+            return p.Id == detay.MuhasebeHesapTevkifatId && tmg.thk.tfx.StringEqual(p.SirketKodu, tmg.thk.tfx.company.SirketKodu, "SirketKodu");
         }
 
         internal bool tmo(MuhasebeHesapPlani p)
         {
-            return p.Id == detay.MuhasebeHesapTevkifatId && tmg.thk.tfx.StringEqual(p.SirketKodu, tmg.thk.tfx.kyo.SirketKodu, "SirketKodu");
+            return p.Id == detay.MuhasebeHesapTevkifatId && tmg.thk.tfx.StringEqual(p.SirketKodu, tmg.thk.tfx.company.SirketKodu, "SirketKodu");
         }
 
         internal bool tmp(MuhasebeHesapPlani p)
         {
-            return p.Id == detay.MuhasebeHesapEkVergiId && tmg.thk.tfx.StringEqual(p.SirketKodu, tmg.thk.tfx.kyo.SirketKodu, "SirketKodu");
+            return p.Id == detay.MuhasebeHesapEkVergiId && tmg.thk.tfx.StringEqual(p.SirketKodu, tmg.thk.tfx.company.SirketKodu, "SirketKodu");
         }
 
         internal bool tmq(EkVergiKodlari e)
@@ -336,22 +336,22 @@ public sealed partial class DocumentAccountingProjection
 
         internal bool tmr(MuhasebeHesapPlani p)
         {
-            return tmg.thk.tfx.StringEqual(p.Kod, detay.MuhasebeHesapAlis, "Kod") && tmg.thk.tfx.StringEqual(p.SirketKodu, tmg.thk.tfx.kyo.SirketKodu, "SirketKodu");
+            return tmg.thk.tfx.StringEqual(p.Kod, detay.MuhasebeHesapAlis, "Kod") && tmg.thk.tfx.StringEqual(p.SirketKodu, tmg.thk.tfx.company.SirketKodu, "SirketKodu");
         }
 
         internal bool tms(MuhasebeHesapPlani p)
         {
-            return tmg.thk.tfx.StringEqual(p.Kod, detay.MuhasebeKKEGHesabiKdv, "Kod") && tmg.thk.tfx.StringEqual(p.SirketKodu, tmg.thk.tfx.kyo.SirketKodu, "SirketKodu");
+            return tmg.thk.tfx.StringEqual(p.Kod, detay.MuhasebeKKEGHesabiKdv, "Kod") && tmg.thk.tfx.StringEqual(p.SirketKodu, tmg.thk.tfx.company.SirketKodu, "SirketKodu");
         }
 
         internal bool tmt(MuhasebeHesapPlani p)
         {
-            return p.Id == detay.MuhasebeHesapKKEGId && tmg.thk.tfx.StringEqual(p.SirketKodu, tmg.thk.tfx.kyo.SirketKodu, "SirketKodu");
+            return p.Id == detay.MuhasebeHesapKKEGId && tmg.thk.tfx.StringEqual(p.SirketKodu, tmg.thk.tfx.company.SirketKodu, "SirketKodu");
         }
 
         internal bool tmu(MuhasebeHesapPlani p)
         {
-            return tmg.thk.tfx.StringEqual(p.Kod, detay.MuhasebeKKEGHesabi, "Kod") && tmg.thk.tfx.StringEqual(p.SirketKodu, tmg.thk.tfx.kyo.SirketKodu, "SirketKodu");
+            return tmg.thk.tfx.StringEqual(p.Kod, detay.MuhasebeKKEGHesabi, "Kod") && tmg.thk.tfx.StringEqual(p.SirketKodu, tmg.thk.tfx.company.SirketKodu, "SirketKodu");
         }
     }
 
@@ -369,7 +369,7 @@ public sealed partial class DocumentAccountingProjection
         internal bool tmw(TevkifatKodlari? tk)
         {
             string tevkifatKodu = TevkifatKodu;
-            string sirketKodu = tmv.tmg.thk.tfx.kyo.SirketKodu;
+            string sirketKodu = tmv.tmg.thk.tfx.company.SirketKodu;
             TevkifatKodlari tevkifatKodlari = tk;
             return tevkifatKodlari.Kodu == tevkifatKodu && tmv.tmg.thk.tfx.StringEqual(tevkifatKodlari.SirketKodu, sirketKodu, "SirketKodu");
         }
@@ -390,12 +390,12 @@ public sealed partial class DocumentAccountingProjection
         /// </summary>
         internal bool tmy(MuhasebeHesapPlani p)
         {
-            return tmv.tmg.thk.tfx.StringEqual(p.Kod, tevkod.TevkifatOdenecekVergiHesabi, "Kod") && tmv.tmg.thk.tfx.StringEqual(p.SirketKodu, tmv.tmg.thk.tfx.kyo.SirketKodu, "SirketKodu");
+            return tmv.tmg.thk.tfx.StringEqual(p.Kod, tevkod.TevkifatOdenecekVergiHesabi, "Kod") && tmv.tmg.thk.tfx.StringEqual(p.SirketKodu, tmv.tmg.thk.tfx.company.SirketKodu, "SirketKodu");
         }
 
         internal bool tmz(MuhasebeHesapPlani p)
         {
-            return tmv.tmg.thk.tfx.StringEqual(p.Kod, tevkod.TevkifatIndKdvHesapKodu, "Kod") && tmv.tmg.thk.tfx.StringEqual(p.SirketKodu, tmv.tmg.thk.tfx.kyo.SirketKodu, "SirketKodu");
+            return tmv.tmg.thk.tfx.StringEqual(p.Kod, tevkod.TevkifatIndKdvHesapKodu, "Kod") && tmv.tmg.thk.tfx.StringEqual(p.SirketKodu, tmv.tmg.thk.tfx.company.SirketKodu, "SirketKodu");
         }
     }
 
@@ -407,7 +407,7 @@ public sealed partial class DocumentAccountingProjection
 
         internal bool tnb(MuhasebeHesapPlani p)
         {
-            return tna.tmg.thk.tfx.StringEqual(p.Kod, ekVergi.MuhasebeHesabi, "Kod") && tna.tmg.thk.tfx.StringEqual(p.SirketKodu, tna.tmg.thk.tfx.kyo.SirketKodu, "SirketKodu");
+            return tna.tmg.thk.tfx.StringEqual(p.Kod, ekVergi.MuhasebeHesabi, "Kod") && tna.tmg.thk.tfx.StringEqual(p.SirketKodu, tna.tmg.thk.tfx.company.SirketKodu, "SirketKodu");
         }
     }
 
@@ -419,17 +419,17 @@ public sealed partial class DocumentAccountingProjection
 
         internal bool tnd(MuhasebeHesapPlani p)
         {
-            return tnc.thk.tfx.StringEqual(p.Kod, detay.MuhasebeHesapAlis, "Kod") && tnc.thk.tfx.StringEqual(p.SirketKodu, tnc.thk.tfx.kyo.SirketKodu, "SirketKodu");
+            return tnc.thk.tfx.StringEqual(p.Kod, detay.MuhasebeHesapAlis, "Kod") && tnc.thk.tfx.StringEqual(p.SirketKodu, tnc.thk.tfx.company.SirketKodu, "SirketKodu");
         }
 
         internal bool tne(MuhasebeHesapPlani p)
         {
-            return tnc.thk.tfx.StringEqual(p.Kod, detay.MuhasebeHesapAlisTevkifatli, "Kod") && tnc.thk.tfx.StringEqual(p.SirketKodu, tnc.thk.tfx.kyo.SirketKodu, "SirketKodu");
+            return tnc.thk.tfx.StringEqual(p.Kod, detay.MuhasebeHesapAlisTevkifatli, "Kod") && tnc.thk.tfx.StringEqual(p.SirketKodu, tnc.thk.tfx.company.SirketKodu, "SirketKodu");
         }
 
         internal bool tnf(MuhasebeHesapPlani p)
         {
-            return tnc.thk.tfx.StringEqual(p.Kod, detay.MuhasebeHesapAlis, "Kod") && tnc.thk.tfx.StringEqual(p.SirketKodu, tnc.thk.tfx.kyo.SirketKodu, "SirketKodu");
+            return tnc.thk.tfx.StringEqual(p.Kod, detay.MuhasebeHesapAlis, "Kod") && tnc.thk.tfx.StringEqual(p.SirketKodu, tnc.thk.tfx.company.SirketKodu, "SirketKodu");
         }
 
         internal bool tng(MuhasebeHesapPlani d)
@@ -446,7 +446,7 @@ public sealed partial class DocumentAccountingProjection
 
         internal bool tni(MuhasebeHesapPlani p)
         {
-            return tnh.thk.tfx.StringEqual(p.Kod, detay.MuhasebeHesapSatisIade, "Kod") && tnh.thk.tfx.StringEqual(p.SirketKodu, tnh.thk.tfx.kyo.SirketKodu, "SirketKodu");
+            return tnh.thk.tfx.StringEqual(p.Kod, detay.MuhasebeHesapSatisIade, "Kod") && tnh.thk.tfx.StringEqual(p.SirketKodu, tnh.thk.tfx.company.SirketKodu, "SirketKodu");
         }
 
         internal bool tnj(MuhasebeHesapPlani d)
@@ -461,17 +461,17 @@ public sealed partial class DocumentAccountingProjection
 
         internal bool tnl(MuhasebeHesapPlani p)
         {
-            return p.Id == detay.MuhasebeHesapTevkifatId && tnh.thk.tfx.StringEqual(p.SirketKodu, tnh.thk.tfx.kyo.SirketKodu, "SirketKodu");
+            return p.Id == detay.MuhasebeHesapTevkifatId && tnh.thk.tfx.StringEqual(p.SirketKodu, tnh.thk.tfx.company.SirketKodu, "SirketKodu");
         }
 
         internal bool tnm(MuhasebeHesapPlani p)
         {
-            return p.Id == detay.MuhasebeHesapTevkifatId && tnh.thk.tfx.StringEqual(p.SirketKodu, tnh.thk.tfx.kyo.SirketKodu, "SirketKodu");
+            return p.Id == detay.MuhasebeHesapTevkifatId && tnh.thk.tfx.StringEqual(p.SirketKodu, tnh.thk.tfx.company.SirketKodu, "SirketKodu");
         }
 
         internal bool tnn(MuhasebeHesapPlani p)
         {
-            return p.Id == detay.MuhasebeHesapEkVergiId && tnh.thk.tfx.StringEqual(p.SirketKodu, tnh.thk.tfx.kyo.SirketKodu, "SirketKodu");
+            return p.Id == detay.MuhasebeHesapEkVergiId && tnh.thk.tfx.StringEqual(p.SirketKodu, tnh.thk.tfx.company.SirketKodu, "SirketKodu");
         }
 
         internal bool tno(EkVergiKodlari e)
@@ -481,22 +481,22 @@ public sealed partial class DocumentAccountingProjection
 
         internal bool tnp(MuhasebeHesapPlani p)
         {
-            return tnh.thk.tfx.StringEqual(p.Kod, detay.MuhasebeHesapAlis, "Kod") && tnh.thk.tfx.StringEqual(p.SirketKodu, tnh.thk.tfx.kyo.SirketKodu, "SirketKodu");
+            return tnh.thk.tfx.StringEqual(p.Kod, detay.MuhasebeHesapAlis, "Kod") && tnh.thk.tfx.StringEqual(p.SirketKodu, tnh.thk.tfx.company.SirketKodu, "SirketKodu");
         }
 
         internal bool tnq(MuhasebeHesapPlani p)
         {
-            return tnh.thk.tfx.StringEqual(p.Kod, detay.MuhasebeKKEGHesabiKdv, "Kod") && tnh.thk.tfx.StringEqual(p.SirketKodu, tnh.thk.tfx.kyo.SirketKodu, "SirketKodu");
+            return tnh.thk.tfx.StringEqual(p.Kod, detay.MuhasebeKKEGHesabiKdv, "Kod") && tnh.thk.tfx.StringEqual(p.SirketKodu, tnh.thk.tfx.company.SirketKodu, "SirketKodu");
         }
 
         internal bool tnr(MuhasebeHesapPlani p)
         {
-            return p.Id == detay.MuhasebeHesapKKEGId && tnh.thk.tfx.StringEqual(p.SirketKodu, tnh.thk.tfx.kyo.SirketKodu, "SirketKodu");
+            return p.Id == detay.MuhasebeHesapKKEGId && tnh.thk.tfx.StringEqual(p.SirketKodu, tnh.thk.tfx.company.SirketKodu, "SirketKodu");
         }
 
         internal bool tns(MuhasebeHesapPlani p)
         {
-            return tnh.thk.tfx.StringEqual(p.Kod, detay.MuhasebeKKEGHesabi, "Kod") && tnh.thk.tfx.StringEqual(p.SirketKodu, tnh.thk.tfx.kyo.SirketKodu, "SirketKodu");
+            return tnh.thk.tfx.StringEqual(p.Kod, detay.MuhasebeKKEGHesabi, "Kod") && tnh.thk.tfx.StringEqual(p.SirketKodu, tnh.thk.tfx.company.SirketKodu, "SirketKodu");
         }
     }
 
@@ -511,7 +511,7 @@ public sealed partial class DocumentAccountingProjection
         /// </summary>
         internal bool tnu(MuhasebeHesapPlani p)
         {
-            return tnt.tnh.thk.tfx.StringEqual(p.Kod, KdvHesapKodu, "Kod") && tnt.tnh.thk.tfx.StringEqual(p.SirketKodu, tnt.tnh.thk.tfx.kyo.SirketKodu, "SirketKodu");
+            return tnt.tnh.thk.tfx.StringEqual(p.Kod, KdvHesapKodu, "Kod") && tnt.tnh.thk.tfx.StringEqual(p.SirketKodu, tnt.tnh.thk.tfx.company.SirketKodu, "SirketKodu");
         }
     }
 }
