@@ -4,8 +4,8 @@ using Microsoft.Data.SqlClient;
 
 namespace BrivoVel.Server;
 
-// Calculate and SaveOperation as first written in ChequeReceiptStore.3.cs, for another slip model (bank documents, customer payments);
-// the built copies are Calculate in ChequeReceiptStore.5.cs and SaveOperation in ChequeReceiptStore.Admin.cs.
+// Calculate and SaveOperation as first written in ChequeReceiptStore.CardsAndChecks.cs, for another slip model (bank documents, customer payments);
+// the built copies are Calculate in ChequeReceiptStore.Calculate.cs and SaveOperation in ChequeReceiptStore.Admin.cs.
 internal sealed partial class ChequeReceiptStore
 {
     internal Task<object> Calculate(Application.ChequeReceiptInput input, CancellationToken ct) => Atomic(async () =>
