@@ -142,7 +142,7 @@ internal sealed class LantekNewStore
         return new{id,number,message="Lantek iş teklifi kaydedildi."};
     }
     private Task Audit(SqlTransaction t,int id,string action,string details,CancellationToken ct,bool deleted=false)
-        =>ErpBusinessLog.Write(Db,t,Timeout,C.Company,C.UserId,C.UserName,14,2,id,action,!deleted,ct,deleted,details:details);
+        =>ErpBusinessLog.Write(Db,t,Timeout,C.Company,C.UserId,C.UserName,(short)BusinessProgram.RequestCard,2,id,action,!deleted,ct,deleted,details:details);
     internal async Task<Dictionary<string,object?>> Header(SqlTransaction? t,int id,CancellationToken ct)
     {
         // Only Lantek quotes qualify (Teklif=1, Turu=1, non-empty job ref). The row stays locked
