@@ -18,20 +18,20 @@ internal sealed partial class InvoiceEditorService
     private static string Version(Dictionary<string, object?> header, List<Dictionary<string, object?>> lines, List<Dictionary<string, object?>>? linked = null, InvoiceSettlementState? settlement = null) =>
         Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(JsonSerializer.Serialize(new { header, lines, documentTransaction = linked ?? new(), settlement }))));
 
-    private SqlCommand Command(SqlConnection c, SqlTransaction t, string sql) => new(sql, c, t) { CommandTimeout = aits.CommandTimeoutSeconds };
+    private SqlCommand Command(SqlConnection c, SqlTransaction t, string sql) => new(sql, c, t) { CommandTimeout = settings.CommandTimeoutSeconds };
 
     private Task<List<Dictionary<string, object?>>> Rows(SqlConnection c, SqlTransaction? t, string sql, CancellationToken ct, params (string, object?)[] parameters) =>
-        SqlRowReader.Read(c, t, sql, aits.CommandTimeoutSeconds, ct, parameters);
+        SqlRowReader.Read(c, t, sql, settings.CommandTimeoutSeconds, ct, parameters);
 
     internal async Task<object> Permissions(string kind, CancellationToken ct)
     {
         Program(kind);
         if (Demo) return new { print = true, export = true, add = false, edit = false, delete = false, administration = false, cancel = false, wholesaleSeller = true };
-        await aitp.YukleAsync(ct);
-        var e = await aitq.FindAsync(aitp.AktifKullanici.Id, ct); var user = e ?? throw new ErpAccessDeniedException();
-        await aitq.CustomersAsync(user, aitp.SirketNo, ct, Program(kind));
+        await menu.YukleAsync(ct);
+        var e = await identities.FindAsync(menu.AktifKullanici.Id, ct); var user = e ?? throw new ErpAccessDeniedException();
+        await identities.CustomersAsync(user, menu.SirketNo, ct, Program(kind));
         if (user.Admin) return new { print = true, export = true, add = true, edit = true, delete = true, administration = true, cancel = user.UserName == "Allevik", wholesaleSeller = false };
-        using var c = aitp.SistemBaglantisiOlustur(); await c.OpenAsync(ct);
+        using var c = menu.SistemBaglantisiOlustur(); await c.OpenAsync(ct);
         var row = (await Rows(c, null, "SELECT DigerYetkiFiyatTutarsalAlanlarKapali,FaturaIptalYetkisiVar,FaturaTuccarPlasiyerYetkisi FROM dbo.Kullanicilar WHERE ID=@id", ct, ("@id", user.Id))).Single();
         // When this flag is set the user is refused outright instead of being given all-false
         // permissions.
@@ -72,7 +72,7 @@ internal sealed partial class InvoiceEditorService
     {
         // The list reader is queried with an id filter, so the invoice must be visible under the
         // list's own rules exactly once, and that list must show prices.
-        var page = await aitr.Read(kind, new(1,1,"Tarih",false,null,JsonSerializer.Serialize(new[]{new GridFilter("id","eq",id.ToString())}),null,null,"all",0,"all"), ct);
+        var page = await invoices.Read(kind, new(1,1,"Tarih",false,null,JsonSerializer.Serialize(new[]{new GridFilter("id","eq",id.ToString())}),null,null,"all",0,"all"), ct);
         if (page.Total != 1 || !JsonSerializer.SerializeToElement(page.Capabilities).GetProperty("pricesVisible").GetBoolean()) throw new ErpAccessDeniedException();
     }
 
@@ -167,9 +167,9 @@ internal sealed partial class InvoiceEditorService
         if (search?.Length > 100) throw new ArgumentException("Arama çok uzun.");
         if (Demo) return new { items = new[] { new { id = 1, code = "DEMO-M1", name = "Örnek malzeme", unit = "ADET", vat = 20m, purchaseVat = 100m, priceScale = 5, units = new InvoiceUnit[] { new(1, "ADET", 1), new(2, "KOLİ", 12) } } } };
         // A context program, when given, decides customer access in place of the invoice program.
-        var access = await aitq.CustomersAsync(aitp.AktifKullanici, aitp.SirketNo, ct, contextProgram ?? Program(kind));
-        using var c = aitp.SirketBaglantisiOlustur(); await c.OpenAsync(ct);
-        var rows = await DocumentMaterialLookupReader.Read(c, aitp.SirketNo, access, search ?? "", aits.CommandTimeoutSeconds, ct);
+        var access = await identities.CustomersAsync(menu.AktifKullanici, menu.SirketNo, ct, contextProgram ?? Program(kind));
+        using var c = menu.SirketBaglantisiOlustur(); await c.OpenAsync(ct);
+        var rows = await DocumentMaterialLookupReader.Read(c, menu.SirketNo, access, search ?? "", settings.CommandTimeoutSeconds, ct);
         int priceScale = await PriceScale(c, ct);
         return new { items = rows.Select(r => MaterialView(r, priceScale)) };
     }
@@ -179,9 +179,9 @@ internal sealed partial class InvoiceEditorService
         await AuthorizeLookup(kind, ct, contextProgram);
         if (search?.Length > 100) throw new ArgumentException("Arama çok uzun.");
         if (Demo) return new { items = CustomerLookupReader.Demo() };
-        var access = await aitq.CustomersAsync(aitp.AktifKullanici, aitp.SirketNo, ct, contextProgram ?? Program(kind));
-        using var c = aitp.SirketBaglantisiOlustur(); await c.OpenAsync(ct);
-        var rows = await CustomerLookupReader.Read(c, aitp.SirketNo, access, search ?? "", aits.CommandTimeoutSeconds, ct, false, true, false);
+        var access = await identities.CustomersAsync(menu.AktifKullanici, menu.SirketNo, ct, contextProgram ?? Program(kind));
+        using var c = menu.SirketBaglantisiOlustur(); await c.OpenAsync(ct);
+        var rows = await CustomerLookupReader.Read(c, menu.SirketNo, access, search ?? "", settings.CommandTimeoutSeconds, ct, false, true, false);
         return new { items = rows };
     }
 
@@ -203,9 +203,9 @@ internal sealed partial class InvoiceEditorService
         bool incoming = type == 6;
         if (!Demo)
         {
-            using var system = aitp.SistemBaglantisiOlustur();
+            using var system = menu.SistemBaglantisiOlustur();
             await system.OpenAsync(ct);
-            var row = (await Rows(system, null, "SELECT SatisIadeIslemleriAlimIcındeGorunsun,AlimIadeIslemleriSatisIcındeGorunsun FROM dbo.Sirketler WHERE ID=@id", ct, ("@id", aitp.AktifSirket.Id))).Single();
+            var row = (await Rows(system, null, "SELECT SatisIadeIslemleriAlimIcındeGorunsun,AlimIadeIslemleriSatisIcındeGorunsun FROM dbo.Sirketler WHERE ID=@id", ct, ("@id", menu.AktifSirket.Id))).Single();
             // Type 3 goes to purchases when its flag is set. Type 6 goes to purchases unless its
             // flag is set.
             incoming = type is 3

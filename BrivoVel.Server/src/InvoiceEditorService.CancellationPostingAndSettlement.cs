@@ -23,7 +23,7 @@ internal sealed partial class InvoiceEditorService
         var header = state.Header;
         var warehouses = await Rows(c, t,
             "SELECT * FROM dbo.MalzemeAmbarlari WITH(HOLDLOCK) WHERE ID=@id AND SirketKodu=@company", ct,
-            ("@id", (int)N(header, "AmbarId")), ("@company", aitp.SirketNo));
+            ("@id", (int)N(header, "AmbarId")), ("@company", menu.SirketNo));
         var warehouse = warehouses.SingleOrDefault()
             ?? throw new CardRuleException("Faturanın ambarı bulunamadı.");
         var issues = new List<InvoiceStockIssue>();
@@ -33,7 +33,7 @@ internal sealed partial class InvoiceEditorService
         {
             var materials = await Rows(c, t,
                 "SELECT * FROM dbo.Malzemeler WITH(UPDLOCK,HOLDLOCK) WHERE MalzemeId=@id AND SirketKodu=@company", ct,
-                ("@id", group.Key), ("@company", aitp.SirketNo));
+                ("@id", group.Key), ("@company", menu.SirketNo));
             var material = materials.SingleOrDefault()
                 ?? throw new CardRuleException("Faturanın malzemesi bulunamadı.");
             // When target is 0, a material whose Aktif is false stops the run. A missing or
@@ -131,7 +131,7 @@ internal sealed partial class InvoiceEditorService
         {
             // A positive project id must exist once in the current company. Zero skips the check.
             if (group.Project > 0 && (await Rows(c, t, "SELECT Id FROM dbo.ProjeKodlari WITH(HOLDLOCK) WHERE Id=@id AND SirketKodu=@company",
-                    ct, ("@id", group.Project), ("@company", aitp.SirketNo))).Count != 1)
+                    ct, ("@id", group.Project), ("@company", menu.SirketNo))).Count != 1)
                 throw new ErpAccessDeniedException();
             var movement = CustomerMovement(header, id, now, username);
             movement["ProjeId"] = group.Project;
@@ -146,7 +146,7 @@ internal sealed partial class InvoiceEditorService
             // The original insert time is kept when the header has one.
             movement["KayitTarihi"] = header.GetValueOrDefault("EklemeZamani") ?? now;
             var editor = S(header, "EkleyenKullaniciAdiSoyadi");
-            if (editor.Length == 0) editor = aitp.AktifKullanici.DisplayName;
+            if (editor.Length == 0) editor = menu.AktifKullanici.DisplayName;
             // The suffix is appended only when it is not already there, so repeated restores do
             // not stack it.
             movement["KaydedenKullanici"] = editor.EndsWith(" · Web App", StringComparison.Ordinal)
@@ -192,7 +192,7 @@ internal sealed partial class InvoiceEditorService
                 throw new CardRuleException("Cari hareketin proje/döviz/tür veya özel bağlantıları fatura ile uyuşmuyor.");
         }
         // A plan row from another company is treated as an access breach, not as a rule failure.
-        if (state.Plans.Any(p => S(p, "SirketKodu") != aitp.SirketNo))
+        if (state.Plans.Any(p => S(p, "SirketKodu") != menu.SirketNo))
             throw new ErpAccessDeniedException();
     }
 
@@ -263,7 +263,7 @@ internal sealed partial class InvoiceEditorService
         if (state.Settlement.Input.Mode != "open" && (deleting || state.LegacyRestore is not { ExistingPayment: true }))
             await SqlOwnedRecordGraph.DemandRemovable(c, t, state.Settlement.Rows
                     .Select(r => new OwnedSqlRecord(r.Table, r.Key, (int)N(r.Data, r.Key))).ToArray(),
-                [new OwnedSqlRecord("Belgeler", "BelgeId", (int)N(state.Header, "BelgeId"))], aits.CommandTimeoutSeconds, ct);
+                [new OwnedSqlRecord("Belgeler", "BelgeId", (int)N(state.Header, "BelgeId"))], settings.CommandTimeoutSeconds, ct);
     }
 
     private async Task RemoveCancellationSettlement(
@@ -299,7 +299,7 @@ internal sealed partial class InvoiceEditorService
     private async Task<CancellationPosting?> ReadCancellationPosting(SqlConnection c, SqlTransaction t, InvoiceCancellationState state, CancellationToken ct, int? legacyPartyProjectId = null)
     {
         if (state.LegacyParty is not null) return LegacyPartyPosting(state, legacyPartyProjectId);
-        var log = await Rows(c, t, "SELECT TOP(1) Details FROM dbo.Log WITH(HOLDLOCK) WHERE SirketKodu=@company AND ModuleNo=3 AND ProgramNo=0 AND KayitId=@id AND Header=N'Web App · Fatura iptal etti' ORDER BY ID DESC", ct, ("@company", aitp.SirketNo), ("@id", (int)N(state.Header, "BelgeId")));
+        var log = await Rows(c, t, "SELECT TOP(1) Details FROM dbo.Log WITH(HOLDLOCK) WHERE SirketKodu=@company AND ModuleNo=3 AND ProgramNo=0 AND KayitId=@id AND Header=N'Web App · Fatura iptal etti' ORDER BY ID DESC", ct, ("@company", menu.SirketNo), ("@id", (int)N(state.Header, "BelgeId")));
         var details = log.Count == 1 ? S(log[0], "Details") : "";
         var start = details.LastIndexOf(CancellationPostingTag, StringComparison.Ordinal);
         if (start < 0) return null;

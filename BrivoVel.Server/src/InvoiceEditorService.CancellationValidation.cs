@@ -51,7 +51,7 @@ internal sealed partial class InvoiceEditorService
             // UPDLOCK with HOLDLOCK keeps the matched row, or the empty key range, locked until
             // the transaction ends. A send that starts concurrently cannot slip in between this
             // check and the cancellation. Any row at all refuses the operation.
-            var i = await Rows(c, t, "SELECT TOP(1) ID FROM dbo.WebOutgoingInvoice WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@company AND BelgeId=@id AND Demirbas=0", ct, ("@company", aitp.SirketNo), ("@id", (int)N(header, "BelgeId")));
+            var i = await Rows(c, t, "SELECT TOP(1) ID FROM dbo.WebOutgoingInvoice WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@company AND BelgeId=@id AND Demirbas=0", ct, ("@company", menu.SirketNo), ("@id", (int)N(header, "BelgeId")));
             if (i.Count > 0)
                 throw new CardRuleException("E-belgenin gönderim işlem kaydı var. İmzalama/gönderim veya sonucu belirsiz işlem için önce e-belge gönderim mutabakatı yapılmalıdır.");
         }
@@ -63,7 +63,7 @@ internal sealed partial class InvoiceEditorService
         }
         // TOP(2) is enough to tell one match from several. The same locking holds the range
         // against new drafts.
-        var rows = await Rows(c, t, "SELECT TOP(2) Id,Imzalandi,GibeGonderildi,Earsiv FROM dbo.Efaturalar WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@company AND FaturaNo=@number AND ISNULL(DemirbasBelgeId,0)=0 ORDER BY Id", ct, ("@company", aitp.SirketNo), ("@number", S(header, "No")));
+        var rows = await Rows(c, t, "SELECT TOP(2) Id,Imzalandi,GibeGonderildi,Earsiv FROM dbo.Efaturalar WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@company AND FaturaNo=@number AND ISNULL(DemirbasBelgeId,0)=0 ORDER BY Id", ct, ("@company", menu.SirketNo), ("@number", S(header, "No")));
         // The sent and signed checks run before the count check, so those reasons are reported
         // ahead of the duplicate-match reason.
         if (rows.Any(r => Present(r.GetValueOrDefault("GibeGonderildi"))))
@@ -135,7 +135,7 @@ internal sealed partial class InvoiceEditorService
                 throw new CardRuleException("Cari hareket tutarı/dövizi/kapatma durumu fatura ile uyuşmuyor. Kayıt ilişkileri doğrulanmadan işlem yapılamaz.");
         }
         // A company mismatch is raised as access denied, not as a rule failure.
-        if (S(movement, "SirketKodu") != aitp.SirketNo || S(plan, "SirketKodu") != aitp.SirketNo)
+        if (S(movement, "SirketKodu") != menu.SirketNo || S(plan, "SirketKodu") != menu.SirketNo)
             throw new ErpAccessDeniedException();
         // Every column outside the expected movement's keys, plus ID and the audit fields, must be
         // empty. A filled extra column means a link this check does not understand.
@@ -202,7 +202,7 @@ internal sealed partial class InvoiceEditorService
             var sql = $"SELECT TOP(1) 1 N FROM dbo.{Q(table)} WITH(HOLDLOCK) WHERE {Q(f)} IN({root}){accounting}";
             // Every query receives all four parameters. Contract values default to 0 when
             // state.Contract is null.
-            var rf = await Rows(c,t,sql,ct,("@id",(int)N(state.Header,"BelgeId")),("@company",aitp.SirketNo),("@contractLine",state.Contract?.Line??0),("@contract",state.Contract?.Contract??0));
+            var rf = await Rows(c,t,sql,ct,("@id",(int)N(state.Header,"BelgeId")),("@company",menu.SirketNo),("@contractLine",state.Contract?.Line??0),("@contract",state.Contract?.Contract??0));
             // The first table found with a reference stops the operation and is named in the
             // message.
             if(rf.Count>0) throw new CardRuleException("Faturanın dış bağlantısı var: "+table+". Bağlı kayıtlar çözülmeden iptal/geri alma yapılamaz.");

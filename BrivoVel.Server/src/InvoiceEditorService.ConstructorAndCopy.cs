@@ -21,21 +21,21 @@ internal sealed partial class InvoiceEditorService
 {
     public InvoiceEditorService(FormMenu menu, ErpIdentityService identities, SqlInvoiceReader invoices, ErpDatabaseSettings settings, IConfiguration configuration, DocumentAccountingCodeService? accounting = null, FixedAssetService? fixedAssets = null)
     {
-        aitp = menu;
-        aitq = identities;
-        aitr = invoices;
-        aits = settings;
-        aitt = configuration;
-        aitu = accounting;
-        aitv = fixedAssets;
+        this.menu = menu;
+        this.identities = identities;
+        this.invoices = invoices;
+        this.settings = settings;
+        this.configuration = configuration;
+        this.accounting = accounting;
+        this.fixedAssets = fixedAssets;
     }
-    private readonly ErpIdentityService aitq; private readonly SqlInvoiceReader aitr; private readonly IConfiguration aitt; private readonly DocumentAccountingCodeService? aitu; private readonly FixedAssetService? aitv;
-    private FormMenu session => aitp; private ErpIdentityService identity => aitq; private ErpDatabaseSettings settings => aits; private FormMenu context => aitp; private FormMenu formlar => aitp; private FormMenu erpContext => aitp; private FormMenu env => aitp; private FormMenu _session => aitp; private ErpDatabaseSettings ayar => aits; private ErpIdentityService kimlik => aitq; private ErpIdentityService customerAccessService => aitq; private ErpIdentityService core => aitq; private ErpDatabaseSettings _options => aits; private ErpDatabaseSettings options => aits;
+    private readonly ErpIdentityService identities; private readonly SqlInvoiceReader invoices; private readonly IConfiguration configuration; private readonly DocumentAccountingCodeService? accounting; private readonly FixedAssetService? fixedAssets;
+    private FormMenu session => menu; private ErpIdentityService identity => identities; private FormMenu context => menu; private FormMenu formlar => menu; private FormMenu erpContext => menu; private FormMenu env => menu; private FormMenu _session => menu; private ErpDatabaseSettings ayar => settings; private ErpIdentityService kimlik => identities; private ErpIdentityService customerAccessService => identities; private ErpIdentityService core => identities; private ErpDatabaseSettings _options => settings; private ErpDatabaseSettings options => settings;
 
     /// <summary>
     /// Demo mode applies when the database is not configured or ForceDemo is set.
     /// </summary>
-    private bool Demo => !aits.Configured || aitt.GetValue<bool>("Platform:ForceDemo");
+    private bool Demo => !settings.Configured || configuration.GetValue<bool>("Platform:ForceDemo");
     internal async Task<object> PrepareCopy(string kind, int id, System.Threading.CancellationToken ct, int? targetType = null)
     {
         if (id <= 0) throw new ArgumentException("Kopyalanacak fatura seçin.");
@@ -43,7 +43,7 @@ internal sealed partial class InvoiceEditorService
         if (Demo) throw new CardRuleException("Örnek ortamda fatura kopyalanmaz.", 409);
         await Scope(kind, id, ct);
         InvoiceLifecycleSourceRules.Verify();
-        using var c = aitp.SirketBaglantisiOlustur(); await c.OpenAsync(ct);
+        using var c = menu.SirketBaglantisiOlustur(); await c.OpenAsync(ct);
         // Serializable isolation together with HOLDLOCK on the reads keeps every row read here
         // unchanged until the commit. Nothing is written, so the commit only releases those locks.
         using var t = c.BeginTransaction(IsolationLevel.Serializable);
@@ -68,7 +68,7 @@ internal sealed partial class InvoiceEditorService
         }
         // Every line must belong to the active company and have the header's type. Any mismatch is
         // reported as access denied, not as a rule error.
-        if (state.Lines.Any(l => S(l, "SirketKodu") != aitp.SirketNo || N(l, "Turu") != type))
+        if (state.Lines.Any(l => S(l, "SirketKodu") != menu.SirketNo || N(l, "Turu") != type))
             throw new ErpAccessDeniedException();
         await ValidateDocumentList(kind, type, ct, false);
         // The copy starts as state 0, with e-invoice status, accounting, cancellation, control,
@@ -122,15 +122,15 @@ internal sealed partial class InvoiceEditorService
         var materials = await Rows(c, t, """
             SELECT m.* FROM dbo.Malzemeler m WITH(HOLDLOCK)
             WHERE m.SirketKodu=@company AND m.MalzemeId IN(SELECT MalzemeId FROM dbo.BelgeDetaylari WHERE BelgeId=@id AND Turu<10)
-            """, ct, [("@company", aitp.SirketNo), ("@id", id)]);
+            """, ct, [("@company", menu.SirketNo), ("@id", id)]);
         // Material rows must match the distinct MalzemeId values on the lines one to one. A
         // material outside the active company lowers the count and is treated as access denied.
         if (materials.Count != state.Lines.Select(l => N(l, "MalzemeId")).Distinct().Count())
             throw new ErpAccessDeniedException();
-        var access = await aitq.CustomersAsync(aitp.AktifKullanici, aitp.SirketNo, ct, Program(kind));
+        var access = await identities.CustomersAsync(menu.AktifKullanici, menu.SirketNo, ct, Program(kind));
         if (materials.Any(m => !RecordInScope(access, m))) throw new ErpAccessDeniedException();
         var customerRows = await Rows(c, t, """SELECT CariId id,Kodu code,Adi name FROM dbo.Cariler WITH(HOLDLOCK) WHERE CariId=@id AND SirketKodu=@company""",
-            ct, [("@id", (int)N(h, "CariId")), ("@company", aitp.SirketNo)]);
+            ct, [("@id", (int)N(h, "CariId")), ("@company", menu.SirketNo)]);
         var customer = customerRows.SingleOrDefault() ?? throw new ErpAccessDeniedException();
         data["lines"] = JsonSerializer.SerializeToNode(copyLines, ErpDecimalJson.Api);
         data["customer"] = JsonSerializer.SerializeToNode(customer);
@@ -139,7 +139,7 @@ internal sealed partial class InvoiceEditorService
         data["transport"] = JsonSerializer.SerializeToNode(await TransportOptions(c, h, ct, t));
         // Inactive salespersons are left out, except the one already on the source invoice, so
         // that choice stays valid.
-        data["salespersons"] = JsonSerializer.SerializeToNode(await Rows(c, t, "SELECT PlasiyerId id,Kodu code,Adi name FROM dbo.Plasiyer WITH(HOLDLOCK) WHERE SirketKodu=@company AND (ISNULL(Aktif,1)=1 OR PlasiyerId=@current) ORDER BY Kodu", ct, [("@company", aitp.SirketNo), ("@current", (int)N(h, "PlasiyerId"))]));
+        data["salespersons"] = JsonSerializer.SerializeToNode(await Rows(c, t, "SELECT PlasiyerId id,Kodu code,Adi name FROM dbo.Plasiyer WITH(HOLDLOCK) WHERE SirketKodu=@company AND (ISNULL(Aktif,1)=1 OR PlasiyerId=@current) ORDER BY Kodu", ct, [("@company", menu.SirketNo), ("@current", (int)N(h, "PlasiyerId"))]));
         data["copySource"] = JsonSerializer.SerializeToNode(new { id, no = S(h, "No") });
         data["other"]!["fields"] = JsonSerializer.SerializeToNode(OtherFields.ToDictionary(k => k, k => h.GetValueOrDefault(k)))!;
         var electronic = new InvoiceElectronicInfo((int)N(h, "EfaturaSenaryo"), (int)N(h, "EFaturaTipi"), Present(h.GetValueOrDefault("EarsivInternetSatis")), S(h, "EfaturaOdemeKodu"), Present(h.GetValueOrDefault("KdvMuafiyetVar")), S(h, "KdvMuafiyetKodu"), S(h, "OzelMatrahMuafiyetKodu"), S(h, "IhracKayitMuafiyetKodu"), S(h, "IadeFaturaNo"), h.GetValueOrDefault("IadeFaturaTarihi") as DateTime?);
@@ -148,9 +148,9 @@ internal sealed partial class InvoiceEditorService
         // Dinamik numarada kopya artışının kapatıldığı o anki şirket ayarı işlemi yapan
         // istemcide birikmiş değer önbelleği olarak değil, aynı firmanın canlı Sirketler
         // ilgili kaydından okunur; kaynak kimliği, şablon değeri ve sırası bu cevabı değiştirmez.
-        using var s = aitp.SistemBaglantisiOlustur(); await s.OpenAsync(ct);
+        using var s = menu.SistemBaglantisiOlustur(); await s.OpenAsync(ct);
         // Single throws unless exactly one company row exists.
-        var currentCompany = (await Rows(s, null, "SELECT DinamikNumaraSablonuKopyalamaliArttirimDevreDisi FROM dbo.Sirketler WHERE ID=@id", ct, [("@id", aitp.AktifSirket.Id)])).Single();
+        var currentCompany = (await Rows(s, null, "SELECT DinamikNumaraSablonuKopyalamaliArttirimDevreDisi FROM dbo.Sirketler WHERE ID=@id", ct, [("@id", menu.AktifSirket.Id)])).Single();
         var dynamicOnSource = h.GetValueOrDefault("DinamikNumaraSablonuId") is not null && h.GetValueOrDefault("DinamikNumaraSablonuId") is not DBNull;
         // Numbering data is sent only for a same-type copy. Increment is disabled when the source
         // has a template and either its id is 0 or less or the company setting is present.

@@ -24,10 +24,10 @@ internal sealed partial class InvoiceEditorService
             await AuthorizeContext(itemKind,input.Action,ct);
             await Scope(itemKind,item.Id,ct);
         }
-        await using SqlConnection connection=aitp.SirketBaglantisiOlustur(); await connection.OpenAsync(ct);
+        await using SqlConnection connection=menu.SirketBaglantisiOlustur(); await connection.OpenAsync(ct);
         // The company row is read on the system connection, outside the company transaction.
-        await using SqlTransaction transaction=connection.BeginTransaction(IsolationLevel.Serializable); await using SqlConnection system=aitp.SistemBaglantisiOlustur(); await system.OpenAsync(ct);
-        var company=(await Rows(system,null,"SELECT * FROM dbo.Sirketler WHERE ID=@id",ct,("@id",aitp.AktifSirket.Id))).Single();
+        await using SqlTransaction transaction=connection.BeginTransaction(IsolationLevel.Serializable); await using SqlConnection system=menu.SistemBaglantisiOlustur(); await system.OpenAsync(ct);
+        var company=(await Rows(system,null,"SELECT * FROM dbo.Sirketler WHERE ID=@id",ct,("@id",menu.AktifSirket.Id))).Single();
         List<object> results=new(); List<object> skipped=new();
         // Items are handled in ascending Id order so that concurrent requests take row locks in
         // the same order under the serializable transaction.
@@ -37,7 +37,7 @@ internal sealed partial class InvoiceEditorService
             await ValidateInvoiceSnapshotScope(connection,transaction,item.Kind??kind,h,ct);
             if(input.Action is "line-count" or "first-project"||input.Action=="renumber")
             {
-                if(state.Lines.Any(l=>S(l,"SirketKodu")!=aitp.SirketNo)||state.Movements.Any(m=>S(m,"SirketKodu")!=aitp.SirketNo)) throw new ErpAccessDeniedException();
+                if(state.Lines.Any(l=>S(l,"SirketKodu")!=menu.SirketNo)||state.Movements.Any(m=>S(m,"SirketKodu")!=menu.SirketNo)) throw new ErpAccessDeniedException();
             }
             // The version is recomputed inside the transaction. A mismatch means the confirmation
             // the user gave no longer matches the stored invoice or its linked records.
@@ -45,14 +45,14 @@ internal sealed partial class InvoiceEditorService
             object rawDate=h.GetValueOrDefault("Tarih"); if(rawDate is not DateTime invoiceDate) throw new CardRuleException("Fatura tarihi geçersiz.",409);
             // Maintenance, first-project and line-count skip the document date lock. All other
             // actions require the invoice date to be open.
-            if(!MaintenanceAction(input.Action)&&input.Action is not "first-project" and not "line-count") await ErpDocumentDateLock.Demand(connection,transaction,aitp.SirketNo,3,invoiceDate,"Fatura",aits.CommandTimeoutSeconds,ct);
+            if(!MaintenanceAction(input.Action)&&input.Action is not "first-project" and not "line-count") await ErpDocumentDateLock.Demand(connection,transaction,menu.SirketNo,3,invoiceDate,"Fatura",settings.CommandTimeoutSeconds,ct);
             // Post-selected skips posted or cancelled invoices instead of failing. Single post
             // actions throw for the same conditions below.
             if(input.Action=="post-selected"&&(HasPosting(h)||N(h,"Durumu")==1m)) {skipped.Add(new{id=item.Id,no=S(h,"No"),reason=HasPosting(h)?"Muhasebeleşmiş":"İptal edilmiş"});continue;}
             // This starts as the current voucher id and is replaced by the new voucher after
             // posting, so the log's "last voucher" reflects the result.
-            int oldVoucher=(int)N(h,"MuhasebeFisId"); DateTime now=DateTime.Now; string performer=aitp.AktifKullanici.DisplayName+" · Web App";
-            Dictionary<string,object?> values=new(){["DuzeltmeZamani"]=now,["DuzeltenKullaniciId"]=aitp.AktifKullanici.Id,["DuzeltenKullaniciAdiSoyadi"]=performer};
+            int oldVoucher=(int)N(h,"MuhasebeFisId"); DateTime now=DateTime.Now; string performer=menu.AktifKullanici.DisplayName+" · Web App";
+            Dictionary<string,object?> values=new(){["DuzeltmeZamani"]=now,["DuzeltenKullaniciId"]=menu.AktifKullanici.Id,["DuzeltenKullaniciAdiSoyadi"]=performer};
             if(input.Action is "line-count" or "first-project")
             {
                 // Only lines whose Turu equals the header's Turu are counted.
@@ -62,7 +62,7 @@ internal sealed partial class InvoiceEditorService
                     // UPDLOCK with HOLDLOCK keeps the chosen detail row locked until commit. The
                     // lowest-ID line with a project wins.
                     var first=(await Rows(connection,transaction,"SELECT TOP(1) ProjeId,SirketKodu FROM dbo.BelgeDetaylari WITH(UPDLOCK,HOLDLOCK) WHERE BelgeId=@id AND ProjeId IS NOT NULL ORDER BY ID",ct,("@id",item.Id))).SingleOrDefault();
-                    if(first!=null&&S(first,"SirketKodu")!=aitp.SirketNo) throw new ErpAccessDeniedException();
+                    if(first!=null&&S(first,"SirketKodu")!=menu.SirketNo) throw new ErpAccessDeniedException();
                     if(first==null){skipped.Add(new{id=item.Id,no=S(h,"No"),reason="Proje tanımlı kalem yok"});continue;}
                     values["IlkProjeId"]=first["ProjeId"];
                 }
@@ -78,15 +78,15 @@ internal sealed partial class InvoiceEditorService
                 if(HasPosting(h)) throw new CardRuleException("Fatura zaten muhasebeleşmiş: "+S(h,"No"),409);
                 if(N(h,"Durumu")!=0) throw new CardRuleException("İptal edilmiş fatura muhasebeleştirilemez.",409);
                 if(Present(h.GetValueOrDefault("GizliBelge"))&&!Present(company.GetValueOrDefault("GizliBelgeMuhasebelestirilsin"))) throw new CardRuleException("Şirket ayarına göre gizli belge muhasebeleştirilemez.",409);
-                if(aitu==null) throw new CardRuleException("Fatura muhasebeleştirme servisi yapılandırılmamış.",409);
-                CustomerAccess customers=await aitq.CustomersAsync(aitp.AktifKullanici,aitp.SirketNo,ct,Program(kind)); BankContext ctx=new(aitp.SirketNo,aitp.AktifSirket.Id,aitp.AktifKullanici.Id,aitp.AktifKullanici.DisplayName,customers);
+                if(accounting==null) throw new CardRuleException("Fatura muhasebeleştirme servisi yapılandırılmamış.",409);
+                CustomerAccess customers=await identities.CustomersAsync(menu.AktifKullanici,menu.SirketNo,ct,Program(kind)); BankContext ctx=new(menu.SirketNo,menu.AktifSirket.Id,menu.AktifKullanici.Id,menu.AktifKullanici.DisplayName,customers);
                 if(input.Action=="post-after-save")
                 {
                     if(!Present(company.GetValueOrDefault("MuhasebelestirmeAnlikYapilsin"))||Present(h.GetValueOrDefault("GizliBelge"))) throw new CardRuleException("Kayıt sonrası muhasebeleştirme koşulları değişti.",409);
                     // On a warning the item is reported without any header update or log entry.
-                    var posted=await aitu.PostInvoiceOnSave(connection,transaction,ctx,item.Id,company,ct); if(posted.Warning!=null) {results.Add(new{id=item.Id,warning=posted.Warning});continue;} else oldVoucher=posted.VoucherId!.Value;
+                    var posted=await accounting.PostInvoiceOnSave(connection,transaction,ctx,item.Id,company,ct); if(posted.Warning!=null) {results.Add(new{id=item.Id,warning=posted.Warning});continue;} else oldVoucher=posted.VoucherId!.Value;
                 }
-                else oldVoucher=await aitu.PostInvoice(connection,transaction,ctx,item.Id,company,ct);
+                else oldVoucher=await accounting.PostInvoice(connection,transaction,ctx,item.Id,company,ct);
             }
             else if(input.Action=="mark")
             {
@@ -103,7 +103,7 @@ internal sealed partial class InvoiceEditorService
             }
             else await ApplyTrader(connection,transaction,state,input,company,values,ct);
             await Write(connection,transaction,"Belgeler","BelgeId",item.Id,MaintenanceAction(input.Action)?(Dictionary<string,object?>)InvoiceEfPrecision.Prepare("Belgeler",values):values,ct);
-            await Write(connection,transaction,"Log","ID",0,new Dictionary<string,object?>{["Tarih"]=now,["Header"]=$"Web App · Fatura sağ menü · {input.Action}",["Details"]=$"Web App · Fatura No: {S(h,"No")} · İşlem: {input.Action} · Önceki muhasebe fişi: {N(h,"MuhasebeFisId")} · Son muhasebe fişi: {(input.Action=="unlink"?0:oldVoucher)}"+(input.Action=="unlink"?" · Muhasebe fişi korunarak fatura bağlantısı kaldırıldı.":""),["KullaniciId"]=aitp.AktifKullanici.Id,["KullaniciAdiSoyadi"]=performer,["ModuleNo"]=3,["ProgramNo"]=0,["KayitId"]=item.Id,["SirketKodu"]=aitp.SirketNo,["Ekleme"]=false,["Degistirme"]=true,["Silme"]=false,["OncekiHaliHtml"]=RecordAuditHtml.Create("Fatura sağ menü · "+input.Action,h,state.Lines,aitp.SirketNo,performer)},ct);
+            await Write(connection,transaction,"Log","ID",0,new Dictionary<string,object?>{["Tarih"]=now,["Header"]=$"Web App · Fatura sağ menü · {input.Action}",["Details"]=$"Web App · Fatura No: {S(h,"No")} · İşlem: {input.Action} · Önceki muhasebe fişi: {N(h,"MuhasebeFisId")} · Son muhasebe fişi: {(input.Action=="unlink"?0:oldVoucher)}"+(input.Action=="unlink"?" · Muhasebe fişi korunarak fatura bağlantısı kaldırıldı.":""),["KullaniciId"]=menu.AktifKullanici.Id,["KullaniciAdiSoyadi"]=performer,["ModuleNo"]=3,["ProgramNo"]=0,["KayitId"]=item.Id,["SirketKodu"]=menu.SirketNo,["Ekleme"]=false,["Degistirme"]=true,["Silme"]=false,["OncekiHaliHtml"]=RecordAuditHtml.Create("Fatura sağ menü · "+input.Action,h,state.Lines,menu.SirketNo,performer)},ct);
             results.Add(new{id=item.Id,voucherId=oldVoucher});
         }
         // Nothing is committed until every item succeeds. Any exception, including a version

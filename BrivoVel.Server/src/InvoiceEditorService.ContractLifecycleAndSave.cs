@@ -71,23 +71,23 @@ namespace BrivoVel.Server;
             if (contract <= 0 && line <= 0) return null;
             if (contract <= 0 || line <= 0)
                 throw new CardRuleException("Faturanın satış sözleşmesi/kalem bağlantısı eksik. Bağlı kayıtlar değiştirilmedi.");
-            ErpIdentity identity = await aitq!.FindAsync(aitp!.AktifKullanici.Id, ct)
+            ErpIdentity identity = await identities!.FindAsync(menu!.AktifKullanici.Id, ct)
                 ?? throw new ErpAccessDeniedException();
             CustomerAccess scope = allowed
-                ?? await aitq.CustomerScopeAsync(identity, aitp.SirketNo, ct);
+                ?? await identities.CustomerScopeAsync(identity, menu.SirketNo, ct);
             // HOLDLOCK keeps the contract, line and customer rows locked until the transaction
             // ends, so they cannot change before the debt row is written.
             var links = await Rows(connection, transaction,
                 "SELECT s.Id ContractId,s.CariId CustomerId,d.Id LineId FROM dbo.SatisSozlesmeleri s WITH(HOLDLOCK) JOIN dbo.SatisSozlesmeDetaylari d WITH(HOLDLOCK) ON d.SozlesmeId=s.Id WHERE s.Id=@contract AND d.Id=@line AND s.SirketKodu=@company",
                 ct,
-                 new("@contract", contract), new("@line", line), new("@company", aitp.SirketNo));
+                 new("@contract", contract), new("@line", line), new("@company", menu.SirketNo));
             Dictionary<string, object?> link = links.SingleOrDefault()
                 ?? throw new CardRuleException("Faturanın satış sözleşmesi bağlantısı bu şirkette doğrulanamadı. Bağlı kayıtlar değiştirilmedi.");
-            using SqlCommand query = new() { Connection = connection, Transaction = transaction, CommandTimeout = aits!.CommandTimeoutSeconds };
+            using SqlCommand query = new() { Connection = connection, Transaction = transaction, CommandTimeout = settings!.CommandTimeoutSeconds };
             string customerWhere = SqlAccessScope.Customer(query, scope, "c");
             query.CommandText = $"SELECT c.CariId FROM dbo.Cariler c WITH(HOLDLOCK) WHERE c.CariId=@customer AND c.SirketKodu=@company AND {customerWhere}";
             query.Parameters.AddWithValue("@customer", (int)N(link, "CustomerId"));
-            query.Parameters.AddWithValue("@company", aitp.SirketNo);
+            query.Parameters.AddWithValue("@company", menu.SirketNo);
             var visible = await SqlRowReader.Read(query, ct);
             // A customer outside the user's scope reports access denied rather than a rule error,
             // so the record's existence is not revealed.
@@ -166,7 +166,7 @@ namespace BrivoVel.Server;
 
         private Task<int> Write(SqlConnection c, SqlTransaction? t, string table, string key, int id,
             Dictionary<string, object?> values, CancellationToken ct)
-            => SqlRecordWriter.Write(c, t, table, key, id, values, aits!.CommandTimeoutSeconds, ct);
+            => SqlRecordWriter.Write(c, t, table, key, id, values, settings!.CommandTimeoutSeconds, ct);
 
         internal async Task<bool> ConfirmedSentCancellation(
             SqlConnection c, SqlTransaction? t,
@@ -183,7 +183,7 @@ namespace BrivoVel.Server;
             if (!schema.Any(r => S(r, "name") == "Efaturalar")) return false;
             // Asset documents are excluded. Exactly one locked row must match, and it must be both
             // sent and cancelled.
-            var rows = await Rows(c, t, "SELECT Id,Earsiv,GibeGonderildi,Iptal FROM dbo.Efaturalar WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@company AND FaturaNo=@number AND ISNULL(DemirbasBelgeId,0)=0", ct, new("@company", aitp!.SirketNo), new("@number", S(header, "No")));
+            var rows = await Rows(c, t, "SELECT Id,Earsiv,GibeGonderildi,Iptal FROM dbo.Efaturalar WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@company AND FaturaNo=@number AND ISNULL(DemirbasBelgeId,0)=0", ct, new("@company", menu!.SirketNo), new("@number", S(header, "No")));
             if (rows.Count != 1 || !Present(rows[0].GetValueOrDefault("GibeGonderildi")) || !Present(rows[0].GetValueOrDefault("Iptal")))
                 return false;
             bool electronicTarget = Present(header.GetValueOrDefault("Earsivfatura"));
@@ -194,13 +194,13 @@ namespace BrivoVel.Server;
                 || Present(rows[0].GetValueOrDefault("Earsiv")) != electronicTarget)
                 throw new CardRuleException("İptal edilen e-belgenin türü mali faturayla uyuşmuyor.");
             // The permission code checked depends on whether the target is e-archive.
-            await aitq!.CustomersAsync(aitp.AktifKullanici, aitp.SirketNo, ct,
+            await identities!.CustomersAsync(menu.AktifKullanici, menu.SirketNo, ct,
                 electronicTarget ? "16-2-1" : "16-1-2");
             if (schema.Any(r => S(r, "name") == "WebOutgoingInvoice"))
             {
                 // A send that is still active or has an unknown result blocks confirmation until
                 // it is reconciled.
-                var pending = await Rows(c, t, "SELECT ID FROM dbo.WebOutgoingInvoice WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@company AND BelgeId=@id AND Demirbas=0 AND State IN('Pending','Ready','Unknown','Signed')", ct, new("@company", aitp.SirketNo), new("@id", (int)N(header, "BelgeId")));
+                var pending = await Rows(c, t, "SELECT ID FROM dbo.WebOutgoingInvoice WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@company AND BelgeId=@id AND Demirbas=0 AND State IN('Pending','Ready','Unknown','Signed')", ct, new("@company", menu.SirketNo), new("@id", (int)N(header, "BelgeId")));
                 if (pending.Count > 0)
                     throw new CardRuleException("Aktif veya sonucu belirsiz e-belge gönderimi var; önce gönderim mutabakatı yapılmalıdır.");
             }

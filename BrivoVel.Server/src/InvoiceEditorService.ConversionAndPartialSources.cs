@@ -65,7 +65,7 @@ internal sealed partial class InvoiceEditorService
             if (!seen.Add(materialId)) continue;
             var material = (await Rows(c, t,
                 "SELECT * FROM dbo.Malzemeler WHERE MalzemeId=@id AND SirketKodu=@company",
-                ct, ("@id", materialId), ("@company", aitp.SirketNo))).Single();
+                ct, ("@id", materialId), ("@company", menu.SirketNo))).Single();
             materials.Add(MaterialView(material, await ErpPricePrecision.Read(c, "BelgeDetaylari", ct, t)));
         }
         // A draft with no transferable lines is refused.
@@ -74,7 +74,7 @@ internal sealed partial class InvoiceEditorService
         data["materials"] = JsonSerializer.SerializeToNode(materials, ErpDecimalJson.Api);
         data["customer"] = JsonSerializer.SerializeToNode((await Rows(c, t,
                 "SELECT CariId id,Kodu code,Adi name FROM dbo.Cariler WHERE CariId=@id AND SirketKodu=@company",
-                ct, ("@id", (int)N(h, "CariId")), ("@company", aitp.SirketNo))).SingleOrDefault());
+                ct, ("@id", (int)N(h, "CariId")), ("@company", menu.SirketNo))).SingleOrDefault());
         // A quote header in local currency takes its currency from the first foreign line. The
         // rate is copied only when it is positive.
         if (fromQuote && N(h, "DovizTuru") <= 1)
@@ -98,9 +98,9 @@ internal sealed partial class InvoiceEditorService
             foreach (var (field, targetKind) in new[] { ("IhracatId", "exports"), ("IthalatId", "imports") })
             {
                 if (N(link, field) <= 0 || data["other"]?["labels"] is not JsonObject labels) continue;
-                var access = await aitq.CustomersAsync(aitp.AktifKullanici, aitp.SirketNo, ct, Program(kind));
+                var access = await identities.CustomersAsync(menu.AktifKullanici, menu.SirketNo, ct, Program(kind));
                 var row = (await ForeignTradeReferenceReader.Read(
-                    c, t, aits.CommandTimeoutSeconds, aitp.SirketNo,
+                    c, t, settings.CommandTimeoutSeconds, menu.SirketNo,
                     access, targetKind, "", (int)N(link, field), ct)).SingleOrDefault()
                     ?? throw new ErpAccessDeniedException();
                 labels[field] = S(row, "code") + " · " + S(row, "name");
@@ -126,7 +126,7 @@ internal sealed partial class InvoiceEditorService
         string kind, CancellationToken ct)
     {
         var labels = new Dictionary<string, string>();
-        var access = await aitq.CustomersAsync(aitp.AktifKullanici, aitp.SirketNo, ct, Program(kind));
+        var access = await identities.CustomersAsync(menu.AktifKullanici, menu.SirketNo, ct, Program(kind));
         // Both trade references are read inside one repeatable-read transaction.
         using (var transaction = c.BeginTransaction(System.Data.IsolationLevel.RepeatableRead))
         {
@@ -135,7 +135,7 @@ internal sealed partial class InvoiceEditorService
                 int id = (int)N(header, field);
                 if (id <= 0) continue;
                 var row = await ForeignTradeReferenceReader.Read(
-                    c, transaction, aits.CommandTimeoutSeconds, aitp.SirketNo, access, targetKind, "", id, ct);
+                    c, transaction, settings.CommandTimeoutSeconds, menu.SirketNo, access, targetKind, "", id, ct);
                 labels[field] = row.Count == 1 ? S(row[0], "code") + " · " + S(row[0], "name")
                     : "Mevcut bağlantıya erişilemiyor";
             }
@@ -153,12 +153,12 @@ internal sealed partial class InvoiceEditorService
             // Table and column names come only from the fixed list above. Only the id and the
             // company are parameters.
             var row = (await Rows(c, null, $"SELECT [{name}] name FROM dbo.[{table}] WHERE [{key}]=@id AND SirketKodu=@company",
-                ct, ("@id", id), ("@company", aitp.SirketNo))).SingleOrDefault();
+                ct, ("@id", id), ("@company", menu.SirketNo))).SingleOrDefault();
             labels[field] = row is null ? "Bağlı kayıt bulunamadı (" + id + ")" : S(row, "name");
         }
         var consignments = new List<object>();
         // Consignments must belong to this company and be inside the customer scope.
-        foreach (var dispatch in linked.Where(r => Present(r.GetValueOrDefault("EmanetSevki")) && S(r, "SirketKodu") == aitp.SirketNo && RecordInScope(access, r)))
+        foreach (var dispatch in linked.Where(r => Present(r.GetValueOrDefault("EmanetSevki")) && S(r, "SirketKodu") == menu.SirketNo && RecordInScope(access, r)))
         {
             int type = (int)N(dispatch, "Turu");
             consignments.Add(new
@@ -185,8 +185,8 @@ internal sealed partial class InvoiceEditorService
         // Demo mode returns unrestricted access with empty lists.
         if (Demo) return new CustomerAccess(true, [], [], []);
         // This result is discarded; only the next call decides the returned access.
-        await aitq.CustomersAsync(aitp.AktifKullanici, aitp.SirketNo, ct, "2-2-2");
-        return await aitq.CustomersAsync(aitp.AktifKullanici, aitp.SirketNo, ct, PartialDispatchProgram);
+        await identities.CustomersAsync(menu.AktifKullanici, menu.SirketNo, ct, "2-2-2");
+        return await identities.CustomersAsync(menu.AktifKullanici, menu.SirketNo, ct, PartialDispatchProgram);
     }
     internal async Task<object> PartialDispatchCustomers(string? search, CancellationToken ct)
     {
@@ -195,10 +195,10 @@ internal sealed partial class InvoiceEditorService
         // first.
         if (search?.Length > 100) throw new ArgumentException("Arama çok uzun.");
         if (Demo) return new { data = CustomerLookupReader.Demo() };
-        using var c = aitp.SirketBaglantisiOlustur();
+        using var c = menu.SirketBaglantisiOlustur();
         await c.OpenAsync(ct);
-        var rows = await CustomerLookupReader.Read(c, aitp.SirketNo, access, search ?? "",
-            aits.CommandTimeoutSeconds, ct, false, true, false);
+        var rows = await CustomerLookupReader.Read(c, menu.SirketNo, access, search ?? "",
+            settings.CommandTimeoutSeconds, ct, false, true, false);
         return new { data = rows };
     }
     static void PartialDates(int customer, DateTime start, DateTime end)
@@ -216,16 +216,16 @@ internal sealed partial class InvoiceEditorService
         // stay fixed until that transaction ends. Without a transaction this is a plain read.
         string hint = t is null ? "" : " WITH(UPDLOCK,HOLDLOCK)";
         var customerRow = (await Rows(c, t, "SELECT * FROM dbo.Cariler" + hint + " WHERE CariId=@customer "
-            + "AND SirketKodu=@company AND Aktif=1", ct, ("@customer", customer), ("@company", aitp.SirketNo))).SingleOrDefault();
+            + "AND SirketKodu=@company AND Aktif=1", ct, ("@customer", customer), ("@company", menu.SirketNo))).SingleOrDefault();
         if (customerRow is null || !RecordInScope(access, customerRow)
             || access.HiddenTypes.Contains((short)N(customerRow, "Turu"))) throw new ErpAccessDeniedException();
         var headers = await Rows(c, t, "SELECT * FROM dbo.MalzemeFisleri" + hint + " WHERE SirketKodu=@company AND CariId=@customer AND Turu=18 "
             + "AND Id IN(SELECT BelgeId FROM dbo.BelgeDetaylari" + hint + " WHERE SirketKodu=@company "
             + "AND CariHesapId=@customer AND Turu=18 AND GirisCikisKodu<>0 AND Tarih>=@start AND Tarih<@end) ORDER BY Id",
-            ct, ("@company", aitp.SirketNo), ("@customer", customer), ("@start", start.Date), ("@end", end.Date.AddDays(1)));
+            ct, ("@company", menu.SirketNo), ("@customer", customer), ("@start", start.Date), ("@end", end.Date.AddDays(1)));
         var lines = await Rows(c, t, "SELECT * FROM dbo.BelgeDetaylari" + hint + " WHERE SirketKodu=@company "
             + "AND CariHesapId=@customer AND Turu=18 AND GirisCikisKodu<>0 AND Tarih>=@start AND Tarih<@end ORDER BY Tarih,ID",
-            ct, ("@company", aitp.SirketNo), ("@customer", customer), ("@start", start.Date), ("@end", end.Date.AddDays(1)));
+            ct, ("@company", menu.SirketNo), ("@customer", customer), ("@start", start.Date), ("@end", end.Date.AddDays(1)));
         var result = new List<PartialDispatchSnapshot>();
         foreach (var line in lines)
         {

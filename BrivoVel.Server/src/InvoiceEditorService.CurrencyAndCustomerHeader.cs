@@ -74,15 +74,15 @@ internal sealed partial class InvoiceEditorService
         if (currency <= 0 || date.Year is < 1900 or >= 9999) throw new ArgumentException("Döviz türü veya tarih geçersiz.");
         // Demo mode gives 1 for the local currency and 0 for every other type.
         if (Demo) return new { ExchangeRate = currency == 1 ? 1m : 0m };
-        using var connection = aitp.SirketBaglantisiOlustur();
+        using var connection = menu.SirketBaglantisiOlustur();
         await connection.OpenAsync(cancellation);
-        using var system = aitp.SistemBaglantisiOlustur();
+        using var system = menu.SistemBaglantisiOlustur();
         await system.OpenAsync(cancellation);
         var company = (await Rows(system, null, "SELECT * FROM dbo.Sirketler WHERE ID=@id", cancellation,
-            ("@id", aitp.AktifSirket.Id))).Single();
+            ("@id", menu.AktifSirket.Id))).Single();
         // Any kind other than "purchases" reads the sales defaults.
-        var source = await DocumentCurrencyDefaults.Read(connection, null, aitp.SirketNo, company,
-            kind == "purchases" ? "purchases" : "sales", date, aits.CommandTimeoutSeconds, cancellation, currency);
+        var source = await DocumentCurrencyDefaults.Read(connection, null, menu.SirketNo, company,
+            kind == "purchases" ? "purchases" : "sales", date, settings.CommandTimeoutSeconds, cancellation, currency);
         return new { ExchangeRate = source.Rate };
     }
     /// <summary>
@@ -95,7 +95,7 @@ internal sealed partial class InvoiceEditorService
         var sales = InvoiceDocumentTypes.Sales((int)N(header, "Turu"));
         return new Dictionary<string, object>
         {
-            ["SirketKodu"] = aitp.SirketNo,
+            ["SirketKodu"] = menu.SirketNo,
             ["BolumKodu"] = S(header, "BolumKodu"),
             ["Tarih"] = header["Tarih"],
             ["Vade"] = header["Vade"],
@@ -135,7 +135,7 @@ internal sealed partial class InvoiceEditorService
         ["DovizTuru"] = 1,
         ["DovizTutari"] = total,
         ["IslemTarihi"] = header["Tarih"],
-        ["SirketKodu"] = aitp.SirketNo,
+        ["SirketKodu"] = menu.SirketNo,
         ["Tutar"] = total,
         ["Vade"] = header["Vade"],
         ["OdemeId"] = 0,
@@ -169,12 +169,12 @@ internal sealed partial class InvoiceEditorService
             ShippingBranches = DemoCustomerBranches.InvoiceBranches(customerId),
             Aging = Array.Empty<CustomerAgingLine>()
         };
-        using var connection = aitp.SirketBaglantisiOlustur();
+        using var connection = menu.SirketBaglantisiOlustur();
         await connection.OpenAsync(cancellation);
-        var access = await aitq.CustomersAsync(aitp.AktifKullanici, aitp.SirketNo, cancellation, contextProgram ?? Program(kind));
+        var access = await identities.CustomersAsync(menu.AktifKullanici, menu.SirketNo, cancellation, contextProgram ?? Program(kind));
         var card = (await Rows(connection, null,
                 "SELECT * FROM dbo.Cariler WHERE CariId=@id AND SirketKodu=@company", cancellation,
-                ("@id", customerId), ("@company", aitp.SirketNo))).SingleOrDefault() ?? throw new ErpAccessDeniedException();
+                ("@id", customerId), ("@company", menu.SirketNo))).SingleOrDefault() ?? throw new ErpAccessDeniedException();
         // For restricted users, an empty department or authority code does not limit access, but a
         // hidden card type always blocks it.
         if (!access.Unrestricted &&
@@ -182,14 +182,14 @@ internal sealed partial class InvoiceEditorService
              !string.IsNullOrEmpty(S(card, "YetkiKodu")) && !access.Codes.Contains(S(card, "YetkiKodu")) ||
              access.HiddenTypes.Contains((short)N(card, "Turu"))))
             throw new ErpAccessDeniedException();
-        using var companyList = aitp.SistemBaglantisiOlustur();
+        using var companyList = menu.SistemBaglantisiOlustur();
         await companyList.OpenAsync(cancellation);
         var company = (await Rows(companyList!, null,
             "SELECT BelgelerdeOrtalamaVadeGorunsun FROM dbo.Sirketler WHERE ID=@id",
-            cancellation, ("@id", aitp.AktifSirket.Id))).Single();
-        return await CustomerFinancialReader.DocumentHeader(connection, aitp.SirketNo, card,
+            cancellation, ("@id", menu.AktifSirket.Id))).Single();
+        return await CustomerFinancialReader.DocumentHeader(connection, menu.SirketNo, card,
             Present(company.GetValueOrDefault("BelgelerdeOrtalamaVadeGorunsun")), automatic,
-            aits.CommandTimeoutSeconds, cancellation);
+            settings.CommandTimeoutSeconds, cancellation);
     }
     async Task<int> ShippingBranch(SqlConnection connection, SqlTransaction transaction, InvoiceEditInput input,
         Dictionary<string, object>? old, CancellationToken cancellation)
@@ -203,7 +203,7 @@ internal sealed partial class InvoiceEditorService
         // transaction ends.
         var row = (await Rows(connection, transaction,
             "SELECT CariSubeId,Aktif FROM dbo.CariSube WITH(UPDLOCK,HOLDLOCK) WHERE CariSubeId=@id AND CariId=@customer AND SirketKodu=@company", cancellation,
-            ("@id", id), ("@customer", input.CustomerId), ("@company", aitp.SirketNo))).SingleOrDefault() ?? throw new ErpAccessDeniedException();
+            ("@id", id), ("@customer", input.CustomerId), ("@company", menu.SirketNo))).SingleOrDefault() ?? throw new ErpAccessDeniedException();
         // An inactive branch is accepted only when the document already had this branch for this
         // same customer. A missing or non-boolean Aktif counts as active.
         if (row.GetValueOrDefault("Aktif") is bool active && !active && (old is null || N(old, "CariSubeId") != id || N(old, "CariId") != input.CustomerId))

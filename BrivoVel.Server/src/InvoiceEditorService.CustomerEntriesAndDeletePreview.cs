@@ -27,7 +27,7 @@ sealed partial class InvoiceEditorService
         // missing for this company fails the save.
         foreach (int payment in lines.Select(l => (int)N(l, "OdemeId")).Where(i => i > 0).Distinct().Where(i => !definitions.ContainsKey(i)))
         {
-            var rows = await Rows(c, t, "SELECT * FROM dbo.OdemeTipleri WITH(UPDLOCK,HOLDLOCK) WHERE ID=@id AND SirketKodu=@company", ct, ("@id", payment), ("@company", aitp.SirketNo));
+            var rows = await Rows(c, t, "SELECT * FROM dbo.OdemeTipleri WITH(UPDLOCK,HOLDLOCK) WHERE ID=@id AND SirketKodu=@company", ct, ("@id", payment), ("@company", menu.SirketNo));
             var row = rows.SingleOrDefault() ?? throw new ErpAccessDeniedException();
             var definition = new InvoicePaymentTerm(payment, row.GetValueOrDefault("Gun") is null ? null : (int)N(row, "Gun"),
                 row.GetValueOrDefault("SabitGun") as DateTime?);
@@ -98,17 +98,17 @@ sealed partial class InvoiceEditorService
         await Authorize(kind, true, ct);
         if (Demo) throw new CardRuleException("Örnek ortamda DBS işlemi yapılmaz.", status: 409);
         await Scope(kind, id, ct);
-        using var c = aitp.SirketBaglantisiOlustur(); await c.OpenAsync(ct);
+        using var c = menu.SirketBaglantisiOlustur(); await c.OpenAsync(ct);
         // Serializable isolation with HOLDLOCK keeps the checked rows unchanged until commit,
         // which also releases the locks.
         using var t = c.BeginTransaction(System.Data.IsolationLevel.Serializable);
-        var rows = await Rows(c, t, "SELECT * FROM dbo.Belgeler WITH(HOLDLOCK) WHERE BelgeId=@id AND SirketKodu=@company", ct, ("@id", id), ("@company", aitp.SirketNo));
+        var rows = await Rows(c, t, "SELECT * FROM dbo.Belgeler WITH(HOLDLOCK) WHERE BelgeId=@id AND SirketKodu=@company", ct, ("@id", id), ("@company", menu.SirketNo));
         var b = rows.SingleOrDefault() ?? throw new ErpAccessDeniedException();
         await ValidateInvoiceSnapshotScope(c, t, kind, b, ct);
         var existing = await Rows(c, t, "SELECT Id,Kapandi,SirketKodu FROM dbo.BankaDbsKayitlari WITH(HOLDLOCK) WHERE BelgeId=@id", ct, ("@id", id));
         // A record from another company denies access before the count checks, so their messages
         // reveal nothing about it.
-        if (existing.Any(r => S(r, "SirketKodu") != aitp.SirketNo)) throw new ErpAccessDeniedException();
+        if (existing.Any(r => S(r, "SirketKodu") != menu.SirketNo)) throw new ErpAccessDeniedException();
         if (deleting)
         {
             if (existing.Count != 1) throw new CardRuleException(existing.Count == 0 ? "Faturanın DBS kaydı bulunamadı." : "Faturaya birden fazla DBS kaydı bağlı. Banka DBS rehberinden kontrol edin.", status: 409);
@@ -134,7 +134,7 @@ sealed partial class InvoiceEditorService
     /// another user or company.
     /// </summary>
     string InvoiceDeleteVersion(InvoiceCancellationState state)
-        => Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(Encoding.UTF8.GetBytes($"{aitp.AktifKullanici.Id}:{aitp.AktifSirket.Id}:{state.Version}")));
+        => Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(Encoding.UTF8.GetBytes($"{menu.AktifKullanici.Id}:{menu.AktifSirket.Id}:{state.Version}")));
     async Task AuthorizeInvoiceDeletion(string kind, int id, CancellationToken ct, SqlConnection? transactionConnection = null, SqlTransaction? transaction = null, int? lockedType = null)
     {
         if (id <= 0) throw new ArgumentException("Fatura seçin.");
@@ -152,23 +152,23 @@ sealed partial class InvoiceEditorService
         if (lockedType is not null) type = lockedType.Value;
         else
         {
-            using var ownedConnection = transactionConnection is null ? aitp.SirketBaglantisiOlustur() : null;
+            using var ownedConnection = transactionConnection is null ? menu.SirketBaglantisiOlustur() : null;
             var connection = transactionConnection ?? ownedConnection!;
             if (ownedConnection is not null) await connection.OpenAsync(ct);
-            var permissionRows = await Rows(connection, transaction, "SELECT Turu FROM dbo.Belgeler WHERE BelgeId=@id AND SirketKodu=@company", ct, ("@id", id), ("@company", aitp.SirketNo));
+            var permissionRows = await Rows(connection, transaction, "SELECT Turu FROM dbo.Belgeler WHERE BelgeId=@id AND SirketKodu=@company", ct, ("@id", id), ("@company", menu.SirketNo));
             var header = permissionRows.SingleOrDefault() ?? throw new ErpAccessDeniedException();
             type = (int)N(header, "Turu");
         }
         // Types 3 and 7 to 9 are checked against "2-2-1", all others against "3-2-1".
         var nativeProgram = type is 3 or >= 7 and <= 9 ? "2-2-1" : "3-2-1";
-        var modern = await aitq.FindAsync(aitp.AktifKullanici.Id, ct) ?? throw new ErpAccessDeniedException();
-        if (!await aitq.CustomerPermission(modern, "Cikar", ct, nativeProgram)) throw new ErpAccessDeniedException();
+        var modern = await identities.FindAsync(menu.AktifKullanici.Id, ct) ?? throw new ErpAccessDeniedException();
+        if (!await identities.CustomerPermission(modern, "Cikar", ct, nativeProgram)) throw new ErpAccessDeniedException();
     }
 
     internal async Task<object> DeletePreview(string kind, int id, CancellationToken ct)
     {
         await AuthorizeInvoiceDeletion(kind, id, ct);
-        using var c = aitp.SirketBaglantisiOlustur(); await c.OpenAsync(ct);
+        using var c = menu.SirketBaglantisiOlustur(); await c.OpenAsync(ct);
         using var t = c.BeginTransaction(System.Data.IsolationLevel.Serializable);
         var state = await ReadCancellation(c, t, id, ct, true);
         var issues = new List<string>();
@@ -201,7 +201,7 @@ sealed partial class InvoiceEditorService
         if (state.ConsignmentDispatches.Count > 0) throw new CardRuleException("Faturaya bağlı emanet sevkiyatı var. Sevkiyat bağlantısı çözülmeden fatura silinemez.", status: 409);
         await ValidateCancellation(c, t, state, new InvoiceCancellationInput("cancel", state.Version, "Fatura silme", stockConfirmed, false), ct, true);
         ValidateCancellationSerials(state);
-        var serialStore = new DocumentSerialStore(c, t, aits.CommandTimeoutSeconds, aitp.SirketNo);
+        var serialStore = new DocumentSerialStore(c, t, settings.CommandTimeoutSeconds, menu.SirketNo);
         // Lines carried over from a dispatch are skipped here.
         foreach (var l in state.Lines.Where(l => N(l, "IrsaliyeId") <= 0)) await serialStore.ValidateRemoval(l, ct);
         await ValidateOwnedDispatchLinks(c, t, state, ct);

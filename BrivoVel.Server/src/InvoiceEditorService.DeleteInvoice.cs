@@ -5,7 +5,7 @@ namespace BrivoVel.Server;
 
 internal sealed partial class InvoiceEditorService
 {
-    private FormMenu _menu=>aitp;private ErpIdentityService _identity=>aitq;private ErpDatabaseSettings _settings=>aits;
+    private FormMenu _menu=>menu;private ErpIdentityService _identity=>identities;private ErpDatabaseSettings _settings=>settings;
     /// <summary>
     /// Only these four tables are accepted. Any other name throws, so an unexpected table never
     /// reaches the generated DELETE or check SQL.

@@ -13,7 +13,7 @@ sealed partial class InvoiceEditorService
         // Sources are passed without a version, so ReadDispatchBilling skips the change check
         // here. The versions it computes go back in dispatchBilling so that saving can reject
         // notes changed in between.
-        await using var c=aitp.SirketBaglantisiOlustur();await c.OpenAsync(ct);var plan=await ReadDispatchBilling(c,null,new DispatchBillingReference(kind,ids.Select(id=>new DispatchBillingSource(id,"")).ToArray(),partial),ct);var first=plan.Sources[0].Header;
+        await using var c=menu.SirketBaglantisiOlustur();await c.OpenAsync(ct);var plan=await ReadDispatchBilling(c,null,new DispatchBillingReference(kind,ids.Select(id=>new DispatchBillingSource(id,"")).ToArray(),partial),ct);var first=plan.Sources[0].Header;
         // Credit notes are billed as sales invoices. The invoice type is derived from the first
         // note's type.
         var invoiceKind=kind=="credit"?"sales":kind;var type=DispatchDocumentTypes.InvoiceType((int)N(first,"Turu"));await Authorize(invoiceKind,false,ct);
@@ -25,9 +25,9 @@ sealed partial class InvoiceEditorService
         // ID and BelgeId are reset so saving inserts new rows. WebDispatchSourceId links each row
         // back to its source line, and the available quantity caps partial billing. Each material
         // is loaded once. Single throws if it is missing for this company.
-        foreach(var source in plan.Sources)foreach(var line in source.Lines){var draft=new Dictionary<string,object>(line){["ID"]=0,["BelgeId"]=0,["Turu"]=type,["WebDispatchSourceId"]=(int)N(line,"ID"),["WebDispatchAvailableQuantity"]=N(line,"Miktar")};lines.Add(draft);var materialId=(int)N(line,"MalzemeId");if(seen.Add(materialId)){var material=(await Rows(c,null,"SELECT * FROM dbo.Malzemeler WHERE MalzemeId=@id AND SirketKodu=@company",ct,("@id",materialId),("@company",aitp.SirketNo))).Single();materials.Add(MaterialView(material,await PriceScale(c,ct)));}}
+        foreach(var source in plan.Sources)foreach(var line in source.Lines){var draft=new Dictionary<string,object>(line){["ID"]=0,["BelgeId"]=0,["Turu"]=type,["WebDispatchSourceId"]=(int)N(line,"ID"),["WebDispatchAvailableQuantity"]=N(line,"Miktar")};lines.Add(draft);var materialId=(int)N(line,"MalzemeId");if(seen.Add(materialId)){var material=(await Rows(c,null,"SELECT * FROM dbo.Malzemeler WHERE MalzemeId=@id AND SirketKodu=@company",ct,("@id",materialId),("@company",menu.SirketNo))).Single();materials.Add(MaterialView(material,await PriceScale(c,ct)));}}
         data["lines"]=JsonSerializer.SerializeToNode(lines);data["materials"]=JsonSerializer.SerializeToNode(materials);
-        data["customer"]=JsonSerializer.SerializeToNode((await Rows(c,null,"SELECT CariId id,Kodu code,Adi name FROM dbo.Cariler WHERE CariId=@id AND SirketKodu=@company",ct,("@id",(int)N(first,"CariId")),("@company",aitp.SirketNo))).Single());
+        data["customer"]=JsonSerializer.SerializeToNode((await Rows(c,null,"SELECT CariId id,Kodu code,Adi name FROM dbo.Cariler WHERE CariId=@id AND SirketKodu=@company",ct,("@id",(int)N(first,"CariId")),("@company",menu.SirketNo))).Single());
         data["dispatchBilling"]=JsonSerializer.SerializeToNode(new DispatchBillingReference(kind,plan.Sources.Select(s=>new DispatchBillingSource((int)N(s.Header,"Id"),s.Version)).ToArray(),partial),new JsonSerializerOptions(JsonSerializerDefaults.Web));data["dispatchBillingNumbers"]=JsonSerializer.SerializeToNode(plan.Sources.Select(s=>S(s.Header,"No")).ToArray());data["dispatchBillingInvoiceKind"]=invoiceKind;return data;
     }
     /// <summary>
@@ -60,7 +60,7 @@ sealed partial class InvoiceEditorService
         foreach(var source in plan.Sources){
             await DispatchPeriod(c,t,(DateTime)source.Header["Tarih"],ct);foreach(var date in source.Lines.Select(line=>line.GetValueOrDefault("Tarih")).OfType<DateTime>().Distinct())await DispatchPeriod(c,t,date,ct);
             await ValidateLineRemovalLinks(c,t,source.Lines.Select(line=>(int)N(line,"ID")).ToArray(),ct,true,true);
-            await new LotDocumentGraphStore(c,t,aitp.SirketNo,aits.CommandTimeoutSeconds,3).Read(source.Lines,ct);
+            await new LotDocumentGraphStore(c,t,menu.SirketNo,settings.CommandTimeoutSeconds,3).Read(source.Lines,ct);
         }
         foreach(var line in input.Lines){
             var source=plan.Sources.Single(s=>s.Lines.Any(l=>N(l,"ID")==line.DispatchSourceId));var row=source.Lines.Single(l=>N(l,"ID")==line.DispatchSourceId);var total=N(row,"Miktar");
@@ -73,7 +73,7 @@ sealed partial class InvoiceEditorService
             // billing 4 of 10 at factor 12 leaves Miktar 6 and AnaMiktari 72.
             if(line.Quantity==total)remainder["GirisCikisKodu"]=0;
             else{foreach(var field in PartialProportionalFields.Where(row.ContainsKey))remainder[field]=PartialDispatchBilling.Remainder(N(row,field),total,line.Quantity);remainder["Miktar"]=total-line.Quantity;remainder["AnaMiktari"]=(total-line.Quantity)*N(row,"BrmCarpani");}
-            remainder["DuzeltenKullaniciId"]=aitp.AktifKullanici.Id;remainder["DuzeltenKullaniciAdiSoyadi"]=aitp.AktifKullanici.DisplayName+" · Web App";remainder["DuzeltmeZamani"]=DateTime.Now;await Write(c,t,"BelgeDetaylari","ID",line.DispatchSourceId,remainder,ct);
+            remainder["DuzeltenKullaniciId"]=menu.AktifKullanici.Id;remainder["DuzeltenKullaniciAdiSoyadi"]=menu.AktifKullanici.DisplayName+" · Web App";remainder["DuzeltmeZamani"]=DateTime.Now;await Write(c,t,"BelgeDetaylari","ID",line.DispatchSourceId,remainder,ct);
         }
         return plan with{Selections=input.Lines};
     }

@@ -11,7 +11,7 @@ internal sealed partial class InvoiceEditorService
         foreach (var source in plan.Sources)
         {
             int id = (int)N(source.Header, "Id");
-            var billed = await Rows(c, t, "SELECT * FROM dbo.BelgeDetaylari WHERE SirketKodu=@company AND BelgeId=@invoice AND Turu=@type AND IrsaliyeId=@dispatch ORDER BY ID", ct, ("@company", aitp.SirketNo), ("@invoice", invoiceId), ("@type", DispatchDocumentTypes.InvoiceType((int)N(source.Header, "Turu"))), ("@dispatch", id));
+            var billed = await Rows(c, t, "SELECT * FROM dbo.BelgeDetaylari WHERE SirketKodu=@company AND BelgeId=@invoice AND Turu=@type AND IrsaliyeId=@dispatch ORDER BY ID", ct, ("@company", menu.SirketNo), ("@invoice", invoiceId), ("@type", DispatchDocumentTypes.InvoiceType((int)N(source.Header, "Turu"))), ("@dispatch", id));
             // A source with no selected lines is skipped without a header write, totals refresh or
             // log.
             var selected = plan.Selections.Where(l => source.Lines.Any(s => N(s, "ID") == l.DispatchSourceId)).ToArray();
@@ -19,7 +19,7 @@ internal sealed partial class InvoiceEditorService
             // Each selected line must have produced exactly one invoice line for this dispatch.
             // Any mismatch throws and rolls back the caller's transaction.
             if (billed.Count != selected.Length) throw new CardRuleException("Faturaya taşınan kalem sayısı uyuşmuyor.");
-            var values = new Dictionary<string, object?> { ["FaturaId"] = invoiceId, ["DuzeltenKullaniciId"] = aitp.AktifKullanici.Id, ["DuzeltenKullaniciAdiSoyadi"] = aitp.AktifKullanici.DisplayName + " · Web App", ["DuzeltmeZamani"] = DateTime.Now };
+            var values = new Dictionary<string, object?> { ["FaturaId"] = invoiceId, ["DuzeltenKullaniciId"] = menu.AktifKullanici.Id, ["DuzeltenKullaniciAdiSoyadi"] = menu.AktifKullanici.DisplayName + " · Web App", ["DuzeltmeZamani"] = DateTime.Now };
             // With a partial reference, the dispatch keeps no FaturaId if it was billed before,
             // not all of its lines were selected, or any selected quantity differs from the line's
             // Miktar. Only a whole, first-time billing links the header. Single throws unless
@@ -53,7 +53,7 @@ internal sealed partial class InvoiceEditorService
         {
             // UPDLOCK,HOLDLOCK keeps the invoice row locked until the transaction ends. A missing
             // row is reported as access denied, not as not found.
-            var invoices_ = await Rows(c, t, "SELECT * FROM dbo.Belgeler WITH(UPDLOCK,HOLDLOCK) WHERE BelgeId=@id AND SirketKodu=@company", ct, ("@id", invoiceId), ("@company", aitp.SirketNo));
+            var invoices_ = await Rows(c, t, "SELECT * FROM dbo.Belgeler WITH(UPDLOCK,HOLDLOCK) WHERE BelgeId=@id AND SirketKodu=@company", ct, ("@id", invoiceId), ("@company", menu.SirketNo));
             var row = invoices_.SingleOrDefault() ?? throw new ErpAccessDeniedException();
             // Credit dispatches are checked against sales-invoice permissions.
             var invoiceKind = kind == "credit" ? "sales" : kind;
@@ -61,7 +61,7 @@ internal sealed partial class InvoiceEditorService
             await ValidateInvoiceSnapshotScope(c, t, invoiceKind, row, ct);
             if (Present(row.GetValueOrDefault("GibeGonderildi"))) throw new CardRuleException("Bağlı fatura GİB'e gönderilmiş; toplu taşıyıcı işlemi uygulanmadı: " + S(row, "No"));
             await DispatchPeriod(c, t, (DateTime)row["Tarih"]!, ct);
-            var details = await Rows(c, t, "SELECT * FROM dbo.BelgeDetaylari WITH(UPDLOCK,HOLDLOCK) WHERE BelgeId=@id AND Turu<10 AND SirketKodu=@company ORDER BY ID", ct, ("@id", invoiceId), ("@company", aitp.SirketNo));
+            var details = await Rows(c, t, "SELECT * FROM dbo.BelgeDetaylari WITH(UPDLOCK,HOLDLOCK) WHERE BelgeId=@id AND Turu<10 AND SirketKodu=@company ORDER BY ID", ct, ("@id", invoiceId), ("@company", menu.SirketNo));
             invoices.Add(new(kind == "credit" ? "sales" : kind, row, details, await LinkedDispatches(c, t, invoiceId, ct)));
         }
         return new(dispatches, invoices);
@@ -71,7 +71,7 @@ internal sealed partial class InvoiceEditorService
     {
         if (Demo) throw new CardRuleException("Örnek ortamda taşıyıcı güncellenmez.");
         await DispatchAuthorize(kind, "edit", ct);
-        using var c = aitp.SirketBaglantisiOlustur();
+        using var c = menu.SirketBaglantisiOlustur();
         await c.OpenAsync(ct);
         // The draft also runs serializable, so the versions it returns match a consistent read.
         // Commit releases the locks before the user confirms.
@@ -81,7 +81,7 @@ internal sealed partial class InvoiceEditorService
         // The scope is "userId:companyId", e.g. user 7 in company 3 gives "7:3". The save rejects
         // any other value. Transport options come from the first dispatch; DispatchCarriers
         // guarantees at least one.
-        var result = new { scope = aitp.AktifKullanici.Id + ":" + aitp.AktifSirket.Id, dispatches = new DispatchBillingReference(kind, graph.Dispatches.Select(s => new DispatchBillingSource((int)N(s.Header, "Id"), Version(s.Header, s.Lines))).ToArray(), false), invoices = graph.Invoices.ToDictionary(s => (int)N(s.Header, "BelgeId"), s => Version(s.Header, s.Lines, s.Dispatches)), dispatchNumbers = graph.Dispatches.Select(s => S(s.Header, "No")).ToArray(), transport };
+        var result = new { scope = menu.AktifKullanici.Id + ":" + menu.AktifSirket.Id, dispatches = new DispatchBillingReference(kind, graph.Dispatches.Select(s => new DispatchBillingSource((int)N(s.Header, "Id"), Version(s.Header, s.Lines))).ToArray(), false), invoices = graph.Invoices.ToDictionary(s => (int)N(s.Header, "BelgeId"), s => Version(s.Header, s.Lines, s.Dispatches)), dispatchNumbers = graph.Dispatches.Select(s => S(s.Header, "No")).ToArray(), transport };
         await t.CommitAsync(ct);
         return result;
     }
@@ -98,10 +98,10 @@ internal sealed partial class InvoiceEditorService
         if (transport.DriverId > 0)
         {
             // Single throws when the driver id does not exist in this company.
-            var p = (await Rows(c, t, "SELECT Plaka,Adi,Soyadi,DorsePlaka FROM dbo.TasiyiciPersoneller WITH(HOLDLOCK) WHERE Id=@id AND SirketKodu=@company", ct, ("@id", transport.DriverId), ("@company", aitp.SirketNo))).Single();
+            var p = (await Rows(c, t, "SELECT Plaka,Adi,Soyadi,DorsePlaka FROM dbo.TasiyiciPersoneller WITH(HOLDLOCK) WHERE Id=@id AND SirketKodu=@company", ct, ("@id", transport.DriverId), ("@company", menu.SirketNo))).Single();
             values["TasiciPersonelId"] = transport.DriverId; values["TasiyiciPlaka"] = S(p, "Plaka"); values["SoforAdi"] = (S(p, "Adi") + " " + S(p, "Soyadi")).Trim(); values["DorsePlaka"] = S(p, "DorsePlaka");
         }
-        values["DuzeltenKullaniciId"] = aitp.AktifKullanici.Id; values["DuzeltenKullaniciAdiSoyadi"] = aitp.AktifKullanici.DisplayName + " · Web App"; values["DuzeltmeZamani"] = DateTime.Now;
+        values["DuzeltenKullaniciId"] = menu.AktifKullanici.Id; values["DuzeltenKullaniciAdiSoyadi"] = menu.AktifKullanici.DisplayName + " · Web App"; values["DuzeltmeZamani"] = DateTime.Now;
         return values;
     }
 
@@ -110,8 +110,8 @@ internal sealed partial class InvoiceEditorService
         DispatchSourceRules.Verify();
         await DispatchAuthorize(kind, "edit", ct);
         if (Demo) throw new CardRuleException("Örnek ortamda taşıyıcı güncellenmez.");
-        if (input is not { Confirmed: true, Scope: var scope, Dispatches.Kind: var expectedKind, Invoices: not null, Transport: not null, Dispatches.Sources: { } selected } || scope != aitp.AktifKullanici.Id + ":" + aitp.AktifSirket.Id || expectedKind != kind || selected.Any(s => s is null || string.IsNullOrWhiteSpace(s.Version))) throw new ArgumentException("Taşıyıcı işlem onayı, sürüm veya kapsam bilgisi geçersiz.");
-        using var c = aitp.SirketBaglantisiOlustur();
+        if (input is not { Confirmed: true, Scope: var scope, Dispatches.Kind: var expectedKind, Invoices: not null, Transport: not null, Dispatches.Sources: { } selected } || scope != menu.AktifKullanici.Id + ":" + menu.AktifSirket.Id || expectedKind != kind || selected.Any(s => s is null || string.IsNullOrWhiteSpace(s.Version))) throw new ArgumentException("Taşıyıcı işlem onayı, sürüm veya kapsam bilgisi geçersiz.");
+        using var c = menu.SirketBaglantisiOlustur();
         await c.OpenAsync(ct);
         using var t = (SqlTransaction)await c.BeginTransactionAsync(IsolationLevel.Serializable, ct);
         var graph = await DispatchCarriers(c, t, kind, selected.Select(s => s.Id).ToArray(), ct);
@@ -131,7 +131,7 @@ internal sealed partial class InvoiceEditorService
             int id = (int)N(invoice.Header, "BelgeId");
             await Write(c, t, "Belgeler", "BelgeId", id, values, ct);
             // The previous state comes from the header read before the write above.
-            await Write(c, t, "Log", "ID", 0, new() { ["Tarih"] = DateTime.Now, ["Header"] = "Web App · İrsaliyeden fatura taşıyıcısını güncelledi", ["Details"] = "Web App · Fatura No: " + S(invoice.Header, "No"), ["KullaniciId"] = aitp.AktifKullanici.Id, ["KullaniciAdiSoyadi"] = aitp.AktifKullanici.DisplayName + " · Web App", ["SirketKodu"] = aitp.SirketNo, ["ModuleNo"] = 3, ["ProgramNo"] = 0, ["KayitId"] = id, ["Degistirme"] = true, ["OncekiHaliHtml"] = RecordAuditHtml.Create("Fatura önceki hali", invoice.Header, invoice.Lines, aitp.SirketNo, aitp.AktifKullanici.DisplayName + " · Web App") }, ct);
+            await Write(c, t, "Log", "ID", 0, new() { ["Tarih"] = DateTime.Now, ["Header"] = "Web App · İrsaliyeden fatura taşıyıcısını güncelledi", ["Details"] = "Web App · Fatura No: " + S(invoice.Header, "No"), ["KullaniciId"] = menu.AktifKullanici.Id, ["KullaniciAdiSoyadi"] = menu.AktifKullanici.DisplayName + " · Web App", ["SirketKodu"] = menu.SirketNo, ["ModuleNo"] = 3, ["ProgramNo"] = 0, ["KayitId"] = id, ["Degistirme"] = true, ["OncekiHaliHtml"] = RecordAuditHtml.Create("Fatura önceki hali", invoice.Header, invoice.Lines, menu.SirketNo, menu.AktifKullanici.DisplayName + " · Web App") }, ct);
         }
         DispatchSourceRules.Verify();
         // With rollbackOnly, every check and write runs and is then undone; validatedOnly reports
@@ -152,7 +152,7 @@ internal sealed partial class InvoiceEditorService
         // Without a transaction no lock hints are added. With one, the rows stay locked until it
         // ends.
         string hint = t is null ? "" : " WITH(UPDLOCK,HOLDLOCK)";
-        var row = (await Rows(c, t, "SELECT * FROM dbo.MalzemeFisleri" + hint + " WHERE Id=@id AND SirketKodu=@company", ct, ("@id", id), ("@company", aitp.SirketNo))).SingleOrDefault() ?? throw new ErpAccessDeniedException();
+        var row = (await Rows(c, t, "SELECT * FROM dbo.MalzemeFisleri" + hint + " WHERE Id=@id AND SirketKodu=@company", ct, ("@id", id), ("@company", menu.SirketNo))).SingleOrDefault() ?? throw new ErpAccessDeniedException();
         var details = await Rows(c, t, "SELECT * FROM dbo.BelgeDetaylari" + hint + " WHERE IrsaliyeId=@id ORDER BY ID", ct, ("@id", id));
         // Owners are the header's invoice plus every invoice whose Turu<10 lines point at this
         // dispatch.
@@ -165,13 +165,13 @@ internal sealed partial class InvoiceEditorService
     {
         await Authorize(kind, true, ct); await Scope(kind, invoiceId, ct);
         if (Demo) return Array.Empty<object>();
-        using var c = aitp.SirketBaglantisiOlustur(); await c.OpenAsync(ct);
-        var invoice = (await Rows(c, null, "SELECT * FROM dbo.Belgeler WHERE BelgeId=@id AND SirketKodu=@company", ct, ("@id", invoiceId), ("@company", aitp.SirketNo))).Single();
+        using var c = menu.SirketBaglantisiOlustur(); await c.OpenAsync(ct);
+        var invoice = (await Rows(c, null, "SELECT * FROM dbo.Belgeler WHERE BelgeId=@id AND SirketKodu=@company", ct, ("@id", invoiceId), ("@company", menu.SirketNo))).Single();
         if (!InvoiceOtherInput.HasDispatchSection((int)N(invoice, "Turu"))) throw new ArgumentException("Bu belge türünde bağlı irsaliye bulunmaz.");
-        var access = await aitq.CustomersAsync(aitp.AktifKullanici, aitp.SirketNo, ct, Program(kind));
+        var access = await identities.CustomersAsync(menu.AktifKullanici, menu.SirketNo, ct, Program(kind));
         // The dispatch type is the invoice Turu plus 10. A dispatchId of 0 lists every open
         // dispatch for the customer.
-        var rows = await Rows(c, null, "SELECT * FROM dbo.MalzemeFisleri WHERE SirketKodu=@company AND CariId=@customer AND Turu=@type AND Durumu=0 AND (@dispatch=0 OR Id=@dispatch) ORDER BY Tarih DESC,Id DESC", ct, ("@company", aitp.SirketNo), ("@customer", (int)N(invoice, "CariId")), ("@type", (int)N(invoice, "Turu") + 10), ("@dispatch", dispatchId));
+        var rows = await Rows(c, null, "SELECT * FROM dbo.MalzemeFisleri WHERE SirketKodu=@company AND CariId=@customer AND Turu=@type AND Durumu=0 AND (@dispatch=0 OR Id=@dispatch) ORDER BY Tarih DESC,Id DESC", ct, ("@company", menu.SirketNo), ("@customer", (int)N(invoice, "CariId")), ("@type", (int)N(invoice, "Turu") + 10), ("@dispatch", dispatchId));
         var result = new List<object>();
         // && binds tighter than ||. Unrestricted users see every row; the others need a matching
         // department and, when a YetkiKodu is set, an allowed code.

@@ -8,8 +8,8 @@ namespace BrivoVel.Server;
 
 internal sealed partial class InvoiceEditorService
 {
-    private FormMenu aitp;
-    private ErpDatabaseSettings aits;
+    private FormMenu menu;
+    private ErpDatabaseSettings settings;
 
     internal async Task<object> DispatchOpen(string kind, int id, int type, bool inspect, bool copy, CancellationToken ct, int convertType = 0)
     {
@@ -20,7 +20,7 @@ internal sealed partial class InvoiceEditorService
         // Rejects negative ids, and inspecting or copying when no note is selected (id 0).
         if (id < 0 || (id == 0 && inspect) || (copy && id == 0)) throw new ArgumentException("İrsaliye seçimi geçersiz.");
         if (Demo) return new { id = 0, version = "demo", no = "", editable = true, header = new Dictionary<string, object?> { ["Turu"] = type, ["Tarih"] = DateTime.Now, ["SevkTarihi"] = DateTime.Now, ["DovizTuru"] = 1, ["DovizKuru"] = 1m }, lines = Array.Empty<object>(), departments = new[] { new { id = "01", name = "Merkez" } }, warehouses = new[] { new { id = 1, name = "Merkez" } }, salespersons = Array.Empty<object>(), materials = Array.Empty<object>(), issues = Array.Empty<string>(), copy };
-        using var c = aitp.SirketBaglantisiOlustur();
+        using var c = menu.SirketBaglantisiOlustur();
         await c.OpenAsync(ct);
         Dictionary<string, object?> header;
         List<Dictionary<string, object?>> lines;
@@ -80,23 +80,23 @@ internal sealed partial class InvoiceEditorService
             // number are cleared only when the target's lot direction is positive.
             foreach (var line in lines) { line["ID"] = 0; line["LotHareketId"] = 0; line["LotYeniOlustu"] = false; if (DocumentLotRules.Direction(target) > 0) { line["LotId"] = 0; line["LotNo"] = ""; } }
         }
-        var departments = await Rows(c, null, "SELECT BolumKodu id,Adi name FROM dbo.Bolumler WHERE SirketKodu=@company ORDER BY BolumKodu", ct, ("@company", aitp.SirketNo));
+        var departments = await Rows(c, null, "SELECT BolumKodu id,Adi name FROM dbo.Bolumler WHERE SirketKodu=@company ORDER BY BolumKodu", ct, ("@company", menu.SirketNo));
         // Restricted users see only the departments they hold.
         if (!access.Unrestricted)
             departments = departments.Where(r => access.Departments.Contains(S(r, "id"))).ToList();
-        var warehouses = await Rows(c, null, "SELECT ID id,AmbarKodu code,Adi name FROM dbo.MalzemeAmbarlari WHERE SirketKodu=@company ORDER BY AmbarKodu", ct, ("@company", aitp.SirketNo));
-        var salespersons = await Rows(c, null, "SELECT PlasiyerId id,Adi name FROM dbo.Plasiyer WHERE SirketKodu=@company AND ISNULL(Aktif,1)=1 ORDER BY Adi", ct, ("@company", aitp.SirketNo));
+        var warehouses = await Rows(c, null, "SELECT ID id,AmbarKodu code,Adi name FROM dbo.MalzemeAmbarlari WHERE SirketKodu=@company ORDER BY AmbarKodu", ct, ("@company", menu.SirketNo));
+        var salespersons = await Rows(c, null, "SELECT PlasiyerId id,Adi name FROM dbo.Plasiyer WHERE SirketKodu=@company AND ISNULL(Aktif,1)=1 ORDER BY Adi", ct, ("@company", menu.SirketNo));
         var materials = new List<Dictionary<string, object?>>();
         // One query per distinct material on the lines. A note with no lines yields no materials.
         foreach (var mid in lines.Select(l => (int)N(l, "MalzemeId")).Distinct())
-            materials.AddRange(await Rows(c, null, "SELECT * FROM dbo.Malzemeler WHERE MalzemeId=@id AND SirketKodu=@company", ct, ("@id", mid), ("@company", aitp.SirketNo)));
-        var customer = N(header, "CariId") > 0 ? (await Rows(c, null, "SELECT CariId id,Kodu code,Adi name FROM dbo.Cariler WHERE CariId=@id AND SirketKodu=@company", ct, ("@id", (int)N(header, "CariId")), ("@company", aitp.SirketNo))).SingleOrDefault() : null;
-        using var dispatchSystem = aitp.SistemBaglantisiOlustur();
+            materials.AddRange(await Rows(c, null, "SELECT * FROM dbo.Malzemeler WHERE MalzemeId=@id AND SirketKodu=@company", ct, ("@id", mid), ("@company", menu.SirketNo)));
+        var customer = N(header, "CariId") > 0 ? (await Rows(c, null, "SELECT CariId id,Kodu code,Adi name FROM dbo.Cariler WHERE CariId=@id AND SirketKodu=@company", ct, ("@id", (int)N(header, "CariId")), ("@company", menu.SirketNo))).SingleOrDefault() : null;
+        using var dispatchSystem = menu.SistemBaglantisiOlustur();
         await dispatchSystem.OpenAsync(ct);
         // Single throws if the active company row is missing.
-        var company = (await Rows(dispatchSystem, null, "SELECT * FROM dbo.Sirketler WHERE ID=@id", ct, ("@id", aitp.AktifSirket.Id))).Single();
-        var at = await ErpUserCompanyOptionsReader.Read(dispatchSystem, aitp.AktifKullanici.Id, aitp.AktifSirket.Id, aits.CommandTimeoutSeconds, ct);
-        bool canHidden = aitp.AktifKullanici.Admin || Present(at.User.GetValueOrDefault("GizliBelgeKullanimi"));
+        var company = (await Rows(dispatchSystem, null, "SELECT * FROM dbo.Sirketler WHERE ID=@id", ct, ("@id", menu.AktifSirket.Id))).Single();
+        var at = await ErpUserCompanyOptionsReader.Read(dispatchSystem, menu.AktifKullanici.Id, menu.AktifSirket.Id, settings.CommandTimeoutSeconds, ct);
+        bool canHidden = menu.AktifKullanici.Admin || Present(at.User.GetValueOrDefault("GizliBelgeKullanimi"));
         bool triStateHidden = Present(company.GetValueOrDefault("GizliBelgeYapisiFiiliGercekSeklindeOlsun"));
         // Only a brand-new note gets the default hidden flag. A copy keeps the source's value.
         if (id == 0 && !copy)
@@ -112,11 +112,11 @@ internal sealed partial class InvoiceEditorService
         var defaultLineCurrency = await DocumentCurrencyDefaults.Read(
             c,
             null,
-            aitp.SirketNo,
+            menu.SirketNo,
             company,
             kind == "purchases" ? "purchases" : "sales",
             Convert.ToDateTime(header["Tarih"]),
-            aits.CommandTimeoutSeconds,
+            settings.CommandTimeoutSeconds,
             ct);
         // Default currency and rate apply only to new notes. Copies keep the source's currency.
         if (id == 0 && !copy)
@@ -127,20 +127,20 @@ internal sealed partial class InvoiceEditorService
         if (id == 0 && !copy)
         {
             // Single throws if the user row is missing.
-            var perms = await Rows(dispatchSystem, null, "SELECT AktifBolum,AktifAmbarKodu FROM dbo.Kullanicilar WHERE ID=@user", ct, ("@user", aitp.AktifKullanici.Id));
+            var perms = await Rows(dispatchSystem, null, "SELECT AktifBolum,AktifAmbarKodu FROM dbo.Kullanicilar WHERE ID=@user", ct, ("@user", menu.AktifKullanici.Id));
             var user = perms.Single();
             ApplyDocumentDefaults(header, departments, warehouses, user);
         }
         var pricesVisible = true;
         // Non-admins always lose Maliyet and KarZarar. Users with price fields closed are further
         // cut down to the allow-lists below.
-        if (!aitp.AktifKullanici.Admin)
+        if (!menu.AktifKullanici.Admin)
         {
             header.Remove("Maliyet");
             header.Remove("KarZarar");
-            using var system = aitp.SistemBaglantisiOlustur();
+            using var system = menu.SistemBaglantisiOlustur();
             await system.OpenAsync(ct);
-            var priceRows = await Rows(system, null, "SELECT DigerYetkiFiyatTutarsalAlanlarKapali FROM dbo.Kullanicilar WHERE ID=@id", ct, ("@id", aitp.AktifKullanici.Id));
+            var priceRows = await Rows(system, null, "SELECT DigerYetkiFiyatTutarsalAlanlarKapali FROM dbo.Kullanicilar WHERE ID=@id", ct, ("@id", menu.AktifKullanici.Id));
             if (priceRows.Any(r => Present(r.GetValueOrDefault("DigerYetkiFiyatTutarsalAlanlarKapali"))))
             {
                 pricesVisible = false;
@@ -165,7 +165,7 @@ internal sealed partial class InvoiceEditorService
         var sold = await DispatchSupplementPreview(c, id, header, pricesVisible, ct);
         return new { id, kind, canHidden, triStateHidden,
             externalDocumentsFlag = sold, priceScale, pricesVisible,
-            autoSalesperson, policyToken = $"{aitp.AktifKullanici.Id}:{aitp.AktifSirket.Id}", version, demo = false,
+            autoSalesperson, policyToken = $"{menu.AktifKullanici.Id}:{menu.AktifSirket.Id}", version, demo = false,
             header, lines, departments, warehouses, salespersons, customer, materials = materials.Select(m => MaterialView(m, priceScale)),
             defaultLineCurrency, currencyOptions = await CurrencyOptions(c, ct), extraOptions = await ExtraOptions(c, withholdingLimit, kind, ct, DispatchDocumentTypes.Program(kind)),
             transportOptions = await TransportOptions(c, header, ct), issues, copy };
@@ -189,12 +189,12 @@ internal sealed partial class InvoiceEditorService
         // Restricted users must name one of their own departments.
         if (!types.Contains(type) || (!access.Unrestricted && !access.Departments.Contains(department!)))
             throw new ErpAccessDeniedException();
-        using var c = aitp.SirketBaglantisiOlustur();
+        using var c = menu.SirketBaglantisiOlustur();
         await c.OpenAsync(ct);
         var electronic = await DispatchElectronic(c, null, access, customerId, ct);
         // Electronic numbering uses a fixed scope whatever the requested type. Paper numbering is
         // keyed by the requested type.
-        var scope = new ErpNumberScope(aitp.SirketNo, aitp.AktifKullanici.Id, department!, electronic ? 16 : 3, electronic ? 10 : type);
+        var scope = new ErpNumberScope(menu.SirketNo, menu.AktifKullanici.Id, department!, electronic ? 16 : 3, electronic ? 10 : type);
         var options = await ErpNumbering.Read(c, null, scope, ct);
         var mode = electronic ? "electronic" : "paper";
         // The user's own dynamic series is preferred, then the first standard one. If neither
@@ -206,17 +206,17 @@ internal sealed partial class InvoiceEditorService
     {
         var customer = customerId > 0
             ? (await Rows(c, t, "SELECT * FROM dbo.Cariler WHERE CariId=@id AND SirketKodu=@company", ct,
-                ("@id", customerId), ("@company", aitp.SirketNo))).SingleOrDefault()
+                ("@id", customerId), ("@company", menu.SirketNo))).SingleOrDefault()
             : null;
         // A customer that is missing, out of scope or of a hidden type denies access. customerId 0
         // skips this check.
         if (customerId > 0 && (customer == null || !RecordInScope(access, customer) ||
             access.HiddenTypes.Contains((short)N(customer, "Turu"))))
             throw new ErpAccessDeniedException();
-        using var system = aitp.SistemBaglantisiOlustur();
+        using var system = menu.SistemBaglantisiOlustur();
         await system.OpenAsync(ct);
         var company = (await Rows(system, null, "SELECT EirsaliyeKullanicisi,TumIrsaliyelerEirsaliyeDuzenlenecek FROM dbo.Sirketler WHERE ID=@id", ct,
-            ("@id", aitp.AktifSirket.Id))).Single();
+            ("@id", menu.AktifSirket.Id))).Single();
         // Electronic only if the company is an e-dispatch user and either all dispatches are
         // electronic or the customer is flagged EIrsaliye. Without a customer, only the company
         // flag decides.

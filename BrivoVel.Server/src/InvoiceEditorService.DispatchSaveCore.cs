@@ -568,9 +568,9 @@ internal sealed partial class InvoiceEditorService
         {
             var line = input.Lines[i];
             if (line.MaterialId <= 0) continue;
-            var stock = decimal.Round(await ErpStockCost.Last(c, t, aitp.SirketNo, line.MaterialId, true, null, aits.CommandTimeoutSeconds, ct), 3, MidpointRounding.AwayFromZero);
-            if (stock == 0 && !lastPurchaseOnly) stock = await ErpStockCost.Last(c, t, aitp.SirketNo, line.MaterialId, true, input.Date.Date.AddDays(1), aits.CommandTimeoutSeconds, ct);
-            if (stock == 0 && !lastPurchaseOnly) stock = await ErpStockCost.Last(c, t, aitp.SirketNo, line.MaterialId, false, null, aits.CommandTimeoutSeconds, ct);
+            var stock = decimal.Round(await ErpStockCost.Last(c, t, menu.SirketNo, line.MaterialId, true, null, settings.CommandTimeoutSeconds, ct), 3, MidpointRounding.AwayFromZero);
+            if (stock == 0 && !lastPurchaseOnly) stock = await ErpStockCost.Last(c, t, menu.SirketNo, line.MaterialId, true, input.Date.Date.AddDays(1), settings.CommandTimeoutSeconds, ct);
+            if (stock == 0 && !lastPurchaseOnly) stock = await ErpStockCost.Last(c, t, menu.SirketNo, line.MaterialId, false, null, settings.CommandTimeoutSeconds, ct);
             cost += stock * units[i].Factor * line.Quantity;
         }
         return cost;

@@ -105,6 +105,6 @@ internal sealed partial class InvoiceEditorService
     /// Each call builds a new dictionary, so callers can add table-specific columns without
     /// affecting other settlement rows.
     /// </summary>
-    private Dictionary<string, object?> NewRow(InvoiceEditInput input, object? documentVisibility) => new() { ["SirketKodu"] = aitp.SirketNo, ["BolumKodu"] = input.Department, ["CariId"] = input.CustomerId, ["Tarih"] = input.Date, ["GizliBelge"] = documentVisibility };
+    private Dictionary<string, object?> NewRow(InvoiceEditInput input, object? documentVisibility) => new() { ["SirketKodu"] = menu.SirketNo, ["BolumKodu"] = input.Department, ["CariId"] = input.CustomerId, ["Tarih"] = input.Date, ["GizliBelge"] = documentVisibility };
     internal static string AuditValue(Dictionary<string,object?> row,string key)=>RecordAuditHtml.Value(row.GetValueOrDefault(key));
 }

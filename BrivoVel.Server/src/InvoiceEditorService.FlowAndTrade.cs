@@ -28,7 +28,7 @@ internal sealed partial class InvoiceEditorService
         }
         // The invoice must come back as exactly one row from the user's own invoice list. A
         // missing invoice and a hidden one both give the same access-denied error.
-        var page = await aitr.Read(kind, new InvoiceRequest(1, 1, "Tarih", false, null, Filter(id)), ct);
+        var page = await invoices.Read(kind, new InvoiceRequest(1, 1, "Tarih", false, null, Filter(id)), ct);
         if (page.Items.Count != 1)
         {
             throw new ErpAccessDeniedException();
@@ -36,15 +36,15 @@ internal sealed partial class InvoiceEditorService
         // The flow shows amounts, so users without price visibility are refused even if they can
         // see the invoice.
         if (!JsonSerializer.SerializeToElement(page.Capabilities).GetProperty("pricesVisible").GetBoolean()) throw new ErpAccessDeniedException();
-        var access = await aitq.CustomersAsync(aitp.AktifKullanici, aitp.SirketNo, ct, Program(kind));
+        var access = await identities.CustomersAsync(menu.AktifKullanici, menu.SirketNo, ct, Program(kind));
         // Keys of rows already checked. Every CariHareketleri row shares one key, so the
         // account-movement check runs once per call.
         var checkedRows = new HashSet<string>();
         var documentKinds = new Dictionary<int, string> { [id] = kind };
         var dispatchKinds = new Dictionary<int, string>();
-        using var connection = aitp.SirketBaglantisiOlustur();
+        using var connection = menu.SirketBaglantisiOlustur();
         await connection.OpenAsync(ct);
-        var data = await new InvoiceFlowStore(connection, aitp.SirketNo, access, aits.CommandTimeoutSeconds,
+        var data = await new InvoiceFlowStore(connection, menu.SirketNo, access, settings.CommandTimeoutSeconds,
             async (table, row, token) =>
             {
                 var key = (table == "CariHareketleri" ? table : table + ":" + N(row, table switch { "Belgeler" => "BelgeId", "Siparisler" => "SiparisId", "Teklifler" => "TeklifId", "MalzemeFisleri" or "MuhasebeFisleri" => "Id", _ => "ID" }));
@@ -62,7 +62,7 @@ internal sealed partial class InvoiceEditorService
                         // than skipped.
                         if (record == id)
                         {
-                            var preview = await aitr.Read(kind, new InvoiceRequest(1, 1, "Tarih", false, null, Filter(id)), token);
+                            var preview = await invoices.Read(kind, new InvoiceRequest(1, 1, "Tarih", false, null, Filter(id)), token);
                             if (preview.Items.Count != 1) throw new ErpAccessDeniedException();
                             break;
                         }
@@ -71,19 +71,19 @@ internal sealed partial class InvoiceEditorService
                         // invoice list.
                         if (type >= 10)
                         {
-                            await aitq.CustomersAsync(aitp.AktifKullanici, aitp.SirketNo, token, DispatchDocumentTypes.Program(type == 11 ? "purchases" : "sales"));
+                            await identities.CustomersAsync(menu.AktifKullanici, menu.SirketNo, token, DispatchDocumentTypes.Program(type == 11 ? "purchases" : "sales"));
                             // Waybill-generated invoices are not ordinary invoice workspace records.
                             documentKinds[record] = type == 11 ? "purchases" : "sales";
                             break;
                         }
                         // First try the side of the root invoice, then the other side. The side
                         // that succeeds is kept for the row links.
-                        var invoice = await aitr.Read(kind, new InvoiceRequest(1, 1, "Tarih", false, null, Filter(record)), token);
+                        var invoice = await invoices.Read(kind, new InvoiceRequest(1, 1, "Tarih", false, null, Filter(record)), token);
                         var invoiceSide = kind;
                         if (invoice.Items.Count != 1)
                         {
                             invoiceSide = kind == "sales" ? "purchases" : "sales";
-                            invoice = await aitr.Read(invoiceSide, new InvoiceRequest(1, 1, "Tarih", false, null, Filter(record)), token);
+                            invoice = await invoices.Read(invoiceSide, new InvoiceRequest(1, 1, "Tarih", false, null, Filter(record)), token);
                         }
                         if (invoice.Items.Count != 1) throw new ErpAccessDeniedException();
                         documentKinds[record] = invoiceSide;
@@ -115,7 +115,7 @@ internal sealed partial class InvoiceEditorService
                     case "CariHareketleri":
                         // Account movements are checked against a fixed program code, whatever the
                         // invoice side.
-                        await aitq.CustomersAsync(aitp.AktifKullanici, aitp.SirketNo, token, "4-2-5");
+                        await identities.CustomersAsync(menu.AktifKullanici, menu.SirketNo, token, "4-2-5");
                         break;
                 }
             }).Read(id, ct);
@@ -172,7 +172,7 @@ internal sealed partial class InvoiceEditorService
             // A value of 0 or less means no reference. A positive id must resolve to exactly one
             // visible row.
             var requested = value > 0;
-            if (requested && (await ForeignTradeReferenceReader.Read(c, t, aits.CommandTimeoutSeconds, aitp.SirketNo, access, kind, "", value, ct)).Count != 1)
+            if (requested && (await ForeignTradeReferenceReader.Read(c, t, settings.CommandTimeoutSeconds, menu.SirketNo, access, kind, "", value, ct)).Count != 1)
                 throw new ErpAccessDeniedException();
         }
         return new() { ["DisTicaret"] = active, ["IhracatId"] = export, ["IthalatId"] = import };
@@ -184,12 +184,12 @@ internal sealed partial class InvoiceEditorService
         if (search?.Length > 100) throw new ArgumentException("Dış ticaret fiş araması geçersiz.");
         await AuthorizeLookup(kind, ct);
         if (Demo) return new { items = Array.Empty<object>() };
-        var company = aitp.AktifKullanici;
-        var access = await aitq.CustomersAsync(company, aitp.SirketNo, ct, Program(kind));
-        using var c = aitp.SirketBaglantisiOlustur();
+        var company = menu.AktifKullanici;
+        var access = await identities.CustomersAsync(company, menu.SirketNo, ct, Program(kind));
+        using var c = menu.SirketBaglantisiOlustur();
         await c.OpenAsync(ct);
         await using var t = (SqlTransaction)await c.BeginTransactionAsync(IsolationLevel.RepeatableRead, ct);
-        var rows = await ForeignTradeReferenceReader.Read(c, t, aits.CommandTimeoutSeconds, aitp.SirketNo, access, target, search ?? "", 0, ct);
+        var rows = await ForeignTradeReferenceReader.Read(c, t, settings.CommandTimeoutSeconds, menu.SirketNo, access, target, search ?? "", 0, ct);
         await t.CommitAsync(ct);
         return new { items = rows };
     }
@@ -243,7 +243,7 @@ internal sealed partial class InvoiceEditorService
         var result = new Dictionary<int, Dictionary<string, object?>>();
         // Each distinct warehouse is read once. It must exist in the current company and stays
         // range-locked.
-        foreach (var id in ids.Distinct()) result[id] = (await Rows(c, t, "SELECT * FROM dbo.MalzemeAmbarlari WITH(HOLDLOCK) WHERE ID=@id AND SirketKodu=@company", ct, ("@id", id), ("@company", aitp.SirketNo))).SingleOrDefault() ?? throw new ErpAccessDeniedException();
+        foreach (var id in ids.Distinct()) result[id] = (await Rows(c, t, "SELECT * FROM dbo.MalzemeAmbarlari WITH(HOLDLOCK) WHERE ID=@id AND SirketKodu=@company", ct, ("@id", id), ("@company", menu.SirketNo))).SingleOrDefault() ?? throw new ErpAccessDeniedException();
         return result;
     }
 }

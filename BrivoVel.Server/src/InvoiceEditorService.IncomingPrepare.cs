@@ -13,10 +13,10 @@ internal sealed partial class InvoiceEditorService
         // An id with no entry in warehouses throws KeyNotFoundException.
         return ValidateLineWarehouseStock(c, t, input, ids.Select(id => warehouses[id]).ToArray(), materials, ct);
     }
-    private IncomingInvoiceService Incoming() => new(aitp, aitq, aits, aitt);
+    private IncomingInvoiceService Incoming() => new(menu, identities, settings, configuration);
     private async Task ValidateIncomingExtraTax(SqlConnection c,SqlTransaction? t,InvoiceExtraTax tax,CancellationToken ct)
     {
-        var rows=await SqlInvoiceExtraTaxCatalog.Read(c,t,aits.CommandTimeoutSeconds,ct,tax.Code);
+        var rows=await SqlInvoiceExtraTaxCatalog.Read(c,t,settings.CommandTimeoutSeconds,ct,tax.Code);
         // && binds tighter than ||. A catalog Oran of 0 accepts any UBL rate, while a nonzero Oran
         // must equal it. The catalog entry must also carry no KDV rate and no withholding.
         if(rows.Count!=1||N(rows[0],"Oran")!=0m&&N(rows[0],"Oran")!=tax.Rate||N(rows[0],"KdvOrani")!=0m||Present(rows[0].GetValueOrDefault("Stopaj")))throw new CardRuleException("UBL ÖİV kodu ve oranı ERP ek vergi kataloğuyla uyuşmuyor. 4081 tanımı, oranı ve ek vergi KDV/stopaj ayarlarını kontrol edin.",409);
@@ -24,7 +24,7 @@ internal sealed partial class InvoiceEditorService
     private async Task<int> IncomingCurrencyType(SqlConnection c,SqlTransaction? t,IncomingInvoiceDocument document,CancellationToken ct)
     {
         if(document.ExchangeRate<=0m)throw new ArgumentException("UBL döviz kuru pozitif olmalıdır.");
-        return await ErpCurrencyCatalog.Resolve(c,t,document.Currency,aits.CommandTimeoutSeconds,ct);
+        return await ErpCurrencyCatalog.Resolve(c,t,document.Currency,settings.CommandTimeoutSeconds,ct);
     }
     private async Task IncomingLineSeed(SqlConnection c,SqlTransaction? t,IncomingInvoiceLine source,Dictionary<string,object?> seed,CancellationToken ct)
     {
@@ -35,7 +35,7 @@ internal sealed partial class InvoiceEditorService
         if(source.WithholdingCode=="")return;
         // A row for this company sorts before shared rows, where SirketKodu is NULL or empty. Ties
         // go to the lowest Id, so the same row always wins.
-        var ws=await Rows(c,t,"SELECT TOP(1) Pay,Payda FROM dbo.TevkifatKodlari WITH(HOLDLOCK) WHERE Kodu=@code AND (SirketKodu=@company OR SirketKodu IS NULL OR SirketKodu='') ORDER BY CASE WHEN SirketKodu=@company THEN 0 ELSE 1 END,Id",ct,("@code",source.WithholdingCode),("@company",aitp.SirketNo));
+        var ws=await Rows(c,t,"SELECT TOP(1) Pay,Payda FROM dbo.TevkifatKodlari WITH(HOLDLOCK) WHERE Kodu=@code AND (SirketKodu=@company OR SirketKodu IS NULL OR SirketKodu='') ORDER BY CASE WHEN SirketKodu=@company THEN 0 ELSE 1 END,Id",ct,("@code",source.WithholdingCode),("@company",menu.SirketNo));
         // The percentage is compared exactly, with no rounding: Pay 5 and Payda 10 give 5/10*100 =
         // 50, so only a UBL rate of 50 passes. Payda is checked for zero or less first, so the
         // division never sees a zero divisor.
@@ -67,7 +67,7 @@ internal sealed partial class InvoiceEditorService
         var service=Incoming();await service.Authorize(ct);
         var created=await Open("purchases",0,mapping.Type,ct,false,mapping.Type==3?"3-2-1":null);
         var data=JsonSerializer.SerializeToNode(created,new JsonSerializerOptions(JsonSerializerDefaults.Web))!.AsObject();
-        using var c=aitp.SirketBaglantisiOlustur();await c.OpenAsync(ct);
+        using var c=menu.SirketBaglantisiOlustur();await c.OpenAsync(ct);
         // The version guards against edits made after the mapping screen was opened.
         var row=await service.Row(c,null,mapping.Id,ct);if(IncomingInvoiceService.Version(row)!=mapping.Version)throw new CardRuleException("Gelen fatura değişti; yeniden açın.",409);
         if(Present(row.GetValueOrDefault("Kaydedildi"))||string.Equals(S(row,"YanitTuru").Trim(),"RED",StringComparison.OrdinalIgnoreCase)||Present(row.GetValueOrDefault("HariciYollaIptalEdildi")))throw new CardRuleException("Kaydedilmiş, reddedilmiş veya iptal edilmiş gelen fatura yeniden içeri alınamaz.",409);
@@ -77,10 +77,10 @@ internal sealed partial class InvoiceEditorService
         if(document.Blockers.Length!=0)throw new CardRuleException(string.Join(" ",document.Blockers),409);
         // UBL lines and mappings are paired by index below, so the counts must match.
         if(document.Lines.Length!=mapping.Lines.Length)throw new ArgumentException("Tüm UBL kalemleri eşleştirilmelidir.");
-        var access=await aitq.CustomersAsync(aitp.AktifKullanici,aitp.SirketNo,ct,"3-2-1");
+        var access=await identities.CustomersAsync(menu.AktifKullanici,menu.SirketNo,ct,"3-2-1");
         // A customer that is missing, inactive or from another company is reported as access
         // denied, not as not found.
-        var customer=(await Rows(c,null,"SELECT * FROM dbo.Cariler WHERE CariId=@id AND SirketKodu=@company AND ISNULL(Aktif,1)=1",ct,("@id",mapping.CustomerId),("@company",aitp.SirketNo))).SingleOrDefault()??throw new ErpAccessDeniedException();
+        var customer=(await Rows(c,null,"SELECT * FROM dbo.Cariler WHERE CariId=@id AND SirketKodu=@company AND ISNULL(Aktif,1)=1",ct,("@id",mapping.CustomerId),("@company",menu.SirketNo))).SingleOrDefault()??throw new ErpAccessDeniedException();
         // An empty department or authority code passes. A hidden customer type blocks access even
         // when both codes pass.
         if(!access.Unrestricted && ((!string.IsNullOrEmpty(S(customer,"BolumKodu"))&&!access.Departments.Contains(S(customer,"BolumKodu")))||(!string.IsNullOrEmpty(S(customer,"YetkiKodu"))&&!access.Codes.Contains(S(customer,"YetkiKodu")))||access.HiddenTypes.Contains((short)N(customer,"Turu"))))throw new ErpAccessDeniedException();
@@ -93,7 +93,7 @@ internal sealed partial class InvoiceEditorService
         for(var i=0;i<mapping.Lines.Length;i++)
         {
             var selected=mapping.Lines[i];
-            var material=(await Rows(c,null,"SELECT * FROM dbo.Malzemeler WHERE MalzemeId=@id AND SirketKodu=@company AND ISNULL(Aktif,1)=1 AND Turu<>5",ct,("@id",selected.MaterialId),("@company",aitp.SirketNo))).SingleOrDefault()??throw new ErpAccessDeniedException();
+            var material=(await Rows(c,null,"SELECT * FROM dbo.Malzemeler WHERE MalzemeId=@id AND SirketKodu=@company AND ISNULL(Aktif,1)=1 AND Turu<>5",ct,("@id",selected.MaterialId),("@company",menu.SirketNo))).SingleOrDefault()??throw new ErpAccessDeniedException();
             if(!access.Unrestricted && ((!string.IsNullOrEmpty(S(material,"BolumKodu"))&&!access.Departments.Contains(S(material,"BolumKodu")))||(!string.IsNullOrEmpty(S(material,"YetkiKodu"))&&!access.Codes.Contains(S(material,"YetkiKodu")))))throw new ErpAccessDeniedException();
             var unit=InvoiceUnits.Read(material).SingleOrDefault(u=>u.Sequence==selected.UnitSequence)??throw new ArgumentException($"{i+1}. kalemin ERP birimini seçin.");
             // Example: 3 boxes with factor 12 give AnaMiktari 36. Price 10.125 at rate 32.5 is
@@ -128,7 +128,7 @@ internal sealed partial class InvoiceEditorService
         // UPDLOCK,HOLDLOCK keeps the number range locked until the transaction ends, so a parallel
         // import of the same number waits and then fails here. The asset query does not filter by
         // customer.
-        var existing=await Rows(c,t,assets?"SELECT TOP(1) BelgeId FROM dbo.DemirbasBelgeleri WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@company AND No=@number AND Turu=1":"SELECT TOP(1) BelgeId FROM dbo.Belgeler WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@company AND CariId=@customer AND No=@number AND Turu<=5",ct,("@company",aitp.SirketNo),("@customer",input.CustomerId),("@number",input.Number));if(existing.Count>0)throw new CardRuleException("Aynı cari ve numarayla bir alım faturası zaten var. Alım Faturaları listesinden açın.",409);return document;
+        var existing=await Rows(c,t,assets?"SELECT TOP(1) BelgeId FROM dbo.DemirbasBelgeleri WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@company AND No=@number AND Turu=1":"SELECT TOP(1) BelgeId FROM dbo.Belgeler WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@company AND CariId=@customer AND No=@number AND Turu<=5",ct,("@company",menu.SirketNo),("@customer",input.CustomerId),("@number",input.Number));if(existing.Count>0)throw new CardRuleException("Aynı cari ve numarayla bir alım faturası zaten var. Alım Faturaları listesinden açın.",409);return document;
     }
     private async Task CompleteIncoming(SqlConnection c,SqlTransaction t,InvoiceEditInput input,IncomingInvoiceDocument? document,int invoiceId,string username,DateTime now,CancellationToken ct,bool assets=false)
     {
@@ -137,7 +137,7 @@ internal sealed partial class InvoiceEditorService
         {
             var code=document.Lines[i].Code;
             if(string.IsNullOrWhiteSpace(code))continue;
-            var matches=await Rows(c,t,"SELECT * FROM dbo.EfaturaMalzemeEsleme WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@company AND CariId=@customer AND ISNULL(Demirbas,0)=@assets AND MusteriUrunKodu=@code",ct,("@company",aitp.SirketNo),("@customer",input.CustomerId),("@code",code),("@assets",assets));
+            var matches=await Rows(c,t,"SELECT * FROM dbo.EfaturaMalzemeEsleme WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@company AND CariId=@customer AND ISNULL(Demirbas,0)=@assets AND MusteriUrunKodu=@code",ct,("@company",menu.SirketNo),("@customer",input.CustomerId),("@code",code),("@assets",assets));
             if(matches.Count>1)throw new CardRuleException("Aynı tedarikçi ürün kodunun birden fazla ERP eşleştirmesi var.",409);
             // One supplier code that appears on several UBL lines must map to a single material.
             // Otherwise the stored mapping would depend on which line wrote last.
@@ -147,14 +147,14 @@ internal sealed partial class InvoiceEditorService
             // UPDLOCK,HOLDLOCK read above holds the key range until commit, so two savers cannot
             // both insert. The bracketed column is only ever DemirbasId or MalzemeId.
             using var command=Command(c,t,"UPDATE dbo.EfaturaMalzemeEsleme SET ["+target+"]=@material WHERE SirketKodu=@company AND CariId=@customer AND ISNULL(Demirbas,0)=@assets AND MusteriUrunKodu=@code; IF @@ROWCOUNT=0 INSERT dbo.EfaturaMalzemeEsleme(SirketKodu,CariId,MusteriUrunKodu,Demirbas,["+target+"]) VALUES(@company,@customer,@code,@assets,@material)");
-            command.Parameters.AddWithValue("@assets",assets);command.Parameters.AddWithValue("@company",aitp.SirketNo);command.Parameters.AddWithValue("@customer",input.CustomerId);command.Parameters.AddWithValue("@code",code);command.Parameters.AddWithValue("@material",input.Lines[i].MaterialId);await command.ExecuteNonQueryAsync(ct);
+            command.Parameters.AddWithValue("@assets",assets);command.Parameters.AddWithValue("@company",menu.SirketNo);command.Parameters.AddWithValue("@customer",input.CustomerId);command.Parameters.AddWithValue("@code",code);command.Parameters.AddWithValue("@material",input.Lines[i].MaterialId);await command.ExecuteNonQueryAsync(ct);
         }
         // ISNULL(Kaydedildi,0)=0 makes the mark single-use. If another transaction saves the same
         // invoice first, zero rows change and the check below throws. The archive columns change
         // only when @archive is 1.
         using var mark=Command(c,t,"UPDATE dbo.EfaturalarGelen SET Kaydedildi=1,Okundu=1,Arsivlendi=CASE WHEN @archive=1 THEN 1 ELSE Arsivlendi END,ArsivZamani=CASE WHEN @archive=1 THEN @now ELSE ArsivZamani END,ArsivleyenKullanici=CASE WHEN @archive=1 THEN @user ELSE ArsivleyenKullanici END WHERE Id=@id AND (SirketKodu=@company OR SirketKodu IS NULL) AND ISNULL(Kaydedildi,0)=0");
-        mark.Parameters.AddWithValue("@archive",reference.Archive);mark.Parameters.AddWithValue("@now",now);mark.Parameters.AddWithValue("@user",username);mark.Parameters.AddWithValue("@id",reference.Id);mark.Parameters.AddWithValue("@company",aitp.SirketNo);
+        mark.Parameters.AddWithValue("@archive",reference.Archive);mark.Parameters.AddWithValue("@now",now);mark.Parameters.AddWithValue("@user",username);mark.Parameters.AddWithValue("@id",reference.Id);mark.Parameters.AddWithValue("@company",menu.SirketNo);
         var marked=await mark.ExecuteNonQueryAsync(ct);if(marked!=1)throw new CardRuleException("Gelen fatura başka bir işlem tarafından kaydedildi.",409);
-        await Write(c,t,"Log","ID",0,new Dictionary<string,object?>{["Tarih"]=now,["Header"]="Web App · Gelen e-faturayı alım faturası olarak kaydetti",["Details"]="Web App · Gelen ID: "+reference.Id+" · Fatura ID: "+invoiceId+" · ETTN: "+document.Uuid,["KullaniciId"]=aitp.AktifKullanici.Id,["KullaniciAdiSoyadi"]=username,["ModuleNo"]=16,["ProgramNo"]=1,["KayitId"]=reference.Id,["SirketKodu"]=aitp.SirketNo,["Ekleme"]=false,["Degistirme"]=true,["Silme"]=false},ct);
+        await Write(c,t,"Log","ID",0,new Dictionary<string,object?>{["Tarih"]=now,["Header"]="Web App · Gelen e-faturayı alım faturası olarak kaydetti",["Details"]="Web App · Gelen ID: "+reference.Id+" · Fatura ID: "+invoiceId+" · ETTN: "+document.Uuid,["KullaniciId"]=menu.AktifKullanici.Id,["KullaniciAdiSoyadi"]=username,["ModuleNo"]=16,["ProgramNo"]=1,["KayitId"]=reference.Id,["SirketKodu"]=menu.SirketNo,["Ekleme"]=false,["Degistirme"]=true,["Silme"]=false},ct);
     }
 }

@@ -17,7 +17,7 @@ internal sealed partial class InvoiceEditorService
         {
             var write = await CaptureWriteAuthority(input.Kind, false, ct, program);
             var customer = (await Rows(c, tx, "SELECT * FROM dbo.Cariler WITH(HOLDLOCK) WHERE CariId=@id AND SirketKodu=@company", ct,
-                ("@id", input.CustomerId), ("@company", aitp.SirketNo))).Single();
+                ("@id", input.CustomerId), ("@company", menu.SirketNo))).Single();
             var efatura = Present(customer.GetValueOrDefault("Efatura")) &&
                 (program is not ("98-014-12" or "98-014-04" or "98-014-06") || Present(write.CompanyOptions.GetValueOrDefault("EfaturaKullanicisi")));
             var forceSeries = InvoiceDocumentTypes.Sales(input.Type) &&
@@ -25,7 +25,7 @@ internal sealed partial class InvoiceEditorService
                 customer.GetValueOrDefault("VergiNo") is not null &&
                 customer.GetValueOrDefault("TckNo") is not null &&
                 (S(customer, "Email") != "" || S(customer, "EAddress") != "");
-            var scope = new ErpNumberScope(aitp.SirketNo, write.User.Id, input.Department, forceSeries ? 16 : 3,
+            var scope = new ErpNumberScope(menu.SirketNo, write.User.Id, input.Department, forceSeries ? 16 : 3,
                 forceSeries ? (efatura ? 1 : 2) : input.Type);
             var options = await ErpNumbering.Read(c, tx, scope, ct, true);
             var selected = options.FirstOrDefault(n => n.Mode == "standard" && n.Preview != "")

@@ -31,7 +31,7 @@ internal sealed partial class InvoiceEditorService
         // Scope is "userId:companyId", e.g. "12:3" for user 12 in company 3. A form opened under
         // another user or company session is rejected. Demo skips this, but demo saves are refused
         // anyway a few lines below.
-        if (!Demo && input.Scope != $"{aitp.AktifKullanici.Id}:{aitp.AktifSirket.Id}") throw new CardRuleException("Kullanıcı veya şirket oturumu değişti. Fatura formunu yeniden açın.");
+        if (!Demo && input.Scope != $"{menu.AktifKullanici.Id}:{menu.AktifSirket.Id}") throw new CardRuleException("Kullanıcı veya şirket oturumu değişti. Fatura formunu yeniden açın.");
         // Number is limited to 50 characters. The year check rejects unset dates, since the
         // default DateTime is year 1.
         if (string.IsNullOrWhiteSpace(input.Number) || input.Number.Length > 50 || input.CustomerId <= 0 || string.IsNullOrWhiteSpace(input.Department) || input.WarehouseId <= 0 || input.Date.Year < 1900 || input.DueDate.Year < 1900) throw new ArgumentException("Fatura no, cari, bölüm, ambar ve tarih alanları zorunludur.");
@@ -65,7 +65,7 @@ internal sealed partial class InvoiceEditorService
         if ((batchConnection is null) != (batchTransaction is null) || (batchTransaction is not null && !ReferenceEquals(batchTransaction.Connection, batchConnection))) throw new ArgumentException("Geçersiz ortak kayıt transactionı.");
         // A connection is created only when none is passed in; only that one is disposed in the
         // outer finally. A caller's connection is left open.
-        SqlConnection? ownedConnection = batchConnection is null ? aitp.SirketBaglantisiOlustur() : null;
+        SqlConnection? ownedConnection = batchConnection is null ? menu.SirketBaglantisiOlustur() : null;
         try
         {
             SqlConnection connection = batchConnection ?? ownedConnection!;
@@ -96,7 +96,7 @@ internal sealed partial class InvoiceEditorService
                 input.Other?.Validate(input.Type);
                 // The existing header is locked up to commit, so version, blockers and customer
                 // entries are checked against a row no one else can change meanwhile.
-                var oldRows = input.Id > 0 ? await Rows(connection, transaction, "SELECT * FROM dbo.Belgeler WITH(UPDLOCK,HOLDLOCK) WHERE BelgeId=@id AND SirketKodu=@company", ct, ("@id", input.Id), ("@company", aitp.SirketNo)) : [];
+                var oldRows = input.Id > 0 ? await Rows(connection, transaction, "SELECT * FROM dbo.Belgeler WITH(UPDLOCK,HOLDLOCK) WHERE BelgeId=@id AND SirketKodu=@company", ct, ("@id", input.Id), ("@company", menu.SirketNo)) : [];
                 var old = oldRows.SingleOrDefault();
                 // An existing document keeps its stored hidden flag as the starting point. A new
                 // one gets the default from the user's rights and the company option. Source
@@ -111,8 +111,8 @@ internal sealed partial class InvoiceEditorService
                 var oldLines = input.Id > 0 ? await Rows(connection, transaction, "SELECT * FROM dbo.BelgeDetaylari WITH(UPDLOCK,HOLDLOCK) WHERE BelgeId=@id AND Turu<10 ORDER BY CASE WHEN SiraNo IS NULL THEN 1 ELSE 0 END,SiraNo,ID", ct, ("@id", input.Id)) : [];
                 var consignment = InvoiceConsignmentRules.Resolve(input.Other, old is not null && Present(old.GetValueOrDefault("Emanet")), old is not null ? (int)N(old, "EmanetStokEtkisi") : -1, input.Type);
                 // Any stored line from another company denies the whole save.
-                if (oldLines.Any(row => S(row, "SirketKodu") != aitp.SirketNo.ToString())) throw new ErpAccessDeniedException();
-                await new DocumentSerialStore(connection, transaction, aits.CommandTimeoutSeconds, aitp.SirketNo).Load(oldLines, ct);
+                if (oldLines.Any(row => S(row, "SirketKodu") != menu.SirketNo.ToString())) throw new ErpAccessDeniedException();
+                await new DocumentSerialStore(connection, transaction, settings.CommandTimeoutSeconds, menu.SirketNo).Load(oldLines, ct);
                 var appended = await PrepareAppendedOrderSources(connection, transaction, input, oldLines, write, ct);
                 input = ResolveCurrencyInput(input, old, oldLines);
                 // Final amounts. The listed import programs use this class's Calculate; other
@@ -148,8 +148,8 @@ internal sealed partial class InvoiceEditorService
                 // Both the new date and the stored date are checked. An edit can neither move a
                 // document out of a locked period nor into one. Module -1 or 3 locks apply.
                 // HOLDLOCK keeps a lock period from being added before commit.
-                foreach (var t in new[] { input.Date, old?.GetValueOrDefault("Tarih") as DateTime? ?? input.Date }) if (await Rows(connection, transaction, "SELECT TOP(1) KitlenenModul FROM dbo.ModulKitleme WITH(HOLDLOCK) WHERE SirketKodu=@company AND KitlenenModul IN(-1,3) AND Baslangic<=@date AND Bitis>=@date", ct, ("@company", aitp.SirketNo), ("@date", t)) is { Count: > 0 }) throw new CardRuleException("Fatura tarihi kilitli dönemdedir.");
-                var customers = await Rows(connection, transaction, "SELECT * FROM dbo.Cariler WITH(UPDLOCK,HOLDLOCK) WHERE CariId=@id AND SirketKodu=@company", ct, ("@id", input.CustomerId), ("@company", aitp.SirketNo));
+                foreach (var t in new[] { input.Date, old?.GetValueOrDefault("Tarih") as DateTime? ?? input.Date }) if (await Rows(connection, transaction, "SELECT TOP(1) KitlenenModul FROM dbo.ModulKitleme WITH(HOLDLOCK) WHERE SirketKodu=@company AND KitlenenModul IN(-1,3) AND Baslangic<=@date AND Bitis>=@date", ct, ("@company", menu.SirketNo), ("@date", t)) is { Count: > 0 }) throw new CardRuleException("Fatura tarihi kilitli dönemdedir.");
+                var customers = await Rows(connection, transaction, "SELECT * FROM dbo.Cariler WITH(UPDLOCK,HOLDLOCK) WHERE CariId=@id AND SirketKodu=@company", ct, ("@id", input.CustomerId), ("@company", menu.SirketNo));
                 if (customers.Count != 1) throw new ErpAccessDeniedException(); var c = customers[0];
                 // Only an explicit false blocks; a null Aktif passes.
                 if (c.GetValueOrDefault("Aktif") is bool active && !active) throw new CardRuleException("Pasif cariyle kayıt yapılamaz.");
@@ -195,7 +195,7 @@ internal sealed partial class InvoiceEditorService
                     if (electronic.VatExempt && (await Rows(connection, transaction, "SELECT Kodu FROM dbo.KdvIstisnaKodlari WITH(HOLDLOCK) WHERE Kodu=@code AND ISNULL(IhracKayitli,0)=0 AND ISNULL(OzelMatrah,0)=0", ct, ("@code", electronic.ExemptionCode))).Count != 1) throw new ArgumentException("ERP KDV istisna kodu geçersiz.");
                     foreach (var (code, column) in new[] { (electronic.SpecialBaseCode, "OzelMatrah"), (electronic.ExportRegisteredCode, "IhracKayitli") })
                         if (!string.IsNullOrEmpty(code) && (await Rows(connection, transaction, $"SELECT Kodu FROM dbo.KdvIstisnaKodlari WITH(HOLDLOCK) WHERE Kodu=@code AND [{column}]=1", ct, ("@code", code))).Count != 1) throw new ArgumentException("ERP özel matrah/ihraç kayıtlı kodu geçersiz.");
-                    var sameElectronic = await Rows(connection, transaction, "SELECT TOP(1) BelgeId FROM dbo.Belgeler WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@company AND Turu>5 AND No=@no AND BelgeId<>@id AND (@torvafen=0 OR CariId=@customer)", ct, ("@company", aitp.SirketNo), ("@no", input.Number.Trim()), ("@id", input.Id), ("@torvafen", importProgram is "98-014-11" or "98-014-05" ? 1 : 0), ("@customer", input.CustomerId));
+                    var sameElectronic = await Rows(connection, transaction, "SELECT TOP(1) BelgeId FROM dbo.Belgeler WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@company AND Turu>5 AND No=@no AND BelgeId<>@id AND (@torvafen=0 OR CariId=@customer)", ct, ("@company", menu.SirketNo), ("@no", input.Number.Trim()), ("@id", input.Id), ("@torvafen", importProgram is "98-014-11" or "98-014-05" ? 1 : 0), ("@customer", input.CustomerId));
                     if (sameElectronic.Count > 0) throw new CardRuleException("Aynı numaralı satış/e-belge zaten var.");
                 }
                 else if (electronic is not null) throw new ArgumentException("Kağıt faturaya e-belge bilgisi atanamaz.");
@@ -203,31 +203,31 @@ internal sealed partial class InvoiceEditorService
                 // different numbering scopes. This runs inside the same transaction as the
                 // duplicate check below, so a rejected duplicate releases the consumption with the
                 // rollback.
-                if (input.Id == 0) await ErpNumbering.Consume(connection, transaction, new ErpNumberScope(aitp.SirketNo, aitp.AktifKullanici.Id, input.Department, emittedElectronicKind == "paper" ? 3 : 16, emittedElectronicKind == "paper" ? input.Type : emittedElectronicKind == "efatura" ? 1 : 2), input.NumberingMode, input.NumberTemplateId, input.Number.Trim(), ct);
+                if (input.Id == 0) await ErpNumbering.Consume(connection, transaction, new ErpNumberScope(menu.SirketNo, menu.AktifKullanici.Id, input.Department, emittedElectronicKind == "paper" ? 3 : 16, emittedElectronicKind == "paper" ? input.Type : emittedElectronicKind == "efatura" ? 1 : 2), input.NumberingMode, input.NumberTemplateId, input.Number.Trim(), ct);
                 // Duplicate rule: electronic numbers must be unique across all Turu>5 documents of
                 // the company, and paper numbers within the same type. For types below 5 and the
                 // two listed import programs, the check is narrowed to the same customer. Two
                 // suppliers can therefore issue the same number.
-                var duplicateDocument = await Rows(connection, transaction, "SELECT TOP(1) BelgeId FROM dbo.Belgeler WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@company AND ((@electronic=1 AND Turu>5) OR (@electronic=0 AND Turu=@type)) AND No=@no AND BelgeId<>@id AND (@purchase=0 OR CariId=@customer)", ct, ("@company", aitp.SirketNo), ("@electronic", emittedElectronicKind == "paper" ? 0 : 1), ("@type", input.Type), ("@no", input.Number.Trim()), ("@id", input.Id), ("@purchase", input.Type < 5 || importProgram is "98-014-11" or "98-014-05" ? 1 : 0), ("@customer", input.CustomerId));
+                var duplicateDocument = await Rows(connection, transaction, "SELECT TOP(1) BelgeId FROM dbo.Belgeler WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@company AND ((@electronic=1 AND Turu>5) OR (@electronic=0 AND Turu=@type)) AND No=@no AND BelgeId<>@id AND (@purchase=0 OR CariId=@customer)", ct, ("@company", menu.SirketNo), ("@electronic", emittedElectronicKind == "paper" ? 0 : 1), ("@type", input.Type), ("@no", input.Number.Trim()), ("@id", input.Id), ("@purchase", input.Type < 5 || importProgram is "98-014-11" or "98-014-05" ? 1 : 0), ("@customer", input.CustomerId));
                 if (duplicateDocument.Count > 0) throw new CardRuleException("Aynı numaralı fatura zaten var.");
                 // A customer with an account currency other than 1 must be invoiced in that same
                 // currency.
                 if (N(c, "DovizTuru") > 1 && N(c, "DovizTuru") != input.Currency.Type) throw new CardRuleException("Dövizli carinin hesap para birimi fatura döviz türüyle aynı olmalıdır.");
                 await ValidateCustomerRisk(connection, transaction, input, amounts.Total, c, dispatchBilling is not null ? DispatchBillingRisk(dispatchBilling) : old, ct);
-                var departments = await Rows(connection, transaction, "SELECT BolumKodu FROM dbo.Bolumler WHERE SirketKodu=@company AND BolumKodu=@code", ct, ("@company", aitp.SirketNo), ("@code", input.Department));
+                var departments = await Rows(connection, transaction, "SELECT BolumKodu FROM dbo.Bolumler WHERE SirketKodu=@company AND BolumKodu=@code", ct, ("@company", menu.SirketNo), ("@code", input.Department));
                 if (departments.Count != 1) throw new ErpAccessDeniedException();
-                var warehouses = await Rows(connection, transaction, "SELECT * FROM dbo.MalzemeAmbarlari WHERE ID=@id AND SirketKodu=@company", ct, ("@id", input.WarehouseId), ("@company", aitp.SirketNo));
+                var warehouses = await Rows(connection, transaction, "SELECT * FROM dbo.MalzemeAmbarlari WHERE ID=@id AND SirketKodu=@company", ct, ("@id", input.WarehouseId), ("@company", menu.SirketNo));
                 if (warehouses.Count != 1) throw new ErpAccessDeniedException(); var warehouse = warehouses[0];
                 var importWarehouses = await ImportWarehouses(connection, transaction, input, importedWarehouses, ct);
                 var warehouseSources = await LineWarehouses(connection, transaction, input, oldLines, warehouse, importedWarehouses, importWarehouses, ct, appended);
                 // An inactive salesperson is accepted only when already stored on the document.
-                if (input.SalespersonId > 0 && (await Rows(connection, transaction, "SELECT PlasiyerId FROM dbo.Plasiyer WHERE PlasiyerId=@id AND SirketKodu=@company AND (ISNULL(Aktif,1)=1 OR PlasiyerId=@old)", ct, ("@id", input.SalespersonId), ("@company", aitp.SirketNo), ("@old", old is null ? 0 : (int)N(old,"PlasiyerId")))).Count != 1) throw new ErpAccessDeniedException();
+                if (input.SalespersonId > 0 && (await Rows(connection, transaction, "SELECT PlasiyerId FROM dbo.Plasiyer WHERE PlasiyerId=@id AND SirketKodu=@company AND (ISNULL(Aktif,1)=1 OR PlasiyerId=@old)", ct, ("@id", input.SalespersonId), ("@company", menu.SirketNo), ("@old", old is null ? 0 : (int)N(old,"PlasiyerId")))).Count != 1) throw new ErpAccessDeniedException();
                 var materialIds = input.Lines.Select(line => line.MaterialId).Distinct().ToArray();
                 var xml = SqlXmlList.Serialize(materialIds);
                 var materialIdQuery = "SELECT CONVERT(int,value) FROM " + SqlXmlList.Rows("@materialIds");
                 // All materials are loaded and locked in one query. An id that is missing, from
                 // another company or of Turu 5 leads to access denied in the loop below.
-                var materialRows = await Rows(connection, transaction, $"SELECT * FROM dbo.Malzemeler WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@company AND Turu<>5 AND MalzemeId IN({materialIdQuery})", ct, ("@materialIds", xml), ("@company", aitp.SirketNo));
+                var materialRows = await Rows(connection, transaction, $"SELECT * FROM dbo.Malzemeler WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@company AND Turu<>5 AND MalzemeId IN({materialIdQuery})", ct, ("@materialIds", xml), ("@company", menu.SirketNo));
                 var loaded = materialRows.ToDictionary(row => (int)N(row, "MalzemeId"));
                 var materials = new Dictionary<int, Dictionary<string, object?>>();
                 foreach (var line in input.Lines)
@@ -293,8 +293,8 @@ internal sealed partial class InvoiceEditorService
                 // Unit factor and base quantity are checked against column precision before any
                 // row is written, so an overflow fails before partial writes.
                 for (int i=0;i<input.Lines.Length;i++) { check(units[i].Factor,"BrmCarpani"); check(input.Lines[i].Quantity*units[i].Factor,"AnaMiktari"); }
-                await DocumentMixedPackageStore.Validate(connection, transaction, aitp.SirketNo, input.Lines.Select((l,i)=>PackageRow(l,units[i])).ToArray(), materials, oldLines, aits.CommandTimeoutSeconds, ct);
-                var serialStore = new DocumentSerialStore(connection, transaction, aits.CommandTimeoutSeconds, aitp.SirketNo);
+                await DocumentMixedPackageStore.Validate(connection, transaction, menu.SirketNo, input.Lines.Select((l,i)=>PackageRow(l,units[i])).ToArray(), materials, oldLines, settings.CommandTimeoutSeconds, ct);
+                var serialStore = new DocumentSerialStore(connection, transaction, settings.CommandTimeoutSeconds, menu.SirketNo);
                 var serials = new List<int[]>(); var variantBarcodes = new Dictionary<int, string>();
                 for (int i=0;i<input.Lines.Length;i++)
                 {
@@ -304,7 +304,7 @@ internal sealed partial class InvoiceEditorService
                     serials.Add(await serialStore.Validate(line with { UnitFactor = units[i].Factor }, materials[line.MaterialId], oldLines.SingleOrDefault(row => N(row, "ID") == line.Id), ct, !consignment.Held && !consignmentSources.ContainsKey(line.Id)));
                     if (line.VariantId is int variantId && variantId > 0)
                     {
-                        var variant = (await Rows(connection, transaction, "SELECT Id,Barkod FROM dbo.MalzemeVaryantTablosu WITH(HOLDLOCK) WHERE Id=@id AND MalzemeId=@material AND SirketKodu=@company", ct, ("@id", line.VariantId), ("@material", line.MaterialId), ("@company", aitp.SirketNo))).SingleOrDefault();
+                        var variant = (await Rows(connection, transaction, "SELECT Id,Barkod FROM dbo.MalzemeVaryantTablosu WITH(HOLDLOCK) WHERE Id=@id AND MalzemeId=@material AND SirketKodu=@company", ct, ("@id", line.VariantId), ("@material", line.MaterialId), ("@company", menu.SirketNo))).SingleOrDefault();
                         var previousLine = oldLines.SingleOrDefault(row => N(row, "ID") == line.Id);
                         // A variant that no longer exists is accepted only when the line already
                         // stored that variant; its stored barcode is then kept.
@@ -323,7 +323,7 @@ internal sealed partial class InvoiceEditorService
                 var lots = partialDispatch is not null || dispatchBilling is not null
                     ? new Dictionary<int, int>()
                     : await PrepareLots(connection, transaction, input, dispatchMutation?.Change.Action == "detach" ? oldLines.Where(row => !dispatchMutation.Change.Covers(row)).ToList() : oldLines, materials, ct);
-                var paymentEntries = input.Id > 0 ? await Rows(connection, transaction, "SELECT * FROM dbo.OdemeHareketleri WITH(UPDLOCK,HOLDLOCK) WHERE ModulNo=3 AND BelgeId=@id AND SirketKodu=@company", ct, ("@id", input.Id), ("@company", aitp.SirketNo)) : [];
+                var paymentEntries = input.Id > 0 ? await Rows(connection, transaction, "SELECT * FROM dbo.OdemeHareketleri WITH(UPDLOCK,HOLDLOCK) WHERE ModulNo=3 AND BelgeId=@id AND SirketKodu=@company", ct, ("@id", input.Id), ("@company", menu.SirketNo)) : [];
                 if (old is not null) ValidateCustomerEntries(old, customerEntries, paymentEntries, settlementRead.PaymentTerm);
                 var user = authority.User;
                 var userName = user.DisplayName + " · Web App";
@@ -332,7 +332,7 @@ internal sealed partial class InvoiceEditorService
                 // The header starts as local currency (type 1, rate 1); CurrencyValues below
                 // applies the input currency afterwards. IlkProjeId reads Lines[0], so at least
                 // one line is required. Durumu is reset to 0 on every save.
-                var fields = new Dictionary<string, object?>{{"Turu",input.Type},{"SirketKodu",aitp.SirketNo},{"BolumKodu",input.Department},{"Durumu",0},{"Tarih",input.Date},{"Vade",input.DueDate},{"No",input.Number.Trim()},{"CariId",input.CustomerId},{"AmbarId",input.WarehouseId},{"PlasiyerId",input.SalespersonId},{"BelgeNo",input.DocumentNumber},{"Ozelkod",input.SpecialCode},{"YetkiKodu",input.AuthorizationCode},{"Aciklama",input.Description},{"GizliAciklama",input.PrivateDescription},{"Brut",amounts.Gross},{"Isk",amounts.Discount},{"GenelIsk1",input.GeneralDiscount},{"GenelIskTutar1",amounts.GeneralDiscount},{"Net",amounts.Net},{"Kdv",amounts.Tax},{"GenelToplam",amounts.Total},{"TevfikatTutar",amounts.Withholding},{"IlkProjeId",input.Lines[0].Extra?.ProjectId ?? 0},{"DovizTuru",1},{"DovizKuru",1m},{"DovizGenelToplam",amounts.Total},{"KalemSayisi",input.Lines.Length},{"DuzeltenKullaniciId",user.Id},{"DuzeltenKullaniciAdiSoyadi",userName},{"DuzeltmeZamani",now}};
+                var fields = new Dictionary<string, object?>{{"Turu",input.Type},{"SirketKodu",menu.SirketNo},{"BolumKodu",input.Department},{"Durumu",0},{"Tarih",input.Date},{"Vade",input.DueDate},{"No",input.Number.Trim()},{"CariId",input.CustomerId},{"AmbarId",input.WarehouseId},{"PlasiyerId",input.SalespersonId},{"BelgeNo",input.DocumentNumber},{"Ozelkod",input.SpecialCode},{"YetkiKodu",input.AuthorizationCode},{"Aciklama",input.Description},{"GizliAciklama",input.PrivateDescription},{"Brut",amounts.Gross},{"Isk",amounts.Discount},{"GenelIsk1",input.GeneralDiscount},{"GenelIskTutar1",amounts.GeneralDiscount},{"Net",amounts.Net},{"Kdv",amounts.Tax},{"GenelToplam",amounts.Total},{"TevfikatTutar",amounts.Withholding},{"IlkProjeId",input.Lines[0].Extra?.ProjectId ?? 0},{"DovizTuru",1},{"DovizKuru",1m},{"DovizGenelToplam",amounts.Total},{"KalemSayisi",input.Lines.Length},{"DuzeltenKullaniciId",user.Id},{"DuzeltenKullaniciAdiSoyadi",userName},{"DuzeltmeZamani",now}};
                 if (old is not null)
                 {
                     // Cost and profit are written only when editing.
@@ -418,11 +418,11 @@ internal sealed partial class InvoiceEditorService
                     // The audit snapshot of the previous state is taken before lines are deleted
                     // and the header is rewritten.
                     var previous = new Dictionary<string, object?>(old);
-                    var previousCustomer = (await Rows(connection, transaction, "SELECT Kodu,Adi FROM dbo.Cariler WHERE CariId=@id AND SirketKodu=@company", ct, ("@id", (int)N(old, "CariId")), ("@company", aitp.SirketNo))).SingleOrDefault();
+                    var previousCustomer = (await Rows(connection, transaction, "SELECT Kodu,Adi FROM dbo.Cariler WHERE CariId=@id AND SirketKodu=@company", ct, ("@id", (int)N(old, "CariId")), ("@company", menu.SirketNo))).SingleOrDefault();
                     previous["Cari Hesap Kodu"] = previousCustomer?.GetValueOrDefault("Kodu");
                     previous["Cari Hesap Adı"] = previousCustomer?.GetValueOrDefault("Adi");
-                    var previousLines = await Rows(connection, transaction, "SELECT d.*,m.Kodu AS [Malzeme Kodu],m.Adi AS [Malzeme Adı] FROM dbo.BelgeDetaylari d LEFT JOIN dbo.Malzemeler m ON m.MalzemeId=d.MalzemeId AND m.SirketKodu=d.SirketKodu WHERE d.BelgeId=@id AND d.Turu<10 AND d.SirketKodu=@company ORDER BY d.SiraNo,d.ID", ct, ("@id", input.Id), ("@company", aitp.SirketNo));
-                    oldHtml = RecordAuditHtml.Create("Fatura " + S(old, "No"), previous, previousLines, aitp.SirketNo, userName, null, null, false);
+                    var previousLines = await Rows(connection, transaction, "SELECT d.*,m.Kodu AS [Malzeme Kodu],m.Adi AS [Malzeme Adı] FROM dbo.BelgeDetaylari d LEFT JOIN dbo.Malzemeler m ON m.MalzemeId=d.MalzemeId AND m.SirketKodu=d.SirketKodu WHERE d.BelgeId=@id AND d.Turu<10 AND d.SirketKodu=@company ORDER BY d.SiraNo,d.ID", ct, ("@id", input.Id), ("@company", menu.SirketNo));
+                    oldHtml = RecordAuditHtml.Create("Fatura " + S(old, "No"), previous, previousLines, menu.SirketNo, userName, null, null, false);
                 }
                 // Serials of removed lines are released before those lines are deleted.
                 foreach (var removed in oldLines.Where(row => removedLineIds.Contains((int)N(row, "ID")))) await serialStore.Remove(removed, [], ct, null, null);
@@ -433,7 +433,7 @@ internal sealed partial class InvoiceEditorService
                 {
                     var line=input.Lines[i]; var warehouseRow=warehouseSources[i]; var lineAmounts=amounts.Lines[i]; var material=materials[line.MaterialId];
                     // SiraNo is renumbered from input order on every save.
-                    var lineFields=new Dictionary<string,object?>{{"BelgeId",headerId},{"SirketKodu",aitp.SirketNo},{"BolumKodu",input.Department},{"Turu",input.Type},{"Tarih",input.Date},{"No",input.Number.Trim()},{"MalzemeId",line.MaterialId},{"CariHesapId",input.CustomerId},{"AmbarKodu",S(warehouseRow,"AmbarKodu")},{"PlasiyerId",input.SalespersonId},{"GirisCikisKodu",StockDirection(line)},{"Brm",units[i].Name},{"BrmSira",units[i].Sequence},{"BrmCarpani",units[i].Factor},{"Miktar",line.Quantity},{"AnaMiktari",line.Quantity*units[i].Factor},{"BrmFiyati",line.Price},{"Brut",lineAmounts.Gross},{"IskTutari",lineAmounts.Discount},{"Net",lineAmounts.Net},{"KdvOran",line.Vat},{"Kdv",lineAmounts.Tax},{"GenelTutar",lineAmounts.Total},{"GenelIsk1",input.GeneralDiscount},{"GenelIskTutar1",lineAmounts.GeneralDiscount},{"DovizTuru",1},{"DovizKuru",1m},{"DovizBirimFiyat",line.Price},{"DovizGenelTutar",lineAmounts.Total},{"Aciklama",line.Description},{"SiraNo",i+1},{"DuzeltenKullaniciId",user.Id},{"DuzeltenKullaniciAdiSoyadi",userName},{"DuzeltmeZamani",now},{"GizliBelge",hidden},{"EmanetStoktanDusulsun",!consignment.Held},{"Emanet",consignment.Enabled}};
+                    var lineFields=new Dictionary<string,object?>{{"BelgeId",headerId},{"SirketKodu",menu.SirketNo},{"BolumKodu",input.Department},{"Turu",input.Type},{"Tarih",input.Date},{"No",input.Number.Trim()},{"MalzemeId",line.MaterialId},{"CariHesapId",input.CustomerId},{"AmbarKodu",S(warehouseRow,"AmbarKodu")},{"PlasiyerId",input.SalespersonId},{"GirisCikisKodu",StockDirection(line)},{"Brm",units[i].Name},{"BrmSira",units[i].Sequence},{"BrmCarpani",units[i].Factor},{"Miktar",line.Quantity},{"AnaMiktari",line.Quantity*units[i].Factor},{"BrmFiyati",line.Price},{"Brut",lineAmounts.Gross},{"IskTutari",lineAmounts.Discount},{"Net",lineAmounts.Net},{"KdvOran",line.Vat},{"Kdv",lineAmounts.Tax},{"GenelTutar",lineAmounts.Total},{"GenelIsk1",input.GeneralDiscount},{"GenelIskTutar1",lineAmounts.GeneralDiscount},{"DovizTuru",1},{"DovizKuru",1m},{"DovizBirimFiyat",line.Price},{"DovizGenelTutar",lineAmounts.Total},{"Aciklama",line.Description},{"SiraNo",i+1},{"DuzeltenKullaniciId",user.Id},{"DuzeltenKullaniciAdiSoyadi",userName},{"DuzeltmeZamani",now},{"GizliBelge",hidden},{"EmanetStoktanDusulsun",!consignment.Held},{"Emanet",consignment.Enabled}};
                     // Lines sold from consignment keep the source's consignment flags instead of
                     // the header's.
                     if (consignmentSources.TryGetValue(line.Id, out var sold)) { lineFields["Emanet"]=sold.GetValueOrDefault("Emanet"); lineFields["EmanetStoktanDusulsun"]=sold.GetValueOrDefault("EmanetStoktanDusulsun"); }
@@ -460,7 +460,7 @@ internal sealed partial class InvoiceEditorService
                     // For type 1, the base quantity of the Turu=11 source row is locked and
                     // captured before that row is overwritten with the same id.
                     // CheckPurchaseDispute compares against these pre-save quantities.
-                    if (input.Type==1 && writeId>0) { var activeSource=(await Rows(connection,transaction,"SELECT AnaMiktari FROM dbo.BelgeDetaylari WITH(UPDLOCK,HOLDLOCK) WHERE ID=@id AND SirketKodu=@company AND Turu=11", ct, ("@id",writeId),("@company",aitp.SirketNo))).SingleOrDefault(); var activeQuantity=activeSource?.GetValueOrDefault("AnaMiktari"); if(activeQuantity is not null)sourceActiveQuantities[writeId]=Convert.ToDecimal(activeQuantity); }
+                    if (input.Type==1 && writeId>0) { var activeSource=(await Rows(connection,transaction,"SELECT AnaMiktari FROM dbo.BelgeDetaylari WITH(UPDLOCK,HOLDLOCK) WHERE ID=@id AND SirketKodu=@company AND Turu=11", ct, ("@id",writeId),("@company",menu.SirketNo))).SingleOrDefault(); var activeQuantity=activeSource?.GetValueOrDefault("AnaMiktari"); if(activeQuantity is not null)sourceActiveQuantities[writeId]=Convert.ToDecimal(activeQuantity); }
                     var oldLine = oldLines.SingleOrDefault(row => N(row, "ID") == line.Id);
                     if (line.VariantId is int variantId) { lineFields["VaryantMalzemeTabloId"] = variantId; lineFields["VaryantMalzemeBarkodu"]=variantBarcodes.GetValueOrDefault(i) ?? line.VariantBarcode ?? ""; }
                     var lineId = await Write(connection, transaction, "BelgeDetaylari", "ID", writeId, lineFields, ct);
@@ -473,29 +473,29 @@ internal sealed partial class InvoiceEditorService
                         var sourceLine = partialDispatch is null ? dispatchBilling!.Sources.SelectMany(s => s.Lines).Single(row => N(row, "ID") == writeId) : partialDispatch.Sources[i].Line;
                         // The lot of a source line cannot be changed while billing it.
                         if (line.Lot is { } lineLot && lineLot.LotId != (int)N(sourceLine, "LotId")) throw new ArgumentException("Faturalaştırmada kaynak lot değiştirilemez.");
-                        await new LotDocumentGraphStore(connection, transaction, aitp.SirketNo, aits.CommandTimeoutSeconds, 3).Transfer(sourceLine, lineId, headerId, line.Quantity * units[i].Factor, lineFields, ct);
+                        await new LotDocumentGraphStore(connection, transaction, menu.SirketNo, settings.CommandTimeoutSeconds, 3).Transfer(sourceLine, lineId, headerId, line.Quantity * units[i].Factor, lineFields, ct);
                     }
                     else await WriteLot(connection, transaction, input, line, lineId, headerId, lots.GetValueOrDefault(i), material, c, lineFields, ct);
                 }
-                if (input.Id>0) await new InvoiceQuoteLinkStore(connection,transaction,aits.CommandTimeoutSeconds,aitp.SirketNo,write,user.Id,user.DisplayName).Update(oldLines,headerId,ct);
+                if (input.Id>0) await new InvoiceQuoteLinkStore(connection,transaction,settings.CommandTimeoutSeconds,menu.SirketNo,write,user.Id,user.DisplayName).Update(oldLines,headerId,ct);
                 // Appended order sources are passed with zero previous quantities, so the link
                 // store counts their full quantity as new.
-                if (input.Id>0 || appended.Count>0) await new InvoiceSourceLinkStore(connection,transaction,aits.CommandTimeoutSeconds,aitp.SirketNo,write,user.Id,user.DisplayName).Update(oldLines.Concat(appended.Values.Select(row=>new Dictionary<string,object?>{["SiparisId"]=(int)N(row,"ID"),["Miktar"]=0m,["AnaMiktari"]=0m})).ToList(),headerId,InvoiceSourceLinkKind.Order,ct);
+                if (input.Id>0 || appended.Count>0) await new InvoiceSourceLinkStore(connection,transaction,settings.CommandTimeoutSeconds,menu.SirketNo,write,user.Id,user.DisplayName).Update(oldLines.Concat(appended.Values.Select(row=>new Dictionary<string,object?>{["SiparisId"]=(int)N(row,"ID"),["Miktar"]=0m,["AnaMiktari"]=0m})).ToList(),headerId,InvoiceSourceLinkKind.Order,ct);
                 await ApplyPurchaseRules(connection, transaction, input, amounts, options, materials, headerId, ct);
                 // Generated sales build customer entries from the header row as stored, not from
                 // the in-memory field set.
-                if (generatedSales) fields = (await Rows(connection, transaction, "SELECT * FROM dbo.Belgeler WITH(HOLDLOCK) WHERE BelgeId=@id AND SirketKodu=@company", ct, ("@id", headerId), ("@company", aitp.SirketNo))).Single();
+                if (generatedSales) fields = (await Rows(connection, transaction, "SELECT * FROM dbo.Belgeler WITH(HOLDLOCK) WHERE BelgeId=@id AND SirketKodu=@company", ct, ("@id", headerId), ("@company", menu.SirketNo))).Single();
                 await WriteCustomerEntries(connection, transaction, input, amounts, options, fields, customerEntries, paymentEntries, settlementRead.PaymentTerm, headerId, now, userName, ct);
                 await CompleteDispatchMutation(connection, transaction, input, dispatchMutation, fields, options, c, orderNumbers, ct);
                 if (dispatchBilling is not null) await CompleteDispatchBilling(connection, transaction, dispatchBilling, headerId, ct);
                 if (partialDispatch is null && dispatchBilling is null) await CreateAutomaticDispatch(connection, transaction, input, options, c, fields, headerId, emittedElectronicKind, orderNumbers, ct);
                 await ApplySettlement(connection, transaction, input, amounts, settlementRead, headerId, ct);
                 await ApplyRetail(connection, transaction, input, amounts, old, settlementRead, ct);
-                var log=new Dictionary<string,object?>{{"Tarih",now},{"Header",input.Id==0?"Web App · Fatura ekledi":"Web App · Fatura değiştirdi"},{"Details","Web App · Fatura No: "+input.Number.Trim()},{"KullaniciId",user.Id},{"KullaniciAdiSoyadi",userName},{"ModuleNo",3},{"ProgramNo",0},{"KayitId",headerId},{"SirketKodu",aitp.SirketNo},{"Silme",false},{"Ekleme",input.Id==0},{"Degistirme",input.Id>0}};
+                var log=new Dictionary<string,object?>{{"Tarih",now},{"Header",input.Id==0?"Web App · Fatura ekledi":"Web App · Fatura değiştirdi"},{"Details","Web App · Fatura No: "+input.Number.Trim()},{"KullaniciId",user.Id},{"KullaniciAdiSoyadi",userName},{"ModuleNo",3},{"ProgramNo",0},{"KayitId",headerId},{"SirketKodu",menu.SirketNo},{"Silme",false},{"Ekleme",input.Id==0},{"Degistirme",input.Id>0}};
                 log["Details"]=InvoiceAuditDescription(fields,old,oldLines.Count,input.Lines.Length,c);
                 if (oldHtml is not null) log["OncekiHaliHtml"]=oldHtml;
                 await Write(connection, transaction, "Log", "ID", 0, log, ct);
-                if (removedLineIds.Length>0) await Write(connection,transaction,"Log","ID",0,new Dictionary<string,object?>{{"Tarih",now},{"Header","Web App · Fatura kalemlerini sildi"},{"Details","Web App · Fatura ID: "+headerId+" · Silinen kalem ID: "+string.Join(",",removedLineIds)},{"KullaniciId",user.Id},{"KullaniciAdiSoyadi",userName},{"ModuleNo",3},{"ProgramNo",0},{"KayitId",headerId},{"SirketKodu",aitp.SirketNo},{"Ekleme",false},{"Degistirme",true},{"Silme",true}},ct);
+                if (removedLineIds.Length>0) await Write(connection,transaction,"Log","ID",0,new Dictionary<string,object?>{{"Tarih",now},{"Header","Web App · Fatura kalemlerini sildi"},{"Details","Web App · Fatura ID: "+headerId+" · Silinen kalem ID: "+string.Join(",",removedLineIds)},{"KullaniciId",user.Id},{"KullaniciAdiSoyadi",userName},{"ModuleNo",3},{"ProgramNo",0},{"KayitId",headerId},{"SirketKodu",menu.SirketNo},{"Ekleme",false},{"Degistirme",true},{"Silme",true}},ct);
                 await CompleteIncoming(connection, transaction, input, incoming, headerId, userName, now, ct);
                 if (partialDispatch is not null) foreach (var group in partialDispatch.Sources.GroupBy(s=>N(s.Header,"Id"))) await RefreshDispatchTotals(connection,transaction,group.First().Header,ct,true);
                 if (partialDispatch is not null) await LogPartialDispatch(connection,transaction,partialDispatch,headerId,ct);

@@ -42,7 +42,7 @@ internal sealed partial class InvoiceEditorService
         // A cancellation with this web app log entry is not treated as legacy. HOLDLOCK keeps the
         // entry's absence from changing until the transaction ends.
         if ((await Rows(c, t, "SELECT TOP(1) ID FROM dbo.Log WITH(HOLDLOCK) WHERE SirketKodu=@company AND ModuleNo=3 AND ProgramNo=0 AND KayitId=@id AND Header=N'Web App · Fatura iptal etti'",
-            ct, ("@company", aitp.SirketNo), ("@id", (int)N(state.Header, "BelgeId")))).Count > 0) return null;
+            ct, ("@company", menu.SirketNo), ("@id", (int)N(state.Header, "BelgeId")))).Count > 0) return null;
         bool payment = state.Settlement is { Input.Mode: not "open", Rows: { Count: > 0 } };
         // The retained plan ID is 0 unless exactly one plan exists. ValidateLegacyRestorePlan
         // refuses several plans because none matches a 0 ID.
@@ -57,7 +57,7 @@ internal sealed partial class InvoiceEditorService
         // The foreign amount is taken from the header's stored DovizGenelToplam, so the check
         // follows the recorded total.
         var expected = CustomerMovement(header, id, DateTime.Now, ""); expected["DovizTutar"] = N(header, "DovizGenelToplam");
-        var schema = await SqlRecordSchema.Read(c, t, "CariHareketleri", aits.CommandTimeoutSeconds, ct);
+        var schema = await SqlRecordSchema.Read(c, t, "CariHareketleri", settings.CommandTimeoutSeconds, ct);
         // Decimals go through the column schema so they compare equal to the values SQL Server
         // stores. Values of other types are left as built.
         foreach (var key in expected.Keys.ToArray()) if (expected[key] is decimal d) expected[key] = SqlRecordSchema.ComputedDecimal(schema, key, d);
@@ -95,7 +95,7 @@ internal sealed partial class InvoiceEditorService
         var plan = state.Plans[0]; int planMovement = (int)N(plan, "CariHareketId");
         var expected = CustomerPaymentPlan(state.Header, (int)N(state.Header, "BelgeId"), planMovement, N(state.Header, "GenelToplam"));
         // A plan from another company is reported as access denied rather than as a rule failure.
-        if (S(plan, "SirketKodu") != aitp.SirketNo || S(plan, "SirketKodu") != S(state.Header, "SirketKodu")) throw new ErpAccessDeniedException();
+        if (S(plan, "SirketKodu") != menu.SirketNo || S(plan, "SirketKodu") != S(state.Header, "SirketKodu")) throw new ErpAccessDeniedException();
         // The foreign amount must equal the local amount, and no column outside InvoicePlanFields
         // may carry a value. Dates must match exactly.
         bool matches = new[] { "BelgeId", "CariId", "DovizTuru", "OdemeId", "ModulNo", "KarsiIslemId", "KarsiIslemCariHareketId" }
@@ -120,7 +120,7 @@ internal sealed partial class InvoiceEditorService
         // if a writer replaced any leg, do not insert a second invoice/fiş at
         // the same natural identity.
         var fresh = await Rows(c, t, "SELECT * FROM dbo.Belgeler WITH(UPDLOCK,HOLDLOCK) WHERE BelgeId=@id AND SirketKodu=@company",
-            ct, ("@id", (int)N(state.Header, "BelgeId")), ("@company", aitp.SirketNo));
+            ct, ("@id", (int)N(state.Header, "BelgeId")), ("@company", menu.SirketNo));
         // A missing row is refused here; more than one row makes SingleOrDefault throw instead.
         var header = fresh.SingleOrDefault() ?? throw new CardRuleException("Eski fatura işlem sırasında değişti. Geri alma iptal edildi.");
         await DemandLegacyPostingUnchanged(c, t, state, header, retailStatus, ct);
@@ -140,7 +140,7 @@ internal sealed partial class InvoiceEditorService
         if (legacy.RetainedPlan > 0)
         {
             var plans = await Rows(c, t, "SELECT * FROM dbo.OdemeHareketleri WITH(UPDLOCK,HOLDLOCK) WHERE ID=@id AND SirketKodu=@company",
-                ct, ("@id", legacy.RetainedPlan), ("@company", aitp.SirketNo));
+                ct, ("@id", legacy.RetainedPlan), ("@company", menu.SirketNo));
             var plan = plans.SingleOrDefault();
             // Single() throws unless the snapshot still holds exactly one plan, which a positive
             // RetainedPlan implies.
@@ -149,7 +149,7 @@ internal sealed partial class InvoiceEditorService
             // movement of type 27. So the retained plan must point at the movement recreated for
             // this same invoice.
             var movement = await Rows(c, t, "SELECT ID FROM dbo.CariHareketleri WITH(HOLDLOCK) WHERE ID=@movement AND SirketKodu=@company AND HareketModul=3 AND HareketBelgeId=@invoice AND Turu=@type",
-                ct, ("@movement", (int)N(plan, "CariHareketId")), ("@company", aitp.SirketNo), ("@invoice", (int)N(header, "BelgeId")), ("@type", (int)N(header, "Turu") + 20));
+                ct, ("@movement", (int)N(plan, "CariHareketId")), ("@company", menu.SirketNo), ("@invoice", (int)N(header, "BelgeId")), ("@type", (int)N(header, "Turu") + 20));
             if (movement.Count != 1) throw new CardRuleException("Eski ödeme planı geri oluşturulan fatura hareketine bağlanamadı.");
         }
     }
@@ -167,7 +167,7 @@ internal sealed partial class InvoiceEditorService
             new[] { "Tarih", "Vade" }.Any(f => !Equals(header.GetValueOrDefault(f), state.Header.GetValueOrDefault(f))))
             throw new CardRuleException("Eski faturanın kayıtlı başlık tutarı veya kimliği işlem sırasında değişti. Geri alma iptal edildi.");
         var rows = await Rows(c, t, "SELECT * FROM dbo.CariHareketleri WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@company AND HareketModul=3 AND HareketBelgeId=@id",
-            ct, ("@company", aitp.SirketNo), ("@id", (int)N(header, "BelgeId")));
+            ct, ("@company", menu.SirketNo), ("@id", (int)N(header, "BelgeId")));
         var expected = await CancellationExpectedMovement(c, t, state.Header, (int)N(header, "BelgeId"), ct);
         if (rows.Count != 1 || new[] { "Turu", "CariId", "GirisCikisKodu", "Tutar", "Borc", "Alacak", "AcikTutar",
             "DovizTuru", "DovizKuru", "DovizTutar" }.Any(f => N(rows[0], f) != N(expected, f)) || N(rows[0], "ProjeId") != 0)
@@ -177,10 +177,10 @@ internal sealed partial class InvoiceEditorService
         if (state.LegacyRestore is { RetainedPlan: 0 })
         {
             var plans = await Rows(c, t, "SELECT * FROM dbo.OdemeHareketleri WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@company AND ModulNo=3 AND BelgeId=@id",
-                ct, ("@company", aitp.SirketNo), ("@id", (int)N(header, "BelgeId")));
+                ct, ("@company", menu.SirketNo), ("@id", (int)N(header, "BelgeId")));
             // rows[0] is the single movement proven above, and the plan must link to its ID.
             var plan = CustomerPaymentPlan(state.Header, (int)N(header, "BelgeId"), (int)N(rows[0], "ID"), N(header, "GenelToplam"));
-            var planSchema = await SqlRecordSchema.Read(c, t, "OdemeHareketleri", aits.CommandTimeoutSeconds, ct);
+            var planSchema = await SqlRecordSchema.Read(c, t, "OdemeHareketleri", settings.CommandTimeoutSeconds, ct);
             foreach (var key in plan.Keys.ToArray()) if (plan[key] is decimal d) plan[key] = SqlRecordSchema.ComputedDecimal(planSchema, key, d);
             if (plans.Count != 1 || new[] { "BelgeId", "CariId", "CariHareketId", "ModulNo", "OdemeId", "Tutar",
                 "DovizTuru", "DovizTutari", "KarsiIslemId", "KarsiIslemCariHareketId" }.Any(f => N(plans[0], f) != N(plan, f)) ||
@@ -188,7 +188,7 @@ internal sealed partial class InvoiceEditorService
                 throw new CardRuleException("Eski faturanın yeni ödeme planı işlem sırasında değişti. Geri alma iptal edildi.");
         }
         var lines = await Rows(c, t, "SELECT * FROM dbo.BelgeDetaylari WITH(UPDLOCK,HOLDLOCK) WHERE BelgeId=@id AND SirketKodu=@company AND Turu=@type",
-            ct, ("@id", (int)N(header, "BelgeId")), ("@company", aitp.SirketNo), ("@type", (int)N(header, "Turu")));
+            ct, ("@id", (int)N(header, "BelgeId")), ("@company", menu.SirketNo), ("@type", (int)N(header, "Turu")));
         if (lines.Count != state.Lines.Count) throw new CardRuleException("Eski fatura kalemleri işlem sırasında değişti. Geri alma iptal edildi.");
         foreach (var original in state.Lines)
         {

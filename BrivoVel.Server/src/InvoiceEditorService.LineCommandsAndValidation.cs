@@ -45,10 +45,10 @@ sealed partial class InvoiceEditorService
         if(materialId<=0||action is not("stock"or"costs"or"order-movements"))throw new ArgumentException("Kalem komut bağlamı geçersiz.");
         await AuthorizeLookup(kind,ct,null);
         if(Demo)throw new ArgumentException("Örnek ortamda ERP stok verisi bulunmuyor.");
-        var access=await aitq.CustomersAsync(aitp.AktifKullanici,aitp.SirketNo,ct,Program(kind));
-        using var c=aitp.SirketBaglantisiOlustur();
+        var access=await identities.CustomersAsync(menu.AktifKullanici,menu.SirketNo,ct,Program(kind));
+        using var c=menu.SirketBaglantisiOlustur();
         await c.OpenAsync(ct);
-        var reader=new OrderCommandReadStore(c,aitp.SirketNo,access,aits.CommandTimeoutSeconds);
+        var reader=new OrderCommandReadStore(c,menu.SirketNo,access,settings.CommandTimeoutSeconds);
         var material=await reader.Material(materialId,ct);
         // Scope is checked on the material itself before any stock, cost or order data is
         // returned.
@@ -64,9 +64,9 @@ sealed partial class InvoiceEditorService
         if(input.Incoming?.Target=="assets")await AuthorizeProgram("12-2-1",ct);else await Permissions(input.Kind,ct);
         if(!Demo)
         {
-            using var c=aitp.SirketBaglantisiOlustur();
+            using var c=menu.SirketBaglantisiOlustur();
             await c.OpenAsync(ct);
-            var access=await aitq.CustomersAsync(aitp.AktifKullanici,aitp.SirketNo,ct,input.Incoming?.Target=="assets"?"12-2-1":Program(input.Kind));
+            var access=await identities.CustomersAsync(menu.AktifKullanici,menu.SirketNo,ct,input.Incoming?.Target=="assets"?"12-2-1":Program(input.Kind));
             input=await ResolveMeasurements(c,null,input,access,ct);
             // Recalculated because ResolveMeasurements can return a changed input.
             result=InvoiceCalculations.Calculate(input);
@@ -103,7 +103,7 @@ sealed partial class InvoiceEditorService
         // The delete is limited to this invoice and company, so ids from another invoice are not
         // removed.
         var list=SqlXmlList.Serialize(ids);using var cmd=Command(c,t,"SET NOCOUNT ON; "+SqlXmlList.Materialize("@ids")+"DELETE dbo.BelgeDetaylari WHERE BelgeId=@invoice AND SirketKodu=@company AND ID IN(SELECT CONVERT(int,value) FROM "+SqlXmlList.Rows("@ids")+");SELECT @@ROWCOUNT;");
-        cmd.Parameters.Add("@ids",System.Data.SqlDbType.Xml).Value=list.Xml;cmd.Parameters.AddWithValue("@invoice",input.Id);cmd.Parameters.AddWithValue("@company",aitp.SirketNo);
+        cmd.Parameters.Add("@ids",System.Data.SqlDbType.Xml).Value=list.Xml;cmd.Parameters.AddWithValue("@invoice",input.Id);cmd.Parameters.AddWithValue("@company",menu.SirketNo);
         var deleted=Convert.ToInt32(await cmd.ExecuteScalarAsync(ct));
         // A count other than ids.Length means some ids were already gone or belong elsewhere. For
         // example, 3 ids with 2 rows deleted throws.
@@ -121,50 +121,50 @@ sealed partial class InvoiceEditorService
             if(appended?.TryGetValue(index,out row)!=true&&(!old.TryGetValue(line.Id,out row)||(N(row,"SiparisId")<=0&&N(row,"TeklifId")<=0))){result.Add(header);continue;}
             // Profiles are cached per warehouse code. An unknown code still gets a profile with ID
             // 0, so the result has one entry per input line.
-            var code=S(row,"AmbarKodu");if(!cache.TryGetValue(code,out var profile)){var records=await Rows(c,t,"SELECT TOP(1) * FROM dbo.MalzemeAmbarlari WITH(HOLDLOCK) WHERE SirketKodu=@company AND AmbarKodu=@code ORDER BY ID",ct,("@company",aitp.SirketNo),("@code",code));profile=records.SingleOrDefault() is{} found?new(found){["AmbarKodu"]=code}:new()
+            var code=S(row,"AmbarKodu");if(!cache.TryGetValue(code,out var profile)){var records=await Rows(c,t,"SELECT TOP(1) * FROM dbo.MalzemeAmbarlari WITH(HOLDLOCK) WHERE SirketKodu=@company AND AmbarKodu=@code ORDER BY ID",ct,("@company",menu.SirketNo),("@code",code));profile=records.SingleOrDefault() is{} found?new(found){["AmbarKodu"]=code}:new()
 {["ID"]=0,["AmbarKodu"]=code};cache[code]=profile;}result.Add(profile);
         }
         return result.ToArray();
     }
     async Task<object> ExtraOptions(SqlConnection c,decimal threshold,string kind,CancellationToken ct,string? contextProgram=null)
     {
-        var access=await aitq.CustomersAsync(aitp.AktifKullanici,aitp.SirketNo,ct,contextProgram??Program(kind));
+        var access=await identities.CustomersAsync(menu.AktifKullanici,menu.SirketNo,ct,contextProgram??Program(kind));
         var lookups=new Dictionary<string,object?>();
         foreach(var definition in ExtraTables)
         {
-            var rows=await Rows(c,null,"SELECT * FROM dbo."+definition.Table+" WHERE SirketKodu=@company"+(definition.OnlyActive?" AND Durumu=0":"")+" ORDER BY CASE WHEN SirketKodu=@company THEN 0 ELSE 1 END,Kodu",ct,("@company",aitp.SirketNo));
+            var rows=await Rows(c,null,"SELECT * FROM dbo."+definition.Table+" WHERE SirketKodu=@company"+(definition.OnlyActive?" AND Durumu=0":"")+" ORDER BY CASE WHEN SirketKodu=@company THEN 0 ELSE 1 END,Kodu",ct,("@company",menu.SirketNo));
             // A row is shown when access is unrestricted, or when both its department and
             // authority code are empty or granted.
             lookups[definition.Key]=rows.Where(r=>access.Unrestricted||(string.IsNullOrEmpty(S(r,"BolumKodu"))||access.Departments.Contains(S(r,"BolumKodu")))&&(string.IsNullOrEmpty(S(r,"YetkiKodu"))||access.Codes.Contains(S(r,"YetkiKodu")))).Select(r=>new{Value=(object?)N(r,"ID"),Code=(object?)S(r,"Kodu"),Name=(object?)S(r,"Adi")}).ToArray();
         }
-        var payments=await Rows(c,null,"SELECT ID,OdemeKodu,Aciklama,Gun,SabitGun,Taksitli FROM dbo.OdemeTipleri WHERE SirketKodu=@company ORDER BY OdemeKodu,ID",ct,("@company",aitp.SirketNo));
+        var payments=await Rows(c,null,"SELECT ID,OdemeKodu,Aciklama,Gun,SabitGun,Taksitli FROM dbo.OdemeTipleri WHERE SirketKodu=@company ORDER BY OdemeKodu,ID",ct,("@company",menu.SirketNo));
         lookups["PaymentId"]=payments.Select(r=>new{Value=(int)N(r,"ID"),Code=S(r,"OdemeKodu"),Name=S(r,"Aciklama"),Days=(object?)N(r,"Gun"),Fixed=(object?)Convert.ToInt32(N(r,"SabitGun")),Installment=Convert.ToInt32(N(r,"Taksitli"))==1}).ToArray();
         // Only fractions with 0 < Pay <= Payda are offered. Company rows sort before shared rows
         // with an empty or null company.
-        var codes=await Rows(c,null,"SELECT Kodu,Adi,Pay,Payda,SirketKodu FROM dbo.TevkifatKodlari WHERE (SirketKodu=@company OR SirketKodu IS NULL OR SirketKodu='') AND Pay>0 AND Payda>0 AND Pay<=Payda ORDER BY CASE WHEN SirketKodu=@company THEN 0 ELSE 1 END,Kodu",ct,("@company",aitp.SirketNo));
+        var codes=await Rows(c,null,"SELECT Kodu,Adi,Pay,Payda,SirketKodu FROM dbo.TevkifatKodlari WHERE (SirketKodu=@company OR SirketKodu IS NULL OR SirketKodu='') AND Pay>0 AND Payda>0 AND Pay<=Payda ORDER BY CASE WHEN SirketKodu=@company THEN 0 ELSE 1 END,Kodu",ct,("@company",menu.SirketNo));
         var exemptions=await Rows(c,null,"SELECT Kodu,Adi FROM dbo.KdvIstisnaKodlari WHERE ISNULL(IhracKayitli,0)=0 AND ISNULL(OzelMatrah,0)=0 ORDER BY Kodu",ct);
-        var preferences=(await new WebPreferencesStore(aitp,aits,aitt).Read(ct)).Values;
-        var extraTaxes=await SqlInvoiceExtraTaxCatalog.Read(c,null,aits.CommandTimeoutSeconds,ct);
-        var scale=await SqlInvoiceExtraTaxCatalog.RateScale(c,aits.CommandTimeoutSeconds,ct);
+        var preferences=(await new WebPreferencesStore(menu,settings,configuration).Read(ct)).Values;
+        var extraTaxes=await SqlInvoiceExtraTaxCatalog.Read(c,null,settings.CommandTimeoutSeconds,ct);
+        var scale=await SqlInvoiceExtraTaxCatalog.RateScale(c,settings.CommandTimeoutSeconds,ct);
         // When a code has both a company row and a shared row, the company row is kept because it
         // sorts first.
         return new{VatIncluded=new{Sales=preferences.SalesPriceVatIncluded,Purchase=preferences.PurchasePriceVatIncluded},Lookups=lookups,RateScale=scale,ExtraTaxes=extraTaxes.Select(r=>new{Code=S(r,"Kodu"),Name=S(r,"Adi"),Rate=N(r,"Oran"),Whole=N(r,"OranIstasyonDegeri"),Internal=Convert.ToInt32(N(r,"Kullanim"))==3}),Exemptions=exemptions.Select(r=>new{Code=S(r,"Kodu"),Name=S(r,"Adi")}),Withholdings=codes.GroupBy(r=>S(r,"Kodu")).Select(g=>g.First()).Select(r=>new{Code=S(r,"Kodu"),Name=r["Adi"],Pay=(object?)N(r,"Pay"),Payda=(object?)N(r,"Payda")}),Threshold=threshold};
     }
     async Task ValidateExtras(SqlConnection c,SqlTransaction? t,InvoiceEditInput input,CancellationToken ct,string? contextProgram=null)
     {
-        var access=await aitq.CustomersAsync(aitp.AktifKullanici,aitp.SirketNo,ct,contextProgram??Program(input.Kind));
+        var access=await identities.CustomersAsync(menu.AktifKullanici,menu.SirketNo,ct,contextProgram??Program(input.Kind));
         foreach(var definition in ExtraTables)
         {
             // 0 means no value. Ids are deduplicated so each record is checked once.
             var ids=input.Lines.Select(l=>definition.Key switch{"ProjectId"=>l.Extra?.ProjectId??0,"JobId"=>l.Extra?.JobId??0,"CostCenterId"=>l.Extra?.CostCenterId??0,_=>l.Extra?.BudgetId??0}).Where(i=>i>0).Distinct();
             // A missing, inactive or out-of-scope record is reported as access denied, so it is
             // not revealed which case applied.
-            foreach(var id in ids){var rows=await Rows(c,t,"SELECT * FROM dbo."+definition.Table+" WHERE Id=@id AND SirketKodu=@company"+(definition.OnlyActive?" AND Durumu=0":""),ct,("@id",id),("@company",aitp.SirketNo));var row=rows.SingleOrDefault();if(row==null||!access.Unrestricted&&((!string.IsNullOrEmpty(S(row,"BolumKodu"))&&!access.Departments.Contains(S(row,"BolumKodu")))||(!string.IsNullOrEmpty(S(row,"YetkiKodu"))&&!access.Codes.Contains(S(row,"YetkiKodu")))))throw new ErpAccessDeniedException();}
+            foreach(var id in ids){var rows=await Rows(c,t,"SELECT * FROM dbo."+definition.Table+" WHERE Id=@id AND SirketKodu=@company"+(definition.OnlyActive?" AND Durumu=0":""),ct,("@id",id),("@company",menu.SirketNo));var row=rows.SingleOrDefault();if(row==null||!access.Unrestricted&&((!string.IsNullOrEmpty(S(row,"BolumKodu"))&&!access.Departments.Contains(S(row,"BolumKodu")))||(!string.IsNullOrEmpty(S(row,"YetkiKodu"))&&!access.Codes.Contains(S(row,"YetkiKodu")))))throw new ErpAccessDeniedException();}
         }
         await ValidateExtraTaxes(c,t,input,ct);
         foreach(var group in input.Lines.Where(l=>!string.IsNullOrEmpty(l.Extra?.WithholdingCode)).GroupBy(l=>l.Extra!.WithholdingCode!))
         {
-            var row=await SqlInvoiceWithholdingCatalog.Read(c,t,aitp.SirketNo,aits.CommandTimeoutSeconds,group.Key,ct);
+            var row=await SqlInvoiceWithholdingCatalog.Read(c,t,menu.SirketNo,settings.CommandTimeoutSeconds,group.Key,ct);
             // Line fractions must still match the catalog. For example, a line saved as 5/10 is
             // rejected if the code is now 7/10.
             if(row==null||N(row,"Pay")<=0||N(row,"Payda")<=0||N(row,"Pay")>N(row,"Payda")||group.Any(l=>l.Extra!.WithholdingPay!=N(row,"Pay")||l.Extra.WithholdingDenominator!=N(row,"Payda")))throw new ArgumentException("Tevkifat tanımı veya oranı değişti. Kodu yeniden seçin.");

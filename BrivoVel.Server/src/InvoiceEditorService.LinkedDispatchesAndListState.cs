@@ -41,19 +41,19 @@ internal sealed partial class InvoiceEditorService
         var rows=await Rows(c,t,"SELECT * FROM dbo.MalzemeFisleri "+hint+
             "WHERE SirketKodu=@company AND (FaturaId=@id OR Id IN"+
             "(SELECT IrsaliyeId FROM dbo.BelgeDetaylari WHERE SirketKodu=@company AND BelgeId=@id AND Turu<10 AND ISNULL(IrsaliyeId,0)>0)) ORDER BY Id",
-            ct,("@company",aitp.SirketNo),("@id",invoiceId));
-        var nonInvoice=await new ConsignmentDocumentReferences(c,t,aits.CommandTimeoutSeconds).NonInvoiceHeaders(invoiceId,ct);
+            ct,("@company",menu.SirketNo),("@id",invoiceId));
+        var nonInvoice=await new ConsignmentDocumentReferences(c,t,settings.CommandTimeoutSeconds).NonInvoiceHeaders(invoiceId,ct);
         // Dispatches reported as non-invoice headers are dropped even when they match the query.
         rows.RemoveAll(f=>nonInvoice.Contains((int)N(f,"Id")));
         foreach(var row in rows)
         {
             // Counts lines tied to this dispatch that belong to another document, type or company.
             var g=await Rows(c,t,"SELECT COUNT(*) N FROM dbo.BelgeDetaylari "+hint+"WHERE IrsaliyeId=@dispatch AND (ISNULL(BelgeId,0)<>@invoice OR ISNULL(Turu,0)<>@type OR ISNULL(SirketKodu,'')<>@company)",ct,
-                ("@dispatch",(int)N(row,"Id")),("@invoice",invoiceId),("@type",DispatchDocumentTypes.InvoiceType((int)N(row,"Turu"))),("@company",aitp.SirketNo));
+                ("@dispatch",(int)N(row,"Id")),("@invoice",invoiceId),("@type",DispatchDocumentTypes.InvoiceType((int)N(row,"Turu"))),("@company",menu.SirketNo));
             row["WebOtherDispatchDetails"]=g.Single()["N"];
         }
         // One out-of-scope dispatch fails the whole call rather than being filtered out.
-        if(rows.Count>0){var access=await aitq.CustomerScopeAsync(aitp.AktifKullanici,aitp.SirketNo,ct);
+        if(rows.Count>0){var access=await identities.CustomerScopeAsync(menu.AktifKullanici,menu.SirketNo,ct);
             if(rows.Any(i=>!RecordInScope(access,i))) throw new ErpAccessDeniedException();}
         foreach(var row in rows.Where(SharedDispatch))
         {
@@ -134,12 +134,12 @@ internal sealed partial class InvoiceEditorService
             ct,("@dispatch",id),("@type",type));
         // There must be at least one line. Every line must belong to this company and be either
         // the dispatch type under this header or the matching invoice type.
-        if(lines.Count==0 || lines.Any(l=>S(l,"SirketKodu")!=aitp.SirketNo || (N(l,"Turu")!=type &&
+        if(lines.Count==0 || lines.Any(l=>S(l,"SirketKodu")!=menu.SirketNo || (N(l,"Turu")!=type &&
             N(l,"Turu")!=DispatchDocumentTypes.InvoiceType(type)) || (N(l,"Turu")==type && N(l,"BelgeId")!=id)))
             throw new CardRuleException("İrsaliye kalemlerinin şirket/tür/başlık ilişkisi uyuşmuyor. Kayıt geri alındı.",409);
         var values=DispatchTotals(lines);
-        values["DuzeltenKullaniciId"]=aitp.AktifKullanici.Id;
-        values["DuzeltenKullaniciAdiSoyadi"]=aitp.AktifKullanici.DisplayName+" · Web App";
+        values["DuzeltenKullaniciId"]=menu.AktifKullanici.Id;
+        values["DuzeltenKullaniciAdiSoyadi"]=menu.AktifKullanici.DisplayName+" · Web App";
         values["DuzeltmeZamani"]=DateTime.Now;
         await Write(c,t,"MalzemeFisleri","Id",id,values,ct);
         await DispatchLog(c,t,id,"faturaya bağlı toplamları güncelledi",dispatch,lines,ct);
@@ -149,11 +149,11 @@ internal sealed partial class InvoiceEditorService
         if(id<=0) throw new ArgumentException("Fatura seçin.");
         if(Demo) throw new CardRuleException("Örnek ortamda bağlı muhasebe fişi bulunmuyor.",409);
         await Scope(kind,id,ct);
-        using var c=aitp.SirketBaglantisiOlustur();await c.OpenAsync(ct);
+        using var c=menu.SirketBaglantisiOlustur();await c.OpenAsync(ct);
         using var t=c.BeginTransaction(IsolationLevel.Serializable);
         // A missing header reports access denied, not "not found".
         var header=(await Rows(c,t,"SELECT * FROM dbo.Belgeler WITH(HOLDLOCK) WHERE BelgeId=@id "+
-            "AND SirketKodu=@company",ct,("@id",id),("@company",aitp.SirketNo))).SingleOrDefault()??throw new ErpAccessDeniedException();
+            "AND SirketKodu=@company",ct,("@id",id),("@company",menu.SirketNo))).SingleOrDefault()??throw new ErpAccessDeniedException();
         await ValidateInvoiceSnapshotScope(c,t,kind,header,ct);
         if(!Present(header.GetValueOrDefault("Muhasebelesti"))) throw new CardRuleException("Fatura muhasebeleşmemiş.",409);
         var voucher=(int)N(header,"MuhasebeFisId");
@@ -166,10 +166,10 @@ internal sealed partial class InvoiceEditorService
             throw new ArgumentException("Geçerli fatura, yazdırma işlemi ve güncel sürüm gerekir.");
         await Authorize(kind,true,ct); if(Demo) throw new CardRuleException("Örnek ortamda yazdırma durumu değiştirilmez.",409);
         await Scope(kind,id,ct);InvoiceLifecycleSourceRules.Verify();
-        using var c=aitp.SirketBaglantisiOlustur();await c.OpenAsync(ct);
+        using var c=menu.SirketBaglantisiOlustur();await c.OpenAsync(ct);
         using var t=c.BeginTransaction(IsolationLevel.Serializable);
         var header=(await Rows(c,t,"SELECT * FROM dbo.Belgeler WITH(UPDLOCK,HOLDLOCK) WHERE BelgeId=@id AND SirketKodu=@company",ct,
-            ("@id",id),("@company",aitp.SirketNo))).SingleOrDefault()??throw new ErpAccessDeniedException();
+            ("@id",id),("@company",menu.SirketNo))).SingleOrDefault()??throw new ErpAccessDeniedException();
         await ValidateInvoiceSnapshotScope(c,t,kind,header,ct);
         // The caller's version must match the current header, which gives optimistic concurrency
         // against other edits.
@@ -177,13 +177,13 @@ internal sealed partial class InvoiceEditorService
         if(header.GetValueOrDefault("Tarih") is not DateTime date) throw new CardRuleException("Fatura tarihi geçersiz.",409);
         // The invoice date must not fall inside a lock period for module -1 or 3.
         if((await Rows(c,t,"SELECT TOP(1) KitlenenModul FROM dbo.ModulKitleme WITH(HOLDLOCK) WHERE SirketKodu=@company "+
-            "AND KitlenenModul IN(-1,3) AND Baslangic<=@date AND Bitis>=@date",ct,("@company",aitp.SirketNo),("@date",date))).Count>0)
+            "AND KitlenenModul IN(-1,3) AND Baslangic<=@date AND Bitis>=@date",ct,("@company",menu.SirketNo),("@date",date))).Count>0)
             throw new CardRuleException("Fatura tarihi kilitli dönemdedir.",409);
         var old=N(header,"YazdirlimaSayisi");
         // The counter must be a non-negative whole number below int.MaxValue, so the cast and +1
         // below cannot overflow.
         if(old<0 || old!=decimal.Truncate(old) || old>=int.MaxValue)throw new CardRuleException("Yazdırma sayacı geçersiz veya sınırı aşmış.",409);
-        var now=DateTime.Now;var user=aitp.AktifKullanici;var username=user.DisplayName+" · Web App";
+        var now=DateTime.Now;var user=menu.AktifKullanici;var username=user.DisplayName+" · Web App";
         // printed increments the counter, so 4 becomes 5. unprinted resets it to 0 and clears
         // YazdirmaZamani.
         var count=input.Action=="printed"?(int)old+1:0;
@@ -191,7 +191,7 @@ internal sealed partial class InvoiceEditorService
             ["YazdirmaZamani"]=count>0?now:null,["DuzeltmeZamani"]=now,["DuzeltenKullaniciId"]=user.Id,["DuzeltenKullaniciAdiSoyadi"]=username},ct);
         await Write(c,t,"Log","ID",0,new(){["Tarih"]=now,["Header"]="Web App · Fatura "+(count>0?"Yazdırıldı Yap":"Yazdırılmadı Yap"),
             ["Details"]=$"Web App · Fatura ID: {id} · Yazdırma sayısı: {old} -> {count}",["KullaniciId"]=user.Id,["KullaniciAdiSoyadi"]=username,
-            ["ModuleNo"]=3,["ProgramNo"]=0,["KayitId"]=id,["SirketKodu"]=aitp.SirketNo,
+            ["ModuleNo"]=3,["ProgramNo"]=0,["KayitId"]=id,["SirketKodu"]=menu.SirketNo,
             ["Ekleme"]=false,["Degistirme"]=true,["Silme"]=false},ct);
         InvoiceLifecycleSourceRules.Verify();
         await t.CommitAsync(ct);return new{Ok=true,Copies=count};
@@ -200,11 +200,11 @@ internal sealed partial class InvoiceEditorService
     {
         Program(kind); if(id<=0) throw new ArgumentException("Fatura seçin.");
         if(Demo) throw new CardRuleException("Örnek faturaların durumu değiştirilemez.",409);
-        await aitp.YukleAsync(ct);await Scope(kind,id,ct);
-        using var c=aitp.SirketBaglantisiOlustur();await c.OpenAsync(ct);
+        await menu.YukleAsync(ct);await Scope(kind,id,ct);
+        using var c=menu.SirketBaglantisiOlustur();await c.OpenAsync(ct);
         var header=(await Rows(c,null,"SELECT * FROM dbo.Belgeler WHERE BelgeId=@id AND SirketKodu=@company",ct,
-            ("@id",id),("@company",aitp.SirketNo))).SingleOrDefault()??throw new ErpAccessDeniedException();
+            ("@id",id),("@company",menu.SirketNo))).SingleOrDefault()??throw new ErpAccessDeniedException();
         // The returned Version is the value SetPrintedState expects in input.Version.
-        return new{Version=Version(header,[],null,null),Admin=aitp.AktifKullanici.Admin};
+        return new{Version=Version(header,[],null,null),Admin=menu.AktifKullanici.Admin};
     }
 }

@@ -24,25 +24,25 @@ internal sealed partial class InvoiceEditorService
             return;
         }
         // A kept movement's id is the key for the movement write below; 0 when none is kept.
-        var retainedMovement = await new LotDocumentGraphStore(c, t, aitp.SirketNo, aits.CommandTimeoutSeconds, 3).PreservedConsignmentMovement(detailId, lotId, ct);
-        var username = aitp.AktifKullanici.DisplayName + " · Web App"; var shared = false; Dictionary<string, object?> lot;
+        var retainedMovement = await new LotDocumentGraphStore(c, t, menu.SirketNo, settings.CommandTimeoutSeconds, 3).PreservedConsignmentMovement(detailId, lotId, ct);
+        var username = menu.AktifKullanici.DisplayName + " · Web App"; var shared = false; Dictionary<string, object?> lot;
         if (incoming)
         {
             string number; Dictionary<string,object?>? current;
-            if (lotId > 0) { current = await LotStore.DocumentCard(c,t,lotId,aitp.SirketNo,aits.CommandTimeoutSeconds,ct); number = S(current ?? throw new ErpAccessDeniedException(), "LOTNO"); }
+            if (lotId > 0) { current = await LotStore.DocumentCard(c,t,lotId,menu.SirketNo,settings.CommandTimeoutSeconds,ct); number = S(current ?? throw new ErpAccessDeniedException(), "LOTNO"); }
             else
             {
-                var scope = new ErpNumberScope(aitp.SirketNo, aitp.AktifKullanici.Id, input.Department, 19, 1);
+                var scope = new ErpNumberScope(menu.SirketNo, menu.AktifKullanici.Id, input.Department, 19, 1);
                 var options = await ErpNumbering.Read(c, t, scope, ct, true);
                 var template = options.FirstOrDefault(item => item.Mode == "standard" && !string.IsNullOrEmpty(item.Preview))
                     ?? throw new CardRuleException("Depo yönetimi lot numara şablonu (19/1) tanımlı değil.", 409);
                 // UPDLOCK,HOLDLOCK keep the checked number locked until the transaction ends, so
                 // no concurrent edit can take it between this check and Consume.
-                number = template.Preview; var occupied = await Rows(c,t,"SELECT ID FROM dbo.TBL_DEPO_LOTURUNYERI WITH(UPDLOCK,HOLDLOCK) WHERE FIRMA=@company AND LOTNO=@no", ct,("@company",aitp.SirketNo),("@no",number));
+                number = template.Preview; var occupied = await Rows(c,t,"SELECT ID FROM dbo.TBL_DEPO_LOTURUNYERI WITH(UPDLOCK,HOLDLOCK) WHERE FIRMA=@company AND LOTNO=@no", ct,("@company",menu.SirketNo),("@no",number));
                 if (occupied.Count > 0) throw new CardRuleException("Lot numarası kullanılıyor; depo lot numara şablonunu kontrol edin.",409);
                 await ErpNumbering.Consume(c,t,scope,"standard",template.Id,number,ct);
             }
-            lot = new() { ["LOTNO"]=number,["ANAMIKTAR"]=values["AnaMiktari"],["BIRIMMIKTARI"]=line.Quantity,["CARPAN"]=values["BrmCarpani"],["BELGENO"]=input.Number,["BELGETARIHI"]=input.Date,["FIRMA"]=aitp.SirketNo,["MalzemeID"]=line.MaterialId,["URUNKODU"]=S(material,"Kodu"),["URUNADI"]=S(material,"Adi"),["CARIHESAP"]=S(customer,"Adi"),["URETIMSIPARISCARI"]=S(customer,"Adi"),["URETIMNO"]=documentId,["URETIMPARTINO"]=input.Number,["URETIMTARIHI"]=input.Date,["HACIM"]=values.GetValueOrDefault("MiktarHacimDs")??0m,["ACIKLAMA"]=input.Type>=10?"İrsaliyeden Oluşan Lot":"Faturadan Oluşan Lot" };
+            lot = new() { ["LOTNO"]=number,["ANAMIKTAR"]=values["AnaMiktari"],["BIRIMMIKTARI"]=line.Quantity,["CARPAN"]=values["BrmCarpani"],["BELGENO"]=input.Number,["BELGETARIHI"]=input.Date,["FIRMA"]=menu.SirketNo,["MalzemeID"]=line.MaterialId,["URUNKODU"]=S(material,"Kodu"),["URUNADI"]=S(material,"Adi"),["CARIHESAP"]=S(customer,"Adi"),["URETIMSIPARISCARI"]=S(customer,"Adi"),["URETIMNO"]=documentId,["URETIMPARTINO"]=input.Number,["URETIMTARIHI"]=input.Date,["HACIM"]=values.GetValueOrDefault("MiktarHacimDs")??0m,["ACIKLAMA"]=input.Type>=10?"İrsaliyeden Oluşan Lot":"Faturadan Oluşan Lot" };
             // These defaults apply only to a new card. SKTDATE is set to two years after the
             // document date.
             if (lotId == 0) { foreach (var item in new[]{"BARKODBASIM","BLOKID","BOLUMID","CIKANANAMIKTAR","KATID"}) lot[item] = 0; lot["DURUM"]=1; lot["KALEMSIRANO"]=1; lot["KAPANDI"]=false; lot["TURU"]=2; lot["SKTDATE"]=input.Date.AddYears(2); lot["GIRENKULLANICI"]=username; lot["GIRENTERMINAL"]="Web App"; lot["PERSONELADI"]=username; }
@@ -50,10 +50,10 @@ internal sealed partial class InvoiceEditorService
             // at it. Its card is then re-read instead of overwritten, and its totals are
             // recomputed from all movements further down.
             shared = lotId>0 && (await Rows(c,t,"SELECT TOP(1) ID FROM dbo.TBL_DEPO_LOTHAREKET WITH(UPDLOCK,HOLDLOCK) WHERE LOTURUNYERIID=@id AND TUR=1 AND ID<>@retained",ct,("@id",lotId),("@retained",retainedMovement))).Count>0;
-            if (shared) { var card=await LotStore.DocumentCard(c,t,lotId,aitp.SirketNo,aits.CommandTimeoutSeconds,ct); lot=card ?? throw new ErpAccessDeniedException(); }
+            if (shared) { var card=await LotStore.DocumentCard(c,t,lotId,menu.SirketNo,settings.CommandTimeoutSeconds,ct); lot=card ?? throw new ErpAccessDeniedException(); }
             else lotId=await Write(c,t,"TBL_DEPO_LOTURUNYERI","ID",lotId,lot,ct);
         }
-        else { var card=await LotStore.DocumentCard(c,t,lotId,aitp.SirketNo,aits.CommandTimeoutSeconds,ct); lot=card ?? throw new ErpAccessDeniedException(); }
+        else { var card=await LotStore.DocumentCard(c,t,lotId,menu.SirketNo,settings.CommandTimeoutSeconds,ct); lot=card ?? throw new ErpAccessDeniedException(); }
         Dictionary<string,object?> movementValues=new(){["ANAMIKTAR"]=values["AnaMiktari"],["BelgeDetayId"]=detailId,["IlgiliFisId"]=documentId,["LOTNO"]=lot["LOTNO"],["LOTURUNYERIID"]=lotId,["Modul"]=3,["TARIH"]=input.Date,["TUR"]=DocumentLotRules.Direction(input.Type),["URUNKODU"]=S(material,"Kodu"),["YUKLEMEFISTURU"]=0,["YUKLEMEID"]=0,["EKACIKLAMA"]=S(customer,"Adi")+" · "+input.Number+" · Web App"};
         // When an existing movement is kept, these two columns are left out so its stored values
         // are not reset to 0.
@@ -78,7 +78,7 @@ internal sealed partial class InvoiceEditorService
         var snapshot=new List<object>(); var hint=t is null?"":" WITH(UPDLOCK,HOLDLOCK)";
         foreach(var id in ids)
         {
-            var card=await LotStore.DocumentCard(c,t,id,aitp.SirketNo,aits.CommandTimeoutSeconds,ct);
+            var card=await LotStore.DocumentCard(c,t,id,menu.SirketNo,settings.CommandTimeoutSeconds,ct);
             var movements=await Rows(c,t,"SELECT * FROM dbo.TBL_DEPO_LOTHAREKET"+hint+" WHERE LOTURUNYERIID=@id ORDER BY ID",ct,("@id",id));
             snapshot.Add(new { LotId=id,Card=card,Movements=movements });
         }
@@ -87,7 +87,7 @@ internal sealed partial class InvoiceEditorService
         header["WebLotFingerprint"]=Convert.ToHexString(SHA256.HashData(JsonSerializer.SerializeToUtf8Bytes(snapshot)));
     }
     private Task<int> WriteSourceEntity(SqlConnection c,SqlTransaction? t,string table,string key,int id,Dictionary<string,object?> values,CancellationToken ct)=>Write(c,t,table,key,id,InvoiceEfPrecision.Prepare(table,values),ct);
-    private Task<string> InvoiceKind(int type,CancellationToken ct)=>InvoiceKind(aitp,aits.CommandTimeoutSeconds,type,ct);
+    private Task<string> InvoiceKind(int type,CancellationToken ct)=>InvoiceKind(menu,settings.CommandTimeoutSeconds,type,ct);
     /// <summary>
     /// Types 3 and 6 follow company settings. Type 3 is purchases when
     /// SatisIadeIslemleriAlimIcındeGorunsun is set. Type 6 is purchases unless
@@ -105,9 +105,9 @@ internal sealed partial class InvoiceEditorService
     }
     internal async Task<object> ProjectCandidates(string kind,CancellationToken ct)
     {
-        await AuthorizeContext(kind,"first-project",ct);using var c=aitp.SirketBaglantisiOlustur();await c.OpenAsync(ct);
+        await AuthorizeContext(kind,"first-project",ct);using var c=menu.SirketBaglantisiOlustur();await c.OpenAsync(ct);
         // Only documents with at least one line carrying a ProjeId are listed.
-        var rows=await Rows(c,null,"SELECT BelgeId id,Turu FROM dbo.Belgeler b WHERE SirketKodu=@company AND Turu IN(1,2,3,4,6,7,8,9) AND EXISTS(SELECT 1 FROM dbo.BelgeDetaylari d WHERE d.BelgeId=b.BelgeId AND d.ProjeId IS NOT NULL) ORDER BY BelgeId",ct,("@company",aitp.SirketNo));
+        var rows=await Rows(c,null,"SELECT BelgeId id,Turu FROM dbo.Belgeler b WHERE SirketKodu=@company AND Turu IN(1,2,3,4,6,7,8,9) AND EXISTS(SELECT 1 FROM dbo.BelgeDetaylari d WHERE d.BelgeId=b.BelgeId AND d.ProjeId IS NOT NULL) ORDER BY BelgeId",ct,("@company",menu.SirketNo));
         var allowed=new List<object>();Dictionary<int,string>modes=[];Dictionary<string,bool>access=[];
         foreach(var row in rows)
         {
@@ -129,10 +129,10 @@ internal sealed partial class InvoiceEditorService
         if(action is not ("payment-all" or "payment-empty-all") )throw new ArgumentException("Toplu işlem geçersiz.");
         // The sales check runs only after the context is authorized.
         await AuthorizeContext(kind,action,ct); if(kind!="sales")throw new ArgumentException("Toplu ödeme güncelleme satış rehberindedir.");
-        using var c=aitp.SirketBaglantisiOlustur();await c.OpenAsync(ct);
+        using var c=menu.SirketBaglantisiOlustur();await c.OpenAsync(ct);
         // Type 8 documents without a payment plan whose due date is empty or falls on the
         // document's calendar day; CONVERT(date) ignores the time part.
-        var rows=await Rows(c,null,"SELECT BelgeId id FROM dbo.Belgeler WHERE SirketKodu=@company AND Turu=8 AND ISNULL(OdemePlanlandi,0)=0 AND (Vade IS NULL OR CONVERT(date,Vade)=CONVERT(date,Tarih)) ORDER BY BelgeId",ct,("@company",aitp.SirketNo));
+        var rows=await Rows(c,null,"SELECT BelgeId id FROM dbo.Belgeler WHERE SirketKodu=@company AND Turu=8 AND ISNULL(OdemePlanlandi,0)=0 AND (Vade IS NULL OR CONVERT(date,Vade)=CONVERT(date,Tarih)) ORDER BY BelgeId",ct,("@company",menu.SirketNo));
         var allowed=new List<object>();foreach(var candidate in rows)try{await Scope(kind,(int)N(candidate,"id"),ct);allowed.Add(candidate);}catch(ErpAccessDeniedException){}
         return new{Candidates=allowed};
     }
@@ -150,7 +150,7 @@ internal sealed partial class InvoiceEditorService
         if(action=="electronic-check")references.AddRange(await Rows(c,t,"SELECT * FROM dbo.Cariler WITH(UPDLOCK,HOLDLOCK) WHERE CariId IN(SELECT CariId FROM dbo.Belgeler WHERE BelgeId=@id) ORDER BY CariId",ct,("@id",id)));
         // Payment types cover the company's own plus any referenced by the document's lines below
         // type 10.
-        if(action.StartsWith("payment",StringComparison.Ordinal)){references.AddRange(await Rows(c,t,"SELECT * FROM dbo.OdemeTipleri WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@company OR ID IN(SELECT OdemeId FROM dbo.BelgeDetaylari WHERE BelgeId=@id AND Turu<10) ORDER BY ID",ct,("@company",aitp.SirketNo),("@id",id)));references.AddRange(await PaymentMovementRows(c,t,id,ct));}
+        if(action.StartsWith("payment",StringComparison.Ordinal)){references.AddRange(await Rows(c,t,"SELECT * FROM dbo.OdemeTipleri WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@company OR ID IN(SELECT OdemeId FROM dbo.BelgeDetaylari WHERE BelgeId=@id AND Turu<10) ORDER BY ID",ct,("@company",menu.SirketNo),("@id",id)));references.AddRange(await PaymentMovementRows(c,t,id,ct));}
         return references;
     }
     private Task<List<Dictionary<string,object?>>> PaymentMovementRows(SqlConnection c,SqlTransaction? t,int id,CancellationToken ct)=>Rows(c,t,"SELECT * FROM dbo.OdemeHareketleri WITH(UPDLOCK,HOLDLOCK) WHERE CariHareketId IN(SELECT ID FROM dbo.CariHareketleri WHERE HareketBelgeId=@id AND HareketModul=3) ORDER BY ID",ct,("@id",id));

@@ -14,7 +14,7 @@ internal sealed partial class InvoiceEditorService
         // They must have no general discount and no VAT-included prices.
         if (input.Incoming is null || input.Incoming.Target != "assets"
             || input.Id != 0 || input.Kind != "purchases" || input.Type != 1
-            || input.Scope != $"{aitp.AktifKullanici.Id}:{aitp.AktifSirket.Id}"
+            || input.Scope != $"{menu.AktifKullanici.Id}:{menu.AktifSirket.Id}"
             || input.GeneralDiscount != 0 || input.VatIncluded)
             throw new ArgumentException(
                 "Demirbaş alım kayıt bağlamı geçersiz.");
@@ -43,20 +43,20 @@ internal sealed partial class InvoiceEditorService
             || input.WarehouseId <= 0 || input.DueDate.Year < 1900)
             throw new ArgumentException(
                 "Belge numarası, bölüm, ambar ve vade zorunludur.");
-        await using var system = aitp.SistemBaglantisiOlustur();
+        await using var system = menu.SistemBaglantisiOlustur();
         await system.OpenAsync(ct);
         var company = (await Rows(system, null,
             "SELECT * FROM dbo.Sirketler WHERE ID=@id", ct,
-            ("@id", aitp.AktifSirket.Id))).Single();
+            ("@id", menu.AktifSirket.Id))).Single();
         // When the company's TevkifatSiniri is NULL or DBNull, 9900 is used as the threshold.
         InvoiceCompanyRules.WithholdingThreshold(input, amounts,
             company.GetValueOrDefault("TevkifatSiniri") is null or DBNull
             ? 9900m : N(company, "TevkifatSiniri"));
-        var access = await aitq.CustomersAsync(
-            aitp.AktifKullanici, aitp.SirketNo, ct, "12-2-1");
+        var access = await identities.CustomersAsync(
+            menu.AktifKullanici, menu.SirketNo, ct, "12-2-1");
         if (!access.Unrestricted && !access.Departments.Contains(
             input.Department)) throw new ErpAccessDeniedException();
-        await using var c = aitp.SirketBaglantisiOlustur();
+        await using var c = menu.SirketBaglantisiOlustur();
         await c.OpenAsync(ct);
         // Every read and write below runs in this one transaction. Any exception before
         // CommitAsync disposes it uncommitted, so nothing is saved.
@@ -71,7 +71,7 @@ internal sealed partial class InvoiceEditorService
         var customer = (await Rows(c, tx,
             "SELECT * FROM dbo.Cariler WITH(UPDLOCK,HOLDLOCK) WHERE CariId=@id "
             + "AND SirketKodu=@company", ct,
-            ("@id", input.CustomerId), ("@company", aitp.SirketNo)))
+            ("@id", input.CustomerId), ("@company", menu.SirketNo)))
             .SingleOrDefault() ?? throw new ErpAccessDeniedException();
         var document = await ValidateIncoming(c, tx, input, amounts, customer, ct, true)
             ?? throw new ArgumentException("Gelen fatura referansı zorunludur.");
@@ -87,31 +87,31 @@ internal sealed partial class InvoiceEditorService
         var closed = await Rows(c, tx,
             "SELECT TOP(1) KitlenenModul FROM dbo.ModulKitleme WITH(HOLDLOCK) WHERE SirketKodu=@company "
             + "AND KitlenenModul IN(-1,10) AND Baslangic<=@date AND Bitis>=@date", ct,
-            ("@company", aitp.SirketNo), ("@date", input.Date));
+            ("@company", menu.SirketNo), ("@date", input.Date));
         if (closed.Count > 0) throw new CardRuleException(
             "Demirbaş belgesi tarihi kilitli dönemdedir.", 409);
         if ((await Rows(c, tx, "SELECT BolumKodu FROM dbo.Bolumler WHERE "
             + "SirketKodu=@company AND BolumKodu=@code", ct,
-            ("@company", aitp.SirketNo),
+            ("@company", menu.SirketNo),
             ("@code", input.Department))).Count != 1)
             throw new ErpAccessDeniedException();
         var warehouse = (await Rows(c, tx,
             "SELECT * FROM dbo.MalzemeAmbarlari WHERE ID=@id AND SirketKodu=@company",
             ct, ("@id", input.WarehouseId),
-            ("@company", aitp.SirketNo))).SingleOrDefault()
+            ("@company", menu.SirketNo))).SingleOrDefault()
             ?? throw new ErpAccessDeniedException();
         await ValidateExtras(c, tx, input, ct, "12-2-1");
         if (input.SalespersonId > 0 && (await Rows(c, tx, "SELECT PlasiyerId FROM "
             + "dbo.Plasiyer WHERE PlasiyerId=@id AND SirketKodu=@company "
             + "AND ISNULL(Aktif,1)=1", ct, ("@id", input.SalespersonId),
-            ("@company", aitp.SirketNo))).Count != 1)
+            ("@company", menu.SirketNo))).Count != 1)
             throw new ErpAccessDeniedException();
         var cards = new Dictionary<int, Dictionary<string, object?>>();
         foreach (var line in input.Lines)
         {
             var material = (await Rows(c, tx, "SELECT * FROM dbo.Demirbaslar WITH(UPDLOCK,HOLDLOCK) WHERE Id=@id "
                 + "AND SirketKodu=@company AND ISNULL(Aktif,1)=1", ct,
-                ("@id", line.MaterialId), ("@company", aitp.SirketNo)))
+                ("@id", line.MaterialId), ("@company", menu.SirketNo)))
                 .SingleOrDefault() ?? throw new ErpAccessDeniedException();
             // Only the primary unit (Brm1) with sequence 1 and factor 1 is allowed, so Miktar and
             // AnaMiktari are always equal.
@@ -123,10 +123,10 @@ internal sealed partial class InvoiceEditorService
         }
         // One timestamp is shared by every row of this save.
         var now = DateTime.Now;
-        var username = $"{aitp.AktifKullanici.DisplayName} · Web App";
+        var username = $"{menu.AktifKullanici.DisplayName} · Web App";
         var c0 = new Dictionary<string, object?>
         {
-            ["SirketKodu"] = aitp.SirketNo, ["Turu"] = 1,
+            ["SirketKodu"] = menu.SirketNo, ["Turu"] = 1,
             ["No"] = input.Number, ["Tarih"] = input.Date,
             ["Vade"] = input.DueDate, ["CariId"] = input.CustomerId,
             ["BolumKodu"] = input.Department, ["AmbarId"] = input.WarehouseId,
@@ -139,7 +139,7 @@ internal sealed partial class InvoiceEditorService
             ["DovizKuru"] = 1m, ["DovizGenelToplam"] = amounts.Total,
             ["TevfikatTutar"] = amounts.Withholding,
             ["Muhasebelesti"] = false,
-            ["EkleyenKullaniciId"] = aitp.AktifKullanici.Id,
+            ["EkleyenKullaniciId"] = menu.AktifKullanici.Id,
             ["EkleyenKullaniciAdiSoyadi"] = username, ["EklemeZamani"] = now,
         };
         // Runs after the defaults are set, so values from the incoming invoice can override them.
@@ -152,7 +152,7 @@ internal sealed partial class InvoiceEditorService
             var row = new Dictionary<string, object?>
             {
                 ["BelgeId"] = id, ["DemirbasId"] = line.MaterialId,
-                ["SirketKodu"] = aitp.SirketNo,
+                ["SirketKodu"] = menu.SirketNo,
                 ["BolumKodu"] = input.Department, ["Turu"] = 1,
                 ["Tarih"] = input.Date, ["No"] = input.Number,
                 ["GirisCikisKodu"] = 1, ["Miktar"] = line.Quantity,
@@ -183,7 +183,7 @@ internal sealed partial class InvoiceEditorService
         // both equal the total, and Borc is 0.
         var transport = new Dictionary<string, object?>
         {
-            ["SirketKodu"] = aitp.SirketNo, ["BolumKodu"] = input.Department,
+            ["SirketKodu"] = menu.SirketNo, ["BolumKodu"] = input.Department,
             ["CariId"] = input.CustomerId, ["HareketModul"] = 10,
             ["HareketBelgeId"] = id, ["Turu"] = 41, ["Tarih"] = input.Date,
             ["Vade"] = input.DueDate, ["No"] = input.Number,
@@ -200,7 +200,7 @@ internal sealed partial class InvoiceEditorService
         {
             ["BelgeId"] = id, ["CariId"] = input.CustomerId, ["DovizTuru"] = 1,
             ["DovizTutari"] = amounts.Total, ["IslemTarihi"] = input.Date,
-            ["SirketKodu"] = aitp.SirketNo, ["Tutar"] = amounts.Total,
+            ["SirketKodu"] = menu.SirketNo, ["Tutar"] = amounts.Total,
             ["Vade"] = input.DueDate, ["OdemeId"] = 0, ["ModulNo"] = 10,
             ["CariHareketId"] = transportId, ["KarsiIslemId"] = 0,
             ["KarsiIslemCariHareketId"] = 0,
@@ -210,17 +210,17 @@ internal sealed partial class InvoiceEditorService
         {
             ["Tarih"] = now, ["Header"] = "Web App · Demirbaş alım belgesi ekledi",
             ["Details"] = "Web App · Belge No: " + input.Number,
-            ["KullaniciId"] = aitp.AktifKullanici.Id, ["KullaniciAdiSoyadi"] = username,
+            ["KullaniciId"] = menu.AktifKullanici.Id, ["KullaniciAdiSoyadi"] = username,
             ["ModuleNo"] = 10, ["ProgramNo"] = 1, ["KayitId"] = id,
-            ["SirketKodu"] = aitp.SirketNo,
+            ["SirketKodu"] = menu.SirketNo,
             ["Ekleme"] = true, ["Degistirme"] = false, ["Silme"] = false,
         }, ct);
         if (Present(company.GetValueOrDefault("MuhasebelestirmeAnlikYapilsin")))
         {
             // Posting failures and a missing posting service both throw before commit, so the
             // document is not saved.
-            if (aitv is null) throw new CardRuleException("Demirbaş "
-                + "muhasebeleştirme servisi yapılandırılmamış. Belge kaydedilmedi.", 409); await aitv.PostSavedDocument(c, tx, id, ct);
+            if (fixedAssets is null) throw new CardRuleException("Demirbaş "
+                + "muhasebeleştirme servisi yapılandırılmamış. Belge kaydedilmedi.", 409); await fixedAssets.PostSavedDocument(c, tx, id, ct);
         }
         await tx.CommitAsync(ct);
         return new

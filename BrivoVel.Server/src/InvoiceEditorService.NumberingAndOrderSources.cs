@@ -31,7 +31,7 @@ internal sealed partial class InvoiceEditorService
                 },
                 selected = new ErpNumberOption(1, "dynamic", "Örnek dinamik şablon", "WEB00000001", 1)
             };
-        var access = await aitq.CustomersAsync(aitp.AktifKullanici, aitp.SirketNo, ct,
+        var access = await identities.CustomersAsync(menu.AktifKullanici, menu.SirketNo, ct,
             Program(kind));
         // An empty department skips the department right check. Only a named department must be in
         // the user's list.
@@ -39,13 +39,13 @@ internal sealed partial class InvoiceEditorService
             !access.Departments.Contains(department))
             throw new ErpAccessDeniedException();
 
-        using var c = aitp.SirketBaglantisiOlustur();
+        using var c = menu.SirketBaglantisiOlustur();
         await c.OpenAsync(ct);
         Dictionary<string, object?>? customer = null;
         if (customerId > 0)
         {
             const string sql = "SELECT * FROM dbo.Cariler WHERE CariId=@id AND SirketKodu=@company";
-            var rows = await Rows(c, null, sql, ct, ("@id", customerId), ("@company", aitp.SirketNo));
+            var rows = await Rows(c, null, sql, ct, ("@id", customerId), ("@company", menu.SirketNo));
             // A customer that is missing or belongs to another company gets the same access-denied
             // response as a forbidden one.
             customer = rows.SingleOrDefault() ?? throw new ErpAccessDeniedException();
@@ -61,11 +61,11 @@ internal sealed partial class InvoiceEditorService
                     throw new ErpAccessDeniedException();
             }
         }
-        using var system = aitp.SistemBaglantisiOlustur();
+        using var system = menu.SistemBaglantisiOlustur();
         await system.OpenAsync(ct);
         const string companySql = "SELECT * FROM dbo.Sirketler WHERE ID=@id";
         var company = (await Rows(system, null, companySql, ct,
-            ("@id", aitp.AktifSirket.Id))).Single();
+            ("@id", menu.AktifSirket.Id))).Single();
         // Only sales types can go out electronically. A customer flagged Efatura gets e-invoice.
         // Otherwise the company's EarsivKullanicisi flag gives e-archive, and that applies even
         // when no customer was chosen. Everything else is paper.
@@ -76,7 +76,7 @@ internal sealed partial class InvoiceEditorService
             : "paper";
         // Paper numbering is keyed by the invoice type itself. Electronic numbering is keyed by
         // medium: 1 for e-invoice, 2 for e-archive.
-        var scope = new ErpNumberScope(aitp.SirketNo, aitp.AktifKullanici.Id, department,
+        var scope = new ErpNumberScope(menu.SirketNo, menu.AktifKullanici.Id, department,
             medium == "paper" ? 3 : 16, medium == "paper" ? type : medium == "efatura" ? 1 : 2);
         // Bölüm boşken hiçbir yapılandırma okunmaz veya öneriye dönüştürülmez.
         var options = string.IsNullOrEmpty(department)
@@ -127,7 +127,7 @@ internal sealed partial class InvoiceEditorService
         // only lookup rights are checked.
         if (invoiceId > 0)
         {
-            await aitp.YukleAsync(ct);
+            await menu.YukleAsync(ct);
             await Scope(kind, invoiceId, ct);
         }
         else await AuthorizeLookup(kind, ct);
@@ -140,7 +140,7 @@ internal sealed partial class InvoiceEditorService
         };
         if (Demo)
             return Options(Array.Empty<object>(), Array.Empty<object>(), Array.Empty<object>());
-        using var c = aitp.SirketBaglantisiOlustur();
+        using var c = menu.SirketBaglantisiOlustur();
         await c.OpenAsync(ct);
         const string sql = "SELECT Kodu,Adi,IhracKayitli,OzelMatrah FROM dbo.KdvIstisnaKodlari ORDER BY Kodu";
         var rows = await Rows(c, null, sql, ct);
@@ -165,18 +165,18 @@ internal sealed partial class InvoiceEditorService
     {
         var access = await OrderSelectionAccess(kind, query, ct);
         if (Demo) return new { items = Array.Empty<object>(), total = 0, page = query.Page, size = query.Size };
-        using var c = aitp.SirketBaglantisiOlustur();
+        using var c = menu.SirketBaglantisiOlustur();
         await c.OpenAsync(ct);
         // The customer check, pending rows and price scale are read in one transaction, which is
         // committed only after the views are built.
         using var t = c.BeginTransaction();
         const string customerSql = "SELECT * FROM dbo.Cariler WHERE CariId=@id AND SirketKodu=@company";
         var customer = (await Rows(c, t, customerSql, ct,
-            ("@id", query.CustomerId), ("@company", aitp.SirketNo))).SingleOrDefault();
+            ("@id", query.CustomerId), ("@company", menu.SirketNo))).SingleOrDefault();
         if (customer is null || !RecordInScope(access, customer) ||
             !access.Unrestricted && access.HiddenTypes.Contains((short)N(customer, "Turu")))
             throw new ErpAccessDeniedException();
-        var store = new InvoiceOrderAppendStore(c, t, aitp.SirketNo, access, aits.CommandTimeoutSeconds);
+        var store = new InvoiceOrderAppendStore(c, t, menu.SirketNo, access, settings.CommandTimeoutSeconds);
         var (rows, total) = await store.PendingRows(query, ct);
         // Headers are returned as raw rows, so the price scale is read only for line views.
         var scale = query.Headers ? 0 : await PriceScale(c, ct, t);
@@ -222,7 +222,7 @@ internal sealed partial class InvoiceEditorService
         if (query.InvoiceId > 0) await Scope(kind, query.InvoiceId, ct);
         return Demo
             ? new CustomerAccess(true, Array.Empty<string>(), Array.Empty<string>(), Array.Empty<short>())
-            : await aitq.CustomersAsync(aitp.AktifKullanici, aitp.SirketNo, ct,
+            : await identities.CustomersAsync(menu.AktifKullanici, menu.SirketNo, ct,
                 Program(kind));
     }
 
@@ -241,10 +241,10 @@ internal sealed partial class InvoiceEditorService
             0, false, 1, 100, null, null, true, null), ct);
         if (Demo) throw new CardRuleException(
             "Örnek ortamda aktarılacak ERP siparişi bulunmuyor.", 409);
-        using var c = aitp.SirketBaglantisiOlustur();
+        using var c = menu.SirketBaglantisiOlustur();
         await c.OpenAsync(ct);
         using var t = c.BeginTransaction();
-        var store = new InvoiceOrderAppendStore(c, t, aitp.SirketNo, access, aits.CommandTimeoutSeconds);
+        var store = new InvoiceOrderAppendStore(c, t, menu.SirketNo, access, settings.CommandTimeoutSeconds);
         var rows = (await store.Sources(input.Sources.Select(s => s.Id).ToArray(), ct))
             .ToDictionary(r => (int)N(r, "ID"));
         var result = new List<object>();
@@ -270,7 +270,7 @@ internal sealed partial class InvoiceEditorService
         var result = new Dictionary<int, Dictionary<string, object?>>();
         if (!input.Lines.Any(l => l.OrderSource is not null)) return result;
         var old = previous.ToDictionary(r => (int)N(r, "ID"));
-        var orderStore = new InvoiceOrderAppendStore(c, t, aitp.SirketNo, access, aits.CommandTimeoutSeconds);
+        var orderStore = new InvoiceOrderAppendStore(c, t, menu.SirketNo, access, settings.CommandTimeoutSeconds);
         // Only new lines are fetched, with duplicate source IDs collapsed. Two new lines may still
         // point at the same source.
         var rows = (await orderStore.Sources(input.Lines.Where(l => l.Id == 0 && l.OrderSource is not null)

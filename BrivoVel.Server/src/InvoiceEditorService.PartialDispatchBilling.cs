@@ -23,12 +23,12 @@ namespace BrivoVel.Server
             PartialDates(customerId, start, end);
             var access = await PartialDispatchAccess(ct);
             if (Demo) return new { scope = "demo", queued = true, rows = Array.Empty<object>() };
-            using var c = aitp.SirketBaglantisiOlustur();
+            using var c = menu.SirketBaglantisiOlustur();
             await c.OpenAsync(ct);
             var sources = await PartialSources(c, null, customerId, start, end, access, ct);
             var items = await Rows(c, null,
                 "SELECT MalzemeId,Kodu,Adi,BolumKodu,YetkiKodu FROM dbo.Malzemeler WHERE SirketKodu=@company", ct,
-                ("@company", aitp.SirketNo));
+                ("@company", menu.SirketNo));
             var rows = new List<object>();
             foreach (var source in sources)
             {
@@ -46,21 +46,21 @@ namespace BrivoVel.Server
                 row["blockers"] = PartialIssues(source);
                 rows.Add(row);
             }
-            return new { scope = $"{aitp.AktifKullanici.Id}:{aitp.AktifSirket.Id}", queued = false, rows };
+            return new { scope = $"{menu.AktifKullanici.Id}:{menu.AktifSirket.Id}", queued = false, rows };
         }
         internal async Task<object> BillPartialDispatch(PartialDispatchInput request, CancellationToken ct, bool rollbackOnly = false)
         {
             PartialDates(request.CustomerId, request.Start, request.End);
             var access = await PartialDispatchAccess(ct);
             if (Demo) throw new ArgumentException("Örnek ortamda mali kayıt yapılmaz.");
-            if (!await aitq.CanEditSalesDispatchAsync(aitp.AktifKullanici, ct)) throw new ErpAccessDeniedException();
+            if (!await identities.CanEditSalesDispatchAsync(menu.AktifKullanici, ct)) throw new ErpAccessDeniedException();
             // The request needs explicit confirmation and 1 to 500 non-null lines with distinct
             // ids. A repeated id would reduce the same source twice.
             if (!request.Confirmed || request.Lines == null || request.Lines.Length is < 1 or > 500 || request.Lines.Any(l => l == null) || request.Lines.Select(l => l.Id).Distinct().Count() != request.Lines.Length) throw new ArgumentException("Faturalama için 1–500 farklı kalem ve açık onay gerekir.");
             // The scope must equal the user:company string issued by the list, so a list opened
             // under another user or company is rejected.
-            if (request.Scope != $"{aitp.AktifKullanici.Id}:{aitp.AktifSirket.Id}") throw new CardRuleException("Kullanıcı/şirket değişti. Listeyi yeniden açın.");
-            using var c = aitp.SirketBaglantisiOlustur();
+            if (request.Scope != $"{menu.AktifKullanici.Id}:{menu.AktifSirket.Id}") throw new CardRuleException("Kullanıcı/şirket değişti. Listeyi yeniden açın.");
+            using var c = menu.SirketBaglantisiOlustur();
             await c.OpenAsync(ct);
             var current = await PartialSources(c, null, request.CustomerId, request.Start, request.End, access, ct);
             var sources = new List<PartialDispatchSnapshot>();
@@ -97,7 +97,7 @@ namespace BrivoVel.Server
         }
         private async Task PreparePartialDispatch(SqlConnection c, SqlTransaction t, PartialDispatchPlan plan, CancellationToken ct)
         {
-            if (!await aitq.CanEditSalesDispatchAsync(aitp.AktifKullanici, ct)) throw new ErpAccessDeniedException();
+            if (!await identities.CanEditSalesDispatchAsync(menu.AktifKullanici, ct)) throw new ErpAccessDeniedException();
             var access = await PartialDispatchAccess(ct);
             var current = await PartialSources(c, t, plan.Input.CustomerId, plan.Input.Start, plan.Input.End, access, ct);
             // plan.Sources and plan.Input.Lines share indexes, as in the billing method. Versions
@@ -112,10 +112,10 @@ namespace BrivoVel.Server
                 // module 3 or all modules (-1) covering the source date cannot appear before
                 // commit.
                 var locks = await Rows(c, t, "SELECT TOP(1) KitlenenModul FROM dbo.ModulKitleme WITH(HOLDLOCK) WHERE SirketKodu=@company AND KitlenenModul IN(-1,3) AND Baslangic<=@date AND Bitis>=@date", ct,
-                    ("@company", aitp.SirketNo), ("@date", source.Line["Tarih"]));
+                    ("@company", menu.SirketNo), ("@date", source.Line["Tarih"]));
                 if (locks.Count > 0) throw new CardRuleException("Kaynak irsaliye dönemi kilitli.");
                 await ValidateLineRemovalLinks(c, t, new[] { line.Id }, ct, true, true, false);
-                await new LotDocumentGraphStore(c, t, aitp.SirketNo, aits.CommandTimeoutSeconds, 3).Read([source.Line], ct);
+                await new LotDocumentGraphStore(c, t, menu.SirketNo, settings.CommandTimeoutSeconds, 3).Read([source.Line], ct);
                 var values = new Dictionary<string, object>();
                 var quantity = N(source.Line, "Miktar");
                 // A full quantity keeps the source line and only resets GirisCikisKodu. A partial
@@ -132,8 +132,8 @@ namespace BrivoVel.Server
                     values["Miktar"] = quantity - line.Quantity;
                     values["AnaMiktari"] = (quantity - line.Quantity) * N(source.Line, "BrmCarpani");
                 }
-                values["DuzeltenKullaniciId"] = aitp.AktifKullanici.Id;
-                values["DuzeltenKullaniciAdiSoyadi"] = aitp.AktifKullanici.DisplayName + " · Web App";
+                values["DuzeltenKullaniciId"] = menu.AktifKullanici.Id;
+                values["DuzeltenKullaniciAdiSoyadi"] = menu.AktifKullanici.DisplayName + " · Web App";
                 values["DuzeltmeZamani"] = DateTime.Now;
                 await Write(c, t, "BelgeDetaylari", "ID", line.Id, values, ct);
             }
@@ -167,14 +167,14 @@ namespace BrivoVel.Server
                     { "Tarih", DateTime.Now },
                     { "Header", "Web App · Parçalı hızlı irsaliye faturalama" },
                     { "Details", "Web App · Fatura ID: " + invoiceId + " · Aktarılan kaynak kalemler: " + string.Join(",", group.Select(s => N(s.Line, "ID"))) },
-                    { "KullaniciId", aitp.AktifKullanici.Id },
-                    { "KullaniciAdiSoyadi", aitp.AktifKullanici.DisplayName + " · Web App" },
+                    { "KullaniciId", menu.AktifKullanici.Id },
+                    { "KullaniciAdiSoyadi", menu.AktifKullanici.DisplayName + " · Web App" },
                     { "ModuleNo", 3 },
                     { "ProgramNo", 15 },
                     { "KayitId", (int)group.Key },
-                    { "SirketKodu", aitp.SirketNo },
+                    { "SirketKodu", menu.SirketNo },
                     { "Degistirme", true },
-                    { "OncekiHaliHtml", RecordAuditHtml.Create("İrsaliye önceki hali", first.Header, group.Select(s => s.Line).ToList(), aitp.SirketNo, aitp.AktifKullanici.DisplayName + " · Web App", null, null, false) }
+                    { "OncekiHaliHtml", RecordAuditHtml.Create("İrsaliye önceki hali", first.Header, group.Select(s => s.Line).ToList(), menu.SirketNo, menu.AktifKullanici.DisplayName + " · Web App", null, null, false) }
                 }, ct);
             }
         }
@@ -191,7 +191,7 @@ namespace BrivoVel.Server
         private async Task<InvoicePaymentTermState> ReadPaymentTerm(SqlConnection c, SqlTransaction t, Dictionary<string, object> header, InvoiceSettlementState state, CancellationToken ct)
         {
             if (header == null) return null;
-            var preferences = await new WebPreferencesStore(aitp, aits, aitt).Read(ct);
+            var preferences = await new WebPreferencesStore(menu, settings, configuration).Read(ct);
             var split = preferences.Values.InvoiceSplitPayments;
             // A header with no saved BelgeId gets an empty state that still carries the
             // split-payment preference.
@@ -215,7 +215,7 @@ namespace BrivoVel.Server
             foreach (var id in ids.Where(i => i > 0))
             {
                 var found = await Rows(c, t, "SELECT * FROM dbo.OdemeTipleri" + hint + " WHERE ID=@id AND SirketKodu=@company", ct,
-                    ("@id", id), ("@company", aitp.SirketNo));
+                    ("@id", id), ("@company", menu.SirketNo));
                 state.References.AddRange(found);
                 if (found.Count != 1)
                 {

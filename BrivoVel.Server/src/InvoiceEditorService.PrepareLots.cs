@@ -29,10 +29,10 @@ internal sealed partial class InvoiceEditorService {
         var snapshots = new Dictionary<int, Dictionary<string, object>>();
         foreach (var id in lotLines.Select(l => (int)N(l, "LotId")).Concat(input.Lines.Select(l => l.Lot?.LotId ?? 0)).Where(id => id > 0).Distinct().Order().ToArray())
         {
-            var s = await LotStore.DocumentCard(c, t, id, aitp.SirketNo, aits.CommandTimeoutSeconds, ct).ConfigureAwait(false) ?? throw new ErpAccessDeniedException();
+            var s = await LotStore.DocumentCard(c, t, id, menu.SirketNo, settings.CommandTimeoutSeconds, ct).ConfigureAwait(false) ?? throw new ErpAccessDeniedException();
             snapshots[id] = s;
         }
-        var oldGraph = new LotDocumentGraphStore(c, t, aitp.SirketNo, aits.CommandTimeoutSeconds);
+        var oldGraph = new LotDocumentGraphStore(c, t, menu.SirketNo, settings.CommandTimeoutSeconds);
         var oldSnapshots = await oldGraph.Read(oldLines, ct).ConfigureAwait(false);
         var targets = new Dictionary<int,int>(); var delta = new Dictionary<int, decimal>();
         // Old movements dated up to now are backed out, since they are deleted below. For example,
@@ -75,13 +75,13 @@ internal sealed partial class InvoiceEditorService {
                     throw new CardRuleException("Lot ilişkisi değişmeden önce bağlı emanet sevkiyatı geri alınmalıdır.", StatusCodes.Status409Conflict);
                 continue;
             }
-            await SqlRecordReferenceGuard.DemandNone(c, t, aits.CommandTimeoutSeconds, "TBL_DEPO_LOTHAREKET", "ID", (int)N(move, "ID"), ["LotHareketId"], static (schema, table, field) => schema == "dbo" && table == "BelgeDetaylari" && field == "LotHareketId", ct).ConfigureAwait(false);
+            await SqlRecordReferenceGuard.DemandNone(c, t, settings.CommandTimeoutSeconds, "TBL_DEPO_LOTHAREKET", "ID", (int)N(move, "ID"), ["LotHareketId"], static (schema, table, field) => schema == "dbo" && table == "BelgeDetaylari" && field == "LotHareketId", ct).ConfigureAwait(false);
             await using var cmd = Command(c, t, "DELETE dbo.TBL_DEPO_LOTHAREKET WHERE ID=@id");
             cmd.Parameters.AddWithValue("@id", (int)N(move, "ID")); await cmd.ExecuteNonQueryAsync(ct).ConfigureAwait(false);
         }
         // Runs after the old movements are deleted, so cards that are now empty can be removed.
         foreach (var x in lotLines.Where(l => N(l, "LotId") > 0))
-            await new LotDocumentGraphStore(c, t, aitp.SirketNo, aits.CommandTimeoutSeconds).DeleteEmptyCard((int)N(x, "LotId"), oldLines.Select(l => (int)N(l, "ID")).ToArray(), ct).ConfigureAwait(false);
+            await new LotDocumentGraphStore(c, t, menu.SirketNo, settings.CommandTimeoutSeconds).DeleteEmptyCard((int)N(x, "LotId"), oldLines.Select(l => (int)N(l, "ID")).ToArray(), ct).ConfigureAwait(false);
         return targets;
     }
   }

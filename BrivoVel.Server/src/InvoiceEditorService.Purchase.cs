@@ -10,7 +10,7 @@ internal sealed partial class InvoiceEditorService
         var options = PurchaseDisputeService.Options(authority.CompanyOptions);
         if (input.Type is < 1 or > 4) return null;
         var bank = new BankContext(authority.Company, authority.CompanyId, authority.User.Id, authority.User.DisplayName, authority.Access);
-        var store = new PurchaseDisputeStore(c, bank, aits.CommandTimeoutSeconds);
+        var store = new PurchaseDisputeStore(c, bank, settings.CommandTimeoutSeconds);
         // Only for existing invoices: a changed annotation version means someone else changed the
         // dispute since the invoice was opened.
         if (input.DisputeDescription != null && input.Id > 0)
@@ -47,7 +47,7 @@ internal sealed partial class InvoiceEditorService
                 if ((material.GetValueOrDefault("FiyatDovizliMaliyet1DovizTuru") is null or DBNull || N(material, "FiyatDovizliMaliyet1DovizTuru") == currency.Type) && N(material, "FiyatDovizliMaliyet1") < cost1) { values["FiyatDovizliMaliyet1"] = cost1; values["FiyatDovizliMaliyet1DovizTuru"] = currency.Type; }
                 if (values.Count > 0)
                 {
-                    values["DuzeltenKullaniciId"] = aitp.AktifKullanici.Id; values["DuzeltenKullaniciAdiSoyadi"] = $"{aitp.AktifKullanici.DisplayName} · Web App"; values["DuzeltmeZamani"] = DateTime.Now;
+                    values["DuzeltenKullaniciId"] = menu.AktifKullanici.Id; values["DuzeltenKullaniciAdiSoyadi"] = $"{menu.AktifKullanici.DisplayName} · Web App"; values["DuzeltmeZamani"] = DateTime.Now;
                     await Write(c, t, "Malzemeler", "MalzemeId", line.MaterialId, values, ct);
                     // Copy the written values back into the shared material row, so a later line
                     // for the same material compares against the raised cost.
@@ -60,20 +60,20 @@ internal sealed partial class InvoiceEditorService
                 // UPDLOCK with HOLDLOCK keeps the searched range locked until the transaction
                 // ends, so a concurrent save cannot insert a default price for the same material
                 // between this check and the insert below.
-                var prices = await Rows(c, t, "SELECT TOP(1) ID FROM dbo.Fiyatlar WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@company AND MalzemeId=@material AND Turu=1 AND CariKodu='*' AND CariGrupKodu='*' AND CariAltGrupKodu='*'", ct, ("@company", aitp.SirketNo), ("@material", line.MaterialId));
+                var prices = await Rows(c, t, "SELECT TOP(1) ID FROM dbo.Fiyatlar WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@company AND MalzemeId=@material AND Turu=1 AND CariKodu='*' AND CariGrupKodu='*' AND CariAltGrupKodu='*'", ct, ("@company", menu.SirketNo), ("@material", line.MaterialId));
                 if (prices.Count == 0)
                 {
-                    var scope = new ErpNumberScope(aitp.SirketNo, aitp.AktifKullanici.Id, input.Department, 1, 101);
+                    var scope = new ErpNumberScope(menu.SirketNo, menu.AktifKullanici.Id, input.Department, 1, 101);
                     var options = await ErpNumbering.Read(c, t, scope, ct);
                     // Prefer the user's dynamic template, then the standard one; with neither,
                     // saving fails with 409.
                     var template = options.FirstOrDefault(x => x.Mode == "dynamic" && x.UserId == scope.UserId) ?? options.FirstOrDefault(x => x.Mode == "standard") ?? throw new CardRuleException("Otomatik alış fiyatı için ERP 1/101 numara şablonu tanımlayın.", 409);
                     if (string.IsNullOrEmpty(template.Preview)) throw new CardRuleException("Otomatik alış fiyatı için ERP 1/101 numara şablonu tanımlayın.", 409);
                     await ErpNumbering.Consume(c, t, scope, template.Mode, template.Id, template.Preview, ct);
-                    if ((await Rows(c, t, "SELECT TOP(1) ID FROM dbo.Fiyatlar WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@company AND No=@no", ct, ("@company", aitp.SirketNo), ("@no", template.Preview))).Count > 0) throw new CardRuleException("Otomatik alış fiyatı numarası daha önce kullanılmış.", 409);
+                    if ((await Rows(c, t, "SELECT TOP(1) ID FROM dbo.Fiyatlar WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@company AND No=@no", ct, ("@company", menu.SirketNo), ("@no", template.Preview))).Count > 0) throw new CardRuleException("Otomatik alış fiyatı numarası daha önce kullanılmış.", 409);
                     var values = new Dictionary<string, object?>
                     {
-                        ["SirketKodu"] = aitp.SirketNo, ["MalzemeId"] = line.MaterialId, ["Turu"] = 1, ["No"] = template.Preview, ["Aciklama"] = "Otomatik Fiyat ekleme · Web App", ["Aktif"] = true, ["KdvDahil"] = false,
+                        ["SirketKodu"] = menu.SirketNo, ["MalzemeId"] = line.MaterialId, ["Turu"] = 1, ["No"] = template.Preview, ["Aciklama"] = "Otomatik Fiyat ekleme · Web App", ["Aktif"] = true, ["KdvDahil"] = false,
                         ["Fiyat"] = basePrice, ["DovizTuru"] = 1, ["BaslangicTarihi"] = new DateTime(DateTime.Today.Year, 1, 1), ["BitisTarihi"] = new DateTime(9999, 12, 31, 23, 59, 59, 997), ["OzelKodu"] = "Hızlı Kayıt", ["KayıtTarihi"] = DateTime.Now
                     };
                     // Every customer code is '*', which matches the lookup above for an existing
@@ -93,7 +93,7 @@ internal sealed partial class InvoiceEditorService
         {
             ["Tarih"] = DateTime.Now, ["Header"] = $"Web App · {title}",
             ["Details"] = $"Web App · {title} · {details} · Fatura ID: {invoiceId} · Malzeme ID: {materialId}",
-            ["KullaniciId"] = aitp.AktifKullanici.Id, ["KullaniciAdiSoyadi"] = $"{aitp.AktifKullanici.DisplayName} · Web App", ["ModuleNo"] = 3, ["ProgramNo"] = 0,
-            ["KayitId"] = invoiceId, ["SirketKodu"] = aitp.SirketNo, ["Ekleme"] = added, ["Degistirme"] = !added, ["Silme"] = false
+            ["KullaniciId"] = menu.AktifKullanici.Id, ["KullaniciAdiSoyadi"] = $"{menu.AktifKullanici.DisplayName} · Web App", ["ModuleNo"] = 3, ["ProgramNo"] = 0,
+            ["KayitId"] = invoiceId, ["SirketKodu"] = menu.SirketNo, ["Ekleme"] = added, ["Degistirme"] = !added, ["Silme"] = false
         }, ct);
 }

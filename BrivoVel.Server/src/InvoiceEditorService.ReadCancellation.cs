@@ -34,7 +34,7 @@ internal sealed partial class InvoiceEditorService
         // transaction ends, so nothing read here can change or appear before cancellation writes.
         // A missing invoice and another company's invoice both throw the same access-denied
         // exception.
-        var header=(await Rows(c,t,"SELECT * FROM dbo.Belgeler WITH(UPDLOCK,HOLDLOCK) WHERE BelgeId=@id AND SirketKodu=@company",ct,("@id",id),("@company",aitp.SirketNo))).SingleOrDefault()??throw new ErpAccessDeniedException();
+        var header=(await Rows(c,t,"SELECT * FROM dbo.Belgeler WITH(UPDLOCK,HOLDLOCK) WHERE BelgeId=@id AND SirketKodu=@company",ct,("@id",id),("@company",menu.SirketNo))).SingleOrDefault()??throw new ErpAccessDeniedException();
 
         var lines=await Rows(c,t,"SELECT * FROM dbo.BelgeDetaylari WITH(UPDLOCK,HOLDLOCK) WHERE BelgeId=@id AND Turu<10 ORDER BY ID",ct,("@id",id));
 
@@ -76,7 +76,7 @@ internal sealed partial class InvoiceEditorService
 
         var contractLink=await ReadSalesContractLink(c,t,header,ct);
 
-        var contractDebts=contractLink is null?new List<Dictionary<string,object?>>():await SalesContractInvoiceLedger.Read(c,t,aitp.SirketNo,contractLink.Contract,contractLink.Customer,aits.CommandTimeoutSeconds,ct);
+        var contractDebts=contractLink is null?new List<Dictionary<string,object?>>():await SalesContractInvoiceLedger.Read(c,t,menu.SirketNo,contractLink.Contract,contractLink.Customer,settings.CommandTimeoutSeconds,ct);
 
         var state=new InvoiceCancellationState(header,lines,inventory,debts,openDispatches){
 
@@ -88,7 +88,7 @@ internal sealed partial class InvoiceEditorService
 
             ConsignmentHeaders=await ReadConsignmentHeaders(c,t,id,ct),
 
-            NonInvoiceConsignmentHeaders=await new ConsignmentDocumentReferences(c,t,aits.CommandTimeoutSeconds).NonInvoiceHeaders(id,ct),
+            NonInvoiceConsignmentHeaders=await new ConsignmentDocumentReferences(c,t,settings.CommandTimeoutSeconds).NonInvoiceHeaders(id,ct),
 
             LinkedDetails=linkedDetails,
 

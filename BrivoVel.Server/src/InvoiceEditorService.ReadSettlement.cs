@@ -43,11 +43,11 @@ sealed partial class InvoiceEditorService {
     // mismatch.
     if(root.GetValueOrDefault("Tarih") is not DateTime m || header.GetValueOrDefault("Tarih") is not DateTime n || m!=n)state.Issues.Add("Bağlı ödeme tarihi faturayla uyuşmuyor");
     var accountTable=mode=="cash"?"KasaKartlari":mode=="card"?"KrediKartlari":"VisaPoslar";var accountKey=mode=="cash"?"ID":mode=="card"?"Id":"PosId";
-    var accounts=await Rows(c,t,$"SELECT * FROM dbo.[{accountTable}]{hint} WHERE [{accountKey}]=@id AND SirketKodu=@company",ct,("@id",input.AccountId),("@company",aitp.SirketNo));state.References.AddRange(accounts);
+    var accounts=await Rows(c,t,$"SELECT * FROM dbo.[{accountTable}]{hint} WHERE [{accountKey}]=@id AND SirketKodu=@company",ct,("@id",input.AccountId),("@company",menu.SirketNo));state.References.AddRange(accounts);
     if(accounts.Count!=1)state.Issues.Add("Bağlı ödeme hesabı bulunamadı");
     // Only an explicit false counts as inactive. A null Aktif passes.
     if(accounts.Any(a=>a.GetValueOrDefault("Aktif") is bool b && !b))state.Issues.Add("Bağlı ödeme hesabı pasif");
-    if(accounts.Count==1&&mode!="cash")state.References.AddRange(await Rows(c,t,"SELECT * FROM dbo.BankaHesaplari"+hint+" WHERE ID=@id AND SirketKodu=@company",ct,("@id",(int)N(accounts[0],"BankaHesapId")),("@company",aitp.SirketNo)));
+    if(accounts.Count==1&&mode!="cash")state.References.AddRange(await Rows(c,t,"SELECT * FROM dbo.BankaHesaplari"+hint+" WHERE ID=@id AND SirketKodu=@company",ct,("@id",(int)N(accounts[0],"BankaHesapId")),("@company",menu.SirketNo)));
     var ledger=await Rows(c,t,"SELECT * FROM dbo.CariHareketleri"+hint+" WHERE HareketModul=@module AND HareketBelgeId=@id",ct,("@module",module),("@id",rootId));
     if(ledger.Count!=1)state.Issues.Add("Bağlı ödeme cari hareketi tek kayıt olmalıdır");
     state.Rows.AddRange(ledger.Select(r=>new InvoiceSettlementRow("CariHareketleri","ID",r)));
@@ -83,7 +83,7 @@ sealed partial class InvoiceEditorService {
       // header with DovizTuru 1.
       if(N(root,"DovizTuru")!=N(header,"DovizTuru")||(accounts.Count==1&&Math.Max(1,(int)N(accounts[0],"DovizTuru"))!=N(header,"DovizTuru")))
         state.Issues.Add("Kasa ve faturanın para birimi uyuşmuyor");
-      var ledgerColumns=await SqlRecordSchema.Read(c,t,"CariHareketleri",aits.CommandTimeoutSeconds,ct);
+      var ledgerColumns=await SqlRecordSchema.Read(c,t,"CariHareketleri",settings.CommandTimeoutSeconds,ct);
       // Expected values go through the ledger column schema before they are compared. A
       // cancellation whose cash foreign totals matched uses the slip's own total.
       var foreignAmount=SqlRecordSchema.ComputedDecimal(ledgerColumns,"DovizTutar",cancellation&&cashForeignMatches?N(root,"DovizToplami"):N(header,"DovizGenelToplam"))
@@ -128,16 +128,16 @@ sealed partial class InvoiceEditorService {
   async Task<Dictionary<string,object?>> SettlementAccount(SqlConnection c,SqlTransaction? t,BrivoVel.Application.InvoiceSettlementInput input,string kind,CancellationToken ct)
   { var mode=input.Mode; var table=mode=="cash"?"KasaKartlari":mode=="card"?"KrediKartlari":"VisaPoslar";
     var key=mode=="cash"?"ID":mode=="card"?"Id":"PosId";
-    var rows=await Rows(c,t,$"SELECT * FROM dbo.[{table}]{(t is null?"":" WITH(UPDLOCK,HOLDLOCK)")} WHERE [{key}]=@id AND SirketKodu=@company",ct,("@id",input.AccountId),("@company",aitp.SirketNo));
+    var rows=await Rows(c,t,$"SELECT * FROM dbo.[{table}]{(t is null?"":" WITH(UPDLOCK,HOLDLOCK)")} WHERE [{key}]=@id AND SirketKodu=@company",ct,("@id",input.AccountId),("@company",menu.SirketNo));
     var row=rows.SingleOrDefault()??throw new ErpAccessDeniedException();
-    var access=await aitq.CustomersAsync(aitp.AktifKullanici,aitp.SirketNo,ct,Program(kind));
+    var access=await identities.CustomersAsync(menu.AktifKullanici,menu.SirketNo,ct,Program(kind));
     // An empty YetkiKodu or BolumKodu places no restriction on that dimension.
     if(!access.Unrestricted&&((!string.IsNullOrEmpty(S(row,"YetkiKodu"))&&!access.Codes.Contains(S(row,"YetkiKodu")))||(!string.IsNullOrEmpty(S(row,"BolumKodu"))&&!access.Departments.Contains(S(row,"BolumKodu")))))throw new ErpAccessDeniedException();
     if(row.GetValueOrDefault("Aktif") is bool nested && !nested)throw new BrivoVel.Application.CardRuleException("Seçilen ödeme hesabı pasif.",409,null);
     // Only cash accounts may be in a currency other than TRY.
     if(mode!="cash"&&N(row,"DovizTuru")>1)throw new BrivoVel.Application.CardRuleException("Kapalı ödeme hesabının para birimi TRY olmalıdır.",409,null);
     if(mode!="cash")
-    {var accounts=await Rows(c,t,"SELECT * FROM dbo.BankaHesaplari"+(t is null?"":" WITH(UPDLOCK,HOLDLOCK)")+" WHERE ID=@id AND SirketKodu=@company",ct,("@id",(int)N(row,"BankaHesapId")),("@company",aitp.SirketNo)); var account=accounts.SingleOrDefault()??throw new BrivoVel.Application.CardRuleException("Kart/POS banka hesabı bu şirkette bulunamadı.",409,null);
+    {var accounts=await Rows(c,t,"SELECT * FROM dbo.BankaHesaplari"+(t is null?"":" WITH(UPDLOCK,HOLDLOCK)")+" WHERE ID=@id AND SirketKodu=@company",ct,("@id",(int)N(row,"BankaHesapId")),("@company",menu.SirketNo)); var account=accounts.SingleOrDefault()??throw new BrivoVel.Application.CardRuleException("Kart/POS banka hesabı bu şirkette bulunamadı.",409,null);
      if(account.GetValueOrDefault("Aktif") is bool active && !active || N(account,"DovizTuru")>1)throw new BrivoVel.Application.CardRuleException("Bağlı banka hesabı aktif ve TRY olmalıdır.",409,null);
      if(!access.Unrestricted&&((!string.IsNullOrEmpty(S(account,"YetkiKodu"))&&!access.Codes.Contains(S(account,"YetkiKodu")))||(!string.IsNullOrEmpty(S(account,"BolumKodu"))&&!access.Departments.Contains(S(account,"BolumKodu")))))throw new ErpAccessDeniedException();}
     // The commission rate must lie between 0 and 100, both ends included.

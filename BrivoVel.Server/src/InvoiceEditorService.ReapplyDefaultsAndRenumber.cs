@@ -12,34 +12,34 @@ internal sealed partial class InvoiceEditorService
         if(Demo)throw new CardRuleException("Örnek ortamda ERP fiyat ve malzeme tanımları bulunmuyor.",409);
         var draft=command.Draft;
         // The draft is bound to "user:company"; switching either one invalidates it.
-        if(draft.Scope!=$"{aitp.AktifKullanici.Id}:{aitp.AktifSirket.Id}")throw new CardRuleException("Kullanıcı/şirket oturumu değişti. Faturayı yeniden açın.",409);
+        if(draft.Scope!=$"{menu.AktifKullanici.Id}:{menu.AktifSirket.Id}")throw new CardRuleException("Kullanıcı/şirket oturumu değişti. Faturayı yeniden açın.",409);
         if(draft.Incoming is not null)throw new CardRuleException("Gelen faturanın kaynak kalem değerleri korunur.",409);
         // Each line needs exactly six discount slots, and component lines are given six as well.
         if(draft.Lines is null||draft.Lines.Length is<1 or>99999||draft.Date.Year is<1900 or>=9999||draft.CustomerId<0||draft.Lines.Any(l=>l is null or{MaterialId:<=0}or{Discounts:null}or{Discounts.Length:not 6}))throw new ArgumentException("Yeniden atanacak kalemleri, cari ve tarihi kontrol edin.");
-        var access=await aitq.CustomersAsync(aitp.AktifKullanici,aitp.SirketNo,ct,Program(draft.Kind));
-        using var c=aitp.SirketBaglantisiOlustur();await c.OpenAsync(ct);var store=new InvoiceReapplyReadStore(c,aitp.SirketNo,aits.CommandTimeoutSeconds);
+        var access=await identities.CustomersAsync(menu.AktifKullanici,menu.SirketNo,ct,Program(draft.Kind));
+        using var c=menu.SirketBaglantisiOlustur();await c.OpenAsync(ct);var store=new InvoiceReapplyReadStore(c,menu.SirketNo,settings.CommandTimeoutSeconds);
         var saved=draft.Id>0?await store.Header(draft.Id,ct):null;if(draft.Id>0&&saved is null)throw new CardRuleException("Fatura değişti. Yeniden açın.",409);
         // New drafts are never hidden; only a saved header can make lines hidden.
         var hidden=saved is not null&&Present(saved.GetValueOrDefault("GizliBelge"));
-        var reader=new OrderCommandReadStore(c,aitp.SirketNo,access,aits.CommandTimeoutSeconds);
+        var reader=new OrderCommandReadStore(c,menu.SirketNo,access,settings.CommandTimeoutSeconds);
         // Customer id 0 means none, so prices and conditions are read without a customer.
         Dictionary<string,object>? customer=null;if(draft.CustomerId>0){customer=await reader.Customer(draft.CustomerId,ct);EnsureRecordAccess(customer,access,true);}
         var cards=new Dictionary<int,Dictionary<string,object>>();
         foreach(var id in draft.Lines.Select(l=>l.MaterialId).Distinct()){var card=await reader.Material(id,ct);EnsureRecordAccess(card,access,false);cards[id]=card;}
         var warehouse=await store.Warehouse(draft.WarehouseId,ct)??throw new ErpAccessDeniedException();
-        using var system=aitp.SistemBaglantisiOlustur();await system.OpenAsync(ct);var company=await store.Company(system,aitp.AktifSirket.Id,ct)??throw new ErpAccessDeniedException();
+        using var system=menu.SistemBaglantisiOlustur();await system.OpenAsync(ct);var company=await store.Company(system,menu.AktifSirket.Id,ct)??throw new ErpAccessDeniedException();
         // The system company record must belong to the company database in use.
-        if(S(company,"SirketKodu")!=aitp.SirketNo)throw new ErpAccessDeniedException();
+        if(S(company,"SirketKodu")!=menu.SirketNo)throw new ErpAccessDeniedException();
         var recorded=draft.Id>0?await store.RecordedLines(draft.Id,ct):new();
         var recordedPackages=recorded.Where(row=>Present(row.GetValueOrDefault("KarmaKoliKalemi"))).ToDictionary(row=>(int)N(row,"ID"));
         draft=draft with{Lines=[.. draft.Lines.Select(line=>line with{Description=SqlInvoiceReadStore.DescriptionNote(line.Description)})]};
         draft=(await ResolvePaymentInput(c,null,draft,recorded,ct)).Input;
         var sales=InvoiceReapplyRules.Sales(draft.Type);var kind=sales?"sales":"purchases";
-        var scale=await PriceScale(c,ct);var pricing=new ErpPricingService(c,aitp.SirketNo,aits.CommandTimeoutSeconds);
-        var conditions=new ErpOrderConditions(c,aitp.SirketNo,aits.CommandTimeoutSeconds);
+        var scale=await PriceScale(c,ct);var pricing=new ErpPricingService(c,menu.SirketNo,settings.CommandTimeoutSeconds);
+        var conditions=new ErpOrderConditions(c,menu.SirketNo,settings.CommandTimeoutSeconds);
         var quoteCache=new Dictionary<(int M,int F),ErpPriceQuote>();var conditionCache=new Dictionary<int,ErpOrderConditionResult>();
         var taxDefinitions=new Dictionary<string,Dictionary<string,object>?>(StringComparer.Ordinal);
-        var catalog=await SqlInvoiceExtraTaxCatalog.Read(c,null,aits.CommandTimeoutSeconds,ct);
+        var catalog=await SqlInvoiceExtraTaxCatalog.Read(c,null,settings.CommandTimeoutSeconds,ct);
         var lines=new List<InvoiceLineInput>();var values=new List<Dictionary<string,object>?>();
         foreach(var line in draft.Lines){
             // Component lines get price 0, six zero discounts and no payment, tax, withholding or
@@ -62,7 +62,7 @@ internal sealed partial class InvoiceEditorService
                 // none.
                 price=quote.Price;currency??=quote.DefaultCurrency;
             }
-            currency??=await DocumentCurrencyDefaults.Read(c,null,aitp.SirketNo,company,kind,draft.Date,aits.CommandTimeoutSeconds,ct);
+            currency??=await DocumentCurrencyDefaults.Read(c,null,menu.SirketNo,company,kind,draft.Date,settings.CommandTimeoutSeconds,ct);
             if(!conditionCache.TryGetValue(line.MaterialId,out var condition)){condition=await conditions.ReadResult(kind,draft.Date,card,customer,ct,false);conditionCache[line.MaterialId]=condition;}
             // Payment code precedence is the order condition, then the customer card, then the
             // material card.
@@ -72,7 +72,7 @@ internal sealed partial class InvoiceEditorService
             Dictionary<string,object>?taxDefinition=null;
             if(taxCode!=""){
                 if(!taxDefinitions.TryGetValue(taxCode,out taxDefinition)){
-                    var matches=await SqlInvoiceExtraTaxCatalog.Read(c,null,aits.CommandTimeoutSeconds,ct,taxCode);
+                    var matches=await SqlInvoiceExtraTaxCatalog.Read(c,null,settings.CommandTimeoutSeconds,ct,taxCode);
                     // An ambiguous tax code is a conflict. A missing one is cached as null, so it
                     // is not queried again.
                     if(matches.Count>1)throw new CardRuleException("Ek vergi kodunun birden fazla katalog tanımı var. Vergi tanımını kontrol edin.",409);
@@ -121,7 +121,7 @@ internal sealed partial class InvoiceEditorService
         if(Present(header.GetValueOrDefault("GibeGonderildi")))throw new CardRuleException("GİB'e gönderilmiş faturanın tarihi ve numarası değiştirilemez.",409);
         // The date lock is checked before any number is taken, so a locked period consumes
         // nothing.
-        var now=DateTime.Now;await ErpDocumentDateLock.Demand(c,t,aitp.SirketNo,3,now,"Yeni fatura tarihi",aits.CommandTimeoutSeconds,ct);
+        var now=DateTime.Now;await ErpDocumentDateLock.Demand(c,t,menu.SirketNo,3,now,"Yeni fatura tarihi",settings.CommandTimeoutSeconds,ct);
         // Counts as electronic only with a customer and either the header's e-invoice flag or the
         // company's e-archive flag.
         var electronic=N(header,"CariId")>0&&(Present(header.GetValueOrDefault("Efatura"))||Present(company.GetValueOrDefault("EarsivKullanicisi")));
@@ -130,7 +130,7 @@ internal sealed partial class InvoiceEditorService
         if(!electronic||!Present(header.GetValueOrDefault("GizliBelge"))){
             // Electronic invoices number from series 16 (1 for e-invoice, 2 for e-archive); others
             // use series 3 with the invoice type.
-            var scope=new ErpNumberScope(aitp.SirketNo,aitp.AktifKullanici.Id,S(header,"BolumKodu"),electronic?16:3,electronic&&Present(header.GetValueOrDefault("Efatura"))?1:electronic?2:type);
+            var scope=new ErpNumberScope(menu.SirketNo,menu.AktifKullanici.Id,S(header,"BolumKodu"),electronic?16:3,electronic&&Present(header.GetValueOrDefault("Efatura"))?1:electronic?2:type);
             var options=await ErpNumbering.Read(c,t,scope,ct,true);var option=options.FirstOrDefault(o=>o.Mode=="standard");
             if(option is null||string.IsNullOrWhiteSpace(option.Preview))throw new CardRuleException("Bu işlem için geçerli standart numara şablonu bulunamadı.",409);
             number=option.Preview;
@@ -138,7 +138,7 @@ internal sealed partial class InvoiceEditorService
             // ends, so another renumbering cannot take the same number between this check and
             // Consume. Electronic invoices clash with any type above 5; others only with their own
             // type.
-            var inUse=await Rows(c,t,"SELECT TOP(1) BelgeId FROM dbo.Belgeler WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@company AND No=@number AND BelgeId<>@id AND ((@electronic=1 AND Turu>5) OR Turu=@type)",ct,("@company",aitp.SirketNo),("@number",number),("@id",(int)N(header,"BelgeId")),("@electronic",electronic?1:0),("@type",type));
+            var inUse=await Rows(c,t,"SELECT TOP(1) BelgeId FROM dbo.Belgeler WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@company AND No=@number AND BelgeId<>@id AND ((@electronic=1 AND Turu>5) OR Turu=@type)",ct,("@company",menu.SirketNo),("@number",number),("@id",(int)N(header,"BelgeId")),("@electronic",electronic?1:0),("@type",type));
             if(inUse.Count>0)throw new CardRuleException("Yeni numara başka bir faturada kullanılıyor. Numara şablonunu kontrol edin.",409);
             await ErpNumbering.Consume(c,t,scope,option.Mode,option.Id,number,ct);
         }

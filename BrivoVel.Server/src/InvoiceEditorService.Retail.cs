@@ -49,7 +49,7 @@ internal sealed partial class InvoiceEditorService
         if (conflicts.Count > 0) issues.Add("Adisyona birden fazla fiş bağlı");
 
         // An empty session skips the UUID comparison, so only the receipt number can match.
-        var einvoices = await Rows(c, t, $"SELECT Id FROM dbo.EAdisyon{hint} WHERE SirketKodu=@company AND (No=@no OR (@session<>'' AND UUID=@session))", ct, ("@company", aitp.SirketNo), ("@no", S(header, "No")), ("@session", S(restaurant, "EAdisyonSession")));
+        var einvoices = await Rows(c, t, $"SELECT Id FROM dbo.EAdisyon{hint} WHERE SirketKodu=@company AND (No=@no OR (@session<>'' AND UUID=@session))", ct, ("@company", menu.SirketNo), ("@no", S(header, "No")), ("@session", S(restaurant, "EAdisyonSession")));
         state.References.AddRange(einvoices);
         if (einvoices.Count > 0) issues.Add("Oluşturulmuş e-adisyon belgesi var; e-belge düzeltme akışı kullanılmalıdır");
 
@@ -150,16 +150,16 @@ internal sealed partial class InvoiceEditorService
             ["Tarih"] = DateTime.Now,
             ["Header"] = "Web App · Perakende adisyon bağlantısını güncelledi",
             ["Details"] = $"Web App · Fiş ID: {input.Id}",
-            ["KullaniciId"] = aitp.AktifKullanici.Id,
-            ["KullaniciAdiSoyadi"] = aitp.AktifKullanici.DisplayName + " · Web App",
-            ["SirketKodu"] = aitp.SirketNo,
+            ["KullaniciId"] = menu.AktifKullanici.Id,
+            ["KullaniciAdiSoyadi"] = menu.AktifKullanici.DisplayName + " · Web App",
+            ["SirketKodu"] = menu.SirketNo,
             ["ModuleNo"] = 3,
             ["ProgramNo"] = 0,
             ["KayitId"] = input.Id,
             ["Degistirme"] = true,
             ["Ekleme"] = false,
             ["Silme"] = false,
-            ["OncekiHaliHtml"] = RecordAuditHtml.Create("Perakende adisyon önceki hali", restaurant, retail.Lines, aitp.SirketNo, aitp.AktifKullanici.DisplayName + " · Web App")
+            ["OncekiHaliHtml"] = RecordAuditHtml.Create("Perakende adisyon önceki hali", restaurant, retail.Lines, menu.SirketNo, menu.AktifKullanici.DisplayName + " · Web App")
         }, ct);
     }
 
@@ -184,10 +184,10 @@ internal sealed partial class InvoiceEditorService
         var links = await Rows(c, t, $"SELECT BelgeId,SirketKodu,Turu FROM dbo.Belgeler{hint} WHERE AdisyonId=@id", ct, ("@id", id));
         // Exactly one receipt may point at the bill. It must be this one, type 7, in the current
         // company.
-        if (links.Count != 1 || N(links[0], "BelgeId") != N(header, "BelgeId") || N(links[0], "Turu") != 7 || S(links[0], "SirketKodu") != aitp.SirketNo) throw new ErpAccessDeniedException();
+        if (links.Count != 1 || N(links[0], "BelgeId") != N(header, "BelgeId") || N(links[0], "Turu") != 7 || S(links[0], "SirketKodu") != menu.SirketNo) throw new ErpAccessDeniedException();
         var lines = await Rows(c, t, $"SELECT * FROM dbo.RestaurantAdisyonDetay{hint} WHERE AdisyonId=@id ORDER BY Id", ct, ("@id", id));
         var references = await Rows(c, t, $"SELECT * FROM dbo.RestaurantAdisyonOdeme{hint} WHERE AdisyonId=@id ORDER BY Id", ct, ("@id", id));
-        references.AddRange(await Rows(c, t, $"SELECT * FROM dbo.EAdisyon{hint} WHERE SirketKodu=@company AND (No=@no OR (@session<>'' AND UUID=@session)) ORDER BY Id", ct, ("@company", aitp.SirketNo), ("@no", S(header, "No")), ("@session", S(headers[0], "EAdisyonSession"))));
+        references.AddRange(await Rows(c, t, $"SELECT * FROM dbo.EAdisyon{hint} WHERE SirketKodu=@company AND (No=@no OR (@session<>'' AND UUID=@session)) ORDER BY Id", ct, ("@company", menu.SirketNo), ("@no", S(header, "No")), ("@session", S(headers[0], "EAdisyonSession"))));
         // No line map is built; this state is only fingerprinted.
         return new InvoiceRetailState(headers, lines, references, []);
     }
@@ -213,13 +213,13 @@ internal sealed partial class InvoiceEditorService
         var data = JsonSerializer.SerializeToNode(await Open("sales", 0, 8, ct), ErpDecimalJson.Api)!.AsObject();
         var header = data["header"]!.AsObject();
         int customerId = (int)N(source.Header, "CariId");
-        using var connection = aitp.SirketBaglantisiOlustur();
+        using var connection = menu.SirketBaglantisiOlustur();
         await connection.OpenAsync(ct);
         // The customer must belong to the current company.
-        var customer = (await Rows(connection, null, "SELECT CariId id,Kodu code,Adi name FROM dbo.Cariler WHERE CariId=@id AND SirketKodu=@company", ct, ("@id", customerId), ("@company", aitp.SirketNo))).SingleOrDefault() ?? throw new ErpAccessDeniedException();
-        using var system = aitp.SistemBaglantisiOlustur();
+        var customer = (await Rows(connection, null, "SELECT CariId id,Kodu code,Adi name FROM dbo.Cariler WHERE CariId=@id AND SirketKodu=@company", ct, ("@id", customerId), ("@company", menu.SirketNo))).SingleOrDefault() ?? throw new ErpAccessDeniedException();
+        using var system = menu.SistemBaglantisiOlustur();
         await system.OpenAsync(ct);
-        var company = (await Rows(system, null, "SELECT DovizTuru FROM dbo.Sirketler WHERE ID=@id", ct, ("@id", aitp.AktifSirket.Id))).Single();
+        var company = (await Rows(system, null, "SELECT DovizTuru FROM dbo.Sirketler WHERE ID=@id", ct, ("@id", menu.AktifSirket.Id))).Single();
         int currency = (int)N(company, "DovizTuru");
         if (currency <= 0) throw new CardRuleException("Şirketin ERP döviz türü tanımlı değil. Sözleşme faturası hazırlanamadı.", 409);
         // Options override the contract line amount and the material VAT.
@@ -264,7 +264,7 @@ internal sealed partial class InvoiceEditorService
         var result = (InvoiceSaveReceipt)await Save(input, ct, false, null, connection, transaction);
         // The contract link goes through the same connection and transaction as the save, so it is
         // stored together with the invoice.
-        await SqlRecordWriter.Write(connection, transaction, "Belgeler", "BelgeId", result.id, new() { ["SozlesmeId"] = source.Id, ["SozlesmeDetayId"] = source.Child }, aits.CommandTimeoutSeconds, ct);
+        await SqlRecordWriter.Write(connection, transaction, "Belgeler", "BelgeId", result.id, new() { ["SozlesmeId"] = source.Id, ["SozlesmeDetayId"] = source.Child }, settings.CommandTimeoutSeconds, ct);
         return result;
     }
 }

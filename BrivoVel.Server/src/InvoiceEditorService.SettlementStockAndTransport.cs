@@ -6,7 +6,7 @@ internal sealed partial class InvoiceEditorService
 {
     async Task<object> SettlementOptions(SqlConnection c, string kind, int type, CancellationToken ct)
     {
-        var access = await aitq.CustomersAsync(aitp.AktifKullanici, aitp.SirketNo, ct, Program(kind));
+        var access = await identities.CustomersAsync(menu.AktifKullanici, menu.SirketNo, ct, Program(kind));
         var result = new Dictionary<string, object>(); (string K, string T, string I, string C, string N) cash = ("cash", "KasaKartlari", "ID", "KasaKodu", "Adi"); (string K, string T, string I, string C, string N) card = ("card", "KrediKartlari", "Id", "KartSon4No", "KartAdi");
         (string K, string T, string I, string C, string N) pos = ("pos", "VisaPoslar", "PosId", "Kodu", "Adi");
         foreach (var definition in new[] { cash, card, pos })
@@ -14,7 +14,7 @@ internal sealed partial class InvoiceEditorService
             // Card accounts apply only to types 1 and 4, and POS only to sales. Their keys still
             // get an empty array, so all three keys are always present.
             if (definition.K == "card" && !(type == 1 || type == 4) || definition.K == "pos" && !InvoiceDocumentTypes.Sales(type)) { result[definition.K] = Array.Empty<object>(); continue; }
-            var rows = await Rows(c, null, $"SELECT * FROM dbo.[{definition.T}] WHERE SirketKodu=@company ORDER BY [{definition.I}]", ct, ("@company", aitp.SirketNo));
+            var rows = await Rows(c, null, $"SELECT * FROM dbo.[{definition.T}] WHERE SirketKodu=@company ORDER BY [{definition.I}]", ct, ("@company", menu.SirketNo));
             // A missing or non-bool Aktif counts as active. Only cash accounts may be in foreign
             // currency. An empty authorization or department code leaves the account visible to
             // everyone.
@@ -31,14 +31,14 @@ internal sealed partial class InvoiceEditorService
             // The cash lock date is inclusive and compares dates only.
             if (input.Mode == "cash" && account.GetValueOrDefault("KilitTarihi") is DateTime locked && date.Date <= locked.Date) throw new CardRuleException("Kasa geçmişi bu tarihe kadar kilitli.");
             // -1 matches a lock on every module. The period bounds are inclusive on both ends.
-            var locks = await Rows(c, t, "SELECT TOP(1) KitlenenModul FROM dbo.ModulKitleme WITH(HOLDLOCK) WHERE SirketKodu=@company AND KitlenenModul IN(-1," + string.Join(',', modules) + ") AND Baslangic<=@date AND Bitis>=@date", ct, ("@company", aitp.SirketNo), ("@date", date));
+            var locks = await Rows(c, t, "SELECT TOP(1) KitlenenModul FROM dbo.ModulKitleme WITH(HOLDLOCK) WHERE SirketKodu=@company AND KitlenenModul IN(-1," + string.Join(',', modules) + ") AND Baslangic<=@date AND Bitis>=@date", ct, ("@company", menu.SirketNo), ("@date", date));
             if (locks.Count > 0) throw new CardRuleException("Bağlı ödeme modülü bu tarihte kilitli.");
         }
     }
 
     async Task<string> SettlementNumber(SqlConnection c, SqlTransaction t, int module, int operation, string department, string table, string key, CancellationToken ct)
     {
-        var scope = new ErpNumberScope(aitp.SirketNo, aitp.AktifKullanici.Id, department, module, operation);
+        var scope = new ErpNumberScope(menu.SirketNo, menu.AktifKullanici.Id, department, module, operation);
         for (var attempt = 0; attempt < 1000; attempt++)
         {
             var options = await ErpNumbering.Read(c, t, scope, ct, true);
@@ -53,7 +53,7 @@ internal sealed partial class InvoiceEditorService
             var typeFilter = module == 4 ? " AND Turu=@operation" : "";
             // UPDLOCK,HOLDLOCK keep the range locked until the transaction ends, so a concurrent
             // save cannot insert the same number after this check passes.
-            var rows = await Rows(c, t, $"SELECT TOP(1) [{key}] FROM dbo.[{table}] WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@company AND No=@no{typeFilter}", ct, ("@company", aitp.SirketNo), ("@no", option.Preview), ("@operation", operation));
+            var rows = await Rows(c, t, $"SELECT TOP(1) [{key}] FROM dbo.[{table}] WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@company AND No=@no{typeFilter}", ct, ("@company", menu.SirketNo), ("@no", option.Preview), ("@operation", operation));
             if (rows.Count == 0) return option.Preview;
         }
         throw new CardRuleException("Kapalı ödeme numara şablonundaki sıradaki 1000 numara kullanımda. Şablon sayacını kontrol edin.");
@@ -61,12 +61,12 @@ internal sealed partial class InvoiceEditorService
 
     async Task<string?> ValidateInvoiceSnapshotScope(SqlConnection c, SqlTransaction t, string kind, Dictionary<string, object?> header, CancellationToken ct)
     {
-        if (S(header, "SirketKodu") != aitp.SirketNo) throw new ErpAccessDeniedException();
+        if (S(header, "SirketKodu") != menu.SirketNo) throw new ErpAccessDeniedException();
         await ValidateDocumentList(kind, (int)N(header, "Turu"), ct);
-        var rows = await Rows(c, t, "SELECT BolumKodu FROM dbo.Bolumler WITH(HOLDLOCK) WHERE BolumKodu=@department AND SirketKodu=@company", ct, ("@department", S(header, "BolumKodu")), ("@company", aitp.SirketNo));
+        var rows = await Rows(c, t, "SELECT BolumKodu FROM dbo.Bolumler WITH(HOLDLOCK) WHERE BolumKodu=@department AND SirketKodu=@company", ct, ("@department", S(header, "BolumKodu")), ("@company", menu.SirketNo));
         if (rows.Count != 1) throw new ErpAccessDeniedException();
-        var actor = await aitq.FindAsync(aitp.AktifKullanici.Id, ct) ?? throw new ErpAccessDeniedException();
-        var access = await aitq.CustomersAsync(actor, aitp.SirketNo, ct, Program(kind));
+        var actor = await identities.FindAsync(menu.AktifKullanici.Id, ct) ?? throw new ErpAccessDeniedException();
+        var access = await identities.CustomersAsync(actor, menu.SirketNo, ct, Program(kind));
         if (!access.Unrestricted && (!access.Departments.Contains(S(header, "BolumKodu")) || (S(header, "YetkiKodu").Length > 0 && !access.Codes.Contains(S(header, "YetkiKodu"))))) throw new ErpAccessDeniedException();
         // A zero or negative CariId means no customer, so only the header checks apply and null is
         // returned.
@@ -74,7 +74,7 @@ internal sealed partial class InvoiceEditorService
         {
             return null;
         }
-        var customers = await Rows(c, t, "SELECT YetkiKodu,BolumKodu,Turu,Kodu,Adi FROM dbo.Cariler WITH(HOLDLOCK) WHERE CariId=@id AND SirketKodu=@company", ct, ("@id", (int)N(header, "CariId")), ("@company", aitp.SirketNo));
+        var customers = await Rows(c, t, "SELECT YetkiKodu,BolumKodu,Turu,Kodu,Adi FROM dbo.Cariler WITH(HOLDLOCK) WHERE CariId=@id AND SirketKodu=@company", ct, ("@id", (int)N(header, "CariId")), ("@company", menu.SirketNo));
         var customer = customers.SingleOrDefault() ?? throw new ErpAccessDeniedException();
         // A customer with no department passes the department test. A hidden customer type is
         // refused even when every code matches.
@@ -88,21 +88,21 @@ internal sealed partial class InvoiceEditorService
         if (material <= 0 || target is not ("serials" or "variants") || search?.Length > 100) throw new ArgumentException("Seri/varyant seçim türü veya malzemesi geçersiz.");
         if (dispatch) await DispatchAuthorize(kind, "lookup", ct); else await AuthorizeLookup(kind, ct);
         if (Demo) return new { rows = Array.Empty<object>() };
-        var access = await aitq.CustomersAsync(aitp.AktifKullanici, aitp.SirketNo, ct, dispatch ? DispatchDocumentTypes.Program(kind) : Program(kind));
-        using SqlConnection c = aitp.SirketBaglantisiOlustur(); await c.OpenAsync(ct);
-        var materials = await Rows(c, null, "SELECT * FROM dbo.Malzemeler WHERE MalzemeId=@id AND SirketKodu=@company", ct, ("@id", material), ("@company", aitp.SirketNo));
+        var access = await identities.CustomersAsync(menu.AktifKullanici, menu.SirketNo, ct, dispatch ? DispatchDocumentTypes.Program(kind) : Program(kind));
+        using SqlConnection c = menu.SirketBaglantisiOlustur(); await c.OpenAsync(ct);
+        var materials = await Rows(c, null, "SELECT * FROM dbo.Malzemeler WHERE MalzemeId=@id AND SirketKodu=@company", ct, ("@id", material), ("@company", menu.SirketNo));
         // A material missing from this company raises the same access error as one outside the
         // user's scope.
         var m = materials.SingleOrDefault() ?? throw new ErpAccessDeniedException();
         if (!RecordInScope(access, m)) throw new ErpAccessDeniedException();
-        var rows = await MaterialSpecialReferenceReader.Read(c, null, aits.CommandTimeoutSeconds, aitp.SirketNo, target, material, search ?? "", ct);
+        var rows = await MaterialSpecialReferenceReader.Read(c, null, settings.CommandTimeoutSeconds, menu.SirketNo, target, material, search ?? "", ct);
         return new { rows };
     }
 
     async Task<Dictionary<string, object?>> StockBalance(SqlConnection c, SqlTransaction t, int material, string warehouse, DateTime date, int excludingInvoice, CancellationToken ct, int excludingType = 0) => (await Rows(c, t, @"SELECT
               (SELECT ISNULL(SUM(AnaMiktari*GirisCikisKodu),0) FROM dbo.BelgeDetaylari WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@company AND MalzemeId=@material AND AmbarKodu=@warehouse AND Tarih<=@date AND (@id=0 OR (@type=0 AND (ISNULL(BelgeId,0)<>@id OR Turu>=10)) OR (@type>0 AND (ISNULL(BelgeId,0)<>@id OR ISNULL(Turu,0)<>@type)))) Available,
               (SELECT ISNULL(SUM(AnaMiktari-CASE WHEN GerceklesenAnaMiktar>AnaMiktari THEN AnaMiktari ELSE GerceklesenAnaMiktar END),0) FROM dbo.SiparisDetaylari WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@company AND MalzemeId=@material AND AmbarKodu=@warehouse AND Tarih<=@date AND RezerveEdilsin=1) Reserved",
-              ct, ("@company", aitp.SirketNo), ("@material", material), ("@warehouse", warehouse), ("@date", date), ("@id", excludingInvoice), ("@type", excludingType))).Single();
+              ct, ("@company", menu.SirketNo), ("@material", material), ("@warehouse", warehouse), ("@date", date), ("@id", excludingInvoice), ("@type", excludingType))).Single();
 
     async Task ValidateStock(SqlConnection c, SqlTransaction t, InvoiceEditInput input, Dictionary<string, object?> warehouse, Dictionary<int, Dictionary<string, object?>> materials, CancellationToken ct, int excludingType = 0)
     {
@@ -132,14 +132,14 @@ internal sealed partial class InvoiceEditorService
     }
 
     internal async Task<object> TransportLookups(string kind, int carrierId, int driverId, CancellationToken ct, string? contextProgram = null)
-    { await AuthorizeLookup(kind, ct, contextProgram); if (carrierId < 0 || driverId < 0) throw new ArgumentException("Taşıyıcı seçimi geçersiz."); if (Demo) return new { carriers = Array.Empty<object>(), drivers = Array.Empty<object>() }; using SqlConnection c = aitp.SirketBaglantisiOlustur(); await c.OpenAsync(ct); return await TransportOptions(c, new() { ["TasiyiciFirmaId"] = carrierId, ["TasiciPersonelId"] = driverId }, ct); }
+    { await AuthorizeLookup(kind, ct, contextProgram); if (carrierId < 0 || driverId < 0) throw new ArgumentException("Taşıyıcı seçimi geçersiz."); if (Demo) return new { carriers = Array.Empty<object>(), drivers = Array.Empty<object>() }; using SqlConnection c = menu.SirketBaglantisiOlustur(); await c.OpenAsync(ct); return await TransportOptions(c, new() { ["TasiyiciFirmaId"] = carrierId, ["TasiciPersonelId"] = driverId }, ct); }
 
     async Task<object> TransportOptions(SqlConnection c, Dictionary<string, object?> header, CancellationToken ct, SqlTransaction? t = null)
     {
         // Inactive rows stay listed when they are the current selection, so an existing document
         // still shows them.
-        var carriers = await Rows(c, t, "SELECT Id id,Kodu code,Adi name,Plaka plate,YabanciPlaka foreignPlate FROM dbo.TasiyiciFirma WHERE SirketKodu=@company AND (ISNULL(Aktif,1)=1 OR Id=@current) ORDER BY Kodu,Id", ct, ("@company", aitp.SirketNo), ("@current", (int)N(header, "TasiyiciFirmaId")));
-        var drivers = await Rows(c, t, "SELECT Id id,CONCAT(Adi,' ',Soyadi) name,Plaka plate,YabanciPlaka foreignPlate FROM dbo.TasiyiciPersoneller WHERE SirketKodu=@company AND (ISNULL(Aktif,1)=1 OR Id=@current) ORDER BY Adi,Soyadi,Id", ct, ("@company", aitp.SirketNo), ("@current", (int)N(header, "TasiciPersonelId")));
+        var carriers = await Rows(c, t, "SELECT Id id,Kodu code,Adi name,Plaka plate,YabanciPlaka foreignPlate FROM dbo.TasiyiciFirma WHERE SirketKodu=@company AND (ISNULL(Aktif,1)=1 OR Id=@current) ORDER BY Kodu,Id", ct, ("@company", menu.SirketNo), ("@current", (int)N(header, "TasiyiciFirmaId")));
+        var drivers = await Rows(c, t, "SELECT Id id,CONCAT(Adi,' ',Soyadi) name,Plaka plate,YabanciPlaka foreignPlate FROM dbo.TasiyiciPersoneller WHERE SirketKodu=@company AND (ISNULL(Aktif,1)=1 OR Id=@current) ORDER BY Adi,Soyadi,Id", ct, ("@company", menu.SirketNo), ("@current", (int)N(header, "TasiciPersonelId")));
         return new { carriers, drivers };
     }
 
@@ -151,8 +151,8 @@ internal sealed partial class InvoiceEditorService
         value ??= new(0, 0, "", false, null);
         Dictionary<string, object?>? carrier = null; Dictionary<string, object?>? driver = null;
         // Saving accepts only active carriers, unlike the lookup list.
-        if (value.CarrierId > 0) { var rows = await Rows(c, t, "SELECT * FROM dbo.TasiyiciFirma WITH(HOLDLOCK) WHERE Id=@id AND SirketKodu=@company AND ISNULL(Aktif,1)=1", ct, ("@id", value.CarrierId), ("@company", aitp.SirketNo)); carrier = rows.SingleOrDefault() ?? throw new ArgumentException("Taşıyıcı firma aktif değil veya bu şirkete ait değil."); }
-        if (value.DriverId > 0) { var rows = await Rows(c, t, "SELECT * FROM dbo.TasiyiciPersoneller WITH(HOLDLOCK) WHERE Id=@id AND SirketKodu=@company AND ISNULL(Aktif,1)=1", ct, ("@id", value.DriverId), ("@company", aitp.SirketNo)); driver = rows.SingleOrDefault() ?? throw new ArgumentException("Taşıyıcı personel aktif değil veya bu şirkete ait değil."); }
+        if (value.CarrierId > 0) { var rows = await Rows(c, t, "SELECT * FROM dbo.TasiyiciFirma WITH(HOLDLOCK) WHERE Id=@id AND SirketKodu=@company AND ISNULL(Aktif,1)=1", ct, ("@id", value.CarrierId), ("@company", menu.SirketNo)); carrier = rows.SingleOrDefault() ?? throw new ArgumentException("Taşıyıcı firma aktif değil veya bu şirkete ait değil."); }
+        if (value.DriverId > 0) { var rows = await Rows(c, t, "SELECT * FROM dbo.TasiyiciPersoneller WITH(HOLDLOCK) WHERE Id=@id AND SirketKodu=@company AND ISNULL(Aktif,1)=1", ct, ("@id", value.DriverId), ("@company", menu.SirketNo)); driver = rows.SingleOrDefault() ?? throw new ArgumentException("Taşıyıcı personel aktif değil veya bu şirkete ait değil."); }
         // A typed plate wins. Otherwise the driver's plate is used, then the carrier's.
         string plate = value.Plate.Trim().ToUpperInvariant(); if (plate == "") plate = driver != null ? S(driver, "Plaka") : carrier != null ? S(carrier, "Plaka") : "";
         return new() { ["TasiyiciFirmaId"] = value.CarrierId, ["TasiciPersonelId"] = value.DriverId, ["TasiyiciPlaka"] = plate, ["TasiyiciAdi"] = carrier == null ? "" : S(carrier, "Adi"), ["TasiyiciVkno"] = carrier == null ? "" : S(carrier, "VergiNo"), ["YabanciPlaka"] = value.ForeignPlate };

@@ -19,7 +19,7 @@ internal sealed partial class InvoiceEditorService
 
         // Access to this invoice is confirmed before any company list is returned.
         await Scope(kind, id, ct);
-        var companies = await aitp.YetkiliSirketlerAsync(ct);
+        var companies = await menu.YetkiliSirketlerAsync(ct);
         return new
         {
             companies = companies.Select(c => new
@@ -28,7 +28,7 @@ internal sealed partial class InvoiceEditorService
                 code = c.Code,
                 name = c.Name
             }),
-            activeCompanyId = aitp.AktifSirket.Id
+            activeCompanyId = menu.AktifSirket.Id
         };
     }
 }

@@ -9,12 +9,12 @@ internal sealed partial class InvoiceEditorService
         await Authorize(kind, false, ct);
         if (Demo || id <= 0) throw new BrivoVel.Application.CardRuleException("Aktarılacak gerçek fatura seçin.", 409);
         await Scope(kind, id, ct);
-        var targets = await aitp.YetkiliSirketlerAsync(ct);
+        var targets = await menu.YetkiliSirketlerAsync(ct);
         // The target must be one of the companies the user is authorised for.
         var target = targets.SingleOrDefault(item => item.Id == input.TargetCompanyId) ?? throw new ErpAccessDeniedException();
-        var (targetConnection_, _) = await new SqlCompanyCatalog(aits).ResolveAsync(target.Id, ct);
+        var (targetConnection_, _) = await new SqlCompanyCatalog(settings).ResolveAsync(target.Id, ct);
         var targetDatabase = new SqlConnectionStringBuilder(targetConnection_).InitialCatalog;
-        using var c = aitp.SirketBaglantisiOlustur();
+        using var c = menu.SirketBaglantisiOlustur();
         string sourceDatabase;
         await c.OpenAsync(ct);
         sourceDatabase = c.Database;
@@ -25,17 +25,17 @@ internal sealed partial class InvoiceEditorService
         await ValidateInvoiceSnapshotScope(c, t, kind, state.Header, ct);
         var h = state.Header;
         if (state.Lines.Any(l => N(l, "MalzemeId") <= 0 || N(l, "Miktar") <= 0m)) throw new ErpAccessDeniedException();
-        using var system = aitp.SistemBaglantisiOlustur();
+        using var system = menu.SistemBaglantisiOlustur();
         await system.OpenAsync(ct);
         // The system database name is bracket-quoted, with "]" doubled.
-        var companies = await Rows(c, t, $"SELECT ID,SirketKodu,DatabaseAyri,SqlDatabaseName,VNo,TckNo,SatisIadeIslemleriAlimIcındeGorunsun,AlimIadeIslemleriSatisIcındeGorunsun FROM [{system.Database.Replace("]", "]]")}].dbo.Sirketler WITH(HOLDLOCK) WHERE ID IN(@source,@target) ORDER BY ID", ct, ("@source", aitp.AktifSirket.Id), ("@target", target.Id));
-        var source = companies.Single(r => S(r, "SirketKodu") == aitp.SirketNo);
+        var companies = await Rows(c, t, $"SELECT ID,SirketKodu,DatabaseAyri,SqlDatabaseName,VNo,TckNo,SatisIadeIslemleriAlimIcındeGorunsun,AlimIadeIslemleriSatisIcındeGorunsun FROM [{system.Database.Replace("]", "]]")}].dbo.Sirketler WITH(HOLDLOCK) WHERE ID IN(@source,@target) ORDER BY ID", ct, ("@source", menu.AktifSirket.Id), ("@target", target.Id));
+        var source = companies.Single(r => S(r, "SirketKodu") == menu.SirketNo);
         var targetRow = companies.Single(r => S(r, "SirketKodu") == target.Code);
         // Rebuilds the target database name from the company row: its own database if DatabaseAyri
         // is set, otherwise the shared business database, or the system database when none is set.
         // It must match the catalog result, or the company definition has changed.
-        var resolvedTarget = Present(targetRow.GetValueOrDefault("DatabaseAyri")) ? S(targetRow, "SqlDatabaseName").Trim() : string.IsNullOrWhiteSpace(aits.SharedBusinessDatabase) ? system.Database : aits.SharedBusinessDatabase.Trim();
-        if (S(source, "SirketKodu") != aitp.SirketNo || S(targetRow, "SirketKodu") != target.Code || !string.Equals(resolvedTarget, targetDatabase, StringComparison.OrdinalIgnoreCase))
+        var resolvedTarget = Present(targetRow.GetValueOrDefault("DatabaseAyri")) ? S(targetRow, "SqlDatabaseName").Trim() : string.IsNullOrWhiteSpace(settings.SharedBusinessDatabase) ? system.Database : settings.SharedBusinessDatabase.Trim();
+        if (S(source, "SirketKodu") != menu.SirketNo || S(targetRow, "SirketKodu") != target.Code || !string.Equals(resolvedTarget, targetDatabase, StringComparison.OrdinalIgnoreCase))
             throw new BrivoVel.Application.CardRuleException("Şirket tanımı değişti. Şirketi yeniden seçip aktarım önizlemesini yenileyin.", 409);
         var type = BrivoVel.Application.InvoiceCompanyTransferRules.Type((int)N(h, "Turu"), input.Cross);
         // Return types 3 and 6 follow the target company's setting for showing returns under the
@@ -44,9 +44,9 @@ internal sealed partial class InvoiceEditorService
             ? Present(targetRow.GetValueOrDefault("SatisIadeIslemleriAlimIcındeGorunsun")) ? "purchases" : "sales"
             : type == 6 ? Present(targetRow.GetValueOrDefault("AlimIadeIslemleriSatisIcındeGorunsun")) ? "sales" : "purchases"
             : BrivoVel.Application.InvoiceDocumentTypes.Sales(type) ? "sales" : "purchases";
-        if (!await aitq.CustomerPermission(aitp.AktifKullanici, "Ekle", ct, Program(targetKind))) throw new ErpAccessDeniedException();
-        var targetAccess = await aitq.CustomersAsync(aitp.AktifKullanici, target.Code, ct, Program(targetKind));
-        var sourceCustomer = (await Rows(c, t, "SELECT * FROM dbo.Cariler WITH(UPDLOCK,HOLDLOCK) WHERE CariId=@id AND SirketKodu=@company", ct, ("@id", (int)N(h, "CariId")), ("@company", aitp.SirketNo))).SingleOrDefault();
+        if (!await identities.CustomerPermission(menu.AktifKullanici, "Ekle", ct, Program(targetKind))) throw new ErpAccessDeniedException();
+        var targetAccess = await identities.CustomersAsync(menu.AktifKullanici, target.Code, ct, Program(targetKind));
+        var sourceCustomer = (await Rows(c, t, "SELECT * FROM dbo.Cariler WITH(UPDLOCK,HOLDLOCK) WHERE CariId=@id AND SirketKodu=@company", ct, ("@id", (int)N(h, "CariId")), ("@company", menu.SirketNo))).SingleOrDefault();
         var sourceMaterials = await Rows(c, t, "SELECT * FROM dbo.Malzemeler WITH(UPDLOCK,HOLDLOCK) WHERE MalzemeId IN(SELECT MalzemeId FROM dbo.BelgeDetaylari WHERE BelgeId=@id AND Turu=@type) ORDER BY MalzemeId", ct, ("@id", id), ("@type", (int)N(h, "Turu")));
         if (sourceMaterials.Any(m => N(m, "MalzemeId") <= 0)) throw new ErpAccessDeniedException();
         var sourceLotMoves = await Rows(c, t, "SELECT * FROM dbo.TBL_DEPO_LOTHAREKET WITH(UPDLOCK,HOLDLOCK) WHERE BelgeDetayId IN(SELECT ID FROM dbo.BelgeDetaylari WHERE BelgeId=@id AND Turu=@type) OR ID IN(SELECT LotHareketId FROM dbo.BelgeDetaylari WHERE BelgeId=@id AND Turu=@type AND LotHareketId>0) ORDER BY ID", ct, ("@id", id), ("@type", (int)N(h, "Turu")));
@@ -133,19 +133,19 @@ internal sealed partial class InvoiceEditorService
         // Duplicates match on number, with null equal to null. They are only counted and reported,
         // and they never block a save.
         var duplicate = await Rows(c, t, "SELECT BelgeId FROM dbo.Belgeler WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@company AND Turu=@type AND (No=@number OR (No IS NULL AND @number IS NULL)) ORDER BY BelgeId", ct, ("@company", target.Code), ("@type", type), ("@number", header.GetValueOrDefault("No")));
-        var access = $"{aitp.AktifKullanici.Id}:{aitp.AktifSirket.Id}:{target.Id}:{input.Cross}";
+        var access = $"{menu.AktifKullanici.Id}:{menu.AktifSirket.Id}:{target.Id}:{input.Cross}";
         var version = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(new { access, sourceDatabase, targetDatabase, companies, targetKind, state.Version, sourceMaterials, sourceCustomer, sourceLotMoves, lotLines, mappings, targetRefs, duplicate, header, projected })));
         if (!save)
         {
             // Nothing has been written yet. Committing ends the preview and releases the range
             // locks.
             await t.CommitAsync(ct);
-            return new { version, documentNo = S(header, "No"), target = new { id = target.Id, code = target.Code, name = target.Name }, type, missingCustomer, missingMaterials, lotLines, sameCompany = target.Id == aitp.AktifSirket.Id, duplicate = duplicate.Count, lines = projected.Count };
+            return new { version, documentNo = S(header, "No"), target = new { id = target.Id, code = target.Code, name = target.Name }, type, missingCustomer, missingMaterials, lotLines, sameCompany = target.Id == menu.AktifSirket.Id, duplicate = duplicate.Count, lines = projected.Count };
         }
         if (!input.Confirmed || input.Version != version) throw new BrivoVel.Application.CardRuleException("Kaynak, hedef veya eşlemeler değişti. Aktarım önizlemesini yenileyin.", 409);
         // Each gap needs its own confirmation: a missing customer, unmatched materials, or a
         // transfer into the active company.
-        if (missingCustomer && !input.AllowMissingCustomer || missingMaterials.Count > 0 && !input.AllowMissingMaterials || target.Id == aitp.AktifSirket.Id && !input.SameCompanyConfirmed) throw new BrivoVel.Application.CardRuleException("Eksik eşlemeler veya aynı şirket aktarımı için ayrı onay gerekir.", 409);
+        if (missingCustomer && !input.AllowMissingCustomer || missingMaterials.Count > 0 && !input.AllowMissingMaterials || target.Id == menu.AktifSirket.Id && !input.SameCompanyConfirmed) throw new BrivoVel.Application.CardRuleException("Eksik eşlemeler veya aynı şirket aktarımı için ayrı onay gerekir.", 409);
         if (lotLines > 0 && !input.AllowWithoutLots) throw new BrivoVel.Application.CardRuleException($"Lot bağlantılı {lotLines} kalem var. Hedefe lot bağlantısı olmadan aktarım için ayrı onay gerekir; kaynak lotlar korunur.", 409);
         if (header.GetValueOrDefault("Tarih") is not DateTime date) throw new ArgumentException("Aktarım tarihi geçersiz.");
         foreach (var row in projected.Prepend(header))
@@ -169,12 +169,12 @@ internal sealed partial class InvoiceEditorService
             // Types 6 to 9 post on the debit side with GirisCikisKodu -1, and the rest post as
             // credit. The movement type is 20 + type, so type 3 gives 23.
             var due = type is >= 6 and <= 9;
-            await WriteSourceEntity(c, t, "CariHareketleri", "ID", 0, new Dictionary<string, object?> { ["Aciklama"] = header.GetValueOrDefault("Aciklama"), ["DovizTutar"] = header.GetValueOrDefault("DovizGenelToplam"), ["BolumKodu"] = header.GetValueOrDefault("BolumKodu"), ["CariId"] = header["CariId"], ["HareketBelgeId"] = newId, ["HareketModul"] = 3, ["SirketKodu"] = target.Code, ["Turu"] = 20 + type, ["Tutar"] = dpi, ["Tarih"] = date, ["No"] = header.GetValueOrDefault("No"), ["DovizKuru"] = header.GetValueOrDefault("DovizKuru"), ["DovizTuru"] = header.GetValueOrDefault("DovizTuru"), ["Vade"] = header.GetValueOrDefault("Vade"), ["PlasiyerId"] = header.GetValueOrDefault("PlasiyerId"), ["BelgeOzelKodu"] = header.GetValueOrDefault("Ozelkod"), ["BelgeNo"] = header.GetValueOrDefault("No"), ["AmbarId"] = header.GetValueOrDefault("AmbarId"), ["GirisCikisKodu"] = due ? -1 : 1, ["Borc"] = due ? dpi : 0m, ["Alacak"] = due ? 0m : dpi, ["AcikTutar"] = dpi, ["ProjeId"] = project, ["GizliBelge"] = header.GetValueOrDefault("GizliBelge"), ["KayitTarihi"] = DateTime.Now, ["KaydedenKullanici"] = aitp.AktifKullanici.DisplayName + " · Web App" }, ct);
+            await WriteSourceEntity(c, t, "CariHareketleri", "ID", 0, new Dictionary<string, object?> { ["Aciklama"] = header.GetValueOrDefault("Aciklama"), ["DovizTutar"] = header.GetValueOrDefault("DovizGenelToplam"), ["BolumKodu"] = header.GetValueOrDefault("BolumKodu"), ["CariId"] = header["CariId"], ["HareketBelgeId"] = newId, ["HareketModul"] = 3, ["SirketKodu"] = target.Code, ["Turu"] = 20 + type, ["Tutar"] = dpi, ["Tarih"] = date, ["No"] = header.GetValueOrDefault("No"), ["DovizKuru"] = header.GetValueOrDefault("DovizKuru"), ["DovizTuru"] = header.GetValueOrDefault("DovizTuru"), ["Vade"] = header.GetValueOrDefault("Vade"), ["PlasiyerId"] = header.GetValueOrDefault("PlasiyerId"), ["BelgeOzelKodu"] = header.GetValueOrDefault("Ozelkod"), ["BelgeNo"] = header.GetValueOrDefault("No"), ["AmbarId"] = header.GetValueOrDefault("AmbarId"), ["GirisCikisKodu"] = due ? -1 : 1, ["Borc"] = due ? dpi : 0m, ["Alacak"] = due ? 0m : dpi, ["AcikTutar"] = dpi, ["ProjeId"] = project, ["GizliBelge"] = header.GetValueOrDefault("GizliBelge"), ["KayitTarihi"] = DateTime.Now, ["KaydedenKullanici"] = menu.AktifKullanici.DisplayName + " · Web App" }, ct);
         }
         var lotAudit = $" · Lot bağlantısız aktarım onayı: {input.AllowWithoutLots} · Lot bağlantılı kaynak kalem: {lotLines}";
-        await ErpBusinessLog.Write(c, t, aits.CommandTimeoutSeconds, target.Code, aitp.AktifKullanici.Id, aitp.AktifKullanici.DisplayName, 3, 0, newId, $"Şirketler arası fatura aktarımı · Kaynak {aitp.SirketNo} #{id} · Çapraz: {input.Cross} · Carisiz onayı: {input.AllowMissingCustomer} · Eşleşmeyen malzeme: {missingMaterials.Count}" + lotAudit, true, ct);
+        await ErpBusinessLog.Write(c, t, settings.CommandTimeoutSeconds, target.Code, menu.AktifKullanici.Id, menu.AktifKullanici.DisplayName, 3, 0, newId, $"Şirketler arası fatura aktarımı · Kaynak {menu.SirketNo} #{id} · Çapraz: {input.Cross} · Carisiz onayı: {input.AllowMissingCustomer} · Eşleşmeyen malzeme: {missingMaterials.Count}" + lotAudit, true, ct);
         await SetDatabase(sourceDatabase);
-        await ErpBusinessLog.Write(c, t, aits.CommandTimeoutSeconds, aitp.SirketNo, aitp.AktifKullanici.Id, aitp.AktifKullanici.DisplayName, 3, 0, id, $"Fatura aktarıldı · Hedef {target.Code} #{newId}" + lotAudit, false, ct);
+        await ErpBusinessLog.Write(c, t, settings.CommandTimeoutSeconds, menu.SirketNo, menu.AktifKullanici.Id, menu.AktifKullanici.DisplayName, 3, 0, id, $"Fatura aktarıldı · Hedef {target.Code} #{newId}" + lotAudit, false, ct);
         await t.CommitAsync(ct);
         return new { ok = true, id = newId, companyId = target.Id };
         // A source reference is kept only while its row exists in the source database; the

@@ -59,7 +59,7 @@ internal sealed partial class InvoiceEditorService
         if (header.GetValueOrDefault("Tarih") is not DateTime date || header.GetValueOrDefault("Vade") is not DateTime)
             throw new CardRuleException("Fatura tarihi veya vadesi geçersiz.");
         // The invoice date is checked against the lock before any posting or link checks.
-        if ((await Rows(connection, transaction, lockSql, cancellationToken, new("@company", aitp.SirketNo), new("@date", date))).Count > 0)
+        if ((await Rows(connection, transaction, lockSql, cancellationToken, new("@company", menu.SirketNo), new("@date", date))).Count > 0)
             throw new CardRuleException("Fatura tarihi kilitli dönemdedir.");
         if (Present(header.GetValueOrDefault("Muhasebelesti")) || N(header, "MuhasebeFisId") > decimal.Zero)
             throw new CardRuleException("Muhasebeleşmiş faturada önce muhasebe işlemlerinden fiş bağlantısını kaldırın.");
@@ -100,7 +100,7 @@ internal sealed partial class InvoiceEditorService
         // A line count of zero or above 99999 blocks the action. Each line must match the company,
         // the invoice type and the stored stock direction, and have a positive quantity.
         if (state.Lines.Count == 0 || state.Lines.Count > 99999 || state.Lines.Any(l =>
-                S(l, "SirketKodu") != aitp.SirketNo || N(l, "Turu") != type ||
+                S(l, "SirketKodu") != menu.SirketNo || N(l, "Turu") != type ||
                 !InvoiceConsignmentRules.MatchesStoredDirection(type, status, Present(header.GetValueOrDefault("Emanet")), (int)N(header, "EmanetStokEtkisi"),
                     Present(l.GetValueOrDefault("Emanet")), Present(l.GetValueOrDefault("EmanetStoktanDusulsun")), (int)N(l, "GirisCikisKodu")) ||
                 N(l, "AnaMiktari") <= decimal.Zero))
@@ -109,7 +109,7 @@ internal sealed partial class InvoiceEditorService
         foreach (var linked in state.Linked)
         {
             if (linked.GetValueOrDefault("Tarih") is not DateTime linkedDate ||
-                (await Rows(connection, transaction, lockSql, cancellationToken, new("@company", aitp.SirketNo), new("@date", linkedDate))).Count > 0)
+                (await Rows(connection, transaction, lockSql, cancellationToken, new("@company", menu.SirketNo), new("@date", linkedDate))).Count > 0)
                 blockers.Add("Bağlı irsaliye tarihi geçersiz veya kilitli dönemde");
         }
         // This applies to a status 1 invoice with no party and no posting found, when not
@@ -122,10 +122,10 @@ internal sealed partial class InvoiceEditorService
             {
                 // Company settings are read on a separate system connection, outside the
                 // transaction.
-                using (SqlConnection system = aitp.SistemBaglantisiOlustur())
+                using (SqlConnection system = menu.SistemBaglantisiOlustur())
                 {
                     await system.OpenAsync(cancellationToken);
-                    var company = (await Rows(system, null, "SELECT * FROM dbo.Sirketler WHERE ID=@id", cancellationToken, ("@id", aitp.AktifSirket.Id))).Single();
+                    var company = (await Rows(system, null, "SELECT * FROM dbo.Sirketler WHERE ID=@id", cancellationToken, ("@id", menu.AktifSirket.Id))).Single();
                     bool byProject = Present(company.GetValueOrDefault("ProjeKodlariCariHareketlereDetayliAktarilsin"));
                     bool byCurrency = Present(company.GetValueOrDefault("BelgelerdeDovizliIslemlerCariHareketDetayliAktarilsin"));
                     if (byProject | byCurrency)
@@ -141,7 +141,7 @@ internal sealed partial class InvoiceEditorService
                             equivalent = true;
                             if (status == 1)
                             {
-                                var log = await Rows(connection, transaction, "SELECT TOP(1) Details FROM dbo.Log WITH(HOLDLOCK) WHERE SirketKodu=@company AND ModuleNo=3 AND ProgramNo=0 AND KayitId=@id AND Header=N'Web App · Fatura iptal etti' ORDER BY ID DESC", cancellationToken, new("@company", aitp.SirketNo), new("@id", id));
+                                var log = await Rows(connection, transaction, "SELECT TOP(1) Details FROM dbo.Log WITH(HOLDLOCK) WHERE SirketKodu=@company AND ModuleNo=3 AND ProgramNo=0 AND KayitId=@id AND Header=N'Web App · Fatura iptal etti' ORDER BY ID DESC", cancellationToken, new("@company", menu.SirketNo), new("@id", id));
                                 if (log.Count != 1 || !S(log[0], "Details").EndsWith(CancellationHeaderGraphMarker(state, false, false, false), StringComparison.Ordinal))
                                     throw new CardRuleException("Detaylı proje aktarımında özgün cari hareket eşlemesi doğrulanamadı. Özgün hareket eşlemesi doğrulanmadan iptalden geri alınamaz.");
                             }
@@ -162,7 +162,7 @@ internal sealed partial class InvoiceEditorService
         if (blockers.Count > 0)
             throw new CardRuleException("Fatura işlemi tamamlanamadı: " + string.Join(", ", blockers.Distinct()));
         // The lot graph is read only after every blocker has passed.
-        await new LotDocumentGraphStore(connection, transaction, aitp.SirketNo, aits.CommandTimeoutSeconds, 3).Read(state.Lines, cancellationToken);
+        await new LotDocumentGraphStore(connection, transaction, menu.SirketNo, settings.CommandTimeoutSeconds, 3).Read(state.Lines, cancellationToken);
         await ValidateCancellationEntries(connection, transaction, state, cancellationToken, deleting, input.LegacyPartyProjectId);
         if (!deleting) await ValidateCancellationReferences(connection, transaction, state, cancellationToken);
         await ValidateCancellationStock(connection, transaction, state, InvoiceCancellationRules.Target(input.Action), input.StockWarningConfirmed, cancellationToken);
@@ -170,7 +170,7 @@ internal sealed partial class InvoiceEditorService
         {
             // UPDLOCK and HOLDLOCK hold the customer row steady through the risk check. A customer
             // missing in this company is reported as access denied.
-            var customer = (await Rows(connection, transaction, "SELECT * FROM dbo.Cariler WITH(UPDLOCK,HOLDLOCK) WHERE CariId=@id AND SirketKodu=@company", cancellationToken, new("@id", (int)N(header, "CariId")), new("@company", aitp.SirketNo))).SingleOrDefault()
+            var customer = (await Rows(connection, transaction, "SELECT * FROM dbo.Cariler WITH(UPDLOCK,HOLDLOCK) WHERE CariId=@id AND SirketKodu=@company", cancellationToken, new("@id", (int)N(header, "CariId")), new("@company", menu.SirketNo))).SingleOrDefault()
                 ?? throw new ErpAccessDeniedException();
             if (customer.GetValueOrDefault("Aktif") is false)
                 throw new CardRuleException("Pasif carinin faturası geri alınamaz.");

@@ -64,7 +64,7 @@ internal sealed partial class InvoiceEditorService
 SELECT Adi,Soyadi,TckNo
 FROM dbo.TasiyiciPersoneller WITH(HOLDLOCK)
 WHERE Id=@id AND SirketKodu=@company", ct,
-                ("@id", transport.DriverId), ("@company", aitp.SirketNo))).Single();
+                ("@id", transport.DriverId), ("@company", menu.SirketNo))).Single();
             IReadOnlyList<string> issues =
                 InvoiceTransportRules.ElectronicDriverIssues(
                     S(driver, "Adi"), S(driver, "Soyadi"), S(driver, "TckNo"));
@@ -163,13 +163,13 @@ WHERE SirketKodu=@c AND CariId=@id", ct,
         catch (CardRuleException error) when
             (!rollbackOnly && ErpWarningLog.IsDocumentWarning(error.Message))
         {
-            if (!Demo && aitp.AktifKullanici is { } warningUser &&
-                !string.IsNullOrEmpty(aitp.SirketNo))
+            if (!Demo && menu.AktifKullanici is { } warningUser &&
+                !string.IsNullOrEmpty(menu.SirketNo))
             {
                 // The key holds company, user, form, document and message, so the same warning on
                 // another document or form is still logged once there.
                 string activityKey = "Quantum.WarningLog:" +
-                    $"{aitp.SirketNo}:{warningUser.Id}:{form}:" +
+                    $"{menu.SirketNo}:{warningUser.Id}:{form}:" +
                     $"{documentKey}:{error.Message}";
                 Activity? activity = Activity.Current;
                 object? duplicate = activity?.GetCustomProperty(activityKey);
@@ -188,11 +188,11 @@ WHERE SirketKodu=@c AND CariId=@id", ct,
                         using var timeout = new CancellationTokenSource(
                             TimeSpan.FromSeconds(10));
                         using SqlConnection connection =
-                            aitp.SirketBaglantisiOlustur();
+                            menu.SirketBaglantisiOlustur();
                         await connection.OpenAsync(timeout.Token);
                         await ErpWarningLog.Write(
-                            connection, Math.Min(aits.CommandTimeoutSeconds, 10),
-                            aitp.SirketNo, warningUser.Id,
+                            connection, Math.Min(settings.CommandTimeoutSeconds, 10),
+                            menu.SirketNo, warningUser.Id,
                             warningUser.DisplayName, form,
                             error.Message, timeout.Token);
                     }
@@ -208,7 +208,7 @@ WHERE SirketKodu=@c AND CariId=@id", ct,
             throw;
         }
     }
-    private WeighbridgeService Weighbridge => new(aitp, aitq, aits, aitt);
+    private WeighbridgeService Weighbridge => new(menu, identities, settings, configuration);
 
     internal async Task<object> PrepareWeighbridgeDispatch(
         WeighbridgeDispatchRequest request, CancellationToken ct)
@@ -230,23 +230,23 @@ WHERE SirketKodu=@c AND CariId=@id", ct,
             ? 18
             : 11;
         CustomerAccess access = await DispatchAuthorize(kind, "add", ct);
-        using SqlConnection c = aitp.SirketBaglantisiOlustur();
+        using SqlConnection c = menu.SirketBaglantisiOlustur();
         await c.OpenAsync(ct);
         Dictionary<string, object?> source =
-            await new WeighbridgeStore(aitp, aits).DispatchSource(
+            await new WeighbridgeStore(menu, settings).DispatchSource(
                 c, null, request.Source, ct);
         // An inactive or missing customer is reported as a 400 request error, not as an access
         // denial.
         Dictionary<string, object?> customer = (await Rows(c, null, @"
 SELECT * FROM dbo.Cariler WHERE CariId=@id AND SirketKodu=@company AND Aktif=1",
             ct, ("@id", N(source, "CariId")),
-            ("@company", aitp.SirketNo))).SingleOrDefault() ??
+            ("@company", menu.SirketNo))).SingleOrDefault() ??
             throw new CardRuleException(
                 "İrsaliye oluşturmak için tartım fişinde cari hesap seçin.", 400, null);
         Dictionary<string, object?> material = (await Rows(c, null, @"
 SELECT * FROM dbo.Malzemeler WHERE MalzemeId=@id AND SirketKodu=@company
 AND Aktif=1 AND Turu<5", ct, ("@id", N(source, "MalzemeId")),
-            ("@company", aitp.SirketNo))).SingleOrDefault() ??
+            ("@company", menu.SirketNo))).SingleOrDefault() ??
             throw new CardRuleException(
                 "İrsaliye oluşturmak için tartım fişinde malzeme seçin.", 400, null);
         // Customer and material must be in the user's scope, and the customer's type must not be
@@ -257,11 +257,11 @@ AND Aktif=1 AND Turu<5", ct, ("@id", N(source, "MalzemeId")),
         {
             throw new ErpAccessDeniedException();
         }
-        using SqlConnection system = aitp.SistemBaglantisiOlustur();
+        using SqlConnection system = menu.SistemBaglantisiOlustur();
         await system.OpenAsync(ct);
         Dictionary<string, object?> company = (await Rows(system, null,
             "SELECT * FROM dbo.Sirketler WHERE ID=@id", ct,
-            ("@id", aitp.AktifSirket.Id))).Single();
+            ("@id", menu.AktifSirket.Id))).Single();
         decimal quantity = WeighbridgeRules.DispatchQuantity(
             N(source, "IlkTartimKg"), N(source, "SonTartimKg"),
             S(material, "Brm1"),
@@ -279,8 +279,8 @@ AND Aktif=1 AND Turu<5", ct, ("@id", N(source, "MalzemeId")),
         // This draft date drives both the currency defaults and the price lookup.
         DateTime date = header["Tarih"]!.GetValue<DateTime>();
         InvoiceCurrency currency = await DocumentCurrencyDefaults.Read(
-            c, null, aitp.SirketNo, company, kind, date,
-            aits.CommandTimeoutSeconds, ct,
+            c, null, menu.SirketNo, company, kind, date,
+            settings.CommandTimeoutSeconds, ct,
             Math.Max(1, (int)N(customer, "DovizTuru")));
         header["DovizTuru"] = currency.Type;
         header["DovizKuru"] = JsonSerializer.SerializeToNode(
@@ -308,7 +308,7 @@ AND Aktif=1 AND Turu<5", ct, ("@id", N(source, "MalzemeId")),
         header["TasiyiciPlaka"] = S((await Rows(c, null, @"
 SELECT Plaka FROM dbo.TasiyiciPersoneller WHERE Id=@id AND SirketKodu=@company",
                 ct, ("@id", N(source, "TasiyiciId")),
-                ("@company", aitp.SirketNo))).FirstOrDefault() ??
+                ("@company", menu.SirketNo))).FirstOrDefault() ??
             new Dictionary<string, object?>(), "Plaka");
         draft["transport"] = JsonSerializer.SerializeToNode(
             await TransportOptions(c, new Dictionary<string, object?>
@@ -372,12 +372,12 @@ SELECT Plaka FROM dbo.TasiyiciPersoneller WHERE Id=@id AND SirketKodu=@company",
         // Access is demanded before the company row or the transaction is opened.
         await Weighbridge.DemandDispatch(input.Weighbridge, ct);
         await DispatchAuthorize(input.Document.Kind, "add", ct);
-        using SqlConnection system = aitp.SistemBaglantisiOlustur();
+        using SqlConnection system = menu.SistemBaglantisiOlustur();
         await system.OpenAsync(ct);
         Dictionary<string, object?> company = (await Rows(system, null,
             "SELECT * FROM dbo.Sirketler WHERE ID=@id", ct,
-            ("@id", aitp.AktifSirket.Id))).Single();
-        using SqlConnection c = aitp.SirketBaglantisiOlustur();
+            ("@id", menu.AktifSirket.Id))).Single();
+        using SqlConnection c = menu.SirketBaglantisiOlustur();
         await c.OpenAsync(ct);
         using SqlTransaction t = (SqlTransaction)await c.BeginTransactionAsync(
             IsolationLevel.Serializable, ct);
@@ -415,14 +415,14 @@ SELECT Plaka FROM dbo.TasiyiciPersoneller WHERE Id=@id AND SirketKodu=@company",
         // Access is demanded again inside the transaction, next to the locked reads.
         await Weighbridge.DemandDispatch(reference, ct);
         Dictionary<string, object?> source =
-            await new WeighbridgeStore(aitp, aits).DispatchSource(
+            await new WeighbridgeStore(menu, settings).DispatchSource(
                 c, t, reference, ct);
         InvoiceEditInput input = request.Document;
         // A material missing for this company is treated as an access denial.
         Dictionary<string, object?> material = (await Rows(c, t, @"
 SELECT Brm1 FROM dbo.Malzemeler WITH(HOLDLOCK) WHERE MalzemeId=@id AND SirketKodu=@company",
                 ct, ("@id", N(source, "MalzemeId")),
-                ("@company", aitp.SirketNo))).SingleOrDefault() ??
+                ("@company", menu.SirketNo))).SingleOrDefault() ??
             throw new ErpAccessDeniedException();
         decimal quantity = WeighbridgeRules.DispatchQuantity(
                 N(source, "IlkTartimKg"), N(source, "SonTartimKg"), S(material, "Brm1"),
@@ -447,7 +447,7 @@ SELECT Brm1 FROM dbo.Malzemeler WITH(HOLDLOCK) WHERE MalzemeId=@id AND SirketKod
         WeighbridgeDispatchReference reference, int dispatchId,
         CancellationToken ct)
     {
-        ErpIdentity user = aitp.AktifKullanici!;
+        ErpIdentity user = menu.AktifKullanici!;
         string actor = $"{user.DisplayName} · Web App";
         // The weighing is closed and linked to the dispatch. Any type other than 11 is labelled as
         // a sales dispatch.
@@ -461,7 +461,7 @@ SELECT Brm1 FROM dbo.Malzemeler WITH(HOLDLOCK) WHERE MalzemeId=@id AND SirketKod
                         ? "Mal Alım İrsaliyesi" : "Toptan Satış İrsaliyesi",
                 ["Duzenleyen"] = actor,
                 ["DuzenlemeTarihi"] = DateTime.Now
-            }, aits.CommandTimeoutSeconds, ct);
+            }, settings.CommandTimeoutSeconds, ct);
         // The audit row records a change to the weighing record.
         await SqlRecordWriter.Write(c, t, "Log", "ID", 0,
             new Dictionary<string, object?>
@@ -469,10 +469,10 @@ SELECT Brm1 FROM dbo.Malzemeler WITH(HOLDLOCK) WHERE MalzemeId=@id AND SirketKod
                 ["Tarih"] = DateTime.Now, ["Header"] = "Web App · Kantardan İrsaliye Oluştur",
                 ["Details"] = $"Web App · Tartım ID: {reference.Id} · İrsaliye ID: {dispatchId} · No: {request.Document.Number} · Tür: {request.Document.Type}",
                 ["KullaniciId"] = user.Id, ["KullaniciAdiSoyadi"] = actor,
-                ["SirketKodu"] = aitp.SirketNo, ["ModuleNo"] = 19,
+                ["SirketKodu"] = menu.SirketNo, ["ModuleNo"] = 19,
                 ["ProgramNo"] = 3, ["KayitId"] = reference.Id,
                 ["Ekleme"] = false, ["Degistirme"] = true, ["Silme"] = false
-            }, aits.CommandTimeoutSeconds, ct);
+            }, settings.CommandTimeoutSeconds, ct);
     }
 
     private async Task ValidateCustomerRisk(
@@ -485,9 +485,9 @@ SELECT Brm1 FROM dbo.Malzemeler WITH(HOLDLOCK) WHERE MalzemeId=@id AND SirketKod
         if (!InvoiceDocumentTypes.Sales(input.Type) || behavior == 0) return;
         List<Dictionary<string, object?>> balanceRows =
             await CustomerFinancialReader.Exposure(
-                c, t, aitp.SirketNo, input.CustomerId,
+                c, t, menu.SirketNo, input.CustomerId,
                 false,
-                aits.CommandTimeoutSeconds, ct);
+                settings.CommandTimeoutSeconds, ct);
         Dictionary<string, object?> balance = balanceRows.Single();
         // The old total is offset only when the edited document stays on the same customer. After
         // a customer change, that amount belonged to the other account.

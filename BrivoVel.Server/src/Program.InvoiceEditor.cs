@@ -25,7 +25,7 @@ internal sealed partial class InvoiceEditorService
         // uses movement type 23.
         var movements = state.Movements.Where(m => N(m, "Turu") == type + 20).Select(m => new Dictionary<string, object?>(m)).ToList();
         // Nested and movement rows are target-company evidence, not blindly trusted payload.
-        if (state.Lines.Any(l => S(l, "SirketKodu") != aitp.SirketNo) || state.Movements.Any(m => S(m, "SirketKodu") != aitp.SirketNo)) throw new ErpAccessDeniedException();
+        if (state.Lines.Any(l => S(l, "SirketKodu") != menu.SirketNo) || state.Movements.Any(m => S(m, "SirketKodu") != menu.SirketNo)) throw new ErpAccessDeniedException();
         if (action.StartsWith("payment", StringComparison.Ordinal))
         {
             // Bulk "-all" runs skip invoices that are not payment candidates instead of failing.
@@ -33,12 +33,12 @@ internal sealed partial class InvoiceEditorService
             // UPDLOCK,HOLDLOCK keeps these material rows locked until the transaction ends.
             // Ordering by MalzemeId takes the locks in a fixed order.
             var materials = await Rows(c, t, "SELECT * FROM dbo.Malzemeler WITH(UPDLOCK,HOLDLOCK) WHERE MalzemeId IN(SELECT MalzemeId FROM dbo.BelgeDetaylari WHERE BelgeId=@id AND Turu<10) ORDER BY MalzemeId", ct, ("@id", id));
-            if (materials.Any(m => S(m, "SirketKodu") != aitp.SirketNo)) throw new ErpAccessDeniedException();
-            var g = await Rows(c, t, "SELECT * FROM dbo.Cariler WITH(UPDLOCK,HOLDLOCK) WHERE CariId=@id AND SirketKodu=@company", ct, ("@id", (int)N(h, "CariId")), ("@company", aitp.SirketNo));
+            if (materials.Any(m => S(m, "SirketKodu") != menu.SirketNo)) throw new ErpAccessDeniedException();
+            var g = await Rows(c, t, "SELECT * FROM dbo.Cariler WITH(UPDLOCK,HOLDLOCK) WHERE CariId=@id AND SirketKodu=@company", ct, ("@id", (int)N(h, "CariId")), ("@company", menu.SirketNo));
             // SingleOrDefault throws if more than one customer matches. A missing customer passes
             // an empty payment code.
             var customer = g.SingleOrDefault();
-            var i = await Rows(c, t, "SELECT * FROM dbo.OdemeTipleri WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@company ORDER BY ID", ct, ("@company", aitp.SirketNo));
+            var i = await Rows(c, t, "SELECT * FROM dbo.OdemeTipleri WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@company ORDER BY ID", ct, ("@company", menu.SirketNo));
             var definitions = i;
             // A line that points to a payment definition outside this company stops the refresh
             // with 409.
@@ -50,14 +50,14 @@ internal sealed partial class InvoiceEditorService
             var movementIds = state.Movements.Where(m => N(m, "Turu") == type + 20).Select(m => N(m, "ID")).ToHashSet();
             // Any settlement row from another company aborts the run, even one not linked to these
             // movements. Only settlements tied to this invoice's movements get the new due date.
-            foreach (var settlement in await PaymentMovementRows(c, t, id, ct)) { if (S(settlement, "SirketKodu") != aitp.SirketNo) throw new ErpAccessDeniedException(); if (movementIds.Contains(N(settlement, "CariHareketId"))) await Write(c, t, "OdemeHareketleri", "ID", (int)N(settlement, "ID"), new Dictionary<string, object?> { ["Vade"] = due }, ct); }
+            foreach (var settlement in await PaymentMovementRows(c, t, id, ct)) { if (S(settlement, "SirketKodu") != menu.SirketNo) throw new ErpAccessDeniedException(); if (movementIds.Contains(N(settlement, "CariHareketId"))) await Write(c, t, "OdemeHareketleri", "ID", (int)N(settlement, "ID"), new Dictionary<string, object?> { ["Vade"] = due }, ct); }
         }
         else if (action.StartsWith("convert-", StringComparison.Ordinal))
         {
             var (from, target) = InvoiceMaintenanceRules.Conversion(action);
             if (type != from) return false;
             // The period date lock is checked before the posting check.
-            await ErpDocumentDateLock.Demand(c, t, aitp.SirketNo, 38, (DateTime)h["Tarih"]!, "ERP bakım dönüşümü", aits.CommandTimeoutSeconds, ct);
+            await ErpDocumentDateLock.Demand(c, t, menu.SirketNo, 38, (DateTime)h["Tarih"]!, "ERP bakım dönüşümü", settings.CommandTimeoutSeconds, ct);
             if (HasPosting(h)) return false;
             // Writing is authorized against the target invoice kind, so the user also needs rights
             // on the converted type.
@@ -72,7 +72,7 @@ internal sealed partial class InvoiceEditorService
         else if (action is "vat" or "vat-selected")
         {
             var materials = await Rows(c, t, "SELECT * FROM dbo.Malzemeler WITH(UPDLOCK,HOLDLOCK) WHERE MalzemeId IN(SELECT MalzemeId FROM dbo.BelgeDetaylari WHERE BelgeId=@id AND Turu<10) ORDER BY MalzemeId", ct, ("@id", id));
-            if (materials.Any(m => S(m, "SirketKodu") != aitp.SirketNo)) throw new ErpAccessDeniedException();
+            if (materials.Any(m => S(m, "SirketKodu") != menu.SirketNo)) throw new ErpAccessDeniedException();
             foreach (var kv in InvoiceMaintenanceRules.SplitVat(type, lines, materials.ToDictionary(m => (int)N(m, "MalzemeId")))) values[kv.Key] = kv.Value;
             foreach (var line in lines) await WriteSourceEntity(c, t, "BelgeDetaylari", "ID", (int)N(line, "ID"), new[] { "BrmFiyati", "Net", "Brut", "Kdv", "KdvOran", "IskTutari" }.ToDictionary(k => k, k => line.GetValueOrDefault(k)), ct);
         }
@@ -84,7 +84,7 @@ internal sealed partial class InvoiceEditorService
             var materials = InvoiceMaintenanceRules.Merge(lines);
             // Every removed line is checked for references before any update or delete, so a
             // referenced line aborts the merge before anything is written.
-            foreach (var l in materials) await SqlRecordReferenceGuard.DemandNone(c, t, aits.CommandTimeoutSeconds, "BelgeDetaylari", "ID", (int)N(l, "ID"), new[] { "BelgeDetayId", "BelgeDetaylariId" }, (_, _, _) => false, ct);
+            foreach (var l in materials) await SqlRecordReferenceGuard.DemandNone(c, t, settings.CommandTimeoutSeconds, "BelgeDetaylari", "ID", (int)N(l, "ID"), new[] { "BelgeDetayId", "BelgeDetaylariId" }, (_, _, _) => false, ct);
             // Except compares dictionaries by reference, so only the instances returned by Merge
             // are excluded.
             foreach (var line in lines.Except(materials)) await WriteSourceEntity(c, t, "BelgeDetaylari", "ID", (int)N(line, "ID"), InvoiceMaintenanceRules.MergeAmounts.ToDictionary(k => k, k => line.GetValueOrDefault(k)), ct);
@@ -96,7 +96,7 @@ internal sealed partial class InvoiceEditorService
     private async Task<InvoiceEditInput> ResolveMeasurements(SqlConnection c, SqlTransaction t, InvoiceEditInput input, CustomerAccess access, CancellationToken ct)
     {
         if (!input.Lines.Any(l => l.Extra?.CalculateFromMeasurements == true)) return input;
-        var materials = await DocumentMeasurementReader.Read(c, t, aitp.SirketNo, access, input.Lines.Where(l => l.Extra?.CalculateFromMeasurements == true).Select(l => l.MaterialId), aits.CommandTimeoutSeconds, ct);
+        var materials = await DocumentMeasurementReader.Read(c, t, menu.SirketNo, access, input.Lines.Where(l => l.Extra?.CalculateFromMeasurements == true).Select(l => l.MaterialId), settings.CommandTimeoutSeconds, ct);
         var ordinary = new List<InvoiceLineInput>();
         foreach (var line in input.Lines)
         {
@@ -117,13 +117,13 @@ internal sealed partial class InvoiceEditorService
     internal async Task<object> MixedPackage(string kind, int id, bool dispatch, CancellationToken ct)
     {
         if (!dispatch) await AuthorizeLookup(kind, ct);
-        var access = dispatch ? await DispatchAuthorize(kind, "lookup", ct) : Demo ? new CustomerAccess(true, Array.Empty<string>(), Array.Empty<string>(), Array.Empty<short>()) : await aitq.CustomersAsync(aitp.AktifKullanici, aitp.SirketNo, ct, Program(kind));
+        var access = dispatch ? await DispatchAuthorize(kind, "lookup", ct) : Demo ? new CustomerAccess(true, Array.Empty<string>(), Array.Empty<string>(), Array.Empty<short>()) : await identities.CustomersAsync(menu.AktifKullanici, menu.SirketNo, ct, Program(kind));
         if (Demo) return new { Type = 0, Components = Array.Empty<MixedPackageComponent>() };
-        using var c = aitp.SirketBaglantisiOlustur(); await c.OpenAsync(ct);
+        using var c = menu.SirketBaglantisiOlustur(); await c.OpenAsync(ct);
         // Component rows load through the same connection and customer access as the main row.
         Task<Dictionary<string, object?>> Load(int rowId) => FetchRow(c, access, rowId, ct);
         var row = await Load(id); int type = (int)N(row, "Turu");
-        var m = await DocumentMixedPackageStore.Components(c, null, aitp.SirketNo, row, aits.CommandTimeoutSeconds, new Func<int, Task<Dictionary<string, object?>>>(Load), r => MaterialView(r, 5), ct);
+        var m = await DocumentMixedPackageStore.Components(c, null, menu.SirketNo, row, settings.CommandTimeoutSeconds, new Func<int, Task<Dictionary<string, object?>>>(Load), r => MaterialView(r, 5), ct);
         return new { Type = type, Components = m };
     }
     private async Task<object?> NumberCheck(SqlConnection c, string number, DateTime? date, bool eligible, CancellationToken ct)
@@ -132,7 +132,7 @@ internal sealed partial class InvoiceEditorService
         if (!eligible || number?.Length != 16 || date is null) return null;
         // 1753 is the earliest year SQL Server datetime accepts.
         if (date.Value.Year < 1753) throw new ArgumentException("Numara kontrol tarihi geçersiz.");
-        var latest = await InvoiceNumberSuggestionStore.Read(c, aitp.SirketNo, number[..3], aits.CommandTimeoutSeconds, ct);
+        var latest = await InvoiceNumberSuggestionStore.Read(c, menu.SirketNo, number[..3], settings.CommandTimeoutSeconds, ct);
         if (latest is not null)
         {
             // A denied scope returns a message, so the number and date of an unauthorized document
@@ -152,7 +152,7 @@ internal sealed partial class InvoiceEditorService
     /// </summary>
     private async Task<Dictionary<string, object?>> FetchRow(SqlConnection c, CustomerAccess access, int id, CancellationToken ct)
     {
-        var row = (await Rows(c, null, "SELECT * FROM dbo.Malzemeler WHERE MalzemeId=@id AND SirketKodu=@company AND ISNULL(Turu,0)<>5", ct, ("@id", id), ("@company", aitp.SirketNo))).SingleOrDefault() ?? throw new ErpAccessDeniedException();
+        var row = (await Rows(c, null, "SELECT * FROM dbo.Malzemeler WHERE MalzemeId=@id AND SirketKodu=@company AND ISNULL(Turu,0)<>5", ct, ("@id", id), ("@company", menu.SirketNo))).SingleOrDefault() ?? throw new ErpAccessDeniedException();
         EnsureRecordAccess(row, access, false);
         return row;
     }
