@@ -19,7 +19,7 @@ internal sealed partial class ChequeReceiptStore
         {
             return new
             {
-                Result = Application.ChequeReceiptCalculator.Calculate(first, input.Lines, input.ExistingCheckCount, agrv.DocumentCharge, agrv.MonthlyInterestRate, agrv.MonthlyValorRate, agrv.PayableTax),
+                Result = Application.ChequeReceiptCalculator.Calculate(first, input.Lines, input.ExistingCheckCount, context.DocumentCharge, context.MonthlyInterestRate, context.MonthlyValorRate, context.PayableTax),
                 Maturity = (double?)null,
                 Postings = Array.Empty<object>()
             };
@@ -28,7 +28,7 @@ internal sealed partial class ChequeReceiptStore
         // Linked documents are locked and must all belong to the company. IN ignores repeated ids,
         // so a duplicate id also fails the count check below.
         var docs = await Rows($"SELECT ID,Tarih FROM dbo.[{first.DocumentTable}] WITH(UPDLOCK,HOLDLOCK) WHERE ID IN(SELECT value FROM {SqlXmlList.Rows("@ids")}) AND SirketKodu=@company ORDER BY ID",
-            ct, ("@ids", SqlXmlList.Serialize(input.LinkedDocumentIds)), ("@company", agrv.Bank.Company));
+            ct, ("@ids", SqlXmlList.Serialize(input.LinkedDocumentIds)), ("@company", context.Bank.Company));
         if (docs.Count != input.LinkedDocumentIds.Length)
             throw new Application.CardRuleException(Application.CardFailure.Invalid("Bankaya hareketi eksik.", ["LinkedDocumentIds is invalid"]), 409);
         // Every linked document must carry exactly the slip date.
@@ -37,7 +37,7 @@ internal sealed partial class ChequeReceiptStore
         var mode = Application.ChequeReceiptMode.Get(input.Type);
         var cardIds = input.Lines.Select(l => l.CardId).ToArray();
         var cardRows = await Rows($"SELECT Id,Durumu FROM dbo.[{mode.Cards}] WITH(UPDLOCK,HOLDLOCK) WHERE Id IN(SELECT value FROM {SqlXmlList.Rows("@ids")}) AND SirketKodu=@company ORDER BY Id",
-            ct, ("@ids", SqlXmlList.Serialize(cardIds)), ("@company", agrv.Bank.Company));
+            ct, ("@ids", SqlXmlList.Serialize(cardIds)), ("@company", context.Bank.Company));
         // A duplicate card id on two lines also fails here, for the same reason as the documents.
         if (cardRows.Count != cardIds.Length)
             throw new Application.CardRuleException(Application.CardFailure.Invalid("Kart seçimi geçersiz.", ["Cards is invalid"]), 409);
@@ -56,7 +56,7 @@ internal sealed partial class ChequeReceiptStore
             await this.DateUnlocked(input.Date, ct);
         }
         var result = Application.ChequeReceiptCalculator.Calculate(
-            first, input.Lines, input.ExistingCheckCount, agrv.DocumentCharge, agrv.MonthlyInterestRate, agrv.MonthlyValorRate, agrv.PayableTax);
+            first, input.Lines, input.ExistingCheckCount, context.DocumentCharge, context.MonthlyInterestRate, context.MonthlyValorRate, context.PayableTax);
         var maturity = first.CustomerPayment ? null : await Maturity(input, ct);
         var postings = await Postings(input, ct);
         return new { Result = result, Maturity = maturity?.Value, Postings = postings.Select(p => new
@@ -78,25 +78,25 @@ internal sealed partial class ChequeReceiptStore
             await this.Customer(id, ct);
         var mode = Application.ChequeReceiptMode.Get(first.CustomerPayment ? 12 : first.Note ? 2 : input.Type);
         var docs = await Rows($"SELECT ID,Tarih FROM dbo.[{first.DocumentTable}] WITH(UPDLOCK,HOLDLOCK) WHERE ID IN(SELECT value FROM {SqlXmlList.Rows("@ids")}) AND SirketKodu=@company ORDER BY ID",
-            ct, ("@ids", SqlXmlList.Serialize(input.LinkedDocumentIds)), ("@company", agrv.Bank.Company));
+            ct, ("@ids", SqlXmlList.Serialize(input.LinkedDocumentIds)), ("@company", context.Bank.Company));
         if (docs.Count != input.LinkedDocumentIds.Length) throw new Application.CardRuleException(Application.CardFailure.Invalid("Bankaya hareketi eksik.", ["LinkedDocumentIds is invalid"]), 409);
         if (docs.Any(d => Convert.ToDateTime(d["Tarih"]) != input.Date))
             throw new Application.CardRuleException("Bankaya işlem ile bordro tarihi aynı olmalıdır.", 409);
         // A linked bank document already referenced by another record is refused, so one bank
         // movement feeds at most one slip.
         foreach (var id in docs.Select(d => I(d, "ID")))
-            await SqlRecordReferenceGuard.DemandNone(agru, tx, agrw, first.DocumentTable, "ID", id,
+            await SqlRecordReferenceGuard.DemandNone(connection, tx, timeout, first.DocumentTable, "ID", id,
                 ["BankaHareketId", "BankHarId", "KarsiIslemId"], (_, _, _) => false, ct);
         // Customer payment cards always live in Senetler, whatever the mode.
         var cardTable = first.CustomerPayment ? "Senetler" : mode.Cards;
         var ids = input.Lines.Select(l => l.CardId).ToArray();
         var cardRows = await Rows($"SELECT Id,Durumu FROM dbo.[{cardTable}] WITH(UPDLOCK,HOLDLOCK) WHERE Id IN(SELECT value FROM {SqlXmlList.Rows("@ids")}) AND SirketKodu=@company ORDER BY Id",
-            ct, ("@ids", SqlXmlList.Serialize(ids)), ("@company", agrv.Bank.Company));
+            ct, ("@ids", SqlXmlList.Serialize(ids)), ("@company", context.Bank.Company));
         if (cardRows.Count != ids.Length) throw new Application.CardRuleException(Application.CardFailure.Invalid("Kart seçimi geçersiz.", ["Cards is invalid"]), 409);
         var cardStates = cardRows.ToDictionary(r => I(r, "Id"), r => I(r, "Durumu"));
         DemandAlignment(input, cardStates);
         var graph = input.WorkspaceVersion is null && input.BordroId == 0 ? new Graph([], [], [], [], [], [], []) : await Graph(input.BordroId, ct);
-        var result = Application.ChequeReceiptCalculator.Calculate(first, input.Lines, input.ExistingCheckCount, agrv.DocumentCharge, agrv.MonthlyInterestRate, agrv.MonthlyValorRate, agrv.PayableTax);
+        var result = Application.ChequeReceiptCalculator.Calculate(first, input.Lines, input.ExistingCheckCount, context.DocumentCharge, context.MonthlyInterestRate, context.MonthlyValorRate, context.PayableTax);
         int headerId;
         if (input.BordroId == 0)
         {
@@ -104,10 +104,10 @@ internal sealed partial class ChequeReceiptStore
             var columns = new Dictionary<string, object?>
             {
                 ["ModulId"] = 6, ["Turu"] = input.Type, ["IslemBordroTuru"] = first.Operation, ["CariId"] = input.CustomerId,
-                ["Tarih"] = input.Date, ["RaporDonem"] = input.Date.Year, ["Banka"] = first.Operation == 5 ? input.BankName : (first.ExternalOperation ? agrv.OperationBank == 0 ? agrv.Bank.Id : agrv.OperationBank : 0),
-                ["Aktarildi"] = false, ["MuhasebelestirilsinMi"] = input.WithHeaderMovements && agrv.VoucherOnCollection == 2,
+                ["Tarih"] = input.Date, ["RaporDonem"] = input.Date.Year, ["Banka"] = first.Operation == 5 ? input.BankName : (first.ExternalOperation ? context.OperationBank == 0 ? context.Bank.Id : context.OperationBank : 0),
+                ["Aktarildi"] = false, ["MuhasebelestirilsinMi"] = input.WithHeaderMovements && context.VoucherOnCollection == 2,
                 ["Muhasebelesti"] = false, ["FaizOrani"] = 0.0, ["FaizAlindi"] = false, ["KarsilikToplam"] = result.ChequeTotal - result.ValorTotal + result.PayableTax,
-                ["BelgeGideri"] = Math.Max(result.DocumentCharge, 0), ["ValorGideri"] = result.ValorTotal, ["Valor"] = Math.Max(agrv.MonthlyValorRate, 0),
+                ["BelgeGideri"] = Math.Max(result.DocumentCharge, 0), ["ValorGideri"] = result.ValorTotal, ["Valor"] = Math.Max(context.MonthlyValorRate, 0),
                 ["ToplamFaiz"] = result.FaizAmount, ["ToplamBsmv"] = result.BSMVAmount + result.OIVAmount, ["Masraflar"] = 0.0,
                 ["YenidenSiniflandirma"] = false, ["Aciklama"] = input.Explanation, ["GizliBelge"] = input.Hidden,
                 ["KayitzamanliCariBakiyeTutari"] = result.RecordedBalance, ["KayitzamanliCariBakiyeTutariTahsilat"] = 0.0,
@@ -130,11 +130,11 @@ internal sealed partial class ChequeReceiptStore
             await Write("CekSenetBordrosu", "ID", input.BordroId, new Dictionary<string, object?>
             {
                 ["Turu"] = input.Type, ["IslemBordroTuru"] = first.Operation, ["CariId"] = input.CustomerId, ["Tarih"] = input.Date,
-                ["Banka"] = first.Operation == 5 ? input.BankName : first.ExternalOperation ? agrv.OperationBank == 0 ? agrv.Bank.Id : agrv.OperationBank : 0,
-                ["MuhasebelestirilsinMi"] = input.WithHeaderMovements && agrv.VoucherOnCollection == 2,
+                ["Banka"] = first.Operation == 5 ? input.BankName : first.ExternalOperation ? context.OperationBank == 0 ? context.Bank.Id : context.OperationBank : 0,
+                ["MuhasebelestirilsinMi"] = input.WithHeaderMovements && context.VoucherOnCollection == 2,
                 ["Muhasebelesti"] = false, ["MuhasebeFisId"] = 0, ["FaizOrani"] = 0.0, ["FaizAlindi"] = false,
                 ["KarsilikToplam"] = result.ChequeTotal - result.ValorTotal + result.PayableTax, ["BelgeGideri"] = Math.Max(result.DocumentCharge, 0),
-                ["ValorGideri"] = result.ValorTotal, ["Valor"] = Math.Max(agrv.MonthlyValorRate, 0), ["ToplamFaiz"] = result.FaizAmount,
+                ["ValorGideri"] = result.ValorTotal, ["Valor"] = Math.Max(context.MonthlyValorRate, 0), ["ToplamFaiz"] = result.FaizAmount,
                 ["ToplamBsmv"] = result.BSMVAmount + result.OIVAmount, ["Masraflar"] = 0.0, ["YenidenSiniflandirma"] = false,
                 ["Aciklama"] = input.Explanation, ["GizliBelge"] = input.Hidden,
                 ["KayitzamanliCariBakiyeTutari"] = result.RecordedBalance, ["KayitzamanliCariBakiyeTutariTahsilat"] = 0.0,
@@ -166,7 +166,7 @@ internal sealed partial class ChequeReceiptStore
                     throw new Application.CardRuleException("Çek/senet hareket bağlantısı kopmuş. Sonraki işlemleri görüntüleyip devam edin.", 409);
                 appendOid = I(last, "OID");
             }
-            else appendOid = (graph.History.Count(h => I(h, "CekSenetId") == line.CardId) == 0 ? await NextSequence($"ErpExpected_CekSenetHareket_{line.CardId}", tx!, agrw, ct) - 1 : graph.ReserveHistoryOid(line.CardId));
+            else appendOid = (graph.History.Count(h => I(h, "CekSenetId") == line.CardId) == 0 ? await NextSequence($"ErpExpected_CekSenetHareket_{line.CardId}", tx!, timeout, ct) - 1 : graph.ReserveHistoryOid(line.CardId));
             var movement = new Dictionary<string, object?> {
                 ["CekSenetId"] = line.CardId, ["HareketTuru"] = nextState, ["Tarih"] = input.Date, ["Vade"] = first.ChangeDue ? line.SerialNumber : before["Vade"],
                 ["Tutar"] = line.Amount, ["DovizTuru"] = line.CurrencyId, ["DovizKuru"] = line.Rate, ["DovizTutari"] = line.ForeignAmount,
@@ -214,15 +214,15 @@ internal sealed partial class ChequeReceiptStore
         // Without a settlement, an edited slip is guarded before postings. With a settlement, the
         // guard runs after postings and beforeCommit.
         if (input.BordroId > 0 && input.WithHeaderMovements && settlement == null)
-            await OperationPersistence.Guard(agru, tx!, agrw, headerId, ct);
+            await OperationPersistence.Guard(connection, tx!, timeout, headerId, ct);
         if (input.WithHeaderMovements)
         {
             foreach (var posting in mode.LedgerKinds.Select(kind => Application.ChequeLedgerPosting.Build(
-                new Application.ChequeLedgerRequest(headerId, kind, input.CustomerId, agrv.Bank.Company, first.Note && (input.Type == 14 || kind is Application.ChequeLedgerKind.BankCard) ? agrv.OperationBank : agrv.Bank.Id, input.BankAccountId, input.BankName, input.Date, result, input.Hidden, agrv.DebtorCheckPosting, agrv.DebtorBondPosting, agrv.CheckDueDateOnIssue, input.VoucherStatus),
+                new Application.ChequeLedgerRequest(headerId, kind, input.CustomerId, context.Bank.Company, first.Note && (input.Type == 14 || kind is Application.ChequeLedgerKind.BankCard) ? context.OperationBank : context.Bank.Id, input.BankAccountId, input.BankName, input.Date, result, input.Hidden, context.DebtorCheckPosting, context.DebtorBondPosting, context.CheckDueDateOnIssue, input.VoucherStatus),
                 docs.Select(d => I(d, "ID")), input.Status, input.BordroId == 0 ? 0 : I(graph.Header, "FisId"))))
             {
                 await Execute("DELETE dbo.BankaHareketleri WHERE BordroId=@id AND BankaModul=6 AND Turu=@type AND BordroIslemBordroTuru=@operation AND SirketKodu=@company",
-                    ct, ("@id", headerId), ("@type", input.Type), ("@operation", first.Operation), ("@company", agrv.Bank.Company));
+                    ct, ("@id", headerId), ("@type", input.Type), ("@operation", first.Operation), ("@company", context.Bank.Company));
                 foreach (var values in posting.BankRows)
                     await Insert("BankaHareketleri", values, ct);
                 foreach (var values in posting.CustomerRows)
@@ -240,7 +240,7 @@ internal sealed partial class ChequeReceiptStore
         // slip.
         if (beforeCommit != null) await beforeCommit(tx!, headerId, ct);
         if (input.WithHeaderMovements && settlement != null)
-            await OperationPersistence.Guard(agru, tx!, agrw, headerId, ct);
+            await OperationPersistence.Guard(connection, tx!, timeout, headerId, ct);
         await tx!.CommitAsync(ct);
         // The version is read after commit, so it reflects the stored rows.
         return new { Saved = true, Id = headerId, WorkspaceVersion = await Version(headerId, ct) };

@@ -31,7 +31,7 @@ internal sealed partial class ChequeReceiptStore
         var rate = line.Rate;
         if (action == "currency")
         {
-            var erpRate = await ErpCurrencyRateReader.Read(agru, null, agrv.Bank.Company, line.CurrencyId, date.Date, false, 5, agrw, ct);
+            var erpRate = await ErpCurrencyRateReader.Read(connection, null, context.Bank.Company, line.CurrencyId, date.Date, false, 5, timeout, ct);
             rate = erpRate.Value;
         }
         else if (action is not "foreign" and not "rate") throw new ArgumentException("Çek kalemi hesabı geçersiz.");
@@ -53,9 +53,9 @@ internal sealed partial class ChequeReceiptStore
     private async Task<Dictionary<string, object?>> Card(int id, Application.ChequeReceiptMode mode, CancellationToken ct)
     {
         var rows = await Rows($"SELECT * FROM dbo.[{mode.Cards}] WITH(UPDLOCK,HOLDLOCK) WHERE Id=@id AND SirketKodu=@company",
-            ct, ("@id", id), ("@company", agrv.Bank.Company));
+            ct, ("@id", id), ("@company", context.Bank.Company));
         var card = rows.SingleOrDefault() ?? throw new ErpAccessDeniedException();
-        if (B(card, "GizliBelge") && !agrv.CanHidden) throw new ErpAccessDeniedException();
+        if (B(card, "GizliBelge") && !context.CanHidden) throw new ErpAccessDeniedException();
         // Each non-zero customer on the card, giver or receiver, goes through Customer, so the
         // card is only returned if both pass.
         foreach (var customerId in new[] { I(card, "VerenCariId"), I(card, "VerilenCariId") }.Where(v => v > 0).Distinct())
@@ -76,7 +76,7 @@ internal sealed partial class ChequeReceiptStore
         // whose Guid is empty.
         var splits = await Rows($"SELECT * FROM dbo.[{mode.SplitTable}] WITH(UPDLOCK,HOLDLOCK) WHERE @guid<>N'' AND Guid=@guid ORDER BY Id", ct,
             ("@guid", S(card, mode.SplitGuid)));
-        return Version(new { agrv.Scope, Table = mode.Cards, Card = card, History = history, Splits = splits });
+        return Version(new { context.Scope, Table = mode.Cards, Card = card, History = history, Splits = splits });
     }
 
     internal async Task<object> Cards(string search, int type, CancellationToken ct, int operation = 0, int liveBankId = 0)
@@ -99,7 +99,7 @@ internal sealed partial class ChequeReceiptStore
             AND Durumu IN(SELECT value FROM {{SqlXmlList.Rows("@statuses")}})
             AND (@search=N'' OR CHARINDEX(@search,No)>0 OR CHARINDEX(@search,SeriNo)>0 OR CHARINDEX(@search,BorcluAdi)>0)
             ORDER BY Vade,Id
-            """, ct, ("@company", agrv.Bank.Company), ("@search", search),
+            """, ct, ("@company", context.Bank.Company), ("@search", search),
             ("@cardType", selection.InlineType),
             ("@statuses", SqlXmlList.Serialize(selection.InlineStatuses)));
         // With a live bank, only cards sent for collection to an account of that same bank remain.
@@ -113,7 +113,7 @@ internal sealed partial class ChequeReceiptStore
                 cards.AddRange(await Rows(
                     "SELECT * FROM dbo.Senetler WHERE SirketKodu=@company AND Tur=1 AND " +
                     "Durumu=6 AND (@search=N'' OR CHARINDEX(@search,No)>0 OR CHARINDEX(@search,SeriNo)>0 OR CHARINDEX(@search,BorcluAdi)>0)",
-                    ct, ("@company", agrv.Bank.Company), ("@search", search)));
+                    ct, ("@company", context.Bank.Company), ("@search", search)));
             var eligible = new List<Dictionary<string, object?>>();
             foreach (var card in cards)
             {
@@ -181,7 +181,7 @@ internal sealed partial class ChequeReceiptStore
         }
         else
         {
-            var erp = await ErpCurrencyRateReader.Read(agru, tx, agrv.Bank.Company, currency, date, true, 10, agrw, ct);
+            var erp = await ErpCurrencyRateReader.Read(connection, tx, context.Bank.Company, currency, date, true, 10, timeout, ct);
             // If the ERP rate for the date is 0, the card's stored rate is used. Tutar is
             // recomputed only when the card has a foreign amount: rate 30 and 200 foreign give
             // 6000.
@@ -209,24 +209,24 @@ internal sealed partial class ChequeReceiptStore
     {
         if (input.Type is not (1 or 2 or 11 or 12) || input.CustomerId <= 0) return null;
         var movements = await Rows("SELECT * FROM dbo.CariHareketleri WHERE SirketKodu=@company AND CariId=@id ORDER BY Tarih DESC",
-            ct, ("@company", agrv.Bank.Company), ("@id", input.CustomerId));
+            ct, ("@company", context.Bank.Company), ("@id", input.CustomerId));
         // One out-of-scope or hidden movement without rights denies the whole result instead of
         // being skipped, so the average never comes from a partial history.
-        if (movements.Any(m => !Scoped(m) || B(m, "GizliBelge") && !agrv.CanHidden))
+        if (movements.Any(m => !Scoped(m) || B(m, "GizliBelge") && !context.CanHidden))
             throw new ErpAccessDeniedException();
         var history = movements.Select(m => new Application.ChequeMaturityMovement(
             m.GetValueOrDefault("Tarih") as DateTime? ?? throw new Application.CardRuleException("Cari ortalama vade için hareket tarihi eksik.", 409),
             m.GetValueOrDefault("Vade") as DateTime?, N(m, "Borc"), N(m, "Alacak"))).ToArray();
         return Application.ChequeReceiptMaturity.Calculate(DateTime.Today,
             Application.ChequeReceiptRules.AverageDueInstant(input),
-            input.Lines.Sum(l => l.Amount), history, agrv.MonthlyValorRate);
+            input.Lines.Sum(l => l.Amount), history, context.MonthlyValorRate);
     }
 
     private async Task<Dictionary<string, object?>> Bank(int id, CancellationToken ct)
     {
         // A missing account and an out-of-scope account both raise ErpAccessDeniedException.
         var row = (await Rows("SELECT * FROM dbo.BankaHesaplari WITH(HOLDLOCK) WHERE ID=@id AND SirketKodu=@company",
-            ct, ("@id", id), ("@company", agrv.Bank.Company))).SingleOrDefault() ?? throw new ErpAccessDeniedException();
+            ct, ("@id", id), ("@company", context.Bank.Company))).SingleOrDefault() ?? throw new ErpAccessDeniedException();
         return Scoped(row) ? row : throw new ErpAccessDeniedException();
     }
 
@@ -235,7 +235,7 @@ internal sealed partial class ChequeReceiptStore
         // A row for module -1 or 6 whose inclusive range covers the date blocks the change.
         var locks = await Rows("SELECT TOP(1) KitlenenModul FROM dbo.ModulKitleme WITH(HOLDLOCK) " +
             "WHERE SirketKodu=@company AND KitlenenModul IN(-1,6) AND Baslangic<=@date AND Bitis>=@date",
-            ct, ("@company", agrv.Bank.Company), ("@date", date));
+            ct, ("@company", context.Bank.Company), ("@date", date));
         if (locks.Count > 0)
             throw new Application.CardRuleException("Çek/senet bordrosu tarihi kilitli dönemdedir.", 409);
     }
@@ -269,7 +269,7 @@ internal sealed partial class ChequeReceiptStore
             // of Borc and Alacak, so any partial closing blocks the change.
             if (N(m, "AcikTutar") != Math.Max(N(m, "Borc"), N(m, "Alacak")) || B(m, "Onaylandi") || B(m, "Kilitlendi"))
                 throw new Application.CardRuleException("Cari hareket kapatılmış, onaylı veya kilitli.", 409);
-            await SqlRecordReferenceGuard.DemandNone(agru, tx, agrw, "CariHareketleri", "ID", I(m, "ID"),
+            await SqlRecordReferenceGuard.DemandNone(connection, tx, timeout, "CariHareketleri", "ID", I(m, "ID"),
                 ["CariHareketId", "KarsiIslemCariHareketId", "CariHareketBorcId", "CariHareketAlacakId"],
                 (_, _, _) => false, ct);
         }
@@ -280,7 +280,7 @@ internal sealed partial class ChequeReceiptStore
                 throw new Application.CardRuleException("Bağlı banka hareketi korunuyor.", 409);
             // References from CekSenetHareketleri.BankHarId are allowed, because this slip's own
             // movements hold that link.
-            await SqlRecordReferenceGuard.DemandNone(agru, tx, agrw, "BankaHareketleri", "ID", I(b, "ID"),
+            await SqlRecordReferenceGuard.DemandNone(connection, tx, timeout, "BankaHareketleri", "ID", I(b, "ID"),
                 ["BankaHareketId", "BankHarId", "KarsiIslemId"],
                 (schema, table, column) => schema == "dbo" && table == "CekSenetHareketleri" && column == "BankHarId", ct);
         }
@@ -318,11 +318,11 @@ internal sealed partial class ChequeReceiptStore
     private async Task DeleteFinancial(Graph graph, CancellationToken ct)
     {
         foreach (var bank in graph.Banks)
-            await Execute("DELETE dbo.BankaHareketleri WHERE ID=@id AND SirketKodu=@company", ct, ("@id", I(bank, "ID")), ("@company", agrv.Bank.Company));
+            await Execute("DELETE dbo.BankaHareketleri WHERE ID=@id AND SirketKodu=@company", ct, ("@id", I(bank, "ID")), ("@company", context.Bank.Company));
         // Removes the slip's module-6 customer movements and all its cheque movements,
         // company-scoped like the bank rows.
         await Execute("DELETE dbo.CariHareketleri WHERE HareketModul=6 AND HareketBelgeId=@id AND SirketKodu=@company; DELETE dbo.CekSenetHareketleri WHERE BordroId=@id AND SirketKodu=@company",
-            ct, ("@id", I(graph.Header, "ID")), ("@company", agrv.Bank.Company));
+            ct, ("@id", I(graph.Header, "ID")), ("@company", context.Bank.Company));
     }
 
     /// <summary>

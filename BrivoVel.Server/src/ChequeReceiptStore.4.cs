@@ -25,14 +25,14 @@ internal sealed partial class ChequeReceiptStore {
         DemandType(type); var cari = customer > 0 ? await Customer(customer, ct) : null;
         // The new-receipt default department is taken from this filtered list, falling back to the
         // first entry, or null when the list is empty.
-        var departments = (await Rows("SELECT BolumKodu code,Adi name FROM dbo.Bolumler WHERE SirketKodu=@company ORDER BY BolumKodu", ct, ("@company", agr.Bank.Company))).Where(d => agr.Bank.Access.Unrestricted || agr.Bank.Access.Departments.Contains(S(d, "code"))).ToArray();
+        var departments = (await Rows("SELECT BolumKodu code,Adi name FROM dbo.Bolumler WHERE SirketKodu=@company ORDER BY BolumKodu", ct, ("@company", context.Bank.Company))).Where(d => context.Bank.Access.Unrestricted || context.Bank.Access.Departments.Contains(S(d, "code"))).ToArray();
         var currencies = await Rows("SELECT DovizTuru id,[MerkezBankasıKodu] code,Aciklama name FROM dbo.Dovizturleri ORDER BY DovizTuru", ct);
-        var plasiyers = await Rows("SELECT PlasiyerId id,Kodu code,Adi name FROM dbo.Plasiyer WHERE SirketKodu=@company ORDER BY Kodu", ct, ("@company", agr.Bank.Company));
-        var projects = await Rows("SELECT ID id,Kodu code,Adi name FROM dbo.ProjeKodlari WHERE SirketKodu=@company AND Durumu=0 ORDER BY Kodu", ct, ("@company", agr.Bank.Company));
-        var banks = (await Rows("SELECT * FROM dbo.BankaHesaplari WHERE SirketKodu=@company AND HesapTuru IN(0,4) ORDER BY HesapKodu", ct, ("@company", agr.Bank.Company))).Where(Scoped).Select(r => new { id = I(r, "ID"), code = S(r, "HesapKodu"), name = S(r, "HesapAdi"), accountNo = S(r, "HesapNo"), iban = S(r, "Iban"), branch = S(r, "Sube") });
+        var plasiyers = await Rows("SELECT PlasiyerId id,Kodu code,Adi name FROM dbo.Plasiyer WHERE SirketKodu=@company ORDER BY Kodu", ct, ("@company", context.Bank.Company));
+        var projects = await Rows("SELECT ID id,Kodu code,Adi name FROM dbo.ProjeKodlari WHERE SirketKodu=@company AND Durumu=0 ORDER BY Kodu", ct, ("@company", context.Bank.Company));
+        var banks = (await Rows("SELECT * FROM dbo.BankaHesaplari WHERE SirketKodu=@company AND HesapTuru IN(0,4) ORDER BY HesapKodu", ct, ("@company", context.Bank.Company))).Where(Scoped).Select(r => new { id = I(r, "ID"), code = S(r, "HesapKodu"), name = S(r, "HesapAdi"), accountNo = S(r, "HesapNo"), iban = S(r, "Iban"), branch = S(r, "Sube") });
         var cards = new List<object>();
         if (ncr is not null) {
-            var splits = await SqlRecordSchema.Read(connection, tx, type >= 11 ? "Senetler" : "Cekler", schemas, ct);
+            var splits = await SqlRecordSchema.Read(connection, tx, type >= 11 ? "Senetler" : "Cekler", timeout, ct);
             foreach (var l in ncr.Lines) {
                 // Single throws unless exactly one card matches the line.
                 var c = ncr.Cards.Single(c => I(c, "Id") == I(l, "CekSenetId"));
@@ -49,7 +49,7 @@ internal sealed partial class ChequeReceiptStore {
                 if (type >= 11) foreach (var name in new[] { "Banka", "BankaId", "BankaHesapNo", "BankaIBAN" }) cline[name] = l.GetValueOrDefault(name);
                 cards.Add(new { line = Wire(l), card = Wire(c), cariSplit = Wire(cline), splits = ncr.Splits.Where(c => I(c, "Id") == I(l, "CekSenetId")).Select(Wire) });
             }
-        } var header = ncr?.Header ?? new Dictionary<string, object?> { ["Turu"] = type, ["No"] = "", ["Tarih"] = DateTime.Now, ["CariId"] = customer, ["BolumKodu"] = departments.FirstOrDefault(d => S(d, "code") == agr.DefaultDepartment)?.GetValueOrDefault("code") ?? departments.FirstOrDefault()?.GetValueOrDefault("code"), ["Durumu"] = 0, ["GizliBelge"] = agr.CanHidden && agr.DefaultHidden ? true : agr.CanHidden && agr.ActualVisibility ? null : false, ["Teminat"] = false, ["PlasiyerId"] = cari?.GetValueOrDefault("PlasiyerId") };
-        return new { id, type, operation, mode = ChequeReceiptSelection.For(type, operation), scope = agr.Scope, version = Version(ncr), header = Wire(header), customer = cari is null ? null : new { id = customer, code = S(cari, "Kodu"), name = S(cari, "Adi") }, cards, documents = ncr?.Documents.Select(d => new { id = I(d, "Id"), name = S(d, "DosyaAdi"), description = S(d, "Aciklama"), size = I(d, "Size") }), departments, currencies, plasiyers, projects, banks, extendedDetails = agr.Detailed, actualVisibility = agr.ActualVisibility, canHidden = agr.CanHidden, bank = ChequeReceiptMode.Supported(type) || ChequeOperationMode.Supported(type) };
+        } var header = ncr?.Header ?? new Dictionary<string, object?> { ["Turu"] = type, ["No"] = "", ["Tarih"] = DateTime.Now, ["CariId"] = customer, ["BolumKodu"] = departments.FirstOrDefault(d => S(d, "code") == context.DefaultDepartment)?.GetValueOrDefault("code") ?? departments.FirstOrDefault()?.GetValueOrDefault("code"), ["Durumu"] = 0, ["GizliBelge"] = context.CanHidden && context.DefaultHidden ? true : context.CanHidden && context.ActualVisibility ? null : false, ["Teminat"] = false, ["PlasiyerId"] = cari?.GetValueOrDefault("PlasiyerId") };
+        return new { id, type, operation, mode = ChequeReceiptSelection.For(type, operation), scope = context.Scope, version = Version(ncr), header = Wire(header), customer = cari is null ? null : new { id = customer, code = S(cari, "Kodu"), name = S(cari, "Adi") }, cards, documents = ncr?.Documents.Select(d => new { id = I(d, "Id"), name = S(d, "DosyaAdi"), description = S(d, "Aciklama"), size = I(d, "Size") }), departments, currencies, plasiyers, projects, banks, extendedDetails = context.Detailed, actualVisibility = context.ActualVisibility, canHidden = context.CanHidden, bank = ChequeReceiptMode.Supported(type) || ChequeOperationMode.Supported(type) };
     }
 }

@@ -10,7 +10,7 @@ internal sealed partial class ChequeReceiptStore
     public Task<object> Save(ChequeReceiptInput input, CancellationToken ct) => Atomic<object>(async () =>
     {
         DemandType(input.Type);
-        afterAccessCheck();
+        admin();
         ChequeReceiptRules.Demand(input);
         var mode = ChequeReceiptMode.Get(input.Type);
         if (input.Scope != context.Scope || (input.Hidden == true && !context.CanHidden)) throw new ErpAccessDeniedException();
@@ -64,7 +64,7 @@ internal sealed partial class ChequeReceiptStore
                 // credit. Its rows are deleted and rewritten below, so partly closed, approved,
                 // locked or referenced postings must stop the save.
                 if (N(m,"AcikTutar") != Math.Max(N(m,"Borc"),N(m,"Alacak")) || B(m,"Onaylandi") || B(m,"Kilitlendi")) throw new CardRuleException("Cari hareket kapatılmış, onaylanmış veya kilitlenmiş.");
-                await SqlRecordReferenceGuard.DemandNone(connection, tx, cache, "CariHareketleri", "ID", I(m,"ID"), new[] { "CariHareketId", "KarsiIslemCariHareketId", "CariHareketBorcId", "CariHareketAlacakId" }, (_,_,_) => false, ct);
+                await SqlRecordReferenceGuard.DemandNone(connection, tx, timeout, "CariHareketleri", "ID", I(m,"ID"), new[] { "CariHareketId", "KarsiIslemCariHareketId", "CariHareketBorcId", "CariHareketAlacakId" }, (_,_,_) => false, ct);
             }
         }
         // This list is indexed in step with input.Lines and is read back by index in the write
@@ -72,7 +72,7 @@ internal sealed partial class ChequeReceiptStore
         var cards = new List<Dictionary<string, object?>?>();
         foreach (var l in input.Lines)
         {
-            var current = await SqlRecordSchema.Read(connection, tx, mode.Cards, cache, ct);
+            var current = await SqlRecordSchema.Read(connection, tx, mode.Cards, timeout, ct);
             SqlRecordSchema.Validate(current, new Dictionary<string, object?> { ["Tutar"] = l.Amount, ["DovizTutari"] = l.ForeignAmount, ["DovizKuru"] = l.Rate }, false);
             if (l.BankId > 0)
             {
@@ -167,7 +167,7 @@ internal sealed partial class ChequeReceiptStore
             if (mode.Note) movement["Tur"]=(short)input.Type;
             await Write("CekSenetHareketleri","Id",0,movement,ct,false);
             if (chequeNumber is not null) await ErpNumbering.Consume(connection,tx,new ErpNumberScope(context.Bank.Company,context.Bank.UserId,input.Department,6,mode.CardNumber(input.Hidden==true)),chequeNumber.Mode,chequeNumber.Id,number,ct);
-            await ErpBusinessLog.Write(connection,tx,cache,context.Bank.Company,context.Bank.UserId,context.Bank.UserName,6,mode.Note?1:0,cardId,$"{(mode.Note ? "Senet " : "Çek ")}{(isNew ? "eklendi" : "düzenlendi")}",isNew,ct);
+            await ErpBusinessLog.Write(connection,tx,timeout,context.Bank.Company,context.Bank.UserId,context.Bank.UserName,6,mode.Note?1:0,cardId,$"{(mode.Note ? "Senet " : "Çek ")}{(isNew ? "eklendi" : "düzenlendi")}",isNew,ct);
         }
         await SaveAttachments(input,id,ct); string typeName = ChequeReceiptStore.TypeName(input.Type) + "  ";
         // Incoming receipts credit the customer and outgoing ones debit it. AcikTutar starts at
@@ -176,8 +176,8 @@ internal sealed partial class ChequeReceiptStore
         // The receipt number is consumed only on first save, and only when it came from a
         // template.
         if(input.Id==0 && input.NumberMode!="manual") await ErpNumbering.Consume(connection,tx,new ErpNumberScope(context.Bank.Company,context.Bank.UserId,input.Department,6,input.Type),input.NumberMode,input.NumberTemplateId,input.Number.Trim(),ct);
-        await ErpBusinessLog.Write(connection,tx,cache,context.Bank.Company,context.Bank.UserId,context.Bank.UserName,6,2,id,$"{(mode.Note ? "Senet bordrosu " : "Çek bordrosu ")}{(input.Id == 0 ? "eklendi" : "düzenlendi")}",input.Id==0,ct,false,old is null?null:PreviousHtml(old));
-        afterAccessCheck();
+        await ErpBusinessLog.Write(connection,tx,timeout,context.Bank.Company,context.Bank.UserId,context.Bank.UserName,6,2,id,$"{(mode.Note ? "Senet bordrosu " : "Çek bordrosu ")}{(input.Id == 0 ? "eklendi" : "düzenlendi")}",input.Id==0,ct,false,old is null?null:PreviousHtml(old));
+        admin();
         return SaveReceipt(id,input,total,average);
     }, ct);
 }

@@ -19,10 +19,10 @@ internal sealed partial class ChequeReceiptStore
     internal Task<object> SaveOperation(ChequeReceiptInput input, CancellationToken ct, Func<SqlTransaction, int, CancellationToken, Task>? beforeCommit = null, ChequeBankSettlement? settlement = null) => Atomic<object>(async () =>
     {
         DemandType(input.Type);
-        agrx();
+        admin();
         var mode = ChequeOperationMode.Get(input.Type, input.Operation);
         mode.Demand(input);
-        if (input.Scope != agrv.Scope || (input.Hidden == true && !agrv.CanHidden))
+        if (input.Scope != context.Scope || (input.Hidden == true && !context.CanHidden))
         {
             throw new ErpAccessDeniedException();
         }
@@ -55,7 +55,7 @@ internal sealed partial class ChequeReceiptStore
         }
         // Users without hidden-document rights must send back the stored flag unchanged. A new
         // slip must send false. A stored value that is not a bool compares as null.
-        if (!agrv.CanHidden)
+        if (!context.CanHidden)
         {
             var stored = existing == null ? (bool?)false : existing.Header.GetValueOrDefault("GizliBelge") as bool?;
             if (input.Hidden != stored)
@@ -65,15 +65,15 @@ internal sealed partial class ChequeReceiptStore
         }
         // A null Hidden marks a shared document and needs actual-visibility enabled. The only
         // exception is an existing slip whose stored flag is already null.
-        if (input.Hidden == null && !agrv.ActualVisibility && (existing == null || existing.Header.GetValueOrDefault("GizliBelge") != null))
+        if (input.Hidden == null && !context.ActualVisibility && (existing == null || existing.Header.GetValueOrDefault("GizliBelge") != null))
         {
             throw new ArgumentException("Ortak belge için fiili/gerçek belge yapısı açık olmalıdır.");
         }
-        if (!agrv.Bank.Access.Unrestricted && !agrv.Bank.Access.Departments.Contains(input.Department))
+        if (!context.Bank.Access.Unrestricted && !context.Bank.Access.Departments.Contains(input.Department))
         {
             throw new ErpAccessDeniedException();
         }
-        var departments = await Rows("SELECT ID FROM dbo.Bolumler WHERE SirketKodu=@company AND BolumKodu=@dept", ct, ("@company", agrv.Bank.Company), ("@dept", input.Department));
+        var departments = await Rows("SELECT ID FROM dbo.Bolumler WHERE SirketKodu=@company AND BolumKodu=@dept", ct, ("@company", context.Bank.Company), ("@dept", input.Department));
         if (departments.Count != 1)
         {
             throw new ErpAccessDeniedException();
@@ -86,13 +86,13 @@ internal sealed partial class ChequeReceiptStore
         var bank = input.BankId > 0 ? await Bank(input.BankId, ct) : null;
         // Debt modes and operation 7 use the outgoing salesperson requirement. All other modes use
         // the incoming one. The ternary binds looser than ||.
-        if (mode.CustomerSelected && (mode.Debt || input.Operation == 7 ? agrv.RequireSalespersonOut : agrv.RequireSalespersonIn) && input.SalespersonId == 0)
+        if (mode.CustomerSelected && (mode.Debt || input.Operation == 7 ? context.RequireSalespersonOut : context.RequireSalespersonIn) && input.SalespersonId == 0)
         {
             throw new ArgumentException("Satış Tems(Plasiyer) seçimi zorunludur.");
         }
         if (input.SalespersonId > 0)
         {
-            var salespeople = await Rows("SELECT PlasiyerId FROM dbo.Plasiyer WHERE PlasiyerId=@id AND SirketKodu=@company", ct, ("@id", input.SalespersonId), ("@company", agrv.Bank.Company));
+            var salespeople = await Rows("SELECT PlasiyerId FROM dbo.Plasiyer WHERE PlasiyerId=@id AND SirketKodu=@company", ct, ("@id", input.SalespersonId), ("@company", context.Bank.Company));
             if (salespeople.Count != 1)
             {
                 throw new ErpAccessDeniedException();
@@ -101,7 +101,7 @@ internal sealed partial class ChequeReceiptStore
         // UPDLOCK,HOLDLOCK keeps the number range locked until the transaction ends, so two
         // concurrent saves of the same number cannot both pass this check. ID<>@id lets a slip
         // keep its own number. The number is trimmed so it matches what is stored.
-        var duplicates = await Rows("SELECT ID FROM dbo.CekSenetBordrolari WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@company AND Turu=@type AND No=@number AND ID<>@id", ct, ("@company", agrv.Bank.Company), ("@type", input.Type), ("@number", input.Number.Trim()), ("@id", input.Id));
+        var duplicates = await Rows("SELECT ID FROM dbo.CekSenetBordrolari WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@company AND Turu=@type AND No=@number AND ID<>@id", ct, ("@company", context.Bank.Company), ("@type", input.Type), ("@number", input.Number.Trim()), ("@id", input.Id));
         if (duplicates.Count > 0)
         {
             throw new CardRuleException("Bu numarada bordro kayıtlı.", 409, null);
@@ -166,7 +166,7 @@ internal sealed partial class ChequeReceiptStore
             }
             if (line.ProjectId > 0)
             {
-                var projects = await Rows("SELECT Id FROM dbo.ProjeKodlari WHERE Id=@id AND SirketKodu=@company", ct, ("@id", line.ProjectId), ("@company", agrv.Bank.Company));
+                var projects = await Rows("SELECT Id FROM dbo.ProjeKodlari WHERE Id=@id AND SirketKodu=@company", ct, ("@id", line.ProjectId), ("@company", context.Bank.Company));
                 if (projects.Count != 1)
                 {
                     throw new ErpAccessDeniedException();
@@ -235,13 +235,13 @@ internal sealed partial class ChequeReceiptStore
         }
 
         var now = DateTime.Now;
-        var user = WebAppAudit.UserLabel(agrv.Bank.UserName);
+        var user = WebAppAudit.UserLabel(context.Bank.UserName);
         // With a settlement, the slip total is the bank amount, not the sum of the lines.
-        var total = settlement == null ? ChequeReceiptRules.Total(input, agrv.TotalScale) : settlement.Amount;
+        var total = settlement == null ? ChequeReceiptRules.Total(input, context.TotalScale) : settlement.Amount;
         var averageDue = ChequeReceiptRules.AverageDue(input);
         var header = new Dictionary<string, object>
         {
-            { "SirketKodu", agrv.Bank.Company },
+            { "SirketKodu", context.Bank.Company },
             { "BolumKodu", input.Department },
             { "Turu", (short)input.Type },
             { "IslemBordroTuru", input.Operation },
@@ -263,7 +263,7 @@ internal sealed partial class ChequeReceiptStore
         // New slips fill the insert audit columns. Edits fill the correction columns and leave the
         // insert columns as stored.
         header[existing == null ? "EklemeZamani" : "DuzeltmeZamani"] = now;
-        header[existing == null ? "EkleyenKullaniciId" : "DuzeltenKullaniciId"] = agrv.Bank.UserId;
+        header[existing == null ? "EkleyenKullaniciId" : "DuzeltenKullaniciId"] = context.Bank.UserId;
         header[existing == null ? "EkleyenKullaniciAdiSoyadi" : "DuzeltenKullaniciAdiSoyadi"] = user;
         var receiptId = await Write("CekSenetBordrolari", "ID", input.Id, header, ct, true);
 
@@ -283,7 +283,7 @@ internal sealed partial class ChequeReceiptStore
                 { "DovizKuru", line.Rate },
                 { "DovizTuru", line.CurrencyId },
                 { "ProjeId", line.ProjectId },
-                { "DuzeltenKullaniciId", agrv.Bank.UserId },
+                { "DuzeltenKullaniciId", context.Bank.UserId },
                 { "DuzeltenKullaniciAdiSoyadi", user },
                 { "DuzeltmeZamani", now }
             };
@@ -319,7 +319,7 @@ internal sealed partial class ChequeReceiptStore
                 // edit.
                 var movement = new Dictionary<string, object>
                 {
-                    { "SirketKodu", agrv.Bank.Company },
+                    { "SirketKodu", context.Bank.Company },
                     { "BolumKodu", input.Department },
                     { "BankaId", bankId },
                     { "HareketModul", 6 },
@@ -355,7 +355,7 @@ internal sealed partial class ChequeReceiptStore
             // re-save would record the slip's own status as the prior one.
             var history = new Dictionary<string, object>
             {
-                { "SirketKodu", agrv.Bank.Company },
+                { "SirketKodu", context.Bank.Company },
                 { "BolumKodu", input.Department },
                 { "BordroId", receiptId },
                 { "CekSenetId", line.CardId },
@@ -385,14 +385,14 @@ internal sealed partial class ChequeReceiptStore
         }
 
         // Cheque slips with any foreign-currency line always post in detailed form.
-        var detailed = agrv.Detailed || !mode.Note && input.Lines.Any(l => l.CurrencyId != 1);
+        var detailed = context.Detailed || !mode.Note && input.Lines.Any(l => l.CurrencyId != 1);
         var posting = mode.CustomerPosting(detailed);
         var prefix = string.Concat(TypeName(input.Type), " ", ChequeWorkspaceRules.Operation(input.Operation, mode.Note, mode.Debt, input.Collateral), " ");
         foreach (var item in await OperationPostings(input, mode, ct))
         {
             var entry = new Dictionary<string, object>
             {
-                { "SirketKodu", agrv.Bank.Company },
+                { "SirketKodu", context.Bank.Company },
                 { "BolumKodu", input.Department },
                 { "CariId", item.CustomerId },
                 { "HareketModul", 6 },
@@ -418,7 +418,7 @@ internal sealed partial class ChequeReceiptStore
                 { "GizliAciklama", string.Concat(prefix, input.PrivateDescription) },
                 { "AmbarId", -1 },
                 { "KayitTarihi", existing?.Header.GetValueOrDefault("EklemeZamani") ?? now },
-                { "KaydedenKullanici", WebAppAudit.UserLabel(existing == null ? agrv.Bank.UserName : S(existing.Header, "EkleyenKullaniciAdiSoyadi")) },
+                { "KaydedenKullanici", WebAppAudit.UserLabel(existing == null ? context.Bank.UserName : S(existing.Header, "EkleyenKullaniciAdiSoyadi")) },
                 { "DegistirmeTarihi", now },
                 { "DegistirenKullanici", user }
             };
@@ -429,16 +429,16 @@ internal sealed partial class ChequeReceiptStore
         // Only new slips with a non-manual number mode consume a document number.
         if (input.Id == 0 && input.NumberMode != "manual")
         {
-            await ErpNumbering.Consume(agru, tx, new ErpNumberScope(agrv.Bank.Company, agrv.Bank.UserId, input.Department, 6, input.Type), input.NumberMode, input.NumberTemplateId, input.Number.Trim(), ct, false);
+            await ErpNumbering.Consume(connection, tx, new ErpNumberScope(context.Bank.Company, context.Bank.UserId, input.Department, 6, input.Type), input.NumberMode, input.NumberTemplateId, input.Number.Trim(), ct, false);
         }
-        await ErpBusinessLog.Write(agru, tx, agrw, agrv.Bank.Company, agrv.Bank.UserId, agrv.Bank.UserName, 6, 2, receiptId,
+        await ErpBusinessLog.Write(connection, tx, timeout, context.Bank.Company, context.Bank.UserId, context.Bank.UserName, 6, 2, receiptId,
             string.Concat(input.Id == 0 ? "İşlem bordrosu eklendi" : "İşlem bordrosu düzenlendi", " · No: ", input.Number, bankMismatch ? " · Banka uyuşmazlığı kullanıcı tarafından onaylandı" : ""),
             input.Id == 0, ct, false, existing == null ? null : PreviousHtml(existing), null, null);
         if (beforeCommit != null)
         {
             await beforeCommit(tx, receiptId, ct);
         }
-        agrx();
+        admin();
         return SaveReceipt(receiptId, input, total, averageDue);
     }, ct);
 }

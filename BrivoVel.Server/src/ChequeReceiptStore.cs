@@ -11,8 +11,6 @@ sealed partial class ChequeReceiptStore{
  int timeout;
  Action admin;
  SqlTransaction? tx;
- // The other parts name these agru/agrv/agr/agrw/cache/schemas/agrx/afterAccessCheck.
- SqlConnection agru=>connection;ChequeReceiptContext agrv=>context;ChequeReceiptContext agr=>context;int agrw=>timeout;int cache=>timeout;int schemas=>timeout;void agrx()=>admin();void afterAccessCheck()=>admin();
  public ChequeReceiptStore(SqlConnection connection,ChequeReceiptContext context,int timeout,Action verify){this.connection=connection;this.context=context;this.timeout=timeout;admin=verify;}
  static int I(Dictionary<string,object?> r,string k)=>Convert.ToInt32(r.GetValueOrDefault(k)??0);
  static decimal N(Dictionary<string,object?> r,string k)=>Convert.ToDecimal(r.GetValueOrDefault(k)??0,CultureInfo.InvariantCulture);

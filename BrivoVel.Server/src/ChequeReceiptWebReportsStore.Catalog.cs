@@ -5,7 +5,7 @@ internal sealed partial class ChequeReceiptStore
 {
     internal Task<BrivoVel.Application.ReportDataSnapshot> Report(int id, bool notes, ReportDataCatalog catalog, Func<decimal, string> words, CancellationToken ct) => Atomic(async () =>
     {
-        agrx();
+        admin();
         var g = await Read(id, ct);
         var h = g.Header;
         var type = I(h, "Turu");
@@ -16,7 +16,7 @@ internal sealed partial class ChequeReceiptStore
         // The bank account is looked up only within the current company, so an account of another
         // company yields no row and is refused.
         var bank = I(h, "BankaId") > 0
-            ? (await Rows("SELECT * FROM dbo.BankaHesaplari WHERE ID=@id AND SirketKodu=@company", ct, ("@id", I(h, "BankaId")), ("@company", agrv.Bank.Company))).SingleOrDefault() ?? throw new ErpAccessDeniedException()
+            ? (await Rows("SELECT * FROM dbo.BankaHesaplari WHERE ID=@id AND SirketKodu=@company", ct, ("@id", I(h, "BankaId")), ("@company", context.Bank.Company))).SingleOrDefault() ?? throw new ErpAccessDeniedException()
             : [];
         if (!Scoped(bank)) throw new ErpAccessDeniedException();
         // The table is requested with no rows only to read its column list.
@@ -43,7 +43,7 @@ internal sealed partial class ChequeReceiptStore
             else { put(17, card.GetValueOrDefault("Banka")); put(18, card.GetValueOrDefault("BorcluAdi")); put(19, h.GetValueOrDefault("BordroOrtVade")); put(20, h.GetValueOrDefault("CariOrtVade")); put(21, h.GetValueOrDefault("ValorGun")); put(22, h.GetValueOrDefault("ValorTutar")); put(23, card.GetValueOrDefault("BankaHesapNo")); put(24, S(customer, "Adres")); put(25, S(customer, "Il")); put(26, S(customer, "Ilce")); put(27, h.GetValueOrDefault("Tutar") is null ? null : words(N(h, "Tutar"))); put(28, h.GetValueOrDefault("Aciklama")); put(29, OperationName(type, I(h, "IslemBordroTuru"), false)); }
             rows.Add(row);
         }
-        agrx();
+        admin();
         return new BrivoVel.Application.ReportDataSnapshot("DataSetFinans", table, notes ? "XtraReportSenetBordrosu" : "XtraReportCekBordrosu", [catalog.Table("DataSetFinans", table, rows)]);
     }, ct);
 
@@ -54,8 +54,8 @@ internal sealed partial class ChequeReceiptStore
                 Number = input.Number.Trim(),
                 Total = total,
                 Due = due,
-                AccountingPrompt = agrv.AccountingPrompt && input.Status == 0 && input.Hidden != true,
-                Owner = $"{agrv.Bank.UserId}:{agrv.Bank.CompanyId}"
+                AccountingPrompt = context.AccountingPrompt && input.Status == 0 && input.Hidden != true,
+                Owner = $"{context.Bank.UserId}:{context.Bank.CompanyId}"
             };
 
     private sealed record Graph(Dictionary<string, object?> Header, List<Dictionary<string, object?>> Lines, List<Dictionary<string, object?>> Cards,
