@@ -9,22 +9,22 @@ internal sealed partial class AccountingVoucherStore
     internal async Task<object> Report(AccountingReportFilter f, CancellationToken ct)
     {
         AccountingReportRules.Validate(f);
-        if (f.Visibility == "hidden" && !afjo.CanHidden) throw new ErpAccessDeniedException();
+        if (f.Visibility == "hidden" && !context.CanHidden) throw new ErpAccessDeniedException();
         // All reads run in one serializable transaction, so the project check, the account plan
         // and the movements come from one consistent state.
-        using var tx = (SqlTransaction)await afjn.BeginTransactionAsync(IsolationLevel.Serializable, ct);
+        using var tx = (SqlTransaction)await connection.BeginTransactionAsync(IsolationLevel.Serializable, ct);
         try
         {
             // Rows picks up this field. It is cleared in finally, so later calls do not run in a
             // finished transaction.
             transaction = tx;
-            if (f.ProjectId > 0 && (await Rows("SELECT Id FROM dbo.ProjeKodlari WHERE Id=@id AND SirketKodu=@company AND Durumu=0", ct, ("@id", f.ProjectId), ("@company", afjo.Company))).Count != 1) throw new ArgumentException("Seçilen proje bu şirkette aktif değil.");
+            if (f.ProjectId > 0 && (await Rows("SELECT Id FROM dbo.ProjeKodlari WHERE Id=@id AND SirketKodu=@company AND Durumu=0", ct, ("@id", f.ProjectId), ("@company", context.Company))).Count != 1) throw new ArgumentException("Seçilen proje bu şirkette aktif değil.");
             // An empty CodeFrom selects every account. With CodeTo set, codes between the two are
             // selected. Without it, CodeFrom is applied as a LIKE pattern.
             var accountRows = await Rows(@"SELECT a.Id,a.Kod,a.Adi,a.NameEnglish,a.AnaHesap,a.OzelKodu,a.Aktif,
  CASE WHEN (@from=N'' OR @to<>N'' AND a.Kod BETWEEN @from AND @to OR @to=N'' AND a.Kod LIKE @from) THEN 1 ELSE 0 END Selected
 FROM dbo.MuhasebeHesapPlani a WHERE a.SirketKodu=@company ORDER BY a.Kod,a.Id", ct,
-                ("@company", afjo.Company), ("@from", f.CodeFrom), ("@to", f.CodeTo));
+                ("@company", context.Company), ("@from", f.CodeFrom), ("@to", f.CodeTo));
             // Excluded holds one code per line. CR characters are stripped and blank lines are
             // ignored.
             var exclude = f.Excluded.Replace("\r", "").Split('\n', StringSplitOptions.RemoveEmptyEntries);
@@ -53,16 +53,16 @@ WHERE d.SirketKodu=@company AND d.Tarih<=@end AND (@ledger=1 OR d.Tarih>=@start)
   AND (@visibility=N'all' OR @visibility=N'normal' AND ISNULL(d.GizliBelge,0)=0 OR @visibility=N'hidden' AND (d.GizliBelge=1 OR @actual=1 AND d.GizliBelge IS NULL))
   AND (@analytic=1 OR d.Durumu=0 AND (@excludeClosing=0 OR d.Turu IN(1,2,3,4,90)))
   AND (@analytic=1 OR @project=0 OR @ledger=1 AND d.Tarih<@start OR d.ProjeKoduId=@project)
-ORDER BY d.Tarih,f.No,d.Id", ct, ("@company", afjo.Company), ("@start", f.From.Date), ("@end", AccountingReportRules.End(f)),
+ORDER BY d.Tarih,f.No,d.Id", ct, ("@company", context.Company), ("@start", f.From.Date), ("@end", AccountingReportRules.End(f)),
            ("@ledger", f.Mode == "ledger"), ("@analytic", f.Mode == "analytic"), ("@accounts", accountCodes),
-           ("@allDepartments", afjo.Access.Unrestricted), ("@departments", SqlXmlList.Serialize(afjo.Access.Departments)),
-           ("@canHidden", afjo.CanHidden), ("@visibility", f.Visibility), ("@actual", afjo.TriState), ("@excludeClosing", f.ExcludeClosing), ("@project", f.ProjectId));
+           ("@allDepartments", context.Access.Unrestricted), ("@departments", SqlXmlList.Serialize(context.Access.Departments)),
+           ("@canHidden", context.CanHidden), ("@visibility", f.Visibility), ("@actual", context.TriState), ("@excludeClosing", f.ExcludeClosing), ("@project", f.ProjectId));
             // The report fails rather than returning partial totals built from a cut-off row set.
             if (rows.Count > 200000) throw new CardRuleException("Rapor 200.000 kaynak hareketi aşıyor. Tarih/kod kapsamını daraltın; kısmi toplam gösterilmedi.", 409);
-            // The access rules are checked again per row, on top of the SQL filter. A row must
+            // The context rules are checked again per row, on top of the SQL filter. A row must
             // pass both the voucher-header department and hidden checks and the requested
             // visibility.
-            rows = rows.Where(r => afjo.Visible(r) && afjo.Department(r["FisBolumKodu"]) && (afjo.CanHidden || r["FisGizliBelge"] is not true)).Where(r => f.Visibility == "all" || (f.Visibility == "normal" ? r["GizliBelge"] is not true : r["GizliBelge"] is true || afjo.TriState && r["GizliBelge"] == null)).ToList();
+            rows = rows.Where(r => context.Visible(r) && context.Department(r["FisBolumKodu"]) && (context.CanHidden || r["FisGizliBelge"] is not true)).Where(r => f.Visibility == "all" || (f.Visibility == "normal" ? r["GizliBelge"] is not true : r["GizliBelge"] is true || context.TriState && r["GizliBelge"] == null)).ToList();
             List<Dictionary<string, object?>> result;
             if (f.Mode == "analytic")
             {
@@ -86,7 +86,7 @@ ORDER BY d.Tarih,f.No,d.Id", ct, ("@company", afjo.Company), ("@start", f.From.D
                 result = f.Mode == "trial" ? AccountingReportRules.Trial(plan,by,f) : AccountingReportRules.Ledger(plan,by,f);
             }
             await tx.CommitAsync(ct);
-            return new { mode = f.Mode, rows = result.Select(Exact), scope = afjo.Scope, filter = f, mixed = result.Any(r => S(r, "HesapDovizTuru") == "Karma") };
+            return new { mode = f.Mode, rows = result.Select(Exact), scope = context.Scope, filter = f, mixed = result.Any(r => S(r, "HesapDovizTuru") == "Karma") };
         }
         finally { transaction = null; }
     }
@@ -95,15 +95,15 @@ ORDER BY d.Tarih,f.No,d.Id", ct, ("@company", afjo.Company), ("@start", f.From.D
     {
         // The upper bound is the start of the day after To, excluded, so every time on the To day
         // is included.
-        var headers = await Rows("SELECT * FROM dbo.MuhasebeFisleri WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@company AND Tarih>=@from AND Tarih<@to ORDER BY Tarih,Id", ct, ("@company", afjo.Company), ("@from", f.From.Date), ("@to", f.To.Date.AddDays(1)));
-        headers = headers.Where(afjo.Visible).ToList();
+        var headers = await Rows("SELECT * FROM dbo.MuhasebeFisleri WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@company AND Tarih>=@from AND Tarih<@to ORDER BY Tarih,Id", ct, ("@company", context.Company), ("@from", f.From.Date), ("@to", f.To.Date.AddDays(1)));
+        headers = headers.Where(context.Visible).ToList();
         // The cap counts only vouchers that remain after the visibility filter.
         if (headers.Count > 10000) throw new CardRuleException("10.000 fiş sınırı aşıldı. Tarih aralığını daraltın.", 409);
         // With no headers the id list serializes to an empty JSON array and no lines are read.
         // HOLDLOCK keeps the read rows locked until the enclosing transaction ends.
         var lines = await Rows("SELECT d.*,a.Kod HesapKodu FROM dbo.MuhasebeFisDetaylari d WITH(UPDLOCK,HOLDLOCK) LEFT JOIN dbo.MuhasebeHesapPlani a ON a.Id=d.HesapId AND a.SirketKodu=d.SirketKodu WHERE d.FisId IN(SELECT CONVERT(int,value) FROM OPENJSON(@ids)) ORDER BY d.Id", ct, ("@ids", JsonSerializer.Serialize(headers.Select(h => I(h,"Id")))));
         // A voucher with any line from another company or not visible to the user is skipped as a whole.
-        var blocked = lines.Where(d => S(d,"SirketKodu") != afjo.Company || !afjo.Visible(d)).Select(d => I(d,"FisId")).ToHashSet();
+        var blocked = lines.Where(d => S(d,"SirketKodu") != context.Company || !context.Visible(d)).Select(d => I(d,"FisId")).ToHashSet();
         headers = headers.Where(h => !blocked.Contains(I(h,"Id"))).ToList();
         var allowed = headers.Select(h => I(h,"Id")).ToHashSet();
         // Lines are cut down to the vouchers that remain, so every returned line has its header in

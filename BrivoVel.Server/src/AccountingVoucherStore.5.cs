@@ -27,12 +27,12 @@ internal sealed partial class AccountingVoucherStore
             throw new ArgumentException("Muhasebe yuvarlama hesabı kodu girilmemiş.");
         }
 
-        if (save && (!request.Confirmed || request.Scope != afjo.Scope))
+        if (save && (!request.Confirmed || request.Scope != context.Scope))
         {
             throw new ArgumentException("Yuvarlama önizlemesi, oturum kapsamı ve kayıt onayı gereklidir.");
         }
 
-        using var tx = (SqlTransaction)await afjn.BeginTransactionAsync(
+        using var tx = (SqlTransaction)await connection.BeginTransactionAsync(
             IsolationLevel.Serializable,
             ct);
 
@@ -137,7 +137,7 @@ internal sealed partial class AccountingVoucherStore
                         {
                             ["Tarih"] = header["Tarih"],
                             ["Durumu"] = header.GetValueOrDefault("Durumu"),
-                            ["SirketKodu"] = afjo.Company,
+                            ["SirketKodu"] = context.Company,
                             ["Turu"] = header.GetValueOrDefault("Turu"),
                             ["BolumKodu"] = header.GetValueOrDefault("BolumKodu"),
                             ["GizliBelge"] = header.GetValueOrDefault("GizliBelge"),
@@ -153,7 +153,7 @@ internal sealed partial class AccountingVoucherStore
                             ["HesapId"] = account,
                             ["KarsiHesap"] = 0,
                             ["KayitTarihi"] = DateTime.Now,
-                            ["KayıtEden"] = afjo.UserName + " · Web App",
+                            ["KayıtEden"] = context.UserName + " · Web App",
                             ["MasrafMerkeziId"] = 0,
                             ["ProjeKoduId"] = 0,
                             ["Borc"] = plan.AddDebit ? plan.Added : 0m,
@@ -163,14 +163,14 @@ internal sealed partial class AccountingVoucherStore
                         }, ct);
                     }
 
-                    var person = afjo.UserName + " · Web App";
+                    var person = context.UserName + " · Web App";
                     // One timestamp feeds both modification fields so they always match.
                     var mutation = DateTime.Now;
                     var headerValues = new Dictionary<string, object?>
                     {
                         ["Degistiren"] = person,
                         ["DegistirmeTarihi"] = mutation,
-                        ["DuzeltenKullaniciId"] = afjo.UserId,
+                        ["DuzeltenKullaniciId"] = context.UserId,
                         ["DuzeltenKullaniciAdiSoyadi"] = person,
                         ["DuzeltmeZamani"] = mutation
                     };
@@ -183,12 +183,12 @@ internal sealed partial class AccountingVoucherStore
 
                     await Write("MuhasebeFisleri", id, headerValues, ct);
                     await ErpBusinessLog.Write(
-                        afjn,
+                        connection,
                         tx,
-                        afjp,
-                        afjo.Company,
-                        afjo.UserId,
-                        afjo.UserName,
+                        timeout,
+                        context.Company,
+                        context.UserId,
+                        context.UserName,
                         11,
                         1,
                         id,
@@ -217,7 +217,7 @@ internal sealed partial class AccountingVoucherStore
             await tx.CommitAsync(ct);
             return new
             {
-                afjo.Scope,
+                context.Scope,
                 Version = version,
                 Documents = results,
                 Saved = save
@@ -246,7 +246,7 @@ internal sealed partial class AccountingVoucherStore
         int? depreciationAsset = null,
         int? depreciationYear = null)
     {
-        afjq();
+        verifySource();
         // This runs inside the caller's transaction and never commits or rolls it back.
         transaction = callerTransaction;
         try
@@ -303,7 +303,7 @@ internal sealed partial class AccountingVoucherStore
         SqlTransaction callerTransaction,
         CancellationToken ct)
     {
-        afjq();
+        verifySource();
         transaction = callerTransaction;
         try
         {
@@ -320,7 +320,7 @@ internal sealed partial class AccountingVoucherStore
 
             await GuardDelete(id, lines, ct);
             await DeleteCore(id, ct);
-            afjq();
+            verifySource();
         }
         finally
         {
@@ -335,7 +335,7 @@ internal sealed partial class AccountingVoucherStore
         SqlTransaction callerTransaction,
         CancellationToken ct)
     {
-        afjq();
+        verifySource();
         transaction = callerTransaction;
         try
         {
@@ -358,7 +358,7 @@ internal sealed partial class AccountingVoucherStore
 
             await GuardDelete(id, lines, ct);
             await DeleteCore(id, ct);
-            afjq();
+            verifySource();
         }
         finally
         {
@@ -388,7 +388,7 @@ internal sealed partial class AccountingVoucherStore
         var src = (await Rows(
             $"SELECT * FROM {Quote(sourceDb)}.dbo.{Quote(table)} WITH(HOLDLOCK) WHERE Id=@id AND SirketKodu=@company",
             ct,
-            ("@id", id), ("@company", afjo.Company)))
+            ("@id", id), ("@company", context.Company)))
             .ToArray();
         if (src.Length != 1)
             throw new CardRuleException(
@@ -416,7 +416,7 @@ internal sealed partial class AccountingVoucherStore
     /// Id of the company's account with this code, or 0 when there is none.
     /// </summary>
     private async Task<int> AccountId(string code, CancellationToken ct) =>
-        I((await Rows("SELECT Id FROM dbo.MuhasebeHesapPlani WITH(HOLDLOCK) WHERE SirketKodu=@company AND Kod=@code", ct, ("@company", afjo.Company), ("@code", code))).FirstOrDefault() ?? [], "Id");
+        I((await Rows("SELECT Id FROM dbo.MuhasebeHesapPlani WITH(HOLDLOCK) WHERE SirketKodu=@company AND Kod=@code", ct, ("@company", context.Company), ("@code", code))).FirstOrDefault() ?? [], "Id");
 
     /// <summary>
     /// Everything a transfer of these vouchers reads, in ascending id order: each header and its
@@ -430,9 +430,9 @@ internal sealed partial class AccountingVoucherStore
         if (ids == null || ids.Length < 1 || ids.Length > 100 || ids.Any(id => id <= 0) || ids.Distinct().Count() != ids.Length)
             throw new ArgumentException("1–100 farklı fiş seçin.");
         // The same database with a different company is allowed.
-        if (target.Database == afjn.Database && target.Context.Company == afjo.Company)
+        if (target.Database == connection.Database && target.Context.Company == context.Company)
             throw new ArgumentException("Kaynak ve hedef şirket aynı olamaz.");
-        var sourceDb = afjn.Database;
+        var sourceDb = connection.Database;
         var vouchers = new List<object>();
         foreach (var id in ids.Order())
         {
@@ -442,7 +442,7 @@ internal sealed partial class AccountingVoucherStore
             var accounts = new List<object>();
             foreach (var accountId in lines.SelectMany(l => new[] { I(l, "HesapId"), I(l, "KarsiHesap") }).Where(i => i > 0).Distinct())
             {
-                var source = (await Rows("SELECT * FROM dbo.MuhasebeHesapPlani WITH(HOLDLOCK) WHERE Id=@id AND SirketKodu=@company", ct, ("@id", accountId), ("@company", afjo.Company))).Single();
+                var source = (await Rows("SELECT * FROM dbo.MuhasebeHesapPlani WITH(HOLDLOCK) WHERE Id=@id AND SirketKodu=@company", ct, ("@id", accountId), ("@company", context.Company))).Single();
                 var found = await Rows($"SELECT * FROM {Quote(target.Database)}.dbo.MuhasebeHesapPlani WITH(HOLDLOCK) WHERE SirketKodu=@company AND Kod=@code", ct, ("@company", target.Context.Company), ("@code", source["Kod"]));
                 if (found.Count > 1 || found.Count == 0 && !target.CreateAccounts) throw new CardRuleException($"Hedef hesap bulunamadı veya birden fazla: {S(source, "Kod")}", 409);
                 accounts.Add(new { source, target = found });
@@ -469,8 +469,8 @@ internal sealed partial class AccountingVoucherStore
             throw new ArgumentException("Hedef şirket değişti.");
         }
 
-        afjq();
-        using var tx = (SqlTransaction)await afjn.BeginTransactionAsync(
+        verifySource();
+        using var tx = (SqlTransaction)await connection.BeginTransactionAsync(
             IsolationLevel.Serializable,
             ct);
 
@@ -487,7 +487,7 @@ internal sealed partial class AccountingVoucherStore
                 input.Ids,
                 TargetId = target.Id,
                 TargetName = target.Name,
-                afjo.Scope,
+                context.Scope,
                 Version = version,
                 Notice = "Kaynak fiş silinmez. Hedefte kaynak belge sayısal bağları sıfırlanır; kaynak aktarıldı işaretlenir." +
                     (target.CreateAccounts ? " Eksik muhasebe hesapları hedef şirket ayarına göre açılır." : "")

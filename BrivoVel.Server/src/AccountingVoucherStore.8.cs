@@ -45,8 +45,8 @@ internal sealed partial class AccountingVoucherStore {
                 proposed.Add(new { Code = code, Name = name, Main = main });
                 if (!execute) return created[code] = synthetic--;
                 if (!canCreate) throw new ErpAccessDeniedException();
-                int id = await AdjustmentWrite("MuhasebeHesapPlani", 0, new() { ["SirketKodu"] = access.Company, ["Kod"] = code, ["Adi"] = name, ["AnaHesap"] = main, ["OzelKodu"] = "", ["Aciklama"] = "", ["Birimi"] = "AD", ["Aktif"] = true, ["Kategori"] = "", ["HesapTuru"] = 2, ["ParasalOlmayanHesap"] = false }, ct);
-                await ErpBusinessLog.Write(connection, tx, type, access.Company, access.UserId, access.UserName, 13, 1, id, "Enflasyon hesabı · " + code, true, ct);
+                int id = await AdjustmentWrite("MuhasebeHesapPlani", 0, new() { ["SirketKodu"] = context.Company, ["Kod"] = code, ["Adi"] = name, ["AnaHesap"] = main, ["OzelKodu"] = "", ["Aciklama"] = "", ["Birimi"] = "AD", ["Aktif"] = true, ["Kategori"] = "", ["HesapTuru"] = 2, ["ParasalOlmayanHesap"] = false }, ct);
+                await ErpBusinessLog.Write(connection, tx, timeout, context.Company, context.UserId, context.UserName, 13, 1, id, "Enflasyon hesabı · " + code, true, ct);
                 return created[code] = id;
             }
             List<(string Description, AdjustmentLine[] Lines, bool Mutates)> vouchers = [];
@@ -110,7 +110,7 @@ internal sealed partial class AccountingVoucherStore {
                     if (target is null) continue;
                     AdjustmentAccount? second = state.Accounts.FirstOrDefault(a => a.Code == item.YansitmaHesapKodu2);
                     // An empty start or end code leaves that side of the code range open.
-                    List<Dictionary<string, object?>> rows = await Rows("SELECT Id FROM dbo.MuhasebeHesapPlani WHERE SirketKodu=@company AND (@start=N'' OR Kod>=@start) AND (@end=N'' OR Kod<=@end)", ct, ("@company", access.Company), ("@start", item.GiderBaslangicKodu), ("@end", item.GiderBitisKodu));
+                    List<Dictionary<string, object?>> rows = await Rows("SELECT Id FROM dbo.MuhasebeHesapPlani WHERE SirketKodu=@company AND (@start=N'' OR Kod>=@start) AND (@end=N'' OR Kod<=@end)", ct, ("@company", context.Company), ("@start", item.GiderBaslangicKodu), ("@end", item.GiderBitisKodu));
                     HashSet<int> eligible = rows.Select(r => I(r, "Id")).ToHashSet();
                     foreach (AdjustmentAccount source in state.Accounts.Where(a => eligible.Contains(a.Id))) {
                         decimal value = Balance(source.Id, true);
@@ -145,8 +145,8 @@ internal sealed partial class AccountingVoucherStore {
                 // For this action AccountId carries the reflection definition's Id.
                 if (!state.Definitions.Any(d => d.Id == input.AccountId)) throw new ArgumentException("Yansıtma kaydı bulunamadı.");
                 if (execute) {
-                    await Execute("DELETE dbo.MuhasebeYansitmaTanimlari WHERE Id=@id AND SirketKodu=@company", ct, ("@id", input.AccountId), ("@company", access.Company));
-                    await ErpBusinessLog.Write(connection, tx, type, access.Company, access.UserId, access.UserName, 13, 6, input.AccountId, "Yansıtma tanımı sil", false, ct, true);
+                    await Execute("DELETE dbo.MuhasebeYansitmaTanimlari WHERE Id=@id AND SirketKodu=@company", ct, ("@id", input.AccountId), ("@company", context.Company));
+                    await ErpBusinessLog.Write(connection, tx, timeout, context.Company, context.UserId, context.UserName, 13, 6, input.AccountId, "Yansıtma tanımı sil", false, ct, true);
                 }
             }
             if (input.Action == "repair") {
@@ -157,7 +157,7 @@ internal sealed partial class AccountingVoucherStore {
                     if (!canCreate) throw new ErpAccessDeniedException();
                     foreach (var repair in repairs) {
                         await AdjustmentWrite("MuhasebeHesapPlani", repair.Id, new() { ["HesapTuru"] = repair.Type }, ct);
-                        await ErpBusinessLog.Write(connection, tx, type, access.Company, access.UserId, access.UserName, 13, 1, repair.Id, "Enflasyon hesap türü düzeltmesi", false, ct);
+                        await ErpBusinessLog.Write(connection, tx, timeout, context.Company, context.UserId, context.UserName, 13, 1, repair.Id, "Enflasyon hesap türü düzeltmesi", false, ct);
                     }
                 }
             }
@@ -175,7 +175,7 @@ internal sealed partial class AccountingVoucherStore {
                     // earlier deletions roll back.
                     if (state.Tracking.Any(t => (int)t["IlgiliFisId"]! == id && (int)t["HesapId"]! != input.AccountId)) throw new CardRuleException("Fiş başka hesabın düzeltmesini de içeriyor.", 409);
                     // The tracking rows go before the voucher itself is deleted.
-                    if (execute) await Execute("DELETE dbo.MuhasebeEnflasyonDuzeltmeTakibi WHERE IlgiliFisId=@id AND HesapId=@account AND SirketKodu=@company", ct, ("@id", id), ("@account", input.AccountId), ("@company", access.Company));
+                    if (execute) await Execute("DELETE dbo.MuhasebeEnflasyonDuzeltmeTakibi WHERE IlgiliFisId=@id AND HesapId=@account AND SirketKodu=@company", ct, ("@id", id), ("@account", input.AccountId), ("@company", context.Company));
                     if (execute) {
                         Dictionary<string, List<Dictionary<string, object?>>> links = await Links(id, ct);
                         await GuardDelete(id, details, ct);
@@ -187,7 +187,7 @@ internal sealed partial class AccountingVoucherStore {
             if (execute) {
                 // The department check comes after the action-specific writes. Failing it still
                 // rolls all of them back, because nothing is committed yet.
-                if (!access.Department(department)) throw new ErpAccessDeniedException();
+                if (!context.Department(department)) throw new ErpAccessDeniedException();
                 foreach (var item in vouchers) {
                     // Reflection vouchers carry the reflection type. Inflation vouchers pass null.
                     int number = await AdjustmentVoucher(input.End.Date, item.Description, item.Lines, department, inflation ? null : input.Type, ct);
@@ -195,7 +195,7 @@ internal sealed partial class AccountingVoucherStore {
                     // Each posted correction gets a tracking row whose value is adjusted −
                     // original, e.g. 1450 − 1000 = 450.
                     if (input.Action == "correct") await AdjustmentWrite("MuhasebeEnflasyonDuzeltmeTakibi", 0, new() {
-                        ["HesapKodu"] = (state.Accounts.FirstOrDefault(a => a.Id == input.AccountId) ?? throw new ArgumentException("Seçili hesap bulunamadı.")).Code, ["SirketKodu"] = access.Company, ["HesapId"] = input.AccountId, ["IlgiliFisId"] = number,
+                        ["HesapKodu"] = (state.Accounts.FirstOrDefault(a => a.Id == input.AccountId) ?? throw new ArgumentException("Seçili hesap bulunamadı.")).Code, ["SirketKodu"] = context.Company, ["HesapId"] = input.AccountId, ["IlgiliFisId"] = number,
                         ["Katsayi"] = input.Coefficient, ["Deger"] = input.Adjusted - input.Original, ["Tarih"] = input.End.Date, ["Yontem"] = input.Method
                     }, ct);
                 }

@@ -51,7 +51,7 @@ internal sealed partial class AccountingVoucherStore
             for (var voucherIndex = 0; voucherIndex < source.Count; voucherIndex++)
             {
                 var d = source[voucherIndex];
-                // Department and hidden-document access are judged by the target context, not the
+                // Department and hidden-document context are judged by the target context, not the
                 // source one.
                 if (!target.Context.Department(d["BolumKodu"]) || d.GetValueOrDefault("GizliBelge") is bool hidden && hidden && !target.Context.CanHidden) throw new ErpAccessDeniedException();
                 await targetStore.GuardDate(Convert.ToDateTime(d["Tarih"]), ct);

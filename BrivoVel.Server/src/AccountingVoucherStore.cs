@@ -23,7 +23,7 @@ internal sealed partial class AccountingVoucherStore
         Dictionary<string, object?> account = all ? [] :
             (await Rows("SELECT Id,Kod,Adi,HesapTuru FROM dbo.MuhasebeHesapPlani " +
                 "WHERE SirketKodu=@company AND Kod=@code", ct,
-                ("@company", afjo.Company), ("@code", code))).SingleOrDefault() ??
+                ("@company", context.Company), ("@code", code))).SingleOrDefault() ??
             throw new CardRuleException("Muhasebe hesabı bulunamadı.", 404);
 
         // For accounts with HesapTuru below 2, sub-accounts also match when their code continues
@@ -39,11 +39,11 @@ internal sealed partial class AccountingVoucherStore
             "LEFT JOIN dbo.ProjeKodlari p ON p.Id=d.ProjeKoduId AND p.SirketKodu=d.SirketKodu\r\nLEFT JOIN dbo.Dovizturleri c ON c.DovizTuru=d.DovizTuru\r\nWHERE d.SirketKodu=@company " +
             "AND (@all=1 OR a.Kod=@code OR @parent=1 AND LEFT(a.Kod,LEN(@code))=@code " +
             "AND SUBSTRING(a.Kod,LEN(@code)+1,1) IN('.',',','-',' ','(',')','*','_'))\r\nORDER BY d.Tarih,d.Id",
-            ct, ("@company", afjo.Company), ("@all", all), ("@code", code),
+            ct, ("@company", context.Company), ("@all", all), ("@code", code),
             ("@parent", account.GetValueOrDefault("HesapTuru") is not null
                 && I(account, "HesapTuru") < 2))).Where(r =>
-            afjo.Visible(r) && afjo.Department(r["FisBolumKodu"])
-            && (afjo.CanHidden || r["FisGizliBelge"] is not true)).ToList();
+            context.Visible(r) && context.Department(r["FisBolumKodu"])
+            && (context.CanHidden || r["FisGizliBelge"] is not true)).ToList();
         // The limit applies after the visibility filters. Going over it fails the whole request
         // rather than returning a truncated balance.
         if (raw.Count > 50000) throw new CardRuleException(
@@ -108,7 +108,7 @@ internal sealed partial class AccountingVoucherStore
     private void BatchPermission(AccountingVoucherBatch input)
     {
         // Non-admins may only merge a single voucher.
-        if (!afjo.Admin &&
+        if (!context.Admin &&
             (input.Operation != "merge" || input.Ids.Length > 1)) throw new ErpAccessDeniedException();
     }
 
@@ -142,8 +142,8 @@ internal sealed partial class AccountingVoucherStore
         // the permission check reads its length.
         _ = BatchIds(input);
         BatchPermission(input);
-        afjq();
-        await using var tx = (SqlTransaction)await afjn.BeginTransactionAsync(
+        verifySource();
+        await using var tx = (SqlTransaction)await connection.BeginTransactionAsync(
             IsolationLevel.Serializable, ct);
         try
         {
@@ -152,9 +152,9 @@ internal sealed partial class AccountingVoucherStore
             // The version covers scope, operation and every locked state. BatchExecute rebuilds it
             // the same way to detect changes since the preview.
             string version = Version(new
-            { scope = afjo.Scope, operation = input.Operation, states });
+            { scope = context.Scope, operation = input.Operation, states });
             await tx.CommitAsync(ct);
-            return new { input.Ids, input.Operation, afjo.Scope, version,
+            return new { input.Ids, input.Operation, context.Scope, version,
                 count = states.Count };
         }
         finally { transaction = null; }
@@ -167,10 +167,10 @@ internal sealed partial class AccountingVoucherStore
         BatchPermission(input);
         // Execution needs explicit confirmation and the same user/company scope the preview was
         // made under.
-        if (!input.Confirmed || input.Scope != afjo.Scope)
+        if (!input.Confirmed || input.Scope != context.Scope)
             throw new ArgumentException("İşlem onayı ve güncel kullanıcı/şirket kapsamı gereklidir.");
-        afjq();
-        await using var tx = (SqlTransaction)await afjn.BeginTransactionAsync(
+        verifySource();
+        await using var tx = (SqlTransaction)await connection.BeginTransactionAsync(
             IsolationLevel.Serializable, ct);
         try
         {
@@ -178,7 +178,7 @@ internal sealed partial class AccountingVoucherStore
             // The state is re-read inside the serializable transaction, so any change since the
             // preview aborts the run before anything is written.
             if (input.Version != Version(new
-            { scope = afjo.Scope, operation = input.Operation, states = await BatchState(input, ct) }))
+            { scope = context.Scope, operation = input.Operation, states = await BatchState(input, ct) }))
                 throw new CardRuleException("Seçilen fişler veya bağlı kayıtlar değişti. Önizlemeyi yenileyin.");
             foreach (int id in input.Ids.Order())
             {
@@ -196,14 +196,14 @@ internal sealed partial class AccountingVoucherStore
                         break;
                 }
                 await ErpBusinessLog.Write(
-                    afjn, tx, afjp, afjo.Company, afjo.UserId, afjo.UserName,
+                    connection, tx, timeout, context.Company, context.UserId, context.UserName,
                     11, 1, id,
                     "Muhasebe fişi · " + input.Operation, false, ct);
             }
             // The hook runs inside the transaction. If it throws, the transaction is disposed
             // without commit.
             if (beforeCommit != null) await beforeCommit(tx);
-            afjq();
+            verifySource();
             await tx.CommitAsync(ct);
         }
         finally { transaction = null; }
@@ -229,7 +229,7 @@ internal sealed partial class AccountingVoucherStore
         // Only the lines that Merge will delete must be free of references.
         foreach (var group in MergeGroups(rows))
             foreach (var r in group.Skip(1))
-                await SqlRecordReferenceGuard.DemandNone(afjn, transaction, afjp,
+                await SqlRecordReferenceGuard.DemandNone(connection, transaction, timeout,
                     "MuhasebeFisDetaylari", "Id", I(r, "Id"), ["MuhasebeFisDetayId"],
                     (_, _, _) => false, ct);
     }
@@ -268,8 +268,8 @@ internal sealed partial class AccountingVoucherStore
         // Detail lines are deleted before the header they belong to.
         await Execute(
             "DELETE dbo.MuhasebeFisDetaylari WHERE FisId=@id; DELETE dbo.MuhasebeFisleri WHERE Id=@id AND SirketKodu=@company",
-            ct, ("@id", id), ("@company", afjo.Company));
-        await ErpBusinessLog.Write(afjn, transaction, afjp, afjo.Company, afjo.UserId, afjo.UserName,
+            ct, ("@id", id), ("@company", context.Company));
+        await ErpBusinessLog.Write(connection, transaction, timeout, context.Company, context.UserId, context.UserName,
             11, 1, id, "Muhasebe fişi silme",
             false, ct, true, null, details);
     }
@@ -285,9 +285,9 @@ internal sealed partial class AccountingVoucherStore
                 $"WHERE [{link.Item2}]=@id", ct, ("@id", id));
             // A linked row without a SirketKodu column is rejected, because its company cannot be
             // verified.
-            if (rows.Any(r => !r.ContainsKey("SirketKodu") || S(r, "SirketKodu") != afjo.Company
-                || r.ContainsKey("BolumKodu") && !afjo.Department(r["BolumKodu"])
-                || r.GetValueOrDefault("GizliBelge") is true && !afjo.CanHidden))
+            if (rows.Any(r => !r.ContainsKey("SirketKodu") || S(r, "SirketKodu") != context.Company
+                || r.ContainsKey("BolumKodu") && !context.Department(r["BolumKodu"])
+                || r.GetValueOrDefault("GizliBelge") is true && !context.CanHidden))
                 throw new CardRuleException("Bağlı kaydın şirket/kullanıcı kapsamı doğrulanamadı: " + link.Item1);
             graph[link.Item1 + "." + link.Item2] = rows;
         }
@@ -302,7 +302,7 @@ internal sealed partial class AccountingVoucherStore
     {
         // References from detail FisId and from the source-link columns are allowed here, because
         // DeleteCore removes or clears them itself.
-        await SqlRecordReferenceGuard.DemandNone(afjn, transaction, afjp, "MuhasebeFisleri",
+        await SqlRecordReferenceGuard.DemandNone(connection, transaction, timeout, "MuhasebeFisleri",
             "Id", id, ["MuhasebeFisId", "MuhasebeFisIdIlkAcilis",
                 "MuhasebeFisIdKesinlesme", "OdemeMuhasebeFisId", "IlgiliFisId"],
             (schema, table, column) => schema == "dbo" &&
@@ -310,14 +310,14 @@ internal sealed partial class AccountingVoucherStore
                     SourceLinks.Any(l => l.Item1 == table && l.Item2 == column)), ct);
         foreach (var line in lines)
             await SqlRecordReferenceGuard.DemandNone(
-                afjn, transaction, afjp, "MuhasebeFisDetaylari", "Id", I(line, "Id"),
+                connection, transaction, timeout, "MuhasebeFisDetaylari", "Id", I(line, "Id"),
                 ["MuhasebeFisDetayId"], (_, _, _) => false, ct);
     }
 
     internal async Task<object> DeletePreview(int id, CancellationToken ct)
     {
-        afjq();
-        await using var tx = (SqlTransaction)await afjn.BeginTransactionAsync(
+        verifySource();
+        await using var tx = (SqlTransaction)await connection.BeginTransactionAsync(
             IsolationLevel.Serializable, ct);
         try
         {
@@ -330,7 +330,7 @@ internal sealed partial class AccountingVoucherStore
             string version = Version(new { header, lines, graph });
             await tx.CommitAsync(ct);
             // The blocking counts report how many linked rows each source link will unlink.
-            return new { id, no = S(header, "No"), version, scope = afjo.Scope,
+            return new { id, no = S(header, "No"), version, scope = context.Scope,
                 blocking = graph.ToDictionary(p => p.Key, p => p.Value.Count),
                 lines = lines.Count };
         }

@@ -12,10 +12,6 @@ using System.Threading.RateLimiting;
 using ImageMagick;
 
 sealed partial class AccountingVoucherStore {
- SqlConnection connection => afjn;
- AccountingVoucherContext access => afjo;
- int type => afjp;
- Action check => afjq;
  /// <summary>
  /// Joins a transaction the caller already holds. Otherwise it runs its own serializable one,
  /// commits it and clears the field, so later calls start without one.
@@ -28,26 +24,26 @@ sealed partial class AccountingVoucherStore {
   finally {transaction=null;owned.Dispose();}
  }
  async Task<AdjustmentState> AdjustmentRead(CancellationToken ct) {
-  var accounts=await Rows("SELECT * FROM dbo.MuhasebeHesapPlani WITH(HOLDLOCK) WHERE SirketKodu=@company ORDER BY Kod,Id",ct,("@company",access.Company));
-  var definitions=await Rows("SELECT * FROM dbo.MuhasebeYansitmaTanimlari WITH(HOLDLOCK) WHERE SirketKodu=@company ORDER BY Id",ct,("@company",access.Company));
+  var accounts=await Rows("SELECT * FROM dbo.MuhasebeHesapPlani WITH(HOLDLOCK) WHERE SirketKodu=@company ORDER BY Kod,Id",ct,("@company",context.Company));
+  var definitions=await Rows("SELECT * FROM dbo.MuhasebeYansitmaTanimlari WITH(HOLDLOCK) WHERE SirketKodu=@company ORDER BY Id",ct,("@company",context.Company));
   // Reads one row past the limit so the next line can tell an overflow from exactly 200000 rows.
   // Without it the result would be cut off silently.
-  var all=await Rows("SELECT TOP(200001) d.*,f.BolumKodu HeaderDepartment,f.GizliBelge HeaderHidden\nFROM dbo.MuhasebeFisDetaylari d WITH(HOLDLOCK)\nJOIN dbo.MuhasebeFisleri f WITH(HOLDLOCK) ON f.Id=d.FisId AND f.SirketKodu=d.SirketKodu\nWHERE d.SirketKodu=@company ORDER BY d.Id",ct,("@company",access.Company));
+  var all=await Rows("SELECT TOP(200001) d.*,f.BolumKodu HeaderDepartment,f.GizliBelge HeaderHidden\nFROM dbo.MuhasebeFisDetaylari d WITH(HOLDLOCK)\nJOIN dbo.MuhasebeFisleri f WITH(HOLDLOCK) ON f.Id=d.FisId AND f.SirketKodu=d.SirketKodu\nWHERE d.SirketKodu=@company ORDER BY d.Id",ct,("@company",context.Company));
   if(all.Count>200000) throw new CardRuleException("200.000 hareket işlem sınırı aşıldı; kısmi hesaplama yapılmadı.",409);
   // Department and hidden filters apply only to the returned movements. The version below hashes
   // the unfiltered rows, so a change to any movement in the company changes it.
-  var movements=all.Where(r=>access.Department(r.GetValueOrDefault("HeaderDepartment"))&&access.Department(r.GetValueOrDefault("BolumKodu"))&&!(r.GetValueOrDefault("GizliBelge") is true)&&!(r.GetValueOrDefault("HeaderHidden") is true)).ToList();
-  var tracking=await Rows("SELECT t.* FROM dbo.MuhasebeEnflasyonDuzeltmeTakibi t WITH(HOLDLOCK) WHERE t.SirketKodu=@company ORDER BY t.Id",ct,("@company",access.Company));
+  var movements=all.Where(r=>context.Department(r.GetValueOrDefault("HeaderDepartment"))&&context.Department(r.GetValueOrDefault("BolumKodu"))&&!(r.GetValueOrDefault("GizliBelge") is true)&&!(r.GetValueOrDefault("HeaderHidden") is true)).ToList();
+  var tracking=await Rows("SELECT t.* FROM dbo.MuhasebeEnflasyonDuzeltmeTakibi t WITH(HOLDLOCK) WHERE t.SirketKodu=@company ORDER BY t.Id",ct,("@company",context.Company));
   var evaluation=await Rows("SELECT * FROM dbo.EnflasyonYiUfeTablosu WITH(HOLDLOCK) ORDER BY Id",ct);
   var byAccount=movements.ToLookup(m=>I(m,"HesapId"));
   return new(
    accounts.Select(r=>new AdjustmentAccount(I(r,"Id"),S(r,"Kod"),S(r,"Adi"),S(r,"AnaHesap"),r.GetValueOrDefault("Aktif") is true,r.GetValueOrDefault("HesapTuru")==null?null:I(r,"HesapTuru"),r.GetValueOrDefault("ParasalOlmayanHesap") is true,S(r,"EnflasyonDuzeltmeFarkHesabi"),S(r,"Aciklama"),byAccount[I(r,"Id")].Sum(m=>N(m,"Borc")),byAccount[I(r,"Id")].Sum(m=>N(m,"Alacak")),tracking.Where(t=>I(t,"HesapId")==I(r,"Id")).Max(t=>t.GetValueOrDefault("Tarih") as DateTime?))).ToArray(),
    definitions.Select(r=>new ReflectionDefinition(I(r,"Id"),I(r,"Turu"),S(r,"GiderBaslangicKodu"),S(r,"GiderBitisKodu"),S(r,"YansitmaHesapKodu1"),S(r,"YansitmaHesapKodu2"),N(r,"Oran1"),N(r,"Oran2"))).ToArray(),
-   movements,tracking,evaluation,Version(new {access.Scope,access.Access,accounts,definitions,all,tracking,evaluation}));
+   movements,tracking,evaluation,Version(new {context.Scope,context.Access,accounts,definitions,all,tracking,evaluation}));
  }
  async Task<int> AdjustmentWrite(string table,int id,Dictionary<string,object?> values,CancellationToken ct){
   // Decimals are fitted to the target column schema before writing.
-  var columns=await SqlRecordSchema.Read(connection,transaction,table,type,ct);
+  var columns=await SqlRecordSchema.Read(connection,transaction,table,timeout,ct);
   foreach(var key in values.Keys.ToArray()) if(values[key] is decimal d) values[key]=SqlErpDecimalConversion.Column(columns,key,d);
   return await Write(table,id,values,ct);
  }
@@ -65,8 +61,8 @@ sealed partial class AccountingVoucherStore {
     // A positive Id must be one of this company's definitions, which the read filtered by company.
     // This stops an update from reaching another company's row.
     if(row.Id>0&&!state.Definitions.Any(r=>r.Id==row.Id)) throw new ErpAccessDeniedException();
-    var id=await AdjustmentWrite("MuhasebeYansitmaTanimlari",row.Id,new(){["SirketKodu"]=access.Company,["Turu"]=row.Turu,["GiderBaslangicKodu"]=row.GiderBaslangicKodu,["GiderBitisKodu"]=row.GiderBitisKodu,["YansitmaHesapKodu1"]=row.YansitmaHesapKodu1,["YansitmaHesapKodu2"]=row.YansitmaHesapKodu2,["Oran1"]=row.Oran1,["Oran2"]=row.Oran2},ct);
-    await ErpBusinessLog.Write(connection,tx,type,access.Company,access.UserId,access.UserName,13,6,id,"Yansıtma tanımı",row.Id==0,ct);
+    var id=await AdjustmentWrite("MuhasebeYansitmaTanimlari",row.Id,new(){["SirketKodu"]=context.Company,["Turu"]=row.Turu,["GiderBaslangicKodu"]=row.GiderBaslangicKodu,["GiderBitisKodu"]=row.GiderBitisKodu,["YansitmaHesapKodu1"]=row.YansitmaHesapKodu1,["YansitmaHesapKodu2"]=row.YansitmaHesapKodu2,["Oran1"]=row.Oran1,["Oran2"]=row.Oran2},ct);
+    await ErpBusinessLog.Write(connection,tx,timeout,context.Company,context.UserId,context.UserName,13,6,id,"Yansıtma tanımı",row.Id==0,ct);
    }await tx.CommitAsync(ct);return new {Saved = input.Items.Length};}finally{transaction=null;tx.Dispose();}
  }
  /// <summary>
@@ -77,15 +73,15 @@ sealed partial class AccountingVoucherStore {
   // Allows an imbalance of up to 0.05. For example, debit 100.00 against credit 99.96 passes, but
   // against 99.94 it fails.
   if(Math.Abs(lines.Sum(l=>l.Debit-l.Credit))>0.05m||lines.Any(l=>l.Account<=0||l.Opposite<=0||l.Debit<0||l.Credit<0)) throw new ArgumentException("Fiş hesapları veya borç/alacak dengesi geçersiz.");
-  var scope=new ErpNumberScope(access.Company,access.UserId,department,11,1);
+  var scope=new ErpNumberScope(context.Company,context.UserId,department,11,1);
   // Takes the first template with a non-empty preview. That number is consumed inside the same
   // transaction, so a rollback also releases it.
   var number=(await ErpNumbering.Read(connection,transaction,scope,ct,true)).FirstOrDefault(n=>n.Preview!="")??throw new CardRuleException("Muhasebe fişi numara şablonu tanımlayın.",409);
   await ErpNumbering.Consume(connection,transaction,scope,number.Mode,number.Id,number.Preview,ct,false);
-  var now=DateTime.Now;var actor=access.UserName+" · Web App";
+  var now=DateTime.Now;var actor=context.UserName+" · Web App";
   // Keeps at most the first 500 characters.
   description=description.Substring(0,Math.Min(500,description.Length));
-  var header=new Dictionary<string,object?>{["No"]=number.Preview,["SirketKodu"]=access.Company,["BolumKodu"]=department,["Tarih"]=date,["Turu"]=1,["Durumu"]=0,["KaynakTuru"]=11,["Aciklama"]=description,["Aciklama2"]="",["Aciklama3"]="",["Aciklama4"]="",["Aciklama5"]="",["Tutar"]=lines.Sum(l=>l.Debit),["FormBaBs"]=false,["GizliBelge"]=false,["Kaydeden"]=actor,["KayitTarihi"]=now,["EkleyenKullaniciId"]=access.UserId,["EkleyenKullaniciAdiSoyadi"]=actor,["EklemeZamani"]=now,["BelgeNo"]="",["Ozelkod"]="",["DefterCekildi"]=false,["YevmiyeNo"]=-1,["EdefterBelgeNo"]=number.Preview,["EdefterBelgeTarihi"]=date,["EDefterBelgeTuru"]=1,["EDefterBelgeTuruYazi"]="Diğer",["EdefterBelgeYok"]=true,["EdefterOdemeKaydiDegil"]=true,["EdefterOdemeTuru"]=0,["EdefterOdemeTuruYazi"]=""};
+  var header=new Dictionary<string,object?>{["No"]=number.Preview,["SirketKodu"]=context.Company,["BolumKodu"]=department,["Tarih"]=date,["Turu"]=1,["Durumu"]=0,["KaynakTuru"]=11,["Aciklama"]=description,["Aciklama2"]="",["Aciklama3"]="",["Aciklama4"]="",["Aciklama5"]="",["Tutar"]=lines.Sum(l=>l.Debit),["FormBaBs"]=false,["GizliBelge"]=false,["Kaydeden"]=actor,["KayitTarihi"]=now,["EkleyenKullaniciId"]=context.UserId,["EkleyenKullaniciAdiSoyadi"]=actor,["EklemeZamani"]=now,["BelgeNo"]="",["Ozelkod"]="",["DefterCekildi"]=false,["YevmiyeNo"]=-1,["EdefterBelgeNo"]=number.Preview,["EdefterBelgeTarihi"]=date,["EDefterBelgeTuru"]=1,["EDefterBelgeTuruYazi"]="Diğer",["EdefterBelgeYok"]=true,["EdefterOdemeKaydiDegil"]=true,["EdefterOdemeTuru"]=0,["EdefterOdemeTuruYazi"]=""};
   // With a reflection type, type 0 sets Yansitma1 and any other value sets Yansitma2. Without one,
   // the header is overridden as an inflation adjustment voucher.
   if(reflectionType.HasValue){header["Yansitma1"]=reflectionType==0;header["Yansitma2"]=reflectionType!=0;}
@@ -94,17 +90,17 @@ sealed partial class AccountingVoucherStore {
   // A debit line gets GirisCikisKodu -1, every other line gets 1. The source reference back to the
   // header is set only for reflection vouchers.
   foreach(var line in lines)
-   await AdjustmentWrite("MuhasebeFisDetaylari",0,new(){["FisId"]=id,["SirketKodu"]=access.Company,["BolumKodu"]=department,["Tarih"]=date,["Turu"]=1,["Durumu"]=0,["HesapId"]=line.Account,["KarsiHesap"]=line.Opposite,["Borc"]=line.Debit,["Alacak"]=line.Credit,["Tutar"]=line.Debit+line.Credit,["Aciklama"]=description,["GizliBelge"]=false,["GirisCikisKodu"]=line.Debit>0?-1:1,["KayitTarihi"]=now,["KayıtEden"]=actor,["KaynakBelgeTuru"]=reflectionType.HasValue?11:0,["KaynakBelgeReferans"]=reflectionType.HasValue?id:0,["MasrafMerkeziId"]=0,["ProjeKoduId"]=0,["DovizTuru"]=1,["DovizKuru"]=reflectionType.HasValue?1m:0m,["DovizTutari"]=line.Debit+line.Credit},ct);
-  await ErpBusinessLog.Write(connection,transaction,type,access.Company,access.UserId,access.UserName,11,1,id,description,true,ct);
+   await AdjustmentWrite("MuhasebeFisDetaylari",0,new(){["FisId"]=id,["SirketKodu"]=context.Company,["BolumKodu"]=department,["Tarih"]=date,["Turu"]=1,["Durumu"]=0,["HesapId"]=line.Account,["KarsiHesap"]=line.Opposite,["Borc"]=line.Debit,["Alacak"]=line.Credit,["Tutar"]=line.Debit+line.Credit,["Aciklama"]=description,["GizliBelge"]=false,["GirisCikisKodu"]=line.Debit>0?-1:1,["KayitTarihi"]=now,["KayıtEden"]=actor,["KaynakBelgeTuru"]=reflectionType.HasValue?11:0,["KaynakBelgeReferans"]=reflectionType.HasValue?id:0,["MasrafMerkeziId"]=0,["ProjeKoduId"]=0,["DovizTuru"]=1,["DovizKuru"]=reflectionType.HasValue?1m:0m,["DovizTutari"]=line.Debit+line.Credit},ct);
+  await ErpBusinessLog.Write(connection,transaction,timeout,context.Company,context.UserId,context.UserName,11,1,id,description,true,ct);
   return id;
  }
  internal async Task<List<Dictionary<string,object?>>> PrintRows(int id,CancellationToken ct){
   // check() runs before any transaction is opened.
-  check();var tx=(SqlTransaction) await connection.BeginTransactionAsync(IsolationLevel.Serializable,ct);
+  verifySource();var tx=(SqlTransaction) await connection.BeginTransactionAsync(IsolationLevel.Serializable,ct);
   try{transaction=tx;var header=await Header(id,ct);var details=await Details(id,ct);var result=new List<Dictionary<string,object?>>();
    // A missing account or project aborts the whole print with 409 rather than printing partial
    // rows. The project lookup runs only when ProjeKoduId is positive.
-   foreach(var d in details){var accs=await Rows("SELECT AnaHesap,NameEnglish FROM dbo.MuhasebeHesapPlani WHERE Id=@id AND SirketKodu=@company",ct,("@id",I(d,"HesapId")),("@company",access.Company));var acc=accs.SingleOrDefault()??throw new CardRuleException("Fiş baskısında hesap bulunamadı.",409);var project="";if(I(d,"ProjeKoduId")>0){var ps=await Rows("SELECT Adi FROM dbo.ProjeKodlari WHERE Id=@id AND SirketKodu=@company",ct,("@id",I(d,"ProjeKoduId")),("@company",access.Company));project=S(ps.SingleOrDefault()??throw new CardRuleException("Fiş baskısında proje bulunamadı.",409),"Adi");}
+   foreach(var d in details){var accs=await Rows("SELECT AnaHesap,NameEnglish FROM dbo.MuhasebeHesapPlani WHERE Id=@id AND SirketKodu=@company",ct,("@id",I(d,"HesapId")),("@company",context.Company));var acc=accs.SingleOrDefault()??throw new CardRuleException("Fiş baskısında hesap bulunamadı.",409);var project="";if(I(d,"ProjeKoduId")>0){var ps=await Rows("SELECT Adi FROM dbo.ProjeKodlari WHERE Id=@id AND SirketKodu=@company",ct,("@id",I(d,"ProjeKoduId")),("@company",context.Company));project=S(ps.SingleOrDefault()??throw new CardRuleException("Fiş baskısında proje bulunamadı.",409),"Adi");}
     // Credit rows get a three-space indent on both the code and the name.
     var spaces=N(d,"Alacak")>0?"   ":"";
     // Type 90 prints the opening label and 99 prints blank. Any other type comes from the rules
