@@ -9,8 +9,8 @@ internal sealed partial class FixedAssetService
         int type = BrivoVel.Application.FixedAssetDocumentRules.Type(input.Program);
         await Demand(input.Program, "Oku", ct);
         CheckScope(input.Scope);
-        var access = await akdc.CustomersAsync(akdb.AktifKullanici, akdb.SirketNo, ct, input.Program);
-        using var c = akdb.SirketBaglantisiOlustur();
+        var access = await identities.CustomersAsync(menu.AktifKullanici, menu.SirketNo, ct, input.Program);
+        using var c = menu.SirketBaglantisiOlustur();
         await c.OpenAsync(ct);
         using var tx = c.BeginTransaction(System.Data.IsolationLevel.Serializable);
         var s = Store(c);
@@ -24,10 +24,10 @@ internal sealed partial class FixedAssetService
              (FixedAssetStore.S(customer, "BolumKodu") != "" &&
               !access.Departments.Contains(FixedAssetStore.S(customer, "BolumKodu"))) || access.HiddenTypes.Contains((short)FixedAssetStore.N(customer, "Turu"))))
             throw new ErpAccessDeniedException();
-        using var system = akdb.SistemBaglantisiOlustur();
+        using var system = menu.SistemBaglantisiOlustur();
         await system.OpenAsync(ct);
-        var options = await ErpUserCompanyOptionsReader.Read(system, akdb.AktifKullanici.Id, akdb.AktifSirket.Id,
-            akdd.CommandTimeoutSeconds, ct);
+        var options = await ErpUserCompanyOptionsReader.Read(system, menu.AktifKullanici.Id, menu.AktifSirket.Id,
+            settings.CommandTimeoutSeconds, ct);
         // A currency type above 1 means the balance is summed in currency amounts: debit rows add,
         // credit rows subtract, and null amounts count as 0. For example, debit 100 and credit 40
         // give 60.
@@ -38,13 +38,13 @@ internal sealed partial class FixedAssetService
                 tx, ct, ("@id", input.Customer))).Single();
         decimal risk = await CustomerRiskReader.PlannedPaymentRisk(c,
             tx,
-            akdb.SirketNo,
+            menu.SirketNo,
             input.Customer,
-            akdd.CommandTimeoutSeconds,
+            settings.CommandTimeoutSeconds,
             ct,
             foreign);
-        var numbers = await FixedAssetNumbering.Read(c, tx, new(akdb.SirketNo, akdb.AktifKullanici.Id,
-            akdb.BolumNo ?? "", 10, type), ct);
+        var numbers = await FixedAssetNumbering.Read(c, tx, new(menu.SirketNo, menu.AktifKullanici.Id,
+            menu.BolumNo ?? "", 10, type), ct);
         // Only type 5 can be electronic, when the customer uses e-invoice or the company uses
         // e-archive.
         bool electronic = type == 5 &&
@@ -57,7 +57,7 @@ internal sealed partial class FixedAssetService
         var number = numbers.FirstOrDefault(n => n.Item1.Module == (electronic ? 16 : 10) &&
                                                  n.Item1.Operation == (electronic ? operation : type) &&
                                                  n.Item2.Mode == "dynamic" &&
-                                                 n.Item2.UserId == akdb.AktifKullanici.Id);
+                                                 n.Item2.UserId == menu.AktifKullanici.Id);
         // A default tuple, with Item2 null, means no dynamic match, so any standard numbering is
         // used.
         if (number.Item2 == null) number = numbers.FirstOrDefault(n => n.Item1.Module == (electronic ? 16 : 10) &&
@@ -103,8 +103,8 @@ internal sealed partial class FixedAssetService
             .GroupBy(r => FixedAssetStore.N(r, "MuhasebeFisId")).ToArray();
         // With no linked voucher, source access is never requested and the remover does nothing.
         if (groups.Length == 0) return ([], (CancellationToken _) => Task.CompletedTask);
-        var source = await akdg.CustomerSourceAccess("Cikar", ct);
-        AccountingVoucherStore store = akdg.SourcePostingStore(c, source);
+        var source = await accounting.CustomerSourceAccess("Cikar", ct);
+        AccountingVoucherStore store = accounting.SourcePostingStore(c, source);
         var previews = new List<SourcePostingPreview>();
         foreach (var group in groups)
         {
@@ -137,8 +137,8 @@ internal sealed partial class FixedAssetService
         const string module = "12-2-5";
         await Demand(module, "Oku", ct);
         CheckScope(input.Scope);
-        var ledger = await akdg.CustomerSourceAccess("Ekle", ct);
-        using var c = akdb.SirketBaglantisiOlustur();
+        var ledger = await accounting.CustomerSourceAccess("Ekle", ct);
+        using var c = menu.SirketBaglantisiOlustur();
         await c.OpenAsync(ct);
         using var tx = c.BeginTransaction(System.Data.IsolationLevel.Serializable);
         var store = Store(c);
@@ -167,20 +167,20 @@ internal sealed partial class FixedAssetService
         // Each distinct row date must fall in an open period for module 10. The voucher date
         // itself is checked against module 11 after planning.
         foreach (var date in rows.Select(r => FixedAssetStore.Date(r, "Tarih")).Distinct())
-            await ErpDocumentPeriodRules.DemandDate(c, tx, akdb.SirketNo, 10, date,
-                akdd.CommandTimeoutSeconds, ct);
+            await ErpDocumentPeriodRules.DemandDate(c, tx, menu.SirketNo, 10, date,
+                settings.CommandTimeoutSeconds, ct);
         // HOLDLOCK keeps the account plan and posting settings unchanged until commit, so the
         // written voucher matches what the version hashed.
         var accounts = await store.Read("SELECT * FROM dbo.MuhasebeHesapPlani WITH(HOLDLOCK) WHERE SirketKodu=@company ORDER BY Id",
             tx, ct);
         var options = await store.Read(
             "SELECT * FROM dbo.MuhasebelestirmeAyar WITH(HOLDLOCK) WHERE SirketKodu=@company ORDER BY Id", tx, ct);
-        using var system = akdb.SistemBaglantisiOlustur();
+        using var system = menu.SistemBaglantisiOlustur();
         await system.OpenAsync(ct);
         var company = (await SqlRowReader.Read(system, null, "SELECT * FROM dbo.Sirketler WHERE ID=@id",
-                akdd.CommandTimeoutSeconds,
+                settings.CommandTimeoutSeconds,
                 ct,
-                ("@id", akdb.AktifSirket.Id)))
+                ("@id", menu.AktifSirket.Id)))
             .Single();
         var snapshot = new BrivoVel.Application.AccountingCodes.AccountingCodeSnapshot();
         snapshot.MuhasebeHesapPlani.AddRange(accounts.Select(CardRecordValues.Materialize<BrivoVel.Application.AccountingCodes.MuhasebeHesapPlani>));
@@ -196,16 +196,16 @@ internal sealed partial class FixedAssetService
                 .Concat(assets.Demirbaslar.Cast<object>())
                 .Append(model)
                 .ToArray(),
-            akdd.CommandTimeoutSeconds,
+            settings.CommandTimeoutSeconds,
             ct,
             ["Kod", "SirketKodu"]);
         var plan = new BrivoVel.Application.AccountingCodes
                 .DocumentAccountingProjection(snapshot, model)
                 { AssetSource = assets, CompareText = compare }
             .PostFixedAsset(input.Id, true);
-        await ErpDocumentPeriodRules.DemandDate(c, tx, akdb.SirketNo, 11, plan.Date,
-            akdd.CommandTimeoutSeconds, ct);
-        string department = akdb.BolumNo ?? "";
+        await ErpDocumentPeriodRules.DemandDate(c, tx, menu.SirketNo, 11, plan.Date,
+            settings.CommandTimeoutSeconds, ct);
+        string department = menu.BolumNo ?? "";
         if (!ledger.Access.Unrestricted && !ledger.Access.Departments.Contains(department)) throw new ErpAccessDeniedException();
         // The version covers the asset, company, department, plan, group rows, accounts and
         // settings. A change to any of them between preview and save fails the comparison below.
@@ -241,7 +241,7 @@ internal sealed partial class FixedAssetService
             ledger.UserId, ledger.UserName, ledger.Access);
         var state = new DocumentAccountingState(snapshot, model, selected, [], version);
         int accountingId = await new DocumentPostingWriter(c, tx, context,
-            akdd.CommandTimeoutSeconds).FixedAssetDepreciation(rows
+            settings.CommandTimeoutSeconds).FixedAssetDepreciation(rows
             .Select(r => FixedAssetStore.N(r, "Id")).ToArray(), asset, plan, state, department, ct);
         await tx.CommitAsync(ct);
         return new { AccountingId = accountingId };
@@ -253,17 +253,17 @@ internal sealed partial class FixedAssetService
         BrivoVel.Application.FixedAssetDocumentRules.Type(input.Program);
         await Demand(input.Program, "Oku", ct);
         CheckScope(input.Scope);
-        var access = await akdc.CustomersAsync(akdb.AktifKullanici, akdb.SirketNo, ct,
+        var access = await identities.CustomersAsync(menu.AktifKullanici, menu.SirketNo, ct,
             input.Program);
         // The requested department must be among the user's allowed departments unless access is
         // unrestricted.
         if (!access.Unrestricted && !access.Departments.Contains(input.Department))
             throw new ErpAccessDeniedException();
-        using var system = akdb.SistemBaglantisiOlustur();
+        using var system = menu.SistemBaglantisiOlustur();
         await system.OpenAsync(ct);
         // The time of day is dropped, and today's date is passed as the reference.
-        return await ErpDepartmentDateFeedback.Read(system, akdb.SirketNo, akdb.AktifSirket.Id,
-            akdb.AktifKullanici.Id, input.Department, input.Date.Date, input.NewRecord, DateTime.Today,
-            akdd.CommandTimeoutSeconds, ct);
+        return await ErpDepartmentDateFeedback.Read(system, menu.SirketNo, menu.AktifSirket.Id,
+            menu.AktifKullanici.Id, input.Department, input.Date.Date, input.NewRecord, DateTime.Today,
+            settings.CommandTimeoutSeconds, ct);
     }
 }

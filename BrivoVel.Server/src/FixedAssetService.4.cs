@@ -15,12 +15,12 @@ internal sealed partial class FixedAssetService
         // Number issuance, the customer lock and the log all run in one serializable transaction.
         // If anything throws before commit, the transaction is disposed uncommitted and the
         // advanced number is not kept.
-        using var c = akdb.SirketBaglantisiOlustur(); await c.OpenAsync(ct); using var tx = c.BeginTransaction(IsolationLevel.Serializable);
+        using var c = menu.SirketBaglantisiOlustur(); await c.OpenAsync(ct); using var tx = c.BeginTransaction(IsolationLevel.Serializable);
         FixedAssetStore store = Store(c);
         if (input.Id > 0)
         {
             FixedAssetStore.DocumentGraph graph = await store.Document(input.Id, type, tx, ct);
-            CustomerAccess access = await akdc.CustomersAsync(akdb.AktifKullanici!, akdb.SirketNo, ct, input.Program);
+            CustomerAccess access = await identities.CustomersAsync(menu.AktifKullanici!, menu.SirketNo, ct, input.Program);
             if (!access.Unrestricted && !access.Departments.Contains(FixedAssetStore.S(graph.Header, "BolumKodu"))) throw new ErpAccessDeniedException();
             // Rejects with 409 when the document changed after the client opened it.
             if (graph.Version != input.Version) throw new CardRuleException("Belge değişti. Yeniden açın.", 409);
@@ -31,12 +31,12 @@ internal sealed partial class FixedAssetService
         // A customer id that is not in this company is reported as access denied rather than not
         // found.
         if (input.Customer > 0 && customer is null) throw new ErpAccessDeniedException();
-        using var system = akdb.SistemBaglantisiOlustur(); await system.OpenAsync(ct);
-        ErpUserCompanyOptions options = await ErpUserCompanyOptionsReader.Read(system, akdb.AktifKullanici!.Id, akdb.AktifSirket!.Id, akdd.CommandTimeoutSeconds, ct);
+        using var system = menu.SistemBaglantisiOlustur(); await system.OpenAsync(ct);
+        ErpUserCompanyOptions options = await ErpUserCompanyOptionsReader.Read(system, menu.AktifKullanici!.Id, menu.AktifSirket!.Id, settings.CommandTimeoutSeconds, ct);
         ErpNumberOption? option = await FixedAssetNumbering.Advance(
-            c, tx, new ErpNumberScope(akdb.SirketNo, akdb.AktifKullanici!.Id, akdb.BolumNo ?? "", 10, type), input.Customer > 0,
+            c, tx, new ErpNumberScope(menu.SirketNo, menu.AktifKullanici!.Id, menu.BolumNo ?? "", 10, type), input.Customer > 0,
             customer?.GetValueOrDefault("Efatura") is true, options.Company.GetValueOrDefault("EarsivKullanicisi") is true, input.Hidden == true, ct);
-        if (option is not null) await store.Log(tx, akdb.AktifKullanici!.Id, akdb.AktifKullanici.DisplayName, input.Id, "Yeni demirbaş belge numarası aldı", false, ct, false, 10);
+        if (option is not null) await store.Log(tx, menu.AktifKullanici!.Id, menu.AktifKullanici.DisplayName, input.Id, "Yeni demirbaş belge numarası aldı", false, ct, false, 10);
         await tx.CommitAsync(ct);
         // A null option means the number was left as it was, so the client gets a message and
         // nothing was logged.
@@ -48,8 +48,8 @@ internal sealed partial class FixedAssetService
         if (id < 0) throw new ArgumentException("Demirbaş belge kimliği geçersiz.");
         // Opening a new document or a copy needs the add right, not the read right.
         int type = FixedAssetDocumentRules.Type(program); await Demand(program, id == 0 || copy ? "Ekle" : "Oku", ct);
-        using var c = akdb.SirketBaglantisiOlustur(); await c.OpenAsync(ct); using var tx = c.BeginTransaction(IsolationLevel.Serializable);
-        FixedAssetStore s = Store(c); CustomerAccess access = await akdc.CustomersAsync(akdb.AktifKullanici!, akdb.SirketNo, ct, program);
+        using var c = menu.SirketBaglantisiOlustur(); await c.OpenAsync(ct); using var tx = c.BeginTransaction(IsolationLevel.Serializable);
+        FixedAssetStore s = Store(c); CustomerAccess access = await identities.CustomersAsync(menu.AktifKullanici!, menu.SirketNo, ct, program);
         FixedAssetStore.DocumentGraph? doc = id > 0 ? await s.Document(id, type, tx, ct) : null;
         Dictionary<string,object?> header = doc?.Header ?? [];
         // The department check applies only to existing documents; a new header starts empty.
@@ -70,18 +70,18 @@ internal sealed partial class FixedAssetService
             // no text field.
             foreach (Dictionary<string,object?> line in lines) if (texts.TryGetValue(FixedAssetStore.N(line, field), out Dictionary<string,object?>? text)) line[field + "Text"] = FixedAssetStore.S(text, "Kodu") + " · " + FixedAssetStore.S(text, "Adi");
         }
-        using var system = akdb.SistemBaglantisiOlustur(); await system.OpenAsync(ct);
-        ErpUserCompanyOptions options = await ErpUserCompanyOptionsReader.Read(system, akdb.AktifKullanici!.Id, akdb.AktifSirket!.Id, akdd.CommandTimeoutSeconds, ct);
-        bool canHidden = akdb.AktifKullanici!.Admin || options.User.GetValueOrDefault("GizliBelgeKullanimi") is true;
+        using var system = menu.SistemBaglantisiOlustur(); await system.OpenAsync(ct);
+        ErpUserCompanyOptions options = await ErpUserCompanyOptionsReader.Read(system, menu.AktifKullanici!.Id, menu.AktifSirket!.Id, settings.CommandTimeoutSeconds, ct);
+        bool canHidden = menu.AktifKullanici!.Admin || options.User.GetValueOrDefault("GizliBelgeKullanimi") is true;
         bool actual = options.Company.GetValueOrDefault("GizliBelgeYapisiFiiliGercekSeklindeOlsun") is true;
-        ErpNumberOption[] numbers = [.. (await FixedAssetNumbering.Read(c, tx, new(akdb.SirketNo, akdb.AktifKullanici.Id, akdb.BolumNo ?? "", 10, type), ct)).Select(n => n.Option)];
+        ErpNumberOption[] numbers = [.. (await FixedAssetNumbering.Read(c, tx, new(menu.SirketNo, menu.AktifKullanici.Id, menu.BolumNo ?? "", 10, type), ct)).Select(n => n.Option)];
         if (id == 0)
         {
-            DateTime date = (await akdh.Read(ct)).Date;
+            DateTime date = (await workingDate.Read(ct)).Date;
             foreach (ErpField field in FixedAssetDocumentRules.HeaderFields) header[field.Key] = field.Kind switch { "integer" or "decimal" => 0, "boolean" => false, "date" => date, _ => "" };
             // The preview comes from the first standard option, or is empty if there is none.
             // Currency defaults to 1 at rate 1.
-            header["DovizTuru"] = options.Company.GetValueOrDefault("DovizTuru") ?? 1; header["DovizKuru"] = 1m; header["BolumKodu"] = akdb.BolumNo ?? ""; header["No"] = numbers.FirstOrDefault(n => n.Mode=="standard")?.Preview ?? ""; header["Turu"] = type;
+            header["DovizTuru"] = options.Company.GetValueOrDefault("DovizTuru") ?? 1; header["DovizKuru"] = 1m; header["BolumKodu"] = menu.BolumNo ?? ""; header["No"] = numbers.FirstOrDefault(n => n.Mode=="standard")?.Preview ?? ""; header["Turu"] = type;
             // Ternary binds right: true only when the user may hide documents and their default is
             // on. Otherwise null if the company uses the actual-hidden structure, else false.
             header["GizliBelge"] = canHidden && options.User.GetValueOrDefault("GizliBelgeOndeger") is true ? true : actual ? null : false;
@@ -103,8 +103,8 @@ internal sealed partial class FixedAssetService
         await Demand(input.Program, input.Id == 0 ? "Ekle" : "Duzenle", ct); CheckScope(input.Scope);
         Dictionary<string,object?> header = ErpFieldValues.Parse(FixedAssetDocumentRules.HeaderFields, input.Header);
         List<Dictionary<string,object?>> lines = [.. input.Lines.Select(row => (Dictionary<string,object?>)ErpFieldValues.Parse(FixedAssetDocumentRules.LineFields, row))];
-        CustomerAccess access = await akdc.CustomersAsync(akdb.AktifKullanici!, akdb.SirketNo, ct, input.Program);
-        using var c = akdb.SirketBaglantisiOlustur(); await c.OpenAsync(ct); FixedAssetStore s = Store(c);
+        CustomerAccess access = await identities.CustomersAsync(menu.AktifKullanici!, menu.SirketNo, ct, input.Program);
+        using var c = menu.SirketBaglantisiOlustur(); await c.OpenAsync(ct); FixedAssetStore s = Store(c);
         // This path has no transaction, so the header is read without lock hints.
         Dictionary<string,object?> stored = input.Id > 0 ? await DocumentHeader(s, input.Id, FixedAssetDocumentRules.Type(input.Program), null, access, ct) : [];
         // Posted fields overwrite stored ones, and fields left out keep their stored values. The
@@ -114,19 +114,19 @@ internal sealed partial class FixedAssetService
         // Restricted users need the customer's non-empty YetkiKodu in their codes, and the
         // customer type must not be among their hidden types.
         if (!access.Unrestricted && ((FixedAssetStore.S(customer, "YetkiKodu") != "" && !access.Codes.Contains(FixedAssetStore.S(customer, "YetkiKodu"))) || access.HiddenTypes.Contains((short)FixedAssetStore.N(customer, "Turu")))) throw new ErpAccessDeniedException();
-        using var system = akdb.SistemBaglantisiOlustur(); await system.OpenAsync(ct);
-        ErpUserCompanyOptions options = await ErpUserCompanyOptionsReader.Read(system, akdb.AktifKullanici!.Id, akdb.AktifSirket!.Id, akdd.CommandTimeoutSeconds, ct);
+        using var system = menu.SistemBaglantisiOlustur(); await system.OpenAsync(ct);
+        ErpUserCompanyOptions options = await ErpUserCompanyOptionsReader.Read(system, menu.AktifKullanici!.Id, menu.AktifSirket!.Id, settings.CommandTimeoutSeconds, ct);
         // Only a posted GizliBelge of true is checked; a hidden flag already stored is not.
-        if (header.TryGetValue("GizliBelge", out object? hidden) && hidden is true && !akdb.AktifKullanici.Admin && options.User.GetValueOrDefault("GizliBelgeKullanimi") is not true) throw new ErpAccessDeniedException();
-        PreferencesSnapshot preferences = await new WebPreferencesStore(akdb, akdd, akde).Read(ct);
-        return new { Id = await s.SaveDocument(input, header, lines, preferences.Values.PurchasePriceVatIncluded, customer, options.Company.GetValueOrDefault("EarsivKullanicisi") is true, access, akdb.AktifKullanici.Id, akdb.AktifKullanici.DisplayName, akdb.BolumNo ?? "", ct) };
+        if (header.TryGetValue("GizliBelge", out object? hidden) && hidden is true && !menu.AktifKullanici.Admin && options.User.GetValueOrDefault("GizliBelgeKullanimi") is not true) throw new ErpAccessDeniedException();
+        PreferencesSnapshot preferences = await new WebPreferencesStore(menu, settings, config).Read(ct);
+        return new { Id = await s.SaveDocument(input, header, lines, preferences.Values.PurchasePriceVatIncluded, customer, options.Company.GetValueOrDefault("EarsivKullanicisi") is true, access, menu.AktifKullanici.Id, menu.AktifKullanici.DisplayName, menu.BolumNo ?? "", ct) };
     }
 
     internal async Task<object> DeleteDocument(FixedAssetDocumentDelete input, CancellationToken ct)
     {
         await Demand(input.Program, "Cikar", ct); CheckScope(input.Scope);
-        using var c = akdb.SirketBaglantisiOlustur(); await c.OpenAsync(ct); FixedAssetStore s = Store(c);
-        await s.DeleteDocument(input, await akdc.CustomersAsync(akdb.AktifKullanici!, akdb.SirketNo, ct, input.Program), akdb.AktifKullanici!.Id, akdb.AktifKullanici.DisplayName, ct);
+        using var c = menu.SirketBaglantisiOlustur(); await c.OpenAsync(ct); FixedAssetStore s = Store(c);
+        await s.DeleteDocument(input, await identities.CustomersAsync(menu.AktifKullanici!, menu.SirketNo, ct, input.Program), menu.AktifKullanici!.Id, menu.AktifKullanici.DisplayName, ct);
         return new { Deleted = true };
     }
 
@@ -141,11 +141,11 @@ internal sealed partial class FixedAssetService
     /// <summary>
     /// Layouts are kept per user and company under the depreciation report key.
     /// </summary>
-    WebPivotLayoutStore LayoutStore(SqlConnection c) => new(c, akdd.CommandTimeoutSeconds, akdb.AktifKullanici!.Id, akdb.AktifSirket!.Id, akdb.AktifKullanici.DisplayName, "fixed-assets:depreciation");
+    WebPivotLayoutStore LayoutStore(SqlConnection c) => new(c, settings.CommandTimeoutSeconds, menu.AktifKullanici!.Id, menu.AktifSirket!.Id, menu.AktifKullanici.DisplayName, "fixed-assets:depreciation");
 
     internal async Task<object> PivotLayouts(CancellationToken ct)
     {
-        await Demand("12-3-3", "Oku", ct); using var c = akdb.SistemBaglantisiOlustur(); await c.OpenAsync(ct);
+        await Demand("12-3-3", "Oku", ct); using var c = menu.SistemBaglantisiOlustur(); await c.OpenAsync(ct);
         // SQL Server error 208 (invalid object name) means the layout table is absent. The list
         // comes back empty with Available false instead of failing.
         try { return new { Layouts = await LayoutStore(c).List(ct), Scope, Available = true }; } catch (SqlException ex) when (ex.Number == 208) { return new { Layouts = Array.Empty<object>(), Scope, Available = false, Message = "Pivot düzenleri için SystemDb 015-WebPivotLayout.sql kurulumu gerekli." }; }
@@ -157,7 +157,7 @@ internal sealed partial class FixedAssetService
         PivotLayoutRules.Validate(input.Layout, PivotFields);
         // The name must be 1–200 non-blank characters, and Id and Revision must not be negative.
         if (string.IsNullOrWhiteSpace(input.Name) || input.Name.Length > 200 || input.Id < 0 || input.Revision < 0) throw new ArgumentException("Rapor düzeni adı veya sürümü geçersiz.");
-        using var c = akdb.SistemBaglantisiOlustur(); await c.OpenAsync(ct);
+        using var c = menu.SistemBaglantisiOlustur(); await c.OpenAsync(ct);
         (int @layout, long revision) = await LayoutStore(c).Save(input, ct);
         return new { Id = @layout, Revision = revision };
     }

@@ -12,8 +12,8 @@ internal sealed partial class FixedAssetService
         CheckScope(input.Scope);
         if (input.Lines == null || input.LineStates != null && input.LineStates.Length != input.Lines.Length)
             throw new ArgumentException("Belge kalem listesi geçersiz.");
-        var pref = await new WebPreferencesStore(akdb, akdd, akde).Read(ct: ct);
-        using var cn = akdb.SirketBaglantisiOlustur();
+        var pref = await new WebPreferencesStore(menu, settings, config).Read(ct: ct);
+        using var cn = menu.SirketBaglantisiOlustur();
         await cn.OpenAsync(ct);
         var store = Store(cn);
         var saved = new List<Dictionary<string, object>>();
@@ -22,7 +22,7 @@ internal sealed partial class FixedAssetService
         // department check below is skipped.
         var headerId = input.Id > 0 ? input.Id : input.CopySource;
         var current = headerId > 0 ? await store.Document(headerId, FixedAssetDocumentRules.Type(input.Program), null, ct) : null;
-        var access = await akdc.CustomersAsync(akdb.AktifKullanici, akdb.SirketNo, ct, input.Program);
+        var access = await identities.CustomersAsync(menu.AktifKullanici, menu.SirketNo, ct, input.Program);
         if (current != null && !access.Unrestricted && !access.Departments.Contains(S(current.Header, "BolumKodu")))
             throw new ErpAccessDeniedException();
         var stateIndex = 0;

@@ -17,7 +17,7 @@ internal sealed partial class FixedAssetService
         // reported as false.
         var d = Definitions; if (Demo) return new { Demo = true, Scope = "demo", Data = Array.Empty<object>(), Columns = d.Columns[form], Permissions = new { Create = false, Edit = false, Approve = false } };
         await Demand(program, "Oku", ct);
-        using var db = akdb.SirketBaglantisiOlustur();
+        using var db = menu.SirketBaglantisiOlustur();
         await ((DbConnection)(object)db).OpenAsync(ct);
         var store = Store(db);
         // These menus always get a year, so the year filter below always applies to them.
@@ -62,6 +62,6 @@ internal sealed partial class FixedAssetService
         // e.g. 1500 × 4 = 6000.
         if (program == "12-2-5" && asset > 0) { var l = rows.LastOrDefault(); totals = new { Cost = l == null ? 0m : FixedAssetStore.D(l, "DemirbasAlim") * FixedAssetStore.D(l, "DemirbasMiktar"), Accumulated = l == null ? 0m : FixedAssetStore.D(l, "BirikmisAmortisman"), Conservation = l == null ? 0m : FixedAssetStore.D(l, "KalanTutar") }; }
         // 12-1-3 edits with the create right, and 12-2-7 approval depends only on the admin flag.
-        return new { Demo = false, Scope, Data = rows, Totals = totals, Columns = d.Columns[program == "12-3-1" ? "FormDemirbaslar" : form], Permissions = new { Create = await Permission(program, "Ekle", ct), Edit = await Permission(program, program == "12-1-3" ? "Ekle" : "Duzenle", ct), Approve = program == "12-2-7" ? akdb.AktifKullanici.Admin : await Permission(program, "Cikar", ct) } };
+        return new { Demo = false, Scope, Data = rows, Totals = totals, Columns = d.Columns[program == "12-3-1" ? "FormDemirbaslar" : form], Permissions = new { Create = await Permission(program, "Ekle", ct), Edit = await Permission(program, program == "12-1-3" ? "Ekle" : "Duzenle", ct), Approve = program == "12-2-7" ? menu.AktifKullanici.Admin : await Permission(program, "Cikar", ct) } };
     }
 }

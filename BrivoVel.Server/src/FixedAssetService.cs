@@ -22,7 +22,7 @@ internal sealed partial class FixedAssetService(
     AccountingVoucherService accounting,
     ErpWorkingDate workingDate)
 {
-    FormMenu akdb => menu; FormMenu database => menu; ErpIdentityService akdc => identities; ErpIdentityService identity => identities; ErpDatabaseSettings akdd => settings; IConfiguration akde => config; IWebHostEnvironment akdf => env; AccountingVoucherService akdg => accounting; ErpWorkingDate akdh => workingDate;
+    FormMenu database => menu; ErpIdentityService identity => identities;
 
     internal async Task<object> Depreciation(FixedAssetPeriod input, bool save, bool undo, CancellationToken ct)
     {
