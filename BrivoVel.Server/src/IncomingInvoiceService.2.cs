@@ -12,7 +12,7 @@ internal sealed partial class IncomingInvoiceService
         await Authorize(ct);
         if (Demo)
             throw new CardRuleException("Örnek ortamda gelen UBL belgesi yok.", StatusCodes.Status404NotFound);
-        await using var c = aknh.SirketBaglantisiOlustur();
+        await using var c = _menu.SirketBaglantisiOlustur();
         await c.OpenAsync(ct);
         var row = await Row(c, null, id, ct);
         var document = IncomingInvoiceUbl.Parse(Bytes(row));
@@ -20,10 +20,10 @@ internal sealed partial class IncomingInvoiceService
             return new { id, version = Version(row), document };
         // "@tax<>''" stops an invoice with no supplier tax ID from matching every customer whose
         // tax number is blank.
-        var customers = await SqlRowReader.Read(c, null, "SELECT CariId id,Kodu code,Adi name,BolumKodu,YetkiKodu,Turu FROM dbo.Cariler WHERE SirketKodu=@company AND (VergiNo=@tax OR TckNo=@tax) AND @tax<>'' AND ISNULL(Aktif,1)=1", aknj.CommandTimeoutSeconds, ct, ("@company", aknh.SirketNo), ("@tax", document.SupplierTaxId));
+        var customers = await SqlRowReader.Read(c, null, "SELECT CariId id,Kodu code,Adi name,BolumKodu,YetkiKodu,Turu FROM dbo.Cariler WHERE SirketKodu=@company AND (VergiNo=@tax OR TckNo=@tax) AND @tax<>'' AND ISNULL(Aktif,1)=1", _settings.CommandTimeoutSeconds, ct, ("@company", _menu.SirketNo), ("@tax", document.SupplierTaxId));
         // Assets use a different permission key from items, so asset imports can return a
         // different set of customers.
-        var access = await akni.CustomersAsync(aknh.AktifKullanici, aknh.SirketNo, ct, assets ? "12-2-1" : "3-2-1");
+        var access = await _identities.CustomersAsync(_menu.AktifKullanici, _menu.SirketNo, ct, assets ? "12-2-1" : "3-2-1");
         // A customer with an empty department or authorization code is visible to every user.
         // Hidden customer types are excluded even when both codes match.
         customers = customers.Where(r => access.Unrestricted || ((string.IsNullOrEmpty(Convert.ToString(r.GetValueOrDefault("BolumKodu"))) || access.Departments.Contains(Convert.ToString(r.GetValueOrDefault("BolumKodu"))!)) && (string.IsNullOrEmpty(Convert.ToString(r.GetValueOrDefault("YetkiKodu"))) || access.Codes.Contains(Convert.ToString(r.GetValueOrDefault("YetkiKodu"))!)) && !access.HiddenTypes.Contains(Convert.ToInt16(r["Turu"] ?? 0)))).ToList();
@@ -36,7 +36,7 @@ internal sealed partial class IncomingInvoiceService
         // for the mapping projection below.
         var rows = await SqlRowReader.Read(c, null, assets
             ? "SELECT e.CariId,e.MusteriUrunKodu,m.*,m.Id AS MalzemeId FROM dbo.EfaturaMalzemeEsleme e JOIN dbo.Demirbaslar m ON m.Id=e.DemirbasId AND m.SirketKodu=e.SirketKodu WHERE e.SirketKodu=@company AND e.Demirbas=1 AND ISNULL(m.Aktif,1)=1"
-            : "SELECT e.CariId,e.MusteriUrunKodu,m.* FROM dbo.EfaturaMalzemeEsleme e JOIN dbo.Malzemeler m ON m.MalzemeId=e.MalzemeId AND m.SirketKodu=e.SirketKodu WHERE e.SirketKodu=@company AND ISNULL(e.Demirbas,0)=0 AND ISNULL(m.Aktif,1)=1", aknj.CommandTimeoutSeconds, ct, ("@company", aknh.SirketNo));
+            : "SELECT e.CariId,e.MusteriUrunKodu,m.* FROM dbo.EfaturaMalzemeEsleme e JOIN dbo.Malzemeler m ON m.MalzemeId=e.MalzemeId AND m.SirketKodu=e.SirketKodu WHERE e.SirketKodu=@company AND ISNULL(e.Demirbas,0)=0 AND ISNULL(m.Aktif,1)=1", _settings.CommandTimeoutSeconds, ct, ("@company", _menu.SirketNo));
         // A mapping is kept only if its customer passed the customer filter and the mapped item's
         // own department and authorization codes, taken from m.*, are allowed for this user.
         rows = rows.Where(r => visibleIds.Contains(Convert.ToInt32(r["CariId"])) && (access.Unrestricted || ((string.IsNullOrEmpty(Convert.ToString(r.GetValueOrDefault("BolumKodu"))) || access.Departments.Contains(Convert.ToString(r.GetValueOrDefault("BolumKodu"))!)) && (string.IsNullOrEmpty(Convert.ToString(r.GetValueOrDefault("YetkiKodu"))) || access.Codes.Contains(Convert.ToString(r.GetValueOrDefault("YetkiKodu"))!))))).ToList();
@@ -58,7 +58,7 @@ internal sealed partial class IncomingInvoiceService
         await Authorize(ct);
         if (Demo)
             throw new CardRuleException("Örnek ortamda UBL dosyası yok.", StatusCodes.Status404NotFound);
-        await using var c = aknh.SirketBaglantisiOlustur();
+        await using var c = _menu.SirketBaglantisiOlustur();
         await c.OpenAsync(ct);
         var row = await Row(c, null, id, ct);
         return IncomingInvoiceUbl.Decode(Bytes(row));
@@ -67,7 +67,7 @@ internal sealed partial class IncomingInvoiceService
     internal async Task<object> SupplierDraft(int id, CancellationToken ct)
     {
         await Authorize(ct);
-        await using var c = aknh.SirketBaglantisiOlustur();
+        await using var c = _menu.SirketBaglantisiOlustur();
         await c.OpenAsync(ct);
         var row = await Row(c, null, id, ct);
         var xml = IncomingInvoiceUbl.Load(Bytes(row));
@@ -117,7 +117,7 @@ internal sealed partial class IncomingInvoiceService
         // also needs archive permission.
         if (input.Action != "read")
             await AuthorizeArchive(ct);
-        await using var c = aknh.SirketBaglantisiOlustur();
+        await using var c = _menu.SirketBaglantisiOlustur();
         await c.OpenAsync(ct);
         // The row is read and version-checked inside a serializable transaction. A concurrent
         // change between the client's read and this write therefore ends in a 409 rather than
@@ -126,7 +126,7 @@ internal sealed partial class IncomingInvoiceService
         var row = await Row(c, t, input.Id, ct);
         if (Version(row) != input.Version)
             throw new CardRuleException("Gelen fatura değişti. Yenileyip tekrar deneyin.", StatusCodes.Status409Conflict);
-        var username = aknh.AktifKullanici.DisplayName + " · Web App";
+        var username = _menu.AktifKullanici.DisplayName + " · Web App";
         var now = DateTime.Now;
         var values = new Dictionary<string, object?>();
         switch (input.Action)
@@ -164,7 +164,7 @@ internal sealed partial class IncomingInvoiceService
                 break;
             case "unassign":
                 // Only the user currently assigned can remove the assignment.
-                if ($"{row.GetValueOrDefault("AtananKullaniciAdi")}" != aknh.AktifKullanici.UserName)
+                if ($"{row.GetValueOrDefault("AtananKullaniciAdi")}" != _menu.AktifKullanici.UserName)
                     throw new ErpAccessDeniedException();
                 values["AtananKullaniciAdi"] = null;
                 values["AtananKullaniciAdiSoyadi"] = null;
@@ -177,16 +177,16 @@ internal sealed partial class IncomingInvoiceService
                 values["AtamaTarihi"] = now;
                 break;
         }
-        await SqlRecordWriter.Write(c, t, "EfaturalarGelen", "Id", input.Id, values, aknj.CommandTimeoutSeconds, ct);
+        await SqlRecordWriter.Write(c, t, "EfaturalarGelen", "Id", input.Id, values, _settings.CommandTimeoutSeconds, ct);
         // The audit entry uses the same transaction, so the state change and its log row commit or
         // roll back together.
-        await using var cmd = new SqlCommand("INSERT dbo.Log(Tarih,Header,Details,KullaniciId,KullaniciAdiSoyadi,ModuleNo,ProgramNo,KayitId,SirketKodu,Ekleme,Degistirme,Silme) VALUES(@now,@header,N'Web App · Gelen e-fatura durum değişikliği',@uid,@user,16,1,@id,@company,0,1,0)", c, t) { CommandTimeout = aknj.CommandTimeoutSeconds };
+        await using var cmd = new SqlCommand("INSERT dbo.Log(Tarih,Header,Details,KullaniciId,KullaniciAdiSoyadi,ModuleNo,ProgramNo,KayitId,SirketKodu,Ekleme,Degistirme,Silme) VALUES(@now,@header,N'Web App · Gelen e-fatura durum değişikliği',@uid,@user,16,1,@id,@company,0,1,0)", c, t) { CommandTimeout = _settings.CommandTimeoutSeconds };
         cmd.Parameters.AddWithValue("@id", input.Id);
         cmd.Parameters.AddWithValue("@now", now);
         cmd.Parameters.AddWithValue("@user", username);
         cmd.Parameters.AddWithValue("@header", "Web App · Gelen e-fatura · " + input.Action);
-        cmd.Parameters.AddWithValue("@uid", aknh.AktifKullanici.Id);
-        cmd.Parameters.AddWithValue("@company", aknh.SirketNo);
+        cmd.Parameters.AddWithValue("@uid", _menu.AktifKullanici.Id);
+        cmd.Parameters.AddWithValue("@company", _menu.SirketNo);
         await cmd.ExecuteNonQueryAsync(ct);
         // Any exception before this point leaves the transaction uncommitted, and disposing it
         // rolls back both writes.

@@ -6,18 +6,18 @@ namespace BrivoVel.Server;
 internal sealed partial class IncomingInvoiceService
 {
     /// <summary>
-    /// When aknl is null, a new bridge is created on every access.
+    /// When _transport is null, a new bridge is created on every access.
     /// </summary>
     private IErpElectronicTransport Transport =>
-        aknl ?? new ErpElectronicBridge(aknk);
+        _transport ?? new ErpElectronicBridge(_configuration);
 
     private async Task<string[]> CompanyIdentifiers(CancellationToken ct)
     {
-        await using var connection = aknh.SistemBaglantisiOlustur();
+        await using var connection = _menu.SistemBaglantisiOlustur();
         await connection.OpenAsync(ct);
         var rows = await SqlRowReader.Read(connection, null,
-            "SELECT VNo,TckNo FROM dbo.Sirketler WHERE ID=@id", aknj.CommandTimeoutSeconds, ct,
-            ("@id", aknh.AktifSirket.Id));
+            "SELECT VNo,TckNo FROM dbo.Sirketler WHERE ID=@id", _settings.CommandTimeoutSeconds, ct,
+            ("@id", _menu.AktifSirket.Id));
         // Throws unless exactly one company row exists.
         var row = rows.Single();
         // Tax number and identity number are trimmed and blanks dropped, leaving zero to two
@@ -38,7 +38,7 @@ internal sealed partial class IncomingInvoiceService
         var provider = await PostboxConnection(ct);
         using var archive = new SqlConnection(provider);
         await archive.OpenAsync(ct);
-        using var select = new SqlCommand("", archive) { CommandTimeout = aknj.CommandTimeoutSeconds };
+        using var select = new SqlCommand("", archive) { CommandTimeout = _settings.CommandTimeoutSeconds };
         // Each identifier gets its own parameter so the IN list stays parameterized.
         for (var i = 0; i < identifiers.Length; i++)
             select.Parameters.AddWithValue("@receiver" + i, identifiers[i]);
@@ -117,7 +117,7 @@ internal sealed partial class IncomingInvoiceService
             input.Ids.Distinct().Count() != input.Ids.Length || input.Format is not ("xml" or "pdf"))
             throw new ArgumentException("Paket için 1–100 farklı fatura ve XML/PDF biçimi seçin.");
 
-        await using var connection = aknh.SirketBaglantisiOlustur();
+        await using var connection = _menu.SirketBaglantisiOlustur();
         await connection.OpenAsync(ct);
         using var output = new MemoryStream();
         long size = 0;
@@ -151,11 +151,11 @@ internal sealed partial class IncomingInvoiceService
 
     private async Task<ElectronicBridgeInput> Provider(CancellationToken ct)
     {
-        await using var connection = aknh.SistemBaglantisiOlustur();
+        await using var connection = _menu.SistemBaglantisiOlustur();
         await connection.OpenAsync(ct);
         var company = (await SqlRowReader.Read(connection, null,
-            "SELECT * FROM dbo.Sirketler WHERE ID=@id", aknj.CommandTimeoutSeconds, ct,
-            ("@id", aknh.AktifSirket.Id))).Single();
+            "SELECT * FROM dbo.Sirketler WHERE ID=@id", _settings.CommandTimeoutSeconds, ct,
+            ("@id", _menu.AktifSirket.Id))).Single();
         return ElectronicProviderConfiguration.Resolve(company, false);
     }
 
@@ -163,7 +163,7 @@ internal sealed partial class IncomingInvoiceService
     {
         await Authorize(ct);
         if (Demo) throw new ArgumentException("Örnek ortamda dosya indirilmez.");
-        await using var connection = aknh.SirketBaglantisiOlustur();
+        await using var connection = _menu.SirketBaglantisiOlustur();
         await connection.OpenAsync(ct);
         var row = await Row(connection, null, input.Id, ct);
         if (!input.Refresh && row.GetValueOrDefault("XmlUbl") is byte[] cachedXml && cachedXml.Length > 0)
@@ -208,7 +208,7 @@ internal sealed partial class IncomingInvoiceService
             // The decoded XML is stored, hence the uncompressed flag.
             await SqlRecordWriter.Write(connection, transaction, "EfaturalarGelen", "Id", input.Id,
                 new Dictionary<string, object?> { ["XmlUbl"] = IncomingInvoiceUbl.Decode(downloaded), ["XmlSikistirilmis"] = false, ["DosylarVar"] = true },
-                aknj.CommandTimeoutSeconds, ct);
+                _settings.CommandTimeoutSeconds, ct);
             await ImportLog(connection, transaction, input.Id, document.Number, ct);
             await transaction.CommitAsync(ct);
             return new { succeeded = true, reused = false };
@@ -245,12 +245,12 @@ internal sealed partial class IncomingInvoiceService
                 if (string.IsNullOrWhiteSpace(uuid) || !seen.Add(uuid)) continue;
                 // A separate short-lived connection is used per header. Invoices already stored
                 // for this company, or with no company code, are skipped.
-                await using (var existingConnection = aknh.SirketBaglantisiOlustur())
+                await using (var existingConnection = _menu.SirketBaglantisiOlustur())
                 {
                     await existingConnection.OpenAsync(ct);
                     var existing = await SqlRowReader.Read(existingConnection, null,
                         "SELECT Id FROM dbo.EfaturalarGelen WHERE (SirketKodu=@company OR SirketKodu IS NULL) AND UUID=@uuid",
-                        aknj.CommandTimeoutSeconds, ct, ("@company", aknh.SirketNo), ("@uuid", uuid));
+                        _settings.CommandTimeoutSeconds, ct, ("@company", _menu.SirketNo), ("@uuid", uuid));
                     if (existing.Count > 0) continue;
                 }
                 try
@@ -278,7 +278,7 @@ internal sealed partial class IncomingInvoiceService
         if (!input.Confirmed || input.OperationId <= 0 || input.Response is not ("KABUL" or "RED") ||
             string.IsNullOrWhiteSpace(input.VerificationNote) || input.VerificationNote.Length is < 5 or > 4000)
             throw new ArgumentException("Doğrulanmış yanıt türünü, entegratör/GİB mutabakat referansını ve onayını girin.");
-        await using var connection = aknh.SirketBaglantisiOlustur();
+        await using var connection = _menu.SirketBaglantisiOlustur();
         await connection.OpenAsync(ct);
         await EnsureResponseStore(connection, ct);
         await using var transaction = (SqlTransaction)await connection.BeginTransactionAsync(
@@ -293,7 +293,7 @@ internal sealed partial class IncomingInvoiceService
             // company and invoice.
             var operation = (await SqlRowReader.Read(connection, transaction,
                 "SELECT * FROM dbo.WebIncomingInvoiceResponse WITH(UPDLOCK,HOLDLOCK) WHERE ID=@operation AND SirketKodu=@company AND GelenFaturaId=@id",
-                aknj.CommandTimeoutSeconds, ct, ("@operation", input.OperationId), ("@company", aknh.SirketNo),
+                _settings.CommandTimeoutSeconds, ct, ("@operation", input.OperationId), ("@company", _menu.SirketNo),
                 ("@id", input.Id))).SingleOrDefault() ??
                 throw new CardRuleException("Bu faturanın yanıt işlemi bulunamadı.", 404);
             var state = Text(operation, "State");
@@ -329,8 +329,8 @@ internal sealed partial class IncomingInvoiceService
                 var work = RestoreDirectResponse(operation, source);
                 var existing = await SqlRowReader.Read(connection, transaction,
                     "SELECT Id,UUID FROM dbo.EfaturaUygulamaYaniti WITH(UPDLOCK,HOLDLOCK) " +
-                    "WHERE SirketKodu=@company AND GelenEfaturaId=@id", aknj.CommandTimeoutSeconds,
-                    ct, ("@company", aknh.SirketNo), ("@id", input.Id));
+                    "WHERE SirketKodu=@company AND GelenEfaturaId=@id", _settings.CommandTimeoutSeconds,
+                    ct, ("@company", _menu.SirketNo), ("@id", input.Id));
                 if (existing.Count > 1 || existing.Any(row => Text(row, "UUID") != work.Uuid))
                     throw new CardRuleException("ERP uygulama yanıtı ilişkisinde çelişki var.", 409);
                 if (existing.Count == 0)
@@ -341,15 +341,15 @@ internal sealed partial class IncomingInvoiceService
                 {
                     ["YanitTuru"] = input.Response, ["YanitAciklamasi"] = Text(operation, "Explanation"),
                     ["TicariFaturaYanitVerildi"] = true
-                }, aknj.CommandTimeoutSeconds, ct);
+                }, _settings.CommandTimeoutSeconds, ct);
             await SqlRecordWriter.Write(connection, transaction, "WebIncomingInvoiceResponse", "ID",
                 input.OperationId, new Dictionary<string, object?>
                 {
                     ["State"] = "Sent", ["VerificationNote"] = input.VerificationNote,
-                    ["VerifiedBy"] = aknh.AktifKullanici.DisplayName + " · Web App",
-                    ["VerificationUserId"] = aknh.AktifKullanici.Id, ["VerifiedAt"] = DateTime.Now,
+                    ["VerifiedBy"] = _menu.AktifKullanici.DisplayName + " · Web App",
+                    ["VerificationUserId"] = _menu.AktifKullanici.Id, ["VerifiedAt"] = DateTime.Now,
                     ["UpdatedAt"] = DateTime.Now
-                }, aknj.CommandTimeoutSeconds, ct);
+                }, _settings.CommandTimeoutSeconds, ct);
             await Audit(connection, transaction, input.Id, "Yanıt sonucu mutabıklaştırıldı",
                 "İşlem: " + input.OperationId + " · Yanıt: " + input.Response, ct);
             await transaction.CommitAsync(ct);

@@ -55,13 +55,13 @@ internal sealed partial class IncomingInvoiceService {
     internal async Task<object> ResponseOperation(int id, CancellationToken ct) {
         await Authorize(ct);
         await AuthorizeArchive(ct);
-        await using var c = aknh.SirketBaglantisiOlustur();
+        await using var c = _menu.SirketBaglantisiOlustur();
         await c.OpenAsync(ct);
         var source = await Row(c, null, id, ct);
         await using var exists = new SqlCommand("SELECT OBJECT_ID('dbo.WebIncomingInvoiceResponse','U')", c);
         // OBJECT_ID returns NULL when the table is absent, which arrives as DBNull.
         if (await exists.ExecuteScalarAsync(ct) is null or DBNull) throw new CardRuleException("Bu faturanın yanıt işlem kaydı yok.", 404);
-        var rows = await SqlRowReader.Read(c, null, "SELECT ID,State,ResponseCode,UpdatedAt FROM dbo.WebIncomingInvoiceResponse WHERE SirketKodu=@company AND GelenFaturaId=@id", aknj.CommandTimeoutSeconds, ct, ("@company", aknh.SirketNo), ("@id", id));
+        var rows = await SqlRowReader.Read(c, null, "SELECT ID,State,ResponseCode,UpdatedAt FROM dbo.WebIncomingInvoiceResponse WHERE SirketKodu=@company AND GelenFaturaId=@id", _settings.CommandTimeoutSeconds, ct, ("@company", _menu.SirketNo), ("@id", id));
         // SingleOrDefault also throws if more than one record exists for the invoice.
         var last = rows.SingleOrDefault() ?? throw new CardRuleException("Bu faturanın yanıt işlem kaydı yok.", 404);
         return new { id, version = Version(source), recordId = last["ID"], state = last["State"], response = last["ResponseCode"], responded = Text(source, "YanitTuru") == Text(last, "ResponseCode") && source.GetValueOrDefault("TicariFaturaYanitVerildi") is true };
@@ -74,7 +74,7 @@ internal sealed partial class IncomingInvoiceService {
         if (Demo || input.Response is not ("KABUL" or "RED") || input.Explanation is null || input.Explanation.Length > 4000 || input.Response == "RED" && string.IsNullOrWhiteSpace(input.Explanation)) throw new ArgumentException("Kabul/ret yanıtı ve açıklamasını kontrol edin.");
         var provider = await Provider(ct);
         DirectResponseWork? direct = null;
-        await using var c = aknh.SirketBaglantisiOlustur();
+        await using var c = _menu.SirketBaglantisiOlustur();
         await c.OpenAsync(ct);
         await EnsureResponseStore(c, ct);
         await using var t = (SqlTransaction)await c.BeginTransactionAsync(IsolationLevel.Serializable, ct);
@@ -85,7 +85,7 @@ internal sealed partial class IncomingInvoiceService {
         if (row.GetValueOrDefault("TicariFaturaYanitVerildi") is true || !string.IsNullOrWhiteSpace(Convert.ToString(row.GetValueOrDefault("YanitTuru")))) throw new CardRuleException("Bu faturaya daha önce yanıt verilmiş.", 409);
         await using (var exists = new SqlCommand("SELECT OBJECT_ID('dbo.WebIncomingInvoiceResponse','U')", c, t)) if (await exists.ExecuteScalarAsync(ct) is null or DBNull) throw new CardRuleException("Güvenli yanıt kuyruğu için 004-WebIncomingInvoiceResponse.sql şirket veritabanına uygulanmalıdır.", 409);
         // Aynı fatura için eşzamanlı ikinci isteği seri mutlak bekletilebilir kilitle dıştalayarak ortak geçmişi görmesini sağla.
-        var previous = await SqlRowReader.Read(c, t, "SELECT ID,State FROM dbo.WebIncomingInvoiceResponse WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@company AND GelenFaturaId=@id", aknj.CommandTimeoutSeconds, ct, ("@company", aknh.SirketNo), ("@id", input.Id));
+        var previous = await SqlRowReader.Read(c, t, "SELECT ID,State FROM dbo.WebIncomingInvoiceResponse WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@company AND GelenFaturaId=@id", _settings.CommandTimeoutSeconds, ct, ("@company", _menu.SirketNo), ("@id", input.Id));
         // Only a Cancelled record may be reused. Pending, Sent or Unknown means a response may
         // already have left, so resending is blocked.
         if (previous.Count > 0 && Convert.ToString(previous[0]["State"]) != "Cancelled") throw new CardRuleException("Bu fatura için yanıt işlemi mevcut: " + previous[0]["State"] + ". Sonucu entegratörden doğrulamadan tekrar gönderilemez.", 409);
@@ -94,7 +94,7 @@ internal sealed partial class IncomingInvoiceService {
         // anything is sent.
         if (provider.Provider is "postbox" or "gib") direct = await PrepareDirectResponse(c, t, row, input, ct);
         // ID 0 inserts a new record. Otherwise the cancelled record is overwritten.
-        var operationId = await SqlRecordWriter.Write(c, t, "WebIncomingInvoiceResponse", "ID", previous.Count == 0 ? 0 : Convert.ToInt32(previous[0]["ID"]), new Dictionary<string, object?> { ["SirketKodu"] = aknh.SirketNo, ["GelenFaturaId"] = input.Id, ["InvoiceUuid"] = uuid, ["ResponseCode"] = input.Response, ["Explanation"] = input.Explanation, ["Provider"] = provider.Provider, ["State"] = "Pending", ["UserId"] = aknh.AktifKullanici.Id, ["UserName"] = aknh.AktifKullanici.DisplayName + " · Web App", ["CreatedAt"] = DateTime.Now, ["UpdatedAt"] = DateTime.Now, ["ResponseNumber"] = direct?.Number, ["ResponseUuid"] = direct?.Uuid, ["EnvelopeUuid"] = direct?.EnvelopeUuid }, aknj.CommandTimeoutSeconds, ct);
+        var operationId = await SqlRecordWriter.Write(c, t, "WebIncomingInvoiceResponse", "ID", previous.Count == 0 ? 0 : Convert.ToInt32(previous[0]["ID"]), new Dictionary<string, object?> { ["SirketKodu"] = _menu.SirketNo, ["GelenFaturaId"] = input.Id, ["InvoiceUuid"] = uuid, ["ResponseCode"] = input.Response, ["Explanation"] = input.Explanation, ["Provider"] = provider.Provider, ["State"] = "Pending", ["UserId"] = _menu.AktifKullanici.Id, ["UserName"] = _menu.AktifKullanici.DisplayName + " · Web App", ["CreatedAt"] = DateTime.Now, ["UpdatedAt"] = DateTime.Now, ["ResponseNumber"] = direct?.Number, ["ResponseUuid"] = direct?.Uuid, ["EnvelopeUuid"] = direct?.EnvelopeUuid }, _settings.CommandTimeoutSeconds, ct);
         await ResponseLog(c, t, input.Id, "Yanıt gönderimi başlatıldı", operationId, ct);
         // Commit before sending, so serializable locks are not held across the network call and
         // the intent survives a crash.
@@ -113,14 +113,14 @@ internal sealed partial class IncomingInvoiceService {
             // The invoice may have changed while sending. Throwing here routes to the recovery
             // block, which leaves the record for verification.
             if (Convert.ToString(row["UUID"]) != uuid || row.GetValueOrDefault("HariciYollaIptalEdildi") is true || (!string.IsNullOrWhiteSpace(Convert.ToString(row.GetValueOrDefault("YanitTuru"))) && Convert.ToString(row.GetValueOrDefault("YanitTuru")) != input.Response)) throw new CardRuleException("Yanıt gönderildi fakat yerel fatura kimliği değişmiş. Gönderilen yanıt ile yerel kayıt arasında mutabakat gerekiyor.", 409);
-            var current = await SqlRowReader.Read(c, t2, "SELECT State FROM dbo.WebIncomingInvoiceResponse WITH(UPDLOCK,HOLDLOCK) WHERE ID=@id AND SirketKodu=@company", aknj.CommandTimeoutSeconds, ct, ("@id", operationId), ("@company", aknh.SirketNo));
+            var current = await SqlRowReader.Read(c, t2, "SELECT State FROM dbo.WebIncomingInvoiceResponse WITH(UPDLOCK,HOLDLOCK) WHERE ID=@id AND SirketKodu=@company", _settings.CommandTimeoutSeconds, ct, ("@id", operationId), ("@company", _menu.SirketNo));
             // If the record is already Sent, succeed only when the invoice already reflects this
             // response.
             if (current.Count == 1 && Convert.ToString(current[0]["State"]) == "Sent") {
                 if (string.Equals(Convert.ToString(row.GetValueOrDefault("YanitTuru")), input.Response, StringComparison.Ordinal) && row.GetValueOrDefault("TicariFaturaYanitVerildi") is true) { await t2.CommitAsync(ct); return new { ok = true, id = operationId }; }
                 throw new CardRuleException("Mutabakat durumu yerel fatura ile uyuşmuyor.", 409);
             }
-            await SqlRecordWriter.Write(c, t2, "EfaturalarGelen", "Id", input.Id, new Dictionary<string, object?> { ["YanitTuru"] = input.Response, ["YanitAciklamasi"] = string.IsNullOrWhiteSpace(input.Explanation) ? "Kabul Edildi." : input.Explanation, ["TicariFaturaYanitVerildi"] = true }, aknj.CommandTimeoutSeconds, ct);
+            await SqlRecordWriter.Write(c, t2, "EfaturalarGelen", "Id", input.Id, new Dictionary<string, object?> { ["YanitTuru"] = input.Response, ["YanitAciklamasi"] = string.IsNullOrWhiteSpace(input.Explanation) ? "Kabul Edildi." : input.Explanation, ["TicariFaturaYanitVerildi"] = true }, _settings.CommandTimeoutSeconds, ct);
             if (direct is not null) await SaveDirectResponse(c, t2, direct, input.Id, ct);
             await ResponseState(c, t2, operationId, "Sent", ct);
             await ResponseLog(c, t2, input.Id, "Yanıt gönderildi", operationId, ct);
@@ -129,7 +129,7 @@ internal sealed partial class IncomingInvoiceService {
         } catch {
             // A fresh connection and CancellationToken.None let the state be recorded even after a
             // cancelled request or a broken connection.
-            await using var recovery = aknh.SirketBaglantisiOlustur();
+            await using var recovery = _menu.SirketBaglantisiOlustur();
             await recovery.OpenAsync(CancellationToken.None);
             await using var t3 = (SqlTransaction)await recovery.BeginTransactionAsync(IsolationLevel.Serializable, CancellationToken.None);
             // Cancelled only for a direct response not yet dispatched. Every other failure,
@@ -140,7 +140,7 @@ internal sealed partial class IncomingInvoiceService {
             throw;
         }
     }
-    private Task<int> ResponseState(SqlConnection c, SqlTransaction t, int id, string state, CancellationToken ct) => SqlRecordWriter.Write(c, t, "WebIncomingInvoiceResponse", "ID", id, new Dictionary<string, object?> { ["State"] = state, ["UpdatedAt"] = DateTime.Now }, aknj.CommandTimeoutSeconds, ct);
+    private Task<int> ResponseState(SqlConnection c, SqlTransaction t, int id, string state, CancellationToken ct) => SqlRecordWriter.Write(c, t, "WebIncomingInvoiceResponse", "ID", id, new Dictionary<string, object?> { ["State"] = state, ["UpdatedAt"] = DateTime.Now }, _settings.CommandTimeoutSeconds, ct);
     /// <summary>
     /// The VerificationNote column marks the current schema. Its absence means the install script
     /// must run.
@@ -152,11 +152,11 @@ internal sealed partial class IncomingInvoiceService {
         await using var t = (SqlTransaction)await c.BeginTransactionAsync(ct);
         // The application lock serializes concurrent installs and is released at commit. A result
         // below zero, such as a timeout after 15000 ms, throws 51020.
-        await using (var command = new SqlCommand("DECLARE @result int; EXEC @result=sys.sp_getapplock @Resource=N'Web App Incoming Response Schema',@LockMode='Exclusive',@LockOwner='Transaction',@LockTimeout=15000;IF @result<0 THROW 51020,'Response schema lock unavailable',1;", c, t) { CommandTimeout = aknj.CommandTimeoutSeconds }) await command.ExecuteNonQueryAsync(ct);
+        await using (var command = new SqlCommand("DECLARE @result int; EXEC @result=sys.sp_getapplock @Resource=N'Web App Incoming Response Schema',@LockMode='Exclusive',@LockOwner='Transaction',@LockTimeout=15000;IF @result<0 THROW 51020,'Response schema lock unavailable',1;", c, t) { CommandTimeout = _settings.CommandTimeoutSeconds }) await command.ExecuteNonQueryAsync(ct);
         // The check ran outside the lock, so a second caller may rerun the script after another
         // finished. The script must tolerate that and must be a single batch, because GO
         // separators are not T-SQL.
-        await using (var command = new SqlCommand(await File.ReadAllTextAsync(script, ct), c, t) { CommandTimeout = aknj.CommandTimeoutSeconds }) await command.ExecuteNonQueryAsync(ct);
+        await using (var command = new SqlCommand(await File.ReadAllTextAsync(script, ct), c, t) { CommandTimeout = _settings.CommandTimeoutSeconds }) await command.ExecuteNonQueryAsync(ct);
         await t.CommitAsync(ct);
     }
     private Task<int> ResponseLog(SqlConnection c, SqlTransaction t, int id, string action, int operation, CancellationToken ct) => Audit(c, t, id, action, "Yanıt işlem ID: " + operation, ct);
@@ -164,7 +164,7 @@ internal sealed partial class IncomingInvoiceService {
     /// ID 0 makes every call insert a new log row. "added" selects between the Ekleme and
     /// Degistirme flags.
     /// </summary>
-    internal Task<int> Audit(SqlConnection c, SqlTransaction t, int id, string action, string detail, CancellationToken ct, bool added = false) => SqlRecordWriter.Write(c, t, "Log", "ID", 0, new Dictionary<string, object?> { ["Tarih"] = DateTime.Now, ["Header"] = "Web App · " + action, ["Details"] = "Web App · " + detail, ["KullaniciId"] = aknh.AktifKullanici.Id, ["KullaniciAdiSoyadi"] = aknh.AktifKullanici.DisplayName + " · Web App", ["ModuleNo"] = 16, ["ProgramNo"] = 1, ["KayitId"] = id, ["SirketKodu"] = aknh.SirketNo, ["Ekleme"] = added, ["Degistirme"] = !added, ["Silme"] = false }, aknj.CommandTimeoutSeconds, ct);
+    internal Task<int> Audit(SqlConnection c, SqlTransaction t, int id, string action, string detail, CancellationToken ct, bool added = false) => SqlRecordWriter.Write(c, t, "Log", "ID", 0, new Dictionary<string, object?> { ["Tarih"] = DateTime.Now, ["Header"] = "Web App · " + action, ["Details"] = "Web App · " + detail, ["KullaniciId"] = _menu.AktifKullanici.Id, ["KullaniciAdiSoyadi"] = _menu.AktifKullanici.DisplayName + " · Web App", ["ModuleNo"] = 16, ["ProgramNo"] = 1, ["KayitId"] = id, ["SirketKodu"] = _menu.SirketNo, ["Ekleme"] = added, ["Degistirme"] = !added, ["Silme"] = false }, _settings.CommandTimeoutSeconds, ct);
 
     /// <summary>
     /// Null or DBNull counts as zero.
@@ -179,5 +179,5 @@ internal sealed partial class IncomingInvoiceService {
     /// when customer is true.
     /// </summary>
     private static bool Allowed(CustomerAccess access, Dictionary<string, object?> row, bool customer = false) => access.Unrestricted || ((Text(row, "BolumKodu") == "" || access.Departments.Contains(Text(row, "BolumKodu"))) && (Text(row, "YetkiKodu") == "" || access.Codes.Contains(Text(row, "YetkiKodu"))) && !(customer && access.HiddenTypes.Contains((short)Amount(row, "Turu"))));
-    internal async Task<IncomingReturnResult> ReturnAnalysis(IncomingReturnInput input, CancellationToken ct) { await Authorize(ct); await using var c = aknh.SirketBaglantisiOlustur(); await c.OpenAsync(ct); return await ReturnAnalysis(c, null, input, ct); }
+    internal async Task<IncomingReturnResult> ReturnAnalysis(IncomingReturnInput input, CancellationToken ct) { await Authorize(ct); await using var c = _menu.SirketBaglantisiOlustur(); await c.OpenAsync(ct); return await ReturnAnalysis(c, null, input, ct); }
 }

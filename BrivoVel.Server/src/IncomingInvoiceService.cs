@@ -15,7 +15,6 @@ internal sealed partial class IncomingInvoiceService
     private Microsoft.Extensions.Configuration.IConfiguration _configuration;
     private IErpElectronicTransport? _transport;
     private IErpUblSigner? _signer;
-    private FormMenu aknh=>_menu;private ErpIdentityService akni=>_identities;private ErpDatabaseSettings aknj=>_settings;private Microsoft.Extensions.Configuration.IConfiguration aknk=>_configuration;private IErpElectronicTransport? aknl=>_transport;private IErpUblSigner? aknm=>_signer;
     private FormMenu Context=>_menu;private FormMenu _context=>_menu;private ErpDatabaseSettings o=>_settings;private ErpDatabaseSettings _options=>_settings;private ErpIdentityService access=>_identities;private FormMenu companyContext=>_menu;private ErpDatabaseSettings settings=>_settings;private FormMenu Menu=>_menu;private ErpDatabaseSettings Settings=>_settings;private ErpIdentityService Identity=>_identities;
     private async Task<ErpIdentity> AssignmentUser(
     int id,
