@@ -10,23 +10,23 @@ internal sealed partial class OrderImportService
  internal async Task<object> FileInvoiceContext(string mode, CancellationToken ct)
  {
   var user = await Demand(mode, "Oku", ct);
-  var access = await andh.CustomersAsync(user, andg.SirketNo, ct, OrderImportRules.Program(mode));
-  await using var conn = andg.SirketBaglantisiOlustur();
+  var access = await identities.CustomersAsync(user, menu.SirketNo, ct, OrderImportRules.Program(mode));
+  await using var conn = menu.SirketBaglantisiOlustur();
   await conn.OpenAsync(ct);
-  await using var sc = andg.SistemBaglantisiOlustur();
+  await using var sc = menu.SistemBaglantisiOlustur();
   await sc.OpenAsync(ct);
-  var rows = await Read(sc, null, "SELECT * FROM dbo.Sirketler WHERE ID=@id", ct, ("@id", andg.AktifSirket.Id));
+  var rows = await Read(sc, null, "SELECT * FROM dbo.Sirketler WHERE ID=@id", ct, ("@id", menu.AktifSirket.Id));
   var c = rows.Single();
   var required = c.GetValueOrDefault("AlislardaProjeKoduZorunlu") is true;
   // A 0 is filtered out. With both flags true the result is [3], and without the requirement it is
   // empty.
   var types = required ? new[] { c.GetValueOrDefault("SatisIadeIslemleriAlimIcındeGorunsun") is true ? 3 : 0, c.GetValueOrDefault("AlimIadeIslemleriSatisIcındeGorunsun") is true ? 0 : 6 }.Where(t => t > 0).ToArray() : [];
-  var departments = await Read(sc, null, "SELECT BolumKodu id,Adi name FROM dbo.Bolumler WHERE SirketKodu=@company ORDER BY BolumKodu", ct, ("@company", andg.SirketNo));
+  var departments = await Read(sc, null, "SELECT BolumKodu id,Adi name FROM dbo.Bolumler WHERE SirketKodu=@company ORDER BY BolumKodu", ct, ("@company", menu.SirketNo));
   var visible = departments.Where(r => access.Unrestricted || access.Departments.Contains(Text(r, "id"))).ToArray();
-  var warehouses = await Read(conn, null, "SELECT ID id,AmbarKodu code,Adi name FROM dbo.MalzemeAmbarlari WHERE SirketKodu=@company ORDER BY AmbarKodu", ct, ("@company", andg.SirketNo));
-  var add = await andh.CustomerPermission(user, "Ekle", ct, OrderImportRules.Program(mode));
-  var update = await andh.CustomerPermission(user, "Duzenle", ct, OrderImportRules.Program(mode));
-  var remove = mode == LantekMode && await andh.CustomerPermission(user, "Cikar", ct, OrderImportRules.Program(mode));
+  var warehouses = await Read(conn, null, "SELECT ID id,AmbarKodu code,Adi name FROM dbo.MalzemeAmbarlari WHERE SirketKodu=@company ORDER BY AmbarKodu", ct, ("@company", menu.SirketNo));
+  var add = await identities.CustomerPermission(user, "Ekle", ct, OrderImportRules.Program(mode));
+  var update = await identities.CustomerPermission(user, "Duzenle", ct, OrderImportRules.Program(mode));
+  var remove = mode == LantekMode && await identities.CustomerPermission(user, "Cikar", ct, OrderImportRules.Program(mode));
   return new
   {
    scope = Scope,
@@ -61,7 +61,7 @@ internal sealed partial class OrderImportService
  {
   await Demand(mode, "Oku", ct);
   CheckFileInvoice(mode, input);
-  await using var conn = andg.SirketBaglantisiOlustur();
+  await using var conn = menu.SirketBaglantisiOlustur();
   await conn.OpenAsync(ct);
   // The transaction is always rolled back, so the preview never persists anything. Serializable
   // isolation with HOLDLOCK in the matching keeps the rows read stable while the plan is built.
@@ -73,7 +73,7 @@ internal sealed partial class OrderImportService
   var ticket = new OrderImportTicket(Scope, mode, FileInvoiceInputHash(input), plan.Stamp, "", DateTime.UtcNow.AddMinutes(30), Guid.NewGuid().ToString("N"));
   return new
   {
-   ticket = andl.CreateProtector("Quantum.FileInvoice.v1").Protect(JsonSerializer.Serialize(ticket, Json)),
+   ticket = protection.CreateProtector("Quantum.FileInvoice.v1").Protect(JsonSerializer.Serialize(ticket, Json)),
    lines = plan.Lines.Select(l =>
    {
     var row = l.Source;
@@ -102,9 +102,9 @@ internal sealed partial class OrderImportService
   // Mappings 1 to 5 match Ozelkod1 to Ozelkod5, while 0 and 6 match the key column.
   var field = mapping is >= 1 and <= 5 ? "Ozelkod" + mapping : key;
   // Ordering by id picks the lowest id when codes repeat.
-  var rows = await Read(c, t, $"SELECT TOP(1) * FROM dbo.[{table}] WITH(HOLDLOCK) WHERE SirketKodu=@company AND [{field}]=@code ORDER BY {(table == "Cariler" ? "CariId" : table == "Malzemeler" ? "MalzemeId" : table == "Plasiyer" ? "PlasiyerId" : "ID")}", ct, ("@company", andg.SirketNo), ("@code", code));
+  var rows = await Read(c, t, $"SELECT TOP(1) * FROM dbo.[{table}] WITH(HOLDLOCK) WHERE SirketKodu=@company AND [{field}]=@code ORDER BY {(table == "Cariler" ? "CariId" : table == "Malzemeler" ? "MalzemeId" : table == "Plasiyer" ? "PlasiyerId" : "ID")}", ct, ("@company", menu.SirketNo), ("@code", code));
   // Mapping 6 retries on Ozelkod1 only when the key gave no row.
-  if (rows.Count == 0 && mapping == 6 && fallback) rows = await Read(c, t, "SELECT TOP(1) * FROM dbo.[" + table + "] WITH(HOLDLOCK) WHERE SirketKodu=@company AND Ozelkod1=@code", ct, ("@company", andg.SirketNo), ("@code", code));
+  if (rows.Count == 0 && mapping == 6 && fallback) rows = await Read(c, t, "SELECT TOP(1) * FROM dbo.[" + table + "] WITH(HOLDLOCK) WHERE SirketKodu=@company AND Ozelkod1=@code", ct, ("@company", menu.SirketNo), ("@code", code));
   return rows.FirstOrDefault();
  }
 }

@@ -13,7 +13,7 @@ internal sealed partial class OrderImportService
     private async Task<FileInvoicePlan> FileInvoicePlanFor(Microsoft.Data.SqlClient.SqlConnection c, Microsoft.Data.SqlClient.SqlTransaction t, string mode, FileInvoiceCommand input, CancellationToken ct)
     {
         var user = await Demand(mode, "Oku", ct);
-        var access = await andh.CustomersAsync(user, andg.SirketNo, ct, OrderImportRules.Program(mode));
+        var access = await identities.CustomersAsync(user, menu.SirketNo, ct, OrderImportRules.Program(mode));
         // A department is always required, and a restricted user must hold rights to it.
         if (string.IsNullOrWhiteSpace(input.Options.Department) || !access.Unrestricted && !access.Departments.Contains(input.Options.Department)) throw new ErpAccessDeniedException();
         var parsed = new List<FileInvoiceRow>(); var diagnostics = new List<string>();
@@ -62,13 +62,13 @@ internal sealed partial class OrderImportService
             var customer = await FileInvoiceMatch(c, t, "Cariler", "Kodu", row.CustomerCode, input.Options.Mapping, true, ct); int branch = 0;
             // When no customer matches, the code is tried as a branch code, and the branch's
             // customer and branch id are used.
-            if (customer is null) { var branches = await Read(c, t, "SELECT TOP(1) * FROM dbo.CariSube WITH(HOLDLOCK) WHERE SirketKodu=@company AND Kodu=@code ORDER BY CariSubeId", ct, ("@company", andg.SirketNo), ("@code", row.CustomerCode)); if (branches.Count > 0) { branch = Int(branches[0], "CariSubeId"); proof.Add(branches[0]); customer = (await Read(c, t, "SELECT * FROM dbo.Cariler WITH(HOLDLOCK) WHERE SirketKodu=@company AND CariId=@id", ct, ("@company", andg.SirketNo), ("@id", Int(branches[0], "CariId")))).SingleOrDefault(); } }
+            if (customer is null) { var branches = await Read(c, t, "SELECT TOP(1) * FROM dbo.CariSube WITH(HOLDLOCK) WHERE SirketKodu=@company AND Kodu=@code ORDER BY CariSubeId", ct, ("@company", menu.SirketNo), ("@code", row.CustomerCode)); if (branches.Count > 0) { branch = Int(branches[0], "CariSubeId"); proof.Add(branches[0]); customer = (await Read(c, t, "SELECT * FROM dbo.Cariler WITH(HOLDLOCK) WHERE SirketKodu=@company AND CariId=@id", ct, ("@company", menu.SirketNo), ("@id", Int(branches[0], "CariId")))).SingleOrDefault(); } }
             if (customer is not null && !Allowed(customer, access, true)) throw new ErpAccessDeniedException();
             var material = await FileInvoiceMatch(c, t, "Malzemeler", "Kodu", row.MaterialCode, input.Options.Mapping, customer is null, ct); if (material is not null && !Allowed(material, access, false)) throw new ErpAccessDeniedException();
             var salesperson = await FileInvoiceMatch(c, t, "Plasiyer", "Kodu", row.SalespersonCode, input.Options.Mapping, true, ct); if (salesperson is not null && !Allowed(salesperson, access, false)) throw new ErpAccessDeniedException();
             // vp matches the warehouse from the row. Other modes use the option warehouse, or the
             // return warehouse when Type is 3.
-            var warehouse = mode == "vp" ? await FileInvoiceMatch(c, t, "MalzemeAmbarlari", "AmbarKodu", row.WarehouseCode, input.Options.Mapping, customer is null, ct) : (await Read(c, t, "SELECT * FROM dbo.MalzemeAmbarlari WITH(HOLDLOCK) WHERE SirketKodu=@company AND ID=@id", ct, ("@company", andg.SirketNo), ("@id", input.Options.Type == 3 ? input.Options.ReturnWarehouseId : input.Options.WarehouseId))).SingleOrDefault();
+            var warehouse = mode == "vp" ? await FileInvoiceMatch(c, t, "MalzemeAmbarlari", "AmbarKodu", row.WarehouseCode, input.Options.Mapping, customer is null, ct) : (await Read(c, t, "SELECT * FROM dbo.MalzemeAmbarlari WITH(HOLDLOCK) WHERE SirketKodu=@company AND ID=@id", ct, ("@company", menu.SirketNo), ("@id", input.Options.Type == 3 ? input.Options.ReturnWarehouseId : input.Options.WarehouseId))).SingleOrDefault();
             // A missing warehouse aborts the whole plan with 409.
             if (warehouse is null) throw new CardRuleException("ERP ambarı bulunamadı: " + row.WarehouseCode, 409);
             var serialLabels = new List<string>(); var lotLabel = ""; var selection = input.Selections?.SingleOrDefault(s => s.Row == row.Row);
@@ -79,9 +79,9 @@ internal sealed partial class OrderImportService
                 // TeknikServisTakipli and a lot needs LotTakibi.
                 if (material is null || (material.GetValueOrDefault("TeknikServisTakipli") is not true && selection.SerialIds is { Length: > 0 }) || (material.GetValueOrDefault("LotTakibi") is not true && selection.Lot is not null)) throw new ArgumentException("Seri/lot seçimi güncel malzemeyle uyuşmuyor.");
                 foreach (var serial in selection.SerialIds ?? [])
-                { var rows = await Read(c, t, "SELECT * FROM dbo.TeknikServisMalzemeler WITH(HOLDLOCK) WHERE Id=@id AND MalzemeId=@material AND SirketKodu=@company", ct, ("@id", serial), ("@material", Int(material, "MalzemeId")), ("@company", andg.SirketNo)); var item = rows.SingleOrDefault() ?? throw new ErpAccessDeniedException(); serialLabels.Add(Text(item, "SeriNo") + " · " + Text(item, "Adi")); proof.Add(item); proof.Add(await new DocumentSerialStore(c, t, andi.CommandTimeoutSeconds, andg.SirketNo).Balance(serial, Text(warehouse, "AmbarKodu"), ct)); }
+                { var rows = await Read(c, t, "SELECT * FROM dbo.TeknikServisMalzemeler WITH(HOLDLOCK) WHERE Id=@id AND MalzemeId=@material AND SirketKodu=@company", ct, ("@id", serial), ("@material", Int(material, "MalzemeId")), ("@company", menu.SirketNo)); var item = rows.SingleOrDefault() ?? throw new ErpAccessDeniedException(); serialLabels.Add(Text(item, "SeriNo") + " · " + Text(item, "Adi")); proof.Add(item); proof.Add(await new DocumentSerialStore(c, t, settings.CommandTimeoutSeconds, menu.SirketNo).Balance(serial, Text(warehouse, "AmbarKodu"), ct)); }
                 // The lot must belong to the same material as the row.
-                if (selection.Lot?.LotId is > 0) { var lot = await LotStore.DocumentCard(c, t, selection.Lot.LotId, andg.SirketNo, andi.CommandTimeoutSeconds, ct); if (lot is null || Int(lot, "MalzemeID") != Int(material!, "MalzemeId")) throw new ErpAccessDeniedException(); lotLabel = Text(lot, "LOTNO"); proof.Add(lot); }
+                if (selection.Lot?.LotId is > 0) { var lot = await LotStore.DocumentCard(c, t, selection.Lot.LotId, menu.SirketNo, settings.CommandTimeoutSeconds, ct); if (lot is null || Int(lot, "MalzemeID") != Int(material!, "MalzemeId")) throw new ErpAccessDeniedException(); lotLabel = Text(lot, "LOTNO"); proof.Add(lot); }
             }
             proof.Add(new { customer, material, salesperson, warehouse });
             // Status precedence is: missing customer without creation, then missing material
@@ -103,7 +103,7 @@ internal sealed partial class OrderImportService
     /// </summary>
     private async Task<Dictionary<string, object?>> FileInvoiceNewCard(Microsoft.Data.SqlClient.SqlConnection c, Microsoft.Data.SqlClient.SqlTransaction t, bool customer, FileInvoiceRow source, ErpIdentity user, CustomerAccess access, CancellationToken ct)
     {
-        var values = new Dictionary<string, object?>(StringComparer.OrdinalIgnoreCase) { ["SirketKodu"] = andg.SirketNo, ["Turu"] = 0, ["Kodu"] = customer ? source.CustomerCode : source.MaterialCode, ["Adi"] = customer ? source.CustomerName : source.MaterialName, ["Aktif"] = true };
+        var values = new Dictionary<string, object?>(StringComparer.OrdinalIgnoreCase) { ["SirketKodu"] = menu.SirketNo, ["Turu"] = 0, ["Kodu"] = customer ? source.CustomerCode : source.MaterialCode, ["Adi"] = customer ? source.CustomerName : source.MaterialName, ["Aktif"] = true };
         // Optional text columns are filled with empty strings.
         if (customer) { foreach (var item in "Adres,AltGrupKodu,CepTel,EfaturaGbEtiketi,EfaturaPkEtiketi,Email,Facebook,Fax,GrupKodu,Il,Ilce,IlceKodu,IlKodu,Latide,Longutude,Not1,Not2,Ozelkod2".Split(',')) values[item] = ""; values["Ilgili"] = "Vp Aktarım  Oto Eklenen"; values["Efatura"] = false; values["DevirId"] = 0; values["KonumLatitude"] = decimal.Zero; values["KonumLongitude"] = decimal.Zero; values["Ozelkod1"] = source.CustomerCode; }
         else { values["Kdv"] = source.Vat; values["AlisKdv"] = source.Vat; values["Brm1"] = source.Unit; values["Brm2"] = ""; values["AltKategorikodu"] = ""; values["Ozelkod1"] = "Vp Excel Aktarım"; for (var i = 1; i <= 3; i++) { foreach (var item in new[] { "BrutKg", "NetKg", "Hacim" }) values["Brm" + i + item] = decimal.Zero; if (i > 1) values["Brm" + i + "Carpan"] = decimal.One; } }
@@ -111,8 +111,8 @@ internal sealed partial class OrderImportService
         // written.
         if (!Allowed(values, access, customer)) throw new ErpAccessDeniedException();
         var table = customer ? "Cariler" : "Malzemeler"; var key = customer ? "CariId" : "MalzemeId";
-        var id = await ErpImportedCardStore.Insert(c, t, table, key, values, andg.SirketNo, user.Id, user.UserName, andi.CommandTimeoutSeconds, ct);
+        var id = await ErpImportedCardStore.Insert(c, t, table, key, values, menu.SirketNo, user.Id, user.UserName, settings.CommandTimeoutSeconds, ct);
         // Single throws if the inserted row cannot be read back for this company.
-        var rows = await Read(c, t, $"SELECT * FROM dbo.[{table}] WHERE [{key}]=@id AND SirketKodu=@company", ct, ("@id", id), ("@company", andg.SirketNo)); return rows.Single();
+        var rows = await Read(c, t, $"SELECT * FROM dbo.[{table}] WHERE [{key}]=@id AND SirketKodu=@company", ct, ("@id", id), ("@company", menu.SirketNo)); return rows.Single();
     }
 }

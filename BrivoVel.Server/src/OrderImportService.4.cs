@@ -181,7 +181,7 @@ internal sealed partial class OrderImportService
             await Demand(mode, "Duzenle", ct);
             if (input.Scope != Scope) throw new ErpAccessDeniedException();
             if (input.Values.Count > 0) await ini.Save(input.Values, ct);
-            andm.LogInformation("Web App | Sipariş aktarım ayarları güncellendi | Mod {Mode} | Kullanıcı {UserId} | Şirket {CompanyId}", mode, user.Id, andg.AktifSirket.Id);
+            logger.LogInformation("Web App | Sipariş aktarım ayarları güncellendi | Mod {Mode} | Kullanıcı {UserId} | Şirket {CompanyId}", mode, user.Id, menu.AktifSirket.Id);
             return new { Version = (await Ini(ct)).Version };
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { throw new CardRuleException("ERP aktarım ayarı güncellenemedi. Ayarları yenileyip kontrol edin.", 409); }

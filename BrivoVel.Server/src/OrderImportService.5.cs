@@ -15,14 +15,14 @@ internal sealed partial class OrderImportService
     internal async Task<object> LantekDepotList(bool hideDelivered, CancellationToken ct, string mode = "lantek-depot")
     {
         var access = await LantekVoucherAccess("Oku", ct, mode);
-        await using var c = andg.SirketBaglantisiOlustur();
+        await using var c = menu.SirketBaglantisiOlustur();
         await c.OpenAsync(ct);
         if (!await LantekReady(c, null, ct)) return new { items = Array.Empty<object>(), setupRequired = true };
         // With @hide=1, layouts mode hides closed layouts and depot mode hides fully delivered
         // ones. A NULL delivered amount always counts as pending.
         var layouts = await Read(c, null,
             "SELECT Id FROM dbo.LantekIsYerlesim WHERE SirketKodu=@company AND (@hide=0 OR (@layouts=1 AND ISNULL(Kapandi,0)=0) OR (@layouts=0 AND (TeslimEdilenSacMiktari IS NULL OR TeslimEdilenSacMiktari<SacMiktari))) ORDER BY Id",
-            ct, ("@company", andg.SirketNo), ("@hide", hideDelivered), ("@layouts", mode == "lantek-layouts"));
+            ct, ("@company", menu.SirketNo), ("@hide", hideDelivered), ("@layouts", mode == "lantek-layouts"));
         var items = new List<object>();
         foreach (var id in layouts)
         {
@@ -38,8 +38,8 @@ internal sealed partial class OrderImportService
                 { "CariAdi", jobs.FirstOrDefault()?.GetValueOrDefault("CariAdi") },
                 { "DepoTeslim", Int(row, "SarfFisId") > 0 ? "Teslim Fişi Düzenlendi." : "Bekliyor" }
             };
-            if (Int(row, "MalzemeId") > 0) values["MalzemeAdi"] = (await Read(c, null, "SELECT Adi FROM dbo.Malzemeler WHERE MalzemeId=@id AND SirketKodu=@company", ct, ("@id", Int(row, "MalzemeId")), ("@company", andg.SirketNo))).Single().GetValueOrDefault("Adi");
-            var lot = Int(row, "LotId") > 0 ? await LotStore.DocumentCard(c, null, Int(row, "LotId"), andg.SirketNo, andi.CommandTimeoutSeconds, ct) : null;
+            if (Int(row, "MalzemeId") > 0) values["MalzemeAdi"] = (await Read(c, null, "SELECT Adi FROM dbo.Malzemeler WHERE MalzemeId=@id AND SirketKodu=@company", ct, ("@id", Int(row, "MalzemeId")), ("@company", menu.SirketNo))).Single().GetValueOrDefault("Adi");
+            var lot = Int(row, "LotId") > 0 ? await LotStore.DocumentCard(c, null, Int(row, "LotId"), menu.SirketNo, settings.CommandTimeoutSeconds, ct) : null;
             values["LotNo"] = lot?.GetValueOrDefault("LOTNO");
             // This drops every key containing Fiyat or Maliyet, matched case-sensitively.
             if (access.Item2["HidePrices"] is true) values = values.Where(p => !p.Key.Contains("Fiyat") && !p.Key.Contains("Maliyet")).ToDictionary(p => p.Key, p => p.Value);
@@ -52,7 +52,7 @@ internal sealed partial class OrderImportService
     internal async Task<object> LantekDepotDetails(int id, CancellationToken ct, string mode = "lantek-depot")
     {
         var access = await LantekVoucherAccess("Oku", ct, mode);
-        await using var c = andg.SirketBaglantisiOlustur();
+        await using var c = menu.SirketBaglantisiOlustur();
         await c.OpenAsync(ct);
         var row = await LantekLayout(c, null, id, access.Demand.Access, ct);
         var jobs = (await LantekJobs(c, null, null, null, null, access.Demand.Access, ct, id)).ToArray();
@@ -66,7 +66,7 @@ internal sealed partial class OrderImportService
         var permission = action == "cancel" ? "Cikar" : "Ekle";
         var access = await LantekVoucherAccess(permission, ct, mode);
         if (input.Scope != Scope || !input.Confirmed) throw new ErpAccessDeniedException();
-        await using var c = andg.SirketBaglantisiOlustur();
+        await using var c = menu.SirketBaglantisiOlustur();
         await c.OpenAsync(ct);
         await using var t = (SqlTransaction)await c.BeginTransactionAsync(System.Data.IsolationLevel.Serializable, ct);
         // Layout and jobs are read after this lock, inside the serializable transaction, so the
@@ -77,7 +77,7 @@ internal sealed partial class OrderImportService
         // The client must send the version it got from the list; any change to the layout or its
         // jobs since then gives 409.
         if (input.Version != Hash(new { Scope, row, jobs })) throw new CardRuleException("Yerleşim veya işleri değişti. Yenileyin.", 409);
-        var store = new MaterialVoucherStore(c, access.Demand, andi.CommandTimeoutSeconds, access.Item2, null);
+        var store = new MaterialVoucherStore(c, access.Demand, settings.CommandTimeoutSeconds, access.Item2, null);
         var voucher = Int(row, "SarfFisId");
         if (action == "cancel")
         {
@@ -96,8 +96,8 @@ internal sealed partial class OrderImportService
         {
             if (voucher > 0) throw new CardRuleException("İlgili yerleşim zaten sarf edilmiş. Depo çıkışı sağlanmış.", 409);
             if (input.LotId <= 0) throw new ArgumentException("Lot seçimi yapılmamış.");
-            var lot = await LotStore.DocumentCard(c, t, input.LotId, andg.SirketNo, andi.CommandTimeoutSeconds, ct) ?? throw new ErpAccessDeniedException();
-            var material = (await Read(c, t, "SELECT * FROM dbo.Malzemeler WITH(HOLDLOCK) WHERE MalzemeId=@id AND SirketKodu=@company", ct, ("@id", Int(lot, "MalzemeID")), ("@company", andg.SirketNo))).SingleOrDefault() ?? throw new ErpAccessDeniedException();
+            var lot = await LotStore.DocumentCard(c, t, input.LotId, menu.SirketNo, settings.CommandTimeoutSeconds, ct) ?? throw new ErpAccessDeniedException();
+            var material = (await Read(c, t, "SELECT * FROM dbo.Malzemeler WITH(HOLDLOCK) WHERE MalzemeId=@id AND SirketKodu=@company", ct, ("@id", Int(lot, "MalzemeID")), ("@company", menu.SirketNo))).SingleOrDefault() ?? throw new ErpAccessDeniedException();
             if (!Allowed(material, access.Demand.Access, false)) throw new ErpAccessDeniedException();
             // A null SacMiktari caps the quantity at 1. Anything above the cap needs
             // ExcessConfirmed.
@@ -106,9 +106,9 @@ internal sealed partial class OrderImportService
             // Only the first job's thickness is compared with the lot height.
             if (Num(jobs[0], "DIS_Thickness") != Num(lot, "Yukseklik") && !input.ThicknessConfirmed) throw new CardRuleException("Lot yüksekliği ve saç kalınlığı farklı. Devam onayı gerekir.", 409);
             // The warehouse with the lowest ID is used.
-            var warehouse = (await Read(c, t, "SELECT TOP(1) ID FROM dbo.MalzemeAmbarlari WITH(HOLDLOCK) WHERE SirketKodu=@company ORDER BY ID", ct, ("@company", andg.SirketNo))).SingleOrDefault() ?? throw new ArgumentException("Depo tanımlı değil.");
-            var department = andg.BolumNo ?? "0";
-            var numbers = await ErpNumbering.Read(c, t, new ErpNumberScope(andg.SirketNo, access.Demand.UserId, department, 1, 25), ct, true);
+            var warehouse = (await Read(c, t, "SELECT TOP(1) ID FROM dbo.MalzemeAmbarlari WITH(HOLDLOCK) WHERE SirketKodu=@company ORDER BY ID", ct, ("@company", menu.SirketNo))).SingleOrDefault() ?? throw new ArgumentException("Depo tanımlı değil.");
+            var department = menu.BolumNo ?? "0";
+            var numbers = await ErpNumbering.Read(c, t, new ErpNumberScope(menu.SirketNo, access.Demand.UserId, department, 1, 25), ct, true);
             // Only a standard template with a non-empty preview number is accepted.
             var number = numbers.FirstOrDefault(n => n.Mode == "standard" && n.Preview != "") ?? throw new CardRuleException("Sarf fişi numara şablonu tanımlı değil.", 409);
             var now = Now;
@@ -118,7 +118,7 @@ internal sealed partial class OrderImportService
             // also kept for the response.
             await store.SaveLinked(edit, t, async linked => { voucher = linked; await Write(c, t, "LantekIsYerlesim", "Id", id, new Dictionary<string, object?> { ["LotId"] = input.LotId, ["SarfFisId"] = linked, ["TeslimEdilenSacMiktari"] = input.Quantity, ["SacTeslimZamani"] = now }, ct); }, ct);
         }
-        await ErpBusinessLog.Write(c, t, andi.CommandTimeoutSeconds, andg.SirketNo, access.Demand.UserId, access.Demand.UserName, 40, 1, id, "Lantek depo · " + action, false, ct, false, null, "Yerleşim " + Text(row, "Jobno"));
+        await ErpBusinessLog.Write(c, t, settings.CommandTimeoutSeconds, menu.SirketNo, access.Demand.UserId, access.Demand.UserName, 40, 1, id, "Lantek depo · " + action, false, ct, false, null, "Yerleşim " + Text(row, "Jobno"));
         // Permission is demanded again just before commit. If it throws, the transaction is
         // disposed uncommitted and everything rolls back.
         await Demand(mode, permission, ct);
@@ -129,8 +129,8 @@ internal sealed partial class OrderImportService
     internal async Task<(byte[] Content, string ContentType)> LantekImage(int id, CancellationToken ct)
     {
         var identity = await Demand(LantekMode, "Oku", ct);
-        var access = await andh.CustomerScopeAsync(identity, andg.SirketNo, ct);
-        await using var c = andg.SirketBaglantisiOlustur();
+        var access = await identities.CustomerScopeAsync(identity, menu.SirketNo, ct);
+        await using var c = menu.SirketBaglantisiOlustur();
         await c.OpenAsync(ct);
         var job = await LantekJob(c, null, id, access, ct);
         var source = Text(job, "ImageYol");
@@ -145,7 +145,7 @@ internal sealed partial class OrderImportService
         {
             try
             {
-                using var client = new HttpClient { Timeout = TimeSpan.FromSeconds(andi.CommandTimeoutSeconds) };
+                using var client = new HttpClient { Timeout = TimeSpan.FromSeconds(settings.CommandTimeoutSeconds) };
                 return (await client.GetByteArrayAsync(uri, ct), type);
             }
             catch (OperationCanceledException) when (!ct.IsCancellationRequested) { throw new CardRuleException("ERP iş resmi okuma süresi doldu.", 409); }
@@ -194,14 +194,14 @@ internal sealed partial class OrderImportService
         var access = await LantekVoucherAccess("Oku", ct, mode);
         // Users with hidden prices are refused outright.
         if (access.Item2["HidePrices"] is true) throw new ErpAccessDeniedException();
-        await using var c = andg.SirketBaglantisiOlustur();
+        await using var c = menu.SirketBaglantisiOlustur();
         await c.OpenAsync(ct);
         // The serializable transaction with HOLDLOCK only gives a consistent read. It is rolled
         // back, so nothing persists.
         await using var t = (SqlTransaction)await c.BeginTransactionAsync(System.Data.IsolationLevel.Serializable, ct);
-        var row = (await Read(c, t, "SELECT * FROM dbo.Malzemeler WITH(HOLDLOCK) WHERE MalzemeId=@id AND SirketKodu=@company", ct, ("@id", material), ("@company", andg.SirketNo))).SingleOrDefault() ?? throw new ErpAccessDeniedException();
+        var row = (await Read(c, t, "SELECT * FROM dbo.Malzemeler WITH(HOLDLOCK) WHERE MalzemeId=@id AND SirketKodu=@company", ct, ("@id", material), ("@company", menu.SirketNo))).SingleOrDefault() ?? throw new ErpAccessDeniedException();
         if (!Allowed(row, access.Demand.Access, false)) throw new ErpAccessDeniedException();
-        var price = await new ErpPricingService(c, andg.SirketNo, andi.CommandTimeoutSeconds).OrderImportComparison(row, access.Item2, Now, t, ct);
+        var price = await new ErpPricingService(c, menu.SirketNo, settings.CommandTimeoutSeconds).OrderImportComparison(row, access.Item2, Now, t, ct);
         await t.RollbackAsync(ct);
         return new { price, unit = Text(row, "Brm1") };
     }

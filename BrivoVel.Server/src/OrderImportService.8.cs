@@ -60,7 +60,7 @@ sealed partial class OrderImportService
         var lines = new List<OrderImportLine>(); List<object> proof = [customer, ini?.Version ?? ""];
         HashSet<int> provedMaterials = [];
         if (mode == "excel3") { var (lineCurrency, bodyCurrency) = await GalreliaCurrencies(c, t, context, customer, options.Date, ct); proof.Add(new { Line = lineCurrency, Body = bodyCurrency }); }
-        PreferencesSnapshot? pricingPreferences = options.ErpPrice ? andn == null ? null : await andn.Read(ct) : null;
+        PreferencesSnapshot? pricingPreferences = options.ErpPrice ? preferences == null ? null : await preferences.Read(ct) : null;
         if (pricingPreferences != null) proof.Add(new { pricingPreferences.Scope, pricingPreferences.Revision, pricingPreferences.Values.SalesPriceVatIncluded });
         foreach (var row in rows)
         {
@@ -81,16 +81,16 @@ sealed partial class OrderImportService
             // Excluded categories apply only in continuous, excel1 and excel4.
             var code = Text(material, "Kodu"); var category = Text(material, "Kategorikodu"); string status = mode is "continuous" or "excel1" or "excel4" && OrderImportRules.Excluded(category, options.ExcludedCategories) ? "Hariç kategori" : "Yeni";
             string branchName = ""; decimal comparisonPrice = default;
-            var pricing = options.ErpPrice && mode != "pano" ? await new ErpPricingService(c, context.Company, andi.CommandTimeoutSeconds, null).OrderImportQuote(material!, customer, context.CompanyOptions, pricingPreferences?.Values.SalesPriceVatIncluded ?? false, options.Date, t, ct) : row.Price;
+            var pricing = options.ErpPrice && mode != "pano" ? await new ErpPricingService(c, context.Company, settings.CommandTimeoutSeconds, null).OrderImportQuote(material!, customer, context.CompanyOptions, pricingPreferences?.Values.SalesPriceVatIncluded ?? false, options.Date, t, ct) : row.Price;
             var price = pricing; var discounts = row.Discounts;
             var payment = options.MaterialPayment ? Text(material, "OdemeKodu") : options.Payment; if (options.MaterialPayment && payment == "") payment = options.Payment;
             // In xml3 and excel3 the payment is "0" when conditions apply, with condition
             // discounts floored at 0. Otherwise it is the numeric payment option: "45" gives "45",
             // and non-numeric text gives "0".
-            if (mode is "xml3" or "excel3") { payment = options.Conditions ? "0" : (int.TryParse(options.Payment, out var due) ? due : 0).ToString(); if (options.Conditions) discounts = (await new ErpOrderConditions(c, context.Company, andi.CommandTimeoutSeconds, t).Read("sales", options.Date, material!, customer, ct)).Select(v => Math.Max(v, 0)).ToArray(); }
+            if (mode is "xml3" or "excel3") { payment = options.Conditions ? "0" : (int.TryParse(options.Payment, out var due) ? due : 0).ToString(); if (options.Conditions) discounts = (await new ErpOrderConditions(c, context.Company, settings.CommandTimeoutSeconds, t).Read("sales", options.Date, material!, customer, ct)).Select(v => Math.Max(v, 0)).ToArray(); }
             // The line counts as saved only if the same material is already on the built document
             // number. For the branch, the lowest id wins among company or blank-company rows.
-            if (mode == "xml3") { var number = $"AktXml3-{row.Order}_{row.SourceDate}_{row.Branch}"; if ((await Read(c, t, "SELECT d.ID,d.MalzemeId FROM dbo.Siparisler s WITH(HOLDLOCK) JOIN dbo.SiparisDetaylari d WITH(HOLDLOCK) ON d.SiparisId=s.SiparisId WHERE s.SirketKodu=@company AND s.Turu=2 AND s.BelgeNo=@number AND d.MalzemeId=@material", ct, ("@company", context.Company), ("@number", number), ("@material", id))).Count > 0) status = "Kayıtlı"; var branchRows = await Read(c, t, "SELECT CariSubeId,Adi,Kodu,Ozelkod1 FROM dbo.CariSube WITH(HOLDLOCK) WHERE CariId=@customer AND (Kodu=@branch OR Ozelkod1=@branch) AND (SirketKodu=@company OR ISNULL(SirketKodu,'')='') ORDER BY CariSubeId", ct, ("@customer", options.CustomerId), ("@branch", row.Branch), ("@company", context.Company)); proof.Add(branchRows); branchName = branchRows.Count > 0 ? Text(branchRows[0], "Adi") : "Şube Tanımlı Değil! : ŞubeNo:" + row.Branch; comparisonPrice = await new ErpPricingService(c, context.Company, andi.CommandTimeoutSeconds, null).OrderImportComparison(material!, context.CompanyOptions, Now, t, ct); }
+            if (mode == "xml3") { var number = $"AktXml3-{row.Order}_{row.SourceDate}_{row.Branch}"; if ((await Read(c, t, "SELECT d.ID,d.MalzemeId FROM dbo.Siparisler s WITH(HOLDLOCK) JOIN dbo.SiparisDetaylari d WITH(HOLDLOCK) ON d.SiparisId=s.SiparisId WHERE s.SirketKodu=@company AND s.Turu=2 AND s.BelgeNo=@number AND d.MalzemeId=@material", ct, ("@company", context.Company), ("@number", number), ("@material", id))).Count > 0) status = "Kayıtlı"; var branchRows = await Read(c, t, "SELECT CariSubeId,Adi,Kodu,Ozelkod1 FROM dbo.CariSube WITH(HOLDLOCK) WHERE CariId=@customer AND (Kodu=@branch OR Ozelkod1=@branch) AND (SirketKodu=@company OR ISNULL(SirketKodu,'')='') ORDER BY CariSubeId", ct, ("@customer", options.CustomerId), ("@branch", row.Branch), ("@company", context.Company)); proof.Add(branchRows); branchName = branchRows.Count > 0 ? Text(branchRows[0], "Adi") : "Şube Tanımlı Değil! : ŞubeNo:" + row.Branch; comparisonPrice = await new ErpPricingService(c, context.Company, settings.CommandTimeoutSeconds, null).OrderImportComparison(material!, context.CompanyOptions, Now, t, ct); }
             // Payment comes from the ini, then the material, then "30". The saved-document check
             // is skipped when writing to the pool.
             if (OrderImportRules.IsExcel(mode) && mode != "excel3") { var due = ini!.Get("SiparisAktarimdiger_ayar", "tanimli_vade" + OrderImportRules.ExcelMode(mode)); payment = due != "" ? due : Text(material, "OdemeKodu"); if (payment == "") payment = "30"; if (!options.Pool && (await Read(c, t, "SELECT SiparisId FROM dbo.Siparisler WITH(HOLDLOCK) WHERE SirketKodu=@company AND Turu=2 AND BelgeNo=@number", ct, ("@company", context.Company), ("@number", row.Order))).Count > 0) status = "Kayıtlı"; }
@@ -110,9 +110,9 @@ sealed partial class OrderImportService
     }
     async Task<(InvoiceCurrency Line, InvoiceCurrency Body)> GalreliaCurrencies(SqlConnection c, SqlTransaction t, OrderWriteContext context, Dictionary<string, object?> customer, DateTime date, CancellationToken ct)
     {
-        var line = await DocumentCurrencyDefaults.Read(c, t, context.Company, context.CompanyOptions, "sales", date, andi.CommandTimeoutSeconds, ct);
+        var line = await DocumentCurrencyDefaults.Read(c, t, context.Company, context.CompanyOptions, "sales", date, settings.CommandTimeoutSeconds, ct);
         var documentCurrencyId = Int(customer, "DovizTuru");
-        var body = documentCurrencyId > 0 ? await DocumentCurrencyDefaults.Read(c, t, context.Company, context.CompanyOptions, "sales", date, andi.CommandTimeoutSeconds, ct, documentCurrencyId) : line;
+        var body = documentCurrencyId > 0 ? await DocumentCurrencyDefaults.Read(c, t, context.Company, context.CompanyOptions, "sales", date, settings.CommandTimeoutSeconds, ct, documentCurrencyId) : line;
         // When the customer has no document currency, the body uses the line currency.
         InvoiceCurrencyRules.Validate(line); InvoiceCurrencyRules.Validate(body); return (line, body);
     }

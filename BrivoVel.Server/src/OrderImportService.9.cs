@@ -9,9 +9,9 @@ sealed partial class OrderImportService
 {
     internal async Task<int> Write(SqlConnection c,SqlTransaction t,string table,string key,int id,Dictionary<string,object?> values,CancellationToken ct)
     {
-        var schema=await SqlRecordSchema.Read(c,t,table,andi.CommandTimeoutSeconds,ct);
+        var schema=await SqlRecordSchema.Read(c,t,table,settings.CommandTimeoutSeconds,ct);
         SqlRecordSchema.Validate(schema,values,id==0);
-        return await SqlRecordWriter.Write(c,t,table,key,id,values,andi.CommandTimeoutSeconds,ct);
+        return await SqlRecordWriter.Write(c,t,table,key,id,values,settings.CommandTimeoutSeconds,ct);
     }
     /// <summary>
     /// With a transaction, header rows are read under UPDLOCK,HOLDLOCK so they stay fixed until
@@ -23,7 +23,7 @@ sealed partial class OrderImportService
 FROM dbo.ExcelSiparisAktarimHavuzKaydi h {(t==null?"":"WITH(UPDLOCK,HOLDLOCK) ")}JOIN dbo.Cariler c ON c.Kodu=h.CariKodu AND c.SirketKodu=@company
 OUTER APPLY(SELECT TOP(1) PlasiyerId FROM dbo.Plasiyer WHERE Kodu=h.StKodu AND SirketKodu=@company ORDER BY PlasiyerId) p
 WHERE (@id IS NULL OR h.Id=@id) AND (@type IS NULL OR h.TurKodu=@type) AND ISNULL(h.Aktarildi,0)=0 AND NOT EXISTS(
-SELECT 1 FROM dbo.Cariler x WHERE x.Kodu=h.CariKodu AND x.SirketKodu<>@company) ORDER BY h.Id",ct,("@company",andg.SirketNo),("@id",id),("@type",type));
+SELECT 1 FROM dbo.Cariler x WHERE x.Kodu=h.CariKodu AND x.SirketKodu<>@company) ORDER BY h.Id",ct,("@company",menu.SirketNo),("@id",id),("@type",type));
     /// <summary>
     /// Lines come back in Id order. The version hash and the chunking into orders both depend on
     /// this order.
@@ -33,8 +33,8 @@ SELECT 1 FROM dbo.Cariler x WHERE x.Kodu=h.CariKodu AND x.SirketKodu<>@company) 
     {
         var user=await Demand("pool","Oku",ct);
         if(type<1||type>6)throw new ArgumentException("Havuz türü 1–6 olmalıdır.");
-        var access=await andh.CustomerScopeAsync(user,andg.SirketNo,ct);
-        await using var c=andg.SirketBaglantisiOlustur();
+        var access=await identities.CustomerScopeAsync(user,menu.SirketNo,ct);
+        await using var c=menu.SirketBaglantisiOlustur();
         await c.OpenAsync(ct);
         var rows=await PoolRows(c,null,null,type,ct);
         var items=new List<object>();
@@ -49,8 +49,8 @@ SELECT 1 FROM dbo.Cariler x WHERE x.Kodu=h.CariKodu AND x.SirketKodu<>@company) 
     internal async Task<object> PoolDetails(int id,CancellationToken ct)
     {
         var user=await Demand("pool","Oku",ct);
-        var access=await andh.CustomerScopeAsync(user,andg.SirketNo,ct);
-        await using var c=andg.SirketBaglantisiOlustur();
+        var access=await identities.CustomerScopeAsync(user,menu.SirketNo,ct);
+        await using var c=menu.SirketBaglantisiOlustur();
         await c.OpenAsync(ct);
         var rows=await PoolRows(c,null,id,null,ct);
         // A missing or filtered-out record gives the same error as a forbidden one.
@@ -66,9 +66,9 @@ SELECT 1 FROM dbo.Cariler x WHERE x.Kodu=h.CariKodu AND x.SirketKodu<>@company) 
         // Requires a non-empty selection, positive unique ids, a version on every item, and a line
         // limit from 1 to 100.
         if(input.Records is not{Length:>0}r||r.Any(item=>item==null||item.Id<=0||item.Version==null)||r.Select(item=>item.Id).Distinct().Count()!=r.Length||input.LineLimit is<1 or>100)throw new ArgumentException("Havuz seçimi veya satır sınırı geçersiz.");
-        var access=await andh.CustomerScopeAsync(user,andg.SirketNo,ct);
-        var context=delete?null:await andk.ImportContext(OrderImportRules.Program("pool"),ct,"Ekle");
-        await using var c=andg.SirketBaglantisiOlustur();
+        var access=await identities.CustomerScopeAsync(user,menu.SirketNo,ct);
+        var context=delete?null:await orders.ImportContext(OrderImportRules.Program("pool"),ct,"Ekle");
+        await using var c=menu.SirketBaglantisiOlustur();
         await c.OpenAsync(ct);
         await using var t=(SqlTransaction)await c.BeginTransactionAsync(System.Data.IsolationLevel.Serializable,ct);
         var receipts=new List<object>();
@@ -85,10 +85,10 @@ SELECT 1 FROM dbo.Cariler x WHERE x.Kodu=h.CariKodu AND x.SirketKodu<>@company) 
             if(Hash(new{scope=Scope,table=row,lines=details})!=selection.Version)throw new CardRuleException("Havuz veya detayları değişti. Yenileyin.",409);
             if(delete){
                 // Detail rows are deleted before their header.
-                await using(var d=new SqlCommand("DELETE dbo.ExcelSiparisAktarimHavuzDetayi WHERE ExcelSiparisAktarimHavuzKaydiId=@id;DELETE dbo.ExcelSiparisAktarimHavuzKaydi WHERE Id=@id",c,t){CommandTimeout=andi.CommandTimeoutSeconds}){d.Parameters.AddWithValue("@id",selection.Id);await d.ExecuteNonQueryAsync(ct);}
+                await using(var d=new SqlCommand("DELETE dbo.ExcelSiparisAktarimHavuzDetayi WHERE ExcelSiparisAktarimHavuzKaydiId=@id;DELETE dbo.ExcelSiparisAktarimHavuzKaydi WHERE Id=@id",c,t){CommandTimeout=settings.CommandTimeoutSeconds}){d.Parameters.AddWithValue("@id",selection.Id);await d.ExecuteNonQueryAsync(ct);}
                 // The logged amount is the sum of the line totals after the five discounts,
                 // excluding VAT.
-                await ErpBusinessLog.Write(c,t,andi.CommandTimeoutSeconds,andg.SirketNo,user.Id,user.UserName,5,2,selection.Id,"Excel sipariş havuzu silindi",false,ct,true,null,ErpBusinessLog.Document(row.GetValueOrDefault("GununTarihi"),row.GetValueOrDefault("SiparisNolari"),"Excel Sipariş Havuzu",details.Sum(d=>OrderImportRules.Amounts(Num(d,"Miktar"),Num(d,"BrmFiyat"),0,Enumerable.Range(1,5).Select(n=>Num(d,$"Isk{n}"))).Total),ErpBusinessLog.RecordName(row.GetValueOrDefault("CariKodu"),row.GetValueOrDefault("CariAdi")),null,null,row.GetValueOrDefault("Aciklama"),"TL (KDV hariç)"),null);
+                await ErpBusinessLog.Write(c,t,settings.CommandTimeoutSeconds,menu.SirketNo,user.Id,user.UserName,5,2,selection.Id,"Excel sipariş havuzu silindi",false,ct,true,null,ErpBusinessLog.Document(row.GetValueOrDefault("GununTarihi"),row.GetValueOrDefault("SiparisNolari"),"Excel Sipariş Havuzu",details.Sum(d=>OrderImportRules.Amounts(Num(d,"Miktar"),Num(d,"BrmFiyat"),0,Enumerable.Range(1,5).Select(n=>Num(d,$"Isk{n}"))).Total),ErpBusinessLog.RecordName(row.GetValueOrDefault("CariKodu"),row.GetValueOrDefault("CariAdi")),null,null,row.GetValueOrDefault("Aciklama"),"TL (KDV hariç)"),null);
                 continue;
             }
             if(Int(row,"PlasiyerId")<=0)throw new CardRuleException("Havuz kaydının Satış Tems(Plasiyer) kodu ERP şirketinde bulunamadı: "+Text(row,"StKodu"),409);
@@ -119,7 +119,7 @@ SELECT 1 FROM dbo.Cariler x WHERE x.Kodu=h.CariKodu AND x.SirketKodu<>@company) 
                 var no=part==chunks.Length-1?baseNumber:$"{baseNumber}-{part}";
                 // The pool record is marked transferred below (Aktarildi, AktarilanNo); no other link to the order is written.
                 var input2=new OrderSaveInput(Guid.NewGuid(),Scope,"sales",number.Preview,date,date,Int(row,"CariId"),department,warehouse,Int(row,"PlasiyerId"),no,"HVZ-"+Text(row,"StKodu"),"",Text(row,"Sube")+" "+Text(row,"SiparisNolari"),"",false,lines.ToArray(),false,number.Mode,number.Id,0,false,null,0,"",0,"",null,0,new(1,1),false,null,null,null,null);
-                receipts.Add(await andk.SaveImported(OrderImportRules.Program("pool"),input2,context,c,t,null,ct));
+                receipts.Add(await orders.SaveImported(OrderImportRules.Program("pool"),input2,context,c,t,null,ct));
             }
             // Once Aktarildi is set, PoolRows no longer returns the record.
             await Write(c,t,"ExcelSiparisAktarimHavuzKaydi","Id",selection.Id,new(){["Aktarildi"]=true,["AktarilanNo"]=baseNumber},ct);
@@ -137,7 +137,7 @@ SELECT 1 FROM dbo.Cariler x WHERE x.Kodu=h.CariKodu AND x.SirketKodu<>@company) 
     async Task<bool> RsMoney(ErpIdentity user,CancellationToken ct)
     {
         if(user.Admin)return true;
-        await using var c=andg.SistemBaglantisiOlustur();
+        await using var c=menu.SistemBaglantisiOlustur();
         await c.OpenAsync(ct);
         var rows=await Read(c,null,"SELECT DigerYetkiFiyatTutarsalAlanlarKapali FROM dbo.Kullanicilar WHERE ID=@id",ct,("@id",user.Id));
         // A null or false flag means amounts are visible.
@@ -151,9 +151,9 @@ SELECT 1 FROM dbo.Cariler x WHERE x.Kodu=h.CariKodu AND x.SirketKodu<>@company) 
     {
         var user=await Demand(RsMode,"Oku",ct);
         if(start.Year<1900||end.Year>=9999||start.Date>end.Date)throw new ArgumentException("Tarih aralığını kontrol edin.");
-        await using var c=andg.SirketBaglantisiOlustur();await c.OpenAsync(ct);
+        await using var c=menu.SirketBaglantisiOlustur();await c.OpenAsync(ct);
         var ready=await RsReady(c,null,ct);
-        var access=await andh.CustomerScopeAsync(user,andg.SirketNo,ct);
+        var access=await identities.CustomerScopeAsync(user,menu.SirketNo,ct);
         object? assignment=user.Admin?await RsAssignmentPreview(c,ready,ct):null;
         // Admins still receive the assignment preview when planning is unavailable.
         if(!ready)return new{rows=Array.Empty<object>(),assignment,planningUnavailable=true};

@@ -17,7 +17,6 @@ internal sealed partial class OrderImportService(FormMenu menu, ErpIdentityServi
     const string LantekMode = "lantek"; const string LantekDepotMode = "lantek-depot"; const string LantekTrackingMode = "lantek-tracking";
     const string RsProductionMode = "rsproduction";
     internal string RsMode { get; set; } = "rs";
-    FormMenu andg => menu; ErpIdentityService andh => identities; ErpDatabaseSettings andi => settings; Microsoft.Extensions.Configuration.IConfiguration andj => configuration; OrderEditorService andk => orders; Microsoft.AspNetCore.DataProtection.IDataProtectionProvider andl => protection; Microsoft.Extensions.Logging.ILogger<OrderImportService> andm => logger; WebPreferencesStore? andn => preferences; ReportLayoutStore? ando => importLayouts; IReportRenderer? andp => importRenderer; ReportDataCatalog? andq => importReportData;
     FormMenu _menu => menu; FormMenu _config => menu; FormMenu auth => menu; ErpIdentityService _cards => identities; ErpIdentityService users => identities; ErpDatabaseSettings _settings => settings; ErpDatabaseSettings business => settings; FormMenu forms => menu; ErpIdentityService identity => identities; ErpIdentityService _identity => identities; ErpDatabaseSettings database => settings; InvoiceEditorService? invoices => importInvoices;
     static readonly JsonSerializerOptions Json = new() { PropertyNamingPolicy = JsonNamingPolicy.CamelCase };
     /// <summary>

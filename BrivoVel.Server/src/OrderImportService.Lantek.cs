@@ -51,7 +51,7 @@ internal sealed partial class OrderImportService
             await Demand(mode, "Duzenle", ct);
             if (input.Scope != Scope) throw new ErpAccessDeniedException();
             if (values.Count > 0) await ini.Save(values, ct);
-            andm.LogInformation("Web App | Lantek mevcut bağlantı tanımı güncellendi | Kullanıcı {UserId} | Şirket {CompanyId}", user.Id, andg.AktifSirket.Id);
+            logger.LogInformation("Web App | Lantek mevcut bağlantı tanımı güncellendi | Kullanıcı {UserId} | Şirket {CompanyId}", user.Id, menu.AktifSirket.Id);
             return new { Version = (await Ini(ct)).Version, Message = values.Count > 0 ? "Mevcut ERP Lantek bağlantı tanımı kaydedildi." : "Lantek bağlantı tanımında değişiklik yok." };
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { throw new CardRuleException("ERP Lantek ayarı güncellenemedi. Tanımı yenileyip kontrol edin.", 409); }
@@ -73,7 +73,7 @@ internal sealed partial class OrderImportService
         if (start.Year < 1900 || end.Year >= 9999 || start.Date > end.Date) throw new ArgumentException("Lantek tarih aralığını kontrol edin.");
         using var connection = LantekConnection.OpenDefinition(ini, LantekLibrary);
         await connection.OpenAsync(ct);
-        return await LantekSourceStore.Read(connection, start, end, andi.CommandTimeoutSeconds, ct);
+        return await LantekSourceStore.Read(connection, start, end, settings.CommandTimeoutSeconds, ct);
     }
 
     internal async Task<object> LantekSync(LantekSyncCommand input, CancellationToken ct)
@@ -91,8 +91,8 @@ internal sealed partial class OrderImportService
     {
         var user = await Demand(LantekMode, "Oku", ct);
         if (input.Scope != Scope) throw new ErpAccessDeniedException();
-        var access = await andh.CustomerScopeAsync(user, andg.SirketNo, ct);
-        using var c = andg.SirketBaglantisiOlustur();
+        var access = await identities.CustomerScopeAsync(user, menu.SirketNo, ct);
+        using var c = menu.SirketBaglantisiOlustur();
         await c.OpenAsync(ct);
         // A serializable transaction plus the lock hints keeps the hashed rows unchanged until
         // commit or rollback.
@@ -103,7 +103,7 @@ internal sealed partial class OrderImportService
         // this company's rows, so such a RecID would otherwise be inserted again as a new job.
         var pending = await Read(c, tx, "SELECT RecID FROM dbo.LantekIsListesi WITH(HOLDLOCK) WHERE ISNULL(SirketKodu,'')=''", ct);
         if (external.Any(e => pending.Any(p => Int(p, "RecID") == Int(e, "RecID")))) throw new CardRuleException("Aktarılacak mevcut Lantek işlerinin şirket atamasını önce tamamlayın.", 409);
-        var current = await Read(c, tx, "SELECT * FROM dbo.LantekIsListesi WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@company ORDER BY Id", ct, ("@company", andg.SirketNo));
+        var current = await Read(c, tx, "SELECT * FROM dbo.LantekIsListesi WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@company ORDER BY Id", ct, ("@company", menu.SirketNo));
         var accessible = (await LantekJobs(c, tx, null, null, null, access, ct, null)).Select(r => Int(r, "Id")).ToHashSet();
         // The preview hash covers scope, settings version, source rows, this company's rows and
         // customer access. A change to any of them between preview and confirm makes the confirmed
@@ -135,7 +135,7 @@ internal sealed partial class OrderImportService
             values["Tarih"] = lastDate > sourceDate ? lastDate! : sourceDate!;
             if (target is null)
             {
-                values["SirketKodu"] = andg.SirketNo;
+                values["SirketKodu"] = menu.SirketNo;
                 foreach (var field in new[] { "MaliyetSarf", "BelgeDetayId", "CariId", "FasonVerilenId", "FaturaId", "SiparisDetayId", "MaliyetMakine", "MaliyetMalzeme", "MalzemeId" }) values[field] = 0;
                 foreach (var field in new[] { "Tamamlandi", "Fason", "IptalEdildi" }) values[field] = false;
                 values["IptalEden"] = "";
@@ -144,7 +144,7 @@ internal sealed partial class OrderImportService
             }
             await Write(c, tx, "LantekIsListesi", "Id", target is null ? 0 : Int(target, "Id"), values, ct);
         }
-        await ErpBusinessLog.Write(c, tx, andi.CommandTimeoutSeconds, andg.SirketNo, user.Id, user.UserName, 40, 1, 0, "Lantek dış kayıt aktarımı", true, ct, details: added + " yeni, " + (external.Count - added) + " güncelleme.");
+        await ErpBusinessLog.Write(c, tx, settings.CommandTimeoutSeconds, menu.SirketNo, user.Id, user.UserName, 40, 1, 0, "Lantek dış kayıt aktarımı", true, ct, details: added + " yeni, " + (external.Count - added) + " güncelleme.");
         // Rights are demanded again after the writes. A right revoked during a long run still
         // leaves the transaction uncommitted.
         if (added > 0) await Demand(LantekMode, "Ekle", ct);
@@ -164,33 +164,33 @@ internal sealed partial class OrderImportService
     private async Task<(MaterialVoucherContext Demand, Dictionary<string, object?> Flags)> LantekVoucherAccess(string permission, CancellationToken ct, string mode = "lantek-depot")
     {
         var user = await Demand(mode, permission, ct);
-        var access = await andh.CustomersAsync(user, andg.SirketNo, ct, OrderImportRules.Program(mode));
-        using var auth = andg.SistemBaglantisiOlustur();
+        var access = await identities.CustomersAsync(user, menu.SirketNo, ct, OrderImportRules.Program(mode));
+        using var auth = menu.SistemBaglantisiOlustur();
         await auth.OpenAsync(ct);
         // Single throws when the user or company row is missing.
         var flags = (await Read(auth, null, "SELECT * FROM dbo.Kullanicilar WHERE ID=@id", ct, ("@id", user.Id))).Single();
-        var company = (await Read(auth, null, "SELECT * FROM dbo.Sirketler WHERE ID=@id", ct, ("@id", andg.AktifSirket.Id))).Single();
-        company["SirketKodu"] = andg.SirketNo; foreach (var key in new[] { "GizliBelgeKullanimi", "GizliBelgeOndeger", "AktifAmbarKodu" }) company[key] = flags.GetValueOrDefault(key);
+        var company = (await Read(auth, null, "SELECT * FROM dbo.Sirketler WHERE ID=@id", ct, ("@id", menu.AktifSirket.Id))).Single();
+        company["SirketKodu"] = menu.SirketNo; foreach (var key in new[] { "GizliBelgeKullanimi", "GizliBelgeOndeger", "AktifAmbarKodu" }) company[key] = flags.GetValueOrDefault(key);
         // Users with hidden prices may only read.
         company["HidePrices"] = !user.Admin && flags.GetValueOrDefault("DigerYetkiFiyatTutarsalAlanlarKapali") is true; if (company["HidePrices"] is true && permission != "Oku") throw new ErpAccessDeniedException();
-        return (new MaterialVoucherContext(andg.SirketNo, andg.AktifSirket.Id, user.Id, user.UserName, user.Admin, access), company);
+        return (new MaterialVoucherContext(menu.SirketNo, menu.AktifSirket.Id, user.Id, user.UserName, user.Admin, access), company);
     }
 
     private async Task<Dictionary<string, object?>> LantekLayout(SqlConnection c, SqlTransaction? t, int id, CustomerAccess access, CancellationToken ct)
     {
         // Lock hints are added only inside a transaction. A missing row or one from another
         // company is reported as access denied.
-        var row = (await Read(c, t, $"SELECT * FROM dbo.LantekIsYerlesim {(t is null ? "" : "WITH(UPDLOCK,HOLDLOCK) ")}WHERE Id=@id AND SirketKodu=@company", ct, ("@id", id), ("@company", andg.SirketNo))).SingleOrDefault() ?? throw new ErpAccessDeniedException();
+        var row = (await Read(c, t, $"SELECT * FROM dbo.LantekIsYerlesim {(t is null ? "" : "WITH(UPDLOCK,HOLDLOCK) ")}WHERE Id=@id AND SirketKodu=@company", ct, ("@id", id), ("@company", menu.SirketNo))).SingleOrDefault() ?? throw new ErpAccessDeniedException();
         foreach (var field in new[] { "MalzemeId", "KesimIscilikHizmetId", "HurdaMalzemeId" })
             if (Int(row, field) > 0)
             {
-                var material = (await Read(c, t, "SELECT * FROM dbo.Malzemeler WITH(HOLDLOCK) WHERE MalzemeId=@id AND SirketKodu=@company", ct, ("@id", Int(row, field)), ("@company", andg.SirketNo))).SingleOrDefault();
+                var material = (await Read(c, t, "SELECT * FROM dbo.Malzemeler WITH(HOLDLOCK) WHERE MalzemeId=@id AND SirketKodu=@company", ct, ("@id", Int(row, field)), ("@company", menu.SirketNo))).SingleOrDefault();
                 if (material is null || !Allowed(material, access, false)) throw new ErpAccessDeniedException();
             }
         if (Int(row, "LotId") > 0)
         {
-            var lot = await LotStore.DocumentCard(c, t, Int(row, "LotId"), andg.SirketNo, andi.CommandTimeoutSeconds, ct) ?? throw new ErpAccessDeniedException();
-            var material = (await Read(c, t, "SELECT * FROM dbo.Malzemeler WITH(HOLDLOCK) WHERE MalzemeId=@id AND SirketKodu=@company", ct, ("@id", Int(lot, "MalzemeID")), ("@company", andg.SirketNo))).SingleOrDefault();
+            var lot = await LotStore.DocumentCard(c, t, Int(row, "LotId"), menu.SirketNo, settings.CommandTimeoutSeconds, ct) ?? throw new ErpAccessDeniedException();
+            var material = (await Read(c, t, "SELECT * FROM dbo.Malzemeler WITH(HOLDLOCK) WHERE MalzemeId=@id AND SirketKodu=@company", ct, ("@id", Int(lot, "MalzemeID")), ("@company", menu.SirketNo))).SingleOrDefault();
             if (material is null || !Allowed(material, access, false)) throw new ErpAccessDeniedException();
         }
         // The layout is refused unless every job linked to it is visible under the user's access.

@@ -13,16 +13,16 @@ internal sealed partial class OrderImportService
         // This length cap applies before the preview is unprotected.
         if(!input.Confirmed||input.Version.Length>20000)throw new ArgumentException("Aktarım için güncel önizleme ve açık onay gerekir.");
         OrderImportTicket t;
-        try{t=JsonSerializer.Deserialize<OrderImportTicket>(andl.CreateProtector("Allevik.OrderImport.v1").Unprotect(input.Version),Json)!;}
+        try{t=JsonSerializer.Deserialize<OrderImportTicket>(protection.CreateProtector("Allevik.OrderImport.v1").Unprotect(input.Version),Json)!;}
         catch(Exception x)when(x is CryptographicException||x is JsonException)
         {throw new CardRuleException("Aktarım önizlemesi geçersiz. Yeniden önizleyin.",409);}
         // The ticket must match scope, mode, the current input hash and still be unexpired;
         // otherwise a fresh preview is required.
         if(t is null||t.Scope!=Scope||t.Mode!=mode||t.Input!=InputHash(input)||t.Expires<DateTime.UtcNow)throw new CardRuleException("Aktarım önizlemesi değişmiş veya süresi dolmuş.",409);
-        OrderWriteContext context=await andk.ImportContext(OrderImportRules.Program(mode),ct,"Ekle");
+        OrderWriteContext context=await orders.ImportContext(OrderImportRules.Program(mode),ct,"Ekle");
         // Company or user rules that changed since the preview invalidate it.
         if(Hash(context)!=t.Context)throw new CardRuleException("Kullanıcı/şirket kuralları değişti. Yeniden önizleyin.",409);
-        using var c=andg.SirketBaglantisiOlustur();await c.OpenAsync(ct);
+        using var c=menu.SirketBaglantisiOlustur();await c.OpenAsync(ct);
         var tx=(SqlTransaction)await c.BeginTransactionAsync(IsolationLevel.Serializable,ct);
         try
         {
@@ -74,7 +74,7 @@ internal sealed partial class OrderImportService
                 // The callback runs after the save in the same transaction. It sets the requested
                 // delivery date for xml3 and excel3, and the approval flags only for xml3 with
                 // Approval. It then logs the token.
-                var receipt=await andk.SaveImported(OrderImportRules.Program(mode),draft,context,c,tx,async(tx,id)=>{if(mode is"xml3"or"excel3"){using var u=new SqlCommand("UPDATE dbo.Siparisler SET IstenilenTeslimTarihi=@delivery"+(mode=="xml3"&&input.Options.Approval?",OnayGerekli=1,Onaylandi=0":"")+" WHERE SiparisId=@id AND SirketKodu=@company",c,tx);u.Parameters.AddWithValue("@id",id);u.Parameters.AddWithValue("@company",context.Company);u.Parameters.AddWithValue("@delivery",input.Options.DeliveryDate);await u.ExecuteNonQueryAsync(ct);}await Audit(c,tx,context,id,"Sipariş aktarımı",token,ct);},ct,true);
+                var receipt=await orders.SaveImported(OrderImportRules.Program(mode),draft,context,c,tx,async(tx,id)=>{if(mode is"xml3"or"excel3"){using var u=new SqlCommand("UPDATE dbo.Siparisler SET IstenilenTeslimTarihi=@delivery"+(mode=="xml3"&&input.Options.Approval?",OnayGerekli=1,Onaylandi=0":"")+" WHERE SiparisId=@id AND SirketKodu=@company",c,tx);u.Parameters.AddWithValue("@id",id);u.Parameters.AddWithValue("@company",context.Company);u.Parameters.AddWithValue("@delivery",input.Options.DeliveryDate);await u.ExecuteNonQueryAsync(ct);}await Audit(c,tx,context,id,"Sipariş aktarımı",token,ct);},ct,true);
                 if(mode=="excel3")receipts.Add(new{receipt.Id,receipt.Number,receipt.Replayed,source=g.DocumentNumber,description=g.Description});else receipts.Add(receipt);
             }
             // The add permission is demanded again just before commit, so the writes are kept only
@@ -85,13 +85,13 @@ internal sealed partial class OrderImportService
         finally{tx.Dispose();}
     }
     internal async Task Lock(SqlConnection c,SqlTransaction t,string resource,CancellationToken ct)
-    {using var lockCommand=new SqlCommand("DECLARE @r int; EXEC @r=sys.sp_getapplock @Resource=@resource,@LockMode='Exclusive',@LockOwner='Transaction',@LockTimeout=15000; SELECT @r;",c,t){CommandTimeout=andi.CommandTimeoutSeconds};
-        lockCommand.Parameters.AddWithValue("@resource","Allevik.OrderImport:"+andg.SirketNo+":"+resource);
+    {using var lockCommand=new SqlCommand("DECLARE @r int; EXEC @r=sys.sp_getapplock @Resource=@resource,@LockMode='Exclusive',@LockOwner='Transaction',@LockTimeout=15000; SELECT @r;",c,t){CommandTimeout=settings.CommandTimeoutSeconds};
+        lockCommand.Parameters.AddWithValue("@resource","Allevik.OrderImport:"+menu.SirketNo+":"+resource);
         object? result=await lockCommand.ExecuteScalarAsync(ct);if(Convert.ToInt32(result)<0)throw new CardRuleException("Aktarım başka bir oturumda işleniyor. Yenileyin.",409);
     }
-    internal Task Audit(SqlConnection c,SqlTransaction t,OrderWriteContext context,int id,string action,string details,CancellationToken ct,bool deleted=false)=>ErpBusinessLog.Write(c,t,andi.CommandTimeoutSeconds,context.Company,context.UserId,context.UserName,5,2,id,action,!deleted,ct,deleted,null,details,null);
-    async Task<string> SalespersonCode(SqlConnection c,SqlTransaction t,int id,CancellationToken ct){var p=await Read(c,t,"SELECT Kodu FROM dbo.Plasiyer WITH(HOLDLOCK) WHERE PlasiyerId=@id AND SirketKodu=@company",ct,("@id",id),("@company",andg.SirketNo));return Text(p.Single(),"Kodu");}
-    async Task<string> SalespersonName(SqlConnection c,SqlTransaction t,int id,CancellationToken ct){var p=await Read(c,t,"SELECT Adi FROM dbo.Plasiyer WITH(HOLDLOCK) WHERE PlasiyerId=@id AND SirketKodu=@company",ct,("@id",id),("@company",andg.SirketNo));return Text(p.Single(),"Adi");}
+    internal Task Audit(SqlConnection c,SqlTransaction t,OrderWriteContext context,int id,string action,string details,CancellationToken ct,bool deleted=false)=>ErpBusinessLog.Write(c,t,settings.CommandTimeoutSeconds,context.Company,context.UserId,context.UserName,5,2,id,action,!deleted,ct,deleted,null,details,null);
+    async Task<string> SalespersonCode(SqlConnection c,SqlTransaction t,int id,CancellationToken ct){var p=await Read(c,t,"SELECT Kodu FROM dbo.Plasiyer WITH(HOLDLOCK) WHERE PlasiyerId=@id AND SirketKodu=@company",ct,("@id",id),("@company",menu.SirketNo));return Text(p.Single(),"Kodu");}
+    async Task<string> SalespersonName(SqlConnection c,SqlTransaction t,int id,CancellationToken ct){var p=await Read(c,t,"SELECT Adi FROM dbo.Plasiyer WITH(HOLDLOCK) WHERE PlasiyerId=@id AND SirketKodu=@company",ct,("@id",id),("@company",menu.SirketNo));return Text(p.Single(),"Adi");}
     static OrderImportRow[] EditedRows(string mode,OrderImportRow[] rows,OrderImportCommand input)
     {var edits=input.Edits??System.Array.Empty<OrderImportEdit>();
  // Edit row numbers must be 1..20000 and unique.
@@ -115,10 +115,10 @@ internal sealed partial class OrderImportService
     }
     internal async Task<object> FileInvoiceReferences(string mode,string target,int materialId,int warehouseId,string? search,CancellationToken ct)
     {if(mode is not("vp"or"pansis")||target is not("serials"or"lots")||materialId<=0||warehouseId<=0||search?.Length>100)throw new ArgumentException("Seri/lot aramasını kontrol edin.");
-        var identity=await Demand(mode,"Oku",ct);var access=await andh.CustomerScopeAsync(identity,andg.SirketNo,ct);using var c=andg.SirketBaglantisiOlustur();await c.OpenAsync(ct);
+        var identity=await Demand(mode,"Oku",ct);var access=await identities.CustomerScopeAsync(identity,menu.SirketNo,ct);using var c=menu.SirketBaglantisiOlustur();await c.OpenAsync(ct);
         // A missing material and a denied one both raise the same access error.
-        var materials=await Read(c,null,"SELECT * FROM dbo.Malzemeler WHERE MalzemeId=@id AND SirketKodu=@company",ct,("@id",materialId),("@company",andg.SirketNo));var material=materials.SingleOrDefault()??throw new ErpAccessDeniedException();if(!Allowed(material,access,false))throw new ErpAccessDeniedException();
-        var wrows=await Read(c,null,"SELECT AmbarKodu FROM dbo.MalzemeAmbarlari WHERE ID=@id AND SirketKodu=@company",ct,("@id",warehouseId),("@company",andg.SirketNo));var w=wrows.SingleOrDefault()??throw new ErpAccessDeniedException();
-        return new{rows=target=="lots"?await new LotStore(c,null,andg.SirketNo,andi.CommandTimeoutSeconds,access).DocumentChoices(materialId,false,search??"",ct):await new DocumentSerialStore(c,null,andi.CommandTimeoutSeconds,andg.SirketNo).Choices(materialId,Text(w,"AmbarKodu"),search??"",ct)};
+        var materials=await Read(c,null,"SELECT * FROM dbo.Malzemeler WHERE MalzemeId=@id AND SirketKodu=@company",ct,("@id",materialId),("@company",menu.SirketNo));var material=materials.SingleOrDefault()??throw new ErpAccessDeniedException();if(!Allowed(material,access,false))throw new ErpAccessDeniedException();
+        var wrows=await Read(c,null,"SELECT AmbarKodu FROM dbo.MalzemeAmbarlari WHERE ID=@id AND SirketKodu=@company",ct,("@id",warehouseId),("@company",menu.SirketNo));var w=wrows.SingleOrDefault()??throw new ErpAccessDeniedException();
+        return new{rows=target=="lots"?await new LotStore(c,null,menu.SirketNo,settings.CommandTimeoutSeconds,access).DocumentChoices(materialId,false,search??"",ct):await new DocumentSerialStore(c,null,settings.CommandTimeoutSeconds,menu.SirketNo).Choices(materialId,Text(w,"AmbarKodu"),search??"",ct)};
     }
 }
