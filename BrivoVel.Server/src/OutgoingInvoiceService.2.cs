@@ -33,9 +33,9 @@ internal sealed partial class OutgoingInvoiceService
         {
             case "gib":
             case "postbox":
-            using(var connection=anny.SirketBaglantisiOlustur())
+            using(var connection=menu.SirketBaglantisiOlustur())
             {
-                await connection.OpenAsync(ct); var receivers=await SqlRowReader.Read(connection,null,"SELECT Etiket,Tip FROM dbo.GibdeKayitliKullanicilar WHERE VknoTckNO=@tax",anoa.CommandTimeoutSeconds,ct,("@tax",TaxId(work)));
+                await connection.OpenAsync(ct); var receivers=await SqlRowReader.Read(connection,null,"SELECT Etiket,Tip FROM dbo.GibdeKayitliKullanicilar WHERE VknoTckNO=@tax",settings.CommandTimeoutSeconds,ct,("@tax",TaxId(work)));
                 // && binds tighter than ||. An archive document fails if the tax number has any
                 // registered row. Any other kind fails unless some row has Etiket equal to
                 // Receiver and Tip "PK".
@@ -66,7 +66,7 @@ internal sealed partial class OutgoingInvoiceService
     {
         // UPDLOCK,HOLDLOCK keeps the UUID key locked until the transaction ends, so two saves of
         // one UUID cannot both see no row and both insert.
-        var existing=await SqlRowReader.Read(c,t,"SELECT Id FROM dbo.Efaturalar WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@company AND UUID=@uuid",anoa.CommandTimeoutSeconds,ct,("@company",anny.SirketNo),("@uuid",work.Uuid));
+        var existing=await SqlRowReader.Read(c,t,"SELECT Id FROM dbo.Efaturalar WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@company AND UUID=@uuid",settings.CommandTimeoutSeconds,ct,("@company",menu.SirketNo),("@uuid",work.Uuid));
         if (existing.Count>1)
         {
             throw new CardRuleException("ETTN birden çok ERP e-belgesinde kullanılıyor.",409);
@@ -75,7 +75,7 @@ internal sealed partial class OutgoingInvoiceService
         // TaxInclusiveAmount is Total plus Withholding, e.g. 1000 + 200 = 1200, while
         // PayableAmount stays 1000. NetTutarYerel falls back to Brut when Net is absent. XmlUbl
         // holds the signed bytes when present, otherwise the unsigned XML.
-        var values=new Dictionary<string,object?>{["SirketKodu"]=anny.SirketNo,["FaturaNo"]=work.Number,["UUID"]=work.Uuid,["ProfileID"]=work.Scenario,["Earsiv"]=work.Kind=="archive",["DemirbasBelgeId"]=work.Asset?work.Id:null,["AliciVkno"]=TaxId(work),["AliciUnvani"]=S(work.Customer,"Adi"),["destinationUrn"]=work.Receiver,["IssueDate"]=work.Header["Tarih"],["InvoiceTypeCode"]=document.Type,["TaxInclusiveAmount"]=document.Total+document.Withholding,["PayableAmount"]=document.Total,["TaxExclusiveAmount"]=document.Net,["NetTutarYerel"]=work.Header.GetValueOrDefault("Net")??work.Header.GetValueOrDefault("Brut"),["KdvTutarYerel"]=work.Header.GetValueOrDefault("Kdv"),["GenlTutarYerel"]=work.Header.GetValueOrDefault("GenelToplam"),["XmlUbl"]=signed??work.Xml,["XmlSikistirilmis"]=false,["DosylarVar"]=true,["GibeGonderildi"]=sent,["HataAldi"]=false,["Imzalandi"]=signed!=null,["Silindi"]=false};
+        var values=new Dictionary<string,object?>{["SirketKodu"]=menu.SirketNo,["FaturaNo"]=work.Number,["UUID"]=work.Uuid,["ProfileID"]=work.Scenario,["Earsiv"]=work.Kind=="archive",["DemirbasBelgeId"]=work.Asset?work.Id:null,["AliciVkno"]=TaxId(work),["AliciUnvani"]=S(work.Customer,"Adi"),["destinationUrn"]=work.Receiver,["IssueDate"]=work.Header["Tarih"],["InvoiceTypeCode"]=document.Type,["TaxInclusiveAmount"]=document.Total+document.Withholding,["PayableAmount"]=document.Total,["TaxExclusiveAmount"]=document.Net,["NetTutarYerel"]=work.Header.GetValueOrDefault("Net")??work.Header.GetValueOrDefault("Brut"),["KdvTutarYerel"]=work.Header.GetValueOrDefault("Kdv"),["GenlTutarYerel"]=work.Header.GetValueOrDefault("GenelToplam"),["XmlUbl"]=signed??work.Xml,["XmlSikistirilmis"]=false,["DosylarVar"]=true,["GibeGonderildi"]=sent,["HataAldi"]=false,["Imzalandi"]=signed!=null,["Silindi"]=false};
         if (existing.Count==0)
         {
             // Set only on insert, so re-saving keeps the original creation time.
@@ -87,11 +87,11 @@ internal sealed partial class OutgoingInvoiceService
             values["ImzalamaZamani"]=DateTime.Now;
         }
         // Passes 0 when no row exists, otherwise the single existing Id.
-        return await SqlRecordWriter.Write(c,t,"Efaturalar","Id",existing.Count==0?0:N(existing[0],"Id"),values,anoa.CommandTimeoutSeconds,ct);
+        return await SqlRecordWriter.Write(c,t,"Efaturalar","Id",existing.Count==0?0:N(existing[0],"Id"),values,settings.CommandTimeoutSeconds,ct);
     }
-    private Task<int> CompleteHeader(SqlConnection c,SqlTransaction t,Work work,bool sent,CancellationToken ct)=>SqlRecordWriter.Write(c,t,work.Asset?"DemirbasBelgeleri":"Belgeler","BelgeId",work.Id,new Dictionary<string,object?>{["GibeGonderildi"]=sent,["EfaturaDurumYazi"]=sent?"Gönderildi":"Gönderilmedi",["DuzeltenKullaniciId"]=anny.AktifKullanici.Id,["DuzeltenKullaniciAdiSoyadi"]=Actor,["DuzeltmeZamani"]=DateTime.Now},anoa.CommandTimeoutSeconds,ct);
-    private Task<int> OutgoingAudit(SqlConnection c,SqlTransaction t,int id,string action,int operation,CancellationToken ct)=>SqlRecordWriter.Write(c,t,"Log","ID",0,new Dictionary<string,object?>{["Tarih"]=DateTime.Now,["Header"]=$"Web App · {action}",["Details"]=$"Web App · E-belge işlem ID: {operation}",["KullaniciId"]=anny.AktifKullanici.Id,["KullaniciAdiSoyadi"]=Actor,["ModuleNo"]=16,["ProgramNo"]=3,["KayitId"]=id,["SirketKodu"]=anny.SirketNo,["Degistirme"]=true,["Ekleme"]=false,["Silme"]=false},anoa.CommandTimeoutSeconds,ct);
-    private Task<List<Dictionary<string,object?>>> Operations(SqlConnection c,SqlTransaction? t,string kind,int id,bool asset,CancellationToken ct)=>SqlRowReader.Read(c,t,"SELECT * FROM dbo.WebOutgoingInvoice WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@company AND BelgeId=@id AND Demirbas=@asset AND Earsiv=@archive",anoa.CommandTimeoutSeconds,ct,("@company",anny.SirketNo),("@id",id),("@asset",asset),("@archive",kind=="archive"));
+    private Task<int> CompleteHeader(SqlConnection c,SqlTransaction t,Work work,bool sent,CancellationToken ct)=>SqlRecordWriter.Write(c,t,work.Asset?"DemirbasBelgeleri":"Belgeler","BelgeId",work.Id,new Dictionary<string,object?>{["GibeGonderildi"]=sent,["EfaturaDurumYazi"]=sent?"Gönderildi":"Gönderilmedi",["DuzeltenKullaniciId"]=menu.AktifKullanici.Id,["DuzeltenKullaniciAdiSoyadi"]=Actor,["DuzeltmeZamani"]=DateTime.Now},settings.CommandTimeoutSeconds,ct);
+    private Task<int> OutgoingAudit(SqlConnection c,SqlTransaction t,int id,string action,int operation,CancellationToken ct)=>SqlRecordWriter.Write(c,t,"Log","ID",0,new Dictionary<string,object?>{["Tarih"]=DateTime.Now,["Header"]=$"Web App · {action}",["Details"]=$"Web App · E-belge işlem ID: {operation}",["KullaniciId"]=menu.AktifKullanici.Id,["KullaniciAdiSoyadi"]=Actor,["ModuleNo"]=16,["ProgramNo"]=3,["KayitId"]=id,["SirketKodu"]=menu.SirketNo,["Degistirme"]=true,["Ekleme"]=false,["Silme"]=false},settings.CommandTimeoutSeconds,ct);
+    private Task<List<Dictionary<string,object?>>> Operations(SqlConnection c,SqlTransaction? t,string kind,int id,bool asset,CancellationToken ct)=>SqlRowReader.Read(c,t,"SELECT * FROM dbo.WebOutgoingInvoice WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@company AND BelgeId=@id AND Demirbas=@asset AND Earsiv=@archive",settings.CommandTimeoutSeconds,ct,("@company",menu.SirketNo),("@id",id),("@asset",asset),("@archive",kind=="archive"));
     private async Task<Dictionary<string,object?>?> Operation(SqlConnection c,SqlTransaction t,string kind,int id,bool asset,CancellationToken ct)
     {
         var rows=await Operations(c,t,kind,id,asset,ct);
@@ -125,8 +125,8 @@ internal sealed partial class OutgoingInvoiceService
     }
     private async Task DeliverPostbox(string uuid,byte[] bytes,string hash,CancellationToken ct,Dictionary<string,object?> company,Action dispatched)
     {
-        var connection=await ErpPostboxConnection.Read(anny,annz,anoa,ct,S(company,"SirketKodu"),N(company,"ID"),company);
-        await ErpPostboxStore.Deliver(connection,uuid,bytes,hash,dispatched,anoa.CommandTimeoutSeconds,ct);
+        var connection=await ErpPostboxConnection.Read(menu,identities,settings,ct,S(company,"SirketKodu"),N(company,"ID"),company);
+        await ErpPostboxStore.Deliver(connection,uuid,bytes,hash,dispatched,settings.CommandTimeoutSeconds,ct);
     }
     internal async Task<object> OpenDesigner(string kind,OutgoingDesignerOpenInput input,WebReportDesignerHost host,CancellationToken ct)
     {
@@ -141,7 +141,7 @@ internal sealed partial class OutgoingInvoiceService
         {
             snapshot=(await Prepare(kind,input.Document,ct,true)).Snapshot;
         }
-        var session=await host.Create(anny.AktifKullanici.Id,anny.AktifSirket.Id,anny.SirketNo,kind,LayoutVersion(layout),layout,snapshot,ct);
+        var session=await host.Create(menu.AktifKullanici.Id,menu.AktifSirket.Id,menu.SirketNo,kind,LayoutVersion(layout),layout,snapshot,ct);
         return new{sessionId=session.Id,url="/api/report-designer/"+session.Id+"/Default.aspx",expiresAt=session.ExpiresAt};
     }
     internal async Task<WebReportDesignSession> DesignerScope(Guid id,WebReportDesignerHost host,CancellationToken ct)
@@ -150,7 +150,7 @@ internal sealed partial class OutgoingInvoiceService
         await Authorize(session.Kind,ct);
         // A session is usable only by the user and company, by both id and number, that created
         // it.
-        if (Demo || session.UserId!=anny.AktifKullanici.Id || session.CompanyId!=anny.AktifSirket.Id || session.Company!=anny.SirketNo)
+        if (Demo || session.UserId!=menu.AktifKullanici.Id || session.CompanyId!=menu.AktifSirket.Id || session.Company!=menu.SirketNo)
         {
             throw new ErpAccessDeniedException();
         }
@@ -222,7 +222,7 @@ internal sealed partial class OutgoingInvoiceService
     }
     private async Task<byte[]> DefaultMatbuLayout(CancellationToken ct)
     {
-        var legacy=Path.GetDirectoryName(anob["Erp:LegacyExecutablePath"]??@"D:\Belgeler\Visual Studio 2017\Projects\Quantum Erp\Quantum Erp\bin\Debug\Quantum Erp.exe")!;
+        var legacy=Path.GetDirectoryName(configuration["Erp:LegacyExecutablePath"]??@"D:\Belgeler\Visual Studio 2017\Projects\Quantum Erp\Quantum Erp\bin\Debug\Quantum Erp.exe")!;
         var path=Path.Combine(legacy,"Dizayn","EarsivFatura.repx");
         if (!File.Exists(path))
         {
@@ -315,7 +315,7 @@ internal sealed partial class OutgoingInvoiceService
         {
             throw new ErpAccessDeniedException();
         }
-        using var c=anny.SirketBaglantisiOlustur();
+        using var c=menu.SirketBaglantisiOlustur();
         await c.OpenAsync(ct);
         // This must run before BeginTransaction below, because EnsureOutgoingStore opens its own
         // transaction on the same connection.
@@ -323,7 +323,7 @@ internal sealed partial class OutgoingInvoiceService
         // Serializable isolation plus UPDLOCK,HOLDLOCK locks the company's layout row, or its
         // absence, until commit. A concurrent save waits here and then fails the version check.
         using var t=(SqlTransaction)await c.BeginTransactionAsync(IsolationLevel.Serializable,ct);
-        var rows=await SqlRowReader.Read(c,t,"SELECT LayoutXml FROM dbo.WebOutgoingPrintLayout WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@company",anoa.CommandTimeoutSeconds,ct,("@company",anny.SirketNo));
+        var rows=await SqlRowReader.Read(c,t,"SELECT LayoutXml FROM dbo.WebOutgoingPrintLayout WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@company",settings.CommandTimeoutSeconds,ct,("@company",menu.SirketNo));
         // With no stored row, the version is compared against the hash of the default file. A save
         // must then start from a session that loaded that default.
         var original=rows.Count==1 ? (byte[])rows[0]["LayoutXml"]! : await DefaultMatbuLayout(ct);
@@ -334,7 +334,7 @@ internal sealed partial class OutgoingInvoiceService
         var bytes=transform(original);
         // Upsert: update the company's row, and insert only when no row was updated.
         using var command=new SqlCommand("UPDATE dbo.WebOutgoingPrintLayout SET LayoutXml=@xml,UserId=@user,UserName=@name,UpdatedAt=@now WHERE SirketKodu=@company;IF @@ROWCOUNT=0 INSERT dbo.WebOutgoingPrintLayout(SirketKodu,LayoutXml,UserId,UserName,UpdatedAt) VALUES(@company,@xml,@user,@name,@now)",c,t);
-        command.Parameters.AddWithValue("@xml",bytes);command.Parameters.AddWithValue("@user",anny.AktifKullanici.Id);command.Parameters.AddWithValue("@name",Actor);command.Parameters.AddWithValue("@now",DateTime.Now);command.Parameters.AddWithValue("@company",anny.SirketNo);
+        command.Parameters.AddWithValue("@xml",bytes);command.Parameters.AddWithValue("@user",menu.AktifKullanici.Id);command.Parameters.AddWithValue("@name",Actor);command.Parameters.AddWithValue("@now",DateTime.Now);command.Parameters.AddWithValue("@company",menu.SirketNo);
         await command.ExecuteNonQueryAsync(ct);
         await OutgoingAudit(c,t,0,"Matbu e-belge tasarımı güncellendi",0,ct);await t.CommitAsync(ct);return new{saved=true,version=LayoutVersion(bytes)};
     }

@@ -17,8 +17,8 @@ internal sealed partial class OutgoingInvoiceService
         _ = await Authorize(kind, ct);
         // Accepts 5 bytes to 20,000,000 bytes; 5 is the length of the "%PDF-" header.
         if (bytes.Length is < 5 or > 20_000_000 || !bytes.AsSpan().StartsWith("%PDF-"u8)) throw new ArgumentException("En fazla 20 MB geçerli PDF seçin.");
-        using SqlConnection c = anny.SirketBaglantisiOlustur(); await c.OpenAsync(ct);
-        SqlConnectionStringBuilder company = new(anoa.SystemConnectionString);
+        using SqlConnection c = menu.SirketBaglantisiOlustur(); await c.OpenAsync(ct);
+        SqlConnectionStringBuilder company = new(settings.SystemConnectionString);
         // The update below names the system database in a three-part name on the company
         // connection, so both databases must be on the same SQL server.
         if (!new SqlConnectionStringBuilder(c.ConnectionString).DataSource.Equals(company.DataSource, StringComparison.OrdinalIgnoreCase)) throw new CardRuleException("Şirket eki için SistemDB ve şirket veritabanı aynı SQL sunucusunda olmalıdır.", 409);
@@ -26,7 +26,7 @@ internal sealed partial class OutgoingInvoiceService
         string database = "[" + company.InitialCatalog.Replace("]", "]]") + "]";
         using SqlTransaction t = (SqlTransaction)await c.BeginTransactionAsync(IsolationLevel.Serializable, ct);
         using SqlCommand q = new("UPDATE " + database + ".dbo.Sirketler SET EfaturaEkiDokumanPdf=@data WHERE ID=@id", c, t);
-        q.Parameters.AddWithValue("@data", bytes); q.Parameters.AddWithValue("@id", anny.AktifSirket.Id);
+        q.Parameters.AddWithValue("@data", bytes); q.Parameters.AddWithValue("@id", menu.AktifSirket.Id);
         // Anything other than exactly one updated row counts as no access to the active company.
         if (await q.ExecuteNonQueryAsync(ct) != 1) throw new ErpAccessDeniedException();
         // The audit row shares the transaction, so it commits only with the update.
@@ -38,7 +38,7 @@ internal sealed partial class OutgoingInvoiceService
     static int N(IReadOnlyDictionary<string, object> row, string field) => Convert.ToInt32(row.GetValueOrDefault(field) ?? 0);
     static bool B(IReadOnlyDictionary<string, object> row, string field) => row.GetValueOrDefault(field) is true;
 
-    private IOutgoingUblBuilder Builder => anoc ?? new ErpOutgoingUblBuilder("QuantumOutgoingUbl.exe");
+    private IOutgoingUblBuilder Builder => ublBuilder ?? new ErpOutgoingUblBuilder("QuantumOutgoingUbl.exe");
 
     internal async Task<Work> Prepare(string kind, OutgoingDocumentInput input, CancellationToken ct, bool build = true)
     {
@@ -46,7 +46,7 @@ internal sealed partial class OutgoingInvoiceService
         ValidateOptions(options);
         CustomerAccess access = await Authorize(kind, ct);
         if (Demo) throw new CardRuleException("Örnek ortamda gönderilecek belge yok.", 409);
-        using SqlConnection c = anny.SirketBaglantisiOlustur(); await c.OpenAsync(ct);
+        using SqlConnection c = menu.SirketBaglantisiOlustur(); await c.OpenAsync(ct);
         using SqlTransaction t = (SqlTransaction)await c.BeginTransactionAsync(IsolationLevel.Serializable, ct);
         Work work = await Snapshot(c, t, kind, input.Id, input.Asset, options, access, ct);
         await t.CommitAsync(ct);
@@ -76,12 +76,12 @@ internal sealed partial class OutgoingInvoiceService
         // Under the serializable transaction, UPDLOCK and HOLDLOCK keep the header locked until
         // commit. Only two fixed table names can reach the SQL text.
         List<Dictionary<string, object>> rows = await ErpRows("SELECT * FROM dbo.[" + table + "] WITH(UPDLOCK,HOLDLOCK) WHERE BelgeId=@id AND SirketKodu=@company",
-            ("@id", id), ("@company", anny.SirketNo));
+            ("@id", id), ("@company", menu.SirketNo));
         Dictionary<string, object> header = rows.SingleOrDefault() ?? throw new ErpAccessDeniedException();
         if (!OutgoingInvoiceRules.Eligible(kind == "archive", N(header, "Turu"), asset, N(header, "Durumu"), B(header, "GizliBelge"), B(header, "Efatura"), B(header, "Earsivfatura"), B(header, "GibeGonderildi"), true)) throw new CardRuleException("Belge bu e-belge gönderim listesine uygun değil.", 409);
         // An empty YetkiKodu skips the code check, but the department is always checked.
         if (!access.Unrestricted && (!access.Departments.Contains(S(header, "BolumKodu")) || S(header, "YetkiKodu") != "" && !access.Codes.Contains(S(header, "YetkiKodu")))) throw new ErpAccessDeniedException();
-        List<Dictionary<string, object>> customers = await ErpRows("SELECT * FROM dbo.Cariler WITH(HOLDLOCK) WHERE SirketKodu=@company AND CariId IN(@id,@official)", ("@company", anny.SirketNo),
+        List<Dictionary<string, object>> customers = await ErpRows("SELECT * FROM dbo.Cariler WITH(HOLDLOCK) WHERE SirketKodu=@company AND CariId IN(@id,@official)", ("@company", menu.SirketNo),
             ("@id", N(header, "CariId")), ("@official", B(header, "ResmiFaturaFarkli") ? N(header, "ResmiFaturaCariId") : 0));
         Dictionary<string, object> customer = customers
             .SingleOrDefault(card => N(card, "CariId") == (B(header, "ResmiFaturaFarkli") ? N(header, "ResmiFaturaCariId") : N(header, "CariId"))) ?? throw new CardRuleException("Fatura carisi veya resmi cari bulunamadı.", 409);
@@ -89,7 +89,7 @@ internal sealed partial class OutgoingInvoiceService
         // an empty code.
         if (!access.Unrestricted && customers.Any(card => !access.Codes.Contains(S(card, "YetkiKodu")))) throw new ErpAccessDeniedException();
         return (header, customers, customer);
-        Task<List<Dictionary<string, object>>> ErpRows(string sql, params (string, object)[] parameters) => SqlRowReader.Read(c, t, sql, anoa.CommandTimeoutSeconds, ct, parameters);
+        Task<List<Dictionary<string, object>>> ErpRows(string sql, params (string, object)[] parameters) => SqlRowReader.Read(c, t, sql, settings.CommandTimeoutSeconds, ct, parameters);
     }
     private static void ValidateUbl(Work work, byte[] xml)
     {

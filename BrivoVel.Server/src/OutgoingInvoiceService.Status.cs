@@ -12,7 +12,7 @@ internal sealed partial class OutgoingInvoiceService
     internal async Task<object> Status(string kind, int id, bool asset, bool remote, CancellationToken ct)
     {
         var work = await Prepare(kind, new OutgoingDocumentInput(id, asset, "", null), ct, false);
-        using var c = anny.SirketBaglantisiOlustur(); await c.OpenAsync(ct); await EnsureOutgoingStore(c, ct);
+        using var c = menu.SirketBaglantisiOlustur(); await c.OpenAsync(ct); await EnsureOutgoingStore(c, ct);
         var operation = await Operation(c, null, kind, id, asset, ct);
         object? provider = null;
         if (remote)

@@ -14,7 +14,7 @@ internal sealed partial class OutgoingInvoiceService(FormMenu menu, ErpIdentityS
     private IOutgoingUblBuilder? ublBuilder = ublBuilder;
     private IErpElectronicTransport? transport = transport;
     private IErpUblSigner? signer = signer;
-    private FormMenu anny=>menu;private ErpIdentityService annz=>identities;private ErpDatabaseSettings anoa=>settings;private IConfiguration anob=>configuration;private IOutgoingUblBuilder? anoc=>ublBuilder;private FormMenu db=>menu;private ErpDatabaseSettings opt=>settings;private FormMenu sirket=>menu;private ErpDatabaseSettings ayarlar=>settings;private IConfiguration oturum=>configuration;private IErpUblSigner? oturumImzalayici=>signer;
+    private FormMenu db=>menu;private ErpDatabaseSettings opt=>settings;private FormMenu sirket=>menu;private ErpDatabaseSettings ayarlar=>settings;private IConfiguration oturum=>configuration;private IErpUblSigner? oturumImzalayici=>signer;
 
     internal bool Demo => !settings.Configured || configuration.GetValue<bool>("Platform:ForceDemo");
 
