@@ -17,7 +17,7 @@ internal sealed partial class MaterialVoucherStore
         var choices = (await Rows(null, """
 SELECT m.MalzemeId id,1 sequence FROM dbo.Malzemeler m WHERE m.SirketKodu=@company AND m.Aktif=1 AND m.Turu NOT IN(4,5) AND m.Kodu=@value
 UNION SELECT m.MalzemeId id,COALESCE(b.BirimSira,1) sequence FROM dbo.Malzemeler m JOIN dbo.MalzemeBarkodlari b ON b.MalzemeId=m.MalzemeId WHERE m.SirketKodu=@company AND m.Aktif=1 AND m.Turu NOT IN(4,5) AND b.Barkod=@value
-""", ct, new("@company", aiwa.Company), new("@value", value.Trim())))
+""", ct, new("@company", context.Company), new("@value", value.Trim())))
             .DistinctBy(r => (I(r, "id"), I(r, "sequence"))).ToArray();
         // Exactly one material and unit pair must match. A code match always gives unit sequence
         // 1.
@@ -40,11 +40,11 @@ AND ((d.Turu=1 AND b.IthalatId>0) OR (d.Turu=11 AND f.IthalatId>0))
 AND (@import=0 OR b.IthalatId=@import OR f.IthalatId=@import)
 AND {MovementScope("d")} AND ((d.Turu=1 AND {MovementScope("b")}) OR (d.Turu=11 AND {MovementScope("f")}))
 ORDER BY d.Tarih DESC,CASE WHEN d.Turu=1 THEN 0 ELSE 1 END,d.ID DESC
-""", ct, new("@company", aiwa.Company), new("@material", materialId), new("@import", importId));
+""", ct, new("@company", context.Company), new("@material", materialId), new("@import", importId));
 
     private async Task<object> ImportAmount(Dictionary<string, object> detail, decimal factor, CancellationToken ct)
     {
-        if (B(aiwc, "HidePrices")) throw new ErpAccessDeniedException();
+        if (B(policy, "HidePrices")) throw new ErpAccessDeniedException();
         var import = await Lookup(null, "DisTicaretIthalatFisleri", "Id", I(detail, "ResolvedImport"), ct, true);
         // The quantity is AnaMiktari, else Miktar × BrmCarpani with each factor taken as 1 when
         // not positive (10 × 12 = 120). It never ends below 1, so the divisions below cannot

@@ -9,11 +9,11 @@ internal sealed partial class MaterialVoucherStore
         internal async Task<object> PostAccounting(int id, MaterialVoucherCommand? input, AccountingVoucherContext accounting, CancellationToken ct, bool batch = false)
         {
             // Denied when prices are hidden or the context belongs to another company or user.
-            if (B(aiwc, "HidePrices") || accounting.Company != this.aiwa.Company || accounting.CompanyId != this.aiwa.CompanyId || accounting.UserId != this.aiwa.UserId)
+            if (B(policy, "HidePrices") || accounting.Company != context.Company || accounting.CompanyId != context.CompanyId || accounting.UserId != context.UserId)
             {
                 throw new ErpAccessDeniedException();
             }
-            using SqlTransaction t = (SqlTransaction)await aivz.BeginTransactionAsync(IsolationLevel.Serializable, ct);
+            using SqlTransaction t = (SqlTransaction)await connection.BeginTransactionAsync(IsolationLevel.Serializable, ct);
             MaterialVoucherSnapshot r = await Snapshot(id, t, ct);
             Dictionary<string, object> h = r.Header;
             if (B(h, "Muhasebelesti") || I(h, "MuhasebeFisId") > 0)
@@ -25,11 +25,11 @@ internal sealed partial class MaterialVoucherStore
                 throw new ErpAccessDeniedException();
             }
             DateTime date = Convert.ToDateTime(h["Tarih"]);
-            await ErpDocumentPeriodRules.DemandDate(aivz, t, aiwa.Company, 1, date, aiwb, ct);
-            await ErpDocumentPeriodRules.DemandDate(aivz, t, aiwa.Company, 11, date, aiwb, ct);
+            await ErpDocumentPeriodRules.DemandDate(connection, t, context.Company, 1, date, timeout, ct);
+            await ErpDocumentPeriodRules.DemandDate(connection, t, context.Company, 11, date, timeout, ct);
             // UPDLOCK,HOLDLOCK keeps this range locked until commit. A concurrent posting of the
             // same voucher blocks here, and lines left with an unset header flag are still caught.
-            List<Dictionary<string, object>> exact = await Rows(t, "SELECT Id FROM dbo.MuhasebeFisDetaylari WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@company AND KaynakBelgeTuru=1 AND KaynakBelgeReferans=@id", ct, ("@company", aiwa.Company), ("@id", id));
+            List<Dictionary<string, object>> exact = await Rows(t, "SELECT Id FROM dbo.MuhasebeFisDetaylari WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@company AND KaynakBelgeTuru=1 AND KaynakBelgeReferans=@id", ct, ("@company", context.Company), ("@id", id));
             if (exact.Count > 0)
             {
                 throw new CardRuleException("Fişe ait muhasebe hareketi zaten var; bağlantısını kontrol edin.");
@@ -37,7 +37,7 @@ internal sealed partial class MaterialVoucherStore
             MaterialPostingProjection.Snapshot data = new();
             data.MalzemeFisleri.Add(PostingRow<MalzemeFisleri>(h));
             // Locking the chart of accounts stops it changing between projection and commit.
-            List<Dictionary<string, object>> accounts = await Rows(t, "SELECT * FROM dbo.MuhasebeHesapPlani WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@company ORDER BY Id", ct, ("@company", aiwa.Company));
+            List<Dictionary<string, object>> accounts = await Rows(t, "SELECT * FROM dbo.MuhasebeHesapPlani WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@company ORDER BY Id", ct, ("@company", context.Company));
             data.MuhasebeHesapPlani = [.. accounts.Select(PostingRow<MuhasebeHesapPlani>)];
             List<Dictionary<string, object>> materials = [];
             // Lines of type Not and Hizmet never reach the ledger projection.
@@ -53,9 +53,9 @@ internal sealed partial class MaterialVoucherStore
                     data.Malzemeler.Add(PostingRow<Malzeme>(material));
                 }
             }
-            MaterialPostingProjection projection = new(aiwa.Company, data);
+            MaterialPostingProjection projection = new(context.Company, data);
             projection.Project(id);
-            List<Dictionary<string, object>> optionRows = await Rows(t, "SELECT * FROM dbo.MuhasebelestirmeAyar WITH(HOLDLOCK) WHERE SirketKodu=@company", ct, ("@company", aiwa.Company));
+            List<Dictionary<string, object>> optionRows = await Rows(t, "SELECT * FROM dbo.MuhasebelestirmeAyar WITH(HOLDLOCK) WHERE SirketKodu=@company", ct, ("@company", context.Company));
             // With no settings row, every option is read from an empty dictionary.
             Dictionary<string, object> options = optionRows.FirstOrDefault() ?? new Dictionary<string, object>();
             List<MaterialPostingProjection.MuhasebeFisDetayi> lines = B(options, "FisKalemBirlestir")
@@ -71,8 +71,8 @@ internal sealed partial class MaterialVoucherStore
             {
                 throw new CardRuleException("Fişte fark veya eksik muhasebe hesabı var.");
             }
-            ErpNumberScope scope = new ErpNumberScope(this.aiwa.Company, this.aiwa.UserId, S(h, "BolumKodu"), 11, 1);
-            ErpNumberOption numbering = (await ErpNumbering.Read(aivz, t, scope, ct, true)).FirstOrDefault(item => item.Mode == "standard" && item.Preview != "")
+            ErpNumberScope scope = new ErpNumberScope(context.Company, context.UserId, S(h, "BolumKodu"), 11, 1);
+            ErpNumberOption numbering = (await ErpNumbering.Read(connection, t, scope, ct, true)).FirstOrDefault(item => item.Mode == "standard" && item.Preview != "")
                 ?? throw new CardRuleException("Muhasebe fişi için standart numara şablonu tanımlayın.");
             object optionVersion = numbering;
             // Outside batch mode the numbering option object feeds the version. In batch mode it
@@ -80,7 +80,7 @@ internal sealed partial class MaterialVoucherStore
             // does not break a preview. Single throws unless exactly one template row matches.
             if (batch)
             {
-                List<Dictionary<string, object>> template = await Rows(t, "SELECT * FROM dbo.NumaraSablonu WITH(UPDLOCK,HOLDLOCK) WHERE ID=@id AND SirketKodu=@company", ct, ("@id", numbering.Id), ("@company", aiwa.Company));
+                List<Dictionary<string, object>> template = await Rows(t, "SELECT * FROM dbo.NumaraSablonu WITH(UPDLOCK,HOLDLOCK) WHERE ID=@id AND SirketKodu=@company", ct, ("@id", numbering.Id), ("@company", context.Company));
                 Dictionary<string, object> row = template.Single();
                 optionVersion = row.Where(item => item.Key is not ("SonNumara" or "SonNo")).ToDictionary(item => item.Key, item => item.Value);
             }
@@ -96,9 +96,9 @@ internal sealed partial class MaterialVoucherStore
                 ["numbering"] = optionVersion,
                 ["round"] = new
                 {
-                    enabled = B(this.aiwc, "MuhasebelestirmeAnindaYuvarlamaYapilsin"),
-                    method = I(this.aiwc, "MuhasebelestirmeYuvarlamaMetodu"),
-                    account = S(this.aiwc, "MuhasebelestirmeYuvarlamaFarkHesabiBorc")
+                    enabled = B(policy, "MuhasebelestirmeAnindaYuvarlamaYapilsin"),
+                    method = I(policy, "MuhasebelestirmeYuvarlamaMetodu"),
+                    account = S(policy, "MuhasebelestirmeYuvarlamaFarkHesabiBorc")
                 }
             });
             // The preview path writes nothing. It commits only to release the locks and returns
@@ -109,8 +109,8 @@ internal sealed partial class MaterialVoucherStore
                 return new
                 {
                     version,
-                    scope = aiwa.Scope,
-                    sessionScope = $"{aiwa.UserId}:{aiwa.CompanyId}",
+                    scope = context.Scope,
+                    sessionScope = $"{context.UserId}:{context.CompanyId}",
                     voucherNumber = numbering.Preview,
                     rows = lines.Select(x => new
                     {
@@ -122,7 +122,7 @@ internal sealed partial class MaterialVoucherStore
                 };
             }
             // A post needs explicit confirmation in the same scope as the preview.
-            if (!input.Confirmed || input.Scope != aiwa.Scope)
+            if (!input.Confirmed || input.Scope != context.Scope)
             {
                 throw new ErpAccessDeniedException();
             }
@@ -132,21 +132,21 @@ internal sealed partial class MaterialVoucherStore
             }
             // The previewed number may have been taken since, so it is checked under lock before
             // insert.
-            List<Dictionary<string, object>> existing = await Rows(t, "SELECT Id FROM dbo.MuhasebeFisleri WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@company AND Turu=1 AND No=@no", ct, ("@company", aiwa.Company), ("@no", numbering.Preview));
+            List<Dictionary<string, object>> existing = await Rows(t, "SELECT Id FROM dbo.MuhasebeFisleri WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@company AND Turu=1 AND No=@no", ct, ("@company", context.Company), ("@no", numbering.Preview));
             if (existing.Count > 0)
             {
                 throw new CardRuleException("Muhasebe fişi numarası kullanılıyor.");
             }
             DateTime now = DateTime.Now;
-            string actor = aiwa.UserName + " · Web App";
+            string actor = context.UserName + " · Web App";
             string title = MaterialVoucherRules.Mode(I(h, "Turu")).Title;
             string description = S(h, "No") + "," + title + "," + S(h, "Aciklama") + "," + projection.Description;
             // The header value wins. Without one, the setting decides between null and false.
-            object? hidden = h.GetValueOrDefault("GizliBelge") ?? (B(aiwc, "GizliBelgeYapisiFiiliGercekSeklindeOlsun") ? null : (object)false);
+            object? hidden = h.GetValueOrDefault("GizliBelge") ?? (B(policy, "GizliBelgeYapisiFiiliGercekSeklindeOlsun") ? null : (object)false);
             int posting = await Write(t, "MuhasebeFisleri", "Id", 0, new()
             {
                 ["No"] = numbering.Preview,
-                ["SirketKodu"] = aiwa.Company,
+                ["SirketKodu"] = context.Company,
                 ["BolumKodu"] = S(h, "BolumKodu"),
                 ["Tarih"] = date,
                 ["Turu"] = 1,
@@ -168,7 +168,7 @@ internal sealed partial class MaterialVoucherStore
                 ["GizliBelge"] = hidden,
                 ["Kaydeden"] = actor,
                 ["KayitTarihi"] = now,
-                ["EkleyenKullaniciId"] = aiwa.UserId,
+                ["EkleyenKullaniciId"] = context.UserId,
                 ["EkleyenKullaniciAdiSoyadi"] = actor,
                 ["EklemeZamani"] = now,
                 ["AsilBelgeKaydedenKullanici"] = string.IsNullOrWhiteSpace(S(h, "EkleyenKullaniciAdiSoyadi")) ? actor : S(h, "EkleyenKullaniciAdiSoyadi"),
@@ -185,14 +185,14 @@ internal sealed partial class MaterialVoucherStore
             // Rounding applies only when it is enabled, method 1 is chosen and a difference
             // account is set. Math.Round rounds half to even, so 2.345 becomes 2.34 and 2.355
             // becomes 2.36. Tutar keeps the unrounded sum.
-            bool round = B(aiwc, "MuhasebelestirmeAnindaYuvarlamaYapilsin") && I(aiwc, "MuhasebelestirmeYuvarlamaMetodu") is 1
-                && S(aiwc, "MuhasebelestirmeYuvarlamaFarkHesabiBorc") != "";
+            bool round = B(policy, "MuhasebelestirmeAnindaYuvarlamaYapilsin") && I(policy, "MuhasebelestirmeYuvarlamaMetodu") is 1
+                && S(policy, "MuhasebelestirmeYuvarlamaFarkHesabiBorc") != "";
             foreach (MaterialPostingProjection.MuhasebeFisDetayi detail in lines)
             {
                 _ = await Write(t, "MuhasebeFisDetaylari", "Id", 0, new()
                 {
                     ["FisId"] = posting,
-                    ["SirketKodu"] = aiwa.Company,
+                    ["SirketKodu"] = context.Company,
                     ["BolumKodu"] = S(h, "BolumKodu"),
                     ["Tarih"] = date,
                     ["Turu"] = 1,
@@ -226,11 +226,11 @@ internal sealed partial class MaterialVoucherStore
                 throw new CardRuleException("SQL hassasiyeti dengeli fiş üretmedi; işlem geri alındı.");
             }
             // The number is consumed only after the balance check, inside the same transaction.
-            await ErpNumbering.Consume(aivz, t, scope, numbering.Mode, numbering.Id, numbering.Preview, ct);
+            await ErpNumbering.Consume(connection, t, scope, numbering.Mode, numbering.Id, numbering.Preview, ct);
             // Setting the flag and the link is what the already-posted check reads on a later
             // call.
             _ = await Write(t, "MalzemeFisleri", "Id", id, new() { ["Muhasebelesti"] = true, ["MuhasebeFisId"] = posting }, ct);
-            await ErpBusinessLog.Write(aivz, t, aiwb, aiwa.Company, aiwa.UserId, aiwa.UserName, 11, 1, posting, "Malzeme fişinden muhasebeleştirme · " + S(h, "No"), true, ct);
+            await ErpBusinessLog.Write(connection, t, timeout, context.Company, context.UserId, context.UserName, 11, 1, posting, "Malzeme fişinden muhasebeleştirme · " + S(h, "No"), true, ct);
             await Log(t, "Muhasebeleştirdi", r, h, r.Lines, id, ct);
             await t.CommitAsync(ct);
             return new { id, fisId = posting };
@@ -243,12 +243,12 @@ internal sealed partial class MaterialVoucherStore
                 "last-entry" => await LastCost(transaction, materialId, true, date.Date.AddDays(1), ct)
                     is var purchase && purchase > 0 ? purchase
                     : await LastCost(transaction, materialId, false, date.Date.AddDays(1), ct),
-                "fifo" => await ErpStockCost.Fifo(aivz, transaction, aiwa.Company, materialId, date,
-                    (warehouseId > 0 ? await Lookup(transaction, "MalzemeAmbarlari", "ID", warehouseId, ct, true) : null) is { } warehouse ? S(warehouse, "AmbarKodu") : "", aiwb, ct),
+                "fifo" => await ErpStockCost.Fifo(connection, transaction, context.Company, materialId, date,
+                    (warehouseId > 0 ? await Lookup(transaction, "MalzemeAmbarlari", "ID", warehouseId, ct, true) : null) is { } warehouse ? S(warehouse, "AmbarKodu") : "", timeout, ct),
                 _ => throw new ArgumentException("Fiyat komutu geçersiz.")
             };
             return value;
         }
         private Task<decimal> LastCost(SqlTransaction transaction, int material, bool purchase, DateTime before, CancellationToken ct)
-            => ErpStockCost.Last(aivz, transaction, aiwa.Company, material, purchase, before.AddSeconds(-1), aiwb, ct);
+            => ErpStockCost.Last(connection, transaction, context.Company, material, purchase, before.AddSeconds(-1), timeout, ct);
 }

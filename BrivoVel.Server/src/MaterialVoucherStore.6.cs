@@ -22,7 +22,7 @@ internal sealed partial class MaterialVoucherStore
         var warehouse = await Lookup(null, "MalzemeAmbarlari", "ID", warehouseId, ct, true);
         // Quantities are signed by GirisCikisKodu, and HAVING keeps only material and location
         // pairs whose balance is above zero. An empty search matches every material.
-        var rows = await Rows(null, "SELECT d.MalzemeId,d.DepoAdresUrunYeriId,COALESCE(SUM(d.AnaMiktari*d.GirisCikisKodu),0) quantity,m.Kodu code,m.Adi name FROM dbo.BelgeDetaylari d JOIN dbo.Malzemeler m ON m.MalzemeId=d.MalzemeId AND m.SirketKodu=d.SirketKodu WHERE d.SirketKodu=@company AND d.AmbarKodu=@warehouse AND d.DepoAdresUrunYeriId>0 AND (@search=N'' OR CHARINDEX(@search,m.Kodu)>0 OR CHARINDEX(@search,m.Adi)>0) AND " + MovementScope("d") + " GROUP BY d.MalzemeId,d.DepoAdresUrunYeriId,m.Kodu,m.Adi HAVING SUM(d.AnaMiktari*d.GirisCikisKodu)>0 ORDER BY m.Kodu,d.DepoAdresUrunYeriId", ct, ("@company", aiwa.Company), ("@warehouse", S(warehouse, "AmbarKodu")), ("@search", search));
+        var rows = await Rows(null, "SELECT d.MalzemeId,d.DepoAdresUrunYeriId,COALESCE(SUM(d.AnaMiktari*d.GirisCikisKodu),0) quantity,m.Kodu code,m.Adi name FROM dbo.BelgeDetaylari d JOIN dbo.Malzemeler m ON m.MalzemeId=d.MalzemeId AND m.SirketKodu=d.SirketKodu WHERE d.SirketKodu=@company AND d.AmbarKodu=@warehouse AND d.DepoAdresUrunYeriId>0 AND (@search=N'' OR CHARINDEX(@search,m.Kodu)>0 OR CHARINDEX(@search,m.Adi)>0) AND " + MovementScope("d") + " GROUP BY d.MalzemeId,d.DepoAdresUrunYeriId,m.Kodu,m.Adi HAVING SUM(d.AnaMiktari*d.GirisCikisKodu)>0 ORDER BY m.Kodu,d.DepoAdresUrunYeriId", ct, ("@company", context.Company), ("@warehouse", S(warehouse, "AmbarKodu")), ("@search", search));
         var items = new List<object>();
         foreach (var row in rows)
         {
@@ -41,7 +41,7 @@ internal sealed partial class MaterialVoucherStore
     {
         // Serializable isolation keeps the voucher and its posting from changing between the
         // snapshot, the version check and the writes.
-        using var transaction = (SqlTransaction)await aivz.BeginTransactionAsync(
+        using var transaction = (SqlTransaction)await connection.BeginTransactionAsync(
             System.Data.IsolationLevel.Serializable,
             ct);
         var record = await Snapshot(id, transaction, ct);
@@ -57,18 +57,18 @@ internal sealed partial class MaterialVoucherStore
         }
 
         await ErpDocumentPeriodRules.DemandDate(
-            aivz,
+            connection,
             transaction,
-            aiwa.Company,
+            context.Company,
             1,
             Convert.ToDateTime(record.Header["Tarih"]),
-            aiwb,
+            timeout,
             ct);
 
         var accounting = new AccountingVoucherStore(
-            aivz,
+            connection,
             accountingContext,
-            aiwb,
+            timeout,
             verifyAccounting);
         var preview = await accounting.PreviewSourcePosting(
             postingId,
@@ -84,11 +84,11 @@ internal sealed partial class MaterialVoucherStore
         if (input is null)
         {
             await transaction.CommitAsync(ct);
-            return new { version, scope = aiwa.Scope, postingId, postingPreview = preview.Number };
+            return new { version, scope = context.Scope, postingId, postingPreview = preview.Number };
         }
 
         // Confirmation must be explicit and made in the same scope the preview returned.
-        if (!input.Confirmed || input.Scope != aiwa.Scope)
+        if (!input.Confirmed || input.Scope != context.Scope)
             throw new ErpAccessDeniedException();
 
         if (input.Version != version)
@@ -105,8 +105,8 @@ internal sealed partial class MaterialVoucherStore
         {
             ["Muhasebelesti"] = false,
             ["MuhasebeFisId"] = 0,
-            ["DuzeltenKullaniciId"] = aiwa.UserId,
-            ["DuzeltenKullaniciAdiSoyadi"] = aiwa.UserName + " · Web App",
+            ["DuzeltenKullaniciId"] = context.UserId,
+            ["DuzeltenKullaniciAdiSoyadi"] = context.UserName + " · Web App",
             ["DuzeltmeZamani"] = DateTime.Now
         }, ct);
         await Log(transaction, "Muhasebe fişini sildi", record, record.Header, record.Lines, id, ct);
@@ -123,13 +123,13 @@ internal sealed partial class MaterialVoucherStore
     {
         var warehouse = S(await Lookup(null, "MalzemeAmbarlari", "ID", input.WarehouseId, ct), "AmbarKodu");
         var target = input.TargetWarehouseId > 0 ? S(await Lookup(null, "MalzemeAmbarlari", "ID", input.TargetWarehouseId, ct), "AmbarKodu") : null;
-        var ranked = includeRankedWarehouses ? await Rows(null, "SELECT ID,RehberSira,AmbarKodu,Adi FROM dbo.MalzemeAmbarlari WHERE SirketKodu=@company AND RehberSira BETWEEN 1 AND 5 ORDER BY RehberSira,ID", ct, ("@company", aiwa.Company)) : [];
+        var ranked = includeRankedWarehouses ? await Rows(null, "SELECT ID,RehberSira,AmbarKodu,Adi FROM dbo.MalzemeAmbarlari WHERE SirketKodu=@company AND RehberSira BETWEEN 1 AND 5 ORDER BY RehberSira,ID", ct, ("@company", context.Company)) : [];
         var result = new Dictionary<int, VoucherStockData>();
         foreach (var id in input.MaterialIds.Distinct())
         {
             await Material(id, null, ct);
             async Task<decimal> Balance(string code) => N((await Rows(null, "SELECT COALESCE(SUM(AnaMiktari*GirisCikisKodu),0) Stock FROM dbo.BelgeDetaylari WHERE SirketKodu=@company AND MalzemeId=@id AND AmbarKodu=@warehouse AND Tarih<=@date AND NOT(@document>0 AND BelgeId=@document AND (Turu=@type OR (@type IN(21,22) AND Turu IN(21,22)))) AND " + MovementScope(),
-                ct, ("@company", aiwa.Company), ("@id", id), ("@warehouse", code), ("@date", input.Date), ("@document", input.DocumentId), ("@type", input.Type))).Single(), "Stock");
+                ct, ("@company", context.Company), ("@id", id), ("@warehouse", code), ("@date", input.Date), ("@document", input.DocumentId), ("@type", input.Type))).Single(), "Stock");
             var warehouses = new List<object?>();
             foreach (var w in ranked) warehouses.Add(new { id = I(w, "ID"), rank = I(w, "RehberSira"), code = S(w, "AmbarKodu"), name = S(w, "Adi"), quantity = DecimalText(await Balance(S(w, "AmbarKodu"))) });
             result[id] = new(await Balance(warehouse), target is null ? null : await Balance(target), warehouses);

@@ -19,7 +19,7 @@ unit=await ResolveUnit(line,material,snapshot?.Lines.SingleOrDefault(x=>I(x,"ID"
 if(fifo){
 var wh=await Lookup(null,"MalzemeAmbarlari","ID",warehouseId,ct,true);
 // The next day as exclusive bound includes the whole given date.
-var movements=await Rows(null,"SELECT ID,AnaMiktari,GirisCikisKodu,Tarih FROM dbo.BelgeDetaylari WHERE SirketKodu=@company AND MalzemeId=@id AND AmbarKodu=@warehouse AND Tarih<@end AND "+MovementScope("")+" ORDER BY Tarih DESC,ID DESC",ct,("@company",aiwa.Company),("@id",materialId),("@warehouse",S(wh,"AmbarKodu")),("@end",date.Date.AddDays(1)));
+var movements=await Rows(null,"SELECT ID,AnaMiktari,GirisCikisKodu,Tarih FROM dbo.BelgeDetaylari WHERE SirketKodu=@company AND MalzemeId=@id AND AmbarKodu=@warehouse AND Tarih<@end AND "+MovementScope("")+" ORDER BY Tarih DESC,ID DESC",ct,("@company",context.Company),("@id",materialId),("@warehouse",S(wh,"AmbarKodu")),("@end",date.Date.AddDays(1)));
 // Stock on hand is quantity times GirisCikisKodu, summed; with codes 1 and -1, receipts of 10 and
 // 5 and an issue of 8 give 7. A negative sum counts as 0.
 var need=Math.Max(0m,movements.Sum(m=>N(m,"AnaMiktari")*N(m,"GirisCikisKodu")));
