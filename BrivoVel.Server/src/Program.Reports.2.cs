@@ -16,13 +16,13 @@ internal sealed partial class ReportSnapshotReader
             throw new ArgumentException("Lot etiketi için tek lot seçin.");
         }
 
-        await using var connection = ajxw.SirketBaglantisiOlustur();
+        await using var connection = db.SirketBaglantisiOlustur();
         await connection.OpenAsync(ct);
         // RepeatableRead keeps the card row read below unchanged until the balance query has run,
         // so label fields and balance describe the same state.
         await using var transaction = (Microsoft.Data.SqlClient.SqlTransaction)await connection.BeginTransactionAsync(
             System.Data.IsolationLevel.RepeatableRead, ct);
-        var store = new LotStore(connection, transaction, ajxw.SirketNo, ajxy.CommandTimeoutSeconds, access);
+        var store = new LotStore(connection, transaction, db.SirketNo, settings.CommandTimeoutSeconds, access);
         var row = await store.Card(input.DocumentId, ct);
         // A lot of the other type is reported as access denied, not as missing, so the response
         // does not reveal that the id exists.
@@ -70,11 +70,11 @@ internal sealed partial class ReportSnapshotReader
     {
         var access = await Demand(input, ct);
         LotSourceRules.Verify();
-        await using var connection = ajxw.SirketBaglantisiOlustur();
+        await using var connection = db.SirketBaglantisiOlustur();
         await connection.OpenAsync(ct);
         await using var transaction = (Microsoft.Data.SqlClient.SqlTransaction)await connection.BeginTransactionAsync(
             System.Data.IsolationLevel.Serializable, ct);
-        var store = new LotStore(connection, transaction, ajxw.SirketNo, ajxy.CommandTimeoutSeconds, access);
+        var store = new LotStore(connection, transaction, db.SirketNo, settings.CommandTimeoutSeconds, access);
         var item = await store.Card(input.DocumentId, ct);
         var saved = snapshot.Tables.Single().Rows.Single();
         // Bakiye and TurAdi are computed, not card columns, and BARKODBASIM is set by this method,
@@ -92,8 +92,8 @@ internal sealed partial class ReportSnapshotReader
         {
             ["BARKODBASIM"] = 1
         }, ct);
-        await ErpBusinessLog.Write(connection, transaction, ajxy.CommandTimeoutSeconds, ajxw.SirketNo,
-            ajxw.AktifKullanici.Id, ajxw.AktifKullanici.DisplayName, 19, 0, input.DocumentId,
+        await ErpBusinessLog.Write(connection, transaction, settings.CommandTimeoutSeconds, db.SirketNo,
+            db.AktifKullanici.Id, db.AktifKullanici.DisplayName, 19, 0, input.DocumentId,
             "Lot etiketi yazdırma için hazırlandı", false, ct);
         // Checked again just before commit so a rule change during the write leaves nothing
         // committed.
@@ -128,9 +128,9 @@ internal sealed partial class ReportSnapshotReader
             // changes the key.
             return AccountingVoucherStore.Version(new
             {
-                company = ajxw.SirketNo,
-                companyId = ajxw.AktifSirket.Id,
-                user = ajxw.AktifKullanici.Id,
+                company = db.SirketNo,
+                companyId = db.AktifSirket.Id,
+                user = db.AktifKullanici.Id,
                 type = input.Type,
                 retailProgram = input.RetailLabelProgram,
                 stock = input.MaterialStock,
@@ -139,18 +139,18 @@ internal sealed partial class ReportSnapshotReader
                 snapshot = await ClassicMaterials(input, ct)
             });
         }
-        await using var connection = ajxw.SirketBaglantisiOlustur();
+        await using var connection = db.SirketBaglantisiOlustur();
         await connection.OpenAsync(ct);
         var ids = MaterialIds(input);
-        await new SqlMaterialReportReader(ajxy, ajxw.SirketNo).Cards(connection, access, ids, ct);
+        await new SqlMaterialReportReader(settings, db.SirketNo).Cards(connection, access, ids, ct);
         // Ids and access lists are sorted so the same scope in a different order gives the same
         // fingerprint.
         return MaterialCardRules.Fingerprint(new Dictionary<string, string>
         {
             ["retailProgram"] = input.RetailLabelProgram,
-            ["company"] = ajxw.SirketNo,
-            ["companyId"] = ajxw.AktifSirket.Id.ToString(),
-            ["user"] = ajxw.AktifKullanici.Id.ToString(),
+            ["company"] = db.SirketNo,
+            ["companyId"] = db.AktifSirket.Id.ToString(),
+            ["user"] = db.AktifKullanici.Id.ToString(),
             ["ids"] = string.Join(',', ids.OrderBy(id => id)),
             ["codes"] = string.Join('|', access.Codes.OrderBy(code => code)),
             ["departments"] = string.Join('|', access.Departments.OrderBy(code => code)),
@@ -163,20 +163,20 @@ internal sealed partial class ReportSnapshotReader
         if (input.MaterialStock is not null) { return await ClassicMaterials(input, ct); }
         var ids = MaterialIds(input);
         var mode = ReportDataCatalog.Mode(input.Module, input.Type);
-        ajxz.VerifyMaterialSources();
-        await using var connection = ajxw.SirketBaglantisiOlustur();
+        catalog.VerifyMaterialSources();
+        await using var connection = db.SirketBaglantisiOlustur();
         await connection.OpenAsync(ct);
-        await using var system = ajxw.SistemBaglantisiOlustur();
+        await using var system = db.SistemBaglantisiOlustur();
         await system.OpenAsync(ct);
         var company = await SqlRowReader.Read(system, null,
             "SELECT SirketKodu,DovizTuru,SatisFiyatListesiTipi FROM dbo.Sirketler WHERE ID=@id",
-            ajxy.CommandTimeoutSeconds, ct, ("@id", ajxw.AktifSirket.Id));
-        var reader = new SqlMaterialReportReader(ajxy, ajxw.SirketNo);
+            settings.CommandTimeoutSeconds, ct, ("@id", db.AktifSirket.Id));
+        var reader = new SqlMaterialReportReader(settings, db.SirketNo);
         // DateTime.Now is local server time.
         var rows = await reader.Read(connection, access, ids, company.Single(), DateTime.Now, ct);
-        ajxz.VerifyMaterialSources();
+        catalog.VerifyMaterialSources();
         return new ReportDataSnapshot(mode.DataSet, mode.Member, mode.ReportClass,
-            [ajxz.Table(mode.DataSet, mode.Member, rows)]);
+            [catalog.Table(mode.DataSet, mode.Member, rows)]);
     }
 
     private async Task<CustomerAccess> ClassicMaterialsAccess(ReportPrintFilter input, CancellationToken ct)
@@ -188,9 +188,9 @@ internal sealed partial class ReportSnapshotReader
             input.MaterialReportRows?.Length > 10000 || input.MaterialReportRows?.Any(s => s is null || s.Length > 100) == true)
         { throw new ArgumentException("Malzeme menü raporu kapsamı geçersiz."); }
         input.MaterialStock.Validate();
-        var configuration = ajyg ?? new Microsoft.Extensions.Configuration.ConfigurationBuilder().Build();
-        var access = new StockStatusService(ajxw, ajxx, ajxy, configuration,
-            new StockStatusStore(ajxw, ajxy));
+        var configuration = this.configuration ?? new Microsoft.Extensions.Configuration.ConfigurationBuilder().Build();
+        var access = new StockStatusService(db, identities, settings, configuration,
+            new StockStatusStore(db, settings));
         // Type 100 maps to program 1-3-1, type 2 to 1-3-2 and type 3 to 1-3-3; the same mapping is
         // used for the menu mode.
         var authorized = await access.Access(ct, input.Type == 100 ? "1-3-1" : input.Type == 2 ? "1-3-2" : "1-3-3");
@@ -207,23 +207,23 @@ internal sealed partial class ReportSnapshotReader
     private async Task<ReportDataSnapshot> ClassicMaterials(ReportPrintFilter input, CancellationToken ct)
     {
         var access = await ClassicMaterialsAccess(input, ct);
-        await using var system = ajxw.SistemBaglantisiOlustur();
+        await using var system = db.SistemBaglantisiOlustur();
         await system.OpenAsync(ct);
         var user = await SqlRowReader.Read(system, null,
             "SELECT DigerYetkiFiyatTutarsalAlanlarKapali FROM dbo.Kullanicilar WHERE ID=@id",
-            ajxy.CommandTimeoutSeconds, ct, ("@id", ajxw.AktifKullanici.Id));
+            settings.CommandTimeoutSeconds, ct, ("@id", db.AktifKullanici.Id));
         if (user.Count != 1) { throw new ErpAccessDeniedException(); }
         // Admins always see amounts. Others have them hidden only when the flag is exactly true;
         // null or DBNull leaves them visible.
-        var hide = !ajxw.AktifKullanici.Admin && user[0]["DigerYetkiFiyatTutarsalAlanlarKapali"] is true;
+        var hide = !db.AktifKullanici.Admin && user[0]["DigerYetkiFiyatTutarsalAlanlarKapali"] is true;
         var mode = MaterialStockMenus.Mode(input.Type == 100 ? "1-3-1" : input.Type == 2 ? "1-3-2" : "1-3-3");
-        var actual = await ajxw.FiiliGercekBelgeYapisiAsync(ct);
-        var complete = await new MaterialClassicMenuStore(ajxw, ajxy)
+        var actual = await db.FiiliGercekBelgeYapisiAsync(ct);
+        var complete = await new MaterialClassicMenuStore(db, settings)
             .Report(mode, input.MaterialStock, access, actual, hide, ct);
         // The version is computed over the complete result before row selection, so a change in
         // data, rights or price hiding gives 409.
         if (input.MaterialReportVersion != MaterialStockMenuService.ReportVersion(
-            mode.Code, input.MaterialStock, complete, ajxw.SirketNo, ajxw.AktifKullanici.Id, access, hide, actual))
+            mode.Code, input.MaterialStock, complete, db.SirketNo, db.AktifKullanici.Id, access, hide, actual))
         { throw new CardRuleException("Rapor verileri veya yetki kapsamı değişti. Raporu yeniden hazırlayın.", 409); }
         if (input.MaterialReportRows is not null)
         {
@@ -238,7 +238,7 @@ internal sealed partial class ReportSnapshotReader
         // The classic menus always use module 1 for the runtime mode.
         var runtime = ReportDataCatalog.Mode(1, input.Type);
         return new ReportDataSnapshot(runtime.DataSet, runtime.Member, runtime.ReportClass,
-            [ajxz.Table(runtime.DataSet, runtime.Member, rows)]);
+            [catalog.Table(runtime.DataSet, runtime.Member, rows)]);
     }
 
     private static bool OperationalWorkOrderMode(ReportPrintFilter input) =>
@@ -252,7 +252,7 @@ internal sealed partial class ReportSnapshotReader
             input.MaterialIds is { Length: > 0 } || input.Departments is { Length: > 0 } ||
             input.ProjectIds is { Length: > 0 } || input.Visibility != "all")
         { throw new ArgumentException("Operasyonel iş emri baskı filtreleri geçersiz."); }
-        var production = ajyr ?? throw new InvalidOperationException("Üretim servisi bulunamadı.");
+        var production = productions ?? throw new InvalidOperationException("Üretim servisi bulunamadı.");
         return (ReportDataSnapshot)await production.WithProgram("5-2-15", "Oku", async (connection, context, timeout) =>
             await new TreeWorkOrderStore(connection, context, timeout).Print(input.DocumentId, input.Type == 12, ct), ct);
     }
@@ -264,7 +264,7 @@ internal sealed partial class ReportSnapshotReader
 
     private Task<OrderPrintState> OrderPrintAccess(ReportPrintFilter input, CancellationToken ct)
     {
-        var orders = ajyf ?? throw new InvalidOperationException("Sipariş servisi bulunamadı.");
+        var orders = this.orders ?? throw new InvalidOperationException("Sipariş servisi bulunamadı.");
         return orders.PrintState(OrderKind(input), input.DocumentId, ct);
     }
 
@@ -277,17 +277,17 @@ internal sealed partial class ReportSnapshotReader
 
     private async Task<string> OrderPrintScope(ReportPrintFilter input, CancellationToken ct)
     {
-        await using var connection = ajxw.SirketBaglantisiOlustur();
+        await using var connection = db.SirketBaglantisiOlustur();
         await connection.OpenAsync(ct);
         // The transaction is only read and is never committed.
         await using var transaction = (Microsoft.Data.SqlClient.SqlTransaction)await connection.BeginTransactionAsync(
             System.Data.IsolationLevel.RepeatableRead, ct);
-        var orders = ajyf ?? throw new InvalidOperationException("Sipariş servisi bulunamadı.");
+        var orders = this.orders ?? throw new InvalidOperationException("Sipariş servisi bulunamadı.");
         var graph = await orders.PrintRecord(connection, transaction, OrderKind(input),
             input.DocumentId, ct, true);
         // Uppercase hex SHA-256 (64 characters). PendingOnly is part of the hash, so filtered and
         // unfiltered prints of one order get different fingerprints.
         return Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(
-            System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(new { company = ajxw.SirketNo, user = ajxw.AktifKullanici.Id, header = graph.Header, lines = graph.Lines, pendingOnly = input.PendingOnly })));
+            System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(new { company = db.SirketNo, user = db.AktifKullanici.Id, header = graph.Header, lines = graph.Lines, pendingOnly = input.PendingOnly })));
     }
 }

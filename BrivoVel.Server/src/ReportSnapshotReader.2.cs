@@ -5,18 +5,18 @@ namespace BrivoVel.Server;
 internal sealed partial class ReportSnapshotReader
 {
     private Task<ReportDataSnapshot> FixedAssetPrint(ReportPrintFilter input, CancellationToken ct)
-        => (ajym ?? throw new InvalidOperationException(
-            "Demirbaş servisi bulunamadı.")).CustodyPrint(input, ajxz, ct);
+        => (fixedAssets ?? throw new InvalidOperationException(
+            "Demirbaş servisi bulunamadı.")).CustodyPrint(input, catalog, ct);
     private Task<ReportDataSnapshot> PersonnelPrint(ReportPrintFilter input, CancellationToken ct)
-        => (ajyl ?? throw new InvalidOperationException(
+        => (personnel ?? throw new InvalidOperationException(
             "Personel servisi bulunamadı.")).Print(input, ct);
     private Task<ReportDataSnapshot> QuotePrint(ReportPrintFilter input, CancellationToken ct)
-        => (ajyk ?? throw new InvalidOperationException(
+        => (quotes ?? throw new InvalidOperationException(
             "Teklif servisi bulunamadı.")).Print(input.Type == 2 ? "sales" : "purchases",
-            input.DocumentId, ajxz, ct);
+            input.DocumentId, catalog, ct);
     private Task<ReportDataSnapshot> CooperativePrint(ReportPrintFilter input, CancellationToken ct)
-        => new CooperativeService(ajxw, ajxx, ajxy,
-            ajyg ?? new Microsoft.Extensions.Configuration.ConfigurationBuilder().Build()
+        => new CooperativeService(db, identities, settings,
+            configuration ?? new Microsoft.Extensions.Configuration.ConfigurationBuilder().Build()
         ).Print(input, ct);
     internal async Task<CustomerAccess> Demand(ReportPrintFilter input, CancellationToken ct)
     {
@@ -24,13 +24,13 @@ internal sealed partial class ReportSnapshotReader
         // 102 of module 29 never pass through either.
         if (input.Module == 29
             && input.Type is 101 or 102)
-            return await ajyp!.PrintAccess(input, ct);
+            return await maintenance!.PrintAccess(input, ct);
         ReportPrintRules.Validate(input);
         // The mode is resolved up front because several later branches use its Program.
         var mode = ReportDataCatalog.Mode(input.Module, input.Type);
-        // Branches below read ajxw.AktifKullanici and ajxw.SirketNo, so this load must stay ahead
+        // Branches below read db.AktifKullanici and db.SirketNo, so this load must stay ahead
         // of them.
-        await ajxw.YukleAsync(ct);
+        await db.YukleAsync(ct);
         if (input.Module == 19 && input.Type == 7)
         {
             await WeighbridgePrint(input, ct);
@@ -40,21 +40,21 @@ internal sealed partial class ReportSnapshotReader
         if (OperationalWorkOrderMode(input))
         {
             await OperationalWorkOrderPrint(input, ct);
-            return await ajxx.CustomersAsync(ajxw.AktifKullanici, ajxw.SirketNo, ct, "5-2-15");
+            return await identities.CustomersAsync(db.AktifKullanici, db.SirketNo, ct, "5-2-15");
         }
         if (AccountingTransferPrint.IsMode(input.Module, input.Type))
             return (await TransferPrint(input, ct)).Item1.Access;
         if (input.Module == 45)
         {
-            await ajyo!.Snapshot(input, ct);
-            return (await ajyo.Access("jobs", "Oku", ct)).Access;
+            await restaurant!.Snapshot(input, ct);
+            return (await restaurant.Access("jobs", "Oku", ct)).Access;
         }
         if (input.Module == 3 && input.Type == 203)
             return await InvoiceReports().Access(InvoiceListingService.PrintFilter(input).Program, ct);
         if (input.Module == 26)
         {
             await SalesContractPrint(input, ct);
-            return await ajxx.CustomersAsync(ajxw.AktifKullanici, ajxw.SirketNo, ct, "14-5-4");
+            return await identities.CustomersAsync(db.AktifKullanici, db.SirketNo, ct, "14-5-4");
         }
         if (input.Module == 30) return await SlaughterReports().Access(input.Type, ct);
         if (input.Module == 1 && input.MaterialStock != null)
@@ -66,7 +66,7 @@ internal sealed partial class ReportSnapshotReader
         }
         if (WarehousePrintMode(input))
         {
-            var warehouseAccess = await ajxx.CustomersAsync(ajxw.AktifKullanici, ajxw.SirketNo, ct,
+            var warehouseAccess = await identities.CustomersAsync(db.AktifKullanici, db.SirketNo, ct,
                 mode.Program);
             await WarehousePrint(input, warehouseAccess, ct);
             return warehouseAccess;
@@ -79,17 +79,17 @@ internal sealed partial class ReportSnapshotReader
         if (input.Module == 9 && input.Type is 6 or 13)
         {
             await WorkOrderPrint(input, ct);
-            return await ajxx.CustomersAsync(ajxw.AktifKullanici, ajxw.SirketNo, ct, "5-2-1");
+            return await identities.CustomersAsync(db.AktifKullanici, db.SirketNo, ct, "5-2-1");
         }
         if (input.Module == 9 && input.Type == 7)
         {
-            await ajyr!.Print(input, ct);
-            return await ajxx.CustomersAsync(ajxw.AktifKullanici, ajxw.SirketNo, ct, "5-2-2");
+            await productions!.Print(input, ct);
+            return await identities.CustomersAsync(db.AktifKullanici, db.SirketNo, ct, "5-2-2");
         }
         if (input.Module == 9)
         {
-            await ajyq!.Print(input, ajxz, ct);
-            return await ajxx.CustomersAsync(ajxw.AktifKullanici, ajxw.SirketNo, ct,
+            await production!.Print(input, catalog, ct);
+            return await identities.CustomersAsync(db.AktifKullanici, db.SirketNo, ct,
                 ProductionRecipeService.Program(ProductionRecipeService.PrintKind(input)));
         }
         if (input.Module == 39)
@@ -123,13 +123,13 @@ internal sealed partial class ReportSnapshotReader
         if (input.Module == 46)
         {
             await RiskAnalysis().Report(input, ct);
-            return await ajxx.CustomersAsync(ajxw.AktifKullanici, ajxw.SirketNo, ct,
+            return await identities.CustomersAsync(db.AktifKullanici, db.SirketNo, ct,
                 RiskAnalysisService.PrintProgram(input));
         }
         if (CustomerGuideReportService.PrintMode(input.Module, input.Type) is not null)
         {
             await GuideReports().Read(CustomerGuideReportService.Filter(input), ct);
-            return await ajxx.CustomersAsync(ajxw.AktifKullanici, ajxw.SirketNo, ct,
+            return await identities.CustomersAsync(db.AktifKullanici, db.SirketNo, ct,
                 mode.Program);
         }
         if (input.Module == 2 && input.Type is 5 or 6 or 11)
@@ -150,11 +150,11 @@ internal sealed partial class ReportSnapshotReader
         // then the invoice program for module 3 types 1 and 2, then the dispatch program for types
         // 3 and 4, and mode.Program otherwise. If the invoice lookup returns null, mode.Program is
         // used.
-        var access = await ajxx.CustomersAsync(ajxw.AktifKullanici, ajxw.SirketNo, ct,
+        var access = await identities.CustomersAsync(db.AktifKullanici, db.SirketNo, ct,
             input.RetailLabelProgram
             ?? accountingProgram
             ?? (input.Module == 3 && input.Type is 1 or 2
-                ? await ajyb.ProfessionalPrintProgram(input.DocumentId, ct) : null)
+                ? await invoicePrint.ProfessionalPrintProgram(input.DocumentId, ct) : null)
             ?? (input.Module == 3 && input.Type is 3 or 4
                 ? await DispatchPrintProgram(input, ct) : mode.Program));
         // Single-dispatch validation runs after the access lookup, so a rejected request has still
@@ -169,18 +169,18 @@ internal sealed partial class ReportSnapshotReader
         if (input.Module == 4 && input.Type is 3 or 4)
             await CashReceipt(input, access, ct);
         if (input.Module == 4)
-            await ajxx.CustomersAsync(ajxw.AktifKullanici, ajxw.SirketNo, ct, "4-1-4");
+            await identities.CustomersAsync(db.AktifKullanici, db.SirketNo, ct, "4-1-4");
         // Module 4 also needs read permission on 4-2-2, unless the mode's own program is already
         // 4-2-2.
-        if (input.Module == 4 && mode.Program != "4-2-2" && !await ajxx.CustomerPermission(
-                ajxw.AktifKullanici, "Oku", ct, "4-2-2")) throw new ErpAccessDeniedException();
+        if (input.Module == 4 && mode.Program != "4-2-2" && !await identities.CustomerPermission(
+                db.AktifKullanici, "Oku", ct, "4-2-2")) throw new ErpAccessDeniedException();
         // One requested department outside the allowed set denies the whole request. An empty list
         // or unrestricted access skips the check.
         if (input.Departments is { Length: > 0 } && !access.Unrestricted
             && input.Departments.Any(d => !access.Departments.Contains(d)))
             throw new ErpAccessDeniedException();
         if (input.Module == 2 && input.Type == 1)
-            await (ajyd
+            await (statements
                 ?? throw new InvalidOperationException("Cari ekstre servisi bulunamadı.")
             ).DemandReport(input, ct);
         if (input.Module == 1) MaterialIds(input);
@@ -241,10 +241,10 @@ internal sealed partial class ReportSnapshotReader
             await BankVouchers().VoucherPrint(input, ct);
         return access;
     }
-    private BankService BankVouchers() => ajyi ?? throw new InvalidOperationException("Banka fişi servisi bulunamadı.");
+    private BankService BankVouchers() => bankVouchers ?? throw new InvalidOperationException("Banka fişi servisi bulunamadı.");
     internal Task RecordBankVoucherPrint(ReportPrintFilter input, ReportDataSnapshot snapshot,
         CancellationToken ct) => BankVouchers().RecordVoucherPrint(input, snapshot, ct);
-    private RiskAnalysisService RiskAnalysis() => ajyh ?? throw new InvalidOperationException(
+    private RiskAnalysisService RiskAnalysis() => riskAnalysis ?? throw new InvalidOperationException(
         "Risk analiz servisi bulunamadı.");
     internal static string CodeScope(Microsoft.Data.SqlClient.SqlCommand command,
         string field, CustomerAccess access, string prefix)
@@ -269,17 +269,17 @@ internal sealed partial class ReportSnapshotReader
         if (module == 8)
         {
             ReportDataCatalog.Mode(module, type);
-            await ajxw.YukleAsync(ct);
-            await ajxx.CustomersAsync(ajxw.AktifKullanici, ajxw.SirketNo, ct, "4-1-12");
-            using var system = ajxw.SistemBaglantisiOlustur();
+            await db.YukleAsync(ct);
+            await identities.CustomersAsync(db.AktifKullanici, db.SirketNo, ct, "4-1-12");
+            using var system = db.SistemBaglantisiOlustur();
             await system.OpenAsync(ct);
             var user = await SqlRowReader.Read(system, null,
                 "SELECT GizliBelgeKullanimi FROM dbo.Kullanicilar WHERE ID=@id",
-                ajxy.CommandTimeoutSeconds, ct, ("@id", ajxw.AktifKullanici.Id));
-            var manualCustomerCodes = await ajxw.FiiliGercekBelgeYapisiAsync(ct);
+                settings.CommandTimeoutSeconds, ct, ("@id", db.AktifKullanici.Id));
+            var manualCustomerCodes = await db.FiiliGercekBelgeYapisiAsync(ct);
             // Admins always see hidden documents. Otherwise only a stored true enables them, and
             // NULL counts as false. Single throws unless exactly one user row exists.
-            return new { manualCustomerCodes, hiddenDocuments = ajxw.AktifKullanici.Admin
+            return new { manualCustomerCodes, hiddenDocuments = db.AktifKullanici.Admin
                 || user.Single()["GizliBelgeKullanimi"] is true };
         }
         // A filter with document id 0 and visibility "all" is passed through Demand, so filter
@@ -288,16 +288,16 @@ internal sealed partial class ReportSnapshotReader
             DateOnly.FromDateTime(DateTime.Today), DateOnly.FromDateTime(DateTime.Today), null, 0, 0,
             "all", null, null, null, false, 0, 0, 0m, null, null, null, true, false, false, 0, false, 0);
         var access = await Demand(controls, ct);
-        using var connection = ajxw.SirketBaglantisiOlustur();
+        using var connection = db.SirketBaglantisiOlustur();
         await connection.OpenAsync(ct);
         if (module == 2)
-            return new { manualCustomerCodes = await ajxw.FiiliGercekBelgeYapisiAsync(ct) };
+            return new { manualCustomerCodes = await db.FiiliGercekBelgeYapisiAsync(ct) };
         // Modules 1, 3 and 11 get empty cash and project lists.
         if (module is 1 or 3
             or 11) return new { cash = Array.Empty<object>(), rows = Array.Empty<object>(), manualCustomerCodes = false };
         using var command = new Microsoft.Data.SqlClient.SqlCommand
-        { Connection = connection, CommandTimeout = ajxy.CommandTimeoutSeconds };
-        command.Parameters.AddWithValue("@company", ajxw.SirketNo);
+        { Connection = connection, CommandTimeout = settings.CommandTimeoutSeconds };
+        command.Parameters.AddWithValue("@company", db.SirketNo);
         // TOP(1001) reads one row past the limit checked below, so more than 1,000 cash registers
         // is detected without a separate count query.
         command.CommandText =
@@ -314,7 +314,7 @@ internal sealed partial class ReportSnapshotReader
             "Rapor filtresi 1.000 kasa sınırını aşıyor; önce kasa rehberinden bir kasa seçin.");
         var rows = await SqlRowReader.Read(connection, null,
             "SELECT Id id,Kodu code,Adi name FROM dbo.ProjeKodlari WHERE SirketKodu=@company ORDER BY Kodu,Id",
-            ajxy.CommandTimeoutSeconds, ct, ("@company", ajxw.SirketNo));
-        return new { cash, rows, manualCustomerCodes = await ajxw.FiiliGercekBelgeYapisiAsync(ct) };
+            settings.CommandTimeoutSeconds, ct, ("@company", db.SirketNo));
+        return new { cash, rows, manualCustomerCodes = await db.FiiliGercekBelgeYapisiAsync(ct) };
     }
 }

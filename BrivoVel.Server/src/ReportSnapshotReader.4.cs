@@ -21,13 +21,13 @@ internal sealed partial class ReportSnapshotReader
             return snapshot;
         }
         if (input.Module == 29 && input.Type is 101 or 102)
-            return await ajyp!.Print(input, ct);
+            return await maintenance!.Print(input, ct);
         // Every route below this line may use the access result from Demand.
         var access = await Demand(input, ct);
         if (input.Module == 19 && input.Type == 7) return await WeighbridgePrint(input, ct);
         if (OperationalWorkOrderMode(input)) return await OperationalWorkOrderPrint(input, ct);
         var mode = ReportDataCatalog.Mode(input.Module, input.Type);
-        if (input.Module == 45) return await ajyo!.Snapshot(input, ct);
+        if (input.Module == 45) return await restaurant!.Snapshot(input, ct);
         if (input.Module == 3 && input.Type == 203) return await InvoiceReports().Print(input, ct);
         if (input.Module == 26) return await SalesContractPrint(input, ct);
         if (input.Module == 30) return await SlaughterPrint(input, ct);
@@ -35,8 +35,8 @@ internal sealed partial class ReportSnapshotReader
         if (WarehousePrintMode(input)) return await WarehousePrint(input, access, ct);
         if (input.Module == 10) return await FixedAssetPrint(input, ct);
         if (input.Module == 9 && input.Type is 6 or 13) return await WorkOrderPrint(input, ct);
-        if (input.Module == 9 && input.Type == 7) return await ajyr!.Print(input, ct);
-        if (input.Module == 9) return await ajyq!.Print(input, ajxz, ct);
+        if (input.Module == 9 && input.Type == 7) return await productions!.Print(input, ct);
+        if (input.Module == 9) return await production!.Print(input, catalog, ct);
         if (input.Module == 39) return await CooperativePrint(input, ct);
         if (input.Module == 18) return await PersonnelPrint(input, ct);
         if (input.Module == 11 && input.Type == 7) return await Statements().Read(input, ct);
@@ -49,7 +49,7 @@ internal sealed partial class ReportSnapshotReader
         if (CustomerGuideReportService.PrintMode(input.Module, input.Type) is not null)
             return (await GuideReports().Read(CustomerGuideReportService.Filter(input), ct)).Snapshot;
         if (input.Module == 2 && input.Type == 1)
-            return await ajyd.Report(input, ajxz, ct);
+            return await statements.Report(input, catalog, ct);
         if (input.Module == 2 && input.Type == 10)
             return await CustomerVoucherPrint(input, access, ct);
         if (input.Module == 2) return await Collection(input, ct);
@@ -63,7 +63,7 @@ internal sealed partial class ReportSnapshotReader
         if (input.Module == 11)
         {
             var rows = await Accounting().PrintRows(input.DocumentId, ct, await InvoiceAccountingProgram(input, ct) ?? "13-2-1");
-            return new ReportDataSnapshot("DataSetMuhasebe", "MuhasebeFisi", "XtraReportMuhasebeFisi", [ajxz.Table("DataSetMuhasebe", "MuhasebeFisi", rows)]);
+            return new ReportDataSnapshot("DataSetMuhasebe", "MuhasebeFisi", "XtraReportMuhasebeFisi", [catalog.Table("DataSetMuhasebe", "MuhasebeFisi", rows)]);
         }
         if (input.Module == 4 && input.Type is 3 or 4) return await CashReceipt(input, access, ct);
         // Only the cash-box report (module 4) is built inline below. Any other unmatched module is
@@ -71,12 +71,12 @@ internal sealed partial class ReportSnapshotReader
         if (input.Module != 4) throw new CardRuleException("Rapor veri sağlayıcısı bulunamadı.");
         if (input.CashIds is not { Length: > 0 }) throw new ArgumentException("Yazdırılacak kasaları seçin.");
         if (input.Type == 2 && input.DocumentId <= 0) throw new ArgumentException("Yazdırılacak kasa fişini seçin.");
-        await using var connection = ajxw.SirketBaglantisiOlustur();
+        await using var connection = db.SirketBaglantisiOlustur();
         await connection.OpenAsync(ct);
         // One command serves both queries. Parameters added for the first query, such as @company
         // and the @cash ids, are reused by the second query through the same names.
-        await using var command = new SqlCommand { Connection = connection, CommandTimeout = ajxy.CommandTimeoutSeconds };
-        command.Parameters.AddWithValue("@company", ajxw.SirketNo);
+        await using var command = new SqlCommand { Connection = connection, CommandTimeout = settings.CommandTimeoutSeconds };
+        command.Parameters.AddWithValue("@company", db.SirketNo);
         // Distinct gives each id exactly one parameter. The count check after the first query
         // relies on this.
         var ids = input.CashIds.Distinct().Select((id, i) => { var p = "@cash" + i; command.Parameters.AddWithValue(p, id); return p; }).ToArray();
@@ -104,7 +104,7 @@ internal sealed partial class ReportSnapshotReader
             // filter.
             scope += " AND (cu.CariId IS NULL OR cu.Turu IS NULL OR cu.Turu NOT IN(" + string.Join(',', types) + "))";
         }
-        var actual = await ajxw.FiiliGercekBelgeYapisiAsync(ct);
+        var actual = await db.FiiliGercekBelgeYapisiAsync(ct);
         // "normal" treats NULL as visible. "hidden" counts NULL as hidden only when
         // FiiliGercekBelgeYapisiAsync returns true. Any other value adds no visibility filter.
         scope += input.Visibility switch { "normal" => " AND (h.GizliBelge=0 OR h.GizliBelge IS NULL)", "hidden" => actual ? " AND (h.GizliBelge=1 OR h.GizliBelge IS NULL)" : " AND h.GizliBelge=1", _ => "" };
@@ -171,7 +171,7 @@ WHERE h.SirketKodu=@company AND h.KasaId IN({string.Join(',', ids)}) AND (@vouch
             ];
         }
         else dtos = ReportPrintRules.Cash(input, accounts, movements);
-        return new ReportDataSnapshot(mode.DataSet, mode.Member, mode.ReportClass, [ajxz.Table(mode.DataSet, mode.Member, dtos)]);
+        return new ReportDataSnapshot(mode.DataSet, mode.Member, mode.ReportClass, [catalog.Table(mode.DataSet, mode.Member, dtos)]);
     }
     /// <summary>
     /// Types 1 and 2 get an invoice-specific label only when linked to an invoice (invoiceType &gt;
@@ -181,14 +181,14 @@ WHERE h.SirketKodu=@company AND h.KasaId IN({string.Join(',', ids)}) AND (@vouch
     /// <summary>
     /// When no configuration was injected, an empty configuration is used.
     /// </summary>
-    private CustomerOpenAccountsService OpenAccounts() => new(ajxw, ajxx, ajxy, ajyg ?? new ConfigurationBuilder().Build(), ajxz);
+    private CustomerOpenAccountsService OpenAccounts() => new(db, identities, settings, configuration ?? new ConfigurationBuilder().Build(), catalog);
     private Task<ReportDataSnapshot> Collection(ReportPrintFilter input, CancellationToken ct) => OpenAccounts().Read(CustomerOpenAccountsRules.FromPrint(input), ct);
     /// <summary>
     /// The key covers company, user and the full collection snapshot, so it changes whenever the
     /// data changes. Building it runs the whole collection report.
     /// </summary>
     private async Task<string> CollectionScopeKey(ReportPrintFilter input, CancellationToken ct) => AccountingVoucherStore.Version(
-        new { Company = ajxw.SirketNo, User = ajxw.AktifKullanici.Id, Snapshot = await Collection(input, ct) });
-    private CustomerGuideReportService GuideReports() => ajye ?? throw new InvalidOperationException("Cari rapor servisi bulunamadı.");
+        new { Company = db.SirketNo, User = db.AktifKullanici.Id, Snapshot = await Collection(input, ct) });
+    private CustomerGuideReportService GuideReports() => guideReports ?? throw new InvalidOperationException("Cari rapor servisi bulunamadı.");
     internal Task RecordCustomerGuidePrint(ReportPrintFilter filter, ReportDataSnapshot snapshot, CancellationToken ct) => GuideReports().RecordPrint(filter, snapshot, ct);
 }

@@ -20,36 +20,36 @@ sealed partial class ReportSnapshotReader
 
     async Task<string> DispatchPrintScope(ReportPrintFilter input, CancellationToken ct)
     {
-        using SqlConnection connection = ajxw.SirketBaglantisiOlustur();
+        using SqlConnection connection = db.SirketBaglantisiOlustur();
         await connection.OpenAsync(ct);
         using SqlTransaction tx = (SqlTransaction)await connection.BeginTransactionAsync(IsolationLevel.RepeatableRead, ct);
-        var (head, rows) = await ajyj.DispatchPrintRecord(
+        var (head, rows) = await dispatches.DispatchPrintRecord(
             connection, tx, await DispatchKind(input, ct), input.DocumentId, ct);
         // The hash covers the company, the user, the header and the rows. Renaming or reordering
         // these properties changes every hash. The result is 64 uppercase hex characters.
         return Convert.ToHexString(SHA256.HashData(JsonSerializer.SerializeToUtf8Bytes(new
         {
-            company = ajxw.SirketNo,
-            user = ajxw.AktifKullanici.Id,
+            company = db.SirketNo,
+            user = db.AktifKullanici.Id,
             head,
             rows
         })));
     }
     async Task DispatchPrintAccess(ReportPrintFilter input, CancellationToken ct)
     {
-        InvoiceEditorService service = ajyj ?? throw new InvalidOperationException("İrsaliye servisi bulunamadı.");
+        InvoiceEditorService service = dispatches ?? throw new InvalidOperationException("İrsaliye servisi bulunamadı.");
         await service.DispatchPrintAccess(await DispatchKind(input, ct), input.DocumentId, ct);
     }
     async Task<string> DispatchKind(ReportPrintFilter input, CancellationToken ct)
     {
         // Any type other than 3 resolves to purchases without a database read.
         if (input.Type != 3) return "purchases";
-        using SqlConnection connection = ajxw.SirketBaglantisiOlustur();
+        using SqlConnection connection = db.SirketBaglantisiOlustur();
         await connection.OpenAsync(ct);
         var rows = await SqlRowReader.Read(connection, null,
             "SELECT Turu FROM dbo.MalzemeFisleri WHERE Id=@id AND SirketKodu=@company",
-            ajxy.CommandTimeoutSeconds, ct,
-            ("@id", input.DocumentId), ("@company", ajxw.SirketNo));
+            settings.CommandTimeoutSeconds, ct,
+            ("@id", input.DocumentId), ("@company", db.SirketNo));
         // Zero rows or several rows, including a document from another company, are treated as
         // access denied.
         if (rows.Count is not 1) throw new ErpAccessDeniedException();
@@ -69,33 +69,33 @@ sealed partial class ReportSnapshotReader
             input.Departments is { Length: > 0 } || input.ProjectIds is { Length: > 0 } ||
             input.Visibility != "all")
             throw new ArgumentException("Cari fiş baskısında tek fiş seçin; kısmi mali çıktı üretilemez.");
-        ajxz.VerifyCustomerVoucherSources();
-        ErpIdentity user = ajxw.AktifKullanici;
-        if (!await ajxx.CanUseCompanyAsync(user, ajxw.SirketNo, ct)) throw new ErpAccessDeniedException();
-        using SqlConnection connection = ajxw.SirketBaglantisiOlustur();
+        catalog.VerifyCustomerVoucherSources();
+        ErpIdentity user = db.AktifKullanici;
+        if (!await identities.CanUseCompanyAsync(user, db.SirketNo, ct)) throw new ErpAccessDeniedException();
+        using SqlConnection connection = db.SirketBaglantisiOlustur();
         await connection.OpenAsync(ct);
         await new CustomerVoucherReadStore(connection, new BankContext(
-            ajxw.SirketNo, ajxw.AktifSirket.Id, user.Id, user.DisplayName, access), ajxy.CommandTimeoutSeconds).Open(input.DocumentId, ct);
-        using SqlConnection system = ajxw.SistemBaglantisiOlustur();
+            db.SirketNo, db.AktifSirket.Id, user.Id, user.DisplayName, access), settings.CommandTimeoutSeconds).Open(input.DocumentId, ct);
+        using SqlConnection system = db.SistemBaglantisiOlustur();
         await system.OpenAsync(ct);
         var flags = (await SqlRowReader.Read(system, null,
             "SELECT GizliBelgeKullanimi,DigerYetkiFiyatTutarsalAlanlarKapali FROM dbo.Kullanicilar WHERE ID=@id",
-            ajxy.CommandTimeoutSeconds, ct, ("@id", user.Id))).Single();
+            settings.CommandTimeoutSeconds, ct, ("@id", user.Id))).Single();
         // Only an explicit true blocks non-admins; null or false passes.
         if (!user.Admin && flags["DigerYetkiFiyatTutarsalAlanlarKapali"] is true) throw new ErpAccessDeniedException();
         using SqlTransaction tx = (SqlTransaction)await connection.BeginTransactionAsync(System.Data.IsolationLevel.Serializable, ct);
         ReportDataTable header = await Table(connection, tx, "CariHareketFisi", """
             SELECT * FROM dbo.CariHareketFisleri WITH(HOLDLOCK) WHERE ID=@id AND SirketKodu=@company
-            """, ("@id", input.DocumentId), ("@company", ajxw.SirketNo));
+            """, ("@id", input.DocumentId), ("@company", db.SirketNo));
         // Exactly one header row is required, so a missing or foreign-company voucher is denied. A
         // confidential voucher also needs admin rights or the user's GizliBelgeKullanimi flag set
         // to true; a null flag counts as not granted.
         if (header.Rows.Count is not 1 ||
             header.Rows[0].GetValueOrDefault("GizliBelge") is true &&
             (!user.Admin && flags["GizliBelgeKullanimi"] is not true)) throw new ErpAccessDeniedException();
-        using var scopeProbe = new SqlCommand { Connection = connection, Transaction = tx, CommandTimeout = ajxy.CommandTimeoutSeconds };
+        using var scopeProbe = new SqlCommand { Connection = connection, Transaction = tx, CommandTimeout = settings.CommandTimeoutSeconds };
         string auth = CustomerVoucherReadStore.Scope(scopeProbe, new BankContext(
-            ajxw.SirketNo, ajxw.AktifSirket.Id, user.Id, user.DisplayName, access));
+            db.SirketNo, db.AktifSirket.Id, user.Id, user.DisplayName, access));
         scopeProbe.Parameters.AddWithValue("@id", input.DocumentId);
         scopeProbe.CommandText = "SELECT COUNT(*) FROM dbo.CariHareketFisleri h WHERE h.ID=@id AND " + auth;
         // The scope filter runs inside the same transaction as the header read. Any count other
@@ -107,20 +107,20 @@ sealed partial class ReportSnapshotReader
             FROM dbo.CariHareketleri p JOIN dbo.Cariler c ON c.CariId=p.CariId AND c.SirketKodu=p.SirketKodu
             LEFT JOIN dbo.Dovizturleri dv ON dv.DovizTuru=p.DovizTuru LEFT JOIN dbo.ProjeKodlari j ON j.Id=p.ProjeId AND j.SirketKodu=p.SirketKodu
             WHERE p.HareketModul=2 AND p.HareketBelgeId=@id AND p.SirketKodu=@company AND p.Turu=@type ORDER BY p.ID
-            """, ("@id", input.DocumentId), ("@company", ajxw.SirketNo), ("@type", header.Rows[0]["Turu"]));
+            """, ("@id", input.DocumentId), ("@company", db.SirketNo), ("@type", header.Rows[0]["Turu"]));
         // Company and user rows come from the system connection, outside the transaction.
         ReportDataTable company = await Table(system, null, "Sirket", """
             SELECT ID,SirketKodu,Adi,TicariUnvani,Adres,Il,Ilce,Tel,Tel2,Fax,Vdairesi,VNo,Email,InternetAdresi FROM dbo.Sirketler WHERE ID=@id
-            """, ("@id", ajxw.AktifSirket.Id));
+            """, ("@id", db.AktifSirket.Id));
         ReportDataTable actor = await Table(system, null, "Kullanici", """
             SELECT ID,KullaniciAdi,AdiSoyadi FROM dbo.Kullanicilar WHERE ID=@id
             """, ("@id", user.Id));
         await tx.CommitAsync(ct);
         // Sources are checked again after commit, so a change during the read still blocks the
         // snapshot.
-        ajxz.VerifyCustomerVoucherSources();
+        catalog.VerifyCustomerVoucherSources();
         return new ReportDataSnapshot("CariHareketFisi", "CariHareketKalemleri",
             "XtraReportBosSerbestRapor", [company, details, actor, header]);
-        Task<ReportDataTable> Table(SqlConnection c, SqlTransaction? t, string name, string sql, params (string, object?)[] args) => SqlReportTable.Read(c, t, name, sql, ajxy.CommandTimeoutSeconds, ct, args);
+        Task<ReportDataTable> Table(SqlConnection c, SqlTransaction? t, string name, string sql, params (string, object?)[] args) => SqlReportTable.Read(c, t, name, sql, settings.CommandTimeoutSeconds, ct, args);
     }
 }

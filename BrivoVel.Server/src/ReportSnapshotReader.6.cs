@@ -17,23 +17,23 @@ internal sealed partial class ReportSnapshotReader
         VerifyDispatchPrint();
         var mode = ReportDataCatalog.Mode(input.Module, input.Type);
         // Keep every read in one REPEATABLE READ transaction.
-        await using var connection = ajxw.SirketBaglantisiOlustur();
+        await using var connection = db.SirketBaglantisiOlustur();
         await connection.OpenAsync(ct);
         await using SqlTransaction transaction = (SqlTransaction)await connection
             .BeginTransactionAsync(IsolationLevel.RepeatableRead, ct);
-        var (header, rows) = await ajyj.DispatchPrintRecord(
+        var (header, rows) = await dispatches.DispatchPrintRecord(
             connection, transaction, await DispatchKind(input, ct), input.DocumentId, ct);
         var customer = await SingleTransaction(connection, transaction, "Cariler",
                                                  "CariId", Integer(header, "CariId"), true, ct);
-        CustomerAccess customerAccess = await ajxx.CustomersAsync(
-            ajxw.AktifKullanici, ajxw.SirketNo, ct, mode.Program);
+        CustomerAccess customerAccess = await identities.CustomersAsync(
+            db.AktifKullanici, db.SirketNo, ct, mode.Program);
         // The balance read below covers all of the customer's movements with no department filter,
         // so any restricted access is refused with 409.
         if (!customerAccess.Unrestricted)
             throw new CardRuleException("ERP irsaliye dizaynı cari ve stok genel bakiyesi içerir. " +
                                         "Sınırlı bölüm/yetki kodu kapsamında bu mali çıktı açılamaz.", 409);
         var headerRow = Row("DataTableIrsaliyeBaslik");
-        var headerColumns = ajxz.Table(mode.DataSet, "DataTableIrsaliyeBaslik", [])
+        var headerColumns = catalog.Table(mode.DataSet, "DataTableIrsaliyeBaslik", [])
                                       .Columns;
         void SetHeader(int index, object? value) => headerRow[headerColumns[index].Name] = value;
         // Header values also go by position: 0–2, 3–13 and 14–24, with single values from 25 on.
@@ -43,7 +43,7 @@ internal sealed partial class ReportSnapshotReader
                      "MiktarNetKg,MiktarBrutKg,MiktarHacimDs", 14, SetHeader);
         // The configured path, when present, overrides the default under the application
         // directory.
-        var legacyPath = ajyg?["Erp:LegacyLibraryPath"] ?? Path.Combine(AppContext.BaseDirectory, "Configuration", "ElectronicBridge", "Kutuphanem.dll");
+        var legacyPath = configuration?["Erp:LegacyLibraryPath"] ?? Path.Combine(AppContext.BaseDirectory, "Configuration", "ElectronicBridge", "Kutuphanem.dll");
         var wordsType = Assembly.LoadFrom(legacyPath)
                                   .GetType("Kutuphanem.stringislem", true);
         decimal total = Decimal(header, "GenelToplam");
@@ -71,7 +71,7 @@ internal sealed partial class ReportSnapshotReader
             """
 SELECT SUM(Borc-Alacak) Balance FROM dbo.CariHareketleri
 WHERE SirketKodu=@company AND CariId=@id
-""", ("@company", ajxw.SirketNo), ("@id", Integer(header, "CariId")));
+""", ("@company", db.SirketNo), ("@id", Integer(header, "CariId")));
         // An aggregate without GROUP BY always returns exactly one row, so Single does not throw
         // even when there are no movements.
         var stockBalance = balance.Single();
@@ -131,7 +131,7 @@ WHERE SirketKodu=@company AND CariId=@id
         // Detail values are set by column position, and the Copy runs fill consecutive indexes
         // (1–2, 3–22, 28–31, 49–52, 54–58, 64–87, 88–96). Adding a field to any list shifts every
         // later column.
-        var detailColumns = ajxz.Table(mode.DataSet, mode.Member, []).Columns;
+        var detailColumns = catalog.Table(mode.DataSet, mode.Member, []).Columns;
         var details = new List<Dictionary<string, object?>>();
         // Counts image bytes plus two bytes per translated character for the whole document, not
         // per line. It is checked after each line against 20 MB (20,971,520 bytes).
@@ -172,7 +172,7 @@ WHERE SirketKodu=@company AND CariId=@id
                 SetDetail(33, Decimal(detail, "AnaMiktari") / Decimal(material, "Brm2Carpan"));
             if (Decimal(material, "Brm3Carpan") != 0)
                 SetDetail(34, Decimal(detail, "AnaMiktari") / Decimal(material, "Brm3Carpan"));
-            var pictures = await new SqlMaterialCreationStore(ajxy, ajxw.SirketNo)
+            var pictures = await new SqlMaterialCreationStore(settings, db.SirketNo)
                 .Pictures(connection, transaction, materialId, ct);
             // Only the first picture row is used. A missing or non-binary image is stored as null
             // and adds nothing to the payload.
@@ -187,7 +187,7 @@ WHERE SirketKodu=@company AND CariId=@id
                 """
 SELECT UlkeKodu,CevirTxtDat,Ceviri FROM dbo.Languages
 WHERE SirketKodu=@company AND Module=1 AND Turu=1 AND SourceId=@id ORDER BY ID
-""", ("@company", ajxw.SirketNo), ("@id", materialId));
+""", ("@company", db.SirketNo), ("@id", materialId));
             // The order maps to columns 37–48, ending just before the Copy at 49. A missing
             // language gives an empty string, and the first row by ID wins. A binary CevirTxtDat,
             // decoded as UTF-8, takes precedence over Ceviri.
@@ -212,7 +212,7 @@ WHERE SirketKodu=@company AND Module=1 AND Turu=1 AND SourceId=@id ORDER BY ID
                 "SELECT SUM(AnaMiktari*GirisCikisKodu) Stock FROM dbo.BelgeDetaylari " +
                 "WHERE SirketKodu=@company AND MalzemeId=@id AND Tarih<=@until AND " +
                 "(@warehouse=N'' OR AmbarKodu=@warehouse)",
-                ("@company", ajxw.SirketNo), ("@id", materialId),
+                ("@company", db.SirketNo), ("@id", materialId),
                 ("@until", DateTime.Today.AddHours(23).AddMinutes(59).AddSeconds(59)),
                 ("@warehouse", Text(detail, "AmbarKodu")));
             var stockSum = stock.Single();
@@ -247,7 +247,7 @@ WHERE SirketKodu=@company AND Module=1 AND Turu=1 AND SourceId=@id ORDER BY ID
             throw new CardRuleException("ERP irsaliye dizaynının birim/KDV matrah alanları bu belgeyi tam " +
                                         "karşılamıyor; eksik toplamlı baskı hazırlanmadı.", 409);
         var unitRow = Row("DataTableBirimToplamlari");
-        var unitColumns = ajxz.Table(mode.DataSet, "DataTableBirimToplamlari", [])
+        var unitColumns = catalog.Table(mode.DataSet, "DataTableBirimToplamlari", [])
                                      .Columns;
         for (int i = 0; i < singleUnits.Length; i++)
         {
@@ -255,7 +255,7 @@ WHERE SirketKodu=@company AND Module=1 AND Turu=1 AND SourceId=@id ORDER BY ID
             unitRow[unitColumns[i * 2 + 1].Name] = singleUnits[i].Sum(r => Decimal(r, "Miktar"));
         }
         var taxRow = Row("DataTableKdvMatrah");
-        var taxColumns = ajxz.Table(mode.DataSet, "DataTableKdvMatrah", [])
+        var taxColumns = catalog.Table(mode.DataSet, "DataTableKdvMatrah", [])
                                     .Columns;
         int nextTax = 9;
         foreach (var g in groupedRates)
@@ -275,13 +275,13 @@ WHERE SirketKodu=@company AND Module=1 AND Turu=1 AND SourceId=@id ORDER BY ID
             mode.Member,
             mode.ReportClass,
             [
-                ajxz.Table(mode.DataSet, "DataTableIrsaliyeBaslik", [headerRow]),
-                ajxz.Table(mode.DataSet, mode.Member, details),
-                ajxz.Table(mode.DataSet, "DataTableBirimToplamlari", [unitRow]),
-                ajxz.Table(mode.DataSet, "DataTableKdvMatrah", [taxRow])
+                catalog.Table(mode.DataSet, "DataTableIrsaliyeBaslik", [headerRow]),
+                catalog.Table(mode.DataSet, mode.Member, details),
+                catalog.Table(mode.DataSet, "DataTableBirimToplamlari", [unitRow]),
+                catalog.Table(mode.DataSet, "DataTableKdvMatrah", [taxRow])
             ]);
         Task<Dictionary<string, object?>> SingleTransaction(SqlConnection c, SqlTransaction t, string table, string key, int id, bool company, CancellationToken token) => One(c, t, table, key, id, company, "İrsaliye", token);
-        Task<List<Dictionary<string, object?>>> Read(SqlConnection c, SqlTransaction t, string sql, params (string Name, object? Value)[] args) => SqlRowReader.Read(c, t, sql, ajxy.CommandTimeoutSeconds, ct, args);
+        Task<List<Dictionary<string, object?>>> Read(SqlConnection c, SqlTransaction t, string sql, params (string Name, object? Value)[] args) => SqlRowReader.Read(c, t, sql, settings.CommandTimeoutSeconds, ct, args);
     }
 
     private async Task<ReportDataSnapshot> ExportPrint(ReportPrintFilter input,
@@ -296,25 +296,25 @@ WHERE SirketKodu=@company AND Module=1 AND Turu=1 AND SourceId=@id ORDER BY ID
             input.Visibility != "all" || input.PendingOnly)
             throw new ArgumentException(
                 "İhracat baskısında tek fiş seçin; ek filtre kullanılamaz.");
-        var user = ajxw.AktifKullanici;
-        if (!await ajxx.CanUseCompanyAsync(user, ajxw.SirketNo,
+        var user = db.AktifKullanici;
+        if (!await identities.CanUseCompanyAsync(user, db.SirketNo,
                                                             ct))
             throw new ErpAccessDeniedException();
-        await using var businessConnection = ajxw.SirketBaglantisiOlustur();
+        await using var businessConnection = db.SirketBaglantisiOlustur();
         await businessConnection.OpenAsync(ct);
-        await using (var system = ajxw.SistemBaglantisiOlustur())
+        await using (var system = db.SistemBaglantisiOlustur())
         {
             await system.OpenAsync(ct);
             var userRows = await SqlRowReader.Read(system, null,
                 "SELECT DigerYetkiFiyatTutarsalAlanlarKapali FROM dbo.Kullanicilar WHERE ID=@id",
-                ajxy.CommandTimeoutSeconds, ct, ("@id", user.Id));
+                settings.CommandTimeoutSeconds, ct, ("@id", user.Id));
             dynamic navigationUser = userRows.Single();
             // Admins bypass the closed price/amount flag. Other users with it set are refused.
             if (!user.Admin &&
                 navigationUser["DigerYetkiFiyatTutarsalAlanlarKapali"] is true)
                 throw new ErpAccessDeniedException();
-            var report = await new ExportVoucherReportStore(businessConnection, ajxw.SirketNo,
-                                                             ajxy.CommandTimeoutSeconds,
+            var report = await new ExportVoucherReportStore(businessConnection, db.SirketNo,
+                                                             settings.CommandTimeoutSeconds,
                                                              Path.Combine(AppContext.BaseDirectory, "Configuration", "export-reports.json"))
                 .Read(input.DocumentId, input.Type, access.Unrestricted,
                       [.. access.Departments], row =>
@@ -331,9 +331,9 @@ WHERE SirketKodu=@company AND Module=1 AND Turu=1 AND SourceId=@id ORDER BY ID
                         throw new ErpAccessDeniedException();
                 }, ct);
             var company = await ReportSystemIdentityReader.Company(system,
-                ajxw.AktifSirket.Id, ajxy.CommandTimeoutSeconds, ct);
+                db.AktifSirket.Id, settings.CommandTimeoutSeconds, ct);
             var userInfo = await ReportSystemIdentityReader.User(system, user.Id,
-                ajxy.CommandTimeoutSeconds, ct);
+                settings.CommandTimeoutSeconds, ct);
             return new ReportDataSnapshot(
                 "Ihracat",
                 report.Name,
@@ -353,7 +353,7 @@ WHERE SirketKodu=@company AND Module=1 AND Turu=1 AND SourceId=@id ORDER BY ID
         input.Type == 1 ? "sales" : "purchases";
 
     private Task InvoicePrintAccess(ReportPrintFilter input, CancellationToken ct) =>
-        (ajyb ?? throw new InvalidOperationException("Fatura servisi bulunamadı."))
+        (invoicePrint ?? throw new InvalidOperationException("Fatura servisi bulunamadı."))
             .InvoicePrintAccess(InvoiceKind(input), input.DocumentId, ct);
 
     private void VerifyInvoicePrint() =>

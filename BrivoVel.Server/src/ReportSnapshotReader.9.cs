@@ -31,31 +31,31 @@ internal sealed partial class ReportSnapshotReader
         }
         // Loading must come first, because AktifKullanici and SirketNo are read from the loaded
         // state.
-        await ajxw.YukleAsync(ct);
-        var actor = ajxw.AktifKullanici;
-        var companyUse = await ajxx.CanUseCompanyAsync(actor, ajxw.SirketNo, ct);
+        await db.YukleAsync(ct);
+        var actor = db.AktifKullanici;
+        var companyUse = await identities.CanUseCompanyAsync(actor, db.SirketNo, ct);
         if (!companyUse)
         {
             throw new ErpAccessDeniedException();
         }
         // The customer access returned here is passed to the store, which receives it along with
         // the actor for the print.
-        var access = await ajxx.CustomersAsync(actor, ajxw.SirketNo, ct, "14-5-4");
-        using var business = ajxw.SirketBaglantisiOlustur();
+        var access = await identities.CustomersAsync(actor, db.SirketNo, ct, "14-5-4");
+        using var business = db.SirketBaglantisiOlustur();
         await business.OpenAsync(ct);
         var tables = await new SalesContractStore(
             business,
-            ajxw.SirketNo,
-            ajxy.CommandTimeoutSeconds,
+            db.SirketNo,
+            settings.CommandTimeoutSeconds,
             access,
             actor.Id,
             actor.DisplayName,
-            ajxw.BolumNo ?? string.Empty,
+            db.BolumNo ?? string.Empty,
             false).Print(input.DocumentId, ct);
-        using var system = ajxw.SistemBaglantisiOlustur();
+        using var system = db.SistemBaglantisiOlustur();
         await system.OpenAsync(ct);
-        var company = await ReportSystemIdentityReader.Company(system, ajxw.AktifSirket.Id, ajxy.CommandTimeoutSeconds, ct);
-        var user = await ReportSystemIdentityReader.User(system, actor.Id, ajxy.CommandTimeoutSeconds, ct);
+        var company = await ReportSystemIdentityReader.Company(system, db.AktifSirket.Id, settings.CommandTimeoutSeconds, ct);
+        var user = await ReportSystemIdentityReader.User(system, actor.Id, settings.CommandTimeoutSeconds, ct);
         // Zero or duplicate company or user rows are both denied instead of picking one.
         if (company.Rows.Count != 1 || user.Rows.Count != 1)
         {
@@ -72,7 +72,7 @@ internal sealed partial class ReportSnapshotReader
     /// configuration.
     /// </summary>
     private SlaughterReportService SlaughterReports() => new(
-        ajxw, ajxx, ajxy, ajyg ?? new ConfigurationBuilder().Build());
+        db, identities, settings, configuration ?? new ConfigurationBuilder().Build());
 
     private Task<ReportDataSnapshot> SlaughterPrint(ReportPrintFilter filter, CancellationToken ct) =>
         SlaughterReports().Print(filter, ct);
@@ -88,14 +88,14 @@ internal sealed partial class ReportSnapshotReader
     /// </summary>
     private async Task<ReportDataSnapshot> WarehousePrint(ReportPrintFilter input, CustomerAccess access, CancellationToken ct)
     {
-        await ajxw.YukleAsync(ct);
-        var actor = ajxw.AktifKullanici;
-        var companyUse = await ajxx.CanUseCompanyAsync(actor, ajxw.SirketNo, ct);
+        await db.YukleAsync(ct);
+        var actor = db.AktifKullanici;
+        var companyUse = await identities.CanUseCompanyAsync(actor, db.SirketNo, ct);
         if (!companyUse)
         {
             throw new ErpAccessDeniedException();
         }
-        await using var business = ajxw.SirketBaglantisiOlustur();
+        await using var business = db.SirketBaglantisiOlustur();
         await business.OpenAsync(ct);
         return await Read(input, access, ct);
     }
@@ -107,11 +107,11 @@ internal sealed partial class ReportSnapshotReader
             throw new ArgumentException("Kantar fişi baskısında tek fiş seçin; ek filtre kullanılamaz.");
         }
         // With no WeighbridgeMode given, "tickets" is used.
-        return new WeighbridgeService(ajxw, ajxx, ajxy, ajyg ?? new ConfigurationBuilder().Build()).Print(input.WeighbridgeMode ?? "tickets", input.DocumentId, ct);
+        return new WeighbridgeService(db, identities, settings, configuration ?? new ConfigurationBuilder().Build()).Print(input.WeighbridgeMode ?? "tickets", input.DocumentId, ct);
     }
 
     private Task<ReportDataSnapshot> WorkOrderPrint(ReportPrintFilter input, CancellationToken ct) =>
-        new WorkOrderService(ajxw, ajxx, ajxy, ajyg ?? new ConfigurationBuilder().Build()).Print(input, ct);
+        new WorkOrderService(db, identities, settings, configuration ?? new ConfigurationBuilder().Build()).Print(input, ct);
 
     internal static string KeyText(Dictionary<string, object?> r, string key) => Convert.ToString(r.GetValueOrDefault(key)) ?? "";
     /// <summary>

@@ -11,28 +11,28 @@ internal sealed partial class ReportSnapshotReader
     {
         VerifyInvoicePrint();
         var mode = ReportDataCatalog.Mode(input.Module,input.Type);
-        using var connection=ajxw.SirketBaglantisiOlustur();
+        using var connection=db.SirketBaglantisiOlustur();
         await connection.OpenAsync(ct);
         // Repeatable read keeps the rows read through this transaction, the invoice graph and the
         // pictures, from changing until it ends.
         using var transaction=(SqlTransaction)await connection.BeginTransactionAsync(IsolationLevel.RepeatableRead,ct);
-        var graph=await ajyb.InvoicePrintRecord(connection,transaction,InvoiceKind(input),input.DocumentId,ct);
+        var graph=await invoicePrint.InvoicePrintRecord(connection,transaction,InvoiceKind(input),input.DocumentId,ct);
         var h=graph.Header;
         var customer=await One("Cariler","CariId",Integer(h,"CariId"),true);
         // The program code for the access check depends on the invoice type: 2 uses "3-2-5", 5 and
         // 10 use the professional receipt program, and all others use the mode's program.
-        var access=await ajxx.CustomersAsync(ajxw.AktifKullanici,ajxw.SirketNo,ct,Integer(h,"Turu")==2?"3-2-5":Integer(h,"Turu") is 5 or 10 ? ProfessionalReceiptMode.Get(Integer(h,"Turu")).Program : mode.Program);
+        var access=await identities.CustomersAsync(db.AktifKullanici,db.SirketNo,ct,Integer(h,"Turu")==2?"3-2-5":Integer(h,"Turu") is 5 or 10 ? ProfessionalReceiptMode.Get(Integer(h,"Turu")).Program : mode.Program);
         // The print carries overall customer and stock balances, so only unrestricted access may
         // open it.
         if(!access.Unrestricted)throw new CardRuleException("ERP fatura dizaynı cari ve stok genel bakiyesi içerir. Sınırlı bölüm/yetki kodu kapsamında bu mali çıktı açılamaz.",409);
         var header=Row("DataTableFaturaBaslik");
-        var headerColumns=ajxz.Table(mode.DataSet,"DataTableFaturaBaslik",[]).Columns;
+        var headerColumns=catalog.Table(mode.DataSet,"DataTableFaturaBaslik",[]).Columns;
         // Header columns are positional. The three name lists fill 0–2, 3–13 and 14–24, so each
         // list must keep its count and order, and fixed columns start at 25.
         Copy(h,"Tarih,No,BelgeNo",0,(i,v)=>header[headerColumns[i].Name]=v);
         Copy(customer,"Kodu,Adi,Adres,Il,Ilce,VergiNo,VergiDaire,TckNo,Tel1,Tel2,CepTel",3,(i,v)=>header[headerColumns[i].Name]=v);
         Copy(h,"Aciklama,Brut,Isk,Net,Kdv,GenelToplam,Masraf,EkKdv,MiktarNetKg,MiktarBrutKg,MiktarHacimDs",14,(i,v)=>header[headerColumns[i].Name]=v);
-        var legacyPath=ajyc?["Erp:LegacyLibraryPath"]??Path.Combine(AppContext.BaseDirectory,"Configuration","ElectronicBridge","Kutuphanem.dll");
+        var legacyPath=invoicePrintConfiguration?["Erp:LegacyLibraryPath"]??Path.Combine(AppContext.BaseDirectory,"Configuration","ElectronicBridge","Kutuphanem.dll");
         var wordsType=Assembly.LoadFrom(legacyPath).GetType("Kutuphanem.stringislem",true)!;
         var total=Decimal(h,"GenelToplam");
         header[headerColumns[25].Name]=Words("YaziyaCevirYeni",total);
@@ -49,7 +49,7 @@ internal sealed partial class ReportSnapshotReader
             if(Integer(branch,"CariId")!=Integer(h,"CariId"))throw new ErpAccessDeniedException();
             Copy(branch,"Adi,Adres,Ilce,Il",30,(i,v)=>header[headerColumns[i].Name]=v);
         }
-        var customerBalance=(await Rows("SELECT SUM(Borc-Alacak) Balance FROM dbo.CariHareketleri WHERE SirketKodu=@company AND CariId=@id",new("@company",ajxw.SirketNo),new("@id",Integer(h,"CariId")))).Single();
+        var customerBalance=(await Rows("SELECT SUM(Borc-Alacak) Balance FROM dbo.CariHareketleri WHERE SirketKodu=@company AND CariId=@id",new("@company",db.SirketNo),new("@id",Integer(h,"CariId")))).Single();
         header[headerColumns[35].Name]=Decimal(customerBalance,"Balance");
         // Column 35 is the customer's balance and column 34 is shifted by the grand total: types
         // above 5 subtract it, others add it (balance 1000 and total 200 give 800 or 1200).
@@ -66,8 +66,8 @@ internal sealed partial class ReportSnapshotReader
         var salesperson=await One("Plasiyer","PlasiyerId",Integer(h,"PlasiyerId"),true);
         Copy(salesperson,"Kodu,Adi",45,(i,v)=>header[headerColumns[i].Name]=v);
         header[headerColumns[53].Name]=Value(salesperson,"Tel");
-        using(var system=ajxw.SistemBaglantisiOlustur()){await system.OpenAsync(ct);
-            var company=await SqlRowReader.Read(system,null,"SELECT EarsivKullanicisi FROM dbo.Sirketler WHERE ID=@id",ajxy.CommandTimeoutSeconds,ct,("@id",ajxw.AktifSirket.Id));
+        using(var system=db.SistemBaglantisiOlustur()){await system.OpenAsync(ct);
+            var company=await SqlRowReader.Read(system,null,"SELECT EarsivKullanicisi FROM dbo.Sirketler WHERE ID=@id",settings.CommandTimeoutSeconds,ct,("@id",db.AktifSirket.Id));
             header[headerColumns[47].Name]=Value(customer,"Efatura") is true?"E-Fatura":company.Single().GetValueOrDefault("EarsivKullanicisi") is true?"E-ArşivFatura":null;
         }
         header[headerColumns[50].Name]=Value(customer,"MahalleAdi");
@@ -77,7 +77,7 @@ internal sealed partial class ReportSnapshotReader
         header[headerColumns[54].Name]="Yalnız (Alone) : "+amount+" "+currency+cents+(currency is"USD" or "EUR"?" CENT":currency=="GBP"?" FENIK":" ..");
 
         // Materials are cached by id, so a material repeated on several lines is read once.
-        var detailColumns=ajxz.Table(mode.DataSet,mode.Member,[]).Columns;var detailColumnsVar=detailColumns;var details=new List<Dictionary<string,object?>>();long payload=0;var materialCache=new Dictionary<int,Dictionary<string,object?>>();
+        var detailColumns=catalog.Table(mode.DataSet,mode.Member,[]).Columns;var detailColumnsVar=detailColumns;var details=new List<Dictionary<string,object?>>();long payload=0;var materialCache=new Dictionary<int,Dictionary<string,object?>>();
         // Lines are taken in ID order, so the printed order follows entry order.
         foreach(var record in graph.Rows.OrderBy(r=>Integer(r,"ID"))){
             int mid=Integer(record,"MalzemeId");if(!materialCache.TryGetValue(mid,out var material)){material=await One("Malzemeler","MalzemeId",mid,true);materialCache[mid]=material;}
@@ -114,14 +114,14 @@ internal sealed partial class ReportSnapshotReader
             if(Decimal(material,"Brm2Carpan")!=0)row[detailColumnsVar[43].Name]=Decimal(record,"AnaMiktari")/Decimal(material,"Brm2Carpan");
             // Unit price including VAT: 100 at 18% gives 118.
             row[detailColumnsVar[44].Name]=Decimal(record,"BrmFiyati")*(1+Decimal(record,"KdvOran")/100m);
-            var barcode=await Rows("SELECT TOP(1) Barkod FROM dbo.MalzemeBarkodlari WHERE SirketKodu=@company AND MalzemeId=@id AND BirimSira=1 ORDER BY ID",new("@company",ajxw.SirketNo),new("@id",mid));
+            var barcode=await Rows("SELECT TOP(1) Barkod FROM dbo.MalzemeBarkodlari WHERE SirketKodu=@company AND MalzemeId=@id AND BirimSira=1 ORDER BY ID",new("@company",db.SirketNo),new("@id",mid));
             row[detailColumnsVar[45].Name]=barcode.Count==0?"":Value(barcode[0],"Barkod");
-            var pictures=await new SqlMaterialCreationStore(ajxy,ajxw.SirketNo).Pictures(connection,transaction,mid,ct);
+            var pictures=await new SqlMaterialCreationStore(settings,db.SirketNo).Pictures(connection,transaction,mid,ct);
             var picture=pictures.FirstOrDefault();
             // Only the first picture's two images are used. Their sizes add to a running total
             // across all lines.
             foreach(var(i,f)in new[]{(46,"img1"),(47,"img2")}){var data=(picture!=null?picture.GetValueOrDefault(f):null)as byte[];payload+=data?.Length??0;row[detailColumnsVar[i].Name]=data;}
-            var translations=await Rows("SELECT UlkeKodu,CevirTxtDat,Ceviri FROM dbo.Languages WHERE SirketKodu=@company AND Module=1 AND Turu=1 AND SourceId=@id ORDER BY ID",new("@company",ajxw.SirketNo),new("@id",mid));
+            var translations=await Rows("SELECT UlkeKodu,CevirTxtDat,Ceviri FROM dbo.Languages WHERE SirketKodu=@company AND Module=1 AND Turu=1 AND SourceId=@id ORDER BY ID",new("@company",db.SirketNo),new("@id",mid));
             string[] codes=["EN","CH","RU","AR","DE","FR","INDIA","SP","AZ","AL","BD","JP"];
             // Codes map to columns 48–59 in this order. Binary text wins and is decoded as UTF-8.
             // A missing language gives an empty string, and each character counts as 2 bytes.
@@ -131,13 +131,13 @@ internal sealed partial class ReportSnapshotReader
             if(payload>20*1024*1024)throw new CardRuleException("Fatura baskısının görsel/çeviri boyutu 20 MB sınırını aşıyor.",409);
             Copy(record,"Aciklama2,Aciklama3,Aciklama4,Aciklama5",60,
                 (i,v)=>row[detailColumnsVar[i].Name]=v);
-            var warehouse=await Rows("SELECT TOP(1) Adi FROM dbo.MalzemeAmbarlari WHERE SirketKodu=@company AND AmbarKodu=@code ORDER BY ID",new("@company",ajxw.SirketNo),new("@code",Text(record,"AmbarKodu")));
+            var warehouse=await Rows("SELECT TOP(1) Adi FROM dbo.MalzemeAmbarlari WHERE SirketKodu=@company AND AmbarKodu=@code ORDER BY ID",new("@company",db.SirketNo),new("@code",Text(record,"AmbarKodu")));
             if(warehouse.Count>0)row[detailColumnsVar[64].Name]=Value(warehouse[0],"Adi");
             Copy(material,"Ozelkod1,Ozelkod2,Ozelkod3,Ozelkod4,Ozelkod5",65,
                 (i,v)=>row[detailColumnsVar[i].Name]=v);
             // Signed quantities are summed up to 23:59:59 today. An empty warehouse code sums
             // every warehouse.
-            var stock=(await Rows("SELECT SUM(AnaMiktari*GirisCikisKodu) Stock FROM dbo.BelgeDetaylari WHERE SirketKodu=@company AND MalzemeId=@id AND Tarih<=@until AND (@warehouse=N'' OR AmbarKodu=@warehouse)",new("@company",ajxw.SirketNo),new("@id",mid),new("@until",DateTime.Today.AddHours(23).AddMinutes(59).AddSeconds(59)),new("@warehouse",Text(record,"AmbarKodu")))).Single();
+            var stock=(await Rows("SELECT SUM(AnaMiktari*GirisCikisKodu) Stock FROM dbo.BelgeDetaylari WHERE SirketKodu=@company AND MalzemeId=@id AND Tarih<=@until AND (@warehouse=N'' OR AmbarKodu=@warehouse)",new("@company",db.SirketNo),new("@id",mid),new("@until",DateTime.Today.AddHours(23).AddMinutes(59).AddSeconds(59)),new("@warehouse",Text(record,"AmbarKodu")))).Single();
             row[detailColumnsVar[70].Name]=Decimal(stock,"Stock");
             row[detailColumnsVar[71].Name]=Value(customer,"Kodu");
             row[detailColumnsVar[72].Name]=Value(customer,"CariId");
@@ -155,15 +155,15 @@ internal sealed partial class ReportSnapshotReader
         // document that does not fit is refused rather than printed with missing totals.
         if(groups.Length>6||vatGroups.Count(g=>g.Key is not(1 or 8 or 18))>3)throw new CardRuleException("ERP fatura dizaynının birim/KDV matrah alanları bu belgeyi tam karşılamıyor; eksik toplamlı baskı hazırlanmadı.",409);
         var totals=Row("DataTableBirimToplamlari");
-        var totalColumns=ajxz.Table(mode.DataSet,"DataTableBirimToplamlari",[]).Columns;for(int i=0;i<groups.Length;i++){totals[totalColumns[i*2].Name]=groups[i].Key;totals[totalColumns[i*2+1].Name]=groups[i].Sum(r=>Decimal(r,"Miktar"));}
-        var matrah=Row("DataTableKdvMatrah");var matrahColumns=ajxz.Table(mode.DataSet,"DataTableKdvMatrah",[]).Columns;int next=9;
+        var totalColumns=catalog.Table(mode.DataSet,"DataTableBirimToplamlari",[]).Columns;for(int i=0;i<groups.Length;i++){totals[totalColumns[i*2].Name]=groups[i].Key;totals[totalColumns[i*2+1].Name]=groups[i].Sum(r=>Decimal(r,"Miktar"));}
+        var matrah=Row("DataTableKdvMatrah");var matrahColumns=catalog.Table(mode.DataSet,"DataTableKdvMatrah",[]).Columns;int next=9;
         // Rates 1, 8 and 18 always take slots 0, 3 and 6. Other rates take 9, 12 and 15 in
         // first-appearance order, each slot holding rate, net and VAT.
         foreach(var group in vatGroups){int idx=group.Key==1?0:group.Key==8?3:group.Key==18?6:next;if(idx==next)next+=3;matrah[matrahColumns[idx].Name]=group.Key;matrah[matrahColumns[idx+1].Name]=group.Sum(r=>Decimal(r,"Net"));matrah[matrahColumns[idx+2].Name]=group.Sum(r=>Decimal(r,"Kdv"));}
         VerifyInvoicePrint();
-        return new ReportDataSnapshot(mode.DataSet,mode.Member,mode.ReportClass,[ajxz.Table(mode.DataSet,"DataTableFaturaBaslik",[header]),ajxz.Table(mode.DataSet,mode.Member,details),ajxz.Table(mode.DataSet,"DataTableBirimToplamlari",[totals]),ajxz.Table(mode.DataSet,"DataTableKdvMatrah",[matrah])]);
+        return new ReportDataSnapshot(mode.DataSet,mode.Member,mode.ReportClass,[catalog.Table(mode.DataSet,"DataTableFaturaBaslik",[header]),catalog.Table(mode.DataSet,mode.Member,details),catalog.Table(mode.DataSet,"DataTableBirimToplamlari",[totals]),catalog.Table(mode.DataSet,"DataTableKdvMatrah",[matrah])]);
         Task<Dictionary<string,object?>> One(string table,string key,int id,bool company)=>this.One(connection,transaction,table,key,id,company,"Fatura",ct);
-        Task<List<Dictionary<string,object?>>> Rows(string sql,params SqlParameter[] args)=>SqlRowReader.Read(connection,transaction,sql,ajxy.CommandTimeoutSeconds,ct,[..args.Select(a=>(a.ParameterName,(object?)a.Value))]);
+        Task<List<Dictionary<string,object?>>> Rows(string sql,params SqlParameter[] args)=>SqlRowReader.Read(connection,transaction,sql,settings.CommandTimeoutSeconds,ct,[..args.Select(a=>(a.ParameterName,(object?)a.Value))]);
         string Words(string method,decimal value)=>ReportSnapshotReader.Words(wordsType,method,value);
         string Currency(int id)=>ReportSnapshotReader.Currency(currencies,id);
     }

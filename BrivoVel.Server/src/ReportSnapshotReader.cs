@@ -34,9 +34,6 @@ internal sealed partial class ReportSnapshotReader
     readonly ProductionRecipeService? production;
     readonly ProductionDocumentService? productions;
     // The other parts of this class name the fields as below.
-    FormMenu ajxw => db; ErpIdentityService ajxx => identities; ErpDatabaseSettings ajxy => settings; ReportDataCatalog ajxz => catalog; InvoiceEditorService? ajyb => invoicePrint; IConfiguration? ajyc => invoicePrintConfiguration;
-    CustomerStatementService? ajyd => statements; CustomerGuideReportService? ajye => guideReports; OrderEditorService? ajyf => orders; IConfiguration? ajyg => configuration; RiskAnalysisService? ajyh => riskAnalysis; BankService? ajyi => bankVouchers;
-    InvoiceEditorService? ajyj => dispatches; QuoteContractService? ajyk => quotes; PersonnelService? ajyl => personnel; FixedAssetService? ajym => fixedAssets; RestaurantService? ajyo => restaurant; ServiceMaintenanceService? ajyp => maintenance; ProductionRecipeService? ajyq => production; ProductionDocumentService? ajyr => productions;
     FormMenu _menu => db; FormMenu _session => db; FormMenu Tenant => db; ErpIdentityService _erp => identities; ErpDatabaseSettings _database => settings; ErpDatabaseSettings _options => settings; ErpDatabaseSettings Config => settings;
     ReportDataCatalog _reportData => catalog; IConfiguration? _configuration => configuration; OrderEditorService? _orderEditor => orders;
 
