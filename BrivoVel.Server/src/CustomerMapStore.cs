@@ -51,20 +51,20 @@ internal sealed class CustomerMapStore
 
 	internal static string CardScope(SqlCommand q, CustomerAccess access)
 	{
-		string text = MaterialService.Scope(q, access, "CAR");
+		string scope = MaterialService.Scope(q, access, "CAR");
 		if (!access.Unrestricted && access.HiddenTypes.Count > 0)
 		{
 			// Select is lazy, so the parameters are added only when string.Join enumerates the
 			// sequence, and only once.
-			IEnumerable<string> enumerable = access.HiddenTypes.Select(delegate(short value, int index)
+			IEnumerable<string> hiddenParameters = access.HiddenTypes.Select(delegate(short value, int index)
 			{
-				string text2 = "@hidden" + index;
-				q.Parameters.AddWithValue(text2, value);
-				return text2;
+				string parameterName = "@hidden" + index;
+				q.Parameters.AddWithValue(parameterName, value);
+				return parameterName;
 			});
-			text = text + " AND CAR.Turu NOT IN(" + string.Join(',', enumerable) + ")";
+			scope = scope + " AND CAR.Turu NOT IN(" + string.Join(',', hiddenParameters) + ")";
 		}
-		return text;
+		return scope;
 	}
 
 	/// <summary>
@@ -80,12 +80,12 @@ internal sealed class CustomerMapStore
 		{
 			while (await sqlDataReader.ReadAsync(ct))
 			{
-				Dictionary<string, object> dictionary = new Dictionary<string, object>();
+				Dictionary<string, object> row = new Dictionary<string, object>();
 				for (int i = 0; i < sqlDataReader.FieldCount; i++)
 				{
-					dictionary[sqlDataReader.GetName(i)] = (sqlDataReader.IsDBNull(i) ? null : sqlDataReader.GetValue(i));
+					row[sqlDataReader.GetName(i)] = (sqlDataReader.IsDBNull(i) ? null : sqlDataReader.GetValue(i));
 				}
-				r.Add(dictionary);
+				r.Add(row);
 			}
 			return r;
 		}
@@ -119,25 +119,25 @@ internal sealed class CustomerMapStore
 			{
 				q.Parameters.AddWithValue("@company", company);
 				q.Parameters.AddWithValue("@customer", customer);
-				string text = CardScope(q, access);
+				string scope = CardScope(q, access);
 				// TOP(20001) fetches one row past the limit, so more than 20000 cards can be
 				// detected without a COUNT query.
-				q.CommandText = $"SELECT TOP(20001) {CardFields} FROM dbo.Cariler CAR WHERE CAR.SirketKodu=@company AND (@customer=0 OR CAR.CariId=@customer) AND ({text}) ORDER BY CAR.Kodu,CAR.CariId";
-				List<Dictionary<string, object>> list = await Read(q, ct);
-				if (list.Count > 20000)
+				q.CommandText = $"SELECT TOP(20001) {CardFields} FROM dbo.Cariler CAR WHERE CAR.SirketKodu=@company AND (@customer=0 OR CAR.CariId=@customer) AND ({scope}) ORDER BY CAR.Kodu,CAR.CariId";
+				List<Dictionary<string, object>> cards = await Read(q, ct);
+				if (cards.Count > 20000)
 				{
 					throw new CardRuleException("Harita 20.000 cari sınırını aşıyor; kısmi liste gösterilmedi.", 409);
 				}
-				List<CustomerMapPoint> points = list.Select(Point).ToList();
+				List<CustomerMapPoint> points = cards.Select(Point).ToList();
 				// Reuses q, whose @company, @customer and scope parameters are still attached. The
 				// join aliases Cariler as CAR so the scope text applies to branches as well.
-				q.CommandText = $"SELECT TOP(50001) {BranchFields} FROM dbo.CariSube s JOIN dbo.Cariler CAR ON CAR.CariId=s.CariId AND CAR.SirketKodu=s.SirketKodu WHERE s.SirketKodu=@company AND (@customer=0 OR CAR.CariId=@customer) AND ({text}) ORDER BY s.Adi,s.Kodu,s.CariSubeId";
-				List<Dictionary<string, object>> list2 = await Read(q, ct);
-				if (list2.Count > 50000)
+				q.CommandText = $"SELECT TOP(50001) {BranchFields} FROM dbo.CariSube s JOIN dbo.Cariler CAR ON CAR.CariId=s.CariId AND CAR.SirketKodu=s.SirketKodu WHERE s.SirketKodu=@company AND (@customer=0 OR CAR.CariId=@customer) AND ({scope}) ORDER BY s.Adi,s.Kodu,s.CariSubeId";
+				List<Dictionary<string, object>> branches = await Read(q, ct);
+				if (branches.Count > 50000)
 				{
 					throw new CardRuleException("Harita 50.000 şube sınırını aşıyor; kısmi liste gösterilmedi.", 409);
 				}
-				points.AddRange(list2.Select(Point));
+				points.AddRange(branches.Select(Point));
 				await tx.CommitAsync(ct);
 				// The search filter runs in memory after the limits, so the limits count
 				// unfiltered rows.
@@ -180,21 +180,20 @@ internal sealed class CustomerMapStore
 		{
 			q.Parameters.AddWithValue("@company", company);
 			q.Parameters.AddWithValue("@customer", customer);
-			string text = CardScope(q, access);
-			q.CommandText = $"SELECT {CardFields} FROM dbo.Cariler CAR {((tx == null) ? "" : "WITH(UPDLOCK,HOLDLOCK)")} WHERE CAR.SirketKodu=@company AND CAR.CariId=@customer AND ({text})";
-			List<Dictionary<string, object>> list = await Read(q, ct);
-			Dictionary<string, object> dictionary = list.SingleOrDefault() ?? throw new ErpAccessDeniedException();
+			string scope = CardScope(q, access);
+			q.CommandText = $"SELECT {CardFields} FROM dbo.Cariler CAR {((tx == null) ? "" : "WITH(UPDLOCK,HOLDLOCK)")} WHERE CAR.SirketKodu=@company AND CAR.CariId=@customer AND ({scope})";
+			List<Dictionary<string, object>> cards = await Read(q, ct);
+			Dictionary<string, object> card = cards.SingleOrDefault() ?? throw new ErpAccessDeniedException();
 			if (branch == 0)
 			{
-				return dictionary;
+				return card;
 			}
 			q.Parameters.AddWithValue("@branch", branch);
 			// The scope is not applied here. The card check above has already passed, and
 			// s.CariId=@customer ties the branch to that visible card.
 			q.CommandText = $"SELECT {BranchFields} FROM dbo.CariSube s {((tx == null) ? "" : "WITH(UPDLOCK,HOLDLOCK)")} WHERE s.SirketKodu=@company AND s.CariId=@customer AND s.CariSubeId=@branch";
-			List<Dictionary<string, object>> list2 = await Read(q, ct);
-			Dictionary<string, object> dictionary2 = list2.SingleOrDefault() ?? throw new ErpAccessDeniedException();
-			return dictionary2;
+			List<Dictionary<string, object>> branches = await Read(q, ct);
+			return branches.SingleOrDefault() ?? throw new ErpAccessDeniedException();
 		}
 		finally
 		{
@@ -218,15 +217,15 @@ internal sealed class CustomerMapStore
 		SqlTransaction tx = (SqlTransaction)dbTransaction;
 		try
 		{
-			Dictionary<string, object> dictionary = await ReadLocation(input.CustomerId, input.BranchId, access, tx, ct);
+			Dictionary<string, object> current = await ReadLocation(input.CustomerId, input.BranchId, access, tx, ct);
 			// The version comes from the row locked above, so a concurrent edit between the
 			// client's read and this save is rejected with 409.
-			if (CardRecordValues.Version(dictionary) != input.Version)
+			if (CardRecordValues.Version(current) != input.Version)
 			{
 				throw new CardRuleException("Konum veya adres başka bir işlemde değişti. Listeyi yenileyin.", 409);
 			}
-			string text = ((input.BranchId > 0) ? "CariSube" : "Cariler");
-			List<Dictionary<string, object>> schema = await SqlRecordSchema.Read(connection, tx, text, timeout, ct);
+			string table = ((input.BranchId > 0) ? "CariSube" : "Cariler");
+			List<Dictionary<string, object>> schema = await SqlRecordSchema.Read(connection, tx, table, timeout, ct);
 			Dictionary<string, object> values = new Dictionary<string, object>
 			{
 				{ "KonumLatitude", input.Latitude },
@@ -252,7 +251,7 @@ internal sealed class CustomerMapStore
 				}
 			}
 			SqlRecordSchema.Validate(schema, values, insert: false);
-			await SqlRecordWriter.Write(connection, tx, text, (input.BranchId > 0) ? "CariSubeId" : "CariId", (input.BranchId > 0) ? input.BranchId : input.CustomerId, values, timeout, ct);
+			await SqlRecordWriter.Write(connection, tx, table, (input.BranchId > 0) ? "CariSubeId" : "CariId", (input.BranchId > 0) ? input.BranchId : input.CustomerId, values, timeout, ct);
 			// The business log is written in the same transaction, so it commits or rolls back
 			// together with the coordinates.
 			await ErpBusinessLog.Write(connection, tx, timeout, company, user, name, 2, 21, input.CustomerId, "Cari harita konum düzeltme · Şube ID: " + input.BranchId, false, ct);
@@ -301,11 +300,11 @@ internal sealed class CustomerMapStore
 	/// </summary>
 	private static decimal? Number(string key, ref Dictionary<string, object> values)
 	{
-		object obj = values.GetValueOrDefault(key);
-		if (obj == null)
+		object value = values.GetValueOrDefault(key);
+		if (value == null)
 		{
 			return null;
 		}
-		return Convert.ToDecimal(obj);
+		return Convert.ToDecimal(value);
 	}
 }
