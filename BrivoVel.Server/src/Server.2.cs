@@ -17,7 +17,7 @@ internal static class CooperativeReportTemplate
         // five names are accepted. Type 4 has no case of its own and takes the receipt title and
         // columns.
         int type = Enumerable.Range(1, 5).Single((int i) => Class(i) == report);
-        string text = type switch
+        string title = type switch
         {
             1 => "Sicil Ekstresi",
             2 => "Sicil Listesi",
@@ -25,7 +25,7 @@ internal static class CooperativeReportTemplate
             5 => "Sicil Bilgi Formu / Etiket",
             _ => "Sicil Tahsilat Makbuzu",
         };
-        (string, string, int, string)[] array = ((type == 1) ? new(string, string, int, string)[6]
+        (string, string, int, string)[] columns = ((type == 1) ? new(string, string, int, string)[6]
         {
             ("Tarih", "Tarih", 100, "{0:dd.MM.yyyy}"),
             ("No", "Fiş No", 130, ""),
@@ -71,28 +71,27 @@ internal static class CooperativeReportTemplate
         // Refs 1 to 7 are taken by the report, its four bands, the title and the footer label, so
         // column labels start at 10. Each column uses two Refs, header then value: six columns use
         // 10 to 21.
-        int num = 10;
-        int num2 = 1;
-        int num3 = 0;
-        StringBuilder stringBuilder = new StringBuilder();
-        StringBuilder stringBuilder2 = new StringBuilder();
-        (string, string, int, string)[] array2 = array;
-        for (int i = 0; i < array2.Length; i++)
+        int nextRef = 10;
+        int nextItem = 1;
+        int x = 0;
+        StringBuilder headers = new StringBuilder();
+        StringBuilder values = new StringBuilder();
+        for (int i = 0; i < columns.Length; i++)
         {
-            var (text2, text3, num4, text4) = array2[i];
+            var (field, caption, width, format) = columns[i];
             // A column's header and value share the same ItemN index within their own bands,
             // starting at 1.
-            int num5 = num2++;
-            stringBuilder.Append($"<Item{num5} Ref=\"{num++}\" ControlType=\"DevExpress.XtraReports.UI.XRLabel, DevExpress.XtraReports.v24.1\" Name=\"header{text2}\" Text=\"{System.Security.SecurityElement.Escape(text3)}\" Font=\"Arial, 9pt, style=Bold\" LocationFloat=\"{num3}, 0\" SizeF=\"{num4}, 26\" Borders=\"Bottom\" />");
+            int item = nextItem++;
+            headers.Append($"<Item{item} Ref=\"{nextRef++}\" ControlType=\"DevExpress.XtraReports.UI.XRLabel, DevExpress.XtraReports.v24.1\" Name=\"header{field}\" Text=\"{System.Security.SecurityElement.Escape(caption)}\" Font=\"Arial, 9pt, style=Bold\" LocationFloat=\"{x}, 0\" SizeF=\"{width}, 26\" Borders=\"Bottom\" />");
             // Only amounts formatted with "{0:N2}" are right-aligned. Every other column, dates
             // included, is left-aligned.
-            stringBuilder2.Append($"<Item{num5} Ref=\"{num++}\" ControlType=\"DevExpress.XtraReports.UI.XRLabel, DevExpress.XtraReports.v24.1\" Name=\"value{text2}\" Font=\"Arial, 9pt\" LocationFloat=\"{num3}, 0\" SizeF=\"{num4}, 26\" TextAlignment=\"{((text4 == "{0:N2}") ? "MiddleRight" : "MiddleLeft")}\" TextFormatString=\"{text4}\"><ExpressionBindings><Item1 EventName=\"BeforePrint\" PropertyName=\"Text\" Expression=\"[{text2}]\" /></ExpressionBindings></Item{num5}>");
+            values.Append($"<Item{item} Ref=\"{nextRef++}\" ControlType=\"DevExpress.XtraReports.UI.XRLabel, DevExpress.XtraReports.v24.1\" Name=\"value{field}\" Font=\"Arial, 9pt\" LocationFloat=\"{x}, 0\" SizeF=\"{width}, 26\" TextAlignment=\"{((format == "{0:N2}") ? "MiddleRight" : "MiddleLeft")}\" TextFormatString=\"{format}\"><ExpressionBindings><Item1 EventName=\"BeforePrint\" PropertyName=\"Text\" Expression=\"[{field}]\" /></ExpressionBindings></Item{item}>");
             // Columns sit side by side, and each x offset is the sum of the widths before it.
             // Totals are 970 for every layout except type 5, which is 1000. All fit within the
             // 1079 left by the 1169 page width minus the 45 + 45 margins.
-            num3 += num4;
+            x += width;
         }
-        return Encoding.UTF8.GetBytes($"<XtraReportsLayoutSerializer SerializerVersion=\"24.1.6.0\" Ref=\"1\" ControlType=\"DevExpress.XtraReports.UI.XtraReport, DevExpress.XtraReports.v24.1\" Name=\"{report}\" Dpi=\"100\" PageWidth=\"1169\" PageHeight=\"827\" PaperKind=\"A4\" Landscape=\"true\" Margins=\"45, 45, 50, 50\" Version=\"24.1\">\r\n <Bands><Item1 Ref=\"2\" ControlType=\"DevExpress.XtraReports.UI.ReportHeaderBand, DevExpress.XtraReports.v24.1\" Name=\"Header\" HeightF=\"48\"><Controls><Item1 Ref=\"3\" ControlType=\"DevExpress.XtraReports.UI.XRLabel, DevExpress.XtraReports.v24.1\" Name=\"Title\" Text=\"{text}\" Font=\"Arial, 17pt, style=Bold\" SizeF=\"1000, 38\" /></Controls></Item1>\r\n <Item2 Ref=\"4\" ControlType=\"DevExpress.XtraReports.UI.PageHeaderBand, DevExpress.XtraReports.v24.1\" Name=\"ColumnHeaders\" HeightF=\"28\"><Controls>{stringBuilder}</Controls></Item2>\r\n <Item3 Ref=\"5\" ControlType=\"DevExpress.XtraReports.UI.DetailBand, DevExpress.XtraReports.v24.1\" Name=\"Detail\" HeightF=\"28\"><Controls>{stringBuilder2}</Controls></Item3>\r\n <Item4 Ref=\"6\" ControlType=\"DevExpress.XtraReports.UI.PageFooterBand, DevExpress.XtraReports.v24.1\" Name=\"Footer\" HeightF=\"24\"><Controls><Item1 Ref=\"7\" ControlType=\"DevExpress.XtraReports.UI.XRLabel, DevExpress.XtraReports.v24.1\" Name=\"Source\" Text=\"Quantum ERP · Web App · Tutarlar TL\" Font=\"Arial, 8pt\" SizeF=\"1000, 22\" /></Controls></Item4></Bands>\r\n</XtraReportsLayoutSerializer>");
+        return Encoding.UTF8.GetBytes($"<XtraReportsLayoutSerializer SerializerVersion=\"24.1.6.0\" Ref=\"1\" ControlType=\"DevExpress.XtraReports.UI.XtraReport, DevExpress.XtraReports.v24.1\" Name=\"{report}\" Dpi=\"100\" PageWidth=\"1169\" PageHeight=\"827\" PaperKind=\"A4\" Landscape=\"true\" Margins=\"45, 45, 50, 50\" Version=\"24.1\">\r\n <Bands><Item1 Ref=\"2\" ControlType=\"DevExpress.XtraReports.UI.ReportHeaderBand, DevExpress.XtraReports.v24.1\" Name=\"Header\" HeightF=\"48\"><Controls><Item1 Ref=\"3\" ControlType=\"DevExpress.XtraReports.UI.XRLabel, DevExpress.XtraReports.v24.1\" Name=\"Title\" Text=\"{title}\" Font=\"Arial, 17pt, style=Bold\" SizeF=\"1000, 38\" /></Controls></Item1>\r\n <Item2 Ref=\"4\" ControlType=\"DevExpress.XtraReports.UI.PageHeaderBand, DevExpress.XtraReports.v24.1\" Name=\"ColumnHeaders\" HeightF=\"28\"><Controls>{headers}</Controls></Item2>\r\n <Item3 Ref=\"5\" ControlType=\"DevExpress.XtraReports.UI.DetailBand, DevExpress.XtraReports.v24.1\" Name=\"Detail\" HeightF=\"28\"><Controls>{values}</Controls></Item3>\r\n <Item4 Ref=\"6\" ControlType=\"DevExpress.XtraReports.UI.PageFooterBand, DevExpress.XtraReports.v24.1\" Name=\"Footer\" HeightF=\"24\"><Controls><Item1 Ref=\"7\" ControlType=\"DevExpress.XtraReports.UI.XRLabel, DevExpress.XtraReports.v24.1\" Name=\"Source\" Text=\"Quantum ERP · Web App · Tutarlar TL\" Font=\"Arial, 8pt\" SizeF=\"1000, 22\" /></Controls></Item4></Bands>\r\n</XtraReportsLayoutSerializer>");
     }
 }
 
