@@ -15,15 +15,15 @@ namespace BrivoVel.Server; internal sealed partial class MaterialVoucherStore
  var selected=new Dictionary<string,object?>(); void Head(int index,object? value)=>selected[headerColumns[index].Name]=value;
  // A card out of scope or of a hidden type fails the whole report instead of printing it without
  // the card.
- aiwg(header,"Tarih,No,BelgeNo",0,Head); if(I(header,"CariId")>0){var card=await Lookup(transaction,"Cariler","CariId",I(header,"CariId"),ct);if(!InScope(card)||context.Access.HiddenTypes.Contains((short)I(card,"Turu")))throw new ErpAccessDeniedException();aiwg(card,"Kodu,Adi,Adres,Il,Ilce,VergiNo,VergiDaire,TckNo,Tel1,Tel2,CepTel",3,Head);}
- aiwg(header,"Aciklama,Brut,Isk,Net,Kdv,GenelToplam,Masraf,EkKdv,MiktarNetKg,MiktarBrutKg,MiktarHacimDs",14,Head);
+ CopyColumns(header,"Tarih,No,BelgeNo",0,Head); if(I(header,"CariId")>0){var card=await Lookup(transaction,"Cariler","CariId",I(header,"CariId"),ct);if(!InScope(card)||context.Access.HiddenTypes.Contains((short)I(card,"Turu")))throw new ErpAccessDeniedException();CopyColumns(card,"Kodu,Adi,Adres,Il,Ilce,VergiNo,VergiDaire,TckNo,Tel1,Tel2,CepTel",3,Head);}
+ CopyColumns(header,"Aciklama,Brut,Isk,Net,Kdv,GenelToplam,Masraf,EkKdv,MiktarNetKg,MiktarBrutKg,MiktarHacimDs",14,Head);
  if(header.GetValueOrDefault("GenelToplam")!=null)Head(25,new ErpAmountWords(configuration).Turkish(N(header,"GenelToplam")));
  Head(43,MaterialVoucherRules.Mode(I(header,"Turu")).Title);
  if(I(header,"AmbarId")>0){var warehouse=await Lookup(transaction,"MalzemeAmbarlari","ID",I(header,"AmbarId"),ct);Head(48,S(warehouse,"Adi"));}
  if(I(header,"HedefAmbarId")>0){var warehouse=await Lookup(transaction,"MalzemeAmbarlari","ID",I(header,"HedefAmbarId"),ct);Head(49,S(warehouse,"Adi"));}
  var details=new List<Dictionary<string,object?>>();
  // Lines with zero quantity are left out of the printed details.
- foreach(var line in record.Lines.Where(line=>N(line,"Miktar")!=0)){var material=await Material(I(line,"MalzemeId"),transaction,ct);var row=new Dictionary<string,object?>();void Detail(int index,object? value)=>row[detailColumns[index].Name]=value;Detail(0,line.GetValueOrDefault("MalzemeId"));Detail(1,material.GetValueOrDefault("Kodu"));Detail(2,material.GetValueOrDefault("Adi"));aiwg(line,"Miktar,Brm,BrmFiyati,Brut,Isk1,Isk2,Isk3,Isk4,Isk5,Isk6,IskTutari,Net,Kdv,Masraf,GenelTutar,Aciklama",3,Detail);details.Add(row);}
+ foreach(var line in record.Lines.Where(line=>N(line,"Miktar")!=0)){var material=await Material(I(line,"MalzemeId"),transaction,ct);var row=new Dictionary<string,object?>();void Detail(int index,object? value)=>row[detailColumns[index].Name]=value;Detail(0,line.GetValueOrDefault("MalzemeId"));Detail(1,material.GetValueOrDefault("Kodu"));Detail(2,material.GetValueOrDefault("Adi"));CopyColumns(line,"Miktar,Brm,BrmFiyati,Brut,Isk1,Isk2,Isk3,Isk4,Isk5,Isk6,IskTutari,Net,Kdv,Masraf,GenelTutar,Aciklama",3,Detail);details.Add(row);}
  await transaction.CommitAsync(ct);
  return new(new("DataSetReport","DataTableFaturaDetay","XtraReportFatura",[catalog.Table("DataSetReport","DataTableFaturaBaslik",[selected]),catalog.Table("DataSetReport","DataTableFaturaDetay",details)]),record.Version,S(header,"No"));}
  /// <summary>

@@ -197,10 +197,10 @@ internal sealed partial class MaterialVoucherStore(
     /// <summary>
     /// Clips an accounting description to the 500 characters its column holds.
     /// </summary>
-    private static string aiwf(string text) => text.Length <= 500 ? text : text[..500];
+    private static string Clip(string text) => text.Length <= 500 ? text : text[..500];
     /// <summary>
     /// Copies the comma-separated columns of a row to consecutive report columns, starting at offset.
     /// </summary>
-    private static void aiwg(Dictionary<string, object?> row, string columns, int offset, Action<int, object?> set) { var names = columns.Split(','); for (var i = 0; i < names.Length; i++) set(offset + i, row.GetValueOrDefault(names[i])); }
+    private static void CopyColumns(Dictionary<string, object?> row, string columns, int offset, Action<int, object?> set) { var names = columns.Split(','); for (var i = 0; i < names.Length; i++) set(offset + i, row.GetValueOrDefault(names[i])); }
     private string MovementScope(string alias = "") => context.Access.Unrestricted ? "1=1" : context.Access.Departments.Count == 0 ? "1=0" : (alias == "" ? "" : alias + ".") + "BolumKodu IN(" + string.Join(',', context.Access.Departments.Select((_, i) => "@scopeDepartment" + i)) + ")";
 }
