@@ -11,14 +11,14 @@ internal sealed class TorlanorSyratoStore(
     SqlConnection db, BankContext context, int timeout,
     IDataProtector protector, string batch = "")
 {
-    SqlConnection ajlk = db;
-    BankContext ajll = context;
-    int ajlm = timeout;
-    IDataProtector ajln = protector;
-    string ajlo = batch;
-    internal string Scope => $"{ajll.UserId}:{ajll.CompanyId}:{ajll.Company}";
+    SqlConnection db = db;
+    BankContext context = context;
+    int timeout = timeout;
+    IDataProtector protector = protector;
+    string batch = batch;
+    internal string Scope => $"{context.UserId}:{context.CompanyId}:{context.Company}";
     Task<List<Dictionary<string, object?>>> Rows(string sql, SqlTransaction tx, CancellationToken ct, params (string, object?)[] args) =>
-        SqlRowReader.Read(ajlk, tx, sql, ajlm, ct, args);
+        SqlRowReader.Read(db, tx, sql, timeout, ct, args);
     /// <summary>
     /// A null value or missing key reads as "".
     /// </summary>
@@ -33,14 +33,14 @@ internal sealed class TorlanorSyratoStore(
     /// An empty department or authority code on a row leaves that row open to everyone.
     /// Unrestricted access skips both checks.
     /// </summary>
-    bool Allowed(Dictionary<string, object?>? row) => ajll.Access.Unrestricted || ((S(row, "BolumKodu") == "" || ajll.Access.Departments.Contains(S(row, "BolumKodu"))) &&
-        (S(row, "YetkiKodu") == "" || ajll.Access.Codes.Contains(S(row, "YetkiKodu"))));
+    bool Allowed(Dictionary<string, object?>? row) => context.Access.Unrestricted || ((S(row, "BolumKodu") == "" || context.Access.Departments.Contains(S(row, "BolumKodu"))) &&
+        (S(row, "YetkiKodu") == "" || context.Access.Codes.Contains(S(row, "YetkiKodu"))));
     void Demand(Dictionary<string, object?>? row, bool customer = false)
     {
         // A null row passes, so "not found" is never an access denial. Customers are also checked
         // against hidden types by Turu.
-        if (row is not null && (!Allowed(row) || (customer && !ajll.Access.Unrestricted &&
-            ajll.Access.HiddenTypes.Contains((short)N(row, "Turu")))))
+        if (row is not null && (!Allowed(row) || (customer && !context.Access.Unrestricted &&
+            context.Access.HiddenTypes.Contains((short)N(row, "Turu")))))
             throw new ErpAccessDeniedException();
     }
     async Task<Dictionary<string, object?>?> One(string sql, SqlTransaction tx, CancellationToken ct, params (string, object?)[] args)
@@ -57,7 +57,7 @@ internal sealed class TorlanorSyratoStore(
         // UPDLOCK and HOLDLOCK keep the looked-up key range locked until commit or rollback. A
         // parallel import then cannot insert the same code between this lookup and the insert.
         var row = await One($"SELECT * FROM dbo.[{table}] WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@company AND [{field}]=@code", tx, ct,
-            ("@company", ajll.Company), ("@code", code));
+            ("@company", context.Company), ("@code", code));
         Demand(row, table == "Cariler");
         return row;
     }
@@ -70,7 +70,7 @@ internal sealed class TorlanorSyratoStore(
         if (sales is null && N(customer, "PlasiyerId") > 0)
         {
             sales = await One("SELECT * FROM dbo.Plasiyer WITH(HOLDLOCK) WHERE SirketKodu=@company AND PlasiyerId=@id", tx, ct,
-                ("@company", ajll.Company), ("@id", (int)N(customer, "PlasiyerId")));
+                ("@company", context.Company), ("@id", (int)N(customer, "PlasiyerId")));
             Demand(sales);
         }
         // For collections, the salesperson code "TORLANOR" is the last fallback.
@@ -90,7 +90,7 @@ internal sealed class TorlanorSyratoStore(
         if (d.Collection)
         {
             List<Dictionary<string, object?>> rows = await Rows("SELECT f.* FROM dbo.ST_TABLO_TAHSILATFIS f WITH(UPDLOCK,HOLDLOCK) WHERE f.DigerReferansKodu=@ref AND " +
-                MobileCollectionCompany.Predicate("f", "@company", "dbo."), tx, ct, ("@ref", d.Reference), ("@company", ajll.Company));
+                MobileCollectionCompany.Predicate("f", "@company", "dbo."), tx, ct, ("@ref", d.Reference), ("@company", context.Company));
             if (rows.Count > 1) throw new CardRuleException("Aynı Torlanor tahsilat referansı birden fazla kayıtla eşleşiyor.");
             existing = rows.SingleOrDefault();
             // Collections whose company is empty or unset cannot be tied to one company. If the
@@ -100,7 +100,7 @@ internal sealed class TorlanorSyratoStore(
             var ambiguous = await Rows("SELECT f.ID FROM dbo.ST_TABLO_TAHSILATFIS f WITH(UPDLOCK,HOLDLOCK) WHERE f.DigerReferansKodu=@ref AND " +
                 "NULLIF(JSON_VALUE((SELECT f.* FOR JSON PATH,WITHOUT_ARRAY_WRAPPER),'$.SirketKodu'),N'') IS NULL AND " +
                 "EXISTS(SELECT 1 FROM dbo.Cariler c WHERE c.Kodu=f.CARIKOD AND c.SirketKodu<>@company)",
-                tx, ct, ("@ref", d.Reference), ("@company", ajll.Company));
+                tx, ct, ("@ref", d.Reference), ("@company", context.Company));
             if (ambiguous.Count > 0)
                 throw new CardRuleException("Eski Torlanor tahsilatının şirketi kesinleştirilemiyor; havuz kaydının şirket eşlemesini kontrol edin.");
         }
@@ -111,17 +111,17 @@ internal sealed class TorlanorSyratoStore(
             existing = (await Rows("SELECT TOP(1) * FROM dbo.Belgeler WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@company AND Turu=@type " +
                 "AND (@customer=0 OR CariId=@customer) AND ((@no<>N'' AND (No=@no OR BelgeNo=@no)) OR (@doc<>N'' AND (No=@doc OR BelgeNo=@doc))) " +
                 "ORDER BY CASE WHEN CONVERT(date,Tarih)=@date THEN 0 ELSE 1 END,BelgeId", tx, ct,
-                ("@company", ajll.Company), ("@type", d.Type), ("@customer", (int)N(customer, "CariId")),
+                ("@company", context.Company), ("@type", d.Type), ("@customer", (int)N(customer, "CariId")),
                 ("@no", d.Number.Trim()), ("@doc", d.DocumentNumber.Trim()), ("@date", d.Date.Date))).SingleOrDefault();
             Demand(existing);
             // A document without numbers can only be found again through the log entry this batch
             // wrote for its id. The trailing colon in the marker keeps id 1 from matching id 12.
-            if (existing is null && d.Number == "" && d.DocumentNumber == "" && ajlo != "")
+            if (existing is null && d.Number == "" && d.DocumentNumber == "" && batch != "")
             {
                 existing = (await Rows("SELECT TOP(1) b.* FROM dbo.Log l WITH(HOLDLOCK) JOIN dbo.Belgeler b WITH(UPDLOCK,HOLDLOCK) " +
                     "ON b.BelgeId=l.KayitId AND b.SirketKodu=l.SirketKodu WHERE l.Header=N'Web App · Torlanor Syrato XML aktarımı' AND l.ModuleNo=3 " +
                     "AND l.SirketKodu=@company AND l.KullaniciId=@user AND CHARINDEX(@marker,l.Details)>0 AND b.Turu=@type", tx, ct,
-                    ("@company", ajll.Company), ("@user", ajll.UserId), ("@marker", "TorlanorDoc:" + ajlo + ":" + d.Id + ":"),
+                    ("@company", context.Company), ("@user", context.UserId), ("@marker", "TorlanorDoc:" + batch + ":" + d.Id + ":"),
                     ("@type", d.Type))).SingleOrDefault();
                 Demand(existing);
             }
@@ -133,16 +133,16 @@ internal sealed class TorlanorSyratoStore(
     /// another user or scope, or any edit to a matched row, produces a different hash.
     /// </summary>
     string Hash(TorlanorSyratoDocument d, TorlanorSyratoOptions o, TorlanorSyratoState s) =>
-        Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(JsonSerializer.Serialize(new { Scope, d, o, s, ajll.Access }))));
+        Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(JsonSerializer.Serialize(new { Scope, d, o, s, context.Access }))));
     internal async Task<TorlanorSyratoPreview> Preview(TorlanorSyratoDocument d, TorlanorSyratoOptions o, CancellationToken ct)
     {
-        using SqlTransaction tx = ajlk.BeginTransaction(System.Data.IsolationLevel.Serializable);
+        using SqlTransaction tx = db.BeginTransaction(System.Data.IsolationLevel.Serializable);
         TorlanorSyratoState state = await State(d, o, tx, ct);
         // With no existing record this is 0, so the difference is minus the source total.
         decimal erp = N(state.Existing, d.Collection ? "TOPLAM" : "GenelToplam");
         // The token layout is hash|expiry|customer|payment|materials, with "1" meaning missing.
         // For example, three lines with only the second material missing give "...|0|0|010".
-        string token = ajln.Protect(Hash(d, o, state) + "|" +
+        string token = protector.Protect(Hash(d, o, state) + "|" +
             DateTimeOffset.UtcNow.AddHours(2).ToUnixTimeSeconds() + "|" +
             (state.Customer is null ? "1" : "0") + "|" +
             (state.Payment is null ? "1" : "0") + "|" +
@@ -165,19 +165,19 @@ internal sealed class TorlanorSyratoStore(
         // matches and stays in the hash as it is.
         async Task<Dictionary<string, object?>?> BeforeBatch(string table, string key, Dictionary<string, object?>? row)
         {
-            if (row is null || ajlo == "") return row;
+            if (row is null || batch == "") return row;
             // The version is part of the marker, so the trace only matches while the row is
             // unchanged since creation.
-            string marker = "TorlanorBatch:" + ajlo + ":" + table + ":" + CardRecordValues.Version(row);
+            string marker = "TorlanorBatch:" + batch + ":" + table + ":" + CardRecordValues.Version(row);
             List<Dictionary<string, object?>> traces = await Rows("SELECT TOP(1) ID FROM dbo.Log WITH(HOLDLOCK) WHERE SirketKodu=@company " +
                 "AND KullaniciId=@user AND KayitId=@id AND Header=N'Web App · Torlanor Syrato kart eşleme izi' AND CHARINDEX(@marker,Details)>0", tx, ct,
-                ("@company", ajll.Company), ("@user", ajll.UserId), ("@id", (int)N(row, key)), ("@marker", marker));
+                ("@company", context.Company), ("@user", context.UserId), ("@id", (int)N(row, key)), ("@marker", marker));
             return traces.Count == 1 ? null : row;
         }
         string[] parts;
         // A token that cannot be unprotected becomes an empty part list, so it fails the length
         // check instead of throwing.
-        try { parts = ajln.Unprotect(token).Split('|'); }
+        try { parts = protector.Unprotect(token).Split('|'); }
         catch (CryptographicException) { parts = []; }
         // The material flag count must equal the line count before parts[4][i] is indexed. An
         // expiry in the past, a malformed token or one from another key fails here.
@@ -203,13 +203,13 @@ internal sealed class TorlanorSyratoStore(
     }
     async Task<int> Insert(string table, string key, Dictionary<string, object?> values, SqlTransaction tx, CancellationToken ct)
     {
-        List<Dictionary<string, object?>> schema = await SqlRecordSchema.Read(ajlk, tx, table, ajlm, ct);
+        List<Dictionary<string, object?>> schema = await SqlRecordSchema.Read(db, tx, table, timeout, ct);
         // TryAdd keeps any audit value the caller already set. Columns missing from the table are
         // skipped.
         foreach (KeyValuePair<string, object> pair in new Dictionary<string, object>
         {
-            ["EkleyenKullaniciId"] = ajll.UserId,
-            ["EkleyenKullaniciAdiSoyadi"] = ajll.UserName + " · Web App",
+            ["EkleyenKullaniciId"] = context.UserId,
+            ["EkleyenKullaniciAdiSoyadi"] = context.UserName + " · Web App",
             ["EklemeZamani"] = DateTime.Now
         }) if (schema.Any(c => S(c, "name") == pair.Key)) values.TryAdd(pair.Key, pair.Value);
         if (PanoramaEntityDefaults.Tables.TryGetValue(table, out IReadOnlyDictionary<string, object?>? fill))
@@ -224,19 +224,19 @@ internal sealed class TorlanorSyratoStore(
         if (table is "Cariler" or "Malzemeler") Demand(values, table == "Cariler");
         SqlRecordSchema.Validate(schema, values, true);
         int id = table is "Cariler" or "Malzemeler"
-            ? await ErpImportedCardStore.Insert(ajlk, tx, table, key, values, ajll.Company,
-                ajll.UserId, ajll.UserName, ajlm, ct)
-            : await SqlRecordWriter.Write(ajlk, tx, table, key, 0, values, ajlm, ct);
-        await ErpBusinessLog.Write(ajlk, tx, ajlm, ajll.Company, ajll.UserId, ajll.UserName,
+            ? await ErpImportedCardStore.Insert(db, tx, table, key, values, context.Company,
+                context.UserId, context.UserName, timeout, ct)
+            : await SqlRecordWriter.Write(db, tx, table, key, 0, values, timeout, ct);
+        await ErpBusinessLog.Write(db, tx, timeout, context.Company, context.UserId, context.UserName,
             table == "Cariler" ? 2 : table == "Malzemeler" ? 1 : 0, 0, id, "Torlanor Syrato aktarımı kart açtı", true, ct);
         // This trace is what lets BeforeBatch accept the card when a later document in this batch
         // is verified.
-        if (ajlo != "")
+        if (batch != "")
         {
             Dictionary<string, object?> created = (await Rows($"SELECT * FROM dbo.[{table}] WHERE [{key}]=@id", tx, ct,
                 ("@id", id))).Single();
-            await ErpBusinessLog.Write(ajlk, tx, ajlm, ajll.Company, ajll.UserId, ajll.UserName, 0, 0, id, "Torlanor Syrato kart eşleme izi",
-                true, ct, details: "TorlanorBatch:" + ajlo + ":" + table + ":" + CardRecordValues.Version(created));
+            await ErpBusinessLog.Write(db, tx, timeout, context.Company, context.UserId, context.UserName, 0, 0, id, "Torlanor Syrato kart eşleme izi",
+                true, ct, details: "TorlanorBatch:" + batch + ":" + table + ":" + CardRecordValues.Version(created));
         }
         return id;
     }
@@ -246,7 +246,7 @@ internal sealed class TorlanorSyratoStore(
     {
         if (!input.Confirmed) throw new ArgumentException("Aktarım onayı gereklidir.");
         TorlanorSyratoOptions o = input.Options;
-        using SqlTransaction tx = ajlk.BeginTransaction(System.Data.IsolationLevel.Serializable);
+        using SqlTransaction tx = db.BeginTransaction(System.Data.IsolationLevel.Serializable);
         TorlanorSyratoState state = await State(d, o, tx, ct);
         // Verification runs before the existing-record check, so a stale token is rejected even
         // for a document that is already saved.
@@ -264,7 +264,7 @@ internal sealed class TorlanorSyratoStore(
         if (customer is null)
         {
             if (!o.CreateCustomers) throw new CardRuleException("Cari bulunamadı: " + d.Customer);
-            Dictionary<string, object?> values = new() { ["Kodu"] = d.Customer, ["Adi"] = d.CustomerName, ["SirketKodu"] = ajll.Company,
+            Dictionary<string, object?> values = new() { ["Kodu"] = d.Customer, ["Adi"] = d.CustomerName, ["SirketKodu"] = context.Company,
                 ["Aktif"] = true, ["Turu"] = 0, ["ProjeId"] = project };
             int id = await Insert("Cariler", "CariId", values, tx, ct);
             // Copy of the inserted values plus the new id, so CariId and Kodu can be read later as
@@ -278,13 +278,13 @@ internal sealed class TorlanorSyratoStore(
         {
             if (d.Lines.Length == 0) throw new ArgumentException("Fatura kalemleri bulunamadı.");
             if (state.Warehouse is null) throw new CardRuleException("XML ambarı veya seçilen depo bulunamadı.");
-            if (o.Department == "" || (!ajll.Access.Unrestricted && !ajll.Access.Departments.Contains(o.Department))) throw new ErpAccessDeniedException();
+            if (o.Department == "" || (!context.Access.Unrestricted && !context.Access.Departments.Contains(o.Department))) throw new ErpAccessDeniedException();
             if (state.Payment is null && d.Payment != "" && o.CreatePaymentTerms)
             {
                 // A numeric code such as "30" gives 30 days. Anything else gives 0.
                 int days = int.TryParse(d.Payment, out int parsed) ? parsed : 0;
                 await Insert("OdemeTipleri", "ID", new() { ["OdemeKodu"] = d.Payment, ["Aciklama"] = d.Payment, ["Gun"] = days,
-                    ["SirketKodu"] = ajll.Company, ["Taksitli"] = false, ["TaksitAraligiTuru"] = 0, ["TaksitSayisi"] = 0 }, tx, ct);
+                    ["SirketKodu"] = context.Company, ["Taksitli"] = false, ["TaksitAraligiTuru"] = 0, ["TaksitSayisi"] = 0 }, tx, ct);
             }
             List<InvoiceLineInput> lines = [];
             for (int i = 0; i < d.Lines.Length; i++)
@@ -297,7 +297,7 @@ internal sealed class TorlanorSyratoStore(
                 {
                     if (!o.CreateMaterials || string.IsNullOrWhiteSpace(source.Code))
                         throw new CardRuleException("Malzeme bulunamadı: " + source.Code);
-                    Dictionary<string, object?> values = new() { ["Kodu"] = source.Code, ["Adi"] = source.Code, ["SirketKodu"] = ajll.Company, ["Aktif"] = true,
+                    Dictionary<string, object?> values = new() { ["Kodu"] = source.Code, ["Adi"] = source.Code, ["SirketKodu"] = context.Company, ["Aktif"] = true,
                         ["Kdv"] = source.Vat, ["AlisKdv"] = source.Vat, ["Brm1"] = source.Unit, ["Brm2"] = "", ["Brm3"] = "", ["Brm2Carpan"] = 1m,
                         ["Brm3Carpan"] = 1m, ["Ozelkod1"] = "Torlanor Aktarım"
                     };
@@ -321,16 +321,16 @@ internal sealed class TorlanorSyratoStore(
             GeneratedSalesConfirmations approvals = o.Confirmations ?? new(false, false, false, false, false);
             InvoiceEditInput edit = new(BrivoVel.Application.InvoiceDocumentTypes.Sales(d.Type) ? "sales" : "purchases", 0, "",
                 d.Type, doc, d.Date, (int)N(customer, "CariId"), o.Department, (int)N(state.Warehouse, "ID"), (int)N(state.Sales, "PlasiyerId"),
-                d.Due, d.Description, "", num, "Aktarım", "", 0, false, lines.ToArray(), ajll.UserId + ":" + ajll.CompanyId, "manual", 0,
+                d.Due, d.Description, "", num, "Aktarım", "", 0, false, lines.ToArray(), context.UserId + ":" + context.CompanyId, "manual", 0,
                 approvals.WithholdingBelowLimit, false, approvals.BelowCost, null, approvals.RiskLimit, null, approvals.StockWarning,
                 approvals.ZeroPrice, null, null, null, null, null, null, null, null, true, null, null, null, null, null);
-            InvoiceSaveReceipt receipt = await invoices.SaveTorlanor(edit, ajlk, tx, ct);
+            InvoiceSaveReceipt receipt = await invoices.SaveTorlanor(edit, db, tx, ct);
             target = receipt.id;
         }
         // Module 15 is used for collections and 3 for invoices. The details marker is what the
         // numberless lookup in State searches for.
-        await ErpBusinessLog.Write(ajlk, tx, ajlm, ajll.Company, ajll.UserId, ajll.UserName, d.Collection ? 15 : 3,
-            0, target, "Torlanor Syrato XML aktarımı", true, ct, details: ajlo == "" ? null : "TorlanorDoc:" + ajlo + ":" + d.Id + ":");
+        await ErpBusinessLog.Write(db, tx, timeout, context.Company, context.UserId, context.UserName, d.Collection ? 15 : 3,
+            0, target, "Torlanor Syrato XML aktarımı", true, ct, details: batch == "" ? null : "TorlanorDoc:" + batch + ":" + d.Id + ":");
         // Runs before commit, so a failed re-check discards everything written in this
         // transaction.
         await reauthorize(ct);
@@ -342,16 +342,16 @@ internal sealed class TorlanorSyratoStore(
     {
         // Card collections (mode 2) also check the date lock for type 8.
         foreach (int type in d.Mode == 2 ? new[] { 15, 8, 4 } : [15, 4])
-            await ErpDocumentDateLock.Demand(ajlk, tx, ajll.Company, type, d.Date, "Torlanor Syrato tahsilatı", ajlm, ct);
-        Dictionary<string, object?> header = new() { ["SirketKodu"] = ajll.Company, ["KONUMLONG"] = 0m, ["ACIKLAMA"] = Short(d.Description + " " + d.CustomerName, 499),
+            await ErpDocumentDateLock.Demand(db, tx, context.Company, type, d.Date, "Torlanor Syrato tahsilatı", timeout, ct);
+        Dictionary<string, object?> header = new() { ["SirketKodu"] = context.Company, ["KONUMLONG"] = 0m, ["ACIKLAMA"] = Short(d.Description + " " + d.CustomerName, 499),
             ["AKTARIMZAMAN"] = DateTime.Now, ["TARIH"] = d.Date, ["STKOD"] = sales is null ? "TORLANOR" : S(sales, "Kodu"), ["SUBEKODU"] = 0,
             ["CARIKOD"] = S(customer, "Kodu"), ["CariZiyaretId"] = 0, ["MAKBUZNO"] = Short(d.Number, 49), ["DURUMU"] = 1, ["FISNO"] = d.Number,
             ["DigerReferansKodu"] = d.Reference, ["TOPLAM"] = d.SourceTotal, ["PROJEKODU"] = o.Project };
-        List<Dictionary<string, object?>> headerSchema = await SqlRecordSchema.Read(ajlk, tx, "ST_TABLO_TAHSILATFIS", ajlm, ct);
+        List<Dictionary<string, object?>> headerSchema = await SqlRecordSchema.Read(db, tx, "ST_TABLO_TAHSILATFIS", timeout, ct);
         if (!headerSchema.Any(c => S(c, "name") == "SirketKodu"))
             throw new CardRuleException("Şirketli tahsilat aktarımı için 039-TorlanorSyratoCollectionCompany.sql uygulanmalıdır.");
         SqlRecordSchema.Validate(headerSchema, header, true);
-        int id = await SqlRecordWriter.Write(ajlk, tx, "ST_TABLO_TAHSILATFIS", "ID", 0, header, ajlm, ct);
+        int id = await SqlRecordWriter.Write(db, tx, "ST_TABLO_TAHSILATFIS", "ID", 0, header, timeout, ct);
         Dictionary<string, object?> detail = new() { ["ODEMEYER"] = "", ["NETSISFISNO"] = d.Reference, ["SERINO"] = "", ["BANKA"] = "", ["FISID"] = id,
             ["TUTAR"] = d.SourceTotal, ["SENETNO"] = "", ["TURKOD"] = d.Mode == 2 ? "2" : "1",
             ["TUR"] = d.Mode == 2 ? "Kredi Kartı Tahsilat" : "Nakit Tahsilat", ["SENEDEIST"] = 0,
@@ -359,9 +359,9 @@ internal sealed class TorlanorSyratoStore(
         // A POS code is set only for card collections, when the option is on and the salesperson
         // has a default POS.
         if (d.Mode == 2 && o.DefaultPos && S(sales, "OnTanimliPos") != "") detail["VISAPOSKODU"] = Short(S(sales, "OnTanimliPos"), 50);
-        List<Dictionary<string, object?>> detailSchema = await SqlRecordSchema.Read(ajlk, tx, "ST_TABLO_TAHSILATDETAY", ajlm, ct);
+        List<Dictionary<string, object?>> detailSchema = await SqlRecordSchema.Read(db, tx, "ST_TABLO_TAHSILATDETAY", timeout, ct);
         SqlRecordSchema.Validate(detailSchema, detail, true);
-        await SqlRecordWriter.Write(ajlk, tx, "ST_TABLO_TAHSILATDETAY", "ID", 0, detail, ajlm, ct);
+        await SqlRecordWriter.Write(db, tx, "ST_TABLO_TAHSILATDETAY", "ID", 0, detail, timeout, ct);
         return id;
     }
     /// <summary>
