@@ -9,27 +9,27 @@ namespace BrivoVel.Server;
 
 internal sealed class SystemOperatorService(FormMenu menu, ErpDatabaseSettings settings, IConfiguration configuration)
 {
-    private FormMenu arhc = menu; private ErpDatabaseSettings arhd = settings; private IConfiguration arhe = configuration;
-    private bool Demo => !arhd.Configured || arhe.GetValue<bool>("Platform:ForceDemo");
+    private FormMenu menu = menu; private ErpDatabaseSettings settings = settings; private IConfiguration configuration = configuration;
+    private bool Demo => !settings.Configured || configuration.GetValue<bool>("Platform:ForceDemo");
     /// <summary>
     /// Any mode other than codes or locks becomes a 400.
     /// </summary>
     private static bool Codes(string mode)
         => mode == "codes" ? true : mode == "locks" ? false : throw new ArgumentException("Geçersiz sistem işletmeni ekranı.");
-    private string Scope(string mode) => $"{arhc.AktifKullanici!.Id}:{arhc.AktifSirket!.Id}:{mode}";
+    private string Scope(string mode) => $"{menu.AktifKullanici!.Id}:{menu.AktifSirket!.Id}:{mode}";
     private async Task Ready(CancellationToken ct)
     {
         // Demo mode denies before the menu is loaded, so every change endpoint fails with 403.
         if (Demo) throw new ErpAccessDeniedException();
-        await arhc.YukleAsync(ct);
-        if (arhc.AktifKullanici is null || arhc.AktifSirket is null) throw new ErpAccessDeniedException();
+        await menu.YukleAsync(ct);
+        if (menu.AktifKullanici is null || menu.AktifSirket is null) throw new ErpAccessDeniedException();
     }
     /// <summary>
     /// Codes live in the system database, and locks in the company database.
     /// </summary>
-    private SqlConnection Connection(bool codes) => codes ? arhc.SistemBaglantisiOlustur() : arhc.SirketBaglantisiOlustur();
+    private SqlConnection Connection(bool codes) => codes ? menu.SistemBaglantisiOlustur() : menu.SirketBaglantisiOlustur();
     private SystemOperatorStore Store(SqlConnection c)
-    { using var meta = arhc.SirketBaglantisiOlustur(); return new(c, arhc.SirketNo, arhd.CommandTimeoutSeconds, meta.Database); }
+    { using var meta = menu.SirketBaglantisiOlustur(); return new(c, menu.SirketNo, settings.CommandTimeoutSeconds, meta.Database); }
     internal static async Task Authorize(SqlConnection c, SqlTransaction tx, string systemDatabase, int actor, string company, bool codes, string field, int timeout, CancellationToken ct)
     {
         if (field is not ("Oku" or "Ekle" or "Duzenle" or "Cikar")) throw new ArgumentException("Geçersiz izin.");
@@ -49,7 +49,7 @@ internal sealed class SystemOperatorService(FormMenu menu, ErpDatabaseSettings s
         if (rows is not { Count: > 0 } || rows[0]["Oku"] is not true || rows[0]["allowed"] is not true) throw new ErpAccessDeniedException();
     }
     private Task Demand(SqlConnection c, SqlTransaction tx, bool codes, string field, CancellationToken ct)
-    { using var m = arhc.SistemBaglantisiOlustur(); return Authorize(c, tx, m.Database, arhc.AktifKullanici!.Id, arhc.SirketNo, codes, field, arhd.CommandTimeoutSeconds, ct); }
+    { using var m = menu.SistemBaglantisiOlustur(); return Authorize(c, tx, m.Database, menu.AktifKullanici!.Id, menu.SirketNo, codes, field, settings.CommandTimeoutSeconds, ct); }
     internal async Task<object> List(string mode, CancellationToken ct)
     {
         var codes = Codes(mode); var modules = SystemOperatorRules.Modules.Select(m => new { id = m.Id, name = m.Name }); var dates = SystemOperatorRules.PreviousMonth(DateTime.Today);
@@ -73,14 +73,14 @@ internal sealed class SystemOperatorService(FormMenu menu, ErpDatabaseSettings s
     internal async Task<object> SaveCodes(OperatorCodeSave input, CancellationToken ct)
     {
         await Ready(ct); Check("codes", input.Scope); using var c = Connection(true); await c.OpenAsync(ct);
-        await Store(c).SaveCodes(input, arhc.AktifKullanici!.Id, arhc.AktifKullanici.DisplayName, async tx =>
+        await Store(c).SaveCodes(input, menu.AktifKullanici!.Id, menu.AktifKullanici.DisplayName, async tx =>
         { await Demand(c, tx, true, "Oku", ct); if (input.Rows is null) throw new ArgumentException("Yetki kodu listesi gerekli."); if (input.Rows.Any(r => r.Id == 0)) await Demand(c, tx, true, "Ekle", ct); if (input.Rows.Any(r => r.Id > 0)) await Demand(c, tx, true, "Duzenle", ct); }, ct);
         return new { saved = true };
     }
     internal async Task<object> AddLock(OperatorLockSave input, CancellationToken ct)
-    { await Ready(ct); Check("locks", input.Scope); using var c = Connection(false); await c.OpenAsync(ct); var id = await Store(c).AddLock(input, arhc.AktifKullanici!.Id, arhc.AktifKullanici.DisplayName, tx => Demand(c, tx, false, "Ekle", ct), ct); return new { saved = true, id }; }
+    { await Ready(ct); Check("locks", input.Scope); using var c = Connection(false); await c.OpenAsync(ct); var id = await Store(c).AddLock(input, menu.AktifKullanici!.Id, menu.AktifKullanici.DisplayName, tx => Demand(c, tx, false, "Ekle", ct), ct); return new { saved = true, id }; }
     internal async Task<object> Delete(string mode, OperatorCommand input, CancellationToken ct)
-    { var codes = Codes(mode); await Ready(ct); Check(mode, input.Scope); using var c = Connection(codes); await c.OpenAsync(ct); await Store(c).Delete(codes, input, arhc.AktifKullanici!.Id, arhc.AktifKullanici.DisplayName, tx => Demand(c, tx, codes, "Cikar", ct), ct); return new { deleted = true }; }
+    { var codes = Codes(mode); await Ready(ct); Check(mode, input.Scope); using var c = Connection(codes); await c.OpenAsync(ct); await Store(c).Delete(codes, input, menu.AktifKullanici!.Id, menu.AktifKullanici.DisplayName, tx => Demand(c, tx, codes, "Cikar", ct), ct); return new { deleted = true }; }
 }
 
 internal static class SystemOperatorEndpoints
