@@ -8,18 +8,18 @@ namespace BrivoVel.Server;
 
 internal sealed class PlateService
 {
-    private readonly FormMenu aody;
-    private readonly ErpIdentityService aodz;
-    private readonly ErpDatabaseSettings aoea;
-    private readonly IConfiguration aoeb;
-    private readonly IWebHostEnvironment aoec;
-    private readonly ILogger<PlateService>? aoed;
+    private readonly FormMenu menu;
+    private readonly ErpIdentityService identities;
+    private readonly ErpDatabaseSettings databaseSettings;
+    private readonly IConfiguration configuration;
+    private readonly IWebHostEnvironment environment;
+    private readonly ILogger<PlateService>? logger;
     internal async Task<List<Dictionary<string, object?>>> Cameras(string scope, CancellationToken ct)
     {
         await Demand("live", "Oku", ct);
         CheckScope(scope);
         if (Demo) throw new ErpAccessDeniedException();
-        await using var c = aody.SistemBaglantisiOlustur();
+        await using var c = menu.SistemBaglantisiOlustur();
         await c.OpenAsync(ct);
         var rows = await Store(c).Read("cameras", null, ct);
         // Only active cameras are returned, so lookups by Id elsewhere fail with 404 for inactive
@@ -83,9 +83,9 @@ internal sealed class PlateService
             catch (Exception ex) when (ex is HttpRequestException or IOException or OperationCanceledException or CardRuleException)
             {
                 if (ct.IsCancellationRequested) throw;
-                aoed?.LogWarning(
+                logger?.LogWarning(
                     "Web App · Kamera önizleme bağlantısı yeniden deneniyor. Kullanıcı {UserId}, şirket {Company}, kamera {CameraId}",
-                    aody.AktifKullanici.Id, aody.SirketNo, id);
+                    menu.AktifKullanici.Id, menu.SirketNo, id);
             }
             // Task.Delay throws on cancellation, which ends the loop.
             await Task.Delay(TimeSpan.FromSeconds(2), ct);
@@ -94,7 +94,7 @@ internal sealed class PlateService
     internal async Task<object> Capture(int cameraId, PlateCapture capture, string scope, CancellationToken ct)
     {
         await Demand("live", "Ekle", ct); CheckScope(scope);
-        await using var c = aody.SistemBaglantisiOlustur(); await c.OpenAsync(ct);
+        await using var c = menu.SistemBaglantisiOlustur(); await c.OpenAsync(ct);
         var store = Store(c); var config = await store.Settings(ImageDirectory, ct: ct);
         // Low-confidence or invalid plates return before any transaction, so nothing is stored for
         // them.
@@ -117,7 +117,7 @@ internal sealed class PlateService
         // through it.
         values["OkumaTarihi"] = capture.Time;
         values["KayitTarihi"] = Now; values["KameraId"] = cameraId; values["KameraIp"] = camera["KameraIp"];
-        values["SirketKodu"] = aody.SirketNo; values["IslemDurumu"] = false;
+        values["SirketKodu"] = menu.SirketNo; values["IslemDurumu"] = false;
         // EventData keeps at most the first 4000 characters; a 5000-character XML stores 4000.
         values["EventData"] = capture.Xml.Length > 4000 ? capture.Xml[..4000] : capture.Xml;
         // The main image prefers the plate crop, then the vehicle image, then the scene image.
@@ -128,7 +128,7 @@ internal sealed class PlateService
             if (mainImage is { Length: > 0 })
             {
                 var directory = Path.GetFullPath(config["ResimKayitKlasoru"]!);
-                var webRoot = Path.GetFullPath(aoec.WebRootPath ?? Path.Combine(aoec.ContentRootPath, "wwwroot")).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+                var webRoot = Path.GetFullPath(environment.WebRootPath ?? Path.Combine(environment.ContentRootPath, "wwwroot")).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
                 // A separator is appended before the prefix test, so the web root itself is
                 // rejected while a sibling is not. With web root "/app/wwwroot/", "/app/wwwroot"
                 // matches but "/app/wwwroot2" does not.
@@ -158,8 +158,8 @@ internal sealed class PlateService
                 values["Notlar"] = PlateRules.Ascii(string.Join(" | ", notes), 4000);
             }
             var id = await store.Persist("live", 0, values, tx, ct);
-            await store.Passage(tx, id, "Ham Plaka Okumasi", capture.Plate + " ham okuma", Now, aody.AktifKullanici.Id, ct);
-            await store.Audit(tx, "live", id, aody.AktifKullanici.Id, aody.AktifKullanici.DisplayName, true, false, "Ham okuma · " + capture.Plate, ct);
+            await store.Passage(tx, id, "Ham Plaka Okumasi", capture.Plate + " ham okuma", Now, menu.AktifKullanici.Id, ct);
+            await store.Audit(tx, "live", id, menu.AktifKullanici.Id, menu.AktifKullanici.DisplayName, true, false, "Ham okuma · " + capture.Plate, ct);
             await tx.CommitAsync(ct);
             var all = await store.Read("vehicles", null, ct);
             // Vehicle matching rule, repeated in AfterSave, Match and OpenWhatsApp: active rows
@@ -178,7 +178,7 @@ internal sealed class PlateService
                 var row = (await store.Read("live", null, ct, id)).Single();
                 var barrier = config["OtomatikBariyerAktif"] == "1" && vehicle is not null && PlateRules.Flag(vehicle, "OtomatikBariyerAc");
                 var command = new PlateCommand(id, store.Version("live", row), Scope, null, null, false, null, "", barrier, null, true, null, "");
-                await store.Write("live", "save", command, aody.AktifKullanici.Id, aody.AktifKullanici.DisplayName, Now, ImageDirectory, (t, m, f) => Authorize(c, t, m, f, ct), ct);
+                await store.Write("live", "save", command, menu.AktifKullanici.Id, menu.AktifKullanici.DisplayName, Now, ImageDirectory, (t, m, f) => Authorize(c, t, m, f, ct), ct);
                 // This source is not linked to ct. The reading is already committed, so a client
                 // disconnect does not cut off the barrier command or notices; they are bounded by
                 // 100 seconds instead.
@@ -201,7 +201,7 @@ internal sealed class PlateService
     }
     private async Task<object> AfterSave(string mode, int id, bool openBarrier, CancellationToken ct, int? matchedVehicleId = null)
     {
-        await using var c = aody.SistemBaglantisiOlustur(); await c.OpenAsync(ct);
+        await using var c = menu.SistemBaglantisiOlustur(); await c.OpenAsync(ct);
         var store = Store(c); var row = (await store.Read("readings", null, ct, id)).Single();
         var config = await store.Settings(ImageDirectory, ct: ct);
         var vehicles = await store.Read("vehicles", null, ct);
@@ -234,8 +234,8 @@ internal sealed class PlateService
                     messages.Add(message);
                     // Each outcome is logged in its own short transaction on this connection.
                     await using var tx = c.BeginTransaction();
-                    await store.Passage(tx, id, success ? "Bariyer Açıldı" : "Bariyer Hatası", message, Now, aody.AktifKullanici.Id, ct);
-                    await store.Audit(tx, mode, id, aody.AktifKullanici.Id, aody.AktifKullanici.DisplayName, false, false, message, ct);
+                    await store.Passage(tx, id, success ? "Bariyer Açıldı" : "Bariyer Hatası", message, Now, menu.AktifKullanici.Id, ct);
+                    await store.Audit(tx, mode, id, menu.AktifKullanici.Id, menu.AktifKullanici.DisplayName, false, false, message, ct);
                     await tx.CommitAsync(ct);
                 }
             }
@@ -253,7 +253,7 @@ internal sealed class PlateService
                 {
                     var mailRows = await SqlRowReader.Read(c, null,
                         "SELECT TOP(1) MailSunucu,MailPort,MailSsl,MailUseDefaultCredentials,MailKullaniciAdi,MailParola,MailAdresi,MailBccAdresi FROM dbo.TopluMesajParametreleri ORDER BY Id",
-                        aoea.CommandTimeoutSeconds, ct);
+                        databaseSettings.CommandTimeoutSeconds, ct);
                     // With no mail settings row, nothing is sent and the failure notice is logged.
                     if (mailRows.SingleOrDefault() is { } mail)
                     {
@@ -286,8 +286,8 @@ internal sealed class PlateService
                 var notice = success ? "E-posta bildirimi gönderildi." : "Okuma kaydedildi; e-posta bildirimi gönderilemedi.";
                 messages.Add(notice);
                 await using var log = c.BeginTransaction();
-                await store.Passage(log, id, success ? "Bildirim Gonderildi" : "Bildirim Hatasi", notice, Now, aody.AktifKullanici.Id, ct);
-                await store.Audit(log, mode, id, aody.AktifKullanici.Id, aody.AktifKullanici.DisplayName, false, false, notice, ct);
+                await store.Passage(log, id, success ? "Bildirim Gonderildi" : "Bildirim Hatasi", notice, Now, menu.AktifKullanici.Id, ct);
+                await store.Audit(log, mode, id, menu.AktifKullanici.Id, menu.AktifKullanici.DisplayName, false, false, notice, ct);
                 await log.CommitAsync(ct);
             }
             if (config["BildirimSmsAktif"] == "1")
@@ -304,14 +304,14 @@ internal sealed class PlateService
         return new { log = id, vehicle = vehicle?.GetValueOrDefault("Id"), version = vehicle?.ContainsKey("Id") == true ? store.Version("vehicles", vehicle) : "", messages, whatsapp };
     }
     public PlateService(FormMenu menu, ErpIdentityService identities, ErpDatabaseSettings settings, IConfiguration configuration, IWebHostEnvironment environment, ILogger<PlateService>? logger = null)
-    { aody = menu; aodz = identities; aoea = settings; aoeb = configuration; aoec = environment; aoed = logger; }
-    private bool Demo => !aoea.Configured || aoeb.GetValue<bool>("Platform:ForceDemo");
+    { this.menu = menu; this.identities = identities; databaseSettings = settings; this.configuration = configuration; this.environment = environment; this.logger = logger; }
+    private bool Demo => !databaseSettings.Configured || configuration.GetValue<bool>("Platform:ForceDemo");
     /// <summary>
     /// The client echoes this string back; CheckScope rejects it with 409 once the user or company
     /// differs.
     /// </summary>
-    private string Scope => Demo ? "demo" : $"{aody.AktifKullanici.Id}:{aody.AktifSirket.Id}:{aody.SirketNo}:logistics-plate";
-    private string ImageDirectory => Path.Combine(aoec.ContentRootPath, "App_Data", "PlakaResimleri");
+    private string Scope => Demo ? "demo" : $"{menu.AktifKullanici.Id}:{menu.AktifSirket.Id}:{menu.SirketNo}:logistics-plate";
+    private string ImageDirectory => Path.Combine(environment.ContentRootPath, "App_Data", "PlakaResimleri");
     /// <summary>
     /// Every timestamp and purge cutoff in this class uses this Turkey Standard Time clock.
     /// </summary>
@@ -321,10 +321,10 @@ internal sealed class PlateService
         var definition = PlateRules.Mode(mode);
         // In demo mode only the read right is granted.
         if (Demo) return field == "Oku";
-        await aody.YukleAsync(ct);
-        var user = aody.AktifKullanici ?? throw new ErpAccessDeniedException();
-        if (!await aodz.CanUseCompanyAsync(user, aody.SirketNo, ct)) return false;
-        return await aodz.CustomerPermission(user, field, ct, definition.Program);
+        await menu.YukleAsync(ct);
+        var user = menu.AktifKullanici ?? throw new ErpAccessDeniedException();
+        if (!await identities.CanUseCompanyAsync(user, menu.SirketNo, ct)) return false;
+        return await identities.CustomerPermission(user, field, ct, definition.Program);
     }
     internal async Task Demand(string mode, string field, CancellationToken ct)
     { if (!await Permission(mode, field, ct)) throw new ErpAccessDeniedException(); }
@@ -332,17 +332,17 @@ internal sealed class PlateService
     private PlateStore Store(SqlConnection c)
     {
         // Only the company connection's Database name is used; the connection is disposed at once.
-        using var m = aody.SirketBaglantisiOlustur();
-        return new PlateStore(c, aody.SirketNo, aoea.CommandTimeoutSeconds, Scope, m.Database);
+        using var m = menu.SirketBaglantisiOlustur();
+        return new PlateStore(c, menu.SirketNo, databaseSettings.CommandTimeoutSeconds, Scope, m.Database);
     }
     private Task Authorize(SqlConnection c, SqlTransaction tx, string mode, string field, CancellationToken ct) =>
-        ErpProgramAuthorization.Demand(c, tx, c.Database, aody.AktifKullanici.Id, aody.SirketNo,
-            PlateRules.Mode(mode).Program, field, aoea.CommandTimeoutSeconds, ct);
+        ErpProgramAuthorization.Demand(c, tx, c.Database, menu.AktifKullanici.Id, menu.SirketNo,
+            PlateRules.Mode(mode).Program, field, databaseSettings.CommandTimeoutSeconds, ct);
     internal async Task<object> Options(string mode, CancellationToken ct)
     {
         await Demand(mode, "Oku", ct);
         var definition = PlateRules.Mode(mode);
-        using var catalog = JsonDocument.Parse(await File.ReadAllTextAsync(Path.Combine(aoec.ContentRootPath, "Configuration", "logistics-plate.json"), ct));
+        using var catalog = JsonDocument.Parse(await File.ReadAllTextAsync(Path.Combine(environment.ContentRootPath, "Configuration", "logistics-plate.json"), ct));
         // Throws unless the catalog has exactly one entry for the mode. Clone keeps the element
         // usable after the document is disposed.
         var source = catalog.RootElement.GetProperty("modes").EnumerateArray().Single(r => r.GetProperty("mode").GetString() == mode).Clone();
@@ -350,7 +350,7 @@ internal sealed class PlateService
         var cameras = new List<Dictionary<string, object?>>(); var version = "";
         if (!Demo)
         {
-            await using var c = aody.SistemBaglantisiOlustur(); await c.OpenAsync(ct);
+            await using var c = menu.SistemBaglantisiOlustur(); await c.OpenAsync(ct);
             var store = Store(c);
             if (mode == "settings")
             {
@@ -378,7 +378,7 @@ internal sealed class PlateService
         if (mode is not ("vehicles" or "cameras" or "readings" or "live" or "reports" or "statistics")) throw new ArgumentException("Bu form liste sorgusu desteklemiyor.");
         await Demand(mode, "Oku", ct); CheckScope(input.Scope);
         if (Demo) return new { rows = Array.Empty<object>(), summary = (object)PlateRules.Statistics([], 0) };
-        await using var c = aody.SistemBaglantisiOlustur(); await c.OpenAsync(ct);
+        await using var c = menu.SistemBaglantisiOlustur(); await c.OpenAsync(ct);
         return await Store(c).List(mode, input, Now, ct);
     }
     internal async Task<object> Detail(string mode, int id, string scope, CancellationToken ct)
@@ -388,7 +388,7 @@ internal sealed class PlateService
         if (Demo) throw new ErpAccessDeniedException();
         // Id 0 returns no row, only the barrier setting, for a new record.
         if (id < 0) throw new ArgumentException("Geçersiz kayıt.");
-        await using var c = aody.SistemBaglantisiOlustur(); await c.OpenAsync(ct);
+        await using var c = menu.SistemBaglantisiOlustur(); await c.OpenAsync(ct);
         var store = Store(c);
         var row = id > 0 ? (await store.Read(mode, null, ct, id)).SingleOrDefault() : null;
         if (id > 0 && row is null) throw new CardRuleException("Kayıt bulunamadı.", 404);
@@ -400,7 +400,7 @@ internal sealed class PlateService
         await Demand(mode, "Oku", ct); CheckScope(scope);
         // Without the vehicle read right the call returns no vehicle instead of failing.
         if (Demo || !await Permission("vehicles", "Oku", ct)) return new { vehicle = (object?)null };
-        await using var c = aody.SistemBaglantisiOlustur(); await c.OpenAsync(ct);
+        await using var c = menu.SistemBaglantisiOlustur(); await c.OpenAsync(ct);
         var store = Store(c);
         var all = await store.Read("vehicles", null, ct);
         var rows = all.Where(r => PlateRules.Normalize(PlateRules.Text(r, "Plaka")) == PlateRules.Normalize(plate)).ToList();
@@ -416,8 +416,8 @@ internal sealed class PlateService
         // callback handed to the store.
         await Demand(mode, "Oku", ct); CheckScope(input.Scope);
         if (Demo) throw new ErpAccessDeniedException();
-        await using var c = aody.SistemBaglantisiOlustur(); await c.OpenAsync(ct);
-        var id = await Store(c).Write(mode, action, input, aody.AktifKullanici.Id, aody.AktifKullanici.DisplayName, Now, ImageDirectory, (t, m, f) => Authorize(c, t, m, f, ct), ct, PrepareImageDirectory);
+        await using var c = menu.SistemBaglantisiOlustur(); await c.OpenAsync(ct);
+        var id = await Store(c).Write(mode, action, input, menu.AktifKullanici.Id, menu.AktifKullanici.DisplayName, Now, ImageDirectory, (t, m, f) => Authorize(c, t, m, f, ct), ct, PrepareImageDirectory);
         object? effects = null;
         if (action == "save" && mode is "manual" or "readings" or "live")
         {
@@ -437,7 +437,7 @@ internal sealed class PlateService
     private void PrepareImageDirectory(string directory)
     {
         var full = Path.GetFullPath(directory);
-        var webRoot = Path.GetFullPath(aoec.WebRootPath ?? Path.Combine(aoec.ContentRootPath, "wwwroot")).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+        var webRoot = Path.GetFullPath(environment.WebRootPath ?? Path.Combine(environment.ContentRootPath, "wwwroot")).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
         if ((full + Path.DirectorySeparatorChar).StartsWith(webRoot, StringComparison.OrdinalIgnoreCase))
             throw new CardRuleException("Resim kayıt klasörünü webden doğrudan erişilmeyen bir konumda seçin.", 400);
         Directory.CreateDirectory(full);
@@ -448,7 +448,7 @@ internal sealed class PlateService
         await Demand(mode, "Oku", ct); CheckScope(scope);
         if (Demo) throw new ErpAccessDeniedException();
         if (kind is not ("plate" or "vehicle" or "scene")) throw new ArgumentException("Geçersiz görsel.");
-        await using var c = aody.SistemBaglantisiOlustur(); await c.OpenAsync(ct);
+        await using var c = menu.SistemBaglantisiOlustur(); await c.OpenAsync(ct);
         var store = Store(c);
         var row = (await store.Read("readings", null, ct, id)).SingleOrDefault() ?? throw new CardRuleException("Okuma bulunamadı.", 404);
                 var file = PlateRules.Text(row, "ResimYolu");
@@ -500,7 +500,7 @@ internal sealed class PlateService
     {
         await Demand("settings", "Cikar", ct); CheckScope(input.Scope);
         if (Demo) throw new ErpAccessDeniedException();
-        await using var c = aody.SistemBaglantisiOlustur(); await c.OpenAsync(ct);
+        await using var c = menu.SistemBaglantisiOlustur(); await c.OpenAsync(ct);
         var store = Store(c);
         await using var tx = c.BeginTransaction(System.Data.IsolationLevel.Serializable);
         await Authorize(c, tx, "settings", "Cikar", ct);
@@ -516,18 +516,18 @@ internal sealed class PlateService
         var cutoff = Now.Date.AddDays(-days);
         // UPDLOCK,HOLDLOCK inside the serializable transaction hold these rows, so the audited
         // readings, the counted logs and the DELETE below all see the same set.
-        var readings = await SqlRowReader.Read(c, tx, "SELECT Id,Plaka,OkumaTarihi,KayitTarihi,Notlar,ResimYolu FROM dbo.PlakaOkumalar WITH(UPDLOCK,HOLDLOCK) WHERE COALESCE(OkumaTarihi,KayitTarihi)<@cutoff", aoea.CommandTimeoutSeconds, ct, ("@cutoff", cutoff));
+        var readings = await SqlRowReader.Read(c, tx, "SELECT Id,Plaka,OkumaTarihi,KayitTarihi,Notlar,ResimYolu FROM dbo.PlakaOkumalar WITH(UPDLOCK,HOLDLOCK) WHERE COALESCE(OkumaTarihi,KayitTarihi)<@cutoff", databaseSettings.CommandTimeoutSeconds, ct, ("@cutoff", cutoff));
         // Uses the same predicate as the log DELETE, so the reported count matches what is
         // removed.
-        var logs = await SqlRowReader.Read(c, tx, "SELECT COUNT(*) Adet FROM dbo.PlakaGecisLog l WITH(UPDLOCK,HOLDLOCK) WHERE l.IslemTarihi<@cutoff OR EXISTS(SELECT 1 FROM dbo.PlakaOkumalar o WHERE o.Id=l.PlakaOkumaId AND COALESCE(o.OkumaTarihi,o.KayitTarihi)<@cutoff)", aoea.CommandTimeoutSeconds, ct, ("@cutoff", cutoff));
+        var logs = await SqlRowReader.Read(c, tx, "SELECT COUNT(*) Adet FROM dbo.PlakaGecisLog l WITH(UPDLOCK,HOLDLOCK) WHERE l.IslemTarihi<@cutoff OR EXISTS(SELECT 1 FROM dbo.PlakaOkumalar o WHERE o.Id=l.PlakaOkumaId AND COALESCE(o.OkumaTarihi,o.KayitTarihi)<@cutoff)", databaseSettings.CommandTimeoutSeconds, ct, ("@cutoff", cutoff));
         foreach (var r in readings)
-            await store.Audit(tx, "readings", Convert.ToInt32(r["Id"]), aody.AktifKullanici.Id, aody.AktifKullanici.DisplayName, false, true, ErpBusinessLog.Fields(
+            await store.Audit(tx, "readings", Convert.ToInt32(r["Id"]), menu.AktifKullanici.Id, menu.AktifKullanici.DisplayName, false, true, ErpBusinessLog.Fields(
                 ("Plaka", r["Plaka"]), ("Tarih", r["OkumaTarihi"] ?? r["KayitTarihi"]), ("Açıklama", PlateRules.UserNotes(PlateRules.Text(r, "Notlar")))), ct);
         // Passage logs are deleted before readings because the EXISTS clause needs the old
         // readings still present to find their logs. With the order reversed, logs dated after the
         // cutoff but tied to purged readings would be left behind.
         await store.Execute(tx, "DELETE l FROM dbo.PlakaGecisLog l WHERE l.IslemTarihi<@cutoff OR EXISTS(SELECT 1 FROM dbo.PlakaOkumalar o WHERE o.Id=l.PlakaOkumaId AND COALESCE(o.OkumaTarihi,o.KayitTarihi)<@cutoff); DELETE dbo.PlakaOkumalar WHERE COALESCE(OkumaTarihi,KayitTarihi)<@cutoff", ct, ("@cutoff", cutoff));
-        await store.Audit(tx, "settings", 0, aody.AktifKullanici.Id, aody.AktifKullanici.DisplayName, false, true, $"Log temizleme · {cutoff:dd.MM.yyyy} öncesi · Okuma: {readings.Count} · Log: {logs[0]["Adet"]}", ct);
+        await store.Audit(tx, "settings", 0, menu.AktifKullanici.Id, menu.AktifKullanici.DisplayName, false, true, $"Log temizleme · {cutoff:dd.MM.yyyy} öncesi · Okuma: {readings.Count} · Log: {logs[0]["Adet"]}", ct);
         // Image files are removed only after commit, so a rolled-back purge never loses images of
         // readings that still exist.
         await tx.CommitAsync(ct);
@@ -555,7 +555,7 @@ internal sealed class PlateService
         // The edit right is used when held; otherwise the add right is required.
         var permission = await Permission(mode, "Duzenle", ct) ? "Duzenle" : "Ekle";
         await Demand(mode, permission, ct);
-        await using var c = aody.SistemBaglantisiOlustur(); await c.OpenAsync(ct);
+        await using var c = menu.SistemBaglantisiOlustur(); await c.OpenAsync(ct);
         var store = Store(c);
         await using var tx = c.BeginTransaction(System.Data.IsolationLevel.Serializable);
         await Authorize(c, tx, mode, permission, ct);
@@ -579,12 +579,12 @@ internal sealed class PlateService
         var digits = new string(input.Phone.Where(char.IsAsciiDigit).ToArray());
         if (digits.Length == 0) throw new ArgumentException("Telefon numarası geçersiz.");
         if (!digits.StartsWith('9')) digits = "9" + digits;
-        var values = new Dictionary<string, object?> { ["Aciklama"] = text, ["EmailGonderildi"] = false, ["Konu"] = text, ["KullaniciId"] = aody.AktifKullanici.Id, ["MesajGonderildi"] = true, ["MesajGonderimZamani"] = Now, ["OlusturanKullanici"] = aody.AktifKullanici.Id, ["Tarih"] = Now, ["Turu"] = 3, ["SirketKodu"] = aody.SirketNo, ["KullaniciAdiSoyadi"] = aody.AktifKullanici.DisplayName + " · Web App" };
-        var schema = await SqlRecordSchema.Read(c, tx, "BildirimMerkezi", aoea.CommandTimeoutSeconds, ct);
+        var values = new Dictionary<string, object?> { ["Aciklama"] = text, ["EmailGonderildi"] = false, ["Konu"] = text, ["KullaniciId"] = menu.AktifKullanici.Id, ["MesajGonderildi"] = true, ["MesajGonderimZamani"] = Now, ["OlusturanKullanici"] = menu.AktifKullanici.Id, ["Tarih"] = Now, ["Turu"] = 3, ["SirketKodu"] = menu.SirketNo, ["KullaniciAdiSoyadi"] = menu.AktifKullanici.DisplayName + " · Web App" };
+        var schema = await SqlRecordSchema.Read(c, tx, "BildirimMerkezi", databaseSettings.CommandTimeoutSeconds, ct);
         SqlRecordSchema.Validate(schema, values, true);
-        await SqlRecordWriter.Write(c, tx, "BildirimMerkezi", "Id", 0, values, aoea.CommandTimeoutSeconds, ct);
-        await store.Passage(tx, input.Id, "Bildirim Gonderildi", "WhatsApp gönderim bağlantısı açıldı; gönderim WhatsApp içinde kullanıcı tarafından tamamlanır.", Now, aody.AktifKullanici.Id, ct);
-        await store.Audit(tx, mode, input.Id, aody.AktifKullanici.Id, aody.AktifKullanici.DisplayName, false, false, "WhatsApp gönderim bağlantısı açıldı", ct);
+        await SqlRecordWriter.Write(c, tx, "BildirimMerkezi", "Id", 0, values, databaseSettings.CommandTimeoutSeconds, ct);
+        await store.Passage(tx, input.Id, "Bildirim Gonderildi", "WhatsApp gönderim bağlantısı açıldı; gönderim WhatsApp içinde kullanıcı tarafından tamamlanır.", Now, menu.AktifKullanici.Id, ct);
+        await store.Audit(tx, mode, input.Id, menu.AktifKullanici.Id, menu.AktifKullanici.DisplayName, false, false, "WhatsApp gönderim bağlantısı açıldı", ct);
         await tx.CommitAsync(ct);
         // The URL is returned only after the notice row, passage and audit are committed.
         return new { url = "https://wa.me/" + digits + "?text=" + Uri.EscapeDataString(text) };
