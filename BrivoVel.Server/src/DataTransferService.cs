@@ -16,54 +16,54 @@ namespace BrivoVel.Server;
 /// </summary>
 internal sealed class DataTransferService
 {
-    private FormMenu ailg;
+    private FormMenu menu;
 
-    private ErpIdentityService ailh;
+    private ErpIdentityService identities;
 
-    private ErpDatabaseSettings aili;
+    private ErpDatabaseSettings settings;
 
-    private Microsoft.Extensions.Configuration.IConfiguration ailj;
+    private Microsoft.Extensions.Configuration.IConfiguration config;
 
-    private IDataProtectionProvider ailk;
+    private IDataProtectionProvider protection;
 
     public DataTransferService(FormMenu menu, ErpIdentityService identities, ErpDatabaseSettings settings, Microsoft.Extensions.Configuration.IConfiguration config, IDataProtectionProvider protection)
     {
-        ailg = menu;
-        ailh = identities;
-        aili = settings;
-        ailj = config;
-        ailk = protection;
+        this.menu = menu;
+        this.identities = identities;
+        this.settings = settings;
+        this.config = config;
+        this.protection = protection;
     }
 
     internal async Task<ErpIdentity> Demand(string code, CancellationToken ct)
     {
         // Demo mode is refused even when a database is configured.
-        if (!aili.Configured || ailj.GetValue<bool>("Platform:ForceDemo"))
+        if (!settings.Configured || config.GetValue<bool>("Platform:ForceDemo"))
         {
             throw new CardRuleException("Veri aktarımı için ERP bağlantısı ve şirket seçimi gerekir.", 409);
         }
-        await ailg.YukleAsync(ct);
-        ErpIdentity user = ailg.AktifKullanici ?? throw new ErpAccessDeniedException();
-        bool flag = await ailh.CanUseCompanyAsync(user, ailg.SirketNo, ct);
+        await menu.YukleAsync(ct);
+        ErpIdentity user = menu.AktifKullanici ?? throw new ErpAccessDeniedException();
+        bool flag = await identities.CanUseCompanyAsync(user, menu.SirketNo, ct);
         if (!flag)
         {
             throw new ErpAccessDeniedException();
         }
-        await ailh.CustomersAsync(user, ailg.SirketNo, ct, code);
+        await identities.CustomersAsync(user, menu.SirketNo, ct, code);
         return user;
     }
 
     internal async Task<object> Companies(CancellationToken ct)
     {
         ErpIdentity user = await Demand("98-012", ct);
-        using SqlConnection c = ailg.SirketBaglantisiOlustur();
+        using SqlConnection c = menu.SirketBaglantisiOlustur();
         await c.OpenAsync(ct);
         return new
         {
             rows = await Store(c, user).List(ct),
-            ekle = await ailh.CustomerPermission(user, "Ekle", ct, "98-012"),
-            duzenle = await ailh.CustomerPermission(user, "Duzenle", ct, "98-012"),
-            cikar = await ailh.CustomerPermission(user, "Cikar", ct, "98-012")
+            ekle = await identities.CustomerPermission(user, "Ekle", ct, "98-012"),
+            duzenle = await identities.CustomerPermission(user, "Duzenle", ct, "98-012"),
+            cikar = await identities.CustomerPermission(user, "Cikar", ct, "98-012")
         };
     }
 
@@ -77,13 +77,13 @@ internal sealed class DataTransferService
             .ToArray();
         foreach (string perm in permissions)
         {
-            bool flag = await ailh.CustomerPermission(user, perm, ct, "98-012");
+            bool flag = await identities.CustomerPermission(user, perm, ct, "98-012");
             if (!flag)
             {
                 throw new ErpAccessDeniedException();
             }
         }
-        using SqlConnection c = ailg.SirketBaglantisiOlustur();
+        using SqlConnection c = menu.SirketBaglantisiOlustur();
         await c.OpenAsync(ct);
         return await Store(c, user).Save(input, ct);
     }
@@ -92,7 +92,7 @@ internal sealed class DataTransferService
     {
         // This protector purpose differs from the Excel one, so a version issued by one store
         // cannot be unprotected by the other.
-        return new DataTransferCompanyStore(c, aili.CommandTimeoutSeconds, ailg.SirketNo, ailg.AktifSirket.Id, user.Id, user.DisplayName, ailk.CreateProtector("Quantum.DataTransfer.Companies.v1"));
+        return new DataTransferCompanyStore(c, settings.CommandTimeoutSeconds, menu.SirketNo, menu.AktifSirket.Id, user.Id, user.DisplayName, protection.CreateProtector("Quantum.DataTransfer.Companies.v1"));
     }
 
     internal async Task<object> ReadWorkbook(HttpRequest request, CancellationToken ct)
@@ -130,15 +130,15 @@ internal sealed class DataTransferService
     {
         ErpIdentity user = await Demand("98-001", ct);
         // Ekle is required for the preview as well, not only for the execute step.
-        bool flag = await ailh.CustomerPermission(user, "Ekle", ct, "98-001");
+        bool flag = await identities.CustomerPermission(user, "Ekle", ct, "98-001");
         if (!flag)
         {
             throw new ErpAccessDeniedException();
         }
-        CustomerAccess access = await ailh.CustomersAsync(user, ailg.SirketNo, ct, "98-001");
-        using SqlConnection c = ailg.SirketBaglantisiOlustur();
+        CustomerAccess access = await identities.CustomersAsync(user, menu.SirketNo, ct, "98-001");
+        using SqlConnection c = menu.SirketBaglantisiOlustur();
         await c.OpenAsync(ct);
-        return await new DataTransferExcelStore(c, aili.CommandTimeoutSeconds, ailg.SirketNo, ailg.AktifSirket.Id, user.Id, user.DisplayName, access, ailk.CreateProtector("Quantum.DataTransfer.Excel.v1")).Run(input, execute, ct);
+        return await new DataTransferExcelStore(c, settings.CommandTimeoutSeconds, menu.SirketNo, menu.AktifSirket.Id, user.Id, user.DisplayName, access, protection.CreateProtector("Quantum.DataTransfer.Excel.v1")).Run(input, execute, ct);
     }
 
     internal async Task<object> Context(string code, CancellationToken ct)
@@ -149,10 +149,10 @@ internal sealed class DataTransferService
             throw new ArgumentException("Veri aktarım komutu geçersiz.");
         }
         ErpIdentity user = await Demand(code, ct);
-        CustomerAccess access = await ailh.CustomersAsync(user, ailg.SirketNo, ct, code);
-        using SqlConnection c = ailg.SirketBaglantisiOlustur();
+        CustomerAccess access = await identities.CustomersAsync(user, menu.SirketNo, ct, code);
+        using SqlConnection c = menu.SirketBaglantisiOlustur();
         await c.OpenAsync(ct);
-        List<Dictionary<string, object?>> departments = await SqlRowReader.Read(c, null, "SELECT BolumKodu code,Adi name FROM dbo.Bolumler WHERE SirketKodu=@company ORDER BY BolumKodu", aili.CommandTimeoutSeconds, ct, ("@company", (object)ailg.SirketNo));
+        List<Dictionary<string, object?>> departments = await SqlRowReader.Read(c, null, "SELECT BolumKodu code,Adi name FROM dbo.Bolumler WHERE SirketKodu=@company ORDER BY BolumKodu", settings.CommandTimeoutSeconds, ct, ("@company", (object)menu.SirketNo));
         // Restricted users see only the departments listed in their access.
         if (!access.Unrestricted)
         {
@@ -160,24 +160,24 @@ internal sealed class DataTransferService
         }
         // Warehouses are returned for 98-001 and 98-004, categories only for 98-013. The other
         // list is always empty.
-        List<Dictionary<string, object?>> warehouses = ((code == "98-013") ? new List<Dictionary<string, object?>>() : (await SqlRowReader.Read(c, null, "SELECT ID id,AmbarKodu code,Adi name FROM dbo.MalzemeAmbarlari WHERE SirketKodu=@company ORDER BY AmbarKodu", aili.CommandTimeoutSeconds, ct, ("@company", (object)ailg.SirketNo))));
-        List<Dictionary<string, object?>> list = ((code != "98-013") ? new List<Dictionary<string, object?>>() : (await SqlRowReader.Read(c, null, "SELECT Kategorikodu code,Adi name FROM dbo.MalzemeKategorileri WHERE SirketKodu=@company ORDER BY Kategorikodu", aili.CommandTimeoutSeconds, ct, ("@company", (object)ailg.SirketNo))));
+        List<Dictionary<string, object?>> warehouses = ((code == "98-013") ? new List<Dictionary<string, object?>>() : (await SqlRowReader.Read(c, null, "SELECT ID id,AmbarKodu code,Adi name FROM dbo.MalzemeAmbarlari WHERE SirketKodu=@company ORDER BY AmbarKodu", settings.CommandTimeoutSeconds, ct, ("@company", (object)menu.SirketNo))));
+        List<Dictionary<string, object?>> list = ((code != "98-013") ? new List<Dictionary<string, object?>>() : (await SqlRowReader.Read(c, null, "SELECT Kategorikodu code,Adi name FROM dbo.MalzemeKategorileri WHERE SirketKodu=@company ORDER BY Kategorikodu", settings.CommandTimeoutSeconds, ct, ("@company", (object)menu.SirketNo))));
         return new
         {
             departments,
             warehouses,
             categories = list,
-            canCreate = await ailh.CustomerPermission(user, "Ekle", ct, code)
+            canCreate = await identities.CustomerPermission(user, "Ekle", ct, code)
         };
     }
 
     internal async Task<object> ExportXml(DataTransferXmlExportCommand input, CancellationToken ct)
     {
         ErpIdentity user = await Demand("98-013", ct);
-        CustomerAccess access = await ailh.CustomersAsync(user, ailg.SirketNo, ct, "98-013");
-        using SqlConnection c = ailg.SirketBaglantisiOlustur();
+        CustomerAccess access = await identities.CustomersAsync(user, menu.SirketNo, ct, "98-013");
+        using SqlConnection c = menu.SirketBaglantisiOlustur();
         await c.OpenAsync(ct);
-        byte[] value = await new DataTransferXmlExportStore(c, aili.CommandTimeoutSeconds, ailg.SirketNo, user, access).Export(input, ct);
+        byte[] value = await new DataTransferXmlExportStore(c, settings.CommandTimeoutSeconds, menu.SirketNo, user, access).Export(input, ct);
         // The name uses local server time to the second, so two exports in the same second get the
         // same file name.
         return Results.File(value, "application/xml", $"QuantumErp_Fatura_{DateTime.Now:yyyy_MM_dd__HH_mm_ss}.xml");
