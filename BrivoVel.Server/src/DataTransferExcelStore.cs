@@ -19,39 +19,39 @@ namespace BrivoVel.Server;
 /// </summary>
 internal sealed class DataTransferExcelStore
 {
-    private SqlConnection aiky;
+    private SqlConnection connection;
 
-    private int aikz;
+    private int timeout;
 
-    private string aila;
+    private string company;
 
-    private int ailb;
+    private int companyId;
 
-    private int ailc;
+    private int userId;
 
-    private string aild;
+    private string userName;
 
-    private CustomerAccess aile;
+    private CustomerAccess access;
 
-    private IDataProtector ailf;
+    private IDataProtector protector;
 
     public DataTransferExcelStore(SqlConnection connection, int timeout, string company, int companyId, int userId, string userName, CustomerAccess access, IDataProtector protector)
     {
-        aiky = connection;
-        aikz = timeout;
-        aila = company;
-        ailb = companyId;
-        ailc = userId;
-        aild = userName;
-        aile = access;
-        ailf = protector;
+        this.connection = connection;
+        this.timeout = timeout;
+        this.company = company;
+        this.companyId = companyId;
+        this.userId = userId;
+        this.userName = userName;
+        this.access = access;
+        this.protector = protector;
     }
 
     /// <summary>
     /// Binds a preview to user, company id and company code. For example, user 7, company 3 and
     /// code "01" give "7:3:01".
     /// </summary>
-    private string Scope => $"{ailc}:{ailb}:{aila}";
+    private string Scope => $"{userId}:{companyId}:{company}";
 
     internal async Task<object> Run(DataTransferExcelCommand input, bool execute, CancellationToken ct)
     {
@@ -69,11 +69,11 @@ internal sealed class DataTransferExcelStore
         int skip = 0;
         // Serializable isolation plus UPDLOCK,HOLDLOCK keeps the rows read here locked until
         // commit, so they cannot change while the plan is built.
-        DbTransaction tx = await aiky.BeginTransactionAsync(IsolationLevel.Serializable, ct);
+        DbTransaction tx = await connection.BeginTransactionAsync(IsolationLevel.Serializable, ct);
         try
         {
             SqlTransaction transaction = (SqlTransaction)tx;
-            List<Dictionary<string, object?>> schema = await SqlRecordSchema.Read(aiky, transaction, table, aikz, ct);
+            List<Dictionary<string, object?>> schema = await SqlRecordSchema.Read(connection, transaction, table, timeout, ct);
             List<Dictionary<string, object?>> plan = new List<Dictionary<string, object?>>();
             List<Dictionary<string, object?>> existing = new List<Dictionary<string, object?>>();
             SqlCommand stage;
@@ -83,9 +83,9 @@ internal sealed class DataTransferExcelStore
             {
                 // COLLATE DATABASE_DEFAULT gives the column the database's collation instead of
                 // the tempdb default.
-                stage = new SqlCommand("CREATE TABLE #QuantumTransferCodes(Code nvarchar(4000) COLLATE DATABASE_DEFAULT)", aiky, transaction)
+                stage = new SqlCommand("CREATE TABLE #QuantumTransferCodes(Code nvarchar(4000) COLLATE DATABASE_DEFAULT)", connection, transaction)
                 {
-                    CommandTimeout = aikz
+                    CommandTimeout = timeout
                 };
                 try
                 {
@@ -101,14 +101,14 @@ internal sealed class DataTransferExcelStore
             if (input.Mode == 0 || input.Mode == 2)
             {
                 string orderColumn = (input.Mode == 0) ? "CariId" : "PersonelId";
-                existing.AddRange(await SqlRowReader.Read(aiky, transaction, $"SELECT * FROM dbo.[{table}] WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@company AND Kodu IN(SELECT value FROM {SqlXmlList.Rows("@keys")}) ORDER BY [{orderColumn}]", aikz, ct, ("@company", (object)aila), ("@keys", (object?)SqlXmlList.Serialize(rows.Select((string[] r) => r[0])))));
+                existing.AddRange(await SqlRowReader.Read(connection, transaction, $"SELECT * FROM dbo.[{table}] WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@company AND Kodu IN(SELECT value FROM {SqlXmlList.Rows("@keys")}) ORDER BY [{orderColumn}]", timeout, ct, ("@company", (object)company), ("@keys", (object?)SqlXmlList.Serialize(rows.Select((string[] r) => r[0])))));
             }
             foreach (string[] r in rows)
             {
-                values = DataTransferExcelRules.Row(input.Mode, r, aila);
+                values = DataTransferExcelRules.Row(input.Mode, r, company);
                 // One row with a type hidden from a restricted user rejects the whole import, not
                 // just that row.
-                if (input.Mode == 0 && !aile.Unrestricted && aile.HiddenTypes.Contains(Convert.ToInt16(values["Turu"])))
+                if (input.Mode == 0 && !access.Unrestricted && access.HiddenTypes.Contains(Convert.ToInt16(values["Turu"])))
                 {
                     throw new ErpAccessDeniedException();
                 }
@@ -116,7 +116,7 @@ internal sealed class DataTransferExcelStore
                 {
                     // Accounts that already exist are counted as skipped. Their rows still go into
                     // the fingerprint.
-                    List<Dictionary<string, object?>> found = await SqlRowReader.Read(aiky, transaction, "SELECT * FROM dbo.MuhasebeHesapPlani WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@company AND Kod=@code", aikz, ct, ("@company", (object)aila), ("@code", (object)r[0]));
+                    List<Dictionary<string, object?>> found = await SqlRowReader.Read(connection, transaction, "SELECT * FROM dbo.MuhasebeHesapPlani WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@company AND Kod=@code", timeout, ct, ("@company", (object)company), ("@code", (object)r[0]));
                     existing.AddRange(found);
                     if (found.Count > 0)
                     {
@@ -125,9 +125,9 @@ internal sealed class DataTransferExcelStore
                     }
                     // Returns 1 for a code already staged earlier in this upload, so only its
                     // first occurrence is planned.
-                    stage = new SqlCommand("IF EXISTS(SELECT 1 FROM #QuantumTransferCodes WHERE Code=@code) SELECT 1 ELSE BEGIN INSERT #QuantumTransferCodes VALUES(@code);SELECT 0 END", aiky, transaction)
+                    stage = new SqlCommand("IF EXISTS(SELECT 1 FROM #QuantumTransferCodes WHERE Code=@code) SELECT 1 ELSE BEGIN INSERT #QuantumTransferCodes VALUES(@code);SELECT 0 END", connection, transaction)
                     {
-                        CommandTimeout = aikz
+                        CommandTimeout = timeout
                     };
                     try
                     {
@@ -146,10 +146,10 @@ internal sealed class DataTransferExcelStore
                 }
                 (string, object?)[] creators = new (string, object?)[4]
                 {
-                    ("EkleyenKullaniciId", ailc),
-                    ("EkleyenKullanici", aild + " · Web App"),
-                    ("Ekleyen", aild + " · Web App"),
-                    ("EkleyenKullaniciAdiSoyadi", aild + " · Web App")
+                    ("EkleyenKullaniciId", userId),
+                    ("EkleyenKullanici", userName + " · Web App"),
+                    ("Ekleyen", userName + " · Web App"),
+                    ("EkleyenKullaniciAdiSoyadi", userName + " · Web App")
                 };
                 // Creator fields are set only for columns the table actually has.
                 for (int x = 0; x < creators.Length; x++)
@@ -179,9 +179,9 @@ internal sealed class DataTransferExcelStore
             // connection.
             if (input.Mode == 9)
             {
-                stage = new SqlCommand("DROP TABLE #QuantumTransferCodes", aiky, transaction)
+                stage = new SqlCommand("DROP TABLE #QuantumTransferCodes", connection, transaction)
                 {
-                    CommandTimeout = aikz
+                    CommandTimeout = timeout
                 };
                 try
                 {
@@ -202,7 +202,7 @@ internal sealed class DataTransferExcelStore
                 return new
                 {
                     scope = Scope,
-                    version = ailf.Protect(fingerprint),
+                    version = protector.Protect(fingerprint),
                     rows = rows.Select((string[] r, int i) => new
                     {
                         line = i + 1,
@@ -217,7 +217,7 @@ internal sealed class DataTransferExcelStore
             {
                 // A missing, tampered or foreign-purpose version makes Unprotect throw. The value
                 // then stays null and fails the check below.
-                value = ailf.Unprotect(input.Version ?? "");
+                value = protector.Unprotect(input.Version ?? "");
             }
             catch (CryptographicException)
             {
@@ -244,9 +244,9 @@ internal sealed class DataTransferExcelStore
                 columns = record.Keys.ToArray();
                 string p = string.Join(',', columns.Select((string f) => "[" + f + "]"));
                 string p2 = string.Join(',', columns.Select((string _, int i) => "@p" + i));
-                stage = new SqlCommand($"INSERT dbo.[{table}]({p}) VALUES({p2})", aiky, transaction)
+                stage = new SqlCommand($"INSERT dbo.[{table}]({p}) VALUES({p2})", connection, transaction)
                 {
-                    CommandTimeout = aikz
+                    CommandTimeout = timeout
                 };
                 try
                 {
@@ -263,7 +263,7 @@ internal sealed class DataTransferExcelStore
             }
             // The log entry is written in the same transaction, so it commits or rolls back
             // together with the inserts.
-            await ErpBusinessLog.Write(aiky, transaction, aikz, aila, ailc, aild, 98, 1, 0, $"Excel aktarımı: {plan.Count} kayıt eklendi, {skip} mevcut hesap atlandı.", added: true, ct);
+            await ErpBusinessLog.Write(connection, transaction, timeout, company, userId, userName, 98, 1, 0, $"Excel aktarımı: {plan.Count} kayıt eklendi, {skip} mevcut hesap atlandı.", added: true, ct);
             await transaction.CommitAsync(ct);
             return new
             {
