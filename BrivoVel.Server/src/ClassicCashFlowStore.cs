@@ -10,13 +10,13 @@ namespace BrivoVel.Server;
 /// connection inside one serializable transaction.
 /// </summary>
 internal sealed class ClassicCashFlowStore(FormMenu menu, ErpDatabaseSettings settings) {
-    private readonly FormMenu aguo = menu;
-    private readonly ErpDatabaseSettings agup = settings;
+    private readonly FormMenu menu = menu;
+    private readonly ErpDatabaseSettings settings = settings;
 
     internal async Task<object> Read(ClassicCashFlowFilter filter, CustomerAccess access, CancellationToken ct) {
         // The connection is declared before the transaction, so it is disposed after the finally
         // block has already disposed the transaction.
-        using var c = aguo.SirketBaglantisiOlustur();
+        using var c = menu.SirketBaglantisiOlustur();
         await c.OpenAsync(ct);
         // Serializable isolation keeps every statement in the one transaction reading the same
         // rows. Range locks stay held until commit, so no cheque, plan row or account item can be
@@ -26,7 +26,7 @@ internal sealed class ClassicCashFlowStore(FormMenu menu, ErpDatabaseSettings se
         try {
             // The timeout comes from the settings and the company from the menu. Both are passed
             // on unchanged to the static overload.
-            var r = await Read(c, tx, agup.CommandTimeoutSeconds, aguo.SirketNo, filter, access, ct);
+            var r = await Read(c, tx, settings.CommandTimeoutSeconds, menu.SirketNo, filter, access, ct);
             // The commit is reached only after every statement has been read. It ends the
             // transaction and frees its range locks.
             await tx.CommitAsync(ct);
