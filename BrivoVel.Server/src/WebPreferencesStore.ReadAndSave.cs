@@ -9,9 +9,9 @@ namespace BrivoVel.Server;
 internal sealed class WebPreferencesStore(FormMenu menu,
         ErpDatabaseSettings settings, Microsoft.Extensions.Configuration.IConfiguration configuration)
 {
-    private readonly FormMenu asak = menu;
-    private readonly ErpDatabaseSettings asal = settings;
-    private readonly Microsoft.Extensions.Configuration.IConfiguration asam = configuration;
+    private readonly FormMenu menu = menu;
+    private readonly ErpDatabaseSettings settings = settings;
+    private readonly Microsoft.Extensions.Configuration.IConfiguration configuration = configuration;
     /// <summary>
     /// Unknown members in stored JSON throw a JsonException, which Result maps to 409.
     /// </summary>
@@ -21,7 +21,7 @@ internal sealed class WebPreferencesStore(FormMenu menu,
     /// <summary>
     /// A missing ForceDemo key reads as false.
     /// </summary>
-    private bool Demo => !asal.Configured || asam.GetValue<bool>("Platform:ForceDemo");
+    private bool Demo => !settings.Configured || configuration.GetValue<bool>("Platform:ForceDemo");
 
     internal async Task<PreferencesSnapshot> Read(CancellationToken ct)
     {
@@ -32,8 +32,8 @@ internal sealed class WebPreferencesStore(FormMenu menu,
         if (Demo)
             return loaded = new(false, null, 0, new ErpPreferences(true, false, true, true, true, true, true, true, true,
                 null, false, false, null), "Örnek ortam: ayarlar kaydedilemez.");
-        await asak.YukleAsync(ct);
-        using var connection = asak.SistemBaglantisiOlustur();
+        await menu.YukleAsync(ct);
+        using var connection = menu.SistemBaglantisiOlustur();
         await connection.OpenAsync(ct);
         try
         {
@@ -52,7 +52,7 @@ internal sealed class WebPreferencesStore(FormMenu menu,
         }
     }
 
-    private string Scope => $"{asak.AktifKullanici.Id}:{asak.AktifSirket.Id}";
+    private string Scope => $"{menu.AktifKullanici.Id}:{menu.AktifSirket.Id}";
 
     internal async Task<PreferencesSnapshot> Save(PreferencesSave input, CancellationToken ct)
     {
@@ -136,12 +136,12 @@ internal sealed class WebPreferencesStore(FormMenu menu,
     {
         if (Demo)
             throw new ArgumentException("Örnek ortamda ayarlar kaydedilemez.");
-        await asak.YukleAsync(ct);
+        await menu.YukleAsync(ct);
         // A snapshot is tied to the user and company it was read for. Saving it after the active
         // user or company changed is refused.
         if (input.Scope != Scope)
             throw new ErpAccessDeniedException();
-        using var connection = asak.SistemBaglantisiOlustur();
+        using var connection = menu.SistemBaglantisiOlustur();
         await connection.OpenAsync(ct);
         using var transaction = (SqlTransaction)await connection.BeginTransactionAsync(IsolationLevel.Serializable, ct);
         using var command = Command(connection);
@@ -158,7 +158,7 @@ internal sealed class WebPreferencesStore(FormMenu menu,
         // The command is reused, so @user and @company are still bound from Command.
         command.Parameters.Add("@json", SqlDbType.NVarChar, -1).Value = JsonSerializer.Serialize(input.Values, Json);
         command.Parameters.Add("@revision", SqlDbType.BigInt).Value = revision + 1;
-        var name = asak.AktifKullanici.DisplayName;
+        var name = menu.AktifKullanici.DisplayName;
         // 230 characters plus the 10-character suffix gives at most 240, which fits the
         // 250-character parameter.
         command.Parameters.Add("@name", SqlDbType.NVarChar, 250).Value = (name.Length > 230 ? name[..230] : name) + " · Web App";
@@ -191,9 +191,9 @@ internal sealed class WebPreferencesStore(FormMenu menu,
 
     private SqlCommand Command(SqlConnection c)
     {
-        var command = new SqlCommand { Connection = c, CommandTimeout = asal.CommandTimeoutSeconds };
-        command.Parameters.Add("@user", SqlDbType.Int).Value = asak.AktifKullanici.Id;
-        command.Parameters.Add("@company", SqlDbType.Int).Value = asak.AktifSirket.Id;
+        var command = new SqlCommand { Connection = c, CommandTimeout = settings.CommandTimeoutSeconds };
+        command.Parameters.Add("@user", SqlDbType.Int).Value = menu.AktifKullanici.Id;
+        command.Parameters.Add("@company", SqlDbType.Int).Value = menu.AktifSirket.Id;
         return command;
     }
 
