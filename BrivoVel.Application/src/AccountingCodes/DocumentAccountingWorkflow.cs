@@ -171,347 +171,347 @@ public sealed class DocumentAccountingRow
 
 public sealed partial class DocumentAccountingProjection
 {
-    private sealed class aqx
+    private sealed class ProjectionCapture
     {
-        public aqx thk;
+        public ProjectionCapture outer;
 
-        public DocumentAccountingProjection tfx;
+        public DocumentAccountingProjection projection;
     }
 
     /// <summary>
     /// One detail line with its material's posting account codes.
     /// </summary>
-    private sealed class da
+    private sealed class DetailLineAccounts
     {
         public int? MuhasebeHesapId, MuhasebeHesapKdvId, MuhasebeHesapTevkifatId, MuhasebeHesapEkVergiId, MuhasebeHesapKKEGId;
 
         public string? EkVergiKodu, MuhasebeHesapAlis, MuhasebeHesapAlisKdv, MuhasebeHesapAlisTevkifatli, MuhasebeHesapSatis, MuhasebeHesapSatisIade, MuhasebeHesapSatisKdv, MuhasebeKKEGHesabi, MuhasebeKKEGHesabiKdv;
     }
 
-    private sealed partial class aro
+    private sealed partial class SalesLineCapture
     {
-        public aqx tln;
+        public ProjectionCapture projectionCapture;
 
-        public da detay;
+        public DetailLineAccounts detay;
 
         /// <summary>
         /// EkVergiKodlari is matched on Kodu alone, with no company condition.
         /// </summary>
-        internal bool tlu(EkVergiKodlari e)
+        internal bool IsAdditionalTaxCode(EkVergiKodlari e)
         {
             return e.Kodu == detay.EkVergiKodu;
         }
 
-        internal bool tlv(MuhasebeHesapPlani p)
+        internal bool IsSalesAccount(MuhasebeHesapPlani p)
         {
             // Account-plan lookups by Kod also require SirketKodu to equal the current company's,
             // so the same Kod in another company's plan never matches.
-            return tln.thk.tfx.StringEqual(p.Kod, detay.MuhasebeHesapSatis, "Kod") && tln.thk.tfx.StringEqual(p.SirketKodu, tln.thk.tfx.company.SirketKodu, "SirketKodu");
+            return projectionCapture.outer.projection.StringEqual(p.Kod, detay.MuhasebeHesapSatis, "Kod") && projectionCapture.outer.projection.StringEqual(p.SirketKodu, projectionCapture.outer.projection.company.SirketKodu, "SirketKodu");
         }
 
-        internal bool tlw(MuhasebeHesapPlani p)
+        internal bool IsKkegAccountById(MuhasebeHesapPlani p)
         {
             // Matches by stored Id but is still limited to the current company.
-            return p.Id == detay.MuhasebeHesapKKEGId && tln.thk.tfx.StringEqual(p.SirketKodu, tln.thk.tfx.company.SirketKodu, "SirketKodu");
+            return p.Id == detay.MuhasebeHesapKKEGId && projectionCapture.outer.projection.StringEqual(p.SirketKodu, projectionCapture.outer.projection.company.SirketKodu, "SirketKodu");
         }
 
-        internal bool tlx(MuhasebeHesapPlani p)
+        internal bool IsKkegAccount(MuhasebeHesapPlani p)
         {
-            return tln.thk.tfx.StringEqual(p.Kod, detay.MuhasebeKKEGHesabi, "Kod") && tln.thk.tfx.StringEqual(p.SirketKodu, tln.thk.tfx.company.SirketKodu, "SirketKodu");
+            return projectionCapture.outer.projection.StringEqual(p.Kod, detay.MuhasebeKKEGHesabi, "Kod") && projectionCapture.outer.projection.StringEqual(p.SirketKodu, projectionCapture.outer.projection.company.SirketKodu, "SirketKodu");
         }
     }
 
-    private sealed class arp
+    private sealed class SalesAdditionalTaxCapture
     {
         public EkVergiKodlari ekVergi;
 
-        public DocumentAccountingProjection.aro tly;
+        public DocumentAccountingProjection.SalesLineCapture salesLine;
 
-        internal bool tlz(MuhasebeHesapPlani p)
+        internal bool IsAdditionalTaxAccount(MuhasebeHesapPlani p)
         {
             // ekVergi must be assigned before this runs, since its MuhasebeHesabi is read here.
-            return tly.tln.thk.tfx.StringEqual(p.Kod, ekVergi.MuhasebeHesabi, "Kod") && tly.tln.thk.tfx.StringEqual(p.SirketKodu, tly.tln.thk.tfx.company.SirketKodu, "SirketKodu");
+            return salesLine.projectionCapture.outer.projection.StringEqual(p.Kod, ekVergi.MuhasebeHesabi, "Kod") && salesLine.projectionCapture.outer.projection.StringEqual(p.SirketKodu, salesLine.projectionCapture.outer.projection.company.SirketKodu, "SirketKodu");
         }
     }
 
-    private sealed class arq
+    private sealed class SalesVatLineCapture
     {
-        public da detay;
+        public DetailLineAccounts detay;
 
-        public DocumentAccountingProjection.aqx tma;
+        public DocumentAccountingProjection.ProjectionCapture projectionCapture;
 
-        internal bool tmb(MuhasebeHesapPlani p)
+        internal bool IsSalesAccount(MuhasebeHesapPlani p)
         {
-            return tma.thk.tfx.StringEqual(p.Kod, detay.MuhasebeHesapSatis, "Kod") && tma.thk.tfx.StringEqual(p.SirketKodu, tma.thk.tfx.company.SirketKodu, "SirketKodu");
+            return projectionCapture.outer.projection.StringEqual(p.Kod, detay.MuhasebeHesapSatis, "Kod") && projectionCapture.outer.projection.StringEqual(p.SirketKodu, projectionCapture.outer.projection.company.SirketKodu, "SirketKodu");
         }
 
         /// <summary>
         /// Matches by Id alone with no SirketKodu condition, unlike the Kod-based lookups in this
         /// class.
         /// </summary>
-        internal bool tmc(MuhasebeHesapPlani d)
+        internal bool IsLineAccountById(MuhasebeHesapPlani d)
         {
             return d.Id == detay.MuhasebeHesapId;
         }
 
-        internal bool tmd(MuhasebeHesapPlani p)
+        internal bool IsSalesVatAccount(MuhasebeHesapPlani p)
         {
-            return tma.thk.tfx.StringEqual(p.Kod, detay.MuhasebeHesapSatisKdv, "Kod") && tma.thk.tfx.StringEqual(p.SirketKodu, tma.thk.tfx.company.SirketKodu, "SirketKodu");
+            return projectionCapture.outer.projection.StringEqual(p.Kod, detay.MuhasebeHesapSatisKdv, "Kod") && projectionCapture.outer.projection.StringEqual(p.SirketKodu, projectionCapture.outer.projection.company.SirketKodu, "SirketKodu");
         }
 
-        internal bool tme(MuhasebeHesapPlani d)
+        internal bool IsLineVatAccountById(MuhasebeHesapPlani d)
         {
             return d.Id == detay.MuhasebeHesapKdvId;
         }
     }
 
-    private sealed class arr
+    private sealed class PosCapture
     {
         public VisaPoslar visaPoslar;
 
         /// <summary>
         /// Picks the bank account that the POS record names through BankaHesapId.
         /// </summary>
-        internal bool tmf(BankaHesaplari b)
+        internal bool IsPosBankAccount(BankaHesaplari b)
         {
             return b.ID == visaPoslar.BankaHesapId;
         }
     }
 
-    private sealed class ars
+    private sealed class PurchaseLineCapture
     {
-        public da detay;
+        public DetailLineAccounts detay;
 
-        public DocumentAccountingProjection.aqx tmg;
+        public DocumentAccountingProjection.ProjectionCapture projectionCapture;
 
         internal bool tmh(MuhasebeHesapPlani p)
         {
-            return tmg.thk.tfx.StringEqual(p.Kod, detay.MuhasebeHesapAlis, "Kod") && tmg.thk.tfx.StringEqual(p.SirketKodu, tmg.thk.tfx.company.SirketKodu, "SirketKodu");
+            return projectionCapture.outer.projection.StringEqual(p.Kod, detay.MuhasebeHesapAlis, "Kod") && projectionCapture.outer.projection.StringEqual(p.SirketKodu, projectionCapture.outer.projection.company.SirketKodu, "SirketKodu");
         }
 
-        internal bool tmi(MuhasebeHesapPlani p)
+        internal bool IsWithholdingPurchaseAccount(MuhasebeHesapPlani p)
         {
-            return tmg.thk.tfx.StringEqual(p.Kod, detay.MuhasebeHesapAlisTevkifatli, "Kod") && tmg.thk.tfx.StringEqual(p.SirketKodu, tmg.thk.tfx.company.SirketKodu, "SirketKodu");
+            return projectionCapture.outer.projection.StringEqual(p.Kod, detay.MuhasebeHesapAlisTevkifatli, "Kod") && projectionCapture.outer.projection.StringEqual(p.SirketKodu, projectionCapture.outer.projection.company.SirketKodu, "SirketKodu");
         }
 
         internal bool tmj(MuhasebeHesapPlani p)
         {
-            return tmg.thk.tfx.StringEqual(p.Kod, detay.MuhasebeHesapAlis, "Kod") && tmg.thk.tfx.StringEqual(p.SirketKodu, tmg.thk.tfx.company.SirketKodu, "SirketKodu");
+            return projectionCapture.outer.projection.StringEqual(p.Kod, detay.MuhasebeHesapAlis, "Kod") && projectionCapture.outer.projection.StringEqual(p.SirketKodu, projectionCapture.outer.projection.company.SirketKodu, "SirketKodu");
         }
 
-        internal bool tmk(MuhasebeHesapPlani d)
+        internal bool IsLineAccountById(MuhasebeHesapPlani d)
         {
             return d.Id == detay.MuhasebeHesapId;
         }
 
-        internal bool tml(MuhasebeHesapPlani p)
+        internal bool IsPurchaseVatAccount(MuhasebeHesapPlani p)
         {
-            return tmg.thk.tfx.StringEqual(p.Kod, detay.MuhasebeHesapAlisKdv, "Kod") && tmg.thk.tfx.StringEqual(p.SirketKodu, tmg.thk.tfx.company.SirketKodu, "SirketKodu");
+            return projectionCapture.outer.projection.StringEqual(p.Kod, detay.MuhasebeHesapAlisKdv, "Kod") && projectionCapture.outer.projection.StringEqual(p.SirketKodu, projectionCapture.outer.projection.company.SirketKodu, "SirketKodu");
         }
 
-        internal bool tmm(MuhasebeHesapPlani d)
+        internal bool IsLineVatAccountById(MuhasebeHesapPlani d)
         {
             return d.Id == detay.MuhasebeHesapKdvId;
         }
 
         internal bool tmn(MuhasebeHesapPlani p)
         {
-            return p.Id == detay.MuhasebeHesapTevkifatId && tmg.thk.tfx.StringEqual(p.SirketKodu, tmg.thk.tfx.company.SirketKodu, "SirketKodu");
+            return p.Id == detay.MuhasebeHesapTevkifatId && projectionCapture.outer.projection.StringEqual(p.SirketKodu, projectionCapture.outer.projection.company.SirketKodu, "SirketKodu");
         }
 
         internal bool tmo(MuhasebeHesapPlani p)
         {
-            return p.Id == detay.MuhasebeHesapTevkifatId && tmg.thk.tfx.StringEqual(p.SirketKodu, tmg.thk.tfx.company.SirketKodu, "SirketKodu");
+            return p.Id == detay.MuhasebeHesapTevkifatId && projectionCapture.outer.projection.StringEqual(p.SirketKodu, projectionCapture.outer.projection.company.SirketKodu, "SirketKodu");
         }
 
-        internal bool tmp(MuhasebeHesapPlani p)
+        internal bool IsAdditionalTaxAccountById(MuhasebeHesapPlani p)
         {
-            return p.Id == detay.MuhasebeHesapEkVergiId && tmg.thk.tfx.StringEqual(p.SirketKodu, tmg.thk.tfx.company.SirketKodu, "SirketKodu");
+            return p.Id == detay.MuhasebeHesapEkVergiId && projectionCapture.outer.projection.StringEqual(p.SirketKodu, projectionCapture.outer.projection.company.SirketKodu, "SirketKodu");
         }
 
-        internal bool tmq(EkVergiKodlari e)
+        internal bool IsAdditionalTaxCode(EkVergiKodlari e)
         {
             return e.Kodu == detay.EkVergiKodu;
         }
 
         internal bool tmr(MuhasebeHesapPlani p)
         {
-            return tmg.thk.tfx.StringEqual(p.Kod, detay.MuhasebeHesapAlis, "Kod") && tmg.thk.tfx.StringEqual(p.SirketKodu, tmg.thk.tfx.company.SirketKodu, "SirketKodu");
+            return projectionCapture.outer.projection.StringEqual(p.Kod, detay.MuhasebeHesapAlis, "Kod") && projectionCapture.outer.projection.StringEqual(p.SirketKodu, projectionCapture.outer.projection.company.SirketKodu, "SirketKodu");
         }
 
-        internal bool tms(MuhasebeHesapPlani p)
+        internal bool IsKkegVatAccount(MuhasebeHesapPlani p)
         {
-            return tmg.thk.tfx.StringEqual(p.Kod, detay.MuhasebeKKEGHesabiKdv, "Kod") && tmg.thk.tfx.StringEqual(p.SirketKodu, tmg.thk.tfx.company.SirketKodu, "SirketKodu");
+            return projectionCapture.outer.projection.StringEqual(p.Kod, detay.MuhasebeKKEGHesabiKdv, "Kod") && projectionCapture.outer.projection.StringEqual(p.SirketKodu, projectionCapture.outer.projection.company.SirketKodu, "SirketKodu");
         }
 
-        internal bool tmt(MuhasebeHesapPlani p)
+        internal bool IsKkegAccountById(MuhasebeHesapPlani p)
         {
-            return p.Id == detay.MuhasebeHesapKKEGId && tmg.thk.tfx.StringEqual(p.SirketKodu, tmg.thk.tfx.company.SirketKodu, "SirketKodu");
+            return p.Id == detay.MuhasebeHesapKKEGId && projectionCapture.outer.projection.StringEqual(p.SirketKodu, projectionCapture.outer.projection.company.SirketKodu, "SirketKodu");
         }
 
-        internal bool tmu(MuhasebeHesapPlani p)
+        internal bool IsKkegAccount(MuhasebeHesapPlani p)
         {
-            return tmg.thk.tfx.StringEqual(p.Kod, detay.MuhasebeKKEGHesabi, "Kod") && tmg.thk.tfx.StringEqual(p.SirketKodu, tmg.thk.tfx.company.SirketKodu, "SirketKodu");
+            return projectionCapture.outer.projection.StringEqual(p.Kod, detay.MuhasebeKKEGHesabi, "Kod") && projectionCapture.outer.projection.StringEqual(p.SirketKodu, projectionCapture.outer.projection.company.SirketKodu, "SirketKodu");
         }
     }
 
-    private sealed class art
+    private sealed class PurchaseWithholdingCapture
     {
         public string TevkifatKodu;
 
         public TevkifatKodlari? tevkod;
 
-        public DocumentAccountingProjection.ars tmv;
+        public DocumentAccountingProjection.PurchaseLineCapture purchaseLine;
 
         /// <summary>
         /// Matches the withholding code on Kodu for the current company only.
         /// </summary>
-        internal bool tmw(TevkifatKodlari? tk)
+        internal bool IsCompanyWithholdingCode(TevkifatKodlari? tk)
         {
             string tevkifatKodu = TevkifatKodu;
-            string sirketKodu = tmv.tmg.thk.tfx.company.SirketKodu;
+            string sirketKodu = purchaseLine.projectionCapture.outer.projection.company.SirketKodu;
             TevkifatKodlari tevkifatKodlari = tk;
-            return tevkifatKodlari.Kodu == tevkifatKodu && tmv.tmg.thk.tfx.StringEqual(tevkifatKodlari.SirketKodu, sirketKodu, "SirketKodu");
+            return tevkifatKodlari.Kodu == tevkifatKodu && purchaseLine.projectionCapture.outer.projection.StringEqual(tevkifatKodlari.SirketKodu, sirketKodu, "SirketKodu");
         }
 
         /// <summary>
-        /// Same Kodu match as tmw, but the company column is compared with null instead of the
+        /// Same Kodu match as IsCompanyWithholdingCode, but the company column is compared with null instead of the
         /// current company.
         /// </summary>
-        internal bool tmx(TevkifatKodlari? tk)
+        internal bool IsWithholdingCodeWithoutCompany(TevkifatKodlari? tk)
         {
             string tevkifatKodu = TevkifatKodu;
             TevkifatKodlari tevkifatKodlari = tk;
-            return tevkifatKodlari.Kodu == tevkifatKodu && tmv.tmg.thk.tfx.StringEqual(tevkifatKodlari.SirketKodu, null, "SirketKodu");
+            return tevkifatKodlari.Kodu == tevkifatKodu && purchaseLine.projectionCapture.outer.projection.StringEqual(tevkifatKodlari.SirketKodu, null, "SirketKodu");
         }
 
         /// <summary>
-        /// tevkod must be assigned before this and tmz run, since both read account codes from it.
+        /// tevkod must be assigned before this and IsWithholdingDeductibleVatAccount run, since both read account codes from it.
         /// </summary>
-        internal bool tmy(MuhasebeHesapPlani p)
+        internal bool IsWithholdingPayableTaxAccount(MuhasebeHesapPlani p)
         {
-            return tmv.tmg.thk.tfx.StringEqual(p.Kod, tevkod.TevkifatOdenecekVergiHesabi, "Kod") && tmv.tmg.thk.tfx.StringEqual(p.SirketKodu, tmv.tmg.thk.tfx.company.SirketKodu, "SirketKodu");
+            return purchaseLine.projectionCapture.outer.projection.StringEqual(p.Kod, tevkod.TevkifatOdenecekVergiHesabi, "Kod") && purchaseLine.projectionCapture.outer.projection.StringEqual(p.SirketKodu, purchaseLine.projectionCapture.outer.projection.company.SirketKodu, "SirketKodu");
         }
 
-        internal bool tmz(MuhasebeHesapPlani p)
+        internal bool IsWithholdingDeductibleVatAccount(MuhasebeHesapPlani p)
         {
-            return tmv.tmg.thk.tfx.StringEqual(p.Kod, tevkod.TevkifatIndKdvHesapKodu, "Kod") && tmv.tmg.thk.tfx.StringEqual(p.SirketKodu, tmv.tmg.thk.tfx.company.SirketKodu, "SirketKodu");
+            return purchaseLine.projectionCapture.outer.projection.StringEqual(p.Kod, tevkod.TevkifatIndKdvHesapKodu, "Kod") && purchaseLine.projectionCapture.outer.projection.StringEqual(p.SirketKodu, purchaseLine.projectionCapture.outer.projection.company.SirketKodu, "SirketKodu");
         }
     }
 
-    private sealed class aru
+    private sealed class PurchaseAdditionalTaxCapture
     {
         public EkVergiKodlari ekVergi;
 
-        public DocumentAccountingProjection.ars tna;
+        public DocumentAccountingProjection.PurchaseLineCapture purchaseLine;
 
-        internal bool tnb(MuhasebeHesapPlani p)
+        internal bool IsAdditionalTaxAccount(MuhasebeHesapPlani p)
         {
-            return tna.tmg.thk.tfx.StringEqual(p.Kod, ekVergi.MuhasebeHesabi, "Kod") && tna.tmg.thk.tfx.StringEqual(p.SirketKodu, tna.tmg.thk.tfx.company.SirketKodu, "SirketKodu");
+            return purchaseLine.projectionCapture.outer.projection.StringEqual(p.Kod, ekVergi.MuhasebeHesabi, "Kod") && purchaseLine.projectionCapture.outer.projection.StringEqual(p.SirketKodu, purchaseLine.projectionCapture.outer.projection.company.SirketKodu, "SirketKodu");
         }
     }
 
-    private sealed class arv
+    private sealed class PurchaseGoodsLineCapture
     {
-        public da detay;
+        public DetailLineAccounts detay;
 
-        public DocumentAccountingProjection.aqx tnc;
+        public DocumentAccountingProjection.ProjectionCapture projectionCapture;
 
         internal bool tnd(MuhasebeHesapPlani p)
         {
-            return tnc.thk.tfx.StringEqual(p.Kod, detay.MuhasebeHesapAlis, "Kod") && tnc.thk.tfx.StringEqual(p.SirketKodu, tnc.thk.tfx.company.SirketKodu, "SirketKodu");
+            return projectionCapture.outer.projection.StringEqual(p.Kod, detay.MuhasebeHesapAlis, "Kod") && projectionCapture.outer.projection.StringEqual(p.SirketKodu, projectionCapture.outer.projection.company.SirketKodu, "SirketKodu");
         }
 
-        internal bool tne(MuhasebeHesapPlani p)
+        internal bool IsWithholdingPurchaseAccount(MuhasebeHesapPlani p)
         {
-            return tnc.thk.tfx.StringEqual(p.Kod, detay.MuhasebeHesapAlisTevkifatli, "Kod") && tnc.thk.tfx.StringEqual(p.SirketKodu, tnc.thk.tfx.company.SirketKodu, "SirketKodu");
+            return projectionCapture.outer.projection.StringEqual(p.Kod, detay.MuhasebeHesapAlisTevkifatli, "Kod") && projectionCapture.outer.projection.StringEqual(p.SirketKodu, projectionCapture.outer.projection.company.SirketKodu, "SirketKodu");
         }
 
         internal bool tnf(MuhasebeHesapPlani p)
         {
-            return tnc.thk.tfx.StringEqual(p.Kod, detay.MuhasebeHesapAlis, "Kod") && tnc.thk.tfx.StringEqual(p.SirketKodu, tnc.thk.tfx.company.SirketKodu, "SirketKodu");
+            return projectionCapture.outer.projection.StringEqual(p.Kod, detay.MuhasebeHesapAlis, "Kod") && projectionCapture.outer.projection.StringEqual(p.SirketKodu, projectionCapture.outer.projection.company.SirketKodu, "SirketKodu");
         }
 
-        internal bool tng(MuhasebeHesapPlani d)
+        internal bool IsLineAccountById(MuhasebeHesapPlani d)
         {
             return d.Id == detay.MuhasebeHesapId;
         }
     }
 
-    private sealed class arw
+    private sealed class SalesReturnLineCapture
     {
-        public da detay;
+        public DetailLineAccounts detay;
 
-        public DocumentAccountingProjection.aqx tnh;
+        public DocumentAccountingProjection.ProjectionCapture projectionCapture;
 
-        internal bool tni(MuhasebeHesapPlani p)
+        internal bool IsSalesReturnAccount(MuhasebeHesapPlani p)
         {
-            return tnh.thk.tfx.StringEqual(p.Kod, detay.MuhasebeHesapSatisIade, "Kod") && tnh.thk.tfx.StringEqual(p.SirketKodu, tnh.thk.tfx.company.SirketKodu, "SirketKodu");
+            return projectionCapture.outer.projection.StringEqual(p.Kod, detay.MuhasebeHesapSatisIade, "Kod") && projectionCapture.outer.projection.StringEqual(p.SirketKodu, projectionCapture.outer.projection.company.SirketKodu, "SirketKodu");
         }
 
-        internal bool tnj(MuhasebeHesapPlani d)
+        internal bool IsLineAccountById(MuhasebeHesapPlani d)
         {
             return d.Id == detay.MuhasebeHesapId;
         }
 
-        internal bool tnk(MuhasebeHesapPlani d)
+        internal bool IsLineVatAccountById(MuhasebeHesapPlani d)
         {
             return d.Id == detay.MuhasebeHesapKdvId;
         }
 
         internal bool tnl(MuhasebeHesapPlani p)
         {
-            return p.Id == detay.MuhasebeHesapTevkifatId && tnh.thk.tfx.StringEqual(p.SirketKodu, tnh.thk.tfx.company.SirketKodu, "SirketKodu");
+            return p.Id == detay.MuhasebeHesapTevkifatId && projectionCapture.outer.projection.StringEqual(p.SirketKodu, projectionCapture.outer.projection.company.SirketKodu, "SirketKodu");
         }
 
         internal bool tnm(MuhasebeHesapPlani p)
         {
-            return p.Id == detay.MuhasebeHesapTevkifatId && tnh.thk.tfx.StringEqual(p.SirketKodu, tnh.thk.tfx.company.SirketKodu, "SirketKodu");
+            return p.Id == detay.MuhasebeHesapTevkifatId && projectionCapture.outer.projection.StringEqual(p.SirketKodu, projectionCapture.outer.projection.company.SirketKodu, "SirketKodu");
         }
 
-        internal bool tnn(MuhasebeHesapPlani p)
+        internal bool IsAdditionalTaxAccountById(MuhasebeHesapPlani p)
         {
-            return p.Id == detay.MuhasebeHesapEkVergiId && tnh.thk.tfx.StringEqual(p.SirketKodu, tnh.thk.tfx.company.SirketKodu, "SirketKodu");
+            return p.Id == detay.MuhasebeHesapEkVergiId && projectionCapture.outer.projection.StringEqual(p.SirketKodu, projectionCapture.outer.projection.company.SirketKodu, "SirketKodu");
         }
 
-        internal bool tno(EkVergiKodlari e)
+        internal bool IsAdditionalTaxCode(EkVergiKodlari e)
         {
             return e.Kodu == detay.EkVergiKodu;
         }
 
-        internal bool tnp(MuhasebeHesapPlani p)
+        internal bool IsPurchaseAccount(MuhasebeHesapPlani p)
         {
-            return tnh.thk.tfx.StringEqual(p.Kod, detay.MuhasebeHesapAlis, "Kod") && tnh.thk.tfx.StringEqual(p.SirketKodu, tnh.thk.tfx.company.SirketKodu, "SirketKodu");
+            return projectionCapture.outer.projection.StringEqual(p.Kod, detay.MuhasebeHesapAlis, "Kod") && projectionCapture.outer.projection.StringEqual(p.SirketKodu, projectionCapture.outer.projection.company.SirketKodu, "SirketKodu");
         }
 
-        internal bool tnq(MuhasebeHesapPlani p)
+        internal bool IsKkegVatAccount(MuhasebeHesapPlani p)
         {
-            return tnh.thk.tfx.StringEqual(p.Kod, detay.MuhasebeKKEGHesabiKdv, "Kod") && tnh.thk.tfx.StringEqual(p.SirketKodu, tnh.thk.tfx.company.SirketKodu, "SirketKodu");
+            return projectionCapture.outer.projection.StringEqual(p.Kod, detay.MuhasebeKKEGHesabiKdv, "Kod") && projectionCapture.outer.projection.StringEqual(p.SirketKodu, projectionCapture.outer.projection.company.SirketKodu, "SirketKodu");
         }
 
-        internal bool tnr(MuhasebeHesapPlani p)
+        internal bool IsKkegAccountById(MuhasebeHesapPlani p)
         {
-            return p.Id == detay.MuhasebeHesapKKEGId && tnh.thk.tfx.StringEqual(p.SirketKodu, tnh.thk.tfx.company.SirketKodu, "SirketKodu");
+            return p.Id == detay.MuhasebeHesapKKEGId && projectionCapture.outer.projection.StringEqual(p.SirketKodu, projectionCapture.outer.projection.company.SirketKodu, "SirketKodu");
         }
 
-        internal bool tns(MuhasebeHesapPlani p)
+        internal bool IsKkegAccount(MuhasebeHesapPlani p)
         {
-            return tnh.thk.tfx.StringEqual(p.Kod, detay.MuhasebeKKEGHesabi, "Kod") && tnh.thk.tfx.StringEqual(p.SirketKodu, tnh.thk.tfx.company.SirketKodu, "SirketKodu");
+            return projectionCapture.outer.projection.StringEqual(p.Kod, detay.MuhasebeKKEGHesabi, "Kod") && projectionCapture.outer.projection.StringEqual(p.SirketKodu, projectionCapture.outer.projection.company.SirketKodu, "SirketKodu");
         }
     }
 
-    private sealed class arx
+    private sealed class SalesReturnVatCapture
     {
         public string KdvHesapKodu;
 
-        public DocumentAccountingProjection.arw tnt;
+        public DocumentAccountingProjection.SalesReturnLineCapture salesReturnLine;
 
         /// <summary>
         /// KdvHesapKodu must be set before use, and the match is limited to the current company.
         /// </summary>
-        internal bool tnu(MuhasebeHesapPlani p)
+        internal bool IsVatAccount(MuhasebeHesapPlani p)
         {
-            return tnt.tnh.thk.tfx.StringEqual(p.Kod, KdvHesapKodu, "Kod") && tnt.tnh.thk.tfx.StringEqual(p.SirketKodu, tnt.tnh.thk.tfx.company.SirketKodu, "SirketKodu");
+            return salesReturnLine.projectionCapture.outer.projection.StringEqual(p.Kod, KdvHesapKodu, "Kod") && salesReturnLine.projectionCapture.outer.projection.StringEqual(p.SirketKodu, salesReturnLine.projectionCapture.outer.projection.company.SirketKodu, "SirketKodu");
         }
     }
 }
