@@ -28,7 +28,7 @@ defaults[dt]=(await ErpCurrencyRateReader.Read(connection,tx,context.Company,dt,
 filter??=new(defaults[2],defaults[3],defaults[4],defaults[5]);
 var rates=new Dictionary<int,decimal>{[1]=1,[2]=filter.Usd,[3]=filter.Eur,[4]=filter.Sar,[5]=filter.Gbp};
 if(rates.Values.Any(r=>r<0))throw new ArgumentException("Döviz kurları negatif olamaz.");
-Task<List<Dictionary<string,object?>>> chls(string table,string condition)=>
+Task<List<Dictionary<string,object?>>> ChequesAndNotes(string table,string condition)=>
 query.Read($"SELECT k.Id,k.No,k.Vade,k.BorcluAdi,k.DovizTuru,k.Tutar TRYTutar,k.DovizTutari,d.MerkezBankasıKodu DovizCinsi,CASE WHEN k.DovizTuru>1 THEN k.DovizTutari ELSE k.Tutar END Tutar FROM {table} k LEFT JOIN Dovizturleri d ON d.DovizTuru=k.DovizTuru WHERE {condition} AND (@canHidden=1 OR ISNULL(k.GizliBelge,0)=0) ORDER BY k.Vade,k.Id");
 var cash=await query.Read("SELECT k.ID,k.KasaKodu,k.Adi,k.DovizTuru,d.MerkezBankasıKodu DovizCinsi,COALESCE((SELECT SUM(COALESCE(h.Borc,0)-COALESCE(h.Alacak,0)) FROM KasaFisleri h WHERE h.KasaId=k.ID AND (@canHidden=1 OR ISNULL(h.GizliBelge,0)=0)),0) Bakiye FROM KasaKartlari k LEFT JOIN Dovizturleri d ON d.DovizTuru=k.DovizTuru ORDER BY k.KasaKodu");
 var banks=await query.Read("SELECT k.ID,k.HesapKodu,k.HesapAdi,k.HesapTuru,k.DovizTuru,d.MerkezBankasıKodu DovizCinsi FROM BankaHesaplari k LEFT JOIN Dovizturleri d ON d.DovizTuru=k.DovizTuru ORDER BY k.HesapKodu");
@@ -39,8 +39,8 @@ b["BakiyeTL"]=total.Local;b["Bakiye"]=I(b,"DovizTuru")>1?total.Foreign:total.Loc
 b["VadeliBakiye"]=I(b,"HesapTuru")==7?total.Local:0m;
 b["TurAdi"]=I(b,"HesapTuru") is >=0 and <6?BankRules.AccountTypes[I(b,"HesapTuru")]:I(b,"HesapTuru")==7?"Vadeli Hesap":"";}
 var groups=new Dictionary<string,List<Dictionary<string,object?>>>{["Kasalar"]=cash,["Bankalar"]=banks.Where(b=>N(b,"Bakiye")>0).ToList(),
-["MusteriCekleri"]=await chls("Cekler","k.Tur=1 AND k.Durumu IN(0,2,3)"),["MusteriSenetleri"]=await chls("Senetler","k.Durumu IN(0,2,3)"),
-["BorcCekleri"]=await chls("Cekler","k.Tur=2 AND k.Durumu IN(0,1,2,3)"),["BankaBorclari"]=banks.Where(b=>N(b,"Bakiye")<0).ToList()};
+["MusteriCekleri"]=await ChequesAndNotes("Cekler","k.Tur=1 AND k.Durumu IN(0,2,3)"),["MusteriSenetleri"]=await ChequesAndNotes("Senetler","k.Durumu IN(0,2,3)"),
+["BorcCekleri"]=await ChequesAndNotes("Cekler","k.Tur=2 AND k.Durumu IN(0,1,2,3)"),["BankaBorclari"]=banks.Where(b=>N(b,"Bakiye")<0).ToList()};
 var sums=new Dictionary<string,decimal>();foreach(var(key,rows)in groups){decimal sum=0;foreach(var r in rows){var dt=Math.Max(1,I(r,"DovizTuru"));
 if(!rates.TryGetValue(dt,out var scale))rates[dt]=scale=(await ErpCurrencyRateReader.Read(connection,tx,context.Company,dt,today,true,5,timeout,ct)).Value;
 r["Kur"]=scale;r["GuncelTryTutar"]=scale*N(r,key is "Kasalar" or "Bankalar" or "BankaBorclari"?"Bakiye":"Tutar");sum+=N(r,"GuncelTryTutar");}

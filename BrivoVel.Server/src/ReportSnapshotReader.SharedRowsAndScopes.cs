@@ -39,12 +39,12 @@ internal sealed partial class ReportSnapshotReader
         return rows[0];
     }
 
-    private sealed partial class hzc
+    private sealed partial class InvoicePrintContext
     {
-        public ReportSnapshotReader cgsv = null!; public Dictionary<string, object?> header = null!; public IReadOnlyList<ReportDataColumn> headerColumns = null!, detailColumns = null!;
+        public ReportSnapshotReader reader = null!; public Dictionary<string, object?> header = null!; public IReadOnlyList<ReportDataColumn> headerColumns = null!, detailColumns = null!;
         public Type wordsType = null!; public List<Dictionary<string, object?>> currencies = null!;
         public SqlConnection c = null!; public SqlTransaction t = null!; public CancellationToken ct;
-        internal async Task<List<Dictionary<string, object?>>> Query(string sql, (string, object)[] args) => await SqlRowReader.Read(c, t, sql, cgsv.Config.CommandTimeoutSeconds, ct, args);
+        internal async Task<List<Dictionary<string, object?>>> Query(string sql, (string, object)[] args) => await SqlRowReader.Read(c, t, sql, reader.Config.CommandTimeoutSeconds, ct, args);
         internal async Task<Dictionary<string, object?>> ById(string table, string key, int id, bool company = true)
         {
             // A non-positive id means no linked record, so this returns an empty case-insensitive
@@ -55,7 +55,7 @@ internal sealed partial class ReportSnapshotReader
             var rows = await Query(
                 $"SELECT * FROM dbo.[{table.Replace("]", "]]")}] WHERE [{key.Replace("]", "]]")}]=@id" +
                 (company ? " AND SirketKodu=@company" : ""),
-                new (string, object)[] { ("@id", id), ("@company", cgsv.Tenant.SirketNo) });
+                new (string, object)[] { ("@id", id), ("@company", reader.Tenant.SirketNo) });
             // Exactly one match is required: zero or several rows both fail with 409 instead of
             // printing from a guessed record.
             if (rows.Count != 1)
@@ -86,7 +86,7 @@ internal sealed partial class ReportSnapshotReader
     {
         public Dictionary<string, object?> row = null!;
         public string[] codes = null!;
-        public hzc Scope = null!;
+        public InvoicePrintContext Scope = null!;
 
         internal void SetDetail(int index, object? value) => row[Scope.detailColumns[index].Name] = value;
     }
