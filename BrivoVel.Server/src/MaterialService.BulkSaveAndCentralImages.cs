@@ -16,7 +16,7 @@ internal sealed partial class MaterialService
             throw new CardRuleException("Örnek ortamda toplu kayıt kapalıdır.", 409); 
         }
         var access = await BulkAccess(ct);
-        if (!await alvf.CustomerPermission(_program.AktifKullanici, "Ekle", ct, "1-2-9"))
+        if (!await identities.CustomerPermission(_program.AktifKullanici, "Ekle", ct, "1-2-9"))
         {
             throw new ErpAccessDeniedException();
         }
@@ -113,7 +113,7 @@ internal sealed partial class MaterialService
             });
     }
 
-    private void CentralSources() => alvh.RelatedSourceRules.Verify(
+    private void CentralSources() => catalog.RelatedSourceRules.Verify(
         "material-central-images.json", 5,
         "Merkez resim ERP kaynağı değişti veya doğrulanamıyor. Aktarım kurallarını ve testlerini güncelleyin.", false);
 

@@ -19,8 +19,8 @@ partial class MaterialService
         if (files == null || files.Length == 0) return;
         // The 20-entry limit counts clear actions as well as uploads.
         if (files.Length > 20) throw new CardRuleException("Yeni kartta en fazla 20 dosya eklenebilir.");
-        alvh.RelatedSourceRules.Verify();
-        var store = new SqlMaterialFileStore(alvg, alve.SirketNo);
+        catalog.RelatedSourceRules.Verify();
+        var store = new SqlMaterialFileStore(settings, menu.SirketNo);
         long total = 0;
         int? primary = null;
         var slots = new HashSet<int>();
@@ -44,7 +44,7 @@ partial class MaterialService
             // before each save: 20L * 1024 * 1024 = 20,971,520 bytes, and the long type prevents
             // overflow.
             if (total > 20L * 1024 * 1024) throw new CardRuleException("Yeni kartın toplam dosya boyutu 20 MB sınırını aşıyor.");
-            var saved = await store.Save(c, t, material, file.Kind, new MaterialFileSave(file.Action, 0, "", "", "", file.Name, file.Description, file.Group, file.Base64, file.Slot), content, alve.AktifKullanici.Id, ct);
+            var saved = await store.Save(c, t, material, file.Kind, new MaterialFileSave(file.Action, 0, "", "", "", file.Name, file.Description, file.Group, file.Base64, file.Slot), content, menu.AktifKullanici.Id, ct);
             var id = saved;
             if (file.IsMain)
             {
@@ -59,7 +59,7 @@ partial class MaterialService
             if (slots.Contains(1)) throw new CardRuleException("Ana görsel yüklemesi ile galeri ana görsel seçimi aynı anda gönderilemez.");
             // This runs after the loop because the chosen id only exists once the gallery file has
             // been saved.
-            await store.SetMain(c, t, material, primary.Value, alve.AktifKullanici.Id, ct);
+            await store.SetMain(c, t, material, primary.Value, menu.AktifKullanici.Id, ct);
         }
     }
 
@@ -84,13 +84,13 @@ partial class MaterialService
         if (id <= 0) throw new ArgumentException("Önce malzeme kartını kaydedin.");
         if (Demo) return new { available = false, summary = "Örnek ortamda ERP dosyası bulunmuyor." };
         var access = await Access(ct);
-        await using var c = alve.SirketBaglantisiOlustur();
+        await using var c = menu.SirketBaglantisiOlustur();
         await c.OpenAsync(ct);
         // A serializable transaction lets the material, rows, groups and version be read as one
         // consistent snapshot. It is committed only after every read.
         await using var t = (SqlTransaction)await c.BeginTransactionAsync(IsolationLevel.Serializable, ct);
         var material = await Row(c, t, id, access, true, ct);
-        var store = new SqlMaterialFileStore(alvg, alve.SirketNo);
+        var store = new SqlMaterialFileStore(settings, menu.SirketNo);
         var rows = await store.Read(c, t, id, kind, ct);
         string[] groups = kind == "gallery" ? await store.Groups(c, t, id, ct) : [];
         var edit = await CanEdit(ct);
@@ -111,12 +111,12 @@ partial class MaterialService
         if (id <= 0 || file <= 0 || slot is < 1 or > 2 || (kind != "main" && slot != 1)) throw new ArgumentException("Dosya kimliği geçersiz.");
         if (Demo) throw new CardRuleException("Örnek ortamda ERP dosyası bulunmuyor.", 404);
         var access = await Access(ct);
-        await using var c = alve.SirketBaglantisiOlustur();
+        await using var c = menu.SirketBaglantisiOlustur();
         await c.OpenAsync(ct);
         // The row is read only to enforce access before the content is returned; its result is
         // discarded.
         await Row(c, null, id, access, false, ct);
-        return await new SqlMaterialFileStore(alvg, alve.SirketNo).Content(c, null, id, kind, file, slot, ct);
+        return await new SqlMaterialFileStore(settings, menu.SirketNo).Content(c, null, id, kind, file, slot, ct);
     }
 
     internal async Task<object> SaveFile(int id, string kind, MaterialFileSave input, CancellationToken ct, Func<SqlConnection, SqlTransaction, Task>? validate = null)
@@ -127,40 +127,40 @@ partial class MaterialService
     async Task<(PriceRecordContext Context, bool Edit)> FixedPriceAccess(CancellationToken ct, bool write = false)
     {
         if (Demo) throw new CardRuleException("Sabit fiyat güncelleme için ERP bağlantısı gereklidir.", 409);
-        await alve.YukleAsync(ct);
-        var user = alve.AktifKullanici;
-        if (!await alvf.CanUseCompanyAsync(user, alve.SirketNo, ct)) throw new ErpAccessDeniedException();
-        var access = await alvf.CustomersAsync(user, alve.SirketNo, ct, "1-2-13");
-        var edit = await alvf.CustomerPermission(user, "Duzenle", ct, "1-2-13");
+        await menu.YukleAsync(ct);
+        var user = menu.AktifKullanici;
+        if (!await identities.CanUseCompanyAsync(user, menu.SirketNo, ct)) throw new ErpAccessDeniedException();
+        var access = await identities.CustomersAsync(user, menu.SirketNo, ct, "1-2-13");
+        var edit = await identities.CustomerPermission(user, "Duzenle", ct, "1-2-13");
         // Read calls succeed without edit permission; only write calls need it.
         if (write && !edit) throw new ErpAccessDeniedException();
-        return (new(alve.SirketNo, alve.AktifSirket.Id, user.Id, user.DisplayName, "", access), edit);
+        return (new(menu.SirketNo, menu.AktifSirket.Id, user.Id, user.DisplayName, "", access), edit);
     }
 
     internal async Task<object> FixedPrices(CancellationToken ct)
     {
         var (context, edit) = await FixedPriceAccess(ct);
-        await using var c = alve.SirketBaglantisiOlustur();
+        await using var c = menu.SirketBaglantisiOlustur();
         await c.OpenAsync(ct);
-        var store = new FixedPriceStore(c, alvg, context);
+        var store = new FixedPriceStore(c, settings, context);
         return new { scope = store.Scope, edit, data = await store.Choices(ct) };
     }
 
     internal async Task<object> FixedPriceList(CancellationToken ct)
     {
         var (context, _) = await FixedPriceAccess(ct);
-        await using var c = alve.SirketBaglantisiOlustur();
+        await using var c = menu.SirketBaglantisiOlustur();
         await c.OpenAsync(ct);
-        var store = new FixedPriceStore(c, alvg, context);
+        var store = new FixedPriceStore(c, settings, context);
         return new { scope = store.Scope, rows = await store.List(ct) };
     }
 
     internal async Task<object> SaveFixedPrices(FixedPriceSave input, CancellationToken ct)
     {
         var (context, _) = await FixedPriceAccess(ct, true);
-        await using var c = alve.SirketBaglantisiOlustur();
+        await using var c = menu.SirketBaglantisiOlustur();
         await c.OpenAsync(ct);
-        return await new FixedPriceStore(c, alvg, context).Save(input, ct);
+        return await new FixedPriceStore(c, settings, context).Save(input, ct);
     }
 
     internal async Task<object> CalculateFixedPrices(FixedPriceCalculation input, CancellationToken ct)
@@ -194,9 +194,9 @@ partial class MaterialService
         if (id <= 0) throw new ArgumentException("Malzeme kimliği geçersiz.");
         if (Demo) return null;
         var access = await Access(ct);
-        await using var c = alve.SirketBaglantisiOlustur();
+        await using var c = menu.SirketBaglantisiOlustur();
         await c.OpenAsync(ct);
-        return await new SqlMaterialNavigationReader(alvg).GalleryPicture(c, null, alve.SirketNo, id, access, ct);
+        return await new SqlMaterialNavigationReader(settings).GalleryPicture(c, null, menu.SirketNo, id, access, ct);
     }
 
     internal async Task<object> Fifo(int id, DateOnly? date, string? warehouse, decimal? interest, bool recalculate, CancellationToken ct)
@@ -207,26 +207,26 @@ partial class MaterialService
         var day = date ?? DateOnly.FromDateTime(TimeZoneInfo.ConvertTimeBySystemTimeZoneId(DateTime.UtcNow, "Turkey Standard Time"));
         // Years before 1753 are rejected because SQL Server datetime cannot hold them.
         if (day.Year < 1753 || day == DateOnly.MaxValue || warehouse?.Length > 100) throw new CardRuleException("Maliyet filtresi geçersiz.");
-        await alve.YukleAsync(ct);
-        var access = await alvf.CustomersAsync(alve.AktifKullanici, alve.SirketNo, ct, "1-2-14");
-        await using var system = alve.SistemBaglantisiOlustur();
+        await menu.YukleAsync(ct);
+        var access = await identities.CustomersAsync(menu.AktifKullanici, menu.SirketNo, ct, "1-2-14");
+        await using var system = menu.SistemBaglantisiOlustur();
         await system.OpenAsync(ct);
         // Single throws unless exactly one user and one company row match.
-        var flags = (await SqlRowReader.Read(system, null, "SELECT u.DigerYetkiFiyatTutarsalAlanlarKapali,s.AylikValorFaizOrani FROM dbo.Kullanicilar u CROSS JOIN dbo.Sirketler s WHERE u.ID=@user AND s.ID=@company", alvg.CommandTimeoutSeconds, ct, ("@user", alve.AktifKullanici.Id), ("@company", alve.AktifSirket.Id))).Single();
+        var flags = (await SqlRowReader.Read(system, null, "SELECT u.DigerYetkiFiyatTutarsalAlanlarKapali,s.AylikValorFaizOrani FROM dbo.Kullanicilar u CROSS JOIN dbo.Sirketler s WHERE u.ID=@user AND s.ID=@company", settings.CommandTimeoutSeconds, ct, ("@user", menu.AktifKullanici.Id), ("@company", menu.AktifSirket.Id))).Single();
         // Admins bypass the price-field restriction.
-        if (!alve.AktifKullanici.Admin && flags["DigerYetkiFiyatTutarsalAlanlarKapali"] is true) throw new ErpAccessDeniedException();
+        if (!menu.AktifKullanici.Admin && flags["DigerYetkiFiyatTutarsalAlanlarKapali"] is true) throw new ErpAccessDeniedException();
         var path = Path.Combine(AppContext.BaseDirectory, "Configuration");
         var guard = new MaterialRelatedSourceRules(path);
         guard.Verify();
-        await using var c = alve.SirketBaglantisiOlustur();
+        await using var c = menu.SirketBaglantisiOlustur();
         await c.OpenAsync(ct);
         var material = await Row(c, null, id, access, false, ct);
-        var warehouses = await SqlRowReader.Read(c, null, "SELECT AmbarKodu code,Adi name FROM dbo.MalzemeAmbarlari WHERE SirketKodu=@company ORDER BY AmbarKodu", alvg.CommandTimeoutSeconds, ct, ("@company", alve.SirketNo));
+        var warehouses = await SqlRowReader.Read(c, null, "SELECT AmbarKodu code,Adi name FROM dbo.MalzemeAmbarlari WHERE SirketKodu=@company ORDER BY AmbarKodu", settings.CommandTimeoutSeconds, ct, ("@company", menu.SirketNo));
         // A null or empty warehouse skips this check. Any other code must belong to the company.
         if (!string.IsNullOrEmpty(warehouse) && !warehouses.Any(w => w["code"]?.ToString() == warehouse)) throw new CardRuleException("Seçilen ambar şirket kapsamında değil.");
         // The cut-off 23:59:59 includes the whole selected day.
-        var rows = await new SqlMaterialStockReader(alvg).Rows(c, alve.SirketNo, access, id, day.ToDateTime(new TimeOnly(23, 59, 59)), ct, true);
-        var currencies = await SqlRowReader.Read(c, null, "SELECT DovizTuru,[MerkezBankasıKodu] code FROM dbo.Dovizturleri", alvg.CommandTimeoutSeconds, ct);
+        var rows = await new SqlMaterialStockReader(settings).Rows(c, menu.SirketNo, access, id, day.ToDateTime(new TimeOnly(23, 59, 59)), ct, true);
+        var currencies = await SqlRowReader.Read(c, null, "SELECT DovizTuru,[MerkezBankasıKodu] code FROM dbo.Dovizturleri", settings.CommandTimeoutSeconds, ct);
         foreach (var row in rows)
         {
             // A currency with no match falls back to "TRY". Cari is blanked so every row has the
@@ -236,11 +236,11 @@ partial class MaterialService
         }
         CustomerAccess? customers = null;
         // Without customer access, Cari stays empty instead of the request failing.
-        try { customers = await alvf.CustomersAsync(alve.AktifKullanici, alve.SirketNo, ct, "4-1-1"); } catch (ErpAccessDeniedException) { }
+        try { customers = await identities.CustomersAsync(menu.AktifKullanici, menu.SirketNo, ct, "4-1-1"); } catch (ErpAccessDeniedException) { }
         if (customers is not null)
         {
-            await using var lookup = new Microsoft.Data.SqlClient.SqlCommand { Connection = c, CommandTimeout = alvg.CommandTimeoutSeconds };
-            lookup.Parameters.AddWithValue("@company", alve.SirketNo);
+            await using var lookup = new Microsoft.Data.SqlClient.SqlCommand { Connection = c, CommandTimeout = settings.CommandTimeoutSeconds };
+            lookup.Parameters.AddWithValue("@company", menu.SirketNo);
             lookup.CommandText = "SELECT m.CariId,m.Kodu,m.Adi FROM dbo.Cariler m WHERE m.SirketKodu=@company AND " + Scope(lookup, customers, "m") + " AND EXISTS(SELECT 1 FROM dbo.BelgeDetaylari h WHERE h.MalzemeId=@material AND h.SirketKodu=@company AND h.CariHesapId=m.CariId)";
             lookup.Parameters.AddWithValue("@material", id);
             var accounts = await Read(lookup, ct);

@@ -20,8 +20,8 @@ internal sealed partial class MaterialService
    (status=="all"||(bool)r["Aktif"]==(status=="active"))&&
    (string.IsNullOrEmpty(search)||new[]{"Kodu","Adi"}.Any(k=>((string)r[k]).Contains(search,
     StringComparison.CurrentCultureIgnoreCase)))).ToArray();return new{Rows=rows.Skip((page-1)*size).Take(size),Total=rows.Length};}
-  CustomerAccess access=await Access(ct);using var c=alve.SirketBaglantisiOlustur();
-  await c.OpenAsync(ct);return await new SqlMaterialGalleryReader(alvg).Read(c,alve.SirketNo,access,
+  CustomerAccess access=await Access(ct);using var c=menu.SirketBaglantisiOlustur();
+  await c.OpenAsync(ct);return await new SqlMaterialGalleryReader(settings).Read(c,menu.SirketNo,access,
    page,size,search??"",status,category,subcategory,classId,ct);}
  internal async Task<object> RecordInfo(int id,int page,string? search,CancellationToken ct){
   // Page must be between 1 and 100000, and search is at most 100 characters.
@@ -31,18 +31,18 @@ internal sealed partial class MaterialService
    return new{Created=(string?)null,CreatedAt=(DateTime?)null,DeletedBy=(string?)null,
     DeletedAt=(DateTime?)null,Movements=Array.Empty<object>(),MovementCount=0,
     HasDeletedInvoices=true};}
-  CustomerAccess access=await Access(ct);using var c=alve.SirketBaglantisiOlustur();await c.OpenAsync(ct);
+  CustomerAccess access=await Access(ct);using var c=menu.SirketBaglantisiOlustur();await c.OpenAsync(ct);
   var row=await Row(c,null,id,access,false,ct);
-  return await SqlDocumentHistory.Read(c,alve.SirketNo,1,0,id,page,search,row,alvg.CommandTimeoutSeconds,ct);}
+  return await SqlDocumentHistory.Read(c,menu.SirketNo,1,0,id,page,search,row,settings.CommandTimeoutSeconds,ct);}
  internal async Task<InvoiceRecordDetail> RecordDetail(int id,int logId,CancellationToken ct){
   if(id<=0||logId<=0)throw new ArgumentException("İşlem kaydı geçersiz.");
   if(Demo)throw new ArgumentException("Örnek ortamda işlem geçmişi bulunmuyor.");
-  CustomerAccess access=await Access(ct);using var c=alve.SirketBaglantisiOlustur();await c.OpenAsync(ct);
+  CustomerAccess access=await Access(ct);using var c=menu.SirketBaglantisiOlustur();await c.OpenAsync(ct);
   // The row is read only so that an id outside the user's access fails before the log detail is
   // read.
   await Row(c,null,id,access,false,ct);
-  return await SqlDocumentHistory.Detail(c,alve.SirketNo,1,0,id,logId,true,string.Empty,
-   alvg.CommandTimeoutSeconds,ct);}
+  return await SqlDocumentHistory.Detail(c,menu.SirketNo,1,0,id,logId,true,string.Empty,
+   settings.CommandTimeoutSeconds,ct);}
  internal static string MovementScope(SqlCommand q,CustomerAccess access){
   if(access.Unrestricted)return "1=1";
   // The department parameters are added to the command passed in, so the returned fragment is only
@@ -54,24 +54,24 @@ internal sealed partial class MaterialService
   return names.Length==0?"1=0":"h.BolumKodu IN("+string.Join(',',names)+")";}
  async Task<(CustomerAccess Customers,bool HideMovementAmounts,bool HideVoided)> MovementAccess(
   int id,CancellationToken ct){
-  await alve.YukleAsync(ct);CustomerAccess access=await alvf.CustomersAsync(alve.AktifKullanici,
-   alve.SirketNo,ct,id>0?"1-2-2":"1-2-14");
-  using var c=alve.SistemBaglantisiOlustur();await c.OpenAsync(ct);
+  await menu.YukleAsync(ct);CustomerAccess access=await identities.CustomersAsync(menu.AktifKullanici,
+   menu.SirketNo,ct,id>0?"1-2-2":"1-2-14");
+  using var c=menu.SistemBaglantisiOlustur();await c.OpenAsync(ct);
   var rows=await SqlRowReader.Read(c,null,"SELECT u.DigerYetkiFiyatTutarsalAlanlarKapali,"+
    "s.IptalHareketlerGorunmesin FROM dbo.Kullanicilar u CROSS JOIN dbo.Sirketler s WHERE u.ID=@user "+
-   "AND s.ID=@company",alvg.CommandTimeoutSeconds,ct,("@user",alve.AktifKullanici.Id),
-   ("@company",alve.AktifSirket.Id));if(rows.Count!=1)throw new ErpAccessDeniedException();
+   "AND s.ID=@company",settings.CommandTimeoutSeconds,ct,("@user",menu.AktifKullanici.Id),
+   ("@company",menu.AktifSirket.Id));if(rows.Count!=1)throw new ErpAccessDeniedException();
   // Admins never have amounts hidden. `is true` treats null or DBNull as false.
-  return(access,!alve.AktifKullanici.Admin&&rows[0].GetValueOrDefault(
+  return(access,!menu.AktifKullanici.Admin&&rows[0].GetValueOrDefault(
    "DigerYetkiFiyatTutarsalAlanlarKapali") is true,rows[0].GetValueOrDefault(
    "IptalHareketlerGorunmesin") is true);}
  internal async Task<object> MovementNeighbor(string code,string direction,CancellationToken ct){
   if(string.IsNullOrWhiteSpace(code)||code.Length>100||direction is not("previous"or"next"or"exact"))
    throw new ArgumentException("Malzeme seçimi geçersiz.");
   // Passing 1 always selects the "1-2-2" permission code.
-  var access=await MovementAccess(1,ct);using var c=alve.SirketBaglantisiOlustur();await c.OpenAsync(ct);
-  using var q=new SqlCommand{Connection=c,CommandTimeout=alvg.CommandTimeoutSeconds};
-  q.Parameters.AddWithValue("@company",alve.SirketNo);
+  var access=await MovementAccess(1,ct);using var c=menu.SirketBaglantisiOlustur();await c.OpenAsync(ct);
+  using var q=new SqlCommand{Connection=c,CommandTimeout=settings.CommandTimeoutSeconds};
+  q.Parameters.AddWithValue("@company",menu.SirketNo);
   // Direction only selects fixed SQL text, and the code is always a parameter. "previous" takes
   // the greatest code below @code, and "next" takes the smallest code above it. Equal codes are
   // ordered by MalzemeId.
@@ -83,19 +83,19 @@ internal sealed partial class MaterialService
   var rows=await Read(q,ct);return new{Row=rows.FirstOrDefault()};}
  async Task<CustomerAccess> PackageAccess(CancellationToken ct,bool write=false){
   if(Demo)throw new CardRuleException("Örnek ortamda paket kaydı kullanılamıyor.");
-  await alve.YukleAsync(ct);var access=await alvf.CustomersAsync(alve.AktifKullanici,alve.SirketNo,ct,"19-2-9");
-  if(write&&!await alvf.CustomerPermission(alve.AktifKullanici,"Duzenle",ct,"19-2-9"))
+  await menu.YukleAsync(ct);var access=await identities.CustomersAsync(menu.AktifKullanici,menu.SirketNo,ct,"19-2-9");
+  if(write&&!await identities.CustomerPermission(menu.AktifKullanici,"Duzenle",ct,"19-2-9"))
    throw new ErpAccessDeniedException();
   return access;}
  internal async Task<object> PackageDefinition(CancellationToken ct){var access=await PackageAccess(ct);
-  using var c=alve.SirketBaglantisiOlustur();await c.OpenAsync(ct);var store=new SqlMaterialPackageStore(
-   alvg,alve.SirketNo);string scope=ScopeToken();bool edit=await alvf.CustomerPermission(
-   alve.AktifKullanici,"Duzenle",ct,"19-2-9");
+  using var c=menu.SirketBaglantisiOlustur();await c.OpenAsync(ct);var store=new SqlMaterialPackageStore(
+   settings,menu.SirketNo);string scope=ScopeToken();bool edit=await identities.CustomerPermission(
+   menu.AktifKullanici,"Duzenle",ct,"19-2-9");
   var rows=await store.List(c,access,ct);var materials=await store.Materials(c,null,access,ct);
   return new{Scope=scope,Edit=edit,Rows=rows,Materials=materials};}
  internal async Task<object> PackageOpen(int id,CancellationToken ct){
-  var access=await PackageAccess(ct);using var c=alve.SirketBaglantisiOlustur();await c.OpenAsync(ct);
-  var (parent,materials,created)=await new SqlMaterialPackageStore(alvg,alve.SirketNo).Read(c,
+  var access=await PackageAccess(ct);using var c=menu.SirketBaglantisiOlustur();await c.OpenAsync(ct);
+  var (parent,materials,created)=await new SqlMaterialPackageStore(settings,menu.SirketNo).Read(c,
    null,access,id,ct);return new{Scope=ScopeToken(),Created=created,
    Materials=materials.Select(r=>new{MaterialId=r["MalzemeId"],Quantity=Convert.ToString(r["Miktar"],
     CultureInfo.InvariantCulture),Unit=r["Birim"]})};}
@@ -104,21 +104,21 @@ internal sealed partial class MaterialService
   // after the company or user changed.
   var access=await PackageAccess(ct,true);if(input.Scope!=ScopeToken())
    throw new CardRuleException("Şirket veya kullanıcı değişti. Formu yeniden açın.");
-  using var c=alve.SirketBaglantisiOlustur();await c.OpenAsync(ct);
-  return await new SqlMaterialPackageStore(alvg,alve.SirketNo).Save(c,access,input,
-   alve.AktifKullanici.Id,alve.AktifKullanici.DisplayName,ct);}
+  using var c=menu.SirketBaglantisiOlustur();await c.OpenAsync(ct);
+  return await new SqlMaterialPackageStore(settings,menu.SirketNo).Save(c,access,input,
+   menu.AktifKullanici.Id,menu.AktifKullanici.DisplayName,ct);}
  internal async Task<object> PriceContext(int id,CancellationToken ct)
   {if(id<=0)throw new ArgumentException("Malzeme seçin.");if(Demo)throw new CardRuleException(
    "Örnek ortamda fiyat kaydı kapalıdır.");var access=await Access(ct);
    bool edit=await CanEdit(ct);
    // Price entry needs edit rights plus at least one of the two price permissions.
    if(!edit)throw new ErpAccessDeniedException();var(art,otv)=await PricePermissions(ct);
-   if(!art&&!otv)throw new ErpAccessDeniedException();using var c=alve.SirketBaglantisiOlustur();
+   if(!art&&!otv)throw new ErpAccessDeniedException();using var c=menu.SirketBaglantisiOlustur();
    // Serializable isolation keeps the material row, prices, currencies and references as one
    // consistent read. The commit only runs after everything is read.
    await c.OpenAsync(ct);using SqlTransaction t=(SqlTransaction)await c.BeginTransactionAsync(
    IsolationLevel.Serializable,ct);var material=await Row(c,t,id,access,true,ct);
-   var store=new SqlMaterialPriceStore(alvg,alve.SirketNo);var rows=await store.Read(c,t,id,ct);
+   var store=new SqlMaterialPriceStore(settings,menu.SirketNo);var rows=await store.Read(c,t,id,ct);
    // A null price stays null, and missing VAT rates count as 0. The new price is written with
    // invariant culture.
    var items=rows.Select(r=>{var n=Strings(r);n["FiyatYeni"]=MaterialCardCalculations.Price(

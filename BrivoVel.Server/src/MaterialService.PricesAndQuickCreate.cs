@@ -19,13 +19,13 @@ internal sealed partial class MaterialService
         if (!await CanEdit(ct)) throw new ErpAccessDeniedException();
         var permissions = await PricePermissions(ct);
         if (input.Scope != ScopeToken()) throw new CardRuleException("Şirket veya kullanıcı değişti. Fiyat listesini yeniden açın.", 409);
-        using var c = alve!.SirketBaglantisiOlustur();
+        using var c = menu!.SirketBaglantisiOlustur();
         await c.OpenAsync(ct);
         // Serializable isolation holds the card and price rows read below until commit, so no
         // other writer can change them between the version check and the save.
         using var t = (SqlTransaction)await c.BeginTransactionAsync(IsolationLevel.Serializable, ct);
         var material = await Row(c, t, id, access, true, ct);
-        var store = new SqlMaterialPriceStore(alvg!, alve.SirketNo);
+        var store = new SqlMaterialPriceStore(settings!, menu.SirketNo);
         var rows = await store.Read(c, t, id, ct);
         // Both the card fingerprint and the version of all this item's prices must match what the
         // client saw; a change to any other price of the same item also rejects the save with 409.
@@ -82,7 +82,7 @@ internal sealed partial class MaterialService
             {
                 // The number series is keyed by company, user, item department, module 1 and 100 +
                 // price type, so each type has its own series.
-                var scope = new ErpNumberScope(alve.SirketNo, alve.AktifKullanici.Id, Convert.ToString(material.GetValueOrDefault("BolumKodu")) ?? "", 1, 100 + type);
+                var scope = new ErpNumberScope(menu.SirketNo, menu.AktifKullanici.Id, Convert.ToString(material.GetValueOrDefault("BolumKodu")) ?? "", 1, 100 + type);
                 var option = (await ErpNumbering.Read(c, t, scope, ct)).FirstOrDefault(n => n.Mode == "standard");
                 if (string.IsNullOrWhiteSpace(Convert.ToString(values["No"]))) values["No"] = option?.Preview ?? throw new CardRuleException("Fiyat kodu girin veya ERP numara şablonu tanımlayın.", 400);
                 // The series is consumed only when the saved code equals the preview, inside the
@@ -92,7 +92,7 @@ internal sealed partial class MaterialService
             if (string.IsNullOrWhiteSpace(Convert.ToString(values["No"]))) throw new CardRuleException("Fiyat kodu boş olamaz.", 400);
             priceId = await store.Save(c, t, id, input.Id, values, ct);
         }
-        var accountant = alve.AktifKullanici;
+        var accountant = menu.AktifKullanici;
         // The audit row shares the save's transaction, so a failed save leaves no log entry. For a
         // delete, priceId is the deleted Id.
         await SqlRecordWriter.Write(c, t, "Log", "ID", 0, new Dictionary<string, object?>
@@ -101,9 +101,9 @@ internal sealed partial class MaterialService
             ["Header"] = "Web App · Malzeme fiyatı " + (input.Delete ? "sildi" : input.Id == 0 ? "ekledi" : "değiştirdi"),
             ["Details"] = "Web App · Malzeme kimliği: " + id + "; fiyat kimliği: " + priceId,
             ["KullaniciId"] = accountant.Id, ["KullaniciAdiSoyadi"] = accountant.DisplayName + " · Web App",
-            ["SirketKodu"] = alve.SirketNo, ["KayitId"] = id, ["ModuleNo"] = 1, ["ProgramNo"] = 0,
+            ["SirketKodu"] = menu.SirketNo, ["KayitId"] = id, ["ModuleNo"] = 1, ["ProgramNo"] = 0,
             ["Ekleme"] = !input.Delete && input.Id == 0, ["Degistirme"] = !input.Delete && input.Id > 0, ["Silme"] = input.Delete
-        }, alvg!.CommandTimeoutSeconds, ct);
+        }, settings!.CommandTimeoutSeconds, ct);
         // Any exception before this point disposes the transaction uncommitted, rolling back the
         // price change, number consumption and log together.
         await t.CommitAsync(ct);
@@ -113,10 +113,10 @@ internal sealed partial class MaterialService
     private async Task<(bool Product, bool Sales)> PricePermissions(CancellationToken ct)
     {
         // Admins get both rights without querying the system database.
-        if (alve!.AktifKullanici.Admin) return (true, true);
-        using var s = alve.SistemBaglantisiOlustur();
+        if (menu!.AktifKullanici.Admin) return (true, true);
+        using var s = menu.SistemBaglantisiOlustur();
         await s.OpenAsync(ct);
-        return await SqlMaterialPriceStore.Permissions(s, alve.AktifKullanici.Id, alvg!.CommandTimeoutSeconds, ct);
+        return await SqlMaterialPriceStore.Permissions(s, menu.AktifKullanici.Id, settings!.CommandTimeoutSeconds, ct);
     }
     private async Task AssertCopyPricePermission(List<Dictionary<string, object?>> prices, CancellationToken ct)
     {
@@ -132,7 +132,7 @@ internal sealed partial class MaterialService
     }
     private async Task CopyMaterialPrices(SqlConnection c, SqlTransaction t, int id, Dictionary<string, object?> source, Dictionary<string, object?> target, List<Dictionary<string, object?>> prices, CancellationToken ct, IReadOnlyDictionary<int, int>? variants = null)
     {
-        var store = new SqlMaterialPriceStore(alvg!, alve!.SirketNo);
+        var store = new SqlMaterialPriceStore(settings!, menu!.SirketNo);
         foreach (var price in prices)
         {
             int sourceVariant = Convert.ToInt32(price.GetValueOrDefault("VaryantTablosuId") ?? 0);
@@ -141,7 +141,7 @@ internal sealed partial class MaterialService
             if (sourceVariant > 0 && (variants == null || !variants.ContainsKey(sourceVariant))) throw new CardRuleException("Varyant bağlantılı fiyat için kaynak varyantları da kopyalayın.", 409);
             int type = Convert.ToInt32(price["Turu"]);
             string? department = Convert.ToString(target["BolumKodu"]);
-            var scope = new ErpNumberScope(alve.SirketNo, alve.AktifKullanici.Id, department, 1, 100 + type);
+            var scope = new ErpNumberScope(menu.SirketNo, menu.AktifKullanici.Id, department, 1, 100 + type);
             // Each copy takes a fresh code from the target department's standard series; a missing
             // template stops the whole copy.
             var option = (await ErpNumbering.Read(c, t, scope, ct)).FirstOrDefault(n => n.Mode == "standard" && !string.IsNullOrEmpty(n.Preview)) ?? throw new CardRuleException("Kopyalanacak fiyat için ERP standart numara şablonu tanımlanmalıdır.", 409);
@@ -167,8 +167,8 @@ internal sealed partial class MaterialService
     private async Task<CustomerAccess> QuickCreateAccess(CancellationToken ct)
     {
         if (Demo) throw new CardRuleException("Örnek ortamda hızlı malzeme kaydı kullanılamıyor.", 409);
-        await alve!.YukleAsync(ct);
-        return await alvf!.CustomersAsync(alve.AktifKullanici, alve.SirketNo, ct, "1-2-11");
+        await menu!.YukleAsync(ct);
+        return await identities!.CustomersAsync(menu.AktifKullanici, menu.SirketNo, ct, "1-2-11");
     }
 
     internal async Task<object> QuickCreateDefinition(CancellationToken ct)
@@ -183,7 +183,7 @@ internal sealed partial class MaterialService
         };
         await QuickCreateAccess(ct);
         string token = ScopeToken();
-        bool add = await alvf!.CustomerPermission(alve!.AktifKullanici, "Ekle", ct, "1-2-11");
+        bool add = await identities!.CustomerPermission(menu!.AktifKullanici, "Ekle", ct, "1-2-11");
         return new
         {
             Scope = token,
@@ -195,16 +195,16 @@ internal sealed partial class MaterialService
         bool descending, string filters, CancellationToken ct)
     {
         CustomerAccess access = await QuickCreateAccess(ct);
-        using SqlConnection system = alve!.SirketBaglantisiOlustur();
+        using SqlConnection system = menu!.SirketBaglantisiOlustur();
         await system.OpenAsync(ct);
-        return await new SqlMaterialQuickCreateStore(alvg!, alve.SirketNo).Lookup(system, access, search, page, ct, size, sort, descending, filters);
+        return await new SqlMaterialQuickCreateStore(settings!, menu.SirketNo).Lookup(system, access, search, page, ct, size, sort, descending, filters);
     }
     internal async Task<object> QuickCreateSource(int id, CancellationToken ct)
     {
         CustomerAccess access = await QuickCreateAccess(ct);
-        using SqlConnection system = alve!.SirketBaglantisiOlustur();
+        using SqlConnection system = menu!.SirketBaglantisiOlustur();
         await system.OpenAsync(ct);
-        var source = await new SqlMaterialQuickCreateStore(alvg!, alve.SirketNo).Source(system, null, access, id, ct);
+        var source = await new SqlMaterialQuickCreateStore(settings!, menu.SirketNo).Source(system, null, access, id, ct);
         return new
         {
             Id = id,
@@ -218,58 +218,58 @@ internal sealed partial class MaterialService
     {
         MaterialQuickCreate.Validate(input);
         CustomerAccess access = await QuickCreateAccess(ct);
-        if (!await alvf!.CustomerPermission(alve!.AktifKullanici, "Ekle", ct, "1-2-11")) throw new ErpAccessDeniedException();
+        if (!await identities!.CustomerPermission(menu!.AktifKullanici, "Ekle", ct, "1-2-11")) throw new ErpAccessDeniedException();
         if (input.Scope != ScopeToken()) throw new CardRuleException("Şirket veya kullanıcı değişti. Formu yeniden açın.", 409);
-        using SqlConnection system = alve.SirketBaglantisiOlustur();
+        using SqlConnection system = menu.SirketBaglantisiOlustur();
         await system.OpenAsync(ct);
-        return await new SqlMaterialQuickCreateStore(alvg!, alve.SirketNo).Apply(system, access, input, alve.AktifKullanici.Id, alve.AktifKullanici.DisplayName, ct);
+        return await new SqlMaterialQuickCreateStore(settings!, menu.SirketNo).Apply(system, access, input, menu.AktifKullanici.Id, menu.AktifKullanici.DisplayName, ct);
     }
 
     private async Task<(PriceRecordContext Context, bool Edit, bool Product, bool Sales)> QuickPriceAccess(
         CancellationToken ct, bool write = false)
     {
         if (Demo) throw new CardRuleException("Hızlı fiyat güncelleme için ERP bağlantısı gereklidir.", 409);
-        await alve!.YukleAsync(ct);
-        ErpIdentity user = alve.AktifKullanici;
-        if (!await alvf!.CanUseCompanyAsync(user, alve.SirketNo, ct)) throw new ErpAccessDeniedException();
-        CustomerAccess access = await alvf.CustomersAsync(user, alve.SirketNo, ct, "1-2-10");
-        bool edit = await alvf.CustomerPermission(user, "Duzenle", ct, "1-2-10");
+        await menu!.YukleAsync(ct);
+        ErpIdentity user = menu.AktifKullanici;
+        if (!await identities!.CanUseCompanyAsync(user, menu.SirketNo, ct)) throw new ErpAccessDeniedException();
+        CustomerAccess access = await identities.CustomersAsync(user, menu.SirketNo, ct, "1-2-10");
+        bool edit = await identities.CustomerPermission(user, "Duzenle", ct, "1-2-10");
         (bool product, bool sales) = await PricePermissions(ct);
         // Reads need no edit right; only write calls demand it.
         if (write && !edit) throw new ErpAccessDeniedException();
-        using SqlConnection system = alve.SistemBaglantisiOlustur();
+        using SqlConnection system = menu.SistemBaglantisiOlustur();
         await system.OpenAsync(ct);
         var rows = await SqlRowReader.Read(system, null,
-            "SELECT AktifBolum FROM dbo.Kullanicilar WHERE ID=@id", alvg!.CommandTimeoutSeconds, ct,
+            "SELECT AktifBolum FROM dbo.Kullanicilar WHERE ID=@id", settings!.CommandTimeoutSeconds, ct,
             ("@id", user.Id));
         // Single throws when the user row is missing or duplicated.
         Dictionary<string, object?> profile = rows.Single();
-        return (new PriceRecordContext(alve.SirketNo, alve.AktifSirket.Id, user.Id, user.DisplayName,
+        return (new PriceRecordContext(menu.SirketNo, menu.AktifSirket.Id, user.Id, user.DisplayName,
             Convert.ToString(profile["AktifBolum"]) ?? "", access), edit, product, sales);
     }
 
     internal async Task<object> QuickPrices(CancellationToken ct)
     {
         var access = await QuickPriceAccess(ct);
-        using var connection = alve!.SirketBaglantisiOlustur();
+        using var connection = menu!.SirketBaglantisiOlustur();
         await connection.OpenAsync(ct);
-        object context = await new QuickPriceStore(connection, alvg!, access.Context).Context(ct);
+        object context = await new QuickPriceStore(connection, settings!, access.Context).Context(ct);
         return new { Context = context, access.Edit, access.Product, access.Sales };
     }
 
     internal async Task<object> QuickPriceList(QuickPriceOptions options, CancellationToken ct)
     {
         var access = await QuickPriceAccess(ct);
-        using var connection = alve!.SirketBaglantisiOlustur();
+        using var connection = menu!.SirketBaglantisiOlustur();
         await connection.OpenAsync(ct);
-        return await new QuickPriceStore(connection, alvg!, access.Context).List(options, ct);
+        return await new QuickPriceStore(connection, settings!, access.Context).List(options, ct);
     }
     internal async Task<object> SaveQuickPrices(QuickPriceSave input, CancellationToken ct)
     {
         var access = await QuickPriceAccess(ct, true);
-        using var connection = alve!.SirketBaglantisiOlustur();
+        using var connection = menu!.SirketBaglantisiOlustur();
         await connection.OpenAsync(ct);
-        return await new QuickPriceStore(connection, alvg!, access.Context)
+        return await new QuickPriceStore(connection, settings!, access.Context)
             .Save(input, access.Product, access.Sales, ct);
     }
 }

@@ -18,7 +18,7 @@ internal sealed partial class MaterialService
             throw new ArgumentException("Öneri fiyat isteği geçersiz.");
         // The margin is parsed once and shared by every row.
         var margin = FixedPriceRules.Parse(input.Margin);
-        using var c = alve.SirketBaglantisiOlustur();
+        using var c = menu.SirketBaglantisiOlustur();
         await c.OpenAsync(ct);
         // Any target other than these three is priced with currency 1 at a rate of 1, so no rate
         // lookup is made.
@@ -31,8 +31,8 @@ internal sealed partial class MaterialService
         };
         var rate = currency == 1 ? 1m :
             (await ErpCurrencyRateReader.Read(
-                c, null, alve.SirketNo, currency, DateTime.Today,
-                false, 10, alvg.CommandTimeoutSeconds, ct)).Value;
+                c, null, menu.SirketNo, currency, DateTime.Today,
+                false, 10, settings.CommandTimeoutSeconds, ct)).Value;
         // Results keep the input row order. A missing SonAlisGirisFiyati or Kdv counts as 0, and
         // each price is formatted with the invariant culture.
         return new
@@ -64,9 +64,9 @@ internal sealed partial class MaterialService
     {
         if(!await CanEdit(ct))return false;
         // Only warehouse edits need the per-user flag, and admins skip that check.
-        if(kind!="warehouses" || alve.AktifKullanici.Admin)return true;
-        using var c=alve.SistemBaglantisiOlustur();await c.OpenAsync(ct);
-        var rows=await SqlRowReader.Read(c,null,"SELECT YetkiAmbarParametre FROM dbo.Kullanicilar WHERE ID=@user",alvg.CommandTimeoutSeconds,ct,("@user",alve.AktifKullanici.Id));
+        if(kind!="warehouses" || menu.AktifKullanici.Admin)return true;
+        using var c=menu.SistemBaglantisiOlustur();await c.OpenAsync(ct);
+        var rows=await SqlRowReader.Read(c,null,"SELECT YetkiAmbarParametre FROM dbo.Kullanicilar WHERE ID=@user",settings.CommandTimeoutSeconds,ct,("@user",menu.AktifKullanici.Id));
         var value=rows.SingleOrDefault()?.GetValueOrDefault("YetkiAmbarParametre");
         // Edit is granted only if the column holds boolean true. A missing user row or a null
         // value denies it.
@@ -80,21 +80,21 @@ internal sealed partial class MaterialService
         if(Demo)throw new CardRuleException("Örnek ortamda bağlı kayıt yazımı kapalıdır.",409,null);
         var access=await Access(ct);
         if(!await CanEditRelated(kind,ct))throw new ErpAccessDeniedException();
-        using var c=alve.SirketBaglantisiOlustur();await c.OpenAsync(ct);
+        using var c=menu.SirketBaglantisiOlustur();await c.OpenAsync(ct);
         // A serializable transaction is used even though this method only reads. This keeps the
         // card fingerprint, the related rows and their labels consistent with one another.
         using var t=(SqlTransaction)await c.BeginTransactionAsync(IsolationLevel.Serializable,ct);
         var material=await Row(c,t,id,access,true,ct);
-        var rows=await new SqlMaterialRelatedStore(alvg,mode,alve.SirketNo).Read(c,t,id,ct);
+        var rows=await new SqlMaterialRelatedStore(settings,mode,menu.SirketNo).Read(c,t,id,ct);
         var labels=new Dictionary<string,string>();
         foreach(var field in mode.Fields.Where(f=>f.Reference!=null))
         {
             // Customer references are checked against the access returned by CustomersAsync. Every
             // other reference type uses the material access.
             var referenceAccess=field.Reference=="customers"
-                ?await alvf.CustomersAsync(alve.AktifKullanici,alve.SirketNo,ct,"4-1-1")
+                ?await identities.CustomersAsync(menu.AktifKullanici,menu.SirketNo,ct,"4-1-1")
                 :access;
-            var references=new SqlMaterialRelatedReferences(alvg,alve.SirketNo,referenceAccess);
+            var references=new SqlMaterialRelatedReferences(settings,menu.SirketNo,referenceAccess);
             foreach(var record in rows)
             {
                 var selected=Convert.ToInt32(record.GetValueOrDefault(field.Key)??0);
@@ -121,9 +121,9 @@ internal sealed partial class MaterialService
         if(Demo)throw new CardRuleException("Örnek ortamda bağlı kayıt seçimi kapalıdır.",409,null);
         var access=await Access(ct);if(!await CanEditRelated(kind,ct))throw new ErpAccessDeniedException();
         // The parent material is loaded only to confirm access; its data is not used.
-        using var c=alve.SirketBaglantisiOlustur();await c.OpenAsync(ct);await Row(c,null,id,access,false,ct);
-        var referenceAccess=field.Reference=="customers" ? await alvf.CustomersAsync(alve.AktifKullanici,alve.SirketNo,ct,"4-1-1") : access;
-        var references=await new SqlMaterialRelatedReferences(alvg,alve.SirketNo,referenceAccess).Read(c,null,field.Reference,id,search,null,ct);
+        using var c=menu.SirketBaglantisiOlustur();await c.OpenAsync(ct);await Row(c,null,id,access,false,ct);
+        var referenceAccess=field.Reference=="customers" ? await identities.CustomersAsync(menu.AktifKullanici,menu.SirketNo,ct,"4-1-1") : access;
+        var references=await new SqlMaterialRelatedReferences(settings,menu.SirketNo,referenceAccess).Read(c,null,field.Reference,id,search,null,ct);
         return new{references};
     }
 
@@ -141,11 +141,11 @@ internal sealed partial class MaterialService
         if(input.Scope!=ScopeToken())throw new CardRuleException("Şirket veya kullanıcı değişti. Listeyi yeniden açın.",409,null);
         // Verify runs here and again just before commit, so the commit only happens if both checks
         // pass.
-        alvh.RelatedSourceRules.Verify();
-        using var c=alve.SirketBaglantisiOlustur();await c.OpenAsync(ct);
+        catalog.RelatedSourceRules.Verify();
+        using var c=menu.SirketBaglantisiOlustur();await c.OpenAsync(ct);
         using var t=(SqlTransaction)await c.BeginTransactionAsync(IsolationLevel.Serializable,ct);
         var material=await Row(c,t,id,access,true,ct);
-        var store=new SqlMaterialRelatedStore(alvg,mode,alve.SirketNo);
+        var store=new SqlMaterialRelatedStore(settings,mode,menu.SirketNo);
         var rows=await store.Read(c,t,id,ct);
         // Both fingerprints are recomputed inside the serializable transaction. If the card or its
         // related rows changed after RelatedContext handed them out, the request gets a 409
@@ -163,9 +163,9 @@ internal sealed partial class MaterialService
                 // integer; 0 means no selection.
                 var selected=int.Parse(input.Values[field.Key]);if(selected==0)continue;
                 var referenceAccess=field.Reference=="customers"
-                    ?await alvf.CustomersAsync(alve.AktifKullanici,alve.SirketNo,ct,"4-1-1")
+                    ?await identities.CustomersAsync(menu.AktifKullanici,menu.SirketNo,ct,"4-1-1")
                     :access;
-                var matches=await new SqlMaterialRelatedReferences(alvg,alve.SirketNo,referenceAccess).Read(c,t,field.Reference!,id,"",selected,ct);
+                var matches=await new SqlMaterialRelatedReferences(settings,menu.SirketNo,referenceAccess).Read(c,t,field.Reference!,id,"",selected,ct);
                 // Each chosen reference must match exactly one record that is visible under the
                 // same access scope the choice list used.
                 if(matches.Count!=1)throw new CardRuleException("Aynı şirketten, uygun türde ve erişilebilir bir kayıt seçin.",400,null);
@@ -201,8 +201,8 @@ internal sealed partial class MaterialService
         // The log verb follows the final outcome: "sildi" for a delete, "ekledi" for a new row
         // (target 0), "değiştirdi" for an edit. Because the log shares the transaction, it only
         // commits with the data change.
-        var actor=alve.AktifKullanici;await SqlRecordWriter.Write(c,t,"Log","ID",0,new(){["Tarih"]=DateTime.Now,["Header"]="Web App · Malzeme "+mode.Title+" "+(deleting?"sildi":target==0?"ekledi":"değiştirdi"),["Details"]="Web App · Malzeme kimliği: "+id,["KullaniciId"]=actor.Id,["KullaniciAdiSoyadi"]=actor.DisplayName+" · Web App",["ModuleNo"]=1,["ProgramNo"]=0,["KayitId"]=id,["SirketKodu"]=alve.SirketNo,["Silme"]=deleting,["Ekleme"]=!deleting&&target==0,["Degistirme"]=!deleting&&target>0},alvg.CommandTimeoutSeconds,ct);
-        alvh.RelatedSourceRules.Verify();
+        var actor=menu.AktifKullanici;await SqlRecordWriter.Write(c,t,"Log","ID",0,new(){["Tarih"]=DateTime.Now,["Header"]="Web App · Malzeme "+mode.Title+" "+(deleting?"sildi":target==0?"ekledi":"değiştirdi"),["Details"]="Web App · Malzeme kimliği: "+id,["KullaniciId"]=actor.Id,["KullaniciAdiSoyadi"]=actor.DisplayName+" · Web App",["ModuleNo"]=1,["ProgramNo"]=0,["KayitId"]=id,["SirketKodu"]=menu.SirketNo,["Silme"]=deleting,["Ekleme"]=!deleting&&target==0,["Degistirme"]=!deleting&&target>0},settings.CommandTimeoutSeconds,ct);
+        catalog.RelatedSourceRules.Verify();
         await t.CommitAsync(ct);return new{saved=true};
     }
 
@@ -237,7 +237,7 @@ internal sealed partial class MaterialService
                 "Örnek ortamda malzeme durum değişikliği kapalıdır.", 409, null);
         var access = await Access(ct);
         // Changing a material's status requires the delete-material permission.
-        if (!await alvf.CanDeleteMaterialAsync(alve.AktifKullanici, ct))
+        if (!await identities.CanDeleteMaterialAsync(menu.AktifKullanici, ct))
             throw new ErpAccessDeniedException();
         return access;
     }
@@ -247,7 +247,7 @@ internal sealed partial class MaterialService
         if (id <= 0)
             throw new ArgumentException("Malzeme seçin.");
         var access = await StatusAccess(ct);
-        using var c = alve.SirketBaglantisiOlustur();
+        using var c = menu.SirketBaglantisiOlustur();
         await c.OpenAsync(ct);
         var row = await Row(c, null, id, access, false, ct);
         return new
@@ -274,7 +274,7 @@ internal sealed partial class MaterialService
         if (input.Scope != ScopeToken())
             throw new CardRuleException(
                 "Şirket veya kullanıcı değişti. İşlemi yeniden başlatın.", 409, null);
-        using var c = alve.SirketBaglantisiOlustur();
+        using var c = menu.SirketBaglantisiOlustur();
         await c.OpenAsync(ct);
         using var t = (SqlTransaction)await c.BeginTransactionAsync(IsolationLevel.Serializable, ct);
         var row = await Row(c, t, id, access, true, ct);
@@ -283,7 +283,7 @@ internal sealed partial class MaterialService
         if (input.Version != MaterialCardRules.Fingerprint(Strings(row)))
             throw new CardRuleException(
                 "Malzeme başka bir işlemde değişti. Yeniden kontrol edin.", 409, null);
-        var user = alve.AktifKullanici;
+        var user = menu.AktifKullanici;
         await SqlRecordWriter.Write(
             c, t, "Malzemeler", "MalzemeId", id,
             new()
@@ -292,7 +292,7 @@ internal sealed partial class MaterialService
                 ["DuzeltenKullaniciId"] = user.Id,
                 ["DuzeltenKullaniciAdiSoyadi"] = user.DisplayName + " · Web App",
                 ["DuzeltmeZamani"] = DateTime.Now
-            }, alvg.CommandTimeoutSeconds, ct);
+            }, settings.CommandTimeoutSeconds, ct);
         await SqlRecordWriter.Write(
             c, t, "Log", "ID", 0,
             new()
@@ -306,11 +306,11 @@ internal sealed partial class MaterialService
                 ["ModuleNo"] = 1,
                 ["ProgramNo"] = 0,
                 ["KayitId"] = id,
-                ["SirketKodu"] = alve.SirketNo,
+                ["SirketKodu"] = menu.SirketNo,
                 ["Silme"] = false,
                 ["Ekleme"] = false,
                 ["Degistirme"] = true
-            }, alvg.CommandTimeoutSeconds, ct);
+            }, settings.CommandTimeoutSeconds, ct);
         await t.CommitAsync(ct);
         return new { id, active = input.Active };
     }
@@ -322,7 +322,7 @@ internal sealed partial class MaterialService
         ValidateQuery(1, 50, null, status, null);
         if (Demo) return new { gruplar = Array.Empty<object>(), birimler = Array.Empty<object>() };
         var access = await Access(ct);
-        using var c = alve.SirketBaglantisiOlustur(); await c.OpenAsync(ct);
-        return await new SqlMaterialNavigationReader(alvg).Tree(c, alve.SirketNo, access, status, ct, services, gallery);
+        using var c = menu.SirketBaglantisiOlustur(); await c.OpenAsync(ct);
+        return await new SqlMaterialNavigationReader(settings).Tree(c, menu.SirketNo, access, status, ct, services, gallery);
     }
 }

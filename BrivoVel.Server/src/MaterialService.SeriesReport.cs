@@ -28,7 +28,7 @@ internal sealed partial class MaterialService
         // The auxiliary customer scope is loaded only for movements; a denial leaves it null
         // instead of failing the report.
         CustomerAccess? auxiliary = null; if (!totals)
-            try { auxiliary = await alvf.CustomersAsync(_context.AktifKullanici, _context.SirketNo, ct, "4-1-1"); } catch (ErpAccessDeniedException) { }
+            try { auxiliary = await identities.CustomersAsync(_context.AktifKullanici, _context.SirketNo, ct, "4-1-1"); } catch (ErpAccessDeniedException) { }
         var warehouses = await SqlRowReader.Read(erp, null, "SELECT AmbarKodu code,Adi name FROM dbo.MalzemeAmbarlari WHERE SirketKodu=@company ORDER BY AmbarKodu", _options.CommandTimeoutSeconds, ct, ("@company", _context.SirketNo));
         // The requested warehouse must match one of the company's warehouse codes, ignoring case
         // and surrounding spaces.

@@ -20,7 +20,7 @@ internal sealed partial class MaterialService
         if (Demo) throw new CardRuleException("Örnek ortamda malzeme kaydı kapalıdır.", 409);
         CustomerAccess access = await Access(ct);
         if (!await CanEdit(ct)) throw new ErpAccessDeniedException();
-        await using SqlConnection c = alve.SirketBaglantisiOlustur();
+        await using SqlConnection c = menu.SirketBaglantisiOlustur();
         await c.OpenAsync(ct);
         // Serializable isolation keeps the range locks from the fingerprint read, the code check
         // and the write until commit, so no other transaction can change or insert a conflicting
@@ -39,22 +39,22 @@ internal sealed partial class MaterialService
             // it can keep its current code.
             List<Dictionary<string, object?>> same = await SqlRowReader.Read(c,t,
                 "SELECT TOP(1) MalzemeId FROM dbo.Malzemeler WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@company AND Kodu=@code AND MalzemeId<>@id",
-                alvg.CommandTimeoutSeconds, ct, ("@company", alve.SirketNo), ("@code", code), ("@id", input.Id));
+                settings.CommandTimeoutSeconds, ct, ("@company", menu.SirketNo), ("@code", code), ("@id", input.Id));
             if (same.Count > 0) throw new CardRuleException("Malzeme kodu başka bir kartta kullanılıyor.", 409);
         }
-        ErpIdentity user = alve.AktifKullanici;
+        ErpIdentity user = menu.AktifKullanici;
         changes["DuzeltenKullaniciId"] = user.Id; changes["DuzeltenKullaniciAdiSoyadi"] = $"{user.DisplayName} · Web App";
         changes["DuzeltmeZamani"] = DateTime.Now;
-        await SqlRecordWriter.Write(c,t,"Malzemeler","MalzemeId",input.Id,changes,alvg.CommandTimeoutSeconds,ct);
+        await SqlRecordWriter.Write(c,t,"Malzemeler","MalzemeId",input.Id,changes,settings.CommandTimeoutSeconds,ct);
         await SqlRecordWriter.Write(c,t,"Log","ID",0,new()
         {
             ["Tarih"]=DateTime.Now,
             ["Header"]="Web App · Malzeme kartını değiştirdi",
             ["Details"]="Web App · Alanlar: "+string.Join(", ",input.Values.Keys),
             ["KullaniciId"]=user.Id,["KullaniciAdiSoyadi"]=$"{user.DisplayName} · Web App",
-            ["ModuleNo"]=1,["ProgramNo"]=0,["KayitId"]=input.Id,["SirketKodu"]=alve.SirketNo,
+            ["ModuleNo"]=1,["ProgramNo"]=0,["KayitId"]=input.Id,["SirketKodu"]=menu.SirketNo,
             ["Silme"]=false,["Ekleme"]=false,["Degistirme"]=true
-        },alvg.CommandTimeoutSeconds,ct);
+        },settings.CommandTimeoutSeconds,ct);
         await t.CommitAsync(ct);
         return new { id = input.Id };
     }
@@ -69,8 +69,8 @@ internal sealed partial class MaterialService
             if (!input.Values.TryGetValue(mode.Code, out string? raw) || raw is null || raw.Length == 0) continue;
             await using SqlCommand check = new(
                 $"SELECT COUNT(*) FROM dbo.[{mode.Table}] WITH(HOLDLOCK) WHERE SirketKodu=@company AND [{mode.Code}]=@code", c, t)
-            { CommandTimeout = alvg.CommandTimeoutSeconds };
-            check.Parameters.AddWithValue("@company", alve.SirketNo);
+            { CommandTimeout = settings.CommandTimeoutSeconds };
+            check.Parameters.AddWithValue("@company", menu.SirketNo);
             check.Parameters.AddWithValue("@code", raw);
             object? result = await check.ExecuteScalarAsync(ct);
             // The count must be exactly 1: both an unknown code and a code duplicated within the
@@ -86,7 +86,7 @@ internal sealed partial class MaterialService
             if (Regex.IsMatch(pair.Key,"^FiyatS[1-5]Dahil$")) continue;
             if (!schema.TryGetValue(pair.Key, out Column? column) || column.Computed)
                 throw new CardRuleException("Malzeme alanının veri türü uyumsuz: " + pair.Key, 400);
-            MaterialField? field = alvh.Data.Fields.SingleOrDefault(f => f.Key == pair.Key);
+            MaterialField? field = catalog.Data.Fields.SingleOrDefault(f => f.Key == pair.Key);
             MaterialOption[]? options = field?.Options;
             if (options is { Length: > 0 } && field?.AllowCustom != true &&
                 !options.Any(o => o.Value == pair.Value))
@@ -106,7 +106,7 @@ internal sealed partial class MaterialService
             int limit = column.Length < 0 || column.Type is "text" or "ntext" ? 4000 : column.Length / (column.Type.StartsWith('n') ? 2 : 1);
             if (value is string text && text.Length > limit) throw new CardRuleException(
                 $"{pair.Key} en fazla {limit} karakter olabilir.", 400);
-            await new SqlMaterialLookupReader(alvg).Validate(c, t, alve.SirketNo, access, pair.Key, pair.Value, ct);
+            await new SqlMaterialLookupReader(settings).Validate(c, t, menu.SirketNo, access, pair.Key, pair.Value, ct);
             changes[pair.Key] = value;
         }
         // Unit factors are normalized against the stored row before rounding. Scale is capped at
@@ -118,11 +118,11 @@ internal sealed partial class MaterialService
         // Turu comes from this request, then the stored row, then 0.
         MaterialCardRules.ValidateServiceFields(Convert.ToInt32(changes.GetValueOrDefault("Turu", row.GetValueOrDefault("Turu")) ?? 0),
             input.Values,
-            alvh.Data.Fields.Where(f => f.Key is "GiderTuru" or "GiderKategorisi").ToDictionary(
+            catalog.Data.Fields.Where(f => f.Key is "GiderTuru" or "GiderKategorisi").ToDictionary(
                 f => f.Key,
                 f => (IReadOnlySet<string>)(f.Options ?? Array.Empty<MaterialOption>()).Select(o => o.Value)
                     .ToHashSet(StringComparer.Ordinal)));
-        await new SqlMaterialEditingValidator(alve, alvg).Validate(c, t, row, changes, access, ct);
+        await new SqlMaterialEditingValidator(menu, settings).Validate(c, t, row, changes, access, ct);
         foreach (KeyValuePair<string,string> field in input.Values.Where(p=>Regex.IsMatch(p.Key,"^FiyatS[1-5]Dahil$")))
         {
             // Dropping the 5-character "Dahil" suffix maps "FiyatS3Dahil" to the FiyatS3 column.
@@ -145,9 +145,9 @@ internal sealed partial class MaterialService
         if (id <= 0) throw new CardRuleException("Silinecek malzemeyi seçin.", 400);
         if (Demo) throw new CardRuleException("Örnek ortamda malzeme silme kapalıdır.", 409);
         CustomerAccess access=await Access(ct);
-        if(!await alvf.CanDeleteMaterialAsync(alve.AktifKullanici,ct)) throw new ErpAccessDeniedException();
+        if(!await identities.CanDeleteMaterialAsync(menu.AktifKullanici,ct)) throw new ErpAccessDeniedException();
         MaterialDeleteManifest manifest=rules.Current();
-        await using SqlConnection c=alve.SirketBaglantisiOlustur();
+        await using SqlConnection c=menu.SirketBaglantisiOlustur();
         await c.OpenAsync(ct);
         // The preview opens no transaction and takes no locks. The versions it returns are
         // rechecked under lock by Delete.
@@ -156,7 +156,7 @@ internal sealed partial class MaterialService
         return new
         {
             id,code=row["Kodu"],name=row["Adi"],version=MaterialCardRules.Fingerprint(Strings(row)),
-            ownedVersion=await SqlMaterialDeletion.OwnedVersion(c,null,id,manifest,alvg.CommandTimeoutSeconds,ct),
+            ownedVersion=await SqlMaterialDeletion.OwnedVersion(c,null,id,manifest,settings.CommandTimeoutSeconds,ct),
             scope=ScopeToken()
         };
     }
@@ -165,7 +165,7 @@ internal sealed partial class MaterialService
     /// these change is refused.
     /// </summary>
     private string ScopeToken()=>MaterialCardRules.Fingerprint(new Dictionary<string,string>{
-        ["company"]=alve.SirketNo,["companyId"]=alve.AktifSirket.Id.ToString(),["user"]=alve.AktifKullanici.Id.ToString()});
+        ["company"]=menu.SirketNo,["companyId"]=menu.AktifSirket.Id.ToString(),["user"]=menu.AktifKullanici.Id.ToString()});
     private static void AssertInactive(Dictionary<string,object?> row)
     {
         // `is not false` also rejects a null Aktif, so only cards explicitly marked inactive can
@@ -178,10 +178,10 @@ internal sealed partial class MaterialService
         if(input.Id<=0 || input.Version?.Length!=64 || input.Scope?.Length!=64 || input.OwnedVersion?.Length!=64) throw new CardRuleException("Malzeme silme isteği geçersiz.", 400);
         if(Demo) throw new CardRuleException("Örnek ortamda malzeme silme kapalıdır.", 409);
         CustomerAccess access=await Access(ct);
-        if(!await alvf.CanDeleteMaterialAsync(alve.AktifKullanici,ct)) throw new ErpAccessDeniedException();
+        if(!await identities.CanDeleteMaterialAsync(menu.AktifKullanici,ct)) throw new ErpAccessDeniedException();
         if(input.Scope!=ScopeToken()) throw new CardRuleException("Şirket veya kullanıcı değişti. Silme önizlemesini yeniden açın.", 409);
         MaterialDeleteManifest manifest=rules.Current();
-        await using SqlConnection c=alve.SirketBaglantisiOlustur();
+        await using SqlConnection c=menu.SirketBaglantisiOlustur();
         await c.OpenAsync(ct);
         await using SqlTransaction t=(SqlTransaction)await c.BeginTransactionAsync(IsolationLevel.Serializable,ct);
         Dictionary<string,object?> row=await Row(c,t,input.Id,access,true,ct);
@@ -190,11 +190,11 @@ internal sealed partial class MaterialService
         string ownedVersion=input.OwnedVersion!;
         // Covers the dependent records removed with the card. A change to them since the preview
         // refuses the delete.
-        string currentOwnedVersion=await SqlMaterialDeletion.OwnedVersion(c,t,input.Id,manifest,alvg.CommandTimeoutSeconds,ct);
+        string currentOwnedVersion=await SqlMaterialDeletion.OwnedVersion(c,t,input.Id,manifest,settings.CommandTimeoutSeconds,ct);
         if(ownedVersion!=currentOwnedVersion) throw new CardRuleException("Malzemenin barkod, fiyat, özellik, resim veya belgeleri değişti. Silme önizlemesini yeniden açın.", 409);
-        await SqlMaterialDeletion.Delete(c,t,input.Id,alve.SirketNo,manifest,alvg.CommandTimeoutSeconds,ct);
-        ErpIdentity user=alve.AktifKullanici;
-        await ErpBusinessLog.Write(c,t,alvg.CommandTimeoutSeconds,alve.SirketNo,user.Id,user.DisplayName,
+        await SqlMaterialDeletion.Delete(c,t,input.Id,menu.SirketNo,manifest,settings.CommandTimeoutSeconds,ct);
+        ErpIdentity user=menu.AktifKullanici;
+        await ErpBusinessLog.Write(c,t,settings.CommandTimeoutSeconds,menu.SirketNo,user.Id,user.DisplayName,
             1,0,input.Id,"Malzeme kartını sildi",
             false,ct,true,null,ErpBusinessLog.Card(row["Kodu"],row["Adi"],row.GetValueOrDefault("Aciklama")),null);
         rules.Current();

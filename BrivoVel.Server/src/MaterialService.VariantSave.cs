@@ -14,14 +14,14 @@ internal sealed partial class MaterialService
         CustomerAccess access = await Access(ct);
         if (await CanEdit(ct) is false) throw new ErpAccessDeniedException();
         if (input.Scope != ScopeToken()) throw new CardRuleException("Şirket veya kullanıcı değişti. Varyantları yeniden açın.", 409);
-        alvh.RelatedSourceRules.Verify();
-        await using var connection = alve.SirketBaglantisiOlustur();
+        catalog.RelatedSourceRules.Verify();
+        await using var connection = menu.SirketBaglantisiOlustur();
         await connection.OpenAsync(ct);
         // Serializable isolation keeps the rows read for the version check unchanged until commit,
         // so two concurrent requests cannot both insert the same missing combination.
         await using SqlTransaction transaction = (SqlTransaction)await connection.BeginTransactionAsync(IsolationLevel.Serializable, ct);
         var header = await Row(connection, transaction, id, access, true, ct);
-        var store = new SqlMaterialVariantStore(alvg, alve.SirketNo);
+        var store = new SqlMaterialVariantStore(settings, menu.SirketNo);
         var rows = await store.Read(connection, transaction, id, ct);
         var details = await store.Details(connection, transaction, ct);
         // Both fingerprints are taken inside the transaction; any change since the client loaded
@@ -49,12 +49,12 @@ internal sealed partial class MaterialService
             await store.Delete(connection, transaction, id, input.Id, ct); affected = 1;
         }
         else foreach (var row in rows.Where(r => string.IsNullOrEmpty(Convert.ToString(r["Barkod"])))) { var current = Convert.ToInt32(row["Id"]); var value = input.Action == "barcode-source" ? MaterialVariantRules.SourceBarcode(id, current) : Convert.ToString(header["Kodu"]) + string.Concat(MaterialVariantRules.Fields.Take(3).Select(f => Convert.ToString(details.SingleOrDefault(d => Convert.ToInt32(d["Id"]) == Convert.ToInt32(row[f] ?? 0))?.GetValueOrDefault("Deger")))); await store.Barcode(connection, transaction, current, value, ct); affected++; }
-        var actor = alve.AktifKullanici;
+        var actor = menu.AktifKullanici;
         // The log row shares the transaction, so it commits or rolls back with the change.
-        await SqlRecordWriter.Write(connection, transaction, "Log", "ID", 0, new Dictionary<string, object?> { ["Tarih"] = DateTime.Now, ["Header"] = "Web App · Malzeme varyant işlemi", ["Details"] = $"Web App · Malzeme kimliği: {id} · İşlem: {input.Action} · Etkilenen: {affected}", ["KullaniciId"] = actor.Id, ["KullaniciAdiSoyadi"] = actor.DisplayName + " · Web App", ["SirketKodu"] = alve.SirketNo, ["KayitId"] = id, ["ModuleNo"] = 1, ["ProgramNo"] = 0, ["Ekleme"] = input.Action == "generate", ["Degistirme"] = input.Action.StartsWith("barcode-", StringComparison.Ordinal), ["Silme"] = input.Action == "delete" }, alvg.CommandTimeoutSeconds, ct);
+        await SqlRecordWriter.Write(connection, transaction, "Log", "ID", 0, new Dictionary<string, object?> { ["Tarih"] = DateTime.Now, ["Header"] = "Web App · Malzeme varyant işlemi", ["Details"] = $"Web App · Malzeme kimliği: {id} · İşlem: {input.Action} · Etkilenen: {affected}", ["KullaniciId"] = actor.Id, ["KullaniciAdiSoyadi"] = actor.DisplayName + " · Web App", ["SirketKodu"] = menu.SirketNo, ["KayitId"] = id, ["ModuleNo"] = 1, ["ProgramNo"] = 0, ["Ekleme"] = input.Action == "generate", ["Degistirme"] = input.Action.StartsWith("barcode-", StringComparison.Ordinal), ["Silme"] = input.Action == "delete" }, settings.CommandTimeoutSeconds, ct);
         // If this check throws, commit is skipped and disposing the transaction rolls everything
         // back.
-        alvh.RelatedSourceRules.Verify();
+        catalog.RelatedSourceRules.Verify();
         await transaction.CommitAsync(ct);
         return new { saved = true, count = affected };
     }

@@ -23,12 +23,12 @@ internal sealed partial class MaterialService
         }
 
         CustomerAccess access = await Access(ct);
-        using SqlConnection connection = alve.SirketBaglantisiOlustur();
+        using SqlConnection connection = menu.SirketBaglantisiOlustur();
         await connection.OpenAsync(ct);
         // The returned row is not used. The call stays so that the material goes through the same
         // access-scoped lookup as the other reads before its picture is returned.
         await Row(connection, null, id, access, false, ct);
-        return await new SqlMaterialNavigationReader(alvg).Picture(connection, alve.SirketNo, id, ct);
+        return await new SqlMaterialNavigationReader(settings).Picture(connection, menu.SirketNo, id, ct);
     }
 
     private static string VariantVersion(
@@ -44,8 +44,8 @@ internal sealed partial class MaterialService
         CancellationToken ct)
     {
         // The related-source rules are verified before anything is read or cloned.
-        alvh.RelatedSourceRules.Verify();
-        SqlMaterialVariantStore rows = new(alvg, alve.SirketNo);
+        catalog.RelatedSourceRules.Verify();
+        SqlMaterialVariantStore rows = new(settings, menu.SirketNo);
         List<Dictionary<string, object?>> details = await rows.Details(connection, transaction, ct);
         Dictionary<int, int> copied = [];
         // Each variant is checked just before its own clone. If a later variant fails, the earlier
@@ -101,11 +101,11 @@ internal sealed partial class MaterialService
         {
             throw new ErpAccessDeniedException();
         }
-        using SqlConnection connection = alve.SirketBaglantisiOlustur();
+        using SqlConnection connection = menu.SirketBaglantisiOlustur();
         await connection.OpenAsync(ct);
         using SqlTransaction transaction = (SqlTransaction)await connection.BeginTransactionAsync(IsolationLevel.Serializable, ct);
         Dictionary<string, object?> material = await Row(connection, transaction, id, access, true, ct);
-        SqlMaterialVariantStore rows = new(alvg, alve.SirketNo);
+        SqlMaterialVariantStore rows = new(settings, menu.SirketNo);
         List<Dictionary<string, object?>> variants =
             await rows.Read(connection, transaction, id, ct);
         List<Dictionary<string, object?>> details =
@@ -142,7 +142,7 @@ internal sealed partial class MaterialService
         CancellationToken ct)
     {
         SqlMaterialVariantStore rows =
-            new(alvg, alve.SirketNo);
+            new(settings, menu.SirketNo);
         List<Dictionary<string, object?>> variants =
             await rows.Read(connection, null, id, ct);
         List<Dictionary<string, object?>> ordered =
@@ -200,26 +200,26 @@ internal sealed partial class MaterialService
     private async Task<(CustomerAccess Access, bool FinancialHidden)> VoucherAccess(
         CancellationToken ct)
     {
-        await alve.YukleAsync(ct);
-        ErpIdentity user = alve.AktifKullanici
+        await menu.YukleAsync(ct);
+        ErpIdentity user = menu.AktifKullanici
             ?? throw new ErpAccessDeniedException();
-        if (!await alvf.CanUseCompanyAsync(
+        if (!await identities.CanUseCompanyAsync(
             user,
-            alve.SirketNo,
+            menu.SirketNo,
             ct))
         {
             throw new ErpAccessDeniedException();
         }
         CustomerAccess access =
-            await alvf.CustomersAsync(user, alve.SirketNo, ct, "1-2-1");
-        using SqlConnection connection = alve.SistemBaglantisiOlustur();
+            await identities.CustomersAsync(user, menu.SirketNo, ct, "1-2-1");
+        using SqlConnection connection = menu.SistemBaglantisiOlustur();
         await connection.OpenAsync(ct);
         List<Dictionary<string, object?>> rows = await SqlRowReader.Read(
             connection,
             null,
             "SELECT DigerYetkiFiyatTutarsalAlanlarKapali"
                 + " FROM dbo.Kullanicilar WHERE ID=@user",
-            alvg.CommandTimeoutSeconds,
+            settings.CommandTimeoutSeconds,
             ct,
             ("@user", user.Id));
         if (rows.Count != 1)
@@ -257,13 +257,13 @@ internal sealed partial class MaterialService
         }
         (CustomerAccess access, bool hideFinancial) =
             await VoucherAccess(ct);
-        using SqlConnection connection = alve.SirketBaglantisiOlustur();
+        using SqlConnection connection = menu.SirketBaglantisiOlustur();
         await connection.OpenAsync(ct);
         return await new MaterialVoucherReadStore(
                 connection,
-                alve.SirketNo,
+                menu.SirketNo,
                 access,
-                alvg.CommandTimeoutSeconds,
+                settings.CommandTimeoutSeconds,
                 hideFinancial)
             .List(query, ct);
     }
@@ -280,13 +280,13 @@ internal sealed partial class MaterialService
         }
         (CustomerAccess access, bool hideFinancial) =
             await VoucherAccess(ct);
-        using SqlConnection connection = alve.SirketBaglantisiOlustur();
+        using SqlConnection connection = menu.SirketBaglantisiOlustur();
         await connection.OpenAsync(ct);
         return await new MaterialVoucherReadStore(
                 connection,
-                alve.SirketNo,
+                menu.SirketNo,
                 access,
-                alvg.CommandTimeoutSeconds,
+                settings.CommandTimeoutSeconds,
                 hideFinancial)
             .Open(id, ct);
     }
@@ -305,13 +305,13 @@ internal sealed partial class MaterialService
         {
             throw new CardRuleException("Ambar parametreleri gerçek şirket bağlantısı gerektirir.", 409);
         }
-        await alve.YukleAsync(ct);
+        await menu.YukleAsync(ct);
         // The all-materials mode and the single-material mode are checked against different
         // permission codes.
-        CustomerAccess access = await alvf
+        CustomerAccess access = await identities
             .CustomersAsync(
-                alve.AktifKullanici,
-                alve.SirketNo,
+                menu.AktifKullanici,
+                menu.SirketNo,
                 ct,
                 material < 0 ? "1-2-5" : "1-1-1");
         // Only the single-material mode also needs edit rights on the warehouses related table.
@@ -327,7 +327,7 @@ internal sealed partial class MaterialService
         CancellationToken ct)
     {
         CustomerAccess access = await WarehouseParametersAccess(material, ct);
-        using SqlConnection connection = alve.SirketBaglantisiOlustur();
+        using SqlConnection connection = menu.SirketBaglantisiOlustur();
         await connection.OpenAsync(ct);
         using SqlTransaction transaction = (SqlTransaction)
             await connection.BeginTransactionAsync(
@@ -337,8 +337,8 @@ internal sealed partial class MaterialService
         // agree. The commit writes nothing.
         MaterialWarehouseParameterSnapshot snapshot =
             await new SqlMaterialWarehouseParameterStore(
-                    alvg,
-                    alve.SirketNo)
+                    settings,
+                    menu.SirketNo)
                 .Snapshot(
                     connection,
                     transaction,
@@ -353,7 +353,7 @@ internal sealed partial class MaterialService
             snapshot.Count,
             Scope = ScopeToken(),
             snapshot.Name,
-            CompanyKod = alve.SirketNo,
+            CompanyKod = menu.SirketNo,
             MaterialWarehouseParameters.Behaviors
         };
     }
@@ -373,17 +373,17 @@ internal sealed partial class MaterialService
                 "Şirket veya kullanıcı değişti. Formu yeniden açın.",
                 409);
         }
-        using SqlConnection connection = alve.SirketBaglantisiOlustur();
+        using SqlConnection connection = menu.SirketBaglantisiOlustur();
         await connection.OpenAsync(ct);
         using SqlTransaction transaction = (SqlTransaction)
             await connection.BeginTransactionAsync(
                 IsolationLevel.Serializable,
                 ct);
         await new SqlMaterialWarehouseParameterStore(
-                alvg,
-                alve.SirketNo)
+                settings,
+                menu.SirketNo)
             .Apply(connection, transaction, access, material, input, ct);
-        ErpIdentity user = alve.AktifKullanici!;
+        ErpIdentity user = menu.AktifKullanici!;
         // The log entry uses the same transaction as Apply, so the change and its audit record
         // commit together or not at all. In all-materials mode, KayitId is -1 and ProgramNo is 5.
         // For a single material, KayitId is the material id and ProgramNo is 0.
@@ -406,12 +406,12 @@ internal sealed partial class MaterialService
                 ["ModuleNo"] = 1,
                 ["ProgramNo"] = material < 0 ? 5 : 0,
                 ["KayitId"] = material,
-                ["SirketKodu"] = alve.SirketNo,
+                ["SirketKodu"] = menu.SirketNo,
                 ["Ekleme"] = false,
                 ["Degistirme"] = true,
                 ["Silme"] = false
             },
-            alvg.CommandTimeoutSeconds,
+            settings.CommandTimeoutSeconds,
             ct);
         await transaction.CommitAsync(ct);
         return new

@@ -6,7 +6,7 @@ namespace BrivoVel.Server;
 internal sealed partial class MaterialService
 {
     FormMenu forms => menu; ErpIdentityService erpIdentity => identities; ErpDatabaseSettings defaults => settings; IConfiguration configuration => config;
-    FormMenu alve => menu; FormMenu erp => menu; FormMenu session => menu; FormMenu _program => menu; FormMenu _context => menu; FormMenu db => menu; ErpIdentityService alvf => identities; ErpIdentityService permissions => identities; ErpDatabaseSettings alvg => settings; ErpDatabaseSettings sqlOptions => settings; ErpDatabaseSettings options => settings; ErpDatabaseSettings _erp => settings; ErpDatabaseSettings _options => settings; ErpDatabaseSettings sql => settings; MaterialCatalog alvh => catalog; MaterialCatalog sources => catalog; MaterialCatalog peripherals => catalog; MaterialCatalog data => catalog; MaterialCatalog fieldConfig => catalog;
+    FormMenu erp => menu; FormMenu session => menu; FormMenu _program => menu; FormMenu _context => menu; FormMenu db => menu; ErpIdentityService permissions => identities; ErpDatabaseSettings sqlOptions => settings; ErpDatabaseSettings options => settings; ErpDatabaseSettings _erp => settings; ErpDatabaseSettings _options => settings; ErpDatabaseSettings sql => settings; MaterialCatalog sources => catalog; MaterialCatalog peripherals => catalog; MaterialCatalog data => catalog; MaterialCatalog fieldConfig => catalog;
     internal async Task<object> BarcodeGuide(string barcode, CancellationToken ct)
     {
         // Null is allowed; longer than 4000 characters or any control character is rejected.
