@@ -11,7 +11,7 @@ internal sealed partial class ProductionRecipeStore
         if(input.Header is null)throw new ArgumentException("Reçete başlık bilgisi geçersiz.");
         // Cost kinds are always advanced. Otherwise an explicit mode wins, and a null mode falls
         // back to the user setting.
-        var pk=ProductionRecipeStore.Cost(kind)||input.Mode=="advanced"||(input.Mode is null&&aoqu.AdvancedRecipes);
+        var pk=ProductionRecipeStore.Cost(kind)||input.Mode=="advanced"||(input.Mode is null&&context.AdvancedRecipes);
         if(input.Mode is not null and not ("standard" or "advanced"))throw new ArgumentException("Reçete modu geçersiz.");
         // Input fields are merged over the previous header, so omitted fields keep their stored
         // values. Defaults apply only to new recipes.
@@ -33,7 +33,7 @@ internal sealed partial class ProductionRecipeStore
         mats.TryGetValue(ProductionRecipeStore.I(h,"MalzemeId"),out var produced);
         // The product-type rule applies only to a new or changed produced material, so existing
         // recipes still pass after the policy changes.
-        if(produced is not null&&(previous is null||ProductionRecipeStore.I(previous.Header,"MalzemeId")!=ProductionRecipeStore.I(h,"MalzemeId"))&&!ProductionRecipeMaterials.Allowed(ProductionRecipeStore.I(produced,"Turu"),"products",aoqu.Policy?.GetValueOrDefault("TicariMalzemelerdeUretilebilsin") is true))throw new CardRuleException("Malzeme bu şirket ayarlarında üretilecek ürün olarak seçilemez.",400);
+        if(produced is not null&&(previous is null||ProductionRecipeStore.I(previous.Header,"MalzemeId")!=ProductionRecipeStore.I(h,"MalzemeId"))&&!ProductionRecipeMaterials.Allowed(ProductionRecipeStore.I(produced,"Turu"),"products",context.Policy?.GetValueOrDefault("TicariMalzemelerdeUretilebilsin") is true))throw new CardRuleException("Malzeme bu şirket ayarlarında üretilecek ürün olarak seçilemez.",400);
         if(produced is not null)await Unit(h,produced,false);
         if(persist)
         {
@@ -41,9 +41,9 @@ internal sealed partial class ProductionRecipeStore
             // SQL Server datetime cannot hold years before 1753. A missing or non-DateTime Tarih
             // also throws.
             if(h.TryGetValue("Tarih",out var d)&&d is DateTime dt&&dt.Year>=1753){}else throw new CardRuleException("Reçete tarihini kontrol edin.",400);
-            var dept=ProductionRecipeStore.S(h,"BolumKodu");if(!aoqu.Access.Unrestricted&&!aoqu.Access.Departments.Contains(dept))throw new ErpAccessDeniedException();
+            var dept=ProductionRecipeStore.S(h,"BolumKodu");if(!context.Access.Unrestricted&&!context.Access.Departments.Contains(dept))throw new ErpAccessDeniedException();
             // HOLDLOCK keeps the department row locked until the transaction ends.
-            var department=await Rows(tx,"SELECT ID FROM dbo.Bolumler WITH(HOLDLOCK) WHERE SirketKodu=@company AND BolumKodu=@department",ct,("@company",aoqu.Company),("@department",dept));if(department.Count==0)throw new CardRuleException("Şb / Bölüm seçilmemiş veya geçersiz.",400);
+            var department=await Rows(tx,"SELECT ID FROM dbo.Bolumler WITH(HOLDLOCK) WHERE SirketKodu=@company AND BolumKodu=@department",ct,("@company",context.Company),("@department",dept));if(department.Count==0)throw new CardRuleException("Şb / Bölüm seçilmemiş veya geçersiz.",400);
             await Warehouse(ProductionRecipeStore.I(h,"AmbarId"),tx,ct);if(ProductionRecipeStore.I(h,"AmbarCiktiId")>0)await Warehouse(ProductionRecipeStore.I(h,"AmbarCiktiId"),tx,ct);
         }
         var amounts=new List<RecipeMaterialAmount>();
@@ -58,7 +58,7 @@ internal sealed partial class ProductionRecipeStore
             if(pk&&ProductionRecipeStore.I(v,"FiyatRecetesiId")>0)
             {
                 if(input.Id>0&&ProductionRecipeStore.I(v,"FiyatRecetesiId")==input.Id)throw new CardRuleException("Reçete kendi fiyat kaynağı olamaz.",400);
-                var rows=await Rows(tx,$"SELECT * FROM dbo.UretimReceteleri {(tx is null?"":"WITH(HOLDLOCK)")} WHERE ReceteId=@id AND SirketKodu=@company",ct,("@id",ProductionRecipeStore.I(v,"FiyatRecetesiId")),("@company",aoqu.Company));
+                var rows=await Rows(tx,$"SELECT * FROM dbo.UretimReceteleri {(tx is null?"":"WITH(HOLDLOCK)")} WHERE ReceteId=@id AND SirketKodu=@company",ct,("@id",ProductionRecipeStore.I(v,"FiyatRecetesiId")),("@company",context.Company));
                 var lot=rows.SingleOrDefault()??throw new ErpAccessDeniedException();if(!HeaderAllowed(lot))throw new ErpAccessDeniedException();
                 if(ProductionRecipeStore.I(lot,"MalzemeId")>0)await Material(ProductionRecipeStore.I(lot,"MalzemeId"),tx,ct);
                 Dictionary<string,object?>? old=line.Id==0?null:previous?.Lines.SingleOrDefault(x=>ProductionRecipeStore.I(x,"ID")==line.Id);
@@ -68,7 +68,7 @@ internal sealed partial class ProductionRecipeStore
             }
             // With MainUnitWeights, unit 1 weights are scaled by the line multiplier. Example:
             // BrmCarpani 12 and Brm1NetKg 0.5 give 6 kg per line unit.
-            var unit=aoqu.MainUnitWeights?1:ProductionRecipeStore.I(v,"BrmSira");var multiplier=aoqu.MainUnitWeights?ProductionRecipeStore.N(v,"BrmCarpani"):1;
+            var unit=context.MainUnitWeights?1:ProductionRecipeStore.I(v,"BrmSira");var multiplier=context.MainUnitWeights?ProductionRecipeStore.N(v,"BrmCarpani"):1;
             amounts.Add(new(ProductionRecipeStore.N(v,"Miktar"),ProductionRecipeStore.N(v,"BrmCarpani"),ProductionRecipeStore.N(v,"BrmFiyati"),ProductionRecipeStore.N(v,"FireOran"),ProductionRecipeStore.N(m,$"Brm{unit}BrutKg")*multiplier,ProductionRecipeStore.N(m,$"Brm{unit}NetKg")*multiplier,ProductionRecipeStore.N(m,$"Brm{unit}Hacim")*multiplier));
         }
         // Only rows flagged ToplamAgirligaEkle add to the packaging weight total.

@@ -22,14 +22,14 @@ internal sealed partial class ProductionRecipeStore
     {
         // The scope must match the caller, and rate keys are limited to USD and EUR. Any other
         // shape of input is treated as an access violation rather than a validation error.
-        if (input.Scope != aoqu.Scope
+        if (input.Scope != context.Scope
             || input.Changes == null
             || input.Rates == null
             || input.Rates.Keys.Any(k => k is not "USD" and not "EUR"))
             throw new ErpAccessDeniedException();
         if (input.Changes.Length != 0) PriceRecordRules.Validate(new PriceRecordSave(input.Scope, input.Changes));
         using var tx = (SqlTransaction)
-            await aoqt.BeginTransactionAsync(IsolationLevel.Serializable, ct);
+            await connection.BeginTransactionAsync(IsolationLevel.Serializable, ct);
         var raw = await BulkRaw(kind, tx, ct);
         // The version is computed over the data re-read inside the transaction. A mismatch means
         // prices, recipes, rates or materials changed since the list was prepared, so the whole
@@ -37,8 +37,8 @@ internal sealed partial class ProductionRecipeStore
         if (SectoralDefinitionStore.Version(raw) != input.Version)
             throw new CardRuleException(
                 "Fiyatlar, reçeteler, kurlar veya malzemeler değişmiş. Listeyi yenileyin.", 409);
-        var store = new SqlMaterialPriceStore(settings, aoqu.Company);
-        var scale = await store.PriceScale(aoqt, tx, ct);
+        var store = new SqlMaterialPriceStore(settings, context.Company);
+        var scale = await store.PriceScale(connection, tx, ct);
         foreach (var change in input.Changes)
         {
             if (change.Delete) throw new ArgumentException("Toplu reçete ekranından fiyat kartı silinmez.");
@@ -75,29 +75,29 @@ internal sealed partial class ProductionRecipeStore
                 row != null && I(row, "MalzemeId") != change.MaterialId);
             values["BolumKodu"] = department;
             await store.ValidateReferences(
-                aoqt, tx, change.MaterialId, values, ct,
+                connection, tx, change.MaterialId, values, ct,
                 row, row != null && I(row, "MalzemeId") != change.MaterialId, true);
             // For non-manual modes, the chosen template number is consumed whether or not the
             // record is new.
             if (change.NumberMode != "manual")
                 await ErpNumbering.Consume(
-                    aoqt, tx, new(aoqu.Company, aoqu.UserId, department, 1, 101),
+                    connection, tx, new(context.Company, context.UserId, department, 1, 101),
                     change.NumberMode, change.NumberTemplateId, S(values, "No"), ct, false);
             else if (change.Id == 0 && S(values, "No") == "")
             {
                 var scope = new ErpNumberScope(
-                    aoqu.Company, aoqu.UserId, department, 1, 101);
-                var opt = (await ErpNumbering.Read(aoqt, tx, scope, ct, false))
+                    context.Company, context.UserId, department, 1, 101);
+                var opt = (await ErpNumbering.Read(connection, tx, scope, ct, false))
                     .FirstOrDefault(n => n.Mode == "standard")
                     ?? throw new CardRuleException(
                         "Fiyat kodu girin veya ERP numara şablonu tanımlayın.", 400);
                 values["No"] = opt.Preview;
                 await ErpNumbering.Consume(
-                    aoqt, tx, scope, opt.Mode, opt.Id, opt.Preview, ct, false);
+                    connection, tx, scope, opt.Mode, opt.Id, opt.Preview, ct, false);
             }
-            var id = await store.Save(aoqt, tx, change.MaterialId, change.Id, values, ct);
+            var id = await store.Save(connection, tx, change.MaterialId, change.Id, values, ct);
             await ErpBusinessLog.Write(
-                aoqt, tx, aoqv, aoqu.Company, aoqu.UserId, aoqu.Name,
+                connection, tx, timeout, context.Company, context.UserId, context.Name,
                 9,
                 Cost(kind) ? 4 : 3, id, "Toplu Reçete Alış Fiyatı", change.Id == 0, ct, false, null,
                 ErpBusinessLog.Card(
@@ -135,13 +135,13 @@ internal sealed partial class ProductionRecipeStore
                 values["EfektSatis"] = 0m;
                 values["Tarih"] = DateTime.Today;
                 values["GuncellemeZamani"] = DateTime.Now;
-                values["SirketKodu"] = aoqu.Company;
+                values["SirketKodu"] = context.Company;
             }
             var storedRate = await Write(
                 tx, "DovizKurlari", "ID",
                 old.Length == 0 ? 0 : I(old[0], "ID"), values, ct);
             await ErpBusinessLog.Write(
-                aoqt, tx, aoqv, aoqu.Company, aoqu.UserId, aoqu.Name,
+                connection, tx, timeout, context.Company, context.UserId, context.Name,
                 9,
                 Cost(kind) ? 4 : 3, storedRate,
                 "Toplu Reçete Alış Kuru",
@@ -176,7 +176,7 @@ internal sealed partial class ProductionRecipeStore
                 var headers = await Rows(
                     null,
                     "SELECT * FROM dbo.UretimReceteleri WHERE SirketKodu=@company AND ReceteTuru=1 AND MalzemeId=@id AND Kullanimda=1 AND Aktif=1 AND ISNULL(Arsivlendi,0)=0 ORDER BY ReceteId",
-                    ct, ("@company", aoqu.Company), ("@id", I(m, "MalzemeId")));
+                    ct, ("@company", context.Company), ("@id", I(m, "MalzemeId")));
                 var head = headers.FirstOrDefault(HeaderAllowed);
                 if (head != null) last[I(m, "MalzemeId")] = N(head, "BrmMaliyet");
             }
@@ -219,9 +219,9 @@ internal sealed partial class ProductionRecipeStore
     internal async Task<object> BulkUpdate(
         string kind, string scope, string version, decimal currencyRate, CancellationToken ct)
     {
-        if (scope != aoqu.Scope) throw new ErpAccessDeniedException();
+        if (scope != context.Scope) throw new ErpAccessDeniedException();
         using var tx = (SqlTransaction)
-            await aoqt.BeginTransactionAsync(IsolationLevel.Serializable, ct);
+            await connection.BeginTransactionAsync(IsolationLevel.Serializable, ct);
         var raw = await BulkRaw(kind, tx, ct);
         if (SectoralDefinitionStore.Version(raw) != version)
             throw new CardRuleException("Fiyat veya reçete bilgileri değişti. Listeyi yenileyin.", 409);

@@ -9,7 +9,7 @@ internal sealed partial class ProductionRecipeStore
 {
     public async Task<object> Calculate(string kind, RecipeWrite input, CancellationToken ct)
     {
-        if (input.Scope != aoqu.Scope) throw new ErpAccessDeniedException();
+        if (input.Scope != context.Scope) throw new ErpAccessDeniedException();
         // An Id of zero or less is a new recipe with no saved version.
         var previous = input.Id <= 0 ? null : await Raw(kind, input.Id, null, ct);
         // A saved recipe flagged as common stays on the common path even if the request doesn't
@@ -26,7 +26,7 @@ internal sealed partial class ProductionRecipeStore
             if (SectoralDefinitionStore.Version(source) != input.CopyFrom.Version) throw new CardRuleException("Kaynak reçete değişti. Yeniden açın.", 409);
             MarkInitialChanges(draft, source);
         }
-        if (!aoqu.CanPrices)
+        if (!context.CanPrices)
         {
             HidePrices(draft.Header); foreach (var r in draft.Lines.Concat(draft.Packaging).Concat(draft.Expenses).Concat(draft.Byproducts)) HidePrices(r.Values);
             // Totals keep only gross and net weight and volume, so cost totals never reach users

@@ -10,16 +10,16 @@ internal sealed partial class ProductionRecipeStore
     internal async Task<object> Command(string kind, RecipeCommand input, CancellationToken ct,
         Func<string, int, SqlTransaction, CancellationToken, Task<string>>? authorizeLinked = null)
     {
-        if (input.Scope != aoqu.Scope || !aoqu.CanPrices || input.Id <= 0) throw new ErpAccessDeniedException();
+        if (input.Scope != context.Scope || !context.CanPrices || input.Id <= 0) throw new ErpAccessDeniedException();
         if (input.Action is not ("delete" or "archive" or "unarchive" or "use" or "unuse" or "move"))
             throw new ArgumentException("Reçete komutu geçersiz.");
         // Any user with price rights may delete, but archive, use, move and the reverse actions
         // need admin.
-        if (input.Action is not "delete" && !aoqu.Admin) throw new ErpAccessDeniedException();
+        if (input.Action is not "delete" && !context.Admin) throw new ErpAccessDeniedException();
         // Serializable isolation plus the UPDLOCK,HOLDLOCK hints on the checks below keep other
         // sessions from adding work orders, productions or stage movements for this recipe between
         // the check and the deletes.
-        using var tx = (SqlTransaction)await aoqt.BeginTransactionAsync(System.Data.IsolationLevel.Serializable, ct);
+        using var tx = (SqlTransaction)await connection.BeginTransactionAsync(System.Data.IsolationLevel.Serializable, ct);
         var snapshot = await Raw(kind, input.Id, tx, ct);
         var row = snapshot.Header;
         // Optimistic concurrency: the client's version must match the snapshot read inside this
@@ -51,7 +51,7 @@ internal sealed partial class ProductionRecipeStore
                 await Rows(tx, $"DELETE dbo.[{table}] WHERE UretimReceteAsamaId IN(SELECT Id FROM dbo.UretimReceteAsamalari WHERE ReceteId=@id)", ct, ("@id", input.Id));
             foreach (var table in new[] { "UretimReceteDetaylari", "UretimReceteAmbalaj", "UretimReceteGiderleri", "UretimReceteCikanYanUrunler", "UretimReceteAsamalari", "UretimRecetesiMasrafMerkeziBaglanti", "KaliteKontrolSabitleriRecete" })
                 await Rows(tx, $"DELETE dbo.[{table}] WHERE ReceteId=@id", ct, ("@id", input.Id));
-            await Rows(tx, "DELETE dbo.UretimRecetesiTemelOrtakUretilecekMalzeme WHERE TemelReceteId=@id;DELETE dbo.UretimReceteleri WHERE ReceteId=@id AND SirketKodu=@company", ct, ("@id", input.Id), ("@company", aoqu.Company));
+            await Rows(tx, "DELETE dbo.UretimRecetesiTemelOrtakUretilecekMalzeme WHERE TemelReceteId=@id;DELETE dbo.UretimReceteleri WHERE ReceteId=@id AND SirketKodu=@company", ct, ("@id", input.Id), ("@company", context.Company));
         }
         else
         {
@@ -71,13 +71,13 @@ internal sealed partial class ProductionRecipeStore
                 await Write(tx, "UretimReceteleri", "ReceteId", I(row, "EskiReceteId"), new()
                 {
                     ["Kullanimda"] = false,
-                    ["Aktif"] = false, ["Degistiren"] = $"{aoqu.Login} · Web App",
-                    ["DegistirenAdiSoyadi"] = $"{aoqu.Name} · Web App", ["DegistirmeTarihi"] = DateTime.Now
+                    ["Aktif"] = false, ["Degistiren"] = $"{context.Login} · Web App",
+                    ["DegistirenAdiSoyadi"] = $"{context.Name} · Web App", ["DegistirmeTarihi"] = DateTime.Now
                 }, ct);
                 await Audit(tx, kind, I(row, "EskiReceteId"), previous.Header, "Önceki Reçeteyi Kullanımdan Çıkar", ct);
             }
-            values["Degistiren"] = $"{aoqu.Login} · Web App";
-            values["DegistirenAdiSoyadi"] = $"{aoqu.Name} · Web App";
+            values["Degistiren"] = $"{context.Login} · Web App";
+            values["DegistirenAdiSoyadi"] = $"{context.Name} · Web App";
             values["DegistirmeTarihi"] = DateTime.Now;
             await Write(tx, "UretimReceteleri", "ReceteId", input.Id, values, ct);
             await Audit(tx, kind, input.Id, row, input.Action switch
@@ -100,7 +100,7 @@ internal sealed partial class ProductionRecipeStore
         var snapshot = await Raw(kind, id, tx, ct);
         if (snapshot.Header.GetValueOrDefault("Arsivlendi") is true)
             throw new CardRuleException("Fiyat bağlantısı arşivlenen bir reçetede kullanılıyor. Bağlantı değiştirilmeden önce ilgili reçete arşivden geri alınmalıdır.", 409);
-        if (snapshot.Header.GetValueOrDefault("Kullanimda") is true && !aoqu.Admin)
+        if (snapshot.Header.GetValueOrDefault("Kullanimda") is true && !context.Admin)
             throw new CardRuleException("Kullanımda olan bağlı reçetenin fiyat bağlantısını değiştirme yetkiniz bulunmuyor.", 409);
         var name = S(snapshot.Header, "Ozelkod");
         if (I(snapshot.Header, "MalzemeId") > 0)
@@ -125,7 +125,7 @@ WHERE d.FiyatRecetesiId=@id AND ISNULL(d.ReceteId,0)<>@id ORDER BY d.ReceteId,d.
 """, ct, ("@id", id));
         // If any linking row has no parent, has a parent in another company, or has its own
         // company set to another company, the whole delete is refused before any link is changed.
-        if (rows.Any(r => I(r, "ReceteId") <= 0 || S(r, "ParentCompany") != aoqu.Company || (S(r, "SirketKodu") != "" && S(r, "SirketKodu") != aoqu.Company)))
+        if (rows.Any(r => I(r, "ReceteId") <= 0 || S(r, "ParentCompany") != context.Company || (S(r, "SirketKodu") != "" && S(r, "SirketKodu") != context.Company)))
             throw new ErpAccessDeniedException();
         foreach (var parent in rows.GroupBy(r => I(r, "ReceteId")))
         {
@@ -137,9 +137,9 @@ WHERE d.FiyatRecetesiId=@id AND ISNULL(d.ReceteId,0)<>@id ORDER BY d.ReceteId,d.
                 ("@parent", parent.Key), ("@id", id));
             await Write(tx, "UretimReceteleri", "ReceteId", parent.Key, new()
             {
-                ["Degistiren"] = $"{aoqu.Login} · Web App", ["DegistirenAdiSoyadi"] = $"{aoqu.Name} · Web App", ["DegistirmeTarihi"] = DateTime.Now
+                ["Degistiren"] = $"{context.Login} · Web App", ["DegistirenAdiSoyadi"] = $"{context.Name} · Web App", ["DegistirmeTarihi"] = DateTime.Now
             }, ct);
-            await ErpBusinessLog.Write(aoqt, tx, aoqv, aoqu.Company, aoqu.UserId, aoqu.Name, 9, 1, parent.Key,
+            await ErpBusinessLog.Write(connection, tx, timeout, context.Company, context.UserId, context.Name, 9, 1, parent.Key,
                 "Reçete Fiyat Bağlantısını Kaldır", false, ct, false, null,
                 details + $" · Silinen fiyat kaynağı reçete no: {S(deleted, "No")} · Satır fiyatları ve tutarları korundu.", null);
         }
@@ -167,10 +167,10 @@ WHERE d.FiyatRecetesiId=@id AND ISNULL(d.ReceteId,0)<>@id ORDER BY d.ReceteId,d.
             if (header.GetValueOrDefault("Tarih") is not DateTime date || date.Year < 1753) throw new CardRuleException("Reçete tarihini kontrol edin.", 400);
             // The `is var` pattern always matches. It only captures the department for the checks
             // that follow.
-            if (S(header, "BolumKodu") is var department && !aoqu.Access.Unrestricted && !aoqu.Access.Departments.Contains(department))
+            if (S(header, "BolumKodu") is var department && !context.Access.Unrestricted && !context.Access.Departments.Contains(department))
                 throw new ErpAccessDeniedException();
             var departmentRows = await Rows(tx, "SELECT ID FROM dbo.Bolumler WITH(HOLDLOCK) WHERE SirketKodu=@company AND BolumKodu=@department", ct,
-                ("@company", aoqu.Company), ("@department", department));
+                ("@company", context.Company), ("@department", department));
             if (departmentRows.Count == 0) throw new CardRuleException("Şb / Bölüm seçilmemiş veya geçersiz.", 400);
             await Warehouse(I(header, "AmbarId"), tx, ct); await Warehouse(I(header, "AmbarCiktiId"), tx, ct);
         }
@@ -199,7 +199,7 @@ WHERE d.FiyatRecetesiId=@id AND ISNULL(d.ReceteId,0)<>@id ORDER BY d.ReceteId,d.
             var row = item.Values;
             if (I(row, "UretilecekUrunId") <= 0) { if (persist) throw new CardRuleException("Üretilecek ürünü seçin.", 400); continue; }
             var input_ = await Material(I(row, "UretilecekUrunId"), tx, ct);
-            if (I(input_, "Turu") is not (0 or 2 or 3) || (I(input_, "Turu") == 0 && aoqu.Policy?.GetValueOrDefault("TicariMalzemelerdeUretilebilsin") is not true))
+            if (I(input_, "Turu") is not (0 or 2 or 3) || (I(input_, "Turu") == 0 && context.Policy?.GetValueOrDefault("TicariMalzemelerdeUretilebilsin") is not true))
                 throw new CardRuleException("Malzeme ortak reçetede üretilemez.", 400);
             row["UretilecekUrunKodu"] = S(input_, "Kodu"); row["UretilecekUrunAdi"] = S(input_, "Adi");
             var outputUnit = InvoiceUnits.Resolve(input_, new(0, I(row, "UretilecekUrunId"), S(row, "UretilecekUrunBirim"), N(row, "Miktar"), 0, 0, [], "", 1, priceCurrency));
@@ -212,7 +212,7 @@ WHERE d.FiyatRecetesiId=@id AND ISNULL(d.ReceteId,0)<>@id ORDER BY d.ReceteId,d.
             {
                 await Warehouse(outputWarehouse, tx, ct);
                 var w = await Rows(tx, "SELECT AmbarKodu FROM dbo.MalzemeAmbarlari WHERE ID=@id AND SirketKodu=@company", ct,
-                    ("@id", outputWarehouse), ("@company", aoqu.Company));
+                    ("@id", outputWarehouse), ("@company", context.Company));
                 row["UretimAmbarKodu"] = S(w.Single(), "AmbarKodu");
             }
             decimal packages = 0m;

@@ -10,9 +10,9 @@ internal sealed partial class ProductionRecipeStore
     public ProductionRecipeStore(
         SqlConnection connection, ProductionRecipeContext context, int timeout)
     {
-        aoqt = connection; aoqu = context; aoqv = timeout;
+        this.connection = connection; this.context = context; this.timeout = timeout;
     }
-    internal bool CanPrices => aoqu.CanPrices;
+    internal bool CanPrices => context.CanPrices;
     /// <summary>
     /// A missing or null key reads as 0 or an empty string, parsed with the invariant culture.
     /// </summary>
@@ -24,7 +24,7 @@ internal sealed partial class ProductionRecipeStore
         => Convert.ToString(r.GetValueOrDefault(key), CultureInfo.InvariantCulture) ?? string.Empty;
     private Task<List<Dictionary<string, object?>>> Rows(
         SqlTransaction? tx, string sql, CancellationToken ct, params (string Name, object? Value)[] args)
-        => SqlRowReader.Read(aoqt, tx, sql, aoqv, ct, args);
+        => SqlRowReader.Read(connection, tx, sql, timeout, ct, args);
     private static bool Cost(string kind) => kind switch { "production" => false, "cost" => true,
         _ => throw new ArgumentException("Reçete modu geçersiz.") };
     /// <summary>
@@ -33,10 +33,10 @@ internal sealed partial class ProductionRecipeStore
     /// or with the " · Web App" suffix that this store writes.
     /// </summary>
     private bool HeaderAllowed(IReadOnlyDictionary<string, object?> row)
-        => S(row, "SirketKodu") == aoqu.Company
-            && (aoqu.Access.Unrestricted || S(row, "BolumKodu") == "" || aoqu.Access.Departments
-                .Contains(S(row, "BolumKodu"))) && (!aoqu.OwnOnly || S(row, "Ekleyen") == aoqu.Login
-                || S(row, "Ekleyen") == aoqu.Login + " · Web App");
+        => S(row, "SirketKodu") == context.Company
+            && (context.Access.Unrestricted || S(row, "BolumKodu") == "" || context.Access.Departments
+                .Contains(S(row, "BolumKodu"))) && (!context.OwnOnly || S(row, "Ekleyen") == context.Login
+                || S(row, "Ekleyen") == context.Login + " · Web App");
     private async Task<Dictionary<string, object?>> Material(
         int id, SqlTransaction? tx, CancellationToken ct)
     {
@@ -45,10 +45,10 @@ internal sealed partial class ProductionRecipeStore
         var hold = tx is null ? string.Empty : "WITH(HOLDLOCK)";
         var row = (await Rows(
             tx, "SELECT * FROM dbo.Malzemeler " + hold + " WHERE MalzemeId=@id AND SirketKodu=@company",
-            ct, ("@id", id), ("@company", aoqu.Company))).SingleOrDefault()
+            ct, ("@id", id), ("@company", context.Company))).SingleOrDefault()
             ?? throw new ErpAccessDeniedException();
         if (!MaterialCardRules.InScope(
-            aoqu.Access.Unrestricted, aoqu.Access.Codes, aoqu.Access.Departments,
+            context.Access.Unrestricted, context.Access.Codes, context.Access.Departments,
             S(row, "YetkiKodu"), S(row, "BolumKodu")))
             throw new ErpAccessDeniedException();
         return row;
@@ -67,7 +67,7 @@ internal sealed partial class ProductionRecipeStore
     {
         var trusted = Cost(kind);
         var rows = await Rows(null, "SELECT * FROM dbo.UretimReceteleri WHERE SirketKodu=@company " +
-            "ORDER BY ReceteId DESC", ct, ("@company", aoqu.Company));
+            "ORDER BY ReceteId DESC", ct, ("@company", context.Company));
         var items = new List<Dictionary<string, object?>>();
         // Cost mode lists only ReceteTuru 2 rows, and production mode lists every other type.
         foreach (var row in rows.Where(r => HeaderAllowed(r) && (I(r, "ReceteTuru") == 2) == trusted))
@@ -80,7 +80,7 @@ internal sealed partial class ProductionRecipeStore
             catch (ErpAccessDeniedException) { continue; }
             row["id"] = row["ReceteId"]; row["MKodu"] = material?.GetValueOrDefault("Kodu");
             row["MAdi"] = material?.GetValueOrDefault("Adi");
-            if (!aoqu.CanPrices) HidePrices(row); items.Add(row);
+            if (!context.CanPrices) HidePrices(row); items.Add(row);
         }
         return items;
     }
@@ -88,10 +88,10 @@ internal sealed partial class ProductionRecipeStore
     {
         var snapshot = await Raw(kind, id, null, ct);
         var rows = await Rows(null, "SELECT Id,Kodu,Adi FROM dbo.MasrafMerkezleri " +
-            "WHERE SirketKodu=@company ORDER BY Kodu,Id", ct, ("@company", aoqu.Company));
+            "WHERE SirketKodu=@company ORDER BY Kodu,Id", ct, ("@company", context.Company));
         // The returned v is what SaveCostCenters compares against. The rate sums Oran over all
         // links to the same center.
-        return new { scope = aoqu.Scope, v = SectoralDefinitionStore.Version(snapshot),
+        return new { scope = context.Scope, v = SectoralDefinitionStore.Version(snapshot),
             items = rows.Select(row => new { id = I(row, "Id"), code = S(row, "Kodu"), name = S(row, "Adi"),
                 selected = snapshot.CostCenters.Any(r => I(r, "MasrafMerkeziId") == I(row, "Id")),
                 rate = snapshot.CostCenters.Where(r => I(r, "MasrafMerkeziId") == I(row, "Id"))
@@ -102,11 +102,11 @@ internal sealed partial class ProductionRecipeStore
     {
         // Every bad input is reported as access denied: scope mismatch, no price right, null, over
         // 10,000 ids, ids of zero or less, or duplicates.
-        if (input.Scope != aoqu.Scope || !aoqu.CanPrices || input.Selected is null
+        if (input.Scope != context.Scope || !context.CanPrices || input.Selected is null
             || input.Selected.Length > 10_000 || input.Selected.Any(v => v <= 0)
             || input.Selected.Distinct().Count() != input.Selected.Length) throw new ErpAccessDeniedException();
         // Serializable keeps the version check and the link set consistent until commit.
-        await using var tx = (SqlTransaction)await aoqt.BeginTransactionAsync(
+        await using var tx = (SqlTransaction)await connection.BeginTransactionAsync(
             IsolationLevel.Serializable, ct);
         var snapshot = await Raw(kind, id, tx, ct);
         if (SectoralDefinitionStore.Version(snapshot) != input.Version)
@@ -115,7 +115,7 @@ internal sealed partial class ProductionRecipeStore
         // HOLDLOCK pins the company's cost-center set. New selections and existing links must both
         // belong to it.
         var allowed = (await Rows(tx, "SELECT Id FROM dbo.MasrafMerkezleri WITH(HOLDLOCK) " +
-            "WHERE SirketKodu=@company", ct, ("@company", aoqu.Company)))
+            "WHERE SirketKodu=@company", ct, ("@company", context.Company)))
             .Select(r => I(r, "Id")).ToHashSet();
         if (input.Selected.Any(v => !allowed.Contains(v))
             || snapshot.CostCenters.Any(r => !allowed.Contains(I(r, "MasrafMerkeziId"))))
@@ -132,7 +132,7 @@ internal sealed partial class ProductionRecipeStore
                 ["ReceteId"] = id, ["MasrafMerkeziId"] = value, ["Oran"] = 100m }, ct);
         // The header is stamped as modified even when only links change.
         _ = await Write(tx, "UretimReceteleri", "ReceteId", id, new()
-        { ["Degistiren"] = aoqu.Login + " · Web App", ["DegistirenAdiSoyadi"] = aoqu.Name + " · Web App",
+        { ["Degistiren"] = context.Login + " · Web App", ["DegistirenAdiSoyadi"] = context.Name + " · Web App",
           ["DegistirmeTarihi"] = DateTime.Now }, ct);
         await Audit(tx, kind, id, snapshot.Header, "Masraf Merkezi Bağlantıları", ct);
         await tx.CommitAsync(ct); return new { ok = true };
@@ -155,25 +155,25 @@ internal sealed partial class ProductionRecipeStore
         if (code != "" && (await Rows(tx,
             "SELECT ReceteId FROM dbo.UretimReceteleri WITH(UPDLOCK,HOLDLOCK) " +
             "WHERE SirketKodu=@company AND No=@no AND ReceteId<>@id", ct,
-            ("@company", aoqu.Company), ("@no", code), ("@id", input.Id)))
+            ("@company", context.Company), ("@no", code), ("@id", input.Id)))
             .Count > 0) throw new CardRuleException("Bu numaralı reçete zaten kayıtlı.", 409);
         // New recipes are always shared, type 1, with no material (-1) and zero quantity and rate.
         if (previous is null)
         {
-            header["SirketKodu"] = aoqu.Company; header["ReceteTuru"] = 1;
+            header["SirketKodu"] = context.Company; header["ReceteTuru"] = 1;
             header["OrtakRecete"] = true; header["MalzemeId"] = -1; header["Brm"] = "";
             header["Miktar"] = 0m; header["Oran"] = 0m; header["Kullanimda"] = false;
-            header["Arsivlendi"] = false; header["Ekleyen"] = aoqu.Login + " · Web App";
-            header["EkleyenAdiSoyadi"] = aoqu.Name + " · Web App";
+            header["Arsivlendi"] = false; header["Ekleyen"] = context.Login + " · Web App";
+            header["EkleyenAdiSoyadi"] = context.Name + " · Web App";
             header["EklemeTarihi"] = DateTime.Now;
         }
         else
-        { header["Degistiren"] = aoqu.Login + " · Web App"; header["DegistirenAdiSoyadi"] = aoqu.Name + " · Web App";
+        { header["Degistiren"] = context.Login + " · Web App"; header["DegistirenAdiSoyadi"] = context.Name + " · Web App";
             header["DegistirmeTarihi"] = DateTime.Now; }
         // A number is consumed only for a new recipe with an entered code. An empty code falls
         // back to the id below.
-        if (input.Id == 0 && code != "") await ErpNumbering.Consume(aoqt, tx,
-            new ErpNumberScope(aoqu.Company, aoqu.UserId, S(header, "BolumKodu"), 9, 1),
+        if (input.Id == 0 && code != "") await ErpNumbering.Consume(connection, tx,
+            new ErpNumberScope(context.Company, context.UserId, S(header, "BolumKodu"), 9, 1),
             input.NumberMode, input.NumberTemplateId, code, ct);
         var id = await Write(tx, "UretimReceteleri", "ReceteId", input.Id, header, ct);
         // The id is known only after insert. For example, id 523 becomes No "523", and if another
@@ -184,7 +184,7 @@ internal sealed partial class ProductionRecipeStore
             if ((await Rows(tx,
                 "SELECT ReceteId FROM dbo.UretimReceteleri WITH(UPDLOCK,HOLDLOCK) " +
                 "WHERE SirketKodu=@company AND No=@no AND ReceteId<>@id",
-                ct, ("@company", aoqu.Company), ("@no", code), ("@id", id))) is { Count: > 0 })
+                ct, ("@company", context.Company), ("@no", code), ("@id", id))) is { Count: > 0 })
                 throw new CardRuleException("Otomatik reçete numarası kullanımda. Elle numara girin.",
                     409);
             header["No"] = code;
@@ -263,7 +263,7 @@ internal sealed partial class ProductionRecipeStore
                 {
                     var values = new Dictionary<string, object?>(row);
                     values.Remove("Id"); values["AsamaId"] = target;
-                    values["SirketKodu"] = aoqu.Company;
+                    values["SirketKodu"] = context.Company;
                     _ = await Write(tx, "UretimReceteAsamaOtoKontrolDetaylari", "Id", 0, values, ct);
                 }
             // Images and documents are always copied. Their key columns differ (ID and Id) and are

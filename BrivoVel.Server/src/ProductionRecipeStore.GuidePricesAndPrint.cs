@@ -13,10 +13,10 @@ internal sealed partial class ProductionRecipeStore
     {
         // Any bad batch is refused as access denied: 1 to 10000 records, positive and unique ids,
         // matching scope, and Linked only for the "cost" kind.
-        if (input.Scope != aoqu.Scope || !aoqu.Admin || !aoqu.CanPrices || input.Records == null || input.Records.Length is < 1 or > 10000 || input.Records.Any(r => r.Id <= 0) || input.Records.Select(r => r.Id).Distinct().Count() != input.Records.Length || (input.Linked && kind != "cost")) throw new ErpAccessDeniedException();
+        if (input.Scope != context.Scope || !context.Admin || !context.CanPrices || input.Records == null || input.Records.Length is < 1 or > 10000 || input.Records.Any(r => r.Id <= 0) || input.Records.Select(r => r.Id).Distinct().Count() != input.Records.Length || (input.Linked && kind != "cost")) throw new ErpAccessDeniedException();
         // Serializable isolation keeps every version check valid until commit, so one stale record
         // (409) discards the whole batch and nothing is saved.
-        await using var tx = (SqlTransaction)await aoqt.BeginTransactionAsync(IsolationLevel.Serializable, ct);
+        await using var tx = (SqlTransaction)await connection.BeginTransactionAsync(IsolationLevel.Serializable, ct);
         var updated = 0; var skipped = 0;
         foreach (var record in input.Records)
         {
@@ -24,9 +24,9 @@ internal sealed partial class ProductionRecipeStore
             if (SectoralDefinitionStore.Version(current) != record.Version) throw new CardRuleException("Reçete değişti. Yeniden listeleyin: " + S(current.Header, "No"), 409);
             // These records are counted in skipped and do not fail the batch.
             if (current.Header.GetValueOrDefault("Kullanimda") is not true || current.Header.GetValueOrDefault("Arsivlendi") is true || current.Header.GetValueOrDefault("OrtakRecete") is true) { skipped++; continue; }
-            // Cost recipes always allow advanced lines; other kinds need the aoqu's
+            // Cost recipes always allow advanced lines; other kinds need the context's
             // AdvancedRecipes right.
-            var allowAdvanced = Cost(kind) || aoqu.AdvancedRecipes;
+            var allowAdvanced = Cost(kind) || context.AdvancedRecipes;
             var rewrite = await RepricedWrite(kind, current, tx, allowAdvanced, input.Linked, 0m, ct);
             await SaveTransaction(kind, rewrite, tx, ct); updated++;
         }
@@ -35,28 +35,28 @@ internal sealed partial class ProductionRecipeStore
 
     internal async Task<object> Movements(string kind, int id, CustomerAccess access, CancellationToken ct)
     {
-        await using var tx = (SqlTransaction)await aoqt.BeginTransactionAsync(IsolationLevel.RepeatableRead, ct);
+        await using var tx = (SqlTransaction)await connection.BeginTransactionAsync(IsolationLevel.RepeatableRead, ct);
         await Raw(kind, id, tx, ct);
-        var scope = new SqlFinancialReportScope(aoqt, tx, access, aoqv);
+        var scope = new SqlFinancialReportScope(connection, tx, access, timeout);
         var financeScope = await scope.Where("Uretimler", "u", ct, false);
         // The finance scope fragment reads @codes, @departments and @types, so all three must be
         // bound as JSON even though the query text never names them.
-        var rows = await Rows(tx, "SELECT u.UretimId id,u.No,u.Tarih,u.MalzemeId,u.Miktar,u.Brm,u.Durumu,u.MaliyetHesaplandıKapandi,u.PartiNo,u.IsEmriId,u.ToplamTutar,u.BrmMaliyet,u.Aciklama,u.AmbarId FROM dbo.Uretimler u WHERE u.SirketKodu=@company AND u.ReceteId=@id AND (" + financeScope + ") ORDER BY u.Tarih DESC,u.UretimId DESC", ct, ("@company", aoqu.Company), ("@id", id), ("@codes", JsonSerializer.Serialize(access.Codes)), ("@departments", JsonSerializer.Serialize(access.Departments)), ("@types", JsonSerializer.Serialize(access.HiddenTypes)));
+        var rows = await Rows(tx, "SELECT u.UretimId id,u.No,u.Tarih,u.MalzemeId,u.Miktar,u.Brm,u.Durumu,u.MaliyetHesaplandıKapandi,u.PartiNo,u.IsEmriId,u.ToplamTutar,u.BrmMaliyet,u.Aciklama,u.AmbarId FROM dbo.Uretimler u WHERE u.SirketKodu=@company AND u.ReceteId=@id AND (" + financeScope + ") ORDER BY u.Tarih DESC,u.UretimId DESC", ct, ("@company", context.Company), ("@id", id), ("@codes", JsonSerializer.Serialize(access.Codes)), ("@departments", JsonSerializer.Serialize(access.Departments)), ("@types", JsonSerializer.Serialize(access.HiddenTypes)));
         var allowed = new List<Dictionary<string,object?>>();
         foreach (var r in rows)
         {
             // Runs whose material is out of scope, or whose material lookup is denied, are left
             // out silently so the rest of the list still loads.
-            try { var m = await Material(I(r,"MalzemeId"), tx, ct); if (MaterialRules.InScope(access.Unrestricted,access.Codes,access.Departments,S(m,"YetkiKodu"),S(m,"BolumKodu"))) { r["Kodu"]=S(m,"Kodu");r["Adi"]=S(m,"Adi");if(!aoqu.CanPrices)HidePrices(r);allowed.Add(r);} } catch(ErpAccessDeniedException){}
+            try { var m = await Material(I(r,"MalzemeId"), tx, ct); if (MaterialRules.InScope(access.Unrestricted,access.Codes,access.Departments,S(m,"YetkiKodu"),S(m,"BolumKodu"))) { r["Kodu"]=S(m,"Kodu");r["Adi"]=S(m,"Adi");if(!context.CanPrices)HidePrices(r);allowed.Add(r);} } catch(ErpAccessDeniedException){}
         }
-        await tx.CommitAsync(ct); return new { rows = allowed, canPrices = aoqu.CanPrices };
+        await tx.CommitAsync(ct); return new { rows = allowed, canPrices = context.CanPrices };
     }
 
     internal async Task<ReportDataSnapshot> Print(string kind, ReportPrintFilter input, ReportDataCatalog catalog, CancellationToken ct)
     {
         if (input.Type == 2) return await PrintList(kind, ct);
         if (input.DocumentId <= 0) throw new CardRuleException("Yazdırılacak reçeteyi seçin.");
-        await using var tx = (SqlTransaction)await aoqt.BeginTransactionAsync(IsolationLevel.RepeatableRead, ct);
+        await using var tx = (SqlTransaction)await connection.BeginTransactionAsync(IsolationLevel.RepeatableRead, ct);
         var snapshot = await Raw(kind,input.DocumentId,tx,ct);
         var header = snapshot.Header;
         var common=header.GetValueOrDefault("OrtakRecete") is true;
@@ -70,7 +70,7 @@ internal sealed partial class ProductionRecipeStore
         var master=new Dictionary<string,object?>{["Tarih"]=header.GetValueOrDefault("Tarih"),["No"]=S(header,"No"),["Ozelkod"]=S(header,"Ozelkod"),["Miktar"]=header.GetValueOrDefault("Miktar"),["Brm"]=S(header,"Brm"),["MalzemeKodu"]=material==null?"":S(material,"Kodu"),["MalzemeAdi"]=material==null?"Ortak Üretim Reçetesi":S(material,"Adi"),["Aciklama"]=S(header,"Aciklama"),["OrtakReceteAciklama"]="",["DovizAciklama"]=currency==null?"TRY":S(currency,"MerkezBankasıKodu")};
         // Price columns are null when prices are hidden or the recipe is common. Otherwise a
         // missing value prints as 0.
-        foreach(var column in new[]{"ToplamTutar","BrmMaliyet","BrmMaliyetDovizli","Brm1Maliyeti","Brm1MaliyetiDovizli","Brm2Maliyeti","Brm2MaliyetiDovizli"}) master[column]=aoqu.CanPrices&&!common?header.GetValueOrDefault(column)??0m:null;
+        foreach(var column in new[]{"ToplamTutar","BrmMaliyet","BrmMaliyetDovizli","Brm1Maliyeti","Brm1MaliyetiDovizli","Brm2Maliyeti","Brm2MaliyetiDovizli"}) master[column]=context.CanPrices&&!common?header.GetValueOrDefault(column)??0m:null;
         if(common)
         {
             master["Miktar"]=null; var text=new List<string>{S(header,"Aciklama"),"Üretilecek Ürünler:"};
@@ -87,9 +87,9 @@ internal sealed partial class ProductionRecipeStore
     }
     private async Task<ReportDataSnapshot> PrintList(string kind, CancellationToken ct)
     {
-        await using var tx=(SqlTransaction)await aoqt.BeginTransactionAsync(IsolationLevel.RepeatableRead,ct);
+        await using var tx=(SqlTransaction)await connection.BeginTransactionAsync(IsolationLevel.RepeatableRead,ct);
         // ReceteTuru 2 selects cost recipes and 1 selects the others.
-        var headers=(await Rows(tx,"SELECT * FROM dbo.UretimReceteleri WHERE SirketKodu=@company AND ReceteTuru=@type AND Aktif=1 AND Kullanimda=1 ORDER BY ReceteId",ct,("@company",aoqu.Company),("@type",Cost(kind)?2:1))).Where(HeaderAllowed).ToArray();
+        var headers=(await Rows(tx,"SELECT * FROM dbo.UretimReceteleri WHERE SirketKodu=@company AND ReceteTuru=@type AND Aktif=1 AND Kullanimda=1 ORDER BY ReceteId",ct,("@company",context.Company),("@type",Cost(kind)?2:1))).Where(HeaderAllowed).ToArray();
         var currencies=await Rows(tx,"SELECT DovizTuru,MerkezBankasıKodu,Aciklama FROM dbo.Dovizturleri",ct);
         var rows=new List<Dictionary<string,object?>>();
         foreach(var header in headers)
@@ -108,7 +108,7 @@ internal sealed partial class ProductionRecipeStore
             // and 0 when there is no material.
             foreach(var level in new[]{2,3}){row["Brm"+level]=material==null?"":S(material,"Brm"+level);row["Bmaliyet"+level]=material==null?0m:header.GetValueOrDefault("BrmMaliyet") is decimal tl&&material.GetValueOrDefault("Brm"+level+"Carpan") is decimal carpan?tl*carpan:(decimal?)null;row["BrmMaliyetDovizli"+level]=material==null?0m:header.GetValueOrDefault("BrmMaliyetDovizli") is decimal usd&&material.GetValueOrDefault("Brm"+level+"Carpan") is decimal dovizCarpan?usd*dovizCarpan:(decimal?)null;}
             if(header.GetValueOrDefault("OrtakRecete") is true)row["Miktar"]=null;
-            if(!aoqu.CanPrices)HidePrices(row);
+            if(!context.CanPrices)HidePrices(row);
             // Fills every list column with null if absent, so each row has the full schema after
             // prices are hidden.
             foreach(var c in ProductionRecipePrintSchema.ListColumns)row.TryAdd(c.Name,null);

@@ -8,7 +8,7 @@ internal sealed partial class ProductionRecipeStore
 {
     internal async Task<object> Open(string kind, int id, CancellationToken ct)
     {
-        var tx = (SqlTransaction)await aoqt.BeginTransactionAsync(IsolationLevel.RepeatableRead, ct);
+        var tx = (SqlTransaction)await connection.BeginTransactionAsync(IsolationLevel.RepeatableRead, ct);
         try
         {
             var snapshot = await Raw(kind, id, tx, ct);
@@ -30,7 +30,7 @@ internal sealed partial class ProductionRecipeStore
                     row["units"] = InvoiceUnits.Read(material);
                 }
                 row["id"] = row.GetValueOrDefault("ID");
-                if (!aoqu.CanPrices)
+                if (!context.CanPrices)
                     HidePrices(row);
             }
             foreach (var row in snapshot.CommonOutputs)
@@ -57,7 +57,7 @@ internal sealed partial class ProductionRecipeStore
                 stage["DokumanVar"] = snapshot.Documents.Any(r => I(r, "UretimReceteAsamaId") == I(stage, "Id"));
             }
             await tx.CommitAsync(ct);
-            if (!aoqu.CanPrices)
+            if (!context.CanPrices)
                 HidePrices(snapshot.Header);
             return new
             {
@@ -77,7 +77,7 @@ internal sealed partial class ProductionRecipeStore
                     stageControls = snapshot.StageControls
                 },
                 version,
-                scope = aoqu.Scope
+                scope = context.Scope
             };
         }
         finally { tx.Dispose(); }
@@ -86,7 +86,7 @@ internal sealed partial class ProductionRecipeStore
     internal async Task<object> PriceSources(string kind, int exclude, string search, CancellationToken ct)
     {
         Cost(kind);
-        if (!aoqu.CanPrices)
+        if (!context.CanPrices)
             throw new ErpAccessDeniedException();
         if (search.Length > 100)
             throw new ArgumentException("Arama en fazla 100 karakter olabilir.");
@@ -94,7 +94,7 @@ internal sealed partial class ProductionRecipeStore
             SELECT * FROM dbo.UretimReceteleri
             WHERE SirketKodu=@company AND ReceteId<>@exclude AND (@search='' OR CHARINDEX(@search,CONCAT(No,' ',Aciklama))>0)
             ORDER BY ReceteId
-            """, ct, ("@company", aoqu.Company), ("@exclude", exclude), ("@search", search));
+            """, ct, ("@company", context.Company), ("@exclude", exclude), ("@search", search));
         var result = new List<object>();
         foreach (var row in rows.Where(HeaderAllowed))
         {
@@ -124,13 +124,13 @@ internal sealed partial class ProductionRecipeStore
 
     internal async Task<object> Lookup(string kind, string search, CancellationToken ct)
     {
-        var types = ProductionRecipeMaterials.SqlTypes(kind, aoqu.Policy?.GetValueOrDefault("TicariMalzemelerdeUretilebilsin") is true);
+        var types = ProductionRecipeMaterials.SqlTypes(kind, context.Policy?.GetValueOrDefault("TicariMalzemelerdeUretilebilsin") is true);
         if (search.Length > 100)
             throw new ArgumentException("Arama en fazla 100 karakter olabilir.");
-        using var command = new SqlCommand("", aoqt){CommandTimeout=aoqv};
-        var scope = MaterialService.Scope(command, aoqu.Access, "m");
+        using var command = new SqlCommand("", connection){CommandTimeout=timeout};
+        var scope = MaterialService.Scope(command, context.Access, "m");
         command.CommandText = $"SELECT TOP(101) m.MalzemeId id,m.Kodu code,m.Adi name,m.Brm1 Brm,m.Kategorikodu Kategori,m.AltKategorikodu AltKategori,m.Marka,m.Brm1,m.Brm2,m.Brm3,m.Brm4,m.Brm2Carpan,m.Brm3Carpan,m.Brm4Carpan FROM dbo.Malzemeler m WHERE m.SirketKodu=@company AND {scope} AND m.Aktif=1 AND m.Turu IN({types}) AND (@search='' OR CHARINDEX(@search,CONCAT(m.Kodu,' ',m.Adi))>0) ORDER BY m.Kodu";
-        command.Parameters.AddWithValue("@company", aoqu.Company);
+        command.Parameters.AddWithValue("@company", context.Company);
         command.Parameters.AddWithValue("@search", search);
         var rows = await MaterialService.Read(command, ct);
         foreach (var row in rows)
@@ -141,43 +141,43 @@ internal sealed partial class ProductionRecipeStore
     internal async Task<object> Options(string kind, CancellationToken ct)
     {
         Cost(kind);
-        var departments = await Rows(null, "SELECT BolumKodu code,Adi name FROM dbo.Bolumler WHERE SirketKodu=@company ORDER BY BolumKodu", ct, ("@company", aoqu.Company));
-        var warehouses = await Rows(null, "SELECT ID id,AmbarKodu code,Adi name FROM dbo.MalzemeAmbarlari WHERE SirketKodu=@company ORDER BY AmbarKodu", ct, ("@company", aoqu.Company));
-        var visibleDepartments = departments.Where(r => aoqu.Access.Unrestricted || aoqu.Access.Departments.Contains(S(r, "code")));
+        var departments = await Rows(null, "SELECT BolumKodu code,Adi name FROM dbo.Bolumler WHERE SirketKodu=@company ORDER BY BolumKodu", ct, ("@company", context.Company));
+        var warehouses = await Rows(null, "SELECT ID id,AmbarKodu code,Adi name FROM dbo.MalzemeAmbarlari WHERE SirketKodu=@company ORDER BY AmbarKodu", ct, ("@company", context.Company));
+        var visibleDepartments = departments.Where(r => context.Access.Unrestricted || context.Access.Departments.Contains(S(r, "code")));
         var currencies = await Rows(null, "SELECT DovizTuru id,MerkezBankasıKodu code FROM dbo.Dovizturleri ORDER BY DovizTuru", ct);
-        var machines = await Rows(null, "SELECT Id id,Kodu code,Adi name FROM dbo.Makineler WHERE SirketKodu=@company OR SirketKodu IS NULL ORDER BY Kodu", ct, ("@company", aoqu.Company));
+        var machines = await Rows(null, "SELECT Id id,Kodu code,Adi name FROM dbo.Makineler WHERE SirketKodu=@company OR SirketKodu IS NULL ORDER BY Kodu", ct, ("@company", context.Company));
         return new { Warehouses = warehouses, Departments = visibleDepartments, Currencies = currencies, Machines = machines };
     }
 
     internal async Task<object> Numbers(string department, CancellationToken ct)
     {
-        if (!aoqu.Access.Unrestricted && department != "" && !aoqu.Access.Departments.Contains(department))
+        if (!context.Access.Unrestricted && department != "" && !context.Access.Departments.Contains(department))
             throw new ErpAccessDeniedException();
-        var options = await ErpNumbering.Read(aoqt, null, new(aoqu.Company, aoqu.UserId, department, 9, 1), ct, false);
+        var options = await ErpNumbering.Read(connection, null, new(context.Company, context.UserId, department, 9, 1), ct, false);
         return new { options };
     }
 
     internal async Task<object> CurrencyRate(int id, CancellationToken ct)
     {
-        if (!aoqu.CanPrices)
+        if (!context.CanPrices)
             throw new ErpAccessDeniedException();
         if (id <= 0)
             throw new ArgumentException("Döviz türünü seçin.");
-        var rate = await ErpCurrencyRateReader.Read(aoqt, null, aoqu.Company, id, DateTime.Today, false, 7, aoqv, ct);
+        var rate = await ErpCurrencyRateReader.Read(connection, null, context.Company, id, DateTime.Today, false, 7, timeout, ct);
         return new { value = rate.Value, date = rate.Date };
     }
 
     internal async Task<object> MaterialInfo(string kind, int id, DateTime date, int sequence, CancellationToken ct, string? mode = null)
     {
-        var advanced = Cost(kind) || mode == "advanced" || mode == null && aoqu.AdvancedRecipes;
+        var advanced = Cost(kind) || mode == "advanced" || mode == null && context.AdvancedRecipes;
         var material = await Material(id, null, ct);
         var units = InvoiceUnits.Read(material);
         var unit = units.SingleOrDefault(u => u.Sequence == sequence) ?? throw new ArgumentException("Malzeme birimini seçin.");
         decimal? purchase = null;
-        if (aoqu.CanPrices)
+        if (context.CanPrices)
         {
-            var policy = aoqu.Policy ?? new Dictionary<string, object?> { ["SirketKodu"] = aoqu.Company, ["AlisFiyatListesiTipi"] = 1 };
-            purchase = await new ErpPricingService(aoqt, aoqu.Company, aoqv).RequestPurchasePrice(
+            var policy = context.Policy ?? new Dictionary<string, object?> { ["SirketKodu"] = context.Company, ["AlisFiyatListesiTipi"] = 1 };
+            purchase = await new ErpPricingService(connection, context.Company, timeout).RequestPurchasePrice(
                 material,
                 policy,
                 advanced ? DateTime.Today : date.Date,
@@ -213,12 +213,12 @@ internal sealed partial class ProductionRecipeStore
             var material = await Material(I(row, "MalzemeId"), tx, ct);
             name = ErpBusinessLog.RecordName(material.GetValueOrDefault("Kodu"), material.GetValueOrDefault("Adi")) ?? name;
         }
-        await ErpBusinessLog.Write(aoqt, tx, aoqv, aoqu.Company, aoqu.UserId, aoqu.Name, 9, 1, id,
+        await ErpBusinessLog.Write(connection, tx, timeout, context.Company, context.UserId, context.Name, 9, 1, id,
             (Cost(kind)?"Maliyet Reçetesi":"Üretim Reçetesi")+" · "+action, action=="Ekle", ct, action=="Sil", null,
             ErpBusinessLog.Card(row.GetValueOrDefault("No"), name, row.GetValueOrDefault("Aciklama")));
     }
 
-    private ErpCardAttachments StageFiles(SqlTransaction? tx) => new(aoqt, tx, aoqv, StageFilesSchema);
+    private ErpCardAttachments StageFiles(SqlTransaction? tx) => new(connection, tx, timeout, StageFilesSchema);
 
     private async Task<RecipeSnapshot> StageOwner(string kind, int recipe, int stage, SqlTransaction? tx, CancellationToken ct)
     {
@@ -245,25 +245,25 @@ internal sealed partial class ProductionRecipeStore
 
     internal async Task<object> StageFileChange(string kind, int recipe, int stage, ProjectFileCommand input, CancellationToken ct)
     {
-        if (input.Scope != aoqu.Scope)
+        if (input.Scope != context.Scope)
             throw new ErpAccessDeniedException();
-        var tx = (SqlTransaction)await aoqt.BeginTransactionAsync(IsolationLevel.Serializable, ct);
+        var tx = (SqlTransaction)await connection.BeginTransactionAsync(IsolationLevel.Serializable, ct);
         try
         {
             var before = await StageOwner(kind, recipe, stage, tx, ct);
             if (SectoralDefinitionStore.Version(before) != input.Version)
                 throw new CardRuleException("Reçete veya aşama dosyaları değişmiş. Yeniden açın.", 409);
             if (before.Header.GetValueOrDefault("Arsivlendi") is true ||
-                before.Header.GetValueOrDefault("Kullanimda") is true && !aoqu.Admin)
+                before.Header.GetValueOrDefault("Kullanimda") is true && !context.Admin)
                 throw new CardRuleException("Arşivlenen veya kullanımda olan reçeteye ait aşama dosyaları değiştirilemez.", 409);
             string? details = input.Action.EndsWith("-delete", StringComparison.Ordinal)
                 ? await StageFiles(tx).Describe(stage, input.FileId, input.Action.StartsWith("image-", StringComparison.Ordinal), ct)
                 : null;
             var id = await StageFiles(tx).Change(stage, input.FileId, input.Action, input.Description, input.Group, input.Name,
                 input.Action == "document-add" ? PropertyTypeCards.DocumentMime(input.Name) : input.Mime, input.Bytes,
-                aoqu.Company, aoqu.UserId, ct);
+                context.Company, context.UserId, ct);
             var stageRow = before.Stages.Single(r => I(r, "Id") == stage);
-            await ErpBusinessLog.Write(aoqt, tx, aoqv, aoqu.Company, aoqu.UserId, aoqu.Name, 9, 1, recipe,
+            await ErpBusinessLog.Write(connection, tx, timeout, context.Company, context.UserId, context.Name, 9, 1, recipe,
                 "Üretim Reçete Aşaması · " + input.Action, false, ct,
                 input.Action.EndsWith("-delete", StringComparison.Ordinal), null,
                 ErpBusinessLog.Card(before.Header.GetValueOrDefault("No"), stageRow.GetValueOrDefault("Adi"), details));
@@ -280,7 +280,7 @@ internal sealed partial class ProductionRecipeStore
         if (currencyRate > 0)
             overrides["DovizKuru"] = System.Text.Json.JsonSerializer.SerializeToElement(currencyRate, ErpDecimalJson.Api);
         var id = I(snapshot.Header, "ReceteId");
-        return new RecipeWrite(aoqu.Scope, id, SectoralDefinitionStore.Version(snapshot), overrides,
+        return new RecipeWrite(context.Scope, id, SectoralDefinitionStore.Version(snapshot), overrides,
             await prices(snapshot.Lines, false, snapshot, tx, advanced, linked, ct), advanced ? await prices(snapshot.Packaging, true, snapshot, tx, advanced, linked, ct) : null,
             null, null, null, "manual", 0, null, advanced ? "advanced" : "standard", null, null, null, true);
     }

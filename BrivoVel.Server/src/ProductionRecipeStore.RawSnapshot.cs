@@ -15,7 +15,7 @@ internal sealed partial class ProductionRecipeStore
         // until it ends. A missing row and another company's row throw the same exception.
         var header = (await Rows(tx, $"SELECT * FROM dbo.UretimReceteleri {(tx is null ? "" : "WITH(UPDLOCK,HOLDLOCK)")}" +
             " WHERE ReceteId=@id AND SirketKodu=@company", ct, ("@id", id),
-            ("@company", aoqu.Company))).SingleOrDefault()
+            ("@company", context.Company))).SingleOrDefault()
             ?? throw new ErpAccessDeniedException();
 
         // Equality operators group left to right, so this compares whether ReceteTuru is 2 with

@@ -13,7 +13,7 @@ internal sealed partial class ProductionRecipeStore
             // with no price.
             if(linked && !packaging && I(row,"FiyatRecetesiId")>0)
             {
-                var rp=await Rows(tx,"SELECT * FROM dbo.UretimReceteleri WITH(HOLDLOCK) WHERE ReceteId=@id AND SirketKodu=@company",ct,("@id",I(row,"FiyatRecetesiId")),("@company",aoqu.Company));
+                var rp=await Rows(tx,"SELECT * FROM dbo.UretimReceteleri WITH(HOLDLOCK) WHERE ReceteId=@id AND SirketKodu=@company",ct,("@id",I(row,"FiyatRecetesiId")),("@company",context.Company));
                 // No matching price recipe is reported as access denied.
                 var price=rp.SingleOrDefault()??throw new ErpAccessDeniedException();
                 if(!HeaderAllowed(price)) throw new ErpAccessDeniedException();
@@ -26,8 +26,8 @@ internal sealed partial class ProductionRecipeStore
                 // A zero multiplier becomes 1 only on the first unit (BrmSira 0 or 1). On a later
                 // unit it stays 0, so BrmCarpani 0 with BrmSira 2 is priced with 0.
                 var conv=N(row,"BrmCarpani");if(conv==0&&I(row,"BrmSira")<=1)conv=1;
-                var p=new ErpPricingService(aoqt,aoqu.Company,aoqv,tx);
-                var policy=aoqu.Policy??new(){["SirketKodu"]=aoqu.Company,["AlisFiyatListesiTipi"]=1};
+                var p=new ErpPricingService(connection,context.Company,timeout,tx);
+                var policy=context.Policy??new(){["SirketKodu"]=context.Company,["AlisFiyatListesiTipi"]=1};
                 var d=advanced? DateTime.Today : Convert.ToDateTime(snapshot.Header["Tarih"]).Date;
                 var price=await p.RequestPurchasePrice(m,policy,d,conv,ct,advanced?9:3);
                 e["BrmFiyati"]=JsonSerializer.SerializeToElement(price,ErpDecimalJson.Api);
@@ -41,5 +41,5 @@ internal sealed partial class ProductionRecipeStore
     /// absent price becomes 0. Expenses carry no quantity or ratio, packaging takes KgOran, and
     /// only lines get FireMiktari.
     /// </summary>
-    async Task<Dictionary<string,object>[]> ToPrint(Dictionary<string,object>[] source,string section,bool common,Microsoft.Data.SqlClient.SqlTransaction tx,CancellationToken ct){var r=new List<Dictionary<string,object>>();foreach(var row in source){var m=await Material(I(row,"MalzemeId"),tx,ct);var item=new Dictionary<string,object>{["MalzemeKodu"]=S(m,"Kodu"),["MalzemeAciklamasi"]=S(m,"Adi"),["DovizTuru"]=S(row,"DovizTuru")};foreach(var (old,key) in new[]{("BrmFiyati","BrmFiyat"),("ToplamTutar","Tutar"),("DovizliFiyat","DovizliFiyat"),("DovizliTutar","DovizliTutar")})item[key]=(aoqu.CanPrices&&!common?row.GetValueOrDefault(old)??(object)0m:null)!;if(section!="expenses"){item["KullanilanMiktar"]=row.GetValueOrDefault("Miktar");item["Oran"]=row.GetValueOrDefault(section=="packaging"?"KgOran":"Oran");}if(section=="lines")item["FireMiktari"]=row.GetValueOrDefault("FireMiktar");r.Add(item);}return r.ToArray();}
+    async Task<Dictionary<string,object>[]> ToPrint(Dictionary<string,object>[] source,string section,bool common,Microsoft.Data.SqlClient.SqlTransaction tx,CancellationToken ct){var r=new List<Dictionary<string,object>>();foreach(var row in source){var m=await Material(I(row,"MalzemeId"),tx,ct);var item=new Dictionary<string,object>{["MalzemeKodu"]=S(m,"Kodu"),["MalzemeAciklamasi"]=S(m,"Adi"),["DovizTuru"]=S(row,"DovizTuru")};foreach(var (old,key) in new[]{("BrmFiyati","BrmFiyat"),("ToplamTutar","Tutar"),("DovizliFiyat","DovizliFiyat"),("DovizliTutar","DovizliTutar")})item[key]=(context.CanPrices&&!common?row.GetValueOrDefault(old)??(object)0m:null)!;if(section!="expenses"){item["KullanilanMiktar"]=row.GetValueOrDefault("Miktar");item["Oran"]=row.GetValueOrDefault(section=="packaging"?"KgOran":"Oran");}if(section=="lines")item["FireMiktari"]=row.GetValueOrDefault("FireMiktar");r.Add(item);}return r.ToArray();}
 }

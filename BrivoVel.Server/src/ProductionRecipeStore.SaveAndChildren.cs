@@ -30,7 +30,7 @@ internal sealed partial class ProductionRecipeStore
     {
         // The lock is taken only inside a transaction. The warehouse must belong to the current
         // company.
-        var rows = await Rows(tx, $"SELECT ID FROM dbo.MalzemeAmbarlari {(tx==null?"":"WITH(HOLDLOCK)")} WHERE ID=@id AND SirketKodu=@company", ct, ("@id",id), ("@company",aoqu.Company));
+        var rows = await Rows(tx, $"SELECT ID FROM dbo.MalzemeAmbarlari {(tx==null?"":"WITH(HOLDLOCK)")} WHERE ID=@id AND SirketKodu=@company", ct, ("@id",id), ("@company",context.Company));
         if (rows.Count == 0) throw new CardRuleException("Ambar seçilmemiş veya geçersiz.", 400);
     }
 
@@ -42,7 +42,7 @@ internal sealed partial class ProductionRecipeStore
         foreach (PlannedRow line in plan.Lines.Where(r => I(r.Values,"MalzemeId") > 0))
         {
             Dictionary<string, object> material = await Material(I(line.Values,"MalzemeId"), null, ct);
-            foreach (var component in await Rows(null, "SELECT b.Kodu,b.Adi,b.Brm,c.Miktari FROM dbo.MalzemeBilesenBaglantiMiktar c INNER JOIN dbo.MalzemeBilesenleri b ON b.Id=c.BilesenId WHERE c.MalzemeId=@id AND (b.SirketKodu=@company OR b.SirketKodu IS NULL) ORDER BY c.Id", ct, ("@id",I(line.Values,"MalzemeId")), ("@company",aoqu.Company)))
+            foreach (var component in await Rows(null, "SELECT b.Kodu,b.Adi,b.Brm,c.Miktari FROM dbo.MalzemeBilesenBaglantiMiktar c INNER JOIN dbo.MalzemeBilesenleri b ON b.Id=c.BilesenId WHERE c.MalzemeId=@id AND (b.SirketKodu=@company OR b.SirketKodu IS NULL) ORDER BY c.Id", ct, ("@id",I(line.Values,"MalzemeId")), ("@company",context.Company)))
             {
                 // For "%" components the amount is a percentage of the line's base quantity, e.g.
                 // 50 × 4 / 100 = 2.
@@ -54,7 +54,7 @@ internal sealed partial class ProductionRecipeStore
     }
     internal async Task<object> Save(string kind, RecipeWrite input, CancellationToken ct, Func<RecipeCopySource, SqlTransaction, CancellationToken, Task<RecipeSnapshot>>? authorizeCopy = null)
     {
-        using SqlTransaction tx = (SqlTransaction)await aoqt.BeginTransactionAsync(System.Data.IsolationLevel.Serializable, ct);
+        using SqlTransaction tx = (SqlTransaction)await connection.BeginTransactionAsync(System.Data.IsolationLevel.Serializable, ct);
         // Commit runs only if every step succeeds. Otherwise disposing the transaction rolls it
         // back.
         object result = await SaveTransaction(kind, input, tx, ct, authorizeCopy);
@@ -63,8 +63,8 @@ internal sealed partial class ProductionRecipeStore
     }
     private async Task<int> Write(SqlTransaction tx, string table, string key, int id, Dictionary<string, object> values, CancellationToken ct)
     {
-        SqlRecordSchema.Validate(await SqlRecordSchema.Read(aoqt, tx, table, aoqv, ct), values, id == 0);
-        return await SqlRecordWriter.Write(aoqt, tx, table, key, id, values, aoqv, ct);
+        SqlRecordSchema.Validate(await SqlRecordSchema.Read(connection, tx, table, timeout, ct), values, id == 0);
+        return await SqlRecordWriter.Write(connection, tx, table, key, id, values, timeout, ct);
     }
     private async Task<int[]> Children(SqlTransaction tx, string table, string key, int parent, PlannedRow[] plan, Dictionary<string, object>[] previous, Dictionary<string, object> header, bool skipZero, CancellationToken ct)
     {
@@ -92,11 +92,11 @@ internal sealed partial class ProductionRecipeStore
         {
             // The key is removed so the row id comes only from the plan. Company and department
             // always follow the header.
-            Dictionary<string,object> values=new(item.Values);values.Remove(key);values["ReceteId"]=parent;values["SirketKodu"]=aoqu.Company;values["BolumKodu"]=S(header,"BolumKodu");
+            Dictionary<string,object> values=new(item.Values);values.Remove(key);values["ReceteId"]=parent;values["SirketKodu"]=context.Company;values["BolumKodu"]=S(header,"BolumKodu");
             // Lines without their own warehouse inherit the header's warehouse. Stages have none.
             if(table!="UretimReceteAsamalari"&&I(values,"AmbarId")==0)values["AmbarId"]=I(header,"AmbarId");
             // A machine must belong to the company or be shared, otherwise access is refused.
-            if(table=="UretimReceteAsamalari"&&I(values,"MakineId")>0&&(await Rows(tx,"SELECT Id FROM dbo.Makineler WITH(HOLDLOCK) WHERE Id=@id AND (SirketKodu=@company OR SirketKodu IS NULL)",ct,("@id",I(values,"MakineId")),("@company",aoqu.Company))).Count==0)throw new ErpAccessDeniedException();
+            if(table=="UretimReceteAsamalari"&&I(values,"MakineId")>0&&(await Rows(tx,"SELECT Id FROM dbo.Makineler WITH(HOLDLOCK) WHERE Id=@id AND (SirketKodu=@company OR SirketKodu IS NULL)",ct,("@id",I(values,"MakineId")),("@company",context.Company))).Count==0)throw new ErpAccessDeniedException();
             // Stage quantity always follows the header's base quantity.
             if(table=="UretimReceteAsamalari")values["AsamaMiktari"]=N(header,"AnaMiktari");
             int result=await Write(tx,table,key,item.Id,values,ct);
@@ -118,7 +118,7 @@ internal sealed partial class ProductionRecipeStore
         {
             PlannedRow row = kept[index];
             // SiraNo is renumbered from 1 in the kept order.
-            Dictionary<string,object> values=new(row.Values);values.Remove("Id");values["AsamaId"]=stage;values["SirketKodu"]=aoqu.Company;values["SiraNo"]=index+1;
+            Dictionary<string,object> values=new(row.Values);values.Remove("Id");values["AsamaId"]=stage;values["SirketKodu"]=context.Company;values["SiraNo"]=index+1;
             await Write(tx,"UretimReceteAsamaOtoKontrolDetaylari","Id",row.Id,values,ct);
         }
     }

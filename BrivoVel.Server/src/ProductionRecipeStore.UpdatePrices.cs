@@ -9,7 +9,7 @@ internal sealed partial class ProductionRecipeStore
     public async Task<object> UpdatePrices(string kind, RecipeRefresh request, CancellationToken ct)
     {
         var input = request.Recipe;
-        if (input.Scope != aoqu.Scope || !aoqu.CanPrices) throw new ErpAccessDeniedException();
+        if (input.Scope != context.Scope || !context.CanPrices) throw new ErpAccessDeniedException();
         var current = input.Id > 0 ? await Raw(kind, input.Id, default(SqlTransaction), ct) : null;
         // Shared recipes are refused whether marked by the request mode or by the stored header.
         if (input.Mode == "common" || current?.Header.GetValueOrDefault("OrtakRecete") is true)
@@ -19,14 +19,14 @@ internal sealed partial class ProductionRecipeStore
         {
             // RepeatableRead keeps the stock rows read for FIFO costing stable until commit;
             // recipe preparation and warehouse lookups share this transaction.
-            using var transaction = (SqlTransaction)await aoqt.BeginTransactionAsync(System.Data.IsolationLevel.RepeatableRead, ct);
+            using var transaction = (SqlTransaction)await connection.BeginTransactionAsync(System.Data.IsolationLevel.RepeatableRead, ct);
             var plan = await Prepare(kind, input, current, transaction, false, ct);
             var warehouseId = I(plan.Header, "AmbarId");
             var warehouseCode = "";
             if (warehouseId > 0)
             {
                 await Warehouse(warehouseId, transaction, ct);
-                var warehouse = await Rows(transaction, "SELECT AmbarKodu FROM dbo.MalzemeAmbarlari WHERE ID=@id AND SirketKodu=@company", ct, ("@id", warehouseId), ("@company", aoqu.Company));
+                var warehouse = await Rows(transaction, "SELECT AmbarKodu FROM dbo.MalzemeAmbarlari WHERE ID=@id AND SirketKodu=@company", ct, ("@id", warehouseId), ("@company", context.Company));
                 warehouseCode = S(warehouse.Single(), "AmbarKodu");
             }
             var recommendations = new List<object>();
@@ -34,7 +34,7 @@ internal sealed partial class ProductionRecipeStore
             {
                 var row = plan.Lines[i].Values;
                 if (I(row, "MalzemeId") <= 0) continue;
-                var cost = await ErpStockCost.Fifo(aoqt, transaction, aoqu.Company, I(row, "MalzemeId"), DateTime.Today, warehouseCode, aoqv, ct);
+                var cost = await ErpStockCost.Fifo(connection, transaction, context.Company, I(row, "MalzemeId"), DateTime.Today, warehouseCode, timeout, ct);
                 // FIFO cost is scaled by the line's unit factor, e.g. 2.50 × BrmCarpani 12 =
                 // 30.00. The index is the position in plan.Lines, counting skipped rows.
                 recommendations.Add(new { field = "lines", index = i, value = cost * N(row, "BrmCarpani") });
@@ -59,7 +59,7 @@ internal sealed partial class ProductionRecipeStore
                 if (request.Linked)
                 {
                     if (I(row, "FiyatRecetesiId") <= 0) continue;
-                    var priceRows = await Rows(null, "SELECT * FROM dbo.UretimReceteleri WHERE ReceteId=@id AND SirketKodu=@company", ct, ("@id", I(row, "FiyatRecetesiId")), ("@company", aoqu.Company));
+                    var priceRows = await Rows(null, "SELECT * FROM dbo.UretimReceteleri WHERE ReceteId=@id AND SirketKodu=@company", ct, ("@id", I(row, "FiyatRecetesiId")), ("@company", context.Company));
                     // A missing price recipe is reported as access denied, the same as a forbidden
                     // one.
                     var priceHeader = priceRows.SingleOrDefault() ?? throw new ErpAccessDeniedException();
@@ -71,9 +71,9 @@ internal sealed partial class ProductionRecipeStore
                 else
                 {
                     var material = await Material(I(row, "MalzemeId"), null, ct);
-                    var policy = aoqu.Policy ?? new() { ["SirketKodu"] = aoqu.Company, ["AlisFiyatListesiTipi"] = 1 };
+                    var policy = context.Policy ?? new() { ["SirketKodu"] = context.Company, ["AlisFiyatListesiTipi"] = 1 };
 // Advanced recipes price at today's date instead of the recipe date.
-brand = await new ErpPricingService(aoqt, aoqu.Company, aoqv, null).RequestPurchasePrice(material, policy, recipe.Advanced ? DateTime.Today : date.Date, N(row, "BrmCarpani"), ct, recipe.Advanced ? 9 : 3);
+brand = await new ErpPricingService(connection, context.Company, timeout, null).RequestPurchasePrice(material, policy, recipe.Advanced ? DateTime.Today : date.Date, N(row, "BrmCarpani"), ct, recipe.Advanced ? 9 : 3);
                 }
                 rows.Add(new { field, index, value = brand });
             }

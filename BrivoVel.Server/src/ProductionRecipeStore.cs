@@ -6,11 +6,11 @@ namespace BrivoVel.Server;
 
 internal sealed partial class ProductionRecipeStore
 {
-    private SqlConnection aoqt;
+    private SqlConnection connection;
 
-    private ProductionRecipeContext aoqu;
+    private ProductionRecipeContext context;
 
-    private int aoqv;
+    private int timeout;
 
     internal async Task<object> Barcode(string value, string section, bool primary, CancellationToken ct,
         string? mode = null)
@@ -24,18 +24,18 @@ internal sealed partial class ProductionRecipeStore
 
         // RepeatableRead keeps the material rows read below from changing until commit, so every
         // check in the loop sees the same card data.
-        var started = await aoqt.BeginTransactionAsync(IsolationLevel.RepeatableRead, ct);
+        var started = await connection.BeginTransactionAsync(IsolationLevel.RepeatableRead, ct);
         var tx = (SqlTransaction)started;
         try
         {
-            var candidates = await SqlMaterialBarcodeStore.Candidates(aoqt, tx, aoqu.Company, aoqu.Access, value, aoqv, ct);
+            var candidates = await SqlMaterialBarcodeStore.Candidates(connection, tx, context.Company, context.Access, value, timeout, ct);
             // With no barcode hit, the value is tried as an exact material code. Inactive cards
             // and kind 5 are skipped, and a null Aktif counts as active.
             if (candidates.Count == 0)
             {
                 var rows = await Rows(tx,
                     "SELECT MalzemeId FROM dbo.Malzemeler WHERE SirketKodu=@company AND Kodu=@value",
-                    ct, ("@company", aoqu.Company), ("@value", value.Trim()));
+                    ct, ("@company", context.Company), ("@value", value.Trim()));
                 foreach (var card in rows)
                 {
                     try { var material = await Material(I(card, "MalzemeId"), tx, ct); if (material.GetValueOrDefault("Aktif") is not false && I(material, "Turu") != 5) candidates.Add(new() { ["materialId"] = I(card, "MalzemeId"), ["sequence"] = 1 }); }
@@ -58,8 +58,8 @@ internal sealed partial class ProductionRecipeStore
                 // Maps the caller's section to a recipe section: commonOutputs becomes products,
                 // and lines becomes common-lines when primary, advanced-lines in advanced mode or
                 // for advanced-recipe companies, otherwise standard-lines.
-                var receteSection = section is "commonOutputs" ? "products" : section is "lines" ? primary ? "common-lines" : mode == "advanced" || aoqu.AdvancedRecipes ? "advanced-lines" : "standard-lines" : section;
-                if (!ProductionRecipeMaterials.Allowed(I(material, "Turu"), receteSection, aoqu.Policy?.GetValueOrDefault("TicariMalzemelerdeUretilebilsin") is true))
+                var receteSection = section is "commonOutputs" ? "products" : section is "lines" ? primary ? "common-lines" : mode == "advanced" || context.AdvancedRecipes ? "advanced-lines" : "standard-lines" : section;
+                if (!ProductionRecipeMaterials.Allowed(I(material, "Turu"), receteSection, context.Policy?.GetValueOrDefault("TicariMalzemelerdeUretilebilsin") is true))
                 {
                     continue;
                 }
@@ -99,7 +99,7 @@ internal sealed partial class ProductionRecipeStore
 
     private async Task<BulkState> BulkRaw(string kind, SqlTransaction? tx, CancellationToken ct)
     {
-        if (!aoqu.Admin || !aoqu.CanPrices)
+        if (!context.Admin || !context.CanPrices)
         {
             throw new ErpAccessDeniedException();
         }
@@ -113,7 +113,7 @@ internal sealed partial class ProductionRecipeStore
                 "Aktif=1 AND " +
                 "Arsivlendi=0 ORDER BY " +
                 "ReceteId", ct,
-                ("@company", aoqu.Company),
+                ("@company", context.Company),
                 ("@type", cost ? 2 : 1)))
             .Where(HeaderAllowed)
             .ToArray();
@@ -148,7 +148,7 @@ internal sealed partial class ProductionRecipeStore
         var prices = (await Rows(tx,
                 "SELECT * FROM dbo.Fiyatlar " + (tx is null ? "" : "WITH(UPDLOCK,HOLDLOCK)") + " WHERE " +
                 "SirketKodu=@company AND Turu=1 ORDER BY ID", ct,
-                ("@company", aoqu.Company)))
+                ("@company", context.Company)))
             .Where(r => ids.Contains(I(r, "MalzemeId")))
             .ToArray();
 
@@ -157,7 +157,7 @@ internal sealed partial class ProductionRecipeStore
         var rates = (await Rows(tx,
                 "SELECT * FROM dbo.DovizKurlari " + (tx is null ? "" : "WITH(UPDLOCK,HOLDLOCK)") +
                 " WHERE SirketKodu=@company AND Tarih=@today AND MerkezBankasiKodu IN('USD','EUR') ORDER BY ID", ct,
-                ("@company", aoqu.Company), ("@today", DateTime.Today)))
+                ("@company", context.Company), ("@today", DateTime.Today)))
             .ToArray();
         return new(recipes, prices, [.. materials], rates, [.. lines], [.. packaging]);
     }
@@ -189,7 +189,7 @@ internal sealed partial class ProductionRecipeStore
 
         return new
         {
-            scope = aoqu.Scope,
+            scope = context.Scope,
             version = SectoralDefinitionStore.Version(raw),
             fields = BulkPriceFields,
             prices = compactRows,

@@ -6,7 +6,7 @@ using BrivoVel.Application;
 
 internal sealed partial class ProductionRecipeStore {
     internal async Task<object> SaveTransaction(string kind, RecipeWrite input, SqlTransaction tx, CancellationToken ct, Func<RecipeCopySource, SqlTransaction, CancellationToken, Task<RecipeSnapshot>>? authorizeCopy = null) {
-        if (input.Scope != aoqu.Scope || !aoqu.CanPrices || input.Id < 0) throw new ErpAccessDeniedException();
+        if (input.Scope != context.Scope || !context.CanPrices || input.Id < 0) throw new ErpAccessDeniedException();
         RecipeSnapshot? copied = null;
         var copy = input.CopyFrom;
         if (copy is not null) {
@@ -21,7 +21,7 @@ internal sealed partial class ProductionRecipeStore {
             // Rejects with 409 when the stored recipe changed after the client loaded it.
             if (SectoralDefinitionStore.Version(old) != input.Version) throw new CardRuleException("Reçete başka bir işlemde değişmiş. Yeniden açın.", 409);
             if (old.Header.GetValueOrDefault("Arsivlendi") is true) throw new CardRuleException("Arşivlenen reçeteler değiştirilemez.", 409);
-            if (old.Header.GetValueOrDefault("Kullanimda") is true && !aoqu.Admin) throw new CardRuleException("Kullanımda olan reçeteler değiştirilemez.", 409);
+            if (old.Header.GetValueOrDefault("Kullanimda") is true && !context.Admin) throw new CardRuleException("Kullanımda olan reçeteler değiştirilemez.", 409);
         }
         // A recipe that is already common always goes through SaveCommon, even if the request asks
         // for another mode.
@@ -34,20 +34,20 @@ internal sealed partial class ProductionRecipeStore {
         // UPDLOCK with HOLDLOCK keeps the range locked until the transaction ends, so a parallel
         // save cannot insert the same number between this check and the write. Excluding the
         // recipe's own id lets an edit keep its number.
-        if ((await Rows(tx, "SELECT TOP(1) ReceteId FROM dbo.UretimReceteleri WITH(UPDLOCK,HOLDLOCK) WHERE No=@no AND SirketKodu=@company AND ReceteId<>@id", ct, ("@no", number), ("@company", aoqu.Company), ("@id", input.Id))).Count > 0) throw new CardRuleException("Bu numaralı reçete zaten kayıtlı. Numarasını değiştirin.", 409);
+        if ((await Rows(tx, "SELECT TOP(1) ReceteId FROM dbo.UretimReceteleri WITH(UPDLOCK,HOLDLOCK) WHERE No=@no AND SirketKodu=@company AND ReceteId<>@id", ct, ("@no", number), ("@company", context.Company), ("@id", input.Id))).Count > 0) throw new CardRuleException("Bu numaralı reçete zaten kayıtlı. Numarasını değiştirin.", 409);
         if (plan.Advanced && input.PricesUpdated) h["GuncellemeTarihi"] = DateTime.Now;
         if (input.CopyFrom?.ChangeRequest is true) h["EskiReceteId"] = input.CopyFrom.Id;
         if (old is null) {
-            h["SirketKodu"] = aoqu.Company; h["ReceteTuru"] = Cost(kind) ? 2 : 1; h["OrtakRecete"] = false;
+            h["SirketKodu"] = context.Company; h["ReceteTuru"] = Cost(kind) ? 2 : 1; h["OrtakRecete"] = false;
             h["Kullanimda"] = false; h["Arsivlendi"] = false;
-            h["Ekleyen"] = aoqu.Login + " · Web App"; h["EkleyenAdiSoyadi"] = aoqu.Name + " · Web App";
+            h["Ekleyen"] = context.Login + " · Web App"; h["EkleyenAdiSoyadi"] = context.Name + " · Web App";
             h["EklemeTarihi"] = DateTime.Now;
         } else {
-            h["Degistiren"] = aoqu.Login + " · Web App"; h["DegistirenAdiSoyadi"] = aoqu.Name + " · Web App";
+            h["Degistiren"] = context.Login + " · Web App"; h["DegistirenAdiSoyadi"] = context.Name + " · Web App";
             h["DegistirmeTarihi"] = DateTime.Now;
         }
         // A number is consumed only for a new recipe, after the uniqueness check.
-        if (input.Id == 0) await ErpNumbering.Consume(aoqt, tx, new ErpNumberScope(aoqu.Company, aoqu.UserId, S(h, "BolumKodu"), 9, 1), input.NumberMode, input.NumberTemplateId, number, ct);
+        if (input.Id == 0) await ErpNumbering.Consume(connection, tx, new ErpNumberScope(context.Company, context.UserId, S(h, "BolumKodu"), 9, 1), input.NumberMode, input.NumberTemplateId, number, ct);
         var id = await Write(tx, "UretimReceteleri", "ReceteId", input.Id, h, ct);
         await Children(tx, "UretimReceteDetaylari", "ID", id, plan.Lines, old?.Lines ?? [], h, !plan.Advanced, ct);
         if (plan.Advanced) {
