@@ -9,7 +9,7 @@ internal sealed partial class ProductionDocumentStore {
             input.NumberMode is not ("manual" or "standard" or "dynamic") || input.PriceMode is not ("current" or "company" or "fifo" or "sale" or "last-purchase" or "last-sale" or "purchase")) throw new ArgumentException("Üretim girdilerini kontrol edin.");
         // Serializable, together with the HOLDLOCK reads below, keeps every row read here fixed
         // until commit or rollback, so the checks still hold when the writes run.
-        using var tx = (SqlTransaction)await aolo.BeginTransactionAsync(System.Data.IsolationLevel.Serializable, ct);
+        using var tx = (SqlTransaction)await connection.BeginTransactionAsync(System.Data.IsolationLevel.Serializable, ct);
         try {
             var panelCheck = input.PanelCompletion == null ? null : await PanelCompletionCheck(input, tx, ct);
             var old = input.Id > 0 ? await Read(input.Id, tx, ct) : null;
@@ -33,7 +33,7 @@ internal sealed partial class ProductionDocumentStore {
             var department = S(header, "BolumKodu");
             // The department must be accessible to the user and exist exactly once in the company.
             if (string.IsNullOrWhiteSpace(department) || !Department(department)) throw new ErpAccessDeniedException();
-            var deps = await Rows(tx, "SELECT ID FROM dbo.Bolumler WITH(HOLDLOCK) WHERE SirketKodu=@c AND BolumKodu=@d", ct, ("@c", aolp.Company), ("@d", department));
+            var deps = await Rows(tx, "SELECT ID FROM dbo.Bolumler WITH(HOLDLOCK) WHERE SirketKodu=@c AND BolumKodu=@d", ct, ("@c", context.Company), ("@d", department));
             if (deps.Count != 1) throw new ArgumentException("Şb / Bölüm seçin.");
             var m = await Material(I(header, "MalzemeId"), tx, ct, false);
             var recipe = await Reference("UretimReceteleri", "ReceteId", I(header, "ReceteId"), tx, ct);
@@ -89,9 +89,9 @@ internal sealed partial class ProductionDocumentStore {
                     (material.GetValueOrDefault("Aktif") is not true || I(material, "Turu") is < 0 or > 2 and not 9)) throw new ArgumentException("Üretim malzemesinin türü veya kullanım durumu uygun değil.");
                 if (r.ComponentSelection) {
                     var allowed = !input.Component || I(material, "Turu") is < 0 or > 2 || I(material, "MalzemeId") == I(m, "MalzemeId");
-                    if (!allowed && ((await Rows(tx, "SELECT TOP(1) x.Id FROM dbo.MalzemeBilesenBaglantiMiktar x JOIN dbo.MalzemeBilesenleri b ON b.Id=x.BilesenId WHERE x.MalzemeId=@m AND b.SirketKodu=@c", ct, ("@m", I(material, "MalzemeId")), ("@c", aolp.Company))).Count == 0)) throw new ErpAccessDeniedException();
+                    if (!allowed && ((await Rows(tx, "SELECT TOP(1) x.Id FROM dbo.MalzemeBilesenBaglantiMiktar x JOIN dbo.MalzemeBilesenleri b ON b.Id=x.BilesenId WHERE x.MalzemeId=@m AND b.SirketKodu=@c", ct, ("@m", I(material, "MalzemeId")), ("@c", context.Company))).Count == 0)) throw new ErpAccessDeniedException();
                 }
-                if (recipeRows.Any(a => S(a, "SirketKodu") != "" && S(a, "SirketKodu") != aolp.Company)) throw new ErpAccessDeniedException();
+                if (recipeRows.Any(a => S(a, "SirketKodu") != "" && S(a, "SirketKodu") != context.Company)) throw new ErpAccessDeniedException();
                 var recipeRow = I(values, "ReceteDetayId") <= 0 ? null : recipeRows.SingleOrDefault(a => I(a, "ID") == I(values, "ReceteDetayId")) ?? throw new ErpAccessDeniedException();
                 var unit = InvoiceUnits.Resolve(material, new(0, I(values, "MalzemeId"), S(values, "Brm"), N(values, "Miktar"), 0, 0, Array.Empty<decimal>(), "", I(values, "BrmSira") == 0 ? 1 : I(values, "BrmSira"), N(values, "BrmCarpani") > 0 ? N(values, "BrmCarpani") : (decimal?)null));
                 if (r.Scale) {
@@ -107,7 +107,7 @@ internal sealed partial class ProductionDocumentStore {
                 values["AmbarId"] = I(branch, "ID");
                 values["Brm"] = unit.Name; values["BrmSira"] = unit.Sequence; values["BrmCarpani"] = unit.Factor; values["AnaMiktari"] = N(values, "Miktar") * unit.Factor;
                 // Users without price rights may not send a price.
-                if (!aolp.CanPrices && r.Values.ContainsKey("FifoBrmMaliyet")) throw new ErpAccessDeniedException();
+                if (!context.CanPrices && r.Values.ContainsKey("FifoBrmMaliyet")) throw new ErpAccessDeniedException();
                 // A null PriceRows applies PriceMode to every line. Otherwise only the listed line
                 // positions (input order, counted from 0) use it, and the rest fall back to
                 // "current".
@@ -115,10 +115,10 @@ internal sealed partial class ProductionDocumentStore {
                 decimal price;
                 // In "current" mode a line keeps the price that was sent (only with price rights)
                 // or the one already stored. Only new lines are priced again.
-                if (use == "current" && ((aolp.CanPrices && r.Values.ContainsKey("FifoBrmMaliyet")) || old2 != null))
+                if (use == "current" && ((context.CanPrices && r.Values.ContainsKey("FifoBrmMaliyet")) || old2 != null))
                     price = N(values, "FifoBrmMaliyet");
                 else if (use == "current" && input.Component && r.ComponentSelection)
-                    price = await new ProductionStockReader(aolo, aolp.Company, aolp.Access, new() { ["UretimMaliyetYontemi"] = 1 }, aolq, true).ProductionPrice(tx, material, S(branch, "AmbarKodu"), date, S(recipe, "BolumKodu"), ct);
+                    price = await new ProductionStockReader(connection, context.Company, context.Access, new() { ["UretimMaliyetYontemi"] = 1 }, timeout, true).ProductionPrice(tx, material, S(branch, "AmbarKodu"), date, S(recipe, "BolumKodu"), ct);
                 else {
                     price = await Price(tx, material, warehouse, recipe, recipeRow, date, use, input.Component, ct);
                     // Prices from the other modes are scaled by the unit factor. For example, 2.50
@@ -142,7 +142,7 @@ internal sealed partial class ProductionDocumentStore {
                 line["Barkod"] = (await Rows(tx, "SELECT TOP(1) Barkod FROM dbo.MalzemeBarkodlari WITH(HOLDLOCK) WHERE MalzemeId=@m AND BirimSira=@s ORDER BY ID", ct,
                     ("@m", I(material, "MalzemeId")), ("@s", unit.Sequence))).FirstOrDefault()?.GetValueOrDefault("Barkod") ?? string.Empty;
                 if (input.Component) line["SatirToplamTutar"] = N(values, "Miktar") * price;
-                if (!aolp.CanPrices) ProductionDocumentStore.HidePrices(line);
+                if (!context.CanPrices) ProductionDocumentStore.HidePrices(line);
                 lineRows.Add(line);
             }
             // Component production counts the target quantity as finished.
@@ -163,13 +163,13 @@ internal sealed partial class ProductionDocumentStore {
             // Under the policy, weight and volume come from unit 1 columns times the factor.
             // Otherwise they come from the selected unit's columns.
             var metrics = ProductionRecipeMath.Calculate(false, 1, 1, planned2.Select(r => new RecipeMaterialAmount(N(r.Values, "Miktar"), r.Unit.Factor, 0, 0,
-                N(r.Material, $"Brm{(aolp.Policy!.GetValueOrDefault("BirimHacimAgirlikBilgileriniAnaBrmGoreHesapla_BasitDuzen") is true ? 1 : r.Unit.Sequence)}BrutKg") * (aolp.Policy.GetValueOrDefault("BirimHacimAgirlikBilgileriniAnaBrmGoreHesapla_BasitDuzen") is true ? r.Unit.Factor : 1),
-                N(r.Material, $"Brm{(aolp.Policy.GetValueOrDefault("BirimHacimAgirlikBilgileriniAnaBrmGoreHesapla_BasitDuzen") is true ? 1 : r.Unit.Sequence)}NetKg") * (aolp.Policy.GetValueOrDefault("BirimHacimAgirlikBilgileriniAnaBrmGoreHesapla_BasitDuzen") is true ? r.Unit.Factor : 1),
-                N(r.Material, $"Brm{(aolp.Policy.GetValueOrDefault("BirimHacimAgirlikBilgileriniAnaBrmGoreHesapla_BasitDuzen") is true ? 1 : r.Unit.Sequence)}Hacim") * (aolp.Policy.GetValueOrDefault("BirimHacimAgirlikBilgileriniAnaBrmGoreHesapla_BasitDuzen") is true ? r.Unit.Factor : 1))).ToArray(), new(0, 0, 0, 0, 0, 0), 0, 0, 0, 1, 0, 0, 0);
+                N(r.Material, $"Brm{(context.Policy!.GetValueOrDefault("BirimHacimAgirlikBilgileriniAnaBrmGoreHesapla_BasitDuzen") is true ? 1 : r.Unit.Sequence)}BrutKg") * (context.Policy.GetValueOrDefault("BirimHacimAgirlikBilgileriniAnaBrmGoreHesapla_BasitDuzen") is true ? r.Unit.Factor : 1),
+                N(r.Material, $"Brm{(context.Policy.GetValueOrDefault("BirimHacimAgirlikBilgileriniAnaBrmGoreHesapla_BasitDuzen") is true ? 1 : r.Unit.Sequence)}NetKg") * (context.Policy.GetValueOrDefault("BirimHacimAgirlikBilgileriniAnaBrmGoreHesapla_BasitDuzen") is true ? r.Unit.Factor : 1),
+                N(r.Material, $"Brm{(context.Policy.GetValueOrDefault("BirimHacimAgirlikBilgileriniAnaBrmGoreHesapla_BasitDuzen") is true ? 1 : r.Unit.Sequence)}Hacim") * (context.Policy.GetValueOrDefault("BirimHacimAgirlikBilgileriniAnaBrmGoreHesapla_BasitDuzen") is true ? r.Unit.Factor : 1))).ToArray(), new(0, 0, 0, 0, 0, 0), 0, 0, 0, 1, 0, 0, 0);
             // A preview writes nothing. Totals are returned only to users with price rights.
             if (!save) {
                 await tx.RollbackAsync(ct);
-                return new { lines = lineRows, calculationVersion, totals = aolp.CanPrices ? calc : null, metrics = new { metrics.GrossWeight, metrics.NetWeight, metrics.Volume }, units = planned2.GroupBy(r => r.Unit.Name).Select(g => new { unit = g.Key, quantity = g.Sum(r => N(r.Values, "Miktar")) }) };
+                return new { lines = lineRows, calculationVersion, totals = context.CanPrices ? calc : null, metrics = new { metrics.GrossWeight, metrics.NetWeight, metrics.Volume }, units = planned2.GroupBy(r => r.Unit.Name).Select(g => new { unit = g.Key, quantity = g.Sum(r => N(r.Values, "Miktar")) }) };
             }
             if (calculationVersion != input.CalculationVersion)
                 throw new CardRuleException("Üretim miktar, stok veya maliyet girdileri değişti. Toplamları yeniden hesaplayın.", 409);
@@ -177,19 +177,19 @@ internal sealed partial class ProductionDocumentStore {
             if (string.IsNullOrWhiteSpace(S(header, "No"))) throw new ArgumentException("Üretim numarasını girin.");
             if (state == 2 && finished == 0) throw new ArgumentException("Tamamlanan üretimin gerçek miktarı sıfır olamaz.");
             if (old == null && (m.GetValueOrDefault("Aktif") is not true ||
-                                 (I(m, "Turu") is not (2 or 3) && (I(m, "Turu") != 0 || aolp.Policy!.GetValueOrDefault("TicariMalzemelerdeUretilebilsin") is not true))))
+                                 (I(m, "Turu") is not (2 or 3) && (I(m, "Turu") != 0 || context.Policy!.GetValueOrDefault("TicariMalzemelerdeUretilebilsin") is not true))))
                 throw new ArgumentException("Üretilecek ürünün türü veya kullanım durumu uygun değil.");
             // Stock is checked only when completing.
             if (state == 2) await CheckStock(tx, planned2, ct, input.StockWarningConfirmed, old);
             // UPDLOCK,HOLDLOCK make concurrent saves with the same number wait on each other. The
             // record's own id is excluded.
-            var dup = await Rows(tx, "SELECT UretimId FROM dbo.Uretimler WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@c AND No=@no AND UretimId<>@id", ct, ("@c", aolp.Company), ("@no", S(header, "No")), ("@id", input.Id));
+            var dup = await Rows(tx, "SELECT UretimId FROM dbo.Uretimler WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@c AND No=@no AND UretimId<>@id", ct, ("@c", context.Company), ("@no", S(header, "No")), ("@id", input.Id));
             if (dup.Count > 0) throw new CardRuleException("Bu numaralı üretim mevcut.", 409);
             // A number is consumed only for new records.
-            if (old == null) await ErpNumbering.Consume(aolo, tx, new(aolp.Company, aolp.UserId, department, 9, 3), input.NumberMode, input.NumberTemplateId, S(header, "No"), ct);
+            if (old == null) await ErpNumbering.Consume(connection, tx, new(context.Company, context.UserId, department, 9, 3), input.NumberMode, input.NumberTemplateId, S(header, "No"), ct);
             // Vouchers are rebuilt. New ones are written only for completed records.
             if (old!=null)await RemoveVouchers(tx,old,ct);
-            header["SirketKodu"] = aolp.Company; header["UrunAgaci"] = false; header["BilesenUretimi"] = input.Component; header["Durumu"] = state; header["IsEmriId"] = work == null ? 0 : I(work, "IsEmriId");
+            header["SirketKodu"] = context.Company; header["UrunAgaci"] = false; header["BilesenUretimi"] = input.Component; header["Durumu"] = state; header["IsEmriId"] = work == null ? 0 : I(work, "IsEmriId");
             header["AnaMiktari"] = N(header, "Miktar") * selectedUnit.Factor; header["GercekMiktar"] = finished;
             header["HammaddeTutari"] = calc.Material; header["IscilikTutari"] = calc.Labor; header["Masraf1Tutar"] = calc.Expense1; header["Masraf2Tutar"] = calc.Expense2;
             header["KarTutar"] = calc.Profit; header["ToplamTutar"] = calc.Total; header["BrmMaliyet"] = calc.Unit; header["YogunlukMaliyet"] = calc.Density;
@@ -202,11 +202,11 @@ internal sealed partial class ProductionDocumentStore {
             int id = await Write(tx, "Uretimler", "UretimId", input.Id, header, ct);
             // Stored lines that were not sent again are deleted.
             foreach (var r in old?.Lines ?? new List<Dictionary<string, object?>>()) {
-                if (!planned2.Any(a => a.Id == I(r, "ID"))) await Exec(tx, "DELETE dbo.UretimDetaylari WHERE ID=@id AND UretimId=@u AND SirketKodu=@c", ct, ("@id", I(r, "ID")), ("@u", id), ("@c", aolp.Company));
+                if (!planned2.Any(a => a.Id == I(r, "ID"))) await Exec(tx, "DELETE dbo.UretimDetaylari WHERE ID=@id AND UretimId=@u AND SirketKodu=@c", ct, ("@id", I(r, "ID")), ("@u", id), ("@c", context.Company));
             }
             foreach (var r in planned2) {
                 var lot = r.Values;
-                lot.Remove("ID"); lot["UretimId"] = id; lot["SirketKodu"] = aolp.Company; lot["BolumKodu"] = department; lot["Turu"] = 1;
+                lot.Remove("ID"); lot["UretimId"] = id; lot["SirketKodu"] = context.Company; lot["BolumKodu"] = department; lot["Turu"] = 1;
                 await Write(tx, "UretimDetaylari", "ID", r.Id, lot, ct);
             }
             await SaveQuality(tx, id, work == null ? 0 : I(work, "IsEmriId"), input.Quality, ct);

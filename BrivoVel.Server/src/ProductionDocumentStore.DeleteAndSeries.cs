@@ -22,7 +22,7 @@ internal sealed partial class ProductionDocumentStore
         {
             throw new ArgumentException("Üretim silme onayı gerekiyor.");
         }
-        var transaction = await aolo.BeginTransactionAsync(IsolationLevel.Serializable, ct);
+        var transaction = await connection.BeginTransactionAsync(IsolationLevel.Serializable, ct);
         var t = (SqlTransaction)transaction;
         // Any exception before the commit leaves the transaction uncommitted, and disposing it
         // rolls the work back.
@@ -44,22 +44,22 @@ internal sealed partial class ProductionDocumentStore
                 await Exec(t, "DELETE dbo.UretimKaliteKontrolSonucDetaylari WHERE KaliteKontrolSonucId=@id", ct, ("@id", I(result, "Id")));
             }
             await Exec(t, "DELETE dbo.UretimKaliteKontrolSonuc WHERE UretimId=@id", ct, ("@id", input.Id));
-            if (!aolr)
+            if (!treeMode)
             {
-                await Exec(t, "DELETE dbo.WebProductionQuality WHERE UretimId=@id AND SirketKodu=@c", ct, ("@id", input.Id), ("@c", aolp.Company));
+                await Exec(t, "DELETE dbo.WebProductionQuality WHERE UretimId=@id AND SirketKodu=@c", ct, ("@id", input.Id), ("@c", context.Company));
             }
-            await Exec(t, "DELETE dbo.UretimDetaylari WHERE UretimId=@id AND SirketKodu=@c", ct, ("@id", input.Id), ("@c", aolp.Company));
-            if (aolr)
+            await Exec(t, "DELETE dbo.UretimDetaylari WHERE UretimId=@id AND SirketKodu=@c", ct, ("@id", input.Id), ("@c", context.Company));
+            if (treeMode)
             {
-                await Exec(t, "DELETE dbo.UretimDetaylariMasraflar WHERE UretimId=@id AND SirketKodu=@c", ct, ("@id", input.Id), ("@c", aolp.Company));
+                await Exec(t, "DELETE dbo.UretimDetaylariMasraflar WHERE UretimId=@id AND SirketKodu=@c", ct, ("@id", input.Id), ("@c", context.Company));
             }
             // Runs after the child rows are removed and before the header delete, so any reference
             // it reports rolls back every delete above.
-            await SqlRecordReferenceGuard.DemandNone(aolo, t, aolq, "Uretimler", "UretimId", input.Id, Array.Empty<string>(), (schema, table, field) => schema == "dbo" && table == "Uretimler" && field == "UretimId", ct);
+            await SqlRecordReferenceGuard.DemandNone(connection, t, timeout, "Uretimler", "UretimId", input.Id, Array.Empty<string>(), (schema, table, field) => schema == "dbo" && table == "Uretimler" && field == "UretimId", ct);
             // The material is read before the header row is deleted so the log entry can include
             // it.
-            var material = await Material(I(s.Header, "MalzemeId"), t, ct, aolr);
-            await Exec(t, "DELETE dbo.Uretimler WHERE UretimId=@id AND SirketKodu=@c", ct, ("@id", input.Id), ("@c", aolp.Company));
+            var material = await Material(I(s.Header, "MalzemeId"), t, ct, treeMode);
+            await Exec(t, "DELETE dbo.Uretimler WHERE UretimId=@id AND SirketKodu=@c", ct, ("@id", input.Id), ("@c", context.Company));
             // Written inside the transaction, so the log entry is kept or dropped together with
             // the delete.
             await Log(t, input.Id, "Sil", s.Header, material, ct);
@@ -98,7 +98,7 @@ internal sealed partial class ProductionDocumentStore
         {
             throw new ArgumentException("Üretim seri filtresi geçersiz.");
         }
-        var transaction = await aolo.BeginTransactionAsync(IsolationLevel.RepeatableRead, ct);
+        var transaction = await connection.BeginTransactionAsync(IsolationLevel.RepeatableRead, ct);
         var t = (SqlTransaction)transaction;
         try
         {
@@ -109,7 +109,7 @@ internal sealed partial class ProductionDocumentStore
 
             // AND binds tighter than OR, so each state test pairs with its own Tamamlandi
             // condition. The join on material limits rows to the current company.
-            var rows = await Rows(t, "SELECT s.* FROM dbo.UretimSeriLot s JOIN dbo.Malzemeler m ON m.MalzemeId=s.MalzemeId AND m.SirketKodu=@c WHERE (@o=0 OR s.IsEmriId=@o) AND (@state=2 OR @state=0 AND ISNULL(s.Tamamlandi,0)=0 OR @state=1 AND s.Tamamlandi=1) ORDER BY s.Id", ct, ("@c", aolp.Company), ("@o", order), ("@state", state));
+            var rows = await Rows(t, "SELECT s.* FROM dbo.UretimSeriLot s JOIN dbo.Malzemeler m ON m.MalzemeId=s.MalzemeId AND m.SirketKodu=@c WHERE (@o=0 OR s.IsEmriId=@o) AND (@state=2 OR @state=0 AND ISNULL(s.Tamamlandi,0)=0 OR @state=1 AND s.Tamamlandi=1) ORDER BY s.Id", ct, ("@c", context.Company), ("@o", order), ("@state", state));
             var result = new List<object?>();
             foreach (var row in rows)
             {
@@ -137,7 +137,7 @@ internal sealed partial class ProductionDocumentStore
                 row["IsEmriTarih"] = orderRow?.GetValueOrDefault("Tarih");
                 row["IsEmriAciklama"] = orderRow is null ? "" : S(orderRow, "Aciklama");
                 row["AktifAsama"] = "";
-                var stages = await Rows(t, "SELECT a.Adi,a.BolumKodu,i.IsemriId FROM dbo.UretimIsEmriAsamalari i JOIN dbo.UretimReceteAsamalari a ON a.Id=i.AsamaId WHERE i.Id=@id AND a.SirketKodu=@c", ct, ("@id", I(row, "IsEmriAsamaId")), ("@c", aolp.Company));
+                var stages = await Rows(t, "SELECT a.Adi,a.BolumKodu,i.IsemriId FROM dbo.UretimIsEmriAsamalari i JOIN dbo.UretimReceteAsamalari a ON a.Id=i.AsamaId WHERE i.Id=@id AND a.SirketKodu=@c", ct, ("@id", I(row, "IsEmriAsamaId")), ("@c", context.Company));
                 var stage = stages.FirstOrDefault();
                 if (stage is not null && Department(S(stage, "BolumKodu")))
                 {
@@ -153,21 +153,21 @@ internal sealed partial class ProductionDocumentStore
                 result.Add(row);
             }
             await transaction.CommitAsync(ct);
-            return new { aolp.Scope, Prices = new { aolp.Admin, List = true }, items = result };
+            return new { context.Scope, Prices = new { context.Admin, List = true }, items = result };
         }
         finally { if (transaction is not null) { transaction.Dispose(); } }
     }
 
     internal async Task<object> SeriesOrders(int id, CancellationToken ct)
     {
-        var transaction = await aolo.BeginTransactionAsync(IsolationLevel.RepeatableRead, ct);
+        var transaction = await connection.BeginTransactionAsync(IsolationLevel.RepeatableRead, ct);
         var t = (SqlTransaction)transaction;
         try
         {
             var serial = await SeriesRead(id, t, ct);
             // A null Kapatildi counts as open. The lot's current order is excluded because it
             // cannot be a transfer target.
-            var rows = await Rows(t, "SELECT * FROM dbo.UretimIsEmirleri WITH(HOLDLOCK) WHERE SirketKodu=@c AND IsEmriId<>@id AND ISNULL(Kapatildi,0)=0 ORDER BY IsEmriId", ct, ("@c", aolp.Company), ("@id", I(serial, "IsEmriId")));
+            var rows = await Rows(t, "SELECT * FROM dbo.UretimIsEmirleri WITH(HOLDLOCK) WHERE SirketKodu=@c AND IsEmriId<>@id AND ISNULL(Kapatildi,0)=0 ORDER BY IsEmriId", ct, ("@c", context.Company), ("@id", I(serial, "IsEmriId")));
             var items = new List<object?>();
             foreach (var row in rows.Where(r => Department(S(r, "BolumKodu"))))
             {
@@ -191,7 +191,7 @@ internal sealed partial class ProductionDocumentStore
     internal async Task<object> SeriesTransfer(ProductionSeriesTransfer input, CancellationToken ct)
     {
         Scope(input.Scope);
-        var transaction = await aolo.BeginTransactionAsync(IsolationLevel.Serializable, ct);
+        var transaction = await connection.BeginTransactionAsync(IsolationLevel.Serializable, ct);
         var t = (SqlTransaction)transaction;
         try
         {
@@ -209,7 +209,7 @@ internal sealed partial class ProductionDocumentStore
             }
             // The lot takes the material of the target order, so both columns change together.
             await Exec(t, "UPDATE dbo.UretimSeriLot SET IsEmriId=@o,MalzemeId=@m WHERE Id=@id", ct, ("@o", input.OrderId), ("@m", I(target, "MalzemeId")), ("@id", input.Id));
-            await ErpBusinessLog.Write(aolo, t, aolq, aolp.Company, aolp.UserId, aolp.Name, 9, 1, input.Id, "Üretim Seri/Lot İş Emrine Aktar", false, ct, false, null, ErpBusinessLog.Fields(("Seri/Lot", S(serial, "SeriLotNo")), ("Eski İş Emri", I(serial, "IsEmriId")), ("Yeni İş Emri", S(target, "No"))));
+            await ErpBusinessLog.Write(connection, t, timeout, context.Company, context.UserId, context.Name, 9, 1, input.Id, "Üretim Seri/Lot İş Emrine Aktar", false, ct, false, null, ErpBusinessLog.Fields(("Seri/Lot", S(serial, "SeriLotNo")), ("Eski İş Emri", I(serial, "IsEmriId")), ("Yeni İş Emri", S(target, "No"))));
             await transaction.CommitAsync(ct);
             return new { Ok = true };
         }
@@ -219,7 +219,7 @@ internal sealed partial class ProductionDocumentStore
     {
         Scope(input.Scope);
         // Only admins may delete lots, and this is checked before any database work starts.
-        if (!aolp.Admin)
+        if (!context.Admin)
         {
             throw new ErpAccessDeniedException();
         }
@@ -227,7 +227,7 @@ internal sealed partial class ProductionDocumentStore
         {
             throw new ArgumentException("Seri/lot silme onayı gerekiyor.");
         }
-        var transaction = await aolo.BeginTransactionAsync(IsolationLevel.Serializable, ct);
+        var transaction = await connection.BeginTransactionAsync(IsolationLevel.Serializable, ct);
         var t = (SqlTransaction)transaction;
         try
         {
@@ -239,20 +239,20 @@ internal sealed partial class ProductionDocumentStore
             // Read before the delete so the log keeps the material's code and name.
             var material = await Material(I(serial, "MalzemeId"), t, ct);
             await Exec(t, "DELETE dbo.UretimSeriLot WHERE Id=@id", ct, ("@id", input.Id));
-            await ErpBusinessLog.Write(aolo, t, aolq, aolp.Company, aolp.UserId, aolp.Name, 9, 1, input.Id, "Üretim Seri/Lot Sil", false, ct, true, null, ErpBusinessLog.Fields(("Seri/Lot", S(serial, "SeriLotNo")), ("Malzeme Kodu", S(material, "Kodu")), ("Malzeme Adı", S(material, "Adi")), ("İş Emri", I(serial, "IsEmriId")), ("Miktar", N(serial, "Miktar"))));
+            await ErpBusinessLog.Write(connection, t, timeout, context.Company, context.UserId, context.Name, 9, 1, input.Id, "Üretim Seri/Lot Sil", false, ct, true, null, ErpBusinessLog.Fields(("Seri/Lot", S(serial, "SeriLotNo")), ("Malzeme Kodu", S(material, "Kodu")), ("Malzeme Adı", S(material, "Adi")), ("İş Emri", I(serial, "IsEmriId")), ("Miktar", N(serial, "Miktar"))));
             await transaction.CommitAsync(ct);
             return new { Ok = true };
         }
         finally { if (transaction is not null) { transaction.Dispose(); } }
     }
 
-    internal string TreeScope => aolp.Scope;
+    internal string TreeScope => context.Scope;
 
-    internal object TreePresentation => new { aolp.CanPrices, ProductionColorRows = aolp.Policy.GetValueOrDefault("ProductionColorRows") is true };
+    internal object TreePresentation => new { context.CanPrices, ProductionColorRows = context.Policy.GetValueOrDefault("ProductionColorRows") is true };
 
     internal async Task<object> TreeVersion(int id, CancellationToken ct)
     {
-        var transaction = await aolo.BeginTransactionAsync(IsolationLevel.Serializable, ct);
+        var transaction = await connection.BeginTransactionAsync(IsolationLevel.Serializable, ct);
         var t = (SqlTransaction)transaction;
         try
         {
@@ -263,14 +263,14 @@ internal sealed partial class ProductionDocumentStore
         finally { if (transaction is not null) { transaction.Dispose(); } }
     }
 
-    bool Visible(Dictionary<string, object?> r) => S(r, "SirketKodu") == "" || S(r, "SirketKodu") == aolp.Company;
+    bool Visible(Dictionary<string, object?> r) => S(r, "SirketKodu") == "" || S(r, "SirketKodu") == context.Company;
 
     RecipeMaterialAmount Amount(PlannedLine r)
     {
         // When the policy is set, unit 1 columns are scaled by the line's factor: Brm1BrutKg 2.5
         // with factor 12 gives 30. When it is not set, the line's own unit columns are used
         // unscaled: sequence 3 reads Brm3BrutKg as is.
-        var basic = aolp.Policy.GetValueOrDefault("BirimHacimAgirlikBilgileriniAnaBrmGoreHesapla_BasitDuzen") is true;
+        var basic = context.Policy.GetValueOrDefault("BirimHacimAgirlikBilgileriniAnaBrmGoreHesapla_BasitDuzen") is true;
         var unit = basic ? 1 : r.Unit.Sequence;
         var factor = basic ? r.Unit.Factor : 1m;
         return new RecipeMaterialAmount(N(r.Values, "Miktar"), r.Unit.Factor, 0m, 0m, N(r.Material, $"Brm{unit}BrutKg") * factor, N(r.Material, $"Brm{unit}NetKg") * factor, N(r.Material, $"Brm{unit}Hacim") * factor);

@@ -10,7 +10,7 @@ internal sealed partial class ProductionDocumentStore
     {
         // RepeatableRead keeps the rows already read stable while the material and reference
         // lookups run.
-        await using var transaction = (SqlTransaction)await aolo.BeginTransactionAsync(IsolationLevel.RepeatableRead, ct);
+        await using var transaction = (SqlTransaction)await connection.BeginTransactionAsync(IsolationLevel.RepeatableRead, ct);
         var snapshot = id > 0 ? await Read(id, transaction, ct) : null;
         // Records with no work order (IsEmriId <= 0) are quick-production records; they may only
         // be opened for inspection, and any other request fails with 409.
@@ -30,7 +30,7 @@ internal sealed partial class ProductionDocumentStore
             // one becomes an empty string.
             line["Barkod"] = (await Rows(transaction, "SELECT TOP(1) Barkod FROM dbo.MalzemeBarkodlari WITH(HOLDLOCK) WHERE MalzemeId=@m AND BirimSira=@s ORDER BY ID", ct, ("@m", I(material, "MalzemeId")), ("@s", I(line, "BrmSira") == 0 ? 1 : I(line, "BrmSira"))))
                 .FirstOrDefault()?.GetValueOrDefault("Barkod") ?? string.Empty;
-            if (!aolp.CanPrices) HidePrices(line);
+            if (!context.CanPrices) HidePrices(line);
         }
         var product = I(header, "MalzemeId") > 0 ? await Material(I(header, "MalzemeId"), transaction, ct) : null;
         var units = product is null ? Array.Empty<object?>() : InvoiceUnits.Read(product).Cast<object?>().ToArray();
@@ -39,7 +39,7 @@ internal sealed partial class ProductionDocumentStore
         // Copying clears the number, drops UretimId and zeroes every line ID, so saving creates a
         // new record.
         if (copy) { header["No"] = ""; header.Remove("UretimId"); foreach (var copiedLine in lines) copiedLine["ID"] = 0; }
-        if (!aolp.CanPrices) HidePrices(header);
+        if (!context.CanPrices) HidePrices(header);
         await transaction.CommitAsync(ct);
         // On a copy, selected is 0 and the source version goes to copyVersion.
         return new { selected = copy ? 0 : id, version = copy ? null : snapshot?.Version, copyOf = copy ? id : 0, copyVersion = copy ? snapshot?.Version : null, component = (snapshot?.Header.GetValueOrDefault("BilesenUretimi") is true) || component, header, lines, quality = snapshot?.Quality ?? [], units, product = product is null ? null : new { code = S(product, "Kodu"), name = S(product, "Adi") }, assignment = assignment is null ? "" : S(assignment, "No"), finished = snapshot is not null && I(snapshot.Header, "Durumu") > 0, assoc = recipe is null ? null : RecipeInfo(recipe), locked = inspect };

@@ -40,7 +40,7 @@ internal sealed partial class ProductionDocumentStore
         // Serializable keeps the version check and every later read and write in one isolation
         // scope, so two operators acting on the same stage or lot cannot both pass the check and
         // both write.
-        var transaction = await aolo.BeginTransactionAsync(System.Data.IsolationLevel.Serializable, ct);
+        var transaction = await connection.BeginTransactionAsync(System.Data.IsolationLevel.Serializable, ct);
         var t = (SqlTransaction)transaction;
         try
         {
@@ -63,7 +63,7 @@ internal sealed partial class ProductionDocumentStore
             }
             else if (input.Action is "serial-delete" or "personnel-delete" or "auto-delete")
             {
-                if (!aolp.CanDeleteSerial) throw new ErpAccessDeniedException();
+                if (!context.CanDeleteSerial) throw new ErpAccessDeniedException();
                 if (!input.Confirmed) throw new ArgumentException("Silme onayı gerekiyor.");
                 string extra;
                 if (input.Action == "serial-delete")
@@ -78,7 +78,7 @@ internal sealed partial class ProductionDocumentStore
                 {
                     // Joining on the company means personnel from another company are not found
                     // and the request is denied.
-                    var rows = await Rows(t, "SELECT p.*,n.Kodu,n.Adi FROM dbo.UretimAsamalariPersonel p WITH(UPDLOCK,HOLDLOCK) JOIN dbo.Personel n ON n.PersonelId=p.PersonelId AND n.SirketKodu=@c WHERE p.Id=@id AND p.IsEmriAsamaId=@stage", ct, ("@id", input.Record), ("@stage", input.Stage), ("@c", aolp.Company));
+                    var rows = await Rows(t, "SELECT p.*,n.Kodu,n.Adi FROM dbo.UretimAsamalariPersonel p WITH(UPDLOCK,HOLDLOCK) JOIN dbo.Personel n ON n.PersonelId=p.PersonelId AND n.SirketKodu=@c WHERE p.Id=@id AND p.IsEmriAsamaId=@stage", ct, ("@id", input.Record), ("@stage", input.Stage), ("@c", context.Company));
                     // No row means access denied. More than one row makes SingleOrDefault throw.
                     var row = rows.SingleOrDefault() ?? throw new ErpAccessDeniedException();
                     if (PanelRecordVersion(row) != input.RecordVersion) throw new CardRuleException("Personel çalışması değişti. Yeniden yükleyin.");
@@ -202,7 +202,7 @@ internal sealed partial class ProductionDocumentStore
                             ["MakineId"] = I(job, "MakineId"),
                             ["Tarih"] = now,
                             ["DurmaZamani"] = now,
-                            ["DurmaNedeni"] = "Otomatik Üretimden Raporlanan Emir no :" + S(state.Order, "No") + " Raporlayan Kullanıcı : " + aolp.Name + " · Web App"
+                            ["DurmaNedeni"] = "Otomatik Üretimden Raporlanan Emir no :" + S(state.Order, "No") + " Raporlayan Kullanıcı : " + context.Name + " · Web App"
                         }, ct);
                     }
                 }
@@ -238,7 +238,7 @@ internal sealed partial class ProductionDocumentStore
             {
                 // The lot must belong to this company and to the order's material. Exactly one row
                 // must match.
-                var lot = await Rows(t, "SELECT ID FROM dbo.TBL_DEPO_LOTURUNYERI WITH(HOLDLOCK) WHERE ID=@id AND FIRMA=@c AND MalzemeID=@material", ct, ("@id", I(result, "LotId")), ("@c", aolp.Company), ("@material", I(panel.Order, "MalzemeId")));
+                var lot = await Rows(t, "SELECT ID FROM dbo.TBL_DEPO_LOTURUNYERI WITH(HOLDLOCK) WHERE ID=@id AND FIRMA=@c AND MalzemeID=@material", ct, ("@id", I(result, "LotId")), ("@c", context.Company), ("@material", I(panel.Order, "MalzemeId")));
                 if (lot.Count != 1) throw new ErpAccessDeniedException();
             }
             // The return value is discarded.
@@ -257,7 +257,7 @@ internal sealed partial class ProductionDocumentStore
             ct, ("@id", kind == "auto" ? (record > 0 ? I(result, "AsamaId") : I(panel.Stage, "AsamaId")) : I(result, "KaliteKontrolId")));
         // Definitions with an empty company code are shared. A single row from another company
         // denies the whole read.
-        if (definitions.Any(r => S(r, "SirketKodu") != "" && S(r, "SirketKodu") != aolp.Company)) throw new ErpAccessDeniedException();
+        if (definitions.Any(r => S(r, "SirketKodu") != "" && S(r, "SirketKodu") != context.Company)) throw new ErpAccessDeniedException();
         var values = I(result, "Id") > 0 ? await Rows(t, kind == "auto"
             ? "SELECT * FROM dbo.UretimOtoKontrolSonucDetaylari WITH(UPDLOCK,HOLDLOCK) WHERE OtoKontrolSonucId=@id ORDER BY Id"
             : "SELECT * FROM dbo.UretimKaliteKontrolSonucDetaylari WITH(UPDLOCK,HOLDLOCK) WHERE KaliteKontrolSonucId=@id ORDER BY Id",
@@ -271,7 +271,7 @@ internal sealed partial class ProductionDocumentStore
     internal async Task<object> PanelMeasurementOpen(string kind, int order, int stage, int serial, int record, CancellationToken ct)
     {
         // Opening only reads. The commit just releases the locks.
-        var transaction = await aolo.BeginTransactionAsync(System.Data.IsolationLevel.RepeatableRead, ct);
+        var transaction = await connection.BeginTransactionAsync(System.Data.IsolationLevel.RepeatableRead, ct);
         var t = (SqlTransaction)transaction;
         try
         {
@@ -288,7 +288,7 @@ internal sealed partial class ProductionDocumentStore
     internal async Task<object> PanelMeasurementSave(string kind, ProductionPanelMeasurement input, CancellationToken ct)
     {
         Scope(input.Scope);
-        var transaction = await aolo.BeginTransactionAsync(System.Data.IsolationLevel.Serializable, ct);
+        var transaction = await connection.BeginTransactionAsync(System.Data.IsolationLevel.Serializable, ct);
         var t = (SqlTransaction)transaction;
         try
         {
@@ -325,7 +325,7 @@ internal sealed partial class ProductionDocumentStore
                     ["Txt"] = type == 0 ? S(d, ok ? "OnayTxt" : "RedTxt") : "",
                     ["Birim"] = S(d, "Birim"),
                     ["Aciklama"] = S(d, "Aciklama"),
-                    ["KullaniciAdiSoyadi"] = aolp.Name + " · Web App",
+                    ["KullaniciAdiSoyadi"] = context.Name + " · Web App",
                     ["Turu"] = type,
                     [kind == "auto" ? "AsamaOtoKontrolDetayId" : "KaliteKontrolDetayId"] = I(d, "Id"),
                     [kind == "auto" ? "AsamaOtoKontrolId" : "KaliteKontrolId"] = kind == "auto" ? I(snapshot.Panel.Stage, "AsamaId") : I(snapshot.Result, "KaliteKontrolId"),
@@ -335,7 +335,7 @@ internal sealed partial class ProductionDocumentStore
                 await Write(t, kind == "auto" ? "UretimOtoKontrolSonucDetaylari" : "UretimKaliteKontrolSonucDetaylari", "Id", 0, values, ct);
             }
             // The header is written after its details so it carries the overall verdict.
-            await Write(t, kind == "auto" ? "UretimOtoKontrolSonuc" : "UretimKaliteKontrolSonuc", "Id", id, new() { ["KontrolZamani"] = DateTime.Now, ["KontrolEdenKullaniciAdiSoyadi"] = aolp.Name + " · Web App", ["DetayliNot"] = input.Note, ["KaliteKontrolGecti"] = passed }, ct);
+            await Write(t, kind == "auto" ? "UretimOtoKontrolSonuc" : "UretimKaliteKontrolSonuc", "Id", id, new() { ["KontrolZamani"] = DateTime.Now, ["KontrolEdenKullaniciAdiSoyadi"] = context.Name + " · Web App", ["DetayliNot"] = input.Note, ["KaliteKontrolGecti"] = passed }, ct);
             await PanelAudit(t, snapshot.Panel, kind == "auto" ? "Oto Son Kontrol" : "Kalite Kontrol", ct, false, null);
             await t.CommitAsync(ct);
             return new { passed };

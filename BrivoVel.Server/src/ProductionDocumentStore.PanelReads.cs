@@ -33,7 +33,7 @@ internal sealed partial class ProductionDocumentStore
             "Panel filtresi geçersiz.");
         // Repeatable read keeps the aggregates and the later per-order access checks consistent
         // within one snapshot of rows already read.
-        await using var transaction = (SqlTransaction)await aolo.BeginTransactionAsync(
+        await using var transaction = (SqlTransaction)await connection.BeginTransactionAsync(
             System.Data.IsolationLevel.RepeatableRead, ct);
         var result = new List<Dictionary<string, object?>>();
         foreach (var row in await Rows(transaction,
@@ -49,7 +49,7 @@ FROM dbo.UretimIsEmirleri e LEFT JOIN dbo.Malzemeler m ON m.MalzemeId=e.MalzemeI
 WHERE e.SirketKodu=@c AND ISNULL(e.Kapatildi,0)=0 AND (@machine=0 OR EXISTS(
   SELECT 1 FROM dbo.UretimIsEmriAsamalari s JOIN dbo.UretimReceteAsamalari a ON a.Id=s.AsamaId
   WHERE s.IsemriId=e.IsEmriId AND (s.AktifMakineId=@machine OR a.MakineId=@machine))) ORDER BY e.IsEmriId
-""", ct, ("@c", aolp.Company), ("@machine", machine), ("@today", DateTime.Today)))
+""", ct, ("@c", context.Company), ("@machine", machine), ("@today", DateTime.Today)))
         {
             // SUM returns NULL when no completed production exists. Null is kept distinct from
             // zero so the mode filter can tell "nothing produced" from "produced zero".
@@ -67,7 +67,7 @@ WHERE e.SirketKodu=@c AND ISNULL(e.Kapatildi,0)=0 AND (@machine=0 OR EXISTS(
                 row.GetValueOrDefault("GerceklesenMiktar") is null ? null
                 : N(row, "GerceklesenMiktar") / N(row, "AnaMiktari") * 100;
             row["id"] = I(row, "IsEmriId"); row["DurumKodu"] = I(row, "Durumu");
-            if (!aolp.CanPrices) HidePrices(row);
+            if (!context.CanPrices) HidePrices(row);
             // Status 0 is valid and 1 is cancelled. Any other code shows an empty text.
             row["DurumuYazi"] = I(row, "Durumu") == 0 ? "Geçerli" :
                 I(row, "Durumu") == 1 ? "İptal Edildi" : "";
@@ -76,15 +76,15 @@ WHERE e.SirketKodu=@c AND ISNULL(e.Kapatildi,0)=0 AND (@machine=0 OR EXISTS(
         // Machines with no company are shared and listed for every company.
         var machines = await Rows(transaction,
             "SELECT Id id,Kodu code,Adi name FROM dbo.Makineler WHERE SirketKodu=@c OR SirketKodu IS NULL ORDER BY Kodu",
-            ct, ("@c", aolp.Company));
+            ct, ("@c", context.Company));
         await transaction.CommitAsync(ct);
-        return new { orders = result, machines, scope = aolp.Scope,
-            canDeleteSerial = aolp.CanDeleteSerial, canUseCamera = false };
+        return new { orders = result, machines, scope = context.Scope,
+            canDeleteSerial = context.CanDeleteSerial, canUseCamera = false };
     }
 
     internal async Task<object> PanelStages(int order, int machine, CancellationToken ct)
     {
-        await using var transaction = (SqlTransaction)await aolo.BeginTransactionAsync(
+        await using var transaction = (SqlTransaction)await connection.BeginTransactionAsync(
             System.Data.IsolationLevel.RepeatableRead, ct);
         // The order is checked for access before any stage is read. A denied order throws and the
         // transaction is disposed without commit.
@@ -113,7 +113,7 @@ WHERE s.IsemriId=@id AND (@machine=0 OR s.AktifMakineId=@machine OR a.MakineId=@
         }
         // Stages are hidden separately because they already hold header values copied before the
         // header itself was hidden.
-        if (!aolp.CanPrices) { HidePrices(header); foreach (var stage in stages) HidePrices(stage); }
+        if (!context.CanPrices) { HidePrices(header); foreach (var stage in stages) HidePrices(stage); }
         await transaction.CommitAsync(ct);
         return new { header, stages };
     }
@@ -121,13 +121,13 @@ WHERE s.IsemriId=@id AND (@machine=0 OR s.AktifMakineId=@machine OR a.MakineId=@
     internal async Task<object> PanelDetail(int order, int stage, int serial,
         CancellationToken ct)
     {
-        await using var transaction = (SqlTransaction)await aolo.BeginTransactionAsync(
+        await using var transaction = (SqlTransaction)await connection.BeginTransactionAsync(
             System.Data.IsolationLevel.RepeatableRead, ct);
         var s = await PanelRead(order, stage, serial, transaction, ct);
         // One shared parameter set is passed to every query below. Each query reads only the names
         // it uses.
         var args = new[] { ("@order", (object)order), ("@stage", stage),
-            ("@definition", I(s.Stage, "AsamaId")), ("@c", aolp.Company) };
+            ("@definition", I(s.Stage, "AsamaId")), ("@c", context.Company) };
         var personnel = await Rows(transaction,
             """
 SELECT p.*,n.Adi PersonelAdi,l.SeriLotNo SeriLotNoDisplay FROM dbo.UretimAsamalariPersonel p
@@ -172,7 +172,7 @@ LEFT JOIN dbo.UretimSeriLot s ON s.Id=q.UretimSeriLotId WHERE q.IsEmriId=@order 
         var produced = await Rows(transaction,
             "SELECT ISNULL(SUM(AnaMiktari),0) n FROM dbo.Uretimler WHERE IsEmriId=@order AND SirketKodu=@c AND Durumu=2", ct, args);
         var version = s.Version;
-        if (!aolp.CanPrices) { HidePrices(s.Order); HidePrices(s.Definition); }
+        if (!context.CanPrices) { HidePrices(s.Order); HidePrices(s.Definition); }
         await transaction.CommitAsync(ct);
         return new { version, order = s.Order, stage = s.Stage, definition = s.Definition,
             serial = s.Serial, personnel, works, serials, quality, autoQuality = auto,
@@ -183,7 +183,7 @@ LEFT JOIN dbo.UretimSeriLot s ON s.Id=q.UretimSeriLotId WHERE q.IsEmriId=@order 
     internal async Task<object> PanelFile(int order, int stage, int id, bool image,
         CancellationToken ct)
     {
-        await using var transaction = (SqlTransaction)await aolo.BeginTransactionAsync(
+        await using var transaction = (SqlTransaction)await connection.BeginTransactionAsync(
             System.Data.IsolationLevel.RepeatableRead, ct);
         // Serial 0 checks only order and stage access. The file query then filters by the stage's
         // recipe definition, so an id belonging to another stage finds no row and is reported as
@@ -211,7 +211,7 @@ LEFT JOIN dbo.UretimSeriLot s ON s.Id=q.UretimSeriLotId WHERE q.IsEmriId=@order 
         // Page is zero-based, size ranges from 1 to 500, and search is at most 200 characters.
         if (page < 0 || size is < 1 or > 500 || search.Length > 200)
             throw new ArgumentException("Personel seçim filtresi geçersiz.");
-        (string, object)[] args = [("@c", aolp.Company), ("@search", search),
+        (string, object)[] args = [("@c", context.Company), ("@search", search),
             ("@pattern", "%" + search.Replace("[", "[[]").Replace("%", "[%]").Replace("_", "[_]") + "%"),
             ("@skip", checked(page * size)), ("@size", size)];
         // The LIKE pattern escapes [ before % and _, so the brackets added for those are not
@@ -232,7 +232,7 @@ LEFT JOIN dbo.UretimSeriLot s ON s.Id=q.UretimSeriLotId WHERE q.IsEmriId=@order 
         // Id 0 means no machine and is not checked. HOLDLOCK keeps the machine row in place until
         // the transaction ends.
         if (id > 0 && (await Rows(t, "SELECT Id FROM dbo.Makineler WITH(HOLDLOCK) WHERE Id=@id AND (SirketKodu=@c OR SirketKodu IS NULL)",
-            ct, ("@id", id), ("@c", aolp.Company))).Count != 1) throw new ErpAccessDeniedException();
+            ct, ("@id", id), ("@c", context.Company))).Count != 1) throw new ErpAccessDeniedException();
     }
 
     private async Task<int> PanelWork(PanelSnapshot s, SqlTransaction t, CancellationToken ct,
@@ -266,7 +266,7 @@ LEFT JOIN dbo.UretimSeriLot s ON s.Id=q.UretimSeriLotId WHERE q.IsEmriId=@order 
         foreach (var id in ids.Distinct())
         {
             if ((await Rows(t, "SELECT PersonelId FROM dbo.Personel WITH(HOLDLOCK) WHERE PersonelId=@id AND SirketKodu=@c",
-                ct, ("@id", id), ("@c", aolp.Company))).Count != 1)
+                ct, ("@id", id), ("@c", context.Company))).Count != 1)
                 throw new ErpAccessDeniedException();
             // When unique is set, an existing assignment for the same person, work record and
             // serial (0 when none) is kept. Otherwise a row is always inserted.
@@ -286,7 +286,7 @@ LEFT JOIN dbo.UretimSeriLot s ON s.Id=q.UretimSeriLotId WHERE q.IsEmriId=@order 
     /// </summary>
     private Task PanelAudit(SqlTransaction t, PanelSnapshot s, string action,
         CancellationToken ct, bool deleted = false, string? extra = null) =>
-        ErpBusinessLog.Write(aolo, t, aolq, aolp.Company, aolp.UserId, aolp.Name, 9, 1,
+        ErpBusinessLog.Write(connection, t, timeout, context.Company, context.UserId, context.Name, 9, 1,
             I(s.Order, "IsEmriId"), "Üretim Kontrol Paneli · " + action, false, ct, deleted,
             null, ErpBusinessLog.Fields(("İş Emri", S(s.Order, "No")),
                 ("Tarih", s.Order.GetValueOrDefault("Tarih")),

@@ -10,7 +10,7 @@ internal sealed partial class ProductionDocumentStore
     internal async Task<object> SaveSerialQuality(int production, int id, ProductionSerialQualityWrite input, CancellationToken ct)
     {
         Scope(input.Scope);
-        using SqlTransaction transaction = (SqlTransaction)await aolo.BeginTransactionAsync(IsolationLevel.Serializable, ct);
+        using SqlTransaction transaction = (SqlTransaction)await connection.BeginTransactionAsync(IsolationLevel.Serializable, ct);
         var q = await Quality(production, id, transaction, ct);
         // A changed definition set invalidates the form. Serializable isolation keeps it from
         // changing again before commit.
@@ -40,9 +40,9 @@ internal sealed partial class ProductionDocumentStore
         }
         await Write(transaction, "UretimKaliteKontrolSonuc", "Id", I(q.Result, "Id"), new()
         {
-            ["KontrolZamani"] = DateTime.Now, ["KontrolEdenKullaniciAdiSoyadi"] = aolp.Name + " · Web App", ["DetayliNot"] = input.Note, ["KaliteKontrolGecti"] = passed
+            ["KontrolZamani"] = DateTime.Now, ["KontrolEdenKullaniciAdiSoyadi"] = context.Name + " · Web App", ["DetayliNot"] = input.Note, ["KaliteKontrolGecti"] = passed
         }, ct);
-        await ErpBusinessLog.Write(aolo, transaction, aolq, aolp.Company, aolp.UserId, aolp.Name, 9, 1, production, "Üretim Seri/Lot Kalite Kontrol", false, ct,
+        await ErpBusinessLog.Write(connection, transaction, timeout, context.Company, context.UserId, context.Name, 9, 1, production, "Üretim Seri/Lot Kalite Kontrol", false, ct,
             details: ErpBusinessLog.Fields(("Seri/Lot", S(q.Serial, "SeriLotNo")), ("Sonuç", passed ? "Başarılı" : "Başarısız")));
         await transaction.CommitAsync(ct);
         return new { passed };
@@ -50,7 +50,7 @@ internal sealed partial class ProductionDocumentStore
 
     internal async Task<object> Source(string kind, int id, CancellationToken ct)
     {
-        using SqlTransaction transaction = (SqlTransaction)await aolo.BeginTransactionAsync(IsolationLevel.RepeatableRead, ct);
+        using SqlTransaction transaction = (SqlTransaction)await connection.BeginTransactionAsync(IsolationLevel.RepeatableRead, ct);
         if (kind == "product")
         {
             var p = await Material(id, transaction, ct, false);
@@ -81,7 +81,7 @@ internal sealed partial class ProductionDocumentStore
             h["IsEmriId"] = id;
             // HOLDLOCK keeps the summed productions stable until commit, so the remaining quantity
             // cannot go stale. ISNULL makes an order with no productions count as 0.
-            var produced = (await Rows(transaction, "SELECT ISNULL(SUM(AnaMiktari),0) n FROM dbo.Uretimler WITH(HOLDLOCK) WHERE SirketKodu=@c AND IsEmriId=@id", ct, ("@c", aolp.Company), ("@id", id))).Single();
+            var produced = (await Rows(transaction, "SELECT ISNULL(SUM(AnaMiktari),0) n FROM dbo.Uretimler WITH(HOLDLOCK) WHERE SirketKodu=@c AND IsEmriId=@id", ct, ("@c", context.Company), ("@id", id))).Single();
             // Remaining quantity is the order's main quantity minus what earlier productions
             // already booked, floored at zero, then converted to the document unit. For example,
             // an order of 100 with 40 produced and a factor of 12 gives 60 / 12 = 5. The factor
@@ -92,14 +92,14 @@ internal sealed partial class ProductionDocumentStore
         foreach (var line in lines)
         {
             // Rows with an empty company code are accepted; any other company is refused.
-            if (S(line, "SirketKodu") != "" && S(line, "SirketKodu") != aolp.Company) throw new ErpAccessDeniedException();
+            if (S(line, "SirketKodu") != "" && S(line, "SirketKodu") != context.Company) throw new ErpAccessDeniedException();
             var m = await Material(I(line, "MalzemeId"), transaction, ct, false);
             // ID is reset so the lines save as new rows. ReceteDetayId keeps the link to the
             // recipe line, taken from the recipe row itself or carried on the order row.
             line["ReceteDetayId"] = order == null ? I(line, "ID") : I(line, "ReceteDetayId"); line["ID"] = 0;
             line["Kodu"] = S(m, "Kodu"); line["Adi"] = S(m, "Adi"); line["units"] = InvoiceUnits.Read(m);
             if (order != null) { line["Brm"] = S(line, "Birimi"); line["AmbarId"] = I(line, "SarfAmbar"); }
-            if (!aolp.CanPrices) HidePrices(line);
+            if (!context.CanPrices) HidePrices(line);
         }
         // Quality rows come only with a work-order source.
         var quality = order == null ? new List<Dictionary<string, object?>>() : await QualityRows(order, transaction, ct, true);
@@ -119,7 +119,7 @@ internal sealed partial class ProductionDocumentStore
     {
         var o = order ? I(h, "IsEmriId") : I(h, "IsEmriId");
         return o > 0 ? await Rows(t, "SELECT * FROM dbo.KaliteKontrolUretimIsEmri WITH(UPDLOCK,HOLDLOCK) WHERE IsemriId=@id ORDER BY Sira,Id", ct, ("@id", o))
-            : I(h, "UretimId") > 0 ? await Rows(t, "SELECT Id,Sira,Kriter,OlmasiGerekenDeger,GozlemlenenDeger FROM dbo.WebProductionQuality WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@c AND UretimId=@id ORDER BY Sira", ct, ("@c", aolp.Company), ("@id", I(h, "UretimId")))
+            : I(h, "UretimId") > 0 ? await Rows(t, "SELECT Id,Sira,Kriter,OlmasiGerekenDeger,GozlemlenenDeger FROM dbo.WebProductionQuality WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@c AND UretimId=@id ORDER BY Sira", ct, ("@c", context.Company), ("@id", I(h, "UretimId")))
                 : new List<Dictionary<string, object?>>();
     }
 
@@ -131,11 +131,11 @@ internal sealed partial class ProductionDocumentStore
         {
             // With a work order, criteria belong to the order. Otherwise they belong to this
             // production within the company.
-            var existing = await Rows(t, order > 0 ? "SELECT Id FROM dbo.KaliteKontrolUretimIsEmri WITH(UPDLOCK,HOLDLOCK) WHERE IsemriId=@id AND Sira=@seq" : "SELECT Id FROM dbo.WebProductionQuality WITH(UPDLOCK,HOLDLOCK) WHERE UretimId=@id AND SirketKodu=@c AND Sira=@seq", ct, ("@id", order > 0 ? order : production), ("@seq", q.Sequence), ("@c", aolp.Company));
+            var existing = await Rows(t, order > 0 ? "SELECT Id FROM dbo.KaliteKontrolUretimIsEmri WITH(UPDLOCK,HOLDLOCK) WHERE IsemriId=@id AND Sira=@seq" : "SELECT Id FROM dbo.WebProductionQuality WITH(UPDLOCK,HOLDLOCK) WHERE UretimId=@id AND SirketKodu=@c AND Sira=@seq", ct, ("@id", order > 0 ? order : production), ("@seq", q.Sequence), ("@c", context.Company));
             // Duplicate rows for one sequence are refused rather than choosing one to overwrite.
             if (existing.Count > 1) throw new CardRuleException("Kalite kriteri kaydı yinelenmiş.");
             var fields = new Dictionary<string, object?> { ["Sira"] = q.Sequence, ["Kriter"] = q.Criterion, ["OlmasiGerekenDeger"] = q.Expected, ["GozlemlenenDeger"] = q.Observed };
-            if (order > 0) fields["IsemriId"] = order; else { fields["SirketKodu"] = aolp.Company; fields["UretimId"] = production; fields["KullaniciId"] = aolp.UserId; fields["Kaynak"] = "Web App"; }
+            if (order > 0) fields["IsemriId"] = order; else { fields["SirketKodu"] = context.Company; fields["UretimId"] = production; fields["KullaniciId"] = context.UserId; fields["Kaynak"] = "Web App"; }
             // Id 0 inserts a new row; an existing Id updates it.
             await Write(t, order > 0 ? "KaliteKontrolUretimIsEmri" : "WebProductionQuality", "Id", existing.Count == 0 ? 0 : I(existing[0], "Id"), fields, ct);
         }
@@ -149,7 +149,7 @@ internal sealed partial class ProductionDocumentStore
         // 25 is consumption and 26 is output. A scrap voucher (27) is created only when some line
         // has scrap.
         foreach (var type in lines.Sum(r => N(r.Values,"FireMiktar")) > 0 ? new[] { 25, 26, 27 } : new[] { 25, 26 })
-            headers[type] = await Write(t, "MalzemeFisleri", "Id", 0, new() { ["No"] = VoucherSerial(type), ["SirketKodu"] = aolp.Company, ["BolumKodu"] = S(h, "BolumKodu"), ["AmbarId"] = I(warehouse, "ID"), ["Tarih"] = VoucherDate(type), ["Turu"] = type, ["Durumu"] = 0, ["UretimId"] = production, ["Aciklama"] = S(h, "No") + " Nolu Üretimden Oluşan " + (type == 25 ? "Sarf Fişi" : type == 26 ? "Üretimden Giriş Fişi" : "Fireler") + ", Parti No: " + S(h, "PartiNo"), ["EkleyenKullaniciId"] = aolp.UserId, ["EkleyenKullaniciAdiSoyadi"] = aolp.Name + " · Web App", ["EklemeZamani"] = DateTime.Now }, ct);
+            headers[type] = await Write(t, "MalzemeFisleri", "Id", 0, new() { ["No"] = VoucherSerial(type), ["SirketKodu"] = context.Company, ["BolumKodu"] = S(h, "BolumKodu"), ["AmbarId"] = I(warehouse, "ID"), ["Tarih"] = VoucherDate(type), ["Turu"] = type, ["Durumu"] = 0, ["UretimId"] = production, ["Aciklama"] = S(h, "No") + " Nolu Üretimden Oluşan " + (type == 25 ? "Sarf Fişi" : type == 26 ? "Üretimden Giriş Fişi" : "Fireler") + ", Parti No: " + S(h, "PartiNo"), ["EkleyenKullaniciId"] = context.UserId, ["EkleyenKullaniciAdiSoyadi"] = context.Name + " · Web App", ["EklemeZamani"] = DateTime.Now }, ct);
         var amounts = new Dictionary<int, decimal> { [25] = 0m, [26] = totals.Total, [27] = 0m };
         foreach (var line in lines)
         {
@@ -170,7 +170,7 @@ internal sealed partial class ProductionDocumentStore
         // Headers exist before the movements and receive their amounts only after all lines are
         // posted.
         foreach (var (type, id) in headers) await Write(t, "MalzemeFisleri", "Id", id, new() { ["Tutar"] = amounts[type] }, ct);
-        if (input.CreateLot) await new MaterialVoucherStore(aolo, new(aolp.Company, aolp.CompanyId, aolp.UserId, aolp.Name, aolp.Admin, aolp.Access), aolq, aolp.Policy).ProductionLot(t, output.Id, output.Line, product, Convert.ToDateTime(h["SktTarihi"]), I(h, "IsEmriId"), S(h, "PartiNo"), ct, serialNumber);
+        if (input.CreateLot) await new MaterialVoucherStore(connection, new(context.Company, context.CompanyId, context.UserId, context.Name, context.Admin, context.Access), timeout, context.Policy).ProductionLot(t, output.Id, output.Line, product, Convert.ToDateTime(h["SktTarihi"]), I(h, "IsEmriId"), S(h, "PartiNo"), ct, serialNumber);
         // Voucher numbers and dates follow the tree production vouchers: the output voucher has no
         // batch suffix and takes the end date unless OutputAtVoucherDate is set.
         string VoucherSerial(int type) => "Uretim" + S(h, "No") + (type == 26 ? "" : $" Parti : {S(h, "PartiNo")}");
@@ -181,7 +181,7 @@ internal sealed partial class ProductionDocumentStore
         async Task<(int Id, Dictionary<string, object?> Line)> Movement(int type, Dictionary<string, object?> material, decimal quantity, InvoiceUnit unit, decimal price, Dictionary<string, object?> stock)
         {
             var net = Math.Round(quantity * price, 2);
-            var line = new Dictionary<string, object?> { ["BelgeId"] = headers[type], ["IrsaliyeId"] = headers[type], ["MalzemeId"] = I(material, "MalzemeId"), ["Tarih"] = VoucherDate(type), ["No"] = VoucherSerial(type), ["Turu"] = type, ["SirketKodu"] = aolp.Company, ["BolumKodu"] = S(h, "BolumKodu"), ["AmbarKodu"] = S(stock, "AmbarKodu"), ["Miktar"] = quantity, ["AnaMiktari"] = quantity * unit.Factor, ["Brm"] = unit.Name, ["BrmCarpani"] = unit.Factor, ["BrmSira"] = unit.Sequence, ["GirisCikisKodu"] = type == 26 ? 1 : -1, ["BrmFiyati"] = price, ["Net"] = net, ["UretimId"] = production, ["Aciklama"] = S(h, "No"), ["GizliBelge"] = false, ["DovizTuru"] = 1, ["DovizKuru"] = 1m };
+            var line = new Dictionary<string, object?> { ["BelgeId"] = headers[type], ["IrsaliyeId"] = headers[type], ["MalzemeId"] = I(material, "MalzemeId"), ["Tarih"] = VoucherDate(type), ["No"] = VoucherSerial(type), ["Turu"] = type, ["SirketKodu"] = context.Company, ["BolumKodu"] = S(h, "BolumKodu"), ["AmbarKodu"] = S(stock, "AmbarKodu"), ["Miktar"] = quantity, ["AnaMiktari"] = quantity * unit.Factor, ["Brm"] = unit.Name, ["BrmCarpani"] = unit.Factor, ["BrmSira"] = unit.Sequence, ["GirisCikisKodu"] = type == 26 ? 1 : -1, ["BrmFiyati"] = price, ["Net"] = net, ["UretimId"] = production, ["Aciklama"] = S(h, "No"), ["GizliBelge"] = false, ["DovizTuru"] = 1, ["DovizKuru"] = 1m };
             if (type != 26) amounts[type] += net;
             return (await Write(t, "BelgeDetaylari", "ID", 0, line, ct), line);
         }
@@ -192,16 +192,16 @@ internal sealed partial class ProductionDocumentStore
         var serials = await Rows(t, "SELECT s.* FROM dbo.BelgeDetaySeriler s WITH(UPDLOCK,HOLDLOCK) JOIN dbo.MalzemeFisleri f ON f.Id=s.BelgeId AND f.Turu=s.Turu WHERE f.UretimId=@id AND f.Turu IN(25,26,27)", ct, ("@id", I(s.Header, "UretimId")));
         foreach (var serial in serials)
         {
-            if (S(serial, "SirketKodu") != aolp.Company) throw new ErpAccessDeniedException();
+            if (S(serial, "SirketKodu") != context.Company) throw new ErpAccessDeniedException();
             // An entry serial (code 1) that already has an exit (-1) in the same warehouse has
             // left stock, so undoing the production would orphan that exit.
-            if (I(serial, "GirisCikisKodu") == 1 && (await Rows(t, "SELECT TOP(1) Id FROM dbo.BelgeDetaySeriler WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@c AND MalzemeSeriId=@s AND GirisCikisKodu=-1 AND AmbarKodu=@w", ct, ("@c", aolp.Company), ("@s", I(serial, "MalzemeSeriId")), ("@w", S(serial, "AmbarKodu")))).Count > 0)
+            if (I(serial, "GirisCikisKodu") == 1 && (await Rows(t, "SELECT TOP(1) Id FROM dbo.BelgeDetaySeriler WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@c AND MalzemeSeriId=@s AND GirisCikisKodu=-1 AND AmbarKodu=@w", ct, ("@c", context.Company), ("@s", I(serial, "MalzemeSeriId")), ("@w", S(serial, "AmbarKodu")))).Count > 0)
                 throw new CardRuleException("Seri stok çıkışı bulunan üretim geri alınamaz.");
         }
         // Any reference to a voucher other than its own detail, serial or lot-move rows blocks the
         // whole reversal.
         foreach (var voucher in s.Vouchers)
-            await SqlRecordReferenceGuard.DemandNone(aolo, t, aolq, "MalzemeFisleri", "Id", I(voucher, "Id"), new[] { "MalzemeFisId", "MalzemeFisiId" },
+            await SqlRecordReferenceGuard.DemandNone(connection, t, timeout, "MalzemeFisleri", "Id", I(voucher, "Id"), new[] { "MalzemeFisId", "MalzemeFisiId" },
                 (schema, table, field) => schema == "dbo" && (table == "BelgeDetaylari" && field == "BelgeId" || table == "BelgeDetaySeriler" && field == "BelgeId" || table == "TBL_DEPO_LOTHAREKET" && field == "IlgiliFisId"), ct);
         foreach (var movement in s.Movements.Where(x => I(x, "LotHareketId") > 0))
         {
@@ -218,13 +218,13 @@ internal sealed partial class ProductionDocumentStore
         }
         // Deletion runs child first: lot graph, then serial rows, then detail rows, then voucher
         // headers.
-        await new LotDocumentGraphStore(aolo, t, aolp.Company, aolq, 1).Delete(s.Movements.ToArray(), ct, false);
+        await new LotDocumentGraphStore(connection, t, context.Company, timeout, 1).Delete(s.Movements.ToArray(), ct, false);
         foreach (var movement in s.Movements)
         {
-            await Exec(t, "DELETE dbo.BelgeDetaySeriler WHERE BelgeDetayId=@id AND SirketKodu=@c", ct, ("@id", I(movement, "ID")), ("@c", aolp.Company));
-            await Exec(t, "DELETE dbo.BelgeDetaylari WHERE ID=@id AND SirketKodu=@c", ct, ("@id", I(movement, "ID")), ("@c", aolp.Company));
+            await Exec(t, "DELETE dbo.BelgeDetaySeriler WHERE BelgeDetayId=@id AND SirketKodu=@c", ct, ("@id", I(movement, "ID")), ("@c", context.Company));
+            await Exec(t, "DELETE dbo.BelgeDetaylari WHERE ID=@id AND SirketKodu=@c", ct, ("@id", I(movement, "ID")), ("@c", context.Company));
         }
         foreach (var voucher in s.Vouchers)
-            await Exec(t, "DELETE dbo.MalzemeFisleri WHERE Id=@id AND SirketKodu=@c", ct, ("@id", I(voucher, "Id")), ("@c", aolp.Company));
+            await Exec(t, "DELETE dbo.MalzemeFisleri WHERE Id=@id AND SirketKodu=@c", ct, ("@id", I(voucher, "Id")), ("@c", context.Company));
     }
 }

@@ -39,7 +39,7 @@ internal sealed partial class ProductionDocumentStore
         if (page < 0 || search.Length > 200) throw new ArgumentException("Seçim filtresi geçersiz.");
         // checked makes an oversized page throw instead of wrapping to a negative offset.
         int skip = checked(page * 100);
-        await using var t = (SqlTransaction)(await ((DbConnection)aolo).BeginTransactionAsync(IsolationLevel.RepeatableRead, ct));
+        await using var t = (SqlTransaction)(await ((DbConnection)connection).BeginTransactionAsync(IsolationLevel.RepeatableRead, ct));
         string q = "SELECT m.* FROM dbo.Malzemeler m WHERE m.SirketKodu=@c AND m.Aktif=1 AND "
             + (kind == "products" ? "(m.Turu IN(2,3) OR (@commercial=1 AND m.Turu=0))" : "m.Turu IN(0,1,2,9)");
         if (kind == "recipes") q = "SELECT m.* FROM dbo.UretimReceteleri m WHERE m.SirketKodu=@c AND ISNULL(m.ReceteTuru,0)<>2 AND (m.MalzemeId=@product OR EXISTS(SELECT 1 FROM dbo.UretimRecetesiTemelOrtakUretilecekMalzeme o WHERE o.TemelReceteId=m.ReceteId AND o.UretilecekUrunId=@product))";
@@ -47,15 +47,15 @@ internal sealed partial class ProductionDocumentStore
         string key = kind is "products" or "materials" ? "MalzemeId" : kind == "recipes" ? "ReceteId" : kind == "orders" ? "IsEmriId" : throw new ArgumentException("Seçim türü geçersiz.");
         bool material = kind is "products" or "materials";
         q += " AND (@search=N'' OR " + (material ? "m.Kodu LIKE @pattern OR m.Adi LIKE @pattern" : "m.No LIKE @pattern OR m.Aciklama LIKE @pattern") + ")";
-        q += " AND (" + await new SqlFinancialReportScope(aolo, t, aolp.Access, aolq, null).Where(material ? "Malzemeler" : kind == "recipes" ? "UretimReceteleri" : "UretimIsEmirleri", "m", ct, false) + ")";
-        if (!material) q += " AND EXISTS(SELECT 1 FROM dbo.Malzemeler p WHERE p.MalzemeId=COALESCE(NULLIF(m.MalzemeId,0),@product) AND (" + await new SqlFinancialReportScope(aolo,t,aolp.Access, aolq, null).Where("Malzemeler","p",ct,false) + "))";
+        q += " AND (" + await new SqlFinancialReportScope(connection, t, context.Access, timeout, null).Where(material ? "Malzemeler" : kind == "recipes" ? "UretimReceteleri" : "UretimIsEmirleri", "m", ct, false) + ")";
+        if (!material) q += " AND EXISTS(SELECT 1 FROM dbo.Malzemeler p WHERE p.MalzemeId=COALESCE(NULLIF(m.MalzemeId,0),@product) AND (" + await new SqlFinancialReportScope(connection,t,context.Access, timeout, null).Where("Malzemeler","p",ct,false) + "))";
         // The count is built before the extra column and ORDER BY/OFFSET are added, which COUNT
         // would not accept.
         string count = q.Replace("SELECT m.* FROM", "SELECT COUNT_BIG(*) n FROM", StringComparison.Ordinal);
         if (material) q = q.Replace("SELECT m.* FROM", "SELECT m.*," + MaterialLookupPresentation.Classification("m") + " FROM", StringComparison.Ordinal);
         q += " ORDER BY m.[" + (material ? "Kodu" : "No") + "],m.[" + key + "] OFFSET @skip ROWS FETCH NEXT 100 ROWS ONLY";
         // "[" is escaped first so the brackets added for % and _ are not escaped again.
-        var p = new (string, object?)[] { ("@c", aolp.Company), ("@company", aolp.Company), ("@search", search), ("@pattern", "%" + search.Replace("[", "[[]").Replace("%", "[%]").Replace("_", "[_]") + "%"), ("@product", product), ("@commercial", aolp.Policy.GetValueOrDefault("TicariMalzemelerdeUretilebilsin") is true), ("@codes", JsonSerializer.Serialize(aolp.Access.Codes)), ("@departments", JsonSerializer.Serialize(aolp.Access.Departments)), ("@types", JsonSerializer.Serialize(aolp.Access.HiddenTypes)), ("@skip", skip) };
+        var p = new (string, object?)[] { ("@c", context.Company), ("@company", context.Company), ("@search", search), ("@pattern", "%" + search.Replace("[", "[[]").Replace("%", "[%]").Replace("_", "[_]") + "%"), ("@product", product), ("@commercial", context.Policy.GetValueOrDefault("TicariMalzemelerdeUretilebilsin") is true), ("@codes", JsonSerializer.Serialize(context.Access.Codes)), ("@departments", JsonSerializer.Serialize(context.Access.Departments)), ("@types", JsonSerializer.Serialize(context.Access.HiddenTypes)), ("@skip", skip) };
         var total = await Rows(t, count, ct, p); var rows=await Rows(t, q, ct, p); int n = I(total.Single(), "n"); var items = new List<object>();
         foreach (var r in rows)
         {

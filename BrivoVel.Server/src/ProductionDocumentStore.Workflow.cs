@@ -30,7 +30,7 @@ internal sealed partial class ProductionDocumentStore
         // locked until commit. Two concurrent completions cannot both read 0 and skip the
         // additional-production confirmation. ISNULL makes the sum 0 when no rows match.
         var rows = await Rows(t,"SELECT ISNULL(SUM(AnaMiktari),0) n FROM dbo.Uretimler WITH(UPDLOCK,HOLDLOCK) WHERE IsEmriId=@id AND SirketKodu=@c AND Durumu=2",
-            ct,("@id",panel.Order),("@c",aolp.Company));
+            ct,("@id",panel.Order),("@c",context.Company));
         var liveProduction=N(rows.Single(),"n");
         if(liveProduction>0&&!panel.AdditionalConfirmed)
             throw new CardRuleException("Ek üretim onayı gerekiyor.");
@@ -49,7 +49,7 @@ internal sealed partial class ProductionDocumentStore
             "JOIN dbo.BelgeDetaylari d ON d.LotId=l.ID JOIN dbo.MalzemeFisleri f ON "+
             "f.Id=d.BelgeId AND f.Turu=d.Turu WHERE f.UretimId=@id AND "+
             "f.Turu=26 AND f.SirketKodu=@c AND l.FIRMA=@c",
-            ct,("@id",production),("@c",aolp.Company));
+            ct,("@id",production),("@c",context.Company));
         // One quality result is written per lot, taken from this production's type-26 documents.
         // UretimSeriLotId is 0 when there is no serial.
         foreach (var lot in lots) await Write(t,"UretimKaliteKontrolSonuc","Id",0,new(){{"KaliteKontrolId",I(s.Order,"KaliteKontrolId")},{"LotId",I(lot,"ID")},{"Miktar",N(lot,"ANAMIKTAR")},{"UretimId",production},{"IsEmriId",I(s.Order,"IsEmriId")},{"UretimSeriLotId",s.Serial is null ? 0 : I(s.Serial,"Id")}},ct);
@@ -69,7 +69,7 @@ internal sealed partial class ProductionDocumentStore
     {
         // RepeatableRead keeps the header, lines and quality rows consistent while the print rows
         // are built.
-        await using var t = await aolo.BeginTransactionAsync(System.Data.IsolationLevel.RepeatableRead, ct)
+        await using var t = await connection.BeginTransactionAsync(System.Data.IsolationLevel.RepeatableRead, ct)
             as Microsoft.Data.SqlClient.SqlTransaction;
         var s = await Read(id, t!, ct);
         var m = await Material(I(s.Header,"MalzemeId"), t!, ct);
@@ -121,7 +121,7 @@ internal sealed partial class ProductionDocumentStore
             // Without price rights, every key containing "Maliyet" or "Tutar" (any case), plus
             // FifoFaturalar, is nulled. The keys are copied first so the dictionary is not changed
             // while it is being enumerated.
-            if (!aolp.CanPrices)
+            if (!context.CanPrices)
                 foreach (var key in row.Keys.Where(k =>
                     k.Contains("Maliyet",StringComparison.OrdinalIgnoreCase) ||
                     k.Contains("Tutar",StringComparison.OrdinalIgnoreCase) ||
@@ -148,36 +148,36 @@ internal sealed partial class ProductionDocumentStore
         Dictionary<string, object?>? original,
         DateTime date, string mode, bool component, CancellationToken ct) =>
         mode is "current" or "company"
-            ? component || I(aolp.Policy, "UretimMaliyetYontemi") != 3
+            ? component || I(context.Policy, "UretimMaliyetYontemi") != 3
                 ? await Stock.ProductionPrice(t, material, S(warehouse,"AmbarKodu"),
                     date, S(recipe,"BolumKodu"), ct)
                 : original is null ? 0 : N(original, "BrmFiyati")
             : mode is "purchase" or "sale"
-                ? await new ErpPricingService(aolo, aolp.Company, aolq, t)
-                    .ClassicStock(material, aolp.Policy,
+                ? await new ErpPricingService(connection, context.Company, timeout, t)
+                    .ClassicStock(material, context.Policy,
                         mode=="sale", false, date.Date, t, ct)
             : mode=="fifo" ? await
-                new ProductionStockReader(aolo, aolp.Company, aolp.Access,
+                new ProductionStockReader(connection, context.Company, context.Access,
                     new Dictionary<string, object?>
                     {
                         ["UretimMaliyetYontemi"] = 0
-                    }, aolq, true)
+                    }, timeout, true)
                     .ProductionPrice(t, material, "", date, "", ct, true)
             : await Stock.SourceLast(t,I(material,"MalzemeId"),
                 mode == "last-sale" ? "sale" : "purchase", ct);
 
     /// <summary>
-    /// When aolr is set, the wording changes and 3 is passed instead of 1. "Ekle" and "Sil" set the
+    /// When treeMode is set, the wording changes and 3 is passed instead of 1. "Ekle" and "Sil" set the
     /// add and delete flags. Tarih must be present in h.
     /// </summary>
     private Task Log(SqlTransaction t, int id, string action,
         Dictionary<string, object?> h, Dictionary<string, object?> material,
         CancellationToken ct) =>
-        ErpBusinessLog.Write(aolo,t,aolq,aolp.Company,aolp.UserId,aolp.Name,
-            9,aolr?3:1,id,
-            (aolr?"Ürün Ağacı Üretimi ":"Üretim ")+action,action=="Ekle",ct,action=="Sil",null,
+        ErpBusinessLog.Write(connection,t,timeout,context.Company,context.UserId,context.Name,
+            9,treeMode?3:1,id,
+            (treeMode?"Ürün Ağacı Üretimi ":"Üretim ")+action,action=="Ekle",ct,action=="Sil",null,
             ErpBusinessLog.Document(Convert.ToDateTime(h["Tarih"]),S(h,"No"),
-                aolr?"Ürün Ağacı Üretimi":"Üretim",N(h,"ToplamTutar"),null,null,null,
+                treeMode?"Ürün Ağacı Üretimi":"Üretim",N(h,"ToplamTutar"),null,null,null,
                 S(material,"Kodu")+" · "+S(material,"Adi")+" · "+S(h,"Aciklama"),"Tutar TRY"),
             null);
 
@@ -200,7 +200,7 @@ internal sealed partial class ProductionDocumentStore
 
     internal async Task<object> Serials(int production, CancellationToken ct)
     {
-        await using var t = await aolo.BeginTransactionAsync(IsolationLevel.RepeatableRead, ct) as SqlTransaction;
+        await using var t = await connection.BeginTransactionAsync(IsolationLevel.RepeatableRead, ct) as SqlTransaction;
         var snap = await Read(production, t!, ct);
         var result = new List<Dictionary<string, object?>>();
         // A production without an order gives an empty list.
@@ -229,9 +229,9 @@ internal sealed partial class ProductionDocumentStore
         // Scope, permission and confirmation are checked before the Serializable transaction is
         // opened.
         Scope(input.Scope);
-        if (!aolp.CanDeleteSerial) throw new ErpAccessDeniedException();
+        if (!context.CanDeleteSerial) throw new ErpAccessDeniedException();
         if(!input.Confirmed)throw new ArgumentException("Seri/lot silme onayı gerekiyor.");
-        await using var t = await aolo.BeginTransactionAsync(IsolationLevel.Serializable, ct) as SqlTransaction;
+        await using var t = await connection.BeginTransactionAsync(IsolationLevel.Serializable, ct) as SqlTransaction;
         var snap = await Serial(production,id,t!,ct);
         var activeRows = await Rows(t!,"SELECT a.Adi AktifAsama FROM dbo.UretimIsEmriAsamalari i LEFT JOIN dbo.UretimReceteAsamalari a ON a.Id=i.AsamaId WHERE i.Id=@id",
             ct,("@id",I(snap,"IsEmriAsamaId")));
@@ -241,7 +241,7 @@ internal sealed partial class ProductionDocumentStore
         if(SectoralDefinitionStore.Version(snap)!=input.Version)
             throw new CardRuleException("Seri/lot kaydı değişti. Yeniden yükleyin.");
         await Exec(t!,"DELETE dbo.UretimSeriLot WHERE Id=@id",ct,("@id",id));
-        await ErpBusinessLog.Write(aolo,t!,aolq,aolp.Company,aolp.UserId,aolp.Name,
+        await ErpBusinessLog.Write(connection,t!,timeout,context.Company,context.UserId,context.Name,
             9,1,id,
             "Üretim Seri/Lot Sil",false,ct,true,null,
             ErpBusinessLog.Fields(
@@ -267,7 +267,7 @@ internal sealed partial class ProductionDocumentStore
             ct,("@id",I(result,"KaliteKontrolId")));
         // A definition with an empty SirketKodu is shared; any other code must be the current
         // company.
-        if(definitions.Any(r=>S(r,"SirketKodu")!=""&&S(r,"SirketKodu")!=aolp.Company))
+        if(definitions.Any(r=>S(r,"SirketKodu")!=""&&S(r,"SirketKodu")!=context.Company))
             throw new ErpAccessDeniedException();
         var previous = await Rows(t,"SELECT * FROM dbo.UretimKaliteKontrolSonucDetaylari WITH(UPDLOCK,HOLDLOCK) WHERE KaliteKontrolSonucId=@id ORDER BY Id",
             ct,("@id",I(result,"Id")));
@@ -276,7 +276,7 @@ internal sealed partial class ProductionDocumentStore
 
     internal async Task<object> SerialQuality(int production, int id, CancellationToken ct)
     {
-        await using var t = await aolo.BeginTransactionAsync(IsolationLevel.RepeatableRead, ct) as SqlTransaction;
+        await using var t = await connection.BeginTransactionAsync(IsolationLevel.RepeatableRead, ct) as SqlTransaction;
         var snap = await Quality(production,id,t!,ct);
         await t!.CommitAsync(ct);
         return new{version=SectoralDefinitionStore.Version(snap),result=snap.Result,definitions=snap.Definitions,previous=snap.Previous};

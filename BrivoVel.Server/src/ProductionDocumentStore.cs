@@ -15,10 +15,10 @@ internal sealed partial class ProductionDocumentStore(
     SqlConnection connection, ProductionDocumentContext context, int timeout,
     bool treeMode = false)
 {
-    private readonly SqlConnection aolo = connection;
-    private readonly ProductionDocumentContext aolp = context;
-    private readonly int aolq = timeout;
-    private readonly bool aolr = treeMode;
+    private readonly SqlConnection connection = connection;
+    private readonly ProductionDocumentContext context = context;
+    private readonly int timeout = timeout;
+    private readonly bool treeMode = treeMode;
 
     internal async Task<object> Components(
         int product, int component, int warehouse,
@@ -27,7 +27,7 @@ internal sealed partial class ProductionDocumentStore(
         // Every read runs in one repeatable-read transaction, so the HOLDLOCK reads stay locked
         // until commit.
         SqlTransaction transaction = (SqlTransaction)
-            await aolo.BeginTransactionAsync(
+            await connection.BeginTransactionAsync(
                 IsolationLevel.RepeatableRead, ct);
         try
         {
@@ -46,7 +46,7 @@ internal sealed partial class ProductionDocumentStore(
             LEFT JOIN dbo.MalzemeBilesenBaglantiMiktar x
                 ON x.BilesenId=b.Id AND x.MalzemeId=@p
             WHERE b.SirketKodu=@c ORDER BY b.Kodu,b.Id
-            """, ct, ("@p", product), ("@c", aolp.Company));
+            """, ct, ("@p", product), ("@c", context.Company));
             List<Dictionary<string, object?>> candidates = [];
             if (component > 0)
             {
@@ -63,7 +63,7 @@ internal sealed partial class ProductionDocumentStore(
                       AND m.Turu IN(0,1,2) AND m.MalzemeId<>@product
                     ORDER BY m.Kodu,m.MalzemeId
                     """, ct, ("@b", component),
-                    ("@c", aolp.Company), ("@product", product));
+                    ("@c", context.Company), ("@product", product));
                 foreach (Dictionary<string, object?> row in sourceRows)
                 {
                     Dictionary<string, object?> raw;
@@ -91,10 +91,10 @@ internal sealed partial class ProductionDocumentStore(
                                 transaction, I(raw, "MalzemeId"),
                                 S(source, "AmbarKodu"), "", ct, date),
                         ["cost"] = await new ProductionStockReader(
-                            aolo, aolp.Company,
-                            aolp.Access,
+                            connection, context.Company,
+                            context.Access,
                             new() { ["UretimMaliyetYontemi"] = 1 },
-                            aolq, true).ProductionPrice(
+                            timeout, true).ProductionPrice(
                             transaction, raw,
                             source is null ? "" : S(source, "AmbarKodu"),
                             DateTime.Today, "", ct)
@@ -117,7 +117,7 @@ internal sealed partial class ProductionDocumentStore(
                         ? decimal.MaxValue : N(item, "cost") / N(item, "amount"));
                 // Cost is removed only after ranking, so a user without price rights still gets
                 // the cost order through rank.
-                if (!aolp.CanPrices)
+                if (!context.CanPrices)
                     item.Remove("cost");
             }
             await transaction.CommitAsync(ct);
@@ -157,7 +157,7 @@ internal sealed partial class ProductionDocumentStore(
             materials.Length > 10000)
             throw new ArgumentException("Bileşen girdileri geçersiz.");
         SqlTransaction transaction = (SqlTransaction)
-            await aolo.BeginTransactionAsync(
+            await connection.BeginTransactionAsync(
                 IsolationLevel.RepeatableRead, ct);
         try
         {
@@ -178,7 +178,7 @@ internal sealed partial class ProductionDocumentStore(
                     WHERE x.MalzemeId=@m AND b.SirketKodu=@c
                     ORDER BY b.Kodu,b.Id
                     """, ct, ("@m", materials[index]),
-                    ("@c", aolp.Company));
+                    ("@c", context.Company));
                 foreach (var item in definitions)
                 {
                     // A "%" unit turns the amount into a percentage. Example: quantity 50, factor
@@ -228,14 +228,14 @@ internal sealed partial class ProductionDocumentStore(
     private Task<List<Dictionary<string, object?>>> Rows(
         SqlTransaction t, string sql, CancellationToken ct,
         params (string Name, object? Value)[] args) =>
-        SqlRowReader.Read(aolo, t, sql, aolq, ct, args);
+        SqlRowReader.Read(connection, t, sql, timeout, ct, args);
 
     private async Task Exec(
         SqlTransaction t, string sql, CancellationToken ct,
         params (string Name, object? Value)[] args)
     {
-        using SqlCommand q = new(sql, aolo, t)
-        { CommandTimeout = aolq };
+        using SqlCommand q = new(sql, connection, t)
+        { CommandTimeout = timeout };
         foreach ((string name, object? value) in args)
             q.Parameters.AddWithValue(name, value ?? DBNull.Value);
         await q.ExecuteNonQueryAsync(ct);
@@ -246,13 +246,13 @@ internal sealed partial class ProductionDocumentStore(
         Dictionary<string, object?> values, CancellationToken ct)
     {
         List<Dictionary<string, object?>> schema = await SqlRecordSchema.Read(
-            aolo, t, table, aolq, ct);
+            connection, t, table, timeout, ct);
         // The record is validated against the live table schema before writing. id 0 is passed on
         // as the new-record flag.
         SqlRecordSchema.Validate(schema, values, id == 0);
         return await SqlRecordWriter.Write(
-            aolo, t, table, key, id,
-            values, aolq, ct);
+            connection, t, table, key, id,
+            values, timeout, ct);
     }
 
     /// <summary>
@@ -260,21 +260,21 @@ internal sealed partial class ProductionDocumentStore(
     /// policy used in Components.
     /// </summary>
     private ProductionStockReader Stock => new(
-        aolo, aolp.Company, aolp.Access,
-        aolp.Policy, aolq, true);
+        connection, context.Company, context.Access,
+        context.Policy, timeout, true);
 
     /// <summary>
     /// An empty department code is visible to every user.
     /// </summary>
     private bool Department(string value) =>
-        aolp.Access.Unrestricted || value == "" ||
-        aolp.Access.Departments.Contains(value);
+        context.Access.Unrestricted || value == "" ||
+        context.Access.Departments.Contains(value);
 
     private void Scope(string value)
     {
         // This rejects requests from a session whose user or company changed since the screen was
         // opened, using status 409.
-        if (value != aolp.Scope)
+        if (value != context.Scope)
             throw new CardRuleException(
                 "Kullanıcı/şirket oturumu değişti. Ekranı yeniden açın."
                 , StatusCodes.Status409Conflict);
@@ -286,7 +286,7 @@ internal sealed partial class ProductionDocumentStore(
     {
         List<Dictionary<string, object?>> rows = await Rows(t,
             "SELECT * FROM dbo.Malzemeler WITH(HOLDLOCK) WHERE MalzemeId=@id AND SirketKodu=@c",
-            ct, ("@id", id), ("@c", aolp.Company));
+            ct, ("@id", id), ("@c", context.Company));
         Dictionary<string, object?>? row = rows.SingleOrDefault();
         if (row is null)
         {
@@ -300,8 +300,8 @@ internal sealed partial class ProductionDocumentStore(
             throw new ErpAccessDeniedException();
         }
         if (!MaterialCardRules.InScope(
-            aolp.Access.Unrestricted, aolp.Access.Codes,
-            aolp.Access.Departments,
+            context.Access.Unrestricted, context.Access.Codes,
+            context.Access.Departments,
             S(row, "YetkiKodu"), S(row, "BolumKodu")))
             throw new ErpAccessDeniedException();
         return row;
@@ -313,7 +313,7 @@ internal sealed partial class ProductionDocumentStore(
     {
         Dictionary<string, object?> row = (await Rows(t,
             $"SELECT * FROM dbo.[{table}] WITH(HOLDLOCK) WHERE [{key}]=@id AND SirketKodu=@c",
-            ct, ("@id", id), ("@c", aolp.Company))).SingleOrDefault()
+            ct, ("@id", id), ("@c", context.Company))).SingleOrDefault()
             ?? throw new ErpAccessDeniedException();
         // A row with an empty BolumKodu passes the department check.
         if (!Department(S(row, "BolumKodu")))
@@ -328,11 +328,11 @@ internal sealed partial class ProductionDocumentStore(
             "Uretimler", "UretimId", id, t, ct);
         // A null UrunAgaci counts as false. A tree document read in normal mode, or the reverse,
         // is reported as access denied.
-        if (header.GetValueOrDefault("UrunAgaci") is true != aolr)
+        if (header.GetValueOrDefault("UrunAgaci") is true != treeMode)
             throw new ErpAccessDeniedException();
         // In tree mode, materials missing from every company are tolerated here and in each
         // per-row check below.
-        await Material(I(header, "MalzemeId"), t, ct, aolr);
+        await Material(I(header, "MalzemeId"), t, ct, treeMode);
         List<Dictionary<string, object?>> lines = await Rows(t,
             "SELECT * FROM dbo.UretimDetaylari WITH(UPDLOCK,HOLDLOCK) WHERE UretimId=@id ORDER BY ID",
             ct, ("@id", id));
@@ -340,10 +340,10 @@ internal sealed partial class ProductionDocumentStore(
         {
             // A single line outside the company or the user's departments fails the whole read,
             // not just that line.
-            if (S(row, "SirketKodu") != aolp.Company ||
+            if (S(row, "SirketKodu") != context.Company ||
                 !Department(S(row, "BolumKodu")))
                 throw new ErpAccessDeniedException();
-            await Material(I(row, "MalzemeId"), t, ct, aolr);
+            await Material(I(row, "MalzemeId"), t, ct, treeMode);
         }
         List<Dictionary<string, object?>> vouchers = await Rows(t,
             "SELECT * FROM dbo.MalzemeFisleri WITH(UPDLOCK,HOLDLOCK) WHERE UretimId=@id AND Turu IN(25,26,27) ORDER BY Id",
@@ -352,18 +352,18 @@ internal sealed partial class ProductionDocumentStore(
             "SELECT d.* FROM dbo.BelgeDetaylari d WITH(UPDLOCK,HOLDLOCK) JOIN dbo.MalzemeFisleri f WITH(HOLDLOCK) ON f.Id=d.BelgeId AND f.Turu=d.Turu WHERE f.UretimId=@id AND f.Turu IN(25,26,27) ORDER BY d.ID",
             ct, ("@id", id));
         foreach (Dictionary<string, object?> row in vouchers.Concat(movements))
-            if (S(row, "SirketKodu") != aolp.Company ||
+            if (S(row, "SirketKodu") != context.Company ||
                 !Department(S(row, "BolumKodu")))
                 throw new ErpAccessDeniedException();
         foreach (Dictionary<string, object?> row in movements)
             await Material(
-                I(row, "MalzemeId"), t, ct, aolr);
+                I(row, "MalzemeId"), t, ct, treeMode);
         List<Dictionary<string, object?>> lots = await Rows(t,
             "SELECT l.* FROM dbo.TBL_DEPO_LOTURUNYERI l WITH(UPDLOCK,HOLDLOCK) WHERE l.ID IN(SELECT d.LotId FROM dbo.BelgeDetaylari d JOIN dbo.MalzemeFisleri f ON f.Id=d.BelgeId AND f.Turu=d.Turu WHERE f.UretimId=@id AND f.Turu IN(25,26,27)) ORDER BY l.ID",
             ct, ("@id", id));
         // Lots are checked only against FIRMA. Lot movements are returned without a company check.
         foreach (Dictionary<string, object?> row in lots)
-            if (S(row, "FIRMA") != aolp.Company)
+            if (S(row, "FIRMA") != context.Company)
                 throw new ErpAccessDeniedException();
         List<Dictionary<string, object?>> lotMoves = await Rows(t,
             "SELECT l.* FROM dbo.TBL_DEPO_LOTHAREKET l WITH(UPDLOCK,HOLDLOCK) WHERE l.LOTURUNYERIID IN(SELECT d.LotId FROM dbo.BelgeDetaylari d JOIN dbo.MalzemeFisleri f ON f.Id=d.BelgeId AND f.Turu=d.Turu WHERE f.UretimId=@id AND f.Turu IN(25,26,27)) ORDER BY l.ID",
@@ -375,21 +375,21 @@ internal sealed partial class ProductionDocumentStore(
             "SELECT d.* FROM dbo.UretimKaliteKontrolSonucDetaylari d WITH(UPDLOCK,HOLDLOCK) JOIN dbo.UretimKaliteKontrolSonuc r ON r.Id=d.KaliteKontrolSonucId WHERE r.UretimId=@id ORDER BY d.Id",
             ct, ("@id", id));
         // Expenses exist only in tree mode, and quality rows are read only outside it.
-        List<Dictionary<string, object?>> expenses = aolr
+        List<Dictionary<string, object?>> expenses = treeMode
             ? await Rows(t,
                 "SELECT * FROM dbo.UretimDetaylariMasraflar WITH(UPDLOCK,HOLDLOCK) WHERE UretimId=@id ORDER BY ID",
                 ct, ("@id", id))
             : [];
         foreach (Dictionary<string, object?> row in expenses)
         {
-            if (S(row, "SirketKodu") != aolp.Company ||
+            if (S(row, "SirketKodu") != context.Company ||
                 !Department(S(row, "BolumKodu")))
                 throw new ErpAccessDeniedException();
-            await Material(I(row, "MalzemeId"), t, ct, aolr);
+            await Material(I(row, "MalzemeId"), t, ct, treeMode);
         }
         return new Snapshot(
             header, lines,
-            aolr ? [] : await QualityRows(
+            treeMode ? [] : await QualityRows(
                 header, t, ct, false),
             vouchers, movements, lots, lotMoves, qualityResults, qualityDetails)
         { Expenses = expenses };
@@ -397,14 +397,14 @@ internal sealed partial class ProductionDocumentStore(
 
     internal async Task<object> List(CancellationToken ct)
     {
-        SqlTransaction t = (SqlTransaction)await aolo.BeginTransactionAsync(
+        SqlTransaction t = (SqlTransaction)await connection.BeginTransactionAsync(
             IsolationLevel.RepeatableRead, ct);
         try
         {
             // ISNULL makes a null UrunAgaci count as a normal document, not a tree document.
             List<Dictionary<string, object?>> rows = await Rows(t,
                 "SELECT * FROM dbo.Uretimler WHERE SirketKodu=@c AND ISNULL(UrunAgaci,0)=@tree ORDER BY UretimId",
-                ct, ("@c", aolp.Company), ("@tree", aolr));
+                ct, ("@c", context.Company), ("@tree", treeMode));
             List<object> result = [];
             foreach (Dictionary<string, object?> row in rows.Where(
                 r => Department(S(r, "BolumKodu"))))
@@ -416,7 +416,7 @@ internal sealed partial class ProductionDocumentStore(
                     // In tree mode a material id that exists nowhere still lists the row, with
                     // blank code and name. A material that exists but is out of scope skips the
                     // row.
-                    if (!aolr || (await Rows(t,
+                    if (!treeMode || (await Rows(t,
                         "SELECT MalzemeId FROM dbo.Malzemeler WHERE MalzemeId=@id",
                         ct, ("@id", I(row, "MalzemeId")))).Count > 0)
                         continue;
@@ -427,10 +427,10 @@ internal sealed partial class ProductionDocumentStore(
                 row["DurumKodu"] = row.GetValueOrDefault("Durumu");
                 // In tree mode, status 0 gets the work-order waiting text instead of the shared
                 // status text.
-                row["DurumuYazi"] = aolr && I(row, "Durumu") == 0
+                row["DurumuYazi"] = treeMode && I(row, "Durumu") == 0
                     ? "Bekliyor(İş Emri)." : ProductionDocuments.Status(I(row, "Durumu"));
                 row["id"] = row["UretimId"];
-                if (!aolp.CanPrices) HidePrices(row);
+                if (!context.CanPrices) HidePrices(row);
                 result.Add(row);
             }
             await t.CommitAsync(ct);
@@ -453,15 +453,15 @@ internal sealed partial class ProductionDocumentStore(
     internal async Task<object> Options(CancellationToken ct) =>
         new
         {
-            Mode = aolp.Scope, aolp.CanPrices,
-            aolp.CanDeleteSerial, Form = ProductionDocuments.Header,
+            Mode = context.Scope, context.CanPrices,
+            context.CanDeleteSerial, Form = ProductionDocuments.Header,
             ProductLines = ProductionDocuments.Lines,
             Departments = (await Rows(null,
                 "SELECT BolumKodu code,Adi name FROM dbo.Bolumler WHERE SirketKodu=@c ORDER BY BolumKodu",
-                ct, ("@c", aolp.Company))).Where(r => Department(S(r, "code"))),
+                ct, ("@c", context.Company))).Where(r => Department(S(r, "code"))),
             Warehouses = await Rows(null,
                 "SELECT ID id,AmbarKodu code,Adi name FROM dbo.MalzemeAmbarlari WHERE SirketKodu=@c ORDER BY AmbarKodu",
-                ct, ("@c", aolp.Company))
+                ct, ("@c", context.Company))
         };
 
     internal async Task<object> Numbers(
@@ -471,9 +471,9 @@ internal sealed partial class ProductionDocumentStore(
         if (!Department(department))
             throw new ErpAccessDeniedException();
         return new CardRuleResult<ErpNumberOption[]>(
-            await ErpNumbering.Read(aolo, null,
-                new ErpNumberScope(aolp.Company,
-                    aolp.UserId, department,
+            await ErpNumbering.Read(connection, null,
+                new ErpNumberScope(context.Company,
+                    context.UserId, department,
                     9,
                     3),
                 ct, false));
