@@ -14,7 +14,7 @@ sealed partial class ProductTreeStore
         if (type!=26) tot[type]+=gross;
         Dictionary<string,object?> detail=new()
         {
-            ["BelgeId"]=headers[type],["Turu"]=type,["SirketKodu"]=s.aovd.Company,["BolumKodu"]=S(h,"BolumKodu"),["MalzemeId"]=m,["AmbarKodu"]=S(w,"AmbarKodu"),
+            ["BelgeId"]=headers[type],["Turu"]=type,["SirketKodu"]=s.context.Company,["BolumKodu"]=S(h,"BolumKodu"),["MalzemeId"]=m,["AmbarKodu"]=S(w,"AmbarKodu"),
             ["Tarih"]=type==26 && !atVoucherDate ? h["BitisTarihi"] : h["Tarih"],["No"]="Uretim"+S(h,"No")+(type==26?"":" Parti : "+S(h,"PartiNo")),
             ["Miktar"]=quantity,["AnaMiktari"]=quantity*unit.Factor,["Brm"]=unit.Name,["BrmSira"]=unit.Sequence,["BrmCarpani"]=unit.Factor,["BrmFiyati"]=price,
             ["GirisCikisKodu"]=type==26?1:-1,["Brut"]=gross,["Net"]=gross,["GenelTutar"]=gross,["KayitTarihi"]=DateTime.Now,
@@ -44,7 +44,7 @@ sealed partial class ProductTreeStore
             {
                 // Operation rows without an operation are skipped entirely and get no id.
                 if(I(r,"OperasyonId")<=0) continue;
-                var operationRows=await Rows(null,"SELECT No,Adi FROM dbo.UretimOperasyonlari WHERE Id=@id AND (SirketKodu=@c OR SirketKodu IS NULL)",cancellationToken,("@id",I(r,"OperasyonId")),("@c",aovd.Company));
+                var operationRows=await Rows(null,"SELECT No,Adi FROM dbo.UretimOperasyonlari WHERE Id=@id AND (SirketKodu=@c OR SirketKodu IS NULL)",cancellationToken,("@id",I(r,"OperasyonId")),("@c",context.Company));
                 // An operation that is missing or belongs to another company is reported as access
                 // denied.
                 var operation=operationRows.SingleOrDefault() ?? throw new ErpAccessDeniedException();
@@ -53,13 +53,13 @@ sealed partial class ProductTreeStore
             else {
                 var material=await Material(I(r,"MalzemeId"),null,cancellationToken); view["Kodu"]=material.GetValueOrDefault("Kodu");view["Adi"]=material.GetValueOrDefault("Adi");
             }
-            if(!aovd.CanPrices) ProductionRecipeStore.HidePrices(view);
+            if(!context.CanPrices) ProductionRecipeStore.HidePrices(view);
             view["id"]=result.Count+1; result.Add(view);
         }
         // Sub-recipes are followed from material lines in both views.
         foreach(var line in cur.Lines)
         {
-            var m=(await Rows(null,"SELECT TOP(1) * FROM dbo.UrunAgaclari WHERE AnaMalzemeId=@m AND Aktif=1 AND SirketKodu=@c ORDER BY Id",cancellationToken,("@m",I(line,"MalzemeId")),("@c",aovd.Company))).SingleOrDefault();
+            var m=(await Rows(null,"SELECT TOP(1) * FROM dbo.UrunAgaclari WHERE AnaMalzemeId=@m AND Aktif=1 AND SirketKodu=@c ORDER BY Id",cancellationToken,("@m",I(line,"MalzemeId")),("@c",context.Company))).SingleOrDefault();
             if(m!=null)
             {
                 if(!Allowed(m))

@@ -7,14 +7,14 @@ internal sealed partial class ProductTreeStore
 {
     internal async Task<object> Produce(int id, TreeProductionWrite input, bool apply, CancellationToken ct)
     {
-        if (input.Scope != aovd.Scope || input.Header == null || input.Lines == null
+        if (input.Scope != context.Scope || input.Header == null || input.Lines == null
          || input.Lines.Length > 10_000 || input.Lines.Any(r => r == null)
          || input.NumberMode is not ("manual" or "standard" or "dynamic"))
             throw new ArgumentException("Üretim bilgilerini kontrol edin.");
         // Serializable isolation keeps every row read here locked until commit or rollback.
         // Without it, stock, prices and numbering could change between these checks and the
         // writes. A preview runs under the same locks and then rolls back.
-        using var tx = (SqlTransaction)await aovc.BeginTransactionAsync(System.Data.IsolationLevel.Serializable, ct);
+        using var tx = (SqlTransaction)await connection.BeginTransactionAsync(System.Data.IsolationLevel.Serializable, ct);
         // The catch below rolls back with CancellationToken.None, so a cancelled request still
         // releases its locks.
         try
@@ -40,7 +40,7 @@ internal sealed partial class ProductTreeStore
                 throw new ArgumentException("İş emri tamamlama için üretim durumu Tamamlandı olmalıdır.");
             if (state is < 0 or > 2) throw new ArgumentException("Üretim işlem durumunu seçin.");
             var department = S(h, "BolumKodu");
-            if (string.IsNullOrWhiteSpace(department) || (!aovd.Access.Unrestricted && !aovd.Access.Departments.Contains(department)))
+            if (string.IsNullOrWhiteSpace(department) || (!context.Access.Unrestricted && !context.Access.Departments.Contains(department)))
                 throw new ErpAccessDeniedException();
             await Ref(tx, "Bolumler", "BolumKodu", department, ct);
             var main = await Material(I(tree.Header, "AnaMalzemeId"), tx, ct);
@@ -52,7 +52,7 @@ internal sealed partial class ProductTreeStore
                 throw new ArgumentException("Tamamlanan üretimin miktarı sıfır olamaz.");
             if (h.GetValueOrDefault("Tarih") is not DateTime date) throw new ArgumentException("Üretim tarihini seçin.");
             var warehouse = (await Rows(tx, "SELECT * FROM dbo.MalzemeAmbarlari WITH(HOLDLOCK) WHERE ID=@id AND SirketKodu=@c", ct,
-                ("@id", I(tree.Header, "AmbarId")), ("@c", aovd.Company))).SingleOrDefault()
+                ("@id", I(tree.Header, "AmbarId")), ("@c", context.Company))).SingleOrDefault()
                 ?? throw new ErpAccessDeniedException();
             var planned = new List<(TreeProductionLine Line, Dictionary<string, object> Material, InvoiceUnit Unit, Dictionary<string, object> Warehouse, decimal Price)>();
             var publicLines = new List<Dictionary<string, object>>();
@@ -91,7 +91,7 @@ internal sealed partial class ProductTreeStore
                 // A line warehouse of zero or less falls back to the tree's warehouse. A warehouse
                 // of another company is denied.
                 var warehouses = await Rows(tx, "SELECT * FROM dbo.MalzemeAmbarlari WITH(HOLDLOCK) WHERE ID=@id AND SirketKodu=@c", ct,
-                    ("@id", line.WarehouseId > 0 ? line.WarehouseId : I(tree.Header, "AmbarId")), ("@c", aovd.Company));
+                    ("@id", line.WarehouseId > 0 ? line.WarehouseId : I(tree.Header, "AmbarId")), ("@c", context.Company));
                 var w = warehouses.SingleOrDefault() ?? throw new ErpAccessDeniedException();
                 if (line.Expense && I(material, "Turu") != 4) throw new ArgumentException("Üretim gideri için hizmet seçin.");
                 decimal price;
@@ -102,8 +102,8 @@ internal sealed partial class ProductTreeStore
                     // Without the price right, a supplied price is refused outright. The price
                     // then always comes from the tree's service line, and an expense line with no
                     // such source is denied.
-                    if (!aovd.CanPrices && line.Price.HasValue) throw new ErpAccessDeniedException();
-                    price = aovd.CanPrices && line.Price.HasValue ? line.Price.Value
+                    if (!context.CanPrices && line.Price.HasValue) throw new ErpAccessDeniedException();
+                    price = context.CanPrices && line.Price.HasValue ? line.Price.Value
                         : source == null ? throw new ErpAccessDeniedException()
                         : N(source, "HizmetFiyat");
                     expenseTotal += price * line.Quantity;
@@ -122,7 +122,7 @@ internal sealed partial class ProductTreeStore
                 pub["stock"] = stock;
                 pub["reserved"] = line.Expense ? 0 : await ProductionReserved(tx, line.MaterialId, I(w, "ID"), S(tree.Header, "BolumKodu"), ct);
                 pub["available"] = N(pub, "stock") - N(pub, "reserved");
-                if (aovd.CanPrices)
+                if (context.CanPrices)
                 {
                     pub["references"] = line.Expense ? "" : await ProductionReferences(tx, line.MaterialId, S(w, "AmbarKodu"), S(tree.Header, "BolumKodu"), ct);
                     pub["price"] = price; pub["total"] = line.Expense ? price * line.Quantity : price * (line.Quantity + line.Waste) * u.Factor;
@@ -144,8 +144,8 @@ internal sealed partial class ProductTreeStore
                 {
                     // With main-unit weights, the unit 1 weights are scaled by the line's factor.
                     // Otherwise the weights of the line's own unit are used unscaled.
-                    var order = aovd.MainUnitWeights ? 1 : r.Unit.Sequence;
-                    var factor = aovd.MainUnitWeights ? r.Unit.Factor : 1m;
+                    var order = context.MainUnitWeights ? 1 : r.Unit.Sequence;
+                    var factor = context.MainUnitWeights ? r.Unit.Factor : 1m;
                     return new BrivoVel.Application.RecipeMaterialAmount(r.Line.Quantity,
                         r.Unit.Factor, 0m, 0m, N(r.Material, $"Brm{order}BrutKg") * factor,
                         N(r.Material, $"Brm{order}NetKg") * factor, N(r.Material, $"Brm{order}Hacim") * factor);
@@ -168,7 +168,7 @@ internal sealed partial class ProductTreeStore
                     },
                     DeliveryUnits = planned.Where(r => !r.Line.Expense).GroupBy(r => r.Unit.Name)
                         .Select(g => new { Name = g.Key, Quantity = g.Sum(r => r.Line.Quantity) }),
-                    Totals = aovd.CanPrices ? new
+                    Totals = context.CanPrices ? new
                     {
                         MaterialTotal = materialTotal,
                         ExpenseTotal = expenseTotal,
@@ -207,15 +207,15 @@ internal sealed partial class ProductTreeStore
             // UPDLOCK and HOLDLOCK under serializable lock the number range, so a parallel save of
             // the same number waits here.
             if ((await Rows(tx, "SELECT UretimId FROM dbo.Uretimler WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@c AND No=@no", ct,
-                ("@c", aovd.Company), ("@no", S(h, "No")))).Count > 0)
+                ("@c", context.Company), ("@no", S(h, "No")))).Count > 0)
                 throw new CardRuleException("Bu numaralı üretim mevcut.", 409);
             // The number is consumed only after the duplicate check, inside the same transaction.
-            await ErpNumbering.Consume(aovc, tx, new ErpNumberScope(aovd.Company, aovd.UserId, department, 9, 3),
+            await ErpNumbering.Consume(connection, tx, new ErpNumberScope(context.Company, context.UserId, department, 9, 3),
                 input.NumberMode, input.NumberTemplateId, S(h, "No"), ct);
             var now = DateTime.Now;
             // These header fields are always set here, so values sent by the client are
             // overwritten.
-            h["SirketKodu"] = aovd.Company; h["UrunAgaci"] = true; h["UrunAgaciId"] = id;
+            h["SirketKodu"] = context.Company; h["UrunAgaci"] = true; h["UrunAgaciId"] = id;
             h["MalzemeId"] = I(main, "MalzemeId"); h["AmbarId"] = I(warehouse, "ID"); h["IsEmriId"] = input.WorkOrderId;
             h["Brm"] = unit.Name; h["BrmSira"] = unit.Sequence; h["BrmCarpani"] = unit.Factor;
             h["AnaMiktari"] = N(h, "Miktar") * unit.Factor; h["HammaddeTutari"] = materialTotal;
@@ -234,7 +234,7 @@ internal sealed partial class ProductTreeStore
             foreach (var entry in planned)
             {
                 var (line, _, itemUnit, w, price) = entry;
-                var small = new Dictionary<string, object> { ["UretimId"] = production, ["SirketKodu"] = aovd.Company,
+                var small = new Dictionary<string, object> { ["UretimId"] = production, ["SirketKodu"] = context.Company,
                     ["BolumKodu"] = department, ["Turu"] = 1, ["MalzemeId"] = line.MaterialId, ["Miktar"] = line.Quantity,
                     ["Brm"] = itemUnit.Name, ["BrmSira"] = itemUnit.Sequence, ["BrmCarpani"] = itemUnit.Factor,
                     ["AnaMiktari"] = line.Quantity * itemUnit.Factor, ["AmbarId"] = I(w, "ID"), ["Aciklama"] = line.Description };
@@ -264,9 +264,9 @@ internal sealed partial class ProductTreeStore
             // Stock vouchers are written only for a completed production.
             if (state == 2)
                 await ProductionVouchers(tx, production, h, warehouse, planned, input.OutputAtVoucherDate, ct);
-            await Write(tx, "UrunAgaclari", id, new() { ["Degistiren"] = aovd.Login,
-                ["DegistirenAdiSoyadi"] = aovd.Name + " · Web App", ["DegistirmeTarihi"] = now }, ct);
-            await ErpBusinessLog.Write(aovc, tx, aove, aovd.Company, aovd.UserId, aovd.Name, 9, 3,
+            await Write(tx, "UrunAgaclari", id, new() { ["Degistiren"] = context.Login,
+                ["DegistirenAdiSoyadi"] = context.Name + " · Web App", ["DegistirmeTarihi"] = now }, ct);
+            await ErpBusinessLog.Write(connection, tx, timeout, context.Company, context.UserId, context.Name, 9, 3,
                 production, "Ürün Ağacı Üretimi Ekle", true, ct, false, null,
                 ErpBusinessLog.Document(date, S(h, "No"), "Ürün Ağacı Üretimi", total, null, null, null, S(h, "Aciklama"), "Tutar TRY"));
             await tx.CommitAsync(ct);

@@ -1,7 +1,7 @@
 using System.Text.Json; using Microsoft.Data.SqlClient; using BrivoVel.Application;
 namespace BrivoVel.Server;
 internal sealed partial class ProductTreeStore {
-async Task<ProductTreeSnapshot> Raw(int id,SqlTransaction? t,CancellationToken ct){var rows=await Rows(t,"SELECT * FROM dbo.UrunAgaclari "+(t==null?"":"WITH(UPDLOCK,HOLDLOCK)")+" WHERE Id=@id AND SirketKodu=@c",ct,("@id",id),("@c",aovd.Company));
+async Task<ProductTreeSnapshot> Raw(int id,SqlTransaction? t,CancellationToken ct){var rows=await Rows(t,"SELECT * FROM dbo.UrunAgaclari "+(t==null?"":"WITH(UPDLOCK,HOLDLOCK)")+" WHERE Id=@id AND SirketKodu=@c",ct,("@id",id),("@c",context.Company));
  // Missing and disallowed trees throw the same exception, hiding whether another company's tree
  // exists.
  var h=rows.SingleOrDefault()??throw new ErpAccessDeniedException();if(!Allowed(h))throw new ErpAccessDeniedException();

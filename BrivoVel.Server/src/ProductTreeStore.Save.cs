@@ -13,7 +13,7 @@ internal sealed partial class ProductTreeStore
             throw new ArgumentException("Ürün ağacı modu geçersiz.");
         if (input.Header is null || input.Id < 0)
             throw new ArgumentException("Ürün ağacı kaydı geçersiz.");
-        using var tx = (SqlTransaction)await aovc.BeginTransactionAsync(IsolationLevel.Serializable, ct);
+        using var tx = (SqlTransaction)await connection.BeginTransactionAsync(IsolationLevel.Serializable, ct);
         // Rollback ignores the token so that a cancelled request still rolls back.
         try
         {
@@ -31,7 +31,7 @@ internal sealed partial class ProductTreeStore
                 // and the modifier stamp are written.
                 if (old is null || input.Lines is not null || input.CopyFrom is not null) throw new ArgumentException("Operasyonlar için kayıtlı ürün ağacı seçin.");
                 await SaveOperations(tx, input.Id, input.Operations, old.Operations, ct, input.ConfirmLinkedDelete);
-                await Write(tx, "UrunAgaclari", input.Id, new() { ["Degistiren"] = aovd.Login, ["DegistirenAdiSoyadi"] = aovd.Name + " · Web App", ["DegistirmeTarihi"] = DateTime.Now }, ct);
+                await Write(tx, "UrunAgaclari", input.Id, new() { ["Degistiren"] = context.Login, ["DegistirenAdiSoyadi"] = context.Name + " · Web App", ["DegistirmeTarihi"] = DateTime.Now }, ct);
                 await Audit(tx, input.Id, old.Header, "Operasyonları Düzenle", ct);
                 await tx.CommitAsync(ct);
                 return new { id = input.Id };
@@ -56,19 +56,19 @@ internal sealed partial class ProductTreeStore
             await Ref(tx, "UretimKaliteKontrolKriterleri", "Id", header.GetValueOrDefault("SonUrunKaliteKontrolSetiId"), ct);
             if (old is null)
             {
-                header["SirketKodu"] = aovd.Company; header["BolumKodu"] = aovd.Policy?.GetValueOrDefault("TreeDepartment") ?? aovd.Access.Departments.FirstOrDefault() ?? ""; header["Ekleyen"] = aovd.Login; header["EkleyenAdiSoyadi"] = aovd.Name + " · Web App"; header["EklemeTarihi"] = DateTime.Now;
+                header["SirketKodu"] = context.Company; header["BolumKodu"] = context.Policy?.GetValueOrDefault("TreeDepartment") ?? context.Access.Departments.FirstOrDefault() ?? ""; header["Ekleyen"] = context.Login; header["EkleyenAdiSoyadi"] = context.Name + " · Web App"; header["EklemeTarihi"] = DateTime.Now;
                 header.TryAdd("Aktif", true); header.TryAdd("Taslak", false); header.TryAdd("Onaylandi", false);
             }
-            else { header["Degistiren"] = aovd.Login; header["DegistirenAdiSoyadi"] = aovd.Name + " · Web App"; header["DegistirmeTarihi"] = DateTime.Now; }
+            else { header["Degistiren"] = context.Login; header["DegistirenAdiSoyadi"] = context.Name + " · Web App"; header["DegistirmeTarihi"] = DateTime.Now; }
             // Numbers come from MAX(Id)+1 under UPDLOCK/HOLDLOCK, so concurrent saves in the
             // company wait on each other. For example, a highest Id of 41 gives No "42". That
             // number can still match a manually entered No, so the duplicate check below still
             // applies.
-            if (string.IsNullOrWhiteSpace(S(header, "No"))) { var row = await Rows(tx, "SELECT ISNULL(MAX(Id),0)+1 n FROM dbo.UrunAgaclari WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@c", ct, ("@c", aovd.Company)); header["No"] = row[0]["n"]!.ToString(); }
-            var sameNo = await Rows(tx, "SELECT Id FROM dbo.UrunAgaclari WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@c AND No=@n AND Id<>@id", ct, ("@c", aovd.Company), ("@n", S(header, "No")), ("@id", input.Id));
+            if (string.IsNullOrWhiteSpace(S(header, "No"))) { var row = await Rows(tx, "SELECT ISNULL(MAX(Id),0)+1 n FROM dbo.UrunAgaclari WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@c", ct, ("@c", context.Company)); header["No"] = row[0]["n"]!.ToString(); }
+            var sameNo = await Rows(tx, "SELECT Id FROM dbo.UrunAgaclari WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@c AND No=@n AND Id<>@id", ct, ("@c", context.Company), ("@n", S(header, "No")), ("@id", input.Id));
             if (sameNo.Count != 0) throw new CardRuleException("Bu numaralı ürün ağacı mevcut.", 409);
             // Name uniqueness is enforced only for new trees that are not copies.
-            if (old is null && source is null && (await Rows(tx, "SELECT Id FROM dbo.UrunAgaclari WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@c AND Adi=@n", ct, ("@c", aovd.Company), ("@n", S(header, "Adi")))).Count != 0)
+            if (old is null && source is null && (await Rows(tx, "SELECT Id FROM dbo.UrunAgaclari WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@c AND Adi=@n", ct, ("@c", context.Company), ("@n", S(header, "Adi")))).Count != 0)
                 throw new CardRuleException("Bu isimli ürün ağacı mevcut.", 409);
             var headerFields = Fields(header, ProductTrees.Header);
             // Server-set stamps are copied after Fields so that these values reach the write.

@@ -8,7 +8,7 @@ namespace BrivoVel.Server;
 /// <summary>Ürün ağacının satır, alt ağaç ve operasyon kalemlerini aynı T-SQL transaction'ı içinde birleştirir.</summary>
 internal sealed partial class ProductTreeStore
 {
-    private TreeWorkOrderStore WorkOrderStore => new(aovc, new ProductionDocumentContext(aovd.Company, 0, aovd.UserId, aovd.Login, aovd.Name, aovd.Scope, aovd.Access, aovd.Admin, aovd.CanPrices, false, aovd.Policy ?? new Dictionary<string, object?>()), aove);
+    private TreeWorkOrderStore WorkOrderStore => new(connection, new ProductionDocumentContext(context.Company, 0, context.UserId, context.Login, context.Name, context.Scope, context.Access, context.Admin, context.CanPrices, false, context.Policy ?? new Dictionary<string, object?>()), timeout);
 
     private async Task SaveLines(SqlTransaction t, int id, RecipeRowWrite[]? input, Dictionary<string, object?>[] old, CancellationToken ct, Dictionary<string, object?>[]? copyLines = null, bool confirmLinkedDelete = false, bool allowDuplicateLines = false, bool existingTree = false, string mode = "standard")
     {
@@ -59,8 +59,8 @@ internal sealed partial class ProductTreeStore
             v["HizmetTutar"] = N(v, "BrutMiktar") * N(v, "HizmetFiyat");
             // Without price rights, sending a service price is refused. Kept lines reuse the
             // stored price, and the amount is recomputed from it.
-            if (!aovd.CanPrices && r.Values.ContainsKey("HizmetFiyat")) throw new ErpAccessDeniedException();
-            if (!aovd.CanPrices && r.Old is not null)
+            if (!context.CanPrices && r.Values.ContainsKey("HizmetFiyat")) throw new ErpAccessDeniedException();
+            if (!context.CanPrices && r.Old is not null)
             {
                 v["HizmetFiyat"] = r.Old.GetValueOrDefault("HizmetFiyat");
                 v["HizmetTutar"] = N(v, "BrutMiktar") * N(r.Old, "HizmetFiyat");
@@ -90,7 +90,7 @@ internal sealed partial class ProductTreeStore
         {
             var v = o; var ch = await Rows(t, "SELECT Id FROM dbo.UrunAgacOperasyonlari WITH(UPDLOCK,HOLDLOCK) WHERE [Agacıd]=@a AND AgacDetayId=@id", ct, ("@a", id), ("@id", I(v, "Id")));
             await RemoveOperations(t, id, [.. ch.Select(r => I(r, "Id"))], confirmLinkedDelete, ct); var m = await Material(I(v, "MalzemeId"), t, ct);
-            await ErpBusinessLog.Write(aovc, t, aove, aovd.Company, aovd.UserId, aovd.Name, 3, 1, id, "Ürün Ağacı Kalemi Sil", false, ct, true, null, ErpBusinessLog.Card(m.GetValueOrDefault("Kodu"), m.GetValueOrDefault("Adi"), v.GetValueOrDefault("Aciklama")));
+            await ErpBusinessLog.Write(connection, t, timeout, context.Company, context.UserId, context.Name, 3, 1, id, "Ürün Ağacı Kalemi Sil", false, ct, true, null, ErpBusinessLog.Card(m.GetValueOrDefault("Kodu"), m.GetValueOrDefault("Adi"), v.GetValueOrDefault("Aciklama")));
             await Execute(t, "DELETE dbo.UrunAgaciDetaylari WHERE Id=@id AND AgacId=@a", ct, ("@id", I(v, "Id")), ("@a", id));
         }
     }
@@ -107,7 +107,7 @@ internal sealed partial class ProductTreeStore
             await Ref(t, "UretimOperasyonlari", "Id", v.GetValueOrDefault("OperasyonId"), ct); await Ref(t, "Makineler", "Id", v.GetValueOrDefault("OzelMakineId"), ct); await Ref(t, "IsIstasyonlari", "Id", v.GetValueOrDefault("IsIstasyonId"), ct);
             if (I(v, "AgacDetayId") > 0 && (await Rows(t, "SELECT Id FROM dbo.UrunAgaciDetaylari WHERE Id=@d AND AgacId=@a", ct, ("@d", I(v, "AgacDetayId")), ("@a", id))).Count != 1) throw new ErpAccessDeniedException();
             v["Agacıd"] = id;
-            v[r.Key > 0 ? "DuzenleyenKullanici" : "EkleyenKullanici"] = aovd.Name + " · Web App";
+            v[r.Key > 0 ? "DuzenleyenKullanici" : "EkleyenKullanici"] = context.Name + " · Web App";
             v[r.Key > 0 ? "DuzenlemeTarihi" : "EklemeTarihi"] = DateTime.Now; v["UstId"] = I(v, "UstId") == 0 ? 0 : ids[I(v, "UstId")];
             ids[r.Key] = await Write(t, "UrunAgacOperasyonlari", r.Key > 0 ? r.Key : 0, v, ct);
         }

@@ -27,7 +27,7 @@ internal sealed partial class ProductTreeStore
 				{
 					["No"]="Uretim"+S(h,"No")+
 						(type==26?"":$" Parti : {S(h,"PartiNo")}"),
-					["SirketKodu"]=aovd.Company,
+					["SirketKodu"]=context.Company,
 					["BolumKodu"]=S(h,"BolumKodu"),
 					["AmbarId"]=I(warehouse,"ID"),
 					["Tarih"]=date,
@@ -41,8 +41,8 @@ internal sealed partial class ProductTreeStore
 						26=>"Üretimden Giriş Fişi",
 						_=>"Fireler",
 					}),
-					["EkleyenKullaniciId"]=aovd.UserId,
-					["EkleyenKullaniciAdiSoyadi"]=aovd.Name+" · Web App",
+					["EkleyenKullaniciId"]=context.UserId,
+					["EkleyenKullaniciAdiSoyadi"]=context.Name+" · Web App",
 					["EklemeZamani"]=DateTime.Now,
 				},ct);
 		}
@@ -113,10 +113,10 @@ internal sealed partial class ProductTreeStore
 				new()
 				{
 					["MalzemeFisDetayId"]=fid,
-					["UretimDetayId"]=type==26?aove:material["Id"],
-					["MalzemeId"]=type==26?aove:m,
+					["UretimDetayId"]=type==26?timeout:material["Id"],
+					["MalzemeId"]=type==26?timeout:m,
 					["UretimId"]=production,
-					["AmbarId"]=type==26?aove:I(warehouse,"ID"),
+					["AmbarId"]=type==26?timeout:I(warehouse,"ID"),
 					["Miktar"]=qty*sign,
 					["Tutar"]=value,
 					["KDVOran"]=0,
@@ -135,11 +135,11 @@ internal sealed partial class ProductTreeStore
 		if(kind=="history")
 		{
 			// Cost history needs price rights, and route does not.
-			if(!aovd.CanPrices)throw new ErpAccessDeniedException();
+			if(!context.CanPrices)throw new ErpAccessDeniedException();
 			return new{d=await Rows(null,"SELECT * FROM dbo.UrunAgaciMaliyetGecmisi WHERE UrunAgaciId=@id ORDER BY GuncelBrmMaliyetZamani DESC,Id DESC",ct,("@id",id))};
 		}
 		if(kind=="route")
-		return new{d=await Rows(null,"SELECT r.*,h.Kod,h.Adi FROM dbo.UrunAgacUretimHatti r LEFT JOIN dbo.UretimHatTanimlari h ON h.Id=r.HatId AND (h.SirketKodu=@c OR h.SirketKodu IS NULL) WHERE r.UrunAgacId=@id ORDER BY r.Sira,r.Id",ct,("@id",id),("@c",aovd.Company))};
+		return new{d=await Rows(null,"SELECT r.*,h.Kod,h.Adi FROM dbo.UrunAgacUretimHatti r LEFT JOIN dbo.UretimHatTanimlari h ON h.Id=r.HatId AND (h.SirketKodu=@c OR h.SirketKodu IS NULL) WHERE r.UrunAgacId=@id ORDER BY r.Sira,r.Id",ct,("@id",id),("@c",context.Company))};
 		// Only the tree and operations views are walked. Other kinds throw.
 		if(kind is not("tree"or"operations"))throw new ArgumentException("Ağaç görünümü geçersiz.");
 		var result=new List<Dictionary<string,object?>>();await Walk(t,0,[],"","");return new{d=result};
@@ -165,19 +165,19 @@ internal sealed partial class ProductTreeStore
 	}
 	internal async Task<object> Centers(int id,CancellationToken ct)
 	{
-		if(!aovd.CanPrices)throw new ErpAccessDeniedException();
+		if(!context.CanPrices)throw new ErpAccessDeniedException();
 		var s=await Raw(id,null,ct);var links=await Rows(null,"SELECT * FROM dbo.UretimAgaciMasrafMerkeziBaglanti WHERE AgacId=@id ORDER BY Id",ct,("@id",id));
-		var data=await Rows(null,"SELECT Id,Kodu,Adi FROM dbo.MasrafMerkezleri WHERE SirketKodu=@c ORDER BY Kodu",ct,("@c",aovd.Company));
+		var data=await Rows(null,"SELECT Id,Kodu,Adi FROM dbo.MasrafMerkezleri WHERE SirketKodu=@c ORDER BY Kodu",ct,("@c",context.Company));
 		// version is what SaveCenters compares against.
-		return new{scope=aovd.Scope,version=SectoralDefinitionStore.Version(new{s,links}),rows=data.Select(c=>new{id=I(c,"Id"),code=S(c,"Kodu"),name=S(c,"Adi"),selected=links.Any(r=>I(r,"MasrafMerkeziId")==I(c,"Id")),share=links.Where(r=>I(r,"MasrafMerkeziId")==I(c,"Id")).Sum(r=>N(r,"Oran"))})};
+		return new{scope=context.Scope,version=SectoralDefinitionStore.Version(new{s,links}),rows=data.Select(c=>new{id=I(c,"Id"),code=S(c,"Kodu"),name=S(c,"Adi"),selected=links.Any(r=>I(r,"MasrafMerkeziId")==I(c,"Id")),share=links.Where(r=>I(r,"MasrafMerkeziId")==I(c,"Id")).Sum(r=>N(r,"Oran"))})};
 	}
 	internal async Task<object> SaveCenters(int id,RecipeCostCenters input,CancellationToken ct)
 	{
 		// Any malformed selection is refused like a permission failure: scope mismatch, null, over
 		// 10000 ids, non-positive or duplicate ids.
-		if(input.Scope!=aovd.Scope||!aovd.CanPrices||input.Selected is null||input.Selected.Length>10000||input.Selected.Any(v=>v<=0)||input.Selected.Distinct().Count()!=input.Selected.Length)throw new ErpAccessDeniedException();
+		if(input.Scope!=context.Scope||!context.CanPrices||input.Selected is null||input.Selected.Length>10000||input.Selected.Any(v=>v<=0)||input.Selected.Distinct().Count()!=input.Selected.Length)throw new ErpAccessDeniedException();
 		// Rollback uses CancellationToken.None so it still runs after ct is cancelled.
-		using var t=(SqlTransaction)await aovc.BeginTransactionAsync(IsolationLevel.Serializable,ct);
+		using var t=(SqlTransaction)await connection.BeginTransactionAsync(IsolationLevel.Serializable,ct);
 		try
 		{
 			// UPDLOCK,HOLDLOCK under Serializable hold the links until commit, so two saves cannot
@@ -186,21 +186,21 @@ internal sealed partial class ProductTreeStore
 			// The version covers tree and links together. A change to either since Centers was
 			// read gives 409.
 			if(SectoralDefinitionStore.Version(new{s,links})!=input.Version)throw new CardRuleException("Ürün ağacı veya masraf bağlantıları değişti. Yeniden açın.",409);
-			var ids=await Rows(t,"SELECT Id FROM dbo.MasrafMerkezleri WITH(HOLDLOCK) WHERE SirketKodu=@c",ct,("@c",aovd.Company));var allowed=ids.Select(r=>I(r,"Id")).ToHashSet();
+			var ids=await Rows(t,"SELECT Id FROM dbo.MasrafMerkezleri WITH(HOLDLOCK) WHERE SirketKodu=@c",ct,("@c",context.Company));var allowed=ids.Select(r=>I(r,"Id")).ToHashSet();
 			// Existing links to another company's centres also block the save.
 			if(input.Selected.Any(v=>!allowed.Contains(v))||links.Any(r=>!allowed.Contains(I(r,"MasrafMerkeziId"))))throw new ErpAccessDeniedException();
 			foreach(var r in links.Where(r=>!input.Selected.Contains(I(r,"MasrafMerkeziId"))))await Execute(t,"DELETE dbo.UretimAgaciMasrafMerkeziBaglanti WHERE Id=@id AND AgacId=@tree",ct,("@id",I(r,"Id")),("@tree",id));
 			// New links start at Oran 100, and kept links keep their stored Oran. An empty
 			// selection removes every link.
 			foreach(int center in input.Selected.Where(v=>!links.Any(r=>I(r,"MasrafMerkeziId")==v)))await Write(t,"UretimAgaciMasrafMerkeziBaglanti",0,new(){["AgacId"]=id,["MasrafMerkeziId"]=center,["Oran"]=100m},ct);
-			await Write(t,"UrunAgaclari",id,new(){["Degistiren"]=aovd.Login,["DegistirenAdiSoyadi"]=aovd.Name+" · Web App",["DegistirmeTarihi"]=DateTime.Now},ct);await Audit(t,id,s.Header,"Masraf Merkezi Bağlantıları",ct);
+			await Write(t,"UrunAgaclari",id,new(){["Degistiren"]=context.Login,["DegistirenAdiSoyadi"]=context.Name+" · Web App",["DegistirmeTarihi"]=DateTime.Now},ct);await Audit(t,id,s.Header,"Masraf Merkezi Bağlantıları",ct);
 			await t.CommitAsync(ct);return new{d=true};
 		}
 		catch{await t.RollbackAsync(CancellationToken.None);throw;}
 	}
 	internal async Task<object> PasteOperations(int id,TreeOperationsPaste input,CancellationToken ct)
 	{
-		using var t=(SqlTransaction)await aovc.BeginTransactionAsync(IsolationLevel.Serializable,ct);
+		using var t=(SqlTransaction)await connection.BeginTransactionAsync(IsolationLevel.Serializable,ct);
 		try
 		{
 			var source=await Raw(input.SourceId,t,ct);var target=await Raw(id,t,ct);
@@ -210,7 +210,7 @@ internal sealed partial class ProductTreeStore
 			{
 				// Pasted operations are appended as top-level rows. Parent, detail and
 				// parent-material links are reset, so the source hierarchy is not kept.
-				var v=Fields(r,ProductTrees.Operations);v["Agacıd"]=id;v["EkleyenKullanici"]=aovd.Name+" · Web App";v["EklemeTarihi"]=DateTime.Now;v["AgacDetayId"]=0;v["UstId"]=0;v["UstMalzemeId"]=0;await Write(t,"UrunAgacOperasyonlari",0,v,ct);
+				var v=Fields(r,ProductTrees.Operations);v["Agacıd"]=id;v["EkleyenKullanici"]=context.Name+" · Web App";v["EklemeTarihi"]=DateTime.Now;v["AgacDetayId"]=0;v["UstId"]=0;v["UstMalzemeId"]=0;await Write(t,"UrunAgacOperasyonlari",0,v,ct);
 			}
 			await Audit(t,id,target.Header,"Operasyon Yapıştır",ct);await t.CommitAsync(ct);return new{d=true};
 		}
@@ -227,11 +227,11 @@ internal sealed partial class ProductTreeStore
 		foreach(var r in all)if(ids.Contains(I(r,"UstId"))&&ids.Add(I(r,"Id")))added=true;}while(added);
 		// Also rejects selected ids that are not operations of this tree.
 		if(ids.Any(id=>!all.Any(r=>I(r,"Id")==id)))throw new ErpAccessDeniedException();
-		var header=(await Rows(t,"SELECT No,Adi FROM dbo.UrunAgaclari WITH(HOLDLOCK) WHERE Id=@id AND SirketKodu=@c",ct,("@id",tree),("@c",aovd.Company))).Single();
+		var header=(await Rows(t,"SELECT No,Adi FROM dbo.UrunAgaclari WITH(HOLDLOCK) WHERE Id=@id AND SirketKodu=@c",ct,("@id",tree),("@c",context.Company))).Single();
 		foreach(int id in ids)
 		{
-			var operation=all.Single(r=>I(r,"Id")==id);var ops=await Rows(t,"SELECT No,Adi FROM dbo.UretimOperasyonlari WITH(HOLDLOCK) WHERE Id=@id AND (SirketKodu=@c OR SirketKodu IS NULL)",ct,("@id",I(operation,"OperasyonId")),("@c",aovd.Company));var op=ops.SingleOrDefault();
-			await ErpBusinessLog.Write(aovc,t,aove,aovd.Company,aovd.UserId,aovd.Name,3,1,tree,
+			var operation=all.Single(r=>I(r,"Id")==id);var ops=await Rows(t,"SELECT No,Adi FROM dbo.UretimOperasyonlari WITH(HOLDLOCK) WHERE Id=@id AND (SirketKodu=@c OR SirketKodu IS NULL)",ct,("@id",I(operation,"OperasyonId")),("@c",context.Company));var op=ops.SingleOrDefault();
+			await ErpBusinessLog.Write(connection,t,timeout,context.Company,context.UserId,context.Name,3,1,tree,
 			"Ürün Ağacı Operasyonu Sil",card:ErpBusinessLog.Card(header.GetValueOrDefault("No"),header.GetValueOrDefault("Adi"),
 			ErpBusinessLog.Fields(("Operasyon Kodu",op?.GetValueOrDefault("No")),
 			("Operasyon Adı",op?.GetValueOrDefault("Adi")),("Açıklama",operation.GetValueOrDefault("Aciklama")))),added:false,ct:ct,deleted:true);
@@ -251,10 +251,10 @@ internal sealed partial class ProductTreeStore
 	string joins=string.Join(' ',f.Select((f,i)=>$"LEFT JOIN dbo.VaryantDetaylari d{i} ON d{i}.Id=v.[{f}]"));
 	// TOP(101) fetches one row beyond the page to set more. An empty search matches all. Otherwise
 	// it matches a substring of the barcode and variant descriptions joined by spaces.
-	var data=await Rows(null,$"SELECT TOP(101) v.Id id,v.Barkod code,{columns} FROM dbo.MalzemeVaryantTablosu v {joins} WHERE v.MalzemeId=@m AND v.SirketKodu=@c AND (@s='' OR CHARINDEX(@s,CONCAT(v.Barkod,' ',{string.Join(",' ',",f.Select((_,i)=>$"d{i}.Aciklama"))}))>0) ORDER BY v.Id",ct,("@m",material),("@c",aovd.Company),("@s",search));
+	var data=await Rows(null,$"SELECT TOP(101) v.Id id,v.Barkod code,{columns} FROM dbo.MalzemeVaryantTablosu v {joins} WHERE v.MalzemeId=@m AND v.SirketKodu=@c AND (@s='' OR CHARINDEX(@s,CONCAT(v.Barkod,' ',{string.Join(",' ',",f.Select((_,i)=>$"d{i}.Aciklama"))}))>0) ORDER BY v.Id",ct,("@m",material),("@c",context.Company),("@s",search));
 	return new{d=data.Take(100),more=data.Count>100};}
 	private async Task ValidateVariant(int material,int variant,SqlTransaction? t,CancellationToken ct)
-	{if(variant<=0)return;var r=await Rows(t,"SELECT Id FROM dbo.MalzemeVaryantTablosu WITH(HOLDLOCK) WHERE Id=@v AND MalzemeId=@m AND SirketKodu=@c",ct,("@v",variant),("@m",material),("@c",aovd.Company));
+	{if(variant<=0)return;var r=await Rows(t,"SELECT Id FROM dbo.MalzemeVaryantTablosu WITH(HOLDLOCK) WHERE Id=@v AND MalzemeId=@m AND SirketKodu=@c",ct,("@v",variant),("@m",material),("@c",context.Company));
 	if(r.Count!=1)throw new ErpAccessDeniedException();}
 	/// <summary>
 	/// Null when the key is missing or its value is null.
