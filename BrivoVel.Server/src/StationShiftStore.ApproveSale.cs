@@ -10,11 +10,11 @@ internal sealed partial class StationShiftStore
 {
     public async Task<object> ApproveSale(StationSalesCommand input, StationSaleSelection selected, string department, Func<CancellationToken, Task> demand, CancellationToken ct)
     {
-        if (input.Scope != aqzu.Scope) throw new CardRuleException("Kullanıcı/şirket oturumu değişti. Ekranı yeniden açın.", 409);
+        if (input.Scope != context.Scope) throw new CardRuleException("Kullanıcı/şirket oturumu değişti. Ekranı yeniden açın.", 409);
         if (input.Action != "approve" && input.Action != "transfer") throw new ArgumentException("Satış işlemi geçersiz.");
         // Serializable isolation keeps the shift and sale rows read below from changing until
         // commit, so the version checks still hold when the entries are written.
-        using var transaction = (SqlTransaction)await aqzt.BeginTransactionAsync(IsolationLevel.Serializable, ct);
+        using var transaction = (SqlTransaction)await connection.BeginTransactionAsync(IsolationLevel.Serializable, ct);
         await demand(ct);
         var snapshot = await Snapshot(input.Id, transaction, ct);
         if (snapshot.Version != input.Version) throw new CardRuleException("Vardiya değişmiş. Listeyi yenileyin.", 409);
@@ -38,7 +38,7 @@ internal sealed partial class StationShiftStore
             if (Convert.ToString(sale["Personel"]) != "Cari Satış") throw new ArgumentException("Dikkat Sadece Cari Satışlar Veresiye Onaylanır!");
             if (sale["VeresiyeOnayladi"] is true) throw new CardRuleException("İlgili Veresiye Onaylanmış!", 409);
         }
-        if (!aqzu.Access.Unrestricted && !aqzu.Access.Departments.Contains(department)) throw new ErpAccessDeniedException();
+        if (!context.Access.Unrestricted && !context.Access.Departments.Contains(department)) throw new ErpAccessDeniedException();
         var customerId = sale["CariId"];
         var customerCode = "";
         if (transfer)
@@ -51,7 +51,7 @@ internal sealed partial class StationShiftStore
         // below.
         if (!transfer && sale["Tarih"] is not DateTime) throw new ArgumentException("Cari satışın tarihi boş; kaynak onay işlemi tarih gerektiriyor.");
         var date = sale["Tarih"] is DateTime saleDate ? saleDate : DateTime.Now;
-        var approver = aqzu.UserName + " · Web App";
+        var approver = context.UserName + " · Web App";
         var plate = Convert.ToString(sale["Plaka"]) ?? "";
         // Only a transfer is written as already approved with an approver name. An approval is
         // written unapproved with an empty approver.
@@ -77,7 +77,7 @@ internal sealed partial class StationShiftStore
         // and the rate is 1.
         var ledger = new Dictionary<string, object>
         {
-            { "SirketKodu", aqzu.Company },
+            { "SirketKodu", context.Company },
             { "BolumKodu", department },
             { "CariId", customerId },
             { "Turu", (short)(transfer ? 99 : 40) },
@@ -107,8 +107,8 @@ internal sealed partial class StationShiftStore
         if (transfer) ledger["GizliBelge"] = false;
         // Only a transfer passes a target customer to the writer. An approval passes null.
         var target = transfer ? new Dictionary<string, object> { { "CariId", customerId } } : null;
-        var ids = await new StationCreditWriter(aqzt, aqzv).Insert(selected.Id, credit, ledger, true, target, transaction, ct, false);
-        await ErpBusinessLog.Write(aqzt, transaction, aqzv, aqzu.Company, aqzu.UserId, aqzu.UserName, 41, 1, input.Id,
+        var ids = await new StationCreditWriter(connection, timeout).Insert(selected.Id, credit, ledger, true, target, transaction, ct, false);
+        await ErpBusinessLog.Write(connection, transaction, timeout, context.Company, context.UserId, context.UserName, 41, 1, input.Id,
             transfer ? "TRANSFER veresiye kaydedildi" : "Cari satış veresiye onaylandı", false, ct, false, null,
             ErpBusinessLog.Fields(("Vardiya No", input.Id), ("Satış", selected.Id), ("Veresiye", ids.Item1), ("Cari Hareket", ids.Item2), ("Plaka", plate), ("Tutar TL", sale["Tutar"])), null);
         // The demand check runs again just before commit. If it throws here, the transaction is

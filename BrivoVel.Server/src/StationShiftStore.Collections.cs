@@ -5,9 +5,9 @@ namespace BrivoVel.Server;
 
 internal sealed partial class StationShiftStore
 {
-    private SqlConnection aqzt;
-    private StationShiftContext aqzu;
-    private int aqzv;
+    private SqlConnection connection;
+    private StationShiftContext context;
+    private int timeout;
 
     /// <summary>
     /// Loads the shift row under lock, resolves how its linked receipt is deleted, previews that
@@ -40,7 +40,7 @@ internal sealed partial class StationShiftStore
         if (mode == "cash")
         {
             if (row["KasaFisId"] == null || row["KasaId"] == null) throw new CardRuleException("Vardiya satırının kasa fişi bağlantısı bulunmuyor. Mali kayıt değiştirilmedi.");
-            receipt = await new CashDocumentStore(aqzt, contexts.Cash, aqzv, () => { }).StationDeletePreview(rowId, Convert.ToInt32(row["KasaId"]), Convert.ToInt32(row["KasaFisId"]), tx, ct);
+            receipt = await new CashDocumentStore(connection, contexts.Cash, timeout, () => { }).StationDeletePreview(rowId, Convert.ToInt32(row["KasaId"]), Convert.ToInt32(row["KasaFisId"]), tx, ct);
         }
         else if (mode == "pos")
         {
@@ -53,14 +53,14 @@ internal sealed partial class StationShiftStore
             }
             else
             {
-                await StationReceiptRelations.Pos(aqzt, tx, aqzu.Company, rowId, Convert.ToInt32(row["KartCariFisId"]), aqzv, ct);
-                receipt = await new CustomerVoucherWriteStore(aqzt, contexts.Pos, aqzv, () => { }).LinkedDeletePreview(Convert.ToInt32(row["KartCariFisId"]), tx, ct);
+                await StationReceiptRelations.Pos(connection, tx, context.Company, rowId, Convert.ToInt32(row["KartCariFisId"]), timeout, ct);
+                receipt = await new CustomerVoucherWriteStore(connection, contexts.Pos, timeout, () => { }).LinkedDeletePreview(Convert.ToInt32(row["KartCariFisId"]), tx, ct);
             }
         }
         else
         {
-            link = await new StationBankReceiptLinks(aqzt, aqzu.Company, aqzv).Demand(rowId, tx, ct);
-            receipt = await new BankVoucherStore(aqzt, contexts.Bank, aqzv, () => { }, null, null).StationDeletePreview(rowId, tx, ct);
+            link = await new StationBankReceiptLinks(connection, context.Company, timeout).Demand(rowId, tx, ct);
+            receipt = await new BankVoucherStore(connection, contexts.Bank, timeout, () => { }, null, null).StationDeletePreview(rowId, tx, ct);
         }
         // Any change to the shift rows, the receipt preview or the bank link changes this value,
         // and the delete then refuses to run.
@@ -73,19 +73,19 @@ internal sealed partial class StationShiftStore
     private static string CollectionDeleteProgram(string mode) => mode switch { "cash" => "4-2-2", "pos" => "4-2-1", "eft" => "4-2-3", _ => "" };
     internal async Task<object> CollectionDeletePreview(int id, int rowId, bool expense, StationReceiptContexts contexts, Func<string, CancellationToken, Task> demand, CancellationToken ct)
     {
-        await using var tx = (SqlTransaction)await aqzt.BeginTransactionAsync(System.Data.IsolationLevel.Serializable, ct);
+        await using var tx = (SqlTransaction)await connection.BeginTransactionAsync(System.Data.IsolationLevel.Serializable, ct);
         var graph = await CollectionDeleteGraph(id, rowId, expense, contexts, tx, ct);
         // The permission check comes after the graph because the required program depends on the
         // mode read from the row.
         await demand(CollectionDeleteProgram(graph.Mode), ct);
         await tx.CommitAsync(ct);
-        return new { id, rowId, expense, scope = aqzu.Scope, version = graph.Version, fisNo = graph.Row["FisNo"], tur = graph.Row["TurYazi"], tutar = graph.Row["Tutar"] };
+        return new { id, rowId, expense, scope = context.Scope, version = graph.Version, fisNo = graph.Row["FisNo"], tur = graph.Row["TurYazi"], tutar = graph.Row["Tutar"] };
     }
     internal async Task<object> DeleteCollection(StationCollectionDelete input, StationReceiptContexts contexts, Func<string, CancellationToken, Task> demand, CancellationToken ct)
     {
         if (!input.Confirmed) throw new ArgumentException("Silme işlemini onaylayın.");
-        if (input.Scope != aqzu.Scope) throw new CardRuleException("Kullanıcı/şirket oturumu değişti. Ekranı yeniden açın.");
-        await using var tx = (SqlTransaction)await aqzt.BeginTransactionAsync(System.Data.IsolationLevel.Serializable, ct);
+        if (input.Scope != context.Scope) throw new CardRuleException("Kullanıcı/şirket oturumu değişti. Ekranı yeniden açın.");
+        await using var tx = (SqlTransaction)await connection.BeginTransactionAsync(System.Data.IsolationLevel.Serializable, ct);
         var graph = await CollectionDeleteGraph(input.Id, input.RowId, input.Expense, contexts, tx, ct);
         var program = CollectionDeleteProgram(graph.Mode); await demand(program, ct);
         // Checked after the permission demand. Throwing here disposes the transaction uncommitted,
@@ -93,7 +93,7 @@ internal sealed partial class StationShiftStore
         if (graph.Version != input.Version) throw new CardRuleException("Vardiya satırı veya bağlı mali kayıtlar değişmiş. Silmeyi yeniden başlatın.");
         var receipt = graph.Receipt; var row = graph.Row;
         // A null CariId matches no customer, so the audit entry then has no customer name.
-        var customerRows = await Rows(tx, "SELECT Kodu,Adi FROM dbo.Cariler WITH(HOLDLOCK) WHERE CariId=@id AND SirketKodu=@company", ct, ("@id", row["CariId"]), ("@company", aqzu.Company));
+        var customerRows = await Rows(tx, "SELECT Kodu,Adi FROM dbo.Cariler WITH(HOLDLOCK) WHERE CariId=@id AND SirketKodu=@company", ct, ("@id", row["CariId"]), ("@company", context.Company));
         var customer = customerRows.SingleOrDefault(); string? cashName = null; var bankIds = new List<int>();
         var hidden = false;
         if (receipt is not null)
@@ -101,40 +101,40 @@ internal sealed partial class StationShiftStore
             // Only cash, pos and eft get here, because the "row" mode has no receipt.
             var table = graph.Mode == "cash" ? "KasaFisleri" : graph.Mode == "pos" ? "CariHareketFisleri" : "BankaFisleri";
             var fields = "SELECT GizliBelge FROM dbo.[" + table + "] WITH(HOLDLOCK) WHERE ID=@id AND SirketKodu=@company";
-            var documentRows = await Rows(tx, fields, ct, ("@id", receipt.Id), ("@company", aqzu.Company));
+            var documentRows = await Rows(tx, fields, ct, ("@id", receipt.Id), ("@company", context.Company));
             // For hidden documents, the row description is left out of the audit details.
             hidden = documentRows.Single()["GizliBelge"] is true;
             if (graph.Mode == "cash")
             {
-                var cash = (await Rows(tx, "SELECT KasaKodu,Adi FROM dbo.KasaKartlari WITH(HOLDLOCK) WHERE ID=@id AND SirketKodu=@company", ct, ("@id", receipt.AccountId), ("@company", aqzu.Company))).Single();
+                var cash = (await Rows(tx, "SELECT KasaKodu,Adi FROM dbo.KasaKartlari WITH(HOLDLOCK) WHERE ID=@id AND SirketKodu=@company", ct, ("@id", receipt.AccountId), ("@company", context.Company))).Single();
                 cashName = ErpBusinessLog.RecordName(cash["KasaKodu"], cash["Adi"]);
             }
             else
             {
                 // Card receipts find their bank movements through module 2 and the document id.
                 // EFT receipts find them through the bank receipt id.
-                var banks = await Rows(tx, graph.Mode == "pos" ? "SELECT DISTINCT BankaId FROM dbo.BankaHareketleri WITH(HOLDLOCK) WHERE HareketModul=2 AND HareketBelgeId=@id AND SirketKodu=@company" : "SELECT DISTINCT BankaId FROM dbo.BankaHareketleri WITH(HOLDLOCK) WHERE BankaFisId=@id AND SirketKodu=@company", ct, ("@id", receipt.Id), ("@company", aqzu.Company));
+                var banks = await Rows(tx, graph.Mode == "pos" ? "SELECT DISTINCT BankaId FROM dbo.BankaHareketleri WITH(HOLDLOCK) WHERE HareketModul=2 AND HareketBelgeId=@id AND SirketKodu=@company" : "SELECT DISTINCT BankaId FROM dbo.BankaHareketleri WITH(HOLDLOCK) WHERE BankaFisId=@id AND SirketKodu=@company", ct, ("@id", receipt.Id), ("@company", context.Company));
                 bankIds.AddRange(banks.Select(b => Convert.ToInt32(b["BankaId"] ?? 0)));
             }
         }
         // Bank names are filtered by the user's account codes and departments before they reach
         // the audit entry.
-        var banksOut = await ErpBusinessLog.BankAccountNames(aqzt, tx, aqzv, aqzu.Company, bankIds,
-            v => CashAccountScope.Allows(aqzu.Access.Unrestricted, aqzu.Access.Codes, v),
-            v => aqzu.Access.Unrestricted || aqzu.Access.Departments.Contains(Convert.ToString(v) ?? ""), ct);
+        var banksOut = await ErpBusinessLog.BankAccountNames(connection, tx, timeout, context.Company, bankIds,
+            v => CashAccountScope.Allows(context.Access.Unrestricted, context.Access.Codes, v),
+            v => context.Access.Unrestricted || context.Access.Departments.Contains(Convert.ToString(v) ?? ""), ct);
         // Built before the deletes, while the receipt and its accounts can still be read.
         var details = ErpBusinessLog.Document(row["Tarih"], row["FisNo"], row["TurYazi"], Convert.ToDecimal(row["Tutar"] ?? 0m), customer is null ? null : ErpBusinessLog.RecordName(customer["Kodu"], customer["Adi"]), cashName, banksOut, hidden ? null : Convert.ToString(row["Aciklama"]), "Tutar (TL; kaynak kur 1)");
         // The linked receipt is removed before the shift row. The EFT bank link is removed only
         // after its receipt.
-        if (graph.Mode == "cash") await new CashDocumentStore(aqzt, contexts.Cash, aqzv, () => { }).DeleteStationReceipt(input.RowId, new CashRecordCommand(receipt!.Id, receipt.AccountId, receipt.Version, receipt.Scope, "delete", null, ""), tx, ct);
-        else if (graph.Mode == "pos") await new CustomerVoucherWriteStore(aqzt, contexts.Pos, aqzv, () => { }).Delete(new CustomerVoucherCommand(receipt!.Id, receipt.Scope, receipt.Version, true), ct, tx);
+        if (graph.Mode == "cash") await new CashDocumentStore(connection, contexts.Cash, timeout, () => { }).DeleteStationReceipt(input.RowId, new CashRecordCommand(receipt!.Id, receipt.AccountId, receipt.Version, receipt.Scope, "delete", null, ""), tx, ct);
+        else if (graph.Mode == "pos") await new CustomerVoucherWriteStore(connection, contexts.Pos, timeout, () => { }).Delete(new CustomerVoucherCommand(receipt!.Id, receipt.Scope, receipt.Version, true), ct, tx);
         else if (graph.Mode == "eft")
         {
-            await new BankVoucherStore(aqzt, contexts.Bank, aqzv, () => { }, null, null).DeleteStationReceipt(input.RowId, new BankVoucherCommand(receipt!.Id, receipt.Scope, receipt.Version), tx, ct);
-            await new StationBankReceiptLinks(aqzt, aqzu.Company, aqzv).Remove(graph.BankLink!, tx, ct);
+            await new BankVoucherStore(connection, contexts.Bank, timeout, () => { }, null, null).DeleteStationReceipt(input.RowId, new BankVoucherCommand(receipt!.Id, receipt.Scope, receipt.Version), tx, ct);
+            await new StationBankReceiptLinks(connection, context.Company, timeout).Remove(graph.BankLink!, tx, ct);
         }
         await Rows(tx, "DELETE dbo.IstasyonVardiyaGelirleri WHERE Id=@id AND VardiyaId=@shift", ct, ("@id", input.RowId), ("@shift", input.Id));
-        await ErpBusinessLog.Write(aqzt, tx, aqzv, aqzu.Company, aqzu.UserId, aqzu.UserName, 41, 1, input.RowId, "Vardiya tahsilat/ödeme satırı silindi", false, ct, true, details: details);
+        await ErpBusinessLog.Write(connection, tx, timeout, context.Company, context.UserId, context.UserName, 41, 1, input.RowId, "Vardiya tahsilat/ödeme satırı silindi", false, ct, true, details: details);
         // Repeated just before commit. A failure here rolls back the deletes and the audit entry
         // together.
         await demand(program, ct);
@@ -155,12 +155,12 @@ internal sealed partial class StationShiftStore
     }
     internal async Task<object> Collections(int id, bool expense, CancellationToken ct)
     {
-        await using var tx = (SqlTransaction)await aqzt.BeginTransactionAsync(System.Data.IsolationLevel.Serializable, ct);
+        await using var tx = (SqlTransaction)await connection.BeginTransactionAsync(System.Data.IsolationLevel.Serializable, ct);
         var state = await CollectionState(id, tx, ct);
         await using var q = Query("", tx); q.Parameters.AddWithValue("@id", id);
         // For type 6 rows with a receipt number, the account name comes from the first visible
         // bank receipt with that number.
-        q.CommandText = "SELECT g.Id,g.FisNo,g.Tarih,g.Tutar,g.Aciklama,g.CariId,g.TurYazi,CASE WHEN g.Personeld>0 THEN p.Adi ELSE N'' END Personel,CASE WHEN g.KasaId IS NOT NULL THEN k.Adi ELSE N'' END KasaKodu,CASE WHEN g.Tur=2 AND g.VisaPosId IS NOT NULL THEN x.Adi WHEN g.Tur=6 AND ISNULL(g.FisNo,'')<>'' THEN legacyBank.HesapAdi ELSE N'' END PosKodu FROM dbo.IstasyonVardiyaGelirleri g LEFT JOIN dbo.Personel p ON p.PersonelId=g.Personeld AND p.SirketKodu=@company LEFT JOIN dbo.KasaKartlari k ON k.ID=g.KasaId AND k.SirketKodu=@company LEFT JOIN dbo.VisaPoslar x ON x.PosId=g.VisaPosId AND x.SirketKodu=@company OUTER APPLY(SELECT TOP(1) lb.HesapAdi FROM dbo.BankaFisleri lf JOIN dbo.BankaHesaplari lb ON lb.ID=lf.BankaId AND lb.SirketKodu=@company WHERE lf.SirketKodu=@company AND lf.No=g.FisNo AND g.Tur=6 AND ISNULL(g.FisNo,'')<>'' AND " + VisibleBank(q, "lf.BankaId") + " AND " + SqlAccessScope.Department(q, aqzu.Access, "lf") + " ORDER BY lf.ID) legacyBank WHERE g.VardiyaId=@id AND " + (expense ? "g.Tur=3" : "g.Tur IN(1,2,6)") + " AND " + ManagementIncomeScope(q, "g") + " ORDER BY g.Id";
+        q.CommandText = "SELECT g.Id,g.FisNo,g.Tarih,g.Tutar,g.Aciklama,g.CariId,g.TurYazi,CASE WHEN g.Personeld>0 THEN p.Adi ELSE N'' END Personel,CASE WHEN g.KasaId IS NOT NULL THEN k.Adi ELSE N'' END KasaKodu,CASE WHEN g.Tur=2 AND g.VisaPosId IS NOT NULL THEN x.Adi WHEN g.Tur=6 AND ISNULL(g.FisNo,'')<>'' THEN legacyBank.HesapAdi ELSE N'' END PosKodu FROM dbo.IstasyonVardiyaGelirleri g LEFT JOIN dbo.Personel p ON p.PersonelId=g.Personeld AND p.SirketKodu=@company LEFT JOIN dbo.KasaKartlari k ON k.ID=g.KasaId AND k.SirketKodu=@company LEFT JOIN dbo.VisaPoslar x ON x.PosId=g.VisaPosId AND x.SirketKodu=@company OUTER APPLY(SELECT TOP(1) lb.HesapAdi FROM dbo.BankaFisleri lf JOIN dbo.BankaHesaplari lb ON lb.ID=lf.BankaId AND lb.SirketKodu=@company WHERE lf.SirketKodu=@company AND lf.No=g.FisNo AND g.Tur=6 AND ISNULL(g.FisNo,'')<>'' AND " + VisibleBank(q, "lf.BankaId") + " AND " + SqlAccessScope.Department(q, context.Access, "lf") + " ORDER BY lf.ID) legacyBank WHERE g.VardiyaId=@id AND " + (expense ? "g.Tur=3" : "g.Tur IN(1,2,6)") + " AND " + ManagementIncomeScope(q, "g") + " ORDER BY g.Id";
         var items = (await SqlRowReader.Read(q, ct)).Select(row => row.ToDictionary(p => p.Key, p => p.Value, StringComparer.Ordinal)).ToList();
         foreach (var row in items)
         {
@@ -170,9 +170,9 @@ internal sealed partial class StationShiftStore
             row["rowOnlyDelete"] = expense && Convert.ToString(state_row["TurYazi"]) == "Kart Ödemesi" && state_row["KartCariFisId"] == null;
             if (expense) row["PosKodu"] = null;
         }
-        var people = await Rows(tx, "SELECT PersonelId id,Kodu code,Adi name FROM dbo.Personel WHERE SirketKodu=@company ORDER BY PersonelId", ct, ("@company", aqzu.Company));
+        var people = await Rows(tx, "SELECT PersonelId id,Kodu code,Adi name FROM dbo.Personel WHERE SirketKodu=@company ORDER BY PersonelId", ct, ("@company", context.Company));
         await tx.CommitAsync(ct);
-        return new { items, people, scope = aqzu.Scope, version = state.Item3, header = new { id, acilis = state.Item1.Header["AcilisTarihi"], kapanis = state.Item1.Header["KapanisTarihi"], sefId = state.Item1.Header["SefId"] }, expense };
+        return new { items, people, scope = context.Scope, version = state.Item3, header = new { id, acilis = state.Item1.Header["AcilisTarihi"], kapanis = state.Item1.Header["KapanisTarihi"], sefId = state.Item1.Header["SefId"] }, expense };
     }
     internal async Task<List<Dictionary<string, object?>>> CollectionAccounts(bool expense, string mode, string search, string? exact, SqlTransaction? tx, CancellationToken ct)
     {
@@ -187,7 +187,7 @@ internal sealed partial class StationShiftStore
         var idx = mode == "pos" ? "a.PosId" : "a.ID"; var code = mode == "cash" ? "a.KasaKodu" : mode == "pos" ? "a.Kodu" : "a.HesapKodu"; var name = mode == "eft" ? "a.HesapAdi" : "a.Adi"; var cur = mode == "pos" ? "b.DovizTuru" : "a.DovizTuru";
         // Card POS accounts must pass the authority check on both the POS and its bank account.
         // Search matches code, a space and name.
-        q.CommandText = $"SELECT {idx} id,{code} code,{name} name,{cur} currencyId FROM {table}{(tx is null ? "" : " ")} WHERE a.SirketKodu=@company AND {SqlAccessScope.AuthorityCode(q, aqzu.Access, "a")}{(mode == "pos" ? " AND " + SqlAccessScope.AuthorityCode(q, aqzu.Access, "b") : "")} AND ((@exact IS NOT NULL AND {code}=@exact) OR (@exact IS NULL AND (@search=N'' OR CHARINDEX(@search,ISNULL({code},N'')+N' '+ISNULL({name},N''))>0))) ORDER BY {code},{idx}";
+        q.CommandText = $"SELECT {idx} id,{code} code,{name} name,{cur} currencyId FROM {table}{(tx is null ? "" : " ")} WHERE a.SirketKodu=@company AND {SqlAccessScope.AuthorityCode(q, context.Access, "a")}{(mode == "pos" ? " AND " + SqlAccessScope.AuthorityCode(q, context.Access, "b") : "")} AND ((@exact IS NOT NULL AND {code}=@exact) OR (@exact IS NULL AND (@search=N'' OR CHARINDEX(@search,ISNULL({code},N'')+N' '+ISNULL({name},N''))>0))) ORDER BY {code},{idx}";
         return await SqlRowReader.Read(q, ct);
     }
 }

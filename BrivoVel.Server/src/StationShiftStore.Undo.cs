@@ -80,7 +80,7 @@ internal sealed partial class StationShiftStore
             }
             await using var q = Query("", tx);
             q.Parameters.AddWithValue("@ledger", refId);
-            q.CommandText = "SELECT * FROM dbo.CariHareketleri c WITH(UPDLOCK,HOLDLOCK) WHERE c.ID=@ledger AND c.SirketKodu=@company AND " + SqlAccessScope.Department(q, aqzu.Access, "c") + " AND " + VisibleCustomer(q, "c.CariId");
+            q.CommandText = "SELECT * FROM dbo.CariHareketleri c WITH(UPDLOCK,HOLDLOCK) WHERE c.ID=@ledger AND c.SirketKodu=@company AND " + SqlAccessScope.Department(q, context.Access, "c") + " AND " + VisibleCustomer(q, "c.CariId");
             var movements = await SqlRowReader.Read(q, ct);
             var movement = movements.SingleOrDefault() ?? throw new CardRuleException("Bağlı cari hareketi yetkili şirket kapsamında doğrulanamadı; geri alma yapılmadı.");
             var module = UndoId(movement, "HareketModul");
@@ -105,7 +105,7 @@ internal sealed partial class StationShiftStore
             ledger.Add(movement);
         }
 
-        var link = await new StationImportVoucherLinks(aqzt, aqzu.Company, aqzv).Demand(id, tx, ct);
+        var link = await new StationImportVoucherLinks(connection, context.Company, timeout).Demand(id, tx, ct);
         var voucher = link.MaterialVoucherId is { } voucherId
             ? await LinkedMaterialStore(companyId, admin).Snapshot(voucherId, tx, ct)
             : null;
@@ -113,7 +113,7 @@ internal sealed partial class StationShiftStore
         if (voucher is not null && UndoId(voucher.Header, "AmbarId") > 0 &&
             (await Rows(tx, "SELECT ID FROM dbo.MalzemeAmbarlari WITH(HOLDLOCK) WHERE ID=@id AND SirketKodu=@company", ct,
                 ("@id", voucher.Header["AmbarId"]),
-                ("@company", aqzu.Company))).Count != 1)
+                ("@company", context.Company))).Count != 1)
         {
             throw new ErpAccessDeniedException();
         }
@@ -122,7 +122,7 @@ internal sealed partial class StationShiftStore
 
     internal async Task<object> UndoPreview(int id, int companyId, bool admin, CancellationToken ct)
     {
-        await using var tx = (SqlTransaction)await aqzt.BeginTransactionAsync(System.Data.IsolationLevel.Serializable, ct);
+        await using var tx = (SqlTransaction)await connection.BeginTransactionAsync(System.Data.IsolationLevel.Serializable, ct);
         var shift = await Snapshot(id, tx, ct);
         if (shift.Header["Kapandi"] is bool closed && closed)
         {
@@ -136,23 +136,23 @@ internal sealed partial class StationShiftStore
         if (!hasFuel && !hasCredit && !hasVoucher)
         {
             await tx.CommitAsync(ct);
-            return new { scope = aqzu.Scope, undone = true, fuel = 0, credit = 0, movements = 0, voucherId = (int?)null };
+            return new { scope = context.Scope, undone = true, fuel = 0, credit = 0, movements = 0, voucherId = (int?)null };
         }
         var state = await AutomationState(id, companyId, admin, tx, ct);
         await tx.CommitAsync(ct);
         // The returned Version must come back in the Undo request, so Undo can detect changes made
         // after the preview.
-        return new { scope = aqzu.Scope, undone = false, state.Version, fuel = state.Fuel.Count, credit = state.Credit.Count, movements = state.Ledger.Count, voucherId = state.Link.MaterialVoucherId };
+        return new { scope = context.Scope, undone = false, state.Version, fuel = state.Fuel.Count, credit = state.Credit.Count, movements = state.Ledger.Count, voucherId = state.Link.MaterialVoucherId };
     }
 
     internal async Task<object> Undo(StationShiftUndo input, int companyId, bool admin, Func<CancellationToken, Task> demand, CancellationToken ct)
     {
         // Both checks run before any transaction is opened.
-        if (input.Scope != aqzu.Scope || !input.Confirmed)
+        if (input.Scope != context.Scope || !input.Confirmed)
         {
             throw new ArgumentException("Geri alma onayı veya oturum kapsamı geçersiz.");
         }
-        await using var tx = (SqlTransaction)await aqzt.BeginTransactionAsync(System.Data.IsolationLevel.Serializable, ct);
+        await using var tx = (SqlTransaction)await connection.BeginTransactionAsync(System.Data.IsolationLevel.Serializable, ct);
         // The permission check runs once here and again just before commit, so a right revoked
         // while the undo runs still rolls it back.
         await demand(ct);
@@ -171,7 +171,7 @@ internal sealed partial class StationShiftStore
             }
             // Only this table's own VardiyaDetayId column may reference the sale. Any other
             // referencing column stops the undo.
-            await SqlRecordReferenceGuard.DemandNone(aqzt, tx, aqzv, "IstasyonVardiyaDetay", "Id", UndoId(row, "Id"),
+            await SqlRecordReferenceGuard.DemandNone(connection, tx, timeout, "IstasyonVardiyaDetay", "Id", UndoId(row, "Id"),
                 new[] { "VardiyaDetayId", "IstasyonVardiyaDetayId" },
                 (schema, table, column) => schema == "dbo" && table == "IstasyonVardiyaVeresiye" && column == "VardiyaDetayId", ct);
         }
@@ -187,13 +187,13 @@ internal sealed partial class StationShiftStore
             {
                 throw new CardRuleException("Başka vardiyanın veresiye bağlantısı var; geri alma yapılmadı.");
             }
-            await SqlRecordReferenceGuard.DemandNone(aqzt, tx, aqzv, "IstasyonVardiyaVeresiye", "Id", UndoId(row, "Id"),
+            await SqlRecordReferenceGuard.DemandNone(connection, tx, timeout, "IstasyonVardiyaVeresiye", "Id", UndoId(row, "Id"),
                 new[] { "VeresiyeId" },
                 (schema, table, column) => schema == "dbo" && table == "IstasyonVardiyaDetay" && column == "VeresiyeId", ct);
         }
         foreach (var row in state.Ledger)
         {
-            await SqlRecordReferenceGuard.DemandNone(aqzt, tx, aqzv, "CariHareketleri", "ID", UndoId(row, "ID"),
+            await SqlRecordReferenceGuard.DemandNone(connection, tx, timeout, "CariHareketleri", "ID", UndoId(row, "ID"),
                 new[] { "CariHareketId", "CariHareketleriId", "KarsiIslemCariHareketId", "CariHareketBorcId", "CariHareketAlacakId" },
                 (schema, table, column) => schema == "dbo" && table == "IstasyonVardiyaVeresiye" && column == "CariHareketId", ct);
         }
@@ -201,7 +201,7 @@ internal sealed partial class StationShiftStore
         {
             // The voucher is deleted first, inside the same transaction, and its Version is
             // checked too.
-            await LinkedMaterialStore(companyId, admin).Delete(state.Link.MaterialVoucherId!.Value, new(state.Voucher.Version, $"{aqzu.UserId}:{companyId}", true), ct, tx);
+            await LinkedMaterialStore(companyId, admin).Delete(state.Link.MaterialVoucherId!.Value, new(state.Voucher.Version, $"{context.UserId}:{companyId}", true), ct, tx);
         }
         // Both link columns are cleared before any delete, so neither side points at a row removed
         // below.
@@ -213,7 +213,7 @@ internal sealed partial class StationShiftStore
         {
             // The audit entry is written before the delete because it reads the row values.
             await AuditUndoRow(row, "ID", "Vardiya cari hareketi", 99, tx, ct);
-            await Rows(tx, "DELETE dbo.CariHareketleri WHERE ID=@id AND SirketKodu=@company", ct, ("@id", row["ID"]), ("@company", aqzu.Company));
+            await Rows(tx, "DELETE dbo.CariHareketleri WHERE ID=@id AND SirketKodu=@company", ct, ("@id", row["ID"]), ("@company", context.Company));
         }
         foreach (var row in state.Credit)
         {
@@ -225,8 +225,8 @@ internal sealed partial class StationShiftStore
             await AuditUndoRow(row, "Id", "Vardiya otomasyon satışı", 41, tx, ct);
             await Rows(tx, "DELETE dbo.IstasyonVardiyaDetay WHERE Id=@id AND VardiyaId=@shift", ct, ("@id", row["Id"]), ("@shift", input.Id));
         }
-        await new StationImportVoucherLinks(aqzt, aqzu.Company, aqzv).Remove(state.Link, tx, ct);
-        await ErpBusinessLog.Write(aqzt, tx, aqzv, aqzu.Company, aqzu.UserId, aqzu.UserName, 41, 1, input.Id, "Vardiya otomasyonu geri alındı", false, ct,
+        await new StationImportVoucherLinks(connection, context.Company, timeout).Remove(state.Link, tx, ct);
+        await ErpBusinessLog.Write(connection, tx, timeout, context.Company, context.UserId, context.UserName, 41, 1, input.Id, "Vardiya otomasyonu geri alındı", false, ct,
             details: ErpBusinessLog.Fields(("Vardiya No", input.Id), ("Satış", state.Fuel.Count), ("Veresiye", state.Credit.Count), ("Sarf Fişi", state.Link.MaterialVoucherId)));
         await demand(ct);
         await tx.CommitAsync(ct);
@@ -241,9 +241,9 @@ internal sealed partial class StationShiftStore
     private async Task AuditUndoRow(Dictionary<string, object?> row, string key, string type, int module, SqlTransaction tx, CancellationToken ct)
     {
         var customer = UndoId(row, "CariId") > 0
-            ? (await Rows(tx, "SELECT Kodu,Adi FROM dbo.Cariler WITH(HOLDLOCK) WHERE CariId=@id AND SirketKodu=@company", ct, ("@id", row["CariId"]), ("@company", aqzu.Company))).SingleOrDefault()
+            ? (await Rows(tx, "SELECT Kodu,Adi FROM dbo.Cariler WITH(HOLDLOCK) WHERE CariId=@id AND SirketKodu=@company", ct, ("@id", row["CariId"]), ("@company", context.Company))).SingleOrDefault()
             : null;
-        await ErpBusinessLog.Write(aqzt, tx, aqzv, aqzu.Company, aqzu.UserId, aqzu.UserName, module, 1, UndoId(row, key), $"{type} geri alındı", false, ct, true,
+        await ErpBusinessLog.Write(connection, tx, timeout, context.Company, context.UserId, context.UserName, module, 1, UndoId(row, key), $"{type} geri alındı", false, ct, true,
             details: ErpBusinessLog.Document(row.GetValueOrDefault("Tarih"), row.GetValueOrDefault(module == 99 ? "No" : "FisNo") ?? row[key], type,
                 MaterialVoucherStore.N(row, "Tutar"),
                 customer is null ? null : ErpBusinessLog.RecordName(customer["Kodu"], customer["Adi"]),
