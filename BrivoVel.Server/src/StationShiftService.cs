@@ -10,10 +10,10 @@ namespace BrivoVel.Server;
 /// to StationShiftStore. Writes also pass a re-check callback.
 /// </summary>
 internal sealed class StationShiftService {
-    private readonly FormMenu aqzi;
-    private readonly ErpIdentityService aqzj;
-    private readonly ErpDatabaseSettings aqzk;
-    private readonly Microsoft.Extensions.Configuration.IConfiguration aqzl;
+    private readonly FormMenu menu;
+    private readonly ErpIdentityService identities;
+    private readonly ErpDatabaseSettings settings;
+    private readonly Microsoft.Extensions.Configuration.IConfiguration configuration;
     /// <summary>
     /// Flattens the receipt contexts into one JSON string so a later re-read can be compared by
     /// plain string equality. A change to the department, the retail customer code or any listed
@@ -37,15 +37,15 @@ internal sealed class StationShiftService {
     private async System.Threading.Tasks.Task<StationReceiptContexts> ReceiptContexts(
         StationShiftService.AccessProfile access, System.Threading.CancellationToken ct
     ) {
-        using var c = aqzi.SistemBaglantisiOlustur();
+        using var c = menu.SistemBaglantisiOlustur();
         await c.OpenAsync(ct);
-        var cash = await CashWriteContextReader.Read(c, aqzi.SirketNo, aqzi.AktifSirket.Id,
+        var cash = await CashWriteContextReader.Read(c, menu.SirketNo, menu.AktifSirket.Id,
             access.Actor.Id, access.Actor.DisplayName, access.Actor.Admin, access.Customers,
-            aqzk.CommandTimeoutSeconds, ct: ct);
-        var bank = new BankContext(aqzi.SirketNo, aqzi.AktifSirket.Id, access.Actor.Id,
+            settings.CommandTimeoutSeconds, ct: ct);
+        var bank = new BankContext(menu.SirketNo, menu.AktifSirket.Id, access.Actor.Id,
             access.Actor.DisplayName, access.Customers);
         var voucher = await BankVoucherContextReader.Read(c, bank, access.Actor.Admin, false,
-            aqzk.CommandTimeoutSeconds, ct);
+            settings.CommandTimeoutSeconds, ct);
         // Only the bank context and the cash hidden flags vary here. The other arguments are fixed
         // literals.
         var pos = new CustomerVoucherContext(bank, cash.CanHidden, cash.HiddenDefault,
@@ -53,7 +53,7 @@ internal sealed class StationShiftService {
             false, false, false);
         // CompanySettings throws access denied when the company row is missing.
         var retail = (await CompanySettings(ct))["retailCustomerCode"];
-        var department = aqzi.BolumNo ?? "";
+        var department = menu.BolumNo ?? "";
         if (!access.Actor.Admin) {
             var departments = await Departments(access, ct);
             if (!departments.Any(r =>
@@ -66,15 +66,15 @@ internal sealed class StationShiftService {
     ) {
         var access = await Access("edit", ct);
         var receipts = await ReceiptContexts(access, ct);
-        using var c = aqzi.SirketBaglantisiOlustur();
+        using var c = menu.SirketBaglantisiOlustur();
         await c.OpenAsync(ct);
         var response = await Store(c, access).Collections(id, expense, ct);
         var canHidden = receipts.Cash.CanHidden;
         // Each flag is a separate delete-right check under its own program code. "posting" is
         // always reported true.
-        var cash = await aqzj.CustomerPermission(access.Actor, "Cikar", ct, "4-2-2");
-        var bank = await aqzj.CustomerPermission(access.Actor, "Cikar", ct, "4-2-1");
-        var customer = await aqzj.CustomerPermission(access.Actor, "Cikar", ct, "4-2-3");
+        var cash = await identities.CustomerPermission(access.Actor, "Cikar", ct, "4-2-2");
+        var bank = await identities.CustomerPermission(access.Actor, "Cikar", ct, "4-2-1");
+        var customer = await identities.CustomerPermission(access.Actor, "Cikar", ct, "4-2-3");
         return new { response, canHidden,
             permissions = new { posting = true, cash, bank, customer } };
     }
@@ -82,7 +82,7 @@ internal sealed class StationShiftService {
         int id, bool expense, string mode, string search, string code, System.Threading.CancellationToken ct
     ) {
         var access = await Access("edit", ct);
-        using var c = aqzi.SirketBaglantisiOlustur();
+        using var c = menu.SirketBaglantisiOlustur();
         await c.OpenAsync(ct);
         var store = Store(c, access);
         // The detail result is discarded. The call is kept so the shift id goes through Detail
@@ -99,7 +99,7 @@ internal sealed class StationShiftService {
         var stamp = ReceiptStamp(receipts);
         if (input.Scope != Scope) throw new CardRuleException(
             "Kullanıcı/şirket oturumu değişti. Ekranı yeniden açın.", 409);
-        using var c = aqzi.SirketBaglantisiOlustur();
+        using var c = menu.SirketBaglantisiOlustur();
         await c.OpenAsync(ct);
         // The store receives this check and runs it again before writing. It re-reads the rights
         // and the receipt contexts. It compares them with the values captured at the start, so a
@@ -129,10 +129,10 @@ internal sealed class StationShiftService {
             // An empty program name skips the extra delete-right check. The store decides which
             // program code, if any, the row needs.
             if (program.Length > 0 &&
-                !await aqzj.CustomerPermission(fresh.Actor, "Cikar", token, program))
+                !await identities.CustomerPermission(fresh.Actor, "Cikar", token, program))
                 throw new ErpAccessDeniedException();
         }
-        using var c = aqzi.SirketBaglantisiOlustur();
+        using var c = menu.SirketBaglantisiOlustur();
         await c.OpenAsync(ct);
         var store = Store(c, access);
         // A null input means the GET preview. A posted body means the real delete, and both paths
@@ -158,7 +158,7 @@ internal sealed class StationShiftService {
         int id, string filter, System.Threading.CancellationToken ct
     ) {
         var access = await Access("edit", ct);
-        using var c = aqzi.SirketBaglantisiOlustur();
+        using var c = menu.SirketBaglantisiOlustur();
         await c.OpenAsync(ct);
         // A null filter falls back to the literal "Tümü", the same default Sales uses.
         return await Store(c, access).Credits(id, filter ?? "Tümü", ct);
@@ -167,24 +167,24 @@ internal sealed class StationShiftService {
         int id, string search, int skip, string sort, bool descending, string filters, System.Threading.CancellationToken ct
     ) {
         var access = await Access("edit", ct);
-        using var c = aqzi.SirketBaglantisiOlustur();
+        using var c = menu.SirketBaglantisiOlustur();
         await c.OpenAsync(ct);
         await Store(c, access).Detail(id, ct);
-        return await MaterialSelectionReader.Read(c, aqzi.SirketNo, access.Customers,
-            aqzk.CommandTimeoutSeconds, MaterialSelectionMode.ActiveStock, search, skip, ct,
+        return await MaterialSelectionReader.Read(c, menu.SirketNo, access.Customers,
+            settings.CommandTimeoutSeconds, MaterialSelectionMode.ActiveStock, search, skip, ct,
             sort, descending, filters);
     }
     internal async System.Threading.Tasks.Task<object> CreditCustomers(
         int id, string search, string code, System.Threading.CancellationToken ct
     ) {
         var access = await Access("edit", ct);
-        using var c = aqzi.SirketBaglantisiOlustur();
+        using var c = menu.SirketBaglantisiOlustur();
         await c.OpenAsync(ct);
         await Store(c, access).Detail(id, ct);
         // A null code runs a card search. A given code runs the exact-code lookup instead.
         var rows = code == null
-            ? await CustomerLookupReader.ReadCards(c, aqzi.SirketNo, access.Customers,
-                search ?? "", aqzk.CommandTimeoutSeconds, ct)
+            ? await CustomerLookupReader.ReadCards(c, menu.SirketNo, access.Customers,
+                search ?? "", settings.CommandTimeoutSeconds, ct)
             : await Store(c, access).CreditCustomerCode(code, ct);
         return new { rows };
     }
@@ -192,7 +192,7 @@ internal sealed class StationShiftService {
         int id, int material, System.Threading.CancellationToken ct
     ) {
         var access = await Access("edit", ct);
-        using var c = aqzi.SirketBaglantisiOlustur();
+        using var c = menu.SirketBaglantisiOlustur();
         await c.OpenAsync(ct);
         return await Store(c, access).CreditPrice(id, material, ct);
     }
@@ -200,7 +200,7 @@ internal sealed class StationShiftService {
         StationCreditCalculation input, System.Threading.CancellationToken ct
     ) {
         var access = await Access("edit", ct);
-        using var c = aqzi.SirketBaglantisiOlustur();
+        using var c = menu.SirketBaglantisiOlustur();
         await c.OpenAsync(ct);
         await Store(c, access).Detail(input.Id, ct);
         // Only computes the amounts with the Shell profile after loading the shift. Nothing is
@@ -214,10 +214,10 @@ internal sealed class StationShiftService {
         var access = await Access("edit", ct);
         // The department is fixed at the start. The check compares it with the live value, so
         // switching department during the request gives 409.
-        var department = aqzi.BolumNo ?? "";
+        var department = menu.BolumNo ?? "";
         async System.Threading.Tasks.Task verify(System.Threading.CancellationToken token) {
             var fresh = await Access("edit", token);
-            if (input.Scope != Scope || Stamp(fresh) != Stamp(access) || department != (aqzi.BolumNo ?? ""))
+            if (input.Scope != Scope || Stamp(fresh) != Stamp(access) || department != (menu.BolumNo ?? ""))
                 throw new CardRuleException("Yetki, şirket veya işlem bölümü değişti. Ekranı yeniden açın.", 409);
             if (!fresh.Actor.Admin) {
                 var departments = await Departments(fresh, token);
@@ -227,7 +227,7 @@ internal sealed class StationShiftService {
         // The check runs once before the connection opens. It is then handed to the store to run
         // again before the write.
         await verify(ct);
-        using var c = aqzi.SirketBaglantisiOlustur();
+        using var c = menu.SirketBaglantisiOlustur();
         await c.OpenAsync(ct);
         return await Store(c, access).SaveCredit(input, department, verify, ct);
     }
@@ -236,7 +236,7 @@ internal sealed class StationShiftService {
     ) {
         var access = await Access("edit", ct);
         var scope = Scope;
-        using var c = aqzi.SirketBaglantisiOlustur();
+        using var c = menu.SirketBaglantisiOlustur();
         await c.OpenAsync(ct);
         var store = Store(c, access);
         // Credit deletion re-checks only the scope and the rights stamp. It compares neither
@@ -260,18 +260,18 @@ internal sealed class StationShiftService {
         group.MapGet("/{id:int}/credits/{creditId:int}/delete-preview", (int id, int creditId, StationShiftService s, System.Threading.CancellationToken ct) => Result(() => s.CreditDeletion(id, creditId, null, ct)));
         group.MapPost("/credits/delete", (StationCreditDelete input, StationShiftService s, System.Threading.CancellationToken ct) => Result(() => s.CreditDeletion(input.Id, input.CreditId, input, ct)));
     }
-    public StationShiftService(FormMenu menu, ErpIdentityService identities, ErpDatabaseSettings settings, Microsoft.Extensions.Configuration.IConfiguration configuration) { aqzi = menu; aqzj = identities; aqzk = settings; aqzl = configuration; }
+    public StationShiftService(FormMenu menu, ErpIdentityService identities, ErpDatabaseSettings settings, Microsoft.Extensions.Configuration.IConfiguration configuration) { this.menu = menu; this.identities = identities; this.settings = settings; this.configuration = configuration; }
     /// <summary>
     /// Demo applies when the database is not configured or Platform:ForceDemo is true. List then
     /// returns an empty read-only result, and every other action is refused.
     /// </summary>
-    private bool Demo => !aqzk.Configured || aqzl.GetValue("Platform:ForceDemo", false);
+    private bool Demo => !settings.Configured || configuration.GetValue("Platform:ForceDemo", false);
     /// <summary>
     /// Ties a form to the user, the company id and the company number. With user 7, company id 3
     /// and number "01" it reads "7:3:01:station-shifts". A form opened under another session or
     /// company carries a different value and is rejected.
     /// </summary>
-    private string Scope => $"{aqzi.AktifKullanici.Id}:{aqzi.AktifSirket.Id}:{aqzi.SirketNo}:station-shifts";
+    private string Scope => $"{menu.AktifKullanici.Id}:{menu.AktifSirket.Id}:{menu.SirketNo}:station-shifts";
     /// <summary>
     /// A null action, or any action other than "add", "edit" or "delete", needs only the read right
     /// here. The three rights are still read and returned so that callers can stamp and report
@@ -279,16 +279,16 @@ internal sealed class StationShiftService {
     /// </summary>
     private async Task<AccessProfile> Access(string action, CancellationToken ct) {
         if (Demo) throw new ErpAccessDeniedException();
-        await aqzi.YukleAsync(ct);
-        var actor = await aqzj.FindAsync(aqzi.AktifKullanici.Id, ct) ?? throw new ErpAccessDeniedException();
-        if (!await aqzj.CanUseCompanyAsync(actor, aqzi.SirketNo, ct) ||
-            !await aqzj.CustomerPermission(actor, "Oku", ct, "41-001")) throw new ErpAccessDeniedException();
-        var add = await aqzj.CustomerPermission(actor, "Ekle", ct, "41-001");
-        var edit = await aqzj.CustomerPermission(actor, "Duzenle", ct, "41-001");
-        var delete = await aqzj.CustomerPermission(actor, "Cikar", ct, "41-001");
+        await menu.YukleAsync(ct);
+        var actor = await identities.FindAsync(menu.AktifKullanici.Id, ct) ?? throw new ErpAccessDeniedException();
+        if (!await identities.CanUseCompanyAsync(actor, menu.SirketNo, ct) ||
+            !await identities.CustomerPermission(actor, "Oku", ct, "41-001")) throw new ErpAccessDeniedException();
+        var add = await identities.CustomerPermission(actor, "Ekle", ct, "41-001");
+        var edit = await identities.CustomerPermission(actor, "Duzenle", ct, "41-001");
+        var delete = await identities.CustomerPermission(actor, "Cikar", ct, "41-001");
         if ((action == "add" && !add) || (action == "edit" && !edit) || (action == "delete" && !delete))
             throw new ErpAccessDeniedException();
-        return new(actor, await aqzj.CustomerScopeAsync(actor, aqzi.SirketNo, ct), add, edit, delete);
+        return new(actor, await identities.CustomerScopeAsync(actor, menu.SirketNo, ct), add, edit, delete);
     }
     /// <summary>
     /// The code lists, department lists and hidden types are sorted before serialising. A different
@@ -305,19 +305,19 @@ internal sealed class StationShiftService {
         profile.Add, profile.Edit, profile.Delete
     });
     private StationShiftStore Store(SqlConnection c, AccessProfile a) =>
-        new(c, new(aqzi.SirketNo, a.Actor.Id, a.Actor.DisplayName, Scope, a.Customers),
-            aqzk.CommandTimeoutSeconds);
+        new(c, new(menu.SirketNo, a.Actor.Id, a.Actor.DisplayName, Scope, a.Customers),
+            settings.CommandTimeoutSeconds);
     /// <summary>
     /// The company row must match both the active id and the company code. No match means access
     /// denied. More than one match makes SingleOrDefault throw.
     /// </summary>
     private async Task<Dictionary<string, object>> CompanySettings(CancellationToken ct) {
-        using var c = aqzi.SistemBaglantisiOlustur();
+        using var c = menu.SistemBaglantisiOlustur();
         await c.OpenAsync(ct);
         var rows = await SqlRowReader.Read(c, null,
             "SELECT IstasyonPerakendeCariKodu retailCustomerCode,IstasyonTasitTanimaCariKodu fleetCustomerCode,(SELECT RenkliSatirUygulansin FROM dbo.Kullanicilar WHERE ID=@user) coloredRows FROM dbo.Sirketler WHERE ID=@id AND SirketKodu=@company",
-            aqzk.CommandTimeoutSeconds, ct,
-            ("@id", aqzi.AktifSirket.Id), ("@company", aqzi.SirketNo), ("@user", aqzi.AktifKullanici.Id));
+            settings.CommandTimeoutSeconds, ct,
+            ("@id", menu.AktifSirket.Id), ("@company", menu.SirketNo), ("@user", menu.AktifKullanici.Id));
         return rows.SingleOrDefault() ?? throw new ErpAccessDeniedException();
     }
     internal async Task<object> List(bool hideClosed, CancellationToken ct) {
@@ -335,7 +335,7 @@ internal sealed class StationShiftService {
         // then by lowest ID.
         var departmentNames = departments.GroupBy(d => Convert.ToString(d["code"]) ?? string.Empty)
             .ToDictionary(g => g.Key, g => Convert.ToString(g.First()["name"]) ?? string.Empty);
-        using var c = aqzi.SirketBaglantisiOlustur();
+        using var c = menu.SirketBaglantisiOlustur();
         await c.OpenAsync(ct);
         var rows = await Store(c, access).List(hideClosed, Convert.ToString(settings["retailCustomerCode"]), departmentNames, ct);
         return new {
@@ -347,14 +347,14 @@ internal sealed class StationShiftService {
         };
     }
     private async Task<List<Dictionary<string, object>>> Departments(AccessProfile access, CancellationToken ct) {
-        using var c = aqzi.SistemBaglantisiOlustur();
+        using var c = menu.SistemBaglantisiOlustur();
         await c.OpenAsync(ct);
         // The command is created before its text because SqlAccessScope.Department takes the
         // command itself. Non-admins are further limited to departments granted with YetkiVar=1.
-        using var q = new SqlCommand("", c) { CommandTimeout = aqzk.CommandTimeoutSeconds };
+        using var q = new SqlCommand("", c) { CommandTimeout = settings.CommandTimeoutSeconds };
         q.CommandText = "SELECT b.ID id,b.BolumKodu code,b.Adi name FROM dbo.Bolumler b WHERE b.SirketKodu=@company AND " + SqlAccessScope.Department(q, access.Customers, "b") +
             (access.Actor.Admin ? string.Empty : " AND EXISTS(SELECT 1 FROM dbo.KullaniciBolumYetki ky WHERE ky.BolumId=b.ID AND ky.KullaniciId=@user AND ky.YetkiVar=1)") + " ORDER BY b.BolumKodu,b.ID";
-        q.Parameters.AddWithValue("@company", aqzi.SirketNo);
+        q.Parameters.AddWithValue("@company", menu.SirketNo);
         q.Parameters.AddWithValue("@user", access.Actor.Id);
         return await SqlRowReader.Read(q, ct);
     }
@@ -363,7 +363,7 @@ internal sealed class StationShiftService {
         // while any other id needs only read.
         if (id < 0) throw new ArgumentException("Vardiya seçimi geçersiz.");
         var access = await Access(id == 0 ? "add" : null, ct);
-        using var c = aqzi.SirketBaglantisiOlustur();
+        using var c = menu.SirketBaglantisiOlustur();
         await c.OpenAsync(ct);
         var store = Store(c, access);
         var scope = Scope;
@@ -379,7 +379,7 @@ internal sealed class StationShiftService {
         var access = await Access(action, ct);
         if (input.Scope != Scope) throw new CardRuleException(
             "Kullanıcı/şirket oturumu değişti. Formu yeniden açın.", 409);
-        using var c = aqzi.SirketBaglantisiOlustur();
+        using var c = menu.SirketBaglantisiOlustur();
         await c.OpenAsync(ct);
         var departments = await Departments(access, ct);
         return await Store(c, access).Save(input,
@@ -399,7 +399,7 @@ internal sealed class StationShiftService {
         var access = await Access(action, ct);
         if (input.Scope != Scope) throw new CardRuleException(
             "Kullanıcı/şirket oturumu değişti. Ekranı yeniden açın.", 409);
-        using var c = aqzi.SirketBaglantisiOlustur();
+        using var c = menu.SirketBaglantisiOlustur();
         await c.OpenAsync(ct);
         return await Store(c, access).Command(action, input, async token => {
             var fresh = await Access(action, token);
@@ -461,20 +461,20 @@ internal sealed class StationShiftService {
         // The automation settings are compared with a fresh read inside the check. A change to
         // either customer code then gives 409.
         var companySettings = await AutomationSettings(ct);
-        var department = aqzi.BolumNo ?? "";
-        var companyId = aqzi.AktifSirket.Id;
+        var department = menu.BolumNo ?? "";
+        var companyId = menu.AktifSirket.Id;
         if (!access.Actor.Admin) {
             var departments = await Departments(access, ct);
             if (!departments.Any(d => Convert.ToString(d["code"]) == department))
                 throw new ErpAccessDeniedException();
         }
-        using var c = aqzi.SirketBaglantisiOlustur();
+        using var c = menu.SirketBaglantisiOlustur();
         await c.OpenAsync(ct);
         return await Store(c, access).Import(input,
             new(department, companyId, access.Actor.Admin, companySettings), async token => {
                 var fresh = await Access("edit", token);
-                if (input.Scope != Scope || companyId != aqzi.AktifSirket.Id ||
-                    Stamp(fresh) != Stamp(access) || department != (aqzi.BolumNo ?? "") ||
+                if (input.Scope != Scope || companyId != menu.AktifSirket.Id ||
+                    Stamp(fresh) != Stamp(access) || department != (menu.BolumNo ?? "") ||
                     companySettings != await AutomationSettings(token)) throw new CardRuleException(
                         "Yetki, şirket ayarları veya işlem bölümü değişti. Formu yeniden açın.", 409);
                 // The department right is re-checked here with 409 rather than 403. A right lost
@@ -489,17 +489,17 @@ internal sealed class StationShiftService {
     }
     internal async Task<object> UndoPreview(int id, CancellationToken ct) {
         var access = await Access("edit", ct);
-        using var c = aqzi.SirketBaglantisiOlustur();
+        using var c = menu.SirketBaglantisiOlustur();
         await c.OpenAsync(ct);
-        return await Store(c, access).UndoPreview(id, aqzi.AktifSirket.Id, access.Actor.Admin, ct);
+        return await Store(c, access).UndoPreview(id, menu.AktifSirket.Id, access.Actor.Admin, ct);
     }
     internal async Task<object> Undo(StationShiftUndo input, CancellationToken ct) {
         var access = await Access("edit", ct);
         if (input.Scope != Scope) throw new CardRuleException(
             "Kullanıcı/şirket oturumu değişti. Formu yeniden açın.", 409);
-        using var c = aqzi.SirketBaglantisiOlustur();
+        using var c = menu.SirketBaglantisiOlustur();
         await c.OpenAsync(ct);
-        return await Store(c, access).Undo(input, aqzi.AktifSirket.Id, access.Actor.Admin,
+        return await Store(c, access).Undo(input, menu.AktifSirket.Id, access.Actor.Admin,
             async token => {
                 var fresh = await Access("edit", token);
                 if (input.Scope != Scope || Stamp(fresh) != Stamp(access))
@@ -510,7 +510,7 @@ internal sealed class StationShiftService {
         int id, string filter, CancellationToken ct
     ) {
         var access = await Access(null, ct);
-        using var c = aqzi.SirketBaglantisiOlustur();
+        using var c = menu.SirketBaglantisiOlustur();
         await c.OpenAsync(ct);
         return await Store(c, access).Sales(id, filter ?? "Tümü", ct);
     }
@@ -518,11 +518,11 @@ internal sealed class StationShiftService {
         int id, string search, CancellationToken ct
     ) {
         var access = await Access(null, ct);
-        using var c = aqzi.SirketBaglantisiOlustur();
+        using var c = menu.SirketBaglantisiOlustur();
         await c.OpenAsync(ct);
         await Store(c, access).Detail(id, ct);
-        var rows = await CustomerLookupReader.ReadCards(c, aqzi.SirketNo, access.Customers,
-            search?.Trim() ?? "", aqzk.CommandTimeoutSeconds, ct);
+        var rows = await CustomerLookupReader.ReadCards(c, menu.SirketNo, access.Customers,
+            search?.Trim() ?? "", settings.CommandTimeoutSeconds, ct);
         return new { rows };
     }
     internal async Task<object> PostSales(StationSalesCommand input, CancellationToken ct) {
@@ -538,11 +538,11 @@ internal sealed class StationShiftService {
             input.Rows.Select(r => r.Id).Distinct().Count() != input.Rows.Count ||
             (input.Action == "approve" && input.Rows.Count != 1))
             throw new ArgumentException("Satış satırı seçimi geçersiz.");
-        var department = aqzi.BolumNo ?? "";
+        var department = menu.BolumNo ?? "";
         var departments = await Departments(access, ct);
         if (!access.Actor.Admin && !departments.Any(d => Convert.ToString(d["code"]) == department))
             throw new ErpAccessDeniedException();
-        using var c = aqzi.SirketBaglantisiOlustur();
+        using var c = menu.SirketBaglantisiOlustur();
         await c.OpenAsync(ct);
         var store = Store(c, access);
         var results = new List<object>();
@@ -555,7 +555,7 @@ internal sealed class StationShiftService {
             results.Add(await store.ApproveSale(input, row, department, async token => {
                 var fresh = await Access(null, token);
                 if (input.Scope != Scope || Stamp(fresh) != Stamp(access) ||
-                    department != (aqzi.BolumNo ?? "") ||
+                    department != (menu.BolumNo ?? "") ||
                     (!fresh.Actor.Admin &&
                         !(await Departments(fresh, token)).Any(d => Convert.ToString(d["code"]) == department)))
                     throw new CardRuleException("Yetki, şirket veya işlem bölümü değişti. Ekranı yeniden açın.", 409);
@@ -572,7 +572,7 @@ internal sealed class StationShiftService {
     internal async Task<object> Summary(int id, CancellationToken ct) {
         var access = await Access("edit", ct);
         var company = await CompanySettings(ct);
-        using var c = aqzi.SirketBaglantisiOlustur();
+        using var c = menu.SirketBaglantisiOlustur();
         await c.OpenAsync(ct);
         var summary = await Store(c, access).Summary(
             id, Convert.ToString(company["retailCustomerCode"]) ?? "", ct);
