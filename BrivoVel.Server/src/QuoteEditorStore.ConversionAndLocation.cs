@@ -18,9 +18,9 @@ internal sealed partial class QuoteEditorStore
         // A request built from another quote, or from an older version of this one, is rejected.
         if ((decimal)source.Id != N(graph.Header,"TeklifId") || source.Version != graph.Version)
             throw new ErpAccessDeniedException();
-        // The invoice must be new, and its type must be 8 when aivf.Type is 2, else 1. Its lines
+        // The invoice must be new, and its type must be 8 when mode.Type is 2, else 1. Its lines
         // must match the source line ids one to one.
-        if (input.Id != 0 || input.Kind != aivf.Kind || input.Type != (aivf.Type == 2 ? 8 : 1)
+        if (input.Id != 0 || input.Kind != mode.Kind || input.Type != (mode.Type == 2 ? 8 : 1)
             || input.Lines.Length == 0 || input.Lines.Length != source.LineIds.Length
             || input.Lines.Any(l => l.Id != 0) || input.DispatchBilling != null || input.Incoming != null)
             throw new ArgumentException("Yeni fatura ve geçerli teklif kaynak satırları gerekli.");
@@ -41,9 +41,9 @@ internal sealed partial class QuoteEditorStore
         // The status is 3 only when every line's delivered main quantity reaches its ordered main
         // quantity. Otherwise it is 4, and a quote with no lines also gets 4.
         int status = graph.Lines.Count>0 && graph.Lines.All(r=>N(r,"GerceklesenAnaMiktar")>=N(r,"AnaMiktari")) ? 3 : 4;
-        string updater=aive.UserName+" · Web App";
-        await Write(t,"Teklifler","TeklifId",source.Id,new Dictionary<string,object?>{["GerceklesmeDurumu"]=status,["DuzeltenKullaniciId"]=aive.UserId,["DuzeltenKullaniciAdiSoyadi"]=updater,["DuzeltmeZamani"]=DateTime.Now},ct);
-        await ErpBusinessLog.Write(aivc,t,aivd,aive.Company,aive.UserId,aive.UserName,3,aivf.Type==2?3:2,source.Id,"Teklif faturaladı · "+S(graph.Header,"No")+" · Fatura ID: "+documentId,false,ct);
+        string updater=context.UserName+" · Web App";
+        await Write(t,"Teklifler","TeklifId",source.Id,new Dictionary<string,object?>{["GerceklesmeDurumu"]=status,["DuzeltenKullaniciId"]=context.UserId,["DuzeltenKullaniciAdiSoyadi"]=updater,["DuzeltmeZamani"]=DateTime.Now},ct);
+        await ErpBusinessLog.Write(connection,t,timeout,context.Company,context.UserId,context.UserName,3,mode.Type==2?3:2,source.Id,"Teklif faturaladı · "+S(graph.Header,"No")+" · Fatura ID: "+documentId,false,ct);
     }
     /// <summary>
     /// Commas become dots, so "41,5" parses as 41.5. A null or unparsable value gives 0.
@@ -51,7 +51,7 @@ internal sealed partial class QuoteEditorStore
     private static decimal Coordinate(object? value) => decimal.TryParse(Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture)?.Replace(',', '.'), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out decimal decimalValue) ? decimalValue : 0;
     internal async Task<object> Location(int id, CancellationToken ct)
     {
-        SqlTransaction? t = (SqlTransaction?)await aivc.BeginTransactionAsync(System.Data.IsolationLevel.Serializable,ct);
+        SqlTransaction? t = (SqlTransaction?)await connection.BeginTransactionAsync(System.Data.IsolationLevel.Serializable,ct);
         try { QuoteEditorGraph graph = await Graph(id,t,ct); Dictionary<string,object?> customer=N(graph.Header,"CariId")>0m ? await Cards.Reference(true,(int)N(graph.Header,"CariId"),t,false,ct) : new();
             await t.CommitAsync(ct);
             // Only non-empty address parts are joined, so a lone city has no stray commas.
@@ -63,10 +63,10 @@ internal sealed partial class QuoteEditorStore
         // The range check runs before any transaction opens. The version is required for the
         // stale-edit check below.
         if(Math.Abs(input.Latitude)>90m || Math.Abs(input.Longitude)>180m || string.IsNullOrEmpty(input.Version)) throw new ArgumentException("Konum veya kayıt sürümü geçersiz.");
-        SqlTransaction? t = (SqlTransaction?)await aivc.BeginTransactionAsync(System.Data.IsolationLevel.Serializable,ct);
+        SqlTransaction? t = (SqlTransaction?)await connection.BeginTransactionAsync(System.Data.IsolationLevel.Serializable,ct);
         try { QuoteEditorGraph graph=await Graph(id,t,ct); if(graph.Version!=input.Version) throw new CardRuleException("Teklif değişti. Konumu yeniden açın.",409);
             await Write(t,"Teklifler","TeklifId",id,new Dictionary<string,object?>{["KonumLat"]=input.Latitude.ToString(System.Globalization.CultureInfo.InvariantCulture),["KonumLan"]=input.Longitude.ToString(System.Globalization.CultureInfo.InvariantCulture)},ct);
-            await ErpBusinessLog.Write(aivc,t,aivd,aive.Company,aive.UserId,aive.UserName,3,3,id,"Teklif harita konumu güncellendi · No: "+S(graph.Header,"No"),false,ct,false,RecordAuditHtml.Create(aivf.Name,graph.Header,graph.Lines,aive.Company,aive.UserName+" · Web App"));
+            await ErpBusinessLog.Write(connection,t,timeout,context.Company,context.UserId,context.UserName,3,3,id,"Teklif harita konumu güncellendi · No: "+S(graph.Header,"No"),false,ct,false,RecordAuditHtml.Create(mode.Name,graph.Header,graph.Lines,context.Company,context.UserName+" · Web App"));
             // This runs after the write and before the commit. If it throws, the finally block
             // disposes the uncommitted transaction, which rolls the write back.
             if(reauthorize is not null) await reauthorize();
@@ -88,7 +88,7 @@ internal sealed partial class QuoteEditorStore
             if(N(line,"IsTanimId")>0m)
             {
                 Dictionary<string,object?> task=(await Rows(t,"SELECT * FROM dbo.IsTanimlari WHERE Id=@id AND SirketKodu=@company",ct,("@id",(int)N(line,"IsTanimId")))).SingleOrDefault()??throw new ErpAccessDeniedException();
-                if(!MaterialCardRules.InScope(aive.Access.Unrestricted,aive.Access.Codes,aive.Access.Departments,S(task,"YetkiKodu"),S(task,"BolumKodu"))) throw new ErpAccessDeniedException();
+                if(!MaterialCardRules.InScope(context.Access.Unrestricted,context.Access.Codes,context.Access.Departments,S(task,"YetkiKodu"),S(task,"BolumKodu"))) throw new ErpAccessDeniedException();
             }
         }
         foreach((string column,string model) in new[]{("IhracatId","exports"),("IthalatId","imports")}) if(N(graph.Header,column)>0m && (await TradeReferences(t,model,"",(int)N(graph.Header,column),ct)).Count!=1) throw new ErpAccessDeniedException();
@@ -98,17 +98,17 @@ internal sealed partial class QuoteEditorStore
     {
         QuoteOrderReference source=request.Source; OrderSaveInput input=request.Document;
         if((decimal)source.Id!=N(graph.Header,"TeklifId") || source.Version!=graph.Version) throw new ErpAccessDeniedException();
-        if(input.Id!=0 || input.CopyFromId!=0 || input.Kind!=aivf.Kind || input.Lines.Length!=source.LineIds.Length || input.Lines.Any(l=>l.Id!=0)) throw new ArgumentException("Teklif için yeni sipariş ve kaynak satırlar gerekli.");
+        if(input.Id!=0 || input.CopyFromId!=0 || input.Kind!=mode.Kind || input.Lines.Length!=source.LineIds.Length || input.Lines.Any(l=>l.Id!=0)) throw new ArgumentException("Teklif için yeni sipariş ve kaynak satırlar gerekli.");
         // Only ID sets the order here, so the positional match relies on the insert order.
-        var written=await Rows(t,"SELECT * FROM dbo.SiparisDetaylari WITH(UPDLOCK,HOLDLOCK) WHERE SiparisId=@id AND SirketKodu=@company AND Turu=@type ORDER BY ID",ct,("@id",orderId),("@type",aivf.Type));
+        var written=await Rows(t,"SELECT * FROM dbo.SiparisDetaylari WITH(UPDLOCK,HOLDLOCK) WHERE SiparisId=@id AND SirketKodu=@company AND Turu=@type ORDER BY ID",ct,("@id",orderId),("@type",mode.Type));
         if(written.Count!=input.Lines.Length) throw new CardRuleException("Sipariş satırları teklif aktarımıyla uyuşmuyor.",409);
         var indexed=graph.Lines.ToDictionary(r=>(int)N(r,"ID"));
         // Unlike invoicing, only GerceklesenMiktar is added here, not the main quantity.
         for(int i=0;i<written.Count;i++){ int sourceId=source.LineIds[i]; if(sourceId==0) continue; if(!indexed.TryGetValue(sourceId,out Dictionary<string,object?>? original) || N(original,"MalzemeId")!=input.Lines[i].MaterialId || N(original,"WebAvailableQuantity")<=0m) throw new ErpAccessDeniedException(); await Write(t,"SiparisDetaylari","ID",(int)N(written[i],"ID"),new Dictionary<string,object?>{["TeklifDetayId"]=sourceId,["IsTanimId"]=original.GetValueOrDefault("IsTanimId")},ct); original["GerceklesenMiktar"]=N(original,"GerceklesenMiktar")+N(written[i],"Miktar"); await Write(t,"TeklifDetaylari","ID",sourceId,new Dictionary<string,object?>{["GerceklesenMiktar"]=original["GerceklesenMiktar"]},ct); }
         await Write(t,"Siparisler","SiparisId",orderId,new Dictionary<string,object?>{["KonumLat"]=graph.Header.GetValueOrDefault("KonumLat"),["KonumLan"]=graph.Header.GetValueOrDefault("KonumLan")},ct);
         // Order conversion always sets the status to 1.
-        await Write(t,"Teklifler","TeklifId",source.Id,new Dictionary<string,object?>{["GerceklesmeDurumu"]=1,["DuzeltenKullaniciId"]=aive.UserId,["DuzeltenKullaniciAdiSoyadi"]=aive.UserName+" · Web App",["DuzeltmeZamani"]=DateTime.Now},ct);
-        await ErpBusinessLog.Write(aivc,t,aivd,aive.Company,aive.UserId,aive.UserName,3,aivf.Type==2?3:2,source.Id,"Teklif siparişe aktarıldı · "+S(graph.Header,"No")+" · Sipariş ID: "+orderId,false,ct);
+        await Write(t,"Teklifler","TeklifId",source.Id,new Dictionary<string,object?>{["GerceklesmeDurumu"]=1,["DuzeltenKullaniciId"]=context.UserId,["DuzeltenKullaniciAdiSoyadi"]=context.UserName+" · Web App",["DuzeltmeZamani"]=DateTime.Now},ct);
+        await ErpBusinessLog.Write(connection,t,timeout,context.Company,context.UserId,context.UserName,3,mode.Type==2?3:2,source.Id,"Teklif siparişe aktarıldı · "+S(graph.Header,"No")+" · Sipariş ID: "+orderId,false,ct);
     }
     private decimal DisplayUnitPrice(QuoteEditorLine row, OrderLineAmounts amounts)
     {

@@ -32,7 +32,7 @@ sealed partial class QuoteEditorStore
             var storedPrice = StoredUnitPrice(row, a);
             var r = new Dictionary<string, object>
             {
-                ["SirketKodu"] = aive.Company, ["BolumKodu"] = input.Department, ["Turu"] = aivf.Type, ["Tarih"] = input.Date, ["MalzemeId"] = l.MaterialId, ["Miktar"] = l.Quantity,
+                ["SirketKodu"] = context.Company, ["BolumKodu"] = input.Department, ["Turu"] = mode.Type, ["Tarih"] = input.Date, ["MalzemeId"] = l.MaterialId, ["Miktar"] = l.Quantity,
                 ["AnaMiktari"] = l.Quantity * l.UnitFactor, ["Brm"] = l.Unit, ["BrmSira"] = l.UnitSequence, ["BrmCarpani"] = l.UnitFactor, ["BrmFiyati"] = storedPrice,
                 ["Brut"] = l.Quantity * storedPrice, ["Net"] = a.Net, ["Kdv"] = a.Tax, ["GenelTutar"] = a.Total, ["IskTutari"] = a.Discount, ["Aciklama"] = l.Description,
                 ["DetayAciklama"] = l.DetailDescription, ["OdemeId"] = l.PaymentId,
@@ -78,13 +78,13 @@ sealed partial class QuoteEditorStore
             var name = Path.GetFileName(a.Name);
             await Write(t, "TeklifDokuman", "Id", 0, new Dictionary<string, object>
             { ["BelgeId"] = id, ["Belge"] = data, ["DosyaAdi"] = name, ["Aciklama"] = a.Description, ["Uzanti"] = Path.GetExtension(name),
-              ["BelgeTuru"] = 0, ["BelgeTuruYazi"] = "", ["DosyaTuru"] = "application/octet-stream", ["KullaniciId"] = aive.UserId,
+              ["BelgeTuru"] = 0, ["BelgeTuruYazi"] = "", ["DosyaTuru"] = "application/octet-stream", ["KullaniciId"] = context.UserId,
               ["SessionCode"] = "Web App", ["YuklemeKonumu"] = "" }, ct);
         }
         foreach (var d in old?.Documents ?? [])
         {
             if (input.Attachments.Any(a => a.Id == Convert.ToInt32(d["Id"]))) continue;
-            using var c = new SqlCommand("DELETE dbo.TeklifDokuman WHERE Id=@id AND BelgeId=@parent", aivc, t); c.CommandTimeout = aivd;
+            using var c = new SqlCommand("DELETE dbo.TeklifDokuman WHERE Id=@id AND BelgeId=@parent", connection, t); c.CommandTimeout = timeout;
             c.Parameters.AddWithValue("@id", d["Id"]); c.Parameters.AddWithValue("@parent", id);
             if (await c.ExecuteNonQueryAsync(ct) != 1) throw new CardRuleException("Doküman değişti; teklif kaydı geri alındı.", 409, null);
         }

@@ -31,15 +31,15 @@ internal sealed partial class QuoteEditorStore
             // With the option on, the largest unit is 3 when Brm3Carpan > 1, else 2 when
             // Brm2Carpan > 1, else 1. If the card has no unit with that sequence, the first unit
             // is used.
-            unit = aive.CompanyOptions.GetValueOrDefault("FaturaIrsaliyeSiparisTeklifteEnBuyukBrmGelsin") is bool largest && largest
+            unit = context.CompanyOptions.GetValueOrDefault("FaturaIrsaliyeSiparisTeklifteEnBuyukBrmGelsin") is bool largest && largest
                 ? units.SingleOrDefault(u => u.Sequence == (N(card, "Brm3Carpan") > 1 ? 3 : N(card, "Brm2Carpan") > 1 ? 2 : 1)) ?? units.First()
                 : units.First();
         }
         else unit = units.SingleOrDefault(u => u.Sequence == unitSequence) ?? throw new ArgumentException("Malzeme birimi geçersiz.");
 
-        ErpPriceQuote price = await new ErpPricingService(aivc, aive.Company, aivd).Quote(
-            card, customer, aive.CompanyOptions, aivf.Kind, date, unit.Factor, await ErpPricePrecision.Read(aivc, "TeklifDetaylari", ct), ct, ErpPricePurpose.Quote, variant);
-        ErpOrderConditionResult conditions = await new ErpOrderConditions(aivc, aive.Company, aivd).ReadResult(aivf.Kind, date, card, customer, ct, false);
+        ErpPriceQuote price = await new ErpPricingService(connection, context.Company, timeout).Quote(
+            card, customer, context.CompanyOptions, mode.Kind, date, unit.Factor, await ErpPricePrecision.Read(connection, "TeklifDetaylari", ct), ct, ErpPricePurpose.Quote, variant);
+        ErpOrderConditionResult conditions = await new ErpOrderConditions(connection, context.Company, timeout).ReadResult(mode.Kind, date, card, customer, ct, false);
         // The payment code comes from the order conditions first, then the customer card, then the
         // material card.
         string paymentCode = !string.IsNullOrEmpty(conditions.Payment) ? conditions.Payment : customer is not null && !string.IsNullOrEmpty(S(customer, "OdemeKodu")) ? S(customer, "OdemeKodu") : S(card, "OdemeKodu");
@@ -53,7 +53,7 @@ internal sealed partial class QuoteEditorStore
         int id1 = id;
         string code = S(card, "Kodu");
         string name = S(card, "Adi");
-        string location = await SqlMaterialLookupReader.FixedLocation(aivc, null, card, aivd, ct);
+        string location = await SqlMaterialLookupReader.FixedLocation(connection, null, card, timeout, ct);
         int material = id1;
         string materialCode = code;
         string materialName = name;
@@ -64,15 +64,15 @@ internal sealed partial class QuoteEditorStore
         string[] discounts = conditions.Discounts.Select(v => v.ToString(CultureInfo.InvariantCulture)).ToArray();
         int paymentId = payment is null ? 0 : (int)N(payment, "ID");
         // Type 2 reads FiyatS1 to FiyatS5; any other type reads FiyatA1 to FiyatA5.
-        string[] prices = Enumerable.Range(1, 5).Select(i => N(card, (aivf.Type == 2 ? "FiyatS" : "FiyatA") + i).ToString(CultureInfo.InvariantCulture)).ToArray();
+        string[] prices = Enumerable.Range(1, 5).Select(i => N(card, (mode.Type == 2 ? "FiyatS" : "FiyatA") + i).ToString(CultureInfo.InvariantCulture)).ToArray();
         int selectedUnit = unit.Sequence;
-        decimal tax = N(card, aivf.Type == 2 ? "Kdv" : "AlisKdv");
+        decimal tax = N(card, mode.Type == 2 ? "Kdv" : "AlisKdv");
         var currentPrice = new { Price = price.Price.ToString(CultureInfo.InvariantCulture), price.Source, CurrencyId = price.CurrencyId, price.DefaultCurrency, ExchangeRate = price.ExchangeRate.ToString(CultureInfo.InvariantCulture), OriginalPrice = price.OriginalPrice.ToString(CultureInfo.InvariantCulture) };
         Dictionary<string, object?> defaults1 = defaults;
         bool measurementCalculates = card.GetValueOrDefault("OlcuMiktarHesaplasin") is bool measurements && measurements;
         string tev = S(card, "TevkifatKodu");
         bool storageLot = card.GetValueOrDefault("TeknikServisTakipli") is bool tech && tech;
-        bool exitSerial = aivf.Type == 2 && (aive.CompanyOptions.GetValueOrDefault("CikistaSeriSadeceSecilsin") is bool choose && choose);
+        bool exitSerial = mode.Type == 2 && (context.CompanyOptions.GetValueOrDefault("CikistaSeriSadeceSecilsin") is bool choose && choose);
         return new {
             material, materialCode, materialName, fixedLocation, version, units = units1,
             discounts, paymentId, prices, unitSequence = selectedUnit, tax, currentPrice,
@@ -83,8 +83,8 @@ internal sealed partial class QuoteEditorStore
     internal Task<ErpNumberOption[]> Numbers(string department, CancellationToken ct)
     {
         // Unrestricted users may number any department; others only their own departments.
-        if (!aive.Access.Unrestricted && !aive.Access.Departments.Contains(department)) throw new ErpAccessDeniedException();
-        return ErpNumbering.Read(aivc, null, new ErpNumberScope(aive.Company, aive.UserId, department, 14, (int)aivf.Type), ct);
+        if (!context.Access.Unrestricted && !context.Access.Departments.Contains(department)) throw new ErpAccessDeniedException();
+        return ErpNumbering.Read(connection, null, new ErpNumberScope(context.Company, context.UserId, department, 14, (int)mode.Type), ct);
     }
 
     internal async Task<object> Rate(int currency, DateTime date, CancellationToken ct)
@@ -92,8 +92,8 @@ internal sealed partial class QuoteEditorStore
         if (currency == 1) return new { Rate = 1m };
         // A missing option counts as 1, which selects the buying rate; any other value selects the
         // other rate type.
-        bool buying = Convert.ToInt32(aive.CompanyOptions.GetValueOrDefault(aivf.Type == 2 ? "SatisFaturalariKurTipi" : "AlisFaturalariKurTipi") ?? 1) == 1;
-        var result = await new ErpPricingService(aivc, aive.Company, aivd).Rate(currency, date, buying, ct);
+        bool buying = Convert.ToInt32(context.CompanyOptions.GetValueOrDefault(mode.Type == 2 ? "SatisFaturalariKurTipi" : "AlisFaturalariKurTipi") ?? 1) == 1;
+        var result = await new ErpPricingService(connection, context.Company, timeout).Rate(currency, date, buying, ct);
         return new { Rate = result.Item1 };
     }
 
@@ -101,7 +101,7 @@ internal sealed partial class QuoteEditorStore
     {
         // Serializable, so the card, movements and risk are read as one consistent snapshot. Both
         // return paths commit.
-        await using DbTransaction owner = await aivc.BeginTransactionAsync(IsolationLevel.Serializable, ct);
+        await using DbTransaction owner = await connection.BeginTransactionAsync(IsolationLevel.Serializable, ct);
         SqlTransaction t = (SqlTransaction)owner;
         Dictionary<string, object> card = await Cards.Reference(true, id, t, false, ct);
         // A currency of zero or less is treated as 1, the same value that Rate answers with a
@@ -126,7 +126,7 @@ internal sealed partial class QuoteEditorStore
         decimal balance = currency > 1
             ? movements.Sum(r => r.Debit > 0 ? r.ForeignAmount : r.Credit > 0 ? -r.ForeignAmount : 0)
             : movements.Sum(r => r.Debit - r.Credit);
-        decimal risk = await CustomerRiskReader.PlannedPaymentRisk(aivc, t, aive.Company, id, aivd, ct, currency > 1);
+        decimal risk = await CustomerRiskReader.PlannedPaymentRisk(connection, t, context.Company, id, timeout, ct, currency > 1);
         DateTime due = CustomerFinancialRules.AverageDue(movements, DateTime.Today);
         await t.CommitAsync(ct);
         return new
@@ -138,7 +138,7 @@ internal sealed partial class QuoteEditorStore
             Balance = balance,
             LimitDelta = N(card, "Risklimit") - risk,
             RiskAllowUpgrade = true,
-            Due = aive.CompanyOptions.GetValueOrDefault("BelgelerdeOrtalamaVadeGorunsun") is bool v && v ? due : null as DateTime?,
+            Due = context.CompanyOptions.GetValueOrDefault("BelgelerdeOrtalamaVadeGorunsun") is bool v && v ? due : null as DateTime?,
             Aging = CustomerFinancialRules.Aging(movements, DateTime.Today, true)
         };
     }
@@ -154,7 +154,7 @@ internal sealed partial class QuoteEditorStore
 
     internal async Task<object> DeletePreview(int id, CancellationToken ct)
     {
-        await using DbTransaction owner = await aivc.BeginTransactionAsync(IsolationLevel.Serializable, ct);
+        await using DbTransaction owner = await connection.BeginTransactionAsync(IsolationLevel.Serializable, ct);
         SqlTransaction t = (SqlTransaction)owner;
         QuoteEditorGraph graph = await Graph(id, t, ct);
         List<string> issues = await DeleteIssues(graph, t, ct);
@@ -166,7 +166,7 @@ internal sealed partial class QuoteEditorStore
     {
         // Deleting requires both the confirmation and the version taken from the preview.
         if (!input.Confirmed || string.IsNullOrEmpty(input.Version)) throw new ArgumentException("Silme onayı ve kayıt sürümü gereklidir.");
-        await using DbTransaction owner = await aivc.BeginTransactionAsync(IsolationLevel.Serializable, ct);
+        await using DbTransaction owner = await connection.BeginTransactionAsync(IsolationLevel.Serializable, ct);
         SqlTransaction t = (SqlTransaction)owner;
         QuoteEditorGraph graph = await Graph(id, t, ct);
         // The version from the delete preview must still match the graph read here. Any change to
@@ -179,11 +179,11 @@ internal sealed partial class QuoteEditorStore
         // last DELETE, so anything but 1 means the header row was gone or did not match company
         // and type. The throw then leaves the transaction uncommitted, so the earlier deletes roll
         // back too.
-        await using (SqlCommand command = new("DELETE dbo.TeklifDokuman WHERE BelgeId=@id;DELETE dbo.TeklifDetaylari WHERE TeklifId=@id AND SirketKodu=@company AND Turu=@type;DELETE dbo.Teklifler WHERE TeklifId=@id AND SirketKodu=@company AND Turu=@type;SELECT @@ROWCOUNT;", aivc, t) { CommandTimeout = aivd })
-        { command.Parameters.AddWithValue("@id", id); command.Parameters.AddWithValue("@company", aive.Company); command.Parameters.AddWithValue("@type", aivf.Type);
+        await using (SqlCommand command = new("DELETE dbo.TeklifDokuman WHERE BelgeId=@id;DELETE dbo.TeklifDetaylari WHERE TeklifId=@id AND SirketKodu=@company AND Turu=@type;DELETE dbo.Teklifler WHERE TeklifId=@id AND SirketKodu=@company AND Turu=@type;SELECT @@ROWCOUNT;", connection, t) { CommandTimeout = timeout })
+        { command.Parameters.AddWithValue("@id", id); command.Parameters.AddWithValue("@company", context.Company); command.Parameters.AddWithValue("@type", mode.Type);
           if (Convert.ToInt32(await command.ExecuteScalarAsync(ct)) != 1) throw new CardRuleException("Teklif değişti; silme işlemi geri alındı.", 409); }
-        await ErpBusinessLog.Write(aivc, t, aivd, aive.Company, aive.UserId, aive.UserName, 3, aivf.Type == 1 ? 2 : 3, id, aivf.Name + " sildi · No: " + S(graph.Header, "No"), false, ct, true,
-            RecordAuditHtml.Create(aivf.Name, graph.Header, graph.Lines, aive.Company, aive.UserName + " · Web App"));
+        await ErpBusinessLog.Write(connection, t, timeout, context.Company, context.UserId, context.UserName, 3, mode.Type == 1 ? 2 : 3, id, mode.Name + " sildi · No: " + S(graph.Header, "No"), false, ct, true,
+            RecordAuditHtml.Create(mode.Name, graph.Header, graph.Lines, context.Company, context.UserName + " · Web App"));
         // The reauthorize callback runs after the delete and audit entry but before commit. If it
         // throws, the transaction is disposed uncommitted and nothing is deleted.
         if (reauthorize is not null) await reauthorize();
@@ -197,12 +197,12 @@ internal sealed partial class QuoteEditorStore
         // it.
         if (transaction is null)
         {
-            await using DbTransaction owned = await aivc.BeginTransactionAsync(IsolationLevel.RepeatableRead, ct);
+            await using DbTransaction owned = await connection.BeginTransactionAsync(IsolationLevel.RepeatableRead, ct);
             List<Dictionary<string, object>> rows = await TradeReferences((SqlTransaction)owned, target, search, id, ct);
             await owned.CommitAsync(ct);
             return rows;
         }
-        return await ForeignTradeReferenceReader.Read(aivc, transaction, aivd, aive.Company, aive.Access, target, search, id, ct);
+        return await ForeignTradeReferenceReader.Read(connection, transaction, timeout, context.Company, context.Access, target, search, id, ct);
     }
 
     private async Task<object> TradeLabels(QuoteEditorGraph graph, SqlTransaction transaction, CancellationToken ct)
@@ -220,12 +220,12 @@ internal sealed partial class QuoteEditorStore
     internal async Task<object> RecordInfo(int id, int page, string search, int log, CancellationToken ct)
     {
         if (!PricesVisible) throw new ErpAccessDeniedException();
-        await using DbTransaction owner = await aivc.BeginTransactionAsync(IsolationLevel.Serializable, ct);
+        await using DbTransaction owner = await connection.BeginTransactionAsync(IsolationLevel.Serializable, ct);
         SqlTransaction t = (SqlTransaction)owner;
         QuoteEditorGraph graph = await Graph(id, t, ct);
         var result = log > 0
-            ? (object)await SqlDocumentHistory.Detail(aivc, aive.Company, 3, 3, id, log, aive.Admin, "", aivd, ct, t)
-            : await SqlDocumentHistory.Read(aivc, aive.Company, 3, 3, id, page, search, graph.Header, aivd, ct, t);
+            ? (object)await SqlDocumentHistory.Detail(connection, context.Company, 3, 3, id, log, context.Admin, "", timeout, ct, t)
+            : await SqlDocumentHistory.Read(connection, context.Company, 3, 3, id, page, search, graph.Header, timeout, ct, t);
         await t.CommitAsync(ct);
         return result;
     }

@@ -18,7 +18,7 @@ internal sealed partial class QuoteEditorStore
         if (!PricesVisible) throw new ErpAccessDeniedException();
         // RepeatableRead keeps the header, lines and balance rows stable while the snapshot is
         // built. The transaction is never committed, and disposing it rolls it back.
-        var t = (SqlTransaction)await aivc.BeginTransactionAsync(IsolationLevel.RepeatableRead, ct);
+        var t = (SqlTransaction)await connection.BeginTransactionAsync(IsolationLevel.RepeatableRead, ct);
         ReportRuntimeMode report;
         QuoteEditorGraph graph;
         Dictionary<string, object> h, customer, employee, exchange;
@@ -29,8 +29,8 @@ internal sealed partial class QuoteEditorStore
         {
             graph = await Graph(id, t, ct);
             h = graph.Header;
-            report = ReportDataCatalog.Mode(14, aivf.Type);
-            var scopes = new SqlFinancialReportScope(aivc, t, aive.Access, aivd);
+            report = ReportDataCatalog.Mode(14, mode.Type);
+            var scopes = new SqlFinancialReportScope(connection, t, context.Access, timeout);
             var header = new Dictionary<string, object>();
             headerColumns = catalog.Table(report.DataSet, "DataTableTeklifBaslik", []).Columns;
             customer = await One(t, "Cariler", "CariId", Int(h, "CariId"), false); employee = await One(t, "Plasiyer", "PlasiyerId", Int(h, "PlasiyerId"), false);
@@ -57,20 +57,20 @@ internal sealed partial class QuoteEditorStore
             if (exchange.Count != 0) { if (Int(exchange, "CariId") != Int(h, "CariId")) throw new ErpAccessDeniedException(); Put(exchange, "Adi,Adres,Ilce,Il", 30, (i, v) => header[headerColumns[i].Name] = v); }
             var balance = N((await Rows(t, "SELECT SUM(ISNULL(r.Borc,0)-ISNULL(r.Alacak,0)) balance FROM dbo.CariHareketleri r WHERE r.CariId=@id", ct,
                 ("@id", Int(h, "CariId")))).Single(), "balance");
-            // The projected balance subtracts the grand total when aivf.Type is 2 and adds it
+            // The projected balance subtracts the grand total when mode.Type is 2 and adds it
             // otherwise. For example, a balance of 1000 with a total of 200 gives 800 or 1200.
-            header[headerColumns[34].Name] = balance + (aivf.Type == 2 ? -1 : 1) * N(h, "GenelToplam");
+            header[headerColumns[34].Name] = balance + (mode.Type == 2 ? -1 : 1) * N(h, "GenelToplam");
             header[headerColumns[35].Name] = balance;
             // The currency columns are filled only for a nonzero rate, so a zero rate leaves them
             // absent instead of dividing by zero.
             if (rate != 0) { header[headerColumns[36].Name] = N(h, "Brut") / rate; header[headerColumns[37].Name] = N(h, "Isk") / rate; header[headerColumns[38].Name] = N(h, "Net") / rate; header[headerColumns[39].Name] = N(h, "Kdv") / rate; }
             Put(employee, "Kodu,Adi", 40, (i, v) => header[headerColumns[i].Name] = v);
-            Put(aive.CompanyOptions, "TicariUnvani,Tel", 42, (i, v) => header[headerColumns[i].Name] = v); header[headerColumns[44].Name] = S(aive.CompanyOptions, "VNo") + " " + S(aive.CompanyOptions, "TckNo");
-            header[headerColumns[45].Name] = Value(aive.CompanyOptions, "Vdairesi"); header[headerColumns[46].Name] = Value(customer, "MahalleAdi"); header[headerColumns[49].Name] = Value(employee, "Tel");
+            Put(context.CompanyOptions, "TicariUnvani,Tel", 42, (i, v) => header[headerColumns[i].Name] = v); header[headerColumns[44].Name] = S(context.CompanyOptions, "VNo") + " " + S(context.CompanyOptions, "TckNo");
+            header[headerColumns[45].Name] = Value(context.CompanyOptions, "Vdairesi"); header[headerColumns[46].Name] = Value(customer, "MahalleAdi"); header[headerColumns[49].Name] = Value(employee, "Tel");
             if (customer.Count != 0)
             {
                 header[headerColumns[47].Name] = Value(customer, "OdemeKodu");
-                var payment = await Rows(t, "SELECT Gun FROM dbo.OdemeTipleri r" + " WHERE " + await scopes.Where("OdemeTipleri", "r", ct) + " AND r.OdemeKodu=@code ORDER BY r.OdemeKodu", ct, ("@codes", System.Text.Json.JsonSerializer.Serialize(aive.Access.Codes)), ("@departments", System.Text.Json.JsonSerializer.Serialize(aive.Access.Departments)), ("@code", S(customer, "OdemeKodu")));
+                var payment = await Rows(t, "SELECT Gun FROM dbo.OdemeTipleri r" + " WHERE " + await scopes.Where("OdemeTipleri", "r", ct) + " AND r.OdemeKodu=@code ORDER BY r.OdemeKodu", ct, ("@codes", System.Text.Json.JsonSerializer.Serialize(context.Access.Codes)), ("@departments", System.Text.Json.JsonSerializer.Serialize(context.Access.Departments)), ("@code", S(customer, "OdemeKodu")));
                 // An explicit Vade wins. Otherwise the due date is the quote date plus the payment
                 // type's Gun, so 30 days gives a date 30 days later. With no matching payment type
                 // it is the quote date itself.
@@ -98,7 +98,7 @@ internal sealed partial class QuoteEditorStore
                 var payment = await One(t, "OdemeTipleri", "ID", Int(d, "OdemeId"), false); row[detailColumns[25].Name] = Value(payment, "OdemeKodu");
                 row[detailColumns[26].Name] = Value(m, "Aciklama1"); row[detailColumns[27].Name] = Value(d, "AmbarKodu"); row[detailColumns[28].Name] = Value(m, "Aciklama2");
                 if (rate != 0) { row[detailColumns[29].Name] = N(d, "Brut") / rate; row[detailColumns[30].Name] = N(d, "IskTutari") / rate; row[detailColumns[31].Name] = N(d, "Net") / rate; row[detailColumns[32].Name] = N(d, "Kdv") / rate; }
-                var pictures = await new SqlMaterialCreationStore(new ErpDatabaseSettings(configuration), aive.Company).Pictures(aivc, t, Int(d, "MalzemeId"), ct);
+                var pictures = await new SqlMaterialCreationStore(new ErpDatabaseSettings(configuration), context.Company).Pictures(connection, t, Int(d, "MalzemeId"), ct);
                 var picture = pictures.FirstOrDefault(); row[detailColumns[33].Name] = picture?.GetValueOrDefault("img1"); row[detailColumns[34].Name] = picture?.GetValueOrDefault("img2");
                 var li = await Rows(t, "SELECT r.* FROM dbo.Languages r WHERE r.Module=1 AND r.Turu=1 AND r.SourceId=@id", ct, ("@id", Int(d, "MalzemeId")));
                 var languages = new[] { "EN", "CH", "RU", "AR", "DE", "FR", "INDIA", "SP", "AZ", "AL", "BD", "JP" };
@@ -225,14 +225,14 @@ internal sealed partial class QuoteEditorStore
     {
         // Serializable is used while Prepare runs and is committed before the response is shaped.
         // The price shaping below reads only p.
-        var t = (SqlTransaction)await aivc.BeginTransactionAsync(IsolationLevel.Serializable, ct);
+        var t = (SqlTransaction)await connection.BeginTransactionAsync(IsolationLevel.Serializable, ct);
         try
         {
             var p = await Prepare(input, t, false, ct);
             await t.CommitAsync(ct);
             var header = new Dictionary<string, object?>(p.Header);
             // Non-admins never receive the cost and profit keys, not even as nulls.
-            if (!aive.Admin) { header.Remove("Maliyet"); header.Remove("KarZarar"); }
+            if (!context.Admin) { header.Remove("Maliyet"); header.Remove("KarZarar"); }
             return new
             {
                 Details = p.Details.Select(row =>

@@ -10,22 +10,22 @@ internal sealed partial class QuoteEditorStore
     internal async Task<object> Save(QuoteEditorInput input, CancellationToken ct, Func<Task>? reauthorize = null)
     {
         QuoteEditorRules.Validate(input, true);
-        if (input.Scope != Scope || input.Kind != aivf.Kind) throw new ErpAccessDeniedException();
-        await using var t = (SqlTransaction)await aivc.BeginTransactionAsync(IsolationLevel.Serializable, ct);
+        if (input.Scope != Scope || input.Kind != mode.Kind) throw new ErpAccessDeniedException();
+        await using var t = (SqlTransaction)await connection.BeginTransactionAsync(IsolationLevel.Serializable, ct);
         // The token ties the request id to the audit log. The digest hashes the whole serialized
         // input, so a resend with the same id can be told apart from one whose content changed.
         string token = "Request:QuoteEditor:" + input.RequestId.ToString("N"), digest = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(input)));
         // The lock is owned by the transaction, so commit or rollback releases it. A negative
         // result means it was not granted within 15 seconds, and the request is refused with 409
         // rather than processed twice.
-        await using (var gate = new SqlCommand("DECLARE @r int;EXEC @r=sys.sp_getapplock @Resource=@key,@LockMode='Exclusive',@LockOwner='Transaction',@LockTimeout=15000;SELECT @r;", aivc, t) { CommandTimeout = aivd })
+        await using (var gate = new SqlCommand("DECLARE @r int;EXEC @r=sys.sp_getapplock @Resource=@key,@LockMode='Exclusive',@LockOwner='Transaction',@LockTimeout=15000;SELECT @r;", connection, t) { CommandTimeout = timeout })
         {
             gate.Parameters.AddWithValue("@key", "QuoteEditor:" + Scope + ":" + input.RequestId);
             if (Convert.ToInt32(await gate.ExecuteScalarAsync(ct)) < 0) throw new CardRuleException("Teklif isteği başka bir oturumda işleniyor.", 409);
         }
         // This finds an earlier save of the same request by searching the log text written at the
         // end of this method. UPDLOCK and HOLDLOCK keep that range locked until commit.
-        var duplicate = (await Rows(t, "SELECT TOP(1) KayitId,Details FROM dbo.Log WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@company AND KullaniciId=@user AND ModuleNo=3 AND ProgramNo=3 AND Header LIKE N'Web App%' AND CHARINDEX(@token,Details)>0 ORDER BY Tarih DESC", ct, ("@user", aive.UserId), ("@token", token))).SingleOrDefault();
+        var duplicate = (await Rows(t, "SELECT TOP(1) KayitId,Details FROM dbo.Log WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@company AND KullaniciId=@user AND ModuleNo=3 AND ProgramNo=3 AND Header LIKE N'Web App%' AND CHARINDEX(@token,Details)>0 ORDER BY Tarih DESC", ct, ("@user", context.UserId), ("@token", token))).SingleOrDefault();
         if (duplicate is not null)
         {
             // The same request id with a different payload is rejected, not treated as a replay.
@@ -40,21 +40,21 @@ internal sealed partial class QuoteEditorStore
         input = p.Input;
         // The number must be unique per company and type, excluding this quote itself. The range
         // lock stops a concurrent insert of the same number before commit.
-        if ((await Rows(t, "SELECT TeklifId FROM dbo.Teklifler WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@company AND Turu=@type AND No=@number AND TeklifId<>@id", ct, ("@type", aivf.Type), ("@number", input.Number), ("@id", input.Id))).Count > 0)
+        if ((await Rows(t, "SELECT TeklifId FROM dbo.Teklifler WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@company AND Turu=@type AND No=@number AND TeklifId<>@id", ct, ("@type", mode.Type), ("@number", input.Number), ("@id", input.Id))).Count > 0)
         {
             throw new CardRuleException("Bu numaralı kayıtlı bir teklif var. Numarasını değiştirin.", 409);
         }
-        string actor = aive.UserName + " · Web App"; var now = DateTime.Now;
+        string actor = context.UserName + " · Web App"; var now = DateTime.Now;
         if (input.Id == 0)
         {
-            var scope = new ErpNumberScope(aive.Company, aive.UserId, input.Department, 14, aivf.Type);
+            var scope = new ErpNumberScope(context.Company, context.UserId, input.Department, 14, mode.Type);
             var numbering = input.NumberingMode; var templateId = input.NumberTemplateId;
             // Only new quotes consume a number.
-            await ErpNumbering.Consume(aivc, t, scope, numbering, templateId, input.Number, ct, false);
+            await ErpNumbering.Consume(connection, t, scope, numbering, templateId, input.Number, ct, false);
             if (numbering == "dynamic") p.Header["DinamikNumaraSablonuId"] = templateId;
-            p.Header["GerceklesmeDurumu"] = 0; p.Header["EkleyenKullaniciId"] = aive.UserId; p.Header["EkleyenKullaniciAdiSoyadi"] = actor; p.Header["EklemeZamani"] = now;
+            p.Header["GerceklesmeDurumu"] = 0; p.Header["EkleyenKullaniciId"] = context.UserId; p.Header["EkleyenKullaniciAdiSoyadi"] = actor; p.Header["EklemeZamani"] = now;
         }
-        else { p.Header["DuzeltenKullaniciId"] = aive.UserId; p.Header["DuzeltenKullaniciAdiSoyadi"] = actor; p.Header["DuzeltmeZamani"] = now; }
+        else { p.Header["DuzeltenKullaniciId"] = context.UserId; p.Header["DuzeltenKullaniciAdiSoyadi"] = actor; p.Header["DuzeltmeZamani"] = now; }
 
         int id = await Write(t, "Teklifler", "TeklifId", input.Id, p.Header, ct); var retained = new HashSet<int>();
         // ID and ClientIndex are removed before writing. A detailId of 0 inserts a new line, and
@@ -63,27 +63,27 @@ internal sealed partial class QuoteEditorStore
         // Original lines missing from the input are deleted. The delete must hit exactly one row;
         // otherwise the throw leaves the transaction uncommitted and every write here is rolled
         // back.
-        foreach (var old in p.Original?.Lines ?? []) if (!retained.Contains((int)N(old,"ID"))) { await DemandUnlinked(old,t,ct); await using var removed=new SqlCommand("DELETE dbo.TeklifDetaylari WHERE ID=@id AND TeklifId=@parent AND SirketKodu=@company",aivc,t){CommandTimeout=aivd}; removed.Parameters.AddWithValue("@id",old["ID"]); removed.Parameters.AddWithValue("@parent",id); removed.Parameters.AddWithValue("@company",aive.Company); if (await removed.ExecuteNonQueryAsync(ct)!=1) throw new CardRuleException("Teklif kalemi değişmiş; işlem geri alındı.",409); }
+        foreach (var old in p.Original?.Lines ?? []) if (!retained.Contains((int)N(old,"ID"))) { await DemandUnlinked(old,t,ct); await using var removed=new SqlCommand("DELETE dbo.TeklifDetaylari WHERE ID=@id AND TeklifId=@parent AND SirketKodu=@company",connection,t){CommandTimeout=timeout}; removed.Parameters.AddWithValue("@id",old["ID"]); removed.Parameters.AddWithValue("@parent",id); removed.Parameters.AddWithValue("@company",context.Company); if (await removed.ExecuteNonQueryAsync(ct)!=1) throw new CardRuleException("Teklif kalemi değişmiş; işlem geri alındı.",409); }
         await UpdatePackages(input,t,ct); await Attachments(t,id,p.Original!,input,ct);
         var listed=input.CustomerId>0?await Cards.Reference(true,input.CustomerId,t,false,ct):null;
         // The trailing token and "SHA256:" digest are what the duplicate check above searches for.
         // Changing this format breaks replay detection.
         string log=ErpBusinessLog.Fields(("Teklif No",input.Number),("Teklif Tarihi",input.Date),("Cari",listed is null?null:ErpBusinessLog.RecordName(listed.GetValueOrDefault("Kodu"),listed.GetValueOrDefault("Adi"))),("Genel Toplam (TL)",p.Amounts.Total),("Kalem Sayısı",input.Lines.Length),("Sonuç",input.Id==0?"Yeni teklif kaydedildi.":"Teklif değişiklikleri kaydedildi."))+" · "+token+" · SHA256:"+digest;
-        await ErpBusinessLog.Write(aivc,t,aivd,aive.Company,aive.UserId,aive.UserName,3,3,id,aivf.Name+" "+(input.Id==0?"eklendi":"güncellendi"),input.Id==0,ct,false,p.Original is null?null:RecordAuditHtml.Create(aivf.Name,p.Original.Header,p.Original.Lines,aive.Company,actor),log);
+        await ErpBusinessLog.Write(connection,t,timeout,context.Company,context.UserId,context.UserName,3,3,id,mode.Name+" "+(input.Id==0?"eklendi":"güncellendi"),input.Id==0,ct,false,p.Original is null?null:RecordAuditHtml.Create(mode.Name,p.Original.Header,p.Original.Lines,context.Company,actor),log);
         // Reauthorization runs before commit, so if it fails nothing is persisted.
         if (reauthorize is not null) await reauthorize(); await t.CommitAsync(ct); return new { id, number=input.Number, duplicate=false };
     }
 
     private async Task<int> Write(SqlTransaction t, string table, string key, int id, Dictionary<string, object?> values, CancellationToken ct)
     {
-        var schema=await SqlRecordSchema.Read(aivc,t,table,aivd,ct);
+        var schema=await SqlRecordSchema.Read(connection,t,table,timeout,ct);
         // Decimal values in these columns are written as given. Other decimals go through
         // ComputedDecimal with the table schema.
         var columns=new HashSet<string>(new[]{"Miktar","BrmCarpani","KdvOran","DovizKuru","TevfikatPay","TevfikatPayda","Isk1","Isk2","Isk3","Isk4","Isk5","Isk6"});
         foreach (var pair in values.ToArray()) if (pair.Value is decimal raw && !columns.Contains(pair.Key)) values[pair.Key]=SqlRecordSchema.ComputedDecimal(schema,pair.Key,raw);
         // An id of 0 validates the values as an insert.
         SqlRecordSchema.Validate(schema,values,id==0);
-        return await SqlRecordWriter.Write(aivc,t,table,key,id,values,aivd,ct);
+        return await SqlRecordWriter.Write(connection,t,table,key,id,values,timeout,ct);
     }
 
     internal async Task<object> Selection(string target, string search, int material, int customer, CancellationToken ct)
@@ -94,7 +94,7 @@ internal sealed partial class QuoteEditorStore
         // Quantity and unit sequence default to 1 when not positive. Display-only aliases are left
         // out of recordVersion so it can be compared with the version UpdatePackages computes from
         // the stored row.
-        if (target is "packages") { if (aivf.Type != 2) throw new ArgumentException("Paket seçimi verilen teklif içindir."); var rows = await ErpPackageSelectionReader.Read(aivc, aive.Company, aive.Access, search, aivd, ct); return new { items = rows.Select(r => new { id=r["Id"], code=r["code"], name=r["name"], packageCode=r["packageCode"], packageDate=r["packageDate"], packageDescription=r["packageDescription"], materialId=r["MalzemeId"], quantity=N(r,"Miktar")>0?N(r,"Miktar"):1, lineUnitQuantity=N(r,"BirimSira")>0?N(r,"BirimSira"):1, lineUnit=S(r,"Birim"), lineUnitMultiplier=N(r,"BirimCarpan"), lineDescription=S(r,"SatirAciklamasi"), measurements=InvoiceLineMeasurements.Fields.ToDictionary(f=>f,f=>r.GetValueOrDefault(f)), recordVersion=CardRecordValues.Version(r.Where(p=>p.Key is not("code" or "name" or "packageCode" or "packageDate" or "packageDescription")).ToDictionary(p=>p.Key,p=>p.Value,StringComparer.OrdinalIgnoreCase))}), limited = rows.Count > 100, total = rows.Count }; }
+        if (target is "packages") { if (mode.Type != 2) throw new ArgumentException("Paket seçimi verilen teklif içindir."); var rows = await ErpPackageSelectionReader.Read(connection, context.Company, context.Access, search, timeout, ct); return new { items = rows.Select(r => new { id=r["Id"], code=r["code"], name=r["name"], packageCode=r["packageCode"], packageDate=r["packageDate"], packageDescription=r["packageDescription"], materialId=r["MalzemeId"], quantity=N(r,"Miktar")>0?N(r,"Miktar"):1, lineUnitQuantity=N(r,"BirimSira")>0?N(r,"BirimSira"):1, lineUnit=S(r,"Birim"), lineUnitMultiplier=N(r,"BirimCarpan"), lineDescription=S(r,"SatirAciklamasi"), measurements=InvoiceLineMeasurements.Fields.ToDictionary(f=>f,f=>r.GetValueOrDefault(f)), recordVersion=CardRecordValues.Version(r.Where(p=>p.Key is not("code" or "name" or "packageCode" or "packageDate" or "packageDescription")).ToDictionary(p=>p.Key,p=>p.Value,StringComparer.OrdinalIgnoreCase))}), limited = rows.Count > 100, total = rows.Count }; }
         // A customer id of 0 yields an empty list. Resolving the customer first makes an
         // inaccessible customer fail the request instead of listing its branches.
         if (target == "branches") { if (customer == 0) return new { items=Array.Empty<object>() }; await Cards.Reference(true,customer,null,false,ct); var rows=await Rows(null,"SELECT TOP(101) CariSubeId id,CAST(CariSubeId AS varchar(20)) code,Adi name FROM dbo.CariSube WHERE CariId=@customer AND (SirketKodu=@company OR SirketKodu IS NULL OR SirketKodu='') AND (@search='' OR CHARINDEX(@search,ISNULL(Adi,''))>0) ORDER BY CariSubeId",ct,("@customer",customer),("@search",search)); return new { items=rows }; }
@@ -112,8 +112,8 @@ internal sealed partial class QuoteEditorStore
     internal async Task<object> Barcode(string value, CancellationToken ct)
     {
         if (string.IsNullOrWhiteSpace(value) || value.Length > 100) throw new ArgumentException("Barkod veya malzeme kodu girin.");
-        await using var transaction = (SqlTransaction)await aivc.BeginTransactionAsync(IsolationLevel.RepeatableRead, ct);
-        var matches = await SqlMaterialBarcodeStore.Candidates(aivc, transaction, aive.Company, aive.Access, value, aivd, ct);
+        await using var transaction = (SqlTransaction)await connection.BeginTransactionAsync(IsolationLevel.RepeatableRead, ct);
+        var matches = await SqlMaterialBarcodeStore.Candidates(connection, transaction, context.Company, context.Access, value, timeout, ct);
         if (matches.Count == 0)
         {
             // The fallback matches the trimmed value against material codes exactly.
@@ -135,7 +135,7 @@ internal sealed partial class QuoteEditorStore
         foreach (var row in input.Lines.Where(l => l.PackageDetailId > 0).DistinctBy(l => l.PackageDetailId))
         {
             // The type check sits inside the loop, so only quotes with package lines are rejected.
-            if (aivf.Type != 2) throw new ErpAccessDeniedException();
+            if (mode.Type != 2) throw new ErpAccessDeniedException();
             var detail = (await Rows(t,"SELECT * FROM dbo.PaketlemeDetaylari WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@company AND Id=@id",ct,("@id",row.PackageDetailId))).SingleOrDefault() ?? throw new ErpAccessDeniedException();
             // Optimistic check: the material and row version must still match what the user
             // selected.
@@ -151,7 +151,7 @@ internal sealed partial class QuoteEditorStore
         if (!PricesVisible) throw new ErpAccessDeniedException();
         // Only statuses 0 and 2 can be set here, and only with confirmation and a version.
         if (status is not (0 or 2) || !input.Confirmed || string.IsNullOrEmpty(input.Version)) throw new ArgumentException("Teklif sonuç durumu, onay veya sürüm geçersiz.");
-        await using var t = (SqlTransaction)await aivc.BeginTransactionAsync(IsolationLevel.Serializable, ct);
+        await using var t = (SqlTransaction)await connection.BeginTransactionAsync(IsolationLevel.Serializable, ct);
         var graph = await Graph(id, t, ct);
         if (graph.Version != input.Version) throw new CardRuleException("Teklif değişti. Durum işlemini yeniden açın.",409);
         // Leaving status 1 is blocked if any line was ordered. Otherwise every line's
@@ -165,7 +165,7 @@ internal sealed partial class QuoteEditorStore
             foreach (var pair in realized) await Write(t,"TeklifDetaylari","ID",pair.Key,new() { ["GerceklesenMiktar"]=pair.Value },ct);
         }
         await Write(t,"Teklifler","TeklifId",id,new() { ["GerceklesmeDurumu"]=status },ct);
-        await ErpBusinessLog.Write(aivc,t,aivd,aive.Company,aive.UserId,aive.UserName,3,3,id,aivf.Name+" sonuç durumu · "+(status==0?"Sonuçlanmadı (Bekliyor)":"Kabul Edilmedi"),false,ct,false,RecordAuditHtml.Create(aivf.Name,graph.Header,graph.Lines,aive.Company,aive.UserName+" · Web App"));
+        await ErpBusinessLog.Write(connection,t,timeout,context.Company,context.UserId,context.UserName,3,3,id,mode.Name+" sonuç durumu · "+(status==0?"Sonuçlanmadı (Bekliyor)":"Kabul Edilmedi"),false,ct,false,RecordAuditHtml.Create(mode.Name,graph.Header,graph.Lines,context.Company,context.UserName+" · Web App"));
         if (reauthorize is not null) await reauthorize();
         await t.CommitAsync(ct); return new { id, status };
     }

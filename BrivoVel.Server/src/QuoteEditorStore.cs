@@ -10,9 +10,9 @@ using System.Threading.Tasks;
 
 namespace BrivoVel.Server;
 
-sealed partial class QuoteEditorStore(SqlConnection aivc, int aivd, QuoteContractContext aive, QuoteMode aivf)
+sealed partial class QuoteEditorStore(SqlConnection connection, int timeout, QuoteContractContext context, QuoteMode mode)
 {
-    SqlConnection db = aivc, connection = aivc; int timeout = aivd; QuoteContractContext context = aive, actor = aive; QuoteMode mode = aivf, definition = aivf;
+    SqlConnection db = connection, connection = connection; int timeout = timeout; QuoteContractContext context = context, actor = context; QuoteMode mode = mode, definition = mode;
     static string S(IReadOnlyDictionary<string, object?> r, string k) => Convert.ToString(r.GetValueOrDefault(k), System.Globalization.CultureInfo.InvariantCulture) ?? "";
     /// <summary>
     /// A missing key or a DBNull value reads as 0.
