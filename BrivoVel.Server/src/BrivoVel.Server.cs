@@ -54,28 +54,28 @@ internal sealed partial class OrderSaveStore
     /// change to the user/company scope, or to any header, line, document, quote or related row,
     /// changes it.
     /// </summary>
-    internal string Version(OrderGraph graph) => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(string.Concat(anlg.Scope, "|", CardRecordValues.Version(graph.Header), "|", string.Join('|', graph.Lines.Concat(graph.Documents).Concat(graph.Quotes).Select(CardRecordValues.Version)), "|", string.Join("|", graph.Related?.OrderBy(p => p.Key, StringComparer.Ordinal).Select(p => p.Key + ":" + string.Join(',', p.Value.Select(CardRecordValues.Version))) ?? Array.Empty<string>())))));
+    internal string Version(OrderGraph graph) => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(string.Concat(context.Scope, "|", CardRecordValues.Version(graph.Header), "|", string.Join('|', graph.Lines.Concat(graph.Documents).Concat(graph.Quotes).Select(CardRecordValues.Version)), "|", string.Join("|", graph.Related?.OrderBy(p => p.Key, StringComparer.Ordinal).Select(p => p.Key + ":" + string.Join(',', p.Value.Select(CardRecordValues.Version))) ?? Array.Empty<string>())))));
 
     private void DemandVersion(OrderGraph graph, string expected) { if (Version(graph) != expected) throw new CardRuleException("Sipariş, bağlı kayıtlar veya kullanıcı/şirket kapsamı değişti. Formu ya da önizlemeyi yeniden açın."); }
 
     internal async Task<Dictionary<string, object?>> ReadHeader(SqlTransaction t, string kind, int id, CancellationToken ct)
     {
-        anli();
+        verifySource();
         OrderMode mode = OrderDocumentTypes.Get(kind);
-        List<Dictionary<string, object?>> rows = await Rows(t, "SELECT * FROM dbo.Siparisler WITH(UPDLOCK,HOLDLOCK) WHERE SiparisId=@id AND SirketKodu=@company AND Turu=@type", ct, ("@id", id), ("@company", anlg.Company), ("@type", mode.Type));
+        List<Dictionary<string, object?>> rows = await Rows(t, "SELECT * FROM dbo.Siparisler WITH(UPDLOCK,HOLDLOCK) WHERE SiparisId=@id AND SirketKodu=@company AND Turu=@type", ct, ("@id", id), ("@company", context.Company), ("@type", mode.Type));
         // A missing row, another company's order and a different order type all raise access
         // denied, so existence is not revealed.
         Dictionary<string, object?> header = rows.SingleOrDefault() ?? throw new ErpAccessDeniedException();
         // The header department must always be permitted. An empty authorization code imposes no
         // restriction. The own-record rule applies only when a creator is stored.
-        if (!anlg.Access.Unrestricted && (!anlg.Access.Departments.Contains(S(header, "BolumKodu")) || S(header, "YetkiKodu") != "" && !anlg.Access.Codes.Contains(S(header, "YetkiKodu")) || anlg.CompanyOptions.GetValueOrDefault("SiparisHerKullaniciKendiKaydiniGorsun") is true && header.GetValueOrDefault("EkleyenKullaniciId") is not null && N(header,"EkleyenKullaniciId") != anlg.UserId)) throw new ErpAccessDeniedException();
-        if (!anlg.Admin && anlg.UserOptions.GetValueOrDefault("GizliBelgeKullanimi") is not true && header.GetValueOrDefault("GizliBelge") is bool hidden && hidden) throw new ErpAccessDeniedException();
-        if (!mobileApprovalWorkflow && kind == "sales" && anlg.CompanyOptions.GetValueOrDefault("MobilBekleyenSiparislerOnaylamadanGorunmesin") is true && header.GetValueOrDefault("MobilSiparis") is bool mobileOrder && mobileOrder && header.GetValueOrDefault("Onaylandi") is not true) throw new ErpAccessDeniedException();
+        if (!context.Access.Unrestricted && (!context.Access.Departments.Contains(S(header, "BolumKodu")) || S(header, "YetkiKodu") != "" && !context.Access.Codes.Contains(S(header, "YetkiKodu")) || context.CompanyOptions.GetValueOrDefault("SiparisHerKullaniciKendiKaydiniGorsun") is true && header.GetValueOrDefault("EkleyenKullaniciId") is not null && N(header,"EkleyenKullaniciId") != context.UserId)) throw new ErpAccessDeniedException();
+        if (!context.Admin && context.UserOptions.GetValueOrDefault("GizliBelgeKullanimi") is not true && header.GetValueOrDefault("GizliBelge") is bool hidden && hidden) throw new ErpAccessDeniedException();
+        if (!mobileApprovalWorkflow && kind == "sales" && context.CompanyOptions.GetValueOrDefault("MobilBekleyenSiparislerOnaylamadanGorunmesin") is true && header.GetValueOrDefault("MobilSiparis") is bool mobileOrder && mobileOrder && header.GetValueOrDefault("Onaylandi") is not true) throw new ErpAccessDeniedException();
         if (N(header, "CariId") > 0)
         {
-            List<Dictionary<string, object?>> cari = await Rows(t, "SELECT * FROM dbo.Cariler WITH(HOLDLOCK) WHERE CariId=@id AND SirketKodu=@company", ct, ("@id", (int)N(header, "CariId")), ("@company", anlg.Company));
+            List<Dictionary<string, object?>> cari = await Rows(t, "SELECT * FROM dbo.Cariler WITH(HOLDLOCK) WHERE CariId=@id AND SirketKodu=@company", ct, ("@id", (int)N(header, "CariId")), ("@company", context.Company));
             Dictionary<string, object?> card = cari.SingleOrDefault() ?? throw new ErpAccessDeniedException();
-            if (!anlg.Access.Unrestricted && (S(card, "YetkiKodu") != "" && !anlg.Access.Codes.Contains(S(card, "YetkiKodu")) || S(card, "BolumKodu") != "" && !anlg.Access.Departments.Contains(S(card, "BolumKodu")) || anlg.Access.HiddenTypes.Contains((short)N(card, "Turu")))) throw new ErpAccessDeniedException();
+            if (!context.Access.Unrestricted && (S(card, "YetkiKodu") != "" && !context.Access.Codes.Contains(S(card, "YetkiKodu")) || S(card, "BolumKodu") != "" && !context.Access.Departments.Contains(S(card, "BolumKodu")) || context.Access.HiddenTypes.Contains((short)N(card, "Turu")))) throw new ErpAccessDeniedException();
         }
         return header;
     }
@@ -87,7 +87,7 @@ internal sealed partial class OrderSaveStore
         List<Dictionary<string, object?>> lines = await Rows(t, "SELECT * FROM dbo.SiparisDetaylari WITH(UPDLOCK,HOLDLOCK) WHERE SiparisId=@id ORDER BY ID", ct, ("@id", id));
         // Orders above 99,999 lines are rejected before any further reads.
         if (lines.Count > 99999) throw new CardRuleException("Sipariş kaynak ERP kalem sınırını aşıyor.");
-        if (lines.Any(l => S(l, "SirketKodu") != anlg.Company || N(l, "Turu") != mode.Type)) throw new CardRuleException("Sipariş kalemlerinin şirket/tür ilişkisi tutarsız; işlem yapılmadı.");
+        if (lines.Any(l => S(l, "SirketKodu") != context.Company || N(l, "Turu") != mode.Type)) throw new CardRuleException("Sipariş kalemlerinin şirket/tür ilişkisi tutarsız; işlem yapılmadı.");
         List<Dictionary<string, object?>> documents = await Rows(t, "SELECT * FROM dbo.SiparisDokuman WITH(UPDLOCK,HOLDLOCK) WHERE BelgeId=@id ORDER BY Id", ct, ("@id", id));
         List<Dictionary<string, object?>> quotes = [];
         // Distinct ids are read in ascending order, so quote lines are always locked in the same
@@ -96,7 +96,7 @@ internal sealed partial class OrderSaveStore
         {
             List<Dictionary<string, object?>> quote = await Rows(t, "SELECT * FROM dbo.TeklifDetaylari WITH(UPDLOCK,HOLDLOCK) WHERE ID=@id", ct, ("@id", quoteLineId));
             Dictionary<string, object?> q = quote.SingleOrDefault() ?? throw new CardRuleException("Bağlı teklif kalemi bulunamadı.");
-            if (S(q, "SirketKodu") != anlg.Company) throw new ErpAccessDeniedException(); quotes.Add(q);
+            if (S(q, "SirketKodu") != context.Company) throw new ErpAccessDeniedException(); quotes.Add(q);
         }
         SortedDictionary<string, List<Dictionary<string, object?>>> related = new(StringComparer.Ordinal);
         foreach (KeyValuePair<string, List<Dictionary<string, object?>>> p in await RelatedRecords(t, id, ct)) related[p.Key] = p.Value;
@@ -113,13 +113,13 @@ internal sealed partial class OrderSaveStore
         OrderMode mode = OrderDocumentTypes.Get(kind);
         // One row past the limit is fetched so an overflow is detected rather than silently
         // truncated: 10,001 rows throw, 10,000 pass.
-        List<Dictionary<string, object?>> rows = await Rows(t, "SELECT TOP(10001) * FROM dbo.SiparisDetaylari WITH(HOLDLOCK) WHERE SiparisId=@id AND SirketKodu=@company AND Turu=@type AND MalzemeId=@material ORDER BY ID", ct, ("@id", id), ("@company", anlg.Company), ("@type", mode.Type), ("@material", material));
+        List<Dictionary<string, object?>> rows = await Rows(t, "SELECT TOP(10001) * FROM dbo.SiparisDetaylari WITH(HOLDLOCK) WHERE SiparisId=@id AND SirketKodu=@company AND Turu=@type AND MalzemeId=@material ORDER BY ID", ct, ("@id", id), ("@company", context.Company), ("@type", mode.Type), ("@material", material));
         if (rows.Count > 10000) throw new CardRuleException("Sipariş hareketleri 10.000 satır sınırını aşıyor; kısmi liste verilmedi.");
         // This view carries no documents, quotes or related records.
         return new(header, rows, [], []);
     }
 
-    private async Task LockedDate(SqlTransaction t,DateTime date,CancellationToken ct){if((await Rows(t,"SELECT KitlenenModul FROM dbo.ModulKitleme WITH(HOLDLOCK) WHERE SirketKodu=@company AND KitlenenModul IN(-1,5) AND Baslangic<=@date AND Bitis>=@date",ct,("@company",anlg.Company),("@date",date))).Count>0)throw new CardRuleException("Sipariş tarihi kilitli dönemdedir.");}
+    private async Task LockedDate(SqlTransaction t,DateTime date,CancellationToken ct){if((await Rows(t,"SELECT KitlenenModul FROM dbo.ModulKitleme WITH(HOLDLOCK) WHERE SirketKodu=@company AND KitlenenModul IN(-1,5) AND Baslangic<=@date AND Bitis>=@date",ct,("@company",context.Company),("@date",date))).Count>0)throw new CardRuleException("Sipariş tarihi kilitli dönemdedir.");}
 
     /// <summary>
     /// Zero, false, blank strings and empty byte arrays count as absent. Other types go through
@@ -155,7 +155,7 @@ internal sealed partial class OrderSaveStore
         // points at it.
         bool fulfilled = N(line, "GerceklesenMiktar") != 0 || N(line, "GerceklesenAnaMiktar") != 0 || await Rows(t, "SELECT TOP(1) ID FROM dbo.BelgeDetaylari WITH(UPDLOCK,HOLDLOCK) WHERE SiparisId=@id", ct, ("@id", (int)N(line, "ID"))) is [_];
         if (fulfilled) throw new CardRuleException("Kalemin sevk/fatura bağlantısı var; silinemez veya kimliği değiştirilemez.");
-        await SqlRecordReferenceGuard.DemandNone(anlf,t,anlh,"SiparisDetaylari","ID",(int)N(line,"ID"),new[]{"SiparisDetayId","SiparisDetayiId"},(_,_,_)=>false,ct);
+        await SqlRecordReferenceGuard.DemandNone(connection,t,timeout,"SiparisDetaylari","ID",(int)N(line,"ID"),new[]{"SiparisDetayId","SiparisDetayiId"},(_,_,_)=>false,ct);
     }
 
 }

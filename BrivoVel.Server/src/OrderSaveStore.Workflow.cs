@@ -11,7 +11,7 @@ internal sealed partial class OrderSaveStore
         foreach (var l in graph.Lines) {
             // Material rows are read only for the caller's company. A line whose material falls
             // outside it fails the whole call rather than being skipped.
-            var item = (await Rows(t, "SELECT * FROM dbo.Malzemeler WHERE MalzemeId=@id AND SirketKodu=@company", ct, ("@id", (int)N(l,"MalzemeId")), ("@company", anlg.Company))).SingleOrDefault() ?? throw new ErpAccessDeniedException();
+            var item = (await Rows(t, "SELECT * FROM dbo.Malzemeler WHERE MalzemeId=@id AND SirketKodu=@company", ct, ("@id", (int)N(l,"MalzemeId")), ("@company", context.Company))).SingleOrDefault() ?? throw new ErpAccessDeniedException();
             // Only production-plan and work-order filter lines. Warehouse keeps every line. A line
             // drops out if the header status is nonzero or the order is merged, if the realization
             // state is neither 0 nor 2, if the line is fully realized or its shipment is
@@ -36,7 +36,7 @@ internal sealed partial class OrderSaveStore
     {
         if (kind != "sales" || id <= 0) throw new ArgumentException("Bu bağlı işlem için alınan sipariş seçin.");
         // Serializable keeps the rows read for the version unchanged until commit.
-        using var t=(SqlTransaction)await anlf.BeginTransactionAsync(IsolationLevel.Serializable,ct);
+        using var t=(SqlTransaction)await connection.BeginTransactionAsync(IsolationLevel.Serializable,ct);
         try {
             var graph=await LoadGraph(t,kind,id,ct);
             var existing=await WorkflowRows(t,graph,action,ct);
@@ -51,11 +51,11 @@ internal sealed partial class OrderSaveStore
             if(input is null)
             {
                 var dependencies = action == "work-order"
-                    ? await Rows(t, "SELECT Id id,No code,Aciklama name FROM dbo.UretimKaliteKontrolKriterleri WHERE SirketKodu=@company ORDER BY No,Id", ct, ("@company", anlg.Company))
+                    ? await Rows(t, "SELECT Id id,No code,Aciklama name FROM dbo.UretimKaliteKontrolKriterleri WHERE SirketKodu=@company ORDER BY No,Id", ct, ("@company", context.Company))
                     : new List<Dictionary<string,object>>();
                 // Existing rows are left out of work-order previews.
                 var result = new { version, no = S(graph.Header, "No"), lines, existing = action == "work-order" ? new List<Dictionary<string,object>>() : existing, planned, dependencies };
-                anli(); await t.CommitAsync(ct); return result;
+                verifySource(); await t.CommitAsync(ct); return result;
             }
             // Shipments are never saved here. The save needs confirmation, a matching version, 1
             // to 500 distinct line ids and a year of at least 1753, the SQL Server datetime
@@ -65,14 +65,14 @@ internal sealed partial class OrderSaveStore
             var allowed=lines.ToDictionary(l=>(int)N(l,"id"));
             // Every selected id must be an eligible line with a positive quantity.
             if(input.Lines.Any(l=>l.Quantity<=0||!allowed.ContainsKey(l.Id))) throw new ArgumentException("Pozitif miktarlı geçerli sipariş kalemleri seçin.");
-            var now=DateTime.Now; var username=anlg.UserName+" · Web App"; var h=graph.Header; var receipt=new List<int>();
+            var now=DateTime.Now; var username=context.UserName+" · Web App"; var h=graph.Header; var receipt=new List<int>();
             if(action=="warehouse")
             {
-                int fid=await Write(t,"DepoYuklemeFis","Id",new(){["Aciklama"]=input.Description,["BelgeId"]=id,["BelgeTuru"]=2,["Tarih"]=input.Date,["ToplamaZamani"]=now,["YuklemeZamani"]=now,["ToplayanKullaniciAdi"]=username,["YukleyenKullaniciAdi"]=username,["ToplayanKullaniciId"]=anlg.UserId,["YukleyenKullaniciId"]=anlg.UserId,["SirketKodu"]=anlg.Company,["KontrolEdildi"]=false},ct,false,0);
+                int fid=await Write(t,"DepoYuklemeFis","Id",new(){["Aciklama"]=input.Description,["BelgeId"]=id,["BelgeTuru"]=2,["Tarih"]=input.Date,["ToplamaZamani"]=now,["YuklemeZamani"]=now,["ToplayanKullaniciAdi"]=username,["YukleyenKullaniciAdi"]=username,["ToplayanKullaniciId"]=context.UserId,["YukleyenKullaniciId"]=context.UserId,["SirketKodu"]=context.Company,["KontrolEdildi"]=false},ct,false,0);
                 receipt.Add(fid);
                 // Base quantities use the unit factor, so 3 units at factor 12 gives 36. A factor
                 // of zero or less aborts the transaction.
-                foreach(var selected in input.Lines){var l=graph.Lines.Single(x=>N(x,"ID")==selected.Id);var factor=N(l,"BrmCarpani");if(factor<=0)throw new CardRuleException("Sipariş kaleminin birim çarpanı geçersiz.",409);await Write(t,"DepoYuklemeDetaylari","Id",new(){["BelgeDetayId"]=selected.Id,["BelgeId"]=id,["BelgeTuru"]=2,["Brm"]=S(l,"Brm"),["BrmCarpani"]=factor,["BrmSira"]=(int)N(l,"BrmSira"),["DepoyuklemeFisId"]=fid,["EmirDetayId"]=0,["MalzemeId"]=(int)N(l,"MalzemeId"),["SirketKodu"]=anlg.Company,["Tarih"]=input.Date,["ToplananMiktar"]=selected.Quantity,["ToplananAnaMiktari"]=selected.Quantity*factor,["YuklenenMiktar"]=selected.Quantity,["YuklenenAnaMiktari"]=selected.Quantity*factor},ct,true,0);}
+                foreach(var selected in input.Lines){var l=graph.Lines.Single(x=>N(x,"ID")==selected.Id);var factor=N(l,"BrmCarpani");if(factor<=0)throw new CardRuleException("Sipariş kaleminin birim çarpanı geçersiz.",409);await Write(t,"DepoYuklemeDetaylari","Id",new(){["BelgeDetayId"]=selected.Id,["BelgeId"]=id,["BelgeTuru"]=2,["Brm"]=S(l,"Brm"),["BrmCarpani"]=factor,["BrmSira"]=(int)N(l,"BrmSira"),["DepoyuklemeFisId"]=fid,["EmirDetayId"]=0,["MalzemeId"]=(int)N(l,"MalzemeId"),["SirketKodu"]=context.Company,["Tarih"]=input.Date,["ToplananMiktar"]=selected.Quantity,["ToplananAnaMiktari"]=selected.Quantity*factor,["YuklenenMiktar"]=selected.Quantity,["YuklenenAnaMiktari"]=selected.Quantity*factor},ct,true,0);}
             }
             else if(action=="work-order")
             {
@@ -94,7 +94,7 @@ internal sealed partial class OrderSaveStore
                     var l=graph.Lines.Single(x=>N(x,"ID")==selected.Id);
                     // No takes the form SP_<order No>_<line id>, for example SP_1001_57. A blank
                     // line description falls back to the header description.
-                    var r=new Dictionary<string,object?>{["SirketKodu"]=anlg.Company,["Tarih"]=now,["Turu"]=1,["No"]="SP_"+S(h,"No")+"_"+selected.Id,["MalzemeId"]=(int)N(l,"MalzemeId"),["Miktar"]=selected.Quantity,["Birim"]=S(l,"Brm"),["BrmSira"]=(int)N(l,"BrmSira"),["BrmCarpan"]=N(l,"BrmCarpani"),["AmbarId"]=(int)N(h,"AmbarId"),["SiparisId"]=id,["IsteyenCariId"]=(int)N(h,"CariId"),["PlasiyerId"]=(int)N(h,"PlasiyerId"),["TalepEden"]=username,["TalepEdenKullaniciId"]=anlg.UserId,["TalepKanali"]="Siparis",["TalepTipi"]="Siparis",["Aciklama"]=input.Description,["KalemAciklama"]=string.IsNullOrWhiteSpace(S(l,"Aciklama"))?S(h,"Aciklama"):S(l,"Aciklama"),["Onaylandi"]=false,["Kapandi"]=false};
+                    var r=new Dictionary<string,object?>{["SirketKodu"]=context.Company,["Tarih"]=now,["Turu"]=1,["No"]="SP_"+S(h,"No")+"_"+selected.Id,["MalzemeId"]=(int)N(l,"MalzemeId"),["Miktar"]=selected.Quantity,["Birim"]=S(l,"Brm"),["BrmSira"]=(int)N(l,"BrmSira"),["BrmCarpan"]=N(l,"BrmCarpani"),["AmbarId"]=(int)N(h,"AmbarId"),["SiparisId"]=id,["IsteyenCariId"]=(int)N(h,"CariId"),["PlasiyerId"]=(int)N(h,"PlasiyerId"),["TalepEden"]=username,["TalepEdenKullaniciId"]=context.UserId,["TalepKanali"]="Siparis",["TalepTipi"]="Siparis",["Aciklama"]=input.Description,["KalemAciklama"]=string.IsNullOrWhiteSpace(S(l,"Aciklama"))?S(h,"Aciklama"):S(l,"Aciklama"),["Onaylandi"]=false,["Kapandi"]=false};
                     var rc=await Write(t,"UretimPlanlama","Id",r,ct,false,0);
                     receipt.Add(rc);
                 }
@@ -105,8 +105,8 @@ internal sealed partial class OrderSaveStore
             // of WorkDependencies exactly, or earlier runs stop being found.
             await Write(t,"Log","Id",new(){["Tarih"]=now,["Header"]=$"Web App · Sipariş · {(action=="warehouse"?"Sevk Hazırla":action=="work-order"?"İş Emri Oluştur":"Üretim Planlama")}",
                 ["Details"]=$"Web App · Sipariş No: {S(h,"No")} · Oluşan kayıtlar: {string.Join(',',receipt)}",
-                ["KullaniciId"]=anlg.UserId,["KullaniciAdiSoyadi"]=username,["ModuleNo"]=3,["ProgramNo"]=2,["KayitId"]=id,["SirketKodu"]=anlg.Company,["Ekleme"]=true,["Degistirme"]=false,["Silme"]=false},ct,false,0);
-            anli();
+                ["KullaniciId"]=context.UserId,["KullaniciAdiSoyadi"]=username,["ModuleNo"]=3,["ProgramNo"]=2,["KayitId"]=id,["SirketKodu"]=context.Company,["Ekleme"]=true,["Degistirme"]=false,["Silme"]=false},ct,false,0);
+            verifySource();
             // Reauthorization runs before commit, so if it fails the catch rolls everything back.
             await reauthorize();
             await t.CommitAsync(ct); return new{ids=receipt};
@@ -126,7 +126,7 @@ internal sealed partial class OrderSaveStore
             ("details","SELECT d.* FROM dbo.UrunAgaciDetaylari d WITH(HOLDLOCK) JOIN dbo.UrunAgaclari a WITH(HOLDLOCK) ON a.Id=d.AgacId WHERE a.SirketKodu=@company AND a.AnaMalzemeId IN(SELECT MalzemeId FROM dbo.SiparisDetaylari WHERE SiparisId=@id) ORDER BY d.Id"),
             ("quality","SELECT * FROM dbo.UretimKaliteKontrolKriterleri WITH(HOLDLOCK) WHERE SirketKodu=@company ORDER BY Id"),
             ("previous-commands","SELECT Id,Tarih,Details FROM dbo.Log WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@company AND ModuleNo=3 AND ProgramNo=2 AND KayitId=@id AND Header=N'Web App · Sipariş · İş Emri Oluştur' ORDER BY Id")})
-            output.Add(new(){["dependency"]=name,["rows"]=await Rows(t,sql,ct,("@company",anlg.Company),("@id",id))});
+            output.Add(new(){["dependency"]=name,["rows"]=await Rows(t,sql,ct,("@company",context.Company),("@id",id))});
         return output;
     }
 }

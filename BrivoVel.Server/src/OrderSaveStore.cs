@@ -6,12 +6,12 @@ using BrivoVel.Application;
 
 namespace BrivoVel.Server;
 
-internal sealed partial class OrderSaveStore(SqlConnection anlf, OrderWriteContext anlg, int anlh, Action anli, Func<OrderDraft, OrderAmounts>? amountCalculator = null, bool sourceImport = false)
+internal sealed partial class OrderSaveStore(SqlConnection connection, OrderWriteContext context, int timeout, Action verifySource, Func<OrderDraft, OrderAmounts>? amountCalculator = null, bool sourceImport = false)
 {
-    private readonly SqlConnection connection = anlf;
-    private readonly OrderWriteContext context = anlg;
-    private readonly int timeout = anlh;
-    private readonly Action verifySource = anli;
+    private readonly SqlConnection connection = connection;
+    private readonly OrderWriteContext context = context;
+    private readonly int timeout = timeout;
+    private readonly Action verifySource = verifySource;
     private readonly Func<OrderDraft, OrderAmounts>? amountCalculator = amountCalculator;
     private readonly bool sourceImport = sourceImport;
     private readonly Dictionary<string, List<Dictionary<string, object?>>> schemas = new();

@@ -35,7 +35,7 @@ internal sealed partial class OrderSaveStore
         if(graph.Lines.Any(l=>N(l,"GerceklesenMiktar")!=0) && (input.CustomerId!=N(graph.Header,"CariId") || input.WarehouseId!=N(graph.Header,"AmbarId")))throw new CardRuleException("Sevk edilmiş siparişin cari veya ambarı değiştirilemez.",409);
     }
     private async Task DeleteOwned(SqlTransaction t,string table,string key,int id,CancellationToken ct)
-    {using var q=new SqlCommand($"DELETE dbo.[{table}] WHERE [{key}]=@id",anlf,t){CommandTimeout=anlh};q.Parameters.AddWithValue("@id",id);if(await q.ExecuteNonQueryAsync(ct)!=1)throw new CardRuleException("Silinecek kayıt değişti. İşlem geri alındı.",409);}
+    {using var q=new SqlCommand($"DELETE dbo.[{table}] WHERE [{key}]=@id",connection,t){CommandTimeout=timeout};q.Parameters.AddWithValue("@id",id);if(await q.ExecuteNonQueryAsync(ct)!=1)throw new CardRuleException("Silinecek kayıt değişti. İşlem geri alındı.",409);}
     private async Task ValidateAction(SqlTransaction t,OrderGraph graph,string action,CancellationToken ct)
     {
         if(action is not ("delete" or "cancel" or "restore"))throw new ArgumentException("Sipariş işlemi geçersiz.");
@@ -52,28 +52,28 @@ internal sealed partial class OrderSaveStore
         // On delete, no other row may reference the order header. Pairs the predicate matches are
         // the order's own table, its lines, delivery document lines and its document rows.
         if(action=="delete")await SqlRecordReferenceGuard.DemandNone(
-            anlf,t,anlh,"Siparisler","SiparisId",(int)N(h,"SiparisId"),
+            connection,t,timeout,"Siparisler","SiparisId",(int)N(h,"SiparisId"),
             ["SiparisId", "BirlestirilmisSiparisId"],
             (schema,table,column)=>schema=="dbo"&&((table=="Siparisler"&&column=="SiparisId")
                 ||(table=="SiparisDetaylari"&&column=="SiparisId")
                 ||(table=="BelgeDetaylari"&&column=="SiparisId")
                 ||(table=="SiparisDokuman"&&column=="BelgeId")),
             ct);
-        if(action=="delete")foreach(var d in graph.Documents)await SqlRecordReferenceGuard.DemandNone(anlf,t,anlh,"SiparisDokuman","Id",(int)N(d,"Id"),["SiparisDokumanId"],(_,_,_)=>false,ct);
+        if(action=="delete")foreach(var d in graph.Documents)await SqlRecordReferenceGuard.DemandNone(connection,t,timeout,"SiparisDokuman","Id",(int)N(d,"Id"),["SiparisDokumanId"],(_,_,_)=>false,ct);
         // Any enabled user trigger on the order or quote tables blocks delete, because its side
         // effects are not covered by these checks.
         if(action=="delete" && (await Rows(t,"SELECT TOP(1) name FROM sys.triggers WHERE parent_id IN(OBJECT_ID('dbo.Siparisler'),OBJECT_ID('dbo.SiparisDetaylari'),OBJECT_ID('dbo.SiparisDokuman'),OBJECT_ID('dbo.TeklifDetaylari')) AND is_disabled=0 AND is_ms_shipped=0",ct)).Count>0)throw new CardRuleException("Sipariş tablolarında özel tetikleyici var. Özel tetikleyicinin etkileri doğrulanmadan silme yapılamaz.",409);
     }
     internal async Task<object> Preview(string kind,int id,string action,CancellationToken ct,bool rejectApproval=false){
         mobileApprovalWorkflow=rejectApproval;
-        var t=(SqlTransaction)await anlf.BeginTransactionAsync(System.Data.IsolationLevel.Serializable,ct);
+        var t=(SqlTransaction)await connection.BeginTransactionAsync(System.Data.IsolationLevel.Serializable,ct);
         try{
             var graph=await LoadGraph(t,kind,id,ct);
             var issues=new List<string>();
             // Only rule violations become issues. A bad action or denied access still throws.
             try{await ValidateAction(t,graph,action,ct);}catch(CardRuleException ex){issues.Add(ex.Message);}
             var result=new{Version=Version(graph),No=S(graph.Header,"No"),Action=action,Allowed=issues.Count==0,Issues=issues,LineCount=graph.Lines.Count,DocumentCount=graph.Documents.Count};
-            anli();await t.CommitAsync(ct);return result;
+            verifySource();await t.CommitAsync(ct);return result;
         }finally{t?.Dispose();}
     }
     internal async Task<object> Apply(string kind,int id,string action,OrderActionInput input,CancellationToken ct,Func<Task>? reauthorize=null,bool rejectApproval=false,SqlTransaction? externalTransaction=null)
@@ -82,11 +82,11 @@ internal sealed partial class OrderSaveStore
         mobileApprovalWorkflow=rejectApproval;
         // Rejecting an approval is only a cancel, and needs one of the two approval rights for the
         // order kind.
-        if(rejectApproval && (action!="cancel" || anlg.UserOptions.GetValueOrDefault(kind=="purchases"?"YetkiSatinalmaOnay":"YetkiSatisOnay") is not true && anlg.UserOptions.GetValueOrDefault(kind=="purchases"?"VerilenSiparisOnayYetkisi":"AlinanSiparisOnayYetkisi") is not true))throw new ErpAccessDeniedException();
+        if(rejectApproval && (action!="cancel" || context.UserOptions.GetValueOrDefault(kind=="purchases"?"YetkiSatinalmaOnay":"YetkiSatisOnay") is not true && context.UserOptions.GetValueOrDefault(kind=="purchases"?"VerilenSiparisOnayYetkisi":"AlinanSiparisOnayYetkisi") is not true))throw new ErpAccessDeniedException();
         // With an external transaction the caller commits, rolls back and disposes it. Only an
         // owned one is handled here.
         var owns=externalTransaction is null;
-        var ownedTransaction=owns?(SqlTransaction)await anlf.BeginTransactionAsync(System.Data.IsolationLevel.Serializable,ct):null;
+        var ownedTransaction=owns?(SqlTransaction)await connection.BeginTransactionAsync(System.Data.IsolationLevel.Serializable,ct):null;
         var t=externalTransaction??ownedTransaction!;
         try{
             // The version is checked before validation, so a stale preview is refused even if the
@@ -104,8 +104,8 @@ internal sealed partial class OrderSaveStore
             {
                 // Durumu 1 means cancelled and 0 means active, matching the state checks in
                 // ValidateAction.
-                var values=new Dictionary<string,object?>{["Durumu"]=action=="cancel"?1:0,["DuzeltenKullaniciId"]=anlg.UserId,["DuzeltenKullaniciAdiSoyadi"]=anlg.UserName + " · Web App",["DuzeltmeZamani"]=DateTime.Now};
-                if(rejectApproval){values["Onaylandi"]=false;values["Onaylayan"]=anlg.UserName + " · Web App";values["OnayTarihi"]=DateTime.Now;}
+                var values=new Dictionary<string,object?>{["Durumu"]=action=="cancel"?1:0,["DuzeltenKullaniciId"]=context.UserId,["DuzeltenKullaniciAdiSoyadi"]=context.UserName + " · Web App",["DuzeltmeZamani"]=DateTime.Now};
+                if(rejectApproval){values["Onaylandi"]=false;values["Onaylayan"]=context.UserName + " · Web App";values["OnayTarihi"]=DateTime.Now;}
                 // Restoring or cancelling an unshipped sales order clears its control flag.
                 if(kind=="sales" && N(graph.Header,"GerceklesmeDurumu")==0){values["SiparisKontroluYapildi"]=false;values["SiparisKontrolZamani"]=null;}
                 await Write(t,"Siparisler","SiparisId",values,ct,false,id);
@@ -114,10 +114,10 @@ internal sealed partial class OrderSaveStore
             foreach(var line in graph.Lines)await Write(t,"SiparisDetaylari","ID",new Dictionary<string,object?>{["GirisCikisKodu"]=action=="cancel"?0:(OrderDocumentTypes.Get(kind).Type==2?-1:1)},ct,true,(int)N(line,"ID"));
             }
             var title=action=="delete"?"Sildi":action=="cancel"?"İptal Etti":"İptalden Geri Aldı";
-            customer=action=="delete"?(await Rows(t,"SELECT Kodu,Adi FROM dbo.Cariler WITH(HOLDLOCK) WHERE CariId=@id AND SirketKodu=@company",ct,("@id",(int)N(graph.Header,"CariId")),("@company",anlg.Company))).FirstOrDefault():null;
+            customer=action=="delete"?(await Rows(t,"SELECT Kodu,Adi FROM dbo.Cariler WITH(HOLDLOCK) WHERE CariId=@id AND SirketKodu=@company",ct,("@id",(int)N(graph.Header,"CariId")),("@company",context.Company))).FirstOrDefault():null;
             var documentNo=action=="delete"?ErpBusinessLog.Document(graph.Header["Tarih"],graph.Header["No"],"Sipariş",N(graph.Header,"GenelToplam"),ErpBusinessLog.RecordName(customer?["Kodu"],customer?["Adi"]),null,null,graph.Header["Aciklama"],"TL"):"Web App · Sipariş No: "+S(graph.Header,"No");
-            await Write(t,"Log","Id",new Dictionary<string,object?>{["Tarih"]=DateTime.Now,["Header"]="Web App · Sipariş "+title,["Details"]=documentNo,["KullaniciId"]=anlg.UserId,["KullaniciAdiSoyadi"]=anlg.UserName + " · Web App",["SirketKodu"]=anlg.Company,["ModuleNo"]=3,["ProgramNo"]=2,["KayitId"]=id,["Silme"]=action=="delete",["Ekleme"]=false,["Degistirme"]=action!="delete",["OncekiHaliHtml"]=RecordAuditHtml.Create("Sipariş",graph.Header,graph.Lines,anlg.Company,anlg.UserName + " · Web App")},ct,false,0);
-            anli();
+            await Write(t,"Log","Id",new Dictionary<string,object?>{["Tarih"]=DateTime.Now,["Header"]="Web App · Sipariş "+title,["Details"]=documentNo,["KullaniciId"]=context.UserId,["KullaniciAdiSoyadi"]=context.UserName + " · Web App",["SirketKodu"]=context.Company,["ModuleNo"]=3,["ProgramNo"]=2,["KayitId"]=id,["Silme"]=action=="delete",["Ekleme"]=false,["Degistirme"]=action!="delete",["OncekiHaliHtml"]=RecordAuditHtml.Create("Sipariş",graph.Header,graph.Lines,context.Company,context.UserName + " · Web App")},ct,false,0);
+            verifySource();
             // Reauthorization runs after every write but before commit, so if it fails an owned
             // transaction still rolls back.
             if(reauthorize is not null)await reauthorize();
@@ -140,25 +140,25 @@ internal sealed partial class OrderSaveStore
         => action=="check-documents"?await Rows(t,"SELECT b.* FROM dbo.BelgeDetaylari b WITH(UPDLOCK,HOLDLOCK) JOIN dbo.SiparisDetaylari d ON d.ID=b.SiparisId WHERE d.SiparisId=@id ORDER BY b.ID",ct,("@id",id)):kind=="sales"&&action is "approve" or "unapprove"?await CommandWarnings(t,id,ct):new List<Dictionary<string,object?>>();
     private async Task ValidateListCommand(SqlTransaction t,OrderGraph graph,string action,CancellationToken ct)
     {
-        if(OrderListCommandRules.Admin(action)&&!anlg.Admin)throw new ErpAccessDeniedException();
-        var delivered=await Rows(t,"SELECT TOP(1) b.ID FROM dbo.BelgeDetaylari b WITH(UPDLOCK,HOLDLOCK) JOIN dbo.SiparisDetaylari d ON d.ID=b.SiparisId WHERE d.SiparisId=@id AND b.SirketKodu=@company",ct,("@id",(int)N(graph.Header,"SiparisId")),("@company",anlg.Company));
+        if(OrderListCommandRules.Admin(action)&&!context.Admin)throw new ErpAccessDeniedException();
+        var delivered=await Rows(t,"SELECT TOP(1) b.ID FROM dbo.BelgeDetaylari b WITH(UPDLOCK,HOLDLOCK) JOIN dbo.SiparisDetaylari d ON d.ID=b.SiparisId WHERE d.SiparisId=@id AND b.SirketKodu=@company",ct,("@id",(int)N(graph.Header,"SiparisId")),("@company",context.Company));
         // Rule failures become 409 so they are reported like other card rules.
-        try{OrderListCommandRules.Validate(action,(int)N(graph.Header,"GerceklesmeDurumu"),delivered.Count>0,anlg.Admin);}
+        try{OrderListCommandRules.Validate(action,(int)N(graph.Header,"GerceklesmeDurumu"),delivered.Count>0,context.Admin);}
         catch(ArgumentException ex){throw new CardRuleException(ex.Message,409);}
         // Read-only checks skip the locked-date test.
         if(action is not("check-status"or"check-documents"))await LockedDate(t,(DateTime)(graph.Header.GetValueOrDefault("Tarih")?? throw new CardRuleException("Sipariş tarihi eksik.",409)),ct);
     }
     internal async Task<object> ListCommandPreview(string kind,int id,string action,CancellationToken ct)
     {
-        OrderListCommandRules.Title(action);var t=(SqlTransaction)await anlf.BeginTransactionAsync(System.Data.IsolationLevel.Serializable,ct);
+        OrderListCommandRules.Title(action);var t=(SqlTransaction)await connection.BeginTransactionAsync(System.Data.IsolationLevel.Serializable,ct);
         try{
             var graph=await LoadGraph(t,kind,id,ct);await ValidateListCommand(t,graph,action,ct);var warnings=await CommandDependencies(t,kind,id,action,ct);var lines=new List<object>();
             // A missing material leaves code and name null. More than one match throws.
-            if(action=="descriptions")foreach(var line in graph.Lines){var material=(await Rows(t,"SELECT Kodu,Adi FROM dbo.Malzemeler WHERE MalzemeId=@id AND SirketKodu=@company",ct,("@id",(int)N(line,"MalzemeId")),("@company",anlg.Company))).SingleOrDefault();lines.Add(new{Id=(int)N(line,"ID"),MaterialCode=material?["Kodu"],MaterialExplanation=material?["Adi"],Quantity=line.GetValueOrDefault("Miktar"),Unit=S(line,"Brm"),Description=S(line,"Aciklama"),DetailDescription=S(line,"DetayAciklama")});}
+            if(action=="descriptions")foreach(var line in graph.Lines){var material=(await Rows(t,"SELECT Kodu,Adi FROM dbo.Malzemeler WHERE MalzemeId=@id AND SirketKodu=@company",ct,("@id",(int)N(line,"MalzemeId")),("@company",context.Company))).SingleOrDefault();lines.Add(new{Id=(int)N(line,"ID"),MaterialCode=material?["Kodu"],MaterialExplanation=material?["Adi"],Quantity=line.GetValueOrDefault("Miktar"),Unit=S(line,"Brm"),Description=S(line,"Aciklama"),DetailDescription=S(line,"DetayAciklama")});}
             // A warning counts as remaining unless UyariOnaylandi is exactly true, so null counts
             // too.
             var result=new{Version=CommandVersion(graph,warnings),No=S(graph.Header,"No"),Title=OrderListCommandRules.Title(action),DefaultNo=S(graph.Header,"Aciklama"),Lines=lines,RemainingWarnings=warnings.Count(w=>w.GetValueOrDefault("UyariOnaylandi") is not true)};
-            anli();await t.CommitAsync(ct);return result;
+            verifySource();await t.CommitAsync(ct);return result;
         }finally{t?.Dispose();}
     }
 }
