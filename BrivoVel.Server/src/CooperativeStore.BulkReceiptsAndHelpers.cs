@@ -19,7 +19,7 @@ internal sealed partial class CooperativeStore
   var count=0;
   // Set once before the loop so every line shares the same hidden flag; it is on by default only
   // for users who may hide documents.
-  if(!header.ContainsKey("GizliBelge"))header["GizliBelge"]=ahmi.CanHidden&&ahmi.HiddenDefault;
+  if(!header.ContainsKey("GizliBelge"))header["GizliBelge"]=Current.CanHidden&&Current.HiddenDefault;
   foreach(var line in lines)
   {
    // Kind 2 is refused; TurAdi and KalemKodu below rely on only 0, 1, 3 and 4 reaching them.
@@ -29,7 +29,7 @@ internal sealed partial class CooperativeStore
    if(line.Date<=DateTime.Now.AddYears(-10)||line.Date>=DateTime.Now.AddYears(5))throw new ArgumentException("Kalem tarihi kaynak ERP aralığı dışında.");
    // A fresh copy per line keeps one line's fields out of the next.
    var movement=new Dictionary<string,object?>(header);
-   movement["SirketKodu"]=ahmi.Company;movement["SicilId"]=line.SicilId;movement["Tarih"]=line.Date;
+   movement["SirketKodu"]=Current.Company;movement["SicilId"]=line.SicilId;movement["Tarih"]=line.Date;
    movement["No"]=line.Number==""?S(header,"No"):line.Number;
    // Receipts are credit only; with Borc at zero the audit labels them as a plain movement, not a
    // debt voucher.
@@ -53,7 +53,7 @@ internal sealed partial class CooperativeStore
     var account=line.Code==""&&I(header,line.Kind==0?"BankaHesapId":"KasaId")>0
      ?await Ref(table,"ID",I(header,line.Kind==0?"BankaHesapId":"KasaId"),ct)
      :(await Rows($"SELECT TOP(1) ID FROM dbo.[{table}] WHERE SirketKodu=@company AND [{key}]=@code ORDER BY ID",ct,
-      ("@company",ahmi.Company),("@code",line.Code))).SingleOrDefault()
+      ("@company",Current.Company),("@code",line.Code))).SingleOrDefault()
       ?? throw new ArgumentException("Kalemde geçerli kasa/banka kodu seçin.");
     // The code lookup skips access scope, so the row is reread through Ref to apply the cash/bank
     // scope check and, inside a transaction, an update lock.
@@ -84,11 +84,11 @@ internal sealed partial class CooperativeStore
   // Version here carries the number of lines saved, not a hash.
   return new{Id=0,Version=count};
  }
- private readonly SqlConnection ahmh;private readonly CooperativeContext ahmi;private readonly int ahmj;private readonly Dictionary<string,object?> ahmk;
+ private readonly SqlConnection connection;private readonly CooperativeContext context;private readonly int timeout;private readonly Dictionary<string,object?> policy;
  public CooperativeStore(SqlConnection connection,CooperativeContext context,int timeout,
   Dictionary<string,object?> policy)
  {
-  ahmh=connection;ahmi=context;ahmj=timeout;ahmk=policy;
+  this.connection=connection;this.context=context;this.timeout=timeout;this.policy=policy;
  }
  private static string Table(string mode)=>mode switch{"cards" or "list" or "balances"=>"SicilKartlari",
   "groups"=>"SicilKartGruplari","types"=>"KooperatifOdemeTipleri",
@@ -107,16 +107,16 @@ internal sealed partial class CooperativeStore
  private static bool B(IReadOnlyDictionary<string,object?> r,string k)=>r.GetValueOrDefault(k) is true;
  private static DateTime? D(IReadOnlyDictionary<string,object?> r,string k)=>r.GetValueOrDefault(k) is DateTime v?v:null;
  private Task<List<Dictionary<string,object?>>> Rows(string sql,CancellationToken ct,params (string Name,object? Value)[] args)=>
-  SqlRowReader.Read(ahmh,transaction,sql,ahmj,ct,args);
+  SqlRowReader.Read(Db,transaction,sql,timeout,ct,args);
  private async Task Execute(string sql,CancellationToken ct,params (string Name,object? Value)[] args)
  {
-  await using SqlCommand command=new(sql,ahmh,transaction){CommandTimeout=ahmj};
+  await using SqlCommand command=new(sql,Db,transaction){CommandTimeout=timeout};
   foreach(var(name,value)in args)command.Parameters.AddWithValue(name,value??DBNull.Value);
   await command.ExecuteNonQueryAsync(ct);
  }
  private async Task<object> Atomic(Func<Task<object>>work,CancellationToken ct)
  {
-  await using SqlTransaction outer=(SqlTransaction)await ahmh.BeginTransactionAsync(
+  await using SqlTransaction outer=(SqlTransaction)await Db.BeginTransactionAsync(
    System.Data.IsolationLevel.Serializable,ct);
   // Rows, Execute and Write join this transaction through the field; without a commit, disposal
   // rolls it back, and finally clears the field even on failure.
@@ -125,20 +125,20 @@ internal sealed partial class CooperativeStore
  }
  private async Task<int> Write(string table,int id,Dictionary<string,object?>values,CancellationToken ct,string key="Id")
  {
-  var schema=await SqlRecordSchema.Read(ahmh,transaction,table,ahmj,ct);
+  var schema=await SqlRecordSchema.Read(Db,transaction,table,timeout,ct);
   SqlRecordSchema.Validate(schema,values,id==0);
-  return await SqlRecordWriter.Write(ahmh,transaction,table,key,id,values,ahmj,ct);
+  return await SqlRecordWriter.Write(Db,transaction,table,key,id,values,timeout,ct);
  }
- private bool Visible(Dictionary<string,object?>r)=>ahmi.Access.Unrestricted||
-  ahmi.Access.Departments.Contains(S(r,"BolumKodu"),StringComparer.Ordinal);
+ private bool Visible(Dictionary<string,object?>r)=>Current.Access.Unrestricted||
+  Current.Access.Departments.Contains(S(r,"BolumKodu"),StringComparer.Ordinal);
  private bool Allowed(Dictionary<string,object?>r,bool document)=>!document||
-  (Visible(r)&&(!B(r,"GizliBelge")||ahmi.CanHidden));
+  (Visible(r)&&(!B(r,"GizliBelge")||Current.CanHidden));
  private async Task<Dictionary<string,object?>> Raw(string mode,int id,CancellationToken ct)
  {
   // A missing row and another company's row both raise access denied, so a caller cannot tell them
   // apart.
   var row=(await Rows($"SELECT * FROM dbo.[{Table(mode)}] {(transaction==null?"":"WITH(UPDLOCK,HOLDLOCK)")}"
-   +" WHERE Id=@id AND SirketKodu=@company",ct,("@id",id),("@company",ahmi.Company))).SingleOrDefault()
+   +" WHERE Id=@id AND SirketKodu=@company",ct,("@id",id),("@company",Current.Company))).SingleOrDefault()
    ?? throw new ErpAccessDeniedException();
   if(!Allowed(row,mode is "movements" or "debt" or "receipt" or "collections"))
    throw new ErpAccessDeniedException();
@@ -147,10 +147,10 @@ internal sealed partial class CooperativeStore
  private async Task<Dictionary<string,object?>> Ref(string table,string key,int id,CancellationToken ct)
  {
   var row=(await Rows($"SELECT * FROM dbo.[{table}] {(transaction==null?"":"WITH(UPDLOCK,HOLDLOCK)")}"
-   +$" WHERE [{key}]=@id AND SirketKodu=@company",ct,("@id",id),("@company",ahmi.Company))).SingleOrDefault()
+   +$" WHERE [{key}]=@id AND SirketKodu=@company",ct,("@id",id),("@company",Current.Company))).SingleOrDefault()
    ?? throw new ErpAccessDeniedException();
   if(table is "KasaKartlari" or "BankaHesaplari" or "VisaPoslar"&&!MaterialCardRules.InScope(
-    ahmi.Access.Unrestricted,ahmi.Access.Codes,ahmi.Access.Departments,S(row,"YetkiKodu"),S(row,"BolumKodu")))
+    Current.Access.Unrestricted,Current.Access.Codes,Current.Access.Departments,S(row,"YetkiKodu"),S(row,"BolumKodu")))
    throw new ErpAccessDeniedException();
   return row;
  }
@@ -162,14 +162,14 @@ internal sealed partial class CooperativeStore
   // inclusive.
   var locked=await Rows("SELECT TOP(1) KitlenenModul FROM dbo.ModulKitleme WITH(HOLDLOCK) WHERE SirketKodu=@company "
    +"AND KitlenenModul IN(39,-1) AND Baslangic<=@date AND Bitis>=@date",ct,
-   ("@company",ahmi.Company),("@date",date));
+   ("@company",Current.Company),("@date",date));
   if(locked.Count>0)throw new CardRuleException("İlgili tarih işlem için kilitli.",409);
  }
  private void Stamp(Dictionary<string,object?>values,bool insert,bool header=false)
  {
-  var user=ahmi.UserName+" · Web App";
+  var user=Current.UserName+" · Web App";
   if(header){values[insert?"EkleyenKullaniciAdiSoyadi":"DuzeltenKullaniciAdiSoyadi"]=user;
-   values[insert?"EkleyenKullaniciId":"DuzeltenKullaniciId"]=ahmi.UserId;
+   values[insert?"EkleyenKullaniciId":"DuzeltenKullaniciId"]=Current.UserId;
    values[insert?"EklemeZamani":"DuzeltmeZamani"]=DateTime.Now;return;}
   values[insert?"Ekleyen":"Duzenleyen"]=user;values[insert?"EklemeTarihi":"DuzenlemeTarihi"]=DateTime.Now;
  }
@@ -187,7 +187,7 @@ internal sealed partial class CooperativeStore
    ("BankaHesapId","BankaHesaplari","ID","HesapKodu","HesapAdi")})if(I(r,field)>0)
   {var account=await Ref(table,key,I(r,field),ct);
    detail+=" · "+ErpBusinessLog.Fields((field,ErpBusinessLog.RecordName(S(account,code),S(account,name))));}
-  await ErpBusinessLog.Write(ahmh,transaction,ahmj,ahmi.Company,ahmi.UserId,ahmi.UserName,39,
+  await ErpBusinessLog.Write(Db,transaction,timeout,Current.Company,Current.UserId,Current.UserName,39,
    mode=="cards"?1:2,id,"Kooperatif · "+action,action=="Ekle",ct,action=="Sil",details:detail);
  }
  private async Task<List<Dictionary<string,object?>>> Movements(CooperativeFilter f,CancellationToken ct)
@@ -198,7 +198,7 @@ internal sealed partial class CooperativeStore
  +"FROM dbo.SicilKartHareketleri h JOIN dbo.SicilKartlari s ON s.Id=h.SicilId AND s.SirketKodu=h.SirketKodu "
  +"WHERE h.SirketKodu=@company AND (@id=0 OR h.SicilId=@id) AND (@grp='' OR s.GrupKodu=@grp) "
  +"AND (@to IS NULL OR h.Tarih<DATEADD(day,1,CONVERT(date,@to))) ORDER BY h.Tarih,h.Id",ct,
-   ("@company",ahmi.Company),("@id",f.SicilId),("@grp",f.Group),("@to",f.To));
+   ("@company",Current.Company),("@id",f.SicilId),("@grp",f.Group),("@to",f.To));
   // Department and hidden-document rights are applied in memory after the query.
   return rows.Where(r=>Allowed(r,true)).ToList();
  }

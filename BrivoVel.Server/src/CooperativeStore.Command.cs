@@ -8,7 +8,7 @@ namespace BrivoVel.Server;
 internal sealed partial class CooperativeStore
 {
     internal Task<object> Command(string mode, CooperativeCommand input, CancellationToken ct) => Atomic(async () => {
-        if (input.Scope != ahmi.Scope) throw new ErpAccessDeniedException();
+        if (input.Scope != Current.Scope) throw new ErpAccessDeniedException();
         // Only movements can be batch-deleted: 1 to 500 rows with distinct ids. Every version is
         // checked before anything is deleted, so one stale row aborts the whole batch. Rows on the
         // same bulk payment document delete that collection once.
@@ -21,7 +21,7 @@ internal sealed partial class CooperativeStore
         // (FaizTutari <= 0) changes nothing and returns ok=false. Otherwise the amount is appended
         // to Aciklama in tr-TR format, e.g. 1234.5 becomes "1.234,50", and FaizTutari and Borc are
         // both set to zero.
-        if(mode=="movements"&&input.Action is "interest-mark" or "interest-unmark" or "interest-reset"){await GuardDate(D(row,"Tarih")??DateTime.MinValue,ct);if(I(row,"TopluOdemeFisId")>0)await GuardPosting(I(row,"TopluOdemeFisId"),ct);var values=new Dictionary<string,object?>();if(input.Action=="interest-reset"){if(N(row,"FaizTutari")<=0)return new{ok=false};values["Aciklama"]=(S(row,"Aciklama")==""?"":S(row,"Aciklama")+" ")+$"{N(row,"FaizTutari").ToString("N2",CultureInfo.GetCultureInfo("tr-TR"))} Tutarlı Faiz Sıfırlandı."+$"({ahmi.UserName} · Web App ) ";values["FaizTutari"]=0m;values["Borc"]=0m;}else values["GecikmeCezasi"]=input.Action=="interest-mark";Stamp(values,false,false);await Write("SicilKartHareketleri",input.Id,values,ct,"Id");await Audit(mode,input.Id,row,input.Action,ct);return new{ok=true};}
+        if(mode=="movements"&&input.Action is "interest-mark" or "interest-unmark" or "interest-reset"){await GuardDate(D(row,"Tarih")??DateTime.MinValue,ct);if(I(row,"TopluOdemeFisId")>0)await GuardPosting(I(row,"TopluOdemeFisId"),ct);var values=new Dictionary<string,object?>();if(input.Action=="interest-reset"){if(N(row,"FaizTutari")<=0)return new{ok=false};values["Aciklama"]=(S(row,"Aciklama")==""?"":S(row,"Aciklama")+" ")+$"{N(row,"FaizTutari").ToString("N2",CultureInfo.GetCultureInfo("tr-TR"))} Tutarlı Faiz Sıfırlandı."+$"({Current.UserName} · Web App ) ";values["FaizTutari"]=0m;values["Borc"]=0m;}else values["GecikmeCezasi"]=input.Action=="interest-mark";Stamp(values,false,false);await Write("SicilKartHareketleri",input.Id,values,ct,"Id");await Audit(mode,input.Id,row,input.Action,ct);return new{ok=true};}
         if(input.Action=="transfer"&&mode=="cards")return await Transfer(row,input.TargetId,ct);
         if(input.Action!="delete")throw new ArgumentException("Sicil komutu geçersiz.");
         // A movement belonging to a bulk payment document is removed by deleting the whole
@@ -38,7 +38,7 @@ internal sealed partial class CooperativeStore
         else if(mode is not("groups" or "types"))throw new ArgumentException("Silme modu geçersiz.");
         await Audit(mode,id,row,"Sil",ct);
         // SirketKodu limits the delete to the current company's row.
-        await Execute("DELETE dbo.["+Table(mode)+"] WHERE Id=@id AND SirketKodu=@company",ct,("@id",id),("@company",ahmi.Company));
+        await Execute("DELETE dbo.["+Table(mode)+"] WHERE Id=@id AND SirketKodu=@company",ct,("@id",id),("@company",Current.Company));
     }
     /// <summary>
     /// The padding keeps short or null input valid. "Ali Veli" gives "Ali****", "A" gives

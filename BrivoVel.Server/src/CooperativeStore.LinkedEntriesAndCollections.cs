@@ -20,8 +20,8 @@ internal sealed partial class CooperativeStore
         // relies on this when it clears detail rows.
         var cash = await Rows("SELECT * FROM dbo.KasaFisleri WHERE @id>0 AND KooperatifSicilFisId=@id ORDER BY ID", ct, ("@id", id));
         var banks = await Rows("SELECT * FROM dbo.BankaHareketleri WHERE @id>0 AND HareketModul=39 AND HareketBelgeId=@id ORDER BY ID", ct, ("@id", id));
-        foreach (var f in cash) { if (S(f, "SirketKodu") != ahmi.Company || !Allowed(f, true)) throw new ErpAccessDeniedException(); await Ref("KasaKartlari", "ID", I(f, "KasaId"), ct); }
-        foreach (var h in banks) { if (S(h, "SirketKodu") != ahmi.Company || !Allowed(h, true)) throw new ErpAccessDeniedException(); await Ref("BankaHesaplari", "ID", I(h, "BankaId"), ct); }
+        foreach (var f in cash) { if (S(f, "SirketKodu") != Current.Company || !Allowed(f, true)) throw new ErpAccessDeniedException(); await Ref("KasaKartlari", "ID", I(f, "KasaId"), ct); }
+        foreach (var h in banks) { if (S(h, "SirketKodu") != Current.Company || !Allowed(h, true)) throw new ErpAccessDeniedException(); await Ref("BankaHesaplari", "ID", I(h, "BankaId"), ct); }
         var instruments = new List<object>();
         // The flag is the value of the Cek column in CekSenetHareketleri: true for cheques, false
         // for promissory notes. A zero or missing CekId or SenetId means no instrument.
@@ -29,11 +29,11 @@ internal sealed partial class CooperativeStore
             if (I(row, field) > 0)
             {
                 var card = await Ref(table, "Id", I(row, field), ct);
-                if (B(card, "GizliBelge") && !ahmi.CanHidden) throw new ErpAccessDeniedException();
+                if (B(card, "GizliBelge") && !Current.CanHidden) throw new ErpAccessDeniedException();
                 var moves = await Rows("SELECT * FROM dbo.CekSenetHareketleri WHERE CekSenetId=@id AND Cek=@check ORDER BY Id", ct, ("@id", I(row, field)), ("@check", check));
                 // A single foreign-company or invisible movement denies access to the whole
                 // payment.
-                if (moves.Any(r => S(r, "SirketKodu") != ahmi.Company || !Visible(r))) throw new ErpAccessDeniedException();
+                if (moves.Any(r => S(r, "SirketKodu") != Current.Company || !Visible(r))) throw new ErpAccessDeniedException();
                 instruments.Add(new { check, card, movements = moves });
             }
         return new { cash, banks, instruments };
@@ -45,14 +45,14 @@ internal sealed partial class CooperativeStore
         // every linked entry passes.
         await Linked(row, ct);
         var id = I(row, "Id");
-        await Execute("DELETE dbo.KasaFisleri WHERE @id>0 AND KooperatifSicilFisId=@id AND SirketKodu=@company; DELETE dbo.BankaHareketleri WHERE @id>0 AND HareketModul=39 AND HareketBelgeId=@id AND SirketKodu=@company", ct, ("@id", id), ("@company", ahmi.Company));
+        await Execute("DELETE dbo.KasaFisleri WHERE @id>0 AND KooperatifSicilFisId=@id AND SirketKodu=@company; DELETE dbo.BankaHareketleri WHERE @id>0 AND HareketModul=39 AND HareketBelgeId=@id AND SirketKodu=@company", ct, ("@id", id), ("@company", Current.Company));
         foreach (var (check, field, table) in new[] { (true, "CekId", "Cekler"), (false, "SenetId", "Senetler") })
             if (I(row, field) > 0)
             {
                 // Movements are removed before the instrument card whose Id they carry in
                 // CekSenetId.
-                await Execute("DELETE dbo.CekSenetHareketleri WHERE CekSenetId=@id AND Cek=@check AND SirketKodu=@company", ct, ("@id", I(row, field)), ("@check", check), ("@company", ahmi.Company));
-                await Execute($"DELETE dbo.[{table}] WHERE Id=@id AND SirketKodu=@company", ct, ("@id", I(row, field)), ("@company", ahmi.Company));
+                await Execute("DELETE dbo.CekSenetHareketleri WHERE CekSenetId=@id AND Cek=@check AND SirketKodu=@company", ct, ("@id", I(row, field)), ("@check", check), ("@company", Current.Company));
+                await Execute($"DELETE dbo.[{table}] WHERE Id=@id AND SirketKodu=@company", ct, ("@id", I(row, field)), ("@company", Current.Company));
             }
     }
 
@@ -94,7 +94,7 @@ internal sealed partial class CooperativeStore
                 ["PerakendeFisId"] = 0,
                 ["PersonelFisDetayId"] = 0,
                 ["PlasiyerId"] = I(row, "PlasiyerId"),
-                ["SirketKodu"] = ahmi.Company,
+                ["SirketKodu"] = Current.Company,
                 ["Tarih"] = D(row, "Tarih"),
                 ["Turu"] = 39,
                 ["ZiraatSicilIslemId"] = 0
@@ -114,7 +114,7 @@ internal sealed partial class CooperativeStore
             {
                 ["Aciklama"] = kind == 0 ? "Sicil Gelen Havale / Eft " + name : S(pos, "Kodu") + " Pos Tahsilatı Sicil Kart :" + name,
                 ["KasaId"] = 0, ["PlasiyerId"] = I(row, "PlasiyerId"), ["BolumKodu"] = S(row, "BolumKodu"), ["BankaId"] = bankId,
-                ["HareketBelgeId"] = id, ["HareketModul"] = 39, ["SirketKodu"] = ahmi.Company, ["No"] = S(row, "No"),
+                ["HareketBelgeId"] = id, ["HareketModul"] = 39, ["SirketKodu"] = Current.Company, ["No"] = S(row, "No"),
                 ["KayitTarihi"] = DateTime.Now, ["Tarih"] = D(row, "Tarih"), ["ProjeId"] = I(row, "ProjeId"), ["Turu"] = kind == 0 ? 39 : 22,
                 ["GirisCikisKodu"] = 1, ["Borc"] = amount, ["Alacak"] = 0m, ["Tutar"] = amount, ["DovizTuru"] = 1, ["DovizTutar"] = kind == 0 ? amount : 0m
             };
@@ -156,7 +156,7 @@ internal sealed partial class CooperativeStore
             ["BorcluVergiNoTckNo"] = empty ? S(member, "TckNo") : "", ["GizliBelge"] = hidden, ["Ciro"] = check && !empty,
             ["DovizTuru"] = 1, ["DovizTutari"] = N(row, "Tutar"), ["Tur"] = 1, ["Durumu"] = 0, ["VerenCariId"] = 0, ["No"] = no,
             ["OdemeYeri"] = S(row, prefix + "OdemeYeri"), ["Ozelkod"] = "Sicil Kart Kooperatif", ["SeriNo"] = S(row, prefix + "No"),
-            ["SirketKodu"] = ahmi.Company, ["Tutar"] = N(row, "Tutar"),
+            ["SirketKodu"] = Current.Company, ["Tutar"] = N(row, "Tutar"),
             ["Vade"] = check ? (D(row, "CekVade") ?? D(row, "Tarih")) : (D(row, "Vade") ?? (DateTime.TryParse(S(row, "SenetVade"), out var vade) ? vade : D(row, "Tarih")))
         };
         if (check) { data["Banka"] = S(row, "Banka"); data["BankaHesapNo"] = ""; data["BankaIBAN"] = ""; data["BankaId"] = 0; }
@@ -167,7 +167,7 @@ internal sealed partial class CooperativeStore
             ["Aciklama"] = "Kooperatif Sicil Kartından Giriş", ["CekSenetId"] = id, ["SonrakiDurumu"] = 0,
             ["Banka"] = check ? S(data, "Banka") : "", ["BankaHesapNo"] = "", ["BankaIBAN"] = "", ["BankaId"] = 0,
             ["BorcluAdi"] = debtor, ["BorcluVergiNoTckNo"] = S(data, "BorcluVergiNoTckNo"), ["Tarih"] = D(row, "Tarih"),
-            ["PlasiyerId"] = I(row, "PlasiyerId"), ["SirketKodu"] = ahmi.Company, ["BolumKodu"] = S(row, "BolumKodu"), ["BordroId"] = 0,
+            ["PlasiyerId"] = I(row, "PlasiyerId"), ["SirketKodu"] = Current.Company, ["BolumKodu"] = S(row, "BolumKodu"), ["BordroId"] = 0,
             ["CekSenetTuru"] = 1, ["Senet"] = !check, ["Cek"] = check
         };
         await Write("CekSenetHareketleri", 0, movement, ct);
@@ -179,7 +179,7 @@ internal sealed partial class CooperativeStore
         await GuardPosting(I(header, "Id"), ct);
         // A missing date is checked as DateTime.MinValue rather than skipped.
         await GuardDate(D(header, "Tarih") ?? DateTime.MinValue, ct);
-        var allowed = await Rows("SELECT * FROM dbo.SicilKartHareketleri WHERE TopluOdemeFisId=@id AND SirketKodu=@company ORDER BY Id", ct, ("@id", I(header, "Id")), ("@company", ahmi.Company));
+        var allowed = await Rows("SELECT * FROM dbo.SicilKartHareketleri WHERE TopluOdemeFisId=@id AND SirketKodu=@company ORDER BY Id", ct, ("@id", I(header, "Id")), ("@company", Current.Company));
         foreach (var row in allowed)
         {
             if (!Allowed(row, true)) throw new ErpAccessDeniedException();
@@ -187,13 +187,13 @@ internal sealed partial class CooperativeStore
             await RemoveLinked(row, ct);
             // The audit entry is written while the row still exists, before the delete.
             await Audit("movements", I(row, "Id"), row, "Sil", ct);
-            await Execute("DELETE dbo.SicilKartHareketleri WHERE Id=@id AND SirketKodu=@company", ct, ("@id", I(row, "Id")), ("@company", ahmi.Company));
+            await Execute("DELETE dbo.SicilKartHareketleri WHERE Id=@id AND SirketKodu=@company", ct, ("@id", I(row, "Id")), ("@company", Current.Company));
         }
-        var details = await Rows("SELECT * FROM dbo.SicilKartTopluFisDetaylari WHERE TopluOdemeFisId=@id AND SirketKodu=@company ORDER BY Id", ct, ("@id", I(header, "Id")), ("@company", ahmi.Company));
+        var details = await Rows("SELECT * FROM dbo.SicilKartTopluFisDetaylari WHERE TopluOdemeFisId=@id AND SirketKodu=@company ORDER BY Id", ct, ("@id", I(header, "Id")), ("@company", Current.Company));
         // Id is zeroed so RemoveLinked skips cash and bank deletes for detail rows and removes
         // only their cheque or note.
         foreach (var detail in details) { detail["BolumKodu"] = header.GetValueOrDefault("BolumKodu"); detail["GizliBelge"] = header.GetValueOrDefault("GizliBelge"); detail["Id"] = 0; await RemoveLinked(detail, ct); }
-        await Execute("DELETE dbo.SicilKartTopluFisDetaylari WHERE TopluOdemeFisId=@id AND SirketKodu=@company", ct, ("@id", I(header, "Id")), ("@company", ahmi.Company));
+        await Execute("DELETE dbo.SicilKartTopluFisDetaylari WHERE TopluOdemeFisId=@id AND SirketKodu=@company", ct, ("@id", I(header, "Id")), ("@company", Current.Company));
     }
 
     async Task<object> SaveCollection(CooperativeSave input, Dictionary<string, object> values, Dictionary<string, object> merged, Dictionary<string, object>? previous, CancellationToken ct)
@@ -216,7 +216,7 @@ internal sealed partial class CooperativeStore
         // The total includes non-positive lines, while only positive lines get details and
         // instruments. For example, lines of 100, 50 and -20 give Tutar 130 but only two detail
         // rows.
-        header["Tutar"] = allLines.Sum(l => l.Amount); header["SirketKodu"] = ahmi.Company; Stamp(header, previous == null, true);
+        header["Tutar"] = allLines.Sum(l => l.Amount); header["SirketKodu"] = Current.Company; Stamp(header, previous == null, true);
         var id = await Write("SicilKartTopluFisler", input.Id, header, ct);
         var member = await Raw("cards", I(merged, "SicilId"), ct);
         foreach (var line in lines)
@@ -227,13 +227,13 @@ internal sealed partial class CooperativeStore
             await GuardDate(line.Date, ct);
             if (line.PaymentType > 0) await Ref("KooperatifOdemeTipleri", "Id", line.PaymentType, ct);
             var instrument = await CreateInstrument(movement, kind == 7, member, ct);
-            await Write("SicilKartTopluFisDetaylari", 0, new Dictionary<string, object> { ["TopluOdemeFisId"] = id, ["Tarih"] = line.Date, ["No"] = line.Number, ["EvrakNo"] = line.DocumentNumber, ["EvrakAsilBorclu"] = line.Debtor, ["Vade"] = line.Due ?? line.Date, ["OdemeYeri"] = line.Place, ["Tutar"] = line.Amount, ["OdemeTipi"] = line.PaymentType, ["Cek"] = kind == 7, [kind == 7 ? "CekId" : "SenetId"] = instrument, ["SirketKodu"] = ahmi.Company, ["Aciklama"] = line.Description, ["SicilId"] = I(header, "SicilId") }, ct);
+            await Write("SicilKartTopluFisDetaylari", 0, new Dictionary<string, object> { ["TopluOdemeFisId"] = id, ["Tarih"] = line.Date, ["No"] = line.Number, ["EvrakNo"] = line.DocumentNumber, ["EvrakAsilBorclu"] = line.Debtor, ["Vade"] = line.Due ?? line.Date, ["OdemeYeri"] = line.Place, ["Tutar"] = line.Amount, ["OdemeTipi"] = line.PaymentType, ["Cek"] = kind == 7, [kind == 7 ? "CekId" : "SenetId"] = instrument, ["SirketKodu"] = Current.Company, ["Aciklama"] = line.Description, ["SicilId"] = I(header, "SicilId") }, ct);
         }
         var document = header.Where(p => DocumentFields.Split(' ').Contains(p.Key)).ToDictionary();
         // The summary payment carries OdemeSekliTuru 7 or 8 and a nonzero TopluOdemeFisId, so
         // PendingReceipts never lists it. OdemeTipi comes from the last line, or 0 when there are
         // no lines.
-        document["Tutar"] = header["Tutar"]; document["Alacak"] = header["Tutar"]; document["Borc"] = 0m; document["FaizTutari"] = 0m; document["SirketKodu"] = ahmi.Company; document["OdemeSekliTuru"] = kind; document["TopluOdemeFisId"] = id; document["OdemeTipi"] = allLines.LastOrDefault()?.PaymentType ?? 0; Stamp(document, true, false);
+        document["Tutar"] = header["Tutar"]; document["Alacak"] = header["Tutar"]; document["Borc"] = 0m; document["FaizTutari"] = 0m; document["SirketKodu"] = Current.Company; document["OdemeSekliTuru"] = kind; document["TopluOdemeFisId"] = id; document["OdemeTipi"] = allLines.LastOrDefault()?.PaymentType ?? 0; Stamp(document, true, false);
         await Write("SicilKartHareketleri", 0, document, ct);
         // A batch number is consumed only on first save. Edits keep the existing number.
         if (previous == null) await Consume(3, S(header, "No"), ct);
@@ -244,7 +244,7 @@ internal sealed partial class CooperativeStore
     internal async Task<object> PendingReceipts(CancellationToken ct)
     {
         var rows = await Rows("SELECT * FROM dbo.SicilKartHareketleri WHERE SirketKodu=@company AND TopluOdemeFisId=0 ORDER BY Id", ct,
-            ("@company", ahmi.Company));
+            ("@company", Current.Company));
         var lines = new List<Dictionary<string, object>>();
         var omitted = 0;
         foreach (var row in rows)

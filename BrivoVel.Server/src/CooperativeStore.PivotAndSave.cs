@@ -26,7 +26,7 @@ sealed partial class CooperativeStore
               AND (@from IS NULL OR h.Tarih>=CONVERT(date,@from))
               AND (@to IS NULL OR h.Tarih<DATEADD(day,1,CONVERT(date,@to)))
             ORDER BY h.Tarih,h.Id
-            """, ct, ("@company", ahmi.Company), ("@from", f.From), ("@to", f.To));
+            """, ct, ("@company", Current.Company), ("@from", f.From), ("@to", f.To));
         var turleriTr = System.Globalization.CultureInfo.GetCultureInfo("tr-TR");
         foreach (var r in rows)
             if (D(r, "Tarih") is { } d)
@@ -45,7 +45,7 @@ sealed partial class CooperativeStore
         string table, string allowed, Dictionary<string, JsonElement> input, CancellationToken ct)
     {
         var keys = allowed.Split(' ').ToHashSet();
-        var schema = await SqlRecordSchema.Read(ahmh, transaction, table, ahmj, ct);
+        var schema = await SqlRecordSchema.Read(Db, transaction, table, timeout, ct);
         var outValues = new Dictionary<string, object?>();
         foreach (var (k, v) in input)
         {
@@ -88,7 +88,7 @@ sealed partial class CooperativeStore
         var found = await Rows(
             $"SELECT TOP(1) Id FROM dbo.[{table}] WITH(UPDLOCK,HOLDLOCK) "
             + $"WHERE SirketKodu=@company AND [{key}]=@value AND Id<>@id {condition}",
-            ct, ("@company", ahmi.Company), ("@value", value), ("@id", id));
+            ct, ("@company", Current.Company), ("@value", value), ("@id", id));
         if (found.Count > 0)
             throw new CardRuleException("Kod/numara başka bir kayıtta kullanılmış.");
     }
@@ -98,38 +98,38 @@ sealed partial class CooperativeStore
     /// </summary>
     private async Task Consume(int operation, string number, CancellationToken ct)
     {
-        var scope = new ErpNumberScope(ahmi.Company, ahmi.UserId, ahmi.Department, 39, operation);
-        var standard = (await ErpNumbering.Read(ahmh, transaction, scope, ct, true))
+        var scope = new ErpNumberScope(Current.Company, Current.UserId, Current.Department, 39, operation);
+        var standard = (await ErpNumbering.Read(Db, transaction, scope, ct, true))
             .FirstOrDefault(n => n.Mode == "standard");
         if (standard is not null && standard.Preview == number)
-            await ErpNumbering.Consume(ahmh, transaction, scope, standard.Mode, standard.Id, number, ct);
+            await ErpNumbering.Consume(Db, transaction, scope, standard.Mode, standard.Id, number, ct);
     }
 
     private async Task<string> NextNumber(int module, int operation, CancellationToken ct)
     {
-        var scope = new ErpNumberScope(ahmi.Company, ahmi.UserId, ahmi.Department, module, operation);
-        var option = (await ErpNumbering.Read(ahmh, transaction, scope, ct, true))
+        var scope = new ErpNumberScope(Current.Company, Current.UserId, Current.Department, module, operation);
+        var option = (await ErpNumbering.Read(Db, transaction, scope, ct, true))
             .FirstOrDefault(n => n.Mode == "standard")
             ?? throw new CardRuleException("ERP numara şablonu tanımlı değil.");
         if (option.Preview == "") throw new CardRuleException("ERP numara şablonu geçersiz.");
-        await ErpNumbering.Consume(ahmh, transaction, scope, option.Mode, option.Id, option.Preview, ct);
+        await ErpNumbering.Consume(Db, transaction, scope, option.Mode, option.Id, option.Preview, ct);
         return option.Preview;
     }
     private async Task ValidateDocument(Dictionary<string, object?> values, CancellationToken ct)
     {
         if (D(values, "Tarih") is not { } date) throw new ArgumentException("Tarih seçin.");
         await GuardDate(date, ct);
-        if (!Visible(values) || (B(values, "GizliBelge") && !ahmi.CanHidden))
+        if (!Visible(values) || (B(values, "GizliBelge") && !Current.CanHidden))
             throw new ErpAccessDeniedException();
         if (S(values, "BolumKodu") == "") throw new ArgumentException("Şb/Bölüm seçin.");
         var department = await Rows(
             "SELECT TOP(1) ID FROM dbo.Bolumler WHERE SirketKodu=@company AND BolumKodu=@code",
-            ct, ("@company", ahmi.Company), ("@code", S(values, "BolumKodu")));
+            ct, ("@company", Current.Company), ("@code", S(values, "BolumKodu")));
         // An unknown department code is treated as an access denial, not an input error.
         if (department.Count == 0) throw new ErpAccessDeniedException();
-        if (B(ahmk, "AlislardaProjeKoduZorunlu") && I(values, "ProjeId") == 0)
+        if (B(policy, "AlislardaProjeKoduZorunlu") && I(values, "ProjeId") == 0)
             throw new ArgumentException("Proje kodu seçin.");
-        if (B(ahmk, "BelgelerdePlasiyerSecimiZorunlu") && I(values, "PlasiyerId") == 0)
+        if (B(policy, "BelgelerdePlasiyerSecimiZorunlu") && I(values, "PlasiyerId") == 0)
             throw new ArgumentException("Satış Tems(Plasiyer) seçin.");
         // Ids of zero or below mean "none" and are not looked up.
         foreach (var (f, tbl, key) in new[]{("ProjeId","ProjeKodlari","Id"),
@@ -144,7 +144,7 @@ sealed partial class CooperativeStore
     internal Task<object> Save(string mode, CooperativeSave input, CancellationToken ct)
         => Atomic(async () =>
         {
-            if (input.Scope != ahmi.Scope) throw new ErpAccessDeniedException();
+            if (input.Scope != Current.Scope) throw new ErpAccessDeniedException();
             if (input.Id < 0 || input.Values is null)
                 throw new ArgumentException("Sicil kaydı geçersiz.");
             if (mode == "bulk-receipts") return await SaveBulkReceipts(input, ct);
@@ -183,7 +183,7 @@ sealed partial class CooperativeStore
                 if (input.Id > 0 && values.Count == 0 && mode is "groups" or "types")
                     return new { id = input.Id };
                 if (mode == "cards") Stamp(values, previous is null, false);
-                if (previous is null) values["SirketKodu"] = ahmi.Company;
+                if (previous is null) values["SirketKodu"] = Current.Company;
                 var id = await Write(Table(mode), input.Id, values, ct);
                 if (mode == "cards")
                 {
@@ -246,13 +246,13 @@ sealed partial class CooperativeStore
             // has hidden as the default.
             if (previous is null && !merged.ContainsKey("GizliBelge"))
             {
-                merged["GizliBelge"] = ahmi.CanHidden && ahmi.HiddenDefault;
+                merged["GizliBelge"] = Current.CanHidden && Current.HiddenDefault;
                 values["GizliBelge"] = merged["GizliBelge"];
             }
             // A null GizliBelge, meaning a shared document, is only accepted when the company's
             // actual/real setting is on, or when an existing record already holds null.
             if (values.TryGetValue("GizliBelge", out var hiddenValue) && hiddenValue is null &&
-                !B(ahmk, "GizliBelgeYapisiFiiliGercekSeklindeOlsun") && (previous is null ||
+                !B(policy, "GizliBelgeYapisiFiiliGercekSeklindeOlsun") && (previous is null ||
                 previous.GetValueOrDefault("GizliBelge") is not null))
                 throw new ArgumentException(
                     "Ortak belge durumu şirketin fiili/gerçek belge ayarında kullanılabilir.");
@@ -315,10 +315,10 @@ sealed partial class CooperativeStore
                 debt ? "AND Borc>0" : "AND OdemeSekliTuru=" + I(merged, "OdemeSekliTuru"), ct);
             foreach (var key in new[] { "Borc", "Alacak", "FaizTutari", "GecikmeCezasi",
                 "OdemeSekliTuru" }) if (merged.ContainsKey(key)) values[key] = merged[key];
-            if (previous is null) values["SirketKodu"] = ahmi.Company;
+            if (previous is null) values["SirketKodu"] = Current.Company;
             Stamp(values, previous is null, false);
             var movementId = await Write(Table(mode), input.Id, values, ct);
-            merged["Id"] = movementId; merged["SirketKodu"] = ahmi.Company;
+            merged["Id"] = movementId; merged["SirketKodu"] = Current.Company;
             if (!debt) await CreateLinked(merged, ct);
             if (previous is null) await Consume(debt ? 2 : 3, S(merged, "No"), ct);
             await Audit(mode, movementId, merged, previous is null ? "Ekle" : "Düzenle", ct);

@@ -24,7 +24,7 @@ internal sealed partial class CooperativeStore
             }
             return rows.Where(r=>f.From is not {} fr || D(r,"Tarih") >= fr).Where(r=>Search(r,f.Search)).ToList();
         }
-        var result = await Rows($"SELECT * FROM dbo.[{Table(mode)}] WHERE SirketKodu=@company ORDER BY Id",ct,("@company",ahmi.Company));
+        var result = await Rows($"SELECT * FROM dbo.[{Table(mode)}] WHERE SirketKodu=@company ORDER BY Id",ct,("@company",Current.Company));
         // Comparing against the day after To keeps every time of day on the To date.
         if (mode == "collections") result = result.Where(r=>Allowed(r,true)&&(f.To is not {} tt || D(r,"Tarih") < tt.Date.AddDays(1))&&(f.From is not {} fr || D(r,"Tarih")>=fr)&&(f.SicilId==0||I(r,"SicilId")==f.SicilId)).ToList();
         if (mode is"cards" or "list" or "balances") {
@@ -37,7 +37,7 @@ internal sealed partial class CooperativeStore
             // Status 2 needs Aktif to be a stored false; a null Aktif matches only status 0.
             result=result.Where(r=>(f.SicilId==0||I(r,"Id")==f.SicilId)&&(f.Group==""||S(r,"GrupKodu")==f.Group)&&(f.Status==0||f.Status==1&&B(r,"Aktif")&&!B(r,"KapsamDisi")||f.Status==2&&r.GetValueOrDefault("Aktif") is bool aktif&&!aktif&&!B(r,"KapsamDisi")||f.Status==3&&B(r,"KapsamDisi"))).ToList();
             // From is cleared so the totals include movements dated before it.
-            var movements = await Movements(f with {From=null},ct); var groups = await Rows("SELECT GrupKodu,Adi FROM dbo.SicilKartGruplari WHERE SirketKodu=@company",ct,("@company",ahmi.Company));
+            var movements = await Movements(f with {From=null},ct); var groups = await Rows("SELECT GrupKodu,Adi FROM dbo.SicilKartGruplari WHERE SirketKodu=@company",ct,("@company",Current.Company));
             foreach (var r in result)
             {
                 var hareketler = movements.Where(h=>I(h,"SicilId")==I(r,"Id")).ToArray();
@@ -67,10 +67,10 @@ internal sealed partial class CooperativeStore
         var h = await Raw(mode,id,ct);
         var family = mode=="cards"?await Rows("SELECT * FROM dbo.SicilKartlariAile WHERE SicilId=@id ORDER BY Id",ct,("@id",id)):new();
         var images = mode=="cards"?await Rows("SELECT * FROM dbo.SicilKartResimleri WHERE SicilId=@id ORDER BY Id",ct,("@id",id)):new();
-        var movements = mode=="collections"?await Rows("SELECT * FROM dbo.SicilKartHareketleri WHERE TopluOdemeFisId=@id AND SirketKodu=@company ORDER BY Id",ct,("@id",id),("@company",ahmi.Company)):new();
+        var movements = mode=="collections"?await Rows("SELECT * FROM dbo.SicilKartHareketleri WHERE TopluOdemeFisId=@id AND SirketKodu=@company ORDER BY Id",ct,("@id",id),("@company",Current.Company)):new();
         // One movement outside the user's access rejects the whole batch.
         if (movements.Any(r=>!Allowed(r,true))) throw new ErpAccessDeniedException();
-        var lines = mode=="collections"?await Rows("SELECT * FROM dbo.SicilKartTopluFisDetaylari WHERE TopluOdemeFisId=@id AND SirketKodu=@company ORDER BY Id",ct,("@id",id),("@company",ahmi.Company)):new();
+        var lines = mode=="collections"?await Rows("SELECT * FROM dbo.SicilKartTopluFisDetaylari WHERE TopluOdemeFisId=@id AND SirketKodu=@company ORDER BY Id",ct,("@id",id),("@company",Current.Company)):new();
         var instrumentState=new List<object?>();
         // Each line is copied with Id set to 0 before Linked, and the stored line is left
         // unchanged.
@@ -92,18 +92,18 @@ internal sealed partial class CooperativeStore
     internal Task<object> Card(string mode,int id,CancellationToken ct)=>Atomic(async ()=>{var snapshot=await Snapshot(mode,id,ct); var image=snapshot.Images.FirstOrDefault()?.GetValueOrDefault("img1"); return new{Header=snapshot.Header,Version=SnapshotVersion(snapshot),Family=snapshot.Family,Image=image,Lines=snapshot.Lines};},ct);
     internal async Task<object> Editor(string mode,CancellationToken ct)
     {
-        var depts = await Rows("SELECT BolumKodu code,Adi name FROM dbo.Bolumler WHERE SirketKodu=@company ORDER BY BolumKodu",ct,("@company",ahmi.Company));
-        if(!ahmi.Access.Unrestricted)depts=depts.Where(r=>ahmi.Access.Departments.Contains(S(r,"code"))).ToList();
-        var groups = await Rows("SELECT GrupKodu code,Adi name FROM dbo.SicilKartGruplari WHERE SirketKodu=@company ORDER BY GrupKodu",ct,("@company",ahmi.Company));
-        var numbers = await ErpNumbering.Read(ahmh,null,new(ahmi.Company,ahmi.UserId,ahmi.Department,39,mode=="cards"?1:mode=="debt"?2:3),ct,false);
-        return new{Groups=groups,Departments=depts,Numbers=numbers.Where(n=>n.Mode=="standard"),ShowHidden=ahmi.CanHidden,HiddenTruth=B(ahmk,"GizliBelgeYapisiFiiliGercekSeklindeOlsun"),HiddenDefault=ahmi.HiddenDefault,Department=ahmi.Department,MonthlyInterestRate=N(ahmk,"AylikValorFaizOrani"),CardFields=Enumerable.Range(1,5).ToDictionary(i=>"Ozelkod"+i,i=>S(ahmk,"SicilOzelKod"+i+"Adi"))};
+        var depts = await Rows("SELECT BolumKodu code,Adi name FROM dbo.Bolumler WHERE SirketKodu=@company ORDER BY BolumKodu",ct,("@company",Current.Company));
+        if(!Current.Access.Unrestricted)depts=depts.Where(r=>Current.Access.Departments.Contains(S(r,"code"))).ToList();
+        var groups = await Rows("SELECT GrupKodu code,Adi name FROM dbo.SicilKartGruplari WHERE SirketKodu=@company ORDER BY GrupKodu",ct,("@company",Current.Company));
+        var numbers = await ErpNumbering.Read(Db,null,new(Current.Company,Current.UserId,Current.Department,39,mode=="cards"?1:mode=="debt"?2:3),ct,false);
+        return new{Groups=groups,Departments=depts,Numbers=numbers.Where(n=>n.Mode=="standard"),ShowHidden=Current.CanHidden,HiddenTruth=B(policy,"GizliBelgeYapisiFiiliGercekSeklindeOlsun"),HiddenDefault=Current.HiddenDefault,Department=Current.Department,MonthlyInterestRate=N(policy,"AylikValorFaizOrani"),CardFields=Enumerable.Range(1,5).ToDictionary(i=>"Ozelkod"+i,i=>S(policy,"SicilOzelKod"+i+"Adi"))};
     }
     internal async Task<object> Lookup(string field,string search,CancellationToken ct)
     {
         if (search.Length > 100) throw new ArgumentException("Arama en fazla 100 karakter olabilir.");
         var (table,id,code,name)=field switch {"cards"=>("SicilKartlari","Id","Kodu","CONCAT(Adi,' ',Soyadi)"),"groups"=>("SicilKartGruplari","Id","GrupKodu","Adi"),"types"=>("KooperatifOdemeTipleri","Id","CONVERT(nvarchar,OdemeTuru)","OdemeTipiAciklamasi"),"cash"=>("KasaKartlari","ID","KasaKodu","Adi"),"banks"=>("BankaHesaplari","ID","HesapKodu","HesapAdi"),"pos"=>("VisaPoslar","PosId","Kodu","Adi"),"projects"=>("ProjeKodlari","Id","Kodu","Adi"),"salespeople"=>("Plasiyer","PlasiyerId","Kodu","Adi"),"accounting"=>("MuhasebeHesapPlani","Id","Kod","Adi"),_=>throw new ArgumentException("Seçim alanı geçersiz.")};
-        var values=await Rows($"SELECT *,[{id}] id,{code} code,{name} name FROM dbo.[{table}] WHERE SirketKodu=@company AND (@search='' OR CHARINDEX(@search,CONCAT({code},' ',{name}))>0) ORDER BY {code},[{id}]",ct,("@company",ahmi.Company),("@search",search));
-        if (field is "cash" or "banks" or "pos") values=values.Where(r=>BrivoVel.Application.MaterialCardRules.InScope(ahmi.Access.Unrestricted,ahmi.Access.Codes,ahmi.Access.Departments,S(r,"YetkiKodu"),S(r,"BolumKodu"))).ToList();
+        var values=await Rows($"SELECT *,[{id}] id,{code} code,{name} name FROM dbo.[{table}] WHERE SirketKodu=@company AND (@search='' OR CHARINDEX(@search,CONCAT({code},' ',{name}))>0) ORDER BY {code},[{id}]",ct,("@company",Current.Company),("@search",search));
+        if (field is "cash" or "banks" or "pos") values=values.Where(r=>BrivoVel.Application.MaterialCardRules.InScope(Current.Access.Unrestricted,Current.Access.Codes,Current.Access.Departments,S(r,"YetkiKodu"),S(r,"BolumKodu"))).ToList();
         // Access filtering runs before the cap, so Capped counts only rows the user may see.
         return new{Rows=values.Take(100).Select(r=>new{Id=I(r,"id"),Code=S(r,"code"),Name=S(r,"name")}),Capped=values.Count>100};
     }

@@ -16,10 +16,8 @@ internal sealed partial class CooperativeStore
     /// existing postings from PostingRows, MarkPostings and GuardPosting.
     /// </summary>
     const string PostingMarker = "Web App - Kooperatif Toplu Sicil Fisi";
-    SqlConnection Db => ahmh;
-    CooperativeContext Current => ahmi;
-    int ProgramId => ahmj;
-    Dictionary<string, object?> Cache => ahmk;
+    SqlConnection Db => connection;
+    CooperativeContext Current => context;
     SqlTransaction? transaction;
     const string CardFields = "Kodu Adi Soyadi BabaAdi AnneAdi DogumYeri DogumTarihi Il IlKodu Ilce IlceId GirisTarihi CikisTarihi Koy Tel1 CepTel1 CepTel2 Bucak MahalleId Adres TckNo VergiNo BagNo Aktif Aciklama Ozelkod1 Ozelkod2 Ozelkod3 Ozelkod4 Ozelkod5 KapsamDisi GrupKodu DevirTarihi DevirBilgisi BasvuruTarihi BasvuruNo KapiNo DevirBilgisiKullanici";
     const string DocumentFields = "SicilId Tarih No Aciklama BelgeNo EkAciklama BolumKodu PlasiyerId ProjeId Tutar GizliBelge IslemFisiMuhasebeHesapId OdemeTipi Ozelkod Durumu BankaHesapId KasaId PosId OdemeSekliTuru CekNo CekBorclu CekVade CekOdemeYeri SenetNo SenetBorclu SenetVade SenetOdemeYeri EvrakNo EvrakAsilBorclu Vade OdemeYeri FaizOrani";
@@ -34,7 +32,7 @@ internal sealed partial class CooperativeStore
             var options = await ErpNumbering.Read(Db, transaction, new ErpNumberScope(Current.Company,
                 Current.UserId, Current.Department, 39, operation), ct, true);
             var next = options.First(n => n.Mode == "standard");
-            await ErpBusinessLog.Write(Db, transaction, ProgramId, Current.Company, Current.UserId,
+            await ErpBusinessLog.Write(Db, transaction, timeout, Current.Company, Current.UserId,
                 Current.UserName, 39, operation, 0, "Yeni numara ver", false, ct,
                 false, null, "Numara şablonu · Web App");
             return (object)new { next = next.Preview };
@@ -96,7 +94,7 @@ internal sealed partial class CooperativeStore
             };
             var supporting = await new FormInsightService(new FormInsightDatabase(Db, transaction),
                 new InsightPermissions(i => Allowed(source, true), () => Task.FromResult(true)))
-                .Evaluate(ProgramId, SelectionOnlyPermissions(100, 101, 104), requests, ct);
+                .Evaluate(timeout, SelectionOnlyPermissions(100, 101, 104), requests, ct);
             return new
             {
                 canPost = selected && rows.Count == 0,
@@ -124,7 +122,7 @@ internal sealed partial class CooperativeStore
         // Lines is checked for null before Any runs. Only a new, status 0, type 1 voucher passes,
         // and every line must be new with currency 1 at rate 1.
         if (input.Scope != Current.Scope || v.Id != 0 || v.Status != 0 || v.Type != 1 || v.Lines == null || v.Lines.Any(l => l.Id != 0 || l.CurrencyId != 1 || l.Rate != 1m)) throw new ArgumentException("Yeni ve TL cinsinden mahsup fişi hazırlayın.");
-        var store = new AccountingVoucherStore(Db, accounting, ProgramId, () => { });
+        var store = new AccountingVoucherStore(Db, accounting, timeout, () => { });
         return await store.Save(v, ct, async (tx, posting) =>
         {
             // Points the helper queries at the voucher store's transaction so the checks and
@@ -169,7 +167,7 @@ internal sealed partial class CooperativeStore
                 var source = await Raw("collections", input.Id, ct);
                 // A posting whose Id is at or below the highest protected program record cannot be
                 // undone.
-                if (!accounting.Visible(source) || !Allowed(source, true) || !Allowed(row, true) || I(row, "Id") <= await LockProtection.HighestProgramRecord(Db, transaction, ProgramId, Current.Company, ct)) throw new ErpAccessDeniedException();
+                if (!accounting.Visible(source) || !Allowed(source, true) || !Allowed(row, true) || I(row, "Id") <= await LockProtection.HighestProgramRecord(Db, transaction, timeout, Current.Company, ct)) throw new ErpAccessDeniedException();
                 await GuardDate(D(row, "Tarih") ?? DateTime.MinValue, ct);
                 // Audited before deletion so the deleted header's content is logged.
                 await Audit("accounting", I(row, "Id"), row, "Virmandan değiştir", ct);
