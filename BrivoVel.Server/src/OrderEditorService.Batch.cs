@@ -14,12 +14,12 @@ internal sealed partial class OrderEditorService
         if(request.Source is null || request.Document is null || request.Source.Id<=0)throw new ArgumentException("Sipariş dönüşüm kaynağı gerekli.");
         var start=await Authorize(kind,ct);
         var write=await WriteContext(start,ct);
-        using var connection=aiup.SirketBaglantisiOlustur();
+        using var connection=menu.SirketBaglantisiOlustur();
         await connection.OpenAsync(ct);
         // Serializable keeps the source order and counters stable until commit.
         using var transaction=(SqlTransaction)await connection.BeginTransactionAsync(IsolationLevel.Serializable,ct);
         if(request.Source.LoadingOrderId>0)await DemandLoadingConversion(connection,transaction,start.Access,request.Source.LoadingOrderId,request.Source.Id,request.Source.Target,ct);
-        var store=new OrderSaveStore(connection,write,aiur.CommandTimeoutSeconds,VerifyListCommands);
+        var store=new OrderSaveStore(connection,write,erpSettings.CommandTimeoutSeconds,VerifyListCommands);
         var source=await store.ConversionGraph(transaction,kind,request.Source.Id,request.Source.Target,ct,batch,request.Source.LoadingOrderId,request.Source.SkipInactive);
         var header=source.Header;
         var document=request.Document;
@@ -54,10 +54,10 @@ internal sealed partial class OrderEditorService
         if(request.Source.LoadingOrderId>0)
         {
             // ISNULL counts a null counter as 0 before adding one.
-            using var loading=new SqlCommand("UPDATE dbo.Belgeler SET YuklemeemirId=@loading WHERE BelgeId=@document AND SirketKodu=@company; UPDATE dbo.YuklemeEmirleri SET FaturalanmisSiparisSayisi=ISNULL(FaturalanmisSiparisSayisi,0)+1 WHERE Id=@loading AND SirketKodu=@company",connection,transaction){CommandTimeout=aiur.CommandTimeoutSeconds};
-            loading.Parameters.AddWithValue("@loading",request.Source.LoadingOrderId);loading.Parameters.AddWithValue("@document",id);loading.Parameters.AddWithValue("@company",aiup.SirketNo);
+            using var loading=new SqlCommand("UPDATE dbo.Belgeler SET YuklemeemirId=@loading WHERE BelgeId=@document AND SirketKodu=@company; UPDATE dbo.YuklemeEmirleri SET FaturalanmisSiparisSayisi=ISNULL(FaturalanmisSiparisSayisi,0)+1 WHERE Id=@loading AND SirketKodu=@company",connection,transaction){CommandTimeout=erpSettings.CommandTimeoutSeconds};
+            loading.Parameters.AddWithValue("@loading",request.Source.LoadingOrderId);loading.Parameters.AddWithValue("@document",id);loading.Parameters.AddWithValue("@company",menu.SirketNo);
             await loading.ExecuteNonQueryAsync(ct);
-            await ErpBusinessLog.Write(connection,transaction,aiur.CommandTimeoutSeconds,aiup.SirketNo,aiup.AktifKullanici.Id,aiup.AktifKullanici.DisplayName,19,6,request.Source.LoadingOrderId,"Yükleme Emri Sipariş Faturalama",false,ct);
+            await ErpBusinessLog.Write(connection,transaction,erpSettings.CommandTimeoutSeconds,menu.SirketNo,menu.AktifKullanici.Id,menu.AktifKullanici.DisplayName,19,6,request.Source.LoadingOrderId,"Yükleme Emri Sipariş Faturalama",false,ct);
         }
         var end=await Authorize(kind,ct);
         // Permissions are read again after all writes. Any change in user or company version or in

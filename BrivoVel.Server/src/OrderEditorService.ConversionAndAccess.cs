@@ -15,9 +15,9 @@ internal sealed partial class OrderEditorService {
         if (materialId <= 0 || orderId < 0 || action is not "stock" and not "sales-prices" and not "purchase-prices" and not "order-movements" and not "costs" and not "card-version") throw new ArgumentException("Sipariş komut bağlamı geçersiz.");
         // Reading movements needs only read rights; every other action needs edit rights for an
         // existing order and add rights for a new one.
-        DemandLive(); aiut.VerifyCommands(); var access = await Authorize(kind, ct, action == "order-movements" ? "Oku" : orderId > 0 ? "Duzenle" : "Ekle");
-        using var c = aiup.SirketBaglantisiOlustur(); await c.OpenAsync(ct);
-        var reader = new OrderCommandReadStore(c, aiup.SirketNo, access.Access, aiur.CommandTimeoutSeconds);
+        DemandLive(); sourceRules.VerifyCommands(); var access = await Authorize(kind, ct, action == "order-movements" ? "Oku" : orderId > 0 ? "Duzenle" : "Ekle");
+        using var c = menu.SirketBaglantisiOlustur(); await c.OpenAsync(ct);
+        var reader = new OrderCommandReadStore(c, menu.SirketNo, access.Access, erpSettings.CommandTimeoutSeconds);
         var material = await reader.Material(materialId, ct); CheckCard(material, access.Access);
         if (action == "card-version") return new { version = OrderSaveStore.MaterialVersion(material), units = InvoiceUnits.Read(material) };
         if (action == "order-movements") {
@@ -37,7 +37,7 @@ internal sealed partial class OrderEditorService {
                 // back and skips only that order.
                 using var t = (SqlTransaction)(await c.BeginTransactionAsync(IsolationLevel.Serializable, ct));
                 try {
-                    var graph = await new OrderSaveStore(c, writeContexts[mode], aiur.CommandTimeoutSeconds, () => aiut.VerifyCommands()).MaterialMovements(t, mode, (int)N(candidate, "SiparisId"), materialId, ct);
+                    var graph = await new OrderSaveStore(c, writeContexts[mode], erpSettings.CommandTimeoutSeconds, () => sourceRules.VerifyCommands()).MaterialMovements(t, mode, (int)N(candidate, "SiparisId"), materialId, ct);
                     foreach (var line in graph.Lines.Where(line => N(line, "MalzemeId") == materialId)) items.Add(new Dictionary<string, object?>(line, StringComparer.Ordinal) { ["id"] = line["ID"], ["No"] = graph.Header.GetValueOrDefault("No"), ["Tarih"] = graph.Header.GetValueOrDefault("Tarih"), ["kind"] = mode, ["BelgeDurumu"] = graph.Header.GetValueOrDefault("Durumu") });
                     // Reaching the limit throws instead of returning a cut list. The exception is
                     // not caught, so the open transaction is rolled back when disposed.
@@ -51,7 +51,7 @@ internal sealed partial class OrderEditorService {
                 var context = await Authorize(entry.Key, ct, "Oku");
                 if (CardRecordValues.Version(entry.Value!.User) != CardRecordValues.Version(context.User) || CardRecordValues.Version(entry.Value.Company) != CardRecordValues.Version(context.Company) || JsonSerializer.Serialize(entry.Value.Access) != JsonSerializer.Serialize(context.Access)) throw new ErpAccessDeniedException();
             }
-            aiut.Verify(); aiut.VerifyCommands();
+            sourceRules.Verify(); sourceRules.VerifyCommands();
             return new { items };
         }
         return await reader.Read(action, materialId, ct);
@@ -60,13 +60,13 @@ internal sealed partial class OrderEditorService {
     internal async Task<object> ConversionDraft(string kind, int id, string target, InvoiceEditorService documents, CancellationToken ct, bool batch = false, int loadingOrderId = 0, bool skipInactive = false) {
         VerifyListCommands();
         var access = await Authorize(kind, ct, "Duzenle");
-        using var c = aiup.SirketBaglantisiOlustur(); await c.OpenAsync(ct);
+        using var c = menu.SirketBaglantisiOlustur(); await c.OpenAsync(ct);
         using var t = (SqlTransaction)(await c.BeginTransactionAsync(IsolationLevel.Serializable, ct));
         // The loading-order check runs only for batch conversions from a loading order, inside the
         // same transaction as the draft.
         if (loadingOrderId > 0) await DemandLoadingConversion(c, t, access.Access, loadingOrderId, id, target, ct);
         var context = await WriteContext(access, ct);
-        var store = new OrderSaveStore(c, context, aiur.CommandTimeoutSeconds, VerifyListCommands);
+        var store = new OrderSaveStore(c, context, erpSettings.CommandTimeoutSeconds, VerifyListCommands);
         var graph = await store.ConversionGraph(t, kind, id, target, ct, batch, loadingOrderId, skipInactive);
         // With skipInactive, at least one line must have positive available and main quantities
         // and not be marked cancelled; otherwise the skipped lines are reported in the exception.
@@ -82,8 +82,8 @@ internal sealed partial class OrderEditorService {
     private async Task DemandLoadingConversion(SqlConnection c, SqlTransaction t, CustomerAccess access, int loadingId, int orderId, string target, CancellationToken ct) {
         // Loading conversions may only produce a prepared invoice and need edit rights on program
         // 19-2-6.
-        if (target != "prepared-invoice" || !await aiuq.CustomerPermission(aiup.AktifKullanici, "Duzenle", ct, "19-2-6")) throw new ErpAccessDeniedException();
-        var graph = await new LoadingOrderStore(c, new BankContext(aiup.SirketNo, aiup.AktifSirket.Id, aiup.AktifKullanici.Id, aiup.AktifKullanici.DisplayName, access), aiur.CommandTimeoutSeconds).UseTransaction(t).Graph(loadingId, ct);
+        if (target != "prepared-invoice" || !await erpIdentity.CustomerPermission(menu.AktifKullanici, "Duzenle", ct, "19-2-6")) throw new ErpAccessDeniedException();
+        var graph = await new LoadingOrderStore(c, new BankContext(menu.SirketNo, menu.AktifSirket.Id, menu.AktifKullanici.Id, menu.AktifKullanici.DisplayName, access), erpSettings.CommandTimeoutSeconds).UseTransaction(t).Graph(loadingId, ct);
         // The order must be listed in the loading order's documents with BelgeTuru 2 or 3.
         if (!graph.Documents.Any(d => LoadingOrderStore.I(d, "BelgeId") == orderId && LoadingOrderStore.I(d, "BelgeTuru") is 2 or 3)) throw new ErpAccessDeniedException();
     }
@@ -115,14 +115,14 @@ internal sealed partial class OrderEditorService {
         return request with { Document = input with { Number = option.Preview } };
     }
 
-    readonly FormMenu aiup = menu; readonly ErpIdentityService aiuq = erpIdentity; readonly ErpDatabaseSettings aiur = erpSettings; readonly IConfiguration aius = configuration; readonly OrderSourceRules aiut = sourceRules;
+    readonly FormMenu menu = menu; readonly ErpIdentityService erpIdentity = erpIdentity; readonly ErpDatabaseSettings erpSettings = erpSettings; readonly IConfiguration configuration = configuration; readonly OrderSourceRules sourceRules = sourceRules;
     FormMenu formMenu => menu; ErpIdentityService identity => erpIdentity; ErpDatabaseSettings settings => erpSettings; ErpDatabaseSettings database => erpSettings; OrderSourceRules rules => sourceRules;
 
-    internal Task<string> BrowserMapKey(CancellationToken ct) => Demo ? Task.FromResult(string.Empty) : ErpMapCompanySettings.Read(aiup, aiur, ct);
+    internal Task<string> BrowserMapKey(CancellationToken ct) => Demo ? Task.FromResult(string.Empty) : ErpMapCompanySettings.Read(menu, erpSettings, ct);
     /// <summary>
     /// Demo mode applies when the database is not configured or Platform:ForceDemo is set.
     /// </summary>
-    bool Demo => !aiur.Configured || aius.GetValue<bool>("Platform:ForceDemo");
+    bool Demo => !erpSettings.Configured || configuration.GetValue<bool>("Platform:ForceDemo");
     static string S(Dictionary<string, object?> row, string key) => Convert.ToString(row.GetValueOrDefault(key), CultureInfo.InvariantCulture) ?? "";
     // A batch conversion draft as the client sends it back: camel-case names, numbers as JSON numbers or invariant strings.
     static readonly JsonSerializerOptions ConversionInputJson = new(JsonSerializerDefaults.Web);
@@ -134,20 +134,20 @@ internal sealed partial class OrderEditorService {
     /// </summary>
     static decimal N(Dictionary<string, object?> row, string key) => row.GetValueOrDefault(key) is null or DBNull ? 0 : Convert.ToDecimal(row[key], CultureInfo.InvariantCulture);
 
-    Task<List<Dictionary<string, object?>>> Rows(SqlConnection c, string sql, CancellationToken ct, params (string, object)[] args) => SqlRowReader.Read(c, null, sql, aiur.CommandTimeoutSeconds, ct, args);
+    Task<List<Dictionary<string, object?>>> Rows(SqlConnection c, string sql, CancellationToken ct, params (string, object)[] args) => SqlRowReader.Read(c, null, sql, erpSettings.CommandTimeoutSeconds, ct, args);
 
     async Task<OrderEditorContext> Authorize(string kind, CancellationToken ct, string permission = "Ekle", bool allowRestrictedRead = false, string? program = null) {
-        var mode = OrderDocumentTypes.Get(kind); await aiup.YukleAsync(ct);
-        var identity = await aiuq.FindAsync(aiup.AktifKullanici.Id, ct) ?? throw new ErpAccessDeniedException();
-        var access = await aiuq.CustomersAsync(identity, aiup.SirketNo, ct, program ?? mode.Program);
-        if (!await aiuq.CustomerPermission(identity, permission, ct, program ?? mode.Program)) throw new ErpAccessDeniedException();
-        using var system = aiup.SistemBaglantisiOlustur(); await system.OpenAsync(ct);
+        var mode = OrderDocumentTypes.Get(kind); await menu.YukleAsync(ct);
+        var identity = await erpIdentity.FindAsync(menu.AktifKullanici.Id, ct) ?? throw new ErpAccessDeniedException();
+        var access = await erpIdentity.CustomersAsync(identity, menu.SirketNo, ct, program ?? mode.Program);
+        if (!await erpIdentity.CustomerPermission(identity, permission, ct, program ?? mode.Program)) throw new ErpAccessDeniedException();
+        using var system = menu.SistemBaglantisiOlustur(); await system.OpenAsync(ct);
         // Single throws if the user row is missing, or if more than one row is returned.
         var options = (await Rows(system, "SELECT * FROM dbo.Kullanicilar WHERE ID=@id", ct, ("@id", identity.Id))).Single();
         // Non-admins with the price and amount restriction are denied, except for Cikar and for
         // Oku when restricted read is allowed.
         if (permission != "Cikar" && !(allowRestrictedRead && permission == "Oku") && !identity.Admin && options.GetValueOrDefault("DigerYetkiFiyatTutarsalAlanlarKapali") is true) throw new ErpAccessDeniedException();
-        var row = (await Rows(system, "SELECT * FROM dbo.Sirketler WHERE ID=@id", ct, ("@id", aiup.AktifSirket.Id))).Single();
+        var row = (await Rows(system, "SELECT * FROM dbo.Sirketler WHERE ID=@id", ct, ("@id", menu.AktifSirket.Id))).Single();
         return new OrderEditorContext(mode, access, row, options);
     }
 

@@ -29,7 +29,7 @@ internal sealed partial class OrderEditorService
         // Demo mode returns an empty list without opening a connection.
         if (Demo) return new { materials = Array.Empty<object>() };
 
-        using SqlConnection c = aiup.SirketBaglantisiOlustur();
+        using SqlConnection c = menu.SirketBaglantisiOlustur();
         await c.OpenAsync(ct);
         // Düzenlemede sipariş başlığı önce mevcut yetki kapsamında okunur.
         if (order > 0)
@@ -37,12 +37,12 @@ internal sealed partial class OrderEditorService
             using SqlTransaction owner = (SqlTransaction)await c.BeginTransactionAsync(ct);
             // The header is discarded and the callback does nothing. The read itself is what is
             // needed here.
-            await new OrderSaveStore(c, await WriteContext(ctx, ct), aiur.CommandTimeoutSeconds, () => { }).ReadHeader(owner, kind, order, ct);
+            await new OrderSaveStore(c, await WriteContext(ctx, ct), erpSettings.CommandTimeoutSeconds, () => { }).ReadHeader(owner, kind, order, ct);
             await owner.CommitAsync(ct);
         }
         if (target == "packages")
         {
-            var packages = await ErpPackageSelectionReader.Read(c, aiup.SirketNo, ctx.Access, search ?? "", aiur.CommandTimeoutSeconds, ct);
+            var packages = await ErpPackageSelectionReader.Read(c, menu.SirketNo, ctx.Access, search ?? "", erpSettings.CommandTimeoutSeconds, ct);
             // Quantity and unit sequence fall back to 1 when the stored values are 0 or negative.
             // The material version leaves out the package and display columns, so it is computed
             // from material fields only.
@@ -52,12 +52,12 @@ internal sealed partial class OrderEditorService
         if (string.IsNullOrWhiteSpace(search)) throw new ArgumentException("Barkod veya malzeme kodu girin.");
         // Resolver yalnız bu snapshot okumasıdır; yazma transaction'ı açık değil.
         using SqlTransaction tx = (SqlTransaction)await c.BeginTransactionAsync(IsolationLevel.RepeatableRead, ct);
-        List<Dictionary<string, object?>> matches = await SqlMaterialBarcodeStore.Candidates(c, tx, aiup.SirketNo, ctx.Access, search, aiur.CommandTimeoutSeconds, ct);
+        List<Dictionary<string, object?>> matches = await SqlMaterialBarcodeStore.Candidates(c, tx, menu.SirketNo, ctx.Access, search, erpSettings.CommandTimeoutSeconds, ct);
         if (matches.Count == 0)
         {
             // This is a fallback when no barcode matched: an exact lookup on the trimmed code,
             // excluding Turu 5. SingleOrDefault throws if more than one row matches.
-            var m = (await SqlRowReader.Read(c, tx, "SELECT * FROM dbo.Malzemeler WHERE SirketKodu=@company AND Kodu=@code AND ISNULL(Turu,0)<>5", aiur.CommandTimeoutSeconds, ct, P("@company", aiup.SirketNo), P("@code", search.Trim()))).SingleOrDefault() ?? throw new CardRuleException("Barkod veya malzeme kodu bulunamadı.");
+            var m = (await SqlRowReader.Read(c, tx, "SELECT * FROM dbo.Malzemeler WHERE SirketKodu=@company AND Kodu=@code AND ISNULL(Turu,0)<>5", erpSettings.CommandTimeoutSeconds, ct, P("@company", menu.SirketNo), P("@code", search.Trim()))).SingleOrDefault() ?? throw new CardRuleException("Barkod veya malzeme kodu bulunamadı.");
             CheckCard(m, ctx.Access, false);
             // id 0 marks a match found by code rather than by barcode.
             matches.Add(new() { ["id"] = 0, ["materialId"] = m["MalzemeId"], ["code"] = m["Kodu"], ["name"] = m["Adi"], ["sequence"] = 1 });
@@ -82,15 +82,15 @@ internal sealed partial class OrderEditorService
         OrderEditorContext access = await Authorize(kind, ct, "Duzenle");
         OrderWriteContext context = await WriteContext(access, ct);
         if (input.Scope != context.Scope) throw new ErpAccessDeniedException();
-        using SqlConnection c = aiup.SirketBaglantisiOlustur();
+        using SqlConnection c = menu.SirketBaglantisiOlustur();
         await c.OpenAsync(ct);
-        var source = new OrderSaveStore(c, context, aiur.CommandTimeoutSeconds, VerifyListCommands);
+        var source = new OrderSaveStore(c, context, erpSettings.CommandTimeoutSeconds, VerifyListCommands);
         // The flag must be a boxed true, and a missing or null value skips the control service.
         if (kind == "sales" && access.User.GetValueOrDefault("SiparisKontrolServisiAktif") is true)
         {
-            var control = new OrderControlStore(c, context.Company, aiur.CommandTimeoutSeconds, context.Access, 3, 2, null);
+            var control = new OrderControlStore(c, context.Company, erpSettings.CommandTimeoutSeconds, context.Access, 3, 2, null);
             var company = new Dictionary<string, object?>(access.Company) { ["SirketKodu"] = context.Company };
-            await control.ControlOrder(id, company, context.UserId, aiup.AktifKullanici.DisplayName, ct, async t => (await source.LoadGraph(t, kind, id, ct)).Header, () => { VerifyListCommands(); return Task.CompletedTask; }, true);
+            await control.ControlOrder(id, company, context.UserId, menu.AktifKullanici.DisplayName, ct, async t => (await source.LoadGraph(t, kind, id, ct)).Header, () => { VerifyListCommands(); return Task.CompletedTask; }, true);
             VerifyListCommands();
             // Only warnings that are not yet approved are counted and summarized.
             var warnings = control.CurrentWarnings.Where(w => w.GetValueOrDefault("UyariOnaylandi") is not true).ToArray();
@@ -111,8 +111,8 @@ internal sealed partial class OrderEditorService
         OrderEditorContext access = await Authorize(kind, ct, "Oku");
         // Admins bypass this flag. For other users, printing is denied when price and amount
         // fields are closed.
-        if (!aiup.AktifKullanici.Admin && access.User.GetValueOrDefault("DigerYetkiFiyatTutarsalAlanlarKapali") is true) throw new ErpAccessDeniedException();
-        var graph = await new OrderSaveStore(c, await WriteContext(access, ct), aiur.CommandTimeoutSeconds, aiut.Verify).LoadGraph(t, kind, id, ct);
+        if (!menu.AktifKullanici.Admin && access.User.GetValueOrDefault("DigerYetkiFiyatTutarsalAlanlarKapali") is true) throw new ErpAccessDeniedException();
+        var graph = await new OrderSaveStore(c, await WriteContext(access, ct), erpSettings.CommandTimeoutSeconds, sourceRules.Verify).LoadGraph(t, kind, id, ct);
         // Blocking needs all of these: a sales order, the company flag, a header that is not
         // approved, and either approval required or a mobile order.
         if (approval && kind == "sales" && access.Company.GetValueOrDefault("OnaylanmayanSiparislerYazdirilamasin") is true
@@ -131,8 +131,8 @@ internal sealed partial class OrderEditorService
 
     internal async Task<OrderPrintState> PrintState(string kind, int id, CancellationToken ct, bool approval = false)
     {
-        await aiup.YukleAsync(ct);
-        using SqlConnection c = aiup.SirketBaglantisiOlustur();
+        await menu.YukleAsync(ct);
+        using SqlConnection c = menu.SirketBaglantisiOlustur();
         await c.OpenAsync(ct);
         using SqlTransaction tx = (SqlTransaction)await c.BeginTransactionAsync(IsolationLevel.Serializable, ct);
         // Approval defaults to false here, so reading the print state never fails on the
@@ -144,8 +144,8 @@ internal sealed partial class OrderEditorService
     internal async Task<object> SetPrintState(string kind, int id, OrderPrintStateInput input, CancellationToken ct)
     {
         if (input.Action is not ("printed" or "unprinted")) throw new ArgumentException("Yazdırma işlemi geçersiz.");
-        await aiup.YukleAsync(ct);
-        using SqlConnection c = aiup.SirketBaglantisiOlustur();
+        await menu.YukleAsync(ct);
+        using SqlConnection c = menu.SirketBaglantisiOlustur();
         await c.OpenAsync(ct);
         using SqlTransaction tx = (SqlTransaction)await c.BeginTransactionAsync(IsolationLevel.Serializable, ct);
         // DocumentPrint doubles as the approval switch, so the unapproved-order block applies only
@@ -158,11 +158,11 @@ internal sealed partial class OrderEditorService
         // becomes 3. The checked cast throws OverflowException rather than wrapping, and the
         // transaction then rolls back.
         int count = input.Action == "printed" ? checked((int)N(graph.Header, "YazdirlimaSayisi") + 1) : 0;
-        await SqlRowReader.Read(c, tx, "UPDATE dbo.Siparisler SET YazdirlimaSayisi=@count,YazdirmaZamani=@now,Goruntulenmedi=CASE WHEN @document=1 THEN 0 ELSE Goruntulenmedi END WHERE SiparisId=@id AND SirketKodu=@company; SELECT @count Count", aiur.CommandTimeoutSeconds, ct, P("@document", input.DocumentPrint), P("@count", count), P("@now", DateTime.Now), P("@id", id), P("@company", aiup.SirketNo));
-        await SqlRowReader.Read(c, tx, "INSERT dbo.Log(Tarih,Header,Details,KullaniciId,KullaniciAdiSoyadi,ModuleNo,ProgramNo,KayitId,SirketKodu,Ekleme,Degistirme,Silme) VALUES(@now,@header,@details,@user,@name,3,2,@id,@company,0,1,0); SELECT @id Id", aiur.CommandTimeoutSeconds, ct, P("@now", DateTime.Now), P("@header", "Web App · Sipariş yazdırma durumu"), P("@details", "Web App · Sipariş No: " + S(graph.Header, "No") + " · " + input.Action), P("@user", aiup.AktifKullanici.Id), P("@name", aiup.AktifKullanici.UserName + " · Web App"), P("@id", id), P("@company", aiup.SirketNo));
+        await SqlRowReader.Read(c, tx, "UPDATE dbo.Siparisler SET YazdirlimaSayisi=@count,YazdirmaZamani=@now,Goruntulenmedi=CASE WHEN @document=1 THEN 0 ELSE Goruntulenmedi END WHERE SiparisId=@id AND SirketKodu=@company; SELECT @count Count", erpSettings.CommandTimeoutSeconds, ct, P("@document", input.DocumentPrint), P("@count", count), P("@now", DateTime.Now), P("@id", id), P("@company", menu.SirketNo));
+        await SqlRowReader.Read(c, tx, "INSERT dbo.Log(Tarih,Header,Details,KullaniciId,KullaniciAdiSoyadi,ModuleNo,ProgramNo,KayitId,SirketKodu,Ekleme,Degistirme,Silme) VALUES(@now,@header,@details,@user,@name,3,2,@id,@company,0,1,0); SELECT @id Id", erpSettings.CommandTimeoutSeconds, ct, P("@now", DateTime.Now), P("@header", "Web App · Sipariş yazdırma durumu"), P("@details", "Web App · Sipariş No: " + S(graph.Header, "No") + " · " + input.Action), P("@user", menu.AktifKullanici.Id), P("@name", menu.AktifKullanici.UserName + " · Web App"), P("@id", id), P("@company", menu.SirketNo));
         // This runs before commit, so if it throws, the disposed transaction rolls back both the
         // counter update and the log row.
-        aiut.Verify();
+        sourceRules.Verify();
         await tx.CommitAsync(ct);
         return new { copies = count };
     }
@@ -189,7 +189,7 @@ internal sealed partial class OrderEditorService
         // parallel to lines.
         foreach (Dictionary<string, object?> source in graph.Lines.Where(l => N(l, "WebAvailableQuantity") > 0))
         {
-            var materials = await SqlRowReader.Read(c, t, "SELECT * FROM dbo.Malzemeler WHERE MalzemeId=@id AND SirketKodu=@company", aiur.CommandTimeoutSeconds, ct, P("@id", (int)N(source, "MalzemeId")), P("@company", aiup.SirketNo));
+            var materials = await SqlRowReader.Read(c, t, "SELECT * FROM dbo.Malzemeler WHERE MalzemeId=@id AND SirketKodu=@company", erpSettings.CommandTimeoutSeconds, ct, P("@id", (int)N(source, "MalzemeId")), P("@company", menu.SirketNo));
             // A material missing in this company is treated as access denied.
             var material = materials.SingleOrDefault() ?? throw new ErpAccessDeniedException();
             // Zero IDs mark new lines, and realized quantities restart at 0. The main quantity is
@@ -198,7 +198,7 @@ internal sealed partial class OrderEditorService
             lines.Add(row); lineIds.Add((int)N(source, "ID"));
         }
         // CariId 0 skips the lookup and leaves the customer name empty.
-        var customer = (int)N(graph.Header, "CariId") == 0 ? null : (await SqlRowReader.Read(c, t, "SELECT Kodu,Adi FROM dbo.Cariler WHERE CariId=@id AND SirketKodu=@company", aiur.CommandTimeoutSeconds, ct, P("@id", (int)N(graph.Header, "CariId")), P("@company", aiup.SirketNo))).SingleOrDefault();
+        var customer = (int)N(graph.Header, "CariId") == 0 ? null : (await SqlRowReader.Read(c, t, "SELECT Kodu,Adi FROM dbo.Cariler WHERE CariId=@id AND SirketKodu=@company", erpSettings.CommandTimeoutSeconds, ct, P("@id", (int)N(graph.Header, "CariId")), P("@company", menu.SirketNo))).SingleOrDefault();
         data["customerName"] = customer is null ? "" : S(customer, "Kodu") + " · " + S(customer, "Adi");
         data["id"] = 0;
         data["version"] = "";
@@ -215,7 +215,7 @@ internal sealed partial class OrderEditorService
     {
         DemandLive();
         OrderEditorContext access = await Authorize("sales", ct, "Oku");
-        return await new OrderSaveStore(connection, await WriteContext(access, ct), aiur.CommandTimeoutSeconds, aiut.Verify).ReadHeader(tx, "sales", id, ct);
+        return await new OrderSaveStore(connection, await WriteContext(access, ct), erpSettings.CommandTimeoutSeconds, sourceRules.Verify).ReadHeader(tx, "sales", id, ct);
     }
 
     private async Task MobileContext(string kind, bool enabled, CancellationToken ct)
@@ -224,13 +224,13 @@ internal sealed partial class OrderEditorService
         OrderDocumentTypes.Get(kind);
         // Mobil sipariş kör bir bayrakla yetki almaz: mevcut oturumun kullanıcısı sipariş
         // ve cari kayıtlarını okuyabilmelidir.
-        await aiup.YukleAsync(ct);
-        ErpIdentity user = await aiuq.FindAsync(aiup.AktifKullanici.Id, ct) ?? throw new ErpAccessDeniedException();
+        await menu.YukleAsync(ct);
+        ErpIdentity user = await erpIdentity.FindAsync(menu.AktifKullanici.Id, ct) ?? throw new ErpAccessDeniedException();
         // 15-2-3 is tried first, and 2-2-5 only for sales. When neither holds, the value is null
         // and access is denied below.
-        string orderPermission = await aiuq.CustomerPermission(user, "Oku", ct, "15-2-3") ? "15-2-3" : kind == "sales" && await aiuq.CustomerPermission(user, "Oku", ct, "2-2-5") ? "2-2-5" : null!;
+        string orderPermission = await erpIdentity.CustomerPermission(user, "Oku", ct, "15-2-3") ? "15-2-3" : kind == "sales" && await erpIdentity.CustomerPermission(user, "Oku", ct, "2-2-5") ? "2-2-5" : null!;
         if (orderPermission is null) throw new ErpAccessDeniedException();
-        await aiuq.CustomersAsync(user, aiup.SirketNo, ct, orderPermission);
+        await erpIdentity.CustomersAsync(user, menu.SirketNo, ct, orderPermission);
     }
 
     internal async Task<object> Metadata(string kind, int id, OrderMetadataInput input, CancellationToken ct)
@@ -240,11 +240,11 @@ internal sealed partial class OrderEditorService
         // check.
         await MobileContext(kind, input.MobileApproval, ct);
         OrderEditorContext access = await Authorize(kind, ct, "Duzenle");
-        using SqlConnection c = aiup.SirketBaglantisiOlustur();
+        using SqlConnection c = menu.SirketBaglantisiOlustur();
         await c.OpenAsync(ct);
         // SaveMetadata gets the reauthorization callback so that permissions are checked again
         // during the save.
-        return await new OrderSaveStore(c, await WriteContext(access, ct), aiur.CommandTimeoutSeconds, aiut.Verify).SaveMetadata(kind, id, input!, ct, () => ReauthorizeEdit(kind, input.MobileApproval, access, ct));
+        return await new OrderSaveStore(c, await WriteContext(access, ct), erpSettings.CommandTimeoutSeconds, sourceRules.Verify).SaveMetadata(kind, id, input!, ct, () => ReauthorizeEdit(kind, input.MobileApproval, access, ct));
     }
 
     private async Task ReauthorizeEdit(string kind, bool mobile, OrderEditorContext expected, CancellationToken ct)
