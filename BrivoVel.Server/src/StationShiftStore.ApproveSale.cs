@@ -120,12 +120,12 @@ internal sealed partial class StationShiftStore
 
     private sealed partial record CreditDeletion
     {
-        private StationShiftSnapshot eiuf; private Dictionary<string, object> eiug, eiuh; private List<Dictionary<string, object>> eiui; private string eiuj;
-        public StationShiftSnapshot Parent { get => eiuf; init => eiuf = value; }
-        public Dictionary<string, object> Credit { get => eiug; init => eiug = value; }
-        public Dictionary<string, object> Ledger { get => eiuh; init => eiuh = value; }
-        public List<Dictionary<string, object>> Fuel { get => eiui; init => eiui = value; }
-        public string Version { get => eiuj; init => eiuj = value; }
+        private StationShiftSnapshot parent; private Dictionary<string, object> credit, ledger; private List<Dictionary<string, object>> fuel; private string version;
+        public StationShiftSnapshot Parent { get => parent; init => parent = value; }
+        public Dictionary<string, object> Credit { get => credit; init => credit = value; }
+        public Dictionary<string, object> Ledger { get => ledger; init => ledger = value; }
+        public List<Dictionary<string, object>> Fuel { get => fuel; init => fuel = value; }
+        public string Version { get => version; init => version = value; }
 
         public void Deconstruct(out StationShiftSnapshot Parent, out Dictionary<string, object> Credit, out Dictionary<string, object> Ledger, out List<Dictionary<string, object>> Fuel, out string Version)
         {
