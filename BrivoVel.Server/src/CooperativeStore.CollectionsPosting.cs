@@ -16,8 +16,8 @@ internal sealed partial class CooperativeStore
         // One hidden voucher denies the whole result rather than filtering it.
         if (postings.Any(r => !accounting.Visible(r))) throw new ErpAccessDeniedException();
         var numbers = await ErpNumbering.Read(Db,transaction,new(Current.Company,Current.UserId,S(card,"BolumKodu"),11,1),ct);
-        return new nf<int, string, string, decimal, DateTime?, string, string, string, object, int, string, ErpNumberOption[], IEnumerable<jy<int,string>>>(
-            id,Current.Scope,await PostingVersion(id,SnapshotVersion(snapshot),ct),N(card,"Tutar"),D(card,"Tarih"),S(card,"No"),S(card,"BolumKodu"),S(card,"Aciklama"),card.GetValueOrDefault("GizliBelge"),I(card,"ProjeId"),accounting.Scope,numbers,postings.Select(r=>new jy<int,string>(I(r,"Id"),S(r,"No"))));
+        return new CooperativePostingScreen<int, string, string, decimal, DateTime?, string, string, string, object, int, string, ErpNumberOption[], IEnumerable<PostedVoucherNumber<int,string>>>(
+            id,Current.Scope,await PostingVersion(id,SnapshotVersion(snapshot),ct),N(card,"Tutar"),D(card,"Tarih"),S(card,"No"),S(card,"BolumKodu"),S(card,"Aciklama"),card.GetValueOrDefault("GizliBelge"),I(card,"ProjeId"),accounting.Scope,numbers,postings.Select(r=>new PostedVoucherNumber<int,string>(I(r,"Id"),S(r,"No"))));
     }
 
     public async Task<object> CollectionRemovePosting(int id, string scope, string version, AccountingVoucherContext accounting, CancellationToken ct)
@@ -44,6 +44,6 @@ internal sealed partial class CooperativeStore
         }
         await Audit("collections",id,snapshot.Item1,"Muhasebeleştirme geri alındı",ct);
         // Zero when the record had no vouchers.
-        return new ng<int>(postings.Count);
+        return new DeletedCountAnswer<int>(postings.Count);
     }
 }

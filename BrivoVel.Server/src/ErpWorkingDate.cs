@@ -41,6 +41,6 @@ internal sealed class ErpWorkingDate(FormMenu menu, IHttpContextAccessor accesso
         try{return Results.Ok(await action());}
         catch(ErpAccessDeniedException){return Results.Problem(statusCode:403,detail:"Çalışma tarihi oturumuna erişiminiz yok.");}
         catch(CompanySelectionRequiredException){return Results.Problem(statusCode:409,detail:"Önce şirket seçin.");}
-        catch(ArgumentException ex){return Results.BadRequest(new bo<string>(ex.Message));}
+        catch(ArgumentException ex){return Results.BadRequest(new MessageAnswer<string>(ex.Message));}
     }
 }

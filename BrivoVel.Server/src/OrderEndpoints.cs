@@ -32,7 +32,7 @@ internal static class OrderEndpoints {
         // The service result is returned as the response itself, so the Result wrapper cannot be
         // used here. Only the exception types listed below are mapped.
         try { return await service.Attachment(kind, order, file, ct); }
-        catch (ArgumentException error) { return Results.BadRequest(new bo<string>(error.Message)); }
+        catch (ArgumentException error) { return Results.BadRequest(new MessageAnswer<string>(error.Message)); }
         catch (ErpAccessDeniedException) { return Results.Problem(statusCode: StatusCodes.Status403Forbidden, detail: "Bu sipariş dokümanı için yetkiniz bulunmuyor."); }
         catch (CardRuleException error) { return Results.Problem(statusCode: error.Status, detail: error.Message); }
     });
@@ -48,7 +48,7 @@ internal static class OrderEndpoints {
         // OrderScreen.Get runs synchronously. An unknown kind surfaces as ArgumentException and is
         // returned as 400.
         try { return Results.Ok(OrderScreen.Get(kind)); }
-        catch (ArgumentException error) { return Results.BadRequest(new bo<string>(error.Message)); }
+        catch (ArgumentException error) { return Results.BadRequest(new MessageAnswer<string>(error.Message)); }
     });
     app.MapGet("/api/orders/{kind}", async (string kind, [AsParameters] OrderRequest request, HttpResponse response, OrderReadStore store, CancellationToken ct) => {
         response.Headers.CacheControl = "no-store";
@@ -246,7 +246,7 @@ internal static class OrderEndpoints {
             // differently.
             return exactDecimals ? Results.Json(value, ErpDecimalJson.Api) : Results.Ok(value);
         }
-        catch (ArgumentException error) { return Results.BadRequest(new bo<string>(error.Message)); }
+        catch (ArgumentException error) { return Results.BadRequest(new MessageAnswer<string>(error.Message)); }
         catch (OverflowException) {
             // Overflow gets its own fixed message rather than the exception text. Because the
             // exception escapes before a value is returned, the caller receives no body from the

@@ -44,7 +44,7 @@ internal static class PlateEndpoints
     /// </summary>
     internal static IResult Failure(Exception ex) => ex switch
     {
-        ArgumentException => Results.BadRequest(new bo<string>(ex.Message)),
+        ArgumentException => Results.BadRequest(new MessageAnswer<string>(ex.Message)),
         CardRuleException rule => Results.Problem(statusCode: rule.Status, detail: rule.Message),
         ErpAccessDeniedException => Results.Problem(statusCode: StatusCodes.Status403Forbidden, detail: "Plaka işlemi için yetkiniz bulunmuyor."),
         CompanySelectionRequiredException => Results.Problem(statusCode: StatusCodes.Status409Conflict, detail: "Önce şirket seçin."),

@@ -25,7 +25,7 @@ internal sealed class WebLicenseManagement(WebServerLicense license, FormMenu me
     app.MapGet("/api/licensing/manage", async (WebLicenseManagement management, WebServerLicense license, HttpContext context, CancellationToken ct) =>
     {
       if (!await management.IsAdmin(context, ct))
-        return Results.Json(new bo<string>("Yeniden lisanslama için ERP yönetici yetkisi gerekir."), statusCode: 403);
+        return Results.Json(new MessageAnswer<string>("Yeniden lisanslama için ERP yönetici yetkisi gerekir."), statusCode: 403);
       var state = await license.CurrentState(ct);
       // Licensed only when Status is exactly "AKTIF"; a null state gives false and null limits.
       return Results.Json(new

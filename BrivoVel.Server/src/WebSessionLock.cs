@@ -225,7 +225,7 @@ internal static class WebSessionLock
 			// Passwords must be 1 to 256 characters.
 			if (string.IsNullOrEmpty(input.Password) || input.Password.Length > 256)
 			{
-				return Results.BadRequest(new bo<string>("Kullanıcı şifrenizi girin."));
+				return Results.BadRequest(new MessageAnswer<string>("Kullanıcı şifrenizi girin."));
 			}
 			ErpIdentity? identity = await identities.FindAsync(userId, ct);
 			ErpIdentity? authenticated = identity == null ? null : await identities.AuthenticateAsync(identity.UserName, input.Password, ct);
@@ -233,7 +233,7 @@ internal static class WebSessionLock
 			// user as the cookie's claim.
 			if (authenticated?.Id != userId)
 			{
-				return Results.Json(new bo<string>("Şifre hatalı. Kilit açılamadı."), statusCode: 403);
+				return Results.Json(new MessageAnswer<string>("Şifre hatalı. Kilit açılamadı."), statusCode: 403);
 			}
 			// Unlock is passed only after the password has been verified above.
 			WebSessionState? state = await State(context, store, touch: true, unlock: true, ct);
@@ -279,7 +279,7 @@ internal static class WebSessionLock
 				catch (SqlException)
 				{
 					context.Response.StatusCode = 503;
-					await context.Response.WriteAsJsonAsync(new bo<string>("Oturum doğrulanamıyor. Lütfen tekrar deneyin."), default(CancellationToken));
+					await context.Response.WriteAsJsonAsync(new MessageAnswer<string>("Oturum doğrulanamıyor. Lütfen tekrar deneyin."), default(CancellationToken));
 					return;
 				}
 				if (webSessionState == null)
@@ -290,7 +290,7 @@ internal static class WebSessionLock
 				if (webSessionState.Locked)
 				{
 					context.Response.StatusCode = 423;
-					await context.Response.WriteAsJsonAsync(new bdj<string, string>("session_locked", "Ekran kilitli. Devam etmek için kullanıcı şifrenizi girin."), default(CancellationToken));
+					await context.Response.WriteAsJsonAsync(new StatusMessageAnswer<string, string>("session_locked", "Ekran kilitli. Devam etmek için kullanıcı şifrenizi girin."), default(CancellationToken));
 					return;
 				}
 			}

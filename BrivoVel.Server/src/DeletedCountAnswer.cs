@@ -3,4 +3,4 @@ namespace BrivoVel.Server;
 /// <summary>
 /// The { deleted } answer body: how many records were removed.
 /// </summary>
-internal sealed record ng<T>(T deleted);
+internal sealed record DeletedCountAnswer<T>(T deleted);

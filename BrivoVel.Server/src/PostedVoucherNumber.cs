@@ -3,4 +3,4 @@ namespace BrivoVel.Server;
 /// <summary>
 /// The { id, number } pair of a posted voucher.
 /// </summary>
-internal sealed record jy<T1, T2>(T1 id, T2 number);
+internal sealed record PostedVoucherNumber<T1, T2>(T1 id, T2 number);

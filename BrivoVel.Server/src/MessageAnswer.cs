@@ -3,4 +3,4 @@ namespace BrivoVel.Server;
 /// <summary>
 /// The { message } answer body.
 /// </summary>
-internal sealed record bo<T>(T message);
+internal sealed record MessageAnswer<T>(T message);
