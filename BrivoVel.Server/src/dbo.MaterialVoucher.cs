@@ -1,5 +1,0 @@
-namespace BrivoVel.Server;
-
-internal sealed partial class MaterialVoucherStore
-{
-}
