@@ -22,10 +22,10 @@ public sealed class BudgetIncomeCalculation
     /// </summary>
     public List<RaporVerisiGelirTablosu> Calculate()
     {
-        var tarih1 = new DateTime(filter.Year, 1, 1).Date;
-        var tarih2 = DateTime.Today.Date;
-        tarih1 = new DateTime(filter.Year, 1, 1);
-        var year = tarih1.Year;
+        var yilBasi = new DateTime(filter.Year, 1, 1).Date;
+        var bugun = DateTime.Today.Date;
+        yilBasi = new DateTime(filter.Year, 1, 1);
+        var year = yilBasi.Year;
 
         // Later rows read earlier ones by list position (rapor[2], rapor[8], rapor[16], rapor[46]
         // and so on), blank and heading rows included. Adding, removing or reordering any row
@@ -33,8 +33,8 @@ public sealed class BudgetIncomeCalculation
         // opening stock, 16 gross profit, 27 operating income total, 38 operating expense total,
         // 44 Giderler Toplamı, 46 Net Kar, 48 tax and 49 after-tax profit.
         var rapor = new List<RaporVerisiGelirTablosu>();
-        var verim = new RaporVerisiGelirTablosu();
-        verim.VeriTuru = "Yurt İçi Satışlar (600)";
+        var yurtIciSatislar = new RaporVerisiGelirTablosu();
+        yurtIciSatislar.VeriTuru = "Yurt İçi Satışlar (600)";
         for (var sira = 1; sira <= 12; sira++)
         {
             var ilk = new DateTime(year, sira, 1);
@@ -44,69 +44,69 @@ public sealed class BudgetIncomeCalculation
             var son = new DateTime(year, sira, DateTime.DaysInMonth(year, sira)).AddDays(1).AddMilliseconds(-1);
             // Gross credit only. Debits to 600 in the month do not reduce this figure.
             var deger = HesapKumuleGetirMuhasebeAlacakToplam(ilk, son, "600");
-            verim = VeriAta(verim, sira, deger);
+            yurtIciSatislar = VeriAta(yurtIciSatislar, sira, deger);
         }
-        verim.Toplam = verim.Topla();
-        rapor.Add(verim);
+        yurtIciSatislar.Toplam = yurtIciSatislar.Topla();
+        rapor.Add(yurtIciSatislar);
         Raporyaz(rapor[^1].VeriTuru + " Hazirlandı.");
 
-        var verim2 = new RaporVerisiGelirTablosu();
-        verim2.VeriTuru = "Diğer Gelirler(602 - Hizmet,F.Fark)";
+        var digerGelirler = new RaporVerisiGelirTablosu();
+        digerGelirler.VeriTuru = "Diğer Gelirler(602 - Hizmet,F.Fark)";
         for (var sira = 1; sira <= 12; sira++)
         {
             var ilk = new DateTime(year, sira, 1);
             var son = new DateTime(year, sira, DateTime.DaysInMonth(year, sira)).Date.AddDays(1).AddMilliseconds(-1);
             var deger = HesapKumuleGetirMuhasebeAlacakToplam(ilk, son, "602");
-            verim2 = VeriAta(verim2, sira, deger);
+            digerGelirler = VeriAta(digerGelirler, sira, deger);
         }
-        verim2.Toplam = verim2.Topla();
-        rapor.Add(verim2);
+        digerGelirler.Toplam = digerGelirler.Topla();
+        rapor.Add(digerGelirler);
         Raporyaz(rapor[^1].VeriTuru + " Hazirlandı.");
 
-        var verim3 = new RaporVerisiGelirTablosu();
-        verim3.VeriTuru = "Brüt Satışlar";
-        verim3.ToplamSatiri = true;
-        verim3.BoslukSatiri = false;
+        var brutSatislar = new RaporVerisiGelirTablosu();
+        brutSatislar.VeriTuru = "Brüt Satışlar";
+        brutSatislar.ToplamSatiri = true;
+        brutSatislar.BoslukSatiri = false;
         // Gross sales = gross credits of 600 + 602 for each month.
-        verim3.Ay01 = rapor[0].Ay01 + rapor[1].Ay01;
-        verim3.Ay02 = rapor[0].Ay02 + rapor[1].Ay02;
-        verim3.Ay03 = rapor[0].Ay03 + rapor[1].Ay03;
-        verim3.Ay04 = rapor[0].Ay04 + rapor[1].Ay04;
-        verim3.Ay05 = rapor[0].Ay05 + rapor[1].Ay05;
-        verim3.Ay06 = rapor[0].Ay06 + rapor[1].Ay06;
-        verim3.Ay07 = rapor[0].Ay07 + rapor[1].Ay07;
-        verim3.Ay08 = rapor[0].Ay08 + rapor[1].Ay08;
-        verim3.Ay09 = rapor[0].Ay09 + rapor[1].Ay09;
-        verim3.Ay10 = rapor[0].Ay10 + rapor[1].Ay10;
-        verim3.Ay11 = rapor[0].Ay11 + rapor[1].Ay11;
-        verim3.Ay12 = rapor[0].Ay12 + rapor[1].Ay12;
-        verim3.Toplam = verim3.Topla();
-        rapor.Add(verim3);
+        brutSatislar.Ay01 = rapor[0].Ay01 + rapor[1].Ay01;
+        brutSatislar.Ay02 = rapor[0].Ay02 + rapor[1].Ay02;
+        brutSatislar.Ay03 = rapor[0].Ay03 + rapor[1].Ay03;
+        brutSatislar.Ay04 = rapor[0].Ay04 + rapor[1].Ay04;
+        brutSatislar.Ay05 = rapor[0].Ay05 + rapor[1].Ay05;
+        brutSatislar.Ay06 = rapor[0].Ay06 + rapor[1].Ay06;
+        brutSatislar.Ay07 = rapor[0].Ay07 + rapor[1].Ay07;
+        brutSatislar.Ay08 = rapor[0].Ay08 + rapor[1].Ay08;
+        brutSatislar.Ay09 = rapor[0].Ay09 + rapor[1].Ay09;
+        brutSatislar.Ay10 = rapor[0].Ay10 + rapor[1].Ay10;
+        brutSatislar.Ay11 = rapor[0].Ay11 + rapor[1].Ay11;
+        brutSatislar.Ay12 = rapor[0].Ay12 + rapor[1].Ay12;
+        brutSatislar.Toplam = brutSatislar.Topla();
+        rapor.Add(brutSatislar);
         Raporyaz(rapor[^1].VeriTuru + " Hazirlandı.");
 
-        var verim4 = new RaporVerisiGelirTablosu();
+        var brutSatislarSonrasiBosluk = new RaporVerisiGelirTablosu();
         // Spacer row: empty label, all amounts zero. It still occupies a list position counted by
         // later indexes.
-        verim4.VeriTuru = "";
-        verim4.BoslukSatiri = true;
-        rapor.Add(verim4);
+        brutSatislarSonrasiBosluk.VeriTuru = "";
+        brutSatislarSonrasiBosluk.BoslukSatiri = true;
+        rapor.Add(brutSatislarSonrasiBosluk);
 
-        var verim5 = new RaporVerisiGelirTablosu();
-        verim5.VeriTuru = "Satıştan Gelen İadeler (610)";
+        var satistanIadeler = new RaporVerisiGelirTablosu();
+        satistanIadeler.VeriTuru = "Satıştan Gelen İadeler (610)";
         for (var sira = 1; sira <= 12; sira++)
         {
             var ilk = new DateTime(year, sira, 1);
             var son = new DateTime(year, sira, DateTime.DaysInMonth(year, sira)).Date.AddDays(1).AddMilliseconds(-1);
             // Net debit, since returns are recorded on the debit side of 610.
             var deger = HesapKumuleGetirMuhasebe(ilk, son, "610", true);
-            verim5 = VeriAta(verim5, sira, deger);
+            satistanIadeler = VeriAta(satistanIadeler, sira, deger);
         }
-        verim5.Toplam = verim5.Topla();
-        rapor.Add(verim5);
+        satistanIadeler.Toplam = satistanIadeler.Topla();
+        rapor.Add(satistanIadeler);
         Raporyaz(rapor[^1].VeriTuru + " Hazirlandı.");
 
-        var verim6 = new RaporVerisiGelirTablosu();
-        verim6.VeriTuru = "Satış İndirimleri (611-İskontolar)";
+        var satisIndirimleri = new RaporVerisiGelirTablosu();
+        satisIndirimleri.VeriTuru = "Satış İndirimleri (611-İskontolar)";
         for (var sira = 1; sira <= 12; sira++)
         {
             var ilk = new DateTime(year, sira, 1);
@@ -114,68 +114,68 @@ public sealed class BudgetIncomeCalculation
             var deger = HesapKumuleGetirMuhasebe(ilk, son, "611", false);
             // Net credit times −1 equals net debit. Example: debit 100, credit 20 gives net credit
             // −80, stored as 80.
-            verim6 = VeriAta(verim6, sira, deger * -1);
+            satisIndirimleri = VeriAta(satisIndirimleri, sira, deger * -1);
         }
-        verim6.Toplam = verim6.Topla();
-        rapor.Add(verim6);
+        satisIndirimleri.Toplam = satisIndirimleri.Topla();
+        rapor.Add(satisIndirimleri);
         Raporyaz(rapor[^1].VeriTuru + " Hazirlandı.");
 
-        var verim7 = new RaporVerisiGelirTablosu();
-        verim7.VeriTuru = "İndirim İade Toplamı (-)";
-        verim7.ToplamSatiri = true;
-        verim7.BoslukSatiri = false;
+        var indirimIadeToplami = new RaporVerisiGelirTablosu();
+        indirimIadeToplami.VeriTuru = "İndirim İade Toplamı (-)";
+        indirimIadeToplami.ToplamSatiri = true;
+        indirimIadeToplami.BoslukSatiri = false;
         // Returns (610) plus discounts (611). Both are positive debit-side amounts here, so the
         // row is subtracted as a whole from gross sales.
-        verim7.Ay01 = rapor[4].Ay01 + rapor[5].Ay01;
-        verim7.Ay02 = rapor[4].Ay02 + rapor[5].Ay02;
-        verim7.Ay03 = rapor[4].Ay03 + rapor[5].Ay03;
-        verim7.Ay04 = rapor[4].Ay04 + rapor[5].Ay04;
-        verim7.Ay05 = rapor[4].Ay05 + rapor[5].Ay05;
-        verim7.Ay06 = rapor[4].Ay06 + rapor[5].Ay06;
-        verim7.Ay07 = rapor[4].Ay07 + rapor[5].Ay07;
-        verim7.Ay08 = rapor[4].Ay08 + rapor[5].Ay08;
-        verim7.Ay09 = rapor[4].Ay09 + rapor[5].Ay09;
-        verim7.Ay10 = rapor[4].Ay10 + rapor[5].Ay10;
-        verim7.Ay11 = rapor[4].Ay11 + rapor[5].Ay11;
-        verim7.Ay12 = rapor[4].Ay12 + rapor[5].Ay12;
-        verim7.Toplam = verim7.Topla();
-        rapor.Add(verim7);
+        indirimIadeToplami.Ay01 = rapor[4].Ay01 + rapor[5].Ay01;
+        indirimIadeToplami.Ay02 = rapor[4].Ay02 + rapor[5].Ay02;
+        indirimIadeToplami.Ay03 = rapor[4].Ay03 + rapor[5].Ay03;
+        indirimIadeToplami.Ay04 = rapor[4].Ay04 + rapor[5].Ay04;
+        indirimIadeToplami.Ay05 = rapor[4].Ay05 + rapor[5].Ay05;
+        indirimIadeToplami.Ay06 = rapor[4].Ay06 + rapor[5].Ay06;
+        indirimIadeToplami.Ay07 = rapor[4].Ay07 + rapor[5].Ay07;
+        indirimIadeToplami.Ay08 = rapor[4].Ay08 + rapor[5].Ay08;
+        indirimIadeToplami.Ay09 = rapor[4].Ay09 + rapor[5].Ay09;
+        indirimIadeToplami.Ay10 = rapor[4].Ay10 + rapor[5].Ay10;
+        indirimIadeToplami.Ay11 = rapor[4].Ay11 + rapor[5].Ay11;
+        indirimIadeToplami.Ay12 = rapor[4].Ay12 + rapor[5].Ay12;
+        indirimIadeToplami.Toplam = indirimIadeToplami.Topla();
+        rapor.Add(indirimIadeToplami);
         Raporyaz(rapor[^1].VeriTuru + " Hazirlandı.");
 
-        var verim8 = new RaporVerisiGelirTablosu();
-        verim8.VeriTuru = "";
-        verim8.BoslukSatiri = true;
-        rapor.Add(verim8);
+        var indirimIadeSonrasiBosluk = new RaporVerisiGelirTablosu();
+        indirimIadeSonrasiBosluk.VeriTuru = "";
+        indirimIadeSonrasiBosluk.BoslukSatiri = true;
+        rapor.Add(indirimIadeSonrasiBosluk);
 
-        var verim9 = new RaporVerisiGelirTablosu();
-        verim9.VeriTuru = "Net Satışlar";
-        verim9.ToplamSatiri = true;
-        verim9.BoslukSatiri = false;
+        var netSatislar = new RaporVerisiGelirTablosu();
+        netSatislar.VeriTuru = "Net Satışlar";
+        netSatislar.ToplamSatiri = true;
+        netSatislar.BoslukSatiri = false;
         // Net sales = gross sales − returns and discounts. Example: 120,000 − 8,000 = 112,000.
         // Rows 17, 47 and 50 divide by this row.
-        verim9.Ay01 = rapor[2].Ay01 - rapor[6].Ay01;
-        verim9.Ay02 = rapor[2].Ay02 - rapor[6].Ay02;
-        verim9.Ay03 = rapor[2].Ay03 - rapor[6].Ay03;
-        verim9.Ay04 = rapor[2].Ay04 - rapor[6].Ay04;
-        verim9.Ay05 = rapor[2].Ay05 - rapor[6].Ay05;
-        verim9.Ay06 = rapor[2].Ay06 - rapor[6].Ay06;
-        verim9.Ay07 = rapor[2].Ay07 - rapor[6].Ay07;
-        verim9.Ay08 = rapor[2].Ay08 - rapor[6].Ay08;
-        verim9.Ay09 = rapor[2].Ay09 - rapor[6].Ay09;
-        verim9.Ay10 = rapor[2].Ay10 - rapor[6].Ay10;
-        verim9.Ay11 = rapor[2].Ay11 - rapor[6].Ay11;
-        verim9.Ay12 = rapor[2].Ay12 - rapor[6].Ay12;
-        verim9.Toplam = verim9.Topla();
-        rapor.Add(verim9);
+        netSatislar.Ay01 = rapor[2].Ay01 - rapor[6].Ay01;
+        netSatislar.Ay02 = rapor[2].Ay02 - rapor[6].Ay02;
+        netSatislar.Ay03 = rapor[2].Ay03 - rapor[6].Ay03;
+        netSatislar.Ay04 = rapor[2].Ay04 - rapor[6].Ay04;
+        netSatislar.Ay05 = rapor[2].Ay05 - rapor[6].Ay05;
+        netSatislar.Ay06 = rapor[2].Ay06 - rapor[6].Ay06;
+        netSatislar.Ay07 = rapor[2].Ay07 - rapor[6].Ay07;
+        netSatislar.Ay08 = rapor[2].Ay08 - rapor[6].Ay08;
+        netSatislar.Ay09 = rapor[2].Ay09 - rapor[6].Ay09;
+        netSatislar.Ay10 = rapor[2].Ay10 - rapor[6].Ay10;
+        netSatislar.Ay11 = rapor[2].Ay11 - rapor[6].Ay11;
+        netSatislar.Ay12 = rapor[2].Ay12 - rapor[6].Ay12;
+        netSatislar.Toplam = netSatislar.Topla();
+        rapor.Add(netSatislar);
         Raporyaz(rapor[^1].VeriTuru + " Hazirlandı.");
 
-        var verim10 = new RaporVerisiGelirTablosu();
-        verim10.VeriTuru = "";
-        verim10.BoslukSatiri = true;
-        rapor.Add(verim10);
+        var netSatislarSonrasiBosluk = new RaporVerisiGelirTablosu();
+        netSatislarSonrasiBosluk.VeriTuru = "";
+        netSatislarSonrasiBosluk.BoslukSatiri = true;
+        rapor.Add(netSatislarSonrasiBosluk);
 
-        var verim11 = new RaporVerisiGelirTablosu();
-        verim11.VeriTuru = "Dönem Başı Mal Mevcudu";
+        var donemBasiMalMevcudu = new RaporVerisiGelirTablosu();
+        donemBasiMalMevcudu.VeriTuru = "Dönem Başı Mal Mevcudu";
         for (var sira = 1; sira <= 12; sira++)
         {
             // Only January's opening stock is read directly, at 1 January 00:00. February to
@@ -186,10 +186,10 @@ public sealed class BudgetIncomeCalculation
                 try
                 {
                     var deger = StokDegeriGetir(ilk);
-                    verim11 = VeriAta(verim11, sira, deger);
+                    donemBasiMalMevcudu = VeriAta(donemBasiMalMevcudu, sira, deger);
                     // Toplam here is the year's opening stock, not a sum of months. Topla is never
                     // called for this row.
-                    verim11.Toplam = deger;
+                    donemBasiMalMevcudu.Toplam = deger;
                 }
                 catch (Exception ex)
                 {
@@ -200,12 +200,12 @@ public sealed class BudgetIncomeCalculation
             }
         }
         // Flagged like the ratio rows. Its Toplam is the January opening value set above.
-        verim11.VeriOransal = true;
-        rapor.Add(verim11);
+        donemBasiMalMevcudu.VeriOransal = true;
+        rapor.Add(donemBasiMalMevcudu);
         Raporyaz(rapor[^1].VeriTuru + " Hazirlandı.");
 
-        var verim12 = new RaporVerisiGelirTablosu();
-        verim12.VeriTuru = "Dönem İçi Alınan Emtia(Alım) 150-151-152-153";
+        var donemIciAlimlar = new RaporVerisiGelirTablosu();
+        donemIciAlimlar.VeriTuru = "Dönem İçi Alınan Emtia(Alım) 150-151-152-153";
         for (var sira = 1; sira <= 12; sira++)
         {
             var ilk = new DateTime(year, sira, 1);
@@ -216,14 +216,14 @@ public sealed class BudgetIncomeCalculation
             var deger2 = HesapKumuleGetirMuhasebeBorcToplam(ilk, son, "151");
             var deger3 = HesapKumuleGetirMuhasebeBorcToplam(ilk, son, "152");
             var deger4 = HesapKumuleGetirMuhasebeBorcToplam(ilk, son, "153");
-            verim12 = VeriAta(verim12, sira, deger1 + deger2 + deger3 + deger4);
+            donemIciAlimlar = VeriAta(donemIciAlimlar, sira, deger1 + deger2 + deger3 + deger4);
         }
-        verim12.Toplam = verim12.Topla();
-        rapor.Add(verim12);
+        donemIciAlimlar.Toplam = donemIciAlimlar.Topla();
+        rapor.Add(donemIciAlimlar);
         Raporyaz(rapor[^1].VeriTuru + " Hazirlandı.");
 
-        var verim13 = new RaporVerisiGelirTablosu();
-        verim13.VeriTuru = "Dönem İçi İade Edilen Emtia(Alım İade)";
+        var donemIciAlimIadeleri = new RaporVerisiGelirTablosu();
+        donemIciAlimIadeleri.VeriTuru = "Dönem İçi İade Edilen Emtia(Alım İade)";
         for (var sira = 1; sira <= 12; sira++)
         {
             var ilk = new DateTime(year, sira, 1);
@@ -233,14 +233,14 @@ public sealed class BudgetIncomeCalculation
             var deger2 = HesapKumuleGetirMuhasebeAlacakToplam(ilk, son, "151");
             var deger3 = HesapKumuleGetirMuhasebeAlacakToplam(ilk, son, "152");
             var deger4 = HesapKumuleGetirMuhasebeAlacakToplam(ilk, son, "153");
-            verim13 = VeriAta(verim13, sira, deger1 + deger2 + deger3 + deger4);
+            donemIciAlimIadeleri = VeriAta(donemIciAlimIadeleri, sira, deger1 + deger2 + deger3 + deger4);
         }
-        verim13.Toplam = verim13.Topla();
-        rapor.Add(verim13);
+        donemIciAlimIadeleri.Toplam = donemIciAlimIadeleri.Topla();
+        rapor.Add(donemIciAlimIadeleri);
         Raporyaz(rapor[^1].VeriTuru + " Hazirlandı.");
 
-        var verim14 = new RaporVerisiGelirTablosu();
-        verim14.VeriTuru = "Dönem Sonu Mal Mevcudu";
+        var donemSonuMalMevcudu = new RaporVerisiGelirTablosu();
+        donemSonuMalMevcudu.VeriTuru = "Dönem Sonu Mal Mevcudu";
         for (var sira = 1; sira <= 12; sira++)
         {
             var ilk = new DateTime(year, sira, 1);
@@ -248,7 +248,7 @@ public sealed class BudgetIncomeCalculation
             // Stock value at the very end of the month, the same instant that closes the month's
             // journal window.
             var deger = StokDegeriGetir(son);
-            verim14 = VeriAta(verim14, sira, deger);
+            donemSonuMalMevcudu = VeriAta(donemSonuMalMevcudu, sira, deger);
             // Each month's closing stock is also written as the next month's opening stock on row
             // 10, so month n+1 opens at exactly month n's close. Row 10 must already be in the
             // list before this loop runs. December's close has no following month and becomes this
@@ -291,104 +291,104 @@ public sealed class BudgetIncomeCalculation
                 case 12:
                     // Toplam for closing stock is the December month-end value, a point-in-time
                     // balance rather than a sum of twelve balances.
-                    verim14.Toplam = deger;
+                    donemSonuMalMevcudu.Toplam = deger;
                     break;
             }
         }
-        verim14.VeriOransal = true;
-        rapor.Add(verim14);
+        donemSonuMalMevcudu.VeriOransal = true;
+        rapor.Add(donemSonuMalMevcudu);
         Raporyaz(rapor[^1].VeriTuru + " Hazirlandı.");
 
-        var verim15 = new RaporVerisiGelirTablosu();
-        verim15.VeriTuru = "Satılan Malın Maliyeti";
-        verim15.ToplamSatiri = true;
-        verim15.BoslukSatiri = false;
+        var satilanMalinMaliyeti = new RaporVerisiGelirTablosu();
+        satilanMalinMaliyeti.VeriTuru = "Satılan Malın Maliyeti";
+        satilanMalinMaliyeti.ToplamSatiri = true;
+        satilanMalinMaliyeti.BoslukSatiri = false;
         // Cost of goods sold = opening stock + purchases − closing stock − purchase returns.
         // Example: 50,000 + 30,000 − 45,000 − 2,000 = 33,000.
-        verim15.Ay01 = rapor[10].Ay01 + rapor[11].Ay01 - rapor[13].Ay01 - rapor[12].Ay01;
-        verim15.Ay02 = rapor[10].Ay02 + rapor[11].Ay02 - rapor[13].Ay02 - rapor[12].Ay02;
-        verim15.Ay03 = rapor[10].Ay03 + rapor[11].Ay03 - rapor[13].Ay03 - rapor[12].Ay03;
-        verim15.Ay04 = rapor[10].Ay04 + rapor[11].Ay04 - rapor[13].Ay04 - rapor[12].Ay04;
-        verim15.Ay05 = rapor[10].Ay05 + rapor[11].Ay05 - rapor[13].Ay05 - rapor[12].Ay05;
-        verim15.Ay06 = rapor[10].Ay06 + rapor[11].Ay06 - rapor[13].Ay06 - rapor[12].Ay06;
-        verim15.Ay07 = rapor[10].Ay07 + rapor[11].Ay07 - rapor[13].Ay07 - rapor[12].Ay07;
-        verim15.Ay08 = rapor[10].Ay08 + rapor[11].Ay08 - rapor[13].Ay08 - rapor[12].Ay08;
-        verim15.Ay09 = rapor[10].Ay09 + rapor[11].Ay09 - rapor[13].Ay09 - rapor[12].Ay09;
-        verim15.Ay10 = rapor[10].Ay10 + rapor[11].Ay10 - rapor[13].Ay10 - rapor[12].Ay10;
-        verim15.Ay11 = rapor[10].Ay11 + rapor[11].Ay11 - rapor[13].Ay11 - rapor[12].Ay11;
-        verim15.Ay12 = rapor[10].Ay12 + rapor[11].Ay12 - rapor[13].Ay12 - rapor[12].Ay12;
-        verim15.Toplam = verim15.Topla();
-        rapor.Add(verim15);
+        satilanMalinMaliyeti.Ay01 = rapor[10].Ay01 + rapor[11].Ay01 - rapor[13].Ay01 - rapor[12].Ay01;
+        satilanMalinMaliyeti.Ay02 = rapor[10].Ay02 + rapor[11].Ay02 - rapor[13].Ay02 - rapor[12].Ay02;
+        satilanMalinMaliyeti.Ay03 = rapor[10].Ay03 + rapor[11].Ay03 - rapor[13].Ay03 - rapor[12].Ay03;
+        satilanMalinMaliyeti.Ay04 = rapor[10].Ay04 + rapor[11].Ay04 - rapor[13].Ay04 - rapor[12].Ay04;
+        satilanMalinMaliyeti.Ay05 = rapor[10].Ay05 + rapor[11].Ay05 - rapor[13].Ay05 - rapor[12].Ay05;
+        satilanMalinMaliyeti.Ay06 = rapor[10].Ay06 + rapor[11].Ay06 - rapor[13].Ay06 - rapor[12].Ay06;
+        satilanMalinMaliyeti.Ay07 = rapor[10].Ay07 + rapor[11].Ay07 - rapor[13].Ay07 - rapor[12].Ay07;
+        satilanMalinMaliyeti.Ay08 = rapor[10].Ay08 + rapor[11].Ay08 - rapor[13].Ay08 - rapor[12].Ay08;
+        satilanMalinMaliyeti.Ay09 = rapor[10].Ay09 + rapor[11].Ay09 - rapor[13].Ay09 - rapor[12].Ay09;
+        satilanMalinMaliyeti.Ay10 = rapor[10].Ay10 + rapor[11].Ay10 - rapor[13].Ay10 - rapor[12].Ay10;
+        satilanMalinMaliyeti.Ay11 = rapor[10].Ay11 + rapor[11].Ay11 - rapor[13].Ay11 - rapor[12].Ay11;
+        satilanMalinMaliyeti.Ay12 = rapor[10].Ay12 + rapor[11].Ay12 - rapor[13].Ay12 - rapor[12].Ay12;
+        satilanMalinMaliyeti.Toplam = satilanMalinMaliyeti.Topla();
+        rapor.Add(satilanMalinMaliyeti);
         Raporyaz(rapor[^1].VeriTuru + " Hazirlandı.");
 
-        var verim16 = new RaporVerisiGelirTablosu();
-        verim16.VeriTuru = "";
-        verim16.BoslukSatiri = true;
-        rapor.Add(verim16);
+        var maliyetSonrasiBosluk = new RaporVerisiGelirTablosu();
+        maliyetSonrasiBosluk.VeriTuru = "";
+        maliyetSonrasiBosluk.BoslukSatiri = true;
+        rapor.Add(maliyetSonrasiBosluk);
 
-        var verim17 = new RaporVerisiGelirTablosu();
-        verim17.VeriTuru = "Brüt Satış Karı";
-        verim17.ToplamSatiri = true;
-        verim17.BoslukSatiri = false;
+        var brutSatisKari = new RaporVerisiGelirTablosu();
+        brutSatisKari.VeriTuru = "Brüt Satış Karı";
+        brutSatisKari.ToplamSatiri = true;
+        brutSatisKari.BoslukSatiri = false;
         // Gross profit = net sales − cost of goods sold.
-        verim17.Ay01 = rapor[8].Ay01 - rapor[14].Ay01;
-        verim17.Ay02 = rapor[8].Ay02 - rapor[14].Ay02;
-        verim17.Ay03 = rapor[8].Ay03 - rapor[14].Ay03;
-        verim17.Ay04 = rapor[8].Ay04 - rapor[14].Ay04;
-        verim17.Ay05 = rapor[8].Ay05 - rapor[14].Ay05;
-        verim17.Ay06 = rapor[8].Ay06 - rapor[14].Ay06;
-        verim17.Ay07 = rapor[8].Ay07 - rapor[14].Ay07;
-        verim17.Ay08 = rapor[8].Ay08 - rapor[14].Ay08;
-        verim17.Ay09 = rapor[8].Ay09 - rapor[14].Ay09;
-        verim17.Ay10 = rapor[8].Ay10 - rapor[14].Ay10;
-        verim17.Ay11 = rapor[8].Ay11 - rapor[14].Ay11;
-        verim17.Ay12 = rapor[8].Ay12 - rapor[14].Ay12;
-        verim17.Toplam = verim17.Topla();
-        rapor.Add(verim17);
+        brutSatisKari.Ay01 = rapor[8].Ay01 - rapor[14].Ay01;
+        brutSatisKari.Ay02 = rapor[8].Ay02 - rapor[14].Ay02;
+        brutSatisKari.Ay03 = rapor[8].Ay03 - rapor[14].Ay03;
+        brutSatisKari.Ay04 = rapor[8].Ay04 - rapor[14].Ay04;
+        brutSatisKari.Ay05 = rapor[8].Ay05 - rapor[14].Ay05;
+        brutSatisKari.Ay06 = rapor[8].Ay06 - rapor[14].Ay06;
+        brutSatisKari.Ay07 = rapor[8].Ay07 - rapor[14].Ay07;
+        brutSatisKari.Ay08 = rapor[8].Ay08 - rapor[14].Ay08;
+        brutSatisKari.Ay09 = rapor[8].Ay09 - rapor[14].Ay09;
+        brutSatisKari.Ay10 = rapor[8].Ay10 - rapor[14].Ay10;
+        brutSatisKari.Ay11 = rapor[8].Ay11 - rapor[14].Ay11;
+        brutSatisKari.Ay12 = rapor[8].Ay12 - rapor[14].Ay12;
+        brutSatisKari.Toplam = brutSatisKari.Topla();
+        rapor.Add(brutSatisKari);
         Raporyaz(rapor[^1].VeriTuru + " Hazirlandı.");
 
-        var verim18 = new RaporVerisiGelirTablosu();
-        verim18.VeriTuru = "Brüt Satış Karı / Net Satış % Karlılık Oranı";
-        verim18.ToplamSatiri = true;
-        verim18.BoslukSatiri = false;
-        verim18.VeriOransal = true;
+        var brutKarlilikOrani = new RaporVerisiGelirTablosu();
+        brutKarlilikOrani.VeriTuru = "Brüt Satış Karı / Net Satış % Karlılık Oranı";
+        brutKarlilikOrani.ToplamSatiri = true;
+        brutKarlilikOrani.BoslukSatiri = false;
+        brutKarlilikOrani.VeriOransal = true;
         // Decimal division by zero throws. Setting 0 first and swallowing the exception leaves 0
         // for any month with no net sales. Example: gross profit 25,000 / net sales 100,000 × 100
         // = 25.
-        try { verim18.Ay01 = 0; verim18.Ay01 = rapor[16].Ay01 / rapor[8].Ay01 * 100; } catch { }
-        try { verim18.Ay02 = 0; verim18.Ay02 = rapor[16].Ay02 / rapor[8].Ay02 * 100; } catch { }
-        try { verim18.Ay03 = 0; verim18.Ay03 = rapor[16].Ay03 / rapor[8].Ay03 * 100; } catch { }
-        try { verim18.Ay04 = 0; verim18.Ay04 = rapor[16].Ay04 / rapor[8].Ay04 * 100; } catch { }
-        try { verim18.Ay05 = 0; verim18.Ay05 = rapor[16].Ay05 / rapor[8].Ay05 * 100; } catch { }
-        try { verim18.Ay06 = 0; verim18.Ay06 = rapor[16].Ay06 / rapor[8].Ay06 * 100; } catch { }
-        try { verim18.Ay07 = 0; verim18.Ay07 = rapor[16].Ay07 / rapor[8].Ay07 * 100; } catch { }
-        try { verim18.Ay08 = 0; verim18.Ay08 = rapor[16].Ay08 / rapor[8].Ay08 * 100; } catch { }
-        try { verim18.Ay09 = 0; verim18.Ay09 = rapor[16].Ay09 / rapor[8].Ay09 * 100; } catch { }
-        try { verim18.Ay10 = 0; verim18.Ay10 = rapor[16].Ay10 / rapor[8].Ay10 * 100; } catch { }
-        try { verim18.Ay11 = 0; verim18.Ay11 = rapor[16].Ay11 / rapor[8].Ay11 * 100; } catch { }
-        try { verim18.Ay12 = 0; verim18.Ay12 = rapor[16].Ay12 / rapor[8].Ay12 * 100; } catch { }
+        try { brutKarlilikOrani.Ay01 = 0; brutKarlilikOrani.Ay01 = rapor[16].Ay01 / rapor[8].Ay01 * 100; } catch { }
+        try { brutKarlilikOrani.Ay02 = 0; brutKarlilikOrani.Ay02 = rapor[16].Ay02 / rapor[8].Ay02 * 100; } catch { }
+        try { brutKarlilikOrani.Ay03 = 0; brutKarlilikOrani.Ay03 = rapor[16].Ay03 / rapor[8].Ay03 * 100; } catch { }
+        try { brutKarlilikOrani.Ay04 = 0; brutKarlilikOrani.Ay04 = rapor[16].Ay04 / rapor[8].Ay04 * 100; } catch { }
+        try { brutKarlilikOrani.Ay05 = 0; brutKarlilikOrani.Ay05 = rapor[16].Ay05 / rapor[8].Ay05 * 100; } catch { }
+        try { brutKarlilikOrani.Ay06 = 0; brutKarlilikOrani.Ay06 = rapor[16].Ay06 / rapor[8].Ay06 * 100; } catch { }
+        try { brutKarlilikOrani.Ay07 = 0; brutKarlilikOrani.Ay07 = rapor[16].Ay07 / rapor[8].Ay07 * 100; } catch { }
+        try { brutKarlilikOrani.Ay08 = 0; brutKarlilikOrani.Ay08 = rapor[16].Ay08 / rapor[8].Ay08 * 100; } catch { }
+        try { brutKarlilikOrani.Ay09 = 0; brutKarlilikOrani.Ay09 = rapor[16].Ay09 / rapor[8].Ay09 * 100; } catch { }
+        try { brutKarlilikOrani.Ay10 = 0; brutKarlilikOrani.Ay10 = rapor[16].Ay10 / rapor[8].Ay10 * 100; } catch { }
+        try { brutKarlilikOrani.Ay11 = 0; brutKarlilikOrani.Ay11 = rapor[16].Ay11 / rapor[8].Ay11 * 100; } catch { }
+        try { brutKarlilikOrani.Ay12 = 0; brutKarlilikOrani.Ay12 = rapor[16].Ay12 / rapor[8].Ay12 * 100; } catch { }
         // The annual ratio divides the annual totals rather than adding the twelve monthly
         // percentages.
-        try { verim18.Toplam = 0; verim18.Toplam = rapor[16].Toplam / rapor[8].Toplam * 100; } catch { }
-        rapor.Add(verim18);
+        try { brutKarlilikOrani.Toplam = 0; brutKarlilikOrani.Toplam = rapor[16].Toplam / rapor[8].Toplam * 100; } catch { }
+        rapor.Add(brutKarlilikOrani);
         Raporyaz(rapor[^1].VeriTuru + " Hazirlandı.");
 
-        var verim19 = new RaporVerisiGelirTablosu();
-        verim19.VeriTuru = "";
-        verim19.BoslukSatiri = true;
-        rapor.Add(verim19);
+        var brutKarlilikSonrasiBosluk = new RaporVerisiGelirTablosu();
+        brutKarlilikSonrasiBosluk.VeriTuru = "";
+        brutKarlilikSonrasiBosluk.BoslukSatiri = true;
+        rapor.Add(brutKarlilikSonrasiBosluk);
 
-        var verim20 = new RaporVerisiGelirTablosu();
-        verim20.VeriTuru = "Operasyonel Gelirler";
+        var operasyonelGelirlerBasligi = new RaporVerisiGelirTablosu();
+        operasyonelGelirlerBasligi.VeriTuru = "Operasyonel Gelirler";
         // Section heading: flagged both as spacer and as total, carries only the label, with all
         // amounts zero.
-        verim20.BoslukSatiri = true;
-        verim20.ToplamSatiri = true;
-        rapor.Add(verim20);
+        operasyonelGelirlerBasligi.BoslukSatiri = true;
+        operasyonelGelirlerBasligi.ToplamSatiri = true;
+        rapor.Add(operasyonelGelirlerBasligi);
         Raporyaz(rapor[^1].VeriTuru + " Hazirlandı.");
 
-        var verim21 = new RaporVerisiGelirTablosu();
-        verim21.VeriTuru = "Faiz Gelirleri (642)";
+        var faizGelirleri = new RaporVerisiGelirTablosu();
+        faizGelirleri.VeriTuru = "Faiz Gelirleri (642)";
         for (var sira = 1; sira <= 12; sira++)
         {
             var ilk = new DateTime(year, sira, 1);
@@ -396,94 +396,94 @@ public sealed class BudgetIncomeCalculation
             // Income accounts are taken as net credit. A month with more debits than credits shows
             // a negative value.
             var deger = HesapKumuleGetirMuhasebe(ilk, son, "642", false);
-            verim21 = VeriAta(verim21, sira, deger);
+            faizGelirleri = VeriAta(faizGelirleri, sira, deger);
         }
-        verim21.Toplam = verim21.Topla();
-        rapor.Add(verim21);
+        faizGelirleri.Toplam = faizGelirleri.Topla();
+        rapor.Add(faizGelirleri);
         Raporyaz(rapor[^1].VeriTuru + " Hazirlandı.");
 
-        var verim22 = new RaporVerisiGelirTablosu();
-        verim22.VeriTuru = "Komisyon Gelirleri (643)";
+        var komisyonGelirleri = new RaporVerisiGelirTablosu();
+        komisyonGelirleri.VeriTuru = "Komisyon Gelirleri (643)";
         for (var sira = 1; sira <= 12; sira++)
         {
             var ilk = new DateTime(year, sira, 1);
             var son = new DateTime(year, sira, DateTime.DaysInMonth(year, sira)).Date.AddDays(1).AddMilliseconds(-1);
             var deger = HesapKumuleGetirMuhasebe(ilk, son, "643", false);
-            verim22 = VeriAta(verim22, sira, deger);
+            komisyonGelirleri = VeriAta(komisyonGelirleri, sira, deger);
         }
-        verim22.Toplam = verim22.Topla();
-        rapor.Add(verim22);
+        komisyonGelirleri.Toplam = komisyonGelirleri.Topla();
+        rapor.Add(komisyonGelirleri);
         Raporyaz(rapor[^1].VeriTuru + " Hazirlandı.");
 
-        var verim23 = new RaporVerisiGelirTablosu();
-        verim23.VeriTuru = "Konusu Kalmayan Karşılıklar (644)";
+        var konusuKalmayanKarsiliklar = new RaporVerisiGelirTablosu();
+        konusuKalmayanKarsiliklar.VeriTuru = "Konusu Kalmayan Karşılıklar (644)";
         for (var sira = 1; sira <= 12; sira++)
         {
             var ilk = new DateTime(year, sira, 1);
             var son = new DateTime(year, sira, DateTime.DaysInMonth(year, sira)).Date.AddDays(1).AddMilliseconds(-1);
             var deger = HesapKumuleGetirMuhasebe(ilk, son, "644", false);
-            verim23 = VeriAta(verim23, sira, deger);
+            konusuKalmayanKarsiliklar = VeriAta(konusuKalmayanKarsiliklar, sira, deger);
         }
-        verim23.Toplam = verim23.Topla();
-        rapor.Add(verim23);
+        konusuKalmayanKarsiliklar.Toplam = konusuKalmayanKarsiliklar.Topla();
+        rapor.Add(konusuKalmayanKarsiliklar);
         Raporyaz(rapor[^1].VeriTuru + " Hazirlandı.");
 
-        var verim24 = new RaporVerisiGelirTablosu();
-        verim24.VeriTuru = "Menkul Kıymet Satış Karları (645)";
+        var menkulKiymetSatisKarlari = new RaporVerisiGelirTablosu();
+        menkulKiymetSatisKarlari.VeriTuru = "Menkul Kıymet Satış Karları (645)";
         for (var sira = 1; sira <= 12; sira++)
         {
             var ilk = new DateTime(year, sira, 1);
             var son = new DateTime(year, sira, DateTime.DaysInMonth(year, sira)).Date.AddDays(1).AddMilliseconds(-1);
             var deger = HesapKumuleGetirMuhasebe(ilk, son, "645", false);
-            verim24 = VeriAta(verim24, sira, deger);
+            menkulKiymetSatisKarlari = VeriAta(menkulKiymetSatisKarlari, sira, deger);
         }
-        verim24.Toplam = verim24.Topla();
-        rapor.Add(verim24);
+        menkulKiymetSatisKarlari.Toplam = menkulKiymetSatisKarlari.Topla();
+        rapor.Add(menkulKiymetSatisKarlari);
         Raporyaz(rapor[^1].VeriTuru + " Hazirlandı.");
 
-        var verim25 = new RaporVerisiGelirTablosu();
-        verim25.VeriTuru = "Kambiyo Karları (646)";
+        var kambiyoKarlari = new RaporVerisiGelirTablosu();
+        kambiyoKarlari.VeriTuru = "Kambiyo Karları (646)";
         for (var sira = 1; sira <= 12; sira++)
         {
             var ilk = new DateTime(year, sira, 1);
             var son = new DateTime(year, sira, DateTime.DaysInMonth(year, sira)).Date.AddDays(1).AddMilliseconds(-1);
             var deger = HesapKumuleGetirMuhasebe(ilk, son, "646", false);
-            verim25 = VeriAta(verim25, sira, deger);
+            kambiyoKarlari = VeriAta(kambiyoKarlari, sira, deger);
         }
-        verim25.Toplam = verim25.Topla();
-        rapor.Add(verim25);
+        kambiyoKarlari.Toplam = kambiyoKarlari.Topla();
+        rapor.Add(kambiyoKarlari);
         Raporyaz(rapor[^1].VeriTuru + " Hazirlandı.");
 
-        var verim26 = new RaporVerisiGelirTablosu();
-        verim26.VeriTuru = "Reeskont Faiz Gelirleri (647)";
+        var reeskontFaizGelirleri = new RaporVerisiGelirTablosu();
+        reeskontFaizGelirleri.VeriTuru = "Reeskont Faiz Gelirleri (647)";
         for (var sira = 1; sira <= 12; sira++)
         {
             var ilk = new DateTime(year, sira, 1);
             var son = new DateTime(year, sira, DateTime.DaysInMonth(year, sira)).Date.AddDays(1).AddMilliseconds(-1);
             var deger = HesapKumuleGetirMuhasebe(ilk, son, "647", false);
-            verim26 = VeriAta(verim26, sira, deger);
+            reeskontFaizGelirleri = VeriAta(reeskontFaizGelirleri, sira, deger);
         }
-        verim26.Toplam = verim26.Topla();
-        rapor.Add(verim26);
+        reeskontFaizGelirleri.Toplam = reeskontFaizGelirleri.Topla();
+        rapor.Add(reeskontFaizGelirleri);
         Raporyaz(rapor[^1].VeriTuru + " Hazirlandı.");
 
-        var verim27 = new RaporVerisiGelirTablosu();
-        verim27.VeriTuru = "Diğer Olağan Gelir ve Karlar (649,679)";
+        var digerOlaganGelirVeKarlar = new RaporVerisiGelirTablosu();
+        digerOlaganGelirVeKarlar.VeriTuru = "Diğer Olağan Gelir ve Karlar (649,679)";
         for (var sira = 1; sira <= 12; sira++)
         {
             var ilk = new DateTime(year, sira, 1);
             var son = new DateTime(year, sira, DateTime.DaysInMonth(year, sira)).Date.AddDays(1).AddMilliseconds(-1);
             var deger1 = HesapKumuleGetirMuhasebe(ilk, son, "649", false);
             var deger2 = HesapKumuleGetirMuhasebe(ilk, son, "679", false);
-            verim27 = VeriAta(verim27, sira, deger1 + deger2);
+            digerOlaganGelirVeKarlar = VeriAta(digerOlaganGelirVeKarlar, sira, deger1 + deger2);
         }
-        verim27.Toplam = verim27.Topla();
-        rapor.Add(verim27);
+        digerOlaganGelirVeKarlar.Toplam = digerOlaganGelirVeKarlar.Topla();
+        rapor.Add(digerOlaganGelirVeKarlar);
         Raporyaz(rapor[^1].VeriTuru + " Hazirlandı.");
 
-        var verim28 = new RaporVerisiGelirTablosu();
-        verim28.ToplamSatiri = true;
-        verim28.VeriTuru = "Operasyon Gelirleri Toplamı";
+        var operasyonGelirleriToplami = new RaporVerisiGelirTablosu();
+        operasyonGelirleriToplami.ToplamSatiri = true;
+        operasyonGelirleriToplami.VeriTuru = "Operasyon Gelirleri Toplamı";
         for (var sira = 1; sira <= 12; sira++)
         {
             var ilk = new DateTime(year, sira, 1);
@@ -492,26 +492,26 @@ public sealed class BudgetIncomeCalculation
             // AccountingReportRules.Contains matches for "64", so it need not equal the sum of the
             // detail rows above it.
             var deger = HesapKumuleGetirMuhasebe(ilk, son, "64", false);
-            verim28 = VeriAta(verim28, sira, deger);
+            operasyonGelirleriToplami = VeriAta(operasyonGelirleriToplami, sira, deger);
         }
-        verim28.Toplam = verim28.Topla();
-        rapor.Add(verim28);
+        operasyonGelirleriToplami.Toplam = operasyonGelirleriToplami.Topla();
+        rapor.Add(operasyonGelirleriToplami);
         Raporyaz(rapor[^1].VeriTuru + " Hazirlandı.");
 
-        var verim29 = new RaporVerisiGelirTablosu();
-        verim29.VeriTuru = "";
-        verim29.BoslukSatiri = true;
-        rapor.Add(verim29);
+        var operasyonGelirleriSonrasiBosluk = new RaporVerisiGelirTablosu();
+        operasyonGelirleriSonrasiBosluk.VeriTuru = "";
+        operasyonGelirleriSonrasiBosluk.BoslukSatiri = true;
+        rapor.Add(operasyonGelirleriSonrasiBosluk);
 
-        var verim30 = new RaporVerisiGelirTablosu();
-        verim30.VeriTuru = "Operasyonel Giderler";
-        verim30.BoslukSatiri = true;
-        verim30.ToplamSatiri = true;
-        rapor.Add(verim30);
+        var operasyonelGiderlerBasligi = new RaporVerisiGelirTablosu();
+        operasyonelGiderlerBasligi.VeriTuru = "Operasyonel Giderler";
+        operasyonelGiderlerBasligi.BoslukSatiri = true;
+        operasyonelGiderlerBasligi.ToplamSatiri = true;
+        rapor.Add(operasyonelGiderlerBasligi);
         Raporyaz(rapor[^1].VeriTuru + " Hazirlandı.");
 
-        var verim31 = new RaporVerisiGelirTablosu();
-        verim31.VeriTuru = "Reeskont Faiz Giderleri (652)";
+        var reeskontFaizGiderleri652 = new RaporVerisiGelirTablosu();
+        reeskontFaizGiderleri652.VeriTuru = "Reeskont Faiz Giderleri (652)";
         for (var sira = 1; sira <= 12; sira++)
         {
             var ilk = new DateTime(year, sira, 1);
@@ -519,106 +519,106 @@ public sealed class BudgetIncomeCalculation
             // Expense accounts are taken as net debit. A month with more credits than debits shows
             // a negative value.
             var deger = HesapKumuleGetirMuhasebe(ilk, son, "652", true);
-            verim31 = VeriAta(verim31, sira, deger);
+            reeskontFaizGiderleri652 = VeriAta(reeskontFaizGiderleri652, sira, deger);
         }
-        verim31.Toplam = verim31.Topla();
-        rapor.Add(verim31);
+        reeskontFaizGiderleri652.Toplam = reeskontFaizGiderleri652.Topla();
+        rapor.Add(reeskontFaizGiderleri652);
         Raporyaz(rapor[^1].VeriTuru + " Hazirlandı.");
 
-        var verim32 = new RaporVerisiGelirTablosu();
-        verim32.VeriTuru = "Komisyon Giderleri (653)";
+        var komisyonGiderleri = new RaporVerisiGelirTablosu();
+        komisyonGiderleri.VeriTuru = "Komisyon Giderleri (653)";
         for (var sira = 1; sira <= 12; sira++)
         {
             var ilk = new DateTime(year, sira, 1);
             var son = new DateTime(year, sira, DateTime.DaysInMonth(year, sira)).Date.AddDays(1).AddMilliseconds(-1);
             var deger = HesapKumuleGetirMuhasebe(ilk, son, "653", true);
-            verim32 = VeriAta(verim32, sira, deger);
+            komisyonGiderleri = VeriAta(komisyonGiderleri, sira, deger);
         }
-        verim32.Toplam = verim32.Topla();
-        rapor.Add(verim32);
+        komisyonGiderleri.Toplam = komisyonGiderleri.Topla();
+        rapor.Add(komisyonGiderleri);
         Raporyaz(rapor[^1].VeriTuru + " Hazirlandı.");
 
-        var verim33 = new RaporVerisiGelirTablosu();
-        verim33.VeriTuru = "Karşılık Giderleri (654)";
+        var karsilikGiderleri = new RaporVerisiGelirTablosu();
+        karsilikGiderleri.VeriTuru = "Karşılık Giderleri (654)";
         for (var sira = 1; sira <= 12; sira++)
         {
             var ilk = new DateTime(year, sira, 1);
             var son = new DateTime(year, sira, DateTime.DaysInMonth(year, sira)).Date.AddDays(1).AddMilliseconds(-1);
             var deger = HesapKumuleGetirMuhasebe(ilk, son, "654", true);
-            verim33 = VeriAta(verim33, sira, deger);
+            karsilikGiderleri = VeriAta(karsilikGiderleri, sira, deger);
         }
-        verim33.Toplam = verim33.Topla();
-        rapor.Add(verim33);
+        karsilikGiderleri.Toplam = karsilikGiderleri.Topla();
+        rapor.Add(karsilikGiderleri);
         Raporyaz(rapor[^1].VeriTuru + " Hazirlandı.");
 
-        var verim34 = new RaporVerisiGelirTablosu();
-        verim34.VeriTuru = "Menkul Kıymet Satış Zararları (655)";
+        var menkulKiymetSatisZararlari = new RaporVerisiGelirTablosu();
+        menkulKiymetSatisZararlari.VeriTuru = "Menkul Kıymet Satış Zararları (655)";
         for (var sira = 1; sira <= 12; sira++)
         {
             var ilk = new DateTime(year, sira, 1);
             var son = new DateTime(year, sira, DateTime.DaysInMonth(year, sira)).Date.AddDays(1).AddMilliseconds(-1);
             var deger = HesapKumuleGetirMuhasebe(ilk, son, "655", true);
-            verim34 = VeriAta(verim34, sira, deger);
+            menkulKiymetSatisZararlari = VeriAta(menkulKiymetSatisZararlari, sira, deger);
         }
-        verim34.Toplam = verim34.Topla();
-        rapor.Add(verim34);
+        menkulKiymetSatisZararlari.Toplam = menkulKiymetSatisZararlari.Topla();
+        rapor.Add(menkulKiymetSatisZararlari);
         Raporyaz(rapor[^1].VeriTuru + " Hazirlandı.");
 
-        var verim35 = new RaporVerisiGelirTablosu();
-        verim35.VeriTuru = "Kambiyo Zararları (656)";
+        var kambiyoZararlari = new RaporVerisiGelirTablosu();
+        kambiyoZararlari.VeriTuru = "Kambiyo Zararları (656)";
         for (var sira = 1; sira <= 12; sira++)
         {
             var ilk = new DateTime(year, sira, 1);
             var son = new DateTime(year, sira, DateTime.DaysInMonth(year, sira)).Date.AddDays(1).AddMilliseconds(-1);
             var deger = HesapKumuleGetirMuhasebe(ilk, son, "656", true);
-            verim35 = VeriAta(verim35, sira, deger);
+            kambiyoZararlari = VeriAta(kambiyoZararlari, sira, deger);
         }
-        verim35.Toplam = verim35.Topla();
-        rapor.Add(verim35);
+        kambiyoZararlari.Toplam = kambiyoZararlari.Topla();
+        rapor.Add(kambiyoZararlari);
         Raporyaz(rapor[^1].VeriTuru + " Hazirlandı.");
 
-        var verim36 = new RaporVerisiGelirTablosu();
-        verim36.VeriTuru = "Reeskont Faiz Giderleri (657)";
+        var reeskontFaizGiderleri657 = new RaporVerisiGelirTablosu();
+        reeskontFaizGiderleri657.VeriTuru = "Reeskont Faiz Giderleri (657)";
         for (var sira = 1; sira <= 12; sira++)
         {
             var ilk = new DateTime(year, sira, 1);
             var son = new DateTime(year, sira, DateTime.DaysInMonth(year, sira)).Date.AddDays(1).AddMilliseconds(-1);
             var deger = HesapKumuleGetirMuhasebe(ilk, son, "657", true);
-            verim36 = VeriAta(verim36, sira, deger);
+            reeskontFaizGiderleri657 = VeriAta(reeskontFaizGiderleri657, sira, deger);
         }
-        verim36.Toplam = verim36.Topla();
-        rapor.Add(verim36);
+        reeskontFaizGiderleri657.Toplam = reeskontFaizGiderleri657.Topla();
+        rapor.Add(reeskontFaizGiderleri657);
         Raporyaz(rapor[^1].VeriTuru + " Hazirlandı.");
 
-        var verim37 = new RaporVerisiGelirTablosu();
-        verim37.VeriTuru = "Diğer Gider Ve Zararlar (659)";
+        var digerGiderVeZararlar = new RaporVerisiGelirTablosu();
+        digerGiderVeZararlar.VeriTuru = "Diğer Gider Ve Zararlar (659)";
         for (var sira = 1; sira <= 12; sira++)
         {
             var ilk = new DateTime(year, sira, 1);
             var son = new DateTime(year, sira, DateTime.DaysInMonth(year, sira)).Date.AddDays(1).AddMilliseconds(-1);
             var deger = HesapKumuleGetirMuhasebe(ilk, son, "659", true);
-            verim37 = VeriAta(verim37, sira, deger);
+            digerGiderVeZararlar = VeriAta(digerGiderVeZararlar, sira, deger);
         }
-        verim37.Toplam = verim37.Topla();
-        rapor.Add(verim37);
+        digerGiderVeZararlar.Toplam = digerGiderVeZararlar.Topla();
+        rapor.Add(digerGiderVeZararlar);
         Raporyaz(rapor[^1].VeriTuru + " Hazirlandı.");
 
-        var verim38 = new RaporVerisiGelirTablosu();
-        verim38.VeriTuru = "Diğer Olağan Dışı Gider ve Zarar (689)";
+        var olaganDisiGiderVeZararlar = new RaporVerisiGelirTablosu();
+        olaganDisiGiderVeZararlar.VeriTuru = "Diğer Olağan Dışı Gider ve Zarar (689)";
         for (var sira = 1; sira <= 12; sira++)
         {
             var ilk = new DateTime(year, sira, 1);
             var son = new DateTime(year, sira, DateTime.DaysInMonth(year, sira)).Date.AddDays(1).AddMilliseconds(-1);
             var deger = HesapKumuleGetirMuhasebe(ilk, son, "689", true);
-            verim38 = VeriAta(verim38, sira, deger);
+            olaganDisiGiderVeZararlar = VeriAta(olaganDisiGiderVeZararlar, sira, deger);
         }
-        verim38.Toplam = verim38.Topla();
-        rapor.Add(verim38);
+        olaganDisiGiderVeZararlar.Toplam = olaganDisiGiderVeZararlar.Topla();
+        rapor.Add(olaganDisiGiderVeZararlar);
         Raporyaz(rapor[^1].VeriTuru + " Hazirlandı.");
 
-        var verim39 = new RaporVerisiGelirTablosu();
-        verim39.ToplamSatiri = true;
-        verim39.VeriTuru = "Operasyon Giderleri Toplamı";
+        var operasyonGiderleriToplami = new RaporVerisiGelirTablosu();
+        operasyonGiderleriToplami.ToplamSatiri = true;
+        operasyonGiderleriToplami.VeriTuru = "Operasyon Giderleri Toplamı";
         for (var sira = 1; sira <= 12; sira++)
         {
             var ilk = new DateTime(year, sira, 1);
@@ -627,192 +627,192 @@ public sealed class BudgetIncomeCalculation
             // detail rows 30–37.
             var deger1 = HesapKumuleGetirMuhasebe(ilk, son, "65", true);
             var deger2 = HesapKumuleGetirMuhasebe(ilk, son, "68", true);
-            verim39 = VeriAta(verim39, sira, deger1 + deger2);
+            operasyonGiderleriToplami = VeriAta(operasyonGiderleriToplami, sira, deger1 + deger2);
         }
-        verim39.Toplam = verim39.Topla();
-        rapor.Add(verim39);
+        operasyonGiderleriToplami.Toplam = operasyonGiderleriToplami.Topla();
+        rapor.Add(operasyonGiderleriToplami);
         Raporyaz(rapor[^1].VeriTuru + " Hazirlandı.");
 
-        var verim40 = new RaporVerisiGelirTablosu();
-        verim40.VeriTuru = "";
-        verim40.BoslukSatiri = true;
-        rapor.Add(verim40);
+        var operasyonGiderleriSonrasiBosluk = new RaporVerisiGelirTablosu();
+        operasyonGiderleriSonrasiBosluk.VeriTuru = "";
+        operasyonGiderleriSonrasiBosluk.BoslukSatiri = true;
+        rapor.Add(operasyonGiderleriSonrasiBosluk);
 
-        var verim41 = new RaporVerisiGelirTablosu();
-        verim41.VeriTuru = "Genel Giderler";
-        verim41.BoslukSatiri = true;
-        verim41.ToplamSatiri = true;
-        rapor.Add(verim41);
+        var genelGiderlerBasligi = new RaporVerisiGelirTablosu();
+        genelGiderlerBasligi.VeriTuru = "Genel Giderler";
+        genelGiderlerBasligi.BoslukSatiri = true;
+        genelGiderlerBasligi.ToplamSatiri = true;
+        rapor.Add(genelGiderlerBasligi);
         Raporyaz(rapor[^1].VeriTuru + " Hazirlandı.");
 
-        var verim42 = new RaporVerisiGelirTablosu();
-        verim42.VeriTuru = "Pazarlama Satış Dağıtım Giderleri (760)";
+        var pazarlamaSatisDagitimGiderleri = new RaporVerisiGelirTablosu();
+        pazarlamaSatisDagitimGiderleri.VeriTuru = "Pazarlama Satış Dağıtım Giderleri (760)";
         for (var sira = 1; sira <= 12; sira++)
         {
             var ilk = new DateTime(year, sira, 1);
             var son = new DateTime(year, sira, DateTime.DaysInMonth(year, sira)).Date.AddDays(1).AddMilliseconds(-1);
             var deger = HesapKumuleGetirMuhasebe(ilk, son, "760", true);
-            verim42 = VeriAta(verim42, sira, deger);
+            pazarlamaSatisDagitimGiderleri = VeriAta(pazarlamaSatisDagitimGiderleri, sira, deger);
         }
-        verim42.Toplam = verim42.Topla();
-        rapor.Add(verim42);
+        pazarlamaSatisDagitimGiderleri.Toplam = pazarlamaSatisDagitimGiderleri.Topla();
+        rapor.Add(pazarlamaSatisDagitimGiderleri);
         Raporyaz(rapor[^1].VeriTuru + " Hazirlandı.");
 
-        var verim43 = new RaporVerisiGelirTablosu();
-        verim43.VeriTuru = "Genel Yönetim Giderleri (770)";
+        var genelYonetimGiderleri = new RaporVerisiGelirTablosu();
+        genelYonetimGiderleri.VeriTuru = "Genel Yönetim Giderleri (770)";
         for (var sira = 1; sira <= 12; sira++)
         {
             var ilk = new DateTime(year, sira, 1);
             var son = new DateTime(year, sira, DateTime.DaysInMonth(year, sira)).Date.AddDays(1).AddMilliseconds(-1);
             var deger = HesapKumuleGetirMuhasebe(ilk, son, "770", true);
-            verim43 = VeriAta(verim43, sira, deger);
+            genelYonetimGiderleri = VeriAta(genelYonetimGiderleri, sira, deger);
         }
-        verim43.Toplam = verim43.Topla();
-        rapor.Add(verim43);
+        genelYonetimGiderleri.Toplam = genelYonetimGiderleri.Topla();
+        rapor.Add(genelYonetimGiderleri);
         Raporyaz(rapor[^1].VeriTuru + " Hazirlandı.");
 
-        var verim44 = new RaporVerisiGelirTablosu();
-        verim44.VeriTuru = "Finansman Giderleri (780)";
+        var finansmanGiderleri = new RaporVerisiGelirTablosu();
+        finansmanGiderleri.VeriTuru = "Finansman Giderleri (780)";
         for (var sira = 1; sira <= 12; sira++)
         {
             var ilk = new DateTime(year, sira, 1);
             var son = new DateTime(year, sira, DateTime.DaysInMonth(year, sira)).Date.AddDays(1).AddMilliseconds(-1);
             var deger = HesapKumuleGetirMuhasebe(ilk, son, "780", true);
-            verim44 = VeriAta(verim44, sira, deger);
+            finansmanGiderleri = VeriAta(finansmanGiderleri, sira, deger);
         }
-        verim44.Toplam = verim44.Topla();
-        rapor.Add(verim44);
+        finansmanGiderleri.Toplam = finansmanGiderleri.Topla();
+        rapor.Add(finansmanGiderleri);
         Raporyaz(rapor[^1].VeriTuru + " Hazirlandı.");
 
-        var verim45 = new RaporVerisiGelirTablosu();
-        verim45.VeriTuru = "Giderler Toplamı";
-        verim45.ToplamSatiri = true;
+        var giderlerToplami = new RaporVerisiGelirTablosu();
+        giderlerToplami.VeriTuru = "Giderler Toplamı";
+        giderlerToplami.ToplamSatiri = true;
         for (var sira = 1; sira <= 12; sira++)
         {
             var ilk = new DateTime(year, sira, 1);
             var son = new DateTime(year, sira, DateTime.DaysInMonth(year, sira)).Date.AddDays(1).AddMilliseconds(-1);
             // Queries code "7" as one figure, independent of rows 41–43.
             var deger = HesapKumuleGetirMuhasebe(ilk, son, "7", true);
-            verim45 = VeriAta(verim45, sira, deger);
+            giderlerToplami = VeriAta(giderlerToplami, sira, deger);
         }
-        verim45.Toplam = verim45.Topla();
-        rapor.Add(verim45);
+        giderlerToplami.Toplam = giderlerToplami.Topla();
+        rapor.Add(giderlerToplami);
         Raporyaz(rapor[^1].VeriTuru + " Hazirlandı.");
 
-        var verim46 = new RaporVerisiGelirTablosu();
-        verim46.VeriTuru = "";
-        verim46.BoslukSatiri = true;
-        rapor.Add(verim46);
+        var giderlerToplamiSonrasiBosluk = new RaporVerisiGelirTablosu();
+        giderlerToplamiSonrasiBosluk.VeriTuru = "";
+        giderlerToplamiSonrasiBosluk.BoslukSatiri = true;
+        rapor.Add(giderlerToplamiSonrasiBosluk);
 
-        var verim47 = new RaporVerisiGelirTablosu();
-        verim47.VeriTuru = "Net Kar";
-        verim47.ToplamSatiri = true;
-        verim47.BoslukSatiri = false;
+        var netKar = new RaporVerisiGelirTablosu();
+        netKar.VeriTuru = "Net Kar";
+        netKar.ToplamSatiri = true;
+        netKar.BoslukSatiri = false;
         // Net profit = gross profit (16) − all class-7 expenses (44) − accounts 65 and 68 (38) +
         // accounts 64 (27). Example: 40,000 − 15,000 − 3,000 + 2,000 = 24,000.
-        verim47.Ay01 = rapor[16].Ay01 - rapor[44].Ay01 - rapor[38].Ay01 + rapor[27].Ay01;
-        verim47.Ay02 = rapor[16].Ay02 - rapor[44].Ay02 - rapor[38].Ay02 + rapor[27].Ay02;
-        verim47.Ay03 = rapor[16].Ay03 - rapor[44].Ay03 - rapor[38].Ay03 + rapor[27].Ay03;
-        verim47.Ay04 = rapor[16].Ay04 - rapor[44].Ay04 - rapor[38].Ay04 + rapor[27].Ay04;
-        verim47.Ay05 = rapor[16].Ay05 - rapor[44].Ay05 - rapor[38].Ay05 + rapor[27].Ay05;
-        verim47.Ay06 = rapor[16].Ay06 - rapor[44].Ay06 - rapor[38].Ay06 + rapor[27].Ay06;
-        verim47.Ay07 = rapor[16].Ay07 - rapor[44].Ay07 - rapor[38].Ay07 + rapor[27].Ay07;
-        verim47.Ay08 = rapor[16].Ay08 - rapor[44].Ay08 - rapor[38].Ay08 + rapor[27].Ay08;
-        verim47.Ay09 = rapor[16].Ay09 - rapor[44].Ay09 - rapor[38].Ay09 + rapor[27].Ay09;
-        verim47.Ay10 = rapor[16].Ay10 - rapor[44].Ay10 - rapor[38].Ay10 + rapor[27].Ay10;
-        verim47.Ay11 = rapor[16].Ay11 - rapor[44].Ay11 - rapor[38].Ay11 + rapor[27].Ay11;
-        verim47.Ay12 = rapor[16].Ay12 - rapor[44].Ay12 - rapor[38].Ay12 + rapor[27].Ay12;
-        verim47.Toplam = verim47.Topla();
-        rapor.Add(verim47);
+        netKar.Ay01 = rapor[16].Ay01 - rapor[44].Ay01 - rapor[38].Ay01 + rapor[27].Ay01;
+        netKar.Ay02 = rapor[16].Ay02 - rapor[44].Ay02 - rapor[38].Ay02 + rapor[27].Ay02;
+        netKar.Ay03 = rapor[16].Ay03 - rapor[44].Ay03 - rapor[38].Ay03 + rapor[27].Ay03;
+        netKar.Ay04 = rapor[16].Ay04 - rapor[44].Ay04 - rapor[38].Ay04 + rapor[27].Ay04;
+        netKar.Ay05 = rapor[16].Ay05 - rapor[44].Ay05 - rapor[38].Ay05 + rapor[27].Ay05;
+        netKar.Ay06 = rapor[16].Ay06 - rapor[44].Ay06 - rapor[38].Ay06 + rapor[27].Ay06;
+        netKar.Ay07 = rapor[16].Ay07 - rapor[44].Ay07 - rapor[38].Ay07 + rapor[27].Ay07;
+        netKar.Ay08 = rapor[16].Ay08 - rapor[44].Ay08 - rapor[38].Ay08 + rapor[27].Ay08;
+        netKar.Ay09 = rapor[16].Ay09 - rapor[44].Ay09 - rapor[38].Ay09 + rapor[27].Ay09;
+        netKar.Ay10 = rapor[16].Ay10 - rapor[44].Ay10 - rapor[38].Ay10 + rapor[27].Ay10;
+        netKar.Ay11 = rapor[16].Ay11 - rapor[44].Ay11 - rapor[38].Ay11 + rapor[27].Ay11;
+        netKar.Ay12 = rapor[16].Ay12 - rapor[44].Ay12 - rapor[38].Ay12 + rapor[27].Ay12;
+        netKar.Toplam = netKar.Topla();
+        rapor.Add(netKar);
         Raporyaz(rapor[^1].VeriTuru + " Hazirlandı.");
 
-        var verim48 = new RaporVerisiGelirTablosu();
-        verim48.VeriTuru = "Net Satış Karı / Net Satış % Karlılık Oranı";
-        verim48.ToplamSatiri = true;
-        verim48.BoslukSatiri = false;
-        verim48.VeriOransal = true;
-        try { verim48.Ay01 = 0; verim48.Ay01 = rapor[46].Ay01 / rapor[8].Ay01 * 100; } catch { }
-        try { verim48.Ay02 = 0; verim48.Ay02 = rapor[46].Ay02 / rapor[8].Ay02 * 100; } catch { }
-        try { verim48.Ay03 = 0; verim48.Ay03 = rapor[46].Ay03 / rapor[8].Ay03 * 100; } catch { }
-        try { verim48.Ay04 = 0; verim48.Ay04 = rapor[46].Ay04 / rapor[8].Ay04 * 100; } catch { }
-        try { verim48.Ay05 = 0; verim48.Ay05 = rapor[46].Ay05 / rapor[8].Ay05 * 100; } catch { }
-        try { verim48.Ay06 = 0; verim48.Ay06 = rapor[46].Ay06 / rapor[8].Ay06 * 100; } catch { }
-        try { verim48.Ay07 = 0; verim48.Ay07 = rapor[46].Ay07 / rapor[8].Ay07 * 100; } catch { }
-        try { verim48.Ay08 = 0; verim48.Ay08 = rapor[46].Ay08 / rapor[8].Ay08 * 100; } catch { }
-        try { verim48.Ay09 = 0; verim48.Ay09 = rapor[46].Ay09 / rapor[8].Ay09 * 100; } catch { }
-        try { verim48.Ay10 = 0; verim48.Ay10 = rapor[46].Ay10 / rapor[8].Ay10 * 100; } catch { }
-        try { verim48.Ay11 = 0; verim48.Ay11 = rapor[46].Ay11 / rapor[8].Ay11 * 100; } catch { }
-        try { verim48.Ay12 = 0; verim48.Ay12 = rapor[46].Ay12 / rapor[8].Ay12 * 100; } catch { }
-        try { verim48.Toplam = 0; verim48.Toplam = rapor[46].Toplam / rapor[8].Toplam * 100; } catch { }
-        rapor.Add(verim48);
+        var netKarlilikOrani = new RaporVerisiGelirTablosu();
+        netKarlilikOrani.VeriTuru = "Net Satış Karı / Net Satış % Karlılık Oranı";
+        netKarlilikOrani.ToplamSatiri = true;
+        netKarlilikOrani.BoslukSatiri = false;
+        netKarlilikOrani.VeriOransal = true;
+        try { netKarlilikOrani.Ay01 = 0; netKarlilikOrani.Ay01 = rapor[46].Ay01 / rapor[8].Ay01 * 100; } catch { }
+        try { netKarlilikOrani.Ay02 = 0; netKarlilikOrani.Ay02 = rapor[46].Ay02 / rapor[8].Ay02 * 100; } catch { }
+        try { netKarlilikOrani.Ay03 = 0; netKarlilikOrani.Ay03 = rapor[46].Ay03 / rapor[8].Ay03 * 100; } catch { }
+        try { netKarlilikOrani.Ay04 = 0; netKarlilikOrani.Ay04 = rapor[46].Ay04 / rapor[8].Ay04 * 100; } catch { }
+        try { netKarlilikOrani.Ay05 = 0; netKarlilikOrani.Ay05 = rapor[46].Ay05 / rapor[8].Ay05 * 100; } catch { }
+        try { netKarlilikOrani.Ay06 = 0; netKarlilikOrani.Ay06 = rapor[46].Ay06 / rapor[8].Ay06 * 100; } catch { }
+        try { netKarlilikOrani.Ay07 = 0; netKarlilikOrani.Ay07 = rapor[46].Ay07 / rapor[8].Ay07 * 100; } catch { }
+        try { netKarlilikOrani.Ay08 = 0; netKarlilikOrani.Ay08 = rapor[46].Ay08 / rapor[8].Ay08 * 100; } catch { }
+        try { netKarlilikOrani.Ay09 = 0; netKarlilikOrani.Ay09 = rapor[46].Ay09 / rapor[8].Ay09 * 100; } catch { }
+        try { netKarlilikOrani.Ay10 = 0; netKarlilikOrani.Ay10 = rapor[46].Ay10 / rapor[8].Ay10 * 100; } catch { }
+        try { netKarlilikOrani.Ay11 = 0; netKarlilikOrani.Ay11 = rapor[46].Ay11 / rapor[8].Ay11 * 100; } catch { }
+        try { netKarlilikOrani.Ay12 = 0; netKarlilikOrani.Ay12 = rapor[46].Ay12 / rapor[8].Ay12 * 100; } catch { }
+        try { netKarlilikOrani.Toplam = 0; netKarlilikOrani.Toplam = rapor[46].Toplam / rapor[8].Toplam * 100; } catch { }
+        rapor.Add(netKarlilikOrani);
         Raporyaz(rapor[^1].VeriTuru + " Hazirlandı.");
 
-        var verim49 = new RaporVerisiGelirTablosu();
-        verim49.VeriTuru = "Gelir Vergisi % 25";
-        verim49.ToplamSatiri = true;
-        verim49.BoslukSatiri = false;
+        var gelirVergisi = new RaporVerisiGelirTablosu();
+        gelirVergisi.VeriTuru = "Gelir Vergisi % 25";
+        gelirVergisi.ToplamSatiri = true;
+        gelirVergisi.BoslukSatiri = false;
         // Dividing before multiplying is exact enough in decimal. A loss gives a negative tax.
         // Examples: 24,000 → 6,000, and −4,000 → −1,000.
-        verim49.Ay01 = rapor[46].Ay01 / 100 * 25;
-        verim49.Ay02 = rapor[46].Ay02 / 100 * 25;
-        verim49.Ay03 = rapor[46].Ay03 / 100 * 25;
-        verim49.Ay04 = rapor[46].Ay04 / 100 * 25;
-        verim49.Ay05 = rapor[46].Ay05 / 100 * 25;
-        verim49.Ay06 = rapor[46].Ay06 / 100 * 25;
-        verim49.Ay07 = rapor[46].Ay07 / 100 * 25;
-        verim49.Ay08 = rapor[46].Ay08 / 100 * 25;
-        verim49.Ay09 = rapor[46].Ay09 / 100 * 25;
-        verim49.Ay10 = rapor[46].Ay10 / 100 * 25;
-        verim49.Ay11 = rapor[46].Ay11 / 100 * 25;
-        verim49.Ay12 = rapor[46].Ay12 / 100 * 25;
+        gelirVergisi.Ay01 = rapor[46].Ay01 / 100 * 25;
+        gelirVergisi.Ay02 = rapor[46].Ay02 / 100 * 25;
+        gelirVergisi.Ay03 = rapor[46].Ay03 / 100 * 25;
+        gelirVergisi.Ay04 = rapor[46].Ay04 / 100 * 25;
+        gelirVergisi.Ay05 = rapor[46].Ay05 / 100 * 25;
+        gelirVergisi.Ay06 = rapor[46].Ay06 / 100 * 25;
+        gelirVergisi.Ay07 = rapor[46].Ay07 / 100 * 25;
+        gelirVergisi.Ay08 = rapor[46].Ay08 / 100 * 25;
+        gelirVergisi.Ay09 = rapor[46].Ay09 / 100 * 25;
+        gelirVergisi.Ay10 = rapor[46].Ay10 / 100 * 25;
+        gelirVergisi.Ay11 = rapor[46].Ay11 / 100 * 25;
+        gelirVergisi.Ay12 = rapor[46].Ay12 / 100 * 25;
         // Summing the monthly taxes gives 25% of the annual net profit, since each month uses the
         // same rate.
-        verim49.Toplam = verim49.Topla();
-        rapor.Add(verim49);
+        gelirVergisi.Toplam = gelirVergisi.Topla();
+        rapor.Add(gelirVergisi);
         Raporyaz(rapor[^1].VeriTuru + " Hazirlandı.");
 
-        var verim50 = new RaporVerisiGelirTablosu();
-        verim50.VeriTuru = "Gelir Vergisinden Sonraki Kar";
-        verim50.ToplamSatiri = true;
-        verim50.BoslukSatiri = false;
+        var vergiSonrasiKar = new RaporVerisiGelirTablosu();
+        vergiSonrasiKar.VeriTuru = "Gelir Vergisinden Sonraki Kar";
+        vergiSonrasiKar.ToplamSatiri = true;
+        vergiSonrasiKar.BoslukSatiri = false;
         // After-tax profit = net profit − tax. Example: 24,000 − 6,000 = 18,000.
-        verim50.Ay01 = rapor[46].Ay01 - rapor[48].Ay01;
-        verim50.Ay02 = rapor[46].Ay02 - rapor[48].Ay02;
-        verim50.Ay03 = rapor[46].Ay03 - rapor[48].Ay03;
-        verim50.Ay04 = rapor[46].Ay04 - rapor[48].Ay04;
-        verim50.Ay05 = rapor[46].Ay05 - rapor[48].Ay05;
-        verim50.Ay06 = rapor[46].Ay06 - rapor[48].Ay06;
-        verim50.Ay07 = rapor[46].Ay07 - rapor[48].Ay07;
-        verim50.Ay08 = rapor[46].Ay08 - rapor[48].Ay08;
-        verim50.Ay09 = rapor[46].Ay09 - rapor[48].Ay09;
-        verim50.Ay10 = rapor[46].Ay10 - rapor[48].Ay10;
-        verim50.Ay11 = rapor[46].Ay11 - rapor[48].Ay11;
-        verim50.Ay12 = rapor[46].Ay12 - rapor[48].Ay12;
-        verim50.Toplam = verim50.Topla();
-        rapor.Add(verim50);
+        vergiSonrasiKar.Ay01 = rapor[46].Ay01 - rapor[48].Ay01;
+        vergiSonrasiKar.Ay02 = rapor[46].Ay02 - rapor[48].Ay02;
+        vergiSonrasiKar.Ay03 = rapor[46].Ay03 - rapor[48].Ay03;
+        vergiSonrasiKar.Ay04 = rapor[46].Ay04 - rapor[48].Ay04;
+        vergiSonrasiKar.Ay05 = rapor[46].Ay05 - rapor[48].Ay05;
+        vergiSonrasiKar.Ay06 = rapor[46].Ay06 - rapor[48].Ay06;
+        vergiSonrasiKar.Ay07 = rapor[46].Ay07 - rapor[48].Ay07;
+        vergiSonrasiKar.Ay08 = rapor[46].Ay08 - rapor[48].Ay08;
+        vergiSonrasiKar.Ay09 = rapor[46].Ay09 - rapor[48].Ay09;
+        vergiSonrasiKar.Ay10 = rapor[46].Ay10 - rapor[48].Ay10;
+        vergiSonrasiKar.Ay11 = rapor[46].Ay11 - rapor[48].Ay11;
+        vergiSonrasiKar.Ay12 = rapor[46].Ay12 - rapor[48].Ay12;
+        vergiSonrasiKar.Toplam = vergiSonrasiKar.Topla();
+        rapor.Add(vergiSonrasiKar);
         Raporyaz(rapor[^1].VeriTuru + " Hazirlandı.");
 
-        var verim51 = new RaporVerisiGelirTablosu();
-        verim51.VeriTuru = "Vergi Sonrası Net Satış Karı / Net Satış % Karlılık Oranı (Gelir vergisi sonrası)";
-        verim51.ToplamSatiri = true;
-        verim51.BoslukSatiri = false;
-        verim51.VeriOransal = true;
-        try { verim51.Ay01 = 0; verim51.Ay01 = rapor[49].Ay01 / rapor[8].Ay01 * 100; } catch { }
-        try { verim51.Ay02 = 0; verim51.Ay02 = rapor[49].Ay02 / rapor[8].Ay02 * 100; } catch { }
-        try { verim51.Ay03 = 0; verim51.Ay03 = rapor[49].Ay03 / rapor[8].Ay03 * 100; } catch { }
-        try { verim51.Ay04 = 0; verim51.Ay04 = rapor[49].Ay04 / rapor[8].Ay04 * 100; } catch { }
-        try { verim51.Ay05 = 0; verim51.Ay05 = rapor[49].Ay05 / rapor[8].Ay05 * 100; } catch { }
-        try { verim51.Ay06 = 0; verim51.Ay06 = rapor[49].Ay06 / rapor[8].Ay06 * 100; } catch { }
-        try { verim51.Ay07 = 0; verim51.Ay07 = rapor[49].Ay07 / rapor[8].Ay07 * 100; } catch { }
-        try { verim51.Ay08 = 0; verim51.Ay08 = rapor[49].Ay08 / rapor[8].Ay08 * 100; } catch { }
-        try { verim51.Ay09 = 0; verim51.Ay09 = rapor[49].Ay09 / rapor[8].Ay09 * 100; } catch { }
-        try { verim51.Ay10 = 0; verim51.Ay10 = rapor[49].Ay10 / rapor[8].Ay10 * 100; } catch { }
-        try { verim51.Ay11 = 0; verim51.Ay11 = rapor[49].Ay11 / rapor[8].Ay11 * 100; } catch { }
-        try { verim51.Ay12 = 0; verim51.Ay12 = rapor[49].Ay12 / rapor[8].Ay12 * 100; } catch { }
-        verim51.Toplam = 0;
+        var vergiSonrasiKarlilikOrani = new RaporVerisiGelirTablosu();
+        vergiSonrasiKarlilikOrani.VeriTuru = "Vergi Sonrası Net Satış Karı / Net Satış % Karlılık Oranı (Gelir vergisi sonrası)";
+        vergiSonrasiKarlilikOrani.ToplamSatiri = true;
+        vergiSonrasiKarlilikOrani.BoslukSatiri = false;
+        vergiSonrasiKarlilikOrani.VeriOransal = true;
+        try { vergiSonrasiKarlilikOrani.Ay01 = 0; vergiSonrasiKarlilikOrani.Ay01 = rapor[49].Ay01 / rapor[8].Ay01 * 100; } catch { }
+        try { vergiSonrasiKarlilikOrani.Ay02 = 0; vergiSonrasiKarlilikOrani.Ay02 = rapor[49].Ay02 / rapor[8].Ay02 * 100; } catch { }
+        try { vergiSonrasiKarlilikOrani.Ay03 = 0; vergiSonrasiKarlilikOrani.Ay03 = rapor[49].Ay03 / rapor[8].Ay03 * 100; } catch { }
+        try { vergiSonrasiKarlilikOrani.Ay04 = 0; vergiSonrasiKarlilikOrani.Ay04 = rapor[49].Ay04 / rapor[8].Ay04 * 100; } catch { }
+        try { vergiSonrasiKarlilikOrani.Ay05 = 0; vergiSonrasiKarlilikOrani.Ay05 = rapor[49].Ay05 / rapor[8].Ay05 * 100; } catch { }
+        try { vergiSonrasiKarlilikOrani.Ay06 = 0; vergiSonrasiKarlilikOrani.Ay06 = rapor[49].Ay06 / rapor[8].Ay06 * 100; } catch { }
+        try { vergiSonrasiKarlilikOrani.Ay07 = 0; vergiSonrasiKarlilikOrani.Ay07 = rapor[49].Ay07 / rapor[8].Ay07 * 100; } catch { }
+        try { vergiSonrasiKarlilikOrani.Ay08 = 0; vergiSonrasiKarlilikOrani.Ay08 = rapor[49].Ay08 / rapor[8].Ay08 * 100; } catch { }
+        try { vergiSonrasiKarlilikOrani.Ay09 = 0; vergiSonrasiKarlilikOrani.Ay09 = rapor[49].Ay09 / rapor[8].Ay09 * 100; } catch { }
+        try { vergiSonrasiKarlilikOrani.Ay10 = 0; vergiSonrasiKarlilikOrani.Ay10 = rapor[49].Ay10 / rapor[8].Ay10 * 100; } catch { }
+        try { vergiSonrasiKarlilikOrani.Ay11 = 0; vergiSonrasiKarlilikOrani.Ay11 = rapor[49].Ay11 / rapor[8].Ay11 * 100; } catch { }
+        try { vergiSonrasiKarlilikOrani.Ay12 = 0; vergiSonrasiKarlilikOrani.Ay12 = rapor[49].Ay12 / rapor[8].Ay12 * 100; } catch { }
+        vergiSonrasiKarlilikOrani.Toplam = 0;
         // The annual after-tax ratio divides the totals, leaving 0 when annual net sales are zero.
-        try { verim51.Toplam = 0; verim51.Toplam = rapor[49].Toplam / rapor[8].Toplam * 100; } catch { }
-        rapor.Add(verim51);
+        try { vergiSonrasiKarlilikOrani.Toplam = 0; vergiSonrasiKarlilikOrani.Toplam = rapor[49].Toplam / rapor[8].Toplam * 100; } catch { }
+        rapor.Add(vergiSonrasiKarlilikOrani);
         Raporyaz(rapor[^1].VeriTuru + " Hazirlandı.");
 
         return rapor;
@@ -952,15 +952,15 @@ public sealed class BudgetIncomeCalculation
 
         public decimal Topla()
         {
-            decimal verim = default;
+            decimal toplam = default;
             // Decimal addition throws OverflowException past its range. The catch turns that into
             // a total of 0 instead of failing the report.
             try
             {
-                verim = Ay01 + Ay02 + Ay03 + Ay04 + Ay05 + Ay06 + Ay07 + Ay08 + Ay09 + Ay10 + Ay11 + Ay12;
+                toplam = Ay01 + Ay02 + Ay03 + Ay04 + Ay05 + Ay06 + Ay07 + Ay08 + Ay09 + Ay10 + Ay11 + Ay12;
             }
             catch { }
-            return verim;
+            return toplam;
         }
 
         public bool VeriOransal { get; set; }
