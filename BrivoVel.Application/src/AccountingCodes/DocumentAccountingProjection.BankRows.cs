@@ -24,7 +24,7 @@ namespace BrivoVel.Application.AccountingCodes
 
             // The filter is deferred. Every foreach below, and the inner query for type 7, runs it
             // again. All branches therefore see the same movements of this voucher.
-            IEnumerable<BankaHareketleri> bankahareketleri5 = erp.BankaHareketleri
+            IEnumerable<BankaHareketleri> bankahareketleri = erp.BankaHareketleri
             .Where(b => b.BankaFisId == belgem.ID);
 
             List<DocumentAccountingRow> vhareketler = new List<DocumentAccountingRow>();
@@ -38,11 +38,11 @@ namespace BrivoVel.Application.AccountingCodes
             // The lookups for the current account, bank account and currency run for every
             // movement and every voucher type. Only the types listed just below add rows in this
             // loop.
-            foreach (BankaHareketleri bahkahareket in bankahareketleri5)
+            foreach (BankaHareketleri bahkahareket in bankahareketleri)
             {
 
                 Cari carim = erp.Cariler.Where(cari => cari.CariId == bahkahareket.CariId).FirstOrDefault();
-                BankaHesaplari bank47 = erp.BankaHesaplari.Where(bank => bank.ID == bahkahareket.BankaId).FirstOrDefault();
+                BankaHesaplari bankaHesabi = erp.BankaHesaplari.Where(bank => bank.ID == bahkahareket.BankaId).FirstOrDefault();
                 Dovizturleri dovtur = erp.Dovizturleri.Where(dov => dov.DovizTuru == (int?)bahkahareket.DovizTuru).FirstOrDefault();
 
                 // These fields are declared outside the loop and reused by every row. They are
@@ -60,7 +60,7 @@ namespace BrivoVel.Application.AccountingCodes
                 {
                     // Aciklama is not cleared per movement. If the bank lookup throws here, the
                     // text from the previous movement stays in place.
-                    Aciklama = bank47.HesapAdi + " ," + sozel;
+                    Aciklama = bankaHesabi.HesapAdi + " ," + sozel;
                 }
                 catch { };
 
@@ -71,8 +71,8 @@ namespace BrivoVel.Application.AccountingCodes
                 if (belgem.Turu == 1 || belgem.Turu == 2 || belgem.Turu == 3 || belgem.Turu == 4 || belgem.Turu == 51 || belgem.Turu == 52)
                 {
 
-                    string banka47muhasebekodu = "";
-                    try { banka47muhasebekodu = bank47.MuhasebeKoduNakit; } catch { }
+                    string bankamuhasebekodu = "";
+                    try { bankamuhasebekodu = bankaHesabi.MuhasebeKoduNakit; } catch { }
 
                     // The account is resolved in two steps. The movement's own MuhasebeHesapId
                     // comes first, and the bank's cash code is the fallback. Both lookups are
@@ -80,14 +80,14 @@ namespace BrivoVel.Application.AccountingCodes
                     MuhasebeHesapPlani mhsip = erp.MuhasebeHesapPlani.Where(p => p.Id == bahkahareket.MuhasebeHesapId && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                     if (mhsip == null)
                     {
-                        mhsip = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, banka47muhasebekodu, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
+                        mhsip = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, bankamuhasebekodu, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                     }
                     // The counter account uses MuhasebeHesapId2 first. If that finds nothing, it
                     // falls back to the current account's MuhasebeKodu.
-                    MuhasebeHesapPlani mhs242621 = erp.MuhasebeHesapPlani.Where(p => p.Id == bahkahareket.MuhasebeHesapId2 && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
-                    if (mhs242621 == null && carim != null)
+                    MuhasebeHesapPlani karsiHesap = erp.MuhasebeHesapPlani.Where(p => p.Id == bahkahareket.MuhasebeHesapId2 && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
+                    if (karsiHesap == null && carim != null)
                     {
-                        mhs242621 = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, carim.MuhasebeKodu, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
+                        karsiHesap = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, carim.MuhasebeKodu, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                     }
 
 
@@ -109,8 +109,8 @@ namespace BrivoVel.Application.AccountingCodes
                     }
                     // This reads the account again by the Id chosen above. When no account was
                     // found, the catch leaves the code and name empty.
-                    MuhasebeHesapPlani mhs2434 = erp.MuhasebeHesapPlani.Where(p => p.Id == HesapId).FirstOrDefault();
-                    try { HesapKodu = mhs2434.Kod; HesapAdi = mhs2434.Adi; } catch { }
+                    MuhasebeHesapPlani secilenHesap = erp.MuhasebeHesapPlani.Where(p => p.Id == HesapId).FirstOrDefault();
+                    try { HesapKodu = secilenHesap.Kod; HesapAdi = secilenHesap.Adi; } catch { }
 
                     vhareketler.Add(new DocumentAccountingRow
                     {
@@ -136,10 +136,10 @@ namespace BrivoVel.Application.AccountingCodes
                     HesapAdi = "";
                     vBorc = 0.0m;
                     vAlacak = 0.0m;
-                    if (mhs242621 != null)
+                    if (karsiHesap != null)
                     {
-                        HesapId = mhs242621.Id;
-                        try { HesapKodu = mhs242621.Kod; HesapAdi = mhs242621.Adi; } catch { }
+                        HesapId = karsiHesap.Id;
+                        try { HesapKodu = karsiHesap.Kod; HesapAdi = karsiHesap.Adi; } catch { }
                     }
                 }
 
@@ -196,7 +196,7 @@ namespace BrivoVel.Application.AccountingCodes
                     if (vKomisyon > 0m)
                     {
                         string bankamasrafmuhasebekodu = "";
-                        try { bankamasrafmuhasebekodu = bank47.MuhasebeKoduMasraf; } catch { }
+                        try { bankamasrafmuhasebekodu = bankaHesabi.MuhasebeKoduMasraf; } catch { }
 
                         MuhasebeHesapPlani masrafHesap = erp.MuhasebeHesapPlani.Where(p => p.Id == bahkahareket.MuhasebeHesapId3 && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                         // The bank's expense code is tried only when the bank has one.
@@ -265,7 +265,7 @@ namespace BrivoVel.Application.AccountingCodes
                 // With two movements, the second row reads "A,001 Virmanı B,002 Virmanı ".
                 string vAciklamam = "";
 
-                foreach (BankaHareketleri bahkahareket in bankahareketleri5)
+                foreach (BankaHareketleri bahkahareket in bankahareketleri)
                 {
                     decimal vdovizTutari = 0.0m;
                     try { vdovizTutari = (decimal)bahkahareket.DovizTutar; } catch { }
@@ -276,41 +276,41 @@ namespace BrivoVel.Application.AccountingCodes
                     decimal vBorc = 0.0m;
                     decimal vAlacak = 0.0m;
 
-                    BankaHesaplari bank47 = erp.BankaHesaplari.Where(bank => bank.ID == bahkahareket.BankaId).FirstOrDefault();
+                    BankaHesaplari bankaHesabi = erp.BankaHesaplari.Where(bank => bank.ID == bahkahareket.BankaId).FirstOrDefault();
                     Dovizturleri dovtur = erp.Dovizturleri.Where(dov => dov.DovizTuru == (int?)bahkahareket.DovizTuru).FirstOrDefault();
 
-                    string banka47muhasebekodu = "";
+                    string bankamuhasebekodu = "";
 
                     // The account code is chosen by HesapTuru. 0 keeps MuhasebeKoduNakit, 1 and 2
                     // use MuhasebeKoduKredi, and 3 uses MuhasebeKoduVisa. Any other value keeps
-                    // MuhasebeKoduNakit. If bank47 is null, the code stays empty and the fallback
+                    // MuhasebeKoduNakit. If bankaHesabi is null, the code stays empty and the fallback
                     // lookup below is given an empty code.
                     try
                     {
-                        banka47muhasebekodu = bank47.MuhasebeKoduNakit;
-                        if ((int)bank47.HesapTuru == 0)
+                        bankamuhasebekodu = bankaHesabi.MuhasebeKoduNakit;
+                        if ((int)bankaHesabi.HesapTuru == 0)
                         {
-                            banka47muhasebekodu = bank47.MuhasebeKoduNakit;
+                            bankamuhasebekodu = bankaHesabi.MuhasebeKoduNakit;
                         }
-                        else if ((int)bank47.HesapTuru == 1)
+                        else if ((int)bankaHesabi.HesapTuru == 1)
                         {
-                            banka47muhasebekodu = bank47.MuhasebeKoduKredi;
+                            bankamuhasebekodu = bankaHesabi.MuhasebeKoduKredi;
                         }
-                        else if ((int)bank47.HesapTuru == 2)
+                        else if ((int)bankaHesabi.HesapTuru == 2)
                         {
-                            banka47muhasebekodu = bank47.MuhasebeKoduKredi;
+                            bankamuhasebekodu = bankaHesabi.MuhasebeKoduKredi;
                         }
-                        else if ((int)bank47.HesapTuru == 3)
+                        else if ((int)bankaHesabi.HesapTuru == 3)
                         {
-                            banka47muhasebekodu = bank47.MuhasebeKoduVisa;
+                            bankamuhasebekodu = bankaHesabi.MuhasebeKoduVisa;
                         }
                     }
                     catch { }
-                    vAciklamam = vAciklamam + bank47.HesapAdi + "," + bank47.HesapKodu + " Virmanı ";
+                    vAciklamam = vAciklamam + bankaHesabi.HesapAdi + "," + bankaHesabi.HesapKodu + " Virmanı ";
                     MuhasebeHesapPlani mhsip = erp.MuhasebeHesapPlani.Where(p => p.Id == bahkahareket.MuhasebeHesapId && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                     if (mhsip == null)
                     {
-                        mhsip = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, banka47muhasebekodu, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
+                        mhsip = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, bankamuhasebekodu, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                     }
                     HesapId = 0;
                     HesapKodu = "";
@@ -349,7 +349,7 @@ namespace BrivoVel.Application.AccountingCodes
             if (belgem.Turu == 7)
             {
                 string vAciklam = "";
-                foreach (BankaHareketleri bahkahareket in bankahareketleri5)
+                foreach (BankaHareketleri bahkahareket in bankahareketleri)
                 {
                     decimal vdovizTutari = 0.0m;
                     try { vdovizTutari = (decimal)bahkahareket.DovizTutar; } catch { }
@@ -359,39 +359,39 @@ namespace BrivoVel.Application.AccountingCodes
                     decimal vBorc = 0.0m;
                     decimal vAlacak = 0.0m;
 
-                    BankaHesaplari bank47 = erp.BankaHesaplari.Where(bank => bank.ID == bahkahareket.BankaId).FirstOrDefault();
+                    BankaHesaplari bankaHesabi = erp.BankaHesaplari.Where(bank => bank.ID == bahkahareket.BankaId).FirstOrDefault();
 
 
 
-                    string banka47muhasebekodu = "";
-                    string banka47muhasebekodumasraf = "";
+                    string bankamuhasebekodu = "";
+                    string bankamasrafmuhasebekodu = "";
                     try
                     {
-                        banka47muhasebekodu = bank47.MuhasebeKoduNakit;
-                        if ((int)bank47.HesapTuru == 0)
+                        bankamuhasebekodu = bankaHesabi.MuhasebeKoduNakit;
+                        if ((int)bankaHesabi.HesapTuru == 0)
                         {
-                            banka47muhasebekodu = bank47.MuhasebeKoduNakit;
+                            bankamuhasebekodu = bankaHesabi.MuhasebeKoduNakit;
                         }
-                        else if ((int)bank47.HesapTuru == 1)
+                        else if ((int)bankaHesabi.HesapTuru == 1)
                         {
-                            banka47muhasebekodu = bank47.MuhasebeKoduKredi;
+                            bankamuhasebekodu = bankaHesabi.MuhasebeKoduKredi;
                         }
-                        else if ((int)bank47.HesapTuru == 2)
+                        else if ((int)bankaHesabi.HesapTuru == 2)
                         {
-                            banka47muhasebekodu = bank47.MuhasebeKoduKredi; ;
+                            bankamuhasebekodu = bankaHesabi.MuhasebeKoduKredi; ;
                         }
-                        else if ((int)bank47.HesapTuru == 3)
+                        else if ((int)bankaHesabi.HesapTuru == 3)
                         {
-                            banka47muhasebekodu = bank47.MuhasebeKoduVisa;
+                            bankamuhasebekodu = bankaHesabi.MuhasebeKoduVisa;
                         }
-                        banka47muhasebekodumasraf = bank47.MuhasebeKoduMasraf;
+                        bankamasrafmuhasebekodu = bankaHesabi.MuhasebeKoduMasraf;
                     }
                     catch { }
-                    vAciklam = vAciklam + bank47.HesapAdi + "," + bank47.HesapKodu + " Visa Bloke Çözümü ";
+                    vAciklam = vAciklam + bankaHesabi.HesapAdi + "," + bankaHesabi.HesapKodu + " Visa Bloke Çözümü ";
                     MuhasebeHesapPlani mhsip = erp.MuhasebeHesapPlani.Where(p => p.Id == bahkahareket.MuhasebeHesapId && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                     if (mhsip == null)
                     {
-                        mhsip = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, banka47muhasebekodu, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
+                        mhsip = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, bankamuhasebekodu, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                     }
                     Dovizturleri dovtur = erp.Dovizturleri.Where(dov => dov.DovizTuru == (int?)bahkahareket.DovizTuru).FirstOrDefault();
                     HesapId = 0;
@@ -406,7 +406,7 @@ namespace BrivoVel.Application.AccountingCodes
                     vBorc = (decimal)bahkahareket.Borc;
                     vAlacak = (decimal)bahkahareket.Alacak;
 
-                    decimal vvvvt = vdovizTutari;
+                    decimal satirDovizTutari = vdovizTutari;
                     // A credit movement that carries a commission is grossed up. Its credit
                     // becomes the first positive Borc found among this voucher's movements plus
                     // its own Komisyon. For example, a debit of 1,000, a commission of 15 and a
@@ -417,17 +417,17 @@ namespace BrivoVel.Application.AccountingCodes
                         // This enumerates the voucher's movements again. It takes the first match
                         // in enumeration order, with no explicit ordering, so with several debit
                         // movements only one of them is used.
-                        decimal vadi = (from BankaHareketleri in bankahareketleri5
-                                        where BankaHareketleri.Borc > 0
-                                        select (BankaHareketleri.Borc ?? 0)).FirstOrDefault();
-                        if (vadi > 0)
+                        decimal ilkBorc = (from hareket in bankahareketleri
+                                        where hareket.Borc > 0
+                                        select (hareket.Borc ?? 0)).FirstOrDefault();
+                        if (ilkBorc > 0)
                         {
-                            vAlacak = vadi + (decimal)bahkahareket.Komisyon;
+                            vAlacak = ilkBorc + (decimal)bahkahareket.Komisyon;
                             try
                             {
                                 if (bahkahareket.DovizKuru > 0)
                                 {
-                                    vvvvt = (decimal)vAlacak / (decimal)bahkahareket.DovizKuru;
+                                    satirDovizTutari = (decimal)vAlacak / (decimal)bahkahareket.DovizKuru;
                                 }
                             }
 
@@ -444,7 +444,7 @@ namespace BrivoVel.Application.AccountingCodes
                         Aciklama = vAciklam,
                         Borc = vBorc,
                         Alacak = vAlacak,
-                        DovizTutari = vvvvt,
+                        DovizTutari = satirDovizTutari,
                         DovizTuru = dovtur == null ? "TRY" : dovtur.MerkezBankasıKodu,
                         Tipi = "Banka",
                         HesapId = HesapId,
@@ -464,7 +464,7 @@ namespace BrivoVel.Application.AccountingCodes
                             MuhasebeHesapPlani msrhsip = erp.MuhasebeHesapPlani.Where(p => p.Id == bahkahareket.MuhasebeHesapId2 && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                             if (msrhsip == null)
                             {
-                                msrhsip = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, banka47muhasebekodumasraf, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
+                                msrhsip = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, bankamasrafmuhasebekodu, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                             }
                             HesapId = 0;
                             HesapKodu = "";
@@ -529,7 +529,7 @@ namespace BrivoVel.Application.AccountingCodes
                     // rest are the principal. If several movements share a role, the last one
                     // enumerated overwrites the earlier values. A role with no movement leaves its
                     // amounts and row Id at 0.
-                    foreach (BankaHareketleri bahkahareket in bankahareketleri5)
+                    foreach (BankaHareketleri bahkahareket in bankahareketleri)
                     {
                         if (bahkahareket.GirisCikisKodu == -1)
                         {
@@ -574,37 +574,37 @@ namespace BrivoVel.Application.AccountingCodes
                     bankaBorcDoviz = krediAlacakDoviz - vborcfaizdoviz;
                     // All three rows use the currency of the bank outflow movement.
                     Dovizturleri dovtur = erp.Dovizturleri.Where(d => d.DovizTuru == dovizturuid).FirstOrDefault();
-                    BankaHesaplari bank47 = erp.BankaHesaplari.Where(bank => bank.ID == bankaid).FirstOrDefault();
+                    BankaHesaplari bankaHesabi = erp.BankaHesaplari.Where(bank => bank.ID == bankaid).FirstOrDefault();
                     Kredi kredi = erp.Kredi.Where(bank => bank.Id == krediid).FirstOrDefault();
 
-                    string banka47muhasebekodu = "";
+                    string bankamuhasebekodu = "";
                     try
                     {
-                        banka47muhasebekodu = bank47.MuhasebeKoduNakit;
-                        if ((int)bank47.HesapTuru == 0)
+                        bankamuhasebekodu = bankaHesabi.MuhasebeKoduNakit;
+                        if ((int)bankaHesabi.HesapTuru == 0)
                         {
-                            banka47muhasebekodu = bank47.MuhasebeKoduNakit;
+                            bankamuhasebekodu = bankaHesabi.MuhasebeKoduNakit;
                         }
-                        else if ((int)bank47.HesapTuru == 1)
+                        else if ((int)bankaHesabi.HesapTuru == 1)
                         {
-                            banka47muhasebekodu = bank47.MuhasebeKoduKredi;
+                            bankamuhasebekodu = bankaHesabi.MuhasebeKoduKredi;
                         }
-                        else if ((int)bank47.HesapTuru == 2)
+                        else if ((int)bankaHesabi.HesapTuru == 2)
                         {
-                            banka47muhasebekodu = bank47.MuhasebeKoduKredi;
+                            bankamuhasebekodu = bankaHesabi.MuhasebeKoduKredi;
                         }
-                        else if ((int)bank47.HesapTuru == 3)
+                        else if ((int)bankaHesabi.HesapTuru == 3)
                         {
-                            banka47muhasebekodu = bank47.MuhasebeKoduVisa;
+                            bankamuhasebekodu = bankaHesabi.MuhasebeKoduVisa;
                         }
                     }
                     catch { }
-                    vAcikla = vAcikla + bank47.HesapAdi + "," + bank47.HesapKodu + " Hesaptan Kredi Taksidi Ödeme ";
+                    vAcikla = vAcikla + bankaHesabi.HesapAdi + "," + bankaHesabi.HesapKodu + " Hesaptan Kredi Taksidi Ödeme ";
                     MuhasebeHesapPlani mhsip = erp.MuhasebeHesapPlani.Where(p => p.Id == serbestmuhasebeIdBanka && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
 
                     if (mhsip == null)
                     {
-                        mhsip = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, banka47muhasebekodu, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
+                        mhsip = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, bankamuhasebekodu, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                     }
                     HesapId = 0;
                     HesapKodu = "";
@@ -639,15 +639,15 @@ namespace BrivoVel.Application.AccountingCodes
                     // The fallback for the interest account comes from the loan's interest service
                     // card, through its MuhasebeHesapAlis code.
                     Malzeme fizmt = kredi == null ? null : erp.Malzemeler.Where(bank => bank.MalzemeId == (int?)kredi.HizmetKartiIdFaiz).FirstOrDefault();
-                    banka47muhasebekodu = "";
-                    try { banka47muhasebekodu = fizmt.MuhasebeHesapAlis; } catch { }
+                    bankamuhasebekodu = "";
+                    try { bankamuhasebekodu = fizmt.MuhasebeHesapAlis; } catch { }
                     // From here on the description is replaced, not appended, so each of the last
                     // two rows gets its own text.
-                    vAcikla = bank47.HesapAdi + "," + bank47.HesapKodu + " Hesaptan Kredi Taksidi Ödeme Faiz Gider";
+                    vAcikla = bankaHesabi.HesapAdi + "," + bankaHesabi.HesapKodu + " Hesaptan Kredi Taksidi Ödeme Faiz Gider";
                     mhsip = erp.MuhasebeHesapPlani.Where(p => p.Id == serbestmuhasebeIdFaiz && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                     if (mhsip == null)
                     {
-                        mhsip = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, banka47muhasebekodu, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
+                        mhsip = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, bankamuhasebekodu, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                     }
                     HesapId = 0;
                     HesapKodu = "";
@@ -679,34 +679,34 @@ namespace BrivoVel.Application.AccountingCodes
                     HesapAdi = "";
                     // The principal row uses the bank account of the principal movement, which can
                     // differ from the paying bank account used above.
-                    bank47 = erp.BankaHesaplari.Where(bank => bank.ID == kredibankaid).FirstOrDefault();
-                    banka47muhasebekodu = "";
+                    bankaHesabi = erp.BankaHesaplari.Where(bank => bank.ID == kredibankaid).FirstOrDefault();
+                    bankamuhasebekodu = "";
                     try
                     {
-                        banka47muhasebekodu = bank47.MuhasebeKoduNakit;
-                        if ((int)bank47.HesapTuru == 0)
+                        bankamuhasebekodu = bankaHesabi.MuhasebeKoduNakit;
+                        if ((int)bankaHesabi.HesapTuru == 0)
                         {
-                            banka47muhasebekodu = bank47.MuhasebeKoduNakit;
+                            bankamuhasebekodu = bankaHesabi.MuhasebeKoduNakit;
                         }
-                        else if ((int)bank47.HesapTuru == 1)
+                        else if ((int)bankaHesabi.HesapTuru == 1)
                         {
-                            banka47muhasebekodu = bank47.MuhasebeKoduKredi;
+                            bankamuhasebekodu = bankaHesabi.MuhasebeKoduKredi;
                         }
-                        else if ((int)bank47.HesapTuru == 2)
+                        else if ((int)bankaHesabi.HesapTuru == 2)
                         {
-                            banka47muhasebekodu = bank47.MuhasebeKoduKredi;
+                            bankamuhasebekodu = bankaHesabi.MuhasebeKoduKredi;
                         }
-                        else if ((int)bank47.HesapTuru == 3)
+                        else if ((int)bankaHesabi.HesapTuru == 3)
                         {
-                            banka47muhasebekodu = bank47.MuhasebeKoduVisa;
+                            bankamuhasebekodu = bankaHesabi.MuhasebeKoduVisa;
                         }
                     }
                     catch { }
-                    vAcikla = bank47.HesapAdi + "," + bank47.HesapKodu + " Hesaptan Kredi Taksidi Ödeme Ana Para";
+                    vAcikla = bankaHesabi.HesapAdi + "," + bankaHesabi.HesapKodu + " Hesaptan Kredi Taksidi Ödeme Ana Para";
                     mhsip = erp.MuhasebeHesapPlani.Where(p => p.Id == serbestmuhasebeIdKredi && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                     if (mhsip == null)
                     {
-                        mhsip = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, banka47muhasebekodu, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
+                        mhsip = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, bankamuhasebekodu, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                     }
                     HesapId = 0;
                     HesapKodu = "";
@@ -738,7 +738,7 @@ namespace BrivoVel.Application.AccountingCodes
                 {
                     // In this mode every movement becomes a bank row with its stored Borc and
                     // Alacak. The description accumulates across rows as in the other branches.
-                    foreach (BankaHareketleri bahkahareket in bankahareketleri5)
+                    foreach (BankaHareketleri bahkahareket in bankahareketleri)
                     {
                         decimal vdovizTutari = 0.0m;
                         try { vdovizTutari = (decimal)bahkahareket.DovizTutar; } catch { }
@@ -747,34 +747,34 @@ namespace BrivoVel.Application.AccountingCodes
                         HesapAdi = "";
                         decimal vBorc = 0.0m;
                         decimal vAlacak = 0.0m;
-                        BankaHesaplari bank47 = erp.BankaHesaplari.Where(bank => bank.ID == bahkahareket.BankaId).FirstOrDefault();
-                        string banka47muhasebekodu = "";
+                        BankaHesaplari bankaHesabi = erp.BankaHesaplari.Where(bank => bank.ID == bahkahareket.BankaId).FirstOrDefault();
+                        string bankamuhasebekodu = "";
                         try
                         {
-                            banka47muhasebekodu = bank47.MuhasebeKoduNakit;
-                            if ((int)bank47.HesapTuru == 0)
+                            bankamuhasebekodu = bankaHesabi.MuhasebeKoduNakit;
+                            if ((int)bankaHesabi.HesapTuru == 0)
                             {
-                                banka47muhasebekodu = bank47.MuhasebeKoduNakit;
+                                bankamuhasebekodu = bankaHesabi.MuhasebeKoduNakit;
                             }
-                            else if ((int)bank47.HesapTuru == 1)
+                            else if ((int)bankaHesabi.HesapTuru == 1)
                             {
-                                banka47muhasebekodu = bank47.MuhasebeKoduKredi;
+                                bankamuhasebekodu = bankaHesabi.MuhasebeKoduKredi;
                             }
-                            else if ((int)bank47.HesapTuru == 2)
+                            else if ((int)bankaHesabi.HesapTuru == 2)
                             {
-                                banka47muhasebekodu = bank47.MuhasebeKoduKredi;
+                                bankamuhasebekodu = bankaHesabi.MuhasebeKoduKredi;
                             }
-                            else if ((int)bank47.HesapTuru == 3)
+                            else if ((int)bankaHesabi.HesapTuru == 3)
                             {
-                                banka47muhasebekodu = bank47.MuhasebeKoduVisa;
+                                bankamuhasebekodu = bankaHesabi.MuhasebeKoduVisa;
                             }
                         }
                         catch { }
-                        vAcikla = vAcikla + bank47.HesapAdi + "," + bank47.HesapKodu + " Hesaptan Kredi Taksidi Ödeme ";
+                        vAcikla = vAcikla + bankaHesabi.HesapAdi + "," + bankaHesabi.HesapKodu + " Hesaptan Kredi Taksidi Ödeme ";
                         MuhasebeHesapPlani mhsip = erp.MuhasebeHesapPlani.Where(p => p.Id == bahkahareket.MuhasebeHesapId && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                         if (mhsip == null)
                         {
-                            mhsip = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, banka47muhasebekodu, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
+                            mhsip = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, bankamuhasebekodu, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                         }
 
                         Dovizturleri dovtur = erp.Dovizturleri.Where(dov => dov.DovizTuru == (int?)bahkahareket.DovizTuru).FirstOrDefault();
@@ -817,7 +817,7 @@ namespace BrivoVel.Application.AccountingCodes
             {
                 string vhak = "";
 
-                foreach (BankaHareketleri bahkahareket in bankahareketleri5)
+                foreach (BankaHareketleri bahkahareket in bankahareketleri)
                 {
 
                     decimal vdovizTutari = 0.0m;
@@ -828,34 +828,34 @@ namespace BrivoVel.Application.AccountingCodes
                     decimal vBorc = 0.0m;
                     decimal vAlacak = 0.0m;
 
-                    BankaHesaplari bank47 = erp.BankaHesaplari.Where(bank => bank.ID == bahkahareket.BankaId).FirstOrDefault();
-                    string banka47muhasebekodu = "";
+                    BankaHesaplari bankaHesabi = erp.BankaHesaplari.Where(bank => bank.ID == bahkahareket.BankaId).FirstOrDefault();
+                    string bankamuhasebekodu = "";
                     try
                     {
-                        banka47muhasebekodu = bank47.MuhasebeKoduNakit;
-                        if ((int)bank47.HesapTuru == 0)
+                        bankamuhasebekodu = bankaHesabi.MuhasebeKoduNakit;
+                        if ((int)bankaHesabi.HesapTuru == 0)
                         {
-                            banka47muhasebekodu = bank47.MuhasebeKoduNakit;
+                            bankamuhasebekodu = bankaHesabi.MuhasebeKoduNakit;
                         }
-                        else if ((int)bank47.HesapTuru == 1)
+                        else if ((int)bankaHesabi.HesapTuru == 1)
                         {
-                            banka47muhasebekodu = bank47.MuhasebeKoduKredi;
+                            bankamuhasebekodu = bankaHesabi.MuhasebeKoduKredi;
                         }
-                        else if ((int)bank47.HesapTuru == 2)
+                        else if ((int)bankaHesabi.HesapTuru == 2)
                         {
-                            banka47muhasebekodu = bank47.MuhasebeKoduKredi;
+                            bankamuhasebekodu = bankaHesabi.MuhasebeKoduKredi;
                         }
-                        else if ((int)bank47.HesapTuru == 3)
+                        else if ((int)bankaHesabi.HesapTuru == 3)
                         {
-                            banka47muhasebekodu = bank47.MuhasebeKoduVisa;
+                            bankamuhasebekodu = bankaHesabi.MuhasebeKoduVisa;
                         }
                     }
                     catch { }
-                    vhak = vhak + bank47.HesapAdi + "," + bank47.HesapKodu + " İşlem Fişi ";
+                    vhak = vhak + bankaHesabi.HesapAdi + "," + bankaHesabi.HesapKodu + " İşlem Fişi ";
                     MuhasebeHesapPlani mhsip = erp.MuhasebeHesapPlani.Where(p => p.Id == bahkahareket.MuhasebeHesapId && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                     if (mhsip == null)
                     {
-                        mhsip = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, banka47muhasebekodu, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
+                        mhsip = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, bankamuhasebekodu, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                     }
                     Dovizturleri dovtur = erp.Dovizturleri.Where(dov => dov.DovizTuru == (int?)bahkahareket.DovizTuru).FirstOrDefault();
                     HesapId = 0;
@@ -887,21 +887,21 @@ namespace BrivoVel.Application.AccountingCodes
                         ProjeKoduId = bahkahareket.ProjeId
                     });
 
-                    MuhasebeHesapPlani mhsip24622 = erp.MuhasebeHesapPlani.Where(p => p.Id == bahkahareket.MuhasebeHesapId2 && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
-                    if (mhsip24622 == null)
+                    MuhasebeHesapPlani karsiHesap = erp.MuhasebeHesapPlani.Where(p => p.Id == bahkahareket.MuhasebeHesapId2 && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
+                    if (karsiHesap == null)
                     {
                         // The fallback reads IslemFisiMuhasebeHesapId by Id alone, without the
                         // company filter.
-                        mhsip24622 = erp.MuhasebeHesapPlani.Where(p => p.Id == bahkahareket.IslemFisiMuhasebeHesapId).FirstOrDefault();
+                        karsiHesap = erp.MuhasebeHesapPlani.Where(p => p.Id == bahkahareket.IslemFisiMuhasebeHesapId).FirstOrDefault();
                     }
                     HesapId = 0;
                     HesapKodu = "";
                     HesapAdi = "";
-                    if (mhsip24622 != null)
+                    if (karsiHesap != null)
                     {
-                        HesapId = mhsip24622.Id;
+                        HesapId = karsiHesap.Id;
                     }
-                    try { HesapKodu = mhsip24622.Kod; HesapAdi = mhsip24622.Adi; } catch { }
+                    try { HesapKodu = karsiHesap.Kod; HesapAdi = karsiHesap.Adi; } catch { }
 
                     vBorc = (decimal)bahkahareket.Borc;
                     vAlacak = (decimal)bahkahareket.Alacak;
@@ -932,7 +932,7 @@ namespace BrivoVel.Application.AccountingCodes
             {
                 string vfisaciklama = "";
 
-                foreach (BankaHareketleri bahkahareket in bankahareketleri5)
+                foreach (BankaHareketleri bahkahareket in bankahareketleri)
                 {
                     decimal vdovizTutari = 0.0m;
                     try { vdovizTutari = (decimal)bahkahareket.DovizTutar; } catch { }
@@ -944,38 +944,38 @@ namespace BrivoVel.Application.AccountingCodes
                     decimal vAlacak = 0.0m;
                     // Declared per movement so that a skipped movement keeps nothing from the one
                     // before it.
-                    BankaHesaplari bank47 = null; Dovizturleri dovtur = null; MuhasebeHesapPlani msrmerk = null;
+                    BankaHesaplari bankaHesabi = null; Dovizturleri dovtur = null; MuhasebeHesapPlani msrmerk = null;
                     if (bahkahareket.HareketModul == 7)
                     {
-                        bank47 = erp.BankaHesaplari.Where(bank => bank.ID == bahkahareket.BankaId).FirstOrDefault();
-                        string banka47muhasebekodu = "";
+                        bankaHesabi = erp.BankaHesaplari.Where(bank => bank.ID == bahkahareket.BankaId).FirstOrDefault();
+                        string bankamuhasebekodu = "";
                         try
                         {
-                            banka47muhasebekodu = bank47.MuhasebeKoduNakit;
-                            if ((int)bank47.HesapTuru == 0)
+                            bankamuhasebekodu = bankaHesabi.MuhasebeKoduNakit;
+                            if ((int)bankaHesabi.HesapTuru == 0)
                             {
-                                banka47muhasebekodu = bank47.MuhasebeKoduNakit;
+                                bankamuhasebekodu = bankaHesabi.MuhasebeKoduNakit;
                             }
-                            else if ((int)bank47.HesapTuru == 1)
+                            else if ((int)bankaHesabi.HesapTuru == 1)
                             {
-                                banka47muhasebekodu = bank47.MuhasebeKoduKredi;
+                                bankamuhasebekodu = bankaHesabi.MuhasebeKoduKredi;
                             }
-                            else if ((int)bank47.HesapTuru == 2)
+                            else if ((int)bankaHesabi.HesapTuru == 2)
                             {
-                                banka47muhasebekodu = bank47.MuhasebeKoduKredi;
+                                bankamuhasebekodu = bankaHesabi.MuhasebeKoduKredi;
                             }
-                            else if ((int)bank47.HesapTuru == 3)
+                            else if ((int)bankaHesabi.HesapTuru == 3)
                             {
-                                banka47muhasebekodu = bank47.MuhasebeKoduVisa;
+                                bankamuhasebekodu = bankaHesabi.MuhasebeKoduVisa;
                             }
                         }
                         catch { }
-                        vfisaciklama = vfisaciklama + bank47.HesapAdi + "," + bank47.HesapKodu + " Hesaptan Kredi Kartı Ödeme ";
+                        vfisaciklama = vfisaciklama + bankaHesabi.HesapAdi + "," + bankaHesabi.HesapKodu + " Hesaptan Kredi Kartı Ödeme ";
 
                         msrmerk = erp.MuhasebeHesapPlani.Where(p => p.Id == bahkahareket.MuhasebeHesapId && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                         if (msrmerk == null)
                         {
-                            msrmerk = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, banka47muhasebekodu, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
+                            msrmerk = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod, bankamuhasebekodu, "Kod") && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                         }
                         dovtur = erp.Dovizturleri.Where(dov => dov.DovizTuru == (int?)bahkahareket.DovizTuru).FirstOrDefault();
                         HesapId = 0;
