@@ -106,7 +106,7 @@ namespace BrivoVel.Application.AccountingCodes
                         Dovizturleri DocumentCurrency = erp.Dovizturleri.Where(dov => dov.DovizTuru == BordroHareketler[k].DovizTuru).FirstOrDefault();
                     }
 
-                    MuhasebeHesapPlani PlanDocumentFirst1 = null;
+                    MuhasebeHesapPlani CariHesap = null;
                     // Cheque entry and exit payrolls. Turu 2 debits the counterparty and credits
                     // the portfolio account; Turu 1 does the reverse. Turu values exclude each
                     // other, so each movement goes through at most one of the Turu blocks.
@@ -124,13 +124,13 @@ namespace BrivoVel.Application.AccountingCodes
                         // code. Every plan lookup also matches company.SirketKodu, so an ID that
                         // belongs to another company's plan is ignored and the code-based fallback
                         // is used instead.
-                        PlanDocumentFirst1 = erp.MuhasebeHesapPlani.Where(p =>
+                        CariHesap = erp.MuhasebeHesapPlani.Where(p =>
                         p.Id == BordroHareketler[k].MuhasebeHesapId2 &&
                         StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                         ).FirstOrDefault();
-                        if (PlanDocumentFirst1 == null)
+                        if (CariHesap == null)
                         {
-                            PlanDocumentFirst1 = erp.MuhasebeHesapPlani.Where(p =>
+                            CariHesap = erp.MuhasebeHesapPlani.Where(p =>
                             StringEqual(p.Kod, Cari_MuhasebeKodu, "Kod") &&
                             StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                             ).FirstOrDefault();
@@ -139,7 +139,7 @@ namespace BrivoVel.Application.AccountingCodes
                         // MuhasebeHesapId is the portfolio-side account. It is checked first, and
                         // the defaults below are tried only when it does not resolve in this
                         // company's plan.
-                        MuhasebeHesapPlani PlanCurrenItem = erp.MuhasebeHesapPlani.Where(p =>
+                        MuhasebeHesapPlani CekHesabi = erp.MuhasebeHesapPlani.Where(p =>
                             p.Id == BordroHareketler[k].MuhasebeHesapId &&
                             StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                             ).FirstOrDefault();
@@ -153,27 +153,27 @@ namespace BrivoVel.Application.AccountingCodes
                             if (BordroHareketler[k].CekSenetTuru == 2)
                             //Ödenen Çek
                             {
-                                if (PlanCurrenItem == null)
+                                if (CekHesabi == null)
                                 {
                                     if (BordroDefaultBanka2 != null)
                                     {
-                                        PlanCurrenItem = erp.MuhasebeHesapPlani.Where(p =>
+                                        CekHesabi = erp.MuhasebeHesapPlani.Where(p =>
                                         StringEqual(p.Kod, BordroDefaultBanka2.MuhasebeKoduKesilenCek, "Kod")
                                         &&
                                         StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                         ).FirstOrDefault();
                                     }
-                                    if (PlanCurrenItem == null)
+                                    if (CekHesabi == null)
                                     {
                                         // Kind 3 is paired here with the issued-cheques default,
                                         // and kind 1 with the received-cheques default. DovizTuru
                                         // defaults to 1 and ProjeId defaults to 0 when the card
                                         // leaves them unset.
-                                        PlanCurrenItem = OzelBaglantiKoduGetirCekSenet(3, belgem.Tarih.Value, Cek.DovizTuru ?? 1, Cek.ProjeId ?? 0);
+                                        CekHesabi = OzelBaglantiKoduGetirCekSenet(3, belgem.Tarih.Value, Cek.DovizTuru ?? 1, Cek.ProjeId ?? 0);
                                     }
-                                    if (PlanCurrenItem == null)
+                                    if (CekHesabi == null)
                                     {
-                                        PlanCurrenItem = erp.MuhasebeHesapPlani.Where(p =>
+                                        CekHesabi = erp.MuhasebeHesapPlani.Where(p =>
                                        StringEqual(p.Kod, company.VerilenCeklerMuhasebeHesabi, "Kod")
                                        &&
                                        StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
@@ -184,13 +184,13 @@ namespace BrivoVel.Application.AccountingCodes
                             //Alınan Çek
                             else
                             {
-                                if (PlanCurrenItem == null)
+                                if (CekHesabi == null)
                                 {
-                                    PlanCurrenItem = OzelBaglantiKoduGetirCekSenet(1, belgem.Tarih.Value, Cek.DovizTuru ?? 1, Cek.ProjeId ?? 0);
+                                    CekHesabi = OzelBaglantiKoduGetirCekSenet(1, belgem.Tarih.Value, Cek.DovizTuru ?? 1, Cek.ProjeId ?? 0);
                                 }
-                                if (PlanCurrenItem == null)
+                                if (CekHesabi == null)
                                 {
-                                    PlanCurrenItem = erp.MuhasebeHesapPlani.Where(p =>
+                                    CekHesabi = erp.MuhasebeHesapPlani.Where(p =>
                                 StringEqual(p.Kod, company.AlinanCeklerMuhasebeHesabi, "Kod")
                                 &&
                                 StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
@@ -200,13 +200,13 @@ namespace BrivoVel.Application.AccountingCodes
                         }
                         else
                         {
-                            if (PlanCurrenItem == null)
+                            if (CekHesabi == null)
                             {
-                                PlanCurrenItem = OzelBaglantiKoduGetirCekSenet(1, belgem.Tarih.Value, Cek.DovizTuru ?? 1, Cek.ProjeId ?? 0);
+                                CekHesabi = OzelBaglantiKoduGetirCekSenet(1, belgem.Tarih.Value, Cek.DovizTuru ?? 1, Cek.ProjeId ?? 0);
                             }
-                            if (PlanCurrenItem == null)
+                            if (CekHesabi == null)
                             {
-                                PlanCurrenItem = erp.MuhasebeHesapPlani.Where(p =>
+                                CekHesabi = erp.MuhasebeHesapPlani.Where(p =>
                              StringEqual(p.Kod, company.AlinanCeklerMuhasebeHesabi, "Kod")
                              &&
                              StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
@@ -214,12 +214,12 @@ namespace BrivoVel.Application.AccountingCodes
                             }
                         }
 
-                        List<MuhasebeFisDetayi> YList = new List<MuhasebeFisDetayi>();
+                        List<MuhasebeFisDetayi> FisSatirlari = new List<MuhasebeFisDetayi>();
                         MuhasebeFisDetayi Y1 = new MuhasebeFisDetayi();
                         // Only the counterparty account is checked before the lines are built.
                         // When it is missing, the whole payroll stops with the counterparty's name
                         // in the message.
-                        if (PlanDocumentFirst1 != null)
+                        if (CariHesap != null)
                         {
                             if (belgem.Turu == 2)
                             {
@@ -233,8 +233,8 @@ namespace BrivoVel.Application.AccountingCodes
                                 Y1.Borc = 0;
                                 Y1.Alacak = CekSenetTutar;
                             }
-                            Y1.HesapId = PlanDocumentFirst1.Id;
-                            Y1.KarsiHesapId = PlanCurrenItem.Id;
+                            Y1.HesapId = CariHesap.Id;
+                            Y1.KarsiHesapId = CekHesabi.Id;
                             try
                             {
                                 // ProjeId.Value throws when the cheque has no project, and so does
@@ -244,7 +244,7 @@ namespace BrivoVel.Application.AccountingCodes
                                 Y1.ProjeKoduId = Cek.ProjeId.Value;
                             }
                             catch { }
-                            YList.Add(Y1);
+                            FisSatirlari.Add(Y1);
                             MuhasebeFisDetayi Y2 = new MuhasebeFisDetayi();
 
                             // The second line mirrors the first: the same amount on the opposite
@@ -259,8 +259,8 @@ namespace BrivoVel.Application.AccountingCodes
                                 Y2.Borc = CekSenetTutar;
                                 Y2.Alacak = 0;
                             }
-                            Y2.HesapId = PlanCurrenItem.Id;
-                            Y2.KarsiHesapId = PlanDocumentFirst1.Id;
+                            Y2.HesapId = CekHesabi.Id;
+                            Y2.KarsiHesapId = CariHesap.Id;
                             try
                             {
                                 Y2.ProjeKoduId = Cek.ProjeId.Value;
@@ -268,9 +268,9 @@ namespace BrivoVel.Application.AccountingCodes
                             catch
                             {
                             }
-                            YList.Add(Y2);
+                            FisSatirlari.Add(Y2);
 
-                            MuhasebeFisDetaylari.AddRange(YList);
+                            MuhasebeFisDetaylari.AddRange(FisSatirlari);
                         }
                         else
                         {
@@ -298,48 +298,48 @@ namespace BrivoVel.Application.AccountingCodes
                             string CariMuhasebeKodu = Car.MuhasebeKodu;
                             string CariciroAdi = Car.Adi + "," + Car.Kodu + " Cari Hesabına " + Cek.No + " Çekin İadesi ";
 
-                            MuhasebeHesapPlani PlanDocumentFirst2 = erp.MuhasebeHesapPlani.Where(p =>
+                            MuhasebeHesapPlani KarsiHesap = erp.MuhasebeHesapPlani.Where(p =>
                                         p.Id == BordroHareketler[k].MuhasebeHesapId2 &&
                                         StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                         ).FirstOrDefault();
 
-                            if (PlanDocumentFirst2 == null)
+                            if (KarsiHesap == null)
                             {
-                                PlanDocumentFirst2 = erp.MuhasebeHesapPlani.Where(p =>
+                                KarsiHesap = erp.MuhasebeHesapPlani.Where(p =>
                                 StringEqual(p.Kod, CariMuhasebeKodu, "Kod") &&
                                 StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                 ).FirstOrDefault();
                             }
 
-                            MuhasebeHesapPlani PlanCurrenItem2 = erp.MuhasebeHesapPlani.Where(p =>
+                            MuhasebeHesapPlani CekHesabi = erp.MuhasebeHesapPlani.Where(p =>
                               p.Id == BordroHareketler[k].MuhasebeHesapId &&
                               StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                              ).FirstOrDefault();
 
-                            if (PlanCurrenItem2 == null)
+                            if (CekHesabi == null)
                             {
-                                PlanCurrenItem2 = OzelBaglantiKoduGetirCekSenet(1, belgem.Tarih.Value, Cek.DovizTuru ?? 1, Cek.ProjeId ?? 0);
+                                CekHesabi = OzelBaglantiKoduGetirCekSenet(1, belgem.Tarih.Value, Cek.DovizTuru ?? 1, Cek.ProjeId ?? 0);
                             }
 
-                            if (PlanCurrenItem2 == null)
+                            if (CekHesabi == null)
                             {
-                                PlanCurrenItem2 = erp.MuhasebeHesapPlani.Where(p =>
+                                CekHesabi = erp.MuhasebeHesapPlani.Where(p =>
                                         StringEqual(p.Kod, company.AlinanCeklerMuhasebeHesabi, "Kod")
                                         &&
                                         StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                         ).FirstOrDefault();
                             }
 
-                            List<MuhasebeFisDetayi> YList2 = new List<MuhasebeFisDetayi>();
+                            List<MuhasebeFisDetayi> FisSatirlari = new List<MuhasebeFisDetayi>();
 
                             MuhasebeFisDetayi YA = new MuhasebeFisDetayi();
 
-                            if (PlanDocumentFirst2 != null)
+                            if (KarsiHesap != null)
                             {
                                 YA.Borc = CekSenetTutar;
                                 YA.Alacak = 0;
-                                YA.HesapId = PlanDocumentFirst2.Id;
-                                YA.KarsiHesapId = PlanCurrenItem2.Id;
+                                YA.HesapId = KarsiHesap.Id;
+                                YA.KarsiHesapId = CekHesabi.Id;
                                 try
                                 {
                                     YA.ProjeKoduId = Cek.ProjeId.Value;
@@ -347,12 +347,12 @@ namespace BrivoVel.Application.AccountingCodes
                                 catch
                                 {
                                 }
-                                YList2.Add(YA);
+                                FisSatirlari.Add(YA);
                                 MuhasebeFisDetayi YB = new MuhasebeFisDetayi();
                                 YB.Borc = 0;
                                 YB.Alacak = CekSenetTutar;
-                                YB.HesapId = PlanCurrenItem2.Id;
-                                YB.KarsiHesapId = PlanDocumentFirst2.Id;
+                                YB.HesapId = CekHesabi.Id;
+                                YB.KarsiHesapId = KarsiHesap.Id;
                                 try
                                 {
                                     YB.ProjeKoduId = Cek.ProjeId.Value;
@@ -360,8 +360,8 @@ namespace BrivoVel.Application.AccountingCodes
                                 catch
                                 {
                                 }
-                                YList2.Add(YB);
-                                MuhasebeFisDetaylari.AddRange(YList2);
+                                FisSatirlari.Add(YB);
+                                MuhasebeFisDetaylari.AddRange(FisSatirlari);
                             }
                             else
                             {
@@ -386,46 +386,46 @@ namespace BrivoVel.Application.AccountingCodes
                             // the movement has no MuhasebeHesapId2 in this company.
                             string BankaMuhasebe = BordroDefaultBanka2.MuhasebeKoduCek;
                             string BankaciroAdi = BordroDefaultBanka2.HesapAdi + ",Hesabına " + Cek.No + " Çekin Tahsile Çıkışı ";
-                            MuhasebeHesapPlani PlanDocumentFirst3 = erp.MuhasebeHesapPlani.Where(p =>
+                            MuhasebeHesapPlani KarsiHesap = erp.MuhasebeHesapPlani.Where(p =>
                                         p.Id == BordroHareketler[k].MuhasebeHesapId2 &&
                                         StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                         ).FirstOrDefault();
-                            if (PlanDocumentFirst3 == null)
+                            if (KarsiHesap == null)
                             {
-                                PlanDocumentFirst3 = erp.MuhasebeHesapPlani.Where(p =>
+                                KarsiHesap = erp.MuhasebeHesapPlani.Where(p =>
                                 StringEqual(p.Kod, BankaMuhasebe, "Kod") &&
                                 StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                 ).FirstOrDefault();
                             }
 
-                            MuhasebeHesapPlani PlanCurrenItem3 = erp.MuhasebeHesapPlani.Where(p =>
+                            MuhasebeHesapPlani CekHesabi = erp.MuhasebeHesapPlani.Where(p =>
                               p.Id == BordroHareketler[k].MuhasebeHesapId
                               &&
                               StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                              ).FirstOrDefault();
 
-                            if (PlanCurrenItem3 == null)
+                            if (CekHesabi == null)
                             {
-                                PlanCurrenItem3 = OzelBaglantiKoduGetirCekSenet(1, belgem.Tarih.Value, Cek.DovizTuru ?? 1, Cek.ProjeId ?? 0);
+                                CekHesabi = OzelBaglantiKoduGetirCekSenet(1, belgem.Tarih.Value, Cek.DovizTuru ?? 1, Cek.ProjeId ?? 0);
                             }
-                            if (PlanCurrenItem3 == null)
+                            if (CekHesabi == null)
                             {
-                                PlanCurrenItem3 = erp.MuhasebeHesapPlani.Where(p =>
+                                CekHesabi = erp.MuhasebeHesapPlani.Where(p =>
                                 StringEqual(p.Kod, company.AlinanCeklerMuhasebeHesabi, "Kod")
                                 &&
                                 StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                 ).FirstOrDefault();
                             }
 
-                            List<MuhasebeFisDetayi> YList3 = new List<MuhasebeFisDetayi>();
+                            List<MuhasebeFisDetayi> FisSatirlari = new List<MuhasebeFisDetayi>();
                             MuhasebeFisDetayi YA = new MuhasebeFisDetayi();
 
-                            if (PlanDocumentFirst3 != null)
+                            if (KarsiHesap != null)
                             {
                                 YA.Borc = CekSenetTutar;
                                 YA.Alacak = 0;
-                                YA.HesapId = PlanDocumentFirst3.Id;
-                                YA.KarsiHesapId = PlanCurrenItem3.Id;
+                                YA.HesapId = KarsiHesap.Id;
+                                YA.KarsiHesapId = CekHesabi.Id;
                                 try
                                 {
                                     YA.ProjeKoduId = Cek.ProjeId.Value;
@@ -433,12 +433,12 @@ namespace BrivoVel.Application.AccountingCodes
                                 catch
                                 {
                                 }
-                                YList3.Add(YA);
+                                FisSatirlari.Add(YA);
                                 MuhasebeFisDetayi YB = new MuhasebeFisDetayi();
                                 YB.Borc = 0;
                                 YB.Alacak = CekSenetTutar;
-                                YB.HesapId = PlanCurrenItem3.Id;
-                                YB.KarsiHesapId = PlanDocumentFirst3.Id;
+                                YB.HesapId = CekHesabi.Id;
+                                YB.KarsiHesapId = KarsiHesap.Id;
                                 try
                                 {
                                     YB.ProjeKoduId = Cek.ProjeId.Value;
@@ -446,8 +446,8 @@ namespace BrivoVel.Application.AccountingCodes
                                 catch
                                 {
                                 }
-                                YList3.Add(YB);
-                                MuhasebeFisDetaylari.AddRange(YList3);
+                                FisSatirlari.Add(YB);
+                                MuhasebeFisDetaylari.AddRange(FisSatirlari);
                             }
                             else
                             {
@@ -478,37 +478,37 @@ namespace BrivoVel.Application.AccountingCodes
                             // The catch covers a null Cek. When it fires, the description stays
                             // empty and the account lookups still run.
                             try { BankaciroAdi = BordroDefaultBanka2.HesapAdi + ",Hesabına " + Cek.No + " Çekin Bankada Tahsili "; } catch { }
-                            MuhasebeHesapPlani PlanDocumentFirst4 = erp.MuhasebeHesapPlani.Where(p => p.Id == BordroHareketler[k].MuhasebeHesapId2 && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
+                            MuhasebeHesapPlani KarsiHesap = erp.MuhasebeHesapPlani.Where(p => p.Id == BordroHareketler[k].MuhasebeHesapId2 && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
 
-                            if (PlanDocumentFirst4 == null)
+                            if (KarsiHesap == null)
                             {
-                                PlanDocumentFirst4 = erp.MuhasebeHesapPlani.Where(p =>
+                                KarsiHesap = erp.MuhasebeHesapPlani.Where(p =>
                                 StringEqual(p.Kod, BankaMuhasebe, "Kod") &&
                                 StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                 ).FirstOrDefault();
                             }
 
-                            MuhasebeHesapPlani PlanCurrenItem4 = erp.MuhasebeHesapPlani.Where(p => p.Id == BordroHareketler[k].MuhasebeHesapId && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
-                            if (PlanCurrenItem4 == null)
+                            MuhasebeHesapPlani CekHesabi = erp.MuhasebeHesapPlani.Where(p => p.Id == BordroHareketler[k].MuhasebeHesapId && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
+                            if (CekHesabi == null)
                             {
-                                PlanCurrenItem4 = erp.MuhasebeHesapPlani.Where(p =>
+                                CekHesabi = erp.MuhasebeHesapPlani.Where(p =>
                                 StringEqual(p.Kod, BankamCeki, "Kod") &&
                                 StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                 ).FirstOrDefault();
                             }
 
-                            List<MuhasebeFisDetayi> YList4 = new List<MuhasebeFisDetayi>();
+                            List<MuhasebeFisDetayi> FisSatirlari = new List<MuhasebeFisDetayi>();
                             MuhasebeFisDetayi YA = new MuhasebeFisDetayi();
 
                             // Both accounts are required here because neither side has a
                             // company-default fallback: the debit side is the bank's cash account
                             // and the credit side is the bank's cheque account.
-                            if (PlanDocumentFirst4 != null && PlanCurrenItem4 != null)
+                            if (KarsiHesap != null && CekHesabi != null)
                             {
                                 YA.Borc = CekSenetTutar;
                                 YA.Alacak = 0;
-                                YA.HesapId = PlanDocumentFirst4.Id;
-                                YA.KarsiHesapId = PlanCurrenItem4.Id;
+                                YA.HesapId = KarsiHesap.Id;
+                                YA.KarsiHesapId = CekHesabi.Id;
                                 try
                                 {
                                     YA.ProjeKoduId = Cek.ProjeId.Value;
@@ -516,12 +516,12 @@ namespace BrivoVel.Application.AccountingCodes
                                 catch
                                 {
                                 }
-                                YList4.Add(YA);
+                                FisSatirlari.Add(YA);
                                 MuhasebeFisDetayi YB = new MuhasebeFisDetayi();
                                 YB.Borc = 0;
                                 YB.Alacak = CekSenetTutar;
-                                YB.HesapId = PlanCurrenItem4.Id;
-                                YB.KarsiHesapId = PlanDocumentFirst4.Id;
+                                YB.HesapId = CekHesabi.Id;
+                                YB.KarsiHesapId = KarsiHesap.Id;
                                 try
                                 {
                                     YB.ProjeKoduId = Cek.ProjeId.Value;
@@ -529,8 +529,8 @@ namespace BrivoVel.Application.AccountingCodes
                                 catch
                                 {
                                 }
-                                YList4.Add(YB);
-                                MuhasebeFisDetaylari.AddRange(YList4);
+                                FisSatirlari.Add(YB);
+                                MuhasebeFisDetaylari.AddRange(FisSatirlari);
                             }
                             else
                             {
@@ -567,46 +567,46 @@ namespace BrivoVel.Application.AccountingCodes
                             try { BankaMuhasebe = BordroDefaultBanka2.MuhasebeKoduCek; } catch { }
                             string BankaciroAdi = "";
                             try { BankaciroAdi = BordroDefaultBanka2.HesapAdi + ",Hesabına " + Cek.No + " Çekin Tahsilden Portföye İadesi "; } catch { }
-                            MuhasebeHesapPlani PlanDocumentFirst6 = erp.MuhasebeHesapPlani.Where(p =>
+                            MuhasebeHesapPlani KarsiHesap = erp.MuhasebeHesapPlani.Where(p =>
                                         p.Id == BordroHareketler[k].MuhasebeHesapId2 &&
                                         StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                         ).FirstOrDefault();
-                            if (PlanDocumentFirst6 == null)
+                            if (KarsiHesap == null)
                             {
-                                PlanDocumentFirst6 = erp.MuhasebeHesapPlani.Where(p =>
+                                KarsiHesap = erp.MuhasebeHesapPlani.Where(p =>
                                 StringEqual(p.Kod, BankaMuhasebe, "Kod") &&
                                 StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                 ).FirstOrDefault();
                             }
 
-                            MuhasebeHesapPlani PlanCurrenItem6 = erp.MuhasebeHesapPlani.Where(p =>
+                            MuhasebeHesapPlani CekHesabi = erp.MuhasebeHesapPlani.Where(p =>
                               p.Id == BordroHareketler[k].MuhasebeHesapId
                               &&
                               StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                              ).FirstOrDefault();
 
-                            if (PlanCurrenItem6 == null)
+                            if (CekHesabi == null)
                             {
-                                PlanCurrenItem6 = OzelBaglantiKoduGetirCekSenet(1, belgem.Tarih.Value, Cek.DovizTuru ?? 1, Cek.ProjeId ?? 0);
+                                CekHesabi = OzelBaglantiKoduGetirCekSenet(1, belgem.Tarih.Value, Cek.DovizTuru ?? 1, Cek.ProjeId ?? 0);
                             }
-                            if (PlanCurrenItem6 == null)
+                            if (CekHesabi == null)
                             {
-                                PlanCurrenItem6 = erp.MuhasebeHesapPlani.Where(p =>
+                                CekHesabi = erp.MuhasebeHesapPlani.Where(p =>
                                 StringEqual(p.Kod, company.AlinanCeklerMuhasebeHesabi, "Kod")
                                 &&
                                 StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                 ).FirstOrDefault();
                             }
 
-                            List<MuhasebeFisDetayi> YList6 = new List<MuhasebeFisDetayi>();
+                            List<MuhasebeFisDetayi> FisSatirlari = new List<MuhasebeFisDetayi>();
                             MuhasebeFisDetayi YA = new MuhasebeFisDetayi();
 
-                            if (PlanDocumentFirst6 != null)
+                            if (KarsiHesap != null)
                             {
                                 YA.Borc = 0;
                                 YA.Alacak = CekSenetTutar;
-                                YA.HesapId = PlanDocumentFirst6.Id;
-                                YA.KarsiHesapId = PlanCurrenItem6.Id;
+                                YA.HesapId = KarsiHesap.Id;
+                                YA.KarsiHesapId = CekHesabi.Id;
                                 try
                                 {
                                     YA.ProjeKoduId = Cek.ProjeId.Value;
@@ -614,12 +614,12 @@ namespace BrivoVel.Application.AccountingCodes
                                 catch
                                 {
                                 }
-                                YList6.Add(YA);
+                                FisSatirlari.Add(YA);
                                 MuhasebeFisDetayi YB = new MuhasebeFisDetayi();
                                 YB.Borc = CekSenetTutar;
                                 YB.Alacak = 0;
-                                YB.HesapId = PlanCurrenItem6.Id;
-                                YB.KarsiHesapId = PlanDocumentFirst6.Id;
+                                YB.HesapId = CekHesabi.Id;
+                                YB.KarsiHesapId = KarsiHesap.Id;
                                 try
                                 {
                                     YB.ProjeKoduId = Cek.ProjeId.Value;
@@ -627,8 +627,8 @@ namespace BrivoVel.Application.AccountingCodes
                                 catch
                                 {
                                 }
-                                YList6.Add(YB);
-                                MuhasebeFisDetaylari.AddRange(YList6);
+                                FisSatirlari.Add(YB);
+                                MuhasebeFisDetaylari.AddRange(FisSatirlari);
                             }
                             else
                             {
@@ -654,47 +654,47 @@ namespace BrivoVel.Application.AccountingCodes
                             string CariMuhasebeKodu = Car.MuhasebeKodu;
                             string CariciroAdi = Car.Adi + "," + Car.Kodu + " Cari Hesabından " + Cek.No + " Nolu Ciro Çekin İadesi ";
 
-                            MuhasebeHesapPlani PlanDocumentFirst7 = erp.MuhasebeHesapPlani.Where(p =>
+                            MuhasebeHesapPlani KarsiHesap = erp.MuhasebeHesapPlani.Where(p =>
                                         p.Id == BordroHareketler[k].MuhasebeHesapId2 &&
                                         StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                         ).FirstOrDefault();
-                            if (PlanDocumentFirst7 == null)
+                            if (KarsiHesap == null)
                             {
-                                PlanDocumentFirst7 = erp.MuhasebeHesapPlani.Where(p =>
+                                KarsiHesap = erp.MuhasebeHesapPlani.Where(p =>
                                 StringEqual(p.Kod, CariMuhasebeKodu, "Kod") &&
                                 StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                 ).FirstOrDefault();
                             }
 
-                            MuhasebeHesapPlani PlanCurrenItem7 = erp.MuhasebeHesapPlani.Where(p =>
+                            MuhasebeHesapPlani CekHesabi = erp.MuhasebeHesapPlani.Where(p =>
                               p.Id == BordroHareketler[k].MuhasebeHesapId
                               &&
                               StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                              ).FirstOrDefault();
 
-                            if (PlanCurrenItem7 == null)
+                            if (CekHesabi == null)
                             {
-                                PlanCurrenItem7 = OzelBaglantiKoduGetirCekSenet(1, belgem.Tarih.Value, Cek.DovizTuru ?? 1, Cek.ProjeId ?? 0);
+                                CekHesabi = OzelBaglantiKoduGetirCekSenet(1, belgem.Tarih.Value, Cek.DovizTuru ?? 1, Cek.ProjeId ?? 0);
                             }
-                            if (PlanCurrenItem7 == null)
+                            if (CekHesabi == null)
                             {
-                                PlanCurrenItem7 = erp.MuhasebeHesapPlani.Where(p =>
+                                CekHesabi = erp.MuhasebeHesapPlani.Where(p =>
                                 StringEqual(p.Kod, company.AlinanCeklerMuhasebeHesabi, "Kod")
                                 &&
                                 StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                 ).FirstOrDefault();
                             }
 
-                            List<MuhasebeFisDetayi> YList7 = new List<MuhasebeFisDetayi>();
+                            List<MuhasebeFisDetayi> FisSatirlari = new List<MuhasebeFisDetayi>();
 
                             MuhasebeFisDetayi YA = new MuhasebeFisDetayi();
 
-                            if (PlanDocumentFirst7 != null)
+                            if (KarsiHesap != null)
                             {
                                 YA.Borc = 0;
                                 YA.Alacak = CekSenetTutar;
-                                YA.HesapId = PlanDocumentFirst7.Id;
-                                YA.KarsiHesapId = PlanCurrenItem7.Id;
+                                YA.HesapId = KarsiHesap.Id;
+                                YA.KarsiHesapId = CekHesabi.Id;
                                 try
                                 {
                                     YA.ProjeKoduId = Cek.ProjeId.Value;
@@ -702,12 +702,12 @@ namespace BrivoVel.Application.AccountingCodes
                                 catch
                                 {
                                 }
-                                YList7.Add(YA);
+                                FisSatirlari.Add(YA);
                                 MuhasebeFisDetayi YB = new MuhasebeFisDetayi();
                                 YB.Borc = CekSenetTutar;
                                 YB.Alacak = 0;
-                                YB.HesapId = PlanCurrenItem7.Id;
-                                YB.KarsiHesapId = PlanDocumentFirst7.Id;
+                                YB.HesapId = CekHesabi.Id;
+                                YB.KarsiHesapId = KarsiHesap.Id;
                                 try
                                 {
                                     YB.ProjeKoduId = Cek.ProjeId.Value;
@@ -715,8 +715,8 @@ namespace BrivoVel.Application.AccountingCodes
                                 catch
                                 {
                                 }
-                                YList7.Add(YB);
-                                MuhasebeFisDetaylari.AddRange(YList7);
+                                FisSatirlari.Add(YB);
+                                MuhasebeFisDetaylari.AddRange(FisSatirlari);
                             }
                             else
                             {
@@ -745,11 +745,11 @@ namespace BrivoVel.Application.AccountingCodes
                             // the per-row bank. The cash account is looked up by code only, with
                             // no MuhasebeHesapId2 override from the movement.
                             string BankaciroAdi = BordroDefaultBanka.HesapAdi + ",Hesabından " + Cek.No + " Çekin Ödenmesi ";
-                            MuhasebeHesapPlani PlanDocumentFirst10 = erp.MuhasebeHesapPlani.Where(p =>
+                            MuhasebeHesapPlani KarsiHesap = erp.MuhasebeHesapPlani.Where(p =>
                                         StringEqual(p.Kod, BankaMuhasebe, "Kod") &&
                                         StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                         ).FirstOrDefault();
-                            MuhasebeHesapPlani PlanCurrenItem10 = erp.MuhasebeHesapPlani.Where(p =>
+                            MuhasebeHesapPlani CekHesabi = erp.MuhasebeHesapPlani.Where(p =>
                              p.Id == BordroHareketler[k].MuhasebeHesapId && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
 
                             // The cheque's BankaId is looked up directly, separately from the row
@@ -757,25 +757,25 @@ namespace BrivoVel.Application.AccountingCodes
                             var cekinbankasi = erp.BankaHesaplari.Where(bank => bank.ID == Cek.BankaId).FirstOrDefault();
 
                             // The cheque's own bank takes precedence over the movement: whenever
-                            // that bank exists, its issued-cheque code replaces PlanCurrenItem10
+                            // that bank exists, its issued-cheque code replaces CekHesabi
                             // even if MuhasebeHesapId already matched. If that code is not in this
                             // company's plan, the result is null and the special-link and
                             // company-default fallbacks below take over.
                             if (cekinbankasi != null)
                             {
-                                PlanCurrenItem10 = erp.MuhasebeHesapPlani.Where(p =>
+                                CekHesabi = erp.MuhasebeHesapPlani.Where(p =>
                                         StringEqual(p.Kod, cekinbankasi.MuhasebeKoduKesilenCek, "Kod") &&
                                             StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                         ).FirstOrDefault();
                             }
 
-                            if (PlanCurrenItem10 == null)
+                            if (CekHesabi == null)
                             {
-                                PlanCurrenItem10 = OzelBaglantiKoduGetirCekSenet(3, belgem.Tarih.Value, Cek.DovizTuru ?? 1, Cek.ProjeId ?? 0);
+                                CekHesabi = OzelBaglantiKoduGetirCekSenet(3, belgem.Tarih.Value, Cek.DovizTuru ?? 1, Cek.ProjeId ?? 0);
                             }
-                            if (PlanCurrenItem10 == null)
+                            if (CekHesabi == null)
                             {
-                                PlanCurrenItem10 = erp.MuhasebeHesapPlani.Where(p =>
+                                CekHesabi = erp.MuhasebeHesapPlani.Where(p =>
                                 StringEqual(p.Kod, company.VerilenCeklerMuhasebeHesabi, "Kod")
                                 &&
                                 StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
@@ -783,18 +783,18 @@ namespace BrivoVel.Application.AccountingCodes
                             }
 
 
-                            List<MuhasebeFisDetayi> YList10 = new List<MuhasebeFisDetayi>();
+                            List<MuhasebeFisDetayi> FisSatirlari = new List<MuhasebeFisDetayi>();
                             MuhasebeFisDetayi YA = new MuhasebeFisDetayi();
 
                             // Only the cash account is checked. When it is missing, the message
                             // names BordroDefaultBanka2 even though the cash code came from the
                             // payroll bank.
-                            if (PlanDocumentFirst10 != null)
+                            if (KarsiHesap != null)
                             {
                                 YA.Borc = 0;
                                 YA.Alacak = CekSenetTutar;
-                                YA.HesapId = PlanDocumentFirst10.Id;
-                                YA.KarsiHesapId = PlanCurrenItem10.Id;
+                                YA.HesapId = KarsiHesap.Id;
+                                YA.KarsiHesapId = CekHesabi.Id;
                                 try
                                 {
                                     YA.ProjeKoduId = Cek.ProjeId.Value;
@@ -802,12 +802,12 @@ namespace BrivoVel.Application.AccountingCodes
                                 catch
                                 {
                                 }
-                                YList10.Add(YA);
+                                FisSatirlari.Add(YA);
                                 MuhasebeFisDetayi YB = new MuhasebeFisDetayi();
                                 YB.Borc = CekSenetTutar;
                                 YB.Alacak = 0;
-                                YB.HesapId = PlanCurrenItem10.Id;
-                                YB.KarsiHesapId = PlanDocumentFirst10.Id;
+                                YB.HesapId = CekHesabi.Id;
+                                YB.KarsiHesapId = KarsiHesap.Id;
                                 try
                                 {
                                     YB.ProjeKoduId = Cek.ProjeId.Value;
@@ -815,8 +815,8 @@ namespace BrivoVel.Application.AccountingCodes
                                 catch
                                 {
                                 }
-                                YList10.Add(YB);
-                                MuhasebeFisDetaylari.AddRange(YList10);
+                                FisSatirlari.Add(YB);
+                                MuhasebeFisDetaylari.AddRange(FisSatirlari);
                             }
                             else
                             {
@@ -840,20 +840,20 @@ namespace BrivoVel.Application.AccountingCodes
                                 string CariMuhasebeKodu = Car.MuhasebeKodu;
                                 string CariciroAdi = Car.Adi + "," + Car.Kodu + " Cari Hesabına " + Cek.No + " Çekin İadesi ";
 
-                                MuhasebeHesapPlani PlanDocumentFirst11 = erp.MuhasebeHesapPlani.Where(p =>
+                                MuhasebeHesapPlani KarsiHesap = erp.MuhasebeHesapPlani.Where(p =>
                                             p.Id == BordroHareketler[k].MuhasebeHesapId2 &&
                                             StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                             ).FirstOrDefault();
 
-                                if (PlanDocumentFirst11 == null)
+                                if (KarsiHesap == null)
                                 {
-                                    PlanDocumentFirst11 = erp.MuhasebeHesapPlani.Where(p =>
+                                    KarsiHesap = erp.MuhasebeHesapPlani.Where(p =>
                                     StringEqual(p.Kod, CariMuhasebeKodu, "Kod") &&
                                     StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                     ).FirstOrDefault();
                                 }
 
-                                MuhasebeHesapPlani PlanCurrenItem11 = erp.MuhasebeHesapPlani.Where(p =>
+                                MuhasebeHesapPlani CekHesabi = erp.MuhasebeHesapPlani.Where(p =>
                                   p.Id == BordroHareketler[k].MuhasebeHesapId
                                   &&
                                   StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
@@ -866,33 +866,33 @@ namespace BrivoVel.Application.AccountingCodes
                                 // for the fallbacks below.
                                 if (cekinbankası != null)
                                 {
-                                    PlanCurrenItem11 = erp.MuhasebeHesapPlani.Where(p =>
+                                    CekHesabi = erp.MuhasebeHesapPlani.Where(p =>
                                      StringEqual(p.Kod, cekinbankası.MuhasebeKoduKesilenCek, "Kod") &&
                                      StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                      ).FirstOrDefault();
                                 }
-                                if (PlanCurrenItem11 == null)
+                                if (CekHesabi == null)
                                 {
-                                    PlanCurrenItem11 = OzelBaglantiKoduGetirCekSenet(3, belgem.Tarih.Value, Cek.DovizTuru ?? 1, Cek.ProjeId ?? 0);
+                                    CekHesabi = OzelBaglantiKoduGetirCekSenet(3, belgem.Tarih.Value, Cek.DovizTuru ?? 1, Cek.ProjeId ?? 0);
                                 }
-                                if (PlanCurrenItem11 == null)
+                                if (CekHesabi == null)
                                 {
-                                    PlanCurrenItem11 = erp.MuhasebeHesapPlani.Where(p =>
+                                    CekHesabi = erp.MuhasebeHesapPlani.Where(p =>
                                       StringEqual(p.Kod, company.VerilenCeklerMuhasebeHesabi, "Kod")
                                       &&
                                       StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                       ).FirstOrDefault();
                                 }
 
-                                List<MuhasebeFisDetayi> YList11 = new List<MuhasebeFisDetayi>();
+                                List<MuhasebeFisDetayi> FisSatirlari = new List<MuhasebeFisDetayi>();
                                 MuhasebeFisDetayi YA = new MuhasebeFisDetayi();
 
-                                if (PlanDocumentFirst11 != null)
+                                if (KarsiHesap != null)
                                 {
                                     YA.Borc = 0;
                                     YA.Alacak = CekSenetTutar;
-                                    YA.HesapId = PlanDocumentFirst11.Id;
-                                    YA.KarsiHesapId = PlanCurrenItem11.Id;
+                                    YA.HesapId = KarsiHesap.Id;
+                                    YA.KarsiHesapId = CekHesabi.Id;
                                     try
                                     {
                                         YA.ProjeKoduId = Cek.ProjeId.Value;
@@ -900,12 +900,12 @@ namespace BrivoVel.Application.AccountingCodes
                                     catch
                                     {
                                     }
-                                    YList11.Add(YA);
+                                    FisSatirlari.Add(YA);
                                     MuhasebeFisDetayi YB = new MuhasebeFisDetayi();
                                     YB.Borc = CekSenetTutar;
                                     YB.Alacak = 0;
-                                    YB.HesapId = PlanCurrenItem11.Id;
-                                    YB.KarsiHesapId = PlanDocumentFirst11.Id;
+                                    YB.HesapId = CekHesabi.Id;
+                                    YB.KarsiHesapId = KarsiHesap.Id;
                                     try
                                     {
                                         YB.ProjeKoduId = Cek.ProjeId.Value;
@@ -913,8 +913,8 @@ namespace BrivoVel.Application.AccountingCodes
                                     catch
                                     {
                                     }
-                                    YList11.Add(YB);
-                                    MuhasebeFisDetaylari.AddRange(YList11);
+                                    FisSatirlari.Add(YB);
+                                    MuhasebeFisDetaylari.AddRange(FisSatirlari);
                                 }
                                 else
                                 {
@@ -939,19 +939,19 @@ namespace BrivoVel.Application.AccountingCodes
                         string CariMuhasebeKodu = Car.MuhasebeKodu;
                         string CariciroAdi = Car.Adi + "," + Car.Kodu;
 
-                        MuhasebeHesapPlani PlanDocumentFirst13 = erp.MuhasebeHesapPlani.Where(p =>
+                        MuhasebeHesapPlani KarsiHesap = erp.MuhasebeHesapPlani.Where(p =>
                                     p.Id == BordroHareketler[k].MuhasebeHesapId2 &&
                                     StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                     ).FirstOrDefault();
-                        if (PlanDocumentFirst13 == null)
+                        if (KarsiHesap == null)
                         {
-                            PlanDocumentFirst13 = erp.MuhasebeHesapPlani.Where(p =>
+                            KarsiHesap = erp.MuhasebeHesapPlani.Where(p =>
                             StringEqual(p.Kod, CariMuhasebeKodu, "Kod") &&
                             StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                             ).FirstOrDefault();
                         }
 
-                        MuhasebeHesapPlani PlanCurrenItem13 = erp.MuhasebeHesapPlani.Where(p =>
+                        MuhasebeHesapPlani SenetHesabi = erp.MuhasebeHesapPlani.Where(p =>
                           p.Id == BordroHareketler[k].MuhasebeHesapId &&
                           StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                          ).FirstOrDefault();
@@ -959,7 +959,7 @@ namespace BrivoVel.Application.AccountingCodes
                         // For notes, the whole fallback chain runs only when the movement's own
                         // MuhasebeHesapId did not resolve, so the inner null checks always see
                         // null on entry.
-                        if (PlanCurrenItem13 == null)
+                        if (SenetHesabi == null)
                         {
                             if (belgem.Turu == 12)
                             {
@@ -969,16 +969,16 @@ namespace BrivoVel.Application.AccountingCodes
                                 if (BordroHareketler[k].CekSenetTuru == 2)
                                 {
 
-                                    if (PlanCurrenItem13 == null)
+                                    if (SenetHesabi == null)
                                     {
                                         // Kind 4 goes with the issued-notes default and kind 2
                                         // with the received-notes default. The currency and
                                         // project come from the note card, defaulting to 1 and 0.
-                                        PlanCurrenItem13 = OzelBaglantiKoduGetirCekSenet(4, belgem.Tarih.Value, Senet.DovizTuru ?? 1, Senet.ProjeId ?? 0);
+                                        SenetHesabi = OzelBaglantiKoduGetirCekSenet(4, belgem.Tarih.Value, Senet.DovizTuru ?? 1, Senet.ProjeId ?? 0);
                                     }
-                                    if (PlanCurrenItem13 == null)
+                                    if (SenetHesabi == null)
                                     {
-                                        PlanCurrenItem13 = erp.MuhasebeHesapPlani.Where(p =>
+                                        SenetHesabi = erp.MuhasebeHesapPlani.Where(p =>
                                        StringEqual(p.Kod, company.VerilenSenetlerMuhasebeHesabi, "Kod")
                                        &&
                                        StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
@@ -987,13 +987,13 @@ namespace BrivoVel.Application.AccountingCodes
                                 }
                                 else
                                 {
-                                    if (PlanCurrenItem13 == null)
+                                    if (SenetHesabi == null)
                                     {
-                                        PlanCurrenItem13 = OzelBaglantiKoduGetirCekSenet(2, belgem.Tarih.Value, Senet.DovizTuru ?? 1, Senet.ProjeId ?? 0);
+                                        SenetHesabi = OzelBaglantiKoduGetirCekSenet(2, belgem.Tarih.Value, Senet.DovizTuru ?? 1, Senet.ProjeId ?? 0);
                                     }
-                                    if (PlanCurrenItem13 == null)
+                                    if (SenetHesabi == null)
                                     {
-                                        PlanCurrenItem13 = erp.MuhasebeHesapPlani.Where(p =>
+                                        SenetHesabi = erp.MuhasebeHesapPlani.Where(p =>
                                          StringEqual(p.Kod, company.AlinanSenetlerMuhasebeHesabi, "Kod")
                                          &&
                                          StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
@@ -1003,13 +1003,13 @@ namespace BrivoVel.Application.AccountingCodes
                             }
                             else
                             {
-                                if (PlanCurrenItem13 == null)
+                                if (SenetHesabi == null)
                                 {
-                                    PlanCurrenItem13 = OzelBaglantiKoduGetirCekSenet(2, belgem.Tarih.Value, Senet.DovizTuru ?? 1, Senet.ProjeId ?? 0);
+                                    SenetHesabi = OzelBaglantiKoduGetirCekSenet(2, belgem.Tarih.Value, Senet.DovizTuru ?? 1, Senet.ProjeId ?? 0);
                                 }
-                                if (PlanCurrenItem13 == null)
+                                if (SenetHesabi == null)
                                 {
-                                    PlanCurrenItem13 = erp.MuhasebeHesapPlani.Where(p =>
+                                    SenetHesabi = erp.MuhasebeHesapPlani.Where(p =>
                                      StringEqual(p.Kod, company.AlinanSenetlerMuhasebeHesabi, "Kod")
                                      &&
                                      StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
@@ -1018,11 +1018,11 @@ namespace BrivoVel.Application.AccountingCodes
                             }
                         }
 
-                        List<MuhasebeFisDetayi> YList13 = new List<MuhasebeFisDetayi>();
+                        List<MuhasebeFisDetayi> FisSatirlari = new List<MuhasebeFisDetayi>();
 
                         MuhasebeFisDetayi YA = new MuhasebeFisDetayi();
 
-                        if (PlanDocumentFirst13 != null)
+                        if (KarsiHesap != null)
                         {
 
                             // Direction depends only on Turu. Turu 12 debits the counterparty,
@@ -1038,8 +1038,8 @@ namespace BrivoVel.Application.AccountingCodes
                                 YA.Alacak = CekSenetTutar;
                             }
 
-                            YA.HesapId = PlanDocumentFirst13.Id;
-                            YA.KarsiHesapId = PlanCurrenItem13.Id;
+                            YA.HesapId = KarsiHesap.Id;
+                            YA.KarsiHesapId = SenetHesabi.Id;
                             try
                             {
                                 // For note rows the project comes from the Senet card. A missing
@@ -1050,7 +1050,7 @@ namespace BrivoVel.Application.AccountingCodes
                             catch
                             {
                             }
-                            YList13.Add(YA);
+                            FisSatirlari.Add(YA);
                             MuhasebeFisDetayi YB = new MuhasebeFisDetayi();
                             if (belgem.Turu == 12)
                             {
@@ -1062,8 +1062,8 @@ namespace BrivoVel.Application.AccountingCodes
                                 YB.Borc = CekSenetTutar;
                                 YB.Alacak = 0;
                             }
-                            YB.HesapId = PlanCurrenItem13.Id;
-                            YB.KarsiHesapId = PlanDocumentFirst13.Id;
+                            YB.HesapId = SenetHesabi.Id;
+                            YB.KarsiHesapId = KarsiHesap.Id;
                             try
                             {
                                 YB.ProjeKoduId = Senet.ProjeId.Value;
@@ -1071,8 +1071,8 @@ namespace BrivoVel.Application.AccountingCodes
                             catch
                             {
                             }
-                            YList13.Add(YB);
-                            MuhasebeFisDetaylari.AddRange(YList13);
+                            FisSatirlari.Add(YB);
+                            MuhasebeFisDetaylari.AddRange(FisSatirlari);
                         }
                         else
                         {
@@ -1101,48 +1101,48 @@ namespace BrivoVel.Application.AccountingCodes
                             string CariMuhasebeKodu = Car.MuhasebeKodu;
                             string CariciroAdi = Car.Adi + "," + Car.Kodu + " Cari Hesabına " + Senet.No + " Senedin İadesi ";
 
-                            MuhasebeHesapPlani PlanDocumentFirst14 = erp.MuhasebeHesapPlani.Where(p =>
+                            MuhasebeHesapPlani KarsiHesap = erp.MuhasebeHesapPlani.Where(p =>
                                         p.Id == BordroHareketler[k].MuhasebeHesapId2 &&
                                         StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                         ).FirstOrDefault();
 
-                            if (PlanDocumentFirst14 == null)
+                            if (KarsiHesap == null)
                             {
-                                PlanDocumentFirst14 = erp.MuhasebeHesapPlani.Where(p =>
+                                KarsiHesap = erp.MuhasebeHesapPlani.Where(p =>
                                 StringEqual(p.Kod, CariMuhasebeKodu, "Kod") &&
                                 StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                 ).FirstOrDefault();
                             }
 
-                            MuhasebeHesapPlani PlanCurrenItem14 = erp.MuhasebeHesapPlani.Where(p =>
+                            MuhasebeHesapPlani SenetHesabi = erp.MuhasebeHesapPlani.Where(p =>
                               p.Id == BordroHareketler[k].MuhasebeHesapId
                               &&
                               StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                              ).FirstOrDefault();
 
-                            if (PlanCurrenItem14 == null)
+                            if (SenetHesabi == null)
                             {
-                                PlanCurrenItem14 = OzelBaglantiKoduGetirCekSenet(2, belgem.Tarih.Value, Senet.DovizTuru ?? 1, Senet.ProjeId ?? 0);
+                                SenetHesabi = OzelBaglantiKoduGetirCekSenet(2, belgem.Tarih.Value, Senet.DovizTuru ?? 1, Senet.ProjeId ?? 0);
                             }
-                            if (PlanCurrenItem14 == null)
+                            if (SenetHesabi == null)
                             {
-                                PlanCurrenItem14 = erp.MuhasebeHesapPlani.Where(p =>
+                                SenetHesabi = erp.MuhasebeHesapPlani.Where(p =>
                                   StringEqual(p.Kod, company.AlinanSenetlerMuhasebeHesabi, "Kod")
                                   &&
                                   StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                   ).FirstOrDefault();
                             }
 
-                            List<MuhasebeFisDetayi> YList14 = new List<MuhasebeFisDetayi>();
+                            List<MuhasebeFisDetayi> FisSatirlari = new List<MuhasebeFisDetayi>();
 
                             MuhasebeFisDetayi YA = new MuhasebeFisDetayi();
 
-                            if (PlanDocumentFirst14 != null)
+                            if (KarsiHesap != null)
                             {
                                 YA.Borc = CekSenetTutar;
                                 YA.Alacak = 0;
-                                YA.HesapId = PlanDocumentFirst14.Id;
-                                YA.KarsiHesapId = PlanCurrenItem14.Id;
+                                YA.HesapId = KarsiHesap.Id;
+                                YA.KarsiHesapId = SenetHesabi.Id;
                                 try
                                 {
                                     YA.ProjeKoduId = Senet.ProjeId.Value;
@@ -1150,12 +1150,12 @@ namespace BrivoVel.Application.AccountingCodes
                                 catch
                                 {
                                 }
-                                YList14.Add(YA);
+                                FisSatirlari.Add(YA);
                                 MuhasebeFisDetayi YB = new MuhasebeFisDetayi();
                                 YB.Borc = 0;
                                 YB.Alacak = CekSenetTutar;
-                                YB.HesapId = PlanCurrenItem14.Id;
-                                YB.KarsiHesapId = PlanDocumentFirst14.Id;
+                                YB.HesapId = SenetHesabi.Id;
+                                YB.KarsiHesapId = KarsiHesap.Id;
                                 try
                                 {
                                     YB.ProjeKoduId = Senet.ProjeId.Value;
@@ -1163,8 +1163,8 @@ namespace BrivoVel.Application.AccountingCodes
                                 catch
                                 {
                                 }
-                                YList14.Add(YB);
-                                MuhasebeFisDetaylari.AddRange(YList14);
+                                FisSatirlari.Add(YB);
+                                MuhasebeFisDetaylari.AddRange(FisSatirlari);
                             }
                             else
                             {
@@ -1189,47 +1189,47 @@ namespace BrivoVel.Application.AccountingCodes
                             string BankaMuhasebe = BordroDefaultBanka.MuhasebeKoduSenet;
                             string BankaciroAdi = BordroDefaultBanka.HesapAdi + ",Hesabına " + Senet.No + " Senedin Tahsile Çıkışı ";
 
-                            MuhasebeHesapPlani PlanDocumentFirst14 = erp.MuhasebeHesapPlani.Where(p =>
+                            MuhasebeHesapPlani KarsiHesap = erp.MuhasebeHesapPlani.Where(p =>
                                         p.Id == BordroHareketler[k].MuhasebeHesapId2 &&
                                         StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                         ).FirstOrDefault();
-                            if (PlanDocumentFirst14 == null)
+                            if (KarsiHesap == null)
                             {
-                                PlanDocumentFirst14 = erp.MuhasebeHesapPlani.Where(p =>
+                                KarsiHesap = erp.MuhasebeHesapPlani.Where(p =>
                                 StringEqual(p.Kod, BankaMuhasebe, "Kod") &&
                                 StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                 ).FirstOrDefault();
                             }
 
-                            MuhasebeHesapPlani PlanCurrenItem14 = erp.MuhasebeHesapPlani.Where(p =>
+                            MuhasebeHesapPlani SenetHesabi = erp.MuhasebeHesapPlani.Where(p =>
                               p.Id == BordroHareketler[k].MuhasebeHesapId &&
                               StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                              ).FirstOrDefault();
 
 
-                            if (PlanCurrenItem14 == null)
+                            if (SenetHesabi == null)
                             {
-                                PlanCurrenItem14 = OzelBaglantiKoduGetirCekSenet(2, belgem.Tarih.Value, Senet.DovizTuru ?? 1, Senet.ProjeId ?? 0);
+                                SenetHesabi = OzelBaglantiKoduGetirCekSenet(2, belgem.Tarih.Value, Senet.DovizTuru ?? 1, Senet.ProjeId ?? 0);
                             }
-                            if (PlanCurrenItem14 == null)
+                            if (SenetHesabi == null)
                             {
-                                PlanCurrenItem14 = erp.MuhasebeHesapPlani.Where(p =>
+                                SenetHesabi = erp.MuhasebeHesapPlani.Where(p =>
                                 StringEqual(p.Kod, company.AlinanSenetlerMuhasebeHesabi, "Kod")
                                 &&
                                 StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                 ).FirstOrDefault();
                             }
 
-                            List<MuhasebeFisDetayi> YList14s = new List<MuhasebeFisDetayi>();
+                            List<MuhasebeFisDetayi> FisSatirlari = new List<MuhasebeFisDetayi>();
 
                             MuhasebeFisDetayi YA = new MuhasebeFisDetayi();
 
-                            if (PlanDocumentFirst14 != null)
+                            if (KarsiHesap != null)
                             {
                                 YA.Borc = CekSenetTutar;
                                 YA.Alacak = 0;
-                                YA.HesapId = PlanDocumentFirst14.Id;
-                                YA.KarsiHesapId = PlanCurrenItem14.Id;
+                                YA.HesapId = KarsiHesap.Id;
+                                YA.KarsiHesapId = SenetHesabi.Id;
                                 try
                                 {
                                     YA.ProjeKoduId = Senet.ProjeId.Value;
@@ -1237,12 +1237,12 @@ namespace BrivoVel.Application.AccountingCodes
                                 catch
                                 {
                                 }
-                                YList14s.Add(YA);
+                                FisSatirlari.Add(YA);
                                 MuhasebeFisDetayi YB = new MuhasebeFisDetayi();
                                 YB.Borc = 0;
                                 YB.Alacak = CekSenetTutar;
-                                YB.HesapId = PlanCurrenItem14.Id;
-                                YB.KarsiHesapId = PlanDocumentFirst14.Id;
+                                YB.HesapId = SenetHesabi.Id;
+                                YB.KarsiHesapId = KarsiHesap.Id;
                                 try
                                 {
                                     YB.ProjeKoduId = Senet.ProjeId.Value;
@@ -1250,8 +1250,8 @@ namespace BrivoVel.Application.AccountingCodes
                                 catch
                                 {
                                 }
-                                YList14s.Add(YB);
-                                MuhasebeFisDetaylari.AddRange(YList14s);
+                                FisSatirlari.Add(YB);
+                                MuhasebeFisDetaylari.AddRange(FisSatirlari);
                             }
                             else
                             {
@@ -1279,42 +1279,42 @@ namespace BrivoVel.Application.AccountingCodes
                             string BankaSenetHesabi = BordroDefaultBanka2.MuhasebeKoduSenet;
                             string BankaciroAdi = BordroDefaultBanka2.HesapAdi + ",Hesabına " + Senet.No + " Senedin Bankada Tahsili ";
 
-                            MuhasebeHesapPlani PlanDocumentFirst15 = erp.MuhasebeHesapPlani.Where(p =>
+                            MuhasebeHesapPlani KarsiHesap = erp.MuhasebeHesapPlani.Where(p =>
                                         p.Id == BordroHareketler[k].MuhasebeHesapId2 &&
                                         StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                         ).FirstOrDefault();
-                            if (PlanDocumentFirst15 == null)
+                            if (KarsiHesap == null)
                             {
-                                PlanDocumentFirst15 = erp.MuhasebeHesapPlani.Where(p =>
+                                KarsiHesap = erp.MuhasebeHesapPlani.Where(p =>
                                 StringEqual(p.Kod, BankaMuhasebe, "Kod") &&
                                 StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                 ).FirstOrDefault();
                             }
 
-                            MuhasebeHesapPlani PlanCurrenItem15 = erp.MuhasebeHesapPlani.Where(p =>
+                            MuhasebeHesapPlani SenetHesabi = erp.MuhasebeHesapPlani.Where(p =>
                               p.Id == BordroHareketler[k].MuhasebeHesapId &&
                               StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                              ).FirstOrDefault();
-                            if (PlanCurrenItem15 == null)
+                            if (SenetHesabi == null)
                             {
-                                PlanCurrenItem15 = erp.MuhasebeHesapPlani.Where(p =>
+                                SenetHesabi = erp.MuhasebeHesapPlani.Where(p =>
                                 StringEqual(p.Kod, BankaSenetHesabi, "Kod") &&
                                 StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                 ).FirstOrDefault();
                             }
 
-                            List<MuhasebeFisDetayi> YList15 = new List<MuhasebeFisDetayi>();
+                            List<MuhasebeFisDetayi> FisSatirlari = new List<MuhasebeFisDetayi>();
                             MuhasebeFisDetayi YA = new MuhasebeFisDetayi();
 
                             // Both accounts are required, as in the cheque collection branch. The
                             // debit side is the bank's cash account and the credit side is its
                             // note account.
-                            if (PlanDocumentFirst15 != null && PlanCurrenItem15 != null)
+                            if (KarsiHesap != null && SenetHesabi != null)
                             {
                                 YA.Borc = CekSenetTutar;
                                 YA.Alacak = 0;
-                                YA.HesapId = PlanDocumentFirst15.Id;
-                                YA.KarsiHesapId = PlanCurrenItem15.Id;
+                                YA.HesapId = KarsiHesap.Id;
+                                YA.KarsiHesapId = SenetHesabi.Id;
                                 try
                                 {
                                     YA.ProjeKoduId = Senet.ProjeId.Value;
@@ -1322,12 +1322,12 @@ namespace BrivoVel.Application.AccountingCodes
                                 catch
                                 {
                                 }
-                                YList15.Add(YA);
+                                FisSatirlari.Add(YA);
                                 MuhasebeFisDetayi YB = new MuhasebeFisDetayi();
                                 YB.Borc = 0;
                                 YB.Alacak = CekSenetTutar;
-                                YB.HesapId = PlanCurrenItem15.Id;
-                                YB.KarsiHesapId = PlanDocumentFirst15.Id;
+                                YB.HesapId = SenetHesabi.Id;
+                                YB.KarsiHesapId = KarsiHesap.Id;
                                 try
                                 {
                                     YB.ProjeKoduId = Senet.ProjeId.Value;
@@ -1335,8 +1335,8 @@ namespace BrivoVel.Application.AccountingCodes
                                 catch
                                 {
                                 }
-                                YList15.Add(YB);
-                                MuhasebeFisDetaylari.AddRange(YList15);
+                                FisSatirlari.Add(YB);
+                                MuhasebeFisDetaylari.AddRange(FisSatirlari);
                             }
                             else
                             {
@@ -1361,13 +1361,13 @@ namespace BrivoVel.Application.AccountingCodes
                             // The bank name is prefixed only when a row or payroll bank exists.
                             // Otherwise the catch keeps the text without it.
                             try { BankaciroAdi = BordroDefaultBanka2.HesapAdi + ",Hesabına " + BankaciroAdi; } catch { }
-                            MuhasebeHesapPlani PlanDocumentFirst17 = erp.MuhasebeHesapPlani.Where(p =>
+                            MuhasebeHesapPlani KarsiHesap = erp.MuhasebeHesapPlani.Where(p =>
                                         p.Id == BordroHareketler[k].MuhasebeHesapId2 &&
                                         StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                         ).FirstOrDefault();
-                            if (PlanDocumentFirst17 == null)
+                            if (KarsiHesap == null)
                             {
-                                PlanDocumentFirst17 = erp.MuhasebeHesapPlani.Where(p =>
+                                KarsiHesap = erp.MuhasebeHesapPlani.Where(p =>
                                 StringEqual(p.Kod, BankaMuhasebe, "Kod") &&
                                 StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                 ).FirstOrDefault();
@@ -1377,27 +1377,27 @@ namespace BrivoVel.Application.AccountingCodes
                             // resolves, the bank that the note was sent to for collection supplies
                             // the note account. If that bank is missing too, the error below is
                             // logged.
-                            if (PlanDocumentFirst17 == null)
+                            if (KarsiHesap == null)
                             {
                                 // Hesap bulunamazsa senedin tahsile çıkıldığı banka kullanılır
                                 var bankaHesaplari = erp.BankaHesaplari.Where(b => b.ID == Senet.TahsileCikilanBankaHesapId).FirstOrDefault();
                                 if (bankaHesaplari != null)
-                                    PlanDocumentFirst17 = erp.MuhasebeHesapPlani.Where(p =>
+                                    KarsiHesap = erp.MuhasebeHesapPlani.Where(p =>
                                         StringEqual(p.Kod, bankaHesaplari.MuhasebeKoduSenet, "Kod")
                                         && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                     ).FirstOrDefault();
                             }
 
-                            MuhasebeHesapPlani PlanCurrenItem17 = erp.MuhasebeHesapPlani.Where(p =>
+                            MuhasebeHesapPlani SenetHesabi = erp.MuhasebeHesapPlani.Where(p =>
                               p.Id == BordroHareketler[k].MuhasebeHesapId &&
                               StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                              ).FirstOrDefault();
 
                             // The dishonoured-notes account is the only fallback here. Only
-                            // PlanDocumentFirst17 is checked before the lines are built.
-                            if (PlanCurrenItem17 == null)
+                            // KarsiHesap is checked before the lines are built.
+                            if (SenetHesabi == null)
                             {
-                                PlanCurrenItem17 = erp.MuhasebeHesapPlani.Where(p =>
+                                SenetHesabi = erp.MuhasebeHesapPlani.Where(p =>
                                 StringEqual(p.Kod, company.KarsiliksizSenetlerMuhasebeHesabi, "Kod")
                                 &&
                                 StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
@@ -1406,15 +1406,15 @@ namespace BrivoVel.Application.AccountingCodes
 
 
 
-                            List<MuhasebeFisDetayi> YList17 = new List<MuhasebeFisDetayi>();
+                            List<MuhasebeFisDetayi> FisSatirlari = new List<MuhasebeFisDetayi>();
                             MuhasebeFisDetayi YA = new MuhasebeFisDetayi();
 
-                            if (PlanDocumentFirst17 != null)
+                            if (KarsiHesap != null)
                             {
                                 YA.Borc = 0;
                                 YA.Alacak = CekSenetTutar;
-                                YA.HesapId = PlanDocumentFirst17.Id;
-                                YA.KarsiHesapId = PlanCurrenItem17.Id;
+                                YA.HesapId = KarsiHesap.Id;
+                                YA.KarsiHesapId = SenetHesabi.Id;
                                 try
                                 {
                                     YA.ProjeKoduId = Senet.ProjeId.Value;
@@ -1422,12 +1422,12 @@ namespace BrivoVel.Application.AccountingCodes
                                 catch
                                 {
                                 }
-                                YList17.Add(YA);
+                                FisSatirlari.Add(YA);
                                 MuhasebeFisDetayi YB = new MuhasebeFisDetayi();
                                 YB.Borc = CekSenetTutar;
                                 YB.Alacak = 0;
-                                YB.HesapId = PlanCurrenItem17.Id;
-                                YB.KarsiHesapId = PlanDocumentFirst17.Id;
+                                YB.HesapId = SenetHesabi.Id;
+                                YB.KarsiHesapId = KarsiHesap.Id;
                                 try
                                 {
                                     YB.ProjeKoduId = Senet.ProjeId.Value;
@@ -1435,8 +1435,8 @@ namespace BrivoVel.Application.AccountingCodes
                                 catch
                                 {
                                 }
-                                YList17.Add(YB);
-                                MuhasebeFisDetaylari.AddRange(YList17);
+                                FisSatirlari.Add(YB);
+                                MuhasebeFisDetaylari.AddRange(FisSatirlari);
                             }
                             else
                             {
@@ -1474,13 +1474,13 @@ namespace BrivoVel.Application.AccountingCodes
                             try { BankaMuhasebe = BordroDefaultBanka.MuhasebeKoduSenet; } catch { }
                             string BankaciroAdi = Senet.No + " Senedin Tahsilden Portföye İadesi ";
                             try { BankaciroAdi = BordroDefaultBanka2.HesapAdi + ",Hesabına " + BankaciroAdi; } catch { }
-                            MuhasebeHesapPlani PlanDocumentFirst14 = erp.MuhasebeHesapPlani.Where(p =>
+                            MuhasebeHesapPlani KarsiHesap = erp.MuhasebeHesapPlani.Where(p =>
                                         p.Id == BordroHareketler[k].MuhasebeHesapId2 &&
                                         StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                         ).FirstOrDefault();
-                            if (PlanDocumentFirst14 == null)
+                            if (KarsiHesap == null)
                             {
-                                PlanDocumentFirst14 = erp.MuhasebeHesapPlani.Where(p =>
+                                KarsiHesap = erp.MuhasebeHesapPlani.Where(p =>
                                 StringEqual(p.Kod, BankaMuhasebe, "Kod") &&
                                 StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                 ).FirstOrDefault();
@@ -1488,44 +1488,44 @@ namespace BrivoVel.Application.AccountingCodes
 
                             // Same fallback as for protested notes: the note's collection bank
                             // supplies the account when the payroll bank gives none.
-                            if (PlanDocumentFirst14 == null)
+                            if (KarsiHesap == null)
                             {
                                 var bankaHesaplari = erp.BankaHesaplari.Where(b => b.ID == Senet.TahsileCikilanBankaHesapId).FirstOrDefault();
                                 if (bankaHesaplari != null)
-                                    PlanDocumentFirst14 = erp.MuhasebeHesapPlani.Where(p =>
+                                    KarsiHesap = erp.MuhasebeHesapPlani.Where(p =>
                                         StringEqual(p.Kod, bankaHesaplari.MuhasebeKoduSenet, "Kod")
                                         && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                     ).FirstOrDefault();
                             }
 
-                            MuhasebeHesapPlani PlanCurrenItem14 = erp.MuhasebeHesapPlani.Where(p =>
+                            MuhasebeHesapPlani SenetHesabi = erp.MuhasebeHesapPlani.Where(p =>
                               p.Id == BordroHareketler[k].MuhasebeHesapId &&
                               StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                              ).FirstOrDefault();
 
-                            if (PlanCurrenItem14 == null)
+                            if (SenetHesabi == null)
                             {
-                                PlanCurrenItem14 = OzelBaglantiKoduGetirCekSenet(2, belgem.Tarih.Value, Senet.DovizTuru ?? 1, Senet.ProjeId ?? 0);
+                                SenetHesabi = OzelBaglantiKoduGetirCekSenet(2, belgem.Tarih.Value, Senet.DovizTuru ?? 1, Senet.ProjeId ?? 0);
                             }
-                            if (PlanCurrenItem14 == null)
+                            if (SenetHesabi == null)
                             {
-                                PlanCurrenItem14 = erp.MuhasebeHesapPlani.Where(p =>
+                                SenetHesabi = erp.MuhasebeHesapPlani.Where(p =>
                                 StringEqual(p.Kod, company.AlinanSenetlerMuhasebeHesabi, "Kod")
                                 &&
                                 StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                 ).FirstOrDefault();
                             }
 
-                            List<MuhasebeFisDetayi> YList14 = new List<MuhasebeFisDetayi>();
+                            List<MuhasebeFisDetayi> FisSatirlari = new List<MuhasebeFisDetayi>();
 
                             MuhasebeFisDetayi YA = new MuhasebeFisDetayi();
 
-                            if (PlanDocumentFirst14 != null)
+                            if (KarsiHesap != null)
                             {
                                 YA.Borc = 0;
                                 YA.Alacak = CekSenetTutar;
-                                YA.HesapId = PlanDocumentFirst14.Id;
-                                YA.KarsiHesapId = PlanCurrenItem14.Id;
+                                YA.HesapId = KarsiHesap.Id;
+                                YA.KarsiHesapId = SenetHesabi.Id;
                                 try
                                 {
                                     YA.ProjeKoduId = Senet.ProjeId.Value;
@@ -1533,12 +1533,12 @@ namespace BrivoVel.Application.AccountingCodes
                                 catch
                                 {
                                 }
-                                YList14.Add(YA);
+                                FisSatirlari.Add(YA);
                                 MuhasebeFisDetayi YB = new MuhasebeFisDetayi();
                                 YB.Borc = CekSenetTutar;
                                 YB.Alacak = 0;
-                                YB.HesapId = PlanCurrenItem14.Id;
-                                YB.KarsiHesapId = PlanDocumentFirst14.Id;
+                                YB.HesapId = SenetHesabi.Id;
+                                YB.KarsiHesapId = KarsiHesap.Id;
                                 try
                                 {
                                     YB.ProjeKoduId = Senet.ProjeId.Value;
@@ -1546,8 +1546,8 @@ namespace BrivoVel.Application.AccountingCodes
                                 catch
                                 {
                                 }
-                                YList14.Add(YB);
-                                MuhasebeFisDetaylari.AddRange(YList14);
+                                FisSatirlari.Add(YB);
+                                MuhasebeFisDetaylari.AddRange(FisSatirlari);
                             }
                             else
                             {
@@ -1571,45 +1571,45 @@ namespace BrivoVel.Application.AccountingCodes
                             string CariMuhasebeKodu = Car.MuhasebeKodu;
                             string CariciroAdi = Car.Adi + "," + Car.Kodu + " Cari Hesabından " + Senet.No + " Nolu Ciro Senedin İadesi ";
 
-                            MuhasebeHesapPlani PlanDocumentFirst7 = erp.MuhasebeHesapPlani.Where(p =>
+                            MuhasebeHesapPlani KarsiHesap = erp.MuhasebeHesapPlani.Where(p =>
                                         p.Id == BordroHareketler[k].MuhasebeHesapId2 &&
                                         StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                         ).FirstOrDefault();
-                            if (PlanDocumentFirst7 == null)
+                            if (KarsiHesap == null)
                             {
-                                PlanDocumentFirst7 = erp.MuhasebeHesapPlani.Where(p =>
+                                KarsiHesap = erp.MuhasebeHesapPlani.Where(p =>
                                 StringEqual(p.Kod, CariMuhasebeKodu, "Kod") &&
                                 StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                 ).FirstOrDefault();
                             }
 
-                            MuhasebeHesapPlani PlanCurrenItem7 = erp.MuhasebeHesapPlani.Where(p =>
+                            MuhasebeHesapPlani SenetHesabi = erp.MuhasebeHesapPlani.Where(p =>
                               p.Id == BordroHareketler[k].MuhasebeHesapId &&
                               StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                              ).FirstOrDefault();
 
-                            if (PlanCurrenItem7 == null)
+                            if (SenetHesabi == null)
                             {
-                                PlanCurrenItem7 = OzelBaglantiKoduGetirCekSenet(2, belgem.Tarih.Value, Senet.DovizTuru ?? 1, Senet.ProjeId ?? 0);
+                                SenetHesabi = OzelBaglantiKoduGetirCekSenet(2, belgem.Tarih.Value, Senet.DovizTuru ?? 1, Senet.ProjeId ?? 0);
                             }
-                            if (PlanCurrenItem7 == null)
+                            if (SenetHesabi == null)
                             {
-                                PlanCurrenItem7 = erp.MuhasebeHesapPlani.Where(p =>
+                                SenetHesabi = erp.MuhasebeHesapPlani.Where(p =>
                                 StringEqual(p.Kod, company.AlinanSenetlerMuhasebeHesabi, "Kod")
                                 &&
                                 StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                 ).FirstOrDefault();
                             }
 
-                            List<MuhasebeFisDetayi> YList7 = new List<MuhasebeFisDetayi>();
+                            List<MuhasebeFisDetayi> FisSatirlari = new List<MuhasebeFisDetayi>();
                             MuhasebeFisDetayi YA = new MuhasebeFisDetayi();
 
-                            if (PlanDocumentFirst7 != null)
+                            if (KarsiHesap != null)
                             {
                                 YA.Borc = 0;
                                 YA.Alacak = CekSenetTutar;
-                                YA.HesapId = PlanDocumentFirst7.Id;
-                                YA.KarsiHesapId = PlanCurrenItem7.Id;
+                                YA.HesapId = KarsiHesap.Id;
+                                YA.KarsiHesapId = SenetHesabi.Id;
                                 try
                                 {
                                     YA.ProjeKoduId = Senet.ProjeId.Value;
@@ -1617,12 +1617,12 @@ namespace BrivoVel.Application.AccountingCodes
                                 catch
                                 {
                                 }
-                                YList7.Add(YA);
+                                FisSatirlari.Add(YA);
                                 MuhasebeFisDetayi YB = new MuhasebeFisDetayi();
                                 YB.Borc = CekSenetTutar;
                                 YB.Alacak = 0;
-                                YB.HesapId = PlanCurrenItem7.Id;
-                                YB.KarsiHesapId = PlanDocumentFirst7.Id;
+                                YB.HesapId = SenetHesabi.Id;
+                                YB.KarsiHesapId = KarsiHesap.Id;
                                 try
                                 {
                                     YB.ProjeKoduId = Senet.ProjeId.Value;
@@ -1630,8 +1630,8 @@ namespace BrivoVel.Application.AccountingCodes
                                 catch
                                 {
                                 }
-                                YList7.Add(YB);
-                                MuhasebeFisDetaylari.AddRange(YList7);
+                                FisSatirlari.Add(YB);
+                                MuhasebeFisDetaylari.AddRange(FisSatirlari);
                             }
                             else
                             {
@@ -1659,13 +1659,13 @@ namespace BrivoVel.Application.AccountingCodes
                             string CariciroAdi = Car.Adi + "," + Car.Kodu + " Cari Hesabına Ait  " + Senet.No + " Senedin Bankadan Protesto Edilmesi ";
 
 
-                            MuhasebeHesapPlani PlanDocumentFirst10 = erp.MuhasebeHesapPlani.Where(p =>
+                            MuhasebeHesapPlani KarsiHesap = erp.MuhasebeHesapPlani.Where(p =>
                                         p.Id == BordroHareketler[k].MuhasebeHesapId2 &&
                                         StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                         ).FirstOrDefault();
-                            if (PlanDocumentFirst10 == null)
+                            if (KarsiHesap == null)
                             {
-                                PlanDocumentFirst10 = erp.MuhasebeHesapPlani.Where(p =>
+                                KarsiHesap = erp.MuhasebeHesapPlani.Where(p =>
                                 StringEqual(p.Kod, CariMuhasebeKodu, "Kod") &&
                                 StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                 ).FirstOrDefault();
@@ -1676,14 +1676,14 @@ namespace BrivoVel.Application.AccountingCodes
                             // chance.
                             try { BankaMuhasebe = BordroDefaultBanka.MuhasebeKoduSenet; } catch { }
 
-                            MuhasebeHesapPlani PlanCurrenItem10 = erp.MuhasebeHesapPlani.Where(p =>
+                            MuhasebeHesapPlani SenetHesabi = erp.MuhasebeHesapPlani.Where(p =>
                               p.Id == BordroHareketler[k].MuhasebeHesapId &&
                               StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                              ).FirstOrDefault();
 
-                            if (PlanCurrenItem10 == null)
+                            if (SenetHesabi == null)
                             {
-                                PlanCurrenItem10 = erp.MuhasebeHesapPlani.Where(p =>
+                                SenetHesabi = erp.MuhasebeHesapPlani.Where(p =>
                                 StringEqual(p.Kod, BankaMuhasebe, "Kod") &&
                                 StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                 ).FirstOrDefault();
@@ -1691,25 +1691,25 @@ namespace BrivoVel.Application.AccountingCodes
 
                             // If neither the movement nor the payroll bank gives the credit-side
                             // account, the note's collection bank is tried. Only
-                            // PlanDocumentFirst10 is checked before the lines are built.
-                            if (PlanCurrenItem10 == null)
+                            // KarsiHesap is checked before the lines are built.
+                            if (SenetHesabi == null)
                             {
                                 var bankaHesaplari = erp.BankaHesaplari.Where(b => b.ID == Senet.TahsileCikilanBankaHesapId).FirstOrDefault();
                                 if (bankaHesaplari != null)
-                                    PlanCurrenItem10 = erp.MuhasebeHesapPlani.Where(p =>
+                                    SenetHesabi = erp.MuhasebeHesapPlani.Where(p =>
                                         StringEqual(p.Kod, bankaHesaplari.MuhasebeKoduSenet, "Kod")
                                         && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                     ).FirstOrDefault();
                             }
-                            List<MuhasebeFisDetayi> YList10 = new List<MuhasebeFisDetayi>();
+                            List<MuhasebeFisDetayi> FisSatirlari = new List<MuhasebeFisDetayi>();
                             MuhasebeFisDetayi YA = new MuhasebeFisDetayi();
 
-                            if (PlanDocumentFirst10 != null)
+                            if (KarsiHesap != null)
                             {
                                 YA.Borc = CekSenetTutar;
                                 YA.Alacak = 0;
-                                YA.HesapId = PlanDocumentFirst10.Id;
-                                YA.KarsiHesapId = PlanCurrenItem10.Id;
+                                YA.HesapId = KarsiHesap.Id;
+                                YA.KarsiHesapId = SenetHesabi.Id;
                                 try
                                 {
                                     YA.ProjeKoduId = Senet.ProjeId.Value;
@@ -1717,12 +1717,12 @@ namespace BrivoVel.Application.AccountingCodes
                                 catch
                                 {
                                 }
-                                YList10.Add(YA);
+                                FisSatirlari.Add(YA);
                                 MuhasebeFisDetayi YB = new MuhasebeFisDetayi();
                                 YB.Borc = 0;
                                 YB.Alacak = CekSenetTutar;
-                                YB.HesapId = PlanCurrenItem10.Id;
-                                YB.KarsiHesapId = PlanDocumentFirst10.Id;
+                                YB.HesapId = SenetHesabi.Id;
+                                YB.KarsiHesapId = KarsiHesap.Id;
                                 try
                                 {
                                     YB.ProjeKoduId = Senet.ProjeId.Value;
@@ -1730,8 +1730,8 @@ namespace BrivoVel.Application.AccountingCodes
                                 catch
                                 {
                                 }
-                                YList10.Add(YB);
-                                MuhasebeFisDetaylari.AddRange(YList10);
+                                FisSatirlari.Add(YB);
+                                MuhasebeFisDetaylari.AddRange(FisSatirlari);
                             }
                             else
                             {
@@ -1764,35 +1764,35 @@ namespace BrivoVel.Application.AccountingCodes
                             try { BankaMuhasebe = BordroDefaultBanka.MuhasebeKoduNakit; } catch { }
                             string BankaciroAdi = "";
                             try { BankaciroAdi = BordroDefaultBanka.HesapAdi + ",Hesabından " + Senet.No + " Senedin Ödenmesi "; } catch { }
-                            MuhasebeHesapPlani PlanDocumentFirst10 = erp.MuhasebeHesapPlani.Where(p =>
+                            MuhasebeHesapPlani KarsiHesap = erp.MuhasebeHesapPlani.Where(p =>
                                         StringEqual(p.Kod, BankaMuhasebe, "Kod") &&
                                         StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                         ).FirstOrDefault();
-                            MuhasebeHesapPlani PlanCurrenItem10 = erp.MuhasebeHesapPlani.Where(p =>
+                            MuhasebeHesapPlani SenetHesabi = erp.MuhasebeHesapPlani.Where(p =>
                              p.Id == BordroHareketler[k].MuhasebeHesapId && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
 
-                            if (PlanCurrenItem10 == null)
+                            if (SenetHesabi == null)
                             {
-                                PlanCurrenItem10 = OzelBaglantiKoduGetirCekSenet(4, belgem.Tarih.Value, Senet.DovizTuru ?? 1, Senet.ProjeId ?? 0);
+                                SenetHesabi = OzelBaglantiKoduGetirCekSenet(4, belgem.Tarih.Value, Senet.DovizTuru ?? 1, Senet.ProjeId ?? 0);
                             }
-                            if (PlanCurrenItem10 == null)
+                            if (SenetHesabi == null)
                             {
-                                PlanCurrenItem10 = erp.MuhasebeHesapPlani.Where(p =>
+                                SenetHesabi = erp.MuhasebeHesapPlani.Where(p =>
                                 StringEqual(p.Kod, company.VerilenSenetlerMuhasebeHesabi, "Kod")
                                 &&
                                 StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                 ).FirstOrDefault();
                             }
 
-                            List<MuhasebeFisDetayi> YList10 = new List<MuhasebeFisDetayi>();
+                            List<MuhasebeFisDetayi> FisSatirlari = new List<MuhasebeFisDetayi>();
                             MuhasebeFisDetayi YA = new MuhasebeFisDetayi();
 
-                            if (PlanDocumentFirst10 != null)
+                            if (KarsiHesap != null)
                             {
                                 YA.Borc = 0;
                                 YA.Alacak = CekSenetTutar;
-                                YA.HesapId = PlanDocumentFirst10.Id;
-                                YA.KarsiHesapId = PlanCurrenItem10.Id;
+                                YA.HesapId = KarsiHesap.Id;
+                                YA.KarsiHesapId = SenetHesabi.Id;
                                 try
                                 {
                                     YA.ProjeKoduId = Senet.ProjeId.Value;
@@ -1800,12 +1800,12 @@ namespace BrivoVel.Application.AccountingCodes
                                 catch
                                 {
                                 }
-                                YList10.Add(YA);
+                                FisSatirlari.Add(YA);
                                 MuhasebeFisDetayi YB = new MuhasebeFisDetayi();
                                 YB.Borc = CekSenetTutar;
                                 YB.Alacak = 0;
-                                YB.HesapId = PlanCurrenItem10.Id;
-                                YB.KarsiHesapId = PlanDocumentFirst10.Id;
+                                YB.HesapId = SenetHesabi.Id;
+                                YB.KarsiHesapId = KarsiHesap.Id;
                                 try
                                 {
                                     YB.ProjeKoduId = Senet.ProjeId.Value;
@@ -1813,8 +1813,8 @@ namespace BrivoVel.Application.AccountingCodes
                                 catch
                                 {
                                 }
-                                YList10.Add(YB);
-                                MuhasebeFisDetaylari.AddRange(YList10);
+                                FisSatirlari.Add(YB);
+                                MuhasebeFisDetaylari.AddRange(FisSatirlari);
                             }
                             else
                             {
@@ -1839,47 +1839,47 @@ namespace BrivoVel.Application.AccountingCodes
                                 string CariMuhasebeKodu = Car.MuhasebeKodu;
                                 string CariciroAdi = Car.Adi + "," + Car.Kodu + " Cari Hesabına " + Senet.No + " Senedin İadesi ";
 
-                                MuhasebeHesapPlani PlanDocumentFirst10 = erp.MuhasebeHesapPlani.Where(p =>
+                                MuhasebeHesapPlani KarsiHesap = erp.MuhasebeHesapPlani.Where(p =>
                                             p.Id == BordroHareketler[k].MuhasebeHesapId2 &&
                                             StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                             ).FirstOrDefault();
 
-                                if (PlanDocumentFirst10 == null)
+                                if (KarsiHesap == null)
                                 {
-                                    PlanDocumentFirst10 = erp.MuhasebeHesapPlani.Where(p =>
+                                    KarsiHesap = erp.MuhasebeHesapPlani.Where(p =>
                                     StringEqual(p.Kod, CariMuhasebeKodu, "Kod") &&
                                     StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                     ).FirstOrDefault();
                                 }
 
-                                MuhasebeHesapPlani PlanCurrenItem10 = erp.MuhasebeHesapPlani.Where(p =>
+                                MuhasebeHesapPlani SenetHesabi = erp.MuhasebeHesapPlani.Where(p =>
                                   p.Id == BordroHareketler[k].MuhasebeHesapId
                                   &&
                                   StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                  ).FirstOrDefault();
 
-                                if (PlanCurrenItem10 == null)
+                                if (SenetHesabi == null)
                                 {
-                                    PlanCurrenItem10 = OzelBaglantiKoduGetirCekSenet(4, belgem.Tarih.Value, Senet.DovizTuru ?? 1, Senet.ProjeId ?? 0);
+                                    SenetHesabi = OzelBaglantiKoduGetirCekSenet(4, belgem.Tarih.Value, Senet.DovizTuru ?? 1, Senet.ProjeId ?? 0);
                                 }
-                                if (PlanCurrenItem10 == null)
+                                if (SenetHesabi == null)
                                 {
-                                    PlanCurrenItem10 = erp.MuhasebeHesapPlani.Where(p =>
+                                    SenetHesabi = erp.MuhasebeHesapPlani.Where(p =>
                                       StringEqual(p.Kod, company.VerilenSenetlerMuhasebeHesabi, "Kod")
                                       &&
                                       StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")
                                       ).FirstOrDefault();
                                 }
 
-                                List<MuhasebeFisDetayi> YList10 = new List<MuhasebeFisDetayi>();
+                                List<MuhasebeFisDetayi> FisSatirlari = new List<MuhasebeFisDetayi>();
                                 MuhasebeFisDetayi YA = new MuhasebeFisDetayi();
 
-                                if (PlanDocumentFirst10 != null)
+                                if (KarsiHesap != null)
                                 {
                                     YA.Borc = 0;
                                     YA.Alacak = CekSenetTutar;
-                                    YA.HesapId = PlanDocumentFirst10.Id;
-                                    YA.KarsiHesapId = PlanCurrenItem10.Id;
+                                    YA.HesapId = KarsiHesap.Id;
+                                    YA.KarsiHesapId = SenetHesabi.Id;
                                     try
                                     {
                                         YA.ProjeKoduId = Senet.ProjeId.Value;
@@ -1887,12 +1887,12 @@ namespace BrivoVel.Application.AccountingCodes
                                     catch
                                     {
                                     }
-                                    YList10.Add(YA);
+                                    FisSatirlari.Add(YA);
                                     MuhasebeFisDetayi YB = new MuhasebeFisDetayi();
                                     YB.Borc = CekSenetTutar;
                                     YB.Alacak = 0;
-                                    YB.HesapId = PlanCurrenItem10.Id;
-                                    YB.KarsiHesapId = PlanDocumentFirst10.Id;
+                                    YB.HesapId = SenetHesabi.Id;
+                                    YB.KarsiHesapId = KarsiHesap.Id;
                                     try
                                     {
                                         YB.ProjeKoduId = Senet.ProjeId.Value;
@@ -1900,8 +1900,8 @@ namespace BrivoVel.Application.AccountingCodes
                                     catch
                                     {
                                     }
-                                    YList10.Add(YB);
-                                    MuhasebeFisDetaylari.AddRange(YList10);
+                                    FisSatirlari.Add(YB);
+                                    MuhasebeFisDetaylari.AddRange(FisSatirlari);
                                 }
                                 else
                                 {
