@@ -16,7 +16,7 @@ namespace BrivoVel.Application.AccountingCodes
         /// </summary>
         internal List<DocumentAccountingRow> CompanyCard(int Gelenbelgeıd)
         {
-            List<DocumentAccountingRow> atg = new List<DocumentAccountingRow>();
+            List<DocumentAccountingRow> hareketler = new List<DocumentAccountingRow>();
             KrediKartHarcama belgem;
 
             // Bu belge select edilirmi?
@@ -117,7 +117,7 @@ namespace BrivoVel.Application.AccountingCodes
                     {
                     }
                     // Banka/Kart - Alacak
-                    atg.Add(new DocumentAccountingRow
+                    hareketler.Add(new DocumentAccountingRow
                     {
                         HesapKodu = (HesPlan == null) ? "" : HesPlan.Kod,
                         HesapAdi = (HesPlan == null) ? "" : HesPlan.Adi,
@@ -135,7 +135,7 @@ namespace BrivoVel.Application.AccountingCodes
                         ProjeKoduId = carihar.ProjeId
                     });
                     // Cari - Borc
-                    atg.Add(new DocumentAccountingRow
+                    hareketler.Add(new DocumentAccountingRow
                     {
                         HesapKodu = (HesPlan2 == null) ? "" : HesPlan2.Kod,
                         HesapAdi = (HesPlan2 == null) ? "" : HesPlan2.Adi,
@@ -231,7 +231,7 @@ namespace BrivoVel.Application.AccountingCodes
                         bh2 = erp.MuhasebeHesapPlani.Where(p => p.Id == belgem.IslemFisiMuhasebeHesapId && StringEqual(p.SirketKodu, company.SirketKodu, "SirketKodu")).FirstOrDefault();
                 }
                 // Kredi Karti
-                atg.Add(new DocumentAccountingRow
+                hareketler.Add(new DocumentAccountingRow
                 {
                     HesapKodu = (bh == null) ? "" : bh.Kod,
                     HesapAdi = (bh == null) ? "" : bh.Adi,
@@ -249,7 +249,7 @@ namespace BrivoVel.Application.AccountingCodes
                     ProjeKoduId = belgem.ProjeId
                 });
                 // Muhtelif
-                atg.Add(new DocumentAccountingRow
+                hareketler.Add(new DocumentAccountingRow
                 {
                     HesapKodu = (bh2 == null) ? "" : bh2.Kod,
                     HesapAdi = (bh2 == null) ? "" : bh2.Adi,
@@ -269,7 +269,7 @@ namespace BrivoVel.Application.AccountingCodes
             }
             // Rows from movements carry KaynakTuru 0 and the movement ID. Rows from the direct
             // path carry KaynakTuru 1 and the document ID.
-            return atg;
+            return hareketler;
         }
     }
 }
