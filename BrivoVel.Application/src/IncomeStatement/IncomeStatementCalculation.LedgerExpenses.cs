@@ -52,7 +52,7 @@ namespace BrivoVel.Application.IncomeStatement
             {
                 // Pairs each posting with its account; only accounts whose code starts with "7",
                 // positive amounts and dates within both inclusive bounds count.
-                var o = (from bdet in erp.MuhasebeFisDetaylari.SelectMany(bdet => erp.MuhasebeHesapPlani, (bdet, m) => new { bdet, m })
+                var giderler = (from bdet in erp.MuhasebeFisDetaylari.SelectMany(bdet => erp.MuhasebeHesapPlani, (bdet, m) => new { bdet, m })
                          where bdet.bdet.HesapId == bdet.m.Id
                              && bdet.bdet.SirketKodu == erp.Company
                              && bdet.m.Kod != null
@@ -64,7 +64,7 @@ namespace BrivoVel.Application.IncomeStatement
                 try
                 {
                     // Null amounts count as zero; a failing sum leaves the total at 0.
-                    geriyansimasi = o.Sum(s => s.Tutar ?? 0);
+                    geriyansimasi = giderler.Sum(s => s.Tutar ?? 0);
                 }
                 catch { }
 
@@ -77,7 +77,7 @@ namespace BrivoVel.Application.IncomeStatement
                 // categories; its expenses are added unscaled.
                 foreach (var mas in erp.ProjeKodlari.Where(m => (kategorikodlarsss.Contains(m.Kodu) && m.Kodu != "" || kategorikodlarsss.Contains(m.Ozelkod) && m.Ozelkod != null && m.Ozelkod != "") && m.SirketKodu == erp.Company))
                 {
-                    var bbo = (from bdet in erp.MuhasebeFisDetaylari.SelectMany(bdet => erp.MuhasebeHesapPlani, (bdet, m) => new { bdet, m })
+                    var projeGiderleri = (from bdet in erp.MuhasebeFisDetaylari.SelectMany(bdet => erp.MuhasebeHesapPlani, (bdet, m) => new { bdet, m })
                                where bdet.bdet.HesapId == bdet.m.Id
                                    && bdet.bdet.SirketKodu == erp.Company
                                    && bdet.m.Kod != null
@@ -90,13 +90,13 @@ namespace BrivoVel.Application.IncomeStatement
                     try
                     {
                         // A failing sum skips only that project's expenses.
-                        geriyansimasi += bbo.Sum(s => s.Tutar ?? 0);
+                        geriyansimasi += projeGiderleri.Sum(s => s.Tutar ?? 0);
                     }
                     catch { }
                 }
 
                 // destek
-                var asd = (from bdet in erp.MuhasebeFisDetaylari.SelectMany(bdet => erp.MuhasebeHesapPlani, (bdet, m) => new { bdet, m })
+                var projesizGiderler = (from bdet in erp.MuhasebeFisDetaylari.SelectMany(bdet => erp.MuhasebeHesapPlani, (bdet, m) => new { bdet, m })
                            where bdet.bdet.HesapId == bdet.m.Id
                                && bdet.bdet.SirketKodu == erp.Company
                                && bdet.m.Kod != null
@@ -110,7 +110,7 @@ namespace BrivoVel.Application.IncomeStatement
                 {
                     // Postings with ProjeKoduId 0 or null belong to no project; only this part is
                     // scaled by the rate.
-                    geriyansimasi += asd.Sum(s => s.Tutar ?? 0) / 100 * kur;
+                    geriyansimasi += projesizGiderler.Sum(s => s.Tutar ?? 0) / 100 * kur;
                 }
                 catch { }
             }
