@@ -16,7 +16,7 @@ public sealed partial class IncomeStatementCalculation
         checked
         {
             decimal result = default(decimal);
-            string[] kategorikodlarsss = kategoriler.ToArray();
+            string[] kategoriKodlari = kategoriler.ToArray();
             decimal kTLKoru = checked(new decimal(0));
             // Month 1..12 maps to Rates[0]..Rates[11], chosen from baslangic only, so a range
             // spanning months uses its first month's rate. If the lookup throws, the rate stays 0
@@ -97,7 +97,7 @@ public sealed partial class IncomeStatementCalculation
                         bdet,
                         m
                     })
-                             where a.bdet.SirketKodu == erp.Company && a.bdet.TurAdi == "Hizmet" && kategorikodlarsss.Contains(a.m.Kategorikodu) && a.m.Kategorikodu != null && a.m.Kategorikodu != ""
+                             where a.bdet.SirketKodu == erp.Company && a.bdet.TurAdi == "Hizmet" && kategoriKodlari.Contains(a.m.Kategorikodu) && a.m.Kategorikodu != null && a.m.Kategorikodu != ""
                              where a.bdet.Tarih >= baslangic && a.bdet.Tarih <= bitis
                              select new { a.bdet.Tutar };
                 // If a sum throws, result keeps its earlier value and the calculation goes on.
@@ -176,7 +176,7 @@ public sealed partial class IncomeStatementCalculation
                 // A project qualifies through Kodu or Ozelkod. With an empty category list none
                 // qualify, and only the unassigned part below counts.
                 var uygunProjeler = from m in erp.ProjeKodlari
-                                 where (kategorikodlarsss.Contains(m.Kodu) && m.Kodu != "" || kategorikodlarsss.Contains(m.Ozelkod) && m.Ozelkod != null && m.Ozelkod != "") && m.SirketKodu == erp.Company
+                                 where (kategoriKodlari.Contains(m.Kodu) && m.Kodu != "" || kategoriKodlari.Contains(m.Ozelkod) && m.Ozelkod != null && m.Ozelkod != "") && m.SirketKodu == erp.Company
                                  select m;
                 foreach (ProjeKodlari mas in uygunProjeler)
                 {
@@ -231,7 +231,7 @@ public sealed partial class IncomeStatementCalculation
         checked
         {
             decimal result = default(decimal);
-            string[] kategorikodlarsss = kategoriler.ToArray();
+            string[] kategoriKodlari = kategoriler.ToArray();
             decimal kTLKoru = checked(new decimal(0));
             try
             {
@@ -303,7 +303,7 @@ public sealed partial class IncomeStatementCalculation
             if (filter.Method == 4)
             {
                 var uygunProjeler = from m in erp.ProjeKodlari
-                                 where (kategorikodlarsss.Contains(m.Kodu) && m.Kodu != "" || kategorikodlarsss.Contains(m.Ozelkod) && m.Ozelkod != null && m.Ozelkod != "") && m.SirketKodu == erp.Company
+                                 where (kategoriKodlari.Contains(m.Kodu) && m.Kodu != "" || kategoriKodlari.Contains(m.Ozelkod) && m.Ozelkod != null && m.Ozelkod != "") && m.SirketKodu == erp.Company
                                  select m;
                 foreach (ProjeKodlari mas in uygunProjeler)
                 {

@@ -24,7 +24,7 @@ namespace BrivoVel.Application.IncomeStatement
             4
             };
 
-            string[] kategorikodlarsss = kategoriler.ToArray();
+            string[] kategoriKodlari = kategoriler.ToArray();
 
             decimal artan = 0;
 
@@ -141,7 +141,7 @@ namespace BrivoVel.Application.IncomeStatement
                 // category.
                 var miktarlars = from bdet in erp.BelgeDetaylari
                                  join m in erp.Malzemeler on bdet.MalzemeId equals m.MalzemeId
-                                 where bdet.SirketKodu == erp.Company && bdet.GirisCikisKodu != 0 && kategorikodlarsss.Contains(m.Kategorikodu) && (m.Kategorikodu != null && m.Kategorikodu != "") && bdet.Tarih >= baslangic && bdet.Tarih <= bitis && bdet.Turu != null && turler.Contains((int)bdet.Turu)
+                                 where bdet.SirketKodu == erp.Company && bdet.GirisCikisKodu != 0 && kategoriKodlari.Contains(m.Kategorikodu) && (m.Kategorikodu != null && m.Kategorikodu != "") && bdet.Tarih >= baslangic && bdet.Tarih <= bitis && bdet.Turu != null && turler.Contains((int)bdet.Turu)
                                  select new
                                  {
                                      Net = bdet.Net
@@ -204,7 +204,7 @@ namespace BrivoVel.Application.IncomeStatement
                 // Each selected center is visited once, and a line carries one MasrafMerkeziId, so
                 // no line is added twice here.
                 foreach (var mas in from m in erp.MasrafMerkezleri
-                                    where ((kategorikodlarsss.Contains(m.Kodu) && (m.Kodu != "")) || (kategorikodlarsss.Contains(m.GrupKodu) && m.GrupKodu != null && m.GrupKodu != "")) && m.SirketKodu == erp.Company
+                                    where ((kategoriKodlari.Contains(m.Kodu) && (m.Kodu != "")) || (kategoriKodlari.Contains(m.GrupKodu) && m.GrupKodu != null && m.GrupKodu != "")) && m.SirketKodu == erp.Company
                                     select m)
                 {
                     var miktarlars = from bdet in erp.BelgeDetaylari
@@ -246,7 +246,7 @@ namespace BrivoVel.Application.IncomeStatement
                 // Works like method 3, but matches projects by code or Ozelkod and groups lines by
                 // ProjeId.
                 foreach (var mas in from m in erp.ProjeKodlari
-                                    where ((kategorikodlarsss.Contains(m.Kodu) && (m.Kodu != "")) || (kategorikodlarsss.Contains(m.Ozelkod) && m.Ozelkod != null && m.Ozelkod != "")) && m.SirketKodu == erp.Company
+                                    where ((kategoriKodlari.Contains(m.Kodu) && (m.Kodu != "")) || (kategoriKodlari.Contains(m.Ozelkod) && m.Ozelkod != null && m.Ozelkod != "")) && m.SirketKodu == erp.Company
                                     select m)
                 {
                     var miktarlars = from bdet in erp.BelgeDetaylari

@@ -18,7 +18,7 @@ namespace BrivoVel.Application.IncomeStatement
             decimal gider = 0;
             // Every branch counts only document lines whose type converts to 4.
             int[] turler = new int[] { 4 };
-            string[] kategorikodlarsss = kategoriler.ToArray();
+            string[] kategoriKodlari = kategoriler.ToArray();
             decimal rate = 0;
             try
             {
@@ -53,7 +53,7 @@ namespace BrivoVel.Application.IncomeStatement
                             where bdet.SirketKodu == erp.Company
                                 && bdet.GirisCikisKodu != 0
                                 && m.GiderTuru == Tur
-                                && kategorikodlarsss.Contains(m.Kategorikodu) && m.Kategorikodu != null && m.Kategorikodu != ""
+                                && kategoriKodlari.Contains(m.Kategorikodu) && m.Kategorikodu != null && m.Kategorikodu != ""
                                 && bdet.Tarih >= baslangic && bdet.Tarih <= bitis
                                 && (turler.Contains(Convert.ToInt32(bdet.Turu)))
                             select new { bdet.Net };
@@ -100,7 +100,7 @@ namespace BrivoVel.Application.IncomeStatement
             {
                 // A cost centre qualifies when its Kodu or GrupKodu is in the selected list. Each
                 // qualifying centre's lines count in full, and an empty list selects no centre.
-                foreach (var mas in erp.MasrafMerkezleri.Where(m => (kategorikodlarsss.Contains(m.Kodu) && m.Kodu != "" || kategorikodlarsss.Contains(m.GrupKodu) && m.GrupKodu != null && m.GrupKodu != "") && m.SirketKodu == erp.Company))
+                foreach (var mas in erp.MasrafMerkezleri.Where(m => (kategoriKodlari.Contains(m.Kodu) && m.Kodu != "" || kategoriKodlari.Contains(m.GrupKodu) && m.GrupKodu != null && m.GrupKodu != "") && m.SirketKodu == erp.Company))
                 {
                     var sonuc2 = from bdet in erp.BelgeDetaylari
                                  join m in erp.Malzemeler on bdet.MalzemeId equals m.MalzemeId
@@ -133,7 +133,7 @@ namespace BrivoVel.Application.IncomeStatement
             else if (filter.Method == 4)
             {
                 // This is the same split as method 3, with projects matched by Kodu or Ozelkod.
-                foreach (var mas in erp.ProjeKodlari.Where(m => (kategorikodlarsss.Contains(m.Kodu) && m.Kodu != "" || kategorikodlarsss.Contains(m.Ozelkod) && m.Ozelkod != null && m.Ozelkod != "") && m.SirketKodu == erp.Company))
+                foreach (var mas in erp.ProjeKodlari.Where(m => (kategoriKodlari.Contains(m.Kodu) && m.Kodu != "" || kategoriKodlari.Contains(m.Ozelkod) && m.Ozelkod != null && m.Ozelkod != "") && m.SirketKodu == erp.Company))
                 {
                     var sonuc23 = from bdet in erp.BelgeDetaylari
                                   join m in erp.Malzemeler on bdet.MalzemeId equals m.MalzemeId

@@ -15,7 +15,7 @@ public sealed partial class IncomeStatementCalculation
     {
         var sonuc = 0.0m;
         var turler = new[] { 4 };
-        var kategorikodlarsss = kategoriler.ToArray();
+        var kategoriKodlari = kategoriler.ToArray();
         decimal otv = 0.0m;
         try
         {
@@ -70,7 +70,7 @@ public sealed partial class IncomeStatementCalculation
                       bdet.GirisCikisKodu != 0 &&
                       m.GiderKategorisi == Kategori &&
                       m.GiderTuru == Tur &&
-                      kategorikodlarsss.Contains(m.Kategorikodu) &&
+                      kategoriKodlari.Contains(m.Kategorikodu) &&
                       m.Kategorikodu != null && m.Kategorikodu != "" &&
                       bdet.Tarih >= baslangic &&
                       bdet.Tarih <= bitis &&
@@ -144,8 +144,8 @@ public sealed partial class IncomeStatementCalculation
             // In Method 3, lines on a cost centre whose code or group code is in kategoriler count
             // in full. Lines on any other cost centre are not counted at all.
             var mass = erp.MasrafMerkezleri.Where(m =>
-                ((kategorikodlarsss.Contains(m.Kodu) && m.Kodu != "") ||
-                 (kategorikodlarsss.Contains(m.GrupKodu) && m.GrupKodu != null && m.GrupKodu != "")) &&
+                ((kategoriKodlari.Contains(m.Kodu) && m.Kodu != "") ||
+                 (kategoriKodlari.Contains(m.GrupKodu) && m.GrupKodu != null && m.GrupKodu != "")) &&
                 m.SirketKodu == erp.Company);
             foreach (var mas in mass)
             {
@@ -202,8 +202,8 @@ public sealed partial class IncomeStatementCalculation
             // In Method 4, projects are selected by code or special code. Lines on those projects
             // count in full.
             var mass = erp.ProjeKodlari.Where(m =>
-                ((kategorikodlarsss.Contains(m.Kodu) && m.Kodu != "") ||
-                 (kategorikodlarsss.Contains(m.Ozelkod) && m.Ozelkod != null && m.Ozelkod != "")) &&
+                ((kategoriKodlari.Contains(m.Kodu) && m.Kodu != "") ||
+                 (kategoriKodlari.Contains(m.Ozelkod) && m.Ozelkod != null && m.Ozelkod != "")) &&
                 m.SirketKodu == erp.Company);
             foreach (var mas in mass)
             {

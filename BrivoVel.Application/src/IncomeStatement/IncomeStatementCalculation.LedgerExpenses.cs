@@ -15,7 +15,7 @@ namespace BrivoVel.Application.IncomeStatement
         private decimal GiderGetirGenelMuhasebe(DateTime baslangic, DateTime bitis)
         {
             decimal geriyansimasi = 0;
-            var kategorikodlarsss = kategoriler.ToArray();
+            var kategoriKodlari = kategoriler.ToArray();
             decimal kur = 0;
 
             #region Exchange Rate
@@ -75,7 +75,7 @@ namespace BrivoVel.Application.IncomeStatement
             {
                 // A project is selected when its non-empty Kodu or non-empty Ozelkod is among the
                 // categories; its expenses are added unscaled.
-                foreach (var mas in erp.ProjeKodlari.Where(m => (kategorikodlarsss.Contains(m.Kodu) && m.Kodu != "" || kategorikodlarsss.Contains(m.Ozelkod) && m.Ozelkod != null && m.Ozelkod != "") && m.SirketKodu == erp.Company))
+                foreach (var mas in erp.ProjeKodlari.Where(m => (kategoriKodlari.Contains(m.Kodu) && m.Kodu != "" || kategoriKodlari.Contains(m.Ozelkod) && m.Ozelkod != null && m.Ozelkod != "") && m.SirketKodu == erp.Company))
                 {
                     var projeGiderleri = (from bdet in erp.MuhasebeFisDetaylari.SelectMany(bdet => erp.MuhasebeHesapPlani, (bdet, m) => new { bdet, m })
                                where bdet.bdet.HesapId == bdet.m.Id

@@ -33,14 +33,14 @@ namespace BrivoVel.Application.IncomeStatement
             int[] turler = new int[] { 7, 8 };
             // The ToArray call sits outside the try, so a null kategoriler throws to the caller
             // instead of yielding 0. An empty kategoriler matches nothing, and the result is 0.
-            var kategorikodlarsss = kategoriler.ToArray();
+            var kategoriKodlari = kategoriler.ToArray();
 
             //Satışlar Brüt ...
             var satislar = from bdet in erp.BelgeDetaylari
                            join m in erp.Malzemeler on bdet.MalzemeId equals m.MalzemeId
                            where bdet.SirketKodu == erp.Company
                            && bdet.GirisCikisKodu != 0
-                           && kategorikodlarsss.Contains(m.Kategorikodu)
+                           && kategoriKodlari.Contains(m.Kategorikodu)
                            && bdet.Tarih >= baslangic
                            && bdet.Tarih <= bitis
                            && bdet.Turu.HasValue && turler.Contains((int)bdet.Turu.Value)
@@ -59,7 +59,7 @@ namespace BrivoVel.Application.IncomeStatement
         private decimal ToplamSatisGetirBrut(DateTime baslangic, DateTime bitis)
         {
             decimal toplam = 0;
-            var kategorikodlarsss = kategoriler.ToArray();
+            var kategoriKodlari = kategoriler.ToArray();
             int[] turler = new int[] { 7, 8 };
 
             //Toplam Satışlar Brüt ...
@@ -82,14 +82,14 @@ namespace BrivoVel.Application.IncomeStatement
         {
             decimal toplam = 0;
             int[] turler = new int[] { 9 };
-            var kategorikodlarsss = kategoriler.ToArray();
+            var kategoriKodlari = kategoriler.ToArray();
 
             //Hizmet Faturalar...
             var dvsatislar = from bdet in erp.BelgeDetaylari
                              join m in erp.Malzemeler on bdet.MalzemeId equals m.MalzemeId
                              where bdet.SirketKodu == erp.Company
                              && bdet.GirisCikisKodu != 0
-                             && kategorikodlarsss.Contains(m.Kategorikodu)
+                             && kategoriKodlari.Contains(m.Kategorikodu)
                              && bdet.Tarih >= baslangic
                              && bdet.Tarih <= bitis
                              && bdet.Turu.HasValue && turler.Contains((int)bdet.Turu.Value)
@@ -105,7 +105,7 @@ namespace BrivoVel.Application.IncomeStatement
         private decimal SatisGetirIsk(DateTime baslangic, DateTime bitis)
         {
             decimal toplam = 0;
-            var kategorikodlarsss = kategoriler.ToArray();
+            var kategoriKodlari = kategoriler.ToArray();
             int[] turler = new int[] { 7, 8 };
 
             //Satışlar İSK ...
@@ -113,7 +113,7 @@ namespace BrivoVel.Application.IncomeStatement
                               join m in erp.Malzemeler on bdet.MalzemeId equals m.MalzemeId
                               where bdet.SirketKodu == erp.Company
                               && bdet.GirisCikisKodu != 0
-                              && kategorikodlarsss.Contains(m.Kategorikodu)
+                              && kategoriKodlari.Contains(m.Kategorikodu)
                               && bdet.Tarih >= baslangic
                               && bdet.Tarih <= bitis
                               && bdet.Turu.HasValue && turler.Contains((int)bdet.Turu.Value)
@@ -129,14 +129,14 @@ namespace BrivoVel.Application.IncomeStatement
         {
             decimal toplam = 0;
             int[] turler = new int[] { 3 };
-            var kategorikodlarsss = kategoriler.ToArray();
+            var kategoriKodlari = kategoriler.ToArray();
 
             //Satışlar İade ...
             var iadeSatislar = from bdet in erp.BelgeDetaylari
                                join m in erp.Malzemeler on bdet.MalzemeId equals m.MalzemeId
                                where bdet.SirketKodu == erp.Company
                                && bdet.GirisCikisKodu != 0
-                               && kategorikodlarsss.Contains(m.Kategorikodu)
+                               && kategoriKodlari.Contains(m.Kategorikodu)
                                && bdet.Tarih >= baslangic
                                && bdet.Tarih <= bitis
                                && bdet.Turu.HasValue && turler.Contains((int)bdet.Turu.Value)
@@ -152,14 +152,14 @@ namespace BrivoVel.Application.IncomeStatement
         {
             decimal toplam = 0;
             int[] turler = new int[] { 1, 2 };
-            var kategorikodlarsss = kategoriler.ToArray();
+            var kategoriKodlari = kategoriler.ToArray();
 
             //Alımlar ...
             var alimlar = from bdet in erp.BelgeDetaylari
                           join m in erp.Malzemeler on bdet.MalzemeId equals m.MalzemeId
                           where bdet.SirketKodu == erp.Company
                           && bdet.GirisCikisKodu != 0
-                          && kategorikodlarsss.Contains(m.Kategorikodu)
+                          && kategoriKodlari.Contains(m.Kategorikodu)
                           && bdet.Tarih >= baslangic
                           && bdet.Tarih <= bitis
                           && bdet.Turu.HasValue && turler.Contains((int)bdet.Turu.Value)
@@ -175,14 +175,14 @@ namespace BrivoVel.Application.IncomeStatement
         {
             decimal toplam = 0;
             int[] turler = new int[] { 6 };
-            var kategorikodlarsss = kategoriler.ToArray();
+            var kategoriKodlari = kategoriler.ToArray();
 
             //Alım İadeler ...
             var iadealimlar = from bdet in erp.BelgeDetaylari
                               join m in erp.Malzemeler on bdet.MalzemeId equals m.MalzemeId
                               where bdet.SirketKodu == erp.Company
                               && bdet.GirisCikisKodu != 0
-                              && kategorikodlarsss.Contains(m.Kategorikodu)
+                              && kategoriKodlari.Contains(m.Kategorikodu)
                               && bdet.Tarih >= baslangic
                               && bdet.Tarih <= bitis
                               && bdet.Turu.HasValue && turler.Contains((int)bdet.Turu.Value)

@@ -134,10 +134,10 @@ public sealed partial class IncomeStatementCalculation
 
             };
         });
-        var kategorikodlarsss = kategoriler.ToArray();
+        var kategoriKodlari = kategoriler.ToArray();
         // query1 is lazy, so the per-material movement scans run only for these categories, during
         // the loop.
-        var query2 = query1.Where(s => kategorikodlarsss.Contains(s.Kategorikodu));
+        var query2 = query1.Where(s => kategoriKodlari.Contains(s.Kategorikodu));
 
         decimal SonucToplam = 0;
         foreach (var veri in query2)
