@@ -57,8 +57,8 @@ namespace BrivoVel.Application.AccountingCodes
                     var bankaKart = erp.BankaHesaplari.Where(bank => bank.ID == BankaKartId).FirstOrDefault();
 
                     var valorek = erp.Dovizturleri.Where(dov => dov.DovizTuru == (int?)carihar.DovizTuru).FirstOrDefault();
-                    // Card collection: the bank's card account (ba1) is debited and the customer
-                    // account (ba2) is credited. An account ID set on the line wins over the code
+                    // Card collection: the bank's card account (bankaHesabi) is debited and the customer
+                    // account (cariHesap) is credited. An account ID set on the line wins over the code
                     // lookup. Both lookups are limited to chart rows whose SirketKodu matches
                     // company.SirketKodu.
                     if (belgem.Turu == (short)FisTurleri.CariTahsilat)
@@ -68,16 +68,16 @@ namespace BrivoVel.Application.AccountingCodes
                         // slip.
                         var bankasekodu = banka.MuhasebeKoduVisa;
                         var bankaadi = banka.HesapAdi + "," + banka.HesapKodu;
-                        var ba1 = erp.MuhasebeHesapPlani.Where(p => (p.Id == carihar.MuhasebeHesapId) && StringEqual(p.SirketKodu,company.SirketKodu,"SirketKodu")).FirstOrDefault();
-                        if (ba1 == null)
+                        var bankaHesabi = erp.MuhasebeHesapPlani.Where(p => (p.Id == carihar.MuhasebeHesapId) && StringEqual(p.SirketKodu,company.SirketKodu,"SirketKodu")).FirstOrDefault();
+                        if (bankaHesabi == null)
                         {
-                            ba1 = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod,bankasekodu,"Kod") && StringEqual(p.SirketKodu,company.SirketKodu,"SirketKodu")).FirstOrDefault();
+                            bankaHesabi = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod,bankasekodu,"Kod") && StringEqual(p.SirketKodu,company.SirketKodu,"SirketKodu")).FirstOrDefault();
                         }
 
-                        var ba2 = erp.MuhasebeHesapPlani.Where(p => (p.Id == carihar.MuhasebeHesapId2) && StringEqual(p.SirketKodu,company.SirketKodu,"SirketKodu")).FirstOrDefault();
-                        if (ba2 == null)
+                        var cariHesap = erp.MuhasebeHesapPlani.Where(p => (p.Id == carihar.MuhasebeHesapId2) && StringEqual(p.SirketKodu,company.SirketKodu,"SirketKodu")).FirstOrDefault();
+                        if (cariHesap == null)
                         {
-                            ba2 = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod,carim.MuhasebeKodu,"Kod") && StringEqual(p.SirketKodu,company.SirketKodu,"SirketKodu")).FirstOrDefault();
+                            cariHesap = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod,carim.MuhasebeKodu,"Kod") && StringEqual(p.SirketKodu,company.SirketKodu,"SirketKodu")).FirstOrDefault();
                         }
 
 
@@ -87,18 +87,18 @@ namespace BrivoVel.Application.AccountingCodes
                         // The customer account is checked before the bank account. A missing
                         // customer account skips the line. A missing bank account only flags it.
                         // Either way hatalar blocks every save.
-                        if (ba2 == null)
+                        if (cariHesap == null)
                         {
                             HataYaz(belgem.No + " Numaralı Cari Hareket Fişinde Muhasebe Kodu Eksik Satırları Var " + " Cari Hesabı. Cari :" + carim.Adi);
                             hatalar = true;
                             continue;
                         }
-                        if (ba1 != null)
+                        if (bankaHesabi != null)
                         {
                             cifte1.Borc = (decimal)carihar.Tutar;
                             cifte1.Alacak = 0;
-                            cifte1.HesapId = ba1.Id;
-                            cifte1.KarsiHesapId = ba2.Id;
+                            cifte1.HesapId = bankaHesabi.Id;
+                            cifte1.KarsiHesapId = cariHesap.Id;
                             // These casts sit in empty catches so that a missing project or
                             // currency value leaves the field at its default instead of dropping
                             // the line.
@@ -133,8 +133,8 @@ namespace BrivoVel.Application.AccountingCodes
                             MuhasebeFisDetayi cifte2 = new MuhasebeFisDetayi();
                             cifte2.Borc = 0;
                             cifte2.Alacak = (decimal)carihar.Tutar;
-                            cifte2.HesapId = ba2.Id;
-                            cifte2.KarsiHesapId = ba1.Id;
+                            cifte2.HesapId = cariHesap.Id;
+                            cifte2.KarsiHesapId = bankaHesabi.Id;
                             try
                             {
                                 cifte2.ProjeKoduId = (int)carihar.ProjeId;
@@ -181,8 +181,8 @@ namespace BrivoVel.Application.AccountingCodes
 
 
                     }
-                    // Card payment mirrors the collection: the card's bank account (ba1) is
-                    // credited and the customer (ba2) is debited. The fallback code comes from the
+                    // Card payment mirrors the collection: the card's bank account (bankaHesabi) is
+                    // credited and the customer (cariHesap) is debited. The fallback code comes from the
                     // card's bank, not from the POS bank.
                     if (belgem.Turu == (short)FisTurleri.CariKrediKartiOdeme)
                     {
@@ -191,34 +191,34 @@ namespace BrivoVel.Application.AccountingCodes
                         var bankasekodu = bankaKart.MuhasebeKoduKredi;
                         var bankaadi = bankaKart.HesapAdi + "," + bankaKart.HesapKodu;
 
-                        var ba1 = erp.MuhasebeHesapPlani.Where(p => (p.Id == carihar.MuhasebeHesapId) && StringEqual(p.SirketKodu,company.SirketKodu,"SirketKodu")).FirstOrDefault();
-                        if (ba1 == null)
+                        var bankaHesabi = erp.MuhasebeHesapPlani.Where(p => (p.Id == carihar.MuhasebeHesapId) && StringEqual(p.SirketKodu,company.SirketKodu,"SirketKodu")).FirstOrDefault();
+                        if (bankaHesabi == null)
                         {
-                            ba1 = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod,bankasekodu,"Kod") && StringEqual(p.SirketKodu,company.SirketKodu,"SirketKodu")).FirstOrDefault();
+                            bankaHesabi = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod,bankasekodu,"Kod") && StringEqual(p.SirketKodu,company.SirketKodu,"SirketKodu")).FirstOrDefault();
                         }
 
-                        var ba2 = erp.MuhasebeHesapPlani.Where(p => (p.Id == carihar.MuhasebeHesapId2) && StringEqual(p.SirketKodu,company.SirketKodu,"SirketKodu")).FirstOrDefault();
-                        if (ba2 == null)
+                        var cariHesap = erp.MuhasebeHesapPlani.Where(p => (p.Id == carihar.MuhasebeHesapId2) && StringEqual(p.SirketKodu,company.SirketKodu,"SirketKodu")).FirstOrDefault();
+                        if (cariHesap == null)
                         {
-                            ba2 = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod,carim.MuhasebeKodu,"Kod") && StringEqual(p.SirketKodu,company.SirketKodu,"SirketKodu")).FirstOrDefault();
+                            cariHesap = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod,carim.MuhasebeKodu,"Kod") && StringEqual(p.SirketKodu,company.SirketKodu,"SirketKodu")).FirstOrDefault();
                         }
 
 
                         List<MuhasebeFisDetayi> satirlar = new List<MuhasebeFisDetayi>();
 
                         MuhasebeFisDetayi cifte1 = new MuhasebeFisDetayi();
-                        if (ba2 == null)
+                        if (cariHesap == null)
                         {
                             HataYaz(belgem.No + " Numaralı Cari Hareket Fişinde Muhasebe Kodu Eksik Satırları Var " + " Cari Hesabı. Cari :" + carim.Adi);
                             hatalar = true;
                             continue;
                         }
-                        if (ba1 != null)
+                        if (bankaHesabi != null)
                         {
                             cifte1.Borc = 0;
                             cifte1.Alacak = (decimal)carihar.Tutar;
-                            cifte1.HesapId = ba1.Id;
-                            cifte1.KarsiHesapId = ba2.Id;
+                            cifte1.HesapId = bankaHesabi.Id;
+                            cifte1.KarsiHesapId = cariHesap.Id;
                             try
                             {
                                 cifte1.ProjeKoduId = (int)carihar.ProjeId;
@@ -250,8 +250,8 @@ namespace BrivoVel.Application.AccountingCodes
                             MuhasebeFisDetayi cifte2 = new MuhasebeFisDetayi();
                             cifte2.Borc = (decimal)carihar.Tutar;
                             cifte2.Alacak = 0;
-                            cifte2.HesapId = ba2.Id;
-                            cifte2.KarsiHesapId = ba1.Id;
+                            cifte2.HesapId = cariHesap.Id;
+                            cifte2.KarsiHesapId = bankaHesabi.Id;
                             try
                             {
                                 cifte2.ProjeKoduId = (int)carihar.ProjeId;
@@ -303,34 +303,34 @@ namespace BrivoVel.Application.AccountingCodes
                     {
                         // This first lookup is by ID alone, with no SirketKodu condition. The
                         // fallback to MuhasebeHesapId runs only for a positive ID. There is no
-                        // code-based fallback for ba1 here.
-                        var ba1 = erp.MuhasebeHesapPlani.Where(p => (p.Id == carihar.IslemFisiMuhasebeHesapId)).FirstOrDefault();
-                        if (ba1 == null)
+                        // code-based fallback for karsiHesap here.
+                        var karsiHesap = erp.MuhasebeHesapPlani.Where(p => (p.Id == carihar.IslemFisiMuhasebeHesapId)).FirstOrDefault();
+                        if (karsiHesap == null)
                         {
                             if (carihar.MuhasebeHesapId > 0)
-                                ba1 = erp.MuhasebeHesapPlani.Where(p => (p.Id == carihar.MuhasebeHesapId) && StringEqual(p.SirketKodu,company.SirketKodu,"SirketKodu")).FirstOrDefault();
+                                karsiHesap = erp.MuhasebeHesapPlani.Where(p => (p.Id == carihar.MuhasebeHesapId) && StringEqual(p.SirketKodu,company.SirketKodu,"SirketKodu")).FirstOrDefault();
                         }
 
-                        var ba2 = erp.MuhasebeHesapPlani.Where(p => (p.Id == carihar.MuhasebeHesapId2) && StringEqual(p.SirketKodu,company.SirketKodu,"SirketKodu")).FirstOrDefault();
-                        if (ba2 == null)
+                        var cariHesap = erp.MuhasebeHesapPlani.Where(p => (p.Id == carihar.MuhasebeHesapId2) && StringEqual(p.SirketKodu,company.SirketKodu,"SirketKodu")).FirstOrDefault();
+                        if (cariHesap == null)
                         {
-                            ba2 = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod,carim.MuhasebeKodu,"Kod") && StringEqual(p.SirketKodu,company.SirketKodu,"SirketKodu")).FirstOrDefault();
+                            cariHesap = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod,carim.MuhasebeKodu,"Kod") && StringEqual(p.SirketKodu,company.SirketKodu,"SirketKodu")).FirstOrDefault();
                         }
 
 
                         List<MuhasebeFisDetayi> satirlar = new List<MuhasebeFisDetayi>();
 
                         MuhasebeFisDetayi cifte1 = new MuhasebeFisDetayi();
-                        if (ba2 == null)
+                        if (cariHesap == null)
                         {
                             HataYaz(belgem.No + " Numaralı Cari Hareket Fişinde Muhasebe Kodu Eksik Satırları Var " + " Cari Hesabı. Cari :" + carim.Adi);
                             hatalar = true;
                             continue;
                         }
-                        if (ba1 != null)
+                        if (karsiHesap != null)
                         {
-                            // Purchase invoice: ba1 is debited and the customer is credited. A
-                            // return invoice swaps the sides, e.g. Tutar 200 gives ba1 credit 200
+                            // Purchase invoice: karsiHesap is debited and the customer is credited. A
+                            // return invoice swaps the sides, e.g. Tutar 200 gives karsiHesap credit 200
                             // and customer debit 200.
                             if (belgem.Turu == (int)FisTurleri.FaturaAlim)
                             {
@@ -343,8 +343,8 @@ namespace BrivoVel.Application.AccountingCodes
                                 cifte1.Borc = 0;
                                 cifte1.Alacak = (decimal)carihar.Tutar;
                             }
-                            cifte1.HesapId = ba1.Id;
-                            cifte1.KarsiHesapId = ba2.Id;
+                            cifte1.HesapId = karsiHesap.Id;
+                            cifte1.KarsiHesapId = cariHesap.Id;
                             try
                             {
                                 cifte1.ProjeKoduId = (int)carihar.ProjeId;
@@ -384,8 +384,8 @@ namespace BrivoVel.Application.AccountingCodes
                                 cifte2.Borc = (decimal)carihar.Tutar;
                                 cifte2.Alacak = 0;
                             }
-                            cifte2.HesapId = ba2.Id;
-                            cifte2.KarsiHesapId = ba1.Id;
+                            cifte2.HesapId = cariHesap.Id;
+                            cifte2.KarsiHesapId = karsiHesap.Id;
                             try
                             {
                                 cifte2.ProjeKoduId = (int)carihar.ProjeId;
@@ -424,24 +424,24 @@ namespace BrivoVel.Application.AccountingCodes
                             hatalar = true;
                         }
                     }
-                    // The exchange-rate gain (ba1) and loss (ba2) accounts come from the settings
-                    // in company. The customer account (ba3) comes only from the customer's code,
+                    // The exchange-rate gain (kurFarkiKarHesabi) and loss (kurFarkiZararHesabi) accounts come from the settings
+                    // in company. The customer account (cariHesap) comes only from the customer's code,
                     // never from an ID on the line.
                     if (belgem.Turu == (int)FisTurleri.KurFarkiFisi)
                     {
-                        var ba1 = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod,company.KurFarkiKariMuhasebeHesabi,"Kod") && StringEqual(p.SirketKodu,company.SirketKodu,"SirketKodu")).FirstOrDefault();
-                        var ba2 = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod,company.KurFarkiZarariMuhasebeHesabi,"Kod") && StringEqual(p.SirketKodu,company.SirketKodu,"SirketKodu")).FirstOrDefault();
-                        var ba3 = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod,carim.MuhasebeKodu,"Kod") && StringEqual(p.SirketKodu,company.SirketKodu,"SirketKodu")).FirstOrDefault();
+                        var kurFarkiKarHesabi = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod,company.KurFarkiKariMuhasebeHesabi,"Kod") && StringEqual(p.SirketKodu,company.SirketKodu,"SirketKodu")).FirstOrDefault();
+                        var kurFarkiZararHesabi = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod,company.KurFarkiZarariMuhasebeHesabi,"Kod") && StringEqual(p.SirketKodu,company.SirketKodu,"SirketKodu")).FirstOrDefault();
+                        var cariHesap = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod,carim.MuhasebeKodu,"Kod") && StringEqual(p.SirketKodu,company.SirketKodu,"SirketKodu")).FirstOrDefault();
                         List<MuhasebeFisDetayi> satirlar = new List<MuhasebeFisDetayi>();
 
                         MuhasebeFisDetayi cifte1 = new MuhasebeFisDetayi();
-                        if (ba3 == null)
+                        if (cariHesap == null)
                         {
                             HataYaz(belgem.No + " Numaralı Cari Hareket Fişinde Muhasebe Kodu Eksik Satırları Var" + " Cari Hesabı. Cari :" + carim.Adi);
                             hatalar = true;
                             continue;
                         }
-                        if ((ba1 != null) && (ba2 != null))
+                        if ((kurFarkiKarHesabi != null) && (kurFarkiZararHesabi != null))
                         {
                             // A positive Borc on the line credits the gain account and debits the
                             // customer. Zero or negative Borc debits the loss account and credits
@@ -451,20 +451,20 @@ namespace BrivoVel.Application.AccountingCodes
                             {
                                 cifte1.Borc = 0;
                                 cifte1.Alacak = (decimal)carihar.Tutar;
-                                cifte1.HesapId = ba1.Id;
+                                cifte1.HesapId = kurFarkiKarHesabi.Id;
                             }
                             else
                             {
                                 cifte1.Borc = (decimal)carihar.Tutar;
                                 cifte1.Alacak = 0;
-                                cifte1.HesapId = ba2.Id;
+                                cifte1.HesapId = kurFarkiZararHesabi.Id;
                             }
 
 
 
                             // The customer account is the counter account on the first line,
                             // whichever of gain or loss was used.
-                            cifte1.KarsiHesapId = ba3.Id;
+                            cifte1.KarsiHesapId = cariHesap.Id;
                             try
                             {
                                 cifte1.ProjeKoduId = (int)carihar.ProjeId;
@@ -497,16 +497,16 @@ namespace BrivoVel.Application.AccountingCodes
                             {
                                 cifte2.Borc = (decimal)carihar.Tutar;
                                 cifte2.Alacak = 0;
-                                cifte2.KarsiHesapId = ba1.Id;
+                                cifte2.KarsiHesapId = kurFarkiKarHesabi.Id;
 
                             }
                             else
                             {
                                 cifte2.Borc = 0;
                                 cifte2.Alacak = (decimal)carihar.Tutar;
-                                cifte2.KarsiHesapId = ba2.Id;
+                                cifte2.KarsiHesapId = kurFarkiZararHesabi.Id;
                             }
-                            cifte2.HesapId = ba3.Id;
+                            cifte2.HesapId = cariHesap.Id;
 
 
 
@@ -573,35 +573,35 @@ namespace BrivoVel.Application.AccountingCodes
                     bool hataVar = false;
                     foreach (var carihar in islemler)
                     {
-                        // Despite the variable name, this looks up a customer record. The customer
+                        // This looks up a customer record. The customer
                         // may be missing, which is why the null checks follow.
-                        var banka = erp.Cariler.Where(bank => bank.CariId == carihar.CariId).FirstOrDefault();
+                        var cariKart = erp.Cariler.Where(cari => cari.CariId == carihar.CariId).FirstOrDefault();
                         // The description collects every resolved customer in order, e.g. "A,K1
                         // Virman Fişi B,K2 Virman Fişi ".
-                        string CariMuhasebeKodu = banka?.MuhasebeKodu;
-                        if (banka != null)
+                        string CariMuhasebeKodu = cariKart?.MuhasebeKodu;
+                        if (cariKart != null)
                         {
-                            Aciklamasi = Aciklamasi + banka.Adi + "," + banka.Kodu + " Virman Fişi ";
+                            Aciklamasi = Aciklamasi + cariKart.Adi + "," + cariKart.Kodu + " Virman Fişi ";
                         }
                         // The order of preference here is MuhasebeHesapId2, then MuhasebeHesapId,
                         // then the customer's code. This is the reverse of the ID order the other
                         // branches use for the customer side.
-                        var ar1 = erp.MuhasebeHesapPlani.Where(p => (p.Id == carihar.MuhasebeHesapId2) && StringEqual(p.SirketKodu,company.SirketKodu,"SirketKodu")).FirstOrDefault();
-                        if (ar1 == null)
-                            ar1 = erp.MuhasebeHesapPlani.Where(p => (p.Id == carihar.MuhasebeHesapId) && StringEqual(p.SirketKodu,company.SirketKodu,"SirketKodu")).FirstOrDefault();
+                        var satirHesabi = erp.MuhasebeHesapPlani.Where(p => (p.Id == carihar.MuhasebeHesapId2) && StringEqual(p.SirketKodu,company.SirketKodu,"SirketKodu")).FirstOrDefault();
+                        if (satirHesabi == null)
+                            satirHesabi = erp.MuhasebeHesapPlani.Where(p => (p.Id == carihar.MuhasebeHesapId) && StringEqual(p.SirketKodu,company.SirketKodu,"SirketKodu")).FirstOrDefault();
                         // An empty customer code skips the code lookup. Without it, a lookup on an
                         // empty code could match an unrelated chart row.
-                        if (ar1 == null && !string.IsNullOrEmpty(CariMuhasebeKodu))
-                            ar1 = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod,CariMuhasebeKodu,"Kod") && StringEqual(p.SirketKodu,company.SirketKodu,"SirketKodu")).FirstOrDefault();
+                        if (satirHesabi == null && !string.IsNullOrEmpty(CariMuhasebeKodu))
+                            satirHesabi = erp.MuhasebeHesapPlani.Where(p => StringEqual(p.Kod,CariMuhasebeKodu,"Kod") && StringEqual(p.SirketKodu,company.SirketKodu,"SirketKodu")).FirstOrDefault();
                         MuhasebeFisDetayi cifte1 = new MuhasebeFisDetayi();
-                        if (ar1 != null)
+                        if (satirHesabi != null)
                         {
                             // Amounts are copied unchanged, so the voucher balances only if the
                             // slip's own lines do, e.g. one line Borc 500 and another Alacak 500.
                             cifte1.Alacak = (decimal)carihar.Alacak;
                             cifte1.Borc = (decimal)carihar.Borc;
                             cifte1.Aciklama = carihar.Aciklama;
-                            cifte1.HesapId = ar1.Id;
+                            cifte1.HesapId = satirHesabi.Id;
                             cifte1.KarsiHesapId = 0;
                             try
                             {
@@ -635,7 +635,7 @@ namespace BrivoVel.Application.AccountingCodes
                         else
                         {
                             hataVar = true;
-                            HataYaz(belgem.No + " Numaralı Banka Fişinde Muhasebe Kodu Eksik Satırları Var " + " Cari " + " Hesap. Ünvanı :" + (banka != null ? banka.Adi : ""));
+                            HataYaz(belgem.No + " Numaralı Banka Fişinde Muhasebe Kodu Eksik Satırları Var " + " Cari " + " Hesap. Ünvanı :" + (cariKart != null ? cariKart.Adi : ""));
 
                         }
                     }
