@@ -15,8 +15,8 @@ public static class BalancePlanPrint
 
         // Records with a null Aktif land in neither list, yet their amounts still count in the
         // group totals below.
-        var query1 = records.Where(a => a.Aktif == true).OrderBy(a => a.Kod);
-        var query2 = records.Where(a => a.Aktif == false).OrderBy(a => a.Kod);
+        var aktifKayitlar = records.Where(a => a.Aktif == true).OrderBy(a => a.Kod);
+        var pasifKayitlar = records.Where(a => a.Aktif == false).OrderBy(a => a.Kod);
 
         raporYazdir.Columns.Add("AktifAdi");
         raporYazdir.Columns.Add("AktifKodu");
@@ -56,7 +56,7 @@ public static class BalancePlanPrint
 
         decimal? bosSayi = null;
 
-        foreach (var item in query1)
+        foreach (var item in aktifKayitlar)
         {
             // Null counts as zero, and a line is dropped only when both periods are zero or null.
             if ((item.OncekiDonem is null || item.OncekiDonem == decimal.Zero)
@@ -104,7 +104,7 @@ public static class BalancePlanPrint
         altGrup = "";
         var i = 0;
 
-        foreach (var item in query2)
+        foreach (var item in pasifKayitlar)
         {
             if ((item.OncekiDonem is null || item.OncekiDonem == decimal.Zero)
                 && (item.MevcutDonem is null || item.MevcutDonem == decimal.Zero))
