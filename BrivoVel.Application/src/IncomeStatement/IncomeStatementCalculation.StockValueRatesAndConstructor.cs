@@ -23,7 +23,7 @@ public sealed partial class IncomeStatementCalculation
         int[] listelenecekturler = [0, 1, 2, 3, 7, 8, 9, 10];
 
         bool sonalisgoster = true, sonuretimdengiris = true, sondevirgirisi = true, toplamgiris = true, songiris = true, stokgoster = true;
-        var query1 = erp.Malzemeler.Where(malzeme => listelenecekturler.Contains(malzeme.Turu) && malzeme.SirketKodu == erp.Company).Select(malzeme =>
+        var malzemeler = erp.Malzemeler.Where(malzeme => listelenecekturler.Contains(malzeme.Turu) && malzeme.SirketKodu == erp.Company).Select(malzeme =>
         {
             string kategoriAdi = malzeme.Aciklama1;
             string altkategoriAdi = malzeme.Aciklama2;
@@ -135,12 +135,12 @@ public sealed partial class IncomeStatementCalculation
             };
         });
         var kategoriKodlari = kategoriler.ToArray();
-        // query1 is lazy, so the per-material movement scans run only for these categories, during
+        // malzemeler is lazy, so the per-material movement scans run only for these categories, during
         // the loop.
-        var query2 = query1.Where(s => kategoriKodlari.Contains(s.Kategorikodu));
+        var kategoridekiMalzemeler = malzemeler.Where(s => kategoriKodlari.Contains(s.Kategorikodu));
 
         decimal SonucToplam = 0;
-        foreach (var veri in query2)
+        foreach (var veri in kategoridekiMalzemeler)
         {
             decimal Adet = 0, fiyat = 0;
             // A null balance throws here, the catch swallows it, and Adet stays 0.
