@@ -641,7 +641,7 @@ namespace BrivoVel.Application.AccountingCodes
                         {
                             HesapId = KdvHesap.Id;
                         }
-                        var mhp6 = erp.MuhasebeHesapPlani.Where(x => x.Id == HesapId).FirstOrDefault();
+                        var secilenHesap = erp.MuhasebeHesapPlani.Where(x => x.Id == HesapId).FirstOrDefault();
                         try
                         {
                             HesapKodu = KdvHesap.Kod;
@@ -674,7 +674,7 @@ namespace BrivoVel.Application.AccountingCodes
                     {
                         HesapId = KdvHesap.Id;
                     }
-                    var mhp6 = erp.MuhasebeHesapPlani.Where(x => x.Id == HesapId).FirstOrDefault();
+                    var secilenHesap = erp.MuhasebeHesapPlani.Where(x => x.Id == HesapId).FirstOrDefault();
                     try
                     {
                         HesapKodu = KdvHesap.Kod;
@@ -758,11 +758,11 @@ namespace BrivoVel.Application.AccountingCodes
                         HesapId = KabulEdilmeyen.Id;
                     }
 
-                    var mhp1 = erp.MuhasebeHesapPlani.Where(x => x.Id == HesapId).FirstOrDefault();
+                    var secilenHesap = erp.MuhasebeHesapPlani.Where(x => x.Id == HesapId).FirstOrDefault();
                     try
                     {
-                        HesapKodu = mhp1.Kod;
-                        HesapAdi = mhp1.Adi;
+                        HesapKodu = secilenHesap.Kod;
+                        HesapAdi = secilenHesap.Adi;
                     }
                     catch { }
 
@@ -799,11 +799,11 @@ namespace BrivoVel.Application.AccountingCodes
                         HesapId = EkVergi.Id;
                     }
 
-                    var mhp1 = erp.MuhasebeHesapPlani.Where(x => x.Id == HesapId).FirstOrDefault();
+                    var secilenHesap = erp.MuhasebeHesapPlani.Where(x => x.Id == HesapId).FirstOrDefault();
                     try
                     {
-                        HesapKodu = mhp1.Kod;
-                        HesapAdi = mhp1.Adi;
+                        HesapKodu = secilenHesap.Kod;
+                        HesapAdi = secilenHesap.Adi;
                     }
                     catch { }
 
