@@ -90,7 +90,7 @@ public sealed partial class IncomeStatementCalculation
             {
                 // Only Method 0 adds materials with no category code, weighted by otv. For
                 // example, 2,000 at a rate of 25 adds 500.
-                var sumsnetladtut2 =
+                var belgeSatirlari =
                     from bdet in erp.BelgeDetaylari
                     join m in erp.Malzemeler
                         on bdet.MalzemeId equals m.MalzemeId
@@ -105,7 +105,7 @@ public sealed partial class IncomeStatementCalculation
                     select new { bdet.Net };
                 try
                 {
-                    sonuc += sumsnetladtut2.Sum(s => s.Net ?? 0) / 100 * otv;
+                    sonuc += belgeSatirlari.Sum(s => s.Net ?? 0) / 100 * otv;
                 }
                 catch
                 {
@@ -149,7 +149,7 @@ public sealed partial class IncomeStatementCalculation
                 m.SirketKodu == erp.Company);
             foreach (var mas in mass)
             {
-                var sumsnetladtut2 =
+                var belgeSatirlari =
                     from bdet in erp.BelgeDetaylari
                     join m in erp.Malzemeler
                         on bdet.MalzemeId equals m.MalzemeId
@@ -166,7 +166,7 @@ public sealed partial class IncomeStatementCalculation
                 // kept.
                 try
                 {
-                    sonuc += sumsnetladtut2.Sum(s => s.Net ?? 0);
+                    sonuc += belgeSatirlari.Sum(s => s.Net ?? 0);
                 }
                 catch
                 {
@@ -207,7 +207,7 @@ public sealed partial class IncomeStatementCalculation
                 m.SirketKodu == erp.Company);
             foreach (var mas in mass)
             {
-                var sumsnetladtut2 =
+                var belgeSatirlari =
                     from bdet in erp.BelgeDetaylari
                     join m in erp.Malzemeler
                         on bdet.MalzemeId equals m.MalzemeId
@@ -222,7 +222,7 @@ public sealed partial class IncomeStatementCalculation
                     select new { bdet.Net };
                 try
                 {
-                    sonuc += sumsnetladtut2.Sum(s => s.Net ?? 0);
+                    sonuc += belgeSatirlari.Sum(s => s.Net ?? 0);
                     sonuc.ToString();
                 }
                 catch
