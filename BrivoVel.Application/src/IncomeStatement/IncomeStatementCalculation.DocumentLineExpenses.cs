@@ -167,10 +167,10 @@ namespace BrivoVel.Application.IncomeStatement
                                  };
                     try
                     {
-                        var toplam2 = hammal.Sum(s => s.Net ?? 0);
+                        var netToplam = hammal.Sum(s => s.Net ?? 0);
                         // The share is applied after dividing by 100. For example, an unassigned
                         // total of 1500 with artan 40 gives 1500 / 100 * 40 = 600 added.
-                        toplam = toplam + (toplam2 / 100 * artan);
+                        toplam = toplam + (netToplam / 100 * artan);
                     }
                     catch
                     {
@@ -234,8 +234,8 @@ namespace BrivoVel.Application.IncomeStatement
                              };
                 try
                 {
-                    var toplam2 = hammal.Sum(s => s.Net ?? 0);
-                    toplam = toplam + (toplam2 / 100 * artan);
+                    var netToplam = hammal.Sum(s => s.Net ?? 0);
+                    toplam = toplam + (netToplam / 100 * artan);
                 }
                 catch
                 {
@@ -274,8 +274,8 @@ namespace BrivoVel.Application.IncomeStatement
                              };
                 try
                 {
-                    var toplam2 = hammal.Sum(s => s.Net ?? 0);
-                    toplam = toplam + (toplam2 / 100 * artan);
+                    var netToplam = hammal.Sum(s => s.Net ?? 0);
+                    toplam = toplam + (netToplam / 100 * artan);
                 }
                 catch
                 {
