@@ -43,7 +43,7 @@ internal sealed partial class MaterialVoucherStore
             }, ct);
             // Detayda silinen yeni lot kartına bu fiş bağlı değilse boş lot kartı sessizce kalmasın.
             if (oldLot > 0 && old != null && B(old, "LotYeniOlustu"))
-                await new LotDocumentGraphStore(db, t, context.Company, axisToken, 3)
+                await new LotDocumentGraphStore(db, t, context.Company, timeout, 3)
                     .DeleteEmptyCard(oldLot, new[] { detail }, ct);
             return;
         }
@@ -137,9 +137,9 @@ internal sealed partial class MaterialVoucherStore
             }
         }
 
-        // An existing card is loaded with the company and axisToken. A missing card or a lot of
+        // An existing card is loaded with the company and timeout. A missing card or a lot of
         // another material is rejected as access denied.
-        var lotEnv = created ?? await LotStore.DocumentCard(db, t, lot, context.Company, axisToken, ct)
+        var lotEnv = created ?? await LotStore.DocumentCard(db, t, lot, context.Company, timeout, ct)
             ?? throw new ErpAccessDeniedException();
         if (I(lotEnv, "MalzemeID") != line.MaterialId) throw new ErpAccessDeniedException();
         var movement = await Write(t, "TBL_DEPO_LOTHAREKET", "ID", 0, new Dictionary<string, object>

@@ -45,7 +45,7 @@ namespace BrivoVel.Server
         public async Task<object?> ChooseHistory(MaterialVoucherHistorySelection? input, CancellationToken ct)
         {
             if (input?.Price?.Line is null) throw new ArgumentException("Fiyat satırı geçersiz.");
-            if (Flag(permissions, "HidePrices")) throw new ErpAccessDeniedException();
+            if (Flag(policy, "HidePrices")) throw new ErpAccessDeniedException();
             var price = input.Price; var line = price.Line;
             var types = MaterialPriceHistory.Types(price.Kind);
             var material = await Material(line.MaterialId, null, ct);

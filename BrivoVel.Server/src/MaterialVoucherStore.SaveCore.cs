@@ -135,7 +135,7 @@ internal sealed partial class MaterialVoucherStore
                 // A zero-quantity line is not kept. If it already existed, its Id stays out of
                 // kept and the loop at the end deletes it.
                 if (line.Quantity == 0) continue;
-                if (B(settings, "AlislardaProjeKoduZorunlu") && line.ProjectId == 0) throw new ArgumentException(S(material, "Kodu") + " için proje kodu seçin.");
+                if (B(policy, "AlislardaProjeKoduZorunlu") && line.ProjectId == 0) throw new ArgumentException(S(material, "Kodu") + " için proje kodu seçin.");
                 foreach (var target in new[] { ("ProjeKodlari", "Id", line.ProjectId), ("DepoAdresUrunYerleriListesi", "Id", line.LocationId), ("DepoAdresUrunYerleriListesi", "Id", line.TargetLocationId), ("DisTicaretIthalatFisleri", "Id", line.ImportId) })
                 {
                     if (target.Item3 <= 0) continue;
@@ -145,7 +145,7 @@ internal sealed partial class MaterialVoucherStore
                 var exchangeRate = line.ExchangeRate;
                 // A rate of zero means "not given" and is read for the voucher date; the resolved
                 // rate is stored back on the line below.
-                if (exchangeRate == 0m) exchangeRate = (await ErpCurrencyRateReader.Read(connection, tx, session.Company, line.CurrencyId, input.Date, I(settings, "AlisFaturalariKurTipi") == 0, 1, timeout, ct)).Value;
+                if (exchangeRate == 0m) exchangeRate = (await ErpCurrencyRateReader.Read(connection, tx, session.Company, line.CurrencyId, input.Date, I(policy, "AlisFaturalariKurTipi") == 0, 1, timeout, ct)).Value;
                 if ((await Rows(tx, "SELECT DovizTuru FROM dbo.Dovizturleri WHERE DovizTuru=@id", ct, ("@id", line.CurrencyId))).Count != 1) throw new ArgumentException("Döviz türü bulunamadı.");
                 var erp = MaterialVoucherRules.Amount(new MaterialVoucherLineAmount(line.Quantity, unit.Factor, line.UnitPrice, exchangeRate, line.CurrencyPrice, line.PriceBasis == "currency"));
                 // Each value is checked against the scale of its BelgeDetaylari column before
@@ -174,13 +174,13 @@ internal sealed partial class MaterialVoucherStore
             };
             var visibility = DocumentVisibilityRules.Resolve(
                 new InvoiceSourceVisibility(input.Hidden),
-                before is null ? (B(settings, "GizliBelgeYapisiFiiliGercekSeklindeOlsun") ? null : false)
+                before is null ? (B(policy, "GizliBelgeYapisiFiiliGercekSeklindeOlsun") ? null : false)
                 : before.Header.GetValueOrDefault("GizliBelge") as bool?,
-                session.Admin || B(settings, "GizliBelgeKullanimi"),
-                B(settings, "GizliBelgeYapisiFiiliGercekSeklindeOlsun"));
+                session.Admin || B(policy, "GizliBelgeKullanimi"),
+                B(policy, "GizliBelgeYapisiFiiliGercekSeklindeOlsun"));
             var weights = MaterialVoucherRules.Weights(stockLines.Select(x => new MaterialVoucherWeight(x.line.Quantity, x.unit.Factor, N(materialMap[x.line.MaterialId], "Brm1BrutKg"), N(materialMap[x.line.MaterialId], "Brm1NetKg"), N(materialMap[x.line.MaterialId], "Brm1Hacim"))),
-                B(settings, "BirimHacimAgirlikBilgileriniAnaBrmGoreHesapla_BasitDuzen"));
-            header["Tutar"] = MaterialVoucherRules.HeaderTotal(stockLines.Select(x => x.erp.Gross), I(settings, "Bicim_GenelToplamlarVirguldenSonrakiBasamak"));
+                B(policy, "BirimHacimAgirlikBilgileriniAnaBrmGoreHesapla_BasitDuzen"));
+            header["Tutar"] = MaterialVoucherRules.HeaderTotal(stockLines.Select(x => x.erp.Gross), I(policy, "Bicim_GenelToplamlarVirguldenSonrakiBasamak"));
             header["MiktarBrutKg"] = weights.Gross; header["MiktarNetKg"] = weights.Net; header["MiktarHacimDs"] = weights.Volume;
             if (input.Electronic)
             {

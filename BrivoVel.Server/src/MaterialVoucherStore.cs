@@ -13,7 +13,7 @@ internal sealed partial class MaterialVoucherStore(
     DateTime? workingDate = null)
 {
     private MaterialVoucherContext context { get; } = context; private SqlConnection connection { get; } = connection;
-    MaterialVoucherContext session => context; MaterialVoucherContext erpContext => context; SqlConnection db => connection; int axisToken => timeout; Dictionary<string, object?> settings => policy; Dictionary<string, object?> permissions => policy;
+    MaterialVoucherContext session => context; MaterialVoucherContext erpContext => context; SqlConnection db => connection;
     internal async Task<object> DocumentLinePrice(DocumentLinePriceInput input, ErpDatabaseSettings settings, CancellationToken ct)
     {
         // Only the "stock-facts" action is exempt from the HidePrices policy; every other action
