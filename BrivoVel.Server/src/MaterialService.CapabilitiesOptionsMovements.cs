@@ -16,7 +16,7 @@ internal sealed partial class MaterialService
 			// Single throws if the user row is missing or duplicated.
 			Dictionary<string, object> settings = (await SqlRowReader.Read(dbConnection, null,
 				"SELECT MalzemeSinifAgaciniGoster,SinifAgaciKategoriyeGoreOlussun FROM dbo.Kullanicilar WHERE ID=@user",
-				defaults.CommandTimeoutSeconds, ct, ("@user", (object)user.Id))).Single();
+				options.CommandTimeoutSeconds, ct, ("@user", (object)user.Id))).Single();
 			bool canCreate = await erpIdentity.CustomerPermission(user, "Ekle", ct, "1-1-1");
 			bool canEdit = await CanEdit(ct);
 			bool canDelete = await erpIdentity.CanDeleteMaterialAsync(user, ct);

@@ -68,7 +68,7 @@ namespace BrivoVel.Server
             // is left empty.
             values["Kodu"] = copiedCode ?? autoNumber?.Preview ?? "";
             var schema = await Schema(connection, null, "Malzemeler", ct);
-            var extra = fieldConfig.Data.Fields.ToArray();
+            var extra = catalog.Data.Fields.ToArray();
             extra = extra.Concat([new("Turu", services ? "Hizmet Türü" : "Malzeme Türü", "Genel", "integer", false, "text"), new("Aktif", "Aktif", "Genel", "boolean", false, "text")]).ToArray();
             // The dealer field is offered only when the table actually has that column.
             if (schema.ContainsKey("BayiClientId")) extra = extra.Concat([new("BayiClientId", "Bayi", "Genel", "integer", false, "lookup")]).ToArray();

@@ -37,7 +37,7 @@ internal sealed partial class MaterialService
         var access = await Access(ct);
         if (!await CanEdit(ct)) throw new ErpAccessDeniedException();
         if (input.Scope != ScopeToken()) throw new CardRuleException("Şirket veya kullanıcı değişti. Dosya listesini yeniden açın.", 409);
-        sources.RelatedSourceRules.Verify();
+        catalog.RelatedSourceRules.Verify();
         using var connection = erp.SirketBaglantisiOlustur();
         await connection.OpenAsync(ct);
         // Serializable isolation keeps the rows read below locked until commit. This keeps the
@@ -70,7 +70,7 @@ internal sealed partial class MaterialService
         // what is committed.
         var after = await Row(connection, tx, id, access, true, ct);
         var version = MaterialCardRules.Fingerprint(Strings(after));
-        sources.RelatedSourceRules.Verify();
+        catalog.RelatedSourceRules.Verify();
         await tx.CommitAsync(ct);
         return new { saved = true, fileId, version };
     }

@@ -25,17 +25,17 @@ partial class MaterialService
         await using var c = forms.SirketBaglantisiOlustur();
         await c.OpenAsync(ct);
         await using var t = (SqlTransaction)await c.BeginTransactionAsync(IsolationLevel.Serializable, ct);
-        var definition = await new GalleryDefinitionStore(defaults, forms.SirketNo).Read(c, t, ct);
+        var definition = await new GalleryDefinitionStore(settings, forms.SirketNo).Read(c, t, ct);
         // The picture is read only with material view access and within that scope. Here "name"
         // carries the picture's MIME type.
         object? picture = definition.picture.Id > 0 && materials is not null
-            ? await new SqlMaterialNavigationReader(defaults).GalleryPicture(c, t, forms.SirketNo, definition.picture.Id, materials, ct) is { } file
+            ? await new SqlMaterialNavigationReader(settings).GalleryPicture(c, t, forms.SirketNo, definition.picture.Id, materials, ct) is { } file
                 ? new { id = definition.picture.Id, definition.picture.Show, data = Convert.ToBase64String(file.Bytes), name = file.Mime }
                 : new { id = definition.picture.Id, definition.picture.Show, data = (string?)null, name = (string?)null }
             : new { id = 0, Show = false, data = (string?)null, name = (string?)null };
         // The video lookup takes no material scope.
         object? video = definition.video.Id > 0
-            ? await new SqlMaterialNavigationReader(defaults).GalleryVideo(c, t, forms.SirketNo, definition.video.Id, ct) is { } link
+            ? await new SqlMaterialNavigationReader(settings).GalleryVideo(c, t, forms.SirketNo, definition.video.Id, ct) is { } link
                 ? new { id = definition.video.Id, definition.video.Show, link }
                 : new { id = definition.video.Id, definition.video.Show, link = (string?)null }
             : new { id = 0, Show = false, link = (string?)null };

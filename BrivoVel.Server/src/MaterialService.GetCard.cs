@@ -8,11 +8,11 @@ internal sealed partial class MaterialService{
         if(id<0)throw new ArgumentException("Malzeme kimliği geçersiz.");
         // Id 0 opens an empty card; any other id must match exactly one demo row or a 404 is
         // raised. Demo cards are never editable.
-        if(Demo) {var demoValues=id==0?new Dictionary<string,object?>():DemoRows().SingleOrDefault(row=>Convert.ToInt32(row["id"])==id)??throw new CardRuleException("Örnek kart bulunamadı.",404);return Card(id,demoValues,data.Data.Fields,false,true,[],null,false);}
+        if(Demo) {var demoValues=id==0?new Dictionary<string,object?>():DemoRows().SingleOrDefault(row=>Convert.ToInt32(row["id"])==id)??throw new CardRuleException("Örnek kart bulunamadı.",404);return Card(id,demoValues,catalog.Data.Fields,false,true,[],null,false);}
         var access=await Access(ct);using var connection=db.SirketBaglantisiOlustur();await connection.OpenAsync(ct);
         var schema=await Schema(connection,null,"Malzemeler",ct);
         var values=id==0?new Dictionary<string,object?>():await Row(connection,null,id,access,false,ct);
-        var fields=data.Data.Fields.Select(f=>f with{ReadOnly=!MaterialCardRules.Editable.Contains(f.Key)}).ToList();
+        var fields=catalog.Data.Fields.Select(f=>f with{ReadOnly=!MaterialCardRules.Editable.Contains(f.Key)}).ToList();
         // Standard columns are added only if the table has them and the list lacks them, so no key
         // repeats.
         foreach(var key in new[]{"Turu","Aktif","YetkiKodu","BayiClientId","EkleyenKullaniciAdiSoyadi","EklemeZamani","DuzeltenKullaniciAdiSoyadi","DuzeltmeZamani"}){if(schema.TryGetValue(key,out var column)&&!fields.Any(f=>f.Key==key))fields.Add(new(key,key=="Turu"?"Malzeme Türü":key=="BayiClientId"?"Bayi":key,key.Contains("Kullanici")||key.EndsWith("Zamani")?"Diğer":"Genel",Kind(column.Type),!MaterialCardRules.Editable.Contains(key),"text",null,false));}

@@ -2,7 +2,7 @@ using BrivoVel.Contracts; using Microsoft.Data.SqlClient;using BrivoVel.Applicat
 namespace BrivoVel.Server;
 internal sealed partial class MaterialService{public async Task<object> Snapshot(int id,string mode,int? year,CancellationToken ct){if(id<=0||mode is not("status" or "variants" or "locations" or "warehouses")||year is<1753 or>9998)throw new ArgumentException("Malzeme durum raporu seçimi geçersiz.");if(Demo)throw new CardRuleException("Malzeme durum raporları gerçek şirket bağlantısı gerektirir.",409);var access=await Access(ct);
 if(mode=="warehouses"&&!await CanEditRelated("warehouses",ct))throw new ErpAccessDeniedException();
-if(mode=="variants"&&!await permissions.CustomerPermission(erp.AktifKullanici,"Oku",ct))throw new ErpAccessDeniedException();
+if(mode=="variants"&&!await identities.CustomerPermission(erp.AktifKullanici,"Oku",ct))throw new ErpAccessDeniedException();
 using var ctx=erp.SirketBaglantisiOlustur();await ctx.OpenAsync(ct);var row=await Row(ctx,null,id,access,false,ct);
 var materialLevel=false;
 // Only non-admins can have prices masked. A missing or duplicate user row denies access, and a

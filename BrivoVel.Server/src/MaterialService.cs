@@ -5,8 +5,8 @@ namespace BrivoVel.Server;
 
 internal sealed partial class MaterialService
 {
-    FormMenu forms => menu; ErpIdentityService erpIdentity => identities; ErpDatabaseSettings defaults => settings; IConfiguration configuration => config;
-    FormMenu erp => menu; FormMenu session => menu; FormMenu _program => menu; FormMenu _context => menu; FormMenu db => menu; ErpIdentityService permissions => identities; ErpDatabaseSettings sqlOptions => settings; ErpDatabaseSettings options => settings; ErpDatabaseSettings _erp => settings; ErpDatabaseSettings _options => settings; ErpDatabaseSettings sql => settings; MaterialCatalog sources => catalog; MaterialCatalog peripherals => catalog; MaterialCatalog data => catalog; MaterialCatalog fieldConfig => catalog;
+    FormMenu forms => menu; ErpIdentityService erpIdentity => identities; IConfiguration configuration => config;
+    FormMenu erp => menu; FormMenu session => menu; FormMenu _program => menu; FormMenu _context => menu; FormMenu db => menu; ErpDatabaseSettings sqlOptions => settings; ErpDatabaseSettings options => settings; ErpDatabaseSettings _erp => settings; ErpDatabaseSettings _options => settings; ErpDatabaseSettings sql => settings;
     internal async Task<object> BarcodeGuide(string barcode, CancellationToken ct)
     {
         // Null is allowed; longer than 4000 characters or any control character is rejected.
@@ -17,11 +17,11 @@ internal sealed partial class MaterialService
         await forms.YukleAsync(ct); var access = await erpIdentity.CustomersAsync(forms.AktifKullanici, forms.SirketNo, ct, program);
         if (!await erpIdentity.CustomerPermission(forms.AktifKullanici, "Oku", ct, "1-1-1")) throw new ErpAccessDeniedException();
         await using var system = forms.SistemBaglantisiOlustur(); await system.OpenAsync(ct);
-        var user = await SqlRowReader.Read(system, null, "SELECT DigerYetkiFiyatTutarsalAlanlarKapali FROM dbo.Kullanicilar WHERE ID=@id", defaults.CommandTimeoutSeconds, ct, ("@id", forms.AktifKullanici.Id));
+        var user = await SqlRowReader.Read(system, null, "SELECT DigerYetkiFiyatTutarsalAlanlarKapali FROM dbo.Kullanicilar WHERE ID=@id", settings.CommandTimeoutSeconds, ct, ("@id", forms.AktifKullanici.Id));
         // Prices are hidden only for non-admins whose flag is exactly true; a null flag leaves
         // prices visible. A missing or repeated user row denies access.
         if (user.Count != 1) throw new ErpAccessDeniedException(); var hide = !forms.AktifKullanici.Admin && user[0]["DigerYetkiFiyatTutarsalAlanlarKapali"] is bool b && b;
-        await using var company = forms.SirketBaglantisiOlustur(); await company.OpenAsync(ct); await using var c = new Microsoft.Data.SqlClient.SqlCommand { Connection = company, CommandTimeout = defaults.CommandTimeoutSeconds };
+        await using var company = forms.SirketBaglantisiOlustur(); await company.OpenAsync(ct); await using var c = new Microsoft.Data.SqlClient.SqlCommand { Connection = company, CommandTimeout = settings.CommandTimeoutSeconds };
         c.Parameters.AddWithValue("@company", forms.SirketNo); c.Parameters.AddWithValue("@barcode", barcode ?? "");
         c.CommandText = $"SELECT TOP(50001) b.ID id,b.ID,b.Barkod,m.MalzemeId,m.Kodu MalzemeKodu,m.Adi MalzemeAdi,m.Kategorikodu Kategori,m.Kdv KdvOrani,b.BirimSira,\r\n CASE b.BirimSira WHEN 1 THEN m.Brm1 WHEN 2 THEN m.Brm2 WHEN 3 THEN m.Brm3 WHEN 4 THEN m.Brm4 ELSE N'' END MalzemeBirim,\r\n CASE b.BirimSira WHEN 1 THEN CAST(1 AS decimal(28,8)) WHEN 2 THEN m.Brm2Carpan WHEN 3 THEN m.Brm3Carpan WHEN 4 THEN m.Brm4Carpan END Carpan,\r\n b.Fiyat\r\nFROM dbo.MalzemeBarkodlari b JOIN dbo.Malzemeler m ON m.MalzemeId=b.MalzemeId AND m.SirketKodu=b.SirketKodu\r\nWHERE b.SirketKodu=@company AND {Scope(c,access,"m")} AND {(check ? "b.Barkod=@barcode" : "m.Aktif=1 AND b.Barkod IS NOT NULL AND b.Barkod<>N''")} ORDER BY m.Kodu,b.ID";
         var rows = await Read(c, ct);
@@ -55,7 +55,7 @@ internal sealed partial class MaterialService
         if (!await CanEdit(ct)) throw new ErpAccessDeniedException();
         await using var c = forms.SirketBaglantisiOlustur(); await c.OpenAsync(ct);
         await using var t = (Microsoft.Data.SqlClient.SqlTransaction)await c.BeginTransactionAsync(System.Data.IsolationLevel.Serializable, ct);
-        var store = new SqlMaterialBarcodeStore(defaults, forms.SirketNo);
+        var store = new SqlMaterialBarcodeStore(settings, forms.SirketNo);
         var row = await Row(c, t, id, access, true, ct);
         var rows = await store.Read(c, t, id, ct);
         var result = new {
@@ -90,7 +90,7 @@ internal sealed partial class MaterialService
         catalog.RelatedSourceRules.Verify();
         await using var c = forms.SirketBaglantisiOlustur(); await c.OpenAsync(ct);
         await using var t = (Microsoft.Data.SqlClient.SqlTransaction)await c.BeginTransactionAsync(System.Data.IsolationLevel.Serializable, ct);
-        var store = new SqlMaterialBarcodeStore(defaults, forms.SirketNo);
+        var store = new SqlMaterialBarcodeStore(settings, forms.SirketNo);
         var row = await Row(c, t, id, access, true, ct);
         var rows = await store.Read(c, t, id, ct);
         // Both fingerprints must equal the ones issued by BarcodeContext. The serializable
@@ -124,7 +124,7 @@ internal sealed partial class MaterialService
         var user = forms.AktifKullanici;
         // The log row is written in the same transaction, so it commits or rolls back together
         // with the barcode change. Exactly one of Silme, Ekleme and Degistirme is true.
-        await SqlRecordWriter.Write(c, t, "Log", "ID", 0, new() { ["Tarih"] = DateTime.Now, ["Header"] = "Web App · Malzeme barkodu " + (input.Delete ? "sildi" : input.Id == 0 ? "ekledi" : "değiştirdi"), ["Details"] = "Web App · Malzeme kimliği: " + id, ["KullaniciId"] = user.Id, ["KullaniciAdiSoyadi"] = user.DisplayName + " · Web App", ["ModuleNo"] = 1, ["ProgramNo"] = 0, ["KayitId"] = id, ["SirketKodu"] = forms.SirketNo, ["Silme"] = input.Delete, ["Ekleme"] = !input.Delete && input.Id == 0, ["Degistirme"] = !input.Delete && input.Id > 0 }, defaults.CommandTimeoutSeconds, ct);
+        await SqlRecordWriter.Write(c, t, "Log", "ID", 0, new() { ["Tarih"] = DateTime.Now, ["Header"] = "Web App · Malzeme barkodu " + (input.Delete ? "sildi" : input.Id == 0 ? "ekledi" : "değiştirdi"), ["Details"] = "Web App · Malzeme kimliği: " + id, ["KullaniciId"] = user.Id, ["KullaniciAdiSoyadi"] = user.DisplayName + " · Web App", ["ModuleNo"] = 1, ["ProgramNo"] = 0, ["KayitId"] = id, ["SirketKodu"] = forms.SirketNo, ["Silme"] = input.Delete, ["Ekleme"] = !input.Delete && input.Id == 0, ["Degistirme"] = !input.Delete && input.Id > 0 }, settings.CommandTimeoutSeconds, ct);
         // Rules are verified again after the writes and before commit, as well as before the
         // transaction opened.
         catalog.RelatedSourceRules.Verify();
@@ -145,7 +145,7 @@ internal sealed partial class MaterialService
         await using var c = forms.SirketBaglantisiOlustur(); await c.OpenAsync(ct);
         var canEdit = await erpIdentity.CustomerPermission(forms.AktifKullanici, "Ekle", ct, "1-2-9");
         var scope = ScopeToken();
-        var references = await new SqlMaterialBulkStore(defaults, forms.SirketNo).References(c, access, ct);
+        var references = await new SqlMaterialBulkStore(settings, forms.SirketNo).References(c, access, ct);
         return new { columns = MaterialBulkUpdate.Columns, canEdit, completed = false, scope, references };
     }
 
@@ -154,7 +154,7 @@ internal sealed partial class MaterialService
         if (Demo) return new { items = Array.Empty<object>(), scope = "", truncated = true };
         var access = await BulkAccess(ct);
         await using var c = forms.SirketBaglantisiOlustur(); await c.OpenAsync(ct);
-        var store = new SqlMaterialBulkStore(defaults, forms.SirketNo);
+        var store = new SqlMaterialBulkStore(settings, forms.SirketNo);
         var rows = await store.Materials(c, null, access, null, ct);
         var items = new List<object>();
         // One timestamp is used so every material's prices are taken at the same moment.
