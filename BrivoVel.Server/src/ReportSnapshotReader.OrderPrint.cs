@@ -21,7 +21,7 @@ internal sealed partial class ReportSnapshotReader
         // The printout carries general customer and stock balances, so only users with
         // unrestricted customer access may open it.
         Dictionary<string, object?> h = graph.Header, customer = await One("Cariler", "CariId", Integer(h, "CariId"), true); CustomerAccess access = await _erp.CustomersAsync(_menu.AktifKullanici, _menu.SirketNo, ct, mode.Program); if(!access.Unrestricted)throw new CardRuleException("ERP sipariş dizaynı cari ve stok genel bakiyesi içerir. Sınırlı bölüm/yetki kodu kapsamında bu mali çıktı açılamaz.");
-        var header = Row("DataTableSiparisBaslik"); IReadOnlyList<ReportDataColumn> headerColumns = _reportData.Table(mode.DataSet,"DataTableSiparisBaslik", []).Columns;
+        var header = Row("DataTableSiparisBaslik"); IReadOnlyList<ReportDataColumn> headerColumns = catalog.Table(mode.DataSet,"DataTableSiparisBaslik", []).Columns;
         // Column positions are fixed by the dataset layout. Each Copy writes its fields in order
         // from the given start index, so the field lists must keep their length and order.
         Copy(h, "Tarih,No,BelgeNo", 0, (i, v) => header[headerColumns[i].Name] = v);
@@ -63,7 +63,7 @@ internal sealed partial class ReportSnapshotReader
         foreach (Dictionary<string, object?> l in graph.Lines) { Dictionary<string, object?> materialTarget = await One("Malzemeler", "MalzemeId", Integer(l, "MalzemeId"), true); Dictionary<string, object?> material = materialTarget; decimal row = Decimal(l, "Miktar") * Decimal(material, "Brm1Hacim") / 100; if (row == 0 && Decimal(material, "Brm2Carpan") != 0) { decimal quotient=Text(material,"OlcuBrm") switch{"CM"=>100M,"MM"=>1000M,"MT"=>1M,_=>0M}; if(quotient!=0)row=Decimal(l,"Miktar")*(Decimal(material,"Yukseklik")/quotient)*(Decimal(material,"En")/quotient)*(Decimal(material,"Boy")/quotient)/Decimal(material,"Brm2Carpan");} volume += row; }
         // This overwrites column 24 (MiktarHacimDs) only when a positive volume was found.
         if (volume > 0) header[headerColumns[24].Name] = volume;
-        var detailColumns = _reportData.Table(mode.DataSet, mode.Member, []).Columns;
+        var detailColumns = catalog.Table(mode.DataSet, mode.Member, []).Columns;
         List<Dictionary<string, object?>> details = [];
         long payload = 0;
         // Lines repeating a material reuse the first lookup.
@@ -144,9 +144,9 @@ internal sealed partial class ReportSnapshotReader
         // rates plus three spare slots. More units or more than three other rates would drop
         // totals, so the print is refused.
         var groups = unitRows.OrderBy(r => Integer(r, "ID")).GroupBy(r => Text(r, "Brm")).ToArray(); var taxGroups = unitRows.OrderBy(r => Integer(r, "ID")).GroupBy(r => Decimal(r, "Net") == 0 ? 0 : Math.Round(Decimal(r, "Kdv") / (Decimal(r, "Net") / 100), 0)).ToArray(); if (groups.Length > 6 || taxGroups.Count(g => g.Key is not (1 or 8 or 18)) > 3) throw new CardRuleException("ERP sipariş dizaynının birim/KDV matrah alanları bu belgeyi tam karşılamıyor; eksik toplamlı baskı hazırlanmadı.");
-        var totals = Row("DataTableBirimToplamlari"); var totalColumns = _reportData.Table(mode.DataSet, "DataTableBirimToplamlari", []).Columns;
+        var totals = Row("DataTableBirimToplamlari"); var totalColumns = catalog.Table(mode.DataSet, "DataTableBirimToplamlari", []).Columns;
         for (int i = 0; i < groups.Length; i++) { totals[totalColumns[i * 2].Name] = groups[i].Key; totals[totalColumns[i * 2 + 1].Name] = groups[i].Sum(r => Decimal(r, "Miktar")); }
-        var taxMatrix = Row("DataTableKdvMatrah"); var taxColumns = _reportData.Table(mode.DataSet, "DataTableKdvMatrah", []).Columns; int extra = 9;
+        var taxMatrix = Row("DataTableKdvMatrah"); var taxColumns = catalog.Table(mode.DataSet, "DataTableKdvMatrah", []).Columns; int extra = 9;
         foreach (var group in taxGroups)
         {
             // Rates 1, 8 and 18 keep fixed triples at columns 0, 3 and 6. Other rates take triples
@@ -167,7 +167,7 @@ internal sealed partial class ReportSnapshotReader
         }
         // The same check runs again after all reads, before the snapshot is returned.
         VerifyOrderPrint();
-        return new(mode.DataSet, mode.Member, mode.ReportClass, [_reportData.Table(mode.DataSet, "DataTableSiparisBaslik", [header]), _reportData.Table(mode.DataSet, mode.Member, details), _reportData.Table(mode.DataSet, "DataTableBirimToplamlari", [totals]), _reportData.Table(mode.DataSet, "DataTableKdvMatrah", [taxMatrix])]);
+        return new(mode.DataSet, mode.Member, mode.ReportClass, [catalog.Table(mode.DataSet, "DataTableSiparisBaslik", [header]), catalog.Table(mode.DataSet, mode.Member, details), catalog.Table(mode.DataSet, "DataTableBirimToplamlari", [totals]), catalog.Table(mode.DataSet, "DataTableKdvMatrah", [taxMatrix])]);
         Task<Dictionary<string, object?>> One(string table, string key, int id, bool company) => this.One(connection, transaction, table, key, id, company, "Sipariş", ct);
         Task<List<Dictionary<string, object?>>> Rows(SqlConnection c, SqlTransaction t, string sql, params (string Name, object? Value)[] args) => SqlRowReader.Read(c, t, sql, _database.CommandTimeoutSeconds, ct, args);
         string Currency(int id) => ReportSnapshotReader.Currency(currencyMap, id);

@@ -55,7 +55,7 @@ internal sealed partial class ReportSnapshotReader
             var rows = await Query(
                 $"SELECT * FROM dbo.[{table.Replace("]", "]]")}] WHERE [{key.Replace("]", "]]")}]=@id" +
                 (company ? " AND SirketKodu=@company" : ""),
-                new (string, object)[] { ("@id", id), ("@company", reader.Tenant.SirketNo) });
+                new (string, object)[] { ("@id", id), ("@company", reader.db.SirketNo) });
             // Exactly one match is required: zero or several rows both fail with 409 instead of
             // printing from a guessed record.
             if (rows.Count != 1)
@@ -121,7 +121,7 @@ internal sealed partial class ReportSnapshotReader
             var rows = await Query(
                 $"SELECT * FROM dbo.[{table.Replace("]", "]]")}] WHERE [{key.Replace("]", "]]")}]=@id" +
                 (company ? " AND SirketKodu=@company" : ""),
-                new (string, object)[] { ("@id", id), ("@company", Reader.Tenant.SirketNo) });
+                new (string, object)[] { ("@id", id), ("@company", Reader.db.SirketNo) });
             // As in the invoice lookup, zero or several matches fail with 409.
             if (rows.Count != 1)
                 throw new CardRuleException("Sipariş baskısının bağlı kaydı bulunamadı veya belirsiz: " + table, 409);

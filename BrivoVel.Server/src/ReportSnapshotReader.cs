@@ -34,8 +34,8 @@ internal sealed partial class ReportSnapshotReader
     readonly ProductionRecipeService? production;
     readonly ProductionDocumentService? productions;
     // The other parts of this class name the fields as below.
-    FormMenu _menu => db; FormMenu _session => db; FormMenu Tenant => db; ErpIdentityService _erp => identities; ErpDatabaseSettings _database => settings; ErpDatabaseSettings _options => settings; ErpDatabaseSettings Config => settings;
-    ReportDataCatalog _reportData => catalog; IConfiguration? _configuration => configuration; OrderEditorService? _orderEditor => orders;
+    FormMenu _menu => db; FormMenu _session => db; ErpIdentityService _erp => identities; ErpDatabaseSettings _database => settings; ErpDatabaseSettings _options => settings; ErpDatabaseSettings Config => settings;
+    IConfiguration? _configuration => configuration; OrderEditorService? _orderEditor => orders;
 
     /// <summary>
     /// Optional services may be null, and a method that needs a missing one throws
