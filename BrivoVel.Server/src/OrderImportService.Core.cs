@@ -17,7 +17,7 @@ internal sealed partial class OrderImportService(FormMenu menu, ErpIdentityServi
     const string LantekMode = "lantek"; const string LantekDepotMode = "lantek-depot"; const string LantekTrackingMode = "lantek-tracking";
     const string RsProductionMode = "rsproduction";
     internal string RsMode { get; set; } = "rs";
-    FormMenu _menu => menu; FormMenu _config => menu; FormMenu auth => menu; ErpIdentityService _cards => identities; ErpIdentityService users => identities; ErpDatabaseSettings _settings => settings; ErpDatabaseSettings business => settings; FormMenu forms => menu; ErpIdentityService identity => identities; ErpIdentityService _identity => identities; ErpDatabaseSettings database => settings; InvoiceEditorService? invoices => importInvoices;
+    FormMenu _menu => menu; ErpDatabaseSettings _settings => settings; FormMenu forms => menu; ErpIdentityService identity => identities; ErpIdentityService _identity => identities; ErpDatabaseSettings database => settings; InvoiceEditorService? invoices => importInvoices;
     static readonly JsonSerializerOptions Json = new() { PropertyNamingPolicy = JsonNamingPolicy.CamelCase };
     /// <summary>
     /// Check rejects input whose scope differs from this value, so a preview made for one user and

@@ -22,10 +22,10 @@ internal sealed partial class OrderImportService
         if (input.Scope != Scope || !input.Confirmed) throw new ErpAccessDeniedException();
         // Records must be non-empty, with positive Ids, a version each and no duplicate Ids.
         if (input.Records is not { Length: > 0 } || input.Records.Any(r => r is null || r.Id <= 0 || r.Version is null) || input.Records.Select(r => r.Id).Distinct().Count() != input.Records.Length) throw new ArgumentException("Lantek iş seçimi geçersiz.");
-        var access = await _cards.CustomerScopeAsync(identity, _config.SirketNo, ct);
+        var access = await identities.CustomerScopeAsync(identity, menu.SirketNo, ct);
         // Price-bearing actions need an extra money permission on top of the action permission.
         if (action is "edit" or "bending" or "subcontract" or "order" && !await RsMoney(identity, ct)) throw new ErpAccessDeniedException();
-        using var connection = _config.SirketBaglantisiOlustur();
+        using var connection = menu.SirketBaglantisiOlustur();
         await connection.OpenAsync(ct);
         // Serializable isolation, together with HOLDLOCK on lookups, keeps every row read here
         // unchanged until commit.
@@ -46,12 +46,12 @@ internal sealed partial class OrderImportService
         Dictionary<string, object?>? customer = null;
         if (action is "customer" or "edit" && input.CustomerId > 0)
         {
-            var found = await Read(connection, transaction, "SELECT * FROM dbo.Cariler WITH(HOLDLOCK) WHERE CariId=@id AND SirketKodu=@company", ct, ("@id", input.CustomerId), ("@company", _config.SirketNo)); customer = found.SingleOrDefault() ?? throw new ErpAccessDeniedException();
+            var found = await Read(connection, transaction, "SELECT * FROM dbo.Cariler WITH(HOLDLOCK) WHERE CariId=@id AND SirketKodu=@company", ct, ("@id", input.CustomerId), ("@company", menu.SirketNo)); customer = found.SingleOrDefault() ?? throw new ErpAccessDeniedException();
             if (!Allowed(customer, access, true)) throw new ErpAccessDeniedException();
         }
         if (action == "job")
         {
-            var found = await Read(connection, transaction, "SELECT * FROM dbo.IsTanimlari WITH(HOLDLOCK) WHERE Id=@id AND SirketKodu=@company", ct, ("@id", input.JobId), ("@company", _config.SirketNo));
+            var found = await Read(connection, transaction, "SELECT * FROM dbo.IsTanimlari WITH(HOLDLOCK) WHERE Id=@id AND SirketKodu=@company", ct, ("@id", input.JobId), ("@company", menu.SirketNo));
             var work = found.SingleOrDefault() ?? throw new ErpAccessDeniedException();
             if (!Allowed(work, access, false)) throw new ErpAccessDeniedException();
         }
@@ -62,13 +62,13 @@ internal sealed partial class OrderImportService
         {
             if (input.LotId > 0)
             {
-                var scoped = await LotStore.DocumentCard(connection, transaction, input.LotId, _config.SirketNo, _settings.CommandTimeoutSeconds, ct);
+                var scoped = await LotStore.DocumentCard(connection, transaction, input.LotId, menu.SirketNo, _settings.CommandTimeoutSeconds, ct);
                 if (scoped is null) throw new ErpAccessDeniedException();
                 material = scoped;
             }
             if (material is not null)
             {
-                var result = await Read(connection, transaction, "SELECT * FROM dbo.Malzemeler WITH(HOLDLOCK) WHERE MalzemeId=@id AND SirketKodu=@company", ct, ("@id", Int(material, "MalzemeID")), ("@company", _config.SirketNo));
+                var result = await Read(connection, transaction, "SELECT * FROM dbo.Malzemeler WITH(HOLDLOCK) WHERE MalzemeId=@id AND SirketKodu=@company", ct, ("@id", Int(material, "MalzemeID")), ("@company", menu.SirketNo));
                 var found = result.SingleOrDefault() ?? throw new ErpAccessDeniedException();
                 if (!Allowed(found, access, false)) throw new ErpAccessDeniedException();
             }
@@ -83,7 +83,7 @@ internal sealed partial class OrderImportService
             // The placement takes its job reference and sheet quantity from the last record in
             // request order, not the lowest Id. Sheet quantity defaults to 1.
             var jobLast = jobs[jobs.Count - 1];
-            placementId = await Write(connection, transaction, "LantekIsYerlesim", "Id", 0, new Dictionary<string, object?> { ["SirketKodu"] = _config.SirketNo, ["Tarih"] = Now, ["Jobno"] = Text(jobLast, "DIS_JobRef"), ["LotId"] = input.LotId, ["Aciklama"] = "", ["KesimIscilikHizmetMiktar"] = 0m, ["KesimIscilikHizmetFiyat"] = 0m, ["HurdaKgFiyati"] = 0m, ["HurdaToplamKg"] = 0m, ["SacToplamKg"] = 0m, ["SacKgFiyati"] = 0m, ["SacMiktari"] = jobLast.GetValueOrDefault("SacMiktari") ?? 1m }, ct);
+            placementId = await Write(connection, transaction, "LantekIsYerlesim", "Id", 0, new Dictionary<string, object?> { ["SirketKodu"] = menu.SirketNo, ["Tarih"] = Now, ["Jobno"] = Text(jobLast, "DIS_JobRef"), ["LotId"] = input.LotId, ["Aciklama"] = "", ["KesimIscilikHizmetMiktar"] = 0m, ["KesimIscilikHizmetFiyat"] = 0m, ["HurdaKgFiyati"] = 0m, ["HurdaToplamKg"] = 0m, ["SacToplamKg"] = 0m, ["SacKgFiyati"] = 0m, ["SacMiktari"] = jobLast.GetValueOrDefault("SacMiktari") ?? 1m }, ct);
             // The description needs the new Id, so it is written in a second step. For example, Id
             // 57 becomes "57 Numaralı Yerleşim".
             await Write(connection, transaction, "LantekIsYerlesim", "Id", placementId, new Dictionary<string, object?> { ["Aciklama"] = placementId + " Numaralı Yerleşim" }, ct);
@@ -120,7 +120,7 @@ internal sealed partial class OrderImportService
                 await Write(connection, transaction, "LantekIsListesi", "Id", Int(row, "Id"), item, ct);
             }
         // placementId is 0 for every action except layout.
-        await ErpBusinessLog.Write(connection, transaction, _settings.CommandTimeoutSeconds, _config.SirketNo, identity.Id, identity.UserName, 40, 1, placementId, "Lantek işler · " + action, false, ct, false, null, jobs.Count + " yetkili iş.", null);
+        await ErpBusinessLog.Write(connection, transaction, _settings.CommandTimeoutSeconds, menu.SirketNo, identity.Id, identity.UserName, 40, 1, placementId, "Lantek işler · " + action, false, ct, false, null, jobs.Count + " yetkili iş.", null);
         // The permission check is repeated just before commit, so nothing is committed unless it
         // still passes after the writes.
         await Demand(LantekMode, permission, ct);

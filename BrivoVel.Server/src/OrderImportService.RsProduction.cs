@@ -19,8 +19,8 @@ internal sealed partial class OrderImportService
         if (input.Scope != Scope || input.Confirmed is false) throw new ErpAccessDeniedException();
         // A null staff list is allowed. A given list holds at most 1000 ids, all positive.
         if (input.Personnel?.Length > 1000 || input.Personnel?.Any(x => x < 1) == true) throw new ArgumentException("Personel seçimi geçersiz.");
-        var customer = await users.CustomerScopeAsync(caller, auth.SirketNo, ct);
-        await using var connection = auth.SirketBaglantisiOlustur();
+        var customer = await identities.CustomerScopeAsync(caller, menu.SirketNo, ct);
+        await using var connection = menu.SirketBaglantisiOlustur();
         await connection.OpenAsync(ct); await using var transaction = (SqlTransaction)await connection.BeginTransactionAsync(IsolationLevel.Serializable, ct);
         // This lock is keyed by project id, so concurrent commands on the same project run one
         // after another inside this serializable transaction.
@@ -38,13 +38,13 @@ internal sealed partial class OrderImportService
         // the caller's customer scope. One hidden material denies the whole command.
         foreach (var item in positions.Where(x => Int(x, "MalzemeId") > 0))
         {
-            var material = (await Read(connection, transaction, "SELECT * FROM dbo.Malzemeler WITH(HOLDLOCK) WHERE MalzemeId=@id AND SirketKodu=@company", ct, ("@id", Int(item, "MalzemeId")), ("@company", auth.SirketNo))).SingleOrDefault();
+            var material = (await Read(connection, transaction, "SELECT * FROM dbo.Malzemeler WITH(HOLDLOCK) WHERE MalzemeId=@id AND SirketKodu=@company", ct, ("@id", Int(item, "MalzemeId")), ("@company", menu.SirketNo))).SingleOrDefault();
             if (material is null || Allowed(material, customer, false) is false) throw new ErpAccessDeniedException();
         }
         var position = positions.SingleOrDefault(x => Int(x, "Id") == input.PositionId) ?? throw new ErpAccessDeniedException();
         // Delete does not read the operation row, so operation stays empty. Its name is only used
         // below for start and complete.
-        var operation = action == "delete" ? [] : (await Read(connection, transaction, "SELECT * FROM dbo.UretimOperasyonlari WITH(HOLDLOCK) WHERE Id=@id AND SirketKodu=@company AND (@delete=1 OR Aktif=1)", ct, ("@delete", action == "delete" ? 1 : 0), ("@id", input.OperationId), ("@company", auth.SirketNo))).SingleOrDefault() ?? throw new ArgumentException("Geçerli bir operasyon seçin.");
+        var operation = action == "delete" ? [] : (await Read(connection, transaction, "SELECT * FROM dbo.UretimOperasyonlari WITH(HOLDLOCK) WHERE Id=@id AND SirketKodu=@company AND (@delete=1 OR Aktif=1)", ct, ("@delete", action == "delete" ? 1 : 0), ("@id", input.OperationId), ("@company", menu.SirketNo))).SingleOrDefault() ?? throw new ArgumentException("Geçerli bir operasyon seçin.");
         var current = operations.FirstOrDefault(x => Int(x, "RsPosNo") == Int(position, "pos_Number") && Int(x, "IslemTipi") == input.OperationId);
         var now = Now;
         var rowId = current is null ? 0 : Int(current, "Id");
@@ -81,7 +81,7 @@ internal sealed partial class OrderImportService
                 var duration = RsProductionRules.Complete(start, now, Num(current, "DuraklamaDk"), caller.Admin, input.WorkMinutes, input.PauseMinutes);
                 foreach (var personId in input.Personnel ?? [])
                 {
-                    var person = (await Read(connection, transaction, "SELECT * FROM dbo.Personel WITH(HOLDLOCK) WHERE PersonelId=@id AND SirketKodu=@company", ct, ("@id", personId), ("@company", auth.SirketNo))).SingleOrDefault() ?? throw new ErpAccessDeniedException();
+                    var person = (await Read(connection, transaction, "SELECT * FROM dbo.Personel WITH(HOLDLOCK) WHERE PersonelId=@id AND SirketKodu=@company", ct, ("@id", personId), ("@company", menu.SirketNo))).SingleOrDefault() ?? throw new ErpAccessDeniedException();
                     if (Allowed(person, customer, false) is false) throw new ErpAccessDeniedException();
                 }
                 await Write(connection, transaction, "RsPosUretimler", "Id", rowId, new() { ["BitirmeZamani"] = now, ["DuraklamaDk"] = duration.PauseMinutes, ["IslemDk"] = duration.WorkMinutes, ["ToplamDk"] = duration.TotalMinutes, ["PersonelSayisi"] = input.Personnel?.Length ?? 0 }, ct);
@@ -107,9 +107,9 @@ internal sealed partial class OrderImportService
             // The text is cut to 500 characters because it is stored as both subject and
             // description.
             if (log.Length > 500) log = log.Substring(0, 500);
-            await Write(connection, transaction, "BildirimMerkezi", "Id", 0, new() { ["Konu"]=log, ["Aciklama"]=log, ["KullaniciId"]=caller.Id, ["KullaniciAdiSoyadi"]=caller.DisplayName + " · Web App", ["Turu"]=action == "start" ? 3 : 4, ["OlusturanKullanici"]=caller.Id, ["Tarih"]=now, ["SirketKodu"]=auth.SirketNo,["OncelikTuru"]=2,["YetkiliBildirimi"]=false }, ct);
+            await Write(connection, transaction, "BildirimMerkezi", "Id", 0, new() { ["Konu"]=log, ["Aciklama"]=log, ["KullaniciId"]=caller.Id, ["KullaniciAdiSoyadi"]=caller.DisplayName + " · Web App", ["Turu"]=action == "start" ? 3 : 4, ["OlusturanKullanici"]=caller.Id, ["Tarih"]=now, ["SirketKodu"]=menu.SirketNo,["OncelikTuru"]=2,["YetkiliBildirimi"]=false }, ct);
         }
-        await ErpBusinessLog.Write(connection, transaction, business.CommandTimeoutSeconds, auth.SirketNo, caller.Id, caller.UserName, 40, 1, rowId, "RS üretim · " + action, action == "start", ct, action == "delete", null, action == "delete" ? ErpBusinessLog.Card(rowId, Text(project, "prj_Article") + " / " + Text(position, "pos_Number"), Text(current!, "IslemTipiAciklamasi")) : "RS proje " + Text(project, "prj_Article"), null);
+        await ErpBusinessLog.Write(connection, transaction, settings.CommandTimeoutSeconds, menu.SirketNo, caller.Id, caller.UserName, 40, 1, rowId, "RS üretim · " + action, action == "start", ct, action == "delete", null, action == "delete" ? ErpBusinessLog.Card(rowId, Text(project, "prj_Article") + " / " + Text(position, "pos_Number"), Text(current!, "IslemTipiAciklamasi")) : "RS proje " + Text(project, "prj_Article"), null);
         // The same right is demanded again just before commit; if it now fails, the exception
         // skips CommitAsync and disposing the uncommitted transaction rolls back every write
         // above.
@@ -125,8 +125,8 @@ internal sealed partial class OrderImportService
     {
         RsMode = RsProductionMode;
         var caller = await Demand(RsMode, "Oku", ct);
-        var customer = await users.CustomerScopeAsync(caller, auth.SirketNo, ct);
-        await using var connection = auth.SirketBaglantisiOlustur();
+        var customer = await identities.CustomerScopeAsync(caller, menu.SirketNo, ct);
+        await using var connection = menu.SirketBaglantisiOlustur();
         await connection.OpenAsync(ct); await using var transaction = (SqlTransaction)await connection.BeginTransactionAsync(IsolationLevel.Serializable, ct);
         var project = await RsRow(connection, transaction, id, customer, ct);
         var positions = await Read(connection, transaction, "SELECT * FROM dbo.RsPos WHERE prj_Ref=@ref ORDER BY Id", ct, ("@ref", Int(project, "prj_Ref")));
@@ -134,10 +134,10 @@ internal sealed partial class OrderImportService
         var people = await Read(connection, transaction, "SELECT p.* FROM dbo.RsPosUretimPersonel p JOIN dbo.RsPosUretimler u ON u.Id=p.RsPosUretimId WHERE u.Rsprj_Ref=@ref ORDER BY p.Id", ct, ("@ref", Int(project, "prj_Ref")));
         foreach (var item in positions.Where(x => Int(x, "MalzemeId") > 0))
         {
-            var material = (await Read(connection, transaction, "SELECT * FROM dbo.Malzemeler WHERE MalzemeId=@id AND SirketKodu=@company", ct, ("@id", Int(item, "MalzemeId")), ("@company", auth.SirketNo))).SingleOrDefault();
+            var material = (await Read(connection, transaction, "SELECT * FROM dbo.Malzemeler WHERE MalzemeId=@id AND SirketKodu=@company", ct, ("@id", Int(item, "MalzemeId")), ("@company", menu.SirketNo))).SingleOrDefault();
             if (material is null || Allowed(material, customer, false) is false) throw new ErpAccessDeniedException();
         }
-        var stages = await Read(connection, transaction, "SELECT * FROM dbo.UretimOperasyonlari WHERE SirketKodu=@company AND Aktif=1 ORDER BY Id", ct, ("@company", auth.SirketNo));
+        var stages = await Read(connection, transaction, "SELECT * FROM dbo.UretimOperasyonlari WHERE SirketKodu=@company AND Aktif=1 ORDER BY Id", ct, ("@company", menu.SirketNo));
         await transaction.CommitAsync(ct);
         return new { version = Hash(new { Scope, project, positions, operations, people }), project = RsView(project, await RsMoney(caller, ct)), positions, operations, people, stages };
     }
