@@ -40,33 +40,33 @@ internal sealed class SqlMaterialEditingValidator
 		}
 		if (changes.ContainsKey("Turu"))
 		{
-			int num = Convert.ToInt32(Value("Turu") ?? ((object)(-1)));
+			int type = Convert.ToInt32(Value("Turu") ?? ((object)(-1)));
 			// A card stored as a service type may not switch to a non-service type, and the new
 			// index must fall inside MaterialCatalog.Types.
-			if (num < 0 || num >= MaterialCatalog.Types.Length || (MaterialPresentation.IsService(Convert.ToInt32(row["Turu"] ?? ((object)0))) && !MaterialPresentation.IsService(num)))
+			if (type < 0 || type >= MaterialCatalog.Types.Length || (MaterialPresentation.IsService(Convert.ToInt32(row["Turu"] ?? ((object)0))) && !MaterialPresentation.IsService(type)))
 			{
 				throw new CardRuleException("Kart modu için uygun ERP malzeme türünü seçin.");
 			}
 			// HOLDLOCK holds the range until the transaction ends, so no child card can be
 			// inserted between this check and the save.
-			if (MaterialCardEditing.RequiresChildTypeCheck(Convert.ToInt32(row["MalzemeId"]), num) && (await SqlRowReader.Read(c, t, "SELECT TOP(1) MalzemeId FROM dbo.Malzemeler WITH(HOLDLOCK) WHERE SirketKodu=@company AND MalzemeSinifId=@id", _settings.CommandTimeoutSeconds, ct, ("@company", _menu.SirketNo), ("@id", row["MalzemeId"]))).Count > 0)
+			if (MaterialCardEditing.RequiresChildTypeCheck(Convert.ToInt32(row["MalzemeId"]), type) && (await SqlRowReader.Read(c, t, "SELECT TOP(1) MalzemeId FROM dbo.Malzemeler WITH(HOLDLOCK) WHERE SirketKodu=@company AND MalzemeSinifId=@id", _settings.CommandTimeoutSeconds, ct, ("@company", _menu.SirketNo), ("@id", row["MalzemeId"]))).Count > 0)
 			{
 				throw new CardRuleException("Alt kartları bulunan malzeme sınıfının türü değiştirilemez.");
 			}
 		}
 		if (changes.ContainsKey("TasinmazTipi") && Convert.ToInt32(Value("TasinmazTipi") ?? ((object)0)) > 0)
 		{
-			object obj = (await SqlRowReader.Read(c, t, "SELECT KdvOrani FROM dbo.TasinmazTipi WITH(HOLDLOCK) WHERE Id=@id", _settings.CommandTimeoutSeconds, ct, ("@id", Value("TasinmazTipi")))).Single()["KdvOrani"];
-			if (obj != null)
+			object vatRate = (await SqlRowReader.Read(c, t, "SELECT KdvOrani FROM dbo.TasinmazTipi WITH(HOLDLOCK) WHERE Id=@id", _settings.CommandTimeoutSeconds, ct, ("@id", Value("TasinmazTipi")))).Single()["KdvOrani"];
+			if (vatRate != null)
 			{
-				string[] array = new string[2] { "Kdv", "AlisKdv" };
-				foreach (string text2 in array)
+				string[] vatFields = new string[2] { "Kdv", "AlisKdv" };
+				foreach (string field in vatFields)
 				{
-					if (!changes.ContainsKey(text2))
+					if (!changes.ContainsKey(field))
 					{
 						// Fills the sale and purchase VAT only when the caller did not send them;
 						// a null rate changes neither.
-						changes[text2] = Convert.ToDecimal(obj);
+						changes[field] = Convert.ToDecimal(vatRate);
 					}
 				}
 			}
@@ -77,27 +77,27 @@ internal sealed class SqlMaterialEditingValidator
 		{
 			throw new CardRuleException("HKS miktar birimi seçilen ürün cinsine ait olmalı.");
 		}
-		string[] array2 = new string[2] { "MalzemeSinifId", "DepozitoBaglantiId" };
-		foreach (string text in array2)
+		string[] linkFields = new string[2] { "MalzemeSinifId", "DepozitoBaglantiId" };
+		foreach (string field in linkFields)
 		{
 			// Class and deposit links are rechecked when Turu changes, because the required target
 			// type depends on the card's service flag.
-			if (changes.ContainsKey(text) || changes.ContainsKey("Turu"))
+			if (changes.ContainsKey(field) || changes.ContainsKey("Turu"))
 			{
-				if (Convert.ToInt32(Value(text) ?? ((object)0)) <= 0)
+				if (Convert.ToInt32(Value(field) ?? ((object)0)) <= 0)
 				{
 					continue;
 				}
-				int i = Convert.ToInt32(Value(text));
-				int num2 = Convert.ToInt32(row["MalzemeId"]);
+				int id = Convert.ToInt32(Value(field));
+				int cardId = Convert.ToInt32(row["MalzemeId"]);
 				// The card's own id is seeded, so any chain leading back to this card fails as a
 				// loop; the 1000 cap stops runaway chains.
-				HashSet<int> visited = new HashSet<int> { num2 };
-				int num3 = ((!(text == "DepozitoBaglantiId")) ? (MaterialPresentation.IsService(Convert.ToInt32(Value("Turu") ?? ((object)0))) ? 6 : 5) : 7);
+				HashSet<int> visited = new HashSet<int> { cardId };
+				int expectedType = ((!(field == "DepozitoBaglantiId")) ? (MaterialPresentation.IsService(Convert.ToInt32(Value("Turu") ?? ((object)0))) ? 6 : 5) : 7);
 				bool first = true;
-				while (i > 0)
+				while (id > 0)
 				{
-					if (!visited.Add(i) || visited.Count > 1000)
+					if (!visited.Add(id) || visited.Count > 1000)
 					{
 						throw new CardRuleException("Malzeme sınıfı/bağlantısı döngü oluşturamaz.");
 					}
@@ -109,25 +109,25 @@ internal sealed class SqlMaterialEditingValidator
 					};
 					// The access filter makes a card the user cannot see fail the same way as a
 					// missing one.
-					string text3 = MaterialService.Scope(sqlCommand, access, "m");
+					string scopeFilter = MaterialService.Scope(sqlCommand, access, "m");
 					sqlCommand.Parameters.AddWithValue("@company", _menu.SirketNo);
-					sqlCommand.Parameters.AddWithValue("@id", i);
-					sqlCommand.CommandText = "SELECT m.Turu,m.Aktif,m.MalzemeSinifId FROM dbo.Malzemeler m WITH(HOLDLOCK) WHERE m.MalzemeId=@id AND m.SirketKodu=@company AND " + text3;
-					List<Dictionary<string, object?>> list = await MaterialService.Read(sqlCommand, ct);
-					Dictionary<string, object?> dictionary = list.SingleOrDefault();
+					sqlCommand.Parameters.AddWithValue("@id", id);
+					sqlCommand.CommandText = "SELECT m.Turu,m.Aktif,m.MalzemeSinifId FROM dbo.Malzemeler m WITH(HOLDLOCK) WHERE m.MalzemeId=@id AND m.SirketKodu=@company AND " + scopeFilter;
+					List<Dictionary<string, object?>> rows = await MaterialService.Read(sqlCommand, ct);
+					Dictionary<string, object?> linked = rows.SingleOrDefault();
 					// Only the first hop must have the expected type and be active; later
 					// ancestors only need to exist and be in scope.
-					if (dictionary == null || (first && (Convert.ToInt32(dictionary["Turu"] ?? ((object)(-1))) != num3 || !(dictionary["Aktif"] is bool && (bool)dictionary["Aktif"]!))))
+					if (linked == null || (first && (Convert.ToInt32(linked["Turu"] ?? ((object)(-1))) != expectedType || !(linked["Aktif"] is bool && (bool)linked["Aktif"]!))))
 					{
 						throw new CardRuleException("Uygun türde, aktif ve erişilebilir malzeme seçin.");
 					}
 					first = false;
 					// A deposit link is checked one hop deep.
-					if (text == "DepozitoBaglantiId")
+					if (field == "DepozitoBaglantiId")
 					{
 						break;
 					}
-					i = Convert.ToInt32(dictionary["MalzemeSinifId"] ?? ((object)0));
+					id = Convert.ToInt32(linked["MalzemeSinifId"] ?? ((object)0));
 				}
 			}
 		}
@@ -145,45 +145,45 @@ internal sealed class SqlMaterialEditingValidator
 		using (SqlConnection sqlConnection = _menu.SistemBaglantisiOlustur())
 		{
 			await sqlConnection.OpenAsync(ct);
-			List<Dictionary<string, object?>> list2 = await SqlRowReader.Read(sqlConnection, null, "SELECT name FROM sys.columns WHERE object_id=OBJECT_ID(N'dbo.Sirketler')", _settings.CommandTimeoutSeconds, ct);
-			HashSet<string> columns = list2.Select((Dictionary<string, object?> x) => Convert.ToString(x["name"])).ToHashSet<string>();
+			List<Dictionary<string, object?>> columnRows = await SqlRowReader.Read(sqlConnection, null, "SELECT name FROM sys.columns WHERE object_id=OBJECT_ID(N'dbo.Sirketler')", _settings.CommandTimeoutSeconds, ct);
+			HashSet<string> columns = columnRows.Select((Dictionary<string, object?> x) => Convert.ToString(x["name"])).ToHashSet<string>();
 			// Only flags whose column exists on dbo.Sirketler are enforced.
-			string[] array3 = required.Keys.Where(columns.Contains).ToArray();
-			if (array3.Length != 0)
+			string[] flags = required.Keys.Where(columns.Contains).ToArray();
+			if (flags.Length != 0)
 			{
-				Dictionary<string, object?> dictionary2 = (await SqlRowReader.Read(sqlConnection, null, "SELECT " + string.Join(',', array3.Select((string k) => "[" + k + "]")) + " FROM dbo.Sirketler WHERE ID=@id", _settings.CommandTimeoutSeconds, ct, ("@id", _menu.AktifSirket.Id))).Single();
-				foreach (string item in array3)
+				Dictionary<string, object?> flagValues = (await SqlRowReader.Read(sqlConnection, null, "SELECT " + string.Join(',', flags.Select((string k) => "[" + k + "]")) + " FROM dbo.Sirketler WHERE ID=@id", _settings.CommandTimeoutSeconds, ct, ("@id", _menu.AktifSirket.Id))).Single();
+				foreach (string flag in flags)
 				{
 					// Only a true flag makes the field required; null or false does not.
-					if (dictionary2[item] is bool && (bool)dictionary2[item]! && string.IsNullOrWhiteSpace(Text(required[item])))
+					if (flagValues[flag] is bool && (bool)flagValues[flag]! && string.IsNullOrWhiteSpace(Text(required[flag])))
 					{
-						throw new CardRuleException(required[item] + " şirket ayarlarına göre zorunludur.");
+						throw new CardRuleException(required[flag] + " şirket ayarlarına göre zorunludur.");
 					}
 				}
 			}
 		}
-		object? obj2 = changes.GetValueOrDefault("TevfikatVar");
+		object? withholding = changes.GetValueOrDefault("TevfikatVar");
 		// An explicit false clears the code and all four ratios, overriding any values sent.
-		if (obj2 is bool && !(bool)obj2)
+		if (withholding is bool && !(bool)withholding)
 		{
 			changes["TevkifatKodu"] = "";
-			string[] array4 = new string[4] { "TevfikatAlisPay", "TevfikatAlisPayda", "TevfikatSatisPay", "TevfikatSatisPayda" };
-			foreach (string key in array4)
+			string[] ratioFields = new string[4] { "TevfikatAlisPay", "TevfikatAlisPayda", "TevfikatSatisPay", "TevfikatSatisPayda" };
+			foreach (string key in ratioFields)
 			{
 				changes[key] = decimal.Zero;
 			}
 		}
 		else
 		{
-			if (changes.TryGetValue("TevkifatKodu", out var value3) && !string.IsNullOrWhiteSpace(Convert.ToString(value3)))
+			if (changes.TryGetValue("TevkifatKodu", out var code) && !string.IsNullOrWhiteSpace(Convert.ToString(code)))
 			{
-				Dictionary<string, object?> config = (await SqlRowReader.Read(c, t, "SELECT Pay,Payda FROM dbo.TevkifatKodlari WITH(HOLDLOCK) WHERE Kodu=@code", _settings.CommandTimeoutSeconds, ct, ("@code", value3))).Single();
+				Dictionary<string, object?> config = (await SqlRowReader.Read(c, t, "SELECT Pay,Payda FROM dbo.TevkifatKodlari WITH(HOLDLOCK) WHERE Kodu=@code", _settings.CommandTimeoutSeconds, ct, ("@code", code))).Single();
 				changes["TevfikatVar"] = true;
-				string[] array5 = new string[2] { "TevfikatAlis", "TevfikatSatis" };
-				foreach (string prefix in array5)
+				string[] prefixes = new string[2] { "TevfikatAlis", "TevfikatSatis" };
+				foreach (string prefix in prefixes)
 				{
-					string[] array6 = new string[2] { "Pay", "Payda" };
-					foreach (string suffix in array6)
+					string[] suffixes = new string[2] { "Pay", "Payda" };
+					foreach (string suffix in suffixes)
 					{
 						// Ratios sent by the caller are kept; only missing ones come from the
 						// code.
@@ -196,15 +196,15 @@ internal sealed class SqlMaterialEditingValidator
 			}
 			// Uses merged values so stored ratios are validated too; a missing ratio reads as
 			// zero.
-			object? obj3 = Value("TevfikatVar");
-			if (obj3 is bool && (bool)obj3)
+			object? hasWithholding = Value("TevfikatVar");
+			if (hasWithholding is bool && (bool)hasWithholding)
 			{
-				array2 = new string[2] { "TevfikatAlis", "TevfikatSatis" };
-				foreach (string text4 in array2)
+				string[] sides = new string[2] { "TevfikatAlis", "TevfikatSatis" };
+				foreach (string side in sides)
 				{
-					decimal num4 = Convert.ToDecimal(Value(text4 + "Pay") ?? ((object)0));
-					decimal den = Convert.ToDecimal(Value(text4 + "Payda") ?? ((object)0));
-					MaterialCardEditing.ValidateWithholding(num4, den);
+					decimal pay = Convert.ToDecimal(Value(side + "Pay") ?? ((object)0));
+					decimal den = Convert.ToDecimal(Value(side + "Payda") ?? ((object)0));
+					MaterialCardEditing.ValidateWithholding(pay, den);
 				}
 			}
 		}
