@@ -34,12 +34,12 @@ internal sealed partial class AccountingVoucherService
         CompanyChoice? choice = null;
         // A target matches an authorized company only when both the company code and the
         // server/database pair agree. Two matches are ambiguous and are rejected.
-        foreach (var candidate in from source2 in await erpForm.YetkiliSirketlerAsync(ct) where source2.Code == Convert.ToString(row["SirketKodu"]) select source2)
+        foreach (var candidate in from company in await erpForm.YetkiliSirketlerAsync(ct) where company.Code == Convert.ToString(row["SirketKodu"]) select company)
         {
             var (connectionString, _) = await webDatabase.ResolveAsync(candidate.Id, ct);
-            SqlConnectionStringBuilder builder2 = new(connectionString);
-            if (string.Equals(builder2.DataSource, builder.DataSource, StringComparison.OrdinalIgnoreCase)
-                && string.Equals(builder2.InitialCatalog, builder.InitialCatalog, StringComparison.OrdinalIgnoreCase))
+            SqlConnectionStringBuilder candidateBuilder = new(connectionString);
+            if (string.Equals(candidateBuilder.DataSource, builder.DataSource, StringComparison.OrdinalIgnoreCase)
+                && string.Equals(candidateBuilder.InitialCatalog, builder.InitialCatalog, StringComparison.OrdinalIgnoreCase))
             {
                 if (choice != null) throw new CardRuleException("Hedef şirket/dönem tanımı belirsiz.", 409);
                 choice = candidate;

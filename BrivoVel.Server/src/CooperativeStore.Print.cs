@@ -43,18 +43,18 @@ internal sealed partial class CooperativeStore
                     + (input.Type == 3 ? " Bakiye FaizTutari AidatTutari OdemeTutari" : ""))
                 .Split(' ')
                 .ToHashSet();
-            foreach (var item0 in list)
+            foreach (var member in list)
             {
-                var item = item0.Where(p => allowed.Contains(p.Key)).ToDictionary(p => p.Key, p => p.Value);
+                var item = member.Where(p => allowed.Contains(p.Key)).ToDictionary(p => p.Key, p => p.Value);
                 if (input.Type == 3)
                 {
-                    var movements = await Movements(new(null, I(item0, "Id"), "", 0, null, "", null, ""), ct);
+                    var movements = await Movements(new(null, I(member, "Id"), "", 0, null, "", null, ""), ct);
                     // Only movements with non-null Borc, Alacak and FaizTutari count. Borc 100,
                     // Alacak 40 and FaizTutari 5 give 65.
                     item["Bakiye"] = movements.Where(h => h.GetValueOrDefault("Borc") != null && h.GetValueOrDefault("Alacak") != null && h.GetValueOrDefault("FaizTutari") != null).Sum(h => N(h, "Borc") - N(h, "Alacak") + N(h, "FaizTutari"));
                 }
                 // This takes the first photo by Id, and Resim stays null when the member has none.
-                var photoRows = await Rows("SELECT TOP(1) img1 FROM dbo.SicilKartResimleri WHERE SicilId=@id ORDER BY Id", ct, ("@id", I(item0, "Id")));
+                var photoRows = await Rows("SELECT TOP(1) img1 FROM dbo.SicilKartResimleri WHERE SicilId=@id ORDER BY Id", ct, ("@id", I(member, "Id")));
                 var photo = photoRows.FirstOrDefault();
                 item["Resim"] = photo == null ? null : photo.GetValueOrDefault("img1");
                 rows.Add(item);
