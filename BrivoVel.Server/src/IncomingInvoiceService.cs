@@ -20,8 +20,7 @@ internal sealed partial class IncomingInvoiceService
     int id,
     CancellationToken ct)
     {
-        ErpIdentity v0 = await _identities.FindAsync(id, ct);
-        ErpIdentity user = v0 ?? throw new ArgumentException("Atanacak kullanıcı bulunamadı.");
+        ErpIdentity user = await _identities.FindAsync(id, ct) ?? throw new ArgumentException("Atanacak kullanıcı bulunamadı.");
         bool  allowed = await _identities.CanUseCompanyAsync(user, _menu.SirketNo, ct);
         if(!allowed)
         {
@@ -101,8 +100,7 @@ internal sealed partial class IncomingInvoiceService
         }
         await _menu.YukleAsync(ct);
         await _identities.CustomersAsync(_menu.AktifKullanici, _menu.SirketNo,ct,MenuCode);
-        Boolean v0 = _menu.AktifKullanici.Admin;
-        if(!v0)
+        if(!_menu.AktifKullanici.Admin)
         {
             using(SqlConnection c = _menu.SistemBaglantisiOlustur())
             {
@@ -128,17 +126,16 @@ internal sealed partial class IncomingInvoiceService
             System.Collections.Generic.List<System.Collections.Generic.Dictionary<string, object>> row = result;
             // Restriction applies only when the flag is a true bool. NULL, DBNull or false leave
             // every year visible.
-            Object? v0 = row[0x00].GetValueOrDefault("GelenEfaturaSadeceMaliYilKayitlariGorunsun");
-            int? v1 = null;
-            Boolean v2 = !(v0 is bool)||!((bool)v0);
+            Object? onlyFiscalYear = row[0x00].GetValueOrDefault("GelenEfaturaSadeceMaliYilKayitlariGorunsun");
+            Boolean allYears = !(onlyFiscalYear is bool)||!((bool)onlyFiscalYear);
             int? year;
-            if(v2)
+            if(allYears)
             {
-                year=(((int?) v1));
+                year=null;
             }
             else
             {
-                year = ((int? )_menu.AktifSirket.Year);
+                year = _menu.AktifSirket.Year;
             }
             return year;
         }
@@ -153,8 +150,7 @@ internal sealed partial class IncomingInvoiceService
     internal async Task AuthorizeArchive(
     CancellationToken ct)
     {
-        Boolean v0 = _menu.AktifKullanici.Admin;
-        if(v0)
+        if(_menu.AktifKullanici.Admin)
         {
             return;
         }
@@ -228,8 +224,7 @@ internal sealed partial class IncomingInvoiceService
     CancellationToken ct)
     {
         await Authorize(ct);
-        Boolean v0 = Demo;
-        if(v0)
+        if(Demo)
         {
             throw new CardRuleException("Örnek belge yok.",404,default);
         }
@@ -266,8 +261,7 @@ internal sealed partial class IncomingInvoiceService
             throw new ArgumentException("Gelen fatura filtresi geçersiz.");
         }
         await Authorize(ct);
-        Boolean v1 = Demo;
-        if(v1)
+        if(Demo)
         {
             return new{items=(System.Array.Empty<object>()),total=(0),demo=(true),columns=(Columns),version=("demo"),counts=(System.Array.Empty<object>())};
         }
