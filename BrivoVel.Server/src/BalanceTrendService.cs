@@ -32,7 +32,7 @@ sealed class BalanceTrendService(FormMenu menu,ErpDatabaseSettings settings,PreA
         var store=new PreAccountingBalanceStore(c,menu.SirketNo,access,settings.CommandTimeoutSeconds,generalAccess); var snapshot=await store.Read(new(dates[^1],input.Hidden,input.Stock,input.FixedAssets,false,0,0,0,0),ct,tr);
         // Codes 2 to 5 are always fetched because rates[2..5] are indexed below. Codes of 1 or
         // less are never fetched.
-        var currencies=snapshot.Dovizturleri.SelectMany(d=>new int[]{d.KurDovizTuru??d.DovizTuru,d.DovizTuru}).Select(i=>(int)i).Concat(new int[]{2,3,4,5}).Where(i=>i>1).Distinct().ToArray();
+        var currencies=snapshot.Dovizturleri.SelectMany(d=>new int[]{d.KurDovizTuru??d.DovizTuru,d.DovizTuru}).Concat(new int[]{2,3,4,5}).Where(i=>i>1).Distinct().ToArray();
         var points=new List<BalanceTrendPoint>();
         foreach(DateOnly date in dates)
         {

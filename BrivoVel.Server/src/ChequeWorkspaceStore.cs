@@ -815,7 +815,7 @@ internal sealed class ChequeWorkspaceStore(SqlConnection connection, ChequeWorks
             || input.Ids.Any(i => i <= 0) || input.Ids.Distinct().Count() != input.Ids.Length) throw new ArgumentException("İşlem ve seçim geçersiz.");
         // The report is rebuilt with the client's filter. Its token must match the one the client
         // holds.
-        var snapshot = (ChequeTrackingSnapshot)await TrackingCore("partial-notes", input.Filter, ct);
+        var snapshot = await TrackingCore("partial-notes", input.Filter, ct);
         Session(input.Scope, input.Version, snapshot.Version);
         var ids = input.Ids.ToHashSet();
         var rows = snapshot.Items.Where(r => ids.Contains(I(r, "Id"))).ToArray();

@@ -199,7 +199,7 @@ internal sealed class CooperativeCompanyTransferStore
                 // With no mapping the target row must have the same code as the source row. A
                 // mapping's TargetKey is read as the key, or as the code for code fields.
                 var mapping=input.Maps?.SingleOrDefault(m=>m.Table==sourceField.Table&&m.SourceKey==sourceKey);
-                var targetValues=await Read(target.Database,sourceField.Table,$"{Q(mapping is null?sourceField.Code:codeField?sourceField.Code:sourceField.Key)}=@key{(sourceField.Scoped?" AND SirketKodu=@company":"")}",ct,("@key",mapping?.TargetKey??(object?)sourceValues[0][sourceField.Code]),("@company",target.Context.Company));
+                var targetValues=await Read(target.Database,sourceField.Table,$"{Q(mapping is null?sourceField.Code:codeField?sourceField.Code:sourceField.Key)}=@key{(sourceField.Scoped?" AND SirketKodu=@company":"")}",ct,("@key",mapping?.TargetKey??sourceValues[0][sourceField.Code]),("@company",target.Context.Company));
                 targetBasisRows.Add(new{table=sourceField.Table,sourceKey,source=sourceValues,target=targetValues});
                 // Anything other than exactly one target match becomes a conflict and a
                 // found=false mapping line.

@@ -50,8 +50,8 @@ internal sealed partial class CooperativeStore
                 r["GecikmeHaricBorcu"]=N(r,"AidatTutari")-N(r,"OdemeTutari"); r["Bakiye"]=N(r,"GecikmeHaricBorcu")+N(r,"FaizTutari");
                 r["GrupAdi"]=groups.FirstOrDefault(g=>S(g,"GrupKodu")==S(r,"GrupKodu"))?.GetValueOrDefault("Adi");
                 // A card with no debit movements gets null rather than a default date.
-                r["SonTahakkukTarihi"]=hareketler.Where(h=>N(h,"Borc")>0).Select(h=>(DateTime?)D(h,"Tarih")).Max();
-                r["SonOdemeYaptigiZaman"]=hareketler.Where(h=>N(h,"Alacak")>0).Select(h=>(DateTime?)D(h,"Tarih")).Max();
+                r["SonTahakkukTarihi"]=hareketler.Where(h=>N(h,"Borc")>0).Select(h=>D(h,"Tarih")).Max();
+                r["SonOdemeYaptigiZaman"]=hareketler.Where(h=>N(h,"Alacak")>0).Select(h=>D(h,"Tarih")).Max();
             }
         }
         if (mode == "collections") await MarkPostings(result,ct);

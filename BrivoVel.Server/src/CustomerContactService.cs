@@ -31,7 +31,7 @@ internal sealed class CustomerContactService(FormMenu menu, ErpIdentityService i
         await DemandDirectory("Oku", ct); var rows = new List<Dictionary<string, object?>>();
         if (!Demo) { using var c = menu.SirketBaglantisiOlustur(); await c.OpenAsync(ct); rows = await Store(c).Directory(Access, ct); }
         // The directory in demo mode reports every write as not allowed.
-        return new { rows, fields = CustomerContactRules.Fields, permissions = Demo ? new { create = false, update = false, remove = false } : (object)await Permissions(ct), scope = Scope, demo = Demo };
+        return new { rows, fields = CustomerContactRules.Fields, permissions = Demo ? new { create = false, update = false, remove = false } : await Permissions(ct), scope = Scope, demo = Demo };
     }
     internal async Task<object> DirectoryOpen(int id, CancellationToken ct)
     {

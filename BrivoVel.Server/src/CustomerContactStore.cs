@@ -193,7 +193,7 @@ internal sealed class CustomerContactStore(SqlConnection connection,string compa
    // An already imported call is counted neither as inserted nor as skipped.
    if(exists.Count>0)continue;
    using var q=new SqlCommand("INSERT dbo.SantralGorusmeKayitlari(SantralId,RehberId,ArayanKaynak,ArananHedef,Sure,DigerRealSrc,DigerUniquid,Tarih,Durum,SirketKodu) OUTPUT INSERTED.Id VALUES(@source,@contact,@caller,@target,@duration,@real,@unique,@date,@status,@company)",connection,tx){CommandTimeout=timeout};
-   foreach(var p in new[]{("@source",(object)call.SourceId),("@contact",(object)contact["RehberId"]!),("@caller",call.Caller),("@target",call.Target),("@duration",call.Duration),("@real",call.RealSource),("@unique",call.UniqueId),("@date",call.Date),("@status",call.Status),("@company",company)})q.Parameters.AddWithValue(p.Item1,p.Item2);
+   foreach(var p in new[]{("@source",(object)call.SourceId),("@contact",contact["RehberId"]!),("@caller",call.Caller),("@target",call.Target),("@duration",call.Duration),("@real",call.RealSource),("@unique",call.UniqueId),("@date",call.Date),("@status",call.Status),("@company",company)})q.Parameters.AddWithValue(p.Item1,p.Item2);
    var newCallId=Convert.ToInt32(await q.ExecuteScalarAsync(ct));inserted++;
    await ErpBusinessLog.Write(connection,tx,timeout,company,userId,userName,17,210,newCallId,"Sanal santral görüşme aktarımı",true,ct,false,null,null,null);
   }

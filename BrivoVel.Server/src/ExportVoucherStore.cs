@@ -140,12 +140,12 @@ WHERE b.IhracatId=@id AND b.IhracatId<>0 AND b.Turu=@type AND d.Turu=@type AND b
             // Apply changes the loaded dictionaries in place. Only the whitelisted fields are
             // written back below.
             ExportIntacRules.Apply(invoice, lines, movements, input.Rate);
-            foreach (var line in lines) await SqlRecordWriter.Write(connection, t, "BelgeDetaylari", "ID", (int)N(line, "ID"), (Dictionary<string, object?>)InvoiceEfPrecision.Prepare("BelgeDetaylari", line.Where(p => ExportIntacRules.LineFields.Contains(p.Key)).ToDictionary(p => p.Key, p => p.Value)), timeout, ct);
-            foreach (var movement in movements) await SqlRecordWriter.Write(connection, t, "CariHareketleri", "ID", (int)N(movement, "ID"), (Dictionary<string, object?>)InvoiceEfPrecision.Prepare("CariHareketleri", movement.Where(p => ExportIntacRules.MovementFields.Contains(p.Key)).ToDictionary(p => p.Key, p => p.Value)), timeout, ct);
+            foreach (var line in lines) await SqlRecordWriter.Write(connection, t, "BelgeDetaylari", "ID", (int)N(line, "ID"), InvoiceEfPrecision.Prepare("BelgeDetaylari", line.Where(p => ExportIntacRules.LineFields.Contains(p.Key)).ToDictionary(p => p.Key, p => p.Value)), timeout, ct);
+            foreach (var movement in movements) await SqlRecordWriter.Write(connection, t, "CariHareketleri", "ID", (int)N(movement, "ID"), InvoiceEfPrecision.Prepare("CariHareketleri", movement.Where(p => ExportIntacRules.MovementFields.Contains(p.Key)).ToDictionary(p => p.Key, p => p.Value)), timeout, ct);
             // Header fields changed by Apply join the same single Belgeler write.
             foreach (var field in ExportIntacRules.HeaderFields) values[field] = invoice.GetValueOrDefault(field);
         }
-        await SqlRecordWriter.Write(connection, t, "Belgeler", "BelgeId", invoiceId, (Dictionary<string, object?>)InvoiceEfPrecision.Prepare("Belgeler", values), timeout, ct);
+        await SqlRecordWriter.Write(connection, t, "Belgeler", "BelgeId", invoiceId, InvoiceEfPrecision.Prepare("Belgeler", values), timeout, ct);
         await SqlRecordWriter.Write(connection, t, Table, "Id", id, new() { ["GcbNo"] = input.GcbNo, ["GcbTarihi"] = input.GcbDate }, timeout, ct);
         await Log(t, id, user, name, "İNTAÇ/GÇB", false, ct);
         await transaction.CommitAsync(ct);

@@ -218,7 +218,7 @@ internal sealed partial class InvoiceEditorService
                         null, false, null),
                     null, null, 0, null, null, null, null, null, null, null, null)
             ], null, "manual", 0, false, false, false, null, false, null, false, false, null, null, null,
-            chosen, null, null, (InvoiceCurrency?)CurrencyOf(header),
+            chosen, null, null, CurrencyOf(header),
             default, true, null, null, null, null, null);
     }
 

@@ -102,7 +102,7 @@ internal sealed partial class InvoiceEditorService
                 values["Muhasebelesti"]=false; values["MuhasebeFisId"]=0;
             }
             else await ApplyTrader(connection,transaction,state,input,company,values,ct);
-            await Write(connection,transaction,"Belgeler","BelgeId",item.Id,MaintenanceAction(input.Action)?(Dictionary<string,object?>)InvoiceEfPrecision.Prepare("Belgeler",values):values,ct);
+            await Write(connection,transaction,"Belgeler","BelgeId",item.Id,MaintenanceAction(input.Action)?InvoiceEfPrecision.Prepare("Belgeler",values):values,ct);
             await Write(connection,transaction,"Log","ID",0,new Dictionary<string,object?>{["Tarih"]=now,["Header"]=$"Web App · Fatura sağ menü · {input.Action}",["Details"]=$"Web App · Fatura No: {S(h,"No")} · İşlem: {input.Action} · Önceki muhasebe fişi: {N(h,"MuhasebeFisId")} · Son muhasebe fişi: {(input.Action=="unlink"?0:oldVoucher)}"+(input.Action=="unlink"?" · Muhasebe fişi korunarak fatura bağlantısı kaldırıldı.":""),["KullaniciId"]=menu.AktifKullanici.Id,["KullaniciAdiSoyadi"]=performer,["ModuleNo"]=3,["ProgramNo"]=0,["KayitId"]=item.Id,["SirketKodu"]=menu.SirketNo,["Ekleme"]=false,["Degistirme"]=true,["Silme"]=false,["OncekiHaliHtml"]=RecordAuditHtml.Create("Fatura sağ menü · "+input.Action,h,state.Lines,menu.SirketNo,performer)},ct);
             results.Add(new{id=item.Id,voucherId=oldVoucher});
         }

@@ -161,7 +161,7 @@ internal sealed partial class InvoiceEditorService
             }
         }
         await AttachLotNames(c, lines, ct);
-        var priceScale = (int)await PriceScale(c, ct);
+        var priceScale = await PriceScale(c, ct);
         var sold = await DispatchSupplementPreview(c, id, header, pricesVisible, ct);
         return new { id, kind, canHidden, triStateHidden,
             externalDocumentsFlag = sold, priceScale, pricesVisible,

@@ -76,7 +76,7 @@ ORDER BY d.Tarih DESC,CASE WHEN d.Turu=1 THEN 0 ELSE 1 END,d.ID DESC
         return new { items };
     }
     private static MaterialVoucherLine ResolveMeasurements(MaterialVoucherLine line, Dictionary<string, object> material) =>
-        !line.CalculateFromMeasurements ? line : line with { Quantity = InvoiceLineMeasurements.Resolve(material, (Dictionary<string, decimal?>?)line.Dimensions?.ToDictionary(p => p.Key, p => (decimal?)p.Value), line.Quantity) };
+        !line.CalculateFromMeasurements ? line : line with { Quantity = InvoiceLineMeasurements.Resolve(material, line.Dimensions?.ToDictionary(p => p.Key, p => (decimal?)p.Value), line.Quantity) };
 
     /// <summary>
     /// The JSON round trip maps dictionary keys to properties of T by name.

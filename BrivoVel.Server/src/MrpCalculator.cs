@@ -642,7 +642,7 @@ internal sealed class MrpCalculator
                 Id = e.Id,
                 MalzemeId = e.MalzemeId,
                 UrunAgaciId = e.UrunAgaciId,
-                Miktar = (decimal)(e.AnaMiktari ?? e.Miktar.GetValueOrDefault()),
+                Miktar = e.AnaMiktari ?? e.Miktar.GetValueOrDefault(),
                 No = e.No,
                 Tarih = e.TerminTarihi ?? e.Tarih
             })
@@ -662,7 +662,7 @@ internal sealed class MrpCalculator
             .Select(e => new
             {
                 MalzemeId = e.MalzemeId,
-                Mik = (decimal)(e.AnaMiktari ?? e.Miktar.GetValueOrDefault()),
+                Mik = e.AnaMiktari ?? e.Miktar.GetValueOrDefault(),
                 No = e.No,
                 BelgeNo = e.BelgeNo,
                 Tarih = e.PlanlananBitisTarihi ?? e.Tarih

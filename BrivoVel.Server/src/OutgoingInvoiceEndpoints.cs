@@ -119,7 +119,7 @@ internal static class OutgoingInvoiceEndpoints
                 byte[] xml = await service.Xml(kind, asset == true, id, ct);
                 // The download name says whether the XML comes from the asset (demirbas) record or
                 // the invoice record, so the two never share a name for the same id.
-                return (IResult)Results.File(xml, "application/xml", $"kayitli-ubl-{(asset == true ? "demirbas" : "fatura")}-{id}.xml");
+                return Results.File(xml, "application/xml", $"kayitli-ubl-{(asset == true ? "demirbas" : "fatura")}-{id}.xml");
             }));
         app.MapGet("/api/outgoing-invoices/{kind}/{id:int}/view", (string kind, int id, bool? asset, HttpResponse response, OutgoingInvoiceService service, CancellationToken ct) =>
             Result(async () =>
@@ -129,7 +129,7 @@ internal static class OutgoingInvoiceEndpoints
                 // allows only inline styles and data: images, sandboxes the page, and allows
                 // framing only from the same origin.
                 response.Headers.ContentSecurityPolicy = "default-src 'none'; style-src 'unsafe-inline'; img-src data:; frame-ancestors 'self'; sandbox";
-                return (IResult)Results.Content(IncomingInvoiceViewer.Render(xml, false), "text/html; charset=utf-8");
+                return Results.Content(IncomingInvoiceViewer.Render(xml, false), "text/html; charset=utf-8");
             }));
     }
 }

@@ -276,7 +276,7 @@ internal sealed class PanoramaService(FormMenu menu, ErpIdentityService identiti
     /// Only these four company columns enter the hash, so only a change to one of them invalidates
     /// outstanding invoice tokens. A column missing from the row hashes as null.
     /// </summary>
-    private static string CompanyVersion(Dictionary<string, object?> row) => CashCardStore.Version(new[] { "EfaturaKullanicisi", "EarsivKullanicisi", "EfaturaKismiIstisnaOtoYapilsin", "EfaturaTamIstisnaOtoYapilsin" }.ToDictionary(key => key, key => (object?)row.GetValueOrDefault(key)));
+    private static string CompanyVersion(Dictionary<string, object?> row) => CashCardStore.Version(new[] { "EfaturaKullanicisi", "EarsivKullanicisi", "EfaturaKismiIstisnaOtoYapilsin", "EfaturaTamIstisnaOtoYapilsin" }.ToDictionary(key => key, key => row.GetValueOrDefault(key)));
 
     internal async Task<object> IncomingExecute(PanoramaExecute input, CancellationToken ct)
     {

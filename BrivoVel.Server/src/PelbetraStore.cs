@@ -158,7 +158,7 @@ sealed class PelbetraStore(SqlConnection db, BankContext context, int timeout, I
             // an earlier attempt of the same batch.
             await ErpBusinessLog.Write(db, tx, timeout, context.Company, context.UserId, context.UserName, table == "Cariler" ? 2 : 1, 0, id, "Pelbetra kart açıldı", true, ct, false, null, ErpBusinessLog.Card(S(row, "Kodu"), S(row, "Adi")) + " PelbetraBatch:" + batch + ":" + table + ":" + CardRecordValues.Version(row));
         }
-        return id; async Task<int> Write() { SqlRecordSchema.Validate(schema, values, true); return (int)await SqlRecordWriter.Write(db, tx, table, key, 0, values, timeout, ct); }
+        return id; async Task<int> Write() { SqlRecordSchema.Validate(schema, values, true); return await SqlRecordWriter.Write(db, tx, table, key, 0, values, timeout, ct); }
     }
     string Protect(PelbetraDocument document, PelbetraOptions options, PelbetraState state, string batch)
     {
@@ -299,7 +299,7 @@ sealed class PelbetraStore(SqlConnection db, BankContext context, int timeout, I
             ["KONUMLONG"] = 0m, ["CariZiyaretId"] = 0, ["DigerReferansKodu"] = d.Reference, ["PROJEKODU"] = o.Project
         };
         SqlRecordSchema.Validate(await SqlRecordSchema.Read(db, tx, "ST_TABLO_TAHSILATFIS", timeout, ct), header, true);
-        var id = (int)await SqlRecordWriter.Write(db, tx, "ST_TABLO_TAHSILATFIS", "ID", 0, header, timeout, ct);
+        var id = await SqlRecordWriter.Write(db, tx, "ST_TABLO_TAHSILATFIS", "ID", 0, header, timeout, ct);
         // The receipt number fills the serial, note and approval fields. Approval and POS codes
         // are set only for card collections. A default due date falls back to the receipt date.
         var detail = new Dictionary<string, object?> { ["FISID"] = id, ["TUR"] = type, ["TURKOD"] = ((int)c.Tur).ToString(), ["VADE"] = c.VadeTarihi == default ? date : c.VadeTarihi, ["TUTAR"] = c.Tutar, ["ODEMEYER"] = "", ["BANKA"] = Cut(c.BankaAdi, 49), ["BANKAKOD"] = "", ["HESAPNO"] = Cut(account, 49), ["SERINO"] = Cut(c.MakbuzNo, 49), ["SENETNO"] = Cut(c.MakbuzNo, 49), ["NETSISFISNO"] = d.Reference, ["SENEDEIST"] = 0, ["VISAONAYKODU"] = c.Tur == PelbetraTahsilatTur.Kart ? Cut(c.MakbuzNo, 49) : "", ["VISAPOSKODU"] = c.Tur == PelbetraTahsilatTur.Kart ? Cut(account, 50) : "" };

@@ -377,7 +377,7 @@ internal sealed class PlateService
     {
         if (mode is not ("vehicles" or "cameras" or "readings" or "live" or "reports" or "statistics")) throw new ArgumentException("Bu form liste sorgusu desteklemiyor.");
         await Demand(mode, "Oku", ct); CheckScope(input.Scope);
-        if (Demo) return new { rows = Array.Empty<object>(), summary = (object)PlateRules.Statistics([], 0) };
+        if (Demo) return new { rows = Array.Empty<object>(), summary = PlateRules.Statistics([], 0) };
         await using var c = menu.SistemBaglantisiOlustur(); await c.OpenAsync(ct);
         return await Store(c).List(mode, input, Now, ct);
     }

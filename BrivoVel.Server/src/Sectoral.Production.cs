@@ -39,7 +39,7 @@ internal sealed class ProductionDefinitionStore(Microsoft.Data.SqlClient.SqlConn
         if (input.Items is null || input.Items.Length is < 1 or > 1000 || input.Items.Any(i=>i is null || i.Id<0 || i.Values is null) || input.Items.Where(i=>i.Id>0).GroupBy(i=>i.Id).Any(g=>g.Count()>1)) throw new ArgumentException("Tanım kayıt listesi geçersiz.");
         // All items are parsed before the transaction opens, so bad values fail without touching
         // the database.
-        var parsed = input.Items.Select(i=>(Dictionary<string,object?>)BrivoVel.Application.ProductionDefinitions.Parse(mode,i.Values)).ToArray();
+        var parsed = input.Items.Select(i=>BrivoVel.Application.ProductionDefinitions.Parse(mode,i.Values)).ToArray();
         // Serializable isolation plus the range locks keep the duplicate-code and usage checks
         // valid until commit.
         await using var tx=(Microsoft.Data.SqlClient.SqlTransaction)await connection.BeginTransactionAsync(System.Data.IsolationLevel.Serializable,ct);

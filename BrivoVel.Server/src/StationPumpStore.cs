@@ -168,7 +168,7 @@ internal sealed class StationPumpStore
  {StationPumpCounter result=StationPumpRules.Counter(row["OncekiGunAcilisDiger"] as decimal?,row["PerakendeSatisOncekiGun"] as decimal?,
    row["SonSayacDiger"] as decimal?,row["PerakendeSatis"] as decimal?);
  row["OncekiGunAcilis"]=result.Opening;row["SonSayac"]=result.Closing;row["Fark"]=result.Difference;row["id"]=row["Id"];}
- return rows.Select(row=>(Dictionary<string,object>)CardRecordValues.GridRow(row,"Id")).ToList();}}
+ return rows.Select(row=>CardRecordValues.GridRow(row,"Id")).ToList();}}
  internal async Task<object> Movements(int id,DateTime day,CancellationToken ct)
  {await using(SqlTransaction tx=(SqlTransaction)await connection.BeginTransactionAsync(IsolationLevel.RepeatableRead,ct))
  {Dictionary<string,object> pump=await Pump(id,tx,ct);

@@ -71,7 +71,7 @@ internal sealed class TransitProductStore
         if (input.Rows is null || input.Rows.Length == 0 || input.Rows.Any(r => r.Id <= 0 || r.Values is null) || input.Rows.GroupBy(r => r.Id).Any(g => g.Count() > 1)) throw new ArgumentException("Kaydedilecek ithalat fişleri geçersiz.");
         // All rows are parsed before the transaction opens, so bad input fails without taking any
         // locks.
-        var parsed = input.Rows.Select(r => (Dictionary<string, object?>)Application.TransitProducts.Parse(r.Values!)).ToArray();
+        var parsed = input.Rows.Select(r => Application.TransitProducts.Parse(r.Values!)).ToArray();
         var transaction = await SqlConnection.BeginTransactionAsync(IsolationLevel.Serializable, ct); var t=(SqlTransaction)transaction;
         try
         {
