@@ -30,7 +30,7 @@ internal sealed partial class InvoiceEditorService
         this.fixedAssets = fixedAssets;
     }
     private readonly ErpIdentityService identities; private readonly SqlInvoiceReader invoices; private readonly IConfiguration configuration; private readonly DocumentAccountingCodeService? accounting; private readonly FixedAssetService? fixedAssets;
-    private FormMenu session => menu; private ErpIdentityService identity => identities; private FormMenu context => menu; private FormMenu formlar => menu; private FormMenu erpContext => menu; private FormMenu env => menu; private FormMenu _session => menu; private ErpDatabaseSettings ayar => settings; private ErpIdentityService kimlik => identities; private ErpIdentityService customerAccessService => identities; private ErpIdentityService core => identities; private ErpDatabaseSettings _options => settings; private ErpDatabaseSettings options => settings;
+    private FormMenu session => menu; private ErpIdentityService identity => identities; private FormMenu context => menu; private FormMenu formlar => menu; private FormMenu erpContext => menu; private FormMenu env => menu; private FormMenu _session => menu; private ErpDatabaseSettings ayar => settings; private ErpIdentityService kimlik => identities; private ErpIdentityService customerAccessService => identities; private ErpDatabaseSettings _options => settings; private ErpDatabaseSettings options => settings;
 
     /// <summary>
     /// Demo mode applies when the database is not configured or ForceDemo is set.

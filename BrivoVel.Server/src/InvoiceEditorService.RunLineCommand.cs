@@ -50,7 +50,7 @@ internal sealed partial class InvoiceEditorService
             if (Demo) throw new ArgumentException("Örnek ortamda ERP koşul ve malzeme verisi bulunmuyor.");
             // CustomerId 0 means no customer and is allowed.
             if (draft.CustomerId < 0 || draft.Date.Year < 1900 || draft.Date.Year >= 9999) throw new ArgumentException("Cari veya tarih geçersiz.");
-            CustomerAccess access = await core.CustomersAsync(env.AktifKullanici, env.SirketNo, ct, Program(draft.Kind));
+            CustomerAccess access = await identities.CustomersAsync(env.AktifKullanici, env.SirketNo, ct, Program(draft.Kind));
             using SqlConnection connection = env.SirketBaglantisiOlustur();
             await connection.OpenAsync(ct);
             OrderCommandReadStore read = new(connection, env.SirketNo, access, settings.CommandTimeoutSeconds);
