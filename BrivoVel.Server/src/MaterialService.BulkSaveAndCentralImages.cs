@@ -16,7 +16,7 @@ internal sealed partial class MaterialService
             throw new CardRuleException("Örnek ortamda toplu kayıt kapalıdır.", 409); 
         }
         var access = await BulkAccess(ct);
-        if (!await identities.CustomerPermission(_program.AktifKullanici, "Ekle", ct, "1-2-9"))
+        if (!await identities.CustomerPermission(menu.AktifKullanici, "Ekle", ct, "1-2-9"))
         {
             throw new ErpAccessDeniedException();
         }
@@ -26,10 +26,10 @@ internal sealed partial class MaterialService
         { 
             throw new CardRuleException("Şirket veya kullanıcı değişti. Formu yeniden açın.", 409); 
         } 
-        using var connection = _program.SirketBaglantisiOlustur();
+        using var connection = menu.SirketBaglantisiOlustur();
         await connection.OpenAsync(ct);
-        var user = _program.AktifKullanici;
-        var affected = await new SqlMaterialBulkStore(_erp, _program.SirketNo).Apply(
+        var user = menu.AktifKullanici;
+        var affected = await new SqlMaterialBulkStore(settings, menu.SirketNo).Apply(
             connection, access, input, user.Id, user.DisplayName,
         async (connection, transaction, row, item, ct) =>
             {   
@@ -75,12 +75,12 @@ internal sealed partial class MaterialService
         var access = await Access(ct);
         if (!await CanEdit(ct)) throw new ErpAccessDeniedException();
         await client.Prepare(ct);
-        using var connection = _program.SirketBaglantisiOlustur();
+        using var connection = menu.SirketBaglantisiOlustur();
         await connection.OpenAsync(ct);
         // Candidates are read inside one RepeatableRead transaction, so rows already read cannot
         // change while the list is built.
         using var transaction = (SqlTransaction)await connection.BeginTransactionAsync(IsolationLevel.RepeatableRead, ct);
-        var items = await new SqlMaterialCentralImageStore(_erp, _program.SirketNo)
+        var items = await new SqlMaterialCentralImageStore(settings, menu.SirketNo)
             .Candidates(connection, transaction, access, mode, ct);
         await transaction.CommitAsync(ct);
         return new { Scope = ScopeToken(), Items = items, client.UploadAvailable, client.InsecureUpload };
@@ -120,15 +120,15 @@ internal sealed partial class MaterialService
     private async Task<CentralSnapshot> CentralSnapshotRead(SqlConnection c, SqlTransaction t, int id, CustomerAccess access, CancellationToken ct)
     {
         var row = await Row(c, t, id, access, true, ct);
-        var store = new SqlMaterialFileStore(_erp, _program.SirketNo);
+        var store = new SqlMaterialFileStore(settings, menu.SirketNo);
         var main = await store.Read(c, t, id, "main", ct);
         // The file row of the current company is preferred, and any row is used only as a
         // fallback.
-        var images = main.FirstOrDefault(r => Equals(r.GetValueOrDefault("SirketKodu"), _program.SirketNo)) ?? main.FirstOrDefault();
+        var images = main.FirstOrDefault(r => Equals(r.GetValueOrDefault("SirketKodu"), menu.SirketNo)) ?? main.FirstOrDefault();
         // Null BirimSira or Oncelik values sort first, and ID breaks ties. The order is
         // deterministic, which the barcode version and the "first row" rule in upload both depend
         // on.
-        var barcodes = (await new SqlMaterialBarcodeStore(_erp, _program.SirketNo).Read(c, t, id, ct)).OrderBy(r => r.GetValueOrDefault("BirimSira") is null ? (int?)null : Convert.ToInt32(r.GetValueOrDefault("BirimSira"))).ThenBy(r => r.GetValueOrDefault("Oncelik") is null ? (int?)null : Convert.ToInt32(r.GetValueOrDefault("Oncelik"))).ThenBy(r => Convert.ToInt32(r["ID"])).ToList();
+        var barcodes = (await new SqlMaterialBarcodeStore(settings, menu.SirketNo).Read(c, t, id, ct)).OrderBy(r => r.GetValueOrDefault("BirimSira") is null ? (int?)null : Convert.ToInt32(r.GetValueOrDefault("BirimSira"))).ThenBy(r => r.GetValueOrDefault("Oncelik") is null ? (int?)null : Convert.ToInt32(r.GetValueOrDefault("Oncelik"))).ThenBy(r => Convert.ToInt32(r["ID"])).ToList();
         var mainVersion = MaterialCardRules.Fingerprint(Strings(row));
         var scope = ScopeToken();
         var fileVersion = await FileVersion(store, c, t, id, "main", main, ct);
@@ -155,7 +155,7 @@ internal sealed partial class MaterialService
         if (id <= 0) throw new CardRuleException("Önce kartı ve barkodlarını kaydedin.", 400);
         if (Demo) throw new CardRuleException("Örnek ortamda merkez resim servisi kapalıdır.", 409);
         var access = await Access(ct); if (edit && !await CanEdit(ct)) throw new ErpAccessDeniedException();
-        using var c = _program.SirketBaglantisiOlustur(); await c.OpenAsync(ct);
+        using var c = menu.SirketBaglantisiOlustur(); await c.OpenAsync(ct);
         // Serializable keeps the card fingerprint, file rows and barcode list from one consistent
         // state, so the versions handed out match each other.
         using var t = (SqlTransaction)await c.BeginTransactionAsync(IsolationLevel.Serializable, ct);
@@ -218,11 +218,11 @@ internal sealed partial class MaterialService
         // The "N" format gives 32 hex digits without dashes. The id is shown in both log entries
         // and returned to the caller.
         var operation = Guid.NewGuid().ToString("N");
-        var user = _program.AktifKullanici;
+        var user = menu.AktifKullanici;
         int logId; string barcode;
         // One snapshot decides every condition the customer will be asked to
         // confirm and the exact barcode to upload.
-        using (var c = _program.SirketBaglantisiOlustur())
+        using (var c = menu.SirketBaglantisiOlustur())
         {
             await c.OpenAsync(ct);
             using var t = (SqlTransaction)await c.BeginTransactionAsync(IsolationLevel.Serializable, ct);
@@ -244,9 +244,9 @@ internal sealed partial class MaterialService
                 ["Header"] = "Web App · Merkez resim gönderimi",
                 ["Details"] = "Web App · İşlem: " + operation + " · Malzeme: " + id + " · Gönderim başlatıldı; sonuç henüz doğrulanmadı.",
                 ["KullaniciId"] = user.Id, ["KullaniciAdiSoyadi"] = user.DisplayName + " · Web App",
-                ["SirketKodu"] = _program.SirketNo, ["KayitId"] = id, ["ModuleNo"] = 1,
+                ["SirketKodu"] = menu.SirketNo, ["KayitId"] = id, ["ModuleNo"] = 1,
                 ["ProgramNo"] = 0, ["Degistirme"] = true
-            }, _erp.CommandTimeoutSeconds, ct);
+            }, settings.CommandTimeoutSeconds, ct);
             // The source rules are verified again just before the commit admits the attempt, since
             // the log insert ran in between.
             CentralSources();
@@ -267,7 +267,7 @@ internal sealed partial class MaterialService
         using var finish = new CancellationTokenSource(TimeSpan.FromSeconds(15));
         try
         {
-            using var c = _program.SirketBaglantisiOlustur();
+            using var c = menu.SirketBaglantisiOlustur();
             await c.OpenAsync(finish.Token);
             using var t = (SqlTransaction)await c.BeginTransactionAsync(finish.Token);
             // This updates only Details on the row written before the upload, matched by logId.
@@ -275,7 +275,7 @@ internal sealed partial class MaterialService
             await SqlRecordWriter.Write(c, t, "Log", "ID", logId, new Dictionary<string, object?>
             {
                 ["Details"] = "Web App · İşlem: " + operation + " · Malzeme: " + id + " · " + (failure is null ? "Merkez servis gönderimi onayladı." : "Gönderim onaylanamadı; tekrar göndermeden önce merkez resmini kontrol edin.")
-            }, _erp.CommandTimeoutSeconds, finish.Token);
+            }, settings.CommandTimeoutSeconds, finish.Token);
             await t.CommitAsync(finish.Token);
         }
         catch (Exception ex) when (ex is SqlException or OperationCanceledException)

@@ -6,7 +6,7 @@ namespace BrivoVel.Server;
 internal sealed partial class MaterialService
 {
     FormMenu forms => menu; ErpIdentityService erpIdentity => identities; IConfiguration configuration => config;
-    FormMenu erp => menu; FormMenu session => menu; FormMenu _program => menu; FormMenu _context => menu; FormMenu db => menu; ErpDatabaseSettings sqlOptions => settings; ErpDatabaseSettings options => settings; ErpDatabaseSettings _erp => settings; ErpDatabaseSettings _options => settings; ErpDatabaseSettings sql => settings;
+    FormMenu erp => menu; FormMenu session => menu; FormMenu _context => menu; FormMenu db => menu; ErpDatabaseSettings sqlOptions => settings; ErpDatabaseSettings options => settings; ErpDatabaseSettings _options => settings;
     internal async Task<object> BarcodeGuide(string barcode, CancellationToken ct)
     {
         // Null is allowed; longer than 4000 characters or any control character is rejected.
