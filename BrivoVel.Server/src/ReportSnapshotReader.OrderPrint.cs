@@ -20,7 +20,7 @@ internal sealed partial class ReportSnapshotReader
         OrderGraph graph = await _orderEditor.PrintRecord(connection, transaction, OrderKind(input), input.DocumentId, ct, true);
         // The printout carries general customer and stock balances, so only users with
         // unrestricted customer access may open it.
-        Dictionary<string, object?> h = graph.Header, customer = await One("Cariler", "CariId", Integer(h, "CariId"), true); CustomerAccess access = await _erp.CustomersAsync(_menu.AktifKullanici, _menu.SirketNo, ct, mode.Program); if(!access.Unrestricted)throw new CardRuleException("ERP sipariş dizaynı cari ve stok genel bakiyesi içerir. Sınırlı bölüm/yetki kodu kapsamında bu mali çıktı açılamaz.");
+        Dictionary<string, object?> h = graph.Header, customer = await One("Cariler", "CariId", Integer(h, "CariId"), true); CustomerAccess access = await identities.CustomersAsync(_menu.AktifKullanici, _menu.SirketNo, ct, mode.Program); if(!access.Unrestricted)throw new CardRuleException("ERP sipariş dizaynı cari ve stok genel bakiyesi içerir. Sınırlı bölüm/yetki kodu kapsamında bu mali çıktı açılamaz.");
         var header = Row("DataTableSiparisBaslik"); IReadOnlyList<ReportDataColumn> headerColumns = catalog.Table(mode.DataSet,"DataTableSiparisBaslik", []).Columns;
         // Column positions are fixed by the dataset layout. Each Copy writes its fields in order
         // from the given start index, so the field lists must keep their length and order.
@@ -173,6 +173,6 @@ internal sealed partial class ReportSnapshotReader
         string Currency(int id) => ReportSnapshotReader.Currency(currencyMap, id);
     }
 
-    private PreAccountingBalanceService BalanceService() => new(_menu, _erp, _database, _configuration ?? throw new InvalidOperationException("Bilanço yapılandırması bulunamadı."), new WebPreferencesStore(_menu, _database, _configuration));
+    private PreAccountingBalanceService BalanceService() => new(_menu, identities, _database, _configuration ?? throw new InvalidOperationException("Bilanço yapılandırması bulunamadı."), new WebPreferencesStore(_menu, _database, _configuration));
 
 }

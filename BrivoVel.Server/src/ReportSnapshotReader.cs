@@ -34,7 +34,7 @@ internal sealed partial class ReportSnapshotReader
     readonly ProductionRecipeService? production;
     readonly ProductionDocumentService? productions;
     // The other parts of this class name the fields as below.
-    FormMenu _menu => db; FormMenu _session => db; ErpIdentityService _erp => identities; ErpDatabaseSettings _database => settings; ErpDatabaseSettings _options => settings; ErpDatabaseSettings Config => settings;
+    FormMenu _menu => db; FormMenu _session => db; ErpDatabaseSettings _database => settings; ErpDatabaseSettings _options => settings; ErpDatabaseSettings Config => settings;
     IConfiguration? _configuration => configuration; OrderEditorService? _orderEditor => orders;
 
     /// <summary>
