@@ -427,7 +427,7 @@ namespace BrivoVel.Application.AccountingCodes
                             {
                                 if (bahkahareket.DovizKuru > 0)
                                 {
-                                    satirDovizTutari = (decimal)vAlacak / (decimal)bahkahareket.DovizKuru;
+                                    satirDovizTutari = vAlacak / (decimal)bahkahareket.DovizKuru;
                                 }
                             }
 
@@ -638,7 +638,7 @@ namespace BrivoVel.Application.AccountingCodes
                     HesapAdi = "";
                     // The fallback for the interest account comes from the loan's interest service
                     // card, through its MuhasebeHesapAlis code.
-                    Malzeme fizmt = kredi == null ? null : erp.Malzemeler.Where(bank => bank.MalzemeId == (int?)kredi.HizmetKartiIdFaiz).FirstOrDefault();
+                    Malzeme fizmt = kredi == null ? null : erp.Malzemeler.Where(bank => bank.MalzemeId == kredi.HizmetKartiIdFaiz).FirstOrDefault();
                     bankamuhasebekodu = "";
                     try { bankamuhasebekodu = fizmt.MuhasebeHesapAlis; } catch { }
                     // From here on the description is replaced, not appended, so each of the last

@@ -116,14 +116,14 @@ namespace BrivoVel.Application.AccountingCodes
                             }
                             try
                             {
-                                cifte1.DovizKuru = (decimal?)carihar.DovizKuru;
+                                cifte1.DovizKuru = carihar.DovizKuru;
                             }
                             catch
                             {
                             }
                             try
                             {
-                                cifte1.DovizTutari = (decimal?)carihar.DovizTutar;
+                                cifte1.DovizTutari = carihar.DovizTutar;
                             }
                             catch
                             {
@@ -149,14 +149,14 @@ namespace BrivoVel.Application.AccountingCodes
                             }
                             try
                             {
-                                cifte2.DovizKuru = (decimal?)carihar.DovizKuru;
+                                cifte2.DovizKuru = carihar.DovizKuru;
                             }
                             catch
                             {
                             }
                             try
                             {
-                                cifte2.DovizTutari = (decimal?)carihar.DovizTutar;
+                                cifte2.DovizTutari = carihar.DovizTutar;
                             }
                             catch
                             {
@@ -233,14 +233,14 @@ namespace BrivoVel.Application.AccountingCodes
                             }
                             try
                             {
-                                cifte1.DovizKuru = (decimal?)carihar.DovizKuru;
+                                cifte1.DovizKuru = carihar.DovizKuru;
                             }
                             catch
                             {
                             }
                             try
                             {
-                                cifte1.DovizTutari = (decimal?)carihar.DovizTutar;
+                                cifte1.DovizTutari = carihar.DovizTutar;
                             }
                             catch
                             {
@@ -266,14 +266,14 @@ namespace BrivoVel.Application.AccountingCodes
                             }
                             try
                             {
-                                cifte2.DovizKuru = (decimal?)carihar.DovizKuru;
+                                cifte2.DovizKuru = carihar.DovizKuru;
                             }
                             catch
                             {
                             }
                             try
                             {
-                                cifte2.DovizTutari = (decimal?)carihar.DovizTutar;
+                                cifte2.DovizTutari = carihar.DovizTutar;
                             }
                             catch
                             {
@@ -359,14 +359,14 @@ namespace BrivoVel.Application.AccountingCodes
                             }
                             try
                             {
-                                cifte1.DovizKuru = (decimal?)carihar.DovizKuru;
+                                cifte1.DovizKuru = carihar.DovizKuru;
                             }
                             catch
                             {
                             }
                             try
                             {
-                                cifte1.DovizTutari = (decimal?)carihar.DovizTutar;
+                                cifte1.DovizTutari = carihar.DovizTutar;
                             }
                             catch
                             {
@@ -400,14 +400,14 @@ namespace BrivoVel.Application.AccountingCodes
                             }
                             try
                             {
-                                cifte2.DovizKuru = (decimal?)carihar.DovizKuru;
+                                cifte2.DovizKuru = carihar.DovizKuru;
                             }
                             catch
                             {
                             }
                             try
                             {
-                                cifte2.DovizTutari = (decimal?)carihar.DovizTutar;
+                                cifte2.DovizTutari = carihar.DovizTutar;
                             }
                             catch
                             {
@@ -479,14 +479,14 @@ namespace BrivoVel.Application.AccountingCodes
                             }
                             try
                             {
-                                cifte1.DovizKuru = (decimal?)carihar.DovizKuru;
+                                cifte1.DovizKuru = carihar.DovizKuru;
                             }
                             catch
                             {
                             }
                             try
                             {
-                                cifte1.DovizTutari = (decimal?)carihar.DovizTutar;
+                                cifte1.DovizTutari = carihar.DovizTutar;
                             }
                             catch
                             {
@@ -525,14 +525,14 @@ namespace BrivoVel.Application.AccountingCodes
                             }
                             try
                             {
-                                cifte2.DovizKuru = (decimal?)carihar.DovizKuru;
+                                cifte2.DovizKuru = carihar.DovizKuru;
                             }
                             catch
                             {
                             }
                             try
                             {
-                                cifte2.DovizTutari = (decimal?)carihar.DovizTutar;
+                                cifte2.DovizTutari = carihar.DovizTutar;
                             }
                             catch
                             {
@@ -617,14 +617,14 @@ namespace BrivoVel.Application.AccountingCodes
                             }
                             try
                             {
-                                cifte1.DovizKuru = (decimal?)carihar.DovizKuru;
+                                cifte1.DovizKuru = carihar.DovizKuru;
                             }
                             catch
                             {
                             }
                             try
                             {
-                                cifte1.DovizTutari = (decimal?)carihar.DovizTutar;
+                                cifte1.DovizTutari = carihar.DovizTutar;
                             }
                             catch
                             {

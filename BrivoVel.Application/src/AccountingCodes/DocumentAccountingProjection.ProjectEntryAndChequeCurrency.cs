@@ -29,7 +29,7 @@ namespace BrivoVel.Application.AccountingCodes
             try
             {
                 // Ordering by Id keeps the slot order stable between runs.
-                var kalemler = this.erp.CekSenetHareketleri.Where(h => h.BordroId == belgeId && (!cekSenetHareketId.HasValue || h.Id == cekSenetHareketId.Value)).OrderBy(h => h.Id).Select(h => new { h.Cek, CekSenetId = (int?)h.CekSenetId, DovizTuru = (int?)h.DovizTuru, DovizTutari = (decimal?)h.DovizTutari, Tutar = (decimal?)h.Tutar }).ToList();
+                var kalemler = this.erp.CekSenetHareketleri.Where(h => h.BordroId == belgeId && (!cekSenetHareketId.HasValue || h.Id == cekSenetHareketId.Value)).OrderBy(h => h.Id).Select(h => new { h.Cek, CekSenetId = h.CekSenetId, DovizTuru = h.DovizTuru, DovizTutari = h.DovizTutari, Tutar = h.Tutar }).ToList();
 
                 if (kalemler.Count == 0)
                     return;
@@ -46,9 +46,9 @@ namespace BrivoVel.Application.AccountingCodes
                     cekBilgileri = this.erp.Cekler.Where(c => cekIdler.Contains(c.Id)).Select(c => new
                     {
                         c.Id,
-                        DovizTuru = (int?)c.DovizTuru,
-                        DovizTutari = (decimal?)c.DovizTutari,
-                        DovizKuru = (decimal?)c.DovizKuru,
+                        DovizTuru = c.DovizTuru,
+                        DovizTutari = c.DovizTutari,
+                        DovizKuru = c.DovizKuru,
                     }).ToDictionary(c => c.Id, c => new CekSenetDovizBilgi
                     {
                         DovizTuru = c.DovizTuru ?? 1,
@@ -62,9 +62,9 @@ namespace BrivoVel.Application.AccountingCodes
                     senetBilgileri = this.erp.Senetler.Where(s => senetIdler.Contains(s.Id)).Select(s => new
                     {
                         s.Id,
-                        DovizTuru = (int?)s.DovizTuru,
-                        DovizTutari = (decimal?)s.DovizTutari,
-                        DovizKuru = (decimal?)s.DovizKuru,
+                        DovizTuru = s.DovizTuru,
+                        DovizTutari = s.DovizTutari,
+                        DovizKuru = s.DovizKuru,
                     }).ToDictionary(s => s.Id, s => new CekSenetDovizBilgi
                     {
                         DovizTuru = s.DovizTuru ?? 1,
