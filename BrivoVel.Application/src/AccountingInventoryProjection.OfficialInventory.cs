@@ -297,9 +297,9 @@ namespace BrivoVel.Application
                         // A warehouse code is passed to Fifo only when exactly one warehouse is
                         // selected. Otherwise it gets an empty code.
                         if (ambarkodlari.Length == 1)
-                            stokmaliyeti = Fifo((Int32)malz.MalzemeId, tarihbit, ambarkodlari[0], "", false);
+                            stokmaliyeti = Fifo(malz.MalzemeId, tarihbit, ambarkodlari[0], "", false);
                         else
-                            stokmaliyeti = Fifo((Int32)malz.MalzemeId, tarihbit, "", "", false);
+                            stokmaliyeti = Fifo(malz.MalzemeId, tarihbit, "", "", false);
                     }
                     else if (comboBoxEditMaliyetYontemi.SelectedIndex == 3)
                     {
@@ -314,9 +314,9 @@ namespace BrivoVel.Application
                     else if (comboBoxEditMaliyetYontemi.SelectedIndex == 5)
                     {
                         if (ambarkodlari.Length == 1)
-                            stokmaliyeti = Fifo((Int32)malz.MalzemeId, tarihbit, ambarkodlari[0], "", false);
+                            stokmaliyeti = Fifo(malz.MalzemeId, tarihbit, ambarkodlari[0], "", false);
                         else
-                            stokmaliyeti = Fifo((Int32)malz.MalzemeId, tarihbit, "", "", false);
+                            stokmaliyeti = Fifo(malz.MalzemeId, tarihbit, "", "", false);
 
                         // Unlike method 0, a negative FIFO result also triggers the fallbacks.
                         // Only the last purchase and last production prices are tried.

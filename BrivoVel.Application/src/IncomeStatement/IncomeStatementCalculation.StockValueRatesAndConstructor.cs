@@ -67,7 +67,7 @@ public sealed partial class IncomeStatementCalculation
                                 }).FirstOrDefault() : 0;
             // The quantity's sign comes from GirisCikisKodu. A sum over no entries is 0, not null.
             decimal? Bakiye = stokgoster == true ? Movements(malzeme.MalzemeId).Where(har => har.SirketKodu == erp.Company && har.MalzemeId == malzeme.MalzemeId && ambarkodlari.Contains(har.AmbarKodu) && har.Tarih <= SonTarih)
-                                .Sum(har => har.AnaMiktari * (short?)har.GirisCikisKodu) : 0;
+                                .Sum(har => har.AnaMiktari * har.GirisCikisKodu) : 0;
 
             string gtipKodu = malzeme.GtipKodu;
             decimal? En = malzeme.En;
