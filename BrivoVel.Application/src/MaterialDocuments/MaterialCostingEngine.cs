@@ -795,7 +795,7 @@ namespace BrivoVel.Application.MaterialDocuments
             {
                 if (FisAtlaNedeni(ug, _bag.MuhasebeAtla) != null) continue;
                 var toplamTutar = UretimdenGiriseSarfMaliyetiYaz(ug, cift);
-                _bag.MaliyetlenenIds.Add((int)ug.Id);
+                _bag.MaliyetlenenIds.Add(ug.Id);
                 _bag.Ozet.Guncellenen++;
                 var baslik = VoucherTitle(ug.Turu ?? 0);
                 IlerlemeYaz(yuzde, "     Güncellendi: " + ug.No + " " + baslik + "  Tutar: " + toplamTutar.ToString("N2", System.Globalization.CultureInfo.GetCultureInfo("tr-TR")) + " (sarf toplamı)",
@@ -1015,7 +1015,7 @@ namespace BrivoVel.Application.MaterialDocuments
                 if (fis == null) continue;
                 if (!_bag.Fisler.Any(f => f.Id == fis.Id)) continue;
                 if (FisAtlaNedeni(fis, _bag.MuhasebeAtla) != null) continue;
-                if (_bag.MaliyetlenenIds.Contains((int)fis.Id)) continue;
+                if (_bag.MaliyetlenenIds.Contains(fis.Id)) continue;
                 return true;
             }
             return false;
@@ -1237,7 +1237,7 @@ namespace BrivoVel.Application.MaterialDocuments
             {
                 var ambarKodu = CikisAmbarKoduGetir(satir, cikisAmbar);
                 // A line without a material gets unit cost 0.
-                decimal brm = SatirBrmMaliyetGetir((int)(satir.MalzemeId ?? 0), tarih, ambarKodu, _bag.Yontem);
+                decimal brm = SatirBrmMaliyetGetir(satir.MalzemeId ?? 0, tarih, ambarKodu, _bag.Yontem);
                 decimal carpan = satir.BrmCarpani ?? 1;
                 if (carpan == 0) carpan = 1;
                 satir.BrmFiyati = brm * carpan;
@@ -1254,7 +1254,7 @@ namespace BrivoVel.Application.MaterialDocuments
                 if (ambarSatir != null)
                 {
                     // Used child ids stop two parent lines from sharing one child line.
-                    kullanilanAmbarAltId.Add((int)ambarSatir.ID);
+                    kullanilanAmbarAltId.Add(ambarSatir.ID);
                     AmbarAltSatiraMaliyetKopyala(satir, ambarSatir);
                     SatirGirisOnbelleginiSil(ambarSatir);
                 }
@@ -1292,16 +1292,16 @@ namespace BrivoVel.Application.MaterialDocuments
             var alt = detaylar.FirstOrDefault(a =>
                 a.AmbarFisAltSatiri.GetValueOrDefault()
                 && a.AmbarFisiUstSatirId == ust_id
-                && !kullanilanAltId.Contains((int)a.ID));
+                && !kullanilanAltId.Contains(a.ID));
             alt ??= detaylar.FirstOrDefault(a =>
                 a.AmbarFisAltSatiri.GetValueOrDefault()
                 && a.BelgeId == ust_belge
                 && a.ID == ust_id + 1
-                && !kullanilanAltId.Contains((int)a.ID));
+                && !kullanilanAltId.Contains(a.ID));
             alt ??= detaylar.FirstOrDefault(a =>
                 a.AmbarFisAltSatiri.GetValueOrDefault()
                 && a.MalzemeId == malzeme
-                && !kullanilanAltId.Contains((int)a.ID));
+                && !kullanilanAltId.Contains(a.ID));
             return alt;
         }
 

@@ -591,7 +591,7 @@ namespace BrivoVel.Application.ProductAnalysis
 
                 var birim = f.Fiyat ?? 0;
                 // A missing currency counts as 1, which is local currency.
-                var dovizTuru = (short)(f.DovizTuru ?? 1);
+                var dovizTuru = f.DovizTuru ?? 1;
                 var satisMi = (f.Turu ?? 0) == 1;
                 // Rows with Turu 1 look up the buying rate first and others the selling rate
                 // first; a missing or non-positive rate falls back to the other table and finally
