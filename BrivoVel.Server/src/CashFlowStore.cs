@@ -114,9 +114,9 @@ internal sealed class CashFlowStore(FormMenu menu, ErpDatabaseSettings settings)
         add("invoice-in", openInvoices.Where(r => GetDecimal(r, "Borc") > 0), "OdemePlanlananTarih", r => invoice(r, "Borc"), consoleHorizon is null);
         add("invoice-out", openInvoices.Where(r => GetDecimal(r, "Alacak") > 0), "OdemePlanlananTarih", r => invoice(r, "Alacak"), consoleHorizon is null);
         var dbsScope = await where("BankaDbsKayitlari", "h");
-        var dbs = await query($"SELECT h.VadeTarihi,h.DovizTutar,h.Turu FROM dbo.BankaDbsKayitlari h WHERE {dbsScope} AND (h.Kapandi<>1 OR h.Kapandi IS NULL) AND h.DovizTutar>0");
-        add("dbs-in", dbs.Where(r => GetInt(r, "Turu") == 1), "VadeTarihi", r => GetDecimal(r, "DovizTutar"), consoleHorizon is null);
-        add("dbs-out", dbs.Where(r => GetInt(r, "Turu") == 2), "VadeTarihi", r => GetDecimal(r, "DovizTutar"), consoleHorizon is null);
+        var dbs = await query($"SELECT h.VadeTarihi,h.DovizTutar,h.DovizTuru,h.Turu FROM dbo.BankaDbsKayitlari h WHERE {dbsScope} AND (h.Kapandi<>1 OR h.Kapandi IS NULL) AND h.DovizTutar>0");
+        add("dbs-in", dbs.Where(r => GetInt(r, "Turu") == 1), "VadeTarihi", r => GetDecimal(r, "DovizTutar") * rate(GetInt(r, "DovizTuru")), consoleHorizon is null);
+        add("dbs-out", dbs.Where(r => GetInt(r, "Turu") == 2), "VadeTarihi", r => GetDecimal(r, "DovizTutar") * rate(GetInt(r, "DovizTuru")), consoleHorizon is null);
         var loanScope = await where("KrediOdemePlani", "h");
         var loanRights = await where("Kredi", "k");
         var loans = await query($"SELECT h.Vade,h.TaksitTutari,k.DovizTuru FROM dbo.KrediOdemePlani h JOIN dbo.Kredi k ON k.Id=h.KrediId WHERE {loanScope} AND {loanRights}");
