@@ -184,7 +184,7 @@ internal sealed class ErpCalendarStore
                     if (due.Date >= input.From.Date && due.Date <= input.To.Date)
                     {
                         var rows = await shared.Rows(tx,
-                            "SELECT COALESCE(SUM(d.Tutar),0) Amount FROM dbo.KrediKartHarcamaDetay d WHERE d.KrediKartId=@card AND ISNULL(d.Odendi,0)=0 AND d.Vade>=@previous AND d.Vade<=@cut", ct,
+                            "SELECT COALESCE(SUM(d.Tutar),0) Amount FROM dbo.KrediKartHarcamaDetay d WHERE d.KrediKartId=@card AND ISNULL(d.Odendi,0)=0 AND d.Vade>=@previous AND d.Vade<@cut", ct,
                             ("@card", N(r, "Id")), ("@previous", previousCut), ("@cut", cut));
                         var amount = N(rows.Single(), "Amount");
                         if (amount > 0) Add(r, "card", (int)N(r, "Id"), due, due, Money(amount, "TRY", "Firma kredi kartı · " + S(r, "KartAdi")), "Hesap kesimi: " + cut.ToString("dd.MM.yyyy"), 0, amount, true);
