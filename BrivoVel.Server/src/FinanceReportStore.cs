@@ -50,7 +50,7 @@ internal async Task<object?> Performance(TahsilatKonsolFiltre filter,Cancellatio
 {filter.SirketKodu=context.Company;using var tx=connection.BeginTransaction(IsolationLevel.Serializable);
 var query=new FinancialReportQuery(connection,tx,timeout,context.Company,context.Access,ct);
 var currencies=await query.Read("SELECT DovizTuru,MerkezBankasıKodu,Aciklama FROM Dovizturleri");var cur=currencies.SingleOrDefault(r=>I(r,"DovizTuru")==filter.DovizTuru)??throw new ArgumentException("Döviz türü seçin.");
-var code=S(cur,"").Trim();var desc=S(cur,"").Trim();
+var code=S(cur,"MerkezBankasıKodu").Trim();var desc=S(cur,"Aciklama").Trim();
 filter.YerelPara=code.ToUpperInvariant() is "TRY" or "TL" or "TRL"||desc.Equals("TRY",StringComparison.OrdinalIgnoreCase)||desc.Equals("TL",StringComparison.OrdinalIgnoreCase)||desc.Contains("Türk Lirası",StringComparison.CurrentCultureIgnoreCase)||filter.DovizTuru==1&&code=="";
 filter.ParaBirimi=code==""?desc:code;filter.Simge=filter.YerelPara?"₺":filter.ParaBirimi;
 if(filter.Baslangic.Year<1753||filter.Bitis.Year>=9999||filter.TahsilatBaslangic.Year<1753||filter.TahsilatBitis.Year>=9999)
