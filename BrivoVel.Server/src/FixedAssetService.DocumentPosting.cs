@@ -79,9 +79,9 @@ internal sealed partial class FixedAssetService
         if (input.Version != graph.Version) throw new CardRuleException("Belge değişti. Yeniden açın.", 409);
         var cv = await identities.CustomersAsync(menu.AktifKullanici, menu.SirketNo, ct, input.Program); if (!cv.Unrestricted && !cv.Departments.Contains(FixedAssetStore.S(graph.Header, "BolumKodu"))) throw new ErpAccessDeniedException();
         await store.DemandDocumentDate(FixedAssetStore.Date(graph.Header, "Tarih"), tx, ct);
-        // A document that is flagged as posted and also has a voucher is left unchanged, and the
-        // existing voucher id is returned.
-        if (graph.Header.GetValueOrDefault("Muhasebelesti") is bool m && m && FixedAssetStore.N(graph.Header, "MuhasebeFisId") > 0) return new { id = FixedAssetStore.N(graph.Header, "MuhasebeFisId") };
+        // A document that has a voucher is left unchanged, and the existing voucher id is
+        // returned.
+        if (FixedAssetStore.N(graph.Header, "MuhasebeFisId") > 0) return new { id = FixedAssetStore.N(graph.Header, "MuhasebeFisId") };
         // Inverts the posted flag and always clears the voucher id. The returned id 0 tells the
         // caller no voucher is involved.
         await SqlRecordWriter.Write(c, tx, "DemirbasBelgeleri", "BelgeId", input.Id, new Dictionary<string, object?> { ["Muhasebelesti"] = !(graph.Header.GetValueOrDefault("Muhasebelesti") is bool cur && cur), ["MuhasebeFisId"] = 0 }, settings.CommandTimeoutSeconds, ct);
