@@ -99,4 +99,27 @@ public class DocumentAccountingTests
         Assert.Equal(3, lines.Count);
         Assert.Equal(lines.Sum(l => l.Borc), lines.Sum(l => l.Alacak));
     }
+
+    // A fixed-asset sale (type 5) of 1,000 net and 200 VAT to customer 7; the asset card names a
+    // main, a sales VAT and a purchase VAT account.
+    static FixedAssetPostingPlan FixedAssetSale()
+    {
+        var snapshot = new AccountingCodeSnapshot();
+        snapshot.MuhasebeHesapPlani.Add(new MuhasebeHesapPlani { Id = 1, Kod = "254.01", Adi = "Taşıtlar", SirketKodu = "01", Aktif = true });
+        snapshot.MuhasebeHesapPlani.Add(new MuhasebeHesapPlani { Id = 2, Kod = "391.01", Adi = "Hesaplanan KDV", SirketKodu = "01", Aktif = true });
+        snapshot.MuhasebeHesapPlani.Add(new MuhasebeHesapPlani { Id = 3, Kod = "120.01", Adi = "Alıcılar", SirketKodu = "01", Aktif = true });
+        snapshot.MuhasebeHesapPlani.Add(new MuhasebeHesapPlani { Id = 4, Kod = "191.01", Adi = "İndirilecek KDV", SirketKodu = "01", Aktif = true });
+        snapshot.Cariler.Add(new Cari { CariId = 7, Id = 7, Adi = "Müşteri", Kodu = "M1", MuhasebeKodu = "120.01", HesapId = 3 });
+        var assets = new FixedAssetPostingSnapshot();
+        assets.DemirbasBelgeleri.Add(new DemirbasBelgeleri { BelgeId = 10, No = "D-1", Turu = 5, CariId = 7, GenelToplam = 1200m, Tarih = new DateTime(2026, 3, 1) });
+        assets.DemirbasBelgeDetaylari.Add(new DemirbasBelgeDetaylari { ID = 11, BelgeId = 10, MalzemeId = 5, Net = 1000m, Kdv = 200m, DovizKuru = 1m });
+        assets.Demirbaslar.Add(new Demirbaslar { Id = 5, MalzemeId = 5, Adi = "Araç", MuhasebeHesabi = "254.01", MuhasebeHesapSatisKdv = "391.01", MuhasebeHesapAlisKdv = "191.01" });
+        return new DocumentAccountingProjection(snapshot, new Sirketler { SirketKodu = "01" }) { AssetSource = assets }.PostFixedAsset(10);
+    }
+
+    [Fact]
+    public void FixedAssetSaleCreditsTheNetToTheAssetAccount()
+    {
+        Assert.Equal(1000m, FixedAssetSale().Lines.Where(l => l.HesapId == 1).Sum(l => l.Alacak));
+    }
 }

@@ -282,7 +282,7 @@ namespace BrivoVel.Application.AccountingCodes
                     foreach (var detay in detaygecici)
                     {
                         var muhasebefisdetay = new MuhasebeFisDetayi();
-                        var ana = erp.MuhasebeHesapPlani.Where(x => x.Kod == detay.MuhasebeHesapSatisKdv).FirstOrDefault();
+                        var ana = erp.MuhasebeHesapPlani.Where(x => x.Kod == detay.MuhasebeHesabi).FirstOrDefault();
                         if (ana != null)
                         {
                             muhasebefisdetay.Borc = 0;
