@@ -29,7 +29,7 @@ public static class ChequeMovementStateRules
             {
                 1 or 4 => 8,
                 2 => 9,
-                3 => collateral ? 2 : 3,
+                3 => collateral && type <= 10 ? 2 : 3,
                 5 => 4,
                 6 or 7 => 0,
                 8 => 7,

@@ -1,3 +1,4 @@
+using BrivoVel.Application;
 using BrivoVel.Server;
 using Microsoft.AspNetCore.Http;
 using Xunit;
@@ -16,5 +17,11 @@ public class ChequeTests
         Assert.Equal("4-2-8", ChequeAccessOrigin.Program(From("note-movements"), 12));
         Assert.Throws<ErpAccessDeniedException>(() => ChequeAccessOrigin.Program(From("cheque-movements"), 12));
         Assert.Equal("Çek/senet kaynak menüsü geçersiz.", Assert.Throws<ArgumentException>(() => ChequeAccessOrigin.Program(From("bank"))).Message);
+    }
+
+    [Fact]
+    public void A_note_sent_to_the_bank_as_collateral_is_expected_in_the_state_the_slip_writes()
+    {
+        Assert.Equal(ChequeOperationMode.Get(13, 3).NextStatus(true), ChequeMovementStateRules.Expected(13, 3, true, null));
     }
 }
