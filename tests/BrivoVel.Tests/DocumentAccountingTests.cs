@@ -122,4 +122,10 @@ public class DocumentAccountingTests
     {
         Assert.Equal(1000m, FixedAssetSale().Lines.Where(l => l.HesapId == 1).Sum(l => l.Alacak));
     }
+
+    [Fact]
+    public void FixedAssetSaleCreditsTheVatToTheSalesVatAccount()
+    {
+        Assert.Equal(200m, FixedAssetSale().Lines.Where(l => l.HesapId == 2).Sum(l => l.Alacak));
+    }
 }

@@ -326,7 +326,7 @@ namespace BrivoVel.Application.AccountingCodes
                         var muhasebefisdetay1 = new MuhasebeFisDetayi();
                         // A missing VAT account stops the sale document, in the same way as a
                         // missing main account.
-                        var hesapkdv = erp.MuhasebeHesapPlani.Where(x => x.Kod == detay.MuhasebeHesapAlisKdv).FirstOrDefault();
+                        var hesapkdv = erp.MuhasebeHesapPlani.Where(x => x.Kod == detay.MuhasebeHesapSatisKdv).FirstOrDefault();
                         if (hesapkdv != null)
                         {
                             muhasebefisdetay1.Borc = 0;
