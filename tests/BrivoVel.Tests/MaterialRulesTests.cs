@@ -1,0 +1,15 @@
+using BrivoVel.Application;
+using Xunit;
+
+namespace BrivoVel.Tests;
+
+public class MaterialRulesTests
+{
+    [Fact]
+    public void CollectionRowCarriesTheCustomersIdentityNumber()
+    {
+        var rows = CustomerCollectionRules.Calculate(new Dictionary<string, object?> { ["Kodu"] = "C1", ["Adi"] = "Ali", ["TckNo"] = "12345678901" },
+            [new CollectionMovement(1, new DateTime(2025, 3, 1), null, 100, 0, "1", "", "", "", "", null, null, null)], new DateTime(2025, 3, 10), new DateOnly(2025, 3, 10), "u");
+        Assert.Equal("12345678901", Assert.Single(rows)["TckNo"]);
+    }
+}
