@@ -28,7 +28,7 @@ public static class MaterialClassicRules
         decimal R(string k) => D(k) == 0 ? quantity : quantity / D(k);
         var values = new List<object?> { V("Kodu"), V("Adi"), V("Kategorikodu"), V("AltKategorikodu"), V("GrupKodu"), quantity, R("Brm2Carpan"), R("Brm3Carpan"), V("Brm1"), V("Brm2"), V("Brm3"), purchase, sale, quantity * sale, quantity * purchase };
         values.Add(quantity == 0 ? 0 : fifo / quantity); values.Add(quantity == 0 ? 0 : fifo / quantity); values.Add(fifo); values.Add(fifo);
-        values.Add(D("") * quantity); values.Add(D("Brm1BrutKg") * quantity); values.Add(D("Brm1Hacim") * quantity);
+        values.Add(D("Brm1NetKg") * quantity); values.Add(D("Brm1BrutKg") * quantity); values.Add(D("Brm1Hacim") * quantity);
         values.Add(V("Brm1Barkodu")); values.Add(V("Brm2Barkodu")); values.Add(V("Resim1")); values.Add(V("Resim2"));
         values.AddRange(MaterialReportRules.LanguageFields.Select(V));
         return MaterialClassicFields.DataTableStokDurumuRapor.Select((field, i) => new KeyValuePair<string, object?>(field, values[i])).Append(new("id", V("MalzemeId"))).ToDictionary(x => x.Key, x => x.Value);
