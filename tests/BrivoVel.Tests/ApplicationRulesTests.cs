@@ -34,6 +34,14 @@ public class ApplicationRulesTests
     }
 
     [Fact]
+    public void StockStatusNetKgIsTheStockTimesTheCardsNetWeight()
+    {
+        var row = StockStatusRules.Calculate(new StockStatusFilter(new DateOnly(2025, 3, 1), new DateOnly(2025, 3, 31), ["A"], []),
+            new Dictionary<string, object?> { ["Brm1NetKg"] = 0.5m }, [Move(1, 1, 1, 11, 10)], [], new StockStatusRates(0, 0), false, null, null);
+        Assert.Equal(5m, row["Stok Net Kg"]);
+    }
+
+    [Fact]
     public void IncomeStatementRatesAreTheSelectedCategoriesShareOfSales()
     {
         var march = new DateTime(2025, 3, 5);
