@@ -4,13 +4,12 @@ namespace BrivoVel.Application;
 public static class MaterialCounting
 {
     /// <summary>
-    /// Only shortages are priced: the first two totals carry the same shortage amount and the
-    /// remaining three are always zero, so surpluses never add to the value.
+    /// Shortages and surpluses are totalled in the main unit, each line times its unit factor. A
+    /// normal count carries no price, so the three amounts are always zero.
     /// </summary>
-    public static MaterialCountTotals NormalTotals(IEnumerable<(MaterialCountDifference Line, decimal Price)> lines)
+    public static MaterialCountTotals NormalTotals(IEnumerable<(MaterialCountDifference Line, decimal Factor)> lines)
     {
-        decimal amount = lines.Sum(l => l.Line.Shortage * l.Price);
-        return new(amount, amount, 0, 0, 0);
+        return new(lines.Sum(l => l.Line.Shortage * l.Factor), lines.Sum(l => l.Line.Surplus * l.Factor), 0, 0, 0);
     }
 
     /// <summary>

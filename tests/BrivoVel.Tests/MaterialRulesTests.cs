@@ -21,4 +21,11 @@ public class MaterialRulesTests
             new MaterialStockMenuFilter(new DateOnly(2025, 3, 1), new DateOnly(2025, 3, 31), ["A"], []), false, 0, 0, 0);
         Assert.Equal(10m, row["Kg"]);
     }
+
+    [Fact]
+    public void NormalCountTotalsKeepShortageAndSurplusApart()
+    {
+        var totals = MaterialCounting.NormalTotals([(MaterialCounting.Normal(7, 10, 1), 1m), (MaterialCounting.Normal(7, 5, 1), 1m)]);
+        Assert.Equal((3m, 2m), (totals.ShortageQuantity, totals.SurplusQuantity));
+    }
 }
