@@ -16,19 +16,21 @@ internal sealed class PlateStore
     /// and the next write gets a 409.
     /// </summary>
     private static readonly byte[] VersionKey = RandomNumberGenerator.GetBytes(32);
+    private static readonly string[] ReadingColumns=["Id","Plaka","OkumaTarihi","KameraId","KameraIp","GuvenOrani","AracTipi","AracRengi","Yon","Hiz","Notlar","ResimYolu","IslemDurumu","KayitTarihi","GuncellemeTarihi"];
     public PlateStore(SqlConnection c, string company, int timeout, string scope, string auditDatabase = null) { (this.c,co,t,u,this.auditDatabase)=(c,company,timeout,scope,auditDatabase); }
     /// <summary>
     /// The token is an HMAC over scope, mode and the full row, so a token from another scope or
-    /// another row state never passes CheckVersion.
+    /// another row state never passes CheckVersion. A reading row counts only the columns that the
+    /// readings and live lists read, so their tokens pass for the stored row.
     /// </summary>
-    internal string Version(string mode,object value)=>Convert.ToHexString(HMACSHA256.HashData(VersionKey,Encoding.UTF8.GetBytes(JsonSerializer.Serialize(new{Scope=u,Mode=mode,Value=value}))));
+    internal string Version(string mode,object value)=>Convert.ToHexString(HMACSHA256.HashData(VersionKey,Encoding.UTF8.GetBytes(JsonSerializer.Serialize(new{Scope=u,Mode=mode,Value=value is Dictionary<string,object> r&&mode is "readings"or"manual"or"live"?ReadingColumns.ToDictionary(k=>k,k=>r.GetValueOrDefault(k)):value}))));
     internal Task<List<Dictionary<string,object>>> Read(string mode,SqlTransaction tx,CancellationToken ct,int?id=null){
         // The lock hints apply only inside a transaction, so locked rows stay held until commit
         // and no one can change them between the version check and the write.
         var t=PlateRules.Mode(mode).Table??throw new ArgumentException("Geçersiz plaka tablosu.");return SqlRowReader.Read(c,tx,$"SELECT * FROM dbo.[{t}] {(tx==null?"":"WITH(UPDLOCK,HOLDLOCK)")} "+(id.HasValue?"WHERE Id=@id ":"")+"ORDER BY Id",this.t,ct,id.HasValue?[("@id",id.Value)]:[]);}
     /// <summary>
     /// The version is taken from the full row before the credential and image columns are removed,
-    /// so hidden columns still count toward staleness.
+    /// so hidden columns still count toward staleness; a reading's image data and event do not.
     /// </summary>
     internal Dictionary<string,object> Public(string mode,Dictionary<string,object> row){var d=new Dictionary<string,object>(row,StringComparer.Ordinal);d["id"]=row["Id"];d["version"]=Version(mode,row);foreach(var k in new[]{"Sifre","RTSPUrl","EventStreamUrl","SnapshotUrl","ResimBinary","EventData","ResimYolu"})d.Remove(k);if(mode=="cameras")d["hasPassword"]=!string.IsNullOrEmpty(PlateRules.Text(row,"Sifre"));if(mode is "readings"or"manual"or"live"){d["hasImage"]=row.GetValueOrDefault("ResimBinary")is byte[] b&&b.Length>0||!string.IsNullOrWhiteSpace(PlateRules.Text(row,"ResimYolu"));d["imageName"]=System.IO.Path.GetFileName(PlateRules.Text(row,"ResimYolu"));d["Notlar"]=PlateRules.UserNotes(PlateRules.Text(row,"Notlar"));}return d;}
     internal async Task<Dictionary<string,string>> Settings(string imageDirectory,SqlTransaction? tx=null,CancellationToken ct=default,bool forEditing=false){
