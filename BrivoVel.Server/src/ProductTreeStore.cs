@@ -31,9 +31,10 @@ internal sealed partial class ProductTreeStore(SqlConnection connection, Product
     /// <summary>
     /// RepeatableRead keeps the tree and its materials stable across these reads. The version is
     /// computed from the rows as read, before display fields are added or prices hidden. Any
-    /// out-of-scope material denies the whole tree.
+    /// out-of-scope material denies the whole tree. A row with no material (id 0) keeps null code
+    /// and name.
     /// </summary>
-    internal async Task<object> Open(int id,CancellationToken ct){var t=(SqlTransaction)await connection.BeginTransactionAsync(IsolationLevel.RepeatableRead,ct);try{var s=await Raw(id,t,ct);var version=SectoralDefinitionStore.Version(s);foreach(var r in s.Lines.Append(s.Header)){var m=await Material(I(r,r==s.Header?"AnaMalzemeId":"MalzemeId"),t,ct);r["MKodu"]=m.GetValueOrDefault("Kodu");r["MAdi"]=m.GetValueOrDefault("Adi");r["units"]=InvoiceUnits.Read(m);if(!context.CanPrices)ProductionRecipeStore.HidePrices(r);}
+    internal async Task<object> Open(int id,CancellationToken ct){var t=(SqlTransaction)await connection.BeginTransactionAsync(IsolationLevel.RepeatableRead,ct);try{var s=await Raw(id,t,ct);var version=SectoralDefinitionStore.Version(s);foreach(var r in s.Lines.Append(s.Header)){var mid=I(r,r==s.Header?"AnaMalzemeId":"MalzemeId");var m=mid>0?await Material(mid,t,ct):new();r["MKodu"]=m.GetValueOrDefault("Kodu");r["MAdi"]=m.GetValueOrDefault("Adi");r["units"]=InvoiceUnits.Read(m);if(!context.CanPrices)ProductionRecipeStore.HidePrices(r);}
         await t.CommitAsync(ct);return new{tree=s,version,scope=context.Scope};}finally{await t.DisposeAsync();}}
     /// <summary>
     /// Inactive materials are offered when editing a tree for any kind but "materials", or for an
