@@ -51,7 +51,7 @@ sealed partial class ProductTreeStore
                 view["Kodu"]=operation["No"]; view["Adi"]=operation["Adi"];
             }
             else {
-                var material=await Material(I(r,"MalzemeId"),null,cancellationToken); view["Kodu"]=material.GetValueOrDefault("Kodu");view["Adi"]=material.GetValueOrDefault("Adi");
+                var material=I(r,"MalzemeId")>0?await Material(I(r,"MalzemeId"),null,cancellationToken):new(); view["Kodu"]=material.GetValueOrDefault("Kodu");view["Adi"]=material.GetValueOrDefault("Adi");
             }
             if(!context.CanPrices) ProductionRecipeStore.HidePrices(view);
             view["id"]=result.Count+1; result.Add(view);
