@@ -6,8 +6,8 @@ internal static class ProductionSeriesEndpoints
 {
     private const string Program = "5-2-8";
 
-    private static Task<object> Work(ProductionDocumentService service, Func<ProductionDocumentStore, Task<object>> work, CancellationToken ct) =>
-        service.WithProgram(Program, "Oku", (SqlConnection c, ProductionDocumentContext x, int timeout) => work(new ProductionDocumentStore(c, x, timeout, false)), ct);
+    private static Task<object> Work(ProductionDocumentService service, Func<ProductionDocumentStore, Task<object>> work, CancellationToken ct, string op = "Oku") =>
+        service.WithProgram(Program, op, (SqlConnection c, ProductionDocumentContext x, int timeout) => work(new ProductionDocumentStore(c, x, timeout, false)), ct);
 
     internal static void Map(WebApplication app)
     {
@@ -18,7 +18,7 @@ internal static class ProductionSeriesEndpoints
             ProductionResults.Run(() => Work(s, x => x.SeriesOrders(id, ct), ct)));
 
         app.MapPost("/api/production/series/transfer", (ProductionSeriesTransfer input, ProductionDocumentService s, CancellationToken ct) =>
-            ProductionResults.Run(() => Work(s, x => x.SeriesTransfer(input, ct), ct)));
+            ProductionResults.Run(() => Work(s, x => x.SeriesTransfer(input, ct), ct, "Duzenle")));
 
         app.MapPost("/api/production/series/delete", (ProductionDocumentCommand input, ProductionDocumentService s, CancellationToken ct) =>
             ProductionResults.Run(() => Work(s, x => x.SeriesDelete(input, ct), ct)));

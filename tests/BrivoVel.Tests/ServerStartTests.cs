@@ -123,6 +123,16 @@ public sealed class ServerStartTests(ServerStartTests.Server server) : IClassFix
     }
 
     [Fact]
+    public async Task Series_transfer_needs_the_edit_right_not_only_read()
+    {
+        using var client = Client();
+        Assert.Equal(HttpStatusCode.NoContent, (await client.PostAsJsonAsync("/api/auth/login", new { accessKey = "test-access-key" })).StatusCode);
+        // Without the database a session holds the read right only.
+        var transfer = await client.PostAsJsonAsync("/api/production/series/transfer", new { scope = "demo", id = 1, version = "v", orderId = 2 });
+        Assert.Equal(HttpStatusCode.Forbidden, transfer.StatusCode);
+    }
+
+    [Fact]
     public void Every_part_is_mapped()
     {
         var routes = server.Services.GetRequiredService<EndpointDataSource>().Endpoints.OfType<RouteEndpoint>().Select(e => "/" + e.RoutePattern.RawText?.TrimStart('/')).ToHashSet();
