@@ -22,7 +22,7 @@ internal sealed class ConstructionManufacturingService(FormMenu menu, ErpIdentit
     private string Scope => $"{menu.AktifKullanici.Id}:{menu.AktifSirket.Id}:{menu.SirketNo}:construction-manufacturing";
 
     /// <summary>
-    /// A null action needs read permission only. "delete" also needs the "Ekle" permission, and any
+    /// A null action needs read permission only. "delete" also needs the "Cikar" permission, and any
     /// other action needs an admin actor. Demo mode is always denied.
     /// </summary>
     private async Task<(ErpIdentity Actor,CustomerAccess Access,bool CanDelete)> Access(string? action, CancellationToken ct)
@@ -32,7 +32,7 @@ internal sealed class ConstructionManufacturingService(FormMenu menu, ErpIdentit
         var actor = await identities.FindAsync(menu.AktifKullanici.Id, ct) ?? throw new ErpAccessDeniedException();
         var company = await identities.CanUseCompanyAsync(actor, menu.SirketNo, ct);
         if (!company || !await identities.CustomerPermission(actor, "Oku", ct, "14-5-8")) throw new ErpAccessDeniedException();
-        var delete = await identities.CustomerPermission(actor, "Ekle", ct, "14-5-8");
+        var delete = await identities.CustomerPermission(actor, "Cikar", ct, "14-5-8");
         if (action == "delete" && !delete) throw new ErpAccessDeniedException();
         if (action != null && action != "delete" && !actor.Admin) throw new ErpAccessDeniedException();
         return (actor, await identities.CustomerScopeAsync(actor, menu.SirketNo, ct), delete);
