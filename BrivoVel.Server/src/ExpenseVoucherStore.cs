@@ -53,8 +53,8 @@ internal sealed class ExpenseVoucherReader(
         // Version is required because Delete compares it with the current row.
         if (input.Id <= 0 || string.IsNullOrWhiteSpace(input.Version)) throw new ArgumentException("Silinecek fişi seçin.");
         var (context, _) = await authorization.Access(Program, ct, true);
-        // Deleting requires the same "Ekle" permission that sets Create in List.
-        if (input.Scope != InvoiceTaxReportService.Scope(context) || !await identities.CustomerPermission(menu.AktifKullanici, "Ekle", ct, Program)) throw new ErpAccessDeniedException();
+        // Deleting requires the "Cikar" permission on the program.
+        if (input.Scope != InvoiceTaxReportService.Scope(context) || !await identities.CustomerPermission(menu.AktifKullanici, "Cikar", ct, Program)) throw new ErpAccessDeniedException();
         await using var conn = menu.SirketBaglantisiOlustur(); await conn.OpenAsync(ct);
         return await new ExpenseVoucherStore(conn, settings.CommandTimeoutSeconds, context).Delete(input, ct);
     }
