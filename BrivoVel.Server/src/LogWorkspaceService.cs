@@ -118,7 +118,7 @@ internal sealed class LogWorkspaceService(FormMenu menu, ErpIdentityService iden
         await Demand("navigation", ct);
         if (input.Password is null || input.Password.Length > 256 ||
             !CryptographicOperations.FixedTimeEquals(SHA256.HashData(Encoding.UTF8.GetBytes(input.Password)),
-            Convert.FromHexString("91594176d14c592b642687b22c0c25e65e4b7385eadcced002771631c987a304")))
+            Convert.FromHexString(configuration["Erp:LogWorkspacePasswordSha256"] ?? LogScreenPassword.Digest)))
             throw new CardRuleException("Parola hatalı.", 403);
         // The token is bound to the current user and company and expires two hours after issue.
         return new { token = Protector.Protect($"{Scope}|{DateTimeOffset.UtcNow.AddHours(2).Ticks}") };
