@@ -31,7 +31,7 @@ internal sealed class UserTrackingService(FormMenu menu, ErpIdentityService iden
         if (input.Password is null || input.Password.Length > 256 ||
             !System.Security.Cryptography.CryptographicOperations.FixedTimeEquals(
                 System.Security.Cryptography.SHA256.HashData(Encoding.UTF8.GetBytes(input.Password)),
-                Convert.FromHexString("91594176D14C592B642687B22C0C25E65E4B7385EADCCED002771631C987A304")))
+                Convert.FromHexString(configuration["Erp:UserTrackingPasswordSha256"] ?? UserTrackingPassword.Sha256)))
             throw new CardRuleException("Parola hatalı.", 403);
         var salt = Context.Session.GetString(SaltKey);
         // An existing salt is reused, so repeated unlocks in one session issue tickets for the
