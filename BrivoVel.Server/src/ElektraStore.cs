@@ -47,7 +47,7 @@ var selected=rows.Where(r=>r.Group==input.Group).ToArray();if(selected.Length==0
 var customer=matches.Item3[input.Group];var token="Elektra:"+Convert.ToHexString(SHA256.HashData(JsonSerializer.SerializeToUtf8Bytes(new{company=context.Company,mode=input.Mode,options=input.Options,invoice=selected})))+":";
 // The locked log lookup runs in the serializable transaction, so concurrent saves of the same
 // document wait here instead of both creating it.
-var replay=await Rows(tx,"SELECT KayitId FROM dbo.Log WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@c AND KullaniciId=@u AND CHARINDEX(@token,Details)>0",ct,("@c",context.Company),("@u",context.UserId),("@token",token));
+var replay=await Rows(tx,"SELECT KayitId FROM dbo.Log WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@c AND CHARINDEX(@token,Details)>0",ct,("@c",context.Company),("@token",token));
 // A replay returns the earlier record only if it is still visible, belongs to the matched
 // customer, and is not hidden from this user.
 if(replay.Count>0){var table=input.Mode==0?"Siparisler":"Belgeler";var pk=input.Mode==0?"SiparisId":"BelgeId";var document=(await Rows(tx,$"SELECT * FROM dbo.[{table}] WITH(HOLDLOCK) WHERE [{pk}]=@id AND SirketKodu=@c",ct,("@id",I(replay[0],"KayitId")),("@c",context.Company))).SingleOrDefault()??throw new CardRuleException("Önceki Elektra kaydı artık bulunmuyor.",409);if(!Visible(document)||I(document,"CariId")!=I(customer,"CariId")||document.GetValueOrDefault("GizliBelge") is bool h&&h&&!context.CanHidden)throw new ErpAccessDeniedException();await reauthorize(ct);await tx.CommitAsync(ct);return new{id=I(replay[0],"KayitId"),replay=true,warning="Bu Elektra belgesi önceki işlemde aktarıldı."};}
