@@ -100,6 +100,23 @@ public class DocumentAccountingTests
         Assert.Equal(lines.Sum(l => l.Borc), lines.Sum(l => l.Alacak));
     }
 
+    [Fact]
+    public void MiscellaneousCashSlipTakesTheAccountOfThePersonOfItsMovement()
+    {
+        var snapshot = new AccountingCodeSnapshot();
+        snapshot.MuhasebeHesapPlani.Add(new MuhasebeHesapPlani { Id = 1, Kod = "335.01", Adi = "Personel", SirketKodu = "01", Aktif = true });
+        snapshot.Personel.Add(new Personel { PersonelId = 7, Adi = "Ali", Kodu = "P1", MuhasebeKodu = "335.01" });
+        snapshot.PersonelHareketleri.Add(new PersonelHareketleri { ID = 50, PersonelId = 7 });
+        snapshot.Dovizturleri.Add(new Dovizturleri { DovizTuru = 1, MerkezBankasıKodu = "TRY" });
+        snapshot.Bolumler.Add(new Bolumler { BolumKodu = "B", SirketKodu = "01" });
+        snapshot.KasaKartlari.Add(new KasaKarti { ID = 3, MuhasebeKodu = "100.01" });
+        snapshot.KasaFisleri.Add(new KasaFisi { ID = 60, Turu = 80, SirketKodu = "01", BolumKodu = "B", KasaId = 3, DovizTuru = 1, PersonelFisDetayId = 50, Borc = 250m, Toplam = 250m });
+
+        var rows = new DocumentAccountingProjection(snapshot, new Sirketler { SirketKodu = "01" }).Project(DocumentAccountingKind.Cash, 60);
+
+        Assert.Equal(1, Assert.Single(rows, r => r.KalemTuru == 2).HesapId);
+    }
+
     // A fixed-asset sale (type 5) of 1,000 net and 200 VAT to customer 7; the asset card names a
     // main, a sales VAT and a purchase VAT account.
     static FixedAssetPostingPlan FixedAssetSale()

@@ -35,7 +35,7 @@ namespace BrivoVel.Application.AccountingCodes
             BankaHesaplari banka = erp.BankaHesaplari.FirstOrDefault(b => b.ID == belgem.BankaHesapId);
             // perso stays null when no personnel movement matches; the miscellaneous slip branch
             // checks for that.
-            PersonelHareketleri presohar = erp.PersonelHareketleri.FirstOrDefault(p => p.PersonelId == belgem.PersonelFisDetayId);
+            PersonelHareketleri presohar = erp.PersonelHareketleri.FirstOrDefault(p => p.ID == belgem.PersonelFisDetayId);
             Personel perso = null;
             if (presohar is not null)
                 perso = erp.Personel.FirstOrDefault(p => p.PersonelId == presohar.PersonelId);
