@@ -117,6 +117,19 @@ public class DocumentAccountingTests
         Assert.Equal(1, Assert.Single(rows, r => r.KalemTuru == 2).HesapId);
     }
 
+    [Fact]
+    public void BulkInvoicePaidByBankTakesTheBankAccount()
+    {
+        var snapshot = new AccountingCodeSnapshot();
+        snapshot.MuhasebeHesapPlani.Add(new MuhasebeHesapPlani { Id = 1, Kod = "102.01", Adi = "Banka", SirketKodu = "01", Aktif = true });
+        snapshot.BankaHesaplari.Add(new BankaHesaplari { ID = 4, HesapAdi = "Banka", HesapKodu = "B1", MuhasebeKoduNakit = "102.01" });
+        snapshot.Belgeler.Add(new Belgeler { BelgeId = 10, No = "F-1", Turu = 8, Banka = true, BankaHesapId = 4, GenelToplam = 100m, Tarih = new DateTime(2026, 3, 1) });
+
+        var rows = new DocumentAccountingProjection(snapshot, new Sirketler { SirketKodu = "01" }).ProjectBulkInvoice(10);
+
+        Assert.Equal(1, Assert.Single(rows, r => r.KalemTuru == 3).HesapId);
+    }
+
     // A fixed-asset sale (type 5) of 1,000 net and 200 VAT to customer 7; the asset card names a
     // main, a sales VAT and a purchase VAT account.
     static FixedAssetPostingPlan FixedAssetSale()

@@ -46,7 +46,7 @@ namespace BrivoVel.Application.AccountingCodes
             #endregion
 
             #region Selection Settings
-            var BankaHesaplari = erp.BankaHesaplari.Where(x => x.Id == belgem.BankaHesapId).FirstOrDefault();
+            var BankaHesaplari = erp.BankaHesaplari.Where(x => x.ID == belgem.BankaHesapId).FirstOrDefault();
             // The personnel record is looked up with the document's CariId, the same key as the
             // counterparty.
             var Personel = erp.Personel.Where(x => x.PersonelId == belgem.CariId).FirstOrDefault();
@@ -876,7 +876,7 @@ namespace BrivoVel.Application.AccountingCodes
                 else if (belgem.Pesin == true)
                 {
                     Tipi = "Kasa Hesabı";
-                    var KasaKarti = erp.KasaKartlari.Where(x => x.Id == belgem.KasaId).FirstOrDefault();
+                    var KasaKarti = erp.KasaKartlari.Where(x => x.ID == belgem.KasaId).FirstOrDefault();
                     if (KasaKarti != null)
                     {
                         Muhasebekodu = KasaKarti.MuhasebeKodu;
