@@ -131,7 +131,7 @@ internal sealed class ErpCalendarStore
         var scope = shared.Scope(tx);
         var result = new List<Dictionary<string, object?>>();
         var o = input.Options;
-        var rates = o.Financial || o.Planned || o.Dbs ? await Rows("SELECT d.DovizTuru,d.MerkezBankasıKodu,COALESCE((SELECT TOP(1) k.AlisKuru FROM dbo.DovizKurlari k WHERE k.DovizTuru=d.DovizTuru AND k.SirketKodu=@company ORDER BY k.Tarih DESC),1) Rate FROM dbo.Dovizturleri d") : new List<Dictionary<string, object?>>();
+        var rates = o.Financial || o.Planned || o.Dbs || o.Other ? await Rows("SELECT d.DovizTuru,d.MerkezBankasıKodu,COALESCE((SELECT TOP(1) k.AlisKuru FROM dbo.DovizKurlari k WHERE k.DovizTuru=d.DovizTuru AND k.SirketKodu=@company ORDER BY k.Tarih DESC),1) Rate FROM dbo.Dovizturleri d") : new List<Dictionary<string, object?>>();
 
         if (o.Other)
         {
@@ -140,7 +140,7 @@ internal sealed class ErpCalendarStore
                 if (N(r, "Type") != 0 || !string.IsNullOrWhiteSpace(S(r, "RecurrenceInfo")))
                     throw new CardRuleException("Tekrarlayan diğer ödeme/alacak kaydı bu aralıkta bulunuyor. Bu kayıt türünün takvim aktarımı henüz desteklenmiyor; Diğer Ödeme ve Alacaklar filtresini kapatın.", 409);
                 Add(r, "other", (int)N(r, "Id"), D(r, "StartDate"), D(r, "EndDate"), S(r, "Subject"), S(r, "Aciklama"),
-                    N(r, "Alacak"), N(r, "Odeme"), r.GetValueOrDefault("AllDay") is true, "TRY");
+                    N(r, "Alacak"), N(r, "Odeme"), r.GetValueOrDefault("AllDay") is true, Currency(N(r, "DovizTuru")).Code);
             }
         }
         if (o.Financial)
