@@ -68,4 +68,23 @@ public class InvoiceTests
         BrivoVel.Server.InvoiceEditorService.ExtraTaxLineValues(line, InvoiceCalculations.Calculate(input).Lines[0], values);
         Assert.Equal((10m, 10m, 18m), (values["EkVergiOrani"], values["EkVergiTutari"], values["EkVergiKdvOrani"]));
     }
+
+    // A VisionPlus sales invoice listed for import keeps its gross total as Gross and its net total as Net.
+    [Fact]
+    public async Task A_VisionPlus_invoice_keeps_its_gross_and_net_totals_apart()
+    {
+        using var http = new HttpClient(new VisionPlusStub());
+        var profile = new Dictionary<string, object> { ["VisionPlusSalesServiceUrl"] = "http://vp/s", ["VisionPlusCustomerServiceUrl"] = "http://vp/c", ["VisionPlusItemServiceUrl"] = "http://vp/i" };
+        var document = Assert.Single(await new BrivoVel.Server.VisionPlusClient(new BrivoVel.Server.IntegrationSoapClient(http), profile).List(0, new DateTime(2025, 3, 1), new DateTime(2025, 3, 31), CancellationToken.None));
+        Assert.Equal(("", 100m, 90m), (document.Error, document.Gross, document.Net));
+    }
+
+    sealed class VisionPlusStub : HttpMessageHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        {
+            var action = request.Headers.GetValues("SOAPAction").Single().Trim('"'); var ns = action[..(action.LastIndexOf('/') + 1)]; var op = action[ns.Length..];
+            return Task.FromResult(new HttpResponseMessage(System.Net.HttpStatusCode.OK) { Content = new StringContent($"<s:Envelope xmlns:s=\"http://schemas.xmlsoap.org/soap/envelope/\"><s:Body><{op}Response xmlns=\"{ns}\"><{op}Result><InvoiceParameter><DocumentDate>2025-03-10</DocumentDate><GrossTotal>100</GrossTotal><NetTotal>90</NetTotal><TotalDiscount>10</TotalDiscount><TotalVat>18</TotalVat><Lines><Line><ItemId>V-1</ItemId><ConvFact2>1</ConvFact2><InvoiceQuantity>2</InvoiceQuantity><Price>50</Price><VatRate>20</VatRate></Line></Lines></InvoiceParameter><ItemParameter /></{op}Result></{op}Response></s:Body></s:Envelope>") });
+        }
+    }
 }
