@@ -74,4 +74,18 @@ public sealed class ReportDesignerSiteTests : IDisposable
         Assert.Contains($"data-report-url=\"{session.Id:N}\"", page);
         Assert.Contains("Name=\"CariEkstre\"", page);
     }
+
+    [Fact]
+    public async Task A_designer_that_could_not_be_launched_is_reported_again_on_the_next_open()
+    {
+        // An IIS Express that cannot be run (an empty file without the execute right), beside the templates and the designer build the host looks for.
+        var dir = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(dir.FullName, "BrivoVel.slnx"))) dir = dir.Parent!;
+        var iis = Path.Combine(contentRoot, "iis"); var templates = Path.Combine(iis, "config", "templates", "PersonalWebServer"); var designer = Path.Combine(contentRoot, "designer");
+        Directory.CreateDirectory(templates); Directory.CreateDirectory(Path.Combine(designer, "bin"));
+        foreach (var file in new[] { "applicationhost.config", "aspnet.config", "redirection.config" }) File.Copy(Path.Combine(dir.FullName, "stubs", "IisExpress", "config", "templates", "PersonalWebServer", file), Path.Combine(templates, file));
+        File.WriteAllText(Path.Combine(iis, "iisexpress"), ""); File.WriteAllText(Path.Combine(designer, "bin", "AllevikReportDesigner.dll"), "");
+        using var broken = new WebReportDesignerHost(new Environment(contentRoot), new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?> { ["Erp:IisExpressPath"] = Path.Combine(iis, "iisexpress"), ["Erp:WebReportDesignerRoot"] = designer }).Build());
+        for (var open = 0; open < 2; open++) Assert.Equal(503, (await Assert.ThrowsAsync<BrivoVel.Application.CardRuleException>(() => broken.Create(7, 1, "001", "layout", "", [], null, CancellationToken.None))).Status);
+    }
 }
