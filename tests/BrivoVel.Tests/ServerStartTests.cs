@@ -133,6 +133,14 @@ public sealed class ServerStartTests(ServerStartTests.Server server) : IClassFix
     }
 
     [Fact]
+    public async Task Widget_layout_without_the_database_answers_as_demo()
+    {
+        using var client = Client();
+        Assert.Equal(HttpStatusCode.NoContent, (await client.PostAsJsonAsync("/api/auth/login", new { accessKey = "test-access-key" })).StatusCode);
+        Assert.True((await client.GetFromJsonAsync<JsonElement>("/api/widget-layout?form=FormMenu&grid=home")).GetProperty("isDemo").GetBoolean());
+    }
+
+    [Fact]
     public void Every_part_is_mapped()
     {
         var routes = server.Services.GetRequiredService<EndpointDataSource>().Endpoints.OfType<RouteEndpoint>().Select(e => "/" + e.RoutePattern.RawText?.TrimStart('/')).ToHashSet();
