@@ -138,6 +138,9 @@ public sealed class ServerStartTests(ServerStartTests.Server server) : IClassFix
         using var client = Client();
         Assert.Equal(HttpStatusCode.NoContent, (await client.PostAsJsonAsync("/api/auth/login", new { accessKey = "test-access-key" })).StatusCode);
         Assert.True((await client.GetFromJsonAsync<JsonElement>("/api/widget-layout?form=FormMenu&grid=home")).GetProperty("isDemo").GetBoolean());
+        var layout = new { items = BrivoVel.Server.WebWidgetLayoutStore.WidgetIds.Select(id => new { id, visible = true, width = 1, height = 350 }) };
+        var save = await client.PostAsJsonAsync("/api/widget-layout", new { form = "FormMenu", grid = "home", layout });
+        Assert.True((await save.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("isDemo").GetBoolean());
     }
 
     [Fact]
