@@ -65,7 +65,7 @@ public static class TorvafenImport
   // "return" appearing in any of the three fields marks the invoice as type 3.
   var ficheType=new[] {S("documentType"),S("status"),S("invoiceType")}.Any(x=>x.Contains("return",StringComparison.OrdinalIgnoreCase))?3:8;
   var lines=e.TryGetProperty("lines",out var arr)&&arr.ValueKind==JsonValueKind.Array?arr.EnumerateArray().Select(l=>new TorvafenLine(
-   Text(l,"productErpCode"),Text(l,"productName"),Text(l,"unitType"),Convert.ToInt32(Number(l,"quantity")),
+   Text(l,"productErpCode"),Text(l,"productName"),Text(l,"unitType"),Number(l,"quantity"),
    Math.Abs(Number(l,"unitPrice")),Number(l,"vatRate"),Number(l,"discountAmount"),Number(l,"netAmount"),Number(l,"vatAmount"))).ToArray():[];
   return new TorvafenDocument(no,false,fiche,string.IsNullOrWhiteSpace(objectId)?objectId:no,"Nextra"+no,docDate,Date(e,"dueDate",docDate),
    S("customerErpCode"),S("customerName"),S("salesRepCode"),S("salesRepName"),string.Join(" | ",new[] {S("customerName"),S("deliveryNoteNumber")}.Where(s=>!string.IsNullOrWhiteSpace(s))),

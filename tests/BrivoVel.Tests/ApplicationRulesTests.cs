@@ -193,4 +193,12 @@ public class ApplicationRulesTests
         var invoice = Assert.Single(PelbetraXmlOkuyucu.FaturalariOku(Convert.ToBase64String(System.Text.Encoding.ASCII.GetBytes(xml))));
         Assert.Equal((12.50m, 2m, 6.25m), (invoice.NetTutar, invoice.Kalemler.Single().Miktar, invoice.Kalemler.Single().Fiyat));
     }
+
+    [Fact]
+    public void TorvafenInvoiceLineKeepsAFractionalQuantity()
+    {
+        var json = System.Text.Json.JsonDocument.Parse("{\"invoiceNumber\":\"F1\",\"invoiceDate\":\"2025-03-05\",\"lines\":[{\"productErpCode\":\"M1\",\"quantity\":2.5,\"unitPrice\":10,\"discountAmount\":5}]}").RootElement;
+        var line = TorvafenImport.Parse(json, false, DateTime.MinValue, DateTime.MaxValue)!.Lines.Single();
+        Assert.Equal((2.5m, 20m), (line.Quantity, TorvafenImport.Discount(line)));
+    }
 }
