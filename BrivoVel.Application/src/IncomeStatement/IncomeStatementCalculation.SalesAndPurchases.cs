@@ -45,10 +45,9 @@ namespace BrivoVel.Application.IncomeStatement
                            && bdet.Tarih <= bitis
                            && bdet.Turu.HasValue && turler.Contains((int)bdet.Turu.Value)
                            select new { bdet.Brut };
-            // A query or sum failure is swallowed and 0 comes back, so an error looks the same as
-            // having no matching lines. A null line amount counts as zero, and an empty result
-            // also sums to 0.
-            try { toplam = satislar.Sum(s => s.Brut ?? 0); } catch { }
+            // A query or sum failure reaches the caller. A null line amount counts as zero, and an
+            // empty result sums to 0.
+            try { toplam = satislar.Sum(s => s.Brut ?? 0); } catch { throw; }
             return toplam;
         }
 
