@@ -378,7 +378,7 @@ namespace BrivoVel.Application
             }
             else if (ReportGelenMasrafMerkeziIdleri.Count() > 1)
             {
-              hareketler = erp.AccountMovements(hesap.Id).Where(har => har.Tarih <= sontarih && ReportGelenMasrafMerkeziIdleri.Contains((int)har.MasrafMerkeziId)).OrderBy(har => har.Id);
+              hareketler = erp.AccountMovements(hesap.Id).Where(har => har.Tarih <= sontarih && har.MasrafMerkeziId is int mm && ReportGelenMasrafMerkeziIdleri.Contains(mm)).OrderBy(har => har.Id);
             }
 
             // Borc and Alacak keep accumulating across every account with this code, so the
@@ -418,7 +418,7 @@ namespace BrivoVel.Application
           }
           else if (ReportGelenMasrafMerkeziIdleri.Count() > 1)
           {
-            hareketler = erp.AccountMovements(muplan.Id).Where(har => har.Tarih <= sontarih && ReportGelenMasrafMerkeziIdleri.Contains((int)har.MasrafMerkeziId)).OrderBy(har => har.Id);
+            hareketler = erp.AccountMovements(muplan.Id).Where(har => har.Tarih <= sontarih && har.MasrafMerkeziId is int mm && ReportGelenMasrafMerkeziIdleri.Contains(mm)).OrderBy(har => har.Id);
           }
 
           foreach (MuhasebeFisDetaylari har in hareketler)

@@ -201,4 +201,18 @@ public class ApplicationRulesTests
         var line = TorvafenImport.Parse(json, false, DateTime.MinValue, DateTime.MaxValue)!.Lines.Single();
         Assert.Equal((2.5m, 20m), (line.Quantity, TorvafenImport.Discount(line)));
     }
+
+    [Fact]
+    public void PeriodTrialWithSeveralCostCentresSkipsLinesWithoutOne()
+    {
+        var snapshot = new AccountingInventoryProjection.Snapshot
+        {
+            MuhasebeHesapPlani = [new AccountingInventoryProjection.MuhasebeHesapPlani { Id = 1, Kod = "100" }],
+            MuhasebeFisDetaylari = [new AccountingInventoryProjection.MuhasebeFisDetaylari { Id = 1, HesapId = 1, Tarih = new DateTime(2025, 3, 5), Borc = 10, Alacak = 0, MasrafMerkeziId = 5 },
+                new AccountingInventoryProjection.MuhasebeFisDetaylari { Id = 2, HesapId = 1, Tarih = new DateTime(2025, 3, 5), Borc = 20, Alacak = 0 }]
+        };
+        var filter = new AccountingTransferFilter("period-trial", new DateTime(2025, 3, 1), new DateTime(2025, 3, 31), CostCenters: [5, 6]);
+        var table = new AccountingInventoryProjection(snapshot, "01", filter, true, [], []).PeriodTrial();
+        Assert.Equal(10m, Assert.Single(table.Rows.Cast<DataRow>())["Borc"]);
+    }
 }
